@@ -1,0 +1,14 @@
+namespace TELVIBEX.Occt;
+
+public sealed unsafe partial class AIS_AnimationAxisRotation : AIS_BaseAnimationObject
+{
+    public global::AIS_AnimationAxisRotation* NativeInstance => (global::AIS_AnimationAxisRotation*) _NativeInstance;
+
+    /// <summary>
+    /// Wraps the pointer as given; no runtime type check is made.
+    /// </summary>
+    public static AIS_AnimationAxisRotation CreateDowncasted(global::AIS_AnimationAxisRotation* instance)
+    {
+        return new AIS_AnimationAxisRotation(instance);
+    }
+}

@@ -1,0 +1,14 @@
+namespace TELVIBEX.Occt;
+
+public sealed unsafe partial class AIS_AnimationObject : AIS_BaseAnimationObject
+{
+    public global::AIS_AnimationObject* NativeInstance => (global::AIS_AnimationObject*) _NativeInstance;
+
+    /// <summary>
+    /// Wraps the pointer as given, with no runtime type check.
+    /// </summary>
+    public static AIS_AnimationObject CreateDowncasted(global::AIS_AnimationObject* instance)
+    {
+        return new AIS_AnimationObject(instance);
+    }
+}

@@ -1,0 +1,18 @@
+namespace TELVIBEX.Occt
+{
+    public sealed unsafe partial class AIS_SignatureFilter : AIS_TypeFilter
+    {
+        /// <summary>
+        /// Hides the base property to return the derived pointer type; both read the same field.
+        /// </summary>
+        public new global::AIS_SignatureFilter* NativeInstance
+        {
+            get { return (global::AIS_SignatureFilter*)_NativeInstance; }
+        }
+
+        public static AIS_SignatureFilter CreateDowncasted(global::AIS_SignatureFilter* instance)
+        {
+            return new AIS_SignatureFilter(instance);
+        }
+    }
+}

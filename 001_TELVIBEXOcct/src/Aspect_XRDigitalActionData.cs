@@ -1,0 +1,162 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace TELVIBEX.Occt {
+  /// <summary>
+  /// Base wrapper for a native digital action record. It either owns the record or borrows it, as
+  /// _DeleteOnFinalize says.
+  /// </summary>
+  public abstract unsafe class NativeDigitalActionDataBase : IDisposable {
+    protected global::Aspect_XRDigitalActionData* _NativeInstance;
+    protected virtual void DeleteInstance() {
+      global::Aspect_XRDigitalActionData* instance = (global::Aspect_XRDigitalActionData*)this._NativeInstance;
+      if (instance != null) {
+        // 16 is the native record's size in bytes.
+        Module1.delete(instance, 16U);
+        this._NativeInstance = null;
+      }
+    }
+
+    protected bool _DeleteOnFinalize;
+
+    public NativeDigitalActionDataBase(global::Aspect_XRDigitalActionData* instance, bool deleteOnFinalize) {
+      this._NativeInstance = null;
+      this._DeleteOnFinalize = true;
+      this._NativeInstance = instance;
+      this._DeleteOnFinalize = deleteOnFinalize;
+    }
+
+    private void _NativeFinalizer() {
+      _NativeDispose();
+    }
+
+    private void _NativeDispose() {
+      if ((this != null) && (this._NativeInstance != null)) {
+        if (this._DeleteOnFinalize) {
+          this.DeleteInstance();
+        }
+        // The pointer is cleared whether or not the record is owned, so a repeated Dispose is a
+        // no-op.
+        _NativeInstance = null;
+      }
+    }
+
+    public bool IsDisposed() {
+      bool disposed = false;
+      disposed = (this == null) || (this._NativeInstance == null);
+      return disposed;
+    }
+
+    public override bool Equals(object obj) {
+      if (this.GetType().IsInstanceOfType(obj)) {
+        GC.KeepAlive(this);
+        return (this._NativeInstance == ((NativeDigitalActionDataBase)obj)._NativeInstance);
+      }
+      return false;
+    }
+
+    public override int GetHashCode() {
+      return (int)this._NativeInstance;
+    }
+
+    protected virtual void Dispose(bool disposing) {
+      if (disposing) {
+        _NativeDispose();
+        return;
+      }
+      _NativeFinalizer();
+    }
+
+    ~NativeDigitalActionDataBase() {
+      Dispose(false);
+    }
+
+    public void Dispose() {
+      this.Dispose(true);
+      GC.SuppressFinalize(this);
+      GC.KeepAlive(this);
+    }
+
+    /// <summary>
+    /// The pointer stays null, so IsDisposed reports true until _NativeInstance is set.
+    /// </summary>
+    public NativeDigitalActionDataBase(NativeDigitalActionDataBase.InitMode init) {
+      this._NativeInstance = null;
+      this._DeleteOnFinalize = true;
+    }
+    public enum InitMode {
+      Uninitialized = 0,
+    }
+  }
+
+  public sealed unsafe class Aspect_XRDigitalActionData : NativeDigitalActionDataBase {
+
+    /// <summary>
+    /// Borrowed: the referenced native record is never freed here and must outlive the wrapper.
+    /// </summary>
+    public Aspect_XRDigitalActionData(ref global::Aspect_XRDigitalActionData nativeInstance)
+      : base((global::Aspect_XRDigitalActionData*)Unsafe.AsPointer(ref nativeInstance), false) {
+
+    }
+
+    public Aspect_XRDigitalActionData(global::Aspect_XRDigitalActionData* nativeInstance)
+      : base(nativeInstance, true) {
+
+    }
+    public global::Aspect_XRDigitalActionData* NativeInstance {
+      get {
+        return this._NativeInstance;
+      }
+    }
+
+    /// <summary>
+    /// Layout: the 8-byte origin is at 0, the float time at 8 and three flag bytes at 12, 13 and
+    /// 14. All of it fits within the 16 bytes freed on disposal.
+    /// </summary>
+    public ulong ActiveOrigin {
+      get {
+        return (ulong)(*(long*)this._NativeInstance);
+      }
+      set {
+        *(long*)this._NativeInstance = (long)value;
+      }
+    }
+
+    public float UpdateTime {
+      get {
+        return *(float*)((IntPtr)this._NativeInstance + 8);
+      }
+      set {
+        *(float*)((IntPtr)this._NativeInstance + 8) = value;
+      }
+    }
+
+    public bool IsActive {
+      get {
+        // Any nonzero byte reads as true.
+        return *(byte*)((IntPtr)this._NativeInstance + 12) != 0;
+      }
+      set {
+        *(bool*)((IntPtr)this._NativeInstance + 12) = value;
+      }
+    }
+
+    public bool IsPressed {
+      get {
+        return *(byte*)((IntPtr)this._NativeInstance + 13) != 0;
+      }
+      set {
+        *(bool*)((IntPtr)this._NativeInstance + 13) = value;
+      }
+    }
+
+    public bool IsChanged {
+      get {
+        return *(byte*)((IntPtr)this._NativeInstance + 14) != 0;
+      }
+      set {
+        *(bool*)((IntPtr)this._NativeInstance + 14) = value;
+      }
+    }
+  }
+}

@@ -1,0 +1,10 @@
+namespace TELVIBEX.Occt
+{
+    /// <summary>
+    /// Only retypes the pointer. Every setting comes from BRepAlgoAPI_BooleanOperation.
+    /// </summary>
+    public sealed class BRepAlgoAPI_Common : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
+    {
+        public new unsafe global::BRepAlgoAPI_Common* NativeInstance => (global::BRepAlgoAPI_Common*)_NativeInstance;
+    }
+}

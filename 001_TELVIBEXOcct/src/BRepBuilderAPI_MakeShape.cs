@@ -1,0 +1,12 @@
+namespace TELVIBEX.Occt;
+
+public unsafe partial class BRepBuilderAPI_MakeShape : BRepBuilderAPI_Command
+{
+    /// <summary>
+    /// Reinterprets the same stored pointer as the derived native type; no conversion takes place.
+    /// </summary>
+    public new BRepBuilderAPI_MakeShape.BRepBuilderAPI_MakeShape_* NativeInstance
+    {
+        get { return (BRepBuilderAPI_MakeShape.BRepBuilderAPI_MakeShape_*)_NativeInstance; }
+    }
+}

@@ -1,0 +1,16 @@
+namespace TELVIBEX.Occt
+{
+	public sealed unsafe partial class BRepFill_ACRLaw : BRepFill_LocationLaw
+	{
+		public  global::BRepFill_ACRLaw* NativeInstance => (global::BRepFill_ACRLaw*)_NativeInstance;
+
+		/// <summary>
+		/// Wraps without any type check, so the caller must pass a pointer that really is a
+		/// BRepFill_ACRLaw.
+		/// </summary>
+		public static BRepFill_ACRLaw CreateDowncasted(global::BRepFill_ACRLaw* instance)
+		{
+			return new BRepFill_ACRLaw(instance);
+		}
+	}
+}

@@ -1,0 +1,140 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt
+{
+    public sealed class BoundingRect : RectNativeBase
+    {
+        /// <summary>
+        /// Tries to cast a pointer of an unmanaged object to its managed representation.
+        /// </summary>
+        public unsafe BoundingRect (global::Bnd_B2d* nativeInstance) : base (nativeInstance, false)
+        {
+        }
+
+        /// <summary>
+        /// Performs construction of the managed wrapper around an unmanaged object instance.
+        /// </summary>
+        public unsafe BoundingRect (global::Bnd_B2d* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base (nativeInstance, deleteOnFinalize)
+        {
+        }
+
+        /// <summary>
+        /// Gives a pointer to an underlaying unmanaged object.
+        /// </summary>
+        public unsafe global::Bnd_B2d* NativeInstance
+        {
+            get
+            {
+                return _NativeInstance;
+            }
+        }
+
+        /// <summary>
+        /// Checks if the box is void
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool IsVoid ()
+        {
+            var __result0 = ((double*)this.NativeInstance)[2] < -1e-05;
+            GC.KeepAlive (this);
+            return __result0;
+        }
+
+        /// <summary>
+        /// Reset this bounding box to the void bounding box.
+        /// </summary>
+        public unsafe void Clear ()
+        {
+            var __native = (double*)this.NativeInstance;
+            __native[0] = 1e+30;
+            __native[1] = 1e+30;
+            __native[2] = -1e+30;
+            __native[3] = -1e+30;
+            GC.KeepAlive (this);
+        }
+
+        /// <summary>
+        /// Updates the box by including theBox.
+        /// </summary>
+        public unsafe void Add (BoundingRect theBox)
+        {
+            Native.Method.MakeUnion_2 (this.NativeInstance, theBox.NativeInstance);
+            GC.KeepAlive (this);
+        }
+
+        /// <summary>
+        /// computes the maximum distance between all pairs of points in the box.
+        /// Properly it is not the distance but the square of the distance which is
+        /// returned.
+        /// </summary>
+        public unsafe double SquareExtent ()
+        {
+            var __native = (double*)this.NativeInstance;
+            var __result0 = (__native[2] * __native[2] + __native[3] * __native[3]) * 4;
+            GC.KeepAlive (this);
+            return __result0;
+        }
+
+        /// <summary>
+        /// Enlarges the box with a tolerance value.
+        /// This means that the box is enlarged on each of its sides with <p>theDiff</p>.
+        /// </summary>
+        public unsafe void Enlarge (double theDiff)
+        {
+            Native.Method.Enlarge (this.NativeInstance, theDiff);
+            GC.KeepAlive (this);
+        }
+
+        /// <summary>
+        /// The box <p>theOtherBox</p> limits the current box if
+        /// the dimensions of theOtherBox are smaller than dimensions of
+        /// the current box. In this case (ReallyLimit) the current box is
+        /// modified and the function returns True.
+        /// Otherwise the two boxes are intersected.
+        /// if the boxes do not intersect, <p>this</p> is set to the void box and the
+        /// function returns False.
+        /// Otherwise <p>this</p> is set to the common part and the function returns True.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool Limit (BoundingRect theOtherBox)
+        {
+            var __native0 = this.NativeInstance;
+            var __native1 = theOtherBox.NativeInstance;
+            var __result0 = Native.Method.Limit (__native0, __native1);
+            GC.KeepAlive (this);
+            return __result0;
+        }
+
+        /// <summary>
+        /// Returns <p>True</p> if .
+        /// <p>theOtherBox</p>
+        /// has no common part with this
+        /// 2d space bounding area.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool IsOut (BoundingRect theOtherBox)
+        {
+            var __native0 = this.NativeInstance;
+            var __native1 = theOtherBox.NativeInstance;
+            var __result0 = Native.Method.IsOut_1 (__native0, __native1);
+            GC.KeepAlive (this);
+            return __result0;
+        }
+
+        /// <summary>
+        /// Useful when building topology. It returns True
+        /// if the box theBox is inside the box
+        /// it in 2d space.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool IsIn (BoundingRect theBox)
+        {
+            var __native0 = this.NativeInstance;
+            var __native1 = theBox.NativeInstance;
+            var __result0 = Native.Method.IsIn_1 (__native0, __native1);
+            GC.KeepAlive (this);
+            return __result0;
+        }
+    }
+}

@@ -1,0 +1,64 @@
+#pragma warning disable CS1591
+
+namespace TELVIBEX.Occt
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Index cursor over a light list it does not own. Upper is inclusive.
+    /// </summary>
+    public class CLightEnumerator : global::System.Collections.Generic.IEnumerator<Graphic3d_CLight>
+    {
+        private IGraphic3dCLightList _Enumerable;
+        int _CurrentIndex;
+        int _UpperIndex;
+
+        public CLightEnumerator(IGraphic3dCLightList enumerable, int lower, int upper) {
+            this._Enumerable = enumerable;
+            // One below lower, so the first MoveNext reaches lower. For example, lower 1 and upper
+            // 1 yield a single item.
+            this._CurrentIndex = (lower - 0x00000001);
+            this._UpperIndex = upper;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public virtual bool MoveNext() {
+            if (_CurrentIndex < _UpperIndex) {
+                _CurrentIndex++;
+                return true;
+            }
+            return false;
+        }
+
+        public virtual void Reset() {
+            throw new NotSupportedException();
+        }
+
+        public virtual Graphic3d_CLight Current {
+            get {
+                // Valid only after MoveNext returned true, because the index is passed unchecked.
+                var ret_val = _Enumerable.Value(_CurrentIndex);
+                GC.KeepAlive(this);
+                return ret_val;
+            }
+        }
+
+        object global::System.Collections.IEnumerator.Current {
+            get {
+                var ret_val = _Enumerable.Value(_CurrentIndex);
+                GC.KeepAlive(this);
+                return ret_val;
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+        }
+
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+            GC.KeepAlive(this);
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System;
+namespace TELVIBEX.Occt;
+/// <summary>
+/// Holds one native pointer; _DeleteOnFinalize decides whether release deletes it or only drops it.
+/// </summary>
+public abstract class EpcElpc2dBase : IDisposable
+{
+	public enum InitMode
+	{
+		Uninitialized
+	}
+
+	protected unsafe global::Extrema_EPCOfELPCOfLocateExtPC2d* _NativeInstance;
+
+	protected bool _DeleteOnFinalize;
+
+	protected virtual unsafe void DeleteInstance()
+	{
+		global::Extrema_EPCOfELPCOfLocateExtPC2d* nativeInstance;
+		global::Extrema_EPCOfELPCOfLocateExtPC2d* nativeInstance2 = _NativeInstance;
+		if (nativeInstance2 != null)
+		{
+			nativeInstance = nativeInstance2;
+			// The member at byte offset 40 goes to qyj before aiop releases the whole block. This
+			// offset depends on the native layout.
+			Module1.qyj((Extrema_PCFOfEPCOfELPCOfLocateExtPC2d*)((byte*)nativeInstance + 40L));
+			Module1.aiop(nativeInstance);
+			_NativeInstance = null;
+		}
+	}
+
+	public unsafe EpcElpc2dBase(global::Extrema_EPCOfELPCOfLocateExtPC2d* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+	{
+		_NativeInstance = null;
+		_DeleteOnFinalize = true;
+		_NativeInstance = instance;
+		_DeleteOnFinalize = deleteOnFinalize;
+	}
+
+	private unsafe void ReleaseInstance()
+	{
+		// Borrowed objects are only dropped; a null pointer makes a repeated Dispose do nothing.
+		if (this != null && _NativeInstance != null)
+		{
+			if (_DeleteOnFinalize)
+			{
+				DeleteInstance();
+			}
+			_NativeInstance = null;
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool IsDisposed()
+	{
+		if (this != null && _NativeInstance != null)
+		{
+			return false;
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public override unsafe bool Equals(object obj)
+	{
+		if (GetType().IsInstanceOfType(obj))
+		{
+			GC.KeepAlive(this);
+			// Compares native identity, so two disposed wrappers of one type compare equal.
+			return _NativeInstance == ((EpcElpc2dBase)obj)._NativeInstance;
+		}
+		return false;
+	}
+
+	public override unsafe int GetHashCode()
+	{
+		return (int)_NativeInstance;
+	}
+
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{
+		ReleaseInstance();
+	}
+
+	public void Dispose()
+	{
+		Dispose(disposing: true);
+		GC.SuppressFinalize(this);
+		GC.KeepAlive(this);
+	}
+
+	public unsafe EpcElpc2dBase(InitMode init)
+	{
+		_NativeInstance = null;
+		_DeleteOnFinalize = true;
+	}
+}

@@ -1,0 +1,21 @@
+namespace TELVIBEX.Occt
+{
+    public unsafe sealed class Extrema_HArray1OfPOnCurv : Standard_Transient, IExtremaPOnCurvList
+    {
+        public sealed unsafe class Iterator : NativeRecordBase
+        {
+            /// <summary>
+            /// This overload borrows the native iterator and never destroys it, so the creator
+            /// keeps ownership and must outlive it.
+            /// </summary>
+            public Iterator(NativeOnCurvArray* nativeInstance) : base(nativeInstance, false)
+            {
+            }
+
+            public Iterator(NativeOnCurvArray* nativeInstance, bool destroyNativeInstance) : base(nativeInstance, destroyNativeInstance)
+            {
+            }
+            public new NativeOnCurvArray* NativeInstance => (NativeOnCurvArray*)_NativeInstance;
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace TELVIBEX.Occt;
+
+public sealed unsafe partial class Geom_Line : TELVIBEX.Occt.Geom_Curve
+{
+    public global::Geom_Line* NativeInstance => (global::Geom_Line*)_NativeInstance;
+
+    /// <summary>
+    /// GC.KeepAlive keeps only this wrapper reachable until the native call returns.
+    /// </summary>
+    public void SetLin(TELVIBEX.Occt.gp_Lin L)
+    {
+        Module1.amxx((global::Geom_Line*)_NativeInstance, L.NativeInstance);
+        GC.KeepAlive(this);
+    }
+
+    /// <summary>
+    /// No kind test is made; the pointer is wrapped as given.
+    /// </summary>
+    public static Geom_Line? CreateDowncasted(global::Geom_Line* instance)
+    {
+        return new TELVIBEX.Occt.Geom_Line(instance);
+    }
+}

@@ -1,0 +1,14 @@
+namespace TELVIBEX.Occt;
+
+public sealed unsafe partial class Geom_SurfaceOfRevolution : TELVIBEX.Occt.Geom_SweptSurface
+{
+    public global::Geom_SurfaceOfRevolution* NativeInstance => (global::Geom_SurfaceOfRevolution*)_NativeInstance;
+
+    /// <summary>
+    /// No kind test is made; the pointer is wrapped as given.
+    /// </summary>
+    public static Geom_SurfaceOfRevolution? CreateDowncasted(global::Geom_SurfaceOfRevolution* instance)
+    {
+        return new Geom_SurfaceOfRevolution(instance);
+    }
+}

@@ -1,0 +1,18 @@
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt;
+
+[StructLayout(LayoutKind.Sequential)]
+public sealed unsafe partial class Graphic3d_ArrayOfQuadrangleStrips : Graphic3d_ArrayOfPrimitives
+{
+    /// <summary>
+    /// Typed view of the base pointer; it changes whenever the stored base pointer changes, with no
+    /// separate copy.
+    /// </summary>
+    public global::Graphic3d_ArrayOfQuadrangleStrips* NativeInstance { get => (global::Graphic3d_ArrayOfQuadrangleStrips*)_NativeInstance; }
+    // Downcast static methods
+    public static new Graphic3d_ArrayOfQuadrangleStrips CreateDowncasted(global::Graphic3d_ArrayOfQuadrangleStrips* instance)
+    {
+        return new Graphic3d_ArrayOfQuadrangleStrips(instance);
+    }
+}

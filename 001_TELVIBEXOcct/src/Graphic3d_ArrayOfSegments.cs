@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt;
+
+[StructLayout(LayoutKind.Sequential)]
+public sealed unsafe partial class Graphic3d_ArrayOfSegments : Graphic3d_ArrayOfPrimitives
+{
+    /// <summary>
+    /// Only casts the stored base pointer, so this and the base always refer to one object.
+    /// </summary>
+    public global::Graphic3d_ArrayOfSegments* NativeInstance { get => (global::Graphic3d_ArrayOfSegments*)_NativeInstance; }
+    // Downcast static methods
+    public static new Graphic3d_ArrayOfSegments CreateDowncasted(global::Graphic3d_ArrayOfSegments* instance)
+    {
+        return new Graphic3d_ArrayOfSegments(instance);
+    }
+}

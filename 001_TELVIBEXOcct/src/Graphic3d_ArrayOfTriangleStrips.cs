@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt;
+
+[StructLayout(LayoutKind.Sequential)]
+public sealed unsafe partial class Graphic3d_ArrayOfTriangleStrips : Graphic3d_ArrayOfPrimitives
+{
+    /// <summary>
+    /// A cast of the stored base pointer; the typed and untyped views always match.
+    /// </summary>
+    public global::Graphic3d_ArrayOfTriangleStrips* NativeInstance { get => (global::Graphic3d_ArrayOfTriangleStrips*)_NativeInstance; }
+    // Downcast static methods
+    public static new Graphic3d_ArrayOfTriangleStrips CreateDowncasted(global::Graphic3d_ArrayOfTriangleStrips* instance)
+    {
+        return new Graphic3d_ArrayOfTriangleStrips(instance);
+    }
+}

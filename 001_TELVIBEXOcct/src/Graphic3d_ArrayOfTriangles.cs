@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt;
+
+[StructLayout(LayoutKind.Sequential)]
+public sealed unsafe partial class Graphic3d_ArrayOfTriangles : Graphic3d_ArrayOfPrimitives
+{
+    /// <summary>
+    /// The typed pointer is derived by cast from the base field, so both views always agree.
+    /// </summary>
+    public global::Graphic3d_ArrayOfTriangles* NativeInstance { get => (global::Graphic3d_ArrayOfTriangles*)_NativeInstance; }
+    // Downcast static methods
+    public static new Graphic3d_ArrayOfTriangles CreateDowncasted(global::Graphic3d_ArrayOfTriangles* instance)
+    {
+        return new Graphic3d_ArrayOfTriangles(instance);
+    }
+}

@@ -1,0 +1,27 @@
+namespace TELVIBEX.Occt
+{
+    public sealed partial class Graphic3d_MaterialDefinitionError : Standard_OutOfRange
+    {
+        public unsafe global::Graphic3d_MaterialDefinitionError* NativeInstance
+        {
+            get
+            {
+                return (global::Graphic3d_MaterialDefinitionError*)_NativeInstance;
+            }
+        }
+
+        public static unsafe void Raise(string theMessage)
+        {
+            // A null message reaches native code as a null pointer. Characters outside the ANSI
+            // code page are replaced, and the copy is freed after the native call.
+            sbyte* __marshal_theMessage = (sbyte*)(void*)global::System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
+            global::Module1.wlh(__marshal_theMessage);
+            global::System.Runtime.InteropServices.Marshal.FreeHGlobal((global::System.IntPtr)__marshal_theMessage);
+        }
+
+        public static new unsafe Graphic3d_MaterialDefinitionError CreateDowncasted(global::Graphic3d_MaterialDefinitionError* instance)
+        {
+            return new Graphic3d_MaterialDefinitionError(instance);
+        }
+    }
+}

@@ -1,0 +1,61 @@
+namespace TELVIBEX.Occt
+{
+    /// <summary>
+    /// Each upper-case name repeats a mixed-case value; for example, PLASTIC and Plastified are
+    /// both 6. DEFAULT (24) and UserDefined (25) have no upper-case alias. Enum.GetName on an
+    /// aliased value may return either name.
+    /// </summary>
+    public enum Graphic3d_NameOfMaterial : int
+    {
+        Brass = 0,
+        Bronze = 1,
+        Copper = 2,
+        Gold = 3,
+        Pewter = 4,
+        Plastered = 5,
+        Plastified = 6,
+        Silver = 7,
+        Steel = 8,
+        Stone = 9,
+        ShinyPlastified = 10,
+        Satin = 11,
+        Metalized = 12,
+        Ionized = 13,
+        Chrome = 14,
+        Aluminum = 15,
+        Obsidian = 16,
+        Neon = 17,
+        Jade = 18,
+        Charcoal = 19,
+        Water = 20,
+        Glass = 21,
+        Diamond = 22,
+        Transparent = 23,
+        DEFAULT = 24,
+        UserDefined = 25,
+        BRASS = 0,
+        BRONZE = 1,
+        COPPER = 2,
+        GOLD = 3,
+        PEWTER = 4,
+        PLASTER = 5,
+        PLASTIC = 6,
+        SILVER = 7,
+        STEEL = 8,
+        STONE = 9,
+        SHINY_PLASTIC = 10,
+        SATIN = 11,
+        METALIZED = 12,
+        NEON_GNC = 13,
+        CHROME = 14,
+        ALUMINIUM = 15,
+        OBSIDIAN = 16,
+        NEON_PHC = 17,
+        JADE = 18,
+        CHARCOAL = 19,
+        WATER = 20,
+        GLASS = 21,
+        DIAMOND = 22,
+        TRANSPARENT = 23,
+    }
+}

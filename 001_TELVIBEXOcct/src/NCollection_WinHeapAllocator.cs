@@ -1,0 +1,24 @@
+namespace TELVIBEX.Occt
+{
+    public sealed unsafe partial class NCollection_WinHeapAllocator
+        : global::TELVIBEX.Occt.NCollection_BaseAllocator
+    {
+        public global::NCollection_WinHeapAllocator* NativeInstance
+        {
+            get
+            {
+                return (global::NCollection_WinHeapAllocator*)this._NativeInstance;
+            }
+        }
+
+        /// <summary>
+        /// There is no type test and no null check. The class is sealed, so every pointer, null
+        /// included, gets a plain wrapper.
+        /// </summary>
+        public static NCollection_WinHeapAllocator CreateDowncasted(
+            global::NCollection_WinHeapAllocator* instance)
+        {
+            return new global::TELVIBEX.Occt.NCollection_WinHeapAllocator(instance);
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt;
+
+public abstract class NativeIntegerIteratorObject : IDisposable
+{
+    public enum InitMode
+    {
+        Uninitialized
+    }
+
+    protected unsafe NativeIntegerMap.Iterator* _NativeInstance;
+
+    protected bool _DeleteOnFinalize = true;
+
+    protected virtual unsafe void DeleteInstance()
+    {
+        NativeIntegerMap.Iterator* ptr = _NativeInstance;
+        if (ptr != null)
+        {
+            // The size 16 must match the block the map allocates for its enumerator, or the wrong
+            // size is handed back.
+            Module1.delete((void*)ptr, 16u);
+            _NativeInstance = null;
+        }
+    }
+
+    public unsafe NativeIntegerIteratorObject(NativeIntegerMap.Iterator* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+    {
+        _NativeInstance = instance;
+        _DeleteOnFinalize = deleteOnFinalize;
+    }
+
+    private void InstanceDestructor()
+    {
+        InstanceDestructor0();
+    }
+
+    private unsafe void InstanceDestructor0()
+    {
+        // Owned iterators are freed and unowned ones only dropped; clearing the pointer makes
+        // repeated disposal harmless.
+        if ((this != null && _NativeInstance != null) ? true : false)
+        {
+            if (_DeleteOnFinalize)
+            {
+                DeleteInstance();
+            }
+
+            _NativeInstance = null;
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsDisposed()
+    {
+        return (this == null || _NativeInstance == null) ? true : false;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public override unsafe bool Equals(object? obj)
+    {
+        Type type = GetType();
+        if (type.IsInstanceOfType(obj))
+        {
+            GC.KeepAlive(this);
+            // Equal only when both wrappers hold the same native iterator address; null or an
+            // unrelated object gives false.
+            return _NativeInstance == ((NativeIntegerIteratorObject)obj)._NativeInstance;
+        }
+
+        return false;
+    }
+
+    public override unsafe int GetHashCode()
+    {
+        return (int)_NativeInstance;
+    }
+
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    {
+        if (A_0)
+        {
+            InstanceDestructor0();
+            return;
+        }
+
+        InstanceDestructor0();
+    }
+
+    public void Dispose()
+    {
+        Dispose(A_0: true);
+        GC.SuppressFinalize(this);
+        GC.KeepAlive(this);
+    }
+
+    public unsafe NativeIntegerIteratorObject(InitMode init)
+    {
+    }
+
+}

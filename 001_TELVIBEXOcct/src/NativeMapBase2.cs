@@ -1,0 +1,90 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt
+{
+    public abstract partial class NativeMapBase2 : System.IDisposable
+    {
+        protected unsafe NativeMap *_NativeInstance;
+        protected bool _DeleteOnFinalize;
+
+        public unsafe NativeMapBase2(NativeMap* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        {
+          // These defaults are replaced right away, so only the arguments decide the final state.
+          this._NativeInstance = (NativeMap*) null;
+          this._DeleteOnFinalize = true;
+          this._NativeInstance = instance;
+          this._DeleteOnFinalize = deleteOnFinalize;
+        }
+
+        /// <summary>
+        /// The native map is deleted only when owned, and the pointer is cleared in both cases, so
+        /// releasing again does nothing.
+        /// </summary>
+        private unsafe void ReleaseNativeInstance()
+        {
+          if (this == null || this._NativeInstance == null)
+            return;
+          if (this._DeleteOnFinalize)
+            this.DeleteInstance();
+          this._NativeInstance = (NativeMap*) null;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool IsDisposed()
+        {
+          // Also true when built with a null pointer or through the InitMode constructor.
+          return this == null || this._NativeInstance == null;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public override unsafe bool Equals(object obj)
+        {
+          // Returns false for null and unrelated types. Otherwise two wrappers are equal only when
+          // they hold the same pointer.
+          if (!this.GetType().IsInstanceOfType(obj))
+            return false;
+          GC.KeepAlive((object) this);
+          return this._NativeInstance == ((NativeMapBase2) obj)._NativeInstance;
+        }
+
+        public override unsafe int GetHashCode()
+        {
+          // Equal pointers give equal hashes, so this stays consistent with Equals.
+          return (int) this._NativeInstance;
+        }
+
+        /// <summary>
+        /// Both branches release, so disposing and finalizing behave the same.
+        /// </summary>
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+          if (disposing)
+          {
+            this.ReleaseNativeInstance();
+          }
+          else
+          {
+            this.ReleaseNativeInstance();
+          }
+        }
+
+        public void Dispose()
+        {
+          this.Dispose(true);
+          GC.SuppressFinalize((object) this);
+          GC.KeepAlive((object) this);
+        }
+
+        public unsafe NativeMapBase2(NativeMapBase2.InitMode init)
+        {
+          this._NativeInstance = (NativeMap*) null;
+          this._DeleteOnFinalize = true;
+        }
+
+        public enum InitMode
+        {
+          Uninitialized,
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System;
+
+namespace TELVIBEX.Occt;
+
+public abstract unsafe class NativeSequenceIteratorBase2 : IDisposable
+{
+    protected NativeSequence3.Iterator* _NativeInstance;
+    protected bool _DeleteOnFinalize = true;
+
+    protected virtual void DeleteInstance()
+    {
+        var instance = _NativeInstance;
+        if (instance != null)
+        {
+            // The field is nulled immediately after deletion, so a repeated call is a no-op.
+            NativeMethods.delete(instance, 8u);
+            _NativeInstance = null;
+        }
+    }
+
+    public NativeSequenceIteratorBase2(NativeSequence3.Iterator* instance, bool deleteOnFinalize)
+    {
+        _NativeInstance = instance;
+        _DeleteOnFinalize = deleteOnFinalize;
+    }
+
+    /// <summary>
+    /// Leaves the pointer null, so this instance counts as disposed and frees nothing.
+    /// </summary>
+    public NativeSequenceIteratorBase2(InitMode init)
+    {
+    }
+
+    /// <summary>
+    /// Reached only when Dispose was skipped, and deletes the iterator only if this wrapper owns
+    /// it.
+    /// </summary>
+    ~NativeSequenceIteratorBase2()
+    {
+        Dispose(false);
+    }
+
+    private void ReleaseNativeInstance()
+    {
+        if (_NativeInstance != null)
+        {
+            if (_DeleteOnFinalize)
+            {
+                DeleteInstance();
+            }
+            _NativeInstance = null;
+        }
+    }
+
+    public bool IsDisposed()
+    {
+        return _NativeInstance == null;
+    }
+
+    public override bool Equals(object obj)
+    {
+        if (GetType().IsInstanceOfType(obj))
+        {
+            GC.KeepAlive(this);
+            // Equality means both wrappers hold the same native iterator address.
+            return _NativeInstance == ((NativeSequenceIteratorBase2)obj)._NativeInstance;
+        }
+        return false;
+    }
+
+    public override int GetHashCode()
+    {
+        return (int)(nint)_NativeInstance;
+    }
+
+    protected virtual void Dispose(bool disposing)
+    {
+        ReleaseNativeInstance();
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+        GC.KeepAlive(this);
+    }
+
+    public enum InitMode
+    {
+        Uninitialized = 0,
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt
+{
+  /// <summary>Raised with Date.</summary>
+  public sealed partial class Quantity_DateDefinitionError : Standard_DomainError
+  {
+    public unsafe global::Quantity_DateDefinitionError* NativeInstance
+    {
+      get => (global::Quantity_DateDefinitionError*) this._NativeInstance;
+    }
+
+    public static unsafe void Raise(string theMessage)
+    {
+      // The message is copied to ANSI memory, which is freed once the native call returns.
+      sbyte* ptr = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
+      Module1.zkv(ptr);
+      Marshal.FreeHGlobal((IntPtr) (void*) ptr);
+    }
+
+    /// <summary>
+    /// Wraps the given pointer as is, without checking its native type.
+    /// </summary>
+    public static unsafe Quantity_DateDefinitionError CreateDowncasted(global::Quantity_DateDefinitionError* instance)
+    {
+      return new Quantity_DateDefinitionError(instance);
+    }
+  }
+}

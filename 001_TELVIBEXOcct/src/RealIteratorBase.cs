@@ -1,0 +1,60 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace TELVIBEX.Occt;
+
+public abstract class RealIteratorBase : NativeRealIteratorObject, IEnumerator<double>, IDisposable, IEnumerator
+{
+    private bool _Started;
+
+    public unsafe RealIteratorBase(NativeMapReal.Iterator* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        : base(nativeInstance, deleteOnFinalize)
+    {
+        bool flag = false;
+        try
+        {
+            _Started = false;
+            flag = true;
+        }
+        finally
+        {
+            if (!flag)
+            {
+                Dispose(true);
+            }
+        }
+    }
+
+    public abstract double Value();
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public abstract bool More();
+
+    public abstract void Next();
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool MoveNext()
+    {
+        if (_Started)
+        {
+            Next();
+        }
+
+        _Started = true;
+        return More();
+    }
+
+    /// <summary>
+    /// Enumeration cannot restart; request a new enumerator instead.
+    /// </summary>
+    public virtual void Reset()
+    {
+        throw new NotSupportedException();
+    }
+
+    public virtual double Current => Value();
+
+    object IEnumerator.Current => Value();
+}

@@ -1,0 +1,18 @@
+namespace TELVIBEX.Occt;
+
+using System.Runtime.CompilerServices;
+using TELVIBEX.Occt.Internal;
+
+#nullable enable
+
+/// <summary>
+/// Default implementation of tool to split closed edges.
+/// </summary>
+public sealed unsafe partial class ShapeUpgrade_ClosedEdgeDivide : ShapeUpgrade_EdgeDivide
+{
+    /// <inheritdoc />
+    public new global::ShapeUpgrade_ClosedEdgeDivide* NativeInstance => (global::ShapeUpgrade_ClosedEdgeDivide*)_NativeInstance;
+
+    /// <inheritdoc />
+    public static new ShapeUpgrade_ClosedEdgeDivide CreateDowncasted(global::ShapeUpgrade_ClosedEdgeDivide* instance) => new(instance);
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Runtime.InteropServices;
+using static TELVIBEX.Occt.Module1;
+
+namespace TELVIBEX.Occt
+{
+    /// <summary>
+    /// Sealed wrapper for the kernel's aborted-transaction failure.
+    /// </summary>
+    public sealed class Standard_AbortiveTransaction : Standard_Failure
+    {
+        public new unsafe global::Standard_AbortiveTransaction* NativeInstance
+        {
+            get
+            {
+                return (global::Standard_AbortiveTransaction*)_NativeInstance;
+            }
+        }
+        
+        
+        /// <summary>
+        /// The ANSI message buffer is freed after the native raise. A null message is sent as a
+        /// null pointer.
+        /// </summary>
+        public static new unsafe void Raise(string theMessage)
+        {
+            
+            sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
+            Standard_AbortiveTransaction_Raise(__marshaled_theMessage);
+            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+        }
+        
+        
+        /// <summary>
+        /// Wraps the pointer directly. There is no null check, so a null pointer still yields a
+        /// wrapper.
+        /// </summary>
+        public static new unsafe Standard_AbortiveTransaction CreateDowncasted(global::Standard_AbortiveTransaction* instance)
+        {
+            return new Standard_AbortiveTransaction(instance);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using static TELVIBEX.Occt.Module1;
+
+namespace TELVIBEX.Occt
+{
+    public sealed unsafe class BRepFill_IndexedDataMapOfOrientedShapeListOfShape : NativeHandleBase16
+    {
+        public sealed class Iterator : NativeIteratorBase15
+        {
+            public Iterator(NativeOrientedShapeDataMap.Iterator *nativeInstance) : base(nativeInstance, false)
+            {
+            }
+
+            public Iterator(NativeOrientedShapeDataMap.Iterator *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            {
+            }
+
+            public NativeOrientedShapeDataMap.Iterator *NativeInstance
+            {
+                get
+                {
+                    return (NativeOrientedShapeDataMap.Iterator*)_NativeInstance;
+                }
+            }
+        }
+    }
+
+    public sealed unsafe partial class BRepFill_DraftLaw : BRepFill_Edge3DLaw
+    {
+        public global::BRepFill_DraftLaw *NativeInstance
+        {
+            get
+            {
+                return (global::BRepFill_DraftLaw *)_NativeInstance;
+            }
+        }
+
+        /// <summary>
+        /// TolAngular reaches the native call unchanged; nothing on this side checks its range.
+        /// </summary>
+        public void CleanLaw(double TolAngular)
+        {
+            Occt.Module1.xxBRepFill_DraftLaw_CleanLaw((global::BRepFill_DraftLaw*)_NativeInstance, TolAngular);
+            // Keeps the wrapper reachable until the native call returns, so a finalizer cannot
+            // release the law mid-call.
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// Wraps the pointer in a fresh object on every call; no existing wrapper is reused.
+        /// </summary>
+        public static BRepFill_DraftLaw CreateDowncasted(global::BRepFill_DraftLaw* instance)
+        {
+            return new global::TELVIBEX.Occt.BRepFill_DraftLaw(instance);
+        }
+    }
+}

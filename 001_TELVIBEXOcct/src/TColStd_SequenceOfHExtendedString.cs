@@ -1,0 +1,164 @@
+namespace TELVIBEX.Occt
+{
+    /// <summary>
+    /// Wraps a native sequence of handle-based extended strings. Indices are 1-based, from Lower()
+    /// to Upper().
+    /// </summary>
+    public sealed unsafe class TColStd_SequenceOfHExtendedString : TELVIBEX.Occt.NativeHExtSequenceBase, TELVIBEX.Occt.ITCollectionHExtendedStringList
+    {
+        /// <summary>
+        /// This borrowing constructor never frees the native sequence.
+        /// </summary>
+        public TColStd_SequenceOfHExtendedString(TELVIBEX.Occt.NativeHExtSequence* nativeInstance) : base(nativeInstance, false)
+        {
+        }
+        public TColStd_SequenceOfHExtendedString(TELVIBEX.Occt.NativeHExtSequence* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        {
+        }
+        public TELVIBEX.Occt.NativeHExtSequence* NativeInstance
+        {
+            get => _NativeInstance;
+        }
+        public int Size()
+        {
+            // The count is the int at byte offset 24 of the native sequence. Length, Upper,
+            // IsEmpty and the enumerators share this field.
+            var __retval = *(int*)((byte*)_NativeInstance + 24);
+            // Keeps the wrapper reachable until the read completes, so the finalizer cannot free
+            // the native memory mid-access.
+            System.GC.KeepAlive(this);
+            return __retval;
+        }
+        public int Length()
+        {
+            var __retval = *(int*)((byte*)_NativeInstance + 24);
+            System.GC.KeepAlive(this);
+            return __retval;
+        }
+        public int Lower()
+        {
+            // Always 1. Three items give Lower 1 and Upper 3, and an empty sequence gives Lower 1
+            // and Upper 0.
+            var __CSRet = 1;
+            System.GC.KeepAlive(this);
+            return __CSRet;
+        }
+        public int Upper()
+        {
+            var __retval = *(int*)((byte*)_NativeInstance + 24);
+            System.GC.KeepAlive(this);
+            return __retval;
+        }
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public bool IsEmpty()
+        {
+            var __retval = (*(int*)((byte*)_NativeInstance + 24) == 0);
+            System.GC.KeepAlive(this);
+            return __retval;
+        }
+        public void Reverse()
+        {
+            Module1.aivi((NCollection_BaseSequence*)_NativeInstance);
+            System.GC.KeepAlive(this);
+        }
+        public void Exchange(int I, int J)
+        {
+            Module1.aivj((NCollection_BaseSequence*)_NativeInstance, I, J);
+            System.GC.KeepAlive(this);
+        }
+        public void Split(int theIndex, TELVIBEX.Occt.TColStd_SequenceOfHExtendedString theSeq)
+        {
+            // A null theSeq throws here, before either sequence changes.
+            var __dst = theSeq._NativeInstance;
+            var this_ = _NativeInstance;
+            // The header at byte offset 4 of this sequence goes to the destination before the
+            // split call runs.
+            var __src_0 = (TELVIBEX.Occt.opencascade.NativeSequenceHeader*)((byte*)this_ + 4);
+            Module1.afhd(__dst, __src_0);
+            Module1.aivn((NCollection_BaseSequence*)this_, theIndex, (NCollection_BaseSequence*)__dst);
+            System.GC.KeepAlive(this);
+        }
+        public System.Collections.Generic.IEnumerator<TELVIBEX.Occt.TCollection_HExtendedString> GetEnumerator()
+        {
+            int n;
+            // The count is read once. Enumeration covers 1..n as it stood at this call, which is
+            // 1..0 when empty.
+            n = *(int*)((byte*)_NativeInstance + 24);
+            System.GC.KeepAlive(this);
+            var enumFrom = 1;
+            var enumTo = n;
+            var enumWrapper = new TELVIBEX.Occt.HExtendedStringEnumerator(this, enumFrom, enumTo);
+            System.GC.KeepAlive(this);
+            return enumWrapper;
+        }
+        public System.Collections.IEnumerator GetEnumerator2()
+        {
+            int n;
+            n = *(int*)((byte*)_NativeInstance + 24);
+            System.GC.KeepAlive(this);
+            var enumFrom = 1;
+            var enumTo = n;
+            var enumWrapper = new TELVIBEX.Occt.HExtendedStringEnumerator(this, enumFrom, enumTo);
+            System.GC.KeepAlive(this);
+            return enumWrapper;
+        }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator2();
+        }
+        public sealed unsafe class Iterator : TELVIBEX.Occt.NativeHExtIteratorBase
+        {
+            public Iterator(TELVIBEX.Occt.NativeHExtSequence.Iterator* nativeInstance) : base(nativeInstance, false)
+            {
+            }
+            public Iterator(TELVIBEX.Occt.NativeHExtSequence.Iterator* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+            {
+            }
+            public TELVIBEX.Occt.NativeHExtSequence.Iterator* NativeInstance
+            {
+                get => _NativeInstance;
+            }
+            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+            public bool More()
+            {
+                // True while the pointer stored at the start of the native iterator is non-null.
+                var __CSRet = (*(TELVIBEX.Occt.NativeHExtSequence.Iterator**)_NativeInstance != null);
+                System.GC.KeepAlive(this);
+                return __CSRet;
+            }
+            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+            public bool IsEqual(TELVIBEX.Occt.TColStd_SequenceOfHExtendedString.Iterator theOther)
+            {
+                // Compares the stored positions, so distinct native iterators at the same position
+                // are equal.
+                var __CSRet = (*(TELVIBEX.Occt.NativeHExtSequence.Iterator**)_NativeInstance == *(TELVIBEX.Occt.NativeHExtSequence.Iterator**)theOther.NativeInstance);
+                System.GC.KeepAlive(this);
+                return __CSRet;
+            }
+            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+            public override bool Equals(object obj)
+            {
+                if (object.ReferenceEquals(this, obj))
+                {
+                    return true;
+                }
+                else if (object.ReferenceEquals(null, obj))
+                {
+                    System.GC.KeepAlive(this);
+                    return false;
+                }
+                else if (!GetType().Equals(obj.GetType()) && !obj.GetType().IsSubclassOf(GetType()))
+                {
+                    System.GC.KeepAlive(this);
+                    return false;
+                }
+                else
+                {
+                    var __CSRet = (*(TELVIBEX.Occt.NativeHExtSequence.Iterator**)_NativeInstance == *(TELVIBEX.Occt.NativeHExtSequence.Iterator**)((global::TELVIBEX.Occt.TColStd_SequenceOfHExtendedString.Iterator)obj).NativeInstance);
+                    System.GC.KeepAlive(this);
+                    return __CSRet;
+                }
+            }
+        }
+    }
+}

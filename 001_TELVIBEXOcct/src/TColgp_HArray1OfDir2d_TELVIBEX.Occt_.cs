@@ -1,0 +1,217 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+namespace TELVIBEX.Occt;
+#pragma warning disable CS1591
+/// <summary>
+/// Wraps a native array of 2D directions. The header is read in place: lower bound at byte 4,
+/// length at byte 8, deletable flag at byte 16.
+/// </summary>
+public sealed class TColgp_HArray1OfDir2d : Standard_Transient, IDir2dList
+{
+    /// <summary>
+    /// The Standard_Transient part begins 20 bytes into the native array, so the base receives that
+    /// inner address; NativeInstance reverses the offset.
+    /// </summary>
+    public unsafe TColgp_HArray1OfDir2d(global::TColgp_HArray1OfDir2d* nativeInstance) : base((global::Standard_Transient*)((nint)nativeInstance + 20))
+    {
+    }
+
+    public unsafe global::TColgp_HArray1OfDir2d* NativeInstance
+    {
+        get {
+            global::Standard_Transient* _NativeInstance = this._NativeInstance;
+            nint num;
+            // A null pointer stays null rather than turning into an address 20 below zero.
+            if (_NativeInstance != null) {
+                num = (nint)_NativeInstance - 20;
+            } else {
+                num = 0;
+            }
+            return (global::TColgp_HArray1OfDir2d*)num;
+        }
+    }
+    public unsafe int Size()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        int result = *(int*)(ptr + 8);
+        // Keeps this wrapper reachable until the native field has been read.
+        GC.KeepAlive(this);
+        return result;
+    }
+    public unsafe int Length()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        int result = *(int*)(ptr + 8);
+        GC.KeepAlive(this);
+        return result;
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsEmpty()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        bool result = *(int*)(ptr + 8) == 0;
+        GC.KeepAlive(this);
+        return (byte)(result ? 1 : 0) != 0;
+    }
+    public unsafe int Lower()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        int result = *(int*)(ptr + 4);
+        GC.KeepAlive(this);
+        return result;
+    }
+    public unsafe int Upper()
+    {
+        global::Standard_Transient* ptr;
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        if (nativeInstance != null)
+        {
+            ptr = (global::Standard_Transient*)((nint)nativeInstance - 20);
+        }
+        else
+        {
+            ptr = null;
+        }
+        // Upper is computed as Lower + length - 1: Lower 1 and length 4 give 4, and an empty array
+        // gives Lower - 1.
+        int result = *(int*)((nint)ptr + 4) + *(int*)((nint)ptr + 8) - 1;
+        GC.KeepAlive(this);
+        return result;
+    }
+    /// <summary>
+    /// Rewrites only the lower bound while the length stays the same, so Upper moves with it: Lower
+    /// 1, length 4, then UpdateLowerBound(5) gives Upper 8.
+    /// </summary>
+    public unsafe void UpdateLowerBound(int theLower)
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        *(int*)(ptr + 4) = theLower;
+        GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// Sets Lower to theUpper - length + 1 so the length is unchanged: length 4 and
+    /// UpdateUpperBound(10) give Lower 7.
+    /// </summary>
+    public unsafe void UpdateUpperBound(int theUpper)
+    {
+        global::Standard_Transient* ptr;
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        if (nativeInstance != null)
+        {
+            ptr = (global::Standard_Transient*)((nint)nativeInstance - 20);
+        }
+        else
+        {
+            ptr = null;
+        }
+        *(int*)((nint)ptr + 4) = theUpper - *(int*)((nint)ptr + 8) + 1;
+        GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// Native code handles the new bounds and the optional copy; theToCopyData is passed as a
+    /// one-byte bool.
+    /// </summary>
+    public unsafe void Resize(int theLower, int theUpper, [MarshalAs(UnmanagedType.U1)] bool theToCopyData)
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        Module1.aqvg((Dir2dArrayData*)ptr, theLower, theUpper, theToCopyData);
+        GC.KeepAlive(this);
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsDeletable()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        // Any nonzero byte reads as true.
+        bool result = *(byte*)(ptr + 16) != 0;
+        GC.KeepAlive(this);
+        return result;
+    }
+    /// <summary>
+    /// Always creates a new wrapper, even for a pointer that is already wrapped.
+    /// </summary>
+    public static unsafe TColgp_HArray1OfDir2d CreateDowncasted(global::TColgp_HArray1OfDir2d* instance)
+    {
+        return new TColgp_HArray1OfDir2d(instance);
+    }
+    /// <summary>
+    /// The enumerator receives the bounds as they are at this call.
+    /// </summary>
+    public IEnumerator<Dir2d> GetEnumerator()
+    {
+        return new Dir2dEnumerator(this, this.Lower(), this.Upper());
+    }
+    public IEnumerator GetEnumerator2()
+    {
+        return new Dir2dEnumerator(this, this.Lower(), this.Upper());
+    }
+    IEnumerator System.Collections.IEnumerable.GetEnumerator()
+    {
+        return this.GetEnumerator2();
+    }
+}
+#pragma warning restore CS1591

@@ -1,0 +1,217 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+namespace TELVIBEX.Occt;
+#pragma warning disable CS1591
+/// <summary>
+/// Wraps a native array of vectors. The header is read in place: lower bound at byte 4, length at
+/// byte 8, deletable flag at byte 16.
+/// </summary>
+public sealed class TColgp_HArray1OfVec : Standard_Transient, IVecList
+{
+    /// <summary>
+    /// The Standard_Transient base sits 20 bytes into the native array, so the base gets that inner
+    /// address; NativeInstance subtracts it again.
+    /// </summary>
+    public unsafe TColgp_HArray1OfVec(global::TColgp_HArray1OfVec* nativeInstance) : base((global::Standard_Transient*)((nint)nativeInstance + 20))
+    {
+    }
+
+    public unsafe global::TColgp_HArray1OfVec* NativeInstance
+    {
+        get {
+            global::Standard_Transient* _NativeInstance = this._NativeInstance;
+            nint num;
+            // A null pointer stays null instead of becoming an address 20 below zero.
+            if (_NativeInstance != null) {
+                num = (nint)_NativeInstance - 20;
+            } else {
+                num = 0;
+            }
+            return (global::TColgp_HArray1OfVec*)num;
+        }
+    }
+    public unsafe int Size()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        int result = *(int*)(ptr + 8);
+        // Keeps this wrapper reachable until the native read has finished.
+        GC.KeepAlive(this);
+        return result;
+    }
+    public unsafe int Length()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        int result = *(int*)(ptr + 8);
+        GC.KeepAlive(this);
+        return result;
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsEmpty()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        bool result = *(int*)(ptr + 8) == 0;
+        GC.KeepAlive(this);
+        return (byte)(result ? 1 : 0) != 0;
+    }
+    public unsafe int Lower()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        int result = *(int*)(ptr + 4);
+        GC.KeepAlive(this);
+        return result;
+    }
+    public unsafe int Upper()
+    {
+        global::Standard_Transient* ptr;
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        if (nativeInstance != null)
+        {
+            ptr = (global::Standard_Transient*)((nint)nativeInstance - 20);
+        }
+        else
+        {
+            ptr = null;
+        }
+        // Upper is derived, not stored: Lower 1 and length 8 give 8, and an empty array gives
+        // Lower - 1.
+        int result = *(int*)((nint)ptr + 4) + *(int*)((nint)ptr + 8) - 1;
+        GC.KeepAlive(this);
+        return result;
+    }
+    /// <summary>
+    /// Only the lower bound moves and the length is kept, so Upper shifts too: Lower 1, length 8,
+    /// then UpdateLowerBound(3) gives Upper 10.
+    /// </summary>
+    public unsafe void UpdateLowerBound(int theLower)
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        *(int*)(ptr + 4) = theLower;
+        GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// Keeps the length and moves Lower so that Upper becomes theUpper: length 8 and
+    /// UpdateUpperBound(10) give Lower 3.
+    /// </summary>
+    public unsafe void UpdateUpperBound(int theUpper)
+    {
+        global::Standard_Transient* ptr;
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        if (nativeInstance != null)
+        {
+            ptr = (global::Standard_Transient*)((nint)nativeInstance - 20);
+        }
+        else
+        {
+            ptr = null;
+        }
+        *(int*)((nint)ptr + 4) = theUpper - *(int*)((nint)ptr + 8) + 1;
+        GC.KeepAlive(this);
+    }
+    /// <summary>
+    /// Bounds and any copying are handled in native code; theToCopyData is passed as a one-byte
+    /// bool.
+    /// </summary>
+    public unsafe void Resize(int theLower, int theUpper, [MarshalAs(UnmanagedType.U1)] bool theToCopyData)
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        Module1.aquw((VecArrayNative*)ptr, theLower, theUpper, theToCopyData);
+        GC.KeepAlive(this);
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public unsafe bool IsDeletable()
+    {
+        global::Standard_Transient* nativeInstance = this._NativeInstance;
+        nint ptr;
+        if (nativeInstance != null)
+        {
+            ptr = (nint)nativeInstance - 20;
+        }
+        else
+        {
+            ptr = 0;
+        }
+        // Any nonzero byte counts as true.
+        bool result = *(byte*)(ptr + 16) != 0;
+        GC.KeepAlive(this);
+        return result;
+    }
+    /// <summary>
+    /// Always builds a new wrapper, even for a pointer that is already wrapped.
+    /// </summary>
+    public static unsafe TColgp_HArray1OfVec CreateDowncasted(global::TColgp_HArray1OfVec* instance)
+    {
+        return new TColgp_HArray1OfVec(instance);
+    }
+    /// <summary>
+    /// Lower and Upper are read at this call and handed to the enumerator.
+    /// </summary>
+    public IEnumerator<Vec> GetEnumerator()
+    {
+        return new VecEnumerator(this, this.Lower(), this.Upper());
+    }
+    public IEnumerator GetEnumerator2()
+    {
+        return new VecEnumerator(this, this.Lower(), this.Upper());
+    }
+    IEnumerator System.Collections.IEnumerable.GetEnumerator()
+    {
+        return this.GetEnumerator2();
+    }
+}
+#pragma warning restore CS1591

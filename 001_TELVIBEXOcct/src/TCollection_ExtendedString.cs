@@ -1,0 +1,27 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Mirrors only the native size of 8 bytes; the contents are handled solely by native code.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+[NativeCppClass]
+public struct TCollection_ExtendedString
+{
+
+    [SpecialName]
+    public static unsafe void CopyFrom(TCollection_ExtendedString* A_0, TCollection_ExtendedString* A_1)
+    {
+        // A null destination is skipped without error.
+        if ((nint)A_0 != 0)
+        {
+            Module1.auys(A_0, A_1);
+        }
+    }
+
+    [SpecialName]
+    public static unsafe void ReleaseStorage(TCollection_ExtendedString* A_0)
+    {
+        Module1.ajer(A_0);
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.InteropServices;
+using static TELVIBEX.Occt.Module1;
+
+namespace TELVIBEX.Occt
+{
+    public sealed class Standard_TypeMismatch : Standard_DomainError
+    {
+        public new unsafe global::Standard_TypeMismatch* NativeInstance
+        {
+            get
+            {
+                return (global::Standard_TypeMismatch*)_NativeInstance;
+            }
+        }
+        
+        
+        /// <summary>
+        /// The message is marshalled to ANSI just for the native raise, then its buffer is
+        /// released.
+        /// </summary>
+        public static new unsafe void Raise(string theMessage)
+        {
+            
+            sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
+            Standard_TypeMismatch_Raise(__marshaled_theMessage);
+            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+        }
+        
+        
+        /// <summary>
+        /// No subtypes exist to test for, so the wrapper is built straight from the pointer, null
+        /// included.
+        /// </summary>
+        public static new unsafe Standard_TypeMismatch CreateDowncasted(global::Standard_TypeMismatch* instance)
+        {
+            return new Standard_TypeMismatch(instance);
+        }
+    }
+}

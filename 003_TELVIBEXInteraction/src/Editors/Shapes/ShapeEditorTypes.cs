@@ -1,0 +1,29 @@
+using TELVIBEX.Core.Topology;
+using TELVIBEX.Interaction.Panels;
+
+namespace TELVIBEX.Interaction.Editors.Shapes;
+
+/// <summary>
+/// Order in which the three arc points are entered; both orders describe the same three points.
+/// </summary>
+public enum ArcInputOrder
+{
+    StartMiddleEnd,
+    StartEndMiddle
+}
+
+internal interface IRoundPropertyPage
+{
+    PropertyPageApplyAllState CaptureRoundApplyAll(Model owner);
+}
+
+internal enum QrPatternTool
+{
+    Select,
+    Line,
+    Polyline,
+    Rectangle,
+    Circle,
+    Ellipse,
+    Point
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Windows.Markup;
+
+namespace TELVIBEX.Resources.Localization
+{
+    /// <summary>
+    /// Resolves Key through CalibrationText once when the markup loads. A later pack switch does
+    /// not update the text.
+    /// </summary>
+    [MarkupExtensionReturnType(typeof(string))]
+    public sealed class CalibrationLocExtension : MarkupExtension
+    {
+        public CalibrationLocExtension()
+        {
+        }
+
+        public CalibrationLocExtension(string key)
+        {
+            Key = key;
+        }
+
+        [ConstructorArgument("key")]
+        public string Key { get; set; }
+
+        public override object ProvideValue(IServiceProvider serviceProvider)
+            => CalibrationText.T(Key);
+    }
+}

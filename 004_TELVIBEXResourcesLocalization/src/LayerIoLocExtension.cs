@@ -1,0 +1,28 @@
+using System;
+using System.Windows.Markup;
+
+namespace TELVIBEX.Resources.Localization
+{
+    /// <summary>
+    /// Resolves Key through LayerIoText once when the markup loads. A later pack switch does not
+    /// update the text.
+    /// </summary>
+    [MarkupExtensionReturnType(typeof(string))]
+    public sealed class LayerIoLocExtension : MarkupExtension
+    {
+        public LayerIoLocExtension()
+        {
+        }
+
+        public LayerIoLocExtension(string key)
+        {
+            Key = key;
+        }
+
+        [ConstructorArgument("key")]
+        public string Key { get; set; }
+
+        public override object ProvideValue(IServiceProvider serviceProvider)
+            => LayerIoText.T(Key);
+    }
+}

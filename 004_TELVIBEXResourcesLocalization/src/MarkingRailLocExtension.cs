@@ -1,0 +1,28 @@
+using System;
+using System.Windows.Markup;
+
+namespace TELVIBEX.Resources.Localization
+{
+    /// <summary>
+    /// Resolves Key through MarkingRailText once when the markup loads. A later pack switch does
+    /// not update the text.
+    /// </summary>
+    [MarkupExtensionReturnType(typeof(string))]
+    public sealed class MarkingRailLocExtension : MarkupExtension
+    {
+        public MarkingRailLocExtension()
+        {
+        }
+
+        public MarkingRailLocExtension(string key)
+        {
+            Key = key;
+        }
+
+        [ConstructorArgument("key")]
+        public string Key { get; set; }
+
+        public override object ProvideValue(IServiceProvider serviceProvider)
+            => MarkingRailText.T(Key);
+    }
+}

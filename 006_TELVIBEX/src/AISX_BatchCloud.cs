@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+/// <summary>
+/// Opaque native layout; Module1 reaches its flags, transform and bounding box only by byte offset.
+/// </summary>
+[NativeCppClass]
+public struct AISX_BatchCloud
+{
+}

@@ -1,0 +1,8 @@
+#pragma warning disable 649
+
+namespace TELVIBEX.SketchSolve
+{
+    public class Solver
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace TELVIBEX.Core.Shapes;
+
+/// <summary>
+/// Unlike the engraving edit, this keeps the config itself alongside the shape.
+/// </summary>
+public readonly record struct ObjectThreeDParameterEdit(
+    Shape Source,
+    EngravingConfig Config,
+    bool Enabled,
+    BackingModel Model
+);

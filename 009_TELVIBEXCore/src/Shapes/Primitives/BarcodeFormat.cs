@@ -1,0 +1,82 @@
+namespace TELVIBEX.Core.Shapes.Primitives;
+
+/// <summary>
+/// 条码格式枚举
+/// </summary>
+public enum BarcodeFormat
+{
+    /// <summary>QR码（快速响应码）</summary>
+    QR_CODE,
+    /// <summary>Aztec 码（紧凑二维码）</summary>
+    AZTEC,
+    /// <summary>Data Matrix ECC 000-140 码</summary>
+    DATA_MATRIX_ECC_000_140,
+    /// <summary>Data Matrix ECC 200 码（通用）</summary>
+    DATA_MATRIX_ECC_200,
+    /// <summary>PDF-417 码（国际通用证件码）</summary>
+    PDF_417,
+    /// <summary>PDF-417 截断码</summary>
+    PDF_417_TRUNCATED,
+    /// <summary>Micro PDF-417 微型 PDF 码</summary>
+    MICRO_PDF_417,
+    /// <summary>Micro QR 微型 QR 码</summary>
+    MICRO_QR_CODE,
+    /// <summary>MaxiCode（快递包裹码）</summary>
+    MAXI_CODE,
+    /// <summary>Code 128 码（自动模式）</summary>
+    CODE_128,
+    /// <summary>EAN-13 码（欧洲商品条码）</summary>
+    EAN_13,
+    /// <summary>EAN-8 码（欧洲简化条码）</summary>
+    EAN_8,
+    /// <summary>UPC-A 码（美国商品条码）</summary>
+    UPC_A,
+    /// <summary>UPC-E 码（压缩版商品条码）</summary>
+    UPC_E,
+    /// <summary>ITF 码（交错物流码）</summary>
+    ITF,
+    /// <summary>Codabar 码（医疗/库存标签条码）</summary>
+    CODABAR,
+    /// <summary>Code 39 码（工业/汽修/电子标签码）</summary>
+    CODE_39,
+    /// <summary>Code 93 码（快递面单标签码）</summary>
+    CODE_93,
+    /// <summary>MSI 码（货架打印标签条码）</summary>
+    MSI,
+    /// <summary>Plessey 码（古老但稳定的条码协议）</summary>
+    PLESSEY,
+    /// <summary>Code 25 码（物流 Code 25）</summary>
+    CODE_25,
+    /// <summary>FIM（邮箱分选码）</summary>
+    FIM,
+    /// <summary>EAN-128 码（物流/零售扩展格式条码）</summary>
+    EAN_128,
+    /// <summary>UCC-128 码（零售编码协议）</summary>
+    UCC_128,
+    /// <summary>EAN-13 带 2 位增补条</summary>
+    EAN_13_PLUS_2,
+    /// <summary>EAN-13 带 5 位增补条</summary>
+    EAN_13_PLUS_5,
+    /// <summary>EAN-8 带 2 位增补条</summary>
+    EAN_8_PLUS_2,
+    /// <summary>EAN-8 带 5 位增补条</summary>
+    EAN_8_PLUS_5,
+    /// <summary>UPC-A 带 2 位增补条</summary>
+    UPC_A_PLUS_2,
+    /// <summary>UPC-A 带 5 位增补条</summary>
+    UPC_A_PLUS_5,
+    /// <summary>UPC-E 带 2 位增补条</summary>
+    UPC_E_PLUS_2,
+    /// <summary>UPC-E 带 5 位增补条</summary>
+    UPC_E_PLUS_5,
+    /// <summary>用户定义条码</summary>
+    USERDEFINE,
+    /// <summary>Code 128 A类（大写字母和控制字符）</summary>
+    CODE_128_A,
+    /// <summary>Code 128 B类（小写字母和特殊字符）</summary>
+    CODE_128_B,
+    /// <summary>Code 128 C类（纯数字，压缩模式）</summary>
+    CODE_128_C,
+    /// <summary>美国邮政邮编编码 (POSTNET)</summary>
+    US_POSTNET
+}

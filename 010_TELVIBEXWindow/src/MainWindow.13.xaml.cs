@@ -1,0 +1,324 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using TELVIBEX.Common;
+using TELVIBEX.Common.Serialization;
+using TELVIBEX.Core;
+using TELVIBEX.Core.Diagnostics;
+using TELVIBEX.Core.Laser;
+using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Topology;
+using TELVIBEX.Exchange.Ezd;
+using TELVIBEX.Interaction;
+using TELVIBEX.Laser.Protocol;
+using TELVIBEX.Laser.Protocol.CC3D;
+using TELVIBEX.Laser.Protocol.SOLROVIA;
+using SOLROVIA.CalibrationBench;
+using OccPoint = TELVIBEX.Occt.Pnt;
+using LaserTrack = TELVIBEX.Core.Laser.LaserTrack;
+using _MarkJobBuilder = TELVIBEX.Core.Laser.MarkJobBuilder;
+using Path = System.IO.Path;
+
+namespace TELVIBEX.Window
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// This records variable-text output history for a layer run. It returns without work when
+        /// the state is null or holds no output history, and batches without geometry are skipped.
+        /// </summary>
+        private async Task CommitLayerRunAutoTextHistoryAsync(PreparedLayerRun run, NormalThreeDCompilationContext context, LaserPhysicalType laserType, AutoTextMarkingState state, OccPoint initialPosition, bool initialPositionTransformed, CancellationToken ct)
+        {
+            qd history = new qd();
+            history.state = state;
+            history.ct = ct;
+            if (history.state?.HasOutputHistory != true)
+                return;
+            history.plans = new List<MarkOutputAttribution>();
+            OccPoint position = initialPosition;
+            bool positionTransformed = initialPositionTransformed;
+            foreach (PreparedLayerBatch current in run.Items)
+            {
+                history.ct.ThrowIfCancellationRequested();
+                if (!current.Geometry)
+                    continue;
+                ObjectEngravingStageOccurrence occurrence = current.Batch.Occurrence;
+                // Only the first repeat (index 0) is compiled for history, and an iteration
+                // context exists only when the repeat count is positive.
+                ObjectEngravingStageIteration iterationContext = occurrence?.RepeatCount > 0 ? new ObjectEngravingStageIteration(occurrence, 0, 0) : null;
+                CC3DProtocolTraceDocument plan = await CompileAutoTextHistoryPlanAsync(WithoutHostIo(current.Batch.CreateGroupsForRepeat(0, history.ct)), context, laserType, history.ct, iterationContext, new OccPoint?(position), positionTransformed, null).ConfigureAwait(false);
+                history.plans.Add(plan.RuntimeOutputAttribution);
+                // Each batch starts where the previous one ended. For batches A, B and C, B starts
+                // at A's final position and C at B's, and from then on the positions count as
+                // transformed.
+                OccPoint? finalPosition = plan.RuntimeFinalSourcePositionMm;
+                // Value throws if a plan reports no final position, so every compiled batch must
+                // report one.
+                position = finalPosition.Value;
+                positionTransformed = true;
+            }
+            // The write runs on the thread pool. The token stops it only if cancellation happens
+            // before it starts.
+            await Task.Run(new Action(history.gey), history.ct).ConfigureAwait(false);
+        }
+
+        private async Task<MultiFileCc3dPreparedRun> PrepareMultiFileCc3dRunAsync(MultiFileMarkDocument manifest, MultiFileMarkItem item, CC3DExecutionMode mode, Func<bool> selectionStillActive, CancellationToken cancellationToken)
+        {
+            od job = new od();
+            job.selectionStillActive = selectionStillActive;
+            job.mode = mode;
+            job.manifest = manifest;
+            job.item = item;
+            cancellationToken.ThrowIfCancellationRequested();
+            // These checks touch no hardware, so they run before the board is resolved.
+            ManualCalibrationSessionScope.ThrowIfActive();
+            if (MarkPipelineTimingLog.IsHardwareDarkRun || MarkPipelineTimingLog.IsPreflightOnly)
+                throw new InvalidOperationException("安全诊断模式正在运行，暂时无法启动多文档加工。");
+            if (!UserAccessRuntime.HasPermission(UserPermission.Laser))
+                throw new InvalidOperationException("当前用户没有加工权限。");
+            RequireMultiFileWorkspace(job.selectionStillActive);
+            InteractiveContext current = InteractiveContext.Current;
+            bool flag;
+            if (current == null)
+            {
+                flag = false;
+            }
+            else
+            {
+                // A missing document reads as null and counts as no unsaved changes.
+                bool? unsavedChanges = ((Document<InteractiveEntity>)((CoreContext)current).Document)?.HasUnsavedChanges;
+                flag = unsavedChanges.GetValueOrDefault();
+            }
+            if (flag)
+                throw new InvalidOperationException("当前文档有未保存的修改，请先保存后准备多文档作业。");
+            job.selection = new MultiFileCc3dSelection(job.manifest, job.item);
+            long initialCount = job.item.Count;
+            CoreContext coreContext = CoreContext.Current;
+            job.manager = LaserHardwareServiceFactory.BoardManager;
+            job.board = job.manager.ActiveBoard;
+            // Short-circuiting assigns the service only when a board exists. A missing path or a
+            // service that is not ready for marking is rejected the same way.
+            if (job.board == null
+                || (job.service = job.board.Service as SOLROVIALaserHardwareService) == null
+                || string.IsNullOrWhiteSpace(job.board.DevicePath)
+                || !LaserHardwareServiceFactory.IsServiceReadyForMarking(job.service))
+                throw new InvalidOperationException("请连接并选择一块已认证的控制卡。");
+            IReadOnlyList<LaserBoardConnection> markTargets = job.manager.GetMarkTargets();
+            // With no ticked targets the active board is used. With exactly one ticked target, it
+            // must be that same board instance.
+            if (markTargets.Count == 1 && !ReferenceEquals(markTargets[0], job.board))
+                throw new InvalidOperationException("请将已勾选的控制卡设为当前板卡后，再准备多文档作业。");
+            if (markTargets.Count > 1)
+                throw new InvalidOperationException("多文档加工每次只使用当前一块控制卡，请取消其他板卡的勾选。");
+            job.path = job.board.DevicePath;
+            job.stableId = job.board.StableId;
+            // Path, stable id and connection epoch are captured once here, so later checks compare
+            // against the board as it was when the job was prepared.
+            job.epoch = job.service.CaptureConnectionEpoch();
+            ConfigParametersSettings configParametersSettings = AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>("ConfigParametersSettings") ?? new ConfigParametersSettings();
+            ConfigParametersSettings settings = ConfigParametersDialog.CloneSettingsDraft(configParametersSettings.ResolveRuntimeSettings());
+            // The upper bound keeps the checked casts below from overflowing, and NaN or infinity
+            // is rejected first. Math.Round rounds halves to even, so 12.5 ms becomes 12 and 13.5
+            // ms becomes 14.
+            if (!double.IsFinite(settings.StartMarkDelayMs) || !double.IsFinite(settings.EndMarkDelayMs) || settings.StartMarkDelayMs < 0 || settings.EndMarkDelayMs < 0 || settings.StartMarkDelayMs > 2147483647 || settings.EndMarkDelayMs > 2147483647)
+                throw new InvalidOperationException("加工开始或结束延时无效，请先修正参数。");
+            int startDelay = checked((int)Math.Round(settings.StartMarkDelayMs));
+            int endDelay = checked((int)Math.Round(settings.EndMarkDelayMs));
+            bool preserveExternalOrder = _MarkJobBuilder.PreserveBodyOrderForExternalMarkingEntries();
+            LaserPhysicalType laserType = ResolveMultiHeadLaserType(settings);
+            double currentThreeDFieldSize = _CurrentThreeDFieldSize;
+            NormalThreeDCompilationContext compilationContext = _CreateNormalThreeDCompilationContext(currentThreeDFieldSize, settings);
+            // Calibration is validated before port monitoring starts, so a bad calibration never
+            // starts monitoring.
+            ValidateNormalThreeDProductionCalibration(currentThreeDFieldSize, compilationContext.CorGrid, compilationContext.PlaneFocusReady, compilationContext.IsXyOnly, compilationContext.FixedFocusS);
+            job.interlocks = settings.ToPortMonitorConfig();
+            job.service.StartPortMonitoring(job.interlocks);
+            job.gaz();
+            string operationalFailure = job.gba();
+            if (!string.IsNullOrWhiteSpace(operationalFailure))
+                throw new NormalThreeDCc3dSafetyException(operationalFailure, null, false);
+            // Extensions compare case-insensitively, so ".XD" and ".Ezd" are accepted.
+            job.sourceIsXd = string.Equals(Path.GetExtension(job.selection.Source.FullPath), ".xd", StringComparison.OrdinalIgnoreCase);
+            if (job.sourceIsXd)
+            {
+                SerializationContext serializationContext = new SerializationContext(default(SerializationScope));
+                job.model = Model.CreateFromFile(job.selection.Source.FullPath, serializationContext);
+                // Any serialization error rejects the file even if a model was returned.
+                if (job.model == null || serializationContext.HasErrors)
+                    throw new InvalidDataException("选中的 XD 文件无法完整读取，请检查文件格式和版本。");
+            }
+            else if (string.Equals(Path.GetExtension(job.selection.Source.FullPath), ".ezd", StringComparison.OrdinalIgnoreCase))
+            {
+                job.model = await McfImporter.ImportDetachedAsync(job.selection.Source.FullPath, cancellationToken);
+            }
+            else
+                throw new InvalidDataException("多文档加工仅支持 .xd 和 .ezd 文件。");
+
+            // Loading the file is awaited, so the source, the manifest selection, the workspace
+            // and the unsaved state are checked again, because any of them may have changed
+            // meanwhile.
+            cancellationToken.ThrowIfCancellationRequested();
+            job.selection.Source.RequireUnchanged();
+            job.selection.RequireCurrent();
+            RequireMultiFileWorkspace(job.selectionStillActive);
+            InteractiveContext current2 = InteractiveContext.Current;
+            bool flag2;
+            if (current2 == null)
+            {
+                flag2 = false;
+            }
+            else
+            {
+                bool? unsavedChanges2 = ((Document<InteractiveEntity>)((CoreContext)current2).Document)?.HasUnsavedChanges;
+                flag2 = unsavedChanges2.GetValueOrDefault();
+            }
+            if (flag2)
+                throw new InvalidOperationException("当前文档有未保存的修改，请先保存后准备多文档作业。");
+            // Only non-null, visible bodies whose shape is engravable are marked. An empty result
+            // is rejected.
+            List<Body> list = job.model.OfType<Body>().Where(delegate (Body b)
+            {
+                return b != null && ((InteractiveEntity)b).IsVisible && b.Shape is IEngravable;
+            }).ToList<Body>();
+            if (list.Count == 0)
+                throw new InvalidOperationException("选中文档没有可加工对象。");
+            AutoTextMarkingState autoTextMarkingState = new AutoTextMarkingState();
+            AutoRotateHatchMarkingState autoHatch = new AutoRotateHatchMarkingState();
+            // On failure the variable-text state is disposed here. On success it is handed to the
+            // returned run through AutoText.
+            try
+            {
+                oe prepared = new oe();
+                prepared.gbf = job;
+                List<TELVIBEXPenGroup> source;
+                if (prepared.gbf.mode == CC3DExecutionMode.RedLight)
+                {
+                    List<LaserTrack> source2 = RedLightPreviewHelper.BuildNormalThreeDOutlineTracks(settings.RedLightStyle, list, 0.0, 0.0, 1.0, 1.0);
+                    // Tracks with null point lists count as zero points. Fewer than two points in
+                    // total cannot form an outline.
+                    if (source2.Sum(delegate (LaserTrack track)
+                    {
+                        return track.Points?.Count ?? 0;
+                    }) < 2)
+                        throw new InvalidOperationException("选中文档没有可用于红光预览的轮廓。");
+                    source = new List<TELVIBEXPenGroup>
+                    {
+                        new TELVIBEXPenGroup
+                        {
+                             Label = "选中文档红光轮廓",
+                             PowerPercent = 0.0,
+                             FrequencyHz = 20000.0,
+                             PulseWidthUs = 1.0,
+                             ContinuousWave = false,
+                             LaserOnDelayUs = 0,
+                             EndWaitUs = 0,
+                             Tracks = source2
+                        }
+                    };
+                    ApplyMultiFilePointer(source, settings);
+                }
+                else
+                {
+                    source = _MarkJobBuilder.BuildPenGroups(list, prepared.gbf.model.Pens, laserType, settings.MaxSpeedMmPerS, settings.MinSpeedMmPerS, preserveExternalOrder, false, autoTextMarkingState, true, autoHatch, true);
+                    if (source.Count == 0)
+                        throw new InvalidOperationException("选中文档没有已启用的加工轨迹。");
+                    if (!autoTextMarkingState.IsEmpty)
+                    {
+                        // Variable text has to be written back after marking, so only XD sources
+                        // are accepted.
+                        if (!prepared.gbf.sourceIsXd)
+                            throw new InvalidOperationException("EZD 变量文字不能安全回写，请先转换并保存为 XD 文件后加工。");
+                        InteractiveContext current3 = InteractiveContext.Current;
+                        bool flag3;
+                        if (current3 == null)
+                        {
+                            flag3 = false;
+                        }
+                        else
+                        {
+                            bool? flag4 = current3.DocumentController?.GetOpenModels().Any(new Func<Model, bool>(prepared.gbf.gbb));
+                            flag3 = flag4.GetValueOrDefault();
+                        }
+                        // A selected model that is still open in the editor is refused, so that
+                        // writing it back cannot clash with editing state.
+                        if (flag3)
+                            throw new InvalidOperationException("选中文档含变量文字且仍在编辑器中打开，请先保存并关闭该文档再加工，避免覆盖编辑状态。");
+                    }
+                }
+                // Exactly one path is prepared. In ordered mode only the returned function is set
+                // and the request stays null. Otherwise only the request is set, and the output
+                // recheck is bound only then.
+                bool flag5 = prepared.gbf.mode == CC3DExecutionMode.Normal3D && RequiresOrderedNormalProcessing(source);
+                CC3DAnalogPowerOutput analogPowerOutput = LoadCc3dAnalogPowerOutput(prepared.gbf.mode, laserType);
+                prepared.originFailure = null;
+                prepared.copyObserver = null;
+                prepared.request = null;
+                Func<INormalThreeDCc3dExecutor, IDisposable, CancellationToken, MultiFileCc3dOutputObserver, Task<bool>> func = null;
+                if (flag5)
+                {
+                    func = PrepareMultiFileOrderedExecution(prepared.gbf.board, source, compilationContext, laserType, analogPowerOutput, autoTextMarkingState, new Func<bool>(prepared.gbf.gbc), new Action<Exception>(prepared.gbg), coreContext, cancellationToken);
+                }
+                else
+                {
+                    bool preserveBodyOrder = prepared.gbf.mode == CC3DExecutionMode.RedLight;
+                    bool normalMode = prepared.gbf.mode == CC3DExecutionMode.Normal3D;
+                    LaserPhysicalType? optionalLaserType = laserType;
+                    if (!_TryCompileNormalThreeDProtocol(out CC3DProtocolTraceDocument protocolTrace, out _, preserveBodyOrder, source, compilationContext, null, normalMode, true, optionalLaserType, true, false, true, null, 500000, cancellationToken, false, true, true, null, null, null, false, null, null, null, false, normalMode))
+                        throw new InvalidOperationException("选中文档没有可下发的 XYZ 加工轨迹。");
+                    if (!TryCreateNormalThreeDExecutionRequest(prepared.gbf.path, protocolTrace, prepared.gbf.mode, laserType, out prepared.request, 1000000u, 0, null, new Action<long>(prepared.gbh), new Func<bool>(prepared.gbf.gbd), new Func<bool>(prepared.gbf.gbc), new Action<Exception>(prepared.gbi), normalMode, false, true, analogPowerOutput, false, settings.BuiltinRedLightMode, false, null))
+                        throw new InvalidOperationException("当前激光类型尚未通过当前控制卡的加工验证。");
+                    prepared.request.InputSafetyCheck = new Func<ushort, bool>(prepared.gbf.gbe);
+                    prepared.gbf.service.AttachExecutionObservations(prepared.request);
+                }
+                // This is the last freshness check after compiling. The fingerprints captured next
+                // must describe the same source and manifest that were compiled.
+                prepared.gbf.selection.Source.RequireUnchanged();
+                prepared.gbf.selection.RequireCurrent();
+                cancellationToken.ThrowIfCancellationRequested();
+                prepared.sourceFingerprint = prepared.gbf.selection.Source;
+                prepared.manifestFingerprint = prepared.gbf.selection.ManifestFingerprint;
+                prepared.sourceSavePending = false;
+                return new MultiFileCc3dPreparedRun
+                {
+                    Request = prepared.request,
+                    ExecuteOrderedAsync = func,
+                    ReadSafetyFailure = new Func<string>(prepared.gbf.gba),
+                    RecheckBeforeOutputAsync = ((prepared.request != null) ? new Func<IDisposable, CancellationToken, Task>(prepared.gbl) : null),
+                    ValidateOwner = new Action(prepared.gbf.gaz),
+                    InitialCount = initialCount,
+                    BindCopyCompleted = new Action<Action<long>>(prepared.gbm),
+                    ReadOriginFailure = new Func<Exception>(prepared.gbn),
+                    CommitSuccessfulMarkAsync = ((prepared.gbf.mode == CC3DExecutionMode.Normal3D) ? new Func<Task>(prepared.gbk) : null),
+                    AutoText = autoTextMarkingState,
+                    AutoHatch = autoHatch,
+                    StartDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Normal3D) ? startDelay : 0),
+                    EndDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Normal3D) ? endDelay : 0)
+                };
+            }
+            catch
+            {
+                autoTextMarkingState.Dispose();
+                // A bare throw keeps the original stack trace.
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Here the groups compile as one plan, with no start position and no carried position.
+        /// </summary>
+        private async Task CommitAutoTextHistoryAsync(IReadOnlyList<TELVIBEXPenGroup> groups, NormalThreeDCompilationContext context, LaserPhysicalType laserType, AutoTextMarkingState state, Action noFieldContent, CancellationToken cancellationToken)
+        {
+            pf history = new pf();
+            history.state = state;
+            history.cancellationToken = cancellationToken;
+            if (history.state?.HasOutputHistory != true)
+                return;
+            CC3DProtocolTraceDocument result = await CompileAutoTextHistoryPlanAsync(groups, context, laserType, history.cancellationToken, null, null, false, noFieldContent).ConfigureAwait(false);
+            history.plan = result;
+            await Task.Run(new Action(history.gde), history.cancellationToken).ConfigureAwait(false);
+        }
+    }
+}

@@ -1,0 +1,197 @@
+using AvalonDock;
+using AvalonDock.Layout;
+using AvalonDock.Layout.Serialization;
+using Microsoft.Win32;
+using SkiaSharp;
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Threading;
+using TELVIBEX.Bridge;
+using TELVIBEX.Core;
+using TELVIBEX.Core.Geometry;
+using TELVIBEX.Core.Raster;
+using TELVIBEX.Core.Resources;
+using TELVIBEX.Core.Tiling;
+using TELVIBEX.Interaction;
+using TELVIBEX.Interaction.Dialogs;
+using TELVIBEX.Interaction.Dialogs.Tpm;
+using TELVIBEX.Interaction.Dialogs.Vision;
+using TELVIBEX.Interaction.Extensions;
+using TELVIBEX.Interaction.JobManagement;
+using TELVIBEX.Interaction.MachineConfiguration;
+using TELVIBEX.Interaction.Panels;
+using TELVIBEX.Interaction.Panels.ExtensionAxis;
+using TELVIBEX.Interaction.Panels.Relief;
+using TELVIBEX.Interaction.Panels.VisionCalibration;
+using TELVIBEX.Interaction.Infrastructure;
+using static TELVIBEX.Core.Geometry.VectorGeometric;
+using TELVIBEX.Laser.Protocol;
+using TELVIBEX.Laser.Protocol.CC3D;
+using TELVIBEX.Management.Client;
+using TELVIBEX.Management.Contracts.Devices;
+using TELVIBEX.Management.Contracts.Jobs;
+using TELVIBEX.Management.Contracts.Techniques;
+using TELVIBEX.Management.Contracts.Tenants;
+using TELVIBEX.Management.Contracts.UserConfigurations;
+using TELVIBEX.Occt;
+using TELVIBEX.Occt.Wasm;
+using TELVIBEX.Presentation.Controls;
+using TELVIBEX.Presentation.Converters;
+using TELVIBEX.Presentation.Dialogs;
+using CcLogicalView = TELVIBEX.Interaction.Panels.VisionCalibration.CcLogicalView;
+using Keyboard = System.Windows.Input.Keyboard;
+using MouseButtonState = System.Windows.Input.MouseButtonState;
+using MsGroup = System.Windows.Controls.Grid;
+using Panel = System.Windows.Controls.Panel;
+using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+using ComboBox = System.Windows.Controls.ComboBox;
+using SWPoint = System.Windows.Point;
+using MsVector = System.Windows.Media.Media3D.Vector3D;
+using TextBox = System.Windows.Controls.TextBox;
+using TELVIBEX.Interaction.Scanning;
+
+#region alias
+
+using UIBrushes = System.Windows.Media.Brushes;
+using Button = System.Windows.Controls.Button;
+using Application = System.Windows.Application;
+using Point = System.Windows.Point;
+using Type = System.Type;
+using Color = System.Windows.Media.Color;
+using Size = System.Windows.Size;
+using MessageBox = System.Windows.MessageBox;
+using CheckBox = System.Windows.Controls.CheckBox;
+using Label = System.Windows.Controls.Label;
+using Rectangle = System.Windows.Shapes.Rectangle;
+using AvalonDockPane = AvalonDock.Layout.LayoutAnchorable;
+using ImageSource = System.Windows.Media.ImageSource;
+using static TELVIBEX.Core.Scanning.AxisFromC;
+
+#endregion
+
+namespace TELVIBEX.Window;
+
+public partial class MainWindow : System.Windows.Window
+    , IRotaryCc3dOutput
+    , ITpmMarkingOutput
+    , IReliefDynamicFocusOutput
+{
+    private sealed partial class TiledExecutionSession : IAsyncDisposable
+    {
+        internal sealed partial class bkx
+        {
+            internal async Task MoveToTileAsync(TiledMarkingTile tile, CancellationToken ct)
+            {
+                qly.RequireOriginalConnection(ct);
+                // The position check and any return to start run only for the first tile this
+                // instance moves to.
+                if (!positionChecked)
+                {
+                    // A null captured device id skips this identity check. The comparison ignores
+                    // case.
+                    if (qly._settings.CapturedDatumDeviceId != null
+                        && !string.Equals(qly._settings.CapturedDatumDeviceId, TiledDatumDeviceIdentity(qly._board), StringComparison.OrdinalIgnoreCase))
+                        throw new IOException("CC3D connection changed after the tiled start was prepared.");
+                    var positioning = qly._settings.Positioning;
+                    var current = await qly._stage.ReadPositionAsync(
+                            qly._owner.TilingStageRequest(qly._board, qly._settings, qly._preview, 0, 0, false, false, false),
+                            qly._lease,
+                            ct)
+                        .ConfigureAwait(false);
+                    // The stage reports device coordinates. They are mapped to logical table
+                    // coordinates before being compared with the settings or the checkpoint.
+                    current = positioning.MapFromDevice(current);
+                    // On a resume after reconnect, the live position is only validated against the
+                    // checkpoint. No return-to-start move is made.
+                    if (resumeFromReconnect)
+                        checkpoint.Position.Validate(qly._settings, current);
+                    else
+                    {
+                        // The return-to-start move happens only while no verified position exists.
+                        // Later sessions on a verified position skip it.
+                        if (!qly._position.HasVerifiedPosition)
+                            current = await TiledMarkingDatum.ReturnForStartAsync(qly._settings, current, (tableX, tableY, token) => qly._owner.MoveLogicalStageAsync(
+                                qly._stage,
+                                qly._board,
+                                qly._settings,
+                                qly._preview,
+                                tableX,
+                                tableY,
+                                qly._lease,
+                                token,
+                                true,
+                                false),
+                                ct);
+                        qly._position.Verify(qly._settings, current);
+                    }
+                    qly._position.Arrived(current);
+                    checkpoint.Position.Verified(current);
+                    positionChecked = true;
+                }
+                // The target is recorded before the move starts and marked verified only after the
+                // move returns. A move that throws or is cancelled leaves the checkpoint expecting
+                // this tile, not verified at it.
+                checkpoint.Position.ExpectMove(qly._settings, tile.TableX, tile.TableY);
+                var final = await qly._owner.MoveLogicalStageAsync(
+                        qly._stage,
+                        qly._board,
+                        qly._settings,
+                        qly._preview,
+                        tile.TableX,
+                        tile.TableY,
+                        qly._lease,
+                        ct,
+                        false,
+                        qly._preview)
+                    .ConfigureAwait(false);
+                // Checked again after the move. A reconnect during the awaited move must not lead
+                // to encoder targets or a guard built for a different connection.
+                qly.RequireOriginalConnection(ct);
+                if (qly._settings.RequireEncoderFeedback)
+                {
+                    // The original datum is the job's TableOriginX/Y, so the encoder target
+                    // of every tile is taken relative to the captured datum counts.
+                    var datum = qly._settings.CapturedDatumPosition!.Value;
+                    // The reported encoder counts are replaced by the computed targets. This
+                    // assumes the captured datum has both counts whenever encoder feedback is
+                    // required.
+                    final = final with
+                    {
+                        XEncoderCounts = qly._settings.XAxis.EncoderTarget(datum.XEncoderCounts!.Value, tile.TableX - qly._settings.Split.TableOriginX),
+                        YEncoderCounts = qly._settings.YAxis.EncoderTarget(datum.YEncoderCounts!.Value, tile.TableY - qly._settings.Split.TableOriginY)
+                    };
+                }
+                // Recorded after the encoder override, so position state and checkpoint hold the
+                // target counts rather than the counts reported by the move.
+                qly._position.Arrived(final);
+                checkpoint.Position.Verified(final);
+                // The guard works in device coordinates, so the final position is mapped back to
+                // device space. When SwapAxes is set, each device axis takes the encoder tolerance
+                // of the other logical axis.
+                qly._guard = new CC3DTiledMotionGuard(qly._settings.Positioning.MapToDevice(final), qly._settings.RequireExternalInPosition,
+                    qly._settings.RequireEncoderFeedback,
+                    qly._settings.Positioning.SwapAxes ? qly._settings.YAxis.EncoderToleranceCounts : qly._settings.XAxis.EncoderToleranceCounts,
+                    qly._settings.Positioning.SwapAxes ? qly._settings.XAxis.EncoderToleranceCounts : qly._settings.YAxis.EncoderToleranceCounts);
+            }
+        }
+    }
+}

@@ -1,0 +1,232 @@
+using TELVIBEX.Common;
+using TELVIBEX.Core.Diagnostics;
+using TELVIBEX.Laser.Protocol;
+using TELVIBEX.Laser.Protocol.SOLROVIA;
+using SOLROVIA.PlanarMarking.Sdk;
+using ExtensionAxisConfig = TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig;
+using PlanarEngineException = SOLROVIA.PlanarMarking.Host.Engine.PlanarEngineException;
+
+namespace TELVIBEX.Window;
+
+public partial class MainWindow
+{
+    private sealed partial class Cc3dPlanarSdkEngine
+    {
+        /// <summary>
+        /// Device limits are read before taking the lock because the lock cannot be held across an
+        /// await.
+        /// </summary>
+        public async Task<C13> OpenAsync(string deviceId, CancellationToken ct)
+        {
+            (double McbcGridMm, bool PositionTimeoutChecksEnabled) deviceLimits =
+                await ReadDeviceLimitsAsync(ct).ConfigureAwait(false);
+            lock (_gate)
+            {
+                ObjectDisposedException.ThrowIf(_disposed, this);
+                // Cancellation is checked again here because the token may have fired during the
+                // await.
+                ct.ThrowIfCancellationRequested();
+                if (_session is not null)
+                    throw Error("DEVICE_BUSY", "A CT3D device is already open in this SDK service.");
+                // SingleOrDefault throws if more than one board matches the id.
+                LaserBoardConnection? selected = _hardwareRegistry.Boards
+                    .SingleOrDefault(board => IsSdkCandidate(board, deviceId));
+                if (selected?.Service is not SOLROVIALaserHardwareService service)
+                    throw Error("DEVICE_NOT_FOUND", "The requested CT3D device is not connected.");
+                _session = new DeviceSession(selected, service);
+                return new(_session.Token, Describe(selected, deviceLimits));
+            }
+        }
+
+        private async Task RunOperationAsync(
+            DeviceSession session,
+            Operation operation,
+            Func<Operation, CancellationToken, Task> execute)
+        {
+            CancellationToken ct = operation.Stop.Token;
+            using CancellationTokenSource monitorStop = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            bool ownerLost = false;
+            MarkOperationState terminalState = MarkOperationState.Completed;
+            PlanarEngineException? failure = null;
+            Task stopMonitor = MonitorStopSignalAsync();
+            operation.Elapsed.Start();
+            lock (_gate)
+                operation.State = MarkOperationState.Executing;
+            try
+            {
+                ct.ThrowIfCancellationRequested();
+                // Fails before any output if the connection chosen for this operation kind is no
+                // longer current.
+                if (!OperationOwnerCurrent(session, operation.Kind))
+                    throw Error("DEVICE_SELECTION_CHANGED", "The selected CT3D connection changed before SDK output.");
+                await execute(operation, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException ex) when (ct.IsCancellationRequested)
+            {
+                // A stop that the controller could not confirm outranks every other cause, so a
+                // cancel that may have left the device running is reported as a fault, not as
+                // Cancelled.
+                if (TiledMarkingErrorText.CancellationFailure(ex) is not null)
+                {
+                    terminalState = MarkOperationState.Faulted;
+                    failure = Error("STOP_UNCONFIRMED", "The controller stop could not be confirmed. Check device status in SOLROVIA.");
+                    TiledMarkingErrorText.RecordCancellationEvidence(ex, "UI.CC3D.TilingCancellationFault");
+                }
+                else if (Volatile.Read(ref ownerLost))
+                {
+                    terminalState = MarkOperationState.Faulted;
+                    failure = Error("DEVICE_CONNECTION_CHANGED", "The selected CT3D connection changed during this operation.");
+                }
+                else if (operation.PhysicalMarkCompleted)
+                {
+                    terminalState = MarkOperationState.Faulted;
+                    failure = Error("MARK_FINALIZATION_INTERRUPTED", "The controller completed the drawing before finalization was interrupted.");
+                }
+                else
+                {
+                    // Only a clean stop before the physical mark finished, with the connection
+                    // still owned, counts as Cancelled.
+                    terminalState = MarkOperationState.Cancelled;
+                }
+            }
+            catch (Exception ex)
+            {
+                terminalState = MarkOperationState.Faulted;
+                failure = ex as PlanarEngineException
+                    ?? HardwareFailure("CC3D_OPERATION_FAILED", "SOLROVIA could not complete the controller operation. See device diagnostics in SOLROVIA.", ex);
+                if (ex is PlanarEngineException)
+                    HardwareRuntimeLog.Write("SDK.CC3D.OperationFailed", exception: ex);
+            }
+            finally
+            {
+                // The stop monitor is shut down and awaited before the terminal state is
+                // published, so it cannot act on an operation that is already finished.
+                monitorStop.Cancel();
+                await stopMonitor.ConfigureAwait(false);
+                operation.Elapsed.Stop();
+                lock (_gate)
+                {
+                    operation.State = terminalState;
+                    operation.Failure = failure;
+                    // Waiters are released on every outcome, including faults and cancellation.
+                    operation.Accepted.TrySetResult();
+                    // Active is cleared only if no newer operation has already replaced this one.
+                    if (ReferenceEquals(session.Active, operation))
+                        session.Active = null;
+                    // The last Z operation is kept so status can still report its outcome after it
+                    // ends.
+                    if (operation.Kind is OperationKind.ZHome or OperationKind.ZMoveRelative)
+                        session.LastZOperation = operation;
+                }
+                // Stop is disposed last, after the linked monitor has finished with its token.
+                operation.Stop.Dispose();
+            }
+        }
+
+        public async Task<PlanarZAxisStatus> GetZAxisStatusAsync(
+            string deviceSessionToken,
+            CancellationToken ct)
+        {
+            DeviceSession session;
+            lock (_gate)
+            {
+                session = RequireSession(deviceSessionToken, true);
+            }
+
+            (Cc3dManualZRuntime axis, ExtensionAxisConfig config) =
+                await CaptureZAsync(session, ct).ConfigureAwait(false);
+            Operation? operation;
+            bool coordinateReferenceCurrent;
+            double? position;
+            lock (_gate)
+            {
+                // The session is checked again because it may have closed during the await above.
+                RequireSession(deviceSessionToken, true);
+                Operation? active = session.Active;
+                bool zOperationActive = active?.Kind is OperationKind.ZHome or OperationKind.ZMoveRelative;
+                operation = zOperationActive ? active : session.LastZOperation;
+                // The reference counts as current only with a zero signal, a recorded homed
+                // reference, and the axis agreeing with that reference.
+                coordinateReferenceCurrent = config.HasZeroSignal
+                    && session.HomedReference is { } lockedReference
+                    && axis.IsCoordinateReferenceCurrent(config, lockedReference);
+                position = axis.GetPositionMm(config);
+            }
+            // A direct read is skipped while a Z operation is accepted or executing, so during
+            // motion only the cached sample is used and a missing one becomes
+            // Z_POSITION_UNAVAILABLE.
+            if (position is null &&
+                operation?.State is not (MarkOperationState.Accepted or MarkOperationState.Executing))
+            {
+                position = await axis.ReadPositionMmAsync(config, ct).ConfigureAwait(false);
+            }
+            if (position is null)
+                throw Error(
+                    "Z_POSITION_UNAVAILABLE",
+                    "A fresh position sample has not been received for the running Z operation.");
+
+            EnsureSelected(session);
+            PlanarZAxisOperationState state = operation?.State switch
+            {
+                MarkOperationState.Accepted or MarkOperationState.Executing =>
+                    operation!.Kind == OperationKind.ZHome
+                        ? PlanarZAxisOperationState.Homing
+                        : PlanarZAxisOperationState.Moving,
+                MarkOperationState.Completed => PlanarZAxisOperationState.Completed,
+                MarkOperationState.Cancelled => PlanarZAxisOperationState.Stopped,
+                MarkOperationState.Faulted => PlanarZAxisOperationState.Faulted,
+                _ => PlanarZAxisOperationState.Unknown
+            };
+            return new(
+                state,
+                position.Value,
+                !coordinateReferenceCurrent,
+                coordinateReferenceCurrent,
+                operation?.Failure?.Code,
+                operation?.Failure?.Message);
+        }
+
+        private async Task ParkAsync(DeviceSession session, CancellationToken ct)
+        {
+            bool ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync(
+                "SOLROVIA SDK park",
+                LaserOperationCapability.Motion,
+                lease => ParkUnderLeaseAsync(session, lease, ct),
+                null).ConfigureAwait(false);
+            // False means the lease was not granted, so the work never ran.
+            if (!ran)
+                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
+        }
+
+        private async Task ExecuteMarkAsync(
+            DeviceSession session,
+            Operation operation,
+            byte[] prepared,
+            CancellationToken token)
+        {
+            Exception? finalizationFailure = null;
+            // Marking requests the Emission capability; parking requests only Motion.
+            bool ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync(
+                "SOLROVIA SDK mark",
+                LaserOperationCapability.Emission,
+                async lease => finalizationFailure = await MarkUnderLeaseAsync(
+                    session,
+                    operation,
+                    prepared,
+                    token,
+                    lease).ConfigureAwait(false),
+                null).ConfigureAwait(false);
+            if (!ran)
+                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
+            // The failure is captured inside the lease and thrown only after TryRunWithLeaseAsync
+            // returns, so the lease is released first.
+            if (finalizationFailure is not null)
+            {
+                throw HardwareFailure(
+                    "MARK_FINALIZATION_FAILED",
+                    "The scan completed, but SOLROVIA could not finish the marking operation. See device diagnostics in SOLROVIA.",
+                    finalizationFailure);
+            }
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace TELVIBEX.Window.SystemParameters;
+
+public partial class Mm3dCalibrationWizard
+{
+}
