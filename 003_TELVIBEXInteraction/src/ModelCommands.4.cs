@@ -1,13 +1,8 @@
 using System.Linq;
 using System.Windows;
-using TELVIBEX.Common.Configuration;
-using TELVIBEX.Common.Messaging;
-using TELVIBEX.Common.Models;
 using TELVIBEX.Core.ServiceLocator;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Controls;
 using TELVIBEX.Resources.String;
 
 namespace TELVIBEX.Interaction;

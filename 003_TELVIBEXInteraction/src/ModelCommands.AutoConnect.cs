@@ -13,8 +13,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.RapidMotionPlanning;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Presentation.Helpers;
-using TELVIBEX.Presentation.Services;
 using Lorrotec.Graphics.Controls;
 
 /// <summary>

@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Resources;
 using System.Text;
 using System.Text.RegularExpressions;
-using Tr = TELVIBEX.Resources.LangManager;
+using Tr = TELVIBEX.Resources.Localization.Tr;
 
 namespace TELVIBEX.Resources.Localization;
 

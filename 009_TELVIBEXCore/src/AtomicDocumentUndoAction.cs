@@ -1,6 +1,4 @@
 using System;
-using TELVIBEX.Core.ExecutionControl;
-using TELVIBEX.Core.Selection;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 

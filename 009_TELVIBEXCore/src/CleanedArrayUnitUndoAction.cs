@@ -1,7 +1,5 @@
 using System;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.ExecutionControl;
-using TELVIBEX.Core.Selection;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 

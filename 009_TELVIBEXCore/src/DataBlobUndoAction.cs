@@ -1,6 +1,5 @@
 using System;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.ExecutionControl;
 using TELVIBEX.Core.Topology;
 
 namespace TELVIBEX.Core

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.ExecutionControl;
-using TELVIBEX.Core.Selection;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 

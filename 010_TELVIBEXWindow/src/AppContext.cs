@@ -13,7 +13,6 @@ using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Tools;
 using TELVIBEX.Interaction.Tools.Laser;
-using TELVIBEX.Managed;
 using TELVIBEX.Window.Diagnostics;
 using TELVIBEX.Window.Interaction;
 using Body = TELVIBEX.Core.Topology.Body;

@@ -59,8 +59,6 @@ using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.CH1;
 using TELVIBEX.Laser.Protocol.Laser;
 using TELVIBEX.Presentation;
-using TELVIBEX.Presentation.Natives;
-using TELVIBEX.Presentation.Nodes;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Window._3D;

@@ -20,9 +20,6 @@ using TELVIBEX.Interaction.Tools.Laser;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Mappings;
-using TELVIBEX.Presentation.Shapes;
-using TELVIBEX.Presentation.Veins;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window;

@@ -16,8 +16,6 @@ using OpenOcctPnt = TELVIBEX.Occt.Pnt;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
-using TELVIBEX.Managed;
-using TELVIBEX.Presentation.Services.Views;
 using TELVIBEX.Resources.Localization;
 using SOLROVIA.CalibrationBench;
 

@@ -31,7 +31,6 @@ using TELVIBEX.Instance;
 using TELVIBEX.Interaction.Dialogs.Tpm;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Managed;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Occt;
 using WinPoint = System.Windows.Point;

@@ -11,7 +11,6 @@ using TELVIBEX.Exchange;
 using TELVIBEX.Interaction.Common;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
-using Theme = TELVIBEX.Presentation.Theme;
 using Microsoft.Win32;
 using TELVIBEX.Reliefs;
 using TELVIBEX.Charts;
@@ -23,8 +22,6 @@ using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using ComboBox = System.Windows.Controls.ComboBox;
 using TELVIBEX.Models;
-using TELVIBEX.Presentation.Views;
-using TELVIBEX.Common.Images;
 
 namespace TELVIBEX.Window
 {

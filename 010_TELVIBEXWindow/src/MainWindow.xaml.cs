@@ -17,8 +17,6 @@ using System.Windows.Media;
 using AvalonDock.Layout;
 using Microsoft.Win32;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Service;
-using TELVIBEX.Common.Workspace;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Coordinates;
 using TELVIBEX.Core.Diagnostics;

@@ -24,7 +24,6 @@ using TELVIBEX.Tiling.Adapters;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Logic;
-using TELVIBEX.Presentation.Wpf.Processing;
 using TELVIBEX.Resources.Localization;
 using Microsoft.Win32;
 using CoreVector2 = TELVIBEX.Core.Math.Vector2;

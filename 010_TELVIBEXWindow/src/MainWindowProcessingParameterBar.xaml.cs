@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using TELVIBEX.Common.Licensing;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology.Abstractions;

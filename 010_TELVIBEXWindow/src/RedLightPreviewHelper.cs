@@ -9,7 +9,6 @@ using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.Usb;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Themes;
 using TELVIBEX.Resources.Localization;
 using System;
 using System.Collections.Generic;

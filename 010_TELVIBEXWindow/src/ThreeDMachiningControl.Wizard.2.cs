@@ -22,7 +22,6 @@ using TELVIBEX.Core.Export;
 using TELVIBEX.Core.Extensions;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Geometry;
 
 namespace TELVIBEX.Window
 {

@@ -8,7 +8,6 @@ using TELVIBEX.Core.Tiling;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Occt;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Managed;
 using TELVIBEX.Interaction;
 using TELVIBEX.Resources.Localization;
 using TilingText = TELVIBEX.Resources.Localization.TilingText;

@@ -15,7 +15,6 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Tiling;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.Stream;
-using TELVIBEX.Managed;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using TELVIBEX.Presentation;
-using TELVIBEX.Presentation.CLaserMarking;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Core.Tiling;
 using TELVIBEX.Core.Laser;

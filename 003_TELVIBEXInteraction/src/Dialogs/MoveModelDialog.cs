@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Extensions;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.Topology.Extensions.Topods;

@@ -1,7 +1,4 @@
 using TELVIBEX.Common;
-using TELVIBEX.Common.Framework;
-using TELVIBEX.Common.Framework.Collections;
-using TELVIBEX.Common.Utilities;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;

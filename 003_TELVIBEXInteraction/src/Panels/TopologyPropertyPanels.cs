@@ -13,16 +13,12 @@ using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Interaction.Editors;
 using TELVIBEX.Interaction.Editors.Panels;
 using TELVIBEX.Core.Tools;
-using TELVIBEX.Common.Binding;
-using TELVIBEX.Common.Controls;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Common.Geometry;
 using TELVIBEX.Resources.Styles;
 using TELVIBEX.Resources.Themes;
 using TELVIBEX.Core.Exports;
 using TELVIBEX.Core.Infrastructure;
 using PresentationDocument = TELVIBEX.Core.Topology.Document<TELVIBEX.Core.Topology.InteractiveEntity>;
-using TELVIBEX.Common.Utils;
 
 namespace TELVIBEX.Interaction.Panels;
 

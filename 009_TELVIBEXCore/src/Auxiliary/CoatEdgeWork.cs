@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 
 using TELVIBEX.Occt;
 using TELVIBEX.Core.SurfaceMapping;
-using TELVIBEX.Managed;
 
 namespace TELVIBEX.Core.Auxiliary;
 

@@ -14,7 +14,6 @@ using TELVIBEX.Occt.Shapes;
 using TELVIBEX.Occt.Curves;
 using TELVIBEX.Occt.Helper;
 using TELVIBEX.Occt.Algo;
-using TELVIBEX.Managed.Helper;
 using TELVIBEX.Core.Threads;
 using C2D = Clipper2Lib.ClipperD;
 using TELVIBEX.Core.Shapes;

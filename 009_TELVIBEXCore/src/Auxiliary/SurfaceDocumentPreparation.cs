@@ -1,7 +1,6 @@
 using TELVIBEX.Common;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 using TELVIBEX.Occt.Helper;
 using System;

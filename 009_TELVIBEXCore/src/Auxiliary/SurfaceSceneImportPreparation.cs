@@ -5,7 +5,6 @@ using TELVIBEX.Core.Primitives;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt.Helper;
 using System;
 using System.Collections.Generic;

@@ -8,8 +8,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Channels;
 using TELVIBEX.Occt;
-using TELVIBEX.Common.Config;
-using TELVIBEX.Common.Utils;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;

@@ -1,6 +1,5 @@
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes;

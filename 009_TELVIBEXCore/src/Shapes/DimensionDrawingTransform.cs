@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using TELVIBEX.Common.Geometry;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.CAE;
 using TELVIBEX.Core.Logic;

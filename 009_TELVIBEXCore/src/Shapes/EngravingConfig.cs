@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using TELVIBEX.Common;
-using TELVIBEX.Common.IO;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Algorithms;
 using Clipper2Lib;

@@ -1,5 +1,4 @@
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes

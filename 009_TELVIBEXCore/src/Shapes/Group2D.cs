@@ -124,11 +124,11 @@ namespace TELVIBEX.Core.Shapes
             base.Remove();
         }
 
-        internal override (System.Action Restore, System.Action Release)
+        internal override (System.Action Apply, System.Action Rollback)
             PrepareObjectEditDerivedCaches()
         {
-            // Restore drops the cached planar drawing, so the next GetSurfacePlanarDrawing
-            // rebuilds it. Release puts back the drawing captured here. Both run the inherited
+            // Apply drops the cached planar drawing, so the next GetSurfacePlanarDrawing
+            // rebuilds it. Rollback puts back the drawing captured here. Both run the inherited
             // action first and resynchronize child dependencies last.
             var inherited = base.PrepareObjectEditDerivedCaches();
             var surface = _SurfacePlanarDrawing;

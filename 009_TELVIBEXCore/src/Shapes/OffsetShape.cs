@@ -3,8 +3,6 @@ using System.Linq;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core.Primitives;
-using TELVIBEX.Managed.Geometry.Poly2;
-using TELVIBEX.Managed.Primitives;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes

@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Primitives;
-using TELVIBEX.Managed.Geometry.Poly2;
-using TELVIBEX.Managed.Primitives;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Globalization;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
 using TELVIBEX.Core.Auxiliary;
@@ -1537,10 +1536,10 @@ namespace TELVIBEX.Core.Shapes
 		/// <summary>
 		/// Updates derived placement caches after an exact state install/rollback.
 		/// </summary>
-		internal override (Action After, Action Before) PrepareObjectEditDerivedCaches()
+		internal override (Action Apply, Action Rollback) PrepareObjectEditDerivedCaches()
 		{
-			// Before restores the exact cache snapshot taken here, so a rollback needs no rebuild.
-			// After drops all caches because the installed geometry differs.
+			// Rollback restores the exact cache snapshot taken here, so a rollback needs no rebuild.
+			// Apply drops all caches because the installed geometry differs.
 			var inherited = base.PrepareObjectEditDerivedCaches();
 			bool valid = _BakedBoundsValid;
 			var polyline = _DisplayPolylineCache;
@@ -1550,10 +1549,10 @@ namespace TELVIBEX.Core.Shapes
 			var geometryBounds = _GeometryBoundsCache;
 			var geometryBoundsSignature = _GeometryBoundsCacheSignature;
 			return (
-				After: () => { inherited.After?.Invoke(); _BakedBoundsValid = false; ClearManagedDisplayCaches(); },
-				Before: () =>
+				Apply: () => { inherited.Apply?.Invoke(); _BakedBoundsValid = false; ClearManagedDisplayCaches(); },
+				Rollback: () =>
 				{
-					inherited.Before?.Invoke();
+					inherited.Rollback?.Invoke();
 					_BakedBoundsValid = valid;
 					_DisplayPolylineCache = polyline;
 					_DisplayPolylineCacheSignature = polylineSignature;

@@ -5,7 +5,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Common.Serialization;
 using Boolean2DTool = TELVIBEX.Occt.Boolean2DTool;
-using TELVIBEX.Managed;
 using TELVIBEX.Core.Contracts;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;

@@ -4,7 +4,6 @@ using System.Linq;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using Boolean2DTool = TELVIBEX.Occt.Boolean2DTool;
-using TELVIBEX.Managed;
 using TELVIBEX.Core.Contracts;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using TELVIBEX.Common.Constants;
-using TELVIBEX.Common.Geometry;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core.Management;

@@ -156,7 +156,7 @@ namespace TELVIBEX.Core.Shapes
             RaiseRuntimePropertyChanged(nameof(HasPreparedDisplayPreview));
         }
 
-        internal override (Action Apply, Action Abort) PrepareObjectEditDerivedCaches()
+        internal override (Action Apply, Action Rollback) PrepareObjectEditDerivedCaches()
         {
             var display = _TransformedDisplayBRep;
             var boundary = _TransformedOrdinaryBoundaryBRep;

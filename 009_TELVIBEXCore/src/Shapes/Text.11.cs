@@ -11,8 +11,6 @@ using System.Text;
 using System.Text.Json;
 using Clipper2Lib;
 using IxMilia.Shx;
-using TELVIBEX.Common.DataModels;
-using TELVIBEX.Common.Enums;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.LayeredData;

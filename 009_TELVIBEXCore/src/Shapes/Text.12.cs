@@ -1,6 +1,5 @@
 using Clipper2Lib;
 using TELVIBEX.Common;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using TELVIBEX.Common.Enums;
 using TELVIBEX.Core.Auxiliary;
 using System.IO;
 using TELVIBEX.Occt;

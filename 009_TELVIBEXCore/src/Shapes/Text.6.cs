@@ -10,7 +10,6 @@ using TELVIBEX.Core.Interfaces;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Primitives;
 using TELVIBEX.Global;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Utilities;
-using TELVIBEX.Common.CompoundShapes2D;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Properties;
 using TELVIBEX.Core.Shapes.Primitives;

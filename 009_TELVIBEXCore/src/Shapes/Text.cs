@@ -10,7 +10,6 @@ using IxMilia.Shx;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes.Primitives;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 using System.Threading;
 namespace TELVIBEX.Core.Shapes

@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using TELVIBEX.Core.Camera;
-using TELVIBEX.Core.Devices.Output;
-using TELVIBEX.Core.Preview;
 using TELVIBEX.Core.Shapes;
 
 namespace TELVIBEX.Core.Topology;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TELVIBEX.Exchange.Devicesettings.Mm3d;
 using TELVIBEX.Laser.Mm3d;
-using TELVIBEX.Managed;
 using TELVIBEX.Presentation;
 
 namespace TELVIBEX.Window.SystemParameters;

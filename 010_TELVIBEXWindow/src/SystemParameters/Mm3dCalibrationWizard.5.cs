@@ -15,7 +15,6 @@ using TELVIBEX.Core.Device;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Presentation;
-using TELVIBEX.Presentation.SystemParameters;
 using TELVIBEX.Resources;
 using TELVIBEX.ToolBox.ZBorn;
 using TELVIBEX.ToolBox.ZBorn.Calibration;

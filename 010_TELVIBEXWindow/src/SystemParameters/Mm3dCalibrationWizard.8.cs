@@ -6,7 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Data;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using TELVIBEX.Common.Resources;
 using TELVIBEX.Domain;
 using TELVIBEX.Hardware.Planar.Mm3d;
 using TELVIBEX.Presentation;

@@ -22,7 +22,6 @@ using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Logic.Camera;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
-using TELVIBEX.Managed;
 using TELVIBEX.Window.Dialog;
 
 namespace TELVIBEX.Window.SystemParameters;

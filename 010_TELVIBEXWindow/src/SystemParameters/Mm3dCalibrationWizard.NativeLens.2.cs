@@ -18,7 +18,6 @@ using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.Hardware.Geometry;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Geometry;
-using TELVIBEX.Presentation.SystemParameters;
 using SOLROVIA.Planar.Host;
 using SOLROVIA.Planar.Sdk;
 

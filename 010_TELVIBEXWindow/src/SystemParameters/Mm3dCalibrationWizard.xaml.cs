@@ -10,7 +10,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Controls;
 using TELVIBEX.Core;
 using TELVIBEX.Laser.Protocol;
-using TELVIBEX.Managed;
 using TELVIBEX.Resources;
 using MediaPoint = System.Windows.Point;
 using MediaBrushes = System.Windows.Media.Brushes;

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Managed;
 
 internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBackend
 {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Core = TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Window.Import;
-using TELVIBEX.Presentation.Controls.Trinity.Import;
 
 namespace TELVIBEX.Window.SystemParameters;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using TELVIBEX.Presentation.SystemParameters;
 
 namespace TELVIBEX.Window.SystemParameters;
 

@@ -3,8 +3,6 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using TELVIBEX.Alravex.Graphics;
-using TELVIBEX.Common.Runtime;
-using TELVIBEX.Common.RuntimeEvidence;
 using TELVIBEX.Common;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Models;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;

@@ -7,7 +7,6 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Resources;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;

@@ -3,7 +3,6 @@ using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Resources;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;

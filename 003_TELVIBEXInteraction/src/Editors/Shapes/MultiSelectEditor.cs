@@ -14,7 +14,6 @@ using TELVIBEX.Interaction.Utilities;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
-using TELVIBEX.Presentation.Workspace;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes

@@ -12,7 +12,6 @@ using TELVIBEX.Interaction.Transactions;
 using TELVIBEX.Geometry;
 using TELVIBEX.OCCT;
 using TELVIBEX.Presentation;
-using TELVIBEX.Presentation.ViewModels;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Translation;
 using WpfPoint = System.Windows.Point;

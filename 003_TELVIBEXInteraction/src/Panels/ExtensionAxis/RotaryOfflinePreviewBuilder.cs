@@ -10,7 +10,6 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.V3;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis

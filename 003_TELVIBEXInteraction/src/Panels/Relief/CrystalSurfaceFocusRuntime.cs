@@ -1,6 +1,4 @@
 using TELVIBEX.Core.ExtensionAxis;
-using TELVIBEX.Presentation.Panels.Relief;
-using TELVIBEX.Presentation.State;
 
 namespace TELVIBEX.Interaction.Panels.Relief;
 

@@ -34,7 +34,6 @@ using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
-using TELVIBEX.Presentation.Operation;
 using TELVIBEX.Interaction.Interactive;
 using TELVIBEX.Interaction.Laser;
 using TELVIBEX.Interaction.Relief;

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Services;
 using TELVIBEX.Core.Geometry;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Docs;
@@ -17,10 +16,8 @@ using TELVIBEX.Interaction.Panels.Common;
 using TELVIBEX.Interaction.Services;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
-using static TELVIBEX.Presentation.Views.ToastNotification;
 using TELVIBEX.Core.Decsion;
 using TELVIBEX.Interaction.Shapes;
-using TELVIBEX.Presentation.Views;
 
 namespace TELVIBEX.Interaction.Panels.Relief;
 

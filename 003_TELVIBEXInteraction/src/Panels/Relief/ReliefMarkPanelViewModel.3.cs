@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using TELVIBEX.Common;
-using TELVIBEX.Common.Storage;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Container;
 using TELVIBEX.Core.Laser;
@@ -15,7 +14,6 @@ using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
 using RelayCommand = TELVIBEX.Common.Mvvm.RelayCommand;
-using TELVIBEX.Presentation.Panels;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.Relief;

@@ -20,7 +20,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Exchange.Interoperability.Occt;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Wpf.Utility;
 using TELVIBEX.Resources;
 
 

@@ -15,7 +15,6 @@ using TELVIBEX.Core.Toolpath;
 using TELVIBEX.Exchange.Dxf.Model;
 using TELVIBEX.Exchange.Dxf.Reader;
 using TELVIBEX.Laser.Protocol;
-using TELVIBEX.Presentation.Dxf;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Interaction.Panels.Relief.Services;
 using Clipboard = System.Windows.Clipboard;

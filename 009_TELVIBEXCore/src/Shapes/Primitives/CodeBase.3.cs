@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using TELVIBEX.Common.Geometry;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Occt;
 

@@ -5,13 +5,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using TELVIBEX.Common.IO;
-using TELVIBEX.Common.Maths;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core.Interfaces;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Managed.Maths;
 using TELVIBEX.Occt;
 
 using static TELVIBEX.Core.Shapes.Primitives.Polyline; // 确保引用 Polyline 中的方法

@@ -2,7 +2,6 @@ using System.Linq;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 using CoelWu.Zint.Net;
 

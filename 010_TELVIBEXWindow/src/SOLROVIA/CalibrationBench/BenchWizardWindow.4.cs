@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using TELVIBEX.Common.Localization;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Core.Common;
 using TELVIBEX.Core.Laser;

@@ -1,4 +1,3 @@
-using TELVIBEX.Common.Messages.Parameters.Laser.System;
 using TELVIBEX.Core.Laser.Calibration;
 
 namespace TELVIBEX.Interaction.Tools.Laser;

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
-using TELVIBEX.Presentation.Base;
 
 namespace TELVIBEX.Interaction.Editors.Shapes.Primitives;
 

@@ -4,7 +4,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Managed;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Exchange.Orzx;

@@ -6,8 +6,6 @@ using TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.Parametric;
 using TELVIBEX.Exchange.IO2D;
 using TELVIBEX.Occt;
-using TELVIBEX.Presentation.Managers;
-using TELVIBEX.Presentation.ViewModels;
 
 namespace TELVIBEX.Exchange.Orzx;
 

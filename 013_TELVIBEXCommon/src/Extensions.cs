@@ -1,0 +1,51 @@
+using System.Collections.ObjectModel;
+using System.Windows.Input;
+
+namespace TELVIBEX.Common;
+
+public static class StringExtensions
+{
+    /// <summary>
+    /// The instance form of <see cref="string.IsNullOrEmpty"/>; it may be called on null.
+    /// </summary>
+    public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
+}
+
+public static class ModifierKeysExtensions
+{
+    /// <summary>
+    /// True when every key of <paramref name="flag"/> is pressed (other keys may be pressed too).
+    /// </summary>
+    public static bool Has(this ModifierKeys keys, ModifierKeys flag) => (keys & flag) == flag;
+}
+
+public static class ObservableCollectionExtensions
+{
+    /// <summary>
+    /// The index of the first item that matches, or -1.
+    /// </summary>
+    public static int IndexOfFirst<T>(this ObservableCollection<T> collection, Func<T, bool> predicate)
+    {
+        for (int i = 0; i < collection.Count; i++)
+        {
+            if (predicate(collection[i]))
+                return i;
+        }
+        return -1;
+    }
+}
+
+public static class CommandExtensions
+{
+    /// <summary>
+    /// Asks bound controls to query CanExecute again. Commands whose CanExecuteChanged follows
+    /// WPF's requery are refreshed through the command manager.
+    /// </summary>
+    public static void RaiseCanExecuteChanged(this ICommand command)
+    {
+        if (command is Mvvm.RelayCommand relay)
+            relay.RaiseCanExecuteChanged();
+        else
+            CommandManager.InvalidateRequerySuggested();
+    }
+}

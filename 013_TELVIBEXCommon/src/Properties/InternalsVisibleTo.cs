@@ -1,0 +1,6 @@
+using System.Runtime.CompilerServices;
+
+// The options pages name Parameter.Value (kept internal so the typed Parameter<T>.Value is the only
+// public Value); the tests reach the internal members directly.
+[assembly: InternalsVisibleTo("TELVIBEX.Window")]
+[assembly: InternalsVisibleTo("TELVIBEX.Tests")]
