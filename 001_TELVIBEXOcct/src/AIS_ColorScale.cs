@@ -206,7 +206,7 @@ namespace TELVIBEX.Occt
         public void SetFormat(TCollection_AsciiString theFormat)
         {
             var __arg0 = theFormat.NativeInstance;
-            Module1.ajsx((global::TCollection_AsciiString*)((nint)NativeInstance + 360), __arg0);
+            Module1.AssignAsciiString((global::TCollection_AsciiString*)((nint)NativeInstance + 360), __arg0);
             GC.KeepAlive(this);
         }
 

@@ -2,7 +2,7 @@
 
 using System;
 using System.Runtime.InteropServices;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 
 namespace TELVIBEX.Occt
 {

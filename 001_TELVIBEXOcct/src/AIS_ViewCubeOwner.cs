@@ -1,7 +1,7 @@
 #pragma warning disable CS1591
 
 using System;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 
 namespace TELVIBEX.Occt
 {

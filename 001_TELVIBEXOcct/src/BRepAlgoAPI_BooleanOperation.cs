@@ -13,7 +13,7 @@ namespace TELVIBEX.Occt
         public unsafe void SetTools(TELVIBEX.Occt.TopTools_ListOfShape theLS)
         {
             global::NativeShapeList2* __local_theLS = theLS.NativeInstance;
-            global::TELVIBEX.Occt.Module1.lsc((global::NativeShapeList2*)((byte*)_NativeInstance + 128), __local_theLS);
+            global::Module1.lsc((global::NativeShapeList2*)((byte*)_NativeInstance + 128), __local_theLS);
             GC.KeepAlive(this);
         }
 

@@ -16,7 +16,7 @@ namespace TELVIBEX.Occt
             global::NativeShapeList2* __local_theLS = theLS.NativeInstance;
             // The argument list sits at byte offset 80. The call gets that member's address, not
             // the algorithm's.
-            global::TELVIBEX.Occt.Module1.lsc((global::NativeShapeList2*)((byte*)_NativeInstance + 80), __local_theLS);
+            global::Module1.lsc((global::NativeShapeList2*)((byte*)_NativeInstance + 80), __local_theLS);
             GC.KeepAlive(this);
         }
 
@@ -78,25 +78,25 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void SimplifyResult()
         {
-            global::TELVIBEX.Occt.Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, true, true, 1e-12);
+            global::Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, true, true, 1e-12);
             GC.KeepAlive(this);
         }
 
         public unsafe void SimplifyResult([MarshalAs(UnmanagedType.U1)] bool theUnifyEdges)
         {
-            global::TELVIBEX.Occt.Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, theUnifyEdges, true, 1e-12);
+            global::Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, theUnifyEdges, true, 1e-12);
             GC.KeepAlive(this);
         }
 
         public unsafe void SimplifyResult([MarshalAs(UnmanagedType.U1)] bool theUnifyEdges, [MarshalAs(UnmanagedType.U1)] bool theUnifyFaces)
         {
-            global::TELVIBEX.Occt.Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, theUnifyEdges, theUnifyFaces, 1e-12);
+            global::Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, theUnifyEdges, theUnifyFaces, 1e-12);
             GC.KeepAlive(this);
         }
 
         public unsafe void SimplifyResult([MarshalAs(UnmanagedType.U1)] bool theUnifyEdges, [MarshalAs(UnmanagedType.U1)] bool theUnifyFaces, double theAngularTol)
         {
-            global::TELVIBEX.Occt.Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, theUnifyEdges, theUnifyFaces, theAngularTol);
+            global::Module1.akot((global::BRepAlgoAPI_BuilderAlgo*)_NativeInstance, theUnifyEdges, theUnifyFaces, theAngularTol);
             GC.KeepAlive(this);
         }
 

@@ -17,7 +17,7 @@ namespace TELVIBEX.Occt
             global::TopoDS_Shape* __local_theS2 = theS2.NativeInstance;
             // With two shapes, the operation defaults to BOPAlgo_UNKNOWN and both test flags to
             // true. Each longer overload takes one more of these from the caller.
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, global::BOPAlgo_Operation.BOPAlgo_UNKNOWN, true, true);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, global::BOPAlgo_Operation.BOPAlgo_UNKNOWN, true, true);
             GC.KeepAlive(this);
         }
 
@@ -25,7 +25,7 @@ namespace TELVIBEX.Occt
         {
             global::TopoDS_Shape* __local_theS1 = theS1.NativeInstance;
             global::TopoDS_Shape* __local_theS2 = theS2.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, (global::BOPAlgo_Operation)theOp, true, true);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, (global::BOPAlgo_Operation)theOp, true, true);
             GC.KeepAlive(this);
         }
 
@@ -33,7 +33,7 @@ namespace TELVIBEX.Occt
         {
             global::TopoDS_Shape* __local_theS1 = theS1.NativeInstance;
             global::TopoDS_Shape* __local_theS2 = theS2.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, (global::BOPAlgo_Operation)theOp, bTestSE, true);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, (global::BOPAlgo_Operation)theOp, bTestSE, true);
             GC.KeepAlive(this);
         }
 
@@ -41,7 +41,7 @@ namespace TELVIBEX.Occt
         {
             global::TopoDS_Shape* __local_theS1 = theS1.NativeInstance;
             global::TopoDS_Shape* __local_theS2 = theS2.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, (global::BOPAlgo_Operation)theOp, bTestSE, bTestSI);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS1, __local_theS2, (global::BOPAlgo_Operation)theOp, bTestSE, bTestSI);
             GC.KeepAlive(this);
         }
 
@@ -52,21 +52,21 @@ namespace TELVIBEX.Occt
         public unsafe void SetData(TELVIBEX.Occt.TopoDS_Shape theS)
         {
             global::TopoDS_Shape* __local_theS = theS.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS, true, true);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS, true, true);
             GC.KeepAlive(this);
         }
 
         public unsafe void SetData(TELVIBEX.Occt.TopoDS_Shape theS, [MarshalAs(UnmanagedType.U1)] bool bTestSE)
         {
             global::TopoDS_Shape* __local_theS = theS.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS, bTestSE, true);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS, bTestSE, true);
             GC.KeepAlive(this);
         }
 
         public unsafe void SetData(TELVIBEX.Occt.TopoDS_Shape theS, [MarshalAs(UnmanagedType.U1)] bool bTestSE, [MarshalAs(UnmanagedType.U1)] bool bTestSI)
         {
             global::TopoDS_Shape* __local_theS = theS.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS, bTestSE, bTestSI);
+            global::Module1.qkh((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theS, bTestSE, bTestSI);
             GC.KeepAlive(this);
         }
 
@@ -75,7 +75,7 @@ namespace TELVIBEX.Occt
             // A null theRange throws before any native call, since its NativeInstance is read
             // first.
             global::Message_ProgressRange* __local_theRange = theRange.NativeInstance;
-            global::TELVIBEX.Occt.Module1.akoo((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theRange);
+            global::Module1.akoo((global::BRepAlgoAPI_Check*)_NativeInstance, __local_theRange);
             GC.KeepAlive(this);
         }
 

@@ -15,7 +15,7 @@ namespace TELVIBEX.Occt
         {
             global::TopoDS_Shape* __local_theShape = theShape.NativeInstance;
             // Passes the address of the shape member at offset 80, not the algorithm itself.
-            global::TELVIBEX.Occt.Module1.auhu((global::TopoDS_Shape*)((byte*)_NativeInstance + 80), __local_theShape);
+            global::Module1.auhu((global::TopoDS_Shape*)((byte*)_NativeInstance + 80), __local_theShape);
             GC.KeepAlive(this);
         }
 
@@ -24,14 +24,14 @@ namespace TELVIBEX.Occt
             global::TopoDS_Shape* __local_theFace = theFace.NativeInstance;
             // Appends straight to the list member at offset 92. AddFacesToRemove goes through the
             // algorithm instead.
-            global::TELVIBEX.Occt.Module1.ljp((global::NativeShapeList2*)((byte*)_NativeInstance + 92), __local_theFace);
+            global::Module1.ljp((global::NativeShapeList2*)((byte*)_NativeInstance + 92), __local_theFace);
             GC.KeepAlive(this);
         }
 
         public unsafe void AddFacesToRemove(TELVIBEX.Occt.TopTools_ListOfShape theFaces)
         {
             global::NativeShapeList2* __local_theFaces = theFaces.NativeInstance;
-            global::TELVIBEX.Occt.Module1.qiz((global::BRepAlgoAPI_Defeaturing*)_NativeInstance, __local_theFaces);
+            global::Module1.qiz((global::BRepAlgoAPI_Defeaturing*)_NativeInstance, __local_theFaces);
             GC.KeepAlive(this);
         }
 

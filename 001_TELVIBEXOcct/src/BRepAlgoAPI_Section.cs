@@ -18,14 +18,14 @@ namespace TELVIBEX.Occt
         public unsafe void Init1(TELVIBEX.Occt.TopoDS_Shape S1)
         {
             global::TopoDS_Shape* __local_S1 = S1.NativeInstance;
-            global::TELVIBEX.Occt.Module1.akof((global::BRepAlgoAPI_Section*)_NativeInstance, __local_S1);
+            global::Module1.akof((global::BRepAlgoAPI_Section*)_NativeInstance, __local_S1);
             GC.KeepAlive(this);
         }
 
         public unsafe void Init2(TELVIBEX.Occt.TopoDS_Shape S2)
         {
             global::TopoDS_Shape* __local_S2 = S2.NativeInstance;
-            global::TELVIBEX.Occt.Module1.akoe((global::BRepAlgoAPI_Section*)_NativeInstance, __local_S2);
+            global::Module1.akoe((global::BRepAlgoAPI_Section*)_NativeInstance, __local_S2);
             GC.KeepAlive(this);
         }
 
@@ -35,19 +35,19 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Approximation([MarshalAs(UnmanagedType.U1)] bool B)
         {
-            global::TELVIBEX.Occt.Module1.akod((global::BRepAlgoAPI_Section*)_NativeInstance, B);
+            global::Module1.akod((global::BRepAlgoAPI_Section*)_NativeInstance, B);
             GC.KeepAlive(this);
         }
 
         public unsafe void ComputePCurveOn1([MarshalAs(UnmanagedType.U1)] bool B)
         {
-            global::TELVIBEX.Occt.Module1.akoc((global::BRepAlgoAPI_Section*)_NativeInstance, B);
+            global::Module1.akoc((global::BRepAlgoAPI_Section*)_NativeInstance, B);
             GC.KeepAlive(this);
         }
 
         public unsafe void ComputePCurveOn2([MarshalAs(UnmanagedType.U1)] bool B)
         {
-            global::TELVIBEX.Occt.Module1.akob((global::BRepAlgoAPI_Section*)_NativeInstance, B);
+            global::Module1.akob((global::BRepAlgoAPI_Section*)_NativeInstance, B);
             GC.KeepAlive(this);
         }
 
@@ -60,7 +60,7 @@ namespace TELVIBEX.Occt
         {
             global::TopoDS_Shape* __local_E = E.NativeInstance;
             global::TopoDS_Shape* __local_F = F.NativeInstance;
-            bool __ret = global::TELVIBEX.Occt.Module1.akoa((global::BRepAlgoAPI_Section*)_NativeInstance, __local_E, __local_F);
+            bool __ret = global::Module1.akoa((global::BRepAlgoAPI_Section*)_NativeInstance, __local_E, __local_F);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -70,7 +70,7 @@ namespace TELVIBEX.Occt
         {
             global::TopoDS_Shape* __local_E = E.NativeInstance;
             global::TopoDS_Shape* __local_F = F.NativeInstance;
-            bool __ret = global::TELVIBEX.Occt.Module1.aknz((global::BRepAlgoAPI_Section*)_NativeInstance, __local_E, __local_F);
+            bool __ret = global::Module1.aknz((global::BRepAlgoAPI_Section*)_NativeInstance, __local_E, __local_F);
             GC.KeepAlive(this);
             return __ret;
         }

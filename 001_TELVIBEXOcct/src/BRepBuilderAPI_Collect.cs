@@ -24,7 +24,7 @@ public unsafe sealed partial class BRepBuilderAPI_Collect : CollectNativeBase
     /// </summary>
     public void Add(TopoDS_Shape SI, BRepBuilderAPI_MakeShape MKS)
     {
-        BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_Add(NativeInstance, SI.NativeInstance, MKS.NativeInstance);
+        Module1.BRepBuilderAPI_Collect_Add(NativeInstance, SI.NativeInstance, MKS.NativeInstance);
         GC.KeepAlive(this);
     }
 
@@ -33,7 +33,7 @@ public unsafe sealed partial class BRepBuilderAPI_Collect : CollectNativeBase
     /// </summary>
     public void AddGenerated(TopoDS_Shape S, TopoDS_Shape Gen)
     {
-        BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_AddGenerated(NativeInstance, S.NativeInstance, Gen.NativeInstance);
+        Module1.BRepBuilderAPI_Collect_AddGenerated(NativeInstance, S.NativeInstance, Gen.NativeInstance);
         GC.KeepAlive(this);
     }
 
@@ -42,7 +42,7 @@ public unsafe sealed partial class BRepBuilderAPI_Collect : CollectNativeBase
     /// </summary>
     public void AddModif(TopoDS_Shape S, TopoDS_Shape Mod)
     {
-        BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_AddModif(NativeInstance, S.NativeInstance, Mod.NativeInstance);
+        Module1.BRepBuilderAPI_Collect_AddModif(NativeInstance, S.NativeInstance, Mod.NativeInstance);
         GC.KeepAlive(this);
     }
 
@@ -51,7 +51,7 @@ public unsafe sealed partial class BRepBuilderAPI_Collect : CollectNativeBase
     /// </summary>
     public void Filter(TopoDS_Shape SF)
     {
-        BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_Filter(NativeInstance, SF.NativeInstance);
+        Module1.BRepBuilderAPI_Collect_Filter(NativeInstance, SF.NativeInstance);
         GC.KeepAlive(this);
     }
 }

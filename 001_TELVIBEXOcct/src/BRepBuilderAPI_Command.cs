@@ -23,7 +23,7 @@ public unsafe partial class BRepBuilderAPI_Command : CommandNativeBase
     /// </summary>
     public void Check()
     {
-        BRepBuilderAPI_Command.BRepBuilderAPI_Command_Check(NativeInstance);
+        Module1.BRepBuilderAPI_Command_Check(NativeInstance);
         GC.KeepAlive(this);
     }
 }

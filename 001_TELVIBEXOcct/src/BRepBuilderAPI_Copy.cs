@@ -12,20 +12,20 @@ public unsafe sealed partial class BRepBuilderAPI_Copy : BRepBuilderAPI_ModifySh
     /// </summary>
     public void Perform(TopoDS_Shape S)
     {
-        BRepBuilderAPI_Copy.BRepBuilderAPI_Copy_Perform_0(NativeInstance, S.NativeInstance, 1, 0);
+        Module1.BRepBuilderAPI_Copy_Perform_0(NativeInstance, S.NativeInstance, 1, 0);
         GC.KeepAlive(this);
     }
 
     public void Perform(TopoDS_Shape S, bool copyGeom)
     {
         // Each bool is passed as a byte, 1 or 0; copyMesh stays 0.
-        BRepBuilderAPI_Copy.BRepBuilderAPI_Copy_Perform_0(NativeInstance, S.NativeInstance, (copyGeom)?((byte)1):((byte)0), 0);
+        Module1.BRepBuilderAPI_Copy_Perform_0(NativeInstance, S.NativeInstance, (copyGeom)?((byte)1):((byte)0), 0);
         GC.KeepAlive(this);
     }
 
     public void Perform(TopoDS_Shape S, bool copyGeom, bool copyMesh)
     {
-        BRepBuilderAPI_Copy.BRepBuilderAPI_Copy_Perform_0(NativeInstance, S.NativeInstance, (copyGeom)?((byte)1):((byte)0), (copyMesh)?((byte)1):((byte)0));
+        Module1.BRepBuilderAPI_Copy_Perform_0(NativeInstance, S.NativeInstance, (copyGeom)?((byte)1):((byte)0), (copyMesh)?((byte)1):((byte)0));
         GC.KeepAlive(this);
     }
 }

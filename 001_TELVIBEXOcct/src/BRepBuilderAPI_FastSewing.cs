@@ -16,14 +16,14 @@ public unsafe sealed partial class BRepBuilderAPI_FastSewing : Standard_Transien
 
     public bool Add(TopoDS_Shape theShape)
     {
-        var __ret = BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_Add(NativeInstance, theShape.NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_FastSewing_Add(NativeInstance, theShape.NativeInstance);
         GC.KeepAlive(this);
         return __ret != 0;
     }
 
     public void Perform()
     {
-        BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_Perform(NativeInstance);
+        Module1.BRepBuilderAPI_FastSewing_Perform(NativeInstance);
         GC.KeepAlive(this);
     }
 
@@ -47,7 +47,7 @@ public unsafe sealed partial class BRepBuilderAPI_FastSewing : Standard_Transien
     public uint GetStatuses()
     {
         // Returns a bit mask of FS_Statuses; the second argument is always 0.
-        var __ret = BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_GetStatuses(NativeInstance, 0);
+        var __ret = Module1.BRepBuilderAPI_FastSewing_GetStatuses(NativeInstance, 0);
         GC.KeepAlive(this);
         return __ret;
     }

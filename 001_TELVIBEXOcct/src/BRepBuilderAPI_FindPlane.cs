@@ -21,20 +21,20 @@ public unsafe sealed partial class BRepBuilderAPI_FindPlane : FindPlaneNativeBas
     public void Init(TopoDS_Shape S)
     {
         // Identical to Init(S, -1); the tolerance value is passed through unchanged.
-        BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_Init_0(NativeInstance, S.NativeInstance, -1d);
+        Module1.BRepBuilderAPI_FindPlane_Init_0(NativeInstance, S.NativeInstance, -1d);
         GC.KeepAlive(this);
     }
 
     public void Init(TopoDS_Shape S, double Tol)
     {
         // Tol reaches native code with no managed range check.
-        BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_Init_0(NativeInstance, S.NativeInstance, Tol);
+        Module1.BRepBuilderAPI_FindPlane_Init_0(NativeInstance, S.NativeInstance, Tol);
         GC.KeepAlive(this);
     }
 
     public bool Found()
     {
-        var __ret = BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_Found(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_FindPlane_Found(NativeInstance);
         GC.KeepAlive(this);
         // Any nonzero native byte maps to true.
         return __ret != 0;

@@ -12,7 +12,7 @@ public unsafe sealed partial class BRepBuilderAPI_MakeEdge : BRepBuilderAPI_Make
     /// </summary>
     public BRepBuilderAPI_EdgeError Error()
     {
-        var __ret = BRepBuilderAPI_MakeEdge.BRepBuilderAPI_MakeEdge_Error(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_MakeEdge_Error(NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }

@@ -12,7 +12,7 @@ public unsafe sealed partial class BRepBuilderAPI_MakeEdge2d : BRepBuilderAPI_Ma
     /// </summary>
     public BRepBuilderAPI_EdgeError Error()
     {
-        var __ret = BRepBuilderAPI_MakeEdge2d.BRepBuilderAPI_MakeEdge2d_Error(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_MakeEdge2d_Error(NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }

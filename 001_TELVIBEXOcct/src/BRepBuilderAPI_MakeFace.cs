@@ -12,21 +12,21 @@ public unsafe sealed partial class BRepBuilderAPI_MakeFace : BRepBuilderAPI_Make
     /// </summary>
     public void Init(TopoDS_Face F)
     {
-        BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_Init_0(NativeInstance, F.NativeInstance);
+        Module1.BRepBuilderAPI_MakeFace_Init_0(NativeInstance, F.NativeInstance);
         GC.KeepAlive(this);
     }
 
     public void Add(TopoDS_Wire W)
     {
         // Each call hands one wire to the native builder.
-        BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_Add_0(NativeInstance, W.NativeInstance);
+        Module1.BRepBuilderAPI_MakeFace_Add_0(NativeInstance, W.NativeInstance);
         GC.KeepAlive(this);
     }
 
     public BRepBuilderAPI_FaceError Error()
     {
         // The native face error value is returned unchanged.
-        var __ret = BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_Error(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_MakeFace_Error(NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }

@@ -12,13 +12,13 @@ public unsafe sealed partial class BRepBuilderAPI_MakePolygon : BRepBuilderAPI_M
     /// </summary>
     public void Add(TopoDS_Vertex V)
     {
-        BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_Add_0(NativeInstance, V.NativeInstance);
+        Module1.BRepBuilderAPI_MakePolygon_Add_0(NativeInstance, V.NativeInstance);
         GC.KeepAlive(this);
     }
 
     public bool Added()
     {
-        var __ret = BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_Added(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_MakePolygon_Added(NativeInstance);
         GC.KeepAlive(this);
         // A nonzero native byte becomes true.
         return __ret != 0;
@@ -27,7 +27,7 @@ public unsafe sealed partial class BRepBuilderAPI_MakePolygon : BRepBuilderAPI_M
     public void Close()
     {
         // Forwards to native Close; the wrapper adds no state.
-        BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_Close(NativeInstance);
+        Module1.BRepBuilderAPI_MakePolygon_Close(NativeInstance);
         GC.KeepAlive(this);
     }
 }

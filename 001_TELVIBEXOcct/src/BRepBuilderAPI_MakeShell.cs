@@ -12,7 +12,7 @@ public unsafe sealed partial class BRepBuilderAPI_MakeShell : BRepBuilderAPI_Mak
     /// </summary>
     public BRepBuilderAPI_ShellError Error()
     {
-        var __ret = BRepBuilderAPI_MakeShell.BRepBuilderAPI_MakeShell_Error(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_MakeShell_Error(NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }

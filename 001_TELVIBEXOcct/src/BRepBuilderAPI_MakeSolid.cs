@@ -12,7 +12,7 @@ public unsafe sealed partial class BRepBuilderAPI_MakeSolid : BRepBuilderAPI_Mak
     /// </summary>
     public void Add(TopoDS_Shell S)
     {
-        BRepBuilderAPI_MakeSolid.BRepBuilderAPI_MakeSolid_Add_0(NativeInstance, S.NativeInstance);
+        Module1.BRepBuilderAPI_MakeSolid_Add_0(NativeInstance, S.NativeInstance);
         GC.KeepAlive(this);
     }
 }

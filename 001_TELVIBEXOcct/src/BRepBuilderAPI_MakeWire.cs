@@ -12,28 +12,28 @@ public unsafe sealed partial class BRepBuilderAPI_MakeWire : BRepBuilderAPI_Make
     /// </summary>
     public void Add(TopTools_ListOfShape L)
     {
-        BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_Add_0(NativeInstance, L.NativeInstance);
+        Module1.BRepBuilderAPI_MakeWire_Add_0(NativeInstance, L.NativeInstance);
         GC.KeepAlive(this);
     }
 
     public void Add(TopoDS_Wire W)
     {
         // The wire goes to native code as a pointer, unchecked.
-        BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_Add_1(NativeInstance, W.NativeInstance);
+        Module1.BRepBuilderAPI_MakeWire_Add_1(NativeInstance, W.NativeInstance);
         GC.KeepAlive(this);
     }
 
     public void Add(TopoDS_Edge E)
     {
         // Single-edge overload; the arguments reach native code unvalidated.
-        BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_Add_2(NativeInstance, E.NativeInstance);
+        Module1.BRepBuilderAPI_MakeWire_Add_2(NativeInstance, E.NativeInstance);
         GC.KeepAlive(this);
     }
 
     public BRepBuilderAPI_WireError Error()
     {
         // The native wire error is returned unchanged.
-        var __ret = BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_Error(NativeInstance);
+        var __ret = Module1.BRepBuilderAPI_MakeWire_Error(NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }

@@ -14,7 +14,7 @@ namespace TELVIBEX.Occt
         public unsafe void Perform(TELVIBEX.Occt.TopoDS_Shape theShape)
         {
             global::TopoDS_Shape* __local_theShape = theShape.NativeInstance;
-            global::TELVIBEX.Occt.Module1.akoz((global::BRepBuilderAPI_Transform*)_NativeInstance, __local_theShape, false, false);
+            global::Module1.akoz((global::BRepBuilderAPI_Transform*)_NativeInstance, __local_theShape, false, false);
             // Keeps this wrapper, and so its finalizer, alive until the native call returns.
             // Without it the native object could be deleted mid-call.
             GC.KeepAlive(this);
@@ -23,14 +23,14 @@ namespace TELVIBEX.Occt
         public unsafe void Perform(TELVIBEX.Occt.TopoDS_Shape theShape, [MarshalAs(UnmanagedType.U1)] bool theCopyGeom)
         {
             global::TopoDS_Shape* __local_theShape = theShape.NativeInstance;
-            global::TELVIBEX.Occt.Module1.akoz((global::BRepBuilderAPI_Transform*)_NativeInstance, __local_theShape, theCopyGeom, false);
+            global::Module1.akoz((global::BRepBuilderAPI_Transform*)_NativeInstance, __local_theShape, theCopyGeom, false);
             GC.KeepAlive(this);
         }
 
         public unsafe void Perform(TELVIBEX.Occt.TopoDS_Shape theShape, [MarshalAs(UnmanagedType.U1)] bool theCopyGeom, [MarshalAs(UnmanagedType.U1)] bool theCopyMesh)
         {
             global::TopoDS_Shape* __local_theShape = theShape.NativeInstance;
-            global::TELVIBEX.Occt.Module1.akoz((global::BRepBuilderAPI_Transform*)_NativeInstance, __local_theShape, theCopyGeom, theCopyMesh);
+            global::Module1.akoz((global::BRepBuilderAPI_Transform*)_NativeInstance, __local_theShape, theCopyGeom, theCopyMesh);
             GC.KeepAlive(this);
         }
     }

@@ -19,7 +19,7 @@ public unsafe sealed partial class BRepBuilderAPI_VertexInspector : VertexInspec
 
     public void ClearResList()
     {
-        BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_ClearResList(NativeInstance);
+        Module1.BRepBuilderAPI_VertexInspector_ClearResList(NativeInstance);
         // Keeps the wrapper reachable until the native call has returned, so a finalizer cannot
         // run during the call.
         GC.KeepAlive(this);
@@ -31,7 +31,7 @@ public unsafe sealed partial class BRepBuilderAPI_VertexInspector : VertexInspec
     /// </summary>
     public NCollection_CellFilter_Action Inspect(int theTarget)
     {
-        var __ret = BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_Inspect(NativeInstance, theTarget);
+        var __ret = Module1.BRepBuilderAPI_VertexInspector_Inspect(NativeInstance, theTarget);
         GC.KeepAlive(this);
         return __ret;
     }

@@ -33,7 +33,7 @@ namespace TELVIBEX.Occt
         {
             // Only this wrapper is kept alive, so the caller must keep S reachable for the
             // duration of the call.
-            global::Occt.Methods.BRepClass3d_SolidExplorer_InitShape(_NativeInstance, S.NativeInstance);
+            global::Module1.BRepClass3d_SolidExplorer_InitShape(_NativeInstance, S.NativeInstance);
             global::System.GC.KeepAlive(this);
         }
 
@@ -41,48 +41,48 @@ namespace TELVIBEX.Occt
         {
             // Shells are walked with InitShell, MoreShell and NextShell, and faces with the
             // matching face calls.
-            global::Occt.Methods.BRepClass3d_SolidExplorer_InitShell(_NativeInstance);
+            global::Module1.BRepClass3d_SolidExplorer_InitShell(_NativeInstance);
             global::System.GC.KeepAlive(this);
         }
 
         [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
         public bool MoreShell()
         {
-            bool returnVal = global::Occt.Methods.BRepClass3d_SolidExplorer_MoreShell(_NativeInstance);
+            bool returnVal = global::Module1.BRepClass3d_SolidExplorer_MoreShell(_NativeInstance);
             global::System.GC.KeepAlive(this);
             return returnVal;
         }
 
         public void NextShell()
         {
-            global::Occt.Methods.BRepClass3d_SolidExplorer_NextShell(_NativeInstance);
+            global::Module1.BRepClass3d_SolidExplorer_NextShell(_NativeInstance);
             global::System.GC.KeepAlive(this);
         }
 
         public void InitFace()
         {
-            global::Occt.Methods.BRepClass3d_SolidExplorer_InitFace(_NativeInstance);
+            global::Module1.BRepClass3d_SolidExplorer_InitFace(_NativeInstance);
             global::System.GC.KeepAlive(this);
         }
 
         [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
         public bool MoreFace()
         {
-            bool returnVal = global::Occt.Methods.BRepClass3d_SolidExplorer_MoreFace(_NativeInstance);
+            bool returnVal = global::Module1.BRepClass3d_SolidExplorer_MoreFace(_NativeInstance);
             global::System.GC.KeepAlive(this);
             return returnVal;
         }
 
         public void NextFace()
         {
-            global::Occt.Methods.BRepClass3d_SolidExplorer_NextFace(_NativeInstance);
+            global::Module1.BRepClass3d_SolidExplorer_NextFace(_NativeInstance);
             global::System.GC.KeepAlive(this);
         }
 
         public int GetFaceSegmentIndex()
         {
             // Returns the native value unchanged, with no range check.
-            int returnVal = global::Occt.Methods.BRepClass3d_SolidExplorer_GetFaceSegmentIndex(_NativeInstance);
+            int returnVal = global::Module1.BRepClass3d_SolidExplorer_GetFaceSegmentIndex(_NativeInstance);
             global::System.GC.KeepAlive(this);
             return returnVal;
         }
@@ -91,7 +91,7 @@ namespace TELVIBEX.Occt
         {
             // The native object is destroyed, but the pointer and ownership flag stay as they are,
             // so Dispose still runs its own release afterwards.
-            global::Occt.Methods.BRepClass3d_SolidExplorer_Destroy(_NativeInstance);
+            global::Module1.BRepClass3d_SolidExplorer_Destroy(_NativeInstance);
             global::System.GC.KeepAlive(this);
         }
     }

@@ -39,7 +39,7 @@ namespace TELVIBEX.Occt
             // The location list sits at byte offset 8 of the native object and is overwritten in
             // place; this offset must match the native layout. L's native pointer is cast to the
             // list type, so this also depends on the location being laid out as that list.
-            global::TELVIBEX.Occt.Module1.TopLoc_SListOfItemLocation_Assign(((global::TopLoc_SListOfItemLocation*)((ulong)this._NativeInstance + 8)), ((global::TopLoc_SListOfItemLocation*)(arg0)));
+            global::Module1.TopLoc_SListOfItemLocation_Assign(((global::TopLoc_SListOfItemLocation*)((ulong)this._NativeInstance + 8)), ((global::TopLoc_SListOfItemLocation*)(arg0)));
             // Keeps this wrapper reachable until the native call has returned, so a finalizer
             // cannot release the native object in the middle of the call.
             GC.KeepAlive(this);
@@ -57,25 +57,25 @@ namespace TELVIBEX.Occt
             }
             // IsKind also matches subclasses, so this test catches Curve3D and CurveOnSurface too;
             // the call below is what resolves them to their own wrappers.
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_GCurve_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_GCurve_TypeDescriptor()))
             {
                 return global::TELVIBEX.Occt.BRep_GCurve.CreateDowncasted(((global::BRep_GCurve*)(instance)));
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_CurveOn2Surfaces_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_CurveOn2Surfaces_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_CurveOn2Surfaces(((global::BRep_CurveOn2Surfaces*)(instance)));
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_Polygon3D_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_Polygon3D_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_Polygon3D(((global::BRep_Polygon3D*)(instance)));
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_PolygonOnSurface_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_PolygonOnSurface_TypeDescriptor()))
             {
                 // Delegated rather than wrapped directly, so that a closed-surface polygon gets
                 // its own wrapper type.
                 return global::TELVIBEX.Occt.BRep_PolygonOnSurface.CreateDowncasted(((global::BRep_PolygonOnSurface*)(instance)));
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_PolygonOnTriangulation_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_PolygonOnTriangulation_TypeDescriptor()))
             {
                 return global::TELVIBEX.Occt.BRep_PolygonOnTriangulation.CreateDowncasted(((global::BRep_PolygonOnTriangulation*)(instance)));
             }
@@ -120,11 +120,11 @@ namespace TELVIBEX.Occt
             {
                 return null;
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_Curve3D_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_Curve3D_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_Curve3D(((global::BRep_Curve3D*)(instance)));
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_CurveOnSurface_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_CurveOnSurface_TypeDescriptor()))
             {
                 // Delegated because BRep_CurveOnClosedSurface derives from BRep_CurveOnSurface and
                 // needs one more check.
@@ -196,7 +196,7 @@ namespace TELVIBEX.Occt
             {
                 return null;
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_CurveOnClosedSurface_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_CurveOnClosedSurface_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_CurveOnClosedSurface(((global::BRep_CurveOnClosedSurface*)(instance)));
             }
@@ -259,11 +259,11 @@ namespace TELVIBEX.Occt
             {
                 return null;
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_PointOnCurveOnSurface_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_PointOnCurveOnSurface_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_PointOnCurveOnSurface(((global::BRep_PointOnCurveOnSurface*)(instance)));
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_PointOnSurface_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_PointOnSurface_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_PointOnSurface(((global::BRep_PointOnSurface*)(instance)));
             }
@@ -319,7 +319,7 @@ namespace TELVIBEX.Occt
             {
                 return null;
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_PolygonOnClosedSurface_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_PolygonOnClosedSurface_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_PolygonOnClosedSurface(((global::BRep_PolygonOnClosedSurface*)(instance)));
             }
@@ -346,7 +346,7 @@ namespace TELVIBEX.Occt
             {
                 return null;
             }
-            if (global::TELVIBEX.Occt.Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::TELVIBEX.Occt.Module1.BRep_PolygonOnClosedTriangulation_TypeDescriptor()))
+            if (global::Module1.Standard_Transient_IsKind(((global::Standard_Transient*)(instance)), global::Module1.BRep_PolygonOnClosedTriangulation_TypeDescriptor()))
             {
                 return new global::TELVIBEX.Occt.BRep_PolygonOnClosedTriangulation(((global::BRep_PolygonOnClosedTriangulation*)(instance)));
             }
@@ -403,42 +403,42 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void SameParameter([MarshalAs(UnmanagedType.U1)] bool S)
         {
-            global::TELVIBEX.Occt.Module1.BRep_TEdge_SameParameter(((global::BRep_TEdge*)(this._NativeInstance)), S);
+            global::Module1.BRep_TEdge_SameParameter(((global::BRep_TEdge*)(this._NativeInstance)), S);
             GC.KeepAlive(this);
         }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool SameParameter()
         {
-            bool ret = global::TELVIBEX.Occt.Module1.BRep_TEdge_SameParameter(((global::BRep_TEdge*)(this._NativeInstance)));
+            bool ret = global::Module1.BRep_TEdge_SameParameter(((global::BRep_TEdge*)(this._NativeInstance)));
             GC.KeepAlive(this);
             return ret;
         }
         
         public unsafe void SameRange([MarshalAs(UnmanagedType.U1)] bool S)
         {
-            global::TELVIBEX.Occt.Module1.BRep_TEdge_SameRange(((global::BRep_TEdge*)(this._NativeInstance)), S);
+            global::Module1.BRep_TEdge_SameRange(((global::BRep_TEdge*)(this._NativeInstance)), S);
             GC.KeepAlive(this);
         }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool SameRange()
         {
-            bool ret = global::TELVIBEX.Occt.Module1.BRep_TEdge_SameRange(((global::BRep_TEdge*)(this._NativeInstance)));
+            bool ret = global::Module1.BRep_TEdge_SameRange(((global::BRep_TEdge*)(this._NativeInstance)));
             GC.KeepAlive(this);
             return ret;
         }
         
         public unsafe void Degenerated([MarshalAs(UnmanagedType.U1)] bool S)
         {
-            global::TELVIBEX.Occt.Module1.BRep_TEdge_Degenerated(((global::BRep_TEdge*)(this._NativeInstance)), S);
+            global::Module1.BRep_TEdge_Degenerated(((global::BRep_TEdge*)(this._NativeInstance)), S);
             GC.KeepAlive(this);
         }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool Degenerated()
         {
-            bool ret = global::TELVIBEX.Occt.Module1.BRep_TEdge_Degenerated(((global::BRep_TEdge*)(this._NativeInstance)));
+            bool ret = global::Module1.BRep_TEdge_Degenerated(((global::BRep_TEdge*)(this._NativeInstance)));
             GC.KeepAlive(this);
             return ret;
         }

@@ -1,7 +1,7 @@
 namespace TELVIBEX.Occt;
 
 
-public sealed unsafe class Bnd_Array1OfBox : NativeBoxArrayBase, IBndBoxList
+public sealed unsafe partial class Bnd_Array1OfBox : NativeBoxArrayBase, IBndBoxList
 {
     public sealed class Iterator : NativeBoxArrayHandleBase
     {

@@ -1,7 +1,7 @@
 namespace TELVIBEX.Occt;
 
 
-public sealed unsafe class Bnd_Array1OfBox2d : NativeBox2dArrayBase, IBndBox2dList
+public sealed unsafe partial class Bnd_Array1OfBox2d : NativeBox2dArrayBase, IBndBox2dList
 {
     public sealed class Iterator : NativeBox2dArrayHandleBase
     {

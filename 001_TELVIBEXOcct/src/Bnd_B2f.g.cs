@@ -59,7 +59,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Add (Bnd_B2f theBox)
         {
-            Native.Method.MakeUnion_3 (this.NativeInstance, theBox.NativeInstance);
+            global::Module1.MakeUnion_3 (this.NativeInstance, theBox.NativeInstance);
             GC.KeepAlive (this);
         }
 
@@ -70,7 +70,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe double SquareExtent ()
         {
-            var __result0 = Native.Method.SquareExtent (this.NativeInstance);
+            var __result0 = global::Module1.SquareExtent (this.NativeInstance);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -81,7 +81,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Enlarge (double theDiff)
         {
-            Native.Method.Enlarge_1 (this.NativeInstance, theDiff);
+            global::Module1.Enlarge_1 (this.NativeInstance, theDiff);
             GC.KeepAlive (this);
         }
 
@@ -100,7 +100,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theOtherBox.NativeInstance;
-            var __result0 = Native.Method.Limit_1 (__native0, __native1);
+            var __result0 = global::Module1.Limit_1 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -116,7 +116,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theOtherBox.NativeInstance;
-            var __result0 = Native.Method.IsOut_2 (__native0, __native1);
+            var __result0 = global::Module1.IsOut_2 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -131,7 +131,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theBox.NativeInstance;
-            var __result0 = Native.Method.IsIn_2 (__native0, __native1);
+            var __result0 = global::Module1.IsIn_2 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }

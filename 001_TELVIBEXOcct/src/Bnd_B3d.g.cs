@@ -46,7 +46,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Clear ()
         {
-            Native.Method.Set_1 (this.NativeInstance);
+            global::Module1.Set_1 (this.NativeInstance);
             GC.KeepAlive (this);
         }
 
@@ -55,7 +55,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Add (Bnd_B3d theBox)
         {
-            Native.Method.MakeUnion_5 (this.NativeInstance, theBox.NativeInstance);
+            global::Module1.MakeUnion_5 (this.NativeInstance, theBox.NativeInstance);
             GC.KeepAlive (this);
         }
 
@@ -66,7 +66,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe double SquareExtent ()
         {
-            var __result0 = Native.Method.SquareExtent_1 (this.NativeInstance);
+            var __result0 = global::Module1.SquareExtent_1 (this.NativeInstance);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -77,7 +77,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Enlarge (double theDiff)
         {
-            Native.Method.Enlarge_2 (this.NativeInstance, theDiff);
+            global::Module1.Enlarge_2 (this.NativeInstance, theDiff);
             GC.KeepAlive (this);
         }
 
@@ -96,7 +96,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theOtherBox.NativeInstance;
-            var __result0 = Native.Method.Limit_2 (__native0, __native1);
+            var __result0 = global::Module1.Limit_2 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -112,7 +112,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theOtherBox.NativeInstance;
-            var __result0 = Native.Method.IsOut_3 (__native0, __native1);
+            var __result0 = global::Module1.IsOut_3 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -127,7 +127,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theBox.NativeInstance;
-            var __result0 = Native.Method.IsIn_3 (__native0, __native1);
+            var __result0 = global::Module1.IsIn_3 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }

@@ -39,7 +39,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Initialize (Bnd_Box CompleteBox, int nbComponents)
         {
-            Native.Method.Initialize_2 (this.NativeInstance, CompleteBox.NativeInstance, nbComponents);
+            global::Module1.Initialize_2 (this.NativeInstance, CompleteBox.NativeInstance, nbComponents);
             GC.KeepAlive (this);
         }
 
@@ -56,7 +56,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Add (Bnd_Box theBox, int boxIndex)
         {
-            Native.Method.Add_2 (this.NativeInstance, theBox.NativeInstance, boxIndex);
+            global::Module1.Add_2 (this.NativeInstance, theBox.NativeInstance, boxIndex);
             GC.KeepAlive (this);
         }
 
@@ -65,7 +65,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Dump ()
         {
-            Native.Method.Dump (this.NativeInstance);
+            global::Module1.Dump (this.NativeInstance);
             GC.KeepAlive (this);
         }
 
@@ -74,7 +74,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Destroy ()
         {
-            Native.Method.Destroy_1 (this.NativeInstance);
+            global::Module1.Destroy_1 (this.NativeInstance);
             GC.KeepAlive (this);
         }
     }

@@ -90,7 +90,7 @@ namespace TELVIBEX.Occt
         public unsafe void SetValue (int theIndex, Bnd_Box theItem)
         {
             var __native0 = (_NativeInstance == null ? (global::Bnd_HArray1OfBox*)0 : (global::Bnd_HArray1OfBox*)((byte*)_NativeInstance - 20));
-            Native.Method.SetValue ((NativeBoxArrayData*)__native0, theIndex, theItem.NativeInstance);
+            global::Module1.SetValue ((NativeBoxArrayData*)__native0, theIndex, theItem.NativeInstance);
             GC.KeepAlive (this);
         }
 
@@ -124,7 +124,7 @@ namespace TELVIBEX.Occt
         public unsafe void Resize (int theLower, int theUpper, [MarshalAs(UnmanagedType.U1)] bool theToCopyData)
         {
             var __native0 = (_NativeInstance == null ? (global::Bnd_HArray1OfBox*)0 : (global::Bnd_HArray1OfBox*)((byte*)_NativeInstance - 20));
-            Native.Method.Resize ((NativeBoxArrayData*)__native0, theLower, theUpper, theToCopyData);
+            global::Module1.Resize ((NativeBoxArrayData*)__native0, theLower, theUpper, theToCopyData);
             GC.KeepAlive (this);
         }
 

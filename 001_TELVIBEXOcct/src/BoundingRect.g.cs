@@ -59,7 +59,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Add (BoundingRect theBox)
         {
-            Native.Method.MakeUnion_2 (this.NativeInstance, theBox.NativeInstance);
+            global::Module1.MakeUnion_2 (this.NativeInstance, theBox.NativeInstance);
             GC.KeepAlive (this);
         }
 
@@ -82,7 +82,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void Enlarge (double theDiff)
         {
-            Native.Method.Enlarge (this.NativeInstance, theDiff);
+            global::Module1.Enlarge (this.NativeInstance, theDiff);
             GC.KeepAlive (this);
         }
 
@@ -101,7 +101,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theOtherBox.NativeInstance;
-            var __result0 = Native.Method.Limit (__native0, __native1);
+            var __result0 = global::Module1.Limit (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -117,7 +117,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theOtherBox.NativeInstance;
-            var __result0 = Native.Method.IsOut_1 (__native0, __native1);
+            var __result0 = global::Module1.IsOut_1 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }
@@ -132,7 +132,7 @@ namespace TELVIBEX.Occt
         {
             var __native0 = this.NativeInstance;
             var __native1 = theBox.NativeInstance;
-            var __result0 = Native.Method.IsIn_1 (__native0, __native1);
+            var __result0 = global::Module1.IsIn_1 (__native0, __native1);
             GC.KeepAlive (this);
             return __result0;
         }

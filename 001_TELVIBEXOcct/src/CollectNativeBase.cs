@@ -25,7 +25,7 @@ public abstract unsafe partial class CollectNativeBase : IDisposable
             if (__ptr != null)
             {
                 var __ptr_1 = __ptr;
-                BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_BaseDestructor(__ptr_1);
+                Module1.BRepBuilderAPI_Collect_BaseDestructor(__ptr_1);
                 op_Delete(__ptr_1);
                 // Clearing here lets _Dispose_1 and IsDisposed see the object as gone.
                 _NativeInstance = null;

@@ -22,8 +22,8 @@ namespace TELVIBEX.Occt
             global::Convert_ConicToBSplineCurve* __inst = this._NativeInstance;
             if (__inst != null)
             {
-                OCCT.NativeMethods.Convert_ConicToBSplineCurve_Destroy(__inst);
-                OCCT.NativeMethods.deallocate((void*)__inst);
+                global::Module1.Convert_ConicToBSplineCurve_Destroy(__inst);
+                global::Module1.deallocate((void*)__inst);
                 this._NativeInstance = null;
             }
         }

@@ -27,27 +27,27 @@ namespace TELVIBEX.Occt
         public unsafe void AddCurve(TELVIBEX.Occt.TColgp_Array1OfPnt2d Poles)
         {
             // Each segment must start at the last pole of the segment added before it.
-            OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_AddCurve(this._NativeInstance, Poles.NativeInstance);
+            global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_AddCurve(this._NativeInstance, Poles.NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe void Perform()
         {
-            OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_Perform(this._NativeInstance);
+            global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_Perform(this._NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe int Degree()
         {
             // Degree, NbPoles, NbKnots and the fill methods are meaningful only after Perform().
-            int __ret = OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_Degree(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_Degree(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbPoles()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_NbPoles(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_NbPoles(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -56,13 +56,13 @@ namespace TELVIBEX.Occt
         {
             // Poles must already hold NbPoles() entries, because the native call fills it in
             // place.
-            OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_Poles(this._NativeInstance, Poles.NativeInstance);
+            global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_Poles(this._NativeInstance, Poles.NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe int NbKnots()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_NbKnots(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_NbKnots(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -71,7 +71,7 @@ namespace TELVIBEX.Occt
         {
             // Knots and Mults must each hold NbKnots() entries, and they are filled in matching
             // order.
-            OCCT.NativeMethods.Convert_CompBezierCurves2dToBSplineCurve2d_KnotsAndMults(this._NativeInstance, Knots.NativeInstance, Mults.NativeInstance);
+            global::Module1.Convert_CompBezierCurves2dToBSplineCurve2d_KnotsAndMults(this._NativeInstance, Knots.NativeInstance, Mults.NativeInstance);
             GC.KeepAlive(this);
         }
     }

@@ -27,27 +27,27 @@ namespace TELVIBEX.Occt
         public unsafe void AddCurve(TELVIBEX.Occt.TColgp_Array1OfPnt Poles)
         {
             // Each segment must begin at the last pole of the one added before it.
-            OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_AddCurve(this._NativeInstance, Poles.NativeInstance);
+            global::Module1.Convert_CompBezierCurvesToBSplineCurve_AddCurve(this._NativeInstance, Poles.NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe void Perform()
         {
-            OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_Perform(this._NativeInstance);
+            global::Module1.Convert_CompBezierCurvesToBSplineCurve_Perform(this._NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe int Degree()
         {
             // Degree, NbPoles, NbKnots and the fill methods are valid only once Perform() has run.
-            int __ret = OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_Degree(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompBezierCurvesToBSplineCurve_Degree(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbPoles()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_NbPoles(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompBezierCurvesToBSplineCurve_NbPoles(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -55,13 +55,13 @@ namespace TELVIBEX.Occt
         public unsafe void Poles(TELVIBEX.Occt.TColgp_Array1OfPnt Poles)
         {
             // Poles must be sized to NbPoles() beforehand, because it is filled in place.
-            OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_Poles(this._NativeInstance, Poles.NativeInstance);
+            global::Module1.Convert_CompBezierCurvesToBSplineCurve_Poles(this._NativeInstance, Poles.NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe int NbKnots()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_NbKnots(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompBezierCurvesToBSplineCurve_NbKnots(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -69,7 +69,7 @@ namespace TELVIBEX.Occt
         public unsafe void KnotsAndMults(TELVIBEX.Occt.TColStd_Array1OfReal Knots, TELVIBEX.Occt.TColStd_Array1OfInteger Mults)
         {
             // Knots and Mults each need NbKnots() entries, filled index for index.
-            OCCT.NativeMethods.Convert_CompBezierCurvesToBSplineCurve_KnotsAndMults(this._NativeInstance, Knots.NativeInstance, Mults.NativeInstance);
+            global::Module1.Convert_CompBezierCurvesToBSplineCurve_KnotsAndMults(this._NativeInstance, Knots.NativeInstance, Mults.NativeInstance);
             GC.KeepAlive(this);
         }
     }

@@ -31,21 +31,21 @@ namespace TELVIBEX.Occt
 
         public unsafe int NbPoles()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompPolynomialToPoles_NbPoles(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompPolynomialToPoles_NbPoles(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int Degree()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompPolynomialToPoles_Degree(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompPolynomialToPoles_Degree(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbKnots()
         {
-            int __ret = OCCT.NativeMethods.Convert_CompPolynomialToPoles_NbKnots(this._NativeInstance);
+            int __ret = global::Module1.Convert_CompPolynomialToPoles_NbKnots(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -54,7 +54,7 @@ namespace TELVIBEX.Occt
         public unsafe bool IsDone()
         {
             // Reports whether the native conversion finished.
-            bool __ret = OCCT.NativeMethods.Convert_CompPolynomialToPoles_IsDone(this._NativeInstance);
+            bool __ret = global::Module1.Convert_CompPolynomialToPoles_IsDone(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }

@@ -31,21 +31,21 @@ namespace TELVIBEX.Occt
 
         public unsafe int Degree()
         {
-            int __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_Degree(this._NativeInstance);
+            int __ret = global::Module1.Convert_ConicToBSplineCurve_Degree(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbPoles()
         {
-            int __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_NbPoles(this._NativeInstance);
+            int __ret = global::Module1.Convert_ConicToBSplineCurve_NbPoles(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbKnots()
         {
-            int __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_NbKnots(this._NativeInstance);
+            int __ret = global::Module1.Convert_ConicToBSplineCurve_NbKnots(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -53,7 +53,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAsAttribute(UnmanagedType.U1)]
         public unsafe bool IsPeriodic()
         {
-            bool __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_IsPeriodic(this._NativeInstance);
+            bool __ret = global::Module1.Convert_ConicToBSplineCurve_IsPeriodic(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -61,7 +61,7 @@ namespace TELVIBEX.Occt
         public unsafe double Weight(int Index)
         {
             // Index runs from 1 to NbPoles().
-            double __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_Weight(this._NativeInstance, Index);
+            double __ret = global::Module1.Convert_ConicToBSplineCurve_Weight(this._NativeInstance, Index);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -69,7 +69,7 @@ namespace TELVIBEX.Occt
         public unsafe double Knot(int Index)
         {
             // Index runs from 1 to NbKnots(), and Multiplicity takes the same range.
-            double __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_Knot(this._NativeInstance, Index);
+            double __ret = global::Module1.Convert_ConicToBSplineCurve_Knot(this._NativeInstance, Index);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -78,7 +78,7 @@ namespace TELVIBEX.Occt
         {
             // The multiplicity of each knot counts how many times that knot is repeated in the
             // flat knot vector.
-            int __ret = OCCT.NativeMethods.Convert_ConicToBSplineCurve_Multiplicity(this._NativeInstance, Index);
+            int __ret = global::Module1.Convert_ConicToBSplineCurve_Multiplicity(this._NativeInstance, Index);
             GC.KeepAlive(this);
             return __ret;
         }

@@ -30,42 +30,42 @@ namespace TELVIBEX.Occt
 
         public unsafe int UDegree()
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_UDegree(this._NativeInstance);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_UDegree(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int VDegree()
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_VDegree(this._NativeInstance);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_VDegree(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbUPoles()
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_NbUPoles(this._NativeInstance);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_NbUPoles(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbVPoles()
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_NbVPoles(this._NativeInstance);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_NbVPoles(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbUKnots()
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_NbUKnots(this._NativeInstance);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_NbUKnots(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int NbVKnots()
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_NbVKnots(this._NativeInstance);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_NbVKnots(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -75,7 +75,7 @@ namespace TELVIBEX.Occt
         {
             // U and V periodicity are queried separately, so one direction can be periodic while
             // the other is not.
-            bool __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_IsUPeriodic(this._NativeInstance);
+            bool __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_IsUPeriodic(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -83,7 +83,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAsAttribute(UnmanagedType.U1)]
         public unsafe bool IsVPeriodic()
         {
-            bool __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_IsVPeriodic(this._NativeInstance);
+            bool __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_IsVPeriodic(this._NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -91,7 +91,7 @@ namespace TELVIBEX.Occt
         public unsafe double Weight(int UIndex, int VIndex)
         {
             // UIndex runs from 1 to NbUPoles() and VIndex from 1 to NbVPoles().
-            double __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_Weight(this._NativeInstance, UIndex, VIndex);
+            double __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_Weight(this._NativeInstance, UIndex, VIndex);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -99,7 +99,7 @@ namespace TELVIBEX.Occt
         public unsafe double UKnot(int UIndex)
         {
             // UIndex runs from 1 to NbUKnots(), and UMultiplicity takes the same range.
-            double __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_UKnot(this._NativeInstance, UIndex);
+            double __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_UKnot(this._NativeInstance, UIndex);
             GC.KeepAlive(this);
             return __ret;
         }
@@ -108,21 +108,21 @@ namespace TELVIBEX.Occt
         {
             // Here UIndex selects a V knot, from 1 to NbVKnots(). VMultiplicity takes the same
             // range.
-            double __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_VKnot(this._NativeInstance, UIndex);
+            double __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_VKnot(this._NativeInstance, UIndex);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int UMultiplicity(int UIndex)
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_UMultiplicity(this._NativeInstance, UIndex);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_UMultiplicity(this._NativeInstance, UIndex);
             GC.KeepAlive(this);
             return __ret;
         }
 
         public unsafe int VMultiplicity(int VIndex)
         {
-            int __ret = OCCT.NativeMethods.Convert_ElementarySurfaceToBSplineSurface_VMultiplicity(this._NativeInstance, VIndex);
+            int __ret = global::Module1.Convert_ElementarySurfaceToBSplineSurface_VMultiplicity(this._NativeInstance, VIndex);
             GC.KeepAlive(this);
             return __ret;
         }

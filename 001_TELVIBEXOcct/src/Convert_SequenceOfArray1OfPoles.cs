@@ -73,13 +73,13 @@ namespace TELVIBEX.Occt
 
         public unsafe void Reverse()
         {
-            OCCT.NativeMethods.NCollection_BaseSequence_Reverse((global::NCollection_BaseSequence*)this._NativeInstance);
+            global::Module1.NCollection_BaseSequence_Reverse((global::NCollection_BaseSequence*)this._NativeInstance);
             GC.KeepAlive(this);
         }
 
         public unsafe void Exchange(int I, int J)
         {
-            OCCT.NativeMethods.NCollection_BaseSequence_Exchange((global::NCollection_BaseSequence*)this._NativeInstance, I, J);
+            global::Module1.NCollection_BaseSequence_Exchange((global::NCollection_BaseSequence*)this._NativeInstance, I, J);
             GC.KeepAlive(this);
         }
 
@@ -89,8 +89,8 @@ namespace TELVIBEX.Occt
             // holds the items from theIndex onward.
             global::NativeSequence4* __arg2 = theSeq.NativeInstance;
             global::NativeSequence4* __arg1_ptr = this._NativeInstance;
-            OCCT.NativeMethods.NativeSequence4_Clear(__arg2, (global::opencascade.NativeSequenceNode*)((byte*)__arg1_ptr + 4));
-            OCCT.NativeMethods.NCollection_BaseSequence_Split((global::NCollection_BaseSequence*)__arg1_ptr, theIndex, (global::NCollection_BaseSequence*)__arg2);
+            global::Module1.NativeSequence4_Clear(__arg2, (global::opencascade.NativeSequenceNode*)((byte*)__arg1_ptr + 4));
+            global::Module1.NCollection_BaseSequence_Split((global::NCollection_BaseSequence*)__arg1_ptr, theIndex, (global::NCollection_BaseSequence*)__arg2);
             GC.KeepAlive(this);
         }
 

@@ -91,10 +91,10 @@ namespace TELVIBEX.Occt
                 impl = ((global::TopExp_Explorer*)(tmp_pointer));
 
                 // TopExp_Explorer native deleter
-                TELVIBEX.Occt.Module1.aleu(impl);
+                global::Module1.aleu(impl);
                 // This runs after the native deleter above. The pointer is cleared right after, so
                 // neither call can see it a second time.
-                TELVIBEX.Occt.Module1.aiop((void*)impl);
+                global::Module1.aiop((void*)impl);
 
                 // Clearing the pointer makes a second DeleteInstance or Dispose a no-op.
                 this._NativeInstance = ((global::TopExp_Explorer*)(0));

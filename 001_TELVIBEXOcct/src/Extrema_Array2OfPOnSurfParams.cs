@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class Extrema_Array2OfPOnSurfParams : NativeArray2Base
+    public sealed unsafe partial class Extrema_Array2OfPOnSurfParams : NativeArray2Base
     {
         /// <summary>
         /// Non-owning: disposing this wrapper never frees the native array.

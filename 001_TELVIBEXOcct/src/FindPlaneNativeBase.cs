@@ -25,7 +25,7 @@ public abstract unsafe partial class FindPlaneNativeBase : IDisposable
             if (__ptr != null)
             {
                 var __ptr_1 = __ptr;
-                BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_BaseDestructor(__ptr_1);
+                Module1.BRepBuilderAPI_FindPlane_BaseDestructor(__ptr_1);
                 op_Delete(__ptr_1);
                 // Nulling the pointer makes later Dispose calls and IsDisposed consistent.
                 _NativeInstance = null;

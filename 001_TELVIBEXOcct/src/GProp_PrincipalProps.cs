@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using TELVIBEX.Occt;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 
 namespace TELVIBEX.Occt
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using TELVIBEX.Occt;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 
 namespace TELVIBEX.Occt
 {

@@ -29,7 +29,7 @@ public unsafe void SetName(TCollection_AsciiString theName)
 {
 global::TCollection_AsciiString* nativeInstance = theName.NativeInstance;
 // Assigns into the name field embedded at offset 16 of the native light. theName must not be null.
-Module1.ajsx((global::TCollection_AsciiString*)((byte*)_NativeInstance + 16), nativeInstance);
+Module1.AssignAsciiString((global::TCollection_AsciiString*)((byte*)_NativeInstance + 16), nativeInstance);
 global::System.GC.KeepAlive(this);
 }
 public unsafe void SetColor(Quantity_Color theColor)

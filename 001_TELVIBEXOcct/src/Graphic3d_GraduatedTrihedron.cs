@@ -100,7 +100,7 @@ namespace TELVIBEX.Occt
             var arg0 = theFont.NativeInstance;
             // Target is the names font member at offset 4; the values font at offset 20 is a
             // separate member.
-            Module1.ajsx(
+            Module1.AssignAsciiString(
                 (global::TCollection_AsciiString*)((nint)this._NativeInstance + 4), 
                 arg0);
             GC.KeepAlive(this);
@@ -122,7 +122,7 @@ namespace TELVIBEX.Occt
         public unsafe void SetValuesFont(TCollection_AsciiString theFont)
         {
             var arg0 = theFont.NativeInstance;
-            Module1.ajsx(
+            Module1.AssignAsciiString(
                 (global::TCollection_AsciiString*)((nint)this._NativeInstance + 20), 
                 arg0);
             GC.KeepAlive(this);

@@ -208,7 +208,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public sealed class Iterator : NativeIteratorBase
         {
-          public unsafe NativeObject.Iterator *NativeInstance
+          public unsafe global::NativeObject.Iterator *NativeInstance
           {
             get
             {
@@ -216,12 +216,12 @@ namespace TELVIBEX.Occt
             }
           }
 
-          public unsafe Iterator(ref NativeObject.Iterator nativeInstance)
-            : base((NativeObject.Iterator *) Unsafe.AsPointer(ref nativeInstance), false)
+          public unsafe Iterator(ref global::NativeObject.Iterator nativeInstance)
+            : base((global::NativeObject.Iterator *) Unsafe.AsPointer(ref nativeInstance), false)
           {
           }
 
-          public unsafe Iterator(NativeObject.Iterator *nativeInstance)
+          public unsafe Iterator(global::NativeObject.Iterator *nativeInstance)
             : base(nativeInstance, true)
           {
           }

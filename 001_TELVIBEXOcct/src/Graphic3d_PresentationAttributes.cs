@@ -1,5 +1,5 @@
 using System;
-using static NativeMethods;
+using static global::Module1;
 
 namespace TELVIBEX.Occt;
 

@@ -33,14 +33,14 @@ public sealed class Graphic3d_ShaderProgram: Standard_Transient
 	public unsafe void SetId(TCollection_AsciiString theId)
 	{
 		global::TCollection_AsciiString* __arg0 = theId.NativeInstance;
-		Module1.ajsx(&((global::Graphic3d_ShaderProgram*)_NativeInstance)->myId, __arg0);
+		Module1.AssignAsciiString(&((global::Graphic3d_ShaderProgram*)_NativeInstance)->myId, __arg0);
 		GC.KeepAlive(this);
 	}
 
 	public unsafe void SetHeader(TCollection_AsciiString theHeader)
 	{
 		global::TCollection_AsciiString* __arg0 = theHeader.NativeInstance;
-		Module1.ajsx(&((global::Graphic3d_ShaderProgram*)_NativeInstance)->myHeader, __arg0);
+		Module1.AssignAsciiString(&((global::Graphic3d_ShaderProgram*)_NativeInstance)->myHeader, __arg0);
 		GC.KeepAlive(this);
 	}
 

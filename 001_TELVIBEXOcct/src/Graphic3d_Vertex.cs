@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using static NativeMethods;
+using static global::Module1;
 
 namespace TELVIBEX.Occt;
 

@@ -30,7 +30,7 @@ public sealed class Graphic3d_ZLayerSettings : NativeSettingsBase
         // Only this wrapper is kept alive below, so the caller must keep theName undisposed until
         // the call returns.
         global::TCollection_AsciiString* theName_1 = theName.NativeInstance;
-        Module1.ajsx((global::TCollection_AsciiString*)_NativeInstance, theName_1);
+        Module1.AssignAsciiString((global::TCollection_AsciiString*)_NativeInstance, theName_1);
         // Keeps this wrapper reachable until the native call has finished using its pointer.
         GC.KeepAlive(this);
       }

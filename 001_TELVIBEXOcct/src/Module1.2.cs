@@ -1,5 +1,3 @@
-using opencascade.cy;
-using opencascade.hz;
 using System.Runtime.InteropServices;
 
 internal unsafe partial class Module1

@@ -1,6 +1,4 @@
-namespace TELVIBEX.Occt
-{
-    static unsafe partial class Module1
+    internal static unsafe partial class Module1
     {
 /// <summary>
 /// Every entry point takes the native object as its first argument, thiz, and is looked up by name
@@ -171,4 +169,3 @@ public extern static void Trihedron_SetDrawArrows(global::AIS_Trihedron* thiz, [
 [System.Runtime.InteropServices.DllImport(@"TKVCAF.dll")]
 public extern static void ExtendedString_Assign(global::TCollection_ExtendedString* thiz, global::TCollection_ExtendedString* theName);
     }
-}

@@ -218,14 +218,14 @@ namespace TELVIBEX.Occt
         Vec Value(int theIndex);
     }
 
-    public interface IXYList : IEnumerable<PlanarPoint>
+    public interface IXYList : IEnumerable<XY>
     {
-        PlanarPoint Value(int theIndex);
+        XY Value(int theIndex);
     }
 
-    public interface IXYZList : IEnumerable<SpatialPoint>
+    public interface IXYZList : IEnumerable<XYZ>
     {
-        SpatialPoint Value(int theIndex);
+        XYZ Value(int theIndex);
     }
 
     public interface IGpCirc2dList : IEnumerable<gp_Circ2d>

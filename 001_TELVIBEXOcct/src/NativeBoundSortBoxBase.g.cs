@@ -13,8 +13,8 @@ namespace TELVIBEX.Occt
             var __native = _NativeInstance;
             if (__native != null)
             {
-                Native.Method.Destruct (__native);
-                Native.Method.Delete ((void*)__native);
+                global::Module1.Destruct (__native);
+                global::Module1.Delete ((void*)__native);
                 _NativeInstance = null;
             }
         }

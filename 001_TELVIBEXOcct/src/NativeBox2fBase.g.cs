@@ -13,7 +13,7 @@ namespace TELVIBEX.Occt
             var __native = _NativeInstance;
             if (__native != null)
             {
-                Native.Method.Delete ((void*)__native);
+                global::Module1.Delete ((void*)__native);
                 _NativeInstance = null;
             }
         }

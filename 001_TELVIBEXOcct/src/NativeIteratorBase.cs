@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class NativeIteratorBase : System.IDisposable
     {
-        protected unsafe NativeObject.Iterator *_NativeInstance;
+        protected unsafe global::NativeObject.Iterator *_NativeInstance;
         protected bool _DeleteOnFinalize;
 
         /// <summary>
@@ -17,20 +17,20 @@ namespace TELVIBEX.Occt
         /// </summary>
         protected virtual unsafe void DeleteInstance()
         {
-          NativeObject.Iterator *nativeInstance = this._NativeInstance;
+          global::NativeObject.Iterator *nativeInstance = this._NativeInstance;
           if (nativeInstance == null)
             return;
           Module1.delete((void *) nativeInstance, 16U);
-          this._NativeInstance = (NativeObject.Iterator *) null;
+          this._NativeInstance = (global::NativeObject.Iterator *) null;
         }
 
         /// <summary>
         /// deleteOnFinalize false means the caller keeps ownership and this wrapper never frees the
         /// iterator.
         /// </summary>
-        public unsafe NativeIteratorBase(NativeObject.Iterator* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        public unsafe NativeIteratorBase(global::NativeObject.Iterator* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
-          this._NativeInstance = (NativeObject.Iterator *) null;
+          this._NativeInstance = (global::NativeObject.Iterator *) null;
           this._DeleteOnFinalize = true;
           this._NativeInstance = instance;
           this._DeleteOnFinalize = deleteOnFinalize;
@@ -45,7 +45,7 @@ namespace TELVIBEX.Occt
             return;
           if (this._DeleteOnFinalize)
             this.DeleteInstance();
-          this._NativeInstance = (NativeObject.Iterator *) null;
+          this._NativeInstance = (global::NativeObject.Iterator *) null;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -95,7 +95,7 @@ namespace TELVIBEX.Occt
 
         public unsafe NativeIteratorBase(NativeIteratorBase.InitMode init)
         {
-          this._NativeInstance = (NativeObject.Iterator *) null;
+          this._NativeInstance = (global::NativeObject.Iterator *) null;
           this._DeleteOnFinalize = true;
         }
 

@@ -9,13 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe abstract class NativeIteratorBase6 : IDisposable
     {
-        protected NativeObject2.Iterator* _NativeInstance;
+        protected global::NativeObject2.Iterator* _NativeInstance;
 
         protected virtual void DeleteInstance()
         {
             // Copying to a local, freeing it and then clearing the field makes a repeated call do
             // nothing.
-            NativeObject2.Iterator* tempVar = _NativeInstance;
+            global::NativeObject2.Iterator* tempVar = _NativeInstance;
             if (tempVar != null)
             {
                 Module1.delete(tempVar, 8);
@@ -27,7 +27,7 @@ namespace TELVIBEX.Occt
         /// With deleteOnFinalize false the iterator belongs to someone else, and Finalize only
         /// clears the pointer.
         /// </summary>
-        public NativeIteratorBase6(NativeObject2.Iterator* instance, Boolean deleteOnFinalize = true)
+        public NativeIteratorBase6(global::NativeObject2.Iterator* instance, Boolean deleteOnFinalize = true)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;

@@ -24,7 +24,7 @@ namespace TELVIBEX.Occt
             NativeSequence5.Iterator* tthis = this._NativeInstance;
             if ((tthis != default(global::TELVIBEX.Occt.NativeSequence5.Iterator*)))
             {
-                global::TELVIBEX.Occt.Module1.delete(((void*)(tthis)), 8);
+                global::Module1.delete(((void*)(tthis)), 8);
                 this._NativeInstance = default(global::TELVIBEX.Occt.NativeSequence5.Iterator*);
             }
         }

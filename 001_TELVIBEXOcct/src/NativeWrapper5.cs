@@ -27,7 +27,7 @@ namespace TELVIBEX.Occt
                 impl = ((global::TopExp*)(tmp_value));
 
                 // This is reached only for owning wrappers, through ReleaseNativeInstance.
-                TELVIBEX.Occt.Module1.aiop((void*)impl);
+                global::Module1.aiop((void*)impl);
 
                 // The pointer is cleared so a repeated call finds null and does nothing.
                 this._NativeInstance = ((global::TopExp*)(0));

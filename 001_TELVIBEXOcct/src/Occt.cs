@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt

@@ -25,7 +25,7 @@ namespace TELVIBEX.Occt
             global::ProjLib* tthis = this._NativeInstance;
             if ((tthis != default(global::ProjLib*)))
             {
-                global::TELVIBEX.Occt.Module1.ProjLib_Delete(((void*)(tthis)));
+                global::Module1.ProjLib_Delete(((void*)(tthis)));
                 this._NativeInstance = default(global::ProjLib*);
             }
         }

@@ -26,7 +26,7 @@ namespace TELVIBEX.Occt
         public unsafe void Load(double Tolerance)
         {
             // Forwards the 3D tolerance to the native algorithm.
-            global::TELVIBEX.Occt.Module1.ProjLib_ProjectedCurve_Load(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), Tolerance);
+            global::Module1.ProjLib_ProjectedCurve_Load(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), Tolerance);
             GC.KeepAlive(this);
         }
 
@@ -36,7 +36,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void SetDegree(int theDegMin, int theDegMax)
         {
-            global::TELVIBEX.Occt.Module1.ProjLib_ProjectedCurve_SetDegree(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), theDegMin, theDegMax);
+            global::Module1.ProjLib_ProjectedCurve_SetDegree(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), theDegMin, theDegMax);
             GC.KeepAlive(this);
         }
         
@@ -45,7 +45,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void SetMaxSegments(int theMaxSegments)
         {
-            global::TELVIBEX.Occt.Module1.ProjLib_ProjectedCurve_SetMaxSegments(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), theMaxSegments);
+            global::Module1.ProjLib_ProjectedCurve_SetMaxSegments(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), theMaxSegments);
             GC.KeepAlive(this);
         }
         
@@ -54,7 +54,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe void SetMaxDist(double theMaxDist)
         {
-            global::TELVIBEX.Occt.Module1.ProjLib_ProjectedCurve_SetMaxDist(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), theMaxDist);
+            global::Module1.ProjLib_ProjectedCurve_SetMaxDist(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)), theMaxDist);
             GC.KeepAlive(this);
         }
         
@@ -64,7 +64,7 @@ namespace TELVIBEX.Occt
         public unsafe double GetTolerance()
         {
             // Value reported by the native algorithm after the approximation has run.
-            double ret = global::TELVIBEX.Occt.Module1.ProjLib_ProjectedCurve_GetTolerance(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)));
+            double ret = global::Module1.ProjLib_ProjectedCurve_GetTolerance(((global::ProjLib_ProjectedCurve*)(this._NativeInstance)));
             GC.KeepAlive(this);
             return ret;
         }

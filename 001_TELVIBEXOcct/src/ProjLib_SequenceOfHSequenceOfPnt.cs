@@ -89,7 +89,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void Reverse()
         {
-            global::TELVIBEX.Occt.Module1.NCollection_BaseSequence_PReverse(((global::NCollection_BaseSequence*)(this._NativeInstance)));
+            global::Module1.NCollection_BaseSequence_PReverse(((global::NCollection_BaseSequence*)(this._NativeInstance)));
             GC.KeepAlive(this);
         }
         
@@ -98,7 +98,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void Exchange(int I, int J)
         {
-            global::TELVIBEX.Occt.Module1.NCollection_BaseSequence_PExchange(((global::NCollection_BaseSequence*)(this._NativeInstance)), I, J);
+            global::Module1.NCollection_BaseSequence_PExchange(((global::NCollection_BaseSequence*)(this._NativeInstance)), I, J);
             GC.KeepAlive(this);
         }
         
@@ -111,8 +111,8 @@ namespace TELVIBEX.Occt
             NativeSequence5* tthis = this._NativeInstance;
             // theSeq is cleared first, so anything it held is lost. For example, splitting [a, b,
             // c, d] at index 3 leaves this sequence as [a, b] and theSeq as [c, d].
-            global::TELVIBEX.Occt.Module1.NativeSequence5_Clear(other, ((global::TELVIBEX.Occt.opencascade.NativeSequenceHeader*)((ulong)tthis + 4)));
-            global::TELVIBEX.Occt.Module1.NCollection_BaseSequence_PSplit(((global::NCollection_BaseSequence*)(tthis)), theIndex, ((global::NCollection_BaseSequence*)(other)));
+            global::Module1.NativeSequence5_Clear(other, ((global::opencascade.NativeSequenceHeader*)((ulong)tthis + 4)));
+            global::Module1.NCollection_BaseSequence_PSplit(((global::NCollection_BaseSequence*)(tthis)), theIndex, ((global::NCollection_BaseSequence*)(other)));
             GC.KeepAlive(this);
         }
         

@@ -33,7 +33,7 @@ public abstract unsafe class NativeObjectBase21 : IDisposable
         var nativeInstance = _NativeInstance;
         if( nativeInstance == null ) return;
         // Frees the memory, then clears the pointer so a repeated call stops at the null check.
-        global::TELVIBEX.Occt.Internal.Module1.operator_delete(nativeInstance);
+        global::Module1.operator_delete(nativeInstance);
         _NativeInstance = null;
     }
 
@@ -125,7 +125,7 @@ public sealed unsafe class ShapeFix_ShapeTolerance : NativeObjectBase21
 {
     /// <inheritdoc />
     public ShapeFix_ShapeTolerance()
-        : base(global::TELVIBEX.Occt.Internal.Module1.ShapeFix_ShapeToleranceNew(), true)
+        : base(global::Module1.ShapeFix_ShapeToleranceNew(), true)
     {
     }
 
@@ -146,7 +146,7 @@ public sealed unsafe class ShapeFix_ShapeTolerance : NativeObjectBase21
         var nativeShape = shape.NativeInstance;
         // Passes 0 for tmax and TopAbs_SHAPE for the type, matching the four-argument overload
         // with those values.
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_ShapeTolerance_LimitTolerance(_NativeInstance, nativeShape, tmin, 0, global::TopAbs_ShapeEnum.TopAbs_SHAPE);
+        var __ret = global::Module1.ShapeFix_ShapeTolerance_LimitTolerance(_NativeInstance, nativeShape, tmin, 0, global::TopAbs_ShapeEnum.TopAbs_SHAPE);
         // Keeps the wrapper reachable until the native call returns, so its finalizer cannot free
         // the object mid-call.
         GC.KeepAlive(this);
@@ -161,7 +161,7 @@ public sealed unsafe class ShapeFix_ShapeTolerance : NativeObjectBase21
         double tmax)
     {
         var nativeShape = shape.NativeInstance;
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_ShapeTolerance_LimitTolerance(_NativeInstance, nativeShape, tmin, tmax, global::TopAbs_ShapeEnum.TopAbs_SHAPE);
+        var __ret = global::Module1.ShapeFix_ShapeTolerance_LimitTolerance(_NativeInstance, nativeShape, tmin, tmax, global::TopAbs_ShapeEnum.TopAbs_SHAPE);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -175,7 +175,7 @@ public sealed unsafe class ShapeFix_ShapeTolerance : NativeObjectBase21
         TopAbs_ShapeEnum styp)
     {
         var nativeShape = shape.NativeInstance;
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_ShapeTolerance_LimitTolerance(_NativeInstance, nativeShape, tmin, tmax, (global::TopAbs_ShapeEnum)styp);
+        var __ret = global::Module1.ShapeFix_ShapeTolerance_LimitTolerance(_NativeInstance, nativeShape, tmin, tmax, (global::TopAbs_ShapeEnum)styp);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -186,7 +186,7 @@ public sealed unsafe class ShapeFix_ShapeTolerance : NativeObjectBase21
         double preci)
     {
         var nativeShape = shape.NativeInstance;
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_ShapeTolerance_SetTolerance(_NativeInstance, nativeShape, preci, global::TopAbs_ShapeEnum.TopAbs_SHAPE);
+        global::Module1.ShapeFix_ShapeTolerance_SetTolerance(_NativeInstance, nativeShape, preci, global::TopAbs_ShapeEnum.TopAbs_SHAPE);
         GC.KeepAlive(this);
     }
 
@@ -197,7 +197,7 @@ public sealed unsafe class ShapeFix_ShapeTolerance : NativeObjectBase21
         TopAbs_ShapeEnum styp)
     {
         var nativeShape = shape.NativeInstance;
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_ShapeTolerance_SetTolerance(_NativeInstance, nativeShape, preci, (global::TopAbs_ShapeEnum)styp);
+        global::Module1.ShapeFix_ShapeTolerance_SetTolerance(_NativeInstance, nativeShape, preci, (global::TopAbs_ShapeEnum)styp);
         GC.KeepAlive(this);
     }
 }

@@ -2,7 +2,6 @@ namespace TELVIBEX.Occt;
 
 using System;
 using System.Runtime.CompilerServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -21,14 +20,14 @@ public sealed unsafe partial class ShapeFix_SplitCommonVertex : ShapeFix_Root
     {
         // A null S throws NullReferenceException here, before any native call.
         var nativeS = S.NativeInstance;
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_SplitCommonVertex_Init((global::ShapeFix_SplitCommonVertex*)(_NativeInstance), nativeS);
+        global::Module1.ShapeFix_SplitCommonVertex_Init((global::ShapeFix_SplitCommonVertex*)(_NativeInstance), nativeS);
         GC.KeepAlive(this);
     }
 
     /// <inheritdoc />
     public void Perform()
     {
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_SplitCommonVertex_Perform((global::ShapeFix_SplitCommonVertex*)(_NativeInstance));
+        global::Module1.ShapeFix_SplitCommonVertex_Perform((global::ShapeFix_SplitCommonVertex*)(_NativeInstance));
         // Holds the wrapper until the native call returns, so its finalizer cannot free the object
         // during Perform.
         GC.KeepAlive(this);

@@ -3,7 +3,6 @@ namespace TELVIBEX.Occt;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -25,7 +24,7 @@ public abstract unsafe class NativeToolBase : IDisposable
     {
         var nativeInstance = _NativeInstance;
         if( nativeInstance == null ) return;
-        global::TELVIBEX.Occt.Internal.Module1.operator_delete(nativeInstance);
+        global::Module1.operator_delete(nativeInstance);
         _NativeInstance = null;
     }
 
@@ -113,7 +112,7 @@ public sealed unsafe class ShapeFix_SplitTool : NativeToolBase
 {
     /// <inheritdoc />
     public ShapeFix_SplitTool()
-        : base(global::TELVIBEX.Occt.Internal.Module1.ShapeFix_SplitToolNew(), true)
+        : base(global::Module1.ShapeFix_SplitToolNew(), true)
     {
     }
 
@@ -147,7 +146,7 @@ public sealed unsafe class ShapeFix_SplitTool : NativeToolBase
         var nativeNewE2 = newE2.NativeInstance;
         // This overload takes the parameter range param1 to param2; the one below takes a single
         // param.
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_SplitTool_SplitEdge(_NativeInstance, nativeEdge, param1, param2, nativeVert, nativeFace, nativeNewE1, nativeNewE2, tol3d, tol2d);
+        var __ret = global::Module1.ShapeFix_SplitTool_SplitEdge(_NativeInstance, nativeEdge, param1, param2, nativeVert, nativeFace, nativeNewE1, nativeNewE2, tol3d, tol2d);
         // KeepAlive keeps the wrapper reachable until the native call returns.
         GC.KeepAlive(this);
         return __ret;
@@ -170,7 +169,7 @@ public sealed unsafe class ShapeFix_SplitTool : NativeToolBase
         var nativeFace = face.NativeInstance;
         var nativeNewE1 = newE1.NativeInstance;
         var nativeNewE2 = newE2.NativeInstance;
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_SplitTool_SplitEdge(_NativeInstance, nativeEdge, param, nativeVert, nativeFace, nativeNewE1, nativeNewE2, tol3d, tol2d);
+        var __ret = global::Module1.ShapeFix_SplitTool_SplitEdge(_NativeInstance, nativeEdge, param, nativeVert, nativeFace, nativeNewE1, nativeNewE2, tol3d, tol2d);
         GC.KeepAlive(this);
         return __ret;
     }

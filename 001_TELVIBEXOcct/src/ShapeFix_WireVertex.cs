@@ -3,7 +3,6 @@ namespace TELVIBEX.Occt;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -26,8 +25,8 @@ public abstract unsafe class NativeWireVertexBase : IDisposable
         if( nativeInstance == null ) return;
         {
             ptr = nativeInstance;
-            global::TELVIBEX.Occt.Internal.Module1.ShapeAnalysis_WireVertex_destructor((global::ShapeAnalysis_WireVertex*)(ptr));
-            global::TELVIBEX.Occt.Internal.Module1.operator_delete(ptr);
+            global::Module1.ShapeAnalysis_WireVertex_destructor((global::ShapeAnalysis_WireVertex*)(ptr));
+            global::Module1.operator_delete(ptr);
         }
         // Cleared so a repeated call stops at the null check.
         _NativeInstance = null;
@@ -116,7 +115,7 @@ public sealed unsafe class ShapeFix_WireVertex : NativeWireVertexBase
 {
     /// <inheritdoc />
     public ShapeFix_WireVertex()
-        : base(global::TELVIBEX.Occt.Internal.Module1.ShapeFix_WireVertexNew(), true)
+        : base(global::Module1.ShapeFix_WireVertexNew(), true)
     {
     }
 
@@ -135,7 +134,7 @@ public sealed unsafe class ShapeFix_WireVertex : NativeWireVertexBase
         // Both Init overloads reach the native tool through the same pointer; a null argument
         // throws NullReferenceException before the call.
         var nativeSawv = sawv.NativeInstance;
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_WireVertex_Init(_NativeInstance, nativeSawv);
+        global::Module1.ShapeFix_WireVertex_Init(_NativeInstance, nativeSawv);
         GC.KeepAlive(this);
     }
 
@@ -145,7 +144,7 @@ public sealed unsafe class ShapeFix_WireVertex : NativeWireVertexBase
         double preci)
     {
         var nativeWire = wire.NativeInstance;
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_WireVertex_Init(_NativeInstance, nativeWire, preci);
+        global::Module1.ShapeFix_WireVertex_Init(_NativeInstance, nativeWire, preci);
         GC.KeepAlive(this);
     }
 
@@ -153,7 +152,7 @@ public sealed unsafe class ShapeFix_WireVertex : NativeWireVertexBase
     public int FixSame()
     {
         // Returns the native integer result unchanged.
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_WireVertex_FixSame(_NativeInstance);
+        var __ret = global::Module1.ShapeFix_WireVertex_FixSame(_NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -161,7 +160,7 @@ public sealed unsafe class ShapeFix_WireVertex : NativeWireVertexBase
     /// <inheritdoc />
     public int Fix()
     {
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_WireVertex_Fix(_NativeInstance);
+        var __ret = global::Module1.ShapeFix_WireVertex_Fix(_NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }

@@ -3,7 +3,6 @@ namespace TELVIBEX.Occt;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -43,7 +42,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
         var nativeShape = shape.NativeInstance;
         // Casts the root native pointer to the wireframe type; the wrapper must have been built
         // over a ShapeFix_Wireframe object.
-        global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_Load((global::ShapeFix_Wireframe*)(_NativeInstance), nativeShape);
+        global::Module1.ShapeFix_Wireframe_Load((global::ShapeFix_Wireframe*)(_NativeInstance), nativeShape);
         // Holds the wrapper until the native call returns so its finalizer cannot release the
         // object during it.
         GC.KeepAlive(this);
@@ -53,7 +52,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
     [return: MarshalAs(UnmanagedType.U1)]
     public bool FixWireGaps()
     {
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_FixWireGaps((global::ShapeFix_Wireframe*)(_NativeInstance));
+        var __ret = global::Module1.ShapeFix_Wireframe_FixWireGaps((global::ShapeFix_Wireframe*)(_NativeInstance));
         GC.KeepAlive(this);
         return __ret;
     }
@@ -62,7 +61,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
     [return: MarshalAs(UnmanagedType.U1)]
     public bool FixSmallEdges()
     {
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_FixSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance));
+        var __ret = global::Module1.ShapeFix_Wireframe_FixSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance));
         GC.KeepAlive(this);
         return __ret;
     }
@@ -81,7 +80,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
         var nativeTheMultyEdges = theMultyEdges.NativeInstance;
         // All four collections go to the native call by pointer; a null argument throws before the
         // call.
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_CheckSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges);
+        var __ret = global::Module1.ShapeFix_Wireframe_CheckSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -100,7 +99,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
         var nativeTheMultyEdges = theMultyEdges.NativeInstance;
         // Passes false for the drop mode and -1 for the limit angle, the same as the six-argument
         // overload with those values.
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_MergeSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges, false, -1);
+        var __ret = global::Module1.ShapeFix_Wireframe_MergeSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges, false, -1);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -119,7 +118,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
         var nativeTheFaceWithSmall = theFaceWithSmall.NativeInstance;
         var nativeTheMultyEdges = theMultyEdges.NativeInstance;
         // Passes -1 for the limit angle, matching the six-argument overload with -1.
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_MergeSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges, theModeDrop, -1);
+        var __ret = global::Module1.ShapeFix_Wireframe_MergeSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges, theModeDrop, -1);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -138,7 +137,7 @@ public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
         var nativeTheEdgeToFaces = theEdgeToFaces.NativeInstance;
         var nativeTheFaceWithSmall = theFaceWithSmall.NativeInstance;
         var nativeTheMultyEdges = theMultyEdges.NativeInstance;
-        var __ret = global::TELVIBEX.Occt.Internal.Module1.ShapeFix_Wireframe_MergeSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges, theModeDrop, theLimitAngle);
+        var __ret = global::Module1.ShapeFix_Wireframe_MergeSmallEdges((global::ShapeFix_Wireframe*)(_NativeInstance), nativeTheSmallEdges, nativeTheEdgeToFaces, nativeTheFaceWithSmall, nativeTheMultyEdges, theModeDrop, theLimitAngle);
         GC.KeepAlive(this);
         return __ret;
     }

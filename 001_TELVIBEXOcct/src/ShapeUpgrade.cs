@@ -3,7 +3,6 @@ namespace TELVIBEX.Occt;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -22,7 +21,7 @@ public abstract unsafe class NativeUpgradeBase : IDisposable
     {
         var nativeInstance = _NativeInstance;
         if( nativeInstance == null ) return;
-        global::TELVIBEX.Occt.Internal.Module1.operator_delete(nativeInstance);
+        global::Module1.operator_delete(nativeInstance);
         _NativeInstance = null;
     }
 
@@ -106,7 +105,7 @@ public sealed unsafe class ShapeUpgrade : NativeUpgradeBase
 {
     /// <inheritdoc />
     public ShapeUpgrade()
-        : base(global::TELVIBEX.Occt.Internal.Module1.ShapeUpgradeNew(), true)
+        : base(global::Module1.ShapeUpgradeNew(), true)
     {
     }
 

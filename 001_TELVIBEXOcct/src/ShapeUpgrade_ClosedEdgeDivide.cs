@@ -1,7 +1,6 @@
 namespace TELVIBEX.Occt;
 
 using System.Runtime.CompilerServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 

@@ -3,7 +3,6 @@ namespace TELVIBEX.Occt;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -21,7 +20,7 @@ public unsafe partial class ShapeUpgrade_EdgeDivide : ShapeUpgrade_Tool
     /// <inheritdoc />
     public void Clear()
     {
-        global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_EdgeDivide_Clear((global::ShapeUpgrade_EdgeDivide*)(_NativeInstance));
+        global::Module1.ShapeUpgrade_EdgeDivide_Clear((global::ShapeUpgrade_EdgeDivide*)(_NativeInstance));
         GC.KeepAlive(this);
     }
 
@@ -32,7 +31,7 @@ public unsafe partial class ShapeUpgrade_EdgeDivide : ShapeUpgrade_Tool
         var npCTX = F.NativeInstance;
         // Assigns the face into the shape embedded at offset 40 of the native object through the
         // native assignment, rather than writing the pointer.
-        global::TELVIBEX.Occt.Internal.Module1.TopoDS_Shape_Assign((global::TopoDS_Shape*)((nint)_NativeInstance + 40), (global::TopoDS_Shape*)(npCTX));
+        global::Module1.TopoDS_Shape_Assign((global::TopoDS_Shape*)((nint)_NativeInstance + 40), (global::TopoDS_Shape*)(npCTX));
         GC.KeepAlive(this);
     }
 
@@ -62,7 +61,7 @@ public unsafe partial class ShapeUpgrade_EdgeDivide : ShapeUpgrade_Tool
         // Null yields null; a closed-edge divider gets its own wrapper, anything else the
         // EdgeDivide wrapper.
         if (instance == null) return null;
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_ClosedEdgeDivide_get_type())) return new ShapeUpgrade_ClosedEdgeDivide((global::ShapeUpgrade_ClosedEdgeDivide*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_ClosedEdgeDivide_get_type())) return new ShapeUpgrade_ClosedEdgeDivide((global::ShapeUpgrade_ClosedEdgeDivide*)(instance));
         return new ShapeUpgrade_EdgeDivide(instance);
     }
 }

@@ -3,7 +3,6 @@ namespace TELVIBEX.Occt;
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -34,7 +33,7 @@ public unsafe class ShapeUpgrade_SplitCurve : Standard_Transient
     {
         // First and Last go to the native tool unchecked; no ordering between them is enforced
         // here.
-        global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_SplitCurve_Init((global::ShapeUpgrade_SplitCurve*)(_NativeInstance), First, Last);
+        global::Module1.ShapeUpgrade_SplitCurve_Init((global::ShapeUpgrade_SplitCurve*)(_NativeInstance), First, Last);
         // Holds the wrapper until the native call returns so its finalizer cannot release the
         // object mid-call.
         GC.KeepAlive(this);
@@ -44,7 +43,7 @@ public unsafe class ShapeUpgrade_SplitCurve : Standard_Transient
     public void Perform()
     {
         // Passes true for Segment, the same as Perform(true).
-        global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_SplitCurve_Perform((global::ShapeUpgrade_SplitCurve*)(_NativeInstance), true);
+        global::Module1.ShapeUpgrade_SplitCurve_Perform((global::ShapeUpgrade_SplitCurve*)(_NativeInstance), true);
         GC.KeepAlive(this);
     }
 
@@ -52,7 +51,7 @@ public unsafe class ShapeUpgrade_SplitCurve : Standard_Transient
     public void Perform(
         [MarshalAs(UnmanagedType.U1)] bool Segment)
     {
-        global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_SplitCurve_Perform((global::ShapeUpgrade_SplitCurve*)(_NativeInstance), Segment);
+        global::Module1.ShapeUpgrade_SplitCurve_Perform((global::ShapeUpgrade_SplitCurve*)(_NativeInstance), Segment);
         GC.KeepAlive(this);
     }
 
@@ -63,8 +62,8 @@ public unsafe class ShapeUpgrade_SplitCurve : Standard_Transient
         // CreateDowncasted for deeper subtypes; any other instance gets a plain
         // ShapeUpgrade_SplitCurve wrapper.
         if (instance == null) return null;
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_SplitCurve3d_get_type())) return ShapeUpgrade_SplitCurve3d.CreateDowncasted((global::ShapeUpgrade_SplitCurve3d*)(instance));
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_SplitCurve2d_get_type())) return ShapeUpgrade_SplitCurve2d.CreateDowncasted((global::ShapeUpgrade_SplitCurve2d*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_SplitCurve3d_get_type())) return ShapeUpgrade_SplitCurve3d.CreateDowncasted((global::ShapeUpgrade_SplitCurve3d*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_SplitCurve2d_get_type())) return ShapeUpgrade_SplitCurve2d.CreateDowncasted((global::ShapeUpgrade_SplitCurve2d*)(instance));
         return new ShapeUpgrade_SplitCurve(instance);
     }
 }

@@ -1,7 +1,6 @@
 namespace TELVIBEX.Occt;
 
 using System.Runtime.CompilerServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -23,8 +22,8 @@ public unsafe partial class ShapeUpgrade_SplitCurve2d : ShapeUpgrade_SplitCurve
         // instance matching neither gets a plain ShapeUpgrade_SplitCurve2d wrapper.
         if (instance == null) return null;
         // Only the wrapper type changes; every wrapper holds the same native pointer.
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_ConvertCurve2dToBezier_get_type())) return new ShapeUpgrade_ConvertCurve2dToBezier((global::ShapeUpgrade_ConvertCurve2dToBezier*)(instance));
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_SplitCurve2dContinuity_get_type())) return new ShapeUpgrade_SplitCurve2dContinuity((global::ShapeUpgrade_SplitCurve2dContinuity*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_ConvertCurve2dToBezier_get_type())) return new ShapeUpgrade_ConvertCurve2dToBezier((global::ShapeUpgrade_ConvertCurve2dToBezier*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_SplitCurve2dContinuity_get_type())) return new ShapeUpgrade_SplitCurve2dContinuity((global::ShapeUpgrade_SplitCurve2dContinuity*)(instance));
         return new ShapeUpgrade_SplitCurve2d(instance);
     }
 }

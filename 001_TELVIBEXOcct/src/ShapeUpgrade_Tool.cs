@@ -2,7 +2,6 @@ namespace TELVIBEX.Occt;
 
 using System;
 using System.Runtime.CompilerServices;
-using TELVIBEX.Occt.Internal;
 
 #nullable enable
 
@@ -98,11 +97,11 @@ public unsafe class ShapeUpgrade_Tool : Standard_Transient
         // EdgeDivide, FaceDivide and FixSmallCurves delegate to their own CreateDowncasted to
         // reach deeper types.
         if (instance == null) return null;
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_EdgeDivide_get_type())) return ShapeUpgrade_EdgeDivide.CreateDowncasted((global::ShapeUpgrade_EdgeDivide*)(instance));
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_WireDivide_get_type())) return new ShapeUpgrade_WireDivide((global::ShapeUpgrade_WireDivide*)(instance));
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_FaceDivide_get_type())) return ShapeUpgrade_FaceDivide.CreateDowncasted((global::ShapeUpgrade_FaceDivide*)(instance));
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_FixSmallCurves_get_type())) return ShapeUpgrade_FixSmallCurves.CreateDowncasted((global::ShapeUpgrade_FixSmallCurves*)(instance));
-        if (global::TELVIBEX.Occt.Internal.Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::TELVIBEX.Occt.Internal.Module1.ShapeUpgrade_RemoveInternalWires_get_type())) return new ShapeUpgrade_RemoveInternalWires((global::ShapeUpgrade_RemoveInternalWires*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_EdgeDivide_get_type())) return ShapeUpgrade_EdgeDivide.CreateDowncasted((global::ShapeUpgrade_EdgeDivide*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_WireDivide_get_type())) return new ShapeUpgrade_WireDivide((global::ShapeUpgrade_WireDivide*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_FaceDivide_get_type())) return ShapeUpgrade_FaceDivide.CreateDowncasted((global::ShapeUpgrade_FaceDivide*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_FixSmallCurves_get_type())) return ShapeUpgrade_FixSmallCurves.CreateDowncasted((global::ShapeUpgrade_FixSmallCurves*)(instance));
+        if (global::Module1.Standard_Transient_IsInstance((global::Standard_Transient*)(instance), global::Module1.ShapeUpgrade_RemoveInternalWires_get_type())) return new ShapeUpgrade_RemoveInternalWires((global::ShapeUpgrade_RemoveInternalWires*)(instance));
         return new ShapeUpgrade_Tool(instance);
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 
 namespace TELVIBEX.Occt
 {

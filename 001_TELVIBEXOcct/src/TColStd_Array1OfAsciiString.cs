@@ -39,7 +39,7 @@ public unsafe sealed class TColStd_Array1OfAsciiString : NativeObject13, ITColle
         {
             // Element c sits at data + 8*c. For example, c = 2 is 16 bytes in.
             var __ptr1 = (global::TCollection_AsciiString*)(*(byte**)((nint)__ptr + 12) + 8U*c);
-            Module1.ajsx(__ptr1, __ptr_theValue);
+            Module1.AssignAsciiString(__ptr1, __ptr_theValue);
         }
 
         GC.KeepAlive(this);
@@ -112,7 +112,7 @@ public unsafe sealed class TColStd_Array1OfAsciiString : NativeObject13, ITColle
             }
         }
         var __ptr = _NativeInstance;
-        Module1.ajsx(__ret, *(global::TCollection_AsciiString**)((nint)__ptr + 12));
+        Module1.AssignAsciiString(__ret, *(global::TCollection_AsciiString**)((nint)__ptr + 12));
         GC.KeepAlive(this);
         return (__ret == null) ? null! : new TCollection_AsciiString(__ret);
     }
@@ -137,7 +137,7 @@ public unsafe sealed class TColStd_Array1OfAsciiString : NativeObject13, ITColle
         // Last slot = data + (length - 1) * 8, so 3 items give offset 16. An empty array would
         // give -8, so the array must not be empty.
         var __last = *(byte**)((nint)__ptr + 12) + (*(int*)((nint)__ptr + 8) - 1) * 8;
-        Module1.ajsx(__ret, (global::TCollection_AsciiString*)__last);
+        Module1.AssignAsciiString(__ret, (global::TCollection_AsciiString*)__last);
         GC.KeepAlive(this);
         return (__ret == null) ? null! : new TCollection_AsciiString(__ret);
     }
@@ -159,7 +159,7 @@ public unsafe sealed class TColStd_Array1OfAsciiString : NativeObject13, ITColle
             }
         }
         var __item = Module1.arhp(_NativeInstance, theIndex);
-        Module1.ajsx(__ret, __item);
+        Module1.AssignAsciiString(__ret, __item);
         GC.KeepAlive(this);
         return (__ret == null) ? null! : new TCollection_AsciiString(__ret);
     }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 
 #pragma warning disable CS1591
 

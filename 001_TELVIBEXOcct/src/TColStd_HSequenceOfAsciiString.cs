@@ -141,7 +141,7 @@ namespace TELVIBEX.Occt
             nuint sequence = (_NativeInstance != null) ? ((nuint) _NativeInstance - 28u) : 0;
             global::TCollection_AsciiString* first = global::Module1.arez((global::NativeAsciiSequence*) sequence);
             // The result wraps copy, not the first element's own address.
-            global::Module1.ajsx(copy, first);
+            global::Module1.AssignAsciiString(copy, first);
             global::System.GC.KeepAlive((object) this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }
@@ -167,7 +167,7 @@ namespace TELVIBEX.Occt
             }
             nuint sequence = (_NativeInstance != null) ? ((nuint) _NativeInstance - 28u) : 0;
             global::TCollection_AsciiString* last = global::Module1.arex((global::NativeAsciiSequence*) sequence);
-            global::Module1.ajsx(copy, last);
+            global::Module1.AssignAsciiString(copy, last);
             global::System.GC.KeepAlive((object) this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }
@@ -194,7 +194,7 @@ namespace TELVIBEX.Occt
             nuint sequence = (_NativeInstance != null) ? ((nuint) _NativeInstance - 28u) : 0;
             // theIndex reaches arev unchanged.
             global::TCollection_AsciiString* value = global::Module1.arev((global::NativeAsciiSequence*) sequence, theIndex);
-            global::Module1.ajsx(copy, value);
+            global::Module1.AssignAsciiString(copy, value);
             global::System.GC.KeepAlive((object) this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }
@@ -202,7 +202,7 @@ namespace TELVIBEX.Occt
         {
             // ajsx is given the element address that arev returns for theIndex, together with
             // theItem.
-            global::Module1.ajsx(global::Module1.arev((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), theIndex), (global::TCollection_AsciiString*) theItem.NativeInstance);
+            global::Module1.AssignAsciiString(global::Module1.arev((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), theIndex), (global::TCollection_AsciiString*) theItem.NativeInstance);
             global::System.GC.KeepAlive((object) this);
         }
         public static TColStd_HSequenceOfAsciiString CreateDowncasted(global::TColStd_HSequenceOfAsciiString* instance)
@@ -274,7 +274,7 @@ namespace TELVIBEX.Occt
                 }
                 // ajsx receives copy and the address 8 bytes past the pointer stored in the
                 // iterator's first field.
-                global::Module1.ajsx(copy, (global::TCollection_AsciiString*) (*(nint*) this._NativeInstance + 8));
+                global::Module1.AssignAsciiString(copy, (global::TCollection_AsciiString*) (*(nint*) this._NativeInstance + 8));
                 global::System.GC.KeepAlive((object) this);
                 return copy == null ? null : new TCollection_AsciiString(copy);
             }

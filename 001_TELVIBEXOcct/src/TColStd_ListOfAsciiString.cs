@@ -65,7 +65,7 @@ namespace TELVIBEX.Occt
             global::TCollection_AsciiString* nativeResult = global::Module1.adxh((AsciiStringListHandle *)_NativeInstance, theItem.NativeInstance);
             // returnVal and the adxh result are both passed to ajsx. The returned wrapper is built
             // over returnVal, not over nativeResult.
-            global::Module1.ajsx((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
+            global::Module1.AssignAsciiString((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
             // Keeps the list wrapper alive until the native calls above have finished.
             System.GC.KeepAlive(this);
             TCollection_AsciiString returnValWrapper;
@@ -111,7 +111,7 @@ namespace TELVIBEX.Occt
             // Same steps as Append. Only the native call differs: adxg places the item at the
             // front.
             global::TCollection_AsciiString* nativeResult = global::Module1.adxg((AsciiStringListHandle *)_NativeInstance, theItem.NativeInstance);
-            global::Module1.ajsx((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
+            global::Module1.AssignAsciiString((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
             System.GC.KeepAlive(this);
             TCollection_AsciiString returnValWrapper;
             if ((System.IntPtr)returnVal == ((System.IntPtr)((void*)0)))
@@ -156,7 +156,7 @@ namespace TELVIBEX.Occt
             }
             // theItem and theIter must both be non-null, or reading either NativeInstance throws.
             global::TCollection_AsciiString* nativeResult = global::Module1.adxd((AsciiStringListHandle *)_NativeInstance, theItem.NativeInstance, theIter.NativeInstance);
-            global::Module1.ajsx((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
+            global::Module1.AssignAsciiString((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
             System.GC.KeepAlive(this);
             TCollection_AsciiString returnValWrapper;
             if ((System.IntPtr)returnVal == ((System.IntPtr)((void*)0)))
@@ -201,7 +201,7 @@ namespace TELVIBEX.Occt
             }
             // Same as InsertBefore apart from the native call, adxc.
             global::TCollection_AsciiString* nativeResult = global::Module1.adxc((AsciiStringListHandle *)_NativeInstance, theItem.NativeInstance, theIter.NativeInstance);
-            global::Module1.ajsx((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
+            global::Module1.AssignAsciiString((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)nativeResult);
             System.GC.KeepAlive(this);
             TCollection_AsciiString returnValWrapper;
             if ((System.IntPtr)returnVal == ((System.IntPtr)((void*)0)))
@@ -363,7 +363,7 @@ namespace TELVIBEX.Occt
                         global::Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>)(&global::Module1.ReleaseMemory), (void *)nativeString);
                     }
                 }
-                global::Module1.ajsx((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)(*(int*)_NativeInstance + (nint)4u));
+                global::Module1.AssignAsciiString((global::TCollection_AsciiString *)returnVal, (global::TCollection_AsciiString *)(*(int*)_NativeInstance + (nint)4u));
                 System.GC.KeepAlive(this);
                 TCollection_AsciiString returnValWrapper;
                 if ((System.IntPtr)returnVal == ((System.IntPtr)((void*)0)))

@@ -163,7 +163,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
         // sequence, so use SetValue to write.
         global::TCollection_AsciiString* copy = AllocateAsciiString();
         global::TCollection_AsciiString* source = Module1.arez(_NativeInstance);
-        Module1.ajsx(copy, source);
+        Module1.AssignAsciiString(copy, source);
         GC.KeepAlive(this);
         return copy == null ? null : new TCollection_AsciiString(copy);
     }
@@ -175,7 +175,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
     {
         global::TCollection_AsciiString* copy = AllocateAsciiString();
         global::TCollection_AsciiString* source = Module1.arex(_NativeInstance);
-        Module1.ajsx(copy, source);
+        Module1.AssignAsciiString(copy, source);
         GC.KeepAlive(this);
         return copy == null ? null : new TCollection_AsciiString(copy);
     }
@@ -189,7 +189,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
         global::TCollection_AsciiString* copy = AllocateAsciiString();
         // theIndex is 1-based, in the range Lower to Upper.
         global::TCollection_AsciiString* source = Module1.arev(_NativeInstance, theIndex);
-        Module1.ajsx(copy, source);
+        Module1.AssignAsciiString(copy, source);
         GC.KeepAlive(this);
         return copy == null ? null : new TCollection_AsciiString(copy);
     }
@@ -203,7 +203,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
         global::TCollection_AsciiString* local_theItem = theItem.NativeInstance;
         // Assigns theItem into the stored string in place, so the sequence keeps its own copy, not
         // theItem's instance.
-        Module1.ajsx(Module1.arev(_NativeInstance, theIndex), local_theItem);
+        Module1.AssignAsciiString(Module1.arev(_NativeInstance, theIndex), local_theItem);
         GC.KeepAlive(this);
     }
 
@@ -276,7 +276,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
         public TCollection_AsciiString ChangeValue()
         {
             global::TCollection_AsciiString* copy = AllocateAsciiString();
-            Module1.ajsx(copy, (global::TCollection_AsciiString*)(*(int*)_NativeInstance + 8));
+            Module1.AssignAsciiString(copy, (global::TCollection_AsciiString*)(*(int*)_NativeInstance + 8));
             GC.KeepAlive(this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }

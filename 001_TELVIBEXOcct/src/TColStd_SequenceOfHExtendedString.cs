@@ -73,7 +73,7 @@ namespace TELVIBEX.Occt
             var this_ = _NativeInstance;
             // The header at byte offset 4 of this sequence goes to the destination before the
             // split call runs.
-            var __src_0 = (TELVIBEX.Occt.opencascade.NativeSequenceHeader*)((byte*)this_ + 4);
+            var __src_0 = (global::opencascade.NativeSequenceHeader*)((byte*)this_ + 4);
             Module1.afhd(__dst, __src_0);
             Module1.aivn((NCollection_BaseSequence*)this_, theIndex, (NCollection_BaseSequence*)__dst);
             System.GC.KeepAlive(this);

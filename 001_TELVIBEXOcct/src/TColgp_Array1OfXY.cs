@@ -98,7 +98,7 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return result;
         }
-        public unsafe IEnumerator<PlanarPoint> GetEnumerator()
+        public unsafe IEnumerator<XY> GetEnumerator()
         {
             // The enumerator receives the bounds as they stand now.
             int i = this.Lower();

@@ -95,7 +95,7 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return result;
         }
-        public unsafe IEnumerator<SpatialPoint> GetEnumerator()
+        public unsafe IEnumerator<XYZ> GetEnumerator()
         {
             // The bounds are read once and handed to the enumerator.
             int i = this.Lower();

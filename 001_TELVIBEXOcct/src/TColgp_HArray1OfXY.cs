@@ -91,7 +91,7 @@ public sealed unsafe class TColgp_HArray1OfXY : Standard_Transient, IXYList
         return new TColgp_HArray1OfXY(instance);
     }
     
-    public IEnumerator<PlanarPoint> GetEnumerator()
+    public IEnumerator<XY> GetEnumerator()
     {
         // Lower and upper are fixed when the enumerator is built.
         return new XYEnumerator(this, Lower(), Upper());

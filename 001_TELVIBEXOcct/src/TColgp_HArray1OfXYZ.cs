@@ -93,7 +93,7 @@ public sealed unsafe class TColgp_HArray1OfXYZ : Standard_Transient, IXYZList
         return new TColgp_HArray1OfXYZ(instance);
     }
     
-    public IEnumerator<SpatialPoint> GetEnumerator()
+    public IEnumerator<XYZ> GetEnumerator()
     {
         // The enumerator gets the bounds as they are now.
         return new XYZEnumerator(this, Lower(), Upper());

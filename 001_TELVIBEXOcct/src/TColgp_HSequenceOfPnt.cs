@@ -155,7 +155,7 @@ namespace TELVIBEX.Occt {
             global::TColgp_HSequenceOfPnt* theSeqPtr = theSeq.NativeInstance;
             // Runs before the split, so it sees this sequence still whole. It passes theSeq
             // together with the header 4 bytes into this object.
-            Module1.lra(((global::TELVIBEX.Occt.NativePntSequence*)(theSeqPtr)), ((global::TELVIBEX.Occt.opencascade.NativeSequenceHeader*)(((byte*)thisPtr) + 4)));
+            Module1.lra(((global::TELVIBEX.Occt.NativePntSequence*)(theSeqPtr)), ((global::opencascade.NativeSequenceHeader*)(((byte*)thisPtr) + 4)));
             Module1.aivn(((global::NCollection_BaseSequence*)(thisPtr)), theIndex, ((global::NCollection_BaseSequence*)(theSeqPtr)));
             System.GC.KeepAlive(this);
         }

@@ -154,7 +154,7 @@ namespace TELVIBEX.Occt {
             global::TColgp_HSequenceOfVec2d* theSeqPtr = theSeq.NativeInstance;
             // Runs before the split, while this sequence is still whole. It passes theSeq and the
             // header 4 bytes into this object.
-            Module1.adha(((global::TELVIBEX.Occt.NativeVec2dSequence*)(theSeqPtr)), ((global::TELVIBEX.Occt.opencascade.NativeSequenceHeader*)(((byte*)thisPtr) + 4)));
+            Module1.adha(((global::TELVIBEX.Occt.NativeVec2dSequence*)(theSeqPtr)), ((global::opencascade.NativeSequenceHeader*)(((byte*)thisPtr) + 4)));
             Module1.aivn(((global::NCollection_BaseSequence*)(thisPtr)), theIndex, ((global::NCollection_BaseSequence*)(theSeqPtr)));
             System.GC.KeepAlive(this);
         }

@@ -112,7 +112,7 @@ public unsafe sealed class TColgp_HSequenceOfXY : Standard_Transient, IXYList
     /// The bounds are captured as ints when the enumerator is made. Later changes to the length do
     /// not move them.
     /// </summary>
-    public IEnumerator<PlanarPoint> GetEnumerator() => new XYEnumerator(this, Lower(), Upper());
+    public IEnumerator<XY> GetEnumerator() => new XYEnumerator(this, Lower(), Upper());
 
     public IEnumerator GetEnumerator2() => new XYEnumerator(this, Lower(), Upper());
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator2();

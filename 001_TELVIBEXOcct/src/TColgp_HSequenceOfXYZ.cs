@@ -110,7 +110,7 @@ public unsafe sealed class TColgp_HSequenceOfXYZ : Standard_Transient, IXYZList
     /// Lower() and Upper() are read once, so the enumerator keeps the range that held when it was
     /// created.
     /// </summary>
-    public IEnumerator<SpatialPoint> GetEnumerator() => new XYZEnumerator(this, Lower(), Upper());
+    public IEnumerator<XYZ> GetEnumerator() => new XYZEnumerator(this, Lower(), Upper());
 
     public IEnumerator GetEnumerator2() => new XYZEnumerator(this, Lower(), Upper());
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator2();

@@ -68,7 +68,7 @@ namespace TELVIBEX.Occt {
             Module1.aivn((NCollection_BaseSequence*)thisNative, theIndex, (NCollection_BaseSequence*)otherNative);
             GC.KeepAlive(this);
         }
-        public global::System.Collections.Generic.IEnumerator<PlanarPoint> GetEnumerator() {
+        public global::System.Collections.Generic.IEnumerator<XY> GetEnumerator() {
             // The count is read once, so the enumerator's range is 1 to the count at this moment.
             int len = *(int*)((byte*)_NativeInstance + 24);
             GC.KeepAlive(this);

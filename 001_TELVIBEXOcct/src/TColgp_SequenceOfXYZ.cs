@@ -119,7 +119,7 @@ namespace TELVIBEX.Occt
             Module1.aivn((global::NCollection_BaseSequence*)__local_this__NativeInstance, theIndex, (global::NCollection_BaseSequence*)__local__theSeq__NativeInstance);
             System.GC.KeepAlive(this);
         }
-        public unsafe System.Collections.Generic.IEnumerator<global::SpatialPoint> GetEnumerator()
+        public unsafe System.Collections.Generic.IEnumerator<XYZ> GetEnumerator()
         {
             // The count is read once here, and the enumerator gets the fixed range 1..count. An
             // empty sequence gives 1..0.

@@ -881,13 +881,13 @@ namespace TELVIBEX.Occt
 
 		public unsafe void PutBools([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue1, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue2, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue3, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue4, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue5, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue6, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue7)
 		{
-			TELVIBEX.Occt.Module1.BinTools_OStream_PutBools(_NativeInstance, theValue1, theValue2, theValue3, theValue4, theValue5, theValue6, theValue7);
+			global::Module1.BinTools_OStream_PutBools(_NativeInstance, theValue1, theValue2, theValue3, theValue4, theValue5, theValue6, theValue7);
 			System.GC.KeepAlive(this);
 		}
 
 		public unsafe void PutBools([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue1, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue2, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool theValue3)
 		{
-			TELVIBEX.Occt.Module1.BinTools_OStream_PutBools(_NativeInstance, theValue1, theValue2, theValue3);
+			global::Module1.BinTools_OStream_PutBools(_NativeInstance, theValue1, theValue2, theValue3);
 			System.GC.KeepAlive(this);
 		}
 
@@ -1011,7 +1011,7 @@ namespace TELVIBEX.Occt
 
 		public unsafe void Clear()
 		{
-			TELVIBEX.Occt.Module1.BinTools_Curve2dSet_Clear(_NativeInstance);
+			global::Module1.BinTools_Curve2dSet_Clear(_NativeInstance);
 			System.GC.KeepAlive(this);
 		}
 

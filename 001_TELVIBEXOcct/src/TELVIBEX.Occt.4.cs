@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class OcctObjectBase : IDisposable
     {
-        protected NativeHandle.Iterator* _NativeInstance;
+        protected global::NativeHandle.Iterator* _NativeInstance;
         protected bool _DeleteOnFinalize;
         protected virtual void DeleteInstance()
         {
@@ -22,7 +22,7 @@ namespace TELVIBEX.Occt
                 _NativeInstance = null;
             }
         }
-        public OcctObjectBase(NativeHandle.Iterator* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        public OcctObjectBase(global::NativeHandle.Iterator* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -278,10 +278,10 @@ namespace TELVIBEX.Occt
             /// because deleteOnFinalize is false. The referenced storage must stay in place and
             /// alive for as long as this wrapper is used.
             /// </summary>
-            public Iterator(ref NativeHandle.Iterator nativeInstance) : base((NativeHandle.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
+            public Iterator(ref global::NativeHandle.Iterator nativeInstance) : base((global::NativeHandle.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
-            public NativeHandle.Iterator* NativeInstance
+            public global::NativeHandle.Iterator* NativeInstance
             {
                 get
                 {
@@ -292,7 +292,7 @@ namespace TELVIBEX.Occt
             /// Takes ownership of the pointer, because deleteOnFinalize is true. Dispose or the
             /// finalizer frees the native object, so no other owner may free it as well.
             /// </summary>
-            public Iterator(NativeHandle.Iterator* nativeInstance) : base(nativeInstance, true)
+            public Iterator(global::NativeHandle.Iterator* nativeInstance) : base(nativeInstance, true)
             {
             }
             /// <summary>

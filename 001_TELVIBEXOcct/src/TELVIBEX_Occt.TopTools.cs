@@ -1,4 +1,4 @@
-using static TELVIBEX.Occt.Module1;
+using static global::Module1;
 namespace TELVIBEX.Occt
 {
 	public sealed class TopTools : NativeToolsBase2

@@ -52,7 +52,7 @@ namespace TELVIBEX.Occt
         {
             // Both cumOri and cumLoc are passed as true, so this call matches the four-argument
             // overload called with true, true.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_MapOfShape*)M.NativeInstance, true/*default value*/, true/*default value*/);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_MapOfShape*)M.NativeInstance, true/*default value*/, true/*default value*/);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace TELVIBEX.Occt
         {
             // cumLoc is fixed to true, so with cumOri false locations are still composed but
             // orientations are not.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_MapOfShape*)M.NativeInstance, cumOri, true/*default value*/);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_MapOfShape*)M.NativeInstance, cumOri, true/*default value*/);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace TELVIBEX.Occt
         {
             // NativeInstance is read from each argument here, so a null S or M throws before any
             // native work starts.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_MapOfShape*)M.NativeInstance, cumOri, cumLoc);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_MapOfShape*)M.NativeInstance, cumOri, cumLoc);
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace TELVIBEX.Occt
         {
             // An indexed map numbers entries from 1 in the order they are first added, so a shape
             // already in M keeps its index.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_IndexedMapOfShape*)M.NativeInstance, true/*default value*/, true/*default value*/);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_IndexedMapOfShape*)M.NativeInstance, true/*default value*/, true/*default value*/);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace TELVIBEX.Occt
         public static unsafe void MapShapes(TELVIBEX.Occt.TopoDS_Shape S, TELVIBEX.Occt.TopTools_IndexedMapOfShape M, [MarshalAs(UnmanagedType.U1)] bool cumOri)
         {
             // cumLoc is fixed to true, as in the plain map overload.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_IndexedMapOfShape*)M.NativeInstance, cumOri, true/*default value*/);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_IndexedMapOfShape*)M.NativeInstance, cumOri, true/*default value*/);
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace TELVIBEX.Occt
         {
             // The flags behave as in the plain map overload, but the results go into an indexed
             // map.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_IndexedMapOfShape*)M.NativeInstance, cumOri, cumLoc);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopTools_IndexedMapOfShape*)M.NativeInstance, cumOri, cumLoc);
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace TELVIBEX.Occt
         {
             // The cast assumes the managed TopAbs_ShapeEnum values match the native ones one for
             // one. This overload takes no orientation or location flags.
-            TELVIBEX.Occt.Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)T, (global::TopTools_IndexedMapOfShape*)M.NativeInstance);
+            global::Module1.arkl((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)T, (global::TopTools_IndexedMapOfShape*)M.NativeInstance);
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace TELVIBEX.Occt
         {
             // TS selects the key type and TA the type collected in each key's list. Both casts
             // rely on the same one-for-one enum values.
-            TELVIBEX.Occt.Module1.arkk((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)TS, (global::TopAbs_ShapeEnum)TA, (global::TopTools_IndexedDataMapOfShapeListOfShape*)M.NativeInstance);
+            global::Module1.arkk((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)TS, (global::TopAbs_ShapeEnum)TA, (global::TopTools_IndexedDataMapOfShapeListOfShape*)M.NativeInstance);
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace TELVIBEX.Occt
         {
             // useOrientation defaults to false, so ancestors that differ only in orientation are
             // stored once.
-            TELVIBEX.Occt.Module1.arkj((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)TS, (global::TopAbs_ShapeEnum)TA, (global::TopTools_IndexedDataMapOfShapeListOfShape*)M.NativeInstance, false/*default value*/);
+            global::Module1.arkj((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)TS, (global::TopAbs_ShapeEnum)TA, (global::TopTools_IndexedDataMapOfShapeListOfShape*)M.NativeInstance, false/*default value*/);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace TELVIBEX.Occt
         {
             // With useOrientation true, the same ancestor reached with two orientations gives two
             // list entries.
-            TELVIBEX.Occt.Module1.arkj((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)TS, (global::TopAbs_ShapeEnum)TA, (global::TopTools_IndexedDataMapOfShapeListOfShape*)M.NativeInstance, useOrientation);
+            global::Module1.arkj((global::TopoDS_Shape*)S.NativeInstance, (global::TopAbs_ShapeEnum)TS, (global::TopAbs_ShapeEnum)TA, (global::TopTools_IndexedDataMapOfShapeListOfShape*)M.NativeInstance, useOrientation);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace TELVIBEX.Occt
         {
             // Vfirst and Vlast are outputs written through their native pointers, so both must be
             // existing vertex wrappers. A null argument throws here, before the native call.
-            TELVIBEX.Occt.Module1.arkg((global::TopoDS_Wire*)W.NativeInstance, (global::TopoDS_Vertex*)Vfirst.NativeInstance, (global::TopoDS_Vertex*)Vlast.NativeInstance);
+            global::Module1.arkg((global::TopoDS_Wire*)W.NativeInstance, (global::TopoDS_Vertex*)Vfirst.NativeInstance, (global::TopoDS_Vertex*)Vlast.NativeInstance);
         }
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace TELVIBEX.Occt
         {
             // CumOri defaults to false, so the returned vertices are not composed with the
             // orientation of E.
-            TELVIBEX.Occt.Module1.arkg((global::TopoDS_Edge*)E.NativeInstance, (global::TopoDS_Vertex*)Vfirst.NativeInstance, (global::TopoDS_Vertex*)Vlast.NativeInstance, false/*default value*/);
+            global::Module1.arkg((global::TopoDS_Edge*)E.NativeInstance, (global::TopoDS_Vertex*)Vfirst.NativeInstance, (global::TopoDS_Vertex*)Vlast.NativeInstance, false/*default value*/);
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace TELVIBEX.Occt
         {
             // The outputs are written in place as in the wire overload, so Vfirst and Vlast must
             // already exist.
-            TELVIBEX.Occt.Module1.arkg((global::TopoDS_Edge*)E.NativeInstance, (global::TopoDS_Vertex*)Vfirst.NativeInstance, (global::TopoDS_Vertex*)Vlast.NativeInstance, CumOri);
+            global::Module1.arkg((global::TopoDS_Edge*)E.NativeInstance, (global::TopoDS_Vertex*)Vfirst.NativeInstance, (global::TopoDS_Vertex*)Vlast.NativeInstance, CumOri);
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace TELVIBEX.Occt
         {
             // V is written through its native pointer, so it must be an existing wrapper. Read it
             // only when the result is true.
-            return TELVIBEX.Occt.Module1.arkf((global::TopoDS_Edge*)E1.NativeInstance, (global::TopoDS_Edge*)E2.NativeInstance, (global::TopoDS_Vertex*)V.NativeInstance);
+            return global::Module1.arkf((global::TopoDS_Edge*)E1.NativeInstance, (global::TopoDS_Edge*)E2.NativeInstance, (global::TopoDS_Vertex*)V.NativeInstance);
         }
     }
 }

@@ -25,7 +25,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeAddress : Nativ
     {
         // Both maps swap their contents natively. KeepAlive keeps this wrapper, and with it its
         // native map, reachable until the call returns.
-        __Internal.exchange((NCollection_BaseMap*) _NativeInstance, (NCollection_BaseMap*) theOther.NativeInstance);
+        Module1.exchange((NCollection_BaseMap*) _NativeInstance, (NCollection_BaseMap*) theOther.NativeInstance);
         GC.KeepAlive(this);
     }
     
@@ -60,40 +60,40 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeAddress : Nativ
         TopTools_IndexedDataMapOfShapeAddress.__Internal* other = theOther.NativeInstance;
         // This map is overwritten from theOther first. The new map is then filled from that
         // result, so both end up holding theOther's entries.
-        TopTools_IndexedDataMapOfShapeAddress.__Internal* __ptr2_2 = __Internal.assign(nativeInstance1, other);
+        TopTools_IndexedDataMapOfShapeAddress.__Internal* __ptr2_2 = Module1.assign(nativeInstance1, other);
 
-        __Internal.assign(__ptr2_1, __ptr2_2);
+        Module1.assign(__ptr2_1, __ptr2_2);
         GC.KeepAlive(this);
         return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeAddress(__ptr2_1);
     }
     
     public void ReSize(int N)
     {
-        __Internal.ReSize(_NativeInstance, N);
+        Module1.ReSize(_NativeInstance, N);
         GC.KeepAlive(this);
     }
     
     public void Swap(int theIndex1, int theIndex2)
     {
-        __Internal.Swap(_NativeInstance, theIndex1, theIndex2);
+        Module1.Swap(_NativeInstance, theIndex1, theIndex2);
         GC.KeepAlive(this);
     }
     
     public void RemoveLast()
     {
-        __Internal.RemoveLast(_NativeInstance);
+        Module1.RemoveLast(_NativeInstance);
         GC.KeepAlive(this);
     }
     
     public void RemoveFromIndex(int theIndex)
     {
-        __Internal.RemoveFromIndex(_NativeInstance, theIndex);
+        Module1.RemoveFromIndex(_NativeInstance, theIndex);
         GC.KeepAlive(this);
     }
     
     public void RemoveKey(TopoDS_Shape theKey1)
     {
-        __Internal.RemoveKey(_NativeInstance, theKey1.NativeInstance);
+        Module1.RemoveKey(_NativeInstance, theKey1.NativeInstance);
         GC.KeepAlive(this);
     }
     

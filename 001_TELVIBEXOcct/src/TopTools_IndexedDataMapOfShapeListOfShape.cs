@@ -24,7 +24,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeListOfShape : N
     {
         // The swap happens in native code. KeepAlive stops this wrapper from being finalized
         // before the call completes.
-        __Internal.exchange((NCollection_BaseMap*) _NativeInstance, (NCollection_BaseMap*) theOther.NativeInstance);
+        Module1.exchange((NCollection_BaseMap*) _NativeInstance, (NCollection_BaseMap*) theOther.NativeInstance);
         GC.KeepAlive(this);
     }
     
@@ -60,16 +60,16 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeListOfShape : N
         TopTools_IndexedDataMapOfShapeListOfShape.__Internal* other = theOther.NativeInstance;
         // theOther is assigned into this map first, and the new map copies the result, so this map
         // is changed as well.
-        TopTools_IndexedDataMapOfShapeListOfShape.__Internal* __ptr2_2 = __Internal.assign(nativeInstance1, other);
+        TopTools_IndexedDataMapOfShapeListOfShape.__Internal* __ptr2_2 = Module1.assign(nativeInstance1, other);
 
-        __Internal.assign(__ptr2_1, __ptr2_2);
+        Module1.assign(__ptr2_1, __ptr2_2);
         GC.KeepAlive(this);
         return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeListOfShape(__ptr2_1);
     }
     
     public void ReSize(int N)
     {
-        __Internal.ReSize(_NativeInstance, N);
+        Module1.ReSize(_NativeInstance, N);
         GC.KeepAlive(this);
     }
     
@@ -77,7 +77,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeListOfShape : N
     {
         // Returns the key's 1-based index. A key already present keeps its index and its existing
         // list.
-        int __ret = __Internal.Add(_NativeInstance, theKey1.NativeInstance, theItem.NativeInstance);
+        int __ret = Module1.Add(_NativeInstance, theKey1.NativeInstance, theItem.NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -85,31 +85,31 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeListOfShape : N
     public void Substitute(int theIndex, TopoDS_Shape theKey1, TopoDS_ListOfShape theItem)
     {
         // theIndex is 1-based and must lie within 1..Size().
-        __Internal.Substitute(_NativeInstance, theIndex, theKey1.NativeInstance, theItem.NativeInstance);
+        Module1.Substitute(_NativeInstance, theIndex, theKey1.NativeInstance, theItem.NativeInstance);
         GC.KeepAlive(this);
     }
     
     public void Swap(int theIndex1, int theIndex2)
     {
-        __Internal.Swap(_NativeInstance, theIndex1, theIndex2);
+        Module1.Swap(_NativeInstance, theIndex1, theIndex2);
         GC.KeepAlive(this);
     }
     
     public void RemoveLast()
     {
-        __Internal.RemoveLast(_NativeInstance);
+        Module1.RemoveLast(_NativeInstance);
         GC.KeepAlive(this);
     }
     
     public void RemoveFromIndex(int theIndex)
     {
-        __Internal.RemoveFromIndex(_NativeInstance, theIndex);
+        Module1.RemoveFromIndex(_NativeInstance, theIndex);
         GC.KeepAlive(this);
     }
     
     public void RemoveKey(TopoDS_Shape theKey1)
     {
-        __Internal.RemoveKey(_NativeInstance, theKey1.NativeInstance);
+        Module1.RemoveKey(_NativeInstance, theKey1.NativeInstance);
         GC.KeepAlive(this);
     }
     

@@ -24,7 +24,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
     {
         // Swaps contents natively. KeepAlive holds this wrapper until the native call has
         // finished.
-        __Internal.exchange((NCollection_BaseMap*) _NativeInstance, (NCollection_BaseMap*) theOther.NativeInstance);
+        Module1.exchange((NCollection_BaseMap*) _NativeInstance, (NCollection_BaseMap*) theOther.NativeInstance);
         GC.KeepAlive(this);
     }
     
@@ -58,48 +58,48 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
         TopTools_IndexedDataMapOfShapeReal.__Internal* nativeInstance1 = NativeInstance;
         TopTools_IndexedDataMapOfShapeReal.__Internal* other = theOther.NativeInstance;
         // This map is overwritten from theOther before the new map copies it.
-        TopTools_IndexedDataMapOfShapeReal.__Internal* __ptr2_2 = __Internal.assign(nativeInstance1, other);
+        TopTools_IndexedDataMapOfShapeReal.__Internal* __ptr2_2 = Module1.assign(nativeInstance1, other);
 
-        __Internal.assign(__ptr2_1, __ptr2_2);
+        Module1.assign(__ptr2_1, __ptr2_2);
         GC.KeepAlive(this);
         return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeReal(__ptr2_1);
     }
     
     public void ReSize(int N)
     {
-        __Internal.ReSize(_NativeInstance, N);
+        Module1.ReSize(_NativeInstance, N);
         GC.KeepAlive(this);
     }
     
     public void Swap(int theIndex1, int theIndex2)
     {
         // Indexes are 1-based, and both must lie within 1..Size().
-        __Internal.Swap(_NativeInstance, theIndex1, theIndex2);
+        Module1.Swap(_NativeInstance, theIndex1, theIndex2);
         GC.KeepAlive(this);
     }
     
     public void RemoveLast()
     {
-        __Internal.RemoveLast(_NativeInstance);
+        Module1.RemoveLast(_NativeInstance);
         GC.KeepAlive(this);
     }
     
     public void RemoveFromIndex(int theIndex)
     {
-        __Internal.RemoveFromIndex(_NativeInstance, theIndex);
+        Module1.RemoveFromIndex(_NativeInstance, theIndex);
         GC.KeepAlive(this);
     }
     
     public void RemoveKey(TopoDS_Shape theKey1)
     {
-        __Internal.RemoveKey(_NativeInstance, theKey1.NativeInstance);
+        Module1.RemoveKey(_NativeInstance, theKey1.NativeInstance);
         GC.KeepAlive(this);
     }
     
     public double FindFromIndex(int theIndex)
     {
         // The double is copied out, so later changes to the map do not affect the returned value.
-        double __ret = *__Internal.FindFromIndex(_NativeInstance, theIndex);
+        double __ret = *Module1.FindFromIndex(_NativeInstance, theIndex);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -108,14 +108,14 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
     {
         // Returns a copy of the stored double. Changing the result does not write back into the
         // map.
-        double __ret = *__Internal.ChangeFromIndex(_NativeInstance, theIndex);
+        double __ret = *Module1.ChangeFromIndex(_NativeInstance, theIndex);
         GC.KeepAlive(this);
         return __ret;
     }
     
     public double FindFromKey(TopoDS_Shape theKey1)
     {
-        double __ret = *__Internal.FindFromKey(_NativeInstance, theKey1.NativeInstance);
+        double __ret = *Module1.FindFromKey(_NativeInstance, theKey1.NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -123,7 +123,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
     public double ChangeFromKey(TopoDS_Shape theKey1)
     {
         // Like ChangeFromIndex, this yields a copy. Changes to it are not stored.
-        double __ret = *__Internal.ChangeFromKey(_NativeInstance, theKey1.NativeInstance);
+        double __ret = *Module1.ChangeFromKey(_NativeInstance, theKey1.NativeInstance);
         GC.KeepAlive(this);
         return __ret;
     }
@@ -153,14 +153,14 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
             get
             {
                 // Reading gives a copy. Only the setter writes back into the map.
-                double __ret = *__Internal.ChangeValue(_NativeInstance);
+                double __ret = *Module1.ChangeValue(_NativeInstance);
                 GC.KeepAlive(this);
                 return __ret;
             }
 
             set
             {
-                *__Internal.ChangeValue(_NativeInstance) = value;
+                *Module1.ChangeValue(_NativeInstance) = value;
                 GC.KeepAlive(this);
             }
         }
@@ -174,7 +174,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
         
         public double Value()
         {
-            double __ret = *__Internal.Value(_NativeInstance);
+            double __ret = *Module1.Value(_NativeInstance);
             GC.KeepAlive(this);
             return __ret;
         }

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// Walks an IXYList by index from lower to upper inclusive, asking the list for each value. The
     /// list is shared, not owned.
     /// </summary>
-    public class XYEnumerator : System.Collections.Generic.IEnumerator<PlanarPoint>
+    public class XYEnumerator : System.Collections.Generic.IEnumerator<XY>
     {
         private TELVIBEX.Occt.IXYList _Enumerable;
 
@@ -52,7 +52,7 @@ namespace TELVIBEX.Occt
             throw new System.NotSupportedException();
         }
 
-        public virtual PlanarPoint Current
+        public virtual XY Current
         {
             get
             {

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Index-based enumerator over an IXYZList, covering lower through upper inclusive.
     /// </summary>
-    public class XYZEnumerator : System.Collections.Generic.IEnumerator<SpatialPoint>
+    public class XYZEnumerator : System.Collections.Generic.IEnumerator<XYZ>
     {
         private TELVIBEX.Occt.IXYZList _Enumerable;
 
@@ -50,7 +50,7 @@ namespace TELVIBEX.Occt
             throw new System.NotSupportedException();
         }
 
-        public virtual SpatialPoint Current
+        public virtual XYZ Current
         {
             get
             {

@@ -155,11 +155,6 @@ internal partial class Module1
         return _Arg;
     }
 
-    internal static double abs(double _Xx)
-    {
-        return Math.Abs(_Xx);
-    }
-
     internal unsafe static dl* GridDynamicType(AISX_Grid* grid)
     {
         return dax();

@@ -1,5 +1,4 @@
 using System.Text;
-using SOLROVIA.PlanarMarking.Drawing;
 
 namespace SOLROVIA.PlanarMarking.Sdk;
 
@@ -67,6 +66,42 @@ public sealed class PlanarDocumentOperations
                 // Consistency failures, encoding errors and checked overflows are all reported as
                 // InvalidState.
                 return Failure(_state.Error(PlanarWorkspaceErrorCode.InvalidState));
+            }
+        }
+    }
+
+    public DocumentResult ImportDocument(ImportDocumentRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        lock (_state.SyncRoot)
+        {
+            if (!_state.TryReady(out var error))
+                return Failure(error);
+            var document = request.Document;
+            // Formats 1 to 3 are read, and the header must carry the version the document names.
+            if (document.FormatVersion is < LegacyFormatVersion or > CurrentFormatVersion)
+                return Failure(_state.Error(PlanarWorkspaceErrorCode.UnsupportedFormat));
+            try
+            {
+                // The snapshot is read and validated in full before the workspace is replaced, so a
+                // damaged document leaves the content and the revision as they were.
+                var snapshot = ReadSnapshot(document.Content, document.FormatVersion);
+                _state.ReplaceContentFromValidatedSnapshot(snapshot.Roots, snapshot.DefaultFill,
+                    snapshot.DefaultTextStyle, snapshot.DefaultTextLayout, snapshot.Pens);
+                _state.AdvanceRevision();
+                return new DocumentResult(true, PlanarWorkspaceError.None,
+                    _state.Revision, document, _state.Order.Count);
+            }
+            catch (UnsupportedDocumentException)
+            {
+                return Failure(_state.Error(PlanarWorkspaceErrorCode.UnsupportedFormat));
+            }
+            catch (Exception exception) when (exception is ArgumentException or
+                InvalidOperationException or OverflowException or EndOfStreamException)
+            {
+                // Bad signatures, truncated or trailing data, invalid fields and broken quotas are
+                // all reported as InvalidDocument.
+                return Failure(_state.Error(PlanarWorkspaceErrorCode.InvalidDocument));
             }
         }
     }
@@ -257,7 +292,7 @@ public sealed class PlanarDocumentOperations
         // Text kinds need a height from 1e-06 to 1e+06, and other kinds need exactly 0. For
         // example, 0.5 passes on a text entity but throws on any other kind.
         if (kind is EntityKind.Text or EntityKind.ArcText)
-            _ = NumericRules.RequireRange(textHeight, 1e-06,
+            NumericRules.RequireRange(textHeight, 1e-06,
                 1e+06, nameof(textHeight));
         else if (textHeight != 0)
             throw new InvalidOperationException("The entity text height is invalid.");

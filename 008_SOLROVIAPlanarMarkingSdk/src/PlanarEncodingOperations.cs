@@ -1,5 +1,4 @@
 using ZintNet;
-using SOLROVIA.PlanarMarking.Sdk.Contracts;
 
 namespace SOLROVIA.PlanarMarking.Sdk;
 

@@ -868,7 +868,7 @@ public sealed class PlanarWorkspace : IDisposable
         var layout = source.ArcText?.Layout ?? throw Corrupt(source, "Arc-text layout is missing.");
         var characters = source.Text.Value.EnumerateRunes().ToArray();
         var fontFamily = ResolveFontFamily(style, options);
-        var direction = layout.Direction == TextFlowDirection.LeftToRight ? 1d : -1d;
+        var direction = layout.Direction == ArcTextDirection.CounterClockwise ? 1d : -1d;
         var sweep = layout.SweepAngleDegrees * direction;
         // A non-empty basis snapshot maps the live layout axes back to reference coordinates;
         // no snapshot means the current geometry is the reference.

@@ -67,9 +67,9 @@ public sealed class PreviewBuffer
     {
         SafeDataRules.RequireDimensions(width, height, 4096, 4096, 16777216);
         if (!Enum.IsDefined(pixelFormat)) throw new ArgumentOutOfRangeException(nameof(pixelFormat));
-        // Argb32 uses 4 bytes per pixel, and every other defined format is treated as 1. For
-        // example, 100×50 in Argb32 needs exactly 20000 bytes with a stride of 400.
-        var bytesPerPixel = pixelFormat == PreviewPixelFormat.Argb32 ? 4 : 1;
+        // Rgba32 uses 4 bytes per pixel, and every other defined format is treated as 1. For
+        // example, 100×50 in Rgba32 needs exactly 20000 bytes with a stride of 400.
+        var bytesPerPixel = pixelFormat == PreviewPixelFormat.Rgba32 ? 4 : 1;
         // Checked arithmetic throws OverflowException instead of wrapping to a small size.
         var expected = checked(width * height * bytesPerPixel);
         // The pixel array must have exactly the expected length.

@@ -232,7 +232,7 @@ internal sealed class EntityState
     /// Without newIdentifiers the ids are reused, so the copy cannot share a tree with its source
     /// and still pass the duplicate-id check.
     /// </summary>
-    internal EntityState Clone(bool newIdentifiers, EntityName? rootName = null)
+    internal EntityState Clone(bool newIdentifiers = false, EntityName? rootName = null)
     {
         var clone = CloneNode(this, newIdentifiers, rootName ?? Name);
         var visited = new HashSet<EntityState>(ReferenceEqualityComparer.Instance);

@@ -26,8 +26,8 @@ namespace TELVIBEX {
 		        if (current != null)
 		        {
 		            instance = current;
-		            global::Occt.Methods.BRepClass3d_Intersector3d_Destructor(instance);
-		            global::Occt.Methods.OcctFree((void*) instance);
+		            global::Module1.BRepClass3d_Intersector3d_Destructor(instance);
+		            global::Module1.OcctFree((void*) instance);
 		            this._NativeInstance = (global::BRepClass3d_Intersector3d*) 0;
 		        }
 		    }
@@ -193,7 +193,7 @@ namespace TELVIBEX {
 		    {
 		        // Only this wrapper is kept alive by the call, so the caller must keep L and F
 		        // reachable until it returns.
-		        global::Occt.Methods.BRepClass3d_Intersector3d_Perform(this._NativeInstance, L.NativeInstance, Prm, Tol, F.NativeInstance);
+		        global::Module1.BRepClass3d_Intersector3d_Perform(this._NativeInstance, L.NativeInstance, Prm, Tol, F.NativeInstance);
 		        System.GC.KeepAlive((object) this);
 		    }
 

@@ -180,7 +180,7 @@ namespace TELVIBEX {
 		    {
 		        // Contents move between the two native maps while each wrapper keeps its own
 		        // pointer. theOther's pointer is passed as is, so it must not be disposed.
-		        global::Occt.Methods.NCollection_BaseMap_Exchange((global::NCollection_BaseMap*) this._NativeInstance, (global::NCollection_BaseMap*) theOther._NativeInstance);
+		        global::Module1.NCollection_BaseMap_Exchange((global::NCollection_BaseMap*) this._NativeInstance, (global::NCollection_BaseMap*) theOther._NativeInstance);
 		        System.GC.KeepAlive((object) this);
 		    }
 
@@ -193,13 +193,13 @@ namespace TELVIBEX {
 
 		        // A fresh block is allocated and constructed before any assignment, so the result
 		        // never shares storage with this map.
-		        global::MapOfInterNative* memory = (global::MapOfInterNative*) global::Occt.Methods.OcctMalloc(32U);
+		        global::MapOfInterNative* memory = (global::MapOfInterNative*) global::Module1.OcctMalloc(32U);
 		        bool constructed = false;
 		        try
 		        {
 		            if (memory != null)
 		            {
-		                copy = global::Occt.Methods.MapOfInterNative_Constructor(memory);
+		                copy = global::Module1.MapOfInterNative_Constructor(memory);
 		            }
 		            else
 		            {
@@ -216,7 +216,7 @@ namespace TELVIBEX {
 		            {
 		                // On a throw the block goes to the unwinding delete helper, so a failed
 		                // construction does not leak it.
-		                global::Occt.Methods.___CxxCallUnwindDelDtor((delegate*<void*, void>) (&global::Occt.Methods.MapOfInterNative_Delete), (void*) memory);
+		                global::Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) (&global::Module1.MapOfInterNative_Delete), (void*) memory);
 		            }
 		        }
 
@@ -226,8 +226,8 @@ namespace TELVIBEX {
 		        // This map takes theOther's contents first, and the returned map is then copied
 		        // into the fresh block. Both this map and the result end up with the same
 		        // contents.
-		        assigned = global::Occt.Methods.MapOfInterNative_Assign(this._NativeInstance, other);
-		        global::Occt.Methods.MapOfInterNative_Assign(copy, assigned);
+		        assigned = global::Module1.MapOfInterNative_Assign(this._NativeInstance, other);
+		        global::Module1.MapOfInterNative_Assign(copy, assigned);
 		        System.GC.KeepAlive((object) this);
 		        BRepClass3d_MapOfInter result;
 		        // A null copy gives a null result instead of a wrapper.
@@ -247,7 +247,7 @@ namespace TELVIBEX {
 
 		    public unsafe void ReSize(int N)
 		    {
-		        global::Occt.Methods.BRepClass3d_MapOfInter_ReSize(this._NativeInstance, N);
+		        global::Module1.BRepClass3d_MapOfInter_ReSize(this._NativeInstance, N);
 		        System.GC.KeepAlive((object) this);
 		    }
 
@@ -255,7 +255,7 @@ namespace TELVIBEX {
 		    public unsafe bool UnBind(Occt.TopoDS_Shape theKey)
 		    {
 		        // Returns the native result unchanged.
-		        bool returnVal = global::Occt.Methods.BRepClass3d_MapOfInter_UnBind(this._NativeInstance, theKey.NativeInstance);
+		        bool returnVal = global::Module1.BRepClass3d_MapOfInter_UnBind(this._NativeInstance, theKey.NativeInstance);
 		        System.GC.KeepAlive((object) this);
 		        return returnVal;
 		    }
@@ -266,7 +266,7 @@ namespace TELVIBEX {
 
 		        // Reads a 32-bit int at the address the native lookup returns and widens it to
 		        // nint. The result is that stored value, not its address.
-		        void* value = (void*) *(int*) global::Occt.Methods.BRepClass3d_MapOfInter_Find(this._NativeInstance, theKey.NativeInstance);
+		        void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_Find(this._NativeInstance, theKey.NativeInstance);
 		        found = new System.IntPtr (value);
 		        nint retVal = found;
 		        System.GC.KeepAlive((object) this);
@@ -279,7 +279,7 @@ namespace TELVIBEX {
 
 		        // Same read as Find. The caller gets a copy of the value, so changing it does not
 		        // change the map.
-		        void* value = (void*) *(int*) global::Occt.Methods.BRepClass3d_MapOfInter_ChangeFind(this._NativeInstance, theKey.NativeInstance);
+		        void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_ChangeFind(this._NativeInstance, theKey.NativeInstance);
 		        found = new System.IntPtr (value);
 		        nint retVal = found;
 		        System.GC.KeepAlive((object) this);
@@ -359,7 +359,7 @@ namespace TELVIBEX {
 		        {
 		            // Advances through the base map iterator by cast, which relies on the native
 		            // iterator being usable as that base.
-		            global::Occt.Methods.NCollection_BaseMap_Iterator_Next((global::NCollection_BaseMap.Iterator*) this._NativeInstance);
+		            global::Module1.NCollection_BaseMap_Iterator_Next((global::NCollection_BaseMap.Iterator*) this._NativeInstance);
 		            System.GC.KeepAlive((object) this);
 		        }
 
@@ -372,7 +372,7 @@ namespace TELVIBEX {
 
 		            // Reads a 32-bit int at the returned address and widens it. The result is the
 		            // stored value, not a pointer into the map.
-		            void* value = (void*) *(int*) global::Occt.Methods.BRepClass3d_MapOfInter_Iterator_Value(this._NativeInstance);
+		            void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_Iterator_Value(this._NativeInstance);
 		            returnVal = new System.IntPtr (value);
 		            nint retVal = returnVal;
 		            System.GC.KeepAlive((object) this);
@@ -387,7 +387,7 @@ namespace TELVIBEX {
 		            nint returnVal;
 
 		            // Same read as Value, so the returned copy cannot be used to modify the map.
-		            void* value = (void*) *(int*) global::Occt.Methods.BRepClass3d_MapOfInter_Iterator_ChangeValue(this._NativeInstance);
+		            void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_Iterator_ChangeValue(this._NativeInstance);
 		            returnVal = new System.IntPtr (value);
 		            nint retVal = returnVal;
 		            System.GC.KeepAlive((object) this);

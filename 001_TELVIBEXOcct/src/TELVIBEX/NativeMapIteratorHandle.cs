@@ -44,7 +44,7 @@ namespace TELVIBEX {
 		        {
 		            // Frees with a sized delete of a fixed size and no separate destructor call.
 		            // The size must match the native iterator allocation.
-		            global::Occt.Methods.delete((void*) instance, 16U);
+		            global::Module1.delete((void*) instance, 16U);
 		            this._NativeInstance = (global::MapOfInterNative.Iterator*) 0;
 		        }
 		    }

@@ -21,7 +21,7 @@ namespace TELVIBEX {
 		        global::BRepClass3d* instance = this._NativeInstance;
 		        if (instance != null)
 		        {
-		            global::Occt.Methods.OcctFree((void*) instance);
+		            global::Module1.OcctFree((void*) instance);
 		            this._NativeInstance = (global::BRepClass3d*) 0;
 		        }
 		    }

@@ -31,8 +31,8 @@ namespace TELVIBEX {
 		        if (current != null)
 		        {
 		            instance = current;
-		            global::Occt.Methods.TopoDS_Iterator_Destructor(instance);
-		            global::Occt.Methods.OcctFree((void*) instance);
+		            global::Module1.TopoDS_Iterator_Destructor(instance);
+		            global::Module1.OcctFree((void*) instance);
 		            this._NativeInstance = (global::TopoDS_Iterator*) 0;
 		        }
 		    }
@@ -214,7 +214,7 @@ namespace TELVIBEX {
 		    {
 		        // Both accumulation flags are true here. The two-argument overload below keeps
 		        // cumLoc true.
-		        global::Occt.Methods.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, true, true);
+		        global::Module1.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, true, true);
 		        System.GC.KeepAlive((object) this);
 		    }
 
@@ -223,7 +223,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    public unsafe void Initialize(Occt.TopoDS_Shape S, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool cumOri)
 		    {
-		        global::Occt.Methods.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, cumOri, true);
+		        global::Module1.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, cumOri, true);
 		        System.GC.KeepAlive((object) this);
 		    }
 
@@ -233,7 +233,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    public unsafe void Initialize(Occt.TopoDS_Shape S, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool cumOri, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool cumLoc)
 		    {
-		        global::Occt.Methods.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, cumOri, cumLoc);
+		        global::Module1.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, cumOri, cumLoc);
 		        System.GC.KeepAlive((object) this);
 		    }
 
@@ -266,7 +266,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    public unsafe void Next()
 		    {
-		        global::Occt.Methods.TopoDS_Iterator_Next(this._NativeInstance);
+		        global::Module1.TopoDS_Iterator_Next(this._NativeInstance);
 		        System.GC.KeepAlive((object) this);
 		    }
 		}
@@ -287,7 +287,7 @@ namespace TELVIBEX {
 		        // The message is copied into unmanaged ANSI memory for the native call and freed
 		        // after that call returns.
 		        sbyte* pAnsiString = (sbyte*) (void*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-		        global::Occt.Methods.TopoDS_FrozenShape_Raise_1(pAnsiString);
+		        global::Module1.TopoDS_FrozenShape_Raise_1(pAnsiString);
 		        System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
 		    }
 
@@ -313,7 +313,7 @@ namespace TELVIBEX {
 		    public static unsafe void Raise(string theMessage)
 		    {
 		        sbyte* pAnsiString = (sbyte*) (void*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-		        global::Occt.Methods.TopoDS_LockedShape_Raise_1(pAnsiString);
+		        global::Module1.TopoDS_LockedShape_Raise_1(pAnsiString);
 		        System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
 		    }
 
@@ -337,7 +337,7 @@ namespace TELVIBEX {
 		    public static unsafe void Raise(string theMessage)
 		    {
 		        sbyte* pAnsiString = (sbyte*) (void*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-		        global::Occt.Methods.TopoDS_UnCompatibleShapes_Raise_1(pAnsiString);
+		        global::Module1.TopoDS_UnCompatibleShapes_Raise_1(pAnsiString);
 		        System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
 		    }
 

@@ -17,7 +17,7 @@ namespace std
             // A null target makes the copy a no-op. Source is not checked.
             if (target != null)
             {
-                Module1.aujj(target, source);
+                Module1.CopyAnchor(target, source);
             }
         }
     }

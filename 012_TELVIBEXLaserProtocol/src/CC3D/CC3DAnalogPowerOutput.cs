@@ -207,6 +207,6 @@ internal sealed class CC3DAnalogPowerOutput
     }
 
     internal byte[] WriteFrame(ushort channel, double powerPercent) =>
-        CC3DFrameCodec.EncodeRequest(CC3DOpcode.LaserAnalogWrite,
+        CC3DFrameCodec.EncodeRequest(CC3DOpcode.DacWriteOutput,
             new CC3DPayloadWriter().U16(channel).U16(Code(channel, powerPercent)).ToArray());
 }

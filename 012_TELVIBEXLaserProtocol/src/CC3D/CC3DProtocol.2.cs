@@ -119,7 +119,7 @@ internal enum CC3DListMode : ushort
 
 internal enum CC3DSdUpdateMode : byte
 {
-    Ab = 0,
+    AbUpdate = 0,
     Provision = 1,
     Ufw1Migration = 2,
 }
@@ -240,6 +240,7 @@ internal enum CC3DOfflineAction : byte
     SetWorkLimit = 3,
     SelectSlot = 4,
     Selection = 5,
+    ProgramFile = 6,
 }
 
 internal enum CC3DOfflineState : byte

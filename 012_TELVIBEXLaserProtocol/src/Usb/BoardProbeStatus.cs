@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using TELVIBEX.Core.Helpers;
 using TELVIBEX.Core.Laser.Usb;
 using TELVIBEX.Laser.Protocol.Frames;
 using TELVIBEX.Laser.Protocol.Usb;

@@ -36,14 +36,14 @@ public unsafe sealed class AISX_Axis : AIS_InteractiveObject
     /// </summary>
     public void SetSize(double length, double thickness)
     {
-        global::Module1.cyz((this).NativeInstance, length, thickness);
+        global::Module1.AxisSetArrowDimensions((this).NativeInstance, length, thickness);
         // Keeps the wrapper reachable until the native call returns.
         GC.KeepAlive(this);
     }
 
     public void SetMargin(double margin)
     {
-        global::Module1.cza((this).NativeInstance, margin);
+        global::Module1.AxisSetMargin((this).NativeInstance, margin);
         GC.KeepAlive(this);
     }
 

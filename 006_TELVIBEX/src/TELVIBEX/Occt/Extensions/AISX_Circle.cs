@@ -21,19 +21,19 @@ public unsafe sealed class AISX_Circle : AIS_InteractiveObject
 
     public void SetLimits(double startParam, double endParam)
     {
-        global::Module1.dac((this).NativeInstance, startParam, endParam);
+        global::Module1.CircleSetRange((this).NativeInstance, startParam, endParam);
         GC.KeepAlive(this);
     }
 
     public void SetSector(double startParam, double endParam)
     {
-        global::Module1.dad((this).NativeInstance, startParam, endParam);
+        global::Module1.CircleSetDisplayRange((this).NativeInstance, startParam, endParam);
         GC.KeepAlive(this);
     }
 
     public void SetKnobPosition(double param)
     {
-        global::Module1.dae((this).NativeInstance, param);
+        global::Module1.CircleSetMarkerParameter((this).NativeInstance, param);
         GC.KeepAlive(this);
     }
 }

@@ -45,7 +45,7 @@ public unsafe sealed class AISX_Grid : AIS_InteractiveObject
 
     public void SetDivisions(double linearStep, int angularCount)
     {
-        global::Module1.dbe((this).NativeInstance, linearStep, angularCount);
+        global::Module1.GridSetStep((this).NativeInstance, linearStep, angularCount);
         GC.KeepAlive(this);
     }
 
@@ -131,7 +131,7 @@ public unsafe sealed class AISX_Grid : AIS_InteractiveObject
 
     public void SetLimitRectBorderColor(Quantity_Color color, double width)
     {
-        global::Module1.dbs((this).NativeInstance, (global::Quantity_Color*)color.NativeInstance, width);
+        global::Module1.GridSetAxisLineStyle((this).NativeInstance, (global::Quantity_Color*)color.NativeInstance, width);
         GC.KeepAlive(this);
     }
 
@@ -155,31 +155,31 @@ public unsafe sealed class AISX_Grid : AIS_InteractiveObject
 
     public void SetBackgroundImageEnabled([MarshalAs(UnmanagedType.U1)] bool enabled)
     {
-        global::Module1.dbx((this).NativeInstance, enabled);
+        global::Module1.GridSetBackgroundImageEnabled((this).NativeInstance, enabled);
         GC.KeepAlive(this);
     }
 
     public void SetBackgroundImageSize(double width, double height)
     {
-        global::Module1.dby((this).NativeInstance, width, height);
+        global::Module1.GridSetImageSize((this).NativeInstance, width, height);
         GC.KeepAlive(this);
     }
 
     public void SetBackgroundImageOffset(double offsetX, double offsetY)
     {
-        global::Module1.dbz((this).NativeInstance, offsetX, offsetY);
+        global::Module1.GridSetImageOffset((this).NativeInstance, offsetX, offsetY);
         GC.KeepAlive(this);
     }
 
     public void SetBackgroundImageRotation(double angleDeg)
     {
-        global::Module1.dca((this).NativeInstance, angleDeg);
+        global::Module1.GridSetImageRotation((this).NativeInstance, angleDeg);
         GC.KeepAlive(this);
     }
 
     public void ClearBackgroundImage()
     {
-        global::Module1.dcb((this).NativeInstance);
+        global::Module1.GridClearBackgroundImage((this).NativeInstance);
         GC.KeepAlive(this);
     }
 }

@@ -1,0 +1,19 @@
+// Native (C++) classes of the OpenCascade kernel and of the wrapper's own native half, seen from
+// managed code only through pointers: declared opaque the way the wrappers' own native blocks are
+// (std.NativeBlock24), each large enough for the highest offset the wrappers read or write.
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace std.chrono
+{
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    [NativeCppClass]
+    public partial struct mr
+    {
+    }
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    [NativeCppClass]
+    public partial struct na
+    {
+    }
+}

@@ -1,0 +1,22 @@
+namespace TELVIBEX.Occt
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// An axis in the plane, laid out as the native gp_Ax2d: location then direction (32 bytes).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Ax2d
+    {
+        public Pnt2d Location;
+        public Dir2d Direction;
+
+        public Ax2d(Pnt2d location, Dir2d direction)
+        {
+            Location = location;
+            Direction = direction;
+        }
+
+        public static Ax2d OX => new Ax2d(Pnt2d.Origin, Dir2d.DX);
+    }
+}

@@ -1,0 +1,24 @@
+using TELVIBEX.Occt;
+using Xunit;
+
+namespace TELVIBEX.Tests.Occt;
+
+public unsafe class OcctKernelStandInTests
+{
+    [Fact]
+    public void BndBoxOpenFlagsRoundTripThroughTheNativeBlock()
+    {
+        var native = OcctKernel.New<global::Bnd_Box>();
+        // The wrappers copy pointers through 32-bit ints, so the block must lie below 2 GB.
+        Assert.True((ulong)native < 0x80000000UL);
+
+        using var box = new TELVIBEX.Occt.Bnd_Box(native);
+        Assert.False(box.IsOpenXmin());
+        box.OpenXmin();
+        box.OpenZmax();
+        Assert.True(box.IsOpenXmin());
+        Assert.True(box.IsOpenZmax());
+        Assert.False(box.IsOpenYmin());
+        Assert.True(box.IsOpen());
+    }
+}

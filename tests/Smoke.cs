@@ -1,2 +1,0 @@
-namespace TELVIBEX.Tests;
-public class Smoke { [Xunit.Fact] public void Runs() => Xunit.Assert.True(true); }
