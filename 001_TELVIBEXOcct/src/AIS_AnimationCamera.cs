@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class AIS_AnimationCamera : AIS_Animation
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_AnimationCamera(global::AIS_AnimationCamera* nativeInstance) : base((global::AIS_Animation*)nativeInstance)
+    {
+    }
+
     public global::AIS_AnimationCamera* NativeInstance => (global::AIS_AnimationCamera*) _NativeInstance;
 
     /// <summary>

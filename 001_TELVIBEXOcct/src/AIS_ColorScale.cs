@@ -11,6 +11,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class AIS_ColorScale : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_ColorScale(global::AIS_ColorScale* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public new global::AIS_ColorScale* NativeInstance
         {
             get => (global::AIS_ColorScale*) _NativeInstance;

@@ -14,6 +14,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class AIS_ColoredDrawer : Prs3d_Drawer
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_ColoredDrawer(global::AIS_ColoredDrawer* nativeInstance) : base((global::Prs3d_Drawer*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// All field accessors below add fixed byte offsets to this pointer, so they are only
         /// correct while the native layout of AIS_ColoredDrawer matches those offsets.
         /// </summary>

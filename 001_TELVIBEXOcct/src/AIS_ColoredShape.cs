@@ -11,6 +11,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class AIS_ColoredShape : AIS_Shape
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_ColoredShape(global::AIS_ColoredShape* nativeInstance) : base((global::AIS_Shape*)nativeInstance)
+        {
+        }
+
         public new global::AIS_ColoredShape* NativeInstance
         {
             get => (global::AIS_ColoredShape*) _NativeInstance;

@@ -10,6 +10,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class AIS_ConnectedInteractive : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_ConnectedInteractive(global::AIS_ConnectedInteractive* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public new global::AIS_ConnectedInteractive* NativeInstance
         {
             get => (global::AIS_ConnectedInteractive*) _NativeInstance;

@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt
 	public sealed unsafe partial class AIS_ExclusionFilter : SelectMgr_Filter
 	{
 		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_ExclusionFilter(global::AIS_ExclusionFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+		{
+		}
+
+		/// <summary>
 		/// The base class stores this pointer untyped; this property only casts it and does not
 		/// check the native type.
 		/// </summary>

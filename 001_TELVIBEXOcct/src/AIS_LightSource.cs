@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt
 	public sealed unsafe partial class AIS_LightSource : AIS_InteractiveObject
 	{
 		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_LightSource(global::AIS_LightSource* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		{
+		}
+
+		/// <summary>
 		/// These accessors use fixed byte offsets in the native object: 440 size, 448 arrows,
 		/// 452/456 splits, 460 arc size, 464 to 468 flags. They hold only while the native layout
 		/// matches.

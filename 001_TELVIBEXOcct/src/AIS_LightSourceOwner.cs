@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 	public sealed unsafe partial class AIS_LightSourceOwner : SelectMgr_EntityOwner
 	{
 		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_LightSourceOwner(global::AIS_LightSourceOwner* nativeInstance) : base((global::SelectMgr_EntityOwner*)nativeInstance)
+		{
+		}
+
+		/// <summary>
 		/// Reinterprets the base pointer without a type check. It is only valid for objects created
 		/// as this type.
 		/// </summary>

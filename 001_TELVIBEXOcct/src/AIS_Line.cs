@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt
 {
 	public sealed unsafe partial class AIS_Line : AIS_InteractiveObject
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_Line(global::AIS_Line* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		{
+		}
+
 		public new global::AIS_Line* NativeInstance
 		{
 			get

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
 	public sealed unsafe partial class AIS_ManipulatorOwner : SelectMgr_EntityOwner
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_ManipulatorOwner(global::AIS_ManipulatorOwner* nativeInstance) : base((global::SelectMgr_EntityOwner*)nativeInstance)
+		{
+		}
+
 		public new global::AIS_ManipulatorOwner* NativeInstance
 		{
 			get

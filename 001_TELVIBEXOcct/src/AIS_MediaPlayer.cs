@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
 	public sealed unsafe partial class AIS_MediaPlayer : AIS_InteractiveObject
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_MediaPlayer(global::AIS_MediaPlayer* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		{
+		}
+
 		public new global::AIS_MediaPlayer* NativeInstance
 		{
 			get

@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
 	public sealed unsafe partial class AIS_MultipleConnectedInteractive : AIS_InteractiveObject
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_MultipleConnectedInteractive(global::AIS_MultipleConnectedInteractive* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		{
+		}
+
 		public new global::AIS_MultipleConnectedInteractive* NativeInstance
 		{
 			get

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_PlaneTrihedron : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_PlaneTrihedron(global::AIS_PlaneTrihedron* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public global::AIS_PlaneTrihedron* NativeInstance
         {
             get { return (global::AIS_PlaneTrihedron*)_NativeInstance; }

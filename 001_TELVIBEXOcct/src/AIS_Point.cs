@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
 	public unsafe partial class AIS_Point : AIS_InteractiveObject
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe AIS_Point(global::AIS_Point* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		{
+		}
+
 		public new global::AIS_Point* NativeInstance
 		{
 			get

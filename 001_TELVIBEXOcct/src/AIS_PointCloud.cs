@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_PointCloud : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_PointCloud(global::AIS_PointCloud* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public global::AIS_PointCloud* NativeInstance
         {
             get { return (global::AIS_PointCloud*)_NativeInstance; }

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_PointCloudOwner : SelectMgr_EntityOwner
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_PointCloudOwner(global::AIS_PointCloudOwner* nativeInstance) : base((global::SelectMgr_EntityOwner*)nativeInstance)
+        {
+        }
+
         public global::AIS_PointCloudOwner* NativeInstance
         {
             get { return (global::AIS_PointCloudOwner*)_NativeInstance; }

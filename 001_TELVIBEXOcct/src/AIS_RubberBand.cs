@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_RubberBand : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_RubberBand(global::AIS_RubberBand* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public global::AIS_RubberBand* NativeInstance
         {
             get { return (global::AIS_RubberBand*)_NativeInstance; }

@@ -11,6 +11,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class AIS_Shape : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_Shape(global::AIS_Shape* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public new global::AIS_Shape* NativeInstance
         {
             get => (global::AIS_Shape*) _NativeInstance;

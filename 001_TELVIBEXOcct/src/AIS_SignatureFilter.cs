@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class AIS_SignatureFilter : AIS_TypeFilter
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_SignatureFilter(global::AIS_SignatureFilter* nativeInstance) : base((global::AIS_TypeFilter*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Hides the base property to return the derived pointer type; both read the same field.
         /// </summary>
         public new global::AIS_SignatureFilter* NativeInstance

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_TextLabel : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_TextLabel(global::AIS_TextLabel* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public global::AIS_TextLabel* NativeInstance
         {
             get { return (global::AIS_TextLabel*)_NativeInstance; }

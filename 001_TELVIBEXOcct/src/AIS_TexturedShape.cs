@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_TexturedShape : AIS_Shape
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_TexturedShape(global::AIS_TexturedShape* nativeInstance) : base((global::AIS_Shape*)nativeInstance)
+        {
+        }
+
         public global::AIS_TexturedShape* NativeInstance
         {
             get { return (global::AIS_TexturedShape*)_NativeInstance; }

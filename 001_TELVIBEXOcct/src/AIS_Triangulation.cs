@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class AIS_Triangulation : AIS_InteractiveObject
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_Triangulation(global::AIS_Triangulation* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+    {
+    }
+
     public global::AIS_Triangulation* NativeInstance => (global::AIS_Triangulation*) _NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_Trihedron : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_Trihedron(global::AIS_Trihedron* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         public global::AIS_Trihedron* NativeInstance
         {
             get { return (global::AIS_Trihedron*)_NativeInstance; }

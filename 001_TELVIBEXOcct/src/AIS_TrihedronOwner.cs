@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class AIS_TrihedronOwner : SelectMgr_EntityOwner
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_TrihedronOwner(global::AIS_TrihedronOwner* nativeInstance) : base((global::SelectMgr_EntityOwner*)nativeInstance)
+        {
+        }
+
         public global::AIS_TrihedronOwner* NativeInstance
         {
             get { return (global::AIS_TrihedronOwner*)_NativeInstance; }

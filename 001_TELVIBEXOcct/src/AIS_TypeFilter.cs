@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class AIS_TypeFilter : SelectMgr_Filter
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_TypeFilter(global::AIS_TypeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+        {
+        }
+
         public global::AIS_TypeFilter* NativeInstance
         {
             get { return (global::AIS_TypeFilter*)_NativeInstance; }

@@ -12,6 +12,13 @@ namespace TELVIBEX.Occt
     public unsafe partial class AIS_ViewCube : TELVIBEX.Occt.AIS_InteractiveObject
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_ViewCube(global::AIS_ViewCube* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Gets the pointer to the native instance.
         /// </summary>
         public new global::AIS_ViewCube* NativeInstance

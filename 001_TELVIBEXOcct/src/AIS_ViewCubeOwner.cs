@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
 {
     public unsafe sealed partial class AIS_ViewCubeOwner : SelectMgr_EntityOwner
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_ViewCubeOwner(global::AIS_ViewCubeOwner* nativeInstance) : base((global::SelectMgr_EntityOwner*)nativeInstance)
+        {
+        }
+
         /// Pointer to the native class.
         /// This should never be used except by generated code.
         public global::AIS_ViewCubeOwner* NativeInstance

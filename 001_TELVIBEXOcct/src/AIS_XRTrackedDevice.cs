@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt
 {
     public unsafe sealed partial class AIS_XRTrackedDevice : AIS_InteractiveObject
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe AIS_XRTrackedDevice(global::AIS_XRTrackedDevice* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        {
+        }
+
         /// Pointer to the native class.
         /// This should never be used except by generated code.
         public global::AIS_XRTrackedDevice* NativeInstance

@@ -16,7 +16,7 @@ namespace TELVIBEX.Occt
         /// Non-owning: disposing this wrapper leaves the native array alive.
         /// </summary>
         public unsafe TColStd_Array1OfInteger(NativeIntArrayHandle* nativeInstance)
-        : base((NativeIntArrayHandle*)(nativeInstance), false)
+        : base((IntegerArrayData*)(nativeInstance), false)
         {
         }
 
@@ -24,7 +24,7 @@ namespace TELVIBEX.Occt
         /// Owning: the native array is deleted when this wrapper is released.
         /// </summary>
         public unsafe TColStd_Array1OfInteger(System.IntPtr nativeInstance)
-        : base((NativeIntArrayHandle*)nativeInstance.ToPointer(), true)
+        : base((IntegerArrayData*)nativeInstance.ToPointer(), true)
         {
         }
 
@@ -32,7 +32,7 @@ namespace TELVIBEX.Occt
         {
             get
             {
-                return _NativeInstance;
+                return (NativeIntArrayHandle*)_NativeInstance;
             }
         }
 
@@ -701,6 +701,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// The enumerator gets the bounds as they are now; later bound changes are not seen.
         /// </summary>
+        /// <summary>
+        /// Item theIndex (from Lower()), reached through the array's own enumerator.
+        /// </summary>
+        public Standard_Transient Value (int theIndex)
+        {
+            return this.ElementAt(theIndex - Lower());
+        }
+
         public IEnumerator<Standard_Transient> GetEnumerator ()
         {
             int lowerBound;

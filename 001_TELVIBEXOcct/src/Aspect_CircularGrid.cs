@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
   public unsafe partial class Aspect_CircularGrid : Aspect_Grid
   {
+      /// <summary>
+      /// Initializes a wrapper that owns the native instance
+      /// </summary>
+      public unsafe Aspect_CircularGrid(global::Aspect_CircularGrid* nativeInstance) : base((global::Aspect_Grid*)nativeInstance)
+      {
+      }
+
     public new global::Aspect_CircularGrid* NativeInstance
     {
       get { return (global::Aspect_CircularGrid*)_NativeInstance; }

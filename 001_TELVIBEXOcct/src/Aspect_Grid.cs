@@ -4,6 +4,8 @@ namespace TELVIBEX.Occt
 {
   public unsafe class Aspect_Grid : Standard_Transient
   {
+      protected Aspect_Grid() { }
+
     public Aspect_Grid (ref global::Aspect_Grid nativeInstance) : base((global::Standard_Transient*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance)) { }
 
     public Aspect_Grid (global::Aspect_Grid* nativeInstance) : base((global::Standard_Transient*)nativeInstance) { }

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
   public sealed unsafe partial class Aspect_OpenVRSession : Aspect_XRSession
   {
+      /// <summary>
+      /// Initializes a wrapper that owns the native instance
+      /// </summary>
+      public unsafe Aspect_OpenVRSession(global::Aspect_OpenVRSession* nativeInstance) : base((global::Aspect_XRSession*)nativeInstance)
+      {
+      }
+
 
     public new global::Aspect_OpenVRSession* NativeInstance
     {

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
   public unsafe partial class Aspect_RectangularGrid : Aspect_Grid
   {
+      /// <summary>
+      /// Initializes a wrapper that owns the native instance
+      /// </summary>
+      public unsafe Aspect_RectangularGrid(global::Aspect_RectangularGrid* nativeInstance) : base((global::Aspect_Grid*)nativeInstance)
+      {
+      }
+
     public new global::Aspect_RectangularGrid* NativeInstance
     {
       get { return (global::Aspect_RectangularGrid*)_NativeInstance; }

@@ -4,6 +4,8 @@ namespace TELVIBEX.Occt
 {
   public unsafe class Aspect_Window : Standard_Transient
   {
+      protected Aspect_Window() { }
+
     public Aspect_Window (ref global::Aspect_Window nativeInstance) : base((global::Standard_Transient*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance)) { }
 
     public Aspect_Window (global::Aspect_Window* nativeInstance) : base((global::Standard_Transient*)nativeInstance) { }

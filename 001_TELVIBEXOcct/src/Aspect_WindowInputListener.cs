@@ -7,6 +7,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class Aspect_WindowInputListener : NativeInputListenerBase
     {
+        protected Aspect_WindowInputListener() { }
+
         /// <summary>
         /// Borrows the listener: disposing this wrapper never frees the native object.
         /// </summary>

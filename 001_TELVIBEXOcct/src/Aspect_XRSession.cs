@@ -4,6 +4,8 @@ namespace TELVIBEX.Occt
 {
   public unsafe class Aspect_XRSession : Standard_Transient
   {
+      protected Aspect_XRSession() { }
+
     public Aspect_XRSession (ref global::Aspect_XRSession nativeInstance) : base((global::Standard_Transient*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance)) { }
 
     public Aspect_XRSession (global::Aspect_XRSession* nativeInstance) : base((global::Standard_Transient*)nativeInstance) { }

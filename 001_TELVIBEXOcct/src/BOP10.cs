@@ -10,6 +10,8 @@ namespace TELVIBEX.Occt
 
 public abstract unsafe partial class OptionsBase: object, global::System.IDisposable
 {
+    protected OptionsBase() : this(InitMode.Uninitialized) { }
+
 	/// <summary>
 	/// Shared by the whole BOPAlgo_Options hierarchy; every derived NativeInstance property
 	/// reinterprets this single field.
@@ -125,6 +127,8 @@ public abstract unsafe partial class OptionsBase: object, global::System.IDispos
 /// </summary>
 public unsafe class BOPAlgo_Options: OptionsBase
 {
+    protected BOPAlgo_Options() { }
+
 	/// <summary>
 	/// Borrowing constructor: the native options object must outlive this wrapper and stay at the
 	/// same address.

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt;
 public sealed partial class BRepAdaptor_CompCurve : Adaptor3d_Curve
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe BRepAdaptor_CompCurve(global::BRepAdaptor_CompCurve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// Plain cast with no offset, unlike the handle-based array.
     /// </summary>
     public unsafe global::BRepAdaptor_CompCurve* NativeInstance

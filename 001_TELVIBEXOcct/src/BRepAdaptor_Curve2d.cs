@@ -3,6 +3,13 @@ using System;
 namespace TELVIBEX.Occt;
 public sealed partial class BRepAdaptor_Curve2d : Geom2dAdaptor_Curve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe BRepAdaptor_Curve2d(global::BRepAdaptor_Curve2d* nativeInstance) : base((global::Geom2dAdaptor_Curve*)nativeInstance)
+    {
+    }
+
     public unsafe global::BRepAdaptor_Curve2d* NativeInstance
     {
         get

@@ -3,6 +3,13 @@ using System;
 namespace TELVIBEX.Occt;
 public sealed partial class BRepAdaptor_Surface : Adaptor3d_Surface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe BRepAdaptor_Surface(global::BRepAdaptor_Surface* nativeInstance) : base((global::Adaptor3d_Surface*)nativeInstance)
+    {
+    }
+
     public unsafe global::BRepAdaptor_Surface* NativeInstance
     {
         get

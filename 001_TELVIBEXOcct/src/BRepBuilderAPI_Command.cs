@@ -2,6 +2,12 @@ namespace TELVIBEX.Occt;
 
 public unsafe partial class BRepBuilderAPI_Command : CommandNativeBase
 {
+    public BRepBuilderAPI_Command(CommandNativeBase.InitMode init) : base(init)
+    {
+    }
+
+    protected BRepBuilderAPI_Command() { }
+
     /// <summary>
     /// Borrowing constructor: the wrapper never deletes the native command.
     /// </summary>

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class BRepBuilderAPI_Transform : BRepBuilderAPI_ModifyShape
     {
-        public new unsafe global::BRepBuilderAPI_Transform* NativeInstance => (global::BRepBuilderAPI_Transform*)_NativeInstance;
+        internal new unsafe global::BRepBuilderAPI_Transform* NativeInstance => (global::BRepBuilderAPI_Transform*)_NativeInstance;
 
         public unsafe void Perform(TELVIBEX.Occt.TopoDS_Shape theShape)
         {

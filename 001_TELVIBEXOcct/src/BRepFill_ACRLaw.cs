@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
 	public sealed unsafe partial class BRepFill_ACRLaw : BRepFill_LocationLaw
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe BRepFill_ACRLaw(global::BRepFill_ACRLaw* nativeInstance) : base((global::BRepFill_LocationLaw*)nativeInstance)
+		{
+		}
+
 		public  global::BRepFill_ACRLaw* NativeInstance => (global::BRepFill_ACRLaw*)_NativeInstance;
 
 		/// <summary>

@@ -6,6 +6,8 @@ namespace TELVIBEX.Occt
     
     public abstract partial class BRepLibCommandBase : System.IDisposable
     {
+        protected BRepLibCommandBase() : this(InitMode.Uninitialized) { }
+
         protected unsafe global::BRepLib_Command* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
@@ -123,6 +125,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public class BRepLib_Command : TELVIBEX.Occt.BRepLibCommandBase
     {
+        protected BRepLib_Command() { }
+
         public unsafe BRepLib_Command(global::BRepLib_Command* nativeInstance) : 
                 base(nativeInstance, false)
         {

@@ -10,17 +10,17 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class BRepLib_CheckCurveOnSurface : TELVIBEX.Occt.CheckCurveOnSurfaceBase
     {
-        public unsafe BRepLib_CheckCurveOnSurface(global::BRepLib_CheckCurveOnSurface* nativeInstance) : 
+        internal unsafe BRepLib_CheckCurveOnSurface(global::BRepLib_CheckCurveOnSurface* nativeInstance) : 
                 base(nativeInstance, false)
         {
         }
 
-        public unsafe BRepLib_CheckCurveOnSurface(global::BRepLib_CheckCurveOnSurface* nativeInstance, bool deleteOnFinalize) : 
+        internal unsafe BRepLib_CheckCurveOnSurface(global::BRepLib_CheckCurveOnSurface* nativeInstance, bool deleteOnFinalize) : 
                 base(nativeInstance, deleteOnFinalize)
         {
         }
         
-        public unsafe global::BRepLib_CheckCurveOnSurface* NativeInstance
+        internal unsafe global::BRepLib_CheckCurveOnSurface* NativeInstance
         {
             get
             {

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
 	/// </summary>
 	public sealed class BRepOffsetAPI_ThruSections : BRepBuilderAPI_MakeShape
 	{
-		public unsafe global::BRepOffsetAPI_ThruSections* NativeInstance
+		internal unsafe global::BRepOffsetAPI_ThruSections* NativeInstance
 		{
 			get
 			{

@@ -4,7 +4,7 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe class BRepPrimAPI_MakeBox: BRepBuilderAPI_MakeShape
 {
-    public global::BRepPrimAPI_MakeBox* NativeInstance => (global::BRepPrimAPI_MakeBox*) _NativeInstance;
+    internal global::BRepPrimAPI_MakeBox* NativeInstance => (global::BRepPrimAPI_MakeBox*) _NativeInstance;
     
     /// <summary>
     /// Rebuilds the box from three extents along X, Y and Z.

@@ -11,10 +11,10 @@ public unsafe class BRepPrimAPI_MakeOneAxis: BRepBuilderAPI_MakeShape
 
 public sealed unsafe class BRepPrimAPI_MakeCone: BRepPrimAPI_MakeOneAxis
 {
-    public global::BRepPrimAPI_MakeCone* NativeInstance => (global::BRepPrimAPI_MakeCone*) _NativeInstance;
+    internal global::BRepPrimAPI_MakeCone* NativeInstance => (global::BRepPrimAPI_MakeCone*) _NativeInstance;
 }
 
 public sealed unsafe class BRepPrimAPI_MakeCylinder: BRepPrimAPI_MakeOneAxis
 {
-    public global::BRepPrimAPI_MakeCylinder* NativeInstance => (global::BRepPrimAPI_MakeCylinder*) _NativeInstance;
+    internal global::BRepPrimAPI_MakeCylinder* NativeInstance => (global::BRepPrimAPI_MakeCylinder*) _NativeInstance;
 }

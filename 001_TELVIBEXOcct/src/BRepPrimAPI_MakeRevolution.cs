@@ -10,7 +10,7 @@ public sealed unsafe class BRepPrimAPI_MakeRevolution: BRepPrimAPI_MakeOneAxis
 
 public sealed unsafe class BRepPrimAPI_MakeSphere: BRepPrimAPI_MakeOneAxis
 {
-    public global::BRepPrimAPI_MakeSphere* NativeInstance => (global::BRepPrimAPI_MakeSphere*) _NativeInstance;
+    internal global::BRepPrimAPI_MakeSphere* NativeInstance => (global::BRepPrimAPI_MakeSphere*) _NativeInstance;
 }
 
 public sealed unsafe class BRepPrimAPI_MakeTorus: BRepPrimAPI_MakeOneAxis

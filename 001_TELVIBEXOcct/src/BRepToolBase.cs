@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class BRepToolBase : IDisposable
     {
-        protected global::BRep_Tool* _NativeInstance;
+        private protected global::BRep_Tool* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         protected virtual void DeleteInstance()
@@ -24,7 +24,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public BRepToolBase(global::BRep_Tool* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal BRepToolBase(global::BRep_Tool* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class BRepTools_TrsfModification : TELVIBEX.Occt.BRepTools_Modification
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepTools_TrsfModification(global::BRepTools_TrsfModification* nativeInstance) : base((global::BRepTools_Modification*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Return native instance.
         /// This function is mostly used internally by the toolkit and can be ignored by the user.
         /// </summary>

@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Null before assignment and after disposal; the explorer methods pass it on unchecked.
         /// </summary>
-        protected unsafe global::BRepTools_WireExplorer* _NativeInstance = default;
+        private protected unsafe global::BRepTools_WireExplorer* _NativeInstance = default;
         /// <summary>
         /// False when the wrapper borrows the native explorer through the IntPtr constructor.
         /// </summary>
@@ -40,7 +40,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Constructor for class BRepTools_WireExplorer.
         /// </summary>
-        public unsafe WireExplorerBase(global::BRepTools_WireExplorer* instance, [MarshalAs (UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe WireExplorerBase(global::BRepTools_WireExplorer* instance, [MarshalAs (UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -156,7 +156,7 @@ namespace TELVIBEX.Occt
         /// Owning constructor: the native explorer is deleted when this wrapper is disposed or
         /// finalized.
         /// </summary>
-        public unsafe BRepTools_WireExplorer(global::BRepTools_WireExplorer* nativeInstance) : base(nativeInstance, deleteOnFinalize: true)
+        internal unsafe BRepTools_WireExplorer(global::BRepTools_WireExplorer* nativeInstance) : base(nativeInstance, deleteOnFinalize: true)
         {
         }
 
@@ -164,7 +164,7 @@ namespace TELVIBEX.Occt
         /// Return native instance.
         /// This function is mostly used internally by the toolkit and can be ignored by the user.
         /// </summary>
-        public unsafe global::BRepTools_WireExplorer* NativeInstance
+        internal unsafe global::BRepTools_WireExplorer* NativeInstance
         {
             get
             {

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class BRep_Builder : TopoDS_Builder
     {
-        public global::BRep_Builder* NativeInstance { get => (global::BRep_Builder*)_NativeInstance; }
+        internal global::BRep_Builder* NativeInstance { get => (global::BRep_Builder*)_NativeInstance; }
         
         public  void MakeFace(TopoDS_Face F)
         {

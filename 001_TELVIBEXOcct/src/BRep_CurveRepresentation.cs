@@ -11,6 +11,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public class BRep_CurveRepresentation : Standard_Transient
     {
+        protected BRep_CurveRepresentation() { }
+
         /// <summary>
         /// The pointer is taken from the referenced storage itself, so that storage must stay alive
         /// and unmoved for as long as this wrapper is used.
@@ -85,6 +87,13 @@ namespace TELVIBEX.Occt
     
     public partial class BRep_GCurve : BRep_CurveRepresentation
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_GCurve(global::BRep_GCurve* nativeInstance) : base((global::BRep_CurveRepresentation*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_GCurve* NativeInstance
         {
             get
@@ -139,6 +148,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class BRep_Curve3D : BRep_GCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_Curve3D(global::BRep_Curve3D* nativeInstance) : base((global::BRep_GCurve*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_Curve3D* NativeInstance
         {
             get
@@ -159,6 +175,13 @@ namespace TELVIBEX.Occt
     
     public sealed partial class BRep_CurveOn2Surfaces : BRep_CurveRepresentation
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_CurveOn2Surfaces(global::BRep_CurveOn2Surfaces* nativeInstance) : base((global::BRep_CurveRepresentation*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_CurveOn2Surfaces* NativeInstance
         {
             get
@@ -178,6 +201,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public partial class BRep_CurveOnSurface : BRep_GCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_CurveOnSurface(global::BRep_CurveOnSurface* nativeInstance) : base((global::BRep_GCurve*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_CurveOnSurface* NativeInstance
         {
             get
@@ -209,6 +239,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class BRep_CurveOnClosedSurface : BRep_CurveOnSurface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_CurveOnClosedSurface(global::BRep_CurveOnClosedSurface* nativeInstance) : base((global::BRep_CurveOnSurface*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_CurveOnClosedSurface* NativeInstance
         {
             get
@@ -225,6 +262,13 @@ namespace TELVIBEX.Occt
     
     public sealed partial class BRep_PointOnCurve : BRep_PointRepresentation
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_PointOnCurve(global::BRep_PointOnCurve* nativeInstance) : base((global::BRep_PointRepresentation*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_PointOnCurve* NativeInstance
         {
             get
@@ -241,6 +285,13 @@ namespace TELVIBEX.Occt
     
     public partial class BRep_PointsOnSurface : BRep_PointRepresentation
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_PointsOnSurface(global::BRep_PointsOnSurface* nativeInstance) : base((global::BRep_PointRepresentation*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_PointsOnSurface* NativeInstance
         {
             get
@@ -273,6 +324,13 @@ namespace TELVIBEX.Occt
     
     public sealed partial class BRep_PointOnCurveOnSurface : BRep_PointsOnSurface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_PointOnCurveOnSurface(global::BRep_PointOnCurveOnSurface* nativeInstance) : base((global::BRep_PointsOnSurface*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_PointOnCurveOnSurface* NativeInstance
         {
             get
@@ -289,6 +347,13 @@ namespace TELVIBEX.Occt
     
     public sealed partial class BRep_PointOnSurface : BRep_PointsOnSurface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_PointOnSurface(global::BRep_PointOnSurface* nativeInstance) : base((global::BRep_PointsOnSurface*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_PointOnSurface* NativeInstance
         {
             get
@@ -305,6 +370,13 @@ namespace TELVIBEX.Occt
     
     public partial class BRep_PolygonOnSurface : BRep_CurveRepresentation
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_PolygonOnSurface(global::BRep_PolygonOnSurface* nativeInstance) : base((global::BRep_CurveRepresentation*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_PolygonOnSurface* NativeInstance
         {
             get
@@ -332,6 +404,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public partial class BRep_PolygonOnTriangulation : BRep_CurveRepresentation
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_PolygonOnTriangulation(global::BRep_PolygonOnTriangulation* nativeInstance) : base((global::BRep_CurveRepresentation*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_PolygonOnTriangulation* NativeInstance
         {
             get
@@ -359,6 +438,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class BRep_TEdge : TopoDS_TEdge
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_TEdge(global::BRep_TEdge* nativeInstance) : base((global::TopoDS_TEdge*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRep_TEdge* NativeInstance
         {
             get

@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class BRep_TFace : TopoDS_TFace
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_TFace(global::BRep_TFace* nativeInstance) : base((global::TopoDS_TFace*)nativeInstance)
+        {
+        }
+
         public global::BRep_TFace* NativeInstance { get => (global::BRep_TFace*)_NativeInstance; }
         
         public  void Location(TopLoc_Location theLocation)

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class BRep_TVertex : TopoDS_TVertex
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRep_TVertex(global::BRep_TVertex* nativeInstance) : base((global::TopoDS_TVertex*)nativeInstance)
+        {
+        }
+
         public global::BRep_TVertex* NativeInstance { get => (global::BRep_TVertex*)_NativeInstance; }
         
         /// <summary>

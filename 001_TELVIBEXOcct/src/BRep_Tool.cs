@@ -8,10 +8,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class BRep_Tool : BRepToolBase
     {
-        public BRep_Tool(global::BRep_Tool* nativeInstance) : base(nativeInstance, false)
+        internal BRep_Tool(global::BRep_Tool* nativeInstance) : base(nativeInstance, false)
         {
         }
-        public global::BRep_Tool* NativeInstance { get => _NativeInstance; }
+        internal global::BRep_Tool* NativeInstance { get => _NativeInstance; }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public static  bool IsClosed(TopoDS_Edge E, TopoDS_Face F)

@@ -941,6 +941,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class GceRootBase : System.IDisposable
     {
+        protected GceRootBase() : this(InitMode.Uninitialized) { }
+
         protected unsafe global::gce_Root* _NativeInstance;
         
         protected bool _DeleteOnFinalize;
@@ -1025,6 +1027,8 @@ namespace TELVIBEX.Occt
     }
     public class gce_Root : GceRootBase
     {
+        protected gce_Root() { }
+
         /// <summary>
         /// As with the other ref constructors, the native object must stay at a fixed address and
         /// outlive this wrapper, which never deletes it.

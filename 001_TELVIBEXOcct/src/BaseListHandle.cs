@@ -2,6 +2,8 @@ namespace TELVIBEX.Occt
 {
     public abstract unsafe partial class BaseListHandle : global::System.IDisposable
     {
+        protected BaseListHandle() : this(BaseListHandle.InitMode.Uninitialized) { }
+
         /// <summary>
         /// Owned only when _DeleteOnFinalize is true; otherwise the list belongs to someone else.
         /// </summary>

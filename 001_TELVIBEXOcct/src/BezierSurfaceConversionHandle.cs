@@ -13,7 +13,7 @@ namespace TELVIBEX.Occt
             Uninitialized = 0,
         }
 
-        protected global::GeomConvert_BSplineSurfaceToBezierSurface* _NativeInstance;
+        private protected global::GeomConvert_BSplineSurfaceToBezierSurface* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public BezierSurfaceConversionHandle(global::GeomConvert_BSplineSurfaceToBezierSurface* instance, bool deleteOnFinalize)
+        internal BezierSurfaceConversionHandle(global::GeomConvert_BSplineSurfaceToBezierSurface* instance, bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;

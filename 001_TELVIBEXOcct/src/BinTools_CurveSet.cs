@@ -398,6 +398,8 @@ namespace TELVIBEX.Occt
     /// <summary />
     public abstract unsafe partial class ShapeSetHandleBase : System.IDisposable
     {
+        protected ShapeSetHandleBase() : this(InitMode.Uninitialized) { }
+
         /// <summary>
         /// Pointer to the native C++ instance.
         /// </summary>
@@ -518,6 +520,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class BinTools_ShapeSetBase : ShapeSetHandleBase
     {
+        protected BinTools_ShapeSetBase() { }
+
         /// <summary />
         /// <param name="nativeInstance">The native <c>Standard::Handle</c> handle.</param>
         public BinTools_ShapeSetBase(global::BinTools_ShapeSetBase* nativeInstance) : base(nativeInstance, false)

@@ -8,21 +8,21 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Tries to cast a pointer of an unmanaged object to its managed representation.
         /// </summary>
-        public unsafe Bnd_BoundSortBox (global::Bnd_BoundSortBox* nativeInstance) : base (nativeInstance, false)
+        internal unsafe Bnd_BoundSortBox (global::Bnd_BoundSortBox* nativeInstance) : base (nativeInstance, false)
         {
         }
 
         /// <summary>
         /// Performs construction of the managed wrapper around an unmanaged object instance.
         /// </summary>
-        public unsafe Bnd_BoundSortBox (global::Bnd_BoundSortBox* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base (nativeInstance, deleteOnFinalize)
+        internal unsafe Bnd_BoundSortBox (global::Bnd_BoundSortBox* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base (nativeInstance, deleteOnFinalize)
         {
         }
 
         /// <summary>
         /// Gives a pointer to an underlaying unmanaged object.
         /// </summary>
-        public unsafe global::Bnd_BoundSortBox* NativeInstance
+        internal unsafe global::Bnd_BoundSortBox* NativeInstance
         {
             get
             {

@@ -9,15 +9,15 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class Bnd_Box : BoxNativeBase
 {
-    public unsafe Bnd_Box(ref global::Bnd_Box nativeInstance) : base((global::Bnd_Box*)Unsafe.AsPointer(ref nativeInstance), false)
+    internal unsafe Bnd_Box(ref global::Bnd_Box nativeInstance) : base((global::Bnd_Box*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
-    public unsafe Bnd_Box(global::Bnd_Box* nativeInstance) : base(nativeInstance, true)
+    internal unsafe Bnd_Box(global::Bnd_Box* nativeInstance) : base(nativeInstance, true)
     {
     }
 
-    public unsafe global::Bnd_Box* NativeInstance => _NativeInstance;
+    internal unsafe global::Bnd_Box* NativeInstance => _NativeInstance;
 
     /// <summary>
     /// set the content to be infinite  (it is the same as constructing with the void constructor, in fact).

@@ -9,15 +9,15 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class Bnd_Box2d : Box2dNativeBase
 {
-    public unsafe Bnd_Box2d(ref global::Bnd_Box2d nativeInstance) : base((global::Bnd_Box2d*)Unsafe.AsPointer(ref nativeInstance), false)
+    internal unsafe Bnd_Box2d(ref global::Bnd_Box2d nativeInstance) : base((global::Bnd_Box2d*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
-    public unsafe Bnd_Box2d(global::Bnd_Box2d* nativeInstance) : base(nativeInstance, true)
+    internal unsafe Bnd_Box2d(global::Bnd_Box2d* nativeInstance) : base(nativeInstance, true)
     {
     }
 
-    public unsafe global::Bnd_Box2d* NativeInstance => _NativeInstance;
+    internal unsafe global::Bnd_Box2d* NativeInstance => _NativeInstance;
 
     /// <summary>
     /// set the content to be infinite  (it is the same as constructing with the void constructor, in fact).

@@ -8,10 +8,10 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public abstract class Box2dNativeBase : IDisposable
 {
-    protected unsafe global::Bnd_Box2d* _NativeInstance;
+    private protected unsafe global::Bnd_Box2d* _NativeInstance;
     protected bool _DeleteOnFinalize;
 
-    public unsafe Box2dNativeBase(global::Bnd_Box2d* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+    internal unsafe Box2dNativeBase(global::Bnd_Box2d* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
     {
         _NativeInstance = instance;
         _DeleteOnFinalize = deleteOnFinalize;

@@ -8,10 +8,10 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public abstract class BoxNativeBase : IDisposable
 {
-    protected unsafe global::Bnd_Box* _NativeInstance;
+    private protected unsafe global::Bnd_Box* _NativeInstance;
     protected bool _DeleteOnFinalize;
 
-    public unsafe BoxNativeBase(global::Bnd_Box* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+    internal unsafe BoxNativeBase(global::Bnd_Box* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
     {
         _NativeInstance = instance;
         _DeleteOnFinalize = deleteOnFinalize;

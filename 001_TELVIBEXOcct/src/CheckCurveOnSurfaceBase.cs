@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class CheckCurveOnSurfaceBase : System.IDisposable
     {
-        protected unsafe global::BRepLib_CheckCurveOnSurface* _NativeInstance;
+        private protected unsafe global::BRepLib_CheckCurveOnSurface* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Ends holding the given pointer and flag. A null pointer reads as disposed immediately.
         /// </summary>
-        public unsafe CheckCurveOnSurfaceBase(global::BRepLib_CheckCurveOnSurface* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe CheckCurveOnSurfaceBase(global::BRepLib_CheckCurveOnSurface* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             global::BRepLib_CheckCurveOnSurface* nullInstance = (global::BRepLib_CheckCurveOnSurface*)0;
             this._NativeInstance = nullInstance;

@@ -2,6 +2,8 @@ namespace TELVIBEX.Occt;
 
 public abstract unsafe partial class CommandNativeBase : IDisposable
 {
+    protected CommandNativeBase() : this(CommandNativeBase.InitMode.Uninitialized) { }
+
     /// <summary>
     /// A null pointer means the wrapper was disposed or never given an instance.
     /// </summary>

@@ -556,6 +556,13 @@ namespace TELVIBEX.Occt
     public sealed partial class ShapeUpgrade_SplitCurve2dContinuity : ShapeUpgrade_SplitCurve2d
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_SplitCurve2dContinuity(global::ShapeUpgrade_SplitCurve2dContinuity* nativeInstance) : base((global::ShapeUpgrade_SplitCurve2d*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
         public unsafe new global::ShapeUpgrade_SplitCurve2dContinuity* NativeInstance
@@ -601,6 +608,13 @@ namespace TELVIBEX.Occt
     
     public sealed partial class ShapeUpgrade_SplitCurve3dContinuity : ShapeUpgrade_SplitCurve3d
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_SplitCurve3dContinuity(global::ShapeUpgrade_SplitCurve3dContinuity* nativeInstance) : base((global::ShapeUpgrade_SplitCurve3d*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
@@ -658,6 +672,13 @@ namespace TELVIBEX.Occt
     public sealed partial class ShapeUpgrade_SplitSurfaceAngle : ShapeUpgrade_SplitSurface
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_SplitSurfaceAngle(global::ShapeUpgrade_SplitSurfaceAngle* nativeInstance) : base((global::ShapeUpgrade_SplitSurface*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
         public unsafe new global::ShapeUpgrade_SplitSurfaceAngle* NativeInstance
@@ -701,6 +722,13 @@ namespace TELVIBEX.Occt
     
     public sealed partial class ShapeUpgrade_SplitSurfaceArea : ShapeUpgrade_SplitSurface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_SplitSurfaceArea(global::ShapeUpgrade_SplitSurfaceArea* nativeInstance) : base((global::ShapeUpgrade_SplitSurface*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
@@ -797,6 +825,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_SplitSurfaceContinuity : ShapeUpgrade_SplitSurface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_SplitSurfaceContinuity(global::ShapeUpgrade_SplitSurfaceContinuity* nativeInstance) : base((global::ShapeUpgrade_SplitSurface*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Pointer to the native class instance.
         /// </summary>

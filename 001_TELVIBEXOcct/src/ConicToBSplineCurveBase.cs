@@ -9,6 +9,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class ConicToBSplineCurveBase : IDisposable
     {
+        protected ConicToBSplineCurveBase() : this(InitMode.Uninitialized) { }
+
         protected global::Convert_ConicToBSplineCurve* _NativeInstance;
 
         protected bool _DeleteOnFinalize;

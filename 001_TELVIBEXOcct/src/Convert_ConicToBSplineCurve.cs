@@ -9,6 +9,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class Convert_ConicToBSplineCurve : ConicToBSplineCurveBase
     {
+        protected Convert_ConicToBSplineCurve() { }
+
         /// <summary>
         /// This overload borrows the native object. The void* overload owns it and destroys it on
         /// dispose.

@@ -9,6 +9,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class Convert_ElementarySurfaceToBSplineSurface : ElementarySurfaceBase
     {
+        protected Convert_ElementarySurfaceToBSplineSurface() { }
+
         /// <summary>
         /// Borrows the native object. The void* overload owns it and destroys it when disposed.
         /// </summary>

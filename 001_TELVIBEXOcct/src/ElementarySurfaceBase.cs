@@ -9,6 +9,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class ElementarySurfaceBase : IDisposable
     {
+        protected ElementarySurfaceBase() : this(InitMode.Uninitialized) { }
+
         protected global::Convert_ElementarySurfaceToBSplineSurface* _NativeInstance;
 
         protected bool _DeleteOnFinalize;

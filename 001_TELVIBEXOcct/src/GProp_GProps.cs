@@ -11,10 +11,12 @@ namespace TELVIBEX.Occt
     /// </remarks>
     public abstract unsafe class GPropsBase : System.IDisposable
     {
+        protected GPropsBase() : this(InitMode.Uninitialized) { }
+
         /// <summary>
         /// Native properties object. Subclasses reinterpret it as their own native type.
         /// </summary>
-        protected global::GProp_GProps* _NativeInstance;
+        private protected global::GProp_GProps* _NativeInstance;
         /// <summary>
         /// When false, the wrapper does not own the native object and never deletes it.
         /// </summary>
@@ -33,7 +35,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public GPropsBase(global::GProp_GProps* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal GPropsBase(global::GProp_GProps* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -131,18 +133,20 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class GProp_GProps : GPropsBase
     {
+        protected GProp_GProps() { }
+
         /// <summary>
         /// Borrowed pointer: Dispose leaves the native object in place.
         /// </summary>
-        public GProp_GProps(global::GProp_GProps* nativeInstance)    :    base(nativeInstance, false)   {
+        internal GProp_GProps(global::GProp_GProps* nativeInstance)    :    base(nativeInstance, false)   {
         }
-        public GProp_GProps(global::GProp_GProps* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) :
+        internal GProp_GProps(global::GProp_GProps* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) :
             base(nativeInstance, deleteOnFinalize)
         {
         }
 
         // Property accessors for base class's protected fields.
-        public global::GProp_GProps* NativeInstance
+        internal global::GProp_GProps* NativeInstance
         {
             get { return _NativeInstance; }
         }

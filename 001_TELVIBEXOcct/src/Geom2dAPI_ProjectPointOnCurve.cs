@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Borrowing overload: this wrapper never frees the projection object.
         /// </summary>
-        public Geom2dAPI_ProjectPointOnCurve(global::Geom2dAPI_ProjectPointOnCurve* nativeInstance):base((global::Geom2dAPI_ProjectPointOnCurve*)nativeInstance, false)
+        internal Geom2dAPI_ProjectPointOnCurve(global::Geom2dAPI_ProjectPointOnCurve* nativeInstance):base((global::Geom2dAPI_ProjectPointOnCurve*)nativeInstance, false)
         {
         }
         
@@ -16,10 +16,10 @@ namespace TELVIBEX.Occt
         /// Owning overload: the bool's value is ignored, and the object is freed on Dispose or
         /// finalization.
         /// </summary>
-        public Geom2dAPI_ProjectPointOnCurve(global::Geom2dAPI_ProjectPointOnCurve* nativeInstance, bool ignored):base((global::Geom2dAPI_ProjectPointOnCurve*)nativeInstance, true)
+        internal Geom2dAPI_ProjectPointOnCurve(global::Geom2dAPI_ProjectPointOnCurve* nativeInstance, bool ignored):base((global::Geom2dAPI_ProjectPointOnCurve*)nativeInstance, true)
         {
         }
-        public  global::Geom2dAPI_ProjectPointOnCurve* NativeInstance
+        internal  global::Geom2dAPI_ProjectPointOnCurve* NativeInstance
         {
             get
             {

@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_AxisPlacement : Geom2d_Geometry
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_AxisPlacement(global::Geom2d_AxisPlacement* nativeInstance) : base((global::Geom2d_Geometry*)nativeInstance)
+        {
+        }
+
         public global::Geom2d_AxisPlacement* NativeInstance
         {
             get

@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_BezierCurve : Geom2d_BoundedCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_BezierCurve(global::Geom2d_BezierCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
+        {
+        }
+
         public global::Geom2d_BezierCurve* NativeInstance
         {
             get

@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_CartesianPoint : Geom2d_Point
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_CartesianPoint(global::Geom2d_CartesianPoint* nativeInstance) : base((global::Geom2d_Point*)nativeInstance)
+        {
+        }
+
         public global::Geom2d_CartesianPoint* NativeInstance
         {
             get

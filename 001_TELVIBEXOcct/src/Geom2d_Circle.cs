@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_Circle : Geom2d_Conic
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Circle(global::Geom2d_Circle* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
+        {
+        }
+
         public global::Geom2d_Circle* NativeInstance
         {
             get

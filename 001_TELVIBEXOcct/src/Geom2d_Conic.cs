@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class Geom2d_Conic : Geom2d_Curve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Conic(global::Geom2d_Conic* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
+        {
+        }
+
         /// <summary>Default constructor; always fails because the native class is abstract.</summary>
         public Geom2d_Conic() : base(NativeInitTag.InitMode.Uninitialized)
         {

@@ -16,6 +16,17 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class Geom2d_Curve : Geom2d_Geometry
     {
+        public Geom2d_Curve(NativeInitTag.InitMode init) : base(init)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Curve(global::Geom2d_Curve* nativeInstance) : base((global::Geom2d_Geometry*)nativeInstance)
+        {
+        }
+
         /// <summary>Default constructor; always fails because the native class is abstract.</summary>
         public Geom2d_Curve() : base(NativeInitTag.InitMode.Uninitialized)
         {

@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_Direction : Geom2d_Vector
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Direction(global::Geom2d_Direction* nativeInstance) : base((global::Geom2d_Vector*)nativeInstance)
+        {
+        }
+
         public global::Geom2d_Direction* NativeInstance
         {
             get

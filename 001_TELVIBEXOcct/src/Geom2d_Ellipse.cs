@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class Geom2d_Ellipse : Geom2d_Conic
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Ellipse(global::Geom2d_Ellipse* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Reinterprets the stored base pointer as an ellipse; no runtime type check is made.
         /// </summary>
         public new global::Geom2d_Ellipse* NativeInstance => (global::Geom2d_Ellipse*)_NativeInstance;

@@ -16,6 +16,10 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class Geom2d_Geometry : Standard_Transient
     {
+        public Geom2d_Geometry(NativeInitTag.InitMode init) : base(init)
+        {
+        }
+
         /// <summary>Default constructor; always fails because the native class is abstract.</summary>
         public Geom2d_Geometry() : base(NativeInitTag.InitMode.Uninitialized)
         {

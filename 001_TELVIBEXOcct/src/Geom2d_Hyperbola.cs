@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class Geom2d_Hyperbola : Geom2d_Conic
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Hyperbola(global::Geom2d_Hyperbola* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Reinterprets the stored base pointer as a hyperbola without a runtime type check.
         /// </summary>
         public new global::Geom2d_Hyperbola* NativeInstance => (global::Geom2d_Hyperbola*)_NativeInstance;

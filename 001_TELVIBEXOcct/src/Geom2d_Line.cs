@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class Geom2d_Line : Geom2d_Curve
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Line(global::Geom2d_Line* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Reinterprets the stored base pointer as a line without a runtime type check.
         /// </summary>
         public new global::Geom2d_Line* NativeInstance => (global::Geom2d_Line*)_NativeInstance;

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_OffsetCurve : Geom2d_Curve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_OffsetCurve(global::Geom2d_OffsetCurve* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
+        {
+        }
+
         public new global::Geom2d_OffsetCurve* NativeInstance => (global::Geom2d_OffsetCurve*)_NativeInstance;
 
         public void SetOffsetValue(double D)

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_Parabola : Geom2d_Conic
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Parabola(global::Geom2d_Parabola* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
+        {
+        }
+
         public new global::Geom2d_Parabola* NativeInstance => (global::Geom2d_Parabola*)_NativeInstance;
 
         public void SetFocal(double Focal)

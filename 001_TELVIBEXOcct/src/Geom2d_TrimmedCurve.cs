@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class Geom2d_TrimmedCurve : Geom2d_BoundedCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_TrimmedCurve(global::Geom2d_TrimmedCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
+        {
+        }
+
         public new global::Geom2d_TrimmedCurve* NativeInstance => (global::Geom2d_TrimmedCurve*)_NativeInstance;
 
         /// <summary>

@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class Geom2d_Vector : Geom2d_Geometry
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_Vector(global::Geom2d_Vector* nativeInstance) : base((global::Geom2d_Geometry*)nativeInstance)
+        {
+        }
+
         /// <summary>Default constructor; always fails because the native class is abstract.</summary>
         public Geom2d_Vector() : base(NativeInitTag.InitMode.Uninitialized)
         {

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom2d_VectorWithMagnitude : Geom2d_Vector
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom2d_VectorWithMagnitude(global::Geom2d_VectorWithMagnitude* nativeInstance) : base((global::Geom2d_Vector*)nativeInstance)
+        {
+        }
+
         public new global::Geom2d_VectorWithMagnitude* NativeInstance => (global::Geom2d_VectorWithMagnitude*)_NativeInstance;
 
         public void SetCoord(double X, double Y)

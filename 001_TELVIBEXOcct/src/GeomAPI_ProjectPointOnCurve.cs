@@ -7,17 +7,17 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class GeomAPI_ProjectPointOnCurve : ProjectPointOnCurveBase
 {
-	public unsafe GeomAPI_ProjectPointOnCurve(global::GeomAPI_ProjectPointOnCurve* nativeInstance)
+	internal unsafe GeomAPI_ProjectPointOnCurve(global::GeomAPI_ProjectPointOnCurve* nativeInstance)
 		: base(nativeInstance, deleteOnFinalize: false)
 	{
 	}
 
-	public unsafe GeomAPI_ProjectPointOnCurve(global::GeomAPI_ProjectPointOnCurve* nativeInstance, bool deleteOnFinalize)
+	internal unsafe GeomAPI_ProjectPointOnCurve(global::GeomAPI_ProjectPointOnCurve* nativeInstance, bool deleteOnFinalize)
 		: base(nativeInstance, deleteOnFinalize)
 	{
 	}
 
-	public unsafe global::GeomAPI_ProjectPointOnCurve* NativeInstance
+	internal unsafe global::GeomAPI_ProjectPointOnCurve* NativeInstance
 	{
 		get
 		{

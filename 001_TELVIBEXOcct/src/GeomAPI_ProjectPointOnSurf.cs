@@ -5,17 +5,17 @@ namespace TELVIBEX.Occt;
 
 public sealed class GeomAPI_ProjectPointOnSurf : ProjectPointOnSurfBase
 {
-	public unsafe GeomAPI_ProjectPointOnSurf(global::GeomAPI_ProjectPointOnSurf* nativeInstance)
+	internal unsafe GeomAPI_ProjectPointOnSurf(global::GeomAPI_ProjectPointOnSurf* nativeInstance)
 		: base(nativeInstance, deleteOnFinalize: false)
 	{
 	}
 
-	public unsafe GeomAPI_ProjectPointOnSurf(global::GeomAPI_ProjectPointOnSurf* nativeInstance, bool deleteOnFinalize)
+	internal unsafe GeomAPI_ProjectPointOnSurf(global::GeomAPI_ProjectPointOnSurf* nativeInstance, bool deleteOnFinalize)
 		: base(nativeInstance, deleteOnFinalize)
 	{
 	}
 
-	public unsafe global::GeomAPI_ProjectPointOnSurf* NativeInstance
+	internal unsafe global::GeomAPI_ProjectPointOnSurf* NativeInstance
 	{
 		get
 		{

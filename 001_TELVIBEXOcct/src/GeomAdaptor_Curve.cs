@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class GeomAdaptor_Curve : Adaptor3d_Curve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe GeomAdaptor_Curve(global::GeomAdaptor_Curve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+        {
+        }
+
         public global::GeomAdaptor_Curve* NativeInstance => (global::GeomAdaptor_Curve*) _NativeInstance;
 
         public new void Reset()

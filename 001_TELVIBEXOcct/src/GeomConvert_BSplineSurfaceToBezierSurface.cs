@@ -9,18 +9,18 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Borrows the referenced object. It must outlive this wrapper.
         /// </summary>
-        public GeomConvert_BSplineSurfaceToBezierSurface(ref global::GeomConvert_BSplineSurfaceToBezierSurface nativeInstance) : base((global::GeomConvert_BSplineSurfaceToBezierSurface*)Unsafe.AsPointer(ref nativeInstance), false)
+        internal GeomConvert_BSplineSurfaceToBezierSurface(ref global::GeomConvert_BSplineSurfaceToBezierSurface nativeInstance) : base((global::GeomConvert_BSplineSurfaceToBezierSurface*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
         /// <summary>
         /// Takes ownership of the pointer.
         /// </summary>
-        public GeomConvert_BSplineSurfaceToBezierSurface(global::GeomConvert_BSplineSurfaceToBezierSurface* nativeInstance) : base(nativeInstance, true)
+        internal GeomConvert_BSplineSurfaceToBezierSurface(global::GeomConvert_BSplineSurfaceToBezierSurface* nativeInstance) : base(nativeInstance, true)
         {
         }
 
-        public global::GeomConvert_BSplineSurfaceToBezierSurface* NativeInstance
+        internal global::GeomConvert_BSplineSurfaceToBezierSurface* NativeInstance
         {
             get { return _NativeInstance; }
         }

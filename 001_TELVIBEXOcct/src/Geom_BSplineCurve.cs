@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt;
 public sealed partial class Geom_BSplineCurve : Geom_BoundedCurve
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_BSplineCurve(global::Geom_BSplineCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// Reinterprets the base-class pointer as a Geom_BSplineCurve pointer on every read. It holds
     /// no reference of its own, so the wrapper must stay reachable for as long as the pointer is in
     /// use.

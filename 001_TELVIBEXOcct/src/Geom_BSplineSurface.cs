@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt;
 public sealed partial class Geom_BSplineSurface : Geom_BoundedSurface
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_BSplineSurface(global::Geom_BSplineSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// Reinterprets the base-class pointer as a Geom_BSplineSurface pointer on every read. It holds
     /// no reference, so the wrapper must outlive each use of the pointer.
     /// </summary>

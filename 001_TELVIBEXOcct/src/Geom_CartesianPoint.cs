@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed partial class Geom_CartesianPoint : Geom_Point
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_CartesianPoint(global::Geom_CartesianPoint* nativeInstance) : base((global::Geom_Point*)nativeInstance)
+    {
+    }
+
     public unsafe global::Geom_CartesianPoint* NativeInstance => (global::Geom_CartesianPoint*) _NativeInstance;
 
     // Modifies this point by assigning the three Cartesian coordinates

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Circle : TELVIBEX.Occt.Geom_Conic
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Circle(global::Geom_Circle* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
+    {
+    }
+
     public global::Geom_Circle* NativeInstance => (global::Geom_Circle*)_NativeInstance;
 
     /// <summary>

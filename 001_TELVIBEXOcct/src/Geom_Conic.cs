@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt;
 public unsafe partial class Geom_Conic : TELVIBEX.Occt.Geom_Curve
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Conic(global::Geom_Conic* nativeInstance) : base((global::Geom_Curve*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// The parameterless constructor always throws. Instances come only from an existing native
     /// pointer, normally through CreateDowncasted.
     /// </summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_ConicalSurface : TELVIBEX.Occt.Geom_ElementarySurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_ConicalSurface(global::Geom_ConicalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_ConicalSurface* NativeInstance => (global::Geom_ConicalSurface*)_NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_CylindricalSurface : TELVIBEX.Occt.Geom_ElementarySurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_CylindricalSurface(global::Geom_CylindricalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_CylindricalSurface* NativeInstance => (global::Geom_CylindricalSurface*)_NativeInstance;
 
     /// <summary>

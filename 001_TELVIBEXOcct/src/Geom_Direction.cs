@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Direction : TELVIBEX.Occt.Geom_Vector
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Direction(global::Geom_Direction* nativeInstance) : base((global::Geom_Vector*)nativeInstance)
+    {
+    }
+
     public global::Geom_Direction* NativeInstance => (global::Geom_Direction*)_NativeInstance;
 
     /// <summary>

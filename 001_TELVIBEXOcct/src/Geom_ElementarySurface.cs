@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt;
 public unsafe partial class Geom_ElementarySurface : TELVIBEX.Occt.Geom_Surface
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_ElementarySurface(global::Geom_ElementarySurface* nativeInstance) : base((global::Geom_Surface*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// The parameterless constructor always throws. Wrappers are built from native pointers
     /// instead.
     /// </summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Ellipse : TELVIBEX.Occt.Geom_Conic
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Ellipse(global::Geom_Ellipse* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
+    {
+    }
+
     public global::Geom_Ellipse* NativeInstance => (global::Geom_Ellipse*)_NativeInstance;
 
     /// <summary>

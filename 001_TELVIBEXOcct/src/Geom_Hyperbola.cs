@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Hyperbola : TELVIBEX.Occt.Geom_Conic
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Hyperbola(global::Geom_Hyperbola* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
+    {
+    }
+
     public global::Geom_Hyperbola* NativeInstance => (global::Geom_Hyperbola*)_NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Line : TELVIBEX.Occt.Geom_Curve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Line(global::Geom_Line* nativeInstance) : base((global::Geom_Curve*)nativeInstance)
+    {
+    }
+
     public global::Geom_Line* NativeInstance => (global::Geom_Line*)_NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_OffsetCurve : TELVIBEX.Occt.Geom_Curve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_OffsetCurve(global::Geom_OffsetCurve* nativeInstance) : base((global::Geom_Curve*)nativeInstance)
+    {
+    }
+
     public global::Geom_OffsetCurve* NativeInstance => (global::Geom_OffsetCurve*)_NativeInstance;
 
     /// <summary>

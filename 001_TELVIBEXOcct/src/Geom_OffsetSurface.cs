@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_OffsetSurface : TELVIBEX.Occt.Geom_Surface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_OffsetSurface(global::Geom_OffsetSurface* nativeInstance) : base((global::Geom_Surface*)nativeInstance)
+    {
+    }
+
     public global::Geom_OffsetSurface* NativeInstance => (global::Geom_OffsetSurface*)_NativeInstance;
 
     /// <summary>

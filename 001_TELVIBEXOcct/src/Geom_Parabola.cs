@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Parabola : TELVIBEX.Occt.Geom_Conic
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Parabola(global::Geom_Parabola* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
+    {
+    }
+
     public global::Geom_Parabola* NativeInstance => (global::Geom_Parabola*)_NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_Plane : TELVIBEX.Occt.Geom_ElementarySurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Plane(global::Geom_Plane* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_Plane* NativeInstance => (global::Geom_Plane*)_NativeInstance;
 
     /// <summary>

@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_RectangularTrimmedSurface : TELVIBEX.Occt.Geom_BoundedSurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_RectangularTrimmedSurface(global::Geom_RectangularTrimmedSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_RectangularTrimmedSurface* NativeInstance => (global::Geom_RectangularTrimmedSurface*)_NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_SphericalSurface : TELVIBEX.Occt.Geom_ElementarySurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_SphericalSurface(global::Geom_SphericalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_SphericalSurface* NativeInstance => (global::Geom_SphericalSurface*)_NativeInstance;
 
     /// <summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_SurfaceOfLinearExtrusion : TELVIBEX.Occt.Geom_SweptSurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_SurfaceOfLinearExtrusion(global::Geom_SurfaceOfLinearExtrusion* nativeInstance) : base((global::Geom_SweptSurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_SurfaceOfLinearExtrusion* NativeInstance => (global::Geom_SurfaceOfLinearExtrusion*)_NativeInstance;
 
     /// <summary>

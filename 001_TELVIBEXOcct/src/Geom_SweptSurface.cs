@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt;
 public unsafe partial class Geom_SweptSurface : TELVIBEX.Occt.Geom_Surface
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_SweptSurface(global::Geom_SweptSurface* nativeInstance) : base((global::Geom_Surface*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// The parameterless constructor always throws. Swept surfaces are wrapped from native
     /// pointers.
     /// </summary>

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Geom_ToroidalSurface : TELVIBEX.Occt.Geom_ElementarySurface
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_ToroidalSurface(global::Geom_ToroidalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    {
+    }
+
     public global::Geom_ToroidalSurface* NativeInstance => (global::Geom_ToroidalSurface*)_NativeInstance;
 
     /// <summary>

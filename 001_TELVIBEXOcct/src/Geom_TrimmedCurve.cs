@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom_TrimmedCurve : Geom_BoundedCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_TrimmedCurve(global::Geom_TrimmedCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
+        {
+        }
+
         public global::Geom_TrimmedCurve* NativeInstance
         {
             get

@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt;
 public unsafe partial class Geom_Vector : TELVIBEX.Occt.Geom_Geometry
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Vector(global::Geom_Vector* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// The parameterless constructor always throws. Vectors are wrapped from native pointers
     /// through CreateDowncasted.
     /// </summary>

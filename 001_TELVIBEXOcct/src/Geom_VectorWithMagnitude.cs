@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Geom_VectorWithMagnitude : Geom_Vector
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_VectorWithMagnitude(global::Geom_VectorWithMagnitude* nativeInstance) : base((global::Geom_Vector*)nativeInstance)
+        {
+        }
+
         public global::Geom_VectorWithMagnitude* NativeInstance
         {
             get

@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt;
 public sealed unsafe partial class Graphic3d_ArrayOfPolylines : Graphic3d_ArrayOfPrimitives
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Graphic3d_ArrayOfPolylines(global::Graphic3d_ArrayOfPolylines* nativeInstance) : base((global::Graphic3d_ArrayOfPrimitives*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// Reinterprets the stored base pointer as this type; both always address the same native
     /// object.
     /// </summary>

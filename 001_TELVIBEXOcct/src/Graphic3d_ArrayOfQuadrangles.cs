@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt;
 public sealed unsafe partial class Graphic3d_ArrayOfQuadrangles : Graphic3d_ArrayOfPrimitives
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Graphic3d_ArrayOfQuadrangles(global::Graphic3d_ArrayOfQuadrangles* nativeInstance) : base((global::Graphic3d_ArrayOfPrimitives*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// A cast of the base pointer, not a second field, so the two can never point at different
     /// objects.
     /// </summary>

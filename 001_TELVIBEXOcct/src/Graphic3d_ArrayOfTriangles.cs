@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt;
 public sealed unsafe partial class Graphic3d_ArrayOfTriangles : Graphic3d_ArrayOfPrimitives
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Graphic3d_ArrayOfTriangles(global::Graphic3d_ArrayOfTriangles* nativeInstance) : base((global::Graphic3d_ArrayOfPrimitives*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// The typed pointer is derived by cast from the base field, so both views always agree.
     /// </summary>
     public global::Graphic3d_ArrayOfTriangles* NativeInstance { get => (global::Graphic3d_ArrayOfTriangles*)_NativeInstance; }

@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed partial class Graphic3d_BoundBuffer : NCollection_Buffer  
   {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Graphic3d_BoundBuffer(global::Graphic3d_BoundBuffer* nativeInstance) : base((global::NCollection_Buffer*)nativeInstance)
+    {
+    }
+
     public unsafe global::Graphic3d_BoundBuffer* NativeInstance
       {
        get

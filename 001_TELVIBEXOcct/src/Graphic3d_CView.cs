@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public partial class Graphic3d_CView : Graphic3d_DataStructureManager
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_CView(global::Graphic3d_CView* nativeInstance) : base((global::Graphic3d_DataStructureManager*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Many members here read or write native fields at fixed byte offsets (8, 16, 360 to 368,
         /// 520 to 536, 648, 720). These must match the native Graphic3d_CView layout of the loaded
         /// kernel.

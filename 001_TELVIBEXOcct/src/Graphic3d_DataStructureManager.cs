@@ -3,6 +3,8 @@ using static Module1;
     
 public class Graphic3d_DataStructureManager : Standard_Transient
 {
+    protected Graphic3d_DataStructureManager() { }
+
     public unsafe Graphic3d_DataStructureManager(global::Graphic3d_DataStructureManager* nativeInstance) : base(
         (global::Standard_Transient*)nativeInstance)
     {

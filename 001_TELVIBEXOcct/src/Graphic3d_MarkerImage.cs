@@ -7,8 +7,8 @@ namespace TELVIBEX.Occt;
 public sealed unsafe partial class Graphic3d_MarkerImage : Standard_Transient
 {
     public Graphic3d_MarkerImage(void* nativeInstance) : base(nativeInstance) { }
-    public Graphic3d_MarkerImage(global::Graphic3d_MarkerImage* nativeInstance) : base(nativeInstance) { }
-    public global::Graphic3d_MarkerImage* NativeInstance { get => (global::Graphic3d_MarkerImage*)_NativeInstance; }
+    internal Graphic3d_MarkerImage(global::Graphic3d_MarkerImage* nativeInstance) : base(nativeInstance) { }
+    internal global::Graphic3d_MarkerImage* NativeInstance { get => (global::Graphic3d_MarkerImage*)_NativeInstance; }
     public bool IsColoredImage()
     {
         bool __ret = Graphic3d_MarkerImage_IsColoredImage(_NativeInstance);
@@ -18,7 +18,7 @@ public sealed unsafe partial class Graphic3d_MarkerImage : Standard_Transient
         return __ret;
     }
     // Downcast static methods
-    public static new Graphic3d_MarkerImage CreateDowncasted(global::Graphic3d_MarkerImage* instance)
+    internal static new Graphic3d_MarkerImage CreateDowncasted(global::Graphic3d_MarkerImage* instance)
     {
         return new Graphic3d_MarkerImage(instance);
     }

@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
     // From file: "Graphic3d_MediaTexture.hxx"
     public sealed partial class Graphic3d_MediaTexture : Graphic3d_Texture2D
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_MediaTexture(global::Graphic3d_MediaTexture* nativeInstance) : base((global::Graphic3d_Texture2D*)nativeInstance)
+        {
+        }
+
         public unsafe global::Graphic3d_MediaTexture* NativeInstance
         {
             get => (global::Graphic3d_MediaTexture*) _NativeInstance;

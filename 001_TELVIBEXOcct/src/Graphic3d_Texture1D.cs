@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public partial class Graphic3d_Texture1D : Graphic3d_TextureMap
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_Texture1D(global::Graphic3d_Texture1D* nativeInstance) : base((global::Graphic3d_TextureMap*)nativeInstance)
+        {
+        }
+
         public unsafe global::Graphic3d_Texture1D* NativeInstance
         {
             get

@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class Graphic3d_Texture1Dmanual : Graphic3d_Texture1D
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_Texture1Dmanual(global::Graphic3d_Texture1Dmanual* nativeInstance) : base((global::Graphic3d_Texture1D*)nativeInstance)
+        {
+        }
+
         public unsafe global::Graphic3d_Texture1Dmanual* NativeInstance
         {
             get

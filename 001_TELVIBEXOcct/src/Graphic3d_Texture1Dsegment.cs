@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class Graphic3d_Texture1Dsegment : Graphic3d_Texture1D
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_Texture1Dsegment(global::Graphic3d_Texture1Dsegment* nativeInstance) : base((global::Graphic3d_Texture1D*)nativeInstance)
+        {
+        }
+
         public unsafe global::Graphic3d_Texture1Dsegment* NativeInstance
         {
             get

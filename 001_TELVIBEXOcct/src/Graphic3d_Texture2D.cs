@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public partial class Graphic3d_Texture2D : Graphic3d_TextureMap
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_Texture2D(global::Graphic3d_Texture2D* nativeInstance) : base((global::Graphic3d_TextureMap*)nativeInstance)
+        {
+        }
+
         public unsafe global::Graphic3d_Texture2D* NativeInstance
         {
             get

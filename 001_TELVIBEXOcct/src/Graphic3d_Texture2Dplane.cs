@@ -3,6 +3,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class Graphic3d_Texture2Dplane : Graphic3d_Texture2D
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_Texture2Dplane(global::Graphic3d_Texture2Dplane* nativeInstance) : base((global::Graphic3d_Texture2D*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Typed view of the base pointer. The cast only reinterprets it, so it is meaningful only
         /// while the wrapped object really is this native type.
         /// </summary>

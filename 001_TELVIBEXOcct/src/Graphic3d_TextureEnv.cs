@@ -2,6 +2,13 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class Graphic3d_TextureEnv : Graphic3d_TextureRoot
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_TextureEnv(global::Graphic3d_TextureEnv* nativeInstance) : base((global::Graphic3d_TextureRoot*)nativeInstance)
+        {
+        }
+
         public unsafe global::Graphic3d_TextureEnv* NativeInstance
         {
             get

@@ -132,6 +132,13 @@ public class Graphic3d_TextureRoot: Standard_Transient
 
 public partial class Graphic3d_TextureMap: Graphic3d_TextureRoot
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Graphic3d_TextureMap(global::Graphic3d_TextureMap* nativeInstance) : base((global::Graphic3d_TextureRoot*)nativeInstance)
+    {
+    }
+
 
 	
 	public new unsafe global::Graphic3d_TextureMap* NativeInstance

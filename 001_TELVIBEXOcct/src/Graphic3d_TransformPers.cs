@@ -8,6 +8,8 @@ using static Module1;
 /// </summary>
 public class Graphic3d_TransformPers : Standard_Transient
 {
+    protected Graphic3d_TransformPers() { }
+
     public unsafe Graphic3d_TransformPers(global::Graphic3d_TransformPers* nativeInstance) : base(
         (global::Standard_Transient*)nativeInstance)
     {

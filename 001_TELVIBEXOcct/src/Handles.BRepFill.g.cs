@@ -158,6 +158,13 @@ namespace TELVIBEX.Occt
 
     public partial class BRepFill_Edge3DLaw : BRepFill_LocationLaw
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepFill_Edge3DLaw(global::BRepFill_Edge3DLaw* nativeInstance) : base((global::BRepFill_LocationLaw*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRepFill_Edge3DLaw* NativeInstance => (global::BRepFill_Edge3DLaw*)_NativeInstance;
 
         public static unsafe BRepFill_Edge3DLaw CreateDowncasted(global::BRepFill_Edge3DLaw* instance)
@@ -436,6 +443,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class BRepFill_EdgeOnSurfLaw : BRepFill_LocationLaw
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepFill_EdgeOnSurfLaw(global::BRepFill_EdgeOnSurfLaw* nativeInstance) : base((global::BRepFill_LocationLaw*)nativeInstance)
+        {
+        }
+
         public unsafe global::BRepFill_EdgeOnSurfLaw* NativeInstance => (global::BRepFill_EdgeOnSurfLaw*)_NativeInstance;
 
         [return: MarshalAs(UnmanagedType.U1)]

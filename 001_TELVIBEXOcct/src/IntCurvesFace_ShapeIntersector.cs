@@ -7,14 +7,14 @@ public sealed class IntCurvesFace_ShapeIntersector : ShapeIntersectorBase
     /// <summary>
     /// The ref overload never deletes the native object. The pointer overload owns and deletes it.
     /// </summary>
-    public unsafe IntCurvesFace_ShapeIntersector(ref global::IntCurvesFace_ShapeIntersector nativeInstance) : base((global::IntCurvesFace_ShapeIntersector*)Unsafe.AsPointer(ref nativeInstance), false)
+    internal unsafe IntCurvesFace_ShapeIntersector(ref global::IntCurvesFace_ShapeIntersector nativeInstance) : base((global::IntCurvesFace_ShapeIntersector*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
-	public unsafe IntCurvesFace_ShapeIntersector(global::IntCurvesFace_ShapeIntersector* nativeInstance) : base(nativeInstance, true)
+	internal unsafe IntCurvesFace_ShapeIntersector(global::IntCurvesFace_ShapeIntersector* nativeInstance) : base(nativeInstance, true)
     {
     }
 
-    public unsafe global::IntCurvesFace_ShapeIntersector* NativeInstance
+    internal unsafe global::IntCurvesFace_ShapeIntersector* NativeInstance
 	{
 		get
 		{

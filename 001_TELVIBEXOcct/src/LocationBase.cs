@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class LocationBase : IDisposable
     {
-        protected global::TopLoc_Location* _NativeInstance;
+        private protected global::TopLoc_Location* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         protected virtual void DeleteInstance()
@@ -23,7 +23,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public LocationBase(global::TopLoc_Location* instance, bool deleteOnFinalize)
+        internal LocationBase(global::TopLoc_Location* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;

@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class GeomAdaptor_Surface : Adaptor3d_Surface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe GeomAdaptor_Surface(global::GeomAdaptor_Surface* nativeInstance) : base((global::Adaptor3d_Surface*)nativeInstance)
+        {
+        }
+
         public global::GeomAdaptor_Surface* NativeInstance => (global::GeomAdaptor_Surface*) _NativeInstance;
                 /// <summary>
                 /// A null pointer yields null rather than an empty wrapper.
@@ -33,6 +40,13 @@ namespace TELVIBEX.Occt
     }
     public sealed unsafe partial class GeomAdaptor_SurfaceOfLinearExtrusion : GeomAdaptor_Surface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe GeomAdaptor_SurfaceOfLinearExtrusion(global::GeomAdaptor_SurfaceOfLinearExtrusion* nativeInstance) : base((global::GeomAdaptor_Surface*)nativeInstance)
+        {
+        }
+
         public global::GeomAdaptor_SurfaceOfLinearExtrusion* NativeInstance => (global::GeomAdaptor_SurfaceOfLinearExtrusion*) _NativeInstance;
         /// <summary>
         /// The class is sealed, so the pointer is wrapped directly with no type check.
@@ -44,6 +58,13 @@ namespace TELVIBEX.Occt
     }
     public sealed unsafe partial class GeomAdaptor_SurfaceOfRevolution : GeomAdaptor_Surface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe GeomAdaptor_SurfaceOfRevolution(global::GeomAdaptor_SurfaceOfRevolution* nativeInstance) : base((global::GeomAdaptor_Surface*)nativeInstance)
+        {
+        }
+
         public global::GeomAdaptor_SurfaceOfRevolution* NativeInstance => (global::GeomAdaptor_SurfaceOfRevolution*) _NativeInstance;
                 /// <summary>
                 /// The class is sealed, so no further type check is needed.

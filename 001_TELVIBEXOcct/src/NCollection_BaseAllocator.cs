@@ -5,6 +5,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class NCollection_BaseAllocator : global::TELVIBEX.Occt.Standard_Transient
     {
+        protected NCollection_BaseAllocator() { }
+
         /// <summary>
         /// Both constructors behave identically. Lifetime is left to the Standard_Transient base,
         /// and the bool has no effect here.

@@ -5,6 +5,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class NCollection_BaseList : global::TELVIBEX.Occt.BaseListHandle
     {
+        protected NCollection_BaseList() { }
+
         /// <summary>
         /// Borrowing overload: this wrapper never frees the list.
         /// </summary>

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// lower bound, and the base of theIndex is set by the implementing type. Iterate with foreach
     /// rather than counting up from 0.
     /// </summary>
-    public interface IAisInteractiveObjectList : IEnumerable<AIS_InteractiveObject>
+    internal interface IAisInteractiveObjectList : IEnumerable<AIS_InteractiveObject>
     {
         AIS_InteractiveObject Value(int theIndex);
     }
@@ -23,7 +23,7 @@ namespace TELVIBEX.Occt
         Ax1 Value(int theIndex);
     }
 
-    public interface IBRepAdaptorCurveList : IEnumerable<BRepAdaptor_Curve>
+    internal interface IBRepAdaptorCurveList : IEnumerable<BRepAdaptor_Curve>
     {
         BRepAdaptor_Curve Value(int theIndex);
     }
@@ -93,7 +93,7 @@ namespace TELVIBEX.Occt
         Geom2dConvert_PPoint Value(int theIndex);
     }
 
-    public interface IGeomBSplineSurfaceList : IEnumerable<Geom_BSplineSurface>
+    internal interface IGeomBSplineSurfaceList : IEnumerable<Geom_BSplineSurface>
     {
         Geom_BSplineSurface Value(int theIndex);
     }
@@ -113,7 +113,7 @@ namespace TELVIBEX.Occt
         Graphic3d_ShaderAttribute Value(int theIndex);
     }
 
-    public interface IGraphic3dStructureList : IEnumerable<Graphic3d_Structure>
+    internal interface IGraphic3dStructureList : IEnumerable<Graphic3d_Structure>
     {
         Graphic3d_Structure Value(int theIndex);
     }
@@ -138,7 +138,7 @@ namespace TELVIBEX.Occt
         Quantity_Color Value(int theIndex);
     }
 
-    public interface ISelectMgrEntityOwnerList : IEnumerable<SelectMgr_EntityOwner>
+    internal interface ISelectMgrEntityOwnerList : IEnumerable<SelectMgr_EntityOwner>
     {
         SelectMgr_EntityOwner Value(int theIndex);
     }
@@ -168,7 +168,7 @@ namespace TELVIBEX.Occt
         TColgp_HArray1OfPnt Value(int theIndex);
     }
 
-    public interface ITColgpHArray1OfPnt2dList : IEnumerable<TColgp_HArray1OfPnt2d>
+    internal interface ITColgpHArray1OfPnt2dList : IEnumerable<TColgp_HArray1OfPnt2d>
     {
         TColgp_HArray1OfPnt2d Value(int theIndex);
     }

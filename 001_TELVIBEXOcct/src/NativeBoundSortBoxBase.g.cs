@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
 {
     public abstract class NativeBoundSortBoxBase : IDisposable
     {
-        protected unsafe global::Bnd_BoundSortBox* _NativeInstance;
+        private protected unsafe global::Bnd_BoundSortBox* _NativeInstance;
         protected bool _DeleteOnFinalize = true;
 
         protected virtual unsafe void DeleteInstance ()
@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public unsafe NativeBoundSortBoxBase (global::Bnd_BoundSortBox* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe NativeBoundSortBoxBase (global::Bnd_BoundSortBox* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt{
   /// whether releasing it destroys the native object.
   /// </summary>
   public abstract class NativeExtPCBase2 : IDisposable {
-    protected unsafe global::Extrema_ExtPC* _NativeInstance;
+    private protected unsafe global::Extrema_ExtPC* _NativeInstance;
     protected bool _DeleteOnFinalize;
     protected virtual unsafe void DeleteInstance() {
       var __native = (global::Extrema_ExtPC*)_NativeInstance;
@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt{
         _NativeInstance = null;
       }
     }
-    public unsafe NativeExtPCBase2(global::Extrema_ExtPC* instance, [MarshalAs(UnmanagedType.U1)]bool deleteOnFinalize) {
+    internal unsafe NativeExtPCBase2(global::Extrema_ExtPC* instance, [MarshalAs(UnmanagedType.U1)]bool deleteOnFinalize) {
       _NativeInstance = null;
       _DeleteOnFinalize = true;
       _NativeInstance = instance;

@@ -10,10 +10,12 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class NativeHandleBase11 : IDisposable
     {
+        protected NativeHandleBase11() : this(InitMode.Uninitialized) { }
+
         /// <summary>
         /// Native pointer to the TopoDS_Builder instance
         /// </summary>
-        protected unsafe global::TopoDS_Builder* _NativeInstance;
+        private protected unsafe global::TopoDS_Builder* _NativeInstance;
         
         /// <summary>
         /// Whether to delete the native instance when finalizing
@@ -38,7 +40,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="instance">Native instance pointer</param>
         /// <param name="deleteOnFinalize">Whether to delete the native instance when finalizing</param>
-        public unsafe NativeHandleBase11(global::TopoDS_Builder* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe NativeHandleBase11(global::TopoDS_Builder* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;

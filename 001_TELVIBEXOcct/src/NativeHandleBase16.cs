@@ -7,6 +7,8 @@ namespace TELVIBEX.Occt
     // Declaration of NativeHandleBase16
     public abstract partial class NativeHandleBase16 : IDisposable
     {
+        protected NativeHandleBase16() : this(NativeHandleBase16.InitMode.Uninitialized) { }
+
         protected unsafe NativeOrientedShapeDataMap* _NativeInstance;
         protected bool _DeleteOnFinalize;
 

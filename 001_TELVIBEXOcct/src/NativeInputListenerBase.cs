@@ -4,6 +4,8 @@ namespace TELVIBEX.Occt
 {
     public abstract unsafe partial class NativeInputListenerBase : IDisposable
     {
+        protected NativeInputListenerBase() : this(InitMode.Uninitialized) { }
+
         /// <summary>
         /// Owned only when _DeleteOnFinalize is true. Otherwise the native side keeps it alive.
         /// </summary>

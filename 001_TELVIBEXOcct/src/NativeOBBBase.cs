@@ -14,7 +14,7 @@ public abstract class NativeOBBBase : IDisposable
     {
         Uninitialized,
     }
-    protected unsafe global::Bnd_OBB* _NativeInstance;
+    private protected unsafe global::Bnd_OBB* _NativeInstance;
 
     protected bool _DeleteOnFinalize;
 
@@ -32,7 +32,7 @@ public abstract class NativeOBBBase : IDisposable
     /// <summary>
     /// The defaults are overwritten right away. The caller's flag alone decides ownership.
     /// </summary>
-    public unsafe NativeOBBBase(global::Bnd_OBB* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+    internal unsafe NativeOBBBase(global::Bnd_OBB* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
     {
         _NativeInstance = null;
         _DeleteOnFinalize = true;
@@ -124,15 +124,15 @@ public sealed class Bnd_OBB : NativeOBBBase
     /// <summary>
     /// A wrapper built this way does not own the box and never frees it.
     /// </summary>
-    public unsafe Bnd_OBB(global::Bnd_OBB* nativeInstance) : base(nativeInstance, false)
+    internal unsafe Bnd_OBB(global::Bnd_OBB* nativeInstance) : base(nativeInstance, false)
     {
     }
 
-    public unsafe Bnd_OBB(global::Bnd_OBB* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool ownNativeInstance) : base(nativeInstance, ownNativeInstance)
+    internal unsafe Bnd_OBB(global::Bnd_OBB* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool ownNativeInstance) : base(nativeInstance, ownNativeInstance)
     {
     }
 
-    public unsafe global::Bnd_OBB* NativeInstance
+    internal unsafe global::Bnd_OBB* NativeInstance
     {
         get
         {

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class NativeShapeHandle : IDisposable
     {
-        protected global::TopoDS_Shape* _NativeInstance;
+        private protected global::TopoDS_Shape* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         protected virtual void DeleteInstance()
@@ -28,7 +28,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initialize native instance
         /// </summary>
-        public NativeShapeHandle(global::TopoDS_Shape* instance, bool deleteOnFinalize)
+        internal NativeShapeHandle(global::TopoDS_Shape* instance, bool deleteOnFinalize)
         {
             // Defaults are written first, then replaced by the arguments.
             _NativeInstance = null;

@@ -147,6 +147,10 @@ namespace TELVIBEX.Occt
     /// <summary>Definition of geometric surface (abstract class).</summary>
     public unsafe partial class Geom_Geometry : Standard_Transient
     {
+        public Geom_Geometry(NativeInitTag.InitMode init) : base(init)
+        {
+        }
+
         /// <summary>
         /// The native type is abstract, so this parameterless constructor always throws.
         /// </summary>
@@ -202,6 +206,13 @@ namespace TELVIBEX.Occt
     public unsafe partial class Geom_AxisPlacement : Geom_Geometry
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_AxisPlacement(global::Geom_AxisPlacement* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Always throws. The base is disposed in the finally for the same reason as in
         /// Geom_Geometry().
         /// </summary>
@@ -234,6 +245,13 @@ namespace TELVIBEX.Occt
     /// <summary>Describes a coordinate system in 3D space.</summary>
     public sealed unsafe partial class Geom_Axis1Placement : Geom_AxisPlacement
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_Axis1Placement(global::Geom_Axis1Placement* nativeInstance) : base((global::Geom_AxisPlacement*)nativeInstance)
+        {
+        }
+
         public new global::Geom_Axis1Placement* NativeInstance => (global::Geom_Axis1Placement*)_NativeInstance;
         /// <summary>
         /// Assigns to <me> the symmetrical axis of its previous axis.
@@ -259,6 +277,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class Geom_Axis2Placement : Geom_AxisPlacement
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_Axis2Placement(global::Geom_Axis2Placement* nativeInstance) : base((global::Geom_AxisPlacement*)nativeInstance)
+        {
+        }
+
         public new global::Geom_Axis2Placement* NativeInstance => (global::Geom_Axis2Placement*)_NativeInstance;
         /// <summary>Type Information for Run-Time Type Identification</summary>
         public static new Geom_Axis2Placement CreateDowncasted(global::Geom_Axis2Placement* instance)
@@ -271,6 +296,17 @@ namespace TELVIBEX.Occt
     /// <summary>Describes the abstract concept of a curve.</summary>
     public unsafe partial class Geom_Curve : Geom_Geometry
     {
+        public Geom_Curve(NativeInitTag.InitMode init) : base(init)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_Curve(global::Geom_Curve* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+        {
+        }
+
         public Geom_Curve() : base(NativeInitTag.InitMode.Uninitialized)
         {
             bool thisObj = false;
@@ -305,6 +341,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class Geom_BoundedCurve : Geom_Curve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_BoundedCurve(global::Geom_BoundedCurve* nativeInstance) : base((global::Geom_Curve*)nativeInstance)
+        {
+        }
+
         public Geom_BoundedCurve() : base(NativeInitTag.InitMode.Uninitialized)
         {
             bool thisObj = false;
@@ -349,6 +392,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class Geom_BezierCurve : Geom_BoundedCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_BezierCurve(global::Geom_BezierCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
+        {
+        }
+
         public new global::Geom_BezierCurve* NativeInstance => (global::Geom_BezierCurve*)_NativeInstance;
         /// <summary>
         /// Increases the degree of a bezier curve.
@@ -500,6 +550,17 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class Geom_Surface : Geom_Geometry
     {
+        public Geom_Surface(NativeInitTag.InitMode init) : base(init)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_Surface(global::Geom_Surface* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+        {
+        }
+
         public Geom_Surface() : base(NativeInitTag.InitMode.Uninitialized)
         {
             bool thisObj = false;
@@ -533,6 +594,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class Geom_BoundedSurface : Geom_Surface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_BoundedSurface(global::Geom_BoundedSurface* nativeInstance) : base((global::Geom_Surface*)nativeInstance)
+        {
+        }
+
         public Geom_BoundedSurface() : base(NativeInitTag.InitMode.Uninitialized)
         {
             bool thisObj = false;
@@ -586,6 +654,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class Geom_BezierSurface : Geom_BoundedSurface
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Geom_BezierSurface(global::Geom_BezierSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
+        {
+        }
+
         public new global::Geom_BezierSurface* NativeInstance => (global::Geom_BezierSurface*)_NativeInstance;
         /// <summary>
         /// Permutes the U and V parameters of the surface

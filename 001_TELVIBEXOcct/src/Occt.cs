@@ -74,6 +74,8 @@ namespace TELVIBEX.Occt
 {
 public unsafe class Adaptor3d_Curve : Standard_Transient
 {
+    protected Adaptor3d_Curve() { }
+
     public Adaptor3d_Curve(global::Adaptor3d_Curve* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {
     }
@@ -138,6 +140,8 @@ namespace TELVIBEX.Occt
 {
 public unsafe class Adaptor3d_Surface : Standard_Transient
 {
+    protected Adaptor3d_Surface() { }
+
     public Adaptor3d_Surface(global::Adaptor3d_Surface* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {
     }
@@ -178,6 +182,13 @@ namespace TELVIBEX.Occt
 {
 public sealed unsafe partial class Adaptor3d_CurveOnSurface : Adaptor3d_Curve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Adaptor3d_CurveOnSurface(global::Adaptor3d_CurveOnSurface* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+    {
+    }
+
     public new global::Adaptor3d_CurveOnSurface* NativeInstance => (global::Adaptor3d_CurveOnSurface*)_NativeInstance;
 
     #region Public Static
@@ -330,6 +341,13 @@ namespace TELVIBEX.Occt
 
 public sealed unsafe partial class Adaptor3d_IsoCurve : Adaptor3d_Curve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Adaptor3d_IsoCurve(global::Adaptor3d_IsoCurve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+    {
+    }
+
     public new global::Adaptor3d_IsoCurve* NativeInstance => (global::Adaptor3d_IsoCurve*)_NativeInstance;
 
     /// <summary>
@@ -425,6 +443,8 @@ namespace TELVIBEX.Occt
 {
 public unsafe class Adaptor2d_Curve2d : Standard_Transient
 {
+    protected Adaptor2d_Curve2d() { }
+
     public Adaptor2d_Curve2d(global::Adaptor2d_Curve2d* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {
     }
@@ -485,6 +505,13 @@ public unsafe class Adaptor2d_Curve2d : Standard_Transient
 
 public sealed unsafe partial class Adaptor2d_Line2d : Adaptor2d_Curve2d
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Adaptor2d_Line2d(global::Adaptor2d_Line2d* nativeInstance) : base((global::Adaptor2d_Curve2d*)nativeInstance)
+    {
+    }
+
     public new global::Adaptor2d_Line2d* NativeInstance => (global::Adaptor2d_Line2d*)_NativeInstance;
 
     #region Public Methods
@@ -522,6 +549,13 @@ public sealed unsafe partial class Adaptor2d_Line2d : Adaptor2d_Curve2d
 
 public sealed unsafe partial class Adaptor2d_OffsetCurve : Adaptor2d_Curve2d
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Adaptor2d_OffsetCurve(global::Adaptor2d_OffsetCurve* nativeInstance) : base((global::Adaptor2d_Curve2d*)nativeInstance)
+    {
+    }
+
     public new global::Adaptor2d_OffsetCurve* NativeInstance => (global::Adaptor2d_OffsetCurve*)_NativeInstance;
 
     public void Load(double Offset, double WFirst, double WLast)
@@ -646,6 +680,13 @@ namespace TELVIBEX.Occt
 {
 public unsafe partial class Geom2dAdaptor_Curve : Adaptor2d_Curve2d
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom2dAdaptor_Curve(global::Geom2dAdaptor_Curve* nativeInstance) : base((global::Adaptor2d_Curve2d*)nativeInstance)
+    {
+    }
+
     public new global::Geom2dAdaptor_Curve* NativeInstance => (global::Geom2dAdaptor_Curve*)_NativeInstance;
 
     #region Public Methods
@@ -935,6 +976,13 @@ namespace TELVIBEX.Occt
 
 public sealed unsafe partial class BRepAdaptor_Curve : Adaptor3d_Curve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe BRepAdaptor_Curve(global::BRepAdaptor_Curve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+    {
+    }
+
     public new global::BRepAdaptor_Curve* NativeInstance => (global::BRepAdaptor_Curve*)_NativeInstance;
 
     /// <summary>

@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public partial class Geom_Point : Geom_Geometry
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Geom_Point(global::Geom_Point* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+    {
+    }
+
     public unsafe global::Geom_Point* NativeInstance => (global::Geom_Point*) _NativeInstance;
 
     public static unsafe Geom_Point CreateDowncasted(global::Geom_Point* instance) {

@@ -14,6 +14,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class ProjLib_CompProjectedCurve : Adaptor2d_Curve2d
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ProjLib_CompProjectedCurve(global::ProjLib_CompProjectedCurve* nativeInstance) : base((global::Adaptor2d_Curve2d*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Reinterprets the base class pointer; it is valid only while the wrapper still holds a
         /// native object.
         /// </summary>

@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class ProjLib_ProjectOnPlane : Adaptor3d_Curve
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ProjLib_ProjectOnPlane(global::ProjLib_ProjectOnPlane* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Reinterprets the base curve pointer as this projection type.
         /// </summary>
         public global::ProjLib_ProjectOnPlane* NativeInstance

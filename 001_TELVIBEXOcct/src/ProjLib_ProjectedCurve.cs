@@ -11,6 +11,13 @@ namespace TELVIBEX.Occt
     /// </remarks>
     public sealed partial class ProjLib_ProjectedCurve : Adaptor2d_Curve2d
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ProjLib_ProjectedCurve(global::ProjLib_ProjectedCurve* nativeInstance) : base((global::Adaptor2d_Curve2d*)nativeInstance)
+        {
+        }
+
         public unsafe global::ProjLib_ProjectedCurve* NativeInstance
         {
             get

@@ -5,6 +5,8 @@ namespace TELVIBEX.Occt
 {
     public abstract unsafe partial class ProjectorBase : IDisposable
     {
+        protected ProjectorBase() : this(InitMode.Uninitialized) { }
+
         /// <summary>
         /// Native pointer; null means the wrapper is disposed or was never given an object.
         /// </summary>
@@ -98,6 +100,8 @@ namespace TELVIBEX.Occt
     /// </summary>  
     public unsafe class ProjLib_Projector : ProjectorBase
     {
+        protected ProjLib_Projector() { }
+
         /// <summary>
         /// Non-owning wrapper; disposing it never deletes the native projector.
         /// </summary>

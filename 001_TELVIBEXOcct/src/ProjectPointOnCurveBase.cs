@@ -9,11 +9,11 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public abstract class ProjectPointOnCurveBase : IDisposable
 {
-	protected unsafe global::GeomAPI_ProjectPointOnCurve* _NativeInstance;
+	private protected unsafe global::GeomAPI_ProjectPointOnCurve* _NativeInstance;
 
 	protected bool _DeleteOnFinalize;
 
-	public unsafe ProjectPointOnCurveBase(global::GeomAPI_ProjectPointOnCurve* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+	internal unsafe ProjectPointOnCurveBase(global::GeomAPI_ProjectPointOnCurve* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
 	{
 		_NativeInstance = instance;
 		_DeleteOnFinalize = deleteOnFinalize;

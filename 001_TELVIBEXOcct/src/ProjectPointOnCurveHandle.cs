@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class ProjectPointOnCurveHandle : global::System.IDisposable
     {
-        protected global::Geom2dAPI_ProjectPointOnCurve* _NativeInstance;
+        private protected global::Geom2dAPI_ProjectPointOnCurve* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         protected virtual void DeleteInstance()
@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public ProjectPointOnCurveHandle(global::Geom2dAPI_ProjectPointOnCurve* instance, [global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool deleteOnFinalize)
+        internal ProjectPointOnCurveHandle(global::Geom2dAPI_ProjectPointOnCurve* instance, [global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;

@@ -9,11 +9,11 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public abstract class ProjectPointOnSurfBase : IDisposable
 {
-	protected unsafe global::GeomAPI_ProjectPointOnSurf* _NativeInstance;
+	private protected unsafe global::GeomAPI_ProjectPointOnSurf* _NativeInstance;
 
 	protected bool _DeleteOnFinalize;
 
-	public unsafe ProjectPointOnSurfBase(global::GeomAPI_ProjectPointOnSurf* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+	internal unsafe ProjectPointOnSurfBase(global::GeomAPI_ProjectPointOnSurf* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
 	{
 		_NativeInstance = instance;
 		_DeleteOnFinalize = deleteOnFinalize;

@@ -6,6 +6,13 @@ namespace TELVIBEX.Occt;
 public partial class Prs3d_Drawer : Graphic3d_PresentationAttributes
 {
     /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe Prs3d_Drawer(global::Prs3d_Drawer* nativeInstance) : base((global::Graphic3d_PresentationAttributes*)nativeInstance)
+    {
+    }
+
+    /// <summary>
     /// Wraps a native drawer by pointer. Getters and setters go through the native module, but most
     /// HasOwn and Unset members read or write fields at fixed byte offsets, so every offset here
     /// must match the layout of the native build.

@@ -21,6 +21,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class Prs3d_PresentationShadow : Graphic3d_Structure
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Prs3d_PresentationShadow(global::Prs3d_PresentationShadow* nativeInstance) : base((global::Graphic3d_Structure*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Prs3d_PresentationShadow* NativeInstance
         {
             get

@@ -11,6 +11,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe abstract class RootBase : IDisposable
     {
+        protected RootBase() : this(InitMode.Uninitialized) { }
+
         protected global::Prs3d_Root* _NativeInstance;
 
         protected bool _DeleteOnFinalize;
@@ -113,6 +115,8 @@ namespace TELVIBEX.Occt
 
     public unsafe class Prs3d_Root :  RootBase
     {
+        protected Prs3d_Root() { }
+
         /// <summary>
         /// Borrowed: never freed here, so the native object must outlive the wrapper.
         /// </summary>

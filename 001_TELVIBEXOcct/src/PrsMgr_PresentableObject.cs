@@ -9,6 +9,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe class PrsMgr_PresentableObject : Standard_Transient
     {
+        protected PrsMgr_PresentableObject() { }
+
         public PrsMgr_PresentableObject(global::PrsMgr_PresentableObject* nativeInstance) : base(((global::Standard_Transient*)(nativeInstance)))
         {
         }

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class PrsMgr_Presentation : Graphic3d_Structure
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe PrsMgr_Presentation(global::PrsMgr_Presentation* nativeInstance) : base((global::Graphic3d_Structure*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Mode and the update flag are read directly at offsets 104 and 108, which must match the
         /// native layout.
         /// </summary>

@@ -12,11 +12,11 @@ namespace TELVIBEX.Occt
         /// Sealed wrapper over the native presentation manager. IsImmediateModeOn reads its state
         /// directly at a fixed offset.
         /// </summary>
-        public unsafe PrsMgr_PresentationManager (global::PrsMgr_PresentationManager* nativeInstance):base((global::Standard_Transient*) nativeInstance)
+        internal unsafe PrsMgr_PresentationManager (global::PrsMgr_PresentationManager* nativeInstance):base((global::Standard_Transient*) nativeInstance)
         {
         }
         
-        public unsafe global::PrsMgr_PresentationManager* NativeInstance
+        internal unsafe global::PrsMgr_PresentationManager* NativeInstance
         {
             get => (global::PrsMgr_PresentationManager*) _NativeInstance;
         }
@@ -49,6 +49,6 @@ namespace TELVIBEX.Occt
             return __ret;
         }
 
-        public static unsafe new PrsMgr_PresentationManager CreateDowncasted(global::PrsMgr_PresentationManager* instance) => new PrsMgr_PresentationManager(instance);
+        internal static unsafe new PrsMgr_PresentationManager CreateDowncasted(global::PrsMgr_PresentationManager* instance) => new PrsMgr_PresentationManager(instance);
     }
 }

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Null once disposed, or when the wrapper was built uninitialized.
         /// </summary>
-        protected unsafe global::Quantity_Color* _NativeInstance;
+        private protected unsafe global::Quantity_Color* _NativeInstance;
 
         protected bool _DeleteOnFinalize;
 
@@ -23,7 +23,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public NativeColorBase(global::Quantity_Color* instance, bool deleteOnFinalize)
+        internal NativeColorBase(global::Quantity_Color* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -100,18 +100,18 @@ namespace TELVIBEX.Occt
         /// Borrowing constructor. The referenced native color is not freed here and must keep its
         /// address while the wrapper is in use.
         /// </summary>
-        public Quantity_Color(ref global::Quantity_Color nativeInstance) : base((global::Quantity_Color*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
+        internal Quantity_Color(ref global::Quantity_Color nativeInstance) : base((global::Quantity_Color*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
         /// <summary>
         /// Owning constructor. The native color is freed on dispose or finalization.
         /// </summary>
-        public Quantity_Color(global::Quantity_Color* nativeInstance) : base(nativeInstance, true)
+        internal Quantity_Color(global::Quantity_Color* nativeInstance) : base(nativeInstance, true)
         {
         }
 
-        public global::Quantity_Color* NativeInstance
+        internal global::Quantity_Color* NativeInstance
         {
             get { return (global::Quantity_Color*)_NativeInstance; }
         }

@@ -37,6 +37,13 @@ namespace TELVIBEX.Occt
 
     public unsafe partial class SelectMgr_CompositionFilter : SelectMgr_Filter
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_CompositionFilter(global::SelectMgr_CompositionFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_CompositionFilter* NativeInstance
         {
             get { return (global::SelectMgr_CompositionFilter*) _NativeInstance; }
@@ -75,6 +82,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class SelectMgr_AndFilter : SelectMgr_CompositionFilter
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_AndFilter(global::SelectMgr_AndFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_AndFilter* NativeInstance
         {
             get { return (global::SelectMgr_AndFilter*) _NativeInstance; }
@@ -89,6 +103,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class SelectMgr_AndOrFilter : SelectMgr_CompositionFilter
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_AndOrFilter(global::SelectMgr_AndOrFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_AndOrFilter* NativeInstance
         {
             get { return (global::SelectMgr_AndOrFilter*) _NativeInstance; }
@@ -343,6 +364,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class SelectMgr_AxisIntersector : SelectMgr_BaseIntersector
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_AxisIntersector(global::SelectMgr_AxisIntersector* nativeInstance) : base((global::SelectMgr_BaseIntersector*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_AxisIntersector* NativeInstance
         {
             get { return (global::SelectMgr_AxisIntersector*) _NativeInstance; }
@@ -357,6 +385,13 @@ namespace TELVIBEX.Occt
 
     public unsafe partial class SelectMgr_BaseFrustum : SelectMgr_BaseIntersector
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_BaseFrustum(global::SelectMgr_BaseFrustum* nativeInstance) : base((global::SelectMgr_BaseIntersector*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_BaseFrustum* NativeInstance
         {
             get { return (global::SelectMgr_BaseFrustum*) _NativeInstance; }
@@ -475,6 +510,15 @@ namespace TELVIBEX.Occt
 
     public unsafe partial class SelectMgr_SelectableObject : PrsMgr_PresentableObject
     {
+        protected SelectMgr_SelectableObject() { }
+
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_SelectableObject(global::SelectMgr_SelectableObject* nativeInstance) : base((global::PrsMgr_PresentableObject*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_SelectableObject* NativeInstance
         {
             get { return (global::SelectMgr_SelectableObject*) _NativeInstance; }
@@ -716,6 +760,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class SelectMgr_OrFilter : SelectMgr_CompositionFilter
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_OrFilter(global::SelectMgr_OrFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_OrFilter* NativeInstance
         {
             get { return (global::SelectMgr_OrFilter*) _NativeInstance; }
@@ -730,6 +781,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class SelectMgr_RectangularFrustum : SelectMgr_BaseFrustum
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_RectangularFrustum(global::SelectMgr_RectangularFrustum* nativeInstance) : base((global::SelectMgr_BaseFrustum*)nativeInstance)
+        {
+        }
+
         public new unsafe global::SelectMgr_RectangularFrustum* NativeInstance
         {
             get { return (global::SelectMgr_RectangularFrustum*) _NativeInstance; }

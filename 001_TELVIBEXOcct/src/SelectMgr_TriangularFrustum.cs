@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt {
     /// </summary>
     public sealed unsafe partial class SelectMgr_TriangularFrustum : SelectMgr_BaseFrustum {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe SelectMgr_TriangularFrustum(global::SelectMgr_TriangularFrustum* nativeInstance) : base((global::SelectMgr_BaseFrustum*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Reinterprets the base pointer; this is valid only for a native triangular frustum.
         /// </summary>
         public new global::SelectMgr_TriangularFrustum* NativeInstance

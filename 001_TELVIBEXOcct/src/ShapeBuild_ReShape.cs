@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     public sealed partial class ShapeBuild_ReShape : BRepTools_ReShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeBuild_ReShape(global::ShapeBuild_ReShape* nativeInstance) : base((global::BRepTools_ReShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// The new modifier hides the base property. The same native pointer is reinterpreted as
         /// ShapeBuild_ReShape.
         /// </summary>

@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class ShapeFix_Face : ShapeFix_Root
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_Face(global::ShapeFix_Face* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
 
         /// <summary>
         /// Reinterprets the pointer stored by ShapeFix_Root as this native type. No null check is

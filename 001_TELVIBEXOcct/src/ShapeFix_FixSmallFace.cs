@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class ShapeFix_FixSmallFace : ShapeFix_Root
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_FixSmallFace(global::ShapeFix_FixSmallFace* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
 
         /// <summary>
         /// Reinterprets the ShapeFix_Root pointer as this native type without a null check.

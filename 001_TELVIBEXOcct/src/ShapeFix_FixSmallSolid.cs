@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class ShapeFix_FixSmallSolid : ShapeFix_Root
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_FixSmallSolid(global::ShapeFix_FixSmallSolid* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
 
         public global::ShapeFix_FixSmallSolid* NativeInstance => ((global::ShapeFix_FixSmallSolid*)_NativeInstance);
 

@@ -10,6 +10,8 @@ namespace TELVIBEX.Occt
 	/// </summary>
 	public unsafe class ShapeFix_Root : Standard_Transient
 	{
+		protected ShapeFix_Root() { }
+
 		public ShapeFix_Root(ref global::ShapeFix_Root nativeInstance)
 			: base((global::Standard_Transient *)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance))
 		{

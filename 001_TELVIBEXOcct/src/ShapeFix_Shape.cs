@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class ShapeFix_Shape : ShapeFix_Root
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_Shape(global::ShapeFix_Shape* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
 
         /// <summary>
         /// Reinterprets the ShapeFix_Root pointer; every mode property below dereferences it

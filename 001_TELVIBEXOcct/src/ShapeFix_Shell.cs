@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class ShapeFix_Shell : ShapeFix_Root
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_Shell(global::ShapeFix_Shell* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
 
         /// <summary>
         /// Reinterprets the ShapeFix_Root pointer as this native type, unchecked.

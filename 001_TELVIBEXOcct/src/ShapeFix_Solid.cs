@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class ShapeFix_Solid : ShapeFix_Root
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_Solid(global::ShapeFix_Solid* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
 
         /// <summary>
         /// Reinterprets the ShapeFix_Root pointer as this native type, unchecked.

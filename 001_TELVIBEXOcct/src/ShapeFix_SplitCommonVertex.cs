@@ -11,6 +11,13 @@ using System.Runtime.CompilerServices;
 /// </summary>
 public sealed unsafe partial class ShapeFix_SplitCommonVertex : ShapeFix_Root
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe ShapeFix_SplitCommonVertex(global::ShapeFix_SplitCommonVertex* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+    {
+    }
+
     /// <inheritdoc />
     public new global::ShapeFix_SplitCommonVertex* NativeInstance => (global::ShapeFix_SplitCommonVertex*)_NativeInstance;
 

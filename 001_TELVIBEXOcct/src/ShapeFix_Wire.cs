@@ -10,6 +10,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class ShapeFix_Wire : ShapeFix_Root
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeFix_Wire(global::ShapeFix_Wire* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// This is a typed view of the pointer the base holds. Every offset read or written in this
         /// class is relative to it.
         /// </summary>

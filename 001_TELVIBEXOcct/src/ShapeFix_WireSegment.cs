@@ -103,6 +103,13 @@ namespace TELVIBEX.Occt
 	public sealed unsafe partial class ShapeFix_ComposeShell : ShapeFix_Root
 	{
 		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe ShapeFix_ComposeShell(global::ShapeFix_ComposeShell* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+		{
+		}
+
+		/// <summary>
 		/// This is the same pointer as the base holds, typed as ShapeFix_ComposeShell.
 		/// </summary>
 		public new global::ShapeFix_ComposeShell * NativeInstance {

@@ -12,6 +12,13 @@ using System.Runtime.InteropServices;
 /// </summary>
 public sealed unsafe partial class ShapeFix_Wireframe : ShapeFix_Root
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe ShapeFix_Wireframe(global::ShapeFix_Wireframe* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+    {
+    }
+
     /// <inheritdoc />
     public new global::ShapeFix_Wireframe* NativeInstance => (global::ShapeFix_Wireframe*)_NativeInstance;
 

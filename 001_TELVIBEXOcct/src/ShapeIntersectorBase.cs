@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace TELVIBEX.Occt;
 public abstract partial class ShapeIntersectorBase : IDisposable
 {
-    protected unsafe global::IntCurvesFace_ShapeIntersector* _NativeInstance;
+    private protected unsafe global::IntCurvesFace_ShapeIntersector* _NativeInstance;
 
     protected bool _DeleteOnFinalize;
 
@@ -12,7 +12,7 @@ public abstract partial class ShapeIntersectorBase : IDisposable
 	/// deleteOnFinalize false means the intersector lives inside memory owned elsewhere and is left
 	/// in place.
 	/// </summary>
-	public unsafe ShapeIntersectorBase(global::IntCurvesFace_ShapeIntersector* instance, bool deleteOnFinalize)
+	internal unsafe ShapeIntersectorBase(global::IntCurvesFace_ShapeIntersector* instance, bool deleteOnFinalize)
 	{
 		_NativeInstance = null;
 		_DeleteOnFinalize = true;

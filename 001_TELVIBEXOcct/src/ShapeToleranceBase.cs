@@ -706,6 +706,8 @@ namespace TELVIBEX.Occt
 	/// </summary>
 	public class ShapeAnalysis_TransferParameters : Standard_Transient
 	{
+		protected ShapeAnalysis_TransferParameters() { }
+
 	    public unsafe ShapeAnalysis_TransferParameters(ref global::ShapeAnalysis_TransferParameters nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
 	    {
 	    }
@@ -745,6 +747,13 @@ namespace TELVIBEX.Occt
 
 	public sealed partial class ShapeAnalysis_TransferParametersProj : ShapeAnalysis_TransferParameters
 	{
+		/// <summary>
+		/// Initializes a wrapper that owns the native instance
+		/// </summary>
+		public unsafe ShapeAnalysis_TransferParametersProj(global::ShapeAnalysis_TransferParametersProj* nativeInstance) : base((global::ShapeAnalysis_TransferParameters*)nativeInstance)
+		{
+		}
+
 	    public unsafe global::ShapeAnalysis_TransferParametersProj* NativeInstance { get { return (global::ShapeAnalysis_TransferParametersProj*)_NativeInstance; } }
 
 	    /// <summary>

@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_ClosedFaceDivide : ShapeUpgrade_FaceDivide
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_ClosedFaceDivide(global::ShapeUpgrade_ClosedFaceDivide* nativeInstance) : base((global::ShapeUpgrade_FaceDivide*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_ClosedFaceDivide* NativeInstance
         {
             get => (global::ShapeUpgrade_ClosedFaceDivide*)_NativeInstance;

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_ConvertCurve2dToBezier : ShapeUpgrade_SplitCurve2d
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_ConvertCurve2dToBezier(global::ShapeUpgrade_ConvertCurve2dToBezier* nativeInstance) : base((global::ShapeUpgrade_SplitCurve2d*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_ConvertCurve2dToBezier* NativeInstance
         {
             get => (global::ShapeUpgrade_ConvertCurve2dToBezier*)_NativeInstance;

@@ -16,6 +16,13 @@ namespace TELVIBEX.Occt
     public sealed partial class ShapeUpgrade_ConvertCurve3dToBezier : ShapeUpgrade_SplitCurve3d
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_ConvertCurve3dToBezier(global::ShapeUpgrade_ConvertCurve3dToBezier* nativeInstance) : base((global::ShapeUpgrade_SplitCurve3d*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// The line, circle and conic flags are single bytes at offsets 36, 37 and 38 of the native
         /// object. These offsets must match the native class layout, or a different field is read
         /// or written.

@@ -14,6 +14,13 @@ namespace TELVIBEX.Occt
     public sealed partial class ShapeUpgrade_ConvertSurfaceToBezierBasis : ShapeUpgrade_SplitSurface
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_ConvertSurfaceToBezierBasis(global::ShapeUpgrade_ConvertSurfaceToBezierBasis* nativeInstance) : base((global::ShapeUpgrade_SplitSurface*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// The plane, revolution, extrusion and BSpline flags are single bytes at offsets 68, 69,
         /// 70 and 71 of the native object. These offsets must match the native class layout.
         /// </summary>

@@ -14,6 +14,13 @@ using System.Runtime.InteropServices;
 /// </summary>
 public unsafe partial class ShapeUpgrade_EdgeDivide : ShapeUpgrade_Tool
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe ShapeUpgrade_EdgeDivide(global::ShapeUpgrade_EdgeDivide* nativeInstance) : base((global::ShapeUpgrade_Tool*)nativeInstance)
+    {
+    }
+
     /// <inheritdoc />
     public new global::ShapeUpgrade_EdgeDivide* NativeInstance => (global::ShapeUpgrade_EdgeDivide*)_NativeInstance;
 

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public partial class ShapeUpgrade_FaceDivide : ShapeUpgrade_Tool
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_FaceDivide(global::ShapeUpgrade_FaceDivide* nativeInstance) : base((global::ShapeUpgrade_Tool*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_FaceDivide* NativeInstance
         {
             get => (global::ShapeUpgrade_FaceDivide*)_NativeInstance;

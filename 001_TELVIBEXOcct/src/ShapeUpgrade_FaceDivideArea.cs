@@ -11,6 +11,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_FaceDivideArea : ShapeUpgrade_FaceDivide
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_FaceDivideArea(global::ShapeUpgrade_FaceDivideArea* nativeInstance) : base((global::ShapeUpgrade_FaceDivide*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_FaceDivideArea* NativeInstance
         {
             get => (global::ShapeUpgrade_FaceDivideArea*)_NativeInstance;

@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_FixSmallBezierCurves : ShapeUpgrade_FixSmallCurves
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_FixSmallBezierCurves(global::ShapeUpgrade_FixSmallBezierCurves* nativeInstance) : base((global::ShapeUpgrade_FixSmallCurves*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_FixSmallBezierCurves* NativeInstance
         {
             get => (global::ShapeUpgrade_FixSmallBezierCurves*)_NativeInstance;

@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public partial class ShapeUpgrade_FixSmallCurves : ShapeUpgrade_Tool
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_FixSmallCurves(global::ShapeUpgrade_FixSmallCurves* nativeInstance) : base((global::ShapeUpgrade_Tool*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_FixSmallCurves* NativeInstance
         {
             get => (global::ShapeUpgrade_FixSmallCurves*)_NativeInstance;

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_RemoveInternalWires : ShapeUpgrade_Tool
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_RemoveInternalWires(global::ShapeUpgrade_RemoveInternalWires* nativeInstance) : base((global::ShapeUpgrade_Tool*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_RemoveInternalWires* NativeInstance
         {
             get => (global::ShapeUpgrade_RemoveInternalWires*)_NativeInstance;

@@ -12,6 +12,13 @@ using System.Runtime.CompilerServices;
 /// </summary>
 public unsafe partial class ShapeUpgrade_SplitCurve2d : ShapeUpgrade_SplitCurve
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe ShapeUpgrade_SplitCurve2d(global::ShapeUpgrade_SplitCurve2d* nativeInstance) : base((global::ShapeUpgrade_SplitCurve*)nativeInstance)
+    {
+    }
+
     /// <inheritdoc />
     public new global::ShapeUpgrade_SplitCurve2d* NativeInstance => (global::ShapeUpgrade_SplitCurve2d*)_NativeInstance;
 

@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public partial class ShapeUpgrade_SplitCurve3d : ShapeUpgrade_SplitCurve
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_SplitCurve3d(global::ShapeUpgrade_SplitCurve3d* nativeInstance) : base((global::ShapeUpgrade_SplitCurve*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_SplitCurve3d* NativeInstance
         {
             get => (global::ShapeUpgrade_SplitCurve3d*)_NativeInstance;

@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_WireDivide : ShapeUpgrade_Tool
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe ShapeUpgrade_WireDivide(global::ShapeUpgrade_WireDivide* nativeInstance) : base((global::ShapeUpgrade_Tool*)nativeInstance)
+        {
+        }
+
         public unsafe global::ShapeUpgrade_WireDivide* NativeInstance
         {
             get => (global::ShapeUpgrade_WireDivide*)_NativeInstance;

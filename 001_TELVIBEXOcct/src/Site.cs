@@ -953,6 +953,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class Graphic3d_AspectFillArea3d : Graphic3d_Aspects
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_AspectFillArea3d(global::Graphic3d_AspectFillArea3d* nativeInstance) : base((global::Graphic3d_Aspects*)nativeInstance)
+        {
+        }
+
         public new global::Graphic3d_AspectFillArea3d* NativeInstance => (global::Graphic3d_AspectFillArea3d*)_NativeInstance;
 
         /// <summary>
@@ -987,6 +994,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class Graphic3d_AspectLine3d : Graphic3d_Aspects
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_AspectLine3d(global::Graphic3d_AspectLine3d* nativeInstance) : base((global::Graphic3d_Aspects*)nativeInstance)
+        {
+        }
+
         public new global::Graphic3d_AspectLine3d* NativeInstance => (global::Graphic3d_AspectLine3d*)_NativeInstance;
 
         /// <summary>
@@ -1076,6 +1090,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class Graphic3d_AspectMarker3d : Graphic3d_Aspects
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_AspectMarker3d(global::Graphic3d_AspectMarker3d* nativeInstance) : base((global::Graphic3d_Aspects*)nativeInstance)
+        {
+        }
+
         public new global::Graphic3d_AspectMarker3d* NativeInstance => (global::Graphic3d_AspectMarker3d*)_NativeInstance;
 
         /// <summary>
@@ -1135,6 +1156,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class Graphic3d_AspectText3d : Graphic3d_Aspects
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Graphic3d_AspectText3d(global::Graphic3d_AspectText3d* nativeInstance) : base((global::Graphic3d_Aspects*)nativeInstance)
+        {
+        }
+
         public new global::Graphic3d_AspectText3d* NativeInstance => (global::Graphic3d_AspectText3d*)_NativeInstance;
 
         /// <summary>

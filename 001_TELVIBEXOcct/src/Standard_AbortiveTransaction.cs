@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class Standard_AbortiveTransaction : Standard_Failure
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_AbortiveTransaction(global::Standard_AbortiveTransaction* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_AbortiveTransaction* NativeInstance
         {
             get

@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class Standard_LicenseError : Standard_Failure
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_LicenseError(global::Standard_LicenseError* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
         
         /// <summary>
         /// Reinterprets the stored base pointer as this native type without any check.

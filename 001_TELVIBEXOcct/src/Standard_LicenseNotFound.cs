@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class Standard_LicenseNotFound : Standard_LicenseError
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_LicenseNotFound(global::Standard_LicenseNotFound* nativeInstance) : base((global::Standard_LicenseError*)nativeInstance)
+        {
+        }
+
         
         /// <summary>
         /// Reinterprets the stored base pointer as this native type without any check.

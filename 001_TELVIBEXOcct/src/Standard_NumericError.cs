@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public class Standard_NumericError : Standard_Failure
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_NumericError(global::Standard_NumericError* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_NumericError* NativeInstance
         {
             get
@@ -56,6 +63,13 @@ namespace TELVIBEX.Occt
     
     public sealed class Standard_DivideByZero : Standard_NumericError
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_DivideByZero(global::Standard_DivideByZero* nativeInstance) : base((global::Standard_NumericError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_DivideByZero* NativeInstance
         {
             get

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public class Standard_ProgramError : Standard_Failure
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_ProgramError(global::Standard_ProgramError* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_ProgramError* NativeInstance
         {
             get
@@ -54,6 +61,13 @@ namespace TELVIBEX.Occt
     
     public sealed class Standard_OutOfMemory : Standard_ProgramError
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_OutOfMemory(global::Standard_OutOfMemory* nativeInstance) : base((global::Standard_ProgramError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_OutOfMemory* NativeInstance
         {
             get
@@ -84,6 +98,13 @@ namespace TELVIBEX.Occt
     
     public sealed class Standard_NotImplemented : Standard_ProgramError
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_NotImplemented(global::Standard_NotImplemented* nativeInstance) : base((global::Standard_ProgramError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_NotImplemented* NativeInstance
         {
             get

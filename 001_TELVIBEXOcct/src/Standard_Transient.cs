@@ -20,6 +20,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class Standard_Transient : IDisposable
     {
+        protected Standard_Transient() : this(NativeInitTag.InitMode.Uninitialized) { }
+
         /// <summary>
         /// Native layout of the class as the wrappers that derive from it name it.
         /// </summary>

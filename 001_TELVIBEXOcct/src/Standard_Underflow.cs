@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Standard_Underflow : Standard_NumericError
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe Standard_Underflow(global::Standard_Underflow* nativeInstance) : base((global::Standard_NumericError*)nativeInstance)
+        {
+        }
+
         
         public new unsafe global::Standard_Underflow* NativeInstance
         {

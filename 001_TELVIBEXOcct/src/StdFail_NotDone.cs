@@ -10,6 +10,13 @@ namespace TELVIBEX.Occt
     public sealed partial class StdFail_NotDone : Standard_Failure
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdFail_NotDone(global::StdFail_NotDone* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
         public unsafe new global::StdFail_NotDone* NativeInstance
@@ -44,6 +51,13 @@ namespace TELVIBEX.Occt
     public sealed partial class StdFail_InfiniteSolutions : Standard_Failure
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdFail_InfiniteSolutions(global::StdFail_InfiniteSolutions* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
         public unsafe new global::StdFail_InfiniteSolutions* NativeInstance
@@ -77,6 +91,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class StdFail_Undefined : Standard_Failure
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdFail_Undefined(global::StdFail_Undefined* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Pointer to the native class instance.
         /// </summary>

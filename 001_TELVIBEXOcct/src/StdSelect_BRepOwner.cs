@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt {
     /// Defines OWN object which make BRep shape to detect easily BRep primitives
     /// </summary>
     public sealed unsafe partial class StdSelect_BRepOwner : SelectMgr_EntityOwner {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdSelect_BRepOwner(global::StdSelect_BRepOwner* nativeInstance) : base((global::SelectMgr_EntityOwner*)nativeInstance)
+        {
+        }
+
         public new global::StdSelect_BRepOwner* NativeInstance
         {
             get

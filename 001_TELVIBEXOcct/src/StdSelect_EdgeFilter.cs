@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt {
     /// A Filter to eliminate all the entities which are not linear and rectilinear edges.<br/>
     /// </summary>
     public sealed unsafe partial class StdSelect_EdgeFilter : SelectMgr_Filter {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdSelect_EdgeFilter(global::StdSelect_EdgeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+        {
+        }
+
         public new global::StdSelect_EdgeFilter* NativeInstance
         {
             get

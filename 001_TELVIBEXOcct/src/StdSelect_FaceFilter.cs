@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt {
     /// A Filter to eliminate all the entities which are not planar or cylindrical faces.<br/>
     /// </summary>
     public sealed unsafe partial class StdSelect_FaceFilter : SelectMgr_Filter {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdSelect_FaceFilter(global::StdSelect_FaceFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+        {
+        }
+
         public new global::StdSelect_FaceFilter* NativeInstance
         {
             get

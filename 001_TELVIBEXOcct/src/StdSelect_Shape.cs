@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt {
     /// Presentable object holding a shape.
     /// </summary>
     public sealed unsafe partial class StdSelect_Shape : PrsMgr_PresentableObject {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdSelect_Shape(global::StdSelect_Shape* nativeInstance) : base((global::PrsMgr_PresentableObject*)nativeInstance)
+        {
+        }
+
         public new global::StdSelect_Shape* NativeInstance
         {
             get

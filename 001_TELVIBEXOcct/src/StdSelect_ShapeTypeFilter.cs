@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt {
     /// Selection filter for finding shapes of specified type.<br/>
     /// </summary>
     public sealed unsafe partial class StdSelect_ShapeTypeFilter : SelectMgr_Filter {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe StdSelect_ShapeTypeFilter(global::StdSelect_ShapeTypeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+        {
+        }
+
         public new global::StdSelect_ShapeTypeFilter* NativeInstance
         {
             get

@@ -30,6 +30,13 @@ namespace TELVIBEX.Occt
 
     public sealed unsafe partial class BRepFill_DraftLaw : BRepFill_Edge3DLaw
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepFill_DraftLaw(global::BRepFill_DraftLaw* nativeInstance) : base((global::BRepFill_Edge3DLaw*)nativeInstance)
+        {
+        }
+
         public global::BRepFill_DraftLaw *NativeInstance
         {
             get

@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class TColStd_ListOfInteger : NCollection_BaseList, IEnumerable<int>
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TColStd_ListOfInteger(global::TColStd_ListOfInteger* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
+        {
+        }
+
         public unsafe NativeListNodeHandle* NativeInstance
         {
             get

@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
 
     public sealed partial class TColStd_ListOfReal : NCollection_BaseList, System.Collections.Generic.IEnumerable<double>
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TColStd_ListOfReal(global::TColStd_ListOfReal* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
+        {
+        }
+
 
         /// <summary>
         /// Returns the underlying native pointer

@@ -98,4 +98,15 @@ public unsafe sealed class TColgp_Array1OfPnt : NativeObjectBase28, IPntList {
     {
         return this.GetEnumerator2();
     }
+
+    /// <summary>
+    /// Element theIndex of the data block whose address the header keeps at 12 (elements follow
+    /// one another from the lower bound at 4).
+    /// </summary>
+    public Pnt Value(int theIndex)
+    {
+        Pnt retVal = *(Pnt*)(*(byte**)((byte*)_NativeInstance + 12) + sizeof(Pnt) * (theIndex - *(int*)((byte*)_NativeInstance + 4)));
+        GC.KeepAlive(this);
+        return retVal;
+    }
 }

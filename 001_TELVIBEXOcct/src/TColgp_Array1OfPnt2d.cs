@@ -103,4 +103,15 @@ public unsafe sealed class TColgp_Array1OfPnt2d : Pnt2dArrayBase, IPnt2dList {
     {
         return this.GetEnumerator2();
     }
+
+    /// <summary>
+    /// Element theIndex of the data block whose address the header keeps at 12 (elements follow
+    /// one another from the lower bound at 4).
+    /// </summary>
+    public Pnt2d Value(int theIndex)
+    {
+        Pnt2d retVal = *(Pnt2d*)(*(byte**)((byte*)_NativeInstance + 12) + sizeof(Pnt2d) * (theIndex - *(int*)((byte*)_NativeInstance + 4)));
+        GC.KeepAlive(this);
+        return retVal;
+    }
 }

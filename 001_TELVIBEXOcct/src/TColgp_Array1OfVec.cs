@@ -100,4 +100,15 @@ public unsafe sealed class TColgp_Array1OfVec : VecArrayBase, IVecList {
     {
         return this.GetEnumerator2();
     }
+
+    /// <summary>
+    /// Element theIndex of the data block whose address the header keeps at 12 (elements follow
+    /// one another from the lower bound at 4).
+    /// </summary>
+    public Vec Value(int theIndex)
+    {
+        Vec retVal = *(Vec*)(*(byte**)((byte*)_NativeInstance + 12) + sizeof(Vec) * (theIndex - *(int*)((byte*)_NativeInstance + 4)));
+        GC.KeepAlive(this);
+        return retVal;
+    }
 }

@@ -101,4 +101,15 @@ public unsafe sealed class TColgp_Array1OfVec2d : Vec2dArrayBase, IVec2dList {
     {
         return this.GetEnumerator2();
     }
+
+    /// <summary>
+    /// Element theIndex of the data block whose address the header keeps at 12 (elements follow
+    /// one another from the lower bound at 4).
+    /// </summary>
+    public Vec2d Value(int theIndex)
+    {
+        Vec2d retVal = *(Vec2d*)(*(byte**)((byte*)_NativeInstance + 12) + sizeof(Vec2d) * (theIndex - *(int*)((byte*)_NativeInstance + 4)));
+        GC.KeepAlive(this);
+        return retVal;
+    }
 }

@@ -376,6 +376,13 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class WNT_Window : Aspect_Window
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe WNT_Window(global::WNT_Window* nativeInstance) : base((global::Aspect_Window*)nativeInstance)
+        {
+        }
+
 		public unsafe new global::WNT_Window* NativeInstance {
 			get {
 				return (global::WNT_Window*) _NativeInstance;

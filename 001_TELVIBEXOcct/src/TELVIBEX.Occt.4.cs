@@ -708,6 +708,8 @@ namespace TELVIBEX.Occt
     }
     public unsafe class BRepTools_Modification : Standard_Transient
     {
+        protected BRepTools_Modification() { }
+
         public BRepTools_Modification(ref global::BRepTools_Modification nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
@@ -750,6 +752,13 @@ namespace TELVIBEX.Occt
     }
     public unsafe partial class BRepTools_CopyModification : BRepTools_Modification
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepTools_CopyModification(global::BRepTools_CopyModification* nativeInstance) : base((global::BRepTools_Modification*)nativeInstance)
+        {
+        }
+
         public new global::BRepTools_CopyModification* NativeInstance
         {
             get
@@ -774,6 +783,13 @@ namespace TELVIBEX.Occt
     }
     public sealed unsafe partial class BRepTools_GTrsfModification : BRepTools_Modification
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepTools_GTrsfModification(global::BRepTools_GTrsfModification* nativeInstance) : base((global::BRepTools_Modification*)nativeInstance)
+        {
+        }
+
         public new global::BRepTools_GTrsfModification* NativeInstance
         {
             get
@@ -1088,6 +1104,13 @@ namespace TELVIBEX.Occt
     }
     public sealed unsafe partial class BRepTools_NurbsConvertModification : BRepTools_CopyModification
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe BRepTools_NurbsConvertModification(global::BRepTools_NurbsConvertModification* nativeInstance) : base((global::BRepTools_CopyModification*)nativeInstance)
+        {
+        }
+
         public new global::BRepTools_NurbsConvertModification* NativeInstance
         {
             get
@@ -1102,6 +1125,8 @@ namespace TELVIBEX.Occt
     }
     public unsafe class BRepTools_ReShape : Standard_Transient
     {
+        protected BRepTools_ReShape() { }
+
         public BRepTools_ReShape(ref global::BRepTools_ReShape nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
         {
         }

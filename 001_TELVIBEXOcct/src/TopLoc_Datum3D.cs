@@ -8,17 +8,17 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class TopLoc_Datum3D : Standard_Transient
     {
-        public TopLoc_Datum3D(ref global::TopLoc_Datum3D nativeInstance)
+        internal TopLoc_Datum3D(ref global::TopLoc_Datum3D nativeInstance)
             : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
 
-        public TopLoc_Datum3D(global::TopLoc_Datum3D* nativeInstance)
+        internal TopLoc_Datum3D(global::TopLoc_Datum3D* nativeInstance)
             : base((global::Standard_Transient*)nativeInstance)
         {
         }
 
-        public global::TopLoc_Datum3D* NativeInstance
+        internal global::TopLoc_Datum3D* NativeInstance
         {
             get { return (global::TopLoc_Datum3D*)_NativeInstance; }
         }
@@ -32,7 +32,7 @@ namespace TELVIBEX.Occt
             return (TrsfForm)form;
         }
 
-        public static TopLoc_Datum3D CreateDowncasted(global::TopLoc_Datum3D* instance)
+        internal static TopLoc_Datum3D CreateDowncasted(global::TopLoc_Datum3D* instance)
         {
             return new TopLoc_Datum3D(instance);
         }

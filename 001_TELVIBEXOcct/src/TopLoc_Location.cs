@@ -8,17 +8,17 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class TopLoc_Location : LocationBase
     {
-        public TopLoc_Location(ref global::TopLoc_Location nativeInstance)
+        internal TopLoc_Location(ref global::TopLoc_Location nativeInstance)
             : base((global::TopLoc_Location*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
-        public TopLoc_Location(global::TopLoc_Location* nativeInstance)
+        internal TopLoc_Location(global::TopLoc_Location* nativeInstance)
             : base(nativeInstance, true)
         {
         }
 
-        public global::TopLoc_Location* NativeInstance
+        internal global::TopLoc_Location* NativeInstance
         {
             get { return _NativeInstance; }
         }

@@ -8,11 +8,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public partial class TopoDS_Builder : NativeHandleBase11
     {
+        protected TopoDS_Builder() { }
+
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
         /// <param name="nativeInstance">Native instance</param>
-        public unsafe TopoDS_Builder(ref global::TopoDS_Builder nativeInstance) : base((global::TopoDS_Builder*)Unsafe.AsPointer(ref nativeInstance), false)
+        internal unsafe TopoDS_Builder(ref global::TopoDS_Builder nativeInstance) : base((global::TopoDS_Builder*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
         
@@ -20,13 +22,13 @@ namespace TELVIBEX.Occt
         /// Initializes a wrapper that owns the native instance
         /// </summary>
         /// <param name="nativeInstance">Native instance pointer</param>
-        public unsafe TopoDS_Builder(global::TopoDS_Builder* nativeInstance) : base(nativeInstance, true)
+        internal unsafe TopoDS_Builder(global::TopoDS_Builder* nativeInstance) : base(nativeInstance, true)
         {
         }
         
         /// <summary>
         /// Native instance of TopoDS_Builder
         /// </summary>
-        public unsafe global::TopoDS_Builder* NativeInstance { get => _NativeInstance; }
+        internal unsafe global::TopoDS_Builder* NativeInstance { get => _NativeInstance; }
     }
 }

@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Compound
         /// </summary>
-        public unsafe new global::TopoDS_Compound* NativeInstance { get => (global::TopoDS_Compound*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Compound* NativeInstance { get => (global::TopoDS_Compound*)base.NativeInstance; }
     }
 }

@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Edge
         /// </summary>
-        public unsafe new global::TopoDS_Edge* NativeInstance { get => (global::TopoDS_Edge*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Edge* NativeInstance { get => (global::TopoDS_Edge*)base.NativeInstance; }
     }
 }

@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Face
         /// </summary>
-        public unsafe new global::TopoDS_Face* NativeInstance { get => (global::TopoDS_Face*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Face* NativeInstance { get => (global::TopoDS_Face*)base.NativeInstance; }
     }
 }

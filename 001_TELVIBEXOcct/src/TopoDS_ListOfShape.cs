@@ -7,6 +7,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class TopoDS_ListOfShape : NCollection_BaseList, IEnumerable<TopoDS_Shape>
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_ListOfShape(global::TopoDS_ListOfShape* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
+        {
+        }
+
         
         /// <summary>
         /// Reinterprets the stored base pointer as NativeShapeList2 without any check.

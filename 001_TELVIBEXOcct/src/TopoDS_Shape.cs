@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
         /// <param name="nativeInstance">Native instance</param>
-        public unsafe TopoDS_Shape(ref global::TopoDS_Shape nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance), false)
+        internal unsafe TopoDS_Shape(ref global::TopoDS_Shape nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
         
@@ -20,13 +20,13 @@ namespace TELVIBEX.Occt
         /// Initializes a wrapper that owns the native instance
         /// </summary>
         /// <param name="nativeInstance">Native instance pointer</param>
-        public unsafe TopoDS_Shape(global::TopoDS_Shape* nativeInstance) : base(nativeInstance, true)
+        internal unsafe TopoDS_Shape(global::TopoDS_Shape* nativeInstance) : base(nativeInstance, true)
         {
         }
         
         /// <summary>
         /// Native instance of TopoDS_Shape
         /// </summary>
-        public unsafe global::TopoDS_Shape* NativeInstance { get => _NativeInstance; }
+        internal unsafe global::TopoDS_Shape* NativeInstance { get => _NativeInstance; }
     }
 }

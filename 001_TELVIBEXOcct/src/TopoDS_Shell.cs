@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Shell
         /// </summary>
-        public unsafe new global::TopoDS_Shell* NativeInstance { get => (global::TopoDS_Shell*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Shell* NativeInstance { get => (global::TopoDS_Shell*)base.NativeInstance; }
     }
 }

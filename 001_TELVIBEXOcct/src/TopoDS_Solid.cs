@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Solid
         /// </summary>
-        public unsafe new global::TopoDS_Solid* NativeInstance { get => (global::TopoDS_Solid*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Solid* NativeInstance { get => (global::TopoDS_Solid*)base.NativeInstance; }
     }
 }

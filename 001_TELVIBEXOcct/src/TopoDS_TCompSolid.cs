@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class TopoDS_TCompSolid : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TCompSolid(global::TopoDS_TCompSolid* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TCompSolid
         /// </summary>
         public unsafe new global::TopoDS_TCompSolid* NativeInstance { get => (global::TopoDS_TCompSolid*)base.NativeInstance; }

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class TopoDS_TCompound : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TCompound(global::TopoDS_TCompound* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TCompound
         /// </summary>
         public unsafe new global::TopoDS_TCompound* NativeInstance { get => (global::TopoDS_TCompound*)base.NativeInstance; }

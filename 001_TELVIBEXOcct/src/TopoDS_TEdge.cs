@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public partial class TopoDS_TEdge : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TEdge(global::TopoDS_TEdge* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TEdge
         /// </summary>
         public unsafe new global::TopoDS_TEdge* NativeInstance { get => (global::TopoDS_TEdge*)base.NativeInstance; }

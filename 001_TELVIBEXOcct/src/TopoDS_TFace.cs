@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public partial class TopoDS_TFace : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TFace(global::TopoDS_TFace* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TFace
         /// </summary>
         public unsafe new global::TopoDS_TFace* NativeInstance { get => (global::TopoDS_TFace*)base.NativeInstance; }

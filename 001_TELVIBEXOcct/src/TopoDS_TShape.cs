@@ -10,6 +10,8 @@ namespace TELVIBEX.Occt
     /// </summary>
     public class TopoDS_TShape : Standard_Transient
     {
+        protected TopoDS_TShape() { }
+
         /// <summary>
         /// Native instance of TopoDS_TShape
         /// </summary>

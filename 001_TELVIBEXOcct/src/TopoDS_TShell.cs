@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class TopoDS_TShell : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TShell(global::TopoDS_TShell* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TShell
         /// </summary>
         public unsafe new global::TopoDS_TShell* NativeInstance { get => (global::TopoDS_TShell*)base.NativeInstance; }

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class TopoDS_TSolid : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TSolid(global::TopoDS_TSolid* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TSolid
         /// </summary>
         public unsafe new global::TopoDS_TSolid* NativeInstance { get => (global::TopoDS_TSolid*)base.NativeInstance; }

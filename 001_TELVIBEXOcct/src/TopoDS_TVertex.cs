@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public partial class TopoDS_TVertex : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TVertex(global::TopoDS_TVertex* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TVertex
         /// </summary>
         public unsafe new global::TopoDS_TVertex* NativeInstance { get => (global::TopoDS_TVertex*)base.NativeInstance; }

@@ -9,6 +9,13 @@ namespace TELVIBEX.Occt
     public sealed partial class TopoDS_TWire : TopoDS_TShape
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe TopoDS_TWire(global::TopoDS_TWire* nativeInstance) : base((global::TopoDS_TShape*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Native instance of TopoDS_TWire
         /// </summary>
         public unsafe new global::TopoDS_TWire* NativeInstance { get => (global::TopoDS_TWire*)base.NativeInstance; }

@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Vertex
         /// </summary>
-        public unsafe new global::TopoDS_Vertex* NativeInstance { get => (global::TopoDS_Vertex*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Vertex* NativeInstance { get => (global::TopoDS_Vertex*)base.NativeInstance; }
     }
 }

@@ -11,6 +11,6 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance of TopoDS_Wire
         /// </summary>
-        public unsafe new global::TopoDS_Wire* NativeInstance { get => (global::TopoDS_Wire*)base.NativeInstance; }
+        internal unsafe new global::TopoDS_Wire* NativeInstance { get => (global::TopoDS_Wire*)base.NativeInstance; }
     }
 }

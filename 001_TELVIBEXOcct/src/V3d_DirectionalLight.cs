@@ -8,6 +8,13 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class V3d_DirectionalLight : V3d_PositionLight
     {
         /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe V3d_DirectionalLight(global::V3d_DirectionalLight* nativeInstance) : base((global::V3d_PositionLight*)nativeInstance)
+        {
+        }
+
+        /// <summary>
         /// Hides the base property to return the narrower native type for the same pointer.
         /// </summary>
         public new global::V3d_DirectionalLight* NativeInstance

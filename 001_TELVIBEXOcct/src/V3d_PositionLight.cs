@@ -5,6 +5,13 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe partial class V3d_PositionLight : Graphic3d_CLight
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe V3d_PositionLight(global::V3d_PositionLight* nativeInstance) : base((global::Graphic3d_CLight*)nativeInstance)
+        {
+        }
+
         public global::V3d_PositionLight* NativeInstance
         {
             get { return (global::V3d_PositionLight*)_NativeInstance; }

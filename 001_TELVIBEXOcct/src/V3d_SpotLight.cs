@@ -4,6 +4,13 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class V3d_SpotLight : V3d_PositionLight
     {
+        /// <summary>
+        /// Initializes a wrapper that owns the native instance
+        /// </summary>
+        public unsafe V3d_SpotLight(global::V3d_SpotLight* nativeInstance) : base((global::V3d_PositionLight*)nativeInstance)
+        {
+        }
+
         public global::V3d_SpotLight* NativeInstance { get => (global::V3d_SpotLight*)_NativeInstance; }
         
         public  void SetDirection(V3d_TypeOfOrientation theOrientation)

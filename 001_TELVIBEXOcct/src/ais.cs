@@ -369,6 +369,15 @@ public sealed unsafe class AIS : NativeAisBase
 
 public unsafe partial class AIS_InteractiveObject : SelectMgr_SelectableObject
 {
+    protected AIS_InteractiveObject() { }
+
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_InteractiveObject(global::AIS_InteractiveObject* nativeInstance) : base((global::SelectMgr_SelectableObject*)nativeInstance)
+    {
+    }
+
     public new global::AIS_InteractiveObject* NativeInstance => (global::AIS_InteractiveObject*)_NativeInstance;
 
     /// <summary>
@@ -566,6 +575,8 @@ public unsafe partial class AIS_InteractiveObject : SelectMgr_SelectableObject
 
 public unsafe class AIS_Animation : Standard_Transient
 {
+    protected AIS_Animation() { }
+
     /// <summary>
     /// Declaration order gives Started 0, Stopped 1 and Paused 2, and IsStopped compares the native
     /// state against 0. Reordering changes what IsStopped reports.
@@ -850,6 +861,13 @@ public sealed unsafe class AIS_Selection : Standard_Transient
 
 public unsafe partial class AIS_BaseAnimationObject : AIS_Animation
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_BaseAnimationObject(global::AIS_BaseAnimationObject* nativeInstance) : base((global::AIS_Animation*)nativeInstance)
+    {
+    }
+
     public new global::AIS_BaseAnimationObject* NativeInstance => (global::AIS_BaseAnimationObject*)_NativeInstance;
 
     /// <summary>
@@ -878,6 +896,13 @@ public unsafe partial class AIS_BaseAnimationObject : AIS_Animation
 
 public sealed unsafe partial class AIS_AttributeFilter : SelectMgr_Filter
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_AttributeFilter(global::AIS_AttributeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+    {
+    }
+
     public new global::AIS_AttributeFilter* NativeInstance => (global::AIS_AttributeFilter*)_NativeInstance;
 
     /// <summary>
@@ -942,6 +967,13 @@ public sealed unsafe partial class AIS_AttributeFilter : SelectMgr_Filter
 
 public sealed unsafe partial class AIS_Axis : AIS_InteractiveObject
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_Axis(global::AIS_Axis* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+    {
+    }
+
     public new global::AIS_Axis* NativeInstance => (global::AIS_Axis*)_NativeInstance;
 
     /// <summary>
@@ -980,6 +1012,13 @@ public sealed unsafe partial class AIS_Axis : AIS_InteractiveObject
 
 public sealed unsafe partial class AIS_BadEdgeFilter : SelectMgr_Filter
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_BadEdgeFilter(global::AIS_BadEdgeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+    {
+    }
+
     public new global::AIS_BadEdgeFilter* NativeInstance => (global::AIS_BadEdgeFilter*)_NativeInstance;
 
     public void SetContour(int Index)
@@ -1008,6 +1047,13 @@ public sealed unsafe partial class AIS_BadEdgeFilter : SelectMgr_Filter
 
 public sealed unsafe partial class AIS_C0RegularityFilter : SelectMgr_Filter
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_C0RegularityFilter(global::AIS_C0RegularityFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+    {
+    }
+
     public new global::AIS_C0RegularityFilter* NativeInstance => (global::AIS_C0RegularityFilter*)_NativeInstance;
 
     public static AIS_C0RegularityFilter CreateDowncasted(global::AIS_C0RegularityFilter* instance)
@@ -1018,6 +1064,13 @@ public sealed unsafe partial class AIS_C0RegularityFilter : SelectMgr_Filter
 
 public sealed unsafe partial class AIS_CameraFrustum : AIS_InteractiveObject
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_CameraFrustum(global::AIS_CameraFrustum* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+    {
+    }
+
     public enum SelectionMode
     {
         Edges,
@@ -1034,6 +1087,13 @@ public sealed unsafe partial class AIS_CameraFrustum : AIS_InteractiveObject
 
 public sealed unsafe partial class AIS_Circle : AIS_InteractiveObject
 {
+    /// <summary>
+    /// Initializes a wrapper that owns the native instance
+    /// </summary>
+    public unsafe AIS_Circle(global::AIS_Circle* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+    {
+    }
+
     public new global::AIS_Circle* NativeInstance => (global::AIS_Circle*)_NativeInstance;
 
     /// <summary>

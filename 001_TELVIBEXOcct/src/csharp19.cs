@@ -1213,6 +1213,14 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        /// <summary>
+        /// Item theIndex (1-based), reached through the sequence's own enumerator.
+        /// </summary>
+        public Standard_Transient Value(int theIndex)
+        {
+            return this.ElementAt(theIndex - 1);
+        }
+
         public unsafe IEnumerator<Standard_Transient> GetEnumerator()
         {
             // The range handed to the enumerator is fixed now at 1 to the current count.

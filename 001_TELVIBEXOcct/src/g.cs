@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class NativeBezierBase : IDisposable
     {
-        protected unsafe global::Geom2dConvert_BSplineCurveToBezierCurve* _NativeInstance;
+        private protected unsafe global::Geom2dConvert_BSplineCurveToBezierCurve* _NativeInstance;
 
         protected bool _DeleteOnFinalize;
 
@@ -34,7 +34,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Takes the pointer as given. Ownership follows deleteOnFinalize alone.
         /// </summary>
-        public unsafe NativeBezierBase(global::Geom2dConvert_BSplineCurveToBezierCurve* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe NativeBezierBase(global::Geom2dConvert_BSplineCurveToBezierCurve* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -104,17 +104,17 @@ namespace TELVIBEX.Occt
 
     public sealed class Geom2dConvert_BSplineCurveToBezierCurve : NativeBezierBase
     {
-        public unsafe Geom2dConvert_BSplineCurveToBezierCurve(global::Geom2dConvert_BSplineCurveToBezierCurve* nativeInstance)
+        internal unsafe Geom2dConvert_BSplineCurveToBezierCurve(global::Geom2dConvert_BSplineCurveToBezierCurve* nativeInstance)
             : base(nativeInstance, false)
         {
         }
 
-        public unsafe Geom2dConvert_BSplineCurveToBezierCurve(global::Geom2dConvert_BSplineCurveToBezierCurve* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe Geom2dConvert_BSplineCurveToBezierCurve(global::Geom2dConvert_BSplineCurveToBezierCurve* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
             : base(nativeInstance, deleteOnFinalize)
         {
         }
 
-        public unsafe global::Geom2dConvert_BSplineCurveToBezierCurve* NativeInstance => _NativeInstance;
+        internal unsafe global::Geom2dConvert_BSplineCurveToBezierCurve* NativeInstance => _NativeInstance;
 
         /// <summary>
         /// TKnots must have length NbArcs + 1, one knot at each arc boundary, or Open CASCADE

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class NativeCompCurveBase : IDisposable
     {
-        protected unsafe global::Geom2dConvert_CompCurveToBSplineCurve* _NativeInstance;
+        private protected unsafe global::Geom2dConvert_CompCurveToBSplineCurve* _NativeInstance;
 
         protected bool _DeleteOnFinalize;
 
@@ -32,7 +32,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public unsafe NativeCompCurveBase(global::Geom2dConvert_CompCurveToBSplineCurve* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe NativeCompCurveBase(global::Geom2dConvert_CompCurveToBSplineCurve* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -106,17 +106,17 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Borrows the converter, so the joined curve it holds outlives this wrapper.
         /// </summary>
-        public unsafe Geom2dConvert_CompCurveToBSplineCurve(global::Geom2dConvert_CompCurveToBSplineCurve* nativeInstance)
+        internal unsafe Geom2dConvert_CompCurveToBSplineCurve(global::Geom2dConvert_CompCurveToBSplineCurve* nativeInstance)
             : base(nativeInstance, false)
         {
         }
 
-        public unsafe Geom2dConvert_CompCurveToBSplineCurve(global::Geom2dConvert_CompCurveToBSplineCurve* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe Geom2dConvert_CompCurveToBSplineCurve(global::Geom2dConvert_CompCurveToBSplineCurve* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
             : base(nativeInstance, deleteOnFinalize)
         {
         }
 
-        public unsafe global::Geom2dConvert_CompCurveToBSplineCurve* NativeInstance => _NativeInstance;
+        internal unsafe global::Geom2dConvert_CompCurveToBSplineCurve* NativeInstance => _NativeInstance;
 
         /// <summary>
         /// Empties the accumulated result so the converter can start a new chain. The wrapper keeps

@@ -99,8 +99,8 @@ namespace TELVIBEX.Window
             private static bool Authorized(IDisposable lease)
             {
                 CancellationToken token = default;
-                return LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, LaserOperationCapability.Mark, ref token)
-                    || LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, LaserOperationCapability.Preview, ref token);
+                return LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, LaserOperationCapability.Mark, out token)
+                    || LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, LaserOperationCapability.Preview, out token);
             }
 
             private Binding CaptureBinding(bool forceRefresh = false, bool validateReferenceCenter = true)

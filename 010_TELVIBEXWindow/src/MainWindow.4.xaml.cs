@@ -104,7 +104,7 @@ namespace TELVIBEX.Window
         {
             CancellationToken authorizedToken = default;
             ct.ThrowIfCancellationRequested();
-            if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, LaserOperationCapability.Cc3dMarking, ref authorizedToken))
+            if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, LaserOperationCapability.Cc3dMarking, out authorizedToken))
                 throw new UnauthorizedAccessException("TPM requires the current CC3D marking lease.");
             var boards = LaserHardwareServiceFactory.BoardManager.SelectedBoards;
             // Zero or several selected boards are both rejected, and a null first entry counts as

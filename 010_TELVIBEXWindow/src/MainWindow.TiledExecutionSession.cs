@@ -81,7 +81,7 @@ public partial class MainWindow
             CancellationToken leaseToken = default;
             // Throws before any hardware access unless the lease is authorized for the matching
             // capability.
-            if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, capability, ref leaseToken))
+            if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, capability, out leaseToken))
                 throw new UnauthorizedAccessException("CC3D tiling requires the current output-operation lease.");
             // The board must match the reconnect path, or the current tiling board when there is
             // none, compared case-insensitively.

@@ -326,7 +326,7 @@ internal sealed partial class MultiFileCc3dRunCoordinator
                 CancellationToken launchToken = default;
                 // The lease is re-authorized after preparation. A lease that is no longer current
                 // fails the run before any safety check or output.
-                if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(run.Lease, capability, ref launchToken))
+                if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(run.Lease, capability, out launchToken))
                     throw new UnauthorizedAccessException("多文档加工所有权已失效。");
                 launchToken.ThrowIfCancellationRequested();
                 CheckSafety(prepared);

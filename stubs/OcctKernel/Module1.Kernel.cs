@@ -96,6 +96,7 @@ internal static unsafe partial class Module1
     internal static void* Adaptor3d_IsoCurve_Type_() { return (void*)OcctKernel.Allocate(256); }
     internal static void Adaptor3d_TopolTool_UParameters(global::Adaptor3d_TopolTool* p0, global::NativeRealArrayHandle* p1) { }
     internal static void Adaptor3d_TopolTool_VParameters(global::Adaptor3d_TopolTool* p0, global::NativeRealArrayHandle* p1) { }
+    internal static int Add(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeListOfShape.__Internal* p0, global::TopoDS_Shape* p1, global::NativeShapeList2* p2) { return default; }
     internal static int AddToDataMap(global::NativeDataMap6* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { return default; }
     internal static int AddToIndexedMap(global::NativeIndexedMap* p0, global::TopoDS_Shape* p1) { return default; }
     internal static void Add_2(global::Bnd_BoundSortBox* p0, global::Bnd_Box* p1, int p2) { }
@@ -189,6 +190,31 @@ internal static unsafe partial class Module1
     internal static void BRepBuilderAPI_Collect_BaseDestructor(global::TELVIBEX.Occt.BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_* p0) { }
     internal static void BRepBuilderAPI_Collect_Filter(global::TELVIBEX.Occt.BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_* p0, global::TopoDS_Shape* p1) { }
     internal static void BRepBuilderAPI_Command_Check(global::TELVIBEX.Occt.BRepBuilderAPI_Command.BRepBuilderAPI_Command_* p0) { }
+    internal static void BRepBuilderAPI_Copy_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_Copy.BRepBuilderAPI_Copy_* p0, global::TopoDS_Shape* p1, long p2, long p3) { }
+    internal static void* BRepBuilderAPI_FastSewing_Add(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0, global::TopoDS_Shape* p1) { return (void*)OcctKernel.Allocate(256); }
+    internal static uint BRepBuilderAPI_FastSewing_GetStatuses(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0, int p1) { return default; }
+    internal static void BRepBuilderAPI_FastSewing_Perform(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0) { }
+    internal static void BRepBuilderAPI_FindPlane_BaseDestructor(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0) { }
+    internal static void* BRepBuilderAPI_FindPlane_Found(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static void BRepBuilderAPI_FindPlane_Init_0(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0, global::TopoDS_Shape* p1, double p2) { }
+    internal static void BRepBuilderAPI_GTransform_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_GTransform.BRepBuilderAPI_GTransform_* p0, global::TopoDS_Shape* p1, long p2) { }
+    internal static global::TELVIBEX.Occt.BRepBuilderAPI_EdgeError BRepBuilderAPI_MakeEdge2d_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeEdge2d.BRepBuilderAPI_MakeEdge2d_* p0) { return default; }
+    internal static global::TELVIBEX.Occt.BRepBuilderAPI_EdgeError BRepBuilderAPI_MakeEdge_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeEdge.BRepBuilderAPI_MakeEdge_* p0) { return default; }
+    internal static void BRepBuilderAPI_MakeFace_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0, global::TopoDS_Wire* p1) { }
+    internal static global::TELVIBEX.Occt.BRepBuilderAPI_FaceError BRepBuilderAPI_MakeFace_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0) { return default; }
+    internal static void BRepBuilderAPI_MakeFace_Init_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0, global::TopoDS_Face* p1) { }
+    internal static void BRepBuilderAPI_MakePolygon_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* p0, global::TopoDS_Vertex* p1) { }
+    internal static void* BRepBuilderAPI_MakePolygon_Added(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static void BRepBuilderAPI_MakePolygon_Close(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* p0) { }
+    internal static global::TELVIBEX.Occt.BRepBuilderAPI_ShellError BRepBuilderAPI_MakeShell_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeShell.BRepBuilderAPI_MakeShell_* p0) { return default; }
+    internal static void BRepBuilderAPI_MakeSolid_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeSolid.BRepBuilderAPI_MakeSolid_* p0, global::TopoDS_Shell* p1) { }
+    internal static void BRepBuilderAPI_MakeWire_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::NativeShapeList2* p1) { }
+    internal static void BRepBuilderAPI_MakeWire_Add_1(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::TopoDS_Wire* p1) { }
+    internal static void BRepBuilderAPI_MakeWire_Add_2(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::TopoDS_Edge* p1) { }
+    internal static global::TELVIBEX.Occt.BRepBuilderAPI_WireError BRepBuilderAPI_MakeWire_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0) { return default; }
+    internal static void BRepBuilderAPI_NurbsConvert_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_NurbsConvert.BRepBuilderAPI_NurbsConvert_* p0, global::TopoDS_Shape* p1, long p2) { }
+    internal static void BRepBuilderAPI_VertexInspector_ClearResList(global::TELVIBEX.Occt.BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* p0) { }
+    internal static global::TELVIBEX.Occt.NCollection_CellFilter_Action BRepBuilderAPI_VertexInspector_Inspect(global::TELVIBEX.Occt.BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* p0, int p1) { return default; }
     internal static void BRepClass3d_Intersector3d_Destructor(global::BRepClass3d_Intersector3d* p0) { }
     internal static void BRepClass3d_Intersector3d_Perform(global::BRepClass3d_Intersector3d* p0, global::gp_Lin* p1, double p2, double p3, global::TopoDS_Face* p4) { }
     internal static void* BRepClass3d_MapOfInter_ChangeFind(global::MapOfInterNative* p0, global::TopoDS_Shape* p1) { return (void*)OcctKernel.Allocate(256); }
@@ -295,7 +321,10 @@ internal static unsafe partial class Module1
     internal static void ChangeAll_(global::TCollection_AsciiString* p0, sbyte p1, sbyte p2, bool p3) { }
     internal static void* ChangeFind(global::NativeShapeListMap* p0, global::TopoDS_Shape* p1) { return (void*)OcctKernel.Allocate(256); }
     internal static double* ChangeFindShapeRealMap(global::NativeShapeRealMap* p0, global::TopoDS_Shape* p1) { return OcctKernel.New<double>(); }
+    internal static double* ChangeFromIndex(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* p0, int p1) { return OcctKernel.New<double>(); }
+    internal static double* ChangeFromKey(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* p0, global::TopoDS_Shape* p1) { return OcctKernel.New<double>(); }
     internal static void* ChangeSequenceValue(global::NativeShapeSequence* p0, int p1) { return (void*)OcctKernel.Allocate(256); }
+    internal static double* ChangeValue(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.Iterator.__Internal* p0) { return OcctKernel.New<double>(); }
     internal static double* ChangeValueShapeRealMapIterator(global::NativeShapeRealMap.Iterator* p0) { return OcctKernel.New<double>(); }
     internal static sbyte* CharArrayChangeValue(global::CharacterArrayData* p0, uint p1) { return OcctKernel.New<sbyte>(); }
     internal static sbyte* CharArrayValue(global::CharacterArrayData* p0, uint p1) { return OcctKernel.New<sbyte>(); }
@@ -530,6 +559,8 @@ internal static unsafe partial class Module1
     internal static void Extrema_PCFOfEPCOfExtPC2d_Destruct(global::Extrema_PCFOfEPCOfExtPC2d* p0) { }
     internal static void Extrema_PCFOfEPCOfExtPC_Destruct(global::Extrema_PCFOfEPCOfExtPC* p0) { }
     internal static global::BRepFill_FaceAndOrder* FaceAndOrderConstruct(global::BRepFill_FaceAndOrder* p0) { return (global::BRepFill_FaceAndOrder*)p0; }
+    internal static double* FindFromIndex(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* p0, int p1) { return OcctKernel.New<double>(); }
+    internal static double* FindFromKey(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* p0, global::TopoDS_Shape* p1) { return OcctKernel.New<double>(); }
     internal static double* FindShapeRealMap(global::NativeShapeRealMap* p0, global::TopoDS_Shape* p1) { return OcctKernel.New<double>(); }
     internal static int FirstLocationInSet_(global::TCollection_AsciiString* p0, global::TCollection_AsciiString* p1, int p2, int p3) { return default; }
     internal static int FirstLocationNotInSet_(global::TCollection_AsciiString* p0, global::TCollection_AsciiString* p1, int p2, int p3) { return default; }
@@ -915,8 +946,15 @@ internal static unsafe partial class Module1
     internal static void Occt_BRepTools_History_ReplaceGenerated(global::BRepTools_History* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { }
     internal static void Occt_BRepTools_History_ReplaceModified(global::BRepTools_History* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { }
     internal static void* Occt_BRepTools_MapOfVertexPnt2d_Allocate(uint p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::TELVIBEX.Occt.NativeHandle* Occt_BRepTools_MapOfVertexPnt2d_Assign_1(global::TELVIBEX.Occt.NativeHandle* p0, global::TELVIBEX.Occt.NativeHandle* p1) { return (global::TELVIBEX.Occt.NativeHandle*)p0; }
+    internal static bool Occt_BRepTools_MapOfVertexPnt2d_Bind(global::TELVIBEX.Occt.NativeHandle* p0, global::TopoDS_Shape* p1, global::TELVIBEX.Occt.NativePnt2dSequence* p2) { return default; }
+    internal static global::TELVIBEX.Occt.NativePnt2dSequence* Occt_BRepTools_MapOfVertexPnt2d_Bound(global::TELVIBEX.Occt.NativeHandle* p0, global::TopoDS_Shape* p1, global::TELVIBEX.Occt.NativePnt2dSequence* p2) { return OcctKernel.New<global::TELVIBEX.Occt.NativePnt2dSequence>(); }
+    internal static global::TELVIBEX.Occt.NativeHandle* Occt_BRepTools_MapOfVertexPnt2d_Ctor(global::TELVIBEX.Occt.NativeHandle* p0) { return (global::TELVIBEX.Occt.NativeHandle*)p0; }
+    internal static void Occt_BRepTools_MapOfVertexPnt2d_Exchange(global::TELVIBEX.Occt.NativeHandle* p0, global::TELVIBEX.Occt.NativeHandle* p1) { }
     internal static void Occt_BRepTools_MapOfVertexPnt2d_Free(void* p0) { }
     internal static void Occt_BRepTools_MapOfVertexPnt2d_Iterator_Next(global::NativeHandle.Iterator* p0) { }
+    internal static void Occt_BRepTools_MapOfVertexPnt2d_ReSize(global::TELVIBEX.Occt.NativeHandle* p0, int p1) { }
+    internal static bool Occt_BRepTools_MapOfVertexPnt2d_UnBind(global::TELVIBEX.Occt.NativeHandle* p0, global::TopoDS_Shape* p1) { return default; }
     internal static void Occt_BRepTools_Modifier_Destroy(global::BRepTools_Modifier* p0) { }
     internal static void Occt_BRepTools_Modifier_Init(global::BRepTools_Modifier* p0, global::TopoDS_Shape* p1) { }
     internal static bool Occt_BRepTools_Modifier_IsMutableInput(global::BRepTools_Modifier* p0) { return default; }
@@ -1248,7 +1286,9 @@ internal static unsafe partial class Module1
     internal static bool StartsWith_(void* p0, void* p1) { return default; }
     internal static int StepWriter_Write(global::STEPControl_Writer* p0, sbyte* p1) { return default; }
     internal static bool Structure_AcceptConnection(global::Graphic3d_Structure* p0, global::Graphic3d_Structure* p1, global::Graphic3d_TypeOfConnection p2) { return default; }
+    internal static void Structure_Ancestors(global::Graphic3d_Structure* p0, global::TELVIBEX.Occt.NativeObject* p1) { }
     internal static void Structure_Connect(global::Graphic3d_Structure* p0, global::Graphic3d_Structure* p1, global::Graphic3d_TypeOfConnection p2, bool p3) { }
+    internal static void Structure_Descendants(global::Graphic3d_Structure* p0, global::TELVIBEX.Occt.NativeObject* p1) { }
     internal static void Structure_Disconnect(global::Graphic3d_Structure* p0, global::Graphic3d_Structure* p1) { }
     internal static void Structure_DisconnectAll(global::Graphic3d_Structure* p0, global::Graphic3d_TypeOfConnection p1) { }
     internal static void Structure_GraphicClear(global::Graphic3d_Structure* p0, bool p1) { }
@@ -1270,6 +1310,7 @@ internal static unsafe partial class Module1
     internal static void Structure_SetZLayer(global::Graphic3d_Structure* p0, int p1) { }
     internal static void Structure_SetZoomLimit(global::Graphic3d_Structure* p0, double p1, double p2) { }
     internal static void Structure_UnHighlight(global::Graphic3d_Structure* p0) { }
+    internal static void Substitute(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeListOfShape.__Internal* p0, int p1, global::TopoDS_Shape* p2, global::NativeShapeList2* p3) { }
     internal static void SubstituteInDataMap(global::NativeDataMap6* p0, int p1, global::TopoDS_Shape* p2, global::TopoDS_Shape* p3) { }
     internal static void SubstituteInIndexedMap(global::NativeIndexedMap* p0, int p1, global::TopoDS_Shape* p2) { }
     internal static void SurfaceSetNativeDestructor(global::SurfaceSetNative* p0) { }
@@ -1445,6 +1486,7 @@ internal static unsafe partial class Module1
     internal static double V3d_View_ZSize(global::V3d_View* p0) { return default; }
     internal static void V3d_View_Zoom(global::V3d_View* p0, int p1, int p2, int p3, int p4) { }
     internal static void V3d_View_ZoomAtPoint(global::V3d_View* p0, int p1, int p2, int p3, int p4) { }
+    internal static double* Value(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.Iterator.__Internal* p0) { return OcctKernel.New<double>(); }
     internal static double* ValueShapeRealMapIterator(global::NativeShapeRealMap.Iterator* p0) { return OcctKernel.New<double>(); }
     internal static sbyte Value_(global::TCollection_AsciiString* p0, int p1) { return default; }
     internal static sbyte Vec2bDot(global::NativeVec2bData* p0, global::NativeVec2bData* p1) { return default; }
@@ -1671,10 +1713,10 @@ internal static unsafe partial class Module1
     internal static void adhu(global::NativeDirSequence* p0, global::opencascade.NativeSequenceNode* p1) { }
     internal static void adsa(global::NativeSequenceAddress* p0, global::NativeSequenceNode* p1) { }
     internal static void adtb(global::NativeMapTransient* p0, int p1) { }
-    internal static void adtd(global::NativeMapTransient* p0, void* p1) { }
+    internal static global::NativeMapTransient* adtd(global::NativeMapTransient* p0, void* p1) { return p0; }
     internal static global::NativeMapTransient* adtf(global::NativeMapTransient* p0) { return (global::NativeMapTransient*)p0; }
     internal static void adty(global::NativeMapReal* p0, int p1) { }
-    internal static void adua(global::NativeMapReal* p0, void* p1) { }
+    internal static global::NativeMapReal* adua(global::NativeMapReal* p0, void* p1) { return p0; }
     internal static global::NativeMapReal* aduc(global::NativeMapReal* p0) { return (global::NativeMapReal*)p0; }
     internal static global::NativeIntegerMap* aduu(global::NativeIntegerMap* p0, global::NativeIntegerMap* p1) { return (global::NativeIntegerMap*)p0; }
     internal static void* aduw(global::NativeIntegerMap* p0) { return (void*)OcctKernel.Allocate(256); }
@@ -2185,6 +2227,7 @@ internal static unsafe partial class Module1
     internal static void akjn(void* p0, double p1, double p2, double p3, void* p4) { }
     internal static void akjn(void* p0, double p1, void* p2) { }
     internal static void akjn(void* p0, double p1, double p2, double p3, double p4, double p5, global::Bnd_Box* p6) { }
+    internal static void akjp(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* p0, double p1, global::NativeListOfLists* p2) { }
     internal static bool akjq(global::TopoDS_Shape* p0, global::TopoDS_Shape* p1, double p2) { return default; }
     internal static int akjr(global::TopoDS_Shape* p0, global::TopoDS_Shape* p1, bool p2, double p3) { return default; }
     internal static global::TELVIBEX.Occt.BOPAlgo_Operation akjt(global::BOPAlgo_BOP* p0) { return default; }
@@ -3968,6 +4011,7 @@ internal static unsafe partial class Module1
     internal static void aruq(global::V3d_Viewer* p0) { }
     internal static void arur(global::V3d_Viewer* p0) { }
     internal static bool arut(global::V3d_Viewer* p0) { return default; }
+    internal static global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* assign(void* p0, void* p1) { return OcctKernel.New<global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal>(); }
     internal static void auhu(void* p0, global::TopoDS_Shape* p1) { }
     internal static void auij(void* p0, void* p1) { }
     internal static sbyte* auji(global::std.anx* p0) { return OcctKernel.New<sbyte>(); }
@@ -4557,6 +4601,9 @@ internal static unsafe partial class Module1
     internal static global::Graphic3d_RenderingParams* vaj(global::Graphic3d_RenderingParams* p0) { return (global::Graphic3d_RenderingParams*)p0; }
     internal static void vao(global::Graphic3d_GraduatedTrihedron.AxisAspect* p0, global::Graphic3d_GraduatedTrihedron.AxisAspect* p1) { }
     internal static void vap(global::Graphic3d_FrameStatsDataTmp* p0, global::Graphic3d_FrameStatsDataTmp* p1) { }
+    internal static void vgi(global::TELVIBEX.Occt.NativeObject* p0, int p1) { }
+    internal static global::TELVIBEX.Occt.NativeObject* vgk(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return (global::TELVIBEX.Occt.NativeObject*)p0; }
+    internal static global::TELVIBEX.Occt.NativeObject* vgm(global::TELVIBEX.Occt.NativeObject* p0) { return (global::TELVIBEX.Occt.NativeObject*)p0; }
     internal static double vog(global::TELVIBEX.Occt.NativeMat4* p0) { return default; }
     internal static bool vot(global::TELVIBEX.Occt.NativeMat4* p0, global::TELVIBEX.Occt.NativeMat4* p1) { return default; }
     internal static bool vou(global::TELVIBEX.Occt.NativeMat4* p0) { return default; }
@@ -4593,6 +4640,16 @@ internal static unsafe partial class Module1
     internal static void vzo(global::DoubleVector3* p0) { }
     internal static double vzp(global::DoubleVector3* p0) { return default; }
     internal static bool vzt(global::DoubleVector3* p0, void* p1) { return default; }
+    internal static bool wba(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return default; }
+    internal static void wbb(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1, global::TELVIBEX.Occt.NativeObject* p2) { }
+    internal static bool wbc(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return default; }
+    internal static void wbd(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1, global::TELVIBEX.Occt.NativeObject* p2) { }
+    internal static bool wbe(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return default; }
+    internal static void wbf(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1, global::TELVIBEX.Occt.NativeObject* p2) { }
+    internal static bool wbg(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return default; }
+    internal static bool wbh(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return default; }
+    internal static void wbi(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1, global::TELVIBEX.Occt.NativeObject* p2) { }
+    internal static bool wbj(global::TELVIBEX.Occt.NativeObject* p0, global::TELVIBEX.Occt.NativeObject* p1) { return default; }
     internal static void wcv(global::opencascade.awg* p0) { }
     internal static void wjp(global::opencascade.cau* p0) { }
     internal static void wjs(sbyte* p0) { }

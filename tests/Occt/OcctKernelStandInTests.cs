@@ -21,4 +21,15 @@ public unsafe class OcctKernelStandInTests
         Assert.False(box.IsOpenYmin());
         Assert.True(box.IsOpen());
     }
+
+    [Fact]
+    public void BuilderWithoutNativeInstanceIsDisposedAndDisposeIsRepeatable()
+    {
+        // BRep_Builder keeps no constructor of its own: it starts with no native builder.
+        var builder = new TELVIBEX.Occt.BRep_Builder();
+        Assert.True(builder.IsDisposed());
+        builder.Dispose();
+        builder.Dispose();
+        Assert.True(builder.IsDisposed());
+    }
 }

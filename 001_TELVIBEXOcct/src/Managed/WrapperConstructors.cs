@@ -9,14 +9,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Face(global::TopoDS_Face* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Face(global::TopoDS_Face* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Face(ref global::TopoDS_Face nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Face(ref global::TopoDS_Face nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }
@@ -26,14 +26,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Solid(global::TopoDS_Solid* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Solid(global::TopoDS_Solid* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Solid(ref global::TopoDS_Solid nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Solid(ref global::TopoDS_Solid nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }
@@ -43,14 +43,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Wire(global::TopoDS_Wire* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Wire(global::TopoDS_Wire* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Wire(ref global::TopoDS_Wire nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Wire(ref global::TopoDS_Wire nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }
@@ -94,14 +94,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Vertex(global::TopoDS_Vertex* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Vertex(global::TopoDS_Vertex* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Vertex(ref global::TopoDS_Vertex nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Vertex(ref global::TopoDS_Vertex nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }
@@ -111,14 +111,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Compound(global::TopoDS_Compound* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Compound(global::TopoDS_Compound* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Compound(ref global::TopoDS_Compound nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Compound(ref global::TopoDS_Compound nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }
@@ -145,14 +145,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Shell(global::TopoDS_Shell* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Shell(global::TopoDS_Shell* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Shell(ref global::TopoDS_Shell nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Shell(ref global::TopoDS_Shell nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }
@@ -196,14 +196,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public TopoDS_Edge(global::TopoDS_Edge* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
+        internal TopoDS_Edge(global::TopoDS_Edge* nativeInstance) : base((global::TopoDS_Shape*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Initializes a wrapper that does not own the native instance
         /// </summary>
-        public TopoDS_Edge(ref global::TopoDS_Edge nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
+        internal TopoDS_Edge(ref global::TopoDS_Edge nativeInstance) : base((global::TopoDS_Shape*)Unsafe.AsPointer(ref nativeInstance))
         {
         }
     }

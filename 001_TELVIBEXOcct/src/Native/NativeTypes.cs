@@ -109,7 +109,7 @@ public partial struct AIS_ColoredDrawer
 }
 [StructLayout(LayoutKind.Sequential, Size = 440)]
 [NativeCppClass]
-public partial struct AIS_ColoredShape
+internal partial struct AIS_ColoredShape
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 296)]
@@ -134,12 +134,12 @@ public partial struct AIS_GraphicTool
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct AIS_InteractiveContext
+internal partial struct AIS_InteractiveContext
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct AIS_InteractiveObject
+internal partial struct AIS_InteractiveObject
 {
 }
 public enum AIS_KindOfInteractive
@@ -171,7 +171,7 @@ public partial struct AIS_LightSourceOwner
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct AIS_Line
+internal partial struct AIS_Line
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -217,7 +217,7 @@ public partial struct AIS_PlaneTrihedron
 }
 [StructLayout(LayoutKind.Sequential, Size = 304)]
 [NativeCppClass]
-public partial struct AIS_Point
+internal partial struct AIS_Point
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -260,12 +260,12 @@ public enum AIS_SelectionScheme
 }
 [StructLayout(LayoutKind.Sequential, Size = 56)]
 [NativeCppClass]
-public partial struct AIS_Shape
+internal partial struct AIS_Shape
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct AIS_SignatureFilter
+internal partial struct AIS_SignatureFilter
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 416)]
@@ -275,7 +275,7 @@ public partial struct AIS_TextLabel
 }
 [StructLayout(LayoutKind.Sequential, Size = 472)]
 [NativeCppClass]
-public partial struct AIS_TexturedShape
+internal partial struct AIS_TexturedShape
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -356,7 +356,7 @@ public partial struct Adaptor2d_OffsetCurve
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Adaptor3d_Curve
+internal partial struct Adaptor3d_Curve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -517,10 +517,13 @@ public enum Aspect_HatchStyle
 public partial struct Aspect_IdentDefinitionError
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Aspect_InteriorStyle
+public enum Aspect_InteriorStyle
 {
+    Aspect_IS_EMPTY = -1,
+    Aspect_IS_SOLID = 0,
+    Aspect_IS_HATCH,
+    Aspect_IS_HIDDENLINE,
+    Aspect_IS_POINT,
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
@@ -603,10 +606,10 @@ public enum Aspect_TypeOfMarker
     O = Aspect_TOM_O,
     OPlus = Aspect_TOM_O_PLUS,
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Aspect_TypeOfStyleText
+public enum Aspect_TypeOfStyleText
 {
+    Aspect_TOST_NORMAL,
+    Aspect_TOST_ANNOTATION,
 }
 public enum Aspect_TypeOfTriedronPosition
 {
@@ -754,12 +757,12 @@ public partial struct BOPAlgo_ToolsProvider
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAdaptor_CompCurve
+internal partial struct BRepAdaptor_CompCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAdaptor_Curve
+internal partial struct BRepAdaptor_Curve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -774,7 +777,7 @@ public partial struct BRepAdaptor_HArray1OfCurve
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAdaptor_Surface
+internal partial struct BRepAdaptor_Surface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -799,12 +802,12 @@ public partial struct BRepAlgoAPI_Check
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAlgoAPI_Common
+internal partial struct BRepAlgoAPI_Common
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAlgoAPI_Cut
+internal partial struct BRepAlgoAPI_Cut
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 120)]
@@ -819,7 +822,7 @@ public partial struct BRepAlgoAPI_Fuse
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAlgoAPI_Section
+internal partial struct BRepAlgoAPI_Section
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 136)]
@@ -842,14 +845,16 @@ public partial struct BRepBuilderAPI
 public partial struct BRepBuilderAPI_MakeShapeOnMesh
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct BRepBuilderAPI_PipeError
+public enum BRepBuilderAPI_PipeError
 {
+    BRepBuilderAPI_PipeDone,
+    BRepBuilderAPI_PipeNotDone,
+    BRepBuilderAPI_PlaneNotIntersectGuide,
+    BRepBuilderAPI_ImpossibleContact,
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepBuilderAPI_Transform
+internal partial struct BRepBuilderAPI_Transform
 {
 }
 public enum BRepBuilderAPI_TransitionMode
@@ -865,7 +870,7 @@ public partial struct BRepBuilderAPI_VertexInspector
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepCheck_Shell
+internal partial struct BRepCheck_Shell
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -955,7 +960,7 @@ public partial struct BRepClass3d_SolidPassiveClassifier
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepExtrema_DistShapeShape
+internal partial struct BRepExtrema_DistShapeShape
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1353,7 +1358,7 @@ public partial struct BRepLib
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepLib_CheckCurveOnSurface
+internal partial struct BRepLib_CheckCurveOnSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1498,7 +1503,7 @@ public partial struct BRepOffsetAPI_MakePipeShell
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepOffsetAPI_MakeThickSolid
+internal partial struct BRepOffsetAPI_MakeThickSolid
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1513,7 +1518,7 @@ public partial struct BRepOffsetAPI_NormalProjection
 }
 [StructLayout(LayoutKind.Sequential, Size = 280)]
 [NativeCppClass]
-public partial struct BRepOffsetAPI_ThruSections
+internal partial struct BRepOffsetAPI_ThruSections
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 96)]
@@ -1531,17 +1536,17 @@ public enum BRepOffset_Mode
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepPrimAPI_MakeBox
+internal partial struct BRepPrimAPI_MakeBox
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepPrimAPI_MakeCone
+internal partial struct BRepPrimAPI_MakeCone
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepPrimAPI_MakeCylinder
+internal partial struct BRepPrimAPI_MakeCylinder
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1571,7 +1576,7 @@ public partial struct BRepPrimAPI_MakeRevolution
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepPrimAPI_MakeSphere
+internal partial struct BRepPrimAPI_MakeSphere
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1656,7 +1661,7 @@ public partial struct BRepTools_TrsfModification
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepTools_WireExplorer
+internal partial struct BRepTools_WireExplorer
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1666,7 +1671,7 @@ public partial struct BRepTopAdaptor_FClass2d
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRep_Builder
+internal partial struct BRep_Builder
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1786,7 +1791,7 @@ public partial struct BRep_TVertex
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRep_Tool
+internal partial struct BRep_Tool
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1919,7 +1924,7 @@ public partial struct BndLib
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BndLib_Add2dCurve
+internal partial struct BndLib_Add2dCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1954,22 +1959,22 @@ public partial struct Bnd_B3f
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Bnd_BoundSortBox
+internal partial struct Bnd_BoundSortBox
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 64)]
 [NativeCppClass]
-public partial struct Bnd_Box
+internal partial struct Bnd_Box
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 48)]
 [NativeCppClass]
-public partial struct Bnd_Box2d
+internal partial struct Bnd_Box2d
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
 [NativeCppClass]
-public partial struct Bnd_HArray1OfBox
+internal partial struct Bnd_HArray1OfBox
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
@@ -1984,7 +1989,7 @@ public partial struct Bnd_HArray1OfSphere
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Bnd_OBB
+internal partial struct Bnd_OBB
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2316,7 +2321,7 @@ public enum Extrema_ExtFlag
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Extrema_ExtPC
+internal partial struct Extrema_ExtPC
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2536,7 +2541,7 @@ public partial struct GProp_CelGProps
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct GProp_GProps
+internal partial struct GProp_GProps
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2576,12 +2581,12 @@ public partial struct GapiVersionFields
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2dAPI_PointsToBSpline
+internal partial struct Geom2dAPI_PointsToBSpline
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2dAPI_ProjectPointOnCurve
+internal partial struct Geom2dAPI_ProjectPointOnCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2616,12 +2621,12 @@ public partial struct Geom2dConvert_BSplineCurveKnotSplitting
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2dConvert_BSplineCurveToBezierCurve
+internal partial struct Geom2dConvert_BSplineCurveToBezierCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2dConvert_CompCurveToBSplineCurve
+internal partial struct Geom2dConvert_CompCurveToBSplineCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
@@ -2636,17 +2641,17 @@ public partial struct Geom2d_AxisPlacement
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_BSplineCurve
+internal partial struct Geom2d_BSplineCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_BezierCurve
+internal partial struct Geom2d_BezierCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_BoundedCurve
+internal partial struct Geom2d_BoundedCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2656,7 +2661,7 @@ public partial struct Geom2d_CartesianPoint
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_Circle
+internal partial struct Geom2d_Circle
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2666,7 +2671,7 @@ public partial struct Geom2d_Conic
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_Curve
+internal partial struct Geom2d_Curve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2676,7 +2681,7 @@ public partial struct Geom2d_Direction
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_Ellipse
+internal partial struct Geom2d_Ellipse
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2691,7 +2696,7 @@ public partial struct Geom2d_Hyperbola
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_Line
+internal partial struct Geom2d_Line
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2716,7 +2721,7 @@ public partial struct Geom2d_Transformation
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom2d_TrimmedCurve
+internal partial struct Geom2d_TrimmedCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2786,18 +2791,20 @@ public partial struct GeomAPI_PointsToBSplineSurface
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct GeomAPI_ProjectPointOnCurve
+internal partial struct GeomAPI_ProjectPointOnCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
 [NativeCppClass]
-public partial struct GeomAPI_ProjectPointOnSurf
+internal partial struct GeomAPI_ProjectPointOnSurf
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct GeomAbs_BSplKnotDistribution
+public enum GeomAbs_BSplKnotDistribution
 {
+    GeomAbs_NonUniform,
+    GeomAbs_Uniform,
+    GeomAbs_QuasiUniform,
+    GeomAbs_PiecewiseBezier,
 }
 public enum GeomAbs_CurveType
 {
@@ -2828,12 +2835,12 @@ public partial struct GeomAdaptor
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct GeomAdaptor_Curve
+internal partial struct GeomAdaptor_Curve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct GeomAdaptor_Surface
+internal partial struct GeomAdaptor_Surface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2878,7 +2885,7 @@ public partial struct GeomConvert_BSplineSurfaceKnotSplitting
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct GeomConvert_BSplineSurfaceToBezierSurface
+internal partial struct GeomConvert_BSplineSurfaceToBezierSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2943,22 +2950,22 @@ public partial struct Geom_AxisPlacement
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_BSplineCurve
+internal partial struct Geom_BSplineCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_BSplineSurface
+internal partial struct Geom_BSplineSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_BezierCurve
+internal partial struct Geom_BezierCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_BezierSurface
+internal partial struct Geom_BezierSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2973,12 +2980,12 @@ public partial struct Geom_BoundedSurface
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_CartesianPoint
+internal partial struct Geom_CartesianPoint
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_Circle
+internal partial struct Geom_Circle
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2988,17 +2995,17 @@ public partial struct Geom_Conic
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_ConicalSurface
+internal partial struct Geom_ConicalSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_Curve
+internal partial struct Geom_Curve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_CylindricalSurface
+internal partial struct Geom_CylindricalSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3013,7 +3020,7 @@ public partial struct Geom_ElementarySurface
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_Ellipse
+internal partial struct Geom_Ellipse
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3033,7 +3040,7 @@ public partial struct Geom_Hyperbola
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_Line
+internal partial struct Geom_Line
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3058,7 +3065,7 @@ public partial struct Geom_Parabola
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_Plane
+internal partial struct Geom_Plane
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3073,12 +3080,12 @@ public partial struct Geom_RectangularTrimmedSurface
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_SphericalSurface
+internal partial struct Geom_SphericalSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_Surface
+internal partial struct Geom_Surface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3098,7 +3105,7 @@ public partial struct Geom_SweptSurface
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_ToroidalSurface
+internal partial struct Geom_ToroidalSurface
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
@@ -3108,7 +3115,7 @@ public partial struct Geom_Transformation
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Geom_TrimmedCurve
+internal partial struct Geom_TrimmedCurve
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3243,7 +3250,7 @@ public partial struct Graphic3d_CView
 }
 [StructLayout(LayoutKind.Sequential, Size = 1760)]
 [NativeCppClass]
-public partial struct Graphic3d_Camera
+internal partial struct Graphic3d_Camera
 {
     public enum FocusType
     {
@@ -3327,10 +3334,12 @@ public enum Graphic3d_FrameStatsTimer
 public partial struct Graphic3d_Fresnel
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Graphic3d_GlslExtension
+public enum Graphic3d_GlslExtension
 {
+    Graphic3d_GlslExtension_GL_OES_standard_derivatives,
+    Graphic3d_GlslExtension_GL_EXT_shader_texture_lod,
+    Graphic3d_GlslExtension_GL_EXT_frag_depth,
+    Graphic3d_GlslExtension_GL_EXT_gpu_shader4,
 }
 [StructLayout(LayoutKind.Sequential, Size = 64)]
 [NativeCppClass]
@@ -3399,7 +3408,7 @@ public partial struct Graphic3d_MapOfStructure
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Graphic3d_MarkerImage
+internal partial struct Graphic3d_MarkerImage
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 240)]
@@ -3450,7 +3459,7 @@ public partial struct Graphic3d_PolygonOffset
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Graphic3d_PresentationAttributes
+internal partial struct Graphic3d_PresentationAttributes
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3465,10 +3474,11 @@ public enum Graphic3d_RenderTransparentMethod
 [NativeCppClass]
 public partial struct Graphic3d_RenderingParams
 {
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    [NativeCppClass]
-    public partial struct FrustumCulling
+    public enum FrustumCulling
     {
+        Graphic3d_RenderingParams_FrustumCulling_Off,
+        Graphic3d_RenderingParams_FrustumCulling_On,
+        Graphic3d_RenderingParams_FrustumCulling_NoUpdate,
     }
 }
 [StructLayout(LayoutKind.Sequential, Size = 48)]
@@ -3503,7 +3513,7 @@ public partial struct Graphic3d_ShaderVariable
 }
 [StructLayout(LayoutKind.Sequential, Size = 88)]
 [NativeCppClass]
-public partial struct Graphic3d_Structure
+internal partial struct Graphic3d_Structure
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3513,7 +3523,7 @@ public partial struct Graphic3d_StructureDefinitionError
 }
 [StructLayout(LayoutKind.Sequential, Size = 184)]
 [NativeCppClass]
-public partial struct Graphic3d_StructureManager
+internal partial struct Graphic3d_StructureManager
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 144)]
@@ -3587,7 +3597,7 @@ public enum Graphic3d_TransModeFlags
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
 [NativeCppClass]
-public partial struct Graphic3d_TransformPers
+internal partial struct Graphic3d_TransformPers
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3873,12 +3883,12 @@ public partial struct IntArrayRef
 }
 [StructLayout(LayoutKind.Sequential, Size = 120)]
 [NativeCppClass]
-public partial struct IntCurvesFace_Intersector
+internal partial struct IntCurvesFace_Intersector
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 112)]
 [NativeCppClass]
-public partial struct IntCurvesFace_ShapeIntersector
+internal partial struct IntCurvesFace_ShapeIntersector
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 40)]
@@ -5777,7 +5787,7 @@ public enum Prs3d_DatumParts
 }
 [StructLayout(LayoutKind.Sequential, Size = 272)]
 [NativeCppClass]
-public partial struct Prs3d_Drawer
+internal partial struct Prs3d_Drawer
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -5851,12 +5861,12 @@ public partial struct PrsMgr_PresentableObject
 }
 [StructLayout(LayoutKind.Sequential, Size = 120)]
 [NativeCppClass]
-public partial struct PrsMgr_Presentation
+internal partial struct PrsMgr_Presentation
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 [NativeCppClass]
-public partial struct PrsMgr_PresentationManager
+internal partial struct PrsMgr_PresentationManager
 {
 }
 public enum PrsMgr_TypeOfPresentation3d
@@ -5864,7 +5874,7 @@ public enum PrsMgr_TypeOfPresentation3d
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Quantity_Color
+internal partial struct Quantity_Color
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
@@ -5958,7 +5968,7 @@ public partial struct SelectMgr
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct SelectMgr_AndFilter
+internal partial struct SelectMgr_AndFilter
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -5993,12 +6003,12 @@ public partial struct SelectMgr_CompositionFilter
 }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
 [NativeCppClass]
-public partial struct SelectMgr_EntityOwner
+internal partial struct SelectMgr_EntityOwner
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct SelectMgr_Filter
+internal partial struct SelectMgr_Filter
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -6008,7 +6018,7 @@ public partial struct SelectMgr_FrustumBuilder
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct SelectMgr_OrFilter
+internal partial struct SelectMgr_OrFilter
 {
 }
 public enum SelectMgr_PickingStrategy
@@ -6239,7 +6249,7 @@ public partial struct ShapeFix_ComposeShell
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct ShapeFix_Edge
+internal partial struct ShapeFix_Edge
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -6254,7 +6264,7 @@ public partial struct ShapeFix_EdgeProjAux
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct ShapeFix_Face
+internal partial struct ShapeFix_Face
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -6324,7 +6334,7 @@ public partial struct ShapeFix_SplitTool
 }
 [StructLayout(LayoutKind.Sequential, Size = 224)]
 [NativeCppClass]
-public partial struct ShapeFix_Wire
+internal partial struct ShapeFix_Wire
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -6792,7 +6802,7 @@ public partial struct StdSelect_Shape
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct StdSelect_ShapeTypeFilter
+internal partial struct StdSelect_ShapeTypeFilter
 {
 }
 public enum StdSelect_TypeOfEdge
@@ -6973,7 +6983,7 @@ public partial struct TColgp_HArray1OfPnt
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TColgp_HArray1OfPnt2d
+internal partial struct TColgp_HArray1OfPnt2d
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7162,7 +7172,7 @@ public partial struct TopExp_Explorer
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 [NativeCppClass]
-public partial struct TopLoc_Datum3D
+internal partial struct TopLoc_Datum3D
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7172,7 +7182,7 @@ public partial struct TopLoc_ItemLocation
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopLoc_Location
+internal partial struct TopLoc_Location
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
@@ -7223,7 +7233,7 @@ public partial struct TopTools_IndexedDataMapOfShapeListOfShape
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopTools_IndexedMapOfShape
+internal partial struct TopTools_IndexedMapOfShape
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7258,7 +7268,7 @@ public partial struct TopTools_ShapeSet
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Builder
+internal partial struct TopoDS_Builder
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7268,17 +7278,17 @@ public partial struct TopoDS_CompSolid
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Compound
+internal partial struct TopoDS_Compound
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Edge
+internal partial struct TopoDS_Edge
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Face
+internal partial struct TopoDS_Face
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7293,7 +7303,7 @@ public partial struct TopoDS_HShape
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 [NativeCppClass]
-public partial struct TopoDS_Iterator
+internal partial struct TopoDS_Iterator
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7303,17 +7313,17 @@ public partial struct TopoDS_LockedShape
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
 [NativeCppClass]
-public partial struct TopoDS_Shape
+internal partial struct TopoDS_Shape
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Shell
+internal partial struct TopoDS_Shell
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Solid
+internal partial struct TopoDS_Solid
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7368,12 +7378,12 @@ public partial struct TopoDS_UnCompatibleShapes
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 [NativeCppClass]
-public partial struct TopoDS_Vertex
+internal partial struct TopoDS_Vertex
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopoDS_Wire
+internal partial struct TopoDS_Wire
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]

@@ -11,7 +11,7 @@ namespace TELVIBEX.Core.Shapes
     /// <summary>
     /// A text annotation shape.
     /// </summary>
-    public partial class Text : Shape2D, IEngravable, IResizableShape, TELVIBEX.Common.Interfaces.IDisplay2DProvider, TELVIBEX.Common.Interfaces.IDisplayPoint2DProvider
+    public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DProvider, IDisplayPoint2DProvider
     {
         static Text()
         {
