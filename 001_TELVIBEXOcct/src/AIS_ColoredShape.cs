@@ -14,11 +14,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe AIS_ColoredShape(global::AIS_ColoredShape* nativeInstance) : base((global::AIS_Shape*)nativeInstance)
+        internal unsafe AIS_ColoredShape(global::AIS_ColoredShape* nativeInstance) : base((global::AIS_Shape*)nativeInstance)
         {
         }
 
-        public new global::AIS_ColoredShape* NativeInstance
+        internal new global::AIS_ColoredShape* NativeInstance
         {
             get => (global::AIS_ColoredShape*) _NativeInstance;
         }
@@ -101,7 +101,7 @@ namespace TELVIBEX.Occt
 
         #endregion
 
-        public static new AIS_ColoredShape CreateDowncasted(global::AIS_ColoredShape* instance)
+        internal static new AIS_ColoredShape CreateDowncasted(global::AIS_ColoredShape* instance)
         {
             return new AIS_ColoredShape(instance);
         }

@@ -15,11 +15,11 @@ public sealed unsafe class AIS_InteractiveContext : Standard_Transient
     /// back, which is valid only because this constructor accepts nothing but an
     /// AIS_InteractiveContext pointer.
     /// </summary>
-    public AIS_InteractiveContext(global::AIS_InteractiveContext* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
+    internal AIS_InteractiveContext(global::AIS_InteractiveContext* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {
     }
 
-    public global::AIS_InteractiveContext* NativeInstance => (global::AIS_InteractiveContext*) _NativeInstance;
+    internal global::AIS_InteractiveContext* NativeInstance => (global::AIS_InteractiveContext*) _NativeInstance;
 
     /// <summary>
     /// Writes the native field directly instead of calling a native setter, and stores the flag as
@@ -685,7 +685,7 @@ public sealed unsafe class AIS_InteractiveContext : Standard_Transient
     /// <summary>
     /// Wraps the pointer as given; no runtime type check is made.
     /// </summary>
-    public static AIS_InteractiveContext CreateDowncasted(global::AIS_InteractiveContext* instance)
+    internal static AIS_InteractiveContext CreateDowncasted(global::AIS_InteractiveContext* instance)
     {
         return new AIS_InteractiveContext(instance);
     }

@@ -6,11 +6,11 @@ namespace TELVIBEX.Occt
 		/// <summary>
 		/// Initializes a wrapper that owns the native instance
 		/// </summary>
-		public unsafe AIS_Line(global::AIS_Line* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		internal unsafe AIS_Line(global::AIS_Line* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
 		{
 		}
 
-		public new global::AIS_Line* NativeInstance
+		internal new global::AIS_Line* NativeInstance
 		{
 			get
 			{
@@ -21,7 +21,7 @@ namespace TELVIBEX.Occt
 		/// <summary>
 		/// Wraps the pointer as given. Null is not rejected here.
 		/// </summary>
-		public static AIS_Line CreateDowncasted(global::AIS_Line* instance)
+		internal static AIS_Line CreateDowncasted(global::AIS_Line* instance)
 		{
 			return new AIS_Line(instance);
 		}

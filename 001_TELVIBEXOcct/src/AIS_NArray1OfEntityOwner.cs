@@ -90,6 +90,18 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return __ret;
         }
+        /// <summary>
+        /// Element at theIndex (Lower to Upper), unchecked. Elements are handles stored from the data
+        /// pointer at offset 0; a null handle gives null.
+        /// </summary>
+        public SelectMgr_EntityOwner Value(int theIndex)
+        {
+            var handles = (global::SelectMgr_EntityOwner**)(*(nint*)_NativeInstance);
+            var owner = handles[theIndex - *(int*)((ulong)_NativeInstance + 4ul)];
+            GC.KeepAlive(this);
+            return SelectMgr_EntityOwner.CreateDowncasted(owner);
+        }
+
         public IEnumerator<SelectMgr_EntityOwner> GetEnumerator()
         {
             // Bounds are captured when the enumerator is created, so a later Resize or bound

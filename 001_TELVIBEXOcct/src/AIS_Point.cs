@@ -8,11 +8,11 @@ namespace TELVIBEX.Occt
 		/// <summary>
 		/// Initializes a wrapper that owns the native instance
 		/// </summary>
-		public unsafe AIS_Point(global::AIS_Point* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+		internal unsafe AIS_Point(global::AIS_Point* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
 		{
 		}
 
-		public new global::AIS_Point* NativeInstance
+		internal new global::AIS_Point* NativeInstance
 		{
 			get
 			{
@@ -46,7 +46,7 @@ namespace TELVIBEX.Occt
 		/// Unlike the other CreateDowncasted methods here, a null pointer returns null rather than
 		/// a wrapper.
 		/// </summary>
-		public static AIS_Point CreateDowncasted(global::AIS_Point* instance)
+		internal static AIS_Point CreateDowncasted(global::AIS_Point* instance)
 		{
 			if (instance == null)
 			{

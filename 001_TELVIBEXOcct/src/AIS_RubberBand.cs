@@ -29,7 +29,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void AddPoint(Graphic3d_Vec2i thePoint)
         {
-            Module1.RubberBand_AddPoint((global::AIS_RubberBand*)_NativeInstance, thePoint.NativeInstance);
+            Module1.RubberBand_AddPoint((global::AIS_RubberBand*)_NativeInstance, (global::Graphic3d_Vec2i*)thePoint.NativeInstance);
             System.GC.KeepAlive(this);
         }
 

@@ -14,11 +14,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe AIS_Shape(global::AIS_Shape* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
+        internal unsafe AIS_Shape(global::AIS_Shape* nativeInstance) : base((global::AIS_InteractiveObject*)nativeInstance)
         {
         }
 
-        public new global::AIS_Shape* NativeInstance
+        internal new global::AIS_Shape* NativeInstance
         {
             get => (global::AIS_Shape*) _NativeInstance;
         }
@@ -199,7 +199,7 @@ namespace TELVIBEX.Occt
         /// Null gives null. The ColoredShape test runs before the TexturedShape test and the first
         /// match wins. A pointer that matches neither gets the plain AIS_Shape wrapper.
         /// </summary>
-        public static new AIS_Shape CreateDowncasted(global::AIS_Shape* instance)
+        internal static new AIS_Shape CreateDowncasted(global::AIS_Shape* instance)
         {
             if (instance == null)
             {

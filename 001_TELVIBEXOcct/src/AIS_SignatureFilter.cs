@@ -5,19 +5,19 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe AIS_SignatureFilter(global::AIS_SignatureFilter* nativeInstance) : base((global::AIS_TypeFilter*)nativeInstance)
+        internal unsafe AIS_SignatureFilter(global::AIS_SignatureFilter* nativeInstance) : base((global::AIS_TypeFilter*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Hides the base property to return the derived pointer type; both read the same field.
         /// </summary>
-        public new global::AIS_SignatureFilter* NativeInstance
+        internal new global::AIS_SignatureFilter* NativeInstance
         {
             get { return (global::AIS_SignatureFilter*)_NativeInstance; }
         }
 
-        public static AIS_SignatureFilter CreateDowncasted(global::AIS_SignatureFilter* instance)
+        internal static AIS_SignatureFilter CreateDowncasted(global::AIS_SignatureFilter* instance)
         {
             return new AIS_SignatureFilter(instance);
         }

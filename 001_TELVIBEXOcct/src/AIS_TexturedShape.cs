@@ -5,11 +5,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe AIS_TexturedShape(global::AIS_TexturedShape* nativeInstance) : base((global::AIS_Shape*)nativeInstance)
+        internal unsafe AIS_TexturedShape(global::AIS_TexturedShape* nativeInstance) : base((global::AIS_Shape*)nativeInstance)
         {
         }
 
-        public global::AIS_TexturedShape* NativeInstance
+        internal global::AIS_TexturedShape* NativeInstance
         {
             get { return (global::AIS_TexturedShape*)_NativeInstance; }
         }
@@ -226,7 +226,7 @@ namespace TELVIBEX.Occt
             return modulate;
         }
 
-        public static AIS_TexturedShape CreateDowncasted(global::AIS_TexturedShape* instance)
+        internal static AIS_TexturedShape CreateDowncasted(global::AIS_TexturedShape* instance)
         {
             return new AIS_TexturedShape(instance);
         }

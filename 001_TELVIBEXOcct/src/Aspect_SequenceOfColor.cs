@@ -116,6 +116,23 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        /// <summary>
+        /// Walks the nodes from the first one (the word at offset 8); each node's first word links
+        /// the next, and the color follows the node's two link words. Index 1 is the first
+        /// element; the index is not checked.
+        /// </summary>
+        public unsafe Quantity_Color Value(Int32 theIndex)
+        {
+            byte* node = (byte*)(nint)(*(Int32*)((byte*)_NativeInstance + 8));
+            for (Int32 i = 1; i < theIndex; i++)
+            {
+                node = (byte*)(nint)(*(Int32*)node);
+            }
+            var ret = new Quantity_Color(ref *(global::Quantity_Color*)(node + 8));
+            GC.KeepAlive(this);
+            return ret;
+        }
+
         public unsafe IEnumerator<Quantity_Color> GetEnumerator()
         {
             var upper = (Int32)(*(Int32*)((byte*)_NativeInstance + 24));

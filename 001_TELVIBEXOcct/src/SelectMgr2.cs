@@ -5,11 +5,11 @@ namespace TELVIBEX.Occt
 {
     public unsafe class SelectMgr_Filter : Standard_Transient
     {
-        public unsafe SelectMgr_Filter(global::SelectMgr_Filter* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
+        internal unsafe SelectMgr_Filter(global::SelectMgr_Filter* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
         {
         }
 
-        public new unsafe global::SelectMgr_Filter* NativeInstance
+        internal new unsafe global::SelectMgr_Filter* NativeInstance
         {
             get { return (global::SelectMgr_Filter*) _NativeInstance; }
         }
@@ -18,7 +18,7 @@ namespace TELVIBEX.Occt
         /// null pointer yields null, and a pointer that passes no test is wrapped as a plain
         /// SelectMgr_Filter.
         /// </summary>
-        public static unsafe SelectMgr_Filter CreateDowncasted(global::SelectMgr_Filter* instance)
+        internal static unsafe SelectMgr_Filter CreateDowncasted(global::SelectMgr_Filter* instance)
         {
             if (instance == null) return null;
             if (Module1.ajbs((global::Standard_Transient*) instance, Module1.apto())) return SelectMgr_CompositionFilter.CreateDowncasted((global::SelectMgr_CompositionFilter*) instance);
@@ -85,16 +85,16 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe SelectMgr_AndFilter(global::SelectMgr_AndFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
+        internal unsafe SelectMgr_AndFilter(global::SelectMgr_AndFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
         {
         }
 
-        public new unsafe global::SelectMgr_AndFilter* NativeInstance
+        internal new unsafe global::SelectMgr_AndFilter* NativeInstance
         {
             get { return (global::SelectMgr_AndFilter*) _NativeInstance; }
         }
 
-        public static unsafe SelectMgr_AndFilter CreateDowncasted(global::SelectMgr_AndFilter* instance)
+        internal static unsafe SelectMgr_AndFilter CreateDowncasted(global::SelectMgr_AndFilter* instance)
         {
             return new SelectMgr_AndFilter(instance);
         }
@@ -763,16 +763,16 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe SelectMgr_OrFilter(global::SelectMgr_OrFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
+        internal unsafe SelectMgr_OrFilter(global::SelectMgr_OrFilter* nativeInstance) : base((global::SelectMgr_CompositionFilter*)nativeInstance)
         {
         }
 
-        public new unsafe global::SelectMgr_OrFilter* NativeInstance
+        internal new unsafe global::SelectMgr_OrFilter* NativeInstance
         {
             get { return (global::SelectMgr_OrFilter*) _NativeInstance; }
         }
 
-        public static unsafe SelectMgr_OrFilter CreateDowncasted(global::SelectMgr_OrFilter* instance)
+        internal static unsafe SelectMgr_OrFilter CreateDowncasted(global::SelectMgr_OrFilter* instance)
         {
             return new SelectMgr_OrFilter(instance);
         }

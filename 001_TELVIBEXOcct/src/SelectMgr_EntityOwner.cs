@@ -7,11 +7,11 @@ using System.Runtime.InteropServices;
 public unsafe class SelectMgr_EntityOwner :
     Standard_Transient
 {
-    public SelectMgr_EntityOwner(global::SelectMgr_EntityOwner* nativeInstance) : base((global::Standard_Transient*)nativeInstance) 
+    internal SelectMgr_EntityOwner(global::SelectMgr_EntityOwner* nativeInstance) : base((global::Standard_Transient*)nativeInstance) 
     {
     }   
 
-    public global::SelectMgr_EntityOwner* NativeInstance 
+    internal global::SelectMgr_EntityOwner* NativeInstance 
     {
         get => (global::SelectMgr_EntityOwner*)_NativeInstance;   
     }
@@ -112,7 +112,7 @@ public unsafe class SelectMgr_EntityOwner :
     /// kind must be tested before its base. An owner that matches none of the tests gets the plain
     /// wrapper.
     /// </summary>
-    public static SelectMgr_EntityOwner CreateDowncasted(global::SelectMgr_EntityOwner* instance)
+    internal static SelectMgr_EntityOwner CreateDowncasted(global::SelectMgr_EntityOwner* instance)
     {
         if (instance is null)
         {

@@ -6,11 +6,11 @@ namespace TELVIBEX.Occt {
 /// touch that memory directly, while the arithmetic goes through Module1 calls.
 /// </summary>
 public sealed class SelectMgr_Vec3 : global::TELVIBEX.Occt.NativeVec3DataBase {
-    public unsafe SelectMgr_Vec3(global::TELVIBEX.Occt.NativeVec3 * nativeInstance) : base ( nativeInstance , false) {
+    public unsafe SelectMgr_Vec3(global::DoubleVector3 * nativeInstance) : base ( nativeInstance , false) {
     }
-    public unsafe SelectMgr_Vec3(global::TELVIBEX.Occt.NativeVec3 * nativeInstance, [global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)] global::System.Boolean deleteOnFinalize) : base ( nativeInstance , deleteOnFinalize) {
+    public unsafe SelectMgr_Vec3(global::DoubleVector3 * nativeInstance, [global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)] global::System.Boolean deleteOnFinalize) : base ( nativeInstance , deleteOnFinalize) {
     }
-    public unsafe global::TELVIBEX.Occt.NativeVec3 * NativeInstance {
+    public unsafe global::DoubleVector3 * NativeInstance {
         get {
             return _NativeInstance;
         }
@@ -23,7 +23,7 @@ public sealed class SelectMgr_Vec3 : global::TELVIBEX.Occt.NativeVec3DataBase {
     public unsafe void SetValues(global::System.Double theX, global::System.Double theY, global::System.Double theZ) {
         // Writes all three components straight into native memory. For example, SetValues(1, 2, 3)
         // stores 1 at offset 0, 2 at offset 8 and 3 at offset 16.
-        global::TELVIBEX.Occt.NativeVec3 * __local__ = _NativeInstance;
+        global::DoubleVector3 * __local__ = _NativeInstance;
         *(double *)__local__ = theX;
         *(double *)((byte *)__local__ + 8) = theY;
         *(double *)((byte *)__local__ + 16) = theZ;
@@ -69,7 +69,7 @@ public sealed class SelectMgr_Vec3 : global::TELVIBEX.Occt.NativeVec3DataBase {
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)]
     public unsafe global::System.Boolean IsEqual(global::TELVIBEX.Occt.SelectMgr_Vec3 theOther) {
         // theOther must be non-null and not disposed, because its pointer is read without a check.
-        global::TELVIBEX.Occt.NativeVec3 * __arg1 = theOther._NativeInstance;
+        global::DoubleVector3 * __arg1 = theOther._NativeInstance;
         global::System.Boolean __ret = Module1.vzt(_NativeInstance, __arg1);
         global::System.GC.KeepAlive((global::System.Object)this);
         return __ret;
@@ -94,7 +94,7 @@ public sealed class SelectMgr_Vec3 : global::TELVIBEX.Occt.NativeVec3DataBase {
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@R8)]
     public unsafe global::System.Double Dot(global::TELVIBEX.Occt.SelectMgr_Vec3 theOther) {
         // theOther must be non-null and not disposed, because its pointer is read without a check.
-        global::TELVIBEX.Occt.NativeVec3 * __arg1 = theOther._NativeInstance;
+        global::DoubleVector3 * __arg1 = theOther._NativeInstance;
         global::System.Double __ret = Module1.yby(_NativeInstance, __arg1);
         global::System.GC.KeepAlive((global::System.Object)this);
         return __ret;

@@ -10,11 +10,11 @@ namespace TELVIBEX.Occt {
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe StdSelect_ShapeTypeFilter(global::StdSelect_ShapeTypeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
+        internal unsafe StdSelect_ShapeTypeFilter(global::StdSelect_ShapeTypeFilter* nativeInstance) : base((global::SelectMgr_Filter*)nativeInstance)
         {
         }
 
-        public new global::StdSelect_ShapeTypeFilter* NativeInstance
+        internal new global::StdSelect_ShapeTypeFilter* NativeInstance
         {
             get
             {
@@ -37,7 +37,7 @@ namespace TELVIBEX.Occt {
         /// <summary>
         /// Builds a new wrapper on every call.
         /// </summary>
-        public static StdSelect_ShapeTypeFilter CreateDowncasted(global::StdSelect_ShapeTypeFilter* instance)
+        internal static StdSelect_ShapeTypeFilter CreateDowncasted(global::StdSelect_ShapeTypeFilter* instance)
         {
             return new StdSelect_ShapeTypeFilter(instance);
         }

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe TColStd_ListOfInteger(global::TColStd_ListOfInteger* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
+        internal unsafe TColStd_ListOfInteger(global::TColStd_ListOfInteger* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
         {
         }
 
@@ -157,6 +157,31 @@ namespace TELVIBEX.Occt
                 }
                 GC.KeepAlive(this);
                 return ret_val;
+            }
+
+            public sealed override int Value ()
+            {
+                int ret_val;
+                unsafe
+                {
+                    // The first word is the current node; its value follows the node's link word.
+                    ret_val = *(int*)((nint)(*(int*)_NativeInstance) + (nint)4);
+                }
+                GC.KeepAlive(this);
+                return ret_val;
+            }
+
+            public sealed override void Next ()
+            {
+                unsafe
+                {
+                    // The current node becomes the previous one (second word) and its link word
+                    // the current one.
+                    int current = *(int*)_NativeInstance;
+                    *(int*)((nint)_NativeInstance + (nint)4) = current;
+                    *(int*)_NativeInstance = *(int*)(nint)current;
+                }
+                GC.KeepAlive(this);
             }
 
         }

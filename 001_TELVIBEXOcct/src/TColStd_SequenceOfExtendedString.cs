@@ -9,15 +9,15 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// This borrowing constructor never frees the native sequence, on dispose or on finalize.
         /// </summary>
-        public TColStd_SequenceOfExtendedString(TELVIBEX.Occt.NativeExtStringSequence* nativeInstance) : base(nativeInstance, false)
+        public TColStd_SequenceOfExtendedString(TELVIBEX.Occt.NativeExtStringSequence* nativeInstance) : base((NativeHandleCollection*)nativeInstance, false)
         {
         }
-        public TColStd_SequenceOfExtendedString(TELVIBEX.Occt.NativeExtStringSequence* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        public TColStd_SequenceOfExtendedString(TELVIBEX.Occt.NativeExtStringSequence* nativeInstance, bool deleteOnFinalize) : base((NativeHandleCollection*)nativeInstance, deleteOnFinalize)
         {
         }
         public TELVIBEX.Occt.NativeExtStringSequence* NativeInstance
         {
-            get => _NativeInstance;
+            get => (TELVIBEX.Occt.NativeExtStringSequence*)_NativeInstance;
         }
         public int Size()
         {
@@ -199,6 +199,11 @@ namespace TELVIBEX.Occt
             Module1.ajsy(__dst, __src);
             System.GC.KeepAlive(this);
         }
+        public TELVIBEX.Occt.TCollection_ExtendedString Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
         public System.Collections.Generic.IEnumerator<TELVIBEX.Occt.TCollection_ExtendedString> GetEnumerator()
         {
             int n;

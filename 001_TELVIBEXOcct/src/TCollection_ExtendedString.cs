@@ -4,10 +4,13 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Mirrors only the native size of 8 bytes; the contents are handled solely by native code.
 /// </summary>
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+[StructLayout(LayoutKind.Explicit, Size = 8)]
 [NativeCppClass]
 public struct TCollection_ExtendedString
 {
+    // The length word follows the 4-byte string pointer of this 8-byte layout.
+    [FieldOffset(4)]
+    public int mylength;
 
     [SpecialName]
     public static unsafe void CopyFrom(TCollection_ExtendedString* A_0, TCollection_ExtendedString* A_1)

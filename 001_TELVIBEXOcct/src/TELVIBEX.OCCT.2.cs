@@ -205,7 +205,7 @@ namespace TELVIBEX.Occt
 		int _CurrentIndex;
 		int _UpperIndex;
 
-		public EntityOwnerEnumerator(ISelectMgrEntityOwnerList enumerable, int lower, int upper)
+		internal EntityOwnerEnumerator(ISelectMgrEntityOwnerList enumerable, int lower, int upper)
 		{
 			_Enumerable = enumerable;
 			// Starting one below lower lets the first MoveNext land on lower, and upper is
@@ -280,7 +280,7 @@ namespace TELVIBEX.Occt
 		int _CurrentIndex;
 		int _UpperIndex;
 
-		public InteractiveObjectEnumerator(IAisInteractiveObjectList enumerable, int lower, int upper)
+		internal InteractiveObjectEnumerator(IAisInteractiveObjectList enumerable, int lower, int upper)
 		{
 			_Enumerable = enumerable;
 			_CurrentIndex = lower - 1;
@@ -744,7 +744,7 @@ namespace TELVIBEX.Occt
 		{
 			sbyte* arg2_2 = (sbyte*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theFile);
 			// This overload writes triangles but not normals, in format version 4.
-			bool __ret = Module1.BinTools_Write((global::TopoDS_Shape*) theShape.NativeInstance, (sbyte*) arg2_2, true, false, (global::BinTools_FormatVersion) BinTools_FormatVersion.BinTools_FormatVersion_VERSION_4, (global::Message_ProgressRange*) theRange.NativeInstance);
+			bool __ret = Module1.BinTools_Write((global::TopoDS_Shape*) theShape.NativeInstance, (sbyte*) arg2_2, true, false, (global::BinTools_FormatVersion) BinTools_FormatVersion.VERSION_4, (global::Message_ProgressRange*) theRange.NativeInstance);
 			System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)arg2_2);
 			return __ret;
 		}

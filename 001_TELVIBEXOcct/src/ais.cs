@@ -374,11 +374,11 @@ public unsafe partial class AIS_InteractiveObject : SelectMgr_SelectableObject
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe AIS_InteractiveObject(global::AIS_InteractiveObject* nativeInstance) : base((global::SelectMgr_SelectableObject*)nativeInstance)
+    internal unsafe AIS_InteractiveObject(global::AIS_InteractiveObject* nativeInstance) : base((global::SelectMgr_SelectableObject*)nativeInstance)
     {
     }
 
-    public new global::AIS_InteractiveObject* NativeInstance => (global::AIS_InteractiveObject*)_NativeInstance;
+    internal new global::AIS_InteractiveObject* NativeInstance => (global::AIS_InteractiveObject*)_NativeInstance;
 
     /// <summary>
     /// Same as Redisplay(false).
@@ -460,7 +460,7 @@ public unsafe partial class AIS_InteractiveObject : SelectMgr_SelectableObject
     /// <summary>
     /// Picks the most specific wrapper for a native interactive object. Null gives null.
     /// </summary>
-    public static AIS_InteractiveObject CreateDowncasted(global::AIS_InteractiveObject* instance)
+    internal static AIS_InteractiveObject CreateDowncasted(global::AIS_InteractiveObject* instance)
     {
         if (instance == null)
         {

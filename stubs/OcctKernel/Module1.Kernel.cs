@@ -1582,7 +1582,7 @@ internal static unsafe partial class Module1
     internal static void ___CxxCallUnwindDelDtor(void* p0, global::IntMatrixBounds* p1) { }
     internal static void ___CxxCallUnwindDelDtor(void* p0, global::SelectMgr_SortCriterion* p1) { }
     internal static void ___CxxCallUnwindDelDtor(void* p0, global::TCollection_AsciiString* p1) { }
-    internal static void ___CxxCallUnwindDelDtor(void* p0, global::TCollection_ExtendedString* p1) { }
+    internal static void ___CxxCallUnwindDelDtor(delegate*<void*, void> p0, global::TCollection_ExtendedString* p1) { }
     internal static void ___CxxCallUnwindDelDtor(void* p0, void* p1) { }
     internal static void ___CxxCallUnwindDelDtor(delegate*<void*, void> p0, global::BinTools_LocationSet* p1) { }
     internal static void ___CxxCallUnwindDelDtor(delegate*<void*, void> p0, global::Dir2dArrayNative* p1) { }
@@ -3513,7 +3513,6 @@ internal static unsafe partial class Module1
     internal static void apqt(global::SelectMgr_ViewerSelector* p0, int p1) { }
     internal static void apqy(global::SelectMgr_SelectableObjectSet* p0) { }
     internal static void* apri() { return (void*)OcctKernel.Allocate(256); }
-    internal static void aprn(global::SelectMgr_SelectableObject* p0, void* p1) { }
     internal static void aprn(global::SelectMgr_SelectableObject* p0, bool p1) { }
     internal static void aprp(global::SelectMgr_SelectableObject* p0) { }
     internal static void aprp(global::SelectMgr_SelectableObject* p0, int p1) { }
@@ -3530,7 +3529,7 @@ internal static unsafe partial class Module1
     internal static void* apsi() { return (void*)OcctKernel.Allocate(256); }
     internal static void* apsn() { return (void*)OcctKernel.Allocate(256); }
     internal static void* apso() { return (void*)OcctKernel.Allocate(256); }
-    internal static double apss(global::SelectMgr_FrustumBuilder* p0, global::TELVIBEX.Occt.NativeVec3* p1, global::TELVIBEX.Occt.NativeVec3* p2) { return default; }
+    internal static double apss(global::SelectMgr_FrustumBuilder* p0, global::DoubleVector3* p1, global::DoubleVector3* p2) { return default; }
     internal static void apsu(global::SelectMgr_FrustumBuilder* p0) { }
     internal static void apsv(global::SelectMgr_FrustumBuilder* p0, double p1, double p2, double p3, double p4) { }
     internal static void apsw(global::SelectMgr_FrustumBuilder* p0, int p1, int p2) { }
@@ -4062,6 +4061,7 @@ internal static unsafe partial class Module1
     internal static global::opencascade.dl* drf() { return OcctKernel.New<global::opencascade.dl>(); }
     internal static global::opencascade.dl* drv() { return OcctKernel.New<global::opencascade.dl>(); }
     internal static global::opencascade.dl* dsq() { return OcctKernel.New<global::opencascade.dl>(); }
+    internal static double dun(global::SolveImpl* p0, int p1) { return default; }
     internal static void duq(global::SolveImpl* p0) { }
     internal static void dwf(global::std.uq* p0) { }
     internal static void dxh(global::std.ug* p0) { }
@@ -4142,7 +4142,7 @@ internal static unsafe partial class Module1
     internal static void gfb(global::SelectMgr_SelectableObject* p0, int p1) { }
     internal static void gfc(global::PrsMgr_PresentableObject* p0) { }
     internal static void gfd(global::opencascade.ih* p0) { }
-    internal static void gfh(global::Graphic3d_SequenceOfHClipPlane* p0) { }
+    internal static void gfh(void* p0) { }
     internal static void gfw(global::opencascade.ed* p0) { }
     internal static void* ggt(global::jn* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void ggu(global::jn* p0, global::Graphic3d_Texture2D* p1) { }
@@ -4151,7 +4151,7 @@ internal static unsafe partial class Module1
     internal static bool ggy(global::dv* p0) { return default; }
     internal static bool gha(global::eb* p0) { return default; }
     internal static bool ghb(global::jk* p0) { return default; }
-    internal static void gin(global::Graphic3d_TextureMap* p0, void* p1) { }
+    internal static void gin(global::Graphic3d_TextureMap* p0, global::Graphic3d_LevelOfTextureAnisotropy p1) { }
     internal static global::Graphic3d_Texture2D* gio(global::Graphic3d_Texture2D* p0, global::jk* p1) { return (global::Graphic3d_Texture2D*)p0; }
     internal static void gir(void* p0, double p1) { }
     internal static void* gis(global::dv* p0) { return (void*)OcctKernel.Allocate(256); }
@@ -4187,7 +4187,7 @@ internal static unsafe partial class Module1
     internal static void gsr(global::AIS_ColoredShape* p0, global::opencascade.dn* p1, global::opencascade.dp* p2, int p3) { }
     internal static void gsv(global::Standard_Transient* p0) { }
     internal static void guh(global::PrsMgr_PresentableObject* p0, double p1) { }
-    internal static void gui(global::Graphic3d_Aspects* p0, void* p1) { }
+    internal static void gui(global::Graphic3d_Aspects* p0, global::Graphic3d_TypeOfShadingModel p1) { }
     internal static void* gut(void* p0) { return (void*)p0; }
     internal static void* gvn(void* p0) { return (void*)p0; }
     internal static void gvp(void* p0, global::Quantity_Color* p1) { }

@@ -37,10 +37,19 @@ public partial struct AISX_Grid
 public partial struct AISX_InstanceFilter
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 136)]
 [NativeCppClass]
 public partial struct AIS_Animation
 {
+    [FieldOffset(88)]
+    public double myPtsStart;
+    [FieldOffset(96)]
+    public int myState;
+    [FieldOffset(104)]
+    public double myDuration;
+    [FieldOffset(112)]
+    public double myParentDuration;
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
@@ -62,15 +71,29 @@ public partial struct AIS_AnimationObject
 public partial struct AIS_AnimationProgress
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 40)]
 [NativeCppClass]
 public partial struct AIS_AttributeFilter
 {
+    [FieldOffset(16)]
+    public global::TELVIBEX.Occt.Quantity_NameOfColor myColor;
+    [FieldOffset(24)]
+    public double myWidth;
+    [FieldOffset(32)]
+    public byte myColorToBeUsed;
+    [FieldOffset(33)]
+    public byte myWidthToBeUsed;
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 544)]
 [NativeCppClass]
 public partial struct AIS_Axis
 {
+    [FieldOffset(536)]
+    public int myTypeOfAxis;
+    [FieldOffset(540)]
+    public byte isXYZAxis;
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
@@ -92,10 +115,19 @@ public partial struct AIS_C0RegularityFilter
 public partial struct AIS_CameraFrustum
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 504)]
 [NativeCppClass]
 public partial struct AIS_Circle
 {
+    [FieldOffset(480)]
+    public double myUFirst;
+    [FieldOffset(488)]
+    public double myULast;
+    [FieldOffset(496)]
+    public byte myIsUVSet;
+    [FieldOffset(497)]
+    public byte myIsFilledCircleSens;
 }
 [StructLayout(LayoutKind.Sequential, Size = 480)]
 [NativeCppClass]
@@ -122,25 +154,54 @@ public partial struct AIS_ConnectedInteractive
 public partial struct AIS_ExclusionFilter
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 72)]
 [NativeCppClass]
 public partial struct AIS_GlobalStatus
 {
+    [FieldOffset(16)]
+    public int myDM;
+    [FieldOffset(56)]
+    public byte status;
+    [FieldOffset(57)]
+    public byte subintensity;
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
 public partial struct AIS_GraphicTool
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 256)]
 [NativeCppClass]
-internal partial struct AIS_InteractiveContext
+internal unsafe partial struct AIS_InteractiveContext
 {
+    [FieldOffset(64)]
+    public void* mgrSelector;
+    [FieldOffset(104)]
+    public byte hasHlrOnBeforeRemoveAll;
+    [FieldOffset(128)]
+    public void* myDefaultDrawer;
+    [FieldOffset(192)]
+    public global::NCollection_BaseSequence myDetectedSeq;
+    [FieldOffset(240)]
+    public int myDetectedSeqIter;
+    [FieldOffset(248)]
+    public global::SelectMgr_PickingStrategy pickingStrategy;
+    [FieldOffset(252)]
+    public byte automaticHilight;
+    [FieldOffset(253)]
+    public byte myToActivateStandardModes;
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 464)]
 [NativeCppClass]
-internal partial struct AIS_InteractiveObject
+internal unsafe partial struct AIS_InteractiveObject
 {
+    [FieldOffset(448)]
+    public global::AIS_InteractiveContext* myAISContext;
+    [FieldOffset(456)]
+    public void* myOwner;
 }
 public enum AIS_KindOfInteractive
 {
@@ -243,10 +304,17 @@ public enum AIS_RotationMode
 public partial struct AIS_RubberBand
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 80)]
 [NativeCppClass]
-public partial struct AIS_Selection
+public unsafe partial struct AIS_Selection
 {
+    [FieldOffset(56)]
+    public void* myFirst;
+    [FieldOffset(64)]
+    public void* myCurrent;
+    [FieldOffset(72)]
+    public int myExtent;
 }
 public enum AIS_SelectionScheme
 {
@@ -278,10 +346,13 @@ public partial struct AIS_TextLabel
 internal partial struct AIS_TexturedShape
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 496)]
 [NativeCppClass]
 public partial struct AIS_Triangulation
 {
+    [FieldOffset(480)]
+    public int myFlagColor;
 }
 [StructLayout(LayoutKind.Sequential, Size = 400)]
 [NativeCppClass]
@@ -314,30 +385,61 @@ public partial struct AIS_ViewController
 public partial struct AIS_ViewCube
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 48)]
 [NativeCppClass]
 public partial struct AIS_ViewCubeOwner
 {
+    [FieldOffset(40)]
+    public int myOrientation;
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
 public partial struct AIS_ViewInputBuffer
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 152)]
 [NativeCppClass]
 public partial struct AIS_WalkDelta
 {
+    [FieldOffset(144)]
+    public byte _IsDefined;
+    [FieldOffset(145)]
+    public byte _IsJumping;
+    [FieldOffset(146)]
+    public byte _IsCrouching;
+    [FieldOffset(147)]
+    public byte _IsRunning;
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
 public partial struct AIS_WalkPart
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 496)]
 [NativeCppClass]
 public partial struct AIS_XRTrackedDevice
 {
+    [FieldOffset(464)]
+    internal global::Quantity_Color myLaserColor;
+    [FieldOffset(480)]
+    public float myLength;
+    [FieldOffset(484)]
+    public float myUnitFactor;
+    [FieldOffset(488)]
+    public global::Aspect_XRTrackedDeviceRole myRole;
+
+    internal void SetLaserColor(ref global::Quantity_Color theColor)
+    {
+        myLaserColor = theColor;
+    }
+
+    public void SetLaserLength(float theLength)
+    {
+        myLength = theLength;
+    }
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
@@ -4057,10 +4159,13 @@ public partial struct NCollection_BaseMap
 public partial struct NCollection_BasePointerVector
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 48)]
 [NativeCppClass]
 public partial struct NCollection_BaseSequence
 {
+    [FieldOffset(40)]
+    public int mySize;
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 [NativeCppClass]
@@ -5854,10 +5959,35 @@ public enum Prs3d_VertexDrawMode
 public enum PrsMgr_DisplayStatus
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 360)]
 [NativeCppClass]
-public partial struct PrsMgr_PresentableObject
+public unsafe partial struct PrsMgr_PresentableObject
 {
+    [FieldOffset(16)]
+    public global::PrsMgr_PresentableObject* myParent;
+    [FieldOffset(88)]
+    public void* myDrawer;
+    [FieldOffset(312)]
+    public global::PrsMgr_TypeOfPresentation3d myTypeOfPresentation3d;
+    [FieldOffset(316)]
+    public global::PrsMgr_DisplayStatus myDisplayStatus;
+    [FieldOffset(320)]
+    public global::Aspect_TypeOfFacingModel myCurrentFacingModel;
+    [FieldOffset(324)]
+    public float myWidth;
+    [FieldOffset(340)]
+    public bool myIsInfinite;
+    [FieldOffset(341)]
+    public bool myIsMutable;
+    [FieldOffset(342)]
+    public bool myHasOwnPresentations;
+    [FieldOffset(343)]
+    public bool myToPropagateVisualState;
+    [FieldOffset(344)]
+    public bool myHasOwnColor;
+    [FieldOffset(345)]
+    public bool myHasOwnMaterial;
 }
 [StructLayout(LayoutKind.Sequential, Size = 120)]
 [NativeCppClass]
@@ -6775,10 +6905,13 @@ public partial struct StdFail_UndefinedValue
 public partial struct StdSelect
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 80)]
 [NativeCppClass]
 public partial struct StdSelect_BRepOwner
 {
+    [FieldOffset(72)]
+    public int myHilightMode;
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
@@ -6800,10 +6933,13 @@ public partial struct StdSelect_FaceFilter
 public partial struct StdSelect_Shape
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 24)]
 [NativeCppClass]
 internal partial struct StdSelect_ShapeTypeFilter
 {
+    [FieldOffset(16)]
+    public int myType;
 }
 public enum StdSelect_TypeOfEdge
 {
@@ -6944,6 +7080,11 @@ public partial struct TColStd_HSequenceOfReal
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
 public partial struct TColStd_HSequenceOfTransient
+{
+}
+[StructLayout(LayoutKind.Sequential, Size = 24)]
+[NativeCppClass]
+internal partial struct TColStd_ListOfInteger
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7101,10 +7242,15 @@ public partial struct TColgp_HSequenceOfXYZ
 public partial struct TCollection
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 16)]
+// Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
+[StructLayout(LayoutKind.Explicit, Size = 16)]
 [NativeCppClass]
-public partial struct TCollection_AsciiString
+public unsafe partial struct TCollection_AsciiString
 {
+    [FieldOffset(0)]
+    public sbyte* mystring;
+    [FieldOffset(8)]
+    public int mylength;
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
 [NativeCppClass]

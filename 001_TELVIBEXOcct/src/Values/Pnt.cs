@@ -20,6 +20,14 @@ namespace TELVIBEX.Occt
             Z = z;
         }
 
+        /// <summary>
+        /// Copies a native gp_Pnt (three doubles).
+        /// </summary>
+        internal unsafe Pnt(void* nativePnt)
+        {
+            this = *(Pnt*)nativePnt;
+        }
+
         public Pnt(XYZ coord)
         {
             X = coord.X;
