@@ -38,14 +38,7 @@ public static class ObservableCollectionExtensions
 public static class CommandExtensions
 {
     /// <summary>
-    /// Asks bound controls to query CanExecute again. Commands whose CanExecuteChanged follows
-    /// WPF's requery are refreshed through the command manager.
+    /// Asks bound controls to query CanExecute again, through WPF's command manager.
     /// </summary>
-    public static void RaiseCanExecuteChanged(this ICommand command)
-    {
-        if (command is Mvvm.RelayCommand relay)
-            relay.RaiseCanExecuteChanged();
-        else
-            CommandManager.InvalidateRequerySuggested();
-    }
+    public static void RaiseCanExecuteChanged(this ICommand command) => CommandManager.InvalidateRequerySuggested();
 }

@@ -13,7 +13,6 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
-using RelayCommand = TELVIBEX.Common.Mvvm.RelayCommand;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.Relief;
