@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// returns. Without it, the collector may reclaim the wrapper as soon as the pointer has been read,
 /// while native code is still using it.
 /// </summary>
-public sealed unsafe class AIS_InteractiveContext : Standard_Transient
+public sealed unsafe partial class AIS_InteractiveContext : Standard_Transient
 {
     /// <summary>
     /// The pointer is stored upcast to Standard_Transient. NativeInstance and every member cast it

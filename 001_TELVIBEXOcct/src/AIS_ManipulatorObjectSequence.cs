@@ -98,6 +98,17 @@ namespace TELVIBEX.Occt
 	public sealed unsafe class AIS_ManipulatorObjectSequence : Standard_Transient, IAisInteractiveObjectList
 	{
 		/// <summary>
+		/// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+		/// </summary>
+		public unsafe AIS_InteractiveObject Value(int theIndex)
+		{
+			byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+			var __object = __item == null ? null : (global::AIS_InteractiveObject*)*(uint*)__item;
+			GC.KeepAlive(this);
+			return AIS_InteractiveObject.CreateDowncasted(__object);
+		}
+
+		/// <summary>
 		/// The base holds the Standard_Transient part, which lies 0x1C bytes into the sequence. For
 		/// example, a sequence at 0x1000 is stored as 0x101C.
 		/// </summary>

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// count at offset 8 and a deletable flag byte at offset 16. The bounds are inclusive, and the
     /// header stores the count, not the upper bound.
     /// </summary>
-    public sealed class TColStd_Array1OfInteger : NativeBoundedBase, IIntList
+    public sealed partial class TColStd_Array1OfInteger : NativeBoundedBase, IIntList
     {
         /// <summary>
         /// Non-owning: disposing this wrapper leaves the native array alive.
@@ -407,7 +407,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Same header layout as the integer array, but the elements are doubles.
     /// </summary>
-    public sealed class TColStd_Array1OfReal : NativeRealArrayBase, IDoubleList
+    public sealed partial class TColStd_Array1OfReal : NativeRealArrayBase, IDoubleList
     {
         public unsafe TColStd_Array1OfReal(NativeRealArrayHandle* nativeInstance)
         : base((NativeRealArrayHandle*)(nativeInstance), false)

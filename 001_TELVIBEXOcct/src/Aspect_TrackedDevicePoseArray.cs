@@ -10,6 +10,16 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class Aspect_TrackedDevicePoseArray : NativeArrayBase, IAspectTrackedDevicePoseList
     {
+        /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Aspect_TrackedDevicePose Value(int theIndex)
+        {
+            var __item = Module1.Aspect_TrackedDevicePoseArray_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Aspect_TrackedDevicePose(__item);
+        }
+
         public unsafe Aspect_TrackedDevicePoseArray(NativeTrackedPoseArray* nativeInstance)
             : base(nativeInstance)
         {}

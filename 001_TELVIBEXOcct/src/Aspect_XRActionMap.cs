@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     public sealed class Aspect_XRActionMap : CollectionBase
     {
         public unsafe Aspect_XRActionMap(NativeCollection* nativeInstance)
-            : base(nativeInstance)
+            : base(nativeInstance, false)
         {}
 
         public unsafe Aspect_XRActionMap(NativeCollection* nativeInstance, bool deleteOnFinalize)

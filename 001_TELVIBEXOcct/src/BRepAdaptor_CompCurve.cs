@@ -6,14 +6,14 @@ public sealed partial class BRepAdaptor_CompCurve : Adaptor3d_Curve
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe BRepAdaptor_CompCurve(global::BRepAdaptor_CompCurve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+    internal unsafe BRepAdaptor_CompCurve(global::BRepAdaptor_CompCurve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
     {
     }
 
     /// <summary>
     /// Plain cast with no offset, unlike the handle-based array.
     /// </summary>
-    public unsafe global::BRepAdaptor_CompCurve* NativeInstance
+    internal unsafe global::BRepAdaptor_CompCurve* NativeInstance
     {
         get
         {
@@ -40,7 +40,7 @@ public sealed partial class BRepAdaptor_CompCurve : Adaptor3d_Curve
         GC.KeepAlive(this);
     }
 
-    public static unsafe BRepAdaptor_CompCurve CreateDowncasted(global::BRepAdaptor_CompCurve* instance)
+    internal static unsafe BRepAdaptor_CompCurve CreateDowncasted(global::BRepAdaptor_CompCurve* instance)
     {
         return new BRepAdaptor_CompCurve(instance);
     }

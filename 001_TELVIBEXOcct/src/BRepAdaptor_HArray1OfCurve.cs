@@ -8,6 +8,16 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdaptorCurveList
 {
+	/// <summary>
+	/// The item at theIndex, read through the native collection.
+	/// </summary>
+	public unsafe BRepAdaptor_Curve Value(int theIndex)
+	{
+	    var __item = Module1.BRepAdaptor_HArray1OfCurve_Value(_NativeInstance, theIndex);
+	    GC.KeepAlive(this);
+	    return BRepAdaptor_Curve.CreateDowncasted(__item);
+	}
+
     /// <summary>
     /// The pointer is shifted by 20 so the base class sees the transient sub-object. Every accessor
     /// here subtracts 20 again to reach the array fields.
@@ -48,7 +58,7 @@ public sealed class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdapto
 		{
 			address = 0;
 		}
-		Module1.aknx((NativeArray1OfCurve*)address, (global::BRepAdaptor_Curve*)theValue._NativeInstance);
+		Module1.aknx((NativeArray1OfCurve*)address, theValue.NativeInstance);
 		// Keeps the wrapper reachable until the native call returns, so the finalizer cannot
 		// release the array mid-call.
 		GC.KeepAlive(this);
@@ -154,7 +164,7 @@ public sealed class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdapto
 		{
 			address = 0;
 		}
-		Module1.akmt((NativeArray1OfCurve*)address, theIndex, (global::BRepAdaptor_Curve*)theItem._NativeInstance);
+		Module1.akmt((NativeArray1OfCurve*)address, theIndex, theItem.NativeInstance);
 		GC.KeepAlive(this);
 	}
 

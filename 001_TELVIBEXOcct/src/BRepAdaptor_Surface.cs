@@ -6,11 +6,11 @@ public sealed partial class BRepAdaptor_Surface : Adaptor3d_Surface
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe BRepAdaptor_Surface(global::BRepAdaptor_Surface* nativeInstance) : base((global::Adaptor3d_Surface*)nativeInstance)
+    internal unsafe BRepAdaptor_Surface(global::BRepAdaptor_Surface* nativeInstance) : base((global::Adaptor3d_Surface*)nativeInstance)
     {
     }
 
-    public unsafe global::BRepAdaptor_Surface* NativeInstance
+    internal unsafe global::BRepAdaptor_Surface* NativeInstance
     {
         get
         {
@@ -44,7 +44,7 @@ public sealed partial class BRepAdaptor_Surface : Adaptor3d_Surface
         return result;
     }
 
-    public static unsafe BRepAdaptor_Surface CreateDowncasted(global::BRepAdaptor_Surface* instance)
+    internal static unsafe BRepAdaptor_Surface CreateDowncasted(global::BRepAdaptor_Surface* instance)
     {
         return new BRepAdaptor_Surface(instance);
     }

@@ -5,6 +5,6 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class BRepAlgoAPI_Common : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
     {
-        public new unsafe global::BRepAlgoAPI_Common* NativeInstance => (global::BRepAlgoAPI_Common*)_NativeInstance;
+        internal new unsafe global::BRepAlgoAPI_Common* NativeInstance => (global::BRepAlgoAPI_Common*)_NativeInstance;
     }
 }

@@ -5,6 +5,6 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class BRepAlgoAPI_Cut : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
     {
-        public new unsafe global::BRepAlgoAPI_Cut* NativeInstance => (global::BRepAlgoAPI_Cut*)_NativeInstance;
+        internal new unsafe global::BRepAlgoAPI_Cut* NativeInstance => (global::BRepAlgoAPI_Cut*)_NativeInstance;
     }
 }

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class BRepAlgoAPI_Section : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
     {
-        public new unsafe global::BRepAlgoAPI_Section* NativeInstance => (global::BRepAlgoAPI_Section*)_NativeInstance;
+        internal new unsafe global::BRepAlgoAPI_Section* NativeInstance => (global::BRepAlgoAPI_Section*)_NativeInstance;
 
         /// <summary>
         /// Init1 and Init2 call separate native functions, so setting one shape leaves the other as

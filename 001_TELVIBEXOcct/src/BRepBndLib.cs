@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public abstract unsafe class NativeWrapper3: IDisposable
 {
-    protected global::BRepBndLib* _NativeInstance;
+    private protected global::BRepBndLib* _NativeInstance;
     protected bool _DeleteOnFinalize;
     
     protected virtual void DeleteInstance()
@@ -28,7 +28,7 @@ public abstract unsafe class NativeWrapper3: IDisposable
     /// Passing deleteOnFinalize false means the pointer is borrowed, and this wrapper never frees
     /// it.
     /// </summary>
-    public NativeWrapper3(global::BRepBndLib* nativeInstance, [MarshalAs (UnmanagedType.U1)] bool deleteOnFinalize)
+    internal NativeWrapper3(global::BRepBndLib* nativeInstance, [MarshalAs (UnmanagedType.U1)] bool deleteOnFinalize)
     {
         _NativeInstance = null;
         _DeleteOnFinalize = true;
@@ -135,7 +135,7 @@ public abstract unsafe class NativeWrapper3: IDisposable
 
 public sealed unsafe class BRepBndLib: NativeWrapper3
 {
-    public BRepBndLib(global::BRepBndLib* nativeInstance) : base(nativeInstance, false)
+    internal BRepBndLib(global::BRepBndLib* nativeInstance) : base(nativeInstance, false)
     {
     }
     
@@ -143,11 +143,11 @@ public sealed unsafe class BRepBndLib: NativeWrapper3
     /// This wrapper owns the referenced storage. Unsafe.AsPointer does not pin, so that storage
     /// must not move while wrapped.
     /// </summary>
-    public BRepBndLib(ref global::BRepBndLib nativeInstance) : base((global::BRepBndLib*) Unsafe.AsPointer(ref nativeInstance), true)
+    internal BRepBndLib(ref global::BRepBndLib nativeInstance) : base((global::BRepBndLib*) Unsafe.AsPointer(ref nativeInstance), true)
     {
     }
     
-    public global::BRepBndLib* NativeInstance => _NativeInstance;
+    internal global::BRepBndLib* NativeInstance => _NativeInstance;
     
     /// <summary>
     /// useTriangulation defaults to true.

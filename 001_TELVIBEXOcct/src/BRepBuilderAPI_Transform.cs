@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Every Perform overload forwards to the same native call. Copy flags the caller leaves out
     /// are passed as false.
     /// </summary>
-    public sealed class BRepBuilderAPI_Transform : BRepBuilderAPI_ModifyShape
+    public sealed partial class BRepBuilderAPI_Transform : BRepBuilderAPI_ModifyShape
     {
         internal new unsafe global::BRepBuilderAPI_Transform* NativeInstance => (global::BRepBuilderAPI_Transform*)_NativeInstance;
 

@@ -7,10 +7,10 @@ public unsafe sealed partial class BRepBuilderAPI_VertexInspector : VertexInspec
     /// deletes the native inspector.
     /// </summary>
     public BRepBuilderAPI_VertexInspector(BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* nativeInstance)
-        : base(nativeInstance, false)
+        : base((global::BRepBuilderAPI_VertexInspector*)nativeInstance, false)
     { }
     public BRepBuilderAPI_VertexInspector(BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* nativeInstance, bool deleteOnFinalize)
-        : base(nativeInstance, deleteOnFinalize)
+        : base((global::BRepBuilderAPI_VertexInspector*)nativeInstance, deleteOnFinalize)
     { }
     public BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* NativeInstance
     {

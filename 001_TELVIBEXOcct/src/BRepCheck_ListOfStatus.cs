@@ -103,6 +103,29 @@ namespace TELVIBEX.Occt
 				GC.KeepAlive(this);
 				return result;
 			}
+
+			/// <summary>
+			/// Status of the current node, stored after the node's next link.
+			/// </summary>
+			public sealed override unsafe BRepCheck_Status Value()
+			{
+				byte* __item = (byte*)*(uint*)_NativeInstance + 4;
+				BRepCheck_Status result = (BRepCheck_Status)(*(int*)__item);
+				GC.KeepAlive(this);
+				return result;
+			}
+
+			/// <summary>
+			/// Moves to the next node: the current node (first word) becomes the previous one (second
+			/// word) and the current word takes that node's next link.
+			/// </summary>
+			public sealed override unsafe void Next()
+			{
+				int* __it = (int*)_NativeInstance;
+				__it[1] = __it[0];
+				__it[0] = *(int*)(nint)__it[0];
+				GC.KeepAlive(this);
+			}
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
         /// Reinterprets the inherited pointer as a shell pointer; valid only because
         /// CreateDowncasted builds this wrapper from a shell pointer.
         /// </summary>
-        public new global::BRepCheck_Shell* NativeInstance
+        internal new global::BRepCheck_Shell* NativeInstance
         {
             get
             {
@@ -74,7 +74,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Wraps the given pointer as-is, with no null check and no copy.
         /// </summary>
-        public static new BRepCheck_Shell CreateDowncasted(global::BRepCheck_Shell* instance)
+        internal static new BRepCheck_Shell CreateDowncasted(global::BRepCheck_Shell* instance)
         {
             return new BRepCheck_Shell(instance);
         }

@@ -7,6 +7,14 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class BRepExtrema_SeqOfSolution : NativeSequenceBase7, IBRepExtremaSolutionElemList
     {
         /// <summary>
+        /// The item at theIndex (the same item ChangeValue gives).
+        /// </summary>
+        public BRepExtrema_SolutionElem Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
+        /// <summary>
         /// Pass false when the native sequence is owned elsewhere, so Dispose only drops the
         /// pointer.
         /// </summary>

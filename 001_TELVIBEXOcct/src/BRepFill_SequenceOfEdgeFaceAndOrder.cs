@@ -10,6 +10,14 @@ namespace TELVIBEX.Occt
     public sealed unsafe class BRepFill_SequenceOfEdgeFaceAndOrder : NativeSequenceBase11, IBRepFillEdgeFaceAndOrderList
     {
         /// <summary>
+        /// The item at theIndex (the same item ChangeValue gives).
+        /// </summary>
+        public BRepFill_EdgeFaceAndOrder Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
+        /// <summary>
         /// Borrows the referenced sequence: deleteOnFinalize is false, so disposal leaves it in
         /// place.
         /// </summary>

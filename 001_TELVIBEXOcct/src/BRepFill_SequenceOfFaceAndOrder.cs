@@ -12,6 +12,14 @@ namespace TELVIBEX.Occt
     public sealed class BRepFill_SequenceOfFaceAndOrder : NativeCollectionBase6, IBRepFillFaceAndOrderList
     {
         /// <summary>
+        /// The item at theIndex (the same item ChangeValue gives).
+        /// </summary>
+        public BRepFill_FaceAndOrder Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
+        /// <summary>
         /// Wraps an existing native sequence without taking ownership. Passing false means
         /// disposing this wrapper never deletes the native sequence.
         /// </summary>

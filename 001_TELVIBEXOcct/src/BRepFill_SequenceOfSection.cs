@@ -11,6 +11,14 @@ namespace TELVIBEX.Occt
 	/// </summary>
 	public sealed unsafe class BRepFill_SequenceOfSection : NativeCollectionHandleBase, IBRepFillSectionList, IEnumerable<BRepFill_Section>, IEnumerable
 	{
+		/// <summary>
+		/// The item at theIndex (the same item ChangeValue gives).
+		/// </summary>
+		public BRepFill_Section Value(int theIndex)
+		{
+		    return ChangeValue(theIndex);
+		}
+
 		public sealed unsafe class Iterator : NativeObjectBase27
 		{
 			public global::BRepFill_SequenceOfSection.Iterator* NativeInstance => _NativeInstance;
@@ -119,16 +127,16 @@ namespace TELVIBEX.Occt
 		}
 
 		public BRepFill_SequenceOfSection(global::BRepFill_SequenceOfSection* nativeInstance)
-			: base(nativeInstance, false)
+			: base((NativeCollectionStorage*)nativeInstance, false)
 		{
 		}
 
 		public BRepFill_SequenceOfSection(global::BRepFill_SequenceOfSection* nativeInstance, bool deleteOnFinalize)
-			: base(nativeInstance, deleteOnFinalize)
+			: base((NativeCollectionStorage*)nativeInstance, deleteOnFinalize)
 		{
 		}
 
-		public unsafe global::BRepFill_SequenceOfSection* NativeInstance => _NativeInstance;
+		public unsafe global::BRepFill_SequenceOfSection* NativeInstance => (global::BRepFill_SequenceOfSection*)_NativeInstance;
 
 		public unsafe int Size()
 		{
@@ -208,8 +216,8 @@ namespace TELVIBEX.Occt
 
 		public unsafe void Split(int theIndex, BRepFill_SequenceOfSection theSeq)
 		{
-			global::BRepFill_SequenceOfSection* other = theSeq._NativeInstance;
-			global::BRepFill_SequenceOfSection* self = _NativeInstance;
+			global::BRepFill_SequenceOfSection* other = (global::BRepFill_SequenceOfSection*)theSeq._NativeInstance;
+			global::BRepFill_SequenceOfSection* self = (global::BRepFill_SequenceOfSection*)_NativeInstance;
 			// Order matters: theSeq is prepared from this sequence's header at byte offset 4
 			// before the split call runs on the two sequences.
 			Module1.lmu(other, (NativeSequenceHeader*)((IntPtr)self + 4));

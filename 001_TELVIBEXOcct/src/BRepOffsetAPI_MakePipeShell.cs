@@ -21,7 +21,7 @@ namespace TELVIBEX.Occt
 		{
 			// This form fixes the contact mode to BRepFill_TypeOfContact.No. Use the
 			// three-argument overload to choose another mode.
-			alnp((global::BRepOffsetAPI_MakePipeShell*)_NativeInstance, AuxiliarySpine.NativeInstance, CurvilinearEquivalence, (global::BRepFill_TypeOfContact)BRepFill_TypeOfContact.No);
+			alnp((global::BRepOffsetAPI_MakePipeShell*)_NativeInstance, AuxiliarySpine.NativeInstance, CurvilinearEquivalence, (global::BRepFill_TypeOfContact)BRepFill_TypeOfContact.NoContact);
 			GC.KeepAlive(this);
 		}
 
@@ -165,7 +165,7 @@ namespace TELVIBEX.Occt
 		public unsafe void SetTransitionMode()
 		{
 			// The default mode is BRepBuilderAPI_TransitionMode.Transformed.
-			alng((global::BRepOffsetAPI_MakePipeShell*)_NativeInstance, (global::BRepBuilderAPI_TransitionMode)BRepBuilderAPI_TransitionMode.Transformed);
+			alng((global::BRepOffsetAPI_MakePipeShell*)_NativeInstance, (global::BRepBuilderAPI_TransitionMode)BRepBuilderAPI_TransitionMode.BRepBuilderAPI_Transformed);
 			GC.KeepAlive(this);
 		}
 

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
 	/// </summary>
 	public sealed class BRepOffsetAPI_MakeThickSolid : BRepOffsetAPI_MakeOffsetShape
 	{
-		public unsafe global::BRepOffsetAPI_MakeThickSolid* NativeInstance
+		internal unsafe global::BRepOffsetAPI_MakeThickSolid* NativeInstance
 		{
 			get
 			{

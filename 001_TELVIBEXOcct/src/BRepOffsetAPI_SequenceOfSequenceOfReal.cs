@@ -12,6 +12,16 @@ namespace TELVIBEX.Occt
     public sealed unsafe class BRepOffsetAPI_SequenceOfSequenceOfReal : NativeCollectionBase4, ITColStdSequenceOfRealList
     {
         /// <summary>
+        /// The sequence at theIndex (1-based), borrowed from the node that holds it.
+        /// </summary>
+        public global::TELVIBEX.Occt.TColStd_SequenceOfReal Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new global::TELVIBEX.Occt.TColStd_SequenceOfReal(ref *(NativeSequenceOfReal*)__item);
+        }
+
+        /// <summary>
         /// This constructor passes deleteOnFinalize as false, so the wrapper never frees the native
         /// sequence it is given.
         /// </summary>
@@ -102,7 +112,7 @@ namespace TELVIBEX.Occt
         
         public void InsertBefore(int theIndex, global::TELVIBEX.Occt.TColStd_SequenceOfReal theItem)
         {
-            global::NativeDoublePtr* @_theItem_6_native = theItem.NativeInstance;
+            global::NativeDoublePtr* @_theItem_6_native = (global::NativeDoublePtr*)theItem.NativeInstance;
             // The native call receives theIndex - 1. For example, InsertBefore(3, x) passes 2.
             global::Module1.rwt(_NativeInstance, theIndex - 1, @_theItem_6_native);
             GC.KeepAlive(this);
@@ -129,7 +139,7 @@ namespace TELVIBEX.Occt
         
         public void SetValue(int theIndex, global::TELVIBEX.Occt.TColStd_SequenceOfReal theItem)
         {
-            global::NativeDoublePtr* @_theItem_8_native = theItem.NativeInstance;
+            global::NativeDoublePtr* @_theItem_8_native = (global::NativeDoublePtr*)theItem.NativeInstance;
             // Looks up the native slot at theIndex, then writes theItem's native data into it.
             global::Module1.lqe(global::Module1.allb(_NativeInstance, theIndex), @_theItem_8_native);
             GC.KeepAlive(this);

@@ -139,25 +139,25 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void Initialize(TopoDS_Shape S, double Offset, double Tol)
         {
-            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)BRepOffset_Mode.BRepOffset_Skin, false, false, (global::GeomAbs_JoinType)GeomAbs_JoinType.GeomAbs_Arc, false, false);
+            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)BRepOffset_Mode.Skin, false, false, (global::GeomAbs_JoinType)GeomAbs_JoinType.Arc, false, false);
             GC.KeepAlive(this);
         }
 
         public void Initialize(TopoDS_Shape S, double Offset, double Tol, BRepOffset_Mode Mode)
         {
-            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)Mode, false, false, (global::GeomAbs_JoinType)GeomAbs_JoinType.GeomAbs_Arc, false, false);
+            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)Mode, false, false, (global::GeomAbs_JoinType)GeomAbs_JoinType.Arc, false, false);
             GC.KeepAlive(this);
         }
 
         public void Initialize(TopoDS_Shape S, double Offset, double Tol, BRepOffset_Mode Mode, [MarshalAs(UnmanagedType.U1)] bool Intersection)
         {
-            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)Mode, Intersection, false, (global::GeomAbs_JoinType)GeomAbs_JoinType.GeomAbs_Arc, false, false);
+            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)Mode, Intersection, false, (global::GeomAbs_JoinType)GeomAbs_JoinType.Arc, false, false);
             GC.KeepAlive(this);
         }
 
         public void Initialize(TopoDS_Shape S, double Offset, double Tol, BRepOffset_Mode Mode, [MarshalAs(UnmanagedType.U1)] bool Intersection, [MarshalAs(UnmanagedType.U1)] bool SelfInter)
         {
-            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)Mode, Intersection, SelfInter, (global::GeomAbs_JoinType)GeomAbs_JoinType.GeomAbs_Arc, false, false);
+            Module1.ajdf(_NativeInstance, S.NativeInstance, Offset, Tol, (global::BRepOffset_Mode)Mode, Intersection, SelfInter, (global::GeomAbs_JoinType)GeomAbs_JoinType.Arc, false, false);
             GC.KeepAlive(this);
         }
 

@@ -8,7 +8,7 @@ public sealed unsafe class BRepPrimAPI_MakeRevolution: BRepPrimAPI_MakeOneAxis
     public global::BRepPrimAPI_MakeRevolution* NativeInstance => (global::BRepPrimAPI_MakeRevolution*) _NativeInstance;
 }
 
-public sealed unsafe class BRepPrimAPI_MakeSphere: BRepPrimAPI_MakeOneAxis
+public sealed unsafe partial class BRepPrimAPI_MakeSphere: BRepPrimAPI_MakeOneAxis
 {
     internal global::BRepPrimAPI_MakeSphere* NativeInstance => (global::BRepPrimAPI_MakeSphere*) _NativeInstance;
 }

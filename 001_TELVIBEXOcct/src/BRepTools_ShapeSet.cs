@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Flag access here reads and writes native memory directly, with no native call.
     /// </summary>
-    public sealed class BRepTools_ShapeSet : TELVIBEX.Occt.TopTools_ShapeSet
+    public sealed partial class BRepTools_ShapeSet : TELVIBEX.Occt.TopTools_ShapeSet
     {
         /// <summary>
         /// Return native instance.

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Each call changes the shape passed in through its native pointer. A null shape argument
     /// fails with a NullReferenceException on NativeInstance before native code runs.
     /// </summary>
-    public sealed unsafe class BRep_Builder : TopoDS_Builder
+    public sealed unsafe partial class BRep_Builder : TopoDS_Builder
     {
         internal global::BRep_Builder* NativeInstance { get => (global::BRep_Builder*)_NativeInstance; }
         

@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// Passing false means this wrapper never frees the native object. All queries are static and
     /// need no instance.
     /// </summary>
-    public sealed unsafe class BRep_Tool : BRepToolBase
+    public sealed unsafe partial class BRep_Tool : BRepToolBase
     {
         internal BRep_Tool(global::BRep_Tool* nativeInstance) : base(nativeInstance, false)
         {

@@ -140,7 +140,7 @@ namespace TELVIBEX.Occt
         
         private int _UpperIndex;
         
-        public HArray1OfPnt2dEnumerator(global::TELVIBEX.Occt.ITColgpHArray1OfPnt2dList enumerable, int lower, int upper)
+        internal HArray1OfPnt2dEnumerator(global::TELVIBEX.Occt.ITColgpHArray1OfPnt2dList enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // The enumerator starts one below lower, so the first MoveNext lands on lower and

@@ -168,7 +168,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe static void PolesCoefficients(TColgp_Array2OfPnt Poles, TColgp_Array2OfPnt CachePoles)
         {
-            NativePoleArray* __cachePolesPtr = CachePoles.NativeInstance;
+            NativePoleArray* __cachePolesPtr = (NativePoleArray*)CachePoles.NativeInstance;
             Module1.shk(Poles.NativeInstance, null, __cachePolesPtr, null);
         }
     }

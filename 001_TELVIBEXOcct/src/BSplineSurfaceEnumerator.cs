@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt
 
         private int _UpperIndex;
 
-        public BSplineSurfaceEnumerator(IGeomBSplineSurfaceList enumerable, int lower, int upper)
+        internal BSplineSurfaceEnumerator(IGeomBSplineSurfaceList enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // One below lower, so the first MoveNext lands on lower: lower 1 and upper 3 yield 1,

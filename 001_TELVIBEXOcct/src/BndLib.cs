@@ -530,7 +530,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Pointer to the native C++ instance.
         /// </summary>
-        protected global::BndLib_Add2dCurve* _NativeInstance;
+        private protected global::BndLib_Add2dCurve* _NativeInstance;
 
         /// <summary />
         protected bool _DeleteOnFinalize;
@@ -556,7 +556,7 @@ namespace TELVIBEX.Occt
         /// <summary />
         /// <param name="instance">The native instance pointer.</param>
         /// <param name="deleteOnFinalize">True to delete the native instance when this instance is destroyed or disposed.</param>
-        public Add2dCurveBase(global::BndLib_Add2dCurve* instance, bool deleteOnFinalize)
+        internal Add2dCurveBase(global::BndLib_Add2dCurve* instance, bool deleteOnFinalize)
         {
             // The initial true is overwritten. Ownership follows deleteOnFinalize only.
             _NativeInstance = null;

@@ -14,7 +14,7 @@ public sealed unsafe class BndLib_Add2dCurve: Add2dCurveBase
 	/// Borrows the native object by passing false, so the caller must keep it alive at the same
 	/// address for as long as this wrapper is used.
 	/// </summary>
-	public BndLib_Add2dCurve(ref global::BndLib_Add2dCurve nativeInstance): base((global::BndLib_Add2dCurve*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
+	internal BndLib_Add2dCurve(ref global::BndLib_Add2dCurve nativeInstance): base((global::BndLib_Add2dCurve*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 	{
 	}
 	
@@ -22,11 +22,11 @@ public sealed unsafe class BndLib_Add2dCurve: Add2dCurveBase
 	/// Passes true where the ref constructor passes false; in the wrapper bases shown here that
 	/// flag decides whether releasing deletes the native object.
 	/// </summary>
-	public BndLib_Add2dCurve(global::BndLib_Add2dCurve* nativeInstance): base(nativeInstance, true)
+	internal BndLib_Add2dCurve(global::BndLib_Add2dCurve* nativeInstance): base(nativeInstance, true)
 	{
 	}
 	
-	public new global::BndLib_Add2dCurve* NativeInstance { get { return (global::BndLib_Add2dCurve*)_NativeInstance; } }
+	internal new global::BndLib_Add2dCurve* NativeInstance { get { return (global::BndLib_Add2dCurve*)_NativeInstance; } }
 
 	/// <summary>
 	/// Adds to <code>B</code> a bounding box sufficiently large to

@@ -3,6 +3,16 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Bnd_Array1OfBox : NativeBoxArrayBase, IBndBoxList
 {
+    /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Bnd_Box Value(int theIndex)
+    {
+        var __item = Module1.Bnd_Array1OfBox_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Bnd_Box(__item);
+    }
+
     public sealed class Iterator : NativeBoxArrayHandleBase
     {
         /// <summary>

@@ -3,6 +3,16 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Bnd_Array1OfBox2d : NativeBox2dArrayBase, IBndBox2dList
 {
+    /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Bnd_Box2d Value(int theIndex)
+    {
+        var __item = Module1.Bnd_Array1OfBox2d_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Bnd_Box2d(__item);
+    }
+
     public sealed class Iterator : NativeBox2dArrayHandleBase
     {
         /// <summary>

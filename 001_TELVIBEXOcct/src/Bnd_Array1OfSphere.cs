@@ -11,6 +11,16 @@ namespace TELVIBEX.Occt;
 public sealed class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereList
 {
     /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Bnd_Sphere Value(int theIndex)
+    {
+        var __item = Module1.Bnd_Array1OfSphere_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Bnd_Sphere(__item);
+    }
+
+    /// <summary>
     /// Passes false where the pointer constructor passes true. Unsafe.AsPointer does not pin, so
     /// the ref must point to memory the GC will not move and that outlives this wrapper.
     /// </summary>

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt;
 /// The flag word is an int at offset 56. Bit 0 means void, bits 1 to 6 open Xmin, Xmax, Ymin, Ymax,
 /// Zmin and Zmax, and 126 has all six sides open. The bits match MaskFlags.
 /// </summary>
-public sealed class Bnd_Box : BoxNativeBase
+public sealed partial class Bnd_Box : BoxNativeBase
 {
     internal unsafe Bnd_Box(ref global::Bnd_Box nativeInstance) : base((global::Bnd_Box*)Unsafe.AsPointer(ref nativeInstance), false)
     {

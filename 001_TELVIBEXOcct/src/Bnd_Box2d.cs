@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt;
 /// The flag word is an int at offset 40 and the gap is a double at offset 32. Bit 0 means void,
 /// bits 1 to 4 open Xmin, Xmax, Ymin and Ymax, and 30 has all four sides open.
 /// </summary>
-public sealed class Bnd_Box2d : Box2dNativeBase
+public sealed partial class Bnd_Box2d : Box2dNativeBase
 {
     internal unsafe Bnd_Box2d(ref global::Bnd_Box2d nativeInstance) : base((global::Bnd_Box2d*)Unsafe.AsPointer(ref nativeInstance), false)
     {

@@ -8,16 +8,26 @@ namespace TELVIBEX.Occt
     public sealed class Bnd_HArray1OfBox : Standard_Transient, IBndBoxList
     {
         /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Bnd_Box Value(int theIndex)
+        {
+            var __item = Module1.Bnd_HArray1OfBox_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Bnd_Box(__item);
+        }
+
+        /// <summary>
         /// Tries to cast a pointer of an unmanaged object to its managed representation.
         /// </summary>
-        public unsafe Bnd_HArray1OfBox (global::Bnd_HArray1OfBox* nativeInstance) : base ((global::Standard_Transient*)((byte*)nativeInstance + 20))
+        internal unsafe Bnd_HArray1OfBox (global::Bnd_HArray1OfBox* nativeInstance) : base ((global::Standard_Transient*)((byte*)nativeInstance + 20))
         {
         }
 
         /// <summary>
         /// Gives a pointer to an underlaying unmanaged object.
         /// </summary>
-        public new unsafe global::Bnd_HArray1OfBox* NativeInstance
+        internal new unsafe global::Bnd_HArray1OfBox* NativeInstance
         {
             get
             {
@@ -138,7 +148,7 @@ namespace TELVIBEX.Occt
             GC.KeepAlive (this);
             return __result0;
         }
-        public static unsafe Bnd_HArray1OfBox CreateDowncasted (global::Bnd_HArray1OfBox* instance)
+        internal static unsafe Bnd_HArray1OfBox CreateDowncasted (global::Bnd_HArray1OfBox* instance)
         {
             return new Bnd_HArray1OfBox (instance);
         }

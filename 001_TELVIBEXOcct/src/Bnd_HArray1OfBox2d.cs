@@ -6,6 +6,17 @@ namespace TELVIBEX.Occt
 {
 public sealed class Bnd_HArray1OfBox2d : Standard_Transient, IBndBox2dList {
     /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Bnd_Box2d Value(int theIndex)
+    {
+        var __item = Module1.Bnd_HArray1OfBox2d_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Bnd_Box2d(__item);
+    }
+
+
+    /// <summary>
     /// Native objects of this type are handed over by the address of the array itself. The base
     /// class keeps the Standard_Transient part, which sits 20 bytes further in, so the base pointer
     /// is the incoming pointer plus 20.

@@ -10,6 +10,17 @@ namespace TELVIBEX.Occt
 /// incoming pointer plus 20.
 /// </summary>
 public sealed class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList {
+    /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Bnd_Sphere Value(int theIndex)
+    {
+        var __item = Module1.Bnd_HArray1OfSphere_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Bnd_Sphere(__item);
+    }
+
+
     public unsafe Bnd_HArray1OfSphere(global::Bnd_HArray1OfSphere* nativeInstance) : base((global::Standard_Transient*)((long)nativeInstance + 20)) {
     }
 

@@ -233,6 +233,17 @@ namespace TELVIBEX.Occt
         IPntList
     {
         /// <summary>
+        /// Items are stored by value in the node; the point is copied out.
+        /// </summary>
+        public unsafe Pnt Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            Pnt __ret = __item == null ? default : *(Pnt*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Initializes a managed wrapper for a native <c>TColgp_SequenceOfPnt</c> instance.
         /// <para>
         /// This constructor is for internal use only. Do not use it in your code.
@@ -608,6 +619,17 @@ namespace TELVIBEX.Occt
         Point2dSequenceBase,
         IPnt2dList
     {
+        /// <summary>
+        /// Items are stored by value in the node; the point is copied out.
+        /// </summary>
+        public unsafe Pnt2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            Pnt2d __ret = __item == null ? default : *(Pnt2d*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
         /// <summary>
         /// Initializes a managed wrapper for a native <c>TColgp_SequenceOfPnt2d</c> instance.
         /// <para>

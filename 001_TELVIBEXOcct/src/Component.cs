@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// Tool initializes itself from the shape, provides methods to change MaxAngle, and splits shape: each edge is split by angular criterion between the edges.<br></br>
     /// In addition, it allows splitting a closed face inside a shell by an angular criterion between the shared faces.
     /// </summary>
-    public sealed class ShapeUpgrade_ShapeDivideAngle : ShapeUpgrade_ShapeDivide
+    public sealed partial class ShapeUpgrade_ShapeDivideAngle : ShapeUpgrade_ShapeDivide
     {
         /// <summary>
         /// Pointer to the native class instance.
@@ -60,7 +60,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Provides methods for splitting faces by area.
     /// </summary>
-    public sealed class ShapeUpgrade_ShapeDivideArea : ShapeUpgrade_ShapeDivide
+    public sealed partial class ShapeUpgrade_ShapeDivideArea : ShapeUpgrade_ShapeDivide
     {
         /// <summary>
         /// Pointer to the native class instance.
@@ -173,7 +173,7 @@ namespace TELVIBEX.Occt
     /// Provides methods for splitting closed faces (with degenerated links in poles)  
     ///          in two faces. Angular criterion is taken into account when dividing.
     /// </summary>
-    public sealed class ShapeUpgrade_ShapeDivideClosed : ShapeUpgrade_ShapeDivide
+    public sealed partial class ShapeUpgrade_ShapeDivideClosed : ShapeUpgrade_ShapeDivide
     {
         /// <summary>
         /// Pointer to the native class instance.
@@ -203,7 +203,7 @@ namespace TELVIBEX.Occt
     /// Provides methods to split closed edges in parametric space of surface, in  
     ///          which they are closed.
     /// </summary>
-    public sealed class ShapeUpgrade_ShapeDivideClosedEdges : ShapeUpgrade_ShapeDivide
+    public sealed partial class ShapeUpgrade_ShapeDivideClosedEdges : ShapeUpgrade_ShapeDivide
     {
         /// <summary>
         /// Pointer to the native class instance.
@@ -254,7 +254,7 @@ namespace TELVIBEX.Occt
     ///  </list><br></br>
     /// Then set tolerance for each object.
     /// </summary>
-    public sealed class ShapeUpgrade_ShapeDivideContinuity : ShapeUpgrade_ShapeDivide
+    public sealed partial class ShapeUpgrade_ShapeDivideContinuity : ShapeUpgrade_ShapeDivide
     {
         /// <summary>
         /// Pointer to the native class instance.
@@ -299,7 +299,7 @@ namespace TELVIBEX.Occt
         {
             // The parameterless overload fixes the criterion at GeomAbs_C1. It passes to the same
             // native setter as the overload that takes a criterion.
-            Module1.aqll(((global::ShapeUpgrade_ShapeDivideContinuity*) _NativeInstance), (global::GeomAbs_Shape) GeomAbs_Shape.GeomAbs_C1);
+            Module1.aqll(((global::ShapeUpgrade_ShapeDivideContinuity*) _NativeInstance), (global::GeomAbs_Shape) GeomAbs_Shape.C1);
             GC.KeepAlive(this);
         }
         
@@ -325,7 +325,7 @@ namespace TELVIBEX.Occt
         {
             // The parameterless overload uses GeomAbs_C1, the same default as
             // SetBoundaryCriterion().
-            Module1.aqlk(((global::ShapeUpgrade_ShapeDivideContinuity*) _NativeInstance), (global::GeomAbs_Shape) GeomAbs_Shape.GeomAbs_C1);
+            Module1.aqlk(((global::ShapeUpgrade_ShapeDivideContinuity*) _NativeInstance), (global::GeomAbs_Shape) GeomAbs_Shape.C1);
             GC.KeepAlive(this);
         }
         
@@ -351,7 +351,7 @@ namespace TELVIBEX.Occt
         {
             // The parameterless overload uses GeomAbs_C1 as well. Here it is a maximal order for
             // surfaces rather than a minimal order for curves.
-            Module1.aqlj(((global::ShapeUpgrade_ShapeDivideContinuity*) _NativeInstance), (global::GeomAbs_Shape) GeomAbs_Shape.GeomAbs_C1);
+            Module1.aqlj(((global::ShapeUpgrade_ShapeDivideContinuity*) _NativeInstance), (global::GeomAbs_Shape) GeomAbs_Shape.C1);
             GC.KeepAlive(this);
         }
         

@@ -11,16 +11,27 @@ namespace TELVIBEX.Occt
     public sealed class Convert_SequenceOfArray1OfPoles : SequenceHandleBase, ITColgpHArray1OfPntList
     {
         /// <summary>
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TColgp_HArray1OfPnt Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = __item == null ? null : (global::TColgp_HArray1OfPnt*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TColgp_HArray1OfPnt.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// Borrows the pointer, so the base never deletes this native sequence.
         /// </summary>
-        public unsafe Convert_SequenceOfArray1OfPoles(global::NativeSequence4* nativeInstance) : base(nativeInstance, false)
+        public unsafe Convert_SequenceOfArray1OfPoles(global::NativeSequence4* nativeInstance) : base((NativeSequenceBase9*)nativeInstance, false)
         {
         }
 
         /// <summary>
         /// Takes ownership, so the native sequence is deleted along with this wrapper.
         /// </summary>
-        public unsafe Convert_SequenceOfArray1OfPoles(void* nativeInstance) : base((global::NativeSequence4*)nativeInstance, true)
+        public unsafe Convert_SequenceOfArray1OfPoles(void* nativeInstance) : base((NativeSequenceBase9*)nativeInstance, true)
         {
         }
 
@@ -28,7 +39,7 @@ namespace TELVIBEX.Occt
         {
             get
             {
-                return this._NativeInstance;
+                return (global::NativeSequence4*)this._NativeInstance;
             }
         }
 
@@ -88,7 +99,7 @@ namespace TELVIBEX.Occt
             // theSeq is cleared before the split, so anything it held is discarded. Afterwards it
             // holds the items from theIndex onward.
             global::NativeSequence4* __arg2 = theSeq.NativeInstance;
-            global::NativeSequence4* __arg1_ptr = this._NativeInstance;
+            global::NativeSequence4* __arg1_ptr = (global::NativeSequence4*)this._NativeInstance;
             global::Module1.NativeSequence4_Clear(__arg2, (global::opencascade.NativeSequenceNode*)((byte*)__arg1_ptr + 4));
             global::Module1.NCollection_BaseSequence_Split((global::NCollection_BaseSequence*)__arg1_ptr, theIndex, (global::NCollection_BaseSequence*)__arg2);
             GC.KeepAlive(this);
@@ -122,11 +133,11 @@ namespace TELVIBEX.Occt
 
         public sealed class Iterator : IteratorHandleBase
         {
-            public unsafe Iterator(global::NativeSequence4.Iterator* nativeInstance) : base(nativeInstance, false)
+            public unsafe Iterator(global::NativeSequence4.Iterator* nativeInstance) : base((NativeSequenceBase9.Iterator*)nativeInstance, false)
             {
             }
 
-            public unsafe Iterator(void* nativeInstance) : base((global::NativeSequence4.Iterator*)nativeInstance, true)
+            public unsafe Iterator(void* nativeInstance) : base((NativeSequenceBase9.Iterator*)nativeInstance, true)
             {
             }
 
@@ -134,7 +145,7 @@ namespace TELVIBEX.Occt
             {
                 get
                 {
-                    return this._NativeInstance;
+                    return (global::NativeSequence4.Iterator*)this._NativeInstance;
                 }
             }
 

@@ -9,15 +9,26 @@ namespace TELVIBEX.Occt
     public sealed class Convert_SequenceOfArray1OfPoles2d : Pnt2dSequenceHandleBase, ITColgpHArray1OfPnt2dList
     {
         /// <summary>
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TColgp_HArray1OfPnt2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = __item == null ? null : (global::TColgp_HArray1OfPnt2d*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TColgp_HArray1OfPnt2d.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// Borrowing constructor: the native sequence is not freed on dispose.
         /// </summary>
-        public unsafe Convert_SequenceOfArray1OfPoles2d(NativeConvertSequence* nativeInstance) : base(nativeInstance,
+        public unsafe Convert_SequenceOfArray1OfPoles2d(NativeConvertSequence* nativeInstance) : base((global::NativeSequenceOfArray1OfPnt2d*)nativeInstance,
             false)
 
         {
         }
 
-        public unsafe Convert_SequenceOfArray1OfPoles2d(NativeConvertSequence* nativeInstance, bool ownNativeInstance) : base(nativeInstance,
+        public unsafe Convert_SequenceOfArray1OfPoles2d(NativeConvertSequence* nativeInstance, bool ownNativeInstance) : base((global::NativeSequenceOfArray1OfPnt2d*)nativeInstance,
             ownNativeInstance)
 
         {
@@ -25,7 +36,7 @@ namespace TELVIBEX.Occt
 
         public unsafe NativeConvertSequence* NativeInstance
         {
-            get { return _NativeInstance; }
+            get { return (NativeConvertSequence*)_NativeInstance; }
         }
 
         public unsafe int Size()
@@ -133,19 +144,19 @@ namespace TELVIBEX.Occt
         /// </summary>
         public sealed class Iterator : Pnt2dSequenceIteratorHandleBase
         {
-            public unsafe Iterator(NativeConvertSequence.Iterator* nativeInstance) : base(nativeInstance, false)
+            public unsafe Iterator(NativeConvertSequence.Iterator* nativeInstance) : base((global::NativeSequenceOfArray1OfPnt2d.Iterator*)nativeInstance, false)
 
             {
             }
 
-            public unsafe Iterator(NativeConvertSequence.Iterator* nativeInstance, bool ownNativeInstance) : base(nativeInstance, ownNativeInstance)
+            public unsafe Iterator(NativeConvertSequence.Iterator* nativeInstance, bool ownNativeInstance) : base((global::NativeSequenceOfArray1OfPnt2d.Iterator*)nativeInstance, ownNativeInstance)
 
             {
             }
 
             public unsafe NativeConvertSequence.Iterator* NativeInstance
             {
-                get { return _NativeInstance; }
+                get { return (NativeConvertSequence.Iterator*)_NativeInstance; }
             }
 
             public unsafe bool More()

@@ -15,7 +15,7 @@ public class CurveEnumerator: IEnumerator<BRepAdaptor_Curve>
     private int _CurrentIndex;
     private int _UpperIndex;
     
-    public CurveEnumerator(IBRepAdaptorCurveList enumerable, int lower, int upper)
+    internal CurveEnumerator(IBRepAdaptorCurveList enumerable, int lower, int upper)
     {
         _Enumerable = enumerable;
         // Starts one before lower so the first MoveNext lands on lower. With lower 1 and upper 3

@@ -72,7 +72,7 @@ namespace TELVIBEX.Occt
         /// Base for wrappers of a native TopExp_Explorer. A null pointer here means the wrapper was
         /// disposed or never given an explorer.
         /// </summary>
-        protected unsafe global::TopExp_Explorer* _NativeInstance;
+        private protected unsafe global::TopExp_Explorer* _NativeInstance;
         /// <summary>
         /// When false, the explorer is owned elsewhere and Dispose only drops the pointer.
         /// </summary>
@@ -106,7 +106,7 @@ namespace TELVIBEX.Occt
             Uninitialized = 0x0,
         }
 
-        public unsafe ExplorerWrapper(global::TopExp_Explorer* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe ExplorerWrapper(global::TopExp_Explorer* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             this._NativeInstance = ((global::TopExp_Explorer*)(0));
             this._DeleteOnFinalize = true;

@@ -10,6 +10,16 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed unsafe class Extrema_Array1OfPOnCurv : PointOnCurveArrayBase, IExtremaPOnCurvList
 {
+	/// <summary>
+	/// The item at theIndex, read through the native collection.
+	/// </summary>
+	public unsafe Extrema_POnCurv Value(int theIndex)
+	{
+	    var __item = Module1.Extrema_Array1OfPOnCurv_Value(_NativeInstance, theIndex);
+	    GC.KeepAlive(this);
+	    return __item == null ? null : new Extrema_POnCurv(__item);
+	}
+
 	public Extrema_Array1OfPOnCurv(CurvPointArrayData* nativeInstance)
 		: base(nativeInstance, deleteOnFinalize: false)
 	{

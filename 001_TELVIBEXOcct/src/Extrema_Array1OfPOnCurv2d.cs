@@ -10,6 +10,16 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed unsafe class Extrema_Array1OfPOnCurv2d : PointOnCurve2dArrayBase, IExtremaPOnCurv2dList
 {
+	/// <summary>
+	/// The item at theIndex, read through the native collection.
+	/// </summary>
+	public unsafe Extrema_POnCurv2d Value(int theIndex)
+	{
+	    var __item = Module1.Extrema_Array1OfPOnCurv2d_Value(_NativeInstance, theIndex);
+	    GC.KeepAlive(this);
+	    return __item == null ? null : new Extrema_POnCurv2d(__item);
+	}
+
 	public Extrema_Array1OfPOnCurv2d(Curv2dPointArrayData* nativeInstance)
 		: base(nativeInstance, deleteOnFinalize: false)
 	{

@@ -13,6 +13,16 @@ namespace TELVIBEX.Occt
     public unsafe sealed class Extrema_Array1OfPOnSurf : NativeCollectionBase5, IExtremaPOnSurfList
     {
         /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Extrema_POnSurf Value(int theIndex)
+        {
+            var __item = Module1.Extrema_Array1OfPOnSurf_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Extrema_POnSurf(__item);
+        }
+
+        /// <summary>
         /// Unsafe Native Pointer to a Extrema_Array1OfPOnSurf
         /// </summary>
         public NativePointOnSurfArray1* NativeInstance

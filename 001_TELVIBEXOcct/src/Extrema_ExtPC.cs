@@ -12,9 +12,9 @@ namespace TELVIBEX.Occt{
     /// Borrowing form: deleteOnFinalize is false, so releasing this wrapper leaves the native
     /// object alive.
     /// </summary>
-    public unsafe  Extrema_ExtPC(global::Extrema_ExtPC* nativeInstance) : base(nativeInstance, false) {}
-    public unsafe  Extrema_ExtPC(global::Extrema_ExtPC* nativeInstance, [MarshalAs(UnmanagedType.U1)]bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize) {}
-    public unsafe global::Extrema_ExtPC* NativeInstance => _NativeInstance;
+    internal unsafe  Extrema_ExtPC(global::Extrema_ExtPC* nativeInstance) : base(nativeInstance, false) {}
+    internal unsafe  Extrema_ExtPC(global::Extrema_ExtPC* nativeInstance, [MarshalAs(UnmanagedType.U1)]bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize) {}
+    internal unsafe global::Extrema_ExtPC* NativeInstance => _NativeInstance;
     /// <summary>
     ///Initializes the fields of the algorithm. </summary>
     public unsafe void Initialize(Adaptor3d_Curve C, double Uinf, double Usup) {

@@ -12,6 +12,16 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class Extrema_HArray1OfPOnCurv2d : Standard_Transient, IEnumerable<Extrema_POnCurv2d>, IExtremaPOnCurv2dList
     {
+        /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Extrema_POnCurv2d Value(int theIndex)
+        {
+            var __item = Module1.Extrema_HArray1OfPOnCurv2d_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Extrema_POnCurv2d(__item);
+        }
+
 
         /// <summary>
         /// Moves the array address forward by 20 to the part stored by the base. NativeInstance and

@@ -6,6 +6,16 @@ namespace TELVIBEX.Occt
     public sealed unsafe class Extrema_HArray1OfPOnSurf : Standard_Transient, IExtremaPOnSurfList
     {
         /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Extrema_POnSurf Value(int theIndex)
+        {
+            var __item = Module1.Extrema_HArray1OfPOnSurf_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Extrema_POnSurf(__item);
+        }
+
+        /// <summary>
         /// The base class keeps a pointer 20 bytes into the native array, at its Standard_Transient
         /// part; every member subtracts 20 to reach the array fields.
         /// </summary>

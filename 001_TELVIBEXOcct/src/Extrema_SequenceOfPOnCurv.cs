@@ -11,6 +11,16 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class Extrema_SequenceOfPOnCurv : SequenceBase, IExtremaPOnCurvList
     {
+        /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Extrema_POnCurv Value(int theIndex)
+        {
+            var __item = Module1.Extrema_SequenceOfPOnCurv_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Extrema_POnCurv(__item);
+        }
+
         public Extrema_SequenceOfPOnCurv(NativeDoubleArray* nativeInstance) : base(nativeInstance, false)
         {
         }

@@ -11,6 +11,16 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe class Extrema_SequenceOfPOnCurv2d : SequenceBase2d, IExtremaPOnCurv2dList
     {
+        /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Extrema_POnCurv2d Value(int theIndex)
+        {
+            var __item = Module1.Extrema_SequenceOfPOnCurv2d_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Extrema_POnCurv2d(__item);
+        }
+
         public Extrema_SequenceOfPOnCurv2d(NativeSequence2d* nativeInstance) : base(nativeInstance, false)
         {
         }

@@ -102,6 +102,16 @@ public abstract unsafe class IteratorBase3 : IDisposable
 
 public unsafe sealed class Extrema_SequenceOfPOnSurf : NativeValueBase3, IExtremaPOnSurfList
 {
+    /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Extrema_POnSurf Value(int theIndex)
+    {
+        var __item = Module1.Extrema_SequenceOfPOnSurf_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Extrema_POnSurf(__item);
+    }
+
 
     public Extrema_SequenceOfPOnSurf(SequenceNative* nativeInstance) : base(nativeInstance, false)
     {

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
         /// Borrows the native object: this overload passes false for delete-on-finalize, so neither
         /// Dispose nor the finalizer ever frees it.
         /// </summary>
-        public Geom2dAPI_PointsToBSpline(global::Geom2dAPI_PointsToBSpline* nativeInstance):base((global::Geom2dAPI_PointsToBSpline*)nativeInstance, false)
+        internal Geom2dAPI_PointsToBSpline(global::Geom2dAPI_PointsToBSpline* nativeInstance):base((global::Geom2dAPI_PointsToBSpline*)nativeInstance, false)
         {
         }
         
@@ -17,14 +17,14 @@ namespace TELVIBEX.Occt
         /// Takes ownership. The bool's value is ignored; only its presence picks this overload,
         /// which passes true so the native object is freed on Dispose or finalization.
         /// </summary>
-        public Geom2dAPI_PointsToBSpline(global::Geom2dAPI_PointsToBSpline* nativeInstance, bool ignored):base((global::Geom2dAPI_PointsToBSpline*)nativeInstance, true)
+        internal Geom2dAPI_PointsToBSpline(global::Geom2dAPI_PointsToBSpline* nativeInstance, bool ignored):base((global::Geom2dAPI_PointsToBSpline*)nativeInstance, true)
         {
         }
         /// <summary>
         /// Raw pointer to the wrapped native object. It reads as null once the handle has been
         /// disposed, whether or not the handle owned it.
         /// </summary>
-        public  global::Geom2dAPI_PointsToBSpline* NativeInstance
+        internal  global::Geom2dAPI_PointsToBSpline* NativeInstance
         {
             get
             {

@@ -13,6 +13,16 @@ namespace TELVIBEX.Occt
     public sealed class Geom2dConvert_SequenceOfPPoint : NativeHandleBase7, IGeom2dConvertPPointList
     {
         /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Geom2dConvert_PPoint Value(int theIndex)
+        {
+            var __item = Module1.Geom2dConvert_SequenceOfPPoint_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return __item == null ? null : new Geom2dConvert_PPoint(__item);
+        }
+
+        /// <summary>
         /// Borrowing constructor: with deleteOnFinalize false, disposing or finalizing this wrapper
         /// never frees the native sequence.
         /// </summary>

@@ -19,11 +19,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_BSplineCurve(global::Geom2d_BSplineCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
+        internal unsafe Geom2d_BSplineCurve(global::Geom2d_BSplineCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
         {
         }
 
-        public global::Geom2d_BSplineCurve* NativeInstance
+        internal global::Geom2d_BSplineCurve* NativeInstance
         {
             get
             {
@@ -296,7 +296,7 @@ namespace TELVIBEX.Occt
             }
             else
             {
-                result = new TColStd_Array1OfReal(refvalue);
+                result = new TColStd_Array1OfReal((NativeRealArrayHandle*)refvalue);
             }
             return result;
         }
@@ -319,7 +319,7 @@ namespace TELVIBEX.Occt
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
         /// <param name="instance">Native object.</param>
         /// <returns>Newly created C# wrapper; <see langword="null"/> if <paramref name="instance"/> is <see langword="null"/>.</returns>
-        public static new Geom2d_BSplineCurve? CreateDowncasted(global::Geom2d_BSplineCurve* instance)
+        internal static new Geom2d_BSplineCurve? CreateDowncasted(global::Geom2d_BSplineCurve* instance)
         {
             // A null pointer gives null. This type is a leaf.
             if (instance == null)

@@ -19,11 +19,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_BezierCurve(global::Geom2d_BezierCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
+        internal unsafe Geom2d_BezierCurve(global::Geom2d_BezierCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
         {
         }
 
-        public global::Geom2d_BezierCurve* NativeInstance
+        internal global::Geom2d_BezierCurve* NativeInstance
         {
             get
             {
@@ -108,7 +108,7 @@ namespace TELVIBEX.Occt
             }
             else
             {
-                result = new TColStd_Array1OfReal(refvalue);
+                result = new TColStd_Array1OfReal((NativeRealArrayHandle*)refvalue);
             }
             return result;
         }
@@ -132,7 +132,7 @@ namespace TELVIBEX.Occt
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
         /// <param name="instance">Native object.</param>
         /// <returns>Newly created C# wrapper; <see langword="null"/> if <paramref name="instance"/> is <see langword="null"/>.</returns>
-        public static new Geom2d_BezierCurve? CreateDowncasted(global::Geom2d_BezierCurve* instance)
+        internal static new Geom2d_BezierCurve? CreateDowncasted(global::Geom2d_BezierCurve* instance)
         {
             // A null pointer gives null. This type is a leaf.
             if (instance == null)

@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_BoundedCurve(global::Geom2d_BoundedCurve* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
+        internal unsafe Geom2d_BoundedCurve(global::Geom2d_BoundedCurve* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
         {
         }
 
@@ -42,7 +42,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public global::Geom2d_BoundedCurve* NativeInstance
+        internal global::Geom2d_BoundedCurve* NativeInstance
         {
             get
             {
@@ -53,7 +53,7 @@ namespace TELVIBEX.Occt
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
         /// <param name="instance">Native object.</param>
         /// <returns>Newly created C# wrapper; <see langword="null"/> if <paramref name="instance"/> is <see langword="null"/>.</returns>
-        public static new Geom2d_BoundedCurve? CreateDowncasted(global::Geom2d_BoundedCurve* instance)
+        internal static new Geom2d_BoundedCurve? CreateDowncasted(global::Geom2d_BoundedCurve* instance)
         {
             if (instance == null)
             {

@@ -19,11 +19,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_Circle(global::Geom2d_Circle* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
+        internal unsafe Geom2d_Circle(global::Geom2d_Circle* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
         {
         }
 
-        public global::Geom2d_Circle* NativeInstance
+        internal global::Geom2d_Circle* NativeInstance
         {
             get
             {
@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
         /// <param name="instance">Native object.</param>
         /// <returns>Newly created C# wrapper; <see langword="null"/> if <paramref name="instance"/> is <see langword="null"/>.</returns>
-        public static new Geom2d_Circle? CreateDowncasted(global::Geom2d_Circle* instance)
+        internal static new Geom2d_Circle? CreateDowncasted(global::Geom2d_Circle* instance)
         {
             if (instance == null)
             {

@@ -23,7 +23,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_Curve(global::Geom2d_Curve* nativeInstance) : base((global::Geom2d_Geometry*)nativeInstance)
+        internal unsafe Geom2d_Curve(global::Geom2d_Curve* nativeInstance) : base((global::Geom2d_Geometry*)nativeInstance)
         {
         }
 
@@ -46,7 +46,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public global::Geom2d_Curve* NativeInstance
+        internal global::Geom2d_Curve* NativeInstance
         {
             get
             {
@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
         /// <param name="instance">Native object.</param>
         /// <returns>Newly created C# wrapper; <see langword="null"/> if <paramref name="instance"/> is <see langword="null"/>.</returns>
-        public static new Geom2d_Curve? CreateDowncasted(global::Geom2d_Curve* instance)
+        internal static new Geom2d_Curve? CreateDowncasted(global::Geom2d_Curve* instance)
         {
             if (instance == null)
             {

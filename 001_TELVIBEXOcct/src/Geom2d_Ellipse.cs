@@ -7,14 +7,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_Ellipse(global::Geom2d_Ellipse* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
+        internal unsafe Geom2d_Ellipse(global::Geom2d_Ellipse* nativeInstance) : base((global::Geom2d_Conic*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Reinterprets the stored base pointer as an ellipse; no runtime type check is made.
         /// </summary>
-        public new global::Geom2d_Ellipse* NativeInstance => (global::Geom2d_Ellipse*)_NativeInstance;
+        internal new global::Geom2d_Ellipse* NativeInstance => (global::Geom2d_Ellipse*)_NativeInstance;
 
         public void SetElips2d(gp_Elips2d E)
         {
@@ -70,7 +70,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Wraps the pointer as given without a type check; the caller must pass a real ellipse.
         /// </summary>
-        public static Geom2d_Ellipse CreateDowncasted(global::Geom2d_Ellipse* instance)
+        internal static Geom2d_Ellipse CreateDowncasted(global::Geom2d_Ellipse* instance)
         {
             return new Geom2d_Ellipse(instance);
         }

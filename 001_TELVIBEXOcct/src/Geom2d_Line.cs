@@ -7,14 +7,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_Line(global::Geom2d_Line* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
+        internal unsafe Geom2d_Line(global::Geom2d_Line* nativeInstance) : base((global::Geom2d_Curve*)nativeInstance)
         {
         }
 
         /// <summary>
         /// Reinterprets the stored base pointer as a line without a runtime type check.
         /// </summary>
-        public new global::Geom2d_Line* NativeInstance => (global::Geom2d_Line*)_NativeInstance;
+        internal new global::Geom2d_Line* NativeInstance => (global::Geom2d_Line*)_NativeInstance;
 
         public void SetLin2d(gp_Lin2d L)
         {
@@ -25,7 +25,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// The caller must pass a pointer that really is a line.
         /// </summary>
-        public static Geom2d_Line CreateDowncasted(global::Geom2d_Line* instance)
+        internal static Geom2d_Line CreateDowncasted(global::Geom2d_Line* instance)
         {
             return new Geom2d_Line(instance);
         }

@@ -9,11 +9,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom2d_TrimmedCurve(global::Geom2d_TrimmedCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
+        internal unsafe Geom2d_TrimmedCurve(global::Geom2d_TrimmedCurve* nativeInstance) : base((global::Geom2d_BoundedCurve*)nativeInstance)
         {
         }
 
-        public new global::Geom2d_TrimmedCurve* NativeInstance => (global::Geom2d_TrimmedCurve*)_NativeInstance;
+        internal new global::Geom2d_TrimmedCurve* NativeInstance => (global::Geom2d_TrimmedCurve*)_NativeInstance;
 
         /// <summary>
         /// Defaults Sense and theAdjustPeriodic to true. All overloads reach the same native call
@@ -40,7 +40,7 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
-        public static Geom2d_TrimmedCurve CreateDowncasted(global::Geom2d_TrimmedCurve* instance)
+        internal static Geom2d_TrimmedCurve CreateDowncasted(global::Geom2d_TrimmedCurve* instance)
         {
             return new Geom2d_TrimmedCurve(instance);
         }

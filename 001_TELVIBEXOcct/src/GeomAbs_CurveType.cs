@@ -23,5 +23,16 @@ namespace TELVIBEX.Occt
         OffsetCurve = 7,
         /// <summary>Other Curve.</summary>
         OtherCurve = 8,
+
+        // The same values under the kernel's prefixed names, which callers also use.
+        GeomAbs_Line = Line,
+        GeomAbs_Circle = Circle,
+        GeomAbs_Ellipse = Ellipse,
+        GeomAbs_Hyperbola = Hyperbola,
+        GeomAbs_Parabola = Parabola,
+        GeomAbs_BezierCurve = BezierCurve,
+        GeomAbs_BSplineCurve = BSplineCurve,
+        GeomAbs_OffsetCurve = OffsetCurve,
+        GeomAbs_OtherCurve = OtherCurve,
     }
 }

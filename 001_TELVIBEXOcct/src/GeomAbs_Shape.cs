@@ -16,5 +16,14 @@ namespace TELVIBEX.Occt
         C2 = 4,
         C3 = 5,
         CN = 6,            
+
+        // The same values under the kernel's prefixed names, which callers also use.
+        GeomAbs_C0 = C0,
+        GeomAbs_G1 = G1,
+        GeomAbs_C1 = C1,
+        GeomAbs_G2 = G2,
+        GeomAbs_C2 = C2,
+        GeomAbs_C3 = C3,
+        GeomAbs_CN = CN,
     }
 }

@@ -28,5 +28,18 @@ namespace TELVIBEX.Occt
         OffsetSurface = 9,
         /// <summary>Other surface</summary>
         OtherSurface = 10,           
+
+        // The same values under the kernel's prefixed names, which callers also use.
+        GeomAbs_Plane = Plane,
+        GeomAbs_Cylinder = Cylinder,
+        GeomAbs_Cone = Cone,
+        GeomAbs_Sphere = Sphere,
+        GeomAbs_Torus = Torus,
+        GeomAbs_BezierSurface = BezierSurface,
+        GeomAbs_BSplineSurface = BSplineSurface,
+        GeomAbs_SurfaceOfRevolution = SurfaceOfRevolution,
+        GeomAbs_SurfaceOfExtrusion = SurfaceOfExtrusion,
+        GeomAbs_OffsetSurface = OffsetSurface,
+        GeomAbs_OtherSurface = OtherSurface,
     }
 }

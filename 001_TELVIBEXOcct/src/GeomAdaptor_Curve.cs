@@ -9,11 +9,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe GeomAdaptor_Curve(global::GeomAdaptor_Curve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+        internal unsafe GeomAdaptor_Curve(global::GeomAdaptor_Curve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
         {
         }
 
-        public global::GeomAdaptor_Curve* NativeInstance => (global::GeomAdaptor_Curve*) _NativeInstance;
+        internal global::GeomAdaptor_Curve* NativeInstance => (global::GeomAdaptor_Curve*) _NativeInstance;
 
         public new void Reset()
         {
@@ -25,7 +25,7 @@ namespace TELVIBEX.Occt
         /// No runtime type check is made; the class is sealed, so there is no more specific wrapper
         /// to choose.
         /// </summary>
-        public static new GeomAdaptor_Curve CreateDowncasted(global::GeomAdaptor_Curve* instance)
+        internal static new GeomAdaptor_Curve CreateDowncasted(global::GeomAdaptor_Curve* instance)
         {
             return new GeomAdaptor_Curve(instance);
         }

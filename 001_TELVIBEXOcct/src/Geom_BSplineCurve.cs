@@ -9,7 +9,7 @@ public sealed partial class Geom_BSplineCurve : Geom_BoundedCurve
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_BSplineCurve(global::Geom_BSplineCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
+    internal unsafe Geom_BSplineCurve(global::Geom_BSplineCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
     {
     }
 
@@ -18,7 +18,7 @@ public sealed partial class Geom_BSplineCurve : Geom_BoundedCurve
     /// no reference of its own, so the wrapper must stay reachable for as long as the pointer is in
     /// use.
     /// </summary>
-    public unsafe global::Geom_BSplineCurve* NativeInstance => (global::Geom_BSplineCurve*) _NativeInstance;
+    internal unsafe global::Geom_BSplineCurve* NativeInstance => (global::Geom_BSplineCurve*) _NativeInstance;
 
     // Increases the degree of the Bspline curve
     public unsafe void IncreaseDegree(int Degree) {
@@ -475,7 +475,7 @@ public sealed partial class Geom_BSplineCurve : Geom_BoundedCurve
         // IsRational, before reading weights.
         NativeRealArray* a = Module1.anel(NativeInstance);
         System.GC.KeepAlive(this);
-        return a == null ? null : new TColStd_Array1OfReal(a);
+        return a == null ? null : new TColStd_Array1OfReal((NativeRealArrayHandle*)a);
     }
 
     // Returns the weights of the B-spline curve.
@@ -501,6 +501,6 @@ public sealed partial class Geom_BSplineCurve : Geom_BoundedCurve
     /// The class is sealed, so no runtime type test is needed to pick a more derived wrapper,
     /// unlike Geom_Point.CreateDowncasted.
     /// </summary>
-    public static unsafe Geom_BSplineCurve CreateDowncasted(global::Geom_BSplineCurve* instance)
+    internal static unsafe Geom_BSplineCurve CreateDowncasted(global::Geom_BSplineCurve* instance)
         => new Geom_BSplineCurve(instance);
 }

@@ -9,7 +9,7 @@ public sealed partial class Geom_BSplineSurface : Geom_BoundedSurface
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_BSplineSurface(global::Geom_BSplineSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
+    internal unsafe Geom_BSplineSurface(global::Geom_BSplineSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
     {
     }
 
@@ -17,7 +17,7 @@ public sealed partial class Geom_BSplineSurface : Geom_BoundedSurface
     /// Reinterprets the base-class pointer as a Geom_BSplineSurface pointer on every read. It holds
     /// no reference, so the wrapper must outlive each use of the pointer.
     /// </summary>
-    public unsafe global::Geom_BSplineSurface* NativeInstance => (global::Geom_BSplineSurface*) _NativeInstance;
+    internal unsafe global::Geom_BSplineSurface* NativeInstance => (global::Geom_BSplineSurface*) _NativeInstance;
 
     // Transpose   the  B-spline surface in the U and  V directions.
     // The UIsoCurve becomes the VIsoCurve and vice-versa.
@@ -820,6 +820,6 @@ public sealed partial class Geom_BSplineSurface : Geom_BoundedSurface
     /// <summary>
     /// The class is sealed, so the pointer is wrapped without any runtime type test.
     /// </summary>
-    public static unsafe Geom_BSplineSurface CreateDowncasted(global::Geom_BSplineSurface* instance)
+    internal static unsafe Geom_BSplineSurface CreateDowncasted(global::Geom_BSplineSurface* instance)
         => new Geom_BSplineSurface(instance);
 }

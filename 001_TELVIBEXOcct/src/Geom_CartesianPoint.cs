@@ -12,11 +12,11 @@ public sealed partial class Geom_CartesianPoint : Geom_Point
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_CartesianPoint(global::Geom_CartesianPoint* nativeInstance) : base((global::Geom_Point*)nativeInstance)
+    internal unsafe Geom_CartesianPoint(global::Geom_CartesianPoint* nativeInstance) : base((global::Geom_Point*)nativeInstance)
     {
     }
 
-    public unsafe global::Geom_CartesianPoint* NativeInstance => (global::Geom_CartesianPoint*) _NativeInstance;
+    internal unsafe global::Geom_CartesianPoint* NativeInstance => (global::Geom_CartesianPoint*) _NativeInstance;
 
     // Modifies this point by assigning the three Cartesian coordinates
     // to 'X', 'Y ,'Z'.
@@ -48,6 +48,6 @@ public sealed partial class Geom_CartesianPoint : Geom_Point
     /// <summary>
     /// The class is sealed, so no type test is needed before wrapping the pointer.
     /// </summary>
-    public static unsafe Geom_CartesianPoint CreateDowncasted(global::Geom_CartesianPoint* instance)
+    internal static unsafe Geom_CartesianPoint CreateDowncasted(global::Geom_CartesianPoint* instance)
         => new Geom_CartesianPoint(instance);
 }

@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_Circle : TELVIBEX.Occt.Geom_Conic
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_Circle(global::Geom_Circle* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
+    internal unsafe Geom_Circle(global::Geom_Circle* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
     {
     }
 
-    public global::Geom_Circle* NativeInstance => (global::Geom_Circle*)_NativeInstance;
+    internal global::Geom_Circle* NativeInstance => (global::Geom_Circle*)_NativeInstance;
 
     /// <summary>
     /// GC.KeepAlive keeps this wrapper reachable until the native call returns.
@@ -39,7 +39,7 @@ public sealed unsafe partial class Geom_Circle : TELVIBEX.Occt.Geom_Conic
     /// <summary>
     /// No kind test is made here; the pointer is wrapped as given.
     /// </summary>
-    public static Geom_Circle? CreateDowncasted(global::Geom_Circle* instance)
+    internal static Geom_Circle? CreateDowncasted(global::Geom_Circle* instance)
     {
         return new TELVIBEX.Occt.Geom_Circle(instance);
     }

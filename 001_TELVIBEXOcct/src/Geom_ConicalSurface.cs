@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_ConicalSurface : TELVIBEX.Occt.Geom_Elem
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_ConicalSurface(global::Geom_ConicalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    internal unsafe Geom_ConicalSurface(global::Geom_ConicalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
     {
     }
 
-    public global::Geom_ConicalSurface* NativeInstance => (global::Geom_ConicalSurface*)_NativeInstance;
+    internal global::Geom_ConicalSurface* NativeInstance => (global::Geom_ConicalSurface*)_NativeInstance;
 
     /// <summary>
     /// GC.KeepAlive keeps this wrapper reachable until the native call returns.
@@ -56,7 +56,7 @@ public sealed unsafe partial class Geom_ConicalSurface : TELVIBEX.Occt.Geom_Elem
     /// <summary>
     /// No kind test is made; the pointer is wrapped as given.
     /// </summary>
-    public static Geom_ConicalSurface? CreateDowncasted(global::Geom_ConicalSurface* instance)
+    internal static Geom_ConicalSurface? CreateDowncasted(global::Geom_ConicalSurface* instance)
     {
         return new TELVIBEX.Occt.Geom_ConicalSurface(instance);
     }

@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_CylindricalSurface : TELVIBEX.Occt.Geom_
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_CylindricalSurface(global::Geom_CylindricalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    internal unsafe Geom_CylindricalSurface(global::Geom_CylindricalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
     {
     }
 
-    public global::Geom_CylindricalSurface* NativeInstance => (global::Geom_CylindricalSurface*)_NativeInstance;
+    internal global::Geom_CylindricalSurface* NativeInstance => (global::Geom_CylindricalSurface*)_NativeInstance;
 
     /// <summary>
     /// GC.KeepAlive keeps this wrapper reachable until the native call returns.
@@ -39,7 +39,7 @@ public sealed unsafe partial class Geom_CylindricalSurface : TELVIBEX.Occt.Geom_
     /// <summary>
     /// No kind test is made; the pointer is wrapped as given.
     /// </summary>
-    public static Geom_CylindricalSurface? CreateDowncasted(global::Geom_CylindricalSurface* instance)
+    internal static Geom_CylindricalSurface? CreateDowncasted(global::Geom_CylindricalSurface* instance)
     {
         return new TELVIBEX.Occt.Geom_CylindricalSurface(instance);
     }

@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_Ellipse : TELVIBEX.Occt.Geom_Conic
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_Ellipse(global::Geom_Ellipse* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
+    internal unsafe Geom_Ellipse(global::Geom_Ellipse* nativeInstance) : base((global::Geom_Conic*)nativeInstance)
     {
     }
 
-    public global::Geom_Ellipse* NativeInstance => (global::Geom_Ellipse*)_NativeInstance;
+    internal global::Geom_Ellipse* NativeInstance => (global::Geom_Ellipse*)_NativeInstance;
 
     /// <summary>
     /// GC.KeepAlive keeps this wrapper reachable until the native call returns.
@@ -72,7 +72,7 @@ public sealed unsafe partial class Geom_Ellipse : TELVIBEX.Occt.Geom_Conic
         return ret_val;
     }
 
-    public static Geom_Ellipse? CreateDowncasted(global::Geom_Ellipse* instance)
+    internal static Geom_Ellipse? CreateDowncasted(global::Geom_Ellipse* instance)
     {
         return new TELVIBEX.Occt.Geom_Ellipse(instance);
     }

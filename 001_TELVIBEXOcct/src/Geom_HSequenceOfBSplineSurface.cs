@@ -8,6 +8,16 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed unsafe class Geom_HSequenceOfBSplineSurface : TELVIBEX.Occt.Standard_Transient, TELVIBEX.Occt.IGeomBSplineSurfaceList
 {
+    /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Geom_BSplineSurface Value(int theIndex)
+    {
+        var __item = Module1.Geom_HSequenceOfBSplineSurface_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return Geom_BSplineSurface.CreateDowncasted(__item);
+    }
+
     public Geom_HSequenceOfBSplineSurface(global::Geom_HSequenceOfBSplineSurface* nativeInstance)
         : base((global::Standard_Transient*)((nint)nativeInstance + 28))
     {
@@ -126,11 +136,11 @@ public sealed unsafe class Geom_HSequenceOfBSplineSurface : TELVIBEX.Occt.Standa
     /// </summary>
     public sealed unsafe class Iterator : TELVIBEX.Occt.NativeIteratorHandle2
     {
-        public Iterator(global::NativeBSplineSequence.Iterator* nativeInstance) : base(nativeInstance, takeOwnership: false)
+        public Iterator(global::NativeBSplineSequence.Iterator* nativeInstance) : base(nativeInstance, deleteOnFinalize: false)
         {
         }
 
-        public Iterator(global::NativeBSplineSequence.Iterator* nativeInstance, bool takeOwnership) : base(nativeInstance, takeOwnership: takeOwnership)
+        public Iterator(global::NativeBSplineSequence.Iterator* nativeInstance, bool takeOwnership) : base(nativeInstance, deleteOnFinalize: takeOwnership)
         {
         }
 

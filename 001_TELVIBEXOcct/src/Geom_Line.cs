@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_Line : TELVIBEX.Occt.Geom_Curve
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_Line(global::Geom_Line* nativeInstance) : base((global::Geom_Curve*)nativeInstance)
+    internal unsafe Geom_Line(global::Geom_Line* nativeInstance) : base((global::Geom_Curve*)nativeInstance)
     {
     }
 
-    public global::Geom_Line* NativeInstance => (global::Geom_Line*)_NativeInstance;
+    internal global::Geom_Line* NativeInstance => (global::Geom_Line*)_NativeInstance;
 
     /// <summary>
     /// GC.KeepAlive keeps only this wrapper reachable until the native call returns.
@@ -23,7 +23,7 @@ public sealed unsafe partial class Geom_Line : TELVIBEX.Occt.Geom_Curve
     /// <summary>
     /// No kind test is made; the pointer is wrapped as given.
     /// </summary>
-    public static Geom_Line? CreateDowncasted(global::Geom_Line* instance)
+    internal static Geom_Line? CreateDowncasted(global::Geom_Line* instance)
     {
         return new TELVIBEX.Occt.Geom_Line(instance);
     }

@@ -5,16 +5,16 @@ public sealed unsafe partial class Geom_Plane : TELVIBEX.Occt.Geom_ElementarySur
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_Plane(global::Geom_Plane* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    internal unsafe Geom_Plane(global::Geom_Plane* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
     {
     }
 
-    public global::Geom_Plane* NativeInstance => (global::Geom_Plane*)_NativeInstance;
+    internal global::Geom_Plane* NativeInstance => (global::Geom_Plane*)_NativeInstance;
 
     /// <summary>
     /// No kind test is made; the pointer is wrapped as given.
     /// </summary>
-    public static Geom_Plane? CreateDowncasted(global::Geom_Plane* instance)
+    internal static Geom_Plane? CreateDowncasted(global::Geom_Plane* instance)
     {
         return new TELVIBEX.Occt.Geom_Plane(instance);
     }

@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_SphericalSurface : TELVIBEX.Occt.Geom_El
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_SphericalSurface(global::Geom_SphericalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    internal unsafe Geom_SphericalSurface(global::Geom_SphericalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
     {
     }
 
-    public global::Geom_SphericalSurface* NativeInstance => (global::Geom_SphericalSurface*)_NativeInstance;
+    internal global::Geom_SphericalSurface* NativeInstance => (global::Geom_SphericalSurface*)_NativeInstance;
 
     /// <summary>
     /// Open CASCADE rejects a negative radius.
@@ -56,7 +56,7 @@ public sealed unsafe partial class Geom_SphericalSurface : TELVIBEX.Occt.Geom_El
     /// <summary>
     /// No kind test is made; the pointer is wrapped as given.
     /// </summary>
-    public static Geom_SphericalSurface? CreateDowncasted(global::Geom_SphericalSurface* instance)
+    internal static Geom_SphericalSurface? CreateDowncasted(global::Geom_SphericalSurface* instance)
     {
         return new TELVIBEX.Occt.Geom_SphericalSurface(instance);
     }

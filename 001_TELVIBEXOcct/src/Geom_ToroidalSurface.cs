@@ -5,11 +5,11 @@ public sealed unsafe partial class Geom_ToroidalSurface : TELVIBEX.Occt.Geom_Ele
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Geom_ToroidalSurface(global::Geom_ToroidalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
+    internal unsafe Geom_ToroidalSurface(global::Geom_ToroidalSurface* nativeInstance) : base((global::Geom_ElementarySurface*)nativeInstance)
     {
     }
 
-    public global::Geom_ToroidalSurface* NativeInstance => (global::Geom_ToroidalSurface*)_NativeInstance;
+    internal global::Geom_ToroidalSurface* NativeInstance => (global::Geom_ToroidalSurface*)_NativeInstance;
 
     /// <summary>
     /// Open CASCADE requires the major radius to stay greater than the minor radius.
@@ -78,7 +78,7 @@ public sealed unsafe partial class Geom_ToroidalSurface : TELVIBEX.Occt.Geom_Ele
         return ret_val;
     }
 
-    public static Geom_ToroidalSurface? CreateDowncasted(global::Geom_ToroidalSurface* instance)
+    internal static Geom_ToroidalSurface? CreateDowncasted(global::Geom_ToroidalSurface* instance)
     {
         return new TELVIBEX.Occt.Geom_ToroidalSurface(instance);
     }

@@ -19,11 +19,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom_TrimmedCurve(global::Geom_TrimmedCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
+        internal unsafe Geom_TrimmedCurve(global::Geom_TrimmedCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
         {
         }
 
-        public global::Geom_TrimmedCurve* NativeInstance
+        internal global::Geom_TrimmedCurve* NativeInstance
         {
             get
             {
@@ -59,7 +59,7 @@ namespace TELVIBEX.Occt
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
         /// <param name="instance">Native object.</param>
         /// <returns>Newly created C# wrapper; <see langword="null"/> if <paramref name="instance"/> is <see langword="null"/>.</returns>
-        public static new Geom_TrimmedCurve? CreateDowncasted(global::Geom_TrimmedCurve* instance)
+        internal static new Geom_TrimmedCurve? CreateDowncasted(global::Geom_TrimmedCurve* instance)
         {
             // A null pointer gives null, never a wrapper around nothing.
             if (instance == null)

@@ -7,6 +7,16 @@ namespace TELVIBEX.Occt;
 public sealed unsafe class Graphic3d_Array1OfAttribute : NativeHandleBase3, IGraphic3dAttributeList
 {
     /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Graphic3d_Attribute Value(int theIndex)
+    {
+        var __item = Module1.Graphic3d_Array1OfAttribute_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __item == null ? null : new Graphic3d_Attribute(__item);
+    }
+
+    /// <summary>
     /// Non-owning wrapper: disposing it never deletes the native array.
     /// </summary>
     public Graphic3d_Array1OfAttribute(NativeAttributeArray* nativeInstance) : base(nativeInstance, false)

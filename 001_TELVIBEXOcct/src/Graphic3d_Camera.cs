@@ -32,11 +32,11 @@ Stereo = 2,
 MonoLeftEye = 3,
 MonoRightEye = 4
 }
-public unsafe Graphic3d_Camera(global::Graphic3d_Camera* nativeInstance)
+internal unsafe Graphic3d_Camera(global::Graphic3d_Camera* nativeInstance)
 : base((global::Standard_Transient*)nativeInstance)
 {
 }
-public unsafe global::Graphic3d_Camera* NativeInstance
+internal unsafe global::Graphic3d_Camera* NativeInstance
 {
 get
 {
@@ -336,7 +336,7 @@ global::System.GC.KeepAlive(this);
 /// <summary>
 /// Wraps the pointer as given, with no type test or null check. It hides the base CreateDowncasted.
 /// </summary>
-public new static unsafe Graphic3d_Camera CreateDowncasted(global::Graphic3d_Camera* instance)
+internal new static unsafe Graphic3d_Camera CreateDowncasted(global::Graphic3d_Camera* instance)
 {
 return new Graphic3d_Camera(instance);
 }

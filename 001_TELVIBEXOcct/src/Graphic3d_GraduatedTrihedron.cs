@@ -27,12 +27,12 @@ namespace TELVIBEX.Occt
 
         public unsafe void SetMinMax(double xmin, double ymin, double zmin, double xmax, double ymax, double zmax)
         {
-            Module1.gji = xmin;
-            Module1.gjh = ymin;
-            Module1.gjg = zmin;
-            Module1.gjf = xmax;
-            Module1.gje = ymax;
-            Module1.gjd = zmax;
+            Module1.GraduatedTrihedronMinX = xmin;
+            Module1.GraduatedTrihedronMinY = ymin;
+            Module1.GraduatedTrihedronMinZ = zmin;
+            Module1.GraduatedTrihedronMaxX = xmax;
+            Module1.GraduatedTrihedronMaxY = ymax;
+            Module1.GraduatedTrihedronMaxZ = zmax;
             *(int*)this._NativeInstance = Module1.gtl;
             GC.KeepAlive(this);
         }

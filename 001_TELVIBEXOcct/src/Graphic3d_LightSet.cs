@@ -2,6 +2,16 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class Graphic3d_LightSet : Standard_Transient, IGraphic3dCLightList
     {
+        /// <summary>
+        /// The item at theIndex, read through the native collection.
+        /// </summary>
+        public unsafe Graphic3d_CLight Value(int theIndex)
+        {
+            var __item = Module1.Graphic3d_LightSet_Value(_NativeInstance, theIndex);
+            GC.KeepAlive(this);
+            return Graphic3d_CLight.CreateDowncasted(__item);
+        }
+
         public unsafe Graphic3d_LightSet(ref global::Graphic3d_LightSet nativeInstance) : base((global::Standard_Transient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance))
         {
         }
@@ -122,13 +132,13 @@ namespace TELVIBEX.Occt
         {
             System.GC.KeepAlive(this);
             // The bounds are read once, when the enumerator is created.
-            return new LightSetEnumerator(this, Lower(), Upper());
+            return new CLightEnumerator(this, Lower(), Upper());
         }
 
         public global::System.Collections.IEnumerator GetEnumerator2()
         {
             System.GC.KeepAlive(this);
-            return new LightSetEnumerator(this, Lower(), Upper());
+            return new CLightEnumerator(this, Lower(), Upper());
         }
 
         global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator()

@@ -8,11 +8,11 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public class Graphic3d_PresentationAttributes : Standard_Transient
 {
-    public unsafe Graphic3d_PresentationAttributes(global::Graphic3d_PresentationAttributes* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
+    internal unsafe Graphic3d_PresentationAttributes(global::Graphic3d_PresentationAttributes* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
     {
     }
 
-    public unsafe global::Graphic3d_PresentationAttributes* NativeInstance => (global::Graphic3d_PresentationAttributes*) _NativeInstance;
+    internal unsafe global::Graphic3d_PresentationAttributes* NativeInstance => (global::Graphic3d_PresentationAttributes*) _NativeInstance;
 
     public unsafe Aspect_TypeOfHighlightMethod Method()
     {
@@ -43,7 +43,7 @@ public class Graphic3d_PresentationAttributes : Standard_Transient
         return _ret;
     }
 
-    public static unsafe Graphic3d_PresentationAttributes CreateDowncasted(global::Graphic3d_PresentationAttributes* instance)
+    internal static unsafe Graphic3d_PresentationAttributes CreateDowncasted(global::Graphic3d_PresentationAttributes* instance)
     {
         if (instance == null)
         {

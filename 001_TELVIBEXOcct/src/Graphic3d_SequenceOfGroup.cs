@@ -11,17 +11,17 @@ namespace TELVIBEX.Occt
     /// Wraps a native group sequence with 1-based indices. The element count is the int at byte
     /// offset 24 of the native object.
     /// </summary>
-    public sealed unsafe class Graphic3d_SequenceOfGroup : NativeTableBase
+    public sealed unsafe class Graphic3d_SequenceOfGroup : NativeTableBase, IEnumerable<Graphic3d_Group>
     {
         /// <summary>
         /// A call with only the pointer binds to this overload, not the next one, so the default of
         /// true there never applies.
         /// </summary>
-        public Graphic3d_SequenceOfGroup(global::NativeGroupSequence* nativeInstance) : base (nativeInstance, false)
+        public Graphic3d_SequenceOfGroup(global::NativeGroupSequence* nativeInstance) : base ((NativeTable*)nativeInstance, false)
         {
         }
 
-        public Graphic3d_SequenceOfGroup(global::NativeGroupSequence* nativeInstance, bool isNew = true) : base (nativeInstance, isNew)
+        public Graphic3d_SequenceOfGroup(global::NativeGroupSequence* nativeInstance, bool isNew = true) : base ((NativeTable*)nativeInstance, isNew)
         {
         }
 
@@ -29,7 +29,7 @@ namespace TELVIBEX.Occt
         {
             get
             {
-                return _NativeInstance;
+                return (global::NativeGroupSequence*)_NativeInstance;
             }
         }
 
@@ -88,13 +88,24 @@ namespace TELVIBEX.Occt
         public void Split(int theIndex, Graphic3d_SequenceOfGroup theSeq)
         {
             // A null theSeq throws NullReferenceException here, before any native call.
-            global::NativeGroupSequence* seqInstance = theSeq._NativeInstance;
-            global::NativeGroupSequence* selfInstance = _NativeInstance;
+            global::NativeGroupSequence* seqInstance = (global::NativeGroupSequence*)theSeq._NativeInstance;
+            global::NativeGroupSequence* selfInstance = (global::NativeGroupSequence*)_NativeInstance;
             // Receives theSeq and the address 4 bytes into this sequence, and runs before the
             // split call below.
             Module1.xzq(seqInstance, (global::opencascade.NativeSequenceNode*) ((byte*) selfInstance + 4));
             Module1.aivn((NCollection_BaseSequence*) selfInstance, theIndex, (NCollection_BaseSequence*) seqInstance);
             GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// The group at theIndex (1-based), read from the sequence's nodes.
+        /// </summary>
+        public unsafe Graphic3d_Group Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = __item == null ? null : (global::Graphic3d_Group*)(nint)(*(int*)__item);
+            GC.KeepAlive(this);
+            return Graphic3d_Group.CreateDowncasted(__object);
         }
 
         public IEnumerator<Graphic3d_Group> GetEnumerator()
@@ -126,11 +137,11 @@ namespace TELVIBEX.Occt
 
         public sealed unsafe class Iterator : NativeTableIteratorBase
         {
-            public Iterator(global::NativeGroupSequence.Iterator* nativeInstance) : base (nativeInstance, false)
+            public Iterator(global::NativeGroupSequence.Iterator* nativeInstance) : base ((NativeTable.Iterator*)nativeInstance, false)
             {
             }
 
-            public Iterator(global::NativeGroupSequence.Iterator* nativeInstance, bool isNew = true) : base (nativeInstance, isNew)
+            public Iterator(global::NativeGroupSequence.Iterator* nativeInstance, bool isNew = true) : base ((NativeTable.Iterator*)nativeInstance, isNew)
             {
             }
 
@@ -138,7 +149,7 @@ namespace TELVIBEX.Occt
             {
                 get
                 {
-                    return _NativeInstance;
+                    return (global::NativeGroupSequence.Iterator*)_NativeInstance;
                 }
             }
 

@@ -11,6 +11,17 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class Graphic3d_SequenceOfStructure : NativeSequenceBase4, IGraphic3dStructureList
     {
+        /// <summary>
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe Graphic3d_Structure Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = __item == null ? null : (global::Graphic3d_Structure*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return Graphic3d_Structure.CreateDowncasted(__object);
+        }
+
       public unsafe NativeSequence2 *NativeInstance
       {
         get

@@ -7,6 +7,16 @@ namespace TELVIBEX.Occt;
 public sealed unsafe class Graphic3d_ShaderAttributeList : NativeListBase, IGraphic3dShaderAttributeList
 {
     /// <summary>
+    /// The item at theIndex, read through the native collection.
+    /// </summary>
+    public unsafe Graphic3d_ShaderAttribute Value(int theIndex)
+    {
+        var __item = Module1.Graphic3d_ShaderAttributeList_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return Graphic3d_ShaderAttribute.CreateDowncasted(__item);
+    }
+
+    /// <summary>
     /// Non-owning wrapper: disposing it never deletes the native sequence.
     /// </summary>
     public Graphic3d_ShaderAttributeList(NativeShaderAttributeList* nativeInstance) : base(nativeInstance, false)

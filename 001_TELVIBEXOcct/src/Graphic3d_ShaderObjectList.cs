@@ -11,17 +11,17 @@ namespace TELVIBEX.Occt
     /// Wraps a native sequence with 1-based indices. The element count is the int at byte offset 24
     /// of the native object.
     /// </summary>
-    public sealed unsafe class Graphic3d_ShaderObjectList : NativeCollectionBase2
+    public sealed unsafe class Graphic3d_ShaderObjectList : NativeCollectionBase2, IEnumerable<Graphic3d_ShaderObject>
     {
         /// <summary>
         /// A call with only the pointer binds to this overload, not the next one, so the default of
         /// true there never applies.
         /// </summary>
-        public Graphic3d_ShaderObjectList(global::NativeShaderObjectList* nativeInstance) : base (nativeInstance, false)
+        public Graphic3d_ShaderObjectList(global::NativeShaderObjectList* nativeInstance) : base ((NativeCollection2*)nativeInstance, false)
         {
         }
 
-        public Graphic3d_ShaderObjectList(global::NativeShaderObjectList* nativeInstance, bool isNew = true) : base (nativeInstance, isNew)
+        public Graphic3d_ShaderObjectList(global::NativeShaderObjectList* nativeInstance, bool isNew = true) : base ((NativeCollection2*)nativeInstance, isNew)
         {
         }
 
@@ -29,7 +29,7 @@ namespace TELVIBEX.Occt
         {
             get
             {
-                return _NativeInstance;
+                return (global::NativeShaderObjectList*)_NativeInstance;
             }
         }
 
@@ -88,13 +88,24 @@ namespace TELVIBEX.Occt
         public void Split(int theIndex, Graphic3d_ShaderObjectList theSeq)
         {
             // A null theSeq throws NullReferenceException here, before any native call.
-            global::NativeShaderObjectList* seqInstance = theSeq._NativeInstance;
-            global::NativeShaderObjectList* selfInstance = _NativeInstance;
+            global::NativeShaderObjectList* seqInstance = (global::NativeShaderObjectList*)theSeq._NativeInstance;
+            global::NativeShaderObjectList* selfInstance = (global::NativeShaderObjectList*)_NativeInstance;
             // Receives theSeq and the address 4 bytes into this sequence, and runs before the
             // split call below.
             Module1.yaq(seqInstance, (global::opencascade.NativeSequenceNode*) ((byte*) selfInstance + 4));
             Module1.aivn((NCollection_BaseSequence*) selfInstance, theIndex, (NCollection_BaseSequence*) seqInstance);
             GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// The item at theIndex (1-based), read from the sequence's nodes.
+        /// </summary>
+        public unsafe Graphic3d_ShaderObject Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = __item == null ? null : (global::Graphic3d_ShaderObject*)(nint)(*(int*)__item);
+            GC.KeepAlive(this);
+            return __object == null ? null : Graphic3d_ShaderObject.CreateDowncasted(__object);
         }
 
         public IEnumerator<Graphic3d_ShaderObject> GetEnumerator()
@@ -126,11 +137,11 @@ namespace TELVIBEX.Occt
 
         public sealed unsafe class Iterator : NativeCollectionIteratorBase
         {
-            public Iterator(global::NativeShaderObjectList.Iterator* nativeInstance) : base (nativeInstance, false)
+            public Iterator(global::NativeShaderObjectList.Iterator* nativeInstance) : base ((NativeCollection2.Iterator*)nativeInstance, false)
             {
             }
 
-            public Iterator(global::NativeShaderObjectList.Iterator* nativeInstance, bool isNew = true) : base (nativeInstance, isNew)
+            public Iterator(global::NativeShaderObjectList.Iterator* nativeInstance, bool isNew = true) : base ((NativeCollection2.Iterator*)nativeInstance, isNew)
             {
             }
 
@@ -138,7 +149,7 @@ namespace TELVIBEX.Occt
             {
                 get
                 {
-                    return _NativeInstance;
+                    return (global::NativeShaderObjectList.Iterator*)_NativeInstance;
                 }
             }
 

@@ -10,11 +10,11 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public class Graphic3d_Structure : Standard_Transient
 {
-    public unsafe Graphic3d_Structure(global::Graphic3d_Structure* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
+    internal unsafe Graphic3d_Structure(global::Graphic3d_Structure* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
     {
     }
 
-    public unsafe global::Graphic3d_Structure* NativeInstance => (global::Graphic3d_Structure*) _NativeInstance;
+    internal unsafe global::Graphic3d_Structure* NativeInstance => (global::Graphic3d_Structure*) _NativeInstance;
 
     public unsafe void SetDisplayPriority(int thePriority)
     {
@@ -258,7 +258,7 @@ public class Graphic3d_Structure : Standard_Transient
         GC.KeepAlive(this);
     }
 
-    public static unsafe Graphic3d_Structure CreateDowncasted(global::Graphic3d_Structure* instance)
+    internal static unsafe Graphic3d_Structure CreateDowncasted(global::Graphic3d_Structure* instance)
     {
         if (instance == null)
         {

@@ -12,11 +12,11 @@ namespace TELVIBEX.Occt
         /// Sealed wrapper over the native structure manager. The device-lost flag is read and
         /// written at a fixed byte offset that must match the native layout.
         /// </summary>
-        public unsafe Graphic3d_StructureManager (global::Graphic3d_StructureManager* nativeInstance):base((global::Standard_Transient*) nativeInstance)
+        internal unsafe Graphic3d_StructureManager (global::Graphic3d_StructureManager* nativeInstance):base((global::Standard_Transient*) nativeInstance)
         {
         }
         
-        public unsafe global::Graphic3d_StructureManager* NativeInstance
+        internal unsafe global::Graphic3d_StructureManager* NativeInstance
         {
             get => (global::Graphic3d_StructureManager*) _NativeInstance;
         }
@@ -46,7 +46,7 @@ namespace TELVIBEX.Occt
         public unsafe int Identification(Graphic3d_CView theView)
         {
             // A null theView throws NullReferenceException here, before native code is reached.
-            var __arg0 = (global::Graphic3d_CView*) theView._NativeInstance;
+            var __arg0 = theView.NativeInstance;
             int __ret = Module1.aomm((global::Graphic3d_StructureManager*) _NativeInstance, __arg0);
             System.GC.KeepAlive(this);
             return __ret;
@@ -56,7 +56,7 @@ namespace TELVIBEX.Occt
         // From method:  void UnIdentification(const Graphic3d_CView & theView)
         public unsafe void UnIdentification(Graphic3d_CView theView)
         {
-            Module1.aoml((global::Graphic3d_StructureManager*) _NativeInstance, (global::Graphic3d_CView*) theView._NativeInstance);
+            Module1.aoml((global::Graphic3d_StructureManager*) _NativeInstance, theView.NativeInstance);
             System.GC.KeepAlive(this);
         }
 
@@ -97,6 +97,6 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
-        public static unsafe new Graphic3d_StructureManager CreateDowncasted(global::Graphic3d_StructureManager* instance) => new Graphic3d_StructureManager(instance);
+        internal static unsafe new Graphic3d_StructureManager CreateDowncasted(global::Graphic3d_StructureManager* instance) => new Graphic3d_StructureManager(instance);
     }
 }

@@ -10,6 +10,16 @@ namespace TELVIBEX.Occt
 
 public sealed class Graphic3d_TextureSet: Standard_Transient, IGraphic3dTextureMapList
 {
+	/// <summary>
+	/// The item at theIndex, read through the native collection.
+	/// </summary>
+	public unsafe Graphic3d_TextureMap Value(int theIndex)
+	{
+	    var __item = Module1.Graphic3d_TextureSet_Value(_NativeInstance, theIndex);
+	    GC.KeepAlive(this);
+	    return Graphic3d_TextureMap.CreateDowncasted(__item);
+	}
+
 
 	public unsafe Graphic3d_TextureSet(global::Graphic3d_TextureSet* nativeInstance)
 		: base((global::Standard_Transient*)nativeInstance)

@@ -10,17 +10,17 @@ public class Graphic3d_TransformPers : Standard_Transient
 {
     protected Graphic3d_TransformPers() { }
 
-    public unsafe Graphic3d_TransformPers(global::Graphic3d_TransformPers* nativeInstance) : base(
+    internal unsafe Graphic3d_TransformPers(global::Graphic3d_TransformPers* nativeInstance) : base(
         (global::Standard_Transient*)nativeInstance)
     {
     }
 
-    public unsafe Graphic3d_TransformPers(global::Graphic3d_TransformPers* nativeInstance, bool is_owner_) : base(
+    internal unsafe Graphic3d_TransformPers(global::Graphic3d_TransformPers* nativeInstance, bool is_owner_) : base(
         (global::Standard_Transient*)nativeInstance)
     {
     }
 
-    public unsafe global::Graphic3d_TransformPers* NativeInstance => (global::Graphic3d_TransformPers*)_NativeInstance;
+    internal unsafe global::Graphic3d_TransformPers* NativeInstance => (global::Graphic3d_TransformPers*)_NativeInstance;
         
     public bool IsZoomOrRotate()
     {
@@ -47,7 +47,7 @@ public class Graphic3d_TransformPers : Standard_Transient
     {
         bool ret_val;
         // True if either the TriedronPers bit or the Persistence2d bit is set.
-        ret_val = (this.Mode() & (Graphic3d_TransModeFlags.TriedronPers | Graphic3d_TransModeFlags.Persistence2d)) != 0;
+        ret_val = (this.Mode() & (Graphic3d_TransModeFlags.TriedronPers | Graphic3d_TransModeFlags.TMF_2d)) != 0;
         GC.KeepAlive(this);
         return ret_val;
     }
@@ -55,7 +55,7 @@ public class Graphic3d_TransformPers : Standard_Transient
     public static bool IsTrihedronOr2d(Graphic3d_TransModeFlags theMode)
     {
         bool ret_val;
-        ret_val = (theMode & (Graphic3d_TransModeFlags.TriedronPers | Graphic3d_TransModeFlags.Persistence2d)) !=
+        ret_val = (theMode & (Graphic3d_TransModeFlags.TriedronPers | Graphic3d_TransModeFlags.TMF_2d)) !=
                   0;
         return ret_val;
     }
@@ -133,7 +133,7 @@ public class Graphic3d_TransformPers : Standard_Transient
         GC.KeepAlive(this);
     }
 
-    public static unsafe Graphic3d_TransformPers CreateDowncasted(global::Graphic3d_TransformPers* instance)
+    internal static unsafe Graphic3d_TransformPers CreateDowncasted(global::Graphic3d_TransformPers* instance)
     {
         // A null pointer returns null, not a wrapper.
         if (instance == null) return null;

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt
 {
-    public class GroupEnumerator : System.Collections.IEnumerator
+    public class GroupEnumerator : System.Collections.Generic.IEnumerator<Graphic3d_Group>
     {
 
-        public GroupCollection _Enumerable;
+        public Graphic3d_SequenceOfGroup _Enumerable;
         public int _CurrentIndex;
         public int _UpperIndex;
 
-        public GroupEnumerator(GroupCollection enumerable, int lower, int upper)
+        public GroupEnumerator(Graphic3d_SequenceOfGroup enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // Starts one below lower so the first MoveNext lands on lower. With lower 1 and upper

@@ -9,14 +9,14 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class IntCurvesFace_Intersector : Standard_Transient
 {
-    public unsafe IntCurvesFace_Intersector(global::IntCurvesFace_Intersector* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
+    internal unsafe IntCurvesFace_Intersector(global::IntCurvesFace_Intersector* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {
     }
-	public unsafe IntCurvesFace_Intersector(ref global::IntCurvesFace_Intersector nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
+	internal unsafe IntCurvesFace_Intersector(ref global::IntCurvesFace_Intersector nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
     {
     }
 
-    public unsafe global::IntCurvesFace_Intersector* NativeInstance
+    internal unsafe global::IntCurvesFace_Intersector* NativeInstance
 	{
 		get
 		{
@@ -88,7 +88,7 @@ public sealed class IntCurvesFace_Intersector : Standard_Transient
 		}
 		else
 		{
-			result = TopAbs_State.IN;
+			result = TopAbs_State.INSIDE;
 		}
 		GC.KeepAlive(this);
 		return result;
@@ -116,7 +116,7 @@ public sealed class IntCurvesFace_Intersector : Standard_Transient
 		return result;
 	}
 
-	public static unsafe IntCurvesFace_Intersector CreateDowncasted(global::IntCurvesFace_Intersector* instance)
+	internal static unsafe IntCurvesFace_Intersector CreateDowncasted(global::IntCurvesFace_Intersector* instance)
 	{
 		return new IntCurvesFace_Intersector(instance);
 	}

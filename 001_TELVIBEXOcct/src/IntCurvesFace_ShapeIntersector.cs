@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt;
-public sealed class IntCurvesFace_ShapeIntersector : ShapeIntersectorBase
+public sealed partial class IntCurvesFace_ShapeIntersector : ShapeIntersectorBase
 {
     /// <summary>
     /// The ref overload never deletes the native object. The pointer overload owns and deletes it.

@@ -16,7 +16,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Null once released or never bound.
         /// </summary>
-        protected global::gp_Lin* _NativeInstance;
+        private protected global::gp_Lin* _NativeInstance;
         /// <summary>
         /// False means a borrowed pointer that the caller must keep alive for longer than this
         /// wrapper.
@@ -28,7 +28,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="instance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public LinBase(global::gp_Lin* instance, bool deleteOnFinalize)
+        internal LinBase(global::gp_Lin* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;

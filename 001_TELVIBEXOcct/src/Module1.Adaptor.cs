@@ -9,15 +9,15 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe GeomAdaptor_Surface(global::GeomAdaptor_Surface* nativeInstance) : base((global::Adaptor3d_Surface*)nativeInstance)
+        internal unsafe GeomAdaptor_Surface(global::GeomAdaptor_Surface* nativeInstance) : base((global::Adaptor3d_Surface*)nativeInstance)
         {
         }
 
-        public global::GeomAdaptor_Surface* NativeInstance => (global::GeomAdaptor_Surface*) _NativeInstance;
+        internal global::GeomAdaptor_Surface* NativeInstance => (global::GeomAdaptor_Surface*) _NativeInstance;
                 /// <summary>
                 /// A null pointer yields null rather than an empty wrapper.
                 /// </summary>
-                public static new GeomAdaptor_Surface CreateDowncasted(global::GeomAdaptor_Surface* instance)
+                internal static new GeomAdaptor_Surface CreateDowncasted(global::GeomAdaptor_Surface* instance)
                 {
                     if (null == instance)
                     {

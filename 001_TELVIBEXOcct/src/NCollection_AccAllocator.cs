@@ -3,6 +3,10 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class NCollection_AccAllocator
         : global::TELVIBEX.Occt.NCollection_BaseAllocator
     {
+        public unsafe NCollection_AccAllocator(global::NCollection_AccAllocator* nativeInstance) : base((global::NCollection_BaseAllocator*)nativeInstance)
+        {
+        }
+
         public global::NCollection_AccAllocator* NativeInstance
         {
             get

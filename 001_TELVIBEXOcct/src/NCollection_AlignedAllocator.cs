@@ -3,6 +3,10 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class NCollection_AlignedAllocator
         : global::TELVIBEX.Occt.NCollection_BaseAllocator
     {
+        public unsafe NCollection_AlignedAllocator(global::NCollection_AlignedAllocator* nativeInstance) : base((global::NCollection_BaseAllocator*)nativeInstance)
+        {
+        }
+
         public global::NCollection_AlignedAllocator* NativeInstance
         {
             get

@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class NCollection_IncAllocator
         : global::TELVIBEX.Occt.NCollection_BaseAllocator
     {
+        public unsafe NCollection_IncAllocator(global::NCollection_IncAllocator* nativeInstance) : base((global::NCollection_BaseAllocator*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// These are plain ints ordered from Min (0) to Max (4). Nothing in this class reads them.
         /// </summary>

@@ -3,6 +3,10 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class NCollection_WinHeapAllocator
         : global::TELVIBEX.Occt.NCollection_BaseAllocator
     {
+        public unsafe NCollection_WinHeapAllocator(global::NCollection_WinHeapAllocator* nativeInstance) : base((global::NCollection_BaseAllocator*)nativeInstance)
+        {
+        }
+
         public global::NCollection_WinHeapAllocator* NativeInstance
         {
             get

@@ -8,6 +8,19 @@ namespace TELVIBEX.Occt
         protected unsafe NativeMap *_NativeInstance;
         protected bool _DeleteOnFinalize;
 
+        /// <summary>
+        /// Frees the native block and clears the pointer, so a repeat call finds null and does nothing.
+        /// </summary>
+        protected virtual unsafe void DeleteInstance()
+        {
+            var __ptr = _NativeInstance;
+            if (__ptr != null)
+            {
+                global::Module1.delete(__ptr);
+                _NativeInstance = null;
+            }
+        }
+
         public unsafe NativeMapBase2(NativeMap* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
           // These defaults are replaced right away, so only the arguments decide the final state.

@@ -10,6 +10,19 @@ namespace TELVIBEX.Occt
         /// Native instance pointer.
         /// </summary>
         unsafe protected NativeSequence5* _NativeInstance;
+
+        /// <summary>
+        /// Frees the native block and clears the pointer, so a repeat call finds null and does nothing.
+        /// </summary>
+        protected virtual unsafe void DeleteInstance()
+        {
+            var __ptr = _NativeInstance;
+            if (__ptr != null)
+            {
+                global::Module1.delete(__ptr);
+                _NativeInstance = null;
+            }
+        }
         
         /// <summary>
         /// True when this wrapper owns the native object and must delete it; false when the memory

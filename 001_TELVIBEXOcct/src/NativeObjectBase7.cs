@@ -11,6 +11,19 @@ public abstract unsafe partial class NativeObjectBase7 :
     protected Boolean _DeleteOnFinalize;
 
     /// <summary>
+    /// Frees the native block and clears the pointer, so a repeat call finds null and does nothing.
+    /// </summary>
+    protected virtual unsafe void DeleteInstance()
+    {
+        var __ptr = _NativeInstance;
+        if (__ptr != null)
+        {
+            global::Module1.delete(__ptr);
+            _NativeInstance = null;
+        }
+    }
+
+    /// <summary>
     /// With deleteOnFinalize false the wrapper only borrows the map, and disposal just drops the
     /// pointer.
     /// </summary>

@@ -14,6 +14,19 @@ namespace TELVIBEX.Occt
         /// The native C++ instance
         /// </summary>
         protected NativeSequence* _NativeInstance;
+
+        /// <summary>
+        /// Frees the native block and clears the pointer, so a repeat call finds null and does nothing.
+        /// </summary>
+        protected virtual unsafe void DeleteInstance()
+        {
+            var __ptr = _NativeInstance;
+            if (__ptr != null)
+            {
+                global::Module1.delete(__ptr);
+                _NativeInstance = null;
+            }
+        }
         
         /// <summary>
         /// Should the native instance be deleted on finalization (e.g. destructor will be called)

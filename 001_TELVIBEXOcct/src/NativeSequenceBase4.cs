@@ -8,6 +8,19 @@ namespace TELVIBEX.Occt
         protected unsafe NativeSequence2 *_NativeInstance;
         protected bool _DeleteOnFinalize;
 
+        /// <summary>
+        /// Frees the native block and clears the pointer, so a repeat call finds null and does nothing.
+        /// </summary>
+        protected virtual unsafe void DeleteInstance()
+        {
+            var __ptr = _NativeInstance;
+            if (__ptr != null)
+            {
+                global::Module1.delete(__ptr);
+                _NativeInstance = null;
+            }
+        }
+
         public unsafe NativeSequenceBase4(NativeSequence2* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
           // These defaults are overwritten at once, so the final state is exactly the two

@@ -7,6 +7,19 @@ namespace TELVIBEX.Occt
     /// <summary>Sequence of BSplineSurface</summary>
     public sealed unsafe partial class Geom_SequenceOfBSplineSurface : NativeHandle3, IGeomBSplineSurfaceList
     {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe Geom_BSplineSurface Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = (global::Geom_BSplineSurface*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return Geom_BSplineSurface.CreateDowncasted(__object);
+        }
+
         public Geom_SequenceOfBSplineSurface(NativeBSplineSequence* nativeInstance) : base(nativeInstance, false)
         {
         }
@@ -303,7 +316,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom_Curve(global::Geom_Curve* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+        internal unsafe Geom_Curve(global::Geom_Curve* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
         {
         }
 
@@ -320,9 +333,9 @@ namespace TELVIBEX.Occt
             }
 
         }
-        public new global::Geom_Curve* NativeInstance => (global::Geom_Curve*)_NativeInstance;
+        internal new global::Geom_Curve* NativeInstance => (global::Geom_Curve*)_NativeInstance;
         /// <summary>Type Information for Run-Time Type Identification</summary>
-        public static new Geom_Curve CreateDowncasted(global::Geom_Curve* instance)
+        internal static new Geom_Curve CreateDowncasted(global::Geom_Curve* instance)
         {
             if (instance == null) return null;
             // BoundedCurve and Conic have subtypes of their own and recurse. Line and OffsetCurve
@@ -395,11 +408,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom_BezierCurve(global::Geom_BezierCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
+        internal unsafe Geom_BezierCurve(global::Geom_BezierCurve* nativeInstance) : base((global::Geom_BoundedCurve*)nativeInstance)
         {
         }
 
-        public new global::Geom_BezierCurve* NativeInstance => (global::Geom_BezierCurve*)_NativeInstance;
+        internal new global::Geom_BezierCurve* NativeInstance => (global::Geom_BezierCurve*)_NativeInstance;
         /// <summary>
         /// Increases the degree of a bezier curve.
         /// If <Degree> is not greater than the degree
@@ -517,7 +530,7 @@ namespace TELVIBEX.Occt
             // A null native array comes back as null rather than as a wrapper around a null
             // pointer.
             if (__ret == null) return null;
-            return new TColStd_Array1OfReal(__ret);
+            return new TColStd_Array1OfReal((NativeRealArrayHandle*)__ret);
         }
         /// <summary>
         /// Returns in the output variable W the weights to all the poles of the bezier curve.
@@ -539,7 +552,7 @@ namespace TELVIBEX.Occt
             return __ret;
         }
         /// <summary>Type Information for Run-Time Type Identification</summary>
-        public static new Geom_BezierCurve CreateDowncasted(global::Geom_BezierCurve* instance)
+        internal static new Geom_BezierCurve CreateDowncasted(global::Geom_BezierCurve* instance)
         {
             // Leaf type with no IsKind test. The pointer must already be a Geom_BezierCurve.
             return new Geom_BezierCurve(instance);
@@ -557,7 +570,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom_Surface(global::Geom_Surface* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
+        internal unsafe Geom_Surface(global::Geom_Surface* nativeInstance) : base((global::Geom_Geometry*)nativeInstance)
         {
         }
 
@@ -574,9 +587,9 @@ namespace TELVIBEX.Occt
             }
 
         }
-        public new global::Geom_Surface* NativeInstance => (global::Geom_Surface*)_NativeInstance;
+        internal new global::Geom_Surface* NativeInstance => (global::Geom_Surface*)_NativeInstance;
         /// <summary>Type Information for Run-Time Type Identification</summary>
-        public static new Geom_Surface CreateDowncasted(global::Geom_Surface* instance)
+        internal static new Geom_Surface CreateDowncasted(global::Geom_Surface* instance)
         {
             if (instance == null) return null;
             // BoundedSurface, ElementarySurface and SweptSurface recurse into their own dispatch.
@@ -657,11 +670,11 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe Geom_BezierSurface(global::Geom_BezierSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
+        internal unsafe Geom_BezierSurface(global::Geom_BezierSurface* nativeInstance) : base((global::Geom_BoundedSurface*)nativeInstance)
         {
         }
 
-        public new global::Geom_BezierSurface* NativeInstance => (global::Geom_BezierSurface*)_NativeInstance;
+        internal new global::Geom_BezierSurface* NativeInstance => (global::Geom_BezierSurface*)_NativeInstance;
         /// <summary>
         /// Permutes the U and V parameters of the surface
         /// </summary>
@@ -929,7 +942,7 @@ namespace TELVIBEX.Occt
             return __ret;
         }
         /// <summary>Type Information for Run-Time Type Identification</summary>
-        public static new Geom_BezierSurface CreateDowncasted(global::Geom_BezierSurface* instance)
+        internal static new Geom_BezierSurface CreateDowncasted(global::Geom_BezierSurface* instance)
         {
             // Leaf type with no IsKind test. The pointer must already be a Geom_BezierSurface.
             return new Geom_BezierSurface(instance);

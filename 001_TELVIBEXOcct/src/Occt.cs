@@ -76,15 +76,15 @@ public unsafe class Adaptor3d_Curve : Standard_Transient
 {
     protected Adaptor3d_Curve() { }
 
-    public Adaptor3d_Curve(global::Adaptor3d_Curve* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
+    internal Adaptor3d_Curve(global::Adaptor3d_Curve* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {
     }
 
-    public Adaptor3d_Curve(ref global::Adaptor3d_Curve nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
+    internal Adaptor3d_Curve(ref global::Adaptor3d_Curve nativeInstance) : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))
     {
     }
 
-    public new global::Adaptor3d_Curve* NativeInstance => (global::Adaptor3d_Curve*)_NativeInstance;
+    internal new global::Adaptor3d_Curve* NativeInstance => (global::Adaptor3d_Curve*)_NativeInstance;
 
     #region Public Static
     /// <summary>
@@ -92,7 +92,7 @@ public unsafe class Adaptor3d_Curve : Standard_Transient
     /// wins, and a type tested after one of its own base types would never be reached. Branches
     /// that forward to another CreateDowncasted let that class refine the type further.
     /// </summary>
-    public static Adaptor3d_Curve CreateDowncasted(global::Adaptor3d_Curve* instance)
+    internal static Adaptor3d_Curve CreateDowncasted(global::Adaptor3d_Curve* instance)
     {
         // A null native pointer gives a null wrapper, not a wrapper around null.
         if (instance == null)
@@ -837,6 +837,17 @@ namespace TELVIBEX.Occt
 public sealed unsafe class BRepAdaptor_Array1OfCurve : Array1OfCurveBase, IBRepAdaptorCurveList
 {
     /// <summary>
+    /// Item theIndex (from the lower bound), read through the native accessor, which returns a copy
+    /// the wrapper owns.
+    /// </summary>
+    public unsafe BRepAdaptor_Curve Value(int theIndex)
+    {
+        global::BRepAdaptor_Curve* __ret = Module1.BRepAdaptor_Array1OfCurve_Value(_NativeInstance, theIndex);
+        GC.KeepAlive(this);
+        return __ret == null ? null : new BRepAdaptor_Curve(__ret);
+    }
+
+    /// <summary>
     /// Wraps a native fixed-bounds array of curves. The layout read below keeps the lower bound at
     /// offset 4, the length at offset 8 and a flag byte at offset 16; the upper bound is derived,
     /// not stored.
@@ -979,11 +990,11 @@ public sealed unsafe partial class BRepAdaptor_Curve : Adaptor3d_Curve
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe BRepAdaptor_Curve(global::BRepAdaptor_Curve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
+    internal unsafe BRepAdaptor_Curve(global::BRepAdaptor_Curve* nativeInstance) : base((global::Adaptor3d_Curve*)nativeInstance)
     {
     }
 
-    public new global::BRepAdaptor_Curve* NativeInstance => (global::BRepAdaptor_Curve*)_NativeInstance;
+    internal new global::BRepAdaptor_Curve* NativeInstance => (global::BRepAdaptor_Curve*)_NativeInstance;
 
     /// <summary>
     /// Clears the aCurve fields; useful if the curve has been deleted.
@@ -1047,7 +1058,7 @@ public sealed unsafe partial class BRepAdaptor_Curve : Adaptor3d_Curve
     /// No subclasses are tested, so this always wraps as BRepAdaptor_Curve. A null pointer gives a
     /// wrapper around null rather than null.
     /// </summary>
-    public static BRepAdaptor_Curve CreateDowncasted(global::BRepAdaptor_Curve* instance)
+    internal static BRepAdaptor_Curve CreateDowncasted(global::BRepAdaptor_Curve* instance)
     {
         return new BRepAdaptor_Curve(instance);
     }

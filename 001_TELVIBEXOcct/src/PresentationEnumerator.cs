@@ -4,14 +4,14 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt
 {
-    public class PresentationEnumerator : System.Collections.IEnumerator
+    public class PresentationEnumerator : System.Collections.Generic.IEnumerator<PrsMgr_Presentation>
     {
 
-        public PresentationCollection _Enumerable;
+        public PrsMgr_Presentations _Enumerable;
         public int _CurrentIndex;
         public int _UpperIndex;
 
-        public PresentationEnumerator(PresentationCollection enumerable, int lower, int upper)
+        public PresentationEnumerator(PrsMgr_Presentations enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // Starts one below lower so the first MoveNext lands on lower. With lower 1 and upper

@@ -14,6 +14,19 @@ namespace TELVIBEX.Occt
     public sealed unsafe class ProjLib_HSequenceOfHSequenceOfPnt : Standard_Transient, ITColgpHSequenceOfPntList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TColgp_HSequenceOfPnt Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            var __object = (global::TColgp_HSequenceOfPnt*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TColgp_HSequenceOfPnt.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// Wraps a native sequence iterator; its state is read straight from native memory rather
         /// than through native calls.
         /// </summary>

@@ -15,6 +15,19 @@ namespace TELVIBEX.Occt
     public sealed unsafe class ProjLib_SequenceOfHSequenceOfPnt : NativeObjectBase10, ITColgpHSequenceOfPntList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TColgp_HSequenceOfPnt Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = (global::TColgp_HSequenceOfPnt*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TColgp_HSequenceOfPnt.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// Wraps a sequence owned elsewhere; it is never deleted by this wrapper, so the referenced
         /// storage must outlive it.
         /// </summary>

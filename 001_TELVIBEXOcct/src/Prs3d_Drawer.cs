@@ -8,7 +8,7 @@ public partial class Prs3d_Drawer : Graphic3d_PresentationAttributes
     /// <summary>
     /// Initializes a wrapper that owns the native instance
     /// </summary>
-    public unsafe Prs3d_Drawer(global::Prs3d_Drawer* nativeInstance) : base((global::Graphic3d_PresentationAttributes*)nativeInstance)
+    internal unsafe Prs3d_Drawer(global::Prs3d_Drawer* nativeInstance) : base((global::Graphic3d_PresentationAttributes*)nativeInstance)
     {
     }
 
@@ -17,7 +17,7 @@ public partial class Prs3d_Drawer : Graphic3d_PresentationAttributes
     /// HasOwn and Unset members read or write fields at fixed byte offsets, so every offset here
     /// must match the layout of the native build.
     /// </summary>
-    public unsafe global::Prs3d_Drawer* NativeInstance => (global::Prs3d_Drawer*) _NativeInstance;
+    internal unsafe global::Prs3d_Drawer* NativeInstance => (global::Prs3d_Drawer*) _NativeInstance;
 
     public unsafe void SetupOwnDefaults()
     {
@@ -926,7 +926,7 @@ public partial class Prs3d_Drawer : Graphic3d_PresentationAttributes
     /// Returns null for a null pointer. Otherwise it returns the most derived wrapper it knows for
     /// the native object.
     /// </summary>
-    public new static unsafe Prs3d_Drawer CreateDowncasted(global::Prs3d_Drawer* instance)
+    internal new static unsafe Prs3d_Drawer CreateDowncasted(global::Prs3d_Drawer* instance)
     {
         if (instance == null)
         {

@@ -7,6 +7,10 @@ namespace TELVIBEX.Occt
 {
     public unsafe sealed partial class Prs3d_InvalidAngle :  Standard_RangeError
     {
+        public unsafe Prs3d_InvalidAngle(global::Prs3d_InvalidAngle* nativeInstance) : base((global::Standard_RangeError*)nativeInstance)
+        {
+        }
+
         public new global::Prs3d_InvalidAngle* NativeInstance => (global::Prs3d_InvalidAngle*)_NativeInstance;
 
         /// <summary>

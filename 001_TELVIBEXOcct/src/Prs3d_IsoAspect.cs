@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
 {
     public unsafe sealed partial class Prs3d_IsoAspect :  Prs3d_LineAspect
     {
+        public unsafe Prs3d_IsoAspect(global::Prs3d_IsoAspect* nativeInstance) : base((global::Prs3d_LineAspect*)nativeInstance)
+        {
+        }
+
         public new global::Prs3d_IsoAspect* NativeInstance => (global::Prs3d_IsoAspect*)_NativeInstance;
 
         /// <summary>

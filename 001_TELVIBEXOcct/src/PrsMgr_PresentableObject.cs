@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// so the field layout must match. Each native call is followed by KeepAlive, so the wrapper
     /// stays reachable until the call returns.
     /// </summary>
-    public unsafe class PrsMgr_PresentableObject : Standard_Transient
+    public unsafe partial class PrsMgr_PresentableObject : Standard_Transient
     {
         protected PrsMgr_PresentableObject() { }
 

@@ -11,7 +11,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe PrsMgr_Presentation(global::PrsMgr_Presentation* nativeInstance) : base((global::Graphic3d_Structure*)nativeInstance)
+        internal unsafe PrsMgr_Presentation(global::PrsMgr_Presentation* nativeInstance) : base((global::Graphic3d_Structure*)nativeInstance)
         {
         }
 
@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt
         /// Mode and the update flag are read directly at offsets 104 and 108, which must match the
         /// native layout.
         /// </summary>
-        public unsafe global::PrsMgr_Presentation* NativeInstance
+        internal unsafe global::PrsMgr_Presentation* NativeInstance
         {
             get => (global::PrsMgr_Presentation*) _NativeInstance;
         }
@@ -73,6 +73,6 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
-        public static unsafe new PrsMgr_Presentation CreateDowncasted(global::PrsMgr_Presentation* instance) => new PrsMgr_Presentation(instance);
+        internal static unsafe new PrsMgr_Presentation CreateDowncasted(global::PrsMgr_Presentation* instance) => new PrsMgr_Presentation(instance);
     }
 }

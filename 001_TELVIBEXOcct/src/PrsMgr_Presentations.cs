@@ -10,8 +10,21 @@ namespace TELVIBEX.Occt
     // From file: "NCollection_BaseSequence.hxx"
     // From file: "NCollection_Sequence.hxx"
     // From file: "PrsMgr_Presentations.hxx"
-    public sealed class PrsMgr_Presentations : PresentationListBase
+    public sealed class PrsMgr_Presentations : PresentationListBase, IEnumerable<PrsMgr_Presentation>
     {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe PrsMgr_Presentation Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = (global::PrsMgr_Presentation*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return PrsMgr_Presentation.CreateDowncasted(__object);
+        }
+
         /// <summary>
         /// Wraps a native sequence of presentations. The element count is the int at offset 24, and
         /// positions run from 1 to that count.

@@ -4,6 +4,22 @@ namespace TELVIBEX.Occt;
 
 public sealed unsafe partial class Quantity_Array1OfColor : NativeCollectionBase3, IQuantityColorList
 {
+    /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// The item is copied into a new native block of its own, so the wrapper does not point into
+    /// this collection.
+    /// </summary>
+    public unsafe Quantity_Color Value(int theIndex)
+    {
+        byte* __header = (byte*)_NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + 12 * (theIndex - *(int*)(__header + 4));
+        var __copy = (global::Quantity_Color*)Module1.@new(12u);
+        Buffer.MemoryCopy(__item, __copy, 12, 12);
+        GC.KeepAlive(this);
+        return new Quantity_Color(__copy);
+    }
+
     public sealed unsafe class Iterator : NativeObjectBase13
     {
         /// <summary>

@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
   /// <summary>Raised with Date.</summary>
   public sealed partial class Quantity_DateDefinitionError : Standard_DomainError
   {
+      public unsafe Quantity_DateDefinitionError(global::Quantity_DateDefinitionError* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+      {
+      }
+
     public unsafe global::Quantity_DateDefinitionError* NativeInstance
     {
       get => (global::Quantity_DateDefinitionError*) this._NativeInstance;

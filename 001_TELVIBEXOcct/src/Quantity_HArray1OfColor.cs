@@ -7,6 +7,22 @@ namespace TELVIBEX.Occt
 {
   public sealed partial class Quantity_HArray1OfColor : Standard_Transient, IQuantityColorList
   {
+      /// <summary>
+      /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+      /// another from the lower bound at 4). No range check is made.
+      /// The item is copied into a new native block of its own, so the wrapper does not point into
+      /// this collection.
+      /// </summary>
+      public unsafe Quantity_Color Value(int theIndex)
+      {
+          byte* __header = (byte*)NativeInstance;
+          byte* __item = (byte*)*(uint*)(__header + 12) + 12 * (theIndex - *(int*)(__header + 4));
+          var __copy = (global::Quantity_Color*)Module1.@new(12u);
+          Buffer.MemoryCopy(__item, __copy, 12, 12);
+          GC.KeepAlive(this);
+          return new Quantity_Color(__copy);
+      }
+
     /// <summary>
     /// The base receives the pointer 20 bytes into the native array, and NativeInstance subtracts
     /// the same 20 to get the start back.

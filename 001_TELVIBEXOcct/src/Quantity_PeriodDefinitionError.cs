@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
   public sealed partial class Quantity_PeriodDefinitionError : Standard_DomainError
   {
+      public unsafe Quantity_PeriodDefinitionError(global::Quantity_PeriodDefinitionError* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+      {
+      }
+
     public unsafe global::Quantity_PeriodDefinitionError* NativeInstance
     {
       get => (global::Quantity_PeriodDefinitionError*) this._NativeInstance;

@@ -10,4 +10,11 @@ public enum Quantity_TypeOfColor : int
     HLS,
     CIELab,
     CIELch,
+
+    // The same values under the kernel's prefixed names, which callers also use.
+    Quantity_TOC_RGB = RGB,
+    Quantity_TOC_sRGB = sRGB,
+    Quantity_TOC_HLS = HLS,
+    Quantity_TOC_CIELab = CIELab,
+    Quantity_TOC_CIELch = CIELch,
 }

@@ -226,6 +226,19 @@ public abstract unsafe class NativeIteratorBase3 : IDisposable
 /// </summary>
 public sealed unsafe class SelectMgr_SequenceOfOwner : NativeObjectBase6, ISelectMgrEntityOwnerList
 {
+    /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+    /// range check is made.
+    /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+    /// </summary>
+    public unsafe SelectMgr_EntityOwner Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+        var __object = (global::SelectMgr_EntityOwner*)*(uint*)__item;
+        GC.KeepAlive(this);
+        return SelectMgr_EntityOwner.CreateDowncasted(__object);
+    }
+
     public SelectMgr_SequenceOfOwner(void* nativeInstance) : base((_SelectMgr_SequenceOfOwner*)nativeInstance, false)
     {
     }

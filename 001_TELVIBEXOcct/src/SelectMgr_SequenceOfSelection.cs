@@ -11,6 +11,19 @@ namespace TELVIBEX.Occt;
 public sealed unsafe class SelectMgr_SequenceOfSelection : NativeSequenceBase5, ISelectMgrSelectionList
 {
     /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+    /// range check is made.
+    /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+    /// </summary>
+    public unsafe SelectMgr_Selection Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+        var __object = (global::SelectMgr_Selection*)*(uint*)__item;
+        GC.KeepAlive(this);
+        return SelectMgr_Selection.CreateDowncasted(__object);
+    }
+
+    /// <summary>
     /// Borrows the native sequence; this wrapper never deletes it.
     /// </summary>
     public SelectMgr_SequenceOfSelection(void* nativeInstance) : base((NativeSequence4*)nativeInstance, false)

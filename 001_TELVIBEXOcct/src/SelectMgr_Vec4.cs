@@ -6,13 +6,13 @@ namespace TELVIBEX.Occt {
 /// writes touch that memory directly, while the arithmetic goes through Module1 calls.
 /// </summary>
 public sealed class SelectMgr_Vec4 : global::TELVIBEX.Occt.NativeHandle4d {
-    public unsafe SelectMgr_Vec4(global::TELVIBEX.Occt.NativeVec4 * nativeInstance) : base ( nativeInstance , false) {
+    public unsafe SelectMgr_Vec4(global::TELVIBEX.Occt.NativeVec4 * nativeInstance) : base ( (global::NativeVec4d*)nativeInstance , false) {
     }
-    public unsafe SelectMgr_Vec4(global::TELVIBEX.Occt.NativeVec4 * nativeInstance, [global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)] global::System.Boolean deleteOnFinalize) : base ( nativeInstance , deleteOnFinalize) {
+    public unsafe SelectMgr_Vec4(global::TELVIBEX.Occt.NativeVec4 * nativeInstance, [global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)] global::System.Boolean deleteOnFinalize) : base ( (global::NativeVec4d*)nativeInstance , deleteOnFinalize) {
     }
     public unsafe global::TELVIBEX.Occt.NativeVec4 * NativeInstance {
         get {
-            return _NativeInstance;
+            return (global::TELVIBEX.Occt.NativeVec4*)_NativeInstance;
         }
     }
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@I4)]
@@ -23,7 +23,7 @@ public sealed class SelectMgr_Vec4 : global::TELVIBEX.Occt.NativeHandle4d {
     public unsafe void SetValues(global::System.Double theX, global::System.Double theY, global::System.Double theZ, global::System.Double theW) {
         // Writes all four components straight into native memory. For example, SetValues(1, 2, 3,
         // 4) stores 4 at offset 24.
-        global::TELVIBEX.Occt.NativeVec4 * __local__ = _NativeInstance;
+        global::TELVIBEX.Occt.NativeVec4 * __local__ = (global::TELVIBEX.Occt.NativeVec4*)_NativeInstance;
         *(double *)__local__ = theX;
         *(double *)((byte *)__local__ + 8) = theY;
         *(double *)((byte *)__local__ + 16) = theZ;
@@ -83,7 +83,7 @@ public sealed class SelectMgr_Vec4 : global::TELVIBEX.Occt.NativeHandle4d {
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)]
     public unsafe global::System.Boolean IsEqual(global::TELVIBEX.Occt.SelectMgr_Vec4 theOther) {
         // theOther must be non-null and not disposed, because its pointer is read without a check.
-        global::TELVIBEX.Occt.NativeVec4 * __arg1 = theOther._NativeInstance;
+        global::TELVIBEX.Occt.NativeVec4 * __arg1 = (global::TELVIBEX.Occt.NativeVec4*)theOther._NativeInstance;
         global::System.Boolean __ret = Module1.vvc(_NativeInstance, __arg1);
         global::System.GC.KeepAlive((global::System.Object)this);
         return __ret;
@@ -108,7 +108,7 @@ public sealed class SelectMgr_Vec4 : global::TELVIBEX.Occt.NativeHandle4d {
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@R8)]
     public unsafe global::System.Double Dot(global::TELVIBEX.Occt.SelectMgr_Vec4 theOther) {
         // theOther must be non-null and not disposed, because its pointer is read without a check.
-        global::TELVIBEX.Occt.NativeVec4 * __arg1 = theOther._NativeInstance;
+        global::TELVIBEX.Occt.NativeVec4 * __arg1 = (global::TELVIBEX.Occt.NativeVec4*)theOther._NativeInstance;
         global::System.Double __ret = Module1.ybf(_NativeInstance, __arg1);
         global::System.GC.KeepAlive((global::System.Object)this);
         return __ret;

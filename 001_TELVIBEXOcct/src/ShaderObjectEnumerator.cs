@@ -4,14 +4,14 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt
 {
-    public class ShaderObjectEnumerator : System.Collections.IEnumerator
+    public class ShaderObjectEnumerator : System.Collections.Generic.IEnumerator<Graphic3d_ShaderObject>
     {
 
-        public ShaderObjectCollection _Enumerable;
+        public Graphic3d_ShaderObjectList _Enumerable;
         public int _CurrentIndex;
         public int _UpperIndex;
 
-        public ShaderObjectEnumerator(ShaderObjectCollection enumerable, int lower, int upper)
+        public ShaderObjectEnumerator(Graphic3d_ShaderObjectList enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // Starts one below lower so the first MoveNext lands on lower. With lower 1 and upper

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt
 {
-    public class ShaderVariableEnumerator : System.Collections.IEnumerator
+    public class ShaderVariableEnumerator : System.Collections.Generic.IEnumerator<Graphic3d_ShaderVariable>
     {
 
-        public ShaderVariableCollection _Enumerable;
+        public Graphic3d_ShaderVariableList _Enumerable;
         public int _CurrentIndex;
         public int _UpperIndex;
 
-        public ShaderVariableEnumerator(ShaderVariableCollection enumerable, int lower, int upper)
+        public ShaderVariableEnumerator(Graphic3d_ShaderVariableList enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // Starts one below lower so the first MoveNext lands on lower. With lower 1 and upper

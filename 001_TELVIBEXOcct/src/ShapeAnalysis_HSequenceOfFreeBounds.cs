@@ -9,6 +9,19 @@ namespace TELVIBEX.Occt
     public sealed class ShapeAnalysis_HSequenceOfFreeBounds : Standard_Transient, IShapeAnalysisFreeBoundDataList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe ShapeAnalysis_FreeBoundData Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            var __object = (global::ShapeAnalysis_FreeBoundData*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return ShapeAnalysis_FreeBoundData.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// The base receives nativeInstance + 28 and NativeInstance subtracts 28, so both offsets
         /// must always change together.
         /// </summary>
@@ -100,7 +113,7 @@ namespace TELVIBEX.Occt
         }
         public sealed class Iterator : NativeSequenceIteratorHandle2
         {
-            public unsafe Iterator(global::NativeSequence5.Iterator* nativeInstance, bool deleteOnFinalize = false) : base(nativeInstance, deleteOnFinalize) { }
+            public unsafe Iterator(global::NativeSequence5.Iterator* nativeInstance, bool deleteOnFinalize = false) : base((global::TELVIBEX.Occt.NativeSequence5.Iterator*)nativeInstance, deleteOnFinalize) { }
             public unsafe new global::NativeSequence5.Iterator* NativeInstance
             {
                 get

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe ShapeFix_Face(global::ShapeFix_Face* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        internal unsafe ShapeFix_Face(global::ShapeFix_Face* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
         {
         }
 
@@ -17,7 +17,7 @@ namespace TELVIBEX.Occt
         /// Reinterprets the pointer stored by ShapeFix_Root as this native type. No null check is
         /// made, so every member below dereferences whatever that field currently holds.
         /// </summary>
-        public unsafe global::ShapeFix_Face* NativeInstance
+        internal unsafe global::ShapeFix_Face* NativeInstance
         {
             get { return (global::ShapeFix_Face*)_NativeInstance; }
         }
@@ -283,7 +283,7 @@ namespace TELVIBEX.Occt
         /// Wraps an existing native pointer. new hides the base factory, so the result is typed as
         /// ShapeFix_Face rather than ShapeFix_Root.
         /// </summary>
-        public static unsafe new ShapeFix_Face CreateDowncasted(global::ShapeFix_Face* instance)
+        internal static unsafe new ShapeFix_Face CreateDowncasted(global::ShapeFix_Face* instance)
         {
             return new ShapeFix_Face(instance);
         }

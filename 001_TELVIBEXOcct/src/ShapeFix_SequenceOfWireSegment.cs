@@ -8,8 +8,16 @@ namespace TELVIBEX.Occt
     /// Wraps a native sequence of wire segments with one-based positions. Every member ends with
     /// GC.KeepAlive(this) so the wrapper stays reachable while native memory is in use.
     /// </summary>
-    public sealed unsafe class ShapeFix_SequenceOfWireSegment : NativeWrapper4
+    public sealed unsafe class ShapeFix_SequenceOfWireSegment : NativeWrapper4, System.Collections.Generic.IEnumerable<ShapeFix_WireSegment>
     {
+        /// <summary>
+        /// Same item as ChangeValue: a copy of the item at theIndex.
+        /// </summary>
+        public ShapeFix_WireSegment Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
         public ShapeFix_SequenceOfWireSegment(NativeWireSegmentSequence* nativeInstance) : base(nativeInstance, false)
         {
         }

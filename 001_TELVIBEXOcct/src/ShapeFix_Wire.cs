@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe ShapeFix_Wire(global::ShapeFix_Wire* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
+        internal unsafe ShapeFix_Wire(global::ShapeFix_Wire* nativeInstance) : base((global::ShapeFix_Root*)nativeInstance)
         {
         }
 
@@ -20,7 +20,7 @@ namespace TELVIBEX.Occt
         /// This is a typed view of the pointer the base holds. Every offset read or written in this
         /// class is relative to it.
         /// </summary>
-        public new global::ShapeFix_Wire* NativeInstance => (global::ShapeFix_Wire*) _NativeInstance;
+        internal new global::ShapeFix_Wire* NativeInstance => (global::ShapeFix_Wire*) _NativeInstance;
 
         /// <summary>
         /// Indicates whether topology (for example, vertices and edges) can be modified for fixing purposes Default value is False.
@@ -1084,6 +1084,6 @@ namespace TELVIBEX.Occt
         /// <remarks>
         /// <para>This is a shortcut helper to construct this class, so you won't have to do this yourself.</para>
         /// </remarks>
-        public static new ShapeFix_Wire CreateDowncasted(global::ShapeFix_Wire* instance) => new ShapeFix_Wire(instance);
+        internal static new ShapeFix_Wire CreateDowncasted(global::ShapeFix_Wire* instance) => new ShapeFix_Wire(instance);
     }
 }

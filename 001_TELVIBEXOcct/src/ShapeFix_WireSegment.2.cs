@@ -138,11 +138,11 @@ namespace TELVIBEX.Occt
     public class WireSegmentEnumerator : System.Collections.Generic.IEnumerator<ShapeFix_WireSegment>
     {
 
-        public WireSegmentSequenceSource _Enumerable;
+        public ShapeFix_SequenceOfWireSegment _Enumerable;
         public int _CurrentIndex;
         public int _UpperIndex;
 
-        public WireSegmentEnumerator(WireSegmentSequenceSource enumerable, int lower, int upper)
+        public WireSegmentEnumerator(ShapeFix_SequenceOfWireSegment enumerable, int lower, int upper)
         {
             _Enumerable = enumerable;
             // Starts at lower minus one so the first MoveNext moves onto lower. With lower 1 and

@@ -161,16 +161,16 @@ namespace TELVIBEX.Occt
 	/// </summary>
 	public sealed unsafe class ShapeFix_Edge : Standard_Transient
 	{
-		public ShapeFix_Edge(ref global::ShapeFix_Edge nativeInstance)
+		internal ShapeFix_Edge(ref global::ShapeFix_Edge nativeInstance)
 			: base((global::Standard_Transient *)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance))
 		{
 		}
-		public ShapeFix_Edge(global::ShapeFix_Edge * nativeInstance)
+		internal ShapeFix_Edge(global::ShapeFix_Edge * nativeInstance)
 			: base((global::Standard_Transient *)nativeInstance)
 		{
 		}
 		
-		public global::ShapeFix_Edge * NativeInstance {
+		internal global::ShapeFix_Edge * NativeInstance {
 			get { return (global::ShapeFix_Edge *) _NativeInstance; }
 		}
 		
@@ -275,7 +275,7 @@ namespace TELVIBEX.Occt
 			return __ret;
 		}
 		
-		public static new ShapeFix_Edge CreateDowncasted(global::ShapeFix_Edge * instance)
+		internal static new ShapeFix_Edge CreateDowncasted(global::ShapeFix_Edge * instance)
 		{
 			// Wraps without a type check, so the pointer must already be a ShapeFix_Edge.
 			return new ShapeFix_Edge(instance);

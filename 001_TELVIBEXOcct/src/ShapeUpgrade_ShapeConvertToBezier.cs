@@ -9,6 +9,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class ShapeUpgrade_ShapeConvertToBezier : ShapeUpgrade_ShapeDivide
     {
+        public unsafe ShapeUpgrade_ShapeConvertToBezier(global::ShapeUpgrade_ShapeConvertToBezier* nativeInstance) : base((global::ShapeUpgrade_ShapeDivide*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Ten flags occupy consecutive single bytes at offsets 80 through 89 of the native object,
         /// in the order of the setters below. Each offset must match the native class layout, or a

@@ -838,8 +838,8 @@ namespace TELVIBEX.Occt
             // write Auto, so they read back as true here. SetSuppressBackFaces(false) and
             // AllowBackFace write DoubleSided, which reads back as false.
             var __culling = *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568);
-            var __ret = __culling == Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_BackCulled
-                || __culling == Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_Auto;
+            var __ret = __culling == Graphic3d_TypeOfBackfacingModel.BackCulled
+                || __culling == Graphic3d_TypeOfBackfacingModel.Auto;
             GC.KeepAlive(this);
             return __ret;
         }
@@ -850,8 +850,8 @@ namespace TELVIBEX.Occt
         public void SetSuppressBackFaces([MarshalAs(UnmanagedType.I1)] bool theToSuppress)
         {
             *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568) = theToSuppress
-                ? Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_Auto
-                : Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_DoubleSided;
+                ? Graphic3d_TypeOfBackfacingModel.Auto
+                : Graphic3d_TypeOfBackfacingModel.DoubleSided;
             GC.KeepAlive(this);
         }
 
@@ -863,8 +863,8 @@ namespace TELVIBEX.Occt
         {
             // Same test as ToSuppressBackFaces: BackCulled or Auto count as suppressed.
             var __culling = *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568);
-            var __ret = __culling == Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_BackCulled
-                || __culling == Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_Auto;
+            var __ret = __culling == Graphic3d_TypeOfBackfacingModel.BackCulled
+                || __culling == Graphic3d_TypeOfBackfacingModel.Auto;
             GC.KeepAlive(this);
             return __ret;
         }
@@ -874,7 +874,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void AllowBackFace()
         {
-            *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568) = Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_DoubleSided;
+            *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568) = Graphic3d_TypeOfBackfacingModel.DoubleSided;
             GC.KeepAlive(this);
         }
 
@@ -883,7 +883,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void SuppressBackFace()
         {
-            *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568) = Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_Auto;
+            *(Graphic3d_TypeOfBackfacingModel*) ((IntPtr) _NativeInstance + 568) = Graphic3d_TypeOfBackfacingModel.Auto;
             GC.KeepAlive(this);
         }
 

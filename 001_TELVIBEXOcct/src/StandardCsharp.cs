@@ -187,6 +187,19 @@ public abstract class NativeIteratorBase9 : IDisposable
 public sealed class BRepOffsetAPI_SequenceOfSequenceOfShape : NativeObjectBase15, ITopToolsSequenceOfShapeList
 {
     /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. The inner
+    /// sequence is copied into a new native block of its own. No range check is made.
+    /// </summary>
+    public unsafe TopTools_SequenceOfShape Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+        var __copy = (global::NativeShapeSequence*)Module1.@new(28u);
+        Buffer.MemoryCopy(__item, __copy, 28, 28);
+        GC.KeepAlive(this);
+        return new TopTools_SequenceOfShape(__copy);
+    }
+
+    /// <summary>
     /// Borrowing constructor. This wrapper never deletes the sequence, so the native owner must
     /// outlive it.
     /// </summary>

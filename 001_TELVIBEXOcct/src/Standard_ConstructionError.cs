@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
     public sealed unsafe partial class Standard_ConstructionError
         : global::TELVIBEX.Occt.Standard_DomainError
     {
+        public unsafe Standard_ConstructionError(global::Standard_ConstructionError* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         public global::Standard_ConstructionError* NativeInstance
         {
             get

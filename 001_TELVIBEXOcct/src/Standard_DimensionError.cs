@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
 {
     public class Standard_DimensionError : Standard_DomainError
     {
+        public unsafe Standard_DimensionError(global::Standard_DimensionError* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_DimensionError* NativeInstance
         {
             get
@@ -48,6 +52,10 @@ namespace TELVIBEX.Occt
     
     public sealed class Standard_DimensionMismatch : Standard_DimensionError
     {
+        public unsafe Standard_DimensionMismatch(global::Standard_DimensionMismatch* nativeInstance) : base((global::Standard_DimensionError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_DimensionMismatch* NativeInstance
         {
             get

@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
     public unsafe partial class Standard_DomainError
         : global::TELVIBEX.Occt.Standard_Failure
     {
+        public unsafe Standard_DomainError(global::Standard_DomainError* nativeInstance) : base((global::Standard_Failure*)nativeInstance)
+        {
+        }
+
         public global::Standard_DomainError* NativeInstance
         {
             get

@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Standard_ImmutableObject : Standard_DomainError
     {
+        public unsafe Standard_ImmutableObject(global::Standard_ImmutableObject* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         
         /// <summary>
         /// Reinterprets the stored base pointer as this native type without any check.

@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Standard_MultiplyDefined : Standard_DomainError
     {
+        public unsafe Standard_MultiplyDefined(global::Standard_MultiplyDefined* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         
         public new unsafe global::Standard_MultiplyDefined* NativeInstance
         {

@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Standard_NegativeValue : Standard_RangeError
     {
+        public unsafe Standard_NegativeValue(global::Standard_NegativeValue* nativeInstance) : base((global::Standard_RangeError*)nativeInstance)
+        {
+        }
+
         
         public new unsafe global::Standard_NegativeValue* NativeInstance
         {

@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class Standard_NoMoreObject : Standard_DomainError
     {
+        public unsafe Standard_NoMoreObject(global::Standard_NoMoreObject* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         
         public new unsafe global::Standard_NoMoreObject* NativeInstance
         {

@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
 {
     public sealed class Standard_NoSuchObject : Standard_DomainError
     {
+        public unsafe Standard_NoSuchObject(global::Standard_NoSuchObject* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_NoSuchObject* NativeInstance
         {
             get

@@ -8,6 +8,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class Standard_NullObject : Standard_DomainError
     {
+        public unsafe Standard_NullObject(global::Standard_NullObject* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         
         public new unsafe global::Standard_NullObject* NativeInstance
         {

@@ -8,6 +8,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed unsafe partial class Standard_NullValue : Standard_RangeError
     {
+        public unsafe Standard_NullValue(global::Standard_NullValue* nativeInstance) : base((global::Standard_RangeError*)nativeInstance)
+        {
+        }
+
         
         public new unsafe global::Standard_NullValue* NativeInstance
         {

@@ -10,6 +10,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public class Standard_OutOfRange : Standard_RangeError
     {
+        public unsafe Standard_OutOfRange(global::Standard_OutOfRange* nativeInstance) : base((global::Standard_RangeError*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Reinterprets the stored base pointer as this type. It is only valid while the wrapper
         /// has not been disposed.

@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
     public unsafe partial class Standard_RangeError
         : global::TELVIBEX.Occt.Standard_DomainError
     {
+        public unsafe Standard_RangeError(global::Standard_RangeError* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         public global::Standard_RangeError* NativeInstance
         {
             get

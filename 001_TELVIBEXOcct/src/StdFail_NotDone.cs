@@ -131,6 +131,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class StdFail_UndefinedDerivative : Standard_DomainError
     {
+        public unsafe StdFail_UndefinedDerivative(global::StdFail_UndefinedDerivative* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Pointer to the native class instance.
         /// </summary>
@@ -164,6 +168,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class StdFail_UndefinedValue : Standard_DomainError
     {
+        public unsafe StdFail_UndefinedValue(global::StdFail_UndefinedValue* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         /// <summary>
         /// Pointer to the native class instance.
         /// </summary>

@@ -50,7 +50,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public void CleanLaw(double TolAngular)
         {
-            Occt.Module1.xxBRepFill_DraftLaw_CleanLaw((global::BRepFill_DraftLaw*)_NativeInstance, TolAngular);
+            Module1.xxBRepFill_DraftLaw_CleanLaw((global::BRepFill_DraftLaw*)_NativeInstance, TolAngular);
             // Keeps the wrapper reachable until the native call returns, so a finalizer cannot
             // release the law mid-call.
             GC.KeepAlive(this);

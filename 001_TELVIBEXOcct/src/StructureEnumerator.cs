@@ -14,7 +14,7 @@ namespace TELVIBEX.Occt
         int _CurrentIndex;
         int _UpperIndex;
 
-        public StructureEnumerator(IGraphic3dStructureList enumerable, int lower, int upper) {
+        internal StructureEnumerator(IGraphic3dStructureList enumerable, int lower, int upper) {
             this._Enumerable = enumerable;
             // One below lower, so the first MoveNext reaches lower. For example, lower 0 and upper
             // 2 yield 0, 1, 2.

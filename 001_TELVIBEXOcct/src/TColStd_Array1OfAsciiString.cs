@@ -13,6 +13,14 @@ namespace TELVIBEX.Occt;
 public unsafe sealed class TColStd_Array1OfAsciiString : NativeObject13, ITCollectionAsciiStringList
 {
     /// <summary>
+    /// Same item as ChangeValue: a copy of the item at theIndex.
+    /// </summary>
+    public TCollection_AsciiString Value(int theIndex)
+    {
+        return ChangeValue(theIndex);
+    }
+
+    /// <summary>
     /// Does not own the array. The struct behind the ref must not move and must outlive this
     /// wrapper.
     /// </summary>

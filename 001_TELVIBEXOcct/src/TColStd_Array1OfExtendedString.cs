@@ -12,6 +12,14 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class TColStd_Array1OfExtendedString : NativeExtendedStringArrayBase, ITCollectionExtendedStringList
 {
+    /// <summary>
+    /// Same item as ChangeValue: a copy of the item at theIndex.
+    /// </summary>
+    public TCollection_ExtendedString Value(int theIndex)
+    {
+        return ChangeValue(theIndex);
+    }
+
 	/// <summary>
 	/// Passes false, so this wrapper never deletes the native array it receives.
 	/// </summary>

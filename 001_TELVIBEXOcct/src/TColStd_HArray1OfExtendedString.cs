@@ -12,6 +12,14 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class TColStd_HArray1OfExtendedString : Standard_Transient, ITCollectionExtendedStringList
 {
+    /// <summary>
+    /// Same item as ChangeValue: a copy of the item at theIndex.
+    /// </summary>
+    public TCollection_ExtendedString Value(int theIndex)
+    {
+        return ChangeValue(theIndex);
+    }
+
     private const int LowerOffset = 4;
     private const int LengthOffset = 8;
     private const int DataOffset = 12;

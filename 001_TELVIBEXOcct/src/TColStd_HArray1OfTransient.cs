@@ -10,6 +10,20 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_HArray1OfTransient : Standard_Transient, IStandardTransientList
     {
         /// <summary>
+        /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+        /// another from the lower bound at 4). No range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe Standard_Transient Value(int theIndex)
+        {
+            byte* __header = (byte*)NativeInstance;
+            byte* __item = (byte*)*(uint*)(__header + 12) + 4 * (theIndex - *(int*)(__header + 4));
+            var __object = (global::Standard_Transient*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return Standard_Transient.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// The base receives the Standard_Transient part at byte offset 20 inside the native array.
         /// NativeInstance subtracts the same 20, so both offsets must change together.
         /// </summary>

@@ -17,6 +17,14 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_HSequenceOfAsciiString : Standard_Transient, ITCollectionAsciiStringList
     {
         /// <summary>
+        /// Same item as ChangeValue: a copy of the item at theIndex.
+        /// </summary>
+        public TCollection_AsciiString Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
+        /// <summary>
         /// Example: a native object at address 4096 is stored as 4124, and NativeInstance returns
         /// 4096 again.
         /// </summary>
@@ -231,10 +239,10 @@ namespace TELVIBEX.Occt
         /// </summary>
         public sealed class Iterator : NativeSequenceIteratorBase
         {
-            public Iterator(ref global::NativeAsciiSequence.Iterator nativeInstance) : base((global::NativeAsciiSequence.Iterator*) ci::Unsafe.AsPointer(ref nativeInstance), false)
+            public Iterator(ref global::NativeAsciiSequence.Iterator nativeInstance) : base((global::TELVIBEX.Occt.NativeAsciiSequence.Iterator*)(global::NativeAsciiSequence.Iterator*) ci::Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
-            public Iterator(global::NativeAsciiSequence.Iterator* nativeInstance) : base(nativeInstance, true)
+            public Iterator(global::NativeAsciiSequence.Iterator* nativeInstance) : base((global::TELVIBEX.Occt.NativeAsciiSequence.Iterator*)nativeInstance, true)
             {
             }
             public global::NativeAsciiSequence.Iterator* NativeInstance

@@ -10,6 +10,14 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_HSequenceOfExtendedString : Standard_Transient, ITCollectionExtendedStringList
     {
         /// <summary>
+        /// Same item as ChangeValue: a copy of the item at theIndex.
+        /// </summary>
+        public TCollection_ExtendedString Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
+        /// <summary>
         /// The managed base points at the Standard_Transient part, which sits 28 bytes into the
         /// native sequence object. NativeInstance subtracts the same offset to recover the sequence
         /// pointer.

@@ -10,6 +10,19 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_HSequenceOfHAsciiString : Standard_Transient, ITCollectionHAsciiStringList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TCollection_HAsciiString Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            var __object = (global::TCollection_HAsciiString*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TCollection_HAsciiString.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// The Standard_Transient part sits 28 bytes into the native sequence object, so the base
         /// receives that address. NativeInstance subtracts the offset again.
         /// </summary>

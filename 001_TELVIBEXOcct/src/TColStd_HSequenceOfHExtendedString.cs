@@ -10,6 +10,19 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_HSequenceOfHExtendedString : Standard_Transient, ITCollectionHExtendedStringList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TCollection_HExtendedString Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            var __object = (global::TCollection_HExtendedString*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TCollection_HExtendedString.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// The base gets the address of the Standard_Transient part, 28 bytes into the native
         /// sequence. NativeInstance undoes this offset.
         /// </summary>

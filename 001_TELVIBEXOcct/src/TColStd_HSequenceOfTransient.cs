@@ -12,6 +12,19 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_HSequenceOfTransient : Standard_Transient, IStandardTransientList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe Standard_Transient Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            var __object = (global::Standard_Transient*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return Standard_Transient.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// The base receives nativeInstance + 28. NativeInstance and every member subtract 28, so
         /// both sides must use the same number.
         /// </summary>

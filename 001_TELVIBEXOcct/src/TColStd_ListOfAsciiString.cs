@@ -306,6 +306,32 @@ namespace TELVIBEX.Occt
 
         public sealed partial class Iterator : NativeAsciiStringIterator
         {
+            /// <summary>
+            /// Item of the current node, stored after the node's next link.
+            /// The string is assigned into a new native string of its own.
+            /// </summary>
+            public sealed override unsafe TCollection_AsciiString Value()
+            {
+                byte* __item = (byte*)*(uint*)_NativeInstance + 4;
+                var __copy = Module1.ConstructAsciiString((global::TCollection_AsciiString*)Module1.@new(8u));
+                Module1.AssignAsciiString(__copy, (global::TCollection_AsciiString*)__item);
+                GC.KeepAlive(this);
+                return new TCollection_AsciiString(__copy);
+            }
+
+            /// <summary>
+            /// Moves to the next node: the current node (first word) becomes the previous one (second
+            /// word) and the current word takes that node's next link.
+            /// </summary>
+            public sealed override unsafe void Next()
+            {
+                int* __it = (int*)_NativeInstance;
+                __it[1] = __it[0];
+                __it[0] = *(int*)(nint)__it[0];
+                GC.KeepAlive(this);
+            }
+
+
 
             /// <summary>
             /// Always owns the native block it is given and frees it on Dispose.

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Initializes a wrapper that owns the native instance
         /// </summary>
-        public unsafe TColStd_ListOfReal(global::TColStd_ListOfReal* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
+        internal unsafe TColStd_ListOfReal(global::TColStd_ListOfReal* nativeInstance) : base((global::NCollection_BaseList*)nativeInstance)
         {
         }
 
@@ -137,6 +137,30 @@ namespace TELVIBEX.Occt
 
         public sealed partial class Iterator : NativeRealIterator
         {
+            /// <summary>
+            /// Item of the current node, stored after the node's next link.
+            /// </summary>
+            public sealed override unsafe double Value()
+            {
+                byte* __item = (byte*)*(uint*)_NativeInstance + 8;
+                double __ret = *(double*)__item;
+                GC.KeepAlive(this);
+                return __ret;
+            }
+
+            /// <summary>
+            /// Moves to the next node: the current node (first word) becomes the previous one (second
+            /// word) and the current word takes that node's next link.
+            /// </summary>
+            public sealed override unsafe void Next()
+            {
+                int* __it = (int*)_NativeInstance;
+                __it[1] = __it[0];
+                __it[0] = *(int*)(nint)__it[0];
+                GC.KeepAlive(this);
+            }
+
+
 
             public unsafe Iterator(RealIteratorHandle* nativeInstance) : base(nativeInstance, (bool)(true))
             {

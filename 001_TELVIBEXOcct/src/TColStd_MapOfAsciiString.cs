@@ -281,6 +281,21 @@ public sealed class TColStd_MapOfAsciiString : NativeCollectionBase, IEnumerable
 
     public sealed class Iterator : NativeAsciiStringCollectionIterator
     {
+        /// <summary>
+        /// Key of the current node (the iterator keeps the node at 12), stored after the node's next
+        /// link.
+        /// The string is assigned into a new native string of its own.
+        /// </summary>
+        public sealed override unsafe TCollection_AsciiString Value()
+        {
+            byte* __item = (byte*)*(uint*)((byte*)_NativeInstance + 12) + 4;
+            var __copy = Module1.ConstructAsciiString((global::TCollection_AsciiString*)Module1.@new(8u));
+            Module1.AssignAsciiString(__copy, (global::TCollection_AsciiString*)__item);
+            GC.KeepAlive(this);
+            return new TCollection_AsciiString(__copy);
+        }
+
+
         public unsafe new CollectionListHandle.Iterator* NativeInstance => _NativeInstance;
 
         public unsafe Iterator(CollectionListHandle.Iterator* nativeInstance)

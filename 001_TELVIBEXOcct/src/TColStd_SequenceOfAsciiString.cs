@@ -13,6 +13,14 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, ITCollectionAsciiStringList
 {
+    /// <summary>
+    /// Same item as ChangeValue: a copy of the item at theIndex.
+    /// </summary>
+    public TCollection_AsciiString Value(int theIndex)
+    {
+        return ChangeValue(theIndex);
+    }
+
     public TColStd_SequenceOfAsciiString(NativeAsciiSequence* nativeInstance) : base(nativeInstance, false)
     {
     }

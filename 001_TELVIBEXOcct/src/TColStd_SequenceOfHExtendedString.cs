@@ -7,6 +7,19 @@ namespace TELVIBEX.Occt
     public sealed unsafe class TColStd_SequenceOfHExtendedString : TELVIBEX.Occt.NativeHExtSequenceBase, TELVIBEX.Occt.ITCollectionHExtendedStringList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TCollection_HExtendedString Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = (global::TCollection_HExtendedString*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TCollection_HExtendedString.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// This borrowing constructor never frees the native sequence.
         /// </summary>
         public TColStd_SequenceOfHExtendedString(TELVIBEX.Occt.NativeHExtSequence* nativeInstance) : base(nativeInstance, false)

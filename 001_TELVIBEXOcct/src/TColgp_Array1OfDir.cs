@@ -3,6 +3,19 @@ namespace TELVIBEX.Occt
 	public sealed class TColgp_Array1OfDir : DirArrayBase, IDirList
 	{
 		/// <summary>
+		/// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+		/// another from the lower bound at 4). No range check is made.
+		/// </summary>
+		public unsafe Dir Value(int theIndex)
+		{
+		    byte* __header = (byte*)_NativeInstance;
+		    byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Dir) * (theIndex - *(int*)(__header + 4));
+		    Dir __ret = *(Dir*)__item;
+		    GC.KeepAlive(this);
+		    return __ret;
+		}
+
+		/// <summary>
 		/// Borrows the native array: the base never deletes it, and only drops the pointer on
 		/// cleanup.
 		/// </summary>

@@ -3,6 +3,19 @@ namespace TELVIBEX.Occt
 	public sealed class TColgp_Array1OfDir2d : Dir2dArrayBase, IDir2dList
 	{
 		/// <summary>
+		/// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+		/// another from the lower bound at 4). No range check is made.
+		/// </summary>
+		public unsafe Dir2d Value(int theIndex)
+		{
+		    byte* __header = (byte*)_NativeInstance;
+		    byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Dir2d) * (theIndex - *(int*)(__header + 4));
+		    Dir2d __ret = *(Dir2d*)__item;
+		    GC.KeepAlive(this);
+		    return __ret;
+		}
+
+		/// <summary>
 		/// Non-owning wrapper: the native array outlives it unless something else frees it.
 		/// </summary>
 		public unsafe TColgp_Array1OfDir2d(Dir2dArrayData* nativeInstance) : base(nativeInstance, false)

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Native layout read here: lower bound at byte 4, length at byte 8, deletable flag at byte 16.
 /// </summary>
-public unsafe sealed class TColgp_Array1OfPnt : NativeObjectBase28, IPntList {
+public unsafe sealed partial class TColgp_Array1OfPnt : NativeObjectBase28, IPntList {
     /// <summary>
     /// Borrowed, never freed here; the referenced struct must stay fixed in memory and outlive this
     /// wrapper.

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt;
 /// 2D point array over the same layout: lower at byte 4, length at byte 8, deletable flag at byte
 /// 16.
 /// </summary>
-public unsafe sealed class TColgp_Array1OfPnt2d : Pnt2dArrayBase, IPnt2dList {
+public unsafe sealed partial class TColgp_Array1OfPnt2d : Pnt2dArrayBase, IPnt2dList {
     /// <summary>
     /// No ownership: the referenced struct is never freed here and must not move or die while this
     /// wrapper is used.

@@ -8,21 +8,34 @@ namespace TELVIBEX.Occt
     public sealed class TColgp_Array1OfXY : NativePointBase, IXYList
     {
         /// <summary>
+        /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+        /// another from the lower bound at 4). No range check is made.
+        /// </summary>
+        public unsafe XY Value(int theIndex)
+        {
+            byte* __header = (byte*)_NativeInstance;
+            byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(XY) * (theIndex - *(int*)(__header + 4));
+            XY __ret = *(XY*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Borrows a native array by reference without ownership. The referenced storage must
         /// outlive this wrapper.
         /// </summary>
-        public unsafe TColgp_Array1OfXY(ref NativeArrayBaseXY nativeInstance) : base((NativeArrayBaseXY*) Unsafe.AsPointer(ref nativeInstance), false)
+        public unsafe TColgp_Array1OfXY(ref NativeArrayBaseXY nativeInstance) : base((global::NativePointStruct*)(NativeArrayBaseXY*) Unsafe.AsPointer(ref nativeInstance), false)
         {}
         /// <summary>
         /// Takes ownership: disposal deletes this native array.
         /// </summary>
-        public unsafe TColgp_Array1OfXY(NativeArrayBaseXY* nativeInstance) : base(nativeInstance, true)
+        public unsafe TColgp_Array1OfXY(NativeArrayBaseXY* nativeInstance) : base((global::NativePointStruct*)nativeInstance, true)
         {}
         public unsafe NativeArrayBaseXY* NativeInstance
         {
             get
             {
-                return _NativeInstance;
+                return (global::NativeArrayBaseXY*)_NativeInstance;
             }
         }
         public unsafe int Size()
@@ -60,7 +73,7 @@ namespace TELVIBEX.Occt
         {
             NativeArrayBaseXY* ptr;
             int result;
-            ptr = this._NativeInstance;
+            ptr = (global::NativeArrayBaseXY*)this._NativeInstance;
             // Upper is Lower plus Length minus 1, e.g. lower 1 and length 5 give 5. An empty array
             // with lower 1 gives 0.
             result = ((int*)ptr)[1] + ((int*)ptr)[2] - 1;
@@ -80,7 +93,7 @@ namespace TELVIBEX.Occt
             NativeArrayBaseXY* ptr;
             // Shifts the lower bound so the last index becomes theUpper at the same length, e.g.
             // length 5 and theUpper 10 give lower 6.
-            ptr = this._NativeInstance;
+            ptr = (global::NativeArrayBaseXY*)this._NativeInstance;
             ((int*)ptr)[1] = theUpper - ((int*)ptr)[2] + 1;
             GC.KeepAlive(this);
         }

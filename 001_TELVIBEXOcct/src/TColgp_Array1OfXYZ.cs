@@ -8,6 +8,19 @@ namespace TELVIBEX.Occt
     public sealed class TColgp_Array1OfXYZ : XYZArrayBase, IXYZList
     {
         /// <summary>
+        /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+        /// another from the lower bound at 4). No range check is made.
+        /// </summary>
+        public unsafe XYZ Value(int theIndex)
+        {
+            byte* __header = (byte*)_NativeInstance;
+            byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(XYZ) * (theIndex - *(int*)(__header + 4));
+            XYZ __ret = *(XYZ*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Wraps a native array held by reference without owning it, so the storage must outlive
         /// the wrapper.
         /// </summary>

@@ -8,6 +8,22 @@ namespace TELVIBEX.Occt
     public sealed class TColgp_HArray1OfCirc2d : global::TELVIBEX.Occt.Standard_Transient, global::TELVIBEX.Occt.IGpCirc2dList
     {
         /// <summary>
+        /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+        /// another from the lower bound at 4). No range check is made.
+        /// The item is copied into a new native block of its own, so the wrapper does not point into
+        /// this collection.
+        /// </summary>
+        public unsafe gp_Circ2d Value(int theIndex)
+        {
+            byte* __header = (byte*)NativeInstance;
+            byte* __item = (byte*)*(uint*)(__header + 12) + 56 * (theIndex - *(int*)(__header + 4));
+            var __copy = (global::gp_Circ2d*)Module1.@new(56u);
+            Buffer.MemoryCopy(__item, __copy, 56, 56);
+            GC.KeepAlive(this);
+            return new gp_Circ2d(__copy);
+        }
+
+        /// <summary>
         /// Distance from the array start to the part handed to the base. The constructor adds it
         /// and NativeInstance subtracts it, so both use this one constant.
         /// </summary>

@@ -11,6 +11,19 @@ namespace TELVIBEX.Occt;
 public sealed class TColgp_HArray1OfDir2d : Standard_Transient, IDir2dList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// </summary>
+    public unsafe Dir2d Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Dir2d) * (theIndex - *(int*)(__header + 4));
+        Dir2d __ret = *(Dir2d*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
+    /// <summary>
     /// The Standard_Transient part begins 20 bytes into the native array, so the base receives that
     /// inner address; NativeInstance reverses the offset.
     /// </summary>

@@ -11,6 +11,22 @@ namespace TELVIBEX.Occt;
 public sealed class TColgp_HArray1OfLin2d : Standard_Transient, IGpLin2dList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// The item is copied into a new native block of its own, so the wrapper does not point into
+    /// this collection.
+    /// </summary>
+    public unsafe gp_Lin2d Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + 32 * (theIndex - *(int*)(__header + 4));
+        var __copy = (global::gp_Lin2d*)Module1.@new(32u);
+        Buffer.MemoryCopy(__item, __copy, 32, 32);
+        GC.KeepAlive(this);
+        return new gp_Lin2d(__copy);
+    }
+
+    /// <summary>
     /// The Standard_Transient base is located 20 bytes into the native array, so the base gets the
     /// inner address; NativeInstance takes the 20 back off.
     /// </summary>

@@ -11,14 +11,27 @@ namespace TELVIBEX.Occt;
 public sealed class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// </summary>
+    public unsafe Pnt2d Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Pnt2d) * (theIndex - *(int*)(__header + 4));
+        Pnt2d __ret = *(Pnt2d*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
+    /// <summary>
     /// The Standard_Transient part begins 20 bytes into the native array, so the base receives that
     /// inner address; NativeInstance reverses the offset.
     /// </summary>
-    public unsafe TColgp_HArray1OfPnt2d(global::TColgp_HArray1OfPnt2d* nativeInstance) : base((global::Standard_Transient*)((nint)nativeInstance + 20))
+    internal unsafe TColgp_HArray1OfPnt2d(global::TColgp_HArray1OfPnt2d* nativeInstance) : base((global::Standard_Transient*)((nint)nativeInstance + 20))
     {
     }
 
-    public unsafe global::TColgp_HArray1OfPnt2d* NativeInstance
+    internal unsafe global::TColgp_HArray1OfPnt2d* NativeInstance
     {
         get {
             global::Standard_Transient* _NativeInstance = this._NativeInstance;
@@ -193,7 +206,7 @@ public sealed class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
     /// <summary>
     /// Always creates a new wrapper, even for a pointer that is already wrapped.
     /// </summary>
-    public static unsafe TColgp_HArray1OfPnt2d CreateDowncasted(global::TColgp_HArray1OfPnt2d* instance)
+    internal static unsafe TColgp_HArray1OfPnt2d CreateDowncasted(global::TColgp_HArray1OfPnt2d* instance)
     {
         return new TColgp_HArray1OfPnt2d(instance);
     }

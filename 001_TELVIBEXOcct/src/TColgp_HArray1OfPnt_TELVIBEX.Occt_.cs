@@ -11,6 +11,19 @@ namespace TELVIBEX.Occt;
 public sealed class TColgp_HArray1OfPnt : Standard_Transient, IPntList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// </summary>
+    public unsafe Pnt Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Pnt) * (theIndex - *(int*)(__header + 4));
+        Pnt __ret = *(Pnt*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
+    /// <summary>
     /// The Standard_Transient base lies 20 bytes into the native array, so the base gets that inner
     /// address; NativeInstance subtracts the offset again.
     /// </summary>

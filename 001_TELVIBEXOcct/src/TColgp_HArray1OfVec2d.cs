@@ -7,6 +7,19 @@ namespace TELVIBEX.Occt;
 public sealed unsafe class TColgp_HArray1OfVec2d : Standard_Transient, IVec2dList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// </summary>
+    public unsafe Vec2d Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Vec2d) * (theIndex - *(int*)(__header + 4));
+        Vec2d __ret = *(Vec2d*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
+    /// <summary>
     /// The transient base part lies 20 bytes into the native object, so the base receives that
     /// inner address.
     /// </summary>

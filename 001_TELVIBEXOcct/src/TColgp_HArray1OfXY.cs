@@ -7,6 +7,19 @@ namespace TELVIBEX.Occt;
 public sealed unsafe class TColgp_HArray1OfXY : Standard_Transient, IXYList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// </summary>
+    public unsafe XY Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(XY) * (theIndex - *(int*)(__header + 4));
+        XY __ret = *(XY*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
+    /// <summary>
     /// The base gets the address 20 bytes into the native object, where its transient part lies;
     /// NativeInstance subtracts the same 20.
     /// </summary>

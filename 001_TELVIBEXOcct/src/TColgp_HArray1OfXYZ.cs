@@ -7,6 +7,19 @@ namespace TELVIBEX.Occt;
 public sealed unsafe class TColgp_HArray1OfXYZ : Standard_Transient, IXYZList
 {
     /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// </summary>
+    public unsafe XYZ Value(int theIndex)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(XYZ) * (theIndex - *(int*)(__header + 4));
+        XYZ __ret = *(XYZ*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
+    /// <summary>
     /// The native object holds its transient part 20 bytes in, and that address goes to the base.
     /// </summary>
     public TColgp_HArray1OfXYZ(global::TColgp_HArray1OfXYZ* nativeInstance)

@@ -49,7 +49,7 @@ public sealed unsafe class TColgp_HArray2OfPnt : Standard_Transient
         }
         else
         {
-            __marshaled = new(___result);
+            __marshaled = new((PntArrayNative2*)___result);
         }
 
         var __retval = __marshaled;

@@ -9,6 +9,18 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe sealed class TColgp_HSequenceOfDir : Standard_Transient, IDirList
     {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Dir Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            Dir __ret = *(Dir*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
         
         /// <summary>
         /// The Standard_Transient part of the native sequence is 28 bytes in. The base gets the
@@ -32,7 +44,7 @@ namespace TELVIBEX.Occt
         {
             global::Standard_Transient* _this = (global::Standard_Transient*) _NativeInstance;
             // A null theSequence throws NullReferenceException here, before the native call.
-            global::NativeDirSequence* theSequence_native = theSequence.NativeInstance;
+            global::NativeDirSequence* theSequence_native = (global::NativeDirSequence*)theSequence.NativeInstance;
             // The native call receives this sequence, with the 28-byte shift undone, and the
             // native form of theSequence.
             global::Module1.acvs((global::NativeDirSequence*) ((global::Standard_Transient*) _this == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _this) - 28), theSequence_native);
@@ -160,14 +172,14 @@ namespace TELVIBEX.Occt
             /// This overload passes false, so the wrapper does not take ownership of the native
             /// iterator.
             /// </summary>
-            public Iterator(global::NativeDirSequence.Iterator* nativeInstance) : base(nativeInstance, false)
+            public Iterator(global::NativeDirSequence.Iterator* nativeInstance) : base((global::NativeSequenceOfDir.Iterator*)nativeInstance, false)
             {
             }
 
             /// <summary>
             /// Ownership of the native iterator follows takeOwnership.
             /// </summary>
-            public Iterator(global::NativeDirSequence.Iterator* nativeInstance, bool takeOwnership) : base(nativeInstance, takeOwnership)
+            public Iterator(global::NativeDirSequence.Iterator* nativeInstance, bool takeOwnership) : base((global::NativeSequenceOfDir.Iterator*)nativeInstance, takeOwnership)
             {
             }
             

@@ -9,6 +9,18 @@ namespace TELVIBEX.Occt
     /// </summary>
     public unsafe sealed class TColgp_HSequenceOfDir2d : Standard_Transient, IDir2dList
     {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Dir2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            Dir2d __ret = *(Dir2d*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
         
         /// <summary>
         /// The Standard_Transient part lies 28 bytes into the native sequence. The base stores the
@@ -33,7 +45,7 @@ namespace TELVIBEX.Occt
             global::Standard_Transient* _this = (global::Standard_Transient*) _NativeInstance;
             // Passing a null theSequence throws NullReferenceException at this line, so the native
             // call never runs.
-            global::NativeDir2dSequence* theSequence_native = theSequence.NativeInstance;
+            global::NativeDir2dSequence* theSequence_native = (global::NativeDir2dSequence*)theSequence.NativeInstance;
             // This sequence, with the shift undone, and the native form of theSequence go to the
             // native call.
             global::Module1.acvc((global::NativeDir2dSequence*) ((global::Standard_Transient*) _this == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _this) - 28), theSequence_native);
@@ -159,14 +171,14 @@ namespace TELVIBEX.Occt
             /// <summary>
             /// This overload passes false, so the native iterator is not owned by the wrapper.
             /// </summary>
-            public Iterator(global::NativeDir2dSequence.Iterator* nativeInstance) : base(nativeInstance, false)
+            public Iterator(global::NativeDir2dSequence.Iterator* nativeInstance) : base((global::NativeSequence2.Iterator*)nativeInstance, false)
             {
             }
 
             /// <summary>
             /// takeOwnership decides whether the wrapper owns the native iterator.
             /// </summary>
-            public Iterator(global::NativeDir2dSequence.Iterator* nativeInstance, bool takeOwnership) : base(nativeInstance, takeOwnership)
+            public Iterator(global::NativeDir2dSequence.Iterator* nativeInstance, bool takeOwnership) : base((global::NativeSequence2.Iterator*)nativeInstance, takeOwnership)
             {
             }
             

@@ -23,6 +23,18 @@ namespace TELVIBEX.Occt {
     ///                index.
     /// </summary>
     public sealed unsafe class TColgp_HSequenceOfPnt2d : global::TELVIBEX.Occt.Standard_Transient, global::TELVIBEX.Occt.IPnt2dList {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Pnt2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            Pnt2d __ret = *(Pnt2d*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
         
         /// <summary>
         /// Wraps an existing native sequence. The base stores a pointer to the Standard_Transient

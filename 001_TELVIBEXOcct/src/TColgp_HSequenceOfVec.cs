@@ -23,6 +23,18 @@ namespace TELVIBEX.Occt {
     ///                index.
     /// </summary>
     public sealed unsafe class TColgp_HSequenceOfVec : global::TELVIBEX.Occt.Standard_Transient, global::TELVIBEX.Occt.IVecList {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Vec Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            Vec __ret = *(Vec*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
         
         /// <summary>
         /// Wraps an existing native sequence. The base holds a pointer to the Standard_Transient

@@ -23,6 +23,18 @@ namespace TELVIBEX.Occt {
     ///                index.
     /// </summary>
     public sealed unsafe class TColgp_HSequenceOfVec2d : global::TELVIBEX.Occt.Standard_Transient, global::TELVIBEX.Occt.IVec2dList {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Vec2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            Vec2d __ret = *(Vec2d*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
         
         /// <summary>
         /// Wraps an existing native sequence. The base keeps a pointer to the Standard_Transient

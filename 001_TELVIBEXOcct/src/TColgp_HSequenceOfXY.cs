@@ -12,6 +12,18 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public unsafe sealed class TColgp_HSequenceOfXY : Standard_Transient, IXYList
 {
+    /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+    /// range check is made.
+    /// </summary>
+    public unsafe XY Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+        XY __ret = *(XY*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
     public TColgp_HSequenceOfXY (global::TColgp_HSequenceOfXY* nativeInstance) :
         base ((global::Standard_Transient*)((IntPtr)nativeInstance+28))
     {}

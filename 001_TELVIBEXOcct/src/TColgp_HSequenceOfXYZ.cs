@@ -12,6 +12,18 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public unsafe sealed class TColgp_HSequenceOfXYZ : Standard_Transient, IXYZList
 {
+    /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+    /// range check is made.
+    /// </summary>
+    public unsafe XYZ Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+        XYZ __ret = *(XYZ*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
     public TColgp_HSequenceOfXYZ (global::TColgp_HSequenceOfXYZ* nativeInstance) :
         base ((global::Standard_Transient*)((IntPtr)nativeInstance+28))
     {}

@@ -8,6 +8,19 @@ namespace TELVIBEX.Occt
     public sealed class TColgp_SequenceOfArray1OfPnt2d : global::TELVIBEX.Occt.Pnt2dSequenceHandleBase, global::TELVIBEX.Occt.ITColgpHArray1OfPnt2dList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+        /// </summary>
+        public unsafe TColgp_HArray1OfPnt2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            var __object = (global::TColgp_HArray1OfPnt2d*)*(uint*)__item;
+            GC.KeepAlive(this);
+            return TColgp_HArray1OfPnt2d.CreateDowncasted(__object);
+        }
+
+        /// <summary>
         /// Byte offset of the element count. Size, Length, Upper, IsEmpty and both enumerators rely
         /// on it.
         /// </summary>

@@ -8,6 +8,18 @@ namespace TELVIBEX.Occt
     public sealed class TColgp_SequenceOfAx1 : global::TELVIBEX.Occt.Ax1SequenceHandleBase, global::TELVIBEX.Occt.IAx1List
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Ax1 Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            Ax1 __ret = *(Ax1*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Byte offset of the element count, shared by every count, bound and enumerator read in
         /// this class.
         /// </summary>

@@ -11,6 +11,18 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class TColgp_SequenceOfDir : NativeSequenceOfDirBase, IDirList
 {
+    /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+    /// range check is made.
+    /// </summary>
+    public unsafe Dir Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+        Dir __ret = *(Dir*)__item;
+        GC.KeepAlive(this);
+        return __ret;
+    }
+
     public unsafe TColgp_SequenceOfDir(NativeSequenceOfDir* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
     {
     }

@@ -17,6 +17,18 @@ namespace TELVIBEX.Occt
         IDir2dList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Dir2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            Dir2d __ret = *(Dir2d*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Initializes a managed wrapper for a native <c>TColgp_SequenceOfDir2d</c> instance.
         /// <para>
         /// This constructor is for internal use only. Do not use it in your code.

@@ -8,6 +8,18 @@ namespace TELVIBEX.Occt {
     /// </summary>
     public sealed unsafe class TColgp_SequenceOfVec : NativeSequenceBase13, IVecList {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Vec Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            Vec __ret = *(Vec*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Passes false for deleteOnFinalize, so this wrapper borrows the native sequence and its
         /// owner must keep it alive longer.
         /// </summary>

@@ -7,6 +7,18 @@ namespace TELVIBEX.Occt {
     /// </summary>
     public sealed unsafe class TColgp_SequenceOfVec2d : NativeHandleVec2d, IVec2dList {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe Vec2d Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            Vec2d __ret = *(Vec2d*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Borrowing form: with deleteOnFinalize false, release only clears the pointer and never
         /// frees the native sequence.
         /// </summary>

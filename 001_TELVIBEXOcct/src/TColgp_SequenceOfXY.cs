@@ -7,6 +7,18 @@ namespace TELVIBEX.Occt {
     /// </summary>
     public sealed unsafe class TColgp_SequenceOfXY : NativeHandleXY, IXYList {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe XY Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            XY __ret = *(XY*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// deleteOnFinalize is false here, so disposal leaves the native sequence to its owner.
         /// </summary>
         public TColgp_SequenceOfXY(NativeXYSequence* nativeInstance)

@@ -8,6 +8,18 @@ namespace TELVIBEX.Occt
     public sealed class TColgp_SequenceOfXYZ : global::TELVIBEX.Occt.NativeHandleSeq, global::TELVIBEX.Occt.IXYZList
     {
         /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// </summary>
+        public unsafe XYZ Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+            XYZ __ret = *(XYZ*)__item;
+            GC.KeepAlive(this);
+            return __ret;
+        }
+
+        /// <summary>
         /// Byte offset of the element count in the native sequence. Size, Length, Upper, IsEmpty
         /// and both enumerators read the count through this constant, so they stay in step if it
         /// changes.
@@ -18,14 +30,14 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Constructors 
         /// </summary>
-        public unsafe TColgp_SequenceOfXYZ(global::NativeSequenceOfXYZ* nativeInstance) : base(nativeInstance, false)
+        public unsafe TColgp_SequenceOfXYZ(global::NativeSequenceOfXYZ* nativeInstance) : base((global::NativeXYZSequence*)nativeInstance, false)
         {
         }
 
         /// <summary>
         /// The ownership flag goes to the base. The one-argument constructor passes false.
         /// </summary>
-        public unsafe TColgp_SequenceOfXYZ(global::NativeSequenceOfXYZ* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        public unsafe TColgp_SequenceOfXYZ(global::NativeSequenceOfXYZ* nativeInstance, bool deleteOnFinalize) : base((global::NativeXYZSequence*)nativeInstance, deleteOnFinalize)
         {
         }
 
@@ -108,8 +120,8 @@ namespace TELVIBEX.Occt
         public unsafe void Split(int theIndex, global::TELVIBEX.Occt.TColgp_SequenceOfXYZ theSeq) {
             // A null theSeq throws NullReferenceException here, before any native memory is
             // touched.
-            global::NativeSequenceOfXYZ* __local__theSeq__NativeInstance = theSeq._NativeInstance;
-            global::NativeSequenceOfXYZ* __local_this__NativeInstance = _NativeInstance;
+            global::NativeSequenceOfXYZ* __local__theSeq__NativeInstance = (global::NativeSequenceOfXYZ*)theSeq._NativeInstance;
+            global::NativeSequenceOfXYZ* __local_this__NativeInstance = (global::NativeSequenceOfXYZ*)_NativeInstance;
             // This call runs before the split call, so it sees theSeq and the data at HeaderOffset
             // in this sequence before any element moves.
             Module1.adgo(__local__theSeq__NativeInstance, (global::NativeSequenceNode*)((byte*)__local_this__NativeInstance + HeaderOffset));
@@ -148,11 +160,11 @@ namespace TELVIBEX.Occt
             /// <summary>
             /// Constructors 
             /// </summary>
-            public unsafe Iterator(global::NativeSequenceOfXYZ.Iterator* nativeInstance) : base(nativeInstance, false)
+            public unsafe Iterator(global::NativeSequenceOfXYZ.Iterator* nativeInstance) : base((global::NativeXYZSequence.Iterator*)nativeInstance, false)
             {
             }
 
-            public unsafe Iterator(global::NativeSequenceOfXYZ.Iterator* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+            public unsafe Iterator(global::NativeSequenceOfXYZ.Iterator* nativeInstance, bool deleteOnFinalize) : base((global::NativeXYZSequence.Iterator*)nativeInstance, deleteOnFinalize)
             {
             }
 

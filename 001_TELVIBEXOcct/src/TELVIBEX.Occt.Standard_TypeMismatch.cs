@@ -6,6 +6,10 @@ namespace TELVIBEX.Occt
 {
     public sealed class Standard_TypeMismatch : Standard_DomainError
     {
+        public unsafe Standard_TypeMismatch(global::Standard_TypeMismatch* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         public new unsafe global::Standard_TypeMismatch* NativeInstance
         {
             get

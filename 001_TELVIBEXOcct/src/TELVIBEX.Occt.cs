@@ -337,6 +337,14 @@ namespace TELVIBEX.Occt {
         
     public sealed unsafe class TColStd_HArray1OfAsciiString : Standard_Transient, ITCollectionAsciiStringList {
         /// <summary>
+        /// Same item as ChangeValue: a copy of the item at theIndex.
+        /// </summary>
+        public TCollection_AsciiString Value(int theIndex)
+        {
+            return ChangeValue(theIndex);
+        }
+
+        /// <summary>
         /// Wraps existing native instance
         /// </summary>
         /// <param name="nativeInstance">Native instance address - must be != null</param>

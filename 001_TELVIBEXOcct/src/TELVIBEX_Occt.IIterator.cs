@@ -36,7 +36,7 @@ namespace TELVIBEX.Occt
 		/// </summary>
 		/// <param name="nativeInstance">Pointer to the native map iterator instance.</param>
 		/// <param name="deleteOnFinalize">Whether to delete the native instance during finalization.</param>
-		public unsafe ShapeIteratorBase2(NativeMapOfOrientedShape.Iterator* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+		public unsafe ShapeIteratorBase2(NativeMapOfOrientedShape.Iterator* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base((global::NativeArray.Iterator*)nativeInstance, deleteOnFinalize)
 		{
 			// If the body throws, the base is disposed here, so the native iterator is not left
 			// for the finalizer.

@@ -16,20 +16,20 @@ namespace TELVIBEX.Occt
 		/// Borrows the native map without ownership (deleteOnFinalize false). The referenced
 		/// storage must outlive this wrapper, which never frees it.
 		/// </summary>
-		public unsafe TopTools_MapOfOrientedShape(ref NativeMapOfOrientedShape nativeInstance) : base((NativeMapOfOrientedShape*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
+		public unsafe TopTools_MapOfOrientedShape(ref NativeMapOfOrientedShape nativeInstance) : base((global::NativeArray*)(NativeMapOfOrientedShape*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 		{
 		}
 
 		/// <summary>
 		/// Takes ownership: the native map is deleted when this wrapper is disposed or finalized.
 		/// </summary>
-		public unsafe TopTools_MapOfOrientedShape(NativeMapOfOrientedShape* nativeInstance) : base(nativeInstance, true)
+		public unsafe TopTools_MapOfOrientedShape(NativeMapOfOrientedShape* nativeInstance) : base((global::NativeArray*)nativeInstance, true)
 		{
 		}
 
 		public unsafe NativeMapOfOrientedShape* NativeInstance
 		{
-			get { return _NativeInstance; }
+			get { return (global::NativeMapOfOrientedShape*)_NativeInstance; }
 		}
 
 		/// <summary>
@@ -336,6 +336,21 @@ namespace TELVIBEX.Occt
 		public sealed partial class Iterator : ShapeIteratorBase2
 		{
 			/// <summary>
+			/// Key of the current node (the iterator keeps the node at 12), stored after the node's next
+			/// link.
+			/// It is copied into a new native block of its own, so the wrapper does not point into the list.
+			/// </summary>
+			public sealed override unsafe TopoDS_Shape Value()
+			{
+				byte* __item = (byte*)*(uint*)((byte*)_NativeInstance + 12) + 4;
+				var __copy = (global::TopoDS_Shape*)Module1.@new((uint)12);
+				Buffer.MemoryCopy(__item, __copy, 12, 12);
+				GC.KeepAlive(this);
+				return new TopoDS_Shape(__copy);
+			}
+
+
+			/// <summary>
 			/// Borrowed native iterator; this wrapper never frees it.
 			/// </summary>
 			public unsafe Iterator(ref NativeMapOfOrientedShape.Iterator nativeInstance) : base((NativeMapOfOrientedShape.Iterator*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
@@ -348,7 +363,7 @@ namespace TELVIBEX.Occt
 
 			public unsafe NativeMapOfOrientedShape.Iterator* NativeInstance
 			{
-				get { return _NativeInstance; }
+				get { return (global::NativeMapOfOrientedShape.Iterator*)_NativeInstance; }
 			}
 
 			/// <summary>

@@ -561,7 +561,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
     // result becomes null.
     NativeListOfReal* nativeInstance = Module1.aagj(_NativeInstance, theKey.NativeInstance, theItem.NativeInstance);
     global::System.GC.KeepAlive((object)this);
-    return (nativeInstance != null) ? new TColStd_ListOfReal(nativeInstance) : null;
+    return (nativeInstance != null) ? new TColStd_ListOfReal((global::TColStd_ListOfReal*)nativeInstance) : null;
   } // end method 'Bound'
   /// <summary>
   /// Removes the object with the given key.
@@ -861,6 +861,19 @@ public abstract class NativeSequenceIteratorHandle2 : global::System.IDisposable
 } // end class NativeSequenceIteratorHandle2
 public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, IShapeAnalysisFreeBoundDataList
 {
+    /// <summary>
+    /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+    /// range check is made.
+    /// Items are handles: the 4-byte object address is read and wrapped; a null handle gives null.
+    /// </summary>
+    public unsafe ShapeAnalysis_FreeBoundData Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Sequence_Value(_NativeInstance, theIndex);
+        var __object = (global::ShapeAnalysis_FreeBoundData*)*(uint*)__item;
+        GC.KeepAlive(this);
+        return ShapeAnalysis_FreeBoundData.CreateDowncasted(__object);
+    }
+
   /// <summary>
   /// Creates a non-owning wrapper around an existing native object.<br />
   /// The object is found at the native address denoted by this pointer.<br />

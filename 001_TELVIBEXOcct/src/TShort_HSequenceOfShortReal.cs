@@ -15,11 +15,11 @@ namespace TELVIBEX.Occt
             /// <summary>
             /// Wraps without owning, so this wrapper never frees the native iterator.
             /// </summary>
-            public unsafe Iterator(global::NativeSequence6.Iterator* nativeInstance) : base(nativeInstance, false)
+            public unsafe Iterator(global::NativeSequence6.Iterator* nativeInstance) : base((global::NativeSequence8.Iterator*)nativeInstance, false)
             {
             }
 
-            public unsafe Iterator(global::NativeSequence6.Iterator* nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public unsafe Iterator(global::NativeSequence6.Iterator* nativeInstance, bool ownsNativeInstance) : base((global::NativeSequence8.Iterator*)nativeInstance, ownsNativeInstance)
             {
             }
 

@@ -9,4 +9,10 @@ public enum TopAbs_Orientation : int
     REVERSED,
     INTERNAL,
     EXTERNAL,
+
+    // The same values under the kernel's prefixed names, which callers also use.
+    TopAbs_FORWARD = FORWARD,
+    TopAbs_REVERSED = REVERSED,
+    TopAbs_INTERNAL = INTERNAL,
+    TopAbs_EXTERNAL = EXTERNAL,
 }

@@ -14,4 +14,15 @@ public enum TopAbs_ShapeEnum : int
     EDGE,
     VERTEX,
     SHAPE,
+
+    // The same values under the kernel's prefixed names, which callers also use.
+    TopAbs_COMPOUND = COMPOUND,
+    TopAbs_COMPSOLID = COMPSOLID,
+    TopAbs_SOLID = SOLID,
+    TopAbs_SHELL = SHELL,
+    TopAbs_FACE = FACE,
+    TopAbs_WIRE = WIRE,
+    TopAbs_EDGE = EDGE,
+    TopAbs_VERTEX = VERTEX,
+    TopAbs_SHAPE = SHAPE,
 }

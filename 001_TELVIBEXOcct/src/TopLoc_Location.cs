@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Location wrapper; Equals and IsEqual compare values through aipr.
     /// </summary>
-    public sealed unsafe class TopLoc_Location : LocationBase
+    public sealed unsafe partial class TopLoc_Location : LocationBase
     {
         internal TopLoc_Location(ref global::TopLoc_Location nativeInstance)
             : base((global::TopLoc_Location*)Unsafe.AsPointer(ref nativeInstance), false)

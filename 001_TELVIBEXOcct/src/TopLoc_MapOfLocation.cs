@@ -248,6 +248,21 @@ namespace TELVIBEX.Occt
 
         public sealed class Iterator : LocationEnumerator
         {
+            /// <summary>
+            /// Key of the current node (the iterator keeps the node at 12), stored after the node's next
+            /// link.
+            /// It is copied into a new native block of its own, so the wrapper does not point into the list.
+            /// </summary>
+            public sealed override unsafe TopLoc_Location Value()
+            {
+                byte* __item = (byte*)*(uint*)((byte*)_NativeInstance + 12) + 4;
+                var __copy = (global::TopLoc_Location*)Module1.@new((uint)4);
+                Buffer.MemoryCopy(__item, __copy, 4, 4);
+                GC.KeepAlive(this);
+                return new TopLoc_Location(__copy);
+            }
+
+
             public Iterator(ref NativeMapOfLocation.Iterator nativeInstance)
                 : base((NativeMapOfLocation.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {

@@ -14,6 +14,22 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public sealed class TopTools_Array1OfShape : HandleBase, ITopoDSShapeList
 {
+    /// <summary>
+    /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+    /// another from the lower bound at 4). No range check is made.
+    /// The item is copied into a new native block of its own, so the wrapper does not point into
+    /// this collection.
+    /// </summary>
+    public unsafe TopoDS_Shape Value(int theIndex)
+    {
+        byte* __header = (byte*)_NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + 12 * (theIndex - *(int*)(__header + 4));
+        var __copy = (global::TopoDS_Shape*)Module1.@new(12u);
+        Buffer.MemoryCopy(__item, __copy, 12, 12);
+        GC.KeepAlive(this);
+        return new TopoDS_Shape(__copy);
+    }
+
 	public unsafe NativeArray1Struct* NativeInstance => _NativeInstance;
 
 	/// <summary>

@@ -76,7 +76,7 @@ namespace TELVIBEX.Occt
             // throwing.
             NativeIntegerListHandle* bound = Module1.BoundHandleMapNative(_NativeInstance, theKey.NativeInstance, theItem.NativeInstance);
             GC.KeepAlive(this);
-            return bound == null ? null : new TColStd_ListOfInteger(bound);
+            return bound == null ? null : new TColStd_ListOfInteger((global::TColStd_ListOfInteger*)bound);
         }
 
         public unsafe bool UnBind(TopoDS_Shape theKey)

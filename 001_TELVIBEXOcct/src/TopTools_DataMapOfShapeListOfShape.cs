@@ -72,7 +72,7 @@ namespace TELVIBEX.Occt
             // A null pointer from the native lookup yields a null wrapper.
             NativeShapeList2* bound = Module1.BoundShapeListDataMap(_NativeInstance, theKey.NativeInstance, theItem.NativeInstance);
             GC.KeepAlive(this);
-            return bound == null ? null : new TopoDS_ListOfShape(bound);
+            return bound == null ? null : new TopoDS_ListOfShape((global::TopoDS_ListOfShape*)bound);
         }
 
         public unsafe bool UnBind(TopoDS_Shape theKey)

@@ -11,6 +11,22 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class TopTools_HArray1OfShape : Standard_Transient, ITopoDSShapeList
     {
+        /// <summary>
+        /// Item theIndex of the data block whose address the header keeps at 12 (items follow one
+        /// another from the lower bound at 4). No range check is made.
+        /// The item is copied into a new native block of its own, so the wrapper does not point into
+        /// this collection.
+        /// </summary>
+        public unsafe TopoDS_Shape Value(int theIndex)
+        {
+            byte* __header = (byte*)NativeInstance;
+            byte* __item = (byte*)*(uint*)(__header + 12) + 12 * (theIndex - *(int*)(__header + 4));
+            var __copy = (global::TopoDS_Shape*)Module1.@new(12u);
+            Buffer.MemoryCopy(__item, __copy, 12, 12);
+            GC.KeepAlive(this);
+            return new TopoDS_Shape(__copy);
+        }
+
         public unsafe TopTools_HArray1OfShape(global::TopTools_HArray1OfShape* nativeInstance) : base((global::Standard_Transient*) (((IntPtr) nativeInstance) + 20))
         {
         }

@@ -11,6 +11,21 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed class TopTools_HSequenceOfShape : Standard_Transient, ITopoDSShapeList
     {
+        /// <summary>
+        /// Item theIndex (1-based), found by walking the sequence nodes from the first one. No
+        /// range check is made.
+        /// The item is copied into a new native block of its own, so the wrapper does not point into
+        /// this collection.
+        /// </summary>
+        public unsafe TopoDS_Shape Value(int theIndex)
+        {
+            byte* __item = Module1.NCollection_Sequence_Value(NativeInstance, theIndex);
+            var __copy = (global::TopoDS_Shape*)Module1.@new(12u);
+            Buffer.MemoryCopy(__item, __copy, 12, 12);
+            GC.KeepAlive(this);
+            return new TopoDS_Shape(__copy);
+        }
+
         public unsafe TopTools_HSequenceOfShape(global::TopTools_HSequenceOfShape* nativeInstance) : base((global::Standard_Transient*) (((IntPtr) nativeInstance) + 28))
         {
         }

@@ -103,6 +103,32 @@ namespace TELVIBEX.Occt
 
         public sealed unsafe partial class Iterator : NativeListEnumeratorBase
         {
+            /// <summary>
+            /// Item of the current node, stored after the node's next link.
+            /// It is copied into a new native block of its own, so the wrapper does not point into the list.
+            /// </summary>
+            public sealed override unsafe TopoDS_ListOfShape Value()
+            {
+                byte* __item = (byte*)*(uint*)_NativeInstance + 4;
+                var __copy = (global::TopoDS_ListOfShape*)Module1.@new((uint)20);
+                Buffer.MemoryCopy(__item, __copy, 20, 20);
+                GC.KeepAlive(this);
+                return new TopoDS_ListOfShape(__copy);
+            }
+
+            /// <summary>
+            /// Moves to the next node: the current node (first word) becomes the previous one (second
+            /// word) and the current word takes that node's next link.
+            /// </summary>
+            public sealed override unsafe void Next()
+            {
+                int* __it = (int*)_NativeInstance;
+                __it[1] = __it[0];
+                __it[0] = *(int*)(nint)__it[0];
+                GC.KeepAlive(this);
+            }
+
+
             public Iterator(ref NativeListIterator3 nativeInstance) : base((NativeListIterator3*)Unsafe.AsPointer(ref nativeInstance), false)
             {
 

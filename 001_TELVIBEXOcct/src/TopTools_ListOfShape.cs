@@ -92,6 +92,32 @@ public sealed class TopTools_ListOfShape : NCollection_BaseList, IEnumerable<Top
 
 	public sealed class Iterator : ShapeIteratorBase
     {
+		/// <summary>
+		/// Item of the current node, stored after the node's next link.
+		/// It is copied into a new native block of its own, so the wrapper does not point into the list.
+		/// </summary>
+		public sealed override unsafe TopoDS_Shape Value()
+		{
+			byte* __item = (byte*)*(uint*)_NativeInstance + 4;
+			var __copy = (global::TopoDS_Shape*)Module1.@new((uint)12);
+			Buffer.MemoryCopy(__item, __copy, 12, 12);
+			GC.KeepAlive(this);
+			return new TopoDS_Shape(__copy);
+		}
+
+		/// <summary>
+		/// Moves to the next node: the current node (first word) becomes the previous one (second
+		/// word) and the current word takes that node's next link.
+		/// </summary>
+		public sealed override unsafe void Next()
+		{
+			int* __it = (int*)_NativeInstance;
+			__it[1] = __it[0];
+			__it[0] = *(int*)(nint)__it[0];
+			GC.KeepAlive(this);
+		}
+
+
         /// <summary>
         /// Wraps an iterator embedded elsewhere and never frees it.
         /// </summary>

@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class V3d_BadValue : Standard_OutOfRange
     {
+        public unsafe V3d_BadValue(global::V3d_BadValue* nativeInstance) : base((global::Standard_OutOfRange*)nativeInstance)
+        {
+        }
+
         public global::V3d_BadValue* NativeInstance
         {
             get { return (global::V3d_BadValue*)_NativeInstance; }

@@ -5,6 +5,10 @@ namespace TELVIBEX.Occt
 {
     public sealed unsafe partial class V3d_UnMapped : Standard_DomainError
     {
+        public unsafe V3d_UnMapped(global::V3d_UnMapped* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+        {
+        }
+
         public global::V3d_UnMapped* NativeInstance { get => (global::V3d_UnMapped*)_NativeInstance; }
         
         public static  void Raise(string theMessage)

@@ -397,14 +397,14 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     public void TriedronDisplay (Aspect_TypeOfTriedronPosition thePosition, Quantity_Color theColor, double theScale)
     {
         // Defaults to wireframe mode when no mode is given.
-        V3d_View_TriedronDisplay((global::V3d_View*) _NativeInstance, (global::Aspect_TypeOfTriedronPosition) thePosition, theColor.NativeInstance, theScale, (global::V3d_TypeOfVisualization) V3d_TypeOfVisualization.V3d_WIREFRAME);
+        V3d_View_TriedronDisplay((global::V3d_View*) _NativeInstance, (global::Aspect_TypeOfTriedronPosition) thePosition, theColor.NativeInstance, theScale, (global::V3d_TypeOfVisualization) V3d_TypeOfVisualization.WIREFRAME);
         GC.KeepAlive(this);
     }
     /// <unmanaged>void V3d_View::TriedronDisplay(const Aspect_TypeOfTriedronPosition thePosition, const Quantity_Color& theColor, const Standard_Real theScale, const V3d_TypeOfVisualization theMode)</unmanaged>
     public void TriedronDisplay (Aspect_TypeOfTriedronPosition thePosition, Quantity_Color theColor)
     {
         // Defaults to a scale of 0.02 and wireframe mode.
-        V3d_View_TriedronDisplay((global::V3d_View*) _NativeInstance, (global::Aspect_TypeOfTriedronPosition) thePosition, theColor.NativeInstance, 0.02, (global::V3d_TypeOfVisualization) V3d_TypeOfVisualization.V3d_WIREFRAME);
+        V3d_View_TriedronDisplay((global::V3d_View*) _NativeInstance, (global::Aspect_TypeOfTriedronPosition) thePosition, theColor.NativeInstance, 0.02, (global::V3d_TypeOfVisualization) V3d_TypeOfVisualization.WIREFRAME);
         GC.KeepAlive(this);
     }
     /// <unmanaged>void V3d_View::TriedronErase()</unmanaged>
@@ -1054,7 +1054,7 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     {
         // The image is reached through its native pointer and filled in place. The returned flag
         // is the native result, passed through unchanged.
-        var arg0 = (global::Image_PixMap*) theImage._NativeInstance;
+        var arg0 = theImage.NativeInstance;
         var ret = V3d_View_ToPixMap((global::V3d_View*) _NativeInstance, arg0, theParams.NativeInstance);
         GC.KeepAlive(this);
         return ret;
@@ -1069,7 +1069,7 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     public void SetBackFacingModel ()
     {
         // Defaults to the Auto back-facing model.
-        V3d_View_SetBackFacingModel((global::V3d_View*) _NativeInstance, (global::Graphic3d_TypeOfBackfacingModel) Graphic3d_TypeOfBackfacingModel.Graphic3d_TypeOfBackfacingModel_Auto);
+        V3d_View_SetBackFacingModel((global::V3d_View*) _NativeInstance, (global::Graphic3d_TypeOfBackfacingModel) Graphic3d_TypeOfBackfacingModel.Auto);
         GC.KeepAlive(this);
     }
     /// <unmanaged>Graphic3d_TypeOfBackfacingModel V3d_View::BackFacingModel() const</unmanaged>

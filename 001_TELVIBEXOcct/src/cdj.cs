@@ -246,6 +246,32 @@ namespace TELVIBEX.Occt
 
         public sealed partial class Iterator : CurveIteratorBase
         {
+            /// <summary>
+            /// Item of the current node, stored after the node's next link.
+            /// It is copied into a new native block of its own, so the wrapper does not point into the list.
+            /// </summary>
+            public sealed override unsafe IntAna_Curve Value()
+            {
+                byte* __item = (byte*)*(uint*)_NativeInstance + 4;
+                var __copy = (global::IntAna_Curve*)Module1.@new((uint)sizeof(global::IntAna_Curve));
+                Buffer.MemoryCopy(__item, __copy, sizeof(global::IntAna_Curve), sizeof(global::IntAna_Curve));
+                GC.KeepAlive(this);
+                return new IntAna_Curve(__copy);
+            }
+
+            /// <summary>
+            /// Moves to the next node: the current node (first word) becomes the previous one (second
+            /// word) and the current word takes that node's next link.
+            /// </summary>
+            public sealed override unsafe void Next()
+            {
+                int* __it = (int*)_NativeInstance;
+                __it[1] = __it[0];
+                __it[0] = *(int*)(nint)__it[0];
+                GC.KeepAlive(this);
+            }
+
+
             public unsafe Iterator(ref global::IntAna_ListNodeOfListOfCurve nativeInstance) : base((global::IntAna_ListNodeOfListOfCurve*)Unsafe.AsPointer(ref nativeInstance), false) {
             }
 

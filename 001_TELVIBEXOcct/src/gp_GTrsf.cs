@@ -20,7 +20,7 @@ namespace TELVIBEX.Occt
         /// Null once released or never bound. Every other member reads through it, so it must not
         /// be used after Dispose.
         /// </summary>
-        protected global::gp_GTrsf* _NativeInstance;
+        private protected global::gp_GTrsf* _NativeInstance;
         /// <summary>
         /// False means the pointer is borrowed, and the caller must keep it alive for longer than
         /// this wrapper.
@@ -32,7 +32,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="instance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public GTrsfBase(global::gp_GTrsf* instance, bool deleteOnFinalize)
+        internal GTrsfBase(global::gp_GTrsf* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -116,7 +116,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Class that provides OO binding for native type 'gp_GTrsf'.
     /// </summary>
-    unsafe public sealed class gp_GTrsf : GTrsfBase 
+    unsafe public sealed partial class gp_GTrsf : GTrsfBase 
     {
         #region Constructor(s)
 
@@ -124,7 +124,7 @@ namespace TELVIBEX.Occt
         /// Binds to native instance of type 'gp_GTrsf' without taking ownership of it
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
-        public gp_GTrsf(global::gp_GTrsf* nativeInstance) : base(nativeInstance, false)
+        internal gp_GTrsf(global::gp_GTrsf* nativeInstance) : base(nativeInstance, false)
         {
         }
         /// <summary>
@@ -132,7 +132,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public gp_GTrsf(global::gp_GTrsf* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        internal gp_GTrsf(global::gp_GTrsf* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
         {
         }
         #endregion
@@ -143,7 +143,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Gets native instance of this 'gp_GTrsf'
         /// </summary>
-        public global::gp_GTrsf* NativeInstance 
+        internal global::gp_GTrsf* NativeInstance 
         {
             get { return (global::gp_GTrsf*) _NativeInstance; }
         }

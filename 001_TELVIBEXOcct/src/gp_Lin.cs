@@ -6,9 +6,9 @@ namespace TELVIBEX.Occt
     /// Wraps a native gp_Lin. The pointer constructor borrows the object. The IntPtr constructor
     /// takes ownership, so the object is freed on dispose.
     /// </summary>
-    public sealed class gp_Lin : LinBase
+    public sealed partial class gp_Lin : LinBase
     {
-        public unsafe gp_Lin(global::gp_Lin* nativeInstance)
+        internal unsafe gp_Lin(global::gp_Lin* nativeInstance)
             : base(nativeInstance, false)
         {
         }
@@ -18,7 +18,7 @@ namespace TELVIBEX.Occt
         {
         }
 
-        public unsafe global::gp_Lin* NativeInstance
+        internal unsafe global::gp_Lin* NativeInstance
         {
             get
             {

@@ -372,6 +372,27 @@ namespace TELVIBEX.Occt
         // Declaration of BRepFill_ListOfOffsetWire::Iterator
         public sealed partial class Iterator : OffsetWireEnumeratorBase
         {
+            /// <summary>
+            /// A copy of the current item, as ChangeValue gives it.
+            /// </summary>
+            public sealed override BRepFill_OffsetWire Value()
+            {
+                return ChangeValue();
+            }
+
+            /// <summary>
+            /// Moves to the next node: the current node (first word) becomes the previous one (second
+            /// word) and the current word takes that node's next link.
+            /// </summary>
+            public sealed override unsafe void Next()
+            {
+                int* __it = (int*)_NativeInstance;
+                __it[1] = __it[0];
+                __it[0] = *(int*)(nint)__it[0];
+                GC.KeepAlive(this);
+            }
+
+
             public unsafe Iterator(NativeOffsetWireListIterator* nativeInstance) : base(nativeInstance, false)
             {
             }

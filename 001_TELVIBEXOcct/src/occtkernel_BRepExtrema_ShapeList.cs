@@ -159,6 +159,19 @@ public abstract partial class ResourceBase: IDisposable
 public sealed class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
 {
     /// <summary>
+    /// Item theIndex (from 0), found in its block of the vector. It is copied into a new native
+    /// block of its own, so the wrapper does not point into this list.
+    /// </summary>
+    public unsafe TopoDS_Shape Value(int theIndex)
+    {
+        byte* __item = Module1.NCollection_Vector_Value(_NativeInstance, theIndex);
+        var __copy = (global::TopoDS_Shape*)Module1.@new(12u);
+        Buffer.MemoryCopy(__item, __copy, 12, 12);
+        GC.KeepAlive(this);
+        return new TopoDS_Shape(__copy);
+    }
+
+    /// <summary>
     /// Passing false for deleteOnFinalize wraps a list owned elsewhere, and Dispose then leaves it
     /// alive.
     /// </summary>
@@ -715,13 +728,13 @@ public sealed class BRepExtrema_DistanceSS : DistanceSSBase
 };
 public sealed class BRepExtrema_DistShapeShape : DistShapeBase
 {
-    public unsafe BRepExtrema_DistShapeShape(global::BRepExtrema_DistShapeShape* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+    internal unsafe BRepExtrema_DistShapeShape(global::BRepExtrema_DistShapeShape* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
     {
     }
-    public unsafe BRepExtrema_DistShapeShape(global::BRepExtrema_DistShapeShape* nativeInstance) : base(nativeInstance, true)
+    internal unsafe BRepExtrema_DistShapeShape(global::BRepExtrema_DistShapeShape* nativeInstance) : base(nativeInstance, true)
     {
     }
-    public unsafe global::BRepExtrema_DistShapeShape* NativeInstance
+    internal unsafe global::BRepExtrema_DistShapeShape* NativeInstance
     {
         get
         {
@@ -835,7 +848,7 @@ public sealed class BRepExtrema_DistShapeShape : DistShapeBase
 /// </summary>
 public abstract class DistShapeBase: IDisposable
 {
-    protected unsafe global::BRepExtrema_DistShapeShape* _NativeInstance;
+    private protected unsafe global::BRepExtrema_DistShapeShape* _NativeInstance;
     protected bool _DeleteOnFinalize;
     protected virtual unsafe void DeleteInstance()
     {
@@ -851,7 +864,7 @@ public abstract class DistShapeBase: IDisposable
             _NativeInstance = null;
         }
     }
-    public unsafe DistShapeBase(global::BRepExtrema_DistShapeShape* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+    internal unsafe DistShapeBase(global::BRepExtrema_DistShapeShape* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
     {
         _NativeInstance = null;
         _DeleteOnFinalize = true;

@@ -4,6 +4,6 @@ using System.Runtime.CompilerServices;
 /// Opaque native layout; Module1 reaches its flags, transform and bounding box only by byte offset.
 /// </summary>
 [NativeCppClass]
-public partial struct AISX_BatchCloud
+internal partial struct AISX_BatchCloud
 {
 }

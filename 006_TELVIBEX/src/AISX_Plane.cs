@@ -4,6 +4,6 @@ using System.Runtime.CompilerServices;
 /// Opaque native layout; Module1 stores its X and Y sizes at offsets 384 and 392.
 /// </summary>
 [NativeCppClass]
-public unsafe struct AISX_Plane
+internal unsafe struct AISX_Plane
 {
 }

@@ -8,6 +8,7 @@ using System.Threading;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using SOLROVIA.PlanarMarking.Sdk;
+using Point2D = SOLROVIA.PlanarMarking.Sdk.Point2D;
 
 namespace SOLROVIA.PlanarMarking.Hardware;
 
@@ -147,7 +148,7 @@ internal sealed class PlanarTrackCompiler
                 // Overlay tracks always use one pass and no profile timing. They count toward the
                 // track and point allocation but not toward MarkTrackCount or the time estimate.
                 var overlay = CreateTrack(contour, profile.SpeedMmPerSecond, 1,
-                    HatchStyle.LINESTYLE_SOLID, 0d);
+                    HatchStyle.None, 0d);
                 budget.AddOutline(overlay, entity.Id, profile.Id);
                 overlayTracks.Add(overlay);
             }
@@ -181,7 +182,7 @@ internal sealed class PlanarTrackCompiler
                     foreach (var contour in geometry.Contours)
                     {
                         var track = CreateTrack(contour, profile.SpeedMmPerSecond, contourPasses,
-                            HatchStyle.LINESTYLE_SOLID, 0d);
+                            HatchStyle.None, 0d);
                         AddMarkTrack(penTracks, track, entity, profile, job, budget);
                     }
                 }
@@ -191,7 +192,7 @@ internal sealed class PlanarTrackCompiler
                 foreach (var contour in geometry.Contours)
                 {
                     var track = CreateTrack(contour, profile.SpeedMmPerSecond,
-                        profile.PassCount, HatchStyle.LINESTYLE_SOLID, 0d);
+                        profile.PassCount, HatchStyle.None, 0d);
                     AddMarkTrack(penTracks, track, entity, profile, job, budget);
                 }
             }
@@ -350,7 +351,7 @@ internal sealed class PlanarTrackCompiler
             {
                 TextContent = entity.Text,
                 FontPath = font.FilePath,
-                FontType = TextFontType.TTF_FILE,
+                FontType = TextFontType.DoubleLine_TTF,
                 Height = entity.HeightMm,
                 Width = 1.0,
                 CharSpacing = entity.CharacterSpacingMm
@@ -461,7 +462,7 @@ internal sealed class PlanarTrackCompiler
             }
             // resolvedFace and resolvedPath are passed by ref and carry over from one character to
             // the next.
-            if (!Text.ResolveGlyphFace(fontPath, activeFace, character, ref resolvedFace, ref resolvedPath))
+            if (!Text.ResolveGlyphFace(fontPath, activeFace, character, out resolvedFace, out resolvedPath))
             {
                 throw new PlanarCompilationException(
                     "FONT_GLYPH_MISSING",
@@ -536,8 +537,8 @@ internal sealed class PlanarTrackCompiler
 
         var tracks = new List<TELVIBEX.Core.Laser.LaserTrack>();
         var fillStyle = hatch.CrossHatch
-            ? HatchStyle.LINESTYLE_CROSS
-            : HatchStyle.LINESTYLE_HATCH;
+            ? HatchStyle.CrossHatch
+            : HatchStyle.ParallelNoConnect;
         AppendHatchDirection(geometry.Contours, hatch.SpacingMm, hatch.AngleDegrees,
             fillStyle, profile, entityId, budget, tracks);
         if (hatch.CrossHatch)

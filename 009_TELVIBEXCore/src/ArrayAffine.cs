@@ -89,7 +89,7 @@ namespace TELVIBEX.Core
         /// <summary>
         /// Transform a point, including translation
         /// </summary>
-        public (double, double) TransformPoint(double x, double y)
+        public (double X, double Y) TransformPoint(double x, double y)
         {
             return (M11 * x + M12 * y + Tx, M21 * x + M22 * y + Ty);
         }
@@ -97,7 +97,7 @@ namespace TELVIBEX.Core
         /// <summary>
         /// Transform a vector, ignoring translation
         /// </summary>
-        public (double, double) TransformVector(double x, double y)
+        public (double X, double Y) TransformVector(double x, double y)
         {
             return (M11 * x + M12 * y, M21 * x + M22 * y);
         }

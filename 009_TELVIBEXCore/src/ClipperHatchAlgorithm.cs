@@ -314,7 +314,7 @@ public static class ClipperHatchAlgorithm
                 double eps = linearTolerance * Scale;
                 // The epsilon in Clipper units matches the discretization tolerance. Example:
                 // 0.025 becomes 250.
-                subjectPaths = Clipper.SimplifyPaths(subjectPaths, eps, isClosedPath: true);
+                subjectPaths = Clipper.SimplifyPaths(subjectPaths, eps, isClosedPaths: true);
             }
         }
 

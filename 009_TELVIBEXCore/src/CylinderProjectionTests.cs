@@ -417,7 +417,7 @@ namespace TELVIBEX.Core
         {
             get;
         }
-        internal CylinderProjectionValidationException(string message, double? radius = null, double? requiredRadius = null, Exception inner = null) : base(message, inner) { Radius = radius; RequiredRadius = requiredRadius; }
+        internal CylinderProjectionValidationException(string message, double? radius = null, double? requiredRadius = null, Exception innerException = null) : base(message, innerException) { Radius = radius; RequiredRadius = requiredRadius; }
         /// <summary>
         /// The required radius is rounded up to two decimals so the suggested value is never below
         /// what is needed: 12.3401 becomes 12.35.

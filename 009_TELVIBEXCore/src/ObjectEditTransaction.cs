@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.ExecutionControl;
-using TELVIBEX.Core.Selection;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 
@@ -186,7 +184,7 @@ namespace TELVIBEX.Core
         /// only after install and publication. Throws on null arguments, foreign parts or
         /// conflicting drafts.
         /// </summary>
-        internal static bool Apply(Model owner, System.Collections.Generic.IReadOnlyList<PreparedObjectEditPart> parts)
+        internal static bool Apply(Model owner, params System.Collections.Generic.IReadOnlyList<PreparedObjectEditPart> parts)
         {
             ArgumentNullException.ThrowIfNull(owner);
             ArgumentNullException.ThrowIfNull(parts);

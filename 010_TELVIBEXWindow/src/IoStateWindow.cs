@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using TELVIBEX.Common;

@@ -418,7 +418,7 @@ namespace TELVIBEX.Window
 			return MarkingTransportFactory != null
 				? MarkingTransportFactory.Invoke()
 					?? throw new InvalidOperationException("The marking transport factory returned null.")
-				: new CyApiCC3DUsbTransport(usePolling: true, useOnePipe: true);
+				: CC3DBoardSelection.Create(() => new CyApiCC3DUsbTransport(usePolling: true, useOnePipe: true));
 		}
 
 		internal void OpenMechanicalZControl()

@@ -412,7 +412,7 @@ public partial class MainWindow : System.Windows.Window,
             double? opticalHeightMm = null,
             TELVIBEX.Interaction.Panels.Relief.CrystalOpticalFocusIdentity? identity = null)
     {
-        // TryAuthorizeCurrentLease fills this through ref.
+        // TryAuthorizeCurrentLease sets this as its out argument.
         CancellationToken leaseToken = default;
         ct.ThrowIfCancellationRequested();
         if (_reliefAuxiliarySessions.IsClosed)
@@ -421,7 +421,7 @@ public partial class MainWindow : System.Windows.Window,
         ValidateReliefAuxiliaryWorkspace(
             IsTiledOutputActive, MultiHeadLayoutStore.Load().Enabled);
         if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(
-            lease, LaserOperationCapability.Cc3dMark, ref leaseToken))
+            lease, LaserOperationCapability.Cc3dMark, out leaseToken))
             throw new UnauthorizedAccessException(
                 "CC3D auxiliary output requires its current Cc3dMark lease.");
         if (!UserSession.EnsurePermission(UserPermission.LaserExecute, this))

@@ -16,7 +16,7 @@ using TELVIBEX.Core.Topology;
 using SOLROVIA.CalibrationBench;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
-using HardwareNotification = TELVIBEX.Common.HardwareNotification;
+using HardwareNotification = TELVIBEX.Window.HardwareNotification;
 using Task = System.Threading.Tasks.Task;
 
 #nullable enable

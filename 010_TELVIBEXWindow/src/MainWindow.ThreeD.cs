@@ -70,7 +70,7 @@ namespace TELVIBEX.Window
             if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(
                     operationLease,
                     LaserOperationCapability.LaserStatement,
-                    ref leaseCancellation))
+                    out leaseCancellation))
                 throw new UnauthorizedAccessException(
                     "2.5D CC3D requires the current marking-operation lease before any stage movement.");
             // A non-finite or non-positive lens field is refused before any board lookup.

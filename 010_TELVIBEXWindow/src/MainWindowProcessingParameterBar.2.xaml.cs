@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;

@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;

@@ -9,6 +9,11 @@ public static class StringExtensions
     /// The instance form of <see cref="string.IsNullOrEmpty"/>; it may be called on null.
     /// </summary>
     public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
+
+    /// <summary>
+    /// True when the string equals one of the candidates (ordinal comparison).
+    /// </summary>
+    public static bool Is(this string? value, params string[] candidates) => Array.IndexOf(candidates, value) >= 0;
 }
 
 public static class ModifierKeysExtensions

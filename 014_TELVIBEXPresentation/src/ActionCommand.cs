@@ -58,6 +58,16 @@ public class ActionCommand : RelayCommand, IActionCommand
     /// </summary>
     public bool TrackInHistory { get; set; } = true;
 
+    /// <summary>
+    /// Runs the action; once it returned, a tracked command goes into <see cref="CommandHistory"/>.
+    /// </summary>
+    public override void Execute()
+    {
+        base.Execute();
+        if (TrackInHistory)
+            CommandHistory.Record(this, null);
+    }
+
     public string GetHeader(object parameter) => Header?.Invoke();
 
     public string GetTitle(object parameter) => Title?.Invoke();
@@ -102,6 +112,13 @@ public class ActionCommand<T> : RelayCommand<T>, IActionCommand
     public Func<T, Binding> IsCheckedBinding { get; set; }
 
     public bool TrackInHistory { get; set; } = true;
+
+    public override void Execute(T parameter)
+    {
+        base.Execute(parameter);
+        if (TrackInHistory)
+            CommandHistory.Record(this, parameter);
+    }
 
     public string GetHeader(object parameter) => Ask(Header, parameter);
 

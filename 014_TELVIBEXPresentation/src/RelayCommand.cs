@@ -31,7 +31,7 @@ public class RelayCommand : ICommand
     /// <summary>
     /// Runs the action whether or not CanExecute holds; callers ask CanExecute first.
     /// </summary>
-    public void Execute() => _execute();
+    public virtual void Execute() => _execute();
 
     public bool CanExecute(object parameter) => CanExecute();
 
@@ -67,7 +67,7 @@ public class RelayCommand<T> : ICommand
 
     public bool CanExecute(T parameter) => _canExecute == null || _canExecute(parameter);
 
-    public void Execute(T parameter) => _execute(parameter);
+    public virtual void Execute(T parameter) => _execute(parameter);
 
     /// <summary>
     /// A parameter that can't be read as T (e.g. null for a value type) disables the command.

@@ -134,7 +134,7 @@ internal static unsafe partial class Module1
     internal static void Aspect_WindowError_Raise(sbyte* p0) { }
     internal static void* Aspect_WindowError_get_type() { return (void*)OcctKernel.Allocate(256); }
     internal static bool Aspect_WindowInputListener_HasTouchPoints(global::Aspect_WindowInputListener* p0) { return default; }
-    internal static void Assign(void* p0, void* p1) { }
+    internal static void* Assign(void* p0, void* p1) { return p0; }
     internal static void AssignArray2OfCirc2d(global::Circ2dArrayData* p0, global::Circ2dArrayData* p1) { }
     internal static void AssignArray2OfDir(global::DirArrayData* p0, global::DirArrayData* p1) { }
     internal static void AssignArrayXY(global::NativeArrayBaseXY* p0, global::NativeArrayBaseXY* p1) { }
@@ -191,11 +191,11 @@ internal static unsafe partial class Module1
     internal static void BRepBuilderAPI_Collect_Filter(global::TELVIBEX.Occt.BRepBuilderAPI_Collect.BRepBuilderAPI_Collect_* p0, global::TopoDS_Shape* p1) { }
     internal static void BRepBuilderAPI_Command_Check(global::TELVIBEX.Occt.BRepBuilderAPI_Command.BRepBuilderAPI_Command_* p0) { }
     internal static void BRepBuilderAPI_Copy_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_Copy.BRepBuilderAPI_Copy_* p0, global::TopoDS_Shape* p1, long p2, long p3) { }
-    internal static void* BRepBuilderAPI_FastSewing_Add(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0, global::TopoDS_Shape* p1) { return (void*)OcctKernel.Allocate(256); }
+    internal static byte BRepBuilderAPI_FastSewing_Add(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0, global::TopoDS_Shape* p1) { return default; }
     internal static uint BRepBuilderAPI_FastSewing_GetStatuses(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0, int p1) { return default; }
     internal static void BRepBuilderAPI_FastSewing_Perform(global::TELVIBEX.Occt.BRepBuilderAPI_FastSewing.BRepBuilderAPI_FastSewing_* p0) { }
     internal static void BRepBuilderAPI_FindPlane_BaseDestructor(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0) { }
-    internal static void* BRepBuilderAPI_FindPlane_Found(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static byte BRepBuilderAPI_FindPlane_Found(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0) { return default; }
     internal static void BRepBuilderAPI_FindPlane_Init_0(global::TELVIBEX.Occt.BRepBuilderAPI_FindPlane.BRepBuilderAPI_FindPlane_* p0, global::TopoDS_Shape* p1, double p2) { }
     internal static void BRepBuilderAPI_GTransform_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_GTransform.BRepBuilderAPI_GTransform_* p0, global::TopoDS_Shape* p1, long p2) { }
     internal static global::TELVIBEX.Occt.BRepBuilderAPI_EdgeError BRepBuilderAPI_MakeEdge2d_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeEdge2d.BRepBuilderAPI_MakeEdge2d_* p0) { return default; }
@@ -203,15 +203,9 @@ internal static unsafe partial class Module1
     internal static void BRepBuilderAPI_MakeFace_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0, global::TopoDS_Wire* p1) { }
     internal static global::TELVIBEX.Occt.BRepBuilderAPI_FaceError BRepBuilderAPI_MakeFace_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0) { return default; }
     internal static void BRepBuilderAPI_MakeFace_Init_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0, global::TopoDS_Face* p1) { }
-    internal static void BRepBuilderAPI_MakePolygon_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* p0, global::TopoDS_Vertex* p1) { }
-    internal static void* BRepBuilderAPI_MakePolygon_Added(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void BRepBuilderAPI_MakePolygon_Close(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* p0) { }
     internal static global::TELVIBEX.Occt.BRepBuilderAPI_ShellError BRepBuilderAPI_MakeShell_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeShell.BRepBuilderAPI_MakeShell_* p0) { return default; }
     internal static void BRepBuilderAPI_MakeSolid_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeSolid.BRepBuilderAPI_MakeSolid_* p0, global::TopoDS_Shell* p1) { }
     internal static void BRepBuilderAPI_MakeWire_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::NativeShapeList2* p1) { }
-    internal static void BRepBuilderAPI_MakeWire_Add_1(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::TopoDS_Wire* p1) { }
-    internal static void BRepBuilderAPI_MakeWire_Add_2(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::TopoDS_Edge* p1) { }
-    internal static global::TELVIBEX.Occt.BRepBuilderAPI_WireError BRepBuilderAPI_MakeWire_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0) { return default; }
     internal static void BRepBuilderAPI_NurbsConvert_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_NurbsConvert.BRepBuilderAPI_NurbsConvert_* p0, global::TopoDS_Shape* p1, long p2) { }
     internal static void BRepBuilderAPI_VertexInspector_ClearResList(global::TELVIBEX.Occt.BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* p0) { }
     internal static global::TELVIBEX.Occt.NCollection_CellFilter_Action BRepBuilderAPI_VertexInspector_Inspect(global::TELVIBEX.Occt.BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* p0, int p1) { return default; }
@@ -349,35 +343,35 @@ internal static unsafe partial class Module1
     internal static void ClipPlane_SetEquation(global::Graphic3d_ClipPlane* p0, global::NativeVec4d* p1) { }
     internal static void ClipPlane_SetOn(global::Graphic3d_ClipPlane* p0, bool p1) { }
     internal static global::NativeArray2Struct* Construct(void* p0) { return OcctKernel.New<global::NativeArray2Struct>(); }
-    internal static void* ConstructArray2(global::NativeArray2Struct* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2Struct* ConstructArray2(global::NativeArray2Struct* p0) { return p0; }
     internal static global::NativeCirc2dHArray2* ConstructArray2OfCirc2d(global::NativeCirc2dHArray2* p0) { return (global::NativeCirc2dHArray2*)p0; }
     internal static global::NativeDirHArray2* ConstructArray2OfDir(global::NativeDirHArray2* p0) { return (global::NativeDirHArray2*)p0; }
-    internal static void* ConstructArray2OfPnt2d(global::NativeArray2OfPnt2d* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructArray2OfVec(global::NativeArray2OfVec* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructArray2OfVec2d(global::NativeArray2OfVec2d* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructArray2OfXY(global::NativeArray2OfXY* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructArray2OfXYZ(global::NativeArray2OfXYZ* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2OfPnt2d* ConstructArray2OfPnt2d(global::NativeArray2OfPnt2d* p0) { return p0; }
+    internal static global::NativeArray2OfVec* ConstructArray2OfVec(global::NativeArray2OfVec* p0) { return p0; }
+    internal static global::NativeArray2OfVec2d* ConstructArray2OfVec2d(global::NativeArray2OfVec2d* p0) { return p0; }
+    internal static global::NativeArray2OfXY* ConstructArray2OfXY(global::NativeArray2OfXY* p0) { return p0; }
+    internal static global::NativeArray2OfXYZ* ConstructArray2OfXYZ(global::NativeArray2OfXYZ* p0) { return p0; }
     internal static global::TCollection_AsciiString* ConstructAsciiString(global::TCollection_AsciiString* p0) { return (global::TCollection_AsciiString*)p0; }
     internal static global::NativeArray2BoolLayout* ConstructBoolArray2(global::NativeArray2BoolLayout* p0) { return (global::NativeArray2BoolLayout*)p0; }
     internal static global::NativeArray2CharLayout* ConstructCharArray2(global::NativeArray2CharLayout* p0) { return (global::NativeArray2CharLayout*)p0; }
     internal static global::NativeCirc2dHArray2* ConstructCirc2dArray(global::NativeCirc2dHArray2* p0) { return (global::NativeCirc2dHArray2*)p0; }
     internal static global::NativeDataMap6* ConstructDataMap(global::NativeDataMap6* p0) { return (global::NativeDataMap6*)p0; }
-    internal static void* ConstructDir2dArray(global::Dir2dArrayNative* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::Dir2dArrayNative* ConstructDir2dArray(global::Dir2dArrayNative* p0) { return p0; }
     internal static global::NativeDirHArray2* ConstructDirArray(global::NativeDirHArray2* p0) { return (global::NativeDirHArray2*)p0; }
     internal static global::TCollection_ExtendedString* ConstructExtendedString(global::TCollection_ExtendedString* p0) { return (global::TCollection_ExtendedString*)p0; }
-    internal static void* ConstructHandleMapNative(global::HandleMapNative* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::HandleMapNative* ConstructHandleMapNative(global::HandleMapNative* p0) { return p0; }
     internal static global::NativeIndexedMap* ConstructIndexedMap(global::NativeIndexedMap* p0) { return (global::NativeIndexedMap*)p0; }
     internal static global::NativeIntArray* ConstructIntArray2(global::NativeIntArray* p0) { return (global::NativeIntArray*)p0; }
     internal static global::NativeIntArray* ConstructIntegerArray2(global::NativeIntArray* p0) { return (global::NativeIntArray*)p0; }
-    internal static void* ConstructLin2dArray(global::Lin2dArrayNative* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructMaterialAspect(global::Graphic3d_MaterialAspect* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructMouseGestureMap(global::NativeMouseGestureMap* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructMouseSelectionSchemeMap(global::NativeMouseSelectionSchemeMap* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructPOnSurfParamsArray2(global::NativePointOnSurfArray2Handle* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::Lin2dArrayNative* ConstructLin2dArray(global::Lin2dArrayNative* p0) { return p0; }
+    internal static global::Graphic3d_MaterialAspect* ConstructMaterialAspect(global::Graphic3d_MaterialAspect* p0) { return p0; }
+    internal static global::NativeMouseGestureMap* ConstructMouseGestureMap(global::NativeMouseGestureMap* p0) { return p0; }
+    internal static global::NativeMouseSelectionSchemeMap* ConstructMouseSelectionSchemeMap(global::NativeMouseSelectionSchemeMap* p0) { return p0; }
+    internal static global::NativePointOnSurfArray2Handle* ConstructPOnSurfParamsArray2(global::NativePointOnSurfArray2Handle* p0) { return p0; }
     internal static void* ConstructPntArray(void* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static global::NativeArray2OfReal* ConstructRealArray2(global::NativeArray2OfReal* p0) { return (global::NativeArray2OfReal*)p0; }
-    internal static void* ConstructShapeListDataMap(global::NativeShapeListDataMap* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ConstructShapeRealMap(global::NativeShapeRealMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeShapeListDataMap* ConstructShapeListDataMap(global::NativeShapeListDataMap* p0) { return p0; }
+    internal static global::NativeShapeRealMap* ConstructShapeRealMap(global::NativeShapeRealMap* p0) { return p0; }
     internal static global::NativeArray2OfTransient* ConstructTransientArray2(global::NativeArray2OfTransient* p0) { return (global::NativeArray2OfTransient*)p0; }
     internal static void Convert_CompBezierCurves2dToBSplineCurve2d_AddCurve(global::Convert_CompBezierCurves2dToBSplineCurve2d* p0, global::Pnt2dArrayNative* p1) { }
     internal static int Convert_CompBezierCurves2dToBSplineCurve2d_Degree(global::Convert_CompBezierCurves2dToBSplineCurve2d* p0) { return default; }
@@ -488,9 +482,9 @@ internal static unsafe partial class Module1
     internal static bool ExtCSIsParallel(global::Extrema_ExtCS* p0) { return default; }
     internal static bool ExtSSIsParallel(global::Extrema_ExtSS* p0) { return default; }
     internal static void ExtStringSequence_Append(global::TELVIBEX.Occt.NativeExtStringSequence* p0, void* p1) { }
-    internal static void* ExtStringSequence_ChangeFirst(global::TELVIBEX.Occt.NativeExtStringSequence* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ExtStringSequence_ChangeLast(global::TELVIBEX.Occt.NativeExtStringSequence* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* ExtStringSequence_ChangeValue(global::TELVIBEX.Occt.NativeExtStringSequence* p0, int p1) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::TCollection_ExtendedString* ExtStringSequence_ChangeFirst(global::TELVIBEX.Occt.NativeExtStringSequence* p0) { return (global::TCollection_ExtendedString*)OcctKernel.Allocate(256); }
+    internal static global::TCollection_ExtendedString* ExtStringSequence_ChangeLast(global::TELVIBEX.Occt.NativeExtStringSequence* p0) { return (global::TCollection_ExtendedString*)OcctKernel.Allocate(256); }
+    internal static global::TCollection_ExtendedString* ExtStringSequence_ChangeValue(global::TELVIBEX.Occt.NativeExtStringSequence* p0, int p1) { return (global::TCollection_ExtendedString*)OcctKernel.Allocate(256); }
     internal static void ExtStringSequence_Clear(global::TELVIBEX.Occt.NativeExtStringSequence* p0, global::opencascade.NativeSequenceHeader* p1) { }
     internal static void ExtStringSequence_InsertAfter(global::TELVIBEX.Occt.NativeExtStringSequence* p0, global::TELVIBEX.Occt.NativeExtStringSequence.Iterator* p1, global::TCollection_ExtendedString* p2) { }
     internal static void ExtStringSequence_InsertAfter(global::TELVIBEX.Occt.NativeExtStringSequence* p0, int p1, global::TCollection_ExtendedString* p2) { }
@@ -648,13 +642,13 @@ internal static unsafe partial class Module1
     internal static void Graphic3d_BSDF_Normalize(global::Graphic3d_BSDF* p0) { }
     internal static void Graphic3d_BufferRange_Unite(global::Graphic3d_BufferRange* p0, global::Graphic3d_BufferRange* p1) { }
     internal static void* Graphic3d_GroupDefinitionError_get_type() { return (void*)OcctKernel.Allocate(256); }
-    internal static void* Graphic3d_IndexedMapOfStructure_Ctor(global::NativeMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeMap* Graphic3d_IndexedMapOfStructure_Ctor(global::NativeMap* p0) { return p0; }
     internal static global::NativeMap* Graphic3d_IndexedMapOfStructure_OperatorEqual(global::NativeMap* p0, global::NativeMap* p1) { return (global::NativeMap*)p0; }
     internal static void Graphic3d_IndexedMapOfStructure_ReSize(global::NativeMap* p0, int p1) { }
-    internal static void* Graphic3d_IndexedMapOfView_Ctor(global::NativeViewIndexedMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeViewIndexedMap* Graphic3d_IndexedMapOfView_Ctor(global::NativeViewIndexedMap* p0) { return p0; }
     internal static global::NativeViewIndexedMap* Graphic3d_IndexedMapOfView_OperatorEqual(global::NativeViewIndexedMap* p0, global::NativeViewIndexedMap* p1) { return (global::NativeViewIndexedMap*)p0; }
     internal static void Graphic3d_IndexedMapOfView_ReSize(global::NativeViewIndexedMap* p0, int p1) { }
-    internal static void* Graphic3d_MapOfObject_Ctor(global::UnmanagedObjectMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::UnmanagedObjectMap* Graphic3d_MapOfObject_Ctor(global::UnmanagedObjectMap* p0) { return p0; }
     internal static global::UnmanagedObjectMap* Graphic3d_MapOfObject_OperatorEqual(global::UnmanagedObjectMap* p0, global::UnmanagedObjectMap* p1) { return (global::UnmanagedObjectMap*)p0; }
     internal static void Graphic3d_MapOfObject_ReSize(global::UnmanagedObjectMap* p0, int p1) { }
     internal static bool Graphic3d_MarkerImage_IsColoredImage(global::Standard_Transient* p0) { return default; }
@@ -766,8 +760,6 @@ internal static unsafe partial class Module1
     internal static bool IsWireLoaded(int p0) { return default; }
     internal static void* IteratorChangeValue(global::NativeShapeListMap.Iterator* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void IteratorNext(void* p0) { }
-    internal static void IteratorStack_Destructor(global::IteratorStack* p0) { }
-    internal static void IteratorStack_Pop(global::IteratorStack* p0) { }
     internal static void LeftAdjust_(global::TCollection_AsciiString* p0) { }
     internal static void LeftJustify_(global::TCollection_AsciiString* p0, int p1, sbyte p2) { }
     internal static int LengthOfCString_(global::TCollection_ExtendedString* p0) { return default; }
@@ -854,17 +846,17 @@ internal static unsafe partial class Module1
     internal static void NativeAdd(global::BRepTools_Quilt* p0, global::TopoDS_Shape* p1) { }
     internal static void* NativeAlloc(uint p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void NativeArray1Resize(global::NativeArray1Layout* p0, int p1, int p2, bool p3) { }
-    internal static void* NativeArray2BoolLayoutCtor(global::NativeArray2BoolLayout* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2BoolLayout* NativeArray2BoolLayoutCtor(global::NativeArray2BoolLayout* p0) { return p0; }
     internal static void NativeArray2BoolResize(global::NativeArray2BoolLayout* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static void* NativeArray2CharLayoutCtor(global::NativeArray2CharLayout* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2CharLayout* NativeArray2CharLayoutCtor(global::NativeArray2CharLayout* p0) { return p0; }
     internal static void NativeArray2CharResize(global::NativeArray2CharLayout* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static void* NativeArray2OfPnt2d_Ctor(global::NativeArray2OfPnt2d* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2OfPnt2d* NativeArray2OfPnt2d_Ctor(global::NativeArray2OfPnt2d* p0) { return p0; }
     internal static void NativeArray2OfPnt2d_Delete(void* p0) { }
     internal static void NativeArray2OfPnt2d_Resize(global::NativeArray2OfPnt2d* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static void* NativeArray2OfVec2d_Ctor(global::NativeArray2OfVec2d* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2OfVec2d* NativeArray2OfVec2d_Ctor(global::NativeArray2OfVec2d* p0) { return p0; }
     internal static void NativeArray2OfVec2d_Delete(void* p0) { }
     internal static void NativeArray2OfVec2d_Resize(global::NativeArray2OfVec2d* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static void* NativeArray2OfVec_Ctor(global::NativeArray2OfVec* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2OfVec* NativeArray2OfVec_Ctor(global::NativeArray2OfVec* p0) { return p0; }
     internal static void NativeArray2OfVec_Delete(void* p0) { }
     internal static void NativeArray2OfVec_Resize(global::NativeArray2OfVec* p0, int p1, int p2, int p3, int p4, bool p5) { }
     internal static global::NativeArray2* NativeArray2_Construct(global::NativeArray2* p0) { return (global::NativeArray2*)p0; }
@@ -891,9 +883,6 @@ internal static unsafe partial class Module1
     internal static void NativeFillRemoved(global::BRepFeat_Builder* p0, global::TopoDS_Shape* p1, global::NativeShapeMap* p2) { }
     internal static void* NativeGetCopyMeshFlag(global::BRepTools_TrsfModification* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void NativeHandleOfVec2d_Assign(global::NativeHandleOfVec2d* p0, global::NativeHandleOfVec2d* p1) { }
-    internal static void NativeInit(global::BRepTools_WireExplorer* p0, global::TopoDS_Wire* p1) { }
-    internal static void NativeInit(global::BRepTools_WireExplorer* p0, global::TopoDS_Wire* p1, global::TopoDS_Face* p2) { }
-    internal static void NativeInit(global::BRepTools_WireExplorer* p0, global::TopoDS_Wire* p1, global::TopoDS_Face* p2, double p3, double p4, double p5, double p6) { }
     internal static void NativeInit1(global::BRepFeat_Builder* p0, global::TopoDS_Shape* p1) { }
     internal static void NativeInit1(void* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { }
     internal static bool NativeIsCopied(void* p0, global::TopoDS_Shape* p1) { return default; }
@@ -901,9 +890,6 @@ internal static unsafe partial class Module1
     internal static bool NativeIsInside(global::TopoDS_Face* p0, global::TopoDS_Face* p1) { return default; }
     internal static void NativeKeepPart(global::BRepFeat_Builder* p0, global::TopoDS_Shape* p1) { }
     internal static void NativeKeepParts(global::BRepFeat_Builder* p0, global::NativeShapeList2* p1) { }
-    internal static bool NativeMore(global::BRepTools_WireExplorer* p0) { return default; }
-    internal static void NativeNext(global::BRepTools_WireExplorer* p0) { }
-    internal static global::TELVIBEX.Occt.TopAbs_Orientation NativeOrientation(global::BRepTools_WireExplorer* p0) { return default; }
     internal static void NativePartsOfTool(global::BRepFeat_Builder* p0, global::NativeShapeList2* p1) { }
     internal static bool NativePerform(global::BRepTools_PurgeLocations* p0, global::TopoDS_Shape* p1) { return default; }
     internal static void NativePerform2(global::BRepFeat_MakeCylindricalHole* p0, double p1) { }
@@ -1063,7 +1049,6 @@ internal static unsafe partial class Module1
     internal static global::TELVIBEX.Occt.Quantity_NameOfColor Quantity_Color_Name(global::Quantity_Color* p0) { return default; }
     internal static double Quantity_Color_Saturation(global::Quantity_Color* p0) { return default; }
     internal static void Quantity_Color_SetEpsilon(double p0) { }
-    internal static void Quantity_Color_SetValues(global::Quantity_Color* p0, double p1, double p2, double p3, global::Quantity_TypeOfColor p4) { }
     internal static double Quantity_Color_SquareDistance(global::Quantity_Color* p0, global::Quantity_Color* p1) { return default; }
     internal static char* Quantity_Color_StringName(global::Quantity_NameOfColor p0) { return OcctKernel.New<char>(); }
     internal static void ReSize(void* p0, int p1) { }
@@ -1181,15 +1166,15 @@ internal static unsafe partial class Module1
     internal static void ShaderAttributeListClear(global::NativeShaderAttributeList* p0, global::opencascade.NativeSequenceHeader* p1) { }
     internal static void ShapeAnalysis_WireVertex_destructor(global::ShapeAnalysis_WireVertex* p0) { }
     internal static void ShapeAssign(global::TopoDS_Shape* p0, global::TopoDS_Shape* p1) { }
-    internal static void* ShapeFix_ShapeToleranceNew() { return (void*)OcctKernel.Allocate(256); }
+    internal static global::ShapeFix_ShapeTolerance* ShapeFix_ShapeToleranceNew() { return (global::ShapeFix_ShapeTolerance*)OcctKernel.Allocate(256); }
     internal static bool ShapeFix_ShapeTolerance_LimitTolerance(global::ShapeFix_ShapeTolerance* p0, global::TopoDS_Shape* p1, double p2, double p3, global::TopAbs_ShapeEnum p4) { return default; }
     internal static void ShapeFix_ShapeTolerance_SetTolerance(global::ShapeFix_ShapeTolerance* p0, global::TopoDS_Shape* p1, double p2, global::TopAbs_ShapeEnum p3) { }
     internal static void ShapeFix_SplitCommonVertex_Init(global::ShapeFix_SplitCommonVertex* p0, global::TopoDS_Shape* p1) { }
     internal static void ShapeFix_SplitCommonVertex_Perform(global::ShapeFix_SplitCommonVertex* p0) { }
-    internal static void* ShapeFix_SplitToolNew() { return (void*)OcctKernel.Allocate(256); }
+    internal static global::ShapeFix_SplitTool* ShapeFix_SplitToolNew() { return (global::ShapeFix_SplitTool*)OcctKernel.Allocate(256); }
     internal static bool ShapeFix_SplitTool_SplitEdge(global::ShapeFix_SplitTool* p0, global::TopoDS_Edge* p1, double p2, double p3, global::TopoDS_Vertex* p4, global::TopoDS_Face* p5, global::TopoDS_Edge* p6, global::TopoDS_Edge* p7, double p8, double p9) { return default; }
     internal static bool ShapeFix_SplitTool_SplitEdge(global::ShapeFix_SplitTool* p0, global::TopoDS_Edge* p1, double p2, global::TopoDS_Vertex* p3, global::TopoDS_Face* p4, global::TopoDS_Edge* p5, global::TopoDS_Edge* p6, double p7, double p8) { return default; }
-    internal static void* ShapeFix_WireVertexNew() { return (void*)OcctKernel.Allocate(256); }
+    internal static global::ShapeFix_WireVertex* ShapeFix_WireVertexNew() { return (global::ShapeFix_WireVertex*)OcctKernel.Allocate(256); }
     internal static int ShapeFix_WireVertex_Fix(global::ShapeFix_WireVertex* p0) { return default; }
     internal static int ShapeFix_WireVertex_FixSame(global::ShapeFix_WireVertex* p0) { return default; }
     internal static void ShapeFix_WireVertex_Init(global::ShapeFix_WireVertex* p0, global::ShapeAnalysis_WireVertex* p1) { }
@@ -1200,7 +1185,7 @@ internal static unsafe partial class Module1
     internal static void ShapeFix_Wireframe_Load(global::ShapeFix_Wireframe* p0, global::TopoDS_Shape* p1) { }
     internal static bool ShapeFix_Wireframe_MergeSmallEdges(global::ShapeFix_Wireframe* p0, global::NativeShapeMap* p1, global::NativeShapeListDataMap* p2, global::NativeShapeListDataMap* p3, global::NativeShapeMap* p4, bool p5, double p6) { return default; }
     internal static bool ShapeIsNull(global::TopoDS_Shape* p0) { return default; }
-    internal static void* ShapeUpgradeNew() { return (void*)OcctKernel.Allocate(256); }
+    internal static global::ShapeUpgrade* ShapeUpgradeNew() { return (global::ShapeUpgrade*)OcctKernel.Allocate(256); }
     internal static void* ShapeUpgrade_ClosedEdgeDivide_get_type() { return (void*)OcctKernel.Allocate(256); }
     internal static int ShapeUpgrade_ClosedFaceDivide_GetNbSplitPoints(global::ShapeUpgrade_ClosedFaceDivide* p0) { return default; }
     internal static void ShapeUpgrade_ClosedFaceDivide_SetNbSplitPoints(global::ShapeUpgrade_ClosedFaceDivide* p0, int p1) { }
@@ -1346,7 +1331,7 @@ internal static unsafe partial class Module1
     internal static void TopTools_MapOfOrientedShape_Union(global::NativeArray* p0, global::NativeArray* p1, global::NativeArray* p2) { }
     internal static bool TopTools_MapOfOrientedShape_Unite(global::NativeArray* p0, global::NativeArray* p1) { return default; }
     internal static bool TopTools_MapOfShape_Add(global::NativeShapeMap* p0, global::TopoDS_Shape* p1) { return default; }
-    internal static void TopTools_MapOfShape_Assign(global::NativeShapeMap* p0, void* p1) { }
+    internal static global::NativeShapeMap* TopTools_MapOfShape_Assign(global::NativeShapeMap* p0, void* p1) { return p0; }
     internal static global::NativeShapeMap* TopTools_MapOfShape_Construct(global::NativeShapeMap* p0) { return (global::NativeShapeMap*)p0; }
     internal static bool TopTools_MapOfShape_Differ(global::NativeShapeMap* p0, global::NativeShapeMap* p1) { return default; }
     internal static void TopTools_MapOfShape_Difference(global::NativeShapeMap* p0, global::NativeShapeMap* p1, global::NativeShapeMap* p2) { }
@@ -1361,9 +1346,6 @@ internal static unsafe partial class Module1
     internal static void TopTools_MapOfShape_Union(global::NativeShapeMap* p0, global::NativeShapeMap* p1, global::NativeShapeMap* p2) { }
     internal static bool TopTools_MapOfShape_Unite(global::NativeShapeMap* p0, global::NativeShapeMap* p1) { return default; }
     internal static void TopoDS_FrozenShape_Raise_1(sbyte* p0) { }
-    internal static void TopoDS_Iterator_Destructor(global::TopoDS_Iterator* p0) { }
-    internal static void TopoDS_Iterator_Initialize_2(global::TopoDS_Iterator* p0, global::TopoDS_Shape* p1, bool p2, bool p3) { }
-    internal static void TopoDS_Iterator_Next(global::TopoDS_Iterator* p0) { }
     internal static void TopoDS_LockedShape_Raise_1(sbyte* p0) { }
     internal static void TopoDS_Shape_Assign(void* p0, global::TopoDS_Shape* p1) { }
     internal static void TopoDS_UnCompatibleShapes_Raise_1(sbyte* p0) { }
@@ -1416,7 +1398,7 @@ internal static unsafe partial class Module1
     internal static int V3d_View_PlaneLimit(global::V3d_View* p0) { return default; }
     internal static void V3d_View_Remove(global::V3d_View* p0) { }
     internal static bool V3d_View_RemoveSubview(global::V3d_View* p0, global::V3d_View* p1) { return default; }
-    internal static void* V3d_View_RenderingParams(global::V3d_View* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::Graphic3d_RenderingParams* V3d_View_RenderingParams(global::V3d_View* p0) { return OcctKernel.New<global::Graphic3d_RenderingParams>(); }
     internal static void V3d_View_Reset(global::V3d_View* p0, long p1) { }
     internal static void V3d_View_ResetViewMapping(global::V3d_View* p0) { }
     internal static void V3d_View_ResetViewOrientation(global::V3d_View* p0) { }
@@ -1546,7 +1528,7 @@ internal static unsafe partial class Module1
     internal static bool WireFixSelfIntersection(global::ShapeFix_Wire* p0) { return default; }
     internal static bool WireFixShifted(global::ShapeFix_Wire* p0) { return default; }
     internal static int WireFixSmall(global::ShapeFix_Wire* p0, bool p1, double p2) { return default; }
-    internal static int WireFixSmall(global::ShapeFix_Wire* p0, int p1, bool p2, double p3) { return default; }
+    internal static bool WireFixSmall(global::ShapeFix_Wire* p0, int p1, bool p2, double p3) { return default; }
     internal static bool WireFixTails(global::ShapeFix_Wire* p0) { return default; }
     internal static void WireInit(global::ShapeFix_Wire* p0, global::TopoDS_Wire* p1, global::TopoDS_Face* p2, double p3) { }
     internal static void WireLoad(global::ShapeFix_Wire* p0, global::TopoDS_Wire* p1) { }
@@ -1612,10 +1594,10 @@ internal static unsafe partial class Module1
     internal static global::NativeMouseSelectionSchemeMap* ____AIS_MouseSelectionSchemeMapO(nint p0) { return OcctKernel.New<global::NativeMouseSelectionSchemeMap>(); }
     internal static void ____AIS_ViewInputBufferAssign(global::AIS_ViewInputBuffer* p0, void* p1) { }
     internal static global::AIS_ViewInputBuffer* ____AIS_ViewInputBufferO(nint p0) { return OcctKernel.New<global::AIS_ViewInputBuffer>(); }
-    internal static int ____Alloc(int p0) { return default; }
+    internal static int ____Alloc(int p0) { return (int)(nint)OcctKernel.Allocate((nuint)p0); }
     internal static void ____CxxCallUnwindDelDtor(void* p0, nint p1) { }
     internal static void ____Delete(nint p0, int p1) { }
-    internal static int ____StandardAllocate(int p0) { return default; }
+    internal static int ____StandardAllocate(int p0) { return (int)(nint)OcctKernel.Allocate((nuint)p0); }
     internal static void _invoke_watson(int p0, int p1, int p2, uint p3, uint p4) { }
     internal static void _invoke_watson(void* p0, void* p1, void* p2, uint p3, uint p4) { }
     internal static bool aabl(global::SelectMgr_ViewClipRange* p0, double p1) { return default; }
@@ -1642,10 +1624,10 @@ internal static unsafe partial class Module1
     internal static global::ShapeFix_WireSegment* aapo(global::ShapeFix_WireSegment* p0) { return (global::ShapeFix_WireSegment*)p0; }
     internal static void aapp(global::ShapeFix_WireSegment* p0) { }
     internal static bool aaqr(global::NativeShapeBox2dMap* p0, global::TopoDS_Shape* p1) { return default; }
-    internal static void* aaqt(global::NativeShapeBox2dMap* p0, global::TopoDS_Shape* p1, global::Bnd_Box2d* p2) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::Bnd_Box2d* aaqt(global::NativeShapeBox2dMap* p0, global::TopoDS_Shape* p1, global::Bnd_Box2d* p2) { return p2; }
     internal static bool aaqu(global::NativeShapeBox2dMap* p0, global::TopoDS_Shape* p1, global::Bnd_Box2d* p2) { return default; }
     internal static void aaqv(global::NativeShapeBox2dMap* p0, int p1) { }
-    internal static void aaqx(global::NativeShapeBox2dMap* p0, void* p1) { }
+    internal static global::NativeShapeBox2dMap* aaqx(global::NativeShapeBox2dMap* p0, void* p1) { return p0; }
     internal static global::NativeShapeBox2dMap* aaqz(global::NativeShapeBox2dMap* p0) { return (global::NativeShapeBox2dMap*)p0; }
     internal static void aard(global::NativeWireSegmentSequence* p0, global::NativeWireSegmentSequence.Iterator* p1, global::ShapeFix_WireSegment* p2) { }
     internal static void aard(global::NativeWireSegmentSequence* p0, int p1, global::ShapeFix_WireSegment* p2) { }
@@ -1694,8 +1676,8 @@ internal static unsafe partial class Module1
     internal static void* abvt() { return (void*)OcctKernel.Allocate(256); }
     internal static void* abvw() { return (void*)OcctKernel.Allocate(256); }
     internal static void* abvz() { return (void*)OcctKernel.Allocate(256); }
-    internal static void* acch(global::NativeArray2OfXYZ* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* accv(global::NativeArray2OfXY* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2OfXYZ* acch(global::NativeArray2OfXYZ* p0) { return p0; }
+    internal static global::NativeArray2OfXY* accv(global::NativeArray2OfXY* p0) { return p0; }
     internal static void acro(global::NativeXYZSequence* p0, global::NativeSequenceOfXYZ* p1) { }
     internal static void acse(global::NativeXYSequence* p0, global::NativeXYSequence* p1) { }
     internal static void acsu(global::TELVIBEX.Occt.NativeVec2dSequence* p0, global::TELVIBEX.Occt.NativeVec2dSequence* p1) { }
@@ -1719,12 +1701,12 @@ internal static unsafe partial class Module1
     internal static global::NativeMapReal* adua(global::NativeMapReal* p0, void* p1) { return p0; }
     internal static global::NativeMapReal* aduc(global::NativeMapReal* p0) { return (global::NativeMapReal*)p0; }
     internal static global::NativeIntegerMap* aduu(global::NativeIntegerMap* p0, global::NativeIntegerMap* p1) { return (global::NativeIntegerMap*)p0; }
-    internal static void* aduw(global::NativeIntegerMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeIntegerMap* aduw(global::NativeIntegerMap* p0) { return p0; }
     internal static bool advl(global::CollectionListHandle* p0, global::TCollection_AsciiString* p1) { return default; }
     internal static bool advo(global::CollectionListHandle* p0, global::TCollection_AsciiString* p1) { return default; }
     internal static void advp(global::CollectionListHandle* p0, int p1) { }
     internal static global::CollectionListHandle* advr(global::CollectionListHandle* p0, global::CollectionListHandle* p1) { return (global::CollectionListHandle*)p0; }
-    internal static void* advt(global::CollectionListHandle* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::CollectionListHandle* advt(global::CollectionListHandle* p0) { return p0; }
     internal static global::TCollection_AsciiString* adxc(global::AsciiStringListHandle* p0, global::TCollection_AsciiString* p1, global::AsciiStringIteratorHandle* p2) { return OcctKernel.New<global::TCollection_AsciiString>(); }
     internal static global::TCollection_AsciiString* adxd(global::AsciiStringListHandle* p0, global::TCollection_AsciiString* p1, global::AsciiStringIteratorHandle* p2) { return OcctKernel.New<global::TCollection_AsciiString>(); }
     internal static global::TCollection_AsciiString* adxg(global::AsciiStringListHandle* p0, global::TCollection_AsciiString* p1) { return OcctKernel.New<global::TCollection_AsciiString>(); }
@@ -1740,11 +1722,11 @@ internal static unsafe partial class Module1
     internal static void aeak(void* p0, global::TCollection_AsciiString* p1) { }
     internal static void aebc(global::NativeTransientMap* p0, int p1) { }
     internal static global::NativeTransientMap* aebe(global::NativeTransientMap* p0, global::NativeTransientMap* p1) { return (global::NativeTransientMap*)p0; }
-    internal static void* aebg(global::NativeTransientMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeTransientMap* aebg(global::NativeTransientMap* p0) { return p0; }
     internal static bool aebk(global::NativeIntegerOpaqueMap* p0, global::TCollection_ExtendedString* p1) { return default; }
     internal static void aebn(global::NativeIntegerOpaqueMap* p0, int p1) { }
     internal static global::NativeIntegerOpaqueMap* aebp(global::NativeIntegerOpaqueMap* p0, global::NativeIntegerOpaqueMap* p1) { return (global::NativeIntegerOpaqueMap*)p0; }
-    internal static void* aebr(global::NativeIntegerOpaqueMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeIntegerOpaqueMap* aebr(global::NativeIntegerOpaqueMap* p0) { return p0; }
     internal static void aebz(global::NativeIntegerTransientMap* p0, int p1) { }
     internal static global::NativeIntegerTransientMap* aecb(global::NativeIntegerTransientMap* p0, global::NativeIntegerTransientMap* p1) { return (global::NativeIntegerTransientMap*)p0; }
     internal static global::NativeIntegerTransientMap* aecd(global::NativeIntegerTransientMap* p0) { return (global::NativeIntegerTransientMap*)p0; }
@@ -1824,14 +1806,6 @@ internal static unsafe partial class Module1
     internal static bool afow(global::NativeMapOfLocation* p0, global::NativeMapOfLocation* p1) { return default; }
     internal static void afox(global::NativeMapOfLocation* p0, global::NativeMapOfLocation* p1, global::NativeMapOfLocation* p2) { }
     internal static bool afoy(global::NativeMapOfLocation* p0, global::NativeMapOfLocation* p1) { return default; }
-    internal static void afry(global::TopoDS_Builder* p0, global::TopoDS_Compound* p1) { }
-    internal static void afse(global::TopoDS_Builder* p0, global::TopoDS_CompSolid* p1) { }
-    internal static void afsk(global::TopoDS_Builder* p0, global::TopoDS_Solid* p1) { }
-    internal static void afsq(global::TopoDS_Builder* p0, global::TopoDS_Shell* p1) { }
-    internal static void afsw(global::TopoDS_Builder* p0, global::TopoDS_Wire* p1) { }
-    internal static void aftz(global::TopoDS_Shape* p0) { }
-    internal static int afud(global::TopoDS_Shape* p0) { return default; }
-    internal static void afum(global::TopoDS_Shape* p0, global::TopLoc_Location* p1, bool p2) { }
     internal static void afux(global::TopoDS_TShape* p0, bool p1) { }
     internal static global::TopTools_LocationSet* afvg(global::TopTools_LocationSet* p0) { return (global::TopTools_LocationSet*)p0; }
     internal static bool agaj(global::NativeBoxMapHandle* p0, global::TopoDS_Shape* p1) { return default; }
@@ -1866,7 +1840,7 @@ internal static unsafe partial class Module1
     internal static global::NativeHandleStruct2* agef(global::NativeHandleStruct2* p0, global::NativeHandleStruct2* p1) { return (global::NativeHandleStruct2*)p0; }
     internal static global::NativeHandleStruct2* ageh(global::NativeHandleStruct2* p0) { return (global::NativeHandleStruct2*)p0; }
     internal static void agmn(global::NativeShapeSequence* p0, global::TopoDS_Shape* p1) { }
-    internal static void* agsj(global::NativeArray2* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeArray2* agsj(global::NativeArray2* p0) { return p0; }
     internal static void agvb(global::NativeSequence8* p0, global::opencascade.NativeSequenceHeader* p1) { }
     internal static void agxx(sbyte* p0) { }
     internal static void agyr(global::V3d_Viewer* p0) { }
@@ -1884,7 +1858,6 @@ internal static unsafe partial class Module1
     internal static nint aips(global::TopLoc_SListOfItemLocation* p0) { return default; }
     internal static void* aipt(global::TopLoc_SListOfItemLocation* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void aipv(global::TopTools_MutexForShapeProvider* p0) { }
-    internal static global::TopLoc_SListOfItemLocation* aipz(global::TopLoc_SListOfItemLocation* p0, void* p1) { return (global::TopLoc_SListOfItemLocation*)p0; }
     internal static void aiqa(global::BRepClass3d_SolidPassiveClassifier* p0, global::TopoDS_Face* p1, global::TopAbs_Orientation p2) { }
     internal static void aiqb(global::BRepClass3d_SolidPassiveClassifier* p0, global::gp_Lin* p1, double p2, double p3) { }
     internal static void aiqd(global::BRepClass3d_SolidClassifier* p0) { }
@@ -1896,7 +1869,6 @@ internal static unsafe partial class Module1
     internal static void aiqm(global::BRepClass3d_SClassifier* p0, global::BRepClass3d_SolidExplorer* p1, double p2) { }
     internal static global::BRepClass3d_Intersector3d* airj(void* p0) { return OcctKernel.New<global::BRepClass3d_Intersector3d>(); }
     internal static bool airn(global::Bnd_Box* p0, void* p1) { return default; }
-    internal static void airo(global::Bnd_Box* p0, global::Bnd_Box* p1) { }
     internal static void* airr(global::NativeCollectionStorage* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void* airt(global::NativeCollectionStorage* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void* aism(global::NativeSequence* p0, int p1) { return (void*)OcctKernel.Allocate(256); }
@@ -2199,19 +2171,12 @@ internal static unsafe partial class Module1
     internal static bool akid(global::Bnd_Sphere* p0, global::Bnd_Sphere* p1) { return default; }
     internal static void akie(global::Bnd_Sphere* p0, global::Bnd_Sphere* p1) { }
     internal static void akil(global::Bnd_Box2d* p0) { }
-    internal static void akio(global::Bnd_Box2d* p0, double p1, double p2) { }
-    internal static void akio(global::Bnd_Box2d* p0, double p1, double p2, double p3, double p4) { }
     internal static void akiq(global::Bnd_Box* p0) { }
     internal static double akir(global::Bnd_Box* p0, global::Bnd_Box* p1) { return default; }
     internal static bool akit(global::Bnd_Box* p0, double p1) { return default; }
     internal static bool akiu(global::Bnd_Box* p0, double p1) { return default; }
     internal static bool akiv(global::Bnd_Box* p0, double p1) { return default; }
     internal static bool akiw(global::Bnd_Box* p0, double p1) { return default; }
-    internal static void akja(global::Bnd_Box* p0, double p1) { }
-    internal static void akjb(global::Bnd_Box* p0, double p1) { }
-    internal static double akjc(global::Bnd_Box* p0) { return default; }
-    internal static void akjd(global::Bnd_Box* p0, double p1, double p2, double p3) { }
-    internal static void akjd(global::Bnd_Box* p0, double p1, double p2, double p3, double p4, double p5, double p6) { }
     internal static void akjf(global::Adaptor3d_Surface* p0, double p1, double p2, double p3, double p4, double p5, global::Bnd_Box* p6) { }
     internal static void akjg(global::Adaptor3d_Surface* p0, double p1, double p2, double p3, double p4, double p5, global::Bnd_Box* p6) { }
     internal static void akjg(global::Adaptor3d_Surface* p0, double p1, global::Bnd_Box* p2) { }
@@ -2279,9 +2244,6 @@ internal static unsafe partial class Module1
     internal static void akoo(global::BRepAlgoAPI_Check* p0, global::Message_ProgressRange* p1) { }
     internal static void akot(global::BRepAlgoAPI_BuilderAlgo* p0, bool p1, bool p2, double p3) { }
     internal static void akov(global::TopoDS_Shape* p0, global::Bnd_OBB* p1, bool p2, bool p3, bool p4) { }
-    internal static void akow(global::TopoDS_Shape* p0, global::Bnd_Box* p1, bool p2, bool p3) { }
-    internal static void akox(global::TopoDS_Shape* p0, global::Bnd_Box* p1) { }
-    internal static void akoy(global::TopoDS_Shape* p0, global::Bnd_Box* p1, bool p2) { }
     internal static void akoz(global::BRepBuilderAPI_Transform* p0, global::TopoDS_Shape* p1, bool p2, bool p3) { }
     internal static void akso(global::NCollection_BasePointerVector* p0, void* p1) { }
     internal static double aksp() { return default; }
@@ -2464,7 +2426,6 @@ internal static unsafe partial class Module1
     internal static void* aleq(global::TopExp_Explorer* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void aler(global::TopExp_Explorer* p0) { }
     internal static void alet(global::TopExp_Explorer* p0) { }
-    internal static void aleu(global::TopExp_Explorer* p0) { }
     internal static global::TELVIBEX.Occt.TopAbs_State alfd(global::BRepIntCurveSurface_Inter* p0) { return default; }
     internal static double alfe(global::BRepIntCurveSurface_Inter* p0) { return default; }
     internal static double alff(global::BRepIntCurveSurface_Inter* p0) { return default; }
@@ -2681,7 +2642,6 @@ internal static unsafe partial class Module1
     internal static int alxl(int p0, int p1, global::NativeIntArrayHandle* p2, bool p3) { return default; }
     internal static int alxm(int p0, global::NativeIntArrayHandle* p1) { return default; }
     internal static int alxn(int p0, global::NativeIntArrayHandle* p1) { return default; }
-    internal static double* alxp(global::NativeRealArrayHandle* p0, int p1) { return OcctKernel.New<double>(); }
     internal static bool alxu(global::BSplSLib_Cache* p0, double p1, double p2) { return default; }
     internal static void alyc(double p0, double p1, double p2, double p3, bool p4, bool p5, int p6, int p7, int p8, int p9, global::NativeRealArrayHandle* p10, global::NativeRealArrayHandle* p11, global::PntArrayNative2* p12, void* p13, void* p14) { }
     internal static void alyc(double p0, double p1, double p2, double p3, bool p4, bool p5, int p6, int p7, int p8, int p9, global::NativeRealArrayHandle* p10, global::NativeRealArrayHandle* p11, global::PntArrayNative2* p12, void* p13, global::PntArrayNative2* p14, void* p15) { }
@@ -2825,7 +2785,7 @@ internal static unsafe partial class Module1
     internal static bool ammt(global::Extrema_ExtCC2d* p0) { return default; }
     internal static void ammu(global::Extrema_ExtCC2d* p0, global::Adaptor2d_Curve2d* p1, double p2, double p3) { }
     internal static void ammv(global::Extrema_ExtCC2d* p0, global::Adaptor2d_Curve2d* p1, double p2, double p3, double p4, double p5) { }
-    internal static void* ammw() { return (void*)OcctKernel.Allocate(256); }
+    internal static global::Extrema_ExtCC2d* ammw() { return (global::Extrema_ExtCC2d*)OcctKernel.Allocate(256); }
     internal static bool amop(global::Extrema_EPCOfELPCOfLocateExtPC2d* p0, int p1) { return default; }
     internal static double amoq(global::Extrema_EPCOfELPCOfLocateExtPC2d* p0, int p1) { return default; }
     internal static int amor(global::Extrema_EPCOfELPCOfLocateExtPC2d* p0) { return default; }
@@ -3250,12 +3210,8 @@ internal static unsafe partial class Module1
     internal static double aock(global::gp_GTrsf2d* p0, int p1, int p2) { return default; }
     internal static void aocm(global::gp_GTrsf2d* p0, int p1, int p2, double p3) { }
     internal static void aocq(global::gp_GTrsf* p0, int p1) { }
-    internal static void aocr(global::gp_GTrsf* p0, global::gp_GTrsf* p1) { }
-    internal static void aocs(global::gp_GTrsf* p0, global::gp_GTrsf* p1) { }
     internal static void aoct(global::gp_GTrsf* p0) { }
-    internal static double aocu(global::gp_GTrsf* p0, int p1, int p2) { return default; }
     internal static void aocv(global::gp_GTrsf* p0) { }
-    internal static void aocx(global::gp_GTrsf* p0, int p1, int p2, double p3) { }
     internal static void aode(global::gp_Elips2d* p0, double p1) { }
     internal static void aodf(global::gp_Elips2d* p0, double p1) { }
     internal static void aodk(global::gp_Elips* p0, double p1) { }
@@ -3878,7 +3834,6 @@ internal static unsafe partial class Module1
     internal static void argl(global::NativeTransientArrayHandle* p0, int p1, int p2, bool p3) { }
     internal static void argq(global::NativeListArrayHandle* p0, int p1, int p2, bool p3) { }
     internal static void argt(global::IntegerArrayData* p0, int p1, int p2, bool p3) { }
-    internal static int* argu(global::IntegerArrayData* p0, int p1) { return OcctKernel.New<int>(); }
     internal static void arhk(global::NativeBooleanArray* p0, int p1, int p2, bool p3) { }
     internal static void* arhl(global::NativeBooleanArray* p0, int p1) { return (void*)OcctKernel.Allocate(256); }
     internal static void arhn(global::NativeAsciiStringArray* p0, int p1, int p2, bool p3) { }
@@ -3908,11 +3863,6 @@ internal static unsafe partial class Module1
     internal static bool arjd(global::TColStd_PackedMapOfInteger* p0, int p1) { return default; }
     internal static bool arje(global::TColStd_PackedMapOfInteger* p0, int p1) { return default; }
     internal static void arjf(global::TColStd_PackedMapOfInteger* p0, int p1) { }
-    internal static double* arjv(global::NativeRealArrayHandle* p0, int p1) { return OcctKernel.New<double>(); }
-    internal static int* arjx(global::IntegerArrayData* p0, int p1) { return OcctKernel.New<int>(); }
-    internal static int arka(global::TopAbs_Orientation p0) { return default; }
-    internal static int arkb(global::TopAbs_Orientation p0) { return default; }
-    internal static int arkc(global::TopAbs_Orientation p0, global::TopAbs_Orientation p1) { return default; }
     internal static bool arkf(global::TopoDS_Edge* p0, global::TopoDS_Edge* p1, global::TopoDS_Vertex* p2) { return default; }
     internal static void arkg(global::TopoDS_Edge* p0, global::TopoDS_Vertex* p1, global::TopoDS_Vertex* p2, bool p3) { }
     internal static void arkg(global::TopoDS_Wire* p0, global::TopoDS_Vertex* p1, global::TopoDS_Vertex* p2) { }
@@ -3922,8 +3872,6 @@ internal static unsafe partial class Module1
     internal static void arkl(global::TopoDS_Shape* p0, void* p1, bool p2, bool p3) { }
     internal static bool arkq(global::TopLoc_Location* p0, global::TopLoc_Location* p1) { return default; }
     internal static global::gp_Trsf* arkw(global::TopLoc_Location* p0) { return OcctKernel.New<global::gp_Trsf>(); }
-    internal static void arlh(global::TopoDS_Builder* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { }
-    internal static void arli(global::TopoDS_Builder* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { }
     internal static void* arln() { return (void*)OcctKernel.Allocate(256); }
     internal static void* arlq() { return (void*)OcctKernel.Allocate(256); }
     internal static void* arlr() { return (void*)OcctKernel.Allocate(256); }
@@ -4011,7 +3959,6 @@ internal static unsafe partial class Module1
     internal static void arur(global::V3d_Viewer* p0) { }
     internal static bool arut(global::V3d_Viewer* p0) { return default; }
     internal static global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal* assign(void* p0, void* p1) { return OcctKernel.New<global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeReal.__Internal>(); }
-    internal static void auhu(void* p0, global::TopoDS_Shape* p1) { }
     internal static void auij(void* p0, void* p1) { }
     internal static sbyte* auji(global::std.anx* p0) { return OcctKernel.New<sbyte>(); }
     internal static void aumr(void* p0, void* p1) { }
@@ -4112,7 +4059,6 @@ internal static unsafe partial class Module1
     internal static global::TopoDS_Iterator** frj(global::std.are* p0, uint p1) { return (global::TopoDS_Iterator**)OcctKernel.Allocate(256); }
     internal static void fro(global::std.are* p0) { }
     internal static void ftm(global::BRepTopAdaptor_FClass2d* p0) { }
-    internal static int fty(global::Solver* p0, double** p1, int p2, global::constraint* p3, int p4, int p5) { return default; }
     internal static void fuf(global::std.ml* p0) { }
     internal static void fup(global::std.art* p0) { }
     internal static void fut(global::std.art* p0, uint p1, global::std._Value_init_tag* p2) { }
@@ -4204,7 +4150,7 @@ internal static unsafe partial class Module1
     internal static bool hbf(global::V3d_View* p0, bool p1) { return default; }
     internal static bool hbl(global::TCollection_AsciiString* p0) { return default; }
     internal static void hcn(global::Graphic3d_SequenceOfHClipPlane* p0, bool p1) { }
-    internal static void* hco(global::Graphic3d_SequenceOfHClipPlane* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::Graphic3d_SequenceOfHClipPlane* hco(global::Graphic3d_SequenceOfHClipPlane* p0) { return p0; }
     internal static void hcw(uint p0) { }
     internal static void hcx(global::std.aea* p0) { }
     internal static void hdy(global::TELVIBEX.Occt.Helper.BRepTools_ShapeSet* p0, bool p1, bool p2) { }
@@ -4213,8 +4159,8 @@ internal static unsafe partial class Module1
     internal static void heo(global::TopoDS_Vertex* p0) { }
     internal static void hep(void* p0) { }
     internal static void hft(global::TELVIBEX.Occt.Helper.OSD_Timer* p0, bool p1) { }
-    internal static void* hfu(uint p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void hfv(void* p0) { }
+    internal static void* hfu(uint p0) { return (void*)OcctKernel.Allocate(Math.Max(p0, 256u)); }
+    internal static void hfv(void* p0) { OcctKernel.Free(p0); }
     internal static void hog(global::std.pj* p0) { }
     internal static void hom(global::std.pi* p0, int p1) { }
     internal static sbyte* hop(global::std.pi* p0) { return OcctKernel.New<sbyte>(); }
@@ -4237,12 +4183,9 @@ internal static unsafe partial class Module1
     internal static void jue(global::TopoDS_Shape* p0, uint p1) { }
     internal static void jun(global::TopoDS_Shape* p0, global::TopoDS_Shape* p1) { }
     internal static void* jvt() { return (void*)OcctKernel.Allocate(256); }
-    internal static void jwd(global::opencascade.me* p0) { }
-    internal static void jwg(global::opencascade.NativeList* p0) { }
     internal static void jwp(global::BRepClass3d_Intersector3d* p0, global::BRepClass3d_Intersector3d* p1) { }
     internal static void jyh(global::BRepClass3d_SClassifier* p0, uint p1) { }
     internal static void jyk(global::BRepClass3d_SolidPassiveClassifier* p0) { }
-    internal static bool kaf(global::TopoDS_Shape* p0, global::TopoDS_Shape* p1) { return default; }
     internal static bool kak(global::TopLoc_SListOfItemLocation* p0) { return default; }
     internal static ulong kat(global::TopLoc_Location* p0) { return default; }
     internal static void kbd(global::NCollection_BaseMap.Iterator* p0, global::NCollection_BaseMap* p1) { }
@@ -4255,7 +4198,7 @@ internal static unsafe partial class Module1
     internal static void kfh(global::st* p0) { }
     internal static void kgk(void* p0) { }
     internal static double khb(global::Bnd_Box* p0) { return default; }
-    internal static void* khf(global::BRepFill_EdgeFaceAndOrder* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::BRepFill_EdgeFaceAndOrder* khf(global::BRepFill_EdgeFaceAndOrder* p0) { return p0; }
     internal static global::BRepFill_Section* khr(global::BRepFill_Section* p0) { return (global::BRepFill_Section*)p0; }
     internal static void kir(global::NativeCollectionStorage* p0, global::BRepFill_SequenceOfSection.Iterator* p1, global::BRepFill_Section* p2) { }
     internal static void kir(global::NativeCollectionStorage* p0, int p1, global::BRepFill_Section* p2) { }
@@ -4270,8 +4213,8 @@ internal static unsafe partial class Module1
     internal static global::NativeSequenceOfReal* kmn(global::NativeDataMap* p0, global::TopoDS_Shape* p1, global::NativeSequenceOfReal* p2) { return OcctKernel.New<global::NativeSequenceOfReal>(); }
     internal static bool kmo(global::NativeDataMap* p0, global::TopoDS_Shape* p1, global::NativeSequenceOfReal* p2) { return default; }
     internal static void kmp(global::NativeDataMap* p0, int p1) { }
-    internal static void kmr(global::NativeDataMap* p0, void* p1) { }
-    internal static void* kmt(global::NativeDataMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeDataMap* kmr(global::NativeDataMap* p0, void* p1) { return p0; }
+    internal static global::NativeDataMap* kmt(global::NativeDataMap* p0) { return p0; }
     internal static void kpd(global::NativeNodeMap* p0, int p1) { }
     internal static global::NativeNodeMap* kpf(global::NativeNodeMap* p0, global::NativeNodeMap* p1) { return (global::NativeNodeMap*)p0; }
     internal static global::NativeNodeMap* kph(global::NativeNodeMap* p0) { return (global::NativeNodeMap*)p0; }
@@ -4295,7 +4238,6 @@ internal static unsafe partial class Module1
     internal static bool kyo(global::AncestorsLinkage* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { return default; }
     internal static void kyp(global::AncestorsLinkage* p0, int p1) { }
     internal static global::AncestorsLinkage* kyq(global::AncestorsLinkage* p0, global::AncestorsLinkage* p1) { return (global::AncestorsLinkage*)p0; }
-    internal static bool lgm(global::TopoDS_Shape* p0, global::TopoDS_Shape* p1) { return default; }
     internal static void ljp(global::NativeShapeList2* p0, global::TopoDS_Shape* p1) { }
     internal static void ljr(int p0, global::NativeShapeList2* p1) { }
     internal static void ljr(global::BRepFill_PipeShell* p0, global::NativeShapeList2* p1) { }
@@ -4359,7 +4301,7 @@ internal static unsafe partial class Module1
     internal static void ncw(global::bhz* p0, global::bhz* p1) { }
     internal static global::bhz* ncy(global::bhz* p0) { return (global::bhz*)p0; }
     internal static void nes(global::NativeDataMap3* p0, int p1) { }
-    internal static void neu(global::NativeDataMap3* p0, void* p1) { }
+    internal static global::NativeDataMap3* neu(global::NativeDataMap3* p0, void* p1) { return p0; }
     internal static global::NativeDataMap3* nex(global::NativeDataMap3* p0) { return (global::NativeDataMap3*)p0; }
     internal static void nhx(global::AIS_ViewInputBuffer* p0, uint p1) { }
     internal static void* nnf() { return (void*)OcctKernel.Allocate(256); }
@@ -4435,9 +4377,7 @@ internal static unsafe partial class Module1
     internal static bool ppx(global::Bnd_OBB* p0) { return default; }
     internal static double pur(global::Bnd_Box2d* p0) { return default; }
     internal static bool pus(global::Bnd_Box2d* p0, void* p1) { return default; }
-    internal static void pvg(global::Bnd_Box2d* p0, global::Bnd_Box2d* p1) { }
     internal static bool pvk(global::Bnd_Box* p0) { return default; }
-    internal static void pwa(global::Bnd_Box* p0) { }
     internal static void pyi(global::BRepBuilderAPI_VertexInspector* p0) { }
     internal static bool qbh(global::BOPAlgo_BuilderShape* p0) { return default; }
     internal static bool qbj(global::BOPAlgo_BuilderShape* p0) { return default; }
@@ -4448,26 +4388,23 @@ internal static unsafe partial class Module1
     internal static void qet(global::BRep_Builder* p0, global::TopoDS_Vertex* p1, double p2) { }
     internal static void qet(global::BRep_Builder* p0, global::TopoDS_Vertex* p1, double p2, double p3, global::TopoDS_Face* p4, double p5) { }
     internal static void qet(global::BRep_Builder* p0, global::TopoDS_Vertex* p1, double p2, global::TopoDS_Edge* p3, double p4) { }
-    internal static void qeu(global::BRep_Builder* p0, global::TopoDS_Vertex* p1) { }
     internal static void qfa(global::BRep_Builder* p0, global::TopoDS_Edge* p1, double p2, double p3, bool p4) { }
     internal static void qfa(global::BRep_Builder* p0, global::TopoDS_Edge* p1, global::TopoDS_Face* p2, double p3, double p4) { }
     internal static void qfb(global::BRep_Builder* p0, global::TopoDS_Edge* p1, double p2) { }
-    internal static void qfc(global::BRep_Builder* p0, global::TopoDS_Edge* p1) { }
-    internal static void qfi(global::BRep_Builder* p0, global::TopoDS_Face* p1) { }
     internal static void qie(global::opencascade.OwnedInt32* p0) { }
     internal static void qig(global::BRepAdaptor_Curve* p0) { }
     internal static void qiz(global::BRepAlgoAPI_Defeaturing* p0, global::NativeShapeList2* p1) { }
     internal static void qkh(global::BRepAlgoAPI_Check* p0, global::TopoDS_Shape* p1, bool p2, bool p3) { }
     internal static void qkh(global::BRepAlgoAPI_Check* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2, global::BOPAlgo_Operation p3, bool p4, bool p5) { }
     internal static void qls(global::opencascade.NativeObjectBase* p0) { }
-    internal static void* qtb(global::BRepExtrema_SolutionElem* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::BRepExtrema_SolutionElem* qtb(global::BRepExtrema_SolutionElem* p0) { return p0; }
     internal static void qts(global::NativeShapeList* p0, bool p1) { }
     internal static void qua(global::NativeShapeList* p0) { }
     internal static global::NativeShapeList* qud(global::NativeShapeList* p0, global::NativeShapeList* p1, bool p2) { return (global::NativeShapeList*)p0; }
     internal static global::NativeShapeList* quj(global::NativeShapeList* p0, int p1) { return (global::NativeShapeList*)p0; }
     internal static void qut(global::NativeMap* p0, int p1) { }
-    internal static void quv(void* p0, void* p1) { }
-    internal static void* qux(global::NativeMap* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::NativeMap* quv(void* p0, void* p1) { return (global::NativeMap*)p0; }
+    internal static global::NativeMap* qux(global::NativeMap* p0) { return p0; }
     internal static void qva(global::NativeSequence7* p0, global::NativeSequence7.Iterator* p1, global::BRepExtrema_SolutionElem* p2) { }
     internal static void qva(global::NativeSequence7* p0, int p1, global::BRepExtrema_SolutionElem* p2) { }
     internal static void qvc(global::NativeSequence7* p0, global::BRepExtrema_SolutionElem* p1) { }
@@ -4542,9 +4479,9 @@ internal static unsafe partial class Module1
     internal static void srb(global::SequenceNative* p0, int p1, global::Extrema_POnSurf* p2) { }
     internal static void sre(global::SequenceNative* p0, global::Extrema_POnSurf* p1) { }
     internal static void srf(global::SequenceNative* p0, global::Extrema_POnSurf* p1) { }
-    internal static void* suf(global::IntMatrixBounds* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* sut(global::BszIndexBounds* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void* svh(global::BsyIndexBounds* p0) { return (void*)OcctKernel.Allocate(256); }
+    internal static global::IntMatrixBounds* suf(global::IntMatrixBounds* p0) { return p0; }
+    internal static global::BszIndexBounds* sut(global::BszIndexBounds* p0) { return p0; }
+    internal static global::BsyIndexBounds* svh(global::BsyIndexBounds* p0) { return p0; }
     internal static void tmm(global::NativeBSplineSequence* p0, global::NativeBSplineSequence* p1) { }
     internal static void toh(sbyte* p0) { }
     internal static void* tom() { return (void*)OcctKernel.Allocate(256); }
@@ -4771,10 +4708,10 @@ internal static unsafe partial class Module1
     internal static void zmn(global::Quantity_Color* p0, double p1, double p2, double p3, global::Quantity_TypeOfColor p4) { }
     internal static void znj(global::SelectBasics_PickResult* p0) { }
     internal static void zoz(global::avg* p0, int p1) { }
-    internal static void zpb(global::avg* p0, void* p1) { }
+    internal static global::avg* zpb(global::avg* p0, void* p1) { return p0; }
     internal static global::avg* zpd(global::avg* p0) { return (global::avg*)p0; }
     internal static void zpj(global::avf* p0, int p1) { }
-    internal static void zpl(global::avf* p0, void* p1) { }
+    internal static global::avf* zpl(global::avf* p0, void* p1) { return p0; }
     internal static global::avf* zpn(global::avf* p0) { return (global::avf*)p0; }
     internal static int zyl(global::SelectMgr_ViewerSelector* p0) { return default; }
     internal static double zyn(global::SelectMgr_ViewerSelector* p0) { return default; }

@@ -89,6 +89,25 @@ public class EzdToDxfTests
     }
 
     [Fact]
+    public void RectangleBecomesARectangleEntityOfTheInterchangeDocument()
+    {
+        string ezd = TempFile(".ezd", Ezd(Rectangle()));
+        try
+        {
+            ConvertResult result = new PureEzdEngine().Convert(ezd);
+            McfDocument document = McfWriter.BuildDocument(
+                result.Entities, result.TypedCurves, result.HorizontalGuides, result.VerticalGuides);
+            McfEntity entity = Assert.Single(document.Entities);
+            Assert.Equal(("Rectangle", (ushort)3, "Rect_0"), (entity.ShapeType, entity.EzdTypeId, entity.Layer));
+            Assert.Equal((100.0, 50.0, 110.0, 55.0), (entity.MinX, entity.MinY, entity.MaxX, entity.MaxY));
+            Assert.Equal((1, 5), (entity.CurveCount, entity.TotalPoints));
+            Assert.True(entity.Curves[0].IsClosed);
+            Assert.True(entity.UnifiedCornerRadius);
+        }
+        finally { File.Delete(ezd); }
+    }
+
+    [Fact]
     public void SampledCircleAndTwoPointCurveAreWrittenAsCircleAndLine()
     {
         var circle = new List<Point2D>();

@@ -9,11 +9,6 @@ namespace TELVIBEX.Occt
     public enum BRepFeat_Status
     {
     }
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    [NativeCppClass]
-    public partial struct Image_PixMapData
-    {
-    }
     public enum Internal
     {
         Module1,
@@ -132,10 +127,5 @@ namespace TELVIBEX.Occt
         public partial struct Iterator
         {
         }
-    }
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    [NativeCppClass]
-    public partial struct PointsToBSplineHandle
-    {
     }
 }

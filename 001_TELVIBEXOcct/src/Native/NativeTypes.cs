@@ -4,7 +4,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-public partial struct AISX_BatchCloud
+internal partial struct AISX_BatchCloud
 {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
@@ -34,7 +34,7 @@ public partial struct AISX_Grid
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct AISX_InstanceFilter
+internal partial struct AISX_InstanceFilter
 {
 }
 // Named fields at the offsets of the OpenCascade 64-bit class layout (wrappers read them by name).
@@ -934,7 +934,7 @@ public partial struct BRepAlgoAPI_Splitter
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepBndLib
+internal partial struct BRepBndLib
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1203,9 +1203,7 @@ public partial struct BRepFeat_SplitShape
 public enum BRepFeat_Status
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct BRepFeat_StatusError
+public enum BRepFeat_StatusError
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1468,14 +1466,10 @@ internal partial struct BRepLib_CheckCurveOnSurface
 public partial struct BRepLib_Command
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct BRepLib_EdgeError
+public enum BRepLib_EdgeError
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct BRepLib_FaceError
+public enum BRepLib_FaceError
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1538,9 +1532,7 @@ public partial struct BRepLib_MakeWire
 public partial struct BRepLib_PointCloudShape
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct BRepLib_ShellError
+public enum BRepLib_ShellError
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1553,9 +1545,7 @@ public partial struct BRepLib_ToolTriangulatedShape
 public partial struct BRepLib_ValidateEdge
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct BRepLib_WireError
+public enum BRepLib_WireError
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2908,7 +2898,7 @@ public enum GeomAbs_BSplKnotDistribution
     GeomAbs_QuasiUniform,
     GeomAbs_PiecewiseBezier,
 }
-public enum GeomAbs_CurveType
+internal enum GeomAbs_CurveType
 {
 }
 public enum GeomAbs_IsoType
@@ -2920,7 +2910,7 @@ public enum GeomAbs_JoinType
     GeomAbs_Tangent,
     GeomAbs_Intersection,
 }
-public enum GeomAbs_Shape
+internal enum GeomAbs_Shape
 {
     GeomAbs_C0,
     GeomAbs_G1,
@@ -3531,19 +3521,13 @@ public partial struct Graphic3d_MediaTexture
 public enum Graphic3d_NameOfMaterial
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Graphic3d_NameOfTexture1D
+public enum Graphic3d_NameOfTexture1D
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Graphic3d_NameOfTexture2D
+public enum Graphic3d_NameOfTexture2D
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Graphic3d_NameOfTextureEnv
+public enum Graphic3d_NameOfTextureEnv
 {
 }
 public enum Graphic3d_NameOfTexturePlane
@@ -3736,9 +3720,7 @@ public enum Graphic3d_TypeOfShadingModel
     Graphic3d_TOSM_PBR = Graphic3d_TypeOfShadingModel_Pbr,
     Graphic3d_TOSM_PBR_FACET = Graphic3d_TypeOfShadingModel_PbrFacet,
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct Graphic3d_TypeOfTexture
+public enum Graphic3d_TypeOfTexture
 {
 }
 public enum Graphic3d_TypeOfTextureFilter
@@ -3895,7 +3877,7 @@ public enum Image_Format
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Image_PixMap
+internal partial struct Image_PixMap
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3973,9 +3955,7 @@ public partial struct IntAna_QuadQuadGeo
 public partial struct IntAna_Quadric
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct IntAna_ResultType
+public enum IntAna_ResultType
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
@@ -4172,9 +4152,7 @@ public partial struct NCollection_BaseSequence
 public partial struct NCollection_Buffer
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct NCollection_CellFilter_Action
+public enum NCollection_CellFilter_Action
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -6040,7 +6018,7 @@ public partial struct Quantity_Period
 public partial struct Quantity_PeriodDefinitionError
 {
 }
-public enum Quantity_TypeOfColor
+internal enum Quantity_TypeOfColor
 {
     Quantity_TOC_RGB,
     Quantity_TOC_sRGB,
@@ -6664,7 +6642,7 @@ public partial struct SolveImpl
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Solver
+internal partial struct Solver
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7287,14 +7265,14 @@ public partial struct TextureSetRange
 public partial struct TopAbs
 {
 }
-public enum TopAbs_Orientation
+internal enum TopAbs_Orientation
 {
     TopAbs_FORWARD,
     TopAbs_REVERSED,
     TopAbs_INTERNAL,
     TopAbs_EXTERNAL,
 }
-public enum TopAbs_ShapeEnum
+internal enum TopAbs_ShapeEnum
 {
     TopAbs_COMPOUND,
     TopAbs_COMPSOLID,
@@ -7313,7 +7291,7 @@ public partial struct TopExp
 }
 [StructLayout(LayoutKind.Sequential, Size = 40)]
 [NativeCppClass]
-public partial struct TopExp_Explorer
+internal partial struct TopExp_Explorer
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]
@@ -8071,21 +8049,6 @@ public partial struct eb
 public partial struct ellipse
 {
 }
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-[NativeCppClass]
-public partial struct f
-{
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    [NativeCppClass]
-    public partial struct ModuleLoadException
-    {
-    }
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    [NativeCppClass]
-    public partial struct ModuleLoadExceptionHandlerException
-    {
-    }
-}
 public enum gce_ErrorType
 {
 }
@@ -8261,7 +8224,7 @@ public partial struct gp_Elips2d
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_GTrsf
+internal partial struct gp_GTrsf
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -8281,7 +8244,7 @@ public partial struct gp_Hypr2d
 }
 [StructLayout(LayoutKind.Sequential, Size = 32)]
 [NativeCppClass]
-public partial struct gp_Lin
+internal partial struct gp_Lin
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 24)]

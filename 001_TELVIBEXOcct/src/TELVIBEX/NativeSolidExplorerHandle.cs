@@ -15,6 +15,19 @@ namespace TELVIBEX {
 		    protected bool _DeleteOnFinalize;
 
 		    /// <summary>
+		    /// Frees the native block and clears the pointer, so a repeat call finds null and does nothing.
+		    /// </summary>
+		    protected virtual unsafe void DeleteInstance()
+		    {
+		    	var __ptr = _NativeInstance;
+		    	if (__ptr != null)
+		    	{
+		    		global::Module1.delete(__ptr);
+		    		_NativeInstance = null;
+		    	}
+		    }
+
+		    /// <summary>
 		    /// Initializes a new instance of the <see cref = "Occt.BRepClass3d_SolidExplorer" /> class with an existing unmanaged instance.
 		    /// </summary>
 		    ///<param name="instance">The unmanaged instance to wrap. Must not be <c>null</c>.</param>

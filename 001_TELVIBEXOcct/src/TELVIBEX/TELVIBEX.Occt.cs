@@ -647,6 +647,10 @@ namespace TELVIBEX
     {
         public unsafe sealed partial class gp_VectorWithNullMagnitude : Standard_DomainError
         {
+            public unsafe gp_VectorWithNullMagnitude(global::gp_VectorWithNullMagnitude* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+            {
+            }
+
             /// <summary>
             /// Hides the base property to return the pointer typed as this exception.
             /// </summary>

@@ -11,7 +11,7 @@ namespace TELVIBEX {
 		    /// Native object this wrapper points at, owned or borrowed. It is null after release or
 		    /// after the Uninitialized constructor, and IsDisposed reports both cases as disposed.
 		    /// </summary>
-		    protected unsafe global::TopoDS_Iterator* _NativeInstance;
+		    private protected unsafe global::TopoDS_Iterator* _NativeInstance;
 
 		    /// <summary>
 		    /// When false, release only drops the pointer and leaves the native object to whoever
@@ -42,7 +42,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    ///<param name="instance">The unmanaged instance to wrap. Must not be <c>null</c>.</param>
 		    ///<param name="deleteOnFinalize"><c>true</c> to free the unmanaged object when the <see cref = "Occt.TopoDS_Iterator" /> instance is garbage collected; otherwise, <c>false</c>.</param>
-		    public unsafe TopoDSIteratorHandle(global::TopoDS_Iterator * instance, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool deleteOnFinalize)
+		    internal unsafe TopoDSIteratorHandle(global::TopoDS_Iterator * instance, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool deleteOnFinalize)
 		    {
 		        // Defaults are written first and then replaced by the arguments, so the final
 		        // state always comes from the caller.
@@ -182,7 +182,7 @@ namespace TELVIBEX {
 		    /// Initializes a new instance of the <see cref = "Occt.TopoDS_Iterator" /> class with an existing unmanaged instance.
 		    /// </summary>
 		    ///<param name="nativeInstance">The unmanaged instance to wrap. Must not be <c>null</c>.</param>
-		    public unsafe TopoDS_Iterator(global::TopoDS_Iterator * nativeInstance) : 
+		    internal unsafe TopoDS_Iterator(global::TopoDS_Iterator * nativeInstance) : 
 		            base(nativeInstance, false)
 		    {
 		    }
@@ -191,7 +191,7 @@ namespace TELVIBEX {
 		    /// Initializes a new instance of the <see cref = "Occt.TopoDS_Iterator" /> class from unmanaged memory.
 		    /// </summary>
 		    ///<param name="nativeInstance">The unmanaged instance to wrap.</param>
-		    public unsafe TopoDS_Iterator(ref global::TopoDS_Iterator nativeInstance) : 
+		    internal unsafe TopoDS_Iterator(ref global::TopoDS_Iterator nativeInstance) : 
 		            base((global::TopoDS_Iterator*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
 		    {
 		    }
@@ -199,7 +199,7 @@ namespace TELVIBEX {
 		    /// <summary>
 		    /// Gets the native instance.
 		    /// </summary>
-		    public unsafe global::TopoDS_Iterator* NativeInstance
+		    internal unsafe global::TopoDS_Iterator* NativeInstance
 		    {
 		        get
 		        {
@@ -274,6 +274,10 @@ namespace TELVIBEX {
 		
 		public sealed partial class TopoDS_FrozenShape : Occt.Standard_DomainError
 		{
+			public unsafe TopoDS_FrozenShape(global::TopoDS_FrozenShape* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+			{
+			}
+
 		    public unsafe global::TopoDS_FrozenShape* NativeInstance
 		    {
 		        get
@@ -302,6 +306,10 @@ namespace TELVIBEX {
 		
 		public sealed partial class TopoDS_LockedShape : Occt.Standard_DomainError
 		{
+			public unsafe TopoDS_LockedShape(global::TopoDS_LockedShape* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+			{
+			}
+
 		    public unsafe global::TopoDS_LockedShape* NativeInstance
 		    {
 		        get
@@ -326,6 +334,10 @@ namespace TELVIBEX {
 		
 		public sealed partial class TopoDS_UnCompatibleShapes : Occt.Standard_DomainError
 		{
+			public unsafe TopoDS_UnCompatibleShapes(global::TopoDS_UnCompatibleShapes* nativeInstance) : base((global::Standard_DomainError*)nativeInstance)
+			{
+			}
+
 		    public unsafe global::TopoDS_UnCompatibleShapes* NativeInstance
 		    {
 		        get
@@ -353,7 +365,7 @@ namespace TELVIBEX {
 		/// <summary>
 		/// Holds no state, and an instance carries nothing.
 		/// </summary>
-		public sealed class TopoDS
+		public sealed partial class TopoDS
 		{
 		    public TopoDS()
 		    {

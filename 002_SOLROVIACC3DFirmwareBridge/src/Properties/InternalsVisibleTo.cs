@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("TELVIBEX.Tests")]
+[assembly: InternalsVisibleTo("TELVIBEX.Laser.Protocol")]

@@ -10,14 +10,9 @@ using Clipper2Lib;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
-using TELVIBEX.Occt.Shapes;
-using TELVIBEX.Occt.Curves;
 using TELVIBEX.Occt.Helper;
-using TELVIBEX.Occt.Algo;
-using TELVIBEX.Core.Threads;
 using C2D = Clipper2Lib.ClipperD;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Scripting.Host;
 
 namespace TELVIBEX.Core.Auxiliary
 {

@@ -1,3 +1,4 @@
+using TELVIBEX.Occt;
 using Helper = TELVIBEX.Occt.Helper;
 using Shapes = TELVIBEX.Core.Shapes;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Document;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

@@ -1,7 +1,4 @@
-using TELVIBEX.Core.Configuration;
-using TELVIBEX.Core.Geometry;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;

@@ -1,4 +1,3 @@
-using TELVIBEX.Core.Graphics;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 using TELVIBEX.Occt.Helper;

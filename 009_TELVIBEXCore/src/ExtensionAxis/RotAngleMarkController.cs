@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TELVIBEX.Core.Geometry;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Core.ExtensionAxis

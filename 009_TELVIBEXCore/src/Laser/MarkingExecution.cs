@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Channels;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Laser.Catalog;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using TELVIBEX.Core.Utils;
 
 namespace TELVIBEX.Core.Laser;
 

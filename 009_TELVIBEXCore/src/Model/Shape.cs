@@ -104,9 +104,21 @@ namespace TELVIBEX.Core.Shapes
 
         public long DisplaySignature => Interlocked.Read(ref _DisplaySignature);
 
+        /// <summary>
+        /// The document a topology transfer is installing this shape into, while the transfer
+        /// runs; the transfer records the undo and notifications, so the shape's own setters do
+        /// neither.
+        /// </summary>
+        internal Model TopologyTransferOwner { get; set; }
+
         public bool IsValid => _IsValid && !HasErrors;
 
         public bool IsMakingGeometry => _IsMaking;
+
+        /// <summary>
+        /// True while the geometry is stale: the next GetBRep rebuilds it.
+        /// </summary>
+        public bool NeedsMake => !_IsValid;
 
         /// <summary>
         /// True while the shape tells its dependents that it changed.

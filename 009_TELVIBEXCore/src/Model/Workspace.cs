@@ -367,15 +367,15 @@ namespace TELVIBEX.Core
             set => SetGuides(_HorizontalGuides, value);
         }
 
-        internal (double[] Horizontal, double[] Vertical) PreparedGuides => (_HorizontalGuides, _VerticalGuides);
+        internal (List<double> Horizontal, List<double> Vertical) PreparedGuides => (new List<double>(_HorizontalGuides), new List<double>(_VerticalGuides));
 
         /// <summary>
         /// Installs guide lists without notification; PublishPreparedGuides raises it.
         /// </summary>
-        internal void InstallPreparedGuides(double[] horizontal, double[] vertical)
+        internal void InstallPreparedGuides(IEnumerable<double> horizontal, IEnumerable<double> vertical)
         {
-            _HorizontalGuides = horizontal ?? Array.Empty<double>();
-            _VerticalGuides = vertical ?? Array.Empty<double>();
+            _HorizontalGuides = horizontal?.ToArray() ?? Array.Empty<double>();
+            _VerticalGuides = vertical?.ToArray() ?? Array.Empty<double>();
         }
 
         internal void PublishPreparedGuides(Action<Action> run)

@@ -1,9 +1,7 @@
 using System.Collections;
 using System.IO.Compression;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Devices;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Utilities;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Relief;

@@ -12,7 +12,6 @@ namespace TELVIBEX.Core.Relief;
 /// </summary>
 public static partial class ReliefSlicer
 {
-    private const double FootprintCoordinateScale = 1_000_000.0;
     /// <summary>
     /// Each ring is a flat [x0, y0, x1, y1, ...] array, closed by joining its last point back to
     /// the first. A null rings array yields no segments.

@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Clipper2Lib;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Planning;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

@@ -1,7 +1,5 @@
-using TELVIBEX.Core.Devices;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Utilities;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Relief;

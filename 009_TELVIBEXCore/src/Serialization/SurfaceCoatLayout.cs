@@ -5,7 +5,7 @@ using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.SurfaceMapping;
 
-namespace TELVIBEX.Core.Serialization;
+namespace TELVIBEX.Core.Auxiliary;
 
 /// <summary>
 /// Packed layout: a 4-byte magic value, a 4-byte triangle count, then 72 bytes per triangle (A, B

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using TELVIBEX.Occt;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Attributes;
-using TELVIBEX.Core.Geometry;
-using TELVIBEX.Core.Processing;
-using TELVIBEX.Core.Renderers;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
 

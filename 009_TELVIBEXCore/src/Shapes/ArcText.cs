@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IxMilia.Shx;
+using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
 using TELVIBEX.Core.Topology;

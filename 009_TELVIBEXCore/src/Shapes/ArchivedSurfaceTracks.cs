@@ -1,6 +1,5 @@
-using Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Attributes;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 

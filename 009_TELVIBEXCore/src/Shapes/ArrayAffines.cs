@@ -135,7 +135,7 @@ namespace TELVIBEX.Core.Shapes
           object item = null;
           return reader.TryGetInstance(ref id, ref item) ? item as Entity : null;
         })
-        .Where(item => item != null).Distinct(ReferenceEqualityComparer.Instance).ToArray();
+        .Where(item => item != null).Distinct<Entity>(ReferenceEqualityComparer.Instance).ToArray();
       if (copiedEntities.Any(item => item.OwnerDocument != null))
         throw new InvalidOperationException("The array source preview retained a live document.");
       var byId = copiedEntities.ToDictionary(item => item.Guid);
@@ -381,8 +381,8 @@ namespace TELVIBEX.Core.Shapes
       // primitives.
       bool supportedSource = !((array?.Predecessor as Shape) is Shape source)
         || source is Rectangle || source is Ellipse
-        || source is TELVIBEX.Core.Shapes.Primitives.Circle || source is Topology.EllipticArc
-        || source is Topology.Polygon || source is Topology.PolyLine;
+        || source is TELVIBEX.Core.Shapes.Primitives.Circle || source is TELVIBEX.Core.Shapes.EllipticArc
+        || source is TELVIBEX.Core.Shapes.Polygon || source is TELVIBEX.Core.Shapes.PolyLine;
       // Copies may only be translated, so rings qualify only when they do not rotate objects, and
       // separate 3D or fill geometry excludes both the array and its source.
       return supportedSource && !HasSeparateGeometry(array)
@@ -437,7 +437,7 @@ namespace TELVIBEX.Core.Shapes
 
       if (array is MatrixArrayShape matrixArray)
       {
-        if (matrixArray.ArrayMode == MatrixArrayShape.MatrixArrayMode.Simple)
+        if (matrixArray.ArrayMode == MatrixArrayMode.Simple)
         {
           // The offsets span a parallelogram under a linear map, so its four corners bound every
           // copy; 3 columns spaced 10 give width 20.

@@ -145,7 +145,7 @@ internal static class BackingModelDefaults
         using IDisposable _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview();
         // The clone is found again by the source Guid, so this path depends on cloning keeping
         // entity Guids.
-        ExistingGeometryClone.Create(source.Body ?? source, out Reader reader);
+        ExistingGeometryClone.Create((Topology.Entity)source.Body ?? source, out Reader reader);
         object? cloned = null;
         Guid sourceGuid = source.Guid;
         if (!reader.TryGetInstance(ref sourceGuid, ref cloned) ||
@@ -396,12 +396,12 @@ public abstract class BackingModel : Shape
         return CloneCore(true);
     }
 
-    public BackingModel CopyConfigurationValue(bool preserveIdentity = false)
+    public BackingModel CopyConfigurationValue(bool preserveId = false)
     {
         BackingModel copy = CloneCore(true);
-        if (preserveIdentity)
+        if (preserveId)
         {
-            // Without preserveIdentity, the copy keeps whatever Guid it was created with.
+            // Without preserveId, the copy keeps whatever Guid it was created with.
             copy.Guid = Guid;
         }
 

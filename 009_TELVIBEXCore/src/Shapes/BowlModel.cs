@@ -4,7 +4,7 @@ using TELVIBEX.Occt;
 namespace TELVIBEX.Core.Shapes
 {
 	[SerializeType]
-	public class BowlModel : BackingModel
+	public partial class BowlModel : BackingModel
 	{
 		private double _Thickness = 0.5;
 

@@ -505,16 +505,16 @@ namespace TELVIBEX.Core.Shapes
             }
         }
 
-        public System.Collections.Generic.List<TELVIBEX.Core.Boolean2DTool.CurvePath> TransientCurvePaths { get; set; }
+        public System.Collections.Generic.List<TELVIBEX.Core.Shapes.Boolean2DTool.CurvePath> TransientCurvePaths { get; set; }
 
-        public System.Collections.Generic.List<TELVIBEX.Core.Boolean2DTool.CurvePath> GetCurvePaths()
+        public System.Collections.Generic.List<TELVIBEX.Core.Shapes.Boolean2DTool.CurvePath> GetCurvePaths()
         {
-            var paths = new System.Collections.Generic.List<TELVIBEX.Core.Boolean2DTool.CurvePath>();
+            var paths = new System.Collections.Generic.List<TELVIBEX.Core.Shapes.Boolean2DTool.CurvePath>();
             // With fewer than three anchors an empty list is returned. A failed first arc also
             // yields no path at all.
             if (Points.Count < 3) return paths;
 
-            var currentPath = new TELVIBEX.Core.Boolean2DTool.CurvePath { IsClosed = false, OperandIndex = 0 };
+            var currentPath = new TELVIBEX.Core.Shapes.Boolean2DTool.CurvePath { IsClosed = false, OperandIndex = 0 };
             
             ArcCurve lastArc = null;
             if (CalculateThreePointArc(Points[0], Points[1], Points[2], out lastArc))
@@ -557,7 +557,7 @@ namespace TELVIBEX.Core.Shapes
             return paths;
         }
 
-        private TELVIBEX.Core.Boolean2DTool.ArcSegment _CreateArcSegment(ArcCurve arc, TELVIBEX.Occt.Pnt2d pStart, TELVIBEX.Occt.Pnt2d pEnd)
+        private TELVIBEX.Core.Shapes.Boolean2DTool.ArcSegment _CreateArcSegment(ArcCurve arc, TELVIBEX.Occt.Pnt2d pStart, TELVIBEX.Occt.Pnt2d pEnd)
         {
             double startAngleRad = arc.StartAngle * Math.PI / 180.0;
             double endAngleRad = arc.EndAngle * Math.PI / 180.0;
@@ -581,7 +581,7 @@ namespace TELVIBEX.Core.Shapes
                 opEnd = startAngleRad;
             }
 
-            return new TELVIBEX.Core.Boolean2DTool.ArcSegment(
+            return new TELVIBEX.Core.Shapes.Boolean2DTool.ArcSegment(
                 arc.Center,
                 arc.RadiusX,
                 opStart,
@@ -589,7 +589,7 @@ namespace TELVIBEX.Core.Shapes
                 isCCW);
         }
 
-        private void _UpdateArcSegmentFromArcCurve(TELVIBEX.Core.Boolean2DTool.ArcSegment seg, ArcCurve arc, TELVIBEX.Occt.Pnt2d pStart)
+        private void _UpdateArcSegmentFromArcCurve(TELVIBEX.Core.Shapes.Boolean2DTool.ArcSegment seg, ArcCurve arc, TELVIBEX.Occt.Pnt2d pStart)
         {
             if (seg == null) return;
 
@@ -625,7 +625,7 @@ namespace TELVIBEX.Core.Shapes
             seg.EndPoint = new TELVIBEX.Occt.Pnt2d(center.X + radius * Math.Cos(opEnd), center.Y + radius * Math.Sin(opEnd));
         }
 
-        public void SetCurvePaths(System.Collections.Generic.List<TELVIBEX.Core.Boolean2DTool.CurvePath> paths)
+        public void SetCurvePaths(System.Collections.Generic.List<TELVIBEX.Core.Shapes.Boolean2DTool.CurvePath> paths)
         {
             if (paths == null || paths.Count == 0) return;
             // Only the first path is kept. Any further paths are dropped.
@@ -670,7 +670,7 @@ namespace TELVIBEX.Core.Shapes
             RaisePropertyChanged(nameof(Points));
         }
 
-        private TELVIBEX.Occt.Pnt2d _GetSegmentMidpoint(TELVIBEX.Core.Boolean2DTool.CurveSegment seg)
+        private TELVIBEX.Occt.Pnt2d _GetSegmentMidpoint(TELVIBEX.Core.Shapes.Boolean2DTool.CurveSegment seg)
         {
             // For a circle the parameter is the angle, so the mid-parameter is the arc's angular
             // midpoint. Without a curve, the chord midpoint is used instead, which is off the arc.

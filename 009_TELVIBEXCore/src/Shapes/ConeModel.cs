@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
 

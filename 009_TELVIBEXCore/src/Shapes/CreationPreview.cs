@@ -1,4 +1,3 @@
-using TELVIBEX.Core.MessageHandling;
 using TELVIBEX.Core.Topology;
 
 namespace TELVIBEX.Core.Shapes

@@ -1,4 +1,5 @@
 using System;
+using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
 

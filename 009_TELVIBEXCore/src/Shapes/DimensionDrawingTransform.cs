@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.CAE;
-using TELVIBEX.Core.Logic;
-using TELVIBEX.Core.Management;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;

@@ -95,7 +95,7 @@ public static class DirectDisplay2DHelper
 			(forDisplay
 				? engraving.HasEnabledFill
 				: engraving.IsFillEnabled &&
-				  engraving.Style != FillStyle.None &&
+				  engraving.Style != HatchStyle.None &&
 				  (!(shape is MatrixArrayShape or RingArrayShape) ||
 				   engraving.Enable3D && engraving.Model3D != null));
 

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Geom;
-using TELVIBEX.Core.Interfaces;
-using TELVIBEX.Core.Shapes.Base;
-using TELVIBEX.Core.Semantics;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 

@@ -3,15 +3,12 @@ using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Core.Shapes.Documents;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Processing.Documents;
-using TELVIBEX.Core.Undo;
 
 namespace TELVIBEX.Core.Shapes;
 

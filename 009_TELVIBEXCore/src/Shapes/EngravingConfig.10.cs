@@ -1,9 +1,6 @@
-using TELVIBEX.Core.Geo;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Lib;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
-using TELVIBEX.Occt.Geo;
 
 namespace TELVIBEX.Core.Shapes
 {
@@ -11,27 +8,27 @@ namespace TELVIBEX.Core.Shapes
     {
         #region Edit history
 
-        private readonly partial struct OwnedThreeDState : IEquatable<OwnedThreeDState>
+        private readonly partial record struct OwnedThreeDState : IEquatable<OwnedThreeDState>
         {
             public override int GetHashCode()
             {
                 // Combines the four fields with the multiplier -1521134295. This wraps on overflow
                 // in C#'s default unchecked context.
-                return ((EqualityComparer<Guid>.Default.GetHashCode(fxj) * -1521134295 +
-                    EqualityComparer<Guid>.Default.GetHashCode(fxk)) * -1521134295 +
-                    EqualityComparer<bool>.Default.GetHashCode(fxl)) * -1521134295 +
-                    EqualityComparer<BackingModel>.Default.GetHashCode(fxm);
+                return ((EqualityComparer<Guid>.Default.GetHashCode(Source) * -1521134295 +
+                    EqualityComparer<Guid>.Default.GetHashCode(Config)) * -1521134295 +
+                    EqualityComparer<bool>.Default.GetHashCode(Enabled)) * -1521134295 +
+                    EqualityComparer<BackingModel>.Default.GetHashCode(Model);
             }
 
-            public override bool Equals(object obj) => obj is OwnedThreeDState state && Equals(state);
+            // Equals(object) is the record struct's own, which calls Equals(OwnedThreeDState).
 
             public bool Equals(OwnedThreeDState other)
             {
                 // All four fields take part, matching GetHashCode.
-                return EqualityComparer<Guid>.Default.Equals(fxj, other.fxj) &&
-                    EqualityComparer<Guid>.Default.Equals(fxk, other.fxk) &&
-                    EqualityComparer<bool>.Default.Equals(fxl, other.fxl) &&
-                    EqualityComparer<BackingModel>.Default.Equals(fxm, other.fxm);
+                return EqualityComparer<Guid>.Default.Equals(Source, other.Source) &&
+                    EqualityComparer<Guid>.Default.Equals(Config, other.Config) &&
+                    EqualityComparer<bool>.Default.Equals(Enabled, other.Enabled) &&
+                    EqualityComparer<BackingModel>.Default.Equals(Model, other.Model);
             }
 
             /// <summary>
@@ -131,11 +128,11 @@ namespace TELVIBEX.Core.Shapes
                 .SelectMany(source => ObjectProcessSelectionValues.Shapes(source.Body?.Shape ?? source))
                 .Where(shape => shape is IEngravable engravable && engravable.Engraving == Config)
                 .Concat(Sources)
-                .Distinct(ReferenceEqualityComparer.Instance);
+                .Distinct<Shape>(ReferenceEqualityComparer.Instance);
 
             internal PreparedConfiguration(Topology.Model owner, IEnumerable<Shape> sources,
                 EngravingConfig config, IReadOnlyDictionary<ObjectEditField, object> values,
-                bool history = false, bool editsFillPage = false)
+                bool history = false, bool includeFill = false)
             {
                 Owner = owner;
                 Sources = sources.Distinct().ToArray();
@@ -156,7 +153,7 @@ namespace TELVIBEX.Core.Shapes
                     if (!Equals(current, value)) Writes.Add(field, value);
                     // Switches are recorded whether or not they changed, so a merge can reject
                     // pages that set the same switch differently.
-                    if (editsFillPage && (IsFillSlotSwitch(field) || field is
+                    if (includeFill && (IsFillSlotSwitch(field) || field is
                         ObjectEditField.IsOutlineEnabled or ObjectEditField.FillBeforeOutline))
                     {
                         _FillPageSwitches.Add(field, (bool)value);

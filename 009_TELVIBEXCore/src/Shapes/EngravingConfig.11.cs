@@ -6,16 +6,10 @@ using System.Linq;
 using System.Numerics;
 using Clipper2Lib;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Layers;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Resources;
-using TELVIBEX.Resources.Controls;
-using TELVIBEX.Resources.Resources;
-using TELVIBEX.Resources.Utils;
-using TELVIBEX.Wpf.Common;
-using TELVIBEX.Wpf.Helper;
 
 namespace TELVIBEX.Core.Shapes
 {

@@ -5,7 +5,6 @@ using TELVIBEX.Core.Laser;
 
 namespace TELVIBEX.Core.Shapes;
 
-[SerializeType]
 public partial class EngravingConfig : TELVIBEX.Core.Shapes.Shape
 {
     /// <summary>

@@ -7,12 +7,7 @@ using TELVIBEX.Occt;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Geometry;
-using TELVIBEX.Core.Curves;
-using TELVIBEX.Core.Boolean;
-using TELVIBEX.Core.Features;
 using TELVIBEX.Core.Laser;
-using static TELVIBEX.Core.Auxiliary.AuxiliaryUtils;
 
 namespace TELVIBEX.Core.Shapes;
 

@@ -84,9 +84,9 @@ namespace TELVIBEX.Core.Shapes
                         if (source is null)
                             throw new SurfaceMappingException("无法读取图案的原始曲线。");
                         var cloneProjectionRoots = reader.RecreatedGuids.Keys
-                            .Select(reader.Get)
+                            .Select(id => reader.Get(id) as Entity)
                             .Where(e => e != null)
-                            .Distinct(ReferenceEqualityComparer.Instance)
+                            .Distinct<Entity>(ReferenceEqualityComparer.Instance)
                             .ToArray();
                         // Every clone must be detached; a document owner would let the preview
                         // reach the live document.
@@ -95,12 +95,12 @@ namespace TELVIBEX.Core.Shapes
                         // Pending edits are applied to the clones before topology parts resolve
                         // the root, which depends on those edits.
                         foreach (var part in parts)
-                            part.ProjectToClone(reader.Get);
+                            part.ProjectToClone(id => reader.Get(id) as Entity);
                         var topologyParts = parts.OfType<PreparedTopologyEditPart>().ToArray();
                         foreach (var part in topologyParts)
-                            source = part.ResolveCloneProjectionRoot(artwork, source, reader.Get);
+                            source = part.ResolveCloneProjectionRoot(artwork, source, id => reader.Get(id) as Entity);
                         var shapeReplacements = topologyParts.Select(part => (
-                                Original: part.BeforeShape, Clone: part.CloneResult as Shape))
+                                Original: part.BeforeShape, Clone: part.ResolveCloneResult(id => reader.Get(id) as Entity)))
                             .Where(pair => pair.Clone != null).ToArray();
                         // Topology originals are swapped for their clone results. For example,
                         // roots {A, B} with B replaced by B' become {A, B'}.
@@ -108,7 +108,7 @@ namespace TELVIBEX.Core.Shapes
                             .Where(e => !shapeReplacements.Select(p => p.Original)
                                 .Contains(e, ReferenceEqualityComparer.Instance))
                             .Concat(shapeReplacements.Select(p => p.Clone))
-                            .Distinct(ReferenceEqualityComparer.Instance).ToArray();
+                            .Distinct<Entity>(ReferenceEqualityComparer.Instance).ToArray();
                         var byId = cloneProjectionRoots.ToDictionary(e => e.Guid);
                         foreach (var modifier in cloneProjectionRoots.OfType<ModifierBase2D>())
                             foreach (var operand in modifier.Operands.OfType<BodyShapeOperand>())
@@ -143,7 +143,7 @@ namespace TELVIBEX.Core.Shapes
                             // target is validated in its edited state.
                             target = (Body)ExistingGeometryClone.Create(liveTarget, out targetReader);
                             foreach (var part in parts)
-                                part.ProjectToClone(targetReader.Get);
+                                part.ProjectToClone(id => targetReader.Get(id) as Entity);
                             SurfaceMappingProjector.ValidateTarget(target);
                         }
                         // 3D is turned off on the copy so the source builds as planar geometry. It
@@ -312,24 +312,24 @@ namespace TELVIBEX.Core.Shapes
                 if (root is null)
                     throw new CylinderProjectionValidationException("Cylinder artwork could not be copied.");
                 var cloneProjectionRoots = reader.RecreatedGuids.Keys
-                    .Select(reader.Get).Where(e => e != null)
-                    .Distinct(ReferenceEqualityComparer.Instance).ToArray();
+                    .Select(id => reader.Get(id) as Entity).Where(e => e != null)
+                    .Distinct<Entity>(ReferenceEqualityComparer.Instance).ToArray();
                 if (cloneProjectionRoots.Any(e => e.OwnerDocument != null))
                     throw new CylinderProjectionValidationException(
                         "Cylinder preview unexpectedly retained a document owner.");
                 foreach (var part in parts)
-                    part.ProjectToClone(reader.Get);
+                    part.ProjectToClone(id => reader.Get(id) as Entity);
                 var topologyParts = parts.OfType<PreparedTopologyEditPart>().ToArray();
                 foreach (var part in topologyParts)
-                    root = part.ResolveCloneProjectionRoot(artwork, root, reader.Get);
+                    root = part.ResolveCloneProjectionRoot(artwork, root, id => reader.Get(id) as Entity);
                 var shapeReplacements = topologyParts.Select(part => (
-                        Original: part.BeforeShape, Clone: part.CloneResult as Shape))
+                        Original: part.BeforeShape, Clone: part.ResolveCloneResult(id => reader.Get(id) as Entity)))
                     .Where(pair => pair.Clone != null).ToArray();
                 cloneProjectionRoots = cloneProjectionRoots
                     .Where(e => !shapeReplacements.Select(p => p.Original)
                         .Contains(e, ReferenceEqualityComparer.Instance))
                     .Concat(shapeReplacements.Select(p => p.Clone))
-                    .Distinct(ReferenceEqualityComparer.Instance).ToArray();
+                    .Distinct<Entity>(ReferenceEqualityComparer.Instance).ToArray();
                 var byNewId = cloneProjectionRoots.ToDictionary(e => e.Guid);
                 foreach (var modifier in cloneProjectionRoots.OfType<ModifierBase2D>())
                     foreach (var operand in modifier.Operands.OfType<BodyShapeOperand>())

@@ -27,7 +27,7 @@ namespace TELVIBEX.Core.Shapes
                 .SelectMany(static body =>
                     ObjectProcessSelectionValues.Shapes(body.Shape))
                 .Concat(changed)
-                .Distinct(ReferenceEqualityComparer.Instance);
+                .Distinct<Shape>(ReferenceEqualityComparer.Instance);
             foreach (var target in targets)
             {
                 if (target is not IEngravable { Engraving: EngravingConfig config }

@@ -3,9 +3,6 @@ using System.Reflection;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Utils;
-using TELVIBEX.Core.Shapes.Motion;
-using TELVIBEX.Core.Script;
 using TELVIBEX.Core.Topology;
 
 namespace TELVIBEX.Core.Shapes
@@ -106,7 +103,7 @@ namespace TELVIBEX.Core.Shapes
                 .Where(shape => shape is IEngravable engravable
                     && engravable.Engraving == config)
                 .Concat(new[] { source })
-                .Distinct(ReferenceEqualityComparer.Instance);
+                .Distinct<Shape>(ReferenceEqualityComparer.Instance);
         }
 
         [SerializeMember(ReaderFunc = nameof(ReadOrderedProgram),

@@ -6,11 +6,8 @@ using System.Numerics;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
 using System.Runtime.CompilerServices;
-using TELVIBEX.Core.IO;
 using TELVIBEX.Core.Topology;
 using Occt = TELVIBEX.Occt;
-using static TELVIBEX.Core.Auxiliary.AuxMath;
-using static TELVIBEX.Core.Auxiliary.AuxString;
 
 namespace TELVIBEX.Core.Shapes
 {

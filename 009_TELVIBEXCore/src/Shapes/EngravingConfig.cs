@@ -5,18 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Algorithms;
 using Clipper2Lib;
-using TELVIBEX.Core.Canvas;
-using TELVIBEX.Core.Geometry;
-using TELVIBEX.Core.Geometry.Hatching;
-using TELVIBEX.Core.Lang;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Operation;
-using TELVIBEX.Core.Primitives;
 using ShapeType = TELVIBEX.Core.Shapes.ShapeType;
-using Point = TELVIBEX.Core.Primitives.Point;
-using Vec3 = TELVIBEX.Core.Primitives.Vec3;
 
 namespace TELVIBEX.Core.Shapes
 {

@@ -15,7 +15,9 @@ public enum ShapeType
     /// <summary>实体（OCC引擎使用）</summary>
     Solid,
     /// <summary>网格（OCC引擎使用）</summary>
-    Mesh
+    Mesh,
+    // A 2D fallback name some callers use.
+    Line = Sketch,
 }
 
 
@@ -27,7 +29,9 @@ public enum TextAlignment
     /// <summary>水平布局：文字沿水平方向排列</summary>
     Horizontal,
     /// <summary>垂直布局：文字沿垂直方向排列</summary>
-    Vertical
+    Vertical,
+    // The default layout under the name some callers use.
+    Left = Horizontal,
 }
 
 // ========== 文本对象 ==========
@@ -42,7 +46,13 @@ public enum TextFontType
     /// <summary>单线SHX：预定义的单线条矢量字体</summary>
     SingleLine_SHX = 1,
     /// <summary>点阵字体：基于像素点阵的简单字体</summary>
-    DotMatrix = 2
+    DotMatrix = 2,
+    // Other names the callers use for the TrueType (outline) font kind.
+    TTF = DoubleLine_TTF,
+    TTFFont = DoubleLine_TTF,
+    TrueTypeFont = DoubleLine_TTF,
+    TTF_Semi = DoubleLine_TTF,
+    SingleLine_TTF = DoubleLine_TTF,
 }
 
 /// <summary>
@@ -51,6 +61,8 @@ public enum TextFontType
 public enum TextSpacingMode
 {
     Auto,
+    // No spacing mode set: the same as Auto, the zero member.
+    None = Auto,
     Center,     // 中心对齐
     Edge,        // 边缘对齐
     Link

@@ -186,14 +186,14 @@ public sealed class FreehandCurve : Shape2D, IEngravable, IResizableShape, INode
     protected override void SaveUndo( [System.Runtime.CompilerServices.CallerMemberName] string propertyName = "", object value = null )
     {
         // While detached, nothing enters the undo history.
-        if ( !TELVIBEX.Core.CreationPreview.IsDetached( this ) )
+        if ( !TELVIBEX.Core.Shapes.CreationPreview.IsDetached( this ) )
             base.SaveUndo( propertyName, value );
     }
 
     protected override void RaisePropertyChanged( [System.Runtime.CompilerServices.CallerMemberName] string propertyName = "" )
     {
         // While detached, only the runtime notification is raised, not the document one.
-        if ( TELVIBEX.Core.CreationPreview.IsDetached( this ) )
+        if ( TELVIBEX.Core.Shapes.CreationPreview.IsDetached( this ) )
         {
             RaiseRuntimePropertyChanged( propertyName );
             return;
@@ -393,8 +393,8 @@ public sealed class FreehandCurve : Shape2D, IEngravable, IResizableShape, INode
         if ( this.GetType() == typeof( FreehandCurve ) &&
              Engraving.Enable3D &&
              Engraving.Model3D != null &&
-             Engraving.Model3D is not TELVIBEX.Core.BackingModels.SlopeModel &&
-             Engraving.Model3D is not TELVIBEX.Core.BackingModels.CylinderModel )
+             Engraving.Model3D is not TELVIBEX.Core.Shapes.SlopeModel &&
+             Engraving.Model3D is not TELVIBEX.Core.Shapes.CylinderModel )
         {
             // The bounds come from the skewed wire, so the backing model covers the skewed
             // outline.

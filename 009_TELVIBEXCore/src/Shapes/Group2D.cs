@@ -2699,7 +2699,7 @@ namespace TELVIBEX.Core.Shapes
 
                 var modifiers = _Original.GetDependents().OfType<ModifierBase2D>()
                     .Where(modifier => modifier.Operands.Any(input => ReferenceEquals(input, _Original)))
-                    .Distinct(ReferenceEqualityComparer.Instance)
+                    .Distinct<ModifierBase2D>(ReferenceEqualityComparer.Instance)
                     .ToArray();
                 var boundShapes = bound.Where(shape => shape.BoundTo == _Original).ToArray();
                 // A null result removes the member, which is allowed only when nothing refers to
@@ -2729,7 +2729,7 @@ namespace TELVIBEX.Core.Shapes
 
                 var modifiers = current?.GetDependents().OfType<ModifierBase2D>()
                     .Where(modifier => modifier.Operands.Any(input => ReferenceEquals(input, current)))
-                    .Distinct(ReferenceEqualityComparer.Instance)
+                    .Distinct<ModifierBase2D>(ReferenceEqualityComparer.Instance)
                     .ToArray() ?? Array.Empty<ModifierBase2D>();
                 var boundShapes = _BoundIds.Select(id => owner.FindInstance(id) as Shape2D)
                     .Where(shape => shape != null && shape.BoundTo == current)
@@ -3304,7 +3304,7 @@ namespace TELVIBEX.Core.Shapes
             internal override IEnumerable<Shape> AffectedShapes =>
                 _Placement.AffectedShapes.Append(_After)
                     .Concat(_Rewires.Select(item => (Shape)item.Modifier))
-                    .Distinct(ReferenceEqualityComparer.Instance);
+                    .Distinct<Shape>(ReferenceEqualityComparer.Instance);
 
             internal override IEnumerable<Shape> ChangedGeometryShapes =>
                 _History
@@ -3343,7 +3343,7 @@ namespace TELVIBEX.Core.Shapes
                 // the text's positions are swapped; other operands stay in place.
                 _Rewires = _Before.GetDependents().OfType<ModifierBase2D>()
                     .Where(modifier => modifier.Operands.Any(input => ReferenceEquals(input, _Before)))
-                    .Distinct(ReferenceEqualityComparer.Instance)
+                    .Distinct<ModifierBase2D>(ReferenceEqualityComparer.Instance)
                     .Select(modifier => new Rewire(modifier, modifier.Operands.ToArray(),
                         modifier.Operands.Select(input => ReferenceEquals(input, _Before) ? _After : input).ToArray()))
                     .ToArray();
@@ -3359,7 +3359,7 @@ namespace TELVIBEX.Core.Shapes
                     })
                     .Concat(new Entity[] { _Before, _After })
                     .Where(entity => entity != null)
-                    .Distinct(ReferenceEqualityComparer.Instance)
+                    .Distinct<Entity>(ReferenceEqualityComparer.Instance)
                     .Select(entity => (entity, entity is Shape shape
                         ? shape.ReadPreparedArrayDependents()
                         : ((Body)entity).ReadPreparedArrayDependents()))

@@ -4,7 +4,7 @@ using TELVIBEX.Occt;
 namespace TELVIBEX.Core.Shapes
 {
 	[SerializeType]
-	public class HalfPipeModel : BackingModel
+	public partial class HalfPipeModel : BackingModel
 	{
 		// HalfPipeModel 固定使用统一厚度，不作为属性展示。
 		private double _AxialLength;

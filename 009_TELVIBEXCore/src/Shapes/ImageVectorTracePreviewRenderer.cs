@@ -1,4 +1,4 @@
-using Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using OpenCvSharp;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using OpenCvSharp;
 using OpenCvSharp.XImgProc;
 using TELVIBEX.Occt;

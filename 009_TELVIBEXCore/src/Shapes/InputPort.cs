@@ -19,10 +19,10 @@ public sealed class InputPort : Shape2D, IEngravable
     private bool _MessageEnabled;
     private string _Message = "Wait IO input";
 
-    [Serializable]
+    [@Serializable]
     public EngravingConfig Engraving { get; set; } = new EngravingConfig();
 
-    [Serializable]
+    [@Serializable]
     [Browsable(true)]
     [LocalizedDisplayName("Attr_IOCtrlMask")]
     [LocalizedDescription("Attr_Desc_16BitMask")]
@@ -40,7 +40,7 @@ public sealed class InputPort : Shape2D, IEngravable
         }
     }
 
-    [Serializable]
+    [@Serializable]
     [Browsable(true)]
     [LocalizedDisplayName("Attr_IOExpected")]
     [LocalizedDescription("Attr_Desc_16BitExpected")]
@@ -57,7 +57,7 @@ public sealed class InputPort : Shape2D, IEngravable
         }
     }
 
-    [Serializable]
+    [@Serializable]
     [Browsable(true)]
     [LocalizedDisplayName("Attr_EnableHintMsg")]
     public bool MessageEnabled
@@ -74,7 +74,7 @@ public sealed class InputPort : Shape2D, IEngravable
         }
     }
 
-    [Serializable]
+    [@Serializable]
     [Browsable(true)]
     [LocalizedDisplayName("Attr_HintMessage")]
     public string Message

@@ -1,24 +1,22 @@
 using TELVIBEX.Occt;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Serializable = TELVIBEX.Common.Serialization.SerializeMemberAttribute;
 using SerializableType = TELVIBEX.Common.Serialization.SerializeTypeAttribute;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Core.Occt;
 
 namespace TELVIBEX.Core.Shapes;
 
 [SerializableType]
 public class Line1 : Shape2D, IEngravable, IResizableShape, IDisplay2DProvider
 {
-    [Serializable]
+    [@Serializable]
     public EngravingConfig Engraving { get; set; } = new EngravingConfig();
 
     private double _Length = 1.0;
-    [Serializable]
+    [@Serializable]
     public double Length
     {
         get => _Length;
@@ -38,7 +36,7 @@ public class Line1 : Shape2D, IEngravable, IResizableShape, IDisplay2DProvider
 
     private double _AngleRadian = 0.0;
     // 角度以弧度存储，底层几何计算始终基于弧度
-    [Serializable]
+    [@Serializable]
     [Browsable(false)]
     public double Angle
     {

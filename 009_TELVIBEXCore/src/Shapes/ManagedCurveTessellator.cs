@@ -1,4 +1,4 @@
-using Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Extensions;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 
@@ -691,7 +690,7 @@ public sealed class MatrixArrayShape : ModifierBase2D, IEngravable, IUnitArraySh
         // Read before AddShape, so when target and source are the same body the predecessor is the
         // shape the body held before the array was added.
         var originalShape = sourceBody.Shape;
-        if (!targetBody.AddShape(matrix, addToTip: true))
+        if (!targetBody.AddShape(matrix))
             return null;
         matrix.Predecessor = targetBody == sourceBody
             ? originalShape
@@ -716,7 +715,7 @@ public sealed class MatrixArrayShape : ModifierBase2D, IEngravable, IUnitArraySh
             _RowSpacing = rowSpacing,
         };
 
-        targetBody.AddShape(matrix, addToTip: true);
+        targetBody.AddShape(matrix);
         // For the same body the source is chained as predecessor; for another body it is
         // referenced through a BodyShapeOperand.
         if (sourceShape.Body == targetBody)

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace TELVIBEX.Core.Shapes;
 
-public readonly record struct ObjectEngravingValues(
+public record struct ObjectEngravingValues(
     double Speed,
     double Power,
     double Frequency,

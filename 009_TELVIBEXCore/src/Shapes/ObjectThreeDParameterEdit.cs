@@ -3,7 +3,7 @@ namespace TELVIBEX.Core.Shapes;
 /// <summary>
 /// Unlike the engraving edit, this keeps the config itself alongside the shape.
 /// </summary>
-public readonly record struct ObjectThreeDParameterEdit(
+public record struct ObjectThreeDParameterEdit(
     Shape Source,
     EngravingConfig Config,
     bool Enabled,

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 

@@ -613,7 +613,7 @@ namespace TELVIBEX.Core.Shapes
 				{
 					path.Segments.Add( new Boolean2DTool.SerializedSegment
 					{
-						Type = TELVIBEX.Occt.Boolean2DTool.CurveSegmentType.Line,
+						Type = TELVIBEX.Core.Shapes.Boolean2DTool.CurveSegmentType.Line,
 						StartX = end.EndX,
 						StartY = end.EndY,
 						EndX = first.StartX,

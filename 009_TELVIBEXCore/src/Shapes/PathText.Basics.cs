@@ -4,8 +4,7 @@ using System.Linq;
 using TELVIBEX.Common;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Common.Serialization;
-using Boolean2DTool = TELVIBEX.Occt.Boolean2DTool;
-using TELVIBEX.Core.Contracts;
+using Boolean2DTool = TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 

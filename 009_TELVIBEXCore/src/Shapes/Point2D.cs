@@ -5,11 +5,9 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Management;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
-using TELVIBEX.Occt.System;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Core.Shapes;

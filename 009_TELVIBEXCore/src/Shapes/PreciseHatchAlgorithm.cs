@@ -145,7 +145,7 @@ public partial class PreciseHatchAlgorithm
 
         var exportedLines = fillEnabled
             ? _GenerateSlotLines(subjectPaths, config)
-            : new List<(Pnt, Pnt)>();
+            : new List<(Pnt Start, Pnt End)>();
 
         if (slot2Enabled)
         {

@@ -42,7 +42,7 @@ sealed internal class PreparedArrayEditPart : PreparedTopologyEditPart
     internal override bool IsNoOp => ReferenceEquals(_Before.Tip, _After.Tip) &&
         _Before.Values == _After.Values && _Before.Unit == _After.Unit;
     internal override IEnumerable<Shape> AffectedShapes => new[] { _Before.Tip, _After.Tip, _Source }
-        .Concat(_Rewires.Select(r => r.Modifier)).Distinct(ReferenceEqualityComparer.Instance);
+        .Concat(_Rewires.Select(r => r.Modifier)).Distinct<Shape>(ReferenceEqualityComparer.Instance);
 
     internal PreparedArrayEditPart(Model owner, Body body, ObjectArrayValues? values) : this(owner, body, values, null) { }
 
@@ -80,7 +80,7 @@ sealed internal class PreparedArrayEditPart : PreparedTopologyEditPart
                 _ => null
             })
             .Where(target => target is not null)
-            .Distinct(ReferenceEqualityComparer.Instance)
+            .Distinct<Entity>(ReferenceEqualityComparer.Instance)
             .Select(target => (target!, target is Shape shape
                 ? shape.ReadPreparedArrayDependents()
                 : ((Body)target!).ReadPreparedArrayDependents()))
@@ -195,7 +195,7 @@ sealed internal class PreparedArrayEditPart : PreparedTopologyEditPart
         return _Before.Tip.GetDependents().OfType<ModifierBase2D>()
             .Where(m => !ReferenceEquals(m, _After.Tip) && (!adding || ReferenceEquals(m.Body, _Body)))
             .Where(m => m.Operands.Any(o => ReferenceEquals(o, _Before.Tip)))
-            .Distinct(ReferenceEqualityComparer.Instance)
+            .Distinct<ModifierBase2D>(ReferenceEqualityComparer.Instance)
             .Select(m => new Rewire(m, m.Operands.ToArray(),
                 m.Operands.Select(o => ReferenceEquals(o, _Before.Tip) ? (IShapeOperand)_After.Tip : o).ToArray()))
             .ToArray();

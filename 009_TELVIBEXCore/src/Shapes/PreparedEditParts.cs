@@ -1,5 +1,4 @@
 using System;
-using TELVIBEX.Core.MessageHandling;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using Clipper2Lib;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TELVIBEX.Occt;
-using Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 
 namespace TELVIBEX.Core.Shapes
 {

@@ -19,46 +19,17 @@ using TELVIBEX.Occt;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Features;
-using TELVIBEX.Core.Extensions;
-using TELVIBEX.Core.Runtime;
-using TELVIBEX.Core.Triangulation;
-using Message = TELVIBEX.Core.Infrastructure.Message;
 using Ax2 = TELVIBEX.Occt.Ax2;
 using Ax3 = TELVIBEX.Occt.Ax3;
-using Box = TELVIBEX.Occt.Box;
-using Circ = TELVIBEX.Occt.gp_Circ;
-using Color = TELVIBEX.Occt.Color;
 using Dir = TELVIBEX.Occt.Dir;
 using Dir2d = TELVIBEX.Occt.Dir2d;
 using Edge = TELVIBEX.Occt.TopoDS_Edge;
 using Elips = TELVIBEX.Occt.gp_Elips;
-using Geom_BezierCurve = TELVIBEX.Occt.Geom_BezierCurve;
-using Geom_BSplineCurve = TELVIBEX.Occt.Geom_BSplineCurve;
-using Geom_Circle = TELVIBEX.Occt.Geom_Circle;
-using Geom_Curve = TELVIBEX.Occt.Geom_Curve;
-using Geom_Ellipse = TELVIBEX.Occt.Geom_Ellipse;
-using Geom_Line = TELVIBEX.Occt.Geom_Line;
-using Geom_TrimmedCurve = TELVIBEX.Occt.Geom_TrimmedCurve;
-using Geom2d_BezierCurve = TELVIBEX.Occt.Geom2d_BezierCurve;
-using Geom2d_BSplineCurve = TELVIBEX.Occt.Geom2d_BSplineCurve;
-using Geom2d_Circle = TELVIBEX.Occt.Geom2d_Circle;
-using Geom2d_Curve = TELVIBEX.Occt.Geom2d_Curve;
-using Geom2d_Ellipse = TELVIBEX.Occt.Geom2d_Ellipse;
-using Geom2d_Line = TELVIBEX.Occt.Geom2d_Line;
-using Geom2d_TrimmedCurve = TELVIBEX.Occt.Geom2d_TrimmedCurve;
-using IEdge = TELVIBEX.Occt.IEdge;
-using IWire = TELVIBEX.Occt.IWire;
-using Pln = TELVIBEX.Occt.gp_Pln;
-using Point = TELVIBEX.Occt.Point;
 using Pnt = TELVIBEX.Occt.Pnt;
 using Pnt2d = TELVIBEX.Occt.Pnt2d;
-using Shape = TELVIBEX.Occt.Shape;
 using Trsf = TELVIBEX.Occt.Trsf;
 using Vec = TELVIBEX.Occt.Vec;
 using Vec2d = TELVIBEX.Occt.Vec2d;
-using Vector3 = TELVIBEX.Occt.Vector3;
-using WireUtils = TELVIBEX.Occt.WireUtils;
 
 namespace TELVIBEX.Core.Shapes
 {
@@ -1479,7 +1450,7 @@ namespace TELVIBEX.Core.Shapes
                     ScaleX, ScaleY, SkewAngle.ToRad(), SkewAngleY.ToRad())
                 : double.NaN;
             var polys = BuildLinearOrArcPolylines(d.Text, d.FacePtr, fitH, fitW, d.ShearFactor,
-                rawTolerance: fitRawTol, unitFontHeight: fontH);
+                rawChordTolerance: fitRawTol, fontHeightOverride: fontH);
             if (polys is null || polys.Count == 0) return System.Array.Empty<TELVIBEX.Occt.Pnt2d[]>();
 
             return PlaceRectangleGlyphs(polys, includeFrame);
@@ -1538,7 +1509,7 @@ namespace TELVIBEX.Core.Shapes
                         ScaleX, ScaleY, SkewAngle.ToRad(), SkewAngleY.ToRad())
                     : double.NaN;
                 glyphs = BuildLinearOrArcPolylines(d.Text, d.FacePtr, fontH, fit.FontWidth, d.ShearFactor,
-                    rawTolerance: rawTol, unitFontHeight: fit.FontHeight);
+                    rawChordTolerance: rawTol, fontHeightOverride: fit.FontHeight);
             }
             else if (FontType == TextFontType.SingleLine_SHX)
             {

@@ -221,9 +221,9 @@ namespace TELVIBEX.Core.Shapes
             // True only when every channel is switched off or has no style; slot 3 is judged by
             // its hatch style.
             return !engraving.IsOutlineEnabled &&
-                (!engraving.IsFillEnabled || engraving.Style == EngravingStyle.None) &&
+                (!engraving.IsFillEnabled || engraving.Style == HatchStyle.None) &&
                 (!engraving.Slot2Enabled ||
-                    engraving.Slot2Style == EngravingStyle.None) &&
+                    engraving.Slot2Style == HatchStyle.None) &&
                 (!engraving.Slot3Enabled ||
                     engraving.Slot3Style == HatchStyle.None);
         }

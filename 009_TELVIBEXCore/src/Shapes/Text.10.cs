@@ -520,7 +520,7 @@ namespace TELVIBEX.Core.Shapes
             GetType() == typeof(Text) || GetType() == typeof(RectangleText);
 
         private protected virtual IEnumerable<TextDataField> PreparedTextFields =>
-            Enum.GetValues<TextDataField>().TakeWhile(field => field != TextDataField.BoxWidth);
+            Enum.GetValues<TextDataField>().TakeWhile(@field => @field != TextDataField.BoxWidth);
 
         private protected virtual void PreparedTextRawInstalled()
         {
@@ -640,7 +640,7 @@ namespace TELVIBEX.Core.Shapes
             bool mirrorX,
             bool mirrorY)
         {
-            return PrepareTextDataEdit(owner, new()
+            return PrepareTextDataEdit(owner, new Dictionary<TextDataField, object>()
             {
                 [TextDataField.ScaleX] = Math.Max(MinScale, Math.Abs(scaleX)),
                 [TextDataField.ScaleY] = Math.Max(MinScale, Math.Abs(scaleY)),

@@ -13,7 +13,6 @@ using Clipper2Lib;
 using IxMilia.Shx;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.LayeredData;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes
@@ -402,7 +401,7 @@ namespace TELVIBEX.Core.Shapes
         /// scaled, sheared and offset polylines.
         /// </summary>
         private List<TELVIBEX.Occt.Pnt2d[]> BuildShxGlyphSegments(
-            IEnumerable<IEnumerable<IxMilia.Shx.ShxGeoSegment>> paths,
+            IEnumerable<IEnumerable<ShxGeoSegment>> paths,
             double offsetX,
             double offsetY,
             double scaleX,

@@ -410,15 +410,7 @@ namespace TELVIBEX.Core.Shapes
         private sealed record StrokeGlyph(
             List<Pnt2d[]> Paths, GlyphHorizontalExtent Extent);
 
-        /// <summary>
-        /// 跳跃优化树节点。
-        /// </summary>
-        private sealed class JumpNode
-        {
-            internal TopoDS_Shape Source = null!;
-            internal List<JumpNode>? Children;
-            internal Int32 First, Count;
-        }
+        // JumpNode (跳跃优化树节点) is declared once, in Text.9.cs beside its capture and restore.
 
         private sealed class PreparedConstructionScope : IDisposable
         {

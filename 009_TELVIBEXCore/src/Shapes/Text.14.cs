@@ -4,11 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using TELVIBEX.Occt;
 using IxMilia.Shx;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Auxiliary.Primitives;
-using Shape2D = TELVIBEX.Occt.HighlevelAbstract.Shape2D;
-using static TELVIBEX.Core.Envir;
-using Rectangle2d = TELVIBEX.Occt.Primitives.Rectangle2d;
-using UserPrimitives = TELVIBEX.Core.Auxiliary.Primitives;
 
 namespace TELVIBEX.Core.Shapes;
 

@@ -3,15 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Document;
-using TELVIBEX.Core.Editor;
-using TELVIBEX.Core.SnapEngine.Snapers;
-using TELVIBEX.Core.Fonts.Jsf;
-using TELVIBEX.Core.Fonts.Shx;
-using TELVIBEX.Core.Shapes.Interfaces;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Toolpath;
 using TELVIBEX.Occt;
 using TELVIBEX.Core.Auxiliary;
 using IxMilia.Shx;
@@ -770,9 +763,9 @@ namespace TELVIBEX.Core.Shapes
       if (_FontType != TextFontType.TTF)
         return JumpNativeText(outline);
       var processingListContentful =
-        (Engraving != null && ((Engraving.IsFillEnabled && Engraving.Style != FillStyle.None) ||
-         (Engraving.Slot2Enabled && Engraving.Slot2Style != FillStyle.None) ||
-         (Engraving.Slot3Enabled && Engraving.Slot3Style != FillStyle.None)));
+        (Engraving != null && ((Engraving.IsFillEnabled && Engraving.Style != HatchStyle.None) ||
+         (Engraving.Slot2Enabled && Engraving.Slot2Style != HatchStyle.None) ||
+         (Engraving.Slot3Enabled && Engraving.Slot3Style != HatchStyle.None)));
       if (!processingListContentful)
         return JumpNativeText(outline);
       var shapeTuple = HatchBuilder.CreateHatchedShapeStructured(

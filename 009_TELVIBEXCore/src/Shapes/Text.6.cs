@@ -5,11 +5,7 @@ using System.IO;
 using System.Threading;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Backends;
-using TELVIBEX.Core.Interfaces;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Primitives;
-using TELVIBEX.Global;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes

@@ -11,8 +11,6 @@ using System.Text.Json.Serialization;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Logging;
-using TELVIBEX.Core.Undo;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Core.Shapes {

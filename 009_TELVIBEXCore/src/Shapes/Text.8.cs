@@ -3,6 +3,7 @@ namespace TELVIBEX.Core.Shapes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TELVIBEX.Common.Serialization;
 using TELVIBEX.Occt;
 using OCCT = TELVIBEX.Occt;
 
@@ -123,7 +124,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
     /// of 100, a run of 70 and 4 glyphs give 10 per gap. A run wider than the layout makes Center
     /// and Right negative, shifting the run left.
     /// </summary>
-    private (double origin, double spacing) AlignGlyphRun(GlyphSpacingRun run)
+    private (double Origin, double SpacingDelta) AlignGlyphRun(GlyphSpacingRun run)
     {
         var width = run.Width;
         return _Justification switch

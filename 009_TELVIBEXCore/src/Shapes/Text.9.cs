@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Properties;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;

@@ -585,7 +585,7 @@ namespace TELVIBEX.Core.Shapes
 			// list still yield a segment.
 			string ResolveSegment(AutoTextConfig? cfg)
 			{
-				var seg = AutoTextEngine.GetValue(cfg ?? new AutoTextConfig());
+				var seg = AutoTextEngine.Evaluate(cfg ?? new AutoTextConfig());
 				stages?.Add(seg);
 				return seg;
 			}

@@ -173,7 +173,7 @@ internal static class CoatBezierSampling
                             // Below min(tolerance·0.01, 1e-6) the span is closed with a break.
                             // With the default tolerance 0.001 that limit is 1e-6.
                             var barrier = p1;
-                            barrier.BreakBefore = true;
+                            barrier = barrier with { BreakBefore = true };
                             Add(barrier);
                             return;
                         }

@@ -238,7 +238,7 @@ internal sealed partial class CoatMeshMap : IDisposable
         {
             cancel.ThrowIfCancellationRequested();
             CoatTriangle t = index.Triangle(i);
-            CoatPoint raster = (t.A + t.B + t.C) * (1.0 / 3); raster.Z = 0;
+            CoatPoint raster = (t.A + t.B + t.C) * (1.0 / 3); raster = raster with { Z = 0 };
             CoatPoint candidate = raster;
             double d = (candidate - preferred).Dot(candidate - preferred);
             // Distance is checked before the costly coverage tests, and ties keep the earlier

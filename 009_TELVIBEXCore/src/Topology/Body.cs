@@ -1331,7 +1331,7 @@ namespace TELVIBEX.Core.Topology
             if (SurfaceMappingPreparation.Runner == null || IsDeserializing
                 || Model == null || Model.UndoHandler.IsRestoring
                 || CoreContext.Current?.Document != Model
-                || Shape is not IEngravable { Engraving: { Enable3D: true } } placementEngraving
+                || Shape is not IEngravable { Engraving: { Enable3D: true } placementEngraving }
                 || placementEngraving.Model3D is not CustomBackingModel { HasChartMapping: true } backingModel)
             {
                 return true;
@@ -1481,7 +1481,7 @@ namespace TELVIBEX.Core.Topology
                 // more than once among the dependents.
                 _rewires = _before.GetDependents().OfType<ModifierBase2D>()
                     .Where(shape => shape.Operands.Any(input => input == _before))
-                    .Distinct(ReferenceEqualityComparer.Instance)
+                    .Distinct<ModifierBase2D>(ReferenceEqualityComparer.Instance)
                     .Select(shape => new Rewire(shape, [.. shape.Operands],
                         [.. shape.Operands.Select(input => input == _before ? (IShapeOperand)_after : input)]))
                     .ToArray();
@@ -1741,7 +1741,7 @@ namespace TELVIBEX.Core.Topology
                 _Affected = new[] { _ExpectedRoot, _ExpectedShape }
                     .Concat(_BodyDependents.OfType<Shape>())
                     .Where(shape => shape != null)
-                    .Distinct(ReferenceEqualityComparer.Instance).ToArray();
+                    .Distinct<Shape>(ReferenceEqualityComparer.Instance).ToArray();
             }
 
             internal override ObjectEditState CaptureUndoState() =>

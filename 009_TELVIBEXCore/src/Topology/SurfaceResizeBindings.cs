@@ -64,10 +64,10 @@ internal static class SurfaceResizeBindings
                 // The chart center keeps its relative place in the bounds: old 0..10 and new 0..20
                 // move a center at 4 to 8. The scale takes the smaller ratio, so the design keeps
                 // its aspect.
-                double sx = (now.MaxX - now.MinX) / (old.MaxX - old.MinX);
-                double sy = (now.MaxY - now.MinY) / (old.MaxY - old.MinY);
-                replay.ChartCenterX = now.MinX + (replay.ChartCenterX - old.MinX) * sx;
-                replay.ChartCenterY = now.MinY + (replay.ChartCenterY - old.MinY) * sy;
+                double sx = (now.xMax - now.xMin) / (old.xMax - old.xMin);
+                double sy = (now.yMax - now.yMin) / (old.yMax - old.yMin);
+                replay.ChartCenterX = now.xMin + (replay.ChartCenterX - old.xMin) * sx;
+                replay.ChartCenterY = now.yMin + (replay.ChartCenterY - old.yMin) * sy;
                 replay.Scale *= Math.Min(sx, sy);
                 replay.Validate();
             }

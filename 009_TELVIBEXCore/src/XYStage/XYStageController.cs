@@ -119,7 +119,7 @@ namespace TELVIBEX.Core.XYStage
                         _config.CompensationRtlFilePathX,
                         _config.CompensationRtlFilePathY);
 
-                case CompensationMode.Off:
+                case CompensationMode.None:
                 default:
                     return true;
             }

@@ -125,8 +125,8 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
 
     internal Mm3dCalibrationTrialRunner(Func<bool>? configurationReady = null)
         : this(configurationReady, () => LaserHardwareServiceFactory.BoardManager.ActiveBoard,
-            () => new CyApiCC3DUsbTransport(permitActiveTiledWrite: true,
-                permitMarkWrite: true, permitResidentProgramWrite: true),
+            () => CC3DBoardSelection.Create(() => new CyApiCC3DUsbTransport(permitActiveTiledWrite: true,
+                permitMarkWrite: true, permitResidentProgramWrite: true)),
             () => UserSession.EnsurePermission(
                 UserPermission.StartMarkingTask, MainWindow.Current))
     {

@@ -1,6 +1,4 @@
 using System;
-using TELVIBEX.Resources.Paths;
-using TELVIBEX.Resources.PackageLifecycle;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
 

@@ -3,8 +3,8 @@ using CyUSB;
 using System;using System.Buffers.Binary;using System.Collections.Concurrent;using System.Collections.Generic;using System.Globalization;
 using System.IO;using System.Linq;using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;using System.Text;using System.Text.Json;using System.Threading;using System.Threading.Channels;
-using System.Threading.Tasks;using TELVIBEX.Core.Graph2D;
-using TELVIBEX.Core.Laser;using TELVIBEX.Core.Laser.Calibration;using TELVIBEX.Core.Nero;using TELVIBEX.Core.Production;
+using System.Threading.Tasks;
+using TELVIBEX.Core.Laser;using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Common;using TELVIBEX.Resources;
 internal sealed partial class CC3DHardwareExecutor : IDisposable
 {

@@ -14,9 +14,6 @@ using CyUSB;
 using Microsoft.Win32.SafeHandles;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Formatting;
-using TELVIBEX.Laser.Core;
-using TELVIBEX.Laser.Protocol.Common;
 
 namespace TELVIBEX.Laser.Protocol.CC3D
 {

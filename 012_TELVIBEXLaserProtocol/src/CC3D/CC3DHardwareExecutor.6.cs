@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using TELVIBEX.Common;
-using TELVIBEX.Core.Results;
 using TELVIBEX.Resources;
 
 internal sealed partial class CC3DHardwareExecutor:System.IDisposable{

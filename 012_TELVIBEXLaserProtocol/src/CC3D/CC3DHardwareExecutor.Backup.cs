@@ -1,7 +1,5 @@
 using System.Runtime.ExceptionServices;
-using TELVIBEX.Core.Scanning;
-using TELVIBEX.Common;using TELVIBEX.Core.Devices;
-using TELVIBEX.Core.Compilation;
+using TELVIBEX.Common;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
 

@@ -55,7 +55,7 @@ internal sealed class CC3DTiledSafetyTransport : ICC3DUsbTransport, ICC3DPrequeu
         Func<ushort, bool> inputSafetyCheck,
         CC3DTiledMotionGuard? motionGuard = null)
         : this(
-            new CyApiCC3DUsbTransport(true, true, true),
+            CC3DBoardSelection.Create(() => new CyApiCC3DUsbTransport(true, true, true)),
             safetyCheck,
             inputSafetyCheck,
             motionGuard: motionGuard)

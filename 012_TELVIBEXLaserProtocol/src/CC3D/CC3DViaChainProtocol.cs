@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using TELVIBEX.Alravex.Graphics;
 using TELVIBEX.Common;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
@@ -21,6 +20,16 @@ internal readonly record struct CC3DUsbTransferEvidence(
 
 internal sealed class CC3DUsbTransferTimeoutException : TimeoutException
 {
+    internal CC3DUsbTransferTimeoutException(string message, byte endpoint, byte opcode,
+        bool writeCompleted, int requestedBytes, int writtenBytes) : base(message)
+    {
+        Endpoint = endpoint;
+        Opcode = opcode;
+        WriteCompleted = writeCompleted;
+        RequestedBytes = requestedBytes;
+        WrittenBytes = writtenBytes;
+    }
+
     public byte Endpoint { get; }
     public byte Opcode { get; }
     public bool WriteCompleted { get; }

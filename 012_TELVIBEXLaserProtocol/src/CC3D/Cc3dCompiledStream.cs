@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading.Channels;
-using TELVIBEX.Core.DataModel;
-using TELVIBEX.Core.Infrastructure;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
 // Stateful, bounded producer/consumer.

@@ -35,9 +35,9 @@ public enum LaserType : ushort
 {
     Fiber = 0x0000,
     Mopa = 0x1100,
-    CO2 = 0x2200,
-    YAG = 0x3300,
-    UV = 0x4400,
+    Co2 = 0x2200,
+    Yag = 0x3300,
+    Uv = 0x4400,
 }
 
 public enum MarkMode : byte

@@ -55,13 +55,13 @@ public static class LaserConfigs
                 Sends0x06 = true, Sends0x17 = false, Sends0x18 = false,
                 PointDotE = 0x021B,
             },
-            [LaserType.Uv] = new()
+            [LaserType.Yag] = new()
             {
                 TypeId = 0x3300, TypeFlags = 0x4000,
                 Sends0x06 = false, Sends0x17 = false, Sends0x18 = true,
                 PointDotE = 0x021B,
             },
-            [LaserType.Uv_Alt] = new()
+            [LaserType.Uv] = new()
             {
                 TypeId = 0x4400, TypeFlags = 0x4000,
                 Sends0x06 = false, Sends0x17 = false, Sends0x18 = true,

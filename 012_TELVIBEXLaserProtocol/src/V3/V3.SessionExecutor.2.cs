@@ -6,10 +6,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.ExtensionAxis;
-using TELVIBEX.Core.Logging;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Usb;
-using TELVIBEX.Core.Laser.Usb.Frames;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Laser.Protocol.V3

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using TELVIBEX.Core.ActualCut;
-using TELVIBEX.Core.Geometry;
 using TELVIBEX.Core.Hardware;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Usb;

@@ -13,7 +13,6 @@ using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.Laser.Usb;
 using TELVIBEX.Core.Hardware;
 using TELVIBEX.Laser.Protocol.Usb;
-using ProtocolUsbFrame = TELVIBEX.Laser.Protocol.Usb.UsbFrame;
 
 namespace TELVIBEX.Laser.Protocol.V3
 {

@@ -13,7 +13,6 @@ using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Hardware;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Laser.Hardware;
 using TELVIBEX.Resources.Localization;
 using static TELVIBEX.Laser.Protocol.V3.V3Protocol;
 
@@ -33,7 +32,7 @@ namespace TELVIBEX.Laser.Protocol.V3
         /// 会话参数在预演结束后恢复原值。
         /// </summary>
         public V3TrajectoryEcho BuildSegmentedRotaryTrajectoryEcho(
-            System.Collections.Generic.IReadOnlyList<TELVIBEX.Core.Laser.SegmentedRotaryMarkSegment> segments,
+            System.Collections.Generic.IReadOnlyList<TELVIBEX.Laser.Protocol.SegmentedRotaryMarkSegment> segments,
             double? fieldSize,
             object? sessionConfig,
             TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig? rotaryConfig,
@@ -489,13 +488,13 @@ namespace TELVIBEX.Laser.Protocol.V3
                         TryResolveMopaStartDelay(configuration, mopaWindow, out uint globalMoDelay);
                         // The resolved start delay replaces MoDelay only for MOPA lasers. Other
                         // laser types keep the value from BuildSessionParams.
-                        if (sessionParams.LaserType == (byte)LaserType.MOPA)
+                        if (sessionParams.LaserType == (byte)LaserType.Mopa)
                             sessionParams.MoDelay = globalMoDelay;
                         LogMopaConfigurationEnsure(
                             configuration,
                             device: null,
                             valueMask: MopaHardwareConfiguration.V2CommandMask,
-                            moDelay: sessionParams.LaserType == (byte)LaserType.MOPA ? globalMoDelay : null);
+                            moDelay: sessionParams.LaserType == (byte)LaserType.Mopa ? globalMoDelay : null);
                     }
                     catch (Exception ex)
                     {

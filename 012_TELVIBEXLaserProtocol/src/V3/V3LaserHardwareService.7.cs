@@ -8,12 +8,9 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Usb;
-using TELVIBEX.Core.Laser.Usb.Messages;
-using TELVIBEX.Core.Runtime;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Core.V3;
 using TELVIBEX.Laser.Protocol.Usb;
 
 namespace TELVIBEX.Laser.Protocol.V3

@@ -4,7 +4,6 @@ using TELVIBEX.Core.Hardware;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.Laser.Usb;
-using TELVIBEX.Core.Services;
 using TELVIBEX.Laser.Protocol.Usb;
 using TELVIBEX.Resources.Localization;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Hardware;
 using TELVIBEX.Core.Laser.Usb;
-using TELVIBEX.Occt.Protocol;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Laser.Protocol.V3;

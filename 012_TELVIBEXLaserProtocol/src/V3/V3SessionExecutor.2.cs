@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Core.Laser.Usb;
-using TELVIBEX.Laser.Protocol.V3.Diagnostics;
 using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Laser.Protocol.V3;

@@ -4,15 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Enums;
-using TELVIBEX.Core.Gcode;
-using TELVIBEX.Core.Geometry;
-using TELVIBEX.Core.Dxf;
 using TELVIBEX.Core.Laser.Usb;
-using TELVIBEX.Core.Models;
-using TELVIBEX.Laser.Protocol.Camera;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Core.Ruida;
 using System.Runtime.CompilerServices;
 using static TELVIBEX.Laser.Protocol.V3.V3Protocol;
 

@@ -456,7 +456,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // AHL-CLC-1: 原地累积到 segBuf(大小 batchLimit×bytesPerPoint)。
                 int batchStart = 0;
                 double lastFlushMs = 0;
-                ExecutionTimeclock markExecutionClock = null;
+                System.Diagnostics.Stopwatch markExecutionClock = null;
                 bool firstBatchSubmitted = false;
                 long lastFallbackProgressTick = long.MinValue;
 

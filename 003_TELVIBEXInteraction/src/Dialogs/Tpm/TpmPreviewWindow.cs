@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using Color = System.Windows.Media.Color;
 using TELVIBEX.Exchange.Tpm;
 using TELVIBEX.Common;
 using TELVIBEX.Core;

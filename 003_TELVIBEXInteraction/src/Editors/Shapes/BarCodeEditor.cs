@@ -1106,7 +1106,7 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		_PreviewBodyPosition = null;
 
 		// An unmoved drag does not commit.
-		if (!args.DeltaSum.IsEqual(0))
+		if (!args.DeltaSum.IsEqual(0, double.Epsilon))
 			CommitChanges();
 
 		_HudElements.ForEach(Remove);

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Input;
+using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;

@@ -1216,7 +1216,7 @@ public sealed class PathCurveEditor : Editor<PathCurve>
         _PreviewBodyPosition = null;
 
         // A zero total drag adds no undo step.
-        if (positionChanged && !args.DeltaSum.IsEqual(0.0))
+        if (positionChanged && !args.DeltaSum.IsEqual(0.0, double.Epsilon))
         {
             CommitChanges();
         }

@@ -326,7 +326,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(
                     request.OpticalOperationLease,
                     LaserOperationCapability.OpticalFocusPreflight,
-                    out string? blockMessage))
+                    out _))
             {
                 _SetOpticalStatus("Busy");
                 return false;

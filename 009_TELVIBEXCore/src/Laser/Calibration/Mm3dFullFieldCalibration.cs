@@ -14,6 +14,9 @@ public static class Mm3dFullFieldCalibration
     public const string PolynomialGridRevision = "GLOBAL_NATURAL_CUBIC_COORDINATE_INVERSE/1";
     public const string DirectProportionalRevision = "PROPORTIONAL_MEASURED_INVERSE/1";
     public const string SparseFitRevision = "SPARSE_XY_QUADRATIC_RADIAL_QR/1";
+    public const int PointsPerAxis = 65;
+    public const int PointsPerPlane = PointsPerAxis * PointsPerAxis;
+    public const int ScxByteLength = PointsPerPlane * 12;
     private readonly record struct P(double X, double Y)
     {
         public static P operator +(P a, P b) => new(a.X + b.X, a.Y + b.Y);

@@ -141,7 +141,7 @@ public static class Mm3dVisualCorrectionImport
                 "The photo result was produced for a different original lens. Select its exact baseline lens.");
             // Reuse the strict lens selector: it requires the exact SCX source.
             var lens = Mm3dLensConfigParser.Load(fullLens);
-            if (lens.CorrectionMethod != Mm3dGridPointCorrectionMethod.OriginalSourceFile)
+            if (lens.CorrectionMethod != Mm3dLensCorrectionMethod.Scx)
                 throw new InvalidDataException("This visual import requires the original SCX-source lens.");
             lens.ValidateGridSelection(fullScx, expectedFieldMm);
             // As with the COR, the cap equals the exact 50700-byte grid, and the length test below

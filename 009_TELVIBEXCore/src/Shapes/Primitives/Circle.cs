@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Shapes.Effects;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 

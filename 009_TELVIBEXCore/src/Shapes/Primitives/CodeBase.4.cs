@@ -7,11 +7,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Interfaces;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 
-using static TELVIBEX.Core.Shapes.Primitives.Polyline; // 确保引用 Polyline 中的方法
 
 namespace TELVIBEX.Core.Shapes.Primitives;
 

@@ -60,7 +60,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
         protected readonly struct DirectCodeMatrixInfo
         {
             public DirectCodeMatrixInfo(CodeMatrix matrix, bool isTwoDimensional,
-                bool effectiveInvert, bool useLegacyPointFill)
+                bool effectiveInvert, bool useLegacyPointFill = false)
             {
                 Matrix = matrix;
                 IsTwoDimensional = isTwoDimensional;

@@ -156,7 +156,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                 : base.GetCurrentCodeFrameDimensions();
         }
 
-        protected override (double X, double Y) GetRectangleModulePitch(
+        protected override (double Width, double Height) GetRectangleModulePitch(
             CodeMatrix matrix,
             double ratio)
         {

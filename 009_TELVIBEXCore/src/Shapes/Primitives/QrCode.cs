@@ -383,7 +383,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                 return EncodeDataMatrixWithErrorLevelToMatrix(
                     content,
                     Format,
-                    errorCorrectionLevel: 0);
+                    marginModules: 0);
             }
 
             // Data Matrix formats always encode at level 0, and other 2D formats also pass 0. 1D

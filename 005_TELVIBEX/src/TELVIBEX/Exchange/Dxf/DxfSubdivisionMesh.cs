@@ -5,6 +5,7 @@ using ACadSharp.Entities;
 using CSMath;
 using TELVIBEX.Core;
 using TELVIBEX.Occt;
+using XYZ = CSMath.XYZ;
 
 namespace TELVIBEX.Exchange.Dxf;
 

@@ -393,5 +393,5 @@ internal sealed partial class OrzxImporter
 
     private readonly record struct OrzxGeometry(int Offset, int EndOffset, string Name, List<CurvePath> Paths);
 
-    private readonly partial record struct OrzxBezierSegment(Pnt2d Start, Pnt2d Control1, Pnt2d Control2, Pnt2d End);
+    private readonly partial record struct OrzxBezierSegment;
 }

@@ -16,7 +16,7 @@ internal sealed partial class OrzxImporter
     /// Start and End lie on the curve, and the two control points only pull its shape, as in any
     /// cubic Bézier.
     /// </summary>
-    private readonly record struct OrzxBezierSegment(Pnt2d Start, Pnt2d Control1, Pnt2d Control2, Pnt2d End)
+    private readonly partial record struct OrzxBezierSegment(Pnt2d Start, Pnt2d Control1, Pnt2d Control2, Pnt2d End)
     {
         public Pnt2d Start { get; init; } = Start;
         public Pnt2d Control1 { get; init; } = Control1;

@@ -1,3 +1,4 @@
+using TELVIBEX.Common;
 /// Classes and assistant methods for reading and writing SVG elements.
 namespace TELVIBEX.Exchange.Svg {
 	// A circle.

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt.Helper
     /// <summary>
     /// Static helpers that copy a kernel pixel map into a new System.Drawing bitmap.
     /// </summary>
-    public class PixMapHelper
+    public partial class PixMapHelper
     {
         // Checks if a byte array is valid, contains the entire image, and matches the pixel size
         private static bool _ValidateByteBuffer(byte[] byteArray, int height, int width, int pixelSize)

@@ -113,7 +113,7 @@ namespace TELVIBEX.Occt.Helper
                 // destroyed.
                 while (null != _iteratorStack && 0 < _iteratorStack->ItemCount)
                 {
-                    TopoDS_Iterator* iterator = *(_iteratorStack->ChangeTop());
+                    global::TopoDS_Iterator* iterator = *(_iteratorStack->ChangeTop());
                     
                     if (iterator != null)
                             iterator->Dispose(true);

@@ -1,0 +1,135 @@
+using System;
+
+namespace TELVIBEX.Occt
+{
+    public unsafe partial class PrsMgr_PresentableObject
+    {
+        public void SetZLayer(int theLayerId)
+        {
+            Module1.Presentable_SetZLayer(_NativeInstance, theLayerId);
+            GC.KeepAlive(this);
+        }
+
+        public int ZLayer()
+        {
+            int layer = Module1.Presentable_ZLayer(_NativeInstance);
+            GC.KeepAlive(this);
+            return layer;
+        }
+
+        public void SetLocalTransformation(Trsf theTrsf)
+        {
+            double* matrix = stackalloc double[12];
+            for (int r = 0; r < 3; r++)
+                for (int c = 0; c < 4; c++)
+                    matrix[r * 4 + c] = theTrsf.Value(r + 1, c + 1);
+            Module1.Presentable_SetTransformation(_NativeInstance, matrix);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// The object's own transformation; the identity when none was set.
+        /// </summary>
+        public Trsf LocalTransformation()
+        {
+            double* m = stackalloc double[12];
+            var result = new Trsf();
+            if (Module1.Presentable_Transformation(_NativeInstance, m))
+                result.SetValues(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11]);
+            GC.KeepAlive(this);
+            return result;
+        }
+    }
+
+    public unsafe partial class AIS_InteractiveObject
+    {
+        public void SetTransparency(double aValue = 0.6)
+        {
+            Module1.Presentable_SetTransparency(_NativeInstance, aValue);
+            GC.KeepAlive(this);
+        }
+
+        public double Transparency()
+        {
+            double value = Module1.Presentable_Transparency(_NativeInstance);
+            GC.KeepAlive(this);
+            return value;
+        }
+
+        public void SetColor(Quantity_Color theColor)
+        {
+            Module1.Presentable_SetColor(_NativeInstance, theColor.NativeInstance);
+            GC.KeepAlive(theColor);
+            GC.KeepAlive(this);
+        }
+
+        public void SetWidth(double theWidth)
+        {
+            Module1.Presentable_SetWidth(_NativeInstance, theWidth);
+            GC.KeepAlive(this);
+        }
+    }
+
+    public unsafe partial class AIS_Shape
+    {
+        /// <summary>
+        /// A display object for the shape.
+        /// </summary>
+        public AIS_Shape(TopoDS_Shape shap) : this(Module1.AIS_Shape_Ctor(shap.NativeInstance))
+        {
+            GC.KeepAlive(shap);
+        }
+    }
+
+    public unsafe partial class AIS_InteractiveContext
+    {
+        public void Display(AIS_InteractiveObject theIObj, bool updateViewer)
+        {
+            Module1.Context_Display(_NativeInstance, theIObj.NativeInstance);
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// The display and selection modes are not kept by the stand-in kernel.
+        /// </summary>
+        public void Display(AIS_InteractiveObject theIObj, int theDispMode, int theSelectionMode, bool updateViewer) =>
+            Display(theIObj, updateViewer);
+
+        public void Erase(AIS_InteractiveObject theIObj, bool updateViewer)
+        {
+            Module1.Context_Erase(_NativeInstance, theIObj.NativeInstance);
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
+
+        public void Remove(AIS_InteractiveObject theIObj, bool updateViewer) => Erase(theIObj, updateViewer);
+
+        public bool IsDisplayed(AIS_InteractiveObject theIObj)
+        {
+            bool displayed = Module1.Context_IsDisplayed(_NativeInstance, theIObj.NativeInstance);
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+            return displayed;
+        }
+
+        public void Redisplay(AIS_InteractiveObject theIObj, bool updateViewer)
+        {
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
+    }
+}
+
+namespace TELVIBEX.Occt
+{
+    public unsafe partial class StdSelect_ShapeTypeFilter
+    {
+        /// <summary>
+        /// A filter that lets through sub-shapes of the type only.
+        /// </summary>
+        public StdSelect_ShapeTypeFilter(TopAbs_ShapeEnum aType) : this(Module1.StdSelect_ShapeTypeFilter_Ctor((int)aType))
+        {
+        }
+    }
+}
