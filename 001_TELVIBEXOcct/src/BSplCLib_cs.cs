@@ -529,7 +529,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class ElCLibBase : System.IDisposable
     {
-        protected unsafe global::ElCLib* _NativeInstance;
+        private protected unsafe global::ElCLib* _NativeInstance;
         
         protected bool _DeleteOnFinalize;
         
@@ -543,7 +543,7 @@ namespace TELVIBEX.Occt
             }
         }
         
-        public unsafe ElCLibBase(global::ElCLib* instance, bool deleteOnFinalize)
+        internal unsafe ElCLibBase(global::ElCLib* instance, bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -611,17 +611,17 @@ namespace TELVIBEX.Occt
             Uninitialized = 0,
         }
     }
-    public sealed class ElCLib : ElCLibBase
+    public sealed partial class ElCLib : ElCLibBase
     {
-        public unsafe ElCLib(ref global::ElCLib nativeInstance) : base((global::ElCLib*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
+        internal unsafe ElCLib(ref global::ElCLib nativeInstance) : base((global::ElCLib*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
         
-        public unsafe ElCLib(global::ElCLib* nativeInstance) : base(nativeInstance, true)
+        internal unsafe ElCLib(global::ElCLib* nativeInstance) : base(nativeInstance, true)
         {
         }
         
-        public unsafe global::ElCLib* NativeInstance
+        internal unsafe global::ElCLib* NativeInstance
         {
             get
             {
@@ -1080,9 +1080,9 @@ namespace TELVIBEX.Occt
             }
         }
     }
-    public sealed class gce_MakeCirc2d : gce_Root
+    public sealed partial class gce_MakeCirc2d : gce_Root
     {
-        public unsafe global::gce_MakeCirc2d* NativeInstance
+        internal unsafe global::gce_MakeCirc2d* NativeInstance
         {
             get
             {

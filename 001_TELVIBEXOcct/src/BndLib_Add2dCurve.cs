@@ -8,7 +8,7 @@ using global::System.Runtime.InteropServices;
 namespace TELVIBEX.Occt
 {
 
-public sealed unsafe class BndLib_Add2dCurve: Add2dCurveBase
+public sealed unsafe partial class BndLib_Add2dCurve: Add2dCurveBase
 {
 	/// <summary>
 	/// Borrows the native object by passing false, so the caller must keep it alive at the same

@@ -3,7 +3,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// <para>this class implements methods to find extremum distance  between a point and a curve. These projections are used to find out the 2d points on a curve which are closest to a given 2d point. </para>
     /// </summary>
-    public sealed unsafe class Geom2dAPI_ProjectPointOnCurve : global::TELVIBEX.Occt.ProjectPointOnCurveHandle
+    public sealed unsafe partial class Geom2dAPI_ProjectPointOnCurve : global::TELVIBEX.Occt.ProjectPointOnCurveHandle
     {
         /// <summary>
         /// Borrowing overload: this wrapper never frees the projection object.

@@ -11,7 +11,7 @@ namespace TELVIBEX.Occt {
     public abstract class NativeHandleBase8
         : System.IDisposable {
 
-        protected unsafe global::GeomAPI* _NativeInstance;
+        private protected unsafe global::GeomAPI* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace TELVIBEX.Occt {
         /// The pointer is taken as given. A null pointer yields a wrapper that already reports
         /// IsDisposed.
         /// </summary>
-        public unsafe NativeHandleBase8(global::GeomAPI* instance, bool deleteOnFinalize) {
+        internal unsafe NativeHandleBase8(global::GeomAPI* instance, bool deleteOnFinalize) {
 
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -173,21 +173,21 @@ namespace TELVIBEX.Occt {
 
     }
 
-    public sealed class GeomAPI
+    public sealed partial class GeomAPI
         : NativeHandleBase8 {
 
         /// <summary>
         /// This form borrows the pointer, and the wrapper never deletes it. Use the two-argument
         /// form to hand over ownership.
         /// </summary>
-        public unsafe GeomAPI(global::GeomAPI* nativeInstance)
+        internal unsafe GeomAPI(global::GeomAPI* nativeInstance)
             : base(nativeInstance, false) {
 
 
 
         }
 
-        public unsafe GeomAPI(global::GeomAPI* nativeInstance, bool deleteOnFinalize)
+        internal unsafe GeomAPI(global::GeomAPI* nativeInstance, bool deleteOnFinalize)
             : base(nativeInstance, deleteOnFinalize) {
 
 
@@ -199,7 +199,7 @@ namespace TELVIBEX.Occt {
         /// using the pointer, for instance with GC.KeepAlive, or an owning wrapper may be finalized
         /// and free it.
         /// </summary>
-        public unsafe global::GeomAPI* NativeInstance {
+        internal unsafe global::GeomAPI* NativeInstance {
             get {
                 return _NativeInstance;
             }

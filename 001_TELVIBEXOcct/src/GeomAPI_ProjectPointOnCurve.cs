@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Reads results of a projection held by the native object.
 /// </summary>
-public sealed class GeomAPI_ProjectPointOnCurve : ProjectPointOnCurveBase
+public sealed partial class GeomAPI_ProjectPointOnCurve : ProjectPointOnCurveBase
 {
 	internal unsafe GeomAPI_ProjectPointOnCurve(global::GeomAPI_ProjectPointOnCurve* nativeInstance)
 		: base(nativeInstance, deleteOnFinalize: false)

@@ -72,7 +72,7 @@ public sealed unsafe class TopAbs : NativeTopAbsBase
 }
 namespace TELVIBEX.Occt
 {
-public unsafe class Adaptor3d_Curve : Standard_Transient
+public unsafe partial class Adaptor3d_Curve : Standard_Transient
 {
     protected Adaptor3d_Curve() { }
 

@@ -102,7 +102,7 @@ namespace TELVIBEX.Occt
         }
     }
 
-    public sealed class Geom2dConvert_BSplineCurveToBezierCurve : NativeBezierBase
+    public sealed partial class Geom2dConvert_BSplineCurveToBezierCurve : NativeBezierBase
     {
         internal unsafe Geom2dConvert_BSplineCurveToBezierCurve(global::Geom2dConvert_BSplineCurveToBezierCurve* nativeInstance)
             : base(nativeInstance, false)

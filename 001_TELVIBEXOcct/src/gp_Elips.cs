@@ -18,7 +18,7 @@ namespace TELVIBEX.Occt
         /// GetHashCode reads through this pointer, so those members must not be called once it is
         /// null.
         /// </summary>
-        protected global::gp_Elips* _NativeInstance;
+        private protected global::gp_Elips* _NativeInstance;
         /// <summary>
         /// True when this wrapper owns the native object. With false, the caller must keep the
         /// native object alive for longer than this wrapper.
@@ -30,7 +30,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="instance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public ElipsBase(global::gp_Elips* instance, bool deleteOnFinalize)
+        internal ElipsBase(global::gp_Elips* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -119,7 +119,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Class that provides OO binding for native type 'gp_Elips'.
     /// </summary>
-    unsafe public sealed class gp_Elips : ElipsBase 
+    unsafe public sealed partial class gp_Elips : ElipsBase 
     {
         #region Constructor(s)
 
@@ -127,7 +127,7 @@ namespace TELVIBEX.Occt
         /// Binds to native instance of type 'gp_Elips' without taking ownership of it
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
-        public gp_Elips(global::gp_Elips* nativeInstance) : base(nativeInstance, false)
+        internal gp_Elips(global::gp_Elips* nativeInstance) : base(nativeInstance, false)
         {
         }
         /// <summary>
@@ -135,7 +135,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public gp_Elips(global::gp_Elips* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        internal gp_Elips(global::gp_Elips* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
         {
         }
         #endregion
@@ -146,7 +146,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Gets native instance of this 'gp_Elips'
         /// </summary>
-        public global::gp_Elips* NativeInstance 
+        internal global::gp_Elips* NativeInstance 
         {
             // Returns null after Dispose. The pointer stays valid only while its owner has not
             // released it.

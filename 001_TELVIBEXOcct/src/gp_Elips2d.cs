@@ -20,7 +20,7 @@ namespace TELVIBEX.Occt
         /// Null means never bound or already released. Members other than IsDisposed, Equals and
         /// GetHashCode read through it, so they must not be called after Dispose.
         /// </summary>
-        protected global::gp_Elips2d* _NativeInstance;
+        private protected global::gp_Elips2d* _NativeInstance;
         /// <summary>
         /// True when this wrapper owns the native object. A borrowed object must outlive the
         /// wrapper.
@@ -32,7 +32,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="instance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public Elips2dBase(global::gp_Elips2d* instance, bool deleteOnFinalize)
+        internal Elips2dBase(global::gp_Elips2d* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -120,7 +120,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Class that provides OO binding for native type 'gp_Elips2d'.
     /// </summary>
-    unsafe public sealed class gp_Elips2d : Elips2dBase 
+    unsafe public sealed partial class gp_Elips2d : Elips2dBase 
     {
         #region Constructor(s)
 
@@ -128,7 +128,7 @@ namespace TELVIBEX.Occt
         /// Binds to native instance of type 'gp_Elips2d' without taking ownership of it
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
-        public gp_Elips2d(global::gp_Elips2d* nativeInstance) : base(nativeInstance, false)
+        internal gp_Elips2d(global::gp_Elips2d* nativeInstance) : base(nativeInstance, false)
         {
         }
         /// <summary>
@@ -136,7 +136,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public gp_Elips2d(global::gp_Elips2d* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        internal gp_Elips2d(global::gp_Elips2d* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
         {
         }
         #endregion
@@ -147,7 +147,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Gets native instance of this 'gp_Elips2d'
         /// </summary>
-        public global::gp_Elips2d* NativeInstance 
+        internal global::gp_Elips2d* NativeInstance 
         {
             // Null after Dispose. The pointer is valid only while its owner has not released it.
             get { return (global::gp_Elips2d*) _NativeInstance; }

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class gp_Sphere : NativeSphereBase
+    public sealed partial class gp_Sphere : NativeSphereBase
     {
         public unsafe gp_Sphere(global::gp_Sphere* nativeInstance)
             : base(nativeInstance, false)

@@ -101,7 +101,7 @@ namespace TELVIBEX.Occt
         }
     }
 
-    public sealed class Geom2dConvert_CompCurveToBSplineCurve : NativeCompCurveBase
+    public sealed partial class Geom2dConvert_CompCurveToBSplineCurve : NativeCompCurveBase
     {
         /// <summary>
         /// Borrows the converter, so the joined curve it holds outlives this wrapper.

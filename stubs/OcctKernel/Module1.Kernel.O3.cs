@@ -154,14 +154,34 @@ internal static unsafe partial class Module1
     }
 
     // TopoDS_Iterator: +0 the current sub-shape (12 bytes), +12 non-zero while there is one (the
-    // wrapper's More reads it), +16 the explored TShape, +20 the index of the current sub-shape.
+    // wrapper's More reads it), +16 the explored TShape, +20 the index of the current sub-shape,
+    // +24 the parent's location and +28 its orientation (0 when they are not accumulated).
     internal static global::TopoDS_Iterator* TopoDS_Iterator_New() => OcctKernel.New<global::TopoDS_Iterator>();
 
     internal static void TopoDS_Iterator_Initialize_2(global::TopoDS_Iterator* self, global::TopoDS_Shape* shape, bool cumOri, bool cumLoc)
     {
-        *(int*)((byte*)self + 16) = (int)(nint)TShapeOf(shape);
-        *(int*)((byte*)self + 20) = 0;
+        byte* it = (byte*)self;
+        *(int*)(it + 16) = (int)(nint)TShapeOf(shape);
+        *(int*)(it + 20) = 0;
+        *(int*)(it + 24) = cumLoc ? *(int*)((byte*)shape + 4) : 0;
+        *(int*)(it + 28) = cumOri ? *(int*)((byte*)shape + 8) : 0;
         TopoDS_Iterator_Load(self);
+    }
+
+    /// <summary>
+    /// The sub-shape as seen from its parent: its location composed after the parent's (a 0 datum
+    /// is the identity) and its orientation composed with the parent's.
+    /// </summary>
+    private static void ComposeChild(byte* child, int parentLocation, int parentOrientation, byte* output)
+    {
+        Buffer.MemoryCopy(child, output, 12, 12);
+        if (parentLocation != 0)
+        {
+            var located = TopoDS_Shape_Located((global::TopoDS_Shape*)child, (global::TopLoc_Location*)&parentLocation, true);
+            *(int*)(output + 4) = *(int*)((byte*)located + 4);
+            OcctKernel.Free(located);
+        }
+        *(int*)(output + 8) = arkc((global::TopAbs_Orientation)(*(int*)(child + 8)), (global::TopAbs_Orientation)parentOrientation);
     }
 
     internal static void TopoDS_Iterator_Next(global::TopoDS_Iterator* self)
@@ -177,7 +197,7 @@ internal static unsafe partial class Module1
         int index = *(int*)(it + 20);
         if (tshape != null && index < *(int*)(tshape + 36))
         {
-            Buffer.MemoryCopy((byte*)(nint)(*(int*)(tshape + 40)) + index * 12, it, 12, 12);
+            ComposeChild((byte*)(nint)(*(int*)(tshape + 40)) + index * 12, *(int*)(it + 24), *(int*)(it + 28), it);
             *(int*)(it + 12) = 1;
         }
         else
@@ -190,7 +210,7 @@ internal static unsafe partial class Module1
 
     internal static global::TopoDS_Shape* TopoDS_Iterator_Value(global::TopoDS_Iterator* self) => (global::TopoDS_Shape*)self;
 
-    internal static void TopoDS_Iterator_Destructor(global::TopoDS_Iterator* self) => NativeMemoryClear((byte*)self, 24);
+    internal static void TopoDS_Iterator_Destructor(global::TopoDS_Iterator* self) => NativeMemoryClear((byte*)self, 32);
 
     private static void NativeMemoryClear(byte* block, int length) => System.Runtime.InteropServices.NativeMemory.Clear(block, (nuint)length);
 
@@ -660,6 +680,8 @@ internal static unsafe partial class Module1
 
     // Locations: the native TopLoc_Location is one 32-bit pointer to a datum of +4 power (1) and
     // +8 the 3x4 matrix of the transformation, row by row; 0 is the identity.
+    internal static global::TopLoc_Location* TopLoc_Location_Identity() => OcctKernel.New<global::TopLoc_Location>();
+
     internal static global::TopLoc_Location* TopLoc_Location_Ctor(double* matrix)
     {
         var location = OcctKernel.New<global::TopLoc_Location>();
@@ -846,8 +868,9 @@ internal static unsafe partial class Module1
     }
 
     // TopExp_Explorer: +0 the current shape (12 bytes), +12 non-zero while there is one, +16 depth,
-    // +20 stack (32-bit pointer to pairs of TShape and next index), +24 its capacity in pairs,
-    // +28 the type looked for, +32 the type to avoid.
+    // +20 stack (32-bit pointer to 16-byte levels: the parent shape as seen from the root, then the
+    // index of its next sub-shape), +24 its capacity in levels, +28 the type looked for, +32 the type
+    // to avoid. Locations and orientations accumulate down the levels.
     internal static global::TopExp_Explorer* TopExp_Explorer_New() => (global::TopExp_Explorer*)OcctKernel.Allocate(64);
 
     internal static void TopExp_Explorer_Init(void* explorer, global::TopoDS_Shape* shape, global::TELVIBEX.Occt.TopAbs_ShapeEnum toFind, global::TELVIBEX.Occt.TopAbs_ShapeEnum toAvoid)
@@ -867,7 +890,7 @@ internal static unsafe partial class Module1
             return;
         }
         if (!ExplorerDescends(e, type)) return;
-        ExplorerPush(e, tshape);
+        ExplorerPush(e, (byte*)shape);
         ExplorerFind(e);
     }
 
@@ -877,22 +900,22 @@ internal static unsafe partial class Module1
         return (int)type < toFind && (toAvoid == (int)global::TELVIBEX.Occt.TopAbs_ShapeEnum.SHAPE || (int)type < toAvoid);
     }
 
-    private static void ExplorerPush(byte* e, byte* tshape)
+    private static void ExplorerPush(byte* e, byte* parent)
     {
         int depth = *(int*)(e + 16), capacity = *(int*)(e + 24);
-        int* stack = (int*)(nint)(*(int*)(e + 20));
+        byte* stack = (byte*)(nint)(*(int*)(e + 20));
         if (depth == capacity)
         {
             int grown = Math.Max(8, capacity * 2);
-            int* larger = (int*)OcctKernel.Allocate((nuint)(grown * 8));
-            if (stack != null) Buffer.MemoryCopy(stack, larger, depth * 8, depth * 8);
+            byte* larger = (byte*)OcctKernel.Allocate((nuint)(grown * 16));
+            if (stack != null) Buffer.MemoryCopy(stack, larger, depth * 16, depth * 16);
             OcctKernel.Free(stack);
             stack = larger;
             *(int*)(e + 20) = (int)(nint)larger;
             *(int*)(e + 24) = grown;
         }
-        stack[2 * depth] = (int)(nint)tshape;
-        stack[2 * depth + 1] = 0;
+        Buffer.MemoryCopy(parent, stack + depth * 16, 12, 12);
+        *(int*)(stack + depth * 16 + 12) = 0;
         *(int*)(e + 16) = depth + 1;
     }
 
@@ -902,15 +925,15 @@ internal static unsafe partial class Module1
     private static void ExplorerFind(byte* e)
     {
         *(int*)(e + 12) = 0;
-        int* stack = (int*)(nint)(*(int*)(e + 20));
+        var child = stackalloc byte[12];
         while (*(int*)(e + 16) > 0)
         {
-            int depth = *(int*)(e + 16) - 1;
-            byte* tshape = (byte*)(nint)stack[2 * depth];
-            int index = stack[2 * depth + 1];
-            if (index >= *(int*)(tshape + 36)) { *(int*)(e + 16) = depth; continue; }
-            stack[2 * depth + 1] = index + 1;
-            byte* child = (byte*)(nint)(*(int*)(tshape + 40)) + index * 12;
+            byte* level = (byte*)(nint)(*(int*)(e + 20)) + (*(int*)(e + 16) - 1) * 16;
+            byte* tshape = (byte*)(nint)(*(int*)level);
+            int index = *(int*)(level + 12);
+            if (index >= *(int*)(tshape + 36)) { *(int*)(e + 16) -= 1; continue; }
+            *(int*)(level + 12) = index + 1;
+            ComposeChild((byte*)(nint)(*(int*)(tshape + 40)) + index * 12, *(int*)(level + 4), *(int*)(level + 8), child);
             byte* childTShape = (byte*)(nint)(*(int*)child);
             if (childTShape == null) continue;
             var type = (global::TELVIBEX.Occt.TopAbs_ShapeEnum)(*(int*)(childTShape + 32));
@@ -920,11 +943,7 @@ internal static unsafe partial class Module1
                 *(int*)(e + 12) = 1;
                 return;
             }
-            if (ExplorerDescends(e, type))
-            {
-                ExplorerPush(e, childTShape);
-                stack = (int*)(nint)(*(int*)(e + 20));
-            }
+            if (ExplorerDescends(e, type)) ExplorerPush(e, child);
         }
     }
 
@@ -1093,6 +1112,8 @@ internal static unsafe partial class Module1
         for (int i = 0; i < 12; i++) copy[i] = matrix[i];
         StateOf(presentable).Transformation = copy;
     }
+
+    internal static void Presentable_ResetTransformation(void* presentable) => StateOf(presentable).Transformation = null;
 
     /// <summary>
     /// Writes the object's 3x4 transformation; false when it has none (the identity).
@@ -1408,13 +1429,15 @@ internal static unsafe partial class Module1
     internal static byte BRepBuilderAPI_MakePolygon_Added(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* builder) => (byte)*(int*)((byte*)builder + 52);
 
     /// <summary>
-    /// Joins the last vertex to the first with an edge.
+    /// Joins the last vertex to the first with an edge; the wire is then flagged Closed (bit 4 of
+    /// the TShape flags, as the wrappers read them).
     /// </summary>
     internal static void BRepBuilderAPI_MakePolygon_Close(global::TELVIBEX.Occt.BRepBuilderAPI_MakePolygon.BRepBuilderAPI_MakePolygon_* builder)
     {
         byte* b = (byte*)builder;
         if (*(int*)(b + 48) < 3) return;
-        PolygonEdge(builder, (global::TopoDS_Shape*)(b + 36), (global::TopoDS_Shape*)(b + 24));
+        if (PolygonEdge(builder, (global::TopoDS_Shape*)(b + 36), (global::TopoDS_Shape*)(b + 24)))
+            *(int*)(TShapeOf((global::TopoDS_Shape*)(b + 8)) + 28) |= 1 << 4;
     }
 }
 
@@ -1520,4 +1543,82 @@ internal static unsafe partial class Module1
     /// </summary>
     internal static int arkc(global::TopAbs_Orientation o1, global::TopAbs_Orientation o2) =>
         (int)o2 >= 2 ? (int)o2 : (int)o2 == 1 ? arkb(o1) : (int)o1;
+}
+
+internal static unsafe partial class Module1
+{
+    /// <summary>
+    /// A boolean operation's builder (BOPAlgo_Operation: 0 common, 1 fuse, 2 cut) keeping its two
+    /// arguments at +64 and +76; the stand-in does not compute it, so it is never done.
+    /// </summary>
+    internal static BRepBuilderAPI_MakeShape_Native* Boolean_New(global::TopoDS_Shape* argument, global::TopoDS_Shape* tool, int operation)
+    {
+        byte* builder = (byte*)OcctKernel.Allocate(96);
+        Buffer.MemoryCopy(argument, builder + 64, 12, 12);
+        Buffer.MemoryCopy(tool, builder + 76, 12, 12);
+        *(int*)(builder + 88) = operation;
+        return (BRepBuilderAPI_MakeShape_Native*)builder;
+    }
+}
+
+internal static unsafe partial class Module1
+{
+    /// <summary>
+    /// The wrapper's batch polyline builder: one vertex per (x, y) pair at z = 0, an edge between
+    /// neighbours (chords shorter than 1e-12 are skipped), and the closing edge when closed; the
+    /// wire is flagged Closed only if no edge was skipped. Null when no edge was made.
+    /// </summary>
+    internal static global::TopoDS_Shape* WireBuilder_BuildPolyline(double* xy, int pointCount, bool closed)
+    {
+        int edgeCount = closed ? pointCount : pointCount - 1;
+        if (edgeCount < 1) return null;
+        var vertices = new byte[pointCount * 12];
+        var wire = OcctKernel.New<global::TopoDS_Shape>();
+        TopoDS_TShape_Make(wire, global::TELVIBEX.Occt.TopAbs_ShapeEnum.WIRE);
+        int made = 0;
+        fixed (byte* v = vertices)
+        {
+            for (int i = 0; i < pointCount; i++)
+                NewVertex((global::TopoDS_Shape*)(v + i * 12), xy[2 * i], xy[2 * i + 1], 0.0);
+            var edgeBuilder = stackalloc byte[64];
+            for (int i = 0; i < edgeCount; i++)
+            {
+                int j = (i + 1) % pointCount;
+                double dx = xy[2 * j] - xy[2 * i], dy = xy[2 * j + 1] - xy[2 * i + 1];
+                if (Math.Sqrt(dx * dx + dy * dy) < 1e-12) continue;
+                new Span<byte>(edgeBuilder, 64).Clear();
+                MakeEdge_Build(edgeBuilder, (global::TopoDS_Shape*)(v + i * 12), (global::TopoDS_Shape*)(v + j * 12));
+                if (*(int*)(edgeBuilder + 4) == 0) continue;
+                TopoDS_TShape_Add(wire, (global::TopoDS_Shape*)(edgeBuilder + 8));
+                made++;
+            }
+        }
+        if (made == 0)
+        {
+            OcctKernel.Free(wire);
+            return null;
+        }
+        if (closed && made == edgeCount) *(int*)(TShapeOf(wire) + 28) |= 1 << 4;
+        return wire;
+    }
+}
+
+internal static unsafe partial class Module1
+{
+    // Shape fixers: the stand-in finds nothing to fix, so a fixer keeps the shape it is given
+    // (+224, 12 bytes, past the ShapeFix_Root fields the wrappers read at +32..+65) and gives it
+    // back as its result.
+    internal static void* ShapeFix_New() => OcctKernel.Allocate(256);
+
+    internal static void aqgw(global::ShapeFix_Face* fixer, global::TopoDS_Face* face) => Buffer.MemoryCopy(face, (byte*)fixer + 224, 12, 12);
+
+    internal static void WireInit(global::ShapeFix_Wire* fixer, global::TopoDS_Wire* wire, global::TopoDS_Face* face, double precision)
+    {
+        Buffer.MemoryCopy(wire, (byte*)fixer + 224, 12, 12);
+        *(double*)((byte*)fixer + 32) = precision;
+    }
+
+    internal static void WireLoad(global::ShapeFix_Wire* fixer, global::TopoDS_Wire* wire) => Buffer.MemoryCopy(wire, (byte*)fixer + 224, 12, 12);
+
+    internal static global::TopoDS_Shape* ShapeFix_Result(void* fixer) => TopoDS_Shape_Copy((global::TopoDS_Shape*)((byte*)fixer + 224));
 }

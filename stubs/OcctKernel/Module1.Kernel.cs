@@ -176,8 +176,6 @@ internal static unsafe partial class Module1
     internal static void BRepAdaptor_Array1OfCurve_SetValue(global::NativeArray1OfCurve* p0, int p1, global::BRepAdaptor_Curve* p2) { }
     internal static void* BRepAdaptor_CompCurve_Type_() { return (void*)OcctKernel.Allocate(256); }
     internal static void* BRepAdaptor_Curve2d_Type_() { return (void*)OcctKernel.Allocate(256); }
-    internal static void BRepAdaptor_Curve_Initialize(global::BRepAdaptor_Curve* p0, global::TopoDS_Edge* p1) { }
-    internal static void BRepAdaptor_Curve_Initialize(global::BRepAdaptor_Curve* p0, global::TopoDS_Edge* p1, global::TopoDS_Face* p2) { }
     internal static bool BRepAdaptor_Curve_Is3DCurve(global::BRepAdaptor_Curve* p0) { return default; }
     internal static bool BRepAdaptor_Curve_IsCurveOnSurface(global::BRepAdaptor_Curve* p0) { return default; }
     internal static void BRepAdaptor_Curve_Reset(global::BRepAdaptor_Curve* p0) { }
@@ -575,17 +573,12 @@ internal static unsafe partial class Module1
     internal static void* Geom_AxisPlacement_Type_() { return (void*)OcctKernel.Allocate(256); }
     internal static void* Geom_BSplineCurve_Type_() { return (void*)OcctKernel.Allocate(256); }
     internal static void* Geom_BSplineSurface_Type_() { return (void*)OcctKernel.Allocate(256); }
-    internal static int Geom_BezierCurve_Degree_(global::Geom_BezierCurve* p0) { return default; }
     internal static void Geom_BezierCurve_Increase_(global::Geom_BezierCurve* p0, int p1) { }
-    internal static bool Geom_BezierCurve_IsRational_(global::Geom_BezierCurve* p0) { return default; }
     internal static int Geom_BezierCurve_MaxDegree_() { return default; }
-    internal static int Geom_BezierCurve_NbPoles_(global::Geom_BezierCurve* p0) { return default; }
     internal static void Geom_BezierCurve_Poles_(global::Geom_BezierCurve* p0, global::PntArrayNative* p1) { }
     internal static void Geom_BezierCurve_RemovePole_(global::Geom_BezierCurve* p0, int p1) { }
-    internal static void Geom_BezierCurve_Segment_(global::Geom_BezierCurve* p0, double p1, double p2) { }
     internal static void Geom_BezierCurve_SetWeight_(global::Geom_BezierCurve* p0, int p1, double p2) { }
     internal static void* Geom_BezierCurve_Type_() { return (void*)OcctKernel.Allocate(256); }
-    internal static double Geom_BezierCurve_Weight_(global::Geom_BezierCurve* p0, int p1) { return default; }
     internal static global::NativeRealArray* Geom_BezierCurve_Weights_(global::Geom_BezierCurve* p0) { return OcctKernel.New<global::NativeRealArray>(); }
     internal static global::NativeRealArray* Geom_BezierCurve_Weights_(global::Geom_BezierCurve* p0, global::NativeRealArrayHandle* p1) { return OcctKernel.New<global::NativeRealArray>(); }
     internal static void Geom_BezierSurface_ExchangeUV_(global::Geom_BezierSurface* p0) { }
@@ -1530,8 +1523,6 @@ internal static unsafe partial class Module1
     internal static int WireFixSmall(global::ShapeFix_Wire* p0, bool p1, double p2) { return default; }
     internal static bool WireFixSmall(global::ShapeFix_Wire* p0, int p1, bool p2, double p3) { return default; }
     internal static bool WireFixTails(global::ShapeFix_Wire* p0) { return default; }
-    internal static void WireInit(global::ShapeFix_Wire* p0, global::TopoDS_Wire* p1, global::TopoDS_Face* p2, double p3) { }
-    internal static void WireLoad(global::ShapeFix_Wire* p0, global::TopoDS_Wire* p1) { }
     internal static int WireNbEdges(global::ShapeFix_Wire* p0) { return default; }
     internal static bool WirePerform(global::ShapeFix_Wire* p0) { return default; }
     internal static void WireSetMaxTailAngle(global::ShapeFix_Wire* p0, double p1) { }
@@ -2229,10 +2220,7 @@ internal static unsafe partial class Module1
     internal static void akmt(global::NativeArray1OfCurve* p0, int p1, global::BRepAdaptor_Curve* p2) { }
     internal static double akmx(global::BRepAdaptor_Surface* p0) { return default; }
     internal static global::TopoDS_Face* akmy(global::BRepAdaptor_Surface* p0) { return OcctKernel.New<global::TopoDS_Face>(); }
-    internal static void aknc(global::BRepAdaptor_Surface* p0, global::TopoDS_Face* p1, bool p2) { }
     internal static void akng(global::BRepAdaptor_Curve2d* p0, global::TopoDS_Edge* p1, global::TopoDS_Face* p2) { }
-    internal static void aknk(global::BRepAdaptor_CompCurve* p0, global::TopoDS_Wire* p1, bool p2) { }
-    internal static void aknk(global::BRepAdaptor_CompCurve* p0, global::TopoDS_Wire* p1, bool p2, double p3, double p4, double p5) { }
     internal static void aknx(global::NativeArray1OfCurve* p0, global::BRepAdaptor_Curve* p1) { }
     internal static bool aknz(global::BRepAlgoAPI_Section* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { return default; }
     internal static bool akoa(global::BRepAlgoAPI_Section* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { return default; }
@@ -2845,8 +2833,6 @@ internal static unsafe partial class Module1
     internal static void amup(global::Geom_VectorWithMagnitude* p0, double p1, double p2, double p3) { }
     internal static void amuu(global::Geom_TrimmedCurve* p0, double p1, double p2, bool p3, bool p4) { }
     internal static double amvc(global::Geom_ToroidalSurface* p0) { return default; }
-    internal static double amvd(global::Geom_ToroidalSurface* p0) { return default; }
-    internal static double amve(global::Geom_ToroidalSurface* p0) { return default; }
     internal static void amvf(global::Geom_ToroidalSurface* p0, global::NativeRealArrayHandle* p1) { }
     internal static double amvg(global::Geom_ToroidalSurface* p0) { return default; }
     internal static void amvi(global::Geom_ToroidalSurface* p0, global::gp_Torus* p1) { }
@@ -2855,7 +2841,6 @@ internal static unsafe partial class Module1
     internal static void* amvx() { return (void*)OcctKernel.Allocate(256); }
     internal static void* amvy() { return (void*)OcctKernel.Allocate(256); }
     internal static double amwb(global::Geom_SphericalSurface* p0) { return default; }
-    internal static double amwc(global::Geom_SphericalSurface* p0) { return default; }
     internal static double amwe(global::Geom_SphericalSurface* p0) { return default; }
     internal static void amwg(global::Geom_SphericalSurface* p0, global::gp_Sphere* p1) { }
     internal static void amwh(global::Geom_SphericalSurface* p0, double p1) { }
@@ -2895,11 +2880,8 @@ internal static unsafe partial class Module1
     internal static double amzs(global::Geom_Vector* p0) { return default; }
     internal static double amzt(global::Geom_Vector* p0) { return default; }
     internal static void amzy(global::Geom_Vector* p0) { }
-    internal static double amzz(global::Geom_CylindricalSurface* p0) { return default; }
     internal static void anac(global::Geom_CylindricalSurface* p0, double p1) { }
     internal static void anad(global::Geom_CylindricalSurface* p0, global::gp_Cylinder* p1) { }
-    internal static double anaf(global::Geom_ConicalSurface* p0) { return default; }
-    internal static double anag(global::Geom_ConicalSurface* p0) { return default; }
     internal static void anak(global::Geom_ConicalSurface* p0, double p1) { }
     internal static void anal(global::Geom_ConicalSurface* p0, double p1) { }
     internal static void anam(global::Geom_ConicalSurface* p0, global::gp_Cone* p1) { }
@@ -2915,12 +2897,7 @@ internal static unsafe partial class Module1
     internal static void* anaz() { return (void*)OcctKernel.Allocate(256); }
     internal static void* anba() { return (void*)OcctKernel.Allocate(256); }
     internal static void* anbb() { return (void*)OcctKernel.Allocate(256); }
-    internal static void anbe(global::Geom_CartesianPoint* p0, double p1) { }
-    internal static void anbf(global::Geom_CartesianPoint* p0, double p1) { }
-    internal static void anbg(global::Geom_CartesianPoint* p0, double p1) { }
-    internal static void anbi(global::Geom_CartesianPoint* p0, double p1, double p2, double p3) { }
     internal static void* anbk() { return (void*)OcctKernel.Allocate(256); }
-    internal static int anbo() { return default; }
     internal static global::NativeArray2OfReal* anbx(global::Geom_BSplineSurface* p0) { return OcctKernel.New<global::NativeArray2OfReal>(); }
     internal static global::NativeArray2OfReal* anbx(global::Geom_BSplineSurface* p0, void* p1) { return OcctKernel.New<global::NativeArray2OfReal>(); }
     internal static double anby(global::Geom_BSplineSurface* p0, int p1, int p2) { return default; }
@@ -2984,23 +2961,15 @@ internal static unsafe partial class Module1
     internal static void anee(global::Geom_BSplineSurface* p0) { }
     internal static void anef(global::Geom_BSplineSurface* p0) { }
     internal static void aneg(global::Geom_BSplineSurface* p0) { }
-    internal static int anek() { return default; }
     internal static global::NativeRealArray* anel(global::Geom_BSplineCurve* p0) { return OcctKernel.New<global::NativeRealArray>(); }
     internal static global::NativeRealArray* anel(global::Geom_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { return OcctKernel.New<global::NativeRealArray>(); }
-    internal static double anem(global::Geom_BSplineCurve* p0, int p1) { return default; }
     internal static void anen(global::Geom_BSplineCurve* p0, global::PntArrayNative* p1) { }
-    internal static int anep(global::Geom_BSplineCurve* p0) { return default; }
-    internal static int aneq(global::Geom_BSplineCurve* p0) { return default; }
     internal static void aner(global::Geom_BSplineCurve* p0, global::NativeIntArrayHandle* p1) { }
-    internal static int anes(global::Geom_BSplineCurve* p0, int p1) { return default; }
     internal static int aneu(global::Geom_BSplineCurve* p0) { return default; }
     internal static global::GeomAbs_BSplKnotDistribution anev(global::Geom_BSplineCurve* p0) { return default; }
     internal static void anew(global::Geom_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { }
     internal static void anex(global::Geom_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { }
-    internal static double aney(global::Geom_BSplineCurve* p0, int p1) { return default; }
     internal static int anez(global::Geom_BSplineCurve* p0) { return default; }
-    internal static int anfg(global::Geom_BSplineCurve* p0) { return default; }
-    internal static bool anfh(global::Geom_BSplineCurve* p0) { return default; }
     internal static bool anfi(global::Geom_BSplineCurve* p0, double p1, double p2, double p3) { return default; }
     internal static void anfl(global::Geom_BSplineCurve* p0, int p1, double p2) { }
     internal static void anfn(global::Geom_BSplineCurve* p0) { }
@@ -3010,7 +2979,6 @@ internal static unsafe partial class Module1
     internal static void anfr(global::Geom_BSplineCurve* p0, int p1, double p2) { }
     internal static void anfr(global::Geom_BSplineCurve* p0, int p1, double p2, int p3) { }
     internal static void anfs(global::Geom_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { }
-    internal static void anft(global::Geom_BSplineCurve* p0, double p1, double p2, double p3) { }
     internal static bool anfu(global::Geom_BSplineCurve* p0, int p1, int p2, double p3) { return default; }
     internal static void anfv(global::Geom_BSplineCurve* p0, global::NativeRealArrayHandle* p1, global::NativeIntArrayHandle* p2, double p3, bool p4) { }
     internal static void anfw(global::Geom_BSplineCurve* p0, double p1, int p2, double p3, bool p4) { }
@@ -3072,23 +3040,15 @@ internal static unsafe partial class Module1
     internal static void anol(global::Geom2d_CartesianPoint* p0, double p1) { }
     internal static void anon(global::Geom2d_CartesianPoint* p0, double p1, double p2) { }
     internal static void* anop() { return (void*)OcctKernel.Allocate(256); }
-    internal static int anot() { return default; }
     internal static global::NativeRealArray* anou(global::Geom2d_BSplineCurve* p0) { return OcctKernel.New<global::NativeRealArray>(); }
     internal static global::NativeRealArray* anou(global::Geom2d_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { return OcctKernel.New<global::NativeRealArray>(); }
-    internal static double anov(global::Geom2d_BSplineCurve* p0, int p1) { return default; }
     internal static void anow(global::Geom2d_BSplineCurve* p0, global::Pnt2dArrayNative* p1) { }
-    internal static int anoy(global::Geom2d_BSplineCurve* p0) { return default; }
-    internal static int anoz(global::Geom2d_BSplineCurve* p0) { return default; }
     internal static void anpa(global::Geom2d_BSplineCurve* p0, global::NativeIntArrayHandle* p1) { }
-    internal static int anpb(global::Geom2d_BSplineCurve* p0, int p1) { return default; }
     internal static int anpd(global::Geom2d_BSplineCurve* p0) { return default; }
     internal static global::GeomAbs_BSplKnotDistribution anpe(global::Geom2d_BSplineCurve* p0) { return default; }
     internal static void anpf(global::Geom2d_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { }
     internal static void anpg(global::Geom2d_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { }
-    internal static double anph(global::Geom2d_BSplineCurve* p0, int p1) { return default; }
     internal static int anpi(global::Geom2d_BSplineCurve* p0) { return default; }
-    internal static int anpp(global::Geom2d_BSplineCurve* p0) { return default; }
-    internal static bool anpq(global::Geom2d_BSplineCurve* p0) { return default; }
     internal static bool anpr(global::Geom2d_BSplineCurve* p0, double p1, double p2, double p3) { return default; }
     internal static void anpu(global::Geom2d_BSplineCurve* p0, int p1, double p2) { }
     internal static void anpw(global::Geom2d_BSplineCurve* p0) { }
@@ -3097,7 +3057,6 @@ internal static unsafe partial class Module1
     internal static void anqa(global::Geom2d_BSplineCurve* p0, int p1, double p2) { }
     internal static void anqa(global::Geom2d_BSplineCurve* p0, int p1, double p2, int p3) { }
     internal static void anqb(global::Geom2d_BSplineCurve* p0, global::NativeRealArrayHandle* p1) { }
-    internal static void anqc(global::Geom2d_BSplineCurve* p0, double p1, double p2, double p3) { }
     internal static void anqd(global::Geom2d_BSplineCurve* p0, int p1) { }
     internal static bool anqg(global::Geom2d_BSplineCurve* p0, int p1, int p2, double p3) { return default; }
     internal static void anqh(global::Geom2d_BSplineCurve* p0, global::NativeRealArrayHandle* p1, global::NativeIntArrayHandle* p2, double p3, bool p4) { }
@@ -3106,13 +3065,7 @@ internal static unsafe partial class Module1
     internal static void anqk(global::Geom2d_BSplineCurve* p0, int p1, int p2) { }
     internal static void anqk(global::Geom2d_BSplineCurve* p0, int p1, int p2, int p3) { }
     internal static void anql(global::Geom2d_BSplineCurve* p0, int p1) { }
-    internal static int anqo() { return default; }
-    internal static double anqp(global::Geom2d_BezierCurve* p0, int p1) { return default; }
-    internal static int anqr(global::Geom2d_BezierCurve* p0) { return default; }
-    internal static int anqs(global::Geom2d_BezierCurve* p0) { return default; }
-    internal static bool anqt(global::Geom2d_BezierCurve* p0) { return default; }
     internal static void anqu(global::Geom2d_BezierCurve* p0, int p1, double p2) { }
-    internal static void anqw(global::Geom2d_BezierCurve* p0, double p1, double p2) { }
     internal static void anqx(global::Geom2d_BezierCurve* p0, int p1) { }
     internal static void anra(global::Geom2d_BezierCurve* p0, int p1) { }
     internal static void* anrc() { return (void*)OcctKernel.Allocate(256); }
@@ -3127,17 +3080,10 @@ internal static unsafe partial class Module1
     internal static void* anrw() { return (void*)OcctKernel.Allocate(256); }
     internal static void* anrx() { return (void*)OcctKernel.Allocate(256); }
     internal static void* anry() { return (void*)OcctKernel.Allocate(256); }
-    internal static double ansn(global::Geom2dAPI_ProjectPointOnCurve* p0) { return default; }
-    internal static double anso(global::Geom2dAPI_ProjectPointOnCurve* p0) { return default; }
-    internal static double ansq(global::Geom2dAPI_ProjectPointOnCurve* p0, int p1) { return default; }
-    internal static double ansr(global::Geom2dAPI_ProjectPointOnCurve* p0, int p1) { return default; }
-    internal static int anst(global::Geom2dAPI_ProjectPointOnCurve* p0) { return default; }
     internal static bool answ(void* p0) { return default; }
     internal static void ansy(void* p0, void* p1, double p2, double p3, double p4, int p5, global::GeomAbs_Shape p6, double p7) { }
     internal static void ansy(void* p0, global::Pnt2dArrayNative* p1, global::NativeRealArrayHandle* p2, int p3, int p4, global::GeomAbs_Shape p5, double p6) { }
     internal static void ansy(void* p0, global::Pnt2dArrayNative* p1, int p2, int p3, global::GeomAbs_Shape p4, double p5) { }
-    internal static void anty(global::Geom2dConvert_CompCurveToBSplineCurve* p0) { }
-    internal static int anuc(global::Geom2dConvert_BSplineCurveToBezierCurve* p0) { return default; }
     internal static void anud(global::Geom2dConvert_BSplineCurveToBezierCurve* p0, global::NativeRealArrayHandle* p1) { }
     internal static int anug(global::Geom2dConvert_BSplineCurveKnotSplitting* p0, int p1) { return default; }
     internal static void anuh(global::Geom2dConvert_BSplineCurveKnotSplitting* p0, global::NativeIntArrayHandle* p1) { }
@@ -3152,11 +3098,6 @@ internal static unsafe partial class Module1
     internal static double anvl(global::GeomAPI_ProjectPointOnSurf* p0, int p1) { return default; }
     internal static int anvo(global::GeomAPI_ProjectPointOnSurf* p0) { return default; }
     internal static bool anvp(global::GeomAPI_ProjectPointOnSurf* p0) { return default; }
-    internal static double anvt(global::GeomAPI_ProjectPointOnCurve* p0) { return default; }
-    internal static double anvu(global::GeomAPI_ProjectPointOnCurve* p0) { return default; }
-    internal static double anvw(global::GeomAPI_ProjectPointOnCurve* p0, int p1) { return default; }
-    internal static double anvx(global::GeomAPI_ProjectPointOnCurve* p0, int p1) { return default; }
-    internal static int anvz(global::GeomAPI_ProjectPointOnCurve* p0) { return default; }
     internal static bool anwd(global::GeomAPI_PointsToBSplineSurface* p0) { return default; }
     internal static void anwf(global::GeomAPI_PointsToBSplineSurface* p0, void* p1, double p2, double p3, double p4, double p5, int p6, int p7, global::GeomAbs_Shape p8, double p9) { }
     internal static void anwf(global::GeomAPI_PointsToBSplineSurface* p0, global::PntArrayNative2* p1, double p2, double p3, double p4, int p5, global::GeomAbs_Shape p6, double p7) { }
@@ -3682,7 +3623,6 @@ internal static unsafe partial class Module1
     internal static bool aqgt(global::ShapeFix_Face* p0, global::NativeShapeListDataMap* p1) { return default; }
     internal static bool aqgu(global::ShapeFix_Face* p0) { return default; }
     internal static void aqgv(global::ShapeFix_Face* p0, global::TopoDS_Wire* p1) { }
-    internal static void aqgw(global::ShapeFix_Face* p0, global::TopoDS_Face* p1) { }
     internal static void aqih(global::ShapeFix_EdgeConnect* p0) { }
     internal static void aqii(global::ShapeFix_EdgeConnect* p0) { }
     internal static void aqij(global::ShapeFix_EdgeConnect* p0, global::TopoDS_Edge* p1, global::TopoDS_Edge* p2) { }

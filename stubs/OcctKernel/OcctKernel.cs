@@ -9,6 +9,8 @@ internal static unsafe class OcctKernel
 {
     private const nuint RegionSize = 512u * 1024u * 1024u;
     private const int Header = 16;
+    // Marks a block start in its header while the block is handed out.
+    private const ulong Live = 0x4F434354424C4B31;
     private static readonly object Gate = new object();
     private static byte* _base;
     private static nuint _used;
@@ -57,6 +59,7 @@ internal static unsafe class OcctKernel
             {
                 block = (byte*)stack.Pop();
                 NativeMemory.Clear(block, rounded);
+                *(ulong*)(block - 8) = Live;
             }
             else
             {
@@ -65,6 +68,7 @@ internal static unsafe class OcctKernel
                 _used += rounded + Header;
                 *(nuint*)start = rounded;
                 block = start + Header;
+                *(ulong*)(block - 8) = Live;
             }
             return block;
         }
@@ -79,6 +83,8 @@ internal static unsafe class OcctKernel
         lock (Gate)
         {
             if (_base == null || (byte*)block < _base + Header || (byte*)block >= _base + _used) return;
+            if (*(ulong*)((byte*)block - 8) != Live) return;
+            *(ulong*)((byte*)block - 8) = 0;
             nuint rounded = *(nuint*)((byte*)block - Header);
             if (!FreeBlocks.TryGetValue(rounded, out var stack)) FreeBlocks[rounded] = stack = new Stack<nint>();
             stack.Push((nint)block);

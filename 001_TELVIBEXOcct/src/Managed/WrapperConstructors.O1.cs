@@ -44,7 +44,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Wraps the pointer as-is; a null pointer yields null.
         /// </summary>
-        internal static new Graphic3d_CubeMap CreateDowncasted(global::Graphic3d_CubeMap* instance)
+        internal static Graphic3d_CubeMap CreateDowncasted(global::Graphic3d_CubeMap* instance)
         {
             return instance == null ? null : new Graphic3d_CubeMap(instance);
         }

@@ -2294,7 +2294,7 @@ public partial struct DoubleVector3
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct ElCLib
+internal partial struct ElCLib
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2838,7 +2838,7 @@ public partial struct Geom2d_VectorWithMagnitude
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
 [NativeCppClass]
-public partial struct GeomAPI
+internal partial struct GeomAPI
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -8059,7 +8059,7 @@ public partial struct gce_MakeCirc
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gce_MakeCirc2d
+internal partial struct gce_MakeCirc2d
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -8184,12 +8184,12 @@ public partial struct gp_Ax3
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_Circ
+internal partial struct gp_Circ
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_Circ2d
+internal partial struct gp_Circ2d
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -8214,12 +8214,12 @@ public partial struct gp_Dir2d
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_Elips
+internal partial struct gp_Elips
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_Elips2d
+internal partial struct gp_Elips2d
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]

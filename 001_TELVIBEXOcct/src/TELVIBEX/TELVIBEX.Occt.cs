@@ -694,7 +694,7 @@ namespace TELVIBEX
         /// </summary>
         public unsafe abstract class NativeCircleBase : IDisposable
         {
-            protected global::gp_Circ* _NativeInstance;
+            private protected global::gp_Circ* _NativeInstance;
             protected bool _DeleteOnFinalize;
 
             protected virtual void DeleteInstance()
@@ -709,7 +709,7 @@ namespace TELVIBEX
                 }
             }
 
-            public NativeCircleBase(global::gp_Circ* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+            internal NativeCircleBase(global::gp_Circ* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
             {
                 _NativeInstance = null;
                 _DeleteOnFinalize = true;
@@ -795,20 +795,20 @@ namespace TELVIBEX
         /// <summary>
         /// 3D circle wrapper. Every getter reads the radius directly as a double at byte offset 96.
         /// </summary>
-        public unsafe sealed class gp_Circ : NativeCircleBase
+        public unsafe sealed partial class gp_Circ : NativeCircleBase
         {
             /// <summary>
             /// Borrowed storage, never freed by this wrapper.
             /// </summary>
-            public gp_Circ(ref global::gp_Circ nativeInstance) : base((global::gp_Circ*)Unsafe.AsPointer(ref nativeInstance), false)
+            internal gp_Circ(ref global::gp_Circ nativeInstance) : base((global::gp_Circ*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 
-            public gp_Circ(global::gp_Circ* nativeInstance) : base(nativeInstance, true)
+            internal gp_Circ(global::gp_Circ* nativeInstance) : base(nativeInstance, true)
             {
             }
 
-            public global::gp_Circ* NativeInstance
+            internal global::gp_Circ* NativeInstance
             {
                 get
                 {
@@ -866,7 +866,7 @@ namespace TELVIBEX
         /// </summary>
         public unsafe abstract class NativeCircle2dBase : IDisposable
         {
-            protected global::gp_Circ2d* _NativeInstance;
+            private protected global::gp_Circ2d* _NativeInstance;
             protected bool _DeleteOnFinalize;
 
             protected virtual void DeleteInstance()
@@ -879,7 +879,7 @@ namespace TELVIBEX
                 }
             }
 
-            public NativeCircle2dBase(global::gp_Circ2d* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+            internal NativeCircle2dBase(global::gp_Circ2d* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
             {
                 _NativeInstance = null;
                 _DeleteOnFinalize = true;
@@ -965,17 +965,17 @@ namespace TELVIBEX
         /// <summary>
         /// 2D circle wrapper; here the radius sits at byte offset 48.
         /// </summary>
-        public unsafe sealed class gp_Circ2d : NativeCircle2dBase
+        public unsafe sealed partial class gp_Circ2d : NativeCircle2dBase
         {
-            public gp_Circ2d(ref global::gp_Circ2d nativeInstance) : base((global::gp_Circ2d*)Unsafe.AsPointer(ref nativeInstance), false)
+            internal gp_Circ2d(ref global::gp_Circ2d nativeInstance) : base((global::gp_Circ2d*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 
-            public gp_Circ2d(global::gp_Circ2d* nativeInstance) : base(nativeInstance, true)
+            internal gp_Circ2d(global::gp_Circ2d* nativeInstance) : base(nativeInstance, true)
             {
             }
 
-            public global::gp_Circ2d* NativeInstance
+            internal global::gp_Circ2d* NativeInstance
             {
                 get
                 {

@@ -176,7 +176,7 @@ namespace TELVIBEX {
 		/// frees it with OcctFree on release, so that storage must come from the matching
 		/// allocator.
 		/// </summary>
-		public sealed class TopoDS_Iterator : Occt.TopoDSIteratorHandle
+		public sealed partial class TopoDS_Iterator : Occt.TopoDSIteratorHandle
 		{
 		    /// <summary>
 		    /// Initializes a new instance of the <see cref = "Occt.TopoDS_Iterator" /> class with an existing unmanaged instance.

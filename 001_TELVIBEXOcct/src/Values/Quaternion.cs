@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// new Quaternion() is the identity.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct Quaternion
+    public partial struct Quaternion
     {
         public double X;
         public double Y;

@@ -60,7 +60,14 @@ public static partial class SurfaceMeshMemoryBudget
         long? occupied = null;
         if (OperatingSystem.IsWindows())
         {
-            if (TryWalkAddressSpace(out long f, out long l, out long o))
+            // The address-space walk matters only where address space runs out (32-bit); a
+            // 64-bit process is always admitted, so it skips the walk.
+            if (!is32)
+            {
+                free = long.MaxValue;
+                largest = long.MaxValue;
+            }
+            else if (TryWalkAddressSpace(out long f, out long l, out long o))
             {
                 free = f; largest = l; occupied = o;
             }
@@ -242,7 +249,7 @@ public static partial class SurfaceMeshMemoryBudget
         try
         {
             long address = 0x10000;
-            long limit = Environment.Is64BitProcess ? 0x7FFF_FFFF_0000L : 0xFFFF_0000L;
+            const long limit = 0xFFFF_0000L;
             int size = Marshal.SizeOf<MemoryBasicInformation>();
             while (address < limit)
             {

@@ -49,6 +49,26 @@ namespace TELVIBEX.Occt
         {
             Update(P.X, P.Y, P.Z);
         }
+
+        /// <summary>
+        /// The box of the eight corners moved by T (the gap and open sides are kept); a void box
+        /// stays void.
+        /// </summary>
+        public Bnd_Box Transformed(Trsf T)
+        {
+            var result = new Bnd_Box();
+            if (IsVoid()) return result;
+            double xmin = 0, ymin = 0, zmin = 0, xmax = 0, ymax = 0, zmax = 0;
+            double gap = GetGap();
+            Get(ref xmin, ref ymin, ref zmin, ref xmax, ref ymax, ref zmax);
+            for (int i = 0; i < 8; i++)
+            {
+                var corner = new Pnt((i & 1) == 0 ? xmin + gap : xmax - gap, (i & 2) == 0 ? ymin + gap : ymax - gap, (i & 4) == 0 ? zmin + gap : zmax - gap);
+                result.Add(corner.Transformed(T));
+            }
+            result.SetGap(gap);
+            return result;
+        }
     }
 
     public unsafe partial class TopoDS_Shape

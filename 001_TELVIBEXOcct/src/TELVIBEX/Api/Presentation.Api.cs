@@ -28,6 +28,15 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// Back to the identity transformation.
+        /// </summary>
+        public void ResetTransformation()
+        {
+            Module1.Presentable_ResetTransformation(_NativeInstance);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
         /// The object's own transformation; the identity when none was set.
         /// </summary>
         public Trsf LocalTransformation()

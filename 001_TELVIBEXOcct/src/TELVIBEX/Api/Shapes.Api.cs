@@ -13,6 +13,17 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// The Closed flag of the TShape; false for a null shape.
+        /// </summary>
+        public bool Closed()
+        {
+            byte* tshape = (byte*)(nint)(*(int*)_NativeInstance);
+            bool closed = tshape != null && (*(int*)(tshape + 28) & (int)TopoDS_TShape.TopoDS_TShape_Flags.Closed) != 0;
+            GC.KeepAlive(this);
+            return closed;
+        }
+
+        /// <summary>
         /// The type of the shape; SHAPE for a null shape.
         /// </summary>
         public TopAbs_ShapeEnum ShapeType()
@@ -20,6 +31,16 @@ namespace TELVIBEX.Occt
             var type = Module1.TopoDS_Shape_ShapeType(_NativeInstance);
             GC.KeepAlive(this);
             return type;
+        }
+
+        /// <summary>
+        /// A new shape on the same TShape and location with the reversed orientation.
+        /// </summary>
+        public TopoDS_Shape Reversed()
+        {
+            var reversed = new TopoDS_Shape(this);
+            reversed.Reverse();
+            return reversed;
         }
 
         /// <summary>
@@ -102,6 +123,13 @@ namespace TELVIBEX.Occt
 
     public unsafe partial class TopLoc_Location
     {
+        /// <summary>
+        /// The identity.
+        /// </summary>
+        public TopLoc_Location() : this(Module1.TopLoc_Location_Identity())
+        {
+        }
+
         /// <summary>
         /// The location of the transformation.
         /// </summary>
@@ -204,6 +232,31 @@ namespace TELVIBEX.Occt
             Module1.BRep_Builder_MakeVertex(this.NativeInstance, V.NativeInstance, P.X, P.Y, P.Z, Tol);
             GC.KeepAlive(V);
             GC.KeepAlive(this);
+        }
+    }
+}
+
+namespace TELVIBEX.Occt
+{
+    public unsafe partial class TopoDS_Iterator
+    {
+        /// <summary>
+        /// An iterator on the sub-shapes of S, composing their orientation and location with S's.
+        /// </summary>
+        public TopoDS_Iterator(TopoDS_Shape S, bool cumOri = true, bool cumLoc = true) : this(Module1.TopoDS_Iterator_New())
+        {
+            Initialize(S, cumOri, cumLoc);
+        }
+
+        /// <summary>
+        /// A new wrapper on the current sub-shape.
+        /// </summary>
+        public TopoDS_Shape Value()
+        {
+            if (!More()) throw new InvalidOperationException("Standard_NoSuchObject: TopoDS_Iterator has no current shape");
+            var value = new TopoDS_Shape(Module1.TopoDS_Shape_Copy(Module1.TopoDS_Iterator_Value(this.NativeInstance)));
+            GC.KeepAlive(this);
+            return value;
         }
     }
 }

@@ -1,7 +1,6 @@
-// Stand-in for the in-house SVG DOM that TELVIBEX.Exchange names (SvgDocument, SvgDomElement and the
-// element and path-segment classes) and that no registry serves. Written from its callers
-// (SvgBodyImporter, SketchPreviewProvider, SvgDomCircle); compiled into TELVIBEX.Exchange, because
-// the part's own SvgDomCircle derives from SvgDomElement. Path data is parsed by the served Svg
+// The part's SVG object model (SvgDocument, SvgDomElement and the element and path-segment classes),
+// which its callers name and no file held. Written from its callers (SvgBodyImporter,
+// SketchPreviewProvider, SvgDomCircle). Path data is parsed by the served Svg
 // package (3.4.7); the element tree is read with XmlReader like SvgDomCircle reads itself.
 // Coordinates come out in millimetres with Y pointing up (SVG Y is negated).
 using System.Globalization;

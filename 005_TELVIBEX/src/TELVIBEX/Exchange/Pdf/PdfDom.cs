@@ -1,6 +1,5 @@
-// Stand-in for the in-house PDF DOM that TELVIBEX.Exchange names (PdfDomObject, PdfDomPages,
-// PdfDomDocument, PdfWriter) and that no registry serves; written from the part's own
-// PdfDomCatalog and PdfDomAnnotation, which derive from it, and compiled into TELVIBEX.Exchange.
+// The part's PDF object model (PdfDomObject, PdfDomPages, PdfDomDocument, PdfWriter), which its callers
+// name and no file held; written from the part's own PdfDomCatalog and PdfDomAnnotation, which derive from it.
 // The callers build raw PDF objects (dictionaries of names, numbers and references), which this
 // writes as numbered indirect objects with a cross-reference table. PDFsharp (served) keeps its
 // object writer internal and brings its own catalog, so it is not used for this.

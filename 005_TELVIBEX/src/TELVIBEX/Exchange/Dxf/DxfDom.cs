@@ -1,7 +1,6 @@
-// Stand-in for the in-house DXF DOM that TELVIBEX.Exchange names (DxfDomDocument and the entity
-// classes, DxfVersion, DxfFlags) and that no registry serves. Written from its callers
-// (SketchPreviewProvider, DxfBodyImporter, PlanarVectorExchanger, DwgExchanger); compiled into
-// TELVIBEX.Exchange. Reads and writes ASCII DXF group codes for the 2D entities the callers use.
+// The part's DXF object model (DxfDomDocument and the entity classes, DxfVersion, DxfFlags), which its
+// callers name and no file held. Written from its callers (SketchPreviewProvider, DxfBodyImporter,
+// PlanarVectorExchanger, DwgExchanger). Reads and writes ASCII DXF group codes for the 2D entities the callers use.
 using System.Globalization;
 using System.Text;
 using TELVIBEX.Occt;
