@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt;
 
-public sealed class GeomAPI_ProjectPointOnSurf : ProjectPointOnSurfBase
+public sealed partial class GeomAPI_ProjectPointOnSurf : ProjectPointOnSurfBase
 {
 	internal unsafe GeomAPI_ProjectPointOnSurf(global::GeomAPI_ProjectPointOnSurf* nativeInstance)
 		: base(nativeInstance, deleteOnFinalize: false)

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    unsafe public sealed class GeomConvert_BSplineSurfaceToBezierSurface : BezierSurfaceConversionHandle
+    unsafe public sealed partial class GeomConvert_BSplineSurfaceToBezierSurface : BezierSurfaceConversionHandle
     {
 
         /// <summary>

@@ -119,7 +119,7 @@ public abstract class NativeOBBBase : IDisposable
     }
 }
 
-public sealed class Bnd_OBB : NativeOBBBase
+public sealed partial class Bnd_OBB : NativeOBBBase
 {
     /// <summary>
     /// A wrapper built this way does not own the box and never frees it.

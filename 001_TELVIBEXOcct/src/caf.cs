@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class NativeProjLibBase : IDisposable
     {
-        protected unsafe global::GeomProjLib* _NativeInstance;
+        private protected unsafe global::GeomProjLib* _NativeInstance;
 
         protected bool _DeleteOnFinalize;
 
@@ -24,7 +24,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public unsafe NativeProjLibBase(global::GeomProjLib* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) {
+        internal unsafe NativeProjLibBase(global::GeomProjLib* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) {
 
             this._NativeInstance = null;
             this._DeleteOnFinalize = true;
@@ -108,22 +108,22 @@ namespace TELVIBEX.Occt
         }
     }
 
-    public sealed class GeomProjLib : NativeProjLibBase
+    public sealed partial class GeomProjLib : NativeProjLibBase
     {
         /// <summary>
         /// Borrowing constructor: the referenced storage is never freed here and must outlive the
         /// wrapper.
         /// </summary>
-        public unsafe GeomProjLib(ref global::GeomProjLib nativeInstance) : base((global::GeomProjLib*)Unsafe.AsPointer(ref nativeInstance), false) {
+        internal unsafe GeomProjLib(ref global::GeomProjLib nativeInstance) : base((global::GeomProjLib*)Unsafe.AsPointer(ref nativeInstance), false) {
         }
 
         /// <summary>
         /// Takes ownership, so Dispose or the finalizer will free nativeInstance.
         /// </summary>
-        public unsafe GeomProjLib(global::GeomProjLib* nativeInstance) : base(nativeInstance, true) {
+        internal unsafe GeomProjLib(global::GeomProjLib* nativeInstance) : base(nativeInstance, true) {
         }
 
-        public unsafe global::GeomProjLib* NativeInstance {
+        internal unsafe global::GeomProjLib* NativeInstance {
             get {
                 return (global::GeomProjLib*)_NativeInstance;
             }

@@ -726,7 +726,7 @@ public sealed class BRepExtrema_DistanceSS : DistanceSSBase
         return returnVal;
     }
 };
-public sealed class BRepExtrema_DistShapeShape : DistShapeBase
+public sealed partial class BRepExtrema_DistShapeShape : DistShapeBase
 {
     internal unsafe BRepExtrema_DistShapeShape(global::BRepExtrema_DistShapeShape* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
     {

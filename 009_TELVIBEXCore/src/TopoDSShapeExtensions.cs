@@ -10,15 +10,17 @@ public static class TopoDSShapeExtensions
 {
     /// <summary>
     /// The faces of the shape in explorer order. With <paramref name="unique"/> a face met again
-    /// through another shell or an orientation twin is listed once.
+    /// through another shell or an orientation twin is listed once; with
+    /// <paramref name="skipNull"/> faces without geometry (null shapes) are left out.
     /// </summary>
-    public static List<TopoDS_Face> Faces(this TopoDS_Shape shape, bool unique = false)
+    public static List<TopoDS_Face> Faces(this TopoDS_Shape shape, bool unique = false, bool skipNull = false)
     {
         var faces = new List<TopoDS_Face>();
         if (shape == null) return faces;
         for (var explorer = new TopExp_Explorer(shape, TopAbs_ShapeEnum.FACE); explorer.More(); explorer.Next())
         {
             TopoDS_Face face = explorer.Current().ToFace();
+            if (skipNull && (face == null || face.IsNull())) continue;
             if (unique && faces.Exists(known => known.IsSame(face))) continue;
             faces.Add(face);
         }

@@ -258,12 +258,12 @@ namespace TELVIBEX.Laser.Protocol
                     opened = await _openDevice(service, devicePath, ct).ConfigureAwait(false);
                     MarkPipelineTimingLog.Write(diagnosticId, "StageCompleted", "LaserBoard.OpenDevice",
                         status: opened ? "Success" : "Failed",
-                        fields: new Dictionary<string, object> { ["devicePath"] = devicePath, ["serviceType"] = service.GetType().Name });
+                        data: new Dictionary<string, object> { ["devicePath"] = devicePath, ["serviceType"] = service.GetType().Name });
                 }
                 catch (System.Exception ex)
                 {
                     MarkPipelineTimingLog.Write(diagnosticId, "StageCompleted", "LaserBoard.OpenDevice", status: "Error",
-                        fields: new Dictionary<string, object> { ["devicePath"] = devicePath, ["serviceType"] = service.GetType().Name }, error: ex);
+                        data: new Dictionary<string, object> { ["devicePath"] = devicePath, ["serviceType"] = service.GetType().Name }, exception: ex);
                     await ReleaseUnopenedServiceAsync().ConfigureAwait(false);
                     throw;
                 }
@@ -283,7 +283,7 @@ namespace TELVIBEX.Laser.Protocol
                     MarkPipelineTimingLog.Write(diagnosticId, "StageCompleted", "LaserBoard.ValidateIdentity",
                         status: identityAccepted ? "Success" : "Rejected",
                         // Signed serial-number values are sensitive and must never appear in diagnostics.
-                        fields: new Dictionary<string, object>
+                        data: new Dictionary<string, object>
                         {
                             ["devicePath"] = devicePath,
                             ["connectedLive"] = service.IsConnectedLive,
@@ -294,7 +294,7 @@ namespace TELVIBEX.Laser.Protocol
                 catch (System.Exception ex)
                 {
                     MarkPipelineTimingLog.Write(diagnosticId, "StageCompleted", "LaserBoard.ValidateIdentity", status: "Error",
-                        fields: new Dictionary<string, object> { ["devicePath"] = devicePath, ["connectedLive"] = service.IsConnectedLive }, error: ex);
+                        data: new Dictionary<string, object> { ["devicePath"] = devicePath, ["connectedLive"] = service.IsConnectedLive }, exception: ex);
                     await CloseRejectedServiceAsync(service, devicePath, disposeService: !reconnecting).ConfigureAwait(false);
                     throw;
                 }
@@ -732,7 +732,7 @@ namespace TELVIBEX.Laser.Protocol
             }
 
             MarkPipelineTimingLog.Write(operationId, "Started", "LaserBoard.ManagerShutdown",
-                fields: new Dictionary<string, object>
+                data: new Dictionary<string, object>
                 {
                     ["activeLifecycleOperations"] = initialLifecycleOperations,
                     ["boardCount"] = initialBoardCount
@@ -760,7 +760,7 @@ namespace TELVIBEX.Laser.Protocol
             _lifecycleGate.Dispose();
             MarkPipelineTimingLog.Write(operationId, "Completed", "LaserBoard.ManagerShutdown",
                 status: "Success",
-                fields: new Dictionary<string, object>
+                data: new Dictionary<string, object>
                 {
                     ["drainedLifecycleOperations"] = initialLifecycleOperations,
                     ["disposedBoardCount"] = boards.Length

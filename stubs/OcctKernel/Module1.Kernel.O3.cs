@@ -1036,7 +1036,18 @@ internal static unsafe partial class Module1
     // AISX_InstanceFilter: +16 count, +20 the objects (32-bit pointer to 32-bit slots), +24 capacity.
     internal static global::AISX_InstanceFilter* InstanceFilterNew() => (global::AISX_InstanceFilter*)OcctKernel.Allocate(64);
 
-    internal static void InstanceFilterAdd(global::AISX_InstanceFilter* filter, global::AIS_InteractiveObject* instance)
+    internal static void InstanceFilterAdd(global::AISX_InstanceFilter* filter, global::AIS_InteractiveObject* instance) => FilterListAdd(filter, instance);
+
+    // Composition filters keep their filters the same way (+16 count, +20 the list, +24 capacity).
+    internal static global::SelectMgr_CompositionFilter* CompositionFilter_New() => (global::SelectMgr_CompositionFilter*)OcctKernel.Allocate(64);
+
+    internal static void CompositionFilter_Add(global::SelectMgr_CompositionFilter* filter, global::SelectMgr_Filter* member) => FilterListAdd(filter, member);
+
+    internal static bool aptf(global::SelectMgr_CompositionFilter* filter) => *(int*)((byte*)filter + 16) == 0;
+
+    internal static void ajxu(global::SelectMgr_CompositionFilter* filter) => *(int*)((byte*)filter + 16) = 0;
+
+    private static void FilterListAdd(void* filter, void* instance)
     {
         byte* f = (byte*)filter;
         int count = *(int*)(f + 16), capacity = *(int*)(f + 24);
@@ -1621,4 +1632,114 @@ internal static unsafe partial class Module1
     internal static void WireLoad(global::ShapeFix_Wire* fixer, global::TopoDS_Wire* wire) => Buffer.MemoryCopy(wire, (byte*)fixer + 224, 12, 12);
 
     internal static global::TopoDS_Shape* ShapeFix_Result(void* fixer) => TopoDS_Shape_Copy((global::TopoDS_Shape*)((byte*)fixer + 224));
+}
+
+internal static unsafe partial class Module1
+{
+    // BRepExtrema_DistShapeShape: the wrapper reads +8 done and +36 the solution count; the stand-in
+    // computes no distances, so both stay 0.
+    internal static global::BRepExtrema_DistShapeShape* BRepExtrema_DistShapeShape_Ctor(global::TopoDS_Shape* shape1, global::TopoDS_Shape* shape2) =>
+        (global::BRepExtrema_DistShapeShape*)OcctKernel.Allocate(128);
+
+    internal static void BRepExtrema_DistShapeShape_Point(global::BRepExtrema_DistShapeShape* self, int index, double* xyz)
+    {
+        xyz[0] = xyz[1] = xyz[2] = 0.0;
+    }
+}
+
+internal static unsafe partial class Module1
+{
+    // Bnd_OBB (the wrapper reads +96/+104/+112 the half sizes): void while the half sizes are
+    // negative, as a new box's are.
+    internal static global::Bnd_OBB* Bnd_OBB_Ctor()
+    {
+        var box = (global::Bnd_OBB*)OcctKernel.Allocate(160);
+        ppw(box);
+        return box;
+    }
+
+    internal static void ppw(global::Bnd_OBB* box)
+    {
+        double* half = (double*)((byte*)box + 96);
+        half[0] = half[1] = half[2] = -1.0;
+    }
+
+    internal static bool ppx(global::Bnd_OBB* box)
+    {
+        double* half = (double*)((byte*)box + 96);
+        return half[0] < 0.0 || half[1] < 0.0 || half[2] < 0.0;
+    }
+
+    /// <summary>
+    /// BRepCheck_Analyzer's verdict: the stand-in keeps topology only, so a shape is valid when it
+    /// is not null and every sub-shape below it is not null either.
+    /// </summary>
+    internal static bool BRepCheck_Analyzer_IsValid(global::TopoDS_Shape* shape) => TShapeOf(shape) != null && SubShapesValid(TShapeOf(shape));
+
+    private static bool SubShapesValid(byte* tshape)
+    {
+        byte* items = (byte*)(nint)(*(int*)(tshape + 40));
+        for (int i = 0, n = *(int*)(tshape + 36); i < n; i++)
+        {
+            byte* child = (byte*)(nint)(*(int*)(items + i * 12));
+            if (child == null || !SubShapesValid(child)) return false;
+        }
+        return true;
+    }
+}
+
+internal static unsafe partial class Module1
+{
+    // TopTools_IndexedMapOfShape: the keys (TShape and location, as IsSame compares them) are kept
+    // beside the native map, keyed by its address; the wrapper reads the count at +20.
+    private static readonly Dictionary<nint, List<(int TShape, int Location)>> IndexedMaps = new Dictionary<nint, List<(int, int)>>();
+
+    internal static global::NativeIndexedMap* TopTools_IndexedMapOfShape_New()
+    {
+        var map = (global::NativeIndexedMap*)OcctKernel.Allocate(32);
+        lock (IndexedMaps) IndexedMaps[(nint)map] = new List<(int, int)>();
+        return map;
+    }
+
+    private static List<(int TShape, int Location)> KeysOf(void* map)
+    {
+        if (!IndexedMaps.TryGetValue((nint)map, out var keys)) IndexedMaps[(nint)map] = keys = new List<(int, int)>();
+        return keys;
+    }
+
+    /// <summary>
+    /// The 1-based index of the shape, 0 when absent.
+    /// </summary>
+    internal static int IndexedMap_FindIndex(global::NativeIndexedMap* map, global::TopoDS_Shape* shape)
+    {
+        lock (IndexedMaps)
+        {
+            var keys = KeysOf(map);
+            var key = stackalloc int[3];
+            for (int i = 0; i < keys.Count; i++)
+            {
+                key[0] = keys[i].TShape;
+                key[1] = keys[i].Location;
+                key[2] = 0;
+                if (kaf((global::TopoDS_Shape*)key, shape)) return i + 1;
+            }
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// Adds the shape unless a same shape is there; returns its 1-based index either way.
+    /// </summary>
+    internal static int AddToIndexedMap(global::NativeIndexedMap* map, global::TopoDS_Shape* shape)
+    {
+        lock (IndexedMaps)
+        {
+            int index = IndexedMap_FindIndex(map, shape);
+            if (index != 0) return index;
+            var keys = KeysOf(map);
+            keys.Add((*(int*)shape, *(int*)((byte*)shape + 4)));
+            *(int*)((byte*)map + 20) = keys.Count;
+            return keys.Count;
+        }
+    }
 }

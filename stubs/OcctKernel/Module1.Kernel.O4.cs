@@ -1218,4 +1218,208 @@ internal static unsafe partial class Module1
         }
         return bounds;
     }
+
+    /// <summary>
+    /// Builds (BRepBuilderAPI_MakeEdge) the edge on the curve between u1 and u2: vertices at the
+    /// curve's points there (one shared vertex when they coincide), the curve recorded on the
+    /// edge. A range that is empty or infinite, or a curve the stand-in did not make, builds
+    /// nothing.
+    /// </summary>
+    internal static void MakeEdge_FromCurve(void* builder, void* curve, double u1, double u2,
+        global::TopoDS_Shape* vertex1 = null, global::TopoDS_Shape* vertex2 = null)
+    {
+        if (!Curve_Known(curve) || !(u1 < u2) || !double.IsFinite(u1) || !double.IsFinite(u2)) return;
+        var p1 = Curve_Value(curve, u1);
+        var p2 = Curve_Value(curve, u2);
+        var v1 = stackalloc byte[12];
+        var v2 = stackalloc byte[12];
+        new System.Span<byte>(v1, 12).Clear();
+        new System.Span<byte>(v2, 12).Clear();
+        if (vertex1 != null && vertex2 != null && TShapeOf(vertex1) != null && TShapeOf(vertex2) != null)
+        {
+            System.Buffer.MemoryCopy(vertex1, v1, 12, 12);
+            System.Buffer.MemoryCopy(vertex2, v2, 12, 12);
+        }
+        else
+        {
+            NewVertex((global::TopoDS_Shape*)v1, p1.X, p1.Y, p1.Z);
+            if (p1.Distance(p2) <= 1e-7)
+                System.Buffer.MemoryCopy(v1, v2, 12, 12);
+            else
+                NewVertex((global::TopoDS_Shape*)v2, p2.X, p2.Y, p2.Z);
+        }
+        var edge = stackalloc byte[12];
+        new System.Span<byte>(edge, 12).Clear();
+        TopoDS_TShape_Make((global::TopoDS_Shape*)edge, TELVIBEX.Occt.TopAbs_ShapeEnum.EDGE);
+        *(int*)(v1 + 8) = 0;
+        *(int*)(v2 + 8) = 1;
+        TopoDS_TShape_Add((global::TopoDS_Shape*)edge, (global::TopoDS_Shape*)v1);
+        TopoDS_TShape_Add((global::TopoDS_Shape*)edge, (global::TopoDS_Shape*)v2);
+        Edge_SetCurve((global::TopoDS_Shape*)edge, curve, u1, u2);
+        MakeShape_Done(builder, (global::TopoDS_Shape*)edge);
+    }
+
+    /// <summary>
+    /// The parameter of a point on a line or conic (plain math); 0 for other curves.
+    /// </summary>
+    internal static double Curve_Parameter(void* curve, Pnt p)
+    {
+        var d = Curve_Data(curve);
+        byte* proj = (byte*)Project_Ctor(p, new CurveData { Type = d.Kind.Type, Trimmed = true, Basis = d.Kind, First = double.NegativeInfinity, Last = double.PositiveInfinity });
+        double u = *(int*)proj != 0 ? *(double*)(proj + 8) : 0;
+        OcctKernel.Free(proj);
+        return u;
+    }
+
+    /// <summary>
+    /// The 3D curve of a 2D curve drawn on a plane the stand-in made; null on other surfaces.
+    /// </summary>
+    internal static void* Curve_OnSurface(void* curve2d, void* surface)
+    {
+        if (Surface_Type(surface) != SurfaceKind.Plane) return null;
+        var f = Surface_Frame(surface);
+        return Curve_ToPlane(curve2d, f.Location, f.XDirection, f.YDirection, true);
+    }
+
+    // NCollection_Array2 of points (the wrapper's reads): +20 lower row, +24 row count, +28 lower
+    // column, +32 column count; the stand-in keeps +40 the points (pointer), row by row.
+    internal static void* PntArray2_Ctor(int rowLower, int rowUpper, int colLower, int colUpper)
+    {
+        byte* array = (byte*)OcctKernel.Allocate(48);
+        int rows = System.Math.Max(0, rowUpper - rowLower + 1), cols = System.Math.Max(0, colUpper - colLower + 1);
+        *(int*)(array + 20) = rowLower;
+        *(int*)(array + 24) = rows;
+        *(int*)(array + 28) = colLower;
+        *(int*)(array + 32) = cols;
+        *(void**)(array + 40) = OcctKernel.Allocate((nuint)System.Math.Max(1, rows * cols * sizeof(Pnt)));
+        return array;
+    }
+
+    internal static Pnt* PntArray2_Element(void* array, int row, int col)
+    {
+        byte* a = (byte*)array;
+        int r = row - *(int*)(a + 20), c = col - *(int*)(a + 28);
+        if (r < 0 || r >= *(int*)(a + 24) || c < 0 || c >= *(int*)(a + 32))
+            throw new System.IndexOutOfRangeException("Standard_OutOfRange: NCollection_Array2 index");
+        return *(Pnt**)(a + 40) + r * *(int*)(a + 32) + c;
+    }
+
+    // B-spline surfaces keep their poles (row U, column V) and degrees by address; evaluating or
+    // cutting them is kernel work the stand-in does not do.
+    private static readonly Dictionary<nint, (Pnt[,] Poles, int UDegree, int VDegree)> PoleSurfaces = new();
+
+    internal static void* BSplineSurface_Ctor(void* poles, int uDegree, int vDegree)
+    {
+        byte* a = (byte*)poles;
+        int rows = *(int*)(a + 24), cols = *(int*)(a + 32);
+        var kept = new Pnt[rows, cols];
+        for (int r = 0; r < rows; r++)
+            for (int c = 0; c < cols; c++)
+                kept[r, c] = (*(Pnt**)(a + 40))[r * cols + c];
+        var frame = Ax3.XOY;
+        void* surface = Surface_Ctor(&frame, 0, 0, SurfaceKind.BSplineSurface);
+        lock (PoleSurfaces) PoleSurfaces[(nint)surface] = (kept, uDegree, vDegree);
+        return surface;
+    }
+
+    private static (Pnt[,] Poles, int UDegree, int VDegree) PoleSurface(void* surface)
+    {
+        lock (PoleSurfaces) return PoleSurfaces.TryGetValue((nint)surface, out var kept) ? kept : (new Pnt[0, 0], 0, 0);
+    }
+
+    internal static Pnt Surface_Pole(void* surface, int u, int v)
+    {
+        var poles = PoleSurface(surface).Poles;
+        if (u < 1 || v < 1 || u > poles.GetLength(0) || v > poles.GetLength(1))
+            throw new System.IndexOutOfRangeException("Standard_OutOfRange: pole index");
+        return poles[u - 1, v - 1];
+    }
+
+    internal static int ancr(global::Geom_BSplineSurface* p0) => PoleSurface(p0).Poles.GetLength(0);
+    internal static int ancp(global::Geom_BSplineSurface* p0) => PoleSurface(p0).Poles.GetLength(1);
+    internal static int ancm(global::Geom_BSplineSurface* p0) => PoleSurface(p0).UDegree;
+    internal static int ancf(global::Geom_BSplineSurface* p0) => PoleSurface(p0).VDegree;
+
+    /// <summary>
+    /// The 2D curve of a 3D curve in the frame of a plane the stand-in made; null otherwise.
+    /// </summary>
+    internal static void* Curve_InPlane(void* curve, void* surface)
+    {
+        if (curve == null || Surface_Type(surface) != SurfaceKind.Plane) return null;
+        var f = Surface_Frame(surface);
+        return Curve_ToPlane(curve, f.Location, f.XDirection, f.YDirection, false);
+    }
+
+    // Point-on-surface projections: +0 the number of results, +8 u, +16 v, +24 the distance. The
+    // parameters of a point on an elementary surface are the inverse of its gp formulas (ElSLib's):
+    // the point is projected on the plane, on the cylinder's or sphere's radial direction, on the
+    // cone's generator; tori and other surfaces are kernel work and give no result.
+
+    internal static void* SurfaceProject_Ctor(Pnt p, void* surface, double u1, double u2, double v1, double v2)
+    {
+        byte* proj = (byte*)OcctKernel.Allocate(32);
+        if (surface == null) return proj;
+        var f = Surface_Frame(surface);
+        var d = new Vec(f.Location, p);
+        double x = d.Dot(f.XDirection.ToVec()), y = d.Dot(f.YDirection.ToVec()), z = d.Dot(f.Direction.ToVec());
+        double angle = System.Math.Atan2(y, x);
+        if (angle < 0) angle += 2 * System.Math.PI;
+        double u, v;
+        switch (Surface_Type(surface))
+        {
+        case SurfaceKind.Plane:
+            u = x; v = y;
+            break;
+        case SurfaceKind.Cylinder:
+            u = angle; v = z;
+            break;
+        case SurfaceKind.Sphere:
+            u = angle; v = System.Math.Atan2(z, System.Math.Sqrt(x * x + y * y));
+            break;
+        case SurfaceKind.Cone:
+            double a = Surface_R2(surface), r = Surface_R1(surface);
+            u = angle;
+            v = (System.Math.Sqrt(x * x + y * y) - r) * System.Math.Sin(a) + z * System.Math.Cos(a);
+            break;
+        default:
+            return proj;
+        }
+        if (u < u1 && Surface_IsUPeriodic(surface)) u += 2 * System.Math.PI;
+        if (u < u1 || u > u2 || v < v1 || v > v2) return proj;
+        var on = Surface_D1(surface, u, v, out _, out _);
+        *(int*)proj = 1;
+        *(double*)(proj + 8) = u;
+        *(double*)(proj + 16) = v;
+        *(double*)(proj + 24) = on.Distance(p);
+        return proj;
+    }
+
+    internal static void SurfaceProject_Parameters(void* proj, out double u, out double v)
+    {
+        if (*(int*)proj == 0) throw new System.InvalidOperationException("StdFail_NotDone: no projection");
+        u = *(double*)((byte*)proj + 8);
+        v = *(double*)((byte*)proj + 16);
+    }
+
+    internal static bool anvp(global::GeomAPI_ProjectPointOnSurf* p0) => true;
+    internal static int anvo(global::GeomAPI_ProjectPointOnSurf* p0) => *(int*)p0;
+    internal static double anvl(global::GeomAPI_ProjectPointOnSurf* p0, int p1) => ProjectResult(p0, p1, 24);
+    internal static double anvi(global::GeomAPI_ProjectPointOnSurf* p0) => ProjectLower(p0, 24);
+
+    internal static TELVIBEX.Occt.Pln Surface_Plane(void* surface) => new TELVIBEX.Occt.Pln(Surface_Frame(surface));
+
+    /// <summary>
+    /// A surface adaptor over the surface's natural range.
+    /// </summary>
+    internal static void* SurfaceAdaptor_Ctor(void* surface)
+    {
+        byte* a = (byte*)SurfaceAdaptor_Ctor();
+        *(int*)a = (int)(nint)surface;
+        Surface_Bounds(surface, out double u1, out double u2, out double v1, out double v2);
+        *(double*)(a + 8) = u1;
+        *(double*)(a + 16) = u2;
+        *(double*)(a + 24) = v1;
+        *(double*)(a + 32) = v2;
+        return a;
+    }
 }

@@ -98,7 +98,6 @@ internal static unsafe partial class Module1
     internal static void Adaptor3d_TopolTool_VParameters(global::Adaptor3d_TopolTool* p0, global::NativeRealArrayHandle* p1) { }
     internal static int Add(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeListOfShape.__Internal* p0, global::TopoDS_Shape* p1, global::NativeShapeList2* p2) { return default; }
     internal static int AddToDataMap(global::NativeDataMap6* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { return default; }
-    internal static int AddToIndexedMap(global::NativeIndexedMap* p0, global::TopoDS_Shape* p1) { return default; }
     internal static void Add_2(global::Bnd_BoundSortBox* p0, global::Bnd_Box* p1, int p2) { }
     internal static void* Allocate(uint p0) { return (void*)OcctKernel.Allocate((nuint)p0); }
     internal static void* AllocateArrayMemory(uint p0) { return (void*)OcctKernel.Allocate((nuint)p0); }
@@ -2081,7 +2080,6 @@ internal static unsafe partial class Module1
     internal static void ajwl(global::Prs3d_Drawer* p0, bool p1) { }
     internal static void ajwo(global::Prs3d_Drawer* p0) { }
     internal static void ajwp(global::Prs3d_Drawer* p0) { }
-    internal static void ajxu(global::SelectMgr_CompositionFilter* p0) { }
     internal static void* akal(global::NativeContainer* p0, int p1) { return (void*)OcctKernel.Allocate(256); }
     internal static void akam(global::NativeContainer* p0, int p1) { }
     internal static void akan(global::NativeContainer* p0) { }
@@ -2907,18 +2905,14 @@ internal static unsafe partial class Module1
     internal static void ancc(global::Geom_BSplineSurface* p0, global::NativeRealArrayHandle* p1) { }
     internal static global::GeomAbs_BSplKnotDistribution ancd(global::Geom_BSplineSurface* p0) { return default; }
     internal static double ance(global::Geom_BSplineSurface* p0, int p1) { return default; }
-    internal static int ancf(global::Geom_BSplineSurface* p0) { return default; }
     internal static void ancg(global::Geom_BSplineSurface* p0, global::NativeIntArrayHandle* p1) { }
     internal static int anch(global::Geom_BSplineSurface* p0, int p1) { return default; }
     internal static void anci(global::Geom_BSplineSurface* p0, global::NativeRealArrayHandle* p1) { }
     internal static void ancj(global::Geom_BSplineSurface* p0, global::NativeRealArrayHandle* p1) { }
     internal static global::GeomAbs_BSplKnotDistribution anck(global::Geom_BSplineSurface* p0) { return default; }
     internal static double ancl(global::Geom_BSplineSurface* p0, int p1) { return default; }
-    internal static int ancm(global::Geom_BSplineSurface* p0) { return default; }
     internal static void ancn(global::Geom_BSplineSurface* p0, global::PntArrayNative2* p1) { }
-    internal static int ancp(global::Geom_BSplineSurface* p0) { return default; }
     internal static int ancq(global::Geom_BSplineSurface* p0) { return default; }
-    internal static int ancr(global::Geom_BSplineSurface* p0) { return default; }
     internal static int ancs(global::Geom_BSplineSurface* p0) { return default; }
     internal static int anct(global::Geom_BSplineSurface* p0) { return default; }
     internal static int ancu(global::Geom_BSplineSurface* p0) { return default; }
@@ -3094,10 +3088,6 @@ internal static unsafe partial class Module1
     internal static void* anuz() { return (void*)OcctKernel.Allocate(256); }
     internal static void* anva() { return (void*)OcctKernel.Allocate(256); }
     internal static void anvd(global::GeomAdaptor_Curve* p0) { }
-    internal static double anvi(global::GeomAPI_ProjectPointOnSurf* p0) { return default; }
-    internal static double anvl(global::GeomAPI_ProjectPointOnSurf* p0, int p1) { return default; }
-    internal static int anvo(global::GeomAPI_ProjectPointOnSurf* p0) { return default; }
-    internal static bool anvp(global::GeomAPI_ProjectPointOnSurf* p0) { return default; }
     internal static bool anwd(global::GeomAPI_PointsToBSplineSurface* p0) { return default; }
     internal static void anwf(global::GeomAPI_PointsToBSplineSurface* p0, void* p1, double p2, double p3, double p4, double p5, int p6, int p7, global::GeomAbs_Shape p8, double p9) { }
     internal static void anwf(global::GeomAPI_PointsToBSplineSurface* p0, global::PntArrayNative2* p1, double p2, double p3, double p4, int p5, global::GeomAbs_Shape p6, double p7) { }
@@ -3433,7 +3423,6 @@ internal static unsafe partial class Module1
     internal static void* aptb() { return (void*)OcctKernel.Allocate(256); }
     internal static void* aptc() { return (void*)OcctKernel.Allocate(256); }
     internal static void* aptd() { return (void*)OcctKernel.Allocate(256); }
-    internal static bool aptf(global::SelectMgr_CompositionFilter* p0) { return default; }
     internal static void* aptg() { return (void*)OcctKernel.Allocate(256); }
     internal static void* apth() { return (void*)OcctKernel.Allocate(256); }
     internal static void* apti() { return (void*)OcctKernel.Allocate(256); }
@@ -4313,8 +4302,6 @@ internal static unsafe partial class Module1
     internal static void ppi(global::Bnd_Range* p0, global::Bnd_Range* p1) { }
     internal static double ppl(global::Bnd_OBB* p0) { return default; }
     internal static void ppt(global::Bnd_OBB* p0, double p1) { }
-    internal static void ppw(global::Bnd_OBB* p0) { }
-    internal static bool ppx(global::Bnd_OBB* p0) { return default; }
     internal static double pur(global::Bnd_Box2d* p0) { return default; }
     internal static bool pus(global::Bnd_Box2d* p0, void* p1) { return default; }
     internal static bool pvk(global::Bnd_Box* p0) { return default; }

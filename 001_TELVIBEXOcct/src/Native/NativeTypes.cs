@@ -3022,7 +3022,7 @@ public partial struct GeomPlate_BuildAveragePlane
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct GeomProjLib
+internal partial struct GeomProjLib
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7623,7 +7623,7 @@ public partial struct V3d_Trihedron
 public enum V3d_TypeOfAxe
 {
 }
-public enum V3d_TypeOfOrientation
+internal enum V3d_TypeOfOrientation
 {
 }
 public enum V3d_TypeOfVisualization

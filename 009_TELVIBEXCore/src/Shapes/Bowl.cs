@@ -8,7 +8,7 @@ namespace TELVIBEX.Core.Shapes;
 /// 半球体，提供球冠（上部）或球底（下部）功能
 /// </summary>
 [SerializeType]
-public sealed class Bowl : Shape
+public sealed partial class Bowl : Shape
 {
     private double _Radius;
     private double _Thickness;

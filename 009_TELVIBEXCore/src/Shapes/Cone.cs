@@ -4,7 +4,7 @@ using TELVIBEX.Common.Serialization;
 namespace TELVIBEX.Core.Shapes
 {
     [SerializeType]
-    public sealed class Cone : Shape, IPrimitiveSizeFields
+    public sealed partial class Cone : Shape, IPrimitiveSizeFields
     {
         private double _Radius;
         [SerializeMember] public double Radius

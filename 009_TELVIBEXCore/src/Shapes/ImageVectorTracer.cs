@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using OpenCvSharp;
+using Mat = OpenCvSharp.Mat;
 using OpenCvSharp.XImgProc;
 using TELVIBEX.Occt;
 

@@ -47,7 +47,7 @@ namespace TELVIBEX.Core.Shapes
                 using var code = File.OpenRead(Path.Combine(
                     Path.GetDirectoryName(typeof(StepReader).Assembly.Location)!,
                     "SOLROVIA.StepNative.dll"));
-                return FormattableString.Invariant(
+                return string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"ordinary-preview-v1/{typeof(Solid).Module.ModuleVersionId:N}/" +
                     $"{typeof(TopoDS_Shape).Module.ModuleVersionId:N}/" +
                     $"{typeof(StepReader).Module.ModuleVersionId:N}/" +

@@ -349,7 +349,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     "StageCompleted",
                     "LaserBoard.IdentityLinkRecovery.ColdReArm",
                     status: recovered ? "Success" : "Silent",
-                    values: new Dictionary<string, object> { ["rearmed"] = rearmed, ["statusRecovered"] = recovered });
+                    data: new Dictionary<string, object> { ["rearmed"] = rearmed, ["statusRecovered"] = recovered });
                 if (recovered)
                     return true;
 
@@ -361,7 +361,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     "StageCompleted",
                     "LaserBoard.IdentityLinkRecovery.HandleReopen",
                     status: secondAttempt ? "Success" : "Failed",
-                    values: new Dictionary<string, object> { ["reopened"] = reopened, ["statusRecovered"] = secondAttempt });
+                    data: new Dictionary<string, object> { ["reopened"] = reopened, ["statusRecovered"] = secondAttempt });
                 return secondAttempt;
             }
             finally
@@ -629,7 +629,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     "StageCompleted",
                     "LaserBoard.BestEffortCipherResetBeforeClose",
                     status: status,
-                    values: new Dictionary<string, object>
+                    data: new Dictionary<string, object>
                     {
                         ["attempt"] = attempt,
                         ["outcome"] = outcome,
@@ -761,7 +761,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 "StageCompleted",
                 "LaserBoard.OutOfBandAbortOnOpen",
                 status: hostWriteAccepted ? "Submitted" : "Failed",
-                values: new Dictionary<string, object>
+                data: new Dictionary<string, object>
                 {
                     ["transportType"] = _transport.GetType().Name,
                     ["zeroPayload"] = true,

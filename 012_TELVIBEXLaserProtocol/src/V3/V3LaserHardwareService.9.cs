@@ -11,7 +11,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
 {
     /// <inheritdoc />
     public Task<bool> RunMarkingEngineAsync(
-        List<TELVIBEX.Core.Laser.RedLightControl.TrackGroup> groups,
+        List<TELVIBEX.Core.Laser.TELVIBEXPenGroup> groups,
         CancellationToken runToken)
     {
         // Every latency figure below (build, handshake, first point) is measured from this

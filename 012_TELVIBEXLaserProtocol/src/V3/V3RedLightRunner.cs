@@ -626,7 +626,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 stopOp,
                 "Entered",
                 "RedLight.ProtocolAbort",
-                state: "AwaitingStopResetHandoff");
+                status: "AwaitingStopResetHandoff");
             // This waits up to 1.5 s for Stop to finish its own EP2 pipe reset, so that reset
             // cannot land between this method's reset and its ABORT write. The event is left set
             // when no stop is in flight, so then there is no wait.
@@ -635,7 +635,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 stopOp,
                 "ResetHandoff",
                 "RedLight.ProtocolAbort",
-                state: handoffCompleted ? "Completed" : "TimedOut");
+                status: handoffCompleted ? "Completed" : "TimedOut");
 
             // Latch output immediately. A queued stop-flow write must not be
             // able to land after the direct low command.
@@ -653,8 +653,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                     stopOp,
                     "AttemptResetCompleted",
                     "RedLight.ProtocolAbort",
-                    state: "Completed",
-                    details: new Dictionary<string, object?> { ["attempt"] = attempt });
+                    status: "Completed",
+                    data: new Dictionary<string, object?> { ["attempt"] = attempt });
                 bool aborted = false;
                 bool boardConfirmationArmed = _transport is EncryptingTELVIBEXUsbTransport;
                 try
@@ -674,8 +674,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                         stopOp,
                         "AttemptWritten",
                         "RedLight.ProtocolAbort",
-                        state: boardConfirmationArmed ? "AwaitingBoardConfirmation" : "Written",
-                        details: new Dictionary<string, object?> { ["attempt"] = attempt });
+                        status: boardConfirmationArmed ? "AwaitingBoardConfirmation" : "Written",
+                        data: new Dictionary<string, object?> { ["attempt"] = attempt });
                 }
                 catch (Exception ex)
                 {
@@ -688,9 +688,9 @@ namespace TELVIBEX.Laser.Protocol.V3
                         stopOp,
                         "AttemptFailed",
                         "RedLight.ProtocolAbort",
-                        state: "WriteFailed",
-                        details: new Dictionary<string, object?> { ["attempt"] = attempt },
-                        ex: ex);
+                        status: "WriteFailed",
+                        data: new Dictionary<string, object?> { ["attempt"] = attempt },
+                        exception: ex);
                 }
 
                 if (!aborted)
@@ -713,8 +713,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                         stopOp,
                         "AttemptUnconfirmed",
                         "RedLight.ProtocolAbort",
-                        state: "CipherRetainedForRetry",
-                        details: new Dictionary<string, object?> { ["attempt"] = attempt });
+                        status: "CipherRetainedForRetry",
+                        data: new Dictionary<string, object?> { ["attempt"] = attempt });
                     continue;
                 }
 
@@ -735,8 +735,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                     stopOp,
                     "BoardConfirmed",
                     "RedLight.ProtocolAbort",
-                    state: idle && redPointerReleased ? "Success" : "UnsafeAfterAccept",
-                    details: new Dictionary<string, object?>
+                    status: idle && redPointerReleased ? "Success" : "UnsafeAfterAccept",
+                    data: new Dictionary<string, object?>
                     {
                         ["attempt"] = attempt,
                         ["safeIdle"] = idle,

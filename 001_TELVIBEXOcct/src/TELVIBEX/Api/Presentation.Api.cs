@@ -142,3 +142,52 @@ namespace TELVIBEX.Occt
         }
     }
 }
+
+namespace TELVIBEX.Occt
+{
+    public unsafe partial class SelectMgr_CompositionFilter
+    {
+        /// <summary>
+        /// Adds a filter to the composition.
+        /// </summary>
+        public void Add(SelectMgr_Filter afilter)
+        {
+            Module1.CompositionFilter_Add((global::SelectMgr_CompositionFilter*)_NativeInstance, (global::SelectMgr_Filter*)afilter.NativeInstance);
+            GC.KeepAlive(afilter);
+            GC.KeepAlive(this);
+        }
+    }
+
+    public unsafe partial class SelectMgr_AndFilter
+    {
+        /// <summary>
+        /// An empty filter that lets through what all its filters let through.
+        /// </summary>
+        public SelectMgr_AndFilter() : this((global::SelectMgr_AndFilter*)Module1.CompositionFilter_New())
+        {
+        }
+    }
+
+    public unsafe partial class SelectMgr_OrFilter
+    {
+        /// <summary>
+        /// An empty filter that lets through what any of its filters lets through.
+        /// </summary>
+        public SelectMgr_OrFilter() : this((global::SelectMgr_OrFilter*)Module1.CompositionFilter_New())
+        {
+        }
+    }
+
+    public unsafe partial class TopoDS_Shape
+    {
+        /// <summary>
+        /// A new shape on the same TShape and location with the orientation Or.
+        /// </summary>
+        public TopoDS_Shape Oriented(TopAbs_Orientation Or)
+        {
+            var oriented = new TopoDS_Shape(this);
+            oriented.Orientation(Or);
+            return oriented;
+        }
+    }
+}

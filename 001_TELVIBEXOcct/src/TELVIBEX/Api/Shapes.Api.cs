@@ -260,3 +260,27 @@ namespace TELVIBEX.Occt
         }
     }
 }
+
+namespace TELVIBEX.Occt
+{
+    public unsafe partial class TopTools_IndexedMapOfShape
+    {
+        /// <summary>
+        /// An empty map.
+        /// </summary>
+        public TopTools_IndexedMapOfShape() : this(Module1.TopTools_IndexedMapOfShape_New())
+        {
+        }
+
+        /// <summary>
+        /// The 1-based index of the key, 0 when it is not in the map.
+        /// </summary>
+        public int FindIndex(TopoDS_Shape theKey1)
+        {
+            int index = Module1.IndexedMap_FindIndex(_NativeInstance, theKey1.NativeInstance);
+            GC.KeepAlive(theKey1);
+            GC.KeepAlive(this);
+            return index;
+        }
+    }
+}

@@ -80,6 +80,7 @@ namespace TELVIBEX.Occt
             case GeomAbs_SurfaceType.Cone: return new Geom_ConicalSurface((global::Geom_ConicalSurface*)surface);
             case GeomAbs_SurfaceType.Sphere: return new Geom_SphericalSurface((global::Geom_SphericalSurface*)surface);
             case GeomAbs_SurfaceType.Torus: return new Geom_ToroidalSurface((global::Geom_ToroidalSurface*)surface);
+            case GeomAbs_SurfaceType.BSplineSurface: return new Geom_BSplineSurface((global::Geom_BSplineSurface*)surface);
             default: return new Geom_Surface((global::Geom_Surface*)surface);
             }
         }
@@ -236,6 +237,197 @@ namespace TELVIBEX.Occt
             Pnt result = *(Pnt*)_NativeInstance;
             GC.KeepAlive(this);
             return result;
+        }
+    }
+
+    public unsafe partial class Geom_BezierSurface
+    {
+        /// <summary>
+        /// The pole (UIndex, VIndex), both counted from 1.
+        /// </summary>
+        public Pnt Pole(int UIndex, int VIndex)
+        {
+            Pnt result = Module1.Surface_Pole(_NativeInstance, UIndex, VIndex);
+            GC.KeepAlive(this);
+            return result;
+        }
+    }
+
+    public unsafe partial class Geom_BSplineSurface
+    {
+        /// <summary>
+        /// The pole (UIndex, VIndex), both counted from 1.
+        /// </summary>
+        public Pnt Pole(int UIndex, int VIndex)
+        {
+            Pnt result = Module1.Surface_Pole(NativeInstance, UIndex, VIndex);
+            GC.KeepAlive(this);
+            return result;
+        }
+    }
+
+    public unsafe partial class GeomConvert_BSplineSurfaceToBezierSurface
+    {
+        /// <summary>
+        /// The Bezier patches of BasisSurface. Cutting a surface into patches is kernel work the
+        /// stand-in does not do: it gives no patches.
+        /// </summary>
+        public GeomConvert_BSplineSurfaceToBezierSurface(Geom_BSplineSurface BasisSurface)
+            : this((global::GeomConvert_BSplineSurfaceToBezierSurface*)OcctKernel.Allocate(64))
+        {
+            GC.KeepAlive(BasisSurface);
+        }
+
+        /// <summary>
+        /// The patch (UIndex, VIndex), 1 to NbUPatches and 1 to NbVPatches.
+        /// </summary>
+        public Geom_BezierSurface Patch(int UIndex, int VIndex)
+        {
+            if (UIndex < 1 || UIndex > NbUPatches() || VIndex < 1 || VIndex > NbVPatches())
+                throw new IndexOutOfRangeException("Standard_OutOfRange: patch index");
+            throw new InvalidOperationException("StdFail_NotDone: the stand-in cuts no patches");
+        }
+    }
+
+    public unsafe partial class GeomAPI_ProjectPointOnSurf
+    {
+        /// <summary>
+        /// The point of Surface nearest to P.
+        /// </summary>
+        public GeomAPI_ProjectPointOnSurf(Pnt P, Geom_Surface Surface)
+            : this((global::GeomAPI_ProjectPointOnSurf*)Module1.SurfaceProject_Ctor(P, Surface.NativeInstance,
+                double.NegativeInfinity, double.PositiveInfinity, double.NegativeInfinity, double.PositiveInfinity), true)
+        {
+            GC.KeepAlive(Surface);
+        }
+
+        /// <summary>
+        /// The point of Surface nearest to P within the parameters Umin..Usup, Vmin..Vsup.
+        /// </summary>
+        public GeomAPI_ProjectPointOnSurf(Pnt P, Geom_Surface Surface, double Umin, double Usup, double Vmin, double Vsup, double Tolerance)
+            : this((global::GeomAPI_ProjectPointOnSurf*)Module1.SurfaceProject_Ctor(P, Surface.NativeInstance, Umin - Tolerance, Usup + Tolerance, Vmin - Tolerance, Vsup + Tolerance), true)
+        {
+            GC.KeepAlive(Surface);
+        }
+
+        /// <summary>
+        /// The parameters (U, V) of the nearest point.
+        /// </summary>
+        public void LowerDistanceParameters(ref double U, ref double V)
+        {
+            Module1.SurfaceProject_Parameters(NativeInstance, out U, out V);
+            GC.KeepAlive(this);
+        }
+    }
+
+    public unsafe partial class BRep_Tool
+    {
+        /// <summary>
+        /// The 2D curve of the edge E on the face F, with its range; null when it has none (the
+        /// stand-in gives the edge's curve in the frame of a plane face).
+        /// </summary>
+        public static Geom2d_Curve CurveOnSurface(TopoDS_Edge E, TopoDS_Face F, ref double First, ref double Last)
+        {
+            void* surface = Module1.Face_Surface((global::TopoDS_Shape*)F.NativeInstance);
+            void* curve = Module1.Edge_Curve((global::TopoDS_Shape*)E.NativeInstance, out First, out Last);
+            void* pcurve = Module1.Curve_InPlane(curve, surface);
+            GC.KeepAlive(E);
+            GC.KeepAlive(F);
+            return Geom2d_Curve.Wrap(pcurve);
+        }
+    }
+
+    public unsafe partial class TColgp_Array2OfPnt
+    {
+        /// <summary>
+        /// An array of rows theRowLower..theRowUpper and columns theColLower..theColUpper.
+        /// </summary>
+        public TColgp_Array2OfPnt(int theRowLower, int theRowUpper, int theColLower, int theColUpper)
+            : this((PntArrayNative2*)Module1.PntArray2_Ctor(theRowLower, theRowUpper, theColLower, theColUpper))
+        {
+        }
+
+        public void SetValue(int theRow, int theCol, Pnt theItem)
+        {
+            *Module1.PntArray2_Element(_NativeInstance, theRow, theCol) = theItem;
+            GC.KeepAlive(this);
+        }
+    }
+
+    public unsafe partial class Geom_BSplineSurface
+    {
+        public Geom_BSplineSurface(TColgp_Array2OfPnt Poles, TColStd_Array1OfReal UKnots, TColStd_Array1OfReal VKnots,
+            TColStd_Array1OfInteger UMults, TColStd_Array1OfInteger VMults, int UDegree, int VDegree)
+            : this(Poles, null, UKnots, VKnots, UMults, VMults, UDegree, VDegree)
+        {
+        }
+
+        /// <summary>
+        /// The B-spline surface of the poles (rows along U, columns along V), weights, knots and
+        /// multiplicities in U and V, and degrees.
+        /// </summary>
+        public Geom_BSplineSurface(TColgp_Array2OfPnt Poles, TColStd_Array2OfReal Weights, TColStd_Array1OfReal UKnots, TColStd_Array1OfReal VKnots,
+            TColStd_Array1OfInteger UMults, TColStd_Array1OfInteger VMults, int UDegree, int VDegree)
+            : this((global::Geom_BSplineSurface*)Module1.BSplineSurface_Ctor(Poles.NativeInstance, UDegree, VDegree))
+        {
+            GC.KeepAlive(Poles);
+            GC.KeepAlive(Weights);
+            GC.KeepAlive(UKnots);
+            GC.KeepAlive(VKnots);
+            GC.KeepAlive(UMults);
+            GC.KeepAlive(VMults);
+        }
+    }
+
+    public unsafe partial class Geom_Plane
+    {
+        public Pln Pln()
+        {
+            Pln result = Module1.Surface_Plane(_NativeInstance);
+            GC.KeepAlive(this);
+            return result;
+        }
+    }
+
+    public unsafe partial class GeomAdaptor_Surface
+    {
+        /// <summary>
+        /// The surface S over its natural range.
+        /// </summary>
+        public GeomAdaptor_Surface(Geom_Surface S) : this((global::GeomAdaptor_Surface*)Module1.SurfaceAdaptor_Ctor(S.NativeInstance))
+        {
+            GC.KeepAlive(S);
+        }
+
+        public double UResolution(double R3d)
+        {
+            double result = Module1.SurfaceAdaptor_Resolution(_NativeInstance, R3d, true);
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        public double VResolution(double R3d)
+        {
+            double result = Module1.SurfaceAdaptor_Resolution(_NativeInstance, R3d, false);
+            GC.KeepAlive(this);
+            return result;
+        }
+    }
+
+    public unsafe partial class GeomProjLib
+    {
+        /// <summary>
+        /// The 2D curve of Curve between First and Last on Surface; null when it cannot be had (the
+        /// stand-in projects onto planes only). Tolerance is left as given.
+        /// </summary>
+        public static Geom2d_Curve Curve2d(Geom_Curve Curve, double First, double Last, Geom_Surface Surface, ref double Tolerance)
+        {
+            void* pcurve = Module1.Curve_InPlane(Curve.NativeInstance, Surface.NativeInstance);
+            GC.KeepAlive(Curve);
+            GC.KeepAlive(Surface);
+            if (pcurve == null) return null;
+            var whole = Geom2d_Curve.Wrap(pcurve);
+            return First <= whole.FirstParameter() && Last >= whole.LastParameter() ? whole : new Geom2d_TrimmedCurve(whole, First, Last);
         }
     }
 }

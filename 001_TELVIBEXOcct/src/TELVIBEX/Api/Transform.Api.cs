@@ -126,6 +126,20 @@ namespace TELVIBEX.Occt
         {
         }
 
+        /// <summary>
+        /// The rectangle UMin..UMax x VMin..VMax of the plane's parameters, bounded by its four
+        /// edges.
+        /// </summary>
+        public BRepBuilderAPI_MakeFace(Pln P, double UMin, double UMax, double VMin, double VMax)
+            : base((BRepBuilderAPI_MakeShape.BRepBuilderAPI_MakeShape_*)Module1.MakeShape_New(), true)
+        {
+            if (!(UMin < UMax) || !(VMin < VMax)) return;
+            using var polygon = new BRepBuilderAPI_MakePolygon(P.Value(new Pnt2d(UMin, VMin)), P.Value(new Pnt2d(UMax, VMin)),
+                P.Value(new Pnt2d(UMax, VMax)), P.Value(new Pnt2d(UMin, VMax)), true);
+            using var wire = polygon.Wire();
+            Module1.MakeFace_Build(_NativeInstance, (global::TopoDS_Shape*)wire.NativeInstance);
+        }
+
         public TopoDS_Face Face()
         {
             if (!IsDone()) throw new InvalidOperationException("StdFail_NotDone: the builder made no face");

@@ -1,5 +1,4 @@
 using TELVIBEX.Core;
-using TELVIBEX.Core.Geom;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 

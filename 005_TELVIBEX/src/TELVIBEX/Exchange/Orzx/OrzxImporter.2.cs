@@ -1,6 +1,5 @@
 using System.IO;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Exchange;
 using TELVIBEX.Core.Topology;
 using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Occt;

@@ -1,10 +1,7 @@
 using System.Text;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Providers2D;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Boolean2DTool;
-using TELVIBEX.Core.Shapes.Parametric;
-using TELVIBEX.Exchange.IO2D;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Exchange.Orzx;

@@ -1,9 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using TELVIBEX.Core.Bodies;
-using TELVIBEX.Core.Math;
-using TELVIBEX.Core.Primitives;
-using TELVIBEX.Core.Tooling;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Exchange.Svg;
 using TELVIBEX.Occt;

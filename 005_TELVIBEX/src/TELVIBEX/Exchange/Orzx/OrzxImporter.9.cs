@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TELVIBEX.Core.Exchange;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Topology.Builders;
 
 namespace TELVIBEX.Exchange.Orzx;
 

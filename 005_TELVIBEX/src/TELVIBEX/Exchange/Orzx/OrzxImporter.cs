@@ -2,10 +2,8 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Math2D;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Exchange.Geojson;
 
 namespace TELVIBEX.Exchange.Orzx;
 
