@@ -5,6 +5,6 @@ namespace TELVIBEX.Occt
     /// </summary>
     public sealed partial class BRepAlgoAPI_Fuse : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
     {
-        public new unsafe global::BRepAlgoAPI_Fuse* NativeInstance => (global::BRepAlgoAPI_Fuse*)_NativeInstance;
+        internal new unsafe global::BRepAlgoAPI_Fuse* NativeInstance => (global::BRepAlgoAPI_Fuse*)_NativeInstance;
     }
 }

@@ -14,7 +14,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native BRepGProp object. It is null after release or when built with InitMode.
         /// </summary>
-        protected global::BRepGProp* _NativeInstance;
+        private protected global::BRepGProp* _NativeInstance;
         /// <summary>
         /// When false, the wrapper never deletes the native object.
         /// </summary>
@@ -33,7 +33,7 @@ namespace TELVIBEX.Occt
             }
         }
 
-        public BRepGPropBase(global::BRepGProp* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal BRepGPropBase(global::BRepGProp* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -133,15 +133,15 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Borrowed pointer: Dispose does not delete the native object.
         /// </summary>
-        public BRepGProp(global::BRepGProp* nativeInstance)    :    base(nativeInstance, false)   {
+        internal BRepGProp(global::BRepGProp* nativeInstance)    :    base(nativeInstance, false)   {
         }
-        public BRepGProp(global::BRepGProp* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) :
+        internal BRepGProp(global::BRepGProp* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize) :
             base(nativeInstance, deleteOnFinalize)
         {
         }
 
         // Property accessors for base class's protected fields.
-        public global::BRepGProp* NativeInstance
+        internal global::BRepGProp* NativeInstance
         {
             get { return _NativeInstance; }
         }

@@ -15,12 +15,12 @@ namespace TELVIBEX.Occt
         /// Borrowing constructor. deleteOnFinalize is false, so disposing this wrapper clears the
         /// pointer without releasing the native object, which stays with whoever created it.
         /// </summary>
-        public unsafe BRepLib(global::BRepLib* nativeInstance) : 
+        internal unsafe BRepLib(global::BRepLib* nativeInstance) : 
                 base(nativeInstance, false)
         {
         }
 
-        public unsafe BRepLib(global::BRepLib* nativeInstance, bool deleteOnFinalize) : 
+        internal unsafe BRepLib(global::BRepLib* nativeInstance, bool deleteOnFinalize) : 
                 base(nativeInstance, deleteOnFinalize)
         {
         }
@@ -29,7 +29,7 @@ namespace TELVIBEX.Occt
         /// Raw pointer, null once the wrapper is disposed. Reading it does not keep the wrapper
         /// alive.
         /// </summary>
-        public unsafe global::BRepLib* NativeInstance
+        internal unsafe global::BRepLib* NativeInstance
         {
             get
             {

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class BRepLibBase : System.IDisposable
     {
-        protected unsafe global::BRepLib* _NativeInstance;
+        private protected unsafe global::BRepLib* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace TELVIBEX.Occt
         /// Ends holding the given pointer and flag. Passing null gives a wrapper that IsDisposed
         /// reports as disposed from the start.
         /// </summary>
-        public unsafe BRepLibBase(global::BRepLib* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe BRepLibBase(global::BRepLib* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             global::BRepLib* nullInstance = (global::BRepLib*)0;
             this._NativeInstance = nullInstance;

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// Several members read or write native fields at fixed byte offsets instead of calling
     /// Module1. They depend on the native object's layout, and all of them need a live pointer.
     /// </summary>
-    public sealed class BRepLib_CheckCurveOnSurface : TELVIBEX.Occt.CheckCurveOnSurfaceBase
+    public sealed partial class BRepLib_CheckCurveOnSurface : TELVIBEX.Occt.CheckCurveOnSurfaceBase
     {
         internal unsafe BRepLib_CheckCurveOnSurface(global::BRepLib_CheckCurveOnSurface* nativeInstance) : 
                 base(nativeInstance, false)

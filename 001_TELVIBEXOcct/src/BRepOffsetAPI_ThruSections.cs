@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
 	/// Wrapper over a native builder that lofts through wire and vertex sections. Every call keeps
 	/// the wrapper alive until the native call returns.
 	/// </summary>
-	public sealed class BRepOffsetAPI_ThruSections : BRepBuilderAPI_MakeShape
+	public sealed partial class BRepOffsetAPI_ThruSections : BRepBuilderAPI_MakeShape
 	{
 		internal unsafe global::BRepOffsetAPI_ThruSections* NativeInstance
 		{

@@ -2,7 +2,7 @@ using System;
 
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class BRepPrimAPI_MakeBox: BRepBuilderAPI_MakeShape
+public sealed unsafe partial class BRepPrimAPI_MakeBox: BRepBuilderAPI_MakeShape
 {
     internal global::BRepPrimAPI_MakeBox* NativeInstance => (global::BRepPrimAPI_MakeBox*) _NativeInstance;
     

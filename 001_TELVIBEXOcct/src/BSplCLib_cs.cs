@@ -645,7 +645,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class ElSLibBase : System.IDisposable
     {
-        protected unsafe global::ElSLib* _NativeInstance;
+        private protected unsafe global::ElSLib* _NativeInstance;
         
         protected bool _DeleteOnFinalize;
         
@@ -659,7 +659,7 @@ namespace TELVIBEX.Occt
             }
         }
         
-        public unsafe ElSLibBase(global::ElSLib* instance, bool deleteOnFinalize)
+        internal unsafe ElSLibBase(global::ElSLib* instance, bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -729,15 +729,15 @@ namespace TELVIBEX.Occt
     }
     public sealed class ElSLib : ElSLibBase
     {
-        public unsafe ElSLib(ref global::ElSLib nativeInstance) : base((global::ElSLib*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
+        internal unsafe ElSLib(ref global::ElSLib nativeInstance) : base((global::ElSLib*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
         
-        public unsafe ElSLib(global::ElSLib* nativeInstance) : base(nativeInstance, true)
+        internal unsafe ElSLib(global::ElSLib* nativeInstance) : base(nativeInstance, true)
         {
         }
         
-        public unsafe global::ElSLib* NativeInstance
+        internal unsafe global::ElSLib* NativeInstance
         {
             get
             {

@@ -133,7 +133,7 @@ namespace TELVIBEX.Occt
 {
     public unsafe partial class GProp_GProps : GPropsBase
     {
-        protected GProp_GProps() { }
+        public GProp_GProps() : base(Module1.GProp_GProps_New(), true) { }
 
         /// <summary>
         /// Borrowed pointer: Dispose leaves the native object in place.

@@ -23,5 +23,6 @@ namespace TELVIBEX.Occt
         ZoomRotatePers = 1 << 3 | 1 << 1,
         /// <summary>Axial Scaling and Zoom</summary>
         AxialZoomPers = 1 << 9 | 1 << 1,
+        Graphic3d_TMF_ZoomRotatePers = ZoomRotatePers,
     }
 }

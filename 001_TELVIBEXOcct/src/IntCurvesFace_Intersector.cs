@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt;
 /// Line-to-face intersector. Results are read straight from native fields at fixed offsets, so
 /// those offsets must match the native layout.
 /// </summary>
-public sealed class IntCurvesFace_Intersector : Standard_Transient
+public sealed partial class IntCurvesFace_Intersector : Standard_Transient
 {
     internal unsafe IntCurvesFace_Intersector(global::IntCurvesFace_Intersector* nativeInstance) : base((global::Standard_Transient*)nativeInstance)
     {

@@ -9,10 +9,10 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract class NativeSphereBase : IDisposable
     {
-        protected unsafe global::gp_Sphere* _NativeInstance;
+        private protected unsafe global::gp_Sphere* _NativeInstance;
         protected bool _DeleteOnFinalize;
 
-        public unsafe NativeSphereBase(global::gp_Sphere* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe NativeSphereBase(global::gp_Sphere* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;

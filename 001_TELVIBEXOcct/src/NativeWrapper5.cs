@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// A null pointer here is what IsDisposed reports as disposed.
         /// </summary>
-        protected unsafe global::TopExp* _NativeInstance;
+        private protected unsafe global::TopExp* _NativeInstance;
         /// <summary>
         /// When false, the native object belongs to someone else and Dispose only forgets the
         /// pointer.
@@ -39,7 +39,7 @@ namespace TELVIBEX.Occt
             Uninitialized = 0x0,
         }
 
-        public unsafe NativeWrapper5(global::TopExp* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe NativeWrapper5(global::TopExp* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             this._NativeInstance = ((global::TopExp*)(0));
             this._DeleteOnFinalize = true;

@@ -15,7 +15,7 @@ public sealed class Precision : PrecisionHandleBase
   /// This constructor is used for returning null when the native function returns a null pointer.<br />
   /// You should not use this constructor directly, as the returned object is not managed by the .NET garbage collector.<br />
   /// </summary>
-  public unsafe Precision(global::Precision* nativeInstance)
+  internal unsafe Precision(global::Precision* nativeInstance)
   : base( nativeInstance, false )
  {
   // No code in constructor body.
@@ -28,7 +28,7 @@ public sealed class Precision : PrecisionHandleBase
   /// This constructor would be useful for adopting the native object whose lifetime is transferred.<br />
   /// You should not use this constructor directly at all, as the returned object is not managed by the .NET garbage collector.<br />
   /// </summary>
-  public unsafe Precision(global::Precision* nativeInstance, bool deleteOnFinalize)
+  internal unsafe Precision(global::Precision* nativeInstance, bool deleteOnFinalize)
   : base( nativeInstance, deleteOnFinalize )
  {
   // No code in constructor body.
@@ -39,7 +39,7 @@ public sealed class Precision : PrecisionHandleBase
   /// This value may by IntPtr.Zero if and only if
   /// this .NET object was not successfully constructed.
   /// </summary>
-  public unsafe global::Precision* NativeInstance
+  internal unsafe global::Precision* NativeInstance
   {
     get
     {

@@ -13,7 +13,7 @@ namespace TELVIBEX.Occt
 			Uninitialized
 		}
 
-		protected unsafe global::Precision* _NativeInstance;
+		private protected unsafe global::Precision* _NativeInstance;
 
 		protected bool _DeleteOnFinalize;
 
@@ -30,7 +30,7 @@ namespace TELVIBEX.Occt
 		/// <summary>
 		/// With deleteOnFinalize false the native object belongs elsewhere and is never freed here.
 		/// </summary>
-		public unsafe PrecisionHandleBase(global::Precision* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+		internal unsafe PrecisionHandleBase(global::Precision* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
 		{
 			_NativeInstance = null;
 			_DeleteOnFinalize = true;

@@ -11,7 +11,7 @@ namespace TELVIBEX.Occt
         /// Borrows the native object, which is never deleted here, so the referenced storage must
         /// outlive this wrapper.
         /// </summary>
-        public unsafe ProjLib(ref global::ProjLib nativeInstance) : 
+        internal unsafe ProjLib(ref global::ProjLib nativeInstance) : 
                 base(((global::ProjLib*)(Unsafe.AsPointer(ref nativeInstance))), false)
         {
         }
@@ -19,12 +19,12 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Takes ownership; the native object is deleted on Dispose or finalization.
         /// </summary>
-        public unsafe ProjLib(global::ProjLib* nativeInstance) : 
+        internal unsafe ProjLib(global::ProjLib* nativeInstance) : 
                 base(nativeInstance, true)
         {
         }
         
-        public unsafe global::ProjLib* NativeInstance
+        internal unsafe global::ProjLib* NativeInstance
         {
             get
             {

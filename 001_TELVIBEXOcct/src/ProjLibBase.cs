@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Native instance pointer.
         /// </summary>
-        unsafe protected global::ProjLib* _NativeInstance;
+        unsafe private protected global::ProjLib* _NativeInstance;
         
         protected bool _DeleteOnFinalize;
         
@@ -30,7 +30,7 @@ namespace TELVIBEX.Occt
             }
         }
         
-        public unsafe ProjLibBase(global::ProjLib* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal unsafe ProjLibBase(global::ProjLib* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             this._NativeInstance = instance;
             this._DeleteOnFinalize = deleteOnFinalize;

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// </summary>
 public abstract unsafe class ShapeConstructBase: IDisposable
 {
-    protected global::ShapeConstruct* _NativeInstance;
+    private protected global::ShapeConstruct* _NativeInstance;
     protected bool _DeleteOnFinalize;
     
     protected virtual void DeleteInstance()
@@ -23,7 +23,7 @@ public abstract unsafe class ShapeConstructBase: IDisposable
         }
     }
     
-    public ShapeConstructBase(global::ShapeConstruct* nativeInstance, [MarshalAs (UnmanagedType.U1)] bool deleteOnFinalize)
+    internal ShapeConstructBase(global::ShapeConstruct* nativeInstance, [MarshalAs (UnmanagedType.U1)] bool deleteOnFinalize)
     {
         _NativeInstance = null;
         _DeleteOnFinalize = true;
@@ -121,7 +121,7 @@ public abstract unsafe class ShapeConstructBase: IDisposable
 
 public sealed unsafe class ShapeConstruct: ShapeConstructBase
 {
-    public ShapeConstruct(global::ShapeConstruct* nativeInstance) : base(nativeInstance, false)
+    internal ShapeConstruct(global::ShapeConstruct* nativeInstance) : base(nativeInstance, false)
     {
     }
     
@@ -129,9 +129,9 @@ public sealed unsafe class ShapeConstruct: ShapeConstructBase
     /// This constructor marks the wrapper as owner, so Dispose hands the referenced storage to the
     /// release call. That storage must not also be released elsewhere.
     /// </summary>
-    public ShapeConstruct(ref global::ShapeConstruct nativeInstance) : base((global::ShapeConstruct*) Unsafe.AsPointer(ref nativeInstance), true)
+    internal ShapeConstruct(ref global::ShapeConstruct nativeInstance) : base((global::ShapeConstruct*) Unsafe.AsPointer(ref nativeInstance), true)
     {
     }
     
-    public global::ShapeConstruct* NativeInstance => _NativeInstance;
+    internal global::ShapeConstruct* NativeInstance => _NativeInstance;
 }

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
 	/// Base wrapper for the shape-fixing tools. The native object is held through its transient
 	/// base.
 	/// </summary>
-	public unsafe class ShapeFix_Root : Standard_Transient
+	public unsafe partial class ShapeFix_Root : Standard_Transient
 	{
 		protected ShapeFix_Root() { }
 

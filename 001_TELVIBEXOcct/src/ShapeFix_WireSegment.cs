@@ -159,7 +159,7 @@ namespace TELVIBEX.Occt
 	/// Edge repair tool. The ref constructor borrows native memory, while the pointer constructor
 	/// passes it to the transient base.
 	/// </summary>
-	public sealed unsafe class ShapeFix_Edge : Standard_Transient
+	public sealed unsafe partial class ShapeFix_Edge : Standard_Transient
 	{
 		internal ShapeFix_Edge(ref global::ShapeFix_Edge nativeInstance)
 			: base((global::Standard_Transient *)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance))

@@ -324,7 +324,7 @@ namespace TELVIBEX.Occt
     /// </summary>
     public abstract unsafe class BRepToolsWrapperBase : IDisposable
     {
-        protected global::BRepTools* _NativeInstance;
+        private protected global::BRepTools* _NativeInstance;
         protected bool _DeleteOnFinalize;
         protected virtual void DeleteInstance()
         {
@@ -335,7 +335,7 @@ namespace TELVIBEX.Occt
                 _NativeInstance = null;
             }
         }
-        public BRepToolsWrapperBase(global::BRepTools* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+        internal BRepToolsWrapperBase(global::BRepTools* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         {
             _NativeInstance = null;
             _DeleteOnFinalize = true;
@@ -428,23 +428,23 @@ namespace TELVIBEX.Occt
     /// Static entry points for updating, cleaning, comparing, triangulating, reading and writing
     /// shapes. Instances only wrap a native pointer.
     /// </summary>
-    public sealed unsafe class BRepTools : BRepToolsWrapperBase
+    public sealed unsafe partial class BRepTools : BRepToolsWrapperBase
     {
         /// <summary>
         /// Non-owning wrapper over referenced native memory. The storage must outlive this wrapper
         /// and must not move.
         /// </summary>
-        public BRepTools(ref global::BRepTools nativeInstance) : base((global::BRepTools*)Unsafe.AsPointer(ref nativeInstance), false)
+        internal BRepTools(ref global::BRepTools nativeInstance) : base((global::BRepTools*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
-        public global::BRepTools* NativeInstance
+        internal global::BRepTools* NativeInstance
         {
             get
             {
                 return _NativeInstance;
             }
         }
-        public BRepTools(global::BRepTools* nativeInstance) : base(nativeInstance, true)
+        internal BRepTools(global::BRepTools* nativeInstance) : base(nativeInstance, true)
         {
         }
         /// <summary>

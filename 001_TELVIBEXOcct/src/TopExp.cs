@@ -8,14 +8,14 @@ namespace TELVIBEX.Occt
     /// and give access to the vertices of an edge.
     /// 
     /// </summary>
-    public sealed class TopExp : TELVIBEX.Occt.NativeWrapper5
+    public sealed partial class TopExp : TELVIBEX.Occt.NativeWrapper5
     {
 
         /// <summary>
         /// Non-owning wrapper: deleteOnFinalize is false, so Dispose only clears the pointer and
         /// never passes it to Module1.aiop. Whoever created the native TopExp must free it.
         /// </summary>
-        public unsafe TopExp(global::TopExp* nativeInstance) : base(nativeInstance, false)
+        internal unsafe TopExp(global::TopExp* nativeInstance) : base(nativeInstance, false)
         {
         }
 
@@ -24,14 +24,14 @@ namespace TELVIBEX.Occt
         /// storage must stay at a fixed address for as long as this wrapper lives. Dispose will
         /// hand that address to Module1.aiop.
         /// </summary>
-        public unsafe TopExp(ref global::TopExp nativeInstance) : base((global::TopExp*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+        internal unsafe TopExp(ref global::TopExp nativeInstance) : base((global::TopExp*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
         {
         }
 
         /// <summary>
         /// Returns the encapsulated native pointer.
         /// </summary>
-        public unsafe global::TopExp* NativeInstance
+        internal unsafe global::TopExp* NativeInstance
         {
             get
             {

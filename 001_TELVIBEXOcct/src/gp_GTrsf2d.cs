@@ -20,7 +20,7 @@ namespace TELVIBEX.Occt
         /// Null once released or never bound. Members other than IsDisposed, Equals and GetHashCode
         /// must not be called then.
         /// </summary>
-        protected global::gp_GTrsf2d* _NativeInstance;
+        private protected global::gp_GTrsf2d* _NativeInstance;
         /// <summary>
         /// False means the pointer is borrowed and must outlive this wrapper.
         /// </summary>
@@ -31,7 +31,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="instance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public GTrsf2dBase(global::gp_GTrsf2d* instance, bool deleteOnFinalize)
+        internal GTrsf2dBase(global::gp_GTrsf2d* instance, bool deleteOnFinalize)
         {
             _NativeInstance = instance;
             _DeleteOnFinalize = deleteOnFinalize;
@@ -116,7 +116,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Class that provides OO binding for native type 'gp_GTrsf2d'.
     /// </summary>
-    unsafe public sealed class gp_GTrsf2d : GTrsf2dBase 
+    unsafe public sealed partial class gp_GTrsf2d : GTrsf2dBase 
     {
         #region Constructor(s)
 
@@ -124,7 +124,7 @@ namespace TELVIBEX.Occt
         /// Binds to native instance of type 'gp_GTrsf2d' without taking ownership of it
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
-        public gp_GTrsf2d(global::gp_GTrsf2d* nativeInstance) : base(nativeInstance, false)
+        internal gp_GTrsf2d(global::gp_GTrsf2d* nativeInstance) : base(nativeInstance, false)
         {
         }
         /// <summary>
@@ -132,7 +132,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="nativeInstance">native instance to bind to this OO instance</param>
         /// <param name="deleteOnFinalize">flag telling if the native instance is deleted when this instance is released</param>
-        public gp_GTrsf2d(global::gp_GTrsf2d* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        internal gp_GTrsf2d(global::gp_GTrsf2d* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
         {
         }
         #endregion
@@ -143,7 +143,7 @@ namespace TELVIBEX.Occt
         /// <summary>
         /// Gets native instance of this 'gp_GTrsf2d'
         /// </summary>
-        public global::gp_GTrsf2d* NativeInstance 
+        internal global::gp_GTrsf2d* NativeInstance 
         {
             // Null after Dispose. The pointer is valid only while its owner has not released it.
             get { return (global::gp_GTrsf2d*) _NativeInstance; }

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
 {
     public sealed partial class gp_Sphere : NativeSphereBase
     {
-        public unsafe gp_Sphere(global::gp_Sphere* nativeInstance)
+        internal unsafe gp_Sphere(global::gp_Sphere* nativeInstance)
             : base(nativeInstance, false)
         {
         }
@@ -15,7 +15,7 @@ namespace TELVIBEX.Occt
         {
         }
 
-        public unsafe global::gp_Sphere* NativeInstance
+        internal unsafe global::gp_Sphere* NativeInstance
         {
             get
             {

@@ -201,7 +201,6 @@ internal static unsafe partial class Module1
     internal static global::TELVIBEX.Occt.BRepBuilderAPI_FaceError BRepBuilderAPI_MakeFace_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0) { return default; }
     internal static void BRepBuilderAPI_MakeFace_Init_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeFace.BRepBuilderAPI_MakeFace_* p0, global::TopoDS_Face* p1) { }
     internal static global::TELVIBEX.Occt.BRepBuilderAPI_ShellError BRepBuilderAPI_MakeShell_Error(global::TELVIBEX.Occt.BRepBuilderAPI_MakeShell.BRepBuilderAPI_MakeShell_* p0) { return default; }
-    internal static void BRepBuilderAPI_MakeSolid_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeSolid.BRepBuilderAPI_MakeSolid_* p0, global::TopoDS_Shell* p1) { }
     internal static void BRepBuilderAPI_MakeWire_Add_0(global::TELVIBEX.Occt.BRepBuilderAPI_MakeWire.BRepBuilderAPI_MakeWire_* p0, global::NativeShapeList2* p1) { }
     internal static void BRepBuilderAPI_NurbsConvert_Perform_0(global::TELVIBEX.Occt.BRepBuilderAPI_NurbsConvert.BRepBuilderAPI_NurbsConvert_* p0, global::TopoDS_Shape* p1, long p2) { }
     internal static void BRepBuilderAPI_VertexInspector_ClearResList(global::TELVIBEX.Occt.BRepBuilderAPI_VertexInspector.BRepBuilderAPI_VertexInspector_* p0) { }
@@ -1038,7 +1037,6 @@ internal static unsafe partial class Module1
     internal static double Quantity_Color_Distance(global::Quantity_Color* p0, global::Quantity_Color* p1) { return default; }
     internal static double Quantity_Color_Epsilon() { return default; }
     internal static double Quantity_Color_Hue(global::Quantity_Color* p0) { return default; }
-    internal static global::TELVIBEX.Occt.Quantity_NameOfColor Quantity_Color_Name(global::Quantity_Color* p0) { return default; }
     internal static double Quantity_Color_Saturation(global::Quantity_Color* p0) { return default; }
     internal static void Quantity_Color_SetEpsilon(double p0) { }
     internal static double Quantity_Color_SquareDistance(global::Quantity_Color* p0, global::Quantity_Color* p1) { return default; }
@@ -2250,7 +2248,6 @@ internal static unsafe partial class Module1
     internal static bool aktp(global::BRepCheck_Shell* p0) { return default; }
     internal static void aktq(global::BRepCheck_Shell* p0) { }
     internal static global::TELVIBEX.Occt.BRepCheck_Status aktr(global::BRepCheck_Shell* p0, bool p1) { return default; }
-    internal static global::TELVIBEX.Occt.BRepCheck_Status akts(global::BRepCheck_Shell* p0, bool p1) { return default; }
     internal static int* akvc(global::NativeMap.Iterator* p0) { return OcctKernel.New<int>(); }
     internal static void* akvd(global::NativeMap.Iterator* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void* akvh(global::NativeSequence7* p0, int p1) { return (void*)OcctKernel.Allocate(256); }
@@ -2455,7 +2452,6 @@ internal static unsafe partial class Module1
     internal static void alic(global::BRepLib_FindSurface* p0, global::TopoDS_Shape* p1, double p2, bool p3, bool p4) { }
     internal static void alie(global::BRepLib_Command* p0) { }
     internal static bool alif(global::BRepLib_Command* p0) { return default; }
-    internal static void alig(global::BRepLib_CheckCurveOnSurface* p0) { }
     internal static void alih(global::BRepLib_CheckCurveOnSurface* p0, global::TopoDS_Edge* p1, global::TopoDS_Face* p2) { }
     internal static void alij(global::TopoDS_Face* p0, double p1, bool p2, bool p3, bool p4, bool p5, global::TopoDS_Face* p6) { }
     internal static void alim(global::TopoDS_Shape* p0) { }
@@ -3138,8 +3134,6 @@ internal static unsafe partial class Module1
     internal static void aoch(global::gp_GTrsf2d* p0, global::gp_GTrsf2d* p1) { }
     internal static void aoci(global::gp_GTrsf2d* p0, global::gp_GTrsf2d* p1) { }
     internal static void aocj(global::gp_GTrsf2d* p0) { }
-    internal static double aock(global::gp_GTrsf2d* p0, int p1, int p2) { return default; }
-    internal static void aocm(global::gp_GTrsf2d* p0, int p1, int p2, double p3) { }
     internal static void aocq(global::gp_GTrsf* p0, int p1) { }
     internal static void aoct(global::gp_GTrsf* p0) { }
     internal static void aocv(global::gp_GTrsf* p0) { }
@@ -3320,9 +3314,6 @@ internal static unsafe partial class Module1
     internal static bool apbs(global::IntCurvesFace_Intersector* p0) { return default; }
     internal static void apbt(global::IntCurvesFace_Intersector* p0, bool p1) { }
     internal static int* apbw(global::IntegerSequenceNative* p0, int p1) { return OcctKernel.New<int>(); }
-    internal static nint apbx(global::NativeIntersectionPoints* p0, int p1) { return default; }
-    internal static global::TELVIBEX.Occt.GeomAbs_SurfaceType apby(global::IntCurvesFace_Intersector* p0) { return default; }
-    internal static void apbz(global::IntCurvesFace_Intersector* p0, global::gp_Lin* p1, double p2, double p3) { }
     internal static void apcd(global::NCollection_IncAllocator* p0, bool p1) { }
     internal static void apce(global::NCollection_IncAllocator* p0, bool p1) { }
     internal static void* apcg() { return (void*)OcctKernel.Allocate(256); }
@@ -3962,15 +3953,10 @@ internal static unsafe partial class Module1
     internal static global::std.ox* fec(global::std.ox* p0, uint p1, uint p2) { return (global::std.ox*)p0; }
     internal static void fen() { }
     internal static void ffihost_Occt_BRepGProp_Cinert_Perform(global::BRepGProp_Cinert* p0, global::BRepAdaptor_Curve* p1) { }
-    internal static void ffihost_Occt_BRepGProp_LinearProperties(global::TopoDS_Shape* p0, global::GProp_GProps* p1, bool p2, bool p3) { }
-    internal static double ffihost_Occt_BRepGProp_SurfaceProperties(global::TopoDS_Shape* p0, global::GProp_GProps* p1, bool p2, bool p3) { return default; }
-    internal static double ffihost_Occt_BRepGProp_SurfaceProperties(global::TopoDS_Shape* p0, global::GProp_GProps* p1, double p2, bool p3) { return default; }
     internal static double ffihost_Occt_BRepGProp_VolumeProperties(global::TopoDS_Shape* p0, global::GProp_GProps* p1, bool p2, bool p3, bool p4) { return default; }
     internal static double ffihost_Occt_BRepGProp_VolumeProperties(global::TopoDS_Shape* p0, global::GProp_GProps* p1, double p2, bool p3, bool p4) { return default; }
     internal static double ffihost_Occt_BRepGProp_VolumePropertiesGK(global::TopoDS_Shape* p0, global::GProp_GProps* p1, double p2, bool p3, bool p4, bool p5, bool p6, bool p7) { return default; }
     internal static void ffihost_Occt_GProp_CelGProps_Perform(global::GProp_CelGProps* p0, void* p1, double p2, double p3) { }
-    internal static void ffihost_Occt_GProp_GProps_Add(global::GProp_GProps* p0, global::GProp_GProps* p1, double p2) { }
-    internal static double ffihost_Occt_GProp_GProps_Mass(global::GProp_GProps* p0) { return default; }
     internal static bool ffihost_Occt_GProp_PEquation_IsLinear(global::GProp_PEquation* p0) { return default; }
     internal static bool ffihost_Occt_GProp_PEquation_IsPlanar(global::GProp_PEquation* p0) { return default; }
     internal static bool ffihost_Occt_GProp_PEquation_IsPoint(global::GProp_PEquation* p0) { return default; }
@@ -4315,7 +4301,6 @@ internal static unsafe partial class Module1
     internal static void qet(global::BRep_Builder* p0, global::TopoDS_Vertex* p1, double p2) { }
     internal static void qet(global::BRep_Builder* p0, global::TopoDS_Vertex* p1, double p2, double p3, global::TopoDS_Face* p4, double p5) { }
     internal static void qet(global::BRep_Builder* p0, global::TopoDS_Vertex* p1, double p2, global::TopoDS_Edge* p3, double p4) { }
-    internal static void qfa(global::BRep_Builder* p0, global::TopoDS_Edge* p1, double p2, double p3, bool p4) { }
     internal static void qfa(global::BRep_Builder* p0, global::TopoDS_Edge* p1, global::TopoDS_Face* p2, double p3, double p4) { }
     internal static void qfb(global::BRep_Builder* p0, global::TopoDS_Edge* p1, double p2) { }
     internal static void qie(global::opencascade.OwnedInt32* p0) { }

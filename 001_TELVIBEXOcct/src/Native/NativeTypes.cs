@@ -203,7 +203,7 @@ internal unsafe partial struct AIS_InteractiveObject
     [FieldOffset(456)]
     public void* myOwner;
 }
-public enum AIS_KindOfInteractive
+internal enum AIS_KindOfInteractive
 {
     AIS_KindOfInteractive_None,
     AIS_KindOfInteractive_Datum,
@@ -677,7 +677,7 @@ public enum Aspect_TypeOfFacingModel
     Aspect_TOFM_BACK_SIDE,
     Aspect_TOFM_FRONT_SIDE,
 }
-public enum Aspect_TypeOfLine
+internal enum Aspect_TypeOfLine
 {
     Aspect_TOL_EMPTY = -1,
     Aspect_TOL_SOLID = 0,
@@ -688,7 +688,7 @@ public enum Aspect_TypeOfLine
     Solid = Aspect_TOL_SOLID,
     Dash = Aspect_TOL_DASH,
 }
-public enum Aspect_TypeOfMarker
+internal enum Aspect_TypeOfMarker
 {
     Aspect_TOM_EMPTY = -1,
     Aspect_TOM_POINT = 0,
@@ -919,7 +919,7 @@ public partial struct BRepAlgoAPI_Defeaturing
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepAlgoAPI_Fuse
+internal partial struct BRepAlgoAPI_Fuse
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -980,7 +980,7 @@ internal partial struct BRepCheck_Shell
 public partial struct BRepCheck_Solid
 {
 }
-public enum BRepCheck_Status
+internal enum BRepCheck_Status
 {
     BRepCheck_NoError,
     BRepCheck_InvalidPointOnCurve,
@@ -1365,7 +1365,7 @@ public partial struct BRepFilletAPI_MakeFillet2d
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepGProp
+internal partial struct BRepGProp
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1453,7 +1453,7 @@ public partial struct BRepLProp_SurfaceTool
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepLib
+internal partial struct BRepLib
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -1688,7 +1688,7 @@ public partial struct BRepPrimAPI_MakeWedge
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct BRepTools
+internal partial struct BRepTools
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -2299,7 +2299,7 @@ internal partial struct ElCLib
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct ElSLib
+internal partial struct ElSLib
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -3678,7 +3678,7 @@ public partial struct Graphic3d_TextureSet
 public enum Graphic3d_TextureUnit
 {
 }
-public enum Graphic3d_TransModeFlags
+internal enum Graphic3d_TransModeFlags
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 16)]
@@ -3691,7 +3691,7 @@ internal partial struct Graphic3d_TransformPers
 public partial struct Graphic3d_TransformPersScaledAbove
 {
 }
-public enum Graphic3d_TypeOfBackfacingModel
+internal enum Graphic3d_TypeOfBackfacingModel
 {
 }
 public enum Graphic3d_TypeOfConnection
@@ -5772,12 +5772,12 @@ public partial struct Poly_Triangle
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct Precision
+internal partial struct Precision
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct ProjLib
+internal partial struct ProjLib
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 80)]
@@ -6005,7 +6005,7 @@ public partial struct Quantity_DateDefinitionError
 public partial struct Quantity_HArray1OfColor
 {
 }
-public enum Quantity_NameOfColor
+internal enum Quantity_NameOfColor
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -6327,7 +6327,7 @@ public partial struct ShapeBuild_Vertex
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct ShapeConstruct
+internal partial struct ShapeConstruct
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -7286,7 +7286,7 @@ internal enum TopAbs_ShapeEnum
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct TopExp
+internal partial struct TopExp
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 40)]
@@ -8194,12 +8194,12 @@ internal partial struct gp_Circ2d
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_Cone
+internal partial struct gp_Cone
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_Cylinder
+internal partial struct gp_Cylinder
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -8229,7 +8229,7 @@ internal partial struct gp_GTrsf
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct gp_GTrsf2d
+internal partial struct gp_GTrsf2d
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -8294,7 +8294,7 @@ public partial struct gp_QuaternionSLerp
 }
 [StructLayout(LayoutKind.Sequential, Size = 104)]
 [NativeCppClass]
-public partial struct gp_Sphere
+internal partial struct gp_Sphere
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 112)]

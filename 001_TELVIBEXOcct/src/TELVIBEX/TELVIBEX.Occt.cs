@@ -1045,7 +1045,7 @@ namespace TELVIBEX
         /// </summary>
         public unsafe abstract class NativeConeBase : IDisposable
         {
-            protected global::gp_Cone* _NativeInstance;
+            private protected global::gp_Cone* _NativeInstance;
             protected bool _DeleteOnFinalize;
 
             protected virtual void DeleteInstance()
@@ -1058,7 +1058,7 @@ namespace TELVIBEX
                 }
             }
 
-            public NativeConeBase(global::gp_Cone* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+            internal NativeConeBase(global::gp_Cone* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
             {
                 _NativeInstance = null;
                 _DeleteOnFinalize = true;
@@ -1143,15 +1143,15 @@ namespace TELVIBEX
     {
         public unsafe sealed class gp_Cone : NativeConeBase
         {
-            public gp_Cone(ref global::gp_Cone nativeInstance) : base((global::gp_Cone*)Unsafe.AsPointer(ref nativeInstance), false)
+            internal gp_Cone(ref global::gp_Cone nativeInstance) : base((global::gp_Cone*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 
-            public gp_Cone(global::gp_Cone* nativeInstance) : base(nativeInstance, true)
+            internal gp_Cone(global::gp_Cone* nativeInstance) : base(nativeInstance, true)
             {
             }
 
-            public global::gp_Cone* NativeInstance
+            internal global::gp_Cone* NativeInstance
             {
                 get
                 {
@@ -1235,7 +1235,7 @@ namespace TELVIBEX
         /// </summary>
         public unsafe abstract class NativeCylinderBase : IDisposable
         {
-            protected global::gp_Cylinder* _NativeInstance;
+            private protected global::gp_Cylinder* _NativeInstance;
             protected bool _DeleteOnFinalize;
 
             protected virtual void DeleteInstance()
@@ -1248,7 +1248,7 @@ namespace TELVIBEX
                 }
             }
 
-            public NativeCylinderBase(global::gp_Cylinder* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
+            internal NativeCylinderBase(global::gp_Cylinder* instance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
             {
                 _NativeInstance = null;
                 _DeleteOnFinalize = true;
@@ -1333,15 +1333,15 @@ namespace TELVIBEX
     {
         public unsafe sealed class gp_Cylinder : NativeCylinderBase
         {
-            public gp_Cylinder(ref global::gp_Cylinder nativeInstance) : base((global::gp_Cylinder*)Unsafe.AsPointer(ref nativeInstance), false)
+            internal gp_Cylinder(ref global::gp_Cylinder nativeInstance) : base((global::gp_Cylinder*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 
-            public gp_Cylinder(global::gp_Cylinder* nativeInstance) : base(nativeInstance, true)
+            internal gp_Cylinder(global::gp_Cylinder* nativeInstance) : base(nativeInstance, true)
             {
             }
 
-            public global::gp_Cylinder* NativeInstance
+            internal global::gp_Cylinder* NativeInstance
             {
                 get
                 {

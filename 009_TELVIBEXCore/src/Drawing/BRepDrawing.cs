@@ -65,11 +65,11 @@ namespace TELVIBEX.Core.Drawing
       var ss = _Source?.GetBreps();
       if (ss != null) {
         foreach (var shape in ss) {
-          double xMin, yMin, zMin, xMax, yMax, zMax;
+          double xMin = 0, yMin = 0, zMin = 0, xMax = 0, yMax = 0, zMax = 0;
           // Shapes without a bounding box are skipped. Z is dropped, so the box covers only the XY
           // projection of the corners.
           if (shape.BoundingBox() is Bnd_Box b) {
-            b.Get(out xMin, out yMin, out zMin, out xMax, out yMax, out zMax);
+            b.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
             bounds.Add(new Pnt2d(xMin, yMin));
             bounds.Add(new Pnt2d(xMax, yMax));
           }

@@ -65,10 +65,10 @@ namespace TELVIBEX.Core.Drawing
           var circle = adaptor.Circle();
           var center = circle.Location();
           // The circle's own start direction turns its parameters into angles in the plane.
-          var xDirection = circle.XAxis().Direction();
+          var xDirection = circle.XAxis().Direction;
           double offset = Math.Atan2(xDirection.Y, xDirection.X);
           // A circle whose axis points down runs clockwise in the plane.
-          double sense = circle.Axis().Direction().Z < 0 ? -1 : 1;
+          double sense = circle.Axis().Direction.Z < 0 ? -1 : 1;
           double start = offset + sense * first, end = offset + sense * last;
           if (sense < 0 != reversed)
             (start, end) = (end, start);
@@ -83,9 +83,9 @@ namespace TELVIBEX.Core.Drawing
         {
           var ellipse = adaptor.Ellipse();
           var center = ellipse.Location();
-          var xDirection = ellipse.XAxis().Direction();
+          var xDirection = ellipse.XAxis().Direction;
           double rotation = Math.Atan2(xDirection.Y, xDirection.X);
-          double sense = ellipse.Axis().Direction().Z < 0 ? -1 : 1;
+          double sense = ellipse.Axis().Direction.Z < 0 ? -1 : 1;
           double start = sense * first, end = sense * last;
           if (sense < 0 != reversed)
             (start, end) = (end, start);

@@ -114,7 +114,7 @@ namespace TELVIBEX.Core.Shapes
 
     private static TopoDS_Shape BuildDetachedPlanarArtwork(Shape2D source)
     {
-      using var _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview(null);
+      using var _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview();
       // The source is copied on its own when some dependent uses it as the array-local unit of a
       // body operand; otherwise its whole body is copied, or the source if it has no body.
       object state = source.GetDependents().OfType<Shape>().Any(dependent =>

@@ -1158,7 +1158,7 @@ namespace TELVIBEX.Core.Shapes;
         /// is not inserted in that model, or if the current or the resulting bounds are not finite.
         /// </summary>
         internal PreparedCurveGeometry PrepareGeometryEdit(
-            Model owner, bool? closed, double? width, double? height)
+            Model owner, bool? closed = null, double? width = null, double? height = null)
         {
             if (_GetInsertedCurveOwner() != owner)
                 throw new InvalidOperationException(

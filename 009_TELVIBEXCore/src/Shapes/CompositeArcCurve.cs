@@ -1008,8 +1008,8 @@ namespace TELVIBEX.Core.Shapes
                     TransientCurvePaths?.Count > 0 ? TransientCurvePaths : GetCurvePaths(),
                     intrinsicTolerance,
                     requireTolerance ? 2000000 : 4096,
-                    strictStartContinuity: requireTolerance,
-                    requestedClosureTolerance: safeClosureTolerance));
+                    requireTolerance: requireTolerance,
+                    continuityTolerance: safeClosureTolerance));
             _ApplyDisplayScaleSkew(result);
             return result;
         }

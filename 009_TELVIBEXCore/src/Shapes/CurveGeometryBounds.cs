@@ -32,7 +32,7 @@ internal static class CurveGeometryBounds {
                 if (!Add(a, ref bounds) || !Add(b, ref bounds)) return false;
                 continue;
             }
-            if (segment.Type is Boolean2DTool.CurveSegmentType.Bezier or Boolean2DTool.CurveSegmentType.Bezier2) {
+            if (segment.Type is Boolean2DTool.CurveSegmentType.Bezier3 or Boolean2DTool.CurveSegmentType.Bezier2) {
                 var c1 = Map(segment.CP1X, segment.CP1Y); var c2 = Map(segment.CP2X, segment.CP2Y);
                 // A quadratic is raised to a cubic: c1 = a + 2/3(p1 - a), c2 = b + 2/3(p1 - b).
                 // Doing this after Map gives the same result, because Map is linear.

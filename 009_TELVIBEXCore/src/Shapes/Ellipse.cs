@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Auxiliary;
+using TELVIBEX.Core.Geom;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 

@@ -72,7 +72,7 @@ namespace TELVIBEX.Core.Shapes
                 _prepared = PrepareThreeD(_owner, _states.Select(state =>
                     new ObjectThreeDParameterEdit(_owner.FindInstance(state.Source) as Shape,
                         _owner.FindInstance(state.Config) as EngravingConfig, state.Enabled,
-                        state.Model)), revertOnFailure: true);
+                        state.Model)), history: true);
                 // The inverse is captured from the prepared edits before any of them is installed.
                 _inverse = new(_owner, [.. _prepared.Select(CaptureThreeDState)]);
                 _caches = PrepareObjectEditCaches(_prepared.SelectMany(c =>
@@ -347,19 +347,20 @@ namespace TELVIBEX.Core.Shapes
                     stage => stage.RepeatCount > 0);
                 var adapted = program.Stages.Select((stage, index) =>
                 {
-                    Config._EnsureFillSlotParadigm(ref stage.Parameters);
-                    var hadActualFill = hadFill && index < program.ActiveStageCount && stage.Parameters.Fill;
+                    var parameters = stage.Parameters;
+                    Config._EnsureFillSlotParadigm(ref parameters);
+                    var hadActualFill = hadFill && index < program.ActiveStageCount && parameters.Fill;
                     // Only the first executing stage that really filled takes the current slot
                     // switches. The flags are only ORed in, never cleared.
                     bool newFill(ObjectEditField key, bool current) =>
                         !editFill && hadActualFill && index == firstExecutingStage && fillEnabled &&
                         !_FillPageSwitches.ContainsKey(key) ? current || OffsetCurrentValue<bool>(key) : current;
-                    stage.Parameters.Slot1Fill = newFill(ObjectEditField.IsFillEnabled, stage.Parameters.Slot1Fill);
-                    stage.Parameters.Slot2Fill = newFill(ObjectEditField.Slot2Enabled,
-                        stage.Parameters.Slot2Fill);
-                    stage.Parameters.Slot3Fill = newFill(ObjectEditField.Slot3Enabled,
-                        stage.Parameters.Slot3Fill);
-                    return stage;
+                    parameters.Slot1Fill = newFill(ObjectEditField.IsFillEnabled, parameters.Slot1Fill);
+                    parameters.Slot2Fill = newFill(ObjectEditField.Slot2Enabled,
+                        parameters.Slot2Fill);
+                    parameters.Slot3Fill = newFill(ObjectEditField.Slot3Enabled,
+                        parameters.Slot3Fill);
+                    return stage.WithParameters(parameters);
                 });
                 var result = ObjectEngravingProgram.Create(program.ActiveStageCount, adapted);
                 // The program is written only if adapting it changed something, so an unchanged

@@ -711,7 +711,8 @@ public partial class EngravingConfig : Shape
         // An empty shape gives a void box and no backing.
         if (box.IsVoid()) return null;
 
-        box.Get(out double xMin, out double yMin, out double zMin, out double xMax, out double yMax, out double zMax);
+        double xMin = 0, yMin = 0, zMin = 0, xMax = 0, yMax = 0, zMax = 0;
+        box.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
 
         // The backing is sized and centred on the outline's bounds at z 0. For example, x from 10
         // to 30 gives sx 20 and cx 20.
@@ -722,7 +723,7 @@ public partial class EngravingConfig : Shape
         Pnt center = new Pnt(cx, cy, 0);
 
         // 2. 由底模生成实体
-        TopoDS_Shape spawnedBacking = Model3D.MakeShape(sx, sy, center);
+        TopoDS_Shape spawnedBacking = Model3D.MakeShape(sx, sy, center, new Trsf());
         if (spawnedBacking == null) return null;
 
         // 3. 将 2D 轮廓与 3D 底模装配为一个复合体

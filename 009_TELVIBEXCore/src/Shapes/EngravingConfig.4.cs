@@ -37,7 +37,7 @@ namespace TELVIBEX.Core.Shapes
             // The query is deferred and is evaluated again by the changed-pair check below.
             var changedShapes = parts.Where(p => !p.IsNoOp)
                 .SelectMany(p => p.AffectedShapes).Where(s => s != null && s.OwnerDocument == owner)
-                .SelectMany(ObjectProcessSelectionValues.Shapes).Distinct(
+                .SelectMany(ObjectProcessSelectionValues.Shapes).Distinct<Shape>(
                     ReferenceEqualityComparer.Instance);
             try
             {

@@ -53,7 +53,7 @@ namespace TELVIBEX.Core.Shapes
             // unsupported text.
             if (shape == null || !visited.Add(shape) || shape is CodeBase)
                 return false;
-            if (shape is Text { FontType: not FontSource.Shx })
+            if (shape is Text { FontType: not TextFontType.SingleLine_SHX })
                 return true;
             if (shape is Group2D group)
             {

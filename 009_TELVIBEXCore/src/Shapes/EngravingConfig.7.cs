@@ -131,8 +131,8 @@ namespace TELVIBEX.Core.Shapes
                 new Dictionary<ObjectEditField, object>
                 {
                     [ObjectEditField.OrderedProgram] = program,
-                }, historyParticipant: false,
-                resetsHatchRotation: false);
+                }, history: false,
+                includeFill: false);
         }
 
         private static void ValidateOrderedProgramEdit(
@@ -475,7 +475,7 @@ namespace TELVIBEX.Core.Shapes
                 throw new ArgumentException(
                     "A QR module page cannot write unrelated fields.", nameof(values));
             return new PreparedConfiguration(owner, new[] { source }, this, values,
-                historyParticipant: false, resetsHatchRotation: false);
+                history: false, includeFill: false);
         }
         internal long QrModuleParameterSignature
         {

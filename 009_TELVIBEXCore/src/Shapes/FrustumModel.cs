@@ -67,7 +67,7 @@ namespace TELVIBEX.Core.Shapes
             TopoDS_Shape solid;
             // Radii equal within Precision.Confusion are built as a cylinder, since a cone needs
             // two different radii.
-            if (System.Math.Abs(r1 - r2) <= Precision.Confusion())
+            if (System.Math.Abs(r1 - r2) <= TELVIBEX.Occt.Precision.Confusion())
             {
                 using var cylinder = new BRepPrimAPI_MakeCylinder(r1, length);
                 solid = cylinder.Solid();

@@ -201,7 +201,7 @@ public interface IDisplay2DProvider
 
 public readonly record struct PenIndexedPolylines(
 	IReadOnlyList<Pnt2d[]> Polylines,
-	IReadOnlyList<int> PenNumbers);
+	IReadOnlyList<int> PenNumbers = null);
 
 public static class DashedPolyline2DHelper
 {

@@ -132,7 +132,7 @@ public static partial class ImageVectorTracer
         if (mode == ImageVectorTraceMode.Centerline)
         {
             using var skeleton = new Mat();
-            CvXImgProc.Thinning(mask, skeleton, ThinningTypes.GuoHall);
+            CvXImgProc.Thinning(mask, skeleton, ThinningTypes.GUOHALL);
             // Scale 2 and NoiseRemoval 15 prune spurs up to 2 × 1.0 = 2 pixels long.
             int prunePixels = Math.Max(1, (int)Math.Round(workingScale * (0.5 + normalized.NoiseRemoval / 30.0)));
             _PruneShortSpurs(skeleton, prunePixels);
@@ -330,10 +330,10 @@ public static partial class ImageVectorTracer
         Cv2.ExtractChannel(bgra, alpha, 3);
 
         using var opaque = new Mat();
-        Cv2.Compare(alpha, Scalar.All(darkThreshold), opaque, CmpType.GE);
+        Cv2.Compare(alpha, Scalar.All(darkThreshold), opaque, CmpTypes.GE);
         int opaqueCount = Cv2.CountNonZero(opaque);
         using var hasTransparency = new Mat();
-        Cv2.Compare(alpha, Scalar.All(darkThreshold), hasTransparency, CmpType.LE);
+        Cv2.Compare(alpha, Scalar.All(darkThreshold), hasTransparency, CmpTypes.LE);
         bool hasExistingTransparency = Cv2.CountNonZero(hasTransparency) > 0;
         bool hasLightMaterial = false;
         if (hasExistingTransparency && opaqueCount > 0)

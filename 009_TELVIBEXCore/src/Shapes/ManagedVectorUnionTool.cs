@@ -326,8 +326,8 @@ public static class ManagedVectorUnionTool
     private static bool HasClosedWorldEndpoints(Pnt2d[] contour, Trsf bodyTransform)
     {
         if (contour == null || contour.Length < 4 || !IsFinite(contour[0]) || !IsFinite(contour[^1])) return false;
-        Pnt a = new(contour[0].X, contour[0].Y, 0).Transformed(bodyTransform);
-        Pnt b = new(contour[^1].X, contour[^1].Y, 0).Transformed(bodyTransform);
+        Pnt a = new Pnt(contour[0].X, contour[0].Y, 0).Transformed(bodyTransform);
+        Pnt b = new Pnt(contour[^1].X, contour[^1].Y, 0).Transformed(bodyTransform);
         // Closure is judged in world space after the transform, within ClosureTolerance.
         return a.Distance(b) <= ClosureTolerance;
     }
@@ -394,7 +394,7 @@ public static class ManagedVectorUnionTool
             return Fail("open", "Vector union accepts only closed contours with at least three vertices.", out failure);
         if (!IsFinite(contour[0]) || !IsFinite(contour[^1]))
             return Fail("open", "An input contour is open; vector union never closes gaps implicitly.", out failure);
-        Pnt first = new(contour[0].X, contour[0].Y, 0).Transformed(bodyTransform), last = new(contour[^1].X, contour[^1].Y, 0).Transformed(bodyTransform);
+        Pnt first = new Pnt(contour[0].X, contour[0].Y, 0).Transformed(bodyTransform), last = new Pnt(contour[^1].X, contour[^1].Y, 0).Transformed(bodyTransform);
         if (!double.IsFinite(first.X) || !double.IsFinite(first.Y) || !double.IsFinite(last.X) || !double.IsFinite(last.Y) ||
             first.Distance(last) > ClosureTolerance)
             return Fail("open", "An input contour is open; vector union never closes gaps implicitly.", out failure);

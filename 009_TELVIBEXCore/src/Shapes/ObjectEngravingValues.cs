@@ -28,6 +28,13 @@ public record struct ObjectEngravingValues(
 
     public double PolyDelay { get; init; } = 0.0;
 
+    /// <summary>Which fill slots (first, second, third) a program stage fills with.</summary>
+    public bool Slot1Fill { get; set; }
+
+    public bool Slot2Fill { get; set; }
+
+    public bool Slot3Fill { get; set; }
+
     /// <summary>
     /// Stays null unless set explicitly, since Read never fills it. A null value is left out of the
     /// JSON instead of being written as null.

@@ -1354,7 +1354,7 @@ namespace TELVIBEX.Core.Shapes
 				var values = _After.Copy();
 				  clone.InstallClosureRaw(values with
 				{
-					Operands = values.Operands.Select(operand =>
+					Operands = values.Operands.Select<IShapeOperand, IShapeOperand>(operand =>
 					{
 						if (operand == null)
 						{
@@ -1452,9 +1452,9 @@ namespace TELVIBEX.Core.Shapes
 
 		internal PreparedCurveGeometry PrepareGeometryEdit(
 			Model owner,
-			bool? closed,
-			double? width,
-			double? height )
+			bool? closed = null,
+			double? width = null,
+			double? height = null )
 		{
 			PathClosureValues ForBounds( PathClosureValues state )
 			{

@@ -96,14 +96,15 @@ namespace TELVIBEX.Core.Shapes
                 return;
             }
             using var bndBox = new Bnd_Box();
-            outlines.AddOptimal(bndBox, true, false);
+            BRepBndLib.AddOptimal(outlines, bndBox, true, false);
             if (bndBox.IsVoid())
             {
                 width = 1.0;
                 height = 1.0;
                 return;
             }
-            bndBox.Get(out Double xMin, out Double yMin, out _, out Double xMax, out Double yMax, out _);
+            Double xMin = 0, yMin = 0, zMin = 0, xMax = 0, yMax = 0, zMax = 0;
+            bndBox.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
             width = Math.Max(xMax - xMin, MinScale);
             height = Math.Max(yMax - yMin, MinScale);
         }

@@ -419,7 +419,7 @@ public sealed class RingArrayShape : ModifierBase2D, IEngravable, IUnitArrayShap
             trsf.SetTranslation(new Vec(dx, dy, 0));
         }
 
-        xf = new BRepBuilderAPI_Transform(unitShape, trsf, copy: false);
+        xf = new BRepBuilderAPI_Transform(unitShape, trsf, Copy: false);
         if (!xf.IsDone()) return null;
         return xf.Shape();
     }
@@ -723,7 +723,7 @@ public sealed class RingArrayShape : ModifierBase2D, IEngravable, IUnitArrayShap
             trsf = t.Multiplied(trsf);
         }
 
-        var xf = new BRepBuilderAPI_Transform(sourceShape, trsf, copy: false);
+        var xf = new BRepBuilderAPI_Transform(sourceShape, trsf, Copy: false);
         if (!xf.IsDone()) return sourceShape;
         return xf.Shape();
     }

@@ -104,7 +104,7 @@ namespace TELVIBEX.Core.Shapes
                     if (edge2.IsDone()) bb.Add(glyphShape, edge2.Edge());
                 }
 
-                var shapeToTransform = glyphShape;
+                TopoDS_Shape shapeToTransform = glyphShape;
                 // Mirroring is applied in glyph-local space, before placement, so the flip is
                 // about the glyph's own centre and not about the path.
                 if (IsMirrored || IsFlippedY)
@@ -628,7 +628,7 @@ namespace TELVIBEX.Core.Shapes
                 owner,
                 this,
                 PrepareGlyphSpacingDraft(values),
-                updateGeometryBox: false);
+                history: false);
         }
 
         internal PreparedObjectEditPart PrepareTextAffineEdit(

@@ -878,6 +878,17 @@ namespace TELVIBEX.Core.Shapes
                 _TotalLength = currentLength;
             }
 
+            /// <summary>
+            /// On a closed curve a length past either end continues from the other end (for
+            /// example 70 on a 50 long loop is 20); on an open curve it is left as it is.
+            /// </summary>
+            public double WrapLength(double length)
+            {
+                if (!IsClosed || _TotalLength <= 0) return length;
+                double wrapped = length % _TotalLength;
+                return wrapped < 0 ? wrapped + _TotalLength : wrapped;
+            }
+
             public double GetParameterAtLength(double length)
             {
                 if (length <= 0) return _FirstParam;

@@ -769,8 +769,8 @@ namespace TELVIBEX.Core.Shapes
       if (!processingListContentful)
         return JumpNativeText(outline);
       var shapeTuple = HatchBuilder.CreateHatchedShapeStructured(
-        outline, Engraving, preserveFilledBoundaryContours: false,
-        textFillContours: (_HollowText || UsesTextJump) && HasManagedTextFill ? GetTextFillContours() : null);
+        outline, Engraving, repairWires: false,
+        contourSourceOverride: (_HollowText || UsesTextJump) && HasManagedTextFill ? GetTextFillContours() : null);
       // If hatching yields no shape, the plain outline is used.
       return JumpNativeText(shapeTuple.Item1 ?? outline);
     }

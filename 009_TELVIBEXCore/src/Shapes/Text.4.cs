@@ -327,9 +327,9 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                                 false);
 
                             return new GlyphHorizontalExtent(
-                                advance,
                                 visualBounds.MinX,
-                                visualBounds.MaxX);
+                                visualBounds.MaxX,
+                                advance);
                         }),
                     SpacingMode,
                     _TextSpacing);
@@ -424,9 +424,9 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                             false);
 
                         return new GlyphHorizontalExtent(
-                            advance,
                             visualBounds.MinX,
-                            visualBounds.MaxX);
+                            visualBounds.MaxX,
+                            advance);
                     }),
                     SpacingMode,
                     _TextSpacing);

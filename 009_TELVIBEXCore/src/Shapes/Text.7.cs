@@ -323,7 +323,7 @@ namespace TELVIBEX.Core.Shapes {
             return ApplyPost2DTransformAroundAnchor(polys, scaleX, scaleY, skewXRad, skewYRad, cx, cy);
         }
         protected internal static IReadOnlyList<Pnt2d[]> ApplyPost2DTransformAroundAnchor(IReadOnlyList<Pnt2d[]> polys,
-            double scaleX, double scaleY, double skewXRad, double skewYRad, double anchorX, double anchorY)
+            double scaleX, double scaleY, double skewXRad, double skewYRad, double anchorX = 0, double anchorY = 0)
         {
             if (Math.Abs(scaleX - 1.0) <= 1e-12 && Math.Abs(scaleY - 1.0) <= 1e-12
                 && Math.Abs(skewXRad) <= 1e-12 && Math.Abs(skewYRad) <= 1e-12) return polys;

@@ -202,7 +202,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
             double Point(int i)
             {
                 var p = outline.Points[start + i % count];
-                return p.X * widthScale * unitScale + p.Y * unitScale * shear;
+                return p.x * widthScale * unitScale + p.y * unitScale * shear;
             }
             // These are the FreeType curve tag bits: 1 is an on-curve point, 0 a conic control and
             // 2 a cubic control.
@@ -358,7 +358,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
         var advance = cellWidth + pitchX;
         var cache = new Dictionary<char, (OCCT.Pnt2d[] Points, GlyphHorizontalExtent Extent)>();
         (OCCT.Pnt2d[] Points, GlyphHorizontalExtent Extent) Entry(char ch) => cache.TryGetValue(ch, out var old) ? old
-            : cache[ch] = (font.GetPointMatrix(ch) ?? [], new GlyphHorizontalExtent(0, cellWidth, advance));
+            : cache[ch] = ((font.TryGetDots(ch, out var dots) ? dots.Select(d => new OCCT.Pnt2d((d.X + 0.5) * pitchX, (d.Y + 0.5) * pitch)).ToArray() : null) ?? [], new GlyphHorizontalExtent(0, cellWidth, advance));
         var builder = new OCCT.BRep_Builder(); var shape = new OCCT.TopoDS_Compound(); builder.MakeCompound(shape);
         var arc = GetPathAdaptor();
         if (arc != null)

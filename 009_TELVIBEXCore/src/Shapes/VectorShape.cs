@@ -678,8 +678,8 @@ public class VectorShape : Shape2D, IResizableShape, IEngravable, IDisplay2DProv
                 }
             }
             BRep = HatchBuilder.CreateHatchedShapeStructured(
-                compound, Engraving, fillSameAsOutline: true,
-                selectedFillTopology: selectedFillTopology).Item1;
+                compound, Engraving, repairWires: true,
+                hatchSourceOverride: selectedFillTopology).Item1;
             if (BRep == null)
                 return false;
 

@@ -184,7 +184,7 @@ internal sealed class ModelScaleGeometrySnapshot {
         // transformed. Its face count must match so the identity face map below stays valid.
         if (_primitive?.RetainsParameters(x, y, z) == true) {
             token.ThrowIfCancellationRequested();
-            using var _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview(null);
+            using var _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview();
             var replacement = _primitive.PrepareParameters(x, y, z);
             var shape = replacement.GetBRep();
             if (shape == null || shape.IsNull() || replacement.HasErrors) throw new System.IO.InvalidDataException("Parameter scaling did not produce valid geometry.");

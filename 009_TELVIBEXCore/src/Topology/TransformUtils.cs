@@ -116,7 +116,7 @@ namespace TELVIBEX.Core.Topology
             {
                 // Every failure below returns false before UpdateShape, so the stored shape is
                 // only replaced by one that BRepCheck_Analyzer accepts.
-                using var sh = Helper.BRepExchange.ReadBinary(geo.Data);
+                using var sh = TELVIBEX.Occt.Helper.BRepExchange.ReadBinary(geo.Data);
                 if (sh == null || sh.IsNull())
                     return false;
 

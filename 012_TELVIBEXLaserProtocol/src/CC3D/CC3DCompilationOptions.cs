@@ -130,7 +130,7 @@ public sealed class CC3DCompilationOptions
         get => FocusSignalQuantization == CC3DFocusSignalQuantization.TruncateTowardZero;
         init => FocusSignalQuantization = value
             ? CC3DFocusSignalQuantization.TruncateTowardZero
-            : CC3DFocusSignalQuantization.RoundTiesAwayFromZero;
+            : CC3DFocusSignalQuantization.RoundAwayFromZero;
     }
     [JsonIgnore]
     public Func<Pnt, bool>? CanMergeGeneratedSubResolutionSample { get; init; }

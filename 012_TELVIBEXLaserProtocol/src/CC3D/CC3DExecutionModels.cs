@@ -46,7 +46,7 @@ internal sealed class CC3DExecutionRequest
     /// callback counts as no request.
     /// </summary>
     internal bool WantsPreviewCenter() =>
-        Mode == CC3DExecutionMode.Preview &&
+        Mode == CC3DExecutionMode.RedLightPreview &&
         (PreviewCenterRequested?.Invoke() == true);
     public Func<bool>? CanReturnOrigin { get; init; }
 

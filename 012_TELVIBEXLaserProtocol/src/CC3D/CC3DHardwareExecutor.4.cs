@@ -233,7 +233,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         /// </summary>
         internal bool IsReturnAllowed(){EnsureReturnAllowed(stop.Token);return true;}
     }
-    private sealed partial class OpticalCaptureScope
+    private sealed partial class OpticalCaptureLaneScope
     {
         public CancellationToken ct;
         public CancellationToken revoked;

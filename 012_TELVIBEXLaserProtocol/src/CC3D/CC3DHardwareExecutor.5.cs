@@ -30,7 +30,7 @@ namespace TELVIBEX.Laser.Protocol.CC3D
             {
                 using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct, revoked);
                 // Either the caller's token or the revocation token cancels the capture.
-                return await cyw.CaptureOpticalCommandCoreAsync(request, operationLease, linked.Token).ConfigureAwait(false);
+                return await executor.CaptureOpticalCommandCoreAsync(request, operationLease, linked.Token).ConfigureAwait(false);
             }
         }
 

@@ -12,7 +12,7 @@ namespace TELVIBEX.Laser.Protocol.CC3D
         /// Takes ownership of stop and of a _runGate slot the caller already holds. Both are
         /// released here on every path, so the caller must not dispose or release them again.
         /// </summary>
-        public async Task<bool> ReturnOriginBetweenSubmissionsAsync(
+        private async Task<bool> ReturnOriginBetweenSubmissionsAsync(
             BetweenSubmissionOriginReturn context,
             CancellationTokenSource stop)
         {

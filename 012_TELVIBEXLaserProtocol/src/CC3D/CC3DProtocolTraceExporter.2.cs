@@ -1213,7 +1213,7 @@ public static partial class CC3DProtocolTraceExporter
             {
                 if (_nativeJumpSpeedCode != jumpSpeedCode)
                 {
-                    EmitList(CC3DOpcode.SetJumpSpeed,
+                    EmitList(CC3DOpcode.ListSetJumpSpeed,
                         new CC3DPayloadWriter().I16(checked((short)jumpSpeedCode)).ToArray(),
                         "list_set_jump_speed", $"Jump speed {jumpSpeedCode} DAC LSB/10us", groupIndex, trackIndex,
                         default, default, penNumber, value => value.SpeedDacPer10Us = jumpSpeedCode);
@@ -1221,7 +1221,7 @@ public static partial class CC3DProtocolTraceExporter
                 }
                 if (_nativeMarkSpeedCode != markSpeedCode)
                 {
-                    EmitList(CC3DOpcode.SetMarkSpeed,
+                    EmitList(CC3DOpcode.ListSetMarkSpeed,
                         new CC3DPayloadWriter().I16(checked((short)markSpeedCode)).ToArray(),
                         "list_set_mark_speed", $"Mark speed {markSpeedCode} DAC LSB/10us", groupIndex, trackIndex,
                         default, default, penNumber, value => value.SpeedDacPer10Us = markSpeedCode);
@@ -1230,11 +1230,11 @@ public static partial class CC3DProtocolTraceExporter
             }
             else
             {
-                EmitList(CC3DOpcode.SetJumpSpeed,
+                EmitList(CC3DOpcode.ListSetJumpSpeed,
                     new CC3DPayloadWriter().I16(checked((short)jumpSpeedCode)).ToArray(),
                     "list_set_jump_speed", $"Jump speed {jumpSpeedCode} DAC LSB/10us", groupIndex, trackIndex,
                     default, default, penNumber, value => value.SpeedDacPer10Us = jumpSpeedCode);
-                EmitList(CC3DOpcode.SetMarkSpeed,
+                EmitList(CC3DOpcode.ListSetMarkSpeed,
                     new CC3DPayloadWriter().I16(checked((short)markSpeedCode)).ToArray(),
                     "list_set_mark_speed", $"Mark speed {markSpeedCode} DAC LSB/10us", groupIndex, trackIndex,
                     default, default, penNumber, value => value.SpeedDacPer10Us = markSpeedCode);
@@ -1879,7 +1879,7 @@ public static partial class CC3DProtocolTraceExporter
                 EmitDelayTicks(ticks, group, track, pass, pen, "Native per-point pulse interval");
             else
             {
-                EmitList(CC3DOpcode.ListDelay, new CC3DPayloadWriter().U16(0).ToArray(),
+                EmitList(CC3DOpcode.ListLongDelay, new CC3DPayloadWriter().U16(0).ToArray(),
                     "native_calibration_dot_interval", "Native per-point pulse interval: 0 x 10us", group, track, pass, null, pen,
                     value => { value.DelayTicks10Us = 0; value.XDac = _currentEncoded.X; value.YDac = _currentEncoded.Y; value.ZDac = _currentEncoded.Z; value.SourceXMm = _currentSource.X; value.SourceYMm = _currentSource.Y; value.SourceZMm = _currentSource.Z; value.StartTimeUs = value.EndTimeUs = _elapsedUs; });
                 _document.Summary.DelayCommandCount++;
@@ -1967,7 +1967,7 @@ public static partial class CC3DProtocolTraceExporter
                 else
                 {
                     var ticks = CC3DBigEndian.ReadUInt16(frame.AsSpan(2));
-                    EmitList(CC3DOpcode.ListDelay,
+                    EmitList(CC3DOpcode.ListLongDelay,
                         frame.AsSpan(2).ToArray(), "native_calibration_focus_delay",
                         pointIndex == -3 ? "Native return focus settling" : "Native curve-start focus settling", group, track, pass, pointIndex, pen, value =>
                         {
@@ -2100,7 +2100,7 @@ public static partial class CC3DProtocolTraceExporter
             {
                 var ticks = checked((ushort)Math.Min(ushort.MaxValue, ticksRemaining));
                 var start = _elapsedUs;
-                EmitList(CC3DOpcode.ListDelay,
+                EmitList(CC3DOpcode.ListLongDelay,
                     new CC3DPayloadWriter().U16(ticks).ToArray(), "list_long_delay",
                     $"{source}: delay {ticks}x10us", groupIndex, trackIndex, passIndex, null, penNumber,
                     value =>
@@ -2138,7 +2138,7 @@ public static partial class CC3DProtocolTraceExporter
             var effectiveLatch = checked((uint)(double.IsFinite(latch) && latch >= 0
                 ? _options.FiberSignal.LatchMicroseconds()
                 : 1));
-            EmitControl(CC3DOpcode.FiberSignalTiming,
+            EmitControl(CC3DOpcode.LaserSetTimingExtra,
                 new CC3DPayloadWriter().U32(0).U32(0).U32(effectiveLatch).ToArray(),
                 "laser_set_timing_extra",
                 $"Fiber PLATCH requested={latch:R}us effective={effectiveLatch}us; no additional laser delays");
@@ -2273,7 +2273,7 @@ public static partial class CC3DProtocolTraceExporter
         }
 
         private void EmitFiberMo(bool enabled, int? groupIndex, int? penNumber)
-            => EmitList(CC3DOpcode.FiberSignalMark,
+            => EmitList(CC3DOpcode.ListIo,
                 new CC3DPayloadWriter().I16(6).I16(enabled ? (short)1 : (short)0).ToArray(),
                 "list_io_fiber_mo", enabled ? "Fiber MO on" : "Fiber MO off", groupIndex, null, null, null, penNumber);
 
@@ -2295,7 +2295,7 @@ public static partial class CC3DProtocolTraceExporter
             var start = _elapsedUs;
             // A preceding Fiber 0x2B DelayAlgS is marking-sequence timing, not a separate IO delay.
             if (UsesFiberSignal) _elapsedUs = checked(_elapsedUs + (long)_options.FiberSignal!.LatchMicroseconds() + 2);
-            EmitList(CC3DOpcode.WriteDac,
+            EmitList(CC3DOpcode.ListWriteDa,
                 new CC3DPayloadWriter().U16(1).U16(dac).ToArray(), "list_write_da",
                 $"Laser power channel=1 DAC={dac} ({group.PowerPercent:0.###}%)", groupIndex, null, null, null, group.SourcePenNumber,
                 value =>
@@ -2394,7 +2394,7 @@ public static partial class CC3DProtocolTraceExporter
             if (!uvPowerDuty && !continuousWave && Math.Abs(pulse - requestedPulseWidth!.Value) > 1e-9)
                 AddWarningOnce($"CC3D 0x08 pulse width {requestedPulseWidth.Value.ToString("R", CultureInfo.InvariantCulture)}us " +
                     $"was quantized to {pulse}us.");
-            EmitList(CC3DOpcode.SetStandbyTiming,
+            EmitList(CC3DOpcode.ListSetStandbyTiming,
                 new CC3DPayloadWriter().U32(period).U32(pulse).ToArray(),
                 "list_append_standby_timing",
                 continuousWave
@@ -2450,14 +2450,14 @@ public static partial class CC3DProtocolTraceExporter
             if (_currentJumpDelayUs != timing.Value.JumpMicroseconds || _currentMarkDelayUs != timing.Value.MarkMicroseconds)
                 AddWarningOnce("CC3D 0x03 scanner delays are executed in 10us ticks; sub-tick remainders were truncated to match firmware timing.");
 
-            EmitControl(CC3DOpcode.SetLaserDelay,
+            EmitControl(CC3DOpcode.LaserSetDelays,
                 new CC3DPayloadWriter()
                     .I32(timing.Value.OnMicroseconds)
                     .I32(timing.Value.OffMicroseconds).ToArray(),
                 "laser_set_delays", $"Global laser delays on={timing.Value.OnMicroseconds}us off={timing.Value.OffMicroseconds}us");
             // The ushort casts hold because U16Duration bounds the jump delay and the mark delay
             // is always 0.
-            EmitControl(CC3DOpcode.SetScannerDelay,
+            EmitControl(CC3DOpcode.GalvoSetScannerDelays,
                 new CC3DPayloadWriter()
                     .U16((ushort)timing.Value.JumpMicroseconds)
                     .U16((ushort)timing.Value.MarkMicroseconds).ToArray(),

@@ -173,7 +173,7 @@ namespace TELVIBEX.Laser.Protocol.V3
 
         private static bool IsFillScanTrack(LaserTrack track)
         {
-            return track != null && track.FillStyle != TELVIBEXFillStyle.NoVectorFill;
+            return track != null && track.FillStyle != TELVIBEX.Core.Shapes.HatchStyle.NoFill;
         }
 
         private static bool ResolveVectorPointMode(LaserTrack track,

@@ -17,6 +17,9 @@ namespace TELVIBEX.Occt
         }
 
         internal Mat3 Value3 => _m;
+
+        /// <summary>The coefficient at row, col (1..3 each).</summary>
+        public double Value(int row, int col) => _m[row - 1, col - 1];
     }
 
     public partial struct Quaternion

@@ -590,7 +590,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
             else
             {
                 // 1D formats draw their quiet zone inside the barcode shape, whatever Invert is.
-                flatShape = BuildBarcodeShape(matrix, includeQuietZone: true);
+                flatShape = BuildBarcodeShape(matrix, isPointMode: true);
             }
 
             // 添加下方文字

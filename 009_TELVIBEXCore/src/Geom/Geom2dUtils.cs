@@ -1,0 +1,49 @@
+using System;
+using TELVIBEX.Occt;
+
+namespace TELVIBEX.Core.Geom
+{
+    /// <summary>
+    /// Plane ellipse helpers for the ellipse shape and its editor: the ellipse through a centre and
+    /// two rim points, and the principal semi-axes of two conjugate semi-diameters.
+    /// </summary>
+    public static class Geom2dUtils
+    {
+        /// <summary>
+        /// The ellipse centred at <paramref name="center"/> whose semi-axes reach the two rim
+        /// points: the first rim point sets the first axis direction and radius, the second rim
+        /// point the other radius. The longer radius becomes the major axis. Null when either
+        /// radius is (nearly) zero.
+        /// </summary>
+        public static gp_Elips2d MakeEllipse(Pnt2d center, Pnt2d rim1, Pnt2d rim2, bool isSense = true)
+        {
+            var axis1 = new Vec2d(rim1.X - center.X, rim1.Y - center.Y);
+            double r1 = axis1.Magnitude();
+            double r2 = Math.Sqrt((rim2.X - center.X) * (rim2.X - center.X) + (rim2.Y - center.Y) * (rim2.Y - center.Y));
+            if (r1 <= 1e-9 || r2 <= 1e-9) return null;
+            if (r1 >= r2)
+                return new gp_Elips2d(new Ax2d(center, new Dir2d(axis1)), r1, r2, isSense);
+            // The second radius is longer: the major axis runs perpendicular to the first one.
+            var major = new Dir2d(-axis1.Y, axis1.X);
+            return new gp_Elips2d(new Ax2d(center, major), r2, r1, isSense);
+        }
+
+        /// <summary>
+        /// Turns two conjugate semi-diameters <paramref name="v1"/>, <paramref name="v2"/> (the
+        /// ellipse is v1·cos t + v2·sin t) into its perpendicular semi-axes, the longer one first.
+        /// The axes lie where |v1·cos t + v2·sin t| is extreme: tan 2t = 2·v1·v2 / (|v1|² − |v2|²).
+        /// </summary>
+        public static void OrthogonalizeConjugateDiameters(Vec2d v1, Vec2d v2, out Vec2d major, out Vec2d minor)
+        {
+            double dot = v1.X * v2.X + v1.Y * v2.Y;
+            double d = (v1.X * v1.X + v1.Y * v1.Y) - (v2.X * v2.X + v2.Y * v2.Y);
+            double t = 0.5 * Math.Atan2(2 * dot, d);
+            double c = Math.Cos(t), s = Math.Sin(t);
+            var a = new Vec2d(v1.X * c + v2.X * s, v1.Y * c + v2.Y * s);
+            var b = new Vec2d(-v1.X * s + v2.X * c, -v1.Y * s + v2.Y * c);
+            bool aLonger = a.X * a.X + a.Y * a.Y >= b.X * b.X + b.Y * b.Y;
+            major = aLonger ? a : b;
+            minor = aLonger ? b : a;
+        }
+    }
+}
