@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class Bnd_BoundSortBox : NativeBoundSortBoxBase
+    public sealed partial class Bnd_BoundSortBox : NativeBoundSortBoxBase
     {
         /// <summary>
         /// Tries to cast a pointer of an unmanaged object to its managed representation.

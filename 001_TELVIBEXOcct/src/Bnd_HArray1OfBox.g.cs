@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class Bnd_HArray1OfBox : Standard_Transient, IBndBoxList
+    public sealed partial class Bnd_HArray1OfBox : Standard_Transient, IBndBoxList
     {
         /// <summary>
         /// The item at theIndex, read through the native collection.

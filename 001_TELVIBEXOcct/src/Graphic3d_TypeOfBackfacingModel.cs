@@ -30,5 +30,7 @@ namespace TELVIBEX.Occt
         /// <summary>	(deprecated) - use Graphic3d_TypeOfBackfacingModel_DoubleSided instead
         /// No segments are displayed on the back faces in wireframe mode</summary>
         V3d_TOBM_NEVER_DISPLAYED = 2,
+        Graphic3d_TypeOfBackfacingModel_DoubleSided = DoubleSided,
+        Graphic3d_TypeOfBackfacingModel_BackCulled = BackCulled,
     }
 }

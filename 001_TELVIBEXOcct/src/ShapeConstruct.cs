@@ -119,7 +119,7 @@ public abstract unsafe class ShapeConstructBase: IDisposable
     }
 }
 
-public sealed unsafe class ShapeConstruct: ShapeConstructBase
+public sealed unsafe partial class ShapeConstruct: ShapeConstructBase
 {
     internal ShapeConstruct(global::ShapeConstruct* nativeInstance) : base(nativeInstance, false)
     {

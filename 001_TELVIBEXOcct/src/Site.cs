@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt
     /// names share one native field: line and edge type at 580, line and edge width at 584, and
     /// text style, display type and angle at 600, 604 and 612.
     /// </summary>
-    public unsafe class Graphic3d_Aspects : Standard_Transient
+    public unsafe partial class Graphic3d_Aspects : Standard_Transient
     {
         /// <summary>
         /// Reinterprets the stored base pointer as the native aspects type; no check is made that

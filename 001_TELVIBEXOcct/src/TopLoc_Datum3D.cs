@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Lifetime is handled by Standard_Transient, not by a deleteOnFinalize flag.
     /// </summary>
-    public sealed unsafe class TopLoc_Datum3D : Standard_Transient
+    public sealed unsafe partial class TopLoc_Datum3D : Standard_Transient
     {
         internal TopLoc_Datum3D(ref global::TopLoc_Datum3D nativeInstance)
             : base((global::Standard_Transient*)Unsafe.AsPointer(ref nativeInstance))

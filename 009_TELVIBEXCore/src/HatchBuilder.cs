@@ -57,7 +57,7 @@ public static class HatchBuilder
                 // Only wires and compounds are converted. A null result keeps the original source.
                 if (hatchSource.ShapeType() == TopAbs_ShapeEnum.TopAbs_WIRE || hatchSource.ShapeType() == TopAbs_ShapeEnum.TopAbs_COMPOUND)
                 {
-                    var faces = PreciseHatchAlgorithm.ConvertWiresToFaces(hatchSource, repairWires, mergeCoincidentFillBoundaries: true);
+                    var faces = PreciseHatchAlgorithm.ConvertWiresToFaces(hatchSource, repairWires, onlyCircle: true);
 
                     if (faces != null) hatchSource = faces;
                 }

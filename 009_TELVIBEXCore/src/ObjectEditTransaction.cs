@@ -248,7 +248,7 @@ namespace TELVIBEX.Core
                     SurfaceMemoryTrace.Step("edit.snapshots.ready");
                     surfacePreparation?.Run();
                     SurfaceMemoryTrace.Step("edit.geometry.ready");
-                    SurfaceCoatWorkspace.EnsureTemporary();
+                    SurfaceCoatWorkspace.EnsureTemporary(0);
 
                     // Re-asserts post-generation constraints against the CURRENT
                     // document, covering any state that changed after the caller's
@@ -273,7 +273,7 @@ namespace TELVIBEX.Core
                         // Ordinary shape/topology edits may have released cached
                         // gamut and wall buffers. Materialize the exact final
                         // workspace before the transaction is finally published.
-                        SurfaceCoatWorkspace.EnsureTemporary();
+                        SurfaceCoatWorkspace.EnsureTemporary(0);
                     });
                     // Cooked carriers and previews are second-phase artifacts,
                     // computed after the exact method/state transaction has

@@ -1183,7 +1183,7 @@ internal static unsafe partial class Module1
 
     private static byte* NewAspect(global::Quantity_Color* color, int type, double value)
     {
-        byte* aspect = (byte*)OcctKernel.Allocate(48);
+        byte* aspect = (byte*)OcctKernel.Allocate(64);
         *(int*)(aspect + 4) = 1;
         Buffer.MemoryCopy(color, aspect + 16, 12, 12);
         *(int*)(aspect + 28) = type;

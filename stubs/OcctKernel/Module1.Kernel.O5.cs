@@ -525,4 +525,445 @@ internal static unsafe partial class Module1
         Face_SetSurface((global::TopoDS_Shape*)face, surface);
         MakeShape_Done(builder, (global::TopoDS_Shape*)face);
     }
+
+    // Curve reversal: the curve keeps its points and runs the other way.
+
+    /// <summary>
+    /// The parameter on the reversed curve of the point at u: -u on lines and conics (their
+    /// frame's Y is reversed, so P'(u) = P(-u)), first + last - u on Bezier and B-spline curves.
+    /// </summary>
+    internal static double Curve_ReversedParameter(CurveData d, double u)
+    {
+        var k = d.Trimmed && d.Basis != null ? d.Basis : d;
+        return k.Type == CurveKind.BezierCurve || k.Type == CurveKind.BSplineCurve ? k.First + k.Last - u : -u;
+    }
+
+    internal static void Curve_Reverse(void* curve) => Curve_Reverse(Curve_Data(curve));
+
+    private static void Curve_Reverse(CurveData d)
+    {
+        if (d.Trimmed && d.Basis != null)
+        {
+            double first = Curve_ReversedParameter(d, d.Last), last = Curve_ReversedParameter(d, d.First);
+            Curve_Reverse(d.Basis);
+            d.First = first;
+            d.Last = last;
+            return;
+        }
+        var f = d.Frame;
+        switch (d.Type)
+        {
+        case CurveKind.Line:
+            d.Frame = new Ax2(f.Location, f.Direction, f.XDirection.Reversed());
+            break;
+        case CurveKind.Circle:
+        case CurveKind.Ellipse:
+            d.Frame = new Ax2(f.Location, f.Direction.Reversed(), f.XDirection);
+            break;
+        case CurveKind.BezierCurve:
+        case CurveKind.BSplineCurve:
+            Array.Reverse(d.Poles);
+            if (d.Weights != null) Array.Reverse(d.Weights);
+            var knots = new double[d.Knots.Length];
+            for (int i = 0; i < knots.Length; i++) knots[i] = d.First + d.Last - d.Knots[knots.Length - 1 - i];
+            d.Knots = knots;
+            Array.Reverse(d.Mults);
+            break;
+        }
+    }
+
+    // Drawers (stand-in blocks of 256 bytes; aspects and the link are 32-bit pointers at the int
+    // indices the wrapper's HasOwn* read) and the drawer of each presentable object.
+
+    private static readonly Dictionary<nint, nint> PresentableDrawers = new();
+
+    internal static global::Prs3d_Drawer* Prs3d_Drawer_New()
+    {
+        byte* drawer = (byte*)OcctKernel.Allocate(256);
+        *(int*)(drawer + 4) = 1;
+        return (global::Prs3d_Drawer*)drawer;
+    }
+
+    internal static global::Prs3d_Drawer* Presentable_Drawer(void* presentable)
+    {
+        lock (PresentableDrawers)
+        {
+            if (!PresentableDrawers.TryGetValue((nint)presentable, out var drawer))
+                PresentableDrawers[(nint)presentable] = drawer = (nint)Prs3d_Drawer_New();
+            return (global::Prs3d_Drawer*)drawer;
+        }
+    }
+
+    internal static void Presentable_SetDrawer(void* presentable, global::Prs3d_Drawer* drawer)
+    {
+        lock (PresentableDrawers) PresentableDrawers[(nint)presentable] = (nint)drawer;
+    }
+
+    /// <summary>
+    /// An interactive object on one or two geometric points (AIS_Point, AIS_Line), kept at +288
+    /// and +292 as 32-bit pointers.
+    /// </summary>
+    internal static void* AIS_Geometry_Ctor(void* first, void* second)
+    {
+        byte* ais = (byte*)OcctKernel.Allocate(512);
+        *(int*)(ais + 4) = 1;
+        *(int*)(ais + 288) = (int)(nint)first;
+        *(int*)(ais + 292) = (int)(nint)second;
+        return ais;
+    }
+
+    /// <summary>
+    /// A location datum holding the 3x4 matrix (the layout locations point to).
+    /// </summary>
+    internal static global::TopLoc_Datum3D* TopLoc_Datum3D_Ctor(double* matrix) => (global::TopLoc_Datum3D*)LocationDatum(matrix);
+
+    // Bnd_Box::IsOut(Bnd_Box): true when either box is void or they are apart on some axis (each
+    // widened by its gap; an open side reaches to infinity).
+
+    internal static bool airn(global::Bnd_Box* p0, global::Bnd_Box* p1)
+    {
+        double* a = (double*)p0, b = (double*)p1;
+        int fa = *(int*)((byte*)p0 + 56), fb = *(int*)((byte*)p1 + 56);
+        if ((fa & 1) != 0 || (fb & 1) != 0) return true;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            double aMin = (fa & (2 << (2 * axis))) != 0 ? double.NegativeInfinity : a[2 * axis] - a[6];
+            double aMax = (fa & (4 << (2 * axis))) != 0 ? double.PositiveInfinity : a[2 * axis + 1] + a[6];
+            double bMin = (fb & (2 << (2 * axis))) != 0 ? double.NegativeInfinity : b[2 * axis] - b[6];
+            double bMax = (fb & (4 << (2 * axis))) != 0 ? double.PositiveInfinity : b[2 * axis + 1] + b[6];
+            if (aMax < bMin || bMax < aMin) return true;
+        }
+        return false;
+    }
+
+    // Bnd_HArray1OfBox (stand-in blocks): +0 Lower, +4 Length, +12 the boxes (32-bit pointer to
+    // Length 64-byte native boxes), the Standard_Transient part from +20 (its count at +24).
+
+    private static readonly HashSet<nint> BoxArrays = new();
+
+    internal static global::Bnd_HArray1OfBox* Bnd_HArray1OfBox_New(int lower, int upper)
+    {
+        int length = Math.Max(0, upper - lower + 1);
+        byte* array = (byte*)OcctKernel.Allocate(32);
+        *(int*)array = lower;
+        *(int*)(array + 4) = length;
+        byte* boxes = (byte*)OcctKernel.Allocate((nuint)(Math.Max(1, length) * 64));
+        for (int i = 0; i < length; i++) pwa((global::Bnd_Box*)(boxes + 64 * i));
+        *(int*)(array + 12) = (int)(nint)boxes;
+        *(int*)(array + 24) = 1;
+        lock (BoxArrays) BoxArrays.Add((nint)array);
+        return (global::Bnd_HArray1OfBox*)array;
+    }
+
+    /// <summary>
+    /// Copies the box into slot index of a box array made above; other arrays are left alone.
+    /// </summary>
+    internal static void SetValue(void* p0, int p1, void* p2)
+    {
+        lock (BoxArrays) if (!BoxArrays.Contains((nint)p0)) return;
+        byte* array = (byte*)p0;
+        int slot = p1 - *(int*)array;
+        if (slot < 0 || slot >= *(int*)(array + 4)) throw new IndexOutOfRangeException("Standard_OutOfRange: Bnd_HArray1OfBox::SetValue");
+        Buffer.MemoryCopy(p2, (byte*)(nint)(*(int*)(array + 12)) + 64 * slot, 64, 64);
+    }
+
+    // Bnd_BoundSortBox (stand-in blocks): +0 the box array (32-bit pointer). Compare tests the
+    // box against each kept box in turn.
+
+    internal static global::Bnd_BoundSortBox* Bnd_BoundSortBox_New() => (global::Bnd_BoundSortBox*)OcctKernel.Allocate(32);
+
+    internal static void BoundSortBox_Initialize(global::Bnd_BoundSortBox* sort, global::Bnd_HArray1OfBox* boxes) =>
+        *(int*)sort = (int)(nint)boxes;
+
+    /// <summary>
+    /// A native list (+8 its first node; nodes of +0 next, +4 value) of the indices of the kept
+    /// boxes the box meets, in index order.
+    /// </summary>
+    internal static global::TColStd_ListOfInteger* BoundSortBox_Compare(global::Bnd_BoundSortBox* sort, global::Bnd_Box* box)
+    {
+        byte* list = (byte*)OcctKernel.Allocate(24);
+        byte* array = (byte*)(nint)(*(int*)sort);
+        if (array == null) return (global::TColStd_ListOfInteger*)list;
+        int lower = *(int*)array, length = *(int*)(array + 4);
+        byte* boxes = (byte*)(nint)(*(int*)(array + 12));
+        int* link = (int*)(list + 8);
+        int count = 0;
+        for (int i = 0; i < length; i++)
+        {
+            if (airn((global::Bnd_Box*)(boxes + 64 * i), box)) continue;
+            byte* node = (byte*)OcctKernel.Allocate(8);
+            *(int*)(node + 4) = lower + i;
+            *link = (int)(nint)node;
+            link = (int*)node;
+            count++;
+        }
+        *(int*)(list + 16) = count;
+        return (global::TColStd_ListOfInteger*)list;
+    }
+
+    // Shading aspects (stand-in blocks): +8 the fill-area aspect (32-bit pointer; aspects are
+    // 640-byte blocks, their fields at the offsets the wrapper reads, +624 a texture slot).
+
+    internal static global::Standard_Transient* ShadingAspect_New()
+    {
+        byte* aspect = (byte*)OcctKernel.Allocate(64);
+        *(int*)(aspect + 4) = 1;
+        return (global::Standard_Transient*)aspect;
+    }
+
+    internal static global::Graphic3d_AspectFillArea3d* ShadingAspect_Aspect(void* shading)
+    {
+        byte* block = (byte*)shading;
+        if (*(int*)(block + 8) == 0)
+        {
+            byte* fill = (byte*)OcctKernel.Allocate(640);
+            *(int*)(fill + 4) = 1;
+            *(int*)(block + 8) = (int)(nint)fill;
+        }
+        return (global::Graphic3d_AspectFillArea3d*)(nint)(*(int*)(block + 8));
+    }
+
+    // BRepBndLib::AddOBB: the stand-in's oriented box is the axis-aligned box of the shape's kept
+    // points (an enclosing box, not the optimal one): +0 centre, +24/+48/+72 the axes, +96..+112
+    // the half sizes, +120 the axis-aligned flag. A box already set is widened to hold both.
+
+    internal static void akov(global::TopoDS_Shape* p0, global::Bnd_OBB* p1, bool p2, bool p3, bool p4)
+    {
+        var box = Bnd_Box_Ctor();
+        AddShapePoints(p0, box);
+        double* b = (double*)box;
+        if ((*(int*)((byte*)box + 56) & 1) != 0) return;
+        double* o = (double*)p1;
+        if (!ppx(p1))
+        {
+            for (int axis = 0; axis < 3; axis++)
+            {
+                double c = o[axis], h = o[12 + axis];
+                b[2 * axis] = Math.Min(b[2 * axis], c - h);
+                b[2 * axis + 1] = Math.Max(b[2 * axis + 1], c + h);
+            }
+        }
+        for (int axis = 0; axis < 3; axis++)
+        {
+            o[axis] = (b[2 * axis] + b[2 * axis + 1]) / 2;
+            o[12 + axis] = (b[2 * axis + 1] - b[2 * axis]) / 2;
+            for (int k = 0; k < 3; k++) o[3 + 3 * axis + k] = axis == k ? 1.0 : 0.0;
+        }
+        *((byte*)p1 + 120) = 1;
+    }
+
+    // Marker images (stand-in blocks): +8 the pixel map (32-bit pointer). Byte arrays (the
+    // TColStd_HArray1OfByte layout): +0 data (32-bit pointer), +4 lower, +8 length, the
+    // Standard_Transient part from +20 (its count at +24).
+
+    internal static global::Graphic3d_MarkerImage* MarkerImage_Ctor(global::Image_PixMap* pixMap)
+    {
+        byte* marker = (byte*)OcctKernel.Allocate(32);
+        *(int*)(marker + 4) = 1;
+        *(int*)(marker + 8) = (int)(nint)pixMap;
+        return (global::Graphic3d_MarkerImage*)marker;
+    }
+
+    internal static global::TColStd_HArray1OfByte* MarkerImage_BitMap(global::Graphic3d_MarkerImage* marker, double alpha, bool topDown)
+    {
+        var pixMap = (global::Image_PixMap*)(nint)(*(int*)((byte*)marker + 8));
+        uint width = Image_PixMap_Width(pixMap), height = Image_PixMap_Height(pixMap);
+        uint rowBytes = Image_PixMap_SizeRowBytes(pixMap), pixel = Image_PixMap_SizePixelBytes(pixMap);
+        byte* data = (byte*)(nint)(*(int*)((byte*)pixMap + 12));
+        int bitRow = (int)((width + 7) / 8);
+        int length = bitRow * (int)height;
+        byte* bits = (byte*)OcctKernel.Allocate((nuint)Math.Max(1, length));
+        bool flip = Image_PixMap_IsTopDown(pixMap) != topDown;
+        for (uint y = 0; y < height && data != null; y++)
+        {
+            byte* row = data + rowBytes * (flip ? height - 1 - y : y);
+            for (uint x = 0; x < width; x++)
+            {
+                byte* p = row + pixel * x;
+                byte value = pixel >= 4 ? p[3] : pixel == 3 ? Math.Max(p[0], Math.Max(p[1], p[2])) : p[0];
+                if (value / 255.0 >= alpha) bits[bitRow * y + x / 8] |= (byte)(0x80 >> (int)(x % 8));
+            }
+        }
+        byte* array = (byte*)OcctKernel.Allocate(32);
+        *(int*)array = (int)(nint)bits;
+        *(int*)(array + 4) = 1;
+        *(int*)(array + 8) = length;
+        *(int*)(array + 24) = 1;
+        return (global::TColStd_HArray1OfByte*)array;
+    }
+
+    internal static byte* ByteArrayValue(global::NativeByteArray* p0, int p1) => ByteArrayChangeValue(p0, p1);
+
+    internal static byte* ByteArrayChangeValue(global::NativeByteArray* p0, int p1)
+    {
+        byte* array = (byte*)p0;
+        int index = p1 - *(int*)(array + 4);
+        if (index < 0 || index >= *(int*)(array + 8)) throw new IndexOutOfRangeException("Standard_OutOfRange: TColStd_HArray1OfByte::Value");
+        return (byte*)(nint)(*(int*)array) + index;
+    }
+
+    /// <summary>
+    /// Keeps a user-defined marker's bitmap (+40, 32-bit pointer) and size (+44, +48) on the aspect.
+    /// </summary>
+    internal static void PointAspect_SetBitmap(global::Prs3d_PointAspect* aspect, int width, int height, global::TColStd_HArray1OfByte* bitmap)
+    {
+        byte* a = (byte*)aspect;
+        *(int*)(a + 40) = (int)(nint)bitmap;
+        *(int*)(a + 44) = width;
+        *(int*)(a + 48) = height;
+    }
+
+    /// <summary>
+    /// A signature filter (+12 the kind, +16 the signature).
+    /// </summary>
+    internal static global::AIS_SignatureFilter* SignatureFilter_Ctor(int kind, int signature)
+    {
+        byte* filter = (byte*)OcctKernel.Allocate(32);
+        *(int*)(filter + 4) = 1;
+        *(int*)(filter + 12) = kind;
+        *(int*)(filter + 16) = signature;
+        return (global::AIS_SignatureFilter*)filter;
+    }
+
+    // BRepOffsetAPI_ThruSections (stand-in: the MakeShape block, +4 done, +8 the result; the
+    // settings and wires are kept beside it). A ruled loft is made of plane quads between the
+    // wires' matching vertices (caps of the end wires for a solid); smooth lofts are kernel work.
+
+    private sealed class LoftData
+    {
+        public bool Solid, Ruled;
+        public readonly List<List<Pnt>> Wires = new();
+        public readonly List<bool> Closed = new();
+    }
+
+    private static readonly Dictionary<nint, LoftData> Lofts = new();
+
+    private static LoftData LoftOf(void* builder)
+    {
+        lock (Lofts)
+        {
+            if (!Lofts.TryGetValue((nint)builder, out var loft)) Lofts[(nint)builder] = loft = new LoftData();
+            return loft;
+        }
+    }
+
+    internal static void almm(global::BRepOffsetAPI_ThruSections* p0, bool p1, bool p2, double p3)
+    {
+        var loft = LoftOf(p0);
+        loft.Solid = p1;
+        loft.Ruled = p2;
+        loft.Wires.Clear();
+        loft.Closed.Clear();
+    }
+
+    internal static void alml(global::BRepOffsetAPI_ThruSections* p0, global::TopoDS_Wire* p1)
+    {
+        byte* wire = TShapeOf((global::TopoDS_Shape*)p1);
+        if (wire == null) return;
+        var points = WirePoints(wire);
+        bool closed = (*(int*)(wire + 28) & (1 << 4)) != 0 || (points.Count > 2 && points[0].Distance(points[^1]) <= 1e-9);
+        if (points.Count > 1 && points[0].Distance(points[^1]) <= 1e-9) points.RemoveAt(points.Count - 1);
+        else if (closed == false && *(int*)(wire + 36) > 0)
+        {
+            // An open wire also ends at its last edge's end vertex.
+            byte* edges = (byte*)(nint)(*(int*)(wire + 40));
+            int n = *(int*)(wire + 36);
+            byte* edge = (byte*)(nint)(*(int*)(edges + 12 * (n - 1)));
+            bool reversed = *(int*)(edges + 12 * (n - 1) + 8) == 1;
+            byte* vertices = (byte*)(nint)(*(int*)(edge + 40));
+            for (int k = 0; k < *(int*)(edge + 36); k++)
+                if (*(int*)(vertices + 12 * k + 8) == (reversed ? 0 : 1))
+                    points.Add(*(Pnt*)((byte*)(nint)(*(int*)(vertices + 12 * k)) + 56));
+        }
+        var loft = LoftOf(p0);
+        loft.Wires.Add(points);
+        loft.Closed.Add(closed);
+    }
+
+    internal static void ThruSections_Build(void* builder)
+    {
+        var loft = LoftOf(builder);
+        if (!loft.Ruled || loft.Wires.Count < 2) return;
+        int count = loft.Wires[0].Count;
+        bool closed = loft.Closed[0];
+        for (int k = 1; k < loft.Wires.Count; k++)
+            if (loft.Wires[k].Count != count || loft.Closed[k] != closed) return;
+        if (count < 2) return;
+        byte* shell = stackalloc byte[12];
+        new Span<byte>(shell, 12).Clear();
+        TopoDS_TShape_Make((global::TopoDS_Shape*)shell, global::TELVIBEX.Occt.TopAbs_ShapeEnum.SHELL);
+        int sides = closed ? count : count - 1;
+        for (int k = 0; k + 1 < loft.Wires.Count; k++)
+        {
+            var a = loft.Wires[k];
+            var b = loft.Wires[k + 1];
+            for (int i = 0; i < sides; i++)
+            {
+                int j = (i + 1) % count;
+                AddPolygonFace(shell, [a[i], a[j], b[j], b[i]]);
+            }
+        }
+        if (loft.Solid && closed)
+        {
+            var bottom = new List<Pnt>(loft.Wires[0]);
+            bottom.Reverse();
+            AddPolygonFace(shell, bottom);
+            AddPolygonFace(shell, loft.Wires[^1]);
+        }
+        if (loft.Solid && closed)
+        {
+            *(int*)(TShapeOf((global::TopoDS_Shape*)shell) + 28) |= 1 << 4;
+            byte* solid = stackalloc byte[12];
+            new Span<byte>(solid, 12).Clear();
+            TopoDS_TShape_Make((global::TopoDS_Shape*)solid, global::TELVIBEX.Occt.TopAbs_ShapeEnum.SOLID);
+            TopoDS_TShape_Add((global::TopoDS_Shape*)solid, (global::TopoDS_Shape*)shell);
+            MakeShape_Done(builder, (global::TopoDS_Shape*)solid);
+        }
+        else
+        {
+            MakeShape_Done(builder, (global::TopoDS_Shape*)shell);
+        }
+    }
+
+    /// <summary>
+    /// Adds to the shell a face bounded by the polygon through the points (coincident neighbours
+    /// merged; fewer than three distinct points add nothing). Its plane comes from its vertices.
+    /// </summary>
+    private static void AddPolygonFace(byte* shell, List<Pnt> points)
+    {
+        var distinct = new List<Pnt>();
+        foreach (var p in points)
+            if (distinct.Count == 0 || distinct[^1].Distance(p) > 1e-9) distinct.Add(p);
+        if (distinct.Count > 1 && distinct[0].Distance(distinct[^1]) <= 1e-9) distinct.RemoveAt(distinct.Count - 1);
+        if (distinct.Count < 3) return;
+        byte* face = stackalloc byte[12];
+        byte* wire = stackalloc byte[12];
+        new Span<byte>(face, 12).Clear();
+        new Span<byte>(wire, 12).Clear();
+        TopoDS_TShape_Make((global::TopoDS_Shape*)face, global::TELVIBEX.Occt.TopAbs_ShapeEnum.FACE);
+        TopoDS_TShape_Make((global::TopoDS_Shape*)wire, global::TELVIBEX.Occt.TopAbs_ShapeEnum.WIRE);
+        var vertices = new byte[distinct.Count * 12];
+        fixed (byte* v = vertices)
+        {
+            for (int i = 0; i < distinct.Count; i++) NewVertex((global::TopoDS_Shape*)(v + 12 * i), distinct[i].X, distinct[i].Y, distinct[i].Z);
+            for (int i = 0; i < distinct.Count; i++)
+            {
+                byte* edge = stackalloc byte[12];
+                byte* first = stackalloc byte[12];
+                byte* last = stackalloc byte[12];
+                new Span<byte>(edge, 12).Clear();
+                TopoDS_TShape_Make((global::TopoDS_Shape*)edge, global::TELVIBEX.Occt.TopAbs_ShapeEnum.EDGE);
+                Buffer.MemoryCopy(v + 12 * i, first, 12, 12);
+                Buffer.MemoryCopy(v + 12 * ((i + 1) % distinct.Count), last, 12, 12);
+                *(int*)(first + 8) = 0;
+                *(int*)(last + 8) = 1;
+                TopoDS_TShape_Add((global::TopoDS_Shape*)edge, (global::TopoDS_Shape*)first);
+                TopoDS_TShape_Add((global::TopoDS_Shape*)edge, (global::TopoDS_Shape*)last);
+                TopoDS_TShape_Add((global::TopoDS_Shape*)wire, (global::TopoDS_Shape*)edge);
+            }
+        }
+        *(int*)(TShapeOf((global::TopoDS_Shape*)wire) + 28) |= 1 << 4;
+        TopoDS_TShape_Add((global::TopoDS_Shape*)face, (global::TopoDS_Shape*)wire);
+        TopoDS_TShape_Add((global::TopoDS_Shape*)shell, (global::TopoDS_Shape*)face);
+    }
 }

@@ -302,9 +302,7 @@ internal static unsafe partial class Module1
     internal static void* Bound(void* p0, global::TopoDS_Shape* p1, void* p2) { return (void*)OcctKernel.Allocate(256); }
     internal static global::NativeIntegerListHandle* BoundHandleMapNative(global::HandleMapNative* p0, global::TopoDS_Shape* p1, global::NativeListNodeHandle* p2) { return OcctKernel.New<global::NativeIntegerListHandle>(); }
     internal static global::NativeShapeList2* BoundShapeListDataMap(global::NativeShapeListDataMap* p0, global::TopoDS_Shape* p1, global::NativeShapeList2* p2) { return OcctKernel.New<global::NativeShapeList2>(); }
-    internal static byte* ByteArrayChangeValue(global::NativeByteArray* p0, int p1) { return OcctKernel.New<byte>(); }
     internal static void ByteArrayResize(global::NativeByteArray* p0, int p1, int p2, bool p3) { }
-    internal static byte* ByteArrayValue(global::NativeByteArray* p0, int p1) { return OcctKernel.New<byte>(); }
     internal static void CString_Assign(global::NativeCString* p0, sbyte* p1) { }
     internal static void Capitalize_(global::TCollection_AsciiString* p0) { }
     internal static void Center_(global::TCollection_AsciiString* p0, int p1, sbyte p2) { }
@@ -1146,7 +1144,6 @@ internal static unsafe partial class Module1
     internal static void SetTrsfTransformation(global::gp_Trsf* p0, global::gp_Ax3* p1) { }
     internal static void SetTrsfTransformation(global::gp_Trsf* p0, global::gp_Ax3* p1, global::gp_Ax3* p2) { }
     internal static void SetTrsfTranslation(global::gp_Trsf* p0, global::gp_Pnt* p1, global::gp_Pnt* p2) { }
-    internal static void SetValue(void* p0, int p1, void* p2) { }
     internal static void SetValue_(global::TCollection_AsciiString* p0, int p1, global::TCollection_AsciiString* p2) { }
     internal static void SetValue_(global::TCollection_AsciiString* p0, int p1, sbyte p2) { }
     internal static void SetValue_(global::TCollection_ExtendedString* p0, int p1, global::TCollection_ExtendedString* p2) { }
@@ -2227,7 +2224,6 @@ internal static unsafe partial class Module1
     internal static void akof(global::BRepAlgoAPI_Section* p0, global::TopoDS_Shape* p1) { }
     internal static void akoo(global::BRepAlgoAPI_Check* p0, global::Message_ProgressRange* p1) { }
     internal static void akot(global::BRepAlgoAPI_BuilderAlgo* p0, bool p1, bool p2, double p3) { }
-    internal static void akov(global::TopoDS_Shape* p0, global::Bnd_OBB* p1, bool p2, bool p3, bool p4) { }
     internal static void akoz(global::BRepBuilderAPI_Transform* p0, global::TopoDS_Shape* p1, bool p2, bool p3) { }
     internal static void akso(global::NCollection_BasePointerVector* p0, void* p1) { }
     internal static double aksp() { return default; }
@@ -2513,8 +2509,6 @@ internal static unsafe partial class Module1
     internal static void almi(global::BRepOffsetAPI_ThruSections* p0, bool p1) { }
     internal static void almj(global::BRepOffsetAPI_ThruSections* p0, bool p1) { }
     internal static void almk(global::BRepOffsetAPI_ThruSections* p0, global::TopoDS_Vertex* p1) { }
-    internal static void alml(global::BRepOffsetAPI_ThruSections* p0, global::TopoDS_Wire* p1) { }
-    internal static void almm(global::BRepOffsetAPI_ThruSections* p0, bool p1, bool p2, double p3) { }
     internal static bool almo(global::BRepOffsetAPI_NormalProjection* p0, global::NativeShapeList2* p1) { return default; }
     internal static void alms(global::BRepOffsetAPI_NormalProjection* p0, bool p1) { }
     internal static void almt(global::BRepOffsetAPI_NormalProjection* p0, bool p1) { }

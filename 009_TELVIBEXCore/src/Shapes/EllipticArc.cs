@@ -777,7 +777,7 @@ public sealed class EllipticArc : Shape2D, IEngravable, IResizableShape, IDispla
             }
             if(Engraving is not null) {
                 var (outline, fill, _) = HatchBuilder.CreateHatchedShapeStructured(
-                    wire, Engraving, repairWires: true);
+                    wire, Engraving, usePocketLogic: true);
                 BRep = outline;
             } else BRep = wire;
             if(GetType() == typeof(EllipticArc) && Engraving.Enable3D) {

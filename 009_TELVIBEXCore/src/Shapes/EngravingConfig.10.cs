@@ -72,7 +72,7 @@ namespace TELVIBEX.Core.Shapes
                 _prepared = PrepareThreeD(_owner, _states.Select(state =>
                     new ObjectThreeDParameterEdit(_owner.FindInstance(state.Source) as Shape,
                         _owner.FindInstance(state.Config) as EngravingConfig, state.Enabled,
-                        state.Model)), history: true);
+                        state.Model)), revertOnFailure: true);
                 // The inverse is captured from the prepared edits before any of them is installed.
                 _inverse = new(_owner, [.. _prepared.Select(CaptureThreeDState)]);
                 _caches = PrepareObjectEditCaches(_prepared.SelectMany(c =>

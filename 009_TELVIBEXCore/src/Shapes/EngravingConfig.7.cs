@@ -132,7 +132,7 @@ namespace TELVIBEX.Core.Shapes
                 {
                     [ObjectEditField.OrderedProgram] = program,
                 }, history: false,
-                includeFill: false);
+                resetsHatchRotation: false);
         }
 
         private static void ValidateOrderedProgramEdit(
@@ -475,7 +475,7 @@ namespace TELVIBEX.Core.Shapes
                 throw new ArgumentException(
                     "A QR module page cannot write unrelated fields.", nameof(values));
             return new PreparedConfiguration(owner, new[] { source }, this, values,
-                history: false, includeFill: false);
+                history: false, resetsHatchRotation: false);
         }
         internal long QrModuleParameterSignature
         {

@@ -307,7 +307,7 @@ public sealed class FreehandCurve : Shape2D, IEngravable, IResizableShape, INode
         if (TransientCurvePaths != null && TransientCurvePaths.Count > 0)
         {
             // closeEnds is false, so closure comes only from the paths themselves.
-            TopoDS_Shape tempWire = Boolean2DTool.RebuildAsWires( TransientCurvePaths, skipFixOrientation: false );
+            TopoDS_Shape tempWire = Boolean2DTool.RebuildAsWires( TransientCurvePaths, closeEnds: false );
             if ( tempWire != null )
             {
                 TopoDS_Shape finalShape = tempWire;

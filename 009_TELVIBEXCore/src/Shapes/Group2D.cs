@@ -206,7 +206,7 @@ namespace TELVIBEX.Core.Shapes
                 {
                     if (activeBacking is CustomBackingModel noPlacementEmpty)
                         noPlacementEmpty.RecordMappingCache(
-                            CoreContext.Current?.Document, hasProjectedGeometry: false);
+                            CoreContext.Current?.Document, includeWorkpieceIdentity: false);
                     return base.MakeInternal(flags);
                 }
 
@@ -959,7 +959,7 @@ namespace TELVIBEX.Core.Shapes
                 using (contourDisplayForHatch)
                 {
                     var hatchResult = HatchBuilder.CreateHatchedShapeStructured(
-                        contourCompound, Engraving, repairWires: true,
+                        contourCompound, Engraving, preserveDepth: true,
                         hatchSourceOverride: contourDisplayForHatch);
                     BRep = hatchResult.Item1;
                     return BRep != null && !BRep.IsNull() && FinishSurfaceGroup(flags);
@@ -1261,7 +1261,7 @@ namespace TELVIBEX.Core.Shapes
             rectangle.Segments.Add(new Boolean2DTool.LineSegment(c, d));
             rectangle.Segments.Add(new Boolean2DTool.LineSegment(d, a));
             paths.Add(rectangle);
-            return Boolean2DTool.RebuildAsWires(paths, skipFixOrientation: true);
+            return Boolean2DTool.RebuildAsWires(paths, fill: true);
         }
 
         private bool _ContainsDisplayPreviewPathCurve()

@@ -628,7 +628,7 @@ namespace TELVIBEX.Core.Shapes
                 owner,
                 this,
                 PrepareGlyphSpacingDraft(values),
-                history: false);
+                updateGeometryBox: false);
         }
 
         internal PreparedObjectEditPart PrepareTextAffineEdit(

@@ -769,7 +769,7 @@ namespace TELVIBEX.Core.Shapes
       if (!processingListContentful)
         return JumpNativeText(outline);
       var shapeTuple = HatchBuilder.CreateHatchedShapeStructured(
-        outline, Engraving, repairWires: false,
+        outline, Engraving, preserveFilledBoundaryContours: false,
         contourSourceOverride: (_HollowText || UsesTextJump) && HasManagedTextFill ? GetTextFillContours() : null);
       // If hatching yields no shape, the plain outline is used.
       return JumpNativeText(shapeTuple.Item1 ?? outline);

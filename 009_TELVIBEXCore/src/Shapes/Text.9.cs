@@ -51,7 +51,7 @@ namespace TELVIBEX.Core.Shapes
                 // PathText, ArcText and the single-line arc-cursor path each describe one
                 // continuous baseline, so line breaks are dropped.
                 var pathChars = text.Where(c => c != '\n').ToArray();
-                var geometry = new GlyphSpacingRun(pathChars.Select(c => _GetGlyphHorizontalExtent(Glyph(c))), SpacingMode, _TextSpacing);
+                var geometry = new GlyphSpacingRun(pathChars.Select(c => Glyph(c).Extent), SpacingMode, _TextSpacing);
                 var curveMetric = CreateCurveMetric(pathOverride0);
                 double naturalRunWidth = geometry.Width;
                 // The natural width is passed by ref and may come back changed. The returned value
@@ -96,7 +96,7 @@ namespace TELVIBEX.Core.Shapes
             for (int lineIndex = 0; lineIndex < lines.Length; lineIndex++)
             {
                 string line = lines[lineIndex];
-                var geometry = new GlyphSpacingRun(line.Select(c => _GetGlyphHorizontalExtent(Glyph(c))), SpacingMode, _TextSpacing);
+                var geometry = new GlyphSpacingRun(line.Select(c => Glyph(c).Extent), SpacingMode, _TextSpacing);
                 var align = AlignGlyphRun(geometry);
                 // This per-line scale is reset to 1.0 after the loop so it doesn't carry into
                 // later builds.
@@ -111,7 +111,7 @@ namespace TELVIBEX.Core.Shapes
                     foreach (var glyphPath in glyph.Paths)
                     {
                         var contour = glyphPath.Select(p => new Pnt2d(p.X + origin, p.Y + cursorY)).ToArray();
-                        if (_ArcEnabled) contour = contour.Select(ArcTransform).ToArray();
+                        if (_ArcEnabled) contour = contour.Select(p => { var a = _ArcTransform(p.X, p.Y); return new Pnt2d(a.X, a.Y); }).ToArray();
                         paths.Add(contour);
                     }
                 }

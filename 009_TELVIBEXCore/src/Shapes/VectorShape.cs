@@ -678,7 +678,7 @@ public class VectorShape : Shape2D, IResizableShape, IEngravable, IDisplay2DProv
                 }
             }
             BRep = HatchBuilder.CreateHatchedShapeStructured(
-                compound, Engraving, repairWires: true,
+                compound, Engraving, fillSameAsOutline: true,
                 hatchSourceOverride: selectedFillTopology).Item1;
             if (BRep == null)
                 return false;

@@ -78,7 +78,7 @@ internal static class SurfaceResizeBindings
                     throw new SurfaceMappingException("工件几何已改变，请重新应用包裹。");
                 if (!meshes.TryGetValue(mesh, out SurfaceCoatMesh? transformed))
                 {
-                    var triangles = mesh.GetTriangles(CoatLocalFrame.Identity);
+                    var triangles = mesh.GetTriangles(CoatLocalFrame.Identity, CancellationToken.None);
                     transformed = SurfaceCoatMesh.Create(triangles.Count, i =>
                     {
                         CoatTriangle t = triangles[i];

@@ -140,13 +140,17 @@ namespace TELVIBEX.Occt
         public BRepOffsetAPI_ThruSections(bool isSolid, bool ruled, double pres3d = 1e-6)
             : base((BRepBuilderAPI_MakeShape.BRepBuilderAPI_MakeShape_*)Module1.MakeShape_New(), true)
         {
+            Init(isSolid, ruled, pres3d);
         }
 
         /// <summary>
-        /// Builds the loft. Lofting is kernel work: the stand-in's builder stays not done.
+        /// Builds the loft. The stand-in makes ruled lofts (plane faces between the wires'
+        /// matching vertices); a smooth loft is kernel work and leaves the builder not done.
         /// </summary>
         public void Build()
         {
+            Module1.ThruSections_Build(_NativeInstance);
+            GC.KeepAlive(this);
         }
     }
 

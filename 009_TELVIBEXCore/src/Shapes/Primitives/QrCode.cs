@@ -383,7 +383,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                 return EncodeDataMatrixWithErrorLevelToMatrix(
                     content,
                     Format,
-                    marginModules: 0);
+                    errorCorrectionLevel: 0);
             }
 
             // Data Matrix formats always encode at level 0, and other 2D formats also pass 0. 1D
@@ -590,7 +590,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
             else
             {
                 // 1D formats draw their quiet zone inside the barcode shape, whatever Invert is.
-                flatShape = BuildBarcodeShape(matrix, isPointMode: true);
+                flatShape = BuildBarcodeShape(matrix, includeQuietZone: true);
             }
 
             // 添加下方文字
