@@ -1141,7 +1141,7 @@ namespace TELVIBEX
 {
     namespace Occt
     {
-        public unsafe sealed class gp_Cone : NativeConeBase
+        public unsafe sealed partial class gp_Cone : NativeConeBase
         {
             internal gp_Cone(ref global::gp_Cone nativeInstance) : base((global::gp_Cone*)Unsafe.AsPointer(ref nativeInstance), false)
             {
@@ -1331,7 +1331,7 @@ namespace TELVIBEX
 {
     namespace Occt
     {
-        public unsafe sealed class gp_Cylinder : NativeCylinderBase
+        public unsafe sealed partial class gp_Cylinder : NativeCylinderBase
         {
             internal gp_Cylinder(ref global::gp_Cylinder nativeInstance) : base((global::gp_Cylinder*)Unsafe.AsPointer(ref nativeInstance), false)
             {

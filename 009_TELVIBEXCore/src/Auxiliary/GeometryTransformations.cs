@@ -406,7 +406,7 @@ namespace TELVIBEX.Core.Auxiliary
         public override bool Equals(object? obj) => obj is SurfaceMappingOptions o
             && Mode == o.Mode && Axis == o.Axis && RadiusMm.Equals(o.RadiusMm) && OffsetU.Equals(o.OffsetU)
             && OffsetV.Equals(o.OffsetV) && RotationDegrees.Equals(o.RotationDegrees) && LayoutOriginX.Equals(o.LayoutOriginX) && LayoutOriginY.Equals(o.LayoutOriginY);
-        public override int GetHashCode() => HashCode.Combine(Mode, Axis, RadiusMm, OffsetU, OffsetV, RotationDegrees, LayoutOriginX, LayoutOriginY);
+        public override int GetHashCode() => System.HashCode.Combine(Mode, Axis, RadiusMm, OffsetU, OffsetV, RotationDegrees, LayoutOriginX, LayoutOriginY);
         public void Validate()
         {
             // Radius must lie in [0, 1e6], offsets within ±1e6, and rotation within ±36000

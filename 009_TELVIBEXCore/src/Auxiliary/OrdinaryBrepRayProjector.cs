@@ -796,7 +796,7 @@ internal sealed class OrdinaryBrepRayProjector : IDisposable
         internal int SourceIndex;
         internal bool HasPlane;
         internal Pnt Origin;
-        internal Dir Normal = null!;
+        internal Dir Normal;
         internal bool HasXyBounds;
         internal double MinX;
         internal double MinY;

@@ -28,7 +28,7 @@ public static class SurfaceCoatPreparation
     public static SurfaceCoatLayout CreateForArtwork(Body target, IReadOnlyList<Body> sources)
     {
         using var combined = new Bnd_Box();
-        using (CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview(null))
+        using (CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview())
         {
             foreach (var source in sources)
             {

@@ -23,7 +23,7 @@ public sealed class SurfaceDocumentPreparation : IDisposable {
     public SurfaceDocumentPreparation(Model model) {
         ArgumentNullException.ThrowIfNull(model);
         try {
-            using var _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview(null);
+            using var preview = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview();
 
             // Iterative walk with a reference-identity visited set: a shape reached through
             // several groups is processed once, and nested groups need no recursion.

@@ -337,7 +337,7 @@ public static class RotarySurfaceFocusPlanner {
         double low = double.PositiveInfinity, high = double.NegativeInfinity;
         // This is the first projected angle of the whole job. It is shared across tracks so that
         // separate tracks fall in the same turn.
-        double? anchor = null;
+        double? unwrapAnchor = null;
         for (int groupIndex = 0; groupIndex < groups.Count; ++groupIndex) {
             ct.ThrowIfCancellationRequested();
             var group = groups[groupIndex];
@@ -361,7 +361,7 @@ public static class RotarySurfaceFocusPlanner {
                     // Connected points unwrap next to the previous point. First points, point
                     // clouds and dots unwrap next to the job-wide anchor. A step of π or more
                     // between neighbours has no single direction and is rejected.
-                    if (geometry.Projected) { raw = Unwrap(raw, i == 0 || track.IsPointCloud || track.IsDotMode ? anchor ?? raw : previous); if (i > 0 && !track.IsPointCloud && !track.IsDotMode && Math.Abs(raw - previous) >= Math.PI - Epsilon) throw new InvalidOperationException("模型相邻点跨越半圈，无法唯一确定旋转方向，请增加原始曲面采样。"); anchor ??= raw; }
+                    if (geometry.Projected) { raw = Unwrap(raw, i == 0 || track.IsPointCloud || track.IsDotMode ? unwrapAnchor ?? raw : previous); if (i > 0 && !track.IsPointCloud && !track.IsDotMode && Math.Abs(raw - previous) >= Math.PI - Epsilon) throw new InvalidOperationException("模型相邻点跨越半圈，无法唯一确定旋转方向，请增加原始曲面采样。"); unwrapAnchor ??= raw; }
                     values[i] = previous = raw; low = Math.Min(low, raw); high = Math.Max(high, raw);
                 }
                 // The closing edge ends at this coordinate. When projected, it is unwrapped next

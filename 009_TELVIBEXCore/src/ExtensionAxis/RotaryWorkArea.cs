@@ -122,7 +122,8 @@ public readonly record struct RotaryWorkArea(double MinX, double MinY, double Ma
                 throw new InvalidOperationException("Rotary source exceeds the x86 point budget.");
             if (track.Points.Any(p => !double.IsFinite(p.X) || !double.IsFinite(p.Y) || !double.IsFinite(p.Z)))
                 throw new ArgumentException("Rotary source coordinates must be finite.", nameof(source));
-            if (track.Points.All(p => Contains(p.X, p.Y)))
+            var self = this;
+            if (track.Points.All(p => self.Contains(p.X, p.Y)))
             {
                 budget.AddPoints(track.Points.Count);
                 budget.AddTrack();

@@ -43,9 +43,9 @@ internal static class AutoRotateHatchShapeTraversal
             {
                 // P0-A：整个 Group 的允许生效决定是否能收集成员配置；阻止整对象被动填充。
                 var conf = group.Engraving;
-                if (conf?.IsFillEnabled == true && conf.Style != EngravingStyle.Off ||
-                    conf?.Slot2Enabled == true && conf.Slot2Style != EngravingStyle.Off ||
-                    conf?.Slot3Enabled == true && conf.Slot3Style != EngravingStyle.Off
+                if (conf?.IsFillEnabled == true && conf.Style != HatchStyle.None ||
+                    conf?.Slot2Enabled == true && conf.Slot2Style != HatchStyle.None ||
+                    conf?.Slot3Enabled == true && conf.Slot3Style != HatchStyle.None
                     || group.Children == null)
                     return;
                 foreach (var child in group.Children)

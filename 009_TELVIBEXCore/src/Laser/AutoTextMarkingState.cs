@@ -155,7 +155,7 @@ public sealed class AutoTextMarkingState : IDisposable
         var eligibleTexts = AutoTextShapeTraversal.GetEnabledTexts(shape)
             .Where(text => (includedTexts == null || includedTexts.Contains(text)) &&
                            ObjectMarkingParticipation.Participates(shape!, text))
-            .ToHashSet(ReferenceEqualityComparer.Instance);
+            .ToHashSet<Text>(ReferenceEqualityComparer.Instance);
         var traversalCounts = AutoTextShapeTraversal.GetAdvanceCounts(
             shape, eligibleTexts);
         var enabledTexts = AutoTextShapeTraversal.GetEnabledTexts(shape);

@@ -164,7 +164,7 @@ namespace TELVIBEX.Core.Laser
                 Boolean2DTool.SerializedSegment? first = null, previous = null;
                 foreach (var segment in serializedPath.Segments)
                 {
-                    if (segment == null || segment.Type != SerializedSegmentType.Line
+                    if (segment == null || segment.Type != Boolean2DTool.CurveSegmentType.Line
                         || !IsFinitePoint(segment.StartX, segment.StartY)
                         || !IsFinitePoint(segment.EndX, segment.EndY))
                         return false;

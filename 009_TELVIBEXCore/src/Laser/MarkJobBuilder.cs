@@ -726,7 +726,7 @@ namespace TELVIBEX.Core.Laser
         private static int ResolveTrackPenIndex(LaserTrack track, int bodyPenIndex)
         {
             if (track == null) return bodyPenIndex;
-            if (track.FillStyle != HatchPatternType.None &&
+            if (track.FillStyle != HatchStyle.None &&
                 track.FillPenIndex >= 0)
             {
                 return track.FillPenIndex;

@@ -254,7 +254,7 @@ internal sealed class ObjectEngravingStageConversion : IDisposable
             AutoTextGeometryHistory.MapDetached(source, reader);
             Entity[] recreated = [.. reader.RecreatedGuids.Keys.Select(id =>
                     reader.TryGetInstance(id, out object? value) ? value as Entity : null)
-                .Where(item => item is not null).Distinct(ReferenceEqualityComparer.Instance)!];
+                .Where(item => item is not null).Distinct<Entity?>(ReferenceEqualityComparer.Instance)!];
             // The copy must stay detached from any live document.
             if (recreated.Any(item => item.OwnerDocument is not null))
                 throw new InvalidOperationException(

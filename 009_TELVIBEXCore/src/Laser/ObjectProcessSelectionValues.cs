@@ -531,12 +531,12 @@ public static class ObjectProcessSelectionValues {
                     configuration?.IsFillEnabled ?? false, 0);
             // && binds tighter than ||, so this is true when any of the three fill slots is both
             // enabled and styled.
-            bool fillSlots = fillSlot1 && configuration?.Style != EngravingStyle.None ||
-                configuration is not null && configuration.Slot2Style != EngravingStyle.None &&
+            bool fillSlots = fillSlot1 && configuration?.Style != HatchStyle.None ||
+                configuration is not null && configuration.Slot2Style != HatchStyle.None &&
                 ObjectEngravingStageConversion.Fill(
                     liveConfiguration,
                     configuration.Slot2Enabled, 1) ||
-                configuration is not null && configuration.Slot3Style != EngravingStyle.None &&
+                configuration is not null && configuration.Slot3Style != HatchStyle.None &&
                 ObjectEngravingStageConversion.Fill(
                     liveConfiguration,
                     configuration.Slot3Enabled, 2);
@@ -602,15 +602,15 @@ public static class ObjectProcessSelectionValues {
                 continue;
             for (int index = 0; index < 3; index++) {
                 bool active = index switch {
-                    0 => fillSlot1 && configuration.Style != EngravingStyle.None,
+                    0 => fillSlot1 && configuration.Style != HatchStyle.None,
                     1 => ObjectEngravingStageConversion.Fill(
                              liveConfiguration,
                              configuration.Slot2Enabled, 1) &&
-                         configuration.Slot2Style != EngravingStyle.None,
+                         configuration.Slot2Style != HatchStyle.None,
                     _ => ObjectEngravingStageConversion.Fill(
                              liveConfiguration,
                              configuration.Slot3Enabled, 2) &&
-                         configuration.Slot3Style != EngravingStyle.None
+                         configuration.Slot3Style != HatchStyle.None
                 };
                 if (!active)
                     continue;

@@ -333,30 +333,30 @@ public sealed class ObjectProcessSnapshot
 
     public ObjectProcessParameters Apply(ObjectProcessParameters baseline)
     {
-        var e = baseline;
-        e.Speed = Has(ObjectProcessField.Speed) ? _Speed : baseline.Speed;
-        // Speed keeps the raw value, but the track mark speed never receives zero or a negative.
-        // For example, 0 gives 800.
-        e.TrackMarkSpeed = Has(ObjectProcessField.Speed) ? (_Speed > 0 ? _Speed : 800) : baseline.TrackMarkSpeed;
-        e.PowerPercent = Has(ObjectProcessField.Power) ? _Power : baseline.PowerPercent;
-        e.FrequencyKhz = Has(ObjectProcessField.Frequency) ? _Frequency : baseline.FrequencyKhz;
-        e.PulseWidthUs = Has(ObjectProcessField.PulseWidth) ? _PulseWidth : baseline.PulseWidthUs;
-        e.GroupPulseWidthUs = Has(ObjectProcessField.PulseWidth) ? _PulseWidth : baseline.GroupPulseWidthUs;
-        // Passes of zero or less become 1.
-        e.Passes = Has(ObjectProcessField.Passes) ? (_Passes > 0 ? _Passes : 1) : baseline.Passes;
-        // Zero is kept, meaning "do not engrave"; only negative counts become 1.
-        e.CarvingsPasses = Has(ObjectProcessField.CarvingsPasses)
-            ? (_CarvingsPasses >= 0 ? _CarvingsPasses : 1) : baseline.CarvingsPasses;
-        e.PointTimeMs = Has(ObjectProcessField.PointTime) ? _PointTime : baseline.PointTimeMs;
-        // Stored delays are scaled by 1000 into the microsecond fields, so 0.25 becomes 250. The
-        // same applies to the other delay fields below.
-        e.StartDelayUs = Has(ObjectProcessField.StartDelay) ? _StartDelay * 1000 : baseline.StartDelayUs;
-        e.EndDelayUs = Has(ObjectProcessField.EndDelay) ? _EndDelay * 1000 : baseline.EndDelayUs;
-        e.HatchDelayUs = Has(ObjectProcessField.HatchDelay) ? _HatchDelay * 1000 : baseline.HatchDelayUs;
-        e.JumpSpeed = Has(ObjectProcessField.JumpSpeed) ? _JumpSpeed : baseline.JumpSpeed;
-        e.JumpDelayUs = Has(ObjectProcessField.JumpDelay) ? _JumpDelay * 1000 : baseline.JumpDelayUs;
-        e.PolyDelayUs = Has(ObjectProcessField.PolyDelay) ? _PolyDelay * 1000 : baseline.PolyDelayUs;
-        return e;
+        return baseline with {
+            Speed = Has(ObjectProcessField.Speed) ? _Speed : baseline.Speed,
+            // Speed keeps the raw value, but the track mark speed never receives zero or a negative.
+            // For example, 0 gives 800.
+            TrackMarkSpeed = Has(ObjectProcessField.Speed) ? (_Speed > 0 ? _Speed : 800) : baseline.TrackMarkSpeed,
+            PowerPercent = Has(ObjectProcessField.Power) ? _Power : baseline.PowerPercent,
+            FrequencyKhz = Has(ObjectProcessField.Frequency) ? _Frequency : baseline.FrequencyKhz,
+            PulseWidthUs = Has(ObjectProcessField.PulseWidth) ? _PulseWidth : baseline.PulseWidthUs,
+            GroupPulseWidthUs = Has(ObjectProcessField.PulseWidth) ? _PulseWidth : baseline.GroupPulseWidthUs,
+            // Passes of zero or less become 1.
+            Passes = Has(ObjectProcessField.Passes) ? (_Passes > 0 ? _Passes : 1) : baseline.Passes,
+            // Zero is kept, meaning "do not engrave"; only negative counts become 1.
+            CarvingsPasses = Has(ObjectProcessField.CarvingsPasses)
+                ? (_CarvingsPasses >= 0 ? _CarvingsPasses : 1) : baseline.CarvingsPasses,
+            PointTimeMs = Has(ObjectProcessField.PointTime) ? _PointTime : baseline.PointTimeMs,
+            // Stored delays are scaled by 1000 into the microsecond fields, so 0.25 becomes 250. The
+            // same applies to the other delay fields below.
+            StartDelayUs = Has(ObjectProcessField.StartDelay) ? _StartDelay * 1000 : baseline.StartDelayUs,
+            EndDelayUs = Has(ObjectProcessField.EndDelay) ? _EndDelay * 1000 : baseline.EndDelayUs,
+            HatchDelayUs = Has(ObjectProcessField.HatchDelay) ? _HatchDelay * 1000 : baseline.HatchDelayUs,
+            JumpSpeed = Has(ObjectProcessField.JumpSpeed) ? _JumpSpeed : baseline.JumpSpeed,
+            JumpDelayUs = Has(ObjectProcessField.JumpDelay) ? _JumpDelay * 1000 : baseline.JumpDelayUs,
+            PolyDelayUs = Has(ObjectProcessField.PolyDelay) ? _PolyDelay * 1000 : baseline.PolyDelayUs,
+        };
     }
 
     public int GetTrackPasses(ObjectProcessParameters effective)

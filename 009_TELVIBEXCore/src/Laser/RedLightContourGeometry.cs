@@ -202,9 +202,9 @@ public sealed class RedLightContourGeometry
     {
         if (shape is not IEngravable { Engraving: { } engraving })
             return false;
-        var hasFill = engraving.Style != FillStyle.None;
-        var hasSlotFill = (engraving.Slot2Enabled && engraving.Slot2Style != FillStyle.None)
-            || (engraving.Slot3Enabled && engraving.Slot3Style != FillStyle.None);
+        var hasFill = engraving.Style != HatchStyle.None;
+        var hasSlotFill = (engraving.Slot2Enabled && engraving.Slot2Style != HatchStyle.None)
+            || (engraving.Slot3Enabled && engraving.Slot3Style != HatchStyle.None);
         // This reads as (IsFillEnabled && hasFill) || hasSlotFill, so an enabled slot fill counts
         // even when main fill is disabled.
         if (engraving.IsFillEnabled && hasFill || hasSlotFill)

@@ -350,7 +350,7 @@ namespace TELVIBEX.Core.Laser
             // A serialization round-trip inside a detached preview scope produces a separate copy
             // of the group to measure.
             using var _ = CoreContext.Current.MessageHandler.BeginDetachedGeometryPreview();
-            var snapshot = Serializer.Serialize(source.Body ?? source, new SerializationContext());
+            var snapshot = Serializer.Serialize((Entity?)source.Body ?? source, new SerializationContext());
             var reader = new Reader(snapshot);
             Serializer.Deserialize<Entity>(reader, new SerializationContext());
             Group2D copy = reader.TryGetInstance(source.Guid, out var instance)
@@ -361,7 +361,7 @@ namespace TELVIBEX.Core.Laser
                 .Select(id => reader.TryGetInstance(id, out var item)
                     ? item as Entity : null)
                 .Where(item => item is not null)
-                .Distinct(ReferenceEqualityComparer.Instance)
+                .Distinct<Entity?>(ReferenceEqualityComparer.Instance)
                 .ToArray()!;
             // A copy still tied to a document is rejected before any of its settings are changed.
             if (createdEntities.Any(item => item!.OwnerDocument is not null))
@@ -429,8 +429,8 @@ namespace TELVIBEX.Core.Laser
             box.SetGap(0);
             if (box.IsVoid()) throw new InvalidOperationException(
                 "The aggregate projection frame is empty.");
-            box.Get(out var minX, out var minY, out var minZ,
-                out var maxX, out var maxY, out var maxZ);
+            double minX = 0, minY = 0, minZ = 0, maxX = 0, maxY = 0, maxZ = 0;
+            box.Get(ref minX, ref minY, ref minZ, ref maxX, ref maxY, ref maxZ);
             if (Math.Abs(minZ) > 1e-6 || Math.Abs(maxZ) > 1e-6)
                 throw new InvalidOperationException(
                     "Sloped-plane artwork must lie in its local XY plane.");
@@ -1617,8 +1617,8 @@ namespace TELVIBEX.Core.Laser
 
             var arrayBounds = new Bnd_Box();
             BRepBndLib.AddOptimal(arrayUnitShape, arrayBounds, false, false);
-            arrayBounds.Get(out double minX, out double minY, out _,
-                out double maxX, out double maxY, out _);
+            double minX = 0, minY = 0, minZ = 0, maxX = 0, maxY = 0, maxZ = 0;
+            arrayBounds.Get(ref minX, ref minY, ref minZ, ref maxX, ref maxY, ref maxZ);
             // Stored layout bounds, when available, replace the measured box for finding the unit
             // center.
             if (ArrayPlacement2D.TryGetUnitBoundsBeforeResidual(
@@ -1775,8 +1775,8 @@ namespace TELVIBEX.Core.Laser
                         (layoutBounds.YMin + layoutBounds.YMax) * 0.5)));
             var bounds = new Bnd_Box();
             BRepBndLib.Add(sourceShape, bounds);
-            bounds.Get(out double minX, out double minY, out _,
-                out double maxX, out double maxY, out _);
+            double minX = 0, minY = 0, minZ = 0, maxX = 0, maxY = 0, maxZ = 0;
+            bounds.Get(ref minX, ref minY, ref minZ, ref maxX, ref maxY, ref maxZ);
             return ArrayAffineMath.Apply(sourceShape, ArrayAffine2D.From(
                 ArrayAffineMath.Unit(unit, (minX + maxX) * 0.5, (minY + maxY) * 0.5)));
         }
@@ -3044,7 +3044,7 @@ namespace TELVIBEX.Core.Laser
                     for (int i = 0; i < track.Points.Count; i++)
                     {
                         // Progress is checked every 256 points, at i = 0, 256, 512 and so on.
-                        if ((i & 255) == 0) mapping.CheckCoatWorkProgress(required: true);
+                        if ((i & 255) == 0) mapping.CheckCoatWorkProgress(force: true);
                         if (!mapping.TryProject(
                                 track.Points[i].Transformed(toolTransform),
                                 out var mapped))
@@ -3119,7 +3119,7 @@ namespace TELVIBEX.Core.Laser
                     InputExpected = group.Engraving.InputPortExpectedValue
                 });
             ApplyStrictHatchStitchPolicy(source, tracks);
-            mapping.CheckCoatWorkProgress(required: true);
+            mapping.CheckCoatWorkProgress(force: true);
             return true;
         }
     }

@@ -68,7 +68,7 @@ public static partial class ReliefSlicer
             // A null boundary is an error. An empty boundary skips the layer without advancing the
             // cleaning counter.
             if (boundary is null)
-                throw new InvalidOperationException(Tr.T("Relief_CustomOpenSlice"));
+                throw new InvalidOperationException(TELVIBEX.Resources.Localization.Tr.T("Relief_CustomOpenSlice"));
             if (boundary.Count == 0)
                 continue;
             var networkClean = final && !options.DeferCleaningToMergedPlane &&

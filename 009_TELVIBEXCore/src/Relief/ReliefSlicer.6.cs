@@ -28,7 +28,7 @@ public static partial class ReliefSlicer {
             // The test is true when CustomStockContours is null (null != false) as well as when
             // any ring is null, so both cases throw.
             if (o.CustomStockContours?.Any(ring => ring == null) != false)
-                throw new InvalidOperationException(Tr.T("Relief_CustomSelect"));
+                throw new InvalidOperationException(TELVIBEX.Resources.Localization.Tr.T("Relief_CustomSelect"));
             var key = GeometryKey(mesh, o, ct, out double minx, out double miny, out double boundaryScale);
             var fill = new FillKey(o.FillPattern, o.HatchMm, o.Angle0Deg, o.AngleIncDeg, o.SpotSizeMm,
                 o.ContourEnabled, o.AutoConnectMm, o.CleaningEveryNLayers, o.CleaningAutoSize, o.CleaningWholeArea,

@@ -299,7 +299,7 @@ public static partial class ReliefSlicer
             // A null boundary means the section could not be closed, so it is treated as an error
             // rather than an empty layer.
             if (removalBoundary == null)
-                throw new InvalidOperationException(Tr.T(
+                throw new InvalidOperationException(TELVIBEX.Resources.Localization.Tr.T(
                   "Relief_CustomOpenSlice"));
             // Empty layers are skipped before the cleaning counter, so they never count toward N.
             if (removalBoundary.Count == 0)

@@ -81,3 +81,65 @@ namespace TELVIBEX.Occt
         }
     }
 }
+
+namespace TELVIBEX.Occt
+{
+    public unsafe partial class gp_Cylinder
+    {
+        /// <summary>The origin of the cylinder's frame (a point of its axis).</summary>
+        public Pnt Location()
+        {
+            Pnt result = (*(Ax3*)_NativeInstance).Location;
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        /// <summary>The cylinder's axis.</summary>
+        public Ax1 Axis()
+        {
+            var frame = *(Ax3*)_NativeInstance;
+            GC.KeepAlive(this);
+            return new Ax1(frame.Location, frame.Direction);
+        }
+    }
+
+    public unsafe partial class gp_Cone
+    {
+        /// <summary>The origin of the cone's frame (the centre of its reference circle).</summary>
+        public Pnt Location()
+        {
+            Pnt result = (*(Ax3*)_NativeInstance).Location;
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        /// <summary>The cone's axis.</summary>
+        public Ax1 Axis()
+        {
+            var frame = *(Ax3*)_NativeInstance;
+            GC.KeepAlive(this);
+            return new Ax1(frame.Location, frame.Direction);
+        }
+    }
+
+    public unsafe partial class TopExp
+    {
+        /// <summary>
+        /// The REVERSED vertex of the edge (null vertex when it has none).
+        /// </summary>
+        public static TopoDS_Vertex LastVertex(TopoDS_Edge E) => EdgeVertex(E, TopAbs_Orientation.REVERSED);
+    }
+
+    public unsafe partial class BRepTools_WireExplorer
+    {
+        /// <summary>
+        /// The vertex where the current edge starts as the wire runs (its FORWARD vertex, or its
+        /// REVERSED one when the edge is used reversed).
+        /// </summary>
+        public TopoDS_Vertex CurrentVertex()
+        {
+            using var edge = Current();
+            return edge.Orientation() == TopAbs_Orientation.REVERSED ? TopExp.LastVertex(edge) : TopExp.FirstVertex(edge);
+        }
+    }
+}
