@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt;
 
-[StructLayout(LayoutKind.Sequential)]
 public sealed unsafe partial class Graphic3d_ArrayOfPoints : Graphic3d_ArrayOfPrimitives
 {
     /// <summary>

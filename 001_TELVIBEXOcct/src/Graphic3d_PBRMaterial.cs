@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt;
 
-[StructLayout(LayoutKind.Sequential)]
 public sealed unsafe partial class Graphic3d_PBRMaterial : PBRMaterialBase
 {
     /// <summary>

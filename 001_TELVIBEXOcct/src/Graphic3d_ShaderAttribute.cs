@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt;
 
-[StructLayout(LayoutKind.Sequential)]
 public sealed unsafe class Graphic3d_ShaderAttribute : Standard_Transient
 {
     /// <summary>
