@@ -1086,6 +1086,7 @@ internal static unsafe partial class Module1
         public double Width = 1.0;
         public float[] Color;
         public double[] Transformation;
+        public nint Drawer;
     }
 
     private static readonly Dictionary<nint, PresentableState> Presentables = new Dictionary<nint, PresentableState>();

@@ -573,9 +573,7 @@ internal static unsafe partial class Module1
     }
 
     // Drawers (stand-in blocks of 256 bytes; aspects and the link are 32-bit pointers at the int
-    // indices the wrapper's HasOwn* read) and the drawer of each presentable object.
-
-    private static readonly Dictionary<nint, nint> PresentableDrawers = new();
+    // indices the wrapper's HasOwn* read); each presentable object keeps its drawer in its state.
 
     internal static global::Prs3d_Drawer* Prs3d_Drawer_New()
     {
@@ -586,17 +584,18 @@ internal static unsafe partial class Module1
 
     internal static global::Prs3d_Drawer* Presentable_Drawer(void* presentable)
     {
-        lock (PresentableDrawers)
+        var state = StateOf(presentable);
+        lock (state)
         {
-            if (!PresentableDrawers.TryGetValue((nint)presentable, out var drawer))
-                PresentableDrawers[(nint)presentable] = drawer = (nint)Prs3d_Drawer_New();
-            return (global::Prs3d_Drawer*)drawer;
+            if (state.Drawer == 0) state.Drawer = (nint)Prs3d_Drawer_New();
+            return (global::Prs3d_Drawer*)state.Drawer;
         }
     }
 
     internal static void Presentable_SetDrawer(void* presentable, global::Prs3d_Drawer* drawer)
     {
-        lock (PresentableDrawers) PresentableDrawers[(nint)presentable] = (nint)drawer;
+        var state = StateOf(presentable);
+        lock (state) state.Drawer = (nint)drawer;
     }
 
     /// <summary>
