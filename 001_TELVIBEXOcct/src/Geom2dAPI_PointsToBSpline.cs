@@ -243,6 +243,25 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
             return __ret;
         }
+
+        /// <summary>
+        /// <para>Approximates a BSpline curve passing through an array of 2D points, of degree DegMin to DegMax with the continuity and within Tol2D (see Init). </para>
+        /// </summary>
+        public Geom2dAPI_PointsToBSpline(TColgp_Array1OfPnt2d Points, int DegMin, int DegMax, TELVIBEX.Occt.GeomAbs_Shape Continuity, double Tol2D)
+            : this(Module1.Geom2dAPI_PointsToBSpline_New(), true)
+        {
+            Init(Points, DegMin, DegMax, Continuity, Tol2D);
+        }
+
+        /// <summary>
+        /// <para>Returns the computed BSpline curve; null when the approximation was not done. </para>
+        /// </summary>
+        public Geom2d_BSplineCurve Curve()
+        {
+            void* __curve = Module1.Geom2dAPI_PointsToBSpline_Curve(NativeInstance);
+            System.GC.KeepAlive(this);
+            return Geom2d_Curve.Wrap(__curve) as Geom2d_BSplineCurve;
+        }
         
     }
 }

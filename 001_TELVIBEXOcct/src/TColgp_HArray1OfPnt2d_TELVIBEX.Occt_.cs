@@ -204,6 +204,23 @@ public sealed class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
         return result;
     }
     /// <summary>
+    /// An array indexed from theLower to theUpper, its items at the origin.
+    /// </summary>
+    public unsafe TColgp_HArray1OfPnt2d(int theLower, int theUpper) : this(Module1.TColgp_HArray1OfPnt2d_New(theLower, theUpper))
+    {
+    }
+    /// <summary>
+    /// Writes item theIndex of the data block whose address the header keeps at 12. No range
+    /// check is made.
+    /// </summary>
+    public unsafe void SetValue(int theIndex, Pnt2d theItem)
+    {
+        byte* __header = (byte*)NativeInstance;
+        byte* __item = (byte*)*(uint*)(__header + 12) + sizeof(Pnt2d) * (theIndex - *(int*)(__header + 4));
+        *(Pnt2d*)__item = theItem;
+        GC.KeepAlive(this);
+    }
+    /// <summary>
     /// Always creates a new wrapper, even for a pointer that is already wrapped.
     /// </summary>
     internal static unsafe TColgp_HArray1OfPnt2d CreateDowncasted(global::TColgp_HArray1OfPnt2d* instance)

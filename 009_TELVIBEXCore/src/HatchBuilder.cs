@@ -18,8 +18,19 @@ public static class HatchBuilder
         EngravingConfig config,
         bool repairWires = true,
         TopoDS_Shape hatchSourceOverride = null,
-        System.Collections.Generic.IReadOnlyList<Pnt2d[]> contourSourceOverride = null)
+        System.Collections.Generic.IReadOnlyList<Pnt2d[]> contourSourceOverride = null,
+        bool usePocketLogic = false,
+        bool preserveDepth = false,
+        bool preserveFilledBoundaryContours = true,
+        bool fillSameAsOutline = false)
     {
+        // usePocketLogic: an open wire of the hatch source is closed with a straight edge from its
+        // end back to its start, so the pocket it bounds (an arc and its chord) is filled.
+        // preserveDepth: the fill is moved from z = 0 to the Z of baseShape, so it lies at the
+        // depth of its outline. preserveFilledBoundaryContours: when false, coincident
+        // duplicates among the fill boundaries are merged before hatching. fillSameAsOutline: a
+        // hatch source holding no geometry falls back to baseShape, so the fill follows the
+        // outline.
         // Returns one compound holding the fill group and the outline group in draw order, plus
         // the two groups themselves. Fill and Outline are the same objects nested inside Hatched.
         // A null baseShape gives three nulls.
@@ -37,6 +48,9 @@ public static class HatchBuilder
 
         // hatchSource belirleme mantığı
         TopoDS_Shape hatchSource = hatchSourceOverride ?? baseShape;
+        if (fillSameAsOutline && hatchSourceOverride != null &&
+            !new TopExp_Explorer(hatchSourceOverride, TopAbs_ShapeEnum.TopAbs_EDGE, TopAbs_ShapeEnum.TopAbs_SHAPE).More())
+            hatchSource = baseShape;
 
         // Defensive: if fill is enabled but hatchSource has no faces (wires only),
         // convert wires to faces so the hatching algorithm can detect boundaries.
@@ -54,10 +68,14 @@ public static class HatchBuilder
 
             if (!hasFace)
             {
+                if (usePocketLogic)
+                    hatchSource = _CloseOpenWires(hatchSource);
+
                 // Only wires and compounds are converted. A null result keeps the original source.
                 if (hatchSource.ShapeType() == TopAbs_ShapeEnum.TopAbs_WIRE || hatchSource.ShapeType() == TopAbs_ShapeEnum.TopAbs_COMPOUND)
                 {
-                    var faces = PreciseHatchAlgorithm.ConvertWiresToFaces(hatchSource, repairWires, onlyCircle: true);
+                    var faces = PreciseHatchAlgorithm.ConvertWiresToFaces(hatchSource, repairWires,
+                        mergeCoincidentFillBoundaries: !preserveFilledBoundaryContours, onlyCircle: true);
 
                     if (faces != null) hatchSource = faces;
                 }
@@ -99,6 +117,9 @@ public static class HatchBuilder
             }
         }
 
+        if (preserveDepth)
+            _MoveToBaseDepth(builder, ref hatchGroup, baseShape);
+
         // Outline (base) — wire'lar faces olarak işleniyor, base'i hatch çizgileriyle karışmasın
         if (baseShape != null)
         {
@@ -128,6 +149,77 @@ public static class HatchBuilder
         return (result, hatchGroup, outline);
     }
 
+
+    /// <summary>
+    /// Closes every open wire of the shape with a straight edge from its last vertex to its first.
+    /// Closed wires are kept as they are. A wire whose ends meet within 1e-7, or that fails to
+    /// close, is kept unchanged.
+    /// </summary>
+    private static TopoDS_Shape _CloseOpenWires(TopoDS_Shape shape)
+    {
+        var builder = new BRep_Builder();
+        var result = new TopoDS_Compound();
+        builder.MakeCompound(result);
+        bool changed = false;
+        var explorer = new TopExp_Explorer(shape, TopAbs_ShapeEnum.TopAbs_WIRE, TopAbs_ShapeEnum.TopAbs_SHAPE);
+        while (explorer.More())
+        {
+            var wire = TopoDS.Wire(explorer.Current());
+            TopoDS_Shape closedWire = wire;
+            if (!BRep_Tool.IsClosed(wire))
+            {
+                try
+                {
+                    var first = new TopoDS_Vertex();
+                    var last = new TopoDS_Vertex();
+                    TopExp.Vertices(wire, first, last);
+                    Pnt start = BRep_Tool.Pnt(first);
+                    Pnt end = BRep_Tool.Pnt(last);
+                    if (end.Distance(start) > 1e-7)
+                    {
+                        var makeWire = new BRepBuilderAPI_MakeWire();
+                        makeWire.Add(wire);
+                        makeWire.Add(new BRepBuilderAPI_MakeEdge(end, start).Edge());
+                        if (makeWire.IsDone())
+                        {
+                            closedWire = makeWire.Wire();
+                            changed = true;
+                        }
+                    }
+                }
+                catch
+                {
+                    // The wire stays open and is not filled.
+                }
+            }
+            builder.Add(result, closedWire);
+            explorer.Next();
+        }
+        // A shape with nothing to close is returned as it came, wires and all.
+        return changed ? result : shape;
+    }
+
+    /// <summary>
+    /// Moves the fill group from z = 0 to the middle of baseShape's Z range, which for a flat base
+    /// is its height (the box's tolerance margin cancels out). A void box or a base at z = 0
+    /// leaves the group where it is.
+    /// </summary>
+    private static void _MoveToBaseDepth(BRep_Builder builder, ref TopoDS_Compound hatchGroup, TopoDS_Shape baseShape)
+    {
+        var box = new Bnd_Box();
+        BRepBndLib.Add(baseShape, box);
+        if (box.IsVoid()) return;
+        double xMin = 0, yMin = 0, zMin = 0, xMax = 0, yMax = 0, zMax = 0;
+        box.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
+        double depth = (zMin + zMax) * 0.5;
+        if (Math.Abs(depth) < 1e-9) return;
+        var trsf = new Trsf();
+        trsf.SetTranslation(new Vec(0, 0, depth));
+        var moved = new TopoDS_Compound();
+        builder.MakeCompound(moved);
+        builder.Add(moved, hatchGroup.Moved(new TopLoc_Location(trsf)));
+        hatchGroup = moved;
+    }
 
     /// <summary>
     /// Emit a single fill slot. Handles all styles from TopoDS_Shape (original path).

@@ -11,12 +11,17 @@ public static class TopoDSShapeExtensions
     /// <summary>
     /// The faces of the shape in explorer order. With <paramref name="unique"/> a face met again
     /// through another shell or an orientation twin is listed once; with
-    /// <paramref name="skipNull"/> faces without geometry (null shapes) are left out.
+    /// <paramref name="skipNull"/> faces without geometry (null shapes) are left out; with
+    /// <paramref name="parallel"/> the shape's children are explored on parallel workers, giving
+    /// the same list.
     /// </summary>
-    public static List<TopoDS_Face> Faces(this TopoDS_Shape shape, bool unique = false, bool skipNull = false)
+    public static List<TopoDS_Face> Faces(this TopoDS_Shape shape, bool unique = false, bool skipNull = false,
+        bool parallel = false)
     {
         var faces = new List<TopoDS_Face>();
         if (shape == null) return faces;
+        if (parallel)
+            return TopoDSSubshapeExtensions.Collect(shape, TopAbs_ShapeEnum.FACE, unique, skipNull, sub => sub.ToFace(), true);
         for (var explorer = new TopExp_Explorer(shape, TopAbs_ShapeEnum.FACE); explorer.More(); explorer.Next())
         {
             TopoDS_Face face = explorer.Current().ToFace();

@@ -36,8 +36,8 @@ namespace TELVIBEX.Laser.Protocol
 
         internal LaserBoardManager(
             System.Func<ILaserHardwareService> serviceFactory,
-            System.Func<ILaserHardwareService, string, System.Threading.CancellationToken, System.Threading.Tasks.Task<bool>> openDevice,
-            System.Func<ILaserHardwareService, string, System.Threading.CancellationToken, System.Threading.Tasks.Task> closeDevice,
+            System.Func<ILaserHardwareService, string, System.Threading.CancellationToken, System.Threading.Tasks.Task<bool>> openDevice = null,
+            System.Func<ILaserHardwareService, string, System.Threading.CancellationToken, System.Threading.Tasks.Task> closeDevice = null,
             System.Func<ILaserHardwareService, System.Threading.CancellationToken, System.Threading.Tasks.Task<bool>> validateIdentity = null)
         {
             _serviceFactory = serviceFactory ?? throw new System.ArgumentNullException(nameof(serviceFactory));

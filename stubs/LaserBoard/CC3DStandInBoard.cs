@@ -3,8 +3,9 @@
 // It accepts what the board accepts on EP2 (LIST records, segment/mode/pointer commands,
 // start, commit, abort) into a record ring of whole 10000-record segments, runs the submitted
 // records when started, answers the EP6 status queries in the frame format the protocol decodes,
-// and identifies itself as main firmware with authentication passed. A test can make it fail a
-// record opcode (a board command error) or fall silent (every read times out).
+// keeps the output word it is sent, and identifies itself as main firmware with authentication
+// passed. A test can make it fail a record opcode (a board command error) or fall silent (every
+// read times out).
 using System.Buffers.Binary;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
@@ -58,6 +59,9 @@ internal sealed class CC3DStandInBoard : ICC3DUsbTransport, ICC3DPrequeuedUsbTra
 
     /// <summary>Input word answered to the I/O read.</summary>
     internal uint Inputs { get; set; }
+
+    /// <summary>Output word last written with 0xAF.</summary>
+    internal ushort Outputs { get; private set; }
 
     /// <summary>Every frame received on EP2, in order.</summary>
     internal IReadOnlyList<byte[]> ReceivedFrames { get { lock (_gate) return [.. _received]; } }
@@ -223,6 +227,9 @@ internal sealed class CC3DStandInBoard : ICC3DUsbTransport, ICC3DPrequeuedUsbTra
                 return Reply(opcode, w => w.U32((uint)_executed).U32((uint)_occupied).U32(_pointer));
             case 0x9D:
                 return Reply(opcode, w => w.U32(Inputs));
+            case 0xAF: // output word, no reply
+                Outputs = BinaryPrimitives.ReadUInt16BigEndian(payload);
+                return null;
             case 0xA0:
                 return Reply(opcode, w => w.U16(0));
             case 0xC8:

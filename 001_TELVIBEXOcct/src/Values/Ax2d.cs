@@ -18,5 +18,15 @@ namespace TELVIBEX.Occt
         }
 
         public static Ax2d OX => new Ax2d(Pnt2d.Origin, Dir2d.DX);
+
+        /// <summary>This axis turned by angle (radians, counter-clockwise) about center.</summary>
+        public Ax2d Rotated(Pnt2d center, double angle)
+        {
+            double c = System.Math.Cos(angle), s = System.Math.Sin(angle);
+            return new Ax2d(Location.Rotated(center, angle),
+                new Dir2d(c * Direction.X - s * Direction.Y, s * Direction.X + c * Direction.Y));
+        }
+
+        public Ax2d Translated(Vec2d v) => new Ax2d(Location.Translated(v), Direction);
     }
 }

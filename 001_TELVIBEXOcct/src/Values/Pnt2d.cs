@@ -30,6 +30,8 @@ namespace TELVIBEX.Occt
 
         public bool IsEqual(Pnt2d other, double linearTolerance) => Distance(other) <= linearTolerance;
 
+        public Vec2d ToVec() => new Vec2d(X, Y);
+
         public Pnt2d Translated(Vec2d v) => new Pnt2d(X + v.X, Y + v.Y);
 
         /// <summary>This point turned by angle (radians, counter-clockwise) about center.</summary>

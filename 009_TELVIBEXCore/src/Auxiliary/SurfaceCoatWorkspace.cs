@@ -49,10 +49,32 @@ public static class SurfaceCoatWorkspace
     internal static void EnsureTemporary(long bytes)
         => Current.Value?.Check(bytes, force: true);
 
-    internal static void CheckProgress(bool force = false)
+    /// <summary>
+    /// Honours cancellation, then asks for a batch of headroom. Without retainNativeCaches a
+    /// refused batch first lets the collector run the finalizers that free native memory of
+    /// dropped wrappers, and only a second, forced sample that is still refused throws. With
+    /// deadlineFriendly a refusal never throws: the check only samples, so a caller that has
+    /// finished its work keeps it and is stopped only by cancellation.
+    /// </summary>
+    internal static void CheckProgress(bool force = false, bool retainNativeCaches = true,
+        bool deadlineFriendly = false)
     {
         CoreContext.DetachedGeometryCancellation.ThrowIfCancellationRequested();
-        Current.Value?.Check(BatchBytes, force);
+        Session? session = Current.Value;
+        if (session is null) return;
+        if (deadlineFriendly)
+        {
+            session.Check(BatchBytes, force, optional: true);
+            return;
+        }
+        if (!retainNativeCaches && !session.Check(BatchBytes, force, optional: true))
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            force = true;
+        }
+        session.Check(BatchBytes, force);
     }
 
     private sealed class EmptyScope : IDisposable { public void Dispose() { } }

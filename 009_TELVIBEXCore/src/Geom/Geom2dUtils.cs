@@ -45,5 +45,55 @@ namespace TELVIBEX.Core.Geom
             major = aLonger ? a : b;
             minor = aLonger ? b : a;
         }
+
+        /// <summary>
+        /// The centre of the ellipse of radii ra, rb whose major axis is turned by theta
+        /// (radians) and which passes through start and end (the endpoint form of an SVG arc). Of
+        /// the two such centres, positiveRoot picks the one the SVG flags select when the
+        /// large-arc and sweep flags differ. Radii too small to reach both points give the
+        /// midpoint.
+        /// </summary>
+        public static Pnt2d FindEllipseCenterFromEndpoints(Pnt2d start, Pnt2d end, double ra, double rb, double theta, bool positiveRoot)
+        {
+            double c = Math.Cos(theta), s = Math.Sin(theta);
+            double dx = (start.X - end.X) / 2, dy = (start.Y - end.Y) / 2;
+            double x1 = c * dx + s * dy, y1 = -s * dx + c * dy;
+            double denominator = ra * ra * y1 * y1 + rb * rb * x1 * x1;
+            double numerator = ra * ra * rb * rb - denominator;
+            double coefficient = denominator <= 0 ? 0 : Math.Sqrt(Math.Max(0, numerator / denominator));
+            if (!positiveRoot)
+                coefficient = -coefficient;
+            double cx = coefficient * ra * y1 / rb, cy = -coefficient * rb * x1 / ra;
+            return new Pnt2d(c * cx - s * cy + (start.X + end.X) / 2, s * cx + c * cy + (start.Y + end.Y) / 2);
+        }
+
+        /// <summary>
+        /// Cubic Bezier pieces of the ellipse from parameter u1 to u2 (in the ellipse's own sense;
+        /// u2 below u1 goes on over 2π), each spanning at most maxAngle: (start, end, first
+        /// control point, second control point).
+        /// </summary>
+        public static List<Tuple<Pnt2d, Pnt2d, Pnt2d, Pnt2d>> EllipticalArcToBezier(gp_Elips2d ellipse, double u1, double u2, double maxAngle)
+        {
+            if (u2 < u1)
+                u2 += 2 * Math.PI;
+            int count = Math.Max(1, (int)Math.Ceiling((u2 - u1) / maxAngle - 1e-9));
+            double step = (u2 - u1) / count;
+            double k = 4.0 / 3.0 * Math.Tan(step / 4);
+            var center = ellipse.Location();
+            // The derivative of the ellipse at u is its point a quarter turn further on, taken
+            // from the centre.
+            Vec2d Tangent(double u) => new Vec2d(center, ElCLib.Value(u + Math.PI / 2, ellipse));
+            var pieces = new List<Tuple<Pnt2d, Pnt2d, Pnt2d, Pnt2d>>(count);
+            for (int i = 0; i < count; i++)
+            {
+                double ua = u1 + step * i, ub = ua + step;
+                Pnt2d pa = ElCLib.Value(ua, ellipse), pb = ElCLib.Value(ub, ellipse);
+                Vec2d ta = Tangent(ua), tb = Tangent(ub);
+                pieces.Add(Tuple.Create(pa, pb,
+                    new Pnt2d(pa.X + k * ta.X, pa.Y + k * ta.Y),
+                    new Pnt2d(pb.X - k * tb.X, pb.Y - k * tb.Y)));
+            }
+            return pieces;
+        }
     }
 }

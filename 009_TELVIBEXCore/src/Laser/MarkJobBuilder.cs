@@ -238,6 +238,12 @@ namespace TELVIBEX.Core.Laser
         /// returns the exact per-round track/pen/speed/frequency composition.
         /// The statistics are derived immediately after construction, before any
         /// caller can mutate the grouped output.
+        /// generateJump: each group carries the jump speed and delay settings of its pen or
+        /// object; false leaves them unset, so the controller's own jump settings apply.
+        /// strictValidation: a group speed outside the min/max range aborts the build; false
+        /// clamps it into the range instead. preparedAnimationGeometry: the bodies hold geometry
+        /// already prepared for the animation (a restored private copy), so their auto text is not
+        /// prepared again.
         /// </summary>
         public static List<TELVIBEXPenGroup> BuildPenGroups(
             IReadOnlyList<Body> bodies,
@@ -251,7 +257,10 @@ namespace TELVIBEX.Core.Laser
             AutoTextMarkingState? autoTextState = null,
             bool prepareAutoText = true,
             AutoRotateHatchMarkingState? autoRotateHatchState = null,
-            bool respectLayerOutput = true)
+            bool respectLayerOutput = true,
+            bool generateJump = true,
+            bool strictValidation = true,
+            bool preparedAnimationGeometry = false)
         {
             List<TELVIBEXPenGroup> groups = BuildPenGroupsCore(
                 bodies,
@@ -262,9 +271,11 @@ namespace TELVIBEX.Core.Laser
                 preserveBodyOrder,
                 reversePath,
                 autoTextState,
-                prepareAutoText,
+                prepareAutoText && !preparedAnimationGeometry,
                 autoRotateHatchState,
-                respectLayerOutput);
+                respectLayerOutput,
+                generateJump,
+                strictValidation);
             // The statistics are collected before returning, so they match the groups exactly as
             // built.
             statistics = MarkBuildStatistics.Collect(groups);
@@ -282,7 +293,9 @@ namespace TELVIBEX.Core.Laser
             AutoTextMarkingState? autoTextState,
             bool prepareAutoText,
             AutoRotateHatchMarkingState? autoRotateHatchState,
-            bool respectLayerOutput)
+            bool respectLayerOutput,
+            bool generateJump = true,
+            bool strictValidation = true)
         {
             if (respectLayerOutput)
             {
@@ -364,7 +377,9 @@ namespace TELVIBEX.Core.Laser
                         preparedAutoText,
                         autoTextState,
                         prepareAutoText,
-                        autoRotateHatchState));
+                        autoRotateHatchState,
+                        generateJump,
+                        strictValidation));
                 }
 
                 foreach (Body body in orderedBodies)
@@ -406,7 +421,9 @@ namespace TELVIBEX.Core.Laser
                         preparedAutoText,
                         autoTextState,
                         prepareAutoText,
-                        autoRotateHatchState));
+                        autoRotateHatchState,
+                        generateJump,
+                        strictValidation));
                 }
             }
             // Ordered jobs were already reversed at body level before grouping, so only the
@@ -476,7 +493,9 @@ namespace TELVIBEX.Core.Laser
             ISet<AutoTextConfig> preparedAutoText,
             AutoTextMarkingState? autoTextState,
             bool prepareAutoText,
-            AutoRotateHatchMarkingState? autoRotateHatchState)
+            AutoRotateHatchMarkingState? autoRotateHatchState,
+            bool generateJump = true,
+            bool strictValidation = true)
         {
             var result = new List<TELVIBEXPenGroup>();
             if (groupBodies == null || groupBodies.Count == 0) return result;
@@ -504,8 +523,8 @@ namespace TELVIBEX.Core.Laser
                         processCaptured: true);
 
                 // An out-of-range speed aborts the whole build with an error that names the pen.
-                // No group is added for that run.
-                if (speed > maxSpeedMmPerS || speed < minSpeedMmPerS)
+                // No group is added for that run. Without strict validation it is clamped below.
+                if (strictValidation && (speed > maxSpeedMmPerS || speed < minSpeedMmPerS))
                 {
                     throw new InvalidOperationException(
                         string.Format(
@@ -546,6 +565,16 @@ namespace TELVIBEX.Core.Laser
                     Tracks = runTracks,
                     EngravingStage = runStage
                 });
+                if (!generateJump)
+                {
+                    TELVIBEXPenGroup added = result[result.Count - 1];
+                    added.JumpSpeedMmPerS = null;
+                    added.JumpBaseUs = null;
+                    added.JumpDistanceFactor = null;
+                    added.MinJumpDelayUs = null;
+                    added.MaxJumpDelayUs = null;
+                    added.MaxJumpDistanceMm = null;
+                }
                 runTracks = new List<LaserTrack>();
             }
 

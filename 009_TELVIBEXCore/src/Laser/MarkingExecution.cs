@@ -167,7 +167,7 @@ public sealed class WrappedMarkGeometrySnapshot : IDisposable
         cancellation.ThrowIfCancellationRequested();
         var groups = MarkJobBuilder.BuildPenGroups(bodies, document.Pens, laserType,
             out var statistics, maxSpeed, minSpeed, generateJump: true, reversePath: reversePath,
-            autoText: null, strictValidation: false, autoRotate: null,
+            autoTextState: null, strictValidation: false, autoRotateHatchState: null,
             preparedAnimationGeometry: true);
         cancellation.ThrowIfCancellationRequested();
         return (groups, statistics);

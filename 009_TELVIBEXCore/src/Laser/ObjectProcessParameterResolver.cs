@@ -31,18 +31,27 @@ public static class ObjectProcessParameterResolver
             & OverridableFields;
     }
 
+    /// <summary>
+    /// useGlobalFallback: the live configuration's object overrides serve as the fallback when the
+    /// caller holds no captured snapshot; false leaves them to the snapshots. restoreIfUncaptured:
+    /// the uncaptured (live) object state is restored into the result; false leaves it out because
+    /// the caller captured the process itself. Either one false drops the object overrides as
+    /// useObjectOverrides false does.
+    /// </summary>
     public static ObjectProcessParameters Resolve(
         Shape? sourceShape,
         PenConfig? pen,
         LaserPhysicalType laserType = LaserPhysicalType.Fiber,
-        bool useObjectOverrides = true)
+        bool useObjectOverrides = true,
+        bool useGlobalFallback = true,
+        bool restoreIfUncaptured = true)
     {
         return ResolveWithConfiguration(
             sourceShape,
             (sourceShape as IEngravable)?.Engraving,
             pen,
             laserType,
-            useObjectOverrides);
+            useObjectOverrides && useGlobalFallback && restoreIfUncaptured);
     }
 
     internal static ObjectProcessParameters ResolveWithConfiguration(

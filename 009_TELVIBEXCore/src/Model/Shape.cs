@@ -324,6 +324,23 @@ namespace TELVIBEX.Core.Shapes
         internal void InvalidateObjectEditGeometryRuntime() => InvalidateRuntime();
 
         /// <summary>
+        /// True when running the stage marks this shape: a path from its body's root reaches it
+        /// in an active scope (one not superseded by an ancestor's own program).
+        /// </summary>
+        internal bool IsObjectEngravingStageTarget(Model owner, ObjectEngravingStage stage) =>
+            TELVIBEX.Core.Laser.ObjectProcessSelectionValues.ReadStageScopes(
+                this, owner, TELVIBEX.Core.Laser.LaserDeviceState.CurrentType, stage)
+                .Any(scope => scope.Active);
+
+        /// <summary>
+        /// True when this shape's own configuration program holds an active stage with this
+        /// stage id.
+        /// </summary>
+        internal bool MatchesObjectEngravingReference(Guid stageId) =>
+            this is IEngravable { Engraving.OrderedProgram: { } program } &&
+            program.Stages.Take(program.ActiveStageCount).Any(stage => stage.StageId == stageId);
+
+        /// <summary>
         /// Auto text advanced (serial numbers, dates): the shape rebuilds so its texts show the new
         /// values.
         /// </summary>
@@ -505,7 +522,12 @@ namespace TELVIBEX.Core.Shapes
         /// <summary>
         /// Reports a change the user made: listeners hear it, and the document is marked unsaved.
         /// </summary>
-        protected override void RaisePropertyChanged([CallerMemberName] string propertyName = "")
+        protected override void RaisePropertyChanged([CallerMemberName] string propertyName = "") =>
+            _RaiseShapePropertyChanged(propertyName);
+
+        // The helpers below raise through here, not through the virtual: shapes override
+        // RaisePropertyChanged to call them.
+        private void _RaiseShapePropertyChanged(string propertyName)
         {
             base.RaisePropertyChanged(propertyName);
             if (IsDeserializing)
@@ -521,7 +543,7 @@ namespace TELVIBEX.Core.Shapes
         /// </summary>
         public void RaiseGeometryPropertyChanged([CallerMemberName] string propertyName = "")
         {
-            RaisePropertyChanged(propertyName);
+            _RaiseShapePropertyChanged(propertyName);
             if (!IsDeserializing)
                 _Body?.RaiseVisualChanged();
         }
@@ -532,7 +554,7 @@ namespace TELVIBEX.Core.Shapes
         public void RaiseRuntimePropertyChanged([CallerMemberName] string propertyName = "")
         {
             _RuntimeNotificationDepth++;
-            try { RaisePropertyChanged(propertyName); }
+            try { _RaiseShapePropertyChanged(propertyName); }
             finally { _RuntimeNotificationDepth--; }
         }
 

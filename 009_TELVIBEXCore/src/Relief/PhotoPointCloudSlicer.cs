@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using OpenCvSharp;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Occt;
+using Mat = OpenCvSharp.Mat;
 using TELVIBEX.Resources.Localization;
 using System.Threading;
 

@@ -372,6 +372,46 @@ namespace TELVIBEX.Core.Relief
             return points;
         }
 
+        /// <summary>
+        /// Appends one layer: the header read by Entries, then the points as deflated zig-zag
+        /// varint deltas in micrometres, x then y, starting from 0.
+        /// </summary>
+        private static void WriteLayer(MemoryStream chunk, int index, double zMm, List<Pnt> points,
+            CancellationToken ct)
+        {
+            using var body = new MemoryStream();
+            using (var deflate = new DeflateStream(body, CompressionLevel.Optimal, leaveOpen: true))
+            {
+                var buffer = new byte[64 * 1024];
+                int pos = 0;
+                long x = 0, y = 0;
+                for (int i = 0; i < points.Count; ++i)
+                {
+                    if ((i & 4095) == 0) ct.ThrowIfCancellationRequested();
+                    long qx = (long)Math.Round(points[i].X * MicronsPerMm);
+                    long qy = (long)Math.Round(points[i].Y * MicronsPerMm);
+                    // Two values of at most 10 bytes each must still fit.
+                    if (pos > buffer.Length - 20) { deflate.Write(buffer, 0, pos); pos = 0; }
+                    checked
+                    {
+                        pos = WriteVarint(buffer, pos, ZigZag(qx - x));
+                        pos = WriteVarint(buffer, pos, ZigZag(qy - y));
+                    }
+                    x = qx; y = qy;
+                }
+                if (pos > 0) deflate.Write(buffer, 0, pos);
+            }
+            var header = new byte[LayerHeaderBytes];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header, LayerMagic);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(4), index);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(header.AsSpan(8), BitConverter.DoubleToInt64Bits(zMm));
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(16), points.Count);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(20), checked((int)body.Length));
+            chunk.Write(header, 0, header.Length);
+            body.Position = 0;
+            body.CopyTo(chunk);
+        }
+
         private readonly record struct LayerEntry(int Chunk, int Offset, int Index, double ZMm, int Count, int Length);
 
         private sealed class VarintReader

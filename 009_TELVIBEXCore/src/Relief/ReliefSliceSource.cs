@@ -121,6 +121,23 @@ public sealed class ReliefSliceSection
     [SerializeMember] public double ZMm { get; set; }
     [SerializeMember] public byte[] Data { get; set; }
 
+    public ReliefSliceSection() { }
+
+    /// <summary>
+    /// Stores closed rings of flat x, y pairs as their edges; each ring's last point joins back to
+    /// its first.
+    /// </summary>
+    internal ReliefSliceSection(int index, double z, double[][] rings)
+    {
+        Index = index;
+        ZMm = z;
+        Data = Encode(index, z, rings.SelectMany(r => Enumerable.Range(0, r.Length / 2).Select(i =>
+        {
+            int j = (i + 1) % (r.Length / 2);
+            return new[] { r[2 * i], r[2 * i + 1], r[2 * j], r[2 * j + 1] };
+        }))).Data;
+    }
+
     internal static ReliefSliceSection Encode(int index, double z, IEnumerable<double[]> edges)
     {
         using MemoryStream memory = new();

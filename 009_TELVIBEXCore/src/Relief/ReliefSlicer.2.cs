@@ -401,7 +401,7 @@ namespace TELVIBEX.Core.Relief
                 else
                 {
                     var programGeometry = AddProgramGeometry(layer, work, removalBoundary ?? segs,
-                        o, decision, isFloor: false, cancellationToken,
+                        o, decision, false, cancellationToken, isFloor: false,
                         fillBoundaryFallback: removalBoundary == null ? frameSegs : null);
                     if (o.DeferCleaningToMergedPlane)
                         DeferPlaneCleaning(layer, work, wholeAreaCleaningSegs, programGeometry, fit,
@@ -467,7 +467,7 @@ namespace TELVIBEX.Core.Relief
         private static List<Seg> ProjectModelFootprint(IEnumerable<(Pnt, Pnt, Pnt)> triangles, Action<int, int> progress, int layerCount)
         {
             // Progress is reported only as complete, once.
-            Paths64 accepted = UnionProjectedTriangles(triangles, () => progress?.Invoke(layerCount, layerCount));
+            Paths64 accepted = UnionProjectedTriangles(ProjectTriangles(triangles, Trsf.Identity), () => progress?.Invoke(layerCount, layerCount));
             var segs = new List<Seg>();
             foreach (Path64 path in accepted)
             {

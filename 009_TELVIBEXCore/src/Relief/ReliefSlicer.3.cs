@@ -74,7 +74,8 @@ namespace TELVIBEX.Core.Relief
         /// Fills the even-odd interior of a closed segment set with lines at angDeg. Segments are
         /// rotated by -angDeg so scan lines run along x, and results are rotated back.
         /// </summary>
-        private static List<Seg> ScanlineFill(List<Seg> segs, double spacing, double angDeg, bool bidir = true)
+        private static List<Seg> ScanlineFill(List<Seg> segs, double spacing, double angDeg, bool bidir = true,
+            bool dotFillDebugLog = false)
         {
             double rad = angDeg * Math.PI / 180.0;
             double cos = Math.Cos(rad);
@@ -129,6 +130,11 @@ namespace TELVIBEX.Core.Relief
                     result.Add(new Seg(sx * cos - y * sin, sx * sin + y * cos, ex * cos - y * sin, ex * sin + y * cos));
                 }
             }
+            // The debug log records one line per fill: input edges, rows scanned and spans kept.
+            if (dotFillDebugLog)
+                TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write("Relief.DotFill", null,
+                    new Dictionary<string, object> { ["edges"] = segs.Count, ["rows"] = row,
+                        ["spans"] = result.Count, ["spacing"] = spacing, ["angle"] = angDeg });
             return result;
         }
 
@@ -657,34 +663,39 @@ namespace TELVIBEX.Core.Relief
 
         /// <summary>
         /// Returns frame minus model, or their intersection, under EvenOdd in scaled integer
-        /// coordinates. Returns null when either input has an open loop.
+        /// coordinates. Returns null when either input has an open loop, unless
+        /// allowOpenSourceSynthesis lets an open model chain be closed from its last point back
+        /// to its first.
         /// </summary>
-        private static List<Seg> ReliefRemovalBoundary(List<Seg> frame, List<Seg> model, bool intersect = false)
+        private static List<Seg> ReliefRemovalBoundary(List<Seg> frame, List<Seg> model, bool intersect = false,
+            bool allowOpenSourceSynthesis = false)
         {
-            Clipper2Lib.Paths64 Paths(List<Seg> segments)
+            Clipper2Lib.Paths64 Paths(List<Seg> segments, bool synthesize)
             {
                 var paths = new Clipper2Lib.Paths64();
                 foreach (var loop in StitchLoops(segments, 1e-6))
                 {
                     double[] head = loop[0];
                     double[] tail = loop[loop.Count - 1];
-                    // One loop that fails to close within 1e-6 voids the whole result.
-                    if (Math.Abs(head[0] - tail[0]) > 1e-6 || Math.Abs(head[1] - tail[1]) > 1e-6) return null;
-                    // Fewer than four points means fewer than three distinct vertices, since the
-                    // last repeats the first.
-                    if (loop.Count < 4) continue;
-                    // The repeated closing point is dropped because Clipper paths are closed
-                    // implicitly.
-                    var path = new Clipper2Lib.Path64(loop.Count - 1);
-                    for (int i = 0; i < loop.Count - 1; i++)
+                    // One loop that fails to close within 1e-6 voids the whole result, unless
+                    // synthesis closes it.
+                    bool open = Math.Abs(head[0] - tail[0]) > 1e-6 || Math.Abs(head[1] - tail[1]) > 1e-6;
+                    if (open && !synthesize) return null;
+                    // A closed loop repeats its first point last, and that repeat is dropped
+                    // because Clipper paths are closed implicitly. An open chain keeps every
+                    // point. Fewer than three distinct vertices give no path.
+                    int count = open ? loop.Count : loop.Count - 1;
+                    if (count < 3) continue;
+                    var path = new Clipper2Lib.Path64(count);
+                    for (int i = 0; i < count; i++)
                         path.Add(new Clipper2Lib.Point64(Math.Round(loop[i][0] * FootprintCoordinateScale), Math.Round(loop[i][1] * FootprintCoordinateScale)));
                     paths.Add(path);
                 }
                 return paths;
             }
 
-            var framePaths = Paths(frame);
-            var modelPaths = Paths(model);
+            var framePaths = Paths(frame, false);
+            var modelPaths = Paths(model, allowOpenSourceSynthesis);
             if (framePaths is null || modelPaths is null) return null;
 
             var clipped = intersect

@@ -8,7 +8,7 @@ namespace TELVIBEX.Core.Relief;
 public static partial class ReliefSlicer
 {
     private static List<List<double[]>> StitchLoops(
-        List<Seg> segs, double tol)
+        List<Seg> segs, double tol = 1e-6)
     {
         var loops = new List<List<double[]>>();
         int n = segs.Count; if (n == 0) return loops;
@@ -292,12 +292,14 @@ public static partial class ReliefSlicer
         ReliefLayer layer, List<Seg> region, List<Seg> outline,
         ReliefSliceOptions baseline, ReliefLayerDecision decision,
         bool planar, CancellationToken ct,
-        List<Seg>? extraOutline = null)
+        List<Seg>? extraOutline = null, bool isFloor = false,
+        List<Seg>? fillBoundaryFallback = null)
     {
         var options = decision.Options(baseline);
+        // The stock floor below the model has no model wall, so it gets no contour.
         void Outline()
         {
-            if (!decision.ContourEnabled) return;
+            if (!decision.ContourEnabled || isFloor) return;
             AddContour(layer, outline, options.MarkSpeed,
                 options.AutoConnectMm);
             // Extra outline segments are emitted only with the contour, as separate tracks without
@@ -311,6 +313,11 @@ public static partial class ReliefSlicer
         if (!decision.FillFirst) Outline();
         if (decision.FillEnabled)
         {
+            // A region that does not close into loops is filled inside the fallback boundary
+            // instead, when one is given.
+            if (fillBoundaryFallback != null && StitchLoops(region).Any(loop =>
+                    Math.Abs(loop[0][0] - loop[^1][0]) > 1e-6 || Math.Abs(loop[0][1] - loop[^1][1]) > 1e-6))
+                region = fillBoundaryFallback;
             if (planar)
                 AddPlanarFill(layer, region, options, decision.AngleDeg, ct);
             else

@@ -104,7 +104,7 @@ public static partial class ReliefSlicer
     }
     /// <summary>按范围与层高计算层数；超出最大层数时扩大层高。</summary>
     public static (int Count, double Pitch) HorizontalPlaneLayout(
-        double extent, double pitch, int limit, bool dots)
+        double extent, double pitch, int limit, bool dots = false)
     {
         if (!double.IsFinite(extent) || !double.IsFinite(pitch) ||
             pitch <= 0 || limit < 1)

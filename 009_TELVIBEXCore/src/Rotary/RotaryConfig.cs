@@ -1505,8 +1505,9 @@ namespace TELVIBEX.Core.Rotary
                                 // An empty shape gives a void box and is kept unscaled.
                                 if (!box.IsVoid())
                                 {
-                                    box.Get(out double xmin, out double ymin, out double zmin,
-                                            out double xmax, out double ymax, out double zmax);
+                                    double xmin = 0, ymin = 0, zmin = 0, xmax = 0, ymax = 0, zmax = 0;
+                                    box.Get(ref xmin, ref ymin, ref zmin,
+                                            ref xmax, ref ymax, ref zmax);
                                     double oriH = zmax - zmin;
                                     // The current diameter is the larger of the X and Y extents of
                                     // the normalized shape.

@@ -28,9 +28,8 @@ namespace TELVIBEX.Core.Rotary
                 return results;
             }
 
-            // Axis values at or above XReverse select X as the strip axis; every other value uses
-            // Y.
-            bool isRotationAxisX = _config.AxisDirection >= RotaryAxisConfig.XReverse;
+            // Direction X selects X as the strip axis; Y uses Y.
+            bool isRotationAxisX = _config.AxisDirection == RotaryAxisDirection.X;
             double min, max;
 
             if (isRotationAxisX)
@@ -104,7 +103,7 @@ namespace TELVIBEX.Core.Rotary
                 if (!hasEdges) continue;
 
                 Trsf trsf = new Trsf();
-                if (_config.AxisDirection >= RotaryAxisConfig.XReverse)
+                if (_config.AxisDirection == RotaryAxisDirection.X)
                 {
                     trsf.SetTranslation(new Vec(-sliceCenter, 0, 0));
                 }

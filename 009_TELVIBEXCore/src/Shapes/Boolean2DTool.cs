@@ -2302,7 +2302,12 @@ public static partial class Boolean2DTool
     /// </summary>
     /// <param name="paths">输入路径</param>
     /// <param name="skipFixOrientation">是否跳过方向修复（当前实现未使用）。</param>
-    public static TopoDS_Shape RebuildAsWires(List<CurvePath> paths, bool skipFixOrientation = false)
+    /// <param name="closeEnds">False leaves the closing gap of a rebuilt wire alone, so closure
+    /// comes only from the paths; such wires are neither read from nor stored in the cache.</param>
+    /// <param name="fill">True turns the closed wires into faces (holes by nesting), so the result
+    /// is a filled area; open wires are left out. Null when no face builds.</param>
+    public static TopoDS_Shape RebuildAsWires(List<CurvePath> paths, bool skipFixOrientation = false,
+        bool closeEnds = true, bool fill = false)
     {
         if (paths == null || paths.Count == 0)
         {
@@ -2320,7 +2325,7 @@ public static partial class Boolean2DTool
         {
             // 快速路径：若已组装过同一个 path，直接追加缓存的 Wire，
             // 避免重新构建所有 Edge
-            if (path._CachedWire is { } cached)
+            if (closeEnds && path._CachedWire is { } cached)
             {
                 builder.Add(compound, cached);
                 count++;
@@ -2352,21 +2357,25 @@ public static partial class Boolean2DTool
             if (wire != null)
             {
                 // 修复Wire的连接性
-                var fixedWire = FixWireConnectivity(wire);
-                path._CachedWire = fixedWire; // 缓存供下次跳过重新组装
+                var fixedWire = FixWireConnectivity(wire, closeEnds);
+                if (closeEnds) path._CachedWire = fixedWire; // 缓存供下次跳过重新组装
                 builder.Add(compound, fixedWire);
                 count++;
             }
         }
 
         // Null is returned rather than an empty compound when no path gave a wire.
-        return count == 0 ? null : compound;
+        if (count == 0) return null;
+        if (!fill) return compound;
+        var faces = PreciseHatchAlgorithm.ConvertWiresToFaces(compound, false, onlyCircle: true);
+        return faces != null && new TopExp_Explorer(faces, TopAbs_ShapeEnum.TopAbs_FACE, TopAbs_ShapeEnum.TopAbs_SHAPE).More()
+            ? faces : null;
     }
 
     /// <summary>
     /// 使用ShapeFix修复Wire的连接性和方向
     /// </summary>
-    private static TopoDS_Wire FixWireConnectivity(TopoDS_Wire wire)
+    private static TopoDS_Wire FixWireConnectivity(TopoDS_Wire wire, bool closeEnds = true)
     {
         if (wire == null)
         {
@@ -2381,7 +2390,8 @@ public static partial class Boolean2DTool
             var shapeFixer = new ShapeFix_Wire(wire, new TopoDS_Face(), 1e-6);
             shapeFixer.FixReorder();
             shapeFixer.FixConnected();
-            shapeFixer.FixClosed();
+            // Without closeEnds the gap between the last and first edge is left as it is.
+            if (closeEnds) shapeFixer.FixClosed();
             shapeFixer.Perform();
 
             // 返回修复后的Wire

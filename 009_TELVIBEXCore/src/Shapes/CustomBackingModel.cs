@@ -252,13 +252,16 @@ namespace TELVIBEX.Core.Shapes
 
         /// <summary>
         /// Snapshots are clones, so later edits to the live layouts show up as inequality. With no
-        /// target the revision is 0 and the transform is identity.
+        /// target the revision is 0 and the transform is identity. Without includeWorkpieceIdentity
+        /// the target body is not looked up and the record is made as for no target, so it counts
+        /// as current only while no workpiece is bound.
         /// </summary>
-        internal void RecordMappingCache(Model? owner, bool hasProjectedGeometry = true)
+        internal void RecordMappingCache(Model? owner, bool hasProjectedGeometry = true,
+            bool includeWorkpieceIdentity = true)
         {
             HasProjectedGeometry = hasProjectedGeometry;
             _mappingRecorded = true;
-            _mappedTarget = owner?.FindInstance(TargetBodyGuid) as Body;
+            _mappedTarget = includeWorkpieceIdentity ? owner?.FindInstance(TargetBodyGuid) as Body : null;
             _mappedShape = _mappedTarget?.Shape;
             _mappedRevision = _mappedShape?.DisplaySignature ?? 0;
             _mappedTransform = _mappedTarget is null ? Trsf.Identity

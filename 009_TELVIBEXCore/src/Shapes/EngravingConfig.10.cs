@@ -111,6 +111,11 @@ namespace TELVIBEX.Core.Shapes
             internal readonly Dictionary<ObjectEditField, object> Before;
             internal readonly Dictionary<ObjectEditField, object> Writes;
             internal readonly bool History;
+            /// <summary>
+            /// False keeps the auto-rotate success count even when a written field would reset
+            /// the hatch rotation.
+            /// </summary>
+            private readonly bool _ResetsHatchRotation;
             private long _RuntimeCount;
             internal override Topology.Model Owner { get; }
             /// <summary>
@@ -132,12 +137,13 @@ namespace TELVIBEX.Core.Shapes
 
             internal PreparedConfiguration(Topology.Model owner, IEnumerable<Shape> sources,
                 EngravingConfig config, IReadOnlyDictionary<ObjectEditField, object> values,
-                bool history = false, bool includeFill = false)
+                bool history = false, bool includeFill = false, bool resetsHatchRotation = true)
             {
                 Owner = owner;
                 Sources = sources.Distinct().ToArray();
                 Config = config;
                 History = history;
+                _ResetsHatchRotation = resetsHatchRotation;
                 Before = config.CaptureObjectEditFields();
                 Writes = [];
                 foreach (var (field, value) in values)
@@ -179,6 +185,8 @@ namespace TELVIBEX.Core.Shapes
                 Owner = left.Owner;
                 Config = left.Config;
                 History = left.History;
+                // The merged part resets when either page would.
+                _ResetsHatchRotation = left._ResetsHatchRotation || right._ResetsHatchRotation;
                 Sources = left.Sources.Concat(right.Sources).Distinct().ToArray();
                 Before = new(left.Before);
                 Writes = new(left.Writes);
@@ -477,14 +485,14 @@ namespace TELVIBEX.Core.Shapes
                 foreach (var (field, value) in Writes)
                     config.InstallObjectEditField(field, value);
                 // Any write to a field that resets hatch rotation also restarts the success count.
-                if (Writes.Keys.Any(ResetsHatchRotation)) config._AutoRotateSuccessfulMarkCount = 0;
+                if (_ResetsHatchRotation && Writes.Keys.Any(ResetsHatchRotation)) config._AutoRotateSuccessfulMarkCount = 0;
             }
 
             internal override void InstallRaw()
             {
                 // No validation happens here. Callers run ValidateBeforeInstall first.
                 foreach (var (field, value) in Writes) Config.InstallObjectEditField(field, value);
-                if (Writes.Keys.Any(ResetsHatchRotation)) Config._AutoRotateSuccessfulMarkCount = 0;
+                if (_ResetsHatchRotation && Writes.Keys.Any(ResetsHatchRotation)) Config._AutoRotateSuccessfulMarkCount = 0;
             }
         }
         #endregion

@@ -227,6 +227,8 @@ namespace TELVIBEX.Core.Shapes
             ProgressAngle,
             EnableLineConnect,
             CustomShapeTracks,
+            SecondarySpeedMultiplier,
+            InwardSpeedMultiplier,
         }
     }
 

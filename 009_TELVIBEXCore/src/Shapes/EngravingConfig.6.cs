@@ -117,6 +117,8 @@ namespace TELVIBEX.Core.Shapes
             ObjectEditField.EngravingStyle => _EngravingStyle,
             ObjectEditField.QrModuleMargin => _QrModuleMargin,
             ObjectEditField.QrModuleSpacing => _QrModuleSpacing,
+            ObjectEditField.SecondarySpeedMultiplier => _SecondarySpeedMultiplier,
+            ObjectEditField.InwardSpeedMultiplier => _InwardSpeedMultiplier,
             ObjectEditField.QrModuleInterleaved => _QrModuleInterleaved,
             ObjectEditField.QrSpiralInward => _QrSpiralInward,
             ObjectEditField.QrSpiralCounterClockwise => _QrSpiralCounterClockwise,
@@ -253,6 +255,8 @@ namespace TELVIBEX.Core.Shapes
                 case ObjectEditField.EngravingStyle: _EngravingStyle = (QREngravingStyle)value; break;
                 case ObjectEditField.QrModuleMargin: _QrModuleMargin = (double)value; break;
                 case ObjectEditField.QrModuleSpacing: _QrModuleSpacing = (double)value; break;
+                case ObjectEditField.SecondarySpeedMultiplier: _SecondarySpeedMultiplier = (double)value; break;
+                case ObjectEditField.InwardSpeedMultiplier: _InwardSpeedMultiplier = (double)value; break;
                 case ObjectEditField.QrModuleInterleaved: _QrModuleInterleaved = (bool)value; break;
                 case ObjectEditField.QrSpiralInward: _QrSpiralInward = (bool)value; break;
                 case ObjectEditField.QrSpiralCounterClockwise: _QrSpiralCounterClockwise = (bool)value; break;

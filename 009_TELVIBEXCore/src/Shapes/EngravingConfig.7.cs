@@ -159,7 +159,7 @@ namespace TELVIBEX.Core.Shapes
                     before.Stages.Take(before.ActiveStageCount)
                         .FirstOrDefault(previous => sources.Any(source =>
                             source.IsObjectEngravingStageTarget(owner, stage) &&
-                            source.MatchesObjectEngravingReference(previous.Reference)));
+                            source.MatchesObjectEngravingReference(previous.StageId)));
                 ObjectEngravingValues beforeValues;
                 if (beforeStage == null)
                 {
@@ -323,8 +323,14 @@ namespace TELVIBEX.Core.Shapes
             return true;
         }
 
+        /// <summary>
+        /// With revertOnFailure a changed model that fails the range checks does not abort the
+        /// batch: that edit reverts to the configuration's current flag and model and is dropped
+        /// like an unchanged one. Missing sources and conflicts among the kept edits still throw.
+        /// </summary>
         private static ThreeDCapture[] PrepareThreeD(
-            Topology.Model owner, IEnumerable<ObjectThreeDParameterEdit> edits, bool history)
+            Topology.Model owner, IEnumerable<ObjectThreeDParameterEdit> edits, bool history = false,
+            bool revertOnFailure = false)
         {
             var ordered = new List<ThreeDCapture>();
             var seen = new Dictionary<Guid, ThreeDCapture>();
@@ -351,7 +357,11 @@ namespace TELVIBEX.Core.Shapes
                         (!double.IsFinite(requested.Radius) || requested.Radius <= 0d)) ||
                     (requested is BoxModel box && (!double.IsFinite(box.Thickness) ||
                         box.Thickness <= 0d))))
-                    throw new ArgumentOutOfRangeException(nameof(Model3D));
+                {
+                    if (!revertOnFailure)
+                        throw new ArgumentOutOfRangeException(nameof(Model3D));
+                    continue;
+                }
                 var installedEdit = edit;
                 installedEdit.Model = requested;
                 // The installed model is a separate CopyConfigurationValue result from the one

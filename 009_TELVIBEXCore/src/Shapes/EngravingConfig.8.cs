@@ -32,6 +32,14 @@ public partial class EngravingConfig : Shape
     public bool QrLineSkipRows { get => _QrLineSkipRows; set { if (_QrLineSkipRows == value) return; SaveUndo(nameof(QrLineSkipRows)); _QrLineSkipRows = value; RaisePropertyChanged(nameof(QrLineSkipRows)); } }
     [SerializeMember]
     public bool QrLineBidirectional { get => _QrLineBidirectional; set { if (_QrLineBidirectional == value) return; SaveUndo(nameof(QrLineBidirectional)); _QrLineBidirectional = value; RaisePropertyChanged(nameof(QrLineBidirectional)); } }
+    /// <summary>
+    /// The two speed factors the QR module page writes beside point time. 1 keeps the group
+    /// speed.
+    /// </summary>
+    [SerializeMember]
+    public double SecondarySpeedMultiplier { get => _SecondarySpeedMultiplier; set { if (_SecondarySpeedMultiplier == value) return; SaveUndo(nameof(SecondarySpeedMultiplier)); _SecondarySpeedMultiplier = value; RaisePropertyChanged(nameof(SecondarySpeedMultiplier)); } }
+    [SerializeMember]
+    public double InwardSpeedMultiplier { get => _InwardSpeedMultiplier; set { if (_InwardSpeedMultiplier == value) return; SaveUndo(nameof(InwardSpeedMultiplier)); _InwardSpeedMultiplier = value; RaisePropertyChanged(nameof(InwardSpeedMultiplier)); } }
 
     /// <summary>
     /// Resets this configuration so the detached geometry carries outline only, with every pen slot
@@ -240,6 +248,8 @@ public partial class EngravingConfig : Shape
     private BackingModel _Model3D = new CylinderModel();
     private ObjectEngravingProgram _OrderedProgram = ObjectEngravingProgram.Legacy;
     private double _QrModuleSpacing = 0.1;
+    private double _SecondarySpeedMultiplier = 1.0;
+    private double _InwardSpeedMultiplier = 1.0;
     private bool _QrSpiralInward = true;
     private bool _QrLineBidirectional = true;
 

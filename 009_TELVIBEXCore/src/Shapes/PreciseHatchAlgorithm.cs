@@ -1283,18 +1283,19 @@ public partial class PreciseHatchAlgorithm
         return false;
     }
 
-    public static TopoDS_Shape? ConvertWiresToFaces(TopoDS_Shape wireCompound, bool repairWires = true)
+    public static TopoDS_Shape? ConvertWiresToFaces(TopoDS_Shape wireCompound, bool repairWires = true, bool onlyCircle = false)
     {
-        return ConvertWiresToFaces(wireCompound, repairWires, false);
+        return ConvertWiresToFaces(wireCompound, repairWires, false, onlyCircle);
     }
 
     /// <summary>
     /// Builds faces with holes from a set of wires by nesting depth: even depths become face outers
     /// and odd depths become holes of their face. When mergeCoincidentFillBoundaries is set, a wire
-    /// that duplicates an earlier one of nearly equal area is dropped. An empty compound, not null,
-    /// is returned when no face builds.
+    /// that duplicates an earlier one of nearly equal area is dropped. With onlyCircle only closed
+    /// wires (loops) take part; open wires are left out before nesting. An empty compound, not
+    /// null, is returned when no face builds.
     /// </summary>
-    internal static TopoDS_Shape? ConvertWiresToFaces(TopoDS_Shape wireCompound, bool repairWires, bool mergeCoincidentFillBoundaries)
+    internal static TopoDS_Shape? ConvertWiresToFaces(TopoDS_Shape wireCompound, bool repairWires, bool mergeCoincidentFillBoundaries, bool onlyCircle = false)
     {
         if (wireCompound == null)
             return null;
@@ -1318,6 +1319,10 @@ public partial class PreciseHatchAlgorithm
             }
             explorer.Next();
         }
+
+        // Open wires bound no area, so with onlyCircle they never become outers or holes.
+        if (onlyCircle)
+            wires.RemoveAll(w => !BRep_Tool.IsClosed(w));
 
         if (wires.Count == 0)
             return null;

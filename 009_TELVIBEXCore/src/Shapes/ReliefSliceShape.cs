@@ -204,7 +204,7 @@ public sealed class ReliefSliceShape : VectorShape {
         HasWorldHeight=data.WorldTopZMm is not null};
         shape.UpdateFrame();return shape;}
     /// <summary>Pose x2D = S·R·x + p. Capture this matrix before applying stock edits.</summary>
-    public System.Func<double,double,Pnt2d> CaptureMap(bool world) {
+    public System.Func<double,double,Pnt2d> CaptureMap(bool world=false) {
         // Mirror X negates the x column and mirror Y the y column. Input is taken relative to
         // BaseMinX/BaseMinY, so with ScaleX 2 and no skew, x=BaseMinX+3 gives 6.
         double a=ScaleX*(MirrorX?-1:1);

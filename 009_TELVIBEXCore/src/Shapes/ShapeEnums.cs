@@ -35,6 +35,8 @@ public enum HatchStyle
     Connected,
     /// <summary>Module fill with separate lines.</summary>
     Spaced,
+    /// <summary>Two line sets crossing obliquely, leaving diamonds.</summary>
+    Diamond,
 }
 
 /// <summary>

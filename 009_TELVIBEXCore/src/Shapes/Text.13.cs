@@ -42,16 +42,27 @@ namespace TELVIBEX.Core.Shapes
                 }
             }
 
+            /// <summary>
+            /// With updateGeometryBox the values first pass through the text's draft preparation,
+            /// so a rectangle text's box follows the edit (its height is refitted to a changed line
+            /// count) and spacing edits are marked as glyph spacing. Callers that prepared the
+            /// draft themselves pass false.
+            /// </summary>
             internal PreparedTextData(
                 Model owner,
                 Text text,
                 IReadOnlyDictionary<TextDataField, object> values,
-                bool history = false)
+                bool history = false,
+                bool updateGeometryBox = false)
             {
                 ArgumentNullException.ThrowIfNull(values);
                 if (!text.SupportsPreparedTextData)
                 {
                     throw new ArgumentException("This text layout has no prepared data adapter.");
+                }
+                if (updateGeometryBox)
+                {
+                    values = text.PrepareGlyphSpacingDraft(values);
                 }
                 Owner = owner; _Text = text; _Body = text.Body; _Config = text.Engraving;
                 _History = history; _AutoText = text.AutoTextEnabled;

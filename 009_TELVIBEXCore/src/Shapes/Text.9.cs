@@ -15,6 +15,66 @@ namespace TELVIBEX.Core.Shapes
 {
     public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DProvider, IDisplayPoint2DProvider
     {
+        private bool _UsedSingleWidthCharacter;
+        private double _SingleCharWidth;
+        private double _SingleCharSpacing;
+
+        /// <summary>
+        /// Fixed-width characters for single-line (JSF) text laid out with glyph spacing: every
+        /// glyph is stretched to SingleCharWidth, which becomes its advance.
+        /// </summary>
+        [SerializeMember]
+        public bool UsedSingleWidthCharacter
+        {
+            get => _UsedSingleWidthCharacter;
+            set
+            {
+                if (_UsedSingleWidthCharacter == value) return;
+                SaveUndo(nameof(UsedSingleWidthCharacter));
+                _UsedSingleWidthCharacter = value;
+                Invalidate();
+                RaisePropertyChanged(nameof(UsedSingleWidthCharacter));
+            }
+        }
+
+        /// <summary>
+        /// Width of one fixed-width character in mm. 0 or less keeps each glyph's own width.
+        /// </summary>
+        [SerializeMember]
+        public double SingleCharWidth
+        {
+            get => _SingleCharWidth;
+            set
+            {
+                if (!double.IsFinite(value))
+                    throw new ArgumentOutOfRangeException(nameof(value));
+                if (Math.Abs(_SingleCharWidth - value) <= 1e-6) return;
+                SaveUndo(nameof(SingleCharWidth));
+                _SingleCharWidth = value;
+                Invalidate();
+                RaisePropertyChanged(nameof(SingleCharWidth));
+            }
+        }
+
+        /// <summary>
+        /// Extra advance in mm added after every single-line (JSF) glyph of the spaced layout.
+        /// </summary>
+        [SerializeMember]
+        public double SingleCharSpacing
+        {
+            get => _SingleCharSpacing;
+            set
+            {
+                if (!double.IsFinite(value))
+                    throw new ArgumentOutOfRangeException(nameof(value));
+                if (Math.Abs(_SingleCharSpacing - value) <= 1e-6) return;
+                SaveUndo(nameof(SingleCharSpacing));
+                _SingleCharSpacing = value;
+                Invalidate();
+                RaisePropertyChanged(nameof(SingleCharSpacing));
+            }
+        }
+
         private List<Pnt2d[]> BuildSpacedJsfPolylines(Auxiliary.JsfFont font, Auxiliary.JsfFont fallback, string text, System.Text.Encoding encoding, Adaptor3d_Curve pathOverride)
         {
             double height = _SingleHeight > 0 ? _SingleHeight : 5;

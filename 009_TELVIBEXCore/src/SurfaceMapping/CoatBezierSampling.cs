@@ -120,9 +120,9 @@ internal static class CoatBezierSampling
             previousEnd = c[3];
             cancel.ThrowIfCancellationRequested();
             var p0 = map.Map(c[0], cancel, sampling: sampling);
-            p0.BezierIndex = curveIndex; p0.Parameter = 0;
+            p0 = p0 with { BezierIndex = curveIndex, Parameter = 0 };
             var p1 = map.Map(c[3], cancel, sampling: sampling);
-            p1.BezierIndex = curveIndex; p1.Parameter = 1;
+            p1 = p1 with { BezierIndex = curveIndex, Parameter = 1 };
             void Add(CoatMappedPoint point)
             {
                 // The callback fires before adding when the count is a multiple of 1024, so it
@@ -146,7 +146,7 @@ internal static class CoatBezierSampling
                 // A child's midpoint equals its parent's quarter point. Passing the parent's q1/q3
                 // down saves one mapping per level.
                 var pm = knownMidpoint ?? map.Map(Evaluate(c, mid), cancel, sampling: sampling);
-                pm.BezierIndex = curveIndex; pm.Parameter = mid;
+                pm = pm with { BezierIndex = curveIndex, Parameter = mid };
                 var q1 = map.Map(Evaluate(c, (3 * t0 + t1) / 4), cancel, sampling: sampling);
                 var q3 = map.Map(Evaluate(c, (t0 + 3 * t1) / 4), cancel, sampling: sampling);
                 double ControlError(CoatPoint p) =>

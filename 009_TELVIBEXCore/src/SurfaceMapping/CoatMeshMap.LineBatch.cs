@@ -17,13 +17,16 @@ internal sealed partial class CoatMeshMap
         /// <summary>
         /// Returns null when the workspace budget is refused or memory runs out, and callers then
         /// proceed without a batch. A shared development is used only when GetOrCreate yields one.
+        /// With renewableProjection a line whose traversal stopped early is continued when TryMap
+        /// asks past the part it reached.
         /// </summary>
-        internal static unsafe LineBatch? TryCreate(CoatMeshMap map, CancellationToken cancel, bool shareDevelopment = false)
+        internal static unsafe LineBatch? TryCreate(CoatMeshMap map, CancellationToken cancel, bool shareDevelopment = false,
+            bool renewableProjection = false)
         {
             long required = 1024L + (long)PatchCapacity * sizeof(Patch) + (long)PendingCapacity * sizeof(Beam) +
                             (long)TransitionCapacity * sizeof(Transition);
             if (!SurfaceCoatWorkspace.CanAllocateTemporary(required)) return null;
-            try { var d = shareDevelopment ? Development.GetOrCreate(map) : null; return new(map, cancel, d); }
+            try { var d = shareDevelopment ? Development.GetOrCreate(map) : null; return new(map, cancel, d, renewableProjection); }
             catch (OutOfMemoryException) { return null; }
         }
         private unsafe Patch* _patches;
@@ -51,9 +54,18 @@ internal sealed partial class CoatMeshMap
         private double _rayLength;
         private double _rayMargin;
         private int _patchCount, _pendingCount;
-        private unsafe LineBatch(CoatMeshMap map, CancellationToken cancel, Development? development)
+        private readonly bool _renewable;
+        /// <summary>
+        /// _truncated marks a traversal cut short by its limits, _from the first parameter of the
+        /// last traversal, and _patchBase the patches dropped by renewals, so that patch numbers
+        /// given out for one line stay distinct.
+        /// </summary>
+        private bool _truncated;
+        private double _from;
+        private int _patchBase;
+        private unsafe LineBatch(CoatMeshMap map, CancellationToken cancel, Development? development, bool renewable)
         {
-            _map = map; _cancel = cancel; _development = development;
+            _map = map; _cancel = cancel; _development = development; _renewable = renewable;
             try
             {
                 _patches = (Patch*)NativeMemory.Alloc(PatchCapacity, (uint)sizeof(Patch));
@@ -72,7 +84,8 @@ internal sealed partial class CoatMeshMap
         }
         internal unsafe void Prepare(CoatPoint start, CoatPoint end)
         {
-            _pendingCount = _patchCount = 0;
+            _pendingCount = _patchCount = _patchBase = 0;
+            _truncated = false;
             // Line coordinates are plan offsets from the anchor, which CreateSeed places at the
             // origin of the seed frame.
             _start = (start with { Z = 0 }) - _map._anchor;
@@ -84,13 +97,70 @@ internal sealed partial class CoatMeshMap
             // Nonfinite input, or a seed point outside the seed face, leaves the batch with no
             // patches.
             if (!_start.IsFinite || !_delta.IsFinite || !double.IsFinite(_rayMargin)) return;
+            Traverse(0);
+        }
+        /// <summary>
+        /// Unfolds from the seed over the line parameters from..1.
+        /// </summary>
+        private unsafe void Traverse(double from)
+        {
+            _from = from;
             var seed = _development is null ? CreateSeed(_map) : _development.Seed;
             if (seed is null) return;
             // Chart node 1 is the development's seed; 0 means unfolding without a shared
             // development.
             _pending[_pendingCount++] = new Beam(
-                seed.Value, new Interval(0, 1), 0, _development is null ? 0 : 1);
+                seed.Value, new Interval(from, 1), 0, _development is null ? 0 : 1);
             Build();
+        }
+        /// <summary>
+        /// Maps the line point at parameter t through the patch whose range holds t. source is
+        /// that point, and its plan offset from the anchor is carried through the patch. Returns
+        /// false where no patch holds t; the caller then walks the point with Map. patch numbers
+        /// the patch, so points of one patch can be told apart from points of another.
+        /// </summary>
+        internal unsafe bool TryMap(double t, CoatPoint source, out CoatMappedPoint mapped, out int patch)
+        {
+            mapped = default; patch = -1;
+            int index = Find(t);
+            if (index < 0 && _renewable && _truncated && Renew(t)) index = Find(t);
+            if (index < 0) return false;
+            mapped = _patches[index].Map(new Point2(source.X - _map._anchor.X, source.Y - _map._anchor.Y));
+            patch = _patchBase + index;
+            return true;
+        }
+        /// <summary>
+        /// Binary search over the sorted, non-overlapping patch ranges; -1 when none holds t.
+        /// </summary>
+        private unsafe int Find(double t)
+        {
+            int low = 0, high = _patchCount - 1;
+            while (low <= high)
+            {
+                int middle = (low + high) >> 1;
+                Interval range = _patches[middle].Range;
+                if (t < range.Min) high = middle - 1;
+                else if (t > range.Max) low = middle + 1;
+                else return middle;
+            }
+            return -1;
+        }
+        /// <summary>
+        /// Continues a traversal cut short by its limits from the end of the part it reached,
+        /// for a t beyond that end. The patches found so far stay while there is room for more;
+        /// a full table is dropped first. A continuation that reaches no further ends renewal for
+        /// the line.
+        /// </summary>
+        private unsafe bool Renew(double t)
+        {
+            double frontier = _patchCount > 0 ? _patches[_patchCount - 1].Range.Max : _from;
+            if (!(t > frontier)) return false;
+            if (_patchCount == PatchCapacity) { _patchBase += _patchCount; _patchCount = 0; }
+            _truncated = false;
+            _pendingCount = 0;
+            Traverse(frontier);
+            if (!(_patchCount > 0 && _patches[_patchCount - 1].Range.Max > frontier)) _truncated = false;
+            return true;
         }
         public unsafe void Dispose()
         {
@@ -193,7 +263,7 @@ internal sealed partial class CoatMeshMap
             while (_pendingCount > 0)
             {
                 if (((++steps) & 255) == 0) _cancel.ThrowIfCancellationRequested();
-                if (steps > MaximumFacesPerLine || _patchCount == PatchCapacity) break;
+                if (steps > MaximumFacesPerLine || _patchCount == PatchCapacity) { _truncated = true; break; }
                 Beam beam = _pending[--_pendingCount];
                 var triangle = beam.Placement.Triangle;
                 var range = beam.Range;
@@ -218,6 +288,7 @@ internal sealed partial class CoatMeshMap
                     if (possible) possible = range.Clip(initial, rate, epsilon, out range);
                     // The entered side leads back to the parent and is skipped. When the pending
                     // stack is full, children are dropped.
+                    if (_pendingCount == PendingCapacity && side != beam.Placement.Entered) _truncated = true;
                     if (side == beam.Placement.Entered || _pendingCount == PendingCapacity) continue;
                     bool anchorEdge = side == beam.Placement.AnchorEdge;
                     // Apart from the anchor edge, only sides whose endpoints turn
@@ -294,6 +365,48 @@ internal sealed partial class CoatMeshMap
                 _ => new FlatTriangle(b, a, opposite),
             };
             return new FacePlacement(t, transition.Next, transition.Opposite);
+        }
+        /// <summary>
+        /// The neighbour across side of face, with the neighbour's corner indices of a and b, its
+        /// unshared corner and where that corner lies: Along of the way from a to b and Height to
+        /// the side, both in units of the edge length. a is corner side + 1 of face, or corner
+        /// side + 2 when backwards. Open and non-manifold edges give Next -1, so the unfolding
+        /// stops there. Transitions are cached per edge in the transition table.
+        /// </summary>
+        private unsafe Transition Neighbor(int face, int side, bool backwards)
+        {
+            int edge = face * 3 + side;
+            // Keys are stored plus one, so a zeroed slot matches no edge; a newer edge overwrites
+            // an older one in the same slot.
+            ref Transition cached = ref _transitions[edge & (TransitionCapacity - 1)];
+            if (cached.Key != edge + 1) cached = CreateTransition(edge);
+            Transition result = cached;
+            return backwards ? result with { A = result.B, B = result.A, Along = 1 - result.Along } : result;
+        }
+        private Transition CreateTransition(int edge)
+        {
+            int face = edge / 3, side = edge % 3, other = _map._nextIncident[edge];
+            var none = new Transition(edge + 1, -1, -1, -1, -1, 0, 0);
+            // Only an interior edge whose ring holds exactly two faces is unfolded.
+            if (other / 3 == face || _map._nextIncident[other] / 3 != face) return none;
+            CoatTriangle current = _map.Triangle(face), next = _map.Triangle(other / 3);
+            // The neighbour's side on the ring is the shared edge, so its opposite corner is the
+            // unshared one.
+            int opposite = other % 3, first = (opposite + 1) % 3, second = (opposite + 2) % 3;
+            VertexKey a = VertexKey.Create(Corner(current, (side + 1) % 3));
+            VertexKey b = VertexKey.Create(Corner(current, (side + 2) % 3));
+            VertexKey f = VertexKey.Create(Corner(next, first)), g = VertexKey.Create(Corner(next, second));
+            int ia, ib;
+            if (f == a && g == b) (ia, ib) = (first, second);
+            else if (f == b && g == a) (ia, ib) = (second, first);
+            else return none;
+            // The neighbour's own corners give its shape.
+            CoatPoint origin = Corner(next, ia), e = Corner(next, ib) - origin,
+                r = Corner(next, opposite) - origin;
+            double length2 = e.Dot(e);
+            if (!(length2 > 0)) return none;
+            return new Transition(edge + 1, other / 3, ia, ib, opposite,
+                r.Dot(e) / length2, r.Cross(e).Length / length2);
         }
         internal static CoatPoint Corner(CoatTriangle t, int index) =>
             index == 0 ? t.A : index == 1 ? t.B : t.C;
@@ -397,6 +510,21 @@ internal sealed partial class CoatMeshMap
                     SurfaceMemoryTrace.Step("coat.development.begin",
                         $"faces={map.FaceCount}");
                     return result;
+                }
+            }
+            /// <summary>
+            /// The link slot of one side of a node. Sides count from the side the node was entered
+            /// by (side 0 for the seed, which was entered by none): that side is Above, the next
+            /// Right and the last Left.
+            /// </summary>
+            private ref int Link(int node, int side)
+            {
+                ref var entry = ref _faces[node];
+                switch ((side - Math.Max(entry.Face.Entered, 0) + 3) % 3)
+                {
+                    case 0: return ref entry.Above;
+                    case 1: return ref entry.Right;
+                    default: return ref entry.Left;
                 }
             }
             internal FacePlacement GetNeighbor(LineBatch worker, int node, int side,

@@ -883,6 +883,32 @@ internal sealed partial class CoatMeshMap : IDisposable
         internal unsafe void RememberFold(int edge, int previous, CoatPoint normal, int next, Fold fold) =>
             _folds[edge & _mask] = new FoldEntry(edge + 1, previous, normal, next, fold);
         /// <summary>
+        /// A fold remembered for the same edge, leaving face and incoming normal; next is the edge
+        /// crossed into. A miss gives next -1.
+        /// </summary>
+        internal unsafe bool TryGetFold(int edge, int previous, CoatPoint normal, out int next, out Fold fold)
+        {
+            FoldEntry entry = _folds[edge & _mask];
+            bool hit = entry.Edge == edge + 1 && entry.Previous == previous && entry.IncomingNormal == normal;
+            next = hit ? entry.Next : -1;
+            fold = hit ? entry.Fold : default;
+            return hit;
+        }
+        /// <summary>
+        /// Faces are stored plus one like edges; a face that misses its slot is built and replaces
+        /// the slot's older face.
+        /// </summary>
+        internal unsafe Face GetFace(int face)
+        {
+            ref FaceEntry entry = ref _faces[face & _mask];
+            if (entry.Face != face + 1)
+            {
+                entry.Geometry = _map.GetFace(face);
+                entry.Face = face + 1;
+            }
+            return entry.Geometry;
+        }
+        /// <summary>
         /// Freeing null does nothing, so a second Dispose is harmless.
         /// </summary>
         public unsafe void Dispose() { NativeMemory.Free(_buffer); _buffer = null; }

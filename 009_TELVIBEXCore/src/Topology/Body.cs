@@ -1078,11 +1078,12 @@ namespace TELVIBEX.Core.Topology
             => Components;
 
         /// <summary>
-        /// Returns the first component of type T, or null when there is none. The inherited flag is
-        /// ignored.
+        /// Returns the first component of type T, or null when there is none. A body inherits no
+        /// components, so an inherited search covers only the body itself, and none at all when
+        /// includeSelf is false. A plain search always covers the body's own components.
         /// </summary>
-        public T FindComponent<T>(bool inherited = false) where T : Component
-            => (T)Components.Find(c => c is T);
+        public T FindComponent<T>(bool inherited = false, bool includeSelf = true) where T : Component
+            => inherited && !includeSelf ? null : (T)Components.Find(c => c is T);
 
         public void AddComponent(Component component)
         {

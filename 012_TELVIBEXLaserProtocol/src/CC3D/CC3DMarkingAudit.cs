@@ -619,8 +619,12 @@ internal sealed class CC3DMarkingAudit : IDisposable
         catch { _incomplete = true; }
     }
 
-    internal void Write(string phase, object? data = null, Exception? error = null)
-        => WriteCore(phase, data, error, CriticalKey(phase, error));
+    /// <summary>ex is the exception under the name some callers give it; error wins when both are set.</summary>
+    internal void Write(string phase, object? data = null, Exception? error = null, Exception? ex = null)
+    {
+        error ??= ex;
+        WriteCore(phase, data, error, CriticalKey(phase, error));
+    }
 
     private void WriteCore(string phase, object? data, Exception? error, string? criticalKey)
     {

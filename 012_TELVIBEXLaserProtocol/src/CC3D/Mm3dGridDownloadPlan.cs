@@ -12,4 +12,8 @@ internal sealed class Mm3dGridDownloadPlan
     public uint NormalizedCrc32 { get; init; }
     public bool IncludeZ { get; init; }
     public ushort Profile { get; init; }
+    /// <summary>Settling time in milliseconds after the grid is committed.</summary>
+    public int StabilizationMilliseconds { get; init; }
+    /// <summary>Preview loop count the plan was built for, when one was given.</summary>
+    public uint? PreviewLoopCount { get; init; }
 }

@@ -11,6 +11,9 @@ internal static class V3Crypto
     internal enum VerificationResult
     {
         Ok = 0,
+        /// <summary>Same value as Ok, under the names some callers use.</summary>
+        Success = Ok,
+        Accepted = Ok,
         AuthGate = 1,
         Mismatch = 2,
         InvalidArgument = 3,

@@ -122,7 +122,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     catch (Exception ex)
                     {
                         producerError = ex;
-                        producerState.Fail(ex);
+                        producerState.PublishFailure(ex);
                     }
                     finally
                     {
@@ -530,7 +530,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 catch (Exception ex)
                 {
                     producerError = ex;
-                    producerState.Fail(ex);
+                    producerState.PublishFailure(ex);
                 }
             });
 

@@ -256,6 +256,9 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         return $"X[{bounds.MinX:F6},{bounds.MaxX:F6}] Y[{bounds.MinY:F6},{bounds.MaxY:F6}] W={bounds.WidthX:F6} H={bounds.HeightY:F6}";
     }
 
+    // Serialises appends to the shared f2 trajectory CSV files.
+    private static readonly object RealF2PointCsvGate = new();
+
     private static string? WriteRealF2PointCsv(int segmentIndex, string? label, V3TrajectoryEcho? echo, V3TrajectoryEchoSegment? segment)
     {
         var logPath = RotaryAxisDesktopLog.CurrentPath;

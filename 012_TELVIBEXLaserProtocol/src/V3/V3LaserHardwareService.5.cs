@@ -578,7 +578,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                             LogHardwareRuntime("V3.Mark.PreparingExecutor", null, groups, parameters: new Dictionary<string, object?>
                             {
                                 ["convertedPointBytes"] = (long)points.Count * V3Protocol.BytesPerPoint,
-                                ["v3PointBudget"] = V3TrackConverter.V3PointBudget.MaxHardwarePoints
+                                ["v3PointBudget"] = V3TrackConverter.CurrentMaxTotalPoints
                             });
                         }
                         catch { }

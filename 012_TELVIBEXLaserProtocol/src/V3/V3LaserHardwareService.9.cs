@@ -33,7 +33,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
             _statusMonitor.OutputOnChanged += on => _pointTrace.Add("mark", "monitor.output", "Status monitor OutputOn changed", new { on });
         }
 
-        var sessionParams = _proto;
+        var sessionParams = BuildSessionParams(groups);
 
         // 端到端分段计时
         bool finishOutputOk = true;

@@ -955,7 +955,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                  index++)
             {
                 groupPwm[index] =
-                    ComputeGroupRegs(groups[index]).Power;
+                    ComputeGroupRegs(groups[index]).pwmPeriod;
             }
 
             // The clean native stream cannot reacquire EP4 between segments.

@@ -562,7 +562,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                 if (track == null || track.IsInputWait || track.IsOutputWrite ||
                     track.IsDelayOnly || track.IsDotMode || track.MarkSpeed <= 0)
                     continue;
-                bool filled = track.FillStyle != FillStyle.None;
+                bool filled = track.FillStyle != TELVIBEX.Core.Shapes.HatchStyle.None;
                 // Filled tracks are never skipped here. Vector-point mode only excludes unfilled
                 // tracks.
                 if ((group.VectorPointMode ?? (sessionParams.VectorPointMode && !filled)) && !filled)
@@ -886,13 +886,21 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         string? message = null,
         IReadOnlyCollection<TELVIBEXPenGroup>? groups = null,
         Exception? exception = null,
-        IReadOnlyDictionary<string, object?>? extra = null)
+        IReadOnlyDictionary<string, object?>? extra = null,
+        string? requestedFieldSize = null,
+        IReadOnlyDictionary<string, object?>? parameters = null,
+        IReadOnlyDictionary<string, object?>? data = null,
+        IReadOnlyDictionary<string, object?>? values = null)
     {
-        Dictionary<string, object?> data = CaptureHardwareRuntimeState(groups);
-        // Extra entries overwrite snapshot keys that have the same name.
-        if (extra is not null)
-            foreach (KeyValuePair<string, object?> pair in extra)
-                data[pair.Key] = pair.Value;
-        TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write(eventName, message, data, exception);
+        Dictionary<string, object?> entries = CaptureHardwareRuntimeState(groups);
+        if (requestedFieldSize is not null)
+            entries["requestedFieldSize"] = requestedFieldSize;
+        // Extra entries (under any of the names callers use) overwrite snapshot keys that have
+        // the same name.
+        foreach (var source in new[] { extra, parameters, data, values })
+            if (source is not null)
+                foreach (KeyValuePair<string, object?> pair in source)
+                    entries[pair.Key] = pair.Value;
+        TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write(eventName, message, entries, exception);
     }
 }

@@ -815,9 +815,9 @@ internal sealed partial class V3SessionExecutor
 
             using (V3Crypto.ChallengeLease challenge = V3Crypto.BeginChallenge())
             {
-                uint timestamp = challenge.Timestamp;
-                uint randHigh = challenge.RandHigh;
-                uint randLow = challenge.RandLow;
+                ulong timestamp = challenge.Timestamp;
+                ulong randHigh = challenge.RandHigh;
+                ulong randLow = challenge.RandLow;
 
                 _transport.WriteEp2Async(_proto.EncodeCryptoTime(timestamp), ct).GetAwaiter().GetResult();
                 _transport.WriteEp2Async(_proto.EncodeCryptoRandA(randHigh), ct).GetAwaiter().GetResult();

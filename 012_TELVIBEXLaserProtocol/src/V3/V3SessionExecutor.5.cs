@@ -509,7 +509,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             return true;
         }
 
-        private static double RotaryPulsesPerRev(TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig config)
+        internal static double RotaryPulsesPerRev(TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig config)
         {
             // A reduction ratio or scale of 1e-9 or less is treated as 1. For example, 10000
             // pulses/rev × ratio 3 × scale 1 gives 30000.

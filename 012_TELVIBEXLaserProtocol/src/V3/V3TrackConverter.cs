@@ -1695,13 +1695,18 @@ namespace TELVIBEX.Laser.Protocol.V3
         /// <summary>
         /// Generates a beam-off traversal of the outline for red-light preview.
         /// </summary>
+        /// <summary>
+        /// timeInterval (ms) &gt; 0 sets the sample step to the distance covered in that time at
+        /// speedMmPerS; 0 keeps stepMm.
+        /// </summary>
         public static List<ILaserProtocol.V3Point> GenerateRedLightOutline(
             IReadOnlyList<Pnt> outline, double fieldSizeMm,
-            double speedMmPerS = 5000.0, double stepMm = 0.1,
-            TELVIBEXCalibrationParams? calibration = null)
+            double speedMmPerS = 5000.0, double timeInterval = 0.0,
+            TELVIBEXCalibrationParams? calibration = null, double stepMm = 0.1)
         {
             var sink = new ListPointSink(0);
             if (outline == null || outline.Count < 2) return sink.List;
+            if (timeInterval > 0) stepMm = speedMmPerS * timeInterval / 1000.0;
 
             var compiled = calibration == null
                 ? default : TELVIBEX.Core.Laser.Calibration.TELVIBEXGalvoCalibrator.Compile(calibration);

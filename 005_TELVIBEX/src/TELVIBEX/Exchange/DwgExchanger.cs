@@ -1,5 +1,6 @@
 using ACadSharp.IO;
 using ACadSharp;
+using DxfReader = ACadSharp.IO.DxfReader;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core;

@@ -7,6 +7,7 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Occt.Helper;
 using TELVIBEX.Resources.Localization;
+using Localization = TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Exchange;
 
@@ -546,7 +547,7 @@ public abstract class OcctMeshExchangerBase : ModelImporterBase
 
             var shape = reader.GetRootShape();
             if (shape == null || shape.IsNull()) return ModelImportResult.Failure("MESH_EMPTY", Localization.Tr.T("Exchange_MeshNoGeometry"));
-            var triangulation = TriangulationHelper.GetTriangulation(shape, computeNormals: true);
+            var triangulation = TriangulationHelper.GetTriangulation(shape, getNormals: true);
             if (triangulation?.Vertices == null || triangulation.Indices == null || triangulation.TriangleCount == 0)
                 return ModelImportResult.Failure("MESH_TRIANGULATION_EMPTY", Localization.Tr.T("Exchange_MeshNoGeometry"));
             // The limits are checked on the raw triangulation before any scaled copy is allocated.

@@ -133,7 +133,8 @@ namespace TELVIBEX.Core.Shapes.Primitives
         /// DataMatrix 专用：根据纠错级别计算符号尺寸。
         /// 使用 ZintNetLib 获取编码数据，然后手动创建矩阵进行兼容性检测。
         /// </summary>
-        protected DataMatrixSize GetDataMatrixSizeForErrorLevel(string content, BarcodeFormat format)
+        protected DataMatrixSize GetDataMatrixSizeForErrorLevel(string content, BarcodeFormat format,
+            int? errorCorrectionLevel = null)
         {
             // A preferred size is used as long as it encodes without throwing. Only when it throws
             // does sizing fall back to the error-level rule below.
@@ -150,7 +151,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                 }
             }
 
-            int ecl = Math.Max(0, Math.Min(8, DataMatrixErrorCorrectionLevel));
+            int ecl = Math.Max(0, Math.Min(8, errorCorrectionLevel ?? DataMatrixErrorCorrectionLevel));
             // Level 0, or a format outside IsDataMatrixFormat, returns ZERO, which leaves the size
             // choice to the encoder.
             if (ecl == 0 || !IsDataMatrixFormat(format))

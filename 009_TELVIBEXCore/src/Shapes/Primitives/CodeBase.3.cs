@@ -284,10 +284,13 @@ namespace TELVIBEX.Core.Shapes.Primitives
 
         /// <summary>
         /// 统一构建码阵形状（点阵/写光/矢量），供二维码/条码/DataMatrix 复用
+        /// includeQuietZone keeps the matrix's blank border modules (its quiet zone), which Invert
+        /// turns into ink. False leaves them undrawn; the frame and module positions stay the same.
         /// </summary>
-        protected TopoDS_Shape BuildBarcodeShape(CodeMatrix matrix, bool isPointMode)
+        protected TopoDS_Shape BuildBarcodeShape(CodeMatrix matrix, bool isPointMode = false, bool includeQuietZone = true)
         {
             var (width, _Height) = GetCodeFrameDimensions(matrix);
+            if (!includeQuietZone) matrix = _WithoutQuietZone(matrix);
 
             var engravingStyle = Engraving?.EngravingStyle ?? QREngravingStyle.PointCloud;
 
@@ -601,6 +604,30 @@ namespace TELVIBEX.Core.Shapes.Primitives
         }
 
         #endregion
+
+        /// <summary>
+        /// The quiet zone is the run of border columns and rows with no dark module. Its cells are
+        /// set to the Invert value, so neither plain nor inverted drawing marks them. A matrix
+        /// with no dark module is returned unchanged.
+        /// </summary>
+        private CodeMatrix _WithoutQuietZone(CodeMatrix matrix)
+        {
+            int cols = matrix.Width, rows = matrix.Height;
+            int left = cols, right = -1, top = rows, bottom = -1;
+            for (int y = 0; y < rows; y++)
+                for (int x = 0; x < cols; x++)
+                {
+                    if (!matrix[x, y]) continue;
+                    left = Math.Min(left, x); right = Math.Max(right, x);
+                    top = Math.Min(top, y); bottom = Math.Max(bottom, y);
+                }
+            if (right < 0) return matrix;
+            var data = new bool[cols * rows];
+            for (int y = 0; y < rows; y++)
+                for (int x = 0; x < cols; x++)
+                    data[y * cols + x] = x < left || x > right || y < top || y > bottom ? Invert : matrix[x, y];
+            return new CodeMatrix(cols, rows, data);
+        }
 
         #region 二维码填充辅助
 

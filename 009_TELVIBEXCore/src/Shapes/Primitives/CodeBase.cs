@@ -904,9 +904,14 @@ public abstract partial class CodeBase : Text, IResizableShape, IDisplayPoint2DP
         return CodeMatrix.FromRows(rows, marginModules);
     }
 
-    protected CodeMatrix EncodeDataMatrixWithErrorLevelToMatrix(string content, BarcodeFormat format, int marginModules)
+    /// <summary>
+    /// A given errorCorrectionLevel replaces DataMatrixErrorCorrectionLevel for this encoding
+    /// only; null uses the property.
+    /// </summary>
+    protected CodeMatrix EncodeDataMatrixWithErrorLevelToMatrix(string content, BarcodeFormat format, int marginModules = 0,
+        int? errorCorrectionLevel = null)
     {
-        return EncodeDataMatrixToMatrix(content, format, GetDataMatrixSizeForErrorLevel(content, format), marginModules);
+        return EncodeDataMatrixToMatrix(content, format, GetDataMatrixSizeForErrorLevel(content, format, errorCorrectionLevel), marginModules);
     }
 
     protected CodeMatrix EncodeDataMatrixToMatrix(string content, BarcodeFormat format, DataMatrixSize symbolSize, int topMarginModules, int rightMarginModules, int bottomMarginModules, int leftMarginModules)

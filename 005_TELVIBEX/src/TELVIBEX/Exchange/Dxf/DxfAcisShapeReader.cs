@@ -44,14 +44,14 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
     {
         using var builder = new BRep_Builder();
         var result = new TopoDS_Compound();
-        _ = builder.MakeCompound(result);
+        builder.MakeCompound(result);
         try
         {
             var parts = 0;
             foreach (var body in _record.Bodies)
             {
                 using var bodyShape = new TopoDS_Compound();
-                _ = builder.MakeCompound(bodyShape);
+                builder.MakeCompound(bodyShape);
                 var attribute = _record.At(body, 1);
                 // Field 1 must start the lump chain and field 2 must be empty; bodies with field 2
                 // set are rejected.
@@ -65,18 +65,18 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                         throw new InvalidDataException("DXF ACIS part count exceeds the model import limit.");
 
                     using var lumpShape = ReadLump(lump, closedSolid);
-                    _ = builder.Add(bodyShape, lumpShape);
+                    builder.Add(bodyShape, lumpShape);
                 }
 
                 var transform = _record.At(body, 3);
                 if (transform == null)
                 {
-                    _ = builder.Add(result, bodyShape);
+                    builder.Add(result, bodyShape);
                     continue;
                 }
 
                 using var transformed = ApplyBodyTransform(bodyShape, transform);
-                _ = builder.Add(result, transformed);
+                builder.Add(result, transformed);
             }
 
             if (parts == 0)
@@ -114,7 +114,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                     throw new InvalidDataException("DXF ACIS face count exceeds the model import limit.");
 
                 using var face = ReadFace(item);
-                _ = sewing.Add(face);
+                sewing.Add(face);
                 faces++;
             }
         }
@@ -141,8 +141,8 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
             {
                 using var loneShell = new TopoDS_Shell();
                 using var builder = new BRep_Builder();
-                _ = builder.MakeShell(loneShell);
-                _ = builder.Add(loneShell, sewn);
+                builder.MakeShell(loneShell);
+                builder.Add(loneShell, sewn);
                 AddClosedShell(loneShell, solidMaker);
             }
             else if (!shells.More())
@@ -259,7 +259,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                                 _ = repair.FixAddPCurve(edge, existing, false, _tolerance);
                         }
 
-                        _ = builder.Add(existing, loop.Wire);
+                        builder.Add(existing, loop.Wire);
                     }
 
                     using var fix = new ShapeFix_Face(existing);
@@ -270,7 +270,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                     face = fix.Face();
                     // This brings the new pcurves into parameter agreement with the 3D edges
                     // within tolerance.
-                    _ = BRepLib.SameParameter(face, _tolerance, false);
+                    BRepLib.SameParameter(face, _tolerance, false);
                 }
             }
 
@@ -290,7 +290,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                 }
 
                 if (reversed)
-                    _ = face.Reverse();
+                    face.Reverse();
                 return face;
             }
             catch
@@ -477,7 +477,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                 using var shape = _record.ReverseSense(coedge, 5) ? edge.Reversed() : edge.Oriented(edge.Orientation());
                 var trimEdge = TopoDS.Edge(shape);
                 edges.Add(trimEdge);
-                _ = builder.Add(trimEdge);
+                builder.Add(trimEdge);
 
                 if (edges.Count == 1)
                 {
@@ -594,7 +594,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
             using var maker = new BRepBuilderAPI_MakeEdge(circle, first, last, firstParameter, lastParameter);
             result = GetEdge(maker);
             if (reversed)
-                _ = result.Reverse();
+                result.Reverse();
         }
         else if (curveRecord?.Type is "intcurve" or "intcurve-curve")
         {
@@ -656,7 +656,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
 
         using var reversedMaker = new BRepBuilderAPI_MakeEdge(curve, end, start, last, first);
         var result = GetEdge(reversedMaker);
-        _ = result.Reverse();
+        result.Reverse();
         return result;
     }
 
@@ -785,7 +785,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
         var t = matrix.TranslationPart();
         // SetForm classifies the matrix; any form but Other fits a gp_Trsf and keeps the geometry
         // under a location.
-        _ = matrix.SetForm();
+        matrix.SetForm();
         if (matrix.Form() != TrsfForm_gp_Other)
         {
             var cte = Trsf.Identity;
@@ -806,7 +806,7 @@ internal sealed class DxfAcisShapeReader(DxfAcisRecords model, ModelImportReques
                 var mapped = generic.Shape();
                 // Generic mapping rebuilds the curves, so 2D and 3D parameters are realigned
                 // afterwards.
-                _ = BRepLib.SameParameter(mapped, 1e-7, true);
+                BRepLib.SameParameter(mapped, 1e-7, true);
                 return mapped;
             }
         }

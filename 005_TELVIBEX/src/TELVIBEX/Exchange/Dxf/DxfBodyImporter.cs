@@ -104,7 +104,7 @@ namespace TELVIBEX.Exchange.Dxf
                 op,
                 "Started",
                 "Dxf.Import",
-                properties: new Dictionary<string, object>
+                data: new Dictionary<string, object>
                 {
                     ["streamLength"] = streamLength,
                     ["flags"] = flags.ToString(),

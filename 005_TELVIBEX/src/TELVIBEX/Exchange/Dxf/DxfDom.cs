@@ -7,7 +7,7 @@ using TELVIBEX.Occt;
 
 namespace TELVIBEX.Exchange.Dxf;
 
-internal enum DxfVersion
+public enum DxfVersion
 {
     Unknown = 0,
     AC1009,
@@ -388,6 +388,44 @@ internal sealed class DxfDomSpline : DxfDomEntity
         Knots = [.. _Knots];
         Weights = [.. _Weights];
         HasTangents = _HasStartTangent && _HasEndTangent;
+    }
+
+    /// <summary>
+    /// The curve of the control points: the file's knot list (each knot repeated by its
+    /// multiplicity) becomes distinct knots with multiplicities; one weight per control point
+    /// makes it rational. Knots within 1e-12 count as one.
+    /// </summary>
+    internal Geom2d_BSplineCurve MakeControlCurve(CancellationToken cancellationToken)
+    {
+        var distinct = new List<double>();
+        var multiplicities = new List<int>();
+        foreach (var knot in Knots)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (distinct.Count > 0 && Math.Abs(knot - distinct[^1]) <= 1e-12)
+                multiplicities[^1]++;
+            else
+            {
+                distinct.Add(knot);
+                multiplicities.Add(1);
+            }
+        }
+        var poles = new TColgp_Array1OfPnt2d(1, ControlPoints.Length);
+        for (int i = 0; i < ControlPoints.Length; i++)
+            poles.SetValue(i + 1, ControlPoints[i]);
+        var knots = new TColStd_Array1OfReal(1, distinct.Count);
+        var mults = new TColStd_Array1OfInteger(1, distinct.Count);
+        for (int i = 0; i < distinct.Count; i++)
+        {
+            knots.SetValue(i + 1, distinct[i]);
+            mults.SetValue(i + 1, multiplicities[i]);
+        }
+        if (Weights.Length != ControlPoints.Length)
+            return new Geom2d_BSplineCurve(poles, knots, mults, Degree);
+        var weights = new TColStd_Array1OfReal(1, Weights.Length);
+        for (int i = 0; i < Weights.Length; i++)
+            weights.SetValue(i + 1, Weights[i]);
+        return new Geom2d_BSplineCurve(poles, weights, knots, mults, Degree);
     }
 
     internal override void WriteGroups(DxfGroupWriter w, DxfDomDocument document)

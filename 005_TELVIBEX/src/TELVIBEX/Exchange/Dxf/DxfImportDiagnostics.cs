@@ -25,10 +25,11 @@ internal sealed class DxfImportDiagnostics
             return;
         }
         StringBuilder text = new(MaximumMessageLength);
-        Append(message.Text);
-        if (message.Explanation is not null)
+        Append(message.Title);
+        if (message.Detail is not null)
         {
-            foreach (string explanation in message.Explanation)
+            // The message's detail holds its explanations, one per line.
+            foreach (string explanation in message.Detail.Split('\n'))
             {
                 // Once the cap is reached, the remaining explanations are skipped rather than
                 // adding empty separators.

@@ -13,6 +13,7 @@ using CSMath;
 using Entity = ACadSharp.Entities.Entity;
 using Face = ACadSharp.Entities.Face3D;
 using Mesh = ACadSharp.Entities.Mesh;
+using Ellipse = ACadSharp.Entities.Ellipse;
 using PolyfaceMesh = ACadSharp.Entities.PolyfaceMesh;
 using PolygonMesh = ACadSharp.Entities.PolygonMesh;
 using Surface = ACadSharp.Entities.Surface;

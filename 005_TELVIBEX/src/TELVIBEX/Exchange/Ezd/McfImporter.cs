@@ -1012,7 +1012,7 @@ public static class McfImporter
         // 0x04 is set. Without 0x08 the style is Horizontal.
         if ((attribute & 0x08) != 0)
             return (attribute & 0x04) == 0 ? HatchStyle.Diamond : HatchStyle.CrossHatch;
-        return HatchStyle.Horizontal;
+        return HatchStyle.ParallelNoConnect;
     }
 
     private static double _PositiveOrDefault(double value, double fallback)
@@ -1072,7 +1072,7 @@ public static class McfImporter
         var imagePath = _PersistEmbeddedBitmap(bytes);
         var shape = new ImageGeneratedShape
         {
-            FillMode = ImageFillMode.Horizontal,
+            FillMode = ImageFillMode.HorizontalLines,
             ImagePath = imagePath,
             DynamicReadFile = ent.BitmapDynamicReadFile ?? false,
             BiDirectionalScan = ent.BitmapBiDirectionalScan ?? false,
@@ -1358,7 +1358,7 @@ public static class McfImporter
     private static Body? _CreateBarCode(McfEntity ent, bool attachToDocument, ModelImportBodyDefaults? bodyDefaults = null)
     {
         // An empty or unknown format name falls back to Code128, matched ignoring case.
-        var format = _ParseBarcodeFormat(ent.BarcodeFormat, Primitives.BarcodeFormat.Code128);
+        var format = _ParseBarcodeFormat(ent.BarcodeFormat, Primitives.BarcodeFormat.CODE_128);
         var code = Primitives.BarCode.Create(ent.Content ?? "",
             ent.CodeWidth ?? ent.Width,
             ent.CodeHeight ?? ent.Height);
@@ -1375,7 +1375,7 @@ public static class McfImporter
 
     private static Body? _CreateQrCode(McfEntity ent, bool attachToDocument, ModelImportBodyDefaults? bodyDefaults = null)
     {
-        var format = _ParseBarcodeFormat(ent.BarcodeFormat, Primitives.BarcodeFormat.QrCode);
+        var format = _ParseBarcodeFormat(ent.BarcodeFormat, Primitives.BarcodeFormat.QR_CODE);
         var qr = Primitives.QrCode.Create(ent.Content ?? "",
             ent.CodeWidth ?? ent.Width,
             ent.CodeHeight ?? ent.Height);

@@ -6,9 +6,10 @@ using System.Threading;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Auxiliary;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
+using Helper = TELVIBEX.Occt.Helper;
 
 namespace TELVIBEX.Exchange.Ezm3D;
 
@@ -100,7 +101,7 @@ public sealed class Ezm3DExchanger : ModelImporterBase
                 : null;
             return new ModelImportResult(bodies, warnings,
                 new ModelImportStatistics { BodyCount = bodies.Count, VertexCount = archive.VertexCount, TriangleCount = archive.TriangleCount },
-                defaults: request.BodyDefaults);
+                bodyDefaults: request.BodyDefaults);
 
             // Keeps only pens with 3D enabled that the marking's work references use. A null
             // marking yields none.
@@ -234,7 +235,7 @@ public sealed class Ezm3DExchanger : ModelImporterBase
                         else if (useSavedCurves)
                         {
                             pathShape.Engraving.CarvingsPasses = 0;
-                            pathShape.Engraving.ObjectProcessOverrides |= ObjectProcessField.CarvingPasses;
+                            pathShape.Engraving.ObjectProcessOverrides |= ObjectProcessField.CarvingsPasses;
                         }
                         else ApplyMarking(body, attr);
                         list.Add(body);
@@ -283,7 +284,7 @@ public sealed class Ezm3DExchanger : ModelImporterBase
                 : CreateModelBody(model, out _));
         }
         request.CancellationToken.ThrowIfCancellationRequested();
-        return new ModelImportResult(bodies, defaults: request.BodyDefaults);
+        return new ModelImportResult(bodies, bodyDefaults: request.BodyDefaults);
     }
     static Body CreateEmbeddedMeshBody(EzmModel model, string path,
         CancellationToken cancellationToken)

@@ -191,6 +191,6 @@ public sealed class LightBurnExchanger : IModelImporter, IBodyImporter, IExchang
         // The hatch style is set only when fill is explicitly enabled. Cross hatch is used only
         // when it is explicitly true.
         if (pen.FillEnabled == true)
-            engraving.Style = pen.CrossHatch == true ? HatchStyle.CrossHatch : HatchStyle.HorizontalLines;
+            engraving.Style = pen.CrossHatch == true ? HatchStyle.CrossHatch : HatchStyle.ParallelNoConnect;
     }
 }

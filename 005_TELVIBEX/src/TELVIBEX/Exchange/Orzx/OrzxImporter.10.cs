@@ -50,7 +50,7 @@ namespace TELVIBEX.Exchange.Orzx
                 double bboxMinX = 0, bboxMinY = 0;
                 // Read after rotating and resizing, because the position below depends on the
                 // final box.
-                poly.GetBoundingBoxMin(ref bboxMinX, ref bboxMinY);
+                poly.GetBoundingBoxMin(out bboxMinX, out bboxMinY);
 
                 var body = _BodyDefaults.CreateBody(poly);
                 body.Name = nameRec.StringValue;
@@ -88,8 +88,8 @@ namespace TELVIBEX.Exchange.Orzx
                     continue;
 
                 // Clamped so a flat or empty bound never gives zero size.
-                double qrWidth = Math.Max(0.001, boundsMm.maxX - boundsMm.minX);
-                double qrHeight = Math.Max(0.001, boundsMm.maxY - boundsMm.minY);
+                double qrWidth = Math.Max(0.001, boundsMm.Right - boundsMm.Left);
+                double qrHeight = Math.Max(0.001, boundsMm.Top - boundsMm.Bottom);
 
                 if (qrCodeDrawMode == DataMatrixDrawMode.UserDefined)
                 {
@@ -100,7 +100,7 @@ namespace TELVIBEX.Exchange.Orzx
                         recognizedQr.ShowText = false;
                         recognizedQr.SetDimensions(qrWidth, qrHeight);
                         double qrBboxMinX = 0, qrBboxMinY = 0;
-                        recognizedQr.GetBoundingBoxMin(ref qrBboxMinX, ref qrBboxMinY);
+                        recognizedQr.GetBoundingBoxMin(out qrBboxMinX, out qrBboxMinY);
                         var body = _BodyDefaults.CreateBody(recognizedQr);
                         body.Name = ResolveCodeBodyName(records, nameRecords, nameRec);
                         body.PenNumber = GetPenNumber(
@@ -108,7 +108,7 @@ namespace TELVIBEX.Exchange.Orzx
                                    .Reverse()
                                    .Take(64));
                         // Moves the code's box min corner onto the recognised bounds min.
-                        body.Position = new Pnt(boundsMm.minX - qrBboxMinX, boundsMm.minY - qrBboxMinY, 0);
+                        body.Position = new Pnt(boundsMm.Left - qrBboxMinX, boundsMm.Bottom - qrBboxMinY, 0);
                         yield return body;
                         continue;
                     }
@@ -132,12 +132,12 @@ namespace TELVIBEX.Exchange.Orzx
                 // All other modes build a DataMatrix sized to the recognised bounds.
                 var finalText = FindCodeTextContent(records, nameRecords, nameRec.Offset) ?? "TEXT";
                 var qr = QrCode.Create(finalText, qrWidth, qrHeight);
-                qr.Format = BarcodeFormat.DataMatrix;
+                qr.Format = BarcodeFormat.DATA_MATRIX_ECC_200;
                 qr.DataMatrixDrawMode = qrCodeDrawMode;
                 qr.ShowText = false;
                 qr.SetDimensions(qrWidth, qrHeight);
                 double bboxMinX = 0, bboxMinY = 0;
-                qr.GetBoundingBoxMin(ref bboxMinX, ref bboxMinY);
+                qr.GetBoundingBoxMin(out bboxMinX, out bboxMinY);
 
                 var body2 = _BodyDefaults.CreateBody(qr);
                 body2.Name = ResolveCodeBodyName(records, nameRecords, nameRec);
@@ -145,7 +145,7 @@ namespace TELVIBEX.Exchange.Orzx
                     records.Where(r => r.Offset > nameRec.Offset)
                            .Reverse()
                            .Take(64));
-                body2.Position = new Pnt(boundsMm.minX - bboxMinX, boundsMm.minY - bboxMinY, 0);
+                body2.Position = new Pnt(boundsMm.Left - bboxMinX, boundsMm.Bottom - bboxMinY, 0);
 
                 yield return body2;
             }

@@ -56,12 +56,12 @@ internal sealed partial class OrzxImporter
                 .Where(record => record.Offset < nameRecord.Offset)
                 .Reverse()
                 .Take(64));
-            if (text.FontType is TextFontType.Lfof or TextFontType.Shx or TextFontType.Otf
+            if (text.FontType is TextFontType.Lfof or TextFontType.SingleLine_SHX or TextFontType.Otf
                 && TryGetNearbyGlyphBounds(nameRecord.Offset, out var glyphBounds))
             {
                 var glyphHeight = glyphBounds.Item3 - glyphBounds.Item1;
                 // Shx text takes its width from the content height instead of the glyph bounds.
-                var glyphWidth = text.FontType == TextFontType.Shx
+                var glyphWidth = text.FontType == TextFontType.SingleLine_SHX
                     ? contentHeight
                     : glyphBounds.Item4 - glyphBounds.Item2;
                 if (text.FontType == TextFontType.Otf)
@@ -73,7 +73,7 @@ internal sealed partial class OrzxImporter
                 // bounds starting at (10, 20) and a text minimum of (0.5, -1), the position is
                 // (9.5, 21).
                 double currentMinX = 0, currentMinY = 0;
-                text.GetBoundingBoxMin(ref currentMinX, ref currentMinY);
+                text.GetBoundingBoxMin(out currentMinX, out currentMinY);
                 body.Position = new Pnt(
                     glyphBounds.Item1 - currentMinX,
                     glyphBounds.Item2 - currentMinY,

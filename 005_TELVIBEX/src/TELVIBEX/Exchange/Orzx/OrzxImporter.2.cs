@@ -85,7 +85,7 @@ internal sealed partial class OrzxImporter
         // place among the results.
         foreach (OrzxRecord nameRecord in nameRecords)
         {
-            if (plannedByContainerOffset.TryGetValue(nameRecord.Offset, out PlannedCompositeInfo? plannedComposite))
+            if (plannedByContainerOffset.TryGetValue(nameRecord.Offset, out PlannedCompositeInfo plannedComposite))
             {
                 Body? compositeBody = CreateCompositeBody(nameRecord.StringValue, plannedComposite);
                 if (compositeBody != null)
@@ -108,7 +108,7 @@ internal sealed partial class OrzxImporter
                 continue;
             }
 
-            if (importedByNameOffset.TryGetValue(nameRecord.Offset, out ImportedBodyInfo? importedBody) &&
+            if (importedByNameOffset.TryGetValue(nameRecord.Offset, out ImportedBodyInfo importedBody) &&
                 !groupedOffsets.Contains(nameRecord.Offset))
             {
                 results.Add(importedBody.Body);

@@ -1,7 +1,7 @@
 using System.Text;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
@@ -126,7 +126,7 @@ internal sealed partial class OrzxImporter
         double width = Math.Max(1e-3, bounds.Right - bounds.Left);
         double height = Math.Max(1e-3, bounds.Top - bounds.Bottom);
         shape = QrCode.Create(displayContent, width, height);
-        shape.Format = BarcodeFormat.DataMatrix;
+        shape.Format = BarcodeFormat.DATA_MATRIX_ECC_200;
         shape.DataMatrixDrawMode = DataMatrixDrawMode.Square;
         shape.DataMatrixEncoding = 8;
         shape.UserDefineDataMode = 1;

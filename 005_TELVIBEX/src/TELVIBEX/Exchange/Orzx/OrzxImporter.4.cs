@@ -76,13 +76,13 @@ internal sealed partial class OrzxImporter
             if (paths.Paths != null)
             {
                 var bounds = GetBounds(paths.Paths);
-                double width = bounds.MaxX - bounds.MinX;
-                double height = bounds.MaxY - bounds.MinY;
+                double width = bounds.Right - bounds.Left;
+                double height = bounds.Top - bounds.Bottom;
                 if (width > 0.001 && height > 0.001)
                 {
                     shape.PhysicalWidth = width;
                     shape.PhysicalHeight = height;
-                    body.Position = new Pnt(bounds.MinX, bounds.MinY, 0);
+                    body.Position = new Pnt(bounds.Left, bounds.Bottom, 0);
                 }
             }
 
@@ -269,7 +269,7 @@ internal sealed partial class OrzxImporter
                 var config = engravable.Engraving;
                 config.IsFillEnabled = GetIntRecord(fillRecords, FillSlotEnabledKey, 1) != 0;
                 config.IsOutlineEnabled = false;
-                config.Style = HatchStyle.Hatch;
+                config.Style = HatchStyle.ParallelNoConnect;
                 config.StartAngle = GetIntRecord(fillRecords, FillAngleKey, 0);
                 config.HatchSpacing = fillRecords.FirstOrDefault(r => r.Key == FillSpacingKey && r.Type == OrzxValueType.Double)?.DoubleValue ?? 0.1;
             }

@@ -3,7 +3,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Occt;
 
@@ -65,8 +65,8 @@ internal sealed partial class OrzxImporter
                 shape.FontPath = ResolveDefaultFontPath();
                 // Only an Int32 value of exactly 1 under this key selects the dot-matrix type. Any
                 // other value, or no such record, gives Normal.
-                shape.FontType = objectRecords.Any(r => r.Key == 0x6541C8D3 && r.Type == OrzxValueType.Int32 && r.IntValue == 1) ? TextFontType.Dmf : TextFontType.Normal;
-                if (shape.FontType == TextFontType.Dmf)
+                shape.FontType = objectRecords.Any(r => r.Key == 0x6541C8D3 && r.Type == OrzxValueType.Int32 && r.IntValue == 1) ? TextFontType.DotMatrix : TextFontType.DoubleLine_TTF;
+                if (shape.FontType == TextFontType.DotMatrix)
                 {
                     shape.DotMatrixFontPath = ResolveDotMatrixFontPath();
                 }

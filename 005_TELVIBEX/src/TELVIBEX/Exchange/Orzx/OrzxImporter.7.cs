@@ -1,7 +1,7 @@
 using System.Text;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Exchange.Orzx;

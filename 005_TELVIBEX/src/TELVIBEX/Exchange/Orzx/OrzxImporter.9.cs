@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 
@@ -32,18 +32,18 @@ internal sealed partial class OrzxImporter
                 continue;
 
             var geometryPoints = pointGroups
-                .SelectMany(x => x)
-                .SelectMany(x => x)
+                .SelectMany(x => x.Segments)
+                .SelectMany(x => new[] { x.StartPoint, x.EndPoint })
                 .ToList();
             // Barcodes with no outline points have nothing to size from and are skipped.
             if (geometryPoints.Count == 0)
                 continue;
 
             var codeBounds = GetBarcodeCodeBounds(pointGroups);
-            var minX = codeBounds.minX;
-            var maxX = codeBounds.maxX;
-            var minY = codeBounds.minY;
-            var maxY = codeBounds.maxY;
+            var minX = codeBounds.Left;
+            var maxX = codeBounds.Right;
+            var minY = codeBounds.Bottom;
+            var maxY = codeBounds.Top;
             // The 0.001 floor keeps the size positive when all points share one X or Y.
             var width = Math.Max(0.001, maxX - minX);
             var height = Math.Max(0.001, maxY - minY);
@@ -55,7 +55,7 @@ internal sealed partial class OrzxImporter
 
             double rawMinX = 0;
             double rawMinY = 0;
-            barcode.GetBoundingBoxMin(ref rawMinX, ref rawMinY);
+            barcode.GetBoundingBoxMin(out rawMinX, out rawMinY);
             var body = _BodyDefaults.CreateBody(barcode);
             body.Name = ResolveCodeBodyName(records, nameRecords, nameRecord);
             body.PenNumber = GetPenNumber(records.Where(x => x.Offset > nameRecord.Offset).Reverse().Take(64));

@@ -1,3 +1,4 @@
+using TELVIBEX.Common;
 namespace TELVIBEX.Exchange.Svg {
 	/// <summary>
 	/// Import Scalable Vector Graphics format vector data.

@@ -76,13 +76,24 @@ namespace TELVIBEX.Occt.Helper
             return null == data.Normals || data.Normals.Length == vertexCount;
         }
 
-        /// <summary>Gets triangulation from a TopoDS_Shape</summary>
-        public static TriangulationData? GetTriangulation(TopoDS_Shape brepShape, bool getNormals)
+        /// <summary>Gets triangulation from a TopoDS_Shape; doubleSidedUv adds every triangle a second time with the
+        /// opposite winding, so that the mesh shows both sides.</summary>
+        public static TriangulationData? GetTriangulation(TopoDS_Shape brepShape, bool getNormals = false, bool doubleSidedUv = false)
         {
             int ignored;
             // The number 715827882 x 3 equals 2147483646, the largest triangle count whose index
             // count still fits in an int.
-            return GetTriangulation(brepShape, getNormals, int.MaxValue, 715827882, false, out ignored);
+            var data = GetTriangulation(brepShape, getNormals, int.MaxValue, 715827882, false, out ignored);
+            if (!doubleSidedUv || null == data) return data;
+            var indices = new int[data.Indices.Length * 2];
+            data.Indices.CopyTo(indices, 0);
+            for (int i = 0; i < data.Indices.Length; i += 3)
+            {
+                indices[data.Indices.Length + i] = data.Indices[i];
+                indices[data.Indices.Length + i + 1] = data.Indices[i + 2];
+                indices[data.Indices.Length + i + 2] = data.Indices[i + 1];
+            }
+            return new TriangulationData(indices, data.Vertices, data.Normals);
         }
 
         public static TriangulationData? GetReliefTriangulation(

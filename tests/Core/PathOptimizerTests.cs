@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TELVIBEX.Core.Laser;
+using TELVIBEX.Occt;
+using Xunit;
+
+namespace TELVIBEX.Tests.Core;
+
+public class PathOptimizerTests
+{
+    private static readonly Dictionary<string, Func<List<LaserTrack>, Pnt, List<LaserTrack>>> Optimizers = new()
+    {
+        ["ACO"] = (tracks, start) => ACOPathOptimizer.Optimize(tracks, 300, start),
+        ["ILS"] = (tracks, start) => ILSPathOptimizer.Optimize(tracks, 300, start),
+        ["Tabu"] = (tracks, start) => TabuPathOptimizer.Optimize(tracks, 300, start),
+        ["NearestNeighbour"] = (tracks, start) => PathOptimizer.Optimize(tracks, start),
+    };
+
+    /// <summary>Jump length from the start point through the tracks in the order they are marked.</summary>
+    private static double Travel(IEnumerable<LaserTrack> tracks, Pnt start)
+    {
+        double travel = 0;
+        var at = start;
+        foreach (var track in tracks)
+        {
+            travel += at.Distance(track.Points[0]);
+            at = track.Points[^1];
+        }
+        return travel;
+    }
+
+    /// <summary>
+    /// Eight 1 mm strokes 10 mm apart on one line, handed over shuffled: the best order marks them
+    /// left to right, forwards, with 9 mm jumps (63 mm), and every stroke is marked once.
+    /// </summary>
+    [Theory]
+    [InlineData("ACO")]
+    [InlineData("ILS")]
+    [InlineData("Tabu")]
+    [InlineData("NearestNeighbour")]
+    public void OptimizerFindsTheShortestTourOverTheSameTracks(string name)
+    {
+        var tracks = new[] { 70, 0, 50, 20, 60, 10, 40, 30 }
+            .Select(x => new LaserTrack { Points = [new Pnt(x, 0, 0), new Pnt(x + 1, 0, 0)] })
+            .ToList();
+        var start = new Pnt(0, 0, 0);
+        Assert.True(Travel(tracks, start) > 300);
+
+        var result = Optimizers[name](tracks, start);
+
+        Assert.Equal(63, Travel(result, start), 6);
+        Assert.Equal(Enumerable.Range(0, 8).Select(i => i * 10.0),
+            result.Select(t => Math.Min(t.Points[0].X, t.Points[^1].X)));
+    }
+}
