@@ -1,4 +1,5 @@
 using TELVIBEX.Common;
+using TELVIBEX.Core.Diagnostics;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
 
@@ -77,6 +78,11 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     private static byte[] Frame(CC3DOpcode opcode, CC3DPayloadWriter payload) =>
         CC3DFrameCodec.EncodeRequest(opcode, payload.ToArray());
 
+    /// <summary>The laser mode frame for preview; the flags go out least significant byte first.</summary>
+    private static byte[] PreviewModeFrame(uint modeFlags) =>
+        Frame(CC3DOpcode.LaserSetMode, W().U8((byte)modeFlags).U8((byte)(modeFlags >> 8))
+            .U8((byte)(modeFlags >> 16)).U8((byte)(modeFlags >> 24)));
+
     /// <summary>Writes one EP2 transfer and returns the number of frames it holds.</summary>
     private static async Task<int> WriteAsync(ICC3DUsbTransport transport, byte[] frames, CancellationToken token)
     {
@@ -131,5 +137,72 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         ThrowIfStopped(token);
         if (stop.IsCancellationRequested)
             throw new OperationCanceledException("The CC3D run was stopped.", stop.Token);
+    }
+
+    /// <summary>Reads and discards replies left on EP6 from before this channel was opened.</summary>
+    private static async Task DrainInitialRepliesAsync(ICC3DUsbTransport transport, CancellationToken token)
+    {
+        var buffer = new byte[64];
+        // A quiet pipe answers the first short read with nothing; a bounded number of stale
+        // replies is read away.
+        for (int read = 0; read < 16; read++)
+            if (await transport.ReadEp6Async(buffer, 0, buffer.Length, 20, token).ConfigureAwait(false) <= 0)
+                return;
+    }
+
+    /// <summary>
+    /// Reads the running main-firmware version and the board's own authentication, and returns the
+    /// version only when the board reports Pass with control allowed.
+    /// </summary>
+    private static async Task<uint> RequireRuntimeAuthorizationAsync(ICC3DUsbTransport transport, CancellationToken token)
+    {
+        uint firmware = CC3DFirmwareUpdateProtocol.ParseFirmwareVersion(
+            await ExchangeAsync(transport, CC3DFirmwareUpdateProtocol.EncodeFirmwareVersionQuery(), token).ConfigureAwait(false));
+        var authentication = CC3DFirmwareUpdateProtocol.ParseAuthentication(
+            await ExchangeAsync(transport, CC3DFirmwareUpdateProtocol.EncodeAuthenticationQuery(), token).ConfigureAwait(false));
+        if (authentication.RawVerdict != CC3DAuthVerdict.Pass || !authentication.ControlAllowed)
+            throw new UnauthorizedAccessException(
+                $"CC3D board authentication is {authentication.RawVerdict} (control allowed: {authentication.ControlAllowed}); nothing was configured.");
+        return firmware;
+    }
+
+    /// <summary>
+    /// Reads the summary status and requires an idle board: program ready, and nothing set beyond
+    /// the flags an idle board keeps from its last job.
+    /// </summary>
+    private static async Task<CC3DSummaryStatus> RequireIdleBeforeConfigurationAsync(ICC3DUsbTransport transport, CancellationToken token)
+    {
+        byte[] reply = await ExchangeAsync(transport, CC3DListProtocol.QueryTaskStatus(), token).ConfigureAwait(false);
+        var status = CC3DListProtocol.DecodeTaskStatus(reply, reply.Length);
+        if ((status & CC3DSummaryStatus.ProgramReady) == 0 || (status & ~IdleRecoveryFlags) != 0)
+            throw new CC3DHostPreStartRejectedException(
+                $"CC3D board is not idle (status 0x{(ushort)status:X4}); nothing was configured.");
+        return status;
+    }
+
+    /// <summary>Writes the two analog output codes (DA channels 2 and 3) and returns the frame count.</summary>
+    private static async Task<int> WriteAnalogPairAsync(ICC3DUsbTransport transport, ushort channel2, ushort channel3, CancellationToken token)
+    {
+        int frames = await WriteAsync(transport, Frame(CC3DOpcode.DacWriteOutput, W().U16(2).U16(channel2)), token).ConfigureAwait(false);
+        frames += await WriteAsync(transport, Frame(CC3DOpcode.DacWriteOutput, W().U16(3).U16(channel3)), token).ConfigureAwait(false);
+        return frames;
+    }
+
+    /// <summary>
+    /// A shutdown write that must not throw: false when it failed (an owned transport records the
+    /// failure itself).
+    /// </summary>
+    private static async Task<bool> TryWriteSafetyFrameAsync(ICC3DUsbTransport transport, byte[] frame)
+    {
+        try
+        {
+            await transport.WriteEp2Async(frame, CancellationToken.None).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            HardwareRuntimeLog.Write("CC3D.Safety.WriteFailed", Convert.ToHexString(frame), exception: ex);
+            return false;
+        }
     }
 }

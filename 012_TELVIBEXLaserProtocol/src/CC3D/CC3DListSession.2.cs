@@ -21,8 +21,8 @@ internal sealed class CC3DListSessionOptions
     public bool RequireUninterruptedExecution { get; init; }
     public bool StartDuringCompilation { get; init; }
     internal Action<long, double, double, bool, double>? BinaryStartCoverage { get; init; }
-    public Func<CancellationToken, Task>? BeforeFirstStart { get; init; }
-    public Func<CancellationToken, Task>? BeforeFirstRecord { get; init; }
+    public Func<CancellationToken, Task>? BeforeFirstStart { get; set; }
+    public Func<CancellationToken, Task>? BeforeFirstRecord { get; set; }
     public Func<Func<byte[], CancellationToken, Task<byte[]>>, CancellationToken, Task>? ReadOnlyObserverAsync { get; init; }
     public Func<ushort, bool>? InputSafetyCheck { get; init; }
     public int CopiesPerCommit { get; init; } = 1;

@@ -10,6 +10,9 @@ internal sealed record CC3DOutputWriteRequest
         init;
     }
 
+    /// <summary>The lease capability the write runs under; digital output unless a caller says otherwise.</summary>
+    public TELVIBEX.Common.LaserOperationCapability Capability { get; init; } = TELVIBEX.Common.LaserOperationCapability.DigitalOutput;
+
     /// <summary>Gets the CY62xx output-port bits selected by this request.</summary>
     public ushort Mask
     {

@@ -38,6 +38,8 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     private bool _disposed;
     private ushort _inputs;
     private bool _inputsValid;
+    private CC3DSummaryStatus _summary;
+    private bool _summaryValid;
     private int _gpioShadow;
     private int _gpioValidMask;
     private PortMonitorConfig? _portConfig;
@@ -101,6 +103,44 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     public bool IsDigitalInputStateValid { get { lock (_stateGate) return _connected && _inputsValid; } }
 
     public string? OpenedDevicePath { get { lock (_stateGate) return _connected ? _openedDevicePath : null; } }
+
+    /// <summary>The serial the opened CC3D production path carries; empty when none is open.</summary>
+    public string BoardSerialNumber
+    {
+        get
+        {
+            string? path = OpenedDevicePath;
+            if (path is null) return string.Empty;
+            try { return CC3DUfuUpdateService.UsbSerial(CC3DUfuUpdateService.NormalizeDevicePath(path)); }
+            catch (ArgumentException) { return string.Empty; }
+        }
+    }
+
+    /// <summary>State of the configured laser-ready input; null when none is configured or no input was read.</summary>
+    public bool? ConfiguredLaserReadyInputState
+    {
+        get
+        {
+            lock (_stateGate)
+            {
+                var ready = _portConfig?.LaserReadyInput;
+                if (ready?.PortIndex is null || !_inputsValid) return null;
+                return IsActive(ready, _inputs);
+            }
+        }
+    }
+
+    /// <summary>What the service last observed of the connection, status and inputs.</summary>
+    internal CC3DConnectionReadiness CaptureConnectionReadiness()
+    {
+        lock (_stateGate)
+            return new CC3DConnectionReadiness(
+                _connected && _authenticated,
+                _connected && !_removed && _transport?.IsOpen == true,
+                _connected && _summaryValid, _summary,
+                _connected && _inputsValid, _inputs,
+                LaserReadyCore());
+    }
 
     public event Action? TestLaserCompleted;
     public event Action<int, int>? ProcessingProgress;
@@ -235,9 +275,12 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             var auth = CC3DFirmwareUpdateProtocol.ParseAuthentication(
                 await ExchangeAsync(transport, CC3DFirmwareUpdateProtocol.EncodeAuthenticationQuery(), ct).ConfigureAwait(false));
             bool authenticated = auth.RawVerdict == CC3DAuthVerdict.Pass && auth.ControlAllowed;
+            var summary = await ReadSummaryAsync(transport, ct).ConfigureAwait(false);
             ushort inputs = await ReadInputsAsync(transport, ct).ConfigureAwait(false);
             lock (_stateGate)
             {
+                _summary = summary;
+                _summaryValid = true;
                 _transport = transport;
                 _openedDevicePath = devicePath;
                 _connected = true;
@@ -278,7 +321,7 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             bool changed = _transport is not null || _connected;
             _transport = null;
             _openedDevicePath = null;
-            _connected = _authenticated = _alive = _inputsValid = false;
+            _connected = _authenticated = _alive = _inputsValid = _summaryValid = false;
             _removed = false;
             if (changed) _generation++;
         }
@@ -449,15 +492,14 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
         {
             try
             {
-                ushort inputs = await ReadOnlyConnectionAsync(async ct =>
+                var (summary, inputs) = await ReadOnlyConnectionAsync(async ct =>
                 {
                     ICC3DUsbTransport transport;
                     lock (_stateGate) transport = _transport!;
-                    var status = await ExchangeAsync(transport, CC3DListProtocol.QueryTaskStatus(), ct).ConfigureAwait(false);
-                    CC3DListProtocol.DecodeTaskStatus(status, status.Length);
-                    return await ReadInputsAsync(transport, ct).ConfigureAwait(false);
+                    var status = await ReadSummaryAsync(transport, ct).ConfigureAwait(false);
+                    return (status, await ReadInputsAsync(transport, ct).ConfigureAwait(false));
                 }, token).ConfigureAwait(false);
-                lock (_stateGate) _alive = true;
+                lock (_stateGate) { _alive = true; _summary = summary; _summaryValid = true; }
                 Observe(inputs, first);
                 first = false;
             }
@@ -531,6 +573,12 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
 
     private static bool Rising(PortMonitorPortConfig? port, ushort before, ushort after) =>
         !IsActive(port, before) && IsActive(port, after);
+
+    private static async Task<CC3DSummaryStatus> ReadSummaryAsync(ICC3DUsbTransport transport, CancellationToken ct)
+    {
+        byte[] reply = await ExchangeAsync(transport, CC3DListProtocol.QueryTaskStatus(), ct).ConfigureAwait(false);
+        return CC3DListProtocol.DecodeTaskStatus(reply, reply.Length);
+    }
 
     private static async Task<ushort> ReadInputsAsync(ICC3DUsbTransport transport, CancellationToken ct)
     {

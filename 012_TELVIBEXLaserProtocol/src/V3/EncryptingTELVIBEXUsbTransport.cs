@@ -559,14 +559,14 @@ internal sealed class EncryptingTELVIBEXUsbTransport : IXD2DUsbTransport, IV3Cip
     /// sessions are closed. If it rejected, only the pending flag clears and the session carries
     /// on.
     /// </summary>
-    internal void CompleteAbortConfirmation(bool boardAccepted)
+    internal void CompleteAbortConfirmation(bool confirmed)
     {
         lock (_txLock)
         {
             if (!_abortConfirmationPending)
                 return;
 
-            if (boardAccepted)
+            if (confirmed)
             {
                 ResetCipherStateLocked();
                 return;

@@ -175,7 +175,7 @@ internal sealed partial class V3SessionExecutor
 
     /// <summary>Prepare the newly selected execution. Acceptance stays off until
     /// ActivateBatchAckSession.</summary>
-    private void PrepareBatchAckSession(long expectedPoints, Action<int, int, bool>? executionProgressCallback)
+    private void PrepareBatchAckSession(long expectedPoints, Action<int, int, bool>? executionProgressCallback = null)
     {
         lock (_batchAckLock)
         {
@@ -524,7 +524,7 @@ internal sealed partial class V3SessionExecutor
 
     }
 
-    private TimeSpan CompleteBatchAckSession(TimeSpan hostElapsed, string context, bool reportWholeSessionTime)
+    private TimeSpan CompleteBatchAckSession(TimeSpan hostElapsed, string context, bool reportWholeSessionTime = true)
     {
         bool seen, finalSeen, finalRejected;
         long finalCompleted, finalElapsed, latestElapsed, expected;

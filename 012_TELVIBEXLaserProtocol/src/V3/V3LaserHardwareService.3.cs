@@ -317,6 +317,24 @@ namespace TELVIBEX.Laser.Protocol.V3
             }
         }
 
+        /// <summary>
+        /// Teardown for a streaming run that ends before its session starts: the same producer
+        /// cleanup as the session's finally (cancel, a wait bounded by StatusFreshMs, dispose),
+        /// with nothing sent to the board.
+        /// </summary>
+        private void StopStreamingProducerForImmediateCancel(
+            BlockingCollection<V3StreamMsg> channel,
+            Task producer,
+            CancellationTokenSource producerCts,
+            StreamWriter? logWriter)
+        {
+            try { producerCts.Cancel(); } catch { }
+            try { producer.Wait(StatusFreshMs); } catch { }
+            try { producerCts.Dispose(); } catch { }
+            try { channel.Dispose(); } catch { }
+            try { logWriter?.Dispose(); } catch { }
+        }
+
         private bool RunSegmentedRotaryStreamingMark(
             IReadOnlyList<SegmentedRotaryMarkSegment> segments,
             V3TrackConverter.V3SessionParams sessionParams,

@@ -256,6 +256,40 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         return $"X[{bounds.MinX:F6},{bounds.MaxX:F6}] Y[{bounds.MinY:F6},{bounds.MaxY:F6}] W={bounds.WidthX:F6} H={bounds.HeightY:F6}";
     }
 
+    /// <summary>
+    /// Writes the converted session to a dump file: the session parameters and groups as comment
+    /// lines, then one row per point (its index, the 16-bit target, hold, laser, power and sequence,
+    /// and the group it belongs to, taken from the exclusive group end indices).
+    /// </summary>
+    private static void DumpV3SessionToWriter(
+        TextWriter writer,
+        IReadOnlyList<TELVIBEX.Core.Laser.Usb.ILaserProtocol.V3Point> points,
+        int[]? groupEndIndices,
+        IReadOnlyList<TELVIBEXPenGroup>? groups,
+        V3TrackConverter.V3SessionParams sessionParams)
+    {
+        writer.WriteLine("# ===== V3 Session Dump =====");
+        writer.WriteLine(FormattableString.Invariant(
+            $"# points={points.Count}, bytesPerPoint={V3Protocol.BytesPerPoint}, pwmPeriod={sessionParams.PwmPeriod}, qPulseCycles={sessionParams.QPulseCycles}, laserType={sessionParams.LaserType}, flags=0x{sessionParams.Flags:X}"));
+        for (int g = 0; g < (groups?.Count ?? 0); g++)
+        {
+            var group = groups![g];
+            int end = groupEndIndices is not null && g < groupEndIndices.Length ? groupEndIndices[g] : -1;
+            writer.WriteLine(FormattableString.Invariant(
+                $"# group {g}: label={group?.Label ?? ""}, tracks={group?.Tracks?.Count ?? 0}, endIndex={end}"));
+        }
+        writer.WriteLine("index,x,y,hold_cycles,laser,power,seq,group");
+        int groupIndex = 0;
+        for (int i = 0; i < points.Count; i++)
+        {
+            while (groupEndIndices is not null && groupIndex < groupEndIndices.Length && i >= groupEndIndices[groupIndex])
+                groupIndex++;
+            var p = points[i];
+            writer.WriteLine(FormattableString.Invariant(
+                $"{i},{p.X},{p.Y},{p.HoldCycles},{(p.LaserEn ? 1 : 0)},{p.Power},{p.Seq},{groupIndex}"));
+        }
+    }
+
     // Serialises appends to the shared f2 trajectory CSV files.
     private static readonly object RealF2PointCsvGate = new();
 

@@ -346,14 +346,14 @@ namespace TELVIBEX.Laser.Protocol.V3
 
         private void NotifyProcessingStateChanged(
             bool active,
-            bool paused)
+            bool isPaused)
         {
             // ProcessingStateChanged drives long-running actions. Missing the
             // EP4 idle edge can leave loop/sequence execution waiting on an
             // action that hardware already completed.
             try
             {
-                ProcessingStateChanged?.Invoke(active, paused);
+                ProcessingStateChanged?.Invoke(active, isPaused);
             }
             catch (Exception)
             {

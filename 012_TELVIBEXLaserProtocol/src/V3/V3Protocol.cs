@@ -385,9 +385,3 @@ internal sealed class V3Protocol : ILaserProtocol
 
     public void RequireV3ForRotary() { }
 }
-
-/// <summary>MOPA AUX words: the low 24 bits carry the command and its value.</summary>
-internal static class MopaHardwareConfiguration
-{
-    public const uint V2CommandMask = 0x00FF_FFFFu;
-}

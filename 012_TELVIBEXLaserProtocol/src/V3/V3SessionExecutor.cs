@@ -466,6 +466,70 @@ namespace TELVIBEX.Laser.Protocol.V3
                 int FifoLowWater = Math.Min(FifoLowWaterPoints, FifoHighWater - 500);
                 // AHL-CLC-1: 预分配累积缓冲(batchLimit × bytesPerPoint),整会话复用,零 per-flush 分配。
                 var segBuf = new byte[batchLimit * bytesPerPoint];
+
+                // Sends the points from batchStart up to flushEnd (exclusive) as one EP2 write.
+                // The shared sent counter is synced to flushEnd before the write, so batch ACK
+                // totals for this batch are accepted. Above high water the write first waits for
+                // the FIFO to fall to low water, for at most 3 s, and counts as blocked.
+                void FlushAndSyncAck(int flushEnd)
+                {
+                    DrainFocusAxisCommands(ct);
+                    if (flushEnd <= batchStart) return;
+                    if (FlowControlEnabled && _hasStatus && _latestStatus.FifoFill > FifoHighWater)
+                    {
+                        blockedCount++;
+                        var flushDeadline = DateTime.UtcNow.AddMilliseconds(3000);
+                        while (_hasStatus && _latestStatus.FifoFill > FifoLowWater
+                               && DateTime.UtcNow < flushDeadline)
+                        {
+                            CheckCancel(ct);
+                            DrainFocusAxisCommands(ct);
+                            PumpExecutionProgress();
+                            Thread.Sleep(2);
+                        }
+                    }
+
+                    int flushCount = flushEnd - batchStart;
+                    int len = flushCount * bytesPerPoint;
+                    // The shared buffer is reused for a full batch; a shorter tail gets its own
+                    // array so the write length matches the data.
+                    var data = len == segBuf.Length ? segBuf : new byte[len];
+                    Buffer.BlockCopy(batchBytes, batchStart * bytesPerPoint, data, 0, len);
+                    // The mark execution clock starts right before the first POINT submission.
+                    if (markExecutionClock is null)
+                    {
+                        markExecutionClock = System.Diagnostics.Stopwatch.StartNew();
+                        ReportMarkExecutionStarted();
+                    }
+                    Interlocked.Exchange(ref _sentPoints, flushEnd);
+                    var flushT0 = DateTime.UtcNow;
+                    _transport.WriteEp2Async(data, ct).GetAwaiter().GetResult();
+                    lastFlushMs = (DateTime.UtcNow - flushT0).TotalMilliseconds;
+                    pointTrace?.RecordBatch(points, batchStart, flushCount, batchStart,
+                        _hasStatus ? _latestStatus.FifoFill : -1, lastFlushMs);
+                    if (!firstBatchSubmitted)
+                    {
+                        firstBatchSubmitted = true;
+                        ReportFirstBatchSubmitted();
+                    }
+                    batchStart = flushEnd;
+                }
+
+                // Until a batch ACK is seen, execution progress is estimated from the status
+                // reports (sent minus FIFO fill) and reported as not exact, at most every 100 ms.
+                // Once batch ACKs arrive, they report progress themselves.
+                void PumpExecutionProgress()
+                {
+                    if (executionProgressCallback is null || BatchAckSeen) return;
+                    long nowTick = Environment.TickCount64;
+                    if (lastFallbackProgressTick != long.MinValue && nowTick - lastFallbackProgressTick < 100) return;
+                    lastFallbackProgressTick = nowTick;
+                    int fifoFill = _hasStatus ? _latestStatus.FifoFill : 0;
+                    long consumed = Math.Max(0L, Interlocked.Read(ref _sentPoints) - fifoFill);
+                    try { executionProgressCallback((int)Math.Min(consumed, totalPoints), totalPoints, false); }
+                    catch (Exception ex) { Log("[V3Executor] Execution progress callback failed: " + ex.Message); }
+                }
+
                 for (int i = 0; i < totalPoints; i++)
                 {
                     CheckCancel(ct);
