@@ -50,8 +50,9 @@ namespace TELVIBEX.Core.Geom
         /// The centre of the ellipse of radii ra, rb whose major axis is turned by theta
         /// (radians) and which passes through start and end (the endpoint form of an SVG arc). Of
         /// the two such centres, positiveRoot picks the one the SVG flags select when the
-        /// large-arc and sweep flags differ. Radii too small to reach both points give the
-        /// midpoint.
+        /// large-arc and sweep flags differ. The points are taken in a Y-up frame, the mirror of
+        /// SVG's Y-down one, so that root is the other one of SVG's formula. Radii too small to
+        /// reach both points give the midpoint.
         /// </summary>
         public static Pnt2d FindEllipseCenterFromEndpoints(Pnt2d start, Pnt2d end, double ra, double rb, double theta, bool positiveRoot)
         {
@@ -61,7 +62,7 @@ namespace TELVIBEX.Core.Geom
             double denominator = ra * ra * y1 * y1 + rb * rb * x1 * x1;
             double numerator = ra * ra * rb * rb - denominator;
             double coefficient = denominator <= 0 ? 0 : Math.Sqrt(Math.Max(0, numerator / denominator));
-            if (!positiveRoot)
+            if (positiveRoot)
                 coefficient = -coefficient;
             double cx = coefficient * ra * y1 / rb, cy = -coefficient * rb * x1 / ra;
             return new Pnt2d(c * cx - s * cy + (start.X + end.X) / 2, s * cx + c * cy + (start.Y + end.Y) / 2);

@@ -205,4 +205,30 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
             return false;
         }
     }
+
+    /// <summary>
+    /// Reads one input snapshot, confirms the connection is still the one checked, reports the
+    /// snapshot and refuses it when the input check rejects it.
+    /// </summary>
+    private static async Task CheckIdleRecoveryInputsAsync(
+        ICC3DUsbTransport transport,
+        IDisposable lease,
+        Func<ushort, bool>? inputCheck,
+        Action ensureCurrent,
+        CancellationToken token,
+        Action<uint>? inputsObserved)
+    {
+        token.ThrowIfCancellationRequested();
+        byte[] response = await ExchangeAsync(transport, Frame(CC3DOpcode.ReadIo, W().U16(0)), token).ConfigureAwait(false);
+        var payload = CC3DFrameCodec.DecodeStandardResponse(CC3DOpcode.ReadIo, response, response.Length);
+        if (response.Length != 6 || payload.Length != 4)
+            throw new CC3DProtocolException("CC3D input response must contain exactly one 32-bit input snapshot.");
+        // A snapshot from a connection that changed meanwhile is never judged.
+        ensureCurrent?.Invoke();
+        uint inputs = CC3DBigEndian.ReadUInt32(payload.Span);
+        inputsObserved?.Invoke(inputs);
+        // Only the low 16 bits are inputs.
+        if (inputCheck?.Invoke((ushort)inputs) == false)
+            throw new CC3DHostPreStartRejectedException("上位机读取到已启用的输入互锁，未启动。");
+    }
 }

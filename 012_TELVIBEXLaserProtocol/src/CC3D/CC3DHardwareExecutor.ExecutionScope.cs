@@ -108,4 +108,21 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         public double analogPower;
         public ushort activePolygonDelay;
     }
+
+    /// <summary>The checks one list-upload preparation hands to its dark moves.</summary>
+    private sealed class mk
+    {
+        public mi cyi;
+        public CancellationToken token;
+
+        /// <summary>The run's lease must still be current.</summary>
+        internal void cyj() => EnsureCurrentOperationLease(cyi.cxz.operationLease, cyi.cxz.capability, token);
+
+        /// <summary>A dark move is allowed while the lease is current and the request allows the return.</summary>
+        internal bool cyk()
+        {
+            cyj();
+            return cyi.cxz.request.CanReturnOrigin?.Invoke() ?? true;
+        }
+    }
 }

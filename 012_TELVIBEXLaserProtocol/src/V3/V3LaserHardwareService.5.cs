@@ -627,10 +627,11 @@ namespace TELVIBEX.Laser.Protocol.V3
                                 GroupCompleted?.Invoke(gi, label);
                             };
                             ok = fiberSplitSession
-                                ? ExecuteFiberSessionRanges(
+                                ? ExecuteBufferedFiberSessionRanges(
                                     executor,
                                     points,
                                     progressCb,
+                                    null,
                                     runToken,
                                     sessionParams,
                                     getGroupEndIdx,
@@ -639,8 +640,9 @@ namespace TELVIBEX.Laser.Protocol.V3
                                     groupRegs,
                                     groupQRegs,
                                     groupFiber,
-                                    fiberSessionRanges)
-                                : executor.ExecuteGroupedSession(
+                                    fiberSessionRanges,
+                                    false)
+                                : executor.ExecuteSession(
                                     points,
                                     progressCb,
                                     runToken,
@@ -653,6 +655,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                                     groupCb,
                                     groupRegs,
                                     groupQRegs,
+                                    false,
                                     sessionParams.FiberConfiguration,
                                     groupFiber);
                             // Executor errors are published only when no cancel was requested, so
