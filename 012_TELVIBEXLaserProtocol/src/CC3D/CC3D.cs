@@ -33,6 +33,8 @@ internal sealed record CC3DTestLaserRequest
     public CC3DAnalogPowerOutput? AnalogPowerOutput { get; init; }
     public Func<ushort, bool>? InputSafetyCheck { get; init; }
     public Action<CC3DSummaryStatus>? SummaryStatusObserved { get; init; }
+    /// <summary>Receives the raw control-input state byte when the board reports an input signal error.</summary>
+    public Action<byte>? ControlInputStatusObserved { get; init; }
     public bool DarkVerification { get; init; }
 
     internal (uint FrequencyValue, uint WidthValue, uint TimingTicks) Validate()

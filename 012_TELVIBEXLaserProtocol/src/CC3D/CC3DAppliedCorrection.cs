@@ -94,14 +94,16 @@ internal static class CC3DAppliedCorrection
     /// <summary>
     /// Exclusivity for one native CC3D endpoint. Callers choose whether to wait
     /// a startup job on the same receiver or reject an unrelated table apply at once.
+    /// With requireNoMutation the caller must not run behind another holder's table write:
+    /// a held endpoint throws at once, as without wait.
     /// </summary>
     internal static async Task<IDisposable> AcquireAsync(string path, CancellationToken ct,
-        bool wait = true)
+        bool wait = true, bool requireNoMutation = false)
     {
         // Only one lease per endpoint is held at a time. Without wait, a busy endpoint throws at
         // once instead of queuing. The lease must be disposed to free the endpoint.
         var state = For(path);
-        if (wait)
+        if (wait && !requireNoMutation)
             await state.Channel.WaitAsync(ct).ConfigureAwait(false);
         else if (!await state.Channel.WaitAsync(0, ct).ConfigureAwait(false))
             throw new InvalidOperationException("板卡任务正在执行，镜头档尚未下发，请待任务结束后应用。");

@@ -38,7 +38,9 @@ internal static class CC3DCalibrationFocusPrelude
         bool firstNativeEvent,
         bool zeroJumpBypass,
         int maxRecordCount = MaximumMaterializedRecords,
-        int? previousNativeFocusS = null)
+        int? previousNativeFocusS = null,
+        bool includeLeadingDwell = false,
+        double minimumSettleMicroseconds = 0)
     {
         if (targetFocusS is < short.MinValue or > short.MaxValue)
             throw new ArgumentOutOfRangeException(
@@ -66,6 +68,10 @@ internal static class CC3DCalibrationFocusPrelude
         if (!double.IsFinite(delayMicroseconds) || delayMicroseconds < 0)
             throw new ArgumentOutOfRangeException(
                 nameof(delayMicroseconds), "Focus settling delay must be finite and non-negative.");
+        // The settling never falls below the caller's minimum: 125 us with a 500000 us minimum
+        // settles for 500000 us.
+        if (minimumSettleMicroseconds > delayMicroseconds)
+            delayMicroseconds = minimumSettleMicroseconds;
 
         // ticks = round(us / 10), midpoints rounded away from zero.
         var rounded = Math.Round(delayMicroseconds / TickMicroseconds,
@@ -133,11 +139,13 @@ internal static class CC3DCalibrationFocusPrelude
                 checked(recordTicks * TickMicroseconds), false));
         }
 
+        // With includeLeadingDwell the settling delay records come before the motion rows.
         var remainingDelayTicks = delayTicks;
+        var delayIndex = includeLeadingDwell ? 0 : commands.Count;
         while (remainingDelayTicks > 0)
         {
             var recordTicks = checked((ushort)Math.Min(ushort.MaxValue, remainingDelayTicks));
-            commands.Add(CC3DListProtocol.Delay(recordTicks));
+            commands.Insert(delayIndex++, CC3DListProtocol.Delay(recordTicks));
             remainingDelayTicks -= recordTicks;
         }
         return new CC3DCalibrationFocusPreludePlan(

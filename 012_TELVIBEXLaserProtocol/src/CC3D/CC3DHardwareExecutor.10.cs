@@ -223,7 +223,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                             },
                             Progress = p =>
                             {
-                                request.SummaryStatusObserved?.Invoke(p.SummaryStatus);
+                                request.SummaryStatusObserved?.Invoke(p.Status);
                                 // The raw state byte is reported only when the summary flags an
                                 // input signal error.
                                 if (p.SummaryStatus.InputSignalError)
@@ -294,7 +294,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                             8,
                             W().U32(timing.SkyWriting).U32(timing.Grid).ToArray()), 1),
                         CC3DListProtocol.OrderedPower(1, dark
-                            ? 0
+                            ? (ushort)0
                             : checked((ushort)Math.Round(
                                 request.PowerPercent * 1023d / 100d, MidpointRounding.AwayFromZero)))
                     };
@@ -330,7 +330,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                             request.DurationMilliseconds) + 15_000),
                         RequireValidCorrection = false,
                         InputSafetyCheck = request.InputSafetyCheck,
-                        Progress = p => request.SummaryStatusObserved?.Invoke(p.SummaryStatus),
+                        Progress = p => request.SummaryStatusObserved?.Invoke(p.Status),
                         BeforeFirstStart = async cancellationToken =>
                         {
                             await CheckTestInputsAsync(

@@ -63,8 +63,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                     focusEvent.FocusS,
                     focus.SpeedDacPerSecond,
                     focus.DelayMicroseconds,
+                    firstNativeEvent: false,
                     includeLeadingDwell: false,
-                    zeroJumpBypassAccepted: trace.NativeCalibrationZeroJumpBypass ?? true,
+                    zeroJumpBypass: trace.NativeCalibrationZeroJumpBypass ?? true,
                     minimumSettleMicroseconds: 500000,
                     preferredDwellHz: previousFocus);
                 if (redCount != expected.Records.Count)
@@ -127,8 +128,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 returnTarget.Z,
                 focus.SpeedDacPerSecond,
                 focus.DelayMicroseconds,
+                firstNativeEvent: false,
                 includeLeadingDwell: false,
-                zeroJumpBypassAccepted: trace.NativeCalibrationZeroJumpBypass ?? true,
+                zeroJumpBypass: trace.NativeCalibrationZeroJumpBypass ?? true,
                 minimumSettleMicroseconds: 500000,
                 preferredDwellHz: previousFocus);
             // Return preparation must be unscoped, never laser-on, placed after the last mark, and
@@ -420,7 +422,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                             ex.Data["CC3D.Optical.StopFailure"] = cleanup;
                             TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write(
                                 "CC3D.IdleRecovery.CleanupFailed",
-                                ex: cleanup);
+                                exception: cleanup);
                         }
                         throw;
                     }
@@ -432,7 +434,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                     {
                         CheckExplicitStartCurrent(connectionCurrent, lease, ct);
                         TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write(
-                            "CC3D.StartCheck.Rechecking", ex: ex);
+                            "CC3D.StartCheck.Rechecking", exception: ex);
                         continue;
                     }
                     // A read failure that survives the retry is tagged for callers.

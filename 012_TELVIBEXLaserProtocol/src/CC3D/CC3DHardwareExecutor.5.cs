@@ -30,7 +30,7 @@ namespace TELVIBEX.Laser.Protocol.CC3D
             {
                 using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct, revoked);
                 // Either the caller's token or the revocation token cancels the capture.
-                return await executor.CaptureOpticalCommandCoreAsync(request, operationLease, linked.Token).ConfigureAwait(false);
+                return await executor.CaptureFocusCommandConfiguredAsync(request, operationLease, linked.Token).ConfigureAwait(false);
             }
         }
 
@@ -72,7 +72,7 @@ namespace TELVIBEX.Laser.Protocol.CC3D
             internal async Task<CC3DOpticalPositionResult> RunAsync()
             {
                 using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(ct, revoked);
-                return await owner.PositionOpticalDarkCoreAsync(frozen, operationLease, capability, linked.Token).ConfigureAwait(false);
+                return await owner.PositionOpticalDarkAsync(frozen, operationLease, capability, linked.Token).ConfigureAwait(false);
             }
         }
 
@@ -145,7 +145,7 @@ namespace TELVIBEX.Laser.Protocol.CC3D
 
             internal Task<CC3DOutputWriteReceipt> RunAsync()
             {
-                return owner.WriteOutputsCoreAsync(request, operationLease, stop);
+                return owner.RunOutputAsync(request, operationLease, stop);
             }
         }
 

@@ -170,7 +170,7 @@ namespace TELVIBEX.Laser.Protocol.CC3D
                     opened,
                     context.Origin,
                     context.Grid,
-                    () => stop.IsCancellationRequested,
+                    () => !stop.IsCancellationRequested,
                     audit,
                     context.XyOnly
                         ? "idle_galvo_center_confirmed"

@@ -1,4 +1,5 @@
 using TELVIBEX.Common;
+using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.Diagnostics;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
@@ -231,4 +232,119 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         if (inputCheck?.Invoke((ushort)inputs) == false)
             throw new CC3DHostPreStartRejectedException("上位机读取到已启用的输入互锁，未启动。");
     }
+    /// <summary>
+    /// Reads the XYZ command position (0xA1): an empty request answered by X, Y and Z as three
+    /// big-endian signed 16-bit values.
+    /// </summary>
+    private static async Task<CC3DEncodedPosition> ReadOpticalCommandPositionAsync(ICC3DUsbTransport transport, CancellationToken token)
+    {
+        byte[] response = await ExchangeAsync(transport,
+            CC3DFrameCodec.EncodeRequest(CC3DOpcode.ReadPositionHighSpeed, ReadOnlySpan<byte>.Empty), token).ConfigureAwait(false);
+        var data = CC3DFrameCodec.DecodeStandardResponse(CC3DOpcode.ReadPositionHighSpeed, response, response.Length);
+        if (data.Length != 6) throw new CC3DProtocolException("Invalid A1 command position response.");
+        return new CC3DEncodedPosition(
+            CC3DBigEndian.ReadInt16(data.Span),
+            CC3DBigEndian.ReadInt16(data.Span[2..]),
+            CC3DBigEndian.ReadInt16(data.Span[4..]));
+    }
+
+    /// <summary>
+    /// Moves the galvo dark to a command position and confirms it by readback; the steps, checks
+    /// and audit event are those of <see cref="OpticalDarkPositionAsync"/>.
+    /// </summary>
+    private static Task MoveDarkPositionAsync(
+        ICC3DUsbTransport transport,
+        CC3DEncodedPosition target,
+        Mm3dCorGrid grid,
+        Func<bool> canMove,
+        CC3DMarkingAudit? audit,
+        string reason,
+        CancellationToken ct,
+        bool xyOnly = false,
+        bool keepScanAtPosition = false) =>
+        OpticalDarkPositionAsync(grid, target, xyOnly, transport, ct, audit, canMove, reason, keepScanAtPosition);
+
+    /// <summary>
+    /// Writes the polygon delay (the 6-byte 0x72 form: delay in microseconds, then the mode, 0 for
+    /// no delay and 2 otherwise) and returns the frame count.
+    /// </summary>
+    private static Task<int> ConfigurePolygonDelayAsync(ICC3DUsbTransport transport, ushort microseconds, CancellationToken token) =>
+        WriteAsync(transport, Frame(CC3DOpcode.NormalizedCorrectionGrid,
+            W().U16(microseconds).U16(microseconds == 0 ? (ushort)0 : (ushort)2)), token);
+
+    /// <summary>Requires the mechanical axes to be stopped: the motor status word must read zero.</summary>
+    private static async Task RequireRotaryEngineIdleAsync(ICC3DUsbTransport transport, CancellationToken token)
+    {
+        byte[] response = await ExchangeAsync(transport, Frame(CC3DOpcode.MotorStatus, W().U16(0)), token).ConfigureAwait(false);
+        var payload = CC3DFrameCodec.DecodeStandardResponse(CC3DOpcode.MotorStatus, response, response.Length);
+        if (payload.Length != 4 || CC3DBigEndian.ReadUInt32(payload.Span) != 0u)
+            throw new CC3DHostPreStartRejectedException("机械轴尚未停止，本次操作未开始。");
+    }
+    /// <summary>
+    /// One summary status exchange after a correction commit or configuration write: the board
+    /// must be program ready with the correction valid. Returns the status read.
+    /// </summary>
+    private static async Task<CC3DSummaryStatus> RequireCorrectionActiveAfterCommitAsync(
+        ICC3DUsbTransport transport,
+        CC3DMarkingAudit? audit = null,
+        CancellationToken ct = default,
+        bool afterWrite = false)
+    {
+        byte[] reply = await ExchangeAsync(transport, CC3DListProtocol.QueryTaskStatus(), ct).ConfigureAwait(false);
+        var status = CC3DListProtocol.DecodeTaskStatus(reply, reply.Length);
+        bool active = (status & CC3DSummaryStatus.ProgramReady) != 0 && (status & CC3DSummaryStatus.CorrectionInvalid) == 0;
+        audit?.Write(afterWrite ? "correction_active_after_write" : "correction_active_after_commit", new
+        {
+            status = $"0x{(ushort)status:X4}", active, physicalOutputVerified = false,
+        });
+        if (!active)
+            throw new CC3DHostPreStartRejectedException(
+                $"CC3D correction is not active (status 0x{(ushort)status:X4}); nothing was started.");
+        return status;
+    }
+
+    /// <summary>
+    /// Writes the plan's 0x72 frames (BEGIN, DATA, COMMIT) in order, then waits the plan's
+    /// settling time.
+    /// </summary>
+    private static async Task DownloadCorrectionGridAsync(ICC3DUsbTransport transport, Mm3dGridDownloadPlan plan, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(plan);
+        foreach (var frame in plan.Frames)
+            await WriteAsync(transport, frame, ct).ConfigureAwait(false);
+        if (plan.StabilizationMilliseconds > 0)
+            await Task.Delay(plan.StabilizationMilliseconds, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Writes the shutdown gates that must never throw: laser disable, guide light off, scan
+    /// disable, the dark laser mode (the preview's dark flags, else 0) and, when this run owns
+    /// the polygon configuration, a zero polygon delay. The list is aborted first when it was not
+    /// confirmed stopped, or always with force (nothing is known about the board's state yet).
+    /// Returns false when any write failed; an owned transport records the failure itself.
+    /// </summary>
+    private static async Task<bool> WriteDarkGatesAsync(
+        ICC3DUsbTransport transport,
+        uint? darkModeFlags,
+        bool listStopped = true,
+        bool ownsPolygonConfiguration = false,
+        bool force = false)
+    {
+        bool written = true;
+        if (force || !listStopped)
+            written &= await TryWriteSafetyFrameAsync(transport, Frame(CC3DOpcode.Abort, W().I16(0))).ConfigureAwait(false);
+        written &= await TryWriteSafetyFrameAsync(transport, Frame(CC3DOpcode.LaserDisable, W().U16(0))).ConfigureAwait(false);
+        written &= await TryWriteSafetyFrameAsync(transport, Frame(CC3DOpcode.GuideLight, W().I16(0))).ConfigureAwait(false);
+        written &= await TryWriteSafetyFrameAsync(transport, Frame(CC3DOpcode.GalvoScanEnable, W().U16(0))).ConfigureAwait(false);
+        written &= await TryWriteSafetyFrameAsync(transport, PreviewModeFrame(darkModeFlags ?? 0u)).ConfigureAwait(false);
+        if (ownsPolygonConfiguration)
+            written &= await TryWriteSafetyFrameAsync(transport, Frame(CC3DOpcode.NormalizedCorrectionGrid, W().U16(0).U16(0))).ConfigureAwait(false);
+        return written;
+    }
+    /// <summary>
+    /// Stops the rotary jog (0xC5 with the rotary axis 3, the frame C5 03 03 00) as a shutdown
+    /// write that must not throw; an owned transport records a failure itself.
+    /// </summary>
+    private static Task<bool> StopConcurrentRotaryAsync(ICC3DUsbTransport transport) =>
+        TryWriteSafetyFrameAsync(transport, CC3DFrameCodec.EncodeRequest(RotaryJogStop, [3]));
 }

@@ -111,9 +111,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 if (length < 2 || offset + length > frame.Length) return;
                 byte opcode = frame[offset];
                 bool stopScan = length == 4 && frame[offset + 2] == 0 && frame[offset + 3] == 0;
-                // A 6-byte ListExecute counts only when its first payload byte is 0 or 0x10 and
+                // A 6-byte LaserSetMode counts only when its first payload byte is 0 or 0x10 and
                 // the other three bytes are zero.
-                bool disableOptical = opcode == (byte)CC3DOpcode.ListExecute && length == 6
+                bool disableOptical = opcode == (byte)CC3DOpcode.LaserSetMode && length == 6
                     && (frame[offset + 2] is 0 or 0x10)
                     && frame[offset + 3] == 0 && frame[offset + 4] == 0 && frame[offset + 5] == 0;
                 // These frames count as shutdown writes. The four opcodes on the left always
@@ -153,10 +153,10 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
             {
                 int length = frames[offset + 1] + (frames[offset + 1] & 1);
                 if (length < 2 || offset + length > frames.Length) return;
-                // Once any failure has been recorded, a buffer holding a ListStart frame is
+                // Once any failure has been recorded, a buffer holding a list start (0x86) frame is
                 // refused before it reaches the device. CreateException cannot return null here
                 // because the error list is never cleared.
-                if (frames[offset] == (byte)CC3DOpcode.ListStart)
+                if (frames[offset] == (byte)CC3DOpcode.ExecuteCurrentList)
                     throw CreateException()!;
                 offset += length;
             }
@@ -192,7 +192,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
             => Inner.OpenAsync(path, ct);
         public async Task WriteEp2Async(byte[] data, CancellationToken ct = default)
         {
-            // The start check runs before the write, so no ListStart goes out after a shutdown
+            // The start check runs before the write, so no list start goes out after a shutdown
             // write has failed.
             Failures.CheckStart(data);
             try { await Inner.WriteEp2Async(data, ct).ConfigureAwait(false); }
@@ -224,9 +224,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         }
     }
 
-    private sealed class OpticalPositionTransport(ICC3DUsbTransport inner, Action<CancellationToken> check, Func<ushort, bool> inputSafe, bool xyOnly = false) : ICC3DUsbTransport, ICC3DPrequeuedUsbTransport
+    private sealed class OpticalPositionTransport(ICC3DUsbTransport inner, Action<CancellationToken> check, Func<ushort, bool> inputSafe, bool xyOnly = false, bool concurrentMotionAccepted = false) : ICC3DUsbTransport, ICC3DPrequeuedUsbTransport
     {
-        private readonly byte _positionOpcode = xyOnly ? (byte)CC3DOpcode.Mm3dMoveXy : (byte)CC3DOpcode.Mm3dMoveDac;
+        private readonly byte _positionOpcode = xyOnly ? (byte)CC3DOpcode.GotoXY : (byte)CC3DOpcode.GotoXYZ;
         private Exception? _cleanupFailure;
         private int _invalid;
         internal bool CheckInputsBeforePosition;
@@ -255,10 +255,14 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
             // Idle-recovery frames pass only while AllowIdleRecovery is set.
             if (AllowIdleRecovery && frame is not null &&
                 CC3DHardwareExecutor.IsIdleRecoveryFrame(frame)) return;
+            // A session that accepts concurrent mechanical motion lets the rotary status, output
+            // count and jog-stop frames through; no other mechanical command passes.
+            if (concurrentMotionAccepted && frame is { Length: >= 2 } &&
+                frame[0] is (byte)CC3DOpcode.MotorStatus or RotaryOutputPulseQuery or RotaryJogStop) return;
             // A null or malformed frame is rejected here as well. Apart from the position opcode,
             // only the listed opcodes may pass.
             if (frame is null || frame.Length < 2 || frame.Length != frame[1] + (frame[1] & 1)
-                || (frame[0] != _positionOpcode && frame[0] is not ((byte)CC3DOpcode.ReadIo or (byte)CC3DOpcode.IoWrite or (byte)CC3DOpcode.EmergencyStop or (byte)CC3DOpcode.SafetyControl or (byte)CC3DOpcode.IoStatus or (byte)CC3DOpcode.LaserOffLatch or (byte)CC3DOpcode.ListControl or (byte)CC3DOpcode.GetListRemain or (byte)CC3DOpcode.ListQueueClear or (byte)CC3DOpcode.GetListProcess or (byte)CC3DOpcode.GalvoScanEnable or (byte)CC3DOpcode.PositionStreamSet or (byte)CC3DOpcode.GalvoHpenSet or (byte)CC3DOpcode.GalvoCall or (byte)CC3DOpcode.LaserSetMode or (byte)CC3DOpcode.LaserSetAnalog or (byte)CC3DOpcode.ClearXyRecord or (byte)CC3DOpcode.Mm3dWrite or (byte)CC3DOpcode.Mm3dCallibGo)))
+                || (frame[0] != _positionOpcode && frame[0] is not ((byte)CC3DOpcode.ReadIo or (byte)CC3DOpcode.WriteIo or (byte)CC3DOpcode.Abort or (byte)CC3DOpcode.SafetyControl or (byte)CC3DOpcode.IoStatus or (byte)CC3DOpcode.LaserDisable or (byte)CC3DOpcode.ListControl or (byte)CC3DOpcode.ListSpace or (byte)CC3DOpcode.ListQueueClear or (byte)CC3DOpcode.GetListProcess or (byte)CC3DOpcode.GalvoScanEnable or (byte)CC3DOpcode.PositionStreamSet or (byte)CC3DOpcode.GalvoHpenSet or (byte)CC3DOpcode.GalvoCall or (byte)CC3DOpcode.LaserSetMode or (byte)CC3DOpcode.DacWriteOutput or (byte)CC3DOpcode.ClearXyRecord or (byte)CC3DOpcode.NormalizedCorrectionGrid or (byte)CC3DOpcode.Mm3dCallibGo)))
                 throw new InvalidOperationException("Optical positioning forbids mechanical, LIST and laser-output commands.");
             // These gate opcodes may only carry a zero payload.
             if (frame[0] is ((byte)CC3DOpcode.GalvoHpenSet or (byte)CC3DOpcode.LaserSetMode or (byte)CC3DOpcode.PositionStreamSet or 0xEE)

@@ -37,6 +37,8 @@ internal enum CC3DOpcode : byte
     WaitStatus = 0x93,
     GotoXY = 0x96,
     ReadIo = 0x9D,
+    /// <summary>XYZ command position read: empty request, 6-byte reply (X, Y, Z as big-endian i16).</summary>
+    ReadPositionHighSpeed = 0xA1,
     DetailedStatus = 0x9F,
     ReleaseWait = 0xA0,
     GalvoSetControlMode = 0xA4,

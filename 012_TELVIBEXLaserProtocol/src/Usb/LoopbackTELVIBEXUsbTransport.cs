@@ -18,8 +18,12 @@ namespace TELVIBEX.Laser.Protocol.Usb
         /// One 12-byte reply is queued up front, so the first EP8 read returns data without a prior
         /// EP6 write.
         /// </summary>
-        public LoopbackTELVIBEXUsbTransport(bool simulateWokenBoard = true)
+        /// <param name="simulateOk">false: opening reports failure, as an absent board would.</param>
+        /// <param name="startActive">false: the transport counts as closed until it is opened.</param>
+        public LoopbackTELVIBEXUsbTransport(bool simulateWokenBoard = true, bool simulateOk = true, bool startActive = true)
         {
+            _simulateOk = simulateOk;
+            _active = startActive;
             if (simulateWokenBoard)
             {
                 byte[] healthy = new byte[12];
@@ -31,11 +35,19 @@ namespace TELVIBEX.Laser.Protocol.Usb
             }
         }
 
-        public bool IsOpen => true;
+        private readonly bool _simulateOk;
+        private volatile bool _active;
+
+        public bool IsOpen => _active;
 
         public void Dispose() => StopEp4Listener();
 
-        public Task<bool> OpenAsync(string devicePath, CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> OpenAsync(string devicePath, CancellationToken ct = default)
+        {
+            if (_simulateOk)
+                _active = true;
+            return Task.FromResult(_simulateOk);
+        }
 
         public Task WriteEp2Async(byte[] data, CancellationToken ct = default)
         {

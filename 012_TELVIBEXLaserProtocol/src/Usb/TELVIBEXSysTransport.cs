@@ -154,7 +154,17 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
     private readonly bool _directOpen;
     private IntPtr _handle = IntPtr.Zero;
 
-    public TELVIBEXSysTransport(bool directOpen = false) { _directOpen = directOpen; }
+    /// <summary>
+    /// preferGenericBulkIo: every EP2 write takes the plain per-call BulkTransfer, never the
+    /// reusable slot or the overlapped ring.
+    /// </summary>
+    private readonly bool _preferGenericBulkIo;
+
+    public TELVIBEXSysTransport(bool directOpen = false, bool preferGenericBulkIo = false)
+    {
+        _directOpen = directOpen;
+        _preferGenericBulkIo = preferGenericBulkIo;
+    }
     /// <summary>
     /// Both zero and -1 (INVALID_HANDLE_VALUE) count as closed.
     /// </summary>
@@ -344,7 +354,7 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
     {
         // A null batch counts as a 0-byte payload and may use the reusable slot.
         var payloadLength = data?.Length ?? 0;
-        if (ShouldUseReusableSyncEp2Slot(ReusableSyncEp2Enabled, payloadLength))
+        if (!_preferGenericBulkIo && ShouldUseReusableSyncEp2Slot(ReusableSyncEp2Enabled, payloadLength))
             return ReusableSyncEp2Transfer(data, ReapTimeoutMs, ct);
 
         return BulkTransfer(2, data, isRead: false, readTimeoutMs: ReapTimeoutMs, ct: ct) != null;
@@ -615,7 +625,7 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
     {
         // Falls back to the synchronous writer when the ring is off, the data is null or empty, or
         // 38 + length exceeds 542 bytes (payload over 504).
-        if (!OverlappedEp2Enabled || data is not { Length: > 0 } || BulkHeaderBytes + data.Length > OverlappedSlotBytes)
+        if (_preferGenericBulkIo || !OverlappedEp2Enabled || data is not { Length: > 0 } || BulkHeaderBytes + data.Length > OverlappedSlotBytes)
             return WriteEp2Async(data, ct);
 
         ct.ThrowIfCancellationRequested();

@@ -114,6 +114,23 @@ namespace TELVIBEX.Laser.Protocol.V3
                     ? 90.0
                     : double.MaxValue);
             var fifoGuard = new V3StreamingDeliveryGuard(fifoGuardSettings);
+            // The loop state carries every counter the batch writer, the watchdog and the FIFO
+            // guard share with this method; the locals below alias its fields.
+            var scope = new StreamingSessionScope
+            {
+                bzv = this, ct = ct, channel = channel, producerState = producerState,
+                progressCallback = progressCallback, pointTrace = pointTrace,
+                groupPwmPeriods = groupPwmPeriods, groupQPulseCycles = groupQPulseCycles,
+                groupMopaPulseParameters = groupMopaPulseParameters,
+                fiberConfiguration = fiberConfiguration, laserType = laserType,
+                fifoGuard = fifoGuard, fifoGuardSettings = fifoGuardSettings,
+                fifoGuardEnabled = fifoGuardEnabled, fifoGuardSham = fifoGuardSham,
+                fifoGuardInitialOnly = fifoGuardInitialOnly,
+                refillProgressLock = refillProgressLock, refillPhysicalRanges = refillPhysicalRanges,
+            };
+            var loop = new StreamingLoopState(scope);
+            void ThrowIfLaserOutputUnsafe(string context) => scope.cad(context);
+            void ThrowIfTransportFailed(string context) => scope.ThrowIfTransportFailed(context);
             _regReadDone = false;
             _needsReHandshake = false;
             _ipgMopaFallbackActive = false;
@@ -130,8 +147,8 @@ namespace TELVIBEX.Laser.Protocol.V3
             // CS0165 ("use of unassigned local").
             var pipelineCensus = default(PipelineCensus);
             bool preStreamCensusOk = false;
-            var ep2SubmissionFailureDetected = false;
-            V3StreamingFlightRecorder flightRecorder = null;
+            ref bool ep2SubmissionFailureDetected = ref scope.ep2SubmissionFailureDetected;
+            ref V3StreamingFlightRecorder flightRecorder = ref scope.flightRecorder;
             bool alreadyCompleted = false;
             var originalThreadPriority = Thread.CurrentThread.Priority;
             try
@@ -201,11 +218,11 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // Per-group registers require both arrays to be non-null, of equal non-zero
                 // length. Otherwise the scalar pwmPeriod and qPulseCycles apply to the whole
                 // session, and group 0's values are what get configured first.
-                bool perGroupRegs = groupPwmPeriods != null
+                bool perGroupRegs = loop.perGroupRegs = groupPwmPeriods != null
                     && groupQPulseCycles != null
                     && groupPwmPeriods.Length == groupQPulseCycles.Length
                     && groupPwmPeriods.Length > 0;
-                int loadedRegGroup = 0;
+                ref int loadedRegGroup = ref loop.loadedRegGroup;
                 uint initialPwm = perGroupRegs ? groupPwmPeriods[0] : pwmPeriod;
                 uint initialQ = perGroupRegs ? groupQPulseCycles[0] : qPulseCycles;
                 var initialMopaPulse = ResolveInitialMopaPulse(
@@ -254,7 +271,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     throw new TimeoutException("Streaming SESSION_START was not confirmed active within 800 ms; no POINT was submitted.");
                 // Every WaitForPointsConsumed call below measures against this baseline. It is
                 // read after SESSION_START is confirmed and before ack tracking is activated.
-                int movedBaseline = ReadStableMovedBaselineAfterSessionStartOrThrow(
+                int movedBaseline = loop.movedBaseline = ReadStableMovedBaselineAfterSessionStartOrThrow(
                     "streaming session", ct);
                 ActivateBatchAckSession();
                 if (LogWriter is not null || V3MarkMonitor.Active
@@ -279,93 +296,95 @@ namespace TELVIBEX.Laser.Protocol.V3
                     }
                 }
 
-                int bpp = V3Protocol.BytesPerPoint;
-                int MaxBatchPoints = V3Protocol.MaximumPointsPerBatch;
-                var segBuf = new byte[MaxBatchPoints * bpp];
+                int bpp = loop.bpp = V3Protocol.BytesPerPoint;
+                int MaxBatchPoints = loop.MaxBatchPoints = V3Protocol.MaximumPointsPerBatch;
+                var segBuf = loop.segBuf = new byte[MaxBatchPoints * bpp];
                 // Per-point trace buffers are allocated only when a point trace or flight recorder
                 // exists, and refill flags only for the point trace.
-                var traceSegPoints = (pointTrace is not null || flightRecorder is not null)
+                var traceSegPoints = loop.traceSegPoints = (pointTrace is not null || flightRecorder is not null)
                     ? new ILaserProtocol.V3Point[MaxBatchPoints] : null;
-                var traceSegRefill = pointTrace is null ? null : new bool[MaxBatchPoints];
-                var segEffectiveCycles = new long[MaxBatchPoints];
-                int segCount = 0;
-                int segLogicalCount = 0;
-                bool segAllEffectivePointsDark = true;
+                var traceSegRefill = loop.traceSegRefill = pointTrace is null ? null : new bool[MaxBatchPoints];
+                var segEffectiveCycles = loop.segEffectiveCycles = new long[MaxBatchPoints];
+                ref int segCount = ref loop.segCount;
+                ref int segLogicalCount = ref loop.segLogicalCount;
+                ref bool segAllEffectivePointsDark = ref loop.segAllEffectivePointsDark;
 
                 // globalIdx and sentPoints count physical points, including refill padding.
                 // logicalIdx and sentLogicalPoints count only producer points. At the end, total
                 // minus logicalTotal is the number of refill points.
-                long globalIdx = 0;
-                long logicalIdx = 0;
-                long sentPoints = 0;
-                long sentLogicalPoints = 0;
-                long total = -1;
+                ref long globalIdx = ref loop.globalIdx;
+                ref long logicalIdx = ref loop.logicalIdx;
+                ref long sentPoints = ref loop.sentPoints;
+                ref long sentLogicalPoints = ref loop.sentLogicalPoints;
+                ref long total = ref loop.total;
                 long physicalHoldSumAtEnd = 0;
-                long logicalTotal = -1;
+                ref long logicalTotal = ref loop.logicalTotal;
                 long holdSumFromMsg = 0;
-                long physicalHoldSum = 0;
-                long submittedPhysicalCycles = 0;
+                ref long physicalHoldSum = ref loop.physicalHoldSum;
+                ref long submittedPhysicalCycles = ref loop.submittedPhysicalCycles;
                 // The cycle ledger exists only while the FIFO guard is enabled, and is null
                 // otherwise.
-                var submittedTiming = fifoGuardEnabled ? new V3OutstandingCycleLedger(256) : null;
-                long laserOnPoints = 0;
-                long laserOnHoldCycles = 0;
-                long firstLaserOnIndex = -1;
-                long firstLaserOnLogicalIndex = -1;
-                ushort firstLaserX = 0;
-                ushort firstLaserY = 0;
-                uint firstLaserHold = 0;
-                byte firstLaserPower = 0;
-                ushort lastPointX = 0;
-                ushort lastPointY = 0;
-                uint lastPointHold = 0;
-                bool lastPointLaser = false;
-                byte lastPointPower = 0;
-                bool firstLaserBatchLogged = false;
-                Stopwatch markExecutionClock = null;
-                int fifoHighWater = FifoHighWaterPoints;
+                var submittedTiming = loop.submittedTiming = fifoGuardEnabled ? new V3OutstandingCycleLedger(256) : null;
+                ref long laserOnPoints = ref loop.laserOnPoints;
+                ref long laserOnHoldCycles = ref loop.laserOnHoldCycles;
+                ref long firstLaserOnIndex = ref loop.firstLaserOnIndex;
+                ref long firstLaserOnLogicalIndex = ref loop.firstLaserOnLogicalIndex;
+                ref ushort firstLaserX = ref loop.firstLaserX;
+                ref ushort firstLaserY = ref loop.firstLaserY;
+                ref uint firstLaserHold = ref loop.firstLaserHold;
+                ref byte firstLaserPower = ref loop.firstLaserPower;
+                ref ushort lastPointX = ref loop.lastPointX;
+                ref ushort lastPointY = ref loop.lastPointY;
+                ref uint lastPointHold = ref loop.lastPointHold;
+                ref bool lastPointLaser = ref loop.lastPointLaser;
+                ref byte lastPointPower = ref loop.lastPointPower;
+                ref bool firstLaserBatchLogged = ref loop.firstLaserBatchLogged;
+                ref Stopwatch markExecutionClock = ref loop.markExecutionClock;
+                int fifoHighWater = loop.FifoHighWater = FifoHighWaterPoints;
                 // The low-water mark is held at least 500 points below the high-water mark. For
                 // example, high 4000 with configured low 3800 gives 3500.
-                int fifoLowWater = Math.Min(FifoLowWaterPoints, fifoHighWater - 500);
-                int ep2Timeouts = 0;
-                bool firstBatchSubmitted = false;
-                long fullBatchWriteCount = 0;
-                long partialBatchWriteCount = 0;
-                long safeBoundaryCount = 0;
-                long safeBoundaryNoFlushCount = 0;
-                long safeBoundaryLowLeadFlushCount = 0;
-                long safeBoundaryRecoveredAfterFlushCount = 0;
-                double minimumObservedGuardLeadMilliseconds = double.PositiveInfinity;
-                long postRefillMeasurementCount = 0;
-                long postRefillFreshAckFailureCount = 0;
-                long postRefillContinuityFailureCount = 0;
-                long postRefillMeasuredLeadFailureCount = 0;
-                double minimumMeasuredPostRefillLeadMilliseconds = double.PositiveInfinity;
-                double minimumRefillContinuityLeadMilliseconds = double.PositiveInfinity;
-                long fifoGuardClockObservationTicks = 0;
+                int fifoLowWater = loop.FifoLowWater = Math.Min(FifoLowWaterPoints, fifoHighWater - 500);
+                ref int ep2Timeouts = ref loop.ep2Timeouts;
+                ref bool firstBatchSubmitted = ref loop.firstBatchSubmitted;
+                ref long fullBatchWriteCount = ref loop.fullBatchWriteCount;
+                ref long partialBatchWriteCount = ref loop.partialBatchWriteCount;
+                ref long safeBoundaryCount = ref loop.safeBoundaryCount;
+                ref long safeBoundaryNoFlushCount = ref loop.safeBoundaryNoFlushCount;
+                ref long safeBoundaryLowLeadFlushCount = ref loop.safeBoundaryLowLeadFlushCount;
+                ref long safeBoundaryRecoveredAfterFlushCount = ref loop.safeBoundaryRecoveredAfterFlushCount;
+                ref double minimumObservedGuardLeadMilliseconds = ref loop.minimumObservedGuardLeadMilliseconds;
+                ref long postRefillMeasurementCount = ref loop.postRefillMeasurementCount;
+                ref long postRefillFreshAckFailureCount = ref loop.postRefillFreshAckFailureCount;
+                ref long postRefillContinuityFailureCount = ref loop.postRefillContinuityFailureCount;
+                ref long postRefillMeasuredLeadFailureCount = ref loop.postRefillMeasuredLeadFailureCount;
+                ref double minimumMeasuredPostRefillLeadMilliseconds = ref loop.minimumMeasuredPostRefillLeadMilliseconds;
+                ref double minimumRefillContinuityLeadMilliseconds = ref loop.minimumRefillContinuityLeadMilliseconds;
+                ref long fifoGuardClockObservationTicks = ref loop.fifoGuardClockObservationTicks;
 
-                double lastFlushMs = 0; // 本批写 EP2 耗时
-                int forcedPushes = 0;
-                DateTime lastHeartbeatUtc = DateTime.MinValue;
-                DateTime lastForcedLogUtc = DateTime.MinValue;
-                DateTime lastReHandshakeUtc = DateTime.UtcNow;
-                DateTime lastWatchdogCheck = DateTime.UtcNow;
+                ref double lastFlushMs = ref loop.lastFlushMs; // 本批写 EP2 耗时
+                ref int forcedPushes = ref loop.forcedPushes;
+                ref DateTime lastHeartbeatUtc = ref loop.lastHeartbeatUtc;
+                ref DateTime lastForcedLogUtc = ref loop.lastForcedLogUtc;
+                ref DateTime lastReHandshakeUtc = ref loop.lastReHandshakeUtc;
+                lastReHandshakeUtc = DateTime.UtcNow;
+                ref DateTime lastWatchdogCheck = ref loop.lastWatchdogCheck;
+                lastWatchdogCheck = DateTime.UtcNow;
 
                 // Pending boundary state — set when we see a Boundary
                 // message in the channel.
-                int pendingRegGroup = -1;       // -1 = no pending register write
-                long pendingRegBoundaryTotal = 0;
+                ref int pendingRegGroup = ref loop.pendingRegGroup;       // -1 = no pending register write
+                ref long pendingRegBoundaryTotal = ref loop.pendingRegBoundaryTotal;
                 // The 8 s default applies until the first group boundary computes an estimate.
-                int pendingRegBoundaryTimeoutMs = 8000;
-                ushort? pendingRegBoundaryX = null;
-                ushort? pendingRegBoundaryY = null;
+                ref int pendingRegBoundaryTimeoutMs = ref loop.pendingRegBoundaryTimeoutMs;
+                ref ushort? pendingRegBoundaryX = ref loop.pendingRegBoundaryX;
+                ref ushort? pendingRegBoundaryY = ref loop.pendingRegBoundaryY;
                 // Group boundaries track their own physical and hold baselines here. Segment and
                 // I/O boundaries share rotaryPrevHold instead. A group boundary therefore never
                 // shifts the hold delta used for a segment or I/O drain, and the reverse also
                 // holds.
                 long rotaryPreviousPhysical = 0;
                 long rotaryPreviousHold = 0;
-                bool certifiedIdleRestartPending = false;
+                ref bool certifiedIdleRestartPending = ref loop.certifiedIdleRestartPending;
                 long rotaryPrevHold = 0;
 
                 // The rotary angle and pulse position start from the caller's values and are
@@ -420,7 +439,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                                 // guard is on. Only the pending flag depends on the guard.
                                 // Swapping the operands would skip the call whenever the guard is
                                 // off.
-                                if (EnterCertifiedIdleCycleContinuation()
+                                if (loop.EnterCertifiedIdleCycleContinuation()
                                     && fifoGuardEnabled)
                                 {
                                     certifiedIdleRestartPending = true;
@@ -470,7 +489,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                                     // boundary is processed at exactly its position in the
                                     // physical stream.
                                     while (chunkPos < boundary.Offset)
-                                        WriteOne(in chunk[chunkPos++]);
+                                        loop.WriteOne(in chunk[chunkPos++]);
                                     // An in-chunk boundary is rebuilt as a standalone
                                     // SafeRefillBoundary message, so both paths go through the
                                     // same MaybeProcessSafeRefillBoundary handling.
@@ -479,18 +498,18 @@ namespace TELVIBEX.Laser.Protocol.V3
                                         boundary.Y,
                                         boundary.Total,
                                         boundary.HoldSum);
-                                    MaybeProcessSafeRefillBoundary(in markerMsg);
+                                    loop.MaybeProcessSafeRefillBoundary(in markerMsg);
                                 }
                                 while (chunkPos < chunk.Length)
-                                    WriteOne(in chunk[chunkPos++]);
+                                    loop.WriteOne(in chunk[chunkPos++]);
                                 // The watchdog is checked once per Points message, after the whole
                                 // chunk has been written.
-                                if (!CheckWatchdog()) return false;
+                                if (!loop.CheckWatchdog()) return false;
                             }
                             break;
 
                         case V3StreamMsg.Kind.SafeRefillBoundary:
-                            MaybeProcessSafeRefillBoundary(in msg);
+                            loop.MaybeProcessSafeRefillBoundary(in msg);
                             break;
 
                         case V3StreamMsg.Kind.Boundary:
@@ -531,7 +550,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                                 // still in the segment buffer or in flight on EP2 would count
                                 // toward sentAtBoundary without reaching the device, and the
                                 // consume wait would run to its timeout.
-                                FlushSegment();
+                                loop.SubmitBufferedSegment();
                                 _transport.DrainEp2();
                                 long sentAtBoundary = Math.Max(0, globalIdx);
                                 long physicalHoldAtBoundary = Math.Max(0, physicalHoldSum);
@@ -596,7 +615,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                             {
                                 // Queued IO runs on the execution thread once all
                                 // in-flight points have been drained.
-                                FlushSegment();
+                                loop.SubmitBufferedSegment();
                                 _transport.DrainEp2();
                                 long sentAtBoundary = Math.Max(0, globalIdx);
                                 long physicalHoldAtBoundary = Math.Max(0, physicalHoldSum);
@@ -649,9 +668,9 @@ namespace TELVIBEX.Laser.Protocol.V3
                                     byte? lastNotifiedGpio = null;
                                     V3QueueIo.WaitForInput(
                                         in op,
-                                        () => GetCartridgeInputLinesBitmap(),
+                                        () => loop.GetCartridgeInputLinesBitmap(),
                                         () => SleepWithCancel(5, ct),
-                                        CheckWatchdog,
+                                        loop.CheckWatchdog,
                                         ms => SleepWithCancel(ms, ct),
                                         () => DateTime.UtcNow,
                                         30,
@@ -706,7 +725,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                                                     int chunk = Math.Min(rem, 50);
                                                     SleepWithCancel(chunk, ct);
                                                     rem -= chunk;
-                                                    if (rem > 0 && !CheckWatchdog())
+                                                    if (rem > 0 && !loop.CheckWatchdog())
                                                         throw new TimeoutException(Tr.T("Laser_WatchdogFail"));
                                                 }
                                                 pendingRestoreIdx = -1;
@@ -772,7 +791,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 }
                 // A missing End marker leaves total and logicalTotal at -1 and is treated like a
                 // producer failure. The abort omits SESSION_END.
-                var streamingFailure = producerFailure ?? TakeProducerFailure();
+                var streamingFailure = producerFailure ?? loop.TakeProducerFailure();
                 if (streamingFailure is not null || total < 0 || logicalTotal < 0)
                 {
                     string reason = streamingFailure?.Message
@@ -785,7 +804,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 }
                 // The last partial segment is flushed and EP2 drained before accounting, so
                 // sentPoints reflects everything submitted.
-                FlushSegment();
+                loop.SubmitBufferedSegment();
 
                 _transport.DrainEp2();
                 // Physical and logical counts must match the End totals exactly, and the last
@@ -878,6 +897,16 @@ namespace TELVIBEX.Laser.Protocol.V3
                 int endDrainTimeoutMs = Math.Max(8_000, estMs + PointDrainBufferMs);
                 // Reset the stall baseline now, immediately before the consume-wait.
                 long lastFallbackProgressTick = long.MinValue;
+                // Progress pulse of the final wait: the first pulse sets the baseline, then the
+                // feed diagnostics are logged at most every 5 s while the tail runs.
+                void LogStarveDiagThrottled()
+                {
+                    long now = Environment.TickCount64;
+                    if (lastFallbackProgressTick == long.MinValue) { lastFallbackProgressTick = now; return; }
+                    if (now - lastFallbackProgressTick < 5000) return;
+                    lastFallbackProgressTick = now;
+                    LogStarveDiag((int)Math.Min(loop.sentPoints, int.MaxValue), ct);
+                }
                 WaitForPointsConsumed(
                     movedBaseline,
                     total,

@@ -117,7 +117,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                             pointTraceFieldSizeMm: _fieldSizeMm,
                             modAmplitudeScale: 2048,
                             markingFlowControl: NormalizeMarkingFlowControl(sessionParams.MarkingFlowControl),
-                            isSafetyStopRequested: () => _laser1StateMonitor?.IsSafetyStopRequested == true);
+                            isSafetyStopRequested: () => Volatile.Read(ref _safetyStopRequested) != 0);
                     }
                     catch (Exception ex)
                     {
@@ -204,7 +204,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     executor = new V3SessionExecutor(_transport!, _proto, LatchDb25StopInterlock, RecordDb25StopOutput, RecordRedPointerOutput, true)
                     {
                         IsCancelRequested = () => _cancelRequested,
-                        IsSafetyStopRequested = () => _laser1StateMonitor?.IsSafetyStopRequested == true,
+                        IsSafetyStopRequested = () => Volatile.Read(ref _safetyStopRequested) != 0,
                         PauseGate = _pauseGate,
                         IsPauseRequested = () => _isPaused,
                         LogWriter = logWriter,
@@ -236,14 +236,14 @@ namespace TELVIBEX.Laser.Protocol.V3
                         (fi, msg) => { try { latHandshakeDoneMs = swStartLatency.ElapsedMilliseconds; if (latFirstBatchSentMs < 0) { var tBeforeFb = swStartLatency.ElapsedMilliseconds; TELVIBEX.Laser.Protocol.Usb.LaserLogger.TagSendCtx($"[V3->Executor session start] sessionFlag={sessionParams.Flags}"); latFirstBatchSentMs = swStartLatency.ElapsedMilliseconds; if (latFirstBatchSentMs - tBeforeFb > 20) V3SessionExecutor.ExecutorLog($"[V3->EP2Session] EP2SessionStart send latency={latFirstBatchSentMs - tBeforeFb}ms"); } V3SessionExecutor.ExecutorLog($"[V3->ExecutorErr] fi={fi}: {msg}"); } catch { } },
                         skipHandshake: skipHandshake,
                         rotaryConfig: null,
-                        onRotaryMoveCommitted: null,
+                        rotaryMoveCommittedCallback: null,
                         logWriter: line => { try { logWriter?.WriteLine(line); } catch { } },
-                        onGpioOut: TrackGpioOut,
+                        ioGpioWritten: TrackGpioOut,
                         fiberConfiguration: sessionParams.FiberConfiguration,
-                        fiberPulseParameters: groupMopaPulseParameters,
+                        groupMopaPulseParameters: groupMopaPulseParameters,
                         initialRotaryCommandAngleDegrees: 0.0,
                         initialRotaryPositionPulses: 0L,
-                        executionProgress: executionProgressCb,
+                        executionProgressCallback: executionProgressCb,
                         sessionParams.TwoFrameDenseVectorMode);
 
                     ok = IsStreamingExecutorCompletionAccepted(ok, executor.IsEp4ReaderStopped);
@@ -543,7 +543,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                         producerState,
                         sessionParams.FiberConfiguration,
                         groupMopaPulseParameters,
-                        isSafetyStopRequested: () => _laser1StateMonitor?.IsSafetyStopRequested == true);
+                        isSafetyStopRequested: () => Volatile.Read(ref _safetyStopRequested) != 0);
                 }
                 catch (Exception ex)
                 {
@@ -578,7 +578,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 executor = new V3SessionExecutor(_transport!, _proto, LatchDb25StopInterlock, RecordDb25StopOutput, RecordRedPointerOutput, true)
                 {
                     IsCancelRequested = () => _cancelRequested,
-                    IsSafetyStopRequested = () => _laser1StateMonitor?.IsSafetyStopRequested == true,
+                    IsSafetyStopRequested = () => Volatile.Read(ref _safetyStopRequested) != 0,
                     PauseGate = _pauseGate,
                     IsPauseRequested = () => _isPaused,
                     LogWriter = logWriter,
@@ -608,14 +608,14 @@ namespace TELVIBEX.Laser.Protocol.V3
                     onFirstBatchSent: null,
                     skipHandshake: forceSkipHandshake,
                     rotaryConfig: rotaryConfig,
-                    onRotaryMoveCommitted: onMoveCommitted,
+                    rotaryMoveCommittedCallback: onMoveCommitted,
                     logWriter: null,
-                    onGpioOut: TrackGpioOut,
+                    ioGpioWritten: TrackGpioOut,
                     fiberConfiguration: sessionParams.FiberConfiguration,
-                    fiberPulseParameters: groupMopaPulseParameters,
+                    groupMopaPulseParameters: groupMopaPulseParameters,
                     initialRotaryCommandAngleDegrees: initialRotaryCommandAngleDegrees,
                     initialRotaryPositionPulses: initialRotaryPositionPulses,
-                    executionProgress: executionProgressCb,
+                    executionProgressCallback: executionProgressCb,
                     false);
                 ok = IsStreamingExecutorCompletionAccepted(ok, executor.IsEp4ReaderStopped);
                 var totalElapsed = swStartLatency.ElapsedMilliseconds;

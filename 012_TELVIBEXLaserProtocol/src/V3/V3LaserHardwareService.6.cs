@@ -188,7 +188,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
 
         // A deep clone is taken, so a config change during the pulse does not alter the port or
         // polarity being driven.
-        var role = output.MarkEndOutput.DeepClone();
+        var role = output.MarkEndOutput.Clone();
         int pulseWidthMs = output.MarkEndPulseWidthMs;
         return Task.Run(() =>
         {
@@ -201,7 +201,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                     pulsed ? "V3.Mark.DeferredMarkEndCompleted"
                            : "V3.Mark.DeferredMarkEndFailed",
                     pulsed ? null : "The configured completion pulse could not be written.",
-                    details: new Dictionary<string, object?>
+                    parameters: new Dictionary<string, object?>
                     {
                         ["port"] = role.PortIndex,
                         ["activeHigh"] = role.ActiveHigh,
@@ -216,10 +216,23 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         });
     }
 
-    private bool DriveMarkingStateOutputs(bool marking, bool completedOk = false)
+    private bool DriveMarkingStateOutputs(
+        bool marking = false,
+        bool completedOk = false,
+        bool continuous = false,
+        bool deriveRequested = false,
+        bool markEnd = false)
     {
         var output = _portMonitorConfig;
         if (output == null) return true;
+        // deriveRequested: the requested level follows the live processing state instead of the
+        // caller's value.
+        if (deriveRequested)
+            marking = _isProcessing && !_sessionFinishing;
+        // A continuous run keeps the marking output held between its parts; only the end of the
+        // whole run releases it.
+        if (continuous && !marking && _continuousMarking)
+            return true;
 
         try
         {
@@ -242,9 +255,10 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                     marking,
                     allowActiveHardwareOperation: true);
 
-            // The end pulse is sent only when marking is switched off, the job completed OK and
-            // the marking output write succeeded (or no marking port is configured).
-            if (marking || !completedOk || !markingHeld)
+            // The end pulse is sent only when marking is switched off, the job completed OK (or
+            // markEnd asks for it) and the marking output write succeeded (or no marking port is
+            // configured).
+            if (marking || !(completedOk || markEnd) || !markingHeld)
                 return markingHeld;
 
             bool pulsed = PulseOutputRole(

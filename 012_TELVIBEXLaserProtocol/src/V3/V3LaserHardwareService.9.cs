@@ -90,11 +90,12 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                         sessionParams);
                     bool twoFrameDenseRequested = ShouldEnableTwoFrameDenseVectorStreaming(
                         runLooksLikeConfocalMarker,
-                        streamingSelected: true,
+                        useStreaming: true,
                         sessionParams.LaserType,
                         sessionParams.FiberConfiguration?.ModelId,
-                        framePacingRequested: false,
-                        hasTwoFrameEligibleTrack);
+                        rotarySession: false,
+                        hasTwoFrameEligibleTrack,
+                        framePacingRequested: false);
                     // Two-frame dense mode is decided for each run and written into the session
                     // params before streaming starts; frame pacing is never requested from here.
                     sessionParams.TwoFrameDenseVectorMode = twoFrameDenseRequested;
@@ -364,7 +365,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                 finishOutputOk = FinishProcessingSession(
                     success,
                     stopGalvoMotion: true,
-                    deferOutput: deferMarkEndOutput);
+                    deferMarkEndOutput: deferMarkEndOutput);
             }
         }
 

@@ -20,7 +20,8 @@ namespace TELVIBEX.Laser.Protocol.V3
             out CancellationToken runToken,
             long? requiredRedLightTransitionEpoch = null,
             bool allowRedLightExitPark = false,
-            bool requireLaserEmissionSafety = true)
+            bool requireLaserEmissionSafety = true,
+            bool forbidNonMarkingLightWhileBusy = false)
         {
             // On refusal runToken is default and no session state is touched.
             if (!EnsureProcessAddressSpaceForHardwareOperation(
@@ -134,6 +135,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 _sessionFinishing = false;
                 _stopAckPending = false;
                 _sessionEp2ControlTail = Task.CompletedTask;
+                _nonMarkingLightForbidden = forbidNonMarkingLightWhileBusy;
                 _processingGeneration++;
                 // When this is null, the dark-run helpers below all return without acting or
                 // logging.
@@ -248,6 +250,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 _sessionFinishing = false;
                 _stopAckPending = false;
                 _sessionEp2ControlTail = Task.CompletedTask;
+                _nonMarkingLightForbidden = false;
                 _hardwareDarkRunOperationId = null;
                 _hardwareDarkRunPauseState = -1;
                 Interlocked.Exchange(
@@ -260,8 +263,12 @@ namespace TELVIBEX.Laser.Protocol.V3
         /// <summary>前向收尾状态</summary>
         private bool FinishProcessingSession(
             bool completedOk,
-            bool driveMarkingOutputs,
-            bool deferMarkEndOutput = false)
+            bool driveMarkingOutputs = true,
+            bool deferMarkEndOutput = false,
+            bool restoreLightState = false,
+            bool restoreIdleMonitor = false,
+            bool deferRedPointer = false,
+            bool stopGalvoMotion = false)
         {
             bool stopped;
             Task tail;
@@ -297,6 +304,14 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // point was sent.
                 if (stopped)
                     completedOk = false;
+                // An unfinished run cancels its run token, so no dispatch loop keeps the galvo moving.
+                if (stopGalvoMotion && !completedOk)
+                {
+                    lock (_ctsLock)
+                    {
+                        try { _runCts?.Cancel(); } catch (ObjectDisposedException) { }
+                    }
+                }
                 if (driveMarkingOutputs)
                 {
                     // MarkLoopBusy already covers the next run.  Do not force it
@@ -306,7 +321,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     outputsOk =
                         DriveMarkingStateOutputs(
                             markEnd: false,
-                            completed: completedOk && !deferMarkEndOutput);
+                            completedOk: completedOk && !deferMarkEndOutput);
                 }
                 if (stopped &&
                     _portMonitorConfig is { } stopAckConfig)
@@ -337,7 +352,15 @@ namespace TELVIBEX.Laser.Protocol.V3
                 NotifyProcessingStateChanged(
                     false,
                     false);
+                if (restoreIdleMonitor)
+                    StartStatusMonitor();
             }
+
+            // A red pointer left on by the session returns to released, unless the deferred
+            // completion still owns the outputs.
+            if (restoreLightState && !deferRedPointer &&
+                Volatile.Read(ref _redPointerExpected) == 1)
+                TryWriteRedPointer(false, "processing finish");
 
             // The result covers only the output writes. The marking outcome goes to the log and to
             // the outputs.
@@ -651,6 +674,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // a pending stop-for-marking all block the red light.
                 if (MarkLoopBusy ||
                     _isProcessing ||
+                    _nonMarkingLightForbidden ||
                     _redLightStarting ||
                     _isTestLaserRunning ||
                     _auxiliaryEp4OperationRunning ||

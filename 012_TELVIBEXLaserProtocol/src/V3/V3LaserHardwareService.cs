@@ -480,9 +480,23 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
     }
     /// <summary>DB25 pin 9 is software/monitor-only. It is no longer a physical interlock, so stale
     /// authority counters or mismatched polarity inputs must not stop red-light or denial testing.</summary>
-    private bool Db25StopAllowsOperation(string operation, bool notify) => true;
+    /// <paramref name="requireIdleAxis"/>: a standalone axis operation also needs no processing
+    /// session to be moving the axis; <paramref name="diagnostic"/> logs such a refusal.
+    private bool Db25StopAllowsOperation(string operation, bool notify = false, bool diagnostic = false, bool requireIdleAxis = false)
+    {
+        if (!requireIdleAxis || !_isProcessing)
+            return true;
+        if (diagnostic)
+            LogHardwareRuntime("V3.Db25Stop.Rejected", "A processing session is moving the axis.",
+                parameters: new Dictionary<string, object?> { ["operation"] = operation });
+        if (notify)
+        {
+            try { PortStatusChanged?.Invoke(Tr.T("Laser_NotReady"), HardwareEventLevel.Critical); } catch { }
+        }
+        return false;
+    }
 
-    private bool LaserEmissionSafetyAllowsStart(string operation, bool notify)
+    private bool LaserEmissionSafetyAllowsStart(string operation, bool notify = false, bool diagnostic = false)
     {
         if (DumpOnly)
             return true;
@@ -502,6 +516,9 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         if (title is null)
             return true;
 
+        if (diagnostic)
+            LogHardwareRuntime("V3.LaserEmissionSafety.Rejected", title,
+                parameters: new Dictionary<string, object?> { ["operation"] = operation });
         if (notify)
         {
             // Exceptions from handlers are swallowed, so a failing subscriber cannot change the
@@ -541,11 +558,12 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
 
     /// <summary>两帧稠密矢量流式仅在流式派发、laserType 0、光纤型号 0 且非旋转会话时启用,
     /// 并且须存在符合条件的稠密矢量轨迹。</summary>
+    /// 帧节拍(frame pacing)请求与两帧稠密模式互斥。
     internal static bool ShouldEnableTwoFrameDenseVectorStreaming(
         bool requested, bool useStreaming, byte laserType, byte? fiberModelId,
-        bool rotarySession, bool hasEligibleDenseTrack)
+        bool rotarySession, bool hasEligibleDenseTrack, bool framePacingRequested = false)
         => requested && useStreaming && laserType == 0 &&
-           (fiberModelId == 0 && !rotarySession) && hasEligibleDenseTrack;
+           (fiberModelId == 0 && !rotarySession) && hasEligibleDenseTrack && !framePacingRequested;
 
     private static bool HasTwoFrameEligibleDenseVectorTrack(
         List<TELVIBEXPenGroup>? groups, V3TrackConverter.V3SessionParams sessionParams)

@@ -8,6 +8,12 @@ internal sealed partial class V3SessionExecutor
 {
     private sealed class StreamingProducerFailureException : Exception
     {
+        internal StreamingProducerFailureException(string context, Exception producerFailure)
+            : base($"Streaming producer failed {context}: {producerFailure.Message}", producerFailure)
+        {
+            ProducerFailure = producerFailure;
+        }
+
         internal Exception ProducerFailure { get; }
     }
 

@@ -1,0 +1,223 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using TELVIBEX.Core.Laser.Usb;
+using static TELVIBEX.Laser.Protocol.V3.V3StreamingFlightRecorder;
+
+namespace TELVIBEX.Laser.Protocol.V3
+{
+    internal sealed partial class V3SessionExecutor
+    {
+        private sealed partial class StreamingLoopState
+        {
+            /// <summary>
+            /// Writes one producer point. A pending group switch takes effect before the first
+            /// point at or after its boundary, so that point already runs with the new settings.
+            /// </summary>
+            internal void WriteOne(in ILaserProtocol.V3Point p)
+            {
+                if (perGroupRegs && pendingRegGroup >= 0 && globalIdx >= pendingRegBoundaryTotal)
+                    HandleGroupRegBoundary();
+                AddPoint(in p);
+            }
+
+            /// <summary>
+            /// The producer's published failure, read again after the channel ended without one.
+            /// </summary>
+            internal Exception TakeProducerFailure() => cao.producerState.ReadFailure();
+
+            /// <summary>
+            /// The input lines of the latest status frame, or null while there is no frame, the
+            /// frame is older than 2 s, or its input byte is not valid.
+            /// </summary>
+            internal byte? GetCartridgeInputLinesBitmap()
+            {
+                var snapshot = Volatile.Read(ref cao.bzv._publishedStatus);
+                if (snapshot is null || !snapshot.Status.GpioInputValid || snapshot.UtcTicks <= 0)
+                    return null;
+                double ageMs = (DateTime.UtcNow - new DateTime(snapshot.UtcTicks, DateTimeKind.Utc)).TotalMilliseconds;
+                return ageMs >= 0 && ageMs < 2000 ? snapshot.Status.GpioIn : null;
+            }
+
+            /// <summary>
+            /// True when a Points message starts a new execution cycle from a certified idle board:
+            /// points were sent before, the board has acknowledged all of them, and the latest fresh
+            /// status shows marking stopped with an empty FIFO. Each idle spell is entered once.
+            /// </summary>
+            internal bool EnterCertifiedIdleCycleContinuation()
+            {
+                if (sentPoints <= 0 || segCount != 0) return false;
+                long acked = Interlocked.Read(ref cao.bzv._ackedCount);
+                if (acked < sentPoints || acked == certifiedIdleAckedAt) return false;
+                var snapshot = Volatile.Read(ref cao.bzv._publishedStatus);
+                if (snapshot is null || snapshot.UtcTicks <= 0) return false;
+                double ageMs = (DateTime.UtcNow - new DateTime(snapshot.UtcTicks, DateTimeKind.Utc)).TotalMilliseconds;
+                if (ageMs < 0 || ageMs >= FifoGuardMaximumAckAgeMilliseconds
+                    || snapshot.Status.MarkingActive || snapshot.Status.FifoFill != 0)
+                    return false;
+                certifiedIdleAckedAt = acked;
+                cao.bzv.Log($"[V3Stream] certified idle before next points: sent={sentPoints}, acked={acked}, {cao.bzv.LatestStatusDiag()}");
+                return true;
+            }
+
+            /// <summary>
+            /// Lead of the points already on the board, in ms; negative infinity when no usable
+            /// observation exists.
+            /// </summary>
+            private double ProbeGuardLead(out long availablePhysicalCycles, out double elapsedMs, out string source)
+            {
+                if (!TryPollLegacyWatchdog(out availablePhysicalCycles, out elapsedMs, out source))
+                    return double.NegativeInfinity;
+                double lead = V3StreamingDeliveryGuard.ComputeLeadMilliseconds(availablePhysicalCycles, elapsedMs);
+                minimumObservedGuardLeadMilliseconds = Math.Min(minimumObservedGuardLeadMilliseconds, lead);
+                return lead;
+            }
+
+            /// <summary>
+            /// A laser-off refill boundary: with the FIFO guard on, the board's lead is measured
+            /// here, and when it falls under the trigger, laser-off dwell points at the boundary
+            /// position are inserted to restore it. Without the guard the marker writes nothing.
+            /// </summary>
+            internal void MaybeProcessSafeRefillBoundary(in V3StreamMsg msg)
+            {
+                if (!cao.fifoGuardEnabled) return;
+                safeBoundaryCount++;
+                var settings = cao.fifoGuardSettings;
+                double lead = ProbeGuardLead(out long available, out double elapsedMs, out string source);
+                cao.flightRecorder?.RecordGuard(EventKind.GuardProbe, leadBeforeMilliseconds: lead,
+                    success: double.IsFinite(lead));
+                if (lead >= settings.RefillTriggerLeadMilliseconds && !certifiedIdleRestartPending)
+                {
+                    safeBoundaryNoFlushCount++;
+                    return;
+                }
+                // Buffered points count toward the lead only once they are on the board.
+                safeBoundaryLowLeadFlushCount++;
+                SubmitBufferedSegment();
+                cao.bzv._transport.DrainEp2();
+                lead = ProbeGuardLead(out available, out elapsedMs, out source);
+                if (lead >= settings.RefillTriggerLeadMilliseconds && !certifiedIdleRestartPending)
+                {
+                    safeBoundaryRecoveredAfterFlushCount++;
+                    return;
+                }
+                if (!double.IsFinite(lead))
+                {
+                    // Without an observation no refill can be planned.
+                    cao.bzv.Log($"[V3Stream][FIFO-GUARD] boundary #{safeBoundaryCount} unmeasured ({source}); no refill.");
+                    cao.flightRecorder?.RecordGuard(EventKind.GuardFailure, success: false);
+                    certifiedIdleRestartPending = false;
+                    return;
+                }
+                double limitMs = cao.fifoGuardInitialOnly
+                    ? 90.0
+                    : V3StreamingDeliveryGuard.ComputeProductionAdaptiveTotalLimitMilliseconds(
+                        submittedPhysicalCycles, cao.fifoGuard.TotalRefillPhysicalCycles);
+                var plan = cao.fifoGuard.PlanRefill(available, elapsedMs, limitMs);
+                cao.flightRecorder?.RecordGuard(EventKind.GuardPlan,
+                    leadBeforeMilliseconds: plan.LeadBeforeMilliseconds,
+                    plannedLeadMilliseconds: plan.LeadAfterMilliseconds,
+                    deliveredCycles: plan.PlannedPhysicalCycles,
+                    success: plan.HasRefill);
+                if (!plan.HasRefill)
+                {
+                    if (MustAbortAfterFifoGuardBudgetExhausted(cao.fifoGuardSham, cao.fifoGuardInitialOnly,
+                            lead, cao.fifoGuard.IsBudgetExhausted(limitMs)))
+                        throw new TimeoutException(
+                            $"FIFO guard refill budget exhausted with lead {lead:F1} ms ({source}).");
+                    certifiedIdleRestartPending = false;
+                    return;
+                }
+                if (plan.WasLimited && MustAbortAfterLimitedFifoGuardRefill(
+                        cao.fifoGuardSham, cao.fifoGuardInitialOnly, plan.LeadAfterMilliseconds))
+                    throw new TimeoutException(
+                        $"FIFO guard refill limited to {plan.LeadAfterMilliseconds:F1} ms of lead ({source}).");
+
+                // The delivery barrier: only acknowledgements newer than this generation may
+                // measure the refill.
+                long barrierGeneration = cao.bzv.TryGetFifoGuardBatchAckSnapshot(
+                    out long generation, out _, out _, out _) ? generation : 0;
+                long observationTicks = fifoGuardClockObservationTicks;
+                double ElapsedSinceObservationMs() =>
+                    (Stopwatch.GetTimestamp() - observationTicks) * 1000.0 / Stopwatch.Frequency;
+                double continuity = ComputeFifoGuardLinearLeadMilliseconds(lead, 0, ElapsedSinceObservationMs());
+                minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuity);
+                if (MustAbortBeforeFifoGuardRefillDelivery(cao.fifoGuardSham, firstLaserOnIndex >= 0,
+                        continuity, certifiedIdleRestartPending, 0))
+                {
+                    postRefillContinuityFailureCount++;
+                    cao.flightRecorder?.RecordGuard(EventKind.GuardFailure,
+                        continuityBeforeMilliseconds: continuity, success: false);
+                    throw new TimeoutException(
+                        $"FIFO guard lead ran out before refill delivery ({continuity:F1} ms).");
+                }
+
+                long refillStart = globalIdx;
+                var holds = plan.GetHoldCycles(cao.fifoGuardSham);
+                long delivered = 0;
+                for (int i = 0; i < holds.Count; i++)
+                {
+                    var dwell = ILaserProtocol.V3Point.Jump(msg.X, msg.Y, holds[i]);
+                    AddPointWithStatus(in dwell, false, true);
+                    delivered += V3StreamingDeliveryGuard.ComputeEffectivePhysicalCycles(holds[i]);
+                }
+                lock (cao.refillProgressLock)
+                {
+                    cao.refillPhysicalRanges.Add((refillStart, globalIdx));
+                }
+                SubmitBufferedSegment();
+                cao.bzv._transport.DrainEp2();
+                double continuityAfter = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
+                minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuityAfter);
+                cao.flightRecorder?.RecordGuard(EventKind.GuardPacketDelivered,
+                    continuityBeforeMilliseconds: continuity,
+                    continuityAfterMilliseconds: continuityAfter,
+                    packetOrdinal: holds.Count,
+                    deliveredCycles: delivered);
+                cao.flightRecorder?.RecordGuard(EventKind.GuardBarrier, barrierGeneration: barrierGeneration);
+
+                // The refill is measured by the first acknowledgement after the barrier, waited
+                // for at most FifoGuardFreshAckWaitMilliseconds; without one the linear estimate
+                // stands alone.
+                postRefillMeasurementCount++;
+                bool fresh = false;
+                long outstanding = 0;
+                double effectiveAgeMs = double.PositiveInfinity;
+                long waitUntil = Stopwatch.GetTimestamp()
+                    + FifoGuardFreshAckWaitMilliseconds * Stopwatch.Frequency / 1000;
+                while (true)
+                {
+                    fresh = TryPollFreshPostRefillWatchdog(barrierGeneration, Stopwatch.GetTimestamp(),
+                        out outstanding, out effectiveAgeMs, out _, out _, out _, out source);
+                    if (fresh || Stopwatch.GetTimestamp() >= waitUntil) break;
+                    cao.cae("while waiting for the post-refill acknowledgement");
+                    Thread.Sleep(1);
+                }
+                double linear = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
+                double measured = linear;
+                if (fresh)
+                    measured = ComputeMeasuredPostRefillLeadMilliseconds(
+                        V3StreamingDeliveryGuard.CyclesToMilliseconds(outstanding) - effectiveAgeMs, linear);
+                else
+                    postRefillFreshAckFailureCount++;
+                minimumMeasuredPostRefillLeadMilliseconds = Math.Min(minimumMeasuredPostRefillLeadMilliseconds, measured);
+                bool abort = MustAbortAfterMeasuredFifoGuardRefill(cao.fifoGuardSham, cao.fifoGuardInitialOnly, measured);
+                cao.flightRecorder?.RecordGuard(abort ? EventKind.GuardFailure : EventKind.GuardRelease,
+                    measuredLeadMilliseconds: measured,
+                    effectiveAckAgeMilliseconds: effectiveAgeMs,
+                    barrierGeneration: barrierGeneration,
+                    deliveredCycles: delivered,
+                    success: !abort);
+                cao.bzv.Log($"[V3Stream][FIFO-GUARD] refill #{cao.fifoGuard.RefillCount}: lead {lead:F1} ms, "
+                    + $"{holds.Count} points / {delivered} cyc, measured {measured:F1} ms ({source}).");
+                if (abort)
+                {
+                    postRefillMeasuredLeadFailureCount++;
+                    throw new TimeoutException(
+                        $"FIFO guard lead after refill is {measured:F1} ms ({source}).");
+                }
+                certifiedIdleRestartPending = false;
+            }
+        }
+    }
+}
