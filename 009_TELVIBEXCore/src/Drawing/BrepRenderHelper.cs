@@ -70,7 +70,7 @@ namespace TELVIBEX.Core.Drawing
           // A circle whose axis points down runs clockwise in the plane.
           double sense = circle.Axis().Direction.Z < 0 ? -1 : 1;
           double start = offset + sense * first, end = offset + sense * last;
-          if (sense < 0 != reversed)
+          if (sense < 0)
             (start, end) = (end, start);
           renderer.Circle(new Pnt2d(center.X, center.Y), circle.Radius(), start, end);
           return;
@@ -87,7 +87,7 @@ namespace TELVIBEX.Core.Drawing
           double rotation = Math.Atan2(xDirection.Y, xDirection.X);
           double sense = ellipse.Axis().Direction.Z < 0 ? -1 : 1;
           double start = sense * first, end = sense * last;
-          if (sense < 0 != reversed)
+          if (sense < 0)
             (start, end) = (end, start);
           renderer.Ellipse(new Pnt2d(center.X, center.Y), ellipse.MajorRadius(), ellipse.MinorRadius(), rotation, start, end);
           return;
