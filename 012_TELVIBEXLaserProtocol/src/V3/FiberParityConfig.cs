@@ -25,6 +25,11 @@ internal sealed class V3FiberSessionConfig
     /// Only laser types 0 and 3 use these settings.
     /// </summary>
     public bool Applies => LaserType is 0 or 3;
+    /// <summary>
+    /// Microseconds the MOPA needs before its first pulse: the MOPA settle time of a model that
+    /// drives the MOPA AUX channel, otherwise 0.
+    /// </summary>
+    public double EffectiveMopaWindowUs => UsesMopaAux ? MopaSettleUs : 0.0;
 }
 
 /// <summary>

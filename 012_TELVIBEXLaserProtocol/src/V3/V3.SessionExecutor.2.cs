@@ -106,11 +106,11 @@ namespace TELVIBEX.Laser.Protocol.V3
             // the value reported in the delivery summary.
             var fifoGuardSettings = new V3StreamingDeliveryGuardSettings(
                 fifoGuardEnabled,
-                TargetLeadMilliseconds: 85.0,
-                RefillTriggerLeadMilliseconds: 60.0,
-                TransitionGuardLeadMilliseconds: 90.0,
-                MaxRefillsPerSession: fifoGuardInitialOnly ? 1 : int.MaxValue,
-                MaxTotalRefillMilliseconds: fifoGuardInitialOnly
+                targetLeadMilliseconds: 85.0,
+                refillTriggerLeadMilliseconds: 60.0,
+                transitionGuardLeadMilliseconds: 90.0,
+                maxRefillCount: fifoGuardInitialOnly ? 1 : int.MaxValue,
+                maxTotalRefillMilliseconds: fifoGuardInitialOnly
                     ? 90.0
                     : double.MaxValue);
             var fifoGuard = new V3StreamingDeliveryGuard(fifoGuardSettings);
@@ -207,7 +207,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                             "V3.Executor.HandshakeFailed",
                             fiberConfiguration,
                             "stream",
-                            data: new Dictionary<string, object>
+                            extra: new Dictionary<string, object>
                             {
                                 ["skipHandshake"] = skipHandshake,
                             });

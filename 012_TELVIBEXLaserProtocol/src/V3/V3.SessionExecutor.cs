@@ -22,6 +22,7 @@ internal sealed partial class V3SessionExecutor
     private readonly Action? _onSafetyStopLatched;
     private readonly Action<bool>? _onStopOutputWritten;
     private readonly Action<bool>? _onRedPointerOutputWritten;
+    private readonly bool _statusMonitoringEnabled;
     private const int GatePollSliceMs = 25;
     private const int IdleConfirmMs = 200;
     private const int StalledIdleGraceMs = 6000;
@@ -524,7 +525,13 @@ internal sealed partial class V3SessionExecutor
 
     }
 
-    private TimeSpan CompleteBatchAckSession(TimeSpan hostElapsed, string context, bool reportWholeSessionTime = true)
+    /// <summary>
+    /// finishSession false reads the timing without closing the acceptance window, so ACKs of the
+    /// running session still count. completedBatchAckReceived false lets a session whose final ACK
+    /// never arrived take the latest accepted summary's FPGA time instead of host time.
+    /// </summary>
+    private TimeSpan CompleteBatchAckSession(TimeSpan hostElapsed, string context, bool reportWholeSessionTime = true,
+        bool finishSession = true, bool completedBatchAckReceived = true)
     {
         bool seen, finalSeen, finalRejected;
         long finalCompleted, finalElapsed, latestElapsed, expected;
@@ -539,9 +546,12 @@ internal sealed partial class V3SessionExecutor
             latestElapsed = _batchLatestElapsedMs;
             expected = _batchExpectedPoints;
             protocolFault = _batchProtocolFault;
-            _batchAccepting = false;
-            _batchAwaitingFinal = false;
-            _batchProgressCallback = null;
+            if (finishSession)
+            {
+                _batchAccepting = false;
+                _batchAwaitingFinal = false;
+                _batchProgressCallback = null;
+            }
         }
 
         if (!string.IsNullOrEmpty(protocolFault))
@@ -561,6 +571,11 @@ internal sealed partial class V3SessionExecutor
                 $"missing={remaining}, fpgaElapsed={finalElapsed}ms" +
                 (reportWholeSessionTime ? "." : " (whole-session diagnostic only)."));
             return result;
+        }
+        if (!completedBatchAckReceived && seen && !finalRejected && latestElapsed > 0)
+        {
+            Log($"[V3BatchAck] {context} no final ACK; use latest summary fpgaElapsed={latestElapsed}ms.");
+            return TimeSpan.FromMilliseconds(latestElapsed);
         }
         if (seen || finalRejected)
             Log($"[V3BatchAck] {context} final unavailable/invalid (latestSummaryElapsed={latestElapsed}ms); " +

@@ -394,7 +394,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         return "\"" + value.Replace("\"", "\"\"") + "\"";
     }
 
-    public V3TrajectoryEcho? BuildTrajectoryEcho(List<TELVIBEXPenGroup>? groups, double? fieldSize, object? sessionConfig)
+    public V3TrajectoryEcho? BuildTrajectoryEcho(List<TELVIBEXPenGroup>? groups, double? fieldSize = null, object? sessionConfig = null)
     {
         // An empty or null group list returns an echo with no segments rather than null, with the
         // field size still resolved.

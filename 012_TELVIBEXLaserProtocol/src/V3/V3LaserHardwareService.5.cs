@@ -489,7 +489,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                         // The resolved start delay replaces MoDelay only for MOPA lasers. Other
                         // laser types keep the value from BuildSessionParams.
                         if (sessionParams.LaserType == (byte)LaserType.Mopa)
-                            sessionParams.MoDelay = globalMoDelay;
+                            sessionParams.MoDelayUs = globalMoDelay;
                         LogMopaConfigurationEnsure(
                             configuration,
                             device: null,

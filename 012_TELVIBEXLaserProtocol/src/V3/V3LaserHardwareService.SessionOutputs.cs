@@ -110,5 +110,44 @@ public sealed partial class V3LaserHardwareService
     {
         CurrentGroupLabel = label;
         GroupCompleted?.Invoke(groupIndex, label);
+        _statusMonitor.PublishLayer(groupIndex, label);
+    }
+
+    /// <summary>
+    /// MOPA start delay in whole microseconds: the configured MO delay, raised to the MOPA window
+    /// when the window is longer. False when no MOPA fiber configuration applies (the delay is
+    /// then the configured MO delay alone).
+    /// </summary>
+    private bool TryResolveMopaStartDelay(V3FiberSessionConfig? configuration, double mopaWindowUs, out uint moDelayUs)
+    {
+        double window = double.IsFinite(mopaWindowUs) && mopaWindowUs > 0 ? mopaWindowUs : 0.0;
+        double configured = double.IsFinite(_moDelayUs) && _moDelayUs > 0 ? _moDelayUs : 0.0;
+        bool mopa = configuration is { Applies: true } && configuration.LaserType == (byte)V3Protocol.LaserType.Mopa;
+        double delay = mopa ? Math.Max(configured, window) : configured;
+        moDelayUs = (uint)Math.Min(Math.Round(delay), uint.MaxValue);
+        return mopa;
+    }
+
+    /// <summary>Logs the MOPA configuration a job is about to rely on (AUX words masked to their command bits).</summary>
+    private void LogMopaConfigurationEnsure(
+        V3FiberSessionConfig? configuration,
+        string? device = null,
+        uint valueMask = uint.MaxValue,
+        uint? moDelay = null)
+    {
+        LogHardwareRuntime(
+            "V3.Mopa.ConfigurationEnsure",
+            configuration == null ? "No fiber configuration applies." : null,
+            parameters: new Dictionary<string, object?>
+            {
+                ["device"] = device ?? _openedDevicePath ?? "<none>",
+                ["fiberModel"] = configuration?.ModelName ?? "<none>",
+                ["laserType"] = configuration?.LaserType,
+                ["usesMopaAux"] = configuration?.UsesMopaAux ?? false,
+                ["auxTiming"] = configuration == null ? null : $"0x{configuration.AuxTiming & valueMask:X8}",
+                ["profile"] = configuration == null ? null : $"0x{configuration.ProfileValue & valueMask:X8}",
+                ["mopaWindowUs"] = configuration?.EffectiveMopaWindowUs,
+                ["moDelayUs"] = moDelay.HasValue ? moDelay.Value : (object)"<unchanged>"
+            });
     }
 }

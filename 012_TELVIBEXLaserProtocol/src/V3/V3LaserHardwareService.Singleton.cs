@@ -261,6 +261,10 @@ namespace TELVIBEX.Laser.Protocol.V3
         }
 
         /// <summary>前向收尾状态</summary>
+        /// <remarks>deferRedPointer: a deferred completion owns the end outputs (the mark-end pulse and
+        /// the red pointer), so neither is driven here. restoreLightState releases a red pointer the
+        /// session left on; restoreIdleMonitor restarts the status monitor; stopGalvoMotion cancels
+        /// the run token of an unfinished run.</remarks>
         private bool FinishProcessingSession(
             bool completedOk,
             bool driveMarkingOutputs = true,
@@ -321,7 +325,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     outputsOk =
                         DriveMarkingStateOutputs(
                             markEnd: false,
-                            completedOk: completedOk && !deferMarkEndOutput);
+                            completedOk: completedOk && !deferMarkEndOutput && !deferRedPointer);
                 }
                 if (stopped &&
                     _portMonitorConfig is { } stopAckConfig)

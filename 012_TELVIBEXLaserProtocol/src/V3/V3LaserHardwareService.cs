@@ -248,6 +248,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
         _lastStatus = status;
         _lastStatusTick = now;
         _hasStatus = true;
+        _statusMonitor.Publish(status);
         // The confirmed pause state is published only from frames that report an active session.
         if (status.SessionActive)
             PublishConfirmedProcessingPauseState(status.Paused);

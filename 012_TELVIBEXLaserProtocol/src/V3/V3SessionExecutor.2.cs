@@ -494,7 +494,7 @@ internal sealed partial class V3SessionExecutor
             }
 
             WaitForPointsConsumed(continuousStatusBaseline, expectedConsumedPoints, dynamicDrainTimeoutMs, ct, "发 SESSION_END", exactFlushConfirmed: true,
-                lastTargetX: finalMatchingPoint.X, lastTargetY: finalMatchingPoint.Y);
+                expectedFinalX: finalMatchingPoint.X, expectedFinalY: finalMatchingPoint.Y);
             EnsurePointIntegrityClear("after continuous point stream", ct);
 
             CheckCancel(ct);

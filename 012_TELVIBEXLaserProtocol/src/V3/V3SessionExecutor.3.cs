@@ -170,10 +170,21 @@ internal sealed partial class V3SessionExecutor
     /// Makes up to 3 attempts. Each one resets EP2 OUT, drives STOP if requested, writes ABORT,
     /// then polls up to 300 ms for a fresh idle status. Returns true only when idle is confirmed
     /// and the red pointer is released. Every exit writes one terminal flight record.
+    /// includeSessionEnd writes SESSION_END ahead of the first ABORT, closing the board's session
+    /// framing as a normal end would. exactFlushConfirmed states that the host's sent count is
+    /// exactly what reached the board, so the confirmed abort reports how many sent points had not
+    /// been acknowledged as executed. unsafeToConfirm states that the link's cipher state cannot be
+    /// trusted to confirm the abort: an encrypting transport then sends the plain recovery ABORT,
+    /// which resets the cipher state at once instead of holding it for a confirmation.
     /// </summary>
-    private bool EmergencyAbort(string ctx, bool assertSafetyStopInitially = true)
+    private bool EmergencyAbort(string ctx, bool assertSafetyStopInitially = true,
+        bool includeSessionEnd = false, bool exactFlushConfirmed = false, bool unsafeToConfirm = false)
     {
         AbandonBatchAckSession();
+        // Snapshotted before any write, while the sent and acknowledged counts still describe the
+        // stream being aborted.
+        long sentBeforeAbort = Interlocked.Read(ref _sentPoints);
+        long ackedBeforeAbort = Interlocked.Read(ref _ackedCount);
         // The ordinal ties the per-attempt and terminal flight records of one call together.
         int operation = Interlocked.Increment(ref _emergencyAbortOperationOrdinal);
         bool safetyStopRequested = assertSafetyStopInitially;
@@ -242,6 +253,12 @@ internal sealed partial class V3SessionExecutor
                 catch (Exception ex) { stopWriteException = ex; }
             }
             bool stopWriteSucceeded = stopWriteSucceededThisAttempt && stopWriteException is null;
+            if (includeSessionEnd && attempt == 1)
+            {
+                // A failed SESSION_END is only logged; the ABORT below goes out regardless.
+                try { _transport.WriteEp2Async(_proto.EncodeSessionEnd(), CancellationToken.None).GetAwaiter().GetResult(); }
+                catch (Exception ex) { LogSafetyCritical("[V3] EmergencyAbort(" + ctx + ") SESSION_END 写入异常: " + ex.Message); }
+            }
             int baseline = 0;
             bool abortWriteSucceeded = false;
             // On an encrypting transport the abort write waits for a confirmation. Every path
@@ -250,7 +267,9 @@ internal sealed partial class V3SessionExecutor
             Exception? abortWriteException = null;
             try
             {
-                if (encryptedAbortTransport is not null)
+                if (encryptedAbortTransport is not null && unsafeToConfirm)
+                    encryptedAbortTransport.WritePlainAbortForRecoveryAsync(_proto.EncodeAbort(), CancellationToken.None).GetAwaiter().GetResult();
+                else if (encryptedAbortTransport is not null)
                     encryptedAbortTransport.WriteAbortForConfirmationAsync(_proto.EncodeAbort(), CancellationToken.None).GetAwaiter().GetResult();
                 else
                     _transport.WriteEp2Async(_proto.EncodeAbort(), CancellationToken.None).GetAwaiter().GetResult();   // 必达
@@ -344,6 +363,9 @@ internal sealed partial class V3SessionExecutor
                     bool redOff = TryReleaseRedPointerAfterAbort(ctx);
                     LogSafetyCritical($"[V3] EmergencyAbort({ctx}) ✓ fresh safe idle " +
                                       $"(第 {attempt} 次, sent={abortWriteSucceeded}, redOff={redOff})");
+                    if (exactFlushConfirmed)
+                        LogSafetyCritical($"[V3] EmergencyAbort({ctx}) {Math.Max(0, sentBeforeAbort - ackedBeforeAbort)} " +
+                                          $"of {sentBeforeAbort} sent points were not acknowledged as executed before ABORT.");
                     terminalIdleConfirmed = true;
                     terminalRedReleaseAttempted = true;
                     terminalRedReleaseSucceeded = redOff;
@@ -582,7 +604,7 @@ internal sealed partial class V3SessionExecutor
                         publishedStatusTick);
                     // A fatal alarm frame is still published and recorded but is not passed to
                     // OnStatusFrame.
-                    if (fatalAlarm) continue;
+                    if (fatalAlarm || !_statusMonitoringEnabled) continue;
                     try { OnStatusFrame?.Invoke(status); } catch { }
                     continue;
                 }
@@ -874,7 +896,7 @@ internal sealed partial class V3SessionExecutor
                     : V3Crypto.FinishChallenge(
                         challenge,
                         responses,
-                        gateAuthentication: false,
+                        openSession: false,
                         out _);
                 if (verification != V3Crypto.VerificationResult.Accepted)
                 {

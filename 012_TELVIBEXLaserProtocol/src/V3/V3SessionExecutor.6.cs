@@ -11,14 +11,20 @@ internal sealed partial class V3SessionExecutor
     /// The only normal exit is a confirmed completion. Every other exit is a TimeoutException or
     /// the exception thrown by CheckCancel. In conservation mode, progress is points sent minus the
     /// FIFO fill. Otherwise it comes from the 16-bit 0x5B counter relative to movedBaseline.
+    /// exactFlushConfirmed states that the sent count is exactly what reached the board, which is
+    /// what conservation needs, so it selects conservation mode. requireIdleConfirmation lets a
+    /// run of 65,535 points or more, whose 16-bit count cannot be told from a wrapped partial one,
+    /// complete on a count that matches modulo 65,536 once the idle evidence confirms it.
     /// </summary>
     private void WaitForPointsConsumed(int movedBaseline, long expectedPoints, int timeoutMs,
         System.Threading.CancellationToken ct, string completionAction,
         bool useConservation = false,
         ushort? expectedFinalX = null, ushort? expectedFinalY = null,
         Action? progressPulse = null, Action? terminalProbe = null,
-        bool requireExactCompletion = false)
+        bool requireExactCompletion = false,
+        bool exactFlushConfirmed = false, bool requireIdleConfirmation = false)
     {
+        useConservation |= exactFlushConfirmed;
         // The deadline is on wall-clock time and covers everything in the loop, including register
         // reads that may each block for up to 2000 ms.
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
@@ -153,7 +159,21 @@ internal sealed partial class V3SessionExecutor
                 // is done modulo 0x10000. For example, baseline 65000 and sample 1464 give (1464 -
                 // 65000) & 0xFFFF = 2000 points moved.
                 int realMoved = unchecked((int)filled) & 0xFFFF;
-                if (TryAcceptBufferedMovedProgress(movedBaseline, realMoved, lastMoved, expectedPoints, out long monotonicMoved))
+                bool progressAccepted = TryAcceptBufferedMovedProgress(
+                    movedBaseline, realMoved, lastMoved, expectedPoints, out long monotonicMoved);
+                // Past 65,534 points a count matching modulo 65,536 stands for the whole run; the
+                // idle evidence below (two advancing frames, marking stopped, FIFO empty) must
+                // then prove the stream has stopped.
+                if (!progressAccepted && requireIdleConfirmation
+                    && expectedPoints >= 0xFFFF
+                    && (requireExactCompletion
+                        ? IsMovedModuloExactlyComplete(movedBaseline, realMoved, expectedPoints)
+                        : IsMovedModuloWithinCompletionTolerance(movedBaseline, realMoved, expectedPoints)))
+                {
+                    progressAccepted = true;
+                    monotonicMoved = expectedPoints;
+                }
+                if (progressAccepted)
                 {
                     lastMoved = monotonicMoved;
                     // Architecture: compare against the raw full-mode drain

@@ -83,12 +83,17 @@ namespace TELVIBEX.Laser.Protocol.V3
                 if (!cao.fifoGuardEnabled) return;
                 safeBoundaryCount++;
                 var settings = cao.fifoGuardSettings;
+                // Points resuming after an idle board must reach the transition lead.
+                double requiredLead = certifiedIdleRestartPending
+                    ? settings.TransitionGuardLeadMilliseconds
+                    : settings.RefillTriggerLeadMilliseconds;
                 double lead = ProbeGuardLead(out long available, out double elapsedMs, out string source);
                 cao.flightRecorder?.RecordGuard(EventKind.GuardProbe, leadBeforeMilliseconds: lead,
                     success: double.IsFinite(lead));
-                if (lead >= settings.RefillTriggerLeadMilliseconds && !certifiedIdleRestartPending)
+                if (lead >= requiredLead)
                 {
                     safeBoundaryNoFlushCount++;
+                    certifiedIdleRestartPending = false;
                     return;
                 }
                 // Buffered points count toward the lead only once they are on the board.
@@ -96,9 +101,10 @@ namespace TELVIBEX.Laser.Protocol.V3
                 SubmitBufferedSegment();
                 cao.bzv._transport.DrainEp2();
                 lead = ProbeGuardLead(out available, out elapsedMs, out source);
-                if (lead >= settings.RefillTriggerLeadMilliseconds && !certifiedIdleRestartPending)
+                if (lead >= requiredLead)
                 {
                     safeBoundaryRecoveredAfterFlushCount++;
+                    certifiedIdleRestartPending = false;
                     return;
                 }
                 if (!double.IsFinite(lead))
@@ -109,73 +115,94 @@ namespace TELVIBEX.Laser.Protocol.V3
                     certifiedIdleRestartPending = false;
                     return;
                 }
-                double limitMs = cao.fifoGuardInitialOnly
-                    ? 90.0
-                    : V3StreamingDeliveryGuard.ComputeProductionAdaptiveTotalLimitMilliseconds(
-                        submittedPhysicalCycles, cao.fifoGuard.TotalRefillPhysicalCycles);
-                var plan = cao.fifoGuard.PlanRefill(available, elapsedMs, limitMs);
-                cao.flightRecorder?.RecordGuard(EventKind.GuardPlan,
-                    leadBeforeMilliseconds: plan.LeadBeforeMilliseconds,
-                    plannedLeadMilliseconds: plan.LeadAfterMilliseconds,
-                    deliveredCycles: plan.PlannedPhysicalCycles,
-                    success: plan.HasRefill);
-                if (!plan.HasRefill)
-                {
-                    if (MustAbortAfterFifoGuardBudgetExhausted(cao.fifoGuardSham, cao.fifoGuardInitialOnly,
-                            lead, cao.fifoGuard.IsBudgetExhausted(limitMs)))
-                        throw new TimeoutException(
-                            $"FIFO guard refill budget exhausted with lead {lead:F1} ms ({source}).");
-                    certifiedIdleRestartPending = false;
-                    return;
-                }
-                if (plan.WasLimited && MustAbortAfterLimitedFifoGuardRefill(
-                        cao.fifoGuardSham, cao.fifoGuardInitialOnly, plan.LeadAfterMilliseconds))
-                    throw new TimeoutException(
-                        $"FIFO guard refill limited to {plan.LeadAfterMilliseconds:F1} ms of lead ({source}).");
-
-                // The delivery barrier: only acknowledgements newer than this generation may
-                // measure the refill.
-                long barrierGeneration = cao.bzv.TryGetFifoGuardBatchAckSnapshot(
-                    out long generation, out _, out _, out _) ? generation : 0;
                 long observationTicks = fifoGuardClockObservationTicks;
                 double ElapsedSinceObservationMs() =>
                     (Stopwatch.GetTimestamp() - observationTicks) * 1000.0 / Stopwatch.Frequency;
-                double continuity = ComputeFifoGuardLinearLeadMilliseconds(lead, 0, ElapsedSinceObservationMs());
-                minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuity);
-                if (MustAbortBeforeFifoGuardRefillDelivery(cao.fifoGuardSham, firstLaserOnIndex >= 0,
-                        continuity, certifiedIdleRestartPending, 0))
-                {
-                    postRefillContinuityFailureCount++;
-                    cao.flightRecorder?.RecordGuard(EventKind.GuardFailure,
-                        continuityBeforeMilliseconds: continuity, success: false);
-                    throw new TimeoutException(
-                        $"FIFO guard lead ran out before refill delivery ({continuity:F1} ms).");
-                }
 
-                long refillStart = globalIdx;
-                var holds = plan.GetHoldCycles(cao.fifoGuardSham);
+                // One packet per planned action, until a plan reaches its target or nothing more
+                // can be planned. Each plan starts from the linear lead left by the packets before.
                 long delivered = 0;
-                for (int i = 0; i < holds.Count; i++)
+                int packets = 0;
+                int refillPoints = 0;
+                while (true)
                 {
-                    var dwell = ILaserProtocol.V3Point.Jump(msg.X, msg.Y, holds[i]);
-                    AddPointWithStatus(in dwell, false, true);
-                    delivered += V3StreamingDeliveryGuard.ComputeEffectivePhysicalCycles(holds[i]);
-                }
-                lock (cao.refillProgressLock)
-                {
-                    cao.refillPhysicalRanges.Add((refillStart, globalIdx));
-                }
-                SubmitBufferedSegment();
-                cao.bzv._transport.DrainEp2();
-                double continuityAfter = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
-                minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuityAfter);
-                cao.flightRecorder?.RecordGuard(EventKind.GuardPacketDelivered,
-                    continuityBeforeMilliseconds: continuity,
-                    continuityAfterMilliseconds: continuityAfter,
-                    packetOrdinal: holds.Count,
-                    deliveredCycles: delivered);
-                cao.flightRecorder?.RecordGuard(EventKind.GuardBarrier, barrierGeneration: barrierGeneration);
+                    double limitMs = cao.fifoGuardInitialOnly
+                        ? 90.0
+                        : V3StreamingDeliveryGuard.ComputeProductionAdaptiveTotalLimitMilliseconds(
+                            submittedPhysicalCycles, cao.fifoGuard.TotalRefillPhysicalCycles);
+                    var plan = cao.fifoGuard.PlanRefill(
+                        checked(available + delivered), elapsedMs + ElapsedSinceObservationMs(), limitMs);
+                    cao.flightRecorder?.RecordGuard(EventKind.GuardPlan,
+                        leadBeforeMilliseconds: plan.LeadBeforeMilliseconds,
+                        plannedLeadMilliseconds: plan.LeadAfterMilliseconds,
+                        packetOrdinal: packets,
+                        deliveredCycles: plan.PlannedPhysicalCycles,
+                        success: plan.HasRefill);
+                    if (!plan.HasRefill)
+                    {
+                        if (MustAbortAfterFifoGuardBudgetExhausted(cao.fifoGuardSham, cao.fifoGuardInitialOnly,
+                                plan.LeadBeforeMilliseconds, cao.fifoGuard.IsBudgetExhausted(limitMs)))
+                            throw new TimeoutException(
+                                $"FIFO guard refill budget exhausted with lead {plan.LeadBeforeMilliseconds:F1} ms ({source}).");
+                        break;
+                    }
+                    double continuity = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
+                    minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuity);
+                    if (MustAbortBeforeFifoGuardRefillDelivery(cao.fifoGuardSham, firstLaserOnIndex >= 0,
+                            continuity, certifiedIdleRestartPending, packets))
+                    {
+                        postRefillContinuityFailureCount++;
+                        cao.flightRecorder?.RecordGuard(EventKind.GuardFailure,
+                            continuityBeforeMilliseconds: continuity, packetOrdinal: packets, success: false);
+                        throw new TimeoutException(
+                            $"FIFO guard lead ran out before refill delivery ({continuity:F1} ms).");
+                    }
 
+                    long refillStart = globalIdx;
+                    var holds = plan.GetHoldCycles(cao.fifoGuardSham);
+                    for (int i = 0; i < holds.Count; i++)
+                    {
+                        var dwell = ILaserProtocol.V3Point.Jump(msg.X, msg.Y, holds[i]);
+                        AddPointWithStatus(in dwell, false, true);
+                        delivered += V3StreamingDeliveryGuard.ComputeEffectivePhysicalCycles(holds[i]);
+                    }
+                    refillPoints += holds.Count;
+                    lock (cao.refillProgressLock)
+                    {
+                        cao.refillPhysicalRanges.Add((refillStart, globalIdx));
+                    }
+                    SubmitBufferedSegment();
+                    cao.bzv._transport.DrainEp2();
+                    packets++;
+                    double continuityAfter = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
+                    minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuityAfter);
+                    cao.flightRecorder?.RecordGuard(EventKind.GuardPacketDelivered,
+                        continuityBeforeMilliseconds: continuity,
+                        continuityAfterMilliseconds: continuityAfter,
+                        packetOrdinal: packets,
+                        deliveredCycles: delivered);
+                    if (!plan.WasLimited) break;
+                    // A limited plan that the remaining budget cannot follow up ends the refill
+                    // short of its target.
+                    if (cao.fifoGuard.IsBudgetExhausted(limitMs))
+                    {
+                        if (MustAbortAfterLimitedFifoGuardRefill(
+                                cao.fifoGuardSham, cao.fifoGuardInitialOnly, plan.LeadAfterMilliseconds))
+                            throw new TimeoutException(
+                                $"FIFO guard refill limited to {plan.LeadAfterMilliseconds:F1} ms of lead ({source}).");
+                        break;
+                    }
+                }
+                if (packets == 0)
+                {
+                    certifiedIdleRestartPending = false;
+                    return;
+                }
+                // The delivery barrier, taken once the refill is drained to the board: only
+                // acknowledgements newer than this generation may measure it.
+                long barrierGeneration = cao.bzv.TryGetFifoGuardBatchAckSnapshot(
+                    out long generation, out _, out _, out _) ? generation : 0;
+                cao.flightRecorder?.RecordGuard(EventKind.GuardBarrier, barrierGeneration: barrierGeneration);
                 // The refill is measured by the first acknowledgement after the barrier, waited
                 // for at most FifoGuardFreshAckWaitMilliseconds; without one the linear estimate
                 // stands alone.
@@ -209,7 +236,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     deliveredCycles: delivered,
                     success: !abort);
                 cao.bzv.Log($"[V3Stream][FIFO-GUARD] refill #{cao.fifoGuard.RefillCount}: lead {lead:F1} ms, "
-                    + $"{holds.Count} points / {delivered} cyc, measured {measured:F1} ms ({source}).");
+                    + $"{packets} packets, {refillPoints} points / {delivered} cyc, measured {measured:F1} ms ({source}).");
                 if (abort)
                 {
                     postRefillMeasuredLeadFailureCount++;

@@ -164,7 +164,8 @@ namespace TELVIBEX.Laser.Protocol.V3
 
         /// <summary>
         /// The transport is required. Bytes per point are fixed here from pointOnlyMode for the
-        /// life of the executor.
+        /// life of the executor. With enableStatusMonitoring false the EP4 reader still decodes
+        /// status frames for the executor but hands none to OnStatusFrame.
         /// </summary>
         public V3SessionExecutor(
             IXD2DUsbTransport transport,
@@ -172,8 +173,10 @@ namespace TELVIBEX.Laser.Protocol.V3
             Action onSafetyStopLatched = null,
             Action<bool> onStopOutputWritten = null,
             Action<bool> onRedPointerOutputWritten = null,
-            bool pointOnlyMode = true)
+            bool pointOnlyMode = true,
+            bool enableStatusMonitoring = true)
         {
+            _statusMonitoringEnabled = enableStatusMonitoring;
             _transport = transport ?? throw new ArgumentNullException(nameof(transport));
             _proto = proto ?? new V3Protocol();
             _pointOnlyMode = pointOnlyMode;

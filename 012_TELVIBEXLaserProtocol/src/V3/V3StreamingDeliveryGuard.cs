@@ -55,6 +55,11 @@ internal sealed class V3StreamingDeliveryGuardSettings
     public double MaxRefillMilliseconds { get; }
     public int MaxRefillCount { get; }
     public double MaxTotalRefillMilliseconds { get; }
+    /// <summary>
+    /// Lead required at a transition, where points resume after the board went idle (a
+    /// certified idle restart or queued I/O); NaN at construction makes it equal the trigger.
+    /// </summary>
+    public double TransitionGuardLeadMilliseconds { get; }
 
     public V3StreamingDeliveryGuardSettings(
         bool enabled = true,
@@ -62,7 +67,8 @@ internal sealed class V3StreamingDeliveryGuardSettings
         double refillTriggerLeadMilliseconds = double.NaN,
         double maxRefillMilliseconds = DefaultMaxRefillMilliseconds,
         int maxRefillCount = DefaultMaxRefillCount,
-        double maxTotalRefillMilliseconds = DefaultMaxTotalRefillMilliseconds)
+        double maxTotalRefillMilliseconds = DefaultMaxTotalRefillMilliseconds,
+        double transitionGuardLeadMilliseconds = double.NaN)
     {
         ValidateFinitePositive(targetLeadMilliseconds, nameof(targetLeadMilliseconds));
         // NaN makes the trigger equal the target, so a refill is planned as soon as lead drops
@@ -86,6 +92,11 @@ internal sealed class V3StreamingDeliveryGuardSettings
         MaxRefillMilliseconds = maxRefillMilliseconds;
         MaxRefillCount = maxRefillCount;
         MaxTotalRefillMilliseconds = maxTotalRefillMilliseconds;
+        double transition = double.IsNaN(transitionGuardLeadMilliseconds)
+            ? trigger
+            : transitionGuardLeadMilliseconds;
+        ValidateFinitePositive(transition, nameof(transitionGuardLeadMilliseconds));
+        TransitionGuardLeadMilliseconds = transition;
     }
 
     private static void ValidateFinitePositive(double value, string parameterName)

@@ -25,6 +25,13 @@ namespace TELVIBEX.Laser.Protocol.V3
             public V3PointBudgetExceededException(string message) : base(message) { }
         }
 
+        /// <summary>The streaming producer met a job the connected board model cannot run.</summary>
+        public sealed class V3StreamingUnsupportedException : Exception
+        {
+            public V3StreamingUnsupportedException(string message, Exception innerException)
+                : base(message, innerException) { }
+        }
+
         // One hardware frame floor: 500 cycles at 48 MHz.
         private const uint FrameFloorCycles = 500u;
         private const double FrameFloorSec = 1.0416666666666666e-05;
