@@ -31,7 +31,9 @@ namespace TELVIBEX.Laser.Protocol.V3
             uint[] groupPwmPeriods = null,
             uint[] groupQPulseCycles = null,
             string[] groupLabels = null,
-            Action<int, string> groupCompletedCallback = null,
+            // Fired once, after the first batch of points has been accepted on EP2: the number of
+            // points in that batch and a short note.
+            Action<int, string> onFirstBatchSent = null,
             // When true, the crypto handshake is skipped. Caller asserts that
             // another session ran crypto on this connection earlier and the
             // device has stayed powered + USB-bound the whole time.
@@ -41,7 +43,8 @@ namespace TELVIBEX.Laser.Protocol.V3
             // Fired after each segmented-rotary move is committed:
             // lets the UI bind the GCode view to the angle the axis actually moved to.
             Action<double> rotaryMoveCommittedCallback = null,
-            Action<string> ioNotify = null,
+            // Receives this session's executor log lines (untimestamped) while it runs.
+            Action<string> logWriter = null,
             // Fired when a queued-IO pulse writes a GPIO line, so the Live UI lamps
             // track trajectory-embedded frames too.
             Action<int, bool> ioGpioWritten = null,
@@ -50,7 +53,9 @@ namespace TELVIBEX.Laser.Protocol.V3
             double initialRotaryCommandAngleDegrees = 0.0,
             long initialRotaryPositionPulses = 0,
             Action<int, int, bool> executionProgressCallback = null,
-            bool denseTwoFrameActive = false)
+            bool denseTwoFrameActive = false,
+            Action<int, string> groupCompletedCallback = null,
+            Action<string> ioNotify = null)
         {
             // Missing inputs fail before any device or shared state is touched.
             if (channel == null) { Log("[V3Stream] channel == null."); return false; }
@@ -151,6 +156,8 @@ namespace TELVIBEX.Laser.Protocol.V3
             ref V3StreamingFlightRecorder flightRecorder = ref scope.flightRecorder;
             bool alreadyCompleted = false;
             var originalThreadPriority = Thread.CurrentThread.Priority;
+            _sessionLogSink = logWriter;
+            _sessionFirstBatchSent = onFirstBatchSent;
             try
             {
                 // The EP4 reader is started inside the try, so the finally block stops it on every
@@ -1065,6 +1072,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                             flightRecorder.WriterError.Message);
                     }
                 }
+                _sessionFirstBatchSent = null;
+                _sessionLogSink = null;
             }
         }
 

@@ -8,7 +8,7 @@ using V3Status = TELVIBEX.Core.Laser.Usb.ILaserProtocol.V3Status;
 
 namespace TELVIBEX.Laser.Protocol.V3;
 
-internal sealed partial class V3SessionExecutor
+internal sealed partial class V3SessionExecutor : IDisposable
 {
     internal const double FifoGuardMaximumAckAgeMilliseconds = 250.0;
     internal const int FifoGuardFreshAckWaitMilliseconds = 25;
@@ -23,6 +23,14 @@ internal sealed partial class V3SessionExecutor
     private readonly Action<bool>? _onStopOutputWritten;
     private readonly Action<bool>? _onRedPointerOutputWritten;
     private readonly bool _statusMonitoringEnabled;
+    private readonly bool _assertAuthForStrobe;
+    private readonly bool _sparseMdEnabled;
+    private readonly bool _ownsTransport;
+    private readonly bool _registerRecoveryEnabled;
+    // Receives this session's log lines while a streaming session that was given one runs.
+    private Action<string>? _sessionLogSink;
+    // Fired once after the first accepted batch of a streaming session that was given one.
+    private Action<int, string>? _sessionFirstBatchSent;
     private const int GatePollSliceMs = 25;
     private const int IdleConfirmMs = 200;
     private const int StalledIdleGraceMs = 6000;
@@ -138,7 +146,22 @@ internal sealed partial class V3SessionExecutor
     {
         // Timestamps use local time, not UTC.
         LogWriter?.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] {msg}");
+        _sessionLogSink?.Invoke(msg);
         TELVIBEX.Core.ExtensionAxis.RotaryAxisDesktopLog.Log(msg);
+    }
+
+    /// <summary>Executor log line from outside a session (no writer): the desktop log only.</summary>
+    internal static void ExecutorLog(string msg)
+    {
+        TELVIBEX.Core.ExtensionAxis.RotaryAxisDesktopLog.Log(msg);
+    }
+
+    /// <summary>Stops the EP4 reader; an executor built with ownsTransport also disposes the
+    /// transport it was given.</summary>
+    public void Dispose()
+    {
+        StopEp4Reader();
+        if (_ownsTransport) _transport.Dispose();
     }
 
     private void LogDiagnosticNonThrowing(string msg)
@@ -168,10 +191,12 @@ internal sealed partial class V3SessionExecutor
         catch (Exception ex) { Log("[V3Executor] MarkExecutionStarted callback failed: " + ex.Message); }
     }
 
-    private void ReportFirstBatchSubmitted()
+    private void ReportFirstBatchSubmitted(int batchPoints = 0)
     {
         try { OnFirstBatchSubmitted?.Invoke(); }
         catch (Exception ex) { Log("[V3Executor] FirstBatchSubmitted callback failed: " + ex.Message); }
+        try { _sessionFirstBatchSent?.Invoke(batchPoints, "first batch sent"); }
+        catch (Exception ex) { Log("[V3Executor] FirstBatchSent callback failed: " + ex.Message); }
     }
 
     /// <summary>Prepare the newly selected execution. Acceptance stays off until

@@ -117,7 +117,9 @@ namespace TELVIBEX.Laser.Protocol.V3
                             pointTraceFieldSizeMm: _fieldSizeMm,
                             modAmplitudeScale: 2048,
                             markingFlowControl: NormalizeMarkingFlowControl(sessionParams.MarkingFlowControl),
-                            isSafetyStopRequested: () => Volatile.Read(ref _safetyStopRequested) != 0);
+                            isSafetyStopRequested: () => Volatile.Read(ref _safetyStopRequested) != 0,
+                            sessionParams: sessionParams,
+                            fieldSizeMm: _fieldSizeMm);
                     }
                     catch (Exception ex)
                     {
@@ -543,7 +545,10 @@ namespace TELVIBEX.Laser.Protocol.V3
                         producerState,
                         sessionParams.FiberConfiguration,
                         groupMopaPulseParameters,
-                        isSafetyStopRequested: () => Volatile.Read(ref _safetyStopRequested) != 0);
+                        isSafetyStopRequested: () => Volatile.Read(ref _safetyStopRequested) != 0,
+                        sessionParams: sessionParams,
+                        fieldSizeMm: _fieldSizeMm,
+                        segments: segments);
                 }
                 catch (Exception ex)
                 {

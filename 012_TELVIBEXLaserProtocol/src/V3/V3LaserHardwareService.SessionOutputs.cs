@@ -150,4 +150,8 @@ public sealed partial class V3LaserHardwareService
                 ["moDelayUs"] = moDelay.HasValue ? moDelay.Value : (object)"<unchanged>"
             });
     }
+
+    /// <summary>A job that sets no marking flow control streams with it on (the safe refill
+    /// boundaries the FIFO guard refills at).</summary>
+    private static bool NormalizeMarkingFlowControl(bool? markingFlowControl) => markingFlowControl ?? true;
 }

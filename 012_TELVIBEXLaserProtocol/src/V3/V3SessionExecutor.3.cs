@@ -815,6 +815,27 @@ internal sealed partial class V3SessionExecutor
     }
 
     /// <summary>
+    /// Waits for a status frame newer than the given tick that reports the board authenticated.
+    /// </summary>
+    private bool WaitForAuthenticatedStatus(int statusTickBeforeCryptoAck, int timeoutMs, CancellationToken ct)
+    {
+        DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < deadline)
+        {
+            ct.ThrowIfCancellationRequested();
+            PublishedStatusSnapshot? snapshot = Volatile.Read(in _publishedStatus);
+            if (snapshot is not null && HasStatusFrameAdvanced(statusTickBeforeCryptoAck, snapshot.Tick)
+                && snapshot.Status.Authenticated)
+                return true;
+            Thread.Sleep(1);
+        }
+        if (LastError == null)
+            LastError = "CRYPTO_ACK 后板卡状态未报告已认证。" + LatestStatusDiag();
+        Log("[V3Executor] " + LastError);
+        return false;
+    }
+
+    /// <summary>
     /// 加密握手：4 次 CRYPTO_WRITE（TIME/RAND_A/RAND_B/VERIFY）→ 读寄存器 84 等 bit0=1 → 读寄存器 80..83 → 写 CRYPTO_ACK。
     /// </summary>
     /// <returns>握手是否最终成功。</returns>
@@ -924,6 +945,10 @@ internal sealed partial class V3SessionExecutor
                 {
                     if (!_alarmDetectionArmed) ArmAlarmDetection();
                 }
+                // With assertAuthForStrobe the board must also report itself authenticated in a
+                // status frame published after the ACK (the barrier above already needs that).
+                if (_assertAuthForStrobe && !WaitForAuthenticatedStatus(ackBaseline, 600, ct))
+                    return false;
                 // The auth reset and watchdog timestamp are updated only on a successful
                 // handshake.
                 OnAuthReset?.Invoke();
@@ -945,6 +970,18 @@ internal sealed partial class V3SessionExecutor
 
     /// <summary>仅用于 header-only crypto ACK；活动 cipher 中不能插入直接寄存器读。</summary>
     private uint ReadRegister(byte regAddr, CancellationToken ct, int timeoutMs = 2000)
+    {
+        uint value = ReadRegisterOnce(regAddr, ct, timeoutMs);
+        // With register recovery a failed read is issued once more.
+        if (value == uint.MaxValue && _registerRecoveryEnabled)
+        {
+            Log($"[V3Executor] REG_READ {regAddr} failed; reading it once more.");
+            value = ReadRegisterOnce(regAddr, ct, timeoutMs);
+        }
+        return value;
+    }
+
+    private uint ReadRegisterOnce(byte regAddr, CancellationToken ct, int timeoutMs)
     {
         lock (_regReadRequestLock)
         {

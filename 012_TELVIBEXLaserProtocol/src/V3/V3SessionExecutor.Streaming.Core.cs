@@ -159,7 +159,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 if (!firstBatchSubmitted)
                 {
                     firstBatchSubmitted = true;
-                    cao.bzv.ReportFirstBatchSubmitted();
+                    cao.bzv.ReportFirstBatchSubmitted(segCount);
                 }
 
                 // Record trace with cmdTotal = sentPoints BEFORE this batch's increment.

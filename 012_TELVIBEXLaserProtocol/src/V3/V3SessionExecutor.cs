@@ -45,6 +45,8 @@ namespace TELVIBEX.Laser.Protocol.V3
             // With no log writer and no active monitor, the four register reads are skipped
             // entirely.
             if (LogWriter == null && !V3MarkMonitor.Active) { return; }
+            // Sparse mark-debug sessions read them only for a log writer.
+            if (LogWriter == null && _sparseMdEnabled) { return; }
             try
             {
                 // reg91=[31:16]ack|[15:0]tx_moved, reg92=[15:0]hdr_reject, reg97=[31:16]starve_cycles|[15:0]starve, reg112=掉线重枚举计数
@@ -166,6 +168,11 @@ namespace TELVIBEX.Laser.Protocol.V3
         /// The transport is required. Bytes per point are fixed here from pointOnlyMode for the
         /// life of the executor. With enableStatusMonitoring false the EP4 reader still decodes
         /// status frames for the executor but hands none to OnStatusFrame.
+        /// assertAuthForStrobe: a handshake also needs a fresh status frame reporting the board
+        /// authenticated after CRYPTO_ACK. sparseMdEnabled: the session-end supply diagnostics
+        /// (four register reads) run only with a log writer, not for the mark monitor alone.
+        /// ownsTransport: Dispose disposes the transport. registerRecoveryEnabled: a register
+        /// read that times out is issued once more before it counts as failed.
         /// </summary>
         public V3SessionExecutor(
             IXD2DUsbTransport transport,
@@ -174,9 +181,17 @@ namespace TELVIBEX.Laser.Protocol.V3
             Action<bool> onStopOutputWritten = null,
             Action<bool> onRedPointerOutputWritten = null,
             bool pointOnlyMode = true,
-            bool enableStatusMonitoring = true)
+            bool enableStatusMonitoring = true,
+            bool assertAuthForStrobe = false,
+            bool sparseMdEnabled = false,
+            bool ownsTransport = false,
+            bool registerRecoveryEnabled = false)
         {
             _statusMonitoringEnabled = enableStatusMonitoring;
+            _assertAuthForStrobe = assertAuthForStrobe;
+            _sparseMdEnabled = sparseMdEnabled;
+            _ownsTransport = ownsTransport;
+            _registerRecoveryEnabled = registerRecoveryEnabled;
             _transport = transport ?? throw new ArgumentNullException(nameof(transport));
             _proto = proto ?? new V3Protocol();
             _pointOnlyMode = pointOnlyMode;
@@ -304,6 +319,41 @@ namespace TELVIBEX.Laser.Protocol.V3
                    $"marking={s.MarkingActive}, auth={s.Authenticated}, watchdog={s.WatchdogExpire}, " +
                    $"authErr={s.AuthError}, ringDiag=0x{s.RingDiagnostic:X1}, underflow={s.FifoUnderflow}, " +
                    $"ioAbort={s.IoAbort}, gpio=0x{s.GpioIn:X2}";
+        }
+
+        /// <summary>
+        /// Short session without progress callbacks (park moves, test pulses). mergedSegments
+        /// holds the end index of each merged segment (null = one segment); the session also
+        /// stops when ownershipToken, the processing session's run token, is cancelled.
+        /// fiberMopaPerPoint holds the MOPA pulse parameter, one per segment.
+        /// </summary>
+        public bool ExecuteSession(
+            List<TELVIBEX.Core.Laser.Usb.ILaserProtocol.V3Point> points,
+            int[] mergedSegments,
+            CancellationToken cancelToken,
+            uint pwmPeriod = 2400,
+            byte laserType = 0,
+            uint qPulseCycles = 0,
+            uint flags = 16384u,
+            CancellationToken? ownershipToken = null,
+            V3FiberSessionConfig fiberConfig = null,
+            ushort[] fiberMopaPerPoint = null)
+        {
+            // Per-segment registers stay the session's own; only the boundaries are handed on.
+            uint[] segmentPwm = null, segmentQ = null;
+            if (mergedSegments != null && mergedSegments.Length > 0)
+            {
+                segmentPwm = new uint[mergedSegments.Length];
+                segmentQ = new uint[mergedSegments.Length];
+                Array.Fill(segmentPwm, pwmPeriod);
+                Array.Fill(segmentQ, qPulseCycles);
+            }
+            if (ownershipToken is not { CanBeCanceled: true } owner)
+                return ExecuteSession(points, null, cancelToken, pwmPeriod, laserType, qPulseCycles, flags,
+                    mergedSegments, null, null, segmentPwm, segmentQ, false, fiberConfig, fiberMopaPerPoint);
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, owner);
+            return ExecuteSession(points, null, linked.Token, pwmPeriod, laserType, qPulseCycles, flags,
+                mergedSegments, null, null, segmentPwm, segmentQ, false, fiberConfig, fiberMopaPerPoint);
         }
 
         /// <summary>

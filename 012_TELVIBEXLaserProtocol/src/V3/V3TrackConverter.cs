@@ -936,6 +936,137 @@ namespace TELVIBEX.Laser.Protocol.V3
         }
 
         /// <summary>
+        /// Streaming producer: converts the groups with ConvertGroupsCore straight into the
+        /// executor's channel (ChannelPointSink: point chunks, group boundaries, IO ops, End).
+        /// Before each chunk it stops on cancel, safety stop or a published producer failure,
+        /// waits out a pause, and asks for the chunk's safety time (that request may refuse the
+        /// job). The session values given here override those of sessionParams; the field size
+        /// falls back to the point-trace field size. markingFlowControl false leaves the safe
+        /// refill boundaries out of the stream. The per-group registers, MOPA pulses, visible
+        /// point base, trace path and modulation scale are the executor's and are not used here.
+        /// With segments (segmented rotary) the groups are taken from them, segment by segment.
+        /// </summary>
+        internal static void ConvertStreaming(
+            System.Collections.Concurrent.BlockingCollection<V3StreamMsg> channel,
+            List<TELVIBEXPenGroup> groups,
+            Func<bool> isCancelRequested,
+            CancellationToken ct,
+            Action<CancellationToken> waitWhilePaused,
+            Func<int, int> requestSafetyMs,
+            uint pwmPeriod,
+            byte laserType,
+            uint qPulseCycles,
+            uint flags,
+            uint[] groupPwmPeriods,
+            uint[] groupQPulseCycles,
+            System.Diagnostics.Stopwatch swStartLatency,
+            V3StreamingProducerState producerState,
+            V3FiberSessionConfig? fiberConfiguration,
+            ushort[]? groupMopaPulseParameters,
+            long groupVisiblePointBase = 0L,
+            string? pointTracePath = null,
+            double pointTraceFieldSizeMm = 0.0,
+            int modAmplitudeScale = 0,
+            bool markingFlowControl = true,
+            Func<bool>? isSafetyStopRequested = null,
+            V3SessionParams? sessionParams = null,
+            double fieldSizeMm = 0.0,
+            IReadOnlyList<SegmentedRotaryMarkSegment>? segments = null)
+        {
+            var p = sessionParams ?? V3SessionParams.Default;
+            p.PwmPeriod = pwmPeriod;
+            p.LaserType = laserType;
+            p.QPulseCycles = qPulseCycles;
+            p.Flags = flags;
+            p.FiberConfiguration = fiberConfiguration;
+            double field = fieldSizeMm > 0 ? fieldSizeMm : pointTraceFieldSizeMm;
+            if (!(field > 0))
+                throw new ArgumentOutOfRangeException(nameof(fieldSizeMm), "Streaming conversion needs the field size.");
+            long t0 = swStartLatency?.ElapsedMilliseconds ?? 0;
+            var sink = new ChannelPointSink(channel, ct);
+            var gated = new StreamingGateSink(sink, markingFlowControl, () =>
+            {
+                ct.ThrowIfCancellationRequested();
+                if (isCancelRequested?.Invoke() == true || isSafetyStopRequested?.Invoke() == true)
+                    throw new OperationCanceledException("Streaming conversion stopped.");
+                var failure = producerState?.ReadFailure();
+                if (failure != null)
+                    throw new OperationCanceledException("Streaming conversion stopped after a published failure.", failure);
+                waitWhilePaused?.Invoke(ct);
+                requestSafetyMs?.Invoke(StreamingGateSink.ChunkPoints * V3Protocol.BytesPerPoint);
+            });
+            if (segments == null)
+            {
+                ConvertGroupsCore(groups, field, p, gated, ParallelConvert);
+            }
+            else
+            {
+                // Segmented rotary: each segment is converted on its own (as its echo is) and
+                // followed by its boundary, which carries the move after it. Group indices run on
+                // across segments, in the order of the flattened groups.
+                int groupOffset = 0;
+                for (int si = 0; si < segments.Count; si++)
+                {
+                    var seg = segments[si];
+                    var segGroups = (seg?.Groups ?? new List<TELVIBEXPenGroup>())
+                        .FindAll(g => g?.Tracks != null);
+                    if (segGroups.Count > 0)
+                        ConvertGroupsCore(segGroups, field, p, gated, ParallelConvert,
+                            groupIndexOffset: groupOffset);
+                    groupOffset += segGroups.Count;
+                    sink.AddSegmentBoundary(si, seg?.MoveAfterDegrees ?? 0.0, seg?.Label);
+                }
+            }
+            sink.Complete();
+            if (swStartLatency != null)
+                V3SessionExecutor.ExecutorLog($"[V3Stream] producer done: {sink.TotalCount} points, " +
+                    $"{swStartLatency.ElapsedMilliseconds - t0} ms (at {swStartLatency.ElapsedMilliseconds} ms)");
+        }
+
+        /// <summary>
+        /// Default safety time for a payload: 500 cycles (one frame floor at 48 MHz) per point
+        /// it holds plus 500 ms, as the executor's drain estimate counts.
+        /// </summary>
+        internal static int ComputeDefaultSafetyMs(int byteCount)
+        {
+            long pointCount = Math.Max(1, byteCount / Math.Max(1, V3Protocol.BytesPerPoint));
+            return (int)Math.Min(int.MaxValue, Math.Ceiling(pointCount * (double)FrameFloorCycles / 48_000.0) + 500.0);
+        }
+
+        /// <summary>Runs the gate before every chunk of points that goes into the inner sink.</summary>
+        private sealed class StreamingGateSink : IV3PointSink
+        {
+            internal const int ChunkPoints = 1024;
+            private readonly IV3PointSink _inner;
+            private readonly bool _safeRefillBoundaries;
+            private readonly Action _gate;
+
+            internal StreamingGateSink(IV3PointSink inner, bool safeRefillBoundaries, Action gate)
+            {
+                _inner = inner;
+                _safeRefillBoundaries = safeRefillBoundaries;
+                _gate = gate;
+            }
+
+            public int Count => _inner.Count;
+            public double FrameFloorPhase { get => _inner.FrameFloorPhase; set => _inner.FrameFloorPhase = value; }
+
+            public void Add(in ILaserProtocol.V3Point p)
+            {
+                if (_inner.Count % ChunkPoints == 0) _gate();
+                _inner.Add(in p);
+            }
+
+            public void OnGroupEnd(int groupIndex) => _inner.OnGroupEnd(groupIndex);
+            public void OnIoOp(in V3IoOp op) => _inner.OnIoOp(in op);
+
+            public void OnSafeRefillBoundary(ushort x, ushort y)
+            {
+                if (_safeRefillBoundaries) _inner.OnSafeRefillBoundary(x, y);
+            }
+        }
+
+        /// <summary>
         /// True when cheap point-work estimate exceeds threshold (streaming path).
         /// </summary>
         internal static bool EstimateExceedsStreamingThreshold(
@@ -2130,6 +2261,8 @@ namespace TELVIBEX.Laser.Protocol.V3
             public bool VectorPointMode;
             public bool TwoFrameDenseVectorMode;
             public TELVIBEXCalibrationParams? Calibration;
+            /// <summary>Safe refill boundaries in the marking stream; null = the default (on).</summary>
+            public bool? MarkingFlowControl;
 
             public static V3SessionParams Default => new V3SessionParams
             {

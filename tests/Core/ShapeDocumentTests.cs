@@ -1,0 +1,52 @@
+using System.IO;
+using TELVIBEX.Common.Serialization;
+using TELVIBEX.Core;
+using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Topology;
+using Xunit;
+
+namespace TELVIBEX.Tests.Core;
+
+public class ShapeDocumentTests
+{
+    /// <summary>
+    /// A document with a body whose array stacks on a rectangle: saved and loaded back, the stack,
+    /// the parameters and the array's geometry come back.
+    /// </summary>
+    [Fact]
+    public void ShapeStackLoadsBackEqual()
+    {
+        var folder = Directory.CreateTempSubdirectory("core-shapes-").FullName;
+        try
+        {
+            var model = new Model();
+            var layer = new Layer { Name = "Mark" };
+            model.Layers.Add(layer);
+            var body = new Body { Name = "Body_1", Layer = layer };
+            var rectangle = new Rectangle();
+            Assert.True(body.AddShape(rectangle));
+            rectangle.DimensionX = 20;
+            var array = MatrixArrayShape.Create(body, body, 3, 1, 25, 0)!;
+            model.Add(body, addHistory: true);
+            model.UndoHandler.Commit();
+            var path = Path.Combine(folder, "shapes.xd");
+
+            Assert.True(model.SaveToFile(path), model.LastSaveException?.ToString());
+            var context = new SerializationContext(SerializationScope.Document);
+            var loaded = Model.CreateFromFile(path, context);
+
+            Assert.NotNull(loaded);
+            Assert.False(context.HasErrors, string.Join("; ", context.Errors));
+            var loadedBody = Assert.IsType<Body>(loaded.FindInstance(body.Guid));
+            var loadedArray = Assert.IsType<MatrixArrayShape>(loadedBody.Shape);
+            var loadedRectangle = Assert.IsType<Rectangle>(loadedArray.Predecessor);
+            Assert.Equal(20, loadedRectangle.DimensionX, 6);
+            Assert.Equal(layer.Guid, loadedBody.Layer?.Guid);
+            Assert.Equal(array.GetDisplayPolylines().Count, loadedArray.GetDisplayPolylines().Count);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+}
