@@ -537,6 +537,12 @@ namespace TELVIBEX.Core.Laser
                 double clampedSpeed = Math.Max(
                     minSpeedMmPerS,
                     Math.Min(maxSpeedMmPerS, speed));
+                // A track's own speed goes before the group's, so the clamp reaches the tracks too
+                // (tracks with 0 keep 0).
+                if (!strictValidation)
+                    foreach (LaserTrack track in runTracks)
+                        if (track != null && track.MarkSpeed > 0)
+                            track.MarkSpeed = Math.Max(minSpeedMmPerS, Math.Min(maxSpeedMmPerS, track.MarkSpeed));
                 result.Add(new TELVIBEXPenGroup
                 {
                     Label = Tr.F("MarkJob_PenLabel", runPen),
