@@ -3,8 +3,8 @@
 // It accepts what the board accepts on EP2 (LIST records, segment/mode/pointer commands,
 // start, commit, abort) into a record ring of whole 10000-record segments, runs the submitted
 // records when started, answers the EP6 status queries in the frame format the protocol decodes,
-// keeps the output word it is sent, and identifies itself as main firmware with authentication
-// passed. A test can make it fail a record opcode (a board command error) or fall silent (every
+// keeps the output word it is sent, and identifies itself as main firmware. It carries no
+// authentication chip, so the board authentication it answers never passes. A test can make it fail a record opcode (a board command error) or fall silent (every
 // read times out).
 using System.Buffers.Binary;
 
@@ -240,8 +240,8 @@ internal sealed class CC3DStandInBoard : ICC3DUsbTransport, ICC3DPrequeuedUsbTra
                 return [0x7D, 0x06, 0x00, 0x0C, 0x03, 0x01];
             case CC3DFirmwareUpdateProtocol.FirmwareInfoOpcode when payload.Length == 0:
                 return Reply(opcode, w => w.U32(FirmwareVersion));
-            case CC3DFirmwareUpdateProtocol.AuthenticationOpcode: // verdict Pass, control allowed
-                return [CC3DFirmwareUpdateProtocol.AuthenticationOpcode, (byte)CC3DAuthVerdict.Pass, 1, 0];
+            case CC3DFirmwareUpdateProtocol.AuthenticationOpcode: // no chip, control not allowed
+                return [CC3DFirmwareUpdateProtocol.AuthenticationOpcode, (byte)CC3DAuthVerdict.NoChip, 0, 0];
             default:
                 // The board refuses what it does not know and says so in its status.
                 Fail(opcode, CC3DErrorReason.Unsupported);

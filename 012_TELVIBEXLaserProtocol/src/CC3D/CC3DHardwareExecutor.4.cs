@@ -77,7 +77,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
             }
             cxz.framesWritten+=await WriteAsync(cxz.transport,Frame(CC3DOpcode.GalvoScanEnable,W().U16(1)),token).ConfigureAwait(false);
             cxz.audit?.Write("galvo_scan_enable_api_completed",null,null);
-            var status=await RequireCorrectionActiveAfterCommitAsync(cxz.transport,cxz.audit,token,true).ConfigureAwait(false);
+            var status=await RequireCorrectionActiveAfterCommitAsync(cxz.transport,cxz.audit,token,true,false).ConfigureAwait(false);
             // The status check counts as two frames.
             cxz.framesWritten+=2;
             cxz.request.SummaryStatusObserved?.Invoke(status);

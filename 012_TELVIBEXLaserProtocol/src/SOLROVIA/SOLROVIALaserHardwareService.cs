@@ -275,6 +275,13 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             var auth = CC3DFirmwareUpdateProtocol.ParseAuthentication(
                 await ExchangeAsync(transport, CC3DFirmwareUpdateProtocol.EncodeAuthenticationQuery(), ct).ConfigureAwait(false));
             bool authenticated = auth.RawVerdict == CC3DAuthVerdict.Pass && auth.ControlAllowed;
+            if (!authenticated)
+            {
+                // A board whose authentication does not pass is not admitted.
+                HardwareRuntimeLog.Write("CC3D.Service.AuthenticationRefused", $"{devicePath}; authentication={auth.RawVerdict}; allowed={auth.ControlAllowed}");
+                transport.Dispose();
+                return false;
+            }
             var summary = await ReadSummaryAsync(transport, ct).ConfigureAwait(false);
             ushort inputs = await ReadInputsAsync(transport, ct).ConfigureAwait(false);
             lock (_stateGate)
@@ -336,7 +343,7 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
         ushort value;
         lock (_stateGate)
         {
-            if (!_connected || _removed) return false;
+            if (!_connected || _removed || !_authenticated) return false;
             int bit = 1 << idx;
             value = (ushort)(on ? _gpioShadow | bit : _gpioShadow & ~bit);
         }

@@ -9,6 +9,12 @@ namespace TELVIBEX.Laser.Protocol.V3;
 /// payload bytes (zero unless a command fills them), multi-byte fields little-endian. EP4 answers
 /// are 12-byte frames too: status reports start with 0x5A, responses with 0x04 and a response
 /// code (0x02 register read, 0x80 point ACK, 0x81 batch ACK).
+/// The SOF values, the point/extension, session and crypto command codes and the response codes
+/// are the ones the transport and the executors check. Inferred, as no file shows them: the byte
+/// order, the field slots of the point, register and status frames and of both ACKs, the register
+/// write/read codes 0x01/0x02 (0x02 is also the transport's challenge command), pause/resume
+/// 0x22/0x23, GPIO set/release 0x30/0x31 with the red pointer on GPIO 4 and stop on GPIO 5, and
+/// the bit layouts of the fiber, AUX and MOPA command words.
 /// </summary>
 internal sealed class V3Protocol : ILaserProtocol
 {
