@@ -12,6 +12,7 @@ namespace TELVIBEX.Exchange.LightBurn;
 /// shapes become path bodies on the pen of their cut index, groups become group bodies. Each
 /// shape's XForm (a b c d e f: x' = a x + c y + e, y' = b x + d y + f) places it. Other shape
 /// types are left out with a warning.
+/// The layout follows the format's public description: no file of this project shows it.
 /// </summary>
 internal static class LightBurnProjectReader
 {

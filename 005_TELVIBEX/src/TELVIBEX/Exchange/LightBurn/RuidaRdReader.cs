@@ -10,6 +10,7 @@ namespace TELVIBEX.Exchange.LightBurn;
 /// polylines, one path body per run of cuts on the pen of the current layer. Layer speed, power
 /// and colour become pen settings. Commands are one byte with the top bit set; their data bytes
 /// carry 7 bits each, so any other command is stepped over up to the next command byte.
+/// The layout follows the format's public description: no file of this project shows it.
 /// </summary>
 internal static class RuidaRdReader
 {
