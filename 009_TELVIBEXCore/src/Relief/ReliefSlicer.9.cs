@@ -30,12 +30,9 @@ public static partial class ReliefSlicer
     /// <summary>Adds the crossing of edge a-b with the tilted-stack plane, as AddPlaneCrossing.</summary>
     private static void azc(Pnt a, Pnt b, ref hx cut)
     {
-        // An endpoint exactly on the plane counts as below, so opposite sides always give b.Z >
-        // a.Z after the swap.
-        if (a.Z > cut.plane == b.Z > cut.plane) return;
-        if (a.Z > b.Z) (a, b) = (b, a);
-        var t = (cut.plane - a.Z) / (b.Z - a.Z);
-        cut.crossings.Add(new Pnt(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, cut.plane));
+        // The crossing lands in the stack's own list.
+        var planeCut = new PlaneCut { plane = cut.plane, crossings = cut.crossings };
+        AddPlaneCrossing(a, b, ref planeCut);
     }
 
     /// <summary>
@@ -50,7 +47,11 @@ public static partial class ReliefSlicer
         incidence.TryAdd(SliceMeshEdge.Create(a, b, out _), default);
     }
 
-    /// <summary>Second pass: counts one use of a registered edge; other edges are ignored.</summary>
+    /// <summary>
+    /// Second pass: counts one use of a registered edge; other edges are ignored. This and the two
+    /// checks below follow hk's cxm/cxn/cxo on a plain dictionary, so the per-edge loop of
+    /// PrepareSectionFaces allocates nothing.
+    /// </summary>
     private static void AddSliceMeshEdge(Dictionary<SliceMeshEdge, SliceMeshEdgeUse> incidence,
         Pnt a, Pnt b)
     {
@@ -80,25 +81,12 @@ public static partial class ReliefSlicer
 
     /// <summary>Stamps the source and process slots on the tracks from index first on.</summary>
     private static void StampTracks(ReliefLayer layer, int first, int sourceSlot, int processSlot)
-    {
-        for (int i = first; i < layer.Tracks.Count; i++)
-        {
-            var track = layer.Tracks[i];
-            // Null tracks are skipped.
-            if (track == null) continue;
-            track.ReliefSourceSlot = sourceSlot;
-            track.ReliefProcessSlot = processSlot;
-        }
-    }
+        => new hq { sourceSlot = sourceSlot, processSlot = processSlot }.cxr(layer, first);
 
     /// <summary>Runs the deferred cleaning and stamps only the tracks it appended.</summary>
     private static void StampAppendedCleaning(ReliefLayer merged, Action<ReliefLayer> append,
         int sourceSlot, int processSlot)
-    {
-        int first = merged.Tracks.Count;
-        append(merged);
-        StampTracks(merged, first, sourceSlot, processSlot);
-    }
+        => new hq { sourceSlot = sourceSlot, processSlot = processSlot, append = append }.cxs(merged);
 
     /// <summary>Maps each triangle into the plane frame and scales its XY to Clipper integers.</summary>
     private static IEnumerable<(Point64 p1, Point64 p2, Point64 p3)> ProjectTriangles(

@@ -35,24 +35,14 @@ internal sealed class CC3DFirmwareBridgeUsbTransport : ICC3DUsbTransport
         ct.ThrowIfCancellationRequested();
         try
         {
-            try { CyConst.SetClassGuid("{AE18AA60-7F6A-11D4-97DD-00010229B959}"); }
-            catch { }
-            _list = new USBDeviceList(CyConst.DEVICES_CYUSB);
-            string? wanted = SOLROVIADeviceEnumerator.NormalizeDevicePath(devicePath);
-            for (int index = 0; index < _list.Count; index++)
-            {
-                if (_list[index] is not CyUSBDevice device ||
-                    !string.Equals(SOLROVIADeviceEnumerator.NormalizeDevicePath(device.Path), wanted, StringComparison.OrdinalIgnoreCase))
-                    continue;
-                var ep2 = device.EndPointOf(Ep2OutAddress) as CyBulkEndPoint;
-                var ep6 = device.EndPointOf(Ep6InAddress) as CyBulkEndPoint;
-                if (ep2 is null || ep6 is null) break;
-                _ep2 = ep2;
-                _ep6 = ep6;
-                ResetPipes();
-                return Task.FromResult(true);
-            }
-            return Task.FromResult(false);
+            var device = SOLROVIADeviceEnumerator.FindDevice(devicePath, out _list);
+            var ep2 = device?.EndPointOf(Ep2OutAddress) as CyBulkEndPoint;
+            var ep6 = device?.EndPointOf(Ep6InAddress) as CyBulkEndPoint;
+            if (ep2 is null || ep6 is null) return Task.FromResult(false);
+            _ep2 = ep2;
+            _ep6 = ep6;
+            ResetPipes();
+            return Task.FromResult(true);
         }
         catch (Exception error)
         {

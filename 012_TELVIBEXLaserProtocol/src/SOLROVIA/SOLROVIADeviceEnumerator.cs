@@ -81,6 +81,24 @@ public static class SOLROVIADeviceEnumerator
 
     internal static string? NormalizeDevicePath(string? devicePath) => devicePath?.TrimEnd('\0');
 
+    /// <summary>
+    /// Opens the CyUSB device list, with the class GUID set as FindDevicePaths sets it, and finds
+    /// the device at exactly devicePath (never another board). The caller keeps the list, through
+    /// which it owns the device.
+    /// </summary>
+    internal static CyUSB.CyUSBDevice? FindDevice(string devicePath, out CyUSB.USBDeviceList list)
+    {
+        try { CyUSB.CyConst.SetClassGuid("{" + DeviceInterfaceGuidText.ToUpperInvariant() + "}"); }
+        catch { }
+        list = new CyUSB.USBDeviceList(CyUSB.CyConst.DEVICES_CYUSB);
+        string? wanted = NormalizeDevicePath(devicePath);
+        for (int index = 0; index < list.Count; index++)
+            if (list[index] is CyUSB.CyUSBDevice device &&
+                string.Equals(NormalizeDevicePath(device.Path), wanted, StringComparison.OrdinalIgnoreCase))
+                return device;
+        return null;
+    }
+
     public static bool IsPresentSOLROVIAPath(string? devicePath)
     {
         string requested = NormalizeDevicePath(devicePath)!;
