@@ -88,13 +88,9 @@ public static class ExtensionAxisShapeTransform
     {
         using var box = new Bnd_Box();
         BRepBndLib.AddOptimal(shape, box, false, false);
-        double xMin = 0.0, yMin = 0.0, zMin = 0.0, xMax = 0.0, yMax = 0.0, zMax = 0.0;
-        if (!box.IsVoid())
-        {
-            box.SetGap(0.0);
-            box.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
-        }
-        return (xMin, yMin, zMin, xMax, yMax, zMax);
+        if (box.IsVoid()) return default;
+        box.SetGap(0.0);
+        return box.MinMax();
     }
 
     /// <summary>
