@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.CalibrationLibrary;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;

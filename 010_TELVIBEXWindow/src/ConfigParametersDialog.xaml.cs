@@ -13,7 +13,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Core.Presets;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Panels.Relief;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using TELVIBEX.Core.Calibration;
 using TELVIBEX.Core.Laser.Calibration;
 
 namespace TELVIBEX.Window;

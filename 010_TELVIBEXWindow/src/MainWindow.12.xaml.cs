@@ -15,7 +15,6 @@ using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Window.Runtime.Mark;
 
 #nullable disable
 

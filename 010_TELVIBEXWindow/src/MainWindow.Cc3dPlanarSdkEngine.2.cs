@@ -14,7 +14,6 @@ using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Laser.Protocol.CC3D.Dataflow;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Occt;
 using TELVIBEX.Interaction.Dialogs.Tpm;

@@ -5,9 +5,7 @@ using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Presentation;
 using TELVIBEX.Laser.Protocol;
-using SOLROVIA.Planar.Hardware;
 using TELVIBEX.Interaction.Panels.ThreeD;
-using SOLROVIA.Planar.Stl;
 using TELVIBEX.Occt;
 namespace TELVIBEX.Window {public partial class ThreeDMachiningControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector { private void UpdateDim() { bool docked = false; try { docked = MainWindow.Current?.Docking?.IsThreeDControlFloating() == true; } catch { } var target = docked ? ResolveDimElement() : null; bool engaged = IsKeyboardFocusWithin || IsMouseOver; if (_dimTarget != null && !ReferenceEquals(_dimTarget, target)) { _dimTarget.BeginAnimation(UIElement.OpacityProperty, null); _dimTarget.Opacity = 1; } _dimTarget = target; if (target == null) return; double want = engaged ? 1d : 0.62; if (Math.Abs(target.Opacity - want) < 0.01) return; target.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(want, TimeSpan.FromMilliseconds(140))); }
 /// <summary>

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Windows;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Enums;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.Workspace;
@@ -22,12 +21,10 @@ using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Resources.Localization;
-using SOLROVIA.Geometry;
 using Mm3dCaptureFingerprints = SOLROVIA.CalibrationBench.Mm3dCaptureFingerprints;
 using Mm3dSequenceOptimizerSource = TELVIBEX.Laser.Protocol.SOLROVIA.Mm3dSequenceOptimizerSource;
 using Mm3dTrajectorySegment = SOLROVIA.CalibrationBench.Mm3dTrajectorySegment;
 using Mm3dTrajectorySegmentKind = SOLROVIA.CalibrationBench.Mm3dTrajectorySegmentKind;
-using TELVIBEX.Core.Laser.Traceability;
 using SOLROVIA.CalibrationBench;
 
 namespace TELVIBEX.Window

@@ -5,9 +5,7 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using Microsoft.Win32;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Imaging;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Manifest;
 using TELVIBEX.Core.Tiling;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
@@ -17,12 +15,8 @@ using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Laser.Protocol.Commands;
-using TELVIBEX.Laser.Protocol.Xmc;
 using TELVIBEX.Occt;
-using TELVIBEX.Occt.Operations;
 using TELVIBEX.Resources.Localization;
-using SOLROVIA.Planar.Hardware.Devices.RotaryAxis;
 
 namespace TELVIBEX.Window
 {

@@ -12,8 +12,6 @@ using TELVIBEX.Interaction.Common;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using Microsoft.Win32;
-using TELVIBEX.Reliefs;
-using TELVIBEX.Charts;
 using TELVIBEX.Resources;
 using TELVIBEX.Interaction.Dialogs.BitmapTiler;
 using TELVIBEX.Interaction.Panels.MarkLibrary;
@@ -21,7 +19,6 @@ using TELVIBEX.Interaction.Panels.MarkProcess;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using ComboBox = System.Windows.Controls.ComboBox;
-using TELVIBEX.Models;
 
 namespace TELVIBEX.Window
 {

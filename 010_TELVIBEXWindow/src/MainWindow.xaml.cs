@@ -18,14 +18,9 @@ using AvalonDock.Layout;
 using Microsoft.Win32;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Coordinates;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Geometry.Operations;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Layout;
-using TELVIBEX.Core.Text;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Ui;
 using System.Windows.Threading;
 
 using TELVIBEX.Interaction;
@@ -59,15 +54,12 @@ using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
-using TELVIBEX.Window.Bindings;
 using BrushColor = TELVIBEX.Interaction.Tools.Color.BrushColor;
 using WpfPoint = System.Windows.Point;
 using PathGeometry = System.Windows.Media.PathGeometry;
 using ToolState = TELVIBEX.Interaction.ToolState;
 using TELVIBEX.Exchange;
-using TELVIBEX.Exchange.FileMenu;
 using FileMenuViewModel = TELVIBEX.Exchange.FileMenu.FileMenuViewModel;
-using TELVIBEX.Window.Domain;
 
 namespace TELVIBEX.Window;
 

@@ -1,6 +1,5 @@
 using TELVIBEX.Common;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Commands;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;

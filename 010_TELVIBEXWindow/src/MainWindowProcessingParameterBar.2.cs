@@ -21,8 +21,6 @@ using TELVIBEX.Interaction.Shell;
 using TELVIBEX.Interaction.Volume;
 using TELVIBEX.Interaction.Wrap;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Window.Interaction;
-using SOLROVIA.Planar.Nc;
 using GravityLabel = TELVIBEX.Resources.Localization.Tr;
 using TELVIBEX.Laser.Protocol;
 

@@ -22,7 +22,6 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Safety;
 using TELVIBEX.Exchange;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Logic;
@@ -32,7 +31,6 @@ using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Resources.Overrides;
 using System.Diagnostics.CodeAnalysis;
 
 namespace TELVIBEX.Window

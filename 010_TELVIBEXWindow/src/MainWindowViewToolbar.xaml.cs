@@ -9,10 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CarDesignCanvas.Correction;
-using CarDesignCanvas.Shapes;
-using CarDesignCanvas.Shapes.Creation;
-using SDK;
 
 using ProductStrings = TELVIBEX.Resources.Localization.Strings;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Util;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.SOLROVIA;

@@ -15,11 +15,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Attributes;
-using TELVIBEX.Core.Attributes.Tagging;
-using TELVIBEX.Core.Exceptions;
-using TELVIBEX.Core.Export;
-using TELVIBEX.Core.Extensions;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Common;
 

@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TELVIBEX.Common;
-using TELVIBEX.Controllers;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;

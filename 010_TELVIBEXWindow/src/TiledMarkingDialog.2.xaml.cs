@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using TELVIBEX.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using TELVIBEX.Core.Laser;

@@ -14,7 +14,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Tiling;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Laser.Protocol.Stream;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 

@@ -20,7 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using AvalonDock.Layout;
-using AvalonDock.Themes;
 using Microsoft.Win32;
 using System.Windows.Controls.Primitives;
 using SkiaSharp;

@@ -7,7 +7,6 @@ using TELVIBEX.Core;
 using static TELVIBEX.Core.Workspace;
 using TELVIBEX.Interaction;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Window.SkiaRulebar;
 
 namespace TELVIBEX.Window.SystemParameters;
 

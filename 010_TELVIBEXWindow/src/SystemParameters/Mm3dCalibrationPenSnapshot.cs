@@ -1,6 +1,5 @@
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.PenSys;
 
 namespace TELVIBEX.Window.SystemParameters;
 

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using TELVIBEX.Exchange.Devicesettings.Mm3d;
-using TELVIBEX.Laser.Mm3d;
 using TELVIBEX.Presentation;
 
 namespace TELVIBEX.Window.SystemParameters;

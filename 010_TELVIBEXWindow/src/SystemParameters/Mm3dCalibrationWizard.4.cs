@@ -1,5 +1,4 @@
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Window.Services;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Calibration;
 using TELVIBEX.Core.Laser;
 
 namespace TELVIBEX.Window.SystemParameters;

@@ -11,13 +11,10 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Data;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Device;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
-using TELVIBEX.ToolBox.ZBorn;
-using TELVIBEX.ToolBox.ZBorn.Calibration;
 
 namespace TELVIBEX.Window.SystemParameters;
 

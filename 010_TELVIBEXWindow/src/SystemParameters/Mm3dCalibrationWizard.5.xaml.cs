@@ -17,8 +17,6 @@ using TELVIBEX.Exchange;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Presentation;
-using TELVIBEX.Window.Laser;
-using TELVIBEX.Window.ObjectLibrary;
 using TELVIBEX.Window.SystemParameters;
 using static TELVIBEX.Window.SystemParameters.Mm3dWizardText;
 

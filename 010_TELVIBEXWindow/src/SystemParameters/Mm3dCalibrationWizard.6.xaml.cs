@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Protocols;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window.SystemParameters;

@@ -4,9 +4,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using TELVIBEX.Application;
-using SOLROVIA.Planar.Calibration.Mm3d;
-using SOLROVIA.Planar.Hardware.Abstractions;
 using LocalMessageBox = TELVIBEX.Window.Application.MessageBoxX;
 
 public partial class Mm3dCalibrationWizard

@@ -6,12 +6,8 @@ using System.Windows.Automation;
 using System.Windows.Data;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using TELVIBEX.Domain;
-using TELVIBEX.Hardware.Planar.Mm3d;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
-using SOLROVIA.Planar.Hardware;
-using SOLROVIA.Planar.Sdk;
 
 namespace TELVIBEX.Window.SystemParameters;
 

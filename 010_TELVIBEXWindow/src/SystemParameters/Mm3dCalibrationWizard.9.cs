@@ -15,14 +15,11 @@ using System.Runtime.InteropServices;
 using TELVIBEX.Core;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Core.Configuration;
-using TELVIBEX.Core.ExchangeDomain;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Logic.Camera;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
-using TELVIBEX.Window.Dialog;
 
 namespace TELVIBEX.Window.SystemParameters;
 

@@ -15,11 +15,7 @@ using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Core.Hardware.Geometry;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Geometry;
-using SOLROVIA.Planar.Host;
-using SOLROVIA.Planar.Sdk;
 
 namespace TELVIBEX.Window.SystemParameters;
 

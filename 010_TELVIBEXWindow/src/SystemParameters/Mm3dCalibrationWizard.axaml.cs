@@ -12,9 +12,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using SkiaSharp;
 using System.Windows.Threading;
-using TELVIBEX.ControlCenter.ViewModels;
 using TELVIBEX.Exchange;
-using TELVIBEX.Window.CustomizedTitleBar;
 namespace TELVIBEX.Window.SystemParameters;
 
 public partial class Mm3dCalibrationWizard

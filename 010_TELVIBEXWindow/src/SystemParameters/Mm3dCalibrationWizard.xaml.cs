@@ -7,7 +7,6 @@ using System.Windows.Media;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Occt;
 using TELVIBEX.Common;
-using TELVIBEX.Controls;
 using TELVIBEX.Core;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Resources;

@@ -9,10 +9,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
-using System.Windows.Forms;
 using TELVIBEX.Core.Laser.Calibration;
-using SOLROVIA.Planar.Hardware;
-using SOLROVIA.Planar.Sdk;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window.SystemParameters;

@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Occt;
-using SOLROVIA.Planar;
 
 namespace TELVIBEX.Window.SystemParameters
 {

@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using TELVIBEX.Appearance;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Geometry;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Window.SystemParameters.ViewModels;
 
 namespace TELVIBEX.Window.SystemParameters;
 

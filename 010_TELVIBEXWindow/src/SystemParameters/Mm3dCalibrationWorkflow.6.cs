@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Exchange.Laser.Mm3d;
 using TELVIBEX.Laser.Protocol.CC3D;
-using SOLROVIA.Planar.Sdk;
 
 namespace TELVIBEX.Window.SystemParameters;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using Core = TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Window.Import;
 
 namespace TELVIBEX.Window.SystemParameters;
 

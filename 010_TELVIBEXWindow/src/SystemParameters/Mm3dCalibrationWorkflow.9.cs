@@ -6,8 +6,6 @@ using System.Text.Json;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Laser.Protocol.CC3D;
-using TELVIBEX.Window.Workbench;
-using TELVIBEX.Window.Workbench.Mm3dCalibration;
 namespace TELVIBEX.Window.SystemParameters;
 
 internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBackend

@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using TELVIBEX.Core.Laser.Calibration;
-using SOLROVIA.Planar.Sdk;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using TELVIBEX.Window.PhotoMeasure;
 
 namespace TELVIBEX.Window.SystemParameters;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using System.Linq;
-using TELVIBEX.Exchange.Mm3d;
 
 namespace TELVIBEX.Window.SystemParameters;
 

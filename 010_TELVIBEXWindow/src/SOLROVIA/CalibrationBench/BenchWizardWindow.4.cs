@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Core.Common;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using Colors = System.Windows.Media.Colors;

@@ -8,8 +8,6 @@ using System.Windows.Media;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
-using SOLROVIA.Planar.Hardware;
-using SOLROVIA.Planar.Sdk;
 
 namespace SOLROVIA.CalibrationBench;
 

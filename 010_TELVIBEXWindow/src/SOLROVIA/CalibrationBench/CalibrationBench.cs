@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using TELVIBEX.Laser.Protocol;
-using SOLROVIA.Planar.Hardware;
-using SOLROVIA.Planar.Host;
 
 
 namespace SOLROVIA.CalibrationBench
