@@ -124,8 +124,8 @@ public partial class LaserWiringDialog : System.Windows.Window
         {
             // A move within the system drag threshold still counts as a click, which zooms on
             // release. At MinZoom the image fits the viewport, so there is nothing to pan.
-            if ((System.Math.Abs(drag.X) < SystemParameters.MinimumHorizontalDragDistance &&
-                 System.Math.Abs(drag.Y) < SystemParameters.MinimumVerticalDragDistance) ||
+            if ((System.Math.Abs(drag.X) < System.Windows.SystemParameters.MinimumHorizontalDragDistance &&
+                 System.Math.Abs(drag.Y) < System.Windows.SystemParameters.MinimumVerticalDragDistance) ||
                 _zoom <= MinZoom)
             {
                 return;

@@ -228,7 +228,7 @@ internal sealed class MechanicalXYCalibrationWizard : Dialog
             // The width is reduced by the scrollbar and 2 pixels, then split evenly. For example,
             // 602 wide with a 17 pixel scrollbar gives 583 / 4 = 145.75 per column. The columns
             // are left alone when no width is available.
-            double available=Math.Max(0,e.NewSize.Width-SystemParameters.VerticalScrollBarWidth-2);
+            double available=Math.Max(0,e.NewSize.Width-System.Windows.SystemParameters.VerticalScrollBarWidth-2);
             if(available>0)foreach(var column in _samples.Columns)column.Width=new(available/_samples.Columns.Count);
         };
         RegisterName("CalibrationSamples",_samples);Grid.SetRow(_samples,1);samplePage.Children.Add(_samples);

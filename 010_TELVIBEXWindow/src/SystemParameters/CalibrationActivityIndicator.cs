@@ -25,12 +25,12 @@ namespace TELVIBEX.Window.SystemParameters
             // system animation setting.
             Unloaded += (_, _) => IsIndeterminate = false;
             Loaded += (_, _) => IsIndeterminate =
-                Visibility == Visibility.Visible && SystemParameters.ClientAreaAnimation;
+                Visibility == Visibility.Visible && System.Windows.SystemParameters.ClientAreaAnimation;
         }
 
         public void SetBusy(bool busy)
         {
-            IsIndeterminate = busy && SystemParameters.ClientAreaAnimation;
+            IsIndeterminate = busy && System.Windows.SystemParameters.ClientAreaAnimation;
             // Full while busy, so the bar still shows when animation is off.
             Value = busy ? 100 : 0;
             Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
