@@ -406,7 +406,7 @@ namespace TELVIBEX.Window
             return true;
         }
 
-        private static bool _AttachModelToNewWorkspaces(Model model)
+        internal static bool _AttachModelToNewWorkspaces(Model model)
         {
             var main = MainWindow.Current;
             if (main == null)

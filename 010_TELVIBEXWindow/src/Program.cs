@@ -89,8 +89,8 @@ namespace TELVIBEX.Window
             DpiInvariantWindowManager.Initialize();
 
             // Compatibility switches for automation and pointer-based stylus input.
-            AppContext.SetSwitch("Switch.System.Windows.Controls.ItemsControlDoesNotSupportAutomation", true);
-            AppContext.SetSwitch("Switch.System.Windows.Input.Stylus.EnablePointerSupport", true);
+            System.AppContext.SetSwitch("Switch.System.Windows.Controls.ItemsControlDoesNotSupportAutomation", true);
+            System.AppContext.SetSwitch("Switch.System.Windows.Input.Stylus.EnablePointerSupport", true);
             StartupProfiler.Mark("Program.BootstrapReady");
 
             var app = new App();
