@@ -260,6 +260,11 @@ public partial class TiledMarkingDialog : Dialog
         Content = SettingsRoot;
     }
 
+    // The view is built in code above, so no markup connects elements or styles.
+    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) { }
+
+    void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target) { }
+
     /// <summary>
     /// Children are added in the order given. This matters for DockPanel, where the docked button
     /// must come first and the last child fills the remaining space.
