@@ -5,6 +5,7 @@ using Xunit;
 
 namespace TELVIBEX.Tests.Common;
 
+[Collection("UserAccess")]
 public class CommonRulesTests
 {
     [Fact]
