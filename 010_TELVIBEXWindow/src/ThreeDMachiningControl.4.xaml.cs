@@ -199,6 +199,9 @@ public partial class ThreeDMachiningControl : System.Windows.Controls.UserContro
         this.GuideMarkButton.Click += OnGuideMark;
     }
 
+    // The elements are made in code above, so no markup connects them.
+    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) { }
+
     /// <summary>
     /// Adds one button per call after the host's existing children, so the call order in
     /// InitializeComponent sets the on-screen order. The button gets only the handler and no
