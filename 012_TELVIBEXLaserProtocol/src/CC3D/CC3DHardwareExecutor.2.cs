@@ -67,7 +67,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                     includeLeadingDwell: false,
                     zeroJumpBypass: trace.NativeCalibrationZeroJumpBypass ?? true,
                     minimumSettleMicroseconds: 500000,
-                    preferredDwellHz: previousFocus);
+                    previousNativeFocusS: previousFocus);
                 if (redCount != expected.Records.Count)
                     throw new InvalidDataException("A native curve's focus movement or settling differs from its frozen focus policy.");
                 for (int redIndex = 0; redIndex < redCount; redIndex++)
@@ -132,7 +132,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 includeLeadingDwell: false,
                 zeroJumpBypass: trace.NativeCalibrationZeroJumpBypass ?? true,
                 minimumSettleMicroseconds: 500000,
-                preferredDwellHz: previousFocus);
+                previousNativeFocusS: previousFocus);
             // Return preparation must be unscoped, never laser-on, placed after the last mark, and
             // byte-equal to the rebuilt prelude in order.
             if (returnPreparation.Length != expected.Records.Count ||
@@ -387,7 +387,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                         () => owned = true,
                         ct: ct,
                         knownFirstBoundary: firstBoundary).ConfigureAwait(false);
-                    await RequireEmptyCorrectionPoolAsync(transport, writeAbort: false, ct).ConfigureAwait(false);
+                    await RequireEmptyCorrectionPoolAsync(transport, false, ct).ConfigureAwait(false);
                     await CheckIdleRecoveryInputsAsync(
                         transport,
                         lease,

@@ -282,20 +282,22 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     }
     /// <summary>
     /// One summary status exchange after a correction commit or configuration write: the board
-    /// must be program ready with the correction valid. Returns the status read.
+    /// must be program ready with the correction valid. Returns the status read; the audit event
+    /// says whether a Polygon settings run asked.
     /// </summary>
     private static async Task<CC3DSummaryStatus> RequireCorrectionActiveAfterCommitAsync(
         ICC3DUsbTransport transport,
         CC3DMarkingAudit? audit = null,
         CancellationToken ct = default,
-        bool afterWrite = false)
+        bool afterWrite = false,
+        bool polygonRun = false)
     {
         byte[] reply = await ExchangeAsync(transport, CC3DListProtocol.QueryTaskStatus(), ct).ConfigureAwait(false);
         var status = CC3DListProtocol.DecodeTaskStatus(reply, reply.Length);
         bool active = (status & CC3DSummaryStatus.ProgramReady) != 0 && (status & CC3DSummaryStatus.CorrectionInvalid) == 0;
         audit?.Write(afterWrite ? "correction_active_after_write" : "correction_active_after_commit", new
         {
-            status = $"0x{(ushort)status:X4}", active, physicalOutputVerified = false,
+            status = $"0x{(ushort)status:X4}", active, polygonRun, physicalOutputVerified = false,
         });
         if (!active)
             throw new CC3DHostPreStartRejectedException(

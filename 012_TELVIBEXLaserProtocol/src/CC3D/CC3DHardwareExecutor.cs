@@ -188,18 +188,14 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         }
     }
 
-    private async Task<bool> RunBetweenSubmissionOriginReturnAsync(
+    /// <summary>
+    /// The worker of a between-submission return: the return that opens its own audit from the
+    /// context's source audit path and releases the stop owner and the run gate on every path.
+    /// </summary>
+    private Task<bool> RunBetweenSubmissionOriginReturnAsync(
         BetweenSubmissionOriginReturn context,
-        CancellationTokenSource stop)
-    {
-        try { return await ReturnOriginBetweenSubmissionsCoreAsync(context, stop, context.SourceAudit); }
-        finally
-        {
-            ClearBetweenSubmissionOwner(stop);
-            stop.Dispose();
-            _runGate.Release();
-        }
-    }
+        CancellationTokenSource stop) =>
+        ReturnOriginBetweenSubmissionsAsync(context, stop);
 
     private void ClearBetweenSubmissionOwner(CancellationTokenSource? stop)
     {

@@ -43,7 +43,22 @@ internal sealed record CC3DListProgress(
     uint FreeRecords,
     CC3DSummaryStatus Status,
     bool WaitingForTrigger,
-    long CompletedCopies = 0);
+    long CompletedCopies = 0)
+{
+    /// <summary>The summary status word as the progress observers read it.</summary>
+    public CC3DListSummaryWord SummaryStatus => new(Status);
+}
+
+/// <summary>
+/// One summary status word: its low byte is the raw state byte. No file shows which bit of the
+/// word flags an input signal error, so no bit is read as one.
+/// </summary>
+internal readonly record struct CC3DListSummaryWord(CC3DSummaryStatus Status)
+{
+    public byte RawStateByte => (byte)Status;
+
+    public bool InputSignalError => false;
+}
 
 internal sealed record CC3DListRunResult(
     long FramesWritten,

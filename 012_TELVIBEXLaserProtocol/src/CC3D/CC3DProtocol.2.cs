@@ -63,6 +63,24 @@ internal enum CC3DOpcode : byte
     LaserDisable = 0x84,
     LaserEnable = 0x85,
     WriteIo = 0xAF,
+
+    // The executor names these commands, but no file shows their wire bytes. They get values that
+    // no known command uses, only so that the names compile; CC3DFrameCodec.EncodeRequest refuses
+    // every one of them, so none ever reaches the board.
+    ClearSpecificDoFlag = 0xE6,
+    SetSpecificDoFlag = 0xE7,
+    StoreZeroDo = 0xE8,
+    UploadMp = 0xEA,
+    SafetyControl = 0xF0,
+    IoStatus = 0xF1,
+    ListControl = 0xF2,
+    ListQueueClear = 0xF5,
+    GetListProcess = 0xF6,
+    GalvoCall = 0xF7,
+    ClearXyRecord = 0xF8,
+    Mm3dCallibGo = 0xF9,
+    GalvoHpenSet = 0xFA,
+    PositionStreamSet = 0xFB,
 }
 
 /// <summary>

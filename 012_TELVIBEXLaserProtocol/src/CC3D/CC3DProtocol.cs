@@ -50,6 +50,9 @@ internal static class CC3DFrameCodec
 
     public static byte[] EncodeRequest(byte opcode, ReadOnlySpan<byte> payload)
     {
+        if (IsWireUnknown(opcode))
+            throw new NotSupportedException(
+                $"The wire byte of the CC3D command {(CC3DOpcode)opcode} is not known, so no {(CC3DOpcode)opcode} frame is built.");
         if (payload.Length > MaxPayloadLength)
         {
             throw new ArgumentOutOfRangeException(
@@ -70,6 +73,14 @@ internal static class CC3DFrameCodec
 
         return frame;
     }
+
+    /// <summary>True for the opcodes the executor names whose wire byte no file shows.</summary>
+    internal static bool IsWireUnknown(byte opcode) => (CC3DOpcode)opcode is
+        CC3DOpcode.ClearSpecificDoFlag or CC3DOpcode.SetSpecificDoFlag or CC3DOpcode.StoreZeroDo or
+        CC3DOpcode.UploadMp or CC3DOpcode.SafetyControl or CC3DOpcode.IoStatus or CC3DOpcode.ListControl or
+        CC3DOpcode.ListQueueClear or CC3DOpcode.GetListProcess or CC3DOpcode.GalvoCall or
+        CC3DOpcode.ClearXyRecord or CC3DOpcode.Mm3dCallibGo or CC3DOpcode.GalvoHpenSet or
+        CC3DOpcode.PositionStreamSet;
 
     /// <summary>
     /// Returns the payload after the two header bytes, sized by the declared length. Trailing bytes
