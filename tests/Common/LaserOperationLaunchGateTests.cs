@@ -6,7 +6,9 @@ using Xunit;
 
 namespace TELVIBEX.Tests.Common;
 
-// The gate is program-wide state, so its tests stay in this one class and run one after another.
+// The gate is program-wide state, so its tests stay in this one class and run one after another
+// (and apart from other tests that take a lease).
+[Collection("Launch gate")]
 public class LaserOperationLaunchGateTests
 {
     [Fact]
