@@ -1,6 +1,7 @@
 using System.Runtime.ExceptionServices;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
+using TELVIBEX.Core.Laser.Calibration;
 
 namespace TELVIBEX.Laser.Protocol.CC3D;
 
@@ -63,6 +64,47 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         {
             ct = ct, revoked = revoked, executor = this, request = request, operationLease = lease,
         }.RunAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Writes a correction grid to the board outside any run: with the endpoint's table channel
+    /// held (waiting for it, or refused at once when it is busy and wait is false), the board
+    /// authenticated, idle and with an empty pool, the applied correction is invalidated, the
+    /// grid downloaded and read back as active, and only then confirmed for this endpoint.
+    /// </summary>
+    internal static async Task ApplyCorrectionAsync(
+        string devicePath,
+        Mm3dCorGrid grid,
+        Func<ICC3DUsbTransport> transportFactory,
+        Func<bool> connectionCurrent,
+        Action<CC3DSummaryStatus>? observed,
+        bool wait,
+        CancellationToken ct)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(devicePath);
+        ArgumentNullException.ThrowIfNull(grid);
+        ArgumentNullException.ThrowIfNull(transportFactory);
+        var plan = Mm3dCorrectionGridProtocol.BuildPlan(grid);
+        using var channel = await CC3DAppliedCorrection.AcquireAsync(devicePath, ct, wait).ConfigureAwait(false);
+        using var deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(devicePath, TimeSpan.FromSeconds(2), ct).ConfigureAwait(false);
+        using var transport = transportFactory() ?? throw new IOException("CC3D transport is unavailable.");
+        if (connectionCurrent?.Invoke() != true)
+            throw new InvalidOperationException("板卡连接已改变，本次操作已取消。");
+        if (!await transport.OpenAsync(devicePath, ct).ConfigureAwait(false))
+            throw new IOException("Unable to open the selected CC3D channel.");
+        await DrainInitialRepliesAsync(transport, ct).ConfigureAwait(false);
+        uint firmware = await RequireRuntimeAuthorizationAsync(transport, ct).ConfigureAwait(false);
+        await RequireIdleBeforeConfigurationAsync(transport, ct).ConfigureAwait(false);
+        await RequireEmptyCorrectionPoolAsync(transport, false, ct).ConfigureAwait(false);
+        if (connectionCurrent() != true)
+            throw new InvalidOperationException("板卡连接已改变，本次操作已取消。");
+        long generation = CC3DAppliedCorrection.Invalidate(devicePath);
+        await DownloadCorrectionGridAsync(transport, plan, ct).ConfigureAwait(false);
+        var status = await RequireCorrectionActiveAfterCommitAsync(transport, ct: ct).ConfigureAwait(false);
+        observed?.Invoke(status);
+        if (!connectionCurrent())
+            throw new InvalidOperationException("板卡连接已改变，本次确认已失效。");
+        CC3DAppliedCorrection.Confirm(devicePath, generation, plan, firmware);
     }
 
     /// <summary>
