@@ -163,14 +163,15 @@ internal sealed class MechanicalXYPositioningSettings
             return position;
         // Swapping X and Y is its own inverse, which is why MapToDevice can reuse this method.
         // Fields that are not swapped pass through as they are.
-        var mapped = position;
-        mapped.XPulses = position.YPulses;
-        mapped.YPulses = position.XPulses;
-        mapped.XEncoderCounts = position.YEncoderCounts;
-        mapped.YEncoderCounts = position.XEncoderCounts;
-        mapped.XInPosition = position.YInPosition;
-        mapped.YInPosition = position.XInPosition;
-        return mapped;
+        return position with
+        {
+            XPulses = position.YPulses,
+            YPulses = position.XPulses,
+            XEncoderCounts = position.YEncoderCounts,
+            YEncoderCounts = position.XEncoderCounts,
+            XInPosition = position.YInPosition,
+            YInPosition = position.XInPosition,
+        };
     }
 
     /// <summary>
