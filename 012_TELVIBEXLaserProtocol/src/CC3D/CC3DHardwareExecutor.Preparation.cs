@@ -252,14 +252,15 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     }
 
     /// <summary>
-    /// A trace moves the focus only through explicit 3D records: every 3D jump and mark carries
-    /// its X, Y and Z DAC values.
+    /// A trace moves the focus only through explicit 3D records: the exporter's check of the
+    /// records an execution rests on, under which every 3D jump and mark binds its wire X, Y and Z
+    /// (and every laser-on record its pen group's standby timing).
     /// </summary>
     private static void ValidateExplicitDynamicFocus(CC3DProtocolTraceDocument trace)
     {
         ArgumentNullException.ThrowIfNull(trace);
-        if (trace.Statements.Any(s => s.Opcode is 0x3C or 0x3E && (s.XDac is null || s.YDac is null || s.ZDac is null)))
-            throw new InvalidDataException("A 3D jump or mark of the bound trace has no explicit focus (Z DAC).");
+        int? activeStandbyGroup = null;
+        CC3DProtocolTraceExporter.ValidateCriticalRecords(trace.Statements, ref activeStandbyGroup);
     }
 
     private sealed partial class PolygonRunScope
