@@ -1,4 +1,7 @@
 using Microsoft.Win32;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Xml.Serialization;
 using TELVIBEX.Core.Laser.Calibration;
