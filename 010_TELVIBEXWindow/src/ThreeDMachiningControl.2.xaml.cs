@@ -64,8 +64,6 @@ namespace TELVIBEX.Window
             });
         }
 
-        readonly DispatcherTimer _lampTimer;
-
 
         async void OnLoaded(object sender, RoutedEventArgs e)
         {

@@ -239,12 +239,5 @@ namespace TELVIBEX.Window
                 routedLaunchLease?.Dispose();
             }
         }
-
-        private enum ReliefWorkspacePage
-        {
-            Parameters,
-            Model,
-            Motion
-        }
     }
 }
