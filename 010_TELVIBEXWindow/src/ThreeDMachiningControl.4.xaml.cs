@@ -197,6 +197,7 @@ public partial class ThreeDMachiningControl : System.Windows.Controls.UserContro
         this.WizardMoreParametersButton.Click += OnReliefSettings;
         this.GuidePreviewButton.Click += OnGuidePreview;
         this.GuideMarkButton.Click += OnGuideMark;
+        LayOutElements();
     }
 
     // The elements are made in code above, so no markup connects them.
