@@ -145,7 +145,7 @@ namespace TELVIBEX.Window
             if (job.sourceIsXd)
             {
                 SerializationContext serializationContext = new SerializationContext(default(SerializationScope));
-                job.model = Model.CreateFromFile(job.selection.Source.FullPath, serializationContext);
+                job.model = TELVIBEX.Core.Topology.Model.CreateFromFile(job.selection.Source.FullPath, serializationContext);
                 // Any serialization error rejects the file even if a model was returned.
                 if (job.model == null || serializationContext.HasErrors)
                     throw new InvalidDataException("选中的 XD 文件无法完整读取，请检查文件格式和版本。");
