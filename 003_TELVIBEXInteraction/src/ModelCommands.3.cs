@@ -6,7 +6,6 @@ namespace TELVIBEX.Interaction {
   using Common;
   using Core;
   using Core.Auxiliary;
-  using Core.MessageHandler;
   using Core.Shapes;
   using Core.Topology;
   using Interaction.Dialogs;

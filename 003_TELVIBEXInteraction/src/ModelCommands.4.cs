@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Windows;
-using TELVIBEX.Core.ServiceLocator;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
-using TELVIBEX.Resources.String;
 
 namespace TELVIBEX.Interaction;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.MessageHandler;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Dialogs;

@@ -4,7 +4,7 @@ using System.Linq;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Occt;

@@ -4,16 +4,11 @@ using System.Text.Json;
 using TELVIBEX.Occt;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Messages;
-using TELVIBEX.Core.Models;
 using TELVIBEX.Core.Topology;
 using Document = TELVIBEX.Core.Topology.Model;
-using TELVIBEX.Core.Layouts;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
-using TELVIBEX.Core.Shapes.RapidMotionPlanning;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Resources.Localization;
-using Lorrotec.Graphics.Controls;
 
 /// <summary>
 /// Model commands - auto-connect curves

@@ -1,6 +1,5 @@
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

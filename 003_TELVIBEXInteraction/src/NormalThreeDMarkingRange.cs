@@ -1,4 +1,3 @@
-using TELVIBEX.Core.Workspace;
 
 namespace TELVIBEX.Interaction;
 

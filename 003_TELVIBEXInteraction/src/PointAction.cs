@@ -1,7 +1,6 @@
 using TELVIBEX.Common;
 using TELVIBEX.Occt;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Plugins;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using System;

@@ -1,7 +1,5 @@
 using System.Windows.Input;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Shortcuts;
 namespace TELVIBEX.Interaction;
 public sealed class ShortcutProfileEditor(IEnumerable<ShortcutRegistration> commands, ShortcutProfile profile)
 {

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Auxiliary;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;

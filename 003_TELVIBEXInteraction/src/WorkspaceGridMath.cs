@@ -1,4 +1,3 @@
-using TELVIBEX.Core.Workspace;
 using Pnt = TELVIBEX.Occt.Pnt;
 using Pnt2d = TELVIBEX.Occt.Pnt2d;
 

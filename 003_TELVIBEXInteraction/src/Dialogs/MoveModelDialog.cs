@@ -8,11 +8,7 @@ using System.Windows.Input;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Topology.Extensions.Topods;
-using TELVIBEX.Interaction.Tools.Edit;
 using TELVIBEX.Interaction.Visual;
-using TELVIBEX.Interaction.Visual.Base;
-using TELVIBEX.Interaction.Visual.Base.Implementation;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
 

@@ -14,7 +14,6 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.Relief;
-using TELVIBEX.Interaction.Editors.Selection;
 using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Resources.Localization;

@@ -9,12 +9,9 @@ using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Exchange;
-using TELVIBEX.Core.Infrastructure;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Resources.Styles;
-using TELVIBEX.Resources.Themes;
 
 namespace TELVIBEX.Interaction.Panels;
 

@@ -1,6 +1,5 @@
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Interaction.Dialogs.Tpm;
-using TELVIBEX.Interaction.Dialogs.Engineering;
 
 namespace TELVIBEX.Interaction.Panels;
 

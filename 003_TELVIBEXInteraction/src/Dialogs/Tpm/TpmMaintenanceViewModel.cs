@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Session;
-using TELVIBEX.Laser.Protocol.Tpm;
 
 namespace TELVIBEX.Interaction.Dialogs.Tpm;
 

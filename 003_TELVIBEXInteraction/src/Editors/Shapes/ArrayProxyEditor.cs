@@ -9,7 +9,6 @@ using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Interaction.InteractionState;
 
 namespace TELVIBEX.Interaction.Editors.Shapes
 {

@@ -6,7 +6,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
-using TELVIBEX.Interaction.Counters;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;

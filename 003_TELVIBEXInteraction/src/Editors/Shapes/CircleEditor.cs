@@ -5,7 +5,6 @@ using System.Windows.Input;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
-using TELVIBEX.Interaction.Views;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

@@ -4,7 +4,7 @@ using System.Windows.Input;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;

@@ -4,7 +4,6 @@ using Microsoft.Win32;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Strategies;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;

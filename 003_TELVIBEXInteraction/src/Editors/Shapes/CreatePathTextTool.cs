@@ -1,6 +1,5 @@
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Strategies;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using static TELVIBEX.Core.Shapes.Boolean2DTool;

@@ -6,7 +6,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Actions;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Interaction.HudElements;
 

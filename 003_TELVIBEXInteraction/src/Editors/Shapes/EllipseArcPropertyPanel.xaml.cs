@@ -9,7 +9,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Interaction.Commands;
 using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Presentation;

@@ -4,7 +4,6 @@ using System;
 using System.Windows;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Entities;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Geom;
 using TELVIBEX.Interaction;

@@ -1,7 +1,5 @@
 using TELVIBEX.Common;
-using TELVIBEX.Core.Native;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Interaction.Editing;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
 

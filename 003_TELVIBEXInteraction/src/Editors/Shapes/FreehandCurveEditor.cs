@@ -6,15 +6,9 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Scene;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Utils;
-using TELVIBEX.Interaction.ApplicationStates;
-using TELVIBEX.Interaction.Logic.Actions;
-using TELVIBEX.Interaction.Logic.Actions.Builtin;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
-using TELVIBEX.Quantities;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes

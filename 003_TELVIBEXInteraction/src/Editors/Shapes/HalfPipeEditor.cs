@@ -4,7 +4,6 @@ using System.Windows.Input;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 

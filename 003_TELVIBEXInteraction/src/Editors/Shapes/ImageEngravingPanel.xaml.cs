@@ -5,7 +5,6 @@ using System.Windows;
 using Microsoft.Win32;
 
 using TELVIBEX.Core;
-using TELVIBEX.Core.Entities;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;
 using TELVIBEX.Interaction.Editors.Toolkits;

@@ -1,19 +1,11 @@
 using System.Numerics;
 using System.Windows;
 using TELVIBEX.Common.Evaluator;
-using TELVIBEX.Core.Graph;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Curves;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Transactions;
-using TELVIBEX.Interaction.Editors.Canvas;
-using TELVIBEX.Interaction.Transactions;
-using TELVIBEX.Geometry;
-using TELVIBEX.OCCT;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
-using TELVIBEX.Resources.Translation;
 using WpfPoint = System.Windows.Point;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;

@@ -2,7 +2,6 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.Validation;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Laser;
 using TELVIBEX.Laser.Protocol;

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Validation;
-using TELVIBEX.Interaction.Editors.Engravings;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Resources;
 

@@ -8,10 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Common.Evaluator;
-using TELVIBEX.Interaction.Controller;
 using TELVIBEX.Interaction.Panels;
-using TELVIBEX.Interaction.Utils;
-    using TELVIBEX.Core.Operators;
     using TELVIBEX.Presentation;
 namespace TELVIBEX.Interaction.Editors.Shapes;
 public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopologyDraftPage

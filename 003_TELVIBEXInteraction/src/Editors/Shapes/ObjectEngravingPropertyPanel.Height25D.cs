@@ -11,7 +11,6 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Editors.Presentation;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Presentation;
 using Tr = TELVIBEX.Resources.Localization.Tr;

@@ -7,16 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Commands;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Commands;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.Laser;
 using TELVIBEX.Presentation;
-using TELVIBEX.Resources.Branding;
-using TELVIBEX.Resources.Compatibility;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;

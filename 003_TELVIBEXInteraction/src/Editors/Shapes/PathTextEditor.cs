@@ -1,9 +1,6 @@
 using TELVIBEX.Common;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Tools;
-using TELVIBEX.Interaction.CustomEditors;
 using TELVIBEX.Interaction.Editors.Shapes;
-using TELVIBEX.Interaction.Shapes;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

@@ -2,9 +2,7 @@ using System.Windows.Input;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.General;
 using TELVIBEX.Interaction.Visual;
-using TELVIBEX.Mathematics;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 

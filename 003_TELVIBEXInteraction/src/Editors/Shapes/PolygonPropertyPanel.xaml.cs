@@ -3,7 +3,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows;
 using System.ComponentModel;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Managers;
 using TELVIBEX.Core;
 
 namespace TELVIBEX.Interaction.Editors.Shapes

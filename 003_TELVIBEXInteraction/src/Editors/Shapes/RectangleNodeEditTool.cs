@@ -3,7 +3,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Occt;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.ViewModel;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Resources.Localization;
 

@@ -3,7 +3,6 @@ using System.Windows.Input;
 
 using TELVIBEX.Common;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

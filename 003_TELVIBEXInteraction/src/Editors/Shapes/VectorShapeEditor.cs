@@ -2,16 +2,12 @@
 using System;
 using System.Linq;
 using TELVIBEX.Common;
-using TELVIBEX.Core.Commands;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 using static System.Math;
-using TELVIBEX.Interaction.Logic;
-using TELVIBEX.Interaction.Editors.Face;
-using TELVIBEX.Interaction.Visual.Shapes;
 
 namespace TELVIBEX.Interaction.Editors.Shapes
 {

@@ -7,7 +7,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Geom;
 using TELVIBEX.Common;
 using TELVIBEX.Occt;
-using TELVIBEX.Interaction.State;
 
 namespace TELVIBEX.Interaction.Editors.Toolkits;
 

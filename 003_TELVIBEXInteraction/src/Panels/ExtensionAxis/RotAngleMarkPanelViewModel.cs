@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using TELVIBEX.Core;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Operations;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using TELVIBEX.Core.Config;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 {

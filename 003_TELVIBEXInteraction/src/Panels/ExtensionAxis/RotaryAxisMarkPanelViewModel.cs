@@ -24,7 +24,6 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.Drawing;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Dialogs;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis

@@ -1,4 +1,3 @@
-using TELVIBEX.Core.State.Shared;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 

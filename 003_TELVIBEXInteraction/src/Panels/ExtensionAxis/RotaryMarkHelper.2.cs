@@ -1,13 +1,8 @@
 using System.Windows;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Alignment;
-using TELVIBEX.Core.Compat;
 using TELVIBEX.Core.ExtensionAxis;
-using TELVIBEX.Core.Geometry;
-using TELVIBEX.Core.Geometry.Arc3;
 using TELVIBEX.Core.Laser;
 using static TELVIBEX.Core.Laser.ObjectEffectiveMarkingOwnership;
-using TELVIBEX.Core.Subsystems;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Laser.Protocol;

@@ -8,11 +8,9 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
-using TELVIBEX.Shared.Messages;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 using TELVIBEX.Core.ExtensionAxis;
-using TELVIBEX.Core.SystemSettings;
 using static TELVIBEX.Core.SystemSettings.Locator;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis

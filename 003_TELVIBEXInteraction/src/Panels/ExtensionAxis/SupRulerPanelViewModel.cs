@@ -19,7 +19,6 @@ using System.Diagnostics;
 using System.Windows.Threading;
 using System.Windows.Input;
 using System.ComponentModel.Design;
-using TELVIBEX.Exchange.Units;
 using TELVIBEX.Presentation;
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Interaction.Panels.Laser;

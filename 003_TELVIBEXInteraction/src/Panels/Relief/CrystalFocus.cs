@@ -1,6 +1,4 @@
 using TELVIBEX.Core.ExtensionAxis;
-using TELVIBEX.Core.Persistence;
-using TELVIBEX.Core.Session;
 using TELVIBEX.Occt;
 
 namespace TELVIBEX.Interaction.Panels.Relief;

@@ -1,9 +1,5 @@
 using System.Windows;
-using TELVIBEX.Core.Calibration;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Material;
-using TELVIBEX.Core.Placement;
-using TELVIBEX.Core.Session;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Occt;
 

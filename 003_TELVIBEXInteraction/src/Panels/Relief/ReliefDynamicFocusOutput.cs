@@ -1,4 +1,3 @@
-using TELVIBEX.Core.Laser.Relief;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;

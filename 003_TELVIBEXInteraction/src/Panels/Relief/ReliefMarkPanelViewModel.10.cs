@@ -12,32 +12,15 @@ using System.Windows.Interop;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Attributes;
-using TELVIBEX.Core.Execution;
-using TELVIBEX.Core.Interactive;
-using TELVIBEX.Core.Logging;
-using TELVIBEX.Core.Operations;
-using TELVIBEX.Core.Scanning;
 using TELVIBEX.Core.Serialization;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Audio;
-using TELVIBEX.Core.Communication;
-using TELVIBEX.Core.Engraving;
-using TELVIBEX.Core.Exchange;
 using TELVIBEX.Core.Hardware;
-using TELVIBEX.Core.Imaging;
-using TELVIBEX.Core.Interaction;
-using TELVIBEX.Core.Interchange;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Processing;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
-using TELVIBEX.Interaction.Interactive;
 using TELVIBEX.Interaction.Laser;
-using TELVIBEX.Interaction.Relief;
-using TELVIBEX.Graphics.Scanning;
 
 namespace TELVIBEX.Interaction.Panels.Relief
 {

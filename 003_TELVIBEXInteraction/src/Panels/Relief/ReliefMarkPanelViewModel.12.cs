@@ -11,19 +11,12 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
-using TELVIBEX.Core.Controls;
 using TELVIBEX.Core.Relief;
-using TELVIBEX.Core.Resources;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Controls.Dots;
-using TELVIBEX.Interaction.Controls.Relief;
-using TELVIBEX.Interaction.RecentProjects;
-using TELVIBEX.Interaction.Services;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
 using Tr = TELVIBEX.Resources.Localization.Tr;
-using CoreRes = TELVIBEX.Core.Resources.CoreRes;
 
 namespace TELVIBEX.Interaction.Panels.Relief;
 

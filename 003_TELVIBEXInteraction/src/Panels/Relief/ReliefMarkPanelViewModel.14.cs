@@ -6,18 +6,11 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using TELVIBEX.Common;
-using TELVIBEX.Core.Geometry;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Docs;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Interaction.Overlays.Shapes;
-using TELVIBEX.Interaction.Panels.Common;
-using TELVIBEX.Interaction.Services;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Core.Decsion;
-using TELVIBEX.Interaction.Shapes;
 
 namespace TELVIBEX.Interaction.Panels.Relief;
 

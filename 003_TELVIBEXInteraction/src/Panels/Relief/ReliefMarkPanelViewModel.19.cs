@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.Relief;

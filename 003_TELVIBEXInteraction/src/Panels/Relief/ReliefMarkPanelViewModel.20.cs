@@ -7,7 +7,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Controls;
 using TELVIBEX.Resources.Localization;
 using Body = TELVIBEX.Core.Topology.Body;
 

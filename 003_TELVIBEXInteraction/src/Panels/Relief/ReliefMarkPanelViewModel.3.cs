@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Container;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;

@@ -10,20 +10,10 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Core.World;
 using TELVIBEX.Core.Relief;
-using TELVIBEX.Interaction.Contracts;
 using TELVIBEX.Laser.Protocol;
-using TELVIBEX.Loop.Done.Core.Commands;
-using TELVIBEX.Loop.Done.Core.Control;
-using TELVIBEX.Loop.Done.Core.Curve;
-using TELVIBEX.Loop.Done.Core.Meshing;
-using TELVIBEX.Loop.Done.Core.MerganserCommands.CommandParams;
-using TELVIBEX.Loop.Done.Core.MerganserCommands.Invoker;
-using TELVIBEX.Loop.Done.Core.MerganserCommands.Receiver;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
-using TELVIBEX.Resources.Behaviors;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.Relief

@@ -8,13 +8,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Components;
-using TELVIBEX.Core.Print;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 

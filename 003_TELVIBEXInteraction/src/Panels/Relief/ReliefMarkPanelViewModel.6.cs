@@ -12,13 +12,9 @@ using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
-using TELVIBEX.Core.Elements;
-using TELVIBEX.Core.Motion;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Exchange.Interoperability.Occt;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
 

@@ -8,18 +8,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using TELVIBEX.Common;
-using TELVIBEX.Core.Primitives;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Exchange.Laser.Engine;
-using TELVIBEX.Exchange.Laser.Models;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Commands;
 using TELVIBEX.Occt;
-using TELVIBEX.Present.Internal;
-using TELVIBEX.Present.Panels.Laser;
-using TELVIBEX.Present.Panels.Laser.Runtime;
 using TELVIBEX.Resources.Localization;
 using Tr = TELVIBEX.Resources.Localization.Tr;
 

@@ -6,11 +6,8 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Exchange.Laser.Models;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Commands;
 using TELVIBEX.Occt;
-using TELVIBEX.Present.Internal;
 using TELVIBEX.Resources.Localization;
 using Tr = TELVIBEX.Resources.Localization.Tr;
 

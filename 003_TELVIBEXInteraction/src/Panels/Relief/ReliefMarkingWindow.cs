@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using TELVIBEX.Interaction.Viewport;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.Relief

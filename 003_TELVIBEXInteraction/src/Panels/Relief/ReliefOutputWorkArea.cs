@@ -1,5 +1,4 @@
 using System.Windows;
-using TELVIBEX.Core.MachiningArea;
 
 namespace TELVIBEX.Interaction.Panels.Relief;
 

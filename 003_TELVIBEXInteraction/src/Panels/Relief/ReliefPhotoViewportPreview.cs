@@ -1,6 +1,5 @@
 using System.Windows;
 using TELVIBEX.Interaction.Editors.Toolkits;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 

@@ -12,7 +12,6 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Rotary;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Exchange.Sketch;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;

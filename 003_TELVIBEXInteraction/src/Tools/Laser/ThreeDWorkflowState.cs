@@ -1,4 +1,3 @@
-using TELVIBEX.Core.Laser.Angle;
 using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;

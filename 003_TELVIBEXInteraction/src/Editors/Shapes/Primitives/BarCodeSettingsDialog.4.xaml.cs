@@ -9,23 +9,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Win32;
-using TELVIBEX.Core.Extensions;
-using TELVIBEX.Core.Math;
-using TELVIBEX.Core.Optimization.SelectedOutline;
-using TELVIBEX.Core.Optimization.TCP;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
-using TELVIBEX.Core.UndoAndRedo;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Editors.Commands.EditPath;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 using static TELVIBEX.Interaction.Editors.Commands.EditPath.EditPathCommand;
 using TELVIBEX.Interaction.Editors.Shapes;
-using TELVIBEX.Interaction.Editors.Commands.Transform;
-using TELVIBEX.Interaction.Editors.Click;
-using TELVIBEX.Laser.Core.Operations;
-using TELVIBEX.Exchange.Native;
 
 namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
 {

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
-using TELVIBEX.Interaction.CoreExtension;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
