@@ -10,7 +10,6 @@ namespace TELVIBEX.Interaction {
   using Core.Topology;
   using Interaction.Dialogs;
   using Interaction.Tools.Laser;
-  using Laser.Protocol;
   using Occt;
   using Resources.Localization;
 

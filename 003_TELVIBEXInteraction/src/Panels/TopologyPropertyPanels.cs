@@ -10,7 +10,6 @@ using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Interaction.Editors;
 using TELVIBEX.Resources.Localization;
-using PresentationDocument = TELVIBEX.Core.Topology.Document<TELVIBEX.Core.Topology.InteractiveEntity>;
 
 namespace TELVIBEX.Interaction.Panels;
 

@@ -12,7 +12,6 @@ using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;
 
-using static TELVIBEX.Core.gpExtensions;
 
 /// <summary>
 /// Draws circular arcs from three clicks in the working plane and chains tangent arcs onto the last

@@ -4,7 +4,6 @@ using TELVIBEX.Occt;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;
 
-using static TELVIBEX.Core.gpExtensions;
 
 /// <summary>
 /// One-shot tool that adds an extension axis at the origin, commits the change, selects the axis

@@ -11,7 +11,6 @@ using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
-using static TELVIBEX.Interaction.Workspace;
 
 namespace TELVIBEX.Interaction.Editors.Shapes
 {

@@ -2,7 +2,6 @@ using System.Windows;
 using TELVIBEX.Core;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Laser;
-using static TELVIBEX.Core.Laser.ObjectEffectiveMarkingOwnership;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Laser.Protocol;

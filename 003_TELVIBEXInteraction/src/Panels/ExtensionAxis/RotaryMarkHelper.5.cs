@@ -11,7 +11,6 @@ using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 using TELVIBEX.Core.ExtensionAxis;
-using static TELVIBEX.Core.SystemSettings.Locator;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 {

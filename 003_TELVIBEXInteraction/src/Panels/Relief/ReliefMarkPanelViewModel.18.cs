@@ -32,7 +32,6 @@ using System.Xml.XPath;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Linq;
-using Xs = TELVIBEX.Core.XData;
 using Picture = System.Windows.Controls.Image;
 using TELVIBEX.Interaction.Tools;
 using Microsoft.Win32;

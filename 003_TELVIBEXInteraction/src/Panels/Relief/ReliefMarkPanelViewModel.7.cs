@@ -7,7 +7,6 @@ using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Laser.Protocol;
-using BorderToolkit = TELVIBEX.Core.Relief.BorderToolkit;
 using Dispatcher = System.Windows.Threading.Dispatcher;
 using TELVIBEX.Exchange;
 using TELVIBEX.Occt;

@@ -14,7 +14,6 @@ using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
-using static TELVIBEX.Interaction.Editors.Commands.EditPath.EditPathCommand;
 using TELVIBEX.Interaction.Editors.Shapes;
 
 namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
