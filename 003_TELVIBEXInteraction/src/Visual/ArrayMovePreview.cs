@@ -30,7 +30,7 @@ internal sealed class ArrayMovePreview : IDisposable
 		// with no override or hatch.
 		if (workspace.IsNormalThreeDModeActive || workspace.ActiveViewControlller?.LockedToPlane == true
 		    || !ArrayTranslationBounds.Supports(array) || array.Body is not { } body || body.Shape != array
-		    || workspace.VisualObjects.Get(body, createIfAbsent: false) is not VisualShape visual
+		    || workspace.VisualObjects.Get(body, create: false) is not VisualShape visual
 		    || visual.IsHidden || visual.OverrideBrep != null || visual.AisObject is not AISX_BatchCloud cloud
 		    || visual.HatchAisObject != null)
 			return null;

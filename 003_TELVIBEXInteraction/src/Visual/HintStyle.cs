@@ -7,6 +7,11 @@ namespace TELVIBEX.Interaction.Visual;
 public enum HintStyle
 {
     /// <summary>
+    /// No style bits.
+    /// </summary>
+    None = 0,
+
+    /// <summary>
     /// Hints are rendered in thin and 1-pixel wide dashed lines.
     /// </summary>
     ThinDashed = 0b0000_0001,
@@ -57,7 +62,17 @@ public enum HintStyle
     Topmost = 0b0001_0000_0000_0000_0000,
 
     /// <summary>
+    /// Hints are rendered translucent whatever transparency the line style sets.
+    /// </summary>
+    TranslucentFromVisualClass = 0b0010_0000_0000_0000_0000,
+
+    /// <summary>
     /// Hints of this style cannot be resized by user drag.
     /// </summary>
-    NoResize = 0b0100_0000_0000_0000_0000
+    NoResize = 0b0100_0000_0000_0000_0000,
+
+    /// <summary>
+    /// Hints are drawn in a Z layer of their own, whatever layer the object had.
+    /// </summary>
+    ExtraUndercut = 0b1000_0000_0000_0000_0000
 }

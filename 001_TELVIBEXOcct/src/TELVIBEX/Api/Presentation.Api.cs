@@ -127,6 +127,21 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(theIObj);
             GC.KeepAlive(this);
         }
+
+        /// <summary>
+        /// The stand-in kernel keeps no selection modes; picking is worked out by the caller.
+        /// </summary>
+        public void Activate(AIS_InteractiveObject theIObj, int theMode, bool theIsForce)
+        {
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
+
+        public void Deactivate(AIS_InteractiveObject theIObj)
+        {
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
     }
 }
 

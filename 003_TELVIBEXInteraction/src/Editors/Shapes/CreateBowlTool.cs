@@ -284,7 +284,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // ghost is made, so the preview can still be seen.
             if (shapeBody.Layer.IsVisible)
             {
-                _VisualShape = this.WorkspaceController.VisualObjects.Get(shapeBody, getOwnership: true);
+                _VisualShape = this.WorkspaceController.VisualObjects.Get(shapeBody, create: true);
                 _IsTemporaryVisual = false;
             }
             else
