@@ -87,10 +87,12 @@ namespace TELVIBEX.Interaction.Panels
         /// </summary>
         public event EventHandler FooterAvailabilityChanged;
 
+        private IPropertyPanelManager _PanelManager;
+
         /// <summary>
-        /// The panel manager the page was added to.
+        /// The panel manager the page was added to; before that, the context's one.
         /// </summary>
-        public IPropertyPanelManager PanelManager { get; private set; }
+        public IPropertyPanelManager PanelManager => _PanelManager ?? InteractiveContext.Current?.PropertyPanelManager;
 
         public WorkspaceController WorkspaceController => InteractiveContext.Current?.WorkspaceController;
 
@@ -156,7 +158,7 @@ namespace TELVIBEX.Interaction.Panels
 
         internal void NotifyAddedToPane(IPropertyPanelManager manager)
         {
-            PanelManager = manager;
+            _PanelManager = manager;
             OnAddedToPane(manager);
         }
 

@@ -102,7 +102,7 @@ public partial class WorkspaceController
     /// <summary>
     /// The screen rectangle of a world box (its eight corners projected), grown by the tolerance.
     /// </summary>
-    static bool TryGetScreenBox(ViewportController viewport, Bnd_Box bounds, double tolerance,
+    internal static bool TryGetScreenBox(ViewportController viewport, Bnd_Box bounds, double tolerance,
         out double left, out double top, out double right, out double bottom)
     {
         left = top = double.MaxValue;
