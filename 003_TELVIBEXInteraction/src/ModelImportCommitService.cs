@@ -153,7 +153,7 @@ public static class ModelImportCommitService
             // Visuals are published only when the manager still exists and the owner is its active
             // import document.
             bool publish = _Visuals?.TryGetTarget(out visuals) == true && visuals!.IsActiveImportDocument(_Owner);
-            if (phase == ModelImportPublicationPhase.Begin)
+            if (phase == ModelImportPublicationPhase.BeforeNotifications)
             {
                 _Selection?.Install(applied);
                 // Records whether BeginBulkImport ran, so EndBulkImport is called only to pair

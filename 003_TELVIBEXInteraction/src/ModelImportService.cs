@@ -141,10 +141,10 @@ public static class ModelImportService
             switch (diagnostic.Severity)
             {
                 case ModelImportDiagnosticSeverity.Warning:
-                    _ = Messages.Warning(diagnostic.Message);
+                    Messages.Warning(diagnostic.Message);
                     break;
                 case ModelImportDiagnosticSeverity.Error:
-                    _ = Messages.Error(diagnostic.Message);
+                    Messages.Error(diagnostic.Message);
                     break;
             }
         }

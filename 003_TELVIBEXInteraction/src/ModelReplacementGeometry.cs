@@ -1,5 +1,6 @@
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Shapes;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
@@ -107,7 +108,7 @@ internal static class ModelReplacementGeometry
                     foreach (SerializedSegment segment in segments)
                     {
                         if (segment is null ||
-                            segment.Type != CurveSegmentType.PolyLine ||
+                            segment.Type != CurveSegmentType.Line ||
                             !double.IsFinite(segment.StartX) ||
                             !double.IsFinite(segment.StartY) ||
                             !double.IsFinite(segment.EndX) ||

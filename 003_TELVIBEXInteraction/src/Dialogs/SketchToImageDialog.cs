@@ -103,7 +103,7 @@ namespace TELVIBEX.Interaction.Dialogs
                 new DitheringModeItem { Text = "Burkes", Mode = TELVIBEX.Core.Shapes.DitheringMode.Burkes },
                 new DitheringModeItem { Text = "Sierra", Mode = TELVIBEX.Core.Shapes.DitheringMode.Sierra },
                 new DitheringModeItem { Text = "Atkinson", Mode = TELVIBEX.Core.Shapes.DitheringMode.Atkinson },
-                new DitheringModeItem { Text = "Ordered (Bayer 8x8)", Mode = TELVIBEX.Core.Shapes.DitheringMode.Ordered }
+                new DitheringModeItem { Text = "Ordered (Bayer 8x8)", Mode = TELVIBEX.Core.Shapes.DitheringMode.OrderedBayer8x8 }
             };
 
             foreach (var item in ditheringItems)

@@ -1,0 +1,97 @@
+using TELVIBEX.Core;
+using TELVIBEX.Core.Topology;
+using TELVIBEX.Interaction.Visual;
+using TELVIBEX.Occt;
+
+namespace TELVIBEX.Interaction;
+
+/// <summary>
+/// What the workspace commands switch and measure: the selection shown alone, the height ruler
+/// of the 3D view, the bounding outline, and the boxes to fit the view to.
+/// </summary>
+public partial class WorkspaceController
+{
+    private HashSet<InteractiveEntity>? _IsolatedEntities;
+    private bool _ShowThreeDHeightRuler;
+    private bool _ShowBoundingOutline;
+
+    /// <summary>
+    /// True while only the isolated entities are shown.
+    /// </summary>
+    public bool IsSelectionIsolated => _IsolatedEntities != null;
+
+    /// <summary>
+    /// The 3D view measures the height of the models over the ground.
+    /// </summary>
+    public bool ShowThreeDHeightRuler
+    {
+        get => _ShowThreeDHeightRuler;
+        set
+        {
+            if (_ShowThreeDHeightRuler == value)
+                return;
+            _ShowThreeDHeightRuler = value;
+            _Raise();
+            Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// The bounding outline of the selected objects is drawn.
+    /// </summary>
+    public bool ShowBoundingOutline
+    {
+        get => _ShowBoundingOutline;
+        set
+        {
+            if (_ShowBoundingOutline == value)
+                return;
+            _ShowBoundingOutline = value;
+            _Raise();
+            Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// Shows the entities alone and hides the others; null shows everything again.
+    /// </summary>
+    public void SetIsolatedEntities(IEnumerable<InteractiveEntity>? entities)
+    {
+        _IsolatedEntities = entities == null ? null : new HashSet<InteractiveEntity>(entities);
+        foreach (var visual in VisualObjects.GetAll().OfType<VisualShape>())
+        {
+            if (visual.Entity != null)
+                visual.IsHidden = _IsolatedEntities != null && !_IsolatedEntities.Contains(visual.Entity);
+        }
+        _Raise(nameof(IsSelectionIsolated));
+        Invalidate();
+    }
+
+    /// <summary>
+    /// The box of the selected bodies; null when none has a shape.
+    /// </summary>
+    public Bnd_Box? GetSelectionBounds()
+    {
+        var box = new Bnd_Box();
+        foreach (var body in Selection.SelectedEntities.OfType<Body>())
+        {
+            var bounds = body.GetBRep() is { } brep ? brep.BoundingBox() : null;
+            if (bounds != null && !bounds.IsVoid())
+                box.Add(bounds);
+        }
+        return box.IsVoid() ? null : box;
+    }
+
+    /// <summary>
+    /// The box of the working area; null when it has no size.
+    /// </summary>
+    public Bnd_Box? GetWorkAreaBounds()
+    {
+        if (Workspace.LimitRectWidth <= 0 || Workspace.LimitRectHeight <= 0)
+            return null;
+        var box = new Bnd_Box();
+        box.Update(Workspace.LimitRectOriginX, Workspace.LimitRectOriginY, 0,
+            Workspace.LimitRectOriginX + Workspace.LimitRectWidth, Workspace.LimitRectOriginY + Workspace.LimitRectHeight, 0);
+        return box;
+    }
+}
