@@ -1023,6 +1023,14 @@ internal static unsafe partial class Module1
 
     internal static void BatchCloudSetOutsideColor(global::AISX_BatchCloud* cloud, global::Quantity_Color* color) => Buffer.MemoryCopy(color, (byte*)cloud + 844, 12, 12);
 
+    // The range box of range colouring: min x, y, z and max x, y, z at +872 (6 doubles).
+    internal static void BatchCloudSetRangeBounds(global::AISX_BatchCloud* cloud, double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
+    {
+        double* range = (double*)((byte*)cloud + 872);
+        range[0] = minX; range[1] = minY; range[2] = minZ;
+        range[3] = maxX; range[4] = maxY; range[5] = maxZ;
+    }
+
     // AISX_Plane (512 bytes; the wrapper half keeps its sizes at +384 and +392): +400 the location,
     // normal and X direction (9 doubles).
     internal static global::AISX_Plane* PlaneNew() => (global::AISX_Plane*)OcctKernel.Allocate(512);

@@ -1,3 +1,4 @@
+using System.Windows;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
@@ -23,6 +24,23 @@ public partial class WorkspaceController
     /// viewport's view, null while none is shown.
     /// </summary>
     public IHudManager HudManager { get; set; }
+
+    Rect? _DisplayWorkAreaOverride;
+
+    /// <summary>
+    /// The work area shown in place of the workspace's limit rectangle (e.g. the travel of a
+    /// tiled job's device), or null for the limit rectangle.
+    /// </summary>
+    public Rect? DisplayWorkAreaOverride => _DisplayWorkAreaOverride;
+
+    public void SetDisplayWorkAreaOverride(Rect? workArea)
+    {
+        if (_DisplayWorkAreaOverride == workArea)
+            return;
+        _DisplayWorkAreaOverride = workArea;
+        _Raise(nameof(DisplayWorkAreaOverride));
+        Invalidate();
+    }
 
     internal void RegisterMarker(Marker marker)
     {

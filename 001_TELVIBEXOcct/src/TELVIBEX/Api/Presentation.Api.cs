@@ -142,6 +142,16 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(theIObj);
             GC.KeepAlive(this);
         }
+
+        /// <summary>
+        /// Recomputes the object's presentation, not its selection; the stand-in kernel keeps no
+        /// presentation to recompute.
+        /// </summary>
+        public void RecomputePrsOnly(AIS_InteractiveObject theIObj, bool theToUpdateViewer)
+        {
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
     }
 }
 

@@ -70,6 +70,15 @@ public unsafe sealed class AISX_BatchCloud : AIS_InteractiveObject
         GC.KeepAlive(this);
     }
 
+    /// <summary>
+    /// The box outside which range colouring paints the cloud in the outside colour.
+    /// </summary>
+    public void SetRangeBounds(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
+    {
+        global::Module1.BatchCloudSetRangeBounds((this).NativeInstance, minX, minY, minZ, maxX, maxY, maxZ);
+        GC.KeepAlive(this);
+    }
+
     public void SetLineWidth(double width)
     {
         global::Module1.BatchCloudSetLineWidth((this).NativeInstance, width);
