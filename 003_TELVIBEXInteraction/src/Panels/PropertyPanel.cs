@@ -153,6 +153,7 @@ namespace TELVIBEX.Interaction.Panels
                 return true;
             IsInitializationDeferred = false;
             Initialize(Instance);
+            RaiseInitializationCompleted();
             return true;
         }
 
