@@ -25,7 +25,7 @@ namespace TELVIBEX.Interaction
             var workspace = InteractiveContext.Current?.WorkspaceController;
             return CommandHelper.CanEditObject() && workspace?.CurrentTool == null && (workspace?.SelectionCommandState.CanFill ?? false);
         }) { Header = () => Strings.MB_Title_Fill, Title = () => Strings.MB_Title_Fill, Description = () => Strings.MB_Title_Fill, Icon = () => "Prop-Hatch", Shortcut = "Ctrl+H" };
-        public static ActionCommand ConvertToDashed { get; } = new ActionCommand(_ConvertToDashed, () => CommandHelper.CanExecuteOnMulti2DShape()) { Header = () => Strings.Cmd_M_DashLine_Header, Title = () => Strings.Cmd_M_DashLine_Header, Description = () => Strings.Cmd_M_DashLine_Description, Icon = () => "Sketch-SegmentLine" };
+        public static ActionCommand ConvertToDashed { get; } = new ActionCommand(SetDashed2D, () => CommandHelper.CanExecuteOnMulti2DShape()) { Header = () => Strings.Cmd_M_DashLine_Header, Title = () => Strings.Cmd_M_DashLine_Header, Description = () => Strings.Cmd_M_DashLine_Description, Icon = () => "Sketch-SegmentLine" };
         public static ActionCommand CreatePathText { get; } = new ActionCommand(() =>
         {
             if (InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities.First() is not Body { Shape: Text text }) return;
@@ -54,7 +54,7 @@ namespace TELVIBEX.Interaction
         public static ActionCommand DetachPathText { get; } = new ActionCommand(() =>
         {
             if (InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities.First() is not Body { Shape: Text text }) return;
-            CommandHelper.StartTool(new DetachPathTextTool(text));
+            DetachTextPath();
         }, () => CommandHelper.CanExecuteOnSingle(entity => entity is Body { Shape: Text } text && text.CurvesProvider is not null))
         {
             Header = () => Strings.Cmd_M_PathSeparate_Header,
@@ -497,7 +497,7 @@ namespace TELVIBEX.Interaction
             Icon = () => "Arrange-RotateModelDialog",
             Description = () => Strings.Cmd_M_RotateModel_Description
         };
-        public static ActionCommand ShowDynamicTextArrayDialog { get; } = new ActionCommand(TELVIBEX.Interaction.Dialogs.DynamicTextArrayDialog.Show, () => 
+        public static ActionCommand ShowDynamicTextArrayDialog { get; } = new ActionCommand(CreateDynamicArray, () => 
         {
             var controller = InteractiveContext.Current?.WorkspaceController;
             return CommandHelper.CanEditObject()
@@ -517,7 +517,7 @@ namespace TELVIBEX.Interaction
         public static ActionCommand ShowArrayObjectDialog { get; } = new ActionCommand(
             () =>
             {
-                TELVIBEX.Interaction.Dialogs.ArrayDialog.Show();
+                CreateObjectArray();
             },
             () => CanStartThreeDModel() || getSelectedBodies().OfType<Text>().Any())
         {
@@ -552,7 +552,7 @@ namespace TELVIBEX.Interaction
             Icon = () => "Mod-Offset"
         };
 
-        public static ActionCommand EditCurveNodes { get; } = new ActionCommand(_EditCurveNodes, _CanEditCurveNodes)
+        public static ActionCommand EditCurveNodes { get; } = new ActionCommand(EditControlPoints, CanControlPoints)
         {
             Header = () => Strings.Cmd_M_EditCurveNodes_Header,
             Title = () => Strings.Cmd_M_EditCurveNodes_Header,
@@ -570,7 +570,7 @@ namespace TELVIBEX.Interaction
             Description = () => Strings.Cmd_M_AutoConnect_Description
         };
         public static ActionCommand AutoConnectCurves { get; } = new ActionCommand(
-           _AutoConnectOpenCurves,
+           AutoConnect,
            () => CommandHelper.CanExecuteOnMulti2DShape())
         {
             Header = () => Strings.Cmd_M_AutoConnect_Header,
@@ -578,7 +578,7 @@ namespace TELVIBEX.Interaction
             Description = () => Strings.Cmd_M_AutoConnect_Description
         };
         public static ActionCommand RemoveCurveCrossings { get; } = new ActionCommand(
-           _RemoveCurveCrossings,
+           RemoveCrossings,
            () => CommandHelper.CanExecuteOnMulti2DShape())
         {
             Header = () => Strings.Cmd_M_RemoveCrossings_Header,

@@ -18,7 +18,7 @@ namespace TELVIBEX.Interaction
 {
     public static partial class ModelCommands
     {
-        public static void Fill()
+        static void _Fill()
         {
             var selection = InteractiveContext.Current?.WorkspaceController?.Selection;
             if (selection == null || selection.SelectedEntities.Count == 0)

@@ -18,7 +18,7 @@ public static partial class ModelCommands
     #region Auto-Connect Curves
 
     [CommandMethod(CmdNames.Connector)]
-    public static void AutoConnectCurves()
+    static void _AutoConnectCurves()
     {
         var context = InteractiveContext.Current;
         var selection = context?.WorkspaceController?.Selection;

@@ -1,5 +1,6 @@
 using Pnt = TELVIBEX.Occt.Pnt;
 using Pnt2d = TELVIBEX.Occt.Pnt2d;
+using GridTypes = TELVIBEX.Core.Workspace.GridTypes;
 
 namespace TELVIBEX.Interaction;
 

@@ -287,7 +287,25 @@ internal static unsafe partial class Module1
         var x = frame.XDirection.ToVec();
         var y = frame.YDirection.ToVec();
         double u = new Vec(frame.Location, hit).Dot(x), v = new Vec(frame.Location, hit).Dot(y);
-        double tolerance = *(double*)(block + 96);
+        var (inside, onBorder) = PlanarFaceUvState(face, frame, u, v, *(double*)(block + 96));
+        if (!inside && !onBorder) return;
+        byte* records = (byte*)OcctKernel.Allocate(48);
+        *(Pnt*)records = hit;
+        *(double*)(records + 24) = u;
+        *(double*)(records + 32) = v;
+        *(double*)(records + 40) = w;
+        *(int*)(block + 24) = (int)(nint)records;
+        *(int*)(block + 84) = 1;
+    }
+
+    /// <summary>
+    /// Where the point (u, v) of a planar face's frame lies: inside the outer wire and outside its
+    /// holes (even-odd over the wires' polygons), and whether it is within the tolerance of a wire.
+    /// </summary>
+    private static (bool Inside, bool OnBorder) PlanarFaceUvState(global::TopoDS_Shape* face, Ax3 frame, double u, double v, double tolerance)
+    {
+        var x = frame.XDirection.ToVec();
+        var y = frame.YDirection.ToVec();
         bool inside = false, onBorder = false;
         foreach (var polygon in FaceWirePolygons(face))
         {
@@ -299,14 +317,23 @@ internal static unsafe partial class Module1
                 if (SegmentDistance(u, v, ui, vi, uj, vj) <= tolerance) onBorder = true;
             }
         }
-        if (!inside && !onBorder) return;
-        byte* records = (byte*)OcctKernel.Allocate(48);
-        *(Pnt*)records = hit;
-        *(double*)(records + 24) = u;
-        *(double*)(records + 32) = v;
-        *(double*)(records + 40) = w;
-        *(int*)(block + 24) = (int)(nint)records;
-        *(int*)(block + 84) = 1;
+        return (inside, onBorder);
+    }
+
+    /// <summary>
+    /// The state of the point (u, v) on the intersector's face: ON within its tolerance of a wire,
+    /// IN inside the face, OUT outside it. Faces on other surfaces than planes are UNKNOWN.
+    /// </summary>
+    internal static global::TELVIBEX.Occt.TopAbs_State IntCurvesFace_Intersector_ClassifyUVPoint(global::IntCurvesFace_Intersector* self, double u, double v)
+    {
+        byte* block = (byte*)self;
+        var face = (global::TopoDS_Shape*)(nint)(*(int*)(block + 88));
+        void* surface = Face_Surface(face);
+        if (Surface_Type(surface) != SurfaceKind.Plane) return global::TELVIBEX.Occt.TopAbs_State.UNKNOWN;
+        var (inside, onBorder) = PlanarFaceUvState(face, Surface_Frame(surface), u, v, *(double*)(block + 96));
+        return onBorder ? global::TELVIBEX.Occt.TopAbs_State.ON
+            : inside ? global::TELVIBEX.Occt.TopAbs_State.INSIDE
+            : global::TELVIBEX.Occt.TopAbs_State.OUTSIDE;
     }
 
     private static double SegmentDistance(double u, double v, double u1, double v1, double u2, double v2)

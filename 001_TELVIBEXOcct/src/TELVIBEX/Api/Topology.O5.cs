@@ -220,6 +220,16 @@ namespace TELVIBEX.Occt
             BRepBndLib.Add(face, box);
             return box;
         }
+
+        /// <summary>
+        /// Where the point Puv of the face's parameter space lies: in, out or on the face.
+        /// </summary>
+        public TopAbs_State ClassifyUVPoint(Pnt2d Puv)
+        {
+            var state = Module1.IntCurvesFace_Intersector_ClassifyUVPoint(NativeInstance, Puv.X, Puv.Y);
+            GC.KeepAlive(this);
+            return state;
+        }
     }
 
     public unsafe partial class gp_Lin

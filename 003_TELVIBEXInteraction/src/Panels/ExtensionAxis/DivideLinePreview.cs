@@ -298,6 +298,9 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             InvalidateVisual();
         }
 
+        /// <summary>The world X (mm) under a point of this control, the coordinate the divide lines are drawn at.</summary>
+        protected double ScreenToWorldX(Point screen) => (screen.X - _panX) / (BaseScale * _zoom);
+
         // ==================== 主渲染 ====================
 
         protected override void OnRender(DrawingContext dc)
