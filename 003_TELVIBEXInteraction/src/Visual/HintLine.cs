@@ -67,13 +67,10 @@ public partial class HintLine : Hint
         Set(axis.Location.Translated(direction.Reversed()), axis.Location.Translated(direction));
     }
 
-    public void SetLocalTransformation(Trsf transformation)
+    public override void SetLocalTransformation(Trsf? transformation)
     {
         _LocalTransformation = transformation;
-        if (_AisShape == null)
-            return;
-        _AisShape.SetLocalTransformation(transformation);
-        Display(_AisShape);
+        base.SetLocalTransformation(transformation);
     }
 
     public override void Update()

@@ -141,13 +141,10 @@ public partial class Marker : VisualObject
         _HasPosition = true;
     }
 
-    public void SetLocalTransformation(Trsf transformation)
+    public override void SetLocalTransformation(Trsf? transformation)
     {
         _LocalTransformation = transformation;
-        if (_AisPoint == null)
-            return;
-        _AisPoint.SetLocalTransformation(transformation);
-        Display(_AisPoint);
+        base.SetLocalTransformation(transformation);
     }
 
     public override void Update()

@@ -65,6 +65,22 @@ public abstract partial class VisualObject
     }
 
     /// <summary>
+    /// Moves the presentation by a transformation on top of its geometry (a preview of a move or
+    /// rotation); null takes it back.
+    /// </summary>
+    public virtual void SetLocalTransformation(Trsf? transformation)
+    {
+        var obj = AisObject;
+        if (obj == null)
+            return;
+        if (transformation.HasValue)
+            obj.SetLocalTransformation(transformation.Value);
+        else
+            obj.ResetTransformation();
+        Display(obj);
+    }
+
+    /// <summary>
     /// Activates (or deactivates) picking of the given subshape kinds; the whole object when none.
     /// </summary>
     public virtual void SetSelectionModes(bool activate, SubshapeTypes subshapeTypes)
