@@ -23,7 +23,7 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     /// <summary>
     /// The pointer is handed to the base as is, with no null check and no type check.
     /// </summary>
-    public V3d_View (global::V3d_View* nativeInstance) : base ((global::Standard_Transient*) nativeInstance)
+    internal V3d_View (global::V3d_View* nativeInstance) : base ((global::Standard_Transient*) nativeInstance)
     {
     }
     #endregion
@@ -32,7 +32,7 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     /// Returns the base's stored pointer retyped as a view pointer. Its lifetime is tied to this
     /// wrapper.
     /// </summary>
-    public global::V3d_View* NativeInstance
+    internal global::V3d_View* NativeInstance
     {
         get {
             return (global::V3d_View*)_NativeInstance;
@@ -50,6 +50,12 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     public void Update ()
     {
         V3d_View_Update((global::V3d_View*) _NativeInstance);
+        GC.KeepAlive(this);
+    }
+    /// <unmanaged>void V3d_View::Redraw() const</unmanaged>
+    public void Redraw ()
+    {
+        V3d_View_Redraw((global::V3d_View*) _NativeInstance);
         GC.KeepAlive(this);
     }
     /// <unmanaged>void V3d_View::Invalidate() const</unmanaged>
@@ -900,6 +906,20 @@ unsafe public sealed partial class V3d_View : Standard_Transient
         GC.KeepAlive(this);
         return ret;
     }
+    /// <unmanaged>void V3d_View::Eye(Standard_Real& X, Standard_Real& Y, Standard_Real& Z) const</unmanaged>
+    public void Eye (ref double X, ref double Y, ref double Z)
+    {
+        fixed (double* x = &X, y = &Y, z = &Z)
+            V3d_View_Eye((global::V3d_View*) _NativeInstance, x, y, z);
+        GC.KeepAlive(this);
+    }
+    /// <unmanaged>void V3d_View::At(Standard_Real& X, Standard_Real& Y, Standard_Real& Z) const</unmanaged>
+    public void At (ref double X, ref double Y, ref double Z)
+    {
+        fixed (double* x = &X, y = &Y, z = &Z)
+            V3d_View_At((global::V3d_View*) _NativeInstance, x, y, z);
+        GC.KeepAlive(this);
+    }
     /// <unmanaged>Standard_Real V3d_View::Twist() const</unmanaged>
     public double Twist ()
     {
@@ -1168,7 +1188,7 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     /// Always builds a plain V3d_View wrapper around the given pointer. The native object's actual
     /// type is not inspected, and a null pointer is not rejected.
     /// </summary>
-    public static V3d_View CreateDowncasted (global::V3d_View* instance)
+    internal static V3d_View CreateDowncasted (global::V3d_View* instance)
     {
         // A new wrapper is made per call. Two calls with the same pointer give different managed
         // objects.

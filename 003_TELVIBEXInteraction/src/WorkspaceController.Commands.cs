@@ -1,4 +1,5 @@
 using TELVIBEX.Core;
+using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
@@ -65,6 +66,33 @@ public partial class WorkspaceController
         }
         _Raise(nameof(IsSelectionIsolated));
         Invalidate();
+    }
+
+    /// <summary>
+    /// Switches between the normal 3D mode and the plane (2D) mode: the mode flag is set, then
+    /// applyPlaneLock locks or unlocks the working plane and the view, and the selection drops
+    /// what the new mode does not show.
+    /// </summary>
+    public void ChangePlaneMode(bool normalThreeDMode, Action? applyPlaneLock)
+    {
+        SetNormalThreeDModeActive(normalThreeDMode, false);
+        applyPlaneLock?.Invoke();
+        Selection.Update();
+        Invalidate();
+    }
+
+    /// <summary>
+    /// Whether the body can be picked in the plane view: anything but a 3D model, and of the 3D
+    /// models the relief meshes (those with a grey-scale image) and the deep-engraving sources,
+    /// which lie on the plane.
+    /// </summary>
+    public bool CanSelectModelInPlanarView(Body body)
+    {
+        if (body?.Shape == null)
+            return false;
+        return !VisualShape.Is3DModelShape(body.Shape)
+            || body.Shape is MeshShape { ImageWidthMm: > 0 }
+            || IsDeepEngravingModel(body);
     }
 
     /// <summary>

@@ -1352,6 +1352,7 @@ internal static unsafe partial class Module1
     internal static void* V3d_PositionalLight_TypeDescriptor() { return (void*)OcctKernel.Allocate(256); }
     internal static void* V3d_SpotLight_TypeDescriptor() { return (void*)OcctKernel.Allocate(256); }
     internal static char* V3d_TypeOfOrientationToString(global::V3d_TypeOfOrientation p0) { return OcctKernel.New<char>(); }
+    internal static void V3d_View_At(global::V3d_View* p0, double* p1, double* p2, double* p3) { }
     internal static void V3d_View_AutoZFit(global::V3d_View* p0) { }
     internal static void V3d_View_AxialScale(global::V3d_View* p0, int p1, int p2, global::V3d_TypeOfAxe p3) { }
     internal static global::TELVIBEX.Occt.Graphic3d_TypeOfBackfacingModel V3d_View_BackFacingModel(global::V3d_View* p0) { return default; }
@@ -1361,6 +1362,7 @@ internal static unsafe partial class Module1
     internal static double V3d_View_Depth(global::V3d_View* p0) { return default; }
     internal static void V3d_View_DepthFitAll(global::V3d_View* p0, double p1, double p2) { }
     internal static void V3d_View_DoMapping(global::V3d_View* p0) { }
+    internal static void V3d_View_Eye(global::V3d_View* p0, double* p1, double* p2, double* p3) { }
     internal static void V3d_View_FitAll(global::V3d_View* p0, double p1, long p2) { }
     internal static void V3d_View_FitAll(global::V3d_View* p0, double p1, double p2, double p3, double p4) { }
     internal static void V3d_View_FitAll(global::V3d_View* p0, global::Bnd_Box* p1, double p2, long p3) { }
@@ -1383,6 +1385,7 @@ internal static unsafe partial class Module1
     internal static void V3d_View_Panning(global::V3d_View* p0, double p1, double p2, double p3, long p4) { }
     internal static void V3d_View_Place(global::V3d_View* p0, int p1, int p2, double p3) { }
     internal static int V3d_View_PlaneLimit(global::V3d_View* p0) { return default; }
+    internal static void V3d_View_Redraw(global::V3d_View* p0) { }
     internal static void V3d_View_Remove(global::V3d_View* p0) { }
     internal static bool V3d_View_RemoveSubview(global::V3d_View* p0, global::V3d_View* p1) { return default; }
     internal static global::Graphic3d_RenderingParams* V3d_View_RenderingParams(global::V3d_View* p0) { return OcctKernel.New<global::Graphic3d_RenderingParams>(); }

@@ -58,10 +58,10 @@ public class CommandTests
         try
         {
             var model = new Model();
-            var rectangle = new Rectangle();
+            var rectangle = new Rectangle { DimensionX = 42 };
             var body = AddBody(model, rectangle, "Body_1");
             model.UndoHandler.Commit();
-            rectangle.DimensionX = 42;
+            body.Name = "Renamed";
             var path = Path.Combine(folder, "doc." + Model.FileExtension);
 
             Assert.True(DocumentCommands.SaveModelTo(model, path), model.LastSaveException?.ToString());
@@ -70,10 +70,12 @@ public class CommandTests
             var loaded = DocumentCommands.LoadModel(path);
 
             Assert.NotNull(loaded);
-            var loadedRectangle = Assert.IsType<Rectangle>(Assert.IsType<Body>(loaded.FindInstance(body.Guid)).Shape);
-            Assert.Equal(42, loadedRectangle.DimensionX, 6);
+            var loadedBody = Assert.IsType<Body>(loaded.FindInstance(body.Guid));
+            Assert.Equal("Renamed", loadedBody.Name);
+            Assert.Equal(42, Assert.IsType<Rectangle>(loadedBody.Shape).DimensionX, 6);
             Assert.True(model.UndoHandler.Undo());
-            Assert.NotEqual(42, rectangle.DimensionX);
+            Assert.Equal("Body_1", body.Name);
+            Assert.True(model.Contains(body));
         }
         finally
         {

@@ -7636,7 +7636,7 @@ public partial struct V3d_UnMapped
 }
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-public partial struct V3d_View
+internal partial struct V3d_View
 {
 }
 [StructLayout(LayoutKind.Sequential, Size = 720)]

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests reach the interaction part's internal rules (command availability, document files).
+[assembly: InternalsVisibleTo("TELVIBEX.Tests")]
