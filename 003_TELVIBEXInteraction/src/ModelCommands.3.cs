@@ -6,12 +6,10 @@ namespace TELVIBEX.Interaction {
   using Common;
   using Core;
   using Core.Auxiliary;
-  using Core.MessageHandler;
   using Core.Shapes;
   using Core.Topology;
   using Interaction.Dialogs;
   using Interaction.Tools.Laser;
-  using Laser.Protocol;
   using Occt;
   using Resources.Localization;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.MessageHandler;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Dialogs;
@@ -19,7 +18,7 @@ namespace TELVIBEX.Interaction
 {
     public static partial class ModelCommands
     {
-        public static void Fill()
+        static void _Fill()
         {
             var selection = InteractiveContext.Current?.WorkspaceController?.Selection;
             if (selection == null || selection.SelectedEntities.Count == 0)

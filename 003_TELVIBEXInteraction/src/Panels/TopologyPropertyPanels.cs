@@ -3,22 +3,13 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Common;
 using TELVIBEX.Presentation;
-using TELVIBEX.Core.Assets;
 using TELVIBEX.Core;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Interaction.Editors;
-using TELVIBEX.Interaction.Editors.Panels;
-using TELVIBEX.Core.Tools;
 using TELVIBEX.Resources.Localization;
-using TELVIBEX.Resources.Styles;
-using TELVIBEX.Resources.Themes;
-using TELVIBEX.Core.Exports;
-using TELVIBEX.Core.Infrastructure;
-using PresentationDocument = TELVIBEX.Core.Topology.Document<TELVIBEX.Core.Topology.InteractiveEntity>;
 
 namespace TELVIBEX.Interaction.Panels;
 

@@ -4,7 +4,7 @@ using System.Windows.Input;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Core.Shapes.Boolean2DTool;
+using static TELVIBEX.Core.Shapes.Boolean2DTool;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
@@ -12,7 +12,6 @@ using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;
 
-using static TELVIBEX.Core.gpExtensions;
 
 /// <summary>
 /// Draws circular arcs from three clicks in the working plane and chains tangent arcs onto the last
