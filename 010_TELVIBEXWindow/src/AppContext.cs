@@ -13,7 +13,6 @@ using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Tools;
 using TELVIBEX.Interaction.Tools.Laser;
 using Body = TELVIBEX.Core.Topology.Body;
-using EntityObject = TELVIBEX.Core.Topology.EntityObject;
 using Localization = TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window;
