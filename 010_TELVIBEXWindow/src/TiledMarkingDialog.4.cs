@@ -385,40 +385,6 @@ public partial class TiledMarkingDialog
         HandleStageJogKeyDown(e);
     }
 
-    internal async Task JogAsync(string direction)
-    {
-        if (_jog is null || _readPosition is null || HasActiveOperation || _plan is null) return;
-        if (!await PrepareStartAsync(false, true) || !RebuildPlan()) return;
-        bool started = false;
-        try {
-            // A non-numeric step throws FormatException inside the try and is reported through
-            // SetFailure.
-            double step = double.Parse(JogStep.Text, CultureInfo.InvariantCulture);
-            (double dx, double dy) = direction switch {
-                "L" => (-step, 0d),
-                "R" => (step, 0d),
-                "U" => (0d, -step),
-                _ => (0d, step)
-            };
-            SetBusy(true); started = true;
-            CC3DXYPosition position = await _readPosition(ReadSettings(true), _cancellation!.Token);
-            var feedback = await _jog(ReadSettings(true), dx, dy, _cancellation.Token);
-            // After a manual jog, the landing point becomes the new origin and datum. Unlike datum
-            // capture, this has no idle or double-read check.
-            _originX = ReadSettings(false).XAxis.ToMillimeters(feedback.XPulses);
-            _originY = ReadSettings(false).YAxis.ToMillimeters(feedback.YPulses);
-            _datumPosition = feedback;
-            _datumDeviceId = _machine.LastReadDeviceId;
-            RebuildPlan();
-            UpdateHardwarePosition(feedback);
-            Status.Text = TilingText.T("Moved");
-        } catch (OperationCanceledException) {
-            Status.Text = TilingText.T("Stopped");
-        } catch (Exception error) { SetFailure(error); } finally {
-            if (started) SetBusy(false);
-        }
-    }
-
     private void Preview_Click(object sender, RoutedEventArgs e)
     {
         try {
