@@ -21,8 +21,6 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
 
     private readonly IMm3dCalibrationWizardBackend _backend; // 校正流程所使用的后端实现。
 
-    private readonly System.Collections.Generic.List<TELVIBEX.Window.SystemParameters.Mm3dWizardMeasurementRow> _observedRows; // 当前正在输入或修改的观察行集合。
-
     private TELVIBEX.Window.SystemParameters.Mm3dCalibrationWizardState _state; // 当前向导持有的内部状态数据。
 
     private System.Threading.Tasks.TaskCompletionSource? _nativeAutoMarkFinished; // 原生自动追踪流程的完成句柄。
@@ -47,19 +45,12 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
 
     private System.Threading.Tasks.TaskCompletionSource? _busyCompletion; // 忙碌流程完成后的通知句柄。
 
-    private System.Threading.Tasks.Task? _stopOperation;            // 停止当前连续操作的异步任务。
-
-    private System.Threading.Tasks.Task _focusContinuousTask = System.Threading.Tasks.Task.CompletedTask; // 标识焦点连续流程当前是否正在执行的任务句柄。
-
     private bool _ordinaryCloseRequested;          // 普通关闭请求标志。
 
     private bool _busy;                   // 向导正在执行异步操作的忙碌标志。
 
     private bool _directionalPlaneExitAccepted;    // 定向平面校正退出确认标志。
 
-    private int _stage;                 // 当前向导界面所处的阶段编号。
-
-    private bool _loading;               // 向导正在加载或切换数据的标志。
     #endregion
 
     #region 属性
@@ -80,10 +71,6 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
 
     /// <summary>获取最后一次向导操作错误。</summary>
     internal System.Exception? LastError { get; private set; }
-    private bool DirectionalPlane => _state.EnableHeight && _state.PlanePackageNeedReplace;
-    private bool NativeXy => _barrelGridOnly || _state.EnableHeight;
-    private Core.Laser.LaserPhysicalType TrialLaserType =>
-        Core.Laser.LaserTypeResolver.FromMachineLaserType(_backend.LaserType);
     #endregion
 
     #region 方法

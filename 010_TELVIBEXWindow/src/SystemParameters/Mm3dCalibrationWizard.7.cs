@@ -185,10 +185,4 @@ public partial class Mm3dCalibrationWizard
         await PrepareGridTrialInBackgroundAsync();
     }
 
-    private sealed partial record MeasurementPasteCell(
-        object Item,
-        DataGridTextColumn Column,
-        Mm3dWizardMeasurementRow Row,
-        string Text,
-        double Value);
 }

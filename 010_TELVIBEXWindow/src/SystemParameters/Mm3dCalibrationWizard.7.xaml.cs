@@ -50,7 +50,7 @@ public partial class Mm3dCalibrationWizard
         string Text,
         string Reference);
 
-    private sealed record NativePlaneDraft(
+    private sealed partial record NativePlaneDraft(
         int Id,
         double X,
         double Y,
