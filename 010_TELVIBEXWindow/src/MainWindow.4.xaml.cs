@@ -675,7 +675,6 @@ namespace TELVIBEX.Window
         /// Weak keys let each entry go away with its run.
         /// </summary>
         private readonly ConditionalWeakTable<NormalThreeDCc3dRunCoordinator.OwnedRun, RotaryPreviewFailureDelivery> _rotaryPreviewFailures = new();
-        private readonly List<AIS_Shape> _surfaceFaceVisuals = new();
         private SurfaceMappingMode _surfaceWrapMode = SurfaceMappingMode.Wrap;
         /// <summary>
         /// Drafts are keyed weakly per model and released with the model.

@@ -101,11 +101,6 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
     private Cc3dManualZRuntime _ManualZRuntime;
     private Cc3dOpticalFocusRuntime _OpticalFocusRuntime;
     private NormalThreeDCc3dRunCoordinator.OwnedRun _rotaryPreviewOwner;
-    private Body _surfaceFaceTarget;
-    private TELVIBEX.Core.Shapes.SubshapeReference _surfaceFaceReference;
-    private bool _surfaceFaceWholeModelOverride;
-    private SurfaceFaceProjection _surfaceFacePreview;
-    private WorkspaceController _surfaceFacePreviewWorkspace;
     private WorkspaceController _surfaceGuideWorkspace;
     private Model _surfaceGuideDocument;
     private bool _surfaceGuideUpdatingTarget;
