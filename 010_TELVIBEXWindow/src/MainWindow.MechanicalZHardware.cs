@@ -7,7 +7,7 @@ using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window;
 
-internal partial class MainWindow
+partial class MainWindow
 {
     internal sealed partial class Cc3dManualZRuntime : Interaction.Panels.Relief.IMechanicalZProgramRuntime,
         Interaction.Panels.Relief.IReliefMechanicalStageRuntime, IDisposable

@@ -5,7 +5,7 @@ using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window;
 
-internal partial class MainWindow
+partial class MainWindow
 {
     internal sealed partial class Cc3dMultiHeadSession
     {
