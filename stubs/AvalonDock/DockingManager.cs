@@ -15,7 +15,7 @@ namespace AvalonDock
 {
     public class DockingManager : ContentControl
     {
-        private readonly List<TabItem> _tabs = new();
+        private readonly Dictionary<LayoutContent, TabItem> _tabs = new();
         private readonly Dictionary<LayoutFloatingWindow, LayoutFloatingWindowControl> _floating = new();
         private LayoutRoot _layout;
         private bool _rebuildQueued;
@@ -33,9 +33,10 @@ namespace AvalonDock
             set
             {
                 if (ReferenceEquals(_layout, value)) return;
-                if (_layout != null) _layout.Updated -= OnLayoutUpdated;
+                if (_layout != null) { _layout.Updated -= OnLayoutUpdated; _layout.ContentChanged -= OnContentChanged; }
                 _layout = value ?? new LayoutRoot();
                 _layout.Updated += OnLayoutUpdated;
+                _layout.ContentChanged += OnContentChanged;
                 Rebuild();
                 LayoutChanged?.Invoke(this, EventArgs.Empty);
             }
@@ -66,10 +67,40 @@ namespace AvalonDock
             }));
         }
 
+        /// <summary>A content's tab follows its title, content and selection without a rebuild.</summary>
+        private void OnContentChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (_syncing || sender is not LayoutContent content) return;
+            if (!_tabs.TryGetValue(content, out var tab))
+            {
+                OnLayoutUpdated(this, EventArgs.Empty);
+                return;
+            }
+            switch (e.PropertyName)
+            {
+                case nameof(LayoutContent.Title):
+                    tab.Header = content.Title;
+                    break;
+                case nameof(LayoutContent.Content):
+                    tab.Content = content.Content;
+                    break;
+                default:
+                    if (content.IsSelected && tab.Parent is TabControl control && !ReferenceEquals(control.SelectedItem, tab))
+                    {
+                        _syncing = true;
+                        try { control.SelectedItem = tab; }
+                        finally { _syncing = false; }
+                    }
+                    if (e.PropertyName == nameof(LayoutContent.IsActive) && content.IsActive)
+                        ActiveContentChanged?.Invoke(this, EventArgs.Empty);
+                    break;
+            }
+        }
+
         /// <summary>Builds the view of the whole layout again.</summary>
         public void Rebuild()
         {
-            foreach (TabItem tab in _tabs) tab.Content = null;
+            foreach (TabItem tab in _tabs.Values) tab.Content = null;
             _tabs.Clear();
             Content = _layout?.RootPanel == null ? null : Build(_layout.RootPanel);
             SyncFloatingWindows();
@@ -103,7 +134,7 @@ namespace AvalonDock
             foreach (T content in contents)
             {
                 var tab = new TabItem { Header = content.Title, Content = content.Content, Tag = content };
-                _tabs.Add(tab);
+                _tabs[content] = tab;
                 control.Items.Add(tab);
                 if (content.IsSelected) control.SelectedItem = tab;
             }

@@ -41,7 +41,13 @@ namespace AvalonDock.Layout
         protected void RaisePropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-            if (name != nameof(Parent)) Root?.NotifyUpdated();
+            if (name == nameof(Parent)) return;
+            // A content's title, content or selection changes its tab, not the layout.
+            if (this is LayoutContent content && name is nameof(LayoutContent.Title) or nameof(LayoutContent.Content)
+                    or nameof(LayoutContent.IsSelected) or nameof(LayoutContent.IsActive))
+                Root?.NotifyContentChanged(content, name);
+            else
+                Root?.NotifyUpdated();
         }
 
         protected bool Set<T>(ref T field, T value, string name)

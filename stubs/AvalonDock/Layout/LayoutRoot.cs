@@ -2,6 +2,7 @@
 // floating windows and the anchorables that are hidden.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 
 namespace AvalonDock.Layout
@@ -37,8 +38,11 @@ namespace AvalonDock.Layout
         /// <summary>Anchorables that were hidden; Show puts each back where it was.</summary>
         public LayoutChildren<LayoutAnchorable> Hidden { get; }
 
-        /// <summary>Raised after any change below the root: a child moved, or a size or selection changed.</summary>
+        /// <summary>Raised after a change of the layout below the root: a child moved, or a size changed.</summary>
         public event EventHandler Updated;
+
+        /// <summary>Raised when a content's title, content, selection or activation changed.</summary>
+        public event EventHandler<PropertyChangedEventArgs> ContentChanged;
 
         public IEnumerable<ILayoutElement> Children
         {
@@ -73,6 +77,9 @@ namespace AvalonDock.Layout
         {
             if (_suspend == 0) Updated?.Invoke(this, EventArgs.Empty);
         }
+
+        internal void NotifyContentChanged(LayoutContent content, string property) =>
+            ContentChanged?.Invoke(content, new PropertyChangedEventArgs(property));
 
         private sealed class Resume : IDisposable
         {
