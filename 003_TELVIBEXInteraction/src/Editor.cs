@@ -107,7 +107,9 @@ public abstract partial class Editor : WorkspaceControl
             MethodInfo[] methods;
             try
             {
-                methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(m => m.GetParameters().Length == 0 && m.IsDefined(typeof(AutoRegisterAttribute), false))
+                    .ToArray();
             }
             catch (Exception)
             {
@@ -115,8 +117,6 @@ public abstract partial class Editor : WorkspaceControl
             }
             foreach (var method in methods)
             {
-                if (method.GetParameters().Length != 0 || method.GetCustomAttribute<AutoRegisterAttribute>() == null)
-                    continue;
                 try
                 {
                     method.Invoke(null, null);

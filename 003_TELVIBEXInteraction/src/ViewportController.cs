@@ -40,8 +40,9 @@ public partial class ViewportController : INotifyPropertyChanged
     private double _DpiScale = 1.0;
     private (int, int) _ScreenSize = (1, 1);
     private MouseMoveMode _MouseMoveMode;
-    private Point _NavigationStart;
-    private Point _LastPointer;
+    // Kept as plain coordinates, so that the class loads where the WPF types are missing.
+    private (double X, double Y) _NavigationStart;
+    private (double X, double Y) _LastPointer;
 
     public ViewportController(WorkspaceController workspaceController, Viewport viewport)
     {
@@ -401,13 +402,13 @@ public partial class ViewportController : INotifyPropertyChanged
         if (mode != _MouseMoveMode)
         {
             _MouseMoveMode = mode;
-            _NavigationStart = screenPoint;
-            _LastPointer = screenPoint;
+            _NavigationStart = (screenPoint.X, screenPoint.Y);
+            _LastPointer = (screenPoint.X, screenPoint.Y);
             _Raise(nameof(IsPointerNavigationActive));
         }
         double dx = screenPoint.X - _LastPointer.X;
         double dy = screenPoint.Y - _LastPointer.Y;
-        _LastPointer = screenPoint;
+        _LastPointer = (screenPoint.X, screenPoint.Y);
         switch (mode)
         {
             case MouseMoveMode.Rotating:
@@ -417,7 +418,7 @@ public partial class ViewportController : INotifyPropertyChanged
                 _Shift(_Right.ToVec(-dx / _Scale).Added(_Up.ToVec(dy / _Scale)));
                 break;
             case MouseMoveMode.Zooming:
-                Zoom(_NavigationStart, -dy / 200.0);
+                Zoom(new Point(_NavigationStart.X, _NavigationStart.Y), -dy / 200.0);
                 break;
             default:
                 WorkspaceController.MouseMove(this, screenPoint, modifierKeys);
@@ -428,13 +429,13 @@ public partial class ViewportController : INotifyPropertyChanged
 
     public void MouseDown(Point screenPoint, ModifierKeys modifierKeys, int clicks = 1)
     {
-        _LastPointer = screenPoint;
+        _LastPointer = (screenPoint.X, screenPoint.Y);
         WorkspaceController.MouseDown(this, screenPoint, modifierKeys, clicks);
     }
 
     public void MouseUp(Point screenPoint, ModifierKeys modifierKeys)
     {
-        _LastPointer = screenPoint;
+        _LastPointer = (screenPoint.X, screenPoint.Y);
         WorkspaceController.MouseUp(this, screenPoint, modifierKeys);
     }
 

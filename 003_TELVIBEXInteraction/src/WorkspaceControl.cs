@@ -67,6 +67,8 @@ public abstract partial class WorkspaceControl
             CloseSelectionContext(context);
         RemoveSnapHandler();
         CleanupVisuals();
+        CleanupHud();
+        CleanupPanels();
         CleanedUp = true;
     }
 
@@ -85,6 +87,16 @@ public abstract partial class WorkspaceControl
     /// Releases what the visual part of the control added; the visual partial fills it in.
     /// </summary>
     partial void CleanupVisuals();
+
+    /// <summary>
+    /// Takes back the pointer shape and hint line; the HUD partial fills it in.
+    /// </summary>
+    partial void CleanupHud();
+
+    /// <summary>
+    /// Removes the property panels the control created; the panel partial fills it in.
+    /// </summary>
+    partial void CleanupPanels();
 
     #region Actions
 
