@@ -14,6 +14,25 @@ public static class StringExtensions
     /// True when the string equals one of the candidates (ordinal comparison).
     /// </summary>
     public static bool Is(this string? value, params string[] candidates) => Array.IndexOf(candidates, value) >= 0;
+
+    /// <summary>
+    /// Splits a camel-case name into words: "WorkspaceSelection" gives "Workspace Selection" and
+    /// "XYStage" gives "XY Stage". Null gives null.
+    /// </summary>
+    public static string? CamelCaseToWords(this string? value)
+    {
+        if (string.IsNullOrEmpty(value)) return value;
+        var words = new System.Text.StringBuilder(value.Length + 8);
+        for (int i = 0; i < value.Length; i++)
+        {
+            char c = value[i];
+            if (i > 0 && char.IsUpper(c) && value[i - 1] != ' '
+                && (!char.IsUpper(value[i - 1]) || (i + 1 < value.Length && char.IsLower(value[i + 1]))))
+                words.Append(' ');
+            words.Append(c);
+        }
+        return words.ToString();
+    }
 }
 
 public static class ModifierKeysExtensions
