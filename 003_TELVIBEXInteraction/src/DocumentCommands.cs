@@ -43,6 +43,8 @@ namespace TELVIBEX.Interaction
                     ExchangeCommands.ImportFile(fileName);
                     return;
                 }
+                if (!_ConfirmReplaceCurrent())
+                    return;
                 var model = LoadModel(fileName);
                 if (model == null)
                     return;
@@ -62,32 +64,54 @@ namespace TELVIBEX.Interaction
         /// Saves the current document to its file; a document that has none yet asks for one.
         /// </summary>
         public static ActionCommand SaveModel { get; } = new(
-            () =>
-            {
-                var model = InteractiveContext.Current.Document;
-                var fileName = model.FilePath;
-                if (string.IsNullOrEmpty(fileName))
-                {
-                    var dialog = new SaveFileDialog
-                    {
-                        Title = Strings.WTitle_SaveModel,
-                        Filter = $"*.{Model.FileExtension}|*.{Model.FileExtension}",
-                        DefaultExt = Model.FileExtension,
-                        OverwritePrompt = true
-                    };
-                    if (dialog.ShowDialog(Application.Current?.MainWindow) != true)
-                        return;
-                    fileName = dialog.FileName;
-                }
-                if (SaveModelTo(model, fileName))
-                    InteractiveContext.Current.DocumentController?.AddToMruList(fileName);
-            },
+            () => _Save(InteractiveContext.Current.Document),
             () => InteractiveContext.Current?.Document != null)
         {
             Header = () => Strings.Cmd_D_Save_Header,
             Description = () => Strings.Cmd_D_Save_Description,
             Icon = () => "App-SaveModel"
         };
+
+        /// <summary>
+        /// Saves the document to its file, or to the one the user picks when it has none; false
+        /// when the user cancelled or the write failed.
+        /// </summary>
+        private static bool _Save(Model model)
+        {
+            var fileName = model.FilePath;
+            if (string.IsNullOrEmpty(fileName))
+            {
+                var dialog = new SaveFileDialog
+                {
+                    Title = Strings.WTitle_SaveModel,
+                    Filter = $"*.{Model.FileExtension}|*.{Model.FileExtension}",
+                    DefaultExt = Model.FileExtension,
+                    OverwritePrompt = true
+                };
+                if (dialog.ShowDialog(Application.Current?.MainWindow) != true)
+                    return false;
+                fileName = dialog.FileName;
+            }
+            if (!SaveModelTo(model, fileName))
+                return false;
+            InteractiveContext.Current?.DocumentController?.AddToMruList(fileName);
+            return true;
+        }
+
+        /// <summary>
+        /// The current document may be replaced: it has no unsaved changes, or the user saved or
+        /// dropped them.
+        /// </summary>
+        private static bool _ConfirmReplaceCurrent()
+        {
+            var current = InteractiveContext.Current?.Document;
+            if (current == null || !current.HasUnsavedChanges)
+                return true;
+            var answer = TaskDialog.ShowMessage(Application.Current?.MainWindow, Strings.Dlg_SaveModelQ, Strings.Dlg_SaveModelBody,
+                Strings.Cmd_D_Open_Header, TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No | TaskDialogCommonButtons.Cancel,
+                TaskDialogIcon.Warning);
+            return answer == TaskDialogResults.No || answer == TaskDialogResults.Yes && _Save(current);
+        }
 
         /// <summary>
         /// Writes the document to the file, which then is its file. On failure the user is told

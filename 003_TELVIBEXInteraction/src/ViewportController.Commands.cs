@@ -104,7 +104,7 @@ public partial class ViewportController
     /// <summary>
     /// The screen point where the pointer was last over the view.
     /// </summary>
-    public Point LastPointerPosition => _LastPointer;
+    public Point LastPointerPosition => new(_LastPointer.X, _LastPointer.Y);
 
     public bool HasPreviousView => _PreviousViews.Count > 0;
 

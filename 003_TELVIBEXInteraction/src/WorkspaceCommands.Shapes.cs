@@ -66,7 +66,7 @@ namespace TELVIBEX.Interaction
                 context.WorkspaceController.Invalidate();
             },
             () => CommandHelper.CanEditObject() && _Controller.CurrentTool == null
-                && SelectionCommandState.Create(_Controller.Selection.SelectedEntities, InteractiveContext.Current.Document).CanUngroup
+                && _Controller.SelectionCommandState.CanUngroup
                 && _Controller.Selection.SelectedEntities.OfType<Body>().Where(body => body.Shape is Group2D)
                     .All(body => _IsRigidGroup((Group2D)body.Shape)))
         {

@@ -202,8 +202,7 @@ namespace TELVIBEX.Interaction
                 InteractiveContext.Current.UndoHandler.Commit();
                 controller.Invalidate();
             },
-            () => _CanChangeSelection()
-                && SelectionCommandState.Create(_Controller.Selection.SelectedEntities, InteractiveContext.Current.Document).CanCenter)
+            () => _CanChangeSelection() && _Controller.SelectionCommandState.CanCenter)
         {
             Header = () => Strings.Cmd_Ws_Center_Header,
             Description = () => Strings.Cmd_Ws_Center_Description,
@@ -447,11 +446,12 @@ namespace TELVIBEX.Interaction
         private const double ZoomStep = 0.2;
 
         /// <summary>
-        /// The selection may be worked on as a whole: objects are selected, may be edited and no
-        /// tool runs.
+        /// The selection may be worked on as a whole: objects are selected, none inside its group,
+        /// they may be edited and no tool runs.
         /// </summary>
         private static bool _CanChangeSelection()
-            => CommandHelper.CanEditObject() && _Controller.CurrentTool == null && _Controller.Selection.SelectedEntities.Count > 0;
+            => CommandHelper.CanEditObject() && _Controller.CurrentTool == null && _Controller.Selection.SelectedEntities.Count > 0
+               && !_Controller.HasSelectedGroupChild();
 
         private static void _UndoRedo(Func<UndoHandler, bool> step)
         {

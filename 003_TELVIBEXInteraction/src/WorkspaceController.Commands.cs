@@ -69,6 +69,16 @@ public partial class WorkspaceController
     }
 
     /// <summary>
+    /// The selection as the editing commands judge it, taken anew at each read.
+    /// </summary>
+    internal SelectionCommandState SelectionCommandState => SelectionCommandState.Create(Selection.SelectedEntities, Workspace.Model);
+
+    /// <summary>
+    /// A member of a selected group is picked inside it, so the selection is not of whole objects.
+    /// </summary>
+    public bool HasSelectedGroupChild() => SelectionCommandState.HasSelectedGroupChild;
+
+    /// <summary>
     /// Switches between the normal 3D mode and the plane (2D) mode: the mode flag is set, then
     /// applyPlaneLock locks or unlocks the working plane and the view, and the selection drops
     /// what the new mode does not show.

@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
 
-// The tests reach the interaction part's internal rules (command availability, document files).
+// The program (010) and the tests use the interaction part's internal types (the selection's
+// command state, command availability, document files).
+[assembly: InternalsVisibleTo("TELVIBEX")]
 [assembly: InternalsVisibleTo("TELVIBEX.Tests")]
