@@ -9,7 +9,7 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
-using SelectionMode = TELVIBEX.Interaction.Editors.SelectionManager.SelectionMode;
+using SelectionMode = TELVIBEX.Interaction.SelectionManager.SelectionMode;
 
 namespace TELVIBEX.Interaction.Editors.Shapes
 {

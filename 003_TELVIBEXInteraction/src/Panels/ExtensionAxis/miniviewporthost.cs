@@ -21,8 +21,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// Null until BuildWindowCore when the delegate constructor is used, which is why the mouse
         /// handlers check it for null.
         /// </summary>
-        private TELVIBEX.Managed.ViewportController _vc;
-        private readonly Func<TELVIBEX.Managed.ViewportController> _createController;
+        private TELVIBEX.Interaction.ViewportController _vc;
+        private readonly Func<TELVIBEX.Interaction.ViewportController> _createController;
         private bool _isDragging;
         private bool _isDisposed;
         /// <summary>
@@ -30,7 +30,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// to the MK_ flags.
         /// </summary>
         private int _dragButton;
-        private TELVIBEX.Managed.ViewportController.MouseMoveMode _dragMode;
+        private TELVIBEX.Interaction.ViewportController.MouseMoveMode _dragMode;
 
         [DllImport("user32.dll", EntryPoint = "SetCapture")]
         private static extern IntPtr SetCapture(IntPtr hWnd);
@@ -60,7 +60,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// 构造视图宿主。
         /// </summary>
         /// <param name="vc">已创建的 ViewportController。</param>
-        public MiniViewportHost(TELVIBEX.Managed.ViewportController vc)
+        public MiniViewportHost(TELVIBEX.Interaction.ViewportController vc)
         {
             _vc = vc;
             Cursor = Cursors.Arrow;
@@ -71,7 +71,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// 兼容旧构造，直接传入控制器创建委托（延迟创建）。
         /// </summary>
         /// <param name="createController">控制器创建委托。</param>
-        public MiniViewportHost(Func<TELVIBEX.Managed.ViewportController> createController)
+        public MiniViewportHost(Func<TELVIBEX.Interaction.ViewportController> createController)
         {
             _createController = createController;
             Cursor = Cursors.Arrow;
@@ -219,17 +219,17 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 case 0x0201: // WM_LBUTTONDOWN
                     // The button numbers must match IsDragButtonStillDown: left rotates, middle
                     // pans, right zooms.
-                    BeginDrag(hwnd, lParam, 1, TELVIBEX.Managed.ViewportController.MouseMoveMode.Rotating);
+                    BeginDrag(hwnd, lParam, 1, TELVIBEX.Interaction.ViewportController.MouseMoveMode.Rotating);
                     handled = true;
                     return IntPtr.Zero;
 
                 case 0x0207: // WM_MBUTTONDOWN
-                    BeginDrag(hwnd, lParam, 2, TELVIBEX.Managed.ViewportController.MouseMoveMode.Panning);
+                    BeginDrag(hwnd, lParam, 2, TELVIBEX.Interaction.ViewportController.MouseMoveMode.Panning);
                     handled = true;
                     return IntPtr.Zero;
 
                 case 0x0204: // WM_RBUTTONDOWN
-                    BeginDrag(hwnd, lParam, 3, TELVIBEX.Managed.ViewportController.MouseMoveMode.Zooming);
+                    BeginDrag(hwnd, lParam, 3, TELVIBEX.Interaction.ViewportController.MouseMoveMode.Zooming);
                     handled = true;
                     return IntPtr.Zero;
 
@@ -284,7 +284,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// <param name="lParam">Win32 鼠标坐标。</param>
         /// <param name="button">拖拽按钮编号（1 左键，2 中键，3 右键）。</param>
         /// <param name="mode">Viewer 交互模式。</param>
-        private void BeginDrag(IntPtr hwnd, IntPtr lParam, int button, TELVIBEX.Managed.ViewportController.MouseMoveMode mode)
+        private void BeginDrag(IntPtr hwnd, IntPtr lParam, int button, TELVIBEX.Interaction.ViewportController.MouseMoveMode mode)
         {
             if (_vc == null)
             {
@@ -300,7 +300,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             var point = GetClientPoint(lParam);
             // Sent twice at the press point, first with None and then with the drag mode, so the
             // gesture starts from where the button went down.
-            _vc.MouseMove(point, Keyboard.Modifiers, TELVIBEX.Managed.ViewportController.MouseMoveMode.None);
+            _vc.MouseMove(point, Keyboard.Modifiers, TELVIBEX.Interaction.ViewportController.MouseMoveMode.None);
             _vc.MouseMove(point, Keyboard.Modifiers, _dragMode);
         }
 
@@ -318,7 +318,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // stuck dragging.
             _isDragging = false;
             _dragButton = 0;
-            _dragMode = TELVIBEX.Managed.ViewportController.MouseMoveMode.None;
+            _dragMode = TELVIBEX.Interaction.ViewportController.MouseMoveMode.None;
             try
             {
                 _vc?.MouseMove(Keyboard.Modifiers);
@@ -362,7 +362,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                     EndDrag();
                 }
 
-                _vc.MouseMove(point, Keyboard.Modifiers, TELVIBEX.Managed.ViewportController.MouseMoveMode.None);
+                _vc.MouseMove(point, Keyboard.Modifiers, TELVIBEX.Interaction.ViewportController.MouseMoveMode.None);
             }
         }
 
@@ -394,7 +394,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
 
             _vc.Zoom(point, rate / 200.0);
-            _vc.MouseMove(point, Keyboard.Modifiers, TELVIBEX.Managed.ViewportController.MouseMoveMode.None);
+            _vc.MouseMove(point, Keyboard.Modifiers, TELVIBEX.Interaction.ViewportController.MouseMoveMode.None);
         }
 
         /// <summary>
