@@ -1,0 +1,14 @@
+namespace TELVIBEX.Interaction.Panels.ExtensionAxis
+{
+    public partial class RotAngleMarkPanelViewModel
+    {
+        /// <summary>
+        /// Stops the controller output first, then the marking run; StopActions runs both even if
+        /// the first throws and settles the status.
+        /// </summary>
+        private void OnStopMark() => StopActions(StopRotaryOutput, _controller.StopMark);
+
+        /// <summary>Stops the controller output and the axis motion, without ending the marking run.</summary>
+        private void OnStopMove() => StopActions(StopRotaryOutput, _controller.StopAxis);
+    }
+}
