@@ -9,7 +9,9 @@ namespace TELVIBEX.Interaction;
 public abstract partial class WorkspaceControl
 {
     private readonly List<VisualObject> _Visuals = new();
-    private readonly List<HudElement> _HudElements = new();
+    // Held as objects, so that a control whose cleanup finds no HUD element never loads the WPF
+    // element types (tests run where WPF does not).
+    private readonly List<object> _HudElements = new();
 
     /// <summary>
     /// Shows a visual for as long as the control runs.
@@ -57,8 +59,15 @@ public abstract partial class WorkspaceControl
         foreach (var visual in _Visuals.ToArray())
             visual.Remove();
         _Visuals.Clear();
+        if (_HudElements.Count > 0)
+            RemoveHudElements();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RemoveHudElements()
+    {
         var hudManager = WorkspaceController?.HudManager;
-        foreach (var hudElement in _HudElements.ToArray())
+        foreach (HudElement hudElement in _HudElements.ToArray())
             hudManager?.RemoveElement(hudElement);
         _HudElements.Clear();
     }

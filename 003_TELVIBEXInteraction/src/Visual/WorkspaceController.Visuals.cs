@@ -25,19 +25,22 @@ public partial class WorkspaceController
     /// </summary>
     public IHudManager HudManager { get; set; }
 
-    Rect? _DisplayWorkAreaOverride;
+    // Kept without the WPF rectangle type, so that the controller loads where WPF does not run.
+    (double X, double Y, double Width, double Height)? _DisplayWorkAreaOverride;
 
     /// <summary>
     /// The work area shown in place of the workspace's limit rectangle (e.g. the travel of a
     /// tiled job's device), or null for the limit rectangle.
     /// </summary>
-    public Rect? DisplayWorkAreaOverride => _DisplayWorkAreaOverride;
+    public Rect? DisplayWorkAreaOverride =>
+        _DisplayWorkAreaOverride is { } area ? new Rect(area.X, area.Y, area.Width, area.Height) : null;
 
     public void SetDisplayWorkAreaOverride(Rect? workArea)
     {
-        if (_DisplayWorkAreaOverride == workArea)
+        var area = workArea is { } rect ? (rect.X, rect.Y, rect.Width, rect.Height) : ((double, double, double, double)?)null;
+        if (_DisplayWorkAreaOverride == area)
             return;
-        _DisplayWorkAreaOverride = workArea;
+        _DisplayWorkAreaOverride = area;
         _Raise(nameof(DisplayWorkAreaOverride));
         Invalidate();
     }
