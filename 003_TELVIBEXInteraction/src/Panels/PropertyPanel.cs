@@ -123,6 +123,29 @@ namespace TELVIBEX.Interaction.Panels
         internal virtual string ApplyFailureDetail => null;
 
         /// <summary>
+        /// A page of type T initialized with the object.
+        /// </summary>
+        public static T CreatePanel<T>(BaseObject instance) where T : PropertyPanel, new()
+        {
+            var panel = new T();
+            panel.InitializeInstance(instance);
+            return panel;
+        }
+
+        /// <summary>
+        /// A page of type T for the object that initializes when first shown; the header, when
+        /// given, names it until then.
+        /// </summary>
+        public static T CreateDeferredPanel<T>(BaseObject instance, string header) where T : PropertyPanel, new()
+        {
+            var panel = new T();
+            panel.DeferInitialization(instance);
+            if (header != null)
+                panel.Header = header;
+            return panel;
+        }
+
+        /// <summary>
         /// Hands the page its object and initializes it.
         /// </summary>
         internal void InitializeInstance(BaseObject instance)
