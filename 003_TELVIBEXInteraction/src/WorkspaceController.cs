@@ -87,8 +87,13 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
         {
             if (ReferenceEquals(_ActiveViewportController, value))
                 return;
+            if (_ActiveViewportController != null)
+                _ActiveViewportController.PropertyChanged -= _ActiveViewport_PropertyChanged;
             _ActiveViewportController = value;
+            if (value != null)
+                value.PropertyChanged += _ActiveViewport_PropertyChanged;
             _Raise();
+            _Raise(nameof(VisualGridMultiplier));
         }
     }
 
@@ -163,7 +168,7 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
         if (IsDisposed)
             return;
         InvalidateCount++;
-        if (_IsRenderingSuspended && !forceRedraw)
+        if ((_IsRenderingSuspended || _RedrawPaused) && !forceRedraw)
             return;
         Invalidated?.Invoke(this, immediateOnly);
     }
@@ -209,6 +214,7 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
             return;
         _IsNormalThreeDModeActive = active;
         _Raise(nameof(IsNormalThreeDModeActive));
+        _Raise(nameof(HasSpatialEditingMode));
         if (updateEditor)
             UpdateEditor();
         Invalidate();
@@ -500,7 +506,7 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
             return;
         var data = _CreateEventData(viewportController, screenPoint, modifierKeys);
         data.Clicks = clicks;
-        _Dispatch(control => control.OnMouseDown(data));
+        IsSelecting = !_Dispatch(control => control.OnMouseDown(data));
         Invalidate(true);
     }
 
@@ -513,7 +519,9 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
         if (IsDisposed)
             return;
         var data = _CreateEventData(viewportController, screenPoint, modifierKeys);
-        if (!_Dispatch(control => control.OnMouseUp(data)))
+        bool selecting = IsSelecting;
+        IsSelecting = false;
+        if (!_Dispatch(control => control.OnMouseUp(data)) && selecting)
             SelectAtPointer(data);
         Invalidate();
     }
