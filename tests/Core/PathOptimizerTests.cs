@@ -14,6 +14,9 @@ public class PathOptimizerTests
         ["ACO"] = (tracks, start) => ACOPathOptimizer.Optimize(tracks, 300, start),
         ["ILS"] = (tracks, start) => ILSPathOptimizer.Optimize(tracks, 300, start),
         ["Tabu"] = (tracks, start) => TabuPathOptimizer.Optimize(tracks, 300, start),
+        ["GA"] = (tracks, start) => GAPathOptimizer.Optimize(tracks, 300, start),
+        ["SA"] = (tracks, start) => SAPathOptimizer.Optimize(tracks, 300, start),
+        ["Hilbert"] = (tracks, start) => HilbertPathOptimizer.Optimize(tracks, start),
         ["NearestNeighbour"] = (tracks, start) => PathOptimizer.Optimize(tracks, start),
     };
 
@@ -52,5 +55,36 @@ public class PathOptimizerTests
         Assert.Equal(63, Travel(result, start), 6);
         Assert.Equal(Enumerable.Range(0, 8).Select(i => i * 10.0),
             result.Select(t => Math.Min(t.Points[0].X, t.Points[^1].X)));
+    }
+
+    /// <summary>
+    /// Five 10 mm squares 30 mm apart on one line, closed as the mark job closes them (first
+    /// point repeated), handed over as E A C B D. A repeated loop leaves where it was entered, so
+    /// the best tour enters A at (10,0) and each other square at its lower left corner: 10 mm,
+    /// then 20 and three times 30. Scoring a loop's exit as the corner before its entry costs
+    /// 4.142 mm more.
+    /// </summary>
+    [Theory]
+    [InlineData("ACO")]
+    [InlineData("ILS")]
+    [InlineData("Tabu")]
+    [InlineData("GA")]
+    [InlineData("SA")]
+    [InlineData("Hilbert")]
+    public void OptimizerReentersRepeatedLoopsWhereTheyLeaveBest(string name)
+    {
+        var loops = new[] { 120, 0, 60, 30, 90 }
+            .Select(x => new LaserTrack
+            {
+                IsClosed = true,
+                Points = [new Pnt(x, 0, 0), new Pnt(x + 10, 0, 0), new Pnt(x + 10, 10, 0), new Pnt(x, 10, 0), new Pnt(x, 0, 0)],
+            })
+            .ToList();
+        var start = new Pnt(0, 0, 0);
+
+        var result = Optimizers[name](loops, start);
+
+        Assert.Equal(120, Travel(result, start), 6);
+        Assert.Equal([0.0, 30, 60, 90, 120], result.Select(t => t.Points.Min(p => p.X)));
     }
 }

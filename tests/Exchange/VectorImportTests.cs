@@ -10,8 +10,8 @@ namespace TELVIBEX.Tests.Exchange;
 
 public class VectorImportTests
 {
-    private static List<Body> Svg(string body) => Files.With(".svg",
-        "<svg xmlns='http://www.w3.org/2000/svg' width='100mm' height='100mm' viewBox='0 0 100 100'>" + body + "</svg>",
+    private static List<Body> Svg(string body, string size = "100mm") => Files.With(".svg",
+        $"<svg xmlns='http://www.w3.org/2000/svg' width='{size}' height='{size}' viewBox='0 0 100 100'>" + body + "</svg>",
         path => { Assert.True(((IBodyImporter)new SvgExchanger()).DoImport(path, out var bodies)); return bodies.ToList(); });
 
     [Fact]
@@ -31,6 +31,16 @@ public class VectorImportTests
         var paths = ((PathCurve)bodies[3].Shape).GetCurvePaths();
         Assert.Equal((true, 3, false, 1), (paths[0].IsClosed, paths[0].Segments.Count, paths[1].IsClosed, paths[1].Segments.Count));
         Assert.Equal((new Pnt2d(10, -10), new Pnt2d(0, 0)), (paths[0].Segments[2].StartPoint, paths[0].Segments[2].EndPoint));
+    }
+
+    [Fact]
+    public void SvgPathStartsAndClosesAtItsFirstMoveto()
+    {
+        // 50 mm over a viewBox of 100 halves every coordinate; M60 70 is away from the origin.
+        var path = Assert.Single(((PathCurve)Assert.Single(Svg("<path d='M60 70 L90 70 L90 90 Z'/>", "50mm")).Shape).GetCurvePaths());
+        Assert.True(path.IsClosed);
+        Assert.Equal([(new Pnt2d(30, -35), new Pnt2d(45, -35)), (new Pnt2d(45, -35), new Pnt2d(45, -45)), (new Pnt2d(45, -45), new Pnt2d(30, -35))],
+            path.Segments.Select(s => (s.StartPoint, s.EndPoint)));
     }
 
     [Theory]

@@ -830,7 +830,8 @@ namespace TELVIBEX.Core.Laser
             bool hasNext, Pnt next, double px, double py, double pz)
         {
             // Squared weighted gap from prev to the candidate first vertex. When a track follows,
-            // it adds the squared gap from the vertex before it in ring order to next.
+            // it adds the squared gap from the exit to next: a ring shorter than pts repeats its
+            // first point and ends at the entry, any other ends at the vertex before it.
             Pnt head = pts[start];
             double dx = (prev.X - head.X) * px;
             double dy = (prev.Y - head.Y) * py;
@@ -838,7 +839,7 @@ namespace TELVIBEX.Core.Laser
             double score = dx * dx + dy * dy + dz * dz;
             if (hasNext)
             {
-                Pnt tail = pts[(start + ring - 1) % ring];
+                Pnt tail = pts[ring < pts.Count ? start : (start + ring - 1) % ring];
                 double sx = (tail.X - next.X) * px;
                 double sy = (tail.Y - next.Y) * py;
                 double sz = (tail.Z - next.Z) * pz;

@@ -839,12 +839,12 @@ namespace TELVIBEX.Core.Laser
             double dz = (prev.Z - cand.Z) * pz;
             double score = dx * dx + dy * dy + dz * dz;
 
-            // Outgoing jump: the NEW node just before ring start closes back,
-            // then leaves to nextEntry. In closed-ring rotation, that last point
-            // becomes pts[(start + ring - 1) mod ring].
+            // Outgoing jump: the ring leaves to nextEntry from its last point. A ring shorter
+            // than pts repeats its first point, so it ends at cand; otherwise it ends at
+            // pts[(start + ring - 1) mod ring].
             if (hasNext)
             {
-                var lastPt = pts[(start + ring - 1) % ring];
+                var lastPt = pts[ring < pts.Count ? start : (start + ring - 1) % ring];
                 double odx = (lastPt.X - next.X) * px;
                 double ody = (lastPt.Y - next.Y) * py;
                 double odz = (lastPt.Z - next.Z) * pz;

@@ -401,8 +401,9 @@ namespace TELVIBEX.Core.Laser {
         private static Double RebaseScore(List<Pnt> pts,Int32 ring,Int32 start,Pnt prev,Boolean hasNext,Pnt next,Double px,Double py,Double pz) {
             Pnt s=pts[start];
             Double score=DistSq(prev,s,px,py,pz);
-            // Also counts the jump from the ring point just before start to the next entry.
-            if(hasNext) { Pnt pe=pts[(start+ring-1)%ring]; score+=DistSq(pe,next,px,py,pz); }
+            // Also counts the jump from the exit to the next entry: start itself when the ring
+            // repeats its first point (ring is then shorter than pts), else the point before it.
+            if(hasNext) { Pnt pe=pts[ring<pts.Count?start:(start+ring-1)%ring]; score+=DistSq(pe,next,px,py,pz); }
             return score;
         }
 

@@ -1406,7 +1406,9 @@ namespace TELVIBEX.Core.Laser
             double px, double py, double pz)
         {
             Pnt start = points[startIndex];
-            Pnt end = points[(startIndex + ringCount - 1) % ringCount];
+            // A ring shorter than points has a repeated closing point and ends where it starts;
+            // otherwise it ends at the point just before the new start.
+            Pnt end = points[ringCount < points.Count ? startIndex : (startIndex + ringCount - 1) % ringCount];
             double score = WeightedDistSq(prevPos, start, px, py, pz);
             if (hasNext) score += WeightedDistSq(end, nextEntry, px, py, pz);
             return score;

@@ -630,9 +630,9 @@ namespace TELVIBEX.Core.Laser
             double score = dx * dx + dy * dy + dz * dz;
             if (hasNext)
             {
-                // The exit is the point just before start in the ring. Start 0 of a 5-point ring
-                // exits at index 4.
-                var exit = pts[(start + ring - 1) % ring];
+                // A ring shorter than pts repeats its first point, so it exits at start. Otherwise
+                // the exit is the point just before start: start 0 of a 5-point ring exits at index 4.
+                var exit = pts[ring < pts.Count ? start : (start + ring - 1) % ring];
                 dx = (exit.X - next.X) * px;
                 dy = (exit.Y - next.Y) * py;
                 dz = (exit.Z - next.Z) * pz;

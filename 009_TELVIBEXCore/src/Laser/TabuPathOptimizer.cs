@@ -791,8 +791,9 @@ namespace TELVIBEX.Core.Laser
             double score = dx0 * dx0 + dy0 * dy0 + dz0 * dz0;
             if (hasNext)
             {
-                // The scored exit is the ring point just before start.
-                var e = pts[(start + ring - 1) % ring];
+                // The scored exit is start itself when the ring repeats its first point (ring is
+                // then shorter than pts), else the ring point just before start.
+                var e = pts[ring < pts.Count ? start : (start + ring - 1) % ring];
                 double dx1 = (e.X - next.X) * px, dy1 = (e.Y - next.Y) * py, dz1 = (e.Z - next.Z) * pz;
                 score += dx1 * dx1 + dy1 * dy1 + dz1 * dz1;
             }

@@ -389,7 +389,8 @@ namespace TELVIBEX.Exchange.Svg {
 				SvgPathSeg result;
 				switch (segment) {
 					case global::Svg.Pathing.SvgMoveToSegment:
-						subStart = end;
+						// A moveto starts and ends at its own point.
+						subStart = start = end;
 						result = new SvgPathSegMoveto();
 						break;
 					case global::Svg.Pathing.SvgLineSegment:
