@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json;
 
 namespace SOLROVIA.PlanarMarking.Sdk;
 
@@ -48,3 +49,29 @@ internal sealed record StartMarkEnvelope(
 internal sealed record StopMarkEnvelope(
     string DeviceSessionToken,
     string MarkOperationToken);
+
+internal sealed record DigitalOutputEnvelope(
+    string DeviceSessionToken,
+    int Channel,
+    bool High);
+
+internal sealed record ZAxisMoveEnvelope(
+    string DeviceSessionToken,
+    double Value,
+    bool Absolute);
+
+/// <summary>
+/// One request on the endpoint's pipe: Operation names the engine member, Payload carries its
+/// envelope (or the bare device session token or device id).
+/// </summary>
+internal sealed record PlanarIpcRequest(
+    string Operation,
+    JsonElement Payload);
+
+/// <summary>
+/// The answer to one request: the member's result, or the engine's error code and message.
+/// </summary>
+internal sealed record PlanarIpcResponse(
+    JsonElement Payload,
+    string? ErrorCode = null,
+    string? ErrorMessage = null);

@@ -528,6 +528,8 @@ public partial class MainWindow : System.Windows.Window, Interaction.Panels.Exte
             {
             }
             _DeviceMonitor = null;
+            _PlanarSdkEndpoint?.Dispose();
+            _PlanarSdkEndpoint = null;
         }
 
         // success stays false on an early return or an exception. Either way the finally block
@@ -592,6 +594,7 @@ public partial class MainWindow : System.Windows.Window, Interaction.Panels.Exte
             StartupProfiler.Mark("MainWindow.SourceInitialized.DeviceMonitorSubscribe.Begin");
             _DeviceMonitor.Subscribe(hwnd);
             StartupProfiler.Mark("MainWindow.SourceInitialized.DeviceMonitorSubscribe.End");
+            _PlanarSdkEndpoint = new PlanarSdkEndpoint(CreatePlanarSdkEngine(LaserHardwareServiceFactory.BoardManager));
         }
         // Re-check after Subscribe so any arrival captured between the initial
         // board open and Win32 notification registration is not lost.

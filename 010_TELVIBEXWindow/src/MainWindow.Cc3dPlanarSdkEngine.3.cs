@@ -5,6 +5,7 @@ using TELVIBEX.Laser.Protocol.SOLROVIA;
 using SOLROVIA.PlanarMarking.Sdk;
 using ExtensionAxisConfig = TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig;
 using PlanarEngineException = SOLROVIA.PlanarMarking.Host.Engine.PlanarEngineException;
+using C13 = SOLROVIA.PlanarMarking.Sdk.HeartbeatEnvelope;
 
 namespace TELVIBEX.Window;
 

@@ -13,6 +13,9 @@ using TELVIBEX.Common;
 using SOLROVIA.PlanarMarking.Host.Engine;
 using SOLROVIA.PlanarMarking.Hardware;
 using SOLROVIA.PlanarMarking.Sdk;
+using C15 = SOLROVIA.PlanarMarking.Sdk.PrepareMarkJobEnvelope;
+using C18 = SOLROVIA.PlanarMarking.Sdk.StartMarkEnvelope;
+using C20 = SOLROVIA.PlanarMarking.Sdk.MarkOperationStatusDto;
 
 namespace TELVIBEX.Window;
 

@@ -151,6 +151,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
     private int _DeviceReinitInFlight;
     private CC3DHotplugCoordinator _DeviceHotplug;
     private CancellationTokenSource _DeviceReconcileCancellation;
+    private PlanarSdkEndpoint _PlanarSdkEndpoint;
     private LayoutAnchorable _DrawingToolbarAnchorable;
     private bool _DrawingToolbarAnchorableVisibilityBound;
     private bool _DrawingToolbarControlVisibilityBound;
