@@ -30,7 +30,7 @@ public partial class MainWindow
                 if (_session is not null)
                     throw Error("DEVICE_BUSY", "A CT3D device is already open in this SDK service.");
                 // SingleOrDefault throws if more than one board matches the id.
-                LaserBoardConnection? selected = _hardwareRegistry.Boards
+                LaserBoardConnection? selected = _manager.Boards
                     .SingleOrDefault(board => IsSdkCandidate(board, deviceId));
                 if (selected?.Service is not SOLROVIALaserHardwareService service)
                     throw Error("DEVICE_NOT_FOUND", "The requested CT3D device is not connected.");
@@ -38,6 +38,13 @@ public partial class MainWindow
                 return new(_session.Token, Describe(selected, deviceLimits));
             }
         }
+
+        /// <summary>
+        /// Only a listed board can be opened: a connected CT3D board whose authentication passed,
+        /// under the id ListDevicesAsync gave it.
+        /// </summary>
+        private static bool IsSdkCandidate(LaserBoardConnection board, string deviceId) =>
+            IsCc3dConnected(board) && string.Equals(board.StableId, deviceId, StringComparison.OrdinalIgnoreCase);
 
         private async Task RunOperationAsync(
             DeviceSession session,
