@@ -44,8 +44,16 @@ public sealed class PlanarMarkingClient : IAsyncDisposable
         }
 
         var client = new PlanarMarkingClient(pipe);
-        client.ServerInfo = await client.SendAsync<PlanarServerInfo>(
-            nameof(IPlanarMarkEngine.ServerInfo), null, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            client.ServerInfo = await client.SendAsync<PlanarServerInfo>(
+                nameof(IPlanarMarkEngine.ServerInfo), null, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await pipe.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         return client;
     }
 

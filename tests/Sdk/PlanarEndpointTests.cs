@@ -60,6 +60,23 @@ public class PlanarEndpointTests
         Assert.Equal("No such board.", error.Message);
     }
 
+    [Fact]
+    public async Task JobOverTheMessageCap_IsRefusedBeforeItIsSent_AndThePipeStaysInStep()
+    {
+        var engine = new Engine();
+        using var endpoint = new PlanarSdkEndpoint(engine);
+        await using var client = await PlanarMarkingClient.ConnectAsync();
+        var device = await client.OpenDeviceAsync("board-1");
+        var points = Enumerable.Range(0, 1_500_000).Select(i => new Point2D(i, i)).ToList();
+
+        var error = await Assert.ThrowsAsync<PlanarSdkException>(() =>
+            device.PrepareJobAsync(new PlanarJob { Entities = [new PolylineEntity { Points = points }] }));
+
+        Assert.Equal("IPC_MESSAGE_TOO_LARGE", error.Code);
+        Assert.Null(engine.Job);
+        Assert.Equal("correlation", (await device.PrepareJobAsync(new PlanarJob())).CorrelationId);
+    }
+
     private sealed class Recorder : IProgress<MarkProgress>
     {
         public List<MarkOperationState> States { get; } = [];
