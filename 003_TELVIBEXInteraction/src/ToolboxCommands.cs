@@ -94,7 +94,7 @@ namespace TELVIBEX.Interaction
                 var code = File.ReadAllText(fullPath);
                 var options = ScriptOptions.Default
                     .WithFilePath(fullPath)
-                    .WithSourceResolver(new ScriptSourceResolver(Path.GetDirectoryName(fullPath), File.OpenRead))
+                    .WithSourceResolver(new TELVIBEX.Core.ScriptSourceResolver(Path.GetDirectoryName(fullPath), File.OpenRead))
                     .WithReferences(typeof(CoreContext).Assembly, typeof(InteractiveContext).Assembly,
                         typeof(TELVIBEX.Occt.Pnt).Assembly, typeof(TELVIBEX.Common.BaseObject).Assembly)
                     .WithImports("System", "System.Linq", "TELVIBEX.Core", "TELVIBEX.Core.Topology", "TELVIBEX.Interaction");
