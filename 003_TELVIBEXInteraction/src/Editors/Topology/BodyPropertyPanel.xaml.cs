@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
+using TELVIBEX.Common;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
@@ -272,7 +273,7 @@ public partial class BodyPropertyPanel : PropertyPanel, IPropertyTopologyDraftPa
         int initialRows = 1;
         double initialXSpacing = 10;
         double initialYSpacing = 10;
-        MatrixCopyOrder initialOrder = MatrixCopyOrder.Sequential;
+        MatrixCopyOrder initialOrder = MatrixCopyOrder.RowsAsFirst;
         bool initialBidirectional = true;
         if (ShapeMatrixCopier.FindMatrixArrayForSource(Body)?.Shape is MatrixArrayShape existing)
         {

@@ -7,5 +7,9 @@ internal enum PreparedBodyApplyResult
 {
     NotHandled,
     Rejected,
-    Applied
+    Applied,
+    /// <summary>
+    /// The page's input could not be read into an edit; like Rejected, nothing is applied.
+    /// </summary>
+    Invalid
 }
