@@ -401,6 +401,8 @@ public partial class ViewportController : INotifyPropertyChanged
     {
         if (mode != _MouseMoveMode)
         {
+            if (_MouseMoveMode == MouseMoveMode.None)
+                WorkspaceController.RaisePointerUnavailable(this);
             _MouseMoveMode = mode;
             _NavigationStart = (screenPoint.X, screenPoint.Y);
             _LastPointer = (screenPoint.X, screenPoint.Y);
@@ -421,7 +423,7 @@ public partial class ViewportController : INotifyPropertyChanged
                 Zoom(new Point(_NavigationStart.X, _NavigationStart.Y), -dy / 200.0);
                 break;
             default:
-                WorkspaceController.MouseMove(this, screenPoint, modifierKeys);
+                _RunPointerFrame(() => WorkspaceController.MouseMove(this, screenPoint, modifierKeys));
                 return;
         }
         WorkspaceController.Invalidate();
@@ -430,13 +432,22 @@ public partial class ViewportController : INotifyPropertyChanged
     public void MouseDown(Point screenPoint, ModifierKeys modifierKeys, int clicks = 1)
     {
         _LastPointer = (screenPoint.X, screenPoint.Y);
-        WorkspaceController.MouseDown(this, screenPoint, modifierKeys, clicks);
+        _ReleasePosition = null;
+        _RunPointerFrame(() => WorkspaceController.MouseDown(this, screenPoint, modifierKeys, clicks));
     }
 
     public void MouseUp(Point screenPoint, ModifierKeys modifierKeys)
     {
         _LastPointer = (screenPoint.X, screenPoint.Y);
-        WorkspaceController.MouseUp(this, screenPoint, modifierKeys);
+        _ReleasePosition = (screenPoint.X, screenPoint.Y);
+        try
+        {
+            _RunPointerFrame(() => WorkspaceController.MouseUp(this, screenPoint, modifierKeys));
+        }
+        finally
+        {
+            _ReleasePosition = null;
+        }
     }
 
     #endregion

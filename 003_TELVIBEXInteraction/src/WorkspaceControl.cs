@@ -42,6 +42,11 @@ public abstract partial class WorkspaceControl
     protected IReadOnlyList<WorkspaceControl> Actions => _Actions;
 
     /// <summary>
+    /// The newest running action, or null.
+    /// </summary>
+    public WorkspaceControl? CurrentAction => _Actions.Count > 0 ? _Actions[^1] : null;
+
+    /// <summary>
     /// The controls events are handed on to: the running actions, newest first.
     /// </summary>
     protected virtual IEnumerable<WorkspaceControl> GetChildren()

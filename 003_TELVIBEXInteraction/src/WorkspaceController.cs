@@ -497,6 +497,7 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
         _Dispatch(control => control.OnMouseMove(data));
         if (data.Return.ForceReDetection)
             Detect(data);
+        RaiseObjectHover(viewportController, data.Return.RemoveHighlighting ? null : data.DetectedEntity, screenPoint);
         Invalidate(true);
     }
 
