@@ -13,7 +13,6 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Dialogs.Tpm;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;

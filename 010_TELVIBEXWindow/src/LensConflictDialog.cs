@@ -1,5 +1,4 @@
 using System.Windows;
-using TELVIBEX.Interaction.Common;
 
 namespace TELVIBEX.Window
 {

@@ -9,7 +9,6 @@ using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Tiling;
 using TELVIBEX.Interaction.Dialogs.Tpm;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;

@@ -29,15 +29,9 @@ using TELVIBEX.Core.Tiling;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Interaction.Dialogs.Tpm;
-using TELVIBEX.Interaction.Dialogs.Vision;
-using TELVIBEX.Interaction.Extensions;
-using TELVIBEX.Interaction.JobManagement;
-using TELVIBEX.Interaction.MachineConfiguration;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
-using TELVIBEX.Interaction.Panels.VisionCalibration;
-using TELVIBEX.Interaction.Infrastructure;
 using static TELVIBEX.Core.Geometry.VectorGeometric;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
@@ -52,7 +46,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using SWPoint = System.Windows.Point;
 using MsVector = System.Windows.Media.Media3D.Vector3D;
 using TextBox = System.Windows.Controls.TextBox;
-using TELVIBEX.Interaction.Scanning;
 
 #region alias
 

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
 using TELVIBEX.Core.ExtensionAxis;
-using TELVIBEX.Interaction.Packages;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;

@@ -1,11 +1,9 @@
 using System; using System.Diagnostics; using System.Collections.Concurrent; using System.Collections.Generic; using System.ComponentModel; using System.Globalization; using System.Linq; using System.Runtime.CompilerServices; using System.IO; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using System.Windows.Data; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using TELVIBEX.Common; using TELVIBEX.Core; using TELVIBEX.Core.Relief; using TELVIBEX.Core.Shapes; using TELVIBEX.Infrastructure.App; using TELVIBEX.Interaction; using TELVIBEX.Resources; using TELVIBEX.Resources.Localization;
 using System.Windows.Interop;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Presentation;
 using TELVIBEX.Laser.Protocol;
-using TELVIBEX.Interaction.Panels.ThreeD;
 using TELVIBEX.Occt;
 namespace TELVIBEX.Window {public partial class ThreeDMachiningControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector { private void UpdateDim() { bool docked = false; try { docked = MainWindow.Current?.Docking?.IsThreeDControlFloating() == true; } catch { } var target = docked ? ResolveDimElement() : null; bool engaged = IsKeyboardFocusWithin || IsMouseOver; if (_dimTarget != null && !ReferenceEquals(_dimTarget, target)) { _dimTarget.BeginAnimation(UIElement.OpacityProperty, null); _dimTarget.Opacity = 1; } _dimTarget = target; if (target == null) return; double want = engaged ? 1d : 0.62; if (Math.Abs(target.Opacity - want) < 0.01) return; target.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(want, TimeSpan.FromMilliseconds(140))); }
 /// <summary>

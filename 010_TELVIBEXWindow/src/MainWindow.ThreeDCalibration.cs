@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Interaction.Relief;
 using TELVIBEX.Interaction.Tools.Laser;
 using CC3D = TELVIBEX.Laser.Protocol.CC3D;
 

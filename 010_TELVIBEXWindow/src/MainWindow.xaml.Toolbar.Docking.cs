@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TELVIBEX.Interaction.Panels;
-using TELVIBEX.Interaction.Panels.Component;
 
 namespace TELVIBEX.Window;
 

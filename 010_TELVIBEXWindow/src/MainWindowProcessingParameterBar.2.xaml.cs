@@ -15,7 +15,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;
-using TELVIBEX.Interaction.Input;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Resources.Localization;
 

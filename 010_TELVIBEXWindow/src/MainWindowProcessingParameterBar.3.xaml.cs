@@ -15,7 +15,6 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Exchange;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Resources.Localization;
 using Microsoft.Win32;
 using CoreVector2 = TELVIBEX.Core.Math.Vector2;

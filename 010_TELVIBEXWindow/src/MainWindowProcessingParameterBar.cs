@@ -24,7 +24,6 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Exchange;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;

@@ -1,7 +1,6 @@
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Interaction.Visual;
 using System.ComponentModel;
 using System.Diagnostics;

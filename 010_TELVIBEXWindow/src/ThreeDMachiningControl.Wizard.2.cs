@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Threading;
 using TELVIBEX.Exchange;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Operations.CurveSculpture;
-using TELVIBEX.Interaction.Operations.Relief;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Occt;

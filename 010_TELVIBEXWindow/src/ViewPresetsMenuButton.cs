@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 

@@ -24,7 +24,6 @@ using Microsoft.Win32;
 using System.Windows.Controls.Primitives;
 using SkiaSharp;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Interaction.Logic;
 using System.Windows.Media;
 using TELVIBEX.Window;
 using TELVIBEX.Presentation;

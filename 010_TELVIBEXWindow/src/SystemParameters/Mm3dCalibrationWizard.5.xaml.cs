@@ -15,7 +15,6 @@ using TELVIBEX.Core.Laser;
 using TELVIBEX.Common;
 using TELVIBEX.Exchange;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic;
 using TELVIBEX.Presentation;
 using TELVIBEX.Window.SystemParameters;
 using static TELVIBEX.Window.SystemParameters.Mm3dWizardText;

@@ -17,7 +17,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic.Camera;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
 

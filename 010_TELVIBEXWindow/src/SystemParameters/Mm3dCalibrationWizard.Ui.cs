@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows;
-using TELVIBEX.Interaction.Infrastructure;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window.SystemParameters;

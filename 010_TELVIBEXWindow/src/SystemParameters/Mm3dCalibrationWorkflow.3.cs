@@ -9,7 +9,6 @@ using System.Windows;
 using System.Xml.Linq;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Interaction;
-using TELVIBEX.Interaction.Logic;
 
 namespace TELVIBEX.Window.SystemParameters;
 
