@@ -18,6 +18,11 @@ public enum ShapeType
     Mesh,
     // A 2D fallback name some callers use.
     Line = Sketch,
+    // Names the 3D callers use for solid bodies: a model, and the box and cylinder primitives
+    // (which are solids).
+    Model = Solid,
+    Box = Solid,
+    Cylinder = Solid,
 }
 
 
