@@ -39,7 +39,6 @@ namespace TELVIBEX.Window.SystemParameters
             geometry.UseDistortionAdvance = false;
             return geometry;
         }
-        FocusXySnapshot _basisXy;
         /// <summary>
         /// The JSON round trip makes a deep copy, so clearing Trial does not touch the caller's
         /// state. Trial settings such as power or frequency can then change without making a bow

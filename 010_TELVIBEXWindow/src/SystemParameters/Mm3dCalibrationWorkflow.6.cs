@@ -415,10 +415,6 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         Mm3dCorGrid.Parse(value.Cor);
     }
 
-    /// <summary>
-    /// The retained focus XY takes precedence over the current XY correction.
-    /// </summary>
-    private byte[] FocusXyCor => _focusXy?.Cor ?? _xyCor!;
     private Mm3dCalibrationDomain FocusDomain(Mm3dCalibrationWizardState state)
     {
         var domain = GetFocusDomain(state);

@@ -55,12 +55,6 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     PhotoFocusAnalysisResult? _photoFocusAnalysis;
     string? _photoFocusCompletedDefinition, _photoFocusXyHash;
     GridMarkPreparation? _gridMarkPreparation;
-    readonly Dictionary<Mm3dBarrelGridSession, BarrelGridBinding> _barrelGridSessions = new();
-    readonly Dictionary<string, BarrelGridReceipt> _barrelGridReceipts = new(StringComparer.OrdinalIgnoreCase);
-    readonly Dictionary<Mm3dWizardStage, string> _accepted = new();
-    static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
-    public string LensPath { get; }
-    public bool CanSaveCorrectionTable { get; }
     byte[] FocusXyCor => _focusXy?.Cor ?? _xyCor ?? throw new InvalidOperationException(Strings.Mm3dSessionInvalid);
 
     public Mm3dBarrelGridSession CreateBarrelGridSession(Mm3dCalibrationWizardState state)
