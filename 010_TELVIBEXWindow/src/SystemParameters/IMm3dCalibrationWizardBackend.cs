@@ -61,6 +61,7 @@ internal interface IMm3dCalibrationWizardBackend : IDisposable
     Task RunPhotoFocusTrialAsync(Mm3dCalibrationWizardState state, PhotoFocusTrial trial, bool explicitLaserAuthorization, CancellationToken cancellationToken);
     Task RunTrialAsync(Mm3dWizardTrialPlan plan, Mm3dCalibrationWizardState state, bool explicitLaserAuthorization, CancellationToken ct);
     void SaveSession(string path, Mm3dCalibrationWizardState state);
+    void SaveTrial(Mm3dCalibrationWizardState state, Mm3dWizardTrialDraft draft, Mm3dWizardMeasurementSupport support);
     void SelectNativeHeightMode(Mm3dCalibrationWizardState state);
     Task StopAsync();
     bool SupportsFocus { get; }

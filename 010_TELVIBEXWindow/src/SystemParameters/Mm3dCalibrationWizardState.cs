@@ -97,6 +97,7 @@ public sealed class Mm3dCalibrationWizardState
     public double ZMinMm { get; set; } = -20d;
     public double ZMaxMm { get; set; } = 20d;
     public double ZStepMm { get; set; } = 5d;
+    public int HeightCoordinateSteps { get; set; }
     public bool HeightStartFromMinimum { get; set; } = true;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool NativeHeightSequence { get; set; }

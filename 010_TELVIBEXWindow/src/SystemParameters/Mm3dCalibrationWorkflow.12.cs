@@ -391,6 +391,25 @@ namespace TELVIBEX.Window.SystemParameters
             Run(plan, state, true, false, ct);
         public Task RunTrialAsync(Mm3dWizardTrialPlan plan, Mm3dCalibrationWizardState state, bool explicitLaserAuthorization, CancellationToken ct) =>
             Run(plan, state, false, explicitLaserAuthorization, ct);
+        /// <summary>
+        /// Saves the trial dialog's pattern into the state's trial settings and its measurement
+        /// inputs into the state; an issued trial plan no longer matches afterwards.
+        /// </summary>
+        public void SaveTrial(Mm3dCalibrationWizardState state, Mm3dWizardTrialDraft draft, Mm3dWizardMeasurementSupport support)
+        {
+            ArgumentNullException.ThrowIfNull(state);
+            ArgumentNullException.ThrowIfNull(draft);
+            ArgumentNullException.ThrowIfNull(support);
+            var trial = state.Trial;
+            trial.Pattern = draft.Pattern;
+            trial.FeatureSizeMm = draft.FeatureSizeMm;
+            trial.FillSpacingMm = draft.FillSpacingMm;
+            trial.FocusHalfCount = draft.FocusHalfCount;
+            trial.GridZLineSpacingMm = draft.GridZLineSpacingMm;
+            trial.GridZLineHeightMm = draft.GridZLineHeightMm;
+            trial.ShowPointNumbers = draft.ShowPointNumbers;
+            state.HeightCoordinateSteps = support.HeightCoordinateSteps;
+        }
         public Task RunRepeatedTrialAsync(Mm3dWizardTrialPlan plan, Mm3dCalibrationWizardState state,
             Mm3dAutoMarkOptions options, Action<long> completed, CancellationToken token,
             Func<Mm3dWizardTrialPlan> refresh = null)
