@@ -64,7 +64,7 @@ internal enum CC3DOpcode : byte
     LaserEnable = 0x85,
     WriteIo = 0xAF,
 
-    // The executor names these commands, but no file shows their wire bytes. They get values that
+    // The executors name these commands, but no file shows their wire bytes. They get values that
     // no known command uses, only so that the names compile; CC3DFrameCodec.EncodeRequest refuses
     // every one of them, so none ever reaches the board.
     ClearSpecificDoFlag = 0xE6,
@@ -81,6 +81,8 @@ internal enum CC3DOpcode : byte
     Mm3dCallibGo = 0xF9,
     GalvoHpenSet = 0xFA,
     PositionStreamSet = 0xFB,
+    /// <summary>Commanded pulse position of one mechanical axis (the stage executors' read).</summary>
+    MotorPosition = 0xEC,
 }
 
 /// <summary>
