@@ -23,17 +23,43 @@ internal sealed partial class CC3DHardwareExecutor
         _ = await RequireRuntimeAuthorizationAsync(transport, token).ConfigureAwait(false);
     }
 
+    /// <summary>Axis position read (0xD4): an empty request answered by X, Y and Z as big-endian 32-bit pulses.</summary>
+    private const byte AxisPositionQuery = 0xD4;
+
+    /// <summary>External in-position read (0xBE) of one axis: 1 when its drive confirms the position.</summary>
+    private const byte InPositionQuery = 0xBE;
+
     /// <summary>
-    /// Reads the commanded pulse position of one native axis. No file shows the wire byte of this
-    /// read, so the frame encoder refuses it.
+    /// Reads the commanded pulse position of one native axis: axes 0..2 from the 0xD4 read; the
+    /// fourth axis is not in that reply, and no file shows the wire byte of its read, so the frame
+    /// encoder refuses it.
     /// </summary>
     internal static async Task<int> ReadAxisPulsesAsync(ICC3DUsbTransport transport, int axis, CancellationToken token)
     {
-        byte[] response = await ExchangeAsync(transport, Frame(CC3DOpcode.MotorPosition, W().U16(checked((ushort)axis))), token).ConfigureAwait(false);
-        var payload = CC3DFrameCodec.DecodeStandardResponse(CC3DOpcode.MotorPosition, response, response.Length);
-        if (payload.Length != 4)
-            throw new CC3DProtocolException("CC3D axis position response must contain one 32-bit position.");
-        return unchecked((int)CC3DBigEndian.ReadUInt32(payload.Span));
+        if ((uint)axis > 3) throw new ArgumentOutOfRangeException(nameof(axis));
+        if (axis == 3)
+        {
+            byte[] reply = await ExchangeAsync(transport, Frame(CC3DOpcode.MotorPosition, W().U16(3)), token).ConfigureAwait(false);
+            var data = CC3DFrameCodec.DecodeStandardResponse(CC3DOpcode.MotorPosition, reply, reply.Length);
+            if (data.Length != 4)
+                throw new CC3DProtocolException("CC3D axis position response must contain one 32-bit position.");
+            return CC3DBigEndian.ReadInt32(data.Span);
+        }
+        byte[] response = await ExchangeAsync(transport, CC3DFrameCodec.EncodeRequest(AxisPositionQuery, ReadOnlySpan<byte>.Empty), token).ConfigureAwait(false);
+        var payload = CC3DFrameCodec.DecodeStandardResponse((CC3DOpcode)AxisPositionQuery, response, response.Length);
+        if (payload.Length != 12)
+            throw new CC3DProtocolException("CC3D axis position response must contain X, Y and Z.");
+        return CC3DBigEndian.ReadInt32(payload.Span[(axis * 4)..]);
+    }
+
+    /// <summary>Reads whether the drive of one axis confirms its position.</summary>
+    internal static async Task<bool> ReadInPositionAsync(ICC3DUsbTransport transport, int axis, CancellationToken token)
+    {
+        byte[] response = await ExchangeAsync(transport, CC3DFrameCodec.EncodeRequest(InPositionQuery, [0, (byte)axis]), token).ConfigureAwait(false);
+        var payload = CC3DFrameCodec.DecodeStandardResponse((CC3DOpcode)InPositionQuery, response, response.Length);
+        if (payload.Length != 2)
+            throw new CC3DProtocolException("CC3D in-position response must contain one 16-bit state.");
+        return CC3DBigEndian.ReadUInt16(payload.Span) == 1;
     }
 
     /// <summary>Reads the motor status word; zero means every mechanical axis is stopped.</summary>

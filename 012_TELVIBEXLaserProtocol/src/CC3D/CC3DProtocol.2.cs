@@ -81,7 +81,7 @@ internal enum CC3DOpcode : byte
     Mm3dCallibGo = 0xF9,
     GalvoHpenSet = 0xFA,
     PositionStreamSet = 0xFB,
-    /// <summary>Commanded pulse position of one mechanical axis (the stage executors' read).</summary>
+    /// <summary>Pulse position of the fourth axis, which the 0xD4 position read does not carry.</summary>
     MotorPosition = 0xEC,
 }
 

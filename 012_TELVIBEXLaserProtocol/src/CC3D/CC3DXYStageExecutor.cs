@@ -119,6 +119,8 @@ internal sealed class CC3DXYStageExecutor : IDisposable
             if (request.SettleMilliseconds > 0)
                 await Task.Delay(request.SettleMilliseconds, token).ConfigureAwait(false);
             var final = await ReadAsync(transport, request, token).ConfigureAwait(false);
+            if (request.RequireExternalInPosition && request.SingleAxisIndex is null)
+                final = await WaitInPositionAsync(transport, final, request.CompletionTimeoutMilliseconds, token).ConfigureAwait(false);
             request.Diagnostic?.Invoke(new CC3DXYDiagnostic(CC3DXYDiagnosticKind.MoveCompleted, Position: final));
             if (final.XPulses != target.XPulses || final.YPulses != target.YPulses)
                 throw new InvalidOperationException(
@@ -143,6 +145,21 @@ internal sealed class CC3DXYStageExecutor : IDisposable
     {
         ArgumentNullException.ThrowIfNull(request);
         return _operations.RunAsync(request.DevicePath, lease, request.SafetyCheck, ct, body);
+    }
+
+    /// <summary>Waits until both drives confirm their position; the timeout names the axis that did not.</summary>
+    private static async Task<CC3DXYPosition> WaitInPositionAsync(ICC3DUsbTransport transport, CC3DXYPosition position, int timeoutMilliseconds, CancellationToken token)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (true)
+        {
+            bool x = await CC3DHardwareExecutor.ReadInPositionAsync(transport, XAxis, token).ConfigureAwait(false);
+            bool y = await CC3DHardwareExecutor.ReadInPositionAsync(transport, YAxis, token).ConfigureAwait(false);
+            if (x && y) return position with { XInPosition = true, YInPosition = true };
+            if (clock.ElapsedMilliseconds > timeoutMilliseconds)
+                throw new CC3DXYInPositionTimeoutException(x, y);
+            await Task.Delay(20, token).ConfigureAwait(false);
+        }
     }
 
     /// <summary>Reads both axes (or the single one), the motor status and, when asked, the encoders.</summary>
