@@ -45,4 +45,15 @@ public class CC3DTiledSafetyTransportTests
         await wire.WriteEp2Async(retained);
         Assert.Equal(new byte[] { 0x9d, 0x3c, 0x3c, 0x9d, 0x3c }, board.ReceivedFrames.Select(f => f[0]));
     }
+    [Fact]
+    public async Task RotaryFiringFrameNeedsTheAxisConfirmedFirst()
+    {
+        var board = await BoardAsync();
+        var start = CC3DListProtocol.ExecuteCurrentQueue();
+        using var wire = new CC3DRotarySafetyTransport(board, 2, 1000, () => true, _ => true);
+
+        // The stand-in board does not report its axes, so the axis is never confirmed.
+        await Assert.ThrowsAsync<IOException>(() => wire.WriteEp2Async(start));
+        Assert.DoesNotContain(board.ReceivedFrames, f => f[0] == 0x86);
+    }
 }

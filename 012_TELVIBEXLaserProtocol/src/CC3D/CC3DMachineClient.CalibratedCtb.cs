@@ -283,6 +283,20 @@ internal sealed class CC3DTiledSafetyTransport : ICC3DUsbTransport, ICC3DPrequeu
             throw new InvalidOperationException("CC3D mechanical axes are no longer idle at the tile target.");
         }
 
+        if (_motionGuard.AxisIndex is { } single)
+        {
+            // The fourth axis is not in the 0xD4 reply, and its own read has no known wire byte,
+            // so the encoder refuses it and nothing fires on it.
+            var pulses = single == 3
+                ? await QueryMotionFeedbackAsync((byte)CC3DOpcode.MotorPosition, [0, 3], 4, ct).ConfigureAwait(false)
+                : (await QueryMotionFeedbackAsync(0xd4, [], 12, ct).ConfigureAwait(false))[(single * 4)..];
+            if (CC3DBigEndian.ReadInt32(pulses.Span) != target.XPulses)
+            {
+                throw new InvalidOperationException("CC3D axis position changed after it was confirmed.");
+            }
+            return;
+        }
+
         var axes = await QueryMotionFeedbackAsync(
             0xd4,
             [],

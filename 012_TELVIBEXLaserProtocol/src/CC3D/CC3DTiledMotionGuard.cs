@@ -22,6 +22,8 @@ internal sealed class CC3DTiledMotionGuard
     }
 
     internal CC3DXYPosition Target { get; }
+    /// <summary>Guards this one native axis instead of X and Y; its pulses are Target.XPulses.</summary>
+    internal int? AxisIndex { get; init; }
     internal bool RequireExternalInPosition { get; }
     internal bool RequireEncoderFeedback { get; }
     internal int XEncoderToleranceCounts { get; }
