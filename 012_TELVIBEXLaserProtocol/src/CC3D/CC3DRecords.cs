@@ -292,7 +292,7 @@ internal sealed class CC3DStartRecovery
                 var current = controller.CaptureConnectionEpoch();
                 if (current.Generation != _generation || !current.Valid)
                 {
-                    throw new System.InvalidOperationException("板卡连接已改变，本次操作已取消。");
+                    throw new CC3DReconnectRequiredException("板卡连接已改变，本次操作已取消。");
                 }
             }
         }

@@ -186,6 +186,33 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     }
 
     /// <summary>
+    /// A board status read by an executor on its own channel updates the service's execution
+    /// summary, only while the connection to that same device path is open.
+    /// </summary>
+    internal void ObserveExecutionSummary(string devicePath, CC3DSummaryStatus status)
+    {
+        lock (_stateGate)
+        {
+            if (!_connected || _removed || !string.Equals(_openedDevicePath, devicePath, StringComparison.OrdinalIgnoreCase))
+                return;
+            _summary = status;
+            _summaryValid = true;
+        }
+    }
+
+    /// <summary>
+    /// The input rule for tiled and axis motion: latched STOP, the configured STOP inputs, door
+    /// and pause always block; marking (second argument true) also needs the configured
+    /// laser-ready input.
+    /// </summary>
+    public bool IsTiledMotionInputSafe(ushort inputs, bool requireLaserReady = false)
+    {
+        PortMonitorConfig? config;
+        lock (_stateGate) config = _portConfig;
+        return CC3DXYInputSafety.IsSafe(inputs, config, requireLaserReady);
+    }
+
+    /// <summary>
     /// Runs one non-mutating read while the connection cannot change; it fails when the board is
     /// not connected.
     /// </summary>
