@@ -12,7 +12,7 @@ namespace TELVIBEX.Window.SystemParameters;
 /// property absent from the JSON reads back as. The snapshot context below accepts NaN and Infinity
 /// as named literals in double fields, which the serializer otherwise rejects.
 /// </summary>
-public sealed class Mm3dCalibrationWizardState
+internal sealed class Mm3dCalibrationWizardState
 {
     public string BaselineRevision { get; set; } = "3dmm-production-v2.703";
     public string BaseFilePath { get; set; } = Mm3dCalibrationEvidenceStore.DefaultBaseFilePath;
