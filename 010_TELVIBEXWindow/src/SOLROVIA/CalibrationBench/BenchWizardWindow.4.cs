@@ -17,7 +17,6 @@ using Brush = System.Windows.Media.Brush;
 using Applications = System.Windows.Application;
 using FontFamily = System.Windows.Media.FontFamily;
 using Mm3dWizardTrialPoint = TELVIBEX.Window.SystemParameters.Mm3dWizardTrialPoint;
-using Mm3dWizardTrialTemplate = TELVIBEX.Window.SystemParameters.Mm3dWizardTrialTemplate;
 
 namespace SOLROVIA.CalibrationBench;
 
