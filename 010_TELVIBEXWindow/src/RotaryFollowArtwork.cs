@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Diagnostics;
+using System.IO;
 using System.Security.Cryptography;
 using System.Windows;
 using TELVIBEX.Core.ExtensionAxis;
