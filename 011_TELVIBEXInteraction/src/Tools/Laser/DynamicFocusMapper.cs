@@ -406,7 +406,7 @@ public sealed class DynamicFocusMapper
         if (_planeCorrection is not null)
         {
             (correctedX, correctedY, _) = _planeCorrection.Apply3D(
-                correctedX, correctedY, 0, ref focusDelta);
+                correctedX, correctedY, 0, out focusDelta);
             wireFocus = (short)Math.Clamp(
                 SaturatingLongAdd(requestedHeightFocus, focusDelta),
                 short.MinValue, short.MaxValue);
