@@ -28,6 +28,7 @@ public interface ITpmMarkingOutput
 public enum TpmViewMode
 {
     Whole3D,
+    All = Whole3D,
     Layer3D,
     LayerXY
 }

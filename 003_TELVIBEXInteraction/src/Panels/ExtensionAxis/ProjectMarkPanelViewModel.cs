@@ -937,6 +937,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         #region IExtensionAxisMarkDialog 接口实现
 
+        Task IExtensionAxisMarkDialog.StartMarkAsync(CancellationToken ct) => StartMarkObservedAsync();
+
         /// <summary>
         /// Only the controller is stopped here. IsMarking and status follow from its state change.
         /// </summary>

@@ -1473,6 +1473,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         #region IExtensionAxisMarkDialog 明确实现
 
+        Task IExtensionAxisMarkDialog.StartMarkAsync(CancellationToken ct) => StartMarkObservedAsync(ct);
+
         void IExtensionAxisMarkDialog.StopMark() => OnStopMark();
 
         void IExtensionAxisMarkDialog.BeforeMark() => _controller.ExecuteBeforeMark();

@@ -970,6 +970,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         #region RIDirectMark
 
+        Task Core.ExtensionAxis.IExtensionAxisMarkDialog.StartMarkAsync(CancellationToken ct) => StartMarkObservedAsync(ct);
+
         void Core.ExtensionAxis.IExtensionAxisMarkDialog.StopMark()
         {
             _controller.StopMark();

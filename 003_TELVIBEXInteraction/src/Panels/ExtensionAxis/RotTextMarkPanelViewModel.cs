@@ -1990,6 +1990,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             return RotaryWorkAreaSession.MarkingShape(b, worldShape);
         }
 
+        Task IExtensionAxisMarkDialog.StartMarkAsync(CancellationToken ct) => StartMarkObservedAsync(ct);
+
         void IExtensionAxisMarkDialog.StopMark() => OnStopMark();
         void IExtensionAxisMarkDialog.BeforeMark() => _controller.ExecuteBeforeMark();
         void IExtensionAxisMarkDialog.AfterMark() => _controller.ExecuteAfterMark();

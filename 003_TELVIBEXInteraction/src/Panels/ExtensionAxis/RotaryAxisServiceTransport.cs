@@ -90,7 +90,7 @@ internal sealed class RotaryAxisServiceTransport : IRotaryAxisTransport
         busy = false;
         remainingPulses = 0;
         var svc = Service;
-        var ok = svc?.RotaryReadStatus(ref busy, ref remainingPulses) ?? false;
+        var ok = svc?.RotaryReadStatus(out busy, out remainingPulses) ?? false;
         if (!ok)
         {
             Log($"[RotaryTransport] ReadStatus failed: serviceNull={svc is null}, authenticated={svc?.IsAuthenticated}, alive={svc?.IsDeviceAlive}");

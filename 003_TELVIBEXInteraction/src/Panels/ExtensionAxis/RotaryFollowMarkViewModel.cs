@@ -456,8 +456,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 ValidationField = result;
             }
             Status = ValidationField != RotaryFollowValidation.Success
-                ? RotaryFollowStatus.Invalid
-                : Plan != null ? RotaryFollowStatus.Ready : RotaryFollowStatus.Idle;
+                ? RotaryFollowStatus.InvalidInput
+                : Plan != null ? RotaryFollowStatus.ReadyToPreview : RotaryFollowStatus.NeedsArtwork;
             NotifyState();
         }
 

@@ -33,12 +33,6 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         public IReadOnlyList<RotaryOfflinePreviewStep> Steps { get; init; } = Array.Empty<RotaryOfflinePreviewStep>();
     }
 
-    internal enum RotaryOfflinePreviewStepKind
-    {
-        Rotate,
-        LiveMarkPolylines
-    }
-
     internal sealed class RotaryOfflinePreviewStep
     {
         public RotaryOfflinePreviewStepKind Kind { get; init; }

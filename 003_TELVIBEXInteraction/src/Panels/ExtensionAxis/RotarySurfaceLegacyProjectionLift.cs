@@ -21,7 +21,7 @@ public static class RotarySurfaceLegacyProjectionLift
         var tracks = groups.Where(group => group?.Tracks != null)
             .SelectMany(group => group.Tracks)
             .Where(track => track != null && !track.IsInputWait && !track.IsOutputWrite && track.Points?.Count > 0)
-            .Distinct(ReferenceEqualityComparer.Instance)
+            .Distinct<LaserTrack>(ReferenceEqualityComparer.Instance)
             .ToArray();
         if (tracks.Length == 0) return false;
         var document = CoreContext.Current?.Document;

@@ -117,7 +117,7 @@ public static class RotarySurfaceVisibility
                 Body? target = resolveTarget(id);
                 if (target?.Shape == null)
                     throw new InvalidOperationException("找不到图形绑定的目标模型，请恢复模型或重新投影。");
-                if (target.Shape.ShapeType is not (ShapeType.Body or ShapeType.Mesh))
+                if (target.Shape.ShapeType is not (ShapeType.Solid or ShapeType.Mesh))
                     throw new InvalidOperationException("图形绑定的目标不是可检验遮挡的实体或网格。");
                 SurfaceMeshMemoryBudget.EnsureForTarget(target);
                 TopoDS_Shape? brep = target.Shape.GetBRep();

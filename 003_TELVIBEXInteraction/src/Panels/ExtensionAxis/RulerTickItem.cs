@@ -163,7 +163,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             set { if (Math.Abs(_fillAngle - value) > 1e-9) { _fillAngle = value; RaisePropertyChanged(nameof(FillAngle)); } }
         }
 
-        private HatchStyle _fillHatchStyle = HatchStyle.Fill;
+        private HatchStyle _fillHatchStyle = HatchStyle.ParallelNoConnect;
         public HatchStyle FillHatchStyle
         {
             get => _fillHatchStyle;

@@ -163,7 +163,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         public void BeginGroup(string name) { }
         public void EndGroup() { }
-        public void SetStyle(StrokeStyle stroke, FillStyle fill, FontStyle font) { }
+        public void SetStyle(StrokeStyle stroke, FillStyle fill, TELVIBEX.Core.Drawing.FontStyle font) { }
 
         public bool RenderElement(DrawingElement element)
         {
