@@ -427,7 +427,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             ValidationField = RotaryFollowValidation.Success;
             // Fields are checked in this order and only the first failure is reported. If all
             // three parse but there is no artwork, the result stays Success with no plan, which
-            // gives Idle.
+            // gives NeedsArtwork.
             if (!TryReadNumber(_diameterText, out double diameter))
                 ValidationField = RotaryFollowValidation.InvalidDiameter;
             else if (!TryReadNumber(_rpmText, out double rpm))
