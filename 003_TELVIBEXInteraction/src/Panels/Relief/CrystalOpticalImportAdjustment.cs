@@ -93,4 +93,4 @@ public readonly record struct CrystalOpticalLayerFailure(
     CrystalOpticalFocusIssue Issue,
     int LayerIndex,
     double WorldZMm,
-    double? CalibratedZMm);
+    double? CalibratedZMm = null);

@@ -169,7 +169,7 @@ public sealed class CrystalOpticalSurfacePlan
                 // The first entry gets its own issue, so an out-of-bounds first layer is reported
                 // separately from later ones.
                 var issue = i == 0
-                    ? CrystalOpticalFocusIssue.Layer1DeadZoneOutsideCrystal
+                    ? CrystalOpticalFocusIssue.FirstLayerOutsideCrystal
                     : CrystalOpticalFocusIssue.LayerOutsideCrystal;
                 Add(issues, issue);
                 firstFailure ??= new CrystalOpticalLayerFailure(

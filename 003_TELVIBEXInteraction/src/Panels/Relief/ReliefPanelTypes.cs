@@ -12,5 +12,3 @@ public enum ReliefModelScaleReference
 }
 
 public enum ReliefOpticalHeightMode { CurrentPlane, ModelWorld }
-
-public enum ReliefRunState { Idle, Slicing, Marking, Error }
