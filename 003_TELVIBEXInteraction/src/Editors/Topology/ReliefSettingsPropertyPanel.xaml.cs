@@ -159,8 +159,8 @@ namespace TELVIBEX.Interaction.Editors.Topology
         }
 
         /// <summary>The body's shape while it is a built relief stack.</summary>
-        public Shapes.ReliefSliceShape? StoredStack
-            => _Body?.Shape as Shapes.ReliefSliceShape;
+        public TELVIBEX.Core.Shapes.ReliefSliceShape? StoredStack
+            => _Body?.Shape as TELVIBEX.Core.Shapes.ReliefSliceShape;
         /// <summary>True while the body's shape is a built relief stack.</summary>
         public bool IsStoredStack => StoredStack != null;
 
@@ -324,7 +324,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
         internal bool IsCurrentReliefDraft
             => _HasCurrentTarget() && Component!.ProcessModeIndex == 0;
 
-        internal Shapes.ObjectEngravingValues AdvancedBasis(int penIndex = -1, bool includeShape = true)
+        internal TELVIBEX.Core.Shapes.ObjectEngravingValues AdvancedBasis(int penIndex = -1, bool includeShape = true)
         {
             var pen = ReliefMarkPanelViewModel.Shared.ResolveReliefPen(penIndex);
             var parameters = ObjectProcessParameterResolver.Resolve(
@@ -338,7 +338,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
                     parameters = snapshot.Apply(parameters);
                 }
             }
-            return new Shapes.ObjectEngravingValues(
+            return new TELVIBEX.Core.Shapes.ObjectEngravingValues(
                 parameters.Speed, parameters.PowerPercent, parameters.FrequencyKhz,
                 parameters.PulseWidthUs, parameters.Passes, parameters.CarvingsPasses,
                 parameters.PointTimeMs, Draft!.ContourEnabled, true, true,
@@ -353,7 +353,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
             };
         }
 
-        internal Shapes.ObjectEngravingValues ModelEngravingBasis()
+        internal TELVIBEX.Core.Shapes.ObjectEngravingValues ModelEngravingBasis()
         {
             var values = AdvancedBasis(-1, false);
             // Rounded away from zero, so 2.5 becomes 3.
@@ -986,7 +986,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
             Body[]? drawings)
         {
             var part = Component!.PrepareObjectEdit(_Owner!, _Body!, writes);
-            if (_Body!.Shape is not Shapes.ReliefSliceShape slice)
+            if (_Body!.Shape is not TELVIBEX.Core.Shapes.ReliefSliceShape slice)
             {
                 return new[] { part };
             }
@@ -1052,7 +1052,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
             return options;
         }
 
-        internal Shapes.ObjectEngravingValues? PolishingInheritedBasis(int index)
+        internal TELVIBEX.Core.Shapes.ObjectEngravingValues? PolishingInheritedBasis(int index)
         {
             if (ReliefMarkPanelViewModel.Shared.ResolveReliefPen(index) != null)
             {
@@ -1168,7 +1168,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
         {
             get
             {
-                if (_Body?.Shape is Shapes.ReliefSliceShape slice)
+                if (_Body?.Shape is TELVIBEX.Core.Shapes.ReliefSliceShape slice)
                 {
                     // A built stack can be projected onto only while its source mesh data is
                     // present.
@@ -1296,7 +1296,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
                 return false;
             }
             // Layer 1 is used when the body is not a built stack.
-            int layer = _Body!.Shape is Shapes.ReliefSliceShape slice ? slice.DisplayLayer : 1;
+            int layer = _Body!.Shape is TELVIBEX.Core.Shapes.ReliefSliceShape slice ? slice.DisplayLayer : 1;
             using var cancellation = new CancellationTokenSource();
             _polishingCreation = cancellation;
             ShowPolishingStatus(Tr.T("ReliefTree_Generating"));

@@ -63,11 +63,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // A request value is used only if its field is allowed and no override already sets
             // it. A polishing curve's overrides replace the combined model and advanced overrides.
             bool CanOverride(ObjectProcessField field) => (allowedFields & field) != 0 && (request.PolishingCurve?.Parameters.Overrides ?? overrides).HasFlag(field) == false;
-            double? power = usePowerSpeed && !mopa && CanOverride(ObjectProcessField.PowerPercent) ? request.Power : null;
-            double? speed = usePowerSpeed && CanOverride(ObjectProcessField.SpeedMmPerS) ? request.SpeedMmPerS : null;
-            double? frequency = usePowerSpeed && CanOverride(ObjectProcessField.FreqKHz) ? request.FreqKHz : null;
+            double? power = usePowerSpeed && !mopa && CanOverride(ObjectProcessField.Power) ? request.Power : null;
+            double? speed = usePowerSpeed && CanOverride(ObjectProcessField.Speed) ? request.SpeedMmPerS : null;
+            double? frequency = usePowerSpeed && CanOverride(ObjectProcessField.Frequency) ? request.FreqKHz : null;
             // A non-finite or negative pulse width is dropped, so the pen's pulse width applies.
-            double? pulse = request.OverrideLaserParams && CanOverride(ObjectProcessField.PulseWidthUs) && request.PulseWidthUs is { } value && double.IsFinite(value) && value >= 0
+            double? pulse = request.OverrideLaserParams && CanOverride(ObjectProcessField.PulseWidth) && request.PulseWidthUs is { } value && double.IsFinite(value) && value >= 0
                 ? value
                 : null;
             if (cleaning)
@@ -76,7 +76,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 // cleaning pen clears all of them so its own settings apply.
                 power = cleaningPen || mopa ? null : request.CleaningPowerPercent ?? power;
                 speed = cleaningPen ? null : request.CleaningSpeedMmPerS ?? speed;
-                frequency = cleaningPen || (allowedFields & ObjectProcessField.FreqKHz) == 0 ? null : request.CleaningFreqKHz ?? frequency;
+                frequency = cleaningPen || (allowedFields & ObjectProcessField.Frequency) == 0 ? null : request.CleaningFreqKHz ?? frequency;
                 // 使用清洗笔或未覆盖加工参数时使用笔配置的脉冲宽度。
                 if (cleaningPen || !usePowerSpeed)
                     pulse = null;

@@ -693,7 +693,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             }
         }
 
-        static Window ResolveHostWindow(Visual visual)
+        static Window ResolveHostWindow(System.Windows.Media.Visual visual)
         {
             if (visual is null) return Application.Current?.MainWindow;
             try
