@@ -106,7 +106,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     throw new InvalidDataException("The captured solid contains no geometry.");
                 if (!ProjectionHelper.IsMeshProjectionTarget(captured))
                     StepReader.PrepareDisplayMesh(captured, SolidProcessingDeflection, SolidProcessingAngle,
-                        repair: false);
+                        parallel: true, repair: false);
                 result = ReliefSlicer.ExtractTriangles(captured);
             }
             if (result is not null)
