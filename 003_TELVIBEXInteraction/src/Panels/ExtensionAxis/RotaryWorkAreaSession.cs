@@ -225,8 +225,8 @@ public static class RotaryWorkAreaSession
       // Runtime notifications, selection and explorer visibility do not change the artwork, so
       // they do not count as a source change.
       if (Shape.IsRuntimeChangeNotification ||
-          e.PropertyName == nameof(Entity.IsSelected) ||
-          e.PropertyName == nameof(Entity.IsVisibleInDocumentExplorer))
+          e.PropertyName == "IsSelected" ||
+          e.PropertyName == "IsVisibleInDocumentExplorer")
          return;
       SourceChanged();
    }
