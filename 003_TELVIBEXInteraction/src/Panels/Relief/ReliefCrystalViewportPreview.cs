@@ -26,7 +26,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             var context = workspace?.AisContext;
             // A missing or disposed context, or a size that is non-finite, zero or negative,
             // removes any existing frame and reports false.
-            if (settings is null || context is null || context.IsDisposed ||
+            if (settings is null || context is null || context.IsDisposed() ||
                 !double.IsFinite(settings.SizeX) || !double.IsFinite(settings.SizeY) ||
                 !double.IsFinite(settings.SizeZ) ||
                 settings.SizeX <= 0 || settings.SizeY <= 0 || settings.SizeZ <= 0)
@@ -148,9 +148,9 @@ namespace TELVIBEX.Interaction.Panels.Relief
             {
                 try
                 {
-                    if (_context is not null && !_context.IsDisposed)
+                    if (_context is not null && !_context.IsDisposed())
                     {
-                        _context.Remove(_frame);
+                        _context.Remove(_frame, false);
                     }
                 }
                 catch

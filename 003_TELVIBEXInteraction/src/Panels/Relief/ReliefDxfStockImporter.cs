@@ -50,9 +50,9 @@ internal static class ReliefDxfStockImporter
         {
             request = new ModelImportRequest(
                 path,
-                Limits: null,
+                limits: null,
                 ct,
-                ModelImportBodyDefaults.Capture(model: null));
+                ModelImportBodyDefaults.Capture(owner: null));
             result = importer.Import(request);
 
             // Checked before the result is inspected, so a cancelled import surfaces as

@@ -265,7 +265,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 _progress.SetTotalLayers(activeLayers);
                 if (pointWeightedProgress)
                     _progress.SetTotalPoints(activePoints, pointWeightedProgress: true,
-                                             stickyPoints: true);
+                                             pointPlanExact: true);
                 UpdateProgressVisual();
                 UpdateEta(forceCorrection: true);
             });
