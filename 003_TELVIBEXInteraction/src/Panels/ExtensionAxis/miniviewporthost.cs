@@ -167,7 +167,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     UpdateWindowPos();
                     _vc.Resize();
-                    _vc.WorkspaceController?.Invalidate(redrawView: false, updateTree: false);
+                    _vc.WorkspaceController?.Invalidate(false, false);
                 }
                 catch
                 {
@@ -198,7 +198,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                     if (_vc?.V3dView != null)
                     {
                         _vc.Resize();
-                        _vc.WorkspaceController?.Invalidate(redrawView: false, updateTree: false);
+                        _vc.WorkspaceController?.Invalidate(false, false);
                     }
                     break;
 
@@ -258,7 +258,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 case 0x000F: // WM_PAINT
                     // Not marked handled, so base.WndProc still processes the paint after the
                     // redraw request.
-                    _vc?.WorkspaceController?.Invalidate(redrawView: false, updateTree: false);
+                    _vc?.WorkspaceController?.Invalidate(false, false);
                     break;
             }
 
