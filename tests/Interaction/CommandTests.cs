@@ -48,6 +48,29 @@ public class CommandTests
     }
 
     /// <summary>
+    /// Copies for the clipboard and for duplicating are new objects: their own ids, the shape and
+    /// placement of the original, and the original untouched.
+    /// </summary>
+    [Fact]
+    public void CopiedObjectsAreNewObjectsOfTheSameShape()
+    {
+        var model = new Model();
+        var body = AddBody(model, new Rectangle { DimensionX = 12 }, "Body_1");
+        body.Position = new TELVIBEX.Occt.Pnt(5, 6, 0);
+        model.UndoHandler.Commit();
+
+        var copies = WorkspaceCommands._CopyEntities([body], TELVIBEX.Common.Serialization.SerializationScope.Clipboard);
+
+        var copy = Assert.IsType<Body>(Assert.Single(copies));
+        Assert.NotEqual(body.Guid, copy.Guid);
+        Assert.NotEqual(body.Shape.Guid, copy.Shape.Guid);
+        Assert.Equal(12, Assert.IsType<Rectangle>(copy.Shape).DimensionX, 6);
+        Assert.Equal((5.0, 6.0), (copy.Position.X, copy.Position.Y));
+        Assert.Same(body, model.FindInstance(body.Guid));
+        Assert.False(model.Contains(copy));
+    }
+
+    /// <summary>
     /// A document saved by the save command's path is read back by the open command's path, with
     /// the change made after the last undo step in the file and kept as an undo step of its own.
     /// </summary>
