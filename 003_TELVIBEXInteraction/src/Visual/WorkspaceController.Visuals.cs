@@ -45,6 +45,12 @@ public partial class WorkspaceController
         Invalidate();
     }
 
+    /// <summary>
+    /// True while a text editor is being started right on a click; the 3D text selection frame
+    /// stays hidden meanwhile.
+    /// </summary>
+    public bool IsStartingImmediateTextEditor { get; internal set; }
+
     internal void RegisterMarker(Marker marker)
     {
         if (!_Markers.Contains(marker))
