@@ -27,6 +27,16 @@ public sealed partial class VisualObjectManager : IDisposable
         if (_Document != null)
             _Document.CollectionChanged += _Document_CollectionChanged;
         Entity.EntityRemoved += _Entity_EntityRemoved;
+        Layer.InteractivityChanged += _Layer_InteractivityChanged;
+        // The static events would keep the manager alive; it lets go when its workspace closes.
+        if (workspaceController != null)
+            workspaceController.PropertyChanged += _WorkspaceController_PropertyChanged;
+    }
+
+    void _WorkspaceController_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(WorkspaceController.IsDisposed) && _WorkspaceController.IsDisposed)
+            Dispose();
     }
 
     /// <summary>
@@ -207,6 +217,26 @@ public sealed partial class VisualObjectManager : IDisposable
             Remove(interactive);
     }
 
+    /// <summary>
+    /// A layer was shown or hidden: the visuals of its entities follow.
+    /// </summary>
+    void _Layer_InteractivityChanged(Layer layer)
+    {
+        bool changed = false;
+        foreach (var (entity, visual) in _Visuals.ToArray())
+        {
+            if (!ReferenceEquals(entity.Layer, layer))
+                continue;
+            if (IsBulkImportActive)
+                QueueEntityForUpdate(entity);
+            else
+                visual.Update();
+            changed = true;
+        }
+        if (changed && !IsBulkImportActive)
+            _WorkspaceController?.Invalidate();
+    }
+
     void _Document_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
         switch (e.Action)
@@ -241,6 +271,9 @@ public sealed partial class VisualObjectManager : IDisposable
         if (_Document != null)
             _Document.CollectionChanged -= _Document_CollectionChanged;
         Entity.EntityRemoved -= _Entity_EntityRemoved;
+        Layer.InteractivityChanged -= _Layer_InteractivityChanged;
+        if (_WorkspaceController != null)
+            _WorkspaceController.PropertyChanged -= _WorkspaceController_PropertyChanged;
         foreach (var entity in _Visuals.Keys.ToArray())
             Remove(entity);
         _Document = null;
