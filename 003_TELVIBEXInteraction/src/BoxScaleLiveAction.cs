@@ -1710,7 +1710,7 @@ public sealed class BoxScaleLiveAction : LiveAction
             _RotationCenterHandle.SetLocalTransformation(_Transformation);
         }
         _UpdateSurfaceVisuals(_Transformation);
-        WorkspaceController.Invalidate(includeCamera: true);
+        WorkspaceController.Invalidate();
     }
 
     /// <summary>
@@ -2009,7 +2009,7 @@ public sealed class BoxScaleLiveAction : LiveAction
         if (_UseSurfaceControls)
         {
             _UpdateCachedSurfaceVisuals(_Transformation, reinstallMarkers: false);
-            WorkspaceController?.Invalidate(includeCamera: true);
+            WorkspaceController?.Invalidate();
             return;
         }
 
@@ -2047,7 +2047,7 @@ public sealed class BoxScaleLiveAction : LiveAction
         }
 
         _UpdateSurfaceVisuals(_Transformation);
-        WorkspaceController?.Invalidate(includeCamera: true);
+        WorkspaceController?.Invalidate();
     }
 
     /// <summary>
@@ -2794,7 +2794,7 @@ public sealed class BoxScaleLiveAction : LiveAction
         if (!_UseSurfaceControls) return;
         if (_SurfaceMissingHandles) _Update();
         _UpdateSurfaceVisuals(worldRotation.Multiplied(_StartTransformation));
-        WorkspaceController.Invalidate(includeCamera: true);
+        WorkspaceController.Invalidate();
     }
 
     /// <summary>

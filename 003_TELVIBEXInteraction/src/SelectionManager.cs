@@ -87,12 +87,12 @@ public sealed partial class SelectionManager
     /// <summary>
     /// Selects the first list and deselects the second in one change.
     /// </summary>
-    public void ChangeEntitySelection(IEnumerable<InteractiveEntity>? toSelect, IEnumerable<InteractiveEntity>? toUnselect)
+    public void ChangeEntitySelection(IEnumerable<InteractiveEntity>? entitiesToSelect, IEnumerable<InteractiveEntity>? entitiesToUnSelect)
     {
         var result = new List<InteractiveEntity>(_SelectedEntities);
-        var removed = _Distinct(toUnselect);
+        var removed = _Distinct(entitiesToUnSelect);
         result.RemoveAll(removed.Contains);
-        result.AddRange(_Distinct(toSelect).Where(e => !result.Contains(e)));
+        result.AddRange(_Distinct(entitiesToSelect).Where(e => !result.Contains(e)));
         _Apply(result, false);
     }
 

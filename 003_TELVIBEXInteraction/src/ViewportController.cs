@@ -362,6 +362,17 @@ public partial class ViewportController : INotifyPropertyChanged
             ZoomFit(box);
     }
 
+    /// <summary>
+    /// Pans the view so that the point is in its middle.
+    /// </summary>
+    public void PanToCenter(Pnt point)
+    {
+        var offset = new Vec(Viewport.TargetPoint, point);
+        var along = GetViewDirection().ToVec();
+        _Shift(offset.Subtracted(along.Multiplied(offset.Dot(along))));
+        WorkspaceController.Invalidate();
+    }
+
     private void _Shift(Vec offset)
     {
         Viewport.TargetPoint = Viewport.TargetPoint.Translated(offset);

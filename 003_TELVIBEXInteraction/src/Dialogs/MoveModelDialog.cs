@@ -80,7 +80,7 @@ internal sealed class ModelTransformDialogSession : IDisposable {
         foreach (var body in targets.Where(b => b.IsVisible && (b.Layer?.IsVisible ?? true)))
             _preview.Apply(_workspace.VisualObjects.Get(body, true), delta);
         PreviewTransform = delta;
-        _workspace.Invalidate(recalcVertexBuffer: false, useCacheMode: false);
+        _workspace.Invalidate(false, false);
         return true;
     }
 
@@ -105,7 +105,7 @@ internal sealed class ModelTransformDialogSession : IDisposable {
             // The baseline is reset so later previews measure from the new placement.
             OriginalPosition = Body.Position; OriginalRotation = Body.Rotation;
             if (keepInView) _workspace.ActiveViewControlller?.KeepReliefModelInViewAfterMove(Body);
-            _workspace.Invalidate(recalcVertexBuffer: false, useCacheMode: false);
+            _workspace.Invalidate(false, false);
             return true;
         } finally { _writing = false; }
     }
@@ -113,7 +113,7 @@ internal sealed class ModelTransformDialogSession : IDisposable {
     internal void CancelPreview() {
         _preview.Restore(_workspace);
         PreviewTransform = null;
-        if (!_workspace?.IsDisposed ?? false) _workspace.Invalidate(recalcVertexBuffer: false, useCacheMode: false);
+        if (!_workspace?.IsDisposed ?? false) _workspace.Invalidate(false, false);
     }
 
     private void BodyChanged(object? sender, PropertyChangedEventArgs e) {

@@ -174,7 +174,7 @@ internal sealed class ThreeDOperationProgress : IDisposable {
                     && ReferenceEquals(_Context.WorkspaceController, _Controller)) {
                 ProjectionWorkProgress.Report(ProjectionWorkProgress.Phase.Complete, 0, 0);
                 ObjectEditTransaction.Notify(() =>
-                    _Controller.Invalidate(includeChrome: false, includeBodiesAtlas: true));
+                    _Controller.Invalidate());
             }
         } finally {
             // The subscription is always released, even if the refresh throws.

@@ -96,7 +96,7 @@ internal sealed class ArrayMovePreview : IDisposable
 		using var moved = new TopLoc_Datum3D(translation.Multiplied(_sourcePlacement));
 		Instances.SetTransformation(moved);
 		UnitCloud.SetLocalTransformation(translation.Multiplied(_unitPlacement));
-		_workspace.Invalidate(update2d: false, sync3d: false);
+		_workspace.Invalidate(false, false);
 	}
 
 	public void Dispose()
@@ -120,6 +120,6 @@ internal sealed class ArrayMovePreview : IDisposable
 		}
 		// No redraw is requested once the context is gone.
 		if (_workspace.AisContext != null && !_workspace.AisContext.IsDisposed())
-			_workspace.Invalidate(update2d: false, sync3d: false);
+			_workspace.Invalidate(false, false);
 	}
 }

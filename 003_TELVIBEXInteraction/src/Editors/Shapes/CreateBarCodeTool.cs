@@ -40,7 +40,7 @@ public class CreateBarCodeTool : Tool
         _PreviewShape = dlg.TempCode;
 
         var pivotAction = new PointAction();
-        if (!StartAction(pivotAction, forceStart: true))
+        if (!StartAction(pivotAction, true))
         {
             return false;
         }

@@ -94,7 +94,7 @@ public class TrimTool : Tool {
         CoreContext.Current.UndoHandler.Commit();
 
         _ClearPreview();
-        WorkspaceController.Invalidate( fitAll: false );
+        WorkspaceController.Invalidate();
         SetCursor( null );
 
         return true;
@@ -271,7 +271,7 @@ public class TrimTool : Tool {
         }
 
         // Needed because every display call above passes updateViewer false.
-        WorkspaceController.Invalidate( fitAll: false );
+        WorkspaceController.Invalidate();
     }
 
     private void _ClearPreview() {
@@ -288,7 +288,7 @@ public class TrimTool : Tool {
         // object.
         _PreviewShape = null;
         _CurrentPreviewColor = null;
-        WorkspaceController?.Invalidate( fitAll: false );
+        WorkspaceController?.Invalidate();
     }
 
     /// <summary>

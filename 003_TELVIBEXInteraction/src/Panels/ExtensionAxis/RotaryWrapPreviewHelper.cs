@@ -229,7 +229,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
 
             _active = true;
-            wc.Invalidate(immediate: false);
+            wc.Invalidate(false);
         }
 
         public void PlayOfflinePreview(RotaryOfflinePreviewPlan plan, Action completed = null)
@@ -433,7 +433,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // Runs after the new cloud is built, so the cloud's placement-only transformation is
             // immediately replaced by placement × pose.
             ApplyPreviewPose(poseAngleDegrees);
-            wc.Invalidate(immediate: false);
+            wc.Invalidate(false);
         }
 
         private void ClearOfflineTrace()
@@ -477,7 +477,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                     ctx.Erase(_curveCloud, false);
                     _staticCurveHiddenForOffline = true;
                 }
-                wc.Invalidate(immediate: false);
+                wc.Invalidate(false);
             }
             catch { }
         }
@@ -628,7 +628,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 _cylinderVisual?.SetLocalTransformation(transform);
                 _curveCloud?.SetLocalTransformation(transform);
                 _offlineTraceCloud?.SetLocalTransformation(transform);
-                wc.Invalidate(immediate: false);
+                wc.Invalidate(false);
             }
             catch { }
         }
@@ -679,7 +679,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             {
                 try
                 {
-                    wc?.Invalidate(immediate: false);
+                    wc?.Invalidate(false);
                 }
                 catch
                 {

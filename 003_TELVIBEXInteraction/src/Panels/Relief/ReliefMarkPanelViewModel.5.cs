@@ -165,7 +165,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         context!.UndoHandler?.Commit();
         document.MarkAsUnsaved();
         context.WorkspaceController?.Selection?.SelectEntity(body, SelectionManager.SelectionMode.Exclusive);
-        context.WorkspaceController?.Invalidate(selectionOnly: false, recalculateBucket: false);
+        context.WorkspaceController?.Invalidate(false, false);
         return body;
     }
 
@@ -227,7 +227,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 body.Position.Z + oldCenter.Z - newCenter.Z);
         }
 
-        InteractiveContext.Current?.WorkspaceController?.Invalidate(selectionOnly: false, recalculateBucket: false);
+        InteractiveContext.Current?.WorkspaceController?.Invalidate(false, false);
     }
 
     /// <summary>
