@@ -144,6 +144,25 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// Places the object by the location (its local transformation).
+        /// </summary>
+        public void SetLocation(AIS_InteractiveObject theIObj, TopLoc_Location theLocation)
+        {
+            theIObj.SetLocalTransformation(theLocation.Transformation());
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// Recomputes the object's selection, not its presentation; the stand-in kernel keeps no
+        /// selection structures to recompute.
+        /// </summary>
+        public void RecomputeSelectionOnly(AIS_InteractiveObject theIObj)
+        {
+            GC.KeepAlive(theIObj);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
         /// Recomputes the object's presentation, not its selection; the stand-in kernel keeps no
         /// presentation to recompute.
         /// </summary>
