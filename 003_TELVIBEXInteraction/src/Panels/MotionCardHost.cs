@@ -19,13 +19,13 @@ namespace TELVIBEX.Interaction.Panels
 
         public static IXYMotionCard GetXYMotionCard(
             XYStageConfig config,
-            Func<XYAxis, double> currentPositionProvider,
-            Action<XYAxis, double> positionUpdater)
+            Func<XYAxis, double> getPositionMm,
+            Action<XYAxis, double> setPositionMm)
         {
             var uni = _ProbeOnce() as IXYMotionCard;
             if (uni != null) return uni;
             // Simulation cards are not cached, so every call builds a separate instance.
-            return new TELVIBEX.Interaction.Panels.XYStage.SimulationXYMotionCard(config, currentPositionProvider, positionUpdater);
+            return new TELVIBEX.Interaction.Panels.XYStage.SimulationXYMotionCard(config, getPositionMm, setPositionMm);
         }
 
         public static IMotionCard GetRotaryMotionCard(

@@ -57,6 +57,17 @@ public enum XYAxis
 /// <summary>
 /// 运动补偿类型
 /// </summary>
+/// <summary>
+/// Where the stage's displayed coordinates have their origin.
+/// </summary>
+public enum CoordinateSystemType
+{
+    /// <summary>以十字中心为坐标原点 (the program origin).</summary>
+    ProgramCoordinates = 0,
+    /// <summary>以左上角为坐标原点 (the machine zero).</summary>
+    MachineCoordinates = 1
+}
+
 public enum CompensationMode
 {
     None = 0,

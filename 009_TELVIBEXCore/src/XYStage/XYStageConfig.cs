@@ -764,9 +764,9 @@ public class XYStageConfig : BaseObject
     }
 
     // 坐标系设置
-    private int _CoordinateSystem = 0; // 0：以十字中心为坐标原点  1：以左上角为坐标原点
+    private CoordinateSystemType _CoordinateSystem = CoordinateSystemType.ProgramCoordinates;
     [SerializeMember]
-    public int CoordinateSystem
+    public CoordinateSystemType CoordinateSystem
     {
         get => _CoordinateSystem;
         set { _CoordinateSystem = value; RaisePropertyChanged(nameof(CoordinateSystem)); }

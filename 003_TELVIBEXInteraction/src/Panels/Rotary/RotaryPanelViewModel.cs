@@ -151,9 +151,9 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             _ioWatcher.Clear();
             // Clear first, so re-registering replaces the bindings instead of adding duplicates.
             // Home is level-driven, and the jogs are pulse-driven.
-            _ioWatcher.Register(_config.ExternalHome,  () => HomeCommand.Execute(null),          pulseMode: false);
-            _ioWatcher.Register(_config.ExternalJogPos, () => MovePositiveCommand.Execute(null), pulseMode: true);
-            _ioWatcher.Register(_config.ExternalJogNeg, () => MoveNegativeCommand.Execute(null), pulseMode: true);
+            _ioWatcher.Register(_config.ExternalHome,  () => HomeCommand.Execute(null),          repeatWhilePressed: false);
+            _ioWatcher.Register(_config.ExternalJogPos, () => MovePositiveCommand.Execute(null), repeatWhilePressed: true);
+            _ioWatcher.Register(_config.ExternalJogNeg, () => MoveNegativeCommand.Execute(null), repeatWhilePressed: true);
         }
 
         public double Position

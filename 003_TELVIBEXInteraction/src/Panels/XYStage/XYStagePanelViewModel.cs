@@ -331,12 +331,12 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
         {
             switch (_config.CompensationMode)
             {
-                case CompensationMode.FixtureCompensationTableTxt:
+                case CompensationMode.LoadTxt:
                     var path = _config.CompensationFilePath;
                     return !string.IsNullOrEmpty(path)
                         ? string.Format(global::TELVIBEX.Resources.Localization.Tr.T("XYStage_CompTxt"), path)
                         : global::TELVIBEX.Resources.Localization.Tr.T("XYStage_CompTxtNoPath");
-                case CompensationMode.RTC:
+                case CompensationMode.LoadRtl:
                     var pathX = _config.CompensationRtlFilePathX;
                     var pathY = _config.CompensationRtlFilePathY;
                     var textX = string.IsNullOrEmpty(pathX) ? global::TELVIBEX.Resources.Localization.Tr.T("XYStage_CompUnspecified") : pathX;
@@ -640,13 +640,13 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
     {
         _ioWatcher.Clear();
 
-        _ioWatcher.Register(_config.X_ExternalHome, () => HomeCommand.Execute(null), edgeTriggered: false);
-        _ioWatcher.Register(_config.X_ExternalJogPositive, () => MoveXPositiveCommand.Execute(null), edgeTriggered: true);
-        _ioWatcher.Register(_config.X_ExternalJogNegative, () => MoveXNegativeCommand.Execute(null), edgeTriggered: true);
+        _ioWatcher.Register(_config.X_ExternalHome, () => HomeCommand.Execute(null), repeatWhilePressed: false);
+        _ioWatcher.Register(_config.X_ExternalJogPositive, () => MoveXPositiveCommand.Execute(null), repeatWhilePressed: true);
+        _ioWatcher.Register(_config.X_ExternalJogNegative, () => MoveXNegativeCommand.Execute(null), repeatWhilePressed: true);
 
-        _ioWatcher.Register(_config.Y_ExternalHome, () => HomeCommand.Execute(null), edgeTriggered: false);
-        _ioWatcher.Register(_config.Y_ExternalJogPositive, () => MoveYPositiveCommand.Execute(null), edgeTriggered: true);
-        _ioWatcher.Register(_config.Y_ExternalJogNegative, () => MoveYNegativeCommand.Execute(null), edgeTriggered: true);
+        _ioWatcher.Register(_config.Y_ExternalHome, () => HomeCommand.Execute(null), repeatWhilePressed: false);
+        _ioWatcher.Register(_config.Y_ExternalJogPositive, () => MoveYPositiveCommand.Execute(null), repeatWhilePressed: true);
+        _ioWatcher.Register(_config.Y_ExternalJogNegative, () => MoveYNegativeCommand.Execute(null), repeatWhilePressed: true);
     }
 
     private async Task _MoveToTargetAsync(double targetX, double targetY)

@@ -390,9 +390,9 @@ namespace TELVIBEX.Interaction.Panels.ZAxis
         {
             _ioWatcher.Clear();
             // Home triggers on a low level and the jog inputs on a high level.
-            _ioWatcher.Register(_config.ExternalHome,   () => HomeCommand.Execute(null), wantLevelHigh: false);
-            _ioWatcher.Register(_config.ExternalJogPos, () => MoveUpCommand.Execute(null), wantLevelHigh: true);
-            _ioWatcher.Register(_config.ExternalJogNeg, () => MoveDownCommand.Execute(null), wantLevelHigh: true);
+            _ioWatcher.Register(_config.ExternalHome,   () => HomeCommand.Execute(null), repeatWhilePressed: false);
+            _ioWatcher.Register(_config.ExternalJogPos, () => MoveUpCommand.Execute(null), repeatWhilePressed: true);
+            _ioWatcher.Register(_config.ExternalJogNeg, () => MoveDownCommand.Execute(null), repeatWhilePressed: true);
         }
 
         /// <summary>
