@@ -18,10 +18,12 @@ using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Resources.Localization;
 using Relief = TELVIBEX.Core.Relief;
-using Shapes = TELVIBEX.Core.Shapes;
 
 namespace TELVIBEX.Interaction.Editors.Topology
 {
+    // Inside the namespace, so that it is found before the sibling namespace Editors.Shapes.
+    using Shapes = TELVIBEX.Core.Shapes;
+
     public partial class ReliefSettingsPropertyPanel : PropertyPanel
     {
         private SelectReliefStockTool? _StockOutlinePicker;
