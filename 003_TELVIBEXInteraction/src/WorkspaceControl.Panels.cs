@@ -34,7 +34,10 @@ public abstract partial class WorkspaceControl
         public bool Rescued { get; internal set; }
     }
 
-    private readonly List<TopologyPanelRegistration> _Panels = new();
+    // Made on first use, so that a control loads where the WPF types are missing.
+    private List<TopologyPanelRegistration>? _PanelList;
+
+    private List<TopologyPanelRegistration> _Panels => _PanelList ??= new();
 
     /// <summary>
     /// Creates a panel for the instance, initializes it, lets configure set it up and adds it to
@@ -42,7 +45,7 @@ public abstract partial class WorkspaceControl
     /// PropertyPanelSortingKey.Shapes). Null when no panel manager is shown.
     /// </summary>
     protected T? CreatePanel<T>(BaseObject instance, int sortingKey = 131072, Action<T>? configure = null)
-        where T : PropertyPanel, new()
+        where T : class, new()
     {
         return _CreatePanel(instance, sortingKey, null, configure, deferred: false);
     }
@@ -52,13 +55,15 @@ public abstract partial class WorkspaceControl
     /// runs then, after the panel's own Initialize. The header, when given, replaces the panel's.
     /// </summary>
     protected T? CreateDeferredPanel<T>(BaseObject instance, int sortingKey, string? header, Action<T>? initialize = null)
-        where T : PropertyPanel, new()
+        where T : class, new()
     {
         return _CreatePanel(instance, sortingKey, header, initialize, deferred: true);
     }
 
+    // T is a PropertyPanel; the constraint names no WPF type, so that the control loads where the
+    // WPF types are missing.
     private T? _CreatePanel<T>(BaseObject instance, int sortingKey, string? header, Action<T>? configure, bool deferred)
-        where T : PropertyPanel, new()
+        where T : class, new()
     {
         var manager = InteractiveContext.Current?.PropertyPanelManager;
         if (manager == null)
@@ -70,23 +75,24 @@ public abstract partial class WorkspaceControl
             configure?.Invoke(taken);
             return taken;
         }
-        var panel = new T();
+        var created = new T();
+        var panel = (PropertyPanel)(object)created;
         if (deferred)
         {
             panel.DeferInitialization(instance);
             if (configure != null)
-                panel.InitializationCompleted += () => configure(panel);
+                panel.InitializationCompleted += () => configure(created);
         }
         else
         {
             panel.InitializeInstance(instance);
-            configure?.Invoke(panel);
+            configure?.Invoke(created);
         }
         if (header != null)
             panel.Header = header;
         manager.AddPanel(panel, sortingKey);
         _Panels.Add(new TopologyPanelRegistration(manager, panel, sortingKey));
-        return panel;
+        return created;
     }
 
     /// <summary>
@@ -136,6 +142,15 @@ public abstract partial class WorkspaceControl
     }
 
     partial void CleanupPanels()
+    {
+        if (_PanelList == null || _PanelList.Count == 0)
+            return;
+        _RemovePanels();
+    }
+
+    // Kept apart (and not inlined), so that a control without panels never loads the WPF types.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void _RemovePanels()
     {
         foreach (var registration in _Panels.ToArray())
         {
