@@ -125,7 +125,7 @@ sealed class LineCreationInput : IDisposable
 			_ObjectSnap.Reset();
 			if (!_IsInputCurrent(version)) return false;
 			MouseEventData data = new();
-			data.Set(in view, in _LastScreen, in Pnt.Origin, in _LastModifiers);
+			data.Set(in view, in _LastScreen, Pnt.Origin, in _LastModifiers);
 			data.BeginPlaneProjection(projection);
 
 			// 以鼠标附近拾取的 AIS 交互对象作为输入点的一等来源。

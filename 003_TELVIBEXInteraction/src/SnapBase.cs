@@ -24,6 +24,14 @@ public abstract class SnapBase : ISnapHandler
         set => _CurrentInfo = value ?? SnapInfo.Empty;
     }
 
+    /// <summary>
+    /// Forgets the last snap (a new pointer position is about to be snapped).
+    /// </summary>
+    public void Reset()
+    {
+        CurrentInfo = SnapInfo.Empty;
+    }
+
     public bool NeedActiveSubshapes(SubshapeType subshapeType)
     {
         return subshapeType switch

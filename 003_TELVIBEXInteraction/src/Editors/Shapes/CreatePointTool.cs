@@ -49,7 +49,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			// 重要：强制清空当前视图中的一切选中态
 			// 防止我们在场上点了一根 Line 转换转换工具后
 			// 如果此时没取消选择，造成点击场上的轮廓点也能拖选中，破坏新工具的准确操作。
-			this.WorkspaceController.Selection.SelectEntity(null, TELVIBEX.Core.SelectionManager.SelectionMode.Exclusive);
+			this.WorkspaceController.Selection.SelectEntity(null, SelectionManager.SelectionMode.Exclusive);
 
 			if (!_CanProcessInput())
 			{
@@ -113,7 +113,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				_Owner!.Contains(_LastCreatedBody))
 			{
 				this.WorkspaceController.Selection.SelectEntity(_LastCreatedBody,
-					TELVIBEX.Core.SelectionManager.SelectionMode.Exclusive);
+					SelectionManager.SelectionMode.Exclusive);
 			}
 			this.Stop();
 
@@ -219,7 +219,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				return;
 			}
 			_LastCreatedBody = body;
-			WorkspaceController.Selection.SelectEntity(body, TELVIBEX.Core.SelectionManager.SelectionMode.Exclusive);
+			WorkspaceController.Selection.SelectEntity(body, SelectionManager.SelectionMode.Exclusive);
 
 			// The tool keeps running so more points can be placed. The action is reset only if it
 			// is still the current one.
