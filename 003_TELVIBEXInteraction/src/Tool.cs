@@ -37,24 +37,7 @@ public abstract partial class Tool : WorkspaceControl
         BeginStart(workspaceController);
         _UndoHandler = workspaceController.Workspace?.Model?.UndoHandler;
         _UndoCheckpoint = _UndoHandler?.CreatePendingCheckpoint() ?? 0;
-        IsActive = true;
-        bool started;
-        try
-        {
-            started = OnStart();
-        }
-        catch
-        {
-            IsActive = false;
-            RunCleanup();
-            throw;
-        }
-        if (!started)
-        {
-            IsActive = false;
-            RunCleanup();
-        }
-        return started;
+        return RunStart(OnStart);
     }
 
     /// <summary>

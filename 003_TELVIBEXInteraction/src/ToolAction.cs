@@ -16,24 +16,7 @@ public abstract partial class ToolAction : WorkspaceControl
     {
         BeginStart(workspaceController);
         IsFinished = false;
-        IsActive = true;
-        bool started;
-        try
-        {
-            started = OnStart();
-        }
-        catch
-        {
-            IsActive = false;
-            RunCleanup();
-            throw;
-        }
-        if (!started)
-        {
-            IsActive = false;
-            RunCleanup();
-        }
-        return started;
+        return RunStart(OnStart);
     }
 
     /// <summary>

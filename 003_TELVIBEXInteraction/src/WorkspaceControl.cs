@@ -62,6 +62,31 @@ public abstract partial class WorkspaceControl
     }
 
     /// <summary>
+    /// Runs the control's own start while active; a start that throws or refuses cleans up again.
+    /// </summary>
+    private protected bool RunStart(Func<bool> onStart)
+    {
+        IsActive = true;
+        bool started;
+        try
+        {
+            started = onStart();
+        }
+        catch
+        {
+            IsActive = false;
+            RunCleanup();
+            throw;
+        }
+        if (!started)
+        {
+            IsActive = false;
+            RunCleanup();
+        }
+        return started;
+    }
+
+    /// <summary>
     /// Stops the actions, closes the selection contexts and drops the snap handler. Derived
     /// controls release their own things and call this last.
     /// </summary>
