@@ -11,7 +11,7 @@ namespace TELVIBEX.Interaction.Dialogs;
 
 public partial class ArrayObjectDialog : Window
 {
-    public MatrixCopyOrder CopyOrder { get; private set; } = MatrixCopyOrder.ColumnMajor;
+    public MatrixCopyOrder CopyOrder { get; private set; } = MatrixCopyOrder.ColumnsAsFirst;
     public bool IsSingleDirection { get; private set; }
     public bool BidirectionalOrder => !IsSingleDirection;
     public bool ProtectSerialText { get; private set; }
@@ -237,7 +237,7 @@ public partial class ArrayObjectDialog : Window
 
     private void BtnDirection_Click(object sender, RoutedEventArgs e)
     {
-        CopyOrder = CopyOrder == MatrixCopyOrder.ColumnMajor ? MatrixCopyOrder.RowMajor : MatrixCopyOrder.ColumnMajor;
+        CopyOrder = CopyOrder == MatrixCopyOrder.ColumnsAsFirst ? MatrixCopyOrder.RowsAsFirst : MatrixCopyOrder.ColumnsAsFirst;
         UpdateDirectionButton();
     }
 
@@ -260,7 +260,7 @@ public partial class ArrayObjectDialog : Window
 
         // When the current order is ColumnMajor the row-major icon is shown, and the reverse. The
         // accessible name always carries the current order.
-        BtnDirection.Content = CopyOrder == MatrixCopyOrder.ColumnMajor
+        BtnDirection.Content = CopyOrder == MatrixCopyOrder.ColumnsAsFirst
             ? CreateRowMajorIcon()
             : CreateColumnMajorIcon();
         AutomationProperties.SetName(BtnDirection, CopyOrder.ToString());

@@ -142,6 +142,9 @@ namespace TELVIBEX.Core.Shapes
     public sealed class Sphere : Shape, IPrimitiveSizeFields
     {
         private double _Radius = 5;
+        private double _SegmentAngle = 360;
+        private double _MaxLatitude = 90;
+        private double _MinLatitude = -90;
 
         [SerializeMember] public double Radius
         {
@@ -154,11 +157,34 @@ namespace TELVIBEX.Core.Shapes
             }
         }
 
+        /// <summary>A segment angle below 360 cuts a sector around +Z.</summary>
+        [SerializeMember] public double SegmentAngle
+        {
+            get => _SegmentAngle;
+            set { if (_SegmentAngle != value) { SaveUndo(); _SegmentAngle = value.Clamp(0, 360); Invalidate(); RaisePropertyChanged(); } }
+        }
+
+        /// <summary>Latitudes in degrees (-90..90) that bound the sphere zone.</summary>
+        [SerializeMember] public double MaxLatitude
+        {
+            get => _MaxLatitude;
+            set { if (_MaxLatitude != value) { SaveUndo(); _MaxLatitude = value.Clamp(-90, 90); Invalidate(); RaisePropertyChanged(); } }
+        }
+
+        [SerializeMember] public double MinLatitude
+        {
+            get => _MinLatitude;
+            set { if (_MinLatitude != value) { SaveUndo(); _MinLatitude = value.Clamp(-90, 90); Invalidate(); RaisePropertyChanged(); } }
+        }
+
         public override ShapeType ShapeType => ShapeType.Solid;
 
         protected override bool MakeInternal(MakeFlags flags)
         {
-            BRep = new BRepPrimAPI_MakeSphere(_Radius).Solid();
+            double angle = _SegmentAngle > 0 && _SegmentAngle < 360 ? _SegmentAngle.ToRad() : 2 * Math.PI;
+            BRep = _MinLatitude <= -90 && _MaxLatitude >= 90 && angle >= 2 * Math.PI
+                ? new BRepPrimAPI_MakeSphere(_Radius).Solid()
+                : new BRepPrimAPI_MakeSphere(_Radius, _MinLatitude.ToRad(), _MaxLatitude.ToRad(), angle).Solid();
             return base.MakeInternal(flags);
         }
 
