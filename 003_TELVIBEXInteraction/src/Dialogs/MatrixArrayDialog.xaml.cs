@@ -207,7 +207,7 @@ namespace TELVIBEX.Interaction.Dialogs
         {
             if (BtnDirection == null)
                 return;
-            BtnDirection.Content = CopyOrder == MatrixCopyOrder.RowMajor ? CreateRowMajorIcon() : CreateColumnMajorIcon();
+            BtnDirection.Content = CopyOrder == MatrixCopyOrder.RowsAsFirst ? CreateRowMajorIcon() : CreateColumnMajorIcon();
             // The accessible name follows the current enum value, because the icon carries no
             // text.
             System.Windows.Automation.AutomationProperties.SetName(BtnDirection, CopyOrder.ToString());
@@ -261,9 +261,9 @@ namespace TELVIBEX.Interaction.Dialogs
         private void BtnDirection_Click(object sender, RoutedEventArgs e)
         {
             // With two orders, each click flips to the other one.
-            CopyOrder = CopyOrder == MatrixCopyOrder.RowMajor
-                ? MatrixCopyOrder.ColumnMajor
-                : MatrixCopyOrder.RowMajor;
+            CopyOrder = CopyOrder == MatrixCopyOrder.RowsAsFirst
+                ? MatrixCopyOrder.ColumnsAsFirst
+                : MatrixCopyOrder.RowsAsFirst;
             UpdateDirectionButton();
         }
 

@@ -91,7 +91,7 @@ namespace TELVIBEX.Interaction.Utilities
             if (((long)config.MatrixColumns * maShape.Rows) > 10000)
                 maShape.Rows = 1;
 
-            maShape.ArrayMode = MatrixArrayMode.Spacing;
+            maShape.ArrayMode = MatrixArrayMode.Matrix;
             maShape.Columns = Math.Max(1, config.MatrixColumns);
             maShape.Rows = Math.Max(1, config.MatrixRows);
             maShape.ColumnSpacing = config.MatrixColumnSpacing;
@@ -366,7 +366,7 @@ namespace TELVIBEX.Interaction.Utilities
                     carrier.SaveTopologyUndo();
                     old.Body = null;
                     replacement.Body = carrier;
-                    incumbent.ReplaceOperand(old, replacement);
+                    incumbent.ReplaceOperand(incumbent.Operands.IndexOf(old), replacement);
                     carrier.Shape = replacement;
                 }
             }
@@ -466,12 +466,12 @@ namespace TELVIBEX.Interaction.Utilities
         private static bool Equal(double a, double b) => Math.Abs(a - b) <= 1e-9;
 
         /// <summary>
-        /// A matrix array matches only in Spacing mode, since every update here forces that mode.
+        /// A matrix array matches only in Matrix mode, since every update here forces that mode.
         /// </summary>
         private static bool Matches(Shape shape, EngravingConfig c, bool ring)
         {
             if (!ring)
-                return shape is MatrixArrayShape s && s.ArrayMode == MatrixArrayMode.Spacing && s.Columns == c.MatrixColumns &&
+                return shape is MatrixArrayShape s && s.ArrayMode == MatrixArrayMode.Matrix && s.Columns == c.MatrixColumns &&
                     s.Rows == c.MatrixRows && Equal(s.ColumnSpacing, c.MatrixColumnSpacing) && Equal(s.RowSpacing, c.MatrixRowSpacing) &&
                     s.CopyOrder == c.MatrixCopyOrder && s.BidirectionalOrder == c.MatrixBidirectionalOrder && s.UseShapeSpacing == c.MatrixUseShapeSpacing &&
                     Equal(s.ColumnSpacingInput, c.MatrixColumnSpacingInput) && Equal(s.RowSpacingInput, c.MatrixRowSpacingInput) &&
