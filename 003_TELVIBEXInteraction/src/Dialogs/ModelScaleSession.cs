@@ -399,7 +399,7 @@ namespace TELVIBEX.Interaction.Dialogs
 				return true;
 			}
 			// Seal the pending undo baseline before the result is published.
-			if (_undo.CreatePendingCheckpoint() != UndoState.None)
+			if (_undo.CreatePendingCheckpoint() != 0)
 				_undo.Commit();
 			if (!IsAvailable || !request.Snapshot.IsCurrent || request.IsCancellationRequested)
 				return false;
