@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using Colors = System.Windows.Media.Colors;
 using TELVIBEX.Core;
 using TELVIBEX.Interaction;
 using TELVIBEX.Occt;
