@@ -10,7 +10,9 @@ public static class Boolean2DNodeEditor
 { 
     public enum CurveNodeType
     {
-        StartPoint, EndPoint, ControlPoint, ArcCenter
+        StartPoint, EndPoint, ControlPoint, ArcCenter,
+        // The node edit tool names a segment's start node Anchor and its end node IP.
+        Anchor = StartPoint, IP = EndPoint
     }
 
     /// <summary>
