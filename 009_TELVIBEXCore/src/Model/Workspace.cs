@@ -444,6 +444,11 @@ namespace TELVIBEX.Core
             _DraggedGuide = null;
         }
 
+        /// <summary>
+        /// True between BeginDragGuide and EndDragGuide.
+        /// </summary>
+        public bool IsDraggingGuide => _DraggedGuide != null;
+
         private void SetGuides(double[] horizontal, double[] vertical)
         {
             horizontal ??= Array.Empty<double>();
