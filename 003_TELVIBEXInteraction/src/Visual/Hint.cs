@@ -9,9 +9,43 @@ namespace TELVIBEX.Interaction.Visual;
 /// </summary>
 public abstract class Hint : VisualObject
 {
+	Color _Color = new Color(0.753f, 0.753f, 0.753f);
+	bool _HasColor;
+
 	protected Hint(WorkspaceController workspaceController)
 		: base(workspaceController, null)
 	{
+	}
+
+	/// <summary>
+	/// The guide's colour; without one, the style's colour is used.
+	/// </summary>
+	public Color Color
+	{
+		get => _Color;
+		set
+		{
+			_Color = value;
+			_HasColor = true;
+			if (AisObject != null)
+			{
+				AisObject.SetColor(ColorExtensions.ToQuantityColor(value));
+				Display(AisObject);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Gives a newly made guide shape its style: the aspects, the colour if one was set, and the
+	/// topmost layer for a Topmost style.
+	/// </summary>
+	protected void ApplyStyle(AIS_InteractiveObject obj, HintStyle style)
+	{
+		SetAspects(obj, style);
+		if (_HasColor)
+			obj.SetColor(ColorExtensions.ToQuantityColor(_Color));
+		if (style.HasFlag(HintStyle.Topmost))
+			obj.SetZLayer((int)Graphic3d_ZLayerId.Graphic3d_ZLayerId_Topmost);
 	}
 	protected void SetAspects(AIS_InteractiveObject obj, HintStyle style)
 	{

@@ -1,6 +1,4 @@
 using TELVIBEX.Occt;
-using Color = TELVIBEX.Common.Color;
-using ColorExtensions = TELVIBEX.Core.ColorExtensions;
 
 namespace TELVIBEX.Interaction.Visual;
 
@@ -12,8 +10,6 @@ public partial class HintCircle : Hint
     readonly HintStyle _Style;
     AIS_Shape _AisShape;
     gp_Circ _Circle;
-    Color _Color = new Color(0.753f, 0.753f, 0.753f);
-    bool _HasColor;
     // The visible range in degrees; the full circle until SetRange narrows it.
     double _StartAngle, _EndAngle = 360.0;
 
@@ -25,21 +21,6 @@ public partial class HintCircle : Hint
     }
 
     public override AIS_InteractiveObject AisObject => _AisShape;
-
-    public Color Color
-    {
-        get => _Color;
-        set
-        {
-            _Color = value;
-            _HasColor = true;
-            if (_AisShape != null)
-            {
-                _AisShape.SetColor(ColorExtensions.ToQuantityColor(value));
-                Display(_AisShape);
-            }
-        }
-    }
 
     public void Set(gp_Circ circle)
     {
@@ -70,11 +51,7 @@ public partial class HintCircle : Hint
         if (_AisShape == null)
         {
             _AisShape = new AIS_Shape(edge);
-            SetAspects(_AisShape, _Style);
-            if (_HasColor)
-                _AisShape.SetColor(ColorExtensions.ToQuantityColor(_Color));
-            if (_Style.HasFlag(HintStyle.Topmost))
-                _AisShape.SetZLayer((int)Graphic3d_ZLayerId.Graphic3d_ZLayerId_Topmost);
+            ApplyStyle(_AisShape, _Style);
             RaiseAisObjectChanged(this);
         }
         else

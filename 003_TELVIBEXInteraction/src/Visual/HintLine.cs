@@ -1,6 +1,4 @@
 using TELVIBEX.Occt;
-using Color = TELVIBEX.Common.Color;
-using ColorExtensions = TELVIBEX.Core.ColorExtensions;
 
 namespace TELVIBEX.Interaction.Visual;
 
@@ -17,8 +15,6 @@ public partial class HintLine : Hint
 
     readonly HintStyle _Style;
     AIS_Shape _AisShape;
-    Color _Color = new Color(0.753f, 0.753f, 0.753f);
-    bool _HasColor;
     Trsf? _LocalTransformation;
     Pnt _Start, _End;
     bool _HasPoints;
@@ -31,24 +27,6 @@ public partial class HintLine : Hint
     }
 
     public override AIS_InteractiveObject AisObject => _AisShape;
-
-    /// <summary>
-    /// The line colour; without one, the style's colour is used.
-    /// </summary>
-    public Color Color
-    {
-        get => _Color;
-        set
-        {
-            _Color = value;
-            _HasColor = true;
-            if (_AisShape != null)
-            {
-                _AisShape.SetColor(ColorExtensions.ToQuantityColor(value));
-                Display(_AisShape);
-            }
-        }
-    }
 
     public void Set(Pnt start, Pnt end)
     {
@@ -85,11 +63,7 @@ public partial class HintLine : Hint
         if (_AisShape == null)
         {
             _AisShape = new AIS_Shape(edge);
-            SetAspects(_AisShape, _Style);
-            if (_HasColor)
-                _AisShape.SetColor(ColorExtensions.ToQuantityColor(_Color));
-            if (_Style.HasFlag(HintStyle.Topmost))
-                _AisShape.SetZLayer((int)Graphic3d_ZLayerId.Graphic3d_ZLayerId_Topmost);
+            ApplyStyle(_AisShape, _Style);
             if (_LocalTransformation != null)
                 _AisShape.SetLocalTransformation(_LocalTransformation.Value);
             RaiseAisObjectChanged(this);
