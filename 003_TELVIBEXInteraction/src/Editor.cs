@@ -1,4 +1,3 @@
-using System.Reflection;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology;
 
@@ -91,42 +90,7 @@ public abstract partial class Editor : WorkspaceControl
                 return;
             _AutoRegistered = true;
         }
-        Type?[] types;
-        try
-        {
-            types = typeof(Editor).Assembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException exception)
-        {
-            types = exception.Types;
-        }
-        foreach (var type in types)
-        {
-            if (type == null || type.ContainsGenericParameters)
-                continue;
-            MethodInfo[] methods;
-            try
-            {
-                methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(m => m.GetParameters().Length == 0 && m.IsDefined(typeof(AutoRegisterAttribute), false))
-                    .ToArray();
-            }
-            catch (Exception)
-            {
-                continue;
-            }
-            foreach (var method in methods)
-            {
-                try
-                {
-                    method.Invoke(null, null);
-                }
-                catch (Exception exception)
-                {
-                    System.Diagnostics.Trace.TraceError($"Registration {type.Name}.{method.Name}: {exception.GetBaseException().Message}");
-                }
-            }
-        }
+        TELVIBEX.Common.AutoRegistration.Run(typeof(Editor).Assembly, typeof(AutoRegisterAttribute), "Registration");
     }
 
     #endregion

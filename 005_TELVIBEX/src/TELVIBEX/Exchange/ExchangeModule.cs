@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace TELVIBEX.Exchange;
 
 /// <summary>
@@ -20,34 +18,6 @@ public static class ExchangeModule
                 return;
             _Initialized = true;
         }
-        Type?[] types;
-        try
-        {
-            types = typeof(ExchangeModule).Assembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException exception)
-        {
-            // The types that load still register.
-            types = exception.Types;
-        }
-        foreach (var type in types)
-        {
-            if (type == null || type.ContainsGenericParameters)
-                continue;
-            foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-            {
-                if (method.GetParameters().Length != 0 || method.GetCustomAttribute<AutoRegisterAttribute>() == null)
-                    continue;
-                try
-                {
-                    method.Invoke(null, null);
-                }
-                catch (TargetInvocationException exception)
-                {
-                    System.Diagnostics.Trace.TraceError(
-                        $"Exchange registration {type.Name}.{method.Name}: {exception.GetBaseException().Message}");
-                }
-            }
-        }
+        TELVIBEX.Common.AutoRegistration.Run(typeof(ExchangeModule).Assembly, typeof(AutoRegisterAttribute), "Exchange registration");
     }
 }
