@@ -727,7 +727,7 @@ namespace TELVIBEX.Occt
             Uninitialized = 0,
         }
     }
-    public sealed class ElSLib : ElSLibBase
+    public sealed partial class ElSLib : ElSLibBase
     {
         internal unsafe ElSLib(ref global::ElSLib nativeInstance) : base((global::ElSLib*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {

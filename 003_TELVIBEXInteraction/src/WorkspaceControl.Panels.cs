@@ -51,6 +51,16 @@ public abstract partial class WorkspaceControl
     }
 
     /// <summary>
+    /// As CreatePanel, with the panel's place given by its kind: the primary object panel goes
+    /// where the shape pages go.
+    /// </summary>
+    protected T? CreatePanel<T>(BaseObject instance, TELVIBEX.Presentation.PropertiesPanelType type)
+        where T : class, new()
+    {
+        return CreatePanel<T>(instance, PropertyPanelSortingKey.Shapes);
+    }
+
+    /// <summary>
     /// As CreatePanel, but the panel initializes on first show (EnsureInitialized); initialize
     /// runs then, after the panel's own Initialize. The header, when given, replaces the panel's.
     /// </summary>

@@ -32,4 +32,14 @@ public static class DoubleExtensions
     /// </summary>
     public static double RoundToNearest(this double value, double step) =>
         Maths.RoundToNearest(value, step);
+
+    /// <summary>
+    /// Rounds a length to the thousandth of a millimetre, the finest size the drawing tools set.
+    /// </summary>
+    public static double Round(this double value) => Math.Round(value, 3);
+
+    /// <summary>
+    /// True when the two values differ by no more than 1e-9.
+    /// </summary>
+    public static bool IsEqual(this double value, double other) => IsEqual(value, other, 1e-9);
 }

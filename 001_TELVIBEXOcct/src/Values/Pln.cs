@@ -30,6 +30,9 @@ namespace TELVIBEX.Occt
 
         public Pnt Location => _position.Location;
 
+        /// <summary>The rotation that turns the global axes onto the plane's frame.</summary>
+        public Quaternion Rotation() => new Trsf(_position, Ax3.XOY).GetRotation();
+
         /// <summary>The point at parameters (u, v).</summary>
         public Pnt Value(Pnt2d uv)
         {

@@ -41,6 +41,11 @@ public class ValueHudElement : HudElement
         set => _ValueBox.Value = value;
     }
 
+    /// <summary>
+    /// The box the value is shown and typed in (e.g. for its precision or read-only state).
+    /// </summary>
+    public ValueEditBox ValueEditBox => _ValueBox;
+
     public ValueUnits Units
     {
         get => _ValueBox.Units;

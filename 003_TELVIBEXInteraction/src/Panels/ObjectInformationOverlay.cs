@@ -47,7 +47,7 @@ public sealed partial class ObjectInformationOverlay : Canvas
     /// Any ObjectInfo* setting or a ruler unit change clears the card, so it is rebuilt with the
     /// new settings and units.
     /// </summary>
-    private void SettingsChanged(object? sender,PropertyChangedEventArgs e){if((e.PropertyName?.StartsWith("ObjectInfo",StringComparison.Ordinal)??false)||e.PropertyName==nameof(TELVIBEX.Core.Workspace.Workspace.RulerUnit))Reset();}
+    private void SettingsChanged(object? sender,PropertyChangedEventArgs e){if((e.PropertyName?.StartsWith("ObjectInfo",StringComparison.Ordinal)??false)||e.PropertyName==nameof(TELVIBEX.Core.Workspace.RulerUnit))Reset();}
     private void EntityChanged(object? sender,PropertyChangedEventArgs e)=>Reset();
     /// <summary>
     /// Device pixels become DIPs. For example, 300 at scale 1.5 gives 200, and a non-positive scale

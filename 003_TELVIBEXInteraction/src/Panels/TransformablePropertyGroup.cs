@@ -316,6 +316,72 @@ namespace TELVIBEX.Interaction.Panels
             return _CurveDraft != null && (_Pending[0].HasValue || _Pending[1].HasValue);
         }
 
+        /// <summary>
+        /// True while a shape page owns the apply and the group has a target, so its placement can
+        /// go into that page's prepared edit.
+        /// </summary>
+        public bool CanPrepareCurveDraft => _CurveDraft != null && _Target != null;
+
+        /// <summary>
+        /// True when every box of the group evaluates, so the page's own (legacy) apply can take
+        /// the typed values.
+        /// </summary>
+        public bool ValidateLegacyCurveDraft()
+        {
+            return _Inputs.All(input => !input.EvaluationError);
+        }
+
+        /// <summary>
+        /// The oriented width and height of the target (in the workspace's display unit); null when
+        /// neither the target nor the draft shape has dimensions. Setting one resizes the target,
+        /// keeping the other.
+        /// </summary>
+        public double? SizeX
+        {
+            get => _TryGetSize(out double width, out _) ? _ToDisplay(width) : null;
+            set => _SetSize(value, null);
+        }
+
+        public double? SizeY
+        {
+            get => _TryGetSize(out _, out double height) ? _ToDisplay(height) : null;
+            set => _SetSize(null, value);
+        }
+
+        private bool _TryGetSize(out double width, out double height)
+        {
+            width = height = 0;
+            if (_Target is IPropertyTransformTarget target)
+                return target.TryGetOrientedDimensions(out width, out height);
+            if (_CurveDraft?.Shape is IResizableShape shape)
+            {
+                shape.GetDimensions(out width, out height);
+                return true;
+            }
+            return false;
+        }
+
+        private void _SetSize(double? width, double? height)
+        {
+            if ((width == null && height == null) || !_TryGetSize(out double currentWidth, out double currentHeight))
+                return;
+            double newWidth = width.HasValue ? _FromDisplay(width.Value) : currentWidth;
+            double newHeight = height.HasValue ? _FromDisplay(height.Value) : currentHeight;
+            if (_Target is IPropertyTransformTarget target)
+            {
+                if (target.TrySetOrientedDimensions(newWidth, newHeight))
+                    target.NotifyShapeGeometryChanged();
+            }
+            else if (_CurveDraft?.Shape is IResizableShape shape)
+                shape.SetDimensions(newWidth, newHeight);
+        }
+
+        private bool _IsInch => (_CurveDraft?.Workspace ?? InteractiveContext.Current?.Workspace)?.RulerUnit == Workspace.RulerUnits.Inch;
+
+        private double _ToDisplay(double millimeters) => _IsInch ? millimeters / 25.4 : millimeters;
+
+        private double _FromDisplay(double value) => _IsInch ? value * 25.4 : value;
+
         public bool TryCaptureCurveDraft(out CurveTransformCapture capture)
         {
             return TryCaptureCurveDraft(out capture, out _);

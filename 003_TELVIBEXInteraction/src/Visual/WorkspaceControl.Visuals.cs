@@ -64,7 +64,7 @@ public abstract partial class WorkspaceControl
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void RemoveHudElements()
+    protected void RemoveHudElements()
     {
         var hudManager = WorkspaceController?.HudManager;
         foreach (HudElement hudElement in _HudElements.ToArray())

@@ -58,6 +58,10 @@ public enum TextFontType
     TrueTypeFont = DoubleLine_TTF,
     TTF_Semi = DoubleLine_TTF,
     SingleLine_TTF = DoubleLine_TTF,
+    TrueType = DoubleLine_TTF,
+    Truetype = DoubleLine_TTF,
+    // The name the text tools and pages use for the single-line (SHX) font kind.
+    Shx = SingleLine_SHX,
 }
 
 /// <summary>

@@ -1138,7 +1138,7 @@ public partial class ImageGeneratedShape : Shape2D, IEngravable, IResizableShape
         return null!;
     }
 
-    public (double effW, double effH) GetEffectiveSize()
+    public (double Width, double Height) GetEffectiveSize()
         => (PhysicalWidth, PhysicalHeight);
 
     public new void GetDimensions(out double width, out double height) {

@@ -129,6 +129,11 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// As Redisplay, recomputing every display mode of the object when theAllModes is set.
+        /// </summary>
+        public void Redisplay(AIS_InteractiveObject theIObj, bool updateViewer, bool theAllModes) => Redisplay(theIObj, updateViewer);
+
+        /// <summary>
         /// The stand-in kernel keeps no selection modes; picking is worked out by the caller.
         /// </summary>
         public void Activate(AIS_InteractiveObject theIObj, int theMode, bool theIsForce)

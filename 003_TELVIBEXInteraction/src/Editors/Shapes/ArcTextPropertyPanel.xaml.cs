@@ -102,7 +102,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             }
         }
 
-        public string SpacingUnitLabel => CurveSpacingModeIndex == (int)ArcTextSpacingMode.Angle ? "°" : LengthUnitLabel;
+        public string SpacingUnitLabel => CurveSpacingModeIndex == (int)ArcTextSpacingMode.DistributionAngle ? "°" : LengthUnitLabel;
 
         /// <summary>
         /// One field shows two model properties: degrees in angle mode, display length units in the
@@ -113,7 +113,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             get
             {
                 if (ArcText == null) return 0;
-                return CurveSpacingModeIndex == (int)ArcTextSpacingMode.Angle
+                return CurveSpacingModeIndex == (int)ArcTextSpacingMode.DistributionAngle
                     ? ArcText.DistributionAngle
                     : _ToDisplayUnits(ArcText.CharSpacing);
             }
@@ -122,12 +122,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 if (ArcText == null || !double.IsFinite(value) || SpacingValue == value) return;
                 // Negative spacing is rejected only in angle mode; a negative length spacing is
                 // passed through.
-                if (CurveSpacingModeIndex == (int)ArcTextSpacingMode.Angle && value < 0) return;
+                if (CurveSpacingModeIndex == (int)ArcTextSpacingMode.DistributionAngle && value < 0) return;
                 // Every layout setter switches to reference layout before assigning, and only when
                 // the value really changes. A no-op binding write therefore never toggles the
                 // layout.
                 ArcText.EnableReferenceLayout();
-                if (CurveSpacingModeIndex == (int)ArcTextSpacingMode.Angle)
+                if (CurveSpacingModeIndex == (int)ArcTextSpacingMode.DistributionAngle)
                     ArcText.DistributionAngle = value;
                 else
                     ArcText.CharSpacing = _FromDisplayUnits(value);

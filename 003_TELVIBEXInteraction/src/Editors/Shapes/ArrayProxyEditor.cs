@@ -124,18 +124,18 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 return;
             case QrCode _:
                 CreatePanel<QrCodePropertyPanel>(source);
-                CreatePanel<QrModulePropertyPanel>(source, CreatePanelJSubFlags.SecondaryPanel);
+                CreatePanel<QrModulePropertyPanel>(source, Panels.PropertyPanelSortingKey.Shapes);
                 return;
             case RectangleText _:
                 CreatePanel<RectangleTextPropertyPanel>(source);
                 return;
             case ArcText _:
                 CreatePanel<ArcTextPropertyPanel>(source);
-                CreatePanel<TextContentPropertyPanel>(source, CreatePanelJSubFlags.SecondaryPanel);
+                CreatePanel<TextContentPropertyPanel>(source, Panels.PropertyPanelSortingKey.Shapes);
                 return;
             case PathText _:
                 CreatePanel<PathTextPropertyPanel>(source);
-                CreatePanel<TextContentPropertyPanel>(source, CreatePanelJSubFlags.Default, panel =>
+                CreatePanel<TextContentPropertyPanel>(source, Panels.PropertyPanelSortingKey.Shapes, panel =>
                 {
                     panel.RequireActiveTargetDocument = true;
                 });
@@ -444,7 +444,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // Translation bounds are only used in plane-locked 2D views;
             // otherwise the array BRep is measured.
-            if (_CanUseTranslationBounds() && ArrayTranslationBounds.TryGet((ModifierBase2D)this.Entity, _StartBoxMin, _StartBoxMax, null, ref min, ref max))
+            if (_CanUseTranslationBounds() && ArrayTranslationBounds.TryGet((ModifierBase2D)this.Entity, _StartBoxMin, _StartBoxMax, null, out min, out max))
                 return true;
 
             var brep = ((Shape)this.Entity)?.GetBRep();
@@ -458,7 +458,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // Use the translation bounds of the unit box where possible,
             // otherwise the transformed array BRep.
-            if (_CanUseTranslationBounds() && ArrayTranslationBounds.TryGet((ModifierBase2D)this.Entity, _StartUnitBoxMin, _StartUnitBoxMax, ((Shape)this.Entity).Body.GetTransformation(), ref min, ref max))
+            if (_CanUseTranslationBounds() && ArrayTranslationBounds.TryGet((ModifierBase2D)this.Entity, _StartUnitBoxMin, _StartUnitBoxMax, ((Shape)this.Entity).Body.GetTransformation(), out min, out max))
                 return true;
 
             var brep = ((Shape)this.Entity)?.GetBRep();

@@ -224,7 +224,7 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 
 	protected override void OnStart()
 	{
-		CreatePanel<BarCodePropertyPanel>(Entity, MouseButtons.Right);
+		CreatePanel<BarCodePropertyPanel>(Entity, PropertyPanelSortingKey.Shapes);
 	}
 
 	protected override void OnToolsStart()

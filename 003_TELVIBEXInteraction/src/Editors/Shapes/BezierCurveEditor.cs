@@ -26,7 +26,7 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
   protected override void OnStart()
   {
     // Панель свойств фигуры создается при старте редактирования
-    CreatePanel<CurvePropertyPanel>(Entity, PropertyPanelView.Shape | PropertyPanelView.Properties);
+    CreatePanel<CurvePropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
   }
 
   private void _ObserveSegments(ObservableCollection<BezierSegment> segments)

@@ -128,7 +128,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         protected override void OnStart()
         {
-            CreatePanel<CirclePropertyPanel>(Entity, PanelPosition.BottomPanel);
+            CreatePanel<CirclePropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
         }
 
         protected override void OnToolsStart()

@@ -303,7 +303,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                             
                             if (!handled)
                             {
-                                if (CompositeArcCurve.CalculateTangentArc(prevArc, _StartPoints[i-1], _StartPoints[i], ref nextArc))
+                                if (CompositeArcCurve.CalculateTangentArc(prevArc, _StartPoints[i-1], _StartPoints[i], out nextArc))
                                 {
                                     handled = true;
                                 }

@@ -27,7 +27,7 @@ public class CreateBarCodeTool : Tool
     protected override bool OnStart()
     {
         WorkspaceController.Selection.SelectEntity(null, SelectionManager.SelectionMode.Exclusive);
-        var dlg = new CodeCreationDialog(isTyping: false)
+        var dlg = new CodeCreationDialog(isQrCode: false)
         {
             Owner = Application.Current.MainWindow
         };

@@ -221,7 +221,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // Stops the stopwatch so that the next preview call redraws at once.
             _ThrottleSw.Reset();
 
-            InteractiveContext.Current.Document.Add(_PreviewShape.Body, keepSource: true);
+            InteractiveContext.Current.Document.Add(_PreviewShape.Body, addHistory: true);
 
             // A visual taken from the workspace now belongs to the committed body, so it becomes
             // selectable and is released; otherwise Cleanup would remove it. A temporary ghost is

@@ -138,8 +138,8 @@ public sealed class CreatePathTextFromCurveTool : Tool
 
         _PreviewShape = new PathText
         {
-            OpenPosition = PathTextOpenPosition.TextStart,
-            ClosedPosition = PathTextClosedPosition.OutsideBegin,
+            OpenPosition = PathTextOpenPosition.Left,
+            ClosedPosition = PathTextClosedPosition.Start,
 
             TextContent = _InputText!,
 

@@ -100,7 +100,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             Stop();
 
             // 就地替换 Shape 并归拢 Stack 历史
-            sourceText.CollapseShapeStack(pathText, addToUndo: true);
+            sourceText.CollapseShapeStack(pathText, saveUndo: true);
             sourceText.Position = curveBody.Position;
             sourceText.Rotation = curveBody.Rotation;
 
@@ -119,8 +119,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         {
             var pathText = new PathText
             {
-                OpenPosition = PathTextOpenPosition.TextStart,
-                ClosedPosition = PathTextClosedPosition.OutsideBegin
+                OpenPosition = PathTextOpenPosition.Left,
+                ClosedPosition = PathTextClosedPosition.Start
             };
 
             pathText.TextContent = _SourceText.TextContent;

@@ -3078,5 +3078,21 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Shows the shape instead of the body's own geometry while its nodes are edited.
+		/// </summary>
+		private void OverrideVisualShape(Body body, TopoDS_Shape shape) {
+			if (WorkspaceController?.VisualObjects.Get(body, false) is VisualShape visual)
+				visual.OverrideBrep = shape;
+		}
+
+		/// <summary>
+		/// Shows the body's own geometry again.
+		/// </summary>
+		private void RestoreVisualShape(Body body) {
+			if (WorkspaceController?.VisualObjects.Get(body, false) is VisualShape visual)
+				visual.OverrideBrep = null;
+		}
 	}
 }

@@ -49,7 +49,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		      }
 		public IReadOnlyList<StrokeExpansionOption> StrokeExpansionOptions { get; } = new[]
 		{
-			new StrokeExpansionOption(StrokeExpansionMode.CenteredBothSides, Tr.T("Polyline_StrokeBothSides")),
+			new StrokeExpansionOption(StrokeExpansionMode.BothSides, Tr.T("Polyline_StrokeBothSides")),
 			new StrokeExpansionOption(StrokeExpansionMode.Outward, Tr.T("Polyline_StrokeOutward")),
 			new StrokeExpansionOption(StrokeExpansionMode.Inward, Tr.T("Polyline_StrokeInward"))
 		};
@@ -209,7 +209,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		private double UnitFactor => _OwnerWorkspace?.RulerUnit == Workspace.RulerUnits.Inches ? 25.4 : 1;
 		public StrokeExpansionMode StrokeExpansionDisplay
 		{
-		    get => StrokeLine?.StrokeExpansion ?? StrokeExpansionMode.CenteredBothSides;
+		    get => StrokeLine?.StrokeExpansion ?? StrokeExpansionMode.BothSides;
 		    set
 		    {
 		        // IsDefined rejects integers cast to the enum that name no member. An unchanged
@@ -253,7 +253,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		private PropertyPageApplyAllState CaptureStrokeApplyAll(Model owner)
 		{
 		    var line = StrokeLine; var workspace = _OwnerWorkspace; var text = StrokeWidthBox.Text;
-		    var width = line?.StrokeWidth ?? 0; var expansion = line?.StrokeExpansion ?? StrokeExpansionMode.CenteredBothSides;
+		    var width = line?.StrokeWidth ?? 0; var expansion = line?.StrokeExpansion ?? StrokeExpansionMode.BothSides;
 		    var factor = UnitFactor;
 		    if (!Current()) return PropertyPageApplyAllState.Blocked(this, "PropertyApplyAll_Stale");
 		    // Apply-all is blocked while the box holds text that differs from the stored width.
@@ -491,7 +491,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			if (_Applying || PropertyTopologyHandoff.IsDeferring(_Body) || sender != Curve) return;
 			// While a closure edit is pending, unrelated curve changes keep it. A change to the
 			// closure itself always reloads.
-			if (!_Edited || e.PropertyName == nameof(Shape2D.IsClosed) || e.PropertyName == nameof(PathCurve.ClosedPathState)) _LoadFromCurve();
+			if (!_Edited || e.PropertyName == nameof(BezierCurve.IsClosed) || e.PropertyName == nameof(PathCurve.ClosedPathState)) _LoadFromCurve();
 			RaisePropertyChanged(nameof(ShowCoincidentEndpointsHint));
 			RaisePropertyChanged(nameof(ShowMixedClosureHint));
 			RaisePropertyChanged(nameof(IsMixedClosedState));

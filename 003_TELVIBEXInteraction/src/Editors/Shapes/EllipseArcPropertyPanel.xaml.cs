@@ -620,7 +620,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         {
             // Only pose and shape changes affect the displayed coordinates. Other body properties
             // are ignored.
-            if (_IsApplyingPendingChanges || e.PropertyName is not (nameof(Body.Position) or nameof(Body.Rotation) or nameof(ShapeContainerBase.Shape)))
+            if (_IsApplyingPendingChanges || e.PropertyName is not (nameof(Body.Position) or nameof(Body.Rotation) or nameof(Body.Shape)))
                 return;
             _LoadPendingFromArc(preserveEdited: true);
             RaiseEndCoordinates();

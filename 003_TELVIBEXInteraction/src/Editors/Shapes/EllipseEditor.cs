@@ -103,7 +103,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 		protected override void OnStart()
 		{
-			CreatePanel<EllipsePropertyPanel>(Entity, LayoutCategoryMask.Common | LayoutCategoryMask.Ellipse);
+			CreatePanel<EllipsePropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
 		}
 
 		protected override void OnToolsStart()

@@ -107,7 +107,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         protected override void OnStart()
         {
-            CreatePanel<EllipseArcPropertyPanel>(Entity, NotificationEvents.BeginEdit);
+            CreatePanel<EllipseArcPropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
         }
 
         protected override void OnToolsStart()

@@ -40,7 +40,7 @@ public sealed class FrustumEditor : Editor<Frustum>
     /// <inheritdoc/>
     protected override void OnStart()
     {
-        CreatePanel<FrustumPropertyPanel>(Entity, PanelInstallationOptions.BoxWithTitle);
+        CreatePanel<FrustumPropertyPanel>(Entity, PropertyPanelSortingKey.Shapes);
     }
 
     /// <inheritdoc/>

@@ -152,8 +152,8 @@ public partial class FrustumPropertyPanel
     private void _Body_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Both position and rotation feed the world center.
-        if (e.PropertyName == nameof(ParametricBody.Position) ||
-            e.PropertyName == nameof(ParametricBody.Rotation))
+        if (e.PropertyName == nameof(Core.Topology.Body.Position) ||
+            e.PropertyName == nameof(Core.Topology.Body.Rotation))
         {
             RaisePropertyChanged(nameof(WorldCenterX));
             RaisePropertyChanged(nameof(WorldCenterY));

@@ -50,7 +50,7 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
 
     protected override void OnStart()
     {
-        CreatePanel<ImagePropertyPanel>(Entity, AbstractPanel.MenuItemsIds.Transform);
+        CreatePanel<ImagePropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
     }
 
     protected override void OnToolsStart()

@@ -30,6 +30,16 @@ internal sealed class MappedPrimitiveResizePreview
             : null;
     }
 
+    /// <summary>
+    /// Starts from the shape's current sizes and its body's position.
+    /// </summary>
+    private MappedPrimitiveResizePreview(Shape shape)
+    {
+        _shape = shape;
+        _sizes = (shape as IPrimitiveSizeFields)?.ReadSizes() ?? new Dictionary<string, double>();
+        Position = shape.Body.Position;
+    }
+
     internal double this[string name]
     {
         get => _sizes[name];

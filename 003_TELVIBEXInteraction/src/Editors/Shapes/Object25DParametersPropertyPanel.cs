@@ -87,6 +87,12 @@ public sealed class Object25DParametersPropertyPanel : Panels.PropertyPanel
 		Object25DEnabled.Content = Tr.T("DEngP_Enable");
 		Object25DApply.Content = Tr.T("DEngP_Apply");
 
+		var unitLabel = new TextBlock
+		{
+			Text = Tr.T("EngP_UnitMm"), VerticalAlignment = VerticalAlignment.Center,
+			Margin = new(8, 0, 0, 0)
+		};
+		Grid.SetColumn(unitLabel, 1);
 		Content = new StackPanel
 		{
 			Margin = new Thickness(12),
@@ -105,11 +111,7 @@ public sealed class Object25DParametersPropertyPanel : Panels.PropertyPanel
 					Children =
 					{
 						Object25DHeight,
-						new TextBlock
-						{
-							Text = Tr.T("EngP_UnitMm"), VerticalAlignment = VerticalAlignment.Center,
-							Margin = new(8, 0, 0, 0), [Grid.ColumnProperty] = 1
-						}
+						unitLabel
 					}
 				},
 				new TextBlock
@@ -420,9 +422,9 @@ public sealed class Object25DParametersPropertyPanel : Panels.PropertyPanel
 			// is used only when HeightChanged.
 			if (Object25DEnabled.IsChecked is { } enabled
 			    && enabled != _InitialEnabled)
-				values.Enabled = enabled;
+				values = values with { Enabled = enabled };
 			if (HeightChanged)
-				values.HeightMm = height;
+				values = values with { HeightMm = height };
 			return new Object25DParameterEdit(pair.Key, pair.Value, values);
 		}).ToArray();
 	}

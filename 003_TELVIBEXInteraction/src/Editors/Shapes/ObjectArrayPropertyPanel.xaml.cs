@@ -64,11 +64,11 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
     {
         // The indexes must match the ComboBox item order: 0 Single, 1 Matrix, 2 Ring, 3 Custom.
         // Matrix is also the fallback when there are no options.
-        get => _Options?.Kind == ObjectArrayKind.Single ? 0 : _Options?.Kind == ObjectArrayKind.Ring ? 2 : _Options?.Kind == ObjectArrayKind.Custom ? 3 : 1;
-        set { if (_Options is not null && value is >= 0 and <= 3) SetOptions(_Options with { Kind = value == 0 ? ObjectArrayKind.Single : value == 2 ? ObjectArrayKind.Ring : value == 3 ? ObjectArrayKind.Custom : ObjectArrayKind.Matrix }); }
+        get => _Options?.Kind == ObjectArrayKind.None ? 0 : _Options?.Kind == ObjectArrayKind.Ring ? 2 : _Options?.Kind == ObjectArrayKind.Custom ? 3 : 1;
+        set { if (_Options is not null && value is >= 0 and <= 3) SetOptions(_Options with { Kind = value == 0 ? ObjectArrayKind.None : value == 2 ? ObjectArrayKind.Ring : value == 3 ? ObjectArrayKind.Custom : ObjectArrayKind.Matrix }); }
     }
     public bool IsCustom => _Options?.Kind == ObjectArrayKind.Custom;
-    public bool HasCopiesMode => _Options?.Kind != ObjectArrayKind.Single;
+    public bool HasCopiesMode => _Options?.Kind != ObjectArrayKind.None;
     public string CustomFilePath
     {
         get => _Options?.CustomFilePath ?? "";
@@ -106,7 +106,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
         set => SetOptions(IsRing ? _Options! with { RingProtectSerialText = value } : _Options! with { MatrixProtectSerialText = value });
     }
     public bool IsAngleSpacingEnabled => !EvenDistribution;
-    public string OrderText => ObjectArrayText.T((_Options?.MatrixCopyOrder == MatrixCopyOrder.Column ? "Column" : "Row") + (_Options?.MatrixBidirectionalOrder == true ? "Snake" : "Forward"));
+    public string OrderText => ObjectArrayText.T((_Options?.MatrixCopyOrder == MatrixCopyOrder.ColumnsAsFirst ? "Column" : "Row") + (_Options?.MatrixBidirectionalOrder == true ? "Snake" : "Forward"));
     public ImageSource OrderImage => MakeOrderImage();
     public string? Error { get => _Error; private set { _Error = value; RaisePropertyChanged(nameof(Error)); RaisePropertyChanged(nameof(HasError)); } }
     public bool HasError => !string.IsNullOrEmpty(Error);
@@ -126,7 +126,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
     {
         ObjectArrayKind.Ring => value.RingEvenDistribution != baseline.RingEvenDistribution || value.RingRotateObjects != baseline.RingRotateObjects || value.RingCounterClockwise != baseline.RingCounterClockwise || value.RingProtectSerialText != baseline.RingProtectSerialText,
         ObjectArrayKind.Custom => value.CustomCoordinates != baseline.CustomCoordinates || value.CustomFilePath != baseline.CustomFilePath || value.ReloadCustomFileOnOpen != baseline.ReloadCustomFileOnOpen || value.MatrixProtectSerialText != baseline.MatrixProtectSerialText,
-        ObjectArrayKind.Single => false,
+        ObjectArrayKind.None => false,
         _ => value.MatrixCopyOrder != baseline.MatrixCopyOrder || value.MatrixBidirectionalOrder != baseline.MatrixBidirectionalOrder || value.MatrixUseShapeSpacing != baseline.MatrixUseShapeSpacing || value.MatrixProtectSerialText != baseline.MatrixProtectSerialText
     };
     /// <summary>
@@ -261,7 +261,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
     }
     Dictionary<string, Number> Snapshot() => _Inputs.ToDictionary(pair => pair.Key, pair => new Number(pair.Value.Value, pair.Value.Text));
     IEnumerable<string> ActiveInputs() => ActiveInputs(_Options!);
-    static IEnumerable<string> ActiveInputs(ObjectArrayValues options) => options.Kind is ObjectArrayKind.Custom or ObjectArrayKind.Single ? [] : options.Kind == ObjectArrayKind.Matrix ? ["ColumnsInput", "RowsInput", "ColumnSpacingInput", "RowSpacingInput"] : options.RingEvenDistribution ? ["RingCountInput", "RadiusInput", "StartAngleInput"] : ["RingCountInput", "RadiusInput", "StartAngleInput", "ObjectAngleInput"];
+    static IEnumerable<string> ActiveInputs(ObjectArrayValues options) => options.Kind is ObjectArrayKind.Custom or ObjectArrayKind.None ? [] : options.Kind == ObjectArrayKind.Matrix ? ["ColumnsInput", "RowsInput", "ColumnSpacingInput", "RowSpacingInput"] : options.RingEvenDistribution ? ["RingCountInput", "RadiusInput", "StartAngleInput"] : ["RingCountInput", "RadiusInput", "StartAngleInput", "ObjectAngleInput"];
     static double ReadNumber(ObjectArrayValues value, string name) => name switch
     {
         "ColumnsInput" => value.MatrixColumns,
@@ -323,7 +323,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
         if (applied.Kind != ObjectArrayKind.Matrix) result = result with { MatrixCopyOrder = draft.MatrixCopyOrder, MatrixBidirectionalOrder = draft.MatrixBidirectionalOrder, MatrixUseShapeSpacing = draft.MatrixUseShapeSpacing };
         // Matrix and Custom both use MatrixProtectSerialText, so only Ring and Single leave it as
         // drafted.
-        if (applied.Kind is ObjectArrayKind.Ring or ObjectArrayKind.Single) result = result with { MatrixProtectSerialText = draft.MatrixProtectSerialText };
+        if (applied.Kind is ObjectArrayKind.Ring or ObjectArrayKind.None) result = result with { MatrixProtectSerialText = draft.MatrixProtectSerialText };
         if (applied.Kind != ObjectArrayKind.Custom) result = result with { CustomCoordinates = draft.CustomCoordinates, CustomFilePath = draft.CustomFilePath, ReloadCustomFileOnOpen = draft.ReloadCustomFileOnOpen };
         return result;
     }
@@ -395,7 +395,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
             if (string.IsNullOrEmpty(_Options!.CustomCoordinates)) { Error = ObjectArrayText.T("CoordinatesNotLoaded"); return false; }
             values = _Options;
         }
-        else if (_Options!.Kind == ObjectArrayKind.Single)
+        else if (_Options!.Kind == ObjectArrayKind.None)
         {
             values = _Options;
         }
@@ -486,7 +486,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
         // Four states: column-major forward, column-major snake, row-major forward, row-major snake.
         // The horizontal toggle exhausts direction within a major order before moving to the next order.
         SetOptions(_Options!.MatrixBidirectionalOrder
-            ? _Options with { MatrixBidirectionalOrder = false, MatrixCopyOrder = _Options.MatrixCopyOrder == MatrixCopyOrder.Column ? MatrixCopyOrder.Row : MatrixCopyOrder.Column }
+            ? _Options with { MatrixBidirectionalOrder = false, MatrixCopyOrder = _Options.MatrixCopyOrder == MatrixCopyOrder.ColumnsAsFirst ? MatrixCopyOrder.RowsAsFirst : MatrixCopyOrder.ColumnsAsFirst }
             : _Options with { MatrixBidirectionalOrder = true });
     }
     /// <summary>
@@ -503,7 +503,7 @@ public partial class ObjectArrayPropertyPanel : PropertyPanel
             // The drawing is frozen below, so the pen takes a detached copy of the theme brush.
             var pen = new Pen(brush.CloneCurrentValue(), 1);
             for (var row = 0; row < 2; row++) for (var column = 0; column < 3; column++) context.DrawRectangle(Brushes.Transparent, pen, new Rect(2 + column * 10, 3 + row * 13, 4, 4));
-            var byColumn = _Options?.MatrixCopyOrder == MatrixCopyOrder.Column;
+            var byColumn = _Options?.MatrixCopyOrder == MatrixCopyOrder.ColumnsAsFirst;
             var nodes = new List<System.Windows.Point>();
             if (byColumn)
                 for (var x = 0; x < 3; x++) for (var y = 0; y < 2; y++) nodes.Add(new(4 + 10 * x, 5 + 13 * (_Options?.MatrixBidirectionalOrder == true && x % 2 != 0 ? 1 - y : y)));

@@ -292,13 +292,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// A button is selected only with UseZAlignment on.
         /// </summary>
         public bool IsZAboveSelected =>
-            DraftConfig?.Model3D is { UseZAlignment: true, ZAlignment: EngravingZAlign.Top };
+            DraftConfig?.Model3D is { UseZAlignment: true, ZAlignment: EngravingZAlign.Above };
 
         public bool IsZCenterSelected =>
             DraftConfig?.Model3D is { UseZAlignment: true, ZAlignment: EngravingZAlign.Center };
 
         public bool IsZBelowSelected =>
-            DraftConfig?.Model3D is { UseZAlignment: true, ZAlignment: EngravingZAlign.Bottom };
+            DraftConfig?.Model3D is { UseZAlignment: true, ZAlignment: EngravingZAlign.Below };
 
         void RaiseAlignmentSelection()
         {
@@ -2096,7 +2096,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                                 archivedLocalModel,
                                 committedModel,
                                 projectedTarget,
-                                requireCurrentWorldPose: true);
+                                positionUnchanged: true);
                             desired = committedModel;
                             if (ReferenceEquals(item, Entity))
                                 submitted.Model3D = committedModel.CreateObjectEditDraft();

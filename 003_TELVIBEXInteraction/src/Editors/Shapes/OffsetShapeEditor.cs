@@ -74,7 +74,7 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
         {
             _PreviewObbLines[i] = new HintLine(WorkspaceController, HintStyle.Solid)
             {
-                Color = new Color?(Colors.ActionBlue)
+                Color = Colors.ActionBlue
             };
             Add(_PreviewObbLines[i]);
         }
@@ -995,7 +995,7 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
             {
                 _SkewObbLines[i] = new HintLine(WorkspaceController, HintStyle.Solid)
                 {
-                    Color = new Color?(Colors.ActionBlue)
+                    Color = Colors.ActionBlue
                 };
                 Add(_SkewObbLines[i]);
             }
@@ -1148,7 +1148,7 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
 
             proxyPanel.IsEnabled = false;
             _ProxyPanel = proxyPanel;
-            InteractiveContext.Current?.PropertyPanelManager?.AddPanel(proxyPanel, PropertyPanelPosition.Below);
+            InteractiveContext.Current?.PropertyPanelManager?.AddPanel(proxyPanel, PropertyPanelSortingKey.Shapes);
         }
         catch (Exception)
         {

@@ -17,7 +17,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		protected override void OnStart( )
 		{
 			// The panel receives ModifyOption.Name cast to its int value.
-			CreatePanel<OutputPortPropertyPanel>( Entity, ( int )ModifyOption.Name );
+			CreatePanel<OutputPortPropertyPanel>( Entity, Panels.PropertyPanelSortingKey.Shapes );
 		}
 	}
 }

@@ -335,8 +335,8 @@ public sealed class PathCurveEditor : Editor<PathCurve>
                 out double maxY))
         {
             Bnd_Box2d box = new();
-            box.Add(new(minX, minY));
-            box.Add(new(maxX, maxY));
+            box.Add(new Pnt2d(minX, minY));
+            box.Add(new Pnt2d(maxX, maxY));
             return box;
         }
 
@@ -360,8 +360,8 @@ public sealed class PathCurveEditor : Editor<PathCurve>
                         ref wireMaxY,
                         ref wireMaxZ);
                     Bnd_Box2d box2d = new();
-                    box2d.Add(new(wireMinX, wireMinY));
-                    box2d.Add(new(wireMaxX, wireMaxY));
+                    box2d.Add(new Pnt2d(wireMinX, wireMinY));
+                    box2d.Add(new Pnt2d(wireMaxX, wireMaxY));
                     return box2d;
                 }
             }
@@ -373,8 +373,8 @@ public sealed class PathCurveEditor : Editor<PathCurve>
             // With no geometry, a unit box is returned so that the later extent code always has
             // bounds.
             Bnd_Box2d emptyBox = new();
-            emptyBox.Add(new(0, 0));
-            emptyBox.Add(new(1, 1));
+            emptyBox.Add(new Pnt2d(0, 0));
+            emptyBox.Add(new Pnt2d(1, 1));
             return emptyBox;
         }
 

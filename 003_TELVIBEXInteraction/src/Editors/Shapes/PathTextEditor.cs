@@ -396,7 +396,7 @@ public sealed class PathTextEditor : Editor<PathText>
 
     private void _UpdateActionsForAABB()
     {
-        var baseShape = Entity.Body!.GetTransformedBRep(optimalOnly: false);
+        var baseShape = Entity.Body!.GetTransformedBRep(findValidShape: false);
         if (baseShape is null || baseShape.IsNull())
         {
             // Without a shape the world bounds cannot be measured, so the action's box type is

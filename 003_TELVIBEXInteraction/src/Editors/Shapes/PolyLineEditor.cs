@@ -112,7 +112,7 @@ public sealed class PolyLineEditor : Editor<PolyLine>
 
     protected override void OnStart()
     {
-        CreatePanel<CurvePropertyPanel>(Entity, PropertyPanelScope.Local);
+        CreatePanel<CurvePropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
     }
 
     protected override void OnToolsStart()

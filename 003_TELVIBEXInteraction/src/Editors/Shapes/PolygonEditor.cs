@@ -136,7 +136,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 		protected override void OnStart()
 		{
-			CreatePanel<PolygonPropertyPanel>(Entity, StaticMode.AllowMultiToUpdate);
+			CreatePanel<PolygonPropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
 		}
 
 		protected override void OnToolsStart()

@@ -131,7 +131,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         protected override void OnStart()
         {
-            CreatePanel<RectangleTextPropertyPanel>(Entity, PanelType.Tool);
+            CreatePanel<RectangleTextPropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
         }
 
         protected override void OnToolsStart()

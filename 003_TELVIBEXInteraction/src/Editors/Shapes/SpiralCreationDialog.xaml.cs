@@ -227,6 +227,16 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         internal SpiralCreationDialog(double radiusX, double radiusY, Pnt center) : this(SpiralDefaults.LoadStored(InteractiveContext.Current), radiusX, radiusY, center) { }
 
+        /// <summary>
+        /// A new spiral from the stored defaults (the built-in ones when none are stored), sized to
+        /// the radii. With no centre given it goes where the last spiral was inserted.
+        /// </summary>
+        private SpiralCreationDialog(SpiralDefaults? defaults, double radiusX, double radiusY, Pnt? center)
+            : this((defaults ?? new SpiralDefaults()).CreateForOutline(radiusX, radiusY),
+                center ?? new Pnt(defaults?.CenterX ?? 0, defaults?.CenterY ?? 0, 0), false)
+        {
+        }
+
         private SpiralCreationDialog(Spiral draft, Pnt center, bool edit)
         {
             _Workspace = InteractiveContext.Current?.Workspace;

@@ -206,7 +206,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         protected override void OnStart()
         {
-            CreatePanel<SpiralPropertyPanel>(Entity, ControlCreationFlags.OverrideDefault);
+            CreatePanel<SpiralPropertyPanel>(Entity, Panels.PropertyPanelSortingKey.Shapes);
         }
 
         protected override void OnToolsStart()

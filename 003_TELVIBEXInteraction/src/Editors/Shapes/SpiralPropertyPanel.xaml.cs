@@ -379,33 +379,33 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             }
             catch (Core.Auxiliary.SurfaceMappingException diagnostic)
             {
-                Resources.Localization.OperatorErrorText.RecordDiagnostic(diagnostic.ToString());
-                Messages.Warning(Resources.Localization.OperatorErrorText.ForDisplay(diagnostic.Message));
+                TELVIBEX.Resources.Localization.OperatorErrorText.RecordDiagnostic(diagnostic.ToString());
+                Messages.Warning(TELVIBEX.Resources.Localization.OperatorErrorText.ForDisplay(diagnostic.Message));
             }
             catch (CylinderProjectionValidationException invalidParameters)
             {
-                Resources.Localization.OperatorErrorText.RecordDiagnostic(invalidParameters.ToString());
+                TELVIBEX.Resources.Localization.OperatorErrorText.RecordDiagnostic(invalidParameters.ToString());
                 Messages.Warning(invalidParameters.UserMessage);
             }
             catch (ArgumentException diagnostic)
             {
-                Resources.Localization.OperatorErrorText.RecordDiagnostic(diagnostic.ToString());
+                TELVIBEX.Resources.Localization.OperatorErrorText.RecordDiagnostic(diagnostic.ToString());
                 Messages.Warning(Tr.T("Spiral_InvalidGeometry"));
             }
             catch (InvalidOperationException diagnostic)
             {
-                Resources.Localization.OperatorErrorText.RecordDiagnostic(diagnostic.ToString());
+                TELVIBEX.Resources.Localization.OperatorErrorText.RecordDiagnostic(diagnostic.ToString());
                 Messages.Warning(Tr.T("PropertyApplyAll_Stale"));
             }
             return PreparedBodyApplyResult.Rejected;
         }
 
         // 0：外→内；1：内→外
-        public bool IsDirOuterToInner => DraftDirection == Spiral.MachiningDir.LeftRight;
-        public bool IsDirInnerToOuter => DraftDirection == Spiral.MachiningDir.RightLeft;
+        public bool IsDirOuterToInner => DraftDirection == Spiral.MachiningDir.OuterToInner;
+        public bool IsDirInnerToOuter => DraftDirection == Spiral.MachiningDir.InnerToOuter;
 
         public Spiral.MachiningDir DraftDirection
-            => ReadOption(SpiralDataField.HandleDirection, Spiral.MachiningDir.LeftRight);
+            => ReadOption(SpiralDataField.Direction, Spiral.MachiningDir.OuterToInner);
 
         /// <summary>
         /// Toggles between the two directions through SingleStartIndex, so all direction properties
@@ -514,10 +514,10 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         }
         public int DoubleStartIndex
         {
-            get => (int)ReadOption(SpiralDataField.DoubleStartMode, Spiral.DoubleStartMode.自外向内循环);
+            get => (int)ReadOption(SpiralDataField.DoubleStart, Spiral.DoubleStartMode.OuterInner);
             // Only modes 0 to 3 are written. Anything else, such as -1 when the combo box has no
             // selection, is ignored.
-            set { if (value >= 0 && value <= 3) WriteOption(SpiralDataField.DoubleStartMode, (Spiral.DoubleStartMode)value); }
+            set { if (value >= 0 && value <= 3) WriteOption(SpiralDataField.DoubleStart, (Spiral.DoubleStartMode)value); }
         }
 
         public int SingleStartIndex
@@ -528,7 +528,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             set
             {
                 if (value is not (0 or 1)) return;
-                WriteOption(SpiralDataField.HandleDirection, value == 0 ? Spiral.MachiningDir.RightLeft : Spiral.MachiningDir.LeftRight);
+                WriteOption(SpiralDataField.Direction, value == 0 ? Spiral.MachiningDir.InnerToOuter : Spiral.MachiningDir.OuterToInner);
                 _RaiseDirectionChanged();
             }
         }
@@ -544,7 +544,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         public ICommand CycleDirectionCommand { get; private set; }
 
         public Spiral.PitchMode DraftPitchMode
-            => ReadOption(SpiralDataField.PitchMode, Spiral.PitchMode.Uniform);
+            => ReadOption(SpiralDataField.Mode, Spiral.PitchMode.Uniform);
         public bool IsModeUniform => DraftPitchMode == Spiral.PitchMode.Uniform;
         public bool IsModeTightOutside => DraftPitchMode == Spiral.PitchMode.TightOutside;
         public bool IsModeLooseOutside => DraftPitchMode == Spiral.PitchMode.LooseOutside;
@@ -570,7 +570,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (Spiral == null) return;
             // Wraps around: (2 + 1) % 3 goes from the last mode back to Uniform.
             var next = (_CurrentModeIndex + 1) % _PitchModes.Length;
-            WriteOption(SpiralDataField.PitchMode, _PitchModes[next].Mode);
+            WriteOption(SpiralDataField.Mode, _PitchModes[next].Mode);
             _RaisePitchModeChanged();
         }
 
@@ -653,9 +653,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         public double RadiusXDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.RadiusX)); set => WriteNumber(SpiralDataField.RadiusX, _FromDisplay(value)); }
         public double RadiusYDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.RadiusY)); set => WriteNumber(SpiralDataField.RadiusY, _FromDisplay(value)); }
-        public double MinRadiusDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.MinimumRadius)); set => WriteNumber(SpiralDataField.MinimumRadius, _FromDisplay(value)); }
-        public double MinPitchDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.MinimumPitch)); set => WriteNumber(SpiralDataField.MinimumPitch, _FromDisplay(value)); }
-        public double MaxPitchDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.MaximumPitch)); set => WriteNumber(SpiralDataField.MaximumPitch, _FromDisplay(value)); }
+        public double MinRadiusDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.MinRadius)); set => WriteNumber(SpiralDataField.MinRadius, _FromDisplay(value)); }
+        public double MinPitchDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.MinPitch)); set => WriteNumber(SpiralDataField.MinPitch, _FromDisplay(value)); }
+        public double MaxPitchDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.MaxPitch)); set => WriteNumber(SpiralDataField.MaxPitch, _FromDisplay(value)); }
         public double PitchIncrementDisplay { get => _ToDisplay(ReadNumber(SpiralDataField.PitchIncrement)); set => WriteNumber(SpiralDataField.PitchIncrement, _FromDisplay(value)); }
         /// <summary>
         /// Loop counts are not lengths and are never unit converted.
@@ -740,9 +740,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             yield return (CenterYInput, null, nameof(WorldCenterY));
             yield return (RadiusXInput, SpiralDataField.RadiusX, nameof(RadiusXDisplay));
             yield return (RadiusYInput, SpiralDataField.RadiusY, nameof(RadiusYDisplay));
-            yield return (MinRadiusInput, SpiralDataField.MinimumRadius, nameof(MinRadiusDisplay));
-            yield return (MinPitchInput, SpiralDataField.MinimumPitch, nameof(MinPitchDisplay));
-            yield return (MaxPitchInput, SpiralDataField.MaximumPitch, nameof(MaxPitchDisplay));
+            yield return (MinRadiusInput, SpiralDataField.MinRadius, nameof(MinRadiusDisplay));
+            yield return (MinPitchInput, SpiralDataField.MinPitch, nameof(MinPitchDisplay));
+            yield return (MaxPitchInput, SpiralDataField.MaxPitch, nameof(MaxPitchDisplay));
             yield return (PitchIncrementInput, SpiralDataField.PitchIncrement, nameof(PitchIncrementDisplay));
             yield return (OuterLoopsInput, SpiralDataField.OuterLoops, nameof(OuterLoopsDisplay));
             yield return (InnerLoopsInput, SpiralDataField.InnerLoops, nameof(InnerLoopsDisplay));

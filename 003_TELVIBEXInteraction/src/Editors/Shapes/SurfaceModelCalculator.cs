@@ -108,7 +108,7 @@ public sealed class SurfaceModelCalculator : UserControl
             Text = text,
             Height = 24,
             VerticalContentAlignment = VerticalAlignment.Center,
-            TextAlignment = TextAlignment.Center
+            TextAlignment = System.Windows.TextAlignment.Center
         };
         AutomationProperties.SetAutomationId(input, id);
         return input;

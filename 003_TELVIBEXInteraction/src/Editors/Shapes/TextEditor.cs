@@ -642,15 +642,15 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 			if (_ScaleAction.CurrentMode == BoxScaleLiveAction.OperationMode.Rotate)
 			{
-				SetHintMessage(Localization.Strings.Hint_Rotate_Black_Tilt);
+				SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_Rotate_Black_Tilt);
 			}
 			else if (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB)
 			{
-				SetHintMessage(Localization.Strings.Hint_AABB_Scale_Green);
+				SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_AABB_Scale_Green);
 			}
 			else
 			{
-				SetHintMessage(Localization.Strings.Hint_OBB_Scale_Red);
+				SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_OBB_Scale_Red);
 			}
 		}
 
@@ -670,7 +670,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 		private void _ProcessOBBScale(BoxScaleLiveAction.EventArgs args)
 		{
-			SetHintMessage(Localization.Strings.Hint_OBB_Mode_Basic);
+			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_OBB_Mode_Basic);
 
 			var localC = _GetStartLocalCorners();
 			Pnt p0 = localC[0];
@@ -910,7 +910,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 		private void _ProcessAABBScale(BoxScaleLiveAction.EventArgs args)
 		{
-			SetHintMessage(Localization.Strings.Hint_AABB_Mode_Flip);
+			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_AABB_Mode_Flip);
 			if (!_ScaleAxisReversed[8])
 			{
 				_ScaleAxisReversed[1] = args.Direction.X < 0;
@@ -1076,7 +1076,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		private void _ScaleAction_MovePreview(BoxScaleLiveAction sender, BoxScaleLiveAction.MoveEventArgs args)
 		{
 			_IsMoving = true;
-			SetHintMessage(Localization.Strings.Hint_DragInsideBBox_Move);
+			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_DragInsideBBox_Move);
 			var delta = args.DeltaSum;
 
 			// In OBB mode the drag delta is taken into the text frame, snapped there, and turned
@@ -1208,7 +1208,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				_IsRotating = true;
 			}
 
-			SetHintMessage(Localization.Strings.Hint_DragCorners_Rotate15);
+			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_DragCorners_Rotate15);
 			double angle = args.DeltaSum;
 
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift))
@@ -1356,7 +1356,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				}
 			}
 
-			SetHintMessage(Localization.Strings.Hint_DragMidpoints_Skew);
+			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_DragMidpoints_Skew);
 
 			if (_StartCorners == null || _StartCorners.Length == 0)
 			{

@@ -419,14 +419,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         
         public bool IsHorizontalAlignment
         {
-            get => Text?.Alignment == TextAlignment.HorizontalAlignment;
+            get => Text?.Alignment == TextAlignment.Horizontal;
             set
             {
                 // Unchecking a radio button passes false, which is ignored. Only the newly checked
                 // button sets the alignment.
                 if (Text != null && value)
                 {
-                    Text.Alignment = TextAlignment.HorizontalAlignment;
+                    Text.Alignment = TextAlignment.Horizontal;
                     RaisePropertyChanged(nameof(IsHorizontalAlignment));
                     RaisePropertyChanged(nameof(IsVerticalAlignment));
                 }
@@ -435,12 +435,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         public bool IsVerticalAlignment
         {
-            get => Text?.Alignment == TextAlignment.VerticalAlignment;
+            get => Text?.Alignment == TextAlignment.Vertical;
             set
             {
                 if (Text != null && value)
                 {
-                    Text.Alignment = TextAlignment.VerticalAlignment;
+                    Text.Alignment = TextAlignment.Vertical;
                     RaisePropertyChanged(nameof(IsVerticalAlignment));
                     RaisePropertyChanged(nameof(IsHorizontalAlignment));
                 }

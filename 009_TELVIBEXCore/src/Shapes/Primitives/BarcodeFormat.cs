@@ -78,5 +78,54 @@ public enum BarcodeFormat
     /// <summary>Code 128 C类（纯数字，压缩模式）</summary>
     CODE_128_C,
     /// <summary>美国邮政邮编编码 (POSTNET)</summary>
-    US_POSTNET
+    US_POSTNET,
+    /// <summary>QR 码 Model A</summary>
+    QR_CODE_MODEL_A,
+    /// <summary>Matrix 2 of 5 码</summary>
+    MATRIX_2_OF_5,
+    /// <summary>Code 11 码</summary>
+    CODE_11,
+    /// <summary>Code 49 码</summary>
+    CODE_49,
+    /// <summary>Deutsche Post Leitcode</summary>
+    DP_LEITCODE,
+    /// <summary>Deutsche Post Identcode</summary>
+    DP_IDENTCODE,
+    /// <summary>rMQR 码（矩形微型 QR 码）</summary>
+    RMQR_CODE,
+    // Other names the code dialogs and the format label converter use.
+    QRCode = QR_CODE,
+    QRCodeModelA = QR_CODE_MODEL_A,
+    DataMatrixEcc200 = DATA_MATRIX_ECC_200,
+    DataMatrixEcc000_140 = DATA_MATRIX_ECC_000_140,
+    UserDefine = USERDEFINE,
+    Pdf417 = PDF_417,
+    Pdf417Truncated = PDF_417_TRUNCATED,
+    MicroPdf417 = MICRO_PDF_417,
+    MicroQRCode = MICRO_QR_CODE,
+    MaxiCode = MAXI_CODE,
+    Code128 = CODE_128,
+    CODE128 = CODE_128,
+    CODE128A = CODE_128_A,
+    Code128B = CODE_128_B,
+    CODE128B = CODE_128_B,
+    Code128C = CODE_128_C,
+    CODE128C = CODE_128_C,
+    CODE39 = CODE_39,
+    Code93 = CODE_93,
+    CODE93 = CODE_93,
+    GS1_128 = EAN_128,
+    UPCDataBlock = UCC_128,
+    EAN13 = EAN_13,
+    EAN8 = EAN_8,
+    UPCA = UPC_A,
+    Code25 = CODE_25,
+    CodaBar = CODABAR,
+    POSTNET = US_POSTNET,
+    Matrix2Of5 = MATRIX_2_OF_5,
+    Code11 = CODE_11,
+    Code49 = CODE_49,
+    DPLEIT = DP_LEITCODE,
+    DPIdentCode = DP_IDENTCODE,
+    RMQRCode = RMQR_CODE
 }

@@ -14,7 +14,8 @@ public enum DataMatrixDrawMode
     Point,      // 点阵模式
     Circle,     // 圆形模式
     Rectangle,  // 矩形模式
-    Contour     // 轮廓模式
+    Contour,    // 轮廓模式
+    Normal = Contour // the default drawing, as the code dialog names it
 }
 
 /// <summary>
