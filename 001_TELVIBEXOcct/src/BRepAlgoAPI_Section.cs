@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Every member here goes through its own native call. Unlike the inherited setters, none reads
     /// or writes an offset directly.
     /// </summary>
-    public sealed class BRepAlgoAPI_Section : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
+    public sealed partial class BRepAlgoAPI_Section : TELVIBEX.Occt.BRepAlgoAPI_BooleanOperation
     {
         internal new unsafe global::BRepAlgoAPI_Section* NativeInstance => (global::BRepAlgoAPI_Section*)_NativeInstance;
 

@@ -14,6 +14,11 @@ public abstract partial class Tool : WorkspaceControl
     private int _UndoCheckpoint;
 
     /// <summary>
+    /// The tool's name, as the tool sets it.
+    /// </summary>
+    public string? Id { get; protected set; }
+
+    /// <summary>
     /// True when the current editor keeps its tools (handles, gizmos) while this tool runs.
     /// </summary>
     public virtual bool AllowEditorTools => false;

@@ -1187,6 +1187,9 @@ internal static unsafe partial class Module1
     internal static global::Prs3d_LineAspect* Prs3d_LineAspect_Ctor(global::Quantity_Color* color, int type, double width) =>
         (global::Prs3d_LineAspect*)NewAspect(color, type, width);
 
+    internal static void Prs3d_LineAspect_SetWidth(global::Prs3d_LineAspect* aspect, double width) =>
+        *(double*)((byte*)aspect + 32) = width;
+
     internal static global::Prs3d_PointAspect* Prs3d_PointAspect_Ctor(int type, global::Quantity_Color* color, double scale) =>
         (global::Prs3d_PointAspect*)NewAspect(color, type, scale);
 
@@ -1579,6 +1582,11 @@ internal static unsafe partial class Module1
         *(int*)(builder + 88) = operation;
         return (BRepBuilderAPI_MakeShape_Native*)builder;
     }
+
+    /// <summary>
+    /// Runs a boolean operation's builder; the stand-in computes none, so it stays not done.
+    /// </summary>
+    internal static void Boolean_Build(void* builder) { }
 }
 
 internal static unsafe partial class Module1

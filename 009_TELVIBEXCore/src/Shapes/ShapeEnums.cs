@@ -37,6 +37,14 @@ public enum HatchStyle
     Spaced,
     /// <summary>Two line sets crossing obliquely, leaving diamonds.</summary>
     Diamond,
+    // The short names the fill dialog uses.
+    Horz = ParallelNoConnect,
+    Arc = Bow,
+    OptimizedArc = BowOptimized,
+    ZigZag = ZNoConnect,
+    Reve = Concentric,
+    Circ = Circle,
+    Cros = CrossHatch,
 }
 
 /// <summary>

@@ -20,6 +20,15 @@ namespace TELVIBEX.Occt
         }
 
         internal new global::Prs3d_LineAspect* NativeInstance => (global::Prs3d_LineAspect*)_NativeInstance;
+
+        /// <summary>
+        /// Sets the width of the lines drawn with this aspect.
+        /// </summary>
+        public void SetWidth(double theWidth)
+        {
+            Module1.Prs3d_LineAspect_SetWidth(NativeInstance, theWidth);
+            GC.KeepAlive(this);
+        }
     }
 
     /// <summary>

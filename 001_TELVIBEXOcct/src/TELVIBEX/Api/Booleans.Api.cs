@@ -43,4 +43,28 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(S2);
         }
     }
+
+    public unsafe partial class BRepAlgoAPI_Section
+    {
+        /// <summary>
+        /// The section (intersection curves and points) of S1 and S2; with PerformNow false it is
+        /// computed by Build().
+        /// </summary>
+        public BRepAlgoAPI_Section(TopoDS_Shape S1, TopoDS_Shape S2, bool PerformNow)
+        {
+            _NativeInstance = (BRepBuilderAPI_Command.BRepBuilderAPI_Command_*)Module1.Boolean_New(S1.NativeInstance, S2.NativeInstance, 4);
+            if (PerformNow) Build();
+            GC.KeepAlive(S1);
+            GC.KeepAlive(S2);
+        }
+
+        /// <summary>
+        /// Computes the section with the options set since construction.
+        /// </summary>
+        public void Build()
+        {
+            Module1.Boolean_Build(_NativeInstance);
+            GC.KeepAlive(this);
+        }
+    }
 }

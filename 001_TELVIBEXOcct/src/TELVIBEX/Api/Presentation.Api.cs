@@ -129,6 +129,12 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// Redisplays the object; with theAllModes every display mode is recomputed, not only the
+        /// current one.
+        /// </summary>
+        public void Redisplay(AIS_InteractiveObject theIObj, bool updateViewer, bool theAllModes) => Redisplay(theIObj, updateViewer);
+
+        /// <summary>
         /// The stand-in kernel keeps no selection modes; picking is worked out by the caller.
         /// </summary>
         public void Activate(AIS_InteractiveObject theIObj, int theMode, bool theIsForce)

@@ -57,7 +57,7 @@ public class TrimTool : Tool {
             try {
                 // Suppresses the viewer's own hover highlight so only the blue preview shows; any
                 // failure here is ignored.
-                WorkspaceController.AisContext.ClearDetected( updateViewer: false );
+                WorkspaceController.AisContext.ClearDetected( false );
             }
             catch { }
         } else {
@@ -182,7 +182,7 @@ public class TrimTool : Tool {
         }
 
         try {
-            OCC.TopoDS_Shape brep = body.GetTransformedBRep( needMerge: false );
+            OCC.TopoDS_Shape brep = body.GetTransformedBRep();
             if ( brep == null ) {
                 return double.MaxValue;
             }
@@ -195,7 +195,7 @@ public class TrimTool : Tool {
 
             var explorer = new OCC.TopExp_Explorer( brep, OCC.TopAbs_ShapeEnum.TopAbs_EDGE );
             while ( explorer.More() ) {
-                OCC.TopoDS_Edge edgeShape = OCC.TopExp.ToEdge( explorer.Current() );
+                OCC.TopoDS_Edge edgeShape = OCC.TopoDS.Edge( explorer.Current() );
 
                 var distanceTool = new OCC.BRepExtrema_DistShapeShape( edgeShape, queryVertex );
                 // Edges where the distance solver fails are skipped.
@@ -236,7 +236,7 @@ public class TrimTool : Tool {
 
         // 无交点时绘制整条几何体
         try {
-            var brep = body.GetTransformedBRep( needMerge: false );
+            var brep = body.GetTransformedBRep();
             if ( brep != null ) {
                 _ShowPreview( brep, _PreviewBlue );
                 return;

@@ -168,8 +168,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             return value;
         }
 
-        private sealed record QrDialogSize(QrSizeMode Mode, double X, double Y);
-
         /// <summary>
         /// Change notifications are suppressed so that setting properties on the preview copy
         /// raises no PropertyChanged events.

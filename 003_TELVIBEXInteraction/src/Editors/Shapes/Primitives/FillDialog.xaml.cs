@@ -165,7 +165,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             try
             {
                 EngravingVisualUpdater.ClearPreview(
-                    _PreviewShape, _PreviewConfig, this, restoreUncommittedPreview: true);
+                    _PreviewShape, _PreviewConfig, this, refresh: true);
             }
             finally
             {

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using TELVIBEX.Core.Shapes;
+using Ellipse = System.Windows.Shapes.Ellipse;
 using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Editors.Shapes.Primitives

@@ -72,10 +72,10 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             string heightMapping =
                 focus.HeightMappingKind
                     == TELVIBEX.Interaction.Tools.Laser.DynamicFocusHeightMappingKind
-                        .LinearZHeight
+                        .Mm3dStfPiecewiseLinear
                     ? $"已载入高度校正 ({focus.MinimumCalibratedZMm:0.###}～{focus.MaximumCalibratedZMm:0.###} mm)"
                     : focus.HeightMappingKind
-                        == TELVIBEX.Interaction.Tools.Laser.DynamicFocusHeightMappingKind.CurveTable
+                        == TELVIBEX.Interaction.Tools.Laser.DynamicFocusHeightMappingKind.LegacyQuadratic
                         ? "已载入曲线校正"
                         : "未校正";
             // Saturation is flagged when any warning starts with the saturation prefix, matched
@@ -614,7 +614,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                     return segments;
                 }
 
-                bbox.Get(out double xMin, out double yMin, out double zMin, out double xMax, out double yMax, out double zMax);
+                double xMin = 0, yMin = 0, zMin = 0, xMax = 0, yMax = 0, zMax = 0;
+                bbox.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
                 double length = xMax - xMin;
                 // Only the X extent is checked; a shape thinner than 0.001 along X yields no
                 // segments.
@@ -798,7 +799,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                     return segments;
                 }
 
-                bbox.Get(out double xMin, out double yMin, out double zMin, out double xMax, out double yMax, out double zMax);
+                double xMin = 0, yMin = 0, zMin = 0, xMax = 0, yMax = 0, zMax = 0;
+                bbox.Get(ref xMin, ref yMin, ref zMin, ref xMax, ref yMax, ref zMax);
                 double length = xMax - xMin;
                 if (length < 0.001)
                 {
@@ -1265,7 +1267,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
 
             // With no config, or an axis direction ordered before XPositive, X is the cylinder
             // axis. This only picks which coordinate measures the axial extent.
-            bool cylinderAxisIsX = config == null || config.AxisDirection < TELVIBEX.Core.Rotary.AxisDirection.XPositive;
+            bool cylinderAxisIsX = config == null || config.AxisDirection == TELVIBEX.Core.Rotary.RotaryAxisDirection.X;
 
             double degSpeed = 20.0;
             if (config != null)
