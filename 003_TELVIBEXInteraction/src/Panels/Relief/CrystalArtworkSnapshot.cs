@@ -35,7 +35,7 @@ internal sealed class CrystalArtworkSnapshot : IDisposable
                 {
                     // A blank source path on the component falls back to the image's own path.
                     case ImageGeneratedShape image
-                        when body.FindComponent<PhotoEngravingComponent>(actualBodyOnly: false) is { } photo:
+                        when body.FindComponent<PhotoEngravingComponent>(inherited: true) is { } photo:
                         string photoPath = string.IsNullOrWhiteSpace(photo.SourcePath)
                             ? image.ImagePath : photo.SourcePath;
                         snapshot._photos.Add(new PhotoSource(
@@ -56,7 +56,7 @@ internal sealed class CrystalArtworkSnapshot : IDisposable
                         break;
                     case MeshShape
                         when body.FindComponent<CrystalPointCloudComponent>(
-                            actualBodyOnly: false) is { } relief:
+                            inherited: true) is { } relief:
                         ReliefPointCloudSnapshot? cloud = ReliefPointCloudSnapshot.Capture(
                             body, relief);
                         if (cloud != null) snapshot._clouds.Add((cloud, body.PenNumber));

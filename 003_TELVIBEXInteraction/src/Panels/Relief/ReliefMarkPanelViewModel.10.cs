@@ -20,7 +20,6 @@ using TELVIBEX.Core.Relief;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
-using TELVIBEX.Interaction.Laser;
 
 namespace TELVIBEX.Interaction.Panels.Relief
 {

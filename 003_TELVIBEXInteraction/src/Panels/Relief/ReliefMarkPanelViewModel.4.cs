@@ -23,6 +23,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         #region 属性 - 加工
 
         private int _totalCount = 200;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.cs
         public int TotalCount
         {
             get => _totalCount;
@@ -34,12 +35,16 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (_totalCount != value) { _totalCount = value; RaisePropertyChanged(nameof(TotalCount)); }
             }
         }
+#endif
 
         #endregion
 
         #region 属性 - 动态阵列
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.cs
         private int _totalMarkCount;
+#endif
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.cs
         /// <summary>累计已打点总数。点「生成阵列」时按最终 CSV 点数**累加**；点「清零」重置为 0。</summary>
         public int TotalMarkCount
         {
@@ -50,6 +55,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (_totalMarkCount != value) { _totalMarkCount = value; RaisePropertyChanged(nameof(TotalMarkCount)); RaisePropertyChanged(nameof(TotalMarkProgressRatio)); }
             }
         }
+#endif
 
         private double _markTimeMinutes;
         /// <summary>累计加工时间（分钟）。生成阵列时按 <see cref="TotalTimeMs"/> **累加**；点「清零」重置为 0。</summary>
@@ -64,6 +70,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         private string _totalTimeText = "00:00:00.000";
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.cs
         public string TotalTimeText
         {
             get => _totalTimeText;
@@ -76,9 +83,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private double _dotPitchMm = 0.05;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double DotPitchMm
         {
             get => _dotPitchMm;
@@ -90,10 +99,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_dotPitchMm - value) > 1e-9) { _dotPitchMm = value; RaisePropertyChanged(nameof(DotPitchMm)); _NotifyResolvedParametersChanged(); }
             }
         }
+#endif
 
         // 微秒 (us)（驱动层注释：maxDuration: config request.param36  范围:0.4-1000）
         private double _dotDurationMs = 0.4;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double DotDurationMs
         {
             get => _dotDurationMs;
@@ -104,10 +115,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_dotDurationMs - value) > 1e-9) { _dotDurationMs = value; RaisePropertyChanged(nameof(DotDurationMs)); _NotifyResolvedParametersChanged(); }
             }
         }
+#endif
 
         // 打点顺序索引：0=逆时针(CCW)，1=顺时针(CW)，2=单向(XY)，3=蛇形(Snake)，4=星形(Snake5)。默认 3=蛇形（非星形），用于打点预览与实际加工
         private int _dotOrderIndex = 3;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         /// <summary>打点顺序索引：0=逆时针(CCW)，1=顺时针(CW)，2=单向(XY)，3=蛇形(Snake)，4=星形(Snake5)。默认 3=蛇形，用于打点预览与实际加工。设置时更新界面高度显示。</summary>
         public int DotOrderIndex
         {
@@ -129,10 +142,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         /// <summary>折射率，加工路径自定义层厚计算使用。默认 1.52，范围 1 ~ 3。</summary>
         private double _refractionIndex = 1.52;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double RefractionIndex
         {
             get => _refractionIndex;
@@ -148,9 +163,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private double _layerHeightMm = 0.05;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double LayerHeightMm
         {
             get => _layerHeightMm;
@@ -162,10 +179,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_layerHeightMm - value) > 1e-9) { _layerHeightMm = value; RaisePropertyChanged(nameof(LayerHeightMm)); _NotifyResolvedParametersChanged(); OnLayerVisualParamsChanged(); MarkDocumentDirty(); }
             }
         }
+#endif
 
         /// <summary>光斑大小 (mm)，作为单个圆点的颜色生成圈半径。范围 0.01 ~ 10。</summary>
         private double _spotSizeMm = 0.05;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double SpotSizeMm
         {
             get => _spotSizeMm;
@@ -175,10 +194,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_spotSizeMm - value) > 1e-9) { _spotSizeMm = value; RaisePropertyChanged(nameof(SpotSizeMm)); _NotifyResolvedParametersChanged(); OnLayerVisualParamsChanged(); MarkDocumentDirty(); }
             }
         }
+#endif
 
         /// <summary>填充层打点间隔 (mm)，用于同层填充打点的圆点间隔。范围 0.01 ~ 10。</summary>
         private double _hatchMm = 0.05;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double HatchMm
         {
             get => _hatchMm;
@@ -188,12 +209,14 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_hatchMm - value) > 1e-9) { _hatchMm = value; RaisePropertyChanged(nameof(HatchMm)); _NotifyResolvedParametersChanged(); OnLayerVisualParamsChanged(); MarkDocumentDirty(); }
             }
         }
+#endif
 
         /// <summary>
         /// 打点后旋转角度 (deg)。每层在该层打点信息基础上旋转，与移动几次打点一层或移动几层打点一层配合使用。可为负，表示顺时针旋转。范围 -360 ~ 360。
         /// </summary>
         private double _angleIncDeg = 90; // 与原先生成阵列输出、以及油墨模式中无旋转用尽量使用直打保持一致
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double AngleIncDeg
         {
             get => _angleIncDeg;
@@ -204,6 +227,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_angleIncDeg - value) > 1e-9) { _angleIncDeg = value; RaisePropertyChanged(nameof(AngleIncDeg)); _NotifyResolvedParametersChanged(); MarkDocumentDirty(); }
             }
         }
+#endif
 
         #endregion
         #region 属性 - 清洗
@@ -212,6 +236,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         private bool _cleaningEveryNLayersManual = false;
         private bool _cleaningAngleAutoOverride = false;
         private bool _suppressCleaningAutoOverride = false;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         /// <summary>
         /// 是否根据当前板卡/图层/后处理参数自动推算清洗参数。
         /// 开启时清洗栏显示 auto，开启清洗时按普通生成预览、文档保存、快照、自动删除逻辑即时重算。
@@ -240,8 +265,10 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private int _cleaningEveryNLayers = 1;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public int CleaningEveryNLayers
         {
             get => _cleaningEveryNLayers;
@@ -286,8 +313,10 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private int _cleaningPasses = 1;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public int CleaningPasses
         {
             get => _cleaningPasses;
@@ -303,8 +332,10 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private double _cleaningAngleDeg = 137.0;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         /// <summary>清洗角度 (deg)，-360 ~ 360。读取组件时以参数值为准；显示层已有该 UI，仍读写同一组件文档。</summary>
         public double CleaningAngleDeg
         {
@@ -341,6 +372,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         /// <summary>蛇形角度：正数荷包蛋以外按无荷包形状解释；与清洗角度共用参数 CleaningAngleDeg。</summary>
         public double SnakeAngleDeg
@@ -365,6 +397,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// </summary>
         private double _cleaningRadiusMm = 10.0;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public double CleaningRadiusMm
         {
             get => _cleaningRadiusMm;
@@ -374,9 +407,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (Math.Abs(_cleaningRadiusMm - value) > 1e-9){ _cleaningRadiusMm = value; RaisePropertyChanged(nameof(CleaningRadiusMm)); _NotifyResolvedParametersChanged(); MarkDocumentDirty(); }
             }
         }
+#endif
 
         // 清洗笔编号: -1=不启用, >= 0 启用; 默认不启用
         private int _cleaningPenIndex = -1;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public int CleaningPenIndex
         {
             get => _cleaningPenIndex;
@@ -392,12 +427,14 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private IReadOnlyList<CleaningPenOption> _cleaningPenOptions = new[]
         {
             new CleaningPenOption { Index = -1, Label = Tr.T("ReliefVm_Option_UseEngravingParams") }
         };
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public IReadOnlyList<CleaningPenOption> CleaningPenOptions
         {
             get => _cleaningPenOptions;
@@ -417,6 +454,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 RaisePropertyChanged(nameof(UsingXlhCleaningPen));
             }
         }
+#endif
 
         /// <summary>
         /// Requires an entry other than the default plus at least one real pen, so the default list
@@ -426,6 +464,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         // 跟笔切换: true=切换打点参数，false=跳转; 默认切换
         private bool _followPen = true;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
         public bool FollowPen
         {
             get => _followPen;
@@ -434,6 +473,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (_followPen != value) { _followPen = value; RaisePropertyChanged(nameof(FollowPen)); _NotifyResolvedParametersChanged(); MarkDocumentDirty(); }
             }
         }
+#endif
 
         #endregion
 
@@ -1420,6 +1460,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             _transitionFrameCts = null;
         }
 
+#if false // repeat: the copy built is _MarkAsync in ReliefMarkPanelViewModel.8.cs, which runs ExecuteMarkAsync
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "VSTHRD100:Avoid async void methods", Justification = "<Pending>")]
         internal async Task<bool> _MarkAsync()
         {
@@ -1560,6 +1601,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 _isProcessing = false;
             }
         }
+#endif
 
         /// <summary>
         /// 从 PI 线程或后台触发的打点通知：Invoke/InvokeAsync 需基于 DispatcherObject 的调度器；普通类
@@ -1780,6 +1822,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         #endregion
         #region Crystal track property 预览晶体属性
         private double _crystalMarginMm = 2.0;
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.12.cs
         /// <summary>Drawing margin around workpiece model bounds drawn in preview mode </summary>
         public double CrystalMarginMm
         {
@@ -1796,9 +1839,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
         private bool _autoFitCrystal = true;
 
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.12.cs
         /// <summary>When True, each load automatically recomputes CrystalMarginMm from the current crystal history.</summary>
         public bool AutoFitCrystal
         {
@@ -1813,6 +1858,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 }
             }
         }
+#endif
 
 
         #endregion
