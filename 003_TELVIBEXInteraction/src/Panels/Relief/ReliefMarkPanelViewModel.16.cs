@@ -11,6 +11,7 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
+using Localization = TELVIBEX.Resources.Localization;
 namespace TELVIBEX.Interaction.Panels.Relief;
 
 public sealed partial class ReliefMarkPanelViewModel : BaseObject

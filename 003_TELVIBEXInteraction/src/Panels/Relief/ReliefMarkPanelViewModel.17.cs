@@ -11,6 +11,7 @@ using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
+using Localization = TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.Relief
 {

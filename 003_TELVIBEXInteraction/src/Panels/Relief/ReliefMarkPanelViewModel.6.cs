@@ -17,6 +17,7 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources;
+using Localization = TELVIBEX.Resources.Localization;
 
 
 namespace TELVIBEX.Interaction.Panels.Relief
