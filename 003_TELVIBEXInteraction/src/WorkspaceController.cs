@@ -53,7 +53,7 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// The kernel's viewer; null until a viewport has a render window.
     /// </summary>
-    public V3d_Viewer? V3dViewer { get; private set; }
+    public TELVIBEX.Occt.V3d_Viewer? V3dViewer { get; private set; }
 
     public bool IsDisposed { get; private set; }
 

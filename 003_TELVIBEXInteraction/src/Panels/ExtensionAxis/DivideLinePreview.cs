@@ -438,7 +438,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         {
             try
             {
-                var ctx = TELVIBEX.Core.Interaction.InteractiveContext.Current;
+                var ctx = TELVIBEX.Interaction.InteractiveContext.Current;
                 // With no active layer, 0.001 is passed on. If anything throws, the pens use 1.0.
                 var ml = ctx?.Layers?.ActiveLayer is not null
                     ? ctx.Layers.ActiveLayer.LineThickness

@@ -596,7 +596,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         {
             // Hardware processing is stopped before the controller, and a failure here still lets
             // the controller stop.
-            try { Laser.Protocol.LaserHardwareServiceFactory.Instance?.StopProcessing(); } catch { /* hardware stop remains best-effort */ }
+            try { TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance?.StopProcessing(); } catch { /* hardware stop remains best-effort */ }
             _controller.StopMark();
             _markStopwatch.Stop();
             TotalTime = _markStopwatch.Elapsed.TotalSeconds;

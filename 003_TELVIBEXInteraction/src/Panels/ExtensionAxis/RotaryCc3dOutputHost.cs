@@ -243,7 +243,7 @@ public static class RotaryCc3dOutputHost
         => MarkSegmentsCoreAsync(segments, segments, null, config, onMoveCommitted, ct,
             surfaceFocus, autoTextState, completedOutput);
 
-    internal static Task<bool> MarkSegmentsAsync(Laser.Protocol.RotarySurfaceExecutionPlan plan,
+    internal static Task<bool> MarkSegmentsAsync(TELVIBEX.Laser.Protocol.RotarySurfaceExecutionPlan plan,
         Core.ExtensionAxis.ExtensionAxisConfig config, Action<double> onMoveCommitted,
         CancellationToken ct, bool surfaceFocus = false,
         Core.Laser.AutoTextMarkingState? autoTextState = null,
@@ -255,7 +255,7 @@ public static class RotaryCc3dOutputHost
     static async Task<bool> MarkSegmentsCoreAsync(
         IEnumerable<TELVIBEX.Laser.Protocol.SegmentedRotaryMarkSegment> submissions,
         IReadOnlyList<TELVIBEX.Laser.Protocol.SegmentedRotaryMarkSegment> segments,
-        Laser.Protocol.RotarySurfaceExecutionPlan? orderedPlan,
+        TELVIBEX.Laser.Protocol.RotarySurfaceExecutionPlan? orderedPlan,
         Core.ExtensionAxis.ExtensionAxisConfig config, Action<double> onMoveCommitted,
         CancellationToken ct, bool surfaceFocus = false,
         Core.Laser.AutoTextMarkingState? autoTextState = null,
@@ -421,7 +421,7 @@ public static class RotaryCc3dOutputHost
 
     static bool HasLayerExposure(TELVIBEX.Laser.Protocol.SegmentedRotaryMarkSegment segment) =>
         !segment.MotionOnly
-        && Laser.Protocol.RotarySurfaceExecutionPlan.HasGeometry(segment.Groups);
+        && TELVIBEX.Laser.Protocol.RotarySurfaceExecutionPlan.HasGeometry(segment.Groups);
 
     /// <summary>Creates and validates one exact-order sequence for the supplied templates.</summary>
     internal static LayerIoSequence? PrepareLayerIoSequence(
@@ -638,7 +638,7 @@ public static class RotaryCc3dOutputHost
 
     static async Task<bool> MarkSegmentsWithLayerIoAsync(
         IReadOnlyList<TELVIBEX.Laser.Protocol.SegmentedRotaryMarkSegment> originalSegments,
-        Laser.Protocol.RotarySurfaceExecutionPlan? originalPlan,
+        TELVIBEX.Laser.Protocol.RotarySurfaceExecutionPlan? originalPlan,
         Core.ExtensionAxis.ExtensionAxisConfig config, Action<double> onMoveCommitted,
         CancellationToken ct, bool surfaceFocus,
         Core.Laser.AutoTextMarkingState? autoTextState,

@@ -17,7 +17,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 
 public static partial class RotaryMarkHelper
 {
-    public static async Task<IRotTextMarkWorkpiece> TransformTextAsync(
+    internal static async Task<IRotTextMarkWorkpiece> TransformTextAsync(
         IReadOnlyList<RotaryTextSource> sources,
         RotTextMarkController controller,
         RotaryWorkArea? area,

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Resources;
+using Localization = TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 {

@@ -948,7 +948,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                         accepted++;
                     }
                 }
-                DiagLog($"角度项预览 [{itemIndex}/{items.Count}] angle=0x{item.FpgaCylinderAngle:X4}({item.AngleDegrees:F2}dig) nodX=0x{item.FpgaWrapNodeX:X4} tracks={item.Tracks.Count} pointsPerTrack=[{string.Join(",", itemPointCounts)}] pathPoints={item.PathPoints?.Count ?? 0} markType={item.MarkType} accepted={accepted}");
+                DiagLog($"角度项预览 [{itemIndex}/{items.Count}] angle={item.AngleDegrees:F2}dig tracks={item.Tracks.Count} pointsPerTrack=[{string.Join(",", itemPointCounts)}] accepted={accepted}");
             }
             return result;
         }

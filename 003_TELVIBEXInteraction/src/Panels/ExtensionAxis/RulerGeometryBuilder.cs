@@ -681,7 +681,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis {
 
             // The justification is fixed at bottom-left. Alignment is applied afterwards through
             // the anchor offset computed from the display bounds.
-            text.Justification = TextJustification.BottomLeft;
+            text.Justification = TextJustification.Left;
             // Spacing of 0.0001 or less keeps the Text default.
             if (el.TextSpacing > 0.0001)
                 text.TextSpacing = el.TextSpacing;
@@ -693,7 +693,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis {
                 text.Engraving.IsOutlineEnabled = el.OutlineEnable;
                 text.Engraving.HatchPenNumber = el.FillPenNo;
                 // With fill on but no style chosen, crosshatch is used.
-                text.Engraving.Style = el.FillStyle != HatchStyle.None ? el.FillStyle : HatchStyle.Crosshatch;
+                text.Engraving.Style = el.FillStyle != HatchStyle.None ? el.FillStyle : HatchStyle.CrossHatch;
                 if (el.FillSpacing > 1e-6) text.Engraving.HatchSpacing = el.FillSpacing;
                 text.Engraving.StartAngle = el.FillAngle;
                 text.Engraving.OutlineMargin = el.FillMargin;
@@ -984,7 +984,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis {
                             // One converter is created lazily and reused for all labels in this
                             // call.
                             sc ??= new SketchConverter();
-                            var labelTracks = sc.ConvertShapeToTracks(moved);
+                            var labelTracks = sc.ConvertShapeToTracks(moved, Trsf.Identity);
                             tracks.AddRange(labelTracks);
                         }
                     }

@@ -580,8 +580,6 @@ namespace TELVIBEX.Interaction.Panels.Laser
                     && Enum.IsDefined(field)) _Field = field;
                 Choices = _Type.IsEnum
                     ? Enum.GetValues(_Type).Cast<object>()
-                        .Where(item => item is not HatchStyle style
-                            || style != HatchStyle.ObjectFill || Equals(item, value))
                         .Select(item => new Option(item, WorkbookToolsText.T(
                             "MaterialChoice_" + item))).ToArray()
                     : Array.Empty<Option>();

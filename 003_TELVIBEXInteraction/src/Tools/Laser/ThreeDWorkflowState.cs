@@ -49,10 +49,10 @@ public static class ThreeDWorkflowState
         var hasProjection = artworks.Length > 0 && projected == artworks.Length;
         // Steps are checked in order. With models and 3 artworks of which 2 are projected, the
         // step is Project.
-        var step = models.Length == 0 ? ThreeDWorkflowStep.CreateObject
-            : artworks.Length == 0 ? ThreeDWorkflowStep.AddArtwork
-            : !hasProjection ? ThreeDWorkflowStep.Project
-            : ThreeDWorkflowStep.Engrave;
+        var step = models.Length == 0 ? ThreeDWorkflowStep.Model
+            : artworks.Length == 0 ? ThreeDWorkflowStep.Artwork
+            : !hasProjection ? ThreeDWorkflowStep.Projection
+            : ThreeDWorkflowStep.Ready;
         return new ThreeDWorkflowSnapshot
         {
             CurrentStep = step,
@@ -70,11 +70,11 @@ public static class ThreeDWorkflowState
     /// Solids and meshes count as models unless they carry a crystal point cloud component.
     /// </summary>
     public static bool IsModelBody(Body? body) =>
-        body?.Shape?.ShapeType is ShapeType.Solid or ShapeType.MeshShape
+        body?.Shape?.ShapeType is ShapeType.Solid or ShapeType.Mesh
         && body.FindComponent<CrystalPointCloudComponent>(false) is null;
 
     public static bool IsArtworkBody(Body? body) =>
-        body?.Shape is IEngravable && body.Shape.ShapeType == ShapeType.Artwork;
+        body?.Shape is IEngravable && body.Shape.ShapeType == ShapeType.Sketch;
 
     public static bool HasValidProjection(Body? body, Model? document)
     {

@@ -10,6 +10,9 @@ namespace TELVIBEX.Interaction.Tools.Laser;
 /// </summary>
 public class CalibrationProfile
 {
+    /// <summary>The schema that new and current profiles are written with.</summary>
+    public const int CurrentSchemaVersion = 3;
+
     /// <summary>
     /// New profiles start at 3, and a file without this field also reads as 3, because the
     /// initializer runs before JSON values are applied.
