@@ -77,7 +77,7 @@ namespace TELVIBEX.Window
         private void OpenStorageSettings_OnClick(object sender, RoutedEventArgs e)
         {
             SystemParametersDialog.ShowIfAllowed(
-                System.Windows.Window.GetWindow(this), requireAdmin: false, showWarning: true);
+                System.Windows.Window.GetWindow(this), showStorage: true);
             // The dialog may have changed the storage settings, so the status line is refreshed
             // afterward.
             UpdateStorageStatus();

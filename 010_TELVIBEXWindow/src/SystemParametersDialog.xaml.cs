@@ -66,15 +66,30 @@ public partial class SystemParametersDialog : System.Windows.Window
         Closing += OnClosing;
     }
 
-    public static bool ShowIfAllowed(System.Windows.Window? owner, bool showEditing = false, bool showStorage = false)
+    /// <summary>
+    /// Opens the dialog when the operator holds the configuration permission. Modal, it returns
+    /// whether the changes were accepted; modeless, it returns false at once. With
+    /// closeWhenAuthorizationFails, a commit that finds the permission gone closes the dialog
+    /// (discarding) instead of leaving it open with the message. advancedSelected opens on the
+    /// editing page's grid and nudge settings.
+    /// </summary>
+    public static bool ShowIfAllowed(System.Windows.Window? owner, bool showEditing = false, bool showStorage = false,
+        bool modal = true, bool closeWhenAuthorizationFails = false, bool advancedSelected = false)
     {
         if (!UserSession.EnsurePermission(UserPermission.SystemConfiguration, owner)) return false;
-        var dialog = new SystemParametersDialog { Owner = owner };
+        var dialog = new SystemParametersDialog { Owner = owner, _CloseWhenAuthorizationFails = closeWhenAuthorizationFails };
         // When both flags are set, the storage options take precedence over the editing grid.
         if (showStorage) dialog.ShowStorageOptions();
-        else if (showEditing) dialog.ShowEditingGrid();
+        else if (showEditing || advancedSelected) dialog.ShowEditingGrid();
+        if (!modal)
+        {
+            dialog.Show();
+            return false;
+        }
         return dialog.ShowDialog() == true;
     }
+
+    private bool _CloseWhenAuthorizationFails;
 
     private void CategoryTreeView_OnSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
@@ -196,6 +211,7 @@ public partial class SystemParametersDialog : System.Windows.Window
         {
             InputError.Text = Tr.T("Options_PermissionChanged");
             InputError.Visibility = Visibility.Visible;
+            if (_CloseWhenAuthorizationFails) Close();
             return false;
         }
 

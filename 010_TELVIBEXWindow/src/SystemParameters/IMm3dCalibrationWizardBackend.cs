@@ -1,9 +1,10 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Core = TELVIBEX.Core.Laser.Calibration;
+using TELVIBEX.Core.Laser.Calibration;
 
 namespace TELVIBEX.Window.SystemParameters;
+using Core = TELVIBEX.Core.Laser.Calibration;
 
 /// <summary>
 /// What the calibration wizard and its dialogs ask of the calibration run behind them (rows,

@@ -323,6 +323,9 @@ public partial class LensManagerParametersView
         OpenCorrectionEditor((LensGrid.SelectedItem as LensManagerRow)?.LensPath);
     }
 
+    /// <summary>Imports a lens file: it is chosen, opened in the correction editor and staged.</summary>
+    private void ImportButton_OnClick(object sender, RoutedEventArgs e) => OpenCorrectionEditor(null);
+
     private static string? ChooseCalibrationSource()
     {
         var dialog = new OpenFileDialog

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using LocalMessageBox = TELVIBEX.Window.Application.MessageBoxX;
 
 public partial class Mm3dCalibrationWizard
 {

@@ -2,9 +2,9 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Core = TELVIBEX.Core.Laser.Calibration;
 
 namespace TELVIBEX.Window.SystemParameters;
+using Core = TELVIBEX.Core.Laser.Calibration;
 
 internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBackend
 {

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Common;
 using TELVIBEX.Resources.Localization;
-using ExchangeLens = TELVIBEX.Exchange.Primitives.SpecializedLens;
 using OperatorText = TELVIBEX.Resources.Localization.OperatorErrorText;
 
 namespace SOLROVIA.CalibrationBench;
