@@ -12,7 +12,6 @@ using System.Text.Json;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Core.ExtensionAxis;
-using ThreeD = TELVIBEX.Core.ThreeD;
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Interaction.Tools;

@@ -7,7 +7,6 @@ using TELVIBEX.Core;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Messages;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
 using System.Linq;

@@ -32,11 +32,9 @@ using TELVIBEX.Interaction.Dialogs.Tpm;
 using TELVIBEX.Interaction.Panels;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
-using static TELVIBEX.Core.Geometry.VectorGeometric;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Occt;
-using CcLogicalView = TELVIBEX.Interaction.Panels.VisionCalibration.CcLogicalView;
 using Keyboard = System.Windows.Input.Keyboard;
 using MouseButtonState = System.Windows.Input.MouseButtonState;
 using MsGroup = System.Windows.Controls.Grid;
@@ -62,7 +60,6 @@ using Label = System.Windows.Controls.Label;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using AvalonDockPane = AvalonDock.Layout.LayoutAnchorable;
 using ImageSource = System.Windows.Media.ImageSource;
-using static TELVIBEX.Core.Scanning.AxisFromC;
 
 #endregion
 

@@ -25,12 +25,7 @@ using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Interaction.Tools;
 using TELVIBEX.Interaction.Tools.Laser;
-using Res = TELVIBEX.Resources.Localization.Res;
-using SetStatus = TELVIBEX.Core.UI.WorkflowNotification;
-using MessageWindow = TELVIBEX.Core.UI.Notification;
 using OCCTPnt = TELVIBEX.Occt.Pnt;
-using CanvasTELVIBEXEntity = TELVIBEX.Core.TELVIBEXEntity;
-using CanvasColor = TELVIBEX.Core.TELVIBEXColor;
 
 namespace TELVIBEX.Window
 {

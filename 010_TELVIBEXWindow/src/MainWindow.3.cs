@@ -38,7 +38,6 @@ using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Occt;
 using TELVIBEX.Resources.Localization;
 using FileMode = System.IO.FileMode;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace TELVIBEX.Window
 {

@@ -42,12 +42,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using ListBox = System.Windows.Controls.ListBox;
 using Orientation = System.Windows.Controls.Orientation;
 using TELVIBEX.Resources;
-using MoveCylinderGuide = SOLROVIA.Planar.Host.Automation.ExtensionAxisCapabilities.MoveCylinderGuide;
-using MarkingControl = SOLROVIA.Planar.Host.Automation.IMarkingControl;
-using MarkCoordinate = SOLROVIA.Planar.Laser.Marking.Coordinates.Coordinate;
-using global::SOLROVIA.Planar.Laser.Marking.Interoperability;
-using BackingFocusSettings = TELVIBEX.Core.Shapes.EngravingBackingFocusSettings;
-using DynamicFocusDepthSource = TELVIBEX.Core.Shapes.MarkFocusDepthSource;
 
 namespace TELVIBEX.Window;
 

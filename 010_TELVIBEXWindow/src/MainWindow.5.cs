@@ -30,7 +30,6 @@ using System.Windows.Threading;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
-using TELVIBEX.Core.Messages;
 using TELVIBEX.Core.Tiling;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
@@ -43,13 +42,10 @@ using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
-using ConfigSerializer = TELVIBEX.Core.Storages.Serializer.ConfigSerializer;
 using DynamicMarkingRunner = TELVIBEX.Window._3D.DynamicMarkingRunner;
 using DynamicMarkPreview = TELVIBEX.Window._3D.DynamicMarkPreview;
 using Environment = System.Environment;
 using JsonSerializer = System.Text.Json.JsonSerializer;
-using SerializerAttribute = TELVIBEX.Core.Storages.Serializer.SerializerAttribute;
-using SXYPosition = TELVIBEX.Core.Mathematics.XYPosition;
 
 partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicFocusOutput {
     /// <summary>
@@ -192,13 +188,16 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
         // Runs on the UI thread so the run fields are read and cancelled there.
         if (!Dispatcher.CheckAccess())
             return await Dispatcher.InvokeAsync(StopActiveTiledOutputAsync).Task.Unwrap();
+        var session = StopActiveTiledSessionAsync();
         var run = _TiledDirectRun;
         // Nothing is running, which counts as stopped.
-        if (run is null)
+        if (run is null) {
+            await session;
             return true;
+        }
         // Cancel first, then wait for the worker; a failure of the run propagates to the caller.
         _TiledDirectCancellation?.Cancel();
-        await run;
+        await Task.WhenAll(session, run);
         return true;
     }
 

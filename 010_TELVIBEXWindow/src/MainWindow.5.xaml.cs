@@ -16,9 +16,7 @@ using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.Usb;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
-using StandardTilingDialog = TELVIBEX.Interaction.Dialogs.Processing.TilingDialog;
 using Point = System.Windows.Point;
-using ChatMessage = TELVIBEX.Interaction.AI.ChatMessage;
 using DragEventArgs = System.Windows.DragEventArgs;
 
 namespace TELVIBEX.Window;

@@ -48,11 +48,7 @@ namespace TELVIBEX.Window
             public bool IsVisible { get; set; } = true;
         }
 
-        internal readonly record struct MarkingRangeSnapshot(
-            double? FieldMm,
-            double? MinimumZ,
-            double? MaximumZ,
-            NormalThreeDMarkingRangeStatus Status);
+        // MarkingRangeSnapshot is declared once, in MainWindow.2.cs.
 
         internal sealed partial class Cc3dManualZRuntime
             : IMechanicalZProgramRuntime,

@@ -387,7 +387,8 @@ private void AttachTiledOutput(TiledExecutionSession session) {
 			}
 		}
 
-		internal Task StopActiveTiledOutputAsync() {
+		// The session half of StopActiveTiledOutputAsync (MainWindow.5.cs), which also stops the direct run.
+		private Task StopActiveTiledSessionAsync() {
 			// Incremented first so that a round between its checks still sees the stop. Returns
 			// the active session's stop task, or a completed task when none is active.
 			Interlocked.Increment(ref _tiledOutputStopGeneration);

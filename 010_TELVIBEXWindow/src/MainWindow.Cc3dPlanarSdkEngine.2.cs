@@ -35,7 +35,7 @@ public partial class MainWindow
         /// </summary>
         private (double FieldWidth, bool HasMechanicalZ) GetSendOptions()
         {
-            return (fqi._CurrentThreeDFieldSize, LoadZConfiguration()?.Cc3dMechanicalZEnabled ?? false);
+            return (_window._CurrentThreeDFieldSize, LoadZConfiguration()?.Cc3dMechanicalZEnabled ?? false);
         }
 
         private (
@@ -158,7 +158,7 @@ public partial class MainWindow
                     "The document changed while SOLROVIA was preparing it.");
             }
 
-            return (groups, outlines, fqi._CurrentThreeDFieldSize, document);
+            return (groups, outlines, _window._CurrentThreeDFieldSize, document);
         }
 
         private static IDisposable? CaptureDetachedDocumentDiagnostics()
@@ -268,7 +268,7 @@ public partial class MainWindow
                 CC3DProtocolTraceDocument? protocol = null;
                 CC3DDecodedTrace? decoded = null;
                 var completeCompile = await OnWindowAsync(() =>
-                    fqi._TryCompileNormalThreeDProtocol(
+                    _window._TryCompileNormalThreeDProtocol(
                         out protocol,
                         out decoded,
                         true,
@@ -304,7 +304,7 @@ public partial class MainWindow
                     previewDecoded = null!;
                     token.ThrowIfCancellationRequested();
                     var completeHead = await OnWindowAsync(() =>
-                        fqi._TryCompileNormalThreeDProtocol(
+                        _window._TryCompileNormalThreeDProtocol(
                             out var headProtocol,
                             out var headDecoded,
                             true,
@@ -438,223 +438,7 @@ public partial class MainWindow
             }
         }
 
-        public async Task StartRedLightAsync(
-            string deviceSessionToken,
-            string preparedJobToken,
-            bool loop,
-            double speedMmPerSecond,
-            CancellationToken ct)
-        {
-            DeviceSession session;
-            PreparedJob prepared;
-            Operation? operation = null;
-            // The job lookup, expiry check and StartOperation all happen under one lock, so the
-            // job cannot be removed between the check and the start.
-            lock (_gate)
-            {
-                ct.ThrowIfCancellationRequested();
-                session = RequireSession(deviceSessionToken, true);
-                if (!_preparedJobs.TryGetValue(preparedJobToken, out var record))
-                {
-                    throw Error(
-                        "PREPARED_JOB_NOT_FOUND",
-                        "Prepare the file again before starting.");
-                }
-                // A prepared job can only be started by the session that prepared it.
-                if (record.DeviceSessionId != session.Id)
-                {
-                    throw Error(
-                        "PREPARED_JOB_MISMATCH",
-                        "The prepared file belongs to another device session.");
-                }
-                // A job whose expiry time equals the current time already counts as expired. It is
-                // removed so that later lookups report it as not found.
-                if (record.ExpiresUtc <= DateTimeOffset.UtcNow)
-                {
-                    _preparedJobs.Remove(preparedJobToken);
-                    throw Error(
-                        "PREPARED_JOB_EXPIRED",
-                        "Prepare the file again before starting.");
-                }
-                prepared = record.Prepared;
-                operation = StartOperation(
-                    session,
-                    OperationKind.Preview,
-                    (owned, token) => RunPreviewAsync(
-                        session,
-                        prepared,
-                        owned,
-                        loop,
-                        speedMmPerSecond,
-                        token));
-            }
-
-            // A null operation from StartOperation is reported as a missing prepared job.
-            if (operation is null)
-            {
-                throw Error(
-                    "PREPARED_JOB_NOT_FOUND",
-                    "Prepare the file again before starting.");
-            }
-            await WaitForControlAsync(operation, ct).ConfigureAwait(false);
-        }
-
-        private async Task RunPreviewAsync(
-            DeviceSession session,
-            PreparedJob prepared,
-            Operation operation,
-            bool loop,
-            double speed,
-            CancellationToken token)
-        {
-            // The lease is taken synchronously and disposed only after the owned run has completed
-            // or failed to start.
-            if (!LaserOperationLaunchGate.TryAcquire(
-                    "SOLROVIA SDK red-light preview",
-                    LaserOperationCapability.MotionAndDiagnostics,
-                    out var lease))
-            {
-                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
-            }
-            using (lease)
-            {
-                var (context, laserType) = await CaptureOutputContextAsync(session, token).ConfigureAwait(false);
-                ValidateField(prepared.FieldWidth, prepared.FieldHeight, context.FieldSizeMm);
-                IReadOnlyList<LaserTrack> outlines = prepared.Outlines;
-                // For documents with dynamic stages, the outlines are rebuilt from the loaded
-                // bodies with freshly loaded settings, so the current red-light style applies.
-                var document = prepared.Document;
-                if (document is not null)
-                {
-                    // Rebuild the red-light outlines from the loaded document
-                    // on the window thread.
-                    outlines = await OnWindowAsync(
-                        () => BuildDocumentOutlines(
-                            document.Bodies,
-                            LoadDocumentSettings()),
-                        token).ConfigureAwait(false);
-                }
-                // An empty outline list is rejected before anything is compiled.
-                if (outlines.Count == 0)
-                {
-                    throw Error("NO_PREVIEW_OUTLINE", "The job contains no red-light outline.");
-                }
-                // The preview group uses zero power, and the caller's speed for both marking and
-                // jumps. The mark path passes a speed of 0.
-                var previewGroup = new TELVIBEXPenGroup
-                {
-                    Label = "SDK preview",
-                    PowerPercent = 0,
-                    SpeedMmPerS = speed,
-                    JumpSpeedMmPerS = speed,
-                    FrequencyHz = 20000,
-                    PulseWidthUs = 1,
-                    LaserOnDelayUs = 0,
-                    EndWaitUs = 0,
-                    Tracks = outlines.Select(track =>
-                        TrackClose(track)
-                            ? ClosedTrack(track)
-                            : track).ToList()
-                };
-                if (!fqi._TryCompileNormalThreeDProtocol(
-                        out var protocol,
-                        out _,
-                        true,
-                        new[] { previewGroup },
-                        context,
-                        null,
-                        false,
-                        true,
-                        laserType,
-                        true,
-                        false,
-                        false,
-                        null,
-                        500000,
-                        token,
-                        false,
-                        false,
-                        false,
-                        null,
-                        null,
-                        null,
-                        false,
-                        null,
-                        null,
-                        default(Pnt?),
-                        false,
-                        false))
-                {
-                    throw Error("PREVIEW_COMPILE_FAILED", "CT3D preview compilation did not produce a trajectory.");
-                }
-                if (!TryCreateNormalThreeDExecutionRequest(
-                        session.Board.DevicePath,
-                        protocol,
-                        CC3DExecutionMode.Preview,
-                        laserType,
-                        out var request,
-                        loop ? 1000000u : 1u,
-                        0,
-                        null,
-                        null,
-                        null,
-                        null,
-                        null,
-                        false,
-                        false,
-                        true,
-                        null,
-                        false,
-                        null,
-                        false,
-                        null))
-                {
-                    throw Error("PREVIEW_PREPARATION_FAILED", "The CT3D preview could not be prepared.");
-                }
-                // The request is built lazily. A lost lease throws DEVICE_BUSY, and requests with
-                // a runtime preview window run as a planar trajectory preview instead of a normal
-                // run.
-                if (!fqi._NormalThreeDHardwareRun.TryStartOwned(
-                        CC3DExecutionMode.Preview,
-                        "SOLROVIA SDK red-light preview",
-                        () => request,
-                        lease,
-                        _ =>
-                        {
-                            throw Error("DEVICE_BUSY", "The CT3D preview lease was lost.");
-                        },
-                        null,
-                        out var owned,
-                        () => NormalThreeDCc3dSafetyState.Capture(session.Service),
-                        (preparedLiveRequest, token) =>
-                            preparedLiveRequest.RuntimePreviewWindow.HasValue
-                                ? RunPlanarTrajectoryPreviewAsync(
-                                    session,
-                                    prepared,
-                                    preparedLiveRequest,
-                                    token)
-                                : session.Service.RunNormalAsync(preparedLiveRequest, token)))
-                {
-                    throw Error("DEVICE_BUSY", "Another SOLROVIA optical operation is still active.");
-                }
-                // Cancelling the token asks the owned run to stop. The registration is disposed
-                // once the run has ended.
-                using (token.Register(() => fqi._NormalThreeDHardwareRun.RequestStop(owned)))
-                {
-                    await owned.Completion.ConfigureAwait(false);
-                    if (owned.Failure is { } failure)
-                    {
-                        throw HardwareFailure(
-                            "PREVIEW_FAILED",
-                            "SOLROVIA could not complete the red-light preview. See device diagnostics in SOLROVIA.",
-                            failure);
-                    }
-                    // A run stopped through cancellation finishes without a failure, so this check
-                    // reports it as cancelled rather than completed.
-                    token.ThrowIfCancellationRequested();
-                }
-            }
-        }
+        // StartRedLightAsync and RunPreviewAsync are built once, in MainWindow.cc3d-op.cs.
 
         /// <summary>
         /// Only preview operations are stopped here.
@@ -679,7 +463,7 @@ public partial class MainWindow
                     (_, token) => ParkAsync(session, token));
             }
 
-            await WaitForControlAsync(operation, ct).ConfigureAwait(false);
+            await WaitForOperationAsync(operation, ct).ConfigureAwait(false);
         }
 
         private async Task ParkAsync(DeviceSession session, CancellationToken ct)
@@ -692,7 +476,7 @@ public partial class MainWindow
                         using var ownerGate = session.BeginOwnerStart();
                         // An alarm reset must succeed before any park motion is built. If the
                         // reset fails, the park stops here and no trajectory is compiled.
-                        if (!await fqi.ExecuteCc3dHardwareAlarmResetAsync(
+                        if (!await _window.ExecuteCc3dHardwareAlarmResetAsync(
                                 session.Service,
                                 ct).ConfigureAwait(false))
                         {
@@ -985,7 +769,7 @@ public partial class MainWindow
                         high,
                         token));
             }
-            await WaitForControlAsync(operation, ct).ConfigureAwait(false);
+            await WaitForOperationAsync(operation, ct).ConfigureAwait(false);
         }
 
         private static async Task WriteDigitalOutputAsync(
@@ -1036,8 +820,8 @@ public partial class MainWindow
                     ?? new ConfigParametersSettings();
                 settings = settings.ResolveRuntimeSettings();
                 session.Service.StartPortMonitoring(settings.ToPortMonitorConfig());
-                var context = fqi._CreateNormalThreeDCompilationContext(
-                    fqi._CurrentThreeDFieldSize,
+                var context = _window._CreateNormalThreeDCompilationContext(
+                    _window._CurrentThreeDFieldSize,
                     settings);
                 MainWindow.ValidateNormalThreeDProductionCalibration(
                     context.FieldSizeMm,
@@ -1078,10 +862,10 @@ public partial class MainWindow
                         "DEVICE_BUSY",
                         $"Finish the active {activeOperation} before using CT3D manual Z output.");
                 }
-                var runtime = fqi._normalThreeDZRuntimeSession;
+                var runtime = _window._normalThreeDZRuntimeSession;
                 if (runtime is null || runtime.Hardware?.Available != true)
                 {
-                    runtime = fqi._CreateZRuntimeSession();
+                    runtime = _window._CreateZRuntimeSession();
                     if (runtime is null)
                     {
                         throw Error("DEVICE_UNAVAILABLE", "SOLROVIA could not open the process-local Z session.");
@@ -1107,27 +891,13 @@ public partial class MainWindow
                         throw Error("DEVICE_INTERNAL_ERROR", "CT3D Z output attempted to borrow the marking service.");
                     }
                     // The runtime is stored only after every check has passed.
-                    fqi._normalThreeDZRuntimeSession = runtime;
+                    _window._normalThreeDZRuntimeSession = runtime;
                 }
                 return (runtime, LoadZConfiguration());
             }, ct);
         }
 
-        public async Task<PlanarZAxisStatus> GetZAxisStatusAsync(
-            string deviceSessionToken,
-            CancellationToken ct)
-        {
-            ct.ThrowIfCancellationRequested();
-            DeviceSession session;
-            lock (_gate)
-            {
-                session = RequireSession(deviceSessionToken, true);
-            }
-            var (runtime, config) = await CaptureZAsync(session, ct).ConfigureAwait(false);
-            // The status comes from a runtime that CaptureZAsync may have just created.
-            var owned = runtime.GetManualOperationStatus(config);
-            return new PlanarZAxisStatus(owned.JobId, owned.CanRun, owned.Homed, owned.Busy, owned.PositionMm);
-        }
+        // GetZAxisStatusAsync is built once, in MainWindow.Cc3dPlanarSdkEngine.3.cs (it answers the SDK's PlanarZAxisStatus).
 
         public Task StartZHomeAsync(string deviceSessionToken, CancellationToken ct)
         {

@@ -123,7 +123,7 @@ public partial class MainWindow
                         session.Active = null;
                     // The last Z operation is kept so status can still report its outcome after it
                     // ends.
-                    if (operation.Kind is OperationKind.ZHome or OperationKind.ZMoveRelative)
+                    if (operation.Kind is OperationKind.ZHome or OperationKind.ZMove)
                         session.LastZOperation = operation;
                 }
                 // Stop is disposed last, after the linked monitor has finished with its token.
@@ -151,7 +151,7 @@ public partial class MainWindow
                 // The session is checked again because it may have closed during the await above.
                 RequireSession(deviceSessionToken, true);
                 Operation? active = session.Active;
-                bool zOperationActive = active?.Kind is OperationKind.ZHome or OperationKind.ZMoveRelative;
+                bool zOperationActive = active?.Kind is OperationKind.ZHome or OperationKind.ZMove;
                 operation = zOperationActive ? active : session.LastZOperation;
                 // The reference counts as current only with a zero signal, a recorded homed
                 // reference, and the axis agreeing with that reference.
@@ -194,17 +194,7 @@ public partial class MainWindow
                 operation?.Failure?.Message);
         }
 
-        private async Task ParkAsync(DeviceSession session, CancellationToken ct)
-        {
-            bool ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync(
-                "SOLROVIA SDK park",
-                LaserOperationCapability.Motion,
-                lease => ParkUnderLeaseAsync(session, lease, ct),
-                null).ConfigureAwait(false);
-            // False means the lease was not granted, so the work never ran.
-            if (!ran)
-                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
-        }
+        // ParkAsync is built once, in MainWindow.Cc3dPlanarSdkEngine.2.cs.
 
         private async Task ExecuteMarkAsync(
             DeviceSession session,

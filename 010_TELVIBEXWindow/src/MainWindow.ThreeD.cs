@@ -10,7 +10,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Core.Workspace;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
@@ -19,10 +18,6 @@ using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Resources.Localization;
-using Mm3dCaptureFingerprints = SOLROVIA.CalibrationBench.Mm3dCaptureFingerprints;
-using Mm3dSequenceOptimizerSource = TELVIBEX.Laser.Protocol.SOLROVIA.Mm3dSequenceOptimizerSource;
-using Mm3dTrajectorySegment = SOLROVIA.CalibrationBench.Mm3dTrajectorySegment;
-using Mm3dTrajectorySegmentKind = SOLROVIA.CalibrationBench.Mm3dTrajectorySegmentKind;
 using SOLROVIA.CalibrationBench;
 
 namespace TELVIBEX.Window

@@ -29,7 +29,6 @@ using TELVIBEX.Resources.Localization;
 using Fluent;
 using Microsoft.Win32;
 using SkiaSharp;
-using attributes = TELVIBEX.Core.Attributes;
 using sortingTasks = System.Threading.Tasks;
 
 namespace TELVIBEX.Window;

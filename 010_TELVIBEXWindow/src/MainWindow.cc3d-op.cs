@@ -15,8 +15,6 @@ using TELVIBEX.Exchange.Dxf;
 using TELVIBEX.Resources.Localization;
 using SOLROVIA.PlanarMarking.Sdk;
 using Core = TELVIBEX.Core;
-using LaserMark = TELVIBEX.Mark;
-using LaserPenCommon = TELVIBEX.Core.Laser.LaserPen;
 using LanguageViewModel = TELVIBEX.Common.LanguageViewModel;
 using TELVIBEX.Resources;
 using TELVIBEX.Core.Laser;
@@ -27,8 +25,6 @@ using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Occt;
-using RS = TELVIBEX.Interaction.RelativeSize.RelativeSizeEngine;
-using static TELVIBEX.Core.ToolDefaultKeys;
 
 namespace TELVIBEX.Window
 {
@@ -89,7 +85,7 @@ namespace TELVIBEX.Window
                     if (prepared.Document != null)
                     {
                         outlines = await OnWindowAsync(
-                            () => _owner.BuildRedLightOutlinesFromPath(
+                            () => _window.BuildRedLightOutlinesFromPath(
                                 prepared.Document,
                                 requireComplete: true),
                             token)
@@ -122,7 +118,7 @@ namespace TELVIBEX.Window
                             Tracks = tracks,
                         },
                     };
-                    if (!_owner._TryCompileNormalThreeDProtocol(
+                    if (!_window._TryCompileNormalThreeDProtocol(
                             out doc,
                             out _,
                             singleSegment: true,
@@ -159,7 +155,7 @@ namespace TELVIBEX.Window
                     }
                     // Ownership of the lease passes to the hardware run. The busy error also
                     // covers the case where another optical run started after the lease was taken.
-                    if (!_owner._NormalThreeDHardwareRun.TryStartOwned(
+                    if (!_window._NormalThreeDHardwareRun.TryStartOwned(
                             CC3DExecutionMode.RedLightPreview,
                             "SOLROVIA SDK red-light preview",
                             () => request,
@@ -197,7 +193,7 @@ namespace TELVIBEX.Window
             /// Returns once the operation has been accepted, not when the preview finishes.
             /// Completion is observed through the operation itself.
             /// </summary>
-            public async Task ExecuteOutputMarkAsync(
+            public async Task StartRedLightAsync(
                 string deviceSessionToken,
                 string preparedJobToken,
                 bool loop,
@@ -277,7 +273,7 @@ namespace TELVIBEX.Window
                     LaserOperationCapability.DigitalOutput,
                     async _ =>
                     {
-                        await _owner._NormalThreeDHardwareRun
+                        await _window._NormalThreeDHardwareRun
                             .WriteRedLightOutputAsync(
                                 mask,
                                 high,

@@ -40,12 +40,9 @@ using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
-using BrushColor = TELVIBEX.Interaction.Tools.Color.BrushColor;
 using WpfPoint = System.Windows.Point;
 using PathGeometry = System.Windows.Media.PathGeometry;
-using ToolState = TELVIBEX.Interaction.ToolState;
 using TELVIBEX.Exchange;
-using FileMenuViewModel = TELVIBEX.Exchange.FileMenu.FileMenuViewModel;
 
 namespace TELVIBEX.Window;
 

@@ -17,8 +17,6 @@ using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Interaction;
 using TELVIBEX.Resources.Localization;
 using Microsoft.Win32;
-using CoreVector2 = TELVIBEX.Core.Math.Vector2;
-using LogicLaserStatus = TELVIBEX.Core.Laser.LaserStatus;
 
 namespace TELVIBEX.Window
 {

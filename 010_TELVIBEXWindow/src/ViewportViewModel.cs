@@ -1,5 +1,5 @@
 using System; using System.Diagnostics; using System.IO; using System.Linq; using System.Windows; using System.Windows.Threading;
-using TELVIBEX.AppCore.Update; using TELVIBEX.Interaction; using TELVIBEX.Interaction.Dialogs; using TELVIBEX.Interaction.Logic; using TELVIBEX.Presentation; using TELVIBEX.Resources.Localization;
+using TELVIBEX.Interaction; using TELVIBEX.Interaction.Dialogs; using TELVIBEX.Presentation; using TELVIBEX.Resources.Localization;
 namespace TELVIBEX.Window;
     public class ViewportViewModel {
         /// <summary>
