@@ -324,13 +324,13 @@ namespace TELVIBEX.Window
                 // The session is bound to the connection epoch current at construction. A stale
                 // epoch fails construction before any executor is used.
                 var epoch = _service.CaptureConnectionEpoch();
-                if (!epoch.IsCurrent)
+                if (!epoch.Valid)
                     throw new InvalidOperationException(AxisSettingsText.T("RotaryCc3dStateChanged"));
-                _connection = new RotaryCc3dConnectionSnapshot(_service, _devicePath, epoch.ConnectionEpoch);
+                _connection = new RotaryCc3dConnectionSnapshot(_service, _devicePath, epoch.Generation);
                 // The device path is upper-cased, so paths differing only in case give equal
                 // identities. The epoch is included, so a reconnect on the same path yields a
                 // different identity.
-                _connectionIdentity = (_service, _devicePath.ToUpperInvariant(), epoch.ConnectionEpoch);
+                _connectionIdentity = (_service, _devicePath.ToUpperInvariant(), epoch.Generation);
                 _encoderObserver = _service.CreateEncoderObserver();
                 _laserType = type;
                 _lease = lease;
@@ -348,7 +348,7 @@ namespace TELVIBEX.Window
                 // path, are compared as well.
                 return _connection.IsCurrent(
                     _board.Service, _board.DevicePath, _service.OpenedDevicePath,
-                    (epoch.ConnectionEpoch, epoch.IsCurrent && _board.IsConnected));
+                    (epoch.Generation, epoch.Valid && _board.IsConnected));
             }
 
         }

@@ -119,7 +119,7 @@ public partial class MainWindow
         }
         public Task MoveRelativePulsesAsync(ExtensionAxisConfig config,long pulses,CancellationToken ct)=>MovePulsesAsync(config,pulses,ct,false);
         public Task MoveHomeStepAsync(ExtensionAxisConfig config,long pulses,CancellationToken ct)=>MovePulsesAsync(config,pulses,ct,true);
-        public async Task<(int Pulses,int EncoderCounts)> ReadEncoderPositionAsync(
+        public async Task<(int Position,int Value)> ReadEncoderPositionAsync(
             ExtensionAxisConfig config, int encoderChannel, CancellationToken ct)
         {
             // Only the three physical encoder inputs are accepted, numbered 0 to 2.
@@ -241,6 +241,16 @@ public partial class MainWindow
                 await _serial.WaitAsync().ConfigureAwait(false);
                 _serial.Release();
             }
+        }
+        /// <summary>
+        /// Stops the session once; later operations throw ObjectDisposedException. The lease stays
+        /// with the caller that supplied it.
+        /// </summary>
+        public async ValueTask DisposeAsync()
+        {
+            if(_disposed)return;
+            try{await StopAsync().ConfigureAwait(false);}
+            finally{_disposed=true;_stop.Dispose();}
         }
         public void ValidateLayerIo(LayerIoSource source)
         {

@@ -393,7 +393,7 @@ public partial class MainWindow : System.Windows.Window,
         OpenReliefAuxiliary(
             IDisposable lease, CancellationToken ct,
             TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive drive =
-                TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive.Xy,
+                TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive.Legacy,
             double? opticalHeightMm = null,
             TELVIBEX.Interaction.Panels.Relief.CrystalOpticalFocusIdentity? identity = null)
     {
@@ -439,7 +439,7 @@ public partial class MainWindow : System.Windows.Window,
             profile, null, context.LensAffine,
             context.CoordinateSpanMm, context.AreaCorrection);
         double referenceHeight = ResolveReliefAuxiliaryReferenceHeight(mapping);
-        if (drive == TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive.OpticalFocus)
+        if (drive == TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive.Optical)
         {
             ValidateReliefOpticalIdentity(lease, identity, true);
             var snapshot = TELVIBEX.Interaction.Panels.Relief.
@@ -454,7 +454,7 @@ public partial class MainWindow : System.Windows.Window,
             referenceHeight = opticalHeightMm.Value;
         }
         var physicalType = LaserDeviceState.CurrentType;
-        if (drive == TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive.OpticalFocus &&
+        if (drive == TELVIBEX.Interaction.Panels.Relief.ReliefFocusDrive.Optical &&
             ReliefOpticalFingerprint(context, physicalType) !=
             identity!.CalibrationFingerprint)
         {

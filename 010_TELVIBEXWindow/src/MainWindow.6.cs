@@ -216,7 +216,7 @@ namespace TELVIBEX.Window
             // The identity is stable id, device path and connection epoch joined by '|'. For
             // example, "B1", "P" and epoch 7 give "B1|P|7". A reconnect changes the epoch and
             // therefore the identity.
-            return board.StableId + "|" + board.DevicePath + "|" + captured.ConnectionEpoch.ToString();
+            return board.StableId + "|" + board.DevicePath + "|" + captured.Generation.ToString();
         }
 
         private async Task<CC3DXYPosition> ReadTiledStartPositionAsync(CC3DXYStageExecutor stage,

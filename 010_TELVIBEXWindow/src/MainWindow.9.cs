@@ -235,14 +235,5 @@ public partial class MainWindow
         return viewport != null && !viewport.IsDisposed && owner != null && !owner.IsDisposed && ReferenceEquals(viewport.WorkspaceController, owner);
     }
 
-    private static string FormatFiniteValue(double value, ref PointFormatState state)
-    {
-        // With no finite points recorded this returns null instead of text. G17 round-trips a
-        // double exactly; 0.1 prints as 0.10000000000000001.
-        if (state.finitePoints != 0L)
-        {
-            return value.ToString("G17", state.invariant);
-        }
-        return null;
-    }
+    // FormatFiniteValue repeats the local Bound of the source bounds log (MainWindow.8.cs), which is built.
 }

@@ -27,7 +27,7 @@ namespace TELVIBEX.Window
         private IReliefDynamicFocusSession _OpenReliefDynamicFocusSession(
             IDisposable operationLease,
             CancellationToken cancellationToken,
-            ReliefFocusDrive focusDrive = ReliefFocusDrive.FixedZ,
+            ReliefFocusDrive focusDrive = ReliefFocusDrive.Legacy,
             CrystalOpticalFocusIdentity expectedIdentity = null,
             ReliefOpticalHeightMode heightMode = ReliefOpticalHeightMode.Calibrated)
         {
@@ -41,7 +41,7 @@ namespace TELVIBEX.Window
             // calibration scan has produced a height profile.
             ValidateReliefOutputCombination(
                 MultiHeadLayoutStore.Load().Enabled);
-            if (focusDrive == ReliefFocusDrive.OpticalFocus)
+            if (focusDrive == ReliefFocusDrive.Optical)
             {
                 ValidateReliefAuxiliaryWorkspace(
                     IsTiledOutputActive,
@@ -124,7 +124,7 @@ namespace TELVIBEX.Window
             // Instrument entry/exit is part of the operation lifecycle and
             // must consume the runtime identity supplied by the headless
             // operation. Validation above proves both snapshots are identical.
-            if (focusDrive == ReliefFocusDrive.OpticalFocus &&
+            if (focusDrive == ReliefFocusDrive.Optical &&
                 ReliefOpticalFingerprint(context, laserType) !=
                 expectedIdentity.CalibrationFingerprint)
             {

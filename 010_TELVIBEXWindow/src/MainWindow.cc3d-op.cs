@@ -328,7 +328,7 @@ namespace TELVIBEX.Window
                 LaserPhysicalType laserType,
                 IDisposable lease,
                 double referenceHeight,
-                ReliefFocusDrive drive = ReliefFocusDrive.Z,
+                ReliefFocusDrive drive = ReliefFocusDrive.Legacy,
                 CrystalOpticalFocusIdentity? opticalIdentity = null)
             {
                 _owner = owner;
@@ -367,7 +367,7 @@ namespace TELVIBEX.Window
                         StringComparison.OrdinalIgnoreCase) &&
                     MainWindow.TilingSafety(_board, false);
                 if (!connectionCurrent) return false;
-                if (_drive == ReliefFocusDrive.OpticalDelay &&
+                if (_drive == ReliefFocusDrive.Optical &&
                     !_owner.IsReliefOpticalFocusCurrent(_opticalIdentity, _lease, true))
                     return false;
                 // When no Z observation exists this check passes. When one exists but the manual Z
@@ -439,7 +439,7 @@ namespace TELVIBEX.Window
                         null,
                         500000,
                         ct,
-                        _drive == ReliefFocusDrive.OpticalDelay,
+                        _drive == ReliefFocusDrive.Optical,
                         true,
                         false,
                         null,
@@ -479,7 +479,7 @@ namespace TELVIBEX.Window
                 // With optical-delay focus, the focus state is also rechecked through the input
                 // safety callback while the run executes. Any existing check is kept, and a
                 // missing one counts as passing.
-                if (_drive == ReliefFocusDrive.OpticalDelay)
+                if (_drive == ReliefFocusDrive.Optical)
                 {
                     var inputCheck = request.InputSafetyCheck;
                     request.InputSafetyCheck = inputs =>
@@ -496,7 +496,7 @@ namespace TELVIBEX.Window
             private void PrepareZ()
             {
                 // Mechanical Z preparation is refused in optical-delay mode.
-                if (_drive == ReliefFocusDrive.OpticalDelay)
+                if (_drive == ReliefFocusDrive.Optical)
                     throw new InvalidOperationException(
                         OpticalFocusText.T("ExternalModeRequired"));
                 // Runs once. After the settings exist, the captured config and observation are

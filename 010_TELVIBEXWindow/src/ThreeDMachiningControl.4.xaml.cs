@@ -308,18 +308,7 @@ public partial class ThreeDMachiningControl : System.Windows.Controls.UserContro
         return !TELVIBEX.Common.LaserOperationLaunchGate.IsHeld;
     }
 
-    /// <summary>
-    /// The checks run in order so each one can rely on the ones before it: a null body or a missing
-    /// document returns false before any member is read.
-    /// </summary>
-    private static bool IsTargetBodyInDocument(Body candidate, ref aja state)
-    {
-        return candidate is not null
-            && state.context?.Document is not null
-            && candidate.OwnerDocument == state.context.Document
-            && state.context.Document.Contains<InteractiveEntity>(candidate)
-            && state.context.Document.FindInstance(candidate.Guid) == candidate;
-    }
+    // IsTargetBodyInDocument repeats the local IsCurrentBody of MainWindow.Panels.ThreeD.xaml.cs, which is built.
 
     /// <summary>
     /// Stored through the serialization attributes so the focal value can be kept together with the
