@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using TELVIBEX.Core.Laser.Calibration;
 
 namespace TELVIBEX.Window;

@@ -180,7 +180,7 @@ namespace TELVIBEX.Window
                     (!settings.IsCalibrationMove || string.Equals(settings.CapturedDatumDeviceId,
                         TiledDatumDeviceIdentity(board), StringComparison.OrdinalIgnoreCase)),
                 InputSafetyCheck = inputs => board.Service is SOLROVIALaserHardwareService service &&
-                    service.IsTiledMotionInputSafe(inputs, blockOnActiveOutput: !preview),
+                    service.IsTiledMotionInputSafe(inputs, requireLaserReady: !preview),
                 Diagnostic = diagnostic =>
                 {
                     if (diagnostic.EvidencePath != null)

@@ -345,7 +345,7 @@ partial class MainWindow
                     InputSafetyCheck = inputs =>
                         ObserveInputs(observation, config, inputs) &&
                         board.Service is TELVIBEX.Laser.Protocol.SOLROVIA.SOLROVIALaserHardwareService hardware &&
-                        hardware.IsTiledMotionInputSafe(inputs, allowEstop: false),
+                        hardware.IsTiledMotionInputSafe(inputs, requireLaserReady: false),
                     PositionObserved = position =>
                         Observe(observation, config, position)
                 };

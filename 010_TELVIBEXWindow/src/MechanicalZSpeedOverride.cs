@@ -17,7 +17,7 @@ internal static class MechanicalZSpeedOverride {
 		return (Math.Max(config.MinSpeed, config.StartSpeed) * 100d / config.RunSpeed, config.MaxSpeed * 100d / config.RunSpeed);
 	}
 	internal static CC3DXYAxisSettings Apply(ExtensionAxisConfig config, double percent) {
-		var baseline = Cc3dMechanicalZMotion.CreateSettings(config, reverse: false);
+		var baseline = Cc3dMechanicalZMotion.CreateSettings(config, requireReliefEnabled: false);
 		var (minPercent, maxPercent) = Range(config);
 		if (!double.IsFinite(percent) || percent <= 0 || percent < minPercent || percent > maxPercent)
 			throw new ArgumentException(MechanicalZControlText.T("SpeedInvalid"));

@@ -38,7 +38,7 @@ internal sealed class MultiHeadCc3dRunCoordinator
                                     Action<MarkOutputAttribution>? completedOutput = null)
    {
       Validate(heads, lease);
-      bool exactTracks = heads[0].Request.Mode == CC3DExecutionMode.ExactDxfTracks;
+      bool exactTracks = heads[0].Request.Mode == CC3DExecutionMode.Mark;
       MarkOutputAttribution? output = null;
       if (exactTracks)
       {
@@ -182,7 +182,7 @@ internal sealed class MultiHeadCc3dRunCoordinator
       if (heads is null || heads.Count == 0) throw new InvalidOperationException(Tr.T("MW_NoMarkableTracks"));
       HashSet<string> boards = new(StringComparer.OrdinalIgnoreCase), paths = new(StringComparer.OrdinalIgnoreCase);
       // The mode comes from the first head, and every other head must match it.
-      var mode = heads[0]?.Request?.Mode ?? CC3DExecutionMode.ExactDxfTracks;
+      var mode = heads[0]?.Request?.Mode ?? CC3DExecutionMode.Mark;
       // Board IDs must start with "SN:". Board IDs and device paths must each be unique, ignoring
       // case. A preset barrier means the request already belongs to a run.
       foreach (MultiHeadCc3dRequest h in heads)
@@ -195,7 +195,7 @@ internal sealed class MultiHeadCc3dRunCoordinator
              || h.Request.BeforeFirstStartBarrierAsync is not null)
             throw new InvalidOperationException(AxisSettingsText.T("MultiHeadInvalidRequest"));
       // The lease must grant the capability that matches the shared mode.
-      var required = mode == CC3DExecutionMode.ExactDxfTracks ? LaserOperationCapability.ExactTrack
+      var required = mode == CC3DExecutionMode.Mark ? LaserOperationCapability.ExactTrack
                                                               : LaserOperationCapability.NormalThreeD;
       if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(lease, required, out var capabilityCancel))
          throw new UnauthorizedAccessException("Multi-head CC3D output requires the current capability-bound lease.");

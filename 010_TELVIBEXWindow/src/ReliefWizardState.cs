@@ -1,7 +1,6 @@
 namespace TELVIBEX.Window;
 using TELVIBEX.Core.Relief;
 
-public enum ReliefWizardStep{Crystal,Focus,Model,Parameters}
 public sealed class ReliefWizardState{
  private CrystalFitSettings? _crystal;
  public ReliefWizardStep Step{get;private set;}

@@ -188,7 +188,7 @@ public partial class TestLaserDialog : System.Windows.Window
             using var executor = new CC3DHardwareExecutor(
                 () => new CC3DTiledSafetyTransport(
                     () => cc3d.IsAuthenticated && !cc3d.DumpOnly,
-                    bits => cc3d.IsTiledMotionInputSafe(bits, requireAnalogOutputTinterOk: !analogOnly)));
+                    bits => cc3d.IsTiledMotionInputSafe(bits, requireLaserReady: !analogOnly)));
             // A non-null _cc3dStop is the "run in progress" marker that every other handler
             // checks. It is set only after the gate lease is held and the executor exists.
             _cc3dStop = cts;
@@ -203,7 +203,7 @@ public partial class TestLaserDialog : System.Windows.Window
                     power,
                     pulse,
                     duration,
-                    bits => cc3d.IsTiledMotionInputSafe(bits, requireAnalogOutputTinterOk: !analogOnly),
+                    bits => cc3d.IsTiledMotionInputSafe(bits, requireLaserReady: !analogOnly),
                     FiberPrrContinuousCheck.IsChecked == true,
                     analogOnly,
                     analogOnly ? ReadManualAnalog() : null);

@@ -11,5 +11,5 @@ public sealed class ThreeDLensAreaSettings
 {
 	[SerializeMember] public string LensSha256 { get; set; } = string.Empty;
 	[SerializeMember] public string GridSha256 { get; set; } = string.Empty;
-	[SerializeMember] public LorbevoAreaCorrectionParameters Parameters { get; set; } = new();
+	[SerializeMember] public Cc3dAreaCorrectionParameters Parameters { get; set; } = new();
 }

@@ -146,7 +146,7 @@ internal static class TiledLastPositionStore
             }
         }
 
-        HardwareRuntimeLog.Write("UI.CC3D.TilingLastPositionSaved", values: new Dictionary<string, object?>
+        HardwareRuntimeLog.Write("UI.CC3D.TilingLastPositionSaved", data: new Dictionary<string, object?>
         {
             ["completedAt"] = record.CompletedAt,
             ["boardStableId"] = record.BoardStableId,

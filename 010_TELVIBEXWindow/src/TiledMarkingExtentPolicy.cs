@@ -86,8 +86,8 @@ internal static class TiledMarkingExtentPolicy
                                  "Tiling settings require a split configuration.",
                                  nameof(settings));
         // Artwork-bounds plans never use FixedGrid; it is replaced with CenterFirst.
-        if (settings.UseArtworkBounds && effectiveSplit.DivisionMode == TileDivisionMode.FixedGrid)
-            effectiveSplit.DivisionMode = TileDivisionMode.CenterFirst;
+        if (settings.UseArtworkBounds && effectiveSplit.DivisionMode == TileDivisionMode.FixedSize)
+            effectiveSplit.DivisionMode = TileDivisionMode.FieldSize;
         return effectiveSplit;
     }
 }

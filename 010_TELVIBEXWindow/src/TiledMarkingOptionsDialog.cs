@@ -74,7 +74,7 @@ public sealed class TiledMarkingOptionsDialog : Dialog
     {
         TileSizeChoice.Custom => _customDivisionMode,
         TileSizeChoice.EqualCount => TileDivisionMode.EqualCount,
-        _ => TileDivisionMode.Automatic,
+        _ => TileDivisionMode.FieldSize,
     };
     private void TileSizeModeChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -211,8 +211,8 @@ public sealed class TiledMarkingOptionsDialog : Dialog
         config.SeamStyle = (TileSeamStyle)_choices["SeamStyle"].SelectedIndex;
         // Seam width and period are read only for Spacing. Other styles keep the source values, so
         // disabled fields cannot fail parsing.
-        config.SeamWidthMm = config.SeamStyle == TileSeamStyle.Spacing ? Read("SeamWidth") : _source.SeamWidthMm;
-        config.SeamPeriodMm = config.SeamStyle == TileSeamStyle.Spacing ? Read("SeamPeriod") : _source.SeamPeriodMm;
+        config.SeamWidthMm = config.SeamStyle == TileSeamStyle.SShape ? Read("SeamWidth") : _source.SeamWidthMm;
+        config.SeamPeriodMm = config.SeamStyle == TileSeamStyle.SShape ? Read("SeamPeriod") : _source.SeamPeriodMm;
         config.OverlapX = Read("OverlapX");
         config.OverlapY = Read("OverlapY");
         config.SelectedBlockOnly = _single.IsChecked ?? false;

@@ -71,7 +71,7 @@ namespace TELVIBEX.Window
             var border = new Pen(new SolidColorBrush(Color.FromRgb(0x98,0xB1,0xD2)), 1); dc.DrawRectangle(null, border, new Rect(Map(bounds.MinX, bounds.MaxY), Map(bounds.MaxX, bounds.MinY)));
             // Region fills are drawn only for the Blank seam style. The Where filter ignores the
             // region itself.
-            foreach (var region in TiledMarkingPalette.Regions(_plan.Tiles, _plan.Columns, _plan.Rows).Where(_ => _plan.SeamStyle == TileSeamStyle.Blank))
+            foreach (var region in TiledMarkingPalette.Regions(_plan.Tiles, _plan.Columns, _plan.Rows).Where(_ => _plan.SeamStyle == TileSeamStyle.Straight))
                 dc.DrawRectangle(SimplePresentation ? Brushes.Transparent : region.Fill, null, new Rect(Map(region.Bounds.MinX, region.Bounds.MaxY), Map(region.Bounds.MaxX, region.Bounds.MinY)));
             void DrawGuideLine(bool vertical, double at)
             {

@@ -292,7 +292,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             ICC3DUsbTransport guarded() => new CC3DTiledSafetyTransport(
                 _transportFactory(), BuildSafety,
                 inputs => service is not null && service.IsTiledMotionInputSafe(inputs,
-                    requirePreGridAutoTrigger: !preview));
+                    requireLaserReady: !preview));
             var request = BuildRequest(reuseCorrection: false);
             // The safety check runs after BuildRequest so that correctionPending already reflects
             // this request.
