@@ -129,7 +129,8 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// As Redisplay, recomputing every display mode of the object when theAllModes is set.
+        /// Redisplays the object; with theAllModes every display mode is recomputed, not only the
+        /// current one.
         /// </summary>
         public void Redisplay(AIS_InteractiveObject theIObj, bool updateViewer, bool theAllModes) => Redisplay(theIObj, updateViewer);
 
