@@ -81,3 +81,18 @@ internal enum CodeDataField
     CellWidth = 48,
     CellHeight = 49
 }
+
+/// <summary>
+/// The code page of DataMatrixEncoding 0 to 7, in the order of the settings dialog's list.
+/// </summary>
+public enum EncodeType
+{
+    Utf8 = 0,               // UNICODE (UTF-8)
+    Cp1252 = 1,             // ASCII (7 bit, 1252)
+    Latin1 = 2,             // ISO 8859-1
+    ShiftJis = 3,           // 932
+    Hangul = 4,             // 949
+    Gb2312 = 5,             // 936
+    Big5 = 6,               // 950
+    Gb18030 = 7
+}

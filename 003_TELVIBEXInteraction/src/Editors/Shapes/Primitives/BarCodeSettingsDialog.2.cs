@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Color = System.Windows.Media.Color;
+using TextAlignment = System.Windows.TextAlignment;
 using CoelWu.Zint.Net;
 using Microsoft.Win32;
 using TELVIBEX.Common;

@@ -11,6 +11,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
     {
         private sealed partial class awh
         {
+            public BarCodeSettingsDialog mkl;
+            public Image previewImage;
+
             internal void OnModuleWidthTextChanged(object s, TextChangedEventArgs e)
             {
                 mkl.TbNarrowBar.Text = mkl._DataMatrixModuleWidthBox.Text;

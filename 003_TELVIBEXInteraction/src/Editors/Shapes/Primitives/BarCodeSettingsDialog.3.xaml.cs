@@ -49,7 +49,7 @@ public partial class BarCodeSettingsDialog : Window
                 PreviewBarCode previewTarget = new PreviewBarCode
                 {
                     Format = BarcodeFormat.UserDefine,
-                    DataMatrixEncoding = DataMatrixEncodingMode.Binary,
+                    DataMatrixEncoding = 8,
                     UserDefineRows = ReadUserDefineCount(_UserDefineRowsBox, _Target.UserDefineRows),
                     UserDefineColumns = ReadUserDefineCount(_UserDefineColumnsBox, _Target.UserDefineColumns),
                     UserDefineDataMode = _GetUserDefineDataMode(content),

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using TELVIBEX.Core.Shapes;
+using TextAlignment = System.Windows.TextAlignment;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Presentation;

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TELVIBEX.Core.Shapes;
+using TextAlignment = System.Windows.TextAlignment;
 using TELVIBEX.Core.Shapes.Primitives;
 
 namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
@@ -347,6 +348,50 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             _DataMatrixPointModeCheck!.Unchecked += (_,_)=>{_UpdateDataMatrixDependentControls();_RefreshPreview();};
             _DataMatrixCircleModeCheck!.Unchecked += (_,_)=>{_UpdateDataMatrixDependentControls();_RefreshPreview();};
             _DataMatrixRectangleModeCheck!.Unchecked += (_,_)=>{_UpdateDataMatrixDependentControls();_RefreshPreview();};
+        }
+
+        /// <summary>
+        /// Leaves the given mode the only one checked. Unchecking the others runs their Unchecked
+        /// handlers, which update the dependent controls and the preview.
+        /// </summary>
+        private void _UdSetCheckedWithoutActions(CheckBox selected)
+        {
+            foreach (var check in new[]{_DataMatrixPointModeCheck,_DataMatrixCircleModeCheck,_DataMatrixRectangleModeCheck})
+                if (check is not null && !ReferenceEquals(check,selected)) check.IsChecked=false;
+        }
+
+        /// <summary>
+        /// The DataMatrix page's fixed text size boxes are editable only while its fixed-size check
+        /// is on, from now on.
+        /// </summary>
+        private void _SyncDataMatrixFixedTextState()
+        {
+            void Sync()
+            {
+                bool on=_DataMatrixFixedTextCheck?.IsChecked==true;
+                if(_DataMatrixFixedTextXBox!=null) _DataMatrixFixedTextXBox.IsEnabled=on;
+                if(_DataMatrixFixedTextYBox!=null) _DataMatrixFixedTextYBox.IsEnabled=on;
+            }
+            Sync();
+            if(_DataMatrixFixedTextCheck==null) return;
+            _DataMatrixFixedTextCheck.Checked+=(_,_)=>Sync();
+            _DataMatrixFixedTextCheck.Unchecked+=(_,_)=>Sync();
+        }
+
+        /// <summary>
+        /// The DataMatrix page's custom display text box is editable only while its check is on,
+        /// from now on.
+        /// </summary>
+        private void _SyncDataMatrixCustomTextState()
+        {
+            void Sync()
+            {
+                if(_DataMatrixCustomTextBox!=null) _DataMatrixCustomTextBox.IsEnabled=_DataMatrixCustomTextCheck?.IsChecked==true;
+            }
+            Sync();
+            if(_DataMatrixCustomTextCheck==null) return;
+            _DataMatrixCustomTextCheck.Checked+=(_,_)=>Sync();
+            _DataMatrixCustomTextCheck.Unchecked+=(_,_)=>Sync();
         }
     }
 }

@@ -56,9 +56,9 @@ public partial class BarCodeSettingsDialog : Window
         _BoundaryHorizontal = new CheckBox { Content = Tr.T("Barcode_FillHorizontal"), IsChecked = code.Engraving.BarCodeHorizontalEngraving };
         AddControl(_BoundaryHorizontal, "CkInnerFillHorizontal", 8, 0, 4);
         AddControl(new TextBlock { Text = Tr.T("Barcode_FillLineStyle") }, "LbInnerFillLineStyle", 9, 0, 1);
-        // The index mapping is Concentric to 0, Honeycomb to 2 and anything else to 1. It must
+        // The index mapping is Bow to 0, ZNoConnect (one way) to 2 and anything else to 1. It must
         // match the reverse mapping in ApplyInnerFillFields.
-        _BoundaryLineStyle = new ComboBox { Width = 170, Height = 22, HorizontalAlignment = HorizontalAlignment.Left, ItemsSource = new[] { Tr.T("Barcode_FillBow"), Tr.T("Barcode_FillAlternating"), Tr.T("Barcode_FillOneWay") }, SelectedIndex = code.Engraving.BarCodeLineFillMode == HatchStyle.Concentric ? 0 : code.Engraving.BarCodeLineFillMode == HatchStyle.Honeycomb ? 2 : 1 };
+        _BoundaryLineStyle = new ComboBox { Width = 170, Height = 22, HorizontalAlignment = HorizontalAlignment.Left, ItemsSource = new[] { Tr.T("Barcode_FillBow"), Tr.T("Barcode_FillAlternating"), Tr.T("Barcode_FillOneWay") }, SelectedIndex = code.Engraving.BarCodeLineFillMode == HatchStyle.Bow ? 0 : code.Engraving.BarCodeLineFillMode == HatchStyle.ZNoConnect ? 2 : 1 };
         AddControl(_BoundaryLineStyle, "CmbInnerFillLineStyle", 9, 1, 3);
         _PreviousDistanceMode = _BoundaryDistanceMode.SelectedIndex;
         // In diameter mode the box shows the spot diameter. In boundary mode it shows the stored
@@ -137,7 +137,7 @@ public partial class BarCodeSettingsDialog : Window
         {
             code.Engraving.BarCodeHorizontalEngraving = _BoundaryHorizontal.IsChecked == true;
             code.Engraving.BarCodeLineFillMode = _BoundaryLineStyle.SelectedIndex == 0
-                ? HatchStyle.Concentric : _BoundaryLineStyle.SelectedIndex == 2 ? HatchStyle.Honeycomb : HatchStyle.Linear;
+                ? HatchStyle.Bow : _BoundaryLineStyle.SelectedIndex == 2 ? HatchStyle.ZNoConnect : HatchStyle.ParallelNoConnect;
         }
         code.Invalidate();
     }
@@ -297,6 +297,16 @@ public partial class BarCodeSettingsDialog : Window
     private StackPanel? _RectangleHeightPanel;
     private Image? _DataMatrixPreviewImage;
     private TextBlock? _DataMatrixPreviewText;
+    private CheckBox? _DataMatrixModeCheck;
+    private CheckBox? _DataMatrixShowTextCheck;
+    private StackPanel? _DataMatrixTextDetailsPanel;
+    private ComboBox? _DataMatrixPenCombo;
+    private ComboBox? _DataMatrixFontCombo;
+    private CheckBox? _DataMatrixFixedTextCheck;
+    private TextBox? _DataMatrixFixedTextXBox;
+    private TextBox? _DataMatrixFixedTextYBox;
+    private CheckBox? _DataMatrixCustomTextCheck;
+    private TextBox? _DataMatrixCustomTextBox;
     private double _InitialCircleDiameter;
     private double _InitialRectangleHeight;
     private string _InitialFieldState = "";
