@@ -223,17 +223,6 @@ public partial class ObjectEngravingPropertyPanel : TELVIBEX.Interaction.Panels.
         internal override void RestoreOwned() { if (NeedsRestore) Assign(Before); }
     }
 
-    sealed partial class GeneralDraftState
-    {
-        readonly Dictionary<ObjectProcessField, (ValueEditBox Input, double Value, string Text, bool Mixed, bool Error)> _inputs;
-        readonly Dictionary<ObjectProcessField, double> _values, _baseline;
-        readonly HashSet<ObjectProcessField> _mixed;
-        readonly ObjectProcessField _explicit;
-        readonly bool _reset, _passes25D;
-        readonly bool? _outline, _fill, _first;
-        readonly ObjectEngravingPropertyPanel.ProgramDraftState _program;
-    }
-
     internal sealed partial class EditorRefreshDraft
     {
         /// <summary>仅当源对象仍为待编图元、同模型且批量清单未变时应用。</summary>

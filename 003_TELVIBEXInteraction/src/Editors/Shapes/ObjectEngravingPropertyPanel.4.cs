@@ -163,5 +163,5 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
         }
     }
 
-    private sealed record SavedProgramDraft(EngravingConfig[] Configs, ObjectEngravingProgram[] Seeds, ProgramDraftState State);
+    private sealed partial record SavedProgramDraft(EngravingConfig[] Sources, ObjectEngravingProgram[] Before, ProgramDraftState State);
 }

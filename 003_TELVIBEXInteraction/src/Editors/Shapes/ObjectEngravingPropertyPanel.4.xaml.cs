@@ -76,5 +76,4 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
         /// </summary>
         internal void Restore(ValueEditBox input) { input.IsMixed=false; input.SetCurrentValuePreservingText(Value); input.IsMixed=Mixed; ((TextBox)input).Text=Text; input.EvaluationError=Error; }
     }
-    private sealed record StageDraft(Dictionary<ObjectProcessField,StageNumber> Numbers,ObjectProcessField DirtyFields,ObjectProcessField Explicit,bool Reset,bool? Outline,bool? Fill,bool? First,bool OutlineDirty,bool FillDirty,bool FirstDirty);
 }

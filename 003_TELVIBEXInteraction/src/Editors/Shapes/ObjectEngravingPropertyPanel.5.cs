@@ -32,5 +32,11 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
                     page._TargetSources.Values.Contains(source) && source.OrderedProgram.Equals(Before[index]))
                     .All(value => value);
         }
+
+        /// <summary>
+        /// The stage seeds saved with the draft, each with the config it belongs to.
+        /// </summary>
+        internal IEnumerable<(EngravingConfig Source, ObjectEngravingProgram Seed)> Seeds =>
+            State.Seeds.Select(static pair => (pair.Key, pair.Value));
     }
 }
