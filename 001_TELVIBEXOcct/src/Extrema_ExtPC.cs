@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt{
   /// Wraps a native Extrema_ExtPC for point-curve extrema. Its lifetime rules come from
   /// NativeExtPCBase2.
   /// </summary>
-  public sealed class Extrema_ExtPC : NativeExtPCBase2 {
+  public sealed partial class Extrema_ExtPC : NativeExtPCBase2 {
     /// <summary>
     /// Borrowing form: deleteOnFinalize is false, so releasing this wrapper leaves the native
     /// object alive.

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Provides functions for elementary mathematical projections:    - projection of 3D points on curves or surfaces,    - projection of 3D curves on surfaces.
     /// </summary>
-    public sealed class ProjLib : ProjLibBase
+    public sealed partial class ProjLib : ProjLibBase
     {
         /// <summary>
         /// Borrows the native object, which is never deleted here, so the referenced storage must

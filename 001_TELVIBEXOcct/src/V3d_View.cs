@@ -871,6 +871,22 @@ unsafe public sealed partial class V3d_View : Standard_Transient
         GC.KeepAlive(this);
         return ret;
     }
+    /// <unmanaged>void V3d_View::Convert(const Standard_Integer Xp, const Standard_Integer Yp, Standard_Real& X, Standard_Real& Y, Standard_Real& Z) const</unmanaged>
+    public void Convert (int Xp, int Yp, ref double X, ref double Y, ref double Z)
+    {
+        // The pixel's point on the view plane, in world coordinates.
+        fixed (double* x = &X, y = &Y, z = &Z)
+            V3d_View_Convert((global::V3d_View*) _NativeInstance, Xp, Yp, x, y, z);
+        GC.KeepAlive(this);
+    }
+    /// <unmanaged>const Handle(Graphic3d_Camera)& V3d_View::Camera() const</unmanaged>
+    public Graphic3d_Camera Camera ()
+    {
+        // The view's own camera: a new wrapper each call around the same native camera.
+        Graphic3d_Camera ret = new Graphic3d_Camera ( V3d_View_Camera((global::V3d_View*) _NativeInstance));
+        GC.KeepAlive (this);
+        return ret;
+    }
     /// <unmanaged>void V3d_View::GradientBackgroundColors(Quantity_Color& theColor1, Quantity_Color& theColor2)</unmanaged>
     public void GradientBackgroundColors (Quantity_Color theColor1, Quantity_Color theColor2)
     {

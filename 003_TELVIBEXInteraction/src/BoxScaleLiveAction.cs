@@ -457,7 +457,7 @@ public sealed class BoxScaleLiveAction : LiveAction
         }
         
         bool isSelectable = _IsXY && _TargetEntity is Body { Shape: Shape2D } &&
-            detectedEntity is Body { Shape.ShapeType: ShapeType.PathCurve or ShapeType.Group2D };
+            detectedEntity is Body { Shape: PathCurve or Group2D };
         
         if (isSelectable && WorkspaceController.IsNormalThreeDModeActive)
         {
@@ -1422,7 +1422,7 @@ public sealed class BoxScaleLiveAction : LiveAction
             else
             {
                 var info = _SnapHandler.Snap(data);
-                if (info.Mode != SnapMode.None)
+                if (info.Mode != SnapModes.None)
                 {
                     // A snap point becomes a parameter along the drag direction in box space. Each
                     // nonzero component of _Direction gives a candidate, and the one with the
@@ -1511,7 +1511,7 @@ public sealed class BoxScaleLiveAction : LiveAction
             else
             {
                 var info = _SnapHandler.Snap(data);
-                if (info.Mode != SnapMode.None)
+                if (info.Mode != SnapModes.None)
                 {
                     var vec = new Vec(startPoint, info.Point);
                     if (_IsXY)

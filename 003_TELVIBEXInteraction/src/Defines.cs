@@ -10,7 +10,10 @@ internal enum DrawingSnapKind
     Endpoint,
     Nearest,
     Guide,
-    GuideIntersection
+    GuideIntersection,
+    // Snaps onto picked 3D geometry (line creation): a vertex, or a point on a curve.
+    ObjectVertex,
+    Curve
 }
 
 internal enum GridSnapFailure

@@ -417,11 +417,11 @@ sealed class LineCreationInput : IDisposable
 	void _EditorStateChanged(object sender, PropertyChangedEventArgs e)
 	{
 		if (!ReferenceEquals(sender, _Context.EditorState)) return;
-		if (e.PropertyName != nameof(WorkspaceEditorState.SnappingEnabled) &&
-		    e.PropertyName != nameof(WorkspaceEditorState.SnapToVertexSelected) &&
-		    e.PropertyName != nameof(WorkspaceEditorState.SnapToMidpointSelected) &&
-		    e.PropertyName != nameof(WorkspaceEditorState.SnapToCenterSelected) &&
-		    e.PropertyName != nameof(WorkspaceEditorState.SnapToEdgeSelected)) return;
+		if (e.PropertyName != nameof(EditorState.SnappingEnabled) &&
+		    e.PropertyName != nameof(EditorState.SnapToVertexSelected) &&
+		    e.PropertyName != nameof(EditorState.SnapToMidpointSelected) &&
+		    e.PropertyName != nameof(EditorState.SnapToCenterSelected) &&
+		    e.PropertyName != nameof(EditorState.SnapToEdgeSelected)) return;
 		// Forces the selection to rebuild with the new snap settings before the refresh resolves
 		// again.
 		_Owner.Selection.Invalidate();

@@ -264,8 +264,9 @@ public sealed class SurfaceBoundaryPreparation : IDisposable {
     private Piece BuildPiece(OrderedEdge item, int faceIndex, CancellationToken token) {
         var face = _faces[faceIndex];
         using var curve = new BRepAdaptor_Curve(item.Edge.Shape);
+        double first2d = 0, last2d = 0;
         using var pcurve = BRep_Tool.CurveOnSurface(item.Edge.Shape,
-            face, out _, out _);
+            face, ref first2d, ref last2d);
         if (pcurve is null) throw new SurfaceMappingException("所选边缺少有效的曲面参数。");
 
         using var chart = new SurfaceFaceChart(face, SurfaceMappingMode.FlattenSelected);

@@ -203,8 +203,8 @@ public sealed class SurfaceFaceProjection : IDisposable
                     try
                     {
                         prepared = SurfaceMappingGeometry.Project(source.Planar,
-                            source.Transform, mapper, ref preparedPoints,
-                            ref preparedIndices);
+                            source.Transform, mapper, out preparedPoints,
+                            out preparedIndices);
                     }
                     catch (InvalidOperationException) when (mapper.ProjectionWasClipped)
                     {

@@ -10,9 +10,21 @@ namespace TELVIBEX.Interaction;
 /// What the workspace commands switch and measure: the selection shown alone, the height ruler
 /// of the 3D view, the bounding outline, and the boxes to fit the view to.
 /// </summary>
-public partial class WorkspaceController
+public partial class WorkspaceController : IContextMenuItemProvider
 {
     private HashSet<InteractiveEntity>? _IsolatedEntities;
+
+    /// <summary>
+    /// The workspace's own entries of the viewport's context menu, ahead of the tool's or the
+    /// editor's: the clipboard commands on the selection.
+    /// </summary>
+    public void EnrichContextMenu(ContextMenuItems itemList)
+    {
+        itemList.AddCommand(WorkspaceCommands.CutToClipboard);
+        itemList.AddCommand(WorkspaceCommands.CopyToClipboard);
+        itemList.AddCommand(WorkspaceCommands.PasteFromClipboard);
+        itemList.AddCommand(WorkspaceCommands.DuplicateEntity);
+    }
     private bool _ShowThreeDHeightRuler;
     private bool _ShowBoundingOutline;
 

@@ -432,7 +432,7 @@ namespace TELVIBEX.Core
     /// </summary>
     internal static class ProjectionWorkProgress
     {
-        internal enum Phase { Preparing, Copying, Restoring, Building, Validating, Applying, Projecting, UpdatingView }
+        internal enum Phase { Preparing, Copying, Restoring, Building, Validating, Applying, Projecting, UpdatingView, Complete }
         internal sealed record Value(Phase Stage, int Done = 0, int Total = 0);
 
         /// <summary>

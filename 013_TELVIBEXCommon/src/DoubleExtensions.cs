@@ -12,6 +12,8 @@ public static class DoubleExtensions
 
     public static double ToDeg(this double radians) => radians * 180.0 / Math.PI;
 
+    public static double Abs(this double value) => Math.Abs(value);
+
     /// <summary>
     /// True when the two values differ by no more than the tolerance (inclusive).
     /// </summary>

@@ -1162,6 +1162,14 @@ internal static unsafe partial class Module1
 
     internal static bool Context_IsDisplayed(void* context, void* presentable) { lock (DisplayedObjects) return DisplayedBy(context).Contains((nint)presentable); }
 
+    // Detection (MoveTo): the stand-in keeps no selection structures, so nothing is ever detected
+    // and the detected sequence the wrapper reads stays empty.
+    internal static void Context_MoveTo(void* context, int x, int y, global::V3d_View* view) { }
+
+    internal static global::AIS_InteractiveObject* Context_DetectedInteractive(void* context) => null;
+
+    internal static global::TopoDS_Shape* Context_DetectedShape(void* context) => null;
+
     /// <summary>
     /// An AIS_Shape holding the shape where its wrapper keeps it (+288, with the flag at +424).
     /// </summary>
@@ -1650,6 +1658,9 @@ internal static unsafe partial class Module1
     internal static global::BRepExtrema_DistShapeShape* BRepExtrema_DistShapeShape_Ctor(global::TopoDS_Shape* shape1, global::TopoDS_Shape* shape2) =>
         (global::BRepExtrema_DistShapeShape*)OcctKernel.Allocate(128);
 
+    internal static global::BRepExtrema_DistShapeShape* BRepExtrema_DistShapeShape_Ctor() =>
+        (global::BRepExtrema_DistShapeShape*)OcctKernel.Allocate(128);
+
     internal static void BRepExtrema_DistShapeShape_Point(global::BRepExtrema_DistShapeShape* self, int index, double* xyz)
     {
         xyz[0] = xyz[1] = xyz[2] = 0.0;
@@ -1752,3 +1763,39 @@ internal static unsafe partial class Module1
         }
     }
 }
+
+internal static unsafe partial class Module1
+{
+    // Extrema_ExtPC: the stand-in finds no extrema (akwp answers not done, akwo no extremum), so a
+    // point asked for is a zeroed Extrema_POnCurv (parameter at +0) inside the block.
+    internal static global::Extrema_ExtPC* Extrema_ExtPC_Ctor(TELVIBEX.Occt.Pnt point, global::Adaptor3d_Curve* curve, double tolerance) =>
+        (global::Extrema_ExtPC*)OcctKernel.Allocate(128);
+
+    internal static global::Extrema_POnCurv* Extrema_ExtPC_Point(global::Extrema_ExtPC* self, int index) =>
+        (global::Extrema_POnCurv*)((byte*)self + 64);
+}
+
+internal static unsafe partial class Module1
+{
+    private static readonly Dictionary<nint, nint> ViewCameras = new Dictionary<nint, nint>();
+
+    // V3d_View::Camera: each view keeps one camera block (the wrapper reads the projection type at
+    // +112), so what is set on it stays; a new camera is orthographic (0).
+    internal static global::Graphic3d_Camera* V3d_View_Camera(global::V3d_View* view)
+    {
+        lock (ViewCameras)
+        {
+            if (!ViewCameras.TryGetValue((nint)view, out var camera))
+                ViewCameras[(nint)view] = camera = (nint)OcctKernel.Allocate(256);
+            return (global::Graphic3d_Camera*)camera;
+        }
+    }
+
+    // V3d_View::Convert(Xp, Yp, X, Y, Z): the stand-in keeps no projection, so the point is the
+    // origin.
+    internal static void V3d_View_Convert(global::V3d_View* view, int xp, int yp, double* x, double* y, double* z)
+    {
+        *x = *y = *z = 0.0;
+    }
+}
+

@@ -639,6 +639,14 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>
+    /// Replaces point 0 (+288) or 1 (+292) of an AIS_Point or AIS_Line.
+    /// </summary>
+    internal static void AIS_Geometry_SetPoint(void* ais, int index, void* point)
+    {
+        *(int*)((byte*)ais + 288 + 4 * index) = (int)(nint)point;
+    }
+
+    /// <summary>
     /// A location datum holding the 3x4 matrix (the layout locations point to).
     /// </summary>
     internal static global::TopLoc_Datum3D* TopLoc_Datum3D_Ctor(double* matrix) => (global::TopLoc_Datum3D*)LocationDatum(matrix);

@@ -11,7 +11,7 @@ using OpenCvSharp.WpfExtensions; // 需要 WpfExtensions
 
 namespace TELVIBEX.Interaction.Auxiliary
 {
-    public partial class ImageEditorWindow : Window
+    public partial class ImageEditorWindow : System.Windows.Window
     {
         /// <summary>
         /// Stays null when the file is missing; UpdatePreview then does nothing. Native memory,
@@ -99,25 +99,25 @@ namespace TELVIBEX.Interaction.Auxiliary
                 if (_CurrentMode == EditorMode.FilterAndEdge)
                 {
                     TxtTitle.Text = Tr.T("ImgEditor_FilterAndEdge");
-                    AddEffectRow(Tr.T("ImgEditor_FilterGradient"), ImageEffectType.ImageGradient);
-                    AddEffectRow(Tr.T("ImgEditor_FilterSobel"), ImageEffectType.ImageSobel);
-                    AddEffectRow(Tr.T("ImgEditor_FilterPrewitt"), ImageEffectType.ImagePrewitt);
-                    AddEffectRow(Tr.T("ImgEditor_FilterHarmonize"), ImageEffectType.ImageHarmonize);
-                    AddEffectRow(Tr.T("ImgEditor_FilterShiftContrast"), ImageEffectType.ImageShiftContrast);
-                    AddEffectRow(Tr.T("ImgEditor_FilterThinning"), ImageEffectType.ImageThinning);
+                    AddEffectRow(Tr.T("ImgEditor_FilterGradient"), ImageEffectType.Filter_Gradient);
+                    AddEffectRow(Tr.T("ImgEditor_FilterSobel"), ImageEffectType.Filter_Sobel);
+                    AddEffectRow(Tr.T("ImgEditor_FilterPrewitt"), ImageEffectType.Filter_Prewitt);
+                    AddEffectRow(Tr.T("ImgEditor_FilterHarmonize"), ImageEffectType.Filter_Harmonize);
+                    AddEffectRow(Tr.T("ImgEditor_FilterShiftContrast"), ImageEffectType.Filter_ShiftContrast);
+                    AddEffectRow(Tr.T("ImgEditor_FilterThinning"), ImageEffectType.Filter_Thinning);
                 }
                 else
                 {
                     TxtTitle.Text = Tr.T("ImgEditor_Artistic");
-                    AddEffectRow(Tr.T("ImgEditor_ArtOilPaint"), ImageEffectType.ImageOilPaint);
-                    AddEffectRow(Tr.T("ImgEditor_ArtMosaic"), ImageEffectType.ImageMosaic);
-                    AddEffectRow(Tr.T("ImgEditor_ArtNoise"), ImageEffectType.ImageNoise);
-                    AddEffectRow(Tr.T("ImgEditor_ArtFence"), ImageEffectType.ImageFence);
-                    AddEffectRow(Tr.T("ImgEditor_ArtMean"), ImageEffectType.ImageMean);
-                    AddEffectRow(Tr.T("ImgEditor_ArtMedian"), ImageEffectType.ImageMedian);
-                    AddEffectRow(Tr.T("ImgEditor_ArtSharpen"), ImageEffectType.ImageSharpen);
-                    AddEffectRow(Tr.T("ImgEditor_ArtTexture"), ImageEffectType.ImageTexture);
-                    AddEffectRow(Tr.T("ImgEditor_ArtEdgeEnhance"), ImageEffectType.ImageEdgeEnhance);
+                    AddEffectRow(Tr.T("ImgEditor_ArtOilPaint"), ImageEffectType.Art_OilPaint);
+                    AddEffectRow(Tr.T("ImgEditor_ArtMosaic"), ImageEffectType.Art_Mosaic);
+                    AddEffectRow(Tr.T("ImgEditor_ArtNoise"), ImageEffectType.Art_Noise);
+                    AddEffectRow(Tr.T("ImgEditor_ArtFence"), ImageEffectType.Art_Fence);
+                    AddEffectRow(Tr.T("ImgEditor_ArtMean"), ImageEffectType.Art_Mean);
+                    AddEffectRow(Tr.T("ImgEditor_ArtMedian"), ImageEffectType.Art_Median);
+                    AddEffectRow(Tr.T("ImgEditor_ArtSharpen"), ImageEffectType.Art_Sharpen);
+                    AddEffectRow(Tr.T("ImgEditor_ArtTexture"), ImageEffectType.Art_Texture);
+                    AddEffectRow(Tr.T("ImgEditor_ArtEdgeEnhance"), ImageEffectType.Art_EdgeEnhance);
                 }
             }
 
@@ -244,7 +244,7 @@ namespace TELVIBEX.Interaction.Auxiliary
                 ImageEffectParam active = null;
                 foreach (ImageEffectParam param in _Params.EffectParams)
                 {
-                    if (param != null && param.IsEnabled && param.EffectType != ImageEffectType.ImageNone)
+                    if (param != null && param.IsEnabled && param.EffectType != ImageEffectType.None)
                     {
                         active = param;
                         break;
@@ -259,7 +259,7 @@ namespace TELVIBEX.Interaction.Auxiliary
                 else
                 {
                     // EffectIntensity keeps its last value here.
-                    _Params.EffectType = ImageEffectType.ImageNone;
+                    _Params.EffectType = ImageEffectType.None;
                 }
             }
         }

@@ -111,8 +111,8 @@ namespace TELVIBEX.Interaction.Panels
         ];
         public KeyValuePair<LayerOutputTrigger, string>[] OutputTriggers { get; } = [
             new(LayerOutputTrigger.Disabled, LayerIoText.T(nameof(LayerOutputTrigger.Disabled))),
-            new(LayerOutputTrigger.Before, LayerIoText.T(nameof(LayerOutputTrigger.Before))),
-            new(LayerOutputTrigger.After, LayerIoText.T(nameof(LayerOutputTrigger.After)))
+            new(LayerOutputTrigger.BeforeMarking, LayerIoText.T(nameof(LayerOutputTrigger.BeforeMarking))),
+            new(LayerOutputTrigger.AfterMarking, LayerIoText.T(nameof(LayerOutputTrigger.AfterMarking)))
         ];
 
         public LayerInputMode InputMode

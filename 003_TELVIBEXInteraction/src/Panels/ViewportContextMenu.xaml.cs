@@ -1,3 +1,4 @@
+using TELVIBEX.Core.Topology;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 

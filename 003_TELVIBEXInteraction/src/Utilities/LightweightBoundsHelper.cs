@@ -184,7 +184,7 @@ namespace TELVIBEX.Interaction.Utilities
 
             if (shape is Group2D group)
             {
-                return group.TryGetLightweightLocalBounds(ref minX, ref minY, ref maxX, ref maxY);
+                return group.TryGetLightweightLocalBounds(out minX, out minY, out maxX, out maxY);
             }
 
             return shape is IDisplay2DProvider provider &&
@@ -557,7 +557,7 @@ namespace TELVIBEX.Interaction.Utilities
             if (shape is PathCurve pathCurve)
             {
                 DisplayBounds2D pathBounds = default;
-                if (!pathCurve.TryGetAffineGeometryBounds(transform, ref pathBounds))
+                if (!pathCurve.TryGetAffineGeometryBounds(transform, out pathBounds))
                 {
                     return false;
                 }

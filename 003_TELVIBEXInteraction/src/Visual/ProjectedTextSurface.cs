@@ -232,7 +232,7 @@ internal sealed class ProjectedTextSurface : IDisposable
     if(_analyticCylinder!=null)return TryProjectCylinder(sourceWorld,out surfaceWorld);
     if(_mapping!=null)
     {
-      return _mapping.TryProject(sourceWorld,ref surfaceWorld);
+      return _mapping.TryProject(sourceWorld,out surfaceWorld);
     }
     try
     {
@@ -258,7 +258,7 @@ internal sealed class ProjectedTextSurface : IDisposable
         }
       }
       var object3d=default(Pnt);
-      if(!_ordinaryProjector.TryProject(topologyPoint,ref object3d)||!Finite(object3d))
+      if(!_ordinaryProjector.TryProject(topologyPoint,out object3d)||!Finite(object3d))
       {
         return false;
       }
@@ -299,7 +299,7 @@ internal sealed class ProjectedTextSurface : IDisposable
         return false;
       }
       using var camera=viewport.V3dView.Camera();
-      var perspective=camera.ProjectionType()==Graphic3d_Camera.Projection.Projection_Perspective;
+      var perspective=camera.ProjectionType()==Graphic3d_Camera.Projection.Perspective;
       Pnt origin;Dir direction;
       if(perspective)
       {
@@ -321,7 +321,7 @@ internal sealed class ProjectedTextSurface : IDisposable
       }
       if(_mapping!=null)
       {
-        if(!_mapping.TryPick(origin,direction,perspective,preferredSourceWorld,ref sourceWorld))
+        if(!_mapping.TryPick(origin,direction,perspective,preferredSourceWorld,out sourceWorld))
         {
           return false;
         }

@@ -18,6 +18,6 @@ internal static class ThreeDProjectedArtwork
     /// Text and polygons qualify whether or not they are projected.
     /// </summary>
     internal static bool IsTransformTarget(Shape? shape) =>
-        shape?.ShapeType is ShapeType.Text or ShapeType.Polygon ||
+        shape is Text or Polygon ||
         IsProjected(shape);
 }

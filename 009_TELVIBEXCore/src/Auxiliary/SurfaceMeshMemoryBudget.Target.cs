@@ -14,4 +14,15 @@ public static partial class SurfaceMeshMemoryBudget
         ArgumentNullException.ThrowIfNull(target);
         EnsureExtractionHeadroom();
     }
+
+    /// <summary>
+    /// Headroom for projecting one artwork, placed by sourcePlacement, onto the target: the
+    /// target's triangulation is extracted, then the projected edges are written. The budget does
+    /// not depend on the placement.
+    /// </summary>
+    public static void EnsureForProjection(Topology.Body target, TELVIBEX.Occt.Trsf sourcePlacement)
+    {
+        EnsureForTarget(target);
+        EnsureMappingHeadroom(4L * 1024 * 1024);
+    }
 }

@@ -23,6 +23,12 @@ public enum ShapeType
     Model = Solid,
     Box = Solid,
     Cylinder = Solid,
+    // The 3D workflow's names: a mesh model, and 2D artwork (a sketch shape) to engrave onto it.
+    MeshShape = Mesh,
+    Artwork = Sketch,
+    Path = Sketch,
+    // A mesh model's shape is a compound of its triangle faces.
+    Compound = Mesh,
 }
 
 
@@ -58,6 +64,9 @@ public enum TextFontType
     TrueTypeFont = DoubleLine_TTF,
     TTF_Semi = DoubleLine_TTF,
     SingleLine_TTF = DoubleLine_TTF,
+    // The short names the font catalog uses for the two vector kinds.
+    Double = DoubleLine_TTF,
+    Single = SingleLine_SHX,
 }
 
 /// <summary>

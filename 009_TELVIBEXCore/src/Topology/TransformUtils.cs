@@ -353,6 +353,27 @@ namespace TELVIBEX.Core.Topology
             return ApplyTranslation(targets, delta, linked, out requiresLegacyCommit);
         }
 
+        /// <summary>
+        /// Moves the 3D bodies of the document by delta, with the relief stock linked to them, in
+        /// one edit. Bodies of another document are left out. changed tells that placements were
+        /// set outside a transaction, so the caller still commits them.
+        /// </summary>
+        public static bool TryCenterLinkedThreeDBodies(
+            Model document,
+            IEnumerable<Body> bodies,
+            Vec delta,
+            out bool changed)
+        {
+            changed = false;
+            var targets = bodies.Where(body => ReferenceEquals(body.Model, document))
+                .Cast<ITransformable>()
+                .ToArray();
+            if (targets.Length == 0)
+                return false;
+
+            return TryTranslate(targets, delta, out changed);
+        }
+
         public static bool TryRotate(
             IEnumerable<ITransformable> entities,
             Ax1 axis,

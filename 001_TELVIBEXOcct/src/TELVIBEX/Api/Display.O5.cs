@@ -95,6 +95,16 @@ namespace TELVIBEX.Occt
         {
             GC.KeepAlive(aComponent);
         }
+
+        /// <summary>
+        /// Puts the presentation on another point; Redisplay shows it there.
+        /// </summary>
+        public void SetComponent(Geom_Point aComponent)
+        {
+            Module1.AIS_Geometry_SetPoint(_NativeInstance, 0, aComponent.NativeInstance);
+            GC.KeepAlive(aComponent);
+            GC.KeepAlive(this);
+        }
     }
 
     public unsafe partial class AIS_Line
@@ -107,6 +117,18 @@ namespace TELVIBEX.Occt
         {
             GC.KeepAlive(aStartPoint);
             GC.KeepAlive(aEndPoint);
+        }
+
+        /// <summary>
+        /// Puts the segment between two other points; Redisplay shows it there.
+        /// </summary>
+        public void SetPoints(Geom_Point aStartPoint, Geom_Point aEndPoint)
+        {
+            Module1.AIS_Geometry_SetPoint(_NativeInstance, 0, aStartPoint.NativeInstance);
+            Module1.AIS_Geometry_SetPoint(_NativeInstance, 1, aEndPoint.NativeInstance);
+            GC.KeepAlive(aStartPoint);
+            GC.KeepAlive(aEndPoint);
+            GC.KeepAlive(this);
         }
     }
 

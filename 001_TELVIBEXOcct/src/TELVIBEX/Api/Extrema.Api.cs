@@ -16,6 +16,24 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// An empty algorithm: the shapes come later through LoadS1 and LoadS2.
+        /// </summary>
+        public BRepExtrema_DistShapeShape()
+            : this(Module1.BRepExtrema_DistShapeShape_Ctor(), true)
+        {
+        }
+
+        /// <summary>
+        /// Computes the minimal distance of the loaded shapes, with no progress reporting.
+        /// </summary>
+        public bool Perform()
+        {
+            bool result = Module1.akxy(_NativeInstance, null);
+            GC.KeepAlive(this);
+            return result;
+        }
+
+        /// <summary>
         /// The point of solution N (1..NbSolution()) on the first shape.
         /// </summary>
         public Pnt PointOnShape1(int N)
@@ -25,6 +43,30 @@ namespace TELVIBEX.Occt
             Module1.BRepExtrema_DistShapeShape_Point(_NativeInstance, N, xyz);
             GC.KeepAlive(this);
             return new Pnt(xyz[0], xyz[1], xyz[2]);
+        }
+    }
+
+    public unsafe partial class Extrema_ExtPC
+    {
+        /// <summary>
+        /// The extrema of the distance from P to the curve over its whole range, with the tolerance
+        /// TolF. Extrema are kernel work the stand-in kernel does not do: the result is not done.
+        /// </summary>
+        public Extrema_ExtPC(Pnt P, Adaptor3d_Curve C, double TolF)
+            : base(Module1.Extrema_ExtPC_Ctor(P, C.NativeInstance, TolF), true)
+        {
+            GC.KeepAlive(C);
+        }
+
+        /// <summary>
+        /// The point of extremum N (1..NbExt()) on the curve.
+        /// </summary>
+        public Extrema_POnCurv Point(int N)
+        {
+            if (N < 1 || N > NbExt()) throw new ArgumentOutOfRangeException(nameof(N), "Standard_OutOfRange: Extrema_ExtPC::Point");
+            var point = new Extrema_POnCurv(Module1.Extrema_ExtPC_Point(_NativeInstance, N));
+            GC.KeepAlive(this);
+            return point;
         }
     }
 }

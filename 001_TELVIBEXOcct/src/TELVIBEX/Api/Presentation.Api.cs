@@ -114,6 +114,37 @@ namespace TELVIBEX.Occt
 
         public void Remove(AIS_InteractiveObject theIObj, bool updateViewer) => Erase(theIObj, updateViewer);
 
+        /// <summary>
+        /// Detects what lies under the pixel of the view; HasDetected tells whether something does.
+        /// The stand-in kernel keeps no selection structures, so it detects nothing.
+        /// </summary>
+        public void MoveTo(int theXPix, int theYPix, V3d_View theView, bool theToRedrawOnUpdate)
+        {
+            Module1.Context_MoveTo(_NativeInstance, theXPix, theYPix, theView.NativeInstance);
+            GC.KeepAlive(theView);
+            GC.KeepAlive(this);
+        }
+
+        /// <summary>
+        /// The interactive object detected last, or null.
+        /// </summary>
+        public AIS_InteractiveObject DetectedInteractive()
+        {
+            var detected = AIS_InteractiveObject.CreateDowncasted(Module1.Context_DetectedInteractive(_NativeInstance));
+            GC.KeepAlive(this);
+            return detected;
+        }
+
+        /// <summary>
+        /// The shape detected last (see HasDetectedShape), or null.
+        /// </summary>
+        public TopoDS_Shape DetectedShape()
+        {
+            var shape = Module1.Context_DetectedShape(_NativeInstance);
+            GC.KeepAlive(this);
+            return shape == null ? null : new TopoDS_Shape(shape);
+        }
+
         public bool IsDisplayed(AIS_InteractiveObject theIObj)
         {
             bool displayed = Module1.Context_IsDisplayed(_NativeInstance, theIObj.NativeInstance);

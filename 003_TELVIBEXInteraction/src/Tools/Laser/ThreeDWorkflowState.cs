@@ -49,10 +49,10 @@ public static class ThreeDWorkflowState
         var hasProjection = artworks.Length > 0 && projected == artworks.Length;
         // Steps are checked in order. With models and 3 artworks of which 2 are projected, the
         // step is Project.
-        var step = models.Length == 0 ? ThreeDWorkflowStep.CreateObject
-            : artworks.Length == 0 ? ThreeDWorkflowStep.AddArtwork
-            : !hasProjection ? ThreeDWorkflowStep.Project
-            : ThreeDWorkflowStep.Engrave;
+        var step = models.Length == 0 ? ThreeDWorkflowStep.Model
+            : artworks.Length == 0 ? ThreeDWorkflowStep.Artwork
+            : !hasProjection ? ThreeDWorkflowStep.Projection
+            : ThreeDWorkflowStep.Ready;
         return new ThreeDWorkflowSnapshot
         {
             CurrentStep = step,
