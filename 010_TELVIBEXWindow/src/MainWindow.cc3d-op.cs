@@ -15,8 +15,6 @@ using TELVIBEX.Exchange.Dxf;
 using TELVIBEX.Resources.Localization;
 using SOLROVIA.PlanarMarking.Sdk;
 using Core = TELVIBEX.Core;
-using LaserMark = TELVIBEX.Mark;
-using LaserPenCommon = TELVIBEX.Core.Laser.LaserPen;
 using LanguageViewModel = TELVIBEX.Common.LanguageViewModel;
 using TELVIBEX.Resources;
 using TELVIBEX.Core.Laser;
@@ -27,8 +25,6 @@ using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Occt;
-using RS = TELVIBEX.Interaction.RelativeSize.RelativeSizeEngine;
-using static TELVIBEX.Core.ToolDefaultKeys;
 
 namespace TELVIBEX.Window
 {
@@ -89,7 +85,7 @@ namespace TELVIBEX.Window
                     if (prepared.Document != null)
                     {
                         outlines = await OnWindowAsync(
-                            () => _owner.BuildRedLightOutlinesFromPath(
+                            () => _window.BuildRedLightOutlinesFromPath(
                                 prepared.Document,
                                 requireComplete: true),
                             token)
@@ -122,7 +118,7 @@ namespace TELVIBEX.Window
                             Tracks = tracks,
                         },
                     };
-                    if (!_owner._TryCompileNormalThreeDProtocol(
+                    if (!_window._TryCompileNormalThreeDProtocol(
                             out doc,
                             out _,
                             singleSegment: true,
@@ -159,7 +155,7 @@ namespace TELVIBEX.Window
                     }
                     // Ownership of the lease passes to the hardware run. The busy error also
                     // covers the case where another optical run started after the lease was taken.
-                    if (!_owner._NormalThreeDHardwareRun.TryStartOwned(
+                    if (!_window._NormalThreeDHardwareRun.TryStartOwned(
                             CC3DExecutionMode.RedLightPreview,
                             "SOLROVIA SDK red-light preview",
                             () => request,
@@ -197,7 +193,7 @@ namespace TELVIBEX.Window
             /// Returns once the operation has been accepted, not when the preview finishes.
             /// Completion is observed through the operation itself.
             /// </summary>
-            public async Task ExecuteOutputMarkAsync(
+            public async Task StartRedLightAsync(
                 string deviceSessionToken,
                 string preparedJobToken,
                 bool loop,
@@ -277,7 +273,7 @@ namespace TELVIBEX.Window
                     LaserOperationCapability.DigitalOutput,
                     async _ =>
                     {
-                        await _owner._NormalThreeDHardwareRun
+                        await _window._NormalThreeDHardwareRun
                             .WriteRedLightOutputAsync(
                                 mask,
                                 high,
@@ -332,7 +328,7 @@ namespace TELVIBEX.Window
                 LaserPhysicalType laserType,
                 IDisposable lease,
                 double referenceHeight,
-                ReliefFocusDrive drive = ReliefFocusDrive.Z,
+                ReliefFocusDrive drive = ReliefFocusDrive.Legacy,
                 CrystalOpticalFocusIdentity? opticalIdentity = null)
             {
                 _owner = owner;
@@ -371,7 +367,7 @@ namespace TELVIBEX.Window
                         StringComparison.OrdinalIgnoreCase) &&
                     MainWindow.TilingSafety(_board, false);
                 if (!connectionCurrent) return false;
-                if (_drive == ReliefFocusDrive.OpticalDelay &&
+                if (_drive == ReliefFocusDrive.Optical &&
                     !_owner.IsReliefOpticalFocusCurrent(_opticalIdentity, _lease, true))
                     return false;
                 // When no Z observation exists this check passes. When one exists but the manual Z
@@ -443,7 +439,7 @@ namespace TELVIBEX.Window
                         null,
                         500000,
                         ct,
-                        _drive == ReliefFocusDrive.OpticalDelay,
+                        _drive == ReliefFocusDrive.Optical,
                         true,
                         false,
                         null,
@@ -483,7 +479,7 @@ namespace TELVIBEX.Window
                 // With optical-delay focus, the focus state is also rechecked through the input
                 // safety callback while the run executes. Any existing check is kept, and a
                 // missing one counts as passing.
-                if (_drive == ReliefFocusDrive.OpticalDelay)
+                if (_drive == ReliefFocusDrive.Optical)
                 {
                     var inputCheck = request.InputSafetyCheck;
                     request.InputSafetyCheck = inputs =>
@@ -500,7 +496,7 @@ namespace TELVIBEX.Window
             private void PrepareZ()
             {
                 // Mechanical Z preparation is refused in optical-delay mode.
-                if (_drive == ReliefFocusDrive.OpticalDelay)
+                if (_drive == ReliefFocusDrive.Optical)
                     throw new InvalidOperationException(
                         OpticalFocusText.T("ExternalModeRequired"));
                 // Runs once. After the settings exist, the captured config and observation are

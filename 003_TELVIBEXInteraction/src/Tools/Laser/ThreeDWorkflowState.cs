@@ -70,11 +70,11 @@ public static class ThreeDWorkflowState
     /// Solids and meshes count as models unless they carry a crystal point cloud component.
     /// </summary>
     public static bool IsModelBody(Body? body) =>
-        body?.Shape?.ShapeType is ShapeType.Solid or ShapeType.MeshShape
+        body?.Shape?.ShapeType is ShapeType.Solid or ShapeType.Mesh
         && body.FindComponent<CrystalPointCloudComponent>(false) is null;
 
     public static bool IsArtworkBody(Body? body) =>
-        body?.Shape is IEngravable && body.Shape.ShapeType == ShapeType.Artwork;
+        body?.Shape is IEngravable && body.Shape.ShapeType == ShapeType.Sketch;
 
     public static bool HasValidProjection(Body? body, Model? document)
     {
