@@ -23,6 +23,12 @@ public enum ShapeType
     Model = Solid,
     Box = Solid,
     Cylinder = Solid,
+    // The 3D workflow's names: a mesh model, and 2D artwork (a sketch shape) to engrave onto it.
+    MeshShape = Mesh,
+    Artwork = Sketch,
+    Path = Sketch,
+    // A mesh model's shape is a compound of its triangle faces.
+    Compound = Mesh,
 }
 
 
@@ -62,6 +68,9 @@ public enum TextFontType
     Truetype = DoubleLine_TTF,
     // The name the text tools and pages use for the single-line (SHX) font kind.
     Shx = SingleLine_SHX,
+    // The short names the font catalog uses for the two vector kinds.
+    Double = DoubleLine_TTF,
+    Single = SingleLine_SHX,
 }
 
 /// <summary>
