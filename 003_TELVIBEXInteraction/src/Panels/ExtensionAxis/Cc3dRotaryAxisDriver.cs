@@ -272,7 +272,7 @@ internal sealed class Cc3dRotaryAxisDriver : IRotaryAxisDriver
                     ?? throw new InvalidOperationException(AxisSettingsText.T("RotaryCc3dServiceUnavailable"));
                 await using var session = await outputHost.OpenSessionAsync(
                     ownerPin,
-                    requireFocusedMainWindow: false,
+                    marking: false,
                     stop.Token);
 
                 preserveLocalState = true;

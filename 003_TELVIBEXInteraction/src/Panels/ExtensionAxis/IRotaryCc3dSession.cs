@@ -44,7 +44,7 @@ public interface IRotaryCc3dSession : IAsyncDisposable
     Task MoveHomeStepAsync(ExtensionAxisConfig config, long pulses, CancellationToken ct)
         => MoveRelativePulsesAsync(config, pulses, ct);
 
-    Task<(int Value, int AgeMs)> ReadEncoderPositionAsync(
+    Task<(int Position, int Value)> ReadEncoderPositionAsync(
         ExtensionAxisConfig config, int encoderChannel, CancellationToken ct)
         => throw new NotSupportedException("This rotary session does not expose a physical encoder input.");
 

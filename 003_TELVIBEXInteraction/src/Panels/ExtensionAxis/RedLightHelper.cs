@@ -135,7 +135,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 }
 
                 // The outline loops until a stop call ends it.
-                return svc.StartRedLight(transformed, svc.BuiltinRedLightMode, loopUntilStopped: true, speedMmPerSec);
+                return svc.StartRedLight(transformed, svc.BuiltinRedLightMode, loop: true, speedMmPerSec);
             }
             catch (Exception ex)
             {
@@ -150,7 +150,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             TopoDS_Shape? local = b?.Shape?.GetEngravingBRep();
             if (local is null)
                 return null;
-            var bt = new BRepBuilderAPI_Transform(local, b!.GetTransformation(), copyGeom: true);
+            var bt = new BRepBuilderAPI_Transform(local, b!.GetTransformation(), Copy: true);
             // If the transform fails, the untransformed local-coordinate shape is returned.
             return bt.IsDone() ? bt.Shape() : local;
         }

@@ -101,7 +101,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                         // itself throws.
                         beginAttempted = true;
                         // With a null service the mark runs without any segmented batch around it.
-                        svc?.BeginSegmentedMarkingBatch(enable: true);
+                        svc?.BeginSegmentedMarkingBatch(reuseHandshakeWithinBatch: true);
                         // The awaits here keep the caller's context, so callbacks run on the
                         // caller's dispatcher.
                         await startMarkAsync(ct);
