@@ -344,7 +344,7 @@ namespace TELVIBEX.Window
                         continue;
                     try
                     {
-                        var package = Mm3dLensPackageService.Inspect(path, validateGrid: false);
+                        var package = Mm3dLensPackageService.Inspect(path, allowMissingFinalCorForEditing: true);
                         if (IsRemovedParameterLens(package, path))
                             continue;
                         string name = package.LensName;
@@ -528,7 +528,7 @@ namespace TELVIBEX.Window
                 return false;
             try
             {
-                var package = Mm3dLensPackageService.Inspect(currentLens, validateGrid: false);
+                var package = Mm3dLensPackageService.Inspect(currentLens, allowMissingFinalCorForEditing: true);
                 // The file must still have the recorded field and hashes. Otherwise it changed
                 // after it was bound.
                 if (package.PhysicalFieldSizeMm != currentField ||
@@ -615,7 +615,7 @@ namespace TELVIBEX.Window
             try
             {
                 // A shallow inspection is enough here, because staging reads the package again.
-                StageCalibrationPackage(Mm3dLensPackageService.Inspect(dialog.FileName, validateGrid: false));
+                StageCalibrationPackage(Mm3dLensPackageService.Inspect(dialog.FileName, allowMissingFinalCorForEditing: true));
             }
             catch (Exception ex)
             {
@@ -651,7 +651,7 @@ namespace TELVIBEX.Window
             // before the wizard opens.
             Mm3dLensPackage? loaded = string.IsNullOrWhiteSpace(lensPath)
                 ? null
-                : Mm3dLensPackageService.Inspect(lensPath, validateGrid: true);
+                : Mm3dLensPackageService.Inspect(lensPath);
             var wizard = new Mm3dCalibrationWizard(
                 new Mm3dCalibrationWorkflow(lensPath, runner, new Mm3dCalibrationZMotion(), true), null);
             if (loaded != null)
@@ -821,7 +821,7 @@ namespace TELVIBEX.Window
             ParametersCalibrationSource? source)
         {
             ArgumentNullException.ThrowIfNull(package);
-            var checkedPackage = Mm3dLensPackageService.Inspect(package.LensPath, validateGrid: false);
+            var checkedPackage = Mm3dLensPackageService.Inspect(package.LensPath, allowMissingFinalCorForEditing: true);
             RequireSameCalibrationContent(package, checkedPackage);
             CaptureAreaFromUi();
             _settings.SaveFlatIntoCalibrationScene(_editScene);
@@ -919,7 +919,7 @@ namespace TELVIBEX.Window
                     sceneSettings.ClearLensPreset();
                     continue;
                 }
-                var package = Mm3dLensPackageService.Inspect(lensPath, validateGrid: false);
+                var package = Mm3dLensPackageService.Inspect(lensPath, allowMissingFinalCorForEditing: true);
                 package.RequireProductionUse();
                 // The field is compared exactly, with no tolerance. A package made for 300 mm does
                 // not match an area of 300.5 mm.
@@ -949,7 +949,7 @@ namespace TELVIBEX.Window
                 // happens when a later staging or a deletion replaced or forgot it.
                 if (!string.Equals(sceneSettings.GetThreeDLensFilePath(pending.Key.Field), pending.Value.LensPath, StringComparison.OrdinalIgnoreCase))
                     continue;
-                var checkedPackage = Mm3dLensPackageService.Inspect(pending.Value.LensPath, validateGrid: false);
+                var checkedPackage = Mm3dLensPackageService.Inspect(pending.Value.LensPath, allowMissingFinalCorForEditing: true);
                 RequireSameCalibrationContent(pending.Value, checkedPackage);
                 // A package is optical only if the scene has correction enabled, its area equals
                 // the staged field, and its grid is the scene's correction path. Only optical
@@ -969,7 +969,7 @@ namespace TELVIBEX.Window
             {
                 if (!selectedPaths.Contains(added.LensPath))
                 {
-                    var checkedPackage = Mm3dLensPackageService.Inspect(added.LensPath, validateGrid: false);
+                    var checkedPackage = Mm3dLensPackageService.Inspect(added.LensPath, allowMissingFinalCorForEditing: true);
                     RequireSameCalibrationContent(added, checkedPackage);
                     ordinaryPackages.Add(checkedPackage);
                 }
@@ -1721,7 +1721,7 @@ namespace TELVIBEX.Window
                     lensConfig.ValidateDeviceGridSelection(path, _displayedThreeDCorrectionFieldSize.Value);
                     lensHash = lensConfig.SourceSha256;
 
-                    var package = Mm3dLensPackageService.Inspect(lensPath, validateGrid: false);
+                    var package = Mm3dLensPackageService.Inspect(lensPath, allowMissingFinalCorForEditing: true);
                     package.RequireProductionUse();
                     // Catches the grid changing between the two reads.
                     if (package.Grid.SourceSha256 != grid.SourceSha256)

@@ -79,7 +79,7 @@ internal static class Mm3dCalibrationPatternBuilder
                 description = "MM3D range frame with two centre lines (six independent lines)";
                 break;
             case Mm3dWizardStage.Xy:
-                if (state.Method == Mm3dWizardMethod.Scaling)
+                if (state.Method == Mm3dWizardMethod.Proportional)
                 {
                     foreach (var row in trialRows)
                     {

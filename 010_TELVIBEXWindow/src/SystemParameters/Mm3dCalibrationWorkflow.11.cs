@@ -59,7 +59,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         byte[]? cfgBytes = null;
         if (height)
         {
-            if (_height is null || _height.Stage != Mm3dHeightCalibrationStage.Accepted || _heightConfiguration != HeightConfiguration(state))
+            if (_height is null || _height.Stage != Mm3dHeightCalibrationStage.Complete || _heightConfiguration != HeightConfiguration(state))
             {
                 throw new InvalidOperationException("The accepted height calibration is no longer available.");
             }

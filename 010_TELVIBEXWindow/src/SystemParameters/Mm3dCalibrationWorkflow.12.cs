@@ -203,7 +203,7 @@ namespace TELVIBEX.Window.SystemParameters
                     if (referenceProbe || startProbe) return referenceSignal!.Value;
                     if (_height == null || _heightConfiguration != HeightConfiguration(s))
                         throw new InvalidOperationException("Create the measured height plan.");
-                    if (_height.Stage == Mm3dHeightCalibrationStage.AwaitLockConfirmation)
+                    if (_height.Stage == Mm3dHeightCalibrationStage.MechanicalPosition)
                         throw new InvalidOperationException("Confirm this mechanical height before a focus or scale trial.");
                     EnsureCurrentHeightRowPosition(s);
                     return Mm3dHeightCalibrationSession.InterpolateOriginal(_heightBase, row.TargetZ).FocusS

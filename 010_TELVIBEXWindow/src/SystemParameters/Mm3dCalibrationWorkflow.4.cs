@@ -188,7 +188,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         {
             if(s.EnableHeight)
             {
-                if(_height==null || _heightConfiguration!=HeightConfiguration(s) || _height.Stage!=Mm3dHeightCalibrationStage.FinalValidation) throw new InvalidOperationException("Complete reference, positioning, focus and XY confirmation at every height.");
+                if(_height==null || _heightConfiguration!=HeightConfiguration(s) || _height.Stage!=Mm3dHeightCalibrationStage.Complete) throw new InvalidOperationException("Complete reference, positioning, focus and XY confirmation at every height.");
                 ValidateConfirmedHeightRows(s); _stf=_height.BuildStf(_heightBase!); _cfg=_height.BuildCfg(_cfg ?? Array.Empty<byte>());
                 // A native height sequence is exempt here; it adopts the new reference focus on
                 // the next line instead.

@@ -40,20 +40,20 @@ private void InitializeHeight(Mm3dCalibrationWizardState s){
     // longer matches it.
     _heightConfiguration=HeightConfiguration(s);
 }
-private void SyncHeight(Mm3dCalibrationWizardState s){s.CurrentHeightLayerIndex=_height!.CurrentIndex;s.HeightSubstep=_height.Stage==Mm3dHeightCalibrationStage.ConfirmPosition?Mm3dWizardHeightSubstep.Position:_height.Stage==Mm3dHeightCalibrationStage.ConfirmFocus?Mm3dWizardHeightSubstep.Focus:_height.Stage==Mm3dHeightCalibrationStage.Complete?Mm3dWizardHeightSubstep.Complete:Mm3dWizardHeightSubstep.XyScale;
+private void SyncHeight(Mm3dCalibrationWizardState s){s.CurrentHeightLayerIndex=_height!.CurrentIndex;s.HeightSubstep=_height.Stage==Mm3dHeightCalibrationStage.MechanicalPosition?Mm3dWizardHeightSubstep.Position:_height.Stage==Mm3dHeightCalibrationStage.Focus?Mm3dWizardHeightSubstep.Focus:_height.Stage==Mm3dHeightCalibrationStage.Complete?Mm3dWizardHeightSubstep.Complete:Mm3dWizardHeightSubstep.XyScale;
  // In a native sequence each row's focus S is always re-read from the baseline, never kept from
  // edits.
  if(_height.NativeManualSequence)foreach(var r in s.HeightRows)r.FocusS=Mm3dHeightCalibrationSession.InterpolateOriginal(_heightBase!,r.TargetZ).FocusS;}
 public Mm3dWizardStageResult CommitHeightStep(Mm3dCalibrationWizardState s){Check(s,true);RequirePrevious(Mm3dWizardStage.Height,s);if(_height is null||_heightConfiguration!=HeightConfiguration(s))throw new InvalidOperationException("Rebuild the height plan after changing its reference.");
  // Confirming XY scale finishes the layer and moves on, so arrival is checked at the next index,
  // except on the last layer.
- var targetIndex=s.CurrentHeightLayerIndex;if(_height.Stage==Mm3dHeightCalibrationStage.ConfirmXyScale&&targetIndex<s.HeightRows.Count-1)targetIndex++;RequireNativeZArrival(s,targetIndex);
+ var targetIndex=s.CurrentHeightLayerIndex;if(_height.Stage==Mm3dHeightCalibrationStage.ScaleAndOffsets&&targetIndex<s.HeightRows.Count-1)targetIndex++;RequireNativeZArrival(s,targetIndex);
 // Single throws when the row id is missing or duplicated. The position check is skipped while that
 // position is still being confirmed.
-var row=s.HeightRows.Single(r=>r.Id==_height.CurrentIndex);if(_height.Stage!=Mm3dHeightCalibrationStage.ConfirmPosition)EnsureCurrentHeightRowPosition(s);
-if(_height.Stage==Mm3dHeightCalibrationStage.ConfirmPosition){if(!row.PositionConfirmed)throw new InvalidDataException("Confirm the actual mechanical Z position.");_height.ConfirmMechanicalPosition(Required(row.MechanicalPositionMm,"mechanical Z"),0.01);_heightPositionLive=true;}
-else if(_height.Stage==Mm3dHeightCalibrationStage.ConfirmFocus){row.FocusS=_height.SetFocusCompensationS(Required(row.FocusCompensationS,"focus compensation S"),_heightBase!);_height.ConfirmFocus();}
-else if(_height.Stage==Mm3dHeightCalibrationStage.ConfirmXyScale){_height.SetScaleAndOffsets(Required(row.ValueA,"+X multiplier"),Required(row.ValueB,"+Y multiplier"),Required(row.ValueC,"-X multiplier"),Required(row.ValueD,"-Y multiplier"),Required(row.OffsetXmm,"X offset delta"),Required(row.OffsetYmm,"Y offset delta"));_height.ConfirmLayer();if(_height.Stage!=Mm3dHeightCalibrationStage.Complete){_height.MoveNext();if(!_height.NativeManualSequence)_heightPositionLive=false;}}
+var row=s.HeightRows.Single(r=>r.Id==_height.CurrentIndex);if(_height.Stage!=Mm3dHeightCalibrationStage.MechanicalPosition)EnsureCurrentHeightRowPosition(s);
+if(_height.Stage==Mm3dHeightCalibrationStage.MechanicalPosition){if(!row.PositionConfirmed)throw new InvalidDataException("Confirm the actual mechanical Z position.");_height.ConfirmMechanicalPosition(Required(row.MechanicalPositionMm,"mechanical Z"),0.01);_heightPositionLive=true;}
+else if(_height.Stage==Mm3dHeightCalibrationStage.Focus){row.FocusS=_height.SetFocusCompensationS(Required(row.FocusCompensationS,"focus compensation S"),_heightBase!);_height.ConfirmFocus();}
+else if(_height.Stage==Mm3dHeightCalibrationStage.ScaleAndOffsets){_height.SetScaleAndOffsets(Required(row.ValueA,"+X multiplier"),Required(row.ValueB,"+Y multiplier"),Required(row.ValueC,"-X multiplier"),Required(row.ValueD,"-Y multiplier"),Required(row.OffsetXmm,"X offset delta"),Required(row.OffsetYmm,"Y offset delta"));_height.ConfirmLayer();if(_height.Stage!=Mm3dHeightCalibrationStage.Complete){_height.MoveNext();if(!_height.NativeManualSequence)_heightPositionLive=false;}}
 // Any committed step invalidates an earlier validation pass.
 SyncHeight(s);_validationPassed=false;return new(true,$"Layer {_height.CurrentIndex+1}/{_height.Layers.Count}: {_height.Stage}");}
 public void PreviousHeightPosition(Mm3dCalibrationWizardState s){Check(s,true);RequireNativeZArrival(s,Math.Max(0,s.CurrentHeightLayerIndex-1));_height?.MovePrevious();if(_height?.NativeManualSequence!=true)_heightPositionLive=false;if(_height!=null)SyncHeight(s);InvalidateFrom(Mm3dWizardStage.Height,s);}

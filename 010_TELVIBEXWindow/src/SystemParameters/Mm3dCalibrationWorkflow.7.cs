@@ -420,14 +420,14 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     public void ApplyNativeHeightScale(double plusX, double plusY, double minusX, double minusY,
         double offsetX, double offsetY, Mm3dCalibrationWizardState state)
     {
-        RequireNativeHeight(state, Core.Mm3dHeightCalibrationStage.Scale);
+        RequireNativeHeight(state, Core.Mm3dHeightCalibrationStage.ScaleAndOffsets);
         ReplaceNativeWorkingTable(Core.Mm3dNativeStfEditor.ApplyScale(_heightBase!,
             _height!.CurrentLayer.TargetZMm, plusX, plusY, minusX, minusY, offsetX, offsetY), state);
     }
 
     public void ReturnToNativeHeightFocus(Mm3dCalibrationWizardState state)
     {
-        RequireNativeHeight(state, Core.Mm3dHeightCalibrationStage.Scale);
+        RequireNativeHeight(state, Core.Mm3dHeightCalibrationStage.ScaleAndOffsets);
         _height!.ReturnToNativeFocus(); SyncHeight(state);
         InvalidateFrom(Mm3dWizardStage.Height, state);
     }

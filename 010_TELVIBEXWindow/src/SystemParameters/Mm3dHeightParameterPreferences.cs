@@ -168,7 +168,7 @@ internal static class Mm3dHeightParameterPreferences
     /// </summary>
     private static string Fingerprint(string lensPath)
     {
-        var package = Mm3dLensPackageService.Inspect(lensPath, validateCorrectedTable: true);
+        var package = Mm3dLensPackageService.Inspect(lensPath);
         var useLine = package.Lens.MetadataLines.FirstOrDefault(line => line.StartsWith("[config] K=", StringComparison.OrdinalIgnoreCase));
         // With no K line, K is 1. A malformed K makes Parse throw, and a K that is zero, negative
         // or non-finite is rejected.

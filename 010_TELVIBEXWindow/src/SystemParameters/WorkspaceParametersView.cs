@@ -52,10 +52,10 @@ namespace TELVIBEX.Window.SystemParameters
             Workspace workspace = session.Workspace;
 
             OriginXTextBox.IsEnabled = workspace != null;
-            _OriginX = new OptionsNumberInput(OriginXTextBox, workspace?.LimitRectOriginX ?? 0);
+            _OriginX = new OptionsNumberInput(OriginXTextBox, workspace?.LimitRectOriginX ?? 0, "R");
 
             OriginYTextBox.IsEnabled = workspace != null;
-            _OriginY = new OptionsNumberInput(OriginYTextBox, workspace?.LimitRectOriginY ?? 0);
+            _OriginY = new OptionsNumberInput(OriginYTextBox, workspace?.LimitRectOriginY ?? 0, "R");
 
             WidthTextBox.IsEnabled = workspace != null;
             // Width and height must be greater than zero. The origin accepts any value, including

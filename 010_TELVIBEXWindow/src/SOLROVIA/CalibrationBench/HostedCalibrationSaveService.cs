@@ -19,7 +19,7 @@ internal sealed class HostedCalibrationSaveService
         if(!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("校正结果不属于当前会话。");
         // The processing field must lie between 1 and the package's field size, e.g. 1 to 100 for
         // a 100 mm package.
-        var package=Mm3dLensPackageService.Inspect(path,allowDiagnostic:false);if(package.FieldSizeMm!=request.CalibrationFieldMm||request.ProcessingFieldMm<1||request.ProcessingFieldMm>package.FieldSizeMm||!string.Equals(package.Grid.SourceSha256,request.CandidateSha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("校正结果已改变，请重新保存。");
+        var package=Mm3dLensPackageService.Inspect(path);if(package.FieldSizeMm!=request.CalibrationFieldMm||request.ProcessingFieldMm<1||request.ProcessingFieldMm>package.FieldSizeMm||!string.Equals(package.Grid.SourceSha256,request.CandidateSha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("校正结果已改变，请重新保存。");
         ct.ThrowIfCancellationRequested();
         // Diagnostic results are imported but never applied, whatever the request asks.
         var entry=_store.ImportCalibrationResult(path,serial,request.WorkingDistanceMm,request.ProcessingFieldMm);bool diagnostic=request.DiagnosticOnly||package.IsDiagnosticOnly;bool applied=request.ApplyRequested&&!diagnostic;string message=diagnostic?"已保存诊断档，未用于加工。":"已保存到镜头管理。";
