@@ -10,7 +10,6 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
-using TELVIBEX.Core.Workspace;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Panels.Relief;
@@ -19,10 +18,6 @@ using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Resources.Localization;
-using Mm3dCaptureFingerprints = SOLROVIA.CalibrationBench.Mm3dCaptureFingerprints;
-using Mm3dSequenceOptimizerSource = TELVIBEX.Laser.Protocol.SOLROVIA.Mm3dSequenceOptimizerSource;
-using Mm3dTrajectorySegment = SOLROVIA.CalibrationBench.Mm3dTrajectorySegment;
-using Mm3dTrajectorySegmentKind = SOLROVIA.CalibrationBench.Mm3dTrajectorySegmentKind;
 using SOLROVIA.CalibrationBench;
 
 namespace TELVIBEX.Window
@@ -32,7 +27,7 @@ namespace TELVIBEX.Window
         private IReliefDynamicFocusSession _OpenReliefDynamicFocusSession(
             IDisposable operationLease,
             CancellationToken cancellationToken,
-            ReliefFocusDrive focusDrive = ReliefFocusDrive.FixedZ,
+            ReliefFocusDrive focusDrive = ReliefFocusDrive.Legacy,
             CrystalOpticalFocusIdentity expectedIdentity = null,
             ReliefOpticalHeightMode heightMode = ReliefOpticalHeightMode.Calibrated)
         {
@@ -46,7 +41,7 @@ namespace TELVIBEX.Window
             // calibration scan has produced a height profile.
             ValidateReliefOutputCombination(
                 MultiHeadLayoutStore.Load().Enabled);
-            if (focusDrive == ReliefFocusDrive.OpticalFocus)
+            if (focusDrive == ReliefFocusDrive.Optical)
             {
                 ValidateReliefAuxiliaryWorkspace(
                     IsTiledOutputActive,
@@ -129,7 +124,7 @@ namespace TELVIBEX.Window
             // Instrument entry/exit is part of the operation lifecycle and
             // must consume the runtime identity supplied by the headless
             // operation. Validation above proves both snapshots are identical.
-            if (focusDrive == ReliefFocusDrive.OpticalFocus &&
+            if (focusDrive == ReliefFocusDrive.Optical &&
                 ReliefOpticalFingerprint(context, laserType) !=
                 expectedIdentity.CalibrationFingerprint)
             {
