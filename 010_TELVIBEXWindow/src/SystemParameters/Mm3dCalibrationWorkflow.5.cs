@@ -1,3 +1,4 @@
+using System.IO;
 using TELVIBEX.Core.Laser.Calibration;
 namespace TELVIBEX.Window.SystemParameters;
 internal sealed partial class Mm3dCalibrationWorkflow:IMm3dCalibrationWizardBackend{

@@ -1,3 +1,4 @@
+using System.IO;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Laser.Calibration;
 using TELVIBEX.Laser.Protocol.CC3D;
