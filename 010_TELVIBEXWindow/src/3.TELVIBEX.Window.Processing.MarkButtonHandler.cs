@@ -24,7 +24,7 @@ namespace TELVIBEX.Window
         /// As an async void handler, any exception not caught here reaches the WPF dispatcher. The
         /// rethrow in the preflight catch goes there too.
         /// </summary>
-        private async void OnMarkButtonClicked(object sender, RoutedEventArgs e)
+        private async void OnMarkClick(object sender, RoutedEventArgs e)
         {
             // Once closing of the window has been committed, the press is ignored so that no new
             // run starts on a window that is being torn down.

@@ -89,6 +89,10 @@ public partial class MainWindow : System.Windows.Window, Interaction.Panels.Exte
         StartupProfiler.SignalUiReady();
     }
 
+    // On load the docking host exists: the drawing toolbar is attached and its visibility bound
+    // (unbound again by _MainWindow_Unloaded).
+    void _MainWindow_Loaded(object sender, RoutedEventArgs e) => _EnsureDrawingToolbarInitialized();
+
     void _MainWindow_Unloaded(object sender, RoutedEventArgs e)
     {
         TiledMarkingViewportState.Changed -= RefreshTilingSwitch;

@@ -374,6 +374,9 @@ namespace TELVIBEX.Window
             ScheduleF2Preparation();
         }
 
+        // Each tick of the idle timer runs one prewarm step (MainWindowProcessingParameterBar.7.cs).
+        void F2PreparationTick(object sender, EventArgs e) => PrewarmF2PreparationAsync();
+
         /// <summary>
         /// Every step tolerates null, so this is safe to call when nothing was started.
         /// </summary>
