@@ -373,6 +373,30 @@ public partial class ViewportController : INotifyPropertyChanged
         WorkspaceController.Invalidate();
     }
 
+    /// <summary>
+    /// Pans the view by the distances (model units) along the screen's right and up directions.
+    /// </summary>
+    public void Pan(double dx, double dy)
+    {
+        _Shift(_Right.ToVec(dx).Added(_Up.ToVec(dy)));
+        WorkspaceController.Invalidate();
+    }
+
+    /// <summary>
+    /// Turns the view about its target by the angles in degrees: around the vertical axis, around
+    /// the screen's right direction and around the view direction. A view locked to its plane
+    /// doesn't turn.
+    /// </summary>
+    public void Rotate(double ax, double ay, double az)
+    {
+        if (_LockedToPlane)
+            return;
+        // A pointer rotation turns half a circle over 400 pixels.
+        _Rotate(ax * 400 / 180, ay * 400 / 180);
+        Viewport.Twist += az * Math.PI / 180;
+        WorkspaceController.Invalidate();
+    }
+
     private void _Shift(Vec offset)
     {
         Viewport.TargetPoint = Viewport.TargetPoint.Translated(offset);

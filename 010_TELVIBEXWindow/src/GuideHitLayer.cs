@@ -176,17 +176,17 @@ namespace TELVIBEX.Window
             int viewportScaleY = Math.Max(1, (int)Math.Round(dpi.DpiScaleY));
 
             Pnt center = default;
-            if (!controller.ScreenToPoint(centerPixelX, centerPixelY, ref center))
+            if (!controller.ScreenToPoint(centerPixelX, centerPixelY, out center))
             {
                 return;
             }
             Pnt down = default;
-            if (!controller.ScreenToPoint(centerPixelX, centerPixelY + viewportScaleY, ref down))
+            if (!controller.ScreenToPoint(centerPixelX, centerPixelY + viewportScaleY, out down))
             {
                 return;
             }
             Pnt right = default;
-            if (!controller.ScreenToPoint(centerPixelX + viewportScaleX, centerPixelY, ref right))
+            if (!controller.ScreenToPoint(centerPixelX + viewportScaleX, centerPixelY, out right))
             {
                 return;
             }
@@ -237,7 +237,7 @@ namespace TELVIBEX.Window
             // fall through to the viewport. The cursor is switched here as a side effect.
             if (_TryFindGuideAtScreen(p.HitPoint, out _, out _))
             {
-                this.Cursor = Cursors.SizeAll;
+                this.Cursor = System.Windows.Input.Cursors.SizeAll;
                 return new PointHitTestResult(this, p.HitPoint);
             }
 
@@ -280,17 +280,17 @@ namespace TELVIBEX.Window
             // The pointer's own model point, plus points one step down and one step right to
             // measure the scale.
             Pnt topLeft = default;
-            if (!controller.ScreenToPoint(pixelX, pixelY, ref topLeft))
+            if (!controller.ScreenToPoint(pixelX, pixelY, out topLeft))
             {
                 return false;
             }
             Pnt downLeft = default;
-            if (!controller.ScreenToPoint(pixelX, pixelY + viewportScaleY, ref downLeft))
+            if (!controller.ScreenToPoint(pixelX, pixelY + viewportScaleY, out downLeft))
             {
                 return false;
             }
             Pnt rightTop = default;
-            if (!controller.ScreenToPoint(pixelX + viewportScaleX, pixelY, ref rightTop))
+            if (!controller.ScreenToPoint(pixelX + viewportScaleX, pixelY, out rightTop))
             {
                 return false;
             }
@@ -396,7 +396,7 @@ namespace TELVIBEX.Window
 
             _ToViewportPixels(posInLayer.X, posInLayer.Y, out int pixelX, out int pixelY);
             Pnt modelPoint = default;
-            if (!controller.ScreenToPoint(pixelX, pixelY, ref modelPoint))
+            if (!controller.ScreenToPoint(pixelX, pixelY, out modelPoint))
             {
                 return;
             }

@@ -1052,7 +1052,7 @@ internal sealed class MultiHeadViewportOverlay : FrameworkElement
         }
         int x = (int)Math.Round(deviceX);
         int y = (int)Math.Round(deviceY);
-        bool mapped = controller.ScreenToPoint(x, y, ref world);
+        bool mapped = controller.ScreenToPoint(x, y, out world);
         return mapped && double.IsFinite(world.X) && double.IsFinite(world.Y) && double.IsFinite(world.Z);
     }
 

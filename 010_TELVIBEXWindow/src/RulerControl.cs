@@ -103,7 +103,7 @@ namespace TELVIBEX.Window
             Loaded += RulerControl_Loaded;
             Unloaded += RulerControl_Unloaded;
 
-            Cursor = Cursors.Cross;
+            Cursor = System.Windows.Input.Cursors.Cross;
             MouseLeftButtonDown += RulerControl_MouseLeftButtonDown;
             MouseMove += RulerControl_MouseMove;
             MouseLeftButtonUp += RulerControl_MouseLeftButtonUp;

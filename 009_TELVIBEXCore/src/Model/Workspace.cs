@@ -400,14 +400,16 @@ namespace TELVIBEX.Core
 
         public void AddVerticalGuide(double value) => SetGuides(_HorizontalGuides, _VerticalGuides.Append(value).ToArray());
 
-        public void RemoveHorizontalGuide(int index)
+        public void RemoveHorizontalGuide(double value)
         {
+            int index = Array.IndexOf(_HorizontalGuides, value);
             if (index >= 0 && index < _HorizontalGuides.Length)
                 SetGuides(_HorizontalGuides.Where((_, i) => i != index).ToArray(), _VerticalGuides);
         }
 
-        public void RemoveVerticalGuide(int index)
+        public void RemoveVerticalGuide(double value)
         {
+            int index = Array.IndexOf(_VerticalGuides, value);
             if (index >= 0 && index < _VerticalGuides.Length)
                 SetGuides(_HorizontalGuides, _VerticalGuides.Where((_, i) => i != index).ToArray());
         }
