@@ -141,7 +141,7 @@ internal sealed class Mm3dLensAdjustmentSession
     {
         ArgumentNullException.ThrowIfNull(package);
         VerifySources();
-        var heightPackage = Mm3dLensPackageService.Inspect(package.LensPath, requireSupportedRuntimeDimension: false);
+        var heightPackage = Mm3dLensPackageService.Inspect(package.LensPath, allowMissingFinalCorForEditing: false);
         if (!heightPackage.HasFocusMapping) throw new InvalidDataException("高度参数尚未形成完整的 STF/CFG；原镜头保留。 / The height parameters do not contain a complete STF/CFG pair.");
         if (!MatchesHeightParameterDomain(heightPackage)) throw new InvalidDataException("高度已记住，需保存当前幅面校正后启用。 / Height parameters were retained; save the current field calibration before activating them.");
         // Capturing the height files adds them to _observed. Every later VerifySources also fails
@@ -181,7 +181,7 @@ internal sealed class Mm3dLensAdjustmentSession
     {
         ArgumentNullException.ThrowIfNull(package);
         VerifySources();
-        var inspected = Mm3dLensPackageService.Inspect(package.LensPath, requireSupportedRuntimeDimension: false);
+        var inspected = Mm3dLensPackageService.Inspect(package.LensPath, allowMissingFinalCorForEditing: false);
         var childEditorIdentity = ReadCorrectionEditorIdentity(inspected);
         // A child that carries an editor identity is compared with its editor table field, not
         // with the parent's current field.
@@ -299,11 +299,11 @@ internal sealed class Mm3dLensAdjustmentSession
             var manifest = BuildManifest(baseName, method, trueField, settings, removeSettings, keepBlank, bowPreserved); var manifestPath = Path.Combine(workDirectory, baseName + ".lens"); File.WriteAllBytes(manifestPath, manifest);
             // An unreadable manifest throws here, while the files are still in the .pending
             // directory. The catch below then removes that directory.
-            Mm3dLensPackageService.Inspect(manifestPath, requireSupportedRuntimeDimension: false);
+            Mm3dLensPackageService.Inspect(manifestPath, allowMissingFinalCorForEditing: false);
             // Sources are checked again right before the move, so a source changed during the
             // write never gets published. The move makes the package appear complete or not at
             // all.
-            VerifySources(); Directory.Move(workDirectory, finalDirectory); var result = Mm3dLensPackageService.Inspect(Path.Combine(finalDirectory, baseName + ".lens"), requireSupportedRuntimeDimension: false);
+            VerifySources(); Directory.Move(workDirectory, finalDirectory); var result = Mm3dLensPackageService.Inspect(Path.Combine(finalDirectory, baseName + ".lens"), allowMissingFinalCorForEditing: false);
             // Only a published export moves the session's range and current package. Trial and
             // copy exports leave them alone.
             if (publish) { _nativeTrueFieldMm = trueField; _coordinateSpanMm = coordinateSpan; CurrentPackage = result; NeedsRecoveredDomainSave = false; }
@@ -356,7 +356,7 @@ internal sealed class Mm3dLensAdjustmentSession
         string? Setting(string key)
         {
             // A setting that appears twice makes the parent reference ambiguous and is refused.
-            var values=CurrentPackage.Lens.MetadataLines.Where(line=>line.StartsWith("[Setting] "+key+"=",StringComparison.OrdinalIgnoreCase)).Select(line=>line["[Setting] ".Length+key.Length+1..]).ToArray();
+            var values=CurrentPackage.Lens.MetadataLines.Where(line=>line.StartsWith("[Setting] "+key+"=",StringComparison.OrdinalIgnoreCase)).Select(line=>line[("[Setting] ".Length+key.Length+1)..]).ToArray();
             if(values.Length>1) throw new InvalidDataException("Duplicate parent source metadata."); return values.SingleOrDefault();
         }
         var file = Setting("SOLROVIAParentBasisFile"); var hash = Setting("SOLROVIAParentBasisSha256"); if(file is null&&hash is null) return;

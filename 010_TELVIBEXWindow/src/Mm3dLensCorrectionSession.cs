@@ -45,7 +45,7 @@ internal sealed class Mm3dLensCorrectionSession
 
     internal Mm3dLensCorrectionSession(string lensPath)
     {
-        _baseline = Mm3dLensPackageService.Inspect(lensPath, requireComplete: true);
+        _baseline = Mm3dLensPackageService.Inspect(lensPath, allowMissingFinalCorForEditing: false);
         if (_baseline.Lens.CorrectionMethod != Mm3dLensCorrectionMethod.Scx)
         {
             throw new InvalidDataException("Editing requires an SCX source bundle; a final COR alone cannot recover its original lens parameters.");
@@ -430,12 +430,12 @@ internal sealed class Mm3dLensCorrectionSession
                 requires_independent_remeasurement = true
             };
             File.WriteAllText(Path.Combine(staging, "correction-receipt.json"), JsonSerializer.Serialize(receipt, new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
-            Mm3dLensPackageService.Inspect(prefix + ".lens", requireComplete: false);
+            Mm3dLensPackageService.Inspect(prefix + ".lens", allowMissingFinalCorForEditing: true);
             // Sources are checked again just before the move, so a bundle is never published from
             // baseline bytes that changed during export.
             VerifySourcesUnchanged();
             Directory.Move(staging, target);
-            return Mm3dLensPackageService.Inspect(Path.Combine(target, LensName + ".lens"), requireComplete: false);
+            return Mm3dLensPackageService.Inspect(Path.Combine(target, LensName + ".lens"), allowMissingFinalCorForEditing: true);
         }
         catch { if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true); throw; }
     }

@@ -218,7 +218,7 @@ internal static class Mm3dLensPackageService
             profile.LensParams.FieldSize = package.PhysicalFieldSizeMm;
             profile.FocusParams = BuildFocusParams(package);
             var prepared = ProfileManager.PrepareDraftForField(fieldMm, profile, profileFolder);
-            files.Add(prepared.Path, prepared.Bytes);
+            files.Add(prepared.Path, prepared.Data);
         }
 
         // Runs after StageBinding, so it reads the binding just staged. It applies only when the
