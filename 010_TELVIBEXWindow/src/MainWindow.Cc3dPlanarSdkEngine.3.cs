@@ -57,6 +57,28 @@ public partial class MainWindow
             MarkOperationState terminalState = MarkOperationState.Completed;
             PlanarEngineException? failure = null;
             Task stopMonitor = MonitorStopSignalAsync();
+
+            // Watches the connection chosen for this operation kind while it runs: once it is no
+            // longer current, the operation is stopped and its end is reported as a connection change.
+            async Task MonitorStopSignalAsync()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        await Task.Delay(100, monitorStop.Token).ConfigureAwait(false);
+                        if (!OperationOwnerCurrent(session, operation.Kind))
+                        {
+                            Volatile.Write(ref ownerLost, true);
+                            operation.RequestStop();
+                            return;
+                        }
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                }
+            }
             operation.Elapsed.Start();
             lock (_gate)
                 operation.State = MarkOperationState.Executing;
@@ -196,35 +218,6 @@ public partial class MainWindow
 
         // ParkAsync is built once, in MainWindow.Cc3dPlanarSdkEngine.2.cs.
 
-        private async Task ExecuteMarkAsync(
-            DeviceSession session,
-            Operation operation,
-            byte[] prepared,
-            CancellationToken token)
-        {
-            Exception? finalizationFailure = null;
-            // Marking requests the Emission capability; parking requests only Motion.
-            bool ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync(
-                "SOLROVIA SDK mark",
-                LaserOperationCapability.Emission,
-                async lease => finalizationFailure = await MarkUnderLeaseAsync(
-                    session,
-                    operation,
-                    prepared,
-                    token,
-                    lease).ConfigureAwait(false),
-                null).ConfigureAwait(false);
-            if (!ran)
-                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
-            // The failure is captured inside the lease and thrown only after TryRunWithLeaseAsync
-            // returns, so the lease is released first.
-            if (finalizationFailure is not null)
-            {
-                throw HardwareFailure(
-                    "MARK_FINALIZATION_FAILED",
-                    "The scan completed, but SOLROVIA could not finish the marking operation. See device diagnostics in SOLROVIA.",
-                    finalizationFailure);
-            }
-        }
+        // ExecuteMarkAsync repeats the mark body RunMarkAsync (MainWindow.Cc3dPlanarSdkEngine.2.cs), which is built.
     }
 }

@@ -362,58 +362,12 @@ public partial class MainWindow
             // Preview and marking may issue real hardware calls; keep them
             // off the caller's thread while the shared operation gate
             // guarantees exactly one SDK operation at a time.
-            operation.Completion = Task.Run(() => ExecuteOperationAsync(session, operation, execute));
+            operation.Completion = Task.Run(() => RunOperationAsync(session, operation, execute));
             return operation;
         }
 
-        /// <summary>Runs an operation body and clears ownership on this exact thread.</summary>
-        /// <param name="session">Session whose active pointer may be cleared.</param>
-        /// <param name="operation">Operation object created by this worker.</param>
-        /// <param name="execute">Preview or marking implementation.</param>
-        private async Task ExecuteOperationAsync(DeviceSession session, Operation operation,
-            Func<Operation, CancellationToken, Task> execute)
-        {
-            try
-            {
-                await execute(operation, operation.Cancellation.Token).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException) when (operation.Cancellation.IsCancellationRequested)
-            {
-                operation.State = PlanarJobState.Abandoned;
-            }
-            catch (Exception exception)
-            {
-                operation.Failure = exception as PlanarEngineException
-                    ?? Error("CC3D2D_OPERATION_FAILED", exception.Message);
-                operation.State = PlanarJobState.Faulted;
-                // This stop is best effort. Its exceptions are swallowed so the original failure
-                // stays the one reported.
-                try { operation.Service?.StopHardware(); ComparisonLaser.Stop(operation.Service); }
-                catch { }
-            }
-            finally
-            {
-                // On a clean abort, palette foreground ownership is released only by this caller thread.
-                try { operation.AbortFromCallerThread?.Invoke(); }
-                catch (Exception exception)
-                {
-                    // ??= keeps an earlier failure. An abort failure still turns an Abandoned
-                    // operation into Faulted.
-                    operation.Failure ??= Error("CC3D2D_OPERATION_ABORT_FAILED", exception.Message);
-                    operation.State = PlanarJobState.Faulted;
-                }
-                operation.Elapsed.Stop();
-                lock (_gate)
-                {
-                    // Active is cleared only if it still refers to this operation, so a newer
-                    // operation is never detached.
-                    if (ReferenceEquals(session.Active, operation))
-                    {
-                        session.Active = null;
-                    }
-                }
-            }
-        }
+        // ExecuteOperationAsync: an operation body runs through RunOperationAsync, built once in
+        // MainWindow.Cc3dPlanarSdkEngine.3.cs (it keeps the Operation's own state and stop source).
 
         private Task<(double PhysicalFieldMm, bool SupportsZAxis)> ReadDeviceLimitsAsync(CancellationToken ct) =>
             OnWindowAsync(() =>

@@ -18,6 +18,7 @@ using Core = TELVIBEX.Core;
 using LanguageViewModel = TELVIBEX.Common.LanguageViewModel;
 using TELVIBEX.Resources;
 using TELVIBEX.Core.Laser;
+using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Interaction.Dialogs.Tpm;
