@@ -8,28 +8,6 @@ using System.Windows.Interop;
 
 namespace TELVIBEX.Window
 {
-    /// <summary>
-    /// Event data sent to the main window. A double-click always carries (0, 0), IsDoubleClick true
-    /// and None, so receivers must check IsDoubleClick before using the position. PanelDockTarget
-    /// is set only for PanelSide.
-    /// </summary>
-    public class DockRequestEventArgs : EventArgs
-    {
-        public Point ScreenPosition { get; }
-        public bool IsDoubleClick { get; }
-        public MainWindow.ToolbarDockPosition DockPosition { get; }
-
-        public MainWindow.PanelDockTarget? PanelDockTarget { get; }
-
-        public DockRequestEventArgs(Point screenPosition, bool isDoubleClick, MainWindow.ToolbarDockPosition dockPosition, MainWindow.PanelDockTarget? panelDockTarget)
-        {
-            ScreenPosition = screenPosition;
-            IsDoubleClick = isDoubleClick;
-            DockPosition = dockPosition;
-            PanelDockTarget = panelDockTarget;
-        }
-    }
-
     [SuppressMessage("Major Code Smell", "S101:Class names should comply with a naming convention", Justification = "<挂起>")]
     [SuppressMessage("Minor Code Smell", "S1481:Unused local variables should be removed", Justification = "<挂起>")]
     [SuppressMessage("Major Code Smell", "S3267:Loops should be simplified with \"LINQ\" expressions", Justification = "<挂起>")]
