@@ -356,7 +356,7 @@ internal sealed class Mm3dLensAdjustmentSession
         string? Setting(string key)
         {
             // A setting that appears twice makes the parent reference ambiguous and is refused.
-            var values=CurrentPackage.Lens.MetadataLines.Where(line=>line.StartsWith("[Setting] "+key+"=",StringComparison.OrdinalIgnoreCase)).Select(line=>line["[Setting] ".Length+key.Length+1..]).ToArray();
+            var values=CurrentPackage.Lens.MetadataLines.Where(line=>line.StartsWith("[Setting] "+key+"=",StringComparison.OrdinalIgnoreCase)).Select(line=>line[("[Setting] ".Length+key.Length+1)..]).ToArray();
             if(values.Length>1) throw new InvalidDataException("Duplicate parent source metadata."); return values.SingleOrDefault();
         }
         var file = Setting("SOLROVIAParentBasisFile"); var hash = Setting("SOLROVIAParentBasisSha256"); if(file is null&&hash is null) return;
