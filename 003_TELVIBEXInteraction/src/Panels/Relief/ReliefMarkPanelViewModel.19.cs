@@ -162,7 +162,7 @@ public sealed partial class ReliefMarkPanelViewModel
                                 ["Stage"] = "StartPositionCleanup",
                                 ["CC3D.OpticalPosition.CleanupFailure"] = startReason
                             },
-                            ex: ex);
+                            exception: ex);
                     }
                     else if ((ex.Data["CC3D.OpticalCapture.CleanupFailure"]
                               ?? ex.Data["CC3D.IdleRecovery.CleanupFailure"]) is Exception cleanup)
@@ -175,7 +175,7 @@ public sealed partial class ReliefMarkPanelViewModel
                             {
                                 ["Stage"] = "StartCaptureCleanup"
                             },
-                            ex: cleanup);
+                            exception: cleanup);
                     }
                     else _SetOpticalStatus("Stopped");
                 }
@@ -188,7 +188,7 @@ public sealed partial class ReliefMarkPanelViewModel
                         {
                             ["Stage"] = moveStartedFromSnapshot ? "StartPosition" : "StartInspect"
                         },
-                        ex: ex);
+                        exception: ex);
                     _ClearOpticalSurface();
                     _SetOpticalStatus("Failed", OperatorErrorText.Format(ex));
                 }

@@ -406,7 +406,7 @@ public sealed partial class ReliefMarkPanelViewModel
         var bounds = extent?.Bounds;
         HardwareRuntimeLog.Write(
             "Relief.OpticalFocus.PlanRejected",
-            detail: new Dictionary<string, object?>
+            data: new Dictionary<string, object?>
             {
                 ["issues"] = string.Join(",", plan.Issues),
                 ["surfaceHeightMm"] = plan.Record?.SurfaceCalibratedZMm,
@@ -515,7 +515,7 @@ public sealed partial class ReliefMarkPanelViewModel
         {
             return false;
         }
-        var bounds = extent.Bounds;
+        if (extent.Bounds is not { } bounds) return false;
         return bounds.IsFinite
                && bounds.MinX >= -_crystalSizeXMm / 2.0 - SurfaceFocusMatchToleranceMm
                && bounds.MaxX <= _crystalSizeXMm / 2.0 + SurfaceFocusMatchToleranceMm
@@ -869,7 +869,7 @@ public sealed partial class ReliefMarkPanelViewModel
             }
             HardwareRuntimeLog.Write(
                 "Relief.OpticalStopFailed",
-                detail: new Dictionary<string, object?> { ["Stage"] = "StopCleanup" },
+                data: new Dictionary<string, object?> { ["Stage"] = "StopCleanup" },
                 error: error);
             _SetOpticalStatus("Failed",
                 OperatorErrorText.Format(error, null));
