@@ -62,7 +62,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
         private EngravingConfig _contentEngravingConfig = new();
 
         // ---- 图片数据设置 ----
-        private ImageFillMode _imageFillMode = ImageFillMode.Stretch;
+        private ImageFillMode _imageFillMode = ImageFillMode.None;
         private double _imageDpi = 100;
         private ImageProcessParams _imageProcessParams = new();
 
@@ -655,9 +655,9 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 var previewResult = LaserPreviewHelper.BuildRotaryPreviewDtos(
                     tracks,
                     rotaryConfig,
-                    workDiameter: WorkDiameterMm / 2.0,
-                    workRangeWidthMm: WorkRangeWidthMm,
-                    workWidth: MaxWidthMm);
+                    cylinderRadiusMm: WorkDiameterMm / 2.0,
+                    cylinderLengthMm: WorkRangeWidthMm,
+                    rotaryWindowWidthMm: MaxWidthMm);
 
                 // 埋入真实的 OCCT 圆筒轮廓，供 3D 预览渲染
                 var previewShape = rotaryConfig?.GetWorkpieceVisualShape(WorkDiameterMm / 2.0, WorkRangeWidthMm)
@@ -1235,7 +1235,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
 
             aisObj.SetTransparency(0.6);
             aisObj.SetColor(new Quantity_Color(0.8, 0.8, 0.8, 0)); // 灰色 .8
-            ctx.WorkspaceController.AisContext.Redisplay(aisObj);
+            ctx.WorkspaceController.AisContext.Redisplay(aisObj, true);
         }
 
         #endregion
@@ -1636,7 +1636,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 ImagePath = FilePath,
                 PhysicalWidth = imageLength,
                 PhysicalHeight = imageWidth,
-                FillMode = ImageFillMode.Stretch,
+                FillMode = ImageFillMode.None,
                 MaxResolution = 600
             };
 
