@@ -18,13 +18,11 @@ using TELVIBEX.Presentation;
 using TELVIBEX.Core;
 using TELVIBEX.Core.ExtensionAxis;
 using TELVIBEX.Core.Topology;
-using TELVIBEX.Exchange.Camu;
 using TELVIBEX.Exchange.Tpm;
 using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Dialogs;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Window.SystemParameters;
-using TELVIBEX.Window.MarkParam;
 
 namespace TELVIBEX.Window
 {

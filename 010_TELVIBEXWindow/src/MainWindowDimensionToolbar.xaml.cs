@@ -66,7 +66,7 @@ namespace TELVIBEX.Window
         private double _ScaleOriginalHeight = 0.0;
         private bool _IsScaleUpdating = false;
         private DispatcherOperation _PendingSelectionStateUpdate = null;
-        private BoxScaleLiveAction.BoundingBoxType _currentBoundingBoxType = BoxScaleLiveAction.BoundingBoxType.Obb;
+        private BoxScaleLiveAction.BoundingBoxType _currentBoundingBoxType = BoxScaleLiveAction.BoundingBoxType.OBB;
         private object _activeBoxScaleAction;
         private Workspace _SubscribedWorkspace;
         private Pnt _CurrentMirrorAnchorPoint = Pnt.Origin;
@@ -321,7 +321,7 @@ namespace TELVIBEX.Window
             foreach (var entity in selected)
             {
                 var body = entity as Body;
-                if (body == null || body.Shape == null || body.Shape.ShapeType != ShapeType.A_Line)         
+                if (body == null || body.Shape == null || body.Shape.ShapeType != ShapeType.Line)         
                 {
                     isValidForMove = false;
                     break;
@@ -388,7 +388,7 @@ namespace TELVIBEX.Window
                             // - AABB mode: use current axis-aligned bounding box dimensions (handles rotation)
                             // - OBB mode: use shape's nominal dimensions for zero-angle objects
                             //              use rotated bounding box dimensions for rotated objects
-                            if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.Aabb)
+                            if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.AABB)
                             {
                                 // AABB mode: use axis-aligned bounding box dimensions directly (handles rotation)
                                 double aabbWidth, aabbHeight;
@@ -441,7 +441,7 @@ namespace TELVIBEX.Window
                         {
                             // If no shape dimensions, use bounding box
                             // For OBB mode with no shape dimensions, use the current OBB dimensions
-                            if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.Obb)
+                            if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.OBB)
                             {
                                 hasDimensions = _TryGetOBBDimensions(body, out width, out height);
                             }
@@ -1475,7 +1475,7 @@ namespace TELVIBEX.Window
                 if (copy)
                 {
                     HashSet<Guid> originalIds = bodies.Select(body => body.Guid).ToHashSet();
-                    workspaceController.Duplicate(false);
+                    WorkspaceCommands.DuplicateEntity.Execute();
                     // Duplicate is expected to leave the copies selected. Copies are the selected
                     // bodies that carry no original Guid, and they are paired with bodies and
                     // drawingTransforms by index, so Duplicate has to keep the selection order.
@@ -1750,7 +1750,7 @@ namespace TELVIBEX.Window
                     }
 
                     // Switch to AABB mode
-                    boxScale.BoxType = BoxScaleLiveAction.BoundingBoxType.Aabb;
+                    boxScale.BoxType = BoxScaleLiveAction.BoundingBoxType.AABB;
 
                     // Invalidate to update the box appearance
                     workspaceController.Invalidate(false, false);
@@ -1815,7 +1815,7 @@ namespace TELVIBEX.Window
                     // Copies are the entities selected after Duplicate whose Guid is not an
                     // original. They are selected at the end, so the next operation acts on them.
                     List<Guid> originalGuids = selection.Select(e => e.Guid).ToList();
-                    InteractiveContext.Current.WorkspaceController.Duplicate(false);
+                    WorkspaceCommands.DuplicateEntity.Execute();
                     var newSelection = InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities;
                     if (newSelection != null && newSelection.Any())
                     {
@@ -1915,7 +1915,7 @@ namespace TELVIBEX.Window
                 {
                     // Every entity selected after Duplicate is moved, so this step relies on
                     // Duplicate selecting only the copies.
-                    InteractiveContext.Current.WorkspaceController.Duplicate(false);
+                    WorkspaceCommands.DuplicateEntity.Execute();
                     var newSelection = InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities;
                     if (newSelection != null && newSelection.Any())
                     {
@@ -2444,7 +2444,7 @@ namespace TELVIBEX.Window
                     // copy takes two commits. If Duplicate yields no new entities, the commit
                     // still runs and the method ends.
                     List<Guid> originalGuids = selection.Select(en => en.Guid).ToList();
-                    InteractiveContext.Current.WorkspaceController.Duplicate(false);
+                    WorkspaceCommands.DuplicateEntity.Execute();
                     var dupSelection = InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities;
                     if (dupSelection == null || !dupSelection.Any())
                     {
@@ -2519,7 +2519,7 @@ namespace TELVIBEX.Window
         /// <summary>
         /// Hook called before mirroring; it performs no conversion.
         /// </summary>
-        private void _CollapseToSketchIfNeeded(IList<InteractiveEntity> entities)
+        private void _CollapseToSketchIfNeeded(IReadOnlyList<InteractiveEntity> entities)
         {
         }
 

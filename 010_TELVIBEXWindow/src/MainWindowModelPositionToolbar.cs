@@ -246,7 +246,7 @@ public partial class MainWindowModelPositionToolbar : UserControl
 
         var minimum = Pnt.Origin;
         var size = new Vec(0, 0, 0);
-        var valid = _selection != null && _selection.TryReadWorldBox(ref minimum, ref size);
+        var valid = _selection != null && _selection.TryReadWorldBox(out minimum, out size);
         // Example: a 50.8 mm coordinate is shown as 2.000 when the ruler is in inches.
         var multiplier = InInches ? 25.4 : 1;
         UnitText.Text = InInches ? "in" : "mm";
