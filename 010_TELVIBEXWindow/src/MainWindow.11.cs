@@ -20,9 +20,9 @@ namespace TELVIBEX.Window
     {
         private sealed partial class Cc3dOpticalFocusRuntime : TELVIBEX.Interaction.Panels.Relief.IReliefOpticalFocusRuntime, IDisposable
         {
-            public async Task<TELVIBEX.Interaction.Panels.Relief.ReliefOpticalFocusSnapshot> EnterAsync(
-                double calibratedZMm, IDisposable? operationLease,
-                CancellationToken cancellationToken)
+            public async Task<TELVIBEX.Interaction.Panels.Relief.ReliefOpticalFocusSnapshot> MoveToAsync(
+                double calibratedZMm, CancellationToken cancellationToken,
+                IDisposable? operationLease)
             {
                 // Declared outside the inner try so the outer finally can dispose it only after
                 // the inner finally has cleared it from _activeCancellation.

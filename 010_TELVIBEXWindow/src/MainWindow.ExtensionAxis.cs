@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;

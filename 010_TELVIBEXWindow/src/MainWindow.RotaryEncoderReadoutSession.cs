@@ -1,4 +1,5 @@
 using TELVIBEX.Core.ExtensionAxis;
+using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
 
 namespace TELVIBEX.Window;
