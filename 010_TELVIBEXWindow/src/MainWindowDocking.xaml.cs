@@ -638,6 +638,16 @@ namespace TELVIBEX.Window
 
         internal string ActiveViewportRulerContentDiagnostic => ActiveDocument?.View.RulerContentDiagnostic;
 
+        /// <summary>Every visible 2D viewport shows its ruler content (and there is at least one).</summary>
+        internal bool Visible2DViewportRulerContentReady =>
+            Visible2DViewportDocumentCount > 0 &&
+            _documents.Where(d => d.View.IsVisible && d.Controller?.IsNormalThreeDModeActive == false).All(d => d.View.HasVisibleRulerContent);
+
+        /// <summary>The ruler diagnostics of the visible 2D viewports whose ruler content is not shown.</summary>
+        internal string Visible2DViewportRulerContentDiagnostic =>
+            string.Join("; ", _documents.Where(d => d.View.IsVisible && d.Controller?.IsNormalThreeDModeActive == false && !d.View.HasVisibleRulerContent)
+                .Select(d => d.View.RulerContentDiagnostic).Where(text => !string.IsNullOrEmpty(text)));
+
         internal int MainWindowViewportPaneCount =>
             Layout.RootPanel?.Descendents().OfType<LayoutDocumentPane>().Count(p => p.Children.Any(c => c.Content is ViewportView)) ?? 0;
 
