@@ -76,7 +76,7 @@ public partial class MainWindow
                 // The epoch is taken before the inner readout is chosen, so a reconnect during the
                 // read shows up as a changed generation afterwards.
                 var epoch = service.CaptureConnectionEpoch();
-                if (!epoch.IsOpen || !PathMatches(current, service, openedPath))
+                if (!epoch.Valid || !PathMatches(current, service, openedPath))
                 {
                     ClearInner();
                     return Empty(RotaryEncoderReadState.Detached);
@@ -117,14 +117,14 @@ public partial class MainWindow
                     return Empty(RotaryEncoderReadState.Detached);
                 }
                 if (!current.IsConnected ||
-                    !after.IsOpen ||
+                    !after.Valid ||
                     after.Generation != epoch.Generation ||
                     !PathMatches(current, service, openedPath))
                 {
                     ClearInner();
                     // An encoder error is passed through only when the connection has closed. Any
                     // other change after the read reports Detached.
-                    return !after.IsOpen && readout.State == RotaryEncoderReadState.EncoderError
+                    return !after.Valid && readout.State == RotaryEncoderReadState.EncoderError
                         ? readout
                         : Empty(RotaryEncoderReadState.Detached);
                 }

@@ -244,9 +244,9 @@ internal sealed class TiledMarkingSourceObserver : System.IDisposable
                     || property == nameof(
                         TELVIBEX.Core.Shapes.Shape.Predecessor)
                     || property == nameof(
-                        TELVIBEX.Core.Shapes.Shape.Children)
+                        TELVIBEX.Core.Shapes.Group2D.Children)
                     || property == nameof(
-                        TELVIBEX.Core.Shapes.Shape.Engraving));
+                        TELVIBEX.Core.Shapes.IEngravable.Engraving));
     }
 
     private static bool IsIgnoredProperty(object sender, string property)
