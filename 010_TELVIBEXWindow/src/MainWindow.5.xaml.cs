@@ -142,7 +142,7 @@ public partial class MainWindow : System.Windows.Window, Interaction.Panels.Exte
     private bool _DrawingToolbarHasCurrentRowHost()
     {
         if (DrawingToolbar == null) return false;
-        return GetToolbarRows().Concat(GetBottomToolbarRows()).Any(IsWithinCurrentToolbarHost);
+        return GetToolbarRows().Concat(GetBottomToolbarRows()).Any(RowContainsDrawingToolbar);
     }
 
     private void _EnsureDrawingToolbarAttached()
