@@ -43,8 +43,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 return FlatRedLightOutline(_WorldXyOutline());
 
             // The captured sources are disposed when the method returns.
-            using var sources = CaptureOrdinaryReliefSources(
-                resolvePolishing: true);
+            using var sources = CaptureOrdinaryReliefSources();
             // With nothing queued in batch mark mode, the single visible layered slice is
             // previewed even though it is not selected.
             if ((sources is null || sources.IsEmpty) &&
@@ -165,7 +164,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 slice.StockContours is { Length: > 0 } contours)
             {
                 var exact = StockRedLightOutline(
-                    slice.GetStockContours(includeHoles: true),
+                    slice.GetStockContours(world: true),
                     slice.GetStockTopZ());
                 if (exact is not null)
                     return exact;
@@ -446,7 +445,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 top = Math.Max(top, Math.Max(triangle.P0.Z,
                     Math.Max(triangle.P1.Z, triangle.P2.Z)));
                 return triangle;
-            }));
+            }), Trsf.Identity);
             return projected.Count == 0 ? null : new ReliefRedLightOutline(projected
                 .Select(path => ClosedRedLightPath(path.Coordinates)).ToArray(), top);
         }
@@ -565,7 +564,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             _restoring = true;
             try
             {
-                _SetLayerHeight(slice.SliceHeight, persist: false);
+                _SetLayerHeight(slice.SliceHeight, explicitChange: false);
                 RaisePropertyChanged(nameof(ModelTotalHeightMm));
                 RaisePropertyChanged(nameof(ModelTotalHeightText));
                 RaisePropertyChanged(nameof(EstimatedLayerCount));

@@ -177,7 +177,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (selection is not null)
                     foreach (TELVIBEX.Core.Topology.InteractiveEntity raw in selection)
                         if (raw is TELVIBEX.Core.Topology.Body body && body.OwnerDocument == document &&
-                            body.Shape?.ShapeType == TELVIBEX.Core.Shapes.ShapeType.Relief && !_IsWorkpieceFrameLayer(body.Layer?.Name))
+                            body.Shape?.ShapeType == TELVIBEX.Core.Shapes.ShapeType.Model && !_IsWorkpieceFrameLayer(body.Layer?.Name))
                             return body;
             }
             return _linkedBody?.OwnerDocument == document ? _linkedBody : null;
@@ -288,7 +288,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 return;
             if (target!.Shape is TELVIBEX.Core.Shapes.ReliefSliceShape)
                 SetSliceStock(target, rings, drawings);
-            else if (target.Shape?.ShapeType == TELVIBEX.Core.Shapes.ShapeType.Relief)
+            else if (target.Shape?.ShapeType == TELVIBEX.Core.Shapes.ShapeType.Model)
                 BeginSliceCreation(rings, drawings, target);
         }
 
@@ -302,14 +302,14 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // document, then _liveSolidBody.
             target ??= _TargetBody();
             if (target?.Shape is not TELVIBEX.Core.Shapes.ReliefSliceShape
-                && target?.Shape?.ShapeType != TELVIBEX.Core.Shapes.ShapeType.Relief)
+                && target?.Shape?.ShapeType != TELVIBEX.Core.Shapes.ShapeType.Model)
             {
                 var active = _syncedComponent?.Owner as TELVIBEX.Core.Topology.Body;
                 target = active is { Shape: TELVIBEX.Core.Shapes.ReliefSliceShape } && active.OwnerDocument == model ? active : _liveSolidBody;
             }
             if (model is null || target?.OwnerDocument != model
                 || (target.Shape is not TELVIBEX.Core.Shapes.ReliefSliceShape
-                    && target.Shape?.ShapeType != TELVIBEX.Core.Shapes.ShapeType.Relief)
+                    && target.Shape?.ShapeType != TELVIBEX.Core.Shapes.ShapeType.Model)
                 || _IsWorkpieceFrameLayer(target.Layer?.Name))
             {
                 Status = TELVIBEX.Resources.Localization.Tr.T("ReliefStack_SelectModel");

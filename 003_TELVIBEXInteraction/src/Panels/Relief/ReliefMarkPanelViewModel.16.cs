@@ -457,7 +457,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             // panel resyncs with the new selection.
             if (created != null)
             {
-                SetTransientPanelMode();
+                SetTransientPanelMode(0);
                 SyncWithSelection();
                 SliceObjectCreated?.Invoke();
             }

@@ -38,11 +38,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
             try
             {
                 ReliefSliceOptions options = ReliefRequestMapper.ToSliceOptions(
-                    BuildRequestForTarget(targetBody: body));
+                    BuildRequestForTarget(null, null, body));
                 options.HonorWorldXY = true;
                 // The plan is captured for the layer one below DisplayLayer before slicing starts.
                 var plan = shape.CapturePlan(options, displayLayer - 1);
-                var preview = BuildScreenPreviewOutlines(body: body);
+                var preview = BuildScreenPreviewOutlines(null, body);
                 // The token only stops the task from starting. Once Slice is running it finishes,
                 // and its result is then thrown away by the checks below.
                 var slices = await Task.Run(() => shape.Slice(options), cancel.Token);
@@ -121,7 +121,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             InteractiveContext.Current?.Document?.MarkAsUnsaved();
             InteractiveContext.Current?.UndoHandler?.Commit();
             InteractiveContext.Current?.WorkspaceController?.Invalidate(false, false);
-            RefreshModelSizeFromLiveBody(recomputeScale: false);
+            RefreshModelSizeFromLiveBody();
             // An oversize fit still returns true, with a message that reports the placed size.
             Status = placement.FitsUsableVolume
                 ? TELVIBEX.Resources.Localization.Tr.T("Wizard_CenterInCrystalDone")

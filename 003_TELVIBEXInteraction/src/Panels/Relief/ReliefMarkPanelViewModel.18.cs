@@ -101,8 +101,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         // plan that does not use a relative datum.
                         req.OpticalHeightMode = FocusDrive == ReliefFocusDrive.Optical
                                                 && !stored.UsesRelativeDatum
-                            ? ReliefOpticalHeightMode.AbsoluteZgl
-                            : ReliefOpticalHeightMode.None;
+                            ? ReliefOpticalHeightMode.ModelWorld
+                            : ReliefOpticalHeightMode.CurrentPlane;
                     }
 
                     // Focus preparation is ordered differently on the two paths. Without stored

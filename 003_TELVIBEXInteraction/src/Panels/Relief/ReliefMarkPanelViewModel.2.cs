@@ -748,7 +748,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
   /// <summary>把一支笔解码为面板显示的 (功率或电流, 速度, 频率)；
   /// 灯泵激光且笔的电流 >1 时取电流，否则取功率。
   /// 返回 null 表示该笔不可用。</summary>
-  private static (double power, double speed, double freq)? _PenDisplay(PenConfig pen)
+  private static (double Power, double Speed, double Freq)? _PenDisplay(PenConfig pen)
   {
     if (pen == null) return null;
     var type = LaserDeviceState.CurrentType;
@@ -759,10 +759,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
     return (intensity, pen.Speed, pen.Frequency);
   }
 
-  private (double power, double speed, double freq)? _CurrentPenParams()
+  private (double Power, double Speed, double Freq)? _CurrentPenParams()
     => _PenDisplay(_CurrentPen());
 
-  private (double power, double speed, double freq)? _PenParams(int index)
+  private (double Power, double Speed, double Freq)? _PenParams(int index)
     => _PenDisplay(_Pen(index));
 
   private bool _RequireConnectedBoard(string actionName)

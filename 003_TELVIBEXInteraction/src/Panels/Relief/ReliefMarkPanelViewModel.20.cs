@@ -28,7 +28,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         }
         if (IsPhotoPanel)
         {
-            await _PreviewPhotoAsync();
+            await _RunPhotoPreviewAsync();
             return;
         }
 

@@ -237,7 +237,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
         if (_ResolveGrayscaleTask())
             return null;
-        if (!_RevalidateTaskSource(allowPointCloud: false, Tr.T("ReliefVm_Action_SurfaceFocusMove")))
+        if (!_RevalidateTaskSource(grayscaleTask: false, Tr.T("ReliefVm_Action_SurfaceFocusMove")))
             return null;
         if (_TryGetCrystalPointCloudTarget(out Body crystalBody, out CrystalPointCloudComponent crystalComp))
         {

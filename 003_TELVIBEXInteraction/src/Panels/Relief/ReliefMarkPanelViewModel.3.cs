@@ -250,7 +250,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         }
         var group = MarkJobBuilder.BuildGroupFromTracks(
             tracks,
-            body: null,
+            sourceBody: null,
             pen,
             type,
             Tr.T("ReliefVm_Action_FindFocus"));
@@ -267,7 +267,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
         try
         {
-            var ok = await svc.StartFocusFinderWithExtensionAxisAsync(groups, fieldSizeMm: null, config);
+            var ok = await svc.StartFocusFinderWithExtensionAxisAsync(groups, fieldSize: null, config);
             // The token is only consulted here, to suppress the failure message after an operator
             // stop. Stopping itself goes through StopProcessing in the toggle.
             if (!ct.IsCancellationRequested && !ok)
@@ -719,7 +719,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         }
         var group = MarkJobBuilder.BuildGroupFromTracks(
             tracks,
-            body: null,
+            sourceBody: null,
             pen,
             type,
             Tr.T("ReliefVm_Action_MarkFrame"));

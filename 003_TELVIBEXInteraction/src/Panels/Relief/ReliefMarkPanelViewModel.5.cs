@@ -507,7 +507,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
     {
         // Dot mode and its layout fields are forced before the quality values. The component is
         // seeded last, so it receives the final values.
-        ProcessModeIndex = (int)ReliefPrintingMode.Dot;
+        ProcessModeIndex = (int)ReliefProcessMode.Dot;
         Relief = false;
         BottomUp = true;
         DotSurfaceIndex = 0;
@@ -587,7 +587,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
     /// </summary>
     private void _ApplyK9CrystalPreset()
     {
-        ProcessModeIndex = (int)ReliefPrintingMode.Dot;
+        ProcessModeIndex = (int)ReliefProcessMode.Dot;
         Relief = false;
         BottomUp = true;
         DotSurfaceIndex = 0;
@@ -638,7 +638,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                                            double dotMs, double power, int orderIdx,
                                            int delayBase, int delayTop, double freqKHz, string note)
     {
-        ProcessModeIndex = (int)ReliefPrintingMode.Dot;
+        ProcessModeIndex = (int)ReliefProcessMode.Dot;
         Relief = false;
         BottomUp = true;
         DotSurfaceIndex = 0;
@@ -742,7 +742,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 break;
         }
 
-        ProcessModeIndex = (int)ReliefPrintingMode.Dot;
+        ProcessModeIndex = (int)ReliefProcessMode.Dot;
         Relief = false;
         BottomUp = true;
         DotSurfaceIndex = 0;
@@ -784,7 +784,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
     private void _ApplyUv5wSharpPreset()
     {
-        ProcessModeIndex = (int)ReliefPrintingMode.Dot;
+        ProcessModeIndex = (int)ReliefProcessMode.Dot;
         Relief = false;
         BottomUp = true;
         DotSurfaceIndex = 0;
@@ -811,7 +811,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
     private void _ApplyUv5wFastSharpPreset()
     {
-        ProcessModeIndex = (int)ReliefPrintingMode.Dot;
+        ProcessModeIndex = (int)ReliefProcessMode.Dot;
         Relief = false;
         BottomUp = true;
         DotSurfaceIndex = 0;

@@ -504,7 +504,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
     }
 
     /// <summary>世界 XY 包围盒，并入工件框与固定半径清洗区域。</summary>
-    private static (double xmin, double xmax, double ymin, double ymax)? _EffectiveWorldXyBounds(IReadOnlyList<(Pnt, Pnt, Pnt)>? tris, ReliefMarkRequest? req)
+    private static (double MinX, double MaxX, double MinY, double MaxY)? _EffectiveWorldXyBounds(IReadOnlyList<(Pnt, Pnt, Pnt)>? tris, ReliefMarkRequest? req)
     {
         var b = _WorldXyBounds(tris);
         // No triangles means no bounds, even if a frame or cleaning area is set.

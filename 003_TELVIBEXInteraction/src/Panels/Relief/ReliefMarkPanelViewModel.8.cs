@@ -64,7 +64,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // still running.
             _previewing = true;
             RaisePropertyChanged(nameof(IsPreviewing));
-            try { await _PreviewCoreAsync(); }
+            try { await PreviewAsync(); }
             finally
             {
                 // Runs even when preview throws, so the flag cannot stay set.
@@ -489,8 +489,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // The optical height comes from the surface marker centre only for geometry-based
             // relief. Dot fill, images, photos and an empty scene have none.
             req.OpticalHeightMode = (dotFill || keepImage || IsPhotoPanel || (target == null && !HasLoadedTriangles))
-                ? ReliefOpticalHeightMode.Absent
-                : ReliefOpticalHeightMode.SurfaceMarkerCenter;
+                ? ReliefOpticalHeightMode.CurrentPlane
+                : ReliefOpticalHeightMode.ModelWorld;
             req.EngravePen = pen;
             req.CleaningPen = cleaningPen;
             req.OverrideLaserParams = !FollowPen;

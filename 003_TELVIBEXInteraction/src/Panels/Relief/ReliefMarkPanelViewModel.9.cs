@@ -59,7 +59,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         try
         {
             var inspection = _InspectOptical(
-                null, requireTarget: false);
+                null, modelCoordinates: false);
             if (!_ValidateOpticalSurfaceCommand(inspection))
             {
                 return new CrystalOpticalImportContext(
@@ -91,7 +91,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         try
         {
             return _ValidateOpticalSurfaceCommand(_InspectOptical(
-                null, requireTarget: false));
+                null, modelCoordinates: false));
         }
         catch
         {
@@ -435,10 +435,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
     internal static bool IsOrdinaryReliefBody(Core.Topology.Body? body) =>
         (body?.Shape is ReliefSliceShape ||
-            body?.Shape?.ShapeType == ShapeType.ReliefModel) &&
+            body?.Shape?.ShapeType == ShapeType.Model) &&
         !_IsWorkpieceFrameLayer(((Core.Topology.Entity?)body!.Layer)?.Name);
 
-    ReliefExecutionSources? CaptureOrdinarySelection(bool respectLayerOutput)
+    ReliefExecutionSources? CaptureOrdinarySelection(bool respectLayerOutput = false)
     {
         var context = InteractiveContext.Current;
         var document = context?.Document;
@@ -553,7 +553,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             throw new InvalidOperationException("对象已不在当前图纸。");
         }
         if (owner.FindComponent<TELVIBEX.Core.Relief.ReliefSettingsComponent>() is { ProcessModeIndex: not 0 } ||
-            (owner.Shape is not ReliefSliceShape && owner.Shape?.ShapeType != ShapeType.ReliefModel))
+            (owner.Shape is not ReliefSliceShape && owner.Shape?.ShapeType != ShapeType.Model))
         {
             throw new InvalidOperationException("请选择普通浮雕模型。");
         }
@@ -562,8 +562,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             throw new ArgumentOutOfRangeException(nameof(layerNumber));
         var draft = draftSnapshot?.CreateEditDraft();
         var request = BuildRequestForTarget(
-            null, null, owner, respectLayerOutput: false, explicitlySelected: false,
-            settingsSnapshot: draft);
+            null, null, owner, inspectDevice: false, settingsOverride: draft);
         var options = ReliefRequestMapper.ToSliceOptions(request);
         // Set after mapping, so the mapped options cannot override it.
         options.HonorWorldXY = true;

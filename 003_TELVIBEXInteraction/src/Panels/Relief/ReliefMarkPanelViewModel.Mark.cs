@@ -236,7 +236,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 else if (IsPhotoPanel)
                     await _MarkPhotoAsyncCore(operationLease);
                 else
-                    await _MarkAsyncCore(tSrc, operationLease, batchCopies);
+                    await _StartMarkAsync(batchCopies, operationLease, tSrc);
             }
             finally
             {

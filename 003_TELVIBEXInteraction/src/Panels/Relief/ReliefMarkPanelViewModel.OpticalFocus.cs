@@ -452,8 +452,8 @@ public sealed partial class ReliefMarkPanelViewModel
         }
         if (failure is
             {
-                Issue: CrystalOpticalFocusIssue.LayerBelowCrystalBottom
-                    or CrystalOpticalFocusIssue.LayerAboveCrystalSurface
+                Issue: CrystalOpticalFocusIssue.FirstLayerOutsideCrystal
+                    or CrystalOpticalFocusIssue.LayerOutsideCrystal
             } geometric)
         {
             _SetOpticalStatus("LayerOutsideCrystal",
@@ -571,7 +571,7 @@ public sealed partial class ReliefMarkPanelViewModel
         // Optical selection never falls back to the model/mechanical drive.
         req.FocusDrive = UseCc3dAuxiliaryOutput
                          || req.SourceBody?.Shape is ReliefSliceShape
-                             ? ReliefFocusDrive.Mechanical
+                             ? ReliefFocusDrive.Legacy
                              : FocusDrive;
         req.OpticalOperationLease = lease;
         if (req.FocusDrive != ReliefFocusDrive.Optical)
@@ -870,7 +870,7 @@ public sealed partial class ReliefMarkPanelViewModel
             HardwareRuntimeLog.Write(
                 "Relief.OpticalStopFailed",
                 data: new Dictionary<string, object?> { ["Stage"] = "StopCleanup" },
-                error: error);
+                exception: error);
             _SetOpticalStatus("Failed",
                 OperatorErrorText.Format(error, null));
         }

@@ -96,7 +96,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         private CancellationTokenSource? _photoDocumentPreviewCts;
         private long _photoInputRevision;
         private IReadOnlyList<(Pnt, Pnt, Pnt)>? _triangles;
-        private ReliefContourEstimate? _averageContourEstimate;
+        private ReliefContourEstimate _averageContourEstimate;
         private bool _averageContourEstimatePending;
         private CancellationTokenSource? _averageContourEstimateCts;
         private int _averageContourTransformSig;
@@ -214,8 +214,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 var finished = IsOpticalFocus
                     ? await RunCc3dOpticalFocusTrialAsync(output, groups, cts.Token)
                     : await ReliefAuxiliaryWork.RunAsync(output, groups, repeat: true, cts.Token,
-                        onSessionReady: session => { Volatile.Write(ref _auxiliarySession, session); if (session != null) readyAuxiliary.TrySetResult(session); },
-                        drive: ReliefFocusDrive.Legacy);
+                        sessionChanged: session => { Volatile.Write(ref _auxiliarySession, session); if (session != null) readyAuxiliary.TrySetResult(session); },
+                        focusDrive: ReliefFocusDrive.Legacy);
                 // On the legacy path a false result means Z was busy. On the optical path the
                 // trial has already set its own status.
                 if (finished) Status = IsOpticalFocus ? OpticalFocusText.T("TrialFinished") : Tr.T("ReliefVm_Status_FocusStopped");
@@ -270,7 +270,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             bool complete = false;
             // This returns false when another laser operation already holds the auxiliary output
             // capability. Then the trial never starts.
-            var ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync("CC3D optical focus trial", LaserOperationCapability.AuxiliaryOutput, _ => AcquireAndRunAsync(), launchLease: null);
+            var ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync("CC3D optical focus trial", LaserOperationCapability.AuxiliaryOutput, _ => AcquireAndRunAsync(), routedLease: null);
             if (!ran)
                 _SetOpticalStatus("Busy");
             // complete is set only inside the local function, so it is true only when the gate ran
@@ -343,8 +343,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 Status = Tr.F("ReliefVm_Status_FrameMarking", _crystalSizeXMm, _crystalSizeYMm);
                 // The frame is marked once (repeat: false). A false result is reported as Z busy.
                 var completed = await ReliefAuxiliaryWork.RunAsync(output, groups, repeat: false, cts.Token,
-                    onSessionReady: session => Volatile.Write(ref _auxiliarySession, session),
-                    drive: ReliefFocusDrive.Legacy);
+                    sessionChanged: session => Volatile.Write(ref _auxiliarySession, session),
+                    focusDrive: ReliefFocusDrive.Legacy);
                 Status = completed ? Tr.T("ReliefVm_Status_FrameComplete") : AxisSettingsText.T("ZBusy");
             }
             catch (OperationCanceledException) { Status = Tr.T("ReliefVm_Status_Stopped"); }
@@ -406,7 +406,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (CrystalModelPlacement.TryGetWorldBounds(body, out var min, out var max)) { points.Add(min); points.Add(max); }
             // Null means no artwork body reported world bounds.
             if (points.Count == 0) return null;
-            var bounds = _SurfaceFocusBounds(points);
+            var bounds = _SurfaceFocusBounds(points)!.Value;
             // The outline is a closed rectangle at Z 0 with five points, the first point repeated
             // last.
             return new List<Pnt> { new(bounds.MinX, bounds.MinY, 0), new(bounds.MaxX, bounds.MinY, 0), new(bounds.MaxX, bounds.MaxY, 0), new(bounds.MinX, bounds.MaxY, 0), new(bounds.MinX, bounds.MinY, 0) };
@@ -479,13 +479,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     Status = Tr.T("Wizard_NeedModel");
                     return;
                 }
-                var request = BuildRequestForTarget(
-                    modelIds: null,
-                    stockIds: null,
-                    singleFallback: bodies[0],
-                    synchronousPersist: false,
-                    refreshDocumentGeometry: false,
-                    progress: null);
+                var request = BuildRequestForTarget(null, null, bodies[0]);
                 using var snapshot = CrystalArtworkSnapshot.Capture(bodies);
                 Status = Tr.T("ReliefVm_Status_ComputingDotPattern");
                 var (sliceZTop, all, totalLayers, emittedLayers) = await Task.Run(() =>

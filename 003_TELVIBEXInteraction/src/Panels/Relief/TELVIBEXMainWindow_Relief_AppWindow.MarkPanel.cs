@@ -78,7 +78,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (await LaserOperationLaunchGate.TryRunWithLeaseAsync(
                         name,
                         LaserOperationCapability.Mark,
-                        lease => _MarkWithLaunchGateHeldAsync(lease, batchCopies),
+                        lease => _StartMarkingAsync(lease, batchCopies),
                         routedLaunchLease))
                     return true;
                 // A false result from the gate is reported as another operation still starting or
@@ -141,7 +141,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// Returns (minX, maxX, minY, maxY). Returns null when there are no points, or when any
         /// coordinate is NaN or infinite, because NaN carries through Math.Min and Math.Max.
         /// </summary>
-        private static (double, double, double, double)? _TrackBounds(IReadOnlyList<ReliefLayer> layers)
+        private static (double minX, double maxX, double minY, double maxY)? _TrackBounds(IReadOnlyList<ReliefLayer> layers)
         {
             if (layers == null)
                 return null;
