@@ -21,15 +21,6 @@ using TELVIBEX.Resources.Localization;
 namespace TELVIBEX.Interaction.Editors.Shapes
 {
     /// <summary>
-    /// This is one row in a font picker. FullPath is the value bound to the Text's font path.
-    /// </summary>
-    public class FontDisplayItem
-    {
-        public string Name { get; set; }
-        public string FullPath { get; set; }
-    }
-
-    /// <summary>
     /// TextPropertyPanel.xaml 的交互逻辑
     /// </summary>
     public partial class TextPropertyPanel : PropertyPanel

@@ -71,7 +71,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// Stored as its number, because no string enum converter is set. Reordering HatchStyle
         /// members changes what saved files mean.
         /// </summary>
-        public HatchStyle FillHatchStyle { get; set; } = HatchStyle.SingleLine;
+        public HatchStyle FillHatchStyle { get; set; } = HatchStyle.Unidirectional;
 
         /// <summary>输出层（笔号）</summary>
         public int PenNo { get; set; }

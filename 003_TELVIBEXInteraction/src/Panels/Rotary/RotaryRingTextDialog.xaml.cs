@@ -245,7 +245,7 @@ public partial class RotaryRingTextDialog : Dialog
         try
         {
             // Debounced refreshes pass updateText false; only the Preview button passes true.
-            ViewModel.UpdatePreview(_generatedBodies, updateText: false);
+            ViewModel.UpdatePreview(_generatedBodies, allowCreate: false);
         }
         finally
         {
@@ -440,6 +440,6 @@ public partial class RotaryRingTextDialog : Dialog
     {
         Keyboard.ClearFocus();
         // 点击预览：更新文本生成。
-        ViewModel.UpdatePreview(_generatedBodies, updateText: true);
+        ViewModel.UpdatePreview(_generatedBodies, allowCreate: true);
     }
 }

@@ -43,7 +43,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
         public ICommand TextEngravingCommand { get; private set; }
 
         public ArcText DraftText { get; }
-        public bool IsBoldAvailable => DraftText.FontType == TextFontType.SystemFont;
+        public bool IsBoldAvailable => DraftText.FontType == TextFontType.DoubleLine_TTF;
 
         private List<FontDisplayItem> _availableProjectFonts;
         public List<FontDisplayItem> AvailableProjectFonts 
@@ -528,7 +528,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             // SHX 格式：视为字库
             if (ext == ".shx")
             {
-                DraftText.FontType = TextFontType.ShxFont;
+                DraftText.FontType = TextFontType.SingleLine_SHX;
                 DraftText.CnFontPath = SelectedFont.FullPath;
                 DraftText.EnFontPath = SelectedFont.FullPath;
                 DraftText.IsBold = false;
@@ -536,7 +536,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             }
 
             // TTF/TTC/OTF 是系统字体
-            DraftText.FontType = TextFontType.SystemFont;
+            DraftText.FontType = TextFontType.DoubleLine_TTF;
             DraftText.FontPath = SelectedFont.FullPath;
             // 不在此重置样式标记，交给 DraftText.IsBold / IsItalic 的显式赋值
         }
@@ -657,7 +657,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 // below, keeping the names unique to this preview.
                 if (currentCylinder != null && !(currentCylinder.Shape is TELVIBEX.Core.Shapes.Solid))
                 {
-                    CoreContext.Current.Document.SafeDelete(currentCylinder);
+                    CoreContext.Current.Document.SafeDelete(new[] { currentCylinder });
                     generatedBodies.Remove(currentCylinder);
                     currentCylinder = null;
                 }
@@ -665,7 +665,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 var txtShape = currentText?.Shape as RotaryScaleText;
                 if (currentText != null && txtShape == null)
                 {
-                    CoreContext.Current.Document.SafeDelete(currentText);
+                    CoreContext.Current.Document.SafeDelete(new[] { currentText });
                     generatedBodies.Remove(currentText);
                     currentText = null;
                 }
@@ -807,14 +807,14 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 // SHX 格式：视为字库
                 if (ext == ".shx")
                 {
-                    charText.FontType = TextFontType.ShxFont;
+                    charText.FontType = TextFontType.SingleLine_SHX;
                     charText.CnFontPath = fontPath;
                     charText.EnFontPath = fontPath;
                 }
                 else
                 {
                     // TTF/TTC/OTF 是系统字体
-                    charText.FontType = TextFontType.SystemFont;
+                    charText.FontType = TextFontType.DoubleLine_TTF;
                     charText.FontPath = fontPath;
                     charText.IsBold = DraftText.IsBold;
                 }
@@ -886,7 +886,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                         TopoDS_Shape processedShape = finalShape;
                         // Hatching uses TextEngravingConfig, not the DraftConfig set on each
                         // glyph. If hatching yields nothing, the outline is kept.
-                        if (TextEngravingConfig != null && TextEngravingConfig.IsFillEnabled && TextEngravingConfig.Style != EngravingStyle.Line)
+                        if (TextEngravingConfig != null && TextEngravingConfig.IsFillEnabled && TextEngravingConfig.Style != HatchStyle.None)
                         {
                             var hatched = HatchBuilder.CreateHatchedShapeStructured(
                                 finalShape,

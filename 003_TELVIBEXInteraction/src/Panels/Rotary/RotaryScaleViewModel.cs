@@ -767,9 +767,9 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 var previewResult = Editors.Shapes.Primitives.LaserPreviewHelper.BuildRotaryPreviewDtos(
                     allRawTracks,
                     currentConfig,
-                    radius: Diameter / 2.0,
-                    cylinderLength: 100.0,
-                    chuckLength: 0.0
+                    cylinderRadiusMm: Diameter / 2.0,
+                    cylinderLengthMm: 100.0,
+                    rotaryWindowWidthMm: 0.0
                 );
 
                 // 提取工件外形线框，供预览窗口显示
@@ -1206,7 +1206,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                         textShape.TextSpacing = textSpacing;
                         if (System.IO.Path.GetExtension(selectedFont.FullPath).ToLower() == ".shx")
                         {
-                            textShape.FontType = TextFontType.Shape;
+                            textShape.FontType = TextFontType.SingleLine_SHX;
                             textShape.CnFontPath = selectedFont.FullPath;
                         }
                         else
@@ -1257,7 +1257,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                                 // Hatching is added only when fill is enabled and the style is not
                                 // plain Fill. Otherwise, or if hatching returns nothing, the
                                 // outline is kept as it is.
-                                if (engravingConfig != null && engravingConfig.IsFillEnabled && engravingConfig.Style != EngravingFillStyle.Fill)
+                                if (engravingConfig != null && engravingConfig.IsFillEnabled && engravingConfig.Style != HatchStyle.None)
                                 {
                                     var filledText = CreateHatchedShapeStructured(finalShape, engravingConfig).Item1;
                                     if (filledText != null)
@@ -1343,7 +1343,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                         {
                             if (System.IO.Path.GetExtension(this.Line1SelectedFont.FullPath).ToLower() == ".shx")
                             {
-                                textBody.FontType = TextFontType.Shape;
+                                textBody.FontType = TextFontType.SingleLine_SHX;
                                 textBody.CnFontPath = this.Line1SelectedFont.FullPath;
                             }
                             else
@@ -1375,7 +1375,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                         {
                             if (System.IO.Path.GetExtension(this.Line2SelectedFont.FullPath).ToLower() == ".shx")
                             {
-                                textBody.FontType = TextFontType.Shape;
+                                textBody.FontType = TextFontType.SingleLine_SHX;
                                 textBody.CnFontPath = this.Line2SelectedFont.FullPath;
                             }
                             else
