@@ -559,7 +559,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
             catch (System.Exception ex)
             {
-                HardwareRuntimeLog.Write("ProjectMark.PreparationFailed", error: ex);
+                HardwareRuntimeLog.Write("ProjectMark.PreparationFailed", exception: ex);
                 // A failure updates the UI only when no attempt is recorded or the recorded
                 // attempt is this one. This keeps a failure from an older start from overwriting
                 // the state of a newer one.
@@ -614,7 +614,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         private void OnOpenAxisParams()
         {
-            var dialog = new ExtensionAxisSetupDialog(_config, showEnableOptions: true, showExtendOptions: true);
+            var dialog = new ExtensionAxisSetupDialog(_config);
             // The owner is the active window or, failing that, the main window. Without an
             // application it is null.
             dialog.Owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? Application.Current?.MainWindow;
@@ -629,7 +629,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
             catch (System.Exception ex)
             {
-                HardwareRuntimeLog.Write("ProjectMark.PreviewPreparationFailed", error: ex);
+                HardwareRuntimeLog.Write("ProjectMark.PreviewPreparationFailed", exception: ex);
                 // A preview failure also clears IsMarking and stops the stopwatch, through the
                 // shared fault handler.
                 OnSegmentedMarkFault(ex);

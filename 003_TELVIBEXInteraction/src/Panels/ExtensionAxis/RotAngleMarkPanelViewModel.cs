@@ -1285,7 +1285,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         }
 
         private static bool GroupOwnsFill(Group2D group)
-            => group?.Engraving?.IsFillEnabled == true && group.Engraving.Style != FillStyle.None;
+            => group?.Engraving?.IsFillEnabled == true && group.Engraving.Style != HatchStyle.None;
 
         private static List<LaserTrack> BuildTracksForRotAngleItem(Body body)
         {

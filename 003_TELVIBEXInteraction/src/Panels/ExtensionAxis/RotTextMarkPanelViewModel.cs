@@ -1410,7 +1410,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         /// </summary>
         internal ExtensionAxisSetupDialog CreateAxisSettingsDialog()
         {
-            return new ExtensionAxisSetupDialog(_config, showType: true, showCountFollowChip: true,
+            return new ExtensionAxisSetupDialog(_config,
                 marking: new RotaryMarkingParameters
                 {
                     TotalCount = TotalCount,

@@ -40,7 +40,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 _hostWindow.PreviewKeyDown += OnHostPreviewKeyDown;
             }
 
-            ViewModel?.OnShown(autoRun: true);
+            ViewModel?.OnShown(openPreview: true);
         }
 
         private void OnPanelUnloaded(object sender, RoutedEventArgs e)

@@ -630,7 +630,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         {
             plan = null;
             if (!RotaryTextSplitter.TryGetContentXBounds(GetDocumentShape(), out double left, out double right, true)) return false;
-            return RotaryDividePlanner.TryCreate(left, right, _splitSize, _config, ref plan);
+            return RotaryDividePlanner.TryCreate(left, right, _splitSize, _config, out plan);
         }
 
         private void RaiseSplitPlanProperties()
@@ -1413,7 +1413,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             var edgeGroup = new GeometryGroup { FillRule = FillRule.Nonzero };
             var pln = Pln.XOY;
 
-            foreach (var ed in brep.Edges(includeReversed: true))
+            foreach (var ed in brep.Edges())
             {
                 double first = 0.0;
                 double last = 0.0;
@@ -1451,7 +1451,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 }
             }
 
-            var vertices = brep.Vertices(includeReversed: true);
+            var vertices = brep.Vertices();
             if (vertices != null && vertices.Count > 0)
             {
                 var dotPoints = new List<System.Windows.Point>(vertices.Count);
@@ -1507,7 +1507,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         internal TELVIBEX.Interaction.Dialogs.ExtensionAxisSetupDialog CreateAxisSettingsDialog()
         {
-            var dlg = new TELVIBEX.Interaction.Dialogs.ExtensionAxisSetupDialog(_config, showMarkingSection:true, enableRotaryMode:true,
+            var dlg = new TELVIBEX.Interaction.Dialogs.ExtensionAxisSetupDialog(_config, showRotary: true,
                 marking: new TELVIBEX.Interaction.Dialogs.RotaryMarkingParameters { TotalCount = TotalCount, ContinuousMark = ContinuousMark, SelectMark = SelectMark });
             dlg.Axis1.FocusLength = FocusLength;
             return dlg;
@@ -1701,7 +1701,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             {
                 CurrentPosition = _controller.CurrentPosition;
             }
-            else if (e.PropertyName == nameof(ExtensionAxisMarkController.CurrentPart))
+            else if (e.PropertyName == nameof(RotaryDivideMarkController.CurrentPart))
             {
                 CurrentPart = _controller.CurrentPart;
             }

@@ -457,7 +457,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
             // 上层业务：形状、实际加工回调、状态透传
             _controller.ShapeProvider = GetDocumentShape;
-            _controller.RotaryDriver = new Cc3dRotaryAxisDriver(_config, laserQueue: false);
+            _controller.RotaryDriver = new Cc3dRotaryAxisDriver(_config, false);
             // The projection flag is a lambda, so it reads the ruler type when marking runs, not
             // when the panel is built.
             _controller.RealMarkAsync = RotaryMarkHelper.CreateRealMarkForShape(
@@ -731,7 +731,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         internal ExtensionAxisSetupDialog CreateAxisSettingsDialog()
         {
-            return new ExtensionAxisSetupDialog(_config, showMark: true, showRotary: true,
+            return new ExtensionAxisSetupDialog(_config, showRotary: true,
                 marking: new RotaryMarkingParameters { TotalCount = TotalCount, ContinuousMark = ContinuousMark });
         }
 
@@ -782,7 +782,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 }
 
                 InteractiveContext.Current?.WorkspaceController
-                    ?.Invalidate(refreshAll: false, noDataProcessing: false);
+                    ?.Invalidate();
 
                 CurrentStatus = string.Format(Tr.T("Ruler_StatusExported"), bodies.Count);
             }
