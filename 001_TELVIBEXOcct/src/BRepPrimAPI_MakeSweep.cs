@@ -7,12 +7,12 @@ namespace TELVIBEX.Occt;
 /// Left unsealed so the prism and revolution builders can derive from it. Each retypes the same
 /// inherited pointer.
 /// </summary>
-public unsafe class BRepPrimAPI_MakeSweep: BRepBuilderAPI_MakeShape
+public unsafe partial class BRepPrimAPI_MakeSweep: BRepBuilderAPI_MakeShape
 {
     public global::BRepPrimAPI_MakeSweep* NativeInstance => (global::BRepPrimAPI_MakeSweep*) _NativeInstance;
 }
 
-public sealed unsafe class BRepPrimAPI_MakePrism: BRepPrimAPI_MakeSweep
+public sealed unsafe partial class BRepPrimAPI_MakePrism: BRepPrimAPI_MakeSweep
 {
     public global::BRepPrimAPI_MakePrism* NativeInstance => (global::BRepPrimAPI_MakePrism*) _NativeInstance;
 }

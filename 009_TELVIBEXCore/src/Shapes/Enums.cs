@@ -29,6 +29,9 @@ public enum ShapeType
     Path = Sketch,
     // A mesh model's shape is a compound of its triangle faces.
     Compound = Mesh,
+    // The extrusion's names for its input: a planar area, and 2D artwork awaiting machining.
+    Area = Sketch,
+    Machining = Sketch,
 }
 
 

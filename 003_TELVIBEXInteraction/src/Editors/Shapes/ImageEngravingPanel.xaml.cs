@@ -4,6 +4,7 @@ using System.Windows;
 
 using Microsoft.Win32;
 
+using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Interaction.Editors.Shapes.Primitives;

@@ -17,6 +17,7 @@ internal interface IRoundPropertyPage
     PropertyPageApplyAllState CaptureRoundApplyAll(Model owner);
 }
 
+#if false // repeat of QrPatternTool in QrModulePatternDialog.cs
 internal enum QrPatternTool
 {
     Select,
@@ -27,3 +28,4 @@ internal enum QrPatternTool
     Ellipse,
     Point
 }
+#endif

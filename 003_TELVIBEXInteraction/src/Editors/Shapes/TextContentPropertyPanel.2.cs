@@ -337,7 +337,7 @@ public partial class TextContentPropertyPanel
 				_PendingCodeSpacingMode != mode || _SelectedFont != selectedFont ||
 				_SelectedFontType != selectedType || _SelectedOtherFont != selectedOtherFont ||
 				spacingVersion != _CodeSpacingDraftVersion ||
-				!CapturedTopologyDraftMatches(before) || _FontDraftChanged != !string.IsNullOrEmpty(selectedFont?.FullPath) ||
+				!SameConversionDraft(before) || _FontDraftChanged != !string.IsNullOrEmpty(selectedFont?.FullPath) ||
 				_OtherFontDraftChanged != (selectedOtherFont != null) ||
 				TextStyleDraftChanged(styleDraft) ||
 				TbHeight.Text != rawHeight ||
