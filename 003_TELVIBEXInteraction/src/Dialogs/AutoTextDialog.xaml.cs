@@ -1,3 +1,4 @@
+using ExcelDataReader;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Linq;
@@ -819,7 +820,7 @@ namespace TELVIBEX.Interaction.Dialogs
         // ── Computed visibility properties ──
 
         /// <summary>True when KeyboardFixedCount field group should be visible (mode == NumericOnly).</summary>
-        public bool IsFixedCountVisible => KeyboardMode == KeyboardInputMode.NumericOnly;
+        public bool IsFixedCountVisible => KeyboardMode == KeyboardInputMode.FixedCount;
         /// <summary>True when KeyboardCheckCount + KeyboardRepeatCount should be visible (mode == ValidText).</summary>
         public bool IsValidTextVisible => KeyboardMode == KeyboardInputMode.ValidText;
 
@@ -1161,10 +1162,10 @@ namespace TELVIBEX.Interaction.Dialogs
         }
 
         /// <summary>True when reset hour spinner should be visible (timed reset modes).</summary>
-        public bool IsResetHourVisible => SNResetMode == SerialNumberResetMode.DailyFixedTime
-            || SNResetMode == SerialNumberResetMode.WeeklyFixedTime;
+        public bool IsResetHourVisible => SNResetMode == SerialNumberResetMode.SpecificHour
+            || SNResetMode == SerialNumberResetMode.Daily;
         /// <summary>True when shift settings button/panel should be visible (AutoShift mode).</summary>
-        public bool IsShiftVisible => SNResetMode == SerialNumberResetMode.AutoShift;
+        public bool IsShiftVisible => SNResetMode == SerialNumberResetMode.Shift;
 
         /// <summary>Reset mode dropdown options.</summary>
         public Dictionary<string, SerialNumberResetMode> ResetModeOptions { get; }
@@ -1276,6 +1277,49 @@ namespace TELVIBEX.Interaction.Dialogs
 
         private Text _targetShape;
         private bool _isLoadingConfig;
+
+        /// <summary>Builds the option lists and commands that both constructors below share.</summary>
+        private AutoTextDialog()
+        {
+            HistoryDialogs = new AutoTextHistoryDialogs();
+            SelectedConfigsList = new System.Collections.ObjectModel.ObservableCollection<AutoTextConfig>();
+            // Alias names share their value with the full name, so each kind is listed once.
+            AvailableKinds = System.Enum.GetValues<AutoTextKind>().Distinct().ToList();
+            KeyboardModeOptions = new Dictionary<string, KeyboardInputMode>
+            {
+                ["Regular"] = KeyboardInputMode.None,
+                ["Fixed count"] = KeyboardInputMode.FixedCount,
+                ["Valid text"] = KeyboardInputMode.ValidText,
+            };
+            // Radix 0 is the custom alphabet (CustomRadixChars).
+            RadixOptions = new Dictionary<string, int>
+            {
+                ["Decimal"] = 10,
+                ["Octal"] = 8,
+                ["Hexadecimal"] = 16,
+                ["Custom"] = 0,
+            };
+            ResetModeOptions = new Dictionary<string, SerialNumberResetMode>
+            {
+                ["None"] = SerialNumberResetMode.None,
+                ["Hourly"] = SerialNumberResetMode.Hourly,
+                ["Specific hour"] = SerialNumberResetMode.SpecificHour,
+                ["Daily"] = SerialNumberResetMode.Daily,
+                ["Shift"] = SerialNumberResetMode.Shift,
+            };
+            Presets = BuildPresets();
+            RenameCommand = new RelayCommand(ExecuteRename);
+            AddConfigCommand = new RelayCommand(ExecuteAddConfig);
+            DeleteConfigCommand = new RelayCommand(ExecuteDeleteConfig);
+            AppendToListCommand = new RelayCommand(ExecuteAppendToList);
+            RemoveFromListCommand = new RelayCommand(ExecuteRemoveFromList);
+            MoveUpInListCommand = new RelayCommand(ExecuteMoveUpInList);
+            MoveDownInListCommand = new RelayCommand(ExecuteMoveDownInList);
+            IncrementCommand = new RelayCommand(ExecuteIncrement);
+            EditFiltersCommand = new RelayCommand(ExecuteEditFilters);
+            EditShiftsCommand = new RelayCommand(ExecuteEditShifts);
+            InitializeComponent();
+        }
 
         /// <summary>Opens the dialog with a specific text shape, restoring its multi-selected configs and saving them on OK.</summary>
         public AutoTextDialog(Text shape) : this()

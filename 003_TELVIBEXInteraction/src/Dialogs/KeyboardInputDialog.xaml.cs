@@ -27,7 +27,7 @@ public partial class KeyboardInputDialog : Dialog
         if (_config.KeyboardCheckCount)
         {
             // Modes other than Each and Partial accept any length.
-            if (_config.KeyboardMode == KeyboardInputMode.Each)
+            if (_config.KeyboardMode == KeyboardInputMode.FixedCount)
             {
                 if (InputText.Length != _config.KeyboardFixedCount)
                 {
@@ -38,7 +38,7 @@ public partial class KeyboardInputDialog : Dialog
                     return; // block confirm
                 }
             }
-            else if (_config.KeyboardMode == KeyboardInputMode.Partial)
+            else if (_config.KeyboardMode == KeyboardInputMode.ValidText)
             {
                 // The text must reach the last character of the slice. For example, start 3 and
                 // length 4 need at least 6 characters.

@@ -219,7 +219,7 @@ internal sealed partial class ScaleModelDialog : Dialog
                 {
                     MinHeight = 26,
                     Margin = new Thickness(4, 3, 4, 3),
-                    TextAlignment = TextAlignment.Right,
+                    TextAlignment = System.Windows.TextAlignment.Right,
                     VerticalContentAlignment = VerticalAlignment.Center
                 });
                 _inputs[axis, column] = input;
@@ -239,8 +239,8 @@ internal sealed partial class ScaleModelDialog : Dialog
         }));
         Named("ScalePivot", _pivot);
         _pivot.MinHeight = 26;
-        _pivot.Items.Add(new ComboBoxItem { Content = Text("Origin"), Tag = ModelScalePivot.Origin });
-        _pivot.Items.Add(new ComboBoxItem { Content = Text("Center"), Tag = ModelScalePivot.Center });
+        _pivot.Items.Add(new ComboBoxItem { Content = Text("Origin"), Tag = ModelScalePivot.LocalOrigin });
+        _pivot.Items.Add(new ComboBoxItem { Content = Text("Center"), Tag = ModelScalePivot.LocalBoundsCenter });
         // Center is the default pivot.
         _pivot.SelectedIndex = 1;
         // Programmatic selection during loading must not count as a user change to the draft.

@@ -95,7 +95,7 @@ internal sealed class SelectionLayoutSession
         if (!ReadBounds(out var bounds, out error))
             return false;
         // Checked after ReadBounds, so selection and bounds errors are reported first.
-        if (target == LayoutAlignmentTarget.LastSelectedBody && _bodies.Length < 2)
+        if (target == LayoutAlignmentTarget.LastSelected && _bodies.Length < 2)
         {
             error = Tr.T("Align_NeedTwoForLastSelected");
             return false;
@@ -103,7 +103,7 @@ internal sealed class SelectionLayoutSession
         var positions = _bodies.ToDictionary(body => body, body => body.Position);
         // The last selected body is the reference. It never moves, and the others line up with its
         // edge or centre.
-        var reference = target == LayoutAlignmentTarget.LastSelectedBody ? _bodies[^1] : null;
+        var reference = target == LayoutAlignmentTarget.LastSelected ? _bodies[^1] : null;
         // Horizontal runs first, then vertical. Bounds are read once and Offset changes only one
         // coordinate, so the two passes do not affect each other.
         foreach (var x in new[] { true, false })
@@ -166,7 +166,7 @@ internal sealed class SelectionLayoutSession
                 continue;
             double rangeMin;
             double rangeMax;
-            if (area == LayoutDistributionArea.Bounding)
+            if (area == LayoutDistributionArea.Selection)
             {
                 rangeMin = bounds.Values.Min(b => b.Min(x));
                 rangeMax = bounds.Values.Max(b => b.Max(x));
@@ -200,7 +200,7 @@ internal sealed class SelectionLayoutSession
             double first, last;
             // Bounding keeps the outermost anchors where they are. Page and Margins place the
             // first and last bodies flush inside the range.
-            if (area == LayoutDistributionArea.Bounding)
+            if (area == LayoutDistributionArea.Selection)
             {
                 first = bounds[ordered[0]].Anchor(x, op);
                 last = bounds[ordered[^1]].Anchor(x, op);

@@ -128,31 +128,31 @@ namespace TELVIBEX.Interaction.Dialogs
             }
             else if (rb == RbNetworkComm)
             {
-                SelectedKind = AutoTextKind.XdNetworkComm;
+                SelectedKind = AutoTextKind.NetworkCommunication;
                 NetworkCommPanel.Visibility = Visibility.Visible;
                 UpdateOptionVisibility(false, false, false);
             }
             else if (rb == RbSerialComm)
             {
-                SelectedKind = AutoTextKind.XdSerialComm;
+                SelectedKind = AutoTextKind.SerialCommunication;
                 SerialCommPanel.Visibility = Visibility.Visible;
                 UpdateOptionVisibility(false, false, false);
             }
             else if (rb == RbFile)
             {
-                SelectedKind = AutoTextKind.XdFile;
+                SelectedKind = AutoTextKind.File;
                 FilePanel.Visibility = Visibility.Visible;
                 UpdateOptionVisibility(false, false, false);
             }
             else if (rb == RbKeyboard)
             {
-                SelectedKind = AutoTextKind.XdKeyboard;
+                SelectedKind = AutoTextKind.Keyboard;
                 KeyboardPanel.Visibility = Visibility.Visible;
                 UpdateOptionVisibility(false, false, false);
             }
             else if (rb == RbSQLDatabase)
             {
-                SelectedKind = AutoTextKind.XdSQLDatabase;
+                SelectedKind = AutoTextKind.SQLDatabase;
                 SqlDatabasePanel.Visibility = Visibility.Visible;
                 UpdateOptionVisibility(false, false, false);
             }
@@ -345,9 +345,9 @@ namespace TELVIBEX.Interaction.Dialogs
                 AutoTextEngine.ValidateExternalSourceConfiguration(config);
             }
             catch (Exception ex) when (
-                config.Kind == AutoTextKind.XdNetworkComm
-                || config.Kind == AutoTextKind.XdSerialComm
-                || config.Kind == AutoTextKind.XdSQLDatabase)
+                config.Kind == AutoTextKind.NetworkCommunication
+                || config.Kind == AutoTextKind.SerialCommunication
+                || config.Kind == AutoTextKind.SQLDatabase)
             {
                 MessageBox.Show(
                     this,
@@ -486,11 +486,11 @@ namespace TELVIBEX.Interaction.Dialogs
                     : SelectedKind == AutoTextKind.SerialNumber ? Tr.T("AutoText_Kind_SerialNumber")
                     : SelectedKind == AutoTextKind.Date ? Tr.T("AutoText_Kind_Date")
                     : SelectedKind == AutoTextKind.Time ? Tr.T("AutoText_Kind_Time")
-                    : SelectedKind == AutoTextKind.XdNetworkComm ? Tr.T("AutoText_Kind_Network")
-                    : SelectedKind == AutoTextKind.XdSerialComm ? Tr.T("AutoText_Kind_Serial")
-                    : SelectedKind == AutoTextKind.XdFile ? Tr.T("AutoText_Kind_File")
-                    : SelectedKind == AutoTextKind.XdKeyboard ? Tr.T("AutoText_Kind_Keyboard")
-                    : SelectedKind == AutoTextKind.XdSQLDatabase ? Tr.T("AutoText_Kind_Sql")
+                    : SelectedKind == AutoTextKind.NetworkCommunication ? Tr.T("AutoText_Kind_Network")
+                    : SelectedKind == AutoTextKind.SerialCommunication ? Tr.T("AutoText_Kind_Serial")
+                    : SelectedKind == AutoTextKind.File ? Tr.T("AutoText_Kind_File")
+                    : SelectedKind == AutoTextKind.Keyboard ? Tr.T("AutoText_Kind_Keyboard")
+                    : SelectedKind == AutoTextKind.SQLDatabase ? Tr.T("AutoText_Kind_Sql")
                     : Tr.T("AutoText_Kind_Default");
             }
 
@@ -579,25 +579,25 @@ namespace TELVIBEX.Interaction.Dialogs
                     // For a new element, or a stored mode of Immediate or EveryDay, the mode
                     // follows the reset boxes: any checked time gives EveryDay, none gives
                     // Immediate. Other stored modes are kept on edit.
-                    if (!isEdit || config.SNResetMode == SerialNumberResetMode.Immediate
-                        || config.SNResetMode == SerialNumberResetMode.EveryDay)
+                    if (!isEdit || config.SNResetMode == SerialNumberResetMode.None
+                        || config.SNResetMode == SerialNumberResetMode.Daily)
                     {
                         config.SNResetMode = config.SNResetTimes.Count > 0
-                            ? SerialNumberResetMode.EveryDay
-                            : SerialNumberResetMode.Immediate;
+                            ? SerialNumberResetMode.Daily
+                            : SerialNumberResetMode.None;
                     }
                     // SNResetHour mirrors the hour of the first reset time, so 6:30:00 gives 6.
                     // The list is in row order, not sorted.
                     if (config.SNResetTimes.Count > 0
                         && (config.SNResetMode == SerialNumberResetMode.Daily
-                        || config.SNResetMode == SerialNumberResetMode.EveryDay))
+                        || config.SNResetMode == SerialNumberResetMode.SpecificHour))
                     {
                         config.SNResetHour = config.SNResetTimes[0].Hours;
                     }
                     config.Name = AutoTextEngine.Evaluate(config);
                     break;
 
-                case AutoTextKind.XdKeyboard:
+                case AutoTextKind.Keyboard:
                     config.Prefix = TbKeyboardText.Text ?? "";
                     config.KeyboardPrompt = TbKeyboardPrompt.Text ?? Tr.T("AutoText_KeyboardPrompt");
                     config.KeyboardCheckCount = CbKeyboardCheckCount.IsChecked == true;
@@ -612,7 +612,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     config.Name = Tr.T("AutoText_Kind_Keyboard");
                     break;
 
-                case AutoTextKind.XdNetworkComm:
+                case AutoTextKind.NetworkCommunication:
                     config.Prefix = TbNetworkText.Text ?? "";
                     config.NetworkAddress = TbNetworkAddress.Text ?? "192.168.0.1";
                     // An unparsable port is stored as 0. Loading shows 1000 for any port of 0 or
@@ -632,7 +632,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     config.Name = Tr.T("AutoText_Kind_Network");
                     break;
 
-                case AutoTextKind.XdSerialComm:
+                case AutoTextKind.SerialCommunication:
                     config.Prefix = TbSerialCommText.Text ?? "";
                     config.SerialPortName = CbSerialPortName.Text ?? "COM1";
                     if (int.TryParse(CbSerialBaudRate.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int baudRate))
@@ -646,7 +646,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     config.Name = Tr.T("AutoText_Kind_Serial");
                     break;
 
-                case AutoTextKind.XdFile:
+                case AutoTextKind.File:
                     config.Prefix = TbFileText.Text ?? "";
                     config.FileUseExcel = RbFileExcel.IsChecked == true;
                     string selectedFile = TbFileName.Text ?? "";
@@ -698,7 +698,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     config.Name = Tr.T("AutoText_Kind_File");
                     break;
 
-                case AutoTextKind.XdSQLDatabase:
+                case AutoTextKind.SQLDatabase:
                     config.Prefix = TbSqlText.Text ?? "";
                     config.SqlDriver = CbSqlDriver.Text ?? "";
                     config.SqlServer = TbSqlServer.Text ?? "";
@@ -850,7 +850,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     SelectTimeFormat(config.Format);
                     RefreshTimePeriodList();
                     break;
-                case AutoTextKind.XdNetworkComm:
+                case AutoTextKind.NetworkCommunication:
                     RbNetworkComm.IsChecked = true;
                     TbNetworkText.Text = config.Prefix ?? "";
                     TbNetworkAddress.Text = string.IsNullOrWhiteSpace(config.NetworkAddress) ? "192.168.0.1" : config.NetworkAddress;
@@ -865,7 +865,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     CbNetworkAppendNewLine.IsChecked = config.NetworkAppendNewLine;
                     TbNetworkTimeout.Text = FormatTimeoutMs(config.NetworkTimeoutMs);
                     break;
-                case AutoTextKind.XdSerialComm:
+                case AutoTextKind.SerialCommunication:
                     RbSerialComm.IsChecked = true;
                     TbSerialCommText.Text = config.Prefix ?? "";
                     CbSerialPortName.Text = string.IsNullOrWhiteSpace(config.SerialPortName) ? "COM1" : config.SerialPortName;
@@ -884,7 +884,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     TbSerialTimeout.Text = FormatTimeoutMs(config.SerialTimeoutMs);
                     break;
 
-                case AutoTextKind.XdFile:
+                case AutoTextKind.File:
                     RbFile.IsChecked = true;
                     TbFileText.Text = config.Prefix ?? "";
                     RbFileExcel.IsChecked = config.FileUseExcel;
@@ -910,7 +910,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     UpdateFileTypeControls();
                     break;
 
-                case AutoTextKind.XdKeyboard:
+                case AutoTextKind.Keyboard:
                     RbKeyboard.IsChecked = true;
                     TbKeyboardText.Text = config.Prefix ?? "";
                     TbKeyboardPrompt.Text = config.KeyboardPrompt ?? Tr.T("AutoText_KeyboardPrompt");
@@ -924,7 +924,7 @@ namespace TELVIBEX.Interaction.Dialogs
                     SelectKeyboardMode(config.KeyboardMode);
                     break;
 
-                case AutoTextKind.XdSQLDatabase:
+                case AutoTextKind.SQLDatabase:
                     RbSQLDatabase.IsChecked = true;
                     TbSqlText.Text = config.Prefix ?? "";
                     if (!string.IsNullOrWhiteSpace(config.SqlDriver))
@@ -1112,12 +1112,12 @@ namespace TELVIBEX.Interaction.Dialogs
 
         private async void BtnTestNetwork_Click(object sender, RoutedEventArgs e)
         {
-            await TestExternalSourceAsync(AutoTextKind.XdNetworkComm, BtnTestNetwork);
+            await TestExternalSourceAsync(AutoTextKind.NetworkCommunication, BtnTestNetwork);
         }
 
         private async void BtnTestSql_Click(object sender, RoutedEventArgs e)
         {
-            await TestExternalSourceAsync(AutoTextKind.XdSQLDatabase, BtnTestSql);
+            await TestExternalSourceAsync(AutoTextKind.SQLDatabase, BtnTestSql);
         }
 
         private async Task TestExternalSourceAsync(
@@ -1674,7 +1674,7 @@ namespace TELVIBEX.Interaction.Dialogs
             // When no reset times are stored but the mode is not Immediate, SNResetHour clamped to
             // 0..23 is shown as the first reset time, so 6 gives 6:00:00. Only the first three
             // times are shown.
-            if (times.Count == 0 && config.SNResetMode != SerialNumberResetMode.Immediate)
+            if (times.Count == 0 && config.SNResetMode != SerialNumberResetMode.None)
                 times.Add(TimeSpan.FromHours(Math.Clamp(config.SNResetHour, 0, 23)));
             SetResetTime(CbReset1, TbReset1, times.ElementAtOrDefault(0), times.Count > 0);
             SetResetTime(CbReset2, TbReset2, times.ElementAtOrDefault(1), times.Count > 1);
@@ -1743,7 +1743,7 @@ namespace TELVIBEX.Interaction.Dialogs
                 // Indexes must follow the item order Regular, Fixed count, Valid text.
                 case 1: return KeyboardInputMode.FixedCount;
                 case 2: return KeyboardInputMode.ValidText;
-                default: return KeyboardInputMode.Regular;
+                default: return KeyboardInputMode.None;
             }
         }
 

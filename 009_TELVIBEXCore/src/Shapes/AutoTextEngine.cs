@@ -1321,6 +1321,7 @@ namespace TELVIBEX.Core.Shapes
             {
                 DateOffsetUnit.Month => value.AddMonths(offset),
                 DateOffsetUnit.Year => value.AddYears(offset),
+                DateOffsetUnit.Week => value.AddDays(7d * offset),
                 _ => value.AddDays(offset)
             };
         }

@@ -272,6 +272,8 @@ public enum KeyboardInputMode
 {
     None,
     FixedCount,
+    /// <summary>Only the slice from KeyboardStartIndex of KeyboardLength characters is used.</summary>
+    ValidText,
 }
 
 public enum DateOffsetUnit
@@ -279,6 +281,7 @@ public enum DateOffsetUnit
     Day,
     Month,
     Year,
+    Week,
 }
 
 /// <summary>
