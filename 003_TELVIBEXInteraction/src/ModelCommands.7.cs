@@ -200,7 +200,7 @@ namespace TELVIBEX.Interaction
                         {
                             IsOutlineEnabled = true,
                             IsFillEnabled = false,
-                            Style = HatchStyle.Line
+                            Style = HatchStyle.Unidirectional
                         }
                     };
                     validationPath.SetCurvePaths(new List<CurvePath> { merged });

@@ -3,6 +3,7 @@ using System.Buffers;
 using System.Text.Json;
 using TELVIBEX.Occt;
 using TELVIBEX.Core;
+using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
 using Document = TELVIBEX.Core.Topology.Model;
@@ -244,6 +245,40 @@ public static partial class ModelCommands
             Messages.Info(Tr.T("ModelCmd_AutoConnectNoPairs"));
         else
             Messages.Info(string.Format(Tr.T("ModelCmd_AutoConnectResult"), mergedCount, mergedSegmentCount));
+    }
+
+    /// <summary>
+    /// Squared distance in the curves' plane: the local points are 2D, so Z takes no part.
+    /// </summary>
+    static double _DistPnt2dSqLegacy(Pnt a, Pnt b)
+    {
+        double dx = a.X - b.X;
+        double dy = a.Y - b.Y;
+        return dx * dx + dy * dy;
+    }
+
+    /// <summary>
+    /// The root of x's group. Path halving points each visited entry at its grandparent.
+    /// </summary>
+    static int _FindParentLegacy(int[] parent, int x)
+    {
+        while (parent[x] != x)
+        {
+            parent[x] = parent[parent[x]];
+            x = parent[x];
+        }
+        return x;
+    }
+
+    /// <summary>
+    /// Joins the groups of x and y; y's root is hung under x's root.
+    /// </summary>
+    static void _UnionParentLegacy(int[] parent, int x, int y)
+    {
+        int rootX = _FindParentLegacy(parent, x);
+        int rootY = _FindParentLegacy(parent, y);
+        if (rootX != rootY)
+            parent[rootY] = rootX;
     }
 
     #endregion
