@@ -138,5 +138,10 @@ internal sealed partial class TiledVariableBatchSource(
                 MarkingOperationFeedback.Publish(_diagnostic, beep: true);
             }
         });
+
+        public void Dispose()
+        {
+            if (_ownsState) _state.Dispose();
+        }
     }
 }
