@@ -518,7 +518,7 @@ namespace TELVIBEX.Window
         private void CenterObjectButton_Click(object sender, RoutedEventArgs e)
         {
             InteractiveContext? interactiveContext = TELVIBEX.Interaction.InteractiveContext.Current;
-            System.Collections.Generic.List<TELVIBEX.Core.Topology.InteractiveEntity>? selectedEntities =
+            System.Collections.Generic.IReadOnlyList<TELVIBEX.Core.Topology.InteractiveEntity>? selectedEntities =
                 interactiveContext?.WorkspaceController?.Selection?.SelectedEntities;
             
             if (selectedEntities == null || selectedEntities.Count == 0)

@@ -353,8 +353,8 @@ namespace TELVIBEX.Window
 
         private void OnSelectionContextChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(TELVIBEX.Interaction.InteractiveObject.WorkspaceController) ||
-                e.PropertyName == nameof(TELVIBEX.Interaction.InteractiveObject.Document))
+            if (e.PropertyName == nameof(TELVIBEX.Interaction.InteractiveContext.WorkspaceController) ||
+                e.PropertyName == nameof(TELVIBEX.Interaction.InteractiveContext.Document))
             {
                 TrackSelectionOwner();
             }
@@ -447,7 +447,7 @@ namespace TELVIBEX.Window
 
                 TextContent = textShape.TextContent;
                 
-                if (textShape.FontType == TextFontType.SHX)
+                if (textShape.FontType == TextFontType.SingleLine_SHX)
                 {
                     // The font has to be in AvailableFonts before CurrentFontPath is set.
                     // Otherwise the ComboBox finds no item whose FullPath matches the
@@ -494,7 +494,7 @@ namespace TELVIBEX.Window
             // .ttc and .otf, is treated as TTF.
             if (Path.GetExtension(path).ToLower() == ".shx")
             {
-                _CurrentTextShape.FontType = TextFontType.SHX;
+                _CurrentTextShape.FontType = TextFontType.SingleLine_SHX;
                 _CurrentTextShape.EnFontPath = path;
             }
             else
@@ -616,7 +616,7 @@ namespace TELVIBEX.Window
             }
 
             var visibleFonts = catalog
-                .Where(pair => pair.Key == TextFontType.TTF || pair.Key == TextFontType.SHX)
+                .Where(pair => pair.Key == TextFontType.TTF || pair.Key == TextFontType.SingleLine_SHX)
                 .SelectMany(pair => pair.Value)
                 .Select(entry => new TextToolbarFontItem
                 {

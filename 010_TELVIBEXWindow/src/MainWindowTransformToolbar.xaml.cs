@@ -94,7 +94,7 @@ namespace TELVIBEX.Window
         private Body GetScopeBody()
         {
             InteractiveContext context = InteractiveContext.Current;
-            List<InteractiveEntity> entities = _targetController?.Selection?.SelectedEntities;
+            IReadOnlyList<InteractiveEntity> entities = _targetController?.Selection?.SelectedEntities;
             return context is not null
                 && ReferenceEquals(context, _observedContext)
                 && ReferenceEquals(context.WorkspaceController, _targetController)
@@ -103,7 +103,7 @@ namespace TELVIBEX.Window
                 && entities?.Count == 1
                 && entities[0] is Body body
                 && body.Shape is not null
-                && body.Shape.ShapeType == ShapeType.eShapeTypeDrawing
+                && body.Shape.ShapeType == ShapeType.Sketch
                 && ReferenceEquals(body.OwnerDocument, context.Document)
                 && context.Document.Contains(body)
                 ? body
@@ -398,7 +398,7 @@ namespace TELVIBEX.Window
                 // lock affects its aspect ratio. A SurfaceMappingException thrown here is reported
                 // below, and the box is marked with an error.
                 double sourceWidth = 0, sourceHeight = 0;
-                ((IResizableShape)path).GetDimensions(ref sourceWidth, ref sourceHeight);
+                ((IResizableShape)path).GetDimensions(out sourceWidth, out sourceHeight);
                 double width = sourceWidth, height = sourceHeight;
                 if (ReferenceEquals(input, WidthBox))
                 {
@@ -475,7 +475,7 @@ namespace TELVIBEX.Window
                 double factor = requestedDimension / sourceDimension;
                 IResizableShape resizable = circle;
                 double sourceWidth = 0, sourceHeight = 0;
-                resizable.GetDimensions(ref sourceWidth, ref sourceHeight);
+                resizable.GetDimensions(out sourceWidth, out sourceHeight);
                 double width = sourceWidth * factor, height = sourceHeight * factor;
                 if (!double.IsFinite(width) || !double.IsFinite(height) || width <= 0 || height <= 0)
                 {
@@ -516,7 +516,7 @@ namespace TELVIBEX.Window
                 }
                 else
                 {
-                    resizable.GetDimensions(ref sourceWidth, ref sourceHeight);
+                    resizable.GetDimensions(out sourceWidth, out sourceHeight);
                 }
 
                 double width = sourceWidth, height = sourceHeight;
@@ -1014,7 +1014,7 @@ namespace TELVIBEX.Window
                     return;
                 }
 
-                if (body.Shape is null || body.Shape.ShapeType is not ShapeType.eShapeTypeDrawing || body != _editBody)
+                if (body.Shape is null || body.Shape.ShapeType is not ShapeType.Sketch || body != _editBody)
                 {
                     ClearAllFields();
                     SetFieldsEnabled(false);
@@ -1350,7 +1350,7 @@ namespace TELVIBEX.Window
         private Pnt GetGeometricCenter(Body body, TopoDS_Shape brep = null)
         {
             Pnt center = default;
-            if (LightweightBoundsHelper.TryGetWorldCenter(body, ref center))
+            if (LightweightBoundsHelper.TryGetWorldCenter(body, out center))
             {
                 return center;
             }
