@@ -317,7 +317,7 @@ namespace TELVIBEX.Window
         }
 
         /// <summary>Switching between 2D and 3D saves the layout of the mode left and reads the other's.</summary>
-        internal void SetNormalThreeDWorkspaceActive(bool active, bool showWorkflow)
+        internal void SetNormalThreeDWorkspaceActive(bool active, bool showWorkflow = true)
         {
             if (active != _normalThreeDActive)
             {
@@ -481,13 +481,14 @@ namespace TELVIBEX.Window
 
         #region Viewport documents
 
-        internal void AddDocument(WorkspaceController controller)
+        /// <summary>Without activate, the document is added and the active one keeps focus.</summary>
+        internal void AddDocument(WorkspaceController controller, bool activate = true)
         {
             if (controller == null) return;
             var existing = _documents.FirstOrDefault(d => ReferenceEquals(d.Controller, controller));
             if (existing != null)
             {
-                existing.Layout.IsActive = true;
+                if (activate) existing.Layout.IsActive = true;
                 return;
             }
             var view = new ViewportView();
@@ -504,7 +505,7 @@ namespace TELVIBEX.Window
                 ?? Layout.Descendents().OfType<LayoutDocumentPane>().FirstOrDefault();
             if (pane == null) Layout.RootPanel.Children.Add(pane = new LayoutDocumentPane());
             pane.Children.Add(document.Layout);
-            document.Layout.IsActive = true;
+            if (activate) document.Layout.IsActive = true;
         }
 
         private static string DocumentTitle(WorkspaceController controller) =>

@@ -516,7 +516,7 @@ namespace TELVIBEX.Window
         /// example, boxes (0,0)-(10,5) and (20,-2)-(25,3) give "X25.000 Y7.000". Returns "-" if no
         /// body gives a box.
         /// </summary>
-        private static string _ComputeSizeLabel(List<InteractiveEntity> entities)
+        private static string _ComputeSizeLabel(IReadOnlyList<InteractiveEntity> entities)
         {
             // The extreme starting values make the first box overwrite them.
             var minX = double.MaxValue;
@@ -538,7 +538,7 @@ namespace TELVIBEX.Window
                     if (body.Shape is Shape2D)
                     {
                         box = new Bnd_Box();
-                        _ = box.Add(body.Position);
+                        box.Add(body.Position);
                     }
                     else
                     {
@@ -548,7 +548,7 @@ namespace TELVIBEX.Window
                             continue;
                         }
                         box = new Bnd_Box();
-                        _ = BRepBndLib.Add(shape, box);
+                        BRepBndLib.Add(shape, box);
                     }
                 }
                 if (box.IsVoid())
