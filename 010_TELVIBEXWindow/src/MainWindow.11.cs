@@ -265,7 +265,7 @@ namespace TELVIBEX.Window
             /// listed field changes the signature. Fields not listed here are not covered.
             /// </summary>
             private static string AxisSignature(ExtensionAxisConfig c)
-                => System.FormattableString.Invariant(
+                => string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"{c.AxisIndex}|{c.PulsesPerRevolution}|{c.ReductionRatio:R}|{c.ScaleCompensation:R}|{c.InvertDirection}|" +
                     $"{c.RunSpeed}|{c.StartSpeed}|{c.MaxSpeed}|{c.HomeSpeed}|{c.AccelTime:R}|{c.DecelTime:R}|" +
                     $"{c.SettleTimeMs}|{c.Cc3dRStartActiveHigh}|{c.Cc3dRStopActiveHigh}");

@@ -64,7 +64,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
                     // 3 units adds 3, while 0 or a negative count still adds 1.
                     int units = Math.Max(1, productionUnits * passesPerCopy);
                     settings.LifetimePartCount += units;
-                    AppContext.Current?.SaveLocalSettings(settings);
+                    AppContext.Current?.SaveLocalSettings(nameof(ProcessingBarSettings), settings);
                 });
         }
         finally { processingBar?.EndTiledBatchTiming(); }

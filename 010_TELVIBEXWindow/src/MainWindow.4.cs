@@ -195,7 +195,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
     /// </summary>
     private static string ReliefOpticalFingerprint(NormalThreeDCompilationContext context,
         LaserPhysicalType laserType) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-            FormattableString.Invariant($"{context.FieldSizeMm}|{context.CalibrationFieldSizeMm}" +
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{context.FieldSizeMm}|{context.CalibrationFieldSizeMm}" +
             $"|{context.CoordinateSpanMm:R}|{laserType}|{context.ProfileHash}|{context.CorGrid.SourceSha256}" +
             $"|{context.LensAffine?.SourceSha256}|{context.AreaCorrection?.Sha256}"))));
 

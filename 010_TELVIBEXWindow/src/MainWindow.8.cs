@@ -312,7 +312,7 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         if (previewBodies.Count == 0)
         {
             _ShowNormalThreeDOutputNotice(
-                Tr.T(selectionOnlyPreview ? "MW_SelectAtLeastOneShape" : "MW_DocEmptyNoPreview"));
+                Tr.T(selectionOnlyPreview ? "MW_SelectAtLeastOneShape" : "MW_DocEmptyNoPreview"), preview: true);
             return false;
         }
 
@@ -321,11 +321,11 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         {
             _ShowNormalThreeDOutputNotice(Tr.F(
                 "ThreeDWorkflow_TrajectoryBuildFailed",
-                OperatorErrorText.Format(ex)));
+                OperatorErrorText.Format(ex)), preview: true);
             return false;
         }
         if (groups.Count > 0) return true;
-        _ShowNormalThreeDOutputNotice(Tr.T("MW_RedLightNoOutlineBox"));
+        _ShowNormalThreeDOutputNotice(Tr.T("MW_RedLightNoOutlineBox"), preview: true);
         return false;
     }
 

@@ -529,7 +529,7 @@ public partial class MainWindow
         /// <summary>Logs native fault detail and returns a bounded machine-readable SDK error.</summary>
         private static PlanarEngineException HardwareFailure(string code, string message, Exception detail)
         {
-            HardwareRuntimeLog.Write("SDK.CC3D.OperationFailed", code, detail: detail);
+            HardwareRuntimeLog.Write("SDK.CC3D.OperationFailed", code, exception: detail);
             return Error(code, message);
         }
     }

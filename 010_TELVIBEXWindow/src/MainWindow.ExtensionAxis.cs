@@ -176,7 +176,7 @@ public partial class MainWindow
 
         // 用最终编译上下文与轨迹参数派生审计输入，确保校准参数变化后不会被校准文件重复校验掩盖。
         var inputFingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-            FormattableString.Invariant(
+            string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{context.FieldSizeMm}|{context.CalibrationFieldSizeMm}|{context.CoordinateSpanMm:R}|" +
                 $"{laserType}|{context.ProfileHash}|{context.CorGrid.SourceSha256}|" +
                 $"{context.LensAffine?.SourceSha256}|{context.AreaCorrection?.Sha256}"))));
@@ -193,7 +193,7 @@ public partial class MainWindow
         }
         // Invariant and round-trip formats keep the digest independent of the current culture's
         // decimal separator.
-        Input(FormattableString.Invariant(
+        Input(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{motor.AxisIndex}|{motor.PulsesPerRevolution}|{motor.ReductionRatio:R}|{motor.ScaleCompensation:R}|{motor.InvertDirection}|" +
             $"{motor.RunSpeed}|{motor.StartSpeed}|{motor.MaxSpeed}|{motor.AccelTime:R}|{motor.DecelTime:R}"));
         var simulationSegments = new List<RotarySurfaceSimulationSegment>(segments.Count);

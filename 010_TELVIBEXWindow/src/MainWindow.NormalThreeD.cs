@@ -31,7 +31,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
 
     internal bool TryHandleNormalThreeDHotkey(Key key, IDisposable? routedLaunchLease = null)
     {
-        HardwareRuntimeLog.Write("UI.CC3D.Hotkey", payload: new Dictionary<string, object?>(StringComparer.Ordinal)
+        HardwareRuntimeLog.Write("UI.CC3D.Hotkey", data: new Dictionary<string, object?>(StringComparer.Ordinal)
         {
             ["key"] = key.ToString(),
             ["normalModeActive"] = IsNormalThreeDMarkModeActive
@@ -327,7 +327,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         }
         HardwareRuntimeLog.Write(
             "UI.CC3D.SubResolutionContoursOmitted",
-            payload: new Dictionary<string, object?>(StringComparer.Ordinal) { ["count"] = count });
+            data: new Dictionary<string, object?>(StringComparer.Ordinal) { ["count"] = count });
     }
 
     /// <summary>Starts a compiled stream and begins compiling the prepared descriptor into it concurrently.</summary>

@@ -108,7 +108,7 @@ public partial class MainWindow
             // Each marking transport creation re-checks the original connection first.
             _executor = new CC3DHardwareExecutor(() =>
             {
-                RequireOriginalConnection();
+                RequireOriginalConnection(CancellationToken.None);
                 return owner.CreateMarkingTransport();
             }, CC3DMarkingAudit.TryCreate);
         }

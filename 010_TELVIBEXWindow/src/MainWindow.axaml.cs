@@ -698,7 +698,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            Messages.Show(ex);
+            Messages.Show(ex.Message);
         }
     }
 

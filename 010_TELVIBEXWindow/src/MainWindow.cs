@@ -604,7 +604,7 @@ namespace TELVIBEX.Window
             {
                 Core.Messages.Warning(
                     Tr.T("MF_StopBeforeExit"),
-                    context: null);
+                    target: null);
                 return false;
             }
 
