@@ -142,7 +142,7 @@ namespace TELVIBEX.Window
                     if (!visit.BeforeCompleted)
                     {
                         await RunLayerTransitionAsync(
-                            visit.Source, LayerOutputTrigger.BeforeCurrentRun)
+                            visit.Source, LayerOutputTrigger.BeforeMarking)
                             .ConfigureAwait(false);
                         visit.BeforeCompleted = true;
                     }
@@ -203,7 +203,7 @@ namespace TELVIBEX.Window
                     if (!visit.AfterCompleted)
                     {
                         await RunLayerTransitionAsync(
-                            visit.Source, LayerOutputTrigger.AfterCurrentRun)
+                            visit.Source, LayerOutputTrigger.AfterMarking)
                             .ConfigureAwait(false);
                         visit.AfterCompleted = true;
                     }

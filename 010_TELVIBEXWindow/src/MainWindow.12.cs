@@ -279,11 +279,11 @@ public partial class MainWindow
             try
             {
                 EnsureSafe(cts.Token);
-                await MainWindow.WriteLayerOutputAsync(_board,source,LayerOutputTrigger.BeforeMarking,
-                    _lease,cts.Token,_ioExecutor,
-                    RotaryProductionLogRun.RecordLayerEvent,
+                await MainWindow.WriteLayerOutputAsync(source,LayerOutputTrigger.BeforeMarking,
+                    _ioExecutor,_board,ConnectionCurrent,
                     bits=>LayerIoInputSafe(bits,cts.Token),
-                    ConnectionCurrent).ConfigureAwait(false);
+                    _lease,cts.Token,
+                    RotaryProductionLogRun.RecordLayerEvent).ConfigureAwait(false);
                 EnsureSafe(cts.Token);
             }
             finally{_serial.Release();}
@@ -296,11 +296,11 @@ public partial class MainWindow
             try
             {
                 EnsureSafe(cts.Token);
-                await MainWindow.WriteLayerOutputAsync(_board,source,LayerOutputTrigger.AfterMarking,
-                    _lease,cts.Token,_ioExecutor,
-                    RotaryProductionLogRun.RecordLayerEvent,
+                await MainWindow.WriteLayerOutputAsync(source,LayerOutputTrigger.AfterMarking,
+                    _ioExecutor,_board,ConnectionCurrent,
                     bits=>LayerIoInputSafe(bits,cts.Token),
-                    ConnectionCurrent).ConfigureAwait(false);
+                    _lease,cts.Token,
+                    RotaryProductionLogRun.RecordLayerEvent).ConfigureAwait(false);
                 EnsureSafe(cts.Token);
             }
             finally{_serial.Release();}
