@@ -519,7 +519,7 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
                 if (!UserSession.EnsurePermission(UserPermission.TilingOperation, owner))
                     return _CurrentThreeDFieldSize;
                 new LensSettingsDialog { Owner = owner }.ShowDialog();
-                RefreshNormalThreeDFieldFromRuntimeSettings(refresh: true, syncFieldSize: true);
+                RefreshNormalThreeDFieldFromRuntimeSettings(true, true);
                 // Synchronize the global field so the top
                 // toolbar remains a source of truth.
                 Docking?.RefreshProcessingBarMode();

@@ -44,7 +44,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         }
         // A tiled run is stopped before anything else. F1 stops it only if it is a preview, while
         // F2 stops a preview or a mark.
-        if (TryStopTiledDirectRun(stopOnlyIfPreview: key is Key.F1))
+        if (TryStopTiledDirectRun(preview: key is Key.F1))
         {
             return true;
         }
@@ -135,7 +135,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
     /// A tiled preview is stopped first. returnGalvoCenter applies only to the independent run.
     /// </summary>
     internal bool TryStopNormalThreeDHardwarePreview(bool returnGalvoCenter = false)
-        => TryStopTiledDirectRun(stopOnlyIfPreview: true) || _NormalThreeDHardwareRun.TryStopPreview(returnGalvoCenter);
+        => TryStopTiledDirectRun(preview: true) || _NormalThreeDHardwareRun.TryStopPreview(returnGalvoCenter);
 
     /// <summary>
     /// Escape stops only the run described by owned, and only while it is a preview.
@@ -275,7 +275,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
     }
 
     internal bool TryStopNormalThreeDHardwareMark()
-        => TryStopTiledDirectRun(stopOnlyIfPreview: false) || _NormalThreeDHardwareRun.TryStopMark();
+        => TryStopTiledDirectRun(preview: false) || _NormalThreeDHardwareRun.TryStopMark();
 
     /// <summary>
     /// Stops the processing executor and the tiled output concurrently. The task completes only

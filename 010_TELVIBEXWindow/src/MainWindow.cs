@@ -738,8 +738,8 @@ namespace TELVIBEX.Window
                 // earlier one reports success, and the result is true if any of them stopped
                 // something.
                 return MainWindowProcessingParameterBar.TryStopLoadedMarkFromEscape() |
-                    TryStopTiledDirectRun(measureOnly: true) |
-                    TryStopTiledDirectRun(measureOnly: false) |
+                    TryStopTiledDirectRun(preview: true) |
+                    TryStopTiledDirectRun(preview: false) |
                     _NormalThreeDHardwareRun.TryStopPreview(false) |
                     _NormalThreeDHardwareRun.TryStopMark();
             }
