@@ -1048,6 +1048,50 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         }
 
         /// <summary>
+        /// 开始打标：校验文本与设备，关闭红光后把窗口最新值推给控制器并运行。
+        /// </summary>
+        private async Task StartMarkCoreAsync()
+        {
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                RefreshSelectedTextInfo();
+                if (GetParamBody() == null)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("RotText_StatusNoText"));
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("ExtAxis_NoDeviceForMark"));
+                    return;
+                }
+
+                // The red light must be off before marking. Any shutdown error aborts the start.
+                string stopError = await RedLightHelper.StopForMarkingAsync(svc, RotaryOperationFeedback.Error, CancellationToken.None);
+                if (!string.IsNullOrEmpty(stopError))
+                {
+                    CurrentStatus = _stopFailureStatus = stopError;
+                    return;
+                }
+                if (_stopRequested) return;
+                if (IsMarking || svc.IsProcessing) return;
+
+                // IsMarking follows the controller's state; the stopwatch stops when it leaves Marking.
+                StopOfflinePreviewInternal(resetPose: true, updateStatus: false);
+                SyncControllerSettings();
+                _markStopRequested = false;
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                CurrentTime = 0;
+                _markStopwatch.Restart();
+                _elapsedTimer.Start();
+                await _controller.StartMarkAsync();
+            }
+        }
+
+        /// <summary>
         /// 把当前窗口最新值推给控制器。
         /// </summary>
         private void SyncControllerSettings()
