@@ -556,8 +556,8 @@ internal static class RotaryOfflinePreviewPlanBuilder
                 cloned,
                 sourceBody,
                 pen,
-                deviceState: LaserDeviceState.CurrentType,
-                groupLabel: label ?? "Preview");
+                currentLaserType: LaserDeviceState.CurrentType,
+                label: label ?? "Preview");
             var hardwareTracks = groups.SelectMany(group => group.Tracks).ToList();
             if (hardwareTracks.Count == 0)
                 return null;
@@ -1266,7 +1266,7 @@ internal static class RotaryOfflinePreviewPlanBuilder
             return 0;
 
         var (_, groupSpeed, _, session) = MarkJobBuilder.ExtractParamsForGroup(
-            body, pen, deviceState: LaserDeviceState.CurrentType);
+            body, pen, currentLaserType: LaserDeviceState.CurrentType);
         double trackDelay = tracks
             .Where(t => t != null && t.MarkSpeed > 0 && !t.IsDotMode && !t.IsPointCloud)
             .Select(t => t.LaserOnDelay)
@@ -1342,7 +1342,7 @@ internal static class RotaryOfflinePreviewPlanBuilder
         {
             Trsf translation = default;
             translation.SetTranslation(new Vec(0.0, segmentIndex * compensation, 0.0));
-            var transform = new BRepBuilderAPI_Transform(shape, translation, copy: true);
+            var transform = new BRepBuilderAPI_Transform(shape, translation, Copy: true);
             return transform.IsDone() ? transform.Shape() : shape;
         }
         catch
