@@ -571,6 +571,42 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         }
 
         /// <summary>
+        /// 开始打标：记下本次尝试，校验图形与设备，关闭红光后运行控制器。
+        /// </summary>
+        private async Task StartMarkCoreAsync(object attempt)
+        {
+            if (IsMarking || _controller.IsBusy) return;
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (GetDocumentShape() == null)
+                {
+                    CurrentStatus = Tr.T("RedLight_NoBodies");
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = Tr.T("ExtAxis_NoDeviceForMark");
+                    return;
+                }
+                if (svc.IsProcessing)
+                {
+                    OnSegmentedMarkRejected(Tr.T("Common_StatusMarking"));
+                    return;
+                }
+
+                // From here on a failure belongs to this attempt.
+                _markUiAttempt = attempt;
+                RedLightHelper.StopRedLight();
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                await _controller.StartMarkAsync();
+            }
+        }
+
+        /// <summary>
         /// This resets the running state like a fault, but TotalTime keeps its previous value.
         /// </summary>
         private void OnSegmentedMarkRejected(string operation)

@@ -847,6 +847,48 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         }
 
         /// <summary>
+        /// 开始打标：校验图形与设备，关闭红光后把 UI 同步到 Controller 并运行。
+        /// </summary>
+        private async Task StartMarkCoreAsync()
+        {
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (GetDocumentBodies().Count == 0)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("RedLight_NoBodies"));
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("ExtAxis_NoDeviceForMark"));
+                    return;
+                }
+
+                // The red light must be off before marking. Any shutdown error aborts the start.
+                string stopError = await RedLightHelper.StopForMarkingAsync(svc, RotaryOperationFeedback.Error, CancellationToken.None);
+                if (!string.IsNullOrEmpty(stopError))
+                {
+                    CurrentStatus = _stopFailureStatus = stopError;
+                    return;
+                }
+                if (_stopRequested) return;
+                if (IsMarking || svc.IsProcessing) return;
+
+                // The mode is synced before the run, because the workpiece callback reads it.
+                StopOfflinePreviewInternal(false, false);
+                SyncControllerSettings();
+                _markStopRequested = false;
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                _elapsedTimer.Start();
+                await _controller.StartMarkAsync();
+            }
+        }
+
+        /// <summary>
         /// 把 UI（模式 + 角度参数 + 位置）同步到 Controller。
         /// </summary>
         private void SyncControllerSettings()

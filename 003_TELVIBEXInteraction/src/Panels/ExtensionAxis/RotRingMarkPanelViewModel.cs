@@ -688,6 +688,55 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         }
 
         /// <summary>
+        /// 开始打标：校验图形与设备，关闭红光后把窗口值推给控制器并逐层运行。
+        /// </summary>
+        private async Task StartMarkCoreAsync()
+        {
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (GetParamBody() == null)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("RedLight_NoBodies"));
+                    return;
+                }
+
+                ILaserHardwareService svc = LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("ExtAxis_NoDeviceForMark"));
+                    return;
+                }
+
+                // The red light must be off before marking. Any shutdown error aborts the start.
+                string stopError = await RedLightHelper.StopForMarkingAsync(svc, RotaryOperationFeedback.Error, CancellationToken.None);
+                if (!string.IsNullOrEmpty(stopError))
+                {
+                    CurrentStatus = _stopFailureStatus = stopError;
+                    return;
+                }
+                if (_stopRequested) return;
+                if (IsMarking || svc.IsProcessing) return;
+
+                // The panel's values reach the controller only here, so a run uses what the panel
+                // shows when it starts.
+                _controller.OuterDiameter = OuterDiameter;
+                _controller.InnerDiameter = InnerDiameter;
+                _controller.LaserOffsetX = LaserOffsetX;
+                _controller.LaserOffsetY = LaserOffsetY;
+                _controller.LayerCount = LayerCount;
+                _controller.LayerStep = LayerStep;
+                _controller.ContinuousMark = ContinuousMark;
+                _controller.ReturnToStartAfterMark = ReturnToStart;
+                _controller.InputTriggerEnabled = InputTriggerEnabled;
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                _elapsedTimer.Start();
+                await _controller.StartMarkAsync();
+            }
+        }
+
+        /// <summary>
         /// Clears the marking state and reports that another operation is busy, without touching
         /// the stored failure.
         /// </summary>

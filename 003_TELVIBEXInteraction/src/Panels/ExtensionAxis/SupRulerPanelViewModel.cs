@@ -932,6 +932,51 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
         }
 
+        /// <summary>
+        /// 开始打标：校验刻度与设备，关闭红光后把面板值推给控制器并运行。
+        /// </summary>
+        private async Task StartMarkCoreAsync(CancellationToken ct)
+        {
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (TickItems.Count == 0 || GetDocumentShape() == null)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("RedLight_NoBodies"));
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("ExtAxis_NoDeviceForMark"));
+                    return;
+                }
+
+                // The red light must be off before marking. Any shutdown error aborts the start.
+                string stopError = await RedLightHelper.StopForMarkingAsync(svc, RotaryOperationFeedback.Error, CancellationToken.None);
+                if (!string.IsNullOrEmpty(stopError))
+                {
+                    CurrentStatus = _stopFailureStatus = stopError;
+                    return;
+                }
+                if (_stopRequested) return;
+                if (IsMarking || svc.IsProcessing) return;
+
+                // The panel's values reach the controller only here, so a run uses what the panel
+                // shows when it starts.
+                _controller.MoveDistance = MoveDistance;
+                _controller.ReverseDirection = ReverseDirection;
+                _controller.ContinuousMark = ContinuousMark;
+                _controller.TotalCount = TotalCount;
+                _markStopRequested = false;
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                _elapsedTimer.Start();
+                await _controller.StartMarkAsync(ct);
+            }
+        }
+
         private void OnSegmentedMarkRejected(string operation)
         {
             _markStopwatch.Stop(); _elapsedTimer.Stop(); IsMarking = false;
