@@ -658,9 +658,9 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // The repeat panel marks the centered per-body batch items at each step. The
             // by-graphic panel marks document bodies directly.
             _controller.RealMarkAsync = repeatMode
-                ? RotaryMarkHelper.CreateRealMarkForItemTrackBatch(GetCenteredBatchMarkItems, config: _config)
+                ? RotaryMarkHelper.CreateRealMarkForItemTrackBatch(GetCenteredBatchMarkItems, cylindricalConfig: _config)
                 : RotaryMarkHelper.CreateRealMark(GetDocumentBodies);
-            _controller.RealMarkItemAsync = RotaryMarkHelper.CreateRealMarkForItemTracks(config: _config);
+            _controller.RealMarkItemAsync = RotaryMarkHelper.CreateRealMarkForItemTracks(cylindricalConfig: _config);
             // The two panels register under different names, so each keeps its own preview window.
             // Only the by-graphic panel supplies per-item angles to the preview.
             _wrapPreview = new RotaryWrapPreviewWindowHost(_config, GetDocumentBodies, repeatMode ? nameof(RotAngleMark2PanelViewModel) : nameof(RotAngleMarkPanelViewModel), repeatMode ? null : GetDocumentMarkItems, !repeatMode);
