@@ -522,7 +522,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // Both delegates read the selection when the controller calls them, not at
             // construction.
             _controller.PrepareWorkpieceAsync = (layers, transform, ct) =>
-                RotaryMarkHelper.PrepareLayerWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
+                RotaryMarkHelper.PrepareLayerMarkWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
             _controller.StateChanged += OnControllerStateChanged;
 
             _controller.PropertyChanged += OnControllerPropertyChanged;

@@ -649,7 +649,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // This reads the controller's MarkMode when the callback runs, not when it is wired
             // here. SyncControllerSettings must therefore run before the workpiece is prepared.
             _controller.PrepareWorkpieceAsync = ct =>
-                RotaryMarkHelper.PrepareAngleWorkpieceAsync(
+                RotaryMarkHelper.PrepareAngleMarkWorkpieceAsync(
                     GetDocumentBodies(),
                     _controller.MarkMode == RotationMarkMode.ByGraphic,
                     RotaryWorkAreaSession.GetWorkArea(_workDiameter),

@@ -528,7 +528,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             _controller.RotaryDriver = new Cc3dRotaryAxisDriver(_config, false);
             // The workpiece is built from all source bodies, not only those with marking geometry.
             _controller.PrepareWorkpieceAsync = (layers, transform, ct) =>
-                RotaryMarkHelper.PrepareLayerWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
+                RotaryMarkHelper.PrepareLayerMarkWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
             _controller.StateChanged += OnControllerStateChanged;
             _controller.PropertyChanged += OnControllerPropertyChanged;
 

@@ -821,7 +821,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             _controller.SegmentFilter = (segments, orientation) =>
                 RotaryWorkAreaSession.ClipPreparedSegments(segments, _workDiameter, orientation);
             _controller.PrepareWorkpieceAsync = ct =>
-                RotaryMarkHelper.PrepareTextWorkpieceAsync(
+                RotaryMarkHelper.TransformTextAsync(
                     GetSelectedTextSources(),
                     _controller,
                     RotaryWorkAreaSession.GetWorkArea(_workDiameter, false),

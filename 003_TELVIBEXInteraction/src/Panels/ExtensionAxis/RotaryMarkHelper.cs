@@ -24,6 +24,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 /// </summary>
 public static partial class RotaryMarkHelper
 {
+#if false // repeat of PrepareAngleMarkWorkpieceAsync (RotaryMarkHelper.7.cs), the copy kept
     internal static async Task<IRotAngleMarkWorkpiece?> PrepareAngleWorkpieceAsync(
         IReadOnlyList<Body> bodies,
         bool byGraphic,
@@ -38,6 +39,7 @@ public static partial class RotaryMarkHelper
         // Only the first prepared workpiece is used. An empty result gives null, not an exception.
         return rotaryWorkpieces.Count > 0 ? rotaryWorkpieces[0] : null;
     }
+#endif
 
     /// <summary>
     /// 統一的多群組刻印執行入口。
