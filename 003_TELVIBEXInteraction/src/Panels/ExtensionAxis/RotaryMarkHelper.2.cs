@@ -240,7 +240,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 group.PowerPercent = value.PowerPercent;
             if ((fields & ObjectProcessField.Speed) != 0)
                 group.SpeedMmPerS = value.Speed;
-            if ((fields & ObjectProcessField.LaserFrequency) != 0)
+            if ((fields & ObjectProcessField.Frequency) != 0)
                 group.FrequencyHz = value.FrequencyHz;
             if ((fields & ObjectProcessField.PulseWidth) != 0)
                 group.PulseWidthUs = value.GroupPulseWidthUs;

@@ -146,7 +146,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                             var selected = new List<TELVIBEXPenGroup>();
                             for (int g = 0; g < surface.Groups.Count; g++)
                                 if (surface.SourceGroupIndices[g] >= range.Start &&
-                                    surface.SourceGroupIndices[g] < range.End)
+                                    surface.SourceGroupIndices[g] < range.Start + range.Count)
                                     selected.Add(surface.Groups[g]);
                             var molecule = source.ForSpatialIndex(i, selected, ct);
                             // Surfaces with no work for this batch are skipped. Templates keep the
