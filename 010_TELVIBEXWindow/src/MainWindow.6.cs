@@ -211,7 +211,7 @@ namespace TELVIBEX.Window
             if (board?.Service is not SOLROVIALaserHardwareService service)
                 throw new InvalidOperationException(TilingText.T("BoardError"));
             var captured = service.CaptureConnectionEpoch();
-            if (!captured.Acquired)
+            if (!captured.Valid)
                 throw new IOException("CC3D disconnected before reading the tiled start.");
             // The identity is stable id, device path and connection epoch joined by '|'. For
             // example, "B1", "P" and epoch 7 give "B1|P|7". A reconnect changes the epoch and
