@@ -144,7 +144,7 @@ public partial class MainWindow : System.Windows.Window,
         // action.
         var action = IsTiledPanelStopAction ? ProcessingAction.Stop :
             IsTiledPanelPreparingAction ? ProcessingAction.Preparing : (ProcessingAction?)null;
-        ProcessingActionContent.Set(preview, action ?? ProcessingAction.Preview, Key.F1);
+        ProcessingActionContent.Set(preview, action ?? ProcessingAction.RedLight, Key.F1);
         ProcessingActionContent.Set(mark, action ?? ProcessingAction.Mark, Key.F2);
     }
 
