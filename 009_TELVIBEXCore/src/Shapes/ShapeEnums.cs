@@ -72,13 +72,15 @@ public enum ObjectProcessField
     LightKey = 1 << 13,
     LightKeyE = 1 << 14,
     Repeat = 1 << 15,
+    /// <summary>First-pulse kill, which only pulsed Fiber and Mopa sources have.</summary>
+    FirstPulseKill = 1 << 16,
     /// <summary>The delay group an object sets on its delay page.</summary>
     Delays = StartDelay | EndDelay | HatchDelay | JumpSpeed | JumpDelay | PolyDelay,
     /// <summary>The times an object sets itself: the point time and the delays.</summary>
     AllOwnTimes = PointTime | Delays,
     /// <summary>What a stage of an object's program sets.</summary>
     AllStage = Speed | Power | Frequency | PulseWidth | Passes | CarvingsPasses | PointTime,
-    All = AllStage | Delays | LightKey | LightKeyE | Repeat,
+    All = AllStage | Delays | LightKey | LightKeyE | Repeat | FirstPulseKill,
 }
 
 public enum MachiningMode

@@ -393,7 +393,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         return ProjectRedLightOutline(sourceSurface(
                             CancellationToken.None));
                 }
-                var map = slice.CaptureMap(localToWorld: true);
+                var map = slice.CaptureMap(world: true);
                 // The footprint outline sits at the world Z of the slice's local origin.
                 var height = new Pnt(0, 0, 0).Transformed(transform).Z;
                 var paths = ReliefSlicer.PreviewExteriorRings(slice.ModelFootprint)
@@ -523,7 +523,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // The current total thickness is passed on so the resize keeps it. Non-slice bodies
             // pass 0.
             var restoreThickness = body?.Shape is ReliefSliceShape slice ? slice.TotalThicknessMm : 0;
-            return UpdateSliceGeometryAsync(body!, restoreThickness, 0, layerHeight, replacementPath, invert, resize: true);
+            return RegenerateStackAsync(body!, replacementPath, restoreThickness, invert, layerHeight, 0, showProgress: true);
         }
         private void ObserveSliceGeometry(ReliefSliceShape? slice)
         {

@@ -21,7 +21,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
     {
         internal Task<bool> ResizeSliceObjectAsync(TELVIBEX.Core.Topology.Body body, double thickness, int count,
             string? replacementPath = null, bool invert = false, bool showProgress = true)
-            => UpdateSliceGeometryAsync(body, thickness, count, null, replacementPath, invert, showProgress);
+            => RegenerateStackAsync(body, replacementPath, thickness, invert, null, count, showProgress);
 
         private void CancelSelectedWorldSlice()
         {
@@ -117,7 +117,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         private async Task<TELVIBEX.Core.Topology.Body?> ObserveSliceCreationAsync(double[][]? stock,
             TELVIBEX.Core.Topology.Body[]? sources, TELVIBEX.Core.Topology.Body? sourceOverride)
         {
-            try { return await CreateSliceObjectAsync(customStock: stock, stockSources: sources, sourceOverride: sourceOverride); }
+            try { return await CreateReliefSliceObjectAsync(customStock: stock, stockSources: sources, sourceOverride: sourceOverride); }
             catch (Exception ex)
             {
                 Status = "切片失败：" + ex.Message;
@@ -135,7 +135,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             get
             {
                 InteractiveContext? context = InteractiveContext.Current;
-                List<TELVIBEX.Core.Topology.InteractiveEntity>? selected = context?.WorkspaceController?.Selection?.SelectedEntities;
+                IReadOnlyList<TELVIBEX.Core.Topology.InteractiveEntity>? selected = context?.WorkspaceController?.Selection?.SelectedEntities;
                 if (selected is { Count: > 0 })
                     return selected.OfType<TELVIBEX.Core.Topology.Body>().FirstOrDefault(static b => b.Shape is TELVIBEX.Core.Shapes.ReliefSliceShape);
                 TELVIBEX.Core.Topology.Model? document = context?.Document;
@@ -213,7 +213,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             InteractiveContext.Current?.WorkspaceController?.Invalidate(false, false);
             RaisePropertyChanged(nameof(SliceLayerText));
             // The world-slice display runs in the background and is not awaited.
-            _ = DisplaySelectedWorldSliceAsync(body, shape);
+            _ = ApplyCurrentSliceDisplayAsync(body, shape);
         }
 
         public void ClearSliceStockFor(TELVIBEX.Core.Topology.Body target)
@@ -275,7 +275,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // component is rebound.
             context.WorkspaceController.Selection.SelectEntity(target, SelectionManager.SelectionMode.Exclusive);
             _BindComponent(settings);
-            context.WorkspaceController.Invalidate(fitView: false, rebuildRenderData: false);
+            context.WorkspaceController.Invalidate(false, false);
             Status = $"工件轮廓已应用到全部 {shape.LayerCount} 层。";
         }
         internal void ReportStockSelectionStatus(string message) => Status = message;
@@ -333,7 +333,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             ManagedVectorUnionTool.Failure failure = default;
             // When the sources do not form a usable closed area, the user sees a status message
             // and the details go only to the trace.
-            if (!ManagedVectorUnionTool.TryCaptureStockArea(sources, ref regions, ref failure))
+            if (!ManagedVectorUnionTool.TryCaptureStockArea(sources, out regions, out failure))
             {
                 Status = TELVIBEX.Resources.Localization.Tr.T("ReliefStack_SelectClosed");
                 Trace.WriteLine(failure.Message);

@@ -555,7 +555,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         // This handler must be removed in the finally after the run, or later
                         // pieces would keep reporting into closed windows. Optical focus has no Z
                         // axis to follow.
-                        Action<double> onZMm = p => wnd.ReportZAxis(p);
+                        Action<double> onZMm = p => wnd.SetZ(p);
                         var zAxis = req.FocusDrive == ReliefFocusDrive.Optical
                             ? null : ReliefZAxisHost.Current;
                         if (zAxis != null)
@@ -570,11 +570,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
                             if (pointWeightedProgress)
                             {
                                 markedPoints += points;
-                                wnd.ReportMarkPoints(markedPoints);
+                                wnd.ReportLayer(layerNo, layersTot, markedPoints);
                             }
                             else
                             {
-                                wnd.ReportLayerProgress(layerNo);
+                                wnd.ReportLayer(layerNo, layersTot);
                             }
                             // With 1000 layers the stride is 3, so layers 0, 3, 6… reach the
                             // preview. With 400 layers or fewer, every layer does.

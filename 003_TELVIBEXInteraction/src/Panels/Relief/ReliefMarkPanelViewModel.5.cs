@@ -237,7 +237,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
     /// </summary>
     private async void _QueuePhotoDocumentPreviewUpdate(bool announceCompletion)
     {
-        int revision = Interlocked.Increment(ref _photoInputRevision);
+        long revision = Interlocked.Increment(ref _photoInputRevision);
         try
         {
             _photoPreviewCts?.Cancel();

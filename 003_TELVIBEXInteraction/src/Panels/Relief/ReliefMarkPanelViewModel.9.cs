@@ -459,7 +459,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             // selected.
             return browserSelection.Kind == ReliefBrowserSelectionKind.OrdinaryObject
                 ? ReliefExecutionSources.Capture(document, [], respectLayerOutput,
-                    explicitlySelected: true)
+                    trackSelection: true)
                 : ReliefExecutionSources.CapturePolishing(
                     document, browserSelection.Owner, browserSelection.ChildId, respectLayerOutput);
         }
@@ -480,7 +480,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             return null;
         }
         return ReliefExecutionSources.Capture(
-            document, bodies, respectLayerOutput, explicitlySelected: SelectMark);
+            document, bodies, respectLayerOutput, trackSelection: SelectMark);
     }
 
     void _PromptPhaseResume(

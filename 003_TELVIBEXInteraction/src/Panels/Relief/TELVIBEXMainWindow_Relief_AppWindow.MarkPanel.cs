@@ -240,24 +240,6 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 : string.Format(Tr.T("ReliefVm_Status_DotCloudReused"), cloud.PointCount, cloud.LayerCount);
         }
 
-        internal static ObjectProcessField ModelEngravingFields(LaserPhysicalType type, PenConfig pen)
-        {
-            // Fiber never exposes pulse width, and CW fiber also hides frequency. First-pulse kill
-            // stays only for pulsed Fiber or Mopa sources that are not CW.
-            var fields = ObjectProcessField.All;
-            bool cw = pen?.Cw ?? false;
-            if (type == LaserPhysicalType.Fiber)
-            {
-                fields &= ~ObjectProcessField.PulseWidth;
-                if (cw)
-                    fields &= ~ObjectProcessField.Frequency;
-            }
-            bool pulsedSource = type == LaserPhysicalType.Fiber || type == LaserPhysicalType.Mopa;
-            if (!pulsedSource || cw)
-                fields &= ~ObjectProcessField.FirstPulseKill;
-            return fields;
-        }
-
         internal static ObjectProcessSnapshot CaptureModelEngravingParameters(ReliefSettingsComponent settings, PenConfig pen)
         {
             if (settings is null)
