@@ -274,6 +274,8 @@ public enum KeyboardInputMode
 {
     None,
     FixedCount,
+    /// <summary>Only the slice from KeyboardStartIndex of KeyboardLength characters is used.</summary>
+    ValidText,
 }
 
 public enum DateOffsetUnit
@@ -281,6 +283,7 @@ public enum DateOffsetUnit
     Day,
     Month,
     Year,
+    Week,
 }
 
 /// <summary>
