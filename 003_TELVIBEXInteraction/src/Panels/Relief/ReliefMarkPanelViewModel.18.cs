@@ -302,8 +302,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                                                    job.MaxX, job.MaxY)
                             ? null : dynamicArea;
                         prepared = await Task.Run(
-                            () => PreparedReliefLayers.Create(
-                                stored, req, storedValidationArea),
+                            () => PreparedReliefLayers.Capture(
+                                stored.Read, storedValidationArea, cts.Token),
                             cts.Token);
                         cts.Token.ThrowIfCancellationRequested();
                         if (!prepared.HasOutput)
@@ -408,8 +408,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                                 // one is disposed first.
                                 prepared.Dispose();
                                 prepared = await Task.Run(
-                                    () => PreparedReliefLayers.Create(
-                                        stored, req, storedValidationArea),
+                                    () => PreparedReliefLayers.Capture(
+                                        stored.Read, storedValidationArea, cts.Token),
                                     cts.Token);
                             }
                         }

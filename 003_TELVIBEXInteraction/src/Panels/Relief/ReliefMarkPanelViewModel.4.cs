@@ -1401,7 +1401,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             string message = string.Format(Tr.T("ReliefVm_Busy_WaitTemplate"), busy);
             try
             {
-                MessageCaptionBox.Show(message, Tr.T("ReliefVm_Busy_CannotStartTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(message, Tr.T("ReliefVm_Busy_CannotStartTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch
             {

@@ -387,8 +387,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             var context = InteractiveContext.Current; var document = context?.Document;
             var selected = context?.WorkspaceController?.Selection?.SelectedEntities;
             if (document == null) return new();
-            bool InCurrentModel(Body? body) => document.IsBodyInCurrentModel(body?.Id)
-                || (body?.SelfOwnerId is int ownerId && document.IsBodyInCurrentModel(ownerId));
+            bool InCurrentModel(Body? body) => body != null && ReferenceEquals(body.OwnerDocument, document);
             // A non-empty selection takes precedence, limited to bodies in the current model
             // directly or through their owner.
             if (selected?.Count > 0)
