@@ -4,4 +4,14 @@ namespace TELVIBEX.Interaction.Panels.Relief;
 internal sealed class CrystalSurfaceFocusSession
 {
     public CrystalSurfaceFocusRecord? Record { get; internal set; }
+
+    /// <summary>
+    /// Drops the record for every reason but None, which leaves it valid: a Z move, a changed
+    /// crystal or plan input, a started job or a cleared panel all need a new surface record.
+    /// </summary>
+    public void Invalidate(CrystalSurfaceFocusInvalidation reason)
+    {
+        if (reason != CrystalSurfaceFocusInvalidation.None)
+            Record = null;
+    }
 }
