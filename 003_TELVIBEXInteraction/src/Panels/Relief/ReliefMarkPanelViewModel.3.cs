@@ -576,9 +576,9 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 new(halfW, halfH, 0), new(-halfW, halfH, 0), new(-halfW, -halfH, 0)
             };
         }
-        TELVIBEXMarkingConfig cfg;
+        ReliefMarkRequest cfg;
         // A config that cannot be built yields no outline rather than an exception.
-        try { cfg = BuildConfig(); } catch { return null; }
+        try { cfg = BuildRequest(); } catch { return null; }
 
         // Reuse the stored mark artwork outline when one is available.
         if (!IsPhotoPanel && !IsDotMode && TryGetStoredRedLightOutline(cfg, out var storedOutline))

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Tr = TELVIBEX.Resources.Localization.Tr;
 
 namespace TELVIBEX.Interaction.Panels.Relief
@@ -50,6 +51,22 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 return true;
             Status = Tr.T("ReliefVm_Status_SurfaceFocusChanged");
             return false;
+        }
+
+        /// <summary>The model's geometry changed, so a plan built on the old first layer is stale.</summary>
+        private void _OnSurfaceFocusModelGeometryChanged() => _InvalidateSurfaceFocusPlan();
+
+        /// <summary>
+        /// Optical focus is prepared before marking through the optical preflight: dot fill first
+        /// measures the model's extent for the first-layer position, other requests prepare only
+        /// the anchor. Other focus drives pass.
+        /// </summary>
+        internal async Task<bool> PrepareOpticalFocusForMarkAsync(ReliefMarkRequest request, CancellationToken ct = default)
+        {
+            ArgumentNullException.ThrowIfNull(request);
+            if (request.FocusDrive != ReliefFocusDrive.Optical) return true;
+            var extent = request.DotFill ? await _ResolveSurfaceFocusExtentAsync(request, ct) : null;
+            return await _PreflightOpticalFocusTargetAsync(request, extent!, ct);
         }
     }
 }
