@@ -27,7 +27,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         // The path is captured before any await so the preview uses the file this request was
         // built from.
         string sourcePath = PhotoPath;
-        ReliefMarkRequest request;
+        PhotoEngravingRequest request;
         try
         {
             request = BuildPhotoRequest();
@@ -77,7 +77,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
             // Counts are summed as long so large layers cannot overflow int. A null list counts as
             // zero, and a count above zero means at least one layer exists for the next step.
-            long pointCount = layers?.Sum(layer => (long)layer.Count) ?? 0;
+            long pointCount = layers?.Sum(layer => layer.Tracks.Sum(t => (long)(t.Points?.Count ?? 0))) ?? 0;
             if (pointCount == 0)
             {
                 Status = Tr.T("ReliefVm_Status_NoMarkingPoints");
@@ -136,7 +136,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             return;
         }
 
-        ReliefMarkRequest request;
+        PhotoEngravingRequest request;
         try
         {
             request = BuildPhotoRequest();

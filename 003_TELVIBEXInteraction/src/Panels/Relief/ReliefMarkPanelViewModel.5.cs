@@ -134,7 +134,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         var body = TELVIBEX.Core.Topology.Body.Create(new ImageGeneratedShape
         {
             ImagePath = sourcePath,
-            FillMode = ImageFillMode.Native,
+            FillMode = ImageFillMode.None,
             PhysicalWidth = PhotoWidthMm,
             PhysicalHeight = PhotoHeightMm,
             TextureOverridePath = transientTexture

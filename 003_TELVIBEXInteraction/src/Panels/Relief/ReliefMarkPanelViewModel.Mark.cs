@@ -44,7 +44,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 cts.Token.ThrowIfCancellationRequested();
                 // Counts are summed as long, and layers whose Points is null add nothing. A null
                 // layer list also gives 0, so the run stops here before any window opens.
-                var total = photoLayers?.Sum(l => (long)l.Points?.Count) ?? 0;
+                var total = photoLayers?.Sum(l => l.Tracks.Sum(t => (long)(t.Points?.Count ?? 0))) ?? 0;
                 if (total == 0) { Status = _txS("ReliefVm_Status_NoMarkingPoints", "没有可标的打点"); return; }
 
                 // Layers are moved into world coordinates before the range checks, so the bounds
@@ -111,7 +111,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 resW.Show();
 
                 resW.SetTotals(1);
-                resW.SetTotalPoints(total, keepTimeEstimates: true);
+                resW.SetTotalPoints(total, pointWeightedProgress: true);
                 resW.ConfigurePlan(0, 0, 1, 0.35);
                 resW.ReportSlicing(1, 1);
                 var livePreviewGeneration = ReliefViewportPathPreview.BeginLive(0, 0, 0);
