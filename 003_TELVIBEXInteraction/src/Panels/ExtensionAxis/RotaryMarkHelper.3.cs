@@ -222,7 +222,7 @@ public static partial class RotaryMarkHelper
                     text,
                     true,
                     hatch,
-                    activePenOnly: true);
+                    respectLayerOutput: true);
                 if (source == RotarySurfaceSource.ProjectedModel3D)
                 {
                     RotarySurfaceLegacyProjectionLift.RemoveInPlace(body, group);
@@ -349,8 +349,8 @@ public static partial class RotaryMarkHelper
         public Task<bool> ExecuteAsync(Action<double> onMoveCommitted, CancellationToken ct)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            return RotaryCc3dOutputHost.MarkSegmentsAsync(Segments, _config, onMoveCommitted, ct, text: _text,
-                onBoardSubmissionConfirmed: output =>
+            return RotaryCc3dOutputHost.MarkSegmentsAsync(Segments, _config, onMoveCommitted, ct, autoTextState: _text,
+                completedOutput: output =>
                 {
                     // Confirmation is recorded and logged before the attribution check. Output
                     // already on the board therefore counts as confirmed even if the check below
@@ -366,7 +366,7 @@ public static partial class RotaryMarkHelper
                     }
                     // Dynamic state advances only after the board confirms the submission.
                     RotaryMarkHelper.AdvanceDynamicStateAfterSuccessfulMark(
-                        _text, _hatch, completesOutput: true, attribution: output);
+                        _text, _hatch, ok: true, output: output);
                 });
         }
         public void Dispose()

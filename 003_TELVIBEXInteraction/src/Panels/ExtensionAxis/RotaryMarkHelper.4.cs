@@ -82,9 +82,9 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                     _motor,
                     onMoveCommitted,
                     ct,
-                    emitConfirmationProgress: true,
-                    text: _text,
-                    onOutputConfirmed: output =>
+                    surfaceFocus: true,
+                    autoTextState: _text,
+                    completedOutput: output =>
                     {
                         // This runs only when the host confirms output. The production log and the
                         // variable text and hatch state therefore advance on confirmation, not on

@@ -13,7 +13,7 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Laser;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
-using LaserJogPoint = TELVIBEX.Laser.Protocol.SOLROVIA.LaserJogPoint;
+//using LaserJogPoint = TELVIBEX.Laser.Protocol.SOLROVIA.LaserJogPoint;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 
@@ -75,7 +75,7 @@ public static partial class RotaryMarkHelper
                 // started so the SOLROVIA output is still logged.
                 return await RotaryCc3dOutputHost.MarkAsync(
                     groups, ct, autoTextState,
-                    completedOutput ?? RotaryProductionLogRun.BeginRulerOutput(false),
+                    completedOutput ?? RotaryProductionLogRun.BeginWorkpiece().Complete,
                     null,
                     true,
                     null,
@@ -112,7 +112,7 @@ public static partial class RotaryMarkHelper
                 return await RotaryCc3dOutputHost.MarkSegmentsAsync(
                     segments, rotaryConfig, onMoveCommitted, ct,
                     false, null,
-                    RotaryProductionLogRun.BeginRulerOutput(true));
+                    RotaryProductionLogRun.BeginWorkpiece().Complete);
             }
             catch (System.Exception ex) { RotaryProductionLogRun.ObserveFailure(ex); throw; }
         }
@@ -163,10 +163,15 @@ public static partial class RotaryMarkHelper
                     // On SOLROVIA the completion callback advances auto-text and hatch state. The
                     // block below is skipped for SOLROVIA, so a successful job advances the state
                     // once, not twice.
+                    var production = RotaryProductionLogRun.BeginWorkpiece();
                     bool done = await MarkGroupsAsync(
                         svc, groups, cfg, ct, autoTextState,
-                        output => AdvanceDynamicStateAfterSuccessfulMark(
-                            autoTextState, autoRotateHatchState, true, output));
+                        output =>
+                        {
+                            production.Complete(output);
+                            AdvanceDynamicStateAfterSuccessfulMark(
+                                autoTextState, autoRotateHatchState, true, output);
+                        });
                     // Other hardware has no completion callback. The state advances here from the
                     // returned result, and only when it is true.
                     if (svc is not TELVIBEX.Laser.Protocol.SOLROVIA.SOLROVIALaserHardwareService)
@@ -997,10 +1002,18 @@ public static partial class RotaryMarkHelper
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         Action finishAttempt = () =>
         {
+            // The production log records the output where the workpiece is completed (the caller's
+            // completion callback); here only the auto-text and hatch state advance.
             if (output != null)
-                RotaryProductionLogRun.RecordAttribution(output);
-            autoTextState.CommitIfPreviewDispatched();
-            autoRotateHatchState.CommitIfPreviewDispatched();
+            {
+                autoTextState.AdvanceAfterSuccessfulMark(output);
+                autoRotateHatchState.AdvanceAfterSuccessfulMark(output);
+            }
+            else
+            {
+                autoTextState.AdvanceAfterSuccessfulMark();
+                autoRotateHatchState.AdvanceAfterSuccessfulMark();
+            }
         };
         // The commit runs on the UI thread. Invoke blocks, so the commit has finished before this
         // method returns. With no WPF application (dispatcher is null) or when already on that
