@@ -13,7 +13,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Laser;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
-//using LaserJogPoint = TELVIBEX.Laser.Protocol.SOLROVIA.LaserJogPoint;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 
@@ -225,6 +224,7 @@ public static partial class RotaryMarkHelper
     public static System.Func<RotAngleMarkItem, CancellationToken, System.Threading.Tasks.Task<bool>> CreateRealMarkForItem(
         System.Action? onAfterMark = null)
     {
+#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         void FinishAndClear()
         {
             try { onAfterMark?.Invoke(); } catch { }
@@ -287,6 +287,9 @@ public static partial class RotaryMarkHelper
                 return false;
             }
         };
+#else
+        return (item, ct) => ExecuteItemMarkAsLegacyAsync(null!, item, ct, onAfterMark);
+#endif
     }
 
     /// <summary>
@@ -303,6 +306,7 @@ public static partial class RotaryMarkHelper
             Action<double>? onMoveCommitted = null,
             Func<bool>? cylindricalProjectionEnabled = null)
     {
+#if false // repeat of MarkSegmentBatchAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (items, ct) =>
         {
             try
@@ -670,6 +674,10 @@ public static partial class RotaryMarkHelper
                 return false;
             }
         };
+#else
+        return (items, ct) => MarkSegmentBatchAsLegacyAsync(
+            paramBodyProvider, rotaryConfig, cylindricalProjectionEnabled, onMoveCommitted, items, ct, onAfterMark);
+#endif
     }
 
     /// <summary>
@@ -680,6 +688,7 @@ public static partial class RotaryMarkHelper
     public static System.Func<RotAngleMarkItem, CancellationToken, System.Threading.Tasks.Task<bool>>
         CreateRealMarkForItemTracks(Action? onAfterMark = null, ExtensionAxisConfig? cylindricalConfig = null)
     {
+#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (item, ct) =>
         {
             try
@@ -720,6 +729,9 @@ public static partial class RotaryMarkHelper
             // An exception reports false without WithPlanBoundary and without cleanup.
             return false;
         };
+#else
+        return (item, ct) => ExecuteItemMarkAsLegacyAsync(cylindricalConfig!, item, ct, onAfterMark);
+#endif
     }
 
     /// <summary>
@@ -731,6 +743,7 @@ public static partial class RotaryMarkHelper
             Action? onAfterMark = null,
             ExtensionAxisConfig? cylindricalConfig = null)
     {
+#if false // repeat of ExecuteDiscreteRotaryMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (_, ct) =>
         {
             try
@@ -812,7 +825,21 @@ public static partial class RotaryMarkHelper
             }
             return false;
         };
+#else
+        return (_, ct) => ExecuteDiscreteRotaryMarkAsLegacyAsync(cylindricalConfig!, itemProvider, ct, onAfterMark);
+#endif
     }
+
+    /// <summary>
+    /// 圖形輪廓按旋轉刻印的回呼：刻印時取圖形的軌跡作為一段送出，參數取自參數 body 的筆。
+    /// </summary>
+    public static System.Func<TopoDS_Shape, CancellationToken, Task<bool>> CreateRealMarkForShape(
+        Func<Body?>? paramBodyProvider,
+        Action? onAfterMark,
+        ExtensionAxisConfig config,
+        Func<bool>? cylindricalProjectionEnabled)
+        => (shape, ct) => ExecuteRotaryShapeMarkAsLegacyAsync(
+            config, paramBodyProvider, cylindricalProjectionEnabled, shape, ct, onAfterMark);
 
     private static void ApplyCylindricalProjectionIfConfigured(
         IReadOnlyList<LaserTrack> tracks,
