@@ -342,6 +342,27 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 RotAngleMarkItem? first = null;
                 ObjectProcessSnapshot? runProcess = null;
                 List<LaserTrack> run = new List<LaserTrack>();
+                // Closes the current run as one group: parameters come from the pen, else from the
+                // run's first item's shape, with the run's frozen object process on top.
+                void FlushRun()
+                {
+                    if (run.Count == 0) return;
+                    var legacySource = first?.SourceShape ?? (first?.Source as Body)?.Shape;
+                    var (power, speed, frequency, pulseWidth) = ExtractLegacyProcessParams(
+                        legacySource, pen);
+                    var group = new TELVIBEXPenGroup
+                    {
+                        Label = labelPrefix,
+                        PowerPercent = power,
+                        SpeedMmPerS = speed,
+                        FrequencyHz = frequency,
+                        PulseWidthUs = pulseWidth,
+                        Tracks = run
+                    };
+                    LaserTrackParameterApplier.ApplyForShape(run, legacySource, pen, runProcess);
+                    groups.Add(ApplyFrozenObjectProcess(group, runProcess, legacySource, pen, laserType));
+                    run = new List<LaserTrack>();
+                }
 
                 foreach (var item in penGroup)
                 {

@@ -149,7 +149,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 // times below.
                 var converted = bodies.Select(body => (
                     body,
-                    tracks: MarkJobBuilder.DiscretizeSketch(converter, body.Shape))).ToArray();
+                    tracks: converter.ConvertBodyToTracks(body))).ToArray();
                 var pens = CoreContext.Current?.Document?.Pens;
                 var groups = new List<TELVIBEXPenGroup>();
                 foreach (var (body, tracks) in converted)
