@@ -55,8 +55,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                             config,
                             LaserDeviceState.CurrentType,
                             $"RotAngle item {item.Name}",
-                            allowLongDistanceChain: false,
-                            allowChainShortOpenTracks: false));
+                            useCoreLegacyParameters: false,
+                            isPreview: false));
                 }
                 else if (markItems.Count > 0)
                 {
@@ -66,8 +66,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                         config,
                         LaserDeviceState.CurrentType,
                         "RotAngle batch",
-                        allowLongDistanceChain: false,
-                        allowChainShortOpenTracks: false));
+                        useCoreLegacyParameters: false,
+                        isPreview: false));
                 }
 
                 var completeTracks = plans
@@ -77,10 +77,10 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 // Auto-text sources are the uncentered tracks, so attribution maps tracks from
                 // before clipping and centering onto the final output tracks.
                 autoTextMarking.RecordOutputSources(
-                    sourceShape: null,
-                    sourceTexts: null,
-                    tracks: uncentered.SelectMany(item => item.Tracks),
-                    outputTracks: completeTracks);
+                    shape: null,
+                    includedTexts: null,
+                    convertedTracks: uncentered.SelectMany(item => item.Tracks),
+                    enabledTracks: completeTracks);
                 var flattenedAutoRotateHatchs = new AutoRotateHatchMarkingState();
                 // Each body gets only the tracks of items whose Source is that body. A body with
                 // no item records an empty track set.
@@ -98,6 +98,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 // declaration calls Dispose again when the try block exits, so a second Dispose
                 // must do nothing.
                 snapshotScope.Dispose();
+                // The history of every plan's output, compiled on the board before anything is sent.
+                Task<MarkOutputAttribution?> ExportMatrixRecipeAsync() => CompilePlanHistoryAsync(plans, ct);
                 // History is prepared now only when the output does not defer it to later.
                 if (!prepared.NeedsDeferredHistory)
                     await RotaryCc3dOutputHost.PrepareHistoryAsync(
@@ -168,19 +170,19 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                             }
                         },
                         pens,
-                        deviceStateFinalizer: null,
-                        deviceType: LaserDeviceState.CurrentType,
-                        name: "Layer artwork",
-                        allowLongDistanceChain: false,
-                        allowChainShortOpenTracks: false));
+                        cylindricalConfig: null,
+                        laserType: LaserDeviceState.CurrentType,
+                        labelPrefix: "Layer artwork",
+                        useCoreLegacyParameters: false,
+                        isPreview: false));
                 }
 
                 var completeTracks = groups.SelectMany(group => group.Tracks).ToArray();
                 autoTextMarking.RecordOutputSources(
-                    sourceShape: null,
-                    sourceTexts: null,
-                    tracks: converted.SelectMany(source => source.tracks),
-                    outputTracks: completeTracks);
+                    shape: null,
+                    includedTexts: null,
+                    convertedTracks: converted.SelectMany(source => source.tracks),
+                    enabledTracks: completeTracks);
                 var flattenedAutoRotateHatchs = new AutoRotateHatchMarkingState();
                 foreach (var source in converted)
                     flattenedAutoRotateHatchs.RecordAttributedOutput(
@@ -194,6 +196,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                     ct);
                 var piece = new LayerWorkpiece(layerCount, transform, groups, prepared);
                 snapshotScope.Dispose();
+                // The history of the layer's output, compiled on the board before anything is sent.
+                Task<MarkOutputAttribution?> ExportMatrixRecipeAsync() => CompilePlanHistoryAsync([groups], ct);
                 if (!prepared.NeedsDeferredHistory)
                     await RotaryCc3dOutputHost.PrepareHistoryAsync(
                         autoTextMarking,
@@ -206,6 +210,25 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 autoTextMarking.Dispose();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Compiles the output attribution of planned submissions on the board, one plan after the
+        /// other; one plan without attribution leaves the whole history unknown (null).
+        /// </summary>
+        private static async Task<MarkOutputAttribution?> CompilePlanHistoryAsync(
+            IEnumerable<IReadOnlyList<TELVIBEXPenGroup>> plans, CancellationToken ct)
+        {
+            var session = RotaryCc3dOutputHost.Session ?? throw new InvalidOperationException(
+                Resources.Localization.AxisSettingsText.T("RotaryCc3dSessionRequired"));
+            var collected = new MarkOutputAttribution.Collector();
+            foreach (var plan in plans)
+            {
+                var output = await session.CompileOutputAttributionAsync(plan, ct);
+                if (output is null) return null;
+                collected.AddOutput(output);
+            }
+            return collected.Capture();
         }
     }
 }

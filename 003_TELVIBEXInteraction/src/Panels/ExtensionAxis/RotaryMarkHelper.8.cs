@@ -165,7 +165,7 @@ public static partial class RotaryMarkHelper
             if (!output.NeedsDeferredHistory)
                 await RotaryCc3dOutputHost.PrepareHistoryAsync(
                     autoText,
-                    () => RotaryAutoTextFeedback.LoadAsync(sources),
+                    () => CompilePlanHistoryAsync(plans, ct),
                     ct);
             return new TextWorkpiece(fit, plans, output);
         }
