@@ -70,11 +70,13 @@ public static partial class RotaryMarkHelper
             }
 
             // target is filled in by PrepareSegments through ref.
+            // The controller's map only moves the compound, so taking on the moved shape's location
+            // replaces the compound with its mapped form.
             var target = default(Trsf);
             var fit = controller.PrepareSegments(
                 compound,
                 string.Concat(captured.Select(s => s.Capture.Content)),
-                h => builder.Replace(compound, h(compound)),
+                h => compound.Location(h(compound).Location()),
                 ref target);
 
             // Keys compare by native shape identity. If a shape appears twice, TryAdd keeps the
