@@ -282,7 +282,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _SurfaceProjection = _IsSurfaceProjectionEditing
                 ? ProjectedTextSurface.TryCreate(Entity.Body)
                 : null;
-            _ScaleAction!.SetSurfaceProjection(_SurfaceProjection, documentKnotsAreHostUv: false);
+            _ScaleAction!.SetSurfaceProjection(_SurfaceProjection, update: false);
             oldProjection?.Dispose();
         }
 
@@ -292,7 +292,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// </summary>
         private void _ReleaseSurfaceProjection()
         {
-            _ScaleAction?.SetSurfaceProjection(null, documentKnotsAreHostUv: false);
+            _ScaleAction?.SetSurfaceProjection(null, update: false);
             _SurfaceProjection?.Dispose();
             _SurfaceProjection = null;
         }

@@ -290,7 +290,7 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		// The action is created once per tools session; later calls only refresh its box.
 		if (_ScaleAction == null)
 		{
-			_ScaleAction = new BoxScaleLiveAction(isContinuous: true, Entity.Body);
+			_ScaleAction = new BoxScaleLiveAction(true, Entity.Body);
 			// Seeded so the first ModeChanged compares against the real starting mode.
 			_LastActionMode = _ScaleAction.CurrentMode;
 			_ScaleAction.Preview += _ScaleAction_Preview;

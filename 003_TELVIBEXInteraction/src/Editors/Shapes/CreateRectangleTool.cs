@@ -386,9 +386,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             var inches = _ObservedWorkspace?.RulerUnit == Workspace.RulerUnits.Inches;
             _SizeHud.ValueEditBox1.Precision = inches ? 6 : 3;
             _SizeHud.ValueEditBox2.Precision = inches ? 6 : 3;
-            var unit = Tr.T(inches ? nameof(Strings.Common_Inch) : nameof(Strings.Common_Millimeter));
-            _SizeHud.Label1 = Tr.T(nameof(Strings.Common_Length)) + " (" + unit + "):";
-            _SizeHud.Label2 = Tr.T(nameof(Strings.Common_Width)) + " (" + unit + "):";
+            var unit = Tr.T(inches ? nameof(Strings.General_Unit_Inch) : nameof(Strings.Common_Millimeter));
+            _SizeHud.Label1 = Tr.T(nameof(Strings.Prop_Length)) + " (" + unit + "):";
+            _SizeHud.Label2 = Tr.T(nameof(Strings.Prop_Width)) + " (" + unit + "):";
             // For example, a 25.4 mm length shows as 1 inch.
             var factor = inches ? 1.0 / 25.4 : 1.0;
             _SizeHud.SetValues(_DisplayLengthMm * factor, _DisplayWidthMm * factor);

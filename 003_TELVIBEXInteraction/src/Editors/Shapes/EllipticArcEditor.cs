@@ -263,7 +263,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             if (_ScaleAction == null)
             {
-                _ScaleAction = new BoxScaleLiveAction(startInWorkspace: true, body: Entity.Body);
+                _ScaleAction = new BoxScaleLiveAction(true, Entity.Body);
                 // Skew handles are disabled for equal radii. The skew preview also returns early
                 // in that case.
                 _ScaleAction.SkewEnabled = !Entity.EqualRadius;

@@ -361,13 +361,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes {
             : null;
         // The action receives the new projection before the old one is disposed, so it never holds
         // a disposed one.
-        _ScaleAction.SetSurfaceProjection(_SurfaceProjection);
+        _ScaleAction.SetSurfaceProjection(_SurfaceProjection, false);
         if (old != null) old.Dispose();
       } finally { _RefreshingSurfaceProjection = false; }
     }
 
     private void _ReleaseSurfaceProjection() {
-      _ScaleAction?.SetSurfaceProjection(null);
+      _ScaleAction?.SetSurfaceProjection(null, false);
       _SurfaceProjection?.Dispose();
       _SurfaceProjection = null;
     }
@@ -593,7 +593,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes {
         _ScaleAction.Transformation = default;
         _ScaleAction.SkewX = 0;
         _ScaleAction.SkewY = 0;
-      } else if (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.Oriented
+      } else if (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.OBB
           && obbWorld != null) {
         // This decomposes the parallelogram. Edge 0→1 gives the angle; edge 0→3, turned back by
         // that angle, gives the height (Y) and the shear (X). Example: corners (0,0), (2,0), (1,1)
@@ -721,7 +721,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes {
       // Child-mode scaling: delegate to helpers that work with body-local corners.
       if (_IsChildMode) {
         _LastChildScaleArgs = args;
-        _LastChildScaleWasOBB = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.Oriented && !(_DeepChild?.Shape is Group2D);
+        _LastChildScaleWasOBB = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.OBB && !(_DeepChild?.Shape is Group2D);
         if (_LastChildScaleWasOBB) {
           _ProcessOBBScale_Child(args, false);
           return;

@@ -256,7 +256,7 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
         // The handle box sits at the origin with non-zero size and is moved to the world minimum
         // corner.
         var localBox = new Bnd_Box(Pnt.Origin, new Pnt(Math.Max(width, 0.001), Math.Max(height, 0.001), 0));
-        _ScaleAction.SetBoxState(localBox, new Trsf(aabbMin.ToVec()), 0);
+        _ScaleAction.SetBoxState(localBox, new Trsf(aabbMin.ToVec()), 0, 0);
     }
 
     private void _UpdateActionsForRotate()
@@ -276,7 +276,7 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
             return;
         }
 
-        _ScaleAction.SetBoxState(box, new Trsf());
+        _ScaleAction.SetBoxState(box, new Trsf(), 0, 0);
 
         // In rotate mode the rotation centre is the middle of the world bounds of the four
         // corners.
@@ -700,7 +700,7 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
         _UpdatePreviewLines(previewCornersWorld);
 
         var localBoxPreview = new Bnd_Box(Pnt.Origin, new Pnt(Math.Max(targetWidth, 0.001), Math.Max(targetHeight, 0.001), 0));
-        _ScaleAction.SetBoxState(localBoxPreview, new Trsf(new Pnt(anchorX, anchorY, 0.0).ToVec()), 0);
+        _ScaleAction.SetBoxState(localBoxPreview, new Trsf(new Pnt(anchorX, anchorY, 0.0).ToVec()), 0, 0);
         
         if (_HudElements[0] == null)
         {

@@ -161,7 +161,7 @@ public partial class ImageEngravingPanel : PropertyPanel {
 
 	/// <summary>
 	/// Any <see cref="ImageFillMode"/> other than <see cref="ImageFillMode.None"/> counts as enabled;
-	/// enabling selects <see cref="ImageFillMode.Stripe"/>.
+	/// enabling selects <see cref="ImageFillMode.HorizontalLines"/>.
 	/// </summary>
 	public bool IsFillModeEnabled {
 		get => ImageGeneratedShape is not null && ImageGeneratedShape.FillMode is not ImageFillMode.None;
@@ -169,9 +169,9 @@ public partial class ImageEngravingPanel : PropertyPanel {
 			if (ImageGeneratedShape is null) {
 				return;
 			}
-			// Enabling picks Stripe only from None, so an existing non-None mode is kept.
+			// Enabling picks stripes (horizontal lines) only from None, so an existing non-None mode is kept.
 			if (value && ImageGeneratedShape.FillMode is ImageFillMode.None) {
-				ImageGeneratedShape.FillMode = ImageFillMode.Stripe;
+				ImageGeneratedShape.FillMode = ImageFillMode.HorizontalLines;
 				return;
 			}
 			if (!value && ImageGeneratedShape.FillMode is not ImageFillMode.None) {

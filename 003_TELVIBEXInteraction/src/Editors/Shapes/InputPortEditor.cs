@@ -16,7 +16,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// </summary>
         protected override void OnStart()
         {
-            CreatePanel<InputPortPropertyPanel>(Entity, PanelCreationBehavior.ShowNow);
+            CreatePanel<InputPortPropertyPanel>(Entity);
         }
 
         [AutoRegister]

@@ -254,13 +254,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 : null;
             // The action switches to the new projection before the old one is disposed, so it
             // never holds a disposed instance.
-            _ScaleAction.SetSurfaceProjection(_SurfaceProjection);
+            _ScaleAction.SetSurfaceProjection(_SurfaceProjection, false);
             oldProjection?.Dispose();
         }
 
         private void _ReleaseSurfaceProjection()
         {
-            _ScaleAction?.SetSurfaceProjection(null);
+            _ScaleAction?.SetSurfaceProjection(null, false);
             _SurfaceProjection?.Dispose();
             _SurfaceProjection = null;
         }
@@ -443,7 +443,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             }
 
             // Rotate mode uses the world bounding box of the corners, with an identity transform.
-            _ScaleAction.SetBoxState(rotateAnchorBox, new Trsf(), 0, 0, synchronizeTransformation: true);
+            _ScaleAction.SetBoxState(rotateAnchorBox, new Trsf(), 0, 0, resetRotationCenter: true);
         }
 
         private void _UpdateActionsForOBB()
@@ -494,7 +494,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             obTrsf = t1.Multiplied(obTrsf);
 
             Trsf bodyTransform = Entity.Body.GetTransformation();
-            _ScaleAction.SetBoxState(localOb, bodyTransform.Multiplied(obTrsf), Math.Atan(skV), 0, synchronizeTransformation: true);
+            _ScaleAction.SetBoxState(localOb, bodyTransform.Multiplied(obTrsf), Math.Atan(skV), 0, resetRotationCenter: true);
         }
 
         private void _UpdateActionsForAABB()
@@ -516,7 +516,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // A 1e-3 floor keeps the box non-degenerate, and its depth is zero.
             Bnd_Box localAb = new Bnd_Box(Pnt.Origin, new Pnt(Math.Max(_StartAabbW, 1e-3), Math.Max(_StartAabbH, 1e-3), 0));
-            _ScaleAction.SetBoxState(localAb, new Trsf(_StartAabbMin.ToVec()), 0, 0, synchronizeTransformation: true);
+            _ScaleAction.SetBoxState(localAb, new Trsf(_StartAabbMin.ToVec()), 0, 0, resetRotationCenter: true);
         }
 
         private void _UpdateHintMessage()
@@ -727,7 +727,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             if (rebuildGeometry)
             {
-                _ScaleAction.SetBoxState(localOb, obTrsf, Math.Atan(skV), 0, synchronizeTransformation: false);
+                _ScaleAction.SetBoxState(localOb, obTrsf, Math.Atan(skV), 0, resetRotationCenter: false);
             }
             else
             {
@@ -875,7 +875,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // Preview geometry box (local space around world-space rectangle)
             Bnd_Box localBoxForPreview = new Bnd_Box(Pnt.Origin, new Pnt(safeW, safeH, 0));
-            _ScaleAction.SetBoxState(localBoxForPreview, new Trsf(rectangleMin.ToVec()), 0, 0, synchronizeTransformation: false);
+            _ScaleAction.SetBoxState(localBoxForPreview, new Trsf(rectangleMin.ToVec()), 0, 0, resetRotationCenter: false);
 
             if (_HudElements[0] == null)
             {
@@ -1252,7 +1252,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             {
                 previewBox.Add(pt);
             }
-            _ScaleAction.SetBoxState(previewBox, new Trsf(), 0, 0, synchronizeTransformation: false);
+            _ScaleAction.SetBoxState(previewBox, new Trsf(), 0, 0, resetRotationCenter: false);
 
             double angleDegrees = currentSkewRadians * 180.0 / Math.PI;
             if (_HudElements[0] == null) { _HudElements[0] = new LabelHudElement(); Add(_HudElements[0]); }

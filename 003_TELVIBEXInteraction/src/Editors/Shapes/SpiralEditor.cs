@@ -277,7 +277,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // The action is created once per tool session. Later calls only refresh its box.
             if(_ScaleAction == null)
             {
-                _ScaleAction = new BoxScaleLiveAction(showScaleHandles: true, Entity.Body);
+                _ScaleAction = new BoxScaleLiveAction(true, Entity.Body);
                 _ScaleAction.SkewEnabled = true;
 
                 _ScaleAction.Preview += _ScaleAction_Preview;

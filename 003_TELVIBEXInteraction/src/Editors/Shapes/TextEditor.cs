@@ -293,7 +293,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				? ProjectedTextSurface.TryCreate(Entity.Body)
 				: null;
 			_ScaleAction.SetSurfaceProjection(
-				_SurfaceProjection, synchronizeTransformation: false);
+				_SurfaceProjection, update: false);
 			previous?.Dispose();
 		}
 
@@ -303,7 +303,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			if (_ScaleAction != null)
 			{
 				_ScaleAction.SetSurfaceProjection(
-					null, synchronizeTransformation: false);
+					null, update: false);
 			}
 			_SurfaceProjection?.Dispose();
 			_SurfaceProjection = null;
@@ -385,7 +385,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			Bnd_Box box, Trsf transformation, double skewX, double skewY)
 		{
 			_ScaleAction.SetBoxState(
-				box, transformation, skewX, skewY, synchronizeSurface: true);
+				box, transformation, skewX, skewY, resetRotationCenter: true);
 		}
 
 		private Pnt _TransformToBodyLocal(Pnt2d pt, double scaleX, double scaleY, double skewAngleX, double skewAngleY)

@@ -47,7 +47,7 @@ public partial class FontSettingsDialog : Window
 
     private void _InitializeFontChoices()
     {
-        LanguageFontOptions.Visibility = _Target.FontType == TextFontType.LanguageOutline
+        LanguageFontOptions.Visibility = _Target.FontType == TextFontType.DoubleLine_TTF
             ? Visibility.Visible
             : Visibility.Collapsed;
         // Publishes at once with only the target's own paths, so both combos show a selection
@@ -82,7 +82,7 @@ public partial class FontSettingsDialog : Window
         try
         {
             var installed = (catalog != null
-                && catalog.TryGetValue(TextFontType.LanguageOutline, out var entries))
+                && catalog.TryGetValue(TextFontType.DoubleLine_TTF, out var entries))
                 ? entries
                 : Array.Empty<ApplicationFontCatalogEntry>();
             foreach (var combo in new[] { PrimaryFontChoice, OtherFontChoice })
@@ -93,13 +93,13 @@ public partial class FontSettingsDialog : Window
                 // The leading entry has a null path, meaning the other script inherits the primary
                 // font.
                 if (isOther)
-                    items.Insert(0, new ApplicationFontCatalogEntry(Tr.T("Text_FontInheritLatin"), null, TextFontType.LanguageOutline));
+                    items.Insert(0, new ApplicationFontCatalogEntry(Tr.T("Text_FontInheritLatin"), null, TextFontType.DoubleLine_TTF));
                 var selected = items.FirstOrDefault(item => string.Equals(item.FullPath, path, StringComparison.OrdinalIgnoreCase));
                 // A path not in the catalog, such as an uninstalled file, is appended as its own
                 // entry so the current font never drops out of the selection.
                 if (selected == null)
                 {
-                    selected = new ApplicationFontCatalogEntry(Path.GetFileNameWithoutExtension(path ?? ""), path, TextFontType.LanguageOutline);
+                    selected = new ApplicationFontCatalogEntry(Path.GetFileNameWithoutExtension(path ?? ""), path, TextFontType.DoubleLine_TTF);
                     items.Add(selected);
                 }
                 combo.ItemsSource = items;
@@ -113,7 +113,7 @@ public partial class FontSettingsDialog : Window
     {
         long version;
         if (_FontChoicesLoading || _FontDialogClosed || _Target == null
-            || _Target.FontType != TextFontType.LanguageOutline)
+            || _Target.FontType != TextFontType.DoubleLine_TTF)
             return;
         _FontChoicesLoading = true;
         // The catalog version is read before the await, and a result is published only if no newer
@@ -222,7 +222,7 @@ public partial class FontSettingsDialog : Window
         string other = FontChoicePath(OtherFontChoice);
         if (string.IsNullOrWhiteSpace(other))
             other = primary;
-        bool language = _Target?.FontType == TextFontType.LanguageOutline;
+        bool language = _Target?.FontType == TextFontType.DoubleLine_TTF;
         CkBold.IsEnabled = language && (CkBold.IsChecked == true
             || FontFileResolver.GetVariantPath(primary, true, CkItalic.IsChecked == true) != null);
         CkItalic.IsEnabled = language && (CkItalic.IsChecked == true
@@ -266,7 +266,7 @@ public partial class FontSettingsDialog : Window
             var match = items.FirstOrDefault(item => item.FullPath == path);
             if (match == null)
             {
-                match = new ApplicationFontCatalogEntry(Path.GetFileNameWithoutExtension(path ?? ""), path, TextFontType.LanguageOutline);
+                match = new ApplicationFontCatalogEntry(Path.GetFileNameWithoutExtension(path ?? ""), path, TextFontType.DoubleLine_TTF);
                 items.Add(match);
             }
             combo.SelectedItem = match;
@@ -287,7 +287,7 @@ public partial class FontSettingsDialog : Window
     /// </summary>
     private void _ApplyDialogFontStyles()
     {
-        if (_Target.FontType != TextFontType.LanguageOutline)
+        if (_Target.FontType != TextFontType.DoubleLine_TTF)
             return;
         string primary = FontChoicePath(PrimaryFontChoice);
         string other = FontChoicePath(OtherFontChoice);
@@ -425,10 +425,10 @@ public partial class FontSettingsDialog : Window
             default: AlignCenter.IsChecked = true; break;
         }
 
-        if (_Target.Alignment == TELVIBEX.Core.Shapes.TextAlignment.BottomUp) DirV.IsChecked = true; else DirH.IsChecked = true;
+        if (_Target.Alignment == TELVIBEX.Core.Shapes.TextAlignment.Vertical) DirV.IsChecked = true; else DirH.IsChecked = true;
 
         CkHollow.IsChecked = _Target.HollowText;
-        CkHollow.IsEnabled = _Target.FontType == TextFontType.LanguageOutline;
+        CkHollow.IsEnabled = _Target.FontType == TextFontType.DoubleLine_TTF;
 
         var resolved = FontFileResolver.GetFaceStyle(_Target.FontPath);
         // The box shows bold when either the flag is set or the selected file is itself a bold
@@ -510,7 +510,7 @@ public partial class FontSettingsDialog : Window
         }
         if (DirV.IsChecked != _SpecialDraft.BottomUp)
         {
-            var v = DirV.IsChecked == true ? TELVIBEX.Core.Shapes.TextAlignment.BottomUp : TELVIBEX.Core.Shapes.TextAlignment.Normal;
+            var v = DirV.IsChecked == true ? TELVIBEX.Core.Shapes.TextAlignment.Vertical : TELVIBEX.Core.Shapes.TextAlignment.Horizontal;
             if (_Target.Alignment != v)
                 _Target.Alignment = v;
         }
