@@ -1441,7 +1441,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (!CanEditPenParameters() || CurrentPen == null)
                 return;
 
-            MaterialLibraryCommands.Open(Window.GetWindow(this), CurrentPen);
+            new PenParamLibraryDialog(CurrentPen) { Owner = Window.GetWindow(this) }.ShowDialog();
             RaisePropertyChanged(nameof(CurrentPen));
             foreach (var row in _rows)
                 row.Refresh();
@@ -1466,7 +1466,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 return;
 
             // This saves under the same "Default" name that the use-default checkbox loads.
-            if (!PenParamLibrary.Save("Default", pen))
+            if (!PenParamLibrary.SaveMaterial("Default", EngravingMaterialPreset.Capture(pen)))
             {
                 MessageBox.Show(owner, Tr.T("Pen_SaveFailed"),
                     Tr.T("Pen_SaveDefaultTitle"),
@@ -1513,7 +1513,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // Unchecking keeps the current values. Checking loads the saved "Default" entry, and
             // the fixed values below apply only when that load fails.
-            if (checkbox.IsChecked == true && !PenParamLibrary.ApplyTo("Default", pen))
+            var preset = checkbox.IsChecked == true ? PenParamLibrary.LoadMaterial("Default") : null;
+            preset?.ApplyPenValues(pen);
+            if (checkbox.IsChecked == true && preset == null)
             {
                 // 旧 DefaultConfig 缺失时退回工具库固定默认值。
                 pen.Passes = 1;
