@@ -522,7 +522,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // Both delegates read the selection when the controller calls them, not at
             // construction.
             _controller.PrepareWorkpieceAsync = (layers, transform, ct) =>
-                RotaryMarkHelper.PrepareLayerWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
+                RotaryMarkHelper.PrepareLayerMarkWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
             _controller.StateChanged += OnControllerStateChanged;
 
             _controller.PropertyChanged += OnControllerPropertyChanged;
@@ -559,7 +559,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
             catch (System.Exception ex)
             {
-                HardwareRuntimeLog.Write("ProjectMark.PreparationFailed", error: ex);
+                HardwareRuntimeLog.Write("ProjectMark.PreparationFailed", exception: ex);
                 // A failure updates the UI only when no attempt is recorded or the recorded
                 // attempt is this one. This keeps a failure from an older start from overwriting
                 // the state of a newer one.
@@ -567,6 +567,42 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     OnSegmentedMarkFault(ex);
                 }
+            }
+        }
+
+        /// <summary>
+        /// 开始打标：记下本次尝试，校验图形与设备，关闭红光后运行控制器。
+        /// </summary>
+        private async Task StartMarkCoreAsync(object attempt)
+        {
+            if (IsMarking || _controller.IsBusy) return;
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (GetDocumentShape() == null)
+                {
+                    CurrentStatus = Tr.T("RedLight_NoBodies");
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = Tr.T("ExtAxis_NoDeviceForMark");
+                    return;
+                }
+                if (svc.IsProcessing)
+                {
+                    OnSegmentedMarkRejected(Tr.T("Common_StatusMarking"));
+                    return;
+                }
+
+                // From here on a failure belongs to this attempt.
+                _markUiAttempt = attempt;
+                RedLightHelper.StopRedLight();
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                await _controller.StartMarkAsync();
             }
         }
 
@@ -614,7 +650,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         private void OnOpenAxisParams()
         {
-            var dialog = new ExtensionAxisSetupDialog(_config, showEnableOptions: true, showExtendOptions: true);
+            var dialog = new ExtensionAxisSetupDialog(_config);
             // The owner is the active window or, failing that, the main window. Without an
             // application it is null.
             dialog.Owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? Application.Current?.MainWindow;
@@ -629,7 +665,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
             catch (System.Exception ex)
             {
-                HardwareRuntimeLog.Write("ProjectMark.PreviewPreparationFailed", error: ex);
+                HardwareRuntimeLog.Write("ProjectMark.PreviewPreparationFailed", exception: ex);
                 // A preview failure also clears IsMarking and stops the stopwatch, through the
                 // shared fault handler.
                 OnSegmentedMarkFault(ex);

@@ -649,7 +649,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // This reads the controller's MarkMode when the callback runs, not when it is wired
             // here. SyncControllerSettings must therefore run before the workpiece is prepared.
             _controller.PrepareWorkpieceAsync = ct =>
-                RotaryMarkHelper.PrepareAngleWorkpieceAsync(
+                RotaryMarkHelper.PrepareAngleMarkWorkpieceAsync(
                     GetDocumentBodies(),
                     _controller.MarkMode == RotationMarkMode.ByGraphic,
                     RotaryWorkAreaSession.GetWorkArea(_workDiameter),
@@ -658,9 +658,9 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // The repeat panel marks the centered per-body batch items at each step. The
             // by-graphic panel marks document bodies directly.
             _controller.RealMarkAsync = repeatMode
-                ? RotaryMarkHelper.CreateRealMarkForItemTrackBatch(GetCenteredBatchMarkItems, config: _config)
+                ? RotaryMarkHelper.CreateRealMarkForItemTrackBatch(GetCenteredBatchMarkItems, cylindricalConfig: _config)
                 : RotaryMarkHelper.CreateRealMark(GetDocumentBodies);
-            _controller.RealMarkItemAsync = RotaryMarkHelper.CreateRealMarkForItemTracks(config: _config);
+            _controller.RealMarkItemAsync = RotaryMarkHelper.CreateRealMarkForItemTracks(cylindricalConfig: _config);
             // The two panels register under different names, so each keeps its own preview window.
             // Only the by-graphic panel supplies per-item angles to the preview.
             _wrapPreview = new RotaryWrapPreviewWindowHost(_config, GetDocumentBodies, repeatMode ? nameof(RotAngleMark2PanelViewModel) : nameof(RotAngleMarkPanelViewModel), repeatMode ? null : GetDocumentMarkItems, !repeatMode);
@@ -844,6 +844,48 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             IsMarking = false;
             CurrentStatus = status;
             CommandManager.InvalidateRequerySuggested();
+        }
+
+        /// <summary>
+        /// 开始打标：校验图形与设备，关闭红光后把 UI 同步到 Controller 并运行。
+        /// </summary>
+        private async Task StartMarkCoreAsync()
+        {
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (GetDocumentBodies().Count == 0)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("RedLight_NoBodies"));
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("ExtAxis_NoDeviceForMark"));
+                    return;
+                }
+
+                // The red light must be off before marking. Any shutdown error aborts the start.
+                string stopError = await RedLightHelper.StopForMarkingAsync(svc, RotaryOperationFeedback.Error, CancellationToken.None);
+                if (!string.IsNullOrEmpty(stopError))
+                {
+                    CurrentStatus = _stopFailureStatus = stopError;
+                    return;
+                }
+                if (_stopRequested) return;
+                if (IsMarking || svc.IsProcessing) return;
+
+                // The mode is synced before the run, because the workpiece callback reads it.
+                StopOfflinePreviewInternal(false, false);
+                SyncControllerSettings();
+                _markStopRequested = false;
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                _elapsedTimer.Start();
+                await _controller.StartMarkAsync();
+            }
         }
 
         /// <summary>
@@ -1285,7 +1327,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         }
 
         private static bool GroupOwnsFill(Group2D group)
-            => group?.Engraving?.IsFillEnabled == true && group.Engraving.Style != FillStyle.None;
+            => group?.Engraving?.IsFillEnabled == true && group.Engraving.Style != HatchStyle.None;
 
         private static List<LaserTrack> BuildTracksForRotAngleItem(Body body)
         {

@@ -457,7 +457,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
             // 上层业务：形状、实际加工回调、状态透传
             _controller.ShapeProvider = GetDocumentShape;
-            _controller.RotaryDriver = new Cc3dRotaryAxisDriver(_config, laserQueue: false);
+            _controller.RotaryDriver = new Cc3dRotaryAxisDriver(_config, false);
             // The projection flag is a lambda, so it reads the ruler type when marking runs, not
             // when the panel is built.
             _controller.RealMarkAsync = RotaryMarkHelper.CreateRealMarkForShape(
@@ -731,7 +731,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         internal ExtensionAxisSetupDialog CreateAxisSettingsDialog()
         {
-            return new ExtensionAxisSetupDialog(_config, showMark: true, showRotary: true,
+            return new ExtensionAxisSetupDialog(_config, showRotary: true,
                 marking: new RotaryMarkingParameters { TotalCount = TotalCount, ContinuousMark = ContinuousMark });
         }
 
@@ -782,7 +782,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 }
 
                 InteractiveContext.Current?.WorkspaceController
-                    ?.Invalidate(refreshAll: false, noDataProcessing: false);
+                    ?.Invalidate();
 
                 CurrentStatus = string.Format(Tr.T("Ruler_StatusExported"), bodies.Count);
             }
@@ -929,6 +929,51 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 }
                 RaisePropertyChanged(nameof(CanJog));
                 CommandManager.InvalidateRequerySuggested();
+            }
+        }
+
+        /// <summary>
+        /// 开始打标：校验刻度与设备，关闭红光后把面板值推给控制器并运行。
+        /// </summary>
+        private async Task StartMarkCoreAsync(CancellationToken ct)
+        {
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (TickItems.Count == 0 || GetDocumentShape() == null)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("RedLight_NoBodies"));
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = RotaryOperationFeedback.Error(Tr.T("ExtAxis_NoDeviceForMark"));
+                    return;
+                }
+
+                // The red light must be off before marking. Any shutdown error aborts the start.
+                string stopError = await RedLightHelper.StopForMarkingAsync(svc, RotaryOperationFeedback.Error, CancellationToken.None);
+                if (!string.IsNullOrEmpty(stopError))
+                {
+                    CurrentStatus = _stopFailureStatus = stopError;
+                    return;
+                }
+                if (_stopRequested) return;
+                if (IsMarking || svc.IsProcessing) return;
+
+                // The panel's values reach the controller only here, so a run uses what the panel
+                // shows when it starts.
+                _controller.MoveDistance = MoveDistance;
+                _controller.ReverseDirection = ReverseDirection;
+                _controller.ContinuousMark = ContinuousMark;
+                _controller.TotalCount = TotalCount;
+                _markStopRequested = false;
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                _elapsedTimer.Start();
+                await _controller.StartMarkAsync(ct);
             }
         }
 
