@@ -18,7 +18,7 @@ public sealed class DatumPlaneEditor : Editor<DatumPlane>
     /// </summary>
     protected override void OnStart()
     {
-        CreatePanel<DatumPlanePropertyPanel>(Entity, PanelPosition.RightBottom);
+        CreatePanel<DatumPlanePropertyPanel>(Entity);
     }
 
     /// <summary>
