@@ -19,6 +19,10 @@ namespace TELVIBEX.Interaction
     {
         static double _LastAutoConnectToleranceMm = 0.01;
         static double _LastRemoveCrossingsLengthMm = 0.02;
+
+        /// <summary>The shapes of the selected bodies, in selection order.</summary>
+        static IEnumerable<Shape> getSelectedBodies()
+            => CommandHelper.Selection?.SelectedEntities.OfType<Body>().Select(body => body.Shape) ?? Enumerable.Empty<Shape>();
         
         public static ActionCommand Fill { get; } = new ActionCommand(_Fill, () =>
         {
@@ -43,7 +47,7 @@ namespace TELVIBEX.Interaction
             if (InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities.First() is not Body body) return;
             if (body.Shape is not Shape2D shape) return;
             CommandHelper.StartTool(new CreatePathTextFromCurveTool(shape, body));
-        }, () => CommandHelper.CanExecuteOnSingle(entity => IsPathableTextSource(entity)))
+        }, () => CommandHelper.CanExecuteOnSingle(entity => IsCurveShapeBody(entity)))
         {
             Header = () => Strings.Cmd_M_PathText_Header,
             Title = () => Strings.Cmd_M_PathText_Header,
@@ -55,7 +59,7 @@ namespace TELVIBEX.Interaction
         {
             if (InteractiveContext.Current.WorkspaceController.Selection.SelectedEntities.First() is not Body { Shape: Text text }) return;
             DetachTextPath();
-        }, () => CommandHelper.CanExecuteOnSingle(entity => entity is Body { Shape: Text } text && text.CurvesProvider is not null))
+        }, () => CommandHelper.CanExecuteOnSingle(entity => IsDetachablePathTextBody(entity)))
         {
             Header = () => Strings.Cmd_M_PathSeparate_Header,
             Title = () => Strings.Cmd_M_PathSeparate_Header,
@@ -336,7 +340,7 @@ namespace TELVIBEX.Interaction
         {
             if (CanStartThreeDModel())
             {
-                CommandHelper.StartTool(new CreateExtrudeTool(CommandHelper.Selection.SelectedEntities.First() as Body));
+                CommandHelper.StartTool(new Editors.Toolkits.CreateExtrudeTool(CommandHelper.Selection.SelectedEntities.First() as Body));
             }
         }, () =>
         {
@@ -453,8 +457,8 @@ namespace TELVIBEX.Interaction
             },
             (body) => body != null &&
             (body.Tag == null ||
-            (body.Tag is not Label &&
-            body.Tag is not PictureBox)))
+            (body.Tag is not System.Windows.Forms.Label &&
+            body.Tag is not System.Windows.Forms.PictureBox)))
         {
             TrackInHistory = false,
             Header = _ => WorkspaceCommands.DeleteEntity.GetHeader(null),

@@ -113,7 +113,7 @@ namespace TELVIBEX.Interaction
             var dlg = new DashedDialog(initial.DashL1, initial.DashL2);
             if (!dlg.ShowDialog()) return;
 
-            using (new ProcessingScope(null, "Convert 2D shape(s) to dashed", ProcessingKind.Modify))
+            using (new ProcessingScope(null, "Convert 2D shape(s) to dashed", MessageHandler.ProcessingKind.Modify))
             {
                 foreach (var s in shapes)
                 {

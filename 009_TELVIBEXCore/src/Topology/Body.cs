@@ -34,6 +34,12 @@ namespace TELVIBEX.Core.Topology
         private readonly List<WeakReference<IShapeDependent>> _Dependents = new();
 
         /// <summary>
+        /// Any object the program hangs on the body; it is not saved with the document. The
+        /// viewport's delete-model command leaves a body tagged with a label or picture control.
+        /// </summary>
+        public object Tag { get; set; }
+
+        /// <summary>
         /// <see cref="Body"/> 的位置属性。
         /// </summary>
         [SerializeMember]
