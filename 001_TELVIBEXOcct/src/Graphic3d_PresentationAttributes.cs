@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Attributes are read straight from fixed int and float slots of the native object.
 /// </summary>
-public class Graphic3d_PresentationAttributes : Standard_Transient
+public partial class Graphic3d_PresentationAttributes : Standard_Transient
 {
     internal unsafe Graphic3d_PresentationAttributes(global::Graphic3d_PresentationAttributes* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
     {

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Wrapper over a native displayable structure. A few fields are read and written at fixed offsets;
 /// everything else goes through native calls.
 /// </summary>
-public class Graphic3d_Structure : Standard_Transient
+public partial class Graphic3d_Structure : Standard_Transient
 {
     internal unsafe Graphic3d_Structure(global::Graphic3d_Structure* nativeInstance) : base((global::Standard_Transient*) nativeInstance)
     {

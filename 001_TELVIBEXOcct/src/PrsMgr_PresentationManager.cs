@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 namespace TELVIBEX.Occt
 {
     // From file: "PrsMgr_PresentationManager.hxx"
-    public sealed class PrsMgr_PresentationManager : Standard_Transient
+    public sealed partial class PrsMgr_PresentationManager : Standard_Transient
     {
         /// <summary>
         /// Sealed wrapper over the native presentation manager. IsImmediateModeOn reads its state

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
     /// so these offsets must match the native object layout exactly; a mismatch gives no error,
     /// only wrong values or corrupted memory.
     /// </summary>
-    public sealed unsafe class V3d_Viewer : Standard_Transient
+    public sealed unsafe partial class V3d_Viewer : Standard_Transient
     {
         /// <summary>
         /// V3D_Viewer is a framework to define all the types of views,

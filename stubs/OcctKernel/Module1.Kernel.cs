@@ -1281,7 +1281,7 @@ internal static unsafe partial class Module1
     internal static void Structure_SetVisible(global::Graphic3d_Structure* p0, bool p1) { }
     internal static void Structure_SetZLayer(global::Graphic3d_Structure* p0, int p1) { }
     internal static void Structure_SetZoomLimit(global::Graphic3d_Structure* p0, double p1, double p2) { }
-    internal static void Structure_UnHighlight(global::Graphic3d_Structure* p0) { }
+    internal static void Structure_UnHighlight(global::Graphic3d_Structure* p0) { StructureOf(p0).Highlighted = false; }
     internal static void Substitute(global::TELVIBEX.Occt.TopTools_IndexedDataMapOfShapeListOfShape.__Internal* p0, int p1, global::TopoDS_Shape* p2, global::NativeShapeList2* p3) { }
     internal static void SubstituteInDataMap(global::NativeDataMap6* p0, int p1, global::TopoDS_Shape* p2, global::TopoDS_Shape* p3) { }
     internal static void SubstituteInIndexedMap(global::NativeIndexedMap* p0, int p1, global::TopoDS_Shape* p2) { }

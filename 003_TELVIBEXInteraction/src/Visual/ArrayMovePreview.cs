@@ -53,7 +53,7 @@ internal sealed class ArrayMovePreview : IDisposable
 		if (source == null || source.IsDeleted() || source.NumberOfGroups() == 0)
 			return null;
 
-		TopoDS_Shape unit = array.GetUnitBRep();
+		TopoDS_Shape unit = ((IUnitArrayShape)array).GetUnitBRep();
 		if (unit == null || unit.IsNull())
 			return null;
 
