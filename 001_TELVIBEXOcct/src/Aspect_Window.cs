@@ -2,7 +2,7 @@ using System;
 
 namespace TELVIBEX.Occt
 {
-  public unsafe class Aspect_Window : Standard_Transient
+  public unsafe partial class Aspect_Window : Standard_Transient
   {
       protected Aspect_Window() { }
 

@@ -6,7 +6,7 @@ using static Module1;
 /// Managed view of a native transform-persistence object. The mode queries read the native flag
 /// field directly instead of calling into native code.
 /// </summary>
-public class Graphic3d_TransformPers : Standard_Transient
+public partial class Graphic3d_TransformPers : Standard_Transient
 {
     protected Graphic3d_TransformPers() { }
 

@@ -2,7 +2,7 @@ namespace TELVIBEX.Occt;
 using System;
 using static Module1;
     
-public sealed class Graphic3d_ViewAffinity : Standard_Transient
+public sealed partial class Graphic3d_ViewAffinity : Standard_Transient
 {
     public unsafe Graphic3d_ViewAffinity(global::Graphic3d_ViewAffinity* nativeInstance) : base(
         (global::Standard_Transient*)nativeInstance)

@@ -35,4 +35,14 @@ public unsafe sealed class AISX_Plane : AIS_InteractiveObject
             normal.X, normal.Y, normal.Z, xDirection.X, xDirection.Y, xDirection.Z);
         GC.KeepAlive(this);
     }
+
+    /// <summary>
+    /// Maps the image over the plane's face.
+    /// </summary>
+    public void SetTexture(Image_PixMap texture)
+    {
+        global::Module1.PlaneSetTexture((this).NativeInstance, (global::Image_PixMap*)texture.NativeInstance);
+        GC.KeepAlive(texture);
+        GC.KeepAlive(this);
+    }
 }

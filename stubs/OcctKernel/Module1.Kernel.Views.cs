@@ -1,0 +1,61 @@
+// Stand-in for the OpenCascade kernel (continued): the entries behind the view, window, transform
+// persistence, view affinity and texture members the marking-range visuals use. No window or
+// renderer exists: each view has one driver view (identification 0, at +8) and no window, and what
+// is stored on a display object is kept beside it, keyed by its address.
+#pragma warning disable CS8500
+
+internal static unsafe partial class Module1
+{
+    private static readonly Dictionary<nint, nint> ViewDriverViews = new Dictionary<nint, nint>();
+    private static readonly Dictionary<nint, nint> PresentableAffinities = new Dictionary<nint, nint>();
+    private static readonly Dictionary<nint, nint> PresentablePersistences = new Dictionary<nint, nint>();
+    private static readonly Dictionary<nint, nint> PlaneTextures = new Dictionary<nint, nint>();
+
+    internal static global::Graphic3d_CView* V3d_View_View(global::V3d_View* view) =>
+        (global::Graphic3d_CView*)OneBlockPer(ViewDriverViews, view);
+
+    /// <summary>No native window exists here.</summary>
+    internal static global::Aspect_Window* V3d_View_Window(global::V3d_View* view) => null;
+
+    internal static void Aspect_Window_Size(global::Aspect_Window* window, int* width, int* height)
+    {
+        *width = 0;
+        *height = 0;
+    }
+
+    // Graphic3d_TransformPers: the mode at +8, the anchor point's three doubles from +16.
+    internal static global::Graphic3d_TransformPers* TransformPers_Ctor(int mode, double x, double y, double z)
+    {
+        byte* block = (byte*)OcctKernel.Allocate(64);
+        *(int*)(block + 8) = mode;
+        double* anchor = (double*)(block + 16);
+        anchor[0] = x;
+        anchor[1] = y;
+        anchor[2] = z;
+        return (global::Graphic3d_TransformPers*)block;
+    }
+
+    internal static void Presentable_SetTransformPersistence(void* presentable, void* persistence)
+    {
+        lock (PresentablePersistences) PresentablePersistences[(nint)presentable] = (nint)persistence;
+    }
+
+    /// <summary>One affinity block per object; its mask at +8 starts with every view set.</summary>
+    internal static global::Graphic3d_ViewAffinity* Presentable_ViewAffinity(void* presentable)
+    {
+        lock (PresentableAffinities)
+        {
+            if (!PresentableAffinities.TryGetValue((nint)presentable, out var affinity))
+            {
+                PresentableAffinities[(nint)presentable] = affinity = (nint)OcctKernel.Allocate(16);
+                *(uint*)((byte*)affinity + 8) = uint.MaxValue;
+            }
+            return (global::Graphic3d_ViewAffinity*)affinity;
+        }
+    }
+
+    internal static void PlaneSetTexture(global::AISX_Plane* plane, global::Image_PixMap* texture)
+    {
+        lock (PlaneTextures) PlaneTextures[(nint)plane] = (nint)texture;
+    }
+}
