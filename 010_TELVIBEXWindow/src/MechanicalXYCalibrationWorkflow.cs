@@ -38,6 +38,10 @@ internal CC3DXYAxisSettings Axis=>IsX?Draft.XAxis:Draft.YAxis;
 internal bool CanRead=>_read!=null;
 internal bool CanMove=>_read!=null&&_jog!=null;
 internal bool IsBusy=>_cancellation!=null;
+/// <summary>
+/// Samples, retests or a computed profile that the dialog has not handed back yet.
+/// </summary>
+internal bool IsDirty=>Samples.Count>0||Retests.Count>0||Candidate!=null;
 internal Exception? LastFailure{get;private set;}
 internal CC3DXYPosition? LastPosition{get;private set;}
 internal List<CC3DLinearCalibrationSample> Samples{get;}=[];

@@ -415,7 +415,7 @@ public partial class MechanicalZControlDialog : Dialog
         try
         {
             var axis = MechanicalZSpeedOverride.Range(_config);
-            var axisRangeText = MechanicalZControlText.F("SpeedRange", axis.Minimum, axis.Maximum);
+            var axisRangeText = MechanicalZControlText.F("SpeedRange", axis.Min, axis.Max);
             if (reference is null)
             {
                 SpeedRange.Text = axisRangeText;
@@ -430,8 +430,7 @@ public partial class MechanicalZControlDialog : Dialog
         }
         catch (Exception exception)
         {
-            SpeedRange.Text = MechanicalZSpeedRangeValidationException.Format(exception,
-                includeTechnicalDetails: false);
+            SpeedRange.Text = MechanicalZSpeedRangeValidationException.Format(exception);
         }
     }
 
@@ -641,7 +640,7 @@ public partial class MechanicalZControlDialog : Dialog
     }
 
     private void SetFailure(Exception error) => Status.Text =
-        MechanicalZSpeedRangeValidationException.Format(error, includeTechnicalDetails: false);
+        MechanicalZSpeedRangeValidationException.Format(error);
 
     private void OnPermissionsChanged(object? sender, EventArgs e)
     {

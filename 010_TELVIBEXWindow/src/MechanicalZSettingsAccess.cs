@@ -1,3 +1,4 @@
+using System.IO;
 using TELVIBEX.Common;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core;

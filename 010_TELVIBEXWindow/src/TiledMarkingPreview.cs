@@ -72,7 +72,7 @@ namespace TELVIBEX.Window
             // Region fills are drawn only for the Blank seam style. The Where filter ignores the
             // region itself.
             foreach (var region in TiledMarkingPalette.Regions(_plan.Tiles, _plan.Columns, _plan.Rows).Where(_ => _plan.SeamStyle == TileSeamStyle.Straight))
-                dc.DrawRectangle(SimplePresentation ? Brushes.Transparent : region.Fill, null, new Rect(Map(region.Bounds.MinX, region.Bounds.MaxY), Map(region.Bounds.MaxX, region.Bounds.MinY)));
+                dc.DrawRectangle(SimplePresentation ? Brushes.Transparent : region.Color, null, new Rect(Map(region.Bounds.MinX, region.Bounds.MaxY), Map(region.Bounds.MaxX, region.Bounds.MinY)));
             void DrawGuideLine(bool vertical, double at)
             {
                 Point? previous = null;

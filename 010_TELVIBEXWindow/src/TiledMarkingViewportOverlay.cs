@@ -210,7 +210,7 @@ internal sealed class TiledMarkingViewportOverlay : FrameworkElement
         {
             if (layout.SeamStyle == TileSeamStyle.Straight)
             {
-                DrawRectangle(dc, item.Bounds, item.Brush, null, projector);
+                DrawRectangle(dc, item.Bounds, item.Color, null, projector);
             }
         }
 
