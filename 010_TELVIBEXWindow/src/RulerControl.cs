@@ -659,13 +659,13 @@ namespace TELVIBEX.Window
             {
                 if (RulerOrientation == Orientation.Horizontal)
                 {
-                    viewer.Convert((int)startOffsetPx, 0, out startX, out startY, out startZ);
-                    viewer.Convert((int)(startOffsetPx + ActualWidth * pixelsPerDip), 0, out endX, out endY, out endZ);
+                    viewer.Convert((int)startOffsetPx, 0, ref startX, ref startY, ref startZ);
+                    viewer.Convert((int)(startOffsetPx + ActualWidth * pixelsPerDip), 0, ref endX, ref endY, ref endZ);
                 }
                 else
                 {
-                    viewer.Convert(0, (int)startOffsetPx, out startX, out startY, out startZ);
-                    viewer.Convert(0, (int)(startOffsetPx + ActualHeight * pixelsPerDip), out endX, out endY, out endZ);
+                    viewer.Convert(0, (int)startOffsetPx, ref startX, ref startY, ref startZ);
+                    viewer.Convert(0, (int)(startOffsetPx + ActualHeight * pixelsPerDip), ref endX, ref endY, ref endZ);
                 }
             }
             catch
