@@ -24,7 +24,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
     /// <summary>
     /// Settable, so the measurement text can come from a source other than the clipboard.
     /// </summary>
-    internal Func<string> MeasurementClipboardTextReader { get; set; } = () => Clipboard.GetText(TextDataFormat.UnicodeText);
+    internal Func<string> MeasurementClipboardTextReader { get; set; } = () => System.Windows.Clipboard.GetText(TextDataFormat.UnicodeText);
 
     /// <summary>
     /// The focus range starts as the full short range, with step 1.

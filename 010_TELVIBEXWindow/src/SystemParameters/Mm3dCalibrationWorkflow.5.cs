@@ -98,7 +98,7 @@ void ValidateTargets(Mm3dWizardStage stage,Mm3dCalibrationWizardState s){
     else if(stage==Mm3dWizardStage.Xy)expected.AddRange(Domain(s).CreateGridTargets(s.GridSize).Select(r=>(r.Index,r.MeasuredXmm,r.MeasuredYmm,0d)));
     else if(stage==Mm3dWizardStage.PlaneFocus) {
         if(IsDirectionalPlane(s))expected.AddRange(CreateDirectionalPlane(s).Samples.Select(r=>(r.Index,r.Xmm,r.Ymm,0d)));
-        else if(s.SparsePlaneFit)expected.AddRange(Mm3dSparseFocusFit.Positions(GetFocusDomain(s).WorkingFieldMm).Select(r=>(r.id,r.x,r.y,0d)));
+        else if(s.SparsePlaneFit)expected.AddRange(Mm3dSparseFocusFit.Positions(GetFocusDomain(s).WorkingFieldMm).Select(r=>(r.Id,r.Xmm,r.Ymm,0d)));
         else expected.AddRange(CreatePlane(s).Samples.Select(r=>(r.Index,r.RadiusMm,0d,0d)));
     } else if(stage==Mm3dWizardStage.Validation){double half=GetFocusDomain(s).WorkingFieldMm;expected.AddRange(Enumerable.Range(0,16).Select(i=>(i+1,half*((i%4+.5)/4-.5),half*((i/4+.5)/4-.5),s.Trial.TestZMm)));} else return;
     // In sparse plane fits, ids below 9 are fit points and the rest are check points. Duplicate

@@ -117,7 +117,7 @@ internal static class Mm3dLensAdjustmentTrial
             // unchanged.
             var virtualTarget = targetMap(point);
             var mapped = affine.MapPointMm(virtualTarget.X, virtualTarget.Y);
-            return (mapped.X, mapped.Y, virtualTarget.Z);
+            return (mapped.XMm, mapped.YMm, virtualTarget.Z);
         };
         if (preview)
         {
