@@ -1356,7 +1356,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     TopoDS_Shape brep = RotaryWorkAreaSession.ClipWorldShape(
                         RotaryWorkAreaSession.MarkingShape(body, body.GetTransformedBRep()), _workDiameter,
-                        includePartial: false);
+                        circumferenceAlongY: false);
                     // Null shapes and shapes containing solids are left out of the flat preview.
                     if (brep == null || new TopExp_Explorer(brep, TopAbs_ShapeEnum.TopAbs_SOLID).More()) continue;
                     var renderer = new WpfShapeRenderer();

@@ -614,10 +614,9 @@ internal static class RotaryOfflinePreviewPlanBuilder
                 items,
                 pens,
                 cylindricalConfig,
-                deviceState: LaserDeviceState.CurrentType,
-                groupLabel: label ?? "Preview",
-                wrapTracksAroundAxis: true,
-                preserveProcessIdentity: true);
+                laserType: LaserDeviceState.CurrentType,
+                labelPrefix: label ?? "Preview",
+                isPreview: true);
             foreach (var group in groups)
                 hardwareTracks.AddRange(group.Tracks);
 
@@ -1199,10 +1198,9 @@ internal static class RotaryOfflinePreviewPlanBuilder
             items,
             pens,
             config,
-            deviceState: LaserDeviceState.CurrentType,
-            groupLabel: "Preview actual tracks",
-            wrapTracksAroundAxis: false,
-            preserveProcessIdentity: true);
+            laserType: LaserDeviceState.CurrentType,
+            labelPrefix: "Preview actual tracks",
+            isPreview: true);
         foreach (var group in groups)
         {
             tracks.AddRange(group.Tracks);
