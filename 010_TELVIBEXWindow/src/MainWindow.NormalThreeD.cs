@@ -31,7 +31,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
 
     internal bool TryHandleNormalThreeDHotkey(Key key, IDisposable? routedLaunchLease = null)
     {
-        HardwareRuntimeLog.Write("UI.CC3D.Hotkey", payload: new Dictionary<string, object?>(StringComparer.Ordinal)
+        HardwareRuntimeLog.Write("UI.CC3D.Hotkey", data: new Dictionary<string, object?>(StringComparer.Ordinal)
         {
             ["key"] = key.ToString(),
             ["normalModeActive"] = IsNormalThreeDMarkModeActive
@@ -44,7 +44,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         }
         // A tiled run is stopped before anything else. F1 stops it only if it is a preview, while
         // F2 stops a preview or a mark.
-        if (TryStopTiledDirectRun(stopOnlyIfPreview: key is Key.F1))
+        if (TryStopTiledDirectRun(preview: key is Key.F1))
         {
             return true;
         }
@@ -135,7 +135,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
     /// A tiled preview is stopped first. returnGalvoCenter applies only to the independent run.
     /// </summary>
     internal bool TryStopNormalThreeDHardwarePreview(bool returnGalvoCenter = false)
-        => TryStopTiledDirectRun(stopOnlyIfPreview: true) || _NormalThreeDHardwareRun.TryStopPreview(returnGalvoCenter);
+        => TryStopTiledDirectRun(preview: true) || _NormalThreeDHardwareRun.TryStopPreview(returnGalvoCenter);
 
     /// <summary>
     /// Escape stops only the run described by owned, and only while it is a preview.
@@ -275,7 +275,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
     }
 
     internal bool TryStopNormalThreeDHardwareMark()
-        => TryStopTiledDirectRun(stopOnlyIfPreview: false) || _NormalThreeDHardwareRun.TryStopMark();
+        => TryStopTiledDirectRun(preview: false) || _NormalThreeDHardwareRun.TryStopMark();
 
     /// <summary>
     /// Stops the processing executor and the tiled output concurrently. The task completes only
@@ -327,7 +327,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         }
         HardwareRuntimeLog.Write(
             "UI.CC3D.SubResolutionContoursOmitted",
-            payload: new Dictionary<string, object?>(StringComparer.Ordinal) { ["count"] = count });
+            data: new Dictionary<string, object?>(StringComparer.Ordinal) { ["count"] = count });
     }
 
     /// <summary>Starts a compiled stream and begins compiling the prepared descriptor into it concurrently.</summary>

@@ -13,7 +13,6 @@ using TELVIBEX.Core.Shapes;
 using TELVIBEX.Laser;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Occt;
-using LaserJogPoint = TELVIBEX.Laser.Protocol.SOLROVIA.LaserJogPoint;
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 
@@ -24,6 +23,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 /// </summary>
 public static partial class RotaryMarkHelper
 {
+#if false // repeat of PrepareAngleMarkWorkpieceAsync (RotaryMarkHelper.7.cs), the copy kept
     internal static async Task<IRotAngleMarkWorkpiece?> PrepareAngleWorkpieceAsync(
         IReadOnlyList<Body> bodies,
         bool byGraphic,
@@ -38,6 +38,7 @@ public static partial class RotaryMarkHelper
         // Only the first prepared workpiece is used. An empty result gives null, not an exception.
         return rotaryWorkpieces.Count > 0 ? rotaryWorkpieces[0] : null;
     }
+#endif
 
     /// <summary>
     /// 統一的多群組刻印執行入口。
@@ -73,7 +74,7 @@ public static partial class RotaryMarkHelper
                 // started so the SOLROVIA output is still logged.
                 return await RotaryCc3dOutputHost.MarkAsync(
                     groups, ct, autoTextState,
-                    completedOutput ?? RotaryProductionLogRun.BeginRulerOutput(false),
+                    completedOutput ?? RotaryProductionLogRun.BeginWorkpiece().Complete,
                     null,
                     true,
                     null,
@@ -110,7 +111,7 @@ public static partial class RotaryMarkHelper
                 return await RotaryCc3dOutputHost.MarkSegmentsAsync(
                     segments, rotaryConfig, onMoveCommitted, ct,
                     false, null,
-                    RotaryProductionLogRun.BeginRulerOutput(true));
+                    RotaryProductionLogRun.BeginWorkpiece().Complete);
             }
             catch (System.Exception ex) { RotaryProductionLogRun.ObserveFailure(ex); throw; }
         }
@@ -161,10 +162,15 @@ public static partial class RotaryMarkHelper
                     // On SOLROVIA the completion callback advances auto-text and hatch state. The
                     // block below is skipped for SOLROVIA, so a successful job advances the state
                     // once, not twice.
+                    var production = RotaryProductionLogRun.BeginWorkpiece();
                     bool done = await MarkGroupsAsync(
                         svc, groups, cfg, ct, autoTextState,
-                        output => AdvanceDynamicStateAfterSuccessfulMark(
-                            autoTextState, autoRotateHatchState, true, output));
+                        output =>
+                        {
+                            production.Complete(output);
+                            AdvanceDynamicStateAfterSuccessfulMark(
+                                autoTextState, autoRotateHatchState, true, output);
+                        });
                     // Other hardware has no completion callback. The state advances here from the
                     // returned result, and only when it is true.
                     if (svc is not TELVIBEX.Laser.Protocol.SOLROVIA.SOLROVIALaserHardwareService)
@@ -218,6 +224,7 @@ public static partial class RotaryMarkHelper
     public static System.Func<RotAngleMarkItem, CancellationToken, System.Threading.Tasks.Task<bool>> CreateRealMarkForItem(
         System.Action? onAfterMark = null)
     {
+#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         void FinishAndClear()
         {
             try { onAfterMark?.Invoke(); } catch { }
@@ -280,6 +287,9 @@ public static partial class RotaryMarkHelper
                 return false;
             }
         };
+#else
+        return (item, ct) => ExecuteItemMarkAsLegacyAsync(null!, item, ct, onAfterMark);
+#endif
     }
 
     /// <summary>
@@ -296,6 +306,7 @@ public static partial class RotaryMarkHelper
             Action<double>? onMoveCommitted = null,
             Func<bool>? cylindricalProjectionEnabled = null)
     {
+#if false // repeat of MarkSegmentBatchAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (items, ct) =>
         {
             try
@@ -663,6 +674,10 @@ public static partial class RotaryMarkHelper
                 return false;
             }
         };
+#else
+        return (items, ct) => MarkSegmentBatchAsLegacyAsync(
+            paramBodyProvider, rotaryConfig, cylindricalProjectionEnabled, onMoveCommitted, items, ct, onAfterMark);
+#endif
     }
 
     /// <summary>
@@ -673,6 +688,7 @@ public static partial class RotaryMarkHelper
     public static System.Func<RotAngleMarkItem, CancellationToken, System.Threading.Tasks.Task<bool>>
         CreateRealMarkForItemTracks(Action? onAfterMark = null, ExtensionAxisConfig? cylindricalConfig = null)
     {
+#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (item, ct) =>
         {
             try
@@ -713,6 +729,9 @@ public static partial class RotaryMarkHelper
             // An exception reports false without WithPlanBoundary and without cleanup.
             return false;
         };
+#else
+        return (item, ct) => ExecuteItemMarkAsLegacyAsync(cylindricalConfig!, item, ct, onAfterMark);
+#endif
     }
 
     /// <summary>
@@ -724,6 +743,7 @@ public static partial class RotaryMarkHelper
             Action? onAfterMark = null,
             ExtensionAxisConfig? cylindricalConfig = null)
     {
+#if false // repeat of ExecuteDiscreteRotaryMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (_, ct) =>
         {
             try
@@ -805,7 +825,21 @@ public static partial class RotaryMarkHelper
             }
             return false;
         };
+#else
+        return (_, ct) => ExecuteDiscreteRotaryMarkAsLegacyAsync(cylindricalConfig!, itemProvider, ct, onAfterMark);
+#endif
     }
+
+    /// <summary>
+    /// 圖形輪廓按旋轉刻印的回呼：刻印時取圖形的軌跡作為一段送出，參數取自參數 body 的筆。
+    /// </summary>
+    public static System.Func<TopoDS_Shape, CancellationToken, Task<bool>> CreateRealMarkForShape(
+        Func<Body?>? paramBodyProvider,
+        Action? onAfterMark,
+        ExtensionAxisConfig config,
+        Func<bool>? cylindricalProjectionEnabled)
+        => (shape, ct) => ExecuteRotaryShapeMarkAsLegacyAsync(
+            config, paramBodyProvider, cylindricalProjectionEnabled, shape, ct, onAfterMark);
 
     private static void ApplyCylindricalProjectionIfConfigured(
         IReadOnlyList<LaserTrack> tracks,
@@ -995,10 +1029,18 @@ public static partial class RotaryMarkHelper
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         Action finishAttempt = () =>
         {
+            // The production log records the output where the workpiece is completed (the caller's
+            // completion callback); here only the auto-text and hatch state advance.
             if (output != null)
-                RotaryProductionLogRun.RecordAttribution(output);
-            autoTextState.CommitIfPreviewDispatched();
-            autoRotateHatchState.CommitIfPreviewDispatched();
+            {
+                autoTextState.AdvanceAfterSuccessfulMark(output);
+                autoRotateHatchState.AdvanceAfterSuccessfulMark(output);
+            }
+            else
+            {
+                autoTextState.AdvanceAfterSuccessfulMark();
+                autoRotateHatchState.AdvanceAfterSuccessfulMark();
+            }
         };
         // The commit runs on the UI thread. Invoke blocks, so the commit has finished before this
         // method returns. With no WPF application (dispatcher is null) or when already on that
