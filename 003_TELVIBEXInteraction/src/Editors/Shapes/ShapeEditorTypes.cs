@@ -1,6 +1,3 @@
-using TELVIBEX.Core.Topology;
-using TELVIBEX.Interaction.Panels;
-
 namespace TELVIBEX.Interaction.Editors.Shapes;
 
 /// <summary>
@@ -10,11 +7,6 @@ public enum ArcInputOrder
 {
     StartMiddleEnd,
     StartEndMiddle
-}
-
-internal interface IRoundPropertyPage
-{
-    PropertyPageApplyAllState CaptureRoundApplyAll(Model owner);
 }
 
 #if false // repeat of QrPatternTool in QrModulePatternDialog.cs
