@@ -49,6 +49,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         private TextSpacingMode? _PendingCodeSpacingMode;
 
         private static WeakReference<Text> _InitialContentFocusTarget;
+
+        /// <summary>The content box takes focus when the page first opens for this newly placed text.</summary>
+        internal static void RequestInitialContentFocus(Text text)
+        {
+            _InitialContentFocusTarget = new WeakReference<Text>(text);
+        }
+
         private object _TargetDocument;
         private bool _Initializing;
         private bool _UpdatingTextBoxes;
