@@ -329,7 +329,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     int percentage = total <= 0
                         ? 0
                         : (int)Math.Round((double)current / total * 100.0);
-                    progress?.UpdateProgress(percentage);
+                    progress?.Report(percentage, 100);
                 };
                 ReliefSliceStackData data =
                     await Task.Run(() => geometry.CreateStack(options), cts.Token);

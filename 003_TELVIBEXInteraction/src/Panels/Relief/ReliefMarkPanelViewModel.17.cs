@@ -110,7 +110,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 // Stops on a non-finite or non-positive scale, a flat mesh, or a failed rescale,
                 // before anything is centered.
                 if (!double.IsFinite(scale) || scale <= 0 || maxExtent <= 1e-9 ||
-                    !await ScaleModelUniformAsync(maxExtent * scale, ReliefModelScaleReference.Maximum))
+                    !await ResizeModelAsync(maxExtent * scale, ReliefModelScaleReference.Maximum))
                     return false;
             }
             // Centering comes after the rescale so it places the resized model.
@@ -203,8 +203,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     sourceBodies.Count, DateTime.Now));
                 _SetMergeProgress(4, Localization.Tr.T("ReliefVm_Progress_CollectingGeometry"));
 
-                List<(Pnt p1, Pnt p2, Pnt p3)> preparedTriangles = _CollectMergeParts(sourceBodies);
                 var preparedBoxes = new List<(string, double[])>();
+                List<(Pnt p1, Pnt p2, Pnt p3)> preparedTriangles = _ExtractMergedTriangles(_CollectMergeParts(sourceBodies), preparedBoxes) ?? new();
                 if (preparedTriangles.Count == 0)
                 {
                     _SetMergeProgress(0, Localization.Tr.T("ReliefVm_Progress_MergeFailed"));
@@ -322,7 +322,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             ct.ThrowIfCancellationRequested();
             // Without DotFill only the anchor is prepared, and no lease check is made.
             if (!request.DotFill)
-                return await _PrepareReliefOpticalAnchorAsync(request, ct);
+                return await _CaptureOpticalFocusAsync(request, null, ct);
             // A lease that doesn't allow optical focus preflight stops here, with a busy status.
             if (!LaserOperationLaunchGate.TryAuthorizeCurrentLease(
                     request.OpticalOperationLease,

@@ -1364,7 +1364,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         public Task<bool> ScaleModelToHeightAsync(double targetHeightMm)
         {
-            return ScaleModelUniformAsync(targetHeightMm, ReliefModelScaleReference.Height);
+            return ResizeModelAsync(targetHeightMm, ReliefModelScaleReference.Height);
         }
 
         #endregion

@@ -29,7 +29,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             if (meshShape != null && meshShape.TryGetLocalBounds(out var x1, out var x2, out var y1, out var y2, out var z1, out var z2))
                 pivot = new Pnt((x1 + x2) * 0.5, (y1 + y2) * 0.5, (z1 + z2) * 0.5);
 
-            var worker = Task.Run(() => ComputeScaledTriangles(triangles, targetSizeMm, reference));
+            var worker = Task.Run(() => (success: ReliefMeshTransform.TryScaleUniform(triangles, targetSizeMm, reference, out var scaled, out var scale), result: scaled, factor: scale));
 
             var worked = await worker;
             if (!worked.success || worked.result == null) return false;
