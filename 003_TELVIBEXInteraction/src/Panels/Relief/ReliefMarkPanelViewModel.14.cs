@@ -280,7 +280,7 @@ Item1, imageSize.Item2, request.ImageWidthMm, request.DotPitchMm, cacheKey, cts.
         /// The window's Report is passed directly. Cancellation here depends on the token, not on
         /// the callback throwing.
         /// </summary>
-        internal ReliefMarkPanelViewModel.StoredPreview Run() => ReliefMarkPanelViewModel.ReadPlannedPreview(scope.storedPreview, parts, scope.owner.req, scope.owner.cts.Token, new System.Action<int, int>(scope.owner.wnd.Report));
+        internal ReliefMarkPanelViewModel.StoredPreview Run() => ReliefMarkPanelViewModel.ReadStoredPreview(scope.storedPreview, parts.ConvertAll(p => (p.Item2, p.Item3)), scope.owner.req, scope.owner.cts.Token, new System.Action<int, int>(scope.owner.wnd.Report));
     }
 
     private sealed class PointPreviewWork

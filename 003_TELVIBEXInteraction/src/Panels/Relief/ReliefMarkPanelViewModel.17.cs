@@ -45,7 +45,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 var preview = BuildScreenPreviewOutlines(null, body);
                 // The token only stops the task from starting. Once Slice is running it finishes,
                 // and its result is then thrown away by the checks below.
-                var slices = await Task.Run(() => shape.Slice(options), cancel.Token);
+                var slices = await Task.Run(() => plan.ReadLayers(CancellationToken.None).ToArray(), cancel.Token);
                 // The slice ran off the UI thread, so anything may have changed meanwhile. The
                 // result is dropped if a newer call replaced the token, the preview was reloaded,
                 // a mark or preview started, or the body, shape, layer or pose moved. An empty

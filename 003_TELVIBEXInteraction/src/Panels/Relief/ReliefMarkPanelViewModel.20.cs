@@ -120,7 +120,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     // No token is passed, so a stored slice always runs to completion.
                     // Cancellation is noticed only afterwards and ends in the
                     // OperationCanceledException handler.
-                    var stored = await Task.Run(() => _SliceStoredPreview(storedPreview, parts, request));
+                    var stored = await Task.Run(() => ReadStoredPreview(storedPreview, parts.ConvertAll(p => (p.Path, p.Snapshot)), request, CancellationToken.None));
                     cts.Token.ThrowIfCancellationRequested();
                     // If the user switched documents during slicing, the result is dropped
                     // silently and the status is left unchanged.

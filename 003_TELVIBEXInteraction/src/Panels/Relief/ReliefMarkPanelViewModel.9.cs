@@ -527,7 +527,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         return new ReliefSlicePlan(
             capture.LayerCount, capture.MinX, capture.MinY, capture.MaxX, capture.MaxY,
             top, top + (capture.RelativePlanesMm.DefaultIfEmpty(0).Min()),
-            absolute, capture.RelativePlanesMm, capture.Layers);
+            absolute, capture.RelativePlanesMm, capture.ReadLayers);
     }
 
     static bool SamePolishingDraftContours(
