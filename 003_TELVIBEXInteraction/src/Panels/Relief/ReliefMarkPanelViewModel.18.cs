@@ -250,7 +250,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         // The token only prevents the work from starting. Conversion that has
                         // already begun is not interrupted.
                         wt = await Task.Run(
-                            () => geometrySnapshot.ToSlicingTriangles(), cts.Token);
+                            () => geometrySnapshot.ExtractTriangles(), cts.Token);
                     }
                     else
                     {
@@ -271,7 +271,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         title = body.Name ?? "选中模型";
                         Status = "切片 + 逐层标刻中…";
                         wt = await Task.Run(
-                            () => geometrySnapshot.ToSlicingTriangles(), cts.Token);
+                            () => geometrySnapshot.ExtractTriangles(), cts.Token);
                         if (wt == null || wt.Count == 0)
                         {
                             Status = "选中对象无几何 (网格化失败)。";
@@ -433,7 +433,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         // piece, reporting progress in the slicing bar.
                         req.DotCloud = stored != null
                             ? null
-                            : await _EnsureDotCloudAsync(
+                            : await BuildDotMatrixAsync(
                                 wt, req,
                                 (done, total) => wnd.ReportSlicing(done, total),
                                 cts.Token);

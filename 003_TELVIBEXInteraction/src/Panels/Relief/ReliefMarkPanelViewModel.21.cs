@@ -269,7 +269,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             using ReliefGeometrySnapshot? snapshot = _CaptureWorldGeometrySnapshot();
             tris = snapshot == null
                 ? null
-                : await Task.Run(snapshot.GetWorldTriangles, ct);
+                : await Task.Run(snapshot.ExtractTriangles, ct);
         }
         else
         {
@@ -281,7 +281,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 : ReliefGeometrySnapshot.Capture(selected);
             tris = snapshot == null
                 ? null
-                : await Task.Run(snapshot.GetWorldTriangles, ct);
+                : await Task.Run(snapshot.ExtractTriangles, ct);
         }
 
         // With no triangles there is nothing to measure, so no extent is returned.
@@ -291,7 +291,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         ct.ThrowIfCancellationRequested();
         ReliefMarkRequest reqCopy = req;
         ReliefDotCloudComponent dotCloud =
-            await _EnsureDotCloudAsync(tris, req, ct: ct);
+            await BuildDotMatrixAsync(tris, req, null, ct);
         // The last argument caps the radius at two pen widths. A 0.05 mm pen with MaxLayers 5
         // gives 0.1 mm, and with MaxLayers 1 gives 0.05 mm.
         reqCopy.DotCloud = dotCloud;

@@ -119,8 +119,15 @@ public sealed partial class ReliefMarkPanelViewModel
     {
         var body = req?.SourceBody; var existing = body?.FindComponent<TELVIBEX.Core.Relief.ReliefDotCloudComponent>();
         // A null request throws inside the task, so the await surfaces an ArgumentNullException.
+        // A stored cloud whose key still matches the triangles and options is reused.
         var c = await Task.Run(() =>
-            TELVIBEX.Core.Relief.ReliefDotCloudGenerator.Generate(tris, req ?? throw new ArgumentNullException(nameof(req)), InteractiveContext.Current?.Units ?? Model.DefaultUnitSystem, existing, ct, progress), ct);
+        {
+            var options = ReliefRequestMapper.ToSliceOptions(req ?? throw new ArgumentNullException(nameof(req)));
+            var key = TELVIBEX.Core.Relief.ReliefDotCloudComponent.ComputeKey(tris, options);
+            return existing != null && existing.Matches(key)
+                ? existing
+                : TELVIBEX.Core.Relief.ReliefDotCloudComponent.Build(tris, options, key, progress, ct);
+        }, ct);
         // A cancel that arrives after generation still prevents attaching the cloud.
         ct.ThrowIfCancellationRequested();
         _AttachDotCloud(body, c);
