@@ -522,7 +522,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // Both delegates read the selection when the controller calls them, not at
             // construction.
             _controller.PrepareWorkpieceAsync = (layers, transform, ct) =>
-                RotaryMarkHelper.PrepareLayerWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
+                RotaryMarkHelper.PrepareLayerMarkWorkpieceAsync(GetSourceBodies(), layers, transform, ct);
             _controller.StateChanged += OnControllerStateChanged;
 
             _controller.PropertyChanged += OnControllerPropertyChanged;
@@ -567,6 +567,42 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     OnSegmentedMarkFault(ex);
                 }
+            }
+        }
+
+        /// <summary>
+        /// 开始打标：记下本次尝试，校验图形与设备，关闭红光后运行控制器。
+        /// </summary>
+        private async Task StartMarkCoreAsync(object attempt)
+        {
+            if (IsMarking || _controller.IsBusy) return;
+            // Every body query made during the start runs inside this output-selection scope.
+            using (LayerOutputPolicy.EnterOutputSelection())
+            {
+                if (GetDocumentShape() == null)
+                {
+                    CurrentStatus = Tr.T("RedLight_NoBodies");
+                    return;
+                }
+
+                TELVIBEX.Laser.Protocol.ILaserHardwareService svc = TELVIBEX.Laser.Protocol.LaserHardwareServiceFactory.Instance;
+                if (svc == null || !svc.IsDeviceAlive)
+                {
+                    CurrentStatus = Tr.T("ExtAxis_NoDeviceForMark");
+                    return;
+                }
+                if (svc.IsProcessing)
+                {
+                    OnSegmentedMarkRejected(Tr.T("Common_StatusMarking"));
+                    return;
+                }
+
+                // From here on a failure belongs to this attempt.
+                _markUiAttempt = attempt;
+                RedLightHelper.StopRedLight();
+                CurrentStatus = Tr.T("Common_StatusMarking");
+                _markStopwatch.Restart();
+                await _controller.StartMarkAsync();
             }
         }
 
