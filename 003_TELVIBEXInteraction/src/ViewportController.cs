@@ -64,6 +64,11 @@ public partial class ViewportController : INotifyPropertyChanged
 
     public bool HasRenderWindow => V3dView != null && _WindowHandle != IntPtr.Zero;
 
+    /// <summary>
+    /// True once the workspace controller the view belongs to is disposed: the view is dead with it.
+    /// </summary>
+    public bool IsDisposed => WorkspaceController.IsDisposed;
+
     private IntPtr _WindowHandle;
 
     /// <summary>

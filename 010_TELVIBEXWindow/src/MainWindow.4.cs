@@ -144,7 +144,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
         // calibrated Z range that contains the reference height. XY-only or fixed-focus
         // calibrations always fail here.
         if (!context.HeightFocusReady || context.IsXyOnly || context.FixedFocusS.HasValue ||
-            mapper.HeightMappingKind != DynamicFocusHeightMappingKind.GuardedLinear ||
+            mapper.HeightMappingKind != DynamicFocusHeightMappingKind.Mm3dStfPiecewiseLinear ||
             !mapper.HasReferenceHeight || !double.IsFinite(mapper.MinimumCalibratedZMm) ||
             !double.IsFinite(mapper.MaximumCalibratedZMm) ||
             mapper.MinimumCalibratedZMm >= mapper.MaximumCalibratedZMm ||

@@ -795,7 +795,7 @@ namespace TELVIBEX.Window
             ResetEditScope(GetScopeBody());
             // Every selection change starts back at the Visual bounding-box type until the scale
             // action reports its own type.
-            _currentBoundingBoxType = BoxScaleLiveAction.BoundingBoxType.Visual;
+            _currentBoundingBoxType = BoxScaleLiveAction.BoundingBoxType.OBB;
             UnsubscribeFromBoxScaleAction();
             RefreshFromSelection();
             int version = _editScopeVersion;
@@ -1059,7 +1059,7 @@ namespace TELVIBEX.Window
                     double localWidth = 0, localHeight = 0;
                     bool hasShapeDims = TryGetShapeDimensions(body.Shape, out localWidth, out localHeight);
 
-                    if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.Visual && hasShapeDims)
+                    if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.OBB && hasShapeDims)
                     {
                         // In Visual mode the shape's own dimensions are shown. The exception is a
                         // rotated circle, which keeps the world-box size.
@@ -1134,7 +1134,7 @@ namespace TELVIBEX.Window
                     if (TryGetShapeDimensions(shape, out currentWidth, out currentHeight))
                     {
                         // === 情况一：形状本身有参数 ===
-                        if (_currentBoundingBoxType != BoxScaleLiveAction.BoundingBoxType.Visual)
+                        if (_currentBoundingBoxType != BoxScaleLiveAction.BoundingBoxType.OBB)
                         {
                             if (TryGetAABBDimensions(brep, out double visualWidth, out double visualHeight))
                             {
@@ -1178,7 +1178,7 @@ namespace TELVIBEX.Window
                         // === 情况二：无参数 ===
                         bool success = false;
 
-                        if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.Visual)
+                        if (_currentBoundingBoxType == BoxScaleLiveAction.BoundingBoxType.OBB)
                         {
                             success = TryGetOBBDimensions(brep, out currentWidth, out currentHeight);
                         }

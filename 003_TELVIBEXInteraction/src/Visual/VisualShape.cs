@@ -114,6 +114,19 @@ public partial class VisualShape : VisualObject
         // body's and its layer's visibility.
         if (_Options.HasFlag(Options.Ghosting))
             return true;
+        // 3D models follow the workspace's model display mode; ByLayer is the rule of 2D drawings.
+        if (Entity is Body body && Is3DModelShape(body.Shape))
+        {
+            switch (WorkspaceController?.ModelDisplay)
+            {
+                case ModelDisplayMode.Hidden:
+                    return false;
+                case ModelDisplayMode.All:
+                    return true;
+                case ModelDisplayMode.DeepEngraving:
+                    return WorkspaceController.IsDeepEngravingModel(body);
+            }
+        }
         return Entity.IsVisible && Entity.Layer?.IsVisible != false;
     }
 

@@ -27,6 +27,7 @@ namespace TELVIBEX.Interaction.Tools.Laser
             "Materials");
 
         private static string? _directory;
+        private static string? _customDirectory;
 
         [SerializeType]
         internal sealed class LibrarySettings
@@ -46,10 +47,30 @@ namespace TELVIBEX.Interaction.Tools.Laser
                 {
                     string? stored = CoreContext.Current?
                         .LoadLocalSettings<LibrarySettings>(SettingsKey)?.Directory;
-                    _directory = string.IsNullOrWhiteSpace(stored) ? DefaultDirectory : stored;
+                    _directory = string.IsNullOrWhiteSpace(stored) ? _customDirectory ?? DefaultDirectory : stored;
                 }
                 return _directory;
             }
+        }
+
+        /// <summary>
+        /// Puts the default folder elsewhere (the sandbox); a blank value restores the usual one.
+        /// The folder in use is looked up again afterwards.
+        /// </summary>
+        public static void SetCustomConfigDirectory(string? directory)
+        {
+            _customDirectory = string.IsNullOrWhiteSpace(directory) ? null : Path.GetFullPath(directory);
+            _directory = null;
+        }
+
+        /// <summary>
+        /// Takes the folder chosen last from the local settings of <paramref name="context"/>, else
+        /// the default one.
+        /// </summary>
+        public static void RestoreSavedConfigDirectory(CoreContext? context)
+        {
+            string? stored = context?.LoadLocalSettings<LibrarySettings>(SettingsKey)?.Directory;
+            _directory = string.IsNullOrWhiteSpace(stored) ? _customDirectory ?? DefaultDirectory : stored;
         }
 
         /// <summary>
