@@ -73,6 +73,12 @@ public static class ThreeDWorkflowState
         body?.Shape?.ShapeType is ShapeType.Solid or ShapeType.Mesh
         && body.FindComponent<CrystalPointCloudComponent>(false) is null;
 
+    /// <summary>
+    /// The model bodies of the document, in document order; none for a null document.
+    /// </summary>
+    public static IReadOnlyList<Body> ModelBodies(Model? document) =>
+        document?.OfType<Body>().Where(IsModelBody).ToArray() ?? Array.Empty<Body>();
+
     public static bool IsArtworkBody(Body? body) =>
         body?.Shape is IEngravable && body.Shape.ShapeType == ShapeType.Sketch;
 
