@@ -167,6 +167,18 @@ public partial class ViewportController : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// The view drawn off screen at width x height device pixels (printing); null without a view
+    /// or when the kernel gives no image.
+    /// </summary>
+    public System.Drawing.Bitmap? RenderToBitmap(uint width, uint height)
+    {
+        var view = V3dView;
+        if (view == null || IsDisposed)
+            return null;
+        return TELVIBEX.Occt.Helper.PixMapHelper.RenderView(view, (int)Math.Min(width, int.MaxValue), (int)Math.Min(height, int.MaxValue));
+    }
+
+    /// <summary>
     /// The window changed its size: the view follows it.
     /// </summary>
     public void Resize()
