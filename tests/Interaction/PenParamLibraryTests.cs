@@ -58,4 +58,24 @@ public class PenParamLibraryTests : IDisposable
         Assert.True(PenParamLibrary.Exists("Broken"));
         Assert.Null(PenParamLibrary.LoadMaterial("Broken"));
     }
+
+    /// <summary>
+    /// In the sandbox, with no folder chosen in the local settings, the library lives in the
+    /// sandbox folder.
+    /// </summary>
+    [Fact]
+    public void SandboxFolderIsUsedWhenNoFolderWasChosen()
+    {
+        var sandbox = Path.Combine(_Directory, "PenLibrary");
+        PenParamLibrary.SetCustomConfigDirectory(sandbox);
+        try
+        {
+            PenParamLibrary.RestoreSavedConfigDirectory(null);
+            Assert.Equal(sandbox, PenParamLibrary.LibraryDirectory);
+        }
+        finally
+        {
+            PenParamLibrary.SetCustomConfigDirectory(null);
+        }
+    }
 }
