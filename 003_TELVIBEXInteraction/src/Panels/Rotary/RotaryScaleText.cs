@@ -1,7 +1,5 @@
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core.Shapes;
-using TELVIBEX.Occt;
-using TELVIBEX.Occt.Helper;
 
 namespace TELVIBEX.Interaction.Panels.Rotary;
 
@@ -12,27 +10,8 @@ namespace TELVIBEX.Interaction.Panels.Rotary;
 /// is saved and rebuilt from.
 /// </summary>
 [SerializeType]
-public sealed class RotaryScaleText : Shape, IEngravable
+public sealed class RotaryScaleText : RotaryWrappedShape
 {
-    private TopoDS_Shape? _Geometry;
-
-    [SerializeMember]
-    public byte[]? Data { get; private set; }
-
-    /// <summary>The glyphs wrapped onto the workpiece surface.</summary>
-    public TopoDS_Shape? WrappedBRep
-    {
-        get => _Geometry;
-        set
-        {
-            _Geometry = value;
-            Data = value is null || value.IsNull() ? null : BRepExchange.WriteBinary(value, false);
-        }
-    }
-
-    [SerializeMember]
-    public EngravingConfig Engraving { get; set; } = new EngravingConfig();
-
     [SerializeMember]
     public double Height { get; set; }
 
@@ -49,14 +28,4 @@ public sealed class RotaryScaleText : Shape, IEngravable
     /// <summary>The SHX font file.</summary>
     [SerializeMember]
     public string? CnFontPath { get; set; }
-
-    protected override bool MakeInternal(MakeFlags flags)
-    {
-        // After loading only Data is there, and the geometry is read back from it.
-        if (_Geometry is null && Data is { Length: > 0 })
-            _Geometry = BRepExchange.ReadBinary(Data);
-        if (_Geometry is null || _Geometry.IsNull()) return false;
-        BRep = _Geometry;
-        return base.MakeInternal(flags);
-    }
 }
