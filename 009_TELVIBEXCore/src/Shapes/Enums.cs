@@ -74,6 +74,13 @@ public enum TextFontType
     // The short names the font catalog uses for the two vector kinds.
     Double = DoubleLine_TTF,
     Single = SingleLine_SHX,
+    // The names the text content page uses for the three kinds.
+    Ttf = DoubleLine_TTF,
+    True_Type = DoubleLine_TTF,
+    Single_Line = SingleLine_SHX,
+    VectorFont = SingleLine_SHX,
+    Dots = DotMatrix,
+    Dot_Matrix = DotMatrix,
 }
 
 /// <summary>
@@ -86,7 +93,11 @@ public enum TextSpacingMode
     None = Auto,
     Center,     // 中心对齐
     Edge,        // 边缘对齐
-    Link
+    Link,
+    // The names the text content page uses: edge to edge, and the fourth (linked) button.
+    EdgeToEdge = Edge,
+    CharCenter = Link,
+    Arc = Link,
 }
 
 /// <summary>

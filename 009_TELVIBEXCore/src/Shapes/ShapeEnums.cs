@@ -257,6 +257,7 @@ public enum AutoTextKind
 {
     FixedText,
     Static = FixedText,
+    Fixed = FixedText,
     SerialNumber,
     Serial = SerialNumber,
     Date,

@@ -209,7 +209,7 @@ public partial class TextContentPropertyPanel
 		if (_PendingCodeSpacingMode.HasValue) fields[CodeDataField.SpacingMode] = _PendingCodeSpacingMode.Value;
 		if (TbSpacing.Text != _CodeAcceptedSpacingText)
 		{
-			if (!TryParseCodeValue(TbSpacing.Text, out var spacing)) return false;
+			if (!TryParseFiniteValue(TbSpacing.Text, out var spacing)) return false;
 			var field = target.FontType == TextFontType.Ttf ? CodeDataField.CharSpacing : CodeDataField.TextSpacing;
 			// A text spacing at or below .0001 is replaced by 1; for example "0" stores 1. Char
 			// spacing keeps the typed value.
@@ -218,7 +218,7 @@ public partial class TextContentPropertyPanel
 		if (TbHeight.Text != _CodeAcceptedHeightText)
 		{
 			// Height must exceed .001, so ".001" is rejected here.
-			if (!TryParseCodeValue(TbHeight.Text, out var height) || height <= .001) return false;
+			if (!TryParseFiniteValue(TbHeight.Text, out var height) || height <= .001) return false;
 			fields[CodeDataField.Height] = GetBaseHeight(target, height);
 		}
 		capture = new(this, target, fields);
@@ -364,7 +364,7 @@ public partial class TextContentPropertyPanel
 				? _CodeAcceptedHeightText : GetEffectiveHeight(text).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 			if (rawHeight != currentHeightText)
 			{
-				if (!TryParseTextValue(rawHeight, out var height) || height < .001)
+				if (!TryParseFiniteValue(rawHeight, out var height) || height < .001)
 				{
 					failure = Tr.T("Text_ApplyHeightInvalid");
 					return false;
@@ -375,7 +375,7 @@ public partial class TextContentPropertyPanel
 				? _CodeAcceptedSpacingText : _GetActiveSpacing().ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 			if (rawSpacing != currentSpacingText)
 			{
-				if (!TryParseTextValue(rawSpacing, out var spacing))
+				if (!TryParseFiniteValue(rawSpacing, out var spacing))
 				{ failure = Tr.F("Text_ApplyNumberInvalid", Tr.T("Text_CharSpacing")); return false; }
 				// SHX fonts use text spacing and every other type uses char spacing.
 				var field = selectedType.Type == TextFontType.Shx ? TextDataField.TextSpacing : TextDataField.CharSpacing;
