@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Windows;
 using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Interaction.Utilities;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;
@@ -28,6 +30,108 @@ public partial class TextContentPropertyPanel
     public ObservableCollection<FontEntry> OtherLanguageFonts { get; private set; }
 
     public FontEntry PreviewFont => _PreviewFont;
+
+    /// <summary>
+    /// The preview shows what the content box holds.
+    /// </summary>
+    public string FontPreviewText => TbContent?.Text ?? "";
+
+    /// <summary>
+    /// The font chosen in the list. The import entry opens the import once the list's own
+    /// selection change is over; any other entry becomes the font draft.
+    /// </summary>
+    public FontEntry SelectedFont
+    {
+        get => _SelectedFont;
+        set
+        {
+            if (value == null || ReferenceEquals(value, _SelectedFont)) return;
+            if (value.IsImportOption)
+            {
+                if (_FontImportPending || _SelectedFontType == null)
+                {
+                    RaisePropertyChanged(nameof(SelectedFont));
+                    return;
+                }
+                _FontImportPending = true;
+                var fontType = _SelectedFontType.Type;
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    _FontImportPending = false;
+                    _ImportFontPackage(fontType);
+                }));
+                return;
+            }
+            _CancelPendingFontPreview();
+            _SelectedFont = value;
+            _PreviewFont = value;
+            _FontDraftChanged = true;
+            RaisePropertyChanged(nameof(SelectedFont));
+            RaisePropertyChanged(nameof(PreviewFont));
+        }
+    }
+
+    /// <summary>
+    /// Staged format first, then the code's own format, then Code128 when the target is no code.
+    /// </summary>
+    public BarcodeFormat SelectedFormat
+    {
+        get => _PendingFormat ?? (Target as BarCode)?.Format ?? BarcodeFormat.Code128;
+        set
+        {
+            if (SelectedFormat == value) return;
+            _PendingFormat = value;
+            _CodeFormatDraftVersion++;
+            RaisePropertyChanged(nameof(SelectedFormat));
+            RaisePropertyChanged(nameof(IsChecksumOptionVisible));
+        }
+    }
+
+    /// <summary>
+    /// The chosen font kind turns a plain text into a code, or a code back into a plain text.
+    /// </summary>
+    internal bool HasPendingShapeConversion =>
+        Target != null && _SelectedFontType != null && _SelectedFontType.IsBarcodeFont != Target is CodeBase;
+
+    private void _RaiseFontTypeChanged()
+    {
+        RaisePropertyChanged(nameof(IsTtfFontSelected));
+        RaisePropertyChanged(nameof(IsBarcodeFontSelected));
+        RaisePropertyChanged(nameof(IsTextJumpAvailable));
+        RaisePropertyChanged(nameof(IsChecksumOptionVisible));
+    }
+
+    private void _CancelPendingFontPreview()
+    {
+        _FontPreviewTimer?.Stop();
+        _PendingPreviewFont = null;
+    }
+
+    /// <summary>
+    /// The preview goes back to the selected font (list closed, page unloaded, import started).
+    /// </summary>
+    private void _RestoreSelectedFontPreview()
+    {
+        _CancelPendingFontPreview();
+        if (ReferenceEquals(_PreviewFont, _SelectedFont)) return;
+        _PreviewFont = _SelectedFont;
+        RaisePropertyChanged(nameof(PreviewFont));
+    }
+
+    private void _FontPreviewTimer_Tick(object sender, EventArgs e)
+    {
+        _FontPreviewTimer?.Stop();
+        if (_PendingPreviewFont == null) return;
+        _PreviewFont = _PendingPreviewFont;
+        _PendingPreviewFont = null;
+        RaisePropertyChanged(nameof(PreviewFont));
+    }
+
+    private void FontCombo_DropDownClosed(object sender, EventArgs e) => _RestoreSelectedFontPreview();
+
+    private void FontPreview_Unloaded(object sender, RoutedEventArgs e) => _RestoreSelectedFontPreview();
+
+    private void EmbeddedBody_ApplyRequested(object sender, EventArgs e) => ApplyPendingChanges();
 
     public bool IsBarcodeFontSelected => _SelectedFontType?.IsBarcodeFont == true;
 
