@@ -332,14 +332,14 @@ public partial class TextContentPropertyPanel
 			if (!_PreparedCodeDraft && !rectangle)
 				return false;
 			if (version != _CodeDraftVersion || Target != text || _ApplyingCodeDraft ||
-				!string.Equals(text.DisplaySignature, signature, StringComparison.Ordinal) ||
+				text.DisplaySignature != signature ||
 				!group.CurveTransformDraftMatches(transform) ||
 				_PendingCodeSpacingMode != mode || _SelectedFont != selectedFont ||
 				_SelectedFontType != selectedType || _SelectedOtherFont != selectedOtherFont ||
 				spacingVersion != _CodeSpacingDraftVersion ||
 				!SameConversionDraft(before) || _FontDraftChanged != !string.IsNullOrEmpty(selectedFont?.FullPath) ||
 				_OtherFontDraftChanged != (selectedOtherFont != null) ||
-				TextStyleDraftChanged(styleDraft) ||
+				CaptureTextStyleDraft() != styleDraft ||
 				TbHeight.Text != rawHeight ||
 				TbSpacing.Text != rawSpacing ||
 				_TextJumpEnabledDraft != jumpEnabledDraft || _TextJumpSizeDraft != jumpSizeDraft ||

@@ -462,7 +462,7 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
         }
 
         // 文字内容变化：同步回文本框 + 刷新字体预览
-        if (e.PropertyName == nameof(Text.TextContent) || e.PropertyName == nameof(Text.Content))
+        if (e.PropertyName == nameof(Text.TextContent) || e.PropertyName == nameof(CodeBase.Content))
         {
             _RefreshContentTextBox();
             RaisePropertyChanged(nameof(FontPreviewText));
@@ -482,9 +482,9 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
             RaisePropertyChanged(nameof(FontPreviewText));
         }
 
-        if (e.PropertyName == nameof(Text.AddChecksum))
+        if (e.PropertyName == nameof(BarCode.AddChecksum))
             RaisePropertyChanged(nameof(BarcodeAddChecksum));
-        if (e.PropertyName == nameof(Text.Format))
+        if (e.PropertyName == nameof(CodeBase.Format))
         {
             RaisePropertyChanged(nameof(SelectedFormat));
             RaisePropertyChanged(nameof(IsChecksumOptionVisible));

@@ -1,5 +1,6 @@
 using System;
 using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Interaction.Panels;
 
 namespace TELVIBEX.Interaction.Editors.Shapes;

@@ -331,7 +331,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // existing array's settings replace them.
             int xCount = 2, yCount = 1;
             double xSpacing = 10, ySpacing = 10;
-            MatrixCopyOrder copyOrder = MatrixCopyOrder.LeftToRightTopToBottom;
+            MatrixCopyOrder copyOrder = MatrixCopyOrder.RowsAsFirst;
             bool bidirectionalOrder = true;
 
             // 如果已经存在构形阵列，先加载已有配置
