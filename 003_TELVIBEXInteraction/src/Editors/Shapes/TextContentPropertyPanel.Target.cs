@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Threading;
+using TELVIBEX.Common;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Interaction.Utilities;
@@ -13,6 +15,58 @@ public partial class TextContentPropertyPanel
     /// The text this page edits; Cleanup clears it.
     /// </summary>
     public Text Target { get; private set; }
+
+    /// <summary>
+    /// Binds the page to the text (BaseObject override); Cleanup undoes what is subscribed here.
+    /// </summary>
+    public override void Initialize(BaseObject instance)
+    {
+        Target = instance as Text;
+        _TargetDocument = Target?.Body?.Model;
+        DataContext = this;
+        InitializeComponent();
+        if (Target == null) return;
+
+        _Initializing = true;
+        try
+        {
+            Target.PropertyChanged += Target_PropertyChanged;
+            FontCombo.DropDownClosed += FontCombo_DropDownClosed;
+            Unloaded += FontPreview_Unloaded;
+
+            EnsureAutoTextConfigListLoaded();
+            _RefreshContentTextBox();
+            _RefreshSizeTextBoxes();
+            SyncContentTextBoxEnabled();
+            _SyncFontSelectionFromTarget();
+            SyncTextStyleDraft();
+            SyncTextJumpDraft();
+            _BeginLoadFontCatalog();
+        }
+        finally
+        {
+            _Initializing = false;
+        }
+
+        if (EmbeddedBody != null)
+        {
+            if (Target.Body != null) EmbeddedBody.Initialize(Target.Body);
+            EmbeddedBody.ApplyRequested += EmbeddedBody_ApplyRequested;
+        }
+        EnablePlainTextBody();
+
+        // A text just placed by the text tool opens with its content box focused.
+        if (_InitialContentFocusTarget != null && _InitialContentFocusTarget.TryGetTarget(out var placed) &&
+            ReferenceEquals(placed, Target))
+        {
+            _InitialContentFocusTarget = null;
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
+            {
+                TbContent.Focus();
+                TbContent.SelectAll();
+            }));
+        }
+    }
 
     /// <summary>
     /// Set by the path-text pages: edits are taken only while the target's document is still the
