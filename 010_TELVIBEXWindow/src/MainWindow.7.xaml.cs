@@ -248,7 +248,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             try
             {
                 await StopMechanicalOutputAsync().ConfigureAwait(false);
-                if (_focusDrive == ReliefFocusDrive.Crystal)
+                if (_focusDrive == ReliefFocusDrive.ExternalZ)
                     _ = await _owner
                         .ResetCrystalAppliedWorkingHeightWithConfirmedZBoundaryAsync(
                             _laserType, default)
@@ -312,7 +312,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             NormalThreeDCompilationContext context, DynamicFocusMapper mapper,
             LaserPhysicalType laserType, IDisposable operationLease)
             : this(owner, board, context, mapper, laserType, operationLease,
-                ReliefFocusDrive.Mechanical, null)
+                ReliefFocusDrive.Legacy, null)
         {
         }
 
@@ -324,7 +324,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             LaserPhysicalType laserType, IDisposable operationLease,
             ReliefFocusDrive focusDrive, CrystalOpticalFocusIdentity? opticalIdentity)
             : this(owner, board, context, mapper, laserType, operationLease,
-                focusDrive, opticalIdentity, ReliefOpticalHeightMode.Artwork)
+                focusDrive, opticalIdentity, ReliefOpticalHeightMode.CurrentPlane)
         {
         }
 
@@ -354,7 +354,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             if (focusDrive != ReliefFocusDrive.Optical)
                 InitializeMechanicalOutput();
             // If this throws, tiled output has not been created yet.
-            if (focusDrive == ReliefFocusDrive.Crystal && _mechanicalZMotion == null)
+            if (focusDrive == ReliefFocusDrive.ExternalZ && _mechanicalZMotion == null)
                 throw new InvalidOperationException(AxisSettingsText.T("ZNotEnabled"));
             InitializeTiledOutput();
         }
@@ -405,7 +405,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
                     throw new InvalidOperationException(
                         OpticalFocusText.T("OpticalModeRequired"));
                 }
-                bool absoluteHeights = _opticalHeightMode == ReliefOpticalHeightMode.Absolute;
+                bool absoluteHeights = _opticalHeightMode == ReliefOpticalHeightMode.ModelWorld;
                 // Absolute height mode and a model-world plane Z in the plan must appear together.
                 // A mismatch means the plan no longer fits the mode frozen at session creation.
                 if (absoluteHeights != focusPlan.ModelWorldPlaneZMm.HasValue)
@@ -416,7 +416,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
                 await _owner.Dispatcher.InvokeAsync(() =>
                     _owner.ValidateReliefOpticalIdentity(
                         _operationLease, _opticalIdentity,
-                        _opticalHeightMode != ReliefOpticalHeightMode.Absolute));
+                        _opticalHeightMode != ReliefOpticalHeightMode.ModelWorld));
             }
             // The stage position is verified before either output path runs.
             await VerifyMechanicalPositionAsync(cancellationToken)
@@ -538,7 +538,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
                     (inputCheck?.Invoke(inputs) ?? true) &&
                     _owner.IsReliefOpticalFocusCurrent(
                         _opticalIdentity, _operationLease,
-                        _opticalHeightMode != ReliefOpticalHeightMode.Absolute);
+                        _opticalHeightMode != ReliefOpticalHeightMode.ModelWorld);
             }
 
             // False means the run ended by cancellation rather than by completion.

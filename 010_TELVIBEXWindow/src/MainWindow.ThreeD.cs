@@ -29,7 +29,7 @@ namespace TELVIBEX.Window
             CancellationToken cancellationToken,
             ReliefFocusDrive focusDrive = ReliefFocusDrive.Legacy,
             CrystalOpticalFocusIdentity expectedIdentity = null,
-            ReliefOpticalHeightMode heightMode = ReliefOpticalHeightMode.Calibrated)
+            ReliefOpticalHeightMode heightMode = ReliefOpticalHeightMode.CurrentPlane)
         {
             // The preflight order is output combination, optical identity, operation lease, lens
             // field, single board, connection, safety, calibration, mapper and laser type. The
@@ -49,7 +49,7 @@ namespace TELVIBEX.Window
                 ValidateReliefOpticalIdentity(
                     operationLease,
                     expectedIdentity,
-                    heightMode != ReliefOpticalHeightMode.XOnlyRepresentative);
+                    heightMode != ReliefOpticalHeightMode.ModelWorld);
             }
 
             // Every caller, including preview, must present the matching
