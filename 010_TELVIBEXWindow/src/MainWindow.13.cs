@@ -111,12 +111,12 @@ public partial class MainWindow
                     ? CompilePreparedSurfaceSegment(groups, linked.Token)
                     : CompilePlanarRotarySegment(groups, linked.Token);
                 CC3DAnalogPowerOutput analogOutput = MainWindow.LoadCc3dAnalogPowerOutput(
-                    CC3DExecutionMode.TraditionalOnTheFly, _laserType);
+                    CC3DExecutionMode.Mark, _laserType);
                 // A false return means no request could be built for this laser type.
                 if (!MainWindow.TryCreateNormalThreeDExecutionRequest(
                         _devicePath,
                         trace,
-                        CC3DExecutionMode.TraditionalOnTheFly,
+                        CC3DExecutionMode.Mark,
                         _laserType,
                         out CC3DExecutionRequest request,
                         1000000u,

@@ -194,7 +194,7 @@ namespace TELVIBEX.Window
                 oe prepared = new oe();
                 prepared.gbf = job;
                 List<TELVIBEXPenGroup> source;
-                if (prepared.gbf.mode == CC3DExecutionMode.RedLight)
+                if (prepared.gbf.mode == CC3DExecutionMode.RedLightPreview)
                 {
                     List<LaserTrack> source2 = RedLightPreviewHelper.BuildNormalThreeDOutlineTracks(settings.RedLightStyle, list, 0.0, 0.0, 1.0, 1.0);
                     // Tracks with null point lists count as zero points. Fewer than two points in
@@ -251,7 +251,7 @@ namespace TELVIBEX.Window
                 // Exactly one path is prepared. In ordered mode only the returned function is set
                 // and the request stays null. Otherwise only the request is set, and the output
                 // recheck is bound only then.
-                bool flag5 = prepared.gbf.mode == CC3DExecutionMode.Normal3D && RequiresOrderedNormalProcessing(source);
+                bool flag5 = prepared.gbf.mode == CC3DExecutionMode.Mark && RequiresOrderedNormalProcessing(source);
                 CC3DAnalogPowerOutput analogPowerOutput = LoadCc3dAnalogPowerOutput(prepared.gbf.mode, laserType);
                 prepared.originFailure = null;
                 prepared.copyObserver = null;
@@ -263,8 +263,8 @@ namespace TELVIBEX.Window
                 }
                 else
                 {
-                    bool preserveBodyOrder = prepared.gbf.mode == CC3DExecutionMode.RedLight;
-                    bool normalMode = prepared.gbf.mode == CC3DExecutionMode.Normal3D;
+                    bool preserveBodyOrder = prepared.gbf.mode == CC3DExecutionMode.RedLightPreview;
+                    bool normalMode = prepared.gbf.mode == CC3DExecutionMode.Mark;
                     LaserPhysicalType? optionalLaserType = laserType;
                     if (!_TryCompileNormalThreeDProtocol(out CC3DProtocolTraceDocument protocolTrace, out _, preserveBodyOrder, source, compilationContext, null, normalMode, true, optionalLaserType, true, false, true, null, 500000, cancellationToken, false, true, true, null, null, null, false, null, null, null, false, normalMode))
                         throw new InvalidOperationException("选中文档没有可下发的 XYZ 加工轨迹。");
@@ -291,11 +291,11 @@ namespace TELVIBEX.Window
                     InitialCount = initialCount,
                     BindCopyCompleted = new Action<Action<long>>(prepared.gbm),
                     ReadOriginFailure = new Func<Exception>(prepared.gbn),
-                    CommitSuccessfulMarkAsync = ((prepared.gbf.mode == CC3DExecutionMode.Normal3D) ? new Func<Task>(prepared.gbk) : null),
+                    CommitSuccessfulMarkAsync = ((prepared.gbf.mode == CC3DExecutionMode.Mark) ? new Func<Task>(prepared.gbk) : null),
                     AutoText = autoTextMarkingState,
                     AutoHatch = autoHatch,
-                    StartDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Normal3D) ? startDelay : 0),
-                    EndDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Normal3D) ? endDelay : 0)
+                    StartDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Mark) ? startDelay : 0),
+                    EndDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Mark) ? endDelay : 0)
                 };
             }
             catch

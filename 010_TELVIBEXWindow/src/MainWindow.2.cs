@@ -48,7 +48,7 @@ namespace TELVIBEX.Window
 			// Fixed-focus and XY-only setups keep the field size but report the height range as
 			// unsupported.
 			if (context.FixedFocusS.HasValue || context.IsXyOnly)
-				return new(fieldMm, null, null, NormalThreeDMarkingRangeStatus.Unsupported);
+				return new(fieldMm, null, null, NormalThreeDMarkingRangeStatus.PlaneOnly);
 			if (context.HeightFocusReady)
 			{
 				var dynamicFocus = new DynamicFocusMapper(context.Profile);
@@ -63,10 +63,10 @@ namespace TELVIBEX.Window
 						fieldMm,
 						dynamicFocus.MinimumCalibratedZMm,
 						dynamicFocus.MaximumCalibratedZMm,
-						NormalThreeDMarkingRangeStatus.Available);
+						NormalThreeDMarkingRangeStatus.CalibratedHeight);
 				}
 			}
-			return new(fieldMm, null, null, NormalThreeDMarkingRangeStatus.HeightUnavailable);
+			return new(fieldMm, null, null, NormalThreeDMarkingRangeStatus.HeightRangeUnavailable);
 		}
 
 		/// <summary>
@@ -83,7 +83,7 @@ namespace TELVIBEX.Window
 				Mm3dFieldSize.IsValid(fieldMm) ? fieldMm : null,
 				null,
 				null,
-				NormalThreeDMarkingRangeStatus.HeightUnavailable);
+				NormalThreeDMarkingRangeStatus.HeightRangeUnavailable);
 			try
 			{
 				_normalThreeDMarkingRange = DescribeNormalThreeDMarkingRange(readContext());
@@ -176,7 +176,7 @@ namespace TELVIBEX.Window
 			try
 			{
 				owner.SetNormalThreeDMarkingRange(null, null, null,
-					NormalThreeDMarkingRangeStatus.HeightUnavailable, false);
+					NormalThreeDMarkingRangeStatus.HeightRangeUnavailable, false);
 			}
 			catch (Exception exception)
 			{
@@ -206,9 +206,9 @@ namespace TELVIBEX.Window
 				: "G8";
 			var heightDescription = range.Status switch
 			{
-				NormalThreeDMarkingRangeStatus.Unsupported
+				NormalThreeDMarkingRangeStatus.PlaneOnly
 					=> Tr.T("MarkingRange_UncalibratedFocus"),
-				NormalThreeDMarkingRangeStatus.Available
+				NormalThreeDMarkingRangeStatus.CalibratedHeight
 					when range.MinimumZ is { } lower && range.MaximumZ is { } upper
 					=> Tr.F("MarkingRange_FocusInterval",
 						lower.ToString(format, CultureInfo.CurrentCulture),

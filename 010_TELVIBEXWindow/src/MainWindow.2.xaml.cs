@@ -104,7 +104,7 @@ namespace TELVIBEX.Window
         {
             var context = _CreateNormalThreeDCompilationContext(ResolveMultiHeadFieldMm(config), config);
             return CompileMultiHeadCc3dHead(
-                groups, context, ResolveMultiHeadLaserType(config), CC3DExecutionMode.Execute);
+                groups, context, ResolveMultiHeadLaserType(config), CC3DExecutionMode.Mark);
         }
 
         private CC3DProtocolTraceDocument CompileMultiHeadCc3dHead(
@@ -125,7 +125,7 @@ namespace TELVIBEX.Window
                     groups,
                     context,
                     powerOutput: null,
-                    resetPower: mode == CC3DExecutionMode.Execute,
+                    resetPower: mode == CC3DExecutionMode.Mark,
                     includeEndDelayAfterRepeats: true,
                     laserType: (LaserPhysicalType?)laserType,
                     preciseTiming: true,
@@ -139,7 +139,7 @@ namespace TELVIBEX.Window
                     deferredOutputWriter: null,
                     allowEmptyDocument: false,
                     fieldOrigin: null,
-                    isMultiHeadSession: mode == CC3DExecutionMode.Execute))
+                    isMultiHeadSession: mode == CC3DExecutionMode.Mark))
                 throw new InvalidOperationException(AxisSettingsText.T("MultiHeadCompileFailed"));
             return trace;
         }
@@ -540,7 +540,7 @@ namespace TELVIBEX.Window
             var context = _CreateNormalThreeDCompilationContext(_CurrentThreeDFieldSize);
             var logContext = CoreContext.Current;
             var laserType = LaserDeviceState.CurrentType;
-            var powerOutput = LoadCc3dAnalogPowerOutput(CC3DExecutionMode.Execute, laserType);
+            var powerOutput = LoadCc3dAnalogPowerOutput(CC3DExecutionMode.Mark, laserType);
             return await ExecutePreparedOrderedNormalThreeDAsync(
                     board,
                     groups,

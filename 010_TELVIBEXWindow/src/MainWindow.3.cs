@@ -200,7 +200,7 @@ public partial class MainWindow : System.Windows.Window,
     {
         // The built-in red light applies only to a dry run, with the setting on, on MOPA or
         // FIBER1064.
-        return mode == CC3DExecutionMode.DryRun && builtinRedLightMode && laserType is LaserPhysicalType.MOPA or LaserPhysicalType.FIBER1064;
+        return mode == CC3DExecutionMode.RedLightPreview && builtinRedLightMode && laserType is LaserPhysicalType.MOPA or LaserPhysicalType.FIBER1064;
     }
 
     public bool IsReferenceNavigationVisible
@@ -424,7 +424,7 @@ public partial class MainWindow : System.Windows.Window,
             NormalThreeDCc3dSafetyState.Capture(service);
         // Safety is judged for Run mode, the mode auxiliary output uses.
         string? failure = safety.GetFailureReason(
-            CC3DExecutionMode.Run, false, false);
+            CC3DExecutionMode.Mark, false, false);
         if (failure is not null)
             throw new NormalThreeDCc3dSafetyException(failure);
         NormalThreeDCompilationContext context =

@@ -287,9 +287,9 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
         // The capture and correction callbacks dereference safety, which only the prepare callback
         // assigns, so they depend on it running first.
         var started = _NormalThreeDHardwareRun.TryStartOwned(
-            CC3DExecutionMode.RedPointer, "CC3D rotary red pointer",
+            CC3DExecutionMode.RedLightPreview, "CC3D rotary red pointer",
             () => _PrepareNormalThreeDHardwareRequest(
-                CC3DExecutionMode.RedPointer, out safety, board, groups, 1_000_000, 0, false),
+                CC3DExecutionMode.RedLightPreview, out safety, board, groups, 1_000_000, 0, false),
             null, _ => _ShowNormalThreeDOutputNoticeOnUi(
                 AxisSettingsText.T("RotaryCc3dBusy"), true),
             failure => _ReportRotaryPreviewFailureOnUi(failureDelivery, failure),
@@ -383,7 +383,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
             }
         }
         return state.GetFailureReason(
-            marking ? CC3DExecutionMode.Marking : CC3DExecutionMode.RedPointer, marking);
+            marking ? CC3DExecutionMode.Mark : CC3DExecutionMode.RedLightPreview, marking);
     }
 
     /// <summary>

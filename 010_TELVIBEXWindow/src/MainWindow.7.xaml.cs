@@ -346,7 +346,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             _laserType = laserType;
             // Analog power output is loaded once per session and reused for every layer.
             _analogPowerOutput = LoadCc3dAnalogPowerOutput(
-                CC3DExecutionMode.Engrave, laserType);
+                CC3DExecutionMode.Mark, laserType);
             _operationLease = operationLease;
             _focusDrive = focusDrive;
             _opticalIdentity = opticalIdentity;
@@ -519,7 +519,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
 
             // Fails when the laser type has no CC3D execution request.
             if (!MainWindow.TryCreateNormalThreeDExecutionRequest(
-                    _board.DevicePath, protocol!, CC3DExecutionMode.Engrave, _laserType,
+                    _board.DevicePath, protocol!, CC3DExecutionMode.Mark, _laserType,
                     out var request, 1_000_000,
                     analogPowerOutput: _analogPowerOutput))
             {

@@ -325,7 +325,7 @@ public partial class MainWindow
                 if (!TryCreateNormalThreeDExecutionRequest(
                         session.Board.DevicePath,
                         previewProtocol,
-                        CC3DExecutionMode.Preview,
+                        CC3DExecutionMode.RedLightPreview,
                         laserType,
                         out var request,
                         nativeMode: (uint)(prepared.Loop ? 1 : 0),
@@ -699,7 +699,7 @@ public partial class MainWindow
             if (IsSelected(session))
             {
                 return NormalThreeDCc3dSafetyState.Capture(session.Service)
-                    .GetFailureReason(CC3DExecutionMode.Preview, false, false) is null;
+                    .GetFailureReason(CC3DExecutionMode.RedLightPreview, false, false) is null;
             }
             return false;
         }

@@ -128,7 +128,7 @@ public partial class MainWindow
                 // ready.
                 var safety = NormalThreeDCc3dSafetyState.Capture(session.Service);
                 var failure = safety.GetFailure(
-                    TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.RedProjection,
+                    TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.RedLightPreview,
                     requireControllerReady: true);
                 var controllerReadinessFailure = failure?.IsControllerReadinessFailure == true;
                 // Controller readiness failures are replaced by a fixed message that points to

@@ -120,7 +120,7 @@ public partial class MainWindow
             TELVIBEX.Laser.Protocol.PortMonitorConfig config,
             CC3DExecutionMode mode)
         {
-            return mode == CC3DExecutionMode.XYZLaserMarking
+            return mode == CC3DExecutionMode.Mark
                 ? TELVIBEX.Laser.Protocol.CC3D.CC3DXYInputSafety.IsSafe(inputs, config, true)
                 : (inputs & 0x8000) == 0 &&
                     (inputs & (config?.StopIoHighMask ?? 0)) == 0 &&

@@ -137,7 +137,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             stop = new CancellationTokenSource();
             _cc3dMultiHeadPreviewCancellation = stop;
             _redLightLaunching = true;
-            run = session.ExecuteAsync(groups, CC3DExecutionMode.Normal, owner, stop.Token,
+            run = session.ExecuteAsync(groups, CC3DExecutionMode.Mark, owner, stop.Token,
                 loop);
 
             progressDialog = ShowProgressDialog(

@@ -262,7 +262,7 @@ namespace TELVIBEX.Window
             // The out value must be assigned before the first early return. It stays null on every
             // refusal, so callers must only use it with a non-null request.
             runSafetyService = null;
-            bool preview = mode == CC3DExecutionMode.Preview;
+            bool preview = mode == CC3DExecutionMode.RedLightPreview;
             // Preview skips the marking permission check. Production marking returns null if the
             // operator lacks it.
             if (!preview && !UserSession.EnsurePermission(
@@ -569,7 +569,7 @@ namespace TELVIBEX.Window
                 return false;
             // Preview loop count must lie in 1..1000000 and the preview timeout must be
             // non-negative. Marking ignores both, because its timeout is derived from the trace.
-            if (mode == CC3DExecutionMode.Preview &&
+            if (mode == CC3DExecutionMode.RedLightPreview &&
                 (previewLoopCount < 1 || previewLoopCount > 1000000 ||
                  previewCompletionTimeoutMilliseconds < 0))
                 return false;
@@ -599,11 +599,11 @@ namespace TELVIBEX.Window
                     mode,
                     laserType,
                     builtinRedLightMode ??
-                        mode == CC3DExecutionMode.Preview &&
+                        mode == CC3DExecutionMode.RedLightPreview &&
                         LoadCc3dBuiltinRedLightMode()),
                 PreviewLoopCount = previewLoopCount,
                 PreviewXyOnly = previewXyOnly,
-                PositionPreviewAtFirstPoint = mode == CC3DExecutionMode.Preview,
+                PositionPreviewAtFirstPoint = mode == CC3DExecutionMode.RedLightPreview,
                 RepeatCopies = repeatCopies,
                 StreamFiniteJob = streamFiniteJob &&
                     mode == CC3DExecutionMode.Mark,
@@ -613,11 +613,11 @@ namespace TELVIBEX.Window
                 RequireAppliedCorrection = requireAppliedCorrection,
                 CopyCompleted = copyCompleted,
                 StopOrigin = trace.RuntimeOrigin,
-                ReturnOriginRequested = mode == CC3DExecutionMode.Preview &&
+                ReturnOriginRequested = mode == CC3DExecutionMode.RedLightPreview &&
                     previewLoopCount > 1
                     ? null
                     : returnOriginRequested,
-                PreviewCenterRequested = mode == CC3DExecutionMode.Preview
+                PreviewCenterRequested = mode == CC3DExecutionMode.RedLightPreview
                     ? previewCenterRequested
                     : null,
                 ReturnOriginOnCompletion = mode == CC3DExecutionMode.Mark &&
@@ -634,7 +634,7 @@ namespace TELVIBEX.Window
                 // Deterministic CC3D completion is fail-closed: the request
                 // owns the protocol receive deadline and never falls back to
                 // an unbounded wait.
-                CompletionTimeoutMilliseconds = mode == CC3DExecutionMode.Preview
+                CompletionTimeoutMilliseconds = mode == CC3DExecutionMode.RedLightPreview
                     ? previewCompletionTimeoutMilliseconds
                     : ResolveNormalThreeDMarkTimeoutMilliseconds(trace),
                 LaserModeFlags = laserModeFlags,

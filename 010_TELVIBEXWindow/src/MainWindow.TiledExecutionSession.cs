@@ -67,7 +67,7 @@ public partial class MainWindow
             _context = context;
             _laserType = laserType;
             _analogPowerOutput = LoadCc3dAnalogPowerOutput(
-                preview ? CC3DExecutionMode.Preview : CC3DExecutionMode.Marking, laserType);
+                preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark, laserType);
             _settings = CloneTiledOutputSettings(settings);
             _lease = lease;
             _preview = preview;
