@@ -240,9 +240,9 @@ namespace TELVIBEX.Window
             private bool _opticalOnlyPrepared;
             private bool _surfaceFocusRequested, _surfaceFocusPrepared;
             private RotarySurfaceTailQualification _surfaceTailQualification;
-            private readonly Queue<(IReadOnlyList<TELVIBEXPenGroup> Pens, ObjectEngravingStageIteration Iteration, string Digest)> _surfaceFocusSegments = new();
+            private readonly Queue<(IReadOnlyList<TELVIBEXPenGroup> Groups, ObjectEngravingStageIteration Stage, string Hash)> _surfaceFocusSegments = new();
             private readonly Dictionary<IReadOnlyList<TELVIBEXPenGroup>, string> _surfaceTemplateHashes = new();
-            private readonly Dictionary<IReadOnlyList<TELVIBEXPenGroup>, (ObjectEngravingStageIteration Iteration, string Digest)> _surfaceHistoryTemplates = new();
+            private readonly Dictionary<IReadOnlyList<TELVIBEXPenGroup>, (ObjectEngravingStageIteration Stage, string Hash)> _surfaceHistoryTemplates = new();
             private RotarySurfaceExecutionPlan? _surfacePreparedPlan;
             private IEnumerator<SegmentedRotaryMarkSegment>? _surfacePlanCursor;
 

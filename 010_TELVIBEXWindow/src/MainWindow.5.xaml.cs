@@ -157,9 +157,9 @@ public partial class MainWindow : System.Windows.Window, Interaction.Panels.Exte
         SetToolbarOrientation(DrawingToolbar, Orientation.Vertical);
         // The toolbar is first docked vertically beside DocumentExplorer. If that gives it no
         // visibility host, it falls back to the top toolbar side.
-        Docking?.AddToolbarToPanelSide(DrawingToolbar, "DocumentExplorer", top: false, insertIndex: -1, row: 0);
+        Docking?.AddToolbarToPanelSide(DrawingToolbar, "DocumentExplorer", isLeftSide: false, insertIndex: -1, columnIndex: 0);
         if (Docking?.GetToolbarVisibilityHost(DrawingToolbar) == null)
-            Docking?.AddToolbarToSide(DrawingToolbar, top: true, insertIndex: -1);
+            Docking?.AddToolbarToSide(DrawingToolbar, isLeft: true, insertIndex: -1);
     }
 
     private bool _IsDrawingToolbarShown()

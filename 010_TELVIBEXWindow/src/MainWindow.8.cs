@@ -549,7 +549,7 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         if (DrawingToolbar!.Parent is Panel drawingParent)
             drawingParent.Children.Remove(DrawingToolbar);
         SetToolbarOrientation(DrawingToolbar, Orientation.Vertical);
-        Docking!.AddToolbarToPanelSide(DrawingToolbar, "DocumentExplorer");
+        Docking!.AddToolbarToPanelSide(DrawingToolbar, "DocumentExplorer", false, -1, 0);
         _DrawingToolbarRequestedVisible = false;
         _DrawingToolboxRequestedVisible = true;
         _SetDrawingToolbarVisible(false);

@@ -541,7 +541,7 @@ public Rect? GetHorizontalDockPreviewRectWithSize(Point screenPos, double toolba
             var panels = Docking.GetAllVisiblePanelBoundsPhysical();
             // A panel that is not visible gives no target. Otherwise the target is always the
             // right side, column 0, appended at the end.
-            if (!panels.Any(p => p.contentId == contentId)) return null;
+            if (!panels.Any(p => p.panelName == contentId)) return null;
 
             var allDockBounds = Docking.GetExistingToolbarDockBoundsPhysical();
             var dockTarget = allDockBounds.FirstOrDefault(d => d.contentId == contentId && !d.isLeftSide && d.columnIndex == 0);
