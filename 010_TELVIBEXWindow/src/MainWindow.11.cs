@@ -53,9 +53,9 @@ namespace TELVIBEX.Window
                         if (!Authorized(lease!))
                             throw new UnauthorizedAccessException(OpticalFocusText.T("StateChanged"));
                         var binding = _owner.Dispatcher.CheckAccess()
-                            ? CaptureBinding(requireExactView: true, useSelectedView: true)
+                            ? CaptureBinding(forceRefresh: true, validateReferenceCenter: true)
                             : await _owner.Dispatcher.InvokeAsync(
-                                () => CaptureBinding(requireExactView: true, useSelectedView: true),
+                                () => CaptureBinding(forceRefresh: true, validateReferenceCenter: true),
                                 System.Windows.Threading.DispatcherPriority.Send, stop.Token)
                                 .Task.ConfigureAwait(false);
                         var target = EncodeReliefOpticalFocusCenter(binding.Calibration.Context, binding.Calibration.Mapper, calibratedZMm);
@@ -176,9 +176,9 @@ namespace TELVIBEX.Window
                         // With model coordinates the binding is captured without the selected
                         // view.
                         var binding = _owner.Dispatcher.CheckAccess()
-                            ? CaptureBinding(requireExactView: true, useSelectedView: !modelCoordinates)
+                            ? CaptureBinding(forceRefresh: true, validateReferenceCenter: !modelCoordinates)
                             : await _owner.Dispatcher.InvokeAsync(
-                                () => CaptureBinding(requireExactView: true, useSelectedView: !modelCoordinates),
+                                () => CaptureBinding(forceRefresh: true, validateReferenceCenter: !modelCoordinates),
                                 System.Windows.Threading.DispatcherPriority.Send, stop.Token)
                                 .Task.ConfigureAwait(false);
                         var gateRevision = LaserOperationLaunchGate.Revision;

@@ -176,7 +176,7 @@ namespace TELVIBEX.Window
                     _activeRedLightDiagnosticId,
                     "StopRequested",
                     "RedLight.UserInteraction",
-                    outcome: "UserToggle");
+                    status: "UserToggle");
                 Svc.StopRedLight();
                 return;
             }
@@ -270,7 +270,7 @@ namespace TELVIBEX.Window
                     "StageCompleted",
                     "RedLight.BuildOutline",
                     outlineStopwatch.ElapsedMilliseconds,
-                    outcome: "Error",
+                    status: "Error",
                     exception: ex);
                 ShowInfo(string.Format(Tr.T("MW_RedLightStartException"), OperatorErrorText.Format(ex)));
                 return;
@@ -372,7 +372,7 @@ namespace TELVIBEX.Window
                     diagnosticId,
                     "Completed",
                     "RedLight.CC3DUserFlow",
-                    outcome: "Completed");
+                    status: "Completed");
                 // A mark requested from the dialog's hotkey only starts after the preview has
                 // completed, so the mark never overlaps the pointer preview.
                 if (normalThreeDDialog?.MarkRequestedByHotkey == true)
@@ -407,7 +407,7 @@ namespace TELVIBEX.Window
                 diagnosticId,
                 "Completed",
                 "RedLight.UserFlow",
-                outcome: redLightStarted ? "Started" : "Failed");
+                status: redLightStarted ? "Started" : "Failed");
             if (!redLightStarted && !string.IsNullOrEmpty(redLightLaunchError))
                 ShowInfo(redLightLaunchError!);
             if (guideDialog?.MarkRequestedByHotkey == true)
@@ -448,7 +448,7 @@ namespace TELVIBEX.Window
                     run.DiagnosticId,
                     "StageCompleted",
                     "Mark.Wrapped.TrajectoryCache",
-                    outcome: "SnapshotUnavailable",
+                    status: "SnapshotUnavailable",
                     exception: ex);
                 HardwareRuntimeLog.Write("Mark.Wrapped.SnapshotUnavailable", exception: ex);
             }

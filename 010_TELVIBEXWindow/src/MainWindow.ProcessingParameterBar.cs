@@ -373,7 +373,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
         started = await launchTask;
         MarkPipelineTimingLog.Write(
             diagnosticId, "Completed", "MultiHeadRedLight.UserFlow",
-            outcome: started ? "Started" : "Failed",
+            status: started ? "Started" : "Failed",
             data: new Dictionary<string, object?> {
                 ["boardCount"] = targets.Count,
                 ["headJobCount"] = plan.Jobs.Count,
