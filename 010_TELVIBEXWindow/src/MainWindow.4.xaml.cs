@@ -554,8 +554,8 @@ namespace TELVIBEX.Window
             };
             if (!dialog.ShowDialog()) return;
             // Exit requests are handled before the busy check.
-            if (dialog.SelectedMode is AxisModeSelectionDialog.AxisMode.Exit
-                or AxisModeSelectionDialog.AxisMode.DisableTiling)
+            if (dialog.SelectedMode is AxisModeSelectionDialog.AxisMode.ExitActiveMode
+                or AxisModeSelectionDialog.AxisMode.HideTiling)
             {
                 TryExitActiveMarkingFunction();
                 return;

@@ -600,10 +600,10 @@ public partial class MainWindow
         // a model only when there is more than one.
         ThreeDWorkflowHint.Text = _ThreeDWorkflowSnapshot.CurrentStep switch
         {
-            TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.ImportModel => Tr.T("ThreeDWorkflow_HintModel"),
+            TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.Model => Tr.T("ThreeDWorkflow_HintModel"),
             TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.ChooseTarget => Tr.T("ThreeDWorkflow_HintModel"),
-            TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.DrawArtwork => Tr.T("ThreeDWorkflow_HintArtwork"),
-            TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.Project => _ThreeDWorkflowSnapshot.ModelCount > 1
+            TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.Artwork => Tr.T("ThreeDWorkflow_HintArtwork"),
+            TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.Projection => _ThreeDWorkflowSnapshot.ModelCount > 1
                 ? Tr.T("ThreeDWorkflow_HintProjectionChooseModel")
                 : Tr.T("ThreeDWorkflow_HintProjection"),
             TELVIBEX.Interaction.Tools.Laser.ThreeDWorkflowStep.Ready => Tr.T("ThreeDWorkflow_HintReady"),
