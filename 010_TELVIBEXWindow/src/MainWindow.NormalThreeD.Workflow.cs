@@ -53,7 +53,7 @@ public partial class MainWindow
         // depend on the lens profile, affine and area correction alone.
         var mapper = new DynamicFocusMapper(
             context.Profile,
-            corGrid: null,
+            planeCorrection: null,
             context.LensAffine,
             context.CoordinateSpanMm,
             context.AreaCorrection);

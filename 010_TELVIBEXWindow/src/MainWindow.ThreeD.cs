@@ -105,7 +105,7 @@ namespace TELVIBEX.Window
                     ? context.Profile
                     : CreateUnmeasuredExactProfile(context.CalibrationFieldSizeMm),
                 lensAffine: context.LensAffine,
-                connectorCoordinateSpanMm: context.CoordinateSpanMm,
+                coordinateSpanMm: context.CoordinateSpanMm,
                 areaCorrection: context.AreaCorrection);
             // A height calibration without a finite reference height cannot anchor stage and focus
             // together, so it is refused.

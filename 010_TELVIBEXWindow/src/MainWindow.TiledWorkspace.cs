@@ -364,7 +364,7 @@ namespace TELVIBEX.Window
 
         bool IReliefDynamicFocusOutput.TryStartWorkspacePreview(IReadOnlyList<Pnt> worldOutline, out string? error)
             => ((IReliefDynamicFocusOutput)this).TryStartModelWorkspacePreview(
-                [new ReliefRedLightOutline([worldOutline])], out error);
+                [new ReliefRedLightOutline([worldOutline], 0)], out error);
 
         bool IReliefDynamicFocusOutput.TryStartModelWorkspacePreview(
             IReadOnlyList<ReliefRedLightOutline> outlines, out string? error)
@@ -486,6 +486,6 @@ namespace TELVIBEX.Window
         internal static IReadOnlyList<TELVIBEXPenGroup> BuildTiledReliefPreviewGroups(
             IReadOnlyList<Pnt> worldOutline, ConfigParametersSettings config)
             => BuildTiledReliefPreviewGroups(
-                [new ReliefRedLightOutline([worldOutline])], config, null);
+                [new ReliefRedLightOutline([worldOutline], 0)], config, null);
     }
 }
