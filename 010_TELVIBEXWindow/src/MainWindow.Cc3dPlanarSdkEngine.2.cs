@@ -108,9 +108,9 @@ public partial class MainWindow
             if (MarkJobBuilder.HasAutoTextConfiguration(
                     bodies,
                     config => config.RecordMarkingText ||
-                        config.Kind is not (AutoTextKind.DateTime
+                        config.Kind is not (AutoTextKind.Date or AutoTextKind.Time
                             or AutoTextKind.FixedText
-                            or AutoTextKind.Sequence
+                            or AutoTextKind.SerialNumber
                             or AutoTextKind.ReplaceText)))
             {
                 throw Error(
