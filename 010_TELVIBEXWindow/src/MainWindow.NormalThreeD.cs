@@ -483,7 +483,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
             {
                 return false;
             }
-            var service = LaserHardwareServiceFactory.GetService(board);
+            var service = board.Service;
             // If source mapping fails, execution is aborted before any stream is sent.
             if (!await _ApplyNormalThreeDSourceMappingAsync(board).ConfigureAwait(false))
             {
