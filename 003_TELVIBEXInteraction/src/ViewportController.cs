@@ -64,6 +64,11 @@ public partial class ViewportController : INotifyPropertyChanged
 
     public bool HasRenderWindow => V3dView != null && _WindowHandle != IntPtr.Zero;
 
+    /// <summary>
+    /// True once the workspace controller the view belongs to is disposed: the view is dead with it.
+    /// </summary>
+    public bool IsDisposed => WorkspaceController.IsDisposed;
+
     private IntPtr _WindowHandle;
 
     /// <summary>
@@ -159,6 +164,18 @@ public partial class ViewportController : INotifyPropertyChanged
         _WindowHandle = IntPtr.Zero;
         V3dView = null;
         _Raise(nameof(HasRenderWindow));
+    }
+
+    /// <summary>
+    /// The view drawn off screen at width x height device pixels (printing); null without a view
+    /// or when the kernel gives no image.
+    /// </summary>
+    public System.Drawing.Bitmap? RenderToBitmap(uint width, uint height)
+    {
+        var view = V3dView;
+        if (view == null || IsDisposed)
+            return null;
+        return TELVIBEX.Occt.Helper.PixMapHelper.RenderView(view, (int)Math.Min(width, int.MaxValue), (int)Math.Min(height, int.MaxValue));
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ namespace TELVIBEX.Window
 				var dynamicFocus = new DynamicFocusMapper(context.Profile);
 				// Only a Cm4 height mapping with finite, ordered calibrated bounds produces a
 				// usable range. Every other mapping falls through to HeightUnavailable.
-				if (dynamicFocus.HeightMappingKind == DynamicFocusHeightMappingKind.Cm4
+				if (dynamicFocus.HeightMappingKind == DynamicFocusHeightMappingKind.Mm3dStfPiecewiseLinear
 					&& double.IsFinite(dynamicFocus.MinimumCalibratedZMm)
 					&& double.IsFinite(dynamicFocus.MaximumCalibratedZMm)
 					&& dynamicFocus.MinimumCalibratedZMm <= dynamicFocus.MaximumCalibratedZMm)
