@@ -76,7 +76,7 @@ namespace TELVIBEX.Window
             {
                 var persistence = MechanicalAxisSettingsPersistence.Open(CoreContext.Current, TiledMarkingSettings.DefaultPath);
                 var settings = persistence.Settings;
-                var dialog = new MechanicalAxisSettingsDialog(settings, persistence.ZDraft, readPosition: ReadTilingPositionAsync, jogPosition: JogTilingPositionAsync) { Owner = owner };
+                var dialog = new MechanicalAxisSettingsDialog(settings, persistence.ZDraft, readPosition: ReadTilingPositionAsync, jog: JogTilingPositionAsync) { Owner = owner };
                 System.Action? publishZ = null;
                 dialog.CommitPreparedSettings = () =>
                 {
