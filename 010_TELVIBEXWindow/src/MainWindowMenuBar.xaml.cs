@@ -91,6 +91,18 @@ namespace TELVIBEX.Window
 			SystemParametersDialog.ShowIfAllowed( System.Windows.Window.GetWindow( this ), modal: false );
 		}
 
+		void FileMenu_OnSubmenuOpened( object sender, RoutedEventArgs e )
+		{
+			if( e.Source != sender )
+				return;
+
+			// Recent files are rebuilt from the document controller's list at each opening, newest first.
+			RecentFilesMenu.Items.Clear();
+			foreach( string fileName in InteractiveContext.Current?.DocumentController?.MruList ?? new List<string>() )
+				RecentFilesMenu.Items.Add( new MenuItem { Header = fileName.Replace( "_", "__" ), Command = AppCommands.OpenRecentDocumentInNewWorkspace, CommandParameter = fileName } );
+			RecentFilesMenu.IsEnabled = RecentFilesMenu.Items.Count > 0;
+		}
+
 		void WindowMenuItem_OnSubmenuOpened( object sender, RoutedEventArgs e )
 		{
 			// SubmenuOpened also bubbles here from Layout Settings and Document Windows. Only the

@@ -515,6 +515,16 @@ namespace TELVIBEX.Window
             return TELVIBEX.Resources.Localization.Tr.T(_pageMode ? "MW_ObjPropToolbarPage" : "MW_ObjPropToolbarGeneral");
         }
 
+        // The align, distribute and sort dialogs apply their choice to the selection themselves.
+        private void AlignButton_Click(object sender, RoutedEventArgs e) =>
+            new TELVIBEX.Interaction.Dialogs.AlignDialog { Owner = System.Windows.Window.GetWindow(this) }.ShowDialog();
+
+        private void DistributeButton_Click(object sender, RoutedEventArgs e) =>
+            new TELVIBEX.Interaction.Dialogs.DistributeDialog { Owner = System.Windows.Window.GetWindow(this) }.ShowDialog();
+
+        private void SortButton_Click(object sender, RoutedEventArgs e) =>
+            new TELVIBEX.Interaction.Dialogs.SortObjectsDialog { Owner = System.Windows.Window.GetWindow(this) }.ShowDialog();
+
         private void CenterObjectButton_Click(object sender, RoutedEventArgs e)
         {
             InteractiveContext? interactiveContext = TELVIBEX.Interaction.InteractiveContext.Current;
