@@ -529,7 +529,7 @@ namespace TELVIBEX.Interaction.Panels
 
         internal static bool HasFillConfiguration(Shape shape) =>
             shape is IEngravable engravable
-            && (engravable.Engraving == null || engravable.Engraving.Style != EngravingStyle.None);
+            && (engravable.Engraving == null || engravable.Engraving.Style != HatchStyle.None);
 
         internal IEnumerable<object> GetReliefBodyChildren(Body body)
         {
@@ -598,7 +598,7 @@ namespace TELVIBEX.Interaction.Panels
             }
 
             var properties = context.PropertyPanelManager as PropertiesPanelModel;
-            bool inspected = properties != null && (node.Kind == DocumentExplorerReliefNodeKind.Advanced
+            bool inspected = properties != null && (node.Kind == ReliefBrowserSelectionKind.AdvancedParameters
                 ? properties.InspectReliefAdvanced(node.Owner, node.ChildId)
                 : properties.InspectReliefPolishing(node.Owner, node.ChildId));
             // When the properties panel refuses the node, false is returned. Any workspace

@@ -338,7 +338,7 @@ namespace TELVIBEX.Interaction.Panels
                 for (int depth = 0; depth < 128 && current != null; depth++)
                 {
                     if (current is TELVIBEX.Core.Shapes.MatrixArrayShape array)
-                        current = array.RepresentativeShape;
+                        current = array.SourceShape;
                     if (current is not TELVIBEX.Core.Shapes.Group2D group
                         || !seen.Add(group))
                         break;

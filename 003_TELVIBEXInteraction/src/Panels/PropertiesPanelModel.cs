@@ -17,6 +17,7 @@ using TELVIBEX.Core.Relief;
 using TELVIBEX.Interaction.Editors.Shapes;
 using TELVIBEX.Interaction.Editors.Topology;
 using TELVIBEX.Resources.Localization;
+using Clipboard = System.Windows.Clipboard;
 
 namespace TELVIBEX.Interaction.Panels
 {
@@ -678,7 +679,7 @@ namespace TELVIBEX.Interaction.Panels
 			// The visited set stops cycles, and it also stops a shape reached twice through
 			// sharing. That shape counts as false on its second visit.
 			if (shape == null || !visited.Add(shape) || shape is not IEngravable ||
-				shape is DelayTimer or InputPort or OutputPort or ExtensionAxis or Point2D or ImageGeneratedShape)
+				shape is DelayTimer or InputPort or OutputPort or TELVIBEX.Core.Shapes.ExtensionAxis or Point2D or ImageGeneratedShape)
 				return false;
 			// Text on its own never qualifies. Text reached through a group or array does.
 			if (shape is Text)
@@ -699,7 +700,7 @@ namespace TELVIBEX.Interaction.Panels
 
 		/// <summary>Whether the resolved shape carries a fill style worth editing through the Fill page.</summary>
 		internal static bool HasFillConfiguration(EngravingConfig config)
-			=> config is not null && config.Style != EngravingFillStyle.None;
+			=> config is not null && config.Style != HatchStyle.None;
 
 		private void _OnWatchedConfigChanged(object sender, PropertyChangedEventArgs e)
 		{

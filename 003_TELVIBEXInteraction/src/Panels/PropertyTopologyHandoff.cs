@@ -186,7 +186,7 @@ namespace TELVIBEX.Interaction.Panels
             if (context?.Document != publication.Owner ||
                 context.PropertyPanelManager is not PropertiesPanelModel manager ||
                 manager.SelectedEntity != parts[0].Body ||
-                manager.PropertyPanels.FirstOrDefault()?.Panel?.Dispatcher.CheckAccess() != true)
+                manager.PropertyPanels.FirstOrDefault().Panel?.Dispatcher.CheckAccess() != true)
                 return;
             // No edits are passed, so no page counts as a participant. The publication flag
             // requires the result, not the before shape, to be current.
@@ -308,7 +308,7 @@ namespace TELVIBEX.Interaction.Panels
             _Manager.SelectedEntity == _Part.Body &&
             _Part.Body.Model == _Owner &&
             _Owner.Contains<InteractiveEntity>(_Part.Body) &&
-            ((Document<InteractiveEntity>)_Owner).FindInstance(((Entity)_Part.Body).Guid) == _Part.Body &&
+            _Owner.FindInstance(((Entity)_Part.Body).Guid) == _Part.Body &&
             _Controller?.Selection is { } current &&
             current.SelectionRevision == _SelectionRevision &&
             current.SelectedEntities.Count == 1 &&
@@ -317,7 +317,7 @@ namespace TELVIBEX.Interaction.Panels
 
         private void WatchIdentity()
         {
-            ((BaseObject)_Context).PropertyChanged += ContextChanged;
+            ((INotifyPropertyChanged)_Context).PropertyChanged += ContextChanged;
             _Controller.PropertyChanged += ControllerChanged;
         }
 
@@ -453,7 +453,7 @@ namespace TELVIBEX.Interaction.Panels
                     // These resets always run. _Current is cleared only if it still points at this
                     // handoff.
                     _HeldPanels.Clear();
-                    ((BaseObject)_Context).PropertyChanged -= ContextChanged;
+                    ((INotifyPropertyChanged)_Context).PropertyChanged -= ContextChanged;
                     _Controller.PropertyChanged -= ControllerChanged;
                     _RecoveringOwnership = false;
                     _Retiring = false;
