@@ -108,9 +108,9 @@ public partial class MainWindow
             if (MarkJobBuilder.HasAutoTextConfiguration(
                     bodies,
                     config => config.RecordMarkingText ||
-                        config.Kind is not (AutoTextKind.DateTime
+                        config.Kind is not (AutoTextKind.Date or AutoTextKind.Time
                             or AutoTextKind.FixedText
-                            or AutoTextKind.Sequence
+                            or AutoTextKind.SerialNumber
                             or AutoTextKind.ReplaceText)))
             {
                 throw Error(
@@ -325,7 +325,7 @@ public partial class MainWindow
                 if (!TryCreateNormalThreeDExecutionRequest(
                         session.Board.DevicePath,
                         previewProtocol,
-                        CC3DExecutionMode.Preview,
+                        CC3DExecutionMode.RedLightPreview,
                         laserType,
                         out var request,
                         nativeMode: (uint)(prepared.Loop ? 1 : 0),
@@ -699,7 +699,7 @@ public partial class MainWindow
             if (IsSelected(session))
             {
                 return NormalThreeDCc3dSafetyState.Capture(session.Service)
-                    .GetFailureReason(CC3DExecutionMode.Preview, false, false) is null;
+                    .GetFailureReason(CC3DExecutionMode.RedLightPreview, false, false) is null;
             }
             return false;
         }
