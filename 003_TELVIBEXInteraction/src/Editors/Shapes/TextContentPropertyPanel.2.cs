@@ -219,7 +219,7 @@ public partial class TextContentPropertyPanel
 		{
 			// Height must exceed .001, so ".001" is rejected here.
 			if (!TryParseFiniteValue(TbHeight.Text, out var height) || height <= .001) return false;
-			fields[CodeDataField.Height] = GetBaseHeight(target, height);
+			fields[CodeDataField.TextHeight] = GetBaseHeight(target, height);
 		}
 		capture = new(this, target, fields);
 		return capture.IsCurrent;
@@ -356,7 +356,7 @@ public partial class TextContentPropertyPanel
 			var fields = frameDraft == null ? new() : new Dictionary<TextDataField, object>(frameDraft);
 			// Content driven by auto text is never written from the box.
 			if (!text.AutoTextEnabled && (rawContent ?? "") != text.TextContent)
-				fields[TextDataField.Content] = rawContent ?? "";
+				fields[TextDataField.TextContent] = rawContent ?? "";
 			if (_PendingCodeSpacingMode != null) fields[TextDataField.SpacingMode] = _PendingCodeSpacingMode.Value;
 			// Without a baseline, the effective height is formatted the same way as the box. For
 			// example, 1.23456 becomes "1.235", so an untouched box compares equal.
@@ -391,7 +391,7 @@ public partial class TextContentPropertyPanel
 					if (selectedType.Type == TextFontType.Shx)
 					{ fields[TextDataField.ShxFontPath] = fields[TextDataField.ShxFontName] = selectedFont.FullPath; }
 					else fields[selectedType.Type == TextFontType.Barcode
-						? TextDataField.BarcodeFontPath : TextDataField.TtfFontPath] = selectedFont.FullPath;
+						? TextDataField.BarcodeFontPath : TextDataField.FontPath] = selectedFont.FullPath;
 				}
 			}
 			// The inherit entry has no path, so choosing it clears the other-language font.
@@ -407,7 +407,7 @@ public partial class TextContentPropertyPanel
 			if (!Current())
 			{ failure = TextApplyAccessFailure(body) ?? Tr.T("PropertyApplyAll_Stale"); return false; }
 			// Current is passed along so the edit re-validates itself when it is applied.
-			edit = new(host, owner, parts, Current, () => owner.BeginPreparedObjectEdit(), () => text.AfterPreparedFontStyleDataEdit());
+			edit = new(host, owner, parts, Current, () => owner.UndoHandler.BeginPreparedObjectEdit(), () => text.AfterPreparedFontStyleDataEdit());
 			return true;
 		}
 		catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
