@@ -178,7 +178,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         {
             _QrSizeInputs.Clear();
             _QrSizingReady = QrCode is not null;
-            _QrSizeMode = _QrAcceptedSizeMode = QrCode?.SizeMode ?? QrSizeMode.Frame;
+            _QrSizeMode = _QrAcceptedSizeMode = QrCode?.SizeMode ?? QrSizeMode.FixedFrame;
             _QrAcceptedInvert = QrCode?.Invert == true;
             _QrSizingUnit = _TargetWorkspace?.RulerUnit ?? RulerUnits.Millimeter;
             RefreshQrSizingDraft(reset: true);
@@ -207,8 +207,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 {
                     if (!_QrSizeInputs.TryGetValue(mode, out var input))
                         _QrSizeInputs.Add(mode, input = new());
-                    var x = SizeText(mode == QrSizeMode.Cell ? QrCode.CellWidth : QrCode.CodeWidth);
-                    var y = SizeText(mode == QrSizeMode.Cell ? QrCode.CellHeight : QrCode.CodeHeight);
+                    var x = SizeText(mode == QrSizeMode.FixedCell ? QrCode.CellWidth : QrCode.CodeWidth);
+                    var y = SizeText(mode == QrSizeMode.FixedCell ? QrCode.CellHeight : QrCode.CodeHeight);
                     // Only inputs still equal to their accepted text follow the model. Dirty text
                     // is kept as typed.
                     if (reset || input.X == input.AcceptedX) input.X = input.AcceptedX = x;
@@ -324,8 +324,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 // so the newer text stays dirty. For example, "10" is captured and "12" is typed
                 // during the apply: X stays "12", AcceptedX becomes the model's text, and the
                 // field stays dirty.
-                input.AcceptedX = input.X == _X ? _X : _Page.SizeText(_Mode == QrSizeMode.Cell ? _Code.CellWidth : _Code.CodeWidth);
-                input.AcceptedY = input.Y == _Y ? _Y : _Page.SizeText(_Mode == QrSizeMode.Cell ? _Code.CellHeight : _Code.CodeHeight);
+                input.AcceptedX = input.X == _X ? _X : _Page.SizeText(_Mode == QrSizeMode.FixedCell ? _Code.CellWidth : _Code.CodeWidth);
+                input.AcceptedY = input.Y == _Y ? _Y : _Page.SizeText(_Mode == QrSizeMode.FixedCell ? _Code.CellHeight : _Code.CodeHeight);
                 _Page._QrAcceptedSizeMode = _Code.SizeMode;
                 _Page._QrAcceptedInvert = _Code.Invert;
             }
@@ -352,8 +352,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // An indeterminate check box (null) differs from the model's bool, so it counts as a
             // change and sends false.
             if (QrSizeInvert.IsChecked != QrCode.Invert) values[CodeDataField.Invert] = QrSizeInvert.IsChecked == true;
-            if (!Read(input.X, input.AcceptedX, _QrSizeMode == QrSizeMode.Cell ? CodeDataField.CellWidth : CodeDataField.CodeWidth)
-                || !Read(input.Y, input.AcceptedY, _QrSizeMode == QrSizeMode.Cell ? CodeDataField.CellHeight : CodeDataField.CodeHeight))
+            if (!Read(input.X, input.AcceptedX, _QrSizeMode == QrSizeMode.FixedCell ? CodeDataField.CellWidth : CodeDataField.CodeWidth)
+                || !Read(input.Y, input.AcceptedY, _QrSizeMode == QrSizeMode.FixedCell ? CodeDataField.CellHeight : CodeDataField.CodeHeight))
                 return false;
 
             capture = new(this, values);
@@ -361,7 +361,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         }
         Panels.PropertyTopologyDraft Panels.IPropertyTopologyDraftPage.CaptureTopologyDraft()
         {
-            Panels.PropertyTopologyDraft draft = new(typeof(QrCodePropertyPanel), QrCode, QrCode?.Engraving, _QrSizingUnit);
+            Panels.PropertyTopologyDraft draft = new(typeof(QrCodePropertyPanel), QrCode, QrCode?.Engraving) { Presentation = _QrSizingUnit };
             draft.Add(nameof(_PendingFormat), _PendingFormat, _PendingFormat != null);
             draft.Add(nameof(_QrSizeMode), _QrSizeMode, _QrSizeMode != _QrAcceptedSizeMode);
             draft.Add(nameof(QrSizeInvert), QrSizeInvert.IsChecked, QrSizeInvert.IsChecked != _QrAcceptedInvert);
@@ -456,7 +456,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         public BarcodeFormat SelectedFormat
         {
-            get => _PendingFormat ?? QrCode?.Format ?? BarcodeFormat.QrCode;
+            get => _PendingFormat ?? QrCode?.Format ?? BarcodeFormat.QR_CODE;
             set
             {
                 if (SelectedFormat != value)
@@ -524,7 +524,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         private static readonly List<BarcodeFormat> _TwoDFormats = new()
         {
-            BarcodeFormat.QrCode,
+            BarcodeFormat.QR_CODE,
             BarcodeFormat.Aztec,
             BarcodeFormat.DataMatrix,
             BarcodeFormat.DataMatrixEcc000_140,
@@ -741,7 +741,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         private static string GetDescription(BarcodeFormat format) => format switch
         {
-            BarcodeFormat.QrCode => Tr.T("Qr_DescQrCode"),
+            BarcodeFormat.QR_CODE => Tr.T("Qr_DescQrCode"),
             BarcodeFormat.Aztec => Tr.T("Qr_DescAztec"),
             BarcodeFormat.DataMatrix => Tr.T("Qr_DescDataMatrixEcc200"),
             BarcodeFormat.DataMatrixEcc000_140 => Tr.T("Qr_DescDataMatrixEcc000140"),
