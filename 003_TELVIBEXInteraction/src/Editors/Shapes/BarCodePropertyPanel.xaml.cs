@@ -307,31 +307,31 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         private static readonly List<BarcodeFormat> _OneDFormats = new()
         {
             BarcodeFormat.Code128,
-            BarcodeFormat.Code128A,
+            BarcodeFormat.CODE_128_A,
             BarcodeFormat.Code128B,
             BarcodeFormat.Code128C,
-            BarcodeFormat.PostNet,
-            BarcodeFormat.Msi,
-            BarcodeFormat.Ean128,
-            BarcodeFormat.Ucc128,
-            BarcodeFormat.Ean13,
-            BarcodeFormat.Ean8,
-            BarcodeFormat.UpcA,
-            BarcodeFormat.UpcE,
+            BarcodeFormat.US_POSTNET,
+            BarcodeFormat.MSI,
+            BarcodeFormat.EAN_128,
+            BarcodeFormat.UCC_128,
+            BarcodeFormat.EAN_13,
+            BarcodeFormat.EAN_8,
+            BarcodeFormat.UPC_A,
+            BarcodeFormat.UPC_E,
             BarcodeFormat.ITF,
             BarcodeFormat.Code25,
-            BarcodeFormat.Fim,
+            BarcodeFormat.FIM,
             BarcodeFormat.Codabar,
             BarcodeFormat.Code39,
             BarcodeFormat.Code93,
-            BarcodeFormat.Ean13Plus2,
-            BarcodeFormat.Ean13Plus5,
-            BarcodeFormat.Ean8Plus2,
-            BarcodeFormat.Ean8Plus5,
-            BarcodeFormat.UpcAPlus2,
-            BarcodeFormat.UpcAPlus5,
-            BarcodeFormat.UpcEPlus2,
-            BarcodeFormat.UpcEPlus5,
+            BarcodeFormat.EAN_13_PLUS_2,
+            BarcodeFormat.EAN_13_PLUS_5,
+            BarcodeFormat.EAN_8_PLUS_2,
+            BarcodeFormat.EAN_8_PLUS_5,
+            BarcodeFormat.UPC_A_PLUS_2,
+            BarcodeFormat.UPC_A_PLUS_5,
+            BarcodeFormat.UPC_E_PLUS_2,
+            BarcodeFormat.UPC_E_PLUS_5,
         };
 
         /// <summary>
@@ -430,20 +430,20 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 if (BarCode == null) return false;
                 return SelectedFormat switch
                 {
-                    BarcodeFormat.Ean13 => true,
-                    BarcodeFormat.Ean8 => true,
-                    BarcodeFormat.UpcA => true,
-                    BarcodeFormat.UpcE => true,
-                    BarcodeFormat.Ean13Plus2 => true,
-                    BarcodeFormat.Ean13Plus5 => true,
-                    BarcodeFormat.Ean8Plus2 => true,
-                    BarcodeFormat.Ean8Plus5 => true,
-                    BarcodeFormat.UpcAPlus2 => true,
-                    BarcodeFormat.UpcAPlus5 => true,
-                    BarcodeFormat.UpcEPlus2 => true,
-                    BarcodeFormat.UpcEPlus5 => true,
-                    BarcodeFormat.Msi => true,
-                    BarcodeFormat.Postnet => true,
+                    BarcodeFormat.EAN_13 => true,
+                    BarcodeFormat.EAN_8 => true,
+                    BarcodeFormat.UPC_A => true,
+                    BarcodeFormat.UPC_E => true,
+                    BarcodeFormat.EAN_13_PLUS_2 => true,
+                    BarcodeFormat.EAN_13_PLUS_5 => true,
+                    BarcodeFormat.EAN_8_PLUS_2 => true,
+                    BarcodeFormat.EAN_8_PLUS_5 => true,
+                    BarcodeFormat.UPC_A_PLUS_2 => true,
+                    BarcodeFormat.UPC_A_PLUS_5 => true,
+                    BarcodeFormat.UPC_E_PLUS_2 => true,
+                    BarcodeFormat.UPC_E_PLUS_5 => true,
+                    BarcodeFormat.MSI => true,
+                    BarcodeFormat.US_POSTNET => true,
                     BarcodeFormat.Code39 => true,
                     BarcodeFormat.Codabar => true,
                     BarcodeFormat.ITF => true,
@@ -498,30 +498,30 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             return format switch
             {
                 // EAN-13 → 12 digits + check digit
-                BarcodeFormat.Ean13 => "6901234567892",
-                BarcodeFormat.Ean8 => "12345670",
-                BarcodeFormat.UpcA => "012345678905",
-                BarcodeFormat.UpcE => "0000019",    // zero-compressed UPC-E sample
-                BarcodeFormat.Ean13Plus2 => "690123456789212",
-                BarcodeFormat.Ean13Plus5 => "690123456789212345",
-                BarcodeFormat.Ean8Plus2 => "1234567012",
-                BarcodeFormat.Ean8Plus5 => "1234567012345",
-                BarcodeFormat.UpcAPlus2 => "01234567890512",
-                BarcodeFormat.UpcAPlus5 => "01234567890512345",
-                BarcodeFormat.UpcEPlus2 => "000001912",
-                BarcodeFormat.UpcEPlus5 => "000001912345",
+                BarcodeFormat.EAN_13 => "6901234567892",
+                BarcodeFormat.EAN_8 => "12345670",
+                BarcodeFormat.UPC_A => "012345678905",
+                BarcodeFormat.UPC_E => "0000019",    // zero-compressed UPC-E sample
+                BarcodeFormat.EAN_13_PLUS_2 => "690123456789212",
+                BarcodeFormat.EAN_13_PLUS_5 => "690123456789212345",
+                BarcodeFormat.EAN_8_PLUS_2 => "1234567012",
+                BarcodeFormat.EAN_8_PLUS_5 => "1234567012345",
+                BarcodeFormat.UPC_A_PLUS_2 => "01234567890512",
+                BarcodeFormat.UPC_A_PLUS_5 => "01234567890512345",
+                BarcodeFormat.UPC_E_PLUS_2 => "000001912",
+                BarcodeFormat.UPC_E_PLUS_5 => "000001912345",
                 // Variable-length
                 BarcodeFormat.ITF => "123456",
                 BarcodeFormat.Code25 => "123456",
-                BarcodeFormat.Msi => "123456",
-                BarcodeFormat.Postnet => "123456",
+                BarcodeFormat.MSI => "123456",
+                BarcodeFormat.US_POSTNET => "123456",
                 BarcodeFormat.Codabar => "A123456A",
                 BarcodeFormat.Code39 => "ABC123",
-                BarcodeFormat.Fim => "A",
-                BarcodeFormat.Ean128 => "[01]69012345678925",
-                BarcodeFormat.Ucc128 => "[01]69012345678925",
+                BarcodeFormat.FIM => "A",
+                BarcodeFormat.EAN_128 => "[01]69012345678925",
+                BarcodeFormat.UCC_128 => "[01]69012345678925",
                 BarcodeFormat.DataMatrixEcc200 => "123456",
-                BarcodeFormat.DataMatrixEcc000140 => "123456",
+                BarcodeFormat.DATA_MATRIX_ECC_000_140 => "123456",
                 BarcodeFormat.UserDefine => "255,0,170,85",
                 _ => "123456",
             };
@@ -540,19 +540,19 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             switch (format)
             {
-                case BarcodeFormat.Ean13:
+                case BarcodeFormat.EAN_13:
                     // 12 digits are accepted without a check digit. With 13 digits the last one
                     // must pass the mod-10 check. EAN-8 takes 7 or 8 digits and UPC-A 11 or 12 the
                     // same way.
                     return IsAllDigits(content)
                         && (content.Length == 12 || (content.Length == 13 && HasValidMod10CheckDigit(content)));
-                case BarcodeFormat.Ean8:
+                case BarcodeFormat.EAN_8:
                     return IsAllDigits(content)
                         && (content.Length == 7 || (content.Length == 8 && HasValidMod10CheckDigit(content)));
-                case BarcodeFormat.UpcA:
+                case BarcodeFormat.UPC_A:
                     return IsAllDigits(content)
                         && (content.Length == 11 || (content.Length == 12 && HasValidMod10CheckDigit(content)));
-                case BarcodeFormat.UpcE:
+                case BarcodeFormat.UPC_E:
                     // Only digits, a length of 7 or 8, and a leading 0 or 1 are tested here.
                     if (!IsAllDigits(content)) return false;
                     if (content.Length != 7 && content.Length != 8) return false;
@@ -560,28 +560,28 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     return true;
                 // Combined / add-on barcodes: main + 2 or 5 supplement digits,
                 // optional trailing main check.
-                case BarcodeFormat.Ean13Plus2:
+                case BarcodeFormat.EAN_13_PLUS_2:
                     return IsValidEanUpcPlus(content, 12, 13, 2);
-                case BarcodeFormat.Ean13Plus5:
+                case BarcodeFormat.EAN_13_PLUS_5:
                     return IsValidEanUpcPlus(content, 12, 13, 5);
-                case BarcodeFormat.Ean8Plus2:
+                case BarcodeFormat.EAN_8_PLUS_2:
                     return IsValidEanUpcPlus(content, 7, 8, 2);
-                case BarcodeFormat.Ean8Plus5:
+                case BarcodeFormat.EAN_8_PLUS_5:
                     return IsValidEanUpcPlus(content, 7, 8, 5);
-                case BarcodeFormat.UpcAPlus2:
+                case BarcodeFormat.UPC_A_PLUS_2:
                     return IsValidEanUpcPlus(content, 11, 12, 2);
-                case BarcodeFormat.UpcAPlus5:
+                case BarcodeFormat.UPC_A_PLUS_5:
                     return IsValidEanUpcPlus(content, 11, 12, 5);
-                case BarcodeFormat.UpcEPlus2:
+                case BarcodeFormat.UPC_E_PLUS_2:
                     return IsValidUpcEPlus(content, 2);
-                case BarcodeFormat.UpcEPlus5:
+                case BarcodeFormat.UPC_E_PLUS_5:
                     return IsValidUpcEPlus(content, 5);
                 case BarcodeFormat.ITF:
                     // Digits in even count only. For example, "1234" passes and "123" fails.
                     return IsAllDigits(content) && content.Length % 2 == 0;
                 case BarcodeFormat.Code25:
-                case BarcodeFormat.Msi:
-                case BarcodeFormat.Postnet:
+                case BarcodeFormat.MSI:
+                case BarcodeFormat.US_POSTNET:
                     return IsAllDigits(content);
                 case BarcodeFormat.Code39:
                     const string code39Alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ $%+-./";
@@ -593,7 +593,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     return content.Length >= 2
                         && IsCodabarGuard(content[0])
                         && IsCodabarGuard(content[^1]);
-                case BarcodeFormat.Fim:
+                case BarcodeFormat.FIM:
                     return content.Length == 1 && "ABCDE".IndexOf(content[0]) >= 0;
                 // Formats not listed accept any non-empty content.
                 default:
@@ -657,35 +657,35 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         {
             return format switch
             {
-                BarcodeFormat.Code128A => Tr.T("Barcode_DescCode128A"),
+                BarcodeFormat.CODE_128_A => Tr.T("Barcode_DescCode128A"),
                 BarcodeFormat.Code128B => Tr.T("Barcode_DescCode128B"),
                 BarcodeFormat.Code128C => Tr.T("Barcode_DescCode128C"),
-                BarcodeFormat.PostNet => Tr.T("Barcode_DescPostNet"),
-                BarcodeFormat.Msi => Tr.T("Barcode_DescMsi"),
+                BarcodeFormat.US_POSTNET => Tr.T("Barcode_DescPostNet"),
+                BarcodeFormat.MSI => Tr.T("Barcode_DescMsi"),
                 BarcodeFormat.Code128 => Tr.T("Barcode_DescCode128"),
                 BarcodeFormat.DataMatrixEcc200 => Tr.T("Barcode_DescDataMatrixEcc200"),
-                BarcodeFormat.DataMatrixEcc000140 => Tr.T("Barcode_DescDataMatrixEcc000140"),
+                BarcodeFormat.DATA_MATRIX_ECC_000_140 => Tr.T("Barcode_DescDataMatrixEcc000140"),
                 BarcodeFormat.UserDefine => Tr.T("Barcode_DescUserDefine"),
-                BarcodeFormat.Ean13 => Tr.T("Barcode_DescEan13"),
-                BarcodeFormat.Ean8 => Tr.T("Barcode_DescEan8"),
-                BarcodeFormat.UpcA => Tr.T("Barcode_DescUpcA"),
-                BarcodeFormat.UpcE => Tr.T("Barcode_DescUpcE"),
+                BarcodeFormat.EAN_13 => Tr.T("Barcode_DescEan13"),
+                BarcodeFormat.EAN_8 => Tr.T("Barcode_DescEan8"),
+                BarcodeFormat.UPC_A => Tr.T("Barcode_DescUpcA"),
+                BarcodeFormat.UPC_E => Tr.T("Barcode_DescUpcE"),
                 BarcodeFormat.ITF => Tr.T("Barcode_DescItf"),
                 BarcodeFormat.Codabar => Tr.T("Barcode_DescCodabar"),
                 BarcodeFormat.Code39 => Tr.T("Barcode_DescCode39"),
                 BarcodeFormat.Code93 => Tr.T("Barcode_DescCode93"),
                 BarcodeFormat.Code25 => Tr.T("Barcode_DescCode25"),
-                BarcodeFormat.Fim => Tr.T("Barcode_DescFim"),
-                BarcodeFormat.Ean128 => Tr.T("Barcode_DescEan128"),
-                BarcodeFormat.Ucc128 => Tr.T("Barcode_DescUcc128"),
-                BarcodeFormat.Ean13Plus2 => Tr.T("Barcode_DescEan13Plus2"),
-                BarcodeFormat.Ean13Plus5 => Tr.T("Barcode_DescEan13Plus5"),
-                BarcodeFormat.Ean8Plus2 => Tr.T("Barcode_DescEan8Plus2"),
-                BarcodeFormat.Ean8Plus5 => Tr.T("Barcode_DescEan8Plus5"),
-                BarcodeFormat.UpcAPlus2 => Tr.T("Barcode_DescUpcAPlus2"),
-                BarcodeFormat.UpcAPlus5 => Tr.T("Barcode_DescUpcAPlus5"),
-                BarcodeFormat.UpcEPlus2 => Tr.T("Barcode_DescUpcEPlus2"),
-                BarcodeFormat.UpcEPlus5 => Tr.T("Barcode_DescUpcEPlus5"),
+                BarcodeFormat.FIM => Tr.T("Barcode_DescFim"),
+                BarcodeFormat.EAN_128 => Tr.T("Barcode_DescEan128"),
+                BarcodeFormat.UCC_128 => Tr.T("Barcode_DescUcc128"),
+                BarcodeFormat.EAN_13_PLUS_2 => Tr.T("Barcode_DescEan13Plus2"),
+                BarcodeFormat.EAN_13_PLUS_5 => Tr.T("Barcode_DescEan13Plus5"),
+                BarcodeFormat.EAN_8_PLUS_2 => Tr.T("Barcode_DescEan8Plus2"),
+                BarcodeFormat.EAN_8_PLUS_5 => Tr.T("Barcode_DescEan8Plus5"),
+                BarcodeFormat.UPC_A_PLUS_2 => Tr.T("Barcode_DescUpcAPlus2"),
+                BarcodeFormat.UPC_A_PLUS_5 => Tr.T("Barcode_DescUpcAPlus5"),
+                BarcodeFormat.UPC_E_PLUS_2 => Tr.T("Barcode_DescUpcEPlus2"),
+                BarcodeFormat.UPC_E_PLUS_5 => Tr.T("Barcode_DescUpcEPlus5"),
                 _ => Tr.T("Barcode_DescDefault")
             };
         }
