@@ -255,7 +255,7 @@ public static partial class ReliefSlicer
         }
     }
 
-    private static bool UsesLegacyLayerWindow(ReliefSliceOptions options)
+    internal static bool UsesLegacyLayerWindow(ReliefSliceOptions options)
         => options.DotFill || options.Program is null
             || options.Program.IsLegacy;
 

@@ -62,7 +62,8 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             Status = Tr.T("ReliefVm_Status_ComputingDotPattern");
             // Passing the token to Task.Run only stops work that has not started yet, so
             // cancellation is checked again after each await.
-            byte[] encodedImage = await Task.Run(request.LoadImageBytes, cts.Token);
+            byte[] encodedImage = await Task.Run(
+                () => PhotoPointCloudSlicer.ReadEncodedImageFile(sourcePath, cts.Token), cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             // A photo input change while loading means this result is stale, so it ends the run as
             // a cancellation.
@@ -70,7 +71,8 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 throw new OperationCanceledException(cts.Token);
 
             List<ReliefLayer>? layers;
-            layers = await Task.Run(request.ComputePointCloud, cts.Token);
+            layers = await Task.Run(
+                () => ReliefMarkRunner.BuildPhotoLayers(encodedImage, request, cts.Token), cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             if (Volatile.Read(ref _photoInputRevision) != revision)
                 throw new OperationCanceledException(cts.Token);
@@ -173,7 +175,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             InteractiveContext.Current?.WorkspaceController?.Invalidate();
 
             (string path, long pointCount) = await Task.Run(
-                request.RenderPreview,
+                new PhotoPreviewWork { cts = cts, sourcePath = sourcePath, request = request }.Run,
                 cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             // The body, the document or the input may have changed during rendering. In that case

@@ -424,7 +424,7 @@ public static class ReliefModelImportService
             {
                 using var shape = BRepExchange.ReadBinary(solid.Data);
                 var data = TriangulationHelper.GetReliefTriangulation(
-                    shape, request.Limits.MaximumVertexCount, remaining, ref missing);
+                    shape, request.Limits.MaximumVertexCount, remaining, out missing);
                 missingFaces += missing;
                 if (data is not null)
                     indexed = new IndexedMesh(data.Vertices, data.Indices);
