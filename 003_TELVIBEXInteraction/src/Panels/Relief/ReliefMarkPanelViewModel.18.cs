@@ -213,17 +213,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                                     ?? _CollectMergeParts(mergeBodies);
                         var boxes = new List<(string Name, double[] Box)>();
                         wt = await Task.Run<IReadOnlyList<(Pnt, Pnt, Pnt)>>(() =>
-                        {
-                            var merged = new List<(Pnt, Pnt, Pnt)>();
-                            foreach (var snap in parts)
-                            {
-                                var (worldTris, _, _, bboxArray) = snap.WorldTransform();
-                                boxes.Add((snap.Name, bboxArray));
-                                merged.AddRange(worldTris);
-                                ((IDisposable)snap).Dispose();
-                            }
-                            return merged;
-                        });
+                            _ExtractMergedTriangles(parts, boxes));
                         if (wt == null || wt.Count == 0)
                         {
                             Status = "选中模型均无几何 (网格化失败)。";

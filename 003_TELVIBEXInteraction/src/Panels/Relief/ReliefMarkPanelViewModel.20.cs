@@ -50,7 +50,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         }
         sources?.CaptureGeometry(sources.Bodies.Any(body => body.Shape is ReliefSliceShape));
 
-        ReliefPreviewRequest request;
+        ReliefMarkRequest request;
         try
         {
             // Only InvalidOperationException becomes a status message here. Other exceptions
@@ -136,6 +136,9 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     return;
                 }
 
+                // The slicing work below reports to this window and stops through this run's
+                // source.
+                var scope = new StoredPreviewScope { owner = new PreviewProgressOwner { req = request, cts = cts, wnd = wnd } };
                 var crystalTarget = _TryGetCrystalPointCloudTarget(out var target, out var cloud);
                 // Without captured sources, the grayscale panel and a crystal target use no merge
                 // list. Otherwise the selected merge bodies are used.
@@ -148,7 +151,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     Status = "正在整理水晶点模型…";
                     var pointSnapshot = ReliefPointCloudSnapshot.Capture(target, cloud);
                     var (layers, total, sampled, topZ, pointCount) =
-                        await Task.Run(() => _SliceCrystalPointPreview(pointSnapshot, request), cts.Token);
+                        await Task.Run(new PointPreviewWork { pointSnapshot = pointSnapshot, scope = scope }.Run, cts.Token);
                     if (layers == null || layers.Count == 0)
                     {
                         Status = "水晶点模型没有可加工点。";
@@ -169,8 +172,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     // The worker hands back any prepared dot cloud through the callback. It is
                     // attached on this thread after the await, before the null and stop checks, so
                     // it is kept even when nothing is shown.
+                    var mergedWork = new MergedPreviewWork { parts = parts, boxes = boxes, existingCloud = existingCloud, scope = scope };
                     var (layers, total, sampled, topZ, offsetXMm, offsetYMm, _) =
-                        await Task.Run(() => _SliceMergedPreview(parts, boxes, request, existingCloud, c => preparedCloud = c));
+                        await Task.Run(mergedWork.Run);
+                    preparedCloud = mergedWork.preparedCloud;
                     _AttachDotCloud(request.SourceBody, preparedCloud);
                     if (layers == null)
                     {
@@ -210,8 +215,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     }
                     var existingCloud = request.SourceBody?.FindComponent<ReliefDotCloudComponent>(false);
                     ReliefDotCloudComponent? preparedCloud = null;
+                    var snapshotWork = new SnapshotPreviewWork { geometrySnapshot = geometrySnapshot, existingCloud = existingCloud, scope = scope };
                     var (layers, total, sampled, topZ, offsetXMm, offsetYMm, modelTopZ) =
-                        await Task.Run(() => _SliceGeometryPreview(geometrySnapshot, request, existingCloud, c => preparedCloud = c), cts.Token);
+                        await Task.Run(snapshotWork.Run, cts.Token);
+                    preparedCloud = snapshotWork.preparedCloud;
                     _AttachDotCloud(request.SourceBody, preparedCloud);
                     if (cts.IsCancellationRequested)
                     {
@@ -243,8 +250,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                     }
                     var existingCloud = request.SourceBody?.FindComponent<ReliefDotCloudComponent>(false);
                     ReliefDotCloudComponent? preparedCloud = null;
+                    var bodyWork = new BodyPreviewWork { geometrySnapshot = geometrySnapshot, existingCloud = existingCloud, scope = scope };
                     var (layers, total, sampled, topZ, offsetXMm, offsetYMm, modelTopZ) =
-                        await Task.Run(() => _SliceGeometryPreview(geometrySnapshot, request, existingCloud, c => preparedCloud = c), cts.Token);
+                        await Task.Run(bodyWork.Run, cts.Token);
+                    preparedCloud = bodyWork.preparedCloud;
                     _AttachDotCloud(request.SourceBody, preparedCloud);
                     if (layers == null)
                     {
