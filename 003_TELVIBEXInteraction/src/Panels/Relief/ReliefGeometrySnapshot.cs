@@ -120,6 +120,13 @@ namespace TELVIBEX.Interaction.Panels.Relief
             return _IndependentWorldBRep is null ? [] : ReliefSlicer.ExtractTriangles(_IndependentWorldBRep);
         }
 
+        /// <summary>
+        /// Slices the captured world triangles into a whole stored slice stack with the given
+        /// options; their Progress delegate reports the slicing.
+        /// </summary>
+        internal ReliefSliceStackData CreateStack(ReliefSliceOptions options)
+            => ReliefSlicer.CaptureStack(ExtractTriangles(), options);
+
         public void Dispose()
         {
             if (_Disposed)

@@ -125,8 +125,9 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 Math.Max(maxY - minY, maxZ - minZ));
             (bool Ok, List<(Pnt, Pnt, Pnt)> Tri, double Scale) r =
                 await Task.Run(
-                    () => MeshShape.ScaleLocalGroundedCopy(
-                        source, factor, localSize));
+                    () => (ReliefMeshTransform.TryScaleUniform(
+                        source, factor * localSize, ReliefModelScaleReference.Maximum,
+                        out var scaled, out var scale), scaled, scale));
             if (stopRevision !=
                 Volatile.Read(ref _opticalModelChoiceStopRevision))
             {

@@ -56,14 +56,14 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             Tr.T("ReliefVm_Window_PhotoDotPreview"),
             () => cts.Cancel());
         progressWindow.Show();
+        var photoOwner = new PhotoProgressOwner { cts = cts, photoPath = sourcePath, req = request, wnd = progressWindow };
 
         try
         {
             Status = Tr.T("ReliefVm_Status_ComputingDotPattern");
             // Passing the token to Task.Run only stops work that has not started yet, so
             // cancellation is checked again after each await.
-            byte[] encodedImage = await Task.Run(
-                () => PhotoPointCloudSlicer.ReadEncodedImageFile(sourcePath, cts.Token), cts.Token);
+            byte[] encodedImage = await Task.Run(photoOwner.ReadImage, cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             // A photo input change while loading means this result is stale, so it ends the run as
             // a cancellation.
@@ -72,7 +72,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
 
             List<ReliefLayer>? layers;
             layers = await Task.Run(
-                () => ReliefMarkRunner.BuildPhotoLayers(encodedImage, request, cts.Token), cts.Token);
+                new PhotoLayerWork { encodedImage = encodedImage, owner = photoOwner }.Run, cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             if (Volatile.Read(ref _photoInputRevision) != revision)
                 throw new OperationCanceledException(cts.Token);

@@ -62,9 +62,9 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             catch (ObjectDisposedException) { }
             PhotoPointCloudPreviewWindow.CloseCurrent();
             // The body must exist before the preview is queued, because
-            // _QueuePhotoDocumentPreviewUpdate reads _photoBody when it starts.
+            // _TriggerPhotoDocumentPreviewAsync reads _photoBody when it starts.
             _photoBody = _CreatePhotoDocumentBody(fullPath);
-            _QueuePhotoDocumentPreviewUpdate(announceCompletion: true);
+            _TriggerPhotoDocumentPreviewAsync(announceCompletion: true);
             // A null body means no document was open, so the status reports only the load and no
             // generation.
             Status = _photoBody == null
@@ -118,7 +118,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         // position.
         _StorePhotoSettingsAndSize(e.PropertyName == nameof(PhotoWidthMm));
         if (slice)
-            _QueuePhotoDocumentPreviewUpdate(announceCompletion: false);
+            _TriggerPhotoDocumentPreviewAsync(announceCompletion: false);
     }
 
     private TELVIBEX.Core.Topology.Body? _CreatePhotoDocumentBody(string sourcePath)
@@ -230,6 +230,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         InteractiveContext.Current?.WorkspaceController?.Invalidate(false, false);
     }
 
+#if false // repeat of _TriggerPhotoDocumentPreviewAsync (ReliefMarkPanelViewModel.21.cs), which the callers run
     /// <summary>
     /// Every input is copied to a local on the calling thread before Task.Run, so the background
     /// slice sees one consistent snapshot. Being async void, this method handles all of its own
@@ -330,6 +331,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             Status = string.Format(Tr.T("ReliefVm_Status_PhotoPreviewFailed"), ex.Message);
         }
     }
+#endif
     private void _ApplyShellOnly()
     {
         // Shell-only resets just the dot surface. Other settings are kept and copied to the

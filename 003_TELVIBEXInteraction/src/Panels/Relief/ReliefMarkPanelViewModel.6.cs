@@ -114,7 +114,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     && File.Exists(photo.PreviewTexturePath);
                 if (!hasVisibleCachedPreview)
                 {
-                    _QueuePhotoDocumentPreviewUpdate(true);
+                    _TriggerPhotoDocumentPreviewAsync(true);
                     return;
                 }
                 Status = string.Format(Localization.Tr.T("ReliefVm_Status_PhotoRestored"), body.Name, photo.PreviewPointCount);
