@@ -39,7 +39,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 Status = _txS("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
                 List<ReliefLayer>? photoLayers = await Task.Run(() =>
                 {
-                    return BuildPhotoPlaneLayers(photoPath, req);
+                    return ReliefMarkRunner.BuildPhotoLayers(photoPath, req);
                 }, cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
                 // Counts are summed as long, and layers whose Points is null add nothing. A null
@@ -179,6 +179,93 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 _txS(
                     "ReliefVm_Status_MarkingFailed",
                     "标刻失败：{0}"), ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 水晶内雕标刻：启用输出的水晶对象合并成一套计划，校验工作区/打标范围与光学焦点后，
+        /// 先备好全部层，再在标刻窗口中逐层回放。
+        /// </summary>
+        private async Task _MarkCrystalArtworkAsync(IDisposable operationLease)
+        {
+            // As in photo marking, the run keeps its own token source so the window's cancel and
+            // the checks below act on this run only.
+            _cts?.Dispose(); _cts = new CancellationTokenSource();
+            var cts = _cts;
+            try
+            {
+                var bodies = CrystalArtworkBodies().Where(TELVIBEX.Core.Laser.LayerOutputPolicy.IsEnabled).ToList();
+                if (bodies.Count == 0)
+                {
+                    Status = TELVIBEX.Resources.Localization.Tr.T("Wizard_NeedModel");
+                    return;
+                }
+                var req = BuildRequestForTarget(operationLease, null, bodies[0]);
+                if (!await PrepareOpticalFocusForMarkAsync(req, cts.Token))
+                    return;
+                Status = _txS("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
+                using var snapshot = CrystalArtworkSnapshot.Capture(bodies);
+                var workArea = ReliefDynamicFocusOutputHost.Current?.WorkArea;
+                // One worker prepares the plan and reads it once for the point count and the
+                // range check; a layer outside the work area or field throws.
+                var (plan, pointCount) = await Task.Run(() =>
+                {
+                    var prepared = snapshot.Prepare(req, cts.Token);
+                    ReadCrystalArtworkExtent(prepared, cts.Token, out long points, workArea, req.FieldMm);
+                    return (prepared, points);
+                }, cts.Token);
+                cts.Token.ThrowIfCancellationRequested();
+                if (pointCount == 0) { Status = _txS("ReliefVm_Status_NoMarkingPoints", "没有可标的打点"); return; }
+                if (!_RequireConnectedBoard(_txS("ReliefVm_Action_StartMarking", "开始标刻")))
+                    return;
+
+                using var layers = await Task.Run(
+                    () => PreparedReliefLayers.Capture(token => plan.ReadLayers(token), workArea, cts.Token),
+                    cts.Token);
+                var wnd = new ReliefMarkingWindow(
+                    bodies[0].Name ?? _txS("ReliefVm_Model", "模型"),
+                    string.Empty, req.LayerHeightMm, () => cts.Cancel());
+                _markWnd?.CloseSafe(); _markWnd = wnd;
+                ReliefMarkController? ctrl = null;
+                int last = 0;
+                wnd.Show();
+                wnd.SetTotals(plan.LayerEstimate);
+                wnd.SetTotalPoints(pointCount, pointWeightedProgress: true);
+                // The surface focus is consumed right before the job starts, after every check.
+                ConsumeSurfaceFocusForJobStart();
+                await ReliefMarkRunner.MarkStoredLayersAsync(
+                    layers, plan.LayerEstimate, req, cts.Token,
+                    (layerNo, _) => last = layerNo,
+                    c => ctrl = c,
+                    operationLease);
+
+                // As in photo marking, a controller error outranks cancellation.
+                if (ctrl != null && ctrl.State == ReliefRunState.Error)
+                {
+                    wnd.MarkFinished(true, last, ctrl.LastError);
+                    Status = string.Format(_txS("ReliefVm_Status_MarkingAborted", "标刻中止：{0}"),
+                        ctrl.LastError ?? _txS("ReliefVm_UnknownError", "未知错误"));
+                }
+                else if (cts.IsCancellationRequested)
+                {
+                    wnd.MarkFinished(true, last, null);
+                    Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+                }
+                else
+                {
+                    wnd.MarkFinished(false, last, null);
+                    Status = _txS("ReliefVm_Status_MarkingComplete", "标刻完成");
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                _markWnd?.MarkFinished(true, 0, null);
+                Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+            }
+            catch (Exception ex)
+            {
+                _markWnd?.MarkFinished(true, 0, string.Format(_txS("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message));
+                _ReportCrystalArtworkFailure("Relief.CrystalMarkFailed", ex);
             }
         }
 
