@@ -137,7 +137,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             stop = new CancellationTokenSource();
             _cc3dMultiHeadPreviewCancellation = stop;
             _redLightLaunching = true;
-            run = session.ExecuteAsync(groups, CC3DExecutionMode.Normal, owner, stop.Token,
+            run = session.ExecuteAsync(groups, CC3DExecutionMode.Mark, owner, stop.Token,
                 loop);
 
             progressDialog = ShowProgressDialog(
@@ -373,7 +373,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
         started = await launchTask;
         MarkPipelineTimingLog.Write(
             diagnosticId, "Completed", "MultiHeadRedLight.UserFlow",
-            outcome: started ? "Started" : "Failed",
+            status: started ? "Started" : "Failed",
             data: new Dictionary<string, object?> {
                 ["boardCount"] = targets.Count,
                 ["headJobCount"] = plan.Jobs.Count,
