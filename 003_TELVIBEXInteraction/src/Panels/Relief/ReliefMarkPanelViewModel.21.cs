@@ -250,9 +250,16 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             ReliefPointCloudSnapshot snap = ReliefPointCloudSnapshot.Capture(
                 crystalBody,
                 crystalComp);
-            return await Task.Run(
-                () => CrystalSurfaceFocusModelAnalyzer.Analyze(snap, layerHeight, bottomUp),
-                ct);
+            // The layers are built as the crystal point marking builds them; planes sit below the
+            // highest point.
+            return await Task.Run(() =>
+            {
+                List<Pnt> points = snap.ExtractWorldPoints(ct);
+                if (points.Count == 0) return null;
+                List<ReliefLayer> layers = CrystalPointCloudComponent.BuildLayers(points, layerHeight,
+                    req.DotPitchMm, req.DotDurationMs, bottomUp, req.DotScanContinuous);
+                return _SurfaceFocusExtentFromPointLayers(points, layers, points.Max(p => p.Z));
+            }, ct);
         }
 
         IReadOnlyList<(Pnt A, Pnt B, Pnt C)>? tris = null;
@@ -294,16 +301,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         ReliefMarkRequest reqCopy = req;
         ReliefDotCloudComponent dotCloud =
             await BuildDotMatrixAsync(tris, req, null, ct);
-        // The last argument caps the radius at two pen widths. A 0.05 mm pen with MaxLayers 5
-        // gives 0.1 mm, and with MaxLayers 1 gives 0.05 mm.
         reqCopy.DotCloud = dotCloud;
         // Run the analysis on the thread pool.
         return await Task.Run(
-            () => CrystalSurfaceFocusModelAnalyzer.Analyze(
-                reqCopy.LayerHeightMm, reqCopy.BottomUp, reqCopy.SurfaceRays,
-                reqCopy.DistanceEvaluator, reqCopy.DotPositions,
-                tris,
-                reqCopy.PenSizeMm * Math.Min(2.0, reqCopy.MaxLayers)),
+            () => _SurfaceFocusExtentFromTriangles(tris, reqCopy, ct),
             ct);
     }
 

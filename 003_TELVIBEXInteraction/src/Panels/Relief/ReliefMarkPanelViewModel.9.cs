@@ -457,7 +457,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             }
             // An ordinary-object browser selection passes no bodies but is marked as explicitly
             // selected.
-            return browserSelection.Kind == ReliefBrowserSelectionKind.AdvancedParameters
+            return browserSelection.Kind == ReliefBrowserSelectionKind.OrdinaryObject
                 ? ReliefExecutionSources.Capture(document, [], respectLayerOutput,
                     trackSelection: true)
                 : ReliefExecutionSources.CapturePolishing(

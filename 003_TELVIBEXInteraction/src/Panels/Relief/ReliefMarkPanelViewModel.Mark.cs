@@ -231,8 +231,13 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 wnd.Show();
                 wnd.SetTotals(plan.LayerEstimate);
                 wnd.SetTotalPoints(pointCount, pointWeightedProgress: true);
-                // The surface focus is consumed right before the job starts, after every check.
-                ConsumeSurfaceFocusForJobStart();
+                // The surface focus (and an optical start token) is consumed right before the job
+                // starts, after every check; if it no longer holds, nothing is marked.
+                if (!_ConsumeExpectedSurfaceFocus(null, req))
+                {
+                    wnd.CloseSafe();
+                    return;
+                }
                 await ReliefMarkRunner.MarkStoredLayersAsync(
                     layers, plan.LayerEstimate, req, cts.Token,
                     (layerNo, _) => last = layerNo,

@@ -22,6 +22,12 @@ namespace TELVIBEX.Interaction.Panels.Relief;
 public sealed partial class ReliefMarkPanelViewModel
 {
     /// <summary>
+    /// Supplies the model extent for the optical preflight in place of the panel's own resolver;
+    /// null uses the resolver.
+    /// </summary>
+    internal Func<ReliefMarkRequest, Task<CrystalSurfaceFocusModelExtent?>>? SurfaceFocusExtentProvider { get; set; }
+
+    /// <summary>
     /// A caller whose lease the launch gate authorizes for Light may proceed while its own mark
     /// holds the gate. Focus finding is passed only when that lease is also the focus trial lease.
     /// Every other busy state blocks.

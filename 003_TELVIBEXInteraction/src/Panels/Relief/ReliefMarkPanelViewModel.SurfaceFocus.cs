@@ -53,6 +53,27 @@ namespace TELVIBEX.Interaction.Panels.Relief
             return false;
         }
 
+        /// <summary>
+        /// Run after focus preparation: optical focus must still match the confirmed command;
+        /// other focus drives pass.
+        /// </summary>
+        internal bool CheckSurfaceFocusBeforeMark(ReliefMarkRequest req) =>
+            req.FocusDrive != ReliefFocusDrive.Optical || CheckOpticalFocusBeforeMark(req);
+
+        /// <summary>
+        /// Right before the first run: the surface record captured for the job must be unchanged,
+        /// and optical focus gives up its start token. Then the job takes the surface record.
+        /// </summary>
+        private bool _ConsumeExpectedSurfaceFocus(CrystalSurfaceFocusRecord? captured, ReliefMarkRequest req)
+        {
+            if (!_RequireUnchangedSurfaceFocus(captured))
+                return false;
+            if (req.FocusDrive == ReliefFocusDrive.Optical && !_ConsumeOpticalFocusForJobStart(req))
+                return false;
+            ConsumeSurfaceFocusForJobStart();
+            return true;
+        }
+
         /// <summary>The model's geometry changed, so a plan built on the old first layer is stale.</summary>
         private void _OnSurfaceFocusModelGeometryChanged() => _InvalidateSurfaceFocusPlan();
 
