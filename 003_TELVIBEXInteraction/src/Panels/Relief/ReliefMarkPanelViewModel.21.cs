@@ -56,13 +56,14 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             Tr.T("ReliefVm_Window_PhotoDotPreview"),
             () => cts.Cancel());
         progressWindow.Show();
+        var photoOwner = new PhotoProgressOwner { cts = cts, photoPath = sourcePath, req = request, wnd = progressWindow };
 
         try
         {
             Status = Tr.T("ReliefVm_Status_ComputingDotPattern");
             // Passing the token to Task.Run only stops work that has not started yet, so
             // cancellation is checked again after each await.
-            byte[] encodedImage = await Task.Run(request.LoadImageBytes, cts.Token);
+            byte[] encodedImage = await Task.Run(photoOwner.ReadImage, cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             // A photo input change while loading means this result is stale, so it ends the run as
             // a cancellation.
@@ -70,7 +71,8 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                 throw new OperationCanceledException(cts.Token);
 
             List<ReliefLayer>? layers;
-            layers = await Task.Run(request.ComputePointCloud, cts.Token);
+            layers = await Task.Run(
+                new PhotoLayerWork { encodedImage = encodedImage, owner = photoOwner }.Run, cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             if (Volatile.Read(ref _photoInputRevision) != revision)
                 throw new OperationCanceledException(cts.Token);
@@ -173,7 +175,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             InteractiveContext.Current?.WorkspaceController?.Invalidate();
 
             (string path, long pointCount) = await Task.Run(
-                request.RenderPreview,
+                new PhotoPreviewWork { cts = cts, sourcePath = sourcePath, request = request }.Run,
                 cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             // The body, the document or the input may have changed during rendering. In that case
@@ -248,9 +250,16 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
             ReliefPointCloudSnapshot snap = ReliefPointCloudSnapshot.Capture(
                 crystalBody,
                 crystalComp);
-            return await Task.Run(
-                () => CrystalSurfaceFocusModelAnalyzer.Analyze(snap, layerHeight, bottomUp),
-                ct);
+            // The layers are built as the crystal point marking builds them; planes sit below the
+            // highest point.
+            return await Task.Run(() =>
+            {
+                List<Pnt> points = snap.ExtractWorldPoints(ct);
+                if (points.Count == 0) return null;
+                List<ReliefLayer> layers = CrystalPointCloudComponent.BuildLayers(points, layerHeight,
+                    req.DotPitchMm, req.DotDurationMs, bottomUp, req.DotScanContinuous);
+                return _SurfaceFocusExtentFromPointLayers(points, layers, points.Max(p => p.Z));
+            }, ct);
         }
 
         IReadOnlyList<(Pnt A, Pnt B, Pnt C)>? tris = null;
@@ -292,16 +301,10 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         ReliefMarkRequest reqCopy = req;
         ReliefDotCloudComponent dotCloud =
             await BuildDotMatrixAsync(tris, req, null, ct);
-        // The last argument caps the radius at two pen widths. A 0.05 mm pen with MaxLayers 5
-        // gives 0.1 mm, and with MaxLayers 1 gives 0.05 mm.
         reqCopy.DotCloud = dotCloud;
         // Run the analysis on the thread pool.
         return await Task.Run(
-            () => CrystalSurfaceFocusModelAnalyzer.Analyze(
-                reqCopy.LayerHeightMm, reqCopy.BottomUp, reqCopy.SurfaceRays,
-                reqCopy.DistanceEvaluator, reqCopy.DotPositions,
-                tris,
-                reqCopy.PenSizeMm * Math.Min(2.0, reqCopy.MaxLayers)),
+            () => _SurfaceFocusExtentFromTriangles(tris, reqCopy, ct),
             ct);
     }
 
