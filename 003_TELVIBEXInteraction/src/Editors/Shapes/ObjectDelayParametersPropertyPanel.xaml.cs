@@ -244,6 +244,20 @@ public partial class ObjectDelayParametersPropertyPanel : PropertyPanel, IProper
                 pair => page._StageDelayDrafts.TryGetValue(pair.Key, out var value) && pair.Value.Same(value));
         }
     }
+    /// <summary>
+    /// Binds to the process page that edits the same targets, brings back the drafts the model
+    /// table kept for these configs, and loads the stage that is shown.
+    /// </summary>
+    private void InitializeStageDelays()
+    { _LocalDelayStage = 1; _StageEditor = _Owner is null ? null
+        : ObjectEngravingPropertyPanel.FindDelayStageEditor(_Owner, _Targets);
+        if (_StageEditor is not null) _StageEditor.PropertyChanged += StageEditorChanged;
+        if (_Owner is not null && StageDelayDrafts.TryGetValue(_Owner, out var table) &&
+            table.TryGetValue(DelayDraftKey, out var saved) && saved.Sources.Length == _TargetSources.Count &&
+            saved.Sources.All(_TargetSources.ContainsValue))
+        { foreach (var pair in saved.Drafts) _StageDelayDrafts[pair.Key] = pair.Value;
+            foreach (var pair in saved.Archived) _ArchivedStageDelayDrafts[pair.Key] = pair.Value; }
+        _DelayBridgeInitialized = true; LoadDelayStage(DelayStageKey); }
     private void CleanupStageDelays() { RememberStageDelays(); if (_StageEditor is not null)
         _StageEditor.PropertyChanged -= StageEditorChanged;
         _StageEditor = null; _DelayBridgeInitialized = false; _StageDelayDrafts.Clear();
