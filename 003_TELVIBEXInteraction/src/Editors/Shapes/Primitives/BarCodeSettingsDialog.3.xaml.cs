@@ -176,14 +176,14 @@ public partial class BarCodeSettingsDialog : Window
                     return content[0] == '0' || content[0] == '1';
                 return false;
 
-            case BarcodeFormat.EAN2: return _ValidEanUpcPlus(content, 12, 13, 2);
-            case BarcodeFormat.EAN5: return _ValidEanUpcPlus(content, 12, 13, 5);
-            case BarcodeFormat.EANX_CHK2: return _ValidEanUpcPlus(content, 7, 8, 2);
-            case BarcodeFormat.EANX_CHK5: return _ValidEanUpcPlus(content, 7, 8, 5);
-            case BarcodeFormat.UPCA_CHK2: return _ValidEanUpcPlus(content, 11, 12, 2);
-            case BarcodeFormat.UPCA_CHK5: return _ValidEanUpcPlus(content, 11, 12, 5);
-            case BarcodeFormat.UPCE_CHK2: return _ValidUpcEPlus(content, 2);
-            case BarcodeFormat.UPCE_CHK5: return _ValidUpcEPlus(content, 5);
+            case BarcodeFormat.EAN_13_PLUS_2: return _ValidEanUpcPlus(content, 12, 13, 2);
+            case BarcodeFormat.EAN_13_PLUS_5: return _ValidEanUpcPlus(content, 12, 13, 5);
+            case BarcodeFormat.EAN_8_PLUS_2: return _ValidEanUpcPlus(content, 7, 8, 2);
+            case BarcodeFormat.EAN_8_PLUS_5: return _ValidEanUpcPlus(content, 7, 8, 5);
+            case BarcodeFormat.UPC_A_PLUS_2: return _ValidEanUpcPlus(content, 11, 12, 2);
+            case BarcodeFormat.UPC_A_PLUS_5: return _ValidEanUpcPlus(content, 11, 12, 5);
+            case BarcodeFormat.UPC_E_PLUS_2: return _ValidUpcEPlus(content, 2);
+            case BarcodeFormat.UPC_E_PLUS_5: return _ValidUpcEPlus(content, 5);
 
             case BarcodeFormat.Code128:
                 return true;
@@ -191,7 +191,7 @@ public partial class BarCodeSettingsDialog : Window
             case BarcodeFormat.Code128AB:
                 return true;
 
-            case BarcodeFormat.Code128AB_N:
+            case BarcodeFormat.CODE_128_C:
                 // Digits only, in pairs, so an odd length is rejected.
                 return IsAllDigits(content) && content.Length % 2 == 0;
 
@@ -413,7 +413,7 @@ public partial class BarCodeSettingsDialog : Window
 
         bool ShouldDraw(int cx, int cy)
         {
-            // Out-of-range neighbours count as empty, so OuterRim draws edges along the symbol
+            // Out-of-range neighbours count as empty, so Contour draws edges along the symbol
             // border.
             if (cx < 0 || cx >= cols || cy < 0 || cy >= rows)
                 return false;
@@ -426,7 +426,7 @@ public partial class BarCodeSettingsDialog : Window
 
         var drawingVisual = new DrawingVisual();
         // Square-based modes are drawn aliased to keep hard edges; round dots keep anti-aliasing.
-        if (mode != DataMatrixDrawMode.RoundDot)
+        if (mode != DataMatrixDrawMode.Circle)
             RenderOptions.SetEdgeMode(drawingVisual, EdgeMode.Aliased);
 
         using (DrawingContext dc = drawingVisual.RenderOpen())
@@ -435,7 +435,7 @@ public partial class BarCodeSettingsDialog : Window
             var background = invert ? Brushes.Black : Brushes.White;
             dc.DrawRectangle(background, null, new Rect(0, 0, imageWidth, imageHeight));
 
-            if (mode == DataMatrixDrawMode.RoundDot)
+            if (mode == DataMatrixDrawMode.Circle)
             {
                 double subCellSize = (double)cellSize / dotMultiplier;
                 // The radius never drops below 1.4 px, so dots remain visible at small cell sizes.
@@ -449,7 +449,7 @@ public partial class BarCodeSettingsDialog : Window
                                         new Point(originX + x * cellSize + (subX + 0.5) * subCellSize, originY + y * cellSize + (subY + 0.5) * subCellSize),
                                         dotRadius, dotRadius);
             }
-            else if (mode == DataMatrixDrawMode.Cube)
+            else if (mode == DataMatrixDrawMode.Rectangle)
             {
                 // An inset of 19% on each side leaves a square 62% of the cell. A 10 px cell gives
                 // an inset of 1.9 and a side of 6.2.
@@ -461,7 +461,7 @@ public partial class BarCodeSettingsDialog : Window
                             dc.DrawRectangle(foreground, null,
                                 new Rect(originX + x * cellSize + inset, originY + y * cellSize + inset, side, side));
             }
-            else if (mode == DataMatrixDrawMode.OuterRim)
+            else if (mode == DataMatrixDrawMode.Contour)
             {
                 var pen = new Pen(foreground, Math.Max(1, cellSize * 0.16));
                 pen.Freeze();
@@ -507,7 +507,7 @@ public partial class BarCodeSettingsDialog : Window
     }
 
     static bool _IsDataMatrixFormat(BarcodeFormat format)
-        => format is BarcodeFormat.DataMatrix or BarcodeFormat.DataMatrix144;
+        => format is BarcodeFormat.DataMatrix or BarcodeFormat.DATA_MATRIX_ECC_000_140;
 
     /// <summary>
     /// Depends on enum order: every value from Aztec up to, but not including, Code128 counts as

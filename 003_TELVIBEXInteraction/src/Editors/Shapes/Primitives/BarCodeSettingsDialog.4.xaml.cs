@@ -65,7 +65,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                 return DataMatrixDrawMode.Rectangle;
             if (_DataMatrixPointModeCheck?.IsChecked == true)
                 return DataMatrixDrawMode.Point;
-            return DataMatrixDrawMode.Square;
+            return DataMatrixDrawMode.Normal;
         }
 
         static TextBox AddValue(Grid grid, string label, string value, string unit, int row, int column)

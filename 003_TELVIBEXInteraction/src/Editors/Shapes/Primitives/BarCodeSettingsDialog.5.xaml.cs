@@ -53,10 +53,10 @@ public partial class BarCodeSettingsDialog : Window
             _Target.DataMatrixBlackWhiteInvert = _UserDefineBlackWhiteInvertCheck?.IsChecked ?? false;
             // Picking rectangle mode always resets the module ratio to 0.62 and overwrites any
             // earlier ratio.
-            if (_DataMatrixCircleModeCheck?.IsChecked == true) _Target.DataMatrixDrawMode = DataMatrixDrawMode.CircleModule;
-            else if (_DataMatrixRectangleModeCheck?.IsChecked == true) { _Target.DataMatrixDrawMode = DataMatrixDrawMode.RectangleModule; _Target.DataMatrixRectangleModuleRatio = 0.62; }
+            if (_DataMatrixCircleModeCheck?.IsChecked == true) _Target.DataMatrixDrawMode = DataMatrixDrawMode.Circle;
+            else if (_DataMatrixRectangleModeCheck?.IsChecked == true) { _Target.DataMatrixDrawMode = DataMatrixDrawMode.Rectangle; _Target.DataMatrixRectangleModuleRatio = 0.62; }
             else if (_DataMatrixPointModeCheck?.IsChecked == true) _Target.DataMatrixDrawMode = DataMatrixDrawMode.Point;
-            else _Target.DataMatrixDrawMode = DataMatrixDrawMode.Square;
+            else _Target.DataMatrixDrawMode = DataMatrixDrawMode.Normal;
 
             double mw = 0.33;
             // Parsing uses the invariant culture, so "0.5" is accepted and "0,5" fails. An invalid
@@ -118,13 +118,13 @@ public partial class BarCodeSettingsDialog : Window
                 _Target.DataMatrixDeleteCenterCount = dcn;
             _Target.DataMatrixEncoding = _DataMatrixEncodingCombo?.SelectedIndex ?? 0;
             if (_DataMatrixCircleModeCheck?.IsChecked == true)
-                _Target.DataMatrixDrawMode = DataMatrixDrawMode.CircleModule;
+                _Target.DataMatrixDrawMode = DataMatrixDrawMode.Circle;
             else if (_DataMatrixRectangleModeCheck?.IsChecked == true)
-            { _Target.DataMatrixDrawMode = DataMatrixDrawMode.RectangleModule; _Target.DataMatrixRectangleModuleRatio = 0.62; }
+            { _Target.DataMatrixDrawMode = DataMatrixDrawMode.Rectangle; _Target.DataMatrixRectangleModuleRatio = 0.62; }
             else if (_DataMatrixPointModeCheck?.IsChecked == true)
                 _Target.DataMatrixDrawMode = DataMatrixDrawMode.Point;
             else
-                _Target.DataMatrixDrawMode = DataMatrixDrawMode.Square;
+                _Target.DataMatrixDrawMode = DataMatrixDrawMode.Normal;
             // Combo index 0 maps to multiplier 1, index 1 to 2, and so on.
             _Target.DataMatrixDotMultiplier = (_DataMatrixDotMultiplierCombo?.SelectedIndex ?? 0) + 1;
             if (!ApplyQrDialogSizing())
@@ -141,7 +141,7 @@ public partial class BarCodeSettingsDialog : Window
                 // Circle mode rescales the current size by the new diameter over the diameter
                 // recorded earlier. Example: 0.5 to 0.6 scales 10 × 10 to 12 × 12. Both diameters
                 // must be above 0.0001 so the ratio never divides by zero.
-                if (_Target.DataMatrixDrawMode == DataMatrixDrawMode.CircleModule
+                if (_Target.DataMatrixDrawMode == DataMatrixDrawMode.Circle
                     && _CircleDiameterBox != null
                     && double.TryParse(_CircleDiameterBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double newDiam)
                     && newDiam > 0.0001 && _InitialCircleDiameter > 0.0001)
@@ -150,7 +150,7 @@ public partial class BarCodeSettingsDialog : Window
                     TargetWidth *= cScale;
                     TargetHeight *= cScale;
                 }
-                else if (_Target.DataMatrixDrawMode == DataMatrixDrawMode.RectangleModule)
+                else if (_Target.DataMatrixDrawMode == DataMatrixDrawMode.Rectangle)
                 {
                     // In rectangle mode the height is taken directly. The width is derived from
                     // the module width times the column count.

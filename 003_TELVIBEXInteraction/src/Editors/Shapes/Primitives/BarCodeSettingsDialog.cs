@@ -174,12 +174,12 @@ public partial class BarCodeSettingsDialog : Window
         _QrInitialPitchY = qr.CellHeight;
         // In entity-size mode the stored cell sizes may not describe the drawn symbol, so the
         // module size is derived from the code when available.
-        if (_QrInitialSizeMode == QrSizeMode.EntitySize && qr.TryGetQrModuleSize(out var pitchX, out var pitchY))
+        if (_QrInitialSizeMode == QrSizeMode.FixedFrame && qr.TryGetQrModuleSize(out var pitchX, out var pitchY))
         {
             _QrInitialPitchX = pitchX;
             _QrInitialPitchY = pitchY;
         }
-        if (QrFixedCheck is not null) QrFixedCheck.IsChecked = _QrInitialSizeMode == QrSizeMode.EntitySize;
+        if (QrFixedCheck is not null) QrFixedCheck.IsChecked = _QrInitialSizeMode == QrSizeMode.FixedFrame;
         // These texts let validation tell which fields the user actually edited.
         foreach (var box in new[] { QrFixedX, QrFixedY, QrPitchX, _CircleDiameterBox, _RectangleHeightBox })
             if (box is not null) _QrInitialSizeTexts[box] = box.Text;
@@ -202,16 +202,16 @@ public partial class BarCodeSettingsDialog : Window
         _QrDialogSize = null;
         if (!IsQrSizingTarget) return true;
         var qr = (QrCode)_Target;
-        var mode = QrFixedCheck?.IsChecked == true ? QrSizeMode.EntitySize : QrSizeMode.SymbolSize;
+        var mode = QrFixedCheck?.IsChecked == true ? QrSizeMode.FixedFrame : QrSizeMode.FixedCell;
         try
         {
             double x, y;
-            if (mode == QrSizeMode.EntitySize)
+            if (mode == QrSizeMode.FixedFrame)
             {
                 // When switching from symbol size to entity size, the baseline is the current
                 // drawn size rather than the stored code size.
-                x = Read(QrFixedX, _QrInitialSizeMode == QrSizeMode.EntitySize ? qr.CodeWidth : TargetWidth);
-                y = Read(QrFixedY, _QrInitialSizeMode == QrSizeMode.EntitySize ? qr.CodeHeight : TargetHeight);
+                x = Read(QrFixedX, _QrInitialSizeMode == QrSizeMode.FixedFrame ? qr.CodeWidth : TargetWidth);
+                y = Read(QrFixedY, _QrInitialSizeMode == QrSizeMode.FixedFrame ? qr.CodeHeight : TargetHeight);
             }
             else
             {
@@ -254,7 +254,7 @@ public partial class BarCodeSettingsDialog : Window
         qr.SizeMode = change.Mode;
         // Symbol size stores the module pitch, and entity size stores the overall width and
         // height.
-        if (change.Mode == QrSizeMode.SymbolSize) { qr.CellWidth = change.X; qr.CellHeight = change.Y; }
+        if (change.Mode == QrSizeMode.FixedCell) { qr.CellWidth = change.X; qr.CellHeight = change.Y; }
         else { qr.CodeWidth = change.X; qr.CodeHeight = change.Y; }
         return true;
     }
@@ -280,9 +280,9 @@ public partial class BarCodeSettingsDialog : Window
     /// </summary>
     private IEnumerable<(TextBox Wide, TextBox Narrow)> WideRatioPairs()
     {
-        if (_Target.Format is BarcodeFormat.Itf14 or BarcodeFormat.Upc_A or BarcodeFormat.Ean13)
+        if (_Target.Format is BarcodeFormat.ITF or BarcodeFormat.UPC_A or BarcodeFormat.EAN_13)
         { yield return (TbBar2, TbBar1); yield return (TbSpace2, TbSpace1); }
-        if (_Target.Format is BarcodeFormat.Itf14 or BarcodeFormat.Code2Of5) yield return (TbBar3, TbBar1);
+        if (_Target.Format is BarcodeFormat.ITF or BarcodeFormat.CODE_25) yield return (TbBar3, TbBar1);
     }
 
     private ComboBox? _DataMatrixDotMultiplierCombo;

@@ -55,7 +55,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             {
                 _SyncFromTarget();
                 _RefreshPreview();
-                if (_Target.Format == BarcodeFormat.Qrcode)
+                if (_Target.Format == BarcodeFormat.QR_CODE)
                     _UseUserDefineLayout();
                 else if (_Is2DFormat(_Target.Format))
                     _UseDataMatrixLayout();
@@ -97,7 +97,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                 Content = _Target.Content,
                 DataMatrixSymbolSize = _Target.DataMatrixSymbolSize,
                 DataMatrixErrorCorrectionLevel = _Target.DataMatrixErrorCorrectionLevel,
-                DataMatrixEncoding = _Target.Format == BarcodeFormat.Qrcode ? 8 : _Target.DataMatrixEncoding,
+                DataMatrixEncoding = _Target.Format == BarcodeFormat.QR_CODE ? 8 : _Target.DataMatrixEncoding,
                 UserDefineMatrixContent = _Target.UserDefineMatrixContent,
                 UserDefineRows = _Target.UserDefineRows,
                 UserDefineColumns = _Target.UserDefineColumns,
@@ -123,7 +123,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                 UserDefineRows = _Target.UserDefineRows,
                 UserDefineColumns = _Target.UserDefineColumns,
                 UserDefineDataMode = _Target.UserDefineDataMode,
-                UserDefineMatrixContent = _Target.Format == BarcodeFormat.Qrcode ? content ?? string.Empty : string.Empty,
+                UserDefineMatrixContent = _Target.Format == BarcodeFormat.QR_CODE ? content ?? string.Empty : string.Empty,
                 QuietZoneTopRatio = _ReadNonNegative(TbMarginTop, _Target.QuietZoneTopRatio),
                 QuietZoneLeftRatio = _ReadNonNegative(TbMarginLeft, _Target.QuietZoneLeftRatio),
                 QuietZoneRightRatio = _ReadNonNegative(TbMarginRight, _Target.QuietZoneRightRatio),
@@ -160,7 +160,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
         private int _GetSelectedDataMatrixEncoding()
         {
             // QR always uses encoding 8, whatever the encoding combo shows.
-            if (_Target?.Format == BarcodeFormat.Qrcode)
+            if (_Target?.Format == BarcodeFormat.QR_CODE)
                 return 8;
 
             int value = _DataMatrixEncodingCombo?.SelectedIndex ?? _Target?.DataMatrixEncoding ?? 0;
