@@ -385,7 +385,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
             else _Mixed.Remove(field);
             return;
         }
-        SetBaseline(field, field == ObjectProcessField.Effect && StageMode
+        SetBaseline(field, field == ObjectProcessField.Passes && StageMode
             ? LegacyEffective() : values);
     }
 

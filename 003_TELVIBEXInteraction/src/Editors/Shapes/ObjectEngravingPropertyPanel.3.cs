@@ -67,7 +67,7 @@ public partial class ObjectEngravingPropertyPanel : TELVIBEX.Interaction.Panels.
                 if (input.Text.External || input.Error.External) { input.Text.Protect(); input.Error.Protect(); input.Mixed.Protect(); }
                 if (input.Value.External || input.Backing.External) { input.Value.Protect(); input.Backing.Protect(); }
             }
-            InputSlots pass = _inputs[ObjectProcessField.PassesFactor];
+            InputSlots pass = _inputs[ObjectProcessField.Passes];
             // A user edit to the passes field keeps the 2.5D passes flag as it is.
             if (pass.Text.External || pass.Value.External || pass.Backing.External) Passes25D.Protect();
             // Replacing or editing the panel's baseline or mixed set after the journal was built
@@ -262,7 +262,7 @@ public partial class ObjectEngravingPropertyPanel : TELVIBEX.Interaction.Panels.
                 page._LegacyRepeatAuthored = _legacyRepeatAuthored;
                 if (_passesEdited)
                 {
-                    page._Values[ObjectProcessField.PassesFactor] = _passes.Value;
+                    page._Values[ObjectProcessField.Passes] = _passes.Value;
                     _passes.Restore(page.PassesInput);
                     // OR keeps an explicit flag already set by the general restore.
                     page._ExplicitGeneralDraft |= _explicitPasses;

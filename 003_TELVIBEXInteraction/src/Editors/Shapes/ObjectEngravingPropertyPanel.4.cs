@@ -33,7 +33,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
                 .Aggregate(ObjectProcessField.None, (all, field) => all | field);
             // Interval is left out of the per-stage overrides; Restore puts back the page's own
             // Interval bit.
-            var overrides = page._ExplicitGeneralDraft & ~ObjectProcessField.Interval;
+            var overrides = page._ExplicitGeneralDraft & ~ObjectProcessField.Passes;
             var reset = page._ResetToPen;
             var outline = page._Outline;
             var fill = page._Fill;
@@ -72,7 +72,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
             page._ResetToPen = Reset;
             // The page's own Interval bit is kept, since stage drafts never carry it; dirty fields
             // also count as explicit after restore.
-            page._ExplicitGeneralDraft = (page._ExplicitGeneralDraft & ObjectProcessField.Interval) | Explicit | DirtyFields;
+            page._ExplicitGeneralDraft = (page._ExplicitGeneralDraft & ObjectProcessField.Passes) | Explicit | DirtyFields;
             foreach (var pair in Numbers)
             {
                 // Fields that are neither dirty nor holding raw text keep the page's current value

@@ -302,14 +302,14 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
         _ResetToPen = true;
         // Passes and Carvings keep their explicit flags, and Carvings is also left out of the
         // reset below.
-        _ExplicitGeneralDraft &= ObjectProcessField.Passes | ObjectProcessField.Carvings;
+        _ExplicitGeneralDraft &= ObjectProcessField.Passes | ObjectProcessField.CarvingsPasses;
         // While _Loading is true, presenting fields is not treated as operator edits.
         // RefreshDraftState runs only after the flag is cleared.
         _Loading = true;
         try
         {
             var effective = StageEffective(true);
-            foreach (var field in StageFields.Where(static field => field != ObjectProcessField.Carvings))
+            foreach (var field in StageFields.Where(static field => field != ObjectProcessField.CarvingsPasses))
             { SetBaseline(field, effective); PresentField(field, _Inputs[field]); RaisePropertyChanged(field.ToString()); }
             Error = null;
         }

@@ -82,7 +82,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 		// For inherited reads the general-block override bits are cleared, so those values come
 		// from the inherited scope instead of this stage.
 		if (inherited) stage = new ObjectEngravingStage(stage.StageId, stage.Parameters with {
-			Overrides = stage.Parameters.Overrides & ~TELVIBEX.Core.Shapes.ObjectProcessField.GeneralBlock }, stage.RepeatCount);
+			Overrides = stage.Parameters.Overrides & ~TELVIBEX.Core.Shapes.ObjectProcessField.AllStage }, stage.RepeatCount);
 		return ObjectProcessSelectionValues.ReadStageScopes(PropertyTopologyHandoff.AcknowledgementTarget(target),
 				_Owner, TELVIBEX.Core.Laser.LaserDeviceState.CurrentType, stage)
 			.Select(scope => scope.Values).ToArray();
@@ -262,9 +262,9 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 		if (!Outline.HasValue || !Fill.HasValue || !FillFirst.HasValue) { Error = Tr.T("ObjEng_PresetMixed"); return false; }
 		// The checked casts throw OverflowException for values outside int range instead of
 		// wrapping.
-		preset = new ObjectEngravingPreset(values[ObjectProcessField.Speed], values[ObjectProcessField.Power], values[ObjectProcessField.FrequencyDivision],
-			checked((int)values[ObjectProcessField.Passes]), checked((int)values[ObjectProcessField.PointTime]),
-			checked((int)values[ObjectProcessField.FiberPulseWidth]), values[ObjectProcessField.ScanSpeed],
+		preset = new ObjectEngravingPreset(values[ObjectProcessField.Speed], values[ObjectProcessField.Power], values[ObjectProcessField.Frequency],
+			checked((int)values[ObjectProcessField.PulseWidth]), checked((int)values[ObjectProcessField.Passes]),
+			checked((int)values[ObjectProcessField.CarvingsPasses]), values[ObjectProcessField.PointTime],
 			Outline.Value, Fill.Value, FillFirst.Value);
 		try { preset.Validate(); return true; }
 		catch (InvalidDataException) { Error = Tr.T("ObjEng_PresetInvalid"); preset = null; return false; }
