@@ -15,7 +15,7 @@ namespace TELVIBEX.Interaction.Panels
         /// Created on the first Loaded and kept, so the same inner panel is reused if the control
         /// is unloaded and loaded again.
         /// </summary>
-        private EngravingParametersPropertyPanel _InnerPanel;
+        private ObjectEngravingPropertyPanel _InnerPanel;
         private readonly List<IEngravable> _CurrentTargets = new List<IEngravable>();
         private WorkspaceController _WorkspaceController;
         private System.Windows.Threading.DispatcherOperation _PendingSelectionRefresh;
@@ -31,7 +31,7 @@ namespace TELVIBEX.Interaction.Panels
         {
             if (_InnerPanel == null)
             {
-                _InnerPanel = new EngravingParametersPropertyPanel();
+                _InnerPanel = new ObjectEngravingPropertyPanel();
                 // 仅保留标刻参数页
                 _InnerPanel.UseMarkParametersOnlyMode();
                 HostPresenter.Content = _InnerPanel;

@@ -155,6 +155,28 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
     public void SetAdditionalTargets(IReadOnlyList<Core.Shapes.Shape>? targets)
         => _AdditionalTargets = targets?.ToArray() ?? [];
 
+    bool _MarkParametersOnly, _StandaloneInitialized;
+
+    /// <summary>
+    /// For the engraving panel, which hosts this page outside the property pane: only the general
+    /// (marking parameters) tab is shown, the 2.5D tab is hidden.
+    /// </summary>
+    public void UseMarkParametersOnlyMode() => _MarkParametersOnly = true;
+
+    /// <summary>
+    /// Shows the first engravable with the others as additional targets; a null first clears the
+    /// page. The page is cleaned up before each new set of targets.
+    /// </summary>
+    public void SetStandaloneTargets(IEngravable? first, List<IEngravable>? others)
+    {
+        if (_StandaloneInitialized) Cleanup();
+        _StandaloneInitialized = first is Core.Shapes.Shape;
+        if (first is not Core.Shapes.Shape shape) return;
+        SetAdditionalTargets(others?.OfType<Core.Shapes.Shape>().ToList());
+        Initialize(shape);
+        if (_MarkParametersOnly) Height25DTab.Visibility = System.Windows.Visibility.Collapsed;
+    }
+
     public double Speed
     {
         get => Read(ObjectProcessField.Speed);
