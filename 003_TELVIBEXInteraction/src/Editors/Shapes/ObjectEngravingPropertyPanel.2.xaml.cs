@@ -374,7 +374,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
             var effective = _Targets.SelectMany(target => IsUnchangedLegacy(target)
                 ? ObjectProcessSelectionValues.Read(
                     PropertyTopologyHandoff.AcknowledgementTarget(target), _Owner, LaserDeviceState.CurrentType,
-                    inherited: false).Select(value => value.CarvingsPasses)
+                    inheritRoot: false).Select(value => value.CarvingsPasses)
                 : [ProgramFor(target).Stages[_StageIndex - 1].RepeatCount])
                 .Distinct().Take(2).ToArray();
             // With no targets this is 0. Value and baseline are set together, so the field does

@@ -75,8 +75,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
             Error = TELVIBEX.Resources.Localization.Tr.T(_Body?.Layer?.IsLocked == true ? "Cmd_Layer_Lock_Description" : "UserAccess_PermissionDeniedTitle");
             return false;
         }
-        values = _TargetSources[target].ProcessRecord
-            .ReadObjectEngravingValues();
+        values = ObjectEngravingValues.Read(_TargetSources[target]);
         if (_ResetToPen)
         {
             if (!CanEditProcess)
@@ -202,6 +201,14 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
         bool needsProcess = resetBefore || _Inputs.Any(pair => FieldHasDraft(pair.Key, pair.Value));
         var heightBefore = Capture25DInput();
         var hostParts = new List<PreparedObjectEditPart>();
+        // The prepared edit stays this page's own while the edit, its targets, access and every
+        // captured input are unchanged.
+        bool ConfirmProcessMapping() => lifetime == _EditLifetime && ReferenceEquals(source, _Source)
+            && HasCurrentTarget() && CanEditGeometry && (!needsProcess || CanEditProcess)
+            && _ResetToPen == resetBefore && _ExplicitGeneralDraft == explicitBefore && Outline == outlineBefore
+            && Fill == fillBefore && FillFirst == firstBefore && Same25DInput(heightBefore)
+            && inputBefore.All(pair => _Inputs.TryGetValue(pair.Key, out var box)
+                && box.Value.Equals(pair.Value.Value) && box.Text == pair.Value.Text);
         try
         {
             // The 2.5D parts are prepared first, and any single target failing aborts the whole
@@ -230,9 +237,16 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
             _Outline = outlineBefore;
             _Fill = fillBefore;
             _FillFirst = firstBefore;
-            OnPropertyChanged(nameof(Outline), nameof(Fill), nameof(FillFirst));
+            RaisePropertyChanged(nameof(Outline)); RaisePropertyChanged(nameof(Fill)); RaisePropertyChanged(nameof(FillFirst));
             });
         return true;
+    }
+
+    /// <summary>Puts each input box back to the value and text captured before the edit.</summary>
+    void RestoreInputPresentation(Dictionary<TELVIBEX.Core.Shapes.ObjectProcessField, (double Value, string Text)> inputs)
+    {
+        foreach (var (field, (value, text)) in inputs)
+            if (_Inputs.TryGetValue(field, out var box)) { box.SetCurrentValue(ValueEditBox.ValueProperty, value); box.Text = text; }
     }
 
     void PresentAcknowledgedField(TELVIBEX.Core.Shapes.ObjectProcessField field, ValueEditBox input)

@@ -281,7 +281,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         private bool HasCaptured25DTarget() =>
             _Owner != null && _Source != null && _TargetSources.Count > 0
-            && _TargetSources.All(IsCapturedTargetSource);
+            && _TargetSources.All(IsCurrentSource);
         private bool TryPrepare25DParts(
             List<PreparedObjectEditPart> parts,
             bool includeCommonPasses = false)

@@ -221,19 +221,19 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
             .Distinct()
             .ToDictionary(
                 static config => config,
-                config => (config.ObjectEngravingValues, ObjectEngravingConfigs.PasteMarkers(config)));
+                config => (ObjectEngravingValues.Read(config), ObjectEngravingConfigs.PasteMarkers(config)));
         // Locals fix the lifetime and source at prepare time for the stack factory below.
         var lifetime = _EditLifetime;
         var source = _Source;
         var owner = _Owner!;
-        PreparedPhaseHeightEdit? height = Capture25DInput();
+        var height = Capture25DInput();
         var parts = new List<PreparedObjectEditPart>();
         Dictionary<int, ObjectProcessField> deferredByStage = [];
         var deferredPrograms = new List<(Core.Shapes.Shape Target, ObjectEngravingProgram Program, PreparedObjectEditPart Part)>();
 
         try
         {
-            if (include25D && !TryPrepare25DParts(parts, deferred: false)) return false;
+            if (include25D && !TryPrepare25DParts(parts, includeCommonPasses: false)) return false;
             foreach (var target in _Targets)
             {
                 var config = _TargetSources[target];
@@ -310,6 +310,13 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
         }
         catch (Exception ex) { Error = OperatorErrorText.Format(ex); return false; }
 
+        // The prepared edit stays valid while the edit, its targets, access, stage drafts, inputs,
+        // the legacy sources' values and the 2.5D input are as captured above.
+        bool CollectAndValidate() => lifetime == _EditLifetime && ReferenceEquals(source, _Source) && HasCurrentTarget()
+            && CanEditGeometry && (!HasOrderedProcessDraft || CanEditProcess) && before.Matches(this)
+            && inputs.All(pair => _Inputs.TryGetValue(pair.Key, out var box) && StageNumber.Read(box) == pair.Value)
+            && legacySources.All(pair => pair.Key.OrderedProgram.IsLegacy && ObjectEngravingValues.Read(pair.Key).Equals(pair.Value.Item1))
+            && Same25DInput(height);
         // Validation runs now, and the same check is handed to the edit so it can run again later.
         if (!CollectAndValidate()) return false;
         edit = new(this, owner, parts, CollectAndValidate,

@@ -201,6 +201,13 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 		var lifetime = _EditLifetime; var source = _Source; var selected = WorkspaceController.Selection.SelectedEntities.Cast<object>().ToArray();
 		var before = new GeneralDraftState(this); var programs = _TargetSources.ToDictionary(pair => pair.Key, pair => pair.Value.OrderedProgram);
 		var configs = _TargetSources.ToDictionary(pair => pair.Key, pair => ObjectEngravingValues.Read(pair.Value));
+		// The page still holds the edit this operation started on.
+		bool LoadingCurrent() => lifetime == _EditLifetime && ReferenceEquals(source, _Source);
+		// ...and the same targets, selection, programs and engraving values.
+		bool TargetsCurrent() => LoadingCurrent() && HasCurrentTarget()
+			&& WorkspaceController.Selection.SelectedEntities.Cast<object>().SequenceEqual(selected)
+			&& _TargetSources.All(pair => programs.TryGetValue(pair.Key, out var program) && ReferenceEquals(program, pair.Value.OrderedProgram)
+				&& configs.TryGetValue(pair.Key, out var values) && values.Equals(ObjectEngravingValues.Read(pair.Value)));
 		ObjectEngravingPreset preset = null;
 		// The preset is read before any dialog opens, so invalid or mixed fields fail without
 		// prompting.
