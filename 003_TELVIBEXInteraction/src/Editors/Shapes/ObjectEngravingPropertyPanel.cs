@@ -320,7 +320,9 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
         // Validation runs now, and the same check is handed to the edit so it can run again later.
         if (!CollectAndValidate()) return false;
         edit = new(this, owner, parts, CollectAndValidate,
-            () => new EngravingStack(lifetime, source), () => { });
+            () => PreparedPropertyPageEdit.Enter(() => _Applying, value =>
+            { if (lifetime != _EditLifetime || !ReferenceEquals(source, _Source)) return; _Applying = value; if (!value) RefreshDraftState(); }),
+            () => { });
         AttachDelayStageComposition(edit, deferredPrograms);
         Error = null;
         return true;
