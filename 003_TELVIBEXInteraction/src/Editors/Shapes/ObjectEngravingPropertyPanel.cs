@@ -155,6 +155,28 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
     public void SetAdditionalTargets(IReadOnlyList<Core.Shapes.Shape>? targets)
         => _AdditionalTargets = targets?.ToArray() ?? [];
 
+    bool _MarkParametersOnly, _StandaloneInitialized;
+
+    /// <summary>
+    /// For the engraving panel, which hosts this page outside the property pane: only the general
+    /// (marking parameters) tab is shown, the 2.5D tab is hidden.
+    /// </summary>
+    public void UseMarkParametersOnlyMode() => _MarkParametersOnly = true;
+
+    /// <summary>
+    /// Shows the first engravable with the others as additional targets; a null first clears the
+    /// page. The page is cleaned up before each new set of targets.
+    /// </summary>
+    public void SetStandaloneTargets(IEngravable? first, List<IEngravable>? others)
+    {
+        if (_StandaloneInitialized) Cleanup();
+        _StandaloneInitialized = first is Core.Shapes.Shape;
+        if (first is not Core.Shapes.Shape shape) return;
+        SetAdditionalTargets(others?.OfType<Core.Shapes.Shape>().ToList());
+        Initialize(shape);
+        if (_MarkParametersOnly) Height25DTab.Visibility = System.Windows.Visibility.Collapsed;
+    }
+
     public double Speed
     {
         get => Read(ObjectProcessField.Speed);
@@ -199,19 +221,19 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
             .Distinct()
             .ToDictionary(
                 static config => config,
-                config => (config.ObjectEngravingValues, ObjectEngravingConfigs.PasteMarkers(config)));
+                config => (ObjectEngravingValues.Read(config), ObjectEngravingConfigs.PasteMarkers(config)));
         // Locals fix the lifetime and source at prepare time for the stack factory below.
         var lifetime = _EditLifetime;
         var source = _Source;
         var owner = _Owner!;
-        PreparedPhaseHeightEdit? height = Capture25DInput();
+        var height = Capture25DInput();
         var parts = new List<PreparedObjectEditPart>();
         Dictionary<int, ObjectProcessField> deferredByStage = [];
         var deferredPrograms = new List<(Core.Shapes.Shape Target, ObjectEngravingProgram Program, PreparedObjectEditPart Part)>();
 
         try
         {
-            if (include25D && !TryPrepare25DParts(parts, deferred: false)) return false;
+            if (include25D && !TryPrepare25DParts(parts, includeCommonPasses: false)) return false;
             foreach (var target in _Targets)
             {
                 var config = _TargetSources[target];
@@ -288,10 +310,19 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
         }
         catch (Exception ex) { Error = OperatorErrorText.Format(ex); return false; }
 
+        // The prepared edit stays valid while the edit, its targets, access, stage drafts, inputs,
+        // the legacy sources' values and the 2.5D input are as captured above.
+        bool CollectAndValidate() => lifetime == _EditLifetime && ReferenceEquals(source, _Source) && HasCurrentTarget()
+            && CanEditGeometry && (!HasOrderedProcessDraft || CanEditProcess) && before.Matches(this)
+            && inputs.All(pair => _Inputs.TryGetValue(pair.Key, out var box) && StageNumber.Read(box) == pair.Value)
+            && legacySources.All(pair => pair.Key.OrderedProgram.IsLegacy && ObjectEngravingValues.Read(pair.Key).Equals(pair.Value.Item1))
+            && Same25DInput(height);
         // Validation runs now, and the same check is handed to the edit so it can run again later.
         if (!CollectAndValidate()) return false;
         edit = new(this, owner, parts, CollectAndValidate,
-            () => new EngravingStack(lifetime, source), () => { });
+            () => PreparedPropertyPageEdit.Enter(() => _Applying, value =>
+            { if (lifetime != _EditLifetime || !ReferenceEquals(source, _Source)) return; _Applying = value; if (!value) RefreshDraftState(); }),
+            () => { });
         AttachDelayStageComposition(edit, deferredPrograms);
         Error = null;
         return true;
@@ -302,14 +333,14 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
         _ResetToPen = true;
         // Passes and Carvings keep their explicit flags, and Carvings is also left out of the
         // reset below.
-        _ExplicitGeneralDraft &= ObjectProcessField.Passes | ObjectProcessField.Carvings;
+        _ExplicitGeneralDraft &= ObjectProcessField.Passes | ObjectProcessField.CarvingsPasses;
         // While _Loading is true, presenting fields is not treated as operator edits.
         // RefreshDraftState runs only after the flag is cleared.
         _Loading = true;
         try
         {
             var effective = StageEffective(true);
-            foreach (var field in StageFields.Where(static field => field != ObjectProcessField.Carvings))
+            foreach (var field in StageFields.Where(static field => field != ObjectProcessField.CarvingsPasses))
             { SetBaseline(field, effective); PresentField(field, _Inputs[field]); RaisePropertyChanged(field.ToString()); }
             Error = null;
         }

@@ -82,7 +82,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 		// For inherited reads the general-block override bits are cleared, so those values come
 		// from the inherited scope instead of this stage.
 		if (inherited) stage = new ObjectEngravingStage(stage.StageId, stage.Parameters with {
-			Overrides = stage.Parameters.Overrides & ~TELVIBEX.Core.Shapes.ObjectProcessField.GeneralBlock }, stage.RepeatCount);
+			Overrides = stage.Parameters.Overrides & ~TELVIBEX.Core.Shapes.ObjectProcessField.AllStage }, stage.RepeatCount);
 		return ObjectProcessSelectionValues.ReadStageScopes(PropertyTopologyHandoff.AcknowledgementTarget(target),
 				_Owner, TELVIBEX.Core.Laser.LaserDeviceState.CurrentType, stage)
 			.Select(scope => scope.Values).ToArray();
@@ -201,6 +201,13 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 		var lifetime = _EditLifetime; var source = _Source; var selected = WorkspaceController.Selection.SelectedEntities.Cast<object>().ToArray();
 		var before = new GeneralDraftState(this); var programs = _TargetSources.ToDictionary(pair => pair.Key, pair => pair.Value.OrderedProgram);
 		var configs = _TargetSources.ToDictionary(pair => pair.Key, pair => ObjectEngravingValues.Read(pair.Value));
+		// The page still holds the edit this operation started on.
+		bool LoadingCurrent() => lifetime == _EditLifetime && ReferenceEquals(source, _Source);
+		// ...and the same targets, selection, programs and engraving values.
+		bool TargetsCurrent() => LoadingCurrent() && HasCurrentTarget()
+			&& WorkspaceController.Selection.SelectedEntities.Cast<object>().SequenceEqual(selected)
+			&& _TargetSources.All(pair => programs.TryGetValue(pair.Key, out var program) && ReferenceEquals(program, pair.Value.OrderedProgram)
+				&& configs.TryGetValue(pair.Key, out var values) && values.Equals(ObjectEngravingValues.Read(pair.Value)));
 		ObjectEngravingPreset preset = null;
 		// The preset is read before any dialog opens, so invalid or mixed fields fail without
 		// prompting.
@@ -262,9 +269,9 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 		if (!Outline.HasValue || !Fill.HasValue || !FillFirst.HasValue) { Error = Tr.T("ObjEng_PresetMixed"); return false; }
 		// The checked casts throw OverflowException for values outside int range instead of
 		// wrapping.
-		preset = new ObjectEngravingPreset(values[ObjectProcessField.Speed], values[ObjectProcessField.Power], values[ObjectProcessField.FrequencyDivision],
-			checked((int)values[ObjectProcessField.Passes]), checked((int)values[ObjectProcessField.PointTime]),
-			checked((int)values[ObjectProcessField.FiberPulseWidth]), values[ObjectProcessField.ScanSpeed],
+		preset = new ObjectEngravingPreset(values[ObjectProcessField.Speed], values[ObjectProcessField.Power], values[ObjectProcessField.Frequency],
+			checked((int)values[ObjectProcessField.PulseWidth]), checked((int)values[ObjectProcessField.Passes]),
+			checked((int)values[ObjectProcessField.CarvingsPasses]), values[ObjectProcessField.PointTime],
 			Outline.Value, Fill.Value, FillFirst.Value);
 		try { preset.Validate(); return true; }
 		catch (InvalidDataException) { Error = Tr.T("ObjEng_PresetInvalid"); preset = null; return false; }
