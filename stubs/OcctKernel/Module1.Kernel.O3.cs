@@ -1095,6 +1095,7 @@ internal static unsafe partial class Module1
         public float[] Color;
         public double[] Transformation;
         public nint Drawer;
+        public nint ViewAffinity;
     }
 
     private static readonly Dictionary<nint, PresentableState> Presentables = new Dictionary<nint, PresentableState>();
@@ -1789,15 +1790,8 @@ internal static unsafe partial class Module1
 
     // V3d_View::Camera: each view keeps one camera block (the wrapper reads the projection type at
     // +112), so what is set on it stays; a new camera is orthographic (0).
-    internal static global::Graphic3d_Camera* V3d_View_Camera(global::V3d_View* view)
-    {
-        lock (ViewCameras)
-        {
-            if (!ViewCameras.TryGetValue((nint)view, out var camera))
-                ViewCameras[(nint)view] = camera = (nint)OcctKernel.Allocate(256);
-            return (global::Graphic3d_Camera*)camera;
-        }
-    }
+    internal static global::Graphic3d_Camera* V3d_View_Camera(global::V3d_View* view) =>
+        (global::Graphic3d_Camera*)OneBlockPer(ViewCameras, view);
 
     // V3d_View::Convert(Xp, Yp, X, Y, Z): the stand-in keeps no projection, so the point is the
     // origin.

@@ -1,7 +1,7 @@
 // Stand-in for the OpenCascade kernel (continued): the entries behind the structure and
 // presentation-manager members the array move preview uses. The renderer is not modelled: a
-// context's presentation manager computes no presentations, and a structure keeps only its display,
-// highlight and transformation state, beside the native block and keyed by its address.
+// context's presentation manager computes no presentations, and a structure keeps only its display
+// and highlight state, beside the native block and keyed by its address.
 #pragma warning disable CS8500
 
 internal static unsafe partial class Module1
@@ -10,8 +10,6 @@ internal static unsafe partial class Module1
     {
         public bool Displayed;
         public bool Highlighted;
-        public nint Transformation;
-        public float[] HighlightColor;
     }
 
     private static readonly Dictionary<nint, nint> ContextManagers = new Dictionary<nint, nint>();
@@ -84,16 +82,13 @@ internal static unsafe partial class Module1
 
     internal static bool Structure_IsDisplayed(global::Graphic3d_Structure* structure) => StructureOf(structure).Displayed;
 
-    internal static void Structure_Highlight(global::Graphic3d_Structure* structure, global::Graphic3d_PresentationAttributes* style)
-    {
-        var state = StructureOf(structure);
-        state.Highlighted = true;
-        float* rgb = (float*)((byte*)style + 48);
-        state.HighlightColor = new[] { rgb[0], rgb[1], rgb[2] };
-    }
+    internal static void Structure_Highlight(global::Graphic3d_Structure* structure, global::Graphic3d_PresentationAttributes* style) =>
+        StructureOf(structure).Highlighted = true;
 
     internal static bool Structure_IsHighlighted(global::Graphic3d_Structure* structure) => StructureOf(structure).Highlighted;
 
-    internal static void Structure_SetTransformation(global::Graphic3d_Structure* structure, global::TopLoc_Datum3D* datum) =>
-        StructureOf(structure).Transformation = (nint)datum;
+    /// <summary>Nothing draws the structure, so its transformation is not kept.</summary>
+    internal static void Structure_SetTransformation(global::Graphic3d_Structure* structure, global::TopLoc_Datum3D* datum)
+    {
+    }
 }

@@ -1,15 +1,13 @@
 // Stand-in for the OpenCascade kernel (continued): the entries behind the view, window, transform
 // persistence, view affinity and texture members the marking-range visuals use. No window or
-// renderer exists: each view has one driver view (identification 0, at +8) and no window, and what
-// is stored on a display object is kept beside it, keyed by its address.
+// renderer exists: each view has one driver view (identification 0, at +8) and no window; a display
+// object keeps its view affinity in its presentable state, and what only a renderer would read
+// (transform persistence, plane textures) is not kept.
 #pragma warning disable CS8500
 
 internal static unsafe partial class Module1
 {
     private static readonly Dictionary<nint, nint> ViewDriverViews = new Dictionary<nint, nint>();
-    private static readonly Dictionary<nint, nint> PresentableAffinities = new Dictionary<nint, nint>();
-    private static readonly Dictionary<nint, nint> PresentablePersistences = new Dictionary<nint, nint>();
-    private static readonly Dictionary<nint, nint> PlaneTextures = new Dictionary<nint, nint>();
 
     internal static global::Graphic3d_CView* V3d_View_View(global::V3d_View* view) =>
         (global::Graphic3d_CView*)OneBlockPer(ViewDriverViews, view);
@@ -37,25 +35,24 @@ internal static unsafe partial class Module1
 
     internal static void Presentable_SetTransformPersistence(void* presentable, void* persistence)
     {
-        lock (PresentablePersistences) PresentablePersistences[(nint)presentable] = (nint)persistence;
     }
 
     /// <summary>One affinity block per object; its mask at +8 starts with every view set.</summary>
     internal static global::Graphic3d_ViewAffinity* Presentable_ViewAffinity(void* presentable)
     {
-        lock (PresentableAffinities)
+        var state = StateOf(presentable);
+        lock (state)
         {
-            if (!PresentableAffinities.TryGetValue((nint)presentable, out var affinity))
+            if (state.ViewAffinity == 0)
             {
-                PresentableAffinities[(nint)presentable] = affinity = (nint)OcctKernel.Allocate(16);
-                *(uint*)((byte*)affinity + 8) = uint.MaxValue;
+                state.ViewAffinity = (nint)OcctKernel.Allocate(16);
+                *(uint*)((byte*)state.ViewAffinity + 8) = uint.MaxValue;
             }
-            return (global::Graphic3d_ViewAffinity*)affinity;
+            return (global::Graphic3d_ViewAffinity*)state.ViewAffinity;
         }
     }
 
     internal static void PlaneSetTexture(global::AISX_Plane* plane, global::Image_PixMap* texture)
     {
-        lock (PlaneTextures) PlaneTextures[(nint)plane] = (nint)texture;
     }
 }
