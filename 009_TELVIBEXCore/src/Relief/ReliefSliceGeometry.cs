@@ -12,7 +12,5 @@ public static class ReliefSliceGeometry
     /// The same test decides whether the slicer schedules a layer.
     /// </summary>
     public static bool IsPlaneInLayerRange(ReliefZPlanes plane, ReliefSliceOptions options)
-        => (!ReliefSlicer.UsesLegacyLayerWindow(options) ||
-            (plane.Index >= options.LayerStart && plane.Index <= options.LayerEnd)) &&
-           !(plane.WorldZMm > options.ZStartMm) && !(plane.WorldZMm < options.ZEndMm);
+        => ReliefSlicer.IsInLayerRange(options, plane.Index, plane.WorldZMm);
 }

@@ -255,7 +255,7 @@ public static partial class ReliefSlicer
         }
     }
 
-    internal static bool UsesLegacyLayerWindow(ReliefSliceOptions options)
+    private static bool UsesLegacyLayerWindow(ReliefSliceOptions options)
         => options.DotFill || options.Program is null
             || options.Program.IsLegacy;
 
@@ -267,17 +267,23 @@ public static partial class ReliefSlicer
             : options.Program ?? ReliefProcessingProgram.Legacy)
             .TryResolve(index, options, out decision);
 
+    /// <summary>
+    /// Whether a layer lies in the options' range: the legacy layer window (LayerStart..LayerEnd)
+    /// where it applies, and the explicit Z endpoints where they are set and the world Z is known.
+    /// </summary>
+    internal static bool IsInLayerRange(ReliefSliceOptions options, int index, double? worldZ)
+        => (!UsesLegacyLayerWindow(options) ||
+            (index >= options.LayerStart && index <= options.LayerEnd)) &&
+           (worldZ is not { } z ||
+            (!(z > options.ZStartMm) && !(z < options.ZEndMm)));
+
     private static bool TryStackLayerDecision(
         ReliefSliceOptions options, int index, double? worldZ,
         int? previewLayer, out ReliefLayerDecision decision,
         out bool scheduled)
     {
         bool resolved = TryLayerDecision(options, index, out decision);
-        scheduled = resolved &&
-            (!UsesLegacyLayerWindow(options) ||
-             (index >= options.LayerStart && index <= options.LayerEnd)) &&
-            (worldZ is not { } z ||
-             (!(z > options.ZStartMm) && !(z < options.ZEndMm)));
+        scheduled = resolved && IsInLayerRange(options, index, worldZ);
         // For the preview layer the decision is replaced by the inspection result and that result
         // is returned. scheduled still reports the normal schedule.
         return previewLayer == index
