@@ -43,12 +43,7 @@ namespace TELVIBEX.Interaction.Tools.Laser
         {
             get
             {
-                if (_directory is null)
-                {
-                    string? stored = CoreContext.Current?
-                        .LoadLocalSettings<LibrarySettings>(SettingsKey)?.Directory;
-                    _directory = string.IsNullOrWhiteSpace(stored) ? _customDirectory ?? DefaultDirectory : stored;
-                }
+                _directory ??= _SavedOrDefaultDirectory(CoreContext.Current);
                 return _directory;
             }
         }
@@ -68,9 +63,12 @@ namespace TELVIBEX.Interaction.Tools.Laser
         /// the default one.
         /// </summary>
         public static void RestoreSavedConfigDirectory(CoreContext? context)
+            => _directory = _SavedOrDefaultDirectory(context);
+
+        private static string _SavedOrDefaultDirectory(CoreContext? context)
         {
             string? stored = context?.LoadLocalSettings<LibrarySettings>(SettingsKey)?.Directory;
-            _directory = string.IsNullOrWhiteSpace(stored) ? _customDirectory ?? DefaultDirectory : stored;
+            return string.IsNullOrWhiteSpace(stored) ? _customDirectory ?? DefaultDirectory : stored;
         }
 
         /// <summary>
