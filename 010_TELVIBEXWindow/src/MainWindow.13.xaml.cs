@@ -32,7 +32,7 @@ namespace TELVIBEX.Window
         /// </summary>
         private async Task CommitLayerRunAutoTextHistoryAsync(PreparedLayerRun run, NormalThreeDCompilationContext context, LaserPhysicalType laserType, AutoTextMarkingState state, OccPoint initialPosition, bool initialPositionTransformed, CancellationToken ct)
         {
-            qd history = new qd();
+            AdditionalOutputHistoryPreparation history = new AdditionalOutputHistoryPreparation();
             history.state = state;
             history.ct = ct;
             if (history.state?.HasOutputHistory != true)
@@ -62,7 +62,7 @@ namespace TELVIBEX.Window
             }
             // The write runs on the thread pool. The token stops it only if cancellation happens
             // before it starts.
-            await Task.Run(new Action(history.gey), history.ct).ConfigureAwait(false);
+            await Task.Run(new Action(history.Prepare), history.ct).ConfigureAwait(false);
         }
 
         private async Task<MultiFileCc3dPreparedRun> PrepareMultiFileCc3dRunAsync(MultiFileMarkDocument manifest, MultiFileMarkItem item, CC3DExecutionMode mode, Func<bool> selectionStillActive, CancellationToken cancellationToken)
@@ -89,7 +89,7 @@ namespace TELVIBEX.Window
             else
             {
                 // A missing document reads as null and counts as no unsaved changes.
-                bool? unsavedChanges = ((Document<InteractiveEntity>)((CoreContext)current).Document)?.HasUnsavedChanges;
+                bool? unsavedChanges = ((CoreContext)current).Document?.HasUnsavedChanges;
                 flag = unsavedChanges.GetValueOrDefault();
             }
             if (flag)
@@ -172,7 +172,7 @@ namespace TELVIBEX.Window
             }
             else
             {
-                bool? unsavedChanges2 = ((Document<InteractiveEntity>)((CoreContext)current2).Document)?.HasUnsavedChanges;
+                bool? unsavedChanges2 = ((CoreContext)current2).Document?.HasUnsavedChanges;
                 flag2 = unsavedChanges2.GetValueOrDefault();
             }
             if (flag2)
@@ -311,14 +311,10 @@ namespace TELVIBEX.Window
         /// </summary>
         private async Task CommitAutoTextHistoryAsync(IReadOnlyList<TELVIBEXPenGroup> groups, NormalThreeDCompilationContext context, LaserPhysicalType laserType, AutoTextMarkingState state, Action noFieldContent, CancellationToken cancellationToken)
         {
-            pf history = new pf();
-            history.state = state;
-            history.cancellationToken = cancellationToken;
-            if (history.state?.HasOutputHistory != true)
+            if (state?.HasOutputHistory != true)
                 return;
-            CC3DProtocolTraceDocument result = await CompileAutoTextHistoryPlanAsync(groups, context, laserType, history.cancellationToken, null, null, false, noFieldContent).ConfigureAwait(false);
-            history.plan = result;
-            await Task.Run(new Action(history.gde), history.cancellationToken).ConfigureAwait(false);
+            CC3DProtocolTraceDocument plan = await CompileAutoTextHistoryPlanAsync(groups, context, laserType, cancellationToken, null, null, false, noFieldContent).ConfigureAwait(false);
+            await Task.Run(() => state.PrepareOutputHistory(plan.RuntimeOutputAttribution, cancellationToken), cancellationToken).ConfigureAwait(false);
         }
     }
 }

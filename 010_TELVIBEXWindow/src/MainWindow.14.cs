@@ -74,6 +74,11 @@ public partial class MainWindow : System.Windows.Window
     {
         internal sealed partial class bkx
         {
+            internal TiledExecutionSession qly = null!;
+            internal TiledMarkingRunCheckpoint checkpoint = null!;
+            internal bool resumeFromReconnect;
+            internal bool positionChecked;
+
             internal async Task MoveToTileAsync(TiledMarkingTile tile, CancellationToken ct)
             {
                 qly.RequireOriginalConnection(ct);

@@ -363,7 +363,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
     {
         if (allowIdleMotionFault)
         {
-            var readiness = state.ReadyForStateChange;
+            var readiness = state.ControllerReadiness;
             // This only applies when the summary holds Defective and/or AccuracyReached and no
             // other bit. Then both bits are cleared and IsLaserReady is recomputed from the
             // cleaned readiness. Defective alone is cleared to none, but Defective together with
@@ -379,7 +379,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
                     Summary = readiness.Summary & ~(CC3DSummaryStatus.Defective |
                                                    CC3DSummaryStatus.AccuracyReached)
                 };
-                state = state with { ReadyForStateChange = coordinated, IsLaserReady = coordinated.IsReady };
+                state = state with { ControllerReadiness = coordinated, IsLaserReady = coordinated.IsReady };
             }
         }
         return state.GetFailureReason(

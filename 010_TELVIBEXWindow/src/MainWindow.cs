@@ -45,7 +45,7 @@ namespace TELVIBEX.Window
         {
             // Without layer I/O, all groups form one run with a null source, so the settings below
             // are null and the layer checks are skipped.
-            IReadOnlyList<LayerIoRun> layerRuns = HasLayerIo(groups)
+            IReadOnlyList<LayerIoRun> layerRuns = RotaryCc3dOutputHost.HasLayerIo(groups)
                 ? LayerIoPlan.Partition(groups, ct)
                 : new[] { new LayerIoRun(null, groups) };
 

@@ -25,6 +25,7 @@ public partial class MainWindow
 {
     private sealed partial class ImportBusyDialogStyle
     {
+        public ImportBusyDialog dialog;
         internal void ApplyNoActivateStyle(object sender, EventArgs e) => App.ApplyUiPipelineNoActivateStyle(dialog);
     }
 

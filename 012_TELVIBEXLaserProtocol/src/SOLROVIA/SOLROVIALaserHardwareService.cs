@@ -213,6 +213,31 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     }
 
     /// <summary>
+    /// The reason the inputs block tiled or axis motion under the same rule, or null when they
+    /// pass.
+    /// </summary>
+    public string? GetTiledMotionInputFailure(ushort inputs, bool requireLaserReady = false)
+    {
+        PortMonitorConfig? config;
+        lock (_stateGate) config = _portConfig;
+        return CC3DXYInputSafety.GetFailureReason(inputs, config, requireLaserReady);
+    }
+
+    /// <summary>
+    /// The board's checks before an explicit start, on a channel of its own; they stay valid only
+    /// while the connection open at the call is still the current one.
+    /// </summary>
+    internal Task PrepareExplicitStartAsync(string devicePath, IDisposable lease, Func<ushort, bool> inputCheck,
+        CancellationToken ct)
+    {
+        var generation = CaptureConnectionEpoch().Generation;
+        return CC3DHardwareExecutor.PrepareExplicitStartAsync(devicePath, _transportFactory,
+            () => CaptureConnectionEpoch() is (var current, true) && current == generation,
+            status => ObserveExecutionSummary(devicePath, status), lease, inputCheck,
+            CC3DStartRecovery.ForLease(lease, devicePath), ct);
+    }
+
+    /// <summary>
     /// Runs one non-mutating read while the connection cannot change; it fails when the board is
     /// not connected.
     /// </summary>

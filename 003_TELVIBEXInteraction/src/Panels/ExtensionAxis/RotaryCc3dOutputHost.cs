@@ -231,7 +231,7 @@ public static class RotaryCc3dOutputHost
         });
     }
 
-    static bool HasLayerIo(IReadOnlyList<Core.Laser.TELVIBEXPenGroup>? groups) =>
+    internal static bool HasLayerIo(IReadOnlyList<Core.Laser.TELVIBEXPenGroup>? groups) =>
         groups?.Any(group => group?.Tracks?.Any(track => track?.LayerIoSource?.Settings?.IsEnabled == true) == true)
         ?? false;
 
