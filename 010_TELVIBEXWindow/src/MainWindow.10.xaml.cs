@@ -90,6 +90,18 @@ namespace TELVIBEX.Window
                     throw new InvalidOperationException(
                         "The frozen tiled layer plan changed.");
                 }
+                // The output of every finished, accepted visit counts as completed output. The
+                // collector keeps each source once, so repeating this after each visit is harmless.
+                void PersistLayers()
+                {
+                    foreach (var finished in layers!.Visits)
+                        if (finished.Finished && finished.Accepted == true)
+                            _completedOutput.AddOutput(finished.Output.Capture());
+                }
+                Task RunLayerTransitionAsync(LayerIoSource? source, LayerOutputTrigger trigger) =>
+                    WriteLayerOutputAsync(source, trigger, _layerIoExecutor!, _board,
+                        () => HasOriginalConnection, inputs => LayerInputSafe(inputs, token),
+                        _lease, token, Record);
                 _layerIoExecutor ??= new NormalThreeDCc3dExecutor(
                     _owner.CreateMarkingTransport);
                 TiledMarkingTile? currentTile = null;
@@ -110,12 +122,11 @@ namespace TELVIBEX.Window
                             : null;
                         try
                         {
-                            visit.Accepted = await CheckLayerInputAsync(
-                                _board, visit.Source, _lease,
-                                token, _layerIoExecutor,
-                                Record,
-                                reason => _bundle?.MarkHardwareBroken(reason) == true,
-                                () => _bundle?.IsHardwareBroken == true).ConfigureAwait(false);
+                            visit.Accepted = await WaitForLayerInputAsync(
+                                visit.Source, _layerIoExecutor, _board,
+                                () => HasOriginalConnection,
+                                inputs => LayerInputSafe(inputs, token),
+                                _lease, token, Record).ConfigureAwait(false);
                             RequireOriginalConnection(token);
                         }
                         finally { channelWait?.Dispose(); }

@@ -102,7 +102,7 @@ namespace TELVIBEX.Window
                                 axesUsd: 0xFFFF, interval: 40),
                             SafetyCheck = Safe,
                             InputSafetyCheck = SafeInput
-                        }, lease!, stop.Token).ConfigureAwait(false);
+                        }, lease!, LaserOperationCapability.CommandExecution, stop.Token).ConfigureAwait(false);
 
                         // The move must report a confirmed command position that equals the
                         // encoded target exactly on X, Y and Z. Anything else counts as a state
@@ -122,7 +122,7 @@ namespace TELVIBEX.Window
                             _commandRevision++;
                             _confirmationLease = lease;
                             _confirmationGateRevision = gateRevision;
-                            _confirmed = Snapshot(binding, reverseInProgress: false) with
+                            _confirmed = Snapshot(binding, confirmed: false) with
                             {
                                 HeightMm = calibratedZMm,
                                 FocusSignal = result.CommandPosition.Z,
@@ -280,7 +280,7 @@ namespace TELVIBEX.Window
                 await PrepareInitialAxisAsync(config, ct).ConfigureAwait(false);
                 EnsureSafe(ct);
                 Cc3dRotaryAxisDriver.AngleToPulses(config, 0);
-                var request = Request(config, 0, expectedCurrentPulses: null, queueStop: false, acknowledgeQueueStop: false);
+                var request = Request(config, 0, initial: null);
                 request.AxisSettings.Validate();
                 // The axis counts as stopped only if two reads 20 ms apart both report motor
                 // status 0 and the same pulse count.
@@ -296,7 +296,7 @@ namespace TELVIBEX.Window
                 if (config.AxisIndex == 3)
                 {
                     var identity = await _axis.MoveToAsync(Request(
-                        config, second.Pulses, expectedCurrentPulses: second.Pulses, queueStop: false, acknowledgeQueueStop: false), _lease, ct)
+                        config, second.Pulses, initial: second.Pulses), _lease, ct)
                         .ConfigureAwait(false);
                     EnsureSafe(ct);
                     if (identity.Pulses != second.Pulses)

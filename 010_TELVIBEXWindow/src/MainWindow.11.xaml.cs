@@ -35,7 +35,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
 
         // A timeout of 0 forces a single sample even in Wait mode; mode alone still decides
         // whether a mismatch throws.
-        bool sampleOnly = settings.InputMode == LayerInputMode.Sample || settings.InputTimeoutMilliseconds == 0;
+        bool sampleOnly = settings.InputMode == LayerInputMode.Match || settings.InputTimeoutMilliseconds == 0;
 
         ushort? inputs;
         try

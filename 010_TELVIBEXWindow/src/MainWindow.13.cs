@@ -49,15 +49,15 @@ public partial class MainWindow
                 using (RotaryProductionLogRun.ObserveLayerInputWait(
                     source?.Settings?.HasInput ?? false))
                 {
-                    result = await MainWindow.CheckLayerInputAsync(
-                        _board,
+                    result = await MainWindow.WaitForLayerInputAsync(
                         source,
+                        _ioExecutor,
+                        _board,
+                        ConnectionCurrent,
+                        bits => LayerIoInputSafe(bits, linked.Token),
                         _lease,
                         linked.Token,
-                        _ioExecutor,
-                        RotaryProductionLogRun.RecordLayerEvent,
-                        bits => LayerIoInputSafe(bits, linked.Token),
-                        ConnectionCurrent).ConfigureAwait(false);
+                        RotaryProductionLogRun.RecordLayerEvent).ConfigureAwait(false);
                 }
                 // The input wait can last a long time, so safety is checked again before the
                 // result is reported.

@@ -47,7 +47,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
                 preview,
                 context,
                 beforeProduction,
-                () => processingBar?.TiledBatchElapsed,
+                () => processingBar?.TiledActiveElapsed,
                 (outputAttribution, productionUnits) => execute(outputAttribution,
                     units =>
                     {
@@ -140,6 +140,19 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
                 ["observed"] = observed.Value,
             }, null);
         }
+    }
+
+    /// <summary>
+    /// Current while the board's connection is the one open at this call: its epoch unchanged and
+    /// still authenticated. Without the SOLROVIA service, the live and alive flags decide.
+    /// </summary>
+    private static Func<bool> LayerConnectionCurrent(LaserBoardConnection board)
+    {
+        var service = board.Service as SOLROVIALaserHardwareService;
+        var epoch = service?.CaptureConnectionEpoch();
+        return () => service is null
+            ? board.Service.IsConnectedLive && board.Service.IsDeviceAlive
+            : service.CaptureConnectionEpoch() == epoch && service.IsAuthenticated;
     }
 
     private static async Task WriteLayerOutputAsync(

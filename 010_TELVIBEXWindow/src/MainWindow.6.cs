@@ -446,11 +446,11 @@ namespace TELVIBEX.Window
                 // The stop generation is read once, before any round runs, so every round is
                 // checked against the same snapshot taken when the lease was granted.
                 var stopGeneration = Volatile.Read(in _tiledOutputStopGeneration);
-                await RunDirectTiledProductionAsync(preview, (output, completed) => RunTiledPreparedBatchAsync(plan,
+                await ExecuteTiledProductionRunAsync((output, completed) => RunTiledPreparedBatchAsync(plan,
                     frozen, copies, async (roundPlan, roundSettings, marked, token) =>
                 {
                     await ExecuteTiledRoundAsync(board, roundPlan, roundSettings, context, laserType, lease,
-                        preview, progress, token, stopGeneration: stopGeneration, outputMarked: sources =>
+                        preview, progress, token, stopGeneration: stopGeneration, completedOutput: sources =>
                         {
                             output(sources);
                             marked(sources);
@@ -460,7 +460,7 @@ namespace TELVIBEX.Window
                     // connection.
                     board = FindReconnectedTilingBoard(board.DevicePath) ?? board;
                 }, completed, ct, variableSource, (roundPlan, token) =>
-                        CompileTiledAutoTextHistoryAsync(roundPlan, context, laserType, token)));
+                        CompileTiledAutoTextHistoryAsync(roundPlan, context, laserType, token)), preview);
             }))
                 throw new InvalidOperationException(TilingText.T("Busy"));
         }

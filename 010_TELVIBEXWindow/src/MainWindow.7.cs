@@ -299,7 +299,7 @@ internal IReadOnlyList<CC3DProtocolTraceDocument> CompileTiledOffline(TiledMarki
 				else {
 					Dispatcher.Invoke(action);
 				}
-			});
+			}, null);
 			// Set only when a tile actually produced output. Stays false if layer conditions
 			// filtered everything out.
 			bool produced = false;
@@ -307,8 +307,8 @@ internal IReadOnlyList<CC3DProtocolTraceDocument> CompileTiledOffline(TiledMarki
 			await RunTiledPreparedBatchAsync(
 				plan,
 				settings,
-				repeatCopies: repeatCopies,
-				execute: async (roundPlan, roundSettings, marked, token) => {
+				copies: repeatCopies,
+				runRound: async (roundPlan, roundSettings, marked, token) => {
 					token.ThrowIfCancellationRequested();
 					if (stopGeneration != Volatile.Read(ref _tiledOutputStopGeneration)) {
 						throw new OperationCanceledException("The tiled job was stopped.", token);
@@ -323,7 +323,7 @@ internal IReadOnlyList<CC3DProtocolTraceDocument> CompileTiledOffline(TiledMarki
 					false,
 					progress: null,
 					cancellationToken: token,
-					expectedStopGeneration: stopGeneration,
+					stopGeneration: stopGeneration,
 					completedOutput: output => {
 						produced = true;
 						compiledOutputSources?.Invoke(output);

@@ -270,8 +270,8 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             // position.
             _tiledOutput = new TiledExecutionSession(
                 _owner, _board, _context, _laserType, _owner.CaptureTiledOutputSettings(),
-                _operationLease, ownsLease: false,
-                preStartSafetyVerifyAsync: VerifyMechanicalPositionAsync);
+                _operationLease, preview: false,
+                verifyAdditionalAxes: VerifyMechanicalPositionAsync);
             _owner.AttachTiledOutput(_tiledOutput);
         }
 
@@ -283,7 +283,7 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             Func<Pnt, double> resolveFocusHeight,
             CancellationToken cancellationToken) =>
             _tiledOutput!.ExecuteGroupsAsync(
-                groups, resolveFocusHeight, cancellationToken, null, recordReview: false);
+                groups, resolveFocusHeight, cancellationToken, null);
 
         /// <summary>
         /// When tiled output exists, stopping goes to the tiled session instead of the normal 3D

@@ -81,6 +81,27 @@ public partial class MainWindow
                 checkpoint);
         }
 
+        /// <summary>
+        /// Moves the stage to a logical table position on the session's connection. The target is
+        /// recorded in the checkpoint before the move and marked verified only after it returns.
+        /// </summary>
+        private async Task ReturnToPositionAsync(
+            double tableX,
+            double tableY,
+            bool manual,
+            CancellationToken cancellationToken,
+            TiledMarkingRunCheckpoint? checkpoint)
+        {
+            RequireOriginalConnection(cancellationToken);
+            checkpoint?.Position.ExpectMove(_settings, tableX, tableY);
+            var final = await _owner.MoveLogicalStageAsync(
+                _stage, _board, _settings, _preview, tableX, tableY, _lease, cancellationToken, manual)
+                .ConfigureAwait(false);
+            RequireOriginalConnection(cancellationToken);
+            _position.Arrived(final);
+            checkpoint?.Position.Verified(final);
+        }
+
         private void PublishActiveTile(int index)
             => _owner.Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -205,5 +205,54 @@ public partial class MainWindow
             return await ExecutePlanAsync(plan, focusHeightResolver, cancellationToken, checkpoint,
                 resumeFromReconnect, null).ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// Runs the plan tile by tile under the run checkpoint (a fresh one when none is given):
+        /// each tile's groups compile to one CC3D request, the stage moves to the tile, and the
+        /// request runs on the session's executor. True when any layer produced optical output.
+        /// </summary>
+        internal async Task<bool> ExecutePlanAsync(
+            TiledMarkingPlan plan,
+            Func<Pnt, double>? focusHeightResolver,
+            CancellationToken cancellationToken,
+            TiledMarkingRunCheckpoint? checkpoint,
+            bool resumeFromReconnect,
+            Action<int, int>? progress)
+        {
+            var tileMove = new bkx
+            {
+                qly = this,
+                checkpoint = checkpoint ?? new TiledMarkingRunCheckpoint(),
+                resumeFromReconnect = resumeFromReconnect
+            };
+            CC3DExecutionRequest? Compile(TiledMarkingTile tile, IReadOnlyList<TELVIBEXPenGroup> groups, CancellationToken token)
+            {
+                var trace = _owner.CompileTiledOutputGroups(groups, _context, _laserType, focusHeightResolver, token,
+                    _preview, _previewXyOnly);
+                if (trace is null)
+                    return null;
+                // A preview tile is traced once, not looped.
+                if (!TryCreateNormalThreeDExecutionRequest(_board.DevicePath, trace,
+                        _preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark, _laserType, out var request,
+                        previewLoopCount: 1, analogPowerOutput: _analogPowerOutput,
+                        builtinRedLightMode: _builtinRedLightMode, previewXyOnly: _previewXyOnly))
+                    throw new InvalidOperationException(TilingText.T("BoardError"));
+                request.InputSafetyCheck = inputs => LayerInputSafe(inputs, token);
+                return request;
+            }
+            async Task MarkAsync(TiledMarkingTile tile, IReadOnlyList<TELVIBEXPenGroup> groups, CancellationToken token)
+            {
+                var request = Compile(tile, groups, token);
+                if (request is null)
+                    return;
+                RequireOriginalConnection(token);
+                await _executor.ExecuteAsync(request, _lease, token).ConfigureAwait(false);
+                RequireOriginalConnection(token);
+            }
+            bool produced = await RunVerifiedRunAsync(tileMove.checkpoint, resumeFromReconnect, plan, Compile,
+                tileMove.MoveToTileAsync, MarkAsync, progress, cancellationToken).ConfigureAwait(false);
+            AllTilesCompleted?.Invoke();
+            return produced;
+        }
     }
 }

@@ -164,8 +164,8 @@ public partial class MainWindow
             if (preview)
                 await window.ExecuteTiledPreviewAsync(board, groups, lease, cancellation.Token, loop, builtinRedLightMode, previewXyOnly);
             else
-                await window.RunDirectTiledProductionAsync(false, (output, completed) =>
-                    window.ExecuteTiledNormalThreeDProcessingRoundAsync(board, groups, lease, cancellation.Token, null, completed, output, null, null));
+                await window.ExecuteTiledProductionRunAsync((output, completed) =>
+                    window.ExecuteTiledNormalThreeDProcessingRoundAsync(board, groups, lease, cancellation.Token, null, completed, output, null, null), false);
         }
     }
 
