@@ -387,6 +387,16 @@ public class AppContext : InteractiveContext
             Path.GetTempPath(), "TELVIBEX-Sandbox", Environment.ProcessId.ToString());
     }
 
+    /// <summary>
+    /// Keeps the exchangers' options, as the session left them, for the next start. A failure is
+    /// only traced, so closing goes on.
+    /// </summary>
+    public void SaveSettings()
+    {
+        try { ExchangeRegistry.SaveSettings(); }
+        catch (Exception ex) { Trace.TraceError($"Exchanger settings save: {ex.Message}"); }
+    }
+
     internal static void Initialize( CommandLine cmdLine )
     {
         // This must come before new AppContext(). The LocalAppDataDirectory field initializer

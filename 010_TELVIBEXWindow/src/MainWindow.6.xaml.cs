@@ -175,7 +175,7 @@ namespace TELVIBEX.Window
                 CancellationToken ct)
             {
                 MechanicalZPositionSample? sample = null;
-                await RunAsync(config, null, false, ct, sample: value => sample = value)
+                await RunAsync(config, null, false, ct, sampleObserved: value => sample = value)
                     .ConfigureAwait(false);
                 // If RunAsync completes without delivering a sample, the read is treated as a
                 // position change.
@@ -189,7 +189,7 @@ namespace TELVIBEX.Window
                 CancellationToken ct)
             {
                 ArgumentNullException.ThrowIfNull(prepareAndCommit);
-                await RunAsync(config, null, false, ct, sampleAction: async (sample, token) =>
+                await RunAsync(config, null, false, ct, sampleCommit: async (sample, token) =>
                 {
                     // Disposing the scope ends the commit whether or not preparation succeeded.
                     using var scope = CreateProgramCommit(config, sample, token);
@@ -262,7 +262,7 @@ namespace TELVIBEX.Window
                     false,
                     ct,
                     speedPercent: speedPercent,
-                    reference: reference ?? throw new ArgumentNullException(nameof(reference))
+                    expectedReference: reference ?? throw new ArgumentNullException(nameof(reference))
                 ).ConfigureAwait(false);
             }
 

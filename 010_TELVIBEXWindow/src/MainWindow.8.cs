@@ -306,7 +306,7 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         var controller = InteractiveContext.Current?.WorkspaceController;
         var document = controller?.Workspace?.Model;
         // Flushed before bodies are selected so the preview uses current 2.5D parameters.
-        if (document is not null) ModelController.FlushObject25DParameters(document);
+        if (document is not null) TELVIBEX.Interaction.Editors.Shapes.Object25DParametersPropertyPanel.Flush25DParameters(document);
         var selectionOnlyPreview = GlobalProcessingBar?.IsSelectionProcessingEnabled == true;
         var previewBodies = RedLightPreviewHelper.SelectCc3dPreviewBodies(controller, selectionOnlyPreview);
         if (previewBodies.Count == 0)
@@ -344,7 +344,7 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         var document = (_ObservedThreeDWorkflowDocument ??
             InteractiveContext.Current?.Document) as Model;
         if (document is null) return false;
-        ModelController.FlushObject25DParameters(document);
+        TELVIBEX.Interaction.Editors.Shapes.Object25DParametersPropertyPanel.Flush25DParameters(document);
         // Flushing may replace the current document; never build from a stale one.
         if (!ReferenceEquals(
                 document,

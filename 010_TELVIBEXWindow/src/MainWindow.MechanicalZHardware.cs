@@ -54,7 +54,7 @@ partial class MainWindow
                 new SystemParameters.Mm3dCalibrationZConnection(
                     connection.Board, connection.Board?.DevicePath,
                     connection.Generation, connection.Connected),
-                normalInactive: normalInactive);
+                Home: normalInactive);
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ partial class MainWindow
                     CompletionTimeoutMilliseconds = operationTimeout,
                     AllowSoftLimitRecovery = allowSoftLimitRecovery,
                     SettleMilliseconds = settle,
-                    SafetyCheck = () => TilingSafety(board, allowEstop: true)
+                    SafetyCheck = () => TilingSafety(board, true)
                         && IsObservationCurrent(observation, config)
                         && IsCoordinateReferenceCurrent(config, programReference),
                     InputSafetyCheck = inputs =>

@@ -174,8 +174,8 @@ namespace TELVIBEX.Window
             try
             {
                 TiledMarkingSettings settings = CaptureTiledOutputSettings();
-                TiledMarkingPlan plan = CreateTiledOutputPlan(groups, settings, _CurrentThreeDFieldSize, preview: false);
-                NormalThreeDCompilationContext context = _CreateNormalThreeDCompilationContext(_CurrentThreeDFieldSize, focusHeightResolver: null);
+                TiledMarkingPlan plan = CreateTiledOutputPlan(groups, settings, _CurrentThreeDFieldSize, requireDatum: false);
+                NormalThreeDCompilationContext context = _CreateNormalThreeDCompilationContext(_CurrentThreeDFieldSize);
                 LaserPhysicalType laserType = LaserDeviceState.CurrentType;
                 SaveFileDialog dialog = new()
                 {
@@ -215,7 +215,7 @@ namespace TELVIBEX.Window
                         // that output uses.
                         CC3DProtocolTraceDocument? blockProgram = CompileTiledOutputTile(
                             plan, tile, context, laserType,
-                            focusHeightResolver: null, CancellationToken.None, addPauseAfterTile: false, addRedLightFeedforward: false);
+                            focusHeightResolver: null, CancellationToken.None);
                         if (blockProgram is null)
                         {
                             continue;
@@ -412,7 +412,7 @@ namespace TELVIBEX.Window
                         passes,
                         CaptureTiledOutputSettings(),
                         _CurrentThreeDFieldSize,
-                        preview: false);
+                        requireDatum: false);
                     bool started = TryStartTiledDirectRun(LaserHardwareServiceFactory.BoardManager.ActiveBoard,
                         passes,
                         preview: true,
@@ -471,7 +471,7 @@ namespace TELVIBEX.Window
         {
             // A tiled preview is stopped through its tiled run; otherwise the
             // coordinator preview is stopped.
-            if (TryStopTiledDirectRun(userInitiated: true))
+            if (TryStopTiledDirectRun(preview: true))
             {
                 return;
             }

@@ -10,6 +10,15 @@ namespace TELVIBEX.Window;
 public partial class MainWindow
 {
     /// <summary>
+    /// Connects the board at the device path through the manager; true when a connection stands.
+    /// </summary>
+    private static async Task<bool> _ConnectBoardAsync(
+        LaserBoardManager manager,
+        string devicePath,
+        CancellationToken cancellationToken) =>
+        await manager.ConnectAsync(devicePath, cancellationToken).ConfigureAwait(false) is not null;
+
+    /// <summary>
     /// One round (copy) of a tiled job: a session over the round's settings runs the prepared plan
     /// tile by tile and then returns to the work end. A stop of the tiled output after the round's
     /// stop generation was read ends the round. The round's output is reported only when a layer
