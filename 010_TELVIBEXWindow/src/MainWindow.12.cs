@@ -224,7 +224,9 @@ public partial class MainWindow
             finally{_serial.Release();}
         }
         public Task<bool> MarkAsync(IReadOnlyList<TELVIBEXPenGroup> groups,CancellationToken ct) =>
-            MarkWithOutputAsync(groups,ct,null);
+            MarkSegmentAsync(groups,null,ct);
+        public Task<bool> MarkWithOutputAsync(IReadOnlyList<TELVIBEXPenGroup> groups,CancellationToken ct,Action<MarkOutputAttribution?> completedOutput) =>
+            MarkSegmentAsync(groups,completedOutput,ct);
         public async Task StopAsync()
         {
             try
@@ -271,6 +273,12 @@ public partial class MainWindow
                 throw new InvalidOperationException(f){Data={["CC3D.InputSnapshot"]=bits}};
             return true;
         }
+        /// <summary>
+        /// The mark request's input check: its own check first (none passes), then the layer I/O
+        /// rule, which throws with the input snapshot on a failing word.
+        /// </summary>
+        bool MarkInputSafe(ushort bits,Func<ushort,bool>? requestCheck) =>
+            (requestCheck?.Invoke(bits)??true)&&LayerIoInputSafe(bits,_stop.Token);
         public async Task BeforeLayerOutputAsync(LayerIoSource source,CancellationToken ct)
         {
             if(!_marking)throw new InvalidOperationException("Layer I/O requires a marking session.");
@@ -317,9 +325,9 @@ public partial class MainWindow
         }
         public MarkOutputAttribution? PreparedSurfaceOutputAttribution{get;private set;}
         public Task PrepareSurfaceFocusAsync(RotarySurfaceExecutionPlan plan,CancellationToken ct)
-            => PrepareSurfaceFocusCoreAsync(plan.ValidationSegments,ct,plan.IsOrdered?plan:null);
+            => PrepareSurfaceFocusAsync(plan.ValidationSegments,plan.IsOrdered?plan:null,ct);
         public Task PrepareSurfaceFocusAsync(IReadOnlyList<SegmentedRotaryMarkSegment> segments,CancellationToken ct)
-            => PrepareSurfaceFocusCoreAsync(segments,ct,null);
+            => PrepareSurfaceFocusAsync(segments,null,ct);
         private MarkOutputAttribution CompileSurfaceHistoryOutput(IReadOnlyList<TELVIBEXPenGroup> groups,CancellationToken ct)
         {
             if(!_surfaceFocusPrepared||!_surfaceHistoryTemplates.TryGetValue(groups,out var template))
