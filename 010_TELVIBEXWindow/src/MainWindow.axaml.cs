@@ -625,6 +625,7 @@ public partial class MainWindow
         }
     }
 
+#if false // repeat of ImportSurfaceGuideModel (MainWindow.15.cs), in a form whose import services no part has; the button runs that one
     private async void ThreeDImportModel_Click(object? sender, RoutedEventArgs e)
     {
         if (!CanUseSurfaceGuide())
@@ -701,6 +702,8 @@ public partial class MainWindow
             Messages.Show(ex.Message);
         }
     }
+#endif
+    private void ThreeDImportModel_Click(object? sender, RoutedEventArgs e) => ImportSurfaceGuideModel();
 
     internal void CompleteSurfaceGuideModelImport(Model document)
     {

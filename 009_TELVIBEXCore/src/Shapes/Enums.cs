@@ -32,6 +32,9 @@ public enum ShapeType
     // The extrusion's names for its input: a planar area, and 2D artwork awaiting machining.
     Area = Sketch,
     Machining = Sketch,
+    // The surface-mapping target's names: a combined solid and a boolean combination of solids.
+    Combo = Solid,
+    BooleanCombo = Solid,
 }
 
 
