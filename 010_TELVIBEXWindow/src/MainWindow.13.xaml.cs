@@ -65,7 +65,7 @@ namespace TELVIBEX.Window
             await Task.Run(new Action(history.gey), history.ct).ConfigureAwait(false);
         }
 
-        private async Task<MultiFileCc3dPreparedRun> PrepareMultiFileCc3dRunAsync(MultiFileMarkDocument manifest, MultiFileMarkItem item, CC3DExecutionMode mode, Func<bool> selectionStillActive, CancellationToken cancellationToken)
+        internal async Task<MultiFileCc3dPreparedRun> PrepareMultiFileCc3dRunAsync(MultiFileMarkDocument manifest, MultiFileMarkItem item, CC3DExecutionMode mode, Func<bool> selectionStillActive, CancellationToken cancellationToken)
         {
             od job = new od();
             job.selectionStillActive = selectionStillActive;

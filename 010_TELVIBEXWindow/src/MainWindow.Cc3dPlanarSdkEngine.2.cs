@@ -81,10 +81,9 @@ public partial class MainWindow
             var originalSize = fileInfo.Length;
             var originalModified = fileInfo.LastWriteTimeUtc;
             var importContext = new SerializationContext(SerializationScope.Import);
-            var model = Model.CreateDetachedFromFile(
+            var model = TELVIBEX.Core.Topology.Model.CreateFromFile(
                 fullPath,
-                importContext,
-                out var loadedDocumentRevision);
+                importContext);
             // Cancellation is observed only after the load has finished, and again after the
             // groups and outlines are built.
             ct.ThrowIfCancellationRequested();
@@ -110,8 +109,7 @@ public partial class MainWindow
                     config => config.RecordMarkingText ||
                         config.Kind is not (AutoTextKind.Date or AutoTextKind.Time
                             or AutoTextKind.FixedText
-                            or AutoTextKind.SerialNumber
-                            or AutoTextKind.ReplaceText)))
+                            or AutoTextKind.SerialNumber)))
             {
                 throw Error(
                     "XD_FILE_VARIABLE_SOURCE_UNSUPPORTED",
@@ -127,7 +125,7 @@ public partial class MainWindow
                 ? new PreparedDocument(
                     model,
                     allBodies,
-                    loadedDocumentRevision)
+                    originalSize)
                 : null;
             // A using declaration accepts null, so no capture is taken when there is no core
             // context or message handler. Any capture is disposed when the method returns or
@@ -786,7 +784,11 @@ public partial class MainWindow
                     lease =>
                     {
                         ct.ThrowIfCancellationRequested();
-                        session.Service.WriteDigitalOutput(mask, Polarity, high);
+                        // The board service writes one output bit; it answers false when the
+                        // write did not reach the board.
+                        if (!session.Service.SetGpioOutput(
+                                System.Numerics.BitOperations.TrailingZeroCount(mask), high))
+                            throw new InvalidOperationException("The CT3D output write did not reach the board.");
                         return Task.CompletedTask;
                     }).ConfigureAwait(false))
             {
@@ -862,14 +864,17 @@ public partial class MainWindow
                         "DEVICE_BUSY",
                         $"Finish the active {activeOperation} before using CT3D manual Z output.");
                 }
-                var runtime = _window._normalThreeDZRuntimeSession;
+                // The process-local Z session is the window's manual Z runtime, opened with the
+                // window over the board manager's selected board.
+                var runtime = _window._ManualZRuntime;
+                if (runtime is null)
+                {
+                    throw Error("DEVICE_UNAVAILABLE", "SOLROVIA could not open the process-local Z session.");
+                }
+#if false // a Z session of its own, over a library image: the window's manual Z runtime above is the one the program opens
                 if (runtime is null || runtime.Hardware?.Available != true)
                 {
                     runtime = _window._CreateZRuntimeSession();
-                    if (runtime is null)
-                    {
-                        throw Error("DEVICE_UNAVAILABLE", "SOLROVIA could not open the process-local Z session.");
-                    }
                     runtime.Initialize();
                     var initialization = runtime.LastInitializationResult;
                     // A new runtime must report itself available and have a loaded library.
@@ -893,6 +898,7 @@ public partial class MainWindow
                     // The runtime is stored only after every check has passed.
                     _window._normalThreeDZRuntimeSession = runtime;
                 }
+#endif
                 return (runtime, LoadZConfiguration());
             }, ct);
         }

@@ -128,8 +128,7 @@ public partial class MainWindow
                 // ready.
                 var safety = NormalThreeDCc3dSafetyState.Capture(session.Service);
                 var failure = safety.GetFailure(
-                    TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.RedLightPreview,
-                    requireControllerReady: true);
+                    TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.RedLightPreview);
                 var controllerReadinessFailure = failure?.IsControllerReadinessFailure == true;
                 // Controller readiness failures are replaced by a fixed message that points to
                 // device diagnostics. Other failures pass their own message through.
@@ -373,15 +372,13 @@ public partial class MainWindow
             OnWindowAsync(() =>
             {
                 EnsureWindowOpen();
-                // The READ_DEVICE_LIMITS command is device state; the manager
-                // only owns its connection lifetime and protocol gateway.
-                var service = _manager.Service;
-                var limit = service.ReadDeviceLimits();
+                // The device limits are the window's send options: the calibrated field in use
+                // and whether mechanical Z is enabled.
+                var (limit, hasZAxis) = GetSendOptions();
                 // The accepted limit range is 10 to 1000 mm inclusive.
                 if (limit < 10 || limit > 1000)
-                    throw new TELVIBEXOperationException(TELVIBEXOperationStatus.UnsupportedOperation,
-                        "READ_DEVICE_LIMITS", $"CT3D device limit {limit:0.###} mm is unsupported.");
-                return (limit, service.HasZAxis);
+                    throw Error("READ_DEVICE_LIMITS", $"CT3D device limit {limit:0.###} mm is unsupported.");
+                return (limit, hasZAxis);
             }, ct);
 
         /// <summary>Runs on the exact XD main-window UI context before any hardware work.</summary>

@@ -86,9 +86,9 @@ namespace TELVIBEX.Window
                     if (prepared.Document != null)
                     {
                         outlines = await OnWindowAsync(
-                            () => _window.BuildRedLightOutlinesFromPath(
-                                prepared.Document,
-                                requireComplete: true),
+                            () => BuildDocumentOutlines(
+                                prepared.Document.Bodies,
+                                LoadDocumentSettings()),
                             token)
                             .ConfigureAwait(false);
                     }
@@ -100,7 +100,13 @@ namespace TELVIBEX.Window
                             "The job contains no red-light outline.");
 
                     var tracks = outlines
-                        .Select(track => track.WithVaSpeed(speed))
+                        .Select(track =>
+                        {
+                            var copy = track.DeepClone();
+                            copy.MarkSpeed = speed;
+                            copy.JumpSpeed = speed;
+                            return copy;
+                        })
                         .ToList();
                     // A single pen group at zero power, with jump speed equal to travel speed, so
                     // every move runs at the requested preview speed.
@@ -148,7 +154,7 @@ namespace TELVIBEX.Window
                             CC3DExecutionMode.RedLightPreview,
                             laserType,
                             out var request,
-                            repeatCount: loop ? 1_000_000u : 1u))
+                            previewLoopCount: loop ? 1_000_000u : 1u))
                     {
                         throw Error(
                             "PREVIEW_PREPARATION_FAILED",
@@ -174,7 +180,8 @@ namespace TELVIBEX.Window
 
                     // The registration is scoped to this method, so cancellation asks the device
                     // to stop only while this run is awaited.
-                    using var registration = token.Register(request.RequestStop);
+                    using var registration = token.Register(
+                        () => _window._NormalThreeDHardwareRun.TryStopPreview(owned));
                     await owned.Completion.ConfigureAwait(false);
                     var failure = owned.Failure;
                     // A hardware failure is reported before cancellation, so a run that failed
@@ -261,6 +268,7 @@ namespace TELVIBEX.Window
                         "The SDK operation stopped before completing.");
             }
 
+#if false // repeat of WriteDigitalOutputAsync (MainWindow.Cc3dPlanarSdkEngine.2.cs), which SetDigitalOutputAsync runs
             private async Task RedLightOutputAsync(
                 DeviceSession session,
                 ushort mask,
@@ -286,6 +294,7 @@ namespace TELVIBEX.Window
                         "DEVICE_BUSY",
                         "Another SOLROVIA operation owns the CT3D output.");
             }
+#endif
         }
 
         private sealed partial class ReliefAuxiliaryCc3dBackend

@@ -38,7 +38,7 @@ internal sealed partial class MultiFileCc3dRunCoordinator
         Action<MultiFileCc3dOutcome>? completed = null)
     {
         ArgumentNullException.ThrowIfNull(prepare);
-        if (mode is not (CC3DExecutionMode.Preview or CC3DExecutionMode.Mark)) throw new ArgumentOutOfRangeException(nameof(mode));
+        if (mode is not (CC3DExecutionMode.RedLightPreview or CC3DExecutionMode.Mark)) throw new ArgumentOutOfRangeException(nameof(mode));
         Run run;
         lock (_stateGate)
         {
@@ -124,6 +124,20 @@ internal sealed partial class MultiFileCc3dRunCoordinator
         if (primary is null) return secondary;
         if (!primary.Data.Contains(key)) primary.Data[key] = secondary;
         return primary;
+    }
+
+    /// <summary>
+    /// Writes the state of a mark the controller confirmed. The mark cannot be undone, so a write
+    /// that fails becomes a persistence failure that carries the same write as its retry.
+    /// </summary>
+    private static async Task CommitConfirmedMarkAsync(Func<Task> commit)
+    {
+        try { await commit().ConfigureAwait(false); }
+        catch (MultiFileCc3dPersistenceException) { throw; }
+        catch (Exception error)
+        {
+            throw new MultiFileCc3dPersistenceException(error, () => commit().GetAwaiter().GetResult());
+        }
     }
 
     private sealed class Run
@@ -256,7 +270,7 @@ internal sealed partial class MultiFileCc3dRunCoordinator
     {
         prepared.ValidateOwner?.Invoke();
         string failure = prepared.ReadSafetyFailure!();
-        if (!string.IsNullOrWhiteSpace(failure)) throw new NormalThreeDCc3dSafetyException(failure, safetyFaultCleared: false);
+        if (!string.IsNullOrWhiteSpace(failure)) throw new NormalThreeDCc3dSafetyException(failure);
     }
 
     /// <summary>
@@ -374,7 +388,7 @@ internal sealed partial class MultiFileCc3dRunCoordinator
                 // The clock starts after the start delay and every recheck, right before output.
                 run.Output.StartClock();
                 bool outputCompleted = await ExecuteAsync(run, prepared).ConfigureAwait(false);
-                if (run.Mode == CC3DExecutionMode.Preview) outcomeCompleted = outputCompleted;
+                if (run.Mode == CC3DExecutionMode.RedLightPreview) outcomeCompleted = outputCompleted;
             }
             catch (Exception error)
             {
@@ -479,7 +493,7 @@ internal sealed partial class MultiFileCc3dRunCoordinator
             MultiFileCc3dOutcome outcome = primary is not null
                 ? MultiFileCc3dOutcome.Failed
                 : outcomeCompleted ? MultiFileCc3dOutcome.Completed
-                : run.Output?.LayerSkipped == true ? MultiFileCc3dOutcome.LayerSkipped
+                : run.Output?.LayerSkipped == true ? MultiFileCc3dOutcome.SkippedLayerConditions
                 : run.Output?.Empty == true ? MultiFileCc3dOutcome.Empty
                 : MultiFileCc3dOutcome.Interrupted;
             // The lease is released before the run is cleared, so once IsActive is false a new run

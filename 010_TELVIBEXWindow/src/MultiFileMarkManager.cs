@@ -400,7 +400,7 @@ namespace TELVIBEX.Window
 
             BoardIoMap map = BoardIoMap.ForBoardCode(boardCode);
             ConfigParametersSettings config = LoadConfig();
-            if (!PortParametersView.TryValidateSettings(config, out List<string> portIssues, ioMap: map))
+            if (!PortParametersView.TryValidateSettings(config, out List<string> portIssues, boardMap: map))
             {
                 message = Tr.F("MultiFile_Error_PortConfig", string.Join("；", portIssues));
                 return false;
@@ -595,7 +595,7 @@ namespace TELVIBEX.Window
                 }
 
                 BoardIoMap map = BoardIoMap.ForBoardCode(target.BoardModelCode);
-                if (!PortParametersView.TryValidateSettings(config, out List<string> portIssues, ioMap: map))
+                if (!PortParametersView.TryValidateSettings(config, out List<string> portIssues, boardMap: map))
                 {
                     error = Tr.F("MultiFile_Error_PortConfig", string.Join("；", portIssues));
                     return false;
@@ -1056,7 +1056,7 @@ namespace TELVIBEX.Window
                         reservation.FailClaimed(claimedLease);
                         HardwareRuntimeLog.Write(
                             "MultiFile.DispatchLaunchFailed",
-                            operatorMessage: "IO 触发的 UI 调度执行失败，错误代码：TELVIBEX-2105。",
+                            message: "IO 触发的 UI 调度执行失败，错误代码：TELVIBEX-2105。",
                             exception: ex);
                     }
                 }));
@@ -2016,8 +2016,8 @@ namespace TELVIBEX.Window
                 MultiFileMarkRunResult result = await controller!.RunMatchingAsync(
                     document!,
                     config,
-                    onCompletionSuccess: completionSignalCallback,
-                    armIoTrigger: armedAtStart);
+                    completeDeferredMarkCycle: completionSignalCallback,
+                    requirePreloadedDocument: armedAtStart);
                 if (!FinalizeCompletionHandoff(completionHandoff, operationLease, out string? signalFailure))
                 {
                     result = result with
@@ -2126,8 +2126,8 @@ namespace TELVIBEX.Window
                 item!,
                 inputValue,
                 config,
-                onCompletionSuccess: completionSignalCallback,
-                armIoTrigger: isIoTriggered || armedAtStart);
+                completeDeferredMarkCycle: completionSignalCallback,
+                requirePreloadedDocument: isIoTriggered || armedAtStart);
             if (!FinalizeCompletionHandoff(completionHandoff, operationLease, out string? signalFailure))
             {
                 result = result with

@@ -27,7 +27,7 @@ public partial class MultiFileMarkPanel : System.Windows.Controls.UserControl
 
     private bool _updatingArmCheck;
     private MultiFileMarkDocument _document = new();
-    private readonly MultiFileCc3dRunCoordinator _run = new(observer: null, CoreContext.Current);
+    private readonly MultiFileCc3dRunCoordinator _run = new(factory: null, CoreContext.Current);
     private readonly MultiFileMarkTransition _transition = new();
     private MultiFileMarkItem? _selectedItem;
     /// <summary>
@@ -45,7 +45,7 @@ public partial class MultiFileMarkPanel : System.Windows.Controls.UserControl
     internal bool HasActiveOperation => _transition.IsPending || _run.IsActive;
     internal bool IsMarkTransitionPending => _transition.IsPending;
     internal bool HasPendingPersistence => _pendingPersistence is not null;
-    internal bool IsPreviewActive => _run.ActiveMode == CC3DExecutionMode.Preview;
+    internal bool IsPreviewActive => _run.ActiveMode == CC3DExecutionMode.RedLightPreview;
     internal MultiFileMarkDocument Manifest => _document;
 
     public MultiFileMarkPanel()
@@ -403,15 +403,15 @@ public partial class MultiFileMarkPanel : System.Windows.Controls.UserControl
         var manifest = _document;
         MultiFileMarkManager.Document = manifest;
         var started = _run.TryStart(
-            preview ? CC3DExecutionMode.Preview : CC3DExecutionMode.Production,
+            preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark,
             preview ? "多文档红光预览" : "多文档加工",
             token =>
             {
                 var host = MainWindow.Current ?? throw new InvalidOperationException("主窗口未就绪。");
-                return host.PrepareMultiFileCc3dAsync(
+                return host.PrepareMultiFileCc3dRunAsync(
                     manifest,
                     item,
-                    preview ? CC3DExecutionMode.Preview : CC3DExecutionMode.Production,
+                    preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark,
                     () => !_closed && ReferenceEquals(_document, manifest) && ReferenceEquals(Volatile.Read(ref _selectedItem), item) && AppCommands.IsRegisteredMultiFileMarkOwner(this),
                     token);
             },

@@ -201,6 +201,24 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     }
 
     /// <summary>
+    /// Joins an execution request to this service: the board status its executor reads feeds the
+    /// execution summary, and a transport failure on its channel marks the board not alive, as a
+    /// failed poll does.
+    /// </summary>
+    internal void AttachExecutionObservations(CC3DExecutionRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        string devicePath = request.DevicePath;
+        request.SummaryStatusObserved = status => ObserveExecutionSummary(devicePath, status);
+        request.TransportFailureObserved = _ =>
+        {
+            lock (_stateGate)
+                if (_connected && string.Equals(_openedDevicePath, devicePath, StringComparison.OrdinalIgnoreCase))
+                    _alive = false;
+        };
+    }
+
+    /// <summary>
     /// The input rule for tiled and axis motion: latched STOP, the configured STOP inputs, door
     /// and pause always block; marking (second argument true) also needs the configured
     /// laser-ready input.
