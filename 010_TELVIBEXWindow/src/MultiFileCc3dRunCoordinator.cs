@@ -128,7 +128,9 @@ internal sealed partial class MultiFileCc3dRunCoordinator
 
     /// <summary>
     /// Writes the state of a mark the controller confirmed. The mark cannot be undone, so a write
-    /// that fails becomes a persistence failure that carries the same write as its retry.
+    /// that fails becomes a persistence failure that carries the same write as its retry (the
+    /// panel's Save runs it; it waits on a pool thread, so it never waits on the UI thread it is
+    /// called from).
     /// </summary>
     private static async Task CommitConfirmedMarkAsync(Func<Task> commit)
     {
@@ -136,7 +138,7 @@ internal sealed partial class MultiFileCc3dRunCoordinator
         catch (MultiFileCc3dPersistenceException) { throw; }
         catch (Exception error)
         {
-            throw new MultiFileCc3dPersistenceException(error, () => commit().GetAwaiter().GetResult());
+            throw new MultiFileCc3dPersistenceException(error, () => Task.Run(commit).GetAwaiter().GetResult());
         }
     }
 
