@@ -238,6 +238,7 @@ public partial class MainWindow
                         builtinRedLightMode: _builtinRedLightMode, previewXyOnly: _previewXyOnly))
                     throw new InvalidOperationException(TilingText.T("BoardError"));
                 request.InputSafetyCheck = inputs => LayerInputSafe(inputs, token);
+                _connectionService.AttachExecutionObservations(request);
                 return request;
             }
             async Task MarkAsync(TiledMarkingTile tile, IReadOnlyList<TELVIBEXPenGroup> groups, CancellationToken token)
