@@ -309,7 +309,7 @@ namespace TELVIBEX.Window
                     ModelImportService.PublishDiagnostics(importResult);
                     Exception? commitException = null;
                     if (importResult?.Success != true ||
-                        !importTarget.TryCommit(importResult, out commitException, notifyInvalidated: false))
+                        !importTarget.TryCommit(importResult, out commitException))
                     {
                         // A commit exception is shown with its details. Otherwise a generic
                         // rejection appears only when the import was not cancelled and published

@@ -284,7 +284,7 @@ public partial class MainWindow : IRotaryCc3dOutput, TELVIBEX.Interaction.Dialog
             .Select(s => s.Shape is TELVIBEX.Core.Shapes.IEngravable { Engraving: { Enable3D: true } } engravable
                 ? engravable.Engraving.Model3D as TELVIBEX.Core.Shapes.CustomBackingModel
                 : null)
-            .Select(model => model?.SurfaceMappingOptions ?? new TELVIBEX.Core.Auxiliary.SurfaceMappingOptions())
+            .Select(model => model?.Mapping ?? new TELVIBEX.Core.Auxiliary.SurfaceMappingOptions())
             .ToArray();
         // The settings key is built from hash codes, so a changed model option reloads the
         // controls.
