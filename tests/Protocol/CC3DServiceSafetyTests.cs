@@ -46,4 +46,14 @@ public class CC3DServiceSafetyTests
         recovery.BindConnection(service, service.CaptureConnectionEpoch().Generation);
         Assert.Throws<CC3DReconnectRequiredException>(recovery.EnsureConnectionCurrent);
     }
+
+    [Fact]
+    public async Task AnExplicitStartOnABoardThatIsNotConnectedIsRefusedBeforeTheBoardIsReached()
+    {
+        using var service = Service();
+        using var lease = new System.IO.MemoryStream();
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            service.PrepareExplicitStartAsync(CC3DStandInBoard.DevicePath, lease, _ => true, default));
+        Assert.Contains("板卡连接已改变", failure.Message);
+    }
 }
