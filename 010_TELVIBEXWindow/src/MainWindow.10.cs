@@ -352,12 +352,12 @@ namespace TELVIBEX.Window
 
             public Task PrepareMarkStartAsync(CancellationToken cancellationToken = default, IDisposable operationLease = null)
             {
-                return PrepareMarkStartCoreAsync(cancellationToken, operationLease, false);
+                return LaserOnAsync(false, operationLease, cancellationToken);
             }
 
             public Task PrepareModelMarkStartAsync(CancellationToken cancellationToken = default, IDisposable operationLease = null)
             {
-                return PrepareMarkStartCoreAsync(cancellationToken, operationLease, true);
+                return LaserOnAsync(true, operationLease, cancellationToken);
             }
 
             public void Invalidate()
