@@ -231,10 +231,13 @@ public partial class MainWindow
                     _preview, _previewXyOnly);
                 if (trace is null)
                     return null;
-                // A preview tile is traced once, not looped.
+                // A preview tile is traced once, not looped, and waited for as long as its trace
+                // takes.
                 if (!TryCreateNormalThreeDExecutionRequest(_board.DevicePath, trace,
                         _preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark, _laserType, out var request,
-                        previewLoopCount: 1, analogPowerOutput: _analogPowerOutput,
+                        previewLoopCount: 1,
+                        previewCompletionTimeoutMilliseconds: _preview ? ResolveNormalThreeDMarkTimeoutMilliseconds(trace) : 0,
+                        analogPowerOutput: _analogPowerOutput,
                         builtinRedLightMode: _builtinRedLightMode, previewXyOnly: _previewXyOnly))
                     throw new InvalidOperationException(TilingText.T("BoardError"));
                 request.InputSafetyCheck = inputs => LayerInputSafe(inputs, token);
