@@ -1534,9 +1534,9 @@ namespace TELVIBEX.Window
                     return;
                 }
                 var wnd = new global::TELVIBEX.Interaction.Dialogs.ExtensionAxisSetupDialog(
-                    ExtensionAxisConfig.Default, showRotationOffsetX: true,
-                    showPerformance: true,
-                    machiningDefaults: null)
+                    ExtensionAxisConfig.Default, axisIdRelevant: true,
+                    showRotary: true,
+                    marking: null)
                 {
                     Owner = MainWindow.Current
                 };

@@ -138,7 +138,7 @@ namespace TELVIBEX.Window
         /// Returns null when the view model refuses to begin an import. Once it has begun,
         /// EndModelImport runs even if the import throws.
         /// </summary>
-        private static async Task<ReliefModelImportResult?> RunReliefModelImportAsync(
+        internal static async Task<ReliefModelImportResult?> RunReliefModelImportAsync(
             System.Windows.Window owner,
             string fileName,
             string title,
