@@ -42,8 +42,6 @@ using TELVIBEX.Laser.Protocol.CC3D;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources;
 using TELVIBEX.Resources.Localization;
-using DynamicMarkingRunner = TELVIBEX.Window._3D.DynamicMarkingRunner;
-using DynamicMarkPreview = TELVIBEX.Window._3D.DynamicMarkPreview;
 using Environment = System.Environment;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
@@ -77,6 +75,7 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
         _TiledDirectPreview = preview;
         var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _TiledDirectRun = completion.Task;
+#if false // repeat of TiledDirectRun.RunAsync (MainWindow.xaml.Tiling.cs), which is built: this copy runs a dynamic runner, preview and trace player that no part declares
         async void Run() {
             try {
                 if (preview) {
@@ -176,6 +175,16 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
         }
         // Run returns at its first await; its exceptions stay inside its own try.
         Run();
+#else
+        // The run is TiledDirectRun (MainWindow.xaml.Tiling.cs): the launch lease, then the tiled
+        // preview session or the direct tiled production; it clears the cancellation and completes.
+        _ = new TiledDirectRun {
+            window = this, board = board, groups = groups, preview = preview, loop = loop,
+            routedLease = routedLease, recordOutcomeFailure = recordOutcomeFailure,
+            builtinRedLightMode = builtinRedLightMode, previewXyOnly = previewXyOnly,
+            cancellation = cancellation, completion = completion,
+        }.RunAsync();
+#endif
         return true;
     }
 

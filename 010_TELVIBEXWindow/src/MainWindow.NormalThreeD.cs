@@ -141,7 +141,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
     /// Escape stops only the run described by owned, and only while it is a preview.
     /// </summary>
     internal bool TryStopPreviewFromEscape(NormalThreeDCc3dRunCoordinator.OwnedRun owned)
-        => _NormalThreeDHardwareRun.TryStopPreview(owned, stopOnlyIfPreview: true);
+        => _NormalThreeDHardwareRun.TryStopPreview(owned);
 
     /// <summary>独立执行的 CC3D XYZ 红光预览。</summary>
     internal bool TryStartNormalThreeDHardwarePreview(
@@ -444,7 +444,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         }
         // ??= keeps any check already on the request. The same check is then used for both the
         // explicit start and the lens correction.
-        request.InputSafetyCheck ??= inputs => cc3d.IsOpticalOutputInputSafe(inputs, request.Mode);
+        request.InputSafetyCheck ??= inputs => cc3d.IsTiledMotionInputSafe(inputs, request.Mode == CC3DExecutionMode.Mark);
         // An explicit operation lease takes precedence over the request's preparation lease.
         var lease = operationLease ?? request.PreparationLease;
         // With no lease at all, the explicit start is skipped, but lens correction still runs with

@@ -84,10 +84,8 @@ namespace TELVIBEX.Window
                 NormalThreeDCc3dSafetyState.Capture(board.Service);
             // Opening the session does not require laser-ready or a clear alarm. It refuses only
             // the remaining safety conditions for marking.
-            string safetyFailure = safetyState.GetFailureReason(
-                CC3DExecutionMode.Mark,
-                markRequiresLaserReady: false,
-                previewRequiresAlarmClear: false);
+            string safetyFailure = (safetyState with { IsLaserReadyInputOk = true, IsLaserReady = true })
+                .GetFailureReason(CC3DExecutionMode.Mark);
             if (!string.IsNullOrWhiteSpace(safetyFailure))
                 throw new NormalThreeDCc3dSafetyException(safetyFailure);
             // The calibration context is built only after the board and safety checks pass.
@@ -104,6 +102,7 @@ namespace TELVIBEX.Window
                 context.HeightFocusReady
                     ? context.Profile
                     : CreateUnmeasuredExactProfile(context.CalibrationFieldSizeMm),
+                planeCorrection: null,
                 lensAffine: context.LensAffine,
                 coordinateSpanMm: context.CoordinateSpanMm,
                 areaCorrection: context.AreaCorrection);
@@ -274,7 +273,7 @@ namespace TELVIBEX.Window
             if (activeBoard == null ||
                 string.IsNullOrWhiteSpace(activeBoard.DevicePath))
             {
-                ShowCc3dAlarmNotice(
+                _ShowNormalThreeDOutputNotice(
                     Tr.T("MW_NoBoardConnected"),
                     preview);
                 return null;
@@ -293,7 +292,7 @@ namespace TELVIBEX.Window
             {
                 string marginFailure =
                     MultiBoardMarkCoordinator.ValidateTargets(
-                        [activeBoard], silencingCorrectionEnabled: false);
+                        [activeBoard]);
                 // A latched DB25 stop overrides any margin failure message. The laser-ready safety
                 // check runs only when no other failure has been found yet.
                 if (activeBoard.Service.IsDb25StopInterlockLatched)
@@ -304,9 +303,7 @@ namespace TELVIBEX.Window
                     NormalThreeDCc3dSafetyState safetyState =
                         NormalThreeDCc3dSafetyState.Capture(activeBoard.Service);
                     marginFailure = safetyState.GetFailureReason(
-                        CC3DExecutionMode.Mark,
-                        markRequiresLaserReady: true,
-                        previewRequiresAlarmClear: true);
+                        CC3DExecutionMode.Mark);
                 }
                 if (!string.IsNullOrWhiteSpace(marginFailure))
                 {
@@ -378,10 +375,12 @@ namespace TELVIBEX.Window
                     copyCompleted: null,
                     returnOriginRequested:
                         _NormalThreeDHardwareRun.CaptureOriginReturnRequest(),
+#if false // VisualCanvasControl and NotifyLaserOriginReturnFailed are declared by no part
                     canReturnOrigin: () =>
                         VisualCanvasControl.CurrentLaserOriginReturnVisualIndex != 0,
                     originReturnFailed: exception =>
                         NotifyLaserOriginReturnFailed("CC3D", exception),
+#endif
                     returnOriginOnCompletion: !preview,
                     requireAppliedCorrection: true,
                     analogPowerOutput:
@@ -401,7 +400,7 @@ namespace TELVIBEX.Window
                         ["devicePath"] = activeBoard.DevicePath,
                         ["laserType"] = LaserDeviceState.CurrentType.ToString()
                     });
-                ShowCc3dAlarmNotice(
+                _ShowNormalThreeDOutputNotice(
                     Tr.T("MW_MarkFailed"),
                     false);
                 return null;

@@ -95,7 +95,7 @@ internal sealed class NormalThreeDCc3dRunCoordinator
                 {
                     TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write(
                         "UI.3D.CC3DAdditionalFailure",
-                        fields: new System.Collections.Generic.Dictionary<string, object?>
+                        data: new System.Collections.Generic.Dictionary<string, object?>
                         {
                             ["primaryType"] = primary.GetType().FullName,
                             ["primaryMessage"] = primary.Message,
@@ -123,7 +123,7 @@ internal sealed class NormalThreeDCc3dRunCoordinator
         }
         _safetyPollIntervalMilliseconds = safetyPollIntervalMilliseconds;
     }
-    internal bool IsPreviewActive => IsActive(CC3DExecutionMode.Preview);
+    internal bool IsPreviewActive => IsActive(CC3DExecutionMode.RedLightPreview);
     internal bool IsMarkActive => IsActive(CC3DExecutionMode.Mark);
     private bool IsActive(CC3DExecutionMode mode)
     {
@@ -245,7 +245,7 @@ internal sealed class NormalThreeDCc3dRunCoordinator
         {
             try
             {
-                TELVIBEX.Common.LaserOperationCapability launchCapability = mode == CC3DExecutionMode.Preview
+                TELVIBEX.Common.LaserOperationCapability launchCapability = mode == CC3DExecutionMode.RedLightPreview
                     ? TELVIBEX.Common.LaserOperationCapability.RedLight
                     : TELVIBEX.Common.LaserOperationCapability.MarkCapableWork;
                 bool accepted = await TELVIBEX.Common.LaserOperationLaunchGate.TryRunWithLeaseAsync(
@@ -480,8 +480,7 @@ internal sealed class NormalThreeDCc3dRunCoordinator
             // of escaping the monitor.
             return new NormalThreeDCc3dSafetyException(
                 "Unable to read the active CC3D board safety state.",
-                couldNotRead,
-                connectionChanged: false);
+                couldNotRead);
         }
     }
 
@@ -517,9 +516,9 @@ internal sealed class NormalThreeDCc3dRunCoordinator
         if (stopTask is not null) await stopTask.ConfigureAwait(false);
     }
     internal bool TryStopPreview(bool returnGalvoCenter = false)
-        => TryStopOwned(null, CC3DExecutionMode.Preview, true, returnGalvoCenter);
+        => TryStopOwned(null, CC3DExecutionMode.RedLightPreview, true, returnGalvoCenter);
     internal bool TryStopPreview(OwnedRun? owned, bool returnGalvoCenter = false)
-        => owned is not null && TryStopOwned(owned, CC3DExecutionMode.Preview, true, returnGalvoCenter);
+        => owned is not null && TryStopOwned(owned, CC3DExecutionMode.RedLightPreview, true, returnGalvoCenter);
     internal bool TryStopMark()
         => TryStop(CC3DExecutionMode.Mark);
     private bool TryStop(CC3DExecutionMode mode)
@@ -584,8 +583,8 @@ internal sealed class NormalThreeDCc3dRunCoordinator
     }
     internal async Task StopPreviewAndWaitAsync(OwnedRun owned, CancellationToken ct = default)
     {
-        if (owned is null || owned.Mode != CC3DExecutionMode.Preview) return;
-        TryStopOwned(owned, CC3DExecutionMode.Preview, true);
+        if (owned is null || owned.Mode != CC3DExecutionMode.RedLightPreview) return;
+        TryStopOwned(owned, CC3DExecutionMode.RedLightPreview, true);
         // ct cancels only this wait, never the run. A stop projected as clean does not throw.
         await owned.Completion.WaitAsync(ct).ConfigureAwait(false);
         Exception? failure = owned.Failure;

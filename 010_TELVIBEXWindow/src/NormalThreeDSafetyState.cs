@@ -72,10 +72,12 @@ internal readonly record struct NormalThreeDCc3dSafetyState(
                 "The DB25 STOP interlock latched during the CC3D run.");
         }
 
+#if false // CC3DExecutionMode (012) has no PrepareOnly and nothing shows its value; nothing passes it
         if (mode is CC3DExecutionMode.PrepareOnly)
         {
             return null;
         }
+#endif
 
         if (IsDoorOpen)
         {

@@ -16,7 +16,7 @@ namespace TELVIBEX.Window
 {
     public partial class ThreeDMachiningControl : UserControl
     {
-        readonly ReliefWizardState _wizard = new ReliefWizardState();
+        ReliefWizardState _wizard = new ReliefWizardState();
         double _reliefWizardLayerHeight = 0.05;
         double _crystalWizardLayerHeight = 0.05;
         Task _zReadTask = Task.CompletedTask;
@@ -56,7 +56,7 @@ namespace TELVIBEX.Window
             IsKeyboardFocusWithinChanged += OnFocusWithinChanged;
             MouseEnter += OnEngagementMouse;
             MouseLeave += OnEngagementMouse;
-            HardwareRuntimeLog.Write("UI.25D.WizardConstructionStages", extra: new Dictionary<string, object?>
+            HardwareRuntimeLog.Write("UI.25D.WizardConstructionStages", data: new Dictionary<string, object?>
             {
                 ["xamlMs"] = xamlMs,
                 ["viewModelMs"] = viewModelMs,

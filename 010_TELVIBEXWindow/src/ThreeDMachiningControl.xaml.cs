@@ -189,7 +189,7 @@ namespace TELVIBEX.Window
             {
                 // Preview opens only after preparation passes. In the object workflow, the
                 // preparation failure text is published as an error.
-                if (TryPrepareWizardMark(preview: true, mark: false)) OnPreview(this, null!);
+                if (TryPrepareWizardMark(geometryPreview: true, forMarking: false)) OnPreview(this, null!);
                 else if (_objectWorkflow) MarkingOperationFeedback.Publish(StlStatusText.Text, isError: true);
             }
             catch (Exception ex)
@@ -386,7 +386,7 @@ namespace TELVIBEX.Window
             // The optical focus path does not need the mechanical Z axis.
             if (ReliefVm.IsOpticalFocus)
             {
-                if (!TryPrepareWizardMark(preview: false)) return;
+                if (!TryPrepareWizardMark(geometryPreview: false)) return;
                 await RunOpticalAction(null, async () => await ReliefVm.PrepareAndPositionOpticalFirstLayerAsync()).ConfigureAwait(true);
                 return;
             }
@@ -394,7 +394,7 @@ namespace TELVIBEX.Window
             // Moving focus commits any text box bound on lost focus before the inputs are
             // prepared.
             MoveToFirstLayerButton.Focus();
-            if (!TryPrepareWizardMark(preview: false) || !await FinishPendingZReadAsync().ConfigureAwait(true)) return;
+            if (!TryPrepareWizardMark(geometryPreview: false) || !await FinishPendingZReadAsync().ConfigureAwait(true)) return;
             if (IsWizardBusy || !IsLoaded) return;
             // The checkbox states are copied right before the move, so the move uses what the
             // operator sees.
