@@ -61,7 +61,7 @@ public partial class MainWindow
         // XY-only, no fixed focus, a 3D surface height mapping, a reference height, and finite
         // calibrated Z limits with minimum strictly below maximum.
         if (!context.HeightFocusReady || context.IsXyOnly || context.FixedFocusS.HasValue
-            || mapper.HeightMappingKind != DynamicFocusHeightMappingKind.SurfaceMm3d
+            || mapper.HeightMappingKind != DynamicFocusHeightMappingKind.Mm3dStfPiecewiseLinear
             || !mapper.HasReferenceHeight
             || !double.IsFinite(mapper.MinimumCalibratedZMm)
             || !double.IsFinite(mapper.MaximumCalibratedZMm)
@@ -174,6 +174,21 @@ public partial class MainWindow
             .GroupBy(track => track.RotarySurfaceCut.SourceEdgeIdentity)
             .ToDictionary(group => group.Key, group => group.ToArray());
         var qualification = new RotarySurfaceTailQualification(context);
+        // Exact equality, no tolerance.
+        static bool SamePoint(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b) => a.SquareDistance(b) == 0;
+        // The X, Y and final focus the effective mapper (with the correction grid) commands for the
+        // point; a clamped height, a saturated focus or a point outside the field resolves to
+        // nothing.
+        bool TryCanonicalFocus(TELVIBEX.Occt.Pnt point, out (short X, short Y, short Z) focus)
+        {
+            focus = default;
+            DynamicFocusPointResult mapped;
+            try { mapped = effective.MapPointMm(point.X, point.Y, point.Z); }
+            catch (InvalidOperationException) { return false; }
+            if (mapped.HeightWasClamped || mapped.FocusWasSaturated) return false;
+            focus = (mapped.XDac, mapped.YDac, mapped.FinalFocusDac);
+            return true;
+        }
         foreach (LaserTrack track in surfaceTracks)
         {
             ct.ThrowIfCancellationRequested();
@@ -362,7 +377,7 @@ public partial class MainWindow
         if (target is not null && !_surfaceFaceWholeModelOverride)
         {
             var sourceLayout = sources
-                .Select(body => body.Backing)
+                .Select(body => (body.Shape as IEngravable)?.Engraving?.Model3D)
                 .OfType<CustomBackingModel>()
                 .FirstOrDefault(model => model.TargetBodyGuid == target.Guid &&
                                          model.FaceLayout is not null);

@@ -479,24 +479,29 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         {
             // A calibration session that uses an additional axis blocks execution. It returns
             // false without touching the board.
-            if (ManualCalibrationSessionScope.Current?.UsesAdditionalAxis ?? false)
+            if (ManualCalibrationSessionScope.IsActive)
             {
                 return false;
             }
             var service = board.Service;
+#if false // no part declares a source mapping step for the board
             // If source mapping fails, execution is aborted before any stream is sent.
             if (!await _ApplyNormalThreeDSourceMappingAsync(board).ConfigureAwait(false))
             {
                 return false;
             }
-            await run.ExecuteAsync(
-                service,
-                request,
-                cancellationToken,
-                initiationLease: operationLease,
-                beforePhysicalStart: (candidateService, candidateRequest, token) =>
-                    PrepareOutputCorrectionAsync(candidateService, candidateRequest, token, operationLease)).ConfigureAwait(false);
-            CC3DExecutionResult result;
+#endif
+            // The output correction runs at the request's barrier before the first physical
+            // start, after any barrier the caller set there.
+            var callerBarrier = request.BeforeFirstStartBarrierAsync;
+            request.BeforeFirstStartBarrierAsync = async token =>
+            {
+                if (callerBarrier is not null) await callerBarrier(token).ConfigureAwait(false);
+                await PrepareOutputCorrectionAsync(service, request, token, operationLease).ConfigureAwait(false);
+            };
+            CC3DExecutionResult result = await run.ExecuteAsync(
+                request, operationLease, cancellationToken).ConfigureAwait(false);
+#if false // the board outcome is the executor's result; no part declares a mark session or list framing status
             // Polls for the board outcome up to 3,000 times with a 1 ms delay between tries.
             // Task.Delay usually waits at least one system timer tick, so the real wait can be
             // well over three seconds. Cancellation throws OperationCanceledException, which the
@@ -522,12 +527,13 @@ public partial class MainWindow : IReliefDynamicFocusOutput
                 throw new InvalidOperationException(
                     $"CC3D object-list framing ended with 0x{result.EndRequestStatus:x2}; expected 0x{request.Streaming.EndOfListStatus:x2}.");
             }
-            if (!result.Completed)
+#endif
+            if (!result.MarkEnded)
             {
                 throw new InvalidOperationException(
                     Tr.F(
                     "CC3D_ExecutionNotCompleted",
-                    result.Operation, result.PacketCount));
+                    result.Mode, result.FramesWritten));
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -105,9 +105,9 @@ private async void OnImportStl(object sender, RoutedEventArgs e) {
  // is abandoned.
  if ((IsCrystalWizard || ReliefAutoFitImportCheckBox.IsChecked == true) && !TryCommitCrystalFit()) return;
  var window = System.Windows.Window.GetWindow(this);
- if (await PromptImportModel(window, false, false,
-     autoFitOverride: IsCrystalWizard ? null : ReliefAutoFitImportCheckBox.IsChecked == true,
-     requestedProcessModeIndex: ReliefVm.IsCrystalWorkspaceActive ? 1 : (int?)null)) {
+ if (await TryImportReliefModelAsync(false, false,
+     requestedProcessModeIndex: ReliefVm.IsCrystalWorkspaceActive ? 1 : (int?)null,
+     autoFitOverride: IsCrystalWizard ? null : ReliefAutoFitImportCheckBox.IsChecked == true, window)) {
   RefreshImportedModelUi();
   UpdateWizardNavigation();
  }
@@ -118,9 +118,9 @@ private async void OnImportGrayscale(object sender, RoutedEventArgs e) {
  if (await PromptImportGrayscale(System.Windows.Window.GetWindow(this))) { await FitImportedWizardModelAsync(); RefreshImportedModelUi(); UpdateWizardNavigation(); }
 }
 private void OnImportPhoto(object sender, RoutedEventArgs e) { if (RejectDuringMarking(Tr.T("ThreeD_Action_ImportPhoto"))) return; ReliefVm.PromptSelectPhoto(System.Windows.Window.GetWindow(this)); RefreshImportedModelUi(); }
-public static Task<bool> PromptImportStl(System.Windows.Window owner) => PromptImportModel(owner, false);
-public static Task<bool> PromptImportGrayscale(System.Windows.Window owner) => PromptImportModel(owner, true);
-internal static Task<bool> PromptImportSurfaceModel(System.Windows.Window owner) => PromptImportModel(owner, false, true);
+public static Task<bool> PromptImportStl(System.Windows.Window owner) => TryImportReliefModelAsync(false, false, null, null, owner);
+public static Task<bool> PromptImportGrayscale(System.Windows.Window owner) => TryImportReliefModelAsync(true, false, null, null, owner);
+internal static Task<bool> PromptImportSurfaceModel(System.Windows.Window owner) => TryImportReliefModelAsync(false, true, null, null, owner);
 /// <summary>
 /// Returns true only when the selection manager changed. The old handler is removed before the new
 /// one is added, so events never arrive twice.

@@ -24,7 +24,7 @@ namespace TELVIBEX.Window
         /// Returns true only when a model was imported. Every early exit (failed fit check,
         /// cancelled dialog, changed document, busy import, failed import) returns false.
         /// </summary>
-        private async Task<bool> TryImportReliefModelAsync(
+        private static async Task<bool> TryImportReliefModelAsync(
             bool grayscale,
             bool normalSurface,
             int? requestedProcessModeIndex,
@@ -133,6 +133,12 @@ namespace TELVIBEX.Window
                 MessageBoxImage.Warning);
             return false;
         }
+
+        /// <summary>
+        /// A normal-surface model is imported under the same conditions as any file into the
+        /// current document.
+        /// </summary>
+        private static bool CanImportNormalModel() => ExchangeCommands.ImportFileToModel.CanExecute();
 
         /// <summary>
         /// Returns null when the view model refuses to begin an import. Once it has begun,

@@ -30,4 +30,9 @@ public sealed class RotarySurfaceCutFragment
     public Pnt RetainedEdgeEndAtThisPose { get; }
     public double SourceStartFraction { get; }
     public double SourceEndFraction { get; }
+    /// <summary>
+    /// The whole source edge is kept at this pose: no generated tail, from fraction 0 to 1.
+    /// </summary>
+    public bool IsCompleteSourceEdgeObservation =>
+        !IsGeneratedTerminalTail && SourceStartFraction == 0d && SourceEndFraction == 1d;
 }
