@@ -64,8 +64,8 @@ namespace TELVIBEX.Window
             _RefreshThreeDWorkflow();
             var context = _CreateNormalThreeDCompilationContext(_CurrentThreeDFieldSize, null);
             var laserType = LaserDeviceState.CurrentType;
-            var analog = LoadCc3dAnalogPowerOutput(CC3DExecutionMode.Normal, laserType);
-            await PrepareNormalAutoTextHistoryAsync(penGroups, context, laserType, autoTextState, cancellationToken, noFieldContent);
+            var analog = LoadCc3dAnalogPowerOutput(CC3DExecutionMode.Mark, laserType);
+            await CommitAutoTextHistoryAsync(penGroups, context, laserType, autoTextState, noFieldContent, cancellationToken);
             MarkPipelineTimingLog.Write(operationId, "StageCompleted", "CC3D.F2.CompilationContext", stopwatch.ElapsedMilliseconds, null, null, null);
             stopwatch.Restart();
 
@@ -117,11 +117,11 @@ namespace TELVIBEX.Window
                 // The board check compares object references. A reconnect that replaces the
                 // service's connection object fails it, even for the same physical device. The
                 // copy callback converts the long count to int.
-                if (!TryCreateNormalThreeDExecutionRequest(board.DevicePath, document, CC3DExecutionMode.Normal, laserType, out var request,
+                if (!TryCreateNormalThreeDExecutionRequest(board.DevicePath, document, CC3DExecutionMode.Mark, laserType, out var request,
                         1000000, 0, repeatCopies,
                         copyCompleted == null ? null : new Action<long>(copies => copyCompleted((int)copies)),
                         returnOriginRequested,
-                        () => ReferenceEquals(LaserProtocolServices.GetLaserService().BoardConnection, board),
+                        () => ReferenceEquals(LaserHardwareServiceFactory.BoardManager.ActiveBoard, board),
                         error => originReturnFailureObserved?.Invoke(error),
                         true, true, true, analog, false, null, false, null))
                     throw new InvalidOperationException($"CC3D marking does not support laser type {LaserDeviceState.CurrentType}.");
@@ -136,6 +136,7 @@ namespace TELVIBEX.Window
             }
         }
 
+#if false // repeats: RunTiledAsync has no caller and reads fields declared nowhere; IsNormalThreeDMarkModeActive is built in MainWindow.4.xaml.cs, IsTiledOutputActive in MainWindow.TiledWorkspace.cs
         /// <summary>
         /// Marks tiles through a reconnect-aware runner. Later attempts resume from the
         /// checkpoint's next tile, and a stop request or board change ends the run.
@@ -315,6 +316,7 @@ namespace TELVIBEX.Window
         private bool IsNormalThreeDMarkModeActive => IsThreeDExportProfileActive;
 
         private bool IsTiledOutputActive => _markProductionMode == MarkProductionMode.Tiled;
+#endif
 
     }
 }
