@@ -486,7 +486,7 @@ namespace TELVIBEX.Window
             }
             if (!_objectWorkflow && HasPendingReliefLayerHeightEdit())
             {
-                ObserveRoutedMarkAsync(CommitLayerHeightAndStartAsync(routedLaunchLease));
+                ObserveRoutedMarkAsync(ApplyLayerHeightAsync(routedLaunchLease));
                 return;
             }
             StartPreparedReliefMark(routedLaunchLease);
