@@ -512,10 +512,10 @@ namespace TELVIBEX.Window
                                     masterConfig.MinSpeedMmPerS,
                                     textPreflightState,
                                     hatchPreflightState,
-                                    preflight: true,
-                                    operationId: markOperationId,
-                                    eventName: "Mark.BuildPenGroups.Preflight");
-                            penGroups = preflightBuild.PenGroups;
+                                    prepareAutoText: true,
+                                    diagnosticId: markOperationId,
+                                    diagnosticStage: "Mark.BuildPenGroups.Preflight");
+                            penGroups = preflightBuild.Groups;
                             markBuildStats = preflightBuild.Statistics;
                         }
                     }

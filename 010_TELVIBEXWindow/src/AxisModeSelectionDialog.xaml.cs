@@ -98,7 +98,7 @@ public partial class AxisModeSelectionDialog: Dialog
                         ? MarkingWorkspaceMode.MultiHead
                         : threeDActive
                             ? MarkingWorkspaceMode.ThreeD
-                            : MarkingWorkspaceMode.Plane;
+                            : MarkingWorkspaceMode.None;
         // Priority order: extension, rotary, tiling, multi-head, 3D. The crystal flag only chooses
         // which card is highlighted in the extension case. Plane highlights nothing and hides the
         // exit button.
@@ -121,7 +121,7 @@ public partial class AxisModeSelectionDialog: Dialog
                 MarkCurrent(ThreeDEntry, ThreeDCurrent);
                 break;
         }
-        ExitModeButton.Visibility = activeMode == MarkingWorkspaceMode.Plane ? Visibility.Collapsed : Visibility.Visible;
+        ExitModeButton.Visibility = activeMode == MarkingWorkspaceMode.None ? Visibility.Collapsed : Visibility.Visible;
         ExitModeButton.Content = UiLocalization.T(MainWindow.MarkingWorkspaceExitKey(activeMode, crystalActive));
     }
 

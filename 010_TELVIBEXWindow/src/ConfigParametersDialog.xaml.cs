@@ -696,8 +696,8 @@ namespace TELVIBEX.Window
             // means ReferenceStf, and anything else means DynamicFocus.
             if (string.IsNullOrWhiteSpace(lensPath) || Mm3dLensConfigParser.Load(lensPath).IsBlank)
                 wizard.SessionState.Method = CalibrationMethodChoice.SelectedIndex == 1
-                    ? Mm3dWizardMethod.ReferenceStf
-                    : Mm3dWizardMethod.DynamicFocus;
+                    ? Mm3dWizardMethod.Grid
+                    : Mm3dWizardMethod.Proportional;
             wizard.RefreshAllSessionFields();
             if (tool != Mm3dCalibrationTool.Guided)
             {
@@ -802,7 +802,7 @@ namespace TELVIBEX.Window
             bool confirmed = TryConfirmSettings();
             if (confirmed)
                 MainWindow.Current?.RefreshNormalThreeDFieldFromRuntimeSettings(
-                    applySettings: true, managerOnly: true);
+                    true, true);
             return confirmed;
         }
 
@@ -849,7 +849,7 @@ namespace TELVIBEX.Window
                     originalScene.RememberAreaCorrectionForBinding(
                         checkedPackage.Lens.SourceSha256, checkedPackage.Grid.SourceSha256, previousArea);
             }
-            Mm3dLensPackageService.StageBinding(_settings, _editScene, checkedPackage, setCorrection: true);
+            Mm3dLensPackageService.StageBinding(_settings, _editScene, checkedPackage, true);
             _settings.GetCalibrationScene(_editScene).ActiveOpticalBinding =
                 OpticalLensBindingSnapshot.Create(checkedPackage, null, null, null);
             // Keyed by scene and field, so staging a second package for the same field replaces
@@ -932,7 +932,7 @@ namespace TELVIBEX.Window
                     validated.PhysicalFieldSizeMm == sceneSettings.AreaSizeMm &&
                     string.Equals(validated.LensPath, lensPath, StringComparison.OrdinalIgnoreCase))
                     RequireSameCalibrationContent(validated, package);
-                sceneSettings.ActiveOpticalBinding?.ValidatePackage(package, optical: true);
+                sceneSettings.ActiveOpticalBinding?.ValidatePackage(package, true);
                 // A preset field of 0 means there is no preset. In that case the binding snapshot
                 // is created from the package that was just checked.
                 if (sceneSettings.ActiveOpticalBinding == null && sceneSettings.ActiveLensPresetFieldMm == 0)
@@ -984,7 +984,7 @@ namespace TELVIBEX.Window
                 // Retention must not change the content. After that the binding is staged again,
                 // pointing at the retained path, not the original location.
                 RequireSameCalibrationContent(item.Package, retained);
-                Mm3dLensPackageService.StageBinding(settings, item.Scene, retained, setCorrection: item.Optical);
+                Mm3dLensPackageService.StageBinding(settings, item.Scene, retained, item.Optical);
                 if (item.Optical)
                     settings.GetCalibrationScene(item.Scene).ActiveOpticalBinding =
                         OpticalLensBindingSnapshot.Create(retained, null, null, null);
@@ -1746,7 +1746,7 @@ namespace TELVIBEX.Window
                     if (opticalBinding is not null &&
                         opticalBinding.PhysicalFieldMm == activeField &&
                         string.Equals(opticalBinding.GridPath, path, StringComparison.OrdinalIgnoreCase))
-                        opticalBinding.ValidatePackage(package, optical: true);
+                        opticalBinding.ValidatePackage(package, true);
                     if (_validatedAreaCorrectionPackages.TryGetValue(_editScene, out var previousPackage) &&
                         previousPackage.PhysicalFieldSizeMm == package.PhysicalFieldSizeMm &&
                         string.Equals(previousPackage.LensPath, package.LensPath, StringComparison.OrdinalIgnoreCase))
@@ -1861,7 +1861,7 @@ namespace TELVIBEX.Window
                     settings, board.Service, forceCorrectionDownload);
             }
             MainWindow.Current?.RefreshNormalThreeDFieldFromRuntimeSettings(
-                applySettings: false, managerOnly: false);
+                false, false);
         }
 
         /// <summary>

@@ -23,10 +23,10 @@ internal static partial class ConfigParametersSettingsExtensions
             case TELVIBEX.Core.Laser.BoardModelInfo.LaserKind.Fiber:
                 laserType = LaserDeviceType.Fiber;
                 return true;
-            case TELVIBEX.Core.Laser.BoardModelInfo.LaserKind.Uv:
+            case TELVIBEX.Core.Laser.BoardModelInfo.LaserKind.UV:
                 laserType = LaserDeviceType.UV;
                 return true;
-            case TELVIBEX.Core.Laser.BoardModelInfo.LaserKind.Co2:
+            case TELVIBEX.Core.Laser.BoardModelInfo.LaserKind.CO2:
                 laserType = LaserDeviceType.CO2;
                 return true;
             // Unknown kinds return false, and the CO2 out value is then a placeholder callers must
@@ -188,13 +188,13 @@ internal static partial class ConfigParametersSettingsExtensions
         var portConfig = snapshot.ToPortMonitorConfig();
         return ConfigurationApplies.EnqueueAsync(
             service,
-            epoch.Epoch,
-            $"{epoch.BoardId}|{path?.ToUpperInvariant()}|{forceCorrectionDownload}|{serializedSnapshot}",
+            epoch.Generation,
+            $"{epoch.Valid}|{path?.ToUpperInvariant()}|{forceCorrectionDownload}|{serializedSnapshot}",
             async token =>
             {
                 token.ThrowIfCancellationRequested();
                 var current = cc3dService.CaptureConnectionEpoch();
-                if (current.Epoch != epoch.Epoch || current.BoardId != epoch.BoardId
+                if (current.Generation != epoch.Generation || current.Valid != epoch.Valid
                     || !string.Equals(path, cc3dService.OpenedDevicePath,
                         StringComparison.OrdinalIgnoreCase))
                 {
@@ -202,7 +202,7 @@ internal static partial class ConfigParametersSettingsExtensions
                         "The board connection changed before its configuration completed.", token);
                 }
                 ApplyCommonHardwareSettings(snapshot, service);
-                if (epoch.BoardId)
+                if (epoch.Valid)
                 {
                     await cc3dService.ApplyLensCorrectionAsync(
                         snapshot.ResolveDeviceCorrectionGrid(),
@@ -215,8 +215,8 @@ internal static partial class ConfigParametersSettingsExtensions
                 // as applied only when the same connection lasted through the whole write
                 // sequence.
                 var currentAfterWrites = cc3dService.CaptureConnectionEpoch();
-                if (currentAfterWrites.Epoch != epoch.Epoch
-                    || currentAfterWrites.BoardId != epoch.BoardId
+                if (currentAfterWrites.Generation != epoch.Generation
+                    || currentAfterWrites.Valid != epoch.Valid
                     || !string.Equals(path, cc3dService.OpenedDevicePath,
                         StringComparison.OrdinalIgnoreCase))
                 {
@@ -232,7 +232,7 @@ internal static partial class ConfigParametersSettingsExtensions
                 // guide start. It uses the caller's token, not the queue token.
                 cancellationToken.ThrowIfCancellationRequested();
                 var current = cc3dService.CaptureConnectionEpoch();
-                if (current.Epoch != epoch.Epoch || current.BoardId != epoch.BoardId
+                if (current.Generation != epoch.Generation || current.Valid != epoch.Valid
                     || !string.Equals(path, cc3dService.OpenedDevicePath,
                         StringComparison.OrdinalIgnoreCase))
                 {

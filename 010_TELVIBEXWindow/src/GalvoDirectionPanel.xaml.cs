@@ -31,7 +31,7 @@ public partial class GalvoDirectionPanel : UserControl
 
     private static ConfigParametersSettings ReadSettings()
     {
-        var settings = AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(ConfigParametersSettings.StorageKey);
+        var settings = AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>("ConfigParametersSettings");
         return settings.ResolveRuntimeSettings();
     }
 

@@ -185,8 +185,8 @@ namespace TELVIBEX.Window
                 switch (BoardModelInfo.LaserKindOf(code))
                 {
                     case BoardModelInfo.LaserKind.Fiber: LaserFiber.IsChecked = true; break;
-                    case BoardModelInfo.LaserKind.Yag:   LaserYAG.IsChecked = true; break;
-                    case BoardModelInfo.LaserKind.Co2:   LaserCO2.IsChecked = true; break;
+                    case BoardModelInfo.LaserKind.YAG:   LaserYAG.IsChecked = true; break;
+                    case BoardModelInfo.LaserKind.CO2:   LaserCO2.IsChecked = true; break;
                 }
             }
             finally { _suppress = false; }
@@ -573,7 +573,7 @@ namespace TELVIBEX.Window
             // Save runs first so the dialog works on the current unsaved edits. This writes into
             // the cached settings immediately.
             Save(_settings);
-            var dlg = new TestLaserDialog(_settings, analog: true) { Owner = System.Windows.Window.GetWindow(this) };
+            var dlg = new TestLaserDialog(_settings, analogOnly: true) { Owner = System.Windows.Window.GetWindow(this) };
             // The dialog may change the full-scale values, so the boxes are refreshed only when it
             // returns true.
             if (dlg.ShowDialog() == true)
@@ -589,7 +589,7 @@ namespace TELVIBEX.Window
         {
             if (_settings == null) return;
             Save(_settings);
-            var dlg = new TestLaserDialog(_settings, analog: false) { Owner = System.Windows.Window.GetWindow(this) };
+            var dlg = new TestLaserDialog(_settings, analogOnly: false) { Owner = System.Windows.Window.GetWindow(this) };
             if (dlg.ShowDialog() == true)
             {
                 // Only the fiber fields are refreshed from the settings.

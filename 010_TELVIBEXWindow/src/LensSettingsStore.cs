@@ -202,7 +202,7 @@ private ConflictPlan PrepareConflicts(
                 group=group.Select(entry=>WithSerial(entry,changed)).ToArray();
                 continue;
             }
-            if(decision.Action!=LensConflictAction.Replace)
+            if(decision.Action!=LensConflictAction.ReplaceOrAdd)
             {
                 throw new InvalidDataException("未知的镜头冲突处理选项。");
             }
@@ -767,7 +767,7 @@ internal Entry Copy(Entry source,string name,string serialNumber,string remarks)
         // the external lens. Activating a provisional flat scene could program
         // the hardware even when the saved tuple for that scene is invalid.
         Mm3dLensPackageService.StageBinding(settings,entry.Scene,
-            preset.Package,consumeAreaTuning:true);
+            preset.Package,true);
         CalibrationSet calibration=settings.GetOpticalCalibration();
         calibration.ActiveLensPresetId=entry.Id;
         calibration.ActiveLensPresetSerialNumber=preset.SerialNumber;

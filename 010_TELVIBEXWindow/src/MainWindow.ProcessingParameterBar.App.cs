@@ -496,8 +496,8 @@ namespace TELVIBEX.Window
                 bodies,
                 request.MaxSpeed,
                 request.MinSpeed,
-                nTraj: null,
-                nJump: null,
+                autoTextState: null,
+                autoRotateHatchState: null,
                 false,
                 run.DiagnosticId,
                 "Mark.Wrapped.LiveFallback");

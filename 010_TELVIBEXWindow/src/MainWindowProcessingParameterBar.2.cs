@@ -76,7 +76,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             // is therefore non-null.
             return workspace.HasValue && workspace.GetValueOrDefault() switch
             {
-                MarkingWorkspaceMode.Normal or MarkingWorkspaceMode.NormalThreeD => owner.IsNormalThreeDMarkModeActive,
+                MarkingWorkspaceMode.None or MarkingWorkspaceMode.ThreeD => owner.IsNormalThreeDMarkModeActive,
                 // 多头只能运行自身的 Layout Preview，不能借用普通 TA3。
                 MarkingWorkspaceMode.MultiHead => !MainWindow.IsMultiHeadWorkspaceBusy,
                 // 多文件的预览语义尚未实现；禁用是当前真实能力。
@@ -146,15 +146,15 @@ public partial class MainWindowProcessingParameterBar : UserControl
             MainWindow owner = ResolveModeOwner();
             MarkRunContext run = Volatile.Read(in _activeMarkRun);
             // Red shows Stop while a hardware preview or a multi-head preview cancellation is
-            // live, and Launching while red light is starting.
+            // live, and Preparing while red light is starting.
             ProcessingAction redState = owner?.IsNormalThreeDHardwarePreviewActive == true || _cc3dMultiHeadPreviewCancellation != null
                 ? ProcessingAction.Stop
-                : _redLightLaunching ? ProcessingAction.Launching : ProcessingAction.RedLight;
-            // A run that exists but cannot yet be stopped by hotkey shows Launching, not Mark.
+                : _redLightLaunching ? ProcessingAction.Preparing : ProcessingAction.RedLight;
+            // A run that exists but cannot yet be stopped by hotkey shows Preparing, not Mark.
             ProcessingAction markState = owner?.IsNormalThreeDHardwareMarkActive == true
                     || run?.IsStopOrStoppingForHotkey == true
                 ? ProcessingAction.Stop
-                : run == null ? ProcessingAction.Mark : ProcessingAction.Launching;
+                : run == null ? ProcessingAction.Mark : ProcessingAction.Preparing;
             return (redState, markState);
         }
     }

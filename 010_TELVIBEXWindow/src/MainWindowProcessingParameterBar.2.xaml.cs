@@ -656,7 +656,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
         {
             penGroups = MarkJobBuilder.BuildPenGroups(
             bodies, penConfigs, LaserDeviceState.CurrentType, maxSpeedMmPerS, minSpeedMmPerS,
-                autoFillBladeSpeedGates: true,
+                preserveBodyOrder: true,
                 sortSettings.ReversePath, autoTextState, prepareAutoText, autoRotateHatchState,
                 respectLayerOutput);
 

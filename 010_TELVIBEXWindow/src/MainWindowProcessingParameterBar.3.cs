@@ -71,7 +71,7 @@ namespace TELVIBEX.Window
             BoardManager.BoardDisconnected += OnBoardDisconnected;
             UpdateBoardSelectionUi();
             // Restoring the active board profile on load does not write mark targets back.
-            ActivateBoardProfile(BoardManager.ActiveBoard, persistMarkTargets: false);
+            ActivateBoardProfile(BoardManager.ActiveBoard, false);
 
             LaserDeviceState.Changed -= OnLaserStateChangedBar;
             LaserDeviceState.Changed += OnLaserStateChangedBar;
@@ -133,7 +133,7 @@ namespace TELVIBEX.Window
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
             StopF2Preparation();
-            CancelPendingMarkRestart(emitCancellation: true);
+            CancelPendingMarkRestart(invalidateRunning: true);
             // Cancelling here means a preview that is still waiting to hand over to marking cannot
             // resume once this bar has been removed.
             _cc3dPreviewToMark.Cancel();   // 等待期间被移除 → 不悬空
@@ -189,7 +189,7 @@ namespace TELVIBEX.Window
             // 取消多幅预览 CT — 避免窗口关闭后悬空后台任务继续下发振镜命令
             _cc3dMultiHeadPreviewCancellation?.Cancel();
             // 停止多幅双光显示
-            StopMultiHeadRedLight(_activeRedLightTargets, emitCancellation: false);
+            StopMultiHeadRedLight(_activeRedLightTargets, forMarking: false);
 
             // 若红光正在运行则停止
             try

@@ -357,9 +357,9 @@ public partial class MainWindowProcessingParameterBar : UserControl
             // A hardware apply failure is logged with the device path and does not reach the UI.
             HardwareRuntimeLog.Write(
                 "CC3D.BoardProfile.Failed",
-                detail: null,
-                extras: new Dictionary<string, object?> { ["devicePath"] = expectedDevicePath },
-                ex: ex);
+                message: null,
+                data: new Dictionary<string, object?> { ["devicePath"] = expectedDevicePath },
+                exception: ex);
         }
     }
 
@@ -585,7 +585,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
                 return;
 
             ResolveModeOwner()?.RefreshNormalThreeDFieldFromRuntimeSettings(
-                force: true, keepZAbsolute: true);
+                true, true);
 
             // 用户可能改了 RedLightStyle — 重新读 cfg 同步 toggle 显示
             bool? newStyle = TryReadStyleFromCfg();

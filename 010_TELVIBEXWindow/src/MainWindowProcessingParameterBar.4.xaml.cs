@@ -148,8 +148,8 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 bodies,
                                 cfgSnap.MaxSpeedMmPerS,
                                 cfgSnap.MinSpeedMmPerS,
-                                operationId: run.DiagnosticId,
-                                stage: "Mark.BuildPenGroups.Continuous");
+                                diagnosticId: run.DiagnosticId,
+                                diagnosticStage: "Mark.BuildPenGroups.Continuous");
                         }
                         catch (InvalidOperationException planEx)
                         {
@@ -190,6 +190,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                     int ccPassesPerCopy = MarkingPassCount.ForGroups(prebuiltPenGroups);
                     int ccReportedCopies = 0;
                     long ccReportedPasses = 0;
+                    long ccReportedMilliseconds = 0;
                     Interlocked.Exchange(ref _ccPendingTimeMs, 0L);
                     _ccActive = true;
                     // The backend reports a running total of finished copies, not a count per
@@ -206,11 +207,13 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             firstCopyTimed = false;
                             lastCopyActiveElapsed = _markExecutionClock.Elapsed;
                         }
-                        Volatile.Write(ref _ccPendingProgress, new ContinuousMarkingProgress
-                        {
-                            CompletedCopies = completedCopies,
-                            ElapsedMilliseconds = (_markExecutionClock.Elapsed - lastCopyActiveElapsed).TotalMilliseconds
-                        });
+                        Volatile.Write(ref _ccPendingProgress, new ContinuousMarkingProgress(completedCopies,
+                            ccReportedPasses + (long)Math.Max(0, completedCopies - ccReportedCopies) * ccPassesPerCopy));
+                        // The pending time takes only what elapsed since the last report, so the
+                        // drain counts each millisecond once.
+                        long elapsedMilliseconds = (long)(_markExecutionClock.Elapsed - lastCopyActiveElapsed).TotalMilliseconds;
+                        Interlocked.Add(ref _ccPendingTimeMs, elapsedMilliseconds - ccReportedMilliseconds);
+                        ccReportedMilliseconds = elapsedMilliseconds;
                         int newCopies = completedCopies - ccReportedCopies;
                         if (newCopies > 0)
                         {
@@ -256,7 +259,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             try
                             {
                                 // The continuous 3D session logs every copy under round index 0.
-                                ProductionLogCopyOutput? continuousLogOutput = workpieceLog?.ObserveExecution(0L);
+                                ProductionLogWorkpieceSession.OutputObserver? continuousLogOutput = workpieceLog?.ObserveExecution(0L);
                                 continuousSucceeded = await c.ResolveModeOwner().ExecuteNormalThreeDProcessingRoundAsync(
                                     targets[0],
                                     prebuiltPenGroups!,
@@ -291,9 +294,10 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             continuousSucceeded = await svc
                                 .StartContinuousProcessingMultiGroupAsync(
                                     prebuiltPenGroups!,
-                                    config: markingConfig,
-                                    repeatCount: continuousCopyCap,
-                                    onCompletedCopies: continuousCompletedCopies);
+                                    null,
+                                    markingConfig,
+                                    continuousCopyCap,
+                                    continuousCompletedCopies);
                         }
                     }
                     finally
@@ -407,8 +411,8 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     cfgSnap.MinSpeedMmPerS,
                                     roundAutoTextState,
                                     roundAutoRotateState,
-                                    operationId: run.DiagnosticId,
-                                    stage: "Mark.BuildPenGroups.Round");
+                                    diagnosticId: run.DiagnosticId,
+                                    diagnosticStage: "Mark.BuildPenGroups.Round");
                             }
                             catch (AutoTextInputCanceledException)
                             {
@@ -445,7 +449,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     run.DiagnosticId,
                                     "Rejected",
                                     "Mark.Round",
-                                    reason: "OutOfRangeDeclined");
+                                    status: "OutOfRangeDeclined");
                                 break;
                             }
 
@@ -478,13 +482,13 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                         // This is taken before the increment below, so the first round is logged
                         // as index 0.
                         int roundIndex = completedRounds;
-                        ProductionLogCopyOutput? logRoundOutput = workpieceLog?.ObserveExecution(roundIndex);
+                        ProductionLogWorkpieceSession.OutputObserver? logRoundOutput = workpieceLog?.ObserveExecution(roundIndex);
                         var logRoundCompleted = ObserveProductionCopies(
                             workpieceLog,
                             roundIndex,
                             () => _markExecutionClock.Elapsed,
-                            completedCopies: null,
-                            outputObserver: logRoundOutput);
+                            onCompleted: null,
+                            objectOutput: logRoundOutput);
                         // With several boards, the start is only left to the backends when every
                         // board can signal it. 3D output always uses the fallback here.
                         bool backendSignalsStart = !normalThreeDOutput
@@ -506,7 +510,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 {
                                     await multiHeadCc3dSession.ExecuteAsync(
                                         groupsForRound!,
-                                        TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.Normal,
+                                        TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.Mark,
                                         run.OperationLease,
                                         ct,
                                         continuous: false,
@@ -572,11 +576,11 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     multiBoardResult = await MultiBoardMarkCoordinator.StartStitchedAsync(
                                         targets,
                                         tilePlan,
-                                        config: markingConfig,
-                                        markDelay: !cfgSnap.NoRedLightDuringMarking,
-                                        useMarkDelay: !continuousLoop,
-                                        watchdogIntervalMs: 3000,
-                                        cancellationToken: ct);
+                                        markingConfig,
+                                        allowRedLight: !cfgSnap.NoRedLightDuringMarking,
+                                        runPostProcess: !continuousLoop,
+                                        ackTimeoutMs: 3000,
+                                        ct: ct);
                                 }
                             }
                             else
@@ -584,11 +588,12 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 multiBoardResult = await MultiBoardMarkCoordinator.StartAsync(
                                     targets,
                                     groupsForRound!,
-                                    config: markingConfig,
-                                    markDelay: !cfgSnap.NoRedLightDuringMarking,
-                                    useMarkDelay: !continuousLoop,
-                                    watchdogIntervalMs: 3000,
-                                    cancellationToken: ct);
+                                    null,
+                                    markingConfig,
+                                    allowRedLight: !cfgSnap.NoRedLightDuringMarking,
+                                    runPostProcess: !continuousLoop,
+                                    ackTimeoutMs: 3000,
+                                    ct: ct);
                             }
                             roundSucceeded = multiBoardResult.Success;
                         }
@@ -596,9 +601,10 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                         {
                             roundSucceeded = await svc.StartProcessingMultiGroupAsync(
                                 groupsForRound!,
-                                config: markingConfig,
-                                watchdogIntervalMs: 3000,
-                                restartHardwareForFirstPass: true);
+                                null,
+                                markingConfig,
+                                ackTimeoutMs: 3000,
+                                runPostProcess: true);
                         }
 
                         roundOperationClock.Stop();
@@ -754,14 +760,14 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                 // logged and reported in place of the wrapper.
                 Exception? owned = MarkingCancellationFailure.Resolve(ex);
                 Exception markFailure = owned ?? ex;
-                run.ObserveProductionFailure(markFailure, returnedWorkpieces: false);
+                run.ObserveProductionFailure(markFailure, stopFailure: false);
                 markRunFailed = true;
                 markFailureStage = "Mark.Run.Exception";
                 MarkPipelineTimingLog.Write(
                     run.DiagnosticId,
                     "Error",
                     "Mark.Run",
-                    reason: "Error",
+                    status: "Error",
                     exception: ex);
                 // An origin-return failure that was already shown is not notified a second time.
                 if (!run.WasOriginReturnFailureReported(markFailure))
@@ -784,7 +790,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                 _multiBoardMarkSession = false;
                 if (didAnyMark)
                 {
-                    c.PersistCount(force: true);
+                    c.PersistCount(true);
                 }
 
                 if (didAnyMark)
@@ -896,13 +902,13 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                     bool restartQueued = await run.CompleteAndTakeQueuedRestartAsync();
                     try
                     {
-                        // A failure raised while stopping is logged with returnedWorkpieces set.
+                        // A failure raised while stopping is logged as a stop failure.
                         // It only raises its own notification when nothing earlier in the run was
                         // already flagged or notified.
                         Exception? cause = run.StopFailure;
                         if (cause is not null)
                         {
-                            run.ObserveProductionFailure(cause, returnedWorkpieces: true);
+                            run.ObserveProductionFailure(cause, stopFailure: true);
                             bool notify = !markRunFailed
                                 && !_hwFailureNotifiedThisRun;
                             markRunFailed = true;
@@ -913,7 +919,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 run.DiagnosticId,
                                 "Error",
                                 "Mark.Stop",
-                                reason: "Error",
+                                status: "Error",
                                 exception: cause);
                             if (notify)
                             {
@@ -932,7 +938,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             run.DiagnosticId,
                             "Completed",
                             "Mark.Run",
-                            reason: markRunFailed
+                            status: markRunFailed
                                 ? "Failed"
                                 : markStoppedByLayerConditions
                                     ? didAnyMark ? "StoppedAfterLayerConditions" : "SkippedLayerConditions"

@@ -248,7 +248,7 @@ namespace TELVIBEX.Window
                 diagnosticId,
                 eventName,
                 "Mark.Timer",
-                metadata: new Dictionary<string, object?>
+                data: new Dictionary<string, object?>
                 {
                     ["sessionId"] = sessionId,
                     ["elapsedMs"] = (long)Math.Max(0, elapsed.TotalMilliseconds),

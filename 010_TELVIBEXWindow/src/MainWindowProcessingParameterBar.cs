@@ -351,7 +351,7 @@ namespace TELVIBEX.Window
         internal void EndTiledBatchTiming()
         {
             StopMarkTimerSession();
-            PersistCount(force: true);
+            PersistCount(true);
         }
 
         void StartF2Preparation()
@@ -493,7 +493,7 @@ namespace TELVIBEX.Window
                 // and the profile activation must both hold before the dialog opens.
                 if (!BoardManager.SelectBoard(target.DevicePath)
                     || !ReferenceEquals(BoardManager.ActiveBoard, target)
-                    || !ActivateBoardProfile(target, activateScene: true))
+                    || !ActivateBoardProfile(target, true))
                 {
                     throw new InvalidOperationException(Tr.T("ReferenceUi_HeadProfileUnavailable"));
                 }
@@ -518,9 +518,9 @@ namespace TELVIBEX.Window
                 {
                     BoardManager.SelectBoard(previous.DevicePath);
                 }
-                ActivateBoardProfile(BoardManager.ActiveBoard, activateScene: true);
+                ActivateBoardProfile(BoardManager.ActiveBoard, true);
                 ResolveModeOwner()?.RefreshNormalThreeDFieldFromRuntimeSettings(
-                    refreshJob: true, refreshOccurrences: true);
+                    true, true);
                 ResolveModeOwner()?.Docking?.RefreshProcessingBarMode();
             }
         }
@@ -576,9 +576,9 @@ namespace TELVIBEX.Window
             {
                 // Counts are cumulative across the preceding batches, and negative counts count as
                 // zero. Example: preceding 40 and count 5 reports 45.
-                session.ObserveCumulativeOutput(checked(
-                        precedingCopies + Math.Max(0, count)), activeElapsed(),
-                    objectOutput);
+                session.CompleteCopies(checked(
+                        precedingCopies + Math.Max(0, count)), activeElapsed());
+                objectOutput?.ConfirmCopies(Math.Max(0, count));
                 onCompleted?.Invoke(count);
             };
         }

@@ -51,7 +51,7 @@ namespace TELVIBEX.Window
             SaveSettings();
             WriteStyleToCfg((RedLightShowOutline.IsChecked == true)
                 ? RedLightStyle.BoundingBox
-                : RedLightStyle.Point);
+                : RedLightStyle.Contour);
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace TELVIBEX.Window
             catch { }
         }
 
-        private void StopMultiHeadRedLight(IReadOnlyList<LaserBoardConnection> targets, bool forMarking)
+        private void StopMultiHeadRedLight(IReadOnlyList<LaserBoardConnection> targets, bool forMarking = false)
         {
             // A null list counts as empty. A failure on one board does not stop the others from
             // being stopped, and the active target list is cleared in all cases.

@@ -185,9 +185,9 @@ namespace TELVIBEX.Window
         internal static void SetCompact(Button button, ProcessingAction action,
             Key key, string hint = null)
         {
-            // NotStarted and AlreadyStarted share one "unavailable" icon.
-            var iconKey = action is ProcessingAction.NotStarted
-                or ProcessingAction.AlreadyStarted
+            // RedLightUnavailable and MarkUnavailable share one "unavailable" icon.
+            var iconKey = action is ProcessingAction.RedLightUnavailable
+                or ProcessingAction.MarkUnavailable
                     ? "Processing-Unavailable"
                     : "Processing-" + action;
             // The image is reloaded only when its tagged key changes, so repeated refreshes do not
@@ -213,8 +213,8 @@ namespace TELVIBEX.Window
             if (button.Content is not ProcessingActionContent content)
                 button.Content = content = new ProcessingActionContent();
             content.Action = action;
-            var iconKey = action is ProcessingAction.NotStarted
-                or ProcessingAction.AlreadyStarted
+            var iconKey = action is ProcessingAction.RedLightUnavailable
+                or ProcessingAction.MarkUnavailable
                     ? "Processing-Unavailable"
                     : "Processing-" + action;
             // The icon is recreated only on a key change.

@@ -455,7 +455,7 @@ internal static class RedLightPreviewHelper
             // wait and output tracks are dropped.
             var contourTracks = tracks?
                 .Where(track => track != null
-                                && track.FillStyle == TELVIBEX.Core.Shapes.HatchStyle.Contour
+                                && track.FillStyle == TELVIBEX.Core.Shapes.HatchStyle.None
                                 && !track.IsDelayOnly
                                 && !track.IsInputWait
                                 && !track.IsOutputWrite

@@ -123,8 +123,8 @@ public static class RotaryFollowArtwork
                 var shape = body.Shape ?? throw new CaptureException(RotaryFollowArtworkError.ReadFailed);
                 // Text is skipped unless it is a detached explicit body. Skipped shapes are not
                 // counted and leave no signature entry.
-                if ((shape.ShapeType == ShapeType.Text && !(explicitBodies != null && body.OwnerDocument == null)) ||
-                    shape.ShapeType == ShapeType.Group2D ||
+                if ((shape is Text && !(explicitBodies != null && body.OwnerDocument == null)) ||
+                    shape is Group2D ||
                     LightweightBoundsHelper.IsWorkspaceHiddenShape(shape))
                     continue;
                 // Any bitmap fails the whole capture instead of being dropped silently.

@@ -629,7 +629,7 @@ namespace TELVIBEX.Window
                 var window = viewer.Window();
                 if (window == null)
                     return false;
-                window.Size(out sw, out sh);
+                window.Size(ref sw, ref sh);
             }
             catch
             {

@@ -435,7 +435,7 @@ public partial class TestLaserDialog : System.Windows.Window
             FirstPulseSuppressionMicroseconds = analogOnly ? 0u
                 : MainWindow.ResolveCc3dFirstPulseSuppression(
                 settings.GetCc3dFirstPulseSuppressionUs(),
-                CC3DExecutionMode.TestLaser,
+                CC3DExecutionMode.Mark,
                 fiber ? LaserPhysicalType.FiberLaser : LaserPhysicalType.Unknown),
             AnalogPowerOutput = manualAnalogOutput ?? (fiber && settings.Cc3dFiberAnalogOutputEnabled
                 ? CC3DAnalogPowerOutput.FromSavedSettings(

@@ -480,7 +480,7 @@ public partial class TiledMarkingDialog
             SetBusy(true);
             HardwareRuntimeLog.Write(
                 "UI.Tiling.RunStarted",
-                context: new Dictionary<string, object?> {
+                data: new Dictionary<string, object?> {
                     ["runId"] = _runId,
                     ["preview"] = preview,
                     ["columns"] = _plan.Columns,
@@ -501,7 +501,7 @@ public partial class TiledMarkingDialog
             }), _cancellation!.Token);
             HardwareRuntimeLog.Write(
                 "UI.Tiling.RunCompleted",
-                context: new Dictionary<string, object?> {
+                data: new Dictionary<string, object?> {
                     ["runId"] = _runId,
                     ["lastTile"] = _lastRunTile
                 });
@@ -542,7 +542,7 @@ public partial class TiledMarkingDialog
         // A reconnect wait takes priority over a pause wait; Continue is sent to only one of them.
         bool accepted = reconnect ? _reconnect!.TryContinue() : _pause?.TryContinue() == true;
         TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write("UI.Tiling.ContinueRequested",
-            context: new System.Collections.Generic.Dictionary<string, object?> {
+            data: new System.Collections.Generic.Dictionary<string, object?> {
                 ["reconnect"] = reconnect, ["accepted"] = accepted });
         RefreshReconnectState();
     }

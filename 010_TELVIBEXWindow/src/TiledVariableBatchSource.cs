@@ -42,9 +42,9 @@ internal sealed partial class TiledVariableBatchSource(
             {
                 List<TELVIBEXPenGroup> groups = MarkJobBuilder.BuildPenGroups(
                     _bodies, pens, laser, double.PositiveInfinity, 0,
-                    allowIndefiniteFeature: true,
-                    orderable: reverse, autoTextState: state,
-                    hatchOnly: true);
+                    preserveBodyOrder: true,
+                    reversePath: reverse, autoTextState: state,
+                    prepareAutoText: true);
                 TiledMarkingBounds area = layout.FieldBounds;
                 foreach (Pnt p in groups.SelectMany(static g => g.Tracks).SelectMany(static t => t.Points))
                 {

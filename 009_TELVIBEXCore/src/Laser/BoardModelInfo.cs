@@ -12,9 +12,9 @@ namespace TELVIBEX.Core.Laser
     {
         /// <summary>
         /// Unknown is for unlisted or negative codes; None is a listed board with no fixed laser
-        /// (XD-CC, XD-CCT).
+        /// (XD-CC, XD-CCT). No listed card carries YAG; the laser page still names the kind.
         /// </summary>
-        public enum LaserKind { None, Fiber, UV, CO2, Unknown }
+        public enum LaserKind { None, Fiber, UV, CO2, Unknown, YAG }
 
         /// <summary>
         /// Card identity: model code ↔ display name ↔ family ↔ laser ↔ supply.
