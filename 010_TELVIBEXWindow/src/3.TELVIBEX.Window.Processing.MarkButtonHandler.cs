@@ -72,7 +72,7 @@ namespace TELVIBEX.Window
             }
             if (IsActive25DMode())
             {
-                TryHandleActive25DHotkey(System.Windows.Input.Key.F2, takeGate: true);
+                TryHandleActive25DHotkey(System.Windows.Input.Key.F2);
                 return;
             }
             var normalThreeDOwner = ResolveModeOwner();
@@ -108,7 +108,7 @@ namespace TELVIBEX.Window
                 // and restarted after it exits.
                 if (activeRun.TryQueueRestartAfterNaturalFinishing())
                     return;
-                RequestStop(activeRun, restartAfterExit: true);
+                RequestStop(activeRun);
                 return;
             }
 
@@ -142,7 +142,7 @@ namespace TELVIBEX.Window
             try
             {
                 ManualCalibrationSessionScope.ThrowIfActive();
-                if (TryHandleActive25DHotkey(System.Windows.Input.Key.F2, launchToken, takeGate: true))
+                if (TryHandleActive25DHotkey(System.Windows.Input.Key.F2, launchToken))
                     return;
                 // Only normal 3D mark mode continues past this point.
                 if (!normalThreeDMarkMode)
@@ -466,8 +466,8 @@ namespace TELVIBEX.Window
                             Stopwatch? wrappedTiming = Stopwatch.StartNew();
                             try
                             {
-                                var wrapped = await PrepareWrappedMarkForClickAsync(
-                                    normalThreeDOwner!, sessionDoc, selectedOnly, bodies, masterConfig, wrappedRun);
+                                var wrapped = await LoadOrBuildWrappedMarkSnapshotAsync(
+                                    wrappedRun, normalThreeDOwner!, sessionDoc, selectedOnly, bodies, masterConfig);
                                 // preparing is still set at this return, so the finally block
                                 // unregisters and disposes the run.
                                 if (!ManualCalibrationSessionScope.AllowsDocumentStart(manualSessionGeneration)) return;
@@ -578,19 +578,19 @@ namespace TELVIBEX.Window
                 Task? markTask = RunMarkAsync(
                     run,
                     bodies,
-                    masterConfig,
-                    penGroups,
-                    markBuildStats!,
-                    textPreflightState,
-                    hatchPreflightState,
+                    continuous,
                     hasTextFamilyMarkables,
                     hasAutoRotateHatches,
-                    continuous,
                     multiHeadLayoutOnline ? layoutSettings.Layout.DeepClone() : null,
                     normalThreeDMarkMode,
-                    normalThreeDMultiHeadSession,
+                    masterConfig,
                     repeatPlan,
-                    sessionDoc);
+                    penGroups,
+                    markBuildStats!,
+                    sessionDoc,
+                    textPreflightState,
+                    hatchPreflightState,
+                    normalThreeDMultiHeadSession);
                 // From here the run belongs to RunMarkAsync. Clearing preparing keeps the finally
                 // block from unregistering and disposing it.
                 preparing = null;
@@ -602,11 +602,11 @@ namespace TELVIBEX.Window
                         Tr.T("MW_Marking"),
                         () => _multiBoardMarkSession
                             ? _activeMarkTargets.Any(board => board.Service.IsProcessing)
-                            : _activeMark?.IsProcessing == true,
-                        StopFromProgressDialog,
+                            : Svc.IsProcessing,
+                        () => RequestStop(run),
                         () => (_multiBoardMarkSession
                             ? _activeMarkTargets.Any(board => board.Service.IsProcessing)
-                            : _activeMark?.IsProcessing == true) && run.StopRequested,
+                            : Svc.IsProcessing) && run.LoopCts.IsCancellationRequested,
                         false,
                         false,
                         true,

@@ -954,12 +954,12 @@ namespace TELVIBEX.Window
                 // A package is optical only if the scene has correction enabled, its area equals
                 // the staged field, and its grid is the scene's correction path. Only optical
                 // packages must pass the production-use check.
-                bool optical = sceneSettings.UseCorrectionFile &&
+                bool isOptical = sceneSettings.UseCorrectionFile &&
                     sceneSettings.AreaSizeMm == pending.Key.Field &&
                     string.Equals(sceneSettings.CorrectionFilePath, pending.Value.GridPath, StringComparison.OrdinalIgnoreCase);
-                if (optical)
+                if (isOptical)
                     checkedPackage.RequireProductionUse();
-                ordered.Add((pending.Key.Scene, checkedPackage, optical));
+                ordered.Add((pending.Key.Scene, checkedPackage, isOptical));
             }
             var ordinaryPackages = new List<Mm3dLensPackage>();
             var selectedPaths = new HashSet<string>(ordered.Select(x => x.Package.LensPath), StringComparer.OrdinalIgnoreCase);

@@ -288,7 +288,7 @@ internal Entry Copy(Entry source,string name,string serialNumber,string remarks)
         // The entry is rebuilt so it carries the operator's name and the source's scene. The
         // prepared entry took the active scene instead, which can be different.
         prepared=ToEntry(new LensPreset {
-            Name=name.Trim(),SerialNumber=normalizedSerial,
+            Id=prepared.Id,Name=name.Trim(),SerialNumber=normalizedSerial,
             ProcessingFieldMm=sourcePreset.ProcessingFieldMm,
             WorkingDistanceMm=sourcePreset.WorkingDistanceMm,
             Package=Mm3dLensPackageService.Inspect(prepared.LensPath)
@@ -514,7 +514,7 @@ internal Entry Copy(Entry source,string name,string serialNumber,string remarks)
             LensPreset imported=Inspect(entry);
             return ToEntry(new LensPreset
             {
-                Name=previous.Name,SerialNumber=imported.SerialNumber,
+                Id=imported.Id,Name=previous.Name,SerialNumber=imported.SerialNumber,
                 ProcessingFieldMm=imported.ProcessingFieldMm,
                 WorkingDistanceMm=imported.WorkingDistanceMm,
                 Package=imported.Package

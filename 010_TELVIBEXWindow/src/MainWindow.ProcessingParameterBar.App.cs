@@ -13,6 +13,7 @@ using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Core.Topology;
+using TELVIBEX.Occt;
 using SOLROVIA.CalibrationBench;
 using TELVIBEX.Interaction.Panels.Relief;
 using TELVIBEX.Laser.Protocol;
@@ -138,7 +139,7 @@ namespace TELVIBEX.Window
                 }
 
                 // Multi-head red-light preview streams the outline to every selected board/head.
-                await StartMultiHeadCc3dRedLightAsync(markTargets, multiHeadSettings.Layout);
+                await StartCC3DMultiHeadRedLightAsync(markTargets, multiHeadSettings.Layout);
                 return;
             }
             if (!normalThreeDMode && multiHeadMode)
@@ -243,7 +244,7 @@ namespace TELVIBEX.Window
                 }
             }
 
-            List<Point2D>? outline = null;
+            List<Pnt>? outline = null;
             List<LaserTrack>? normalThreeDOutlineTracks = null;
             var outlineStopwatch = Stopwatch.StartNew();
             try
@@ -276,10 +277,10 @@ namespace TELVIBEX.Window
                 return;
             }
             outlineStopwatch.Stop();
-            // Null Positions count as zero. For example, two tracks with one point each sum to 2
+            // Null Points count as zero. For example, two tracks with one point each sum to 2
             // and pass the check below.
             var outlinePointCount = normalThreeDMode
-                ? normalThreeDOutlineTracks!.Sum(static track => track.Positions?.Count ?? 0)
+                ? normalThreeDOutlineTracks!.Sum(static track => track.Points?.Count ?? 0)
                 : outline!.Count;
             MarkPipelineTimingLog.Write(
                 diagnosticId,
@@ -354,9 +355,9 @@ namespace TELVIBEX.Window
                 {
                     normalThreeDDialog = ShowProgressDialog(
                         Tr.T("MW_RedLightGuiding"),
-                        () => modeOwner.IsNormalThreeDHardwarePreviewActive && !Svc.Cancelling,
-                        () => _ = modeOwner.TryStopNormalThreeDHardwarePreviewAsync(),
-                        () => modeOwner.IsNormalThreeDHardwarePreviewRunning,
+                        () => modeOwner.IsNormalThreeDHardwarePreviewActive,
+                        () => _ = modeOwner.TryStopNormalThreeDHardwarePreview(),
+                        () => modeOwner.IsNormalThreeDHardwarePreviewActive,
                         true,
                         false,
                         false,
@@ -365,7 +366,7 @@ namespace TELVIBEX.Window
                         null, null, null, null, null, null,
                         false,
                         null, null,
-                        normalThreeDPreview is null ? null : new Action(() => normalThreeDPreview.Cancel()));
+                        normalThreeDPreview is null ? null : new Action(() => normalThreeDPreview.Cancellation.Cancel()));
                 }
                 await normalThreeDPreviewCompletion;
                 MarkPipelineTimingLog.Write(
@@ -386,14 +387,14 @@ namespace TELVIBEX.Window
             string? redLightLaunchError = null;
             // StartRedLight runs on the thread pool so the UI thread stays responsive during
             // launch.
-            var redLightLaunchTask = Task.Run(() => Svc.StartRedLight(outline!, loop: redLightLoop));
+            var redLightLaunchTask = Task.Run(() => Svc.StartRedLight(outline!, true, redLightLoop));
             Volatile.Write(ref _redLightLaunchTask, redLightLaunchTask);
             ProcessingProgressDialog? guideDialog = null;
             if (redLightLoop)
             {
                 guideDialog = ShowProgressDialog(
                     Tr.T("MW_RedLightGuiding"),
-                    () => Svc.IsRedLightLaunching && !Svc.Cancelling,
+                    () => !redLightLaunchTask.IsCompleted,
                     () => Svc.StopRedLight(), () => Svc.IsRedLightRunning,
                     true,
                     true,
@@ -403,6 +404,7 @@ namespace TELVIBEX.Window
             }
             // The progress dialog observes a single background launch attempt.
             var redLightStarted = await redLightLaunchTask;
+            _redLightLaunching = false;
             MarkPipelineTimingLog.Write(
                 diagnosticId,
                 "Completed",
@@ -430,7 +432,7 @@ namespace TELVIBEX.Window
             var request = CreateWrappedMarkKey(
                 owner, document, selectedOnly, bodies, config);
             var preparation = GetWrappedMarkPreparation(
-                request, run.DiagnosticId, trackResult: true);
+                request, run.DiagnosticId, userRequested: true);
             // True when the preparation had not already completed successfully at request time,
             // meaning it was still running or had ended without a result.
             var adoptedExisting = !preparation.IsCompletedSuccessfully;

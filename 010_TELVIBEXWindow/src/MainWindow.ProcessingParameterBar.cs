@@ -144,9 +144,9 @@ public partial class MainWindowProcessingParameterBar : UserControl
                 Tr.T("MultiHead_RedLightGuiding"),
                 () => stop?.IsCancellationRequested == true,
                 () => stop?.Cancel(),
-                () => CanCancelRedLightStart(stop),
-                isGuiding: true,
-                onDoubleClick: () => stop?.Cancel());
+                () => boards.All(board => GetLaserSourceReadyForProgress(board.Service)),
+                enableMarkHotkey: true,
+                markTransitionStopAction: () => stop?.Cancel());
             try
             {
                 await run;
@@ -292,7 +292,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             ShowInfo(Tr.T("MW_RedLightNoOutlineBox"));
             return;
         }
-        MultiHeadAssemblyPlan plan =
+        MultiHeadTilePlan plan =
             MultiHeadTilingPlanner.Plan(layout, new List<TELVIBEXPenGroup> {
                 new()
                 {
@@ -319,26 +319,17 @@ public partial class MainWindowProcessingParameterBar : UserControl
         {
             try
             {
-                var parameters = plan.ApplyTo(new MultiHeadTilingParameters
+                // Each board traces the outline part that the plan gives its head, with the
+                // settings resolved for that board above.
+                string? result = MultiBoardMarkCoordinator.TryCreateStitchedAssignments(
+                    targets, plan, out var assignments);
+                foreach (var assignment in assignments)
                 {
-                    DirectMultiOutline = loop,
-                    RedTouchUseInnerOutline = false,
-                    RedTouchFixedHeadIndex = -1
-                });
-                for (int index = 0; index < targets.Count; ++index)
-                {
-                    MultiHeadLayoutStore.ApplyStateForLayout(
-                        parameters,
-                        layout,
-                        targets[index].StableId);
+                    var points = assignment.Job.Groups.SelectMany(group => group.Tracks)
+                        .SelectMany(track => track.Points).ToList();
+                    if (points.Count >= 2 && !assignment.Board.Service.StartRedLight(points, true, loop))
+                        result ??= Tr.T("MW_RedLightStartFailed") + " " + assignment.Board.DisplayName;
                 }
-                string? result = MultiBoardMarkCoordinator.TryStartGroupsRedLight(
-                    targets,
-                    plan.GroupsPerBoard,
-                    missionName: null,
-                    markingParameters: parameters,
-                    boardConfigById: boardConfigs,
-                    requireTemporalAssembly: true);
                 // launchError is written on the worker thread. The await on launchTask orders this
                 // write before the read below.
                 launchError = result;
@@ -362,12 +353,12 @@ public partial class MainWindowProcessingParameterBar : UserControl
                 Tr.T("MultiHead_RedLightGuiding"),
                 () => !targets.Any(board => board.Service.IsRedLightRunning),
                 () => StopMultiHeadRedLight(targets, true),
-                () => CanCancelRedLightStart(targets),
-                isGuiding: true,
+                () => targets.All(board => GetLaserSourceReadyForProgress(board.Service)),
+                enableMarkHotkey: true,
                 true,
                 false,
-                onDoubleClick: () => StopMultiHeadRedLight(targets, true),
-                diagnosticId: diagnosticId);
+                markTransitionStopAction: () => StopMultiHeadRedLight(targets, true),
+                diagnosticOperationId: diagnosticId);
         }
         bool started;
         started = await launchTask;

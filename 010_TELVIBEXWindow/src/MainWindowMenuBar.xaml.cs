@@ -47,7 +47,7 @@ namespace TELVIBEX.Window
 				return;
 
 			// Entry is tried without prompting only when the 2.5D axis is not already active.
-			if( window.IsExtensionAxis25DActive || window.TryEnterReliefWorkspace( promptTool: false ) )
+			if( window.IsExtensionAxis25DActive || window.TryEnterReliefWorkspace() )
 				window.Docking?.ShowReliefManualFocus();
 		}
 
@@ -56,13 +56,13 @@ namespace TELVIBEX.Window
 			if( System.Windows.Window.GetWindow( this ) is not MainWindow window )
 				return;
 
-			if( window.IsExtensionAxis25DActive || window.TryEnterReliefWorkspace( promptTool: false ) )
+			if( window.IsExtensionAxis25DActive || window.TryEnterReliefWorkspace() )
 				window.Docking?.ShowReliefModelTools();
 		}
 
 		void CreateReliefSlices_OnClick( object sender, RoutedEventArgs e )
 		{
-			if( System.Windows.Window.GetWindow( this ) is not MainWindow window || !window.TryEnterReliefWorkspace( promptTool: false ) )
+			if( System.Windows.Window.GetWindow( this ) is not MainWindow window || !window.TryEnterReliefWorkspace() )
 				return;
 
 			ReliefMarkPanelViewModel viewModel = ReliefMarkPanelViewModel.Shared;

@@ -601,7 +601,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
 
         // Throws when called off the UI thread, because the flush edits the live document.
         Application.Current?.Dispatcher.VerifyAccess();
-        ModelController.FlushObject25DParameters(model);
+        TELVIBEX.Interaction.Editors.Shapes.Object25DParametersPropertyPanel.Flush25DParameters(model);
 
         // Returns false when the flush replaced the context, document or controller, so callers
         // refuse to build from a snapshot that no longer matches.
@@ -630,7 +630,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
         foreach (var activeModel in bodies?.Where(IsMarkableBody).Select(body => body.Model).Distinct().ToArray()
                                      ?? Array.Empty<Model>())
         {
-            ModelController.FlushObject25DParameters(activeModel);
+            TELVIBEX.Interaction.Editors.Shapes.Object25DParametersPropertyPanel.Flush25DParameters(activeModel);
         }
 
         // A flush may swap the document, context or controller. If any of the references taken

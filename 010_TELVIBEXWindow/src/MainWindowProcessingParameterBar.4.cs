@@ -317,7 +317,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             // The failure is recorded before stopping. Completion is not announced because the run
             // did not finish normally.
             run.ObserveProductionFailure(ex);
-            RequestStop(run, announceCompletion: false);
+            RequestStop(run);
             // An operator message is shown only while geometry is still being prepared.
             if (run.IsPreparingGeometry)
                 RejectMark(OperatorErrorText.Format(ex));
@@ -545,7 +545,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
     {
         return MultiHeadLayoutStore.IsEnabledForOnlineBoards(
             settings,
-            BoardManager.Boards.Where(board => board.IsAvailable)
+            BoardManager.Boards.Where(board => board.IsConnected)
                 .Select(board => board.StableId));
     }
 

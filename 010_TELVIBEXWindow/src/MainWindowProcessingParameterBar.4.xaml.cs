@@ -26,7 +26,7 @@ namespace TELVIBEX.Window
 /// content uses one backend call for all copies. Everything else runs round by round, one part per
 /// round. The cleanup always ends the run, releases the boards and takes over a queued restart.
 /// </summary>
-private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunContext run, IReadOnlyList<Body> bodies, bool continuousAtClick, bool hasDynamicAutoText, bool hasAutoRotateHatch, MultiHeadLayout multiHeadLayout,
+private async System.Threading.Tasks.Task RunMarkAsync(MarkRunContext run, IReadOnlyList<Body> bodies, bool continuousAtClick, bool hasDynamicAutoText, bool hasAutoRotateHatch, MultiHeadLayout multiHeadLayout,
             bool normalThreeDOutput, ConfigParametersSettings cfgSnap,
             EngravingRepeatPlan? repeatPlan, List<TELVIBEXPenGroup>? penGroups, MarkBuildStatistics? penGroupsStatistics, Model? repeatDocument,
             AutoTextMarkingState? penGroupsAutoTextState, AutoRotateHatchMarkingState? penGroupsAutoRotateState, MainWindow.Cc3dMultiHeadSession? multiHeadCc3dSession)
@@ -241,7 +241,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             ["operationId"] = run.DiagnosticId,
                             ["boardCount"] = targets.Count,
                             ["groupCount"] = prebuiltPenGroups?.Count ?? 0,
-                            ["orderedGroupCount"] = prebuiltPenGroups?.Count(g => g.Paths.Count > 0) ?? 0,
+                            ["orderedGroupCount"] = prebuiltPenGroups?.Count(g => g.Tracks.Count > 0) ?? 0,
                             ["copyCount"] = continuousCopyCap,
                             ["cancelRequested"] = ct.IsCancellationRequested
                         });
@@ -274,8 +274,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                         continuousLogOutput),
                                     () => didAnyMark,
                                     () => continuousNoFieldContent = true,
-                                    continuousOutput => PublishMechanicalOutputDuringExecution(
-                                        continuousOutput),
+                                    continuousOutput => continuousLogOutput?.ObserveOutput(continuousOutput),
                                     null,
                                     run.ObserveReportedOriginReturnFailure,
                                     () => continuousLayerConditionsNotMet = true);
@@ -513,9 +512,9 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                         TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.Mark,
                                         run.OperationLease,
                                         ct,
-                                        continuous: false,
-                                        sharedAutoTextState: roundAutoTextState,
-                                        outputObserver: output => PublishMechanicalOutputDuringExecution(output, roundOutputAttribution));
+                                        previewLoop: false,
+                                        autoTextState: roundAutoTextState,
+                                        completedOutput: output => logRoundOutput?.ObserveOutput(roundOutputAttribution = output));
                                     roundSucceeded = true;
                                 }
                                 else
@@ -529,7 +528,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                         logRoundCompleted,
                                         () => didAnyMark,
                                         () => noFieldContentReported = true,
-                                        output => PublishMechanicalOutputDuringExecution(output, roundOutputAttribution),
+                                        output => logRoundOutput?.ObserveOutput(roundOutputAttribution = output),
                                         roundAutoTextState,
                                         run.ObserveReportedOriginReturnFailure,
                                         () => layerConditionsReported = true);
@@ -644,7 +643,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     ? "<single-board>"
                                     : string.Join("; ", multiBoardResult.Items
                                         .Where(item => !item.Success)
-                                        .Select(item => $"{item.Slot}:{item.Board.Location}:{item.Error}"))
+                                        .Select(item => $"{item.Board.Number}:{item.Board.DevicePath}:{item.Error}"))
                             });
 
                         // Any unsuccessful round ends the loop, including a protected skip or a

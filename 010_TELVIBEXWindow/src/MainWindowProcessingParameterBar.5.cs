@@ -339,9 +339,8 @@ namespace TELVIBEX.Window
             catch { }
 
             var owner = System.Windows.Window.GetWindow(this);
-            var dlg = new ProcessingProgressDialog(owner, statusText, isStillRunning, stopAction, getLaserReady, markTransitionStopAction, diagnosticOperationId, pauseAction, resumeAction, isReconnectWaiting, canReconnectResume, reconnectResumeAction, reconnectStatus, logMarkingWindow);
+            var dlg = new ProcessingProgressDialog(owner, statusText, isStillRunning, stopAction, getLaserReady, markTransitionStopAction, diagnosticOperationId, pauseAction, resumeAction, isReconnectWaiting, canReconnectResume, reconnectResumeAction, reconnectStatus, logMarkingWindow) { EscapeStopAction = escapeStopAction };
             dlg.EnableMarkHotkey = enableMarkHotkey;
-            dlg.EscapeStopAction = escapeStopAction;
             if (engravingObjects?.Count > 0) dlg.SetEngravingInformation(engravingObjects, engravingTime);
             // Assigned before showing because ShowDialog blocks until the dialog closes, and
             // progress events arrive through this field meanwhile.

@@ -173,17 +173,15 @@ namespace TELVIBEX.Window
                     if (!ManualCalibrationSessionScope.AllowsDocumentStart(calibrationGeneration))
                         return;
                     // Each mode decides differently. 2.5D starts only when its red-light toggle
-                    // exists. Normal 3D calls BeginNormalThreeDHardwarePreview here, so the
-                    // preview starts as part of the check, and it shows messages unless rotary
-                    // hardware is Real. Otherwise the start needs no processing, no active run and
-                    // no pending red-light handoff.
+                    // exists. Normal 3D starts when no hardware preview is running yet; the red-light
+                    // click then starts the preview. Otherwise the start needs no processing, no
+                    // active run and no pending red-light handoff.
                     bool shouldStart = IsActive25DMode()
                         ? ResolveModeOwner()?.Docking?.HasThreeDModeRedLightToggle == true
                         : IsActiveNormalThreeDMode()
-                            ? ResolveModeOwner()?.BeginNormalThreeDHardwarePreview(
-                                showMessages: Svc.CapabilityGate.RotaryHardware != TELVIBEX.Hardware.Controllers.CapabilityMode.Real) == true
+                            ? ResolveModeOwner()?.IsNormalThreeDHardwarePreviewActive == false
                             : !Svc.IsProcessing && _activeMarkRun == null &&
-                              Interlocked.Read(ref _redLightHandoffCount) == 0;
+                              Volatile.Read(ref _redLightStopBeforeMarkPending) == 0;
                     if (!shouldStart)
                         return;
                     if (!UserSession.EnsurePermission(UserPermission.Marking, System.Windows.Window.GetWindow(this)))
@@ -314,6 +312,37 @@ namespace TELVIBEX.Window
             // overwrite it.
             CurrentMarkTime.Text = FormatElapsed(elapsed);
         }
+
+        /// <summary>
+        /// The backend (or the run itself, for backends without a reliable signal) reports that
+        /// motion began. The clock starts with the first start of the session; later rounds of the
+        /// same session keep it running, so one press is one timed span.
+        /// </summary>
+        private void OnMarkExecutionStarted()
+        {
+            lock (_markTimerStateLock)
+            {
+                if (!_markTimerSessionActive || _markExecutionRunning)
+                    return;
+                if (!_markExecutionClock.IsRunning)
+                    _markExecutionClock.Restart(_markTimerConfirmedPaused);
+                _markExecutionRunning = true;
+            }
+        }
+
+        /// <summary>The device's own time of the run; StopMarkTimerSession shows it for single runs.</summary>
+        private void OnMarkExecutionCompleted(TimeSpan elapsed)
+            => Interlocked.Exchange(ref _markExecutionReportedTicks, elapsed.Ticks);
+
+        /// <summary>Point mode follows the pen that a group of bodies marks with.</summary>
+        private static bool IsPointModePenGroup(IGrouping<int, Body> group, PenConfigCollection? pens)
+            => pens?.GetPen(group.Key)?.VectorPointMode == true;
+
+        /// <summary>The failed boards of a multi-board dispatch, one line each under the generic message.</summary>
+        private static string FormatMultiBoardFailure(MultiBoardMarkResult result)
+            => string.Join("\n", result.Items.Where(item => !item.Success)
+                .Select(item => $"{item.Board.DisplayName}: {item.Error}")
+                .Prepend(Tr.T("MW_MultiBoardMarkFailed")));
 
         private void OnRenderTick(object sender, EventArgs e)
         {

@@ -170,9 +170,9 @@ internal static class RedLightPreviewHelper
         if (!window.TryStartNormalThreeDHardwarePreview(
             board,
             groups,
-            start: true,
+            loop: true,
             out var run,
-            builtInRedLight: settings.BuiltinRedLightMode))
+            builtinRedLightMode: settings.BuiltinRedLightMode))
             return TimeSpan.Zero;
         // A null run falls back to the window's shared completion task. That task drives both the
         // dialog's running check and the final stop.
@@ -190,7 +190,7 @@ internal static class RedLightPreviewHelper
             // Runs even if the dialog throws, so a preview that is still running is always asked
             // to stop before returning.
             if (!completion.IsCompleted)
-                window.TryStopNormalThreeDHardwarePreview(createMarkedArtifact: false);
+                window.TryStopNormalThreeDHardwarePreview(false);
         }
         return DateTime.UtcNow - sw;
     }
@@ -204,7 +204,7 @@ internal static class RedLightPreviewHelper
         new(owner,
             Strings.RedLight_Previewing,
             () => !completion.IsCompleted,
-            () => window.TryStopNormalThreeDHardwarePreview(createMarkedArtifact: false),
+            () => window.TryStopNormalThreeDHardwarePreview(false),
             getLaserReady)
         {
             EscapeStopAction = run == null
@@ -311,7 +311,7 @@ internal static class RedLightPreviewHelper
         {
             var dialog = new ProcessingProgressDialog(owner,
                 Strings.RedLight_Previewing,
-                isRunning: () => svc.IsRedLightRunning,
+                isStillRunning: () => svc.IsRedLightRunning,
                 stopAction: () => svc.StopRedLight(),
                 getLaserReady: () => svc.IsLaserReady);
             dialog.ShowDialog();

@@ -82,7 +82,7 @@ internal sealed class RotaryWorkAreaViewportOverlay : FrameworkElement {
                     ? RotaryFollowArtwork.CaptureCurrent(
                         RotaryWorkAreaSession.SelectedOnly,
                         RotaryWorkAreaSession.SourceBodies,
-                        includeConstruction: true)
+                        fallbackToAll: true)
                     : null;
             }
             catch (Exception ex) {

@@ -54,7 +54,7 @@ public partial class SystemParametersDialog : System.Windows.Window
         // Snapshots are taken before any page exists, so closing without accepting restores the
         // values as they were when the dialog opened.
         CaptureLiveState();
-        _ApplicationSession = application ?? new(ApplicationParameters.LoadFromProfile(), LensProfileParameters.LoadFromJson(), LicenseManager.CurrentUser, LicenseManager.SequenceState, LicenseManager.Current.Revision, Environment.MachineName, System.IO.Path.Combine(AppContext.BaseDirectory, "AddinOptions.json"));
+        _ApplicationSession = application ?? new();
         // The General page must always be in _Pages, because OnClosing indexes it directly rather
         // than through Page<T>.
         ContentArea.Content = _Pages[CatGeneral] = new GeneralParametersView(_WorkspaceSession, _ApplicationSession);

@@ -66,6 +66,12 @@ namespace TELVIBEX.Window
                     TilingJogPad.Focus();
             };
         }
+        private void RestoreJogFocusAfterLoad()
+        {
+            // The pad takes the keyboard after load only when it can jog.
+            if (TilingJogPad.IsEnabled && !HasActiveOperation && !HardwarePreview)
+                TilingJogPad.Focus();
+        }
         private void AttachJogInputHost()
         {
             var host = System.Windows.Window.GetWindow(_jogInputRoot);

@@ -87,8 +87,7 @@ public partial class TiledMarkingDialog : Dialog
                 ? TilingText.F("Summary", _plan.Columns, _plan.Rows, _plan.Tiles.Count)
                 : TilingText.T("Empty");
 
-            MotionBoundaryEvaluation motion = null!;
-            var viewport = TiledMarkingViewportState.Describe(_plan, settings, motion);
+            var viewport = TiledMarkingViewportState.Describe(_plan, settings);
             var overflow = viewport.AreaOverflow;
             DeviceAreaNotice.Text = overflow.IsOutside ? overflow.Title + Environment.NewLine + overflow.Details : "";
 
@@ -180,7 +179,7 @@ public partial class TiledMarkingDialog : Dialog
             {
                 issues.Add(TilingText.T("DatumOutsideTravel"));
             }
-            if (_gridAlignmentReplaced && groupsPresent && !actualArtwork && split.DivisionMode == TileDivisionMode.Auto)
+            if (_gridAlignmentReplaced && groupsPresent && !actualArtwork && split.DivisionMode == TileDivisionMode.FieldSize)
             {
                 issues.Add(TilingText.T("GridAlignmentCentered"));
             }
@@ -243,7 +242,7 @@ public partial class TiledMarkingDialog : Dialog
         if (_initialized && !_applyingPolicy && (sender == TileWidth || sender == TileHeight))
         {
             _manualTileSize = true;
-            _machine.Split.DivisionMode = TileDivisionMode.Advanced;
+            _machine.Split.DivisionMode = TileDivisionMode.FixedSize;
             RefreshReferenceSizeChoice();
         }
         if (_initialized && !_applyingPolicy && (sender == MarginX || sender == MarginY)) _manualMargin = true;
@@ -256,7 +255,7 @@ public partial class TiledMarkingDialog : Dialog
 
  private void RestoreAuto_Click(object sender, RoutedEventArgs e)
     {
-        _machine.Split.DivisionMode = TileDivisionMode.Auto;
+        _machine.Split.DivisionMode = TileDivisionMode.FieldSize;
         _manualTileSize = false;
         _manualMargin = false;
         RefreshReferenceSizeChoice();
@@ -363,7 +362,7 @@ public partial class TiledMarkingDialog : Dialog
         _applyingPolicy = true;
         try
         {
-            _machine.Split.DivisionMode = TileDivisionMode.Auto;
+            _machine.Split.DivisionMode = TileDivisionMode.FieldSize;
             TileWidth.Text = N(_fieldSize);
             TileHeight.Text = N(_fieldSize);
             _manualTileSize = false;
@@ -390,7 +389,7 @@ public partial class TiledMarkingDialog : Dialog
         foreach (var button in new[] { TilingJogLeft, TilingJogRight, TilingJogUp, TilingJogDown, TilingJogUpLeft, TilingJogUpRight, TilingJogDownLeft, TilingJogDownRight })
             button.IsEnabled = _jog != null && !HardwarePreview;
         // Fit counts as automatic only while the workpiece is not fixed.
-        var autoMode = !_manualTileSize && (_machine.Split.DivisionMode == TileDivisionMode.Auto || (FixedWorkpiece.IsChecked != true && _machine.Split.DivisionMode == TileDivisionMode.Fit));
+        var autoMode = !_manualTileSize && (_machine.Split.DivisionMode == TileDivisionMode.FieldSize || (FixedWorkpiece.IsChecked != true && _machine.Split.DivisionMode == TileDivisionMode.EqualCount));
         SplitModeSummary.Text = TilingText.T(autoMode ? "GuideAutoSummary" : "GuideCustomSummary");
         UseLensFieldButton.Visibility = autoMode ? Visibility.Collapsed : Visibility.Visible;
         // Detailed tile geometry is useful, but its range/travel arithmetic is

@@ -24,9 +24,9 @@ public partial class TiledMarkingDialog : Dialog
     private void AddReferenceSplitOptions()
     {
         var options = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
-        _referenceObject = Combo("ObjectMode", "TilingObjectMode", [TilingText.T("Forced"), TilingText.T("Preserve")], (int)_machine.Split.ObjectMode);
-        _referencePrimary = Combo("Primary", "TilingPrimaryAxis", ["X", "Y"], (int)_machine.Split.PrimaryAxis);
-        _referenceDivision = Combo("OptionsTitle", "TilingDivisionMode", [TilingText.T("UseLensField"), TilingText.T("EqualCount"), TilingText.T("FixedSize")], ReferenceSizeChoice);
+        _referenceObject = CreateComboRow(options, "ObjectMode", "TilingObjectMode", [TilingText.T("Forced"), TilingText.T("Preserve")], (int)_machine.Split.ObjectMode);
+        _referencePrimary = CreateComboRow(options, "Primary", "TilingPrimaryAxis", ["X", "Y"], (int)_machine.Split.PrimaryAxis);
+        _referenceDivision = CreateComboRow(options, "OptionsTitle", "TilingDivisionMode", [TilingText.T("UseLensField"), TilingText.T("EqualCount"), TilingText.T("FixedSize")], ReferenceSizeChoice);
         var grid = new Grid { Margin = new Thickness(0, 6, 0, 0) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -58,11 +58,11 @@ public partial class TiledMarkingDialog : Dialog
             }
             var selection = _referenceColumns;
             var insertion = selection.Text.Length;
-            // _splitSyncing is held only across ShowStep so the step switch is not taken as an
+            // _referenceSyncing is held only across ShowStep so the step switch is not taken as an
             // operator edit of the split.
-            _splitSyncing = true;
+            _referenceSyncing = true;
             ShowStep(1);
-            _splitSyncing = false;
+            _referenceSyncing = false;
             // Setting the index here re-enters this handler with index 0, which only updates the
             // count visibility and returns.
             _referenceDivision.SelectedIndex = 0;
@@ -77,7 +77,7 @@ public partial class TiledMarkingDialog : Dialog
     /// The combo index is the cast DivisionMode, so the item order must follow the enum order.
     /// AutoScale with a manual tile size shows as index 2.
     /// </summary>
-    private int ReferenceSizeChoice => _machine.Split.DivisionMode != TileDivisionMode.AutoScale || !_manualTileSize ? (int)_machine.Split.DivisionMode : 2;
+    private int ReferenceSizeChoice => _machine.Split.DivisionMode != TileDivisionMode.FieldSize || !_manualTileSize ? (int)_machine.Split.DivisionMode : 2;
     private void RefreshReferenceSizeChoice()
     {
         if (_referenceDivision == null)
@@ -513,14 +513,13 @@ public partial class TiledMarkingDialog : Dialog
         try
         {
             var artworkBounds = FixedWorkpiece.IsChecked != true;
-            var edited = new TiledMarkingConfig();
             // The options dialog edits a copy, so cancelling leaves the split untouched.
-            ReadSplit().CopyTo(edited);
+            var edited = ReadSplit().Clone();
             var options = new TiledMarkingOptionsDialog(edited,
                 WorkpieceOrPlan(WorkpieceWidth, _machine.WorkpieceWidthMm > 0 ? _machine.WorkpieceWidthMm : _plan?.Bounds.Width ?? 0),
                 WorkpieceOrPlan(WorkpieceHeight, _machine.WorkpieceHeightMm > 0 ? _machine.WorkpieceHeightMm : _plan?.Bounds.Height ?? 0),
                 _groups, _fieldSize, MotionLayout.SelectedIndex == 1, artworkBounds,
-                !_manualTileSize && (_machine.Split.DivisionMode == TileDivisionMode.AutoScale
+                !_manualTileSize && (_machine.Split.DivisionMode == TileDivisionMode.FieldSize
                                      || (artworkBounds && _machine.Split.DivisionMode == TileDivisionMode.EqualCount)))
             {
                 Owner = DialogOwner

@@ -311,7 +311,7 @@ public partial class TiledMarkingDialog
             SetBusy(true); started = true;
             var position = await _readPosition(settings, _cancellation!.Token);
             var red = settings.Split;
-            red.TableOriginReference = TileTableOriginReference.MachineStoredDatum;
+            red.TableOriginReference = TileTableOriginReference.CapturedFirstTileCenter;
             red.SelectedBlockOnly = true;
             red.SelectedColumn = tile.Column;
             red.SelectedRow = tile.Row;
@@ -464,7 +464,7 @@ public partial class TiledMarkingDialog
         // One aggregate clamp for the whole move and every repetition. Tile serial numbers
         // still remain separately visible below, where each block remains an independent
         // coordinate/terminator sequence.
-        string? reachAdvice = MainWindow.TiledReachAdvice(run!, _machine, repeat: true);
+        string? reachAdvice = MainWindow.TiledReachAdvice(run!, _machine, true);
         // The reach check runs before any hardware is opened; advice text aborts the run as a
         // failure.
         if (reachAdvice is not null) { SetFailure(new InvalidOperationException(reachAdvice)); return; }

@@ -25,7 +25,7 @@ namespace TELVIBEX.Window;
 public sealed partial class TiledMarkingDialog : Dialog
 {
     const int JogChordMilliseconds = 80;
-    readonly DispatcherTimer _jogChordTimer = new() { Interval = TimeSpan.FromMilliseconds(JogChordMilliseconds) };
+    DispatcherTimer _jogChordTimer = new() { Interval = TimeSpan.FromMilliseconds(JogChordMilliseconds) };
     FrameworkElement _jogInputRoot;
     XDWindow _jogInputHost;
     bool _jogGestureConsumed, _keyboardJogDispatch, _jogFocusTransfer, _jogContextMenuOpen;
@@ -413,15 +413,15 @@ public sealed partial class TiledMarkingDialog : Dialog
                 // culture keeps the decimal point independent of the UI culture.
                 if (_initialized)
                 {
-                    FixedWorkpiece.IsChecked = profile.FixedWorkpieceSize;
+                    FixedWorkpiece.IsChecked = !profile.UseArtworkBounds;
                     WorkpieceWidth.Text = profile.WorkpieceWidthMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     WorkpieceHeight.Text = profile.WorkpieceHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    TileWidth.Text = profile.TileWidthMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    TileHeight.Text = profile.TileHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    // The combo item order must follow the WorkpieceOrigin enum order.
-                    WorkpieceCorner.SelectedIndex = (int)profile.WorkpieceOrigin;
+                    TileWidth.Text = profile.Split.TileWidthMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    TileHeight.Text = profile.Split.TileHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    // The combo item order must follow the TileStartCorner enum order.
+                    WorkpieceCorner.SelectedIndex = (int)profile.Split.WorkpieceCorner;
                 }
-                UpdateDeviceSetupSummary();
+                UpdateAxisConfigurationSummary();
                 ShowStep(_step);
             },
             () =>

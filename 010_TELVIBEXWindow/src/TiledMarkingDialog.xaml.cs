@@ -45,7 +45,7 @@ partial class TiledMarkingDialog : Dialog, System.Windows.Markup.IComponentConne
         {
             output.EqualColumns = output.EqualRows = 1;
         }
-        if (output.TableOriginReference == TileTableOriginReference.FirstTileAtCurrent)
+        if (output.TableOriginReference == TileTableOriginReference.FirstTile)
         {
             // This mode has no configured workpiece origin. Keep a computed current-position datum out of the
             // signature so moving equipment cannot needlessly regenerate the identical schedule.
@@ -256,7 +256,7 @@ partial class TiledMarkingDialog : Dialog, System.Windows.Markup.IComponentConne
         SuspendCompensationForReference();
         // ReadSplit always forces PlatformReference, so this records whether the stored alignment
         // was something else before it is overwritten.
-        _gridAlignmentReplaced = s.Split.GridAlignment != TileGridAlignment.PlatformReference;
+        _gridAlignmentReplaced = s.Split.GridAlignment != TileGridAlignment.ArtworkMinimum;
         _directionX = s.Split.TableDirectionX;
         _directionY = s.Split.TableDirectionY;
         // A null MovesHead selects the head-moving layout.
@@ -315,7 +315,7 @@ partial class TiledMarkingDialog : Dialog, System.Windows.Markup.IComponentConne
     private void UpdateSplitSummary()
     {
         bool customized = _manualTileSize || _manualMargin;
-        bool fitted = _manualTileSize || _machine.Split.DivisionMode != TileDivisionMode.FixedLength;
+        bool fitted = _manualTileSize || _machine.Split.DivisionMode != TileDivisionMode.FieldSize;
         // The restore button appears only when the margin alone is customised in fixed-length
         // mode. A manual tile size or any other division mode hides it.
         RestoreAutoButton.Visibility = customized && !fitted ? Visibility.Visible : Visibility.Collapsed;
@@ -474,10 +474,10 @@ partial class TiledMarkingDialog : Dialog, System.Windows.Markup.IComponentConne
         current.StartCorner = TileStartCorner.TopLeft;
         // The platform reference, travel, encoder polarity and compensation profile remain part of this
         // dedicated tiling machine; standard-marker geometry labels are ignored on read.
-        current.GridAlignment = TileGridAlignment.PlatformReference;
+        current.GridAlignment = TileGridAlignment.ArtworkMinimum;
         // The stationary trial takes precedence over the first-tile reference. If neither is
         // checked, the frame origin is used.
-        current.TableOriginReference = StationaryTrial.IsChecked == true ? TileTableOriginReference.StationaryMap : FirstTileAtCurrent.IsChecked == true ? TileTableOriginReference.FirstTileAtCurrent : TileTableOriginReference.FrameOrigin;
+        current.TableOriginReference = StationaryTrial.IsChecked == true ? TileTableOriginReference.SelectedTileCenter : FirstTileAtCurrent.IsChecked == true ? TileTableOriginReference.FirstTile : TileTableOriginReference.ArtworkCorner;
         if (StationaryTrial.IsChecked == true)
         {
             // A stationary map always marks only the selected block. Other references keep the

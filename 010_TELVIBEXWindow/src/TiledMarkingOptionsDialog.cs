@@ -227,7 +227,7 @@ public sealed class TiledMarkingOptionsDialog : Dialog
     {
         // The notice applies only when single-block marking is on and the preview cannot show just
         // that block. Cell numbers are shown 1-based.
-        if (!(_single.IsChecked ?? false) || _source.TableOriginReference == TileTableOriginReference.WorkpieceCorner)
+        if (!(_single.IsChecked ?? false) || _source.TableOriginReference == TileTableOriginReference.ArtworkCorner)
         {
             return "";
         }
@@ -244,7 +244,7 @@ public sealed class TiledMarkingOptionsDialog : Dialog
         config.CompensationEnabled &= compensate;
         // Unless the table origin is the workpiece corner, the preview shows every tile.
         // SelectedBlockNotice tells the user why.
-        if (config.TableOriginReference != TileTableOriginReference.WorkpieceCorner)
+        if (config.TableOriginReference != TileTableOriginReference.ArtworkCorner)
         {
             config.SelectedBlockOnly = false;
         }
