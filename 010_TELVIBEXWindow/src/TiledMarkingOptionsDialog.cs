@@ -43,6 +43,119 @@ public sealed class TiledMarkingOptionsDialog : Dialog
     private int _editorColumn, _editorRow;
     private TiledGridDefinition? _editorGrid;
     private bool _initialized, _sync, _blockDirty;
+    /// <summary>
+    /// Edits a copy of the split (source) for the given artwork groups. The tile size may not
+    /// exceed fieldLimit. movesHead names the motion layout the split's table directions were
+    /// resolved for; the start corner is shown and read in platform terms through them.
+    /// </summary>
+    internal TiledMarkingOptionsDialog(TiledMarkingConfig source, double workpieceWidthMm, double workpieceHeightMm,
+        IReadOnlyList<TELVIBEXPenGroup> groups, double fieldLimit, bool movesHead, bool useArtworkBounds,
+        bool automaticTileSize)
+    {
+        _source = source ?? throw new ArgumentNullException(nameof(source));
+        _groups = groups ?? [];
+        _fieldLimit = fieldLimit;
+        _width = workpieceWidthMm;
+        _height = workpieceHeightMm;
+        _useArtworkBounds = useArtworkBounds;
+        // A custom size keeps the source's own division mode; an equal-count source becomes a
+        // fixed size.
+        _customDivisionMode = source.DivisionMode == TileDivisionMode.EqualCount ? TileDivisionMode.FixedSize : source.DivisionMode;
+        _tileSizeChoice = automaticTileSize ? TileSizeChoice.Automatic
+            : source.DivisionMode == TileDivisionMode.EqualCount && !useArtworkBounds ? TileSizeChoice.EqualCount : TileSizeChoice.Custom;
+        if (useArtworkBounds) _artworkSizeChoice = _tileSizeChoice; else _workpieceSizeChoice = _tileSizeChoice;
+        _customTileWidthText = N(source.TileWidthMm);
+        _customTileHeightText = N(source.TileHeightMm);
+        _profile = source.Compensation?.Clone();
+        // The named inputs register in the dialog's own scope, as a markup view's would.
+        NameScope.SetNameScope(this, new NameScope());
+        Title = TilingText.T("OptionsTitle");
+        Width = 780; Height = 660;
+        _refresh = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _refresh.Tick += (_, _) => { _refresh.Stop(); RefreshPlan(); };
+
+        var tabs = new TabControl();
+        var size = Tab(tabs, "TileSizeTab");
+        _fixedWorkpiece = new CheckBox { Content = TilingText.T("FixedWorkpiece"), IsChecked = !useArtworkBounds, Margin = new Thickness(0, 4, 0, 0) };
+        _fixedWorkpiece.Checked += ExtentModeChanged; _fixedWorkpiece.Unchecked += ExtentModeChanged;
+        size.Children.Add(_fixedWorkpiece);
+        _workpieceInputs = new StackPanel { Visibility = useArtworkBounds ? Visibility.Collapsed : Visibility.Visible };
+        Number(_workpieceInputs, "WorkpieceWidth", "WorkpieceWidth", workpieceWidthMm);
+        Number(_workpieceInputs, "WorkpieceHeight", "WorkpieceHeight", workpieceHeightMm);
+        size.Children.Add(_workpieceInputs);
+        Choice(size, "DivisionMode", "TileSizeMode", TileSizeChoiceKeys(), (int)_tileSizeChoice);
+        _choices["DivisionMode"].SelectionChanged += TileSizeModeChanged;
+        Number(size, "TileWidth", "TileWidth", source.TileWidthMm);
+        Number(size, "TileHeight", "TileHeight", source.TileHeightMm);
+        _equalCountInputs = new StackPanel();
+        Number(_equalCountInputs, "EqualColumns", "EqualColumns", source.EqualColumns);
+        Number(_equalCountInputs, "EqualRows", "EqualRows", source.EqualRows);
+        size.Children.Add(_equalCountInputs);
+        Number(size, "OverlapX", "MarginX", source.OverlapX);
+        Number(size, "OverlapY", "MarginY", source.OverlapY);
+
+        var order = Tab(tabs, "OrderTab");
+        Choice(order, "ObjectMode", "ObjectMode", ["Forced", "Preserve"], (int)source.ObjectMode);
+        Choice(order, "PrimaryAxis", "Primary", ["X", "Y"], (int)source.PrimaryAxis);
+        Choice(order, "StartCorner", "StartCorner", ["BottomLeft", "BottomRight", "TopLeft", "TopRight"], (int)source.GetPlatformStartCorner());
+        _snake = new CheckBox { Content = TilingText.T("Snake"), IsChecked = source.SnakeOrder, Margin = new Thickness(0, 10, 0, 0) };
+        _snake.Checked += Changed; _snake.Unchecked += Changed;
+        order.Children.Add(_snake);
+        Choice(order, "SeamStyle", "SeamStyle", ["Straight", "SShape"], (int)source.SeamStyle);
+        Number(order, "SeamWidth", "SeamWidth", source.SeamWidthMm);
+        Number(order, "SeamPeriod", "SeamPeriod", source.SeamPeriodMm);
+
+        var blocks = Tab(tabs, "CompensationTab");
+        _enabled = new CheckBox { Content = TilingText.T("CompensationEnabled"), IsChecked = source.CompensationEnabled };
+        _single = new CheckBox { Content = TilingText.T("SelectedBlockOnly"), IsChecked = source.SelectedBlockOnly, Margin = new Thickness(0, 6, 0, 0) };
+        foreach (var box in new[] { _enabled, _single }) { box.Checked += Changed; box.Unchecked += Changed; blocks.Children.Add(box); }
+        _selectedLabel = new TextBlock { Margin = new Thickness(0, 10, 0, 0) };
+        blocks.Children.Add(_selectedLabel);
+        foreach (var (box, key) in new[] { (_dx, "OffsetX"), (_dy, "OffsetY"), (_angle, "Rotation") })
+        {
+            blocks.Children.Add(new TextBlock { Text = TilingText.T(key), Margin = new Thickness(0, 6, 0, 0) });
+            RegisterAutomationName("Block" + key, box);
+            // An edit of the selected block's correction is kept until it is stored.
+            box.TextChanged += (_, _) => { if (!_sync) _blockDirty = true; };
+            blocks.Children.Add(box);
+        }
+        var profileButtons = new WrapPanel();
+        Button(profileButtons, "OpenCompensation", OpenProfile);
+        Button(profileButtons, "SaveCompensation", SaveProfile);
+        blocks.Children.Add(profileButtons);
+        _table = new DataGrid { IsReadOnly = true, Height = 160, Margin = new Thickness(0, 8, 0, 0) };
+        _table.SelectionChanged += (_, _) =>
+        {
+            if (_sync || _table.SelectedItem is not BlockView view || _basePlan is null) return;
+            var tile = _basePlan.Tiles.FirstOrDefault(t => t.Column == view.Entry.Column && t.Row == view.Entry.Row);
+            if (tile is not null) SelectBlock(tile.Index);
+        };
+        blocks.Children.Add(_table);
+
+        _preview = new TiledMarkingPreview { MinWidth = 280 };
+        _preview.TileSelected += SelectBlock;
+        _summary = new TextBlock { Margin = new Thickness(0, 6, 0, 0) };
+        _status = new TextBlock { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
+        var footer = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+        Button(footer, "Save", () => { if (TryPrepareSave()) DialogResult = true; });
+        Button(footer, "Cancel", () => DialogResult = false);
+        var side = new DockPanel { Margin = new Thickness(12) };
+        foreach (var (element, dock) in new (UIElement, Dock)[] { (footer, Dock.Bottom), (_status, Dock.Bottom), (_summary, Dock.Bottom) })
+        { DockPanel.SetDock(element, dock); side.Children.Add(element); }
+        side.Children.Add(_preview);
+        var root = new Grid();
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        Grid.SetColumn(side, 1);
+        root.Children.Add(tabs);
+        root.Children.Add(side);
+        Content = root;
+
+        ApplyTileSizeChoice(_tileSizeChoice);
+        _initialized = true;
+        RefreshPlan();
+    }
+
     internal TiledMarkingConfig? EditedConfig { get; private set; }
     internal bool EditedAutomaticTileSize { get; private set; }
     internal bool EditedUseArtworkBounds { get; private set; }
