@@ -8,6 +8,7 @@ using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window
 {
+#if false // repeat: the older main window's reconnect run (its only caller is MainWindow.12.xaml.cs, left out); TiledReconnectResumeGate is built
     /// <summary>
     /// A reconnect run with reconnect enabled, the current attempt aborted on interrupt, and every
     /// failure treated as fatal.
@@ -26,6 +27,7 @@ namespace TELVIBEX.Window
                 allowReconnect: allowReconnect, failureIsFatal: _ => true, recovering: recovering);
         }
     }
+#endif
 
     /// <summary>
     /// Keeps the last confirmed stage position and the target of a move in progress, so that after
