@@ -294,6 +294,9 @@ public sealed partial class TiledMarkingDialog : Dialog
 
     internal TiledMarkingSettings DockedDraft() => ReadSettings(false);
 
+    /// <summary>The panel's draft: the one kept when it closed, else the editor as it stands.</summary>
+    internal TiledMarkingEditorDraft EditorDraft => ClosedEditorDraft ?? CaptureEditorDraft();
+
     internal TiledMarkingEditorDraft CaptureEditorDraft()
     {
         TiledMarkingSettings settings;
