@@ -18,7 +18,7 @@ internal sealed record Mm3dWizardTrialPlan
         BaselineRevision = baselineRevision;
     }
 
-    public IReadOnlyList<Mm3dWizardTrialPoint> Points { get; }
+    public IReadOnlyList<Mm3dWizardTrialPoint> Points { get; init; }
     public string Description { get; }
     public Mm3dWizardStage Stage { get; }
     public int Revision { get; }

@@ -221,7 +221,7 @@ internal sealed partial class BenchWizardWindow : Window
         FrameworkElement diagram = Diagram(BenchPattern.Scale);
         diagram.MaxHeight = 170;
         first.Add(TwoColumns(diagram, confirmed ? Stack(TrialButtons(BenchPattern.Scale, "打小十字")) : Stack(TrialParameters(), TrialButtons(BenchPattern.Scale, "打小十字"))));
-        first.Add(Row(Field("卡尺量横线（mm）", "scaleX"), Field("卡尺量竖线（mm）", "scaleY"), PrimaryButtonSync("估 K", ScaleFromCross, Session.ScaleMarked)));
+        first.Add(Row(Field("卡尺量横线（mm）", "scaleX"), Field("卡尺量竖线（mm）", "scaleY"), PrimaryButtonSync("估 K", EstimateKFromScales, Session.ScaleMarked)));
         first.Add(Row(new TextBlock { Text = "尺子不一定准。用量整幅的那把尺子再量一次小十字，工具按卡尺修正尺子：", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0), Foreground = Muted }, Field("尺子量横线（mm）", "ruleX", null, true, 90), Field("尺子量竖线（mm）", "ruleY", null, true, 90)));
         if (Session.EstimatedFullScaleMm is { } estimate) first.Add(Text($"满量程约 {estimate:G6} mm，K 取 {Session.KText}。" + (Session.RuleFactor != 1 ? $"尺子修正系数 {Session.RuleFactor:F4}。" : ""), 15, Muted));
         // Once the range is confirmed, step ① is folded into a collapsed section so K can still be
@@ -261,11 +261,11 @@ internal sealed partial class BenchWizardWindow : Window
         if (fourLines)
         {
             _page.Children.Add(Row(Field("中心→1 右（mm）", "rangeX"), Field("中心→2 上（mm）", "rangeY"), Field("中心→3 左（mm）", "rangeL"), Field("中心→4 下（mm）", "rangeD")));
-            _page.Children.Add(Row(PrimaryButtonSync("确认幅面", ConfirmRangeFromCross, Session.RangeMarked)));
+            _page.Children.Add(Row(PrimaryButtonSync("确认幅面", ConfirmFourPointRange, Session.RangeMarked)));
         }
         else
         {
-            _page.Children.Add(Row(Field("横线长（mm）", "rangeX"), Field("竖线长（mm）", "rangeY"), PrimaryButtonSync("确认幅面", ConfirmRange, Session.RangeMarked)));
+            _page.Children.Add(Row(Field("横线长（mm）", "rangeX"), Field("竖线长（mm）", "rangeY"), PrimaryButtonSync("确认幅面", ConfirmTwoPointRange, Session.RangeMarked)));
         }
         // The diagonal check is not offered for the phone-grid method.
         if (Session.Method != BenchMethod.PhoneGrid)

@@ -72,7 +72,7 @@ internal sealed partial class BenchWizardWindow : Window
         // mm span gives min(390/108, 185/68), about 2.72 px/mm.
         double scale = Math.Min(390 / Math.Max(12, maxX - minX + 8), 185 / Math.Max(8, maxY - minY + 8));
         double cxPart = (minX + maxX) / 2; double cyPart = (minY + maxY) / 2;
-        bool phonePlan = Session.Method == BenchMethod.PhoneGrid && kind is BenchPattern.Cross or BenchPattern.Check;
+        bool phonePlan = Session.Method == BenchMethod.PhoneGrid && kind is BenchPattern.Measure or BenchPattern.Check;
         if (kind == BenchPattern.Bow)
         {
             TextBlock orientation = Text("1 顶边在上，2 右边在右；每条线左端/下端刻着编号", 13, Muted);
@@ -83,7 +83,7 @@ internal sealed partial class BenchWizardWindow : Window
         {
             // Phone-grid plans skip every Cross stroke and the Check points with ids above 100.
             // Those marks are drawn as spots below.
-            if (phonePlan && (kind == BenchPattern.Cross || point.Id > 100))
+            if (phonePlan && (kind == BenchPattern.Measure || point.Id > 100))
                 continue;
             // The first point always opens a polyline even without StartStroke, so currentLine is
             // set before points are added.
@@ -96,7 +96,7 @@ internal sealed partial class BenchWizardWindow : Window
         }
         if (phonePlan)
         {
-            foreach (IGrouping<int, Mm3dWizardTrialPoint> g in plan.Plan.Points.Where(p => kind == BenchPattern.Cross || p.Id <= 100).GroupBy(p => p.Id))
+            foreach (IGrouping<int, Mm3dWizardTrialPoint> g in plan.Plan.Points.Where(p => kind == BenchPattern.Measure || p.Id <= 100).GroupBy(p => p.Id))
             {
                 double px = (g.Min(p => p.X) + g.Max(p => p.X)) / 2;
                 double py = (g.Min(p => p.Y) + g.Max(p => p.Y)) / 2;
@@ -138,7 +138,7 @@ internal sealed partial class BenchWizardWindow : Window
                     TextBlock t = Text(label, 14, Ink); Canvas.SetLeft(t, x); Canvas.SetTop(t, y); canvas.Children.Add(t);
                 }
                 // Ticks sit at one and two thirds of the half-length on each side of the centre.
-                if (kind == BenchPattern.Cross) foreach (double fraction in new[] { 1 / 3d, 2 / 3d }) foreach (int sign in new[] { -1, 1 })
+                if (kind == BenchPattern.Measure) foreach (double fraction in new[] { 1 / 3d, 2 / 3d }) foreach (int sign in new[] { -1, 1 })
                 {
                     canvas.Children.Add(new Line { X1 = 250 + sign * fraction * half, Y1 = 145, X2 = 250 + sign * fraction * half, Y2 = 159, Stroke = Accent, StrokeThickness = 2.4 });
                     canvas.Children.Add(new Line { X1 = 243, Y1 = 152 - sign * fraction * half, X2 = 257, Y2 = 152 - sign * fraction * half, Stroke = Accent, StrokeThickness = 2.4 });
@@ -184,7 +184,7 @@ internal sealed partial class BenchWizardWindow : Window
         string parameterText = uv
             ? $"UV · {(settings.ContinuousWave ? "CW" : "Q 高宽 " + _draft["pulse"] + " μs")} · {settings.FrequencyKhz:G6} kHz"
             : $"{(modality == LaserPhysicalType.Mopa ? "MOPA" : "光纤")} · 功率 {settings.PowerPercent:G6}% · {settings.FrequencyKhz:G6} kHz";
-        string repeatWarning = kind == BenchPattern.Cross && Session.Candidate is not null
+        string repeatWarning = kind == BenchPattern.Measure && Session.Candidate is not null
             ? "注意：重打十字线会清掉刚算好的校正，要重新量、重新算。\n\n"
             : (kind == BenchPattern.Range && Session.RangeConfirmed ? "注意：整幅十字不带校正，是用来重新定幅面的。要看新校正准不准，请用「用新校正打十字」。\n\n" : "");
         // Cancel is the default, and any result other than OK, including closing the box, aborts
@@ -200,12 +200,12 @@ internal sealed partial class BenchWizardWindow : Window
         // throwing run keeps them.
         if (!preview && kind == BenchPattern.Focus) _focusChoice = -1;
         if (!preview && kind == BenchPattern.Plane) { for (int i = 0; i < _planePicks.Length; i++) { _planePicks[i] = -1; _planeUnclear[i] = false; } }
-        if (!preview && kind == BenchPattern.Cross) { _photoRows = null; _photo = new(); _draft["x"] = _draft["y"] = _draft["left"] = _draft["down"] = ""; }
+        if (!preview && kind == BenchPattern.Measure) { _photoRows = null; _photo = new(); _draft["x"] = _draft["y"] = _draft["left"] = _draft["down"] = ""; }
         if (!preview && kind == BenchPattern.Check) { _checkRows = null; _checkPhoto = new(); _draft["checkX"] = _draft["checkY"] = ""; }
         if (!preview && kind == BenchPattern.Scale) { _draft["scaleX"] = _draft["scaleY"] = _draft["ruleX"] = _draft["ruleY"] = ""; }
         if (!preview && kind == BenchPattern.Range) { _draft["rangeX"] = _draft["rangeY"] = _draft["rangeL"] = _draft["rangeD"] = ""; }
         // Cross and Range share the tick readings, so marking either clears both.
-        if (!preview && kind is BenchPattern.Cross or BenchPattern.Range) { _draft["tickX1"] = _draft["tickX2"] = _draft["tickY1"] = _draft["tickY2"] = ""; }
+        if (!preview && kind is BenchPattern.Measure or BenchPattern.Range) { _draft["tickX1"] = _draft["tickX2"] = _draft["tickY1"] = _draft["tickY2"] = ""; }
         if (!preview && kind == BenchPattern.Bow) { for (int i = 0; i < 4; i++) { _bowPicks[i] = -1; _bowUnclear[i] = false; } }
         if (!preview && kind == BenchPattern.FocusCheck) { for (int i = 0; i < _fcPicks.Length; i++) { _fcPicks[i] = -1; _fcUnclear[i] = false; } }
         _message.Text = Device.IsOfflineSimulation ? "离线模拟完成，没有出光。" : (preview ? "红光指示完成。" : "打完了。等激光停下再去看材料。");

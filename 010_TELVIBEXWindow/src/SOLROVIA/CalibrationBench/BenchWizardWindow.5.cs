@@ -28,7 +28,7 @@ internal sealed partial class BenchWizardWindow : Window
             ShowVerify();
             return;
         }
-        if (Flow.Stage == BenchWizardStage.Geometry)
+        if (Flow.Stage == BenchWizardStage.Lens)
         {
             _lensSerialNumber = BenchWizardHostContext.LensSerialNumberNormalized(_lensSerialNumber);
             var geometry = new BenchGeometry(

@@ -78,8 +78,8 @@ public static class AutoMarkSquareTest
                         new List<TELVIBEXPenGroup> { group },
                         spec.FieldSizeMm,
                         cfg,
-                        timeoutMs: 3000,
-                        persistent: true).ConfigureAwait(false);
+                        ackTimeoutMs: 3000,
+                        runPostProcess: true).ConfigureAwait(false);
                     runSw.Stop();
                     result.Runs.Add(new LaserTestRun
                     {
