@@ -271,7 +271,7 @@ internal sealed class BenchSession
                     for (int i = 0; i < groupValues[g].Length; i++)
                     {
                         double bend = groupValues[g][i], inset = half * 0.9 - i * 1.2;
-                        var path = Enumerable.Range(0, 9).Select(j => -half * 0.8 + j * half * 0.2).Select(t => EdgePoint(g, t, inset - bend * (t / (half * 0.8)) * (t / (half * 0.8)))).ToArray();
+                        var path = Enumerable.Range(0, 9).Select(j => -half * 0.8 + j * half * 0.2).Select(t => EdgePoint(g, t, inset + bend * (t / (half * 0.8)) * (t / (half * 0.8)))).ToArray();
                         Stroke(10 * (g + 1) + i + 1, PredictFocus(path[4].X, path[4].Y), path);
                     }
                 }
@@ -680,8 +680,8 @@ internal sealed class BenchSession
         RebuildXy();
     }
 
-    /// <summary>Distance between the two ±third/3 ticks of an axis (0 horizontal, 1 vertical).</summary>
-    internal double TickExpectedMm(int axis, int third) => (axis == 0 || axis == 1 ? Geometry.MeasurementLength : 0) * third / 3;
+    /// <summary>Distance between the two ±third/3 ticks of an axis (0 horizontal, 1 vertical: both lines have the same length).</summary>
+    internal double TickExpectedMm(int axis, int third) => Geometry.MeasurementLength * third / 3;
 
     internal void InvalidateCalculated()
     {
@@ -875,11 +875,13 @@ internal sealed class BenchSession
                 int offset = (iy * Nodes + ix) * Mm3dCorGrid.BytesPerPoint;
                 if (BowApplied)
                 {
-                    // An edge bent by b (ends inward) is pushed back out in proportion to the
-                    // square of the distance along the edge and the distance toward it.
+                    // An edge bowed by b (ends inward, barrel) is pushed back out in proportion to
+                    // the square of the distance along the edge and the distance toward it. The
+                    // sweep marks each line with its ends pushed out by its value, so the
+                    // straightest one reads the same b.
                     double u = x / half, v = y / half, dx = 0, dy = 0;
-                    dy += v > 0 ? BowRecorded[0]!.Value * u * u * v : -BowRecorded[2]!.Value * u * u * v;
-                    dx += u > 0 ? BowRecorded[1]!.Value * v * v * u : -BowRecorded[3]!.Value * v * v * u;
+                    dy += (v > 0 ? BowRecorded[0]!.Value : BowRecorded[2]!.Value) * u * u * v;
+                    dx += (u > 0 ? BowRecorded[1]!.Value : BowRecorded[3]!.Value) * v * v * u;
                     WriteXy(output, offset, BinaryPrimitives.ReadInt32LittleEndian(output.AsSpan(offset, 4)) + dx * dacPerMm * 10,
                         BinaryPrimitives.ReadInt32LittleEndian(output.AsSpan(offset + 4, 4)) + dy * dacPerMm * 10);
                 }
