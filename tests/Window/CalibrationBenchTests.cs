@@ -44,7 +44,7 @@ public class CalibrationBenchTests
     }
 
     [Fact]
-    public void AFullFieldCrossTooSmallRaisesKOneStepAndOneWithinHalfAStepSetsTheSpan()
+    public void AFullFieldCrossTooSmallRaisesKOneStepToBeMarkedAgainAndOneWithinHalfAStepSetsTheSpan()
     {
         var session = ConfiguredFlow().Session;
         session.BindBoard("BOARD-1");
@@ -54,7 +54,9 @@ public class CalibrationBenchTests
         Assert.False(session.ConfirmRange(45, 45, 45, 45, null, null));
         Assert.Equal(17 / 32.0, session.Geometry.K);
         Assert.False(session.RangeConfirmed);
+        Assert.Throws<InvalidOperationException>(() => session.ConfirmRange(50, 50, 50, 50, null, null));
 
+        session.MarkCompleted(session.BuildPlan(BenchPattern.Range, 0, 200));
         Assert.True(session.ConfirmRange(50.5, 50.5, 50.5, 50.5, null, null));
         Assert.True(session.RangeConfirmed);
         Assert.Equal(105 * 1.01, session.Geometry.Span, 6);

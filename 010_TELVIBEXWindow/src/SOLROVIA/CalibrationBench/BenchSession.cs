@@ -235,7 +235,9 @@ internal sealed class BenchSession
         double[][] groupValues = null;
         byte[] cor = Baseline;
         string description;
-        double s0 = ReferenceS;
+        // Trials add the table's own Z (in S) to each point's focus, so focus values are relative
+        // to the baseline's plane; a candidate with the plane written needs only the offsets.
+        double s0 = ReferenceS, onCandidate = _planeApplied ? 0 : ReferenceS;
         switch (kind)
         {
             case BenchPattern.Focus:
@@ -254,7 +256,7 @@ internal sealed class BenchSession
                     if (plane && PlaneMask is not null && !PlaneMask[g]) continue;
                     groupValues[g] = plane
                         ? Ladder(PlaneCenters?[g] ?? center, PlaneSteps?[g] ?? step, PlaneGeometric?[g] ?? PlaneSteps is null)
-                        : Ladder(PredictFocus(groups[g].Xmm, groups[g].Ymm), step, false);
+                        : Ladder(center + (_planeApplied ? 0 : PredictFocus(groups[g].Xmm, groups[g].Ymm)), step, false);
                     for (int i = 0; i < 7; i++)
                         Stroke(100 * (g + 1) + i + 1, groupValues[g][i], (groups[g].Xmm + (i - 3) * 1.5, groups[g].Ymm - 3), (groups[g].Xmm + (i - 3) * 1.5, groups[g].Ymm + 3));
                 }
@@ -267,7 +269,7 @@ internal sealed class BenchSession
                 {
                     if (BowSingleGroup is { } single ? single != g : BowMask is not null && !BowMask[g]) continue;
                     groupValues[g] = BowSingleGroup is not null ? new[] { BowSingleBend }
-                        : Ladder(BowCenters?[g] ?? 0, BowSteps?[g] ?? DefaultBowStep * 3, BowGeometric?[g] ?? BowSteps is null);
+                        : Ladder(BowCenters?[g] ?? 0, BowSteps?[g] ?? DefaultBowStep * 2, BowGeometric?[g] ?? BowSteps is null);
                     for (int i = 0; i < groupValues[g].Length; i++)
                     {
                         double bend = groupValues[g][i], inset = half * 0.9 - i * 1.2;
@@ -290,15 +292,15 @@ internal sealed class BenchSession
                 cor = Candidate ?? throw new InvalidOperationException("先完成校正计算。");
                 if (Method == BenchMethod.PhoneGrid)
                 {
-                    foreach (var t in CheckTargets()) Dot(t.Index, t.MeasuredXmm, t.MeasuredYmm, t.Index == 1 ? 1.2 : 0.6, PredictFocus(t.MeasuredXmm, t.MeasuredYmm));
-                    Cross(101, CheckCrossLengthMm, s0);
+                    foreach (var t in CheckTargets()) Dot(t.Index, t.MeasuredXmm, t.MeasuredYmm, t.Index == 1 ? 1.2 : 0.6, onCandidate);
+                    Cross(101, CheckCrossLengthMm, onCandidate);
                 }
                 else
                 {
-                    Cross(1, CheckCrossLengthMm, s0);
+                    Cross(1, CheckCrossLengthMm, onCandidate);
                     if (BowApplied)
                         for (int g = 0; g < 4; g++)
-                            Stroke(5 + g, s0, Enumerable.Range(0, 9).Select(j => EdgePoint(g, -half * 0.8 + j * half * 0.2, half * 0.9)).ToArray());
+                            Stroke(5 + g, onCandidate, Enumerable.Range(0, 9).Select(j => EdgePoint(g, -half * 0.8 + j * half * 0.2, half * 0.9)).ToArray());
                 }
                 description = Method == BenchMethod.PhoneGrid ? $"检查图：十字 + {CheckTargets().Count} 个点" : $"复测十字 {CheckCrossLengthMm:G6} mm";
                 break;
@@ -514,7 +516,7 @@ internal sealed class BenchSession
             {
                 double residual = values[g][pick] - values[g][3];
                 worst = Math.Max(worst, Math.Abs(residual));
-                rows.Add(new { group = groups[g].Name, groups[g].Xmm, groups[g].Ymm, picked = pick + 1, residualS = residual, best = values[g][pick] });
+                rows.Add(new { group = groups[g].Name, groups[g].Xmm, groups[g].Ymm, picked = pick + 1, residualS = residual, best = PredictFocus(groups[g].Xmm, groups[g].Ymm) + residual });
             }
             else { unclearCount++; rows.Add(new { group = groups[g].Name, groups[g].Xmm, groups[g].Ymm, unclear = true }); }
         }
@@ -600,7 +602,9 @@ internal sealed class BenchSession
         {
             double k = Math.Clamp(Math.Round(Geometry.K * 32) + (ratio < 1 ? 1 : -1), 1, 32) / 32;
             Geometry = Geometry with { K = k };
+            // The cross was marked at the old K: it has to be marked again before confirming.
             RangeConfirmed = false;
+            RangeMarked = false;
             Revision++;
             ResultSummary = $"幅面差 {(ratio - 1) * 100:+0.0;-0.0}%，K 调为 {KText}，请重新打整幅十字。";
             return false;
@@ -734,6 +738,7 @@ internal sealed class BenchSession
         _lastMeasured = new[] { _lastMeasured[0] * fx, _lastMeasured[1] * fy, _lastMeasured[2] * fx, _lastMeasured[3] * fy };
         if (AxisTicks is { } t) AxisTicks = new[] { t[0] * fx, t[1] * fx, t[2] * fy, t[3] * fy };
         DimensionRefinements++;
+        DimensionCheck = null;
         Revision++;
         RebuildXy();
         ResultSummary = $"已按复测修正尺寸（横 {fx:F4}，竖 {fy:F4}），请用新校正再打一次。";
@@ -754,7 +759,7 @@ internal sealed class BenchSession
     {
         var values = LastBowValues ?? throw new InvalidOperationException("先打长线再选。");
         BowCenters ??= new double[4];
-        BowSteps ??= Enumerable.Repeat(DefaultBowStep * 3, 4).ToArray();
+        BowSteps ??= Enumerable.Repeat(DefaultBowStep * 2, 4).ToArray();
         BowMask ??= new bool[4];
         BowRecorded ??= new double?[4];
         BowGeometric ??= Enumerable.Repeat(true, 4).ToArray();
@@ -865,6 +870,7 @@ internal sealed class BenchSession
     {
         if (_xyNoBow is null) return;
         var output = (byte[])_xyNoBow.Clone();
+        var baseline = Mm3dCorGrid.Parse(Baseline);
         double half = Geometry.Field / 2, dacPerMm = 65536 / Geometry.Domain.AddressSpanMm;
         BowApplied = HasBow;
         bool plane = HasFullFocus;
@@ -887,7 +893,7 @@ internal sealed class BenchSession
                 }
                 if (plane)
                     BinaryPrimitives.WriteInt32LittleEndian(output.AsSpan(offset + 8, 4),
-                        checked((int)(Math.Clamp(PredictFocus(x, y), short.MinValue, short.MaxValue) * 10)));
+                        checked((int)(Math.Clamp(baseline.GetDz(ix, iy) + PredictFocus(x, y), short.MinValue, short.MaxValue) * 10)));
             }
         _planeApplied = plane;
         _xyResult = BowApplied ? output : _xyNoBow;
