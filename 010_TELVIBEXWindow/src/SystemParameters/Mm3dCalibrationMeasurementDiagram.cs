@@ -28,7 +28,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
     {
         get
         {
-            if (_method == Mm3dWizardMethod.Native && _selectedAxis != null && _selectedId is { } selectedId)
+            if (_method == Mm3dWizardMethod.Proportional && _selectedAxis != null && _selectedId is { } selectedId)
             {
                 // Single cannot miss or repeat: _selectedId is only kept when it matches a
                 // location, and ids are unique after the grouping in UpdateModel.
@@ -81,7 +81,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
     internal void SetMeasurements(Mm3dWizardMethod method, IReadOnlyList<Mm3dWizardMeasurementRow>? rows, int? selectedId = null)
     {
         var maxTarget = rows?.Where(r => r is not null && double.IsFinite(r.TargetX) && double.IsFinite(r.TargetY))
-            .Select(r => method == Mm3dWizardMethod.Native ? Math.Abs(r.TargetX) : Math.Max(Math.Abs(r.TargetX), Math.Abs(r.TargetY)))
+            .Select(r => method == Mm3dWizardMethod.Proportional ? Math.Abs(r.TargetX) : Math.Max(Math.Abs(r.TargetX), Math.Abs(r.TargetY)))
             .DefaultIfEmpty().Max() ?? 0;
         // Doubling the largest magnitude makes the farthest target reach the plot edge. Native
         // rings use only TargetX, their half-side. No usable rows give 0, which leaves only the
@@ -104,7 +104,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
         // positive TargetX. For a duplicate Id only the first row counts. The result is ordered by
         // Id.
         _locations = (rows ?? [])
-            .Where(r => r is not null && r.Id > 0 && double.IsFinite(r.TargetX) && double.IsFinite(r.TargetY) && (method != Mm3dWizardMethod.Native || r.TargetX > 0))
+            .Where(r => r is not null && r.Id > 0 && double.IsFinite(r.TargetX) && double.IsFinite(r.TargetY) && (method != Mm3dWizardMethod.Proportional || r.TargetX > 0))
             .GroupBy(r => r.Id).Select(group => group.First()).Select(r => new Location(r.Id, r.TargetX, r.TargetY)).OrderBy(r => r.Id).ToArray();
         // A selection whose Id is not among the kept locations is cleared.
         _selectedId = selectedId is { } id && _locations.Any(r => r.Id == id) ? selectedId : null;
@@ -140,7 +140,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
         if (ActualWidth < 1 || ActualHeight < 1) return;
         // This reference figure has no clickable targets, and MeasurementAt returns null in the
         // same state.
-        if (NativeCumulative && _method == Mm3dWizardMethod.Native)
+        if (NativeCumulative && _method == Mm3dWizardMethod.Proportional)
         {
             DrawNativeReference(drawingContext);
             return;
@@ -156,7 +156,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
         drawingContext.PushClip(new RectangleGeometry(new Rect(4, 4, ActualWidth - 8, ActualHeight - 8)));
         // The trial pattern is drawn first so rings and points stay on top.
         DrawTrialPattern(drawingContext, plot);
-        if (_method == Mm3dWizardMethod.Native) DrawRings(drawingContext, plot, center);
+        if (_method == Mm3dWizardMethod.Proportional) DrawRings(drawingContext, plot, center);
         else DrawGrid(drawingContext, plot);
         drawingContext.Pop();
     }
@@ -334,7 +334,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
 
     internal int? MeasurementAt(Point position)
     {
-        if (NativeCumulative && _method == Mm3dWizardMethod.Native) return null;
+        if (NativeCumulative && _method == Mm3dWizardMethod.Proportional) return null;
         if (_spanMm <= 0 || _locations.Length == 0) return null;
         var plot = PlotBounds();
         var center = new Point(plot.X + plot.Width / 2, plot.Y + plot.Height / 2);
@@ -347,7 +347,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
             // Native rings are square outlines. The distance is the larger of the horizontal and
             // vertical offsets minus the ring's half-side in pixels. Example: a click 52 px right
             // and 10 px up against a 50 px ring gives 2. Grid points use straight-line distance.
-            var candidate = _method == Mm3dWizardMethod.Native
+            var candidate = _method == Mm3dWizardMethod.Proportional
                 ? Math.Abs(Math.Max(Math.Abs(position.X - center.X), Math.Abs(position.Y - center.Y)) - point.X / _spanMm * plot.Width)
                 : (Map(point, plot) - position).Length;
             if (candidate < distance) { distance = candidate; closest = point; }
@@ -362,7 +362,7 @@ public sealed class Mm3dCalibrationMeasurementDiagram : FrameworkElement
         var selected = MeasurementAt(position);
         if (selected is null) return false;
         string? axis = null;
-        if (_method == Mm3dWizardMethod.Native)
+        if (_method == Mm3dWizardMethod.Proportional)
         {
             var plot = PlotBounds();
             var dx = position.X - (plot.X + plot.Width / 2);

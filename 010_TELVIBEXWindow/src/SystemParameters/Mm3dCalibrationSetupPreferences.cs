@@ -43,7 +43,7 @@ internal static class Mm3dCalibrationSetupPreferences
     {
         if (lens is null) return;
         state.Method = lens.CorrectionMethod == Mm3dLensCorrectionMethod.Parabolic
-            ? Mm3dWizardMethod.Parabolic : Mm3dWizardMethod.Grid;
+            ? Mm3dWizardMethod.Proportional : Mm3dWizardMethod.Grid;
         string methodPrefix = "[Setting] SOLROVIAXyMethod=";
         string? methodLine = lens.MetadataLines.FirstOrDefault(x =>
             x.StartsWith(methodPrefix, StringComparison.OrdinalIgnoreCase));
@@ -212,7 +212,7 @@ internal static class Mm3dCalibrationSetupPreferences
         // A stored file for another lens, or one that fails validation, makes Save throw here
         // before anything is written.
         Restore(lensPath, native, folder);
-        if (tool is Mm3dCalibrationTool.Grid or Mm3dCalibrationTool.Parabolic)
+        if (tool is Mm3dCalibrationTool.Guided or Mm3dCalibrationTool.Xy)
         {
             native.K = state.K;
             native.RingCount = state.RingCount;

@@ -597,7 +597,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             // identical in source and mapped position to the previous point is dropped. Its
             // following points then extend the current track.
             if (plan.NativeContinuousMarkAtSharedEndpoints && plan.NativeMm3dDac && !preview &&
-                settings.NativeZeroJumpBypass && settings.SpeedMode == Mm3dWizardSpeedMode.Continuous &&
+                settings.NativeZeroJumpBypass && settings.SpeedMode == Mm3dWizardSpeedMode.Normal &&
                 settings.RepeatCount == 1 && point.StartStroke && track is not null &&
                 previousPoint is not null && point.X == previousPoint.X &&
                 point.Y == previousPoint.Y && point.Z == previousPoint.Z &&

@@ -271,7 +271,7 @@ public partial class Mm3dCalibrationWizard {
             tabs[i].BorderBrush = current
                 ? new SolidColorBrush(Color.FromRgb(36, 91, 196))
                 : new SolidColorBrush(Color.FromRgb(202, 211, 224));
-            if (_entryTool is not Mm3dCalibrationTool.Start) {
+            if (_entryTool is not Mm3dCalibrationTool.Guided) {
                 // A non-Start entry tool limits the tabs: Xy shows the first two, Plane shows only
                 // the plane tab, and any other tool shows only the height tab.
                 tabs[i].Visibility = (_entryTool == Mm3dCalibrationTool.Xy ? i < 2 :
@@ -286,7 +286,7 @@ public partial class Mm3dCalibrationWizard {
         if (_entryTool is Mm3dCalibrationTool.Height) {
             HeightTabButton.Content = T("HeightAdjustment");
         }
-        if (_entryTool is not Mm3dCalibrationTool.Start) {
+        if (_entryTool is not Mm3dCalibrationTool.Guided) {
             NextButton.Visibility = _entryTool == Mm3dCalibrationTool.Xy && _stage == (int)Mm3dWizardStage.Range
                 ? Visibility.Visible : Visibility.Collapsed;
             PreviousButton.Visibility = _entryTool == Mm3dCalibrationTool.Xy && _stage == (int)Mm3dWizardStage.Xy

@@ -293,7 +293,7 @@ namespace TELVIBEX.Window.SystemParameters
 
         private void ResetMeasurements_OnClick(object sender, RoutedEventArgs e)
         {
-            Run(ResetManualMeasurementValues, beginBusy: false);
+            Run(ResetManualMeasurementValues);
         }
 
         internal void ResetManualMeasurementValues()
@@ -339,12 +339,12 @@ namespace TELVIBEX.Window.SystemParameters
 
         private void ResetCorrection_OnClick(object sender, RoutedEventArgs e)
         {
-            Run(ResetManualCorrection, beginBusy: false);
+            Run(ResetManualCorrection);
         }
 
         private void ResetFocusCorrection_OnClick(object sender, RoutedEventArgs e)
         {
-            Run(() => ResetManualCorrection(true), beginBusy: false);
+            Run(() => ResetManualCorrection(true));
         }
 
         internal void ResetManualCorrection()
@@ -451,7 +451,7 @@ namespace TELVIBEX.Window.SystemParameters
                     ExportMeasurementsForCurrentTrial(path);
                     LastError = null;
                     StatusText.Text = path;
-                }, beginBusy: false);
+                });
             }
             catch (Exception ex)
             {

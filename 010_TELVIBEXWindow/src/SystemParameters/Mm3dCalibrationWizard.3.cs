@@ -72,7 +72,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         };
         root.Children.Add(fieldViewer);
 
-        _inputs = new Dictionary<string, TextBox>();
+        var inputs = new Dictionary<string, TextBox>();
         // LargeField and NonLargeField use fixed positions. Any other mode shows the user's custom
         // value.
         var naturePosition = _state.HeightMode == Mm3dWizardHeightMode.LargeField
@@ -123,7 +123,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             AutomationProperties.SetAutomationId(input, "NativeFocusSetting_" + regular.Id);
             AutomationProperties.SetName(input, regular.Label);
             // Ids must be unique, because Dictionary.Add throws on a duplicate key.
-            _inputs.Add(regular.Id, input);
+            inputs.Add(regular.Id, input);
             var labelBorder = new Border
             {
                 BorderBrush = System.Windows.Media.Brushes.DarkGray,
@@ -143,7 +143,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             panel.Children.Add(inputBorder);
         }
 
-        _status = new TextBlock
+        var status = new TextBlock
         {
             Foreground = System.Windows.Media.Brushes.Firebrick,
             TextWrapping = TextWrapping.Wrap,
@@ -151,7 +151,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             Margin = new Thickness(0, 4, 0, 4),
             Visibility = Visibility.Collapsed
         };
-        AutomationProperties.SetAutomationId(_status, "NativeFocusAdvancedStatus");
+        AutomationProperties.SetAutomationId(status, "NativeFocusAdvancedStatus");
         var hint = new TextBlock
         {
             Text = "平面聚焦试刻会先切换聚焦位置，再等待设定的延时。",
@@ -163,13 +163,64 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         AutomationProperties.SetAutomationId(hint, "NativeFocusMotionSupportInfo");
         Grid.SetRow(hint, 1);
         root.Children.Add(hint);
-        Grid.SetRow(_status, 2);
-        root.Children.Add(_status);
+        Grid.SetRow(status, 2);
+        root.Children.Add(status);
 
-        _buttons = new Grid { Margin = new Thickness(0, 8, 0, 0) };
-        Grid.SetRow(_buttons, 3);
-        root.Children.Add(_buttons);
-        _openHeight = false;
+        var buttons = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+        Grid.SetRow(buttons, 3);
+        root.Children.Add(buttons);
+        var openHeight = false;
+        // Buttons line up left to right, one column each.
+        void AddNativeButton(string text, string id, Action action)
+        {
+            var button = NativeFocusButton(text, id);
+            button.Margin = new Thickness(buttons.ColumnDefinitions.Count == 0 ? 0 : 8, 0, 0, 0);
+            Grid.SetColumn(button, buttons.ColumnDefinitions.Count);
+            buttons.ColumnDefinitions.Add(new ColumnDefinition());
+            buttons.Children.Add(button);
+            button.Click += (_, _) =>
+            {
+                try { action(); }
+                catch (Exception ex)
+                {
+                    status.Text = Mm3dCalibrationErrorText.Format(ex);
+                    status.Visibility = Visibility.Visible;
+                }
+            };
+        }
+        int lsr(string id) => NativeParseInt(inputs[id].Text, id);
+        double lsp(string id) => NativeParseDouble(inputs[id].Text, id);
+        // An empty jump field stays unset.
+        double? lsq(string id) => string.IsNullOrWhiteSpace(inputs[id].Text) ? null : NativeParseDouble(inputs[id].Text, id);
+        void ApplyFocusSettings(bool height)
+        {
+            var values = new TELVIBEX.Core.Laser.Calibration.Mm3dFocusConfigValues(
+                lsr("SMin"), lsr("SMax"), lsp("ZMin"), lsp("ZMax"), lsp("XZFactor"), lsp("YZFactor"),
+                lsr("NaturePosition"), lsp("WorkingDistance"))
+            {
+                FocusJumpSpeedMmPerSecond = lsq("FocusJumpSpeedMmPerSecond"),
+                FocusJumpDelayMilliseconds = lsq("FocusJumpDelayMilliseconds")
+            };
+            _backend.ApplyNativeFocusSettings(values, _state);
+            // This is set before BuildFields and UpdateView so the rebuilt view already sees it.
+            openHeight = height;
+            BuildFields();
+            UpdateView();
+            // DialogResult can only be set while the window is shown; setting it also closes the
+            // window. Otherwise the window is closed directly.
+            if (dialog.IsVisible) dialog.DialogResult = true;
+            else dialog.Close();
+        }
+        void NativeApply() => ApplyFocusSettings(false);
+        void NativeOpenHeightWorkbench() => ApplyFocusSettings(true);
+        void NativeOpenFactorCalculator()
+        {
+            // The factors computed there are written into this dialog's factor fields.
+            var calculator = CreateNativeFactorCalculator(dialog,
+                x => inputs["XZFactor"].Text = x.ToString("G", CultureInfo.CurrentCulture),
+                y => inputs["YZFactor"].Text = y.ToString("G", CultureInfo.CurrentCulture));
+            calculator.ShowDialog();
+        }
         AddNativeButton("2.5D校正", "NativeAdvancedHeight", NativeOpenHeightWorkbench);
         AddNativeButton("Factor计算", "NativeFactorCalculator", NativeOpenFactorCalculator);
         AddNativeButton(T("NativeApply"), "NativeAdvancedApply", NativeApply);

@@ -90,7 +90,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         {
             HeightText(_nativeHeightForm, "步骤1-1:查找Z0的位置。", 6, 12);
             HeightText(_nativeHeightForm, "步骤1-2:寻找Zmin的位置。", 6, 38);
-            if (_state.HeightMode != Mm3dWizardHeightMode.Normal)
+            if (_state.HeightMode != Mm3dWizardHeightMode.LargeField)
             {
                 HeightText(_nativeHeightForm, "步骤1-3:寻找Zmax的位置。", 6, 64);
             }
@@ -115,7 +115,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         {
             // Zmax is hidden in Normal mode. row only advances for lines that are shown, so the
             // remaining lines stay packed with no gap.
-            if (item.Item1 == "Zmax" && _state.HeightMode == Mm3dWizardHeightMode.Normal)
+            if (item.Item1 == "Zmax" && _state.HeightMode == Mm3dWizardHeightMode.LargeField)
             {
                 continue;
             }

@@ -137,7 +137,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         CopyTrialGeometry(_state.Trial, capture);
         _state.Trial = capture;
         RefreshAllSessionFields();
-    }, updateStatus: false);
+    });
 
     /// <summary>
     /// Only layout and marking-geometry fields are copied. Laser parameters come from the pen.

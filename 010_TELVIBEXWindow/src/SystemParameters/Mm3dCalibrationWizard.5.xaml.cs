@@ -312,7 +312,7 @@ namespace TELVIBEX.Window.SystemParameters
             // fall through to Xy.
             var stage = _state.ValidationRows.Contains(row) ? Mm3dWizardStage.Validation
                 : _state.HeightRows.Contains(row) ? Mm3dWizardStage.Height
-                : _state.PlaneRows.Contains(row) ? Mm3dWizardStage.Plane : Mm3dWizardStage.Xy;
+                : _state.PlaneRows.Contains(row) ? Mm3dWizardStage.PlaneFocus : Mm3dWizardStage.Xy;
             InputChanged(stage, e.PropertyName!);
         }
 

@@ -24,6 +24,7 @@ namespace TELVIBEX.Window.SystemParameters;
 
 public partial class Mm3dCalibrationWizard : System.Windows.Window
 {
+#if false // repeat of the focus settings apply in CreateNativeFocusAdvanced (Mm3dCalibrationWizard.3.cs)
     private sealed partial class aud
     {
         internal void ApplyFocusSettings(bool height)
@@ -54,6 +55,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             else dialog.Close();
         }
     }
+#endif
 
     private sealed class FactorCalculation
     {
@@ -280,9 +282,9 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 var interpolation = polynomial.IsChecked == true
                     ? Mm3dWizardInterpolation.Polynomial
                     : linear.IsChecked == true
-                        ? Mm3dWizardInterpolation.Linear
+                        ? Mm3dWizardInterpolation.BiLinear
                         : spline.IsChecked == true
-                            ? Mm3dWizardInterpolation.Spline
+                            ? Mm3dWizardInterpolation.BiSpline
                             : throw new InvalidOperationException(
                                 T("ValidationError"));
                 // Every value is parsed and checked above this line, before the first write. A bad
@@ -507,9 +509,9 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             // new measurement is required.
             owner._state.HeightReferenceProbe =
                 owner._state.HeightMode ==
-                    Mm3dWizardHeightMode.Contact
-                    ? Mm3dWizardHeightReferenceProbe.Contact
-                    : Mm3dWizardHeightReferenceProbe.Focus;
+                    Mm3dWizardHeightMode.CustomNatural
+                    ? Mm3dWizardHeightReferenceProbe.Nature
+                    : Mm3dWizardHeightReferenceProbe.Minimum;
             owner._state.HeightReferenceDistanceMm = null;
             owner.UpdateView();
         }

@@ -335,6 +335,16 @@ namespace TELVIBEX.Window.SystemParameters
             content.Children.Add(directional);
             // With no saved settings, the fields start from default settings.
             var settings = _state.DirectionalFocus ?? new Mm3dDirectionalFocusSettings();
+            TextBox NativeNumber(string id, string label, double value)
+            {
+                var row = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+                row.Children.Add(new TextBlock { Text = T(label), Width = 220, VerticalAlignment = VerticalAlignment.Center });
+                var box = NativeFocusTextBox(value.ToString("G", CultureInfo.CurrentCulture));
+                AutomationProperties.SetAutomationId(box, id);
+                row.Children.Add(box);
+                directional.Children.Add(row);
+                return box;
+            }
             var ringCount = NativeNumber("FocusDirectionRingCount", "FocusDirectionRingCount", settings.RingCount);
             var interval = NativeNumber("FocusDirectionStep", "FocusDirectionInterval", settings.AngleStepDegrees);
             var start = NativeNumber("FocusDirectionStart", "FocusDirectionStart", settings.StartAngleDegrees);
@@ -379,13 +389,16 @@ namespace TELVIBEX.Window.SystemParameters
                 {
                     // Empty number fields become 0. Any exception leaves the dialog open and shows
                     // its message above the buttons.
-                    _state.DirectionalFocus = new Mm3dDirectionalFocusSettings(
-                        ringCount.Value ?? 0, interval.Value ?? 0, start.Value ?? 0, size.Value ?? 0, fill.Value ?? 0);
-                    _state.RestoreAuthorizedDirectionalFocusRevision();
                     // Apply switches the method: directional becomes radial and radial becomes
-                    // directional.
-                    _state.SetPlaneFocusMethod(
-                        DirectionalPlane ? Mm3dPlaneFocusMethod.Radial : Mm3dPlaneFocusMethod.Directional);
+                    // directional. The backend keeps the rows of the method left as a draft.
+                    _backend.ConfigurePlaneFocus(_state,
+                        DirectionalPlane ? Mm3dPlaneFocusMethod.Radial : Mm3dPlaneFocusMethod.Directional,
+                        new Mm3dDirectionalFocusSettings
+                        {
+                            RingCount = (int)(NativeTryNumber(ringCount.Text) ?? 0), AngleStepDegrees = NativeTryNumber(interval.Text) ?? 0,
+                            StartAngleDegrees = NativeTryNumber(start.Text) ?? 0, MarkerSizeMm = NativeTryNumber(size.Text) ?? 0,
+                            FillSpacingMm = NativeTryNumber(fill.Text) ?? 0
+                        });
                     // The dialog closes before the plane fields are rebuilt for the new method.
                     dialog.Close();
                     _backend.InvalidateFrom(Mm3dWizardStage.PlaneFocus, _state);

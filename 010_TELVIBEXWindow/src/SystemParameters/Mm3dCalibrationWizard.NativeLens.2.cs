@@ -253,7 +253,7 @@ public partial class Mm3dCalibrationWizard
         button.Click += action;
         NativePlace(host, button, x, y, width, 36);
     }
-    private bool NativeXy => _state.NativeFactoryGeometry && _state.XyInputKind == Mm3dWizardXyInputKind.FactoryColumns && !_state.SparseXyFit;
+    private bool NativeXy => _state.NativeFactoryGeometry && _state.XyInputKind == Mm3dWizardXyInputKind.Manual && !_state.SparseXyFit;
     private bool NativeXyHasChanges => CurrentXyRows().Any(r => r.ValueA.HasValue || r.ValueB.HasValue || r.ValueC.HasValue || r.ValueD.HasValue || r.MeasuredX.HasValue || r.MeasuredY.HasValue || r.MeasuredZ.HasValue) || NativeXyHasPendingEditor;
     /// <summary>
     /// True when the current cell's edit box holds typed text not yet pushed to its source.

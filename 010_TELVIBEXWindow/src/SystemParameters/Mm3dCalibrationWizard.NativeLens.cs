@@ -176,7 +176,7 @@ public partial class Mm3dCalibrationWizard
                 NativeAction(_nativeLensLeft, "2.5D校正", "NativeOpenHeight", 116, 354, 344, delegate { Run(OpenNativeHeightFromRange, false); });
             }
             NativeAction(_nativeLensBottomLeft, T("BarrelGridMethod"), "NativeOpenBarrelGrid", 14, 2, 280,
-                delegate { Run(OpenBarrelGrid, useModalProgress: false); });
+                delegate { Run(OpenBarrelGrid); });
         }
         else if (grid)
         {
@@ -234,7 +234,7 @@ public partial class Mm3dCalibrationWizard
             NativeLabel(_nativeLensLeft, "校正圈数:", 18, 269);
             if (DirectionalPlane) NativePlace(_nativeLensLeft, _directionalRingCountEditor, 132, 260, 104, 34);
             else NativeEditor(PlaneFields, "PlaneRingCount", _nativeLensLeft, 132, 260, 104, 34);
-            NativeAction(_nativeLensLeft, "进阶...", "NativeAdvancedFocus", 320, 260, 148, delegate { Run(OpenNativeFocusAdvanced, useModalProgress: false); });
+            NativeAction(_nativeLensLeft, "进阶...", "NativeAdvancedFocus", 320, 260, 148, delegate { Run(OpenNativeFocusAdvanced); });
             NativeLabel(_nativeLensLeft, "Z 焦距:", 18, 323);
             if (DirectionalPlane && _directionalRequestBox is not null) NativePlace(_nativeLensLeft, _directionalRequestBox, 132, 314, 142, 34);
             else NativeEditor(PlaneFields, "Trial.PlaneUniformS", _nativeLensLeft, 132, 314, 142, 34);
@@ -307,12 +307,12 @@ public partial class Mm3dCalibrationWizard
             // focus calibration.
             MarkButton.Content = T("FocusSingleMark");
             NativeAction(_nativeLensRight, T("FocusContinuousMark"), "DirectionalContinuousMark", 250,
-                288 + sprayShift, 104, async delegate { await StartDirectionalContinuousAsync(useModalProgress: true); });
+                288 + sprayShift, 104, async delegate { await StartDirectionalContinuousAsync(true); });
             NativeAction(_nativeLensRight, T("FocusFullFieldMark"), "DirectionalFullFieldMark", 250,
                 340 + sprayShift, 104, async delegate { await RunDirectionalFullFieldAsync(); });
         }
         NativeAction(_nativeLensBottomRight, _barrelGridOnly ? "重置本轮输入" : "重置 XY 校正", "NativeResetCorrection", 18, 2, 154,
-            delegate { if (_barrelGridOnly) Run(ResetManualMeasurementValues, useModalProgress: false); else ResetCorrection_OnClick(this, new RoutedEventArgs()); });
+            delegate { if (_barrelGridOnly) Run(ResetManualMeasurementValues); else ResetCorrection_OnClick(this, new RoutedEventArgs()); });
         // Single needs exactly one matching button. The canvas was cleared above, so only the
         // button just added carries this id.
         var reset = _nativeLensBottomRight.Children.OfType<Button>().Single(button =>

@@ -43,14 +43,14 @@ public partial class Mm3dCalibrationWizard
             VisualBaselineReviewBox.Visibility = _state.XyInputKind == Mm3dWizardXyInputKind.Grid150
                 ? Visibility.Visible : Visibility.Collapsed;
             VisualBaselineReviewBox.IsChecked = _state.VisualUnboundBaselineReviewed;
-            VisualCandidateSummaryText.Text = _state.XyInputKind == Mm3dWizardXyInputKind.None ? ""
+            VisualCandidateSummaryText.Text = _state.XyInputKind == Mm3dWizardXyInputKind.Manual ? ""
                 : T(_state.XyInputKind == Mm3dWizardXyInputKind.Photo300 ? "PhotoInputSelected" : "GridInputSelected");
-            VisualCandidateSummaryText.Visibility = _state.XyInputKind == Mm3dWizardXyInputKind.None
+            VisualCandidateSummaryText.Visibility = _state.XyInputKind == Mm3dWizardXyInputKind.Manual
                 ? Visibility.Collapsed : Visibility.Visible;
             XyGrid.RowHeight = proportional ? 30 : 34;
             // The grid is read-only while imported XY input is active or a recheck round is
             // pending.
-            XyGrid.IsReadOnly = _state.XyInputKind != Mm3dWizardXyInputKind.None || _xyTrialRoundPending;
+            XyGrid.IsReadOnly = _state.XyInputKind != Mm3dWizardXyInputKind.Manual || _xyTrialRoundPending;
             GridSelectionToolbar.Visibility = _state.Method == Mm3dWizardMethod.Grid && !_state.NativeFactoryGeometry
                 ? Visibility.Visible
                 : Visibility.Collapsed;
@@ -145,7 +145,7 @@ public partial class Mm3dCalibrationWizard
         ImportGrid150Button.IsEnabled = !_busy && measurement && _state.FieldMm == 150;
         // True once anything is imported or any row holds a value; it switches Mark and Preview to
         // their calculate variants.
-        bool anyOrdinaryValue = measurement && (_state.XyInputKind != Mm3dWizardXyInputKind.None
+        bool anyOrdinaryValue = measurement && (_state.XyInputKind != Mm3dWizardXyInputKind.Manual
             || CurrentXyRows().Any(r => r.ValueA.HasValue || r.ValueB.HasValue || r.ValueC.HasValue
                 || r.ValueD.HasValue || r.MeasuredX.HasValue || r.MeasuredY.HasValue));
         MarkButton.Content = T(setup ? "Premark"
@@ -181,7 +181,7 @@ public partial class Mm3dCalibrationWizard
                 T(_state.NativeFactoryGeometry ? "NativeInputProgress" : "XyInputProgress"), completedPairs, requiredPairs);
             XyInputProgressText.ToolTip = _state.Method == Mm3dWizardMethod.Proportional
                 ? T(_state.DirectProportional ? "DirectProportionalHint" : "LegacyProportionalHint") : null;
-            XyGrid.IsReadOnly = _state.XyInputKind != Mm3dWizardXyInputKind.None || _xyTrialRoundPending;
+            XyGrid.IsReadOnly = _state.XyInputKind != Mm3dWizardXyInputKind.Manual || _xyTrialRoundPending;
         }
     }
 

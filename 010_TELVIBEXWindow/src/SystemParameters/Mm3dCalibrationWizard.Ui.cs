@@ -144,7 +144,7 @@ public partial class Mm3dCalibrationWizard
             HeightConfiguration.IsExpanded = false;
         StatusText.Text = _state.HeightReferenceMeasured ? T("HeightReferenceReady") : T("HeightReferenceCaptured");
         UpdateView();
-    }, isFinalLensActionBusy: false);
+    });
 
     private void RestartHeightReference_OnClick(object sender, RoutedEventArgs e) => Run(() =>
     {
@@ -160,7 +160,7 @@ public partial class Mm3dCalibrationWizard
         try { BuildHeightReferenceFields(); }
         finally { _loading = previous; }
         UpdateView();
-    }, isFinalLensActionBusy: false);
+    });
     private void BuildHeightScaleCalculator()
     {
         HeightCurrentFields.Children.Add(new Mm3dCalibrationHelpTip
@@ -186,7 +186,7 @@ public partial class Mm3dCalibrationWizard
             _backend.InvalidateFrom(Mm3dWizardStage.Height, _state);
             UpdateView();
             StatusText.Text = T("HeightScaleApplied");
-        }, isFinalLensActionBusy: false);
+        });
         HeightCurrentFields.Children.Add(apply);
     }
     private void BuildHeightFactorFields()
@@ -217,7 +217,7 @@ public partial class Mm3dCalibrationWizard
                 finally { _loading = previous; }
                 StatusText.Text = T("HeightFactorApplied");
                 UpdateView();
-            }, isFinalLensActionBusy: false);
+            });
             actions.Children.Add(button);
         }
         HeightFactorFields.Children.Add(actions);
@@ -377,7 +377,7 @@ public partial class Mm3dCalibrationWizard
         {
             _openingNewLens = false;
             // Afterwards the header is visible only at the Field stage.
-            RefreshNativeLensHeader(_stage == Mm3dWizardStage.Field);
+            RefreshNativeLensHeader(_stage == (int)Mm3dWizardStage.Range);
         }
     }
     internal double? LensWorkingDistanceMm => _lensWorkingDistanceMm;

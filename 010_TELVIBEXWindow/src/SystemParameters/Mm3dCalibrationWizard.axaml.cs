@@ -47,7 +47,7 @@ public partial class Mm3dCalibrationWizard
     /// Stages without measurement rows yield an empty sequence, so Select all and Select none do
     /// nothing there.
     /// </summary>
-    private IEnumerable<Mm3dWizardMeasurementRow> CurrentRows() => _stage switch
+    private IEnumerable<Mm3dWizardMeasurementRow> CurrentRows() => ((Mm3dWizardStage)_stage) switch
     {
         Mm3dWizardStage.Xy => _state.Method == Mm3dWizardMethod.Proportional ? _state.ProportionalRows : _state.GridRows,
         Mm3dWizardStage.PlaneFocus => _state.PlaneRows,
@@ -72,8 +72,8 @@ public partial class Mm3dCalibrationWizard
         CommitBindings();
         // The pending trial round is kept only in the XY stage. The flag is then cleared, and
         // _plan is dropped so a fresh plan is built from the imported data.
-        var keepTrialRound = _stage == Mm3dWizardStage.Xy && _xyTrialRoundPending;
-        _state = _backend.ImportForTrial(path, _stage, _state, keepTrialRound, visualKind);
+        var keepTrialRound = (Mm3dWizardStage)_stage == Mm3dWizardStage.Xy && _xyTrialRoundPending;
+        _state = _backend.ImportForTrial(path, (Mm3dWizardStage)_stage, _state, keepTrialRound, visualKind);
         _xyTrialRoundPending = false;
         _plan = null;
         RefreshAllSessionFields();
@@ -82,7 +82,7 @@ public partial class Mm3dCalibrationWizard
     private void ImportGridPhoto_OnClick(object sender, RoutedEventArgs e)
     {
         // Photo import applies only to the XY grid method and only while no job is running.
-        if (_busy || _stage != Mm3dWizardStage.Xy || _state.Method != Mm3dWizardMethod.Grid) return;
+        if (_busy || (Mm3dWizardStage)_stage != Mm3dWizardStage.Xy || _state.Method != Mm3dWizardMethod.Grid) return;
         try
         {
             CommitBindings();
@@ -122,7 +122,7 @@ public partial class Mm3dCalibrationWizard
     {
         // A pending XY trial round is started as the next measurement round before manual input
         // replaces the visual input.
-        if (_xyTrialRoundPending && _stage == Mm3dWizardStage.Xy) BeginNextXyMeasurementRound();
+        if (_xyTrialRoundPending && (Mm3dWizardStage)_stage == Mm3dWizardStage.Xy) BeginNextXyMeasurementRound();
         _state.XyInputKind = Mm3dWizardXyInputKind.Manual;
         _state.UsePhotoGridInverse = false; _state.PhotoMeasurementEvidence = null;
         _xyTrialRoundPending = false;
@@ -144,7 +144,7 @@ public partial class Mm3dCalibrationWizard
     internal void ExportMeasurementsForCurrentTrial(string path)
     {
         CommitMeasurementExportInputs();
-        _backend.ExportForTrial(path, _stage, _state, _stage == Mm3dWizardStage.Xy && _xyTrialRoundPending);
+        _backend.ExportForTrial(path, (Mm3dWizardStage)_stage, _state, (Mm3dWizardStage)_stage == Mm3dWizardStage.Xy && _xyTrialRoundPending);
     }
 
     private void SaveSession_OnClick(object sender, RoutedEventArgs e)
@@ -188,14 +188,14 @@ public partial class Mm3dCalibrationWizard
         _state.HeightReferencePositionConfirmed = false;
         // A session with existing XY data for focus reopens in the height or plane tool. Otherwise
         // it opens in the full workflow.
-        _entryTool = _state.ExistingXyForFocus ? (_state.EnableHeight ? Mm3dCalibrationTool.Height : Mm3dCalibrationTool.Plane) : Mm3dCalibrationTool.Full;
+        _entryTool = _state.ExistingXyForFocus ? (_state.EnableHeight ? Mm3dCalibrationTool.Height : Mm3dCalibrationTool.Plane) : Mm3dCalibrationTool.Guided;
         _plan = null;
         _loading = true;
         try { BuildFields(); BuildTables(); }
         finally { _loading = false; }
         // The full workflow resumes at XY only when Range is completed and XY rows exist;
         // otherwise it resumes at Range.
-        _stage = _entryTool == Mm3dCalibrationTool.Plane ? Mm3dWizardStage.PlaneFocus : _entryTool == Mm3dCalibrationTool.Height ? Mm3dWizardStage.Height : _state.CompletedStages.Contains(Mm3dWizardStage.Range) && CurrentXyRows().Count > 0 ? Mm3dWizardStage.Xy : Mm3dWizardStage.Range;
+        _stage = (int)(_entryTool == Mm3dCalibrationTool.Plane ? Mm3dWizardStage.PlaneFocus : _entryTool == Mm3dCalibrationTool.Height ? Mm3dWizardStage.Height : _state.CompletedStages.Contains(Mm3dWizardStage.Range) && CurrentXyRows().Count > 0 ? Mm3dWizardStage.Xy : Mm3dWizardStage.Range);
         // The first selected plane row is used, else the first row, else null when there are none.
         if (_stage == Mm3dWizardStage.PlaneFocus)
         { PlaneGrid.SelectedItem = _state.PlaneRows.FirstOrDefault(r => r.Selected) ?? _state.PlaneRows.FirstOrDefault(); SelectFocusRow(PlaneGrid.SelectedItem as Mm3dWizardMeasurementRow); }
@@ -206,7 +206,7 @@ public partial class Mm3dCalibrationWizard
 
     private void UpdatePreviewHost()
     {
-        var range = _stage == Mm3dWizardStage.Range;
+        var range = (Mm3dWizardStage)_stage == Mm3dWizardStage.Range;
         RangeMeasureOverlay.Visibility = range ? Visibility.Visible : Visibility.Collapsed;
         var host = range ? RangePreviewHost : SidePreviewHost;
         // A WPF element can have only one parent, so both hosts are cleared before TrialGraphic
@@ -255,7 +255,7 @@ public partial class Mm3dCalibrationWizard
     {
         // Returning on an empty plan avoids Max over an empty sequence, which throws.
         TrialCanvas.Children.Clear(); if (plan.Points.Count == 0) return;
-        var heightReferencePreview = _stage == Mm3dWizardStage.Height && (!_state.HeightReferenceMeasured || _state.HeightSubstep == Mm3dWizardHeightSubstep.Focus);
+        var heightReferencePreview = (Mm3dWizardStage)_stage == Mm3dWizardStage.Height && (!_state.HeightReferenceMeasured || _state.HeightSubstep == Mm3dWizardHeightSubstep.Focus);
         var currentSpan = plan.Points.Max(p => Math.Max(Math.Abs(p.X), Math.Abs(p.Y)));
         // The height reference preview fits the pattern's own extent. Other previews are at least
         // half the field, so the pattern is shown to scale within the field.
@@ -357,7 +357,7 @@ public partial class Mm3dCalibrationWizard
 
     internal async Task PreviewTrialAsync()
     {
-        if (DirectionalPlane && _stage == Mm3dWizardStage.PlaneFocus)
+        if (DirectionalPlane && (Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus)
         {
             // For a directional plane, preview covers only the current plane. The previous scope
             // is restored in finally even when the trial fails.
@@ -373,7 +373,7 @@ public partial class Mm3dCalibrationWizard
     }
     private async void Mark_OnClick(object sender, RoutedEventArgs e)
     {
-        if (DirectionalPlane && _stage == Mm3dWizardStage.PlaneFocus)
+        if (DirectionalPlane && (Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus)
         {
             var previous = _state.Trial.PlaneScope;
             try
@@ -456,7 +456,7 @@ public partial class Mm3dCalibrationWizard
         // A height auto-save result is set only in the Height stage, and only for an accepted
         // revision that differs from the last exported one. This way the same revision is not
         // reported twice.
-        var heightWasAccepted = _stage == Mm3dWizardStage.Height && acceptedRevision != null && acceptedRevision != _exportedNativeHeightRevision;
+        var heightWasAccepted = (Mm3dWizardStage)_stage == Mm3dWizardStage.Height && acceptedRevision != null && acceptedRevision != _exportedNativeHeightRevision;
         // The edited native output K is prepared before measurement grids are committed and the
         // package is built.
         if (_state.NativeFactoryGeometry && _state.NativeOutputKEdited)

@@ -249,7 +249,7 @@ namespace TELVIBEX.Window.SystemParameters {
         /// <summary>
         /// A missing clipboard reader counts as empty text, which writes nothing.
         /// </summary>
-        private void ExecuteMeasurementPaste(DataGrid grid) => Run(() => { int written = PasteMeasurements(grid, MeasurementClipboardTextReader?.Invoke() ?? ""); LastError = null; StatusText.Text = written == 0 ? "未写入数值，空白已保留原值。" : $"已粘贴 {written} 个数值；空白保留原值。"; }, captureEdits: false);
+        private void ExecuteMeasurementPaste(DataGrid grid) => Run(() => { int written = PasteMeasurements(grid, MeasurementClipboardTextReader?.Invoke() ?? ""); LastError = null; StatusText.Text = written == 0 ? "未写入数值，空白已保留原值。" : $"已粘贴 {written} 个数值；空白保留原值。"; });
 
     }
 }

@@ -195,7 +195,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             // DirectionalMap with the new ring count.
             ChangePlaneFocusSetup(_state.PlaneFocusMethod == Mm3dPlaneFocusMethod.Directional
                 ? Mm3dPlaneFocusMethod.Directional
-                : Mm3dPlaneFocusMethod.DirectionalMap,
+                : Mm3dPlaneFocusMethod.Directional,
                 new Mm3dDirectionalFocusSettings { RingCount = value });
         };
         editor.LostKeyboardFocus += (_, _) =>
@@ -205,7 +205,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 return;
             ChangePlaneFocusSetup(_state.PlaneFocusMethod == Mm3dPlaneFocusMethod.Directional
                 ? Mm3dPlaneFocusMethod.Directional
-                : Mm3dPlaneFocusMethod.DirectionalMap,
+                : Mm3dPlaneFocusMethod.Directional,
                 new Mm3dDirectionalFocusSettings { RingCount = value });
         };
         editor.KeyDown += (_, e) =>
@@ -214,7 +214,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 int.TryParse(editor.Text, NumberStyles.Integer, CultureInfo.CurrentCulture, out var value))
                 ChangePlaneFocusSetup(_state.PlaneFocusMethod == Mm3dPlaneFocusMethod.Directional
                     ? Mm3dPlaneFocusMethod.Directional
-                    : Mm3dPlaneFocusMethod.DirectionalMap,
+                    : Mm3dPlaneFocusMethod.Directional,
                     new Mm3dDirectionalFocusSettings { RingCount = value });
         };
         return editor;

@@ -20,7 +20,7 @@ internal sealed class Mm3dCalibrationWizardState
     public double GcdZOffset { get; set; }
     public int Revision { get; set; } = 1;
     public List<Mm3dWizardStage> CompletedStages { get; set; } = [];
-    public Mm3dWizardMethod Method { get; set; } = Mm3dWizardMethod.Mm3d;
+    public Mm3dWizardMethod Method { get; set; } = Mm3dWizardMethod.Proportional;
     /// <summary>
     /// A property marked WhenWritingDefault is left out while it holds false or 0. A reload still
     /// sees that value here, because it is also the type's default and this property has no other
@@ -36,7 +36,7 @@ internal sealed class Mm3dCalibrationWizardState
     public double FocusFitToleranceS { get; set; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool ExistingXyForFocus { get; set; }
-    public Mm3dWizardXyInputKind XyInputKind { get; set; } = Mm3dWizardXyInputKind.MeasuredGrid;
+    public Mm3dWizardXyInputKind XyInputKind { get; set; } = Mm3dWizardXyInputKind.Manual;
     public string VisualInputPath { get; set; } = "";
     public string VisualSourceHash { get; set; } = "";
     public string VisualReferenceRevision { get; set; } = "";
@@ -52,7 +52,7 @@ internal sealed class Mm3dCalibrationWizardState
     /// </summary>
     public byte[] VisualBasisCor { get; set; } = [];
     public List<string> AppliedVisualSources { get; set; } = [];
-    public Mm3dWizardInterpolation Interpolation { get; set; } = Mm3dWizardInterpolation.TopographicCubic;
+    public Mm3dWizardInterpolation Interpolation { get; set; } = Mm3dWizardInterpolation.BiSpline;
     public double FieldMm { get; set; } = 100d;
     public double K { get; set; } = 65536d;
     public double CenterLineCommandMm { get; set; }
@@ -90,9 +90,9 @@ internal sealed class Mm3dCalibrationWizardState
     public bool EnablePlaneFocus { get; set; }
     public bool RetainBaselinePlaneFocus { get; set; }
     public bool EnableHeight { get; set; }
-    public Mm3dWizardHeightMode HeightMode { get; set; } = Mm3dWizardHeightMode.CustomHold;
+    public Mm3dWizardHeightMode HeightMode { get; set; } = Mm3dWizardHeightMode.CustomNatural;
     public int CurrentHeightLayerIndex { get; set; }
-    public Mm3dWizardHeightSubstep HeightSubstep { get; set; } = Mm3dWizardHeightSubstep.ReferenceFocus;
+    public Mm3dWizardHeightSubstep HeightSubstep { get; set; } = Mm3dWizardHeightSubstep.Position;
     public double Z0Mm { get; set; } = 40.695d;
     public double ZMinMm { get; set; } = -20d;
     public double ZMaxMm { get; set; } = 20d;
@@ -113,7 +113,7 @@ internal sealed class Mm3dCalibrationWizardState
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public double? FocusJumpDelayMilliseconds { get; set; }
     public bool HeightReferenceMeasured { get; set; }
-    public Mm3dWizardHeightReferenceProbe HeightReferenceProbe { get; set; } = Mm3dWizardHeightReferenceProbe.Unset;
+    public Mm3dWizardHeightReferenceProbe HeightReferenceProbe { get; set; } = Mm3dWizardHeightReferenceProbe.Nature;
     public bool HeightReferencePositionConfirmed { get; set; }
     public double? HeightReferenceMechanicalMm { get; set; }
     public bool UseExistingHeightBaseline { get; set; }
@@ -172,6 +172,22 @@ internal sealed class Mm3dCalibrationWizardState
     public int? NativeHeightStartChoice { get; set; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public double? NativePreviousShorterInputMm { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool NativeHeightStartAcknowledged { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public double NativeDepth { get; set; }
+    /// <summary>The folder a candidate lens package is exported to; empty picks the lens library.</summary>
+    public string OutputDirectory { get; set; } = "";
+    public string VisualSummary { get; set; } = "";
+    /// <summary>The four centre-to-edge distances measured on the XY scale frame of a height layer.</summary>
+    public double? HeightMeasuredXPositive { get; set; }
+    public double? HeightMeasuredYPositive { get; set; }
+    public double? HeightMeasuredXNegative { get; set; }
+    public double? HeightMeasuredYNegative { get; set; }
+    /// <summary>Widths and height entered to compute the XZ/YZ factor.</summary>
+    public double? HeightFactorReferenceWidthMm { get; set; }
+    public double? HeightFactorEndWidthMm { get; set; }
+    public double HeightFactorMeasuredZMm { get; set; }
 }
 
 [JsonSourceGenerationOptions(

@@ -148,7 +148,7 @@ public partial class Mm3dCalibrationWizard
 
     internal void UseFewXyRings()
     {
-        if (_busy || _stage != 2 || _state.Method != Mm3dWizardMethod.TwoRing)
+        if (_busy || _stage != 2 || _state.Method != Mm3dWizardMethod.Proportional)
         {
             return;
         }
@@ -190,7 +190,7 @@ public partial class Mm3dCalibrationWizard
             return;
         }
 
-        bool manual = _state.Method == Mm3dWizardMethod.TwoRing && !_state.NativeFactoryGeometry;
+        bool manual = _state.Method == Mm3dWizardMethod.Proportional && !_state.NativeFactoryGeometry;
         CurrentSegmentInputPanel.Visibility = manual ? Visibility.Visible : Visibility.Collapsed;
         XyGrid.Visibility = manual ? Visibility.Collapsed : Visibility.Visible;
         PreviousSegmentButton.Visibility = NextSegmentButton.Visibility =
@@ -233,7 +233,7 @@ public partial class Mm3dCalibrationWizard
 
     internal bool MoveManualSegment(int direction)
     {
-        if (_busy || _state.Method != Mm3dWizardMethod.TwoRing ||
+        if (_busy || _state.Method != Mm3dWizardMethod.Proportional ||
             XyGrid.SelectedItem is not Mm3dProportionalInput current)
         {
             return false;
@@ -312,7 +312,7 @@ public partial class Mm3dCalibrationWizard
     {
         // With native geometry, Enter moves to the last column of the next grid row instead of the
         // next segment.
-        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.TwoRing &&
+        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.Proportional &&
             _state.NativeFactoryGeometry && !_xyTrialRoundPending)
         {
             e.Handled = true;
@@ -334,7 +334,7 @@ public partial class Mm3dCalibrationWizard
             return;
         }
         // In the manual guide, Enter behaves like the Next button.
-        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.TwoRing && !_xyTrialRoundPending)
+        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.Proportional && !_xyTrialRoundPending)
         {
             e.Handled = true;
             NextSegment_OnClick(sender, e);

@@ -86,7 +86,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             && saved.ManualProportionalAlgorithmRevision != ProportionalAlgorithmRevision(saved.State);
         // When a manual-deviation table was made by a different algorithm revision, the XY stage
         // and everything derived from it is discarded.
-        if (saved.State.XyInputKind == Mm3dWizardXyInputKind.ManualDeviation
+        if (saved.State.XyInputKind == Mm3dWizardXyInputKind.Manual
             && (storedGridChanged || storedProportionalForwardingChanged))
         {
             InvalidateFrom(Mm3dWizardStage.Xy, saved.State);

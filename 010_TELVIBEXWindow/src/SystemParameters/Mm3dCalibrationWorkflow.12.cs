@@ -38,7 +38,7 @@ namespace TELVIBEX.Window.SystemParameters
             var nativePlaneCurve = stage == Mm3dWizardStage.PlaneFocus
                 && (IsDirectionalPlane(s)
                     || (s.NativeFactoryGeometry && !s.SparsePlaneFit && !s.Trial.PlaneLocalProbe
-                        && s.Trial.PlaneScope is Mm3dPlaneTrialScope.All or Mm3dPlaneTrialScope.Current));
+                        && s.Trial.PlaneScope is Mm3dPlaneTrialScope.AllUniform or Mm3dPlaneTrialScope.Current));
             var physicalPlaneVerification = nativePlaneCurve && IsDirectionalPlane(s)
                 && (s.Trial.PlaneScope == Mm3dPlaneTrialScope.Current
                     || (s.Trial.PlaneScope == null && s.Trial.SelectedOnly));

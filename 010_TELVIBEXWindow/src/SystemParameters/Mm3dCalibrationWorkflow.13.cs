@@ -144,7 +144,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     }
     private void ValidateVisualSource(Mm3dCalibrationWizardState s)
     {
-        if (s.XyInputKind is Mm3dWizardXyInputKind.None) return;
+        if (s.XyInputKind is Mm3dWizardXyInputKind.Manual) return;
         // This fails if the baseline revision, field, K, calibration span or basis bytes changed
         // since import.
         if (s.VisualBasisCor is not { Length: 50700 } || s.VisualReferenceRevision != VisualReference(s) || !_xyBase.AsSpan().SequenceEqual(s.VisualBasisCor)) throw new InvalidDataException("The visual input belongs to an older calibration domain or measurement round. Select current evidence again.");

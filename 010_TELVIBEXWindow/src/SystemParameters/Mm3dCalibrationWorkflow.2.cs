@@ -333,7 +333,7 @@ namespace TELVIBEX.Window.SystemParameters
                 // NaturePosition 0 gives classic large-field, and anything else gives custom.
                 state.HeightMode = f.ZMax == 0 && f.NaturePosition == short.MinValue
                     ? Mm3dWizardHeightMode.NonLargeField : f.NaturePosition == 0
-                        ? Mm3dWizardHeightMode.ClassicLargeField : Mm3dWizardHeightMode.Custom;
+                        ? Mm3dWizardHeightMode.LargeField : Mm3dWizardHeightMode.CustomNatural;
             }
             else if (DefaultCalibrationBootstrap.GetInitialWorkingDistance(_original?.Lens) is double initialDistance)
                 state.WorkingDistanceMm = initialDistance;

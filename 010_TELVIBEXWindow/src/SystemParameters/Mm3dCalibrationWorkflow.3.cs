@@ -173,11 +173,11 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         s.Revision++;
         _validationPassed = false;
         _issuedPlan = null;
-        if (stage <= Mm3dWizardStage.Method)
+        if (stage <= Mm3dWizardStage.Range)
         {
             // At the Method stage, native factory geometry keeps the current XY base. An earlier
             // stage always restores a copy of the original, so later changes never touch _baseCor.
-            if (stage < Mm3dWizardStage.Method || !s.NativeFactoryGeometry)
+            if (stage < Mm3dWizardStage.Range || !s.NativeFactoryGeometry)
                 _xyBase = (byte[])_baseCor.Clone();
             _xyCor = _planeCor = null;
             _xyStamp = null;
@@ -187,7 +187,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             s.VisualSourceFiles.Clear();
             s.VisualUnboundBaselineReviewed = false;
         }
-        if (stage < Mm3dWizardStage.Method)
+        if (stage < Mm3dWizardStage.Range)
         {
             _acceptedXy = _basisXy = _focusXy = null;
             _xyDomainRecoveryError = null;

@@ -94,7 +94,7 @@ double ReferenceFocusS(){ if(_stf is not null){var rows=Mm3dStfV3Parser.Parse(_s
 void ValidateTargets(Mm3dWizardStage stage,Mm3dCalibrationWizardState s){
     var expected=new List<(int id,double x,double y,double z)>();
     // Ring i sits at span·i/(2·rings). Example: span 100 with 4 rings gives 12.5, 25, 37.5 and 50.
-    if(stage==Mm3dWizardStage.Xy&&s.Method==Mm3dWizardMethod.ExistingRing){Domain(s).ValidateRingCount(s.RingCount);expected.AddRange(Enumerable.Range(1,s.RingCount).Select(i=>(i,s.CalibrationSpanMm*i/(2.0*s.RingCount),0d,0d)));}
+    if(stage==Mm3dWizardStage.Xy&&s.Method==Mm3dWizardMethod.Proportional){Domain(s).ValidateRingCount(s.RingCount);expected.AddRange(Enumerable.Range(1,s.RingCount).Select(i=>(i,s.CalibrationSpanMm*i/(2.0*s.RingCount),0d,0d)));}
     else if(stage==Mm3dWizardStage.Xy)expected.AddRange(Domain(s).CreateGridTargets(s.GridSize).Select(r=>(r.Index,r.MeasuredXmm,r.MeasuredYmm,0d)));
     else if(stage==Mm3dWizardStage.PlaneFocus) {
         if(IsDirectionalPlane(s))expected.AddRange(CreateDirectionalPlane(s).Samples.Select(r=>(r.Index,r.Xmm,r.Ymm,0d)));

@@ -35,9 +35,9 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     {
         state.PlaneRows.Clear();
         // Stage keys compare by enum order, so Plane and every later stage are retired together.
-        foreach (var key in _accepted.Keys.Where(key => key >= Mm3dWizardStage.Plane).ToArray())
+        foreach (var key in _accepted.Keys.Where(key => key >= Mm3dWizardStage.PlaneFocus).ToArray())
             _accepted.Remove(key);
-        state.CompletedStages.RemoveAll(key => key >= Mm3dWizardStage.Plane);
+        state.CompletedStages.RemoveAll(key => key >= Mm3dWizardStage.PlaneFocus);
         _planeCor = null;
         _validationPassed = false;
     }
@@ -332,7 +332,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         // This is the inverse of NativeNature; both must keep the same special values for the two
         // named modes.
         state.HeightMode = values.NaturePosition == -32768 ? Mm3dWizardHeightMode.LargeField :
-            values.NaturePosition == 0 ? Mm3dWizardHeightMode.NonLargeField : Mm3dWizardHeightMode.Custom;
+            values.NaturePosition == 0 ? Mm3dWizardHeightMode.NonLargeField : Mm3dWizardHeightMode.CustomNatural;
         state.NativeHeightStartAcknowledged = false;
         _nativeZReadyIndex = null;
         InvalidateFrom(Mm3dWizardStage.Height, state);

@@ -210,7 +210,7 @@ internal static class Mm3dHeightParameterPreferences
     {
         // Bottom73 needs bits 0 and 1 (mask 3); other modes need all three bits (mask 7). For
         // example, mask 5 is incomplete in every mode.
-        var expected = p.Mode == Mm3dWizardHeightMode.Bottom73 ? 3 : 7;
+        var expected = p.Mode == Mm3dWizardHeightMode.LargeField ? 3 : 7;
         return p.ReferenceMeasured && (p.CapturedMask & expected) == expected;
     }
 
