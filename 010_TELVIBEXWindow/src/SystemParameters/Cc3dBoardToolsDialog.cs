@@ -128,11 +128,11 @@ internal sealed partial class Cc3dBoardToolsDialog : System.Windows.Window
     private static string State(CC3DOfflineState state) => state switch
     {
         CC3DOfflineState.Idle => "空闲",
-        CC3DOfflineState.Armed => "等待外部启动",
-        CC3DOfflineState.Running => "馈送任务",
-        CC3DOfflineState.WaitingIdleBuffer => "等待任务排空",
-        CC3DOfflineState.Fault => "故障",
-        CC3DOfflineState.WaitingDecline => "等待释放",
+        CC3DOfflineState.WaitTrigger => "等待外部启动",
+        CC3DOfflineState.Feeding => "馈送任务",
+        CC3DOfflineState.Draining => "等待任务排空",
+        CC3DOfflineState.Error => "故障",
+        CC3DOfflineState.WaitRelease => "等待释放",
         _ => "未知状态"
     };
 

@@ -49,23 +49,23 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
     }
 
     internal static bool IsWrite(CC3DFactoryOperation operation) =>
-        operation is CC3DFactoryOperation.Clear
-            or CC3DFactoryOperation.ContinueClear
-            or CC3DFactoryOperation.InitializeMetadata;
+        operation is CC3DFactoryOperation.SdClear
+            or CC3DFactoryOperation.SdResume
+            or CC3DFactoryOperation.SdInitialize;
 
     internal CC3DFactoryOperation SelectedOperation =>
         OperationCombo.SelectedIndex switch
         {
-            1 => CC3DFactoryOperation.ContinueClear,
-            2 => CC3DFactoryOperation.InitializeMetadata,
-            _ => CC3DFactoryOperation.Clear
+            1 => CC3DFactoryOperation.SdResume,
+            2 => CC3DFactoryOperation.SdInitialize,
+            _ => CC3DFactoryOperation.SdClear
         };
 
     /// <summary>
     /// A metadata rebuild always uses scope 1, whatever the scope box shows.
     /// </summary>
     internal uint SelectedScope =>
-        SelectedOperation is CC3DFactoryOperation.InitializeMetadata
+        SelectedOperation is CC3DFactoryOperation.SdInitialize
             ? 1u
             : ScopeCombo.SelectedIndex == 1 ? 2u : 1u;
 
@@ -86,7 +86,7 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
     private void RefreshOptions()
     {
         bool idle = !Running;
-        bool metadata = SelectedOperation is CC3DFactoryOperation.InitializeMetadata;
+        bool metadata = SelectedOperation is CC3DFactoryOperation.SdInitialize;
         ScopeCombo.IsEnabled = idle && !metadata;
         OperationCombo.IsEnabled = idle;
         PackagePanel.Visibility = metadata ? Visibility.Collapsed : Visibility.Visible;
@@ -100,7 +100,7 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
 
         OperationHint.Text = metadata
             ? "重建固定位置的 SD 元数据，无需固件包。"
-            : SelectedOperation is CC3DFactoryOperation.ContinueClear
+            : SelectedOperation is CC3DFactoryOperation.SdResume
                 ? "读取原维护记录，核对同一卡及同一签名包后继续。"
                 : SelectedScope == 2
                     ? "整卡清除会删除 SD 卡上的全部用户数据。"
@@ -111,10 +111,10 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
         await ReadAsync(CC3DFactoryOperation.Status);
 
     private async void Probe_Click(object sender, RoutedEventArgs e) =>
-        await ReadAsync(CC3DFactoryOperation.ProbeCard);
+        await ReadAsync(CC3DFactoryOperation.SdProbe);
 
     private async void Record_Click(object sender, RoutedEventArgs e) =>
-        await ReadAsync(CC3DFactoryOperation.ReadRecords);
+        await ReadAsync(CC3DFactoryOperation.SdRecord);
 
     private async void BlankCheck_Click(object sender, RoutedEventArgs e) =>
         await ReadAsync(CC3DFactoryOperation.BlankCheck);
@@ -174,7 +174,7 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
                 nameof(operation));
         // Record reads and blank checks always use scope 1. Status and probe follow the selected
         // scope.
-        uint scope = operation is CC3DFactoryOperation.ReadRecords or CC3DFactoryOperation.BlankCheck
+        uint scope = operation is CC3DFactoryOperation.SdRecord or CC3DFactoryOperation.BlankCheck
             ? 1u
             : SelectedScope;
         return RunAsync(new CC3DFactoryRequest
@@ -194,7 +194,7 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
         var verifier = _verifier;
         _review = null;
         ReviewPanel.Visibility = Visibility.Collapsed;
-        if (operation is not CC3DFactoryOperation.InitializeMetadata &&
+        if (operation is not CC3DFactoryOperation.SdInitialize &&
             package is null)
         {
             StatusText.Text = "请先选择签名 .ufp 包。";
@@ -223,10 +223,10 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
                 observed,
                 _target.DevicePath,
                 scope,
-                operation is CC3DFactoryOperation.InitializeMetadata
+                operation is CC3DFactoryOperation.SdInitialize
                     ? null
                     : package,
-                operation is CC3DFactoryOperation.ContinueClear);
+                operation is CC3DFactoryOperation.SdResume);
             _review = new ReviewedOperation(
                 operation,
                 scope,
@@ -234,14 +234,14 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
                 verifier,
                 plan);
             string phase = OperationName(operation);
-            string target = operation is CC3DFactoryOperation.InitializeMetadata
+            string target = operation is CC3DFactoryOperation.SdInitialize
                 ? "固定位置元数据"
                 : scope == 2u
                     ? "整张 SD 卡（全部用户数据）"
                     : "固定升级区";
             ReviewText.Text =
                 $"目标：{_target.Name}\n操作：{phase}\n范围：{target}\n卡片 CID：{plan.Cid}" +
-                (operation is CC3DFactoryOperation.InitializeMetadata
+                (operation is CC3DFactoryOperation.SdInitialize
                     ? ""
                     : "\n签名包 SHA-256：" + package!.Sha256);
             ReviewPanel.Visibility = Visibility.Visible;
@@ -278,7 +278,7 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
             Operation = review.Operation,
             DevicePath = _target.DevicePath,
             Scope = review.Scope,
-            Package = review.Operation == CC3DFactoryOperation.InitializeMetadata
+            Package = review.Operation == CC3DFactoryOperation.SdInitialize
                 ? null
                 : review.Package,
             SignatureVerifier = review.Verifier,
@@ -494,9 +494,9 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
 
     private static string OperationName(CC3DFactoryOperation operation) => operation switch
     {
-        CC3DFactoryOperation.Clear => "清除",
-        CC3DFactoryOperation.ContinueClear => "继续清除",
-        CC3DFactoryOperation.InitializeMetadata => "初始化元数据",
+        CC3DFactoryOperation.SdClear => "清除",
+        CC3DFactoryOperation.SdResume => "继续清除",
+        CC3DFactoryOperation.SdInitialize => "初始化元数据",
         _ => "查询"
     };
 
@@ -528,7 +528,7 @@ public partial class FactoryMaintenanceDialog : System.Windows.Window
             return "卡片 CID：" + cid.GetString() +
                 (partial ? "\n部分维护信息未读取，请查看诊断记录。" : "");
         }
-        return result.Operation == CC3DFactoryOperation.ReadRecords &&
+        return result.Operation == CC3DFactoryOperation.SdRecord &&
                HasObject(result.Snapshot, "record")
             ? "维护记录已读取。"
             : "未读到完整维护信息，请查看诊断记录。";

@@ -171,7 +171,7 @@ namespace TELVIBEX.Window.SystemParameters
                     // The Writing stage counts as commit-critical even when the report does not
                     // set the flag.
                     bool commitCritical = value.CommitIsCritical ||
-                                          value.Stage == CC3DFirmwareUpdateStage.Writing;
+                                          value.Stage == CC3DFirmwareUpdateStage.Committing;
                     // Published here, before the dispatcher hop, so a cancel click already sees
                     // the critical state before OnProgress runs.
                     Volatile.Write(ref _anyCommitCritical,
@@ -718,7 +718,7 @@ namespace TELVIBEX.Window.SystemParameters
                 BeginFinishing();
 
             bool commitCritical = progress.CommitIsCritical ||
-                                  progress.Stage == CC3DFirmwareUpdateStage.Writing;
+                                  progress.Stage == CC3DFirmwareUpdateStage.Committing;
             Volatile.Write(ref _anyCommitCritical, commitCritical ? 1 : 0);
             CancelUpdateButton.IsEnabled = _phase == UpdatePhase.Running && !commitCritical;
             StatusText.Text = ProgressText(progress);
@@ -802,19 +802,19 @@ namespace TELVIBEX.Window.SystemParameters
             return progress.Stage switch
             {
                 CC3DFirmwareUpdateStage.ValidatingPackage => "正在验证固件包…",
-                CC3DFirmwareUpdateStage.Connecting => "正在连接控制器…",
-                CC3DFirmwareUpdateStage.ReadingDevice => "正在读取设备版本…",
-                CC3DFirmwareUpdateStage.Handshaking => "正在准备设备更新…",
-                CC3DFirmwareUpdateStage.PreparingStorage => "正在准备设备存储…",
-                CC3DFirmwareUpdateStage.PreparingTransfer => "正在准备传输固件…",
-                CC3DFirmwareUpdateStage.Transferring => progress.TotalChunks > 0
+                CC3DFirmwareUpdateStage.AcquiringChannel => "正在连接控制器…",
+                CC3DFirmwareUpdateStage.IdentifyingRuntime => "正在读取设备版本…",
+                CC3DFirmwareUpdateStage.EnteringBootloader => "正在准备设备更新…",
+                CC3DFirmwareUpdateStage.PreparingSd => "正在准备设备存储…",
+                CC3DFirmwareUpdateStage.BeginningTransfer => "正在准备传输固件…",
+                CC3DFirmwareUpdateStage.TransferringData => progress.TotalChunks > 0
                     ? $"正在传输固件：{progress.ConfirmedChunks * 100.0 / progress.TotalChunks:0}%"
                     : "正在传输固件…",
-                CC3DFirmwareUpdateStage.Writing => "正在写入固件，请保持设备供电并等待完成。",
-                CC3DFirmwareUpdateStage.Verifying => "正在验证更新结果…",
-                CC3DFirmwareUpdateStage.Restarting => "正在重新启动控制器…",
-                CC3DFirmwareUpdateStage.WaitingForRestart => "正在等待控制器重新连接…",
-                CC3DFirmwareUpdateStage.Cleanup => "正在保存更新记录…",
+                CC3DFirmwareUpdateStage.Committing => "正在写入固件，请保持设备供电并等待完成。",
+                CC3DFirmwareUpdateStage.VerifyingRuntime => "正在验证更新结果…",
+                CC3DFirmwareUpdateStage.RestartingFpga => "正在重新启动控制器…",
+                CC3DFirmwareUpdateStage.WaitingForReenumeration => "正在等待控制器重新连接…",
+                CC3DFirmwareUpdateStage.WritingAudit => "正在保存更新记录…",
                 CC3DFirmwareUpdateStage.Completed => "固件更新完成。",
                 CC3DFirmwareUpdateStage.Failed => "固件更新未完成，请检查设备连接和固件包。",
                 _ => "正在更新固件，请保持设备供电。"

@@ -34,6 +34,7 @@ internal interface IMm3dCalibrationWizardBackend : IDisposable
     void ConfigurePlaneFocus(Mm3dCalibrationWizardState state, Mm3dPlaneFocusMethod method, Mm3dDirectionalFocusSettings? directional);
     Mm3dBarrelGridSession CreateBarrelGridSession(Mm3dCalibrationWizardState state);
     Mm3dBowApproximationSession CreateBowSession(Mm3dCalibrationWizardState state);
+    Mm3dCalibrationWizardState CreateDefaultState();
     Mm3dLensPackage ExportCandidatePackage(Mm3dCalibrationWizardState state, string outputDirectory);
     void ExportCorrectionTable(string path, Mm3dCalibrationWizardState state);
     void ExportForTrial(string path, Mm3dWizardStage stage, Mm3dCalibrationWizardState state, bool nextRound);
@@ -43,8 +44,10 @@ internal interface IMm3dCalibrationWizardBackend : IDisposable
     string? GetAcceptedNativeHeightRevision(Mm3dCalibrationWizardState? state);
     string GetAcceptedNativeOutputKRevision(Mm3dCalibrationWizardState state);
     Mm3dWizardFocusDomain GetFocusDomain(Mm3dCalibrationWizardState state);
+    Mm3dCalibrationZControlSession GetNativeZControlSession();
     string GetGridPhotoToken(Mm3dCalibrationWizardState state, bool nextRound);
     Mm3dPlaneFocusTuning GetPlaneFocusTuning(Mm3dCalibrationWizardState state, int rowId);
+    PhotoFocusTrialOptions GetPhotoFocusTrialOptions(Mm3dCalibrationWizardState state, int rowId);
     bool HasFocusXy { get; }
     Mm3dCalibrationWizardState ImportForTrial(string path, Mm3dWizardStage stage, Mm3dCalibrationWizardState state, bool nextRound, Mm3dWizardXyInputKind? visualKind = null);
     void InvalidateFrom(Mm3dWizardStage stage, Mm3dCalibrationWizardState s);
@@ -57,6 +60,7 @@ internal interface IMm3dCalibrationWizardBackend : IDisposable
     void PreviousHeightPosition(Mm3dCalibrationWizardState s);
     void ResetCorrection(Mm3dCalibrationWizardState state, bool resetFocus);
     Mm3dCalibrationWizardState RestoreSession(string path);
+    PhotoFocusTrial? RestorePhotoFocusTrial(Mm3dCalibrationWizardState state);
     void RevisitHeightPosition(int index, Mm3dCalibrationWizardState s);
     Task RunBowTrialAsync(Mm3dBowApproximationSession session, Mm3dCalibrationWizardState state, bool preview, bool authorization, CancellationToken token);
     Task RunPhotoFocusTrialAsync(Mm3dCalibrationWizardState state, PhotoFocusTrial trial, bool explicitLaserAuthorization, CancellationToken cancellationToken);

@@ -179,7 +179,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             if (!preview && !_markPermission())
                 throw new UnauthorizedAccessException("The current user cannot run marking trials.");
             var board = _boardProvider() ?? throw new InvalidOperationException("No active SOLROVIA board.");
-            var mode = preview ? CC3DExecutionMode.PreviewNoEmission : CC3DExecutionMode.Mark;
+            var mode = preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark;
             var laserType = LaserDeviceState.CurrentType;
             var analogPower = MainWindow.LoadCc3dAnalogPowerOutput(mode, laserType);
             var service = board.Service as SOLROVIALaserHardwareService;
@@ -397,7 +397,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                                     board.DevicePath, request.DeviceCorrectionGridPlan) &&
                                 BoardConfigProfileStore.IsAppliedConfigurationCurrent(board, appliedRevision) &&
                                 NormalThreeDCc3dSafetyState.Capture(service!).GetFailureReason(
-                                    CC3DExecutionMode.PreviewNoEmission, false) is null)
+                                    CC3DExecutionMode.RedLightPreview, false) is null)
                             {
                                 // The restore gets its own 20 s token because the caller's token
                                 // may already be cancelled.
@@ -735,9 +735,9 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                 ? new CC3DFiberSignalSettings(settings.FiberMoOpenDelayMilliseconds,
                     settings.FiberPowerLatchMicroseconds)
                 : null,
-            UvTimingMode = uvPower ? CC3DUvTimingMode.PowerDuty :
+            UvTimingMode = uvPower ? CC3DUvTimingMode.LegacyPowerDuty :
                 settings.ContinuousWave ? CC3DUvTimingMode.IndependentCw :
-                CC3DUvTimingMode.PrrPowerDuty,
+                CC3DUvTimingMode.IndependentPulse,
             DeviceCorrectionProfileHash = cor.SourceSha256,
             CalibrationProfileId = revision, HostCalibrationHash = revision,
             CorrectionOwner = "CALIBRATION_SESSION__DEVICE_COR",

@@ -27,7 +27,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         /// </summary>
         public async void Dialog_OnClosing(object? sender, CancelEventArgs e)
         {
-            if (!wizard._busy && wizard._stopOperation.IsCompleted && !wizard._focusStopFailed)
+            if (!owner._busy && owner._stopOperation.IsCompleted && !owner._focusStopFailed)
             {
                 return;
             }
@@ -43,11 +43,11 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             {
                 // Captured before Stop_OnClick so the await below waits for the operation that was
                 // running when closing began.
-                var pending = wizard._busyCompletion?.Task ?? Task.CompletedTask;
-                wizard.Stop_OnClick(dialog, new RoutedEventArgs());
-                await wizard._stopOperation;
+                var pending = owner._busyCompletion?.Task ?? Task.CompletedTask;
+                owner.Stop_OnClick(dialog, new RoutedEventArgs());
+                await owner._stopOperation;
                 // After a failed stop the dialog stays open so the operator can retry the stop.
-                if (wizard._focusStopFailed)
+                if (owner._focusStopFailed)
                 {
                     return;
                 }
@@ -60,10 +60,10 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             }
         }
 
-        public async Task RunAxisAsync(Func<CancellationToken, Task<Mm3dCalibrationZControlState>> operation, bool changesReference)
+        public async Task RunAxisAsync(Func<CancellationToken, Task<Mm3dCalibrationZControlState>> operation, bool changesReference = false)
         {
             error.Text = "";
-            await wizard.RunNativeAxisAsync(async ct =>
+            await owner.RunNativeAxisAsync(async ct =>
             {
                 fields.IsEnabled = false;
                 try
@@ -72,7 +72,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                     // it must be confirmed again against the new position.
                     if (changesReference)
                     {
-                        wizard._state.NativeHeightStartAcknowledged = false;
+                        owner._state.NativeHeightStartAcknowledged = false;
                     }
                     var state = await operation(ct);
                     ShowState(state);
@@ -84,12 +84,12 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             });
             // After a failure the real axis state is unknown, so every readout is reset to dashes
             // rather than left showing stale values.
-            if (wizard.LastError != null)
+            if (owner.LastError != null)
             {
                 position.Text = "机械位置: — mm";
                 program.Text = "程序位置: — mm";
                 signals.Text = "正限位: —    原点: —    负限位: —    到位: —";
-                error.Text = Mm3dCalibrationErrorText.Format(wizard.LastError);
+                error.Text = Mm3dCalibrationErrorText.Format(owner.LastError);
             }
         }
     }
@@ -110,7 +110,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 {
                     throw new InvalidOperationException(T("NativeZStepInvalid"));
                 }
-                return panel.control.JogAsync(item.Direction * distance, panel.JogSpeed(), ct);
+                return panel.control.JogAsync(item.Direction * distance, panel.Speed(), ct);
             }, true);
         }
     }

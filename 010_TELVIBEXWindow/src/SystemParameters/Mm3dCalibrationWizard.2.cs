@@ -583,7 +583,7 @@ public partial class Mm3dCalibrationWizard {
             // Only text boxes bound directly to this state's FieldMm or CenterLineMeasuredShortMm
             // are captured, together with their model value and raw text.
             if (ReferenceEquals(binding?.Source, _state) && binding.Path?.Path is
-                    nameof(Mm3dWizardState.FieldMm) or nameof(Mm3dWizardState.CenterLineMeasuredShortMm)) {
+                    nameof(Mm3dCalibrationWizardState.FieldMm) or nameof(Mm3dCalibrationWizardState.CenterLineMeasuredShortMm)) {
                 _heightRangeDrafts.Add(new HeightRangeDraft(editor, binding.Path.Path,
                     HeightRangeValue(binding.Path.Path), editor.Text));
             }

@@ -69,7 +69,7 @@ namespace TELVIBEX.Window.SystemParameters
 
         private void RefreshProportionalRing()
         {
-            if (_state.Method != Mm3dCalibrationMethod.Proportional)
+            if (_state.Method != Mm3dWizardMethod.Proportional)
             {
                 return;
             }
@@ -171,9 +171,9 @@ namespace TELVIBEX.Window.SystemParameters
                 return;
             }
 
-            if (_state.XyInputKind == Mm3dXyTrialInputKind.Measured)
+            if (_state.XyInputKind == Mm3dWizardXyInputKind.Manual)
             {
-                var measurements = _state.Method == Mm3dCalibrationMethod.Proportional
+                var measurements = _state.Method == Mm3dWizardMethod.Proportional
                     ? _state.ProportionalRows.SelectMany(row => new[] { "A", "B", "C", "D" }.Select(axis =>
                         (row, property: "Value" + axis, label: axis + row.Id,
                          value: new Mm3dProportionalInput(row, axis, null, null, false).Value))).ToArray()
@@ -186,7 +186,7 @@ namespace TELVIBEX.Window.SystemParameters
                 }).ToArray();
                 // Without any value or segment, the stage is left uncommitted and no error is
                 // raised.
-                var hasSegment = _state.Method == Mm3dCalibrationMethod.Proportional && _state.ProportionalRows.Any(r =>
+                var hasSegment = _state.Method == Mm3dWizardMethod.Proportional && _state.ProportionalRows.Any(r =>
                     r.SegmentA != null || r.SegmentB != null || r.SegmentC != null || r.SegmentD != null);
                 if (!measurements.Any(item => item.value != null) && !hasSegment)
                 {
@@ -205,7 +205,7 @@ namespace TELVIBEX.Window.SystemParameters
                     // failure selects its input without editing and throws with its label, such as
                     // "B3" or "#3 X".
                     if (item.value == null || !double.IsFinite(item.value.Value) ||
-                        _state.Method == Mm3dCalibrationMethod.Proportional &&
+                        _state.Method == Mm3dWizardMethod.Proportional &&
                         item.value.Value <= 0)
                     {
                         SelectMeasurementInput(item.row.Id, item.property, false);
@@ -226,12 +226,12 @@ namespace TELVIBEX.Window.SystemParameters
         private void SelectMeasurementInput(int id, string property, bool beginEdit)
         {
             // Switches ring first, because only the current ring's wrappers are in the grid.
-            if (_state.Method == Mm3dCalibrationMethod.Proportional && !_state.NativeFactoryGeometry &&
+            if (_state.Method == Mm3dWizardMethod.Proportional && !_state.NativeFactoryGeometry &&
                 _proportionalRing != id)
             {
                 SelectRing(id);
             }
-            var target = _state.Method != Mm3dCalibrationMethod.Proportional
+            var target = _state.Method != Mm3dWizardMethod.Proportional
                 ? _state.GridRows.FirstOrDefault(row => row.Id == id) as object
                 : XyGrid.Items.OfType<Mm3dProportionalInput>().FirstOrDefault(row => row.Row.Id == id && row.Axis == property);
             if (target == null)
@@ -239,7 +239,7 @@ namespace TELVIBEX.Window.SystemParameters
                 return;
             }
             // Proportional wrappers expose a single "Value" column. Grid rows bind per property.
-            var bindingPath = _state.Method == Mm3dCalibrationMethod.Proportional
+            var bindingPath = _state.Method == Mm3dWizardMethod.Proportional
                 ? "Value" : property;
             var column = XyGrid.Columns.OfType<DataGridTextColumn>()
                 .FirstOrDefault(candidate => candidate.Binding is System.Windows.Data.Binding binding &&
@@ -251,7 +251,7 @@ namespace TELVIBEX.Window.SystemParameters
                 XyGrid.CurrentCell = new DataGridCellInfo(target, column);
             }
             // Non-native proportional input is edited in the segment box, not in the grid cell.
-            if (beginEdit && _state.Method == Mm3dCalibrationMethod.Proportional &&
+            if (beginEdit && _state.Method == Mm3dWizardMethod.Proportional &&
                 !_state.NativeFactoryGeometry)
             {
                 UpdateManualGuide();
@@ -314,7 +314,7 @@ namespace TELVIBEX.Window.SystemParameters
             {
                 foreach (var row in CurrentXyRows())
                 {
-                    if (_state.Method == Mm3dCalibrationMethod.Proportional)
+                    if (_state.Method == Mm3dWizardMethod.Proportional)
                     {
                         // Cumulative and segment values are both cleared. Otherwise
                         // InitializeSegmentInputs or a later running sum would bring the values
@@ -474,7 +474,7 @@ namespace TELVIBEX.Window.SystemParameters
             {
                 ApplyDirectionalFocusRequest(null, false);
             }
-            if (_stage == 2 && _state.Method == Mm3dCalibrationMethod.Proportional && !_state.NativeFactoryGeometry &&
+            if (_stage == 2 && _state.Method == Mm3dWizardMethod.Proportional && !_state.NativeFactoryGeometry &&
                 !CurrentSegmentValueBox.IsReadOnly)
             {
                 // Text still pending in the segment box is pushed to its source before export.

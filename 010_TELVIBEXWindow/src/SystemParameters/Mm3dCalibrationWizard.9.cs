@@ -251,10 +251,10 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 // A disabled row keeps the stored value, so a pattern that doesn't use a field
                 // never overwrites it with stale text.
                 var size = diameter.IsEnabled
-                    ? Mm3dCalibrationWizard.doh(diameter)
+                    ? Mm3dCalibrationWizard.NativeNumber(diameter.Text)
                     : owner._state.Trial.FeatureSizeMm;
                 var fillSpacing = fill.IsEnabled
-                    ? Mm3dCalibrationWizard.doh(fill)
+                    ? Mm3dCalibrationWizard.NativeNumber(fill.Text)
                     : owner._state.Trial.FillSpacingMm;
                 var halfCount = half.IsEnabled
                     ? ParseHalfCount()
@@ -262,13 +262,13 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 // A grid line spacing or height never set before falls back to 0.1 mm and 5 mm
                 // here.
                 var lineSpacing = spacing.IsEnabled
-                    ? Mm3dCalibrationWizard.doh(spacing)
+                    ? Mm3dCalibrationWizard.NativeNumber(spacing.Text)
                     : owner._state.Trial.GridZLineSpacingMm ?? 0.1;
                 var step = this.step.IsEnabled
                     ? Mm3dCalibrationWizard.NativeNumber(this.step.Text)
                     : owner._state.FocusSearchStepMm;
                 var legHeight = height.IsEnabled
-                    ? Mm3dCalibrationWizard.doh(height)
+                    ? Mm3dCalibrationWizard.NativeNumber(height.Text)
                     : owner._state.Trial.GridZLineHeightMm ?? 5;
                 if (density.SelectedIndex < 0)
                     throw new InvalidOperationException(
@@ -537,7 +537,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         }
     }
 
-    private sealed partial class aup
+    private sealed partial class NativeAxisPanel
     {
         public StackPanel fields;
         public ComboBox preset;
@@ -562,7 +562,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             goPreset;
         public Action closeAction;
 
-        public aup()
+        public NativeAxisPanel()
         {
         }
 
@@ -632,10 +632,10 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                     CultureInfo.CurrentCulture) ?? "—") +
                 " mm";
             signals.Text =
-                $"正限位: {Mm3dCalibrationWizard.dow(state.PositiveLimit)}    " +
-                $"原点: {Mm3dCalibrationWizard.dow(state.Home)}    " +
-                $"负限位: {Mm3dCalibrationWizard.dow(state.NegativeLimit)}    " +
-                $"到位: {Mm3dCalibrationWizard.dow(state.InPosition)}";
+                $"正限位: {Mm3dCalibrationWizard.NativeSignal(state.PositiveLimit)}    " +
+                $"原点: {Mm3dCalibrationWizard.NativeSignal(state.Home)}    " +
+                $"负限位: {Mm3dCalibrationWizard.NativeSignal(state.NegativeLimit)}    " +
+                $"到位: {Mm3dCalibrationWizard.NativeSignal(state.InPosition)}";
             if (!state.ProgramReferenceValid)
                 error.Text = "程序零点已失效，请重新归零；原 P 点数值仍保留。";
             UpdatePreset();
@@ -645,14 +645,14 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
 
         internal async void ReadClicked(object a, RoutedEventArgs b)
         {
-            await lut(control.ReadAsync);
+            await RunAxisAsync(control.ReadAsync);
         }
 
         internal async void MoveClicked(object a, RoutedEventArgs b)
         {
             // The delegate is cached, but it reads the target and speed text when each call runs,
             // so later edits are still picked up.
-            await lut(
+            await RunAxisAsync(
                 moveToProgram ??= ct => control.MoveToProgramAsync(
                     Mm3dCalibrationWizard.NativeNumber(target.Text),
                     Speed(),
@@ -661,21 +661,21 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         }
 
         internal async void ZeroClicked(object a, RoutedEventArgs b)
-            => await lut(control.SetProgramZeroAsync, true);
+            => await RunAxisAsync(control.SetProgramZeroAsync, true);
 
         internal async void HomeClicked(object a, RoutedEventArgs b)
-            => await lut(control.HomeAsync, true);
+            => await RunAxisAsync(control.HomeAsync, true);
 
         internal async void StorePresetClicked(object a, RoutedEventArgs b)
         {
             // The preset index is read when the call runs, not when the delegate is cached.
-            await lut(
+            await RunAxisAsync(
                 storePreset ??= ct => control.StorePresetAsync(preset.SelectedIndex, ct));
         }
 
         internal async void GoPresetClicked(object a, RoutedEventArgs b)
         {
-            await lut(
+            await RunAxisAsync(
                 goPreset ??= ct => control.GoPresetAsync(
                     preset.SelectedIndex,
                     Speed(),

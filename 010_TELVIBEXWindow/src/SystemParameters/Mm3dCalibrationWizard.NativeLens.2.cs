@@ -399,7 +399,7 @@ public partial class Mm3dCalibrationWizard
     {
         // Manual search needs a selected row, plane focus on, and the Selected trial scope.
         // CommitBindings runs first so the dialog sees the current values.
-        if (_busy || PlaneGrid.SelectedItem is not Mm3dWizardMeasurementRow row || !_state.EnablePlaneFocus || PlaneTrialScope != Mm3dWizardTrialScope.Selected)
+        if (_busy || PlaneGrid.SelectedItem is not Mm3dWizardMeasurementRow row || !_state.EnablePlaneFocus || PlaneTrialScope != Mm3dPlaneTrialScope.Current)
             throw new InvalidOperationException(T("PhotoFocusSelectRow"));
         CommitBindings();
         return new Mm3dManualFocusSearchDialog(_backend, _state, row.Id, (trial, index) =>

@@ -154,7 +154,7 @@ public partial class Mm3dCalibrationWizard
         RedPreviewButton.Content = T(measurement && !xyCompleted && anyOrdinaryValue
             ? "GuideCalculatePreview" : "Preview");
         // Outside the all-active scope, the plane stage overrides both labels chosen above.
-        if (_stage == 3 && PlaneTrialScope != Mm3dWizardPlaneTrialScope.AllActive) {
+        if (_stage == 3 && PlaneTrialScope != Mm3dPlaneTrialScope.AllUniform) {
             MarkButton.Content = T("PlaneMarkAll");
             RedPreviewButton.Content = T("PlanePreviewAll");
         }

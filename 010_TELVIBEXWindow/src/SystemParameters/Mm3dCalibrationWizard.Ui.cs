@@ -113,7 +113,7 @@ public partial class Mm3dCalibrationWizard
             AddCheck(HeightReferenceFields, "HeightDistanceMode", nameof(Mm3dCalibrationWizardState.HeightReferenceUsesDistance), Mm3dWizardStage.Height);
         // A singlet height model offers no maximum probe.
         AddChoice(HeightReferenceFields, "HeightReferenceProbe", nameof(Mm3dCalibrationWizardState.HeightReferenceProbe),
-            _state.HeightMode == Mm3dWizardHeightModel.Singlet
+            _state.HeightMode == Mm3dWizardHeightMode.LargeField
                 ? ["HeightReferenceNature", "HeightReferenceMinimum"]
                 : ["HeightReferenceNature", "HeightReferenceMinimum", "HeightReferenceMaximum"], Mm3dWizardStage.Height);
         // The label and the bound property both follow the distance-mode flag.

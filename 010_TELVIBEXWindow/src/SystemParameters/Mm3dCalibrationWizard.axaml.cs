@@ -136,7 +136,7 @@ public partial class Mm3dCalibrationWizard
         // Changes raised while fields are being rebuilt are not treated as user edits.
         if (_loading) return;
         _state.VisualUnboundBaselineReviewed = VisualBaselineReviewBox.IsChecked == true;
-        InputChanged(Mm3dWizardStage.Xy, nameof(Mm3dWizardCalibrationState.VisualUnboundBaselineReviewed));
+        InputChanged(Mm3dWizardStage.Xy, nameof(Mm3dCalibrationWizardState.VisualUnboundBaselineReviewed));
     }
 
     private void ExportMeasurements_OnClick(object sender, RoutedEventArgs e) => ChooseMeasurementExport();
@@ -167,7 +167,7 @@ public partial class Mm3dCalibrationWizard
     {
         // Directional focus inputs are applied only in the plane focus stage with a directional
         // plane.
-        if (_stage == Mm3dWizardStage.PlaneFocus && DirectionalPlane)
+        if ((Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus && DirectionalPlane)
             ApplyDirectionalFocusRequest(null, false);
     }
     private void RestoreSession_OnClick(object sender, RoutedEventArgs e)
@@ -197,7 +197,7 @@ public partial class Mm3dCalibrationWizard
         // otherwise it resumes at Range.
         _stage = (int)(_entryTool == Mm3dCalibrationTool.Plane ? Mm3dWizardStage.PlaneFocus : _entryTool == Mm3dCalibrationTool.Height ? Mm3dWizardStage.Height : _state.CompletedStages.Contains(Mm3dWizardStage.Range) && CurrentXyRows().Count > 0 ? Mm3dWizardStage.Xy : Mm3dWizardStage.Range);
         // The first selected plane row is used, else the first row, else null when there are none.
-        if (_stage == Mm3dWizardStage.PlaneFocus)
+        if ((Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus)
         { PlaneGrid.SelectedItem = _state.PlaneRows.FirstOrDefault(r => r.Selected) ?? _state.PlaneRows.FirstOrDefault(); SelectFocusRow(PlaneGrid.SelectedItem as Mm3dWizardMeasurementRow); }
         UpdateView(); StatusText.Text = path;
     }
@@ -313,21 +313,21 @@ public partial class Mm3dCalibrationWizard
                 UpdatePendingTrialText((DependencyObject)this.Content);
                 UpdatePendingTrialText(TrialFields);
                 UpdatePendingTrialText(TrialAdvancedFields);
-                if (_stage == Mm3dWizardStage.Range) CommitNativeRangeInputs(false);
-                else if (_stage == Mm3dWizardStage.Xy) CommitMeasurementGrid(XyGrid);
+                if ((Mm3dWizardStage)_stage == Mm3dWizardStage.Range) CommitNativeRangeInputs(false);
+                else if ((Mm3dWizardStage)_stage == Mm3dWizardStage.Xy) CommitMeasurementGrid(XyGrid);
             }
         }
-        if (_stage == Mm3dWizardStage.PlaneFocus) UpdatePlaneDiagram();
-        if (_stage == Mm3dWizardStage.Range) EnsureBaseline();
+        if ((Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus) UpdatePlaneDiagram();
+        if ((Mm3dWizardStage)_stage == Mm3dWizardStage.Range) EnsureBaseline();
         // Stages up to XY always use Z = 0. This relies on the stage enum order.
-        if (_stage <= Mm3dWizardStage.Xy) _state.Trial.TestZMm = 0;
+        if ((Mm3dWizardStage)_stage <= Mm3dWizardStage.Xy) _state.Trial.TestZMm = 0;
         PrepareXyTrialFromMeasurements();
-        if (_stage == Mm3dWizardStage.Height && _state.Trial.Pattern == Mm3dWizardPattern.Mm3dSample) EnsureHeightSample();
+        if ((Mm3dWizardStage)_stage == Mm3dWizardStage.Height && _state.Trial.Pattern == Mm3dWizardPattern.Mm3dSample) EnsureHeightSample();
         Mm3dWizardTrialPlan plan;
         // The workflow may supply an already prepared grid plan; otherwise the backend builds one.
         if (!(_backend is Mm3dCalibrationWorkflow prepared) ||
-            !prepared.TryGetPreparedGridPlan(_stage, _state, out plan))
-            plan = _backend.BuildTrial(_stage, _state);
+            !prepared.TryGetPreparedGridPlan((Mm3dWizardStage)_stage, _state, out plan))
+            plan = _backend.BuildTrial((Mm3dWizardStage)_stage, _state);
         _plan = plan;
         // Without rendering, the plan is stored and returned while the canvas and texts stay
         // unchanged.
@@ -450,7 +450,7 @@ public partial class Mm3dCalibrationWizard
 
     internal void SaveAndUseToLibrary()
     {
-        if (_stage == Mm3dWizardStage.PlaneFocus && DirectionalPlane)
+        if ((Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus && DirectionalPlane)
             ApplyDirectionalFocusRequest(null, false);
         var acceptedRevision = _backend.GetAcceptedNativeHeightRevision(_state);
         // A height auto-save result is set only in the Height stage, and only for an accepted
@@ -463,8 +463,8 @@ public partial class Mm3dCalibrationWizard
             _backend.PrepareNativeOutputKForSave(_state);
         if (_state.NativeFactoryGeometry)
         {
-            if (_stage == Mm3dWizardStage.Xy) CommitMeasurementGrid(XyGrid);
-            if (_stage == Mm3dWizardStage.PlaneFocus) CommitMeasurementGrid(PlaneGrid);
+            if ((Mm3dWizardStage)_stage == Mm3dWizardStage.Xy) CommitMeasurementGrid(XyGrid);
+            if ((Mm3dWizardStage)_stage == Mm3dWizardStage.PlaneFocus) CommitMeasurementGrid(PlaneGrid);
         }
         else CommitBindings();
         // The lens working distance draft is committed only when height calibration is disabled.

@@ -188,14 +188,14 @@ internal static class Mm3dHeightGuide
                 s.Z0Mm = s.HeightReferenceUsesDistance ? 0 : measured;
                 if (s.HeightReferenceUsesDistance) s.WorkingDistanceMm = measured;
                 s.HeightReferenceCaptured = 0;
-                if (s.HeightMode == Mm3dCalibrationHeightMode.WideFormat && !s.NativeHeightSequence) s.ZMaxMm = s.Z0Mm;
+                if (s.HeightMode == Mm3dWizardHeightMode.LargeField && !s.NativeHeightSequence) s.ZMaxMm = s.Z0Mm;
                 break;
             case Mm3dWizardHeightReferenceProbe.Minimum:
                 if (z >= s.Z0Mm) throw new InvalidDataException("Zmin 必须低于 Z0；距离模式下应离振镜更远。");
                 s.ZMinMm = z;
                 break;
             case Mm3dWizardHeightReferenceProbe.Maximum:
-                if (s.HeightMode == Mm3dCalibrationHeightMode.WideFormat) throw new InvalidDataException("大幅面模式的 Zmax 就是 Z0，不需要另测最大端点。");
+                if (s.HeightMode == Mm3dWizardHeightMode.LargeField) throw new InvalidDataException("大幅面模式的 Zmax 就是 Z0，不需要另测最大端点。");
                 if (z <= s.Z0Mm) throw new InvalidDataException("Zmax 必须高于 Z0；距离模式下应离振镜更近。");
                 s.ZMaxMm = z;
                 break;
@@ -203,7 +203,7 @@ internal static class Mm3dHeightGuide
         }
         s.HeightReferenceCaptured |= bit;
         // Wide format needs Z0 and Zmin (mask 3); other modes also need Zmax (mask 7).
-        int required = s.HeightMode == Mm3dCalibrationHeightMode.WideFormat ? 3 : 7;
+        int required = s.HeightMode == Mm3dWizardHeightMode.LargeField ? 3 : 7;
         s.HeightReferenceMeasured = (s.HeightReferenceCaptured & required) == required;
         if (!s.HeightReferenceMeasured) s.HeightReferenceProbe = (s.HeightReferenceCaptured & 2) == 0 ? Mm3dWizardHeightReferenceProbe.Minimum : Mm3dWizardHeightReferenceProbe.Maximum;
         // Every capture needs a fresh focus trial and confirmation.

@@ -15,7 +15,7 @@ namespace TELVIBEX.Window.SystemParameters;
 internal sealed class Mm3dCalibrationWizardState
 {
     public string BaselineRevision { get; set; } = "3dmm-production-v2.703";
-    public string BaseFilePath { get; set; } = Mm3dCalibrationEvidenceStore.DefaultBaseFilePath;
+    public string BaseFilePath { get; set; } = "";
     public bool ResetBase { get; set; }
     public double GcdZOffset { get; set; }
     public int Revision { get; set; } = 1;

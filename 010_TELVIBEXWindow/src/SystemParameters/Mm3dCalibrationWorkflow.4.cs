@@ -69,7 +69,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             ValidateBarrelGridInputs(s);
             // File-based XY input returns early, so it repeats the shared acceptance steps from
             // the end of the method inline.
-            if(s.XyInputKind is Mm3dWizardSpatialInputKind.ExistingOpticalTable or Mm3dWizardSpatialInputKind.RawCorFile or Mm3dWizardSpatialInputKind.GcdFile){ _xyCor=BuildVisualCandidate(s);_planeCor=null;_xyStamp=Stamp(stage,s);_accepted[stage]=_xyStamp;RememberAcceptedXy(s);_outputKOnly=false;if(!s.CompletedStages.Contains(stage))s.CompletedStages.Add(stage);return new Mm3dWizardStageResult(true,s.VisualSummary);}
+            if(s.XyInputKind is Mm3dWizardXyInputKind.Photo300 or Mm3dWizardXyInputKind.Grid150){ _xyCor=BuildVisualCandidate(s);_planeCor=null;_xyStamp=Stamp(stage,s);_accepted[stage]=_xyStamp;RememberAcceptedXy(s);_outputKOnly=false;if(!s.CompletedStages.Contains(stage))s.CompletedStages.Add(stage);return new Mm3dWizardStageResult(true,s.VisualSummary);}
             var rows=s.Method==Mm3dWizardMethod.Proportional ? s.ProportionalRows : s.GridRows;
             RequireRowsRevision(rows,MeasurementRevision(stage,s));ValidateTargets(stage,s);
             if(_xyStamp==Stamp(stage,s)) return new(true,"The same measurement round is already computed; no correction was applied twice.");

@@ -357,10 +357,10 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             Height = _height?.ToJson(), HeightConfiguration = _heightConfiguration,
             HeightBaseline = _heightBaseBytes, PlaneReferenceFocusS = _planeReferenceFocusS,
             ManualGridAlgorithmRevision = state is
-            { Method: Mm3dWizardMethod.Grid, XyInputKind: Mm3dXyInputKind.ManualInput }
+            { Method: Mm3dWizardMethod.Grid, XyInputKind: Mm3dWizardXyInputKind.Manual }
                 ? GridAlgorithmRevision(state) : null,
             ManualProportionalAlgorithmRevision = state is
-            { Method: Mm3dWizardMethod.Proportional, XyInputKind: Mm3dXyInputKind.ManualInput }
+            { Method: Mm3dWizardMethod.Proportional, XyInputKind: Mm3dWizardXyInputKind.Manual }
                 ? ProportionalAlgorithmRevision(state) : null
         };
     }

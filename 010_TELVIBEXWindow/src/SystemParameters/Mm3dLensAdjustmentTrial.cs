@@ -93,7 +93,7 @@ internal static class Mm3dLensAdjustmentTrial
         settings = settings.Snapshot();
         var plan = CreatePlan(package) with
         {
-            NativeContinuousMarkAtSharedEndpoints = !preview && settings.SpeedMode == Mm3dWizardTrialSpeedMode.Current && settings.NativeZeroJumpBypass && settings.RepeatCount == 1,
+            NativeContinuousMarkAtSharedEndpoints = !preview && settings.SpeedMode == Mm3dWizardSpeedMode.Normal && settings.NativeZeroJumpBypass && settings.RepeatCount == 1,
             NativeReturnFocusPreparation = !preview
         };
         var affine = new Mm3dLensAffineTransform(Mm3dLensGeometry.FromLens(package.Lens));

@@ -137,7 +137,7 @@ internal static class Mm3dNativePatternGeometry
             // grid compactly.
             long nativeSampleCount = 0;
             const long compactThreshold = 200_000;
-            if (state.Trial.SpeedMode == Mm3dWizardTrialSpeed.FullResolution)
+            if (state.Trial.SpeedMode == Mm3dWizardSpeedMode.Normal)
                 Grid(
                     state, all, selected,
                     (_, vertices) =>
@@ -147,7 +147,7 @@ internal static class Mm3dNativePatternGeometry
                     },
                     (_, vertices) => nativeSampleCount += vertices.Length,
                     () => nativeSampleCount > compactThreshold);
-            var compact = state.Trial.SpeedMode == Mm3dWizardTrialSpeed.FullResolution && nativeSampleCount > compactThreshold;
+            var compact = state.Trial.SpeedMode == Mm3dWizardSpeedMode.Normal && nativeSampleCount > compactThreshold;
             Grid(state, all, selected, (row, vertices) => { if (compact) Square(row, vertices); else Path(row, vertices); }, (row, vertices) => Polyline(row, vertices));
         }
         else if (stage == Mm3dWizardStage.Xy)
