@@ -341,7 +341,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             label is "K" or "RingCount" or "GridSize" ? T("KHelp") : null);
     }
 
-    private void AddText(Panel panel, string label, string path, Mm3dWizardStage? stage, bool compact = false, object? source = null, bool readOnly = false)
+    private void AddText(Panel panel, string label, string path, Mm3dWizardStage? stage = null, bool compact = false, object? source = null, bool readOnly = false)
     {
         var box = new TextBox { IsReadOnly = readOnly };
         // Once the native range is locked, the measured short side can no longer be edited.

@@ -211,7 +211,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         SourcePathText.Text = T("CurrentLens");
         SourcePathText.ToolTip = backend.LensPath;
         MeasurementDiagram.PointSelected += SelectDiagramPoint;
-        MeasurementDiagram.ProportionalMeasurementSelected += (id, axis) => SelectMeasurementInput(id, "Value" + axis);
+        MeasurementDiagram.ProportionalMeasurementSelected += (id, axis) => SelectMeasurementInput(id, "Value" + axis, true);
         // 点击平面图中的点即选中并滚动到同一行。
         PlaneDiagram.PositionSelected += id => { PlaneGrid.SelectedItem = _state.PlaneRows.FirstOrDefault(r => r.Id == id); PlaneGrid.ScrollIntoView(PlaneGrid.SelectedItem); };
         if (string.IsNullOrWhiteSpace(_state.OutputDirectory))

@@ -24,7 +24,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         if (_state.SparsePlaneFit)
         {
             var advanced = new System.Windows.Controls.StackPanel();
-            AddText(advanced, "SparseFocusTolerance", "FocusFitToleranceS", Mm3dWizardStage.PlaneFocus, false, allowZeroInteger: false);
+            AddText(advanced, "SparseFocusTolerance", "FocusFitToleranceS", Mm3dWizardStage.PlaneFocus, false);
             advanced.Children.Add(new Mm3dCalibrationHelpTip { Text = T("SparsePlaneHelp") });
             PlaneFields.Children.Add(new System.Windows.Controls.Expander { Header = T("SparsePlaneDetails"), Content = advanced, Margin = new System.Windows.Thickness(0,0,0,8) });
             // Sparse fit returns early, so it shows no ring count, native focus fields or trailing
@@ -75,7 +75,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         }
         else if (NativePlane)
         {
-            AddText(PlaneFields, "NativeFocusZ", "Trial.PlaneUniformS", allowZeroInteger: false);
+            AddText(PlaneFields, "NativeFocusZ", "Trial.PlaneUniformS");
             var slider = new System.Windows.Controls.Slider
             {
                 Minimum = -65535, Maximum = 65535, TickFrequency = 1, IsSnapToTickEnabled = true,

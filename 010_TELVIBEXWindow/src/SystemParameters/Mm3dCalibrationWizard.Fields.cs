@@ -87,4 +87,9 @@ public partial class Mm3dCalibrationWizard
     private bool _savingLensWorkingDistance;
     private double _lensWorkingDistanceSourceFieldMm;
     private double? _lensWorkingDistanceMm, _savedLensWorkingDistanceMm, _calibratedLensWorkingDistanceMm;
+
+    // Measurement files: CSV and TXT are read and written as text, JSON as the session's rows
+    // (the export dialog's filter indexes 1, 2 and 3).
+    private const string MeasurementExportFilter = "CSV (*.csv)|*.csv|Text (*.txt)|*.txt|JSON (*.json)|*.json";
+    private const string MeasurementImportFilter = "Measurements (*.csv;*.txt;*.json)|*.csv;*.txt;*.json|CSV (*.csv)|*.csv|Text (*.txt)|*.txt|JSON (*.json)|*.json";
 }

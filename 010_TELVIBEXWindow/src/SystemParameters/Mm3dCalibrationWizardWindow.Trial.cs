@@ -107,8 +107,8 @@ public partial class Mm3dCalibrationWizard
         {
             // The UI view itself remains unchanged. This copies the already
             // validated state before switching to a worker thread.
-            CommitTrialBindings(throwOnError: true);
-            ValidateTrialPower(throwOnError: true);
+            CommitTrialBindings(true);
+            ValidateTrialPower(true);
             // Committing bindings writes UI values into _state, so the guard is checked again
             // against the committed values before planning.
             if (!CanPrepareGridTrial)
@@ -175,7 +175,7 @@ public partial class Mm3dCalibrationWizard
             BuildFields();
             BuildTables();
             UpdateView();
-            SelectMeasurementInput(1, "ValueA", focusGrid: false);
+            SelectMeasurementInput(1, "ValueA", false);
             StatusText.Text = T("QuickRingsReady");
         }
         finally { _loading = previous; }
@@ -289,7 +289,7 @@ public partial class Mm3dCalibrationWizard
         // The flat position splits back into a row and an axis. For example, next = 5 gives
         // rows[1] and "ValueB".
         SelectMeasurementInput(rows[next / 4].Id, "Value" + axes[next % 4],
-            focusGrid: false);
+            false);
         UpdateDiagram();
         CurrentSegmentValueBox.Focus();
         CurrentSegmentValueBox.SelectAll();
