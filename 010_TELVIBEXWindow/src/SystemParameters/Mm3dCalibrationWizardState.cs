@@ -17,7 +17,7 @@ internal sealed class Mm3dCalibrationWizardState
     public string BaselineRevision { get; set; } = "3dmm-production-v2.703";
     public string BaseFilePath { get; set; } = "";
     public bool ResetBase { get; set; }
-    public double GcdZOffset { get; set; }
+    public int GcdZOffset { get; set; }
     public int Revision { get; set; } = 1;
     public List<Mm3dWizardStage> CompletedStages { get; set; } = [];
     public Mm3dWizardMethod Method { get; set; } = Mm3dWizardMethod.Proportional;
@@ -117,7 +117,7 @@ internal sealed class Mm3dCalibrationWizardState
     public bool HeightReferencePositionConfirmed { get; set; }
     public double? HeightReferenceMechanicalMm { get; set; }
     public bool UseExistingHeightBaseline { get; set; }
-    public double CustomNaturePosition { get; set; } = 5d;
+    public int CustomNaturePosition { get; set; } = 5;
     public double SMin { get; set; } = 2d;
     public double SMax { get; set; } = 8d;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]

@@ -41,6 +41,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         // The dispatcher is captured on the calling thread before any await, so the refresh
         // callback can update state on that thread.
         var dispatcher = refresh is null ? null : Dispatcher.CurrentDispatcher;
+        Task<CC3DProtocolTraceDocument> BuildTraceAsync(Mm3dWizardTrialPlan current, CancellationToken token) =>
+            CompileTrialAsync(current, state, preview, laserType, token);
         _busy = true;
         try
         {
@@ -49,8 +51,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             // The focus diagnostic is logged only when its digest differs from the last completed
             // one. That digest is stored only after a run succeeds, so a failed or cancelled trial
             // is logged again when retried.
-            var logFocus = diagnostic is not null && diagnostic.Value.Digest != _lastCompletedFocusDiagnostic;
-            if (logFocus) HardwareRuntimeLog.Write("Calibration.FocusTrialPrepared", details: diagnostic!.Value.Values);
+            var logFocus = diagnostic is not null && diagnostic.Value.Id != _lastCompletedFocusDiagnostic;
+            if (logFocus) HardwareRuntimeLog.Write("Calibration.FocusTrialPrepared", data: diagnostic!.Value.Props);
             try
             {
                 if (state.NativeAutomaticZ && state.NativeHeightSequence && plan.Stage is Mm3dWizardStage.Height && state.HeightRows.Count > 0 && state.NativeHeightStartAcknowledged)
@@ -68,19 +70,19 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                 {
                     // The depth is synced on the dispatcher thread before the next repetition's
                     // trace is rebuilt from refreshed state.
-                    await dispatcher!.InvokeAsync(() => state.NativeDepth = state.Trial.D).Task;
+                    await dispatcher!.InvokeAsync(() => state.NativeDepth = state.Trial.TestZMm).Task;
                     token.ThrowIfCancellationRequested();
                     return await BuildTraceAsync(refresh(), token);
                 });
                 if (logFocus)
                 {
-                    HardwareRuntimeLog.Write("Calibration.FocusTrialCompleted", details: diagnostic!.Value.Values);
-                    _lastCompletedFocusDiagnostic = diagnostic.Value.Digest;
+                    HardwareRuntimeLog.Write("Calibration.FocusTrialCompleted", data: diagnostic!.Value.Props);
+                    _lastCompletedFocusDiagnostic = diagnostic.Value.Id;
                 }
             }
             catch (Exception e) when (logFocus)
             {
-                HardwareRuntimeLog.Write("Calibration.FocusTrialFailed", details: diagnostic!.Value.Values, ex: e);
+                HardwareRuntimeLog.Write("Calibration.FocusTrialFailed", data: diagnostic!.Value.Props, exception: e);
                 throw;
             }
         }

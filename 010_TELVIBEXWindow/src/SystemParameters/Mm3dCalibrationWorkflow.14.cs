@@ -78,6 +78,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public Mm3dWizardInterpolation? Interpolation { get; set; }
         public string? BaselineRevision { get; set; }
+        /// <summary>True when this snapshot holds exactly these correction bytes.</summary>
+        public bool Corresponds(byte[] cor) => Cor.AsSpan().SequenceEqual(cor);
     }
 
     private sealed record VisualEvidence(

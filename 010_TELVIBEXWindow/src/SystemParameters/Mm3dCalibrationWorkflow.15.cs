@@ -38,8 +38,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                     binding.Transform,
                     laserType,
                     nativeSamplingTransform: binding.NativeSamplingTransform,
-                    focus: focusSettings,
-                    returnTarget: binding.ReturnTarget,
+                    nativeCurveFocus: focusSettings,
+                    nativeReturnTarget: binding.ReturnTarget,
                     cancellationToken: token), token).ConfigureAwait(true)
                 : await preparation.Compilation.WaitAsync(token).ConfigureAwait(true);
         }
@@ -52,7 +52,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         // Re-check after the await; do not trust UI state captured before asynchronous compilation.
         if (laserType != LaserDeviceState.CurrentType)
             throw new InvalidOperationException("试刻场景与当前激光器不同，请在底部「设置 → 激光控制」确认对应的激光器。");
-        HardwareRuntimeLog.Write("Calibration.TrialCompiled", metadata: new Dictionary<string, object?>
+        HardwareRuntimeLog.Write("Calibration.TrialCompiled", data: new Dictionary<string, object?>
         {
             ["stage"] = current.Stage.ToString(), ["preview"] = preview, ["points"] = current.Points.Count,
             ["addressSpanMm"] = binding.AddressSpan, ["elapsedMs"] = timer.ElapsedMilliseconds,
@@ -81,8 +81,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                         laserType,
                         initial,
                         nativeSamplingTransform: binding.NativeSamplingTransform,
-                        focus: focusSettings,
-                        returnTarget: binding.ReturnTarget);
+                        nativeCurveFocus: focusSettings,
+                        nativeReturnTarget: binding.ReturnTarget);
         }
         return trace;
     }
@@ -115,13 +115,20 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         }
     }
 
-    private async Task RunBowSessionAsync(
+    /// <summary>A bow trial is marked on the plain field: points keep their planar position.</summary>
+    private static (double X, double Y, double Z) PlanarTransform(Mm3dWizardTrialPoint point) => (point.X, point.Y, point.Z);
+
+    /// <summary>
+    /// Unlike the apply path, this runs the full Check, including visual validation.
+    /// </summary>
+    public async Task RunBowTrialAsync(
         Mm3dBowApproximationSession session,
         Mm3dCalibrationWizardState state,
         bool preview,
         bool authorization,
         CancellationToken token)
     {
+        Check(state);
         var binding = RequireBowSession(session, state);
         var plan = session.BuildPlan();
         var draftToken = session.BeginTrial(plan);
@@ -143,7 +150,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             (focusConfig?.FocusJumpDelayMilliseconds * 1000d) ?? 800d);
         var trace = Mm3dCalibrationTrialRunner.Compile(
             plan, settings, session.TrialCor, session.AddressSpanMm, binding.StateStamp, preview,
-            PlanarTransform, laserType, focus: focus);
+            PlanarTransform, laserType, nativeCurveFocus: focus);
         if (!preview && settings.SpeedMode == Mm3dWizardSpeedMode.Spray)
         {
             trace.RuntimeCalibrationFocus = focus;
@@ -152,7 +159,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             trace.RuntimeCalibrationInitialPositionCompiler = initial =>
                 Mm3dCalibrationTrialRunner.Compile(
                     plan, settings, session.TrialCor, session.AddressSpanMm, binding.StateStamp, false,
-                    PlanarTransform, laserType, initial, focus: focus);
+                    PlanarTransform, laserType, initial, nativeCurveFocus: focus);
         }
         using var trialTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
         try

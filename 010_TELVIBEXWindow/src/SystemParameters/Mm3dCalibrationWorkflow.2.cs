@@ -99,6 +99,7 @@ namespace TELVIBEX.Window.SystemParameters
             return binding;
         }
 
+#if false // repeat of the bow trial run in Mm3dCalibrationWorkflow.15.cs (RunBowTrialAsync)
         /// <summary>
         /// Unlike the apply path, this runs the full Check, including visual validation. The linked
         /// source lets CancelBowTrial stop the run without the caller's token source.
@@ -137,6 +138,8 @@ namespace TELVIBEX.Window.SystemParameters
                 _activeBowCancellation = null;
             }
         }
+
+#endif
 
         /// <summary>
         /// Does nothing when no bow trial is running.
@@ -386,7 +389,7 @@ namespace TELVIBEX.Window.SystemParameters
             {
                 var settings = DirectionalSettings(s);
                 Mm3dDirectionalFocusSession.ValidateConfigurationBudget(settings.AngleStepDegrees,
-                    settings.RingCount, s.PlaneFocusDrafts?.Sum(draft => draft.Measurements.LongCount()) ?? 0L);
+                    settings.RingCount, s.PlaneFocusDrafts?.Sum(draft => draft.Rows.LongCount()) ?? 0L);
             }
             CheckSparseFitConfiguration(s);
             if (validateVisual) ValidateVisualSource(s);

@@ -221,10 +221,10 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         return new(true,message);
     }
     /// <summary>
-    /// DirectionScale feeds both the X and Y scale, and direct mode leaves out the area.
+    /// Each ring's four measured lengths (A to D) make one sample.
     /// </summary>
     private Mm3dFullFieldCalibrationResult BuildProportionalCandidate(Mm3dCalibrationWizardState s,IEnumerable<Mm3dWizardMeasurementRow> rows)
-    {var samples=rows.Select(r=>new Mm3dProportionalSample(r.Id,r.FixtureX?.Value,r.FixtureY?.Value,Required(r.MeasuredX,"measured X"),Required(r.MeasuredY,"measured Y"),s.DirectProportional?null:r.AreaMm2,Required(r.DirectionScale,"X scale"),Required(r.DirectionScale,"Y scale"))).ToArray();var basis=_xyBase!;
+    {var samples=rows.Select(r=>new Mm3dProportionalSample(r.Id,Required(r.ValueA,"A"),Required(r.ValueB,"B"),Required(r.ValueC,"C"),Required(r.ValueD,"D"))).ToArray();var basis=_xyBase!;
         // Native factory geometry clears bytes 8–11 of every 12-byte record in a copy, so the
         // proportional fit never sees them and _xyBase itself stays intact.
         if(s.NativeFactoryGeometry){basis=(byte[])_xyBase!.Clone();for(int i=8;i<basis.Length;i+=12)Array.Clear(basis,i,4);}

@@ -151,7 +151,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         if (nextRound && state.AppliedPhotoImages?.Contains(result.ImageSha256) == true)
             throw new InvalidDataException("这是之前使用的照片，请试刻当前校正后重新拍摄。");
         return EditMeasurementRound(state, Mm3dWizardStage.Xy, nextRound,
-            measurementBasisChanged: true, working =>
+            keepChanges: true, working =>
         {
             working.XyInputKind = Mm3dWizardXyInputKind.Manual;
             working.VisualBasisCor = null; working.VisualInputPath = working.VisualSourceHash =
@@ -199,6 +199,12 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         var rows = Rows(stage, state);
         var proportional = state.Method == Mm3dWizardMethod.Proportional;
         var includeZ = !proportional && state.NativeFactoryGeometry && rows.Any(row => row.MeasuredZ is not null);
+        // The values of one row in column order; a blank (null) one is still to be measured.
+        double?[] measurementValues(Mm3dWizardMeasurementRow row) => proportional
+            ? [row.ValueA, row.ValueB, row.ValueC, row.ValueD]
+            : includeZ ? [row.MeasuredX, row.MeasuredY, row.MeasuredZ] : [row.MeasuredX, row.MeasuredY];
+        // A row with blanks needs its columns divided, so an empty value keeps its place.
+        bool NeedsDividingHead(Mm3dWizardMeasurementRow row) => measurementValues(row).Any(value => value is null);
         var divide = rows.Any(NeedsDividingHead);
         var normalInverseScale = !proportional && state.NativeFactoryGeometry && !includeZ;
         // Returning false leaves the caller to export in another format.

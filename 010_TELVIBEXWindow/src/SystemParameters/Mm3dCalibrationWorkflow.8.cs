@@ -84,7 +84,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
 
     public void ApplyNativeOutputK(Mm3dCalibrationWizardState state)
     {
-        Check(state, mutation: false);
+        Check(state, false);
         if (!state.NativeFactoryGeometry) throw new InvalidOperationException("Global K belongs to the native lens workflow.");
         RequireRecoveredXyDomain();
         FocusXySnapshot basis = _focusXy ?? _acceptedXy ?? _basisXy ?? LoadedXy(state);
@@ -132,7 +132,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     public void PrepareNativeOutputKForSave(Mm3dCalibrationWizardState state)
     {
         if (!state.NativeOutputKEdited) return;
-        Check(state, mutation: false);
+        Check(state, false);
         RequireRecoveredXyDomain();
         FocusXySnapshot output = _focusXy ?? _acceptedXy ?? _basisXy;
         // If K changed after the last apply, the whole output K step is redone.
@@ -416,19 +416,19 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         int referenceDisplayS = samples[options.HalfCount].ActualFocusS;
         void Mark(double x1, double y1, double x2, double y2, int focus, int id)
         {
-            // A line is split into at least 4 steps, plus roughly one step per ScanPitchMm of
+            // A line is split into at least 4 steps, plus roughly one step per fill spacing of
             // length. Example: 12 mm at 0.1 mm pitch gives 121 steps and 122 points, endpoints
             // included.
+            double pitch = state.Trial.FillSpacingMm;
             int steps = Math.Max(4, (int)Math.Ceiling(Math.Sqrt(
-                Math.Pow((x2 - x1) / state.ScanPitchMm, 2) + Math.Pow((y2 - y1) / state.ScanPitchMm, 2)) + 0.5));
+                Math.Pow((x2 - x1) / pitch, 2) + Math.Pow((y2 - y1) / pitch, 2)) + 0.5));
             for (int step = 0; step <= steps; step++)
             {
                 double a = step / (double)steps;
-                // Z stays 0 here. The focus comes only from the absolute controller S in
-                // MarkingDrive.
-                points.Add(new(x1 + (x2 - x1) * a, y1 + (y2 - y1) * a, 0, PhotoFocusOptimisedPointKind.Interior,
-                    nameof(Mm3dWizardStage.PlaneFocus), state.LimitProfileKey, 0, sourceOrdinal: id + 1)
-                { MarkingDrive = new(Mm3dMarkingFocusSource.AbsoluteController, FocusS: focus) });
+                // As in every plane-focus plan, Z carries the absolute controller S; each line is
+                // one stroke.
+                points.Add(new(x1 + (x2 - x1) * a, y1 + (y2 - y1) * a, focus, id + 1, step == 0, 0)
+                { Label = nameof(Mm3dWizardStage.PlaneFocus) });
             }
         }
         Mark(panel.XMin, panel.YMin, panel.XMax, panel.YMin, referenceDisplayS, 0);

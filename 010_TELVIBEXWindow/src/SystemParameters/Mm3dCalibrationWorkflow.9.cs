@@ -352,13 +352,13 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                 prepared.Binding.Cor,
                 prepared.Binding.AddressSpan,
                 prepared.Binding.InputHash,
-                nativeMm3dOptions: false,
-                sourceToTarget: prepared.Binding.Transform,
+                preview: false,
+                transform: prepared.Binding.Transform,
                 laserType: prepared.LaserType,
                 nativeSamplingTransform: prepared.Binding.NativeSamplingTransform,
-                focus: prepared.Focus,
-                returnTarget: prepared.Binding.ReturnTarget,
-                cancellation: token), token).ConfigureAwait(false);
+                nativeCurveFocus: prepared.Focus,
+                nativeReturnTarget: prepared.Binding.ReturnTarget,
+                cancellationToken: token), token).ConfigureAwait(false);
         }
         finally
         {
@@ -468,7 +468,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         bool keepChanges,
         Action<Mm3dCalibrationWizardState> operation)
     {
-        Check(state, allowExtended: false);
+        Check(state, false);
         if (nextRound && stage != Mm3dWizardStage.Xy)
             throw new InvalidOperationException("Only an XY measurement round can be advanced here.");
         // Work on an independent copy.

@@ -55,7 +55,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     PhotoFocusAnalysisResult? _photoFocusAnalysis;
     string? _photoFocusCompletedDefinition, _photoFocusXyHash;
     GridMarkPreparation? _gridMarkPreparation;
-    byte[] FocusXyCor => _focusXy?.Cor ?? _xyCor ?? throw new InvalidOperationException(Strings.Mm3dSessionInvalid);
+    byte[] FocusXyCor => _focusXy?.Cor ?? _xyCor ?? throw new InvalidOperationException("Compute the current XY correction first.");
 
     public Mm3dBarrelGridSession CreateBarrelGridSession(Mm3dCalibrationWizardState state)
     {

@@ -37,16 +37,16 @@ internal static class Mm3dDirectionalFocusPersistence
             {
                 // Counted arrays are not descended into. Rows count only below PlaneFocusDrafts.
                 if (property.Value.ValueKind == JsonValueKind.Array &&
-                    (property.NameEquals(nameof(Mm3dDirectionalFaceCalibration.PlaneRows)) ||
-                     property.NameEquals(nameof(Mm3dDirectionalFaceCalibration.FocusValues)) ||
-                     (draft && property.NameEquals(nameof(Mm3dAssistedDraft.Rows)))))
+                    (property.NameEquals(nameof(Mm3dCalibrationWizardState.PlaneRows)) ||
+                     property.NameEquals(nameof(Mm3dDirectionalFocusStoredValues.FocusValues)) ||
+                     (draft && property.NameEquals(nameof(Mm3dPlaneFocusDraft.Rows)))))
                 {
                     samples += property.Value.GetArrayLength();
                     // Checking after each array stops the walk as soon as the budget is exceeded.
                     Mm3dDirectionalFocusSession.ValidateSampleBudget(samples);
                 }
                 else Count(property.Value, draft || property.NameEquals(
-                    nameof(Mm3dAssistedMachiningDraft.PlaneFocusDrafts)));
+                    nameof(Mm3dCalibrationWizardState.PlaneFocusDrafts)));
             }
         }
     }

@@ -144,7 +144,7 @@ internal static class Mm3dLensAdjustmentTrial
             package.FocusConfig?.YZFactor ?? 0,
             package.Lens.FixedFocusS ?? 0,
             affine);
-        var document = Mm3dCalibrationTrialRunner.Compile(plan, settings, cor, package.Lens.CoordinateSpanMm, package.Lens.SourceSha256, preview, map, laserType, targetMapping: targetMap, hostCalibrationFocus: focusSettings, nativeReturnTargetDacMm: returnTarget);
+        var document = Mm3dCalibrationTrialRunner.Compile(plan, settings, cor, package.Lens.CoordinateSpanMm, package.Lens.SourceSha256, preview, map, laserType, nativeSamplingTransform: targetMap, nativeCurveFocus: focusSettings, nativeReturnTarget: returnTarget);
         if (!preview)
         {
             document.RuntimeCalibrationFocus = focusSettings;
