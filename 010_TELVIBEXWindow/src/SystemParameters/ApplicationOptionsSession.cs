@@ -237,7 +237,7 @@ internal sealed class ApplicationOptionsSession
                 if (string.IsNullOrWhiteSpace(_localRoot))
                 { throw new InvalidOperationException("No application settings store is available."); }
                 var (calibrationFiles, marker) = CalibrationSettingsPersistence.Prepare(
-                    _calibrationRoot, config, _board, calibrationRoot: null, activateWorkingProfile: true);
+                    _calibrationRoot, config, _board);
                 AddPreserving(documents, calibrationFiles);
                 calibrationMarker = marker;
             }

@@ -466,8 +466,8 @@ internal sealed partial class Cc3dBoardToolsDialog : System.Windows.Window
                     if (format == 24) _dateTemplate.Text = ReadText(header, 32, 32);
                     // Lengths are capped at 8 units, so the reads stay inside the 16-byte regions
                     // at 128 and 144.
-                    int prefix = Math.Min(8, BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(172)));
-                    int suffix = Math.Min(8, BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(174)));
+                    int prefix = Math.Min(8, (int)BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(172)));
+                    int suffix = Math.Min(8, (int)BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(174)));
                     _datePrefix.Text = ReadText(header, 128, prefix);
                     _dateSuffix.Text = ReadText(header, 144, suffix);
                     if (double.TryParse(_dateField.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double field) && field > 0)

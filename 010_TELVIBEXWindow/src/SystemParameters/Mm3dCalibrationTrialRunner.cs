@@ -214,7 +214,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             bool temporaryCorrectionConfirmed = false;
             bool IsCurrentConnection()
             {
-                return service is not null && connection.IsConnected &&
+                return service is not null && connection.Valid &&
                     ReferenceEquals(board, _boardProvider()) &&
                     service.CaptureConnectionEpoch() == connection;
             }
@@ -235,17 +235,11 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                     out var created,
                     selectedStartTimeout,
                     normalScanGuardSeconds,
-                    initialOutputDelayMilliseconds: null,
-                    propagationGapMicroseconds: null,
-                    continuousEmissionPolicy: null,
-                    fiberModulationEnvironment: null,
-                    allowFiberModulationWithEnvironmentFault: false,
-                    allowNormalAutomationStart: !preview,
-                    preferAppliedTrialCorrection: reuseCorrection,
+                    // Only a repeat requires the correction already applied; the first request
+                    // brings the trial's own table.
+                    requireAppliedCorrection: reuseCorrection,
                     analogPowerOutput: analogPower,
-                    allowLowPowerBoost: false,
-                    builtInRedLightEnabled: settings?.BuiltinRedLightMode ?? false,
-                    manualNativeScan: false))
+                    builtinRedLightMode: settings?.BuiltinRedLightMode ?? false))
                 {
                     throw new InvalidOperationException(
                         "The trial cannot run with this laser type and correction table.");
@@ -265,7 +259,8 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                     created.DeviceCorrectionGridPlan is not null ? 1 : 0;
                 if (service is not null)
                 {
-                    service.AttachExecutionObservations(created);
+                    // The board status the executor reads keeps the service's summary current.
+                    created.SummaryStatusObserved = summary => service.ObserveExecutionSummary(devicePath, summary);
                     var observeStatus = created.SummaryStatusObserved;
                     // Chain the executor's observer first. The first summary status proves the
                     // temporary table reached the device, which later permits the restore.
@@ -807,7 +802,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                 foreach (var sample in Mm3dNativeSpraySampler.SampleCurve(
                     native, stepMm, budget, curves.Count,
                     cornerPolicy: cornerPolicy ?? Mm3dNativeSprayCornerPolicy.DefaultNative411,
-                    predictedPositions: predictedNative))
+                    cornerSourcePoints: predictedNative))
                 {
                     var point = sample.Position;
                     dots.Add(At(new Mm3dWizardTrialPoint(point.X, point.Y, first.Z, first.Id,
