@@ -632,10 +632,10 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                     CultureInfo.CurrentCulture) ?? "—") +
                 " mm";
             signals.Text =
-                $"正限位: {Mm3dCalibrationWizard.NativeSignal(state.PositiveLimit)}    " +
-                $"原点: {Mm3dCalibrationWizard.NativeSignal(state.Home)}    " +
-                $"负限位: {Mm3dCalibrationWizard.NativeSignal(state.NegativeLimit)}    " +
-                $"到位: {Mm3dCalibrationWizard.NativeSignal(state.InPosition)}";
+                $"正限位: {Mm3dCalibrationWizard.BinaryState(state.PositiveLimit)}    " +
+                $"原点: {Mm3dCalibrationWizard.BinaryState(state.Home)}    " +
+                $"负限位: {Mm3dCalibrationWizard.BinaryState(state.NegativeLimit)}    " +
+                $"到位: {Mm3dCalibrationWizard.BinaryState(state.InPosition)}";
             if (!state.ProgramReferenceValid)
                 error.Text = "程序零点已失效，请重新归零；原 P 点数值仍保留。";
             UpdatePreset();

@@ -14,14 +14,6 @@ namespace TELVIBEX.Window.SystemParameters;
 /// </summary>
 public partial class Mm3dCalibrationWizard
 {
-    /// <summary>A limit, home or in-position signal: unknown shows a dash.</summary>
-    private static string NativeSignal(bool? signal) => signal switch
-    {
-        true => "是",
-        false => "否",
-        null => "—"
-    };
-
     /// <summary>
     /// Runs one axis command as the wizard's busy operation. Stop cancels it; a failure is shown
     /// and left in LastError for the panel.
