@@ -166,8 +166,6 @@ namespace TELVIBEX.Window.SystemParameters {
                 AutomationProperties.SetAutomationId(pick, "BowPick" + i); System.Windows.Controls.Grid.SetColumn(pick, 1); row.Children.Add(pick);
                 var button = unclear[i] = new System.Windows.Controls.CheckBox { Content = T("BowUnclear"), VerticalAlignment = System.Windows.VerticalAlignment.Center };
                 AutomationProperties.SetAutomationId(button, "BowUnclear" + i); System.Windows.Controls.Grid.SetColumn(button, 2); row.Children.Add(button);
-                button.Checked += (_, _) => Mark(false, edge);
-                button.Unchecked += (_, _) => ClearUnclear(false);
                 panel.Children.Add(row);
             }
             panel.Children.Add(new System.Windows.Controls.TextBlock { Text = T("BowChoiceHint"), TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 12, 0, 0) });
@@ -175,25 +173,22 @@ namespace TELVIBEX.Window.SystemParameters {
             AutomationProperties.SetAutomationId(status, "BowStatus"); System.Windows.Controls.Grid.SetRow(status, 2); root.Children.Add(status);
             var actions = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }; System.Windows.Controls.Grid.SetRow(actions, 3); root.Children.Add(actions);
             var refine = Button("BowRefine", "BowRefine", actions); var apply = Button(applyKey, "BowApply", actions); var cancel = Button("NativeCancel", "BowCancel", actions);
-            bool busy = false, stopFailed = false, closePending = false; CancellationTokenSource cancellation = null; Task operation = Task.CompletedTask, stopping = Task.CompletedTask;
-            mark.Click += (_, _) => Mark(false); preview.Click += (_, _) => Mark(true); stop.Click += (_, _) => StopSharedMotionAsync(); refine.Click += async (_, _) => {
-                if (!ValidReference()) { status.Text = T("BowUnclear"); return; }
-                await RunAsync(async () => { session.Refine(); Draw(); RefreshCommands(); status.Text = Format("BowRoundStatus", session.AcceptedRounds); await Task.CompletedTask; }); };
-            apply.Click += async (_, _) => {
-                if (!ValidReference()) { status.Text = T("BowUnclear"); return; }
-                // _bowExitAccepted is set before DialogResult closes the dialog, so
-                // OpenBowApproximation sees it as soon as ShowDialog returns.
-                await WithStopOwnerAsync(async () => { status.Text = T(applyGeometry != null ? "BowApplyOuterGeometrySaving" : correction ? "BowApplyCorrectionFileSaving" : "BowApplySaving"); await RunAsync(async () => { if (applyGeometry != null) applyGeometry(session.Apply()); else ApplyBowSessionAfterSave(session.Apply()); _bowExitAccepted = true; dialog.DialogResult = true; status.Text = T(applyGeometry != null ? "BowOuterGeometryApplied" : correction ? "BowCorrectionFileApplied" : _stage == 3 ? "BowApplied" : "BowXyApplied"); await Task.CompletedTask; } ); }); };
-            cancel.Click += (_, _) => StopSharedMotionAsync(true); dialog.Closing += async (_, e) => {
-                // Closing is refused while this dialog's own operation runs, after a failed stop,
-                // or while the wizard's stop operation is still running.
-                if (busy || stopFailed || !_stopOperation.IsCompleted) { e.Cancel = true; return; }
-                // The first close is always cancelled so the shared motion can stop. Only after
-                // the stop completes is closePending set and Close called again, and that second
-                // call passes straight through. If the stop throws, the dialog stays open.
-                if (closePending) return; e.Cancel = true; try { await StopSharedMotionAsync(true); closePending = true; dialog.Close(); } catch { }
+            // The dialog's trial, stop, refine, apply and closing rules are the action gate's.
+            var gate = new BowActionGate
+            {
+                session = session, stopping = Task.CompletedTask, operation = Task.CompletedTask, mark = mark, preview = preview,
+                stop = stop, refine = refine, apply = apply, unclear = unclear, picks = picks, round = round, applyKey = applyKey,
+                edgeRows = edgeRows, canvas = canvas, md = this, dialog = dialog, status = status, applyGeometry = applyGeometry
             };
-            Draw();
+            mark.Click += gate.Trial_OnClick; preview.Click += gate.Preview_OnClick; stop.Click += gate.StopButton_OnClick;
+            refine.Click += gate.Refine_OnClick; apply.Click += gate.Apply_OnClick; cancel.Click += gate.Close_OnClick;
+            dialog.Closing += gate.Dialog_OnClosing;
+            // An edge marked unclear takes no pick.
+            for (int i = 0; i < 4; i++) {
+                var toggle = new UnclearPickToggle { pick = picks[i], gate = gate };
+                unclear[i].Checked += toggle.DisablePick; unclear[i].Unchecked += toggle.RestorePick;
+            }
+            gate.Sync();
             return dialog;
 
             System.Windows.Controls.Button Button(string key, string id, System.Windows.Controls.Panel parent) {
