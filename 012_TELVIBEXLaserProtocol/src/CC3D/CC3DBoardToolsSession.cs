@@ -343,6 +343,28 @@ internal sealed class CC3DBoardToolsSession
         return await ReadOfflineSelectionAsync(ct).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Arms offline control, only in a session opened for arming; the owner's check runs just
+    /// before the request. The arm counts as acknowledged once the board accepts it, and the
+    /// selection read after it is returned.
+    /// </summary>
+    public async Task<CC3DOfflineSelection> ArmOfflineAsync(
+        CancellationToken ct)
+    {
+        if (!_allowArm)
+            throw new InvalidOperationException("This board tools session may not arm offline control.");
+        await RequireIdleAsync(ct).ConfigureAwait(false);
+        if (_beforeArm is not null) await _beforeArm(ct).ConfigureAwait(false);
+        ArmRequestAttempted = true;
+        var response = await QueryAsync(CC3DBoardToolsProtocol.Offline(
+            CC3DOfflineAction.Arm, 0), ct).ConfigureAwait(false);
+        CC3DBoardToolsProtocol.ParseOfflineResult(response);
+        ArmAcknowledged = true;
+        var selection = await ReadOfflineSelectionAsync(ct).ConfigureAwait(false);
+        ArmSelectionObserved = true;
+        return selection;
+    }
+
     public async Task SetOfflineWorkLimitAsync(
         uint limit, CancellationToken ct)
     {

@@ -229,6 +229,27 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
         finally { _connectionGate.Release(); }
     }
 
+    /// <summary>
+    /// Runs one board tools session over the open, authenticated connection while the connection
+    /// cannot change. The session may arm offline control only when allowArm is set.
+    /// </summary>
+    internal async Task<T> UseBoardToolsAsync<T>(Func<CC3DBoardToolsSession, CancellationToken, Task<T>> operation,
+        CancellationToken ct, bool allowArm = false)
+    {
+        ArgumentNullException.ThrowIfNull(operation);
+        await _connectionGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            ICC3DUsbTransport? transport;
+            lock (_stateGate) transport = _connected && !_removed && _authenticated ? _transport : null;
+            if (transport is null)
+                throw new InvalidOperationException("The CC3D board is not connected.");
+            var session = new CC3DBoardToolsSession(transport, message => HardwareRuntimeLog.Write("CC3D.BoardTools", message), allowArm);
+            return await operation(session, ct).ConfigureAwait(false);
+        }
+        finally { _connectionGate.Release(); }
+    }
+
     public void Initialize()
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
