@@ -128,11 +128,11 @@ internal sealed partial class Cc3dBoardToolsDialog : System.Windows.Window
     private static string State(CC3DOfflineState state) => state switch
     {
         CC3DOfflineState.Idle => "空闲",
-        CC3DOfflineState.Armed => "等待外部启动",
-        CC3DOfflineState.Running => "馈送任务",
-        CC3DOfflineState.WaitingIdleBuffer => "等待任务排空",
-        CC3DOfflineState.Fault => "故障",
-        CC3DOfflineState.WaitingDecline => "等待释放",
+        CC3DOfflineState.WaitTrigger => "等待外部启动",
+        CC3DOfflineState.Feeding => "馈送任务",
+        CC3DOfflineState.Draining => "等待任务排空",
+        CC3DOfflineState.Error => "故障",
+        CC3DOfflineState.WaitRelease => "等待释放",
         _ => "未知状态"
     };
 
@@ -466,8 +466,8 @@ internal sealed partial class Cc3dBoardToolsDialog : System.Windows.Window
                     if (format == 24) _dateTemplate.Text = ReadText(header, 32, 32);
                     // Lengths are capped at 8 units, so the reads stay inside the 16-byte regions
                     // at 128 and 144.
-                    int prefix = Math.Min(8, BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(172)));
-                    int suffix = Math.Min(8, BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(174)));
+                    int prefix = Math.Min(8, (int)BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(172)));
+                    int suffix = Math.Min(8, (int)BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(174)));
                     _datePrefix.Text = ReadText(header, 128, prefix);
                     _dateSuffix.Text = ReadText(header, 144, suffix);
                     if (double.TryParse(_dateField.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double field) && field > 0)

@@ -107,8 +107,8 @@ public partial class Mm3dCalibrationWizard
         {
             // The UI view itself remains unchanged. This copies the already
             // validated state before switching to a worker thread.
-            CommitTrialBindings(throwOnError: true);
-            ValidateTrialPower(throwOnError: true);
+            CommitTrialBindings(true);
+            ValidateTrialPower(true);
             // Committing bindings writes UI values into _state, so the guard is checked again
             // against the committed values before planning.
             if (!CanPrepareGridTrial)
@@ -148,7 +148,7 @@ public partial class Mm3dCalibrationWizard
 
     internal void UseFewXyRings()
     {
-        if (_busy || _stage != 2 || _state.Method != Mm3dWizardMethod.TwoRing)
+        if (_busy || _stage != 2 || _state.Method != Mm3dWizardMethod.Proportional)
         {
             return;
         }
@@ -175,7 +175,7 @@ public partial class Mm3dCalibrationWizard
             BuildFields();
             BuildTables();
             UpdateView();
-            SelectMeasurementInput(1, "ValueA", focusGrid: false);
+            SelectMeasurementInput(1, "ValueA", false);
             StatusText.Text = T("QuickRingsReady");
         }
         finally { _loading = previous; }
@@ -190,7 +190,7 @@ public partial class Mm3dCalibrationWizard
             return;
         }
 
-        bool manual = _state.Method == Mm3dWizardMethod.TwoRing && !_state.NativeFactoryGeometry;
+        bool manual = _state.Method == Mm3dWizardMethod.Proportional && !_state.NativeFactoryGeometry;
         CurrentSegmentInputPanel.Visibility = manual ? Visibility.Visible : Visibility.Collapsed;
         XyGrid.Visibility = manual ? Visibility.Collapsed : Visibility.Visible;
         PreviousSegmentButton.Visibility = NextSegmentButton.Visibility =
@@ -233,7 +233,7 @@ public partial class Mm3dCalibrationWizard
 
     internal bool MoveManualSegment(int direction)
     {
-        if (_busy || _state.Method != Mm3dWizardMethod.TwoRing ||
+        if (_busy || _state.Method != Mm3dWizardMethod.Proportional ||
             XyGrid.SelectedItem is not Mm3dProportionalInput current)
         {
             return false;
@@ -289,7 +289,7 @@ public partial class Mm3dCalibrationWizard
         // The flat position splits back into a row and an axis. For example, next = 5 gives
         // rows[1] and "ValueB".
         SelectMeasurementInput(rows[next / 4].Id, "Value" + axes[next % 4],
-            focusGrid: false);
+            false);
         UpdateDiagram();
         CurrentSegmentValueBox.Focus();
         CurrentSegmentValueBox.SelectAll();
@@ -312,7 +312,7 @@ public partial class Mm3dCalibrationWizard
     {
         // With native geometry, Enter moves to the last column of the next grid row instead of the
         // next segment.
-        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.TwoRing &&
+        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.Proportional &&
             _state.NativeFactoryGeometry && !_xyTrialRoundPending)
         {
             e.Handled = true;
@@ -334,7 +334,7 @@ public partial class Mm3dCalibrationWizard
             return;
         }
         // In the manual guide, Enter behaves like the Next button.
-        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.TwoRing && !_xyTrialRoundPending)
+        if (e.Key == Key.Enter && _state.Method == Mm3dWizardMethod.Proportional && !_xyTrialRoundPending)
         {
             e.Handled = true;
             NextSegment_OnClick(sender, e);
