@@ -598,7 +598,19 @@ namespace TELVIBEX.Core.Shapes {
             }
         }
 
+        /// <summary>
+        /// Runs after a prepared text-data edit that carried font style fields: the field writes
+        /// raise nothing for the derived style values, so they are raised here, as
+        /// RestoreFontStyleState raises them.
+        /// </summary>
+        internal void AfterPreparedFontStyleDataEdit()
+        {
+            RaisePropertyChanged(nameof(EffectiveOtherIsBold));
+            RaisePropertyChanged(nameof(EffectiveOtherIsItalic));
+        }
+
         internal void RestoreFontStyleState(string path, string regular, bool bold, bool italic,
+
             string otherPath, bool? otherBold, bool? otherItalic)
         {
             // Undo is recorded for every field before any is changed, and the backing fields are

@@ -38,7 +38,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// Every target's engraving must be its own document instance with exactly one entity using
         /// it; otherwise an edit would reach other objects.
         /// </summary>
-        public bool CanEditGeometry => _Source != null && _Targets.All(shape => shape is IEngravable source && Document.GetInstance(source.Engraving) == source.Engraving && Document.GetEntities(source.Engraving).Count() == 1) && UserAccessRuntime.HasPermission(UserPermission.ShapeEdit);
+        public bool CanEditGeometry => _Source != null && _Targets.All(shape => shape is IEngravable source && _Owner?.FindInstance(source.Engraving.Guid) == source.Engraving && _Owner.FindInstances<Entity>().OfType<IEngravable>().Count(user => ReferenceEquals(user.Engraving, source.Engraving)) == 1) && UserAccessRuntime.HasPermission(UserPermission.ShapeEdit);
         public bool CanEditProcess => CanEditGeometry && UserAccessRuntime.HasPermission(UserPermission.ObjectProcess);
         /// <summary>
         /// Blocked while an apply, preset install or preset file operation is in progress.

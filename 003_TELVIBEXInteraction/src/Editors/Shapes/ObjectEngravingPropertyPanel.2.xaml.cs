@@ -300,7 +300,7 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
         // With no targets for this config the fallback repeat is 1.
         var repeat = targets.Length == 0 ? 1 : ObjectProcessParameterResolver.Resolve(
             targets[0], _Owner?.Pens?.GetPen(targets[0].Body?.PenNumber ?? 0),
-            LaserDeviceState.CurrentType, preserveConstantFields: true).CarvingsPasses;
+            LaserDeviceState.CurrentType, useObjectOverrides: true).CarvingsPasses;
         var paths = targets.SelectMany(target => ObjectProcessSelectionValues.ReadStageSeedCountScopes(
             target, _Owner, LaserDeviceState.CurrentType)).ToArray();
         var active = paths.Where(path => path.Active).ToArray();

@@ -432,7 +432,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                         UserPermission.EditObjectProcess)
                     || !UserAccessRuntime.HasPermission(UserPermission.Edit)
                     || parts.SelectMany(part => part.AffectedShapes).Any(shape
-                        => !Utils.Lock.LockState.IsEditable(shape)))
+                        => shape.Body?.Layer?.IsLocked == true))
                     return;
                 try
                 {

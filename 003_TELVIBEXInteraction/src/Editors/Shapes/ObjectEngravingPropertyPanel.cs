@@ -221,7 +221,7 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
             .Distinct()
             .ToDictionary(
                 static config => config,
-                config => (ObjectEngravingValues.Read(config), ObjectEngravingConfigs.PasteMarkers(config)));
+                config => ObjectEngravingValues.Read(config));
         // Locals fix the lifetime and source at prepare time for the stack factory below.
         var lifetime = _EditLifetime;
         var source = _Source;
@@ -315,7 +315,7 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
         bool CollectAndValidate() => lifetime == _EditLifetime && ReferenceEquals(source, _Source) && HasCurrentTarget()
             && CanEditGeometry && (!HasOrderedProcessDraft || CanEditProcess) && before.Matches(this)
             && inputs.All(pair => _Inputs.TryGetValue(pair.Key, out var box) && StageNumber.Read(box) == pair.Value)
-            && legacySources.All(pair => pair.Key.OrderedProgram.IsLegacy && ObjectEngravingValues.Read(pair.Key).Equals(pair.Value.Item1))
+            && legacySources.All(pair => pair.Key.OrderedProgram.IsLegacy && ObjectEngravingValues.Read(pair.Key).Equals(pair.Value))
             && Same25DInput(height);
         // Validation runs now, and the same check is handed to the edit so it can run again later.
         if (!CollectAndValidate()) return false;

@@ -280,12 +280,11 @@ public partial class ObjectEngravingPropertyPanel : PropertyPanel, IPropertyTopo
 	{
 		Remember25DDraft();
 		var owner = _Owner;
-		var targets = _TargetSources.ToArray();
 		var key = HeightDraftKey();
 		var drafts = HeightDrafts.GetOrCreateValue(owner);
 		drafts.TryGetValue(key, out var saved);
-		// The returned action puts back the height draft entry captured here and then forgets the
-		// draft for the captured targets.
-		return () => { drafts[key] = saved; ForgetHeightDraft(owner, targets, saved.CanRestore); };
+		// The returned action puts back the height draft entry captured here, and forgets the
+		// draft of the captured targets if there was none (as CapturePresetProgramRestore does).
+		return () => { if (saved is null) drafts.Remove(key); else drafts[key] = saved; };
 	}
 }

@@ -389,9 +389,9 @@ public partial class TextContentPropertyPanel
 					if (selectedFont.FontType != selectedType.Type)
 					{ failure = Tr.T("Text_ApplyFontMismatch"); return false; }
 					if (selectedType.Type == TextFontType.Shx)
-					{ fields[TextDataField.ShxFontPath] = fields[TextDataField.ShxFontName] = selectedFont.FullPath; }
-					else fields[selectedType.Type == TextFontType.Barcode
-						? TextDataField.BarcodeFontPath : TextDataField.FontPath] = selectedFont.FullPath;
+					{ fields[TextDataField.EnFontPath] = fields[TextDataField.CnFontPath] = selectedFont.FullPath; }
+					else fields[TextDataField.FontPath] = selectedFont.FullPath;
+
 				}
 			}
 			// The inherit entry has no path, so choosing it clears the other-language font.

@@ -609,7 +609,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             dialog.ShowDialog();
         }
 
-        private TELVIBEX.Core.Shapes.Primitives.BarCode _ConvertTargetToBarCode()
+        private TELVIBEX.Core.Shapes.Primitives.BarCode _ConvertTargetToBarCode(bool collapse = true)
         {
             if (Target == null) return null;
             // A target that is already a BarCode is returned as is, with no copy made.
@@ -641,11 +641,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             CopyTextJumpDraft(bc);
             CopyAutoTextState(Target, bc);
 
-            targetBody.CollapseShapeStack(bc);
+            // A prepared group conversion installs the code through the group instead.
+            if (collapse) targetBody.CollapseShapeStack(bc);
             return bc;
         }
 
-        private TELVIBEX.Core.Shapes.Text _ConvertTargetToText(TELVIBEX.Core.Shapes.TextFontType newFontType)
+        private TELVIBEX.Core.Shapes.Text _ConvertTargetToText(TELVIBEX.Core.Shapes.TextFontType newFontType, bool collapse = true)
         {
             // Only CodeBase targets convert. Anything else, or a target with no body, gives null.
             if (Target is not TELVIBEX.Core.Shapes.Primitives.CodeBase cb) return null;
@@ -686,8 +687,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             txt.JumpSize = cb.JumpSize;
             CopyTextJumpDraft(txt);
             CopyAutoTextState(cb, txt);
-            targetBody.CollapseShapeStack(txt);
+            if (collapse) targetBody.CollapseShapeStack(txt);
             return txt;
+
         }
     }
 }

@@ -81,6 +81,20 @@ public partial class TextContentPropertyPanel
     private readonly DeferredPublicationGate<Action> _FontCatalogPublication = new();
 
     public ObservableCollection<FontEntry> AvailableFonts { get; } = new();
+
+    /// <summary>
+    /// The font kinds the page offers: the three kinds of the font catalog, then the code kind
+    /// (the target becomes a barcode, whose text takes a TrueType font). The dot-matrix and code
+    /// kinds have no label resource, so they carry the catalog's and the code dialog's names.
+    /// </summary>
+    public System.Collections.Generic.IReadOnlyList<FontTypeOption> FontTypes { get; } =
+    [
+        new() { DisplayName = TELVIBEX.Resources.Localization.Tr.T("Text_TtfDoubleLine"), Type = TextFontType.TrueType },
+        new() { DisplayName = TELVIBEX.Resources.Localization.Tr.T("Text_ShxSingleLine"), Type = TextFontType.Shx },
+        new() { DisplayName = "DotMatrix", Type = TextFontType.DotMatrix },
+        new() { DisplayName = "Barcode", Type = TextFontType.TrueType, IsBarcodeFont = true },
+    ];
+
     public ObservableCollection<FontEntry> OtherLanguageFonts { get; private set; }
 
     public FontEntry PreviewFont => _PreviewFont;

@@ -568,7 +568,53 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             return false;
         }
 
+        /// <summary>
+        /// Prepares the conversion of a text inside a group into a code, or of a code back into a
+        /// text, as one edit: the replacement is built detached (Text.CreatePreparedConversion)
+        /// from the chosen font kind and font, and takes the child's place through the group
+        /// (Group2D.PrepareChildTextReplacement). The edit stays valid while the target, the
+        /// drafts and the transform draft are as captured here.
+        /// </summary>
+        internal bool TryPrepareGroupConversion(
+            PropertyPanel host, BodyPropertyPanel bodyPage,
+            out PreparedPropertyPageEdit edit, out string reason)
+        {
+            edit = null;
+            var text = Target;
+            var body = text?.Body;
+            var owner = body?.Model;
+            var group = bodyPage?.CurveTransformGroup;
+            if (!IsGroupTextTarget || !HasPendingShapeConversion || _ApplyingCodeDraft || owner == null ||
+                group == null || InteractiveContext.Current?.Document != owner)
+            {
+                reason = Tr.T("PropertyApplyAll_Stale");
+                return false;
+            }
+            reason = TextApplyAccessFailure(body);
+            if (reason != null) return false;
+            if (!group.TryCaptureCurveDraft(out var transform, out var transformField))
+            {
+                reason = TextTransformFailure(transformField);
+                return false;
+            }
+            var before = ((IPropertyTopologyDraftPage)this).CaptureTopologyDraft();
+            var version = _CodeDraftVersion;
+            var font = new ConversionFont(_SelectedFontType.IsBarcodeFont, _SelectedFontType.Type, _SelectedFont);
+            var capture = Group2D.CaptureSelectedChildPlacement(body, text);
+            var replacement = Text.CreatePreparedConversion(
+                () => font.Barcode ? _ConvertTargetToBarCode(false) : _ConvertTargetToText(font.Type, false),
+                created => { if (!font.Barcode) _ApplyFontSelection(created, font.Font); });
+            bool Current() => Target == text && ReferenceEquals(text.Body, body) && version == _CodeDraftVersion &&
+                !_ApplyingCodeDraft && group.CurveTransformDraftMatches(transform) && SameConversionDraft(before) &&
+                ReferenceEquals(_SelectedFont, font.Font) && _SelectedFontType?.IsBarcodeFont == font.Barcode &&
+                _SelectedFontType.Type == font.Type;
+            var parts = new List<PreparedObjectEditPart> { Group2D.PrepareChildTextReplacement(owner, capture, replacement) };
+            edit = new(host, owner, parts, Current, () => BeginGroupConversion(transform), () => { });
+            return true;
+        }
+
         private IDisposable BeginGroupConversion(TransformablePropertyGroup.CurveTransformCapture transform)
+
         {
             // If transform.Begin throws, the draft guard entered here is disposed before
             // rethrowing, so it is not left open.
@@ -648,8 +694,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// A null font type gives false, because null == false is false.
         /// </summary>
         public bool IsTextJumpAvailable =>
-            _SelectedFontType?.IsBarcodeFont == false &&
-            _SelectedFontType.Type != TextFontType.Block;
+            _SelectedFontType?.IsBarcodeFont == false;
+
 
         public bool TextJumpEnabled
         {
