@@ -209,7 +209,16 @@ public enum PathTextBaseline
     OutlineTop,
     FontMidline,
     FontTop,
+    // The choices the arc text page lists (ArcTextPropertyPanel). The baseline shift resolves none
+    // of them, so each keeps the text on the font baseline.
+    Left,
+    Center,
+    Right,
+    Ascent,
+    Descent,
+    Baseline,
 }
+
 
 public enum PathTextOpenPosition
 {

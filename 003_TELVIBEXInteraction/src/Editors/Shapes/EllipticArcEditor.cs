@@ -179,18 +179,21 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             Geom2d_Ellipse ellipse;
             double adjSa, adjEa;
+            // The ellipse is built in place: its center is the entity's and its axis is turned by
+            // the rotation (a Trsf2d's SetTranslation would replace, not follow, its SetRotation).
+            var center = new Pnt2d(Entity.Center.X, Entity.Center.Y);
 
             // Geom2d_Ellipse requires the major radius to be at least the minor one. A tall
             // ellipse is therefore built with its major axis along Y and the radii swapped.
             if (rx >= ry)
             {
-                ellipse = new Geom2d_Ellipse(new Ax2d(Pnt2d.Origin, Dir2d.DX), rx, ry);
+                ellipse = new Geom2d_Ellipse(new Ax2d(center, new Dir2d(Math.Cos(rot), Math.Sin(rot))), rx, ry);
                 adjSa = sa;
                 adjEa = ea;
             }
             else
             {
-                ellipse = new Geom2d_Ellipse(new Ax2d(Pnt2d.Origin, Dir2d.DY), ry, rx);
+                ellipse = new Geom2d_Ellipse(new Ax2d(center, new Dir2d(-Math.Sin(rot), Math.Cos(rot))), ry, rx);
                 // With the major axis along DY, a point at angle a on the intended ellipse has
                 // parameter a − π/2. For example, a = 0 maps to t = −π/2, which gives (rx, 0) as
                 // required.
@@ -207,11 +210,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             var arc = new Geom2d_TrimmedCurve(ellipse, adjSa, adjEa);
 
-            var trsf = new Trsf2d();
-            trsf.SetRotation(Pnt2d.Origin, rot);
-            trsf.SetTranslation(new Vec2d(Entity.Center.X, Entity.Center.Y));
-
-            arc.Transform(trsf);
 
             // A tolerance of 0 keeps the box at the curve's computed extent, with no enlargement.
             BndLib_Add2dCurve.Add(arc, arc.FirstParameter(), arc.LastParameter(), 0, box);
