@@ -600,18 +600,24 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             var before = ((IPropertyTopologyDraftPage)this).CaptureTopologyDraft();
             var version = _CodeDraftVersion;
             var font = new ConversionFont(_SelectedFontType.IsBarcodeFont, _SelectedFontType.Type, _SelectedFont);
-            var capture = Group2D.CaptureSelectedChildPlacement(body, text);
-            var replacement = Text.CreatePreparedConversion(
-                () => font.Barcode ? _ConvertTargetToBarCode(false) : _ConvertTargetToText(font.Type, false),
-                created => { if (!font.Barcode) _ApplyFontSelection(created, font.Font); });
             bool Current() => Target == text && ReferenceEquals(text.Body, body) && version == _CodeDraftVersion &&
                 !_ApplyingCodeDraft && group.CurveTransformDraftMatches(transform) && SameConversionDraft(before) &&
                 ReferenceEquals(_SelectedFont, font.Font) && _SelectedFontType?.IsBarcodeFont == font.Barcode &&
                 _SelectedFontType.Type == font.Type;
-            var parts = new List<PreparedObjectEditPart> { Group2D.PrepareChildTextReplacement(owner, capture, replacement) };
-            edit = new(host, owner, parts, Current, () => BeginGroupConversion(transform), () => { });
-            return true;
+            try
+            {
+                var capture = Group2D.CaptureSelectedChildPlacement(body, text);
+                var replacement = Text.CreatePreparedConversion(
+                    () => font.Barcode ? _ConvertTargetToBarCode(false) : _ConvertTargetToText(font.Type, false),
+                    created => { if (!font.Barcode) _ApplyFontSelection(created, font.Font); });
+                var parts = new List<PreparedObjectEditPart> { Group2D.PrepareChildTextReplacement(owner, capture, replacement) };
+                edit = new(host, owner, parts, Current, () => BeginGroupConversion(transform), () => { });
+                return true;
+            }
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+            { reason = DescribeTextApplyException(ex); return false; }
         }
+
 
         private IDisposable BeginGroupConversion(TransformablePropertyGroup.CurveTransformCapture transform)
 
