@@ -66,7 +66,11 @@ public partial class BarCodeSettingsDialog : Window
         // 0.05. "R" with invariant culture lets unchanged text parse back to the same value.
         TbSpotDiameter.Text = (_PreviousDistanceMode == 1 ? code.LaserSpotDiameter : code.InnerFillUsesBoundaryDistance ? code.InnerFillBoundaryDistance : code.LaserSpotDiameter / 2).ToString("R", CultureInfo.InvariantCulture);
         TbFillSpacing.Text = code.InnerFillSpacing.ToString("R", CultureInfo.InvariantCulture);
-        _BoundaryDistanceMode.SelectionChanged += (_, _) => { UpdateBoundaryFillControls(); };
+        // A mode switch first converts the shown value between spot diameter and boundary distance
+        // (the layout's OnDistanceModeChanged, which _PreviousDistanceMode tracks), then the
+        // controls follow the mode.
+        _BoundaryDistanceMode.SelectionChanged += new BoundaryFillLayout { Owner = this, grid = grid }.OnDistanceModeChanged;
+
         CkInnerFill.Checked += (_, _) => UpdateBoundaryFillControls();
         CkInnerFill.Unchecked += (_, _) => UpdateBoundaryFillControls();
         UpdateBoundaryFillControls();
