@@ -886,7 +886,7 @@ namespace TELVIBEX.Interaction.Panels
                      .FirstOrDefault(p => p.Instance == component || p.Component == component);
         // The relief settings page for this component must already be in the panel stack.
         if (panel is null || !panel.EnsureInitialized()) return false;
-        var page = kind == ReliefBrowserSelectionKind.AdvancedParameters
+        FrameworkElement? page = kind == ReliefBrowserSelectionKind.AdvancedParameters
             ? panel.GetAdvancedDraftPage(id)
             : panel.GetPolishingDraftPage(id);
         if (page is null) return false;
