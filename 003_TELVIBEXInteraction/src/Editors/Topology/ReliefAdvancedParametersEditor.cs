@@ -81,11 +81,20 @@ sealed class ReliefAdvancedParametersEditor : UserControl
         UpdateInheritedValues(basis);
     }
 
-    /// <summary>The text of every input, in order: equal sequences mean nothing was typed.</summary>
-    internal IReadOnlyList<string> ReadParameterInputs() =>
-        _fields.SelectMany(row => new[] { row.Override.IsChecked == true ? "1" : "0", row.Value.Text })
-            .Concat(new[] { _outline, _fill, _fillFirst }.Select(box => box.IsChecked == true ? "1" : "0"))
-            .ToList();
+    /// <summary>
+    /// Every input, in order: each process field with its override tick and text, then the outline,
+    /// fill and fill-first ticks. Equal sequences mean nothing was typed.
+    /// </summary>
+    internal (ObjectProcessField Field, bool? Enabled, string Value)[] ReadParameterInputs() =>
+        _fields.Select(row => (row.Field, row.Override.IsChecked, row.Value.Text))
+            .Concat(new[] { (_outline, "Outline"), (_fill, "Fill"), (_fillFirst, "FillFirst") }
+                .Select(box => (ObjectProcessField.None, box.Item1.IsChecked, box.Item2)))
+            .ToArray();
+
+    /// <summary>The process fields the current laser can set (see SetModelLaserFields).</summary>
+    internal ObjectProcessField EditableFields { get; private set; } = ObjectProcessField.Speed | ObjectProcessField.Power
+        | ObjectProcessField.Frequency | ObjectProcessField.PulseWidth | ObjectProcessField.Passes
+        | ObjectProcessField.CarvingsPasses | ObjectProcessField.PointTime;
 
     /// <summary>
     /// Only the given fields can be set for the current laser; the others are hidden. Q-pulse
@@ -93,6 +102,7 @@ sealed class ReliefAdvancedParametersEditor : UserControl
     /// </summary>
     internal void SetModelLaserFields(ObjectProcessField fields, bool qPulseEditable)
     {
+        EditableFields = fields;
         foreach (var row in _fields)
         {
             bool shown = (fields & row.Field) != 0;
@@ -129,6 +139,35 @@ sealed class ReliefAdvancedParametersEditor : UserControl
                 return false;
             }
             values = Set(values, row.Field, number) with { Overrides = values.Overrides | row.Field };
+        }
+        ParameterError = null; _error.Text = "";
+        return true;
+    }
+
+    /// <summary>Reads the process fields over the current basis.</summary>
+    internal bool TryReadParameters(out ObjectEngravingValues values) => TryCapturePreset(_basis, out values);
+
+    /// <summary>
+    /// A preset's values for the fields the current laser can set, over the edited entry's stored
+    /// values for the others; false, with ParameterError set, when a taken value is not valid.
+    /// </summary>
+    internal bool TryMergePreset(ObjectEngravingValues preset, out ObjectEngravingValues values)
+    {
+        values = _original.Parameters with
+        {
+            Outline = preset.Outline, Fill = preset.Fill, FillFirst = preset.FillFirst,
+            Overrides = _original.Parameters.Overrides & ~EditableFields | preset.Overrides & EditableFields,
+        };
+        foreach (var row in _fields)
+        {
+            if ((EditableFields & row.Field) == 0) continue;
+            var number = Get(preset, row.Field);
+            if (!double.IsFinite(number) || number < 0)
+            {
+                ParameterError = _error.Text = TELVIBEX.Resources.Localization.Tr.T("ObjEng_Invalid");
+                return false;
+            }
+            values = Set(values, row.Field, number);
         }
         ParameterError = null; _error.Text = "";
         return true;

@@ -158,7 +158,7 @@ public sealed class ReliefModelEngravingPropertyPanel : PropertyPanel
         var fields = ReliefMarkPanelViewModel.ModelEngravingFields(laser, pen);
         // Fiber lasers always expose the output characteristic field, whatever the pen reports.
         if (laser == LaserPhysicalType.Fiber)
-            fields |= ObjectProcessField.LaserOutputCharacteristic;
+            fields |= ObjectProcessField.PulseWidth;
         // Q-pulse stays editable only if the device allows it and, for fiber, only while
         // Cc3dFiberPrrTiming.Item1 is false.
         _Editor.SetModelLaserFields(fields,
@@ -219,7 +219,7 @@ public sealed class ReliefModelEngravingPropertyPanel : PropertyPanel
         var fields = editor.EditableFields;
         var part = _Component.PrepareObjectEdit(_Owner, _Body, new Dictionary<ReliefSettingsComponent.EditField, object?>
         {
-            [ReliefSettingsComponent.EditField.ModelParameters] = valid
+            [ReliefSettingsComponent.EditField.ModelEngravingParameters] = valid
         });
         // The prepared edit is rejected at apply time if the editor was replaced, its editable
         // fields or inputs changed, or permission was lost.

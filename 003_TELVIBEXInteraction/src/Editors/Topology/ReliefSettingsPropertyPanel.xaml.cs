@@ -75,28 +75,28 @@ namespace TELVIBEX.Interaction.Editors.Topology
             // 1 uses the diameter.
             return field switch
             {
-                Relief.ReliefSettingsComponent.EditField.StockX
-                    or Relief.ReliefSettingsComponent.EditField.StockScaleY
-                    or Relief.ReliefSettingsComponent.EditField.StockZ =>
+                Relief.ReliefSettingsComponent.EditField.StockXMm
+                    or Relief.ReliefSettingsComponent.EditField.StockYMm
+                    or Relief.ReliefSettingsComponent.EditField.StockZMm =>
                     Draft!.Relief && !IsStoredStack && Draft.StockShapeIndex == 0,
-                Relief.ReliefSettingsComponent.EditField.StockDiameter =>
+                Relief.ReliefSettingsComponent.EditField.StockSizeMm =>
                     Draft!.Relief && !IsStoredStack && Draft.StockShapeIndex == 1,
                 // TS mode hides whichever Z pair is wrong for the sub-mode.
-                Relief.ReliefSettingsComponent.EditField.ZStepManual =>
+                Relief.ReliefSettingsComponent.EditField.MoveEveryNLayers =>
                     ReliefMarkPanelViewModel.Shared.UsesMechanicalZControls
                         && Draft!.MechanicalZStepModeIndex == 0,
-                Relief.ReliefSettingsComponent.EditField.SpindleStepThickness =>
+                Relief.ReliefSettingsComponent.EditField.MechanicalZStepMm =>
                     ReliefMarkPanelViewModel.Shared.UsesMechanicalZControls
                         && Draft!.MechanicalZStepModeIndex == 1,
                 Relief.ReliefSettingsComponent.EditField.CleaningRadiusMm =>
                     Draft!.CleaningEnabled && !Draft.CleaningAutoSize,
-                Relief.ReliefSettingsComponent.EditField.CleaningEveryLayers
+                Relief.ReliefSettingsComponent.EditField.CleaningEveryNLayers
                     or Relief.ReliefSettingsComponent.EditField.CleaningPasses
-                    or Relief.ReliefSettingsComponent.EditField.CleaningAngleRad
-                    or Relief.ReliefSettingsComponent.EditField.HatchFill =>
+                    or Relief.ReliefSettingsComponent.EditField.CleaningAngleDeg
+                    or Relief.ReliefSettingsComponent.EditField.CleaningHatchMm =>
                     Draft!.CleaningEnabled,
-                Relief.ReliefSettingsComponent.EditField.LegacyMinHeight
-                    or Relief.ReliefSettingsComponent.EditField.LegacyMaxHeight
+                Relief.ReliefSettingsComponent.EditField.LayerStartN
+                    or Relief.ReliefSettingsComponent.EditField.LayerEndN
                     => Draft!.Program.IsLegacy,
                 _ => true,
             };
@@ -359,8 +359,8 @@ namespace TELVIBEX.Interaction.Editors.Topology
         {
             var values = AdvancedBasis(-1, false);
             // Rounded away from zero, so 2.5 becomes 3.
-            values.MopaPrrPulseWidthUs = (int)Math.Round(
-                LaserDeviceState.Cc3dFiberPrrTiming.Item2, MidpointRounding.AwayFromZero);
+            values = values with { MopaPrrPulseWidthUs = (int)Math.Round(
+                LaserDeviceState.Cc3dFiberPrrTiming.Item2, MidpointRounding.AwayFromZero) };
             var basis = values;
             var panel = ReliefMarkPanelViewModel.Shared;
             // A resolved pen supplies all values while the panel follows the pen. Otherwise the
@@ -532,15 +532,15 @@ namespace TELVIBEX.Interaction.Editors.Topology
         {
             return field is Relief.ReliefSettingsComponent.EditField.Relief
                 or Relief.ReliefSettingsComponent.EditField.ReliefDepth
-                or Relief.ReliefSettingsComponent.EditField.LayerHeight
-                or Relief.ReliefSettingsComponent.EditField.ZStepManual
+                or Relief.ReliefSettingsComponent.EditField.LayerHeightMm
+                or Relief.ReliefSettingsComponent.EditField.MoveEveryNLayers
                 or Relief.ReliefSettingsComponent.EditField.MechanicalZStepModeIndex
-                or Relief.ReliefSettingsComponent.EditField.SpindleStepThickness
+                or Relief.ReliefSettingsComponent.EditField.MechanicalZStepMm
                 or Relief.ReliefSettingsComponent.EditField.FillPatternIndex
-                or Relief.ReliefSettingsComponent.EditField.HatchSpacing
+                or Relief.ReliefSettingsComponent.EditField.HatchMm
                 or Relief.ReliefSettingsComponent.EditField.ThicknessIncrement
                 or Relief.ReliefSettingsComponent.EditField.ContourEnabled
-                or Relief.ReliefSettingsComponent.EditField.HatchAngle;
+                or Relief.ReliefSettingsComponent.EditField.AngleIncDeg;
         }
 
         private bool CanSaveReliefDefaults()
@@ -579,12 +579,12 @@ namespace TELVIBEX.Interaction.Editors.Topology
                 // mechanical sub-mode.
                 foreach (var (input, field) in _Inputs.Where(pair => IsReliefDefaultField(pair.Value)))
                 {
-                    if (field == Relief.ReliefSettingsComponent.EditField.ZStepManual
+                    if (field == Relief.ReliefSettingsComponent.EditField.MoveEveryNLayers
                         && !(mechanical && settings.MechanicalZStepModeIndex == 0))
                     {
                         continue;
                     }
-                    if (field == Relief.ReliefSettingsComponent.EditField.SpindleStepThickness
+                    if (field == Relief.ReliefSettingsComponent.EditField.MechanicalZStepMm
                         && !(mechanical && settings.MechanicalZStepModeIndex == 1))
                     {
                         continue;
@@ -750,7 +750,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
                 or InvalidOperationException)
             {
                 HardwareRuntimeLog.Write(
-                    "Relief.StockFile.ClearFailed", fields: null, cause: ex);
+                    "Relief.StockFile.ClearFailed", data: null, exception: ex);
                 DraftError = OperatorErrorText.Format(ex);
                 RaisePropertyChanged(nameof(DraftError));
             }
@@ -832,7 +832,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
             catch (Exception ex)
             {
                 HardwareRuntimeLog.Write(
-                    "Relief.StockFile.ReadFailed", fields: null, cause: ex);
+                    "Relief.StockFile.ReadFailed", data: null, exception: ex);
                 if (IsCurrent())
                 {
                     SetStockDxfStatus(Tr.T("ReliefDxfStock_Invalid"));
@@ -1141,14 +1141,14 @@ namespace TELVIBEX.Interaction.Editors.Topology
             }
             var snapshot = Draft!.CreateEditDraft();
             bool Captured(Relief.ReliefSettingsComponent.EditField field)
-                => field == Relief.ReliefSettingsComponent.EditField.LayerHeight
+                => field == Relief.ReliefSettingsComponent.EditField.LayerHeightMm
                     || snapshot.Relief
                     && (snapshot.StockShapeIndex == 0
-                            && field is Relief.ReliefSettingsComponent.EditField.StockX
-                                or Relief.ReliefSettingsComponent.EditField.StockScaleY
-                                or Relief.ReliefSettingsComponent.EditField.StockZ
+                            && field is Relief.ReliefSettingsComponent.EditField.StockXMm
+                                or Relief.ReliefSettingsComponent.EditField.StockYMm
+                                or Relief.ReliefSettingsComponent.EditField.StockZMm
                         || snapshot.StockShapeIndex == 1
-                            && field == Relief.ReliefSettingsComponent.EditField.StockDiameter);
+                            && field == Relief.ReliefSettingsComponent.EditField.StockSizeMm);
             // Only layer height and the stock sizing fields visible for the current stock index
             // are taken from typed text.
             foreach (var (input, field) in _Inputs.Where(pair => Captured(pair.Value)))
@@ -1663,10 +1663,10 @@ namespace TELVIBEX.Interaction.Editors.Topology
                 // Height Source is a custom or DXF stock — a hidden
                 // control's leftover text must not block Apply.
                 if ((Draft.StockShapeIndex == 2 || Draft.StockShapeIndex == 3)
-                    && field is Relief.ReliefSettingsComponent.EditField.StockX
-                        or Relief.ReliefSettingsComponent.EditField.StockScaleY
-                        or Relief.ReliefSettingsComponent.EditField.StockZ
-                        or Relief.ReliefSettingsComponent.EditField.StockDiameter)
+                    && field is Relief.ReliefSettingsComponent.EditField.StockXMm
+                        or Relief.ReliefSettingsComponent.EditField.StockYMm
+                        or Relief.ReliefSettingsComponent.EditField.StockZMm
+                        or Relief.ReliefSettingsComponent.EditField.StockSizeMm)
                 {
                     continue;
                 }
@@ -1680,8 +1680,8 @@ namespace TELVIBEX.Interaction.Editors.Topology
                 {
                     // Empty text for a legacy layer bound means 0.
                     if (text.Length == 0
-                        && field is Relief.ReliefSettingsComponent.EditField.LegacyMinHeight
-                            or Relief.ReliefSettingsComponent.EditField.LegacyMaxHeight)
+                        && field is Relief.ReliefSettingsComponent.EditField.LayerStartN
+                            or Relief.ReliefSettingsComponent.EditField.LayerEndN)
                     {
                         parsed = 0;
                     }
@@ -1739,32 +1739,32 @@ namespace TELVIBEX.Interaction.Editors.Topology
         {
             var name = field switch
             {
-                Relief.ReliefSettingsComponent.EditField.LayerHeight =>
+                Relief.ReliefSettingsComponent.EditField.LayerHeightMm =>
                     Tr.T("ReliefProperty_CutLayerHeightLabel"),
-                Relief.ReliefSettingsComponent.EditField.HatchSpacing =>
+                Relief.ReliefSettingsComponent.EditField.HatchMm =>
                     Tr.T("Wizard_HatchSpacing"),
                 Relief.ReliefSettingsComponent.EditField.ThicknessIncrement =>
                     Tr.T("ReliefProperty_IncrementLabel"),
-                Relief.ReliefSettingsComponent.EditField.ZStepManual
-                    or Relief.ReliefSettingsComponent.EditField.SpindleStepThickness =>
+                Relief.ReliefSettingsComponent.EditField.MoveEveryNLayers
+                    or Relief.ReliefSettingsComponent.EditField.MechanicalZStepMm =>
                     Tr.T("ReliefProperty_ZStepLabel"),
-                Relief.ReliefSettingsComponent.EditField.CleaningEveryLayers =>
+                Relief.ReliefSettingsComponent.EditField.CleaningEveryNLayers =>
                     Tr.T("ReliefProperty_CleanEvery"),
-                Relief.ReliefSettingsComponent.EditField.HatchFill =>
+                Relief.ReliefSettingsComponent.EditField.CleaningHatchMm =>
                     Tr.T("ReliefProperty_FillSpacing"),
-                Relief.ReliefSettingsComponent.EditField.StockX => "X (mm)",
-                Relief.ReliefSettingsComponent.EditField.StockScaleY => "Y (mm)",
-                Relief.ReliefSettingsComponent.EditField.StockZ => "Z (mm)",
-                Relief.ReliefSettingsComponent.EditField.StockDiameter =>
+                Relief.ReliefSettingsComponent.EditField.StockXMm => "X (mm)",
+                Relief.ReliefSettingsComponent.EditField.StockYMm => "Y (mm)",
+                Relief.ReliefSettingsComponent.EditField.StockZMm => "Z (mm)",
+                Relief.ReliefSettingsComponent.EditField.StockSizeMm =>
                     Tr.T("Relief_Lbl_Diameter"),
                 Relief.ReliefSettingsComponent.EditField.CleaningPasses =>
                     Tr.T("ReliefProperty_CleanPasses"),
                 Relief.ReliefSettingsComponent.EditField.CleaningRadiusMm =>
                     Tr.T("ReliefProperty_ManualRadius"),
-                Relief.ReliefSettingsComponent.EditField.CleaningAngleRad =>
+                Relief.ReliefSettingsComponent.EditField.CleaningAngleDeg =>
                     Tr.T("ReliefProperty_CleanAngle"),
-                Relief.ReliefSettingsComponent.EditField.LegacyMinHeight
-                    or Relief.ReliefSettingsComponent.EditField.LegacyMaxHeight
+                Relief.ReliefSettingsComponent.EditField.LayerStartN
+                    or Relief.ReliefSettingsComponent.EditField.LayerEndN
                     => Tr.T("ReliefProperty_LayerRange"),
                 _ => input.ToolTip as string,
             };
@@ -1892,7 +1892,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
                         {
                             SetStockDxfStatus(Tr.T("ReliefDxfStock_Applied"));
                             HardwareRuntimeLog.Write("Relief.StockFile.Applied",
-                                fields: new Dictionary<string, object?>
+                                data: new Dictionary<string, object?>
                                     { ["rings"] = outline.RingCount });
                         }
                     });
@@ -1911,7 +1911,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
                 or InvalidOperationException)
             {
                 HardwareRuntimeLog.Write(
-                    "UI.Relief.PrepareApplyFailed", fields: null, cause: ex);
+                    "UI.Relief.PrepareApplyFailed", data: null, exception: ex);
                 // A stock preparation message is shown as is. Any other failure while an outline
                 // is being written gets the generic stock-apply text.
                 DraftError = ex is ReliefStockPreparationException
@@ -1959,7 +1959,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
             catch (Exception ex)
             {
                 HardwareRuntimeLog.Write(
-                    "UI.Relief.ApplyFailed", fields: null, cause: ex);
+                    "UI.Relief.ApplyFailed", data: null, exception: ex);
                 // The error is shown only on the still-current Draft.
                 if (_HasCurrentTarget() && ReferenceEquals(draft, Draft))
                 {
