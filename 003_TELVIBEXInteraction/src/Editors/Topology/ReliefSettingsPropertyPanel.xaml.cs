@@ -944,13 +944,13 @@ namespace TELVIBEX.Interaction.Editors.Topology
             try
             {
                 SetStockDxfStatus(Tr.T("ReliefProgressWindow_Calculating"));
-                var result = await viewModel.CreateSliceObjectAsync(
-                    outline.CopyContours(),
-                    drawings,
-                    Application.Current?.MainWindow?.IsVisible ?? false,
-                    target,
-                    settings,
-                    created =>
+                var result = await viewModel.CreateReliefSliceObjectAsync(
+                    customStock: outline.CopyContours(),
+                    stockSources: drawings,
+                    showProgress: Application.Current?.MainWindow?.IsVisible ?? false,
+                    sourceOverride: target,
+                    settingsOverride: settings,
+                    installPreparedStack: created =>
                     {
                         // The slice build is awaited, so the target can change before it finishes.
                         // Currency is checked again before the page edits and the created object's

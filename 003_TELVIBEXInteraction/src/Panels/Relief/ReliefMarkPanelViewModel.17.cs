@@ -336,5 +336,44 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 return false;
             return CheckOpticalFocusBeforeMark(request);
         }
+
+        /// <summary>What the background merge step hands back to the UI thread.</summary>
+        private sealed record MergedBodyBuild(
+            List<(Pnt p1, Pnt p2, Pnt p3)> DisplayTriangles, MeshShape? DisplayMesh,
+            double[]? BoundingBox, bool StlWritten);
+
+        /// <summary>
+        /// Builds the merged mesh from the gathered triangles and writes them to stlPath. The box is
+        /// the union of the parts' boxes ([minX, maxX, minY, maxY, minZ, maxZ]), or null without
+        /// parts. A failed STL write is reported as StlWritten = false; the mesh is built anyway.
+        /// </summary>
+        private static MergedBodyBuild CreateMergedBody(List<(Pnt p1, Pnt p2, Pnt p3)> triangles,
+            List<(string Name, double[] Box)> boxes, string stlPath)
+        {
+            double[]? box = null;
+            foreach (var (_, part) in boxes)
+            {
+                if (box == null) { box = (double[])part.Clone(); continue; }
+                for (int axis = 0; axis < 6; axis += 2)
+                {
+                    box[axis] = Math.Min(box[axis], part[axis]);
+                    box[axis + 1] = Math.Max(box[axis + 1], part[axis + 1]);
+                }
+            }
+            bool written;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(stlPath)!);
+                StlWriter.WriteBinary(stlPath, triangles);
+                written = true;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+            {
+                Trace.TraceError("Relief merge STL write: " + ex);
+                written = false;
+            }
+            var mesh = MeshShape.CreatePrepared(triangles, written ? stlPath : string.Empty);
+            return new MergedBodyBuild(triangles, mesh, box, written);
+        }
     }
 }

@@ -56,15 +56,12 @@ public sealed partial class ReliefMarkPanelViewModel
                 progress = new ReliefProgressWindow("重新生成整套切片", () => editCts.Cancel());
                 progress.Show();
             }
-            var result = await Task.Run(() => ReliefSliceRecutter.CreateStack(
-                oldSections,
-                oldContours,
-                thickness,
-                invert,
-                layerHeight,
-                count,
-                token,
-                (done, total) => progress?.Report("正在计算切片…", done, total)), token);
+            // The slice recuts itself from its kept source (or rescales its sections in Z).
+            progress?.SetPhase("正在计算切片…");
+            Action<int, int> report = (done, total) => progress?.Report(done, total);
+            var result = await Task.Run(() => layerHeight is { } height
+                ? slice.PrepareResliceByLayerHeight(height, token, report)
+                : slice.PrepareReslice(thickness, count, token, report), token);
             // A run that finished despite a cancel request still goes to the cancel branch instead
             // of being applied.
             token.ThrowIfCancellationRequested();
