@@ -13,7 +13,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// </summary>
         public bool IsSurfaceFocusMoving => _surfaceFocusMoving || _surfaceFocusPreparing;
 
-        private void _RaiseSurfaceFocusState() => RaisePropertyChanged(nameof(IsSurfaceFocusMoving));
+        private void _RaiseSurfaceFocusState()
+        {
+            RaisePropertyChanged(nameof(IsSurfaceFocusMoving));
+            RaisePropertyChanged(nameof(HasSurfaceFocusRecord));
+            RaisePropertyChanged(nameof(IsSurfaceFocusApplied));
+        }
 
         private void _InvalidateSurfaceFocus(CrystalSurfaceFocusInvalidation reason)
         {
