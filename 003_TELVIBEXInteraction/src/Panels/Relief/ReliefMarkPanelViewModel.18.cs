@@ -449,40 +449,39 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
                         var opts0 = ReliefRequestMapper.ToSliceOptions(req);
 
-                        // The checked casts turn a point count that does not fit into an
-                        // OverflowException, which the general catch reports. Without dot fill the
-                        // non-stored point total is 0.
+                        // Without dot fill the point total is 0.
                         var (tot, layersTot, totPoints, _, _, embedDist, reliefMax) =
                             await Task.Run<(int, int, long, double, double, double, double)>(() =>
                             {
                                 if (stored != null)
                                 {
+                                    // A stored plan is never dot fill (CaptureStoredLayers), so no
+                                    // point total weights its progress. Its planes run from Top to
+                                    // Bottom.
                                     return (
                                         stored.OutputCount,
-                                        stored.LayerCount,
-                                        stored.HasOrderedRuns
-                                            ? checked((long)stored.SourcePointCountLong)
-                                            : checked((long)stored.SourcePointCount),
-                                        stored.BuildExtent,
-                                        stored.ReliefMin,
-                                        stored.EmbedDistanceRaw,
-                                        stored.ReliefMax);
+                                        stored.Count,
+                                        0L,
+                                        stored.Top - stored.Bottom,
+                                        stored.Bottom,
+                                        stored.Top,
+                                        stored.Bottom);
                                 }
-                                var slicePrepared = Impl.RtcGeometrySlicer
-                                    .PrepareForSlicing(wt, opts0);
+                                // The slicer's own estimates: its layer count, the dot count, and
+                                // the world top and bottom the layer layout runs between.
+                                int layerCount = ReliefSlicer.EstimateLayerCount(wt, opts0);
+                                double zTop = _WorldXyCenterZTop(wt).worldTopZ;
+                                double zBottom = _WorldZBottom(wt);
                                 return (
-                                    slicePrepared.ReportedSegmentCapacity,
-                                    slicePrepared.LayerCount,
+                                    EffectiveLayerIndices(req, layerCount, zTop, zBottom).Count,
+                                    layerCount,
                                     req.DotFill
-                                        ? slicePrepared.TotalPointCount
+                                        ? ReliefSlicer.EstimateDotCount(wt, opts0)
                                         : 0L,
-                                    (double)Math.Max(
-                                        Math.Max(slicePrepared.Depth,
-                                            slicePrepared.Width),
-                                        slicePrepared.Height),
-                                    slicePrepared.ReliefMin,
-                                    slicePrepared.EmbedDistanceRaw,
-                                    slicePrepared.ReliefMax);
+                                    zTop - zBottom,
+                                    zBottom,
+                                    zTop,
+                                    zBottom);
                             }, cts.Token);
 
                         // Progress is weighted by points only for non-continuous dot fill.
@@ -539,7 +538,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         // 实时预览：按动态间距抽稀逐层落图，避免大量轨迹压垮绘图线程。
                         int liveStride = Math.Max(
                             1, (int)Math.Ceiling(layersTot / 400.0));
-                        uint livePreviewGeneration =
+                        long livePreviewGeneration =
                             ReliefViewportPathPreview.BeginLive(embedDist);
 
                         // This handler must be removed in the finally after the run, or later
