@@ -400,6 +400,35 @@ namespace TELVIBEX.Interaction.Panels.Relief
             return plan;
         }
         /// <summary>
+        /// Live relief meshes (bodies not yet cut into a stored stack) join the plan as one more
+        /// source: their world triangles are cut into a transient slice stack, as a slice object
+        /// is built, and that stack's plan is read with the request's options like a stored one.
+        /// </summary>
+        internal static void AddLiveLayers(OrdinaryReliefLayerPlan plan,
+            IReadOnlyList<(Pnt A, Pnt B, Pnt C)> triangles, ReliefMarkRequest request)
+        {
+            if (triangles is null || triangles.Count == 0)
+                return;
+            var options = ReliefRequestMapper.ToSliceOptions(request);
+            options.HonorWorldXY = true;
+            var live = TELVIBEX.Core.Shapes.ReliefSliceShape.Create(
+                TELVIBEX.Core.Relief.ReliefSlicer.CaptureStack(triangles, options));
+            var capture = live.CapturePlan(options);
+            var readRun = live.CaptureRunReader(options);
+            int[]? eligiblePlanes = request.OwnOrdinaryPolicy || !options.Program.IsLegacy
+                ? EligibleSourceLayers(capture.RelativePlanesMm, capture.WorldPlanesMm, options)
+                : null;
+            plan.Add(new OrdinaryReliefLayerPlan.Source(capture.WorldPlanesMm,
+                    capture.RelativePlanesMm,
+                    capture.WorldTopZMm, capture.WorldBottomZMm, capture.ReadLayers,
+                    (capture.MinX, capture.MaxX, capture.MinY, capture.MaxY),
+                    eligiblePlanes,
+                    request.OwnOrdinaryPolicy ? request.CleaningEveryNLayers : null,
+                    -1, live.SliceHeight, options.Program,
+                    (run, token) => readRun(run, token)));
+        }
+
+        /// <summary>
         /// Per-source requests are indexed by body position, and an out-of-range slot throws.
         /// </summary>
         private static ReliefMarkRequest SourceRequest(ReliefMarkRequest request, int slot)

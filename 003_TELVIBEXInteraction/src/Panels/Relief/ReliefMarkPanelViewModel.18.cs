@@ -153,31 +153,19 @@ namespace TELVIBEX.Interaction.Panels.Relief
                             sources.Bodies.Select(b => b.Name ?? Tr.T("ReliefVm_Model"))
                                    .Concat(sources.PolishingSources.Select(
                                        p => p.Curve.Name)));
-                        // Transformed triangles go into req.WorldTriangles rather than wt. A
-                        // snapshot whose transform fails is skipped and also left out of the
-                        // overlap check.
+                        // The live (not stored) sources' world triangles join the stored plan
+                        // through AddLiveLayers, as in the stored preview; wt stays empty. A
+                        // snapshot without triangles is skipped and also left out of the overlap
+                        // check.
                         var parts = sources.TakeSourceGeometry();
                         var boxes = new List<(string Name, double[] Box)>();
                         await Task.Run(() =>
                         {
-                            foreach (var snap in parts)
-                            {
-                                if (!XformMesh.TryApply(snap.Tris, snap.Plc,
-                                                         out var worldTris))
-                                {
-                                    continue;
-                                }
-                                boxes.Add((
-                                    snap.Name,
-                                    RtcStubAdapter.ComputeBbox(worldTris)));
-                                foreach (var tri in worldTris)
-                                {
-                                    req.WorldTriangles.Add(tri);
-                                }
-                            }
+                            var world = _ExtractMergedTriangles(
+                                parts.ConvertAll(part => (part.Path, part.Snapshot)), boxes);
+                            if (world is { Count: > 0 })
+                                AddLiveLayers(stored, world, req);
                         });
-                        // On this path wt stays non-null but empty, and the world triangles travel
-                        // in the request.
                         wt = Array.Empty<(Pnt, Pnt, Pnt)>();
                         cts.Token.ThrowIfCancellationRequested();
                         if (!ValidateMergedMarkOverlap(false, _OverlapPairs(boxes)))
