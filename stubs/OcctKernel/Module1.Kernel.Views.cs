@@ -55,4 +55,16 @@ internal static unsafe partial class Module1
     internal static void PlaneSetTexture(global::AISX_Plane* plane, global::Image_PixMap* texture)
     {
     }
+
+    /// <summary>
+    /// A textured shape is an AIS_Shape block (the shape at +288); the texture flags its wrapper
+    /// reads (+444 file name, +456.. flags) start zeroed.
+    /// </summary>
+    internal static global::AIS_TexturedShape* AIS_TexturedShape_Ctor(global::TopoDS_Shape* shape) =>
+        (global::AIS_TexturedShape*)AIS_Shape_Ctor(shape);
+
+    /// <summary>The stand-in draws nothing, so the texture image is not kept.</summary>
+    internal static void TexturedShape_SetTexturePixMap(global::AIS_TexturedShape* shape, global::Image_PixMap* pixMap)
+    {
+    }
 }

@@ -90,6 +90,28 @@ namespace TELVIBEX.Occt
         }
     }
 
+    public unsafe partial class AIS_TexturedShape
+    {
+        /// <summary>
+        /// A display object for the shape whose faces can carry a texture.
+        /// </summary>
+        public AIS_TexturedShape(TopoDS_Shape shap) : this(Module1.AIS_TexturedShape_Ctor(shap.NativeInstance))
+        {
+            GC.KeepAlive(shap);
+        }
+
+        /// <summary>
+        /// The texture image, given as a pixel map instead of a file.
+        /// </summary>
+        public void SetTexturePixMap(Image_PixMap pixMap)
+        {
+            Module1.TexturedShape_SetTexturePixMap((global::AIS_TexturedShape*)_NativeInstance,
+                (global::Image_PixMap*)pixMap.NativeInstance);
+            GC.KeepAlive(pixMap);
+            GC.KeepAlive(this);
+        }
+    }
+
     public unsafe partial class AIS_InteractiveContext
     {
         public void Display(AIS_InteractiveObject theIObj, bool updateViewer)

@@ -68,6 +68,9 @@ namespace TELVIBEX.Interaction.Panels.Relief
             }
         }
 
+        /// <summary>Share of the set piece count (TotalCount) already marked, 0 without a count, at most 1.</summary>
+        public double TotalMarkProgressRatio => _totalCount > 0 ? Math.Min(1.0, (double)_totalMarkCount / _totalCount) : 0.0;
+
         private string _totalTimeText = "00:00:00.000";
 
 #if false // repeat: the copy built is in ReliefMarkPanelViewModel.cs
