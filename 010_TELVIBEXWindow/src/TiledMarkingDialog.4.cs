@@ -311,7 +311,7 @@ public partial class TiledMarkingDialog
             SetBusy(true); started = true;
             var position = await _readPosition(settings, _cancellation!.Token);
             var red = settings.Split;
-            red.TableOriginReference = TileTableOriginReference.MachineStoredDatum;
+            red.TableOriginReference = TileTableOriginReference.CapturedFirstTileCenter;
             red.SelectedBlockOnly = true;
             red.SelectedColumn = tile.Column;
             red.SelectedRow = tile.Row;
@@ -464,7 +464,7 @@ public partial class TiledMarkingDialog
         // One aggregate clamp for the whole move and every repetition. Tile serial numbers
         // still remain separately visible below, where each block remains an independent
         // coordinate/terminator sequence.
-        string? reachAdvice = MainWindow.TiledReachAdvice(run!, _machine, repeat: true);
+        string? reachAdvice = MainWindow.TiledReachAdvice(run!, _machine, true);
         // The reach check runs before any hardware is opened; advice text aborts the run as a
         // failure.
         if (reachAdvice is not null) { SetFailure(new InvalidOperationException(reachAdvice)); return; }
@@ -480,7 +480,7 @@ public partial class TiledMarkingDialog
             SetBusy(true);
             HardwareRuntimeLog.Write(
                 "UI.Tiling.RunStarted",
-                context: new Dictionary<string, object?> {
+                data: new Dictionary<string, object?> {
                     ["runId"] = _runId,
                     ["preview"] = preview,
                     ["columns"] = _plan.Columns,
@@ -501,7 +501,7 @@ public partial class TiledMarkingDialog
             }), _cancellation!.Token);
             HardwareRuntimeLog.Write(
                 "UI.Tiling.RunCompleted",
-                context: new Dictionary<string, object?> {
+                data: new Dictionary<string, object?> {
                     ["runId"] = _runId,
                     ["lastTile"] = _lastRunTile
                 });
@@ -542,7 +542,7 @@ public partial class TiledMarkingDialog
         // A reconnect wait takes priority over a pause wait; Continue is sent to only one of them.
         bool accepted = reconnect ? _reconnect!.TryContinue() : _pause?.TryContinue() == true;
         TELVIBEX.Core.Diagnostics.HardwareRuntimeLog.Write("UI.Tiling.ContinueRequested",
-            context: new System.Collections.Generic.Dictionary<string, object?> {
+            data: new System.Collections.Generic.Dictionary<string, object?> {
                 ["reconnect"] = reconnect, ["accepted"] = accepted });
         RefreshReconnectState();
     }

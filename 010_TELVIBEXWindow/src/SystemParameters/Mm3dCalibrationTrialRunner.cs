@@ -179,7 +179,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             if (!preview && !_markPermission())
                 throw new UnauthorizedAccessException("The current user cannot run marking trials.");
             var board = _boardProvider() ?? throw new InvalidOperationException("No active SOLROVIA board.");
-            var mode = preview ? CC3DExecutionMode.PreviewNoEmission : CC3DExecutionMode.Mark;
+            var mode = preview ? CC3DExecutionMode.RedLightPreview : CC3DExecutionMode.Mark;
             var laserType = LaserDeviceState.CurrentType;
             var analogPower = MainWindow.LoadCc3dAnalogPowerOutput(mode, laserType);
             var service = board.Service as SOLROVIALaserHardwareService;
@@ -214,7 +214,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             bool temporaryCorrectionConfirmed = false;
             bool IsCurrentConnection()
             {
-                return service is not null && connection.IsConnected &&
+                return service is not null && connection.Valid &&
                     ReferenceEquals(board, _boardProvider()) &&
                     service.CaptureConnectionEpoch() == connection;
             }
@@ -235,17 +235,11 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                     out var created,
                     selectedStartTimeout,
                     normalScanGuardSeconds,
-                    initialOutputDelayMilliseconds: null,
-                    propagationGapMicroseconds: null,
-                    continuousEmissionPolicy: null,
-                    fiberModulationEnvironment: null,
-                    allowFiberModulationWithEnvironmentFault: false,
-                    allowNormalAutomationStart: !preview,
-                    preferAppliedTrialCorrection: reuseCorrection,
+                    // Only a repeat requires the correction already applied; the first request
+                    // brings the trial's own table.
+                    requireAppliedCorrection: reuseCorrection,
                     analogPowerOutput: analogPower,
-                    allowLowPowerBoost: false,
-                    builtInRedLightEnabled: settings?.BuiltinRedLightMode ?? false,
-                    manualNativeScan: false))
+                    builtinRedLightMode: settings?.BuiltinRedLightMode ?? false))
                 {
                     throw new InvalidOperationException(
                         "The trial cannot run with this laser type and correction table.");
@@ -265,7 +259,8 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                     created.DeviceCorrectionGridPlan is not null ? 1 : 0;
                 if (service is not null)
                 {
-                    service.AttachExecutionObservations(created);
+                    // The board status the executor reads keeps the service's summary current.
+                    created.SummaryStatusObserved = summary => service.ObserveExecutionSummary(devicePath, summary);
                     var observeStatus = created.SummaryStatusObserved;
                     // Chain the executor's observer first. The first summary status proves the
                     // temporary table reached the device, which later permits the restore.
@@ -397,7 +392,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                                     board.DevicePath, request.DeviceCorrectionGridPlan) &&
                                 BoardConfigProfileStore.IsAppliedConfigurationCurrent(board, appliedRevision) &&
                                 NormalThreeDCc3dSafetyState.Capture(service!).GetFailureReason(
-                                    CC3DExecutionMode.PreviewNoEmission, false) is null)
+                                    CC3DExecutionMode.RedLightPreview, false) is null)
                             {
                                 // The restore gets its own 20 s token because the caller's token
                                 // may already be cancelled.
@@ -597,7 +592,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
             // identical in source and mapped position to the previous point is dropped. Its
             // following points then extend the current track.
             if (plan.NativeContinuousMarkAtSharedEndpoints && plan.NativeMm3dDac && !preview &&
-                settings.NativeZeroJumpBypass && settings.SpeedMode == Mm3dWizardSpeedMode.Continuous &&
+                settings.NativeZeroJumpBypass && settings.SpeedMode == Mm3dWizardSpeedMode.Normal &&
                 settings.RepeatCount == 1 && point.StartStroke && track is not null &&
                 previousPoint is not null && point.X == previousPoint.X &&
                 point.Y == previousPoint.Y && point.Z == previousPoint.Z &&
@@ -735,9 +730,9 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                 ? new CC3DFiberSignalSettings(settings.FiberMoOpenDelayMilliseconds,
                     settings.FiberPowerLatchMicroseconds)
                 : null,
-            UvTimingMode = uvPower ? CC3DUvTimingMode.PowerDuty :
+            UvTimingMode = uvPower ? CC3DUvTimingMode.LegacyPowerDuty :
                 settings.ContinuousWave ? CC3DUvTimingMode.IndependentCw :
-                CC3DUvTimingMode.PrrPowerDuty,
+                CC3DUvTimingMode.IndependentPulse,
             DeviceCorrectionProfileHash = cor.SourceSha256,
             CalibrationProfileId = revision, HostCalibrationHash = revision,
             CorrectionOwner = "CALIBRATION_SESSION__DEVICE_COR",
@@ -807,7 +802,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                 foreach (var sample in Mm3dNativeSpraySampler.SampleCurve(
                     native, stepMm, budget, curves.Count,
                     cornerPolicy: cornerPolicy ?? Mm3dNativeSprayCornerPolicy.DefaultNative411,
-                    predictedPositions: predictedNative))
+                    cornerSourcePoints: predictedNative))
                 {
                     var point = sample.Position;
                     dots.Add(At(new Mm3dWizardTrialPoint(point.X, point.Y, first.Z, first.Id,

@@ -93,7 +93,7 @@ internal static class Mm3dLensAdjustmentTrial
         settings = settings.Snapshot();
         var plan = CreatePlan(package) with
         {
-            NativeContinuousMarkAtSharedEndpoints = !preview && settings.SpeedMode == Mm3dWizardTrialSpeedMode.Current && settings.NativeZeroJumpBypass && settings.RepeatCount == 1,
+            NativeContinuousMarkAtSharedEndpoints = !preview && settings.SpeedMode == Mm3dWizardSpeedMode.Normal && settings.NativeZeroJumpBypass && settings.RepeatCount == 1,
             NativeReturnFocusPreparation = !preview
         };
         var affine = new Mm3dLensAffineTransform(Mm3dLensGeometry.FromLens(package.Lens));
@@ -144,7 +144,7 @@ internal static class Mm3dLensAdjustmentTrial
             package.FocusConfig?.YZFactor ?? 0,
             package.Lens.FixedFocusS ?? 0,
             affine);
-        var document = Mm3dCalibrationTrialRunner.Compile(plan, settings, cor, package.Lens.CoordinateSpanMm, package.Lens.SourceSha256, preview, map, laserType, targetMapping: targetMap, hostCalibrationFocus: focusSettings, nativeReturnTargetDacMm: returnTarget);
+        var document = Mm3dCalibrationTrialRunner.Compile(plan, settings, cor, package.Lens.CoordinateSpanMm, package.Lens.SourceSha256, preview, map, laserType, nativeSamplingTransform: targetMap, nativeCurveFocus: focusSettings, nativeReturnTarget: returnTarget);
         if (!preview)
         {
             document.RuntimeCalibrationFocus = focusSettings;
