@@ -170,20 +170,6 @@ internal static class TiledMarkingViewportState
             FitCurrentView();
     }
 
-    /// <summary>
-    /// A prepared start's runtime state (captured datum, its device and the exact field) replaces
-    /// that of the displayed settings it was taken from; the settings object stays the same.
-    /// </summary>
-    internal static void ReplaceRuntimeState(TiledMarkingSettings expected, TiledMarkingSettings settings)
-    {
-        if (!ReferenceEquals(Settings, expected))
-            return;
-        expected.CapturedDatumPosition = settings.CapturedDatumPosition;
-        expected.CapturedDatumDeviceId = settings.CapturedDatumDeviceId;
-        expected.RuntimeFieldSizeExact = settings.RuntimeFieldSizeExact;
-        Changed?.Invoke();
-    }
-
     internal static TiledMarkingViewportLayout Describe(TiledMarkingPlan plan,
         TiledMarkingSettings? settings, WorkspaceController? controller = null)
     {
