@@ -86,17 +86,6 @@ internal static class TiledMarkingViewportState
     internal static bool IsFor(Topology.Model document)
         => Layout != null && ReferenceEquals(_document, document);
 
-    /// <summary>
-    /// A prepared start swaps in the settings it validated (with its runtime fields) for the ones
-    /// it was prepared from; settings replaced in between are left as they are.
-    /// </summary>
-    internal static void ReplaceRuntimeState(TiledMarkingSettings expected, TiledMarkingSettings settings)
-    {
-        if (!ReferenceEquals(Settings, expected)) return;
-        Settings = settings;
-        Changed?.Invoke();
-    }
-
     internal static void Update(Topology.Model document, TiledMarkingPlan? plan,
         int activeIndex = -1, bool fitView = false, TiledMarkingSettings? settings = null)
     {
@@ -168,6 +157,20 @@ internal static class TiledMarkingViewportState
         // The view refits when the visible extents move, even if the caller did not ask.
         if (fitView || deviceChanged || markingChanged)
             FitCurrentView();
+    }
+
+    /// <summary>
+    /// A prepared start's runtime state (captured datum, its device and the exact field) replaces
+    /// that of the displayed settings it was taken from; the settings object stays the same.
+    /// </summary>
+    internal static void ReplaceRuntimeState(TiledMarkingSettings expected, TiledMarkingSettings settings)
+    {
+        if (!ReferenceEquals(Settings, expected))
+            return;
+        expected.CapturedDatumPosition = settings.CapturedDatumPosition;
+        expected.CapturedDatumDeviceId = settings.CapturedDatumDeviceId;
+        expected.RuntimeFieldSizeExact = settings.RuntimeFieldSizeExact;
+        Changed?.Invoke();
     }
 
     internal static TiledMarkingViewportLayout Describe(TiledMarkingPlan plan,
