@@ -227,6 +227,7 @@ public partial class MainWindow
                 1);
         }
 
+#if false // repeat of ExecuteMarkAsync (MainWindow.Cc3dPlanarSdkEngine.3.cs), which is built: this copy runs the mark through a development-execution layer (pilot calibration, planar trajectory preview, execution frames, post-run park) that no part declares
         private async Task RunMarkAsync(
             DeviceSession session,
             PreparedJob prepared,
@@ -435,6 +436,7 @@ public partial class MainWindow
                 }
             }
         }
+#endif
 
         // StartRedLightAsync and RunPreviewAsync are built once, in MainWindow.cc3d-op.cs.
 
@@ -464,6 +466,7 @@ public partial class MainWindow
             await WaitForOperationAsync(operation, ct).ConfigureAwait(false);
         }
 
+#if false // repeat of ParkAsync (MainWindow.Cc3dPlanarSdkEngine.3.cs), which is built: this copy needs a CC3D Development execution mode, thermal preheat, focus frames and setup macros that no part declares
         private async Task ParkAsync(DeviceSession session, CancellationToken ct)
         {
             if (!await LaserOperationLaunchGate.TryRunWithLeaseAsync(
@@ -689,6 +692,7 @@ public partial class MainWindow
                 throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
             }
         }
+#endif
 
         private bool CanPositionDark(DeviceSession session)
         {

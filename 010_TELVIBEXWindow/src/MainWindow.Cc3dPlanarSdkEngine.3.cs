@@ -2,6 +2,8 @@ using TELVIBEX.Common;
 using TELVIBEX.Core.Diagnostics;
 using TELVIBEX.Laser.Protocol;
 using TELVIBEX.Laser.Protocol.SOLROVIA;
+using TELVIBEX.Laser.Protocol.CC3D;
+using TELVIBEX.Core.Laser;
 using SOLROVIA.PlanarMarking.Sdk;
 using ExtensionAxisConfig = TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig;
 using PlanarEngineException = SOLROVIA.PlanarMarking.Host.Engine.PlanarEngineException;
@@ -216,8 +218,147 @@ public partial class MainWindow
                 operation?.Failure?.Message);
         }
 
-        // ParkAsync is built once, in MainWindow.Cc3dPlanarSdkEngine.2.cs.
+        private async Task ParkAsync(DeviceSession session, CancellationToken ct)
+        {
+            bool ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync(
+                "SOLROVIA SDK park",
+                LaserOperationCapability.Motion,
+                lease => ParkUnderLeaseAsync(session, lease, ct),
+                null).ConfigureAwait(false);
+            // False means the lease was not granted, so the work never ran.
+            if (!ran)
+                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
+        }
 
-        // ExecuteMarkAsync repeats the mark body RunMarkAsync (MainWindow.Cc3dPlanarSdkEngine.2.cs), which is built.
+        /// <summary>
+        /// Moves the galvo dark to the field centre under the caller's motion lease: one point at
+        /// the origin, compiled at zero power and run once in the guide-light mode, which never
+        /// emits.
+        /// </summary>
+        private async Task ParkUnderLeaseAsync(DeviceSession session, IDisposable lease, CancellationToken ct)
+        {
+            if (!CanPositionDark(session))
+                throw Error("DEVICE_NOT_READY", "The CT3D board is not ready to move to park. See device diagnostics in SOLROVIA.");
+            var (context, laserType) = await CaptureOutputContextAsync(session, ct).ConfigureAwait(false);
+            var park = new TELVIBEXPenGroup
+            {
+                Label = "SDK park",
+                PowerPercent = 0d,
+                FrequencyHz = 20000d,
+                PulseWidthUs = 1d,
+                LaserOnDelayUs = 0,
+                EndWaitUs = 0,
+                Tracks = [new LaserTrack { Points = [new TELVIBEX.Occt.Pnt(0, 0, 0)] }],
+            };
+            if (!_window._TryCompileNormalThreeDProtocol(
+                    out var protocol, out _, true, new[] { park }, context, null, false, true, laserType,
+                    true, false, false, null, 500000, ct))
+                throw Error("PARK_COMPILE_FAILED", "CT3D park compilation did not produce a trajectory.");
+            if (!TryCreateNormalThreeDExecutionRequest(
+                    session.Board.DevicePath, protocol, CC3DExecutionMode.RedLightPreview, laserType,
+                    out var request, previewLoopCount: 1u))
+                throw Error("PARK_PREPARATION_FAILED", "The CT3D park could not be prepared.");
+            if (!await _window._ExecuteCc3dRequestWithSafetyAsync(session.Board, request, lease, ct)
+                    .ConfigureAwait(false))
+                throw Error("PARK_RUN_FAILED", "SOLROVIA could not move the CT3D board to park. See device diagnostics in SOLROVIA.");
+        }
+
+        private async Task ExecuteMarkAsync(
+            DeviceSession session,
+            Operation operation,
+            PreparedJob prepared,
+            CancellationToken token)
+        {
+            Exception? finalizationFailure = null;
+            // Marking requests the Emission capability; parking requests only Motion.
+            bool ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync(
+                "SOLROVIA SDK mark",
+                LaserOperationCapability.Emission,
+                async lease => finalizationFailure = await MarkUnderLeaseAsync(
+                    session,
+                    operation,
+                    prepared,
+                    token,
+                    lease).ConfigureAwait(false),
+                null).ConfigureAwait(false);
+            if (!ran)
+                throw Error("DEVICE_BUSY", "Another SOLROVIA operation owns the CT3D output.");
+            // The failure is captured inside the lease and thrown only after TryRunWithLeaseAsync
+            // returns, so the lease is released first.
+            if (finalizationFailure is not null)
+            {
+                throw HardwareFailure(
+                    "MARK_FINALIZATION_FAILED",
+                    "The scan completed, but SOLROVIA could not finish the marking operation. See device diagnostics in SOLROVIA.",
+                    finalizationFailure);
+            }
+        }
+
+        /// <summary>
+        /// Marks a prepared job once under the caller's emission lease. What fails after the scan
+        /// completed (the document's counters not advancing) is returned rather than thrown, so
+        /// the caller reports it once the lease is released; null when nothing did.
+        /// </summary>
+        private async Task<Exception?> MarkUnderLeaseAsync(
+            DeviceSession session,
+            Operation operation,
+            PreparedJob prepared,
+            CancellationToken token,
+            IDisposable lease)
+        {
+            token.ThrowIfCancellationRequested();
+            var (context, laserType) = await CaptureOutputContextAsync(session, token).ConfigureAwait(false);
+            ValidateField(prepared.FieldWidth, prepared.FieldHeight, context.FieldSizeMm);
+            DocumentVariables? variables = null;
+            try
+            {
+                // A document-backed job retains no geometry: its groups are built again for each
+                // run from the retained model and bodies, with counters of their own for its
+                // variable text and rotating hatch, and compiled on the window thread.
+                var protocol = await OnWindowAsync(() =>
+                {
+                    IReadOnlyList<TELVIBEXPenGroup> groups = prepared.Groups;
+                    if (prepared.Document is { } document)
+                    {
+                        variables = new DocumentVariables(document.Model);
+                        groups = BuildDocumentGroups(document.Model, document.Bodies, LoadDocumentSettings(),
+                            laserType, variables);
+                    }
+                    return _window._TryCompileNormalThreeDProtocol(
+                        out var compiled, out _, false, groups, context, null, true, true, laserType,
+                        true, false, false, null, 500000, token) ? compiled : null;
+                }, token).ConfigureAwait(false);
+                token.ThrowIfCancellationRequested();
+                if (protocol is null)
+                    throw Error("MARK_COMPILE_FAILED", "CT3D compilation did not produce a trajectory.");
+                if (!TryCreateNormalThreeDExecutionRequest(
+                        session.Board.DevicePath, protocol, CC3DExecutionMode.Mark, laserType, out var request,
+                        analogPowerOutput: LoadCc3dAnalogPowerOutput(CC3DExecutionMode.Mark, laserType)))
+                    throw Error("MARK_PREPARATION_FAILED", "The CT3D mark could not be prepared.");
+                if (!await _window._ExecuteCc3dRequestWithSafetyAsync(session.Board, request, lease, token)
+                        .ConfigureAwait(false))
+                    throw Error("MARK_RUN_FAILED", "SOLROVIA could not complete the mark. See device diagnostics in SOLROVIA.");
+                lock (_gate)
+                    operation.PhysicalMarkCompleted = true;
+                // The counters advance for the output that was marked; without its attribution
+                // they can't, and the mark is reported as not finished.
+                try
+                {
+                    if (variables is not null)
+                        variables.Advance(protocol.RuntimeOutputAttribution
+                            ?? throw new InvalidOperationException("The compiled output names no variable-text sources."));
+                }
+                catch (Exception failure)
+                {
+                    return failure;
+                }
+                return null;
+            }
+            finally
+            {
+                // Counters that did not advance are rolled back.
+                variables?.Dispose();
+            }
+        }
     }
 }

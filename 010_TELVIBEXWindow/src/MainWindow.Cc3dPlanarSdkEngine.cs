@@ -291,7 +291,7 @@ public partial class MainWindow
                 }
 
                 var operation = StartOperation(session, OperationKind.Mark, (operation, token) =>
-                    RunMarkAsync(session, prepared, operation, token));
+                    ExecuteMarkAsync(session, operation, prepared, token));
                 session.Operations.Add(operation.Token, operation);
                 // The status history is trimmed to 256 entries. Once an entry is removed, its
                 // token returns MARK_OPERATION_NOT_FOUND.

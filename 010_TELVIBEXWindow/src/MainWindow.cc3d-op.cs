@@ -470,7 +470,7 @@ namespace TELVIBEX.Window
                         CC3DExecutionMode.Mark,
                         _laserType,
                         out var request,
-                        repeatCount: 1_000_000u,
+                        previewLoopCount: 1_000_000u,
                         0,
                         null,
                         null,
