@@ -231,9 +231,9 @@ public partial class MainWindow
         }
 
         /// <summary>
-        /// Moves the galvo dark to the field centre under the caller's motion lease: one point at
-        /// the origin, compiled at zero power and run once in the guide-light mode, which never
-        /// emits.
+        /// Moves the galvo to the field centre under the caller's motion lease, without emission:
+        /// one point at the origin, compiled at zero power and run once in the red-light preview
+        /// mode, the executor's non-marking mode.
         /// </summary>
         private async Task ParkUnderLeaseAsync(DeviceSession session, IDisposable lease, CancellationToken ct)
         {
