@@ -86,17 +86,6 @@ internal static class TiledMarkingViewportState
     internal static bool IsFor(Topology.Model document)
         => Layout != null && ReferenceEquals(_document, document);
 
-    /// <summary>
-    /// A prepared start swaps in the settings it validated (with its runtime fields) for the ones
-    /// it was prepared from; settings replaced in between are left as they are.
-    /// </summary>
-    internal static void ReplaceRuntimeState(TiledMarkingSettings expected, TiledMarkingSettings settings)
-    {
-        if (!ReferenceEquals(Settings, expected)) return;
-        Settings = settings;
-        Changed?.Invoke();
-    }
-
     internal static void Update(Topology.Model document, TiledMarkingPlan? plan,
         int activeIndex = -1, bool fitView = false, TiledMarkingSettings? settings = null)
     {
