@@ -201,6 +201,24 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     }
 
     /// <summary>
+    /// Joins an execution request to this service: the board status its executor reads feeds the
+    /// execution summary, and a transport failure on its channel marks the board not alive, as a
+    /// failed poll does.
+    /// </summary>
+    internal void AttachExecutionObservations(CC3DExecutionRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        string devicePath = request.DevicePath;
+        request.SummaryStatusObserved = status => ObserveExecutionSummary(devicePath, status);
+        request.TransportFailureObserved = _ =>
+        {
+            lock (_stateGate)
+                if (_connected && string.Equals(_openedDevicePath, devicePath, StringComparison.OrdinalIgnoreCase))
+                    _alive = false;
+        };
+    }
+
+    /// <summary>
     /// The input rule for tiled and axis motion: latched STOP, the configured STOP inputs, door
     /// and pause always block; marking (second argument true) also needs the configured
     /// laser-ready input.
@@ -210,6 +228,31 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
         PortMonitorConfig? config;
         lock (_stateGate) config = _portConfig;
         return CC3DXYInputSafety.IsSafe(inputs, config, requireLaserReady);
+    }
+
+    /// <summary>
+    /// The reason the inputs block tiled or axis motion under the same rule, or null when they
+    /// pass.
+    /// </summary>
+    public string? GetTiledMotionInputFailure(ushort inputs, bool requireLaserReady = false)
+    {
+        PortMonitorConfig? config;
+        lock (_stateGate) config = _portConfig;
+        return CC3DXYInputSafety.GetFailureReason(inputs, config, requireLaserReady);
+    }
+
+    /// <summary>
+    /// The board's checks before an explicit start, on a channel of its own; they stay valid only
+    /// while the connection open at the call is still the current one.
+    /// </summary>
+    internal Task PrepareExplicitStartAsync(string devicePath, IDisposable lease, Func<ushort, bool> inputCheck,
+        CancellationToken ct)
+    {
+        var generation = CaptureConnectionEpoch().Generation;
+        return CC3DHardwareExecutor.PrepareExplicitStartAsync(devicePath, _transportFactory,
+            () => CaptureConnectionEpoch() is (var current, true) && current == generation,
+            status => ObserveExecutionSummary(devicePath, status), lease, inputCheck,
+            CC3DStartRecovery.ForLease(lease, devicePath), ct);
     }
 
     /// <summary>
