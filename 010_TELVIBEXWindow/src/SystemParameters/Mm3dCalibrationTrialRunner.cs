@@ -259,8 +259,7 @@ internal sealed class Mm3dCalibrationTrialRunner : IMm3dCalibrationTrialRunner
                     created.DeviceCorrectionGridPlan is not null ? 1 : 0;
                 if (service is not null)
                 {
-                    // The board status the executor reads keeps the service's summary current.
-                    created.SummaryStatusObserved = summary => service.ObserveExecutionSummary(devicePath, summary);
+                    service.AttachExecutionObservations(created);
                     var observeStatus = created.SummaryStatusObserved;
                     // Chain the executor's observer first. The first summary status proves the
                     // temporary table reached the device, which later permits the restore.
