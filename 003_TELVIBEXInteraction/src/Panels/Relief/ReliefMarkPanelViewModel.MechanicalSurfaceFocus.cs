@@ -115,6 +115,27 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 _SetSurfaceFocusStatus("NeedRecord");
                 return;
             }
+            // StopOperations cancels this source, during the preparation and during the move.
+            using var cancellation = new CancellationTokenSource();
+            _surfaceFocusMoveCts = cancellation;
+            try
+            {
+                await _MoveZToFirstLayerAsync(record, confirm, cancellation.Token);
+            }
+            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+            {
+                _SetSurfaceFocusStatus("Stopped");
+            }
+            finally
+            {
+                if (ReferenceEquals(_surfaceFocusMoveCts, cancellation))
+                    _surfaceFocusMoveCts = null;
+            }
+        }
+
+        private async Task _MoveZToFirstLayerAsync(CrystalSurfaceFocusRecord record,
+            Func<CrystalSurfaceFocusMovePreview, bool> confirm, CancellationToken ct)
+        {
             CrystalSurfaceFocusPlan plan;
             CrystalSurfaceFocusJobKey key;
             IReliefSurfaceFocusZAxis? axis;
@@ -126,8 +147,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 long revision = Interlocked.Read(ref _surfaceFocusInputRevision);
                 var provider = SurfaceFocusExtentProvider;
                 var extent = provider is null
-                    ? await _ResolveSurfaceFocusExtentAsync(req, CancellationToken.None)
-                    : await provider(req);
+                    ? await _ResolveSurfaceFocusExtentAsync(req, ct)
+                    : await provider(req).WaitAsync(ct);
                 // A record taken again or a plan input changed during the await makes this plan stale.
                 if (!ReferenceEquals(record, _surfaceFocus.Record)
                     || revision != Interlocked.Read(ref _surfaceFocusInputRevision))
@@ -168,7 +189,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             _RaiseSurfaceFocusState();
             try
             {
-                await axis!.RefreshPositionAsync(CancellationToken.None);
+                await axis!.RefreshPositionAsync(ct);
                 // Z must still stand where the record expects it; the revision read here is the one
                 // the confirmed move checks.
                 if (!_SurfaceFocusAxisAtRecord(axis, record))
@@ -177,9 +198,8 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     _SetSurfaceFocusStatus("Moved");
                     return;
                 }
-                await axis.MoveFromConfirmedPositionAsync(record.ExpectedZMm, target - record.ExpectedZMm,
-                    CancellationToken.None);
-                await axis.RefreshPositionAsync(CancellationToken.None);
+                await axis.MoveFromConfirmedPositionAsync(record.ExpectedZMm, target - record.ExpectedZMm, ct);
+                await axis.RefreshPositionAsync(ct);
                 record.ExpectedZMm = target;
                 record.CommandedOffsetMm = target - record.SurfaceZMm;
                 record.ExpectedRevision = axis.MotionRevision;
@@ -188,7 +208,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             }
             catch
             {
-                // Where Z stopped is not known any more.
+                // A failed or stopped move leaves Z somewhere the record doesn't know.
                 _InvalidateSurfaceFocus(CrystalSurfaceFocusInvalidation.MoveInterrupted);
                 _SetSurfaceFocusStatus("MoveFailed");
                 throw;
