@@ -238,7 +238,7 @@ private void OnMoveModel(object sender, RoutedEventArgs e) => StartTransform(Mod
 private void OnRotateModel(object sender, RoutedEventArgs e) => StartTransform(ModelCommands.RotateModel);
 private async void OnMergeModels(object sender, RoutedEventArgs e) {
  if (RejectDuringMarking(Tr.T("ThreeD_Action_MergeModels"))) return;
- if (await ReliefVm.MergeSelectedModelsAsync()) RefreshImportedModelUi(); else StlStatusText.Text = OperatorErrorText.ForDisplay(ReliefVm.Status);
+ if (await ReliefVm.MergeSelectedLinkedModelsToOneModelAsync()) RefreshImportedModelUi(); else StlStatusText.Text = OperatorErrorText.ForDisplay(ReliefVm.Status);
 }
 private void StartTransform(ICommand cmd) {
  if (RejectDuringMarking(Tr.T("ThreeD_Action_MoveRotateModel"))) return;

@@ -562,7 +562,7 @@ namespace TELVIBEX.Window
             UpdateMachiningInterlock();
             try
             {
-                await ReliefVm.FitWizardModelAsync(true);
+                await ReliefVm.CenterSelectedCrystalAsync(true);
             }
             catch (System.ArgumentException ex)
             {
@@ -584,7 +584,7 @@ namespace TELVIBEX.Window
             UpdateMachiningInterlock();
             try
             {
-                await ReliefVm.FitWizardModelAsync(false);
+                await ReliefVm.CenterSelectedCrystalAsync(false);
                 RefreshImportedModelUi();
             }
             catch (System.ArgumentException ex)

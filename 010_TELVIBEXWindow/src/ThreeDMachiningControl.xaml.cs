@@ -274,7 +274,7 @@ namespace TELVIBEX.Window
             {
                 // The model choice is reapplied only when recording succeeded and auto-fit is on.
                 if (ReliefVm.RecordOpticalSurfaceFocus() && ReliefVm.AutoFitOpticalHeight)
-                    await ReliefVm.ApplyOpticalModelChoiceAsync().ConfigureAwait(true);
+                    await ReliefVm.ApplyOpticalModelAdjustmentAsync().ConfigureAwait(true);
             }
             catch (Exception ex) { UpdateStatusVisual(OperatorErrorText.Format(ex)); }
             UpdateWizardNavigation();
@@ -282,7 +282,7 @@ namespace TELVIBEX.Window
         private async void OnOpticalModelChoice(object sender, RoutedEventArgs e)
         {
             if (IsWizardBusy || !ReliefVm.IsOpticalFocus) return;
-            try { await ReliefVm.ApplyOpticalModelChoiceAsync().ConfigureAwait(true); }
+            try { await ReliefVm.ApplyOpticalModelAdjustmentAsync().ConfigureAwait(true); }
             catch (Exception ex) { UpdateStatusVisual(OperatorErrorText.Format(ex)); }
             finally { UpdateMachiningInterlock(); }
         }

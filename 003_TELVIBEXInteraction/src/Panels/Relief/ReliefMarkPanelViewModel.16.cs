@@ -20,7 +20,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
     /// Returns true when nothing needed to change or the change was applied. Returns false when the
     /// request was refused, cancelled or overtaken by edits.
     /// </summary>
-    private async Task<bool> ApplyOpticalModelAdjustmentAsync()
+    public async Task<bool> ApplyOpticalModelAdjustmentAsync()
     {
         if (!IsOpticalFocus || !IsDotMode || IsPhotoPanel) return false;
         if (LaserOperationLaunchGate.IsHeld || IsOpticalFocusBusy ||
