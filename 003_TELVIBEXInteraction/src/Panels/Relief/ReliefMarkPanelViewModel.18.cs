@@ -553,15 +553,22 @@ namespace TELVIBEX.Interaction.Panels.Relief
                             {
                                 wnd.ReportLayer(layerNo, layersTot);
                             }
-                            // With 1000 layers the stride is 3, so layers 0, 3, 6… reach the
-                            // preview. With 400 layers or fewer, every layer does.
-                            if (layerNo % liveStride == 0)
-                                ReliefViewportPathPreview.ShowLiveLayer(
-                                    livePreviewGeneration, layerNo);
                         };
                         Action<ReliefMarkController> onController = c =>
                         {
                             ctrl = c;
+                            // The marked layer itself reaches the live preview, thinned for the
+                            // view and drawn on the UI thread as in photo marking. With 1000 layers
+                            // the stride is 3, so layers 0, 3, 6… reach the preview. With 400
+                            // layers or fewer, every layer does.
+                            c.LayerMarked += layer =>
+                            {
+                                if (layer.Index % liveStride != 0) return;
+                                var view = _DecimateForView(layer, 100000);
+                                System.Windows.Application.Current?.Dispatcher?.BeginInvoke(
+                                    DispatcherPriority.Background,
+                                    () => ReliefViewportPathPreview.AppendLive(livePreviewGeneration, view));
+                            };
                             // Start on a running stopwatch does nothing, so the batch time keeps
                             // accumulating across pieces and is stopped only in the outer finally.
                             batchClock?.Start();
