@@ -141,7 +141,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
     /// Escape stops only the run described by owned, and only while it is a preview.
     /// </summary>
     internal bool TryStopPreviewFromEscape(NormalThreeDCc3dRunCoordinator.OwnedRun owned)
-        => _NormalThreeDHardwareRun.TryStopPreview(owned, stopOnlyIfPreview: true);
+        => _NormalThreeDHardwareRun.TryStopPreview(owned);
 
     /// <summary>独立执行的 CC3D XYZ 红光预览。</summary>
     internal bool TryStartNormalThreeDHardwarePreview(
@@ -285,6 +285,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         => Task.WhenAll(_NormalThreeDProcessingExecutor.StopAsync(),
             StopActiveTiledOutputAsync());
 
+#if false // repeat of ExecuteNormalThreeDProcessingRoundAsync (MainWindow.12.xaml.cs), which is built: this copy hands the round to executor members no part declares
     internal async Task<bool> ExecuteNormalThreeDProcessingRoundAsync(
         LaserBoardConnection board,
         IReadOnlyList<TELVIBEXPenGroup> penGroups,
@@ -317,6 +318,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
             compiledOutputSources, autoTextState, originReturnFailureObserved,
             layerConditionsNotMet).ConfigureAwait(true);
     }
+#endif
 
     private static void LogSubResolutionContourOmissions(int count)
     {
@@ -444,7 +446,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         }
         // ??= keeps any check already on the request. The same check is then used for both the
         // explicit start and the lens correction.
-        request.InputSafetyCheck ??= inputs => cc3d.IsOpticalOutputInputSafe(inputs, request.Mode);
+        request.InputSafetyCheck ??= inputs => cc3d.IsTiledMotionInputSafe(inputs, request.Mode == CC3DExecutionMode.Mark);
         // An explicit operation lease takes precedence over the request's preparation lease.
         var lease = operationLease ?? request.PreparationLease;
         // With no lease at all, the explicit start is skipped, but lens correction still runs with
@@ -479,24 +481,29 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         {
             // A calibration session that uses an additional axis blocks execution. It returns
             // false without touching the board.
-            if (ManualCalibrationSessionScope.Current?.UsesAdditionalAxis ?? false)
+            if (ManualCalibrationSessionScope.IsActive)
             {
                 return false;
             }
             var service = board.Service;
+#if false // no part declares a source mapping step for the board
             // If source mapping fails, execution is aborted before any stream is sent.
             if (!await _ApplyNormalThreeDSourceMappingAsync(board).ConfigureAwait(false))
             {
                 return false;
             }
-            await run.ExecuteAsync(
-                service,
-                request,
-                cancellationToken,
-                initiationLease: operationLease,
-                beforePhysicalStart: (candidateService, candidateRequest, token) =>
-                    PrepareOutputCorrectionAsync(candidateService, candidateRequest, token, operationLease)).ConfigureAwait(false);
-            CC3DExecutionResult result;
+#endif
+            // The output correction runs at the request's barrier before the first physical
+            // start, after any barrier the caller set there.
+            var callerBarrier = request.BeforeFirstStartBarrierAsync;
+            request.BeforeFirstStartBarrierAsync = async token =>
+            {
+                if (callerBarrier is not null) await callerBarrier(token).ConfigureAwait(false);
+                await PrepareOutputCorrectionAsync(service, request, token, operationLease).ConfigureAwait(false);
+            };
+            CC3DExecutionResult result = await run.ExecuteAsync(
+                request, operationLease, cancellationToken).ConfigureAwait(false);
+#if false // the board outcome is the executor's result; no part declares a mark session or list framing status
             // Polls for the board outcome up to 3,000 times with a 1 ms delay between tries.
             // Task.Delay usually waits at least one system timer tick, so the real wait can be
             // well over three seconds. Cancellation throws OperationCanceledException, which the
@@ -522,12 +529,13 @@ public partial class MainWindow : IReliefDynamicFocusOutput
                 throw new InvalidOperationException(
                     $"CC3D object-list framing ended with 0x{result.EndRequestStatus:x2}; expected 0x{request.Streaming.EndOfListStatus:x2}.");
             }
-            if (!result.Completed)
+#endif
+            if (!result.MarkEnded)
             {
                 throw new InvalidOperationException(
                     Tr.F(
                     "CC3D_ExecutionNotCompleted",
-                    result.Operation, result.PacketCount));
+                    result.Mode, result.FramesWritten));
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -317,7 +317,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             // The failure is recorded before stopping. Completion is not announced because the run
             // did not finish normally.
             run.ObserveProductionFailure(ex);
-            RequestStop(run, announceCompletion: false);
+            RequestStop(run);
             // An operator message is shown only while geometry is still being prepared.
             if (run.IsPreparingGeometry)
                 RejectMark(OperatorErrorText.Format(ex));
@@ -357,9 +357,9 @@ public partial class MainWindowProcessingParameterBar : UserControl
             // A hardware apply failure is logged with the device path and does not reach the UI.
             HardwareRuntimeLog.Write(
                 "CC3D.BoardProfile.Failed",
-                detail: null,
-                extras: new Dictionary<string, object?> { ["devicePath"] = expectedDevicePath },
-                ex: ex);
+                message: null,
+                data: new Dictionary<string, object?> { ["devicePath"] = expectedDevicePath },
+                exception: ex);
         }
     }
 
@@ -545,7 +545,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
     {
         return MultiHeadLayoutStore.IsEnabledForOnlineBoards(
             settings,
-            BoardManager.Boards.Where(board => board.IsAvailable)
+            BoardManager.Boards.Where(board => board.IsConnected)
                 .Select(board => board.StableId));
     }
 
@@ -585,7 +585,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
                 return;
 
             ResolveModeOwner()?.RefreshNormalThreeDFieldFromRuntimeSettings(
-                force: true, keepZAbsolute: true);
+                true, true);
 
             // 用户可能改了 RedLightStyle — 重新读 cfg 同步 toggle 显示
             bool? newStyle = TryReadStyleFromCfg();

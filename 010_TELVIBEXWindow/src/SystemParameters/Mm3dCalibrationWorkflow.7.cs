@@ -35,9 +35,9 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
     {
         state.PlaneRows.Clear();
         // Stage keys compare by enum order, so Plane and every later stage are retired together.
-        foreach (var key in _accepted.Keys.Where(key => key >= Mm3dWizardStage.Plane).ToArray())
+        foreach (var key in _accepted.Keys.Where(key => key >= Mm3dWizardStage.PlaneFocus).ToArray())
             _accepted.Remove(key);
-        state.CompletedStages.RemoveAll(key => key >= Mm3dWizardStage.Plane);
+        state.CompletedStages.RemoveAll(key => key >= Mm3dWizardStage.PlaneFocus);
         _planeCor = null;
         _validationPassed = false;
     }
@@ -151,7 +151,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         if (nextRound && state.AppliedPhotoImages?.Contains(result.ImageSha256) == true)
             throw new InvalidDataException("这是之前使用的照片，请试刻当前校正后重新拍摄。");
         return EditMeasurementRound(state, Mm3dWizardStage.Xy, nextRound,
-            measurementBasisChanged: true, working =>
+            keepChanges: true, working =>
         {
             working.XyInputKind = Mm3dWizardXyInputKind.Manual;
             working.VisualBasisCor = null; working.VisualInputPath = working.VisualSourceHash =
@@ -199,6 +199,12 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         var rows = Rows(stage, state);
         var proportional = state.Method == Mm3dWizardMethod.Proportional;
         var includeZ = !proportional && state.NativeFactoryGeometry && rows.Any(row => row.MeasuredZ is not null);
+        // The values of one row in column order; a blank (null) one is still to be measured.
+        double?[] measurementValues(Mm3dWizardMeasurementRow row) => proportional
+            ? [row.ValueA, row.ValueB, row.ValueC, row.ValueD]
+            : includeZ ? [row.MeasuredX, row.MeasuredY, row.MeasuredZ] : [row.MeasuredX, row.MeasuredY];
+        // A row with blanks needs its columns divided, so an empty value keeps its place.
+        bool NeedsDividingHead(Mm3dWizardMeasurementRow row) => measurementValues(row).Any(value => value is null);
         var divide = rows.Any(NeedsDividingHead);
         var normalInverseScale = !proportional && state.NativeFactoryGeometry && !includeZ;
         // Returning false leaves the caller to export in another format.
@@ -332,7 +338,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         // This is the inverse of NativeNature; both must keep the same special values for the two
         // named modes.
         state.HeightMode = values.NaturePosition == -32768 ? Mm3dWizardHeightMode.LargeField :
-            values.NaturePosition == 0 ? Mm3dWizardHeightMode.NonLargeField : Mm3dWizardHeightMode.Custom;
+            values.NaturePosition == 0 ? Mm3dWizardHeightMode.NonLargeField : Mm3dWizardHeightMode.CustomNatural;
         state.NativeHeightStartAcknowledged = false;
         _nativeZReadyIndex = null;
         InvalidateFrom(Mm3dWizardStage.Height, state);
