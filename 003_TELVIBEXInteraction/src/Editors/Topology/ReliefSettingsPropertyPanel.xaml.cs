@@ -530,17 +530,18 @@ namespace TELVIBEX.Interaction.Editors.Topology
 
         private static bool IsReliefDefaultField(Relief.ReliefSettingsComponent.EditField field)
         {
+            // The fields ReliefDefaults keeps (ReliefDefaults.FromComponent).
             return field is Relief.ReliefSettingsComponent.EditField.Relief
-                or Relief.ReliefSettingsComponent.EditField.ReliefDepth
+                or Relief.ReliefSettingsComponent.EditField.BottomUp
                 or Relief.ReliefSettingsComponent.EditField.LayerHeightMm
                 or Relief.ReliefSettingsComponent.EditField.MoveEveryNLayers
                 or Relief.ReliefSettingsComponent.EditField.MechanicalZStepModeIndex
                 or Relief.ReliefSettingsComponent.EditField.MechanicalZStepMm
                 or Relief.ReliefSettingsComponent.EditField.FillPatternIndex
                 or Relief.ReliefSettingsComponent.EditField.HatchMm
-                or Relief.ReliefSettingsComponent.EditField.ThicknessIncrement
+                or Relief.ReliefSettingsComponent.EditField.AngleIncDeg
                 or Relief.ReliefSettingsComponent.EditField.ContourEnabled
-                or Relief.ReliefSettingsComponent.EditField.AngleIncDeg;
+                or Relief.ReliefSettingsComponent.EditField.UseAutoConnect;
         }
 
         private bool CanSaveReliefDefaults()
@@ -1743,7 +1744,7 @@ namespace TELVIBEX.Interaction.Editors.Topology
                     Tr.T("ReliefProperty_CutLayerHeightLabel"),
                 Relief.ReliefSettingsComponent.EditField.HatchMm =>
                     Tr.T("Wizard_HatchSpacing"),
-                Relief.ReliefSettingsComponent.EditField.ThicknessIncrement =>
+                Relief.ReliefSettingsComponent.EditField.AngleIncDeg =>
                     Tr.T("ReliefProperty_IncrementLabel"),
                 Relief.ReliefSettingsComponent.EditField.MoveEveryNLayers
                     or Relief.ReliefSettingsComponent.EditField.MechanicalZStepMm =>
