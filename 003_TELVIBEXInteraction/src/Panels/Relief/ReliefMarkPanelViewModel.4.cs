@@ -1420,6 +1420,24 @@ namespace TELVIBEX.Interaction.Panels.Relief
             }
         }
 
+        // The residual utility runs that _AbortResidualUtilityAccessors stops: standalone and
+        // legacy red-light cleaning, the focus preview and its transient frames, and the
+        // transition frame.
+        private CancellationTokenSource? _cleaningStandaloneCts;
+        private bool _cleaningRunningFlag;
+        private CancellationTokenSource? _cleaningCts;
+        private bool _redLightCleaning;
+        private CancellationTokenSource? _previewCts;
+        private int _transientFocusFrameActive;
+        private bool _focusPreviewHighlightApplied;
+        private CancellationTokenSource? _transitionFrameCts;
+
+        public bool IsCleaning => _redLightCleaning || _cleaningRunningFlag;
+
+        private void NotifyCleaningRunningIfPresent() => RaisePropertyChanged(nameof(IsCleaning));
+
+        private bool _IsFocusPreviewHighlightingAppliedToTargetBodies() => _focusPreviewHighlightApplied;
+
         /// <summary>
         /// 实时开通（焦点直接关联）换挡时，停掉会让指针/板卡忙、却没有任何用户操作在
         /// 占用它们的残留加工：清洗串联（_cleaningStandaloneCts）、旧式清洗/红光

@@ -16,6 +16,32 @@ namespace TELVIBEX.Interaction.Panels.Relief
 {
     public sealed partial class ReliefMarkPanelViewModel : BaseObject
     {
+        // The photo run's controller, handed over by the runner's callback: closing the run's
+        // window pauses it, and IsPaused shows its state.
+        private ReliefMarkController? _photoMarkController;
+
+        public bool IsPaused => _photoMarkController?.IsPaused == true;
+
+        /// <summary>
+        /// Takes the controller of the run that starts. Power, speed and frequency already come
+        /// from the request the controller was built with, so nothing else is loaded into it.
+        /// </summary>
+        private void _mw_LoadPowerAdjustValues(ReliefMarkController controller, bool refreshParameters, bool applyDeviceSettings)
+        {
+            _photoMarkController = controller;
+        }
+
+        /// <summary>Pauses the run when its window closes while it is still slicing or marking.</summary>
+        private bool _TryPauseForManagedMarkingWindowClose()
+        {
+            var controller = _photoMarkController;
+            if (controller == null || controller.IsPaused
+                || controller.State is not (ReliefRunState.Slicing or ReliefRunState.Marking)) return false;
+            controller.Pause();
+            RaisePropertyChanged(nameof(IsPaused));
+            return true;
+        }
+
         /// <summary>照片标刻：计算平面层打点，校验范围后在标刻窗口中执行并显示结果。</summary>
         private async Task _MarkPhotoAsyncCore(IDisposable operationLease)
         {

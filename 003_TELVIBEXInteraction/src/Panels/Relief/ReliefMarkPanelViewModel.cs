@@ -270,56 +270,37 @@ namespace TELVIBEX.Interaction.Panels.Relief
             bool complete = false;
             // This returns false when another laser operation already holds the auxiliary output
             // capability. Then the trial never starts.
-            var ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync("CC3D optical focus trial", LaserOperationCapability.AuxiliaryOutput, _ => AcquireAndRunAsync(), routedLease: null);
+            var ran = await LaserOperationLaunchGate.TryRunWithLeaseAsync("CC3D optical focus trial", LaserOperationCapability.AuxiliaryOutput, RunTrialAsync, routedLease: null);
             if (!ran)
                 _SetOpticalStatus("Busy");
             // complete is set only inside the local function, so it is true only when the gate ran
             // the trial and the trial reached the end with ownership intact.
             return ran & complete;
 
-            async Task AcquireAndRunAsync()
+            async Task RunTrialAsync(IDisposable lease)
             {
-                var lease = await output.AcquireAuxiliaryLeaseAsync(ct).ConfigureAwait(false);
-                // Ownership goes to this trial together with the lease's Dispose. If another trial
-                // already owns it, this lease is released at once and Busy is reported.
-                if (!_TryTakeOpticalFocusTrialOwnership(lease.Dispose))
+                // Ownership goes to this trial together with the gate's lease. If another trial
+                // already owns it, Busy is reported.
+                if (Interlocked.CompareExchange(ref _opticalFocusTrialLease, lease, null) != null)
                 {
-                    lease.Dispose();
                     _SetOpticalStatus("Busy");
                     return;
                 }
+                var runtime = ReliefOpticalFocusHost.Current;
+                _opticalFocusTrialRuntime = runtime;
                 try
                 {
-                    using var session = await output.CreateSessionAsync(lease, ReliefFocusDrive.Optical, ct).ConfigureAwait(false);
-                    await _WithOpticalStopFenceAsync(session.CancelAndJoinAsync).ConfigureAwait(false);
-                    if (ct.IsCancellationRequested) return;
-                    var runtime = _EnterOpticalFocusTrial(session, lease);
-                    if (runtime == null) return;
-                    ReliefPreviewMarkHandoff? trialHandoff = null;
-                    try
-                    {
-                        // Calling _EnterOpticalFocusTrial again must return the same runtime while
-                        // this trial still owns it. Any other result, or cancellation, ends the
-                        // trial incomplete.
-                        if (ct.IsCancellationRequested || !ReferenceEquals(runtime, _EnterOpticalFocusTrial(session, lease))) return;
-                        trialHandoff = ReliefPreviewMarkHandoff.Begin(output);
-                        await _WithOpticalStopFenceAsync(() => trialHandoff.ApplyAsync(session, ReliefPreviewMarkHandoff.BuildTrialPasses(groups), ct)).ConfigureAwait(false);
-                        if (ct.IsCancellationRequested || !ReferenceEquals(runtime, _EnterOpticalFocusTrial(session, lease))) return;
-                        try
-                        {
-                            await _WithOpticalStopFenceAsync(async () =>
-                            {
-                                var passes = ReliefPreviewMarkHandoff.BuildTrialPasses(groups);
-                                await session.RepeatPreviewAtRedLightAsync(passes, ct).ConfigureAwait(false);
-                            }).ConfigureAwait(false);
-                        }
-                        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
-                        if (ct.IsCancellationRequested || !ReferenceEquals(runtime, _EnterOpticalFocusTrial(session, lease))) return;
-                        complete = true;
-                    }
-                    finally { trialHandoff?.Dispose(); _ExitOpticalFocusTrial(runtime); }
+                    if (runtime == null || ct.IsCancellationRequested) return;
+                    // One finite pass at the height and identity the runtime confirms now.
+                    var snapshot = _InspectOptical(lease);
+                    await ReliefAuxiliaryWork.RunFiniteWithLeaseAsync(output, groups, lease, ct,
+                        session => Volatile.Write(ref _auxiliarySession, session),
+                        snapshot.HeightMm, _OpticalIdentity(snapshot)).ConfigureAwait(false);
+                    // Any other runtime at the end, or cancellation, ends the trial incomplete.
+                    if (ct.IsCancellationRequested || !ReferenceEquals(runtime, ReliefOpticalFocusHost.Current)) return;
+                    complete = true;
                 }
-                finally { lease.Dispose(); }
+                finally { _opticalFocusTrialRuntime = null; Volatile.Write(ref _opticalFocusTrialLease, null); }
             }
         }
 
