@@ -63,4 +63,28 @@ public class CalibrationBenchTests
         // The ruler methods take their measurement from the same cross.
         Assert.NotNull(session.Candidate);
     }
+
+    [Fact]
+    public void AStepTestedSessionExportsOnlyADiagnosticLens()
+    {
+        string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        try
+        {
+            var session = ConfiguredFlow().Session;
+            session.BindBoard("BOARD-1");
+            session.MarkCompleted(session.BuildPlan(BenchPattern.Measure, 0, 200));
+            session.Compute([50.2, 49.9, 50.1, 49.8]);
+
+            var production = TELVIBEX.Window.Mm3dLensPackageService.Inspect(Path.Combine(session.Export(root, "BenchLens"), "BenchLens.lens"));
+            Assert.Equal(BenchSession.Hash(session.Candidate), production.Grid.SourceSha256);
+            Assert.False(production.IsDiagnosticOnly);
+
+            session.EnableStepTesting();
+            Assert.True(TELVIBEX.Window.Mm3dLensPackageService.Inspect(Path.Combine(session.Export(root, "BenchLens"), "BenchLens.lens")).IsDiagnosticOnly);
+        }
+        finally
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
+    }
 }

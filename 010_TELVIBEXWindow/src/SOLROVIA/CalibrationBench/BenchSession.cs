@@ -934,8 +934,8 @@ internal sealed class BenchSession
             var manifest = new StringBuilder(FormattableString.Invariant(
                 $"[config]\r\nField={Geometry.Field:R}\r\nTrueField={Geometry.Field:R}\r\nK={Geometry.K:R}\r\n3D=1\r\nUseCor=1\r\nCorName={lensName}\r\nScaleX=1\r\nScaleY=1\r\nOffsetX=0\r\nOffsetY=0\r\nRotateAngle=0\r\n[Setting]\r\nLensCorMethod=COR\r\nSOLROVIACoordinateSpanMm={Geometry.Domain.AddressSpanMm:R}\r\nSOLROVIACalibrationSchema=Full/1\r\n"));
             if (!hasZ) manifest.Append("SOLROVIACalibrationScope=XYOnly\r\nSOLROVIAFixedFocusS=0\r\n");
-            if (StepTesting || PrerequisitesFaked) manifest.Append("SOLROVIAStepTesting=1\r\nSOLROVIACalibrationUsage=DIAGNOSTIC_ONLY\r\n");
-            if (SyntheticTestData) manifest.Append("SOLROVIASyntheticTestData=1\r\n");
+            if (StepTesting || PrerequisitesFaked) manifest.Append("SOLROVIAStepTesting=true\r\nSOLROVIACalibrationUsage=DIAGNOSTIC_ONLY\r\n");
+            if (SyntheticTestData) manifest.Append("SOLROVIASyntheticTestData=true\r\n");
             File.WriteAllText(Path.Combine(stage, lensName + ".lens"), manifest.ToString(), Encoding.Unicode);
             File.WriteAllBytes(Path.Combine(stage, "calibration-session.json"), JsonSerializer.SerializeToUtf8Bytes(CreateSnapshot()));
             Mm3dLensPackageService.Inspect(Path.Combine(stage, lensName + ".lens"));
