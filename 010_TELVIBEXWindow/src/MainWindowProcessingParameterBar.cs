@@ -326,6 +326,9 @@ namespace TELVIBEX.Window
         internal PausableElapsedClock TiledTimingClock =>
             _markExecutionClock;
 
+        /// <summary>The active time of the tiled batch so far (pauses excluded).</summary>
+        internal TimeSpan TiledBatchElapsed => _markExecutionClock.Elapsed;
+
         internal void BeginTiledBatchTiming()
         {
             // The baseline is reset before the session starts, so the first completion is measured
@@ -351,7 +354,7 @@ namespace TELVIBEX.Window
         internal void EndTiledBatchTiming()
         {
             StopMarkTimerSession();
-            PersistCount(force: true);
+            PersistCount(true);
         }
 
         void StartF2Preparation()
@@ -493,7 +496,7 @@ namespace TELVIBEX.Window
                 // and the profile activation must both hold before the dialog opens.
                 if (!BoardManager.SelectBoard(target.DevicePath)
                     || !ReferenceEquals(BoardManager.ActiveBoard, target)
-                    || !ActivateBoardProfile(target, activateScene: true))
+                    || !ActivateBoardProfile(target, true))
                 {
                     throw new InvalidOperationException(Tr.T("ReferenceUi_HeadProfileUnavailable"));
                 }
@@ -518,9 +521,9 @@ namespace TELVIBEX.Window
                 {
                     BoardManager.SelectBoard(previous.DevicePath);
                 }
-                ActivateBoardProfile(BoardManager.ActiveBoard, activateScene: true);
+                ActivateBoardProfile(BoardManager.ActiveBoard, true);
                 ResolveModeOwner()?.RefreshNormalThreeDFieldFromRuntimeSettings(
-                    refreshJob: true, refreshOccurrences: true);
+                    true, true);
                 ResolveModeOwner()?.Docking?.RefreshProcessingBarMode();
             }
         }
@@ -576,9 +579,9 @@ namespace TELVIBEX.Window
             {
                 // Counts are cumulative across the preceding batches, and negative counts count as
                 // zero. Example: preceding 40 and count 5 reports 45.
-                session.ObserveCumulativeOutput(checked(
-                        precedingCopies + Math.Max(0, count)), activeElapsed(),
-                    objectOutput);
+                session.CompleteCopies(checked(
+                        precedingCopies + Math.Max(0, count)), activeElapsed());
+                objectOutput?.ConfirmCopies(Math.Max(0, count));
                 onCompleted?.Invoke(count);
             };
         }

@@ -231,6 +231,31 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     }
 
     /// <summary>
+    /// The reason the inputs block tiled or axis motion under the same rule, or null when they
+    /// pass.
+    /// </summary>
+    public string? GetTiledMotionInputFailure(ushort inputs, bool requireLaserReady = false)
+    {
+        PortMonitorConfig? config;
+        lock (_stateGate) config = _portConfig;
+        return CC3DXYInputSafety.GetFailureReason(inputs, config, requireLaserReady);
+    }
+
+    /// <summary>
+    /// The board's checks before an explicit start, on a channel of its own; they stay valid only
+    /// while the connection open at the call is still the current one.
+    /// </summary>
+    internal Task PrepareExplicitStartAsync(string devicePath, IDisposable lease, Func<ushort, bool> inputCheck,
+        CancellationToken ct)
+    {
+        var generation = CaptureConnectionEpoch().Generation;
+        return CC3DHardwareExecutor.PrepareExplicitStartAsync(devicePath, _transportFactory,
+            () => CaptureConnectionEpoch() is (var current, true) && current == generation,
+            status => ObserveExecutionSummary(devicePath, status), lease, inputCheck,
+            CC3DStartRecovery.ForLease(lease, devicePath), ct);
+    }
+
+    /// <summary>
     /// Runs one non-mutating read while the connection cannot change; it fails when the board is
     /// not connected.
     /// </summary>
@@ -243,6 +268,27 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             if (!IsConnectedLive)
                 throw new InvalidOperationException("The CC3D board is not connected.");
             return await read(ct).ConfigureAwait(false);
+        }
+        finally { _connectionGate.Release(); }
+    }
+
+    /// <summary>
+    /// Runs one board tools session over the open, authenticated connection while the connection
+    /// cannot change. The session may arm offline control only when allowArm is set.
+    /// </summary>
+    internal async Task<T> UseBoardToolsAsync<T>(Func<CC3DBoardToolsSession, CancellationToken, Task<T>> operation,
+        CancellationToken ct, bool allowArm = false)
+    {
+        ArgumentNullException.ThrowIfNull(operation);
+        await _connectionGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            ICC3DUsbTransport? transport;
+            lock (_stateGate) transport = _connected && !_removed && _authenticated ? _transport : null;
+            if (transport is null)
+                throw new InvalidOperationException("The CC3D board is not connected.");
+            var session = new CC3DBoardToolsSession(transport, message => HardwareRuntimeLog.Write("CC3D.BoardTools", message), allowArm);
+            return await operation(session, ct).ConfigureAwait(false);
         }
         finally { _connectionGate.Release(); }
     }
