@@ -180,8 +180,8 @@ public partial class MainWindow : System.Windows.Window,
         {
             // Any input that fails to compile fails the whole estimate.
             if (!_TryCompileNormalThreeDProtocol(out var document, out _, false, input,
-                    context, attributionErrorKey: null, useStream: false,
-                    estimateOnly: true, laserTypeOverride: laserType,
+                    context, focusHeightResolver: null, canOptimizeLayer: false,
+                    includeRedLight: true, laserType: laserType,
                     cancellationToken: token))
                 throw new InvalidOperationException(WorkbookToolsText.T("EstimateFailed"));
             return document.Summary;

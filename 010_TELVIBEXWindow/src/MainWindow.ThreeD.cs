@@ -196,11 +196,10 @@ namespace TELVIBEX.Window
             if (!_TryCompileNormalThreeDProtocol(
                     out CC3DProtocolTraceDocument document,
                     out CC3DDecodedTrace decoded,
-                    showNotice: true,
+                    preview: true,
                     // This entry intentionally has no permission-context
                     // reference, so keep asynchronous import state ownership
                     // in the synchronous marking/preview command.
-                    requirePermissionContext: false,
                     compilationContext: context))
                 return;
 
@@ -350,10 +349,10 @@ namespace TELVIBEX.Window
                     false,
                     true,
                     !previewXyOnly,
-                    fieldFitFeedback: preparationFailureOwnedByCaller
+                    compiledFieldClipNotice: preparationFailureOwnedByCaller
                         ? NotifyNormalThreeDFieldClipping
                         : null,
-                    requirePostBuildApproval: !preview))
+                    recordCompilerAttribution: !preview))
                 return null;
             // In preview, a negative caller timeout means "derive from the trace". In marking,
             // this value is passed through but the request computes its own deadline.

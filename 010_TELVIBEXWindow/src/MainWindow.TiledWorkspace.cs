@@ -293,12 +293,12 @@ namespace TELVIBEX.Window
             // XY-only previews leave out the table and laser program. The cycle condition is added
             // only when there is no focus resolver and the output is not XY-only. Output is capped
             // at 500,000 statements.
-            if (!_TryCompileNormalThreeDProtocol(out CC3DProtocolTraceDocument program, out _, stopOutputAfterGroup: false, groups, context, focusHeightResolver,
-                    includeTable: !previewXyOnly, includeRedLight: true, laserType, includeLaserProgram: !previewXyOnly,
-                    onlyIncludeSelectedEntities: false, ignoreJumpAndTail: false, xyAxisSettings: null, scriptAxisSelection: null,
-                    maximumStatementCount: 500_000, cancellationToken: ct, retainExecutionText: false,
-                    includeCycleCondition: focusHeightResolver is null && !previewXyOnly, focusControl: null,
-                    volumetricPowerControl: null, piezoControl: null, forcedPreambleHeightMm: null, forceTilingDualHeadPauseState: false,
+            if (!_TryCompileNormalThreeDProtocol(out CC3DProtocolTraceDocument program, out _, preview: false, groups, context, focusHeightResolver,
+                    canOptimizeLayer: !previewXyOnly, includeRedLight: true, laserType, retainProtocol: !previewXyOnly,
+                    repeatable: false, ignoreLayerFileIntervals: false, noFieldContent: null, producer: null,
+                    maxTotalListRecords: 500_000, cancellationToken: ct, allowDynamicFocus: false,
+                    separateContours: focusHeightResolver is null && !previewXyOnly, compiledFieldClipNotice: null,
+                    rotarySurfaceTailQualification: null, compiledOutputSources: null, engravingStageIteration: null, forceFusionStrokeBoundaries: false,
                     recordCompilerAttribution: !preview))
             {
                 throw new InvalidOperationException("The CC3D tiled trajectory could not be compiled.");
