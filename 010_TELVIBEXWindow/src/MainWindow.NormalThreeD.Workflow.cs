@@ -687,6 +687,100 @@ public partial class MainWindow
         ClearSurfaceModelImportHint();
     }
 
+    /// <summary>
+    /// Brings the surface guide up to the current workspace and document: it follows that
+    /// workspace's selection and tool, lists the document's models as projection targets (one
+    /// model is shown by name, several in the picker), and refreshes the mapping editor, the face
+    /// controls and the guide's buttons. A drawing tool in use counts as editing.
+    /// </summary>
+    private void RefreshSurfaceGuide()
+    {
+        var context = InteractiveContext.Current;
+        var workspace = context?.WorkspaceController;
+        var document = context?.Document as Model;
+        if (!ReferenceEquals(workspace, _surfaceGuideWorkspace)
+            || !ReferenceEquals(document, _surfaceGuideDocument))
+        {
+            DetachSurfaceGuide();
+            if (workspace is not null)
+            {
+                workspace.Selection.SelectionChanged += SurfaceGuideSelectionChanged;
+                workspace.PropertyChanged += SurfaceGuideWorkspaceChanged;
+            }
+            _surfaceGuideWorkspace = workspace;
+            _surfaceGuideDocument = document;
+        }
+        if (ThreeDProjectionTarget is null)
+        {
+            return;
+        }
+        IReadOnlyList<Body> models = ThreeDWorkflowState.ModelBodies(document);
+        var target = ThreeDProjectionTarget.SelectedItem as Body;
+        if (!ThreeDProjectionTarget.Items.Cast<object>().SequenceEqual(models))
+        {
+            // The flag keeps the target change from clearing the import hint.
+            _surfaceGuideUpdatingTarget = true;
+            try
+            {
+                ThreeDProjectionTarget.Items.Clear();
+                foreach (Body model in models)
+                {
+                    ThreeDProjectionTarget.Items.Add(model);
+                }
+                ThreeDProjectionTarget.SelectedItem = target is not null && models.Contains(target)
+                    ? target
+                    : models.Count == 1 ? models[0] : null;
+            }
+            finally
+            {
+                _surfaceGuideUpdatingTarget = false;
+            }
+            target = ThreeDProjectionTarget.SelectedItem as Body;
+        }
+        ThreeDProjectionTargetPicker.Visibility = models.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+        ThreeDSingleProjectionTarget.Text = models.Count == 1
+            ? SurfaceModelLabelConverter.DisplayName(models[0]) : string.Empty;
+        ThreeDModelHint.Text = _surfaceGuideModelImportHint ?? string.Empty;
+        ThreeDSurfaceImportProgress.Visibility = _surfaceGuideImportBusy ? Visibility.Visible : Visibility.Collapsed;
+
+        bool busy = _surfaceGuideEditingLocked || _surfaceGuideProjectionBusy || _surfaceGuideImportBusy
+            || ThreeDSurfaceModelControls?.IsBusy == true || TELVIBEX.Common.LaserOperationLaunchGate.IsHeld;
+        bool drawing = workspace?.CurrentTool is not null;
+        var sources = SurfaceGuideSources(document, out _, out _);
+        RefreshSurfaceMappingEditor(target, sources, busy, drawing);
+        RefreshSurfaceFace(target, sources, busy, drawing);
+        ThreeDImportModelButton.IsEnabled = !busy;
+        ThreeDExitDrawingButton.IsEnabled = drawing;
+        ThreeDUngroupArtworkButton.IsEnabled = !busy && !drawing
+            && sources.Any(body => body.Shape is Group2D);
+        ThreeDAutoProjectButton.IsEnabled = !busy
+            && ModelCommands.CanAssignSurfaceProjection(document, target, sources);
+    }
+
+    /// <summary>
+    /// The artwork the guide maps: the selected visible artwork when any is selected, else all of
+    /// it. The mapping editor keeps what it last loaded (its scope, the target and these sources,
+    /// and its settings, the sources' applied options): loadedSourceChanged tells that these
+    /// sources are not the ones it loaded, projectionChanged that their applied options differ.
+    /// </summary>
+    private Body[] SurfaceGuideSources(Model? document, out bool loadedSourceChanged,
+        out bool projectionChanged)
+    {
+        Body[] artwork = SurfaceGuideArtwork(document);
+        var selected = new HashSet<Body>(InteractiveContext.Current?.WorkspaceController?.Selection?
+            .SelectedEntities.OfType<Body>() ?? Enumerable.Empty<Body>());
+        Body[] chosen = artwork.Where(selected.Contains).ToArray();
+        Body[] sources = chosen.Length > 0 ? chosen : artwork;
+        loadedSourceChanged = _surfaceMappingScope is null || !_surfaceMappingScope.EndsWith(
+            ":" + string.Join(";", sources.Select(source => source.Guid)), StringComparison.Ordinal);
+        projectionChanged = _surfaceMappingSettings != string.Join(";", sources
+            .Select(source => source.Shape is IEngravable { Engraving: { Enable3D: true } } engravable
+                ? engravable.Engraving.Model3D as CustomBackingModel
+                : null)
+            .Select(model => (model?.Mapping ?? new Core.Auxiliary.SurfaceMappingOptions()).GetHashCode()));
+        return sources;
+    }
+
     private void SurfaceGuideWorkspaceChanged(object? sender,
         PropertyChangedEventArgs e)
     {
