@@ -533,11 +533,12 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
         }
     }
     private static bool _ChecksumSupported(BarcodeFormat f) => f is
-        BarcodeFormat.DataMatrix or BarcodeFormat.QRCode or
-        BarcodeFormat.MicroQR or BarcodeFormat.RMQRCode or BarcodeFormat.AztecCode or
+        BarcodeFormat.DataMatrix or BarcodeFormat.OneCode or BarcodeFormat.QRCode or
+        BarcodeFormat.MicroQR or BarcodeFormat.RMQRCode or BarcodeFormat.HanXin or
+        BarcodeFormat.AztecRune or BarcodeFormat.AztecCode or BarcodeFormat.AztecCompact or
         BarcodeFormat.PDF417 or BarcodeFormat.PDF417Truncated or BarcodeFormat.MicroPDF417 or
-        BarcodeFormat.MaxiCode;
-
+        BarcodeFormat.MaxiCode or BarcodeFormat.GridMatrix or BarcodeFormat.DotCode or
+        BarcodeFormat.UltraCode or BarcodeFormat.UpnQR;
 
     // ====== 自动文字列表绑定 ======
     public IList AutoTextConfigs => _autoTextConfigs;

@@ -70,15 +70,23 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
     private static readonly List<BarcodeFormat> OneDFormats =
     [
         BarcodeFormat.Code93,
+        BarcodeFormat.Industrial2of5,
         BarcodeFormat.Interleaved2of5,
         BarcodeFormat.Matrix2of5,
+        BarcodeFormat.NEC2of5,
+        BarcodeFormat.GS1DataBarOmni,
+        BarcodeFormat.GS1Databar14,
+        BarcodeFormat.GS1Databar14Stacked,
         BarcodeFormat.EAN13,
         BarcodeFormat.EAN8,
         BarcodeFormat.UPCA,
         BarcodeFormat.UPCE,
         BarcodeFormat.MSI,
+        BarcodeFormat.GS1DataBarExpanded,
+        BarcodeFormat.PostbarCBC,
         BarcodeFormat.Codabar,
         BarcodeFormat.Code39,
+        BarcodeFormat.Code39ASCII,
         BarcodeFormat.EAN13Plus2,
         BarcodeFormat.EAN13Plus5,
         BarcodeFormat.EAN8Plus2,
@@ -92,10 +100,15 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
     private static readonly List<BarcodeFormat> TwoDFormats =
     [
         BarcodeFormat.Aztec,
+        BarcodeFormat.AztecRunes,
         BarcodeFormat.DataMatrix,
         BarcodeFormat.MaxiCode,
         BarcodeFormat.QRCode,
-        BarcodeFormat.MicroQRCode
+        BarcodeFormat.MicroQRCode,
+        BarcodeFormat.HanXinCode,
+        BarcodeFormat.GridMatrix,
+        BarcodeFormat.DotCode,
+        BarcodeFormat.CodeOne
     ];
 
     /// <summary>
@@ -150,9 +163,13 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
             BarcodeFormat.UPCEPlus2 => IsValidUpcEPlus(content, 2),
             BarcodeFormat.UPCEPlus5 => IsValidUpcEPlus(content, 5),
             BarcodeFormat.MSI => IsAllDigits(content) && content.Length % 2 == 0,
+            BarcodeFormat.GS1DataBarOmni or
+                BarcodeFormat.GS1DataBarStacked or
+                BarcodeFormat.GS1DataBarExpanded => IsAllDigits(content),
             BarcodeFormat.Code39 => content.All(
                 c => "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ $%+-./".IndexOf(c) >= 0),
             BarcodeFormat.Codabar => content.Length >= 2 && IsCodabarGuard(content[0]) && IsCodabarGuard(content[^1]),
+            BarcodeFormat.PostbarCBC => content.Length == 1 && "ABCDE".IndexOf(content[0]) >= 0,
             _ => true
         };
     }
@@ -234,10 +251,15 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
             BarcodeFormat.UPCEPlus2 => "000001912",
             BarcodeFormat.UPCEPlus5 => "000001912345",
             BarcodeFormat.MSI => "123456",
+            BarcodeFormat.GS1DataBarExpanded => "123456",
+            BarcodeFormat.GS1DataBarOmni => "123456",
+            BarcodeFormat.GS1DataBarStacked => "123456",
             BarcodeFormat.Codabar => "A123456A",
             BarcodeFormat.Code39 => "ABC123",
-            BarcodeFormat.DataMatrix
- => "123456",
+            BarcodeFormat.PostbarCBC => "A",
+            BarcodeFormat.GS1Databar14 => "[01]69012345678925",
+            BarcodeFormat.GS1Databar14Stacked => "[01]69012345678925",
+            BarcodeFormat.DataMatrix => "123456",
             BarcodeFormat.MaxiCode => "123456",
             _ => "123456"
         };

@@ -188,13 +188,17 @@ public partial class BarCodeSettingsDialog : Window
             case BarcodeFormat.Code128:
                 return true;
 
+            case BarcodeFormat.Code128AB:
+                return true;
+
             case BarcodeFormat.CODE_128_C:
                 // Digits only, in pairs, so an odd length is rejected.
                 return IsAllDigits(content) && content.Length % 2 == 0;
 
+            case BarcodeFormat.Code16K:
             case BarcodeFormat.Code49:
+            case BarcodeFormat.Code128D:
                 return IsAllDigits(content);
-
 
             case BarcodeFormat.Code39:
                 return content.All(static c => "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ $%+-./".IndexOf(c) >= 0);
