@@ -377,7 +377,46 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             }
         }
 
+        /// <summary>
+        /// Applies what the page holds (the body page's apply request, and the code pages after
+        /// their prepared path left it). A change of font kind converts the target: a text in a
+        /// group through the prepared group conversion, any other in place, its body's stack
+        /// collapsing onto the converted shape. Otherwise the staged code format is written first
+        /// (the code pages push theirs in before calling), then the content, height and spacing
+        /// boxes commit as their own handlers do, which wait for _ApplyingPendingChanges while a
+        /// prepared draft holds the edits.
+        /// </summary>
+        public override void ApplyPendingChanges()
+        {
+            if (Target == null || _ApplyingPendingChanges || !_CanEditTarget()) return;
+            if (HasPendingShapeConversion)
+            {
+                if (IsGroupTextTarget) { TryApplyGroupConversion(this, EmbeddedBody); return; }
+                var converted = _SelectedFontType.IsBarcodeFont
+                    ? _ConvertTargetToBarCode() : _ConvertTargetToText(_SelectedFontType.Type);
+                if (converted == null) return;
+                if (!_SelectedFontType.IsBarcodeFont) _ApplyFontSelection(converted, _SelectedFont);
+                CommitChange();
+                return;
+            }
+            _ApplyingPendingChanges = true;
+            try
+            {
+                if (_PendingFormat is { } format && Target is TELVIBEX.Core.Shapes.Primitives.BarCode code)
+                {
+                    if (code.Format != format) { code.Format = format; CommitChange(); }
+                    _PendingFormat = null;
+                    RaisePropertyChanged(nameof(SelectedFormat));
+                }
+                TbContent_Commit(this, null);
+                TbHeight_Commit(this, null);
+                TbSpacing_Commit(this, null);
+            }
+            finally { _ApplyingPendingChanges = false; }
+        }
+
         #region 偏移/高度手动输入
+
 
 
         private void TbSpacing_Commit(object sender, RoutedEventArgs e)
