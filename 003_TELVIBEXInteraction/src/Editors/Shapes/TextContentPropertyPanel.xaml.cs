@@ -384,11 +384,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// collapsing onto the converted shape. Otherwise the staged code format is written first
         /// (the code pages push theirs in before calling), then the content, height and spacing
         /// boxes commit as their own handlers do, which wait for _ApplyingPendingChanges while a
-        /// prepared draft holds the edits.
+        /// prepared draft holds the edits; last the chosen fonts, styles and text jump, as one
+        /// more commit when any of them changed the text.
         /// </summary>
         public override void ApplyPendingChanges()
         {
-            if (Target == null || _ApplyingPendingChanges || !_CanEditTarget()) return;
+            if (Target == null || _ApplyingPendingChanges || !_CanEditTarget() || !ValidateTextJumpDraft()) return;
             if (HasPendingShapeConversion)
             {
                 if (IsGroupTextTarget) { TryApplyGroupConversion(this, EmbeddedBody); return; }
@@ -411,9 +412,26 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 TbContent_Commit(this, null);
                 TbHeight_Commit(this, null);
                 TbSpacing_Commit(this, null);
+                var text = Target;
+                var style = CaptureTextStyleDraft();
+                var changed = false;
+                if (_FontDraftChanged && _SelectedFont != null)
+                {
+                    // The draft stays pending when the entry can't be applied (the import entry or
+                    // the placeholder).
+                    if (!_IsFontSelectionCurrent(text, _SelectedFont)) changed = _ApplyFontSelection(text, _SelectedFont);
+                    if (_IsFontSelectionCurrent(text, _SelectedFont)) _FontDraftChanged = false;
+                }
+
+                changed |= _ApplyOtherFontSelection(text);
+                changed |= ApplyTextStyleDraft(text, style);
+                AcceptTextStyleDraft(style);
+                changed |= ApplyTextJumpDraft(text);
+                if (changed) CommitChange();
             }
             finally { _ApplyingPendingChanges = false; }
         }
+
 
         #region 偏移/高度手动输入
 
