@@ -26,7 +26,7 @@ namespace TELVIBEX.Window
 /// content uses one backend call for all copies. Everything else runs round by round, one part per
 /// round. The cleanup always ends the run, releases the boards and takes over a queued restart.
 /// </summary>
-private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunContext run, IReadOnlyList<Body> bodies, bool continuousAtClick, bool hasDynamicAutoText, bool hasAutoRotateHatch, MultiHeadLayout multiHeadLayout,
+private async System.Threading.Tasks.Task RunMarkAsync(MarkRunContext run, IReadOnlyList<Body> bodies, bool continuousAtClick, bool hasDynamicAutoText, bool hasAutoRotateHatch, MultiHeadLayout multiHeadLayout,
             bool normalThreeDOutput, ConfigParametersSettings cfgSnap,
             EngravingRepeatPlan? repeatPlan, List<TELVIBEXPenGroup>? penGroups, MarkBuildStatistics? penGroupsStatistics, Model? repeatDocument,
             AutoTextMarkingState? penGroupsAutoTextState, AutoRotateHatchMarkingState? penGroupsAutoRotateState, MainWindow.Cc3dMultiHeadSession? multiHeadCc3dSession)
@@ -148,8 +148,8 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 bodies,
                                 cfgSnap.MaxSpeedMmPerS,
                                 cfgSnap.MinSpeedMmPerS,
-                                operationId: run.DiagnosticId,
-                                stage: "Mark.BuildPenGroups.Continuous");
+                                diagnosticId: run.DiagnosticId,
+                                diagnosticStage: "Mark.BuildPenGroups.Continuous");
                         }
                         catch (InvalidOperationException planEx)
                         {
@@ -190,6 +190,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                     int ccPassesPerCopy = MarkingPassCount.ForGroups(prebuiltPenGroups);
                     int ccReportedCopies = 0;
                     long ccReportedPasses = 0;
+                    long ccReportedMilliseconds = 0;
                     Interlocked.Exchange(ref _ccPendingTimeMs, 0L);
                     _ccActive = true;
                     // The backend reports a running total of finished copies, not a count per
@@ -206,11 +207,13 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             firstCopyTimed = false;
                             lastCopyActiveElapsed = _markExecutionClock.Elapsed;
                         }
-                        Volatile.Write(ref _ccPendingProgress, new ContinuousMarkingProgress
-                        {
-                            CompletedCopies = completedCopies,
-                            ElapsedMilliseconds = (_markExecutionClock.Elapsed - lastCopyActiveElapsed).TotalMilliseconds
-                        });
+                        Volatile.Write(ref _ccPendingProgress, new ContinuousMarkingProgress(completedCopies,
+                            ccReportedPasses + (long)Math.Max(0, completedCopies - ccReportedCopies) * ccPassesPerCopy));
+                        // The pending time takes only what elapsed since the last report, so the
+                        // drain counts each millisecond once.
+                        long elapsedMilliseconds = (long)(_markExecutionClock.Elapsed - lastCopyActiveElapsed).TotalMilliseconds;
+                        Interlocked.Add(ref _ccPendingTimeMs, elapsedMilliseconds - ccReportedMilliseconds);
+                        ccReportedMilliseconds = elapsedMilliseconds;
                         int newCopies = completedCopies - ccReportedCopies;
                         if (newCopies > 0)
                         {
@@ -238,7 +241,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             ["operationId"] = run.DiagnosticId,
                             ["boardCount"] = targets.Count,
                             ["groupCount"] = prebuiltPenGroups?.Count ?? 0,
-                            ["orderedGroupCount"] = prebuiltPenGroups?.Count(g => g.Paths.Count > 0) ?? 0,
+                            ["orderedGroupCount"] = prebuiltPenGroups?.Count(g => g.Tracks.Count > 0) ?? 0,
                             ["copyCount"] = continuousCopyCap,
                             ["cancelRequested"] = ct.IsCancellationRequested
                         });
@@ -256,7 +259,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             try
                             {
                                 // The continuous 3D session logs every copy under round index 0.
-                                ProductionLogCopyOutput? continuousLogOutput = workpieceLog?.ObserveExecution(0L);
+                                ProductionLogWorkpieceSession.OutputObserver? continuousLogOutput = workpieceLog?.ObserveExecution(0L);
                                 continuousSucceeded = await c.ResolveModeOwner().ExecuteNormalThreeDProcessingRoundAsync(
                                     targets[0],
                                     prebuiltPenGroups!,
@@ -271,8 +274,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                         continuousLogOutput),
                                     () => didAnyMark,
                                     () => continuousNoFieldContent = true,
-                                    continuousOutput => PublishMechanicalOutputDuringExecution(
-                                        continuousOutput),
+                                    continuousOutput => continuousLogOutput?.ObserveOutput(continuousOutput),
                                     null,
                                     run.ObserveReportedOriginReturnFailure,
                                     () => continuousLayerConditionsNotMet = true);
@@ -291,9 +293,10 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             continuousSucceeded = await svc
                                 .StartContinuousProcessingMultiGroupAsync(
                                     prebuiltPenGroups!,
-                                    config: markingConfig,
-                                    repeatCount: continuousCopyCap,
-                                    onCompletedCopies: continuousCompletedCopies);
+                                    null,
+                                    markingConfig,
+                                    continuousCopyCap,
+                                    continuousCompletedCopies);
                         }
                     }
                     finally
@@ -407,8 +410,8 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     cfgSnap.MinSpeedMmPerS,
                                     roundAutoTextState,
                                     roundAutoRotateState,
-                                    operationId: run.DiagnosticId,
-                                    stage: "Mark.BuildPenGroups.Round");
+                                    diagnosticId: run.DiagnosticId,
+                                    diagnosticStage: "Mark.BuildPenGroups.Round");
                             }
                             catch (AutoTextInputCanceledException)
                             {
@@ -445,7 +448,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     run.DiagnosticId,
                                     "Rejected",
                                     "Mark.Round",
-                                    reason: "OutOfRangeDeclined");
+                                    status: "OutOfRangeDeclined");
                                 break;
                             }
 
@@ -478,13 +481,13 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                         // This is taken before the increment below, so the first round is logged
                         // as index 0.
                         int roundIndex = completedRounds;
-                        ProductionLogCopyOutput? logRoundOutput = workpieceLog?.ObserveExecution(roundIndex);
+                        ProductionLogWorkpieceSession.OutputObserver? logRoundOutput = workpieceLog?.ObserveExecution(roundIndex);
                         var logRoundCompleted = ObserveProductionCopies(
                             workpieceLog,
                             roundIndex,
                             () => _markExecutionClock.Elapsed,
-                            completedCopies: null,
-                            outputObserver: logRoundOutput);
+                            onCompleted: null,
+                            objectOutput: logRoundOutput);
                         // With several boards, the start is only left to the backends when every
                         // board can signal it. 3D output always uses the fallback here.
                         bool backendSignalsStart = !normalThreeDOutput
@@ -506,12 +509,12 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 {
                                     await multiHeadCc3dSession.ExecuteAsync(
                                         groupsForRound!,
-                                        TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.Normal,
+                                        TELVIBEX.Laser.Protocol.CC3D.CC3DExecutionMode.Mark,
                                         run.OperationLease,
                                         ct,
-                                        continuous: false,
-                                        sharedAutoTextState: roundAutoTextState,
-                                        outputObserver: output => PublishMechanicalOutputDuringExecution(output, roundOutputAttribution));
+                                        previewLoop: false,
+                                        autoTextState: roundAutoTextState,
+                                        completedOutput: output => logRoundOutput?.ObserveOutput(roundOutputAttribution = output));
                                     roundSucceeded = true;
                                 }
                                 else
@@ -525,7 +528,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                         logRoundCompleted,
                                         () => didAnyMark,
                                         () => noFieldContentReported = true,
-                                        output => PublishMechanicalOutputDuringExecution(output, roundOutputAttribution),
+                                        output => logRoundOutput?.ObserveOutput(roundOutputAttribution = output),
                                         roundAutoTextState,
                                         run.ObserveReportedOriginReturnFailure,
                                         () => layerConditionsReported = true);
@@ -572,11 +575,11 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     multiBoardResult = await MultiBoardMarkCoordinator.StartStitchedAsync(
                                         targets,
                                         tilePlan,
-                                        config: markingConfig,
-                                        markDelay: !cfgSnap.NoRedLightDuringMarking,
-                                        useMarkDelay: !continuousLoop,
-                                        watchdogIntervalMs: 3000,
-                                        cancellationToken: ct);
+                                        markingConfig,
+                                        allowRedLight: !cfgSnap.NoRedLightDuringMarking,
+                                        runPostProcess: !continuousLoop,
+                                        ackTimeoutMs: 3000,
+                                        ct: ct);
                                 }
                             }
                             else
@@ -584,11 +587,12 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 multiBoardResult = await MultiBoardMarkCoordinator.StartAsync(
                                     targets,
                                     groupsForRound!,
-                                    config: markingConfig,
-                                    markDelay: !cfgSnap.NoRedLightDuringMarking,
-                                    useMarkDelay: !continuousLoop,
-                                    watchdogIntervalMs: 3000,
-                                    cancellationToken: ct);
+                                    null,
+                                    markingConfig,
+                                    allowRedLight: !cfgSnap.NoRedLightDuringMarking,
+                                    runPostProcess: !continuousLoop,
+                                    ackTimeoutMs: 3000,
+                                    ct: ct);
                             }
                             roundSucceeded = multiBoardResult.Success;
                         }
@@ -596,9 +600,10 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                         {
                             roundSucceeded = await svc.StartProcessingMultiGroupAsync(
                                 groupsForRound!,
-                                config: markingConfig,
-                                watchdogIntervalMs: 3000,
-                                restartHardwareForFirstPass: true);
+                                null,
+                                markingConfig,
+                                ackTimeoutMs: 3000,
+                                runPostProcess: true);
                         }
 
                         roundOperationClock.Stop();
@@ -638,7 +643,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                     ? "<single-board>"
                                     : string.Join("; ", multiBoardResult.Items
                                         .Where(item => !item.Success)
-                                        .Select(item => $"{item.Slot}:{item.Board.Location}:{item.Error}"))
+                                        .Select(item => $"{item.Board.Number}:{item.Board.DevicePath}:{item.Error}"))
                             });
 
                         // Any unsuccessful round ends the loop, including a protected skip or a
@@ -754,14 +759,14 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                 // logged and reported in place of the wrapper.
                 Exception? owned = MarkingCancellationFailure.Resolve(ex);
                 Exception markFailure = owned ?? ex;
-                run.ObserveProductionFailure(markFailure, returnedWorkpieces: false);
+                run.ObserveProductionFailure(markFailure, stopFailure: false);
                 markRunFailed = true;
                 markFailureStage = "Mark.Run.Exception";
                 MarkPipelineTimingLog.Write(
                     run.DiagnosticId,
                     "Error",
                     "Mark.Run",
-                    reason: "Error",
+                    status: "Error",
                     exception: ex);
                 // An origin-return failure that was already shown is not notified a second time.
                 if (!run.WasOriginReturnFailureReported(markFailure))
@@ -784,7 +789,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                 _multiBoardMarkSession = false;
                 if (didAnyMark)
                 {
-                    c.PersistCount(force: true);
+                    c.PersistCount(true);
                 }
 
                 if (didAnyMark)
@@ -896,13 +901,13 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                     bool restartQueued = await run.CompleteAndTakeQueuedRestartAsync();
                     try
                     {
-                        // A failure raised while stopping is logged with returnedWorkpieces set.
+                        // A failure raised while stopping is logged as a stop failure.
                         // It only raises its own notification when nothing earlier in the run was
                         // already flagged or notified.
                         Exception? cause = run.StopFailure;
                         if (cause is not null)
                         {
-                            run.ObserveProductionFailure(cause, returnedWorkpieces: true);
+                            run.ObserveProductionFailure(cause, stopFailure: true);
                             bool notify = !markRunFailed
                                 && !_hwFailureNotifiedThisRun;
                             markRunFailed = true;
@@ -913,7 +918,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                                 run.DiagnosticId,
                                 "Error",
                                 "Mark.Stop",
-                                reason: "Error",
+                                status: "Error",
                                 exception: cause);
                             if (notify)
                             {
@@ -932,7 +937,7 @@ private async System.Threading.Tasks.Task ProcessingParameterBar_Exe(MarkRunCont
                             run.DiagnosticId,
                             "Completed",
                             "Mark.Run",
-                            reason: markRunFailed
+                            status: markRunFailed
                                 ? "Failed"
                                 : markStoppedByLayerConditions
                                     ? didAnyMark ? "StoppedAfterLayerConditions" : "SkippedLayerConditions"

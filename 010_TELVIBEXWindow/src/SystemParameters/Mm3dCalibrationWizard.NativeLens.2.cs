@@ -253,7 +253,7 @@ public partial class Mm3dCalibrationWizard
         button.Click += action;
         NativePlace(host, button, x, y, width, 36);
     }
-    private bool NativeXy => _state.NativeFactoryGeometry && _state.XyInputKind == Mm3dWizardXyInputKind.FactoryColumns && !_state.SparseXyFit;
+    private bool NativeXy => _state.NativeFactoryGeometry && _state.XyInputKind == Mm3dWizardXyInputKind.Manual && !_state.SparseXyFit;
     private bool NativeXyHasChanges => CurrentXyRows().Any(r => r.ValueA.HasValue || r.ValueB.HasValue || r.ValueC.HasValue || r.ValueD.HasValue || r.MeasuredX.HasValue || r.MeasuredY.HasValue || r.MeasuredZ.HasValue) || NativeXyHasPendingEditor;
     /// <summary>
     /// True when the current cell's edit box holds typed text not yet pushed to its source.
@@ -399,7 +399,7 @@ public partial class Mm3dCalibrationWizard
     {
         // Manual search needs a selected row, plane focus on, and the Selected trial scope.
         // CommitBindings runs first so the dialog sees the current values.
-        if (_busy || PlaneGrid.SelectedItem is not Mm3dWizardMeasurementRow row || !_state.EnablePlaneFocus || PlaneTrialScope != Mm3dWizardTrialScope.Selected)
+        if (_busy || PlaneGrid.SelectedItem is not Mm3dWizardMeasurementRow row || !_state.EnablePlaneFocus || PlaneTrialScope != Mm3dPlaneTrialScope.Current)
             throw new InvalidOperationException(T("PhotoFocusSelectRow"));
         CommitBindings();
         return new Mm3dManualFocusSearchDialog(_backend, _state, row.Id, (trial, index) =>
