@@ -270,7 +270,25 @@ namespace TELVIBEX.Window
 
         private void QuickAdjustment_OnClick(object sender, RoutedEventArgs e)
         {
-            MainTabs.SelectedItem = LegacyAreaTab;
+            // The selected lens is adjusted in the lens adjustment dialog; without a lens file the
+            // area tab stays the quick adjustment.
+            string lensPath = SelectedOrCurrentLensPath();
+            if (string.IsNullOrWhiteSpace(lensPath) || !File.Exists(lensPath))
+            {
+                MainTabs.SelectedItem = LegacyAreaTab;
+                return;
+            }
+            try
+            {
+                var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath,
+                    Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")), new Mm3dWizardTrialSettings()) { Owner = this };
+                dialog.ShowDialog();
+                if (dialog.ResultSaveRequested && dialog.ResultPackage != null) ApplyCalibrationAndSave(dialog.ResultPackage);
+            }
+            catch (Exception ex)
+            {
+                CalibrationStatusText.Text = Mm3dCalibrationErrorText.Format(ex);
+            }
         }
 
         private void DetailedAdjustment_OnClick(object sender, RoutedEventArgs e)

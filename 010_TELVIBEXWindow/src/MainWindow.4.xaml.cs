@@ -698,6 +698,7 @@ namespace TELVIBEX.Window
             Current = this;
             ReliefDynamicFocusOutputHost.Current = this;
             TpmMarkingOutputHost.Current = this;
+            global::TELVIBEX.Core.Shapes.AutoTextEngine.UIProvider = new TELVIBEX.Interaction.Dialogs.KeyboardInputDialog.UIProvider();
             InitializeRotaryCc3dOutput();
             InitializeReliefMechanicalStageOutput();
             InitializeReliefOpticalFocusRuntime();

@@ -130,6 +130,8 @@ public partial class SystemParametersDialog : System.Windows.Window
         }
         else if (item == CatBoardInfo)
             ContentArea.Content = new BoardInfoParametersView();
+        else if (item == CatBranding)
+            ContentArea.Content = GetPage(item, () => new BrandingParametersView());
         else
             ContentArea.Content = null;
     }
@@ -259,6 +261,13 @@ public partial class SystemParametersDialog : System.Windows.Window
             return false;
         }
 
+        // The branding page saves to its own store; a failed save shows on the page.
+        if (Page<BrandingParametersView>(CatBranding)?.CommitPending() == false)
+        {
+            CatBranding.IsSelected = true;
+            return false;
+        }
+
         try
         {
             _ApplicationSession.Commit(
@@ -357,6 +366,7 @@ public partial class SystemParametersDialog : System.Windows.Window
         Page<LanguageParametersView>(CatLanguage)?.DiscardPending();
         Page<UserManagerParametersView>(CatUserManager)?.DiscardPending();
         Page<LensManagerParametersView>(CatLensManager)?.DiscardPending();
+        Page<BrandingParametersView>(CatBranding)?.DiscardPending();
         (_Pages[CatGeneral] as GeneralParametersView)?.DiscardPendingEdits();
         foreach (var snapshot in _ParameterSnapshots)
             snapshot.ValueProperty.SetValue(snapshot.Parameter, snapshot.Value);

@@ -59,4 +59,14 @@ public partial class KeyboardInputDialog : Dialog
     {
         InputBox.SelectAll();
     }
+
+    /// <summary>Asks keyboard auto texts through this dialog, on the UI thread; null when cancelled.</summary>
+    public sealed class UIProvider : IAutoTextUIProvider
+    {
+        public string? RequestKeyboardInput(AutoTextConfig config) => Application.Current.Dispatcher.Invoke(() =>
+        {
+            var dialog = new KeyboardInputDialog(config) { Owner = Application.Current.MainWindow };
+            return dialog.ShowDialog() == true ? dialog.InputText : null;
+        });
+    }
 }
