@@ -118,7 +118,7 @@ internal static class ReliefDemoRunner
 
             // A target of zero, a negative value or anything up to 1e-6 keeps the imported size.
             if (spec.TargetSizeMm > 1e-6 &&
-                !await model.ScaleModelUniformAsync(spec.TargetSizeMm, spec.ScaleReference))
+                !await model.ResizeModelAsync(spec.TargetSizeMm, spec.ScaleReference))
             {
                 Messages.Error(Tr.T("ReliefDemo_ScaleFailedTitle"),
                     Tr.T("ReliefDemo_NoReferenceDimension"));
