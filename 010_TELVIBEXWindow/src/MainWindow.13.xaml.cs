@@ -67,11 +67,6 @@ namespace TELVIBEX.Window
 
         internal async Task<MultiFileCc3dPreparedRun> PrepareMultiFileCc3dRunAsync(MultiFileMarkDocument manifest, MultiFileMarkItem item, CC3DExecutionMode mode, Func<bool> selectionStillActive, CancellationToken cancellationToken)
         {
-            od job = new od();
-            job.selectionStillActive = selectionStillActive;
-            job.mode = mode;
-            job.manifest = manifest;
-            job.item = item;
             cancellationToken.ThrowIfCancellationRequested();
             // These checks touch no hardware, so they run before the board is resolved.
             ManualCalibrationSessionScope.ThrowIfActive();
@@ -79,7 +74,7 @@ namespace TELVIBEX.Window
                 throw new InvalidOperationException("安全诊断模式正在运行，暂时无法启动多文档加工。");
             if (!UserAccessRuntime.HasPermission(UserPermission.Laser))
                 throw new InvalidOperationException("当前用户没有加工权限。");
-            RequireMultiFileWorkspace(job.selectionStillActive);
+            RequireMultiFileWorkspace(selectionStillActive);
             InteractiveContext current = InteractiveContext.Current;
             bool flag;
             if (current == null)
@@ -94,30 +89,31 @@ namespace TELVIBEX.Window
             }
             if (flag)
                 throw new InvalidOperationException("当前文档有未保存的修改，请先保存后准备多文档作业。");
-            job.selection = new MultiFileCc3dSelection(job.manifest, job.item);
-            long initialCount = job.item.Count;
+            MultiFileCc3dSelection selection = new MultiFileCc3dSelection(manifest, item);
+            long initialCount = item.Count;
             CoreContext coreContext = CoreContext.Current;
-            job.manager = LaserHardwareServiceFactory.BoardManager;
-            job.board = job.manager.ActiveBoard;
+            LaserBoardManager manager = LaserHardwareServiceFactory.BoardManager;
+            LaserBoardConnection board = manager.ActiveBoard;
+            SOLROVIALaserHardwareService service;
             // Short-circuiting assigns the service only when a board exists. A missing path or a
             // service that is not ready for marking is rejected the same way.
-            if (job.board == null
-                || (job.service = job.board.Service as SOLROVIALaserHardwareService) == null
-                || string.IsNullOrWhiteSpace(job.board.DevicePath)
-                || !LaserHardwareServiceFactory.IsServiceReadyForMarking(job.service))
+            if (board == null
+                || (service = board.Service as SOLROVIALaserHardwareService) == null
+                || string.IsNullOrWhiteSpace(board.DevicePath)
+                || !LaserHardwareServiceFactory.IsServiceReadyForMarking(service))
                 throw new InvalidOperationException("请连接并选择一块已认证的控制卡。");
-            IReadOnlyList<LaserBoardConnection> markTargets = job.manager.GetMarkTargets();
+            IReadOnlyList<LaserBoardConnection> markTargets = manager.GetMarkTargets();
             // With no ticked targets the active board is used. With exactly one ticked target, it
             // must be that same board instance.
-            if (markTargets.Count == 1 && !ReferenceEquals(markTargets[0], job.board))
+            if (markTargets.Count == 1 && !ReferenceEquals(markTargets[0], board))
                 throw new InvalidOperationException("请将已勾选的控制卡设为当前板卡后，再准备多文档作业。");
             if (markTargets.Count > 1)
                 throw new InvalidOperationException("多文档加工每次只使用当前一块控制卡，请取消其他板卡的勾选。");
-            job.path = job.board.DevicePath;
-            job.stableId = job.board.StableId;
+            string path = board.DevicePath;
+            string stableId = board.StableId;
             // Path, stable id and connection epoch are captured once here, so later checks compare
             // against the board as it was when the job was prepared.
-            job.epoch = job.service.CaptureConnectionEpoch();
+            (long Generation, bool Valid) epoch = service.CaptureConnectionEpoch();
             ConfigParametersSettings configParametersSettings = AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>("ConfigParametersSettings") ?? new ConfigParametersSettings();
             ConfigParametersSettings settings = ConfigParametersDialog.CloneSettingsDraft(configParametersSettings.ResolveRuntimeSettings());
             // The upper bound keeps the checked casts below from overflowing, and NaN or infinity
@@ -134,25 +130,26 @@ namespace TELVIBEX.Window
             // Calibration is validated before port monitoring starts, so a bad calibration never
             // starts monitoring.
             ValidateNormalThreeDProductionCalibration(currentThreeDFieldSize, compilationContext.CorGrid, compilationContext.PlaneFocusReady, compilationContext.IsXyOnly, compilationContext.FixedFocusS);
-            job.interlocks = settings.ToPortMonitorConfig();
-            job.service.StartPortMonitoring(job.interlocks);
-            job.gaz();
-            string operationalFailure = job.gba();
+            PortMonitorConfig interlocks = settings.ToPortMonitorConfig();
+            service.StartPortMonitoring(interlocks);
+            ValidateOwner();
+            string operationalFailure = ReadSafetyFailure();
             if (!string.IsNullOrWhiteSpace(operationalFailure))
                 throw new NormalThreeDCc3dSafetyException(operationalFailure, null, false);
             // Extensions compare case-insensitively, so ".XD" and ".Ezd" are accepted.
-            job.sourceIsXd = string.Equals(Path.GetExtension(job.selection.Source.FullPath), ".xd", StringComparison.OrdinalIgnoreCase);
-            if (job.sourceIsXd)
+            bool sourceIsXd = string.Equals(Path.GetExtension(selection.Source.FullPath), ".xd", StringComparison.OrdinalIgnoreCase);
+            Model model;
+            if (sourceIsXd)
             {
                 SerializationContext serializationContext = new SerializationContext(default(SerializationScope));
-                job.model = TELVIBEX.Core.Topology.Model.CreateFromFile(job.selection.Source.FullPath, serializationContext);
+                model = TELVIBEX.Core.Topology.Model.CreateFromFile(selection.Source.FullPath, serializationContext);
                 // Any serialization error rejects the file even if a model was returned.
-                if (job.model == null || serializationContext.HasErrors)
+                if (model == null || serializationContext.HasErrors)
                     throw new InvalidDataException("选中的 XD 文件无法完整读取，请检查文件格式和版本。");
             }
-            else if (string.Equals(Path.GetExtension(job.selection.Source.FullPath), ".ezd", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(Path.GetExtension(selection.Source.FullPath), ".ezd", StringComparison.OrdinalIgnoreCase))
             {
-                job.model = await McfImporter.ImportDetachedAsync(job.selection.Source.FullPath, cancellationToken);
+                model = await McfImporter.ImportDetachedAsync(selection.Source.FullPath, cancellationToken);
             }
             else
                 throw new InvalidDataException("多文档加工仅支持 .xd 和 .ezd 文件。");
@@ -161,9 +158,9 @@ namespace TELVIBEX.Window
             // and the unsaved state are checked again, because any of them may have changed
             // meanwhile.
             cancellationToken.ThrowIfCancellationRequested();
-            job.selection.Source.RequireUnchanged();
-            job.selection.RequireCurrent();
-            RequireMultiFileWorkspace(job.selectionStillActive);
+            selection.Source.RequireUnchanged();
+            selection.RequireCurrent();
+            RequireMultiFileWorkspace(selectionStillActive);
             InteractiveContext current2 = InteractiveContext.Current;
             bool flag2;
             if (current2 == null)
@@ -179,7 +176,7 @@ namespace TELVIBEX.Window
                 throw new InvalidOperationException("当前文档有未保存的修改，请先保存后准备多文档作业。");
             // Only non-null, visible bodies whose shape is engravable are marked. An empty result
             // is rejected.
-            List<Body> list = job.model.OfType<Body>().Where(delegate (Body b)
+            List<Body> list = model.OfType<Body>().Where(delegate (Body b)
             {
                 return b != null && ((InteractiveEntity)b).IsVisible && b.Shape is IEngravable;
             }).ToList<Body>();
@@ -189,12 +186,17 @@ namespace TELVIBEX.Window
             AutoRotateHatchMarkingState autoHatch = new AutoRotateHatchMarkingState();
             // On failure the variable-text state is disposed here. On success it is handed to the
             // returned run through AutoText.
+            Exception originFailure = null;
+            Action<long> copyObserver = null;
+            CC3DExecutionRequest request = null;
+            MultiFileSourceFingerprint sourceFingerprint = null;
+            MultiFileSourceFingerprint manifestFingerprint = null;
+            bool counted = false;
+            bool sourceSavePending = false;
             try
             {
-                oe prepared = new oe();
-                prepared.gbf = job;
                 List<TELVIBEXPenGroup> source;
-                if (prepared.gbf.mode == CC3DExecutionMode.RedLightPreview)
+                if (mode == CC3DExecutionMode.RedLightPreview)
                 {
                     List<LaserTrack> source2 = RedLightPreviewHelper.BuildNormalThreeDOutlineTracks(settings.RedLightStyle, list, 0.0, 0.0, 1.0, 1.0);
                     // Tracks with null point lists count as zero points. Fewer than two points in
@@ -222,14 +224,14 @@ namespace TELVIBEX.Window
                 }
                 else
                 {
-                    source = _MarkJobBuilder.BuildPenGroups(list, prepared.gbf.model.Pens, laserType, settings.MaxSpeedMmPerS, settings.MinSpeedMmPerS, preserveExternalOrder, false, autoTextMarkingState, true, autoHatch, true);
+                    source = _MarkJobBuilder.BuildPenGroups(list, model.Pens, laserType, settings.MaxSpeedMmPerS, settings.MinSpeedMmPerS, preserveExternalOrder, false, autoTextMarkingState, true, autoHatch, true);
                     if (source.Count == 0)
                         throw new InvalidOperationException("选中文档没有已启用的加工轨迹。");
                     if (!autoTextMarkingState.IsEmpty)
                     {
                         // Variable text has to be written back after marking, so only XD sources
                         // are accepted.
-                        if (!prepared.gbf.sourceIsXd)
+                        if (!sourceIsXd)
                             throw new InvalidOperationException("EZD 变量文字不能安全回写，请先转换并保存为 XD 文件后加工。");
                         InteractiveContext current3 = InteractiveContext.Current;
                         bool flag3;
@@ -239,7 +241,7 @@ namespace TELVIBEX.Window
                         }
                         else
                         {
-                            bool? flag4 = current3.DocumentController?.GetOpenModels().Any(new Func<Model, bool>(prepared.gbf.gbb));
+                            bool? flag4 = current3.DocumentController?.GetOpenModels().Any(IsSelectedSource);
                             flag3 = flag4.GetValueOrDefault();
                         }
                         // A selected model that is still open in the editor is refused, so that
@@ -251,51 +253,49 @@ namespace TELVIBEX.Window
                 // Exactly one path is prepared. In ordered mode only the returned function is set
                 // and the request stays null. Otherwise only the request is set, and the output
                 // recheck is bound only then.
-                bool flag5 = prepared.gbf.mode == CC3DExecutionMode.Mark && RequiresOrderedNormalProcessing(source);
-                CC3DAnalogPowerOutput analogPowerOutput = LoadCc3dAnalogPowerOutput(prepared.gbf.mode, laserType);
-                prepared.originFailure = null;
-                prepared.copyObserver = null;
-                prepared.request = null;
+                bool flag5 = mode == CC3DExecutionMode.Mark && RequiresOrderedNormalProcessing(source);
+                CC3DAnalogPowerOutput analogPowerOutput = LoadCc3dAnalogPowerOutput(mode, laserType);
                 Func<INormalThreeDCc3dExecutor, IDisposable, CancellationToken, MultiFileCc3dOutputObserver, Task<bool>> func = null;
                 if (flag5)
                 {
-                    func = PrepareMultiFileOrderedExecution(prepared.gbf.board, source, compilationContext, laserType, analogPowerOutput, autoTextMarkingState, new Func<bool>(prepared.gbf.gbc), new Action<Exception>(prepared.gbg), coreContext, cancellationToken);
+                    func = PrepareMultiFileOrderedExecution(board, source, compilationContext, laserType, analogPowerOutput, autoTextMarkingState, CanReturnOrigin, RecordOriginFailure, coreContext, cancellationToken);
                 }
                 else
                 {
-                    bool preserveBodyOrder = prepared.gbf.mode == CC3DExecutionMode.RedLightPreview;
-                    bool normalMode = prepared.gbf.mode == CC3DExecutionMode.Mark;
+                    bool preserveBodyOrder = mode == CC3DExecutionMode.RedLightPreview;
+                    bool normalMode = mode == CC3DExecutionMode.Mark;
                     LaserPhysicalType? optionalLaserType = laserType;
                     if (!_TryCompileNormalThreeDProtocol(out CC3DProtocolTraceDocument protocolTrace, out _, preserveBodyOrder, source, compilationContext, null, normalMode, true, optionalLaserType, true, false, true, null, 500000, cancellationToken, false, true, true, null, null, null, false, null, null, null, false, normalMode))
                         throw new InvalidOperationException("选中文档没有可下发的 XYZ 加工轨迹。");
-                    if (!TryCreateNormalThreeDExecutionRequest(prepared.gbf.path, protocolTrace, prepared.gbf.mode, laserType, out prepared.request, 1000000u, 0, null, new Action<long>(prepared.gbh), new Func<bool>(prepared.gbf.gbd), new Func<bool>(prepared.gbf.gbc), new Action<Exception>(prepared.gbi), normalMode, false, true, analogPowerOutput, false, settings.BuiltinRedLightMode, false, null))
+                    if (!TryCreateNormalThreeDExecutionRequest(path, protocolTrace, mode, laserType, out request, 1000000u, 0, null, copies => copyObserver?.Invoke(copies), selectionStillActive, CanReturnOrigin, RecordOriginFailure, normalMode, false, true, analogPowerOutput, false, settings.BuiltinRedLightMode, false, null))
                         throw new InvalidOperationException("当前激光类型尚未通过当前控制卡的加工验证。");
-                    prepared.request.InputSafetyCheck = new Func<ushort, bool>(prepared.gbf.gbe);
-                    prepared.gbf.service.AttachExecutionObservations(prepared.request);
+                    request.InputSafetyCheck = inputs => Cc3dMultiHeadSession.IsInputSafe(inputs, interlocks, mode);
+                    service.AttachExecutionObservations(request);
                 }
                 // This is the last freshness check after compiling. The fingerprints captured next
                 // must describe the same source and manifest that were compiled.
-                prepared.gbf.selection.Source.RequireUnchanged();
-                prepared.gbf.selection.RequireCurrent();
+                selection.Source.RequireUnchanged();
+                selection.RequireCurrent();
                 cancellationToken.ThrowIfCancellationRequested();
-                prepared.sourceFingerprint = prepared.gbf.selection.Source;
-                prepared.manifestFingerprint = prepared.gbf.selection.ManifestFingerprint;
-                prepared.sourceSavePending = false;
+                sourceFingerprint = selection.Source;
+                manifestFingerprint = selection.ManifestFingerprint;
+                sourceSavePending = false;
                 return new MultiFileCc3dPreparedRun
                 {
-                    Request = prepared.request,
+                    Request = request,
                     ExecuteOrderedAsync = func,
-                    ReadSafetyFailure = new Func<string>(prepared.gbf.gba),
-                    RecheckBeforeOutputAsync = ((prepared.request != null) ? new Func<IDisposable, CancellationToken, Task>(prepared.gbl) : null),
-                    ValidateOwner = new Action(prepared.gbf.gaz),
+                    ReadSafetyFailure = ReadSafetyFailure,
+                    RecheckBeforeOutputAsync = ((request != null) ? (lease, token) => PrepareOutputCorrectionAsync(service, request, token, lease) : null),
+                    ValidateOwner = ValidateOwner,
                     InitialCount = initialCount,
-                    BindCopyCompleted = new Action<Action<long>>(prepared.gbm),
-                    ReadOriginFailure = new Func<Exception>(prepared.gbn),
-                    CommitSuccessfulMarkAsync = ((prepared.gbf.mode == CC3DExecutionMode.Mark) ? new Func<Task>(prepared.gbk) : null),
+                    BindCopyCompleted = observer => copyObserver = observer,
+                    ReadOriginFailure = () => Volatile.Read(ref originFailure),
+                    CommitSuccessfulMarkAsync = ((mode == CC3DExecutionMode.Mark) ? CommitSuccessfulMarkAsync : null),
+                    DisposePreparation = () => copyObserver = null,
                     AutoText = autoTextMarkingState,
                     AutoHatch = autoHatch,
-                    StartDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Mark) ? startDelay : 0),
-                    EndDelayMilliseconds = ((prepared.gbf.mode == CC3DExecutionMode.Mark) ? endDelay : 0)
+                    StartDelayMilliseconds = ((mode == CC3DExecutionMode.Mark) ? startDelay : 0),
+                    EndDelayMilliseconds = ((mode == CC3DExecutionMode.Mark) ? endDelay : 0)
                 };
             }
             catch
@@ -304,6 +304,59 @@ namespace TELVIBEX.Window
                 // A bare throw keeps the original stack trace.
                 throw;
             }
+
+            // The checks below also run on the run's polling thread, so they read no window
+            // state: only the panel's selection delegate and the board as captured above.
+            void ValidateOwner()
+            {
+                if (selectionStillActive == null || !selectionStillActive())
+                    throw new InvalidOperationException("多文档加工工作区已变化，请重新打开清单并选择作业。");
+                if (!ReferenceEquals(manager.ActiveBoard, board)
+                    || !string.Equals(board.DevicePath, path, StringComparison.OrdinalIgnoreCase)
+                    || !string.Equals(board.StableId, stableId, StringComparison.OrdinalIgnoreCase)
+                    || !CanReturnOrigin())
+                    throw new InvalidOperationException("控制卡连接已变化，请重新准备多文档作业。");
+            }
+
+            // The board may still be driven (also back to its origin) only over the connection
+            // the job was prepared on.
+            bool CanReturnOrigin() => epoch.Valid && ReferenceEquals(board.Service, service) && service.CaptureConnectionEpoch() == epoch;
+
+            string ReadSafetyFailure() => NormalThreeDCc3dSafetyState.Capture(service).GetFailureReason(mode, true, false);
+
+            bool IsSelectedSource(Model open) => !string.IsNullOrWhiteSpace(open?.FilePath)
+                && string.Equals(Path.GetFullPath(open.FilePath), selection.Source.FullPath, StringComparison.OrdinalIgnoreCase);
+
+            // The first origin-return failure is kept; the run reads it once output has finished.
+            void RecordOriginFailure(Exception error) => Interlocked.CompareExchange(ref originFailure, error, null);
+
+            // The confirmed mark is committed as MultiFileMarkController does after a triggered
+            // run: the count, the variable text written back to the XD source, then the manifest.
+            // A failure here becomes a persistence failure whose retry runs this again, so each
+            // step that already succeeded is not repeated.
+            Task CommitSuccessfulMarkAsync() => Task.Run(() =>
+            {
+                if (!counted)
+                {
+                    // Neither file may be overwritten if it changed after preparation.
+                    sourceFingerprint.RequireUnchanged();
+                    manifestFingerprint?.RequireUnchanged();
+                    item.Count++;
+                    manifest.LastFileName = item.FileName;
+                    counted = true;
+                    sourceSavePending = !autoTextMarkingState.IsEmpty;
+                }
+                if (sourceSavePending)
+                {
+                    sourceFingerprint.RequireUnchanged();
+                    if (!model.SaveToFile(sourceFingerprint.FullPath))
+                        throw new IOException("变量文字状态写回失败，错误代码：TELVIBEX-2101。");
+                    sourceSavePending = false;
+                }
+                if (string.IsNullOrWhiteSpace(manifest.FileName))
+                    throw new InvalidOperationException("多文档清单尚未保存，完成计数无法安全写回，错误代码：TELVIBEX-2101。");
+                manifest.Save(manifest.FileName);
+            });
         }
 
         /// <summary>

@@ -343,7 +343,7 @@ namespace TELVIBEX.Window
                 var rawTarget = await stage.MoveToAsync(
                     TilingStageRequest(board, settings, preview, x, y,
                         forbidAxisMotion: !manual && settings.Split.TableOriginReference ==
-                            TileTableOriginReference.CurrentStagePosition,
+                            TileTableOriginReference.SelectedTileCenter,
                         concurrentAxes: allowConcurrent && preview, allowSoftLimitRecovery: manual),
                     lease, ct);
                 return position.MapFromDevice(rawTarget);

@@ -83,7 +83,7 @@ namespace TELVIBEX.Window
         }
         /// <summary>
         /// Returns false when the existing zero is reused and true when a new one was captured. An
-        /// Anchor reference, an inconsistent capture or a different board always forces a fresh
+        /// FirstTile reference, an inconsistent capture or a different board always forces a fresh
         /// capture.
         /// </summary>
         internal static async Task<bool> CaptureForStartAsync(
@@ -99,7 +99,7 @@ namespace TELVIBEX.Window
                 : string.Equals(settings.CapturedDatumDeviceId,
                                 settings.LastReadDeviceId,
                                 StringComparison.OrdinalIgnoreCase);
-            if (settings.Split.TableOriginReference != TileTableOriginReference.Anchor &&
+            if (settings.Split.TableOriginReference != TileTableOriginReference.FirstTile &&
                 HasConsistentCapture(settings) && sameDevice)
             {
                 if (first.MotorStatus != 0)
@@ -198,9 +198,9 @@ namespace TELVIBEX.Window
             if (current.XPulses != settings.CapturedDatumPosition!.Value.XPulses ||
                 current.YPulses != settings.CapturedDatumPosition.Value.YPulses)
             {
-                // With an Anchor reference the table is never driven to the zero, so being off it
+                // With a FirstTile reference the table is never driven to the zero, so being off it
                 // is an error.
-                if (settings.Split.TableOriginReference == TileTableOriginReference.Anchor)
+                if (settings.Split.TableOriginReference == TileTableOriginReference.FirstTile)
                     throw new InvalidOperationException(TilingText.T("DatumMoving"));
                 MainWindow.ValidateTilingTarget(settings.XAxis, settings.Split.TableOriginX);
                 MainWindow.ValidateTilingTarget(settings.YAxis, settings.Split.TableOriginY);

@@ -38,7 +38,7 @@ namespace TELVIBEX.Window
             settings.Positioning.Validate();
             // A continuous split must start its first block at the recorded
             // table position.
-            if (settings.Split.TableOriginReference == TileTableOriginReference.RecordOneShotOffset
+            if (settings.Split.TableOriginReference == TileTableOriginReference.CapturedFirstTileCenter
                 && (plan.Tiles.First().TableX != settings.Split.TableOriginX
                     || plan.Tiles.First().TableY != settings.Split.TableOriginY))
             {
@@ -46,7 +46,7 @@ namespace TELVIBEX.Window
             }
             // In-place single test engraves the already-recorded block and
             // never moves to a new station; reject any platform work-position move.
-            if (settings.Split.TableOriginReference == TileTableOriginReference.InPlaceSingle)
+            if (settings.Split.TableOriginReference == TileTableOriginReference.SelectedTileCenter)
             {
                 TiledMarkingTile[] tiles = plan.ExecutionTiles.ToArray();
                 // The in-place test passes only when all four hold: selected block only, exactly
