@@ -21,7 +21,7 @@ public partial class MainWindow
         private TELVIBEX.Laser.Protocol.LaserBoardConnection? _board;
         private TELVIBEX.Laser.Protocol.SOLROVIA.SOLROVIALaserHardwareService? _service;
         private long _generation;
-        private IRotaryEncoderReadoutSession? _inner;
+        private CC3DEncoderReadout? _inner;
         private int _reading;
         private int _disposed;
 
@@ -82,7 +82,7 @@ public partial class MainWindow
                     return Empty(RotaryEncoderReadState.Detached);
                 }
 
-                IRotaryEncoderReadoutSession inner;
+                CC3DEncoderReadout inner;
                 lock (_gate)
                 {
                     // Dispose may have run between the early check and taking the lock.

@@ -71,6 +71,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     /// held (waiting for it, or refused at once when it is busy and wait is false), the board
     /// authenticated, idle and with an empty pool, the applied correction is invalidated, the
     /// grid downloaded and read back as active, and only then confirmed for this endpoint.
+    /// Within an operation (a lease given) the lease must stay current with the connection, the
+    /// inputs pass inputCheck before and after the board is prepared, and the board is prepared
+    /// as for an explicit start, under the lease's idle recovery.
     /// </summary>
     internal static async Task ApplyCorrectionAsync(
         string devicePath,
@@ -79,25 +82,55 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         Func<bool> connectionCurrent,
         Action<CC3DSummaryStatus>? observed,
         bool wait,
-        CancellationToken ct)
+        CancellationToken ct,
+        IDisposable? lease = null,
+        Func<ushort, bool>? inputCheck = null,
+        CC3DStartRecovery? recovery = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(devicePath);
         ArgumentNullException.ThrowIfNull(grid);
         ArgumentNullException.ThrowIfNull(transportFactory);
+        void EnsureCurrent()
+        {
+            if (lease is not null)
+                CheckExplicitStartCurrent(connectionCurrent, lease, ct);
+            else if (connectionCurrent?.Invoke() != true)
+                throw new InvalidOperationException("板卡连接已改变，本次操作已取消。");
+        }
         var plan = Mm3dCorrectionGridProtocol.BuildPlan(grid);
         using var channel = await CC3DAppliedCorrection.AcquireAsync(devicePath, ct, wait).ConfigureAwait(false);
         using var deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(devicePath, TimeSpan.FromSeconds(2), ct).ConfigureAwait(false);
         using var transport = transportFactory() ?? throw new IOException("CC3D transport is unavailable.");
-        if (connectionCurrent?.Invoke() != true)
-            throw new InvalidOperationException("板卡连接已改变，本次操作已取消。");
+        EnsureCurrent();
         if (!await transport.OpenAsync(devicePath, ct).ConfigureAwait(false))
             throw new IOException("Unable to open the selected CC3D channel.");
         await DrainInitialRepliesAsync(transport, ct).ConfigureAwait(false);
         uint firmware = await RequireRuntimeAuthorizationAsync(transport, ct).ConfigureAwait(false);
-        await RequireIdleBeforeConfigurationAsync(transport, ct).ConfigureAwait(false);
+        if (lease is null)
+        {
+            await RequireIdleBeforeConfigurationAsync(transport, ct).ConfigureAwait(false);
+        }
+        else
+        {
+            await CheckIdleRecoveryInputsAsync(transport, lease, inputCheck, EnsureCurrent, ct, null).ConfigureAwait(false);
+            bool owned = false;
+            try
+            {
+                await PrepareNewOperationAsync(transport, recovery,
+                    c => Task.Run(() => CheckExplicitStartCurrent(connectionCurrent, lease, c), c),
+                    () => owned = true, ct: ct).ConfigureAwait(false);
+            }
+            catch when (owned)
+            {
+                // As at an explicit start: once the recovery owns the board, a failure leaves it aborted.
+                try { await transport.WriteEp2Async(Frame(CC3DOpcode.Abort, W().I16(0)), CancellationToken.None).ConfigureAwait(false); }
+                catch (Exception cleanup) { HardwareRuntimeLog.Write("CC3D.IdleRecovery.CleanupFailed", exception: cleanup); }
+                throw;
+            }
+            await CheckIdleRecoveryInputsAsync(transport, lease, inputCheck, EnsureCurrent, ct, null).ConfigureAwait(false);
+        }
         await RequireEmptyCorrectionPoolAsync(transport, false, ct).ConfigureAwait(false);
-        if (connectionCurrent() != true)
-            throw new InvalidOperationException("板卡连接已改变，本次操作已取消。");
+        EnsureCurrent();
         long generation = CC3DAppliedCorrection.Invalidate(devicePath);
         await DownloadCorrectionGridAsync(transport, plan, ct).ConfigureAwait(false);
         var status = await RequireCorrectionActiveAfterCommitAsync(transport, ct: ct).ConfigureAwait(false);

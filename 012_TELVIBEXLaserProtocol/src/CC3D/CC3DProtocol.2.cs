@@ -118,6 +118,10 @@ internal enum CC3DExecutionMode
     RedLightPreview = 0,
     Mark = 1,
     RotaryConcurrentDarkRun = 2,
+    /// <summary>An offline compilation that is checked and never sent to a board.</summary>
+    Simulation = 3,
+    /// <summary>Dark optical positioning (focus setup): the safety checks of a run, no emission.</summary>
+    OpticalSetup = 4,
 }
 
 internal enum CC3DXYDiagnosticKind

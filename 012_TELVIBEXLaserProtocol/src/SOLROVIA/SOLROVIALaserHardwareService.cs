@@ -47,6 +47,11 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     private CancellationTokenSource? _monitorStop;
     private TaskCompletionSource<bool> _baseline = NewBaseline();
     private TELVIBEXCalibrationParams _calibration = new();
+    private bool _idleGuide;
+    private PortMonitorConfig? _idleGuideConfig;
+    /// <summary>What the idle guide last wrote; null when unknown (a run owned the laser mode since).</summary>
+    private bool? _idleGuideLit;
+    private readonly HashSet<CC3DEncoderReadout> _encoderReadouts = new();
 
     public SOLROVIALaserHardwareService()
         : this(() => CC3DBoardSelection.Create(() => new CyApiCC3DUsbTransport(usePolling: true, useOnePipe: true)))
@@ -291,6 +296,169 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             return await operation(session, ct).ConfigureAwait(false);
         }
         finally { _connectionGate.Release(); }
+    }
+
+    /// <summary>
+    /// Writes the lens correction grid to the board (path, or the opened device) outside any run,
+    /// through the executor's correction write on a channel of its own, bound to the connection
+    /// open at the call. Unless forced, a grid already confirmed on that endpoint is not written
+    /// again. With wait the write waits for the endpoint's table channel, else a busy endpoint
+    /// refuses it at once. Within an operation the caller passes its lease, input check and
+    /// recovery.
+    /// </summary>
+    internal Task ApplyLensCorrectionAsync(Mm3dCorGrid? grid, bool force, CancellationToken ct, string? path = null,
+        bool wait = false, IDisposable? lease = null, Func<ushort, bool>? inputCheck = null,
+        CC3DStartRecovery? recovery = null)
+    {
+        ArgumentNullException.ThrowIfNull(grid);
+        string devicePath = path ?? OpenedDevicePath
+            ?? throw new InvalidOperationException("The CC3D board is not connected.");
+        if (!force && CC3DAppliedCorrection.Matches(devicePath, Mm3dCorrectionGridProtocol.BuildPlan(grid)))
+            return Task.CompletedTask;
+        var generation = CaptureConnectionEpoch().Generation;
+        return CC3DHardwareExecutor.ApplyCorrectionAsync(devicePath, grid, _transportFactory,
+            () => CaptureConnectionEpoch() is (var current, true) && current == generation &&
+                string.Equals(OpenedDevicePath, devicePath, StringComparison.OrdinalIgnoreCase),
+            status => ObserveExecutionSummary(devicePath, status), wait, ct, lease, inputCheck, recovery);
+    }
+
+    /// <summary>
+    /// The idle guide: with enabled, the laser's built-in red pointer is lit while the board is
+    /// idle (the pointer mode a red-light preview uses), as long as the inputs pass the motion
+    /// rule of config; when they stop passing, or the guide is disabled, the pointer mode is
+    /// cleared. While the board is busy the run owns the laser mode and nothing is written.
+    /// </summary>
+    public void ConfigureIdleGuide(bool enabled, PortMonitorConfig config)
+    {
+        lock (_stateGate)
+        {
+            _idleGuide = enabled;
+            _idleGuideConfig = config?.DeepClone();
+            _idleGuideLit = null;
+        }
+        _ = Task.Run(() => ApplyIdleGuideAsync(force: true, CancellationToken.None));
+    }
+
+    private async Task ApplyIdleGuideAsync(bool force, CancellationToken ct)
+    {
+        try
+        {
+            await _connectionGate.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                ICC3DUsbTransport? transport;
+                bool lit;
+                lock (_stateGate)
+                {
+                    transport = _connected && !_removed && _authenticated ? _transport : null;
+                    if (transport is null || (!_idleGuide && !force)) return;
+                    bool idle = _summaryValid && (_summary & CC3DSummaryStatus.ProgramReady) != 0 &&
+                        (_summary & ~(CC3DSummaryStatus.ProgramReady | CC3DSummaryStatus.MarkReady | CC3DSummaryStatus.MarkEnd)) == 0;
+                    if (!idle) { _idleGuideLit = null; return; }
+                    lit = _idleGuide && _inputsValid && CC3DXYInputSafety.IsSafe(_inputs, _idleGuideConfig, false);
+                    if (_idleGuideLit == lit) return;
+                }
+                // Mode flags go out low byte first; 0x12 is the built-in pointer, 0 clears it.
+                await transport.WriteEp2Async(CC3DFrameCodec.EncodeRequest(CC3DOpcode.LaserSetMode,
+                    new CC3DPayloadWriter().U8(lit ? (byte)0x12 : (byte)0).U8(0).U8(0).U8(0).ToArray()), ct).ConfigureAwait(false);
+                lock (_stateGate) _idleGuideLit = lit;
+            }
+            finally { _connectionGate.Release(); }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception ex) { HardwareRuntimeLog.Write("CC3D.Service.IdleGuideFailed", exception: ex); }
+    }
+
+    /// <summary>
+    /// While the board is connected but what was last observed blocks work, reads its status and
+    /// inputs once more, so a cleared condition shows without waiting for a run; a failed read
+    /// marks the board not alive, as a failed poll does.
+    /// </summary>
+    public async Task RefreshBlockedReadinessAsync(CancellationToken ct = default)
+    {
+        var readiness = CaptureConnectionReadiness();
+        if (!readiness.Authenticated || !readiness.Present || readiness.IsReady) return;
+        try
+        {
+            var (summary, inputs) = await ReadOnlyConnectionAsync(async token =>
+            {
+                ICC3DUsbTransport transport;
+                lock (_stateGate) transport = _transport!;
+                var status = await ReadSummaryAsync(transport, token).ConfigureAwait(false);
+                return (status, await ReadInputsAsync(transport, token).ConfigureAwait(false));
+            }, ct).ConfigureAwait(false);
+            lock (_stateGate) { _alive = true; _summary = summary; _summaryValid = true; }
+            Observe(inputs, false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception ex)
+        {
+            lock (_stateGate) _alive = false;
+            HardwareRuntimeLog.Write("CC3D.Service.ReadinessRefreshFailed", exception: ex);
+        }
+    }
+
+    /// <summary>
+    /// The product serial of the opened board, the one its production path carries; it fails
+    /// when no board is connected or the path carries none.
+    /// </summary>
+    public Task<string> ReadProductSerialNumberAsync(CancellationToken ct = default) =>
+        ReadOnlyConnectionAsync(_ =>
+        {
+            string serial = BoardSerialNumber;
+            return string.IsNullOrWhiteSpace(serial)
+                ? throw new InvalidOperationException("The CC3D board carries no serial number.")
+                : Task.FromResult(serial);
+        }, ct);
+
+    /// <summary>
+    /// A reader of one encoder input over this connection. While a run samples the encoders on
+    /// its own channel (CreateEncoderObserver), the reader hands on the run's latest sample
+    /// instead of querying the board.
+    /// </summary>
+    internal CC3DEncoderReadout CreateEncoderReadout(RotaryEncoderInput input)
+    {
+        var readout = new CC3DEncoderReadout(this, input);
+        lock (_stateGate) _encoderReadouts.Add(readout);
+        return readout;
+    }
+
+    internal void ReleaseEncoderReadout(CC3DEncoderReadout readout)
+    {
+        lock (_stateGate) _encoderReadouts.Remove(readout);
+    }
+
+    /// <summary>Queries the encoder snapshot of input on the open connection.</summary>
+    internal Task<RotaryEncoderReadout> ReadEncoderAsync(RotaryEncoderInput input, CancellationToken ct) =>
+        ReadOnlyConnectionAsync(async token =>
+        {
+            ICC3DUsbTransport transport;
+            lock (_stateGate) transport = _transport!;
+            byte[] response = await ExchangeAsync(transport, CC3DEncoderReadProtocol.Query(input), token).ConfigureAwait(false);
+            return CC3DEncoderReadProtocol.Decode(input, response, DateTimeOffset.UtcNow);
+        }, ct);
+
+    /// <summary>
+    /// An observer for a run on this connection: it samples the inputs the open readers read and
+    /// hands each sample to them, while the connection open at creation is still current.
+    /// </summary>
+    internal CC3DEncoderObserver CreateEncoderObserver()
+    {
+        var generation = CaptureConnectionEpoch().Generation;
+        return new CC3DEncoderObserver(
+            () =>
+            {
+                lock (_stateGate)
+                    return _encoderReadouts.Select(r => r.Input).Where(i => i != RotaryEncoderInput.None).Distinct().ToArray();
+            },
+            () => CaptureConnectionEpoch() is (var current, true) && current == generation,
+            sample =>
+            {
+                CC3DEncoderReadout[] readers;
+                lock (_stateGate) readers = _encoderReadouts.Where(r => r.Input == sample.Input).ToArray();
+                foreach (var reader in readers) reader.Publish(sample);
+            },
+            ex => HardwareRuntimeLog.Write("CC3D.Service.EncoderObserveFailed", exception: ex));
     }
 
     public void Initialize()
@@ -600,6 +768,7 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
                 lock (_stateGate) { _alive = true; _summary = summary; _summaryValid = true; }
                 Observe(inputs, first);
                 first = false;
+                await ApplyIdleGuideAsync(force: false, token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
