@@ -56,4 +56,15 @@ public class CC3DServiceSafetyTests
             service.PrepareExplicitStartAsync(CC3DStandInBoard.DevicePath, lease, _ => true, default));
         Assert.Contains("板卡连接已改变", failure.Message);
     }
+
+    [Fact]
+    public async Task AnOperationsLensCorrectionOnABoardThatIsNotConnectedIsRefusedBeforeTheBoardIsReached()
+    {
+        using var service = Service();
+        using var lease = new System.IO.MemoryStream();
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            service.ApplyLensCorrectionAsync(TELVIBEX.Core.Laser.Calibration.Mm3dCorGrid.Identity, false, default,
+                CC3DStandInBoard.DevicePath, true, lease, _ => true, CC3DStartRecovery.ForLease(lease, CC3DStandInBoard.DevicePath)));
+        Assert.Contains("板卡连接已改变", failure.Message);
+    }
 }

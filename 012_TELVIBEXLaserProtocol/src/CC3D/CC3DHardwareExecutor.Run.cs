@@ -98,6 +98,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 throw new InvalidOperationException("板卡连接已改变，本次操作已取消。");
         }
         var plan = Mm3dCorrectionGridProtocol.BuildPlan(grid);
+        EnsureCurrent();
         using var channel = await CC3DAppliedCorrection.AcquireAsync(devicePath, ct, wait).ConfigureAwait(false);
         using var deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(devicePath, TimeSpan.FromSeconds(2), ct).ConfigureAwait(false);
         using var transport = transportFactory() ?? throw new IOException("CC3D transport is unavailable.");
