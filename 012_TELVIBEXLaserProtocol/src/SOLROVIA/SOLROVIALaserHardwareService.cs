@@ -358,6 +358,11 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
                     lit = _idleGuide && _inputsValid && CC3DXYInputSafety.IsSafe(_inputs, _idleGuideConfig, false);
                     if (_idleGuideLit == lit) return;
                 }
+                // A run holds the device lock for its whole length; then the run owns the laser mode.
+                CC3DFirmwareDeviceLock deviceLock;
+                try { deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(_openedDevicePath!, TimeSpan.Zero, ct).ConfigureAwait(false); }
+                catch (IOException) { return; }
+                using var held = deviceLock;
                 // Mode flags go out low byte first; 0x12 is the built-in pointer, 0 clears it.
                 await transport.WriteEp2Async(CC3DFrameCodec.EncodeRequest(CC3DOpcode.LaserSetMode,
                     new CC3DPayloadWriter().U8(lit ? (byte)0x12 : (byte)0).U8(0).U8(0).U8(0).ToArray()), ct).ConfigureAwait(false);
