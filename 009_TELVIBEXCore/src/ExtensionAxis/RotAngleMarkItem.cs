@@ -8,7 +8,7 @@ namespace TELVIBEX.Core.ExtensionAxis
     /// <summary>
     /// 旋转角度打标项：图形、轨迹、旋转角度及所用笔号
     /// </summary>
-    public sealed class RotAngleMarkItem
+    public class RotAngleMarkItem
     {
         /// <summary>
         /// All members are init-only, so an item cannot be changed after it is created.

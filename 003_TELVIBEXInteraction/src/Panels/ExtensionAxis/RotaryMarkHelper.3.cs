@@ -30,7 +30,7 @@ public static partial class RotaryMarkHelper
         }
         // Reference shapes only define the surface and are never marked, so they are dropped
         // before any checks. A list holding nothing but references fails with its own message.
-        bodies = bodies.Where(static body => body.Shape is not RotarySurfaceReferenceShape).ToArray();
+        bodies = bodies.Where(static body => !WorkspaceController.IsReferenceOnlyModel(body)).ToArray();
         if (bodies.Count == 0)
         {
             throw new InvalidOperationException("没有可加工的曲面图形；参考实体本身不是待标图形。");

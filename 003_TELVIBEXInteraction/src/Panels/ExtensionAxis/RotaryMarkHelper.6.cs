@@ -210,6 +210,67 @@ public static partial class RotaryMarkHelper
     }
 
     /// <summary>
+    /// 已备轨迹按旋转标刻的旧版直发路径：与图形路径相同，只是轨迹由调用方给出（先复制，不改动调用方的轨迹）。
+    /// </summary>
+    private static async Task<bool> ExecuteRotaryTrackMarkAsLegacyAsync(
+        ExtensionAxisConfig cylindricalConfig,
+        Func<Body?>? paramBodyProvider,
+        Func<bool>? cylindricalProjectionEnabled,
+        IReadOnlyList<LaserTrack> sourceTracks,
+        CancellationToken ct,
+        Action? onAfterMark)
+    {
+        try
+        {
+            var hardware = LaserHardwareServiceFactory.Instance;
+            if (hardware == null) return false;
+            if (sourceTracks == null || sourceTracks.Count == 0) return false;
+
+            var paramBody = paramBodyProvider?.Invoke();
+            int penIndex = paramBody?.PenNumber ?? 0;
+            var pen = CoreContext.Current?.Document?.Pens?.GetPen(penIndex);
+
+            var tracks = sourceTracks.Where(t => t != null).Select(t => t.DeepClone()).ToList();
+            ObjectProcessSnapshot.EnsureCaptured(paramBody?.Shape, tracks, null);
+            tracks = ObjectMarkingParticipation.FilterTracks(tracks);
+            if (tracks.Count == 0) return false;
+
+            tracks = SketchConverter.StitchAdjacentTracks(tracks, 0.01);
+            if (tracks.Count == 0) return false;
+
+            ApplyCylindricalProjectionIfConfigured(tracks, cylindricalConfig, cylindricalProjectionEnabled?.Invoke() ?? true);
+            var groups = BuildLegacyProcessGroups(
+                tracks, paramBody?.Shape, paramBody?.Shape, pen, LaserDeviceState.CurrentType, "Ruler segment");
+
+            bool vectorPointMode = pen is not null
+                ? pen.VectorPointMode
+                : (paramBody?.Shape as IEngravable)?.Engraving?.VectorPointMode == true;
+            var config = new TELVIBEXMarkingConfig
+            {
+                VectorPointMode = vectorPointMode
+            };
+
+            bool success = await MarkGroupsAsync(hardware, groups, config, ct);
+            try { onAfterMark?.Invoke(); } catch { }
+            return !ct.IsCancellationRequested && success;
+        }
+        catch (OperationCanceledException)
+        {
+            try { onAfterMark?.Invoke(); } catch { }
+            return false;
+        }
+        catch (RotaryCc3dOutputHost.HistoryPreflightException)
+        {
+            throw;
+        }
+        catch (Exception)
+        {
+            if (RotaryCc3dOutputHost.CurrentOwner is SupRulerController) throw;
+            return false;
+        }
+    }
+
+    /// <summary>
     /// 分段批量标刻的旧版直发路径：每个有效条目生成一段，空条目的移动角度
     /// 并入上一段，保证后续段的角度仍然对齐。
     /// </summary>

@@ -862,6 +862,7 @@ public static partial class RotaryMarkHelper
         CreateRealMarkForTracks(Func<Body?>? paramBodyProvider, Action? onAfterMark = null,
             ExtensionAxisConfig? cylindricalConfig = null, Func<bool>? cylindricalProjectionEnabled = null)
     {
+#if false // the same run written against the old track and pen-group model (per-track pen configs and attributes, rotary move pulses, ruler output log); the copy built is ExecuteRotaryTrackMarkAsLegacyAsync (RotaryMarkHelper.6.cs)
         return async (tracks, ct) =>
         {
             try
@@ -986,6 +987,10 @@ public static partial class RotaryMarkHelper
             }
             return false;
         };
+#else
+        return (tracks, ct) => ExecuteRotaryTrackMarkAsLegacyAsync(
+            cylindricalConfig!, paramBodyProvider, cylindricalProjectionEnabled, tracks, ct, onAfterMark);
+#endif
     }
 
     private static List<TELVIBEXPenGroup> BuildPenGroups(
