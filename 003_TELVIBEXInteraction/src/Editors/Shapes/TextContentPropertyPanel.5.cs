@@ -257,6 +257,8 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
             BarcodeFormat.Codabar => "A123456A",
             BarcodeFormat.Code39 => "ABC123",
             BarcodeFormat.PostbarCBC => "A",
+            BarcodeFormat.GS1Databar14 => "[01]69012345678925",
+            BarcodeFormat.GS1Databar14Stacked => "[01]69012345678925",
             BarcodeFormat.DataMatrix => "123456",
             BarcodeFormat.MaxiCode => "123456",
             _ => "123456"

@@ -87,7 +87,15 @@ public partial class TextContentPropertyPanel
     /// (the target becomes a barcode, whose text takes a TrueType font). The dot-matrix and code
     /// kinds have no label resource, so they carry the catalog's and the code dialog's names.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<FontTypeOption> FontTypes { get; } =
+    public System.Collections.Generic.IReadOnlyList<FontTypeOption> FontTypes =>
+        AllowBarcodeConversion ? _FontTypes : _FontTypes.Where(option => !option.IsBarcodeFont).ToList();
+
+    /// <summary>
+    /// False where the host keeps its targets texts (the rotary text dialog): the code kind is not offered.
+    /// </summary>
+    public bool AllowBarcodeConversion { get; init; } = true;
+
+    private readonly System.Collections.Generic.IReadOnlyList<FontTypeOption> _FontTypes =
     [
         new() { DisplayName = TELVIBEX.Resources.Localization.Tr.T("Text_TtfDoubleLine"), Type = TextFontType.TrueType },
         new() { DisplayName = TELVIBEX.Resources.Localization.Tr.T("Text_ShxSingleLine"), Type = TextFontType.Shx },
