@@ -19,7 +19,7 @@ public class SelectionTests
             model.Add(bodies[i], true);
         }
         model.UndoHandler.Commit();
-        return (new WorkspaceController(model.Workspaces[0]), bodies[0], bodies[1], bodies[2]);
+        return (new WorkspaceController(model.Workspaces[0]).WithoutEditors(), bodies[0], bodies[1], bodies[2]);
     }
 
     /// <summary>
