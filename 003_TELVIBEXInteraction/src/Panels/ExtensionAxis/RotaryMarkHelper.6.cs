@@ -145,11 +145,43 @@ public static partial class RotaryMarkHelper
     /// <summary>
     /// 图形轮廓按旋转标刻的旧版直发路径：把整个图形的轨迹作为一段发送。
     /// </summary>
-    private static async Task<bool> ExecuteRotaryShapeMarkAsLegacyAsync(
+    private static Task<bool> ExecuteRotaryShapeMarkAsLegacyAsync(
         ExtensionAxisConfig cylindricalConfig,
         Func<Body?>? paramBodyProvider,
         Func<bool>? cylindricalProjectionEnabled,
         TopoDS_Shape shape,
+        CancellationToken ct,
+        Action? onAfterMark)
+        => ExecuteRotaryStrokesMarkAsLegacyAsync(cylindricalConfig, paramBodyProvider, cylindricalProjectionEnabled,
+            shape == null || shape.IsNull() ? null : () => RotaryWorkAreaSession.ShapeStrokes(shape),
+            "RotText segment", ct, onAfterMark);
+
+    /// <summary>
+    /// 已备轨迹按旋转标刻的旧版直发路径：与图形路径相同，只是轨迹由调用方给出（先复制，不改动调用方的轨迹）。
+    /// </summary>
+    private static Task<bool> ExecuteRotaryTrackMarkAsLegacyAsync(
+        ExtensionAxisConfig cylindricalConfig,
+        Func<Body?>? paramBodyProvider,
+        Func<bool>? cylindricalProjectionEnabled,
+        IReadOnlyList<LaserTrack> sourceTracks,
+        CancellationToken ct,
+        Action? onAfterMark)
+        => ExecuteRotaryStrokesMarkAsLegacyAsync(cylindricalConfig, paramBodyProvider, cylindricalProjectionEnabled,
+            sourceTracks == null || sourceTracks.Count == 0
+                ? null
+                : () => sourceTracks.Where(t => t != null).Select(t => t.DeepClone()).ToList(),
+            "Ruler segment", ct, onAfterMark);
+
+    /// <summary>
+    /// The legacy direct send of both: the strokes (none: nothing to mark) are filtered, stitched,
+    /// projected onto the cylinder and sent as one segment.
+    /// </summary>
+    private static async Task<bool> ExecuteRotaryStrokesMarkAsLegacyAsync(
+        ExtensionAxisConfig cylindricalConfig,
+        Func<Body?>? paramBodyProvider,
+        Func<bool>? cylindricalProjectionEnabled,
+        Func<List<LaserTrack>>? strokes,
+        string segmentLabel,
         CancellationToken ct,
         Action? onAfterMark)
     {
@@ -157,14 +189,14 @@ public static partial class RotaryMarkHelper
         {
             var hardware = LaserHardwareServiceFactory.Instance;
             if (hardware == null) return false;
-            if (shape == null || shape.IsNull()) return false;
+            if (strokes == null) return false;
 
             var paramBody = paramBodyProvider?.Invoke();
             // Without a parameter body, pen 0 is used.
             int penIndex = paramBody?.PenNumber ?? 0;
             var pen = CoreContext.Current?.Document?.Pens?.GetPen(penIndex);
 
-            var tracks = RotaryWorkAreaSession.ShapeStrokes(shape);
+            var tracks = strokes();
             // The snapshot is captured from the unfiltered strokes, before participation filtering
             // drops any.
             ObjectProcessSnapshot.EnsureCaptured(paramBody?.Shape, tracks, null);
@@ -177,7 +209,7 @@ public static partial class RotaryMarkHelper
             // Projection is treated as enabled when no provider is given.
             ApplyCylindricalProjectionIfConfigured(tracks, cylindricalConfig, cylindricalProjectionEnabled?.Invoke() ?? true);
             var groups = BuildLegacyProcessGroups(
-                tracks, paramBody?.Shape, paramBody?.Shape, pen, LaserDeviceState.CurrentType, "RotText segment");
+                tracks, paramBody?.Shape, paramBody?.Shape, pen, LaserDeviceState.CurrentType, segmentLabel);
 
             bool vectorPointMode = pen is not null
                 ? pen.VectorPointMode
@@ -204,67 +236,6 @@ public static partial class RotaryMarkHelper
         {
             // While a SupRulerController owns the output host, failures propagate to it instead of
             // being reduced to false.
-            if (RotaryCc3dOutputHost.CurrentOwner is SupRulerController) throw;
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// 已备轨迹按旋转标刻的旧版直发路径：与图形路径相同，只是轨迹由调用方给出（先复制，不改动调用方的轨迹）。
-    /// </summary>
-    private static async Task<bool> ExecuteRotaryTrackMarkAsLegacyAsync(
-        ExtensionAxisConfig cylindricalConfig,
-        Func<Body?>? paramBodyProvider,
-        Func<bool>? cylindricalProjectionEnabled,
-        IReadOnlyList<LaserTrack> sourceTracks,
-        CancellationToken ct,
-        Action? onAfterMark)
-    {
-        try
-        {
-            var hardware = LaserHardwareServiceFactory.Instance;
-            if (hardware == null) return false;
-            if (sourceTracks == null || sourceTracks.Count == 0) return false;
-
-            var paramBody = paramBodyProvider?.Invoke();
-            int penIndex = paramBody?.PenNumber ?? 0;
-            var pen = CoreContext.Current?.Document?.Pens?.GetPen(penIndex);
-
-            var tracks = sourceTracks.Where(t => t != null).Select(t => t.DeepClone()).ToList();
-            ObjectProcessSnapshot.EnsureCaptured(paramBody?.Shape, tracks, null);
-            tracks = ObjectMarkingParticipation.FilterTracks(tracks);
-            if (tracks.Count == 0) return false;
-
-            tracks = SketchConverter.StitchAdjacentTracks(tracks, 0.01);
-            if (tracks.Count == 0) return false;
-
-            ApplyCylindricalProjectionIfConfigured(tracks, cylindricalConfig, cylindricalProjectionEnabled?.Invoke() ?? true);
-            var groups = BuildLegacyProcessGroups(
-                tracks, paramBody?.Shape, paramBody?.Shape, pen, LaserDeviceState.CurrentType, "Ruler segment");
-
-            bool vectorPointMode = pen is not null
-                ? pen.VectorPointMode
-                : (paramBody?.Shape as IEngravable)?.Engraving?.VectorPointMode == true;
-            var config = new TELVIBEXMarkingConfig
-            {
-                VectorPointMode = vectorPointMode
-            };
-
-            bool success = await MarkGroupsAsync(hardware, groups, config, ct);
-            try { onAfterMark?.Invoke(); } catch { }
-            return !ct.IsCancellationRequested && success;
-        }
-        catch (OperationCanceledException)
-        {
-            try { onAfterMark?.Invoke(); } catch { }
-            return false;
-        }
-        catch (RotaryCc3dOutputHost.HistoryPreflightException)
-        {
-            throw;
-        }
-        catch (Exception)
-        {
             if (RotaryCc3dOutputHost.CurrentOwner is SupRulerController) throw;
             return false;
         }
