@@ -382,19 +382,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (plan.HasPolishing && capture.WorldTopZMm is null)
                     capture = PlaceLegacyPolishingDatum(capture,
                         sources.Bodies[index].GetTransformation());
-                // A null list means every plane is eligible. Filtering applies only with an own
-                // ordinary policy or a non-legacy program.
-                int[]? eligiblePlanes = layerRequest.OwnOrdinaryPolicy || !liveSourceOptions.Program.IsLegacy
-                    ? EligibleSourceLayers(capture.RelativePlanesMm, capture.WorldPlanesMm, liveSourceOptions)
-                    : null;
-                plan.Add(new OrdinaryReliefLayerPlan.Source(capture.WorldPlanesMm,
-                        capture.RelativePlanesMm,
-                        capture.WorldTopZMm, capture.WorldBottomZMm, capture.ReadLayers,
-                        (capture.MinX, capture.MaxX, capture.MinY, capture.MaxY),
-                        eligiblePlanes,
-                        layerRequest.OwnOrdinaryPolicy ? layerRequest.CleaningEveryNLayers : null,
-                        index, live.SliceHeight, liveSourceOptions.Program,
-                        (run, token) => readRun(run, token)));
+                AddSliceSource(plan, capture, readRun, layerRequest, liveSourceOptions, index, live.SliceHeight);
 
             }
             return plan;
@@ -413,8 +401,17 @@ namespace TELVIBEX.Interaction.Panels.Relief
             options.HonorWorldXY = true;
             var live = TELVIBEX.Core.Shapes.ReliefSliceShape.Create(
                 TELVIBEX.Core.Relief.ReliefSlicer.CaptureStack(triangles, options));
-            var capture = live.CapturePlan(options);
-            var readRun = live.CaptureRunReader(options);
+            AddSliceSource(plan, live.CapturePlan(options), live.CaptureRunReader(options), request, options, -1, live.SliceHeight);
+        }
+
+        /// <summary>
+        /// Adds one captured slice stack to the plan. A null list of eligible planes means every
+        /// plane is eligible: filtering applies only with an own ordinary policy or a non-legacy program.
+        /// </summary>
+        private static void AddSliceSource(OrdinaryReliefLayerPlan plan, TELVIBEX.Core.Relief.ReliefSlicePlan capture,
+            Func<TELVIBEX.Core.Relief.ReliefProcessingRun, CancellationToken, IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>> readRun,
+            ReliefMarkRequest request, TELVIBEX.Core.Relief.ReliefSliceOptions options, int index, double sliceHeight)
+        {
             int[]? eligiblePlanes = request.OwnOrdinaryPolicy || !options.Program.IsLegacy
                 ? EligibleSourceLayers(capture.RelativePlanesMm, capture.WorldPlanesMm, options)
                 : null;
@@ -424,7 +421,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     (capture.MinX, capture.MaxX, capture.MinY, capture.MaxY),
                     eligiblePlanes,
                     request.OwnOrdinaryPolicy ? request.CleaningEveryNLayers : null,
-                    -1, live.SliceHeight, options.Program,
+                    index, sliceHeight, options.Program,
                     (run, token) => readRun(run, token)));
         }
 

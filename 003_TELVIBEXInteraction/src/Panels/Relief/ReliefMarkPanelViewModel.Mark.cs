@@ -31,6 +31,34 @@ namespace TELVIBEX.Interaction.Panels.Relief
             _photoMarkController = controller;
         }
 
+        /// <summary>
+        /// Reports how a run in its marking window ended. A controller error outranks cancellation;
+        /// if the controller callback never fired, ctrl is null and the outcome depends only on
+        /// the token.
+        /// </summary>
+        private void _ReportMarkOutcome(ReliefMarkingWindow wnd, ReliefMarkController? ctrl,
+            CancellationTokenSource cts, int last)
+        {
+            if (ctrl != null && ctrl.State == ReliefRunState.Error)
+            {
+                wnd.MarkFinished(true, last, ctrl.LastError);
+                Status = string.Format(
+            _txS(
+                "ReliefVm_Status_MarkingAborted",
+                "标刻中止：{0}"), ctrl.LastError ?? _txS("ReliefVm_UnknownError", "未知错误"));
+            }
+            else if (cts.IsCancellationRequested)
+            {
+                wnd.MarkFinished(true, last, null);
+                Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+            }
+            else
+            {
+                wnd.MarkFinished(false, last, null);
+                Status = _txS("ReliefVm_Status_MarkingComplete", "标刻完成");
+            }
+        }
+
         /// <summary>Pauses the run when its window closes while it is still slicing or marking.</summary>
         private bool _TryPauseForManagedMarkingWindowClose()
         {
@@ -169,26 +197,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     },
                     operationLease);
 
-                // A controller error outranks cancellation. If the controller callback never
-                // fired, ctrl stays null and the outcome depends only on the token.
-                if (ctrl != null && ctrl.State == ReliefRunState.Error)
-                {
-                    resW.MarkFinished(true, resLast, ctrl.LastError);
-                    Status = string.Format(
-                _txS(
-                    "ReliefVm_Status_MarkingAborted",
-                    "标刻中止：{0}"), ctrl.LastError ?? _txS("ReliefVm_UnknownError", "未知错误"));
-                }
-                else if (cts.IsCancellationRequested)
-                {
-                    resW.MarkFinished(true, resLast, null);
-                    Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
-                }
-                else
-                {
-                    resW.MarkFinished(false, resLast, null);
-                    Status = _txS("ReliefVm_Status_MarkingComplete", "标刻完成");
-                }
+                _ReportMarkOutcome(resW, ctrl, cts, resLast);
             }
             catch (OperationCanceledException)
             {
@@ -270,23 +279,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     c => ctrl = c,
                     operationLease);
 
-                // As in photo marking, a controller error outranks cancellation.
-                if (ctrl != null && ctrl.State == ReliefRunState.Error)
-                {
-                    wnd.MarkFinished(true, last, ctrl.LastError);
-                    Status = string.Format(_txS("ReliefVm_Status_MarkingAborted", "标刻中止：{0}"),
-                        ctrl.LastError ?? _txS("ReliefVm_UnknownError", "未知错误"));
-                }
-                else if (cts.IsCancellationRequested)
-                {
-                    wnd.MarkFinished(true, last, null);
-                    Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
-                }
-                else
-                {
-                    wnd.MarkFinished(false, last, null);
-                    Status = _txS("ReliefVm_Status_MarkingComplete", "标刻完成");
-                }
+                _ReportMarkOutcome(wnd, ctrl, cts, last);
             }
             catch (OperationCanceledException)
             {

@@ -75,23 +75,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     c => ctrl = c,
                     operationLease);
 
-                // A controller error outranks cancellation.
-                if (ctrl != null && ctrl.State == ReliefRunState.Error)
-                {
-                    wnd.MarkFinished(true, last, ctrl.LastError);
-                    Status = string.Format(_txS("ReliefVm_Status_MarkingAborted", "标刻中止：{0}"),
-                        ctrl.LastError ?? _txS("ReliefVm_UnknownError", "未知错误"));
-                }
-                else if (cts.IsCancellationRequested)
-                {
-                    wnd.MarkFinished(true, last, null);
-                    Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
-                }
-                else
-                {
-                    wnd.MarkFinished(false, last, null);
-                    Status = _txS("ReliefVm_Status_MarkingComplete", "标刻完成");
-                }
+                _ReportMarkOutcome(wnd, ctrl, cts, last);
             }
             catch (OperationCanceledException)
             {
