@@ -1,0 +1,65 @@
+using System.IO;
+using TELVIBEX.Window.SystemParameters;
+using Xunit;
+
+namespace TELVIBEX.Tests.Window;
+
+/// <summary>
+/// The calibration wizard's trial plans, built from its measurement rows.
+/// </summary>
+public class Mm3dCalibrationPatternTests
+{
+    /// <summary>A 3 × 3 grid at -10, 0 and 10 mm, row by row; row Ids 1 to 9.</summary>
+    private static List<Mm3dWizardMeasurementRow> Grid() =>
+    [
+        .. new[] { -10d, 0, 10 }.SelectMany(y => new[] { -10d, 0, 10 }.Select(x => (x, y)))
+            .Select((p, i) => new Mm3dWizardMeasurementRow { Id = i + 1, TargetX = p.x, TargetY = p.y, TargetZ = 2 }),
+    ];
+
+    private static Mm3dCalibrationWizardState GridState() => new()
+    {
+        Method = Mm3dWizardMethod.Grid,
+        Revision = 4,
+        Trial = new Mm3dWizardTrialSettings { Pattern = Mm3dWizardPattern.Line, FeatureSizeMm = 2, FillSpacingMm = 0.1 },
+    };
+
+    /// <summary>
+    /// A complete grid of one focus is trialled as whole lines: one per grid row, then one per
+    /// column, each a stroke of its own at the shared focus and the rows' design height.
+    /// </summary>
+    [Fact]
+    public void GridTrialDrawsEachGridLineWholeAtTheSharedFocus()
+    {
+        var plan = Mm3dCalibrationPatternBuilder.Build(Mm3dWizardStage.Xy, GridState(), Grid(), _ => 5);
+
+        Assert.Equal(Mm3dWizardStage.Xy, plan.Stage);
+        Assert.Equal(4, plan.Revision);
+        var strokes = plan.Points.Chunk(2).ToArray();
+        Assert.Equal(6, strokes.Length);
+        Assert.All(strokes, stroke => Assert.True(stroke[0].StartStroke && !stroke[1].StartStroke));
+        Assert.All(plan.Points, point => Assert.True(point is { Z: 5, DesignZMm: 2 }));
+        Assert.Equal([(-10d, -10d, 10d, -10d), (10d, -10d, 10d, 10d)],
+            new[] { strokes[0], strokes[^1] }.Select(s => (s[0].X, s[0].Y, s[1].X, s[1].Y)));
+    }
+
+    /// <summary>
+    /// Whole lines need every X paired with every Y and one focus for all rows; rows must be
+    /// told apart by their Ids. Each is refused before anything is drawn.
+    /// </summary>
+    [Fact]
+    public void IncompleteGridsMixedFocusAndRepeatedRowIdsAreRefused()
+    {
+        var missing = Grid();
+        missing.RemoveAt(4);
+        Assert.Throws<InvalidDataException>(() =>
+            Mm3dCalibrationPatternBuilder.Build(Mm3dWizardStage.Xy, GridState(), missing, _ => 5));
+
+        Assert.Throws<InvalidDataException>(() =>
+            Mm3dCalibrationPatternBuilder.Build(Mm3dWizardStage.Xy, GridState(), Grid(), row => row.Id));
+
+        var repeated = Grid();
+        repeated[8].Id = 1;
+        Assert.Throws<InvalidDataException>(() =>
+            Mm3dCalibrationPatternBuilder.Build(Mm3dWizardStage.Validation, GridState(), repeated, _ => 5));
+    }
+}
