@@ -269,6 +269,72 @@ namespace TELVIBEX.Interaction
                 distanceMm, repeatCount, inside, arcCorner, deleteOriginal);
         }
 
+        /// <summary>
+        /// The curve cleanup dialog's short-line pass: lines no longer than thresholdMm are removed
+        /// from the selected path curves; a short line of an open path only where it stands alone
+        /// inside a closed figure. One undo step.
+        /// </summary>
+        public static (int ShortRemoved, int DuplicatesRemoved, int OverlapsRemoved) ApplyCleanup(double? thresholdMm)
+            => _ApplyCurveCleanup(thresholdMm, false);
+
+        /// <summary>
+        /// The curve cleanup dialog's overlap pass: geometry that a selected path curve draws twice
+        /// is kept once. A path repeated whole counts as a duplicate, one repeated in part as an
+        /// overlap. One undo step.
+        /// </summary>
+        public static (int ShortRemoved, int DuplicatesRemoved, int OverlapsRemoved) ApplyOverlapCleanup()
+            => _ApplyCurveCleanup(null, true);
+
+        private static (int ShortRemoved, int DuplicatesRemoved, int OverlapsRemoved) _ApplyCurveCleanup(double? thresholdMm, bool overlaps)
+        {
+            var context = InteractiveContext.Current;
+            var document = context?.Document;
+            var selection = context?.WorkspaceController?.Selection;
+            if (document == null || selection == null)
+                return (0, 0, 0);
+
+            // Every curve is cleaned, in its own coordinates, before the document changes, so a
+            // refused input leaves all of them as they were.
+            int shortRemoved = 0, duplicatesRemoved = 0, overlapsRemoved = 0;
+            var cleaned = new List<(Body Body, List<CurvePath> Paths)>();
+            foreach (var body in selection.SelectedEntities.OfType<Body>().Where(b => b.Shape is PathCurve))
+            {
+                var result = CurveCleanup.Clean(((PathCurve)body.Shape).GetCurvePaths(), thresholdMm, overlaps, true,
+                    completedPath: (_, outputs, _, pathOverlaps) =>
+                    {
+                        if (outputs.Count == 0 && pathOverlaps > 0)
+                            duplicatesRemoved++;
+                        else
+                            overlapsRemoved += pathOverlaps;
+                    });
+                shortRemoved += result.ShortSegments;
+                if (result.Changed)
+                    cleaned.Add((body, result.Paths));
+            }
+            if (cleaned.Count == 0)
+                return (shortRemoved, duplicatesRemoved, overlapsRemoved);
+
+            // Earlier pending edits are sealed first, so the cleanup is an undo step of its own.
+            var undoHandler = document.UndoHandler;
+            if (undoHandler.CreatePendingCheckpoint() != 0)
+                undoHandler.Commit();
+            using (new ProcessingScope(null, "Curve cleanup", MessageHandler.ProcessingKind.Modify))
+            {
+                foreach (var (body, paths) in cleaned.Where(c => c.Paths.Count > 0))
+                    ((PathCurve)body.Shape).SetCurvePaths(paths);
+                // A curve with nothing left is deselected and deleted.
+                var emptied = cleaned.Where(c => c.Paths.Count == 0).Select(c => (InteractiveEntity)c.Body).ToArray();
+                if (emptied.Length > 0)
+                {
+                    selection.ChangeEntitySelection(Array.Empty<InteractiveEntity>(), emptied);
+                    document.SafeDelete(emptied);
+                }
+                undoHandler.Commit();
+            }
+            context.WorkspaceController?.Invalidate();
+            return (shortRemoved, duplicatesRemoved, overlapsRemoved);
+        }
+
 
         private static IReadOnlyList<Pnt2d[]>? _TransformOffsetPolylines(
             IReadOnlyList<Pnt2d[]>? localPolylines,

@@ -105,9 +105,9 @@ internal static class ReliefDemoRunner
             var import = ReliefModelImportService.AttachMesh(
                 triangles,
                 spec.ResolvedStlPath,
-                registerInDocument: false,
-                centerOnFieldOrigin: spec.CenterOnField,
-                target: model);
+                grayscale: false,
+                centerOnField: spec.CenterOnField,
+                viewModel: model);
             if (!import.Success)
             {
                 HardwareRuntimeLog.Write("Demo.Relief.ImportFailed", import.Error!,

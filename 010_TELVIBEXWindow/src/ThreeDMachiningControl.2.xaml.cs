@@ -124,7 +124,7 @@ namespace TELVIBEX.Window
                 stages["selectionSyncMs"] = Measure(() =>
                 {
                     ReliefVm.SyncWithSelection();
-                    TrySelectRepairArtifacts();
+                    TELVIBEX.Interaction.InteractiveContext.Current?.WorkspaceController?.Selection?.Update();
                 });
                 stages["materialUiMs"] = Measure(RefreshImportedModelUi);
                 if (_objectWorkflow)

@@ -110,12 +110,21 @@ namespace TELVIBEX.Window
                     dlg.Title,
                     vm,
                     Tr.T(grayscale ? "ThreeD_Status_PrepareImportGrayscale" : "ThreeD_Status_PrepareImportStl"),
-                    progress => Full.Machining.ReliefLayerBandBake.ImportAsync(
-                        dlg.FileName,
-                        vm,
-                        requestedProcessModeIndex,
-                        fit,
-                        progress));
+                    progress => grayscale
+                        ? ReliefModelImportService.ImportGrayscaleAsync(
+                            dlg.FileName,
+                            vm.ImageWidthMm,
+                            vm.TotalDepthMm,
+                            vm.InvertGray,
+                            vm,
+                            progress)
+                        : ReliefModelImportService.ImportStlAsync(
+                            dlg.FileName,
+                            true,
+                            vm,
+                            progress,
+                            fit,
+                            requestedProcessModeIndex));
             // Null means the import never began because another one was running, so no message is
             // shown.
             if (result is null)
@@ -242,6 +251,39 @@ namespace TELVIBEX.Window
                 // The incoming lease is disposed here whatever the gate returned.
                 routedLaunchLease?.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Commits the typed layer height (or waits for the commit already in flight) and marks it
+        /// handled. Once it has been applied, the mark that was asked for starts, unless a stop, a
+        /// reload of the panel or another document, selection or edit target came in between. The
+        /// mark is queued behind this run, so it takes the gate once this run's lease is released.
+        /// </summary>
+        private async Task ApplyLayerHeightIfCommittedAsync(
+            Body? body,
+            int stopVersion,
+            int loadVersion,
+            Model? document,
+            object[]? selection)
+        {
+            var edit = ReliefLayerHeightEditor.CommitAsync(WizardReliefLayerHeightBox);
+            bool committed;
+            try
+            {
+                committed = await edit;
+            }
+            finally
+            {
+                _lastHandledLayerEdit = edit;
+            }
+            var context = InteractiveContext.Current;
+            if (!committed || stopVersion != _zStopVersion || loadVersion != _wizardLoadVersion ||
+                document != context?.Document ||
+                !ReferenceEquals(body, ReliefVm.GetLayerHeightEditTarget()) ||
+                !(context?.WorkspaceController?.Selection?.SelectedEntities.Cast<object>() ?? Enumerable.Empty<object>())
+                    .SequenceEqual(selection ?? Array.Empty<object>()))
+                return;
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => StartPreparedReliefMark(null)));
         }
     }
 }

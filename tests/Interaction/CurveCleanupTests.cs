@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
 using TELVIBEX.Occt;
 using Xunit;
@@ -42,5 +44,39 @@ public class CurveCleanupTests
     public void NegativeThresholdIsRefused()
     {
         Assert.Throws<System.ArgumentOutOfRangeException>(() => CurveCleanup.Clean(new List<CurvePath>(), -1, false));
+    }
+}
+
+[Collection(InteractiveContextCollection.Name)]
+public class CurveCleanupCommandTests
+{
+    /// <summary>
+    /// The overlap cleanup of a selected path curve drops a path repeated whole (a duplicate) and
+    /// the covered part of another (an overlap), as one undo step.
+    /// </summary>
+    [Fact]
+    public void OverlapCleanupCountsDuplicatesAndOverlapsInOneUndoStep()
+    {
+        var context = new InteractiveContext();
+        var model = context.DocumentController!.NewModel();
+        var curve = new PathCurve();
+        curve.SetCurvePaths(new List<CurvePath> { Line(0, 10), Line(0, 10), Line(6, 14) });
+        var body = Body.Create(curve);
+        model.Add(body, true);
+        model.UndoHandler.Commit();
+        context.WorkspaceController!.WithoutEditors().Selection.SelectEntity(body);
+
+        Assert.Equal((0, 1, 1), ModelCommands.ApplyOverlapCleanup());
+        Assert.Equal(2, curve.GetCurvePaths().Count);
+
+        Assert.True(model.UndoHandler.Undo());
+        Assert.Equal(3, curve.GetCurvePaths().Count);
+    }
+
+    private static CurvePath Line(double fromX, double toX)
+    {
+        var path = new CurvePath();
+        path.Segments.Add(new LineSegment(new Pnt2d(fromX, 0), new Pnt2d(toX, 0)));
+        return path;
     }
 }
