@@ -103,6 +103,14 @@ namespace TELVIBEX.Window
 			RecentFilesMenu.IsEnabled = RecentFilesMenu.Items.Count > 0;
 		}
 
+		void SaveAllMenuItem_OnClick( object sender, RoutedEventArgs e )
+		{
+			// Each open document is written to its file; one that has none yet is left (Save asks for it).
+			ModelController controller = InteractiveContext.Current?.DocumentController;
+			foreach( Model model in controller?.GetOpenModels().ToList() ?? new List<Model>() )
+				controller.SaveModel( model );
+		}
+
 		void WindowMenuItem_OnSubmenuOpened( object sender, RoutedEventArgs e )
 		{
 			// SubmenuOpened also bubbles here from Layout Settings and Document Windows. Only the
