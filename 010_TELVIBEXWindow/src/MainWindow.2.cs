@@ -534,7 +534,7 @@ namespace TELVIBEX.Window
 			// the returned delegate runs. The delegate uses the execution token instead.
 			PrepareOrderedLayerRuns(groups, context, cancellationToken);
 			return (executor, lease, executionCancellationToken, observer) =>
-				ExecuteMultiFileCc3dAsync(executor,
+				ExecuteMultiFileCc3dAsync(executor, lease, observer,
 					board, groups, context, laserType, analog, autoText,
 					canReturnOrigin, originReturnFailed, logContext,
 					executionCancellationToken);

@@ -563,7 +563,7 @@ namespace TELVIBEX.Window
                     originReturnFailureObserved,
                     autoTextState: autoTextState,
                     layerConditionsNotMet: layerConditionsNotMet,
-                    productionLogEvent: entry => PublishProductionLog(entry, board),
+                    productionLogEvent: entry => PublishProductionLog(entry, logContext),
                     useWallClockTiming: true)
                 .ConfigureAwait(true);
         }

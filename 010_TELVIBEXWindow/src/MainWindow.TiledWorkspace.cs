@@ -416,9 +416,9 @@ namespace TELVIBEX.Window
                     bool started = TryStartTiledDirectRun(LaserHardwareServiceFactory.BoardManager.ActiveBoard,
                         passes,
                         preview: true,
-                        includeRedLight: canConsumeRedLight,
-                        focusHeightResolver: null,
-                        recordFailure: failure => tiledReliefPreviewFailure = failure,
+                        loop: canConsumeRedLight,
+                        routedLease: null,
+                        recordOutcomeFailure: failure => tiledReliefPreviewFailure = failure,
                         null,
                         needsWorkingDistance);
                     if (started)
@@ -442,7 +442,7 @@ namespace TELVIBEX.Window
                 LaserBoardConnection board = LaserHardwareServiceFactory.BoardManager.ActiveBoard
                     ?? throw new InvalidOperationException(Tr.T("MW_NoBoardConnected"));
                 if (!TryStartCc3dHardwarePreview(board, passes,
-                        includeRedLight: canConsumeRedLight, piezoControl: null, bypassFinalAxisValidation: true, out NormalThreeDCc3dRunCoordinator.OwnedRun serialRun,
+                        loop: canConsumeRedLight, routedLaunchLease: null, reliefWorkspace: true, out NormalThreeDCc3dRunCoordinator.OwnedRun serialRun,
                         null, needsWorkingDistance))
                 {
                     error = TilingText.T("Busy");

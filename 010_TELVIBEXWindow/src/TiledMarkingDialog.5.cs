@@ -67,7 +67,7 @@ public partial class TiledMarkingDialog : Dialog
     internal TextBlock PositionPrompt = new();
     internal TextBlock LastEndPosition = new();
     internal TextBlock ReferenceSummary = new();
-    internal Grid TilingJogPad = new();
+    internal JogPad TilingJogPad = new();
     internal Button TilingJogUpLeft = new();
     internal Button TilingJogUpRight = new();
     internal Button TilingJogUp = new();
@@ -404,5 +404,16 @@ public partial class TiledMarkingDialog : Dialog
             _dockedAxis is null && !HasActiveOperation && !HardwarePreview &&
             !MechanicalXYControlDialog.IsEditingFocus(Keyboard.FocusedElement as DependencyObject))
             TilingJogPad.Focus();
+    }
+
+    /// <summary>
+    /// The stage jog pad: the 3x3 grid of jog buttons. Keyboard focus on its shift indicator counts
+    /// as jog focus only while its pivot is enabled; the pad as built shows no shift indicator and
+    /// has no pivot, so neither is set and focus on the pad's buttons alone counts.
+    /// </summary>
+    internal sealed class JogPad : Grid
+    {
+        internal UIElement? ShiftIndicator { get; set; }
+        internal bool PivotEnabled { get; set; }
     }
 }
