@@ -24,7 +24,9 @@ public partial class MainWindow
     /// recorded, its before-marking output is written, its batches run one submission per repeat
     /// (host I/O tracks between them run on the host), and its after-marking output is written.
     /// Each submission starts where the previous one ended. A cancel throws; a failed compile or
-    /// submission ends the round with false.
+    /// submission ends the round with false. Submissions that are not streamable (repeat copies or
+    /// analog output) compile repeatable, as in the single F2 round; useWallClockTiming is taken
+    /// from the caller and changes nothing here.
     /// </summary>
     private async Task<bool> ExecutePreparedOrderedNormalThreeDAsync(
         LaserBoardConnection board,
