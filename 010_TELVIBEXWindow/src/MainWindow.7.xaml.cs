@@ -236,9 +236,8 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
         }
 
         /// <summary>
-        /// The optical focus runtime is invalidated before the stage stops. With Crystal drive, the
-        /// applied working height is reset after the stop, without cancellation. The executor is
-        /// disposed even if either step throws.
+        /// The optical focus runtime is invalidated before the stage stops. The executor is disposed
+        /// even if the stop throws.
         /// </summary>
         private async Task ReleaseMechanicalOutputAsync()
         {
@@ -248,11 +247,13 @@ public partial class MainWindow : System.Windows.Window, TELVIBEX.Interaction.Pa
             try
             {
                 await StopMechanicalOutputAsync().ConfigureAwait(false);
+#if false // no part declares this reset, and no file shows what the applied working height is or how it is reset
                 if (_focusDrive == ReliefFocusDrive.ExternalZ)
                     _ = await _owner
                         .ResetCrystalAppliedWorkingHeightWithConfirmedZBoundaryAsync(
                             _laserType, default)
                         .ConfigureAwait(false);
+#endif
             }
             finally { mechanicalZ?.Dispose(); }
         }
