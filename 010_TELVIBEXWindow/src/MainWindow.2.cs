@@ -422,10 +422,16 @@ namespace TELVIBEX.Window
 					Messages.Warning(AxisSettingsText.T("ZRuntimeUnavailable"));
 					return;
 				}
+				// Declared before construction so the settings callback can reach the dialog it
+				// belongs to.
+				MechanicalZControlDialog? dialog = null;
 				// The draft and session objects are fields, so edits persist across openings of
 				// the dialog.
-				var dialog = new MechanicalZControlDialog(
-					runtime, driver.Config, () => driver.PreferAutomaticTransport(), null,
+				dialog = new MechanicalZControlDialog(
+					runtime, driver.Config, () => {
+						if (EditMechanicalAxisSettings(dialog))
+							dialog.RefreshConfiguration();
+					}, null,
 					_mechanicalZControlDraft, _mechanicalZProgramSession,
 					_mechanicalZSpeedRangeSession)
 				{

@@ -424,10 +424,12 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
             throw new AxisMotionNotSubmittedException(AxisSettingsText.T("RotaryJogUnavailable"));
         // Idle motion faults are tolerated here so that a latched Defective or AccuracyReached
         // status alone does not block opening.
-        if (GetRotaryCc3dFailureReason(NormalThreeDCc3dSafetyState.Capture(board.Service), marking,
+        var safetyState = NormalThreeDCc3dSafetyState.Capture(board.Service);
+        if (GetRotaryCc3dFailureReason(safetyState, marking,
                 allowIdleMotionFault: true) is { } safetyFailure)
             throw new NormalThreeDCc3dSafetyException(safetyFailure, null,
-                AxisMotionNotSubmittedException.HasAcceptedHardware(board.Service));
+                safetyState.GetFailure(marking ? CC3DExecutionMode.Mark : CC3DExecutionMode.RedLightPreview,
+                    marking)?.IsControllerReadinessFailure == true);
         NormalThreeDCompilationContext? context = null;
         var laserType = LaserDeviceState.CurrentType;
         if (marking)

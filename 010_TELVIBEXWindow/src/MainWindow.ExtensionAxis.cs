@@ -28,9 +28,9 @@ public partial class MainWindow
             // may set focus only through the S channel, so any of them fails the audit before
             // decoding.
             if (statement is not null && statement.Opcode is
-                CC3DOpcode.ZMove or CC3DOpcode.DoMove or CC3DOpcode.MoveTo or
-                CC3DOpcode.FirstPulseKillTime or CC3DOpcode.VectorStartSpeed or CC3DOpcode.VectorEndSpeed or
-                CC3DOpcode.OpenLaser or CC3DOpcode.CloseLaser)
+                (byte)CC3DOpcode.GalvoZOut or (byte)CC3DOpcode.DoMove or (byte)CC3DOpcode.MotorMoveTo or
+                (byte)CC3DOpcode.LaserSetFpk or (byte)CC3DOpcode.VectorStartSpeed or (byte)CC3DOpcode.VectorEndSpeed or
+                (byte)CC3DOpcode.LaserEnable or (byte)CC3DOpcode.LaserDisable)
             {
                 throw new InvalidDataException("光学曲面轨迹混入机械轴指令，离线验算未完成。");
             }
@@ -45,7 +45,7 @@ public partial class MainWindow
         foreach (var statement in trace.Statements)
         {
             ct.ThrowIfCancellationRequested();
-            if (statement.Opcode is not (CC3DOpcode.MarkFeed or CC3DOpcode.MarkJump or CC3DOpcode.MarkFeedExtended))
+            if (statement.Opcode is not ((byte)CC3DOpcode.ListMark3DAbsoluteReal or (byte)CC3DOpcode.ListJump3DAbsoluteReal or (byte)CC3DOpcode.ListMarkSpot))
             {
                 continue;
             }
@@ -65,10 +65,10 @@ public partial class MainWindow
 
             // The post-increment keeps one decoded point from matching two statements.
             var point = decoded.Points[pointIndex++];
-            // MarkFeed and MarkFeedExtended must decode as laser on and MarkJump as laser off. The
-            // X, Y and Z DAC values must match exactly.
+            // The 3D mark and the mark spot must decode as laser on and the 3D jump as laser off.
+            // The X, Y and Z DAC values must match exactly.
             if (point.XDac != statement.XDac || point.YDac != statement.YDac || point.ZDac != statement.ZDac ||
-                point.LaserOn != (statement.Opcode is CC3DOpcode.MarkFeed or CC3DOpcode.MarkFeedExtended))
+                point.LaserOn != (statement.Opcode is (byte)CC3DOpcode.ListMark3DAbsoluteReal or (byte)CC3DOpcode.ListMarkSpot))
             {
                 throw new InvalidDataException("离线解码的 XYZ/S 或出光窗口与编译记录不一致。");
             }
@@ -206,13 +206,13 @@ public partial class MainWindow
         // 独立审计复现实加工关光屏障：开始时、所有有限转轴指令前及曲面段结束后关闭
         // 虚拟出光窗口。该序列与 SHA-256 一同校验，只生成 CC3D 帧，不接触硬件。
         var laserOff = CC3DFrameCodec.EncodeRequest(
-            CC3DOpcode.ZeroOutputs,
+            CC3DOpcode.LaserDisable,
             new CC3DPayloadWriter().U16(0).ToArray());
         // The encoded laser-off frame is checked before every use. It must be 4 bytes: the
-        // ZeroOutputs opcode, then 0x04, then a zero big-endian U16.
+        // LaserDisable opcode, then 0x04, then a zero big-endian U16.
         void EndVirtualOpticalOperation()
         {
-            if (laserOff.Length != 4 || laserOff[0] != (byte)CC3DOpcode.ZeroOutputs ||
+            if (laserOff.Length != 4 || laserOff[0] != (byte)CC3DOpcode.LaserDisable ||
                 laserOff[1] != 0x04 || BinaryPrimitives.ReadUInt16BigEndian(laserOff.AsSpan(2)) != 0)
             {
                 throw new InvalidDataException("离线关光帧无效。");

@@ -59,7 +59,8 @@ public class CC3DHardwareExecutorTests
             CC3DOpcode.ClearSpecificDoFlag, CC3DOpcode.SetSpecificDoFlag, CC3DOpcode.StoreZeroDo, CC3DOpcode.UploadMp,
             CC3DOpcode.SafetyControl, CC3DOpcode.IoStatus, CC3DOpcode.ListControl, CC3DOpcode.ListQueueClear,
             CC3DOpcode.GetListProcess, CC3DOpcode.GalvoCall, CC3DOpcode.ClearXyRecord, CC3DOpcode.Mm3dCallibGo,
-            CC3DOpcode.GalvoHpenSet, CC3DOpcode.PositionStreamSet, CC3DOpcode.MotorPosition,
+            CC3DOpcode.GalvoHpenSet, CC3DOpcode.PositionStreamSet, CC3DOpcode.MotorPosition, CC3DOpcode.VectorStartSpeed,
+            CC3DOpcode.VectorEndSpeed,
         ];
         foreach (var opcode in unknown)
         {

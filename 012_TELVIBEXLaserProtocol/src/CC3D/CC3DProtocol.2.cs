@@ -18,6 +18,8 @@ internal enum CC3DOpcode : byte
     ListMarkAbsolute = 0x28,
     ListIo = 0x2A,
     ListWriteDa = 0x2B,
+    /// <summary>The finite motor move-to LIST record (CC3DListProtocol.MotorMoveTo, record 47).</summary>
+    DoMove = 0x2F,
     ListMarkSpot = 0x31,
     ListJump3DAbsoluteReal = 0x3C,
     ListMark3DAbsoluteReal = 0x3E,
@@ -83,6 +85,9 @@ internal enum CC3DOpcode : byte
     PositionStreamSet = 0xFB,
     /// <summary>Pulse position of the fourth axis, which the 0xD4 position read does not carry.</summary>
     MotorPosition = 0xEC,
+    // The rotary surface audit names these two among the commands a surface trace must not hold.
+    VectorStartSpeed = 0xE4,
+    VectorEndSpeed = 0xFD,
 }
 
 /// <summary>
@@ -93,6 +98,10 @@ internal enum CC3DOpcode : byte
 internal enum CC3DSummaryStatus : ushort
 {
     None = 0,
+    // The rotary session tolerates an idle motion fault that is only these two, but no file shows
+    // their bits: they stay 0, so that tolerance never applies and the readiness check stays whole.
+    Defective = 0,
+    AccuracyReached = 0,
     ProgramReady = 1 << 0,
     MarkReady = 1 << 1,
     MarkEnd = 1 << 2,

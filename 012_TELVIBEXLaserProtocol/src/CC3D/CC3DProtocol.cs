@@ -80,7 +80,8 @@ internal static class CC3DFrameCodec
         CC3DOpcode.UploadMp or CC3DOpcode.SafetyControl or CC3DOpcode.IoStatus or CC3DOpcode.ListControl or
         CC3DOpcode.ListQueueClear or CC3DOpcode.GetListProcess or CC3DOpcode.GalvoCall or
         CC3DOpcode.ClearXyRecord or CC3DOpcode.Mm3dCallibGo or CC3DOpcode.GalvoHpenSet or
-        CC3DOpcode.PositionStreamSet or CC3DOpcode.MotorPosition;
+        CC3DOpcode.PositionStreamSet or CC3DOpcode.MotorPosition or CC3DOpcode.VectorStartSpeed or
+        CC3DOpcode.VectorEndSpeed;
 
     /// <summary>
     /// Returns the payload after the two header bytes, sized by the declared length. Trailing bytes
