@@ -62,4 +62,27 @@ public class Mm3dCalibrationPatternTests
         Assert.Throws<InvalidDataException>(() =>
             Mm3dCalibrationPatternBuilder.Build(Mm3dWizardStage.Validation, GridState(), repeated, _ => 5));
     }
+
+    /// <summary>
+    /// A row's shown labels follow what they are made of: the wizard's grids hear of the list
+    /// label when the number or label changes, of the focus-grid label when the target moves, and
+    /// of nothing when a value is set to what it was. A row with no label shows its number.
+    /// </summary>
+    [Fact]
+    public void ARowsShownLabelsFollowWhatTheyAreMadeOf()
+    {
+        var row = new Mm3dWizardMeasurementRow { Id = 7, TargetX = 12.5 };
+        var changed = new List<string?>();
+        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        Assert.Equal("#7", row.PositionLabel);
+        row.Id = 8;
+        row.Label = "P8";
+        row.TargetY = -3;
+        row.TargetY = -3;
+        row.TargetZ = 1;
+
+        Assert.Equal(["Id", "PositionLabel", "Label", "PositionLabel", "TargetY", "NativeFocusPositionLabel", "TargetZ"], changed);
+        Assert.Equal(("P8", "(12.5, -3)"), (row.PositionLabel, row.NativeFocusPositionLabel));
+    }
 }
