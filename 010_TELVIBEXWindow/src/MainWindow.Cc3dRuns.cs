@@ -148,7 +148,8 @@ public partial class MainWindow
                     out var request, 1_000_000,
                     analogPowerOutput: LoadCc3dAnalogPowerOutput(CC3DExecutionMode.Mark, _laserType)))
                 throw new InvalidOperationException(TpmPreviewText.T("MarkIncomplete"));
-            return await _owner._ExecuteCc3dRequestWithSafetyAsync(_board, request, _lease, ct).ConfigureAwait(false);
+            return await _owner._ExecuteCc3dRequestWithSafetyAsync(_board, request, _lease, ct,
+                _owner._NormalThreeDProcessingExecutor).ConfigureAwait(false);
         }
 
         public Task StopAsync() => _owner._NormalThreeDProcessingExecutor.StopAsync();

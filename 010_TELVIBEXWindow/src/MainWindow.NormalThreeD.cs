@@ -493,14 +493,9 @@ public partial class MainWindow : IReliefDynamicFocusOutput
                 return false;
             }
 #endif
-            // The output correction runs at the request's barrier before the first physical
-            // start, after any barrier the caller set there.
-            var callerBarrier = request.BeforeFirstStartBarrierAsync;
-            request.BeforeFirstStartBarrierAsync = async token =>
-            {
-                if (callerBarrier is not null) await callerBarrier(token).ConfigureAwait(false);
-                await PrepareOutputCorrectionAsync(service, request, token, operationLease).ConfigureAwait(false);
-            };
+            // The output correction runs before the run reaches the board, as on the other CC3D
+            // run paths (a start barrier would turn off the request's streaming).
+            await PrepareOutputCorrectionAsync(service, request, cancellationToken, operationLease).ConfigureAwait(false);
             CC3DExecutionResult result = await run.ExecuteAsync(
                 request, operationLease, cancellationToken).ConfigureAwait(false);
 #if false // the board outcome is the executor's result; no part declares a mark session or list framing status

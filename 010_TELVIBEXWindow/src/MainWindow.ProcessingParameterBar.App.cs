@@ -403,8 +403,9 @@ namespace TELVIBEX.Window
                     diagnosticId);
             }
             // The progress dialog observes a single background launch attempt.
-            var redLightStarted = await redLightLaunchTask;
-            _redLightLaunching = false;
+            bool redLightStarted;
+            try { redLightStarted = await redLightLaunchTask; }
+            finally { _redLightLaunching = false; }
             MarkPipelineTimingLog.Write(
                 diagnosticId,
                 "Completed",

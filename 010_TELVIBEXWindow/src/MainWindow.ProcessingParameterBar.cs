@@ -319,8 +319,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
         {
             try
             {
-                // Each board traces the outline part that the plan gives its head, with the
-                // settings resolved for that board above.
+                // Each board traces the outline part that the plan gives its head.
                 string? result = MultiBoardMarkCoordinator.TryCreateStitchedAssignments(
                     targets, plan, out var assignments);
                 foreach (var assignment in assignments)
@@ -362,6 +361,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
         }
         bool started;
         started = await launchTask;
+        _redLightLaunching = false;
         MarkPipelineTimingLog.Write(
             diagnosticId, "Completed", "MultiHeadRedLight.UserFlow",
             status: started ? "Started" : "Failed",

@@ -240,7 +240,10 @@ public partial class MainWindow
                         analogPowerOutput: _analogPowerOutput,
                         builtinRedLightMode: _builtinRedLightMode, previewXyOnly: _previewXyOnly))
                     throw new InvalidOperationException(TilingText.T("BoardError"));
-                request.InputSafetyCheck = inputs => LayerInputSafe(inputs, token);
+                // Marking uses the stricter input check, as at the start.
+                request.InputSafetyCheck = _preview
+                    ? inputs => _connectionService.IsTiledMotionInputSafe(inputs)
+                    : inputs => LayerInputSafe(inputs, token);
                 _connectionService.AttachExecutionObservations(request);
                 return request;
             }

@@ -227,7 +227,12 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         // Setting DialogResult closes a window shown with ShowDialog. It throws if the window was
         // shown modelessly.
         AddNativeButton(T("Cancel"), "NativeAdvancedCancel", () => dialog.DialogResult = false);
-        // Closing this dialog runs the wizard's OnClosed with empty arguments.
+        // Closing this dialog after the 2.5D button opens the height stage, as the plane stage's own
+        // height action does.
+        void OnClosed(EventArgs e)
+        {
+            if (openHeight) OpenHeight_OnClick(this, new RoutedEventArgs());
+        }
         dialog.Closed += (_, _) => OnClosed(EventArgs.Empty);
         return dialog;
     }

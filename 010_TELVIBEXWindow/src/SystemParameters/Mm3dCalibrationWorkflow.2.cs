@@ -332,11 +332,11 @@ namespace TELVIBEX.Window.SystemParameters
                 state.FocusJumpSpeedMmPerSecond = f.FocusJumpSpeedMmPerSecond;
                 state.FocusJumpDelayMilliseconds = f.FocusJumpDelayMilliseconds;
                 state.CustomNaturePosition = f.NaturePosition;
-                // ZMax 0 with NaturePosition short.MinValue gives non-large-field. Any other
-                // NaturePosition 0 gives classic large-field, and anything else gives custom.
+                // ZMax 0 with NaturePosition short.MinValue gives large-field, NaturePosition 0
+                // non-large-field, and anything else custom (the inverse of NativeNature).
                 state.HeightMode = f.ZMax == 0 && f.NaturePosition == short.MinValue
-                    ? Mm3dWizardHeightMode.NonLargeField : f.NaturePosition == 0
-                        ? Mm3dWizardHeightMode.LargeField : Mm3dWizardHeightMode.CustomNatural;
+                    ? Mm3dWizardHeightMode.LargeField : f.NaturePosition == 0
+                        ? Mm3dWizardHeightMode.NonLargeField : Mm3dWizardHeightMode.CustomNatural;
             }
             else if (DefaultCalibrationBootstrap.GetInitialWorkingDistance(_original?.Lens) is double initialDistance)
                 state.WorkingDistanceMm = initialDistance;

@@ -120,6 +120,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 await PrepareNewOperationAsync(transport, recovery,
                     c => Task.Run(() => CheckExplicitStartCurrent(connectionCurrent, lease, c), c),
                     () => owned = true, ct: ct).ConfigureAwait(false);
+                await CheckIdleRecoveryInputsAsync(transport, lease, inputCheck, EnsureCurrent, ct, null).ConfigureAwait(false);
             }
             catch when (owned)
             {
@@ -128,7 +129,6 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 catch (Exception cleanup) { HardwareRuntimeLog.Write("CC3D.IdleRecovery.CleanupFailed", exception: cleanup); }
                 throw;
             }
-            await CheckIdleRecoveryInputsAsync(transport, lease, inputCheck, EnsureCurrent, ct, null).ConfigureAwait(false);
         }
         await RequireEmptyCorrectionPoolAsync(transport, false, ct).ConfigureAwait(false);
         EnsureCurrent();
