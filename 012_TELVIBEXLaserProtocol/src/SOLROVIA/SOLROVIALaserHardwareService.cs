@@ -253,9 +253,8 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     internal Task PrepareExplicitStartAsync(string devicePath, IDisposable lease, Func<ushort, bool> inputCheck,
         CancellationToken ct)
     {
-        var generation = CaptureConnectionEpoch().Generation;
         return CC3DHardwareExecutor.PrepareExplicitStartAsync(devicePath, _transportFactory,
-            () => CaptureConnectionEpoch() is (var current, true) && current == generation,
+            CurrentConnectionCheck(),
             status => ObserveExecutionSummary(devicePath, status), lease, inputCheck,
             CC3DStartRecovery.ForLease(lease, devicePath), ct);
     }
@@ -315,9 +314,9 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             ?? throw new InvalidOperationException("The CC3D board is not connected.");
         if (!force && CC3DAppliedCorrection.Matches(devicePath, Mm3dCorrectionGridProtocol.BuildPlan(grid)))
             return Task.CompletedTask;
-        var generation = CaptureConnectionEpoch().Generation;
+        var connectionCurrent = CurrentConnectionCheck();
         return CC3DHardwareExecutor.ApplyCorrectionAsync(devicePath, grid, _transportFactory,
-            () => CaptureConnectionEpoch() is (var current, true) && current == generation &&
+            () => connectionCurrent() &&
                 string.Equals(OpenedDevicePath, devicePath, StringComparison.OrdinalIgnoreCase),
             status => ObserveExecutionSummary(devicePath, status), wait, ct, lease, inputCheck, recovery);
     }
@@ -361,7 +360,7 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
                 // A run holds the device lock for its whole length; then the run owns the laser mode.
                 CC3DFirmwareDeviceLock deviceLock;
                 try { deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(_openedDevicePath!, TimeSpan.Zero, ct).ConfigureAwait(false); }
-                catch (IOException) { return; }
+                catch (TimeoutException) { return; }
                 using var held = deviceLock;
                 // Mode flags go out low byte first; 0x12 is the built-in pointer, 0 clears it.
                 await transport.WriteEp2Async(CC3DFrameCodec.EncodeRequest(CC3DOpcode.LaserSetMode,
@@ -385,15 +384,7 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
         if (!readiness.Authenticated || !readiness.Present || readiness.IsReady) return;
         try
         {
-            var (summary, inputs) = await ReadOnlyConnectionAsync(async token =>
-            {
-                ICC3DUsbTransport transport;
-                lock (_stateGate) transport = _transport!;
-                var status = await ReadSummaryAsync(transport, token).ConfigureAwait(false);
-                return (status, await ReadInputsAsync(transport, token).ConfigureAwait(false));
-            }, ct).ConfigureAwait(false);
-            lock (_stateGate) { _alive = true; _summary = summary; _summaryValid = true; }
-            Observe(inputs, false);
+            await PollOnceAsync(false, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
@@ -443,20 +434,26 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
             return CC3DEncoderReadProtocol.Decode(input, response, DateTimeOffset.UtcNow);
         }, ct);
 
+    /// <summary>True while the connection open now is still the current one.</summary>
+    private Func<bool> CurrentConnectionCheck()
+    {
+        var generation = CaptureConnectionEpoch().Generation;
+        return () => CaptureConnectionEpoch() is (var current, true) && current == generation;
+    }
+
     /// <summary>
     /// An observer for a run on this connection: it samples the inputs the open readers read and
     /// hands each sample to them, while the connection open at creation is still current.
     /// </summary>
     internal CC3DEncoderObserver CreateEncoderObserver()
     {
-        var generation = CaptureConnectionEpoch().Generation;
         return new CC3DEncoderObserver(
             () =>
             {
                 lock (_stateGate)
                     return _encoderReadouts.Select(r => r.Input).Where(i => i != RotaryEncoderInput.None).Distinct().ToArray();
             },
-            () => CaptureConnectionEpoch() is (var current, true) && current == generation,
+            CurrentConnectionCheck(),
             sample =>
             {
                 CC3DEncoderReadout[] readers;
@@ -753,6 +750,23 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
     }
 
     /// <summary>
+    /// One poll: reads the board status and inputs, marks the board alive and hands the inputs to
+    /// Observe (the first sample is the baseline).
+    /// </summary>
+    private async Task PollOnceAsync(bool baseline, CancellationToken ct)
+    {
+        var (summary, inputs) = await ReadOnlyConnectionAsync(async token =>
+        {
+            ICC3DUsbTransport transport;
+            lock (_stateGate) transport = _transport!;
+            var status = await ReadSummaryAsync(transport, token).ConfigureAwait(false);
+            return (status, await ReadInputsAsync(transport, token).ConfigureAwait(false));
+        }, ct).ConfigureAwait(false);
+        lock (_stateGate) { _alive = true; _summary = summary; _summaryValid = true; }
+        Observe(inputs, baseline);
+    }
+
+    /// <summary>
     /// Polls the board status and inputs. A failed poll marks the board not alive; the inputs of
     /// each good poll are compared with the previous sample and raise the input events.
     /// </summary>
@@ -763,15 +777,7 @@ public sealed class SOLROVIALaserHardwareService : ILaserHardwareService, IDispo
         {
             try
             {
-                var (summary, inputs) = await ReadOnlyConnectionAsync(async ct =>
-                {
-                    ICC3DUsbTransport transport;
-                    lock (_stateGate) transport = _transport!;
-                    var status = await ReadSummaryAsync(transport, ct).ConfigureAwait(false);
-                    return (status, await ReadInputsAsync(transport, ct).ConfigureAwait(false));
-                }, token).ConfigureAwait(false);
-                lock (_stateGate) { _alive = true; _summary = summary; _summaryValid = true; }
-                Observe(inputs, first);
+                await PollOnceAsync(first, token).ConfigureAwait(false);
                 first = false;
                 await ApplyIdleGuideAsync(force: false, token).ConfigureAwait(false);
             }
