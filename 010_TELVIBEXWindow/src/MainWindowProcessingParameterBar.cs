@@ -326,9 +326,6 @@ namespace TELVIBEX.Window
         internal PausableElapsedClock TiledTimingClock =>
             _markExecutionClock;
 
-        /// <summary>The active time of the tiled batch so far (pauses excluded).</summary>
-        internal TimeSpan TiledBatchElapsed => _markExecutionClock.Elapsed;
-
         internal void BeginTiledBatchTiming()
         {
             // The baseline is reset before the session starts, so the first completion is measured

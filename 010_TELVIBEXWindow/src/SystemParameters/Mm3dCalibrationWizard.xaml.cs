@@ -191,11 +191,8 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         {
             if (_loading || _focusSetupChanging || editor.SelectedItem is not int value)
                 return;
-            // An existing Directional setup stays Directional. Any other method switches to
-            // DirectionalMap with the new ring count.
-            ChangePlaneFocusSetup(_state.PlaneFocusMethod == Mm3dPlaneFocusMethod.Directional
-                ? Mm3dPlaneFocusMethod.Directional
-                : Mm3dPlaneFocusMethod.Directional,
+            // The setup switches to Directional with the new ring count.
+            ChangePlaneFocusSetup(Mm3dPlaneFocusMethod.Directional,
                 new Mm3dDirectionalFocusSettings { RingCount = value });
         };
         editor.LostKeyboardFocus += (_, _) =>
@@ -203,18 +200,14 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             if (_loading || _focusSetupChanging || !int.TryParse(editor.Text, NumberStyles.Integer,
                     CultureInfo.CurrentCulture, out var value))
                 return;
-            ChangePlaneFocusSetup(_state.PlaneFocusMethod == Mm3dPlaneFocusMethod.Directional
-                ? Mm3dPlaneFocusMethod.Directional
-                : Mm3dPlaneFocusMethod.Directional,
+            ChangePlaneFocusSetup(Mm3dPlaneFocusMethod.Directional,
                 new Mm3dDirectionalFocusSettings { RingCount = value });
         };
         editor.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && !_loading &&
                 int.TryParse(editor.Text, NumberStyles.Integer, CultureInfo.CurrentCulture, out var value))
-                ChangePlaneFocusSetup(_state.PlaneFocusMethod == Mm3dPlaneFocusMethod.Directional
-                    ? Mm3dPlaneFocusMethod.Directional
-                    : Mm3dPlaneFocusMethod.Directional,
+                ChangePlaneFocusSetup(Mm3dPlaneFocusMethod.Directional,
                     new Mm3dDirectionalFocusSettings { RingCount = value });
         };
         return editor;

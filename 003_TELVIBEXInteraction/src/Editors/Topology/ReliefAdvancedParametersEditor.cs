@@ -92,9 +92,7 @@ sealed class ReliefAdvancedParametersEditor : UserControl
             .ToArray();
 
     /// <summary>The process fields the current laser can set (see SetModelLaserFields).</summary>
-    internal ObjectProcessField EditableFields { get; private set; } = ObjectProcessField.Speed | ObjectProcessField.Power
-        | ObjectProcessField.Frequency | ObjectProcessField.PulseWidth | ObjectProcessField.Passes
-        | ObjectProcessField.CarvingsPasses | ObjectProcessField.PointTime;
+    internal ObjectProcessField EditableFields { get; private set; } = ObjectProcessField.AllStage;
 
     /// <summary>
     /// Only the given fields can be set for the current laser; the others are hidden. Q-pulse
@@ -265,8 +263,8 @@ sealed class ReliefAdvancedParametersEditor : UserControl
         line.Children.Add(input); form.Children.Add(line);
     }
 
-    private static string Text(double value) => value.ToString(CultureInfo.CurrentCulture);
+    internal static string Text(double value) => value.ToString(CultureInfo.CurrentCulture);
 
-    private static bool TryRead(TextBox box, out double value) =>
+    internal static bool TryRead(TextBox box, out double value) =>
         double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out value) && double.IsFinite(value);
 }

@@ -117,17 +117,17 @@ internal sealed class ReliefPolishingDraftPage : UserControl
     {
         _curve = curve;
         _name.Text = curve.Name; _enabled.IsChecked = curve.Enabled;
-        _pen.ItemsSource = _panel.GetPolishingPenOptions(curve.PenIndex);
-        _pen.SelectedItem = ((System.Collections.Generic.List<ReliefSettingsPropertyPanel.PenOption>)_pen.ItemsSource)
-            .FirstOrDefault(option => option.Index == curve.PenIndex);
+        var options = _panel.GetPolishingPenOptions(curve.PenIndex);
+        _pen.ItemsSource = options;
+        _pen.SelectedItem = options.FirstOrDefault(option => option.Index == curve.PenIndex);
         // Projection onto the model needs its mesh; a curve that already projects keeps the box on.
         _project.IsChecked = curve.ProjectToModel;
         _project.IsEnabled = _panel.CanProjectPolishing || curve.ProjectToModel;
         _interval.Text = curve.StageInterval.ToString(CultureInfo.CurrentCulture);
         _finish.IsChecked = curve.FinishPass;
         _pattern.SelectedItem = curve.FillPattern;
-        _hatch.Text = Text(curve.HatchMm); _angle.Text = Text(curve.AngleDeg);
-        _autoConnect.Text = Text(curve.AutoConnectMm); _spot.Text = Text(curve.SpotSizeMm);
+        _hatch.Text = ReliefAdvancedParametersEditor.Text(curve.HatchMm); _angle.Text = ReliefAdvancedParametersEditor.Text(curve.AngleDeg);
+        _autoConnect.Text = ReliefAdvancedParametersEditor.Text(curve.AutoConnectMm); _spot.Text = ReliefAdvancedParametersEditor.Text(curve.SpotSizeMm);
         _editor = new ReliefAdvancedParametersEditor(
             new ReliefAdvancedParameters { Parameters = curve.Parameters }, Basis(), null, true);
         _host.Content = _editor;
@@ -146,9 +146,9 @@ internal sealed class ReliefPolishingDraftPage : UserControl
         if (!_editor.TryCapturePreset(basis, out var values)) return;
         if (!int.TryParse(_interval.Text, NumberStyles.Integer, CultureInfo.CurrentCulture, out var interval)
             || interval < 0
-            || !TryRead(_hatch, out var hatch) || hatch <= 0 || !TryRead(_angle, out var angle)
-            || !TryRead(_autoConnect, out var connect) || connect < 0
-            || !TryRead(_spot, out var spot) || spot < 0)
+            || !ReliefAdvancedParametersEditor.TryRead(_hatch, out var hatch) || hatch <= 0 || !ReliefAdvancedParametersEditor.TryRead(_angle, out var angle)
+            || !ReliefAdvancedParametersEditor.TryRead(_autoConnect, out var connect) || connect < 0
+            || !ReliefAdvancedParametersEditor.TryRead(_spot, out var spot) || spot < 0)
         {
             _error.Text = Tr.T("ObjEng_Invalid");
             return;
@@ -187,11 +187,6 @@ internal sealed class ReliefPolishingDraftPage : UserControl
         { Text = Tr.T("ReliefPolishing_" + key), Width = 140, VerticalAlignment = VerticalAlignment.Center });
         line.Children.Add(input); form.Children.Add(line);
     }
-
-    internal static string Text(double value) => value.ToString(CultureInfo.CurrentCulture);
-
-    internal static bool TryRead(TextBox box, out double value) =>
-        double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out value) && double.IsFinite(value);
 }
 
 /// <summary>

@@ -422,7 +422,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     eligiblePlanes,
                     request.OwnOrdinaryPolicy ? request.CleaningEveryNLayers : null,
                     index, sliceHeight, options.Program,
-                    (run, token) => readRun(run, token)));
+                    readRun));
         }
 
         /// <summary>

@@ -163,8 +163,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     _SetSurfaceFocusStatus("Invalid", string.Join(", ", plan.Issues));
                     return;
                 }
-                key = new CrystalSurfaceFocusJobKey(req.ZRefractionIndex, req.BottomUp, req.MarkAtCurrentZ,
-                    req.MoveEveryNLayers, anchor.Value.Index, anchor.Value.ZMm);
+                key = _SurfaceFocusJobKey(req, anchor.Value);
             }
             finally
             {
@@ -256,8 +255,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 && fresh.IsValid && anchor is not null
                 && fresh.TargetZMm is { } target && applied.Plan.TargetZMm is { } appliedTarget
                 && Math.Abs(target - appliedTarget) <= SurfaceFocusMatchToleranceMm
-                && applied.Key == new CrystalSurfaceFocusJobKey(req.ZRefractionIndex, req.BottomUp,
-                    req.MarkAtCurrentZ, req.MoveEveryNLayers, anchor.Value.Index, anchor.Value.ZMm)
+                && applied.Key == _SurfaceFocusJobKey(req, anchor.Value)
                 && _SurfaceFocusAxisAtRecord(axis, record);
             if (current)
             {
@@ -267,5 +265,9 @@ namespace TELVIBEX.Interaction.Panels.Relief
             Status = Tr.T("ReliefVm_Status_SurfaceFocusChanged");
             return false;
         }
+
+        /// <summary>The job a surface focus was applied for: recording and the pre-run check build it alike.</summary>
+        private static CrystalSurfaceFocusJobKey _SurfaceFocusJobKey(ReliefMarkRequest req, CrystalSurfaceFocusLayerPlane anchor) =>
+            new(req.ZRefractionIndex, req.BottomUp, req.MarkAtCurrentZ, req.MoveEveryNLayers, anchor.Index, anchor.ZMm);
     }
 }

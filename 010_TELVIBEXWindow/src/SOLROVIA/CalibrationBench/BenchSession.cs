@@ -468,7 +468,9 @@ internal sealed class BenchSession
 
     /// <summary>Focus at a field position: the centre, moved by the recorded plane groups and the
     /// accepted focus-check corrections (inverse-distance weighted).</summary>
-    private double PredictFocus(double x, double y)
+    private double PredictFocus(double x, double y) => PredictFocus(FocusKnots(), x, y);
+
+    private List<(double X, double Y, double S)> FocusKnots()
     {
         var knots = new List<(double X, double Y, double S)> { (0, 0, ReferenceS) };
         if (PlaneRecorded is not null)
@@ -483,6 +485,11 @@ internal sealed class BenchSession
             for (int g = 0; g < checks.Length && g < _focusKnots.Length; g++)
                 if (_focusKnots[g] is { } s) knots.Add((checks[g].Xmm, checks[g].Ymm, s));
         }
+        return knots;
+    }
+
+    private static double PredictFocus(List<(double X, double Y, double S)> knots, double x, double y)
+    {
         double sum = 0, weight = 0;
         foreach (var k in knots)
         {
@@ -818,11 +825,13 @@ internal sealed class BenchSession
                 ?? throw new InvalidOperationException("先识别照片。");
             var targets = Geometry.Domain.CreateGridTargets(Geometry.GridSize);
             int n = Geometry.GridSize; double pitch = Geometry.Span / (n - 1);
+            // The first row of each index, looked up once instead of per node and pass.
+            var byIndex = rows.GroupBy(s => s.Index).ToDictionary(g => g.Key, g => g.First());
             marked = (x, y) =>
             {
                 double u = Math.Clamp((x + Geometry.Span / 2) / pitch, 0, n - 1.000001), v = Math.Clamp((y + Geometry.Span / 2) / pitch, 0, n - 1.000001);
                 int i = (int)u, j = (int)v; double fu = u - i, fv = v - j;
-                (double X, double Y) D(int a, int b) { var r = rows.First(s => s.Index == b * n + a + 1); var t = targets[b * n + a]; return (r.MeasuredXmm - t.MeasuredXmm, r.MeasuredYmm - t.MeasuredYmm); }
+                (double X, double Y) D(int a, int b) { var r = byIndex[b * n + a + 1]; var t = targets[b * n + a]; return (r.MeasuredXmm - t.MeasuredXmm, r.MeasuredYmm - t.MeasuredYmm); }
                 var d00 = D(i, j); var d10 = D(i + 1, j); var d01 = D(i, j + 1); var d11 = D(i + 1, j + 1);
                 return (x + (1 - fu) * (1 - fv) * d00.X + fu * (1 - fv) * d10.X + (1 - fu) * fv * d01.X + fu * fv * d11.X,
                         y + (1 - fu) * (1 - fv) * d00.Y + fu * (1 - fv) * d10.Y + (1 - fu) * fv * d01.Y + fu * fv * d11.Y);
@@ -874,6 +883,7 @@ internal sealed class BenchSession
         double half = Geometry.Field / 2, dacPerMm = 65536 / Geometry.Domain.AddressSpanMm;
         BowApplied = HasBow;
         bool plane = HasFullFocus;
+        var knots = plane ? FocusKnots() : null;
         for (int iy = 0; iy < Nodes; iy++)
             for (int ix = 0; ix < Nodes; ix++)
             {
@@ -893,7 +903,7 @@ internal sealed class BenchSession
                 }
                 if (plane)
                     BinaryPrimitives.WriteInt32LittleEndian(output.AsSpan(offset + 8, 4),
-                        checked((int)(Math.Clamp(baseline.GetDz(ix, iy) + PredictFocus(x, y), short.MinValue, short.MaxValue) * 10)));
+                        checked((int)(Math.Clamp(baseline.GetDz(ix, iy) + PredictFocus(knots!, x, y), short.MinValue, short.MaxValue) * 10)));
             }
         _planeApplied = plane;
         _xyResult = BowApplied ? output : _xyNoBow;
