@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using TELVIBEX.Core;
@@ -149,22 +150,51 @@ public partial class ViewportController : INotifyPropertyChanged
     /// </summary>
     public IntPtr InitWindow(IntPtr parentHandle, Int32Rect rect)
     {
-        _WindowHandle = parentHandle;
-        V3dView = WorkspaceController.CreateView(this);
-        ScreenSize = (Math.Max(1, rect.Width), Math.Max(1, rect.Height));
-        _Raise(nameof(HasRenderWindow));
-        WorkspaceController.Invalidate();
-        return _WindowHandle;
+        int width = Math.Max(1, rect.Width), height = Math.Max(1, rect.Height);
+        var handle = CreateWindowEx(0, "Static", null, WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS | WS_CLIPCHILDREN | SS_NOTIFY,
+            rect.X, rect.Y, width, height, parentHandle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+        if (handle == IntPtr.Zero)
+            throw new Win32Exception(Marshal.GetLastWin32Error());
+        SetWindow(handle, width, height);
+        return handle;
     }
 
+    /// <summary>
+    /// Gives the view the window and its size in device pixels; the kernel's view is made for it.
+    /// </summary>
+    internal void SetWindow(IntPtr handle, int width, int height)
+    {
+        _WindowHandle = handle;
+        V3dView = WorkspaceController.CreateView(this);
+        ScreenSize = (Math.Max(1, width), Math.Max(1, height));
+        _Raise(nameof(HasRenderWindow));
+        WorkspaceController.Invalidate();
+    }
+
+    /// <summary>
+    /// Destroys the window InitWindow made; the view goes with it.
+    /// </summary>
     public void ReleaseWindow(IntPtr handle)
     {
         if (handle != _WindowHandle)
             return;
         _WindowHandle = IntPtr.Zero;
+        V3dView?.Dispose();
         V3dView = null;
         _Raise(nameof(HasRenderWindow));
+        DestroyWindow(handle);
     }
+
+    private const int WS_CHILD = 0x40000000, WS_VISIBLE = 0x10000000, WS_CLIPSIBLINGS = 0x04000000, WS_CLIPCHILDREN = 0x02000000;
+    // Without it a static window lets the pointer through to its parent.
+    private const int SS_NOTIFY = 0x0100;
+
+    [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr CreateWindowEx(int exStyle, string className, string? windowName, int style,
+        int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
+
+    [DllImport("user32.dll", EntryPoint = "DestroyWindow")]
+    private static extern bool DestroyWindow(IntPtr hWnd);
 
     /// <summary>
     /// The view drawn off screen at width x height device pixels (printing); null without a view

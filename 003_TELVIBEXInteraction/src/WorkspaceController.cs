@@ -113,12 +113,13 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// The kernel view of a viewport controller that gets a window. The stand-in kernel draws
-    /// nothing, so no view is made; the controller then works on its stored camera alone.
+    /// The kernel view of a viewport controller that gets a window, made in the workspace's viewer
+    /// (made with the first view). The controller's conversions keep working on its stored camera.
     /// </summary>
     internal V3d_View? CreateView(ViewportController viewportController)
     {
-        return viewportController.V3dView;
+        V3dViewer ??= new TELVIBEX.Occt.V3d_Viewer();
+        return V3dViewer.CreateView();
     }
 
     /// <summary>
@@ -474,6 +475,14 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
         data.Set(in viewportController, in screenPoint, in onPlane, in modifierKeys);
         Detect(data);
         return data;
+    }
+
+    /// <summary>
+    /// The body under the screen point of the view, or null.
+    /// </summary>
+    internal Body? GetBodyAt(ViewportController viewportController, Point screenPoint)
+    {
+        return _CreateEventData(viewportController, screenPoint, ModifierKeys.None).DetectedEntity as Body;
     }
 
     /// <summary>

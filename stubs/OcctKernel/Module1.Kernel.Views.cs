@@ -1,13 +1,20 @@
-// Stand-in for the OpenCascade kernel (continued): the entries behind the view, window, transform
-// persistence, view affinity and texture members the marking-range visuals use. No window or
-// renderer exists: each view has one driver view (identification 0, at +8) and no window; a display
-// object keeps its view affinity in its presentable state, and what only a renderer would read
-// (transform persistence, plane textures) is not kept.
+// Stand-in for the OpenCascade kernel (continued): the entries behind the viewer and view the
+// viewports make, and the view, window, transform persistence, view affinity and texture members
+// the marking-range visuals use. No window or renderer exists: each view has one driver view
+// (identification 0, at +8) and no window; a display object keeps its view affinity in its
+// presentable state, and what only a renderer would read (transform persistence, plane textures)
+// is not kept.
 #pragma warning disable CS8500
 
 internal static unsafe partial class Module1
 {
     private static readonly Dictionary<nint, nint> ViewDriverViews = new Dictionary<nint, nint>();
+
+    /// <summary>A viewer block; its driver and views are not modelled.</summary>
+    internal static global::V3d_Viewer* V3d_Viewer_Ctor() => OcctKernel.New<global::V3d_Viewer>();
+
+    /// <summary>A plain view block (the wrapper writes its immediate-invalidation flag into it).</summary>
+    internal static global::V3d_View* V3d_Viewer_CreateView(global::V3d_Viewer* viewer) => OcctKernel.New<global::V3d_View>();
 
     internal static global::Graphic3d_CView* V3d_View_View(global::V3d_View* view) =>
         (global::Graphic3d_CView*)OneBlockPer(ViewDriverViews, view);

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using TELVIBEX.Presentation;
@@ -30,6 +31,7 @@ namespace TELVIBEX.Interaction.Panels
         }
 
         private readonly ViewportController _ViewportController;
+        private ViewportContextMenu _ContextMenu;
 
         public ViewportHwndHost(ViewportController viewportController)
         {
@@ -95,7 +97,17 @@ namespace TELVIBEX.Interaction.Panels
                     handled = true;
                     break;
                 case WM_RBUTTONUP:
+                    // A right click the tool and the editor leave opens the context menu.
                     handled = workspaceController.ViewportRightClick(_ViewportController);
+                    if (!handled)
+                    {
+                        _ContextMenu ??= new ViewportContextMenu();
+                        _ContextMenu.PrepareForOpen(workspaceController, workspaceController.GetBodyAt(_ViewportController, point));
+                        _ContextMenu.PlacementTarget = this;
+                        _ContextMenu.Placement = PlacementMode.MousePoint;
+                        _ContextMenu.IsOpen = true;
+                        handled = true;
+                    }
                     break;
                 case WM_MOUSEWHEEL:
                     // The wheel message carries screen coordinates.

@@ -25,6 +25,26 @@ namespace TELVIBEX.Occt
         }
     }
 
+    public unsafe partial class V3d_Viewer
+    {
+        /// <summary>
+        /// A viewer on the kernel's own graphic driver.
+        /// </summary>
+        public V3d_Viewer() : this(Module1.V3d_Viewer_Ctor())
+        {
+        }
+
+        /// <summary>
+        /// A new view of the viewer, with no window yet.
+        /// </summary>
+        public V3d_View CreateView()
+        {
+            var view = new V3d_View(Module1.V3d_Viewer_CreateView((global::V3d_Viewer*) _NativeInstance));
+            GC.KeepAlive(this);
+            return view;
+        }
+    }
+
     public unsafe partial class Aspect_Window
     {
         /// <summary>
