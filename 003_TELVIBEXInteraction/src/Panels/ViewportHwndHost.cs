@@ -8,8 +8,9 @@ using TELVIBEX.Presentation;
 namespace TELVIBEX.Interaction.Panels
 {
     /// <summary>
-    /// Hosts the native window of a viewport's view and hands its mouse messages to the
-    /// workspace controller (in device pixels, as the view measures them).
+    /// Hosts the native window of a viewport's view and hands its mouse messages through the
+    /// viewport controller to the workspace controller (in device pixels, as the view measures
+    /// them).
     /// </summary>
     public sealed class ViewportHwndHost : HwndHost
     {
@@ -81,19 +82,19 @@ namespace TELVIBEX.Interaction.Panels
             switch (msg)
             {
                 case WM_MOUSEMOVE:
-                    workspaceController.MouseMove(_ViewportController, point, modifiers);
+                    _ViewportController.MouseMove(point, modifiers);
                     handled = true;
                     break;
                 case WM_LBUTTONDOWN:
-                    workspaceController.MouseDown(_ViewportController, point, modifiers);
+                    _ViewportController.MouseDown(point, modifiers);
                     handled = true;
                     break;
                 case WM_LBUTTONDBLCLK:
-                    workspaceController.MouseDown(_ViewportController, point, modifiers, 2);
+                    _ViewportController.MouseDown(point, modifiers, 2);
                     handled = true;
                     break;
                 case WM_LBUTTONUP:
-                    workspaceController.MouseUp(_ViewportController, point, modifiers);
+                    _ViewportController.MouseUp(point, modifiers);
                     handled = true;
                     break;
                 case WM_RBUTTONUP:
