@@ -282,6 +282,7 @@ namespace TELVIBEX.Window
             {
                 var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath,
                     Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")), new Mm3dWizardTrialSettings()) { Owner = this };
+                ConnectLensAdjustment(dialog);
                 dialog.ShowDialog();
                 if (dialog.ResultSaveRequested && dialog.ResultPackage != null) ApplyCalibrationAndSave(dialog.ResultPackage);
             }
@@ -289,6 +290,100 @@ namespace TELVIBEX.Window
             {
                 CalibrationStatusText.Text = Mm3dCalibrationErrorText.Format(ex);
             }
+        }
+
+        /// <summary>
+        /// Joins the lens adjustment dialog to this dialog's routines: trials and stop go through
+        /// the calibration trial runner, the correction, height and bow pages open the calibration
+        /// wizard on the session's working package, Save-as writes a lens package file, and a new
+        /// lens is a blank package staged here.
+        /// </summary>
+        private void ConnectLensAdjustment(Mm3dLensAdjustmentDialog dialog)
+        {
+            var runner = CreateTrialRunner(ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
+                AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings).LaserType);
+            string candidates = Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates");
+            // Before any edit the draft exports nothing, and the trial marks the lens as loaded.
+            dialog.TrialRequested = async (preview, token) =>
+            {
+                var package = dialog.ResultPackage ?? dialog.Session.CurrentPackage;
+                var settings = dialog.TrialSettings;
+                var trace = await Task.Run(() => Mm3dLensAdjustmentTrial.Compile(package, settings, preview), token);
+                await runner.RunAsync(trace, preview, true, token);
+            };
+            dialog.StopRequested = runner.StopAsync;
+            Mm3dCalibrationWizard Child(Mm3dLensAdjustmentDialog owner, Mm3dLensPackage working, Mm3dCalibrationTool tool)
+            {
+                var wizard = CreateParametersCalibration(working.LensPath, runner, tool: tool, nativePresentation: true);
+                wizard.ConfigureOuterLensTools();
+                wizard.Owner = owner;
+                return wizard;
+            }
+            Task OpenChild(Mm3dLensAdjustmentDialog owner, Mm3dLensPackage working, Mm3dCalibrationTool tool)
+            {
+                var wizard = Child(owner, working, tool);
+                wizard.ShowDialog();
+                owner.AcceptCalibrationChildResult(wizard);
+                return Task.CompletedTask;
+            }
+            dialog.OpenCorrectionRequested = owner => OpenChild(owner, owner.Session.CreateCorrectionEditorPackage(), Mm3dCalibrationTool.Xy);
+            dialog.OpenHeightRequested = owner => OpenChild(owner, owner.Session.CreateChildWorkingPackage(), Mm3dCalibrationTool.Height);
+            dialog.OpenBowRequested = owner =>
+            {
+                var wizard = Child(owner, owner.Session.CreateOuterBowWorkingPackage(owner.ReadBowGeometryDraft(),
+                    owner.PreviewCorrectionFileEnabled), Mm3dCalibrationTool.Guided);
+                var bow = wizard.CreateBowApproximationDialog(owner.AdoptBowGeometryResult);
+                bow.Owner = owner;
+                bow.ShowDialog();
+                return Task.CompletedTask;
+            };
+            dialog.ImportCorrectionRequested = owner =>
+            {
+                var file = new OpenFileDialog { Filter = "SCX/COR (*.scx;*.cor)|*.scx;*.cor", CheckFileExists = true };
+                if (file.ShowDialog(owner) == true)
+                    owner.Session.ImportCorrectionFile(file.FileName);
+                return Task.CompletedTask;
+            };
+            dialog.SaveAsRequested = (owner, name, remarks, path) =>
+            {
+                var package = owner.Session.ExportNamedPackage(name, remarks);
+                var preset = new LensPreset
+                {
+                    Id = Mm3dLensPackageService.LibraryIdentity(package, package.LensPath),
+                    Name = package.LensName,
+                    SerialNumber = string.Empty,
+                    ProcessingFieldMm = package.PhysicalFieldSizeMm,
+                    Package = package
+                };
+                if (LensPackageFileFormat.IsArchivePath(path!))
+                    MultiLensPackageService.Export(path!, package.LensName, [preset]);
+                else
+                    Mm3dNativeLensArchive.Export(path!, [preset]);
+                return new Mm3dLensAdjustmentSession(package.LensPath, candidates);
+            };
+            dialog.HeightParametersSaveRequested = (owner, package) =>
+            {
+                if (!owner.Session.MatchesHeightParameterDomain(package))
+                    return null;
+                var saved = owner.Session.ExportWithHeightParameters(package);
+                if (!ApplyCalibrationAndSave(saved))
+                    throw new IOException(CalibrationStatusText.Text);
+                return saved;
+            };
+            dialog.NewLensRequested = owner =>
+            {
+                if (!owner.PrepareForNewLens())
+                    return Task.CompletedTask;
+                var configuration = new NewLensConfigurationDialog(owner.NewLensFieldSuggestion, 0, null) { Owner = owner };
+                if (configuration.ShowDialog() != true)
+                    return Task.CompletedTask;
+                var trial = owner.CaptureNewLensTrialSettings();
+                var package = CreateEmptyParameterLens(configuration.LensName, configuration.FieldMm, configuration.FixedFocusS);
+                owner.ReplaceSession(new Mm3dLensAdjustmentSession(package.LensPath, candidates));
+                owner.UpdateTrialSettings(trial);
+                owner.MarkAsNewLens();
+                return Task.CompletedTask;
+            };
         }
 
         private void DetailedAdjustment_OnClick(object sender, RoutedEventArgs e)
@@ -658,13 +753,7 @@ namespace TELVIBEX.Window
             // The check runs at every trial and reads the current physical laser each time. YAG
             // accepts only LaserUv355. Fiber and any other type accept both LaserFiber and
             // LaserFiberCO2.
-            runner ??= new Mm3dCalibrationTrialRunner(() => appliedLaserType switch
-            {
-                LaserDeviceType.UV => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv,
-                LaserDeviceType.YAG => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv355,
-                LaserDeviceType.CO2 => LaserDeviceState.CurrentType == LaserPhysicalType.LaserCO2,
-                _ => LaserDeviceState.CurrentType is LaserPhysicalType.LaserFiber or LaserPhysicalType.LaserFiberCO2
-            });
+            runner ??= CreateTrialRunner(appliedLaserType);
             // Unlike the list scan, the grid is fully validated here, so a damaged grid fails
             // before the wizard opens.
             Mm3dLensPackage? loaded = string.IsNullOrWhiteSpace(lensPath)
@@ -725,6 +814,15 @@ namespace TELVIBEX.Window
             }
             return wizard;
         }
+
+        private static Mm3dCalibrationTrialRunner CreateTrialRunner(LaserDeviceType appliedLaserType)
+            => new(() => appliedLaserType switch
+            {
+                LaserDeviceType.UV => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv,
+                LaserDeviceType.YAG => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv355,
+                LaserDeviceType.CO2 => LaserDeviceState.CurrentType == LaserPhysicalType.LaserCO2,
+                _ => LaserDeviceState.CurrentType is LaserPhysicalType.LaserFiber or LaserPhysicalType.LaserFiberCO2
+            });
 
         internal void OpenOpticalHeightCalibration()
         {
