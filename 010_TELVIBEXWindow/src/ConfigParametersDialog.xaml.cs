@@ -22,6 +22,7 @@ using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Window.SystemParameters;
+using SOLROVIA.CalibrationBench;
 
 namespace TELVIBEX.Window
 {
@@ -389,6 +390,47 @@ namespace TELVIBEX.Window
         private void DetailedAdjustment_OnClick(object sender, RoutedEventArgs e)
         {
             DetailedCalibrationMethods.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// The lens preset the active optical scene uses (null when none is recorded), with the
+        /// lens store and settings it was read from.
+        /// </summary>
+        private static (LensSettingsStore Store, ConfigParametersSettings Settings, LensSettingsStore.Entry? Entry) ActiveLensPreset()
+        {
+            var store = new LensSettingsStore();
+            var settings = store.ReadSettings();
+            string id = settings.GetOpticalCalibration().ActiveLensPresetId;
+            return (store, settings, store.ListPresets().FirstOrDefault(entry =>
+                entry.Scene == settings.ActiveOpticalScene && entry.Id == id));
+        }
+
+        /// <summary>
+        /// The manual calibration bench runs over the current board and the active lens preset;
+        /// its result is saved to the lens store.
+        /// </summary>
+        private void ManualCalibration_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var (store, settings, entry) = ActiveLensPreset();
+                var host = new BenchWizardHostContext
+                {
+                    InitialLens = entry is null ? null : store.Inspect(entry),
+                    LaserType = LaserDeviceState.CurrentType,
+                    LensSerialNumber = entry?.SerialNumber ?? string.Empty,
+                    LaserScene = settings.ActiveOpticalScene.ToString(),
+                    StorageRoot = store.StorageRoot,
+                    WorkingDistanceMm = entry?.WorkingDistanceMm
+                };
+                using var scope = ManualCalibrationSessionScope.Enter();
+                new BenchWizardWindow(host, new HostedCalibrationDevice(scope, this),
+                    new HostedCalibrationSaveService(store, host).SaveAsync) { Owner = this }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                CalibrationStatusText.Text = Mm3dCalibrationErrorText.Format(ex);
+            }
         }
 
         private void PlaneAdjustment_OnClick(object sender, RoutedEventArgs e)
