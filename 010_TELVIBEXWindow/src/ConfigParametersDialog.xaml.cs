@@ -433,6 +433,11 @@ namespace TELVIBEX.Window
             }
         }
 
+        private void GalvoCalibration_OnClick(object sender, RoutedEventArgs e)
+        {
+            CommandHelper.StartTool(new CalibrationTool());
+        }
+
         private void PlaneAdjustment_OnClick(object sender, RoutedEventArgs e)
         {
             OpenParametersCalibration(SelectedOrCurrentLensPath(), Mm3dCalibrationTool.Plane);

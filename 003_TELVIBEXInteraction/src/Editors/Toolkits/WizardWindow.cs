@@ -4,7 +4,8 @@ namespace TELVIBEX.Interaction.Editors.Toolkits;
 
 public partial class WizardWindow : Window {
     /// <summary>
-    /// This window has no content of its own; only the generated initialisation runs.
+    /// The calibration wizard over its CalibrationWizardViewModel (the DataContext): the stages,
+    /// Back and Next, and the page of the current stage.
     /// </summary>
     public WizardWindow() {
         InitializeComponent();

@@ -5,7 +5,7 @@ namespace TELVIBEX.Interaction.Editors.Toolkits;
 
 public partial class ZFocusView : UserControl {
     /// <summary>
-    /// This view has no content of its own; only the generated initialisation runs.
+    /// The view of a ZFocusViewModel, its DataContext: the focus samples and their fit.
     /// </summary>
     public ZFocusView() {
         InitializeComponent();

@@ -8,7 +8,7 @@ namespace TELVIBEX.Interaction.Tools.Laser;
 public partial class CalibrationPanel : UserControl
 {
     /// <summary>
-    /// The constructor only loads the XAML, which declares no content.
+    /// The view of a CalibrationViewModel, its DataContext.
     /// </summary>
     public CalibrationPanel()
     {

@@ -1,6 +1,8 @@
 using System;
 using System.Windows;
 using TELVIBEX.Interaction.Editors.Toolkits;
+using TELVIBEX.Interaction.Editors.Toolkits.Laser;
+using TELVIBEX.Interaction.Panels;
 
 namespace TELVIBEX.Interaction.Tools.Laser;
 
@@ -8,6 +10,7 @@ public class CalibrationTool : Tool
 {
     private CalibrationWizardViewModel? _wizardVM;
     private WizardWindow? _window;
+    private CalibrationPropertyPanel? _panel;
     private readonly int _FieldSizeMm;
 
     public CalibrationTool() : this(ProfileManager.LoadCurrentFieldSize())
@@ -39,6 +42,9 @@ public class CalibrationTool : Tool
         // 處理視窗被使用者按右上角 X 手動關閉的情況
         _window.Closed += Window_Closed;
         _window.Show();
+        // The XY calibration of the wizard is also edited in the properties pane.
+        _panel = new CalibrationPropertyPanel(_wizardVM.Step2VM);
+        InteractiveContext.Current?.PropertyPanelManager?.AddPanel(_panel, PropertyPanelSortingKey.Tools);
         return true; // 成功啟動
     }
 
@@ -50,6 +56,11 @@ public class CalibrationTool : Tool
     protected override void OnStop()
     {
         _wizardVM = null;
+        if (_panel != null)
+        {
+            InteractiveContext.Current?.PropertyPanelManager?.RemovePanel(_panel);
+            _panel = null;
+        }
         if (_window != null)
         {
             // The handler is detached before Close, so closing here does not re-enter Stop through

@@ -15,6 +15,8 @@ public class CalibrationPropertyPanel : PropertyPanel {
 
     public CalibrationPropertyPanel(CalibrationViewModel viewModel) {
         _viewModel = viewModel;
+        Content = CreateView();
+        DataContext = viewModel;
     }
 
     /// <summary>
