@@ -438,6 +438,22 @@ namespace TELVIBEX.Window
             CommandHelper.StartTool(new CalibrationTool());
         }
 
+        /// <summary>The portal lists the calibration files of the active lens's serial.</summary>
+        private void WebsiteCalibration_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var link = CalibrationPortalLink.Create(ActiveLensPreset().Entry?.SerialNumber ?? string.Empty);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
+                CalibrationStatusText.Text = CalibrationText.T("LensSettingsWebsiteOpened");
+            }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException
+                                          or InvalidDataException or IOException)
+            {
+                CalibrationStatusText.Text = CalibrationText.T("LensSettingsWebsiteOpenFailed");
+            }
+        }
+
         private void PlaneAdjustment_OnClick(object sender, RoutedEventArgs e)
         {
             OpenParametersCalibration(SelectedOrCurrentLensPath(), Mm3dCalibrationTool.Plane);
