@@ -22,6 +22,7 @@ using TELVIBEX.Laser.Protocol.SOLROVIA;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 using TELVIBEX.Window.SystemParameters;
+using SOLROVIA.CalibrationBench;
 
 namespace TELVIBEX.Window
 {
@@ -282,6 +283,7 @@ namespace TELVIBEX.Window
             {
                 var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath,
                     Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")), new Mm3dWizardTrialSettings()) { Owner = this };
+                ConnectLensAdjustment(dialog);
                 dialog.ShowDialog();
                 if (dialog.ResultSaveRequested && dialog.ResultPackage != null) ApplyCalibrationAndSave(dialog.ResultPackage);
             }
@@ -291,9 +293,165 @@ namespace TELVIBEX.Window
             }
         }
 
+        /// <summary>
+        /// Joins the lens adjustment dialog to this dialog's routines: trials and stop go through
+        /// the calibration trial runner, the correction, height and bow pages open the calibration
+        /// wizard on the session's working package, Save-as writes a lens package file, and a new
+        /// lens is a blank package staged here.
+        /// </summary>
+        private void ConnectLensAdjustment(Mm3dLensAdjustmentDialog dialog)
+        {
+            var runner = CreateTrialRunner(ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
+                AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings).LaserType);
+            string candidates = Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates");
+            // Before any edit the draft exports nothing, and the trial marks the lens as loaded.
+            dialog.TrialRequested = async (preview, token) =>
+            {
+                var package = dialog.ResultPackage ?? dialog.Session.CurrentPackage;
+                var settings = dialog.TrialSettings;
+                var trace = await Task.Run(() => Mm3dLensAdjustmentTrial.Compile(package, settings, preview), token);
+                await runner.RunAsync(trace, preview, true, token);
+            };
+            dialog.StopRequested = runner.StopAsync;
+            Mm3dCalibrationWizard Child(Mm3dLensAdjustmentDialog owner, Mm3dLensPackage working, Mm3dCalibrationTool tool)
+            {
+                var wizard = CreateParametersCalibration(working.LensPath, runner, tool: tool, nativePresentation: true);
+                wizard.ConfigureOuterLensTools();
+                wizard.Owner = owner;
+                return wizard;
+            }
+            Task OpenChild(Mm3dLensAdjustmentDialog owner, Mm3dLensPackage working, Mm3dCalibrationTool tool)
+            {
+                var wizard = Child(owner, working, tool);
+                wizard.ShowDialog();
+                owner.AcceptCalibrationChildResult(wizard);
+                return Task.CompletedTask;
+            }
+            dialog.OpenCorrectionRequested = owner => OpenChild(owner, owner.Session.CreateCorrectionEditorPackage(), Mm3dCalibrationTool.Xy);
+            dialog.OpenHeightRequested = owner => OpenChild(owner, owner.Session.CreateChildWorkingPackage(), Mm3dCalibrationTool.Height);
+            dialog.OpenBowRequested = owner =>
+            {
+                var wizard = Child(owner, owner.Session.CreateOuterBowWorkingPackage(owner.ReadBowGeometryDraft(),
+                    owner.PreviewCorrectionFileEnabled), Mm3dCalibrationTool.Guided);
+                var bow = wizard.CreateBowApproximationDialog(owner.AdoptBowGeometryResult);
+                bow.Owner = owner;
+                bow.ShowDialog();
+                return Task.CompletedTask;
+            };
+            dialog.ImportCorrectionRequested = owner =>
+            {
+                var file = new OpenFileDialog { Filter = "SCX/COR (*.scx;*.cor)|*.scx;*.cor", CheckFileExists = true };
+                if (file.ShowDialog(owner) == true)
+                    owner.Session.ImportCorrectionFile(file.FileName);
+                return Task.CompletedTask;
+            };
+            dialog.SaveAsRequested = (owner, name, remarks, path) =>
+            {
+                var package = owner.Session.ExportNamedPackage(name, remarks);
+                var preset = new LensPreset
+                {
+                    Id = Mm3dLensPackageService.LibraryIdentity(package, package.LensPath),
+                    Name = package.LensName,
+                    SerialNumber = string.Empty,
+                    ProcessingFieldMm = package.PhysicalFieldSizeMm,
+                    Package = package
+                };
+                if (LensPackageFileFormat.IsArchivePath(path!))
+                    MultiLensPackageService.Export(path!, package.LensName, [preset]);
+                else
+                    Mm3dNativeLensArchive.Export(path!, [preset]);
+                return new Mm3dLensAdjustmentSession(package.LensPath, candidates);
+            };
+            dialog.HeightParametersSaveRequested = (owner, package) =>
+            {
+                if (!owner.Session.MatchesHeightParameterDomain(package))
+                    return null;
+                var saved = owner.Session.ExportWithHeightParameters(package);
+                if (!ApplyCalibrationAndSave(saved))
+                    throw new IOException(CalibrationStatusText.Text);
+                return saved;
+            };
+            dialog.NewLensRequested = owner =>
+            {
+                if (!owner.PrepareForNewLens())
+                    return Task.CompletedTask;
+                var configuration = new NewLensConfigurationDialog(owner.NewLensFieldSuggestion, 0, null) { Owner = owner };
+                if (configuration.ShowDialog() != true)
+                    return Task.CompletedTask;
+                var trial = owner.CaptureNewLensTrialSettings();
+                var package = CreateEmptyParameterLens(configuration.LensName, configuration.FieldMm, configuration.FixedFocusS);
+                owner.ReplaceSession(new Mm3dLensAdjustmentSession(package.LensPath, candidates));
+                owner.UpdateTrialSettings(trial);
+                owner.MarkAsNewLens();
+                return Task.CompletedTask;
+            };
+        }
+
         private void DetailedAdjustment_OnClick(object sender, RoutedEventArgs e)
         {
             DetailedCalibrationMethods.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// The lens preset the active optical scene uses (null when none is recorded), with the
+        /// lens store and settings it was read from.
+        /// </summary>
+        private static (LensSettingsStore Store, ConfigParametersSettings Settings, LensSettingsStore.Entry? Entry) ActiveLensPreset()
+        {
+            var store = new LensSettingsStore();
+            var settings = store.ReadSettings();
+            string id = settings.GetOpticalCalibration().ActiveLensPresetId;
+            return (store, settings, store.ListPresets().FirstOrDefault(entry =>
+                entry.Scene == settings.ActiveOpticalScene && entry.Id == id));
+        }
+
+        /// <summary>
+        /// The manual calibration bench runs over the current board and the active lens preset;
+        /// its result is saved to the lens store.
+        /// </summary>
+        private void ManualCalibration_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var (store, settings, entry) = ActiveLensPreset();
+                var host = new BenchWizardHostContext
+                {
+                    InitialLens = entry is null ? null : store.Inspect(entry),
+                    LaserType = LaserDeviceState.CurrentType,
+                    LensSerialNumber = entry?.SerialNumber ?? string.Empty,
+                    LaserScene = settings.ActiveOpticalScene.ToString(),
+                    StorageRoot = store.StorageRoot,
+                    WorkingDistanceMm = entry?.WorkingDistanceMm
+                };
+                using var scope = ManualCalibrationSessionScope.Enter();
+                new BenchWizardWindow(host, new HostedCalibrationDevice(scope, this),
+                    new HostedCalibrationSaveService(store, host).SaveAsync) { Owner = this }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                CalibrationStatusText.Text = Mm3dCalibrationErrorText.Format(ex);
+            }
+        }
+
+        private void GalvoCalibration_OnClick(object sender, RoutedEventArgs e)
+        {
+            CommandHelper.StartTool(new CalibrationTool());
+        }
+
+        /// <summary>The portal lists the calibration files of the active lens's serial.</summary>
+        private void WebsiteCalibration_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var link = CalibrationPortalLink.Create(ActiveLensPreset().Entry?.SerialNumber ?? string.Empty);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
+                CalibrationStatusText.Text = CalibrationText.T("LensSettingsWebsiteOpened");
+            }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException
+                                          or InvalidDataException or IOException)
+            {
+                CalibrationStatusText.Text = CalibrationText.T("LensSettingsWebsiteOpenFailed");
+            }
         }
 
         private void PlaneAdjustment_OnClick(object sender, RoutedEventArgs e)
@@ -658,13 +816,7 @@ namespace TELVIBEX.Window
             // The check runs at every trial and reads the current physical laser each time. YAG
             // accepts only LaserUv355. Fiber and any other type accept both LaserFiber and
             // LaserFiberCO2.
-            runner ??= new Mm3dCalibrationTrialRunner(() => appliedLaserType switch
-            {
-                LaserDeviceType.UV => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv,
-                LaserDeviceType.YAG => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv355,
-                LaserDeviceType.CO2 => LaserDeviceState.CurrentType == LaserPhysicalType.LaserCO2,
-                _ => LaserDeviceState.CurrentType is LaserPhysicalType.LaserFiber or LaserPhysicalType.LaserFiberCO2
-            });
+            runner ??= CreateTrialRunner(appliedLaserType);
             // Unlike the list scan, the grid is fully validated here, so a damaged grid fails
             // before the wizard opens.
             Mm3dLensPackage? loaded = string.IsNullOrWhiteSpace(lensPath)
@@ -725,6 +877,15 @@ namespace TELVIBEX.Window
             }
             return wizard;
         }
+
+        private static Mm3dCalibrationTrialRunner CreateTrialRunner(LaserDeviceType appliedLaserType)
+            => new(() => appliedLaserType switch
+            {
+                LaserDeviceType.UV => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv,
+                LaserDeviceType.YAG => LaserDeviceState.CurrentType == LaserPhysicalType.LaserUv355,
+                LaserDeviceType.CO2 => LaserDeviceState.CurrentType == LaserPhysicalType.LaserCO2,
+                _ => LaserDeviceState.CurrentType is LaserPhysicalType.LaserFiber or LaserPhysicalType.LaserFiberCO2
+            });
 
         internal void OpenOpticalHeightCalibration()
         {
