@@ -133,7 +133,7 @@ namespace TELVIBEX.Window
             panel.Children.Add(new LayoutDocumentPane());
             var inspector = new LayoutAnchorablePane(CreateTool("Properties", Strings.Dock_PropPanel, new PropertiesPanel()));
             inspector.Children.Add(CreateTool("Engraving", Strings.WTitle_EngravePanel, new EngravingPanel()));
-            inspector.Children.Add(CreateTool("GalvoDirection", null, new GalvoDirectionPanel()));
+            inspector.Children.Add(CreateTool("GalvoDirection", Strings.Global_GalvoDir, new GalvoDirectionPanel()));
             panel.Children.Add(new LayoutAnchorablePaneGroup(inspector) { Orientation = Orientation.Vertical, DockWidth = new GridLength(300), DockMinWidth = 260 });
             root.RootPanel = panel;
             root.Hidden.Add(CreateTool(WorkflowId, null, null));

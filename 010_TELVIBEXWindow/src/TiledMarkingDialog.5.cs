@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -130,6 +131,12 @@ public partial class TiledMarkingDialog : Dialog
     /// </summary>
     public void InitializeComponent()
     {
+        // The names markup would register: CaptureEditorDraft and RestoreEditorDraft read the
+        // editor fields through FindName.
+        NameScope.SetNameScope(this, new NameScope());
+        foreach (var field in typeof(TiledMarkingDialog).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            if (field.IsAssembly && field.GetValue(this) is FrameworkElement element)
+                RegisterName(field.Name, element);
         var inputStyle = new Style(typeof(TextBox));
         inputStyle.Setters.Add(new EventSetter(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(InputChanged)));
         SettingsRoot.Resources.Add(typeof(TextBox), inputStyle);
