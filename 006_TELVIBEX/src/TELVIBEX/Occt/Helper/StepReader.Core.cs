@@ -115,9 +115,10 @@ namespace TELVIBEX.Occt.Helper
 
         /// <summary>
         /// The worker side of an isolated import: converts the file named in source.txt of the job
-        /// directory. A STEP file gives model.brep (the exact shape) and display.brep (its display
-        /// carrier); a file in BRepExchange form is only meshed again into display.brep. result.json
-        /// reports the outcome. Returns 0 on success and 1 on failure.
+        /// directory. A STEP file gives model.brep (the exact shape, marked complete by
+        /// exact-ready.txt), display.global.brep (the meshed shape) and display.brep (its display
+        /// carrier); a file in BRepExchange form comes back unchanged as model.brep and is meshed
+        /// again. result.json reports the outcome. Returns 0 on success and 1 on failure.
         /// </summary>
         public static int RunIsolatedImportWorker(string jobDirectory)
         {
@@ -126,7 +127,8 @@ namespace TELVIBEX.Occt.Helper
             {
                 string source = File.ReadAllText(Path.Combine(jobDirectory, "source.txt")).Trim();
                 File.AppendAllText(Path.Combine(jobDirectory, "timing.log"), "worker: " + ProcessResourceUsage());
-                TopoDS_Shape shape = BRepExchange.ReadBinary(File.ReadAllBytes(source));
+                byte[] sourceData = File.ReadAllBytes(source);
+                TopoDS_Shape shape = BRepExchange.ReadBinary(sourceData);
                 bool exactGiven = null != shape;
                 if (!exactGiven)
                 {
@@ -137,9 +139,13 @@ namespace TELVIBEX.Occt.Helper
                 using (shape)
                 {
                     if (null == shape || shape.IsNull()) return _WorkerResult(resultFile, false, "The file holds no shape.", 0);
-                    if (!exactGiven) File.WriteAllBytes(Path.Combine(jobDirectory, "model.brep"), BRepExchange.WriteBinary(shape, false));
+                    // The exact file is complete before exact-ready.txt marks it, so the parent can
+                    // decode it while the display is still meshed; exact data given comes back as is.
+                    File.WriteAllBytes(Path.Combine(jobDirectory, "model.brep"), exactGiven ? sourceData : BRepExchange.WriteBinary(shape, false));
+                    File.WriteAllText(Path.Combine(jobDirectory, "exact-ready.txt"), "ready");
                     PrepareDisplayMesh(shape, 0.1, 0.5, true, true);
                     int missing = MissingDisplayFaceCount(shape);
+                    File.WriteAllBytes(Path.Combine(jobDirectory, "display.global.brep"), BRepExchange.WriteBinary(shape, true));
                     using var carrier = CreateDisplayCarrier(shape);
                     File.WriteAllBytes(Path.Combine(jobDirectory, "display.brep"), BRepExchange.WriteBinary(carrier, true));
                     return _WorkerResult(resultFile, true, null, missing);
