@@ -5,8 +5,11 @@ using System.Windows;
 using Microsoft.Win32;
 using TELVIBEX.Common;
 using TELVIBEX.Core;
+using TELVIBEX.Core.Drawing;
+using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Dialogs;
+using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 
@@ -22,15 +25,11 @@ namespace TELVIBEX.Interaction
         public static ActionCommand ImportFileToModel { get; } = new(
             () =>
             {
-                var importers = ExchangeRegistry.EnumerateExchanger<IBodyImporter>().ToArray();
-                var patterns = importers.Select(importer => string.Join(";", importer.Extensions.Select(extension => "*." + extension))).ToArray();
                 var dialog = new OpenFileDialog
                 {
                     Title = Strings.Dlg_ImportTitle,
                     CheckFileExists = true,
-                    // The first entry takes every format; then one entry for each importer.
-                    Filter = string.Join("|", new[] { $"{Strings.Cmd_Ex_Import_Header} ({string.Join(";", patterns)})|{string.Join(";", patterns)}" }
-                        .Concat(importers.Select((importer, index) => $"{importer.Description} ({patterns[index]})|{patterns[index]}")))
+                    Filter = _ImportFilter()
                 };
                 if (dialog.ShowDialog(Application.Current?.MainWindow) == true)
                     ImportFile(dialog.FileName);
@@ -41,6 +40,36 @@ namespace TELVIBEX.Interaction
             Title = () => Strings.Cmd_Ex_Import_Title,
             Description = () => Strings.Cmd_Ex_Import_Description,
             Icon = () => "App-Import"
+        };
+
+        /// <summary>
+        /// Replaces the one selected 2D object with the geometry of a file (ModelReplaceTarget):
+        /// the importer that lists its extension reads it, and the geometry takes the object's
+        /// place, size, layer and pen.
+        /// </summary>
+        public static ActionCommand ReplaceSelectedWithFile { get; } = new(
+            () =>
+            {
+                var dialog = new OpenFileDialog { Title = Strings.Dlg_ImportTitle, CheckFileExists = true, Filter = _ImportFilter() };
+                if (dialog.ShowDialog(Application.Current?.MainWindow) == true)
+                    ReplaceSelected(dialog.FileName);
+            },
+            () => CanImport() && CommandHelper.CanExecuteOnSingle(entity => entity is Body body && ModelReplaceTarget.Supports(body)));
+
+        /// <summary>
+        /// Writes the visible 2D objects of the current document to a drawing file (DXF, DWG) in
+        /// the format chosen in the export dialog.
+        /// </summary>
+        public static ActionCommand ExportDrawing { get; } = new(
+            () =>
+            {
+                var document = InteractiveContext.Current?.Document;
+                if (document != null && ExportDialog.Execute<IDrawingExporter>(out var fileName, out var exporter))
+                    ExportDrawingTo(document, fileName, exporter);
+            },
+            () => InteractiveContext.Current?.Document != null)
+        {
+            Header = () => Strings.Dlg_Export
         };
 
         /// <summary>
@@ -113,6 +142,83 @@ namespace TELVIBEX.Interaction
         }
 
         /// <summary>
+        /// The first entry takes every format; then one entry for each importer.
+        /// </summary>
+        private static string _ImportFilter()
+        {
+            var importers = ExchangeRegistry.EnumerateExchanger<IBodyImporter>().ToArray();
+            var patterns = importers.Select(importer => string.Join(";", importer.Extensions.Select(extension => "*." + extension))).ToArray();
+            return string.Join("|", new[] { $"{Strings.Cmd_Ex_Import_Header} ({string.Join(";", patterns)})|{string.Join(";", patterns)}" }
+                .Concat(importers.Select((importer, index) => $"{importer.Description} ({patterns[index]})|{patterns[index]}")));
+        }
+
+        /// <summary>
+        /// Replaces the selected object with the file's geometry; the error dialogs say why not.
+        /// </summary>
+        internal static bool ReplaceSelected(string fileName)
+        {
+            var importer = ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName));
+            if (importer == null)
+            {
+                ErrorDialogs.CannotImportUnsupportedFormat(fileName);
+                return false;
+            }
+            var importTarget = ModelImportTarget.Capture();
+            if (importTarget == null || CommandHelper.Selection?.SelectedEntities is not [Body original])
+                return false;
+            ModelReplaceTarget target;
+            try
+            {
+                target = new ModelReplaceTarget(importTarget, original);
+            }
+            catch (InvalidOperationException exception)
+            {
+                Messages.Error(exception.Message);
+                return false;
+            }
+            using (new ProcessingScope(InteractiveContext.Current?.WorkspaceController, Tr.T("Cmd_App_ImportFileProgress"), MessageHandler.ProcessingKind.ProgressOnly, fileName))
+            {
+                var result = ModelImportService.Read(importer, fileName, default, importTarget.BodyDefaults);
+                // The imported geometry fills the object's own size.
+                return _Commit(result, fileName, (ModelImportResult read, out Exception error) => target.TryCommit(read, ModelReplaceSize.OriginalObject, out error));
+            }
+        }
+
+        /// <summary>
+        /// The visible 2D objects of the document, each as the outline of its shape.
+        /// </summary>
+        internal static Drawing CreateExportDrawing(Model document)
+        {
+            var drawing = new Drawing();
+            foreach (var body in document.OfType<Body>().Where(body => body.IsVisible && body.Layer?.IsVisible != false && body.Shape is Shape2D))
+                drawing.Elements.Add(new BRepDrawing { Name = body.Name, Source = new BodyBrepSource(body) });
+            return drawing;
+        }
+
+        /// <summary>
+        /// Writes the document's drawing through the exporter; a refusal is shown.
+        /// </summary>
+        internal static bool ExportDrawingTo(Model document, string fileName, IDrawingExporter exporter)
+        {
+            try
+            {
+                if (exporter.DoExport(fileName, CreateExportDrawing(document)))
+                    return true;
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                Messages.Exception(exception.Message, exception);
+            }
+            ErrorDialogs.CannotExport(fileName);
+            return false;
+        }
+
+        private sealed class BodyBrepSource(Body body) : IBrepSource
+        {
+            public IEnumerable<TopoDS_Shape> GetBreps() => body.GetTransformedBRep() is { } brep ? [brep] : [];
+        }
+
+        /// <summary>
         /// A document is open, shown in a workspace, and no tool runs.
         /// </summary>
         internal static bool CanImport()
@@ -135,13 +241,18 @@ namespace TELVIBEX.Interaction
         private static bool IsDocumentFile(string fileName)
             => string.Equals(PathUtils.GetExtensionWithoutPoint(fileName), Model.FileExtension, StringComparison.OrdinalIgnoreCase);
 
+        private delegate bool Committer(ModelImportResult result, out Exception error);
+
         private static bool _Commit(ModelImportTarget target, ModelImportResult result, string fileName)
+            => _Commit(result, fileName, (ModelImportResult read, out Exception error) => target.TryCommit(read, out error));
+
+        private static bool _Commit(ModelImportResult result, string fileName, Committer commit)
         {
             ModelImportService.PublishDiagnostics(result);
             if (result?.Cancelled == true)
                 return false;
             Exception commitException = null;
-            if (result?.Success == true && target.TryCommit(result, out commitException))
+            if (result?.Success == true && commit(result, out commitException))
             {
                 InteractiveContext.Current?.WorkspaceController?.Invalidate();
                 return true;

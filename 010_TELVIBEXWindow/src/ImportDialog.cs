@@ -12,9 +12,17 @@ namespace TELVIBEX.Interaction.Dialogs;
 public static class ImportDialog
 {
     /// <summary>
-    /// Model documents only, as the document commands open them.
+    /// Model documents first, then the formats Open imports, as the import filter lists them: one
+    /// entry that takes every format, then one for each importer.
     /// </summary>
-    public static string CreateOpenModelFilter() => $"*.{Model.FileExtension}|*.{Model.FileExtension}";
+    public static string CreateOpenModelFilter()
+    {
+        var importers = ExchangeRegistry.EnumerateExchanger<IBodyImporter>().ToArray();
+        var patterns = importers.Select(importer => string.Join(";", importer.Extensions.Select(extension => "*." + extension))).ToArray();
+        return string.Join("|", new[] { $"*.{Model.FileExtension}|*.{Model.FileExtension}",
+                $"{TELVIBEX.Resources.Localization.Strings.Cmd_Ex_Import_Header} ({string.Join(";", patterns)})|{string.Join(";", patterns)}" }
+            .Concat(importers.Select((importer, index) => $"{importer.Description} ({patterns[index]})|{patterns[index]}")));
+    }
 
     /// <summary>
     /// One entry under the description given that takes the extensions of every spatial-model

@@ -10,8 +10,8 @@ public partial class MainWindow
 
     public static ICommand CommandDocImport => ExchangeCommands.ImportFileToModel;
 
-    /// <summary>Opens a document in place of the current one.</summary>
-    public static ICommand CommandDocReplace => DocumentCommands.OpenFile;
+    /// <summary>Replaces the selected object with the geometry of a file.</summary>
+    public static ICommand CommandDocReplace => ExchangeCommands.ReplaceSelectedWithFile;
 
     public static ICommand CommandDocSave => DocumentCommands.SaveModel;
 }

@@ -43,6 +43,13 @@ public static class ErrorDialogs
             TaskDialogCommonButtons.OK, TaskDialogIcon.Error);
 
     /// <summary>
+    /// The exporter refused to write the file.
+    /// </summary>
+    public static void CannotExport(string fileName)
+        => _Show(Strings.Err_Export_Main, _WithFile(fileName, Strings.Err_Export_Body), Strings.Err_Export_Title,
+            TaskDialogCommonButtons.OK, TaskDialogIcon.Error);
+
+    /// <summary>
     /// No importer lists the file's extension.
     /// </summary>
     public static void CannotImportUnsupportedFormat(string fileName)
