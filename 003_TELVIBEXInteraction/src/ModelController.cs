@@ -1,3 +1,4 @@
+using System.IO;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology;
 
@@ -13,8 +14,9 @@ namespace TELVIBEX.Interaction;
 public sealed partial class ModelController
 {
     private const int MaxMruCount = 10;
+    private const string MruSettingsKey = "RecentFiles";
     private readonly InteractiveContext _Context;
-    private readonly List<string> _MruList = new();
+    private List<string>? _MruList;
     private bool _CloseApproved;
 
     public ModelController(InteractiveContext context)
@@ -42,7 +44,26 @@ public sealed partial class ModelController
     /// </summary>
     public Func<IEnumerable<Model>>? OpenModelsProvider { get; set; }
 
-    public IReadOnlyList<string> MruList => _MruList;
+    /// <summary>
+    /// The recent files, newest first, kept in the local settings.
+    /// </summary>
+    public IReadOnlyList<string> MruList => _Mru;
+
+    [TELVIBEX.Common.Serialization.SerializeType]
+    internal sealed class RecentFileSettings
+    {
+        [TELVIBEX.Common.Serialization.SerializeMember]
+        public List<string> Files { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Read from the local settings on first use (not in the constructor: the program's context
+    /// reads its settings only once it is built).
+    /// </summary>
+    private List<string> _Mru => _MruList ??= _Context.LoadLocalSettings<RecentFileSettings>(MruSettingsKey)?.Files?
+        .Where(p => !string.IsNullOrWhiteSpace(p)).Take(MaxMruCount).ToList() ?? new List<string>();
+
+    private void _SaveMruList() => _Context.SaveLocalSettings(MruSettingsKey, new RecentFileSettings { Files = _Mru.ToList() });
 
     public IEnumerable<Model> GetOpenModels()
     {
@@ -130,19 +151,57 @@ public sealed partial class ModelController
         _CloseApproved = false;
     }
 
+    /// <summary>
+    /// Makes the document and workspace of a controller that the program already shows current
+    /// (its tab was added or brought forward); null leaves no document current.
+    /// </summary>
+    public void ActivateController(WorkspaceController? controller)
+    {
+        if (ReferenceEquals(_Context.WorkspaceController, controller))
+            return;
+        _Context.SetWorkspaceController(controller);
+        if (controller == null)
+            _Context.Document = null;
+        _CloseApproved = false;
+    }
+
+    /// <summary>
+    /// A shown controller closed: when it was current, the next open one becomes current, or none.
+    /// </summary>
+    public void ForgetController(WorkspaceController? closed, WorkspaceController? next)
+    {
+        if (closed != null && ReferenceEquals(_Context.WorkspaceController, closed))
+            ActivateController(next);
+    }
+
     public void AddToMruList(string path)
     {
         if (string.IsNullOrWhiteSpace(path))
             return;
-        _MruList.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
-        _MruList.Insert(0, path);
-        if (_MruList.Count > MaxMruCount)
-            _MruList.RemoveRange(MaxMruCount, _MruList.Count - MaxMruCount);
+        _Mru.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
+        _Mru.Insert(0, path);
+        if (_Mru.Count > MaxMruCount)
+            _Mru.RemoveRange(MaxMruCount, _Mru.Count - MaxMruCount);
+        _SaveMruList();
     }
 
     public void RemoveFromMruList(string path)
     {
-        _MruList.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
+        if (_Mru.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase)) > 0)
+            _SaveMruList();
+    }
+
+    /// <summary>
+    /// Opens a recent file through open; a missing one is refused (false) and leaves the list
+    /// when the user agrees (removeMissing shows the message).
+    /// </summary>
+    public bool OpenRecentFile(string path, Func<string, bool> open, Func<string, bool> removeMissing)
+    {
+        if (File.Exists(path))
+            return open(path);
+        if (removeMissing(path))
+            RemoveFromMruList(path);
+        return false;
     }
 
     /// <summary>
@@ -168,6 +227,19 @@ public sealed partial class ModelController
             return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// True when the documents given may close (some of the open ones, e.g. Close All or a
+    /// document window): none has unsaved changes, the program's close was approved, or the user
+    /// approves now through the same question.
+    /// </summary>
+    public bool PrepareModelsForClose(IEnumerable<Model> models)
+    {
+        if (_CloseApproved)
+            return true;
+        var unsaved = models.Where(m => m?.HasUnsavedChanges == true).Distinct().ToList();
+        return unsaved.Count == 0 || ApproveClose(unsaved, false);
     }
 
     /// <summary>

@@ -44,6 +44,7 @@ namespace TELVIBEX.Window
         /// One draft store is shared by every rotary workflow created in ShowRotaryWorkflow.
         /// </summary>
         private static readonly RotaryWorkflowEditorDraftStore _rotaryEditorDrafts = new();
+        private static DispatcherTimer? _autoSaveTimer;
 
         private static bool IsStartupNativeDocument(string? path)
         {
@@ -871,6 +872,11 @@ namespace TELVIBEX.Window
                 MainWindow.Current?.SetViewportController(wc);
             AppContext.Current.DocumentController.OpenModelsProvider = () =>
                 MainWindow.Current?.Docking?.GetOpenDocuments() ?? Enumerable.Empty<Model>();
+            // The auto-backup looks at its timers every half minute, on this thread.
+            var autoSave = new AutoSaveDocumentSession(() => AppContext.Current.StoragePreferences,
+                () => AppContext.Current?.DocumentController?.GetOpenModels() ?? Enumerable.Empty<Model>());
+            _autoSaveTimer = new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Background,
+                (_, _) => autoSave.Tick(DateTime.UtcNow), Dispatcher.CurrentDispatcher);
             var cmd = AppContext.CommandLine;
             // A blank document is created here unless the command line names an existing .xd file
             // outside calibration-sample-editor mode. In that case RunStartupCommands opens the
@@ -1104,10 +1110,7 @@ namespace TELVIBEX.Window
                 {
                     // A missing recent file is removed from the list only when the not-found
                     // dialog returns true.
-                    if (File.Exists(fileName))
-                        OpenPathInNewIndependentDocument(fileName);
-                    else if (ErrorDialogs.RecentFileNotFound(fileName))
-                        AppContext.Current?.DocumentController?.RemoveFromMruList(fileName);
+                    AppContext.Current?.DocumentController?.OpenRecentFile(fileName, OpenPathInNewIndependentDocument, ErrorDialogs.RecentFileNotFound);
                 },
                 () => AppContext.Current?.DocumentController != null)
             {

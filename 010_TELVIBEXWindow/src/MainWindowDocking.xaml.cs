@@ -500,6 +500,19 @@ namespace TELVIBEX.Window
                 Layout = new LayoutDocument { Title = DocumentTitle(controller), Content = view },
             };
             document.Layout.Closed += (_, _) => ForgetDocument(document);
+            // Closing its window by hand asks about unsaved changes, as the program's close does.
+            document.Layout.Closing += (_, e) => e.Cancel = document.Controller?.Workspace?.Model is { } model
+                && InteractiveContext.Current?.DocumentController?.PrepareModelsForClose([model]) == false;
+            // The tab that becomes active (added, activated or clicked) makes its document current, and
+            // the window follows its viewport.
+            document.Layout.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(LayoutContent.IsActive) && document.Layout.IsActive && document.Controller != null)
+                {
+                    InteractiveContext.Current?.DocumentController?.ActivateController(document.Controller);
+                    MainWindow.Current?.SetViewportController(document.Controller);
+                }
+            };
             _documents.Add(document);
             var pane = (ActiveDocument?.Layout.Parent as LayoutDocumentPane)
                 ?? Layout.Descendents().OfType<LayoutDocumentPane>().FirstOrDefault();
@@ -572,7 +585,9 @@ namespace TELVIBEX.Window
             if (!_documents.Remove(document)) return;
             _minimized.Remove(document.Layout);
             document.View.Dispose();
-            if (ActiveDocument is { } next) MainWindow.Current?.SetViewportController(next.Controller);
+            var next = ActiveDocument ?? _documents.FirstOrDefault();
+            InteractiveContext.Current?.DocumentController?.ForgetController(document.Controller, next?.Controller);
+            if (next != null) MainWindow.Current?.SetViewportController(next.Controller);
         }
 
         internal bool ActivateViewportDocument(int index)
@@ -753,6 +768,8 @@ namespace TELVIBEX.Window
 
         internal void CloseDocumentWindows()
         {
+            // Unsaved documents close only once the user agreed, through the program's close question.
+            if (InteractiveContext.Current?.DocumentController?.PrepareModelsForClose(GetOpenDocuments()) == false) return;
             foreach (var document in _documents.ToList()) CloseViewportDocument(_documents.IndexOf(document));
         }
 

@@ -237,10 +237,16 @@ namespace AvalonDock
                         : new LayoutAnchorableFloatingWindowControl((LayoutAnchorableFloatingWindow)model);
                     control.Title = model.Descendents().OfType<LayoutContent>().FirstOrDefault()?.Title;
                     if (control.OwnedByDockingManagerWindow) control.Owner = System.Windows.Window.GetWindow(this);
-                    control.Closing += (_, _) =>
+                    control.Closing += (_, e) =>
                     {
-                        // Closing the window by hand hides its tool windows, so Show brings them back.
+                        // Closing the window by hand hides its tool windows, so Show brings them back;
+                        // its documents close only when none of their Closing handlers cancels.
                         if (!_floating.ContainsKey(model)) return;
+                        if (!model.Descendents().OfType<LayoutDocument>().All(document => document.TestCanClose()))
+                        {
+                            e.Cancel = true;
+                            return;
+                        }
                         _floating.Remove(model);
                         foreach (var anchorable in model.Descendents().OfType<LayoutAnchorable>().ToList()) anchorable.Hide();
                         foreach (var document in model.Descendents().OfType<LayoutDocument>().ToList()) document.Close();

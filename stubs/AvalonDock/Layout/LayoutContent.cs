@@ -61,7 +61,18 @@ namespace AvalonDock.Layout
             }
         }
 
+        /// <summary>Raised before the user closes it; a handler may cancel.</summary>
+        public event EventHandler<System.ComponentModel.CancelEventArgs> Closing;
+
         public event EventHandler Closed;
+
+        /// <summary>Asks the Closing handlers; false when one cancelled.</summary>
+        internal bool TestCanClose()
+        {
+            var args = new System.ComponentModel.CancelEventArgs();
+            Closing?.Invoke(this, args);
+            return !args.Cancel;
+        }
 
         internal void SetSelected(bool value) => Set(ref _isSelected, value, nameof(IsSelected));
 

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TELVIBEX.Core;
+using TELVIBEX.Core.Topology;
+
+namespace TELVIBEX.Interaction
+{
+    /// <summary>
+    /// The auto-backup of the open documents. While a workspace's effective timer
+    /// (DocumentStoragePreferences.EffectiveTimer) is on, its document, when it has unsaved
+    /// changes, is saved every IntervalMinutes as a recovery snapshot (CrashRecoveryStore), which
+    /// the start-up's crash recovery offers back. A clean save or a close discards the snapshot.
+    /// The program calls Tick from its timer with the current time.
+    /// </summary>
+    public sealed class AutoSaveDocumentSession
+    {
+        private readonly Func<DocumentStoragePreferences> _Preferences;
+        private readonly Func<IEnumerable<Model>> _OpenModels;
+        private readonly Dictionary<Workspace, DateTime> _Due = new();
+        private readonly HashSet<Model> _Snapshots = new();
+
+        public AutoSaveDocumentSession(Func<DocumentStoragePreferences> preferences, Func<IEnumerable<Model>> openModels)
+        {
+            _Preferences = preferences ?? throw new ArgumentNullException(nameof(preferences));
+            _OpenModels = openModels ?? throw new ArgumentNullException(nameof(openModels));
+        }
+
+        public void Tick(DateTime now)
+        {
+            var preferences = _Preferences();
+            var models = _OpenModels().Where(model => model != null).Distinct().ToList();
+            // The snapshot of a document saved (clean again) or closed since is discarded.
+            foreach (var model in _Snapshots.Where(model => !model.HasUnsavedChanges || !models.Contains(model)).ToList())
+            {
+                CrashRecoveryStore.DiscardSnapshot(model);
+                _Snapshots.Remove(model);
+            }
+            var workspaces = models.SelectMany(model => model.Workspaces).ToList();
+            foreach (var gone in _Due.Keys.Except(workspaces).ToList())
+                _Due.Remove(gone);
+            foreach (var workspace in workspaces)
+            {
+                var (enabled, intervalMinutes) = preferences.EffectiveTimer(workspace);
+                // The first interval starts when the timer is first seen on.
+                if (!enabled)
+                {
+                    _Due.Remove(workspace);
+                    continue;
+                }
+                if (!_Due.TryGetValue(workspace, out var due))
+                {
+                    _Due[workspace] = now.AddMinutes(intervalMinutes);
+                    continue;
+                }
+                if (now < due)
+                    continue;
+                _Due[workspace] = now.AddMinutes(intervalMinutes);
+                if (workspace.Model is { HasUnsavedChanges: true } model && CrashRecoveryStore.SaveSnapshot(model))
+                    _Snapshots.Add(model);
+            }
+        }
+    }
+}
