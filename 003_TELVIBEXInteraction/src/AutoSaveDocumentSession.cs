@@ -42,12 +42,12 @@ namespace TELVIBEX.Interaction
             foreach (var workspace in workspaces)
             {
                 var (enabled, intervalMinutes) = preferences.EffectiveTimer(workspace);
-                // The first interval starts when the timer is first seen on.
                 if (!enabled)
                 {
                     _Due.Remove(workspace);
                     continue;
                 }
+                // The first interval starts when the timer is first seen on.
                 if (!_Due.TryGetValue(workspace, out var due))
                 {
                     _Due[workspace] = now.AddMinutes(intervalMinutes);
