@@ -426,15 +426,25 @@ namespace TELVIBEX.Window
 
         private ThreeDMachiningControl ActiveThreeDWorkflow => _reliefHost?.Workflow ?? _threeDControl;
 
+        /// <summary>
+        /// Sets the relief mode with its kind before the pane shows (the mode switch may load the
+        /// 2D layout, and the wizard reads the kind); closing the pane leaves the mode.
+        /// </summary>
         internal bool TryShowReliefWorkspace(bool crystal)
         {
             _reliefHost ??= new ReliefWizardHost();
             _reliefHost.Resume();
-            if (!TryShowMachiningSettings(_reliefHost, _reliefHost.TryClose, null, null))
+            var window = MainWindow.Current;
+            var wasActive = window?.IsExtensionAxis25DActive == true;
+            window?.SetExtensionAxis25DActive(true, crystal);
+            if (!TryShowMachiningSettings(_reliefHost, _reliefHost.TryClose, () => MainWindow.Current?.SetExtensionAxis25DActive(false), null))
+            {
+                if (!wasActive) window?.SetExtensionAxis25DActive(false);
                 return false;
+            }
             if (Tool(MachiningSettingsId)?.Parent is LayoutAnchorablePane pane)
                 pane.DockWidth = new GridLength(ReliefWizardHost.WidthForAvailableSpace(ActualWidth));
-            if (crystal) _reliefHost.Workflow?.ShowCrystalWorkflow(true);
+            _reliefHost.Workflow?.ShowCrystalWorkflow(crystal);
             return true;
         }
 
@@ -448,11 +458,14 @@ namespace TELVIBEX.Window
 
         internal void ShowReliefManualFocus() => ActiveThreeDWorkflow?.ShowObjectWorkflowTool(false);
 
-        /// <summary>Stops the wizard and closes its pane; false while it refuses to close.</summary>
+        /// <summary>
+        /// Stops the wizard and closes its pane, which leaves relief. True when a stop was issued
+        /// and the busy wizard keeps its pane, as the mode exit reads it.
+        /// </summary>
         internal bool TryStopReliefForModeExit()
         {
             _reliefHost?.Workflow?.RequestStopForModeExit();
-            return !ReferenceEquals(_machiningContent, _reliefHost) || TryHideMachiningSettings();
+            return ReferenceEquals(_machiningContent, _reliefHost) && !TryHideMachiningSettings();
         }
 
         internal bool HasThreeDModeRedLightToggle => ActiveThreeDWorkflow != null;

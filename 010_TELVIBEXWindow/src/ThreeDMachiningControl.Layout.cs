@@ -43,7 +43,9 @@ public partial class ThreeDMachiningControl
         SurfaceFocusPanel.Child = RecordSurfaceFocusButton;
         Add(MechanicalFocusControls, SurfaceFocusPanel, ZPosText, Field("焦平面", FocalPlaneBox), Wrap(SetFocalButton, GoFocalButton),
             Field("步距", JogStepBox), Wrap(JogUpButton, JogDownButton, FocusFinderButton), WizardAxisStatusText);
-        Card(FocusCard, FocusHintText, OpticalFocusControls, MechanicalFocusControls);
+        FocusDriveSelector.Columns = 2;
+        Add(FocusDriveSelector, FocusDriveChoice("光学调焦", "IsOpticalFocus"), FocusDriveChoice("外部 Z 轴", "IsExternalZFocus"));
+        Card(FocusCard, FocusHintText, FocusDriveSelector, OpticalFocusControls, MechanicalFocusControls);
 
         Card(PositionCard, Wrap(RedLightButton, MarkCrystalFrameButton));
         Card(ZCalibrationCard, Wrap(HomeButton, ZAxisSetupButton), Field("工件高度", WorkpieceHeightBox), PrePosCheck, MarkAtCurrentZCheck, SetZeroButton);
@@ -105,6 +107,14 @@ public partial class ThreeDMachiningControl
         row.Children.Add(text);
         row.Children.Add(input);
         return row;
+    }
+
+    /// <summary>One of the two focus drives, bound to its flag on the relief view model (the control's DataContext).</summary>
+    private static RadioButton FocusDriveChoice(string label, string flag)
+    {
+        var choice = new RadioButton { Content = label, GroupName = "FocusDrive", Margin = new Thickness(0, 2, 4, 2) };
+        choice.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, new System.Windows.Data.Binding(flag));
+        return choice;
     }
 
     /// <summary>The input fills the row; the button sits at its end.</summary>
