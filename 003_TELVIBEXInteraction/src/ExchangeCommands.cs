@@ -7,6 +7,7 @@ using TELVIBEX.Common;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Dialogs;
+using TELVIBEX.Interaction.Editors.Toolkits;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
 
@@ -30,7 +31,8 @@ namespace TELVIBEX.Interaction
                     CheckFileExists = true,
                     // The first entry takes every format; then one entry for each importer.
                     Filter = string.Join("|", new[] { $"{Strings.Cmd_Ex_Import_Header} ({string.Join(";", patterns)})|{string.Join(";", patterns)}" }
-                        .Concat(importers.Select((importer, index) => $"{importer.Description} ({patterns[index]})|{patterns[index]}")))
+                        .Concat(importers.Select((importer, index) => $"{importer.Description} ({patterns[index]})|{patterns[index]}"))
+                        .Append(ImageImportSupport.FileDialogFilter))
                 };
                 if (dialog.ShowDialog(Application.Current?.MainWindow) == true)
                     ImportFile(dialog.FileName);
@@ -93,6 +95,9 @@ namespace TELVIBEX.Interaction
         /// </summary>
         internal static bool ImportFile(string fileName)
         {
+            // A raster image goes to the image import, which places it as an image object.
+            if (ImageImportSupport.IsSupportedImagePath(fileName))
+                return ImageImportTool.ImportImageFile(fileName);
             var importer = ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName));
             if (importer == null)
             {
@@ -122,13 +127,13 @@ namespace TELVIBEX.Interaction
         }
 
         /// <summary>
-        /// The file is a document or some body importer lists its extension.
+        /// The file is a document, a raster image or some body importer lists its extension.
         /// </summary>
         internal static bool CanImportFormat(string fileName)
         {
             if (string.IsNullOrEmpty(fileName))
                 return false;
-            return IsDocumentFile(fileName)
+            return IsDocumentFile(fileName) || ImageImportSupport.IsSupportedImagePath(fileName)
                 || ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName)) != null;
         }
 

@@ -19,9 +19,16 @@ public sealed partial class ModelController
     /// lying flat and unmirrored in the XY plane.
     /// </summary>
     public bool TryGroupForWholeTextFill(IReadOnlyList<Body> bodies, EngravingConfig draft)
+        => draft != null && TryGroup(bodies, draft);
+
+    /// <summary>
+    /// The same grouping for the group command: the group keeps the default engraving unless a
+    /// draft's fill is given.
+    /// </summary>
+    public bool TryGroup(IReadOnlyList<Body> bodies, EngravingConfig? draft = null)
     {
         var document = _Context.Document;
-        if (document == null || draft == null || bodies == null || bodies.Count < 2 ||
+        if (document == null || bodies == null || bodies.Count < 2 ||
             bodies.Any(body => body?.Shape is not Shape2D || !document.Contains(body) || body.Layer?.IsLocked == true))
             return false;
 
@@ -52,7 +59,8 @@ public sealed partial class ModelController
         }
 
         var group = new Group2D { Children = children };
-        group.Engraving.CopyFillSettingsFrom(draft);
+        if (draft != null)
+            group.Engraving.CopyFillSettingsFrom(draft);
         var result = Body.Create(group);
         result.Layer = bodies[0].Layer;
         result.PenNumber = bodies[0].PenNumber;

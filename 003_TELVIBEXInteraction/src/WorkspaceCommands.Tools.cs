@@ -29,6 +29,28 @@ namespace TELVIBEX.Interaction
         };
 
         /// <summary>
+        /// Picks a raster image file and places it in the document as an image object.
+        /// </summary>
+        public static ActionCommand ImportImage { get; } = new(
+            () => CommandHelper.StartTool(new Editors.Toolkits.ImageImportTool()),
+            CommandHelper.CanStartTool)
+        {
+            Icon = () => "Image-Import"
+        };
+
+        /// <summary>
+        /// Trims the curves clicked where others cross them.
+        /// </summary>
+        public static ActionCommand StartTrim { get; } = new(
+            () => CommandHelper.StartTool(new Editors.Toolkits.TrimTool()),
+            CommandHelper.CanStartTool)
+        {
+            Header = () => Strings.Cmd_Ws_Trim_Header,
+            Description = () => Strings.Cmd_Ws_Trim_Description,
+            Icon = () => "Tool-Trim"
+        };
+
+        /// <summary>
         /// Replaces the shape of each selected 2D object by a curve of the same outline, which
         /// keeps its engraving and dash settings.
         /// </summary>

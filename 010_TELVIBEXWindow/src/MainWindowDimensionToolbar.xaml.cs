@@ -2901,53 +2901,7 @@ namespace TELVIBEX.Window
         /// Other bodies keep their local geometry; their position is reflected and their rotation is flipped.
         /// </summary>
         private void ApplyPureMirror(Body body, bool flipX, bool flipY, Pnt center)
-        {
-            // For Group2D bodies (text frames) flip the group itself
-            if (body.Shape is Group2D group2d)
-            {
-                Pnt bodyPos = body.Position;
-                if (flipX) { group2d.FlipX(); }
-                if (flipY) { group2d.FlipY(); }
-
-                // Also reflect body position around center so the text moves to the mirrored location
-                Vec posVec = new Vec(center, bodyPos);
-                // Reflects the offset from center: a center at x 10 and a position at x 14 give x
-                // 6.
-                double newPosX = flipX ? -posVec.X : posVec.X;
-                double newPosY = flipY ? -posVec.Y : posVec.Y;
-                body.Position = center.Translated(new Vec(newPosX, newPosY, posVec.Z));
-                body.RaiseVisualChanged();
-                return;
-            }
-
-            // Keep the shape's local coordinates as-is and just flip the body position + rotation.
-            Pnt pos = body.Position;
-            Vec toPos = new Vec(center, pos);
-            double newPosX2 = flipX ? -toPos.X : toPos.X;
-            double newPosY2 = flipY ? -toPos.Y : toPos.Y;
-            Pnt newPos = center.Translated(new Vec(newPosX2, newPosY2, toPos.Z));
-
-            // Compute new rotation: flip the rotation axis based on which axes are flipped
-            Quaternion rot = body.Rotation;
-            if (flipX)
-            {
-                // A horizontal flip = rotate 180° around Y-axis
-                Quaternion rotY = new Quaternion(new Vec(0, 1, 0), Math.PI);
-                // The flip quaternion multiplies on the left, so it is applied after the existing
-                // rotation, about world axes. A 180° turn about Y negates the X and Z directions.
-                rot = rotY * rot;
-            }
-            if (flipY)
-            {
-                // A vertical flip = rotate 180° around X-axis
-                Quaternion rotX = new Quaternion(new Vec(1, 0, 0), Math.PI);
-                rot = rotX * rot;
-            }
-
-            body.Position = newPos;
-            body.Rotation = rot;
-            body.RaiseVisualChanged();
-        }
+            => WorkspaceCommands.MirrorBody(body, flipX, flipY, center);
 
         private static void _CopySkewAngleFromOriginal(Shape orig, Shape clone)
         {

@@ -103,6 +103,11 @@ namespace TELVIBEX.Window
 			RecentFilesMenu.IsEnabled = RecentFilesMenu.Items.Count > 0;
 		}
 
+		void MechanicalZControl_OnClick( object sender, RoutedEventArgs e )
+		{
+			( System.Windows.Window.GetWindow( this ) as MainWindow )?.OpenMechanicalZControl();
+		}
+
 		void SaveAllMenuItem_OnClick( object sender, RoutedEventArgs e )
 		{
 			// Each open document is written to its file; one that has none yet is left (Save asks for it).
