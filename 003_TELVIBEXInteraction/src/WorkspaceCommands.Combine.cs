@@ -106,12 +106,7 @@ namespace TELVIBEX.Interaction
         /// Makes one curve object of the union of the selected outlines.
         /// </summary>
         public static ActionCommand CombineVectors { get; } = new(
-            () => _RunPathOperation((IList<IShapeOperand> operands, Func<int, TopoDS_Shape> getBRep, out List<List<CurvePath>> results) =>
-            {
-                using var shape = CombineAsVector(operands, getBRep, _LinearDeflection, _ScaleFactor);
-                results = shape == null ? [] : [ConvertShapeToCurvePaths(shape, _LinearDeflection)];
-                return shape != null;
-            }),
+            () => _RunPathOperation(_CombineAsVector),
             () => _CanEditSelection(state => state.CanCombineVectors))
         {
             Header = () => Strings.Cmd_Ws_VectorUnion_Header,
@@ -198,10 +193,17 @@ namespace TELVIBEX.Interaction
             Icon = () => "Transform-MirrorV"
         };
 
-        private delegate bool SinglePathOperation(IList<IShapeOperand> operands, Func<int, TopoDS_Shape> getOperandBRep,
+        internal static bool _CombineAsVector(IList<IShapeOperand> operands, Func<int, TopoDS_Shape> getBRep, out List<List<CurvePath>> results)
+        {
+            using var shape = CombineAsVector(operands, getBRep, _LinearDeflection, _ScaleFactor);
+            results = shape == null ? [] : [ConvertShapeToCurvePaths(shape, _LinearDeflection)];
+            return shape != null;
+        }
+
+        internal delegate bool SinglePathOperation(IList<IShapeOperand> operands, Func<int, TopoDS_Shape> getOperandBRep,
             double linearDeflection, double scaleFactor, out List<CurvePath> solution, Action<string> errorLogger);
 
-        private static PathOperation _Single(SinglePathOperation operation)
+        internal static PathOperation _Single(SinglePathOperation operation)
             => (IList<IShapeOperand> operands, Func<int, TopoDS_Shape> getBRep, out List<List<CurvePath>> results) =>
             {
                 bool done = operation(operands, getBRep, _LinearDeflection, _ScaleFactor, out var solution, null);
@@ -271,10 +273,16 @@ namespace TELVIBEX.Interaction
         /// <summary>
         /// Mirrors the selected objects about the centre of their bounds, as one undo step.
         /// </summary>
-        internal static void _MirrorSelection(bool flipX, bool flipY)
+        private static void _MirrorSelection(bool flipX, bool flipY)
         {
             var context = InteractiveContext.Current;
-            var bodies = _SelectedBodies();
+            MirrorBodies(_SelectedBodies(), flipX, flipY);
+            context.UndoHandler.Commit();
+            context.WorkspaceController.Invalidate();
+        }
+
+        internal static void MirrorBodies(IReadOnlyList<Body> bodies, bool flipX, bool flipY)
+        {
             double xmin = double.MaxValue, ymin = double.MaxValue, xmax = double.MinValue, ymax = double.MinValue;
             foreach (var body in bodies)
             {
@@ -292,8 +300,6 @@ namespace TELVIBEX.Interaction
             var center = new Pnt((xmin + xmax) / 2.0, (ymin + ymax) / 2.0, 0);
             foreach (var body in bodies)
                 MirrorBody(body, flipX, flipY, center);
-            context.UndoHandler.Commit();
-            context.WorkspaceController.Invalidate();
         }
 
         /// <summary>

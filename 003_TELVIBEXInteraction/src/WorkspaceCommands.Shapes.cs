@@ -30,37 +30,8 @@ namespace TELVIBEX.Interaction
             () =>
             {
                 var context = InteractiveContext.Current;
-                var document = context.Document;
-                var groups = context.WorkspaceController.Selection.SelectedEntities.OfType<Body>()
-                    .Where(body => body.Shape is Group2D).ToList();
-                var members = new List<InteractiveEntity>();
-                foreach (var groupBody in groups)
-                {
-                    var group = (Group2D)groupBody.Shape;
-                    var handDown = EngravingConfig.PrepareUngroupProcess(group);
-                    var trsf = groupBody.GetTransformation();
-                    var bodies = group.Children.Where(entry => entry?.Shape != null).Select(entry =>
-                    {
-                        var origin = new Pnt(entry.OffsetX, entry.OffsetY, 0).Transformed(trsf);
-                        // Both mirror flags together are a half turn (see Group2D.PlaceChildContour).
-                        double angle = entry.Rotation + (entry.MirrorX ? Math.PI : 0.0);
-                        var body = new Body
-                        {
-                            Name = entry.Name,
-                            Layer = groupBody.Layer,
-                            PenNumber = entry.PenNumber,
-                            Position = new Pnt(origin.X, origin.Y, entry.Z),
-                            Rotation = groupBody.Rotation * new Quaternion(Dir.DZ.ToVec(), angle)
-                        };
-                        body.AddShape(entry.Shape, false);
-                        return body;
-                    }).ToList();
-                    document.Remove(groupBody, true);
-                    foreach (var body in bodies)
-                        document.Add(body, true);
-                    handDown();
-                    members.AddRange(bodies);
-                }
+                var members = _Ungroup(context.Document, context.WorkspaceController.Selection.SelectedEntities.OfType<Body>()
+                    .Where(body => body.Shape is Group2D).ToList());
                 context.UndoHandler.Commit();
                 context.WorkspaceController.Selection.SelectEntities(members, SelectionManager.SelectionMode.Exclusive);
                 context.WorkspaceController.Invalidate();
@@ -75,6 +46,42 @@ namespace TELVIBEX.Interaction
             Description = () => Strings.Cmd_Ws_Ungroup_Description,
             Icon = () => "Edit-Ungroup"
         };
+
+        /// <summary>
+        /// Replaces each group body by its members; the members, not yet committed.
+        /// </summary>
+        internal static List<InteractiveEntity> _Ungroup(Model document, IReadOnlyList<Body> groups)
+        {
+            var members = new List<InteractiveEntity>();
+            foreach (var groupBody in groups)
+            {
+                var group = (Group2D)groupBody.Shape;
+                var handDown = EngravingConfig.PrepareUngroupProcess(group);
+                var trsf = groupBody.GetTransformation();
+                var bodies = group.Children.Where(entry => entry?.Shape != null).Select(entry =>
+                {
+                    var origin = new Pnt(entry.OffsetX, entry.OffsetY, 0).Transformed(trsf);
+                    // Both mirror flags together are a half turn (see Group2D.PlaceChildContour).
+                    double angle = entry.Rotation + (entry.MirrorX ? Math.PI : 0.0);
+                    var body = new Body
+                    {
+                        Name = entry.Name,
+                        Layer = groupBody.Layer,
+                        PenNumber = entry.PenNumber,
+                        Position = new Pnt(origin.X, origin.Y, entry.Z),
+                        Rotation = groupBody.Rotation * new Quaternion(Dir.DZ.ToVec(), angle)
+                    };
+                    body.AddShape(entry.Shape, false);
+                    return body;
+                }).ToList();
+                document.Remove(groupBody, true);
+                foreach (var body in bodies)
+                    document.Add(body, true);
+                handDown();
+                members.AddRange(bodies);
+            }
+            return members;
+        }
 
         /// <summary>
         /// Traces the selected image into curves, a new object over the image.

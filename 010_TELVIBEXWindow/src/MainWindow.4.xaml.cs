@@ -527,11 +527,11 @@ namespace TELVIBEX.Window
 
         /// <summary>
         /// The button toggles, exiting any active workspace and otherwise opening the selection
-        /// dialog.
+        /// dialog; while tiling is active it opens the dialog, whose tiling items show then.
         /// </summary>
         private void ExtensionAxisButton_Click(object sender, RoutedEventArgs e)
         {
-            if (CurrentMarkingWorkspace != MarkingWorkspaceMode.None)
+            if (CurrentMarkingWorkspace is not (MarkingWorkspaceMode.None or MarkingWorkspaceMode.Tiling))
             {
                 TryExitActiveMarkingFunction();
                 return;

@@ -12,6 +12,19 @@ public partial class ThreeDMachiningControl
     /// </summary>
     private void LayOutElements()
     {
+        // Buttons whose text the workflow does not set get a plain label saying what they do.
+        foreach (var (button, text) in new (Button, string)[]
+        {
+            (WizardReliefModeButton, "浮雕"), (WizardCrystalModeButton, "水晶"), (ReliefParametersPageButton, "参数"),
+            (ReliefModelPageButton, "模型"), (ReliefMotionPageButton, "运动"), (WizardSurfaceFocusEntry, "表面对焦"),
+            (WizardBackButton, "上一步"), (WizardStopButton, "停止"), (OpticalHeightCalibrationButton, "高度校准"),
+            (RecordOpticalSurfaceButton, "记录表面"), (RecordSurfaceFocusButton, "记录焦点"), (SetFocalButton, "设为焦平面"),
+            (GoFocalButton, "到焦平面"), (JogUpButton, "上移"), (JogDownButton, "下移"), (MarkCrystalFrameButton, "标记水晶框"),
+            (HomeButton, "回原点"), (ZAxisSetupButton, "Z 轴设置"), (SetZeroButton, "设为零点"), (ImportStlButton, "导入 STL"),
+            (ScaleModelButton, "缩放"), (MoveModelButton, "移动"), (RotateModelButton, "旋转"), (CenterModelInCrystalButton, "居中"),
+            (ImportGrayscaleButton, "导入灰度图"), (ImportPhotoButton, "导入照片"), (MergeModelsButton, "合并模型")
+        })
+            button.Content ??= text;
         var steps = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         foreach (var (badge, label, number) in new[] { (WizardStepBadge1, WizardStepLabel1, 1), (WizardStepBadge2, WizardStepLabel2, 2), (WizardStepBadge3, WizardStepLabel3, 3), (WizardStepBadge4, WizardStepLabel4, 4) })
         {
