@@ -9,6 +9,7 @@ using TELVIBEX.Core.Drawing;
 using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction.Dialogs;
+using TELVIBEX.Interaction.Editors.Toolkits;
 using TELVIBEX.Occt;
 using TELVIBEX.Presentation;
 using TELVIBEX.Resources.Localization;
@@ -29,7 +30,8 @@ namespace TELVIBEX.Interaction
                 {
                     Title = Strings.Dlg_ImportTitle,
                     CheckFileExists = true,
-                    Filter = _ImportFilter()
+                    // Then the raster images, which the image import takes.
+                    Filter = _ImportFilter() + "|" + ImageImportSupport.FileDialogFilter
                 };
                 if (dialog.ShowDialog(Application.Current?.MainWindow) == true)
                     ImportFile(dialog.FileName);
@@ -122,6 +124,9 @@ namespace TELVIBEX.Interaction
         /// </summary>
         internal static bool ImportFile(string fileName)
         {
+            // A raster image goes to the image import, which places it as an image object.
+            if (ImageImportSupport.IsSupportedImagePath(fileName))
+                return ImageImportTool.ImportImageFile(fileName);
             var importer = ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName));
             if (importer == null)
             {
@@ -228,13 +233,13 @@ namespace TELVIBEX.Interaction
         }
 
         /// <summary>
-        /// The file is a document or some body importer lists its extension.
+        /// The file is a document, a raster image or some body importer lists its extension.
         /// </summary>
         internal static bool CanImportFormat(string fileName)
         {
             if (string.IsNullOrEmpty(fileName))
                 return false;
-            return IsDocumentFile(fileName)
+            return IsDocumentFile(fileName) || ImageImportSupport.IsSupportedImagePath(fileName)
                 || ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName)) != null;
         }
 
