@@ -119,7 +119,7 @@ namespace TELVIBEX.Window
 
         /// <summary>
         /// Toolbox at the left, explorer and layers beside it, the documents in the middle, and
-        /// properties, engraving and galvo direction at the right. The workflow, 3D control and
+        /// properties, engraving, the pen table and galvo direction at the right. The workflow, 3D control and
         /// machining settings start hidden.
         /// </summary>
         private void BuildDefaultLayout()
@@ -127,12 +127,13 @@ namespace TELVIBEX.Window
             var root = new LayoutRoot();
             var panel = new LayoutPanel { Orientation = Orientation.Horizontal };
             panel.Children.Add(new LayoutAnchorablePane(CreateTool("VerticalToolbox", Strings.WTitle_ModelToolbox, new VerticalToolboxPanel())) { DockWidth = new GridLength(48), DockMinWidth = 40 });
-            var explorer = new LayoutAnchorablePane(CreateTool("DocumentExplorer", Strings.Dock_DocExp, null));
-            explorer.Children.Add(CreateTool("Layers", Strings.Dock_Layer, null));
+            var explorer = new LayoutAnchorablePane(CreateTool("DocumentExplorer", Strings.Dock_DocExp, new DocumentExplorerPanel()));
+            explorer.Children.Add(CreateTool("Layers", Strings.Dock_Layer, new LayersPanel()));
             panel.Children.Add(new LayoutAnchorablePaneGroup(explorer) { Orientation = Orientation.Vertical, DockWidth = new GridLength(240), DockMinWidth = 160 });
             panel.Children.Add(new LayoutDocumentPane());
             var inspector = new LayoutAnchorablePane(CreateTool("Properties", Strings.Dock_PropPanel, new PropertiesPanel()));
             inspector.Children.Add(CreateTool("Engraving", Strings.WTitle_EngravePanel, new EngravingPanel()));
+            inspector.Children.Add(CreateTool("PenNumbers", Strings.EngP_TabPenNumber, new TELVIBEX.Interaction.Editors.Shapes.PenNumberPanel()));
             inspector.Children.Add(CreateTool("GalvoDirection", null, new GalvoDirectionPanel()));
             panel.Children.Add(new LayoutAnchorablePaneGroup(inspector) { Orientation = Orientation.Vertical, DockWidth = new GridLength(300), DockMinWidth = 260 });
             root.RootPanel = panel;

@@ -1,0 +1,146 @@
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using TELVIBEX.Core.Topology;
+
+namespace TELVIBEX.Interaction.Panels
+{
+    /// <summary>
+    /// The layer editor pane: the current document's layers in order, with their visibility, lock
+    /// and output switches. Selecting a layer makes it the active one; new, delete, rename and
+    /// reorder each make one undo step. It follows the current document through the context's
+    /// change notification.
+    /// </summary>
+    public partial class LayersPanel : UserControl
+    {
+        private InteractiveContext _Context;
+        private bool _Refreshing;
+
+        public LayersPanel()
+        {
+            InitializeComponent();
+            Loaded += (_, _) =>
+            {
+                if (_Context != null || InteractiveContext.Current == null)
+                    return;
+                _Context = InteractiveContext.Current;
+                _Context.PropertyChanged += _Context_PropertyChanged;
+                _Refresh();
+            };
+            Unloaded += (_, _) =>
+            {
+                if (_Context != null)
+                    _Context.PropertyChanged -= _Context_PropertyChanged;
+                _Context = null;
+            };
+        }
+
+        private Model Document => _Context?.Document;
+
+        private LayerCollection Layers => Document?.Layers;
+
+        private void _Context_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName is nameof(InteractiveContext.Document) or nameof(InteractiveContext.Layers))
+                _Refresh();
+        }
+
+        private void _Refresh()
+        {
+            _Refreshing = true;
+            try
+            {
+                LayerList.ItemsSource = Layers;
+                LayerList.SelectedItem = Layers?.ActiveLayer;
+                LayerName.Text = Layers?.ActiveLayer?.Name ?? string.Empty;
+            }
+            finally
+            {
+                _Refreshing = false;
+            }
+        }
+
+        private Layer SelectedLayer => LayerList.SelectedItem as Layer;
+
+        private void _Commit()
+        {
+            var document = Document;
+            if (document == null)
+                return;
+            document.UndoHandler.Commit();
+            document.MarkAsUnsaved();
+            _Context.WorkspaceController?.Invalidate();
+        }
+
+        private void LayerList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_Refreshing || SelectedLayer is not { } layer || Layers?.Contains(layer) != true)
+                return;
+            Layers.ActiveLayer = layer;
+            LayerName.Text = layer.Name;
+        }
+
+        private void LayerSwitch_Click(object sender, RoutedEventArgs e) => _Commit();
+
+        private void New_Click(object sender, RoutedEventArgs e)
+        {
+            var layers = Layers;
+            if (layers == null)
+                return;
+            // New layers take the next free number, as the document's first layer is "0".
+            int number = layers.Count;
+            while (layers.Any(l => l.Name == number.ToString()))
+                number++;
+            var layer = new Layer { Name = number.ToString() };
+            layers.Add(layer);
+            layers.ActiveLayer = layer;
+            _Commit();
+            _Refresh();
+        }
+
+        private void Delete_Click(object sender, RoutedEventArgs e)
+        {
+            var layers = Layers;
+            var layer = SelectedLayer;
+            // The last layer stays, and so does a layer that still holds objects.
+            if (layers == null || layer == null || layers.Count < 2
+                || Document.OfType<Body>().Any(body => ReferenceEquals(body.Layer, layer)))
+                return;
+            layers.Remove(layer);
+            _Commit();
+            _Refresh();
+        }
+
+        private void Up_Click(object sender, RoutedEventArgs e) => _Move(-1);
+
+        private void Down_Click(object sender, RoutedEventArgs e) => _Move(2);
+
+        /// <summary>Moves the selected layer to an insertion gap counted from its own index.</summary>
+        private void _Move(int gapOffset)
+        {
+            var layers = Layers;
+            var layer = SelectedLayer;
+            if (layers == null || layer == null)
+                return;
+            int gap = layers.IndexOf(layer) + gapOffset;
+            if (gap < 0 || gap > layers.Count || !layers.Move(layer, gap))
+                return;
+            _Commit();
+            _Refresh();
+        }
+
+        private void LayerName_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || Layers?.ActiveLayer is not { } layer)
+                return;
+            e.Handled = true;
+            var name = LayerName.Text?.Trim();
+            if (string.IsNullOrEmpty(name) || name == layer.Name)
+                return;
+            layer.Name = name;
+            _Commit();
+        }
+    }
+}
