@@ -277,6 +277,29 @@ namespace TELVIBEX.Window
             }
         }
 
+        /// <summary>
+        /// A ± step is applied at once, as Enter applies typed text.
+        /// </summary>
+        private void ValueBox_DraftStepped(object sender, EventArgs e)
+        {
+            if (sender is not WP.ValueEditBox input || _isUpdatingFromSelection)
+            {
+                return;
+            }
+
+            if (!ReferenceEquals(GetEditableBody(), _editBody) || _editBody is null)
+            {
+                RefreshFromSelection();
+                return;
+            }
+
+            if (!TransformToolbarValueEditBox.TryReadNumber(input.Text, out var newValue)
+                || !ApplyValueChange(input, newValue))
+            {
+                input.EvaluationError = true;
+            }
+        }
+
         private void RestoreInput(WP.ValueEditBox input)
         {
             _inputDrafts.Remove(input);
@@ -662,6 +685,8 @@ namespace TELVIBEX.Window
             foreach (var input in TransformInputs())
             {
                 input.TextChanged += ValueBox_TextChanged;
+                input.PreviewKeyDown += ValueBox_PreviewKeyDown;
+                ((TransformToolbarValueEditBox)input).DraftStepped += ValueBox_DraftStepped;
             }
 
             Loaded += OnLoaded;
