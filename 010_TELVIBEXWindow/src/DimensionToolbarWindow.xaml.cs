@@ -5,7 +5,7 @@ namespace TELVIBEX.Window;
 public partial class DimensionToolbarWindow : System.Windows.Window
 {
     /// <summary>
-    /// Does nothing beyond loading its empty XAML.
+    /// The floating window of the dimension toolbar (precise move, rotate, skew, mirror, scale).
     /// </summary>
     public DimensionToolbarWindow()
     {
