@@ -183,6 +183,11 @@ namespace TELVIBEX.Window
             InitializeComponent();
             // Needs the named elements, so it must run after InitializeComponent.
             _BindGridInfoOwner(ViewportPanel.OverlayContent as DependencyObject);
+            // The 3D height ruler draws in the overlay over the view, below the HUD.
+            var heightRuler = new ThreeDHeightMeasureOverlay();
+            heightRuler.SetBinding(ThreeDHeightMeasureOverlay.ControllerProperty,
+                new Binding("DataContext.ViewportController") { Source = ViewportPanel, Mode = BindingMode.OneWay });
+            ((Panel)ViewportPanel.OverlayContent).Children.Insert(0, heightRuler);
             ViewportPanel.Model?.Connect(null);
             ViewportPanel.SetOverlayActive(false); // Prevent overlay from drawing before controller is bound
             HorizontalRuler.ViewportHost = ViewportPanel;
