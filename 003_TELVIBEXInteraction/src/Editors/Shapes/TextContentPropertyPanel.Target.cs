@@ -169,12 +169,32 @@ public partial class TextContentPropertyPanel
     internal bool HasPendingShapeConversion =>
         Target != null && _SelectedFontType != null && _SelectedFontType.IsBarcodeFont != Target is CodeBase;
 
+    /// <summary>
+    /// The font kind chosen in the kind list: the font list shows that kind's fonts, and its
+    /// first real font becomes the font draft. The change applies with the page (a code kind on
+    /// a text, or a text kind on a code, converts the target).
+    /// </summary>
+    public FontTypeOption SelectedFontType
+    {
+        get => _SelectedFontType;
+        set
+        {
+            if (value == null || ReferenceEquals(value, _SelectedFontType)) return;
+            _SelectedFontType = value;
+            _RaiseFontTypeChanged();
+            _RefreshFontList();
+            var font = AvailableFonts.FirstOrDefault(entry => !entry.IsImportOption && !string.IsNullOrEmpty(entry.FullPath));
+            if (font != null) SelectedFont = font;
+        }
+    }
+
     private void _RaiseFontTypeChanged()
     {
         RaisePropertyChanged(nameof(IsTtfFontSelected));
         RaisePropertyChanged(nameof(IsBarcodeFontSelected));
         RaisePropertyChanged(nameof(IsTextJumpAvailable));
         RaisePropertyChanged(nameof(IsChecksumOptionVisible));
+        RaisePropertyChanged(nameof(SelectedFontType));
     }
 
     private void _CancelPendingFontPreview()
