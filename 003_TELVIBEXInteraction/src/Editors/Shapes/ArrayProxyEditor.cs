@@ -76,6 +76,10 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         protected override void OnStart()
         {
+            // The array's own page (kind, copies, spacing) edits the array body, one page per body.
+            var body = (this.Entity as Shape)?.Body;
+            if (body != null && ObjectArrayEditing.IsArray(body.Shape))
+                CreatePanel<ObjectArrayPropertyPanel>(body, Panels.PropertyPanelSortingKey.BodyShape);
             _AttachSourceShapePages(SourceShape);
         }
 
