@@ -638,6 +638,17 @@ namespace TELVIBEX.Window
                 owner
             && owner.IsNormalThreeDMarkModeActive
             && !owner.IsTiledOutputActive;
+
+        /// <summary>
+        /// Opens the repeat plan of the current document; a plan overrides the continuous option
+        /// of normal 3D marks.
+        /// </summary>
+        private void EngravingRepeatButton_Click(object sender, RoutedEventArgs e)
+        {
+            var document = InteractiveContext.Current?.Document;
+            if (!CanConfigureEngravingRepeat || document is null) return;
+            new EngravingRepeatDialog(document) { Owner = System.Windows.Window.GetWindow(this) }.ShowDialog();
+        }
         internal bool ShowsModeParameters =>
             ModeParametersButton.Visibility == Visibility.Visible;
         internal bool CanOpenModeParameters =>
