@@ -26,6 +26,36 @@ public static class SelectionSortService
     public static void ToggleMode(PathSortMode mode)
         => Settings.PathSortMode = Settings.PathSortMode == mode ? PathSortMode.None : mode;
 
+    /// <summary>
+    /// The artwork in the order the active mode names: as given with no mode; by when each body
+    /// joined the selection (never selected last); horizontal first in rows, top row first (Y
+    /// points up) and left to right in each; vertical first in columns, left column first and top
+    /// to bottom in each. A body's place is the centre of its box, or its position without one.
+    /// </summary>
+    public static List<Body> Order(IEnumerable<Body> artwork)
+    {
+        var bodies = artwork.ToList();
+        switch (Settings.PathSortMode)
+        {
+            case PathSortMode.SelectionOrder:
+                SelectionOrderTracker.EnsureCurrentSelectionRecorded();
+                return bodies.OrderBy(SelectionOrderTracker.GetOrder).ToList();
+            case PathSortMode.HorizontalFirst:
+            case PathSortMode.VerticalFirst:
+                var places = bodies.ToDictionary(body => body, body =>
+                {
+                    var place = Utilities.LightweightBoundsHelper.TryGetWorldCenter(body, out var center) ? center : body.Position;
+                    // Rounded to a thousandth of a millimetre, so bodies on one line share a row or column.
+                    return (X: Math.Round(place.X, 3), Y: Math.Round(place.Y, 3));
+                });
+                return Settings.PathSortMode == PathSortMode.HorizontalFirst
+                    ? bodies.OrderByDescending(body => places[body].Y).ThenBy(body => places[body].X).ToList()
+                    : bodies.OrderBy(body => places[body].X).ThenByDescending(body => places[body].Y).ToList();
+            default:
+                return bodies;
+        }
+    }
+
     /// <summary>Records the newly selected bodies' order, and renumbers the overlay while it is shown.</summary>
     public static void HandleSelectionChanged(IReadOnlyList<InteractiveEntity>? selectedEntities)
     {

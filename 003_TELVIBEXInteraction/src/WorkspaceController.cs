@@ -449,6 +449,8 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
 
     internal void OnSelectionChanged()
     {
+        // The selection order (for the "selection order" sort) is taken from each change.
+        SelectionSortOverlayManager.HandleSelectionChanged(this, Selection.SelectedEntities);
         if (_CurrentTool == null || _CurrentTool.AllowEditorTools)
             UpdateEditor();
         Invalidate();

@@ -273,7 +273,8 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         => new DynamicFocusMapper(profile).MapHeight(point.Z).FocusSignal;
 
     /// <summary>
-    /// Returns visible artwork bodies in document order. With selectedOnly and no selection the
+    /// Returns visible artwork bodies in the order of the sort mode (document order without
+    /// one). With selectedOnly and no selection the
     /// list is empty, and a null document also gives an empty list.
     /// </summary>
     internal static List<Body> SelectNormalThreeDArtwork(
@@ -283,10 +284,10 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
     {
         if (document is null) return [];
         var selected = selectedOnly ? new HashSet<Body>(selectedBodies ?? Enumerable.Empty<Body>()) : null;
-        return [.. document.OfType<Body>()
+        return SelectionSortService.Order(document.OfType<Body>()
             .Where(body => body.IsVisible &&
                 ThreeDWorkflowState.IsArtworkBody(body) &&
-                (!selectedOnly || selected!.Contains(body)))];
+                (!selectedOnly || selected!.Contains(body))));
     }
 
     private static ConfigParametersSettings LoadNormalThreeDRedLightSettings() =>

@@ -384,7 +384,7 @@ public partial class MainWindowProcessingParameterBar : UserControl
             if (!IsMarkableBody(b)) continue;
             res.Add(b);
         }
-        return res;
+        return SelectionSortService.Order(res);
     }
 
     private static List<Body> GetSelectedBodies()
@@ -399,15 +399,13 @@ public partial class MainWindowProcessingParameterBar : UserControl
         var doc = InteractiveContext.Current?.Document;
         if (doc != null)
         {
-            return doc.OfType<Body>()
-                .Where(body => selectedBodies.Contains(body) && IsMarkableBody(body))
-                .ToList();
+            return SelectionSortService.Order(doc.OfType<Body>()
+                .Where(body => selectedBodies.Contains(body) && IsMarkableBody(body)));
         }
 
         // Without a document, the order follows the HashSet enumeration, not the document.
-        return selectedBodies
-            .Where(IsMarkableBody)
-            .ToList();
+        return SelectionSortService.Order(selectedBodies
+            .Where(IsMarkableBody));
     }
 
     /// <summary>

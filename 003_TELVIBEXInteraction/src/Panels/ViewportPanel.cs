@@ -38,6 +38,7 @@ namespace TELVIBEX.Interaction.Panels
             _Overlay = new Grid { Background = Brushes.Transparent };
             _Overlay.Children.Add(hint);
             _Overlay.Children.Add(hudElements);
+            _Overlay.Children.Add(new ArtworkOrderOverlay());
             _Overlay.Children.Add(new ViewportGridInfo { Margin = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Foreground = Brushes.White, IsHitTestVisible = false });
             _OverlayPopup = new Popup
             {
