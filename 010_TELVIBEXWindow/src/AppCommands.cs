@@ -1239,6 +1239,16 @@ namespace TELVIBEX.Window
                 Icon = () => "App-ShowProperties"
             };
 
+        /// <summary>
+        /// Shows the pen table pane.
+        /// </summary>
+        public static ActionCommand ShowPenTable { get; } =
+            new(() => MainWindow.Current?.Docking.ToggleToolAnchorable("PenNumbers"))
+            {
+                Header = () => Strings.EngP_TabPenNumber,
+                Description = () => Strings.EngP_TabPenNumber,
+            };
+
         public static ActionCommand ToggleProperties { get; } =
             new(() => MainWindow.Current?.Docking.ToggleToolAnchorable("Properties"))
             {
