@@ -22,9 +22,16 @@ public static class SelectionSortService
     /// <summary>Raised after <see cref="DocumentOrder"/> has been rebuilt or cleared.</summary>
     public static event EventHandler? DocumentOrderChanged;
 
-    /// <summary>Clicking the active mode again turns sorting off; any other mode becomes the active one.</summary>
+    /// <summary>
+    /// Clicking the active mode again turns sorting off; any other mode becomes the active one.
+    /// The overlay, while shown, renumbers in the new order.
+    /// </summary>
     public static void ToggleMode(PathSortMode mode)
-        => Settings.PathSortMode = Settings.PathSortMode == mode ? PathSortMode.None : mode;
+    {
+        Settings.PathSortMode = Settings.PathSortMode == mode ? PathSortMode.None : mode;
+        if (IsDocumentOrderVisible)
+            RebuildOverlayFromDocumentOrder();
+    }
 
     /// <summary>
     /// The artwork in the order the active mode names: as given with no mode; by when each body
