@@ -11,19 +11,31 @@ public partial class ExtensionAxisSetupViewModel
     /// </summary>
     private void ApplyPulseSetup()
     {
-        var target = PulseSetupUnitIndex == 1 ? PulseSetupValue * 360.0 : PulseSetupValue;
-        var ratio = IsRotaryAxis && ReductionRatio > 1e-9 ? ReductionRatio : 1.0;
-        var basePulses = PulsesPerRevolution * ratio;
-        if (!double.IsFinite(target) || target <= 0 || !(basePulses > 0))
+        var scale = PulseSetupScale(PulseSetupValue, PulseSetupUnitIndex, PulsesPerRevolution, ReductionRatio, IsRotaryAxis);
+        if (double.IsNaN(scale))
         {
             ServoStatus = Tr.T("RotCal_Status_NoValidScale");
             return;
         }
 
-        var scale = target / basePulses;
         ScaleCompensation = scale;
         _correctionBaselineScale = scale;
         CorrectionCalculatedScale = scale;
         ServoStatus = Tr.T("Servo_Applied");
+    }
+
+    /// <summary>
+    /// The scale that makes pulses × ratio × scale equal the setup value; the ratio counts only
+    /// for a rotary axis. NaN when the value or the pulses give no positive scale.
+    /// </summary>
+    internal static double PulseSetupScale(double value, int unitIndex, uint pulsesPerRevolution,
+        double reductionRatio, bool rotary)
+    {
+        var target = unitIndex == 1 ? value * 360.0 : value;
+        var ratio = rotary && reductionRatio > 1e-9 ? reductionRatio : 1.0;
+        var basePulses = pulsesPerRevolution * ratio;
+        if (!double.IsFinite(target) || target <= 0 || !(basePulses > 0))
+            return double.NaN;
+        return target / basePulses;
     }
 }

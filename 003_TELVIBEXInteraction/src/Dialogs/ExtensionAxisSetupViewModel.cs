@@ -802,13 +802,21 @@ public partial class ExtensionAxisSetupViewModel : INotifyPropertyChanged
     }
 
     /// <summary>校验当前表单(不成功时返回错误文本)。</summary>
-    public IReadOnlyList<string> ValidateCurrent()
+    public IReadOnlyList<string> ValidateCurrent() =>
+        Validate(CreateConfigSnapshot(), ShowRotary, FocusLength, SettleTimeMs);
+
+    /// <summary>
+    /// The axis rules of the snapshot, and with the rotary part shown the typed marking focus and
+    /// settle time: the focus must be finite and positive, the settle time not negative. They are
+    /// checked as typed, since the config would drop a NaN focus and clamp a negative settle time.
+    /// </summary>
+    internal static IReadOnlyList<string> Validate(ExtensionAxisConfig snapshot, bool showRotary,
+        double focusLength, int settleTimeMs)
     {
-        var snapshot = CreateConfigSnapshot();
         var issues = new List<string>(snapshot.Validate());
-        if (ShowRotary)
+        if (showRotary)
         {
-            if (!double.IsFinite(FocusLength) || FocusLength <= 0 || SettleTimeMs < 0)
+            if (!double.IsFinite(focusLength) || focusLength <= 0 || settleTimeMs < 0)
                 issues.Add(AxisSettingsText.T("RotaryMarkingValuesInvalid"));
         }
         return issues;
