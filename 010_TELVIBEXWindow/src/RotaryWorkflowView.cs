@@ -229,15 +229,19 @@ namespace TELVIBEX.Window
             }
         }
 
-        /// <summary>F1 red light on and off, F2 mark, F3 preview, Escape stops.</summary>
+        /// <summary>F1 red light on and off, F2 mark, F3 the axis parameters, Escape stops.</summary>
         internal bool TryHandleKey(Key key)
         {
             switch (key)
             {
                 case Key.F1:
-                case Key.F3:
                     if (_redLight) StopToolbarPreview();
                     else PreviewFromToolbar();
+                    return true;
+                case Key.F3:
+                    var parameters = AxisParametersCommand(WorkflowModel);
+                    if (parameters?.CanExecute(null) != true) return false;
+                    parameters.Execute(null);
                     return true;
                 case Key.F2:
                     _ = MarkAsync();
@@ -249,6 +253,16 @@ namespace TELVIBEX.Window
                     return false;
             }
         }
+
+        /// <summary>The kind's command that opens the rotary axis parameters; the follow kind has none.</summary>
+        internal static ICommand AxisParametersCommand(object model) => model switch
+        {
+            RotAngleMarkPanelViewModel angle => angle.OpenAxisParamsCommand,
+            RotTextMarkPanelViewModel text => text.OpenAxisParamsCommand,
+            RotaryAxisMarkPanelViewModel divide => divide.OpenAxisParamsCommand,
+            SupRulerPanelViewModel ruler => ruler.OpenParamsCommand,
+            _ => null,
+        };
 
         /// <summary>The main window's red-light and mark buttons follow this workflow's state.</summary>
         internal void UpdateProcessingActionButtons(Button redLight, Button mark)
