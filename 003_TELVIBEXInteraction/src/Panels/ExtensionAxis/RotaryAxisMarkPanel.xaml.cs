@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 
 
 namespace TELVIBEX.Interaction.Panels.ExtensionAxis
@@ -12,9 +15,18 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
     {
         private Window? _hostWindow;
 
+        /// <summary>
+        /// The encoder read-out of the rotary output host (the main window), read every 200 ms
+        /// while the panel is shown.
+        /// </summary>
+        private readonly RotaryEncoderReadoutViewModel _encoder = new();
+        private readonly DispatcherTimer _encoderTimer = new() { Interval = TimeSpan.FromMilliseconds(200) };
+
         public RotaryAxisMarkPanel()
         {
             InitializeComponent();
+            EncoderReadout.DataContext = _encoder;
+            _encoderTimer.Tick += async (_, _) => await _encoder.RefreshAsync();
 
             // The view model is looked up on every click, so a later DataContext change is picked
             // up. Clicks do nothing while the DataContext is not the expected view model.
@@ -41,6 +53,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
 
             ViewModel?.OnShown(openPreview: true);
+            _encoder.Activate();
+            _encoderTimer.Start();
         }
 
         private void OnPanelUnloaded(object sender, RoutedEventArgs e)
@@ -54,6 +68,33 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // Pending edits are committed before the view model cleans up.
             ExtensionAxisPanelEditCommit.CommitEdits(this);
             ViewModel?.Cleanup();
+            _encoderTimer.Stop();
+            _encoder.Deactivate();
+        }
+
+        private async void OnSurfaceSimulate_Click(object sender, RoutedEventArgs e)
+        {
+            ExtensionAxisPanelEditCommit.CommitEdits(this);
+            if (ViewModel is { } vm)
+                await vm.RunSurfaceSimulationAsync();
+        }
+
+        /// <summary>Saves the last complete surface simulation report as JSON where the user picks.</summary>
+        private void OnSurfaceExport_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel is not { CanExportSurfaceSimulation: true } vm)
+                return;
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "JSON|*.json", DefaultExt = "json" };
+            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+                return;
+            try
+            {
+                File.WriteAllText(dialog.FileName, vm.ExportSurfaceSimulationJson());
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message);
+            }
         }
 
         /// <summary>
