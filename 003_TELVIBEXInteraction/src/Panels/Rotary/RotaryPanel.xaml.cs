@@ -38,6 +38,12 @@ public partial class RotaryPanel : UserControl
         ToolboxCommands.ShowZAxisControlPanel.Execute(null);
     }
 
+    /// <summary>Opens the rotary function library (scale, ring text, split) over this panel.</summary>
+    private void ShowFunctions_Click(object sender, RoutedEventArgs e)
+    {
+        new RotaryFunctionLibraryDialog { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
+
     private void _OnUnloaded(object sender, RoutedEventArgs e)
     {
         if (this.DataContext is RotaryPanelViewModel vm)
