@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using TELVIBEX.Core.ExtensionAxis;
+using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Resources.Localization;
 
@@ -43,6 +44,8 @@ namespace TELVIBEX.Window
                 _ => CreateFollowEditor(new RotaryFollowMarkViewModel()),
             };
             WorkflowModel = panel.DataContext;
+            if (WorkflowModel is RotaryFollowMarkViewModel follow)
+                AttachFollowArtwork(follow, (Panel)panel);
             _host.Content = panel;
             var root = new DockPanel { Margin = new Thickness(8) };
             DockPanel.SetDock(_modeBar, Dock.Top);
@@ -272,6 +275,55 @@ namespace TELVIBEX.Window
         }
 
         private static void RefreshMainBar() => MainWindow.Current?.Docking?.RefreshProcessingBarMode();
+
+        /// <summary>
+        /// The follow kind plans from the document's artwork: the selection (or, with none, the
+        /// whole document) is handed to the model when the view opens and on each selection change,
+        /// and the preview element shows the plan and replays it while the preview plays.
+        /// </summary>
+        private void AttachFollowArtwork(RotaryFollowMarkViewModel follow, Panel editor)
+        {
+            var preview = new RotaryFollowPreview { Height = 260, Margin = new Thickness(0, 6, 0, 0) };
+            editor.Children.Add(preview);
+            RotaryFollowArtworkSnapshot artwork = null;
+            SelectionManager selection = null;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+            void Hand()
+            {
+                artwork = RotaryFollowArtwork.CaptureCurrent();
+                follow.SetArtwork(artwork.OwnerIdentity, artwork.Signature, artwork.ObjectCount, artwork.WidthMm, artwork.HeightMm);
+                preview.Show(artwork, follow.Plan, follow.PreviewProgress);
+            }
+            void SelectionChanged(SelectionManager _) => Hand();
+            follow.PropertyChanged += (_, _) => preview.Show(artwork, follow.Plan, follow.PreviewProgress);
+            timer.Tick += (_, _) =>
+            {
+                var elapsed = clock.Elapsed.TotalSeconds;
+                clock.Restart();
+                if (!follow.IsOfflinePreviewPlaying) return;
+                follow.AdvancePreview(elapsed);
+                // A replay run to its end leaves the red light off, as a stop would.
+                if (!follow.IsOfflinePreviewPlaying && _redLight)
+                {
+                    _redLight = false;
+                    RefreshMainBar();
+                }
+            };
+            Loaded += (_, _) =>
+            {
+                selection = InteractiveContext.Current?.WorkspaceController?.Selection;
+                if (selection != null) selection.SelectionChanged += SelectionChanged;
+                Hand();
+                timer.Start();
+            };
+            Unloaded += (_, _) =>
+            {
+                if (selection != null) selection.SelectionChanged -= SelectionChanged;
+                selection = null;
+                timer.Stop();
+            };
+        }
 
         /// <summary>The follow kind has a model without a panel: its inputs are edited here.</summary>
         private static FrameworkElement CreateFollowEditor(RotaryFollowMarkViewModel model)
