@@ -296,7 +296,12 @@ namespace TELVIBEX.Window
                 preview.Show(artwork, follow.Plan, follow.PreviewProgress);
             }
             void SelectionChanged(SelectionManager _) => Hand();
-            follow.PropertyChanged += (_, _) => preview.Show(artwork, follow.Plan, follow.PreviewProgress);
+            // Every state change of the model (plan, replay frame) raises PreviewFrame once.
+            follow.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(RotaryFollowMarkViewModel.PreviewFrame))
+                    preview.Show(artwork, follow.Plan, follow.PreviewProgress);
+            };
             timer.Tick += (_, _) =>
             {
                 var elapsed = clock.Elapsed.TotalSeconds;
