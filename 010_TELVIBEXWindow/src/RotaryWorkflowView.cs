@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using TELVIBEX.Core.ExtensionAxis;
+using TELVIBEX.Interaction;
 using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using TELVIBEX.Resources.Localization;
 
@@ -43,6 +44,8 @@ namespace TELVIBEX.Window
                 _ => CreateFollowEditor(new RotaryFollowMarkViewModel()),
             };
             WorkflowModel = panel.DataContext;
+            if (WorkflowModel is RotaryFollowMarkViewModel follow)
+                AttachFollowArtwork(follow, (Panel)panel);
             _host.Content = panel;
             var root = new DockPanel { Margin = new Thickness(8) };
             DockPanel.SetDock(_modeBar, Dock.Top);
@@ -229,15 +232,19 @@ namespace TELVIBEX.Window
             }
         }
 
-        /// <summary>F1 red light on and off, F2 mark, F3 preview, Escape stops.</summary>
+        /// <summary>F1 red light on and off, F2 mark, F3 the axis parameters, Escape stops.</summary>
         internal bool TryHandleKey(Key key)
         {
             switch (key)
             {
                 case Key.F1:
-                case Key.F3:
                     if (_redLight) StopToolbarPreview();
                     else PreviewFromToolbar();
+                    return true;
+                case Key.F3:
+                    var parameters = AxisParametersCommand(WorkflowModel);
+                    if (parameters?.CanExecute(null) != true) return false;
+                    parameters.Execute(null);
                     return true;
                 case Key.F2:
                     _ = MarkAsync();
@@ -250,6 +257,16 @@ namespace TELVIBEX.Window
             }
         }
 
+        /// <summary>The kind's command that opens the rotary axis parameters; the follow kind has none.</summary>
+        internal static ICommand AxisParametersCommand(object model) => model switch
+        {
+            RotAngleMarkPanelViewModel angle => angle.OpenAxisParamsCommand,
+            RotTextMarkPanelViewModel text => text.OpenAxisParamsCommand,
+            RotaryAxisMarkPanelViewModel divide => divide.OpenAxisParamsCommand,
+            SupRulerPanelViewModel ruler => ruler.OpenParamsCommand,
+            _ => null,
+        };
+
         /// <summary>The main window's red-light and mark buttons follow this workflow's state.</summary>
         internal void UpdateProcessingActionButtons(Button redLight, Button mark)
         {
@@ -258,6 +275,60 @@ namespace TELVIBEX.Window
         }
 
         private static void RefreshMainBar() => MainWindow.Current?.Docking?.RefreshProcessingBarMode();
+
+        /// <summary>
+        /// The follow kind plans from the document's artwork: the selection (or, with none, the
+        /// whole document) is handed to the model when the view opens and on each selection change,
+        /// and the preview element shows the plan and replays it while the preview plays.
+        /// </summary>
+        private void AttachFollowArtwork(RotaryFollowMarkViewModel follow, Panel editor)
+        {
+            var preview = new RotaryFollowPreview { Height = 260, Margin = new Thickness(0, 6, 0, 0) };
+            editor.Children.Add(preview);
+            RotaryFollowArtworkSnapshot artwork = null;
+            SelectionManager selection = null;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+            void Hand()
+            {
+                artwork = RotaryFollowArtwork.CaptureCurrent();
+                follow.SetArtwork(artwork.OwnerIdentity, artwork.Signature, artwork.ObjectCount, artwork.WidthMm, artwork.HeightMm);
+                preview.Show(artwork, follow.Plan, follow.PreviewProgress);
+            }
+            void SelectionChanged(SelectionManager _) => Hand();
+            // Every state change of the model (plan, replay frame) raises PreviewFrame once.
+            follow.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(RotaryFollowMarkViewModel.PreviewFrame))
+                    preview.Show(artwork, follow.Plan, follow.PreviewProgress);
+            };
+            timer.Tick += (_, _) =>
+            {
+                var elapsed = clock.Elapsed.TotalSeconds;
+                clock.Restart();
+                if (!follow.IsOfflinePreviewPlaying) return;
+                follow.AdvancePreview(elapsed);
+                // A replay run to its end leaves the red light off, as a stop would.
+                if (!follow.IsOfflinePreviewPlaying && _redLight)
+                {
+                    _redLight = false;
+                    RefreshMainBar();
+                }
+            };
+            Loaded += (_, _) =>
+            {
+                selection = InteractiveContext.Current?.WorkspaceController?.Selection;
+                if (selection != null) selection.SelectionChanged += SelectionChanged;
+                Hand();
+                timer.Start();
+            };
+            Unloaded += (_, _) =>
+            {
+                if (selection != null) selection.SelectionChanged -= SelectionChanged;
+                selection = null;
+                timer.Stop();
+            };
+        }
 
         /// <summary>The follow kind has a model without a panel: its inputs are edited here.</summary>
         private static FrameworkElement CreateFollowEditor(RotaryFollowMarkViewModel model)
