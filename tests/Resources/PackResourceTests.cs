@@ -26,17 +26,12 @@ public class PackResourceTests
     }
 
     [Fact]
-    public void PresentationThemeStandsWhereWpfLooksForIt()
-    {
-        // ThemeInfo(SourceAssembly): the default styles (ValueEditBox, Dialog) come from here.
-        Assert.Contains("themes/generic.baml", Parts("TELVIBEX.Presentation"));
-    }
-
-    [Fact]
     public void EveryPackUriTheCodeNamesResolves()
     {
         var uris = new List<string>
         {
+            // ThemeInfo(SourceAssembly): WPF takes the default styles (ValueEditBox, Dialog) from here.
+            "/TELVIBEX.Presentation;component/themes/generic.xaml",
             "pack://application:,,,/TELVIBEX.Presentation;component/Themes/Styles.xaml",
             "pack://application:,,,/TELVIBEX.Resources;component/Icons/App/App-MivaNoLogo.png",
             "/TELVIBEX;component/Window/SystemParameters/SystemParamStyles.xaml",
