@@ -27,10 +27,13 @@ public partial class Mm3dCalibrationWizard
             var token = _trialCancellation.Token;
             SetBusy(true);
             StatusText.Text = T("Busy");
-            if (laser) await _backend.RunTrialAsync(plan, _state, true, token);
-            // A mark of the calculated XY correction is the recheck trial: its measurements wait
-            // for the next XY round, which Remeasure starts.
-            if (laser && _stage == 2 && _state.CompletedStages.Contains(Mm3dWizardStage.Xy)) _xyTrialRoundPending = true;
+            if (laser)
+            {
+                await _backend.RunTrialAsync(plan, _state, true, token);
+                // A mark of the calculated XY correction is the recheck trial: its measurements wait
+                // for the next XY round, which Remeasure starts.
+                if (_stage == 2 && _state.CompletedStages.Contains(Mm3dWizardStage.Xy)) _xyTrialRoundPending = true;
+            }
             else await _backend.PreviewAsync(plan, _state, token);
             StatusText.Text = laser ? T("TrialComplete") : "";
         }
