@@ -149,7 +149,7 @@ namespace TELVIBEX.Interaction
         /// <summary>
         /// The first entry takes every format; then one entry for each importer.
         /// </summary>
-        private static string _ImportFilter()
+        internal static string _ImportFilter()
         {
             var importers = ExchangeRegistry.EnumerateExchanger<IBodyImporter>().ToArray();
             var patterns = importers.Select(importer => string.Join(";", importer.Extensions.Select(extension => "*." + extension))).ToArray();

@@ -16,13 +16,7 @@ public static class ImportDialog
     /// entry that takes every format, then one for each importer.
     /// </summary>
     public static string CreateOpenModelFilter()
-    {
-        var importers = ExchangeRegistry.EnumerateExchanger<IBodyImporter>().ToArray();
-        var patterns = importers.Select(importer => string.Join(";", importer.Extensions.Select(extension => "*." + extension))).ToArray();
-        return string.Join("|", new[] { $"*.{Model.FileExtension}|*.{Model.FileExtension}",
-                $"{TELVIBEX.Resources.Localization.Strings.Cmd_Ex_Import_Header} ({string.Join(";", patterns)})|{string.Join(";", patterns)}" }
-            .Concat(importers.Select((importer, index) => $"{importer.Description} ({patterns[index]})|{patterns[index]}")));
-    }
+        => $"*.{Model.FileExtension}|*.{Model.FileExtension}|" + ExchangeCommands._ImportFilter();
 
     /// <summary>
     /// One entry under the description given that takes the extensions of every spatial-model
