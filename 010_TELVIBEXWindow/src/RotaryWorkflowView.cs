@@ -257,7 +257,7 @@ namespace TELVIBEX.Window
             }
         }
 
-        /// <summary>The kind's command that opens the rotary axis parameters; the follow kind has none.</summary>
+        /// <summary>The kind's command that opens the rotary axis parameters; the follow and repeat-angle kinds have none.</summary>
         internal static ICommand AxisParametersCommand(object model) => model switch
         {
             RotAngleMarkPanelViewModel angle => angle.OpenAxisParamsCommand,
