@@ -441,20 +441,17 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         Docking?.RefreshProcessingBarMode();
         IsModel3DToolbarVisible = viewIn3D && _IsToolbarShown(Model3DToolbar);
         IsModelToolboxVisible = Docking?.IsToolAnchorableVisible("VerticalToolbox") ?? false;
-        // The 3D context buttons work on a 3D view or on the 3D bodies of the document.
+        // The 3D context buttons work on a 3D view or on the model bodies of the document.
         if (ThreeDContextToolbar != null)
-            ThreeDContextToolbar.Visibility = viewIn3D || _ThreeDBodies(InteractiveContext.Current?.Document).Any()
+            ThreeDContextToolbar.Visibility = viewIn3D || ThreeDWorkflowState.ModelBodies(InteractiveContext.Current?.Document).Any()
                 ? Visibility.Visible : Visibility.Collapsed;
         _ScheduleThreeDWorkflowRefresh();
         }
         finally { _Updating3DModeVisibility = false; }
     }
 
-    private static IEnumerable<Body> _ThreeDBodies(Model? document)
-        => document?.OfType<Body>().Where(body => body.Shape?.ShapeType is TELVIBEX.Core.Shapes.ShapeType.Solid or TELVIBEX.Core.Shapes.ShapeType.Mesh) ?? [];
-
     /// <summary>
-    /// The lock button: the 3D bodies of the workspace stop taking picks, so drawing on them
+    /// The lock button: the model bodies of the workspace stop taking picks, so drawing on them
     /// cannot move them; pressed again, they take picks again.
     /// </summary>
     private void ThreeDToggleModelLock_Click(object sender, RoutedEventArgs e)
@@ -462,7 +459,7 @@ public partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefD
         var controller = InteractiveContext.Current?.WorkspaceController;
         if (controller is not { IsDisposed: false })
             return;
-        var visuals = _ThreeDBodies(controller.Workspace.Model)
+        var visuals = ThreeDWorkflowState.ModelBodies(controller.Workspace.Model)
             .Select(body => controller.VisualObjects.Get(body)).Where(visual => visual != null).ToList();
         bool locking = visuals.Any(visual => visual.IsSelectable);
         foreach (var visual in visuals)
