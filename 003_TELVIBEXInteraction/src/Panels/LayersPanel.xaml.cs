@@ -124,8 +124,8 @@ namespace TELVIBEX.Interaction.Panels
             var layer = SelectedLayer;
             if (layers == null || layer == null)
                 return;
-            int gap = layers.IndexOf(layer) + gapOffset;
-            if (gap < 0 || gap > layers.Count || !layers.Move(layer, gap))
+            // Move clamps the gap to the list and refuses a move that leaves the layer in place.
+            if (!layers.Move(layer, layers.IndexOf(layer) + gapOffset))
                 return;
             _Commit();
             _Refresh();
