@@ -166,7 +166,7 @@ public partial class ViewportController : INotifyPropertyChanged
     {
         _WindowHandle = handle;
         V3dView = WorkspaceController.CreateView(this);
-        ScreenSize = (Math.Max(1, width), Math.Max(1, height));
+        ScreenSize = (width, height);
         _Raise(nameof(HasRenderWindow));
         WorkspaceController.Invalidate();
     }
