@@ -22,14 +22,14 @@ namespace TELVIBEX.Interaction
 
         public AutoSaveDocumentSession(Func<DocumentStoragePreferences> preferences, Func<IEnumerable<Model>> openModels)
         {
-            _Preferences = preferences ?? throw new ArgumentNullException(nameof(preferences));
-            _OpenModels = openModels ?? throw new ArgumentNullException(nameof(openModels));
+            _Preferences = preferences;
+            _OpenModels = openModels;
         }
 
         public void Tick(DateTime now)
         {
             var preferences = _Preferences();
-            var models = _OpenModels().Where(model => model != null).Distinct().ToList();
+            var models = _OpenModels().Distinct().ToList();
             // The snapshot of a document saved (clean again) or closed since is discarded.
             foreach (var model in _Snapshots.Where(model => !model.HasUnsavedChanges || !models.Contains(model)).ToList())
             {
@@ -56,8 +56,9 @@ namespace TELVIBEX.Interaction
                 if (now < due)
                     continue;
                 _Due[workspace] = now.AddMinutes(intervalMinutes);
-                if (workspace.Model is { HasUnsavedChanges: true } model && CrashRecoveryStore.SaveSnapshot(model))
-                    _Snapshots.Add(model);
+                // The store saves only a document with unsaved changes.
+                if (CrashRecoveryStore.SaveSnapshot(workspace.Model))
+                    _Snapshots.Add(workspace.Model);
             }
         }
     }
