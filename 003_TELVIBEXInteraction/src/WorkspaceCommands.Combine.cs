@@ -309,7 +309,7 @@ namespace TELVIBEX.Interaction
         /// </summary>
         internal static void MirrorBody(Body body, bool flipX, bool flipY, Pnt center)
         {
-            if (body?.Shape is Polygon or PolyLine)
+            if (body.Shape is Polygon or PolyLine)
             {
                 var trsf = body.GetTransformation();
                 var inverse = trsf.Inverted();
