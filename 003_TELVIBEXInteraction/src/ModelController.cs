@@ -238,7 +238,7 @@ public sealed partial class ModelController
     {
         if (_CloseApproved)
             return true;
-        var unsaved = models.Where(m => m?.HasUnsavedChanges == true).Distinct().ToList();
+        var unsaved = models.Where(m => m.HasUnsavedChanges).ToList();
         return unsaved.Count == 0 || ApproveClose(unsaved, false);
     }
 
