@@ -231,8 +231,10 @@ namespace TELVIBEX.Interaction
 
         /// <summary>
         /// The outlines are taken placed in the document, so the result bodies stand at the origin
-        /// unturned; each takes the first source's name, layer, pen and engraving. Null, with the
-        /// document unchanged, when the operation fails or gives no path.
+        /// unturned; each takes the name, layer, pen and engraving of its source: the one result of
+        /// a joining operation those of the first source, the results by operand (keep main, jump
+        /// points) those of their own operand. Null, with the document unchanged, when the
+        /// operation fails or gives no path.
         /// </summary>
         internal static List<Body> ReplaceByPaths(Model document, IReadOnlyList<Body> sources, PathOperation operation, Action<PathCurve> mark = null)
         {
@@ -248,7 +250,8 @@ namespace TELVIBEX.Interaction
                 Messages.Exception(Tr.T("Boolean_NoValidPaths"), exception);
                 return null;
             }
-            var made = results.Where(paths => paths is { Count: > 0 }).Select(paths => _CurveBody(sources[0], paths)).ToList();
+            var made = results.Select((paths, index) => (paths, index)).Where(result => result.paths is { Count: > 0 })
+                .Select(result => _CurveBody(sources[result.index], result.paths)).ToList();
             if (made.Count == 0)
                 return null;
             foreach (var body in made)

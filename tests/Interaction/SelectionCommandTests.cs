@@ -103,6 +103,29 @@ public class SelectionCommandTests
     }
 
     /// <summary>
+    /// An operation that gives one outline set for each operand (keep main, jump points) leaves
+    /// each result with its own operand's name and pen, not the first one's.
+    /// </summary>
+    [Fact]
+    public void ResultsByOperandKeepTheirOwnSource()
+    {
+        var (_, model) = NewDocument();
+        var first = Add(model, Square(10), 0, 0);
+        var second = Add(model, Square(10), 20, 0);
+        second.PenNumber = first.PenNumber + 1;
+
+        var made = WorkspaceCommands.ReplaceByPaths(model, [first, second],
+            (IList<IShapeOperand> _, System.Func<int, TELVIBEX.Occt.TopoDS_Shape> _, out List<List<CurvePath>> results) =>
+            {
+                results = [((PathCurve)first.Shape).GetCurvePaths(), ((PathCurve)second.Shape).GetCurvePaths()];
+                return true;
+            });
+
+        Assert.Equal(new[] { first.Name, second.Name }, made.Select(body => body.Name));
+        Assert.Equal(new[] { first.PenNumber, second.PenNumber }, made.Select(body => body.PenNumber));
+    }
+
+    /// <summary>
     /// Mirror H turns a body's box over about its own centre: the box stays where it was and the
     /// body is flipped.
     /// </summary>
