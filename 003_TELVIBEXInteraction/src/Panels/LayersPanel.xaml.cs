@@ -43,7 +43,8 @@ namespace TELVIBEX.Interaction.Panels
 
         private void _Context_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is nameof(InteractiveContext.Document) or nameof(InteractiveContext.Layers))
+            // The context raises Layers only together with Document.
+            if (e.PropertyName == nameof(InteractiveContext.Document))
                 _Refresh();
         }
 
