@@ -43,7 +43,8 @@ namespace TELVIBEX.Interaction.Panels
 
         private void _Context_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is nameof(InteractiveContext.Document) or nameof(InteractiveContext.Layers))
+            // The context raises Layers only together with Document.
+            if (e.PropertyName == nameof(InteractiveContext.Document))
                 _Refresh();
         }
 
@@ -124,8 +125,8 @@ namespace TELVIBEX.Interaction.Panels
             var layer = SelectedLayer;
             if (layers == null || layer == null)
                 return;
-            int gap = layers.IndexOf(layer) + gapOffset;
-            if (gap < 0 || gap > layers.Count || !layers.Move(layer, gap))
+            // Move clamps the gap to the list and refuses a move that leaves the layer in place.
+            if (!layers.Move(layer, layers.IndexOf(layer) + gapOffset))
                 return;
             _Commit();
             _Refresh();
