@@ -221,7 +221,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
     internal MainWindowTextPropertyToolbar TextPropertyToolbar;
     internal MainWindowModelPositionToolbar ModelPositionToolbar;
     internal StackPanel BottomToolbarDockPanel;
-    internal MainWindowDocking Docking;
+    public MainWindowDocking Docking { get; internal set; }
 
     /// <summary>
     ///     Compiles the auto-text history plan for the given groups into a protocol trace document.

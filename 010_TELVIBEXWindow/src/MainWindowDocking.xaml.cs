@@ -292,7 +292,7 @@ namespace TELVIBEX.Window
             tool.IsActive = true;
         }
 
-        internal bool ToggleToolAnchorable(string contentId)
+        public bool ToggleToolAnchorable(string contentId)
         {
             var tool = Tool(contentId);
             if (tool == null) return false;

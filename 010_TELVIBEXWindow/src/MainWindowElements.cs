@@ -35,6 +35,9 @@ public static class MainWindowElements
                 window.RegisterName(name, element);
             typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 ?.SetValue(window, element);
+            // Docking is a property, so the pen table can reach it by reflection.
+            if (element is MainWindowDocking docking)
+                window.Docking = docking;
         }
         foreach (object child in LogicalTreeHelper.GetChildren(element))
             if (child is DependencyObject dependency)

@@ -1395,7 +1395,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                         var mnt = docking?.GetType().GetMethod("ToggleToolAnchorable", new[] { typeof(string) });
                         if (mnt != null)
                         {
-                            mnt.Invoke(docking, new object[] { "Engraving" });
+                            mnt.Invoke(docking, new object[] { "PenNumbers" });
                             return;
                         }
                     }
