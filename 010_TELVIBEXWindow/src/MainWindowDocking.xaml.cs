@@ -455,9 +455,16 @@ namespace TELVIBEX.Window
             if (modelTools) ShowReliefModelTools();
         }
 
-        internal void ShowReliefModelTools() => ActiveThreeDWorkflow?.ShowObjectWorkflowTool(true);
+        internal void ShowReliefModelTools() => ShowReliefWorkflowTool(true);
 
-        internal void ShowReliefManualFocus() => ActiveThreeDWorkflow?.ShowObjectWorkflowTool(false);
+        internal void ShowReliefManualFocus() => ShowReliefWorkflowTool(false);
+
+        /// <summary>The wizard builds its workflow only after it renders: a page asked for before then is shown once it is built.</summary>
+        private void ShowReliefWorkflowTool(bool modelTools)
+        {
+            if (_reliefHost is { Workflow: null }) _reliefHost.WorkflowBuilt = workflow => workflow.ShowObjectWorkflowTool(modelTools);
+            else ActiveThreeDWorkflow?.ShowObjectWorkflowTool(modelTools);
+        }
 
         /// <summary>
         /// Stops the wizard and closes its pane, which leaves relief. True when a stop was issued

@@ -17,6 +17,8 @@ public sealed class ReliefWizardHost:ContentControl{
  private int _initializationGeneration;
  private readonly TextBlock _loadingText;
  public ThreeDMachiningControl?Workflow{get;private set;}
+ /// <summary>Run once on the workflow when it is built (a page asked for before the wizard rendered).</summary>
+ internal Action<ThreeDMachiningControl>?WorkflowBuilt{get;set;}
  public ReliefWizardHost(){
   HorizontalContentAlignment=HorizontalAlignment.Stretch;VerticalContentAlignment=VerticalAlignment.Stretch;
   AutomationProperties.SetAutomationId(this,"ReliefWizardHost");
@@ -80,6 +82,7 @@ public sealed class ReliefWizardHost:ContentControl{
    HardwareRuntimeLog.Write("UI.25D.WizardControlsCreated",
     "elapsedMs=" + stopwatch.ElapsedMilliseconds);
    Content=Workflow;
+   WorkflowBuilt?.Invoke(Workflow);WorkflowBuilt=null;
   }catch(Exception ex){
    _loadingText.Text=OperatorErrorText.Format(ex);
    HardwareRuntimeLog.Write("UI.25D.WizardLoadFailed",ex.Message,null,ex);
