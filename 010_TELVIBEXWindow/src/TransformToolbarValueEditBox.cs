@@ -18,6 +18,8 @@ public sealed class TransformToolbarValueEditBox : ValueEditBox
     {
         // The style is keyed to the base type, so this subclass uses ValueEditBox's template.
         SetResourceReference(StyleProperty, typeof(ValueEditBox));
+        // The template shows the ± buttons only when asked to.
+        IncDecButtons = true;
     }
 
     public static readonly DependencyProperty HasTargetValuesProperty =
