@@ -282,7 +282,9 @@ namespace TELVIBEX.Window
             try
             {
                 var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath,
-                    Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")), new Mm3dWizardTrialSettings()) { Owner = this };
+                    Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")),
+                    TrialPenSettings(ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
+                        AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings))) { Owner = this };
                 ConnectLensAdjustment(dialog);
                 dialog.ShowDialog();
                 if (dialog.ResultSaveRequested && dialog.ResultPackage != null) ApplyCalibrationAndSave(dialog.ResultPackage);
@@ -800,6 +802,21 @@ namespace TELVIBEX.Window
         }
 
         /// <summary>
+        /// The trial settings of a pen under the applied laser. An explicit trial pen wins;
+        /// otherwise the current pen of the current document is used.
+        /// </summary>
+        private static Mm3dWizardTrialSettings TrialPenSettings(ConfigParametersSettings applied, PenConfig? trialPen = null)
+            => Mm3dCalibrationPenSnapshot.Create(
+                trialPen
+                    ?? TELVIBEX.Interaction.InteractiveContext.Current?.Document?.Pens?.GetPen(
+                        TELVIBEX.Interaction.InteractiveContext.Current.Document.Pens.CurrentIndex),
+                Mm3dCalibrationPenSnapshot.ResolveType(applied.LaserType, applied.FiberModel),
+                applied.FiberPrrHighWidthUs,
+                applied.Cc3dFiberPrrContinuous,
+                applied.MoOpenDelayMs,
+                applied.Cc3dFiberPowerLatchUs);
+
+        /// <summary>
         /// The draft is saved into the scene first, so the wizard sees the typed field. The laser
         /// type comes from the stored settings, not the unsaved draft; the draft is used only when
         /// nothing is stored.
@@ -843,18 +860,8 @@ namespace TELVIBEX.Window
                     dialog.Close();
                 }
             };
-            var laserType = Mm3dCalibrationPenSnapshot.ResolveType(appliedLaserType, applied.FiberModel);
-            // The pen is resolved at each use. An explicit trial pen wins; otherwise the current
-            // pen of the current document is used.
-            wizard.ConfigureTrialPen(() => Mm3dCalibrationPenSnapshot.Create(
-                trialPen
-                    ?? TELVIBEX.Interaction.InteractiveContext.Current?.Document?.Pens?.GetPen(
-                        TELVIBEX.Interaction.InteractiveContext.Current.Document.Pens.CurrentIndex),
-                laserType,
-                applied.FiberPrrHighWidthUs,
-                applied.Cc3dFiberPrrContinuous,
-                applied.MoOpenDelayMs,
-                applied.Cc3dFiberPowerLatchUs));
+            // The pen is resolved at each use.
+            wizard.ConfigureTrialPen(() => TrialPenSettings(applied, trialPen));
             // 未选择已有配置时，打标范围本身就是新包的几何语义；开始新事务前先同步参数页当前值。
             if (string.IsNullOrWhiteSpace(lensPath))
             {

@@ -1,3 +1,4 @@
+using SOLROVIA.CalibrationBench;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Window.SystemParameters;
@@ -29,5 +30,32 @@ public class Mm3dWizardTrialSettingsTests
         Assert.Null(noPen.CopiedPenNumber);
         Assert.Equal(Mm3dCalibrationPenSnapshot.InitialPowerPercent, noPen.PowerPercent);
         Assert.Null(noPen.LaserOnDelayUs);
+    }
+
+    /// <summary>The lens adjustment's trial takes the pen's snapshot: blank settings (no speeds) are refused.</summary>
+    [Fact]
+    public void ALensAdjustmentTrialCompilesWithThePensSettings()
+    {
+        string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        try
+        {
+            var flow = new BenchWizardFlow();
+            flow.Configure(true, null, "BenchLens", new BenchGeometry(100, 105, 1, 5, 100), BenchMethod.FourLengths, false);
+            var session = flow.Session;
+            session.BindBoard("BOARD-1");
+            session.MarkCompleted(session.BuildPlan(BenchPattern.Measure, 0, 200));
+            session.Compute([50.2, 49.9, 50.1, 49.8]);
+            var package = TELVIBEX.Window.Mm3dLensPackageService.Inspect(Path.Combine(session.Export(root, "BenchLens"), "BenchLens.lens"));
+
+            var pen = new PenConfig { Power = 40, Speed = 800, JumpSpeed = 3000, Frequency = 30 };
+            var trial = Mm3dCalibrationPenSnapshot.Create(pen, LaserPhysicalType.Fiber, fiberPrrUs: 1);
+            Assert.NotNull(Mm3dLensAdjustmentTrial.Compile(package, trial, preview: false));
+            Assert.Throws<ArgumentException>(() => Mm3dLensAdjustmentTrial.Compile(package,
+                new Mm3dWizardTrialSettings { LaserType = LaserPhysicalType.Fiber }, preview: false));
+        }
+        finally
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
     }
 }
