@@ -27,6 +27,7 @@ public partial class WorkspaceController : IContextMenuItemProvider
     }
     private bool _ShowThreeDHeightRuler;
     private bool _ShowBoundingOutline;
+    private BoundingOutline? _BoundingOutline;
 
     /// <summary>
     /// True while only the isolated entities are shown.
@@ -61,6 +62,8 @@ public partial class WorkspaceController : IContextMenuItemProvider
                 return;
             _ShowBoundingOutline = value;
             _Raise();
+            // The outline follows the redraw requests: the one below draws or erases it.
+            _BoundingOutline ??= new BoundingOutline(this);
             Invalidate();
         }
     }

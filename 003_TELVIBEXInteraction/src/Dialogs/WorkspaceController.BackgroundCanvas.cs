@@ -1,4 +1,5 @@
 using TELVIBEX.Interaction.Dialogs;
+using TELVIBEX.Interaction.Visual;
 
 namespace TELVIBEX.Interaction;
 
@@ -8,9 +9,11 @@ namespace TELVIBEX.Interaction;
 public partial class WorkspaceController
 {
     private BackgroundCanvasSettings? _BackgroundCanvas;
+    private BackgroundCanvasVisual? _BackgroundCanvasVisual;
 
     /// <summary>
-    /// Null until the user sets a background canvas.
+    /// Null until the user sets a background canvas. Setting it shows the canvas in the view, or
+    /// takes it out when it is disabled or has no image.
     /// </summary>
     public BackgroundCanvasSettings? BackgroundCanvas
     {
@@ -21,6 +24,7 @@ public partial class WorkspaceController
                 return;
             _BackgroundCanvas = value;
             _Raise();
+            (_BackgroundCanvasVisual ??= new BackgroundCanvasVisual(this)).Update();
             Invalidate();
         }
     }

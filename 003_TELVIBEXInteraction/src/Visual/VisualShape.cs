@@ -33,6 +33,11 @@ public partial class VisualShape : VisualObject
     AIS_Shape _AisShape;
     TopoDS_Shape _OverrideBrep;
     bool _IsHidden;
+    bool _IsUnmappedFillOutline;
+    // The contour of the unmapped fill in the shape's own place, with the outline display's
+    // revision and the shape's display signature it was made for.
+    TopoDS_Shape _UnmappedFillContour;
+    (long Revision, long Signature) _UnmappedFillContourKey;
     readonly List<(AISX_BatchCloud Artwork, bool IsFill)> _SurfaceArtwork = new();
 
     public VisualShape(WorkspaceController workspaceController, InteractiveEntity entity, Options options)
@@ -61,7 +66,7 @@ public partial class VisualShape : VisualObject
     /// <summary>
     /// True when a 2D shape is shown only by the outline of its unmapped fill.
     /// </summary>
-    public bool IsUnmappedFillOutlinePresentation => false;
+    public bool IsUnmappedFillOutlinePresentation => _IsUnmappedFillOutline;
 
     public Options DisplayOptions => _Options;
 
@@ -103,7 +108,25 @@ public partial class VisualShape : VisualObject
     {
         if (_OverrideBrep != null)
             return _OverrideBrep;
+        if (_IsUnmappedFillOutline)
+            return GetUnmappedFillContour((Body)Entity);
         return (Entity as Body)?.GetTransformedBRep();
+    }
+
+    /// <summary>
+    /// The display contour of the body's unmapped fill, placed by the body; made again when the
+    /// outline display's revision or the shape's display signature has moved on.
+    /// </summary>
+    TopoDS_Shape GetUnmappedFillContour(Body body)
+    {
+        var key = (UnmappedFillOutlineDisplay.Revision(WorkspaceController.Workspace), body.Shape.DisplaySignature);
+        if (_UnmappedFillContour == null || _UnmappedFillContourKey != key)
+        {
+            _UnmappedFillContour = UnmappedFillDisplayGeometry.CreateNative(body.Shape);
+            _UnmappedFillContourKey = key;
+        }
+        return _UnmappedFillContour?.Located(
+            new TopLoc_Location(body.Shape.GetTransformation()).Multiplied(_UnmappedFillContour.Location()));
     }
 
     bool IsShown()
@@ -132,6 +155,9 @@ public partial class VisualShape : VisualObject
 
     public override void Update()
     {
+        // Where the workspace draws unmapped fills as their outline, the body shows that contour.
+        _IsUnmappedFillOutline = _OverrideBrep == null && Entity is Body body
+            && UnmappedFillOutlineDisplay.Applies(WorkspaceController, body);
         var brep = IsShown() ? GetDisplayedBrep() : null;
         if (brep == null || brep.IsNull())
         {
