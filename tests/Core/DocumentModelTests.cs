@@ -70,6 +70,33 @@ public class DocumentModelTests : IDisposable
         Assert.False(model.UndoHandler.Redo());
     }
 
+    /// <summary>
+    /// Deleting a layer that holds objects takes the layer and its objects out as one undo step,
+    /// and undo brings both back; the objects of other layers stay, and so does the last layer.
+    /// </summary>
+    [Fact]
+    public void DeletingALayerTakesItsObjectsInOneUndoStep()
+    {
+        var (model, layer, part) = CreateDocument();
+        var kept = new TestPart { Name = "Part_2", Layer = model.Layers.First() };
+        model.Add(kept, addHistory: true);
+        model.UndoHandler.Commit();
+        uint steps = model.UndoHandler.UndoStack.Count;
+
+        Assert.True(model.Layers.RemoveWithEntities(layer));
+        model.UndoHandler.Commit();
+
+        Assert.Equal(steps + 1, model.UndoHandler.UndoStack.Count);
+        Assert.False(model.Layers.Contains(layer));
+        Assert.Equal(new InteractiveEntity[] { kept }, model.ToArray());
+        Assert.False(model.Layers.RemoveWithEntities(model.Layers.Single()));
+
+        Assert.True(model.UndoHandler.Undo());
+        Assert.True(model.Layers.Contains(layer));
+        Assert.True(model.Contains(part));
+        Assert.Same(layer, part.Layer);
+    }
+
     [Fact]
     public void PendingChangesRollBackToTheCheckpoint()
     {

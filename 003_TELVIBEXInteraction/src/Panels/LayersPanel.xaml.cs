@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using TELVIBEX.Core.Topology;
+using TELVIBEX.Presentation;
+using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Interaction.Panels
 {
@@ -105,11 +107,17 @@ namespace TELVIBEX.Interaction.Panels
         {
             var layers = Layers;
             var layer = SelectedLayer;
-            // The last layer stays, and so does a layer that still holds objects.
-            if (layers == null || layer == null || layers.Count < 2
-                || Document.OfType<Body>().Any(body => ReferenceEquals(body.Layer, layer)))
+            // The last layer stays; a layer that still holds objects goes with them once the user
+            // agrees (the objects as assets, the group members they hold as entities).
+            if (layers == null || layer == null || layers.Count < 2)
                 return;
-            layers.Remove(layer);
+            var held = Document.OfType<Body>().Where(body => ReferenceEquals(body.Layer, layer)).ToArray();
+            if (held.Length > 0 && TaskDialog.ShowMessage(Application.Current?.MainWindow, Strings.Dlg_DeleteLayerQ,
+                    string.Format(Strings.Dlg_DeleteLayerBody, held.Length, held.Sum(body => body.Children.Count())),
+                    Strings.Dlg_DeleteLayerTitle, TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
+                    TaskDialogIcon.Warning) != TaskDialogResults.Yes)
+                return;
+            layers.RemoveWithEntities(layer);
             _Commit();
             _Refresh();
         }

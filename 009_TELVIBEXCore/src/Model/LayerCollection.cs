@@ -82,6 +82,20 @@ namespace TELVIBEX.Core.Topology
         }
 
         /// <summary>
+        /// Removes a layer together with the document's entities on it, recorded together for
+        /// undo; the caller commits. False, with nothing changed, for the last layer.
+        /// </summary>
+        public bool RemoveWithEntities(Layer layer)
+        {
+            if (Count < 2 || !Contains(layer))
+                return false;
+            if (Document is Model model)
+                model.SafeDelete(model.Where(entity => ReferenceEquals(entity.Layer, layer)));
+            Remove(layer);
+            return true;
+        }
+
+        /// <summary>
         /// Moves a layer to an insertion gap counted before the layer is taken out: with layers
         /// A, B, C, moving A to gap 2 gives B, A, C. The previous order is recorded for undo.
         /// </summary>
