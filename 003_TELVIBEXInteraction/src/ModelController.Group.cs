@@ -16,7 +16,7 @@ public sealed partial class ModelController
     /// Replaces the bodies by one group body whose children are copies of their shapes at their
     /// places, and gives the group the draft's fill, as one undo step. False, with nothing
     /// changed, unless there are two or more unlocked 2D bodies of the current document, each
-    /// lying flat and unmirrored in the XY plane.
+    /// lying flat in the XY plane.
     /// </summary>
     public bool TryGroupForWholeTextFill(IReadOnlyList<Body> bodies, EngravingConfig draft)
         => draft != null && TryGroup(bodies, draft);
@@ -38,9 +38,9 @@ public sealed partial class ModelController
             var transform = body.GetTransformation();
             var xAxis = new Vec(1, 0, 0).Transformed(transform);
             var yAxis = new Vec(0, 1, 0).Transformed(transform);
-            // A child holds an offset and a Z rotation only: a tilted or mirrored placement has
+            // A child holds an offset, a Z rotation and its mirror flags: a tilted placement has
             // no place in the group.
-            if (Math.Abs(xAxis.Z) > 1e-10 || Math.Abs(yAxis.Z) > 1e-10 || xAxis.X * yAxis.Y - xAxis.Y * yAxis.X <= 0)
+            if (Math.Abs(xAxis.Z) > 1e-10 || Math.Abs(yAxis.Z) > 1e-10)
                 return false;
             var shape = _CloneForGroup((Shape2D)body.Shape);
             if (shape == null)
@@ -54,7 +54,9 @@ public sealed partial class ModelController
                 OffsetX = origin.X,
                 OffsetY = origin.Y,
                 Z = body.Position.Z,
-                Rotation = Math.Atan2(xAxis.Y, xAxis.X)
+                Rotation = Math.Atan2(xAxis.Y, xAxis.X),
+                // A mirrored placement keeps x along xAxis and turns y against yAxis.
+                MirrorY = xAxis.X * yAxis.Y - xAxis.Y * yAxis.X < 0
             });
         }
 

@@ -127,12 +127,12 @@ public class SelectionCommandTests
 
     /// <summary>
     /// Mirror H turns a body's box over about its own centre: the box stays where it was and the
-    /// body is flipped.
+    /// body is flipped. Grouped with another body, the mirrored one keeps its box in the group.
     /// </summary>
     [Fact]
-    public void MirrorHorizontalFlipsTheBoxAboutItsCentre()
+    public void MirrorHorizontalFlipsTheBoxAboutItsCentreAndGroupingKeepsIt()
     {
-        var (_, model) = NewDocument();
+        var (context, model) = NewDocument();
         var body = Add(model, new Rectangle { DimensionX = 20, DimensionY = 10 }, 5, 0);
         Assert.True(LightweightBoundsHelper.TryGetWorldBox(body, out var before));
         var (low, high) = (before.CornerMin(), before.CornerMax());
@@ -144,6 +144,13 @@ public class SelectionCommandTests
         Assert.True(after.CornerMin().IsEqual(low, 1e-9));
         Assert.True(after.CornerMax().IsEqual(high, 1e-9));
         Assert.True(new Vec(1, 0, 0).Transformed(body.GetTransformation()).IsEqual(new Vec(-1, 0, 0), 1e-9, 1e-9));
+
+        var other = Add(model, new Rectangle { DimensionX = 5, DimensionY = 5 }, 0, 20);
+        Assert.True(context.DocumentController!.TryGroup([body, other]));
+
+        Assert.True(LightweightBoundsHelper.TryGetWorldBox(Assert.Single(model.ToArray().OfType<Body>()), out var grouped));
+        Assert.True(grouped.CornerMin().IsEqual(new Pnt(0, 0, 0), 1e-9));
+        Assert.True(grouped.CornerMax().IsEqual(new Pnt(25, 25, 0), 1e-9));
     }
 
     /// <summary>
