@@ -162,7 +162,6 @@ public sealed partial class ModelController
         _Context.SetWorkspaceController(controller);
         if (controller == null)
             _Context.Document = null;
-        _CloseApproved = false;
     }
 
     /// <summary>
@@ -214,7 +213,9 @@ public sealed partial class ModelController
 
     /// <summary>
     /// True when the open documents may close: none has unsaved changes, or the user approved.
-    /// The approval holds until ClearCloseApproval or another document becomes current.
+    /// The approval holds until ClearCloseApproval, or until NewModel, OpenModel or
+    /// ActivatePreloadedModel makes a document current; the document windows that close after it
+    /// and hand on to the next document ask no more.
     /// </summary>
     public bool PrepareAllModelsForClose(bool includeNonModal = false)
     {

@@ -87,7 +87,8 @@ public class DocumentSessionTests
     /// <summary>
     /// Close All and a closed document window close clean documents without a question; an
     /// unsaved one brings up the program's close question (the dialog, which needs WPF that this
-    /// test host lacks).
+    /// test host lacks). Once the program's close is approved, the windows that close after it
+    /// ask no more, though each hands on to the next document.
     /// </summary>
     [Fact]
     public void ClosingAnUnsavedDocumentAsks()
@@ -98,6 +99,13 @@ public class DocumentSessionTests
         var question = Record.Exception(() => documents.PrepareModelsForClose([clean, UnsavedModel()]));
         Assert.IsType<FileNotFoundException>(question);
         Assert.Contains("PresentationFramework", question.Message);
+
+        var first = new WorkspaceController(clean.Workspaces[0]);
+        var next = new WorkspaceController(UnsavedModel().Workspaces[0]);
+        documents.ActivateController(first);
+        Assert.True(documents.PrepareAllModelsForClose());
+        documents.ForgetController(first, next);
+        Assert.True(documents.PrepareModelsForClose([next.Workspace.Model]));
     }
 
     /// <summary>
