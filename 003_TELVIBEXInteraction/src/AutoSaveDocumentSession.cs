@@ -10,8 +10,9 @@ namespace TELVIBEX.Interaction
     /// The auto-backup of the open documents. While a workspace's effective timer
     /// (DocumentStoragePreferences.EffectiveTimer) is on, its document, when it has unsaved
     /// changes, is saved every IntervalMinutes as a recovery snapshot (CrashRecoveryStore), which
-    /// the start-up's crash recovery offers back. A clean save or a close discards the snapshot.
-    /// The program calls Tick from its timer with the current time.
+    /// the start-up's crash recovery offers back. A clean save discards the snapshot at the next
+    /// tick, a close as soon as the program calls DocumentClosed. The program calls Tick from its
+    /// timer with the current time.
     /// </summary>
     public sealed class AutoSaveDocumentSession
     {
@@ -29,13 +30,7 @@ namespace TELVIBEX.Interaction
         public void Tick(DateTime now)
         {
             var preferences = _Preferences();
-            var models = _OpenModels().Distinct().ToList();
-            // The snapshot of a document saved (clean again) or closed since is discarded.
-            foreach (var model in _Snapshots.Where(model => !model.HasUnsavedChanges || !models.Contains(model)).ToList())
-            {
-                CrashRecoveryStore.DiscardSnapshot(model);
-                _Snapshots.Remove(model);
-            }
+            var models = _DiscardStale();
             var workspaces = models.SelectMany(model => model.Workspaces).ToList();
             foreach (var gone in _Due.Keys.Except(workspaces).ToList())
                 _Due.Remove(gone);
@@ -60,6 +55,24 @@ namespace TELVIBEX.Interaction
                 if (CrashRecoveryStore.SaveSnapshot(workspace.Model))
                     _Snapshots.Add(workspace.Model);
             }
+        }
+
+        /// <summary>
+        /// A document window closed: the snapshot of a document no longer open goes now, so an
+        /// exit before the next tick leaves none behind.
+        /// </summary>
+        public void DocumentClosed() => _DiscardStale();
+
+        private List<Model> _DiscardStale()
+        {
+            var models = _OpenModels().Distinct().ToList();
+            // The snapshot of a document saved (clean again) or closed since is discarded.
+            foreach (var model in _Snapshots.Where(model => !model.HasUnsavedChanges || !models.Contains(model)).ToList())
+            {
+                CrashRecoveryStore.DiscardSnapshot(model);
+                _Snapshots.Remove(model);
+            }
+            return models;
         }
     }
 }

@@ -165,12 +165,18 @@ public sealed partial class ModelController
     }
 
     /// <summary>
+    /// Raised by ForgetController once the closed controller's successor is current.
+    /// </summary>
+    public event Action<WorkspaceController?>? ControllerClosed;
+
+    /// <summary>
     /// A shown controller closed: when it was current, the next open one becomes current, or none.
     /// </summary>
     public void ForgetController(WorkspaceController? closed, WorkspaceController? next)
     {
         if (closed != null && ReferenceEquals(_Context.WorkspaceController, closed))
             ActivateController(next);
+        ControllerClosed?.Invoke(closed);
     }
 
     public void AddToMruList(string path)

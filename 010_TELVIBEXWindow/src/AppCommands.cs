@@ -875,6 +875,8 @@ namespace TELVIBEX.Window
             // The auto-backup looks at its timers every half minute, on this thread.
             var autoSave = new AutoSaveDocumentSession(() => AppContext.Current.StoragePreferences,
                 () => AppContext.Current?.DocumentController?.GetOpenModels() ?? Enumerable.Empty<Model>());
+            // A closed document's snapshot goes with its window, not at the next tick.
+            AppContext.Current.DocumentController.ControllerClosed += _ => autoSave.DocumentClosed();
             _autoSaveTimer = new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Background,
                 (_, _) => autoSave.Tick(DateTime.UtcNow), Dispatcher.CurrentDispatcher);
             var cmd = AppContext.CommandLine;

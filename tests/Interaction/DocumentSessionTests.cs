@@ -109,11 +109,11 @@ public class DocumentSessionTests
     }
 
     /// <summary>
-    /// With the timer on, an unsaved document is snapshotted once its interval has passed, and
-    /// the snapshot goes once the document is saved.
+    /// With the timer on, an unsaved document is snapshotted once its interval has passed; the
+    /// snapshot goes once the document is saved, and as soon as its window closes.
     /// </summary>
     [Fact]
-    public void AutoBackupSnapshotsAfterItsIntervalAndDiscardsOnSave()
+    public void AutoBackupSnapshotsAfterItsIntervalAndDiscardsOnSaveAndClose()
     {
         string directory = Path.Combine(Path.GetTempPath(), "autosave-" + Guid.NewGuid().ToString("N"));
         string file = Path.Combine(directory, "saved.xd");
@@ -121,8 +121,12 @@ public class DocumentSessionTests
         try
         {
             var model = UnsavedModel();
+            var documents = new InteractiveContext().DocumentController!;
+            var window = new WorkspaceController(model.Workspaces[0]);
+            documents.ActivateController(window);
             var preferences = new DocumentStoragePreferences { TimerEnabled = true, IntervalMinutes = 5 };
-            var session = new AutoSaveDocumentSession(() => preferences, () => [model]);
+            var session = new AutoSaveDocumentSession(() => preferences, documents.GetOpenModels);
+            documents.ControllerClosed += _ => session.DocumentClosed();
             var start = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
 
             session.Tick(start);
@@ -133,6 +137,12 @@ public class DocumentSessionTests
 
             Assert.True(model.SaveToFile(file));
             session.Tick(start.AddMinutes(6));
+            Assert.Empty(CrashRecoveryStore.FindCandidates());
+
+            model.MarkAsUnsaved();
+            session.Tick(start.AddMinutes(11));
+            Assert.Single(CrashRecoveryStore.FindCandidates());
+            documents.ForgetController(window, null);
             Assert.Empty(CrashRecoveryStore.FindCandidates());
         }
         finally
