@@ -162,8 +162,12 @@ public sealed partial class ModelController
         _Context.SetWorkspaceController(controller);
         if (controller == null)
             _Context.Document = null;
-        _CloseApproved = false;
     }
+
+    /// <summary>
+    /// Raised by ForgetController once the closed controller's successor is current.
+    /// </summary>
+    public event Action<WorkspaceController?>? ControllerClosed;
 
     /// <summary>
     /// A shown controller closed: when it was current, the next open one becomes current, or none.
@@ -172,6 +176,7 @@ public sealed partial class ModelController
     {
         if (closed != null && ReferenceEquals(_Context.WorkspaceController, closed))
             ActivateController(next);
+        ControllerClosed?.Invoke(closed);
     }
 
     public void AddToMruList(string path)
@@ -214,7 +219,9 @@ public sealed partial class ModelController
 
     /// <summary>
     /// True when the open documents may close: none has unsaved changes, or the user approved.
-    /// The approval holds until ClearCloseApproval or another document becomes current.
+    /// The approval holds until ClearCloseApproval, or until NewModel, OpenModel or
+    /// ActivatePreloadedModel makes a document current; the document windows that close after it
+    /// and hand on to the next document ask no more.
     /// </summary>
     public bool PrepareAllModelsForClose(bool includeNonModal = false)
     {

@@ -87,7 +87,8 @@ public class DocumentSessionTests
     /// <summary>
     /// Close All and a closed document window close clean documents without a question; an
     /// unsaved one brings up the program's close question (the dialog, which needs WPF that this
-    /// test host lacks).
+    /// test host lacks). Once the program's close is approved, the windows that close after it
+    /// ask no more, though each hands on to the next document.
     /// </summary>
     [Fact]
     public void ClosingAnUnsavedDocumentAsks()
@@ -98,14 +99,21 @@ public class DocumentSessionTests
         var question = Record.Exception(() => documents.PrepareModelsForClose([clean, UnsavedModel()]));
         Assert.IsType<FileNotFoundException>(question);
         Assert.Contains("PresentationFramework", question.Message);
+
+        var first = new WorkspaceController(clean.Workspaces[0]);
+        var next = new WorkspaceController(UnsavedModel().Workspaces[0]);
+        documents.ActivateController(first);
+        Assert.True(documents.PrepareAllModelsForClose());
+        documents.ForgetController(first, next);
+        Assert.True(documents.PrepareModelsForClose([next.Workspace.Model]));
     }
 
     /// <summary>
-    /// With the timer on, an unsaved document is snapshotted once its interval has passed, and
-    /// the snapshot goes once the document is saved.
+    /// With the timer on, an unsaved document is snapshotted once its interval has passed; the
+    /// snapshot goes once the document is saved, and as soon as its window closes.
     /// </summary>
     [Fact]
-    public void AutoBackupSnapshotsAfterItsIntervalAndDiscardsOnSave()
+    public void AutoBackupSnapshotsAfterItsIntervalAndDiscardsOnSaveAndClose()
     {
         string directory = Path.Combine(Path.GetTempPath(), "autosave-" + Guid.NewGuid().ToString("N"));
         string file = Path.Combine(directory, "saved.xd");
@@ -113,8 +121,12 @@ public class DocumentSessionTests
         try
         {
             var model = UnsavedModel();
+            var documents = new InteractiveContext().DocumentController!;
+            var window = new WorkspaceController(model.Workspaces[0]);
+            documents.ActivateController(window);
             var preferences = new DocumentStoragePreferences { TimerEnabled = true, IntervalMinutes = 5 };
-            var session = new AutoSaveDocumentSession(() => preferences, () => [model]);
+            var session = new AutoSaveDocumentSession(() => preferences, documents.GetOpenModels);
+            documents.ControllerClosed += _ => session.DocumentClosed();
             var start = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
 
             session.Tick(start);
@@ -125,6 +137,12 @@ public class DocumentSessionTests
 
             Assert.True(model.SaveToFile(file));
             session.Tick(start.AddMinutes(6));
+            Assert.Empty(CrashRecoveryStore.FindCandidates());
+
+            model.MarkAsUnsaved();
+            session.Tick(start.AddMinutes(11));
+            Assert.Single(CrashRecoveryStore.FindCandidates());
+            documents.ForgetController(window, null);
             Assert.Empty(CrashRecoveryStore.FindCandidates());
         }
         finally
