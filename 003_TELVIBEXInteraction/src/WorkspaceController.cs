@@ -114,11 +114,17 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// The kernel view of a viewport controller that gets a window, made in the workspace's viewer
-    /// (made with the first view). The controller's conversions keep working on its stored camera.
+    /// (made with the first view, and the interactive context on it; like the viewer, the context
+    /// is released by its wrapper). The controller's conversions keep working on its stored camera.
     /// </summary>
     internal V3d_View? CreateView(ViewportController viewportController)
     {
-        V3dViewer ??= new TELVIBEX.Occt.V3d_Viewer();
+        if (V3dViewer == null)
+        {
+            V3dViewer = new TELVIBEX.Occt.V3d_Viewer();
+            AisContext = new AIS_InteractiveContext(V3dViewer);
+            _Raise(nameof(AisContext));
+        }
         return V3dViewer.CreateView();
     }
 

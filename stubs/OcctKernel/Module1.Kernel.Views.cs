@@ -1,4 +1,4 @@
-// Stand-in for the OpenCascade kernel (continued): the entries behind the viewer and view the
+// Stand-in for the OpenCascade kernel (continued): the entries behind the viewer, context and view the
 // viewports make, and the view, window, transform persistence, view affinity and texture members
 // the marking-range visuals use. No window or renderer exists: each view has one driver view
 // (identification 0, at +8) and no window; a display object keeps its view affinity in its
@@ -12,6 +12,10 @@ internal static unsafe partial class Module1
 
     /// <summary>A viewer block; its driver and views are not modelled.</summary>
     internal static global::V3d_Viewer* V3d_Viewer_Ctor() => OcctKernel.New<global::V3d_Viewer>();
+
+    /// <summary>A context block on the viewer; what it displays is kept by Context_Display.</summary>
+    internal static global::AIS_InteractiveContext* AIS_InteractiveContext_Ctor(global::V3d_Viewer* viewer) =>
+        OcctKernel.New<global::AIS_InteractiveContext>();
 
     /// <summary>A plain view block (the wrapper writes its immediate-invalidation flag into it).</summary>
     internal static global::V3d_View* V3d_Viewer_CreateView(global::V3d_Viewer* viewer) => OcctKernel.New<global::V3d_View>();

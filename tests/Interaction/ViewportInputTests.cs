@@ -1,5 +1,8 @@
 using System;
+using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
+using TELVIBEX.Interaction.Visual;
 using TELVIBEX.Occt;
 using Xunit;
 
@@ -33,5 +36,32 @@ public class ViewportInputTests
         Assert.True(viewport.ScreenToPoint(plane, 300, 200, out var second));
         Assert.True(first.IsEqual(new Pnt(-25, 12.5, 0), 1e-9));
         Assert.True(second.IsEqual(new Pnt(25, -12.5, 0), 1e-9));
+    }
+
+    /// <summary>
+    /// With a made view, a body added to the document is displayed in the workspace's
+    /// interactive context, and the screen box the workspace's detection finds it by lies over
+    /// it. (A click itself can't be made here: MouseEventData holds WPF types.)
+    /// </summary>
+    [Fact]
+    public void BodyInAMadeViewIsDisplayedAndDetectedInItsScreenBox()
+    {
+        var context = new InteractiveContext();
+        var model = context.DocumentController!.NewModel();
+        var controller = context.WorkspaceController!;
+        var viewport = controller.ActiveViewControlller!;
+        viewport.Viewport.Scale = 4;
+        viewport.SetWindow(new IntPtr(1), 400, 300);
+        // The view's first paint flushes the visuals (ViewportView) and so makes their manager.
+        controller.VisualObjects.UpdateInvalidatedEntities();
+
+        var body = Body.Create(new Rectangle { DimensionX = 10, DimensionY = 5 });
+        model.Add(body, true);
+
+        var visual = Assert.IsType<VisualShape>(controller.VisualObjects.Get(body));
+        Assert.True(controller.AisContext!.IsDisplayed(visual.AisObject));
+        Assert.True(visual.TryGetRenderedWorldBounds(out var bounds));
+        Assert.True(WorkspaceController.TryGetScreenBox(viewport, bounds, 0, out var left, out var top, out var right, out var bottom));
+        Assert.Equal((200d, 130d, 240d, 150d), (left, top, right, bottom));
     }
 }

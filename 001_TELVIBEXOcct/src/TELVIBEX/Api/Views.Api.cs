@@ -116,6 +116,14 @@ namespace TELVIBEX.Occt
     public unsafe partial class AIS_InteractiveContext
     {
         /// <summary>
+        /// An interactive context that displays its objects in the viewer.
+        /// </summary>
+        public AIS_InteractiveContext(V3d_Viewer theViewer) : this(Module1.AIS_InteractiveContext_Ctor(theViewer.NativeInstance))
+        {
+            GC.KeepAlive(theViewer);
+        }
+
+        /// <summary>
         /// Shows or hides the object in the one view, leaving its other views as they are.
         /// </summary>
         public void SetViewAffinity(AIS_InteractiveObject theIObj, V3d_View theView, bool theIsVisible)
