@@ -64,4 +64,30 @@ public class ViewportInputTests
         Assert.True(WorkspaceController.TryGetScreenBox(viewport, bounds, 0, out var left, out var top, out var right, out var bottom));
         Assert.Equal((200d, 130d, 240d, 150d), (left, top, right, bottom));
     }
+
+    /// <summary>
+    /// Bodies there before the view (a document opened, then one added before its window) are
+    /// displayed in the context at the view's first paint.
+    /// </summary>
+    [Fact]
+    public void BodiesThereBeforeTheViewAreDisplayedAtItsFirstPaint()
+    {
+        var context = new InteractiveContext();
+        var documents = context.DocumentController!;
+        var opened = documents.NewModel();
+        var loaded = Body.Create(new Rectangle { DimensionX = 10, DimensionY = 5 });
+        opened.Add(loaded, true);
+        documents.NewModel();
+        documents.ActivatePreloadedModel(opened);
+        var controller = context.WorkspaceController!;
+        var manager = controller.VisualObjects;
+        var added = Body.Create(new Rectangle { DimensionX = 4, DimensionY = 4 });
+        opened.Add(added, true);
+
+        controller.ActiveViewControlller!.SetWindow(new IntPtr(1), 400, 300);
+        manager.UpdateInvalidatedEntities();
+
+        foreach (var body in new[] { loaded, added })
+            Assert.True(controller.AisContext!.IsDisplayed(Assert.IsType<VisualShape>(manager.Get(body)).AisObject));
+    }
 }

@@ -25,7 +25,12 @@ public sealed partial class VisualObjectManager : IDisposable
         _WorkspaceController = workspaceController;
         _Document = workspaceController?.Workspace?.Model;
         if (_Document != null)
+        {
             _Document.CollectionChanged += _Document_CollectionChanged;
+            // A document opened before its view has bodies already: they are shown at the first paint.
+            foreach (var entity in _Document)
+                QueueEntityForUpdate(entity);
+        }
         Entity.EntityRemoved += _Entity_EntityRemoved;
         Layer.InteractivityChanged += _Layer_InteractivityChanged;
         // The static events would keep the manager alive; it lets go when its workspace closes.
@@ -37,6 +42,10 @@ public sealed partial class VisualObjectManager : IDisposable
     {
         if (e.PropertyName == nameof(WorkspaceController.IsDisposed) && _WorkspaceController.IsDisposed)
             Dispose();
+        // Visuals made before the context skipped their display: they are shown at the next flush.
+        else if (e.PropertyName == nameof(WorkspaceController.AisContext))
+            foreach (var entity in _Visuals.Keys)
+                QueueEntityForUpdate(entity);
     }
 
     /// <summary>
