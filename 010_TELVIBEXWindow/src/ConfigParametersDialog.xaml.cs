@@ -283,8 +283,7 @@ namespace TELVIBEX.Window
             {
                 var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath,
                     Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")),
-                    TrialPenSettings(ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
-                        AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings))) { Owner = this };
+                    TrialPenSettings(AppliedSettings())) { Owner = this };
                 ConnectLensAdjustment(dialog);
                 dialog.ShowDialog();
                 if (dialog.ResultSaveRequested && dialog.ResultPackage != null) ApplyCalibrationAndSave(dialog.ResultPackage);
@@ -303,8 +302,7 @@ namespace TELVIBEX.Window
         /// </summary>
         private void ConnectLensAdjustment(Mm3dLensAdjustmentDialog dialog)
         {
-            var runner = CreateTrialRunner(ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
-                AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings).LaserType);
+            var runner = CreateTrialRunner(AppliedSettings().LaserType);
             string candidates = Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates");
             // Before any edit the draft exports nothing, and the trial marks the lens as loaded.
             dialog.TrialRequested = async (preview, token) =>
@@ -802,6 +800,13 @@ namespace TELVIBEX.Window
         }
 
         /// <summary>
+        /// The stored settings as the runtime applies them (this dialog's when none are stored).
+        /// </summary>
+        private ConfigParametersSettings AppliedSettings()
+            => ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
+                AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings);
+
+        /// <summary>
         /// The trial settings of a pen under the applied laser. An explicit trial pen wins;
         /// otherwise the current pen of the current document is used.
         /// </summary>
@@ -827,8 +832,7 @@ namespace TELVIBEX.Window
         {
             CaptureAreaFromUi();
             _settings.SaveFlatIntoCalibrationScene(_editScene);
-            var applied = ConfigParametersSettingsExtensions.ResolveRuntimeSettings(
-                AppContext.Current?.LoadLocalSettings<ConfigParametersSettings>(_SettingsKey) ?? _settings);
+            var applied = AppliedSettings();
             var appliedLaserType = applied.LaserType;
             // The check runs at every trial and reads the current physical laser each time. YAG
             // accepts only LaserUv355. Fiber and any other type accept both LaserFiber and
