@@ -7,7 +7,7 @@ namespace TELVIBEX.Window;
 /// Joins the main window's markup to the element fields written out in MainWindow.xaml.cs. The
 /// markup marks those elements with Field rather than x:Name, which would declare every field a
 /// second time. Once the markup has loaded, each marked element gets its name (the toolbar rows
-/// are found by name) and is registered for FindName and stored in the field of that name.
+/// are found by name) and is registered for FindName and stored in the field (or property) of that name.
 /// </summary>
 public static class MainWindowElements
 {
@@ -33,11 +33,12 @@ public static class MainWindowElements
                 framework.Name = name;
             if (window.FindName(name) is null)
                 window.RegisterName(name, element);
-            typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                ?.SetValue(window, element);
-            // Docking is a property, so the pen table can reach it by reflection.
-            if (element is MainWindowDocking docking)
-                window.Docking = docking;
+            const BindingFlags members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            // A name stands for a field, or for a property (Docking, which the pen table reads by reflection).
+            if (typeof(MainWindow).GetField(name, members) is { } field)
+                field.SetValue(window, element);
+            else
+                typeof(MainWindow).GetProperty(name, members)?.SetValue(window, element);
         }
         foreach (object child in LogicalTreeHelper.GetChildren(element))
             if (child is DependencyObject dependency)
