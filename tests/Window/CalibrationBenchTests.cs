@@ -12,6 +12,16 @@ public class CalibrationBenchTests
         return flow;
     }
 
+    /// <summary>A configured session bound to a board, measured and computed: ready to export.</summary>
+    internal static BenchSession MeasuredSession()
+    {
+        var session = ConfiguredFlow().Session;
+        session.BindBoard("BOARD-1");
+        session.MarkCompleted(session.BuildPlan(BenchPattern.Measure, 0, 200));
+        session.Compute([50.2, 49.9, 50.1, 49.8]);
+        return session;
+    }
+
     private static BenchUiState Ui() => new(new Dictionary<string, string> { ["name"] = "BenchLens" }, true, false, false, null,
         BenchMethod.FourLengths, 5, 2, false, false, -1, [], [], [-1, -1, -1, -1], new bool[4], [], [], 0);
 
@@ -70,10 +80,7 @@ public class CalibrationBenchTests
         string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         try
         {
-            var session = ConfiguredFlow().Session;
-            session.BindBoard("BOARD-1");
-            session.MarkCompleted(session.BuildPlan(BenchPattern.Measure, 0, 200));
-            session.Compute([50.2, 49.9, 50.1, 49.8]);
+            var session = MeasuredSession();
 
             var production = TELVIBEX.Window.Mm3dLensPackageService.Inspect(Path.Combine(session.Export(root, "BenchLens"), "BenchLens.lens"));
             Assert.Equal(BenchSession.Hash(session.Candidate), production.Grid.SourceSha256);

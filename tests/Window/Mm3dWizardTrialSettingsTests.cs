@@ -1,4 +1,3 @@
-using SOLROVIA.CalibrationBench;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Laser;
 using TELVIBEX.Window.SystemParameters;
@@ -39,13 +38,8 @@ public class Mm3dWizardTrialSettingsTests
         string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         try
         {
-            var flow = new BenchWizardFlow();
-            flow.Configure(true, null, "BenchLens", new BenchGeometry(100, 105, 1, 5, 100), BenchMethod.FourLengths, false);
-            var session = flow.Session;
-            session.BindBoard("BOARD-1");
-            session.MarkCompleted(session.BuildPlan(BenchPattern.Measure, 0, 200));
-            session.Compute([50.2, 49.9, 50.1, 49.8]);
-            var package = TELVIBEX.Window.Mm3dLensPackageService.Inspect(Path.Combine(session.Export(root, "BenchLens"), "BenchLens.lens"));
+            var package = TELVIBEX.Window.Mm3dLensPackageService.Inspect(
+                Path.Combine(CalibrationBenchTests.MeasuredSession().Export(root, "BenchLens"), "BenchLens.lens"));
 
             var pen = new PenConfig { Power = 40, Speed = 800, JumpSpeed = 3000, Frequency = 30 };
             var trial = Mm3dCalibrationPenSnapshot.Create(pen, LaserPhysicalType.Fiber, fiberPrrUs: 1);
