@@ -209,8 +209,13 @@ namespace TELVIBEX.Window
             _AttachRulerEvents();
             _AttachModeOwner();
             _SetRulerController(ViewportPanel.Model?.ViewportController);
+            _StartInitialRenderPolling();
+        }
+
+        void _StartInitialRenderPolling()
+        {
             // Polling starts only for an unsuspended controller. The timer is created once and
-            // reused on later loads.
+            // reused on later loads and controllers.
             if (_Controller is not null && !_Controller.IsRenderingSuspended)
             {
                 if (_InitialRenderTimer is null)
@@ -243,7 +248,7 @@ namespace TELVIBEX.Window
                 return;
 
             // Hiding stops the first-paint polling. Becoming visible again does not restart it;
-            // only Loaded does.
+            // only Loaded and a controller handed to the loaded view do.
             if (e.NewValue is bool visible && !visible)
                 _InitialRenderTimer?.Stop();
             _UpdateRenderingState();
@@ -523,6 +528,10 @@ namespace TELVIBEX.Window
             _UpdateRenderingState();
             RefreshViewportController();
             _SetRulerController(ViewportPanel.Model?.ViewportController);
+            // A loaded view raises no Loaded for the new controller (an opened document): its
+            // bodies are shown at its first paint all the same.
+            if (IsLoaded)
+                _StartInitialRenderPolling();
         }
 
         internal void SetRenderingVisible(bool visible)
