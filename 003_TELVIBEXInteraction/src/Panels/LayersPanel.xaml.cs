@@ -117,6 +117,7 @@ namespace TELVIBEX.Interaction.Panels
                     Strings.Dlg_DeleteLayerTitle, TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
                     TaskDialogIcon.Warning) != TaskDialogResults.Yes)
                 return;
+            _Context.WorkspaceController?.Selection.DeselectEntities(held);
             layers.RemoveWithEntities(layer);
             _Commit();
             _Refresh();
