@@ -58,8 +58,8 @@ namespace TELVIBEX.Interaction
         }
 
         /// <summary>
-        /// A document window closed: the snapshot of a document no longer open goes now, so an
-        /// exit before the next tick leaves none behind.
+        /// A document window closed or its document was replaced: the snapshot of a document no
+        /// longer open goes now, so an exit before the next tick leaves none behind.
         /// </summary>
         public void DocumentClosed() => _DiscardStale();
 

@@ -149,6 +149,8 @@ public sealed partial class ModelController
         _Context.SetWorkspaceController(controller);
         ViewportReconnectCallback?.Invoke(controller);
         _CloseApproved = false;
+        if (previous != null)
+            ControllerClosed?.Invoke(previous);
     }
 
     /// <summary>
@@ -165,7 +167,9 @@ public sealed partial class ModelController
     }
 
     /// <summary>
-    /// Raised by ForgetController once the closed controller's successor is current.
+    /// Raised by ForgetController once the closed controller's successor is current, and when a
+    /// new, opened or preloaded document replaces the current one, once the replaced controller
+    /// is disconnected.
     /// </summary>
     public event Action<WorkspaceController?>? ControllerClosed;
 
