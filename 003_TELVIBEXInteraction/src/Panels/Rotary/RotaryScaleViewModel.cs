@@ -716,9 +716,9 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 // 挑出刻线与文本的 body 去做刻录转换
                 foreach (var body in _generatedBodies)
                 {
-                    // Bodies whose name contains "Cylinder" are skipped, so only tick and text
-                    // bodies are turned into laser tracks.
-                    if (body.Name != null && body.Name.Contains("Cylinder"))
+                    // The preview workpiece, named "RotaryScale_Preview_Shape" when generated, is
+                    // skipped, so only tick and text bodies are turned into laser tracks.
+                    if (body.Name == "RotaryScale_Preview_Shape")
                     {
                         continue; // 跳过底层的预览圆柱
                     }
