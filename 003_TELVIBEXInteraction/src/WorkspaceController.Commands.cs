@@ -95,13 +95,17 @@ public partial class WorkspaceController : IContextMenuItemProvider
 
     /// <summary>
     /// Switches between the normal 3D mode and the plane (2D) mode: the mode flag is set, then
-    /// applyPlaneLock locks or unlocks the working plane and the view, and the selection drops
-    /// what the new mode does not show.
+    /// applyPlaneLock locks or unlocks the working plane and the view, the shapes are redrawn
+    /// where the unmapped-fill outline display is on (it draws outlines in the normal 3D mode
+    /// only), and the selection drops what the new mode does not show.
     /// </summary>
     public void ChangePlaneMode(bool normalThreeDMode, Action? applyPlaneLock)
     {
         SetNormalThreeDModeActive(normalThreeDMode, false);
         applyPlaneLock?.Invoke();
+        if (UnmappedFillOutlineDisplay.IsEnabled(Workspace))
+            foreach (var visual in VisualObjects.GetAll().OfType<VisualShape>())
+                visual.Update();
         Selection.Update();
         Invalidate();
     }
