@@ -110,7 +110,8 @@ public class DocumentSessionTests
 
     /// <summary>
     /// With the timer on, an unsaved document is snapshotted once its interval has passed; the
-    /// snapshot goes once the document is saved, and as soon as its window closes.
+    /// snapshot goes once the document is saved, and as soon as its window closes or another
+    /// document replaces it.
     /// </summary>
     [Fact]
     public void AutoBackupSnapshotsAfterItsIntervalAndDiscardsOnSaveAndClose()
@@ -144,35 +145,12 @@ public class DocumentSessionTests
             Assert.Single(CrashRecoveryStore.FindCandidates());
             documents.ForgetController(window, null);
             Assert.Empty(CrashRecoveryStore.FindCandidates());
-        }
-        finally
-        {
-            CrashRecoveryStore.Configure(null);
-            if (Directory.Exists(directory)) Directory.Delete(directory, true);
-        }
-    }
 
-    /// <summary>
-    /// A document replaced in its window (File › New, Open) is no longer open: its snapshot goes at
-    /// once, not at the next tick.
-    /// </summary>
-    [Fact]
-    public void AutoBackupDiscardsAReplacedDocumentAtOnce()
-    {
-        string directory = Path.Combine(Path.GetTempPath(), "autosave-" + Guid.NewGuid().ToString("N"));
-        CrashRecoveryStore.Configure(directory);
-        try
-        {
-            var documents = new InteractiveContext().DocumentController!;
-            documents.ActivatePreloadedModel(UnsavedModel());
-            var preferences = new DocumentStoragePreferences { TimerEnabled = true, IntervalMinutes = 5 };
-            var session = new AutoSaveDocumentSession(() => preferences, documents.GetOpenModels);
-            documents.ControllerClosed += _ => session.DocumentClosed();
-            var start = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
-            session.Tick(start);
-            session.Tick(start.AddMinutes(5));
+            // Replaced in its window (File › New, Open), it is no longer open either.
+            documents.ActivatePreloadedModel(model);
+            session.Tick(start.AddMinutes(12));
+            session.Tick(start.AddMinutes(17));
             Assert.Single(CrashRecoveryStore.FindCandidates());
-
             documents.NewModel();
             Assert.Empty(CrashRecoveryStore.FindCandidates());
         }
