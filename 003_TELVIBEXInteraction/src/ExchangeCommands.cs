@@ -127,21 +127,8 @@ namespace TELVIBEX.Interaction
             // A raster image goes to the image import, which places it as an image object.
             if (ImageImportSupport.IsSupportedImagePath(fileName))
                 return ImageImportTool.ImportImageFile(fileName);
-            var importer = ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName));
-            if (importer == null)
-            {
-                ErrorDialogs.CannotImportUnsupportedFormat(fileName);
+            if (!_ReadAndCommit(fileName, target => (ModelImportResult read, out Exception error) => target.TryCommit(read, out error)))
                 return false;
-            }
-            var target = ModelImportTarget.Capture();
-            if (target == null)
-                return false;
-            using (new ProcessingScope(InteractiveContext.Current?.WorkspaceController, Tr.T("Cmd_App_ImportFileProgress"), MessageHandler.ProcessingKind.ProgressOnly, fileName))
-            {
-                var result = ModelImportService.Read(importer, fileName, default, target.BodyDefaults);
-                if (!_Commit(target, result, fileName))
-                    return false;
-            }
             InteractiveContext.Current?.DocumentController?.AddToMruList(fileName);
             return true;
         }
@@ -162,31 +149,43 @@ namespace TELVIBEX.Interaction
         /// </summary>
         internal static bool ReplaceSelected(string fileName)
         {
+            return _ReadAndCommit(fileName, importTarget =>
+            {
+                if (CommandHelper.Selection?.SelectedEntities is not [Body original])
+                    return null;
+                ModelReplaceTarget target;
+                try
+                {
+                    target = new ModelReplaceTarget(importTarget, original);
+                }
+                catch (InvalidOperationException exception)
+                {
+                    Messages.Error(exception.Message);
+                    return null;
+                }
+                // The imported geometry fills the object's own size.
+                return (ModelImportResult read, out Exception error) => target.TryCommit(read, ModelReplaceSize.OriginalObject, out error);
+            });
+        }
+
+        /// <summary>
+        /// Reads the file with its importer into the current document's import target and commits
+        /// it through the committer made for that target (none: nothing is read).
+        /// </summary>
+        private static bool _ReadAndCommit(string fileName, Func<ModelImportTarget, Committer> committerFor)
+        {
             var importer = ExchangeRegistry.FindExchanger<IBodyImporter>(PathUtils.GetExtensionWithoutPoint(fileName));
             if (importer == null)
             {
                 ErrorDialogs.CannotImportUnsupportedFormat(fileName);
                 return false;
             }
-            var importTarget = ModelImportTarget.Capture();
-            if (importTarget == null || CommandHelper.Selection?.SelectedEntities is not [Body original])
+            var target = ModelImportTarget.Capture();
+            var commit = target == null ? null : committerFor(target);
+            if (commit == null)
                 return false;
-            ModelReplaceTarget target;
-            try
-            {
-                target = new ModelReplaceTarget(importTarget, original);
-            }
-            catch (InvalidOperationException exception)
-            {
-                Messages.Error(exception.Message);
-                return false;
-            }
             using (new ProcessingScope(InteractiveContext.Current?.WorkspaceController, Tr.T("Cmd_App_ImportFileProgress"), MessageHandler.ProcessingKind.ProgressOnly, fileName))
-            {
-                var result = ModelImportService.Read(importer, fileName, default, importTarget.BodyDefaults);
-                // The imported geometry fills the object's own size.
-                return _Commit(result, fileName, (ModelImportResult read, out Exception error) => target.TryCommit(read, ModelReplaceSize.OriginalObject, out error));
-            }
+                return _Commit(ModelImportService.Read(importer, fileName, default, target.BodyDefaults), fileName, commit);
         }
 
         /// <summary>
