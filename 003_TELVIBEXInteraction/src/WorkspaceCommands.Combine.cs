@@ -312,15 +312,14 @@ namespace TELVIBEX.Interaction
         /// </summary>
         internal static void MirrorBody(Body body, bool flipX, bool flipY, Pnt center)
         {
+            Pnt Reflect(Pnt point) => new(flipX ? 2 * center.X - point.X : point.X, flipY ? 2 * center.Y - point.Y : point.Y, point.Z);
             if (body.Shape is Polygon or PolyLine)
             {
                 var trsf = body.GetTransformation();
                 var inverse = trsf.Inverted();
                 Pnt2d Map(Pnt2d local)
                 {
-                    var world = new Pnt(local.X, local.Y, 0).Transformed(trsf);
-                    var mirrored = new Pnt(flipX ? 2 * center.X - world.X : world.X, flipY ? 2 * center.Y - world.Y : world.Y, world.Z)
-                        .Transformed(inverse);
+                    var mirrored = Reflect(new Pnt(local.X, local.Y, 0).Transformed(trsf)).Transformed(inverse);
                     return new Pnt2d(mirrored.X, mirrored.Y);
                 }
                 if (body.Shape is Polygon polygon)
@@ -344,21 +343,12 @@ namespace TELVIBEX.Interaction
                 if (flipY) { group2d.FlipY(); }
 
                 // Also reflect body position around center so the text moves to the mirrored location
-                Vec posVec = new Vec(center, bodyPos);
-                double newPosX = flipX ? -posVec.X : posVec.X;
-                double newPosY = flipY ? -posVec.Y : posVec.Y;
-                body.Position = center.Translated(new Vec(newPosX, newPosY, posVec.Z));
+                body.Position = Reflect(bodyPos);
                 body.RaiseVisualChanged();
                 return;
             }
 
             // Keep the shape's local coordinates as-is and just flip the body position + rotation.
-            Pnt pos = body.Position;
-            Vec toPos = new Vec(center, pos);
-            double newPosX2 = flipX ? -toPos.X : toPos.X;
-            double newPosY2 = flipY ? -toPos.Y : toPos.Y;
-            Pnt newPos = center.Translated(new Vec(newPosX2, newPosY2, toPos.Z));
-
             // A horizontal flip is a half turn about Y, a vertical one about X, applied after the
             // existing rotation.
             Quaternion rot = body.Rotation;
@@ -367,7 +357,7 @@ namespace TELVIBEX.Interaction
             if (flipY)
                 rot = new Quaternion(new Vec(1, 0, 0), Math.PI) * rot;
 
-            body.Position = newPos;
+            body.Position = Reflect(body.Position);
             body.Rotation = rot;
             body.RaiseVisualChanged();
         }
