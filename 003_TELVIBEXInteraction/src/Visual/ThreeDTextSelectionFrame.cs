@@ -81,6 +81,27 @@ sealed class ThreeDTextSelectionFrame : IDisposable
         // Bounds now owns the union, and it is disposed on the next change or in Dispose.
         Bounds = union;
 
+        var segments = BoxEdges(min, max);
+        // Existing lines are reused, and the list is trimmed or grown to match the segment count.
+        while (_lines.Count > segments.Count)
+        {
+            _lines[^1].Remove();
+            _lines.RemoveAt(_lines.Count - 1);
+        }
+        while (_lines.Count < segments.Count)
+            _lines.Add(new HintLine(_workspace, HintStyle.Topmost | HintStyle.Solid | HintStyle.WorkingAxis)
+            {
+                Color = Core.Colors.ActionRed,
+            });
+        for (int i = 0; i < segments.Count; i++)
+            _lines[i].Set(segments[i].Start, segments[i].End);
+    }
+
+    /// <summary>
+    /// The edges of the box from min to max; a flat box has no zero-length or duplicate edges.
+    /// </summary>
+    internal static List<(Pnt Start, Pnt End)> BoxEdges(Pnt min, Pnt max)
+    {
         // Bits of i pick the axes: bit 0 is X, bit 1 is Y and bit 2 is Z. For example, 5 gives
         // (max.X, min.Y, max.Z).
         var corners = Enumerable.Range(0, 8)
@@ -101,19 +122,7 @@ sealed class ThreeDTextSelectionFrame : IDisposable
                                         || (s.Start.Distance(b) < Tolerance && s.End.Distance(a) < Tolerance)))
                         segments.Add((a, b));
                 }
-        // Existing lines are reused, and the list is trimmed or grown to match the segment count.
-        while (_lines.Count > segments.Count)
-        {
-            _lines[^1].Remove();
-            _lines.RemoveAt(_lines.Count - 1);
-        }
-        while (_lines.Count < segments.Count)
-            _lines.Add(new HintLine(_workspace, HintStyle.Topmost | HintStyle.Solid | HintStyle.WorkingAxis)
-            {
-                Color = Core.Colors.ActionRed,
-            });
-        for (int i = 0; i < segments.Count; i++)
-            _lines[i].Set(segments[i].Start, segments[i].End);
+        return segments;
     }
 
     static bool HasActiveTextHandles(Editor editor, Text text)
