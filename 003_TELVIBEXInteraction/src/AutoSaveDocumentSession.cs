@@ -67,11 +67,9 @@ namespace TELVIBEX.Interaction
         {
             var models = _OpenModels().Distinct().ToList();
             // The snapshot of a document saved (clean again) or closed since is discarded.
-            foreach (var model in _Snapshots.Where(model => !model.HasUnsavedChanges || !models.Contains(model)).ToList())
-            {
-                CrashRecoveryStore.DiscardSnapshot(model);
-                _Snapshots.Remove(model);
-            }
+            var stale = _Snapshots.Where(model => !model.HasUnsavedChanges || !models.Contains(model)).ToList();
+            CrashRecoveryStore.DiscardSnapshots(stale);
+            _Snapshots.ExceptWith(stale);
             return models;
         }
     }

@@ -229,15 +229,10 @@ public sealed partial class ModelController
     /// </summary>
     public bool PrepareAllModelsForClose(bool includeNonModal = false)
     {
-        if (_CloseApproved)
-            return true;
-        var unsaved = GetOpenModels().Where(m => m.HasUnsavedChanges).ToList();
-        if (unsaved.Count == 0 || ApproveClose(unsaved, includeNonModal))
-        {
-            _CloseApproved = true;
-            return true;
-        }
-        return false;
+        if (!PrepareModelsForClose(GetOpenModels(), includeNonModal))
+            return false;
+        _CloseApproved = true;
+        return true;
     }
 
     /// <summary>
@@ -245,12 +240,12 @@ public sealed partial class ModelController
     /// document window): none has unsaved changes, the program's close was approved, or the user
     /// approves now through the same question.
     /// </summary>
-    public bool PrepareModelsForClose(IEnumerable<Model> models)
+    public bool PrepareModelsForClose(IEnumerable<Model> models, bool includeNonModal = false)
     {
         if (_CloseApproved)
             return true;
         var unsaved = models.Where(m => m.HasUnsavedChanges).ToList();
-        return unsaved.Count == 0 || ApproveClose(unsaved, false);
+        return unsaved.Count == 0 || ApproveClose(unsaved, includeNonModal);
     }
 
     /// <summary>

@@ -165,7 +165,7 @@ public partial class ViewportController : INotifyPropertyChanged
     internal void SetWindow(IntPtr handle, int width, int height)
     {
         _WindowHandle = handle;
-        V3dView = WorkspaceController.CreateView(this);
+        V3dView = WorkspaceController.CreateView();
         ScreenSize = (width, height);
         _Raise(nameof(HasRenderWindow));
         WorkspaceController.Invalidate();

@@ -117,7 +117,7 @@ public partial class WorkspaceController : INotifyPropertyChanged, IDisposable
     /// (made with the first view, and the interactive context on it; like the viewer, the context
     /// is released by its wrapper). The controller's conversions keep working on its stored camera.
     /// </summary>
-    internal V3d_View? CreateView(ViewportController viewportController)
+    internal V3d_View CreateView()
     {
         if (V3dViewer == null)
         {
