@@ -281,10 +281,11 @@ namespace TELVIBEX.Window
             }
             try
             {
-                var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath,
-                    Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates")),
-                    TrialPenSettings(AppliedSettings())) { Owner = this };
-                ConnectLensAdjustment(dialog);
+                var applied = AppliedSettings();
+                string candidates = Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates");
+                var dialog = new Mm3dLensAdjustmentDialog(new Mm3dLensAdjustmentSession(lensPath, candidates),
+                    TrialPenSettings(applied)) { Owner = this };
+                ConnectLensAdjustment(dialog, applied.LaserType, candidates);
                 dialog.ShowDialog();
                 if (dialog.ResultSaveRequested && dialog.ResultPackage != null) ApplyCalibrationAndSave(dialog.ResultPackage);
             }
@@ -300,10 +301,9 @@ namespace TELVIBEX.Window
         /// wizard on the session's working package, Save-as writes a lens package file, and a new
         /// lens is a blank package staged here.
         /// </summary>
-        private void ConnectLensAdjustment(Mm3dLensAdjustmentDialog dialog)
+        private void ConnectLensAdjustment(Mm3dLensAdjustmentDialog dialog, LaserDeviceType appliedLaserType, string candidates)
         {
-            var runner = CreateTrialRunner(AppliedSettings().LaserType);
-            string candidates = Path.Combine(AppContext.Current!.LocalAppDataDirectory, "CalibrationCandidates");
+            var runner = CreateTrialRunner(appliedLaserType);
             // Before any edit the draft exports nothing, and the trial marks the lens as loaded.
             dialog.TrialRequested = async (preview, token) =>
             {

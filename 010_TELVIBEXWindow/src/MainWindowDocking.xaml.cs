@@ -584,8 +584,9 @@ namespace TELVIBEX.Window
             var document = _documents.FirstOrDefault(d => ReferenceEquals(d.Controller?.Workspace?.Model, model));
             if (document == null) return false;
             if (_minimized.Remove(document.Layout)) RestoreDocument(document.Layout);
-            document.Layout.IsActive = true;
-            MainWindow.Current?.SetViewportController(document.Controller);
+            // A tab that becomes active brings its viewport to the window itself.
+            if (document.Layout.IsActive) MainWindow.Current?.SetViewportController(document.Controller);
+            else document.Layout.IsActive = true;
             return true;
         }
 
@@ -616,8 +617,9 @@ namespace TELVIBEX.Window
             if (index < 0 || index >= _documents.Count) return false;
             var document = _documents[index];
             if (_minimized.Remove(document.Layout)) RestoreDocument(document.Layout);
-            document.Layout.IsActive = true;
-            MainWindow.Current?.SetViewportController(document.Controller);
+            // A tab that becomes active brings its viewport to the window itself.
+            if (document.Layout.IsActive) MainWindow.Current?.SetViewportController(document.Controller);
+            else document.Layout.IsActive = true;
             return true;
         }
 
