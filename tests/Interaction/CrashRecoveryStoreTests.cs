@@ -20,7 +20,7 @@ public class CrashRecoveryStoreTests : IDisposable
         if (Directory.Exists(_Directory)) Directory.Delete(_Directory, true);
     }
 
-    private static Model UnsavedModel(string bodyName)
+    internal static Model UnsavedModel(string bodyName)
     {
         var model = new Model();
         var body = new Body { Name = bodyName };

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using TELVIBEX.Core;
-using TELVIBEX.Core.Shapes;
 using TELVIBEX.Core.Topology;
 using TELVIBEX.Interaction;
 using Xunit;
@@ -12,16 +11,6 @@ namespace TELVIBEX.Tests.Interaction;
 [Collection(InteractiveContextCollection.Name)]
 public class DocumentSessionTests
 {
-    private static Model UnsavedModel()
-    {
-        var model = new Model();
-        var body = new Body { Name = "Sketch_1" };
-        Assert.True(body.AddShape(new Rectangle()));
-        model.Add(body, addHistory: true);
-        Assert.True(model.HasUnsavedChanges);
-        return model;
-    }
-
     /// <summary>
     /// A shown document's tab brought forward makes its document and controller current; closing
     /// the current one makes the next open one current, or none; closing another changes nothing.
@@ -96,12 +85,12 @@ public class DocumentSessionTests
         var documents = new InteractiveContext().DocumentController!;
         var clean = new Model();
         Assert.True(documents.PrepareModelsForClose([clean]));
-        var question = Record.Exception(() => documents.PrepareModelsForClose([clean, UnsavedModel()]));
+        var question = Record.Exception(() => documents.PrepareModelsForClose([clean, CrashRecoveryStoreTests.UnsavedModel("Sketch_1")]));
         Assert.IsType<FileNotFoundException>(question);
         Assert.Contains("PresentationFramework", question.Message);
 
         var first = new WorkspaceController(clean.Workspaces[0]);
-        var next = new WorkspaceController(UnsavedModel().Workspaces[0]);
+        var next = new WorkspaceController(CrashRecoveryStoreTests.UnsavedModel("Sketch_1").Workspaces[0]);
         documents.ActivateController(first);
         Assert.True(documents.PrepareAllModelsForClose());
         documents.ForgetController(first, next);
@@ -121,7 +110,7 @@ public class DocumentSessionTests
         CrashRecoveryStore.Configure(directory);
         try
         {
-            var model = UnsavedModel();
+            var model = CrashRecoveryStoreTests.UnsavedModel("Sketch_1");
             var documents = new InteractiveContext().DocumentController!;
             var window = new WorkspaceController(model.Workspaces[0]);
             documents.ActivateController(window);
