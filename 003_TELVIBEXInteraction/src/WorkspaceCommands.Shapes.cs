@@ -61,15 +61,20 @@ namespace TELVIBEX.Interaction
                 var bodies = group.Children.Where(entry => entry?.Shape != null).Select(entry =>
                 {
                     var origin = new Pnt(entry.OffsetX, entry.OffsetY, 0).Transformed(trsf);
-                    // Both mirror flags together are a half turn (see Group2D.PlaceChildContour).
+                    // Both mirror flags together are a half turn (see Group2D.PlaceChildContour);
+                    // one flag alone is a half turn about the member's own x under its Z turn,
+                    // MirrorX with a half turn more.
                     double angle = entry.Rotation + (entry.MirrorX ? Math.PI : 0.0);
+                    var rotation = groupBody.Rotation * new Quaternion(Dir.DZ.ToVec(), angle);
+                    if (entry.MirrorX != entry.MirrorY)
+                        rotation *= new Quaternion(Dir.DX.ToVec(), Math.PI);
                     var body = new Body
                     {
                         Name = entry.Name,
                         Layer = groupBody.Layer,
                         PenNumber = entry.PenNumber,
                         Position = new Pnt(origin.X, origin.Y, entry.Z),
-                        Rotation = groupBody.Rotation * new Quaternion(Dir.DZ.ToVec(), angle)
+                        Rotation = rotation
                     };
                     body.AddShape(entry.Shape, false);
                     return body;
@@ -190,12 +195,12 @@ namespace TELVIBEX.Interaction
         };
 
         /// <summary>
-        /// A group whose members sit in it by a turn and a shift alone: unscaled, unskewed, and
-        /// mirrored on both axes or neither.
+        /// A group whose members sit in it by a turn, a mirror and a shift alone: unscaled and
+        /// unskewed.
         /// </summary>
-        private static bool _IsRigidGroup(Group2D group)
+        internal static bool _IsRigidGroup(Group2D group)
             => group.ScaleX == 1.0 && group.ScaleY == 1.0
-               && group.Children.All(entry => entry == null || entry.SkewX == 0.0 && entry.SkewY == 0.0 && entry.MirrorX == entry.MirrorY);
+               && group.Children.All(entry => entry == null || entry.SkewX == 0.0 && entry.SkewY == 0.0);
 
         /// <summary>
         /// Draws the outlines of the bodies, black on white, into a PNG of the area at the

@@ -127,7 +127,8 @@ public class SelectionCommandTests
 
     /// <summary>
     /// Mirror H turns a body's box over about its own centre: the box stays where it was and the
-    /// body is flipped. Grouped with another body, the mirrored one keeps its box in the group.
+    /// body is flipped. Grouped with another body, the mirrored one keeps its box in the group,
+    /// and Ungroup gives it back mirrored, where it was, in one undo step.
     /// </summary>
     [Fact]
     public void MirrorHorizontalFlipsTheBoxAboutItsCentreAndGroupingKeepsIt()
@@ -151,6 +152,27 @@ public class SelectionCommandTests
         Assert.True(LightweightBoundsHelper.TryGetWorldBox(Assert.Single(model.ToArray().OfType<Body>()), out var grouped));
         Assert.True(grouped.CornerMin().IsEqual(new Pnt(0, 0, 0), 1e-9));
         Assert.True(grouped.CornerMax().IsEqual(new Pnt(25, 25, 0), 1e-9));
+
+        var groupBody = Assert.Single(model.ToArray().OfType<Body>());
+        Assert.True(WorkspaceCommands._IsRigidGroup((Group2D)groupBody.Shape));
+        uint steps = model.UndoHandler.UndoStack.Count;
+        var members = WorkspaceCommands._Ungroup(model, [groupBody]);
+        model.UndoHandler.Commit();
+        Assert.Equal(steps + 1, model.UndoHandler.UndoStack.Count);
+        var mirrored = (Body)members.Single(member => member.Name == body.Name);
+        Assert.True(LightweightBoundsHelper.TryGetWorldBox(mirrored, out var ungrouped));
+        Assert.True(ungrouped.CornerMin().IsEqual(low, 1e-9) && ungrouped.CornerMax().IsEqual(high, 1e-9));
+        var trsf = mirrored.GetTransformation();
+        Assert.True(new Vec(1, 0, 0).Transformed(trsf).IsEqual(new Vec(-1, 0, 0), 1e-9, 1e-9));
+        Assert.True(new Vec(0, 1, 0).Transformed(trsf).IsEqual(new Vec(0, 1, 0), 1e-9, 1e-9));
+
+        // Grouped again and mirrored as a group, the rectangle comes back plain, the other mirrored.
+        Assert.True(context.DocumentController!.TryGroup(members.Cast<Body>().ToList()));
+        WorkspaceCommands.MirrorBodies([Assert.Single(model.ToArray().OfType<Body>())], true, false);
+        var again = WorkspaceCommands._Ungroup(model, [Assert.Single(model.ToArray().OfType<Body>())])
+            .Cast<Body>().OrderBy(member => member.Name != body.Name).Select(member => member.GetTransformation()).ToList();
+        Assert.Equal(new[] { 1d, -1d }, again.Select(t => System.Math.Round(new Vec(1, 0, 0).Transformed(t).X, 9)));
+        Assert.All(again, t => Assert.True(new Vec(0, 1, 0).Transformed(t).IsEqual(new Vec(0, 1, 0), 1e-9, 1e-9)));
     }
 
     /// <summary>
