@@ -68,10 +68,11 @@ namespace TELVIBEX.Interaction
             // execute skips the toggle and is unlocked directly below.
             bool isCurrent2DMode = viewportController.LockedToPlane && Toggle2DMode.CanExecute();
 
-            // When not going through Toggle2DMode, set the mode here. The second argument is false
-            // while a user-mode camera transition is being prepared.
-            if (!isCurrent2DMode)
-                workspaceController.SetNormalThreeDModeActive(normalThreeDMode, !viewportController.IsPreparingUserModeCameraTransition);
+            // When not going through Toggle2DMode, change the mode here, as the toggle does (the
+            // shapes follow the outline display). The editor is not rebuilt while a user-mode
+            // camera transition is being prepared.
+            if (!isCurrent2DMode && normalThreeDModeChanged)
+                workspaceController.ChangePlaneMode(normalThreeDMode, null, !viewportController.IsPreparingUserModeCameraTransition);
 
             // 如果当前是 2D 模式（锁定平面），先通过 Toggle2DMode 切换到 3D 模式
             if (isCurrent2DMode)

@@ -97,11 +97,12 @@ public partial class WorkspaceController : IContextMenuItemProvider
     /// Switches between the normal 3D mode and the plane (2D) mode: the mode flag is set, then
     /// applyPlaneLock locks or unlocks the working plane and the view, the shapes are redrawn
     /// where the unmapped-fill outline display is on (it draws outlines in the normal 3D mode
-    /// only), and the selection drops what the new mode does not show.
+    /// only), and the selection drops what the new mode does not show. With updateEditor the
+    /// editor of the selection is rebuilt for the new mode.
     /// </summary>
-    public void ChangePlaneMode(bool normalThreeDMode, Action? applyPlaneLock)
+    public void ChangePlaneMode(bool normalThreeDMode, Action? applyPlaneLock, bool updateEditor = false)
     {
-        SetNormalThreeDModeActive(normalThreeDMode, false);
+        SetNormalThreeDModeActive(normalThreeDMode, updateEditor);
         applyPlaneLock?.Invoke();
         if (UnmappedFillOutlineDisplay.IsEnabled(Workspace))
             foreach (var visual in VisualObjects.GetAll().OfType<VisualShape>())

@@ -42,7 +42,8 @@ public class FillCommandTests
 
     /// <summary>
     /// With the outline display on, a filled rectangle shows its contour in the normal 3D mode,
-    /// its own geometry in the plane mode and its contour again back in 3D.
+    /// its own geometry in the plane mode and its contour again back in 3D; the extension axis's
+    /// 3D view, out of the normal 3D mode, shows its geometry too.
     /// </summary>
     [Fact]
     public void OutlineDisplayFollowsThePlaneMode()
@@ -69,5 +70,9 @@ public class FillCommandTests
         Assert.False(visual.IsUnmappedFillOutlinePresentation);
         controller.ChangePlaneMode(true, viewport.UnlockPlaneForPredefinedView);
         Assert.True(visual.IsUnmappedFillOutlinePresentation);
+
+        ViewportCommands.Ensure3DViewForExtensionAxis();
+        Assert.False(controller.IsNormalThreeDModeActive);
+        Assert.False(visual.IsUnmappedFillOutlinePresentation);
     }
 }
