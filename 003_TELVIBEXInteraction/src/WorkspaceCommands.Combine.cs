@@ -307,8 +307,8 @@ namespace TELVIBEX.Interaction
 
         /// <summary>
         /// Mirrors a body about the centre. Polygons and polylines take their mirrored points;
-        /// a group flips itself; any other body keeps its local geometry and has its position
-        /// reflected and its rotation turned half about the flipped axis.
+        /// a group flips itself and moves with the centre of its world box; any other body keeps
+        /// its local geometry and has its position reflected and its rotation turned half about the flipped axis.
         /// </summary>
         internal static void MirrorBody(Body body, bool flipX, bool flipY, Pnt center)
         {
@@ -335,15 +335,18 @@ namespace TELVIBEX.Interaction
                 return;
             }
 
-            // For Group2D bodies (text frames) flip the group itself
+            // A Group2D body flips itself in place, about its members' extent
             if (body.Shape is Group2D group2d)
             {
-                Pnt bodyPos = body.Position;
+                Pnt boxCenter = body.Position;
+                if (LightweightBoundsHelper.TryGetWorldBox(body, out var box))
+                    boxCenter = new Pnt((box.CornerMin().X + box.CornerMax().X) / 2.0, (box.CornerMin().Y + box.CornerMax().Y) / 2.0, 0);
                 if (flipX) { group2d.FlipX(); }
                 if (flipY) { group2d.FlipY(); }
 
-                // Also reflect body position around center so the text moves to the mirrored location
-                body.Position = Reflect(bodyPos);
+                // Then move the body by as much as the mirror moves the centre of its world box
+                Pnt moved = Reflect(boxCenter);
+                body.Position = new Pnt(body.Position.X + moved.X - boxCenter.X, body.Position.Y + moved.Y - boxCenter.Y, body.Position.Z);
                 body.RaiseVisualChanged();
                 return;
             }

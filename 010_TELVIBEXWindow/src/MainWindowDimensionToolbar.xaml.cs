@@ -2897,7 +2897,7 @@ namespace TELVIBEX.Window
 
         /// <summary>
         /// Applies a "pure mirror" to a Body without changing its shape's point data.
-        /// Group2D shapes (text frames) are flipped directly and the body position is reflected around the center.
+        /// Group2D shapes are flipped directly and the body moves as the mirror moves the centre of its world box.
         /// Other bodies keep their local geometry; their position is reflected and their rotation is flipped.
         /// </summary>
         private void ApplyPureMirror(Body body, bool flipX, bool flipY, Pnt center)

@@ -128,7 +128,7 @@ public class SelectionCommandTests
     /// <summary>
     /// Mirror H turns a body's box over about its own centre: the box stays where it was and the
     /// body is flipped. Grouped with another body, the mirrored one keeps its box in the group,
-    /// and Ungroup gives it back mirrored, where it was, in one undo step.
+    /// and Ungroup gives it back mirrored, where it was, in one undo step. Mirror H on the group keeps its box.
     /// </summary>
     [Fact]
     public void MirrorHorizontalFlipsTheBoxAboutItsCentreAndGroupingKeepsIt()
@@ -166,9 +166,11 @@ public class SelectionCommandTests
         Assert.True(new Vec(1, 0, 0).Transformed(trsf).IsEqual(new Vec(-1, 0, 0), 1e-9, 1e-9));
         Assert.True(new Vec(0, 1, 0).Transformed(trsf).IsEqual(new Vec(0, 1, 0), 1e-9, 1e-9));
 
-        // Grouped again and mirrored as a group, the rectangle comes back plain, the other mirrored.
+        // Grouped again and mirrored as a group, the group keeps its box; the rectangle comes back plain, the other mirrored.
         Assert.True(context.DocumentController!.TryGroup(members.Cast<Body>().ToList()));
         WorkspaceCommands.MirrorBodies([Assert.Single(model.ToArray().OfType<Body>())], true, false);
+        Assert.True(LightweightBoundsHelper.TryGetWorldBox(Assert.Single(model.ToArray().OfType<Body>()), out var flipped));
+        Assert.True(flipped.CornerMin().IsEqual(grouped.CornerMin(), 1e-9) && flipped.CornerMax().IsEqual(grouped.CornerMax(), 1e-9));
         var again = WorkspaceCommands._Ungroup(model, [Assert.Single(model.ToArray().OfType<Body>())])
             .Cast<Body>().OrderBy(member => member.Name != body.Name).Select(member => member.GetTransformation()).ToList();
         Assert.Equal(new[] { 1d, -1d }, again.Select(t => System.Math.Round(new Vec(1, 0, 0).Transformed(t).X, 9)));
