@@ -338,15 +338,12 @@ namespace TELVIBEX.Interaction
             // A Group2D body flips itself in place, about its members' extent
             if (body.Shape is Group2D group2d)
             {
-                Pnt boxCenter = body.Position;
-                if (LightweightBoundsHelper.TryGetWorldBox(body, out var box))
-                    boxCenter = new Pnt((box.CornerMin().X + box.CornerMax().X) / 2.0, (box.CornerMin().Y + box.CornerMax().Y) / 2.0, 0);
+                Pnt boxCenter = LightweightBoundsHelper.TryGetWorldBox(body, out var box) ? box.Center() : body.Position;
                 if (flipX) { group2d.FlipX(); }
                 if (flipY) { group2d.FlipY(); }
 
                 // Then move the body by as much as the mirror moves the centre of its world box
-                Pnt moved = Reflect(boxCenter);
-                body.Position = new Pnt(body.Position.X + moved.X - boxCenter.X, body.Position.Y + moved.Y - boxCenter.Y, body.Position.Z);
+                body.Position = body.Position.Translated(new Vec(boxCenter, Reflect(boxCenter)));
                 body.RaiseVisualChanged();
                 return;
             }
