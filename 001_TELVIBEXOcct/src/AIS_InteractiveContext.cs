@@ -261,7 +261,7 @@ public sealed unsafe partial class AIS_InteractiveContext : Standard_Transient
 
     public void HilightSelected(bool theToUpdateViewer)
     {
-        Module1.AIS_InteractiveContext_UpdateSelected((global::AIS_InteractiveContext*) _NativeInstance, theToUpdateViewer);
+        Module1.AIS_InteractiveContext_HilightSelected((global::AIS_InteractiveContext*) _NativeInstance, theToUpdateViewer);
         GC.KeepAlive(this);
     }
 
@@ -666,7 +666,7 @@ public sealed unsafe partial class AIS_InteractiveContext : Standard_Transient
     /// </summary>
     public void HilightCurrents(bool theToUpdateViewer)
     {
-        Module1.AIS_InteractiveContext_UpdateSelected((global::AIS_InteractiveContext*) _NativeInstance, theToUpdateViewer);
+        Module1.AIS_InteractiveContext_HilightSelected((global::AIS_InteractiveContext*) _NativeInstance, theToUpdateViewer);
         GC.KeepAlive(this);
     }
 

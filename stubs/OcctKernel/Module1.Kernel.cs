@@ -29,6 +29,7 @@ internal static unsafe partial class Module1
     internal static bool AIS_InteractiveContext_HasDetectedShape(global::AIS_InteractiveContext* p0) { return default; }
     internal static bool AIS_InteractiveContext_HasNextDetected(global::AIS_InteractiveContext* p0) { return default; }
     internal static bool AIS_InteractiveContext_HasSelectedShape(global::AIS_InteractiveContext* p0) { return default; }
+    internal static void AIS_InteractiveContext_HilightSelected(global::AIS_InteractiveContext* p0, bool p1) { }
     internal static void AIS_InteractiveContext_InitDetected(global::AIS_InteractiveContext* p0) { }
     internal static bool AIS_InteractiveContext_IsImmediateModeOn(global::AIS_InteractiveContext* p0) { return default; }
     internal static int AIS_InteractiveContext_IsoNumber(global::AIS_InteractiveContext* p0, global::AIS_TypeOfIso p1) { return default; }
