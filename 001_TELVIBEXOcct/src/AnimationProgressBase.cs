@@ -60,6 +60,14 @@ public abstract class AnimationProgressBase : IDisposable
 
 	//
 	// Summary:
+	//     Releases the native instance when the handle is collected.
+	~AnimationProgressBase()
+	{
+		Dispose(disposing: false);
+	}
+
+	//
+	// Summary:
 	//     Deletes the native instance if it is owned and releases the binding.
 	private unsafe void DeleteInstanceInternal()
 	{
