@@ -15,8 +15,12 @@ namespace TELVIBEX.Occt {
     /// </summary>
     public static void Raise(string theMessage) {
       sbyte* message = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(theMessage);
-      Module1.pie(message);
-      Marshal.FreeHGlobal((IntPtr)((void*)message));
+      try {
+        Module1.pie(message);
+      }
+      finally {
+        Marshal.FreeHGlobal((IntPtr)((void*)message));
+      }
     }
 
     /// <summary>
