@@ -15,8 +15,11 @@ namespace TELVIBEX.Occt {
     /// </summary>
     public static void Raise(string theMessage) {
       sbyte* message = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(theMessage);
-      Module1.phe(message);
-      Marshal.FreeHGlobal((IntPtr)((void*)message));
+      try {
+        Module1.phe(message);
+      } finally {
+        Marshal.FreeHGlobal((IntPtr)((void*)message));
+      }
     }
 
     /// <summary>
