@@ -12,13 +12,19 @@ namespace TELVIBEX.Occt
 
     /// <summary>
     /// The message is marshalled to an unmanaged ANSI buffer for the native raiser and released
-    /// once that call returns.
+    /// once that call ends, whether it returns or throws.
     /// </summary>
     public static void Raise (string theMessage)
     {
       sbyte* theMessage_ptr = (sbyte*)Marshal.StringToHGlobalAnsi (theMessage);
-      Module1.pgj(theMessage_ptr);
-      Marshal.FreeHGlobal ((IntPtr)theMessage_ptr);
+      try
+      {
+        Module1.pgj(theMessage_ptr);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal ((IntPtr)theMessage_ptr);
+      }
     }
 
     public static Aspect_DisplayConnectionDefinitionError CreateDowncasted (global::Aspect_DisplayConnectionDefinitionError* instance)
