@@ -17,8 +17,14 @@ namespace TELVIBEX.Occt
     public static void Raise (string theMessage)
     {
       sbyte* theMessage_ptr = (sbyte*)Marshal.StringToHGlobalAnsi (theMessage);
-      Module1.pfp(theMessage_ptr);
-      Marshal.FreeHGlobal ((IntPtr)theMessage_ptr);
+      try
+      {
+        Module1.pfp(theMessage_ptr);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal ((IntPtr)theMessage_ptr);
+      }
     }
 
     public static Aspect_GraphicDeviceDefinitionError CreateDowncasted (global::Aspect_GraphicDeviceDefinitionError* instance)
