@@ -16,8 +16,14 @@ namespace TELVIBEX.Occt
     public static void Raise (string theMessage)
     {
       sbyte* theMessage_ptr = (sbyte*)Marshal.StringToHGlobalAnsi (theMessage);
-      Module1.pfc(theMessage_ptr);
-      Marshal.FreeHGlobal ((IntPtr)theMessage_ptr);
+      try
+      {
+        Module1.pfc(theMessage_ptr);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal ((IntPtr)theMessage_ptr);
+      }
     }
 
     public static Aspect_IdentDefinitionError CreateDowncasted (global::Aspect_IdentDefinitionError* instance)
