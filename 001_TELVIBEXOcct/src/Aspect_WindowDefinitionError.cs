@@ -20,9 +20,15 @@ namespace TELVIBEX.Occt
         public static void Raise(string theMessage)
         {
             var arg0 = Marshal.StringToHGlobalAnsi(theMessage);
-            NativeMethods.Aspect_WindowDefinitionError_Raise((sbyte*)arg0);
-            // The unmanaged copy is released once the native call returns.
-            Marshal.FreeHGlobal((IntPtr)arg0);
+            try
+            {
+                NativeMethods.Aspect_WindowDefinitionError_Raise((sbyte*)arg0);
+            }
+            finally
+            {
+                // The unmanaged copy is released once the native call returns or throws.
+                Marshal.FreeHGlobal((IntPtr)arg0);
+            }
         }
 
         public static Aspect_WindowDefinitionError CreateDowncasted(global::Aspect_WindowDefinitionError* instance)
