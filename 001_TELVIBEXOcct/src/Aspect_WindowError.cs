@@ -20,9 +20,15 @@ namespace TELVIBEX.Occt
         public static void Raise(string theMessage)
         {
             var arg0 = Marshal.StringToHGlobalAnsi(theMessage);
-            NativeMethods.Aspect_WindowError_Raise((sbyte*)arg0);
-            // Frees the copy made above after the native call returns.
-            Marshal.FreeHGlobal((IntPtr)arg0);
+            try
+            {
+                NativeMethods.Aspect_WindowError_Raise((sbyte*)arg0);
+            }
+            finally
+            {
+                // Frees the copy made above after the native call returns or throws.
+                Marshal.FreeHGlobal((IntPtr)arg0);
+            }
         }
 
         public static Aspect_WindowError CreateDowncasted(global::Aspect_WindowError* instance)
