@@ -12,8 +12,14 @@ public sealed unsafe partial class BRepExtrema_UnCompatibleShape : Standard_Doma
 		// The message is copied to an unmanaged ANSI buffer, so characters outside the ANSI code
 		// page may not survive. The buffer is freed with FreeHGlobal.
 		sbyte* ptr = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(theMessage);
-		Module1.rdk(ptr);
-		Marshal.FreeHGlobal((IntPtr)ptr);
+		try
+		{
+			Module1.rdk(ptr);
+		}
+		finally
+		{
+			Marshal.FreeHGlobal((IntPtr)ptr);
+		}
 	}
 
 	/// <summary>
