@@ -17,6 +17,8 @@ namespace TELVIBEX.Occt
 
 		public unsafe global::BRepFill_AdvancedEvolved* NativeInstance => _NativeInstance;
 
+		private IntPtr _temporaryDirectory;
+
 		/// <summary>
 		/// This shorter overload always passes theSolidReq as true.
 		/// </summary>
@@ -46,8 +48,13 @@ namespace TELVIBEX.Occt
 			// The path is converted to an ANSI string, so characters outside the current code page
 			// do not survive.
 			IntPtr hGlobalAnsi = Marshal.StringToHGlobalAnsi(thePath);
+			IntPtr previous = _temporaryDirectory;
 			*(sbyte**)((IntPtr)(void*)_NativeInstance + 76) = (sbyte*)(void*)hGlobalAnsi;
-			Marshal.FreeHGlobal(hGlobalAnsi);
+			_temporaryDirectory = hGlobalAnsi;
+			if (previous != IntPtr.Zero)
+			{
+				Marshal.FreeHGlobal(previous);
+			}
 			GC.KeepAlive(this);
 		}
 
