@@ -15,6 +15,10 @@ namespace TELVIBEX.Occt
         {
         }
 
+        private unsafe BRepFill_DataMapOfNodeShape(NativeNodeMap* nativeInstance, bool ownsInstance) : base(nativeInstance, ownsInstance)
+        {
+        }
+
         public unsafe new NativeNodeMap* NativeInstance
         {
             get
@@ -55,8 +59,8 @@ namespace TELVIBEX.Occt
             NativeNodeMap* value = Module1.kpf(_NativeInstance, theOther._NativeInstance);
             Module1.kpf(created, value);
             GC.KeepAlive(this);
-            // Null when no storage came back; otherwise a wrapper that does not own the new map.
-            return created != null ? new BRepFill_DataMapOfNodeShape(created) : null;
+            // Null when no storage came back; otherwise a wrapper that owns the new map.
+            return created != null ? new BRepFill_DataMapOfNodeShape(created, true) : null;
         }
 
         public unsafe void ReSize(int N)
