@@ -88,8 +88,8 @@ namespace TELVIBEX.Occt
             NativeSequenceOfReal* ____result = Module1.kmn(_NativeInstance, theKey.NativeInstance, theItem.NativeInstance);
             GC.KeepAlive(this);
             // A null pointer from the native call gives null; any other pointer is wrapped as
-            // owned, so disposing the returned sequence releases it.
-            return ____result == null ? null : new TColStd_SequenceOfReal(____result);
+            // borrowed, since the sequence lives in the map's storage.
+            return ____result == null ? null : new TColStd_SequenceOfReal(ref *____result);
         }
         
         /// <summary>
