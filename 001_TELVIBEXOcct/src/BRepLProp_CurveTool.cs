@@ -88,6 +88,11 @@ namespace TELVIBEX.Occt
         /// </summary>
         public override unsafe int GetHashCode() => (int) _NativeInstance;
 
+        ~CurveToolHandle()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// Both paths release at once.
         /// </summary>
