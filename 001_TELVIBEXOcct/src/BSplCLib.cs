@@ -24,7 +24,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         /// <param name="nativeInstance">Instance of BSplCLib.</param>
         /// <param name="deleteOnDestruct">Whether to dispose the memory.</param>
-        public unsafe BSplCLib(global::BSplCLib* nativeInstance, bool deleteOnDestruct) : base(nativeInstance, true)
+        public unsafe BSplCLib(global::BSplCLib* nativeInstance, bool deleteOnDestruct) : base(nativeInstance, deleteOnDestruct)
         {
         }
 
