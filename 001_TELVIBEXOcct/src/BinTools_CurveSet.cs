@@ -910,7 +910,7 @@ namespace TELVIBEX.Occt
             global::BinTools_LocationSet* locations = Module1.akeo((global::BinTools_ShapeSet*)_NativeInstance);
             Module1.pko((NativeBase*)ret_val, (NativeBase*)locations);
             System.GC.KeepAlive(this);
-            return ret_val == null ? null : new BinTools_LocationSet(ret_val);
+            return ret_val == null ? null : new BinTools_LocationSet((void*)ret_val);
         }
 
         /// <summary>
