@@ -1,7 +1,7 @@
 namespace TELVIBEX.Occt;
 
 
-public sealed unsafe class Bnd_HArray1OfBox2d : Standard_Transient, IBndBox2dList
+public sealed unsafe partial class Bnd_HArray1OfBox2d : Standard_Transient, IBndBox2dList
 {
     public sealed class Iterator : NativeBox2dArrayHandleBase
     {
