@@ -53,7 +53,7 @@ namespace TELVIBEX.Occt {
          // that result. If __copy is null, it is passed as null and the method returns null.
          Module1.adua(__copy, __self);
          System.GC.KeepAlive(this);
-         return __copy == null ? null : new TColStd_MapOfReal(__copy);
+         return __copy == null ? null : new TColStd_MapOfReal(__copy, true);
       }
       public unsafe void ReSize (int N) {
          Module1.adty(_NativeInstance, N);
@@ -163,7 +163,7 @@ namespace TELVIBEX.Occt {
             }
             __iter = __mem;
          }
-         TELVIBEX.Occt.TColStd_MapOfReal.Iterator __result0 = new TELVIBEX.Occt.TColStd_MapOfReal.Iterator(__iter);
+         TELVIBEX.Occt.TColStd_MapOfReal.Iterator __result0 = new TELVIBEX.Occt.TColStd_MapOfReal.Iterator(__iter, true);
          System.GC.KeepAlive(this);
          return __result0;
       }
@@ -180,7 +180,7 @@ namespace TELVIBEX.Occt {
             }
             __iter = __mem;
          }
-         TELVIBEX.Occt.TColStd_MapOfReal.Iterator __result0 = new TELVIBEX.Occt.TColStd_MapOfReal.Iterator(__iter);
+         TELVIBEX.Occt.TColStd_MapOfReal.Iterator __result0 = new TELVIBEX.Occt.TColStd_MapOfReal.Iterator(__iter, true);
          System.GC.KeepAlive(this);
          return __result0;
       }
@@ -385,7 +385,7 @@ namespace TELVIBEX.Occt {
          // The two calls follow the same order and null rule as the real-number map's Assign.
          Module1.adtd(__copy, __self);
          System.GC.KeepAlive(this);
-         return __copy == null ? null : new TColStd_MapOfTransient(__copy);
+         return __copy == null ? null : new TColStd_MapOfTransient(__copy, true);
       }
       public unsafe void ReSize (int N) {
          Module1.adtb(_NativeInstance, N);
