@@ -516,6 +516,15 @@ namespace TELVIBEX.Occt
                 GC.KeepAlive(this);
                 return (byte)(_ret ? 1 : 0) != 0;
             }
+
+            /// <inheritdoc />
+            public sealed override unsafe int GetHashCode()
+            {
+                // Follows the field that Equals compares; 0 after release.
+                var _ret = _NativeInstance == null ? 0 : *(int*)_NativeInstance;
+                GC.KeepAlive(this);
+                return _ret;
+            }
         }
     }
 
@@ -889,6 +898,15 @@ namespace TELVIBEX.Occt
                 var _ret = *(int*)_NativeInstance == *(int*)_other._NativeInstance;
                 GC.KeepAlive(this);
                 return (byte)(_ret ? 1 : 0) != 0;
+            }
+
+            /// <inheritdoc />
+            public sealed override unsafe int GetHashCode()
+            {
+                // Follows the field that Equals compares; 0 after release.
+                var _ret = _NativeInstance == null ? 0 : *(int*)_NativeInstance;
+                GC.KeepAlive(this);
+                return _ret;
             }
         }
     }
