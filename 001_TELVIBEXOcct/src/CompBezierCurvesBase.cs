@@ -88,6 +88,11 @@ namespace TELVIBEX.Occt
             return ((int)(this._NativeInstance));
         }
 
+        ~CompBezierCurvesBase()
+        {
+            Dispose(false);
+        }
+
         protected virtual void Dispose([MarshalAsAttribute(UnmanagedType.U1)] bool disposing)
         {
             this.DisposeNative();
