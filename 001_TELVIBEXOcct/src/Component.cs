@@ -505,6 +505,11 @@ namespace TELVIBEX.Occt
             ReleaseNativeInstance();
         }
         
+        ~NativeHandle9()
+        {
+            Dispose(false);
+        }
+        
         public void Dispose()
         {
             Dispose(true);
