@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_Array2OfPOnCurv2d : NativeArray2Curve2dBase
+    public unsafe sealed partial class Extrema_Array2OfPOnCurv2d : NativeArray2Curve2dBase
     {
         public sealed unsafe class Iterator : NativeStructBase
         {
