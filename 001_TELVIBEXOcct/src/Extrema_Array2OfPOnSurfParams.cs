@@ -162,9 +162,8 @@ namespace TELVIBEX.Occt
                 NativeModule.AssignPOnSurfParamsList((NativeOnSurfParamsList*)__OutAsNative, (NativeOnSurfParamsList*)__stackNativeInstance);
             }
             GC.KeepAlive(this);
-            // The result uses the non-owning constructor, so disposing it does not free the new
-            // native array.
-            return __OutAsNative != null ? new Extrema_Array2OfPOnSurfParams(__OutAsNative) : null;
+            // The result uses the owning constructor, so disposing it frees the new native array.
+            return __OutAsNative != null ? new Extrema_Array2OfPOnSurfParams(ref *__OutAsNative) : null;
         }
 
         public Extrema_Array2OfPOnSurfParams Move(Extrema_Array2OfPOnSurfParams theOther)
@@ -193,7 +192,7 @@ namespace TELVIBEX.Occt
                 NativeModule.AssignPOnSurfParamsList((NativeOnSurfParamsList*)__OutAsNative, (NativeOnSurfParamsList*)__ret);
             }
             GC.KeepAlive(this);
-            return __OutAsNative != null ? new Extrema_Array2OfPOnSurfParams(__OutAsNative) : null;
+            return __OutAsNative != null ? new Extrema_Array2OfPOnSurfParams(ref *__OutAsNative) : null;
         }
 
         /// <param name="theRowLower">       lower row</param>
