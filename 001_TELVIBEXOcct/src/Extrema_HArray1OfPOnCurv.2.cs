@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_HArray1OfPOnCurv : Standard_Transient, IExtremaPOnCurvList
+    public unsafe sealed partial class Extrema_HArray1OfPOnCurv : Standard_Transient, IExtremaPOnCurvList
     {
         public sealed unsafe class Iterator : NativeRecordBase
         {
