@@ -123,6 +123,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~FindSurfaceBase()
+        {
+            this.Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0,
