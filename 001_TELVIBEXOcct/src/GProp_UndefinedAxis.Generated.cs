@@ -36,9 +36,15 @@ namespace TELVIBEX.Occt
             // Converts the message to a null-terminated ANSI buffer in unmanaged memory, which the
             // native side can read.
             sbyte* sbyte_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi((string)theMessage);
-            ffihost_Occt_GProp_UndefinedAxis_Raise_string_c(sbyte_theMessage);
-            // Freed only after the native call returns control here.
-            Marshal.FreeHGlobal((IntPtr)sbyte_theMessage);
+            try
+            {
+                ffihost_Occt_GProp_UndefinedAxis_Raise_string_c(sbyte_theMessage);
+            }
+            finally
+            {
+                // Freed once the native call returns or throws.
+                Marshal.FreeHGlobal((IntPtr)sbyte_theMessage);
+            }
         }
     }
 }
