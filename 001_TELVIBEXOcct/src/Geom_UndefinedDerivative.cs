@@ -32,10 +32,16 @@ namespace TELVIBEX.Occt
             // A null message becomes a null pointer. Otherwise the text is copied into unmanaged
             // memory in the ANSI code page, and characters outside that code page may be replaced.
             sbyte* _str0 = (sbyte*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.tov(_str0);
-            // The buffer is freed as soon as the call returns, so the native side must not keep
-            // the pointer.
-            Marshal.FreeHGlobal((IntPtr) _str0);
+            try
+            {
+                Module1.tov(_str0);
+            }
+            finally
+            {
+                // The buffer is freed as soon as the call returns or throws, so the native side
+                // must not keep the pointer.
+                Marshal.FreeHGlobal((IntPtr) _str0);
+            }
         }
 
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
