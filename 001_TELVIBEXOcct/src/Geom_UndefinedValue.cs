@@ -32,9 +32,15 @@ namespace TELVIBEX.Occt
             // Copies the message into unmanaged ANSI memory. A null message gives a null pointer,
             // and characters that cannot be represented may be replaced.
             sbyte* _str0 = (sbyte*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.toh(_str0);
-            // The buffer is released once the call returns, so native code must not hold on to it.
-            Marshal.FreeHGlobal((IntPtr) _str0);
+            try
+            {
+                Module1.toh(_str0);
+            }
+            finally
+            {
+                // The buffer is released once the call returns or throws, so native code must not hold on to it.
+                Marshal.FreeHGlobal((IntPtr) _str0);
+            }
         }
 
         /// <summary>Creates C# wrapper out of native object, or <see langword="null"/> if pointer is <see langword="null"/>.</summary>
