@@ -19,7 +19,7 @@ namespace TELVIBEX.Occt
         }
 
         public unsafe BRepFill_CompatibleWires(global::BRepFill_CompatibleWires* nativeInstance, bool deleteOnFinalize)
-            : base(nativeInstance, true)
+            : base(nativeInstance, deleteOnFinalize)
         {
         }
 
