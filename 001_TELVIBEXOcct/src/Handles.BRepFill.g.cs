@@ -93,7 +93,7 @@ namespace TELVIBEX.Occt
         }
 
         public unsafe BRepFill_ComputeCLine(global::BRepFill_ComputeCLine* nativeInstance, bool deleteOnFinalize)
-            : base(nativeInstance, true)
+            : base(nativeInstance, deleteOnFinalize)
         {
         }
 
@@ -272,7 +272,7 @@ namespace TELVIBEX.Occt
         }
 
         public unsafe BRepFill_Draft(global::BRepFill_Draft* nativeInstance, bool deleteOnFinalize)
-            : base(nativeInstance, true)
+            : base(nativeInstance, deleteOnFinalize)
         {
         }
 
@@ -431,7 +431,7 @@ namespace TELVIBEX.Occt
         }
 
         public unsafe BRepFill_EdgeFaceAndOrder(global::BRepFill_EdgeFaceAndOrder* nativeInstance, bool deleteOnFinalize)
-            : base(nativeInstance, true)
+            : base(nativeInstance, deleteOnFinalize)
         {
         }
 
@@ -556,7 +556,7 @@ namespace TELVIBEX.Occt
         }
 
         public unsafe BRepFill_Evolved(global::BRepFill_Evolved* nativeInstance, bool deleteOnFinalize)
-            : base(nativeInstance, true)
+            : base(nativeInstance, deleteOnFinalize)
         {
         }
 
@@ -670,7 +670,7 @@ namespace TELVIBEX.Occt
         }
 
         public unsafe BRepFill_FaceAndOrder(global::BRepFill_FaceAndOrder* nativeInstance, bool deleteOnFinalize)
-            : base(nativeInstance, true)
+            : base(nativeInstance, deleteOnFinalize)
         {
         }
 
