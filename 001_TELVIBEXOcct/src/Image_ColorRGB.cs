@@ -70,6 +70,11 @@ namespace TELVIBEX.Occt
       this.DeleteIfDefault();
     }
 
+    ~ImageColorRgbBase()
+    {
+      this.Dispose(false);
+    }
+
     public void Dispose()
     {
       this.Dispose(true);
@@ -99,7 +104,7 @@ namespace TELVIBEX.Occt
     }
 
     public unsafe Image_ColorRGB(global::Image_ColorRGB* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
-      : base(nativeInstance, true)
+      : base(nativeInstance, deleteOnFinalize)
     {
     }
 
