@@ -81,6 +81,11 @@ namespace TELVIBEX.Occt
             return unchecked((int) _NativeInstance);
         }
 
+        ~IteratorHandleBase()
+        {
+            Dispose(false);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             // Managed and unmanaged disposal take the same path.
