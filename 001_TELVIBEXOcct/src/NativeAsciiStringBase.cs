@@ -484,10 +484,11 @@ public sealed unsafe class TCollection_AsciiString : NativeAsciiStringBase
     public string ToCString()
     {
         var ret = _NativeInstance->mystring;
-        GC.KeepAlive(this);
         // new string(sbyte*) copies bytes up to the first zero byte. The result stays valid after
         // the native string changes or is freed.
-        return new string(ret);
+        var result = new string(ret);
+        GC.KeepAlive(this);
+        return result;
     }
     public void Trunc(int ahowmany)
     {
