@@ -78,6 +78,11 @@ public abstract unsafe class NativeBoxMapIteratorHandleBase : IDisposable
         return (int)_NativeInstance;
     }
 
+    ~NativeBoxMapIteratorHandleBase()
+    {
+        Dispose(false);
+    }
+
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
         ReleaseNativeInstance();
