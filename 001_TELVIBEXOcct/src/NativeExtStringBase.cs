@@ -259,10 +259,11 @@ public sealed unsafe class TCollection_ExtendedString : NativeExtStringBase
     public string ToExtString()
     {
         var ret = NativeMethods.ToExtString_(_NativeInstance);
-        GC.KeepAlive(this);
         // new string copies up to the first null character, so the result no longer depends on the
         // native buffer.
-        return new string(ret);
+        var str = new string(ret);
+        GC.KeepAlive(this);
+        return str;
     }
     public void Trunc(int ahowmany)
     {
