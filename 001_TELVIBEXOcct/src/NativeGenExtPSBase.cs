@@ -25,6 +25,9 @@ namespace TELVIBEX.Occt{
       _NativeInstance = instance;
       _DeleteOnFinalize = deleteOnFinalize;
     }
+    ~NativeGenExtPSBase() {
+      FinalizeInstance();
+    }
     private void FinalizeInstance() {
       ReleaseInstance();
     }
