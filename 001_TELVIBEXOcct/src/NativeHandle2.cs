@@ -77,6 +77,10 @@ namespace TELVIBEX.Occt
             global::System.GC.SuppressFinalize(this);
             global::System.GC.KeepAlive(this);
         }
+        ~NativeHandle2()
+        {
+            this.Dispose(false);
+        }
         /// <summary>
         /// Leaves the wrapper empty, so IsDisposed is true, while ownership defaults to true.
         /// </summary>
