@@ -107,6 +107,11 @@ namespace TELVIBEX.Occt
             this.ReleaseNativeInstance();
         }
         
+        ~NativeHandle7()
+        {
+            this.Dispose(false);
+        }
+
         public void Dispose()
         {
             this.Dispose(true);
