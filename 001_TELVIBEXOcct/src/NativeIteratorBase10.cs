@@ -88,6 +88,11 @@ namespace TELVIBEX.Occt
             SafeDispose();
         }
 
+        ~NativeIteratorBase10()
+        {
+            Dispose(false);
+        }
+
         public void Dispose()
         {
             Dispose(true);
