@@ -37,6 +37,11 @@ namespace TELVIBEX.Occt
             _DeleteOnFinalize = deleteOnFinalize;
         }
 
+        ~NativeIteratorBase15()
+        {
+            Dispose(false);
+        }
+
         public unsafe void Dispose()
         {
             Dispose(true);
