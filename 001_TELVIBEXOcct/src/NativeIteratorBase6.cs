@@ -35,9 +35,9 @@ namespace TELVIBEX.Occt
             _DeleteOnFinalize = deleteOnFinalize;
         }
 
-        private void Finalize()
+        ~NativeIteratorBase6()
         {
-            Finalize(true);
+            Dispose(false);
         }
 
         private void Finalize(Boolean disposing)
