@@ -78,6 +78,11 @@ namespace TELVIBEX.Occt {
             ReleaseNative();
         }
         
+        ~NativeListIteratorBase3()
+        {
+            Dispose(false);
+        }
+        
         public void Dispose()
         {
             Dispose(true);
