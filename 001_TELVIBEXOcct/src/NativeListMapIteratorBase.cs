@@ -104,6 +104,11 @@ public abstract class NativeListMapIteratorBase : IDisposable
 		BaseFinalize();
 	}
 
+	~NativeListMapIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	public void Dispose()
 	{
 		Dispose(disposing: true);
