@@ -63,6 +63,10 @@ namespace TELVIBEX.Occt
             this._DeleteOnFinalize = true;
         }
         
+        ~NativeMapIteratorBase8() {
+            this.FinalizeObject();
+        }
+        
         private void FinalizeObject() {
             this.FinalizeObject_();
         }
