@@ -113,6 +113,14 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
+        /// finalizes this object
+        /// </summary>
+        ~NativeObject2()
+        {
+            Dispose(false);
+        }
+
+        /// <summary>
         /// Constructor called by derived classes
         /// </summary>
         public unsafe NativeObject2(InitMode init)
