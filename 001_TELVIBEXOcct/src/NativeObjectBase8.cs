@@ -22,13 +22,13 @@ namespace TELVIBEX.Occt
             _DeleteOnFinalize = deleteOnFinalize;
         }
 
-        private void Finalize()
+        ~NativeObjectBase8()
         {
-            Finalize(true);
+            Dispose(false);
         }
 
         /// <summary>
-        /// Dispose and both Finalize overloads end here, and the disposing flag changes nothing.
+        /// Dispose and the finalizer end here, and the disposing flag changes nothing.
         /// Clearing the pointer afterwards means DeleteInstance runs at most once on this path.
         /// </summary>
         private void Finalize(Boolean disposing)
