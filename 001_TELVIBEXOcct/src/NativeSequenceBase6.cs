@@ -23,9 +23,9 @@ namespace TELVIBEX.Occt
             _DeleteOnFinalize = deleteOnFinalize;
         }
 
-        private void Finalize()
+        ~NativeSequenceBase6()
         {
-            Finalize(true);
+            Dispose(false);
         }
 
         private void Finalize(Boolean disposing)
