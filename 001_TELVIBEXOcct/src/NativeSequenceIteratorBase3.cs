@@ -93,6 +93,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeSequenceIteratorBase3()
+        {
+          this.Dispose(false);
+        }
+
         public unsafe NativeSequenceIteratorBase3(NativeSequenceIteratorBase3.InitMode init)
         {
           this._NativeInstance = (NativeSequence2.Iterator *) null;
