@@ -54,6 +54,9 @@ public abstract class NativeSequenceIteratorBase4 : System.IDisposable {
     protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.@U1)] global::System.Boolean disposing) {
         ReleaseNative();
     }
+    ~NativeSequenceIteratorBase4() {
+        Dispose(false);
+    }
     public void Dispose() {
         Dispose(true);
         global::System.GC.SuppressFinalize((object)this);
