@@ -78,6 +78,11 @@ public abstract unsafe class NativeSequenceMapIteratorHandleBase : IDisposable
         return (int)_NativeInstance;
     }
 
+    ~NativeSequenceMapIteratorHandleBase()
+    {
+        Dispose(false);
+    }
+
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
         ReleaseNativeInstance();
