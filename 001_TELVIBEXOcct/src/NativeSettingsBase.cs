@@ -102,6 +102,11 @@ public abstract class NativeSettingsBase : System.IDisposable
         GC.KeepAlive(this);
       }
 
+    ~NativeSettingsBase()
+      {
+        Dispose(false);
+      }
+
     /// <summary>
     /// Leaves the wrapper empty with ownership defaulted to true. IsDisposed reports true until a
     /// pointer is assigned.
