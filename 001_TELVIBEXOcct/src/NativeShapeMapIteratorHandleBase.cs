@@ -78,6 +78,11 @@ public abstract unsafe class NativeShapeMapIteratorHandleBase : IDisposable
         return (int)_NativeInstance;
     }
 
+    ~NativeShapeMapIteratorHandleBase()
+    {
+        Dispose(false);
+    }
+
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
         ReleaseNativeInstance();
