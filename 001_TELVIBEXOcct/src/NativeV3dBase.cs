@@ -70,6 +70,11 @@ namespace TELVIBEX.Occt
             return (int)(long)_NativeInstance;
         }
 
+        ~NativeV3dBase()
+        {
+            Dispose(false);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             ReleaseNativeInstance();
