@@ -19,9 +19,9 @@ namespace TELVIBEX.Occt
             _DeleteOnFinalize = deleteOnFinalize;
         }
 
-        private void Finalize()
+        ~NativeValueBase2()
         {
-            Finalize(true);
+            Dispose(false);
         }
 
         private void Finalize(Boolean disposing)
