@@ -299,5 +299,18 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return (byte)result != 0;
         }
+
+        public override unsafe int GetHashCode()
+        {
+            global::DoubleArrayRef* nativeStruct = _NativeInstance;
+            if (nativeStruct == null)
+            {
+                return 0;
+            }
+            // Hashes the contents to match Equals. Adding 0.0 maps -0.0 to 0.0, which compare equal.
+            int result = HashCode.Combine(*(double*)nativeStruct + 0.0, *(double*)((nint)nativeStruct + 8) + 0.0);
+            GC.KeepAlive(this);
+            return result;
+        }
     }
 }
