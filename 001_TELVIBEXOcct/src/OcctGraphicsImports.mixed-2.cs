@@ -297,6 +297,19 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return (byte)result != 0;
         }
+
+        public override unsafe int GetHashCode()
+        {
+            // Hashes the contents so that vectors equal under Equals share a hash.
+            global::IntArrayRef* nativeStruct = _NativeInstance;
+            if (nativeStruct == null)
+            {
+                return 0;
+            }
+            int result = HashCode.Combine(*(int*)nativeStruct, *(int*)((nint)nativeStruct + 4));
+            GC.KeepAlive(this);
+            return result;
+        }
     }
 
 }
