@@ -54,10 +54,9 @@ namespace TELVIBEX.Occt
                 NativeMap* assigned = __Extern.Graphic3d_IndexedMapOfStructure_OperatorEqual(_NativeInstance, theOther._NativeInstance);
                 __Extern.Graphic3d_IndexedMapOfStructure_OperatorEqual(copy, assigned);
                 GC.KeepAlive(this);
-                // The returned wrapper is made with the single-argument constructor, which passes
-                // false for ownership. Disposing or finalizing it does not release the 32-byte
-                // block.
-                return copy == null ? null : new Graphic3d_IndexedMapOfStructure(copy);
+                // The returned wrapper is made with ownership, so disposing or finalizing it
+                // releases the native map.
+                return copy == null ? null : new Graphic3d_IndexedMapOfStructure(copy, true);
             }
         }
 
@@ -423,8 +422,8 @@ namespace TELVIBEX.Occt
                 UnmanagedObjectMap* assigned = __Extern.Graphic3d_MapOfObject_OperatorEqual(_NativeInstance, theOther._NativeInstance);
                 __Extern.Graphic3d_MapOfObject_OperatorEqual(copy, assigned);
                 GC.KeepAlive(this);
-                // The single-argument constructor does not take ownership of the new native map.
-                return copy == null ? null : new Graphic3d_MapOfObject(copy);
+                // The returned wrapper takes ownership of the new native map.
+                return copy == null ? null : new Graphic3d_MapOfObject(copy, true);
             }
         }
 
@@ -687,8 +686,8 @@ namespace TELVIBEX.Occt
                 NativeViewIndexedMap* assigned = __Extern.Graphic3d_IndexedMapOfView_OperatorEqual(_NativeInstance, theOther._NativeInstance);
                 __Extern.Graphic3d_IndexedMapOfView_OperatorEqual(copy, assigned);
                 GC.KeepAlive(this);
-                // The returned wrapper does not own the native map it points to.
-                return copy == null ? null : new Graphic3d_IndexedMapOfView(copy);
+                // The returned wrapper owns the native map it points to.
+                return copy == null ? null : new Graphic3d_IndexedMapOfView(copy, true);
             }
         }
 
