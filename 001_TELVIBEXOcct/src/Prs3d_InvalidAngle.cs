@@ -19,10 +19,16 @@ namespace TELVIBEX.Occt
         public static void Raise(string theMessage)
         {
             // The message is copied into an unmanaged ANSI buffer for the native call. That buffer
-            // is freed once the call returns.
+            // is freed once the call returns or throws.
             sbyte* theMessagePtr = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            NativeMethods.Prs3d_InvalidAngle_Raise(theMessagePtr);
-            Marshal.FreeHGlobal((IntPtr)theMessagePtr);
+            try
+            {
+                NativeMethods.Prs3d_InvalidAngle_Raise(theMessagePtr);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)theMessagePtr);
+            }
         }
 
         public static Prs3d_InvalidAngle CreateDowncasted(global::Prs3d_InvalidAngle* instance)
