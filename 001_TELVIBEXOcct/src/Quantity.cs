@@ -363,7 +363,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public static float Convert_LinearRGB_To_sRGB_approx22(float theLinearValue)
         {
-            return (float)System.Math.Pow(theLinearValue, 2.2f);
+            return (float)System.Math.Pow(theLinearValue, 1.0f / 2.2f);
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         public static float Convert_sRGB_To_LinearRGB_approx22(float thesRGBValue)
         {
-            return (float)System.Math.Pow(thesRGBValue, 1.0f / 2.2f);
+            return (float)System.Math.Pow(thesRGBValue, 2.2f);
         }
 
         /// <returns>
