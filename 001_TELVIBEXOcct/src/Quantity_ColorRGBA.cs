@@ -80,6 +80,11 @@ namespace TELVIBEX.Occt
       System.GC.KeepAlive((object) this);
     }
 
+    ~ColorRgbaBase()
+    {
+      this.Dispose(false);
+    }
+
     public unsafe ColorRgbaBase(ColorRgbaBase.InitMode init)
     {
       this._NativeInstance = (global::Quantity_ColorRGBA*) (IntPtr) 0;
@@ -99,7 +104,7 @@ namespace TELVIBEX.Occt
     }
 
     public unsafe Quantity_ColorRGBA(global::Quantity_ColorRGBA* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
-      : base(nativeInstance, true)
+      : base(nativeInstance, deleteOnFinalize)
     {
     }
 
