@@ -78,6 +78,11 @@ namespace TELVIBEX.Occt
       System.GC.KeepAlive((object) this);
     }
 
+    ~DateBase()
+    {
+      this.Dispose(false);
+    }
+
     /// <summary>
     /// The pointer stays null, so IsDisposed is true until an instance is assigned.
     /// </summary>
@@ -102,7 +107,7 @@ namespace TELVIBEX.Occt
 
     /// <summary>Initializes C# wrapper for unreferenced native instance</summary>
     public unsafe Quantity_Date(global::Quantity_Date* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
-      : base(nativeInstance, true)
+      : base(nativeInstance, deleteOnFinalize)
     {
     }
 
