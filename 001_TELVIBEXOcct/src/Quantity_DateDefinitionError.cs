@@ -17,10 +17,16 @@ namespace TELVIBEX.Occt
 
     public static unsafe void Raise(string theMessage)
     {
-      // The message is copied to ANSI memory, which is freed once the native call returns.
+      // The message is copied to ANSI memory, which is freed once the native call returns or throws.
       sbyte* ptr = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-      Module1.zkv(ptr);
-      Marshal.FreeHGlobal((IntPtr) (void*) ptr);
+      try
+      {
+        Module1.zkv(ptr);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal((IntPtr) (void*) ptr);
+      }
     }
 
     /// <summary>
