@@ -80,6 +80,11 @@ namespace TELVIBEX.Occt
       System.GC.KeepAlive((object) this);
     }
 
+    ~PeriodBase()
+    {
+      this.Dispose(false);
+    }
+
     /// <summary>
     /// Leaves the pointer null, so the wrapper reports itself disposed until an instance is
     /// assigned.
@@ -106,7 +111,7 @@ namespace TELVIBEX.Occt
 
     /// <summary>Initializes C# wrapper for unreferenced native instance</summary>
     public unsafe Quantity_Period(global::Quantity_Period* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
-      : base(nativeInstance, true)
+      : base(nativeInstance, deleteOnFinalize)
     {
     }
 
