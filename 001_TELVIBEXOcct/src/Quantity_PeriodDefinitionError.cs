@@ -16,10 +16,16 @@ namespace TELVIBEX.Occt
 
     public static unsafe void Raise(string theMessage)
     {
-      // The message is copied to ANSI memory, released once the native call returns.
+      // The message is copied to ANSI memory, released once the native call returns or throws.
       sbyte* ptr = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-      Module1.zjs(ptr);
-      Marshal.FreeHGlobal((IntPtr) (void*) ptr);
+      try
+      {
+        Module1.zjs(ptr);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal((IntPtr) (void*) ptr);
+      }
     }
 
     public static unsafe Quantity_PeriodDefinitionError CreateDowncasted(global::Quantity_PeriodDefinitionError* instance)
