@@ -24,6 +24,9 @@ public abstract class SelectBasicsBase : System.IDisposable {
         _NativeInstance = instance;
         _DeleteOnFinalize = deleteOnFinalize;
     }
+    ~SelectBasicsBase() {
+        Dispose(false);
+    }
     private unsafe void Destruct() {
         ReleaseNative();
     }
