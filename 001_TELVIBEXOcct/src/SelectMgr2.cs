@@ -672,6 +672,10 @@ namespace TELVIBEX.Occt
         {
         }
 
+        public unsafe SelectMgr_SortCriterion(global::SelectMgr_SortCriterion* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
+        {
+        }
+
         public unsafe global::SelectMgr_SortCriterion* NativeInstance
         {
             get { return _NativeInstance; }

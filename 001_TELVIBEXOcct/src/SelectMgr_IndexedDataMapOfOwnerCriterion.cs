@@ -217,7 +217,7 @@ public sealed unsafe class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeInde
         {
             if (!flag)
             {
-                Module1.___CxxCallUnwindDelDtor(&Module1.FreeArena, nativeInstance2);
+                Module1.___CxxCallUnwindDelDtor(&Module1.free, nativeInstance2);
             }
         }
 
@@ -228,7 +228,7 @@ public sealed unsafe class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeInde
         GC.KeepAlive(this);
         if (nativeInstance != null)
         {
-            return new SelectMgr_SortCriterion(nativeInstance);
+            return new SelectMgr_SortCriterion(nativeInstance, true);
         }
 
         return null;
