@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// Indexed map of sensitive entities to sort the detected entities
     /// by depth in sensitive nested maps
     /// </summary>
-    public sealed class SelectMgr_IndexedMapOfHSensitive : NativeObjectBase7
+    public sealed partial class SelectMgr_IndexedMapOfHSensitive : NativeObjectBase7
     {
         
         
