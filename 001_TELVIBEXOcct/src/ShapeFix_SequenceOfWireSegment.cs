@@ -146,9 +146,8 @@ namespace TELVIBEX.Occt
             Module1.autv(__ret, Module1.aqds((NativeWireSegmentSequence*)_NativeInstance));
             GC.KeepAlive(this);
             ShapeFix_WireSegment __result0;
-            // The single-argument constructor is used here, so the returned wrapper does not own
-            // the new object.
-            if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret);
+            // The owning constructor is used here, so the returned wrapper frees the new object.
+            if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret, true);
             return __result0;
         }
 
@@ -180,7 +179,7 @@ namespace TELVIBEX.Occt
             Module1.autv(__ret, Module1.aqdq((NativeWireSegmentSequence*)_NativeInstance));
             GC.KeepAlive(this);
             ShapeFix_WireSegment __result0;
-            if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret);
+            if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret, true);
             return __result0;
         }
 
@@ -213,7 +212,7 @@ namespace TELVIBEX.Occt
             Module1.autv(__ret, Module1.aqdo((NativeWireSegmentSequence*)_NativeInstance, theIndex));
             GC.KeepAlive(this);
             ShapeFix_WireSegment __result0;
-            if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret);
+            if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret, true);
             return __result0;
         }
 
@@ -298,11 +297,11 @@ namespace TELVIBEX.Occt
                     }
                 }
                 // The slot eight bytes past the address held in the first int field is handed to
-                // autv with the new object. The returned wrapper does not own that object.
+                // autv with the new object. The returned wrapper owns that object.
                 Module1.autv(__ret, (global::ShapeFix_WireSegment*)(((int*)_NativeInstance)[0] + 8));
                 GC.KeepAlive(this);
                 ShapeFix_WireSegment __result0;
-                if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret);
+                if (__ret == null) __result0 = null; else __result0 = new ShapeFix_WireSegment(__ret, true);
                 return __result0;
             }
 

@@ -11,8 +11,7 @@ namespace TELVIBEX.Occt
     public sealed unsafe class ShapeFix_WireSegment : NativeWireSegmentBase
     {
         /// <summary>
-        /// The sequence's Change methods build their results through this overload, so their native
-        /// objects are never destroyed by the wrapper.
+        /// Borrows the native object: the wrapper never destroys it.
         /// </summary>
         public ShapeFix_WireSegment(global::ShapeFix_WireSegment* nativeInstance) : base(nativeInstance, false)
         {
