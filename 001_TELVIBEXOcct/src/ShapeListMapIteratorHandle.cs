@@ -74,6 +74,11 @@ namespace TELVIBEX.Occt
             ReleaseNativeInstance();
         }
 
+        ~ShapeListMapIteratorHandle()
+        {
+            Dispose(false);
+        }
+
         public void Dispose()
         {
             // A second Dispose finds a null pointer and returns at once.
