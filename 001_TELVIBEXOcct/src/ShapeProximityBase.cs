@@ -80,6 +80,11 @@ public abstract unsafe class ShapeProximityBase : IDisposable
 		ReleaseNativeInstance();
 	}
 
+	~ShapeProximityBase()
+	{
+		Dispose(false);
+	}
+
 	public void Dispose()
 	{
 		Dispose(true);
