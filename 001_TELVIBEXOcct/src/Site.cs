@@ -949,6 +949,14 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return __ret;
         }
+
+        /// <summary>
+        /// Equality is decided by native content, so all wrappers share one hash value.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return 0;
+        }
     }
 
     public sealed unsafe partial class Graphic3d_AspectFillArea3d : Graphic3d_Aspects
