@@ -82,6 +82,11 @@ namespace TELVIBEX.Occt
             return unchecked((int) _NativeInstance);
         }
 
+        ~SplineHandleBase()
+        {
+            Dispose(false);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             // Either path releases through Destroy in the same way.
