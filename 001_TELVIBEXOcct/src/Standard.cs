@@ -45,9 +45,9 @@ namespace TELVIBEX.Occt
         public static unsafe IntPtr Allocate(ulong theSize)
         {
             IntPtr ret;
-            // theSize is narrowed to uint, so 4294967297 requests 1 byte. AllocateOptimal,
-            // Reallocate and AllocateAligned narrow their sizes the same way.
-            void* retval = global::Module1.aipf((uint)theSize);
+            // theSize must fit in uint; a larger value throws OverflowException. AllocateOptimal,
+            // Reallocate and AllocateAligned convert their sizes the same way.
+            void* retval = global::Module1.aipf(checked((uint)theSize));
             ret = new IntPtr(retval);
             return ret;
         }
@@ -55,7 +55,7 @@ namespace TELVIBEX.Occt
         public static unsafe IntPtr AllocateOptimal(ulong theSize)
         {
             IntPtr ret;
-            void* retval = global::Module1.ajmf((uint)theSize);
+            void* retval = global::Module1.ajmf(checked((uint)theSize));
             ret = new IntPtr(retval);
             return ret;
         }
@@ -70,7 +70,7 @@ namespace TELVIBEX.Occt
         {
             IntPtr ret;
             // The block may move, so use only the returned pointer afterwards.
-            void* retval = global::Module1.aipq(theStorage.ToPointer(), (uint)theNewSize);
+            void* retval = global::Module1.aipq(theStorage.ToPointer(), checked((uint)theNewSize));
             ret = new IntPtr(retval);
             return ret;
         }
@@ -79,7 +79,7 @@ namespace TELVIBEX.Occt
             ulong theAlign)
         {
             IntPtr ret;
-            void* retval = global::Module1.aqsh((uint)theSize, (uint)theAlign);
+            void* retval = global::Module1.aqsh(checked((uint)theSize), (uint)theAlign);
             ret = new IntPtr(retval);
             return ret;
         }
