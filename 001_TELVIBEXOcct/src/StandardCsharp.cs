@@ -80,6 +80,11 @@ public abstract partial class NativeObjectBase15 : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeObjectBase15()
+    {
+        Dispose(false);
+    }
+
     public unsafe NativeObjectBase15(NativeObjectBase15.InitMode init)
     {
         // Uninitialized mode starts with no native object but marks it as owned. A pointer stored
@@ -167,6 +172,11 @@ public abstract class NativeIteratorBase9 : IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+
+    ~NativeIteratorBase9()
+    {
+        Dispose(false);
     }
 
     public unsafe NativeIteratorBase9(NativeIteratorBase9.InitMode init)
@@ -409,6 +419,14 @@ public sealed class BRepOffsetAPI_SequenceOfSequenceOfShape : NativeObjectBase15
             GC.KeepAlive(this);
             return result;
         }
+
+        public override unsafe int GetHashCode()
+        {
+            // Hashes the same leading native field that Equals compares, so equal iterators hash alike.
+            int ret = _NativeInstance != null ? *(int*)_NativeInstance : 0;
+            GC.KeepAlive(this);
+            return ret;
+        }
     }
 }
 
@@ -473,6 +491,11 @@ public abstract partial class NativeCollectionBase4 : IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+
+    ~NativeCollectionBase4()
+    {
+        Dispose(false);
     }
 
     public unsafe NativeCollectionBase4(NativeCollectionBase4.InitMode init)
@@ -556,6 +579,11 @@ public abstract class NativeCollectionIteratorBase2 : IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+
+    ~NativeCollectionIteratorBase2()
+    {
+        Dispose(false);
     }
 
     public unsafe NativeCollectionIteratorBase2(NativeCollectionIteratorBase2.InitMode init)
