@@ -22,9 +22,15 @@ namespace TELVIBEX.Occt
         {
             sbyte* local_theMessage;
             local_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            // Same ANSI marshalling as the other Raise methods, but the native call is abuo.
-            global::Module1.abuo(local_theMessage);
-            Marshal.FreeHGlobal((IntPtr)local_theMessage);
+            try
+            {
+                // Same ANSI marshalling as the other Raise methods, but the native call is abuo.
+                global::Module1.abuo(local_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)local_theMessage);
+            }
         }
 
         public static new unsafe global::TELVIBEX.Occt.Standard_ConstructionError CreateDowncasted(
