@@ -23,8 +23,14 @@ namespace TELVIBEX.Occt
             sbyte* local_theMessage;
             local_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
             // Same ANSI marshalling as Standard_Failure.Raise, but the native call is abvq.
-            global::Module1.abvq(local_theMessage);
-            Marshal.FreeHGlobal((IntPtr)local_theMessage);
+            try
+            {
+                global::Module1.abvq(local_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)local_theMessage);
+            }
         }
 
         /// <summary>
