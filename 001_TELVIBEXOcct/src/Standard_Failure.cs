@@ -30,8 +30,14 @@ namespace TELVIBEX.Occt
             // call. Characters outside the ANSI code page are replaced, and a null message is
             // passed as a null pointer.
             local_aMessage = (sbyte*)Marshal.StringToHGlobalAnsi(aMessage);
-            global::Module1.akeg((global::Standard_Failure*)this._NativeInstance, local_aMessage);
-            Marshal.FreeHGlobal((IntPtr)local_aMessage);
+            try
+            {
+                global::Module1.akeg((global::Standard_Failure*)this._NativeInstance, local_aMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)local_aMessage);
+            }
             global::System.GC.KeepAlive(this);
         }
 
@@ -47,8 +53,14 @@ namespace TELVIBEX.Occt
             sbyte* local_aMessage;
             local_aMessage = (sbyte*)Marshal.StringToHGlobalAnsi(aMessage);
             // Same marshalling as Reraise(string).
-            global::Module1.aqsb(local_aMessage);
-            Marshal.FreeHGlobal((IntPtr)local_aMessage);
+            try
+            {
+                global::Module1.aqsb(local_aMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)local_aMessage);
+            }
         }
 
         public static int DefaultStackTraceLength()
