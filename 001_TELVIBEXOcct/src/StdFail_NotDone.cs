@@ -33,10 +33,16 @@ namespace TELVIBEX.Occt
             // outside the system ANSI code page may not survive the conversion. A null message
             // yields a null pointer.
             sbyte* ptrFor__theMessage = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.abho(ptrFor__theMessage);
-            // The buffer is freed once the native call returns, so the native side must not keep
-            // the pointer. FreeHGlobal accepts the null pointer produced for a null message.
-            Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            try
+            {
+                Module1.abho(ptrFor__theMessage);
+            }
+            finally
+            {
+                // The buffer is freed once the native call returns or throws, so the native side must not keep
+                // the pointer. FreeHGlobal accepts the null pointer produced for a null message.
+                Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            }
         }
         
         /// <summary>
@@ -73,8 +79,14 @@ namespace TELVIBEX.Occt
             // This uses the same marshalling as StdFail_NotDone.Raise. The buffer lives only for
             // the duration of the native call.
             sbyte* ptrFor__theMessage = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.abhb(ptrFor__theMessage);
-            Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            try
+            {
+                Module1.abhb(ptrFor__theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            }
         }
         
         /// <summary>
@@ -113,8 +125,14 @@ namespace TELVIBEX.Occt
         {
             // The marshalling and buffer lifetime are the same as in the other Raise methods.
             sbyte* ptrFor__theMessage = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.abgo(ptrFor__theMessage);
-            Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            try
+            {
+                Module1.abgo(ptrFor__theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            }
         }
         
         /// <summary>
@@ -150,8 +168,14 @@ namespace TELVIBEX.Occt
         {
             // The marshalling and buffer lifetime are the same as in the other Raise methods.
             sbyte* ptrFor__theMessage = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.abgb(ptrFor__theMessage);
-            Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            try
+            {
+                Module1.abgb(ptrFor__theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            }
         }
         
         /// <summary>
@@ -187,8 +211,14 @@ namespace TELVIBEX.Occt
         {
             // The marshalling and buffer lifetime are the same as in the other Raise methods.
             sbyte* ptrFor__theMessage = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.abfo(ptrFor__theMessage);
-            Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            try
+            {
+                Module1.abfo(ptrFor__theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((nint) (void*) ptrFor__theMessage);
+            }
         }
         
         /// <summary>
@@ -298,6 +328,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeArrayHandle()
+        {
+            Dispose(false);
         }
         
         /// <summary>
@@ -410,6 +445,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeSharedHandle()
+        {
+            Dispose(false);
         }
         
         /// <summary>
