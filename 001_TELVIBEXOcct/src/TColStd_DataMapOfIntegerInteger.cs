@@ -75,8 +75,8 @@ namespace TELVIBEX.Occt
             __op_Assignment_result = Module1.aedm(_NativeInstance, arg_TColStd_DataMapOfIntegerInteger_on__op_Equals_22);
             Module1.aedm(__ret, __op_Assignment_result);
             System.GC.KeepAlive(this);
-            // The result is wrapped without delete-on-finalize, so disposing it never frees __ret.
-            return (__ret == null ? null : new TColStd_DataMapOfIntegerInteger(__ret));
+            // The result is wrapped with delete-on-finalize, so the wrapper owns and frees __ret.
+            return (__ret == null ? null : new TColStd_DataMapOfIntegerInteger(__ret, true));
         }
 
         /// virtual void TColStd_DataMapOfIntegerInteger::ReSize(const Standard_Integer N)
