@@ -73,8 +73,8 @@ namespace TELVIBEX.Occt
             __op_Assignment_result = Module1.aedb(_NativeInstance, arg_TColStd_DataMapOfIntegerListOfInteger_on__op_Equals_11);
             Module1.aedb(__ret, __op_Assignment_result);
             System.GC.KeepAlive(this);
-            // Wrapped without delete-on-finalize, so disposing the result never frees __ret.
-            return (__ret == null ? null : new TColStd_DataMapOfIntegerListOfInteger(__ret));
+            // Wrapped with delete-on-finalize, so releasing the result frees __ret.
+            return (__ret == null ? null : new TColStd_DataMapOfIntegerListOfInteger(__ret, true));
         }
 
         /// virtual void TColStd_DataMapOfIntegerListOfInteger::ReSize(const Standard_Integer N)
