@@ -75,8 +75,8 @@ namespace TELVIBEX.Occt
             __op_Assignment_result = Module1.aecm(_NativeInstance, arg_TColStd_DataMapOfIntegerReal_on__op_Equals_3);
             Module1.aecm(__ret, __op_Assignment_result);
             System.GC.KeepAlive(this);
-            // Wrapped without delete-on-finalize, so disposing the result never frees __ret.
-            return (__ret == null ? null : new TColStd_DataMapOfIntegerReal(__ret));
+            // Wrapped with delete-on-finalize, so releasing the result frees __ret.
+            return (__ret == null ? null : new TColStd_DataMapOfIntegerReal(__ret, true));
         }
 
         /// virtual void TColStd_DataMapOfIntegerReal::ReSize(const Standard_Integer N)
