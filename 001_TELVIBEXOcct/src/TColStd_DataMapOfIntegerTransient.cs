@@ -73,8 +73,8 @@ namespace TELVIBEX.Occt
             __op_Assignment_result = Module1.aecb(_NativeInstance, arg_TColStd_DataMapOfIntegerTransient_on__op_Equals_2);
             Module1.aecb(__ret, __op_Assignment_result);
             System.GC.KeepAlive(this);
-            // Wrapped without delete-on-finalize, so disposing the result never frees __ret.
-            return (__ret == null ? null : new TColStd_DataMapOfIntegerTransient(__ret));
+            // Wrapped with delete-on-finalize, so releasing the result frees __ret.
+            return (__ret == null ? null : new TColStd_DataMapOfIntegerTransient(__ret, true));
         }
 
         /// virtual void TColStd_DataMapOfIntegerTransient::ReSize(const Standard_Integer N)
