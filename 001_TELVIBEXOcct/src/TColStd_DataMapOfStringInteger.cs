@@ -62,7 +62,7 @@ public sealed unsafe class TColStd_DataMapOfStringInteger : IntegerOpaqueMapHand
         NativeIntegerOpaqueMap* assigned = Module1.aebp(_NativeInstance, theOther._NativeInstance);
         Module1.aebp(copy, assigned);
         GC.KeepAlive(this);
-        return copy == null ? null : new TColStd_DataMapOfStringInteger(copy);
+        return copy == null ? null : new TColStd_DataMapOfStringInteger(ref *copy);
     }
     /// <summary>
     /// ReSize
