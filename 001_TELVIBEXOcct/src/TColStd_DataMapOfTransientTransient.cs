@@ -60,7 +60,7 @@ public sealed unsafe class TColStd_DataMapOfTransientTransient : NativeTransient
         NativeTransientMap* assigned = Module1.aebe(_NativeInstance, theOther._NativeInstance);
         Module1.aebe(copy, assigned);
         GC.KeepAlive(this);
-        return copy == null ? null : new TColStd_DataMapOfTransientTransient(copy);
+        return copy == null ? null : new TColStd_DataMapOfTransientTransient(ref *copy);
     }
     /// <summary>
     /// ReSize
