@@ -27,23 +27,9 @@ namespace TELVIBEX.Occt
         
         public TColgp_Array2OfXY ChangeArray2()
         {
-            global::NativeArray2OfXY* __retval;
-            // The result gets its own 36-byte native block, separate from the array held by this
-            // object.
-            global::NativeArray2OfXY* __result0 = (global::NativeArray2OfXY*) global::Module1.aipf(36u);
-            try
-            {
-                // Construction runs only if the allocation returned a block; a null block leaves
-                // the result null.
-                __retval = __result0 != null ? global::Module1.accv(__result0) : null;
-            }
-            catch
-            {
-                // Free the allocation when construction fails
-                global::Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) &global::Module1.adiq, __result0);
-                // Rethrowing passes the original exception on to the caller.
-                throw ;
-            }
+            // The result addresses the array held by this object, so changes through it reach
+            // this handle. A null native instance leaves the result null.
+            global::NativeArray2OfXY* __retval = (global::NativeArray2OfXY*) ((global::Standard_Transient*) _NativeInstance == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _NativeInstance) - 36);
             global::Standard_Transient* _this1 = (global::Standard_Transient*) _NativeInstance;
             // The call below is skipped when both pointers are equal, so one object is never
             // passed as both arguments.
@@ -55,8 +41,9 @@ namespace TELVIBEX.Occt
             // This keeps the wrapper reachable until the native work is done, so it cannot be
             // collected while its pointer is in use. Every member below ends the same way.
             GC.KeepAlive(this);
-            // A null native result gives a null wrapper, never one over a null pointer.
-            return __retval == null ? null : new TColgp_Array2OfXY(__retval);
+            // A null native result gives a null wrapper, never one over a null pointer. The array
+            // belongs to this handle, so the wrapper borrows it.
+            return __retval == null ? null : new TColgp_Array2OfXY(__retval, false);
         }
 
         /// <returns>
