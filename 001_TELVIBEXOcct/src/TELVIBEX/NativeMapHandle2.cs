@@ -250,9 +250,9 @@ namespace TELVIBEX {
 		        }
 		        else
 		        {
-		            // Wrapped through the borrowing constructor, so disposing the result does not
-		            // free the fresh block.
-		            result = new BRepClass3d_MapOfInter (copy);
+		            // Wrapped through the owning constructor, so disposing the result frees the
+		            // fresh block.
+		            result = new BRepClass3d_MapOfInter (ref *copy);
 		        }
 
 		        return result;
