@@ -119,6 +119,11 @@ namespace TELVIBEX
                 GC.KeepAlive(this);
             }
 
+            ~NativeVec2Base()
+            {
+                Dispose(false);
+            }
+
             /// <summary>
             /// Starts with no native object, so IsDisposed is true. Ownership defaults to true, so
             /// a pointer a derived type assigns later is freed on release.
@@ -432,6 +437,11 @@ namespace TELVIBEX
                 GC.KeepAlive(this);
             }
 
+            ~NativeVec3Base()
+            {
+                Dispose(false);
+            }
+
             public NativeVec3Base(InitMode init)
             {
                 _NativeInstance = null;
@@ -663,16 +673,22 @@ namespace TELVIBEX
             }
 
             /// <summary>
-            /// Copies the message into an ANSI buffer for the native call and frees it after the
-            /// call returns. A null message is passed as a null pointer.
+            /// Copies the message into an ANSI buffer for the native call and frees it once the
+            /// call ends, whether it returns or throws. A null message is passed as a null pointer.
             /// </summary>
             public static void Raise(string theMessage)
             {
                 sbyte* nativetheMessage = (sbyte*)(Marshal.StringToHGlobalAnsi(theMessage));
-                Module1.uxu(nativetheMessage);
-                // The buffer from StringToHGlobalAnsi must outlive the native call, so it is freed
-                // only afterwards.
-                Marshal.FreeHGlobal((IntPtr)(nativetheMessage));
+                try
+                {
+                    Module1.uxu(nativetheMessage);
+                }
+                finally
+                {
+                    // The buffer from StringToHGlobalAnsi must outlive the native call, so it is freed
+                    // only afterwards.
+                    Marshal.FreeHGlobal((IntPtr)(nativetheMessage));
+                }
             }
 
             /// <summary>
@@ -773,6 +789,11 @@ namespace TELVIBEX
                 Dispose(true);
                 GC.SuppressFinalize(this);
                 GC.KeepAlive(this);
+            }
+
+            ~NativeCircleBase()
+            {
+                Dispose(false);
             }
 
             public NativeCircleBase(InitMode init)
@@ -943,6 +964,11 @@ namespace TELVIBEX
                 Dispose(true);
                 GC.SuppressFinalize(this);
                 GC.KeepAlive(this);
+            }
+
+            ~NativeCircle2dBase()
+            {
+                Dispose(false);
             }
 
             public NativeCircle2dBase(InitMode init)
@@ -1122,6 +1148,11 @@ namespace TELVIBEX
                 Dispose(true);
                 GC.SuppressFinalize(this);
                 GC.KeepAlive(this);
+            }
+
+            ~NativeConeBase()
+            {
+                Dispose(false);
             }
 
             public NativeConeBase(InitMode init)
@@ -1312,6 +1343,11 @@ namespace TELVIBEX
                 Dispose(true);
                 GC.SuppressFinalize(this);
                 GC.KeepAlive(this);
+            }
+
+            ~NativeCylinderBase()
+            {
+                Dispose(false);
             }
 
             public NativeCylinderBase(InitMode init)
