@@ -202,6 +202,14 @@ namespace TELVIBEX.Occt
             return equal;
         }
 
+        /// <summary>
+        /// Hashes the content size, so maps that are equal by content hash alike; 0 after release.
+        /// </summary>
+        public sealed override int GetHashCode()
+        {
+            return _NativeInstance == null ? 0 : Size();
+        }
+
         public IEnumerator<TopLoc_Location> GetEnumerator()
         {
             // 16 bytes for the native iterator; delete frees them if the native constructor call
