@@ -53,7 +53,7 @@ namespace TELVIBEX.Occt
             HandleMapNative* assigned = Module1.AssignHandleMapNative(_NativeInstance, theOther._NativeInstance);
             Module1.AssignHandleMapNative(copy, assigned);
             GC.KeepAlive(this);
-            return copy == null ? null : new TopTools_DataMapOfShapeListOfInteger(copy);
+            return copy == null ? null : new TopTools_DataMapOfShapeListOfInteger(copy, true);
         }
 
         public unsafe void ReSize(int N)
