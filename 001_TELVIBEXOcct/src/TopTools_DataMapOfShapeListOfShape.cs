@@ -49,9 +49,8 @@ namespace TELVIBEX.Occt
             NativeShapeListDataMap* assigned = Module1.AssignShapeListDataMap(_NativeInstance, theOther._NativeInstance);
             Module1.AssignShapeListDataMap(copy, assigned);
             GC.KeepAlive(this);
-            // The copy is wrapped with the one-argument constructor, so deleteOnFinalize is false
-            // for it.
-            return copy == null ? null : new TopTools_DataMapOfShapeListOfShape(copy);
+            // The copy is wrapped with deleteOnFinalize true, so the wrapper frees it.
+            return copy == null ? null : new TopTools_DataMapOfShapeListOfShape(copy, true);
         }
 
         public unsafe void ReSize(int N)
