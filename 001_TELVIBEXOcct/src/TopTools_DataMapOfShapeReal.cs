@@ -47,7 +47,7 @@ namespace TELVIBEX.Occt
             NativeShapeRealMap* assigned = Module1.AssignShapeRealMap(_NativeInstance, theOther._NativeInstance);
             Module1.AssignShapeRealMap(copy, assigned);
             GC.KeepAlive(this);
-            return copy == null ? null : new TopTools_DataMapOfShapeReal(copy);
+            return copy == null ? null : new TopTools_DataMapOfShapeReal(copy, true);
         }
 
         public unsafe void ReSize(int N)
