@@ -64,7 +64,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeListOfShape : N
 
         Module1.assign(__ptr2_1, __ptr2_2);
         GC.KeepAlive(this);
-        return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeListOfShape(__ptr2_1);
+        return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeListOfShape((void*) __ptr2_1);
     }
     
     public void ReSize(int N)
