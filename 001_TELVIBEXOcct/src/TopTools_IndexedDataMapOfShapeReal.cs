@@ -62,7 +62,7 @@ public sealed unsafe partial class TopTools_IndexedDataMapOfShapeReal : NativeRe
 
         Module1.assign(__ptr2_1, __ptr2_2);
         GC.KeepAlive(this);
-        return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeReal(__ptr2_1);
+        return __ptr2_1 == null ? null : new TopTools_IndexedDataMapOfShapeReal((void*) __ptr2_1);
     }
     
     public void ReSize(int N)
