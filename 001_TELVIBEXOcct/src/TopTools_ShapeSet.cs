@@ -48,36 +48,14 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Builds a new native location set and returns a wrapper that does not own it, so
+        /// Returns a wrapper over this shape set's own location set that does not own it, so
         /// disposing the result never frees it.
         /// </summary>
         public TopTools_LocationSet ChangeLocations()
         {
-            global::TopTools_LocationSet* created;
-            // If the constructor call throws, kbu gets the raw block before the exception is
-            // rethrown. A null block makes the method return null.
-            global::TopTools_LocationSet* p = (global::TopTools_LocationSet*)Module1.aipf(32u);
-            try
-            {
-                if (p != null)
-                {
-                    created = Module1.afvg(p);
-                }
-                else
-                {
-                    created = null;
-                }
-            }
-            catch
-            {
-                Module1.kbu(p);
-                throw;
-            }
             global::TopTools_LocationSet* value = Module1.arqj(_NativeInstance);
-            // pko takes the fresh object first and this set's own location set second.
-            Module1.pko((global::NativeBase*)created, (global::NativeBase*)value);
             GC.KeepAlive(this);
-            return created != null ? new TopTools_LocationSet(created) : null;
+            return value != null ? new TopTools_LocationSet(value) : null;
         }
 
         public void DumpExtent(TCollection_AsciiString S)
