@@ -19,9 +19,15 @@ namespace TELVIBEX.Occt
             // The message is copied to unmanaged ANSI memory. A null message becomes a null
             // pointer.
             var arg0 = Marshal.StringToHGlobalAnsi(theMessage);
-            NativeMethods.V3d_BadValue_Raise((sbyte*)arg0);
-            // Frees the copy after the native raise call returns.
-            Marshal.FreeHGlobal((IntPtr)arg0);
+            try
+            {
+                NativeMethods.V3d_BadValue_Raise((sbyte*)arg0);
+            }
+            finally
+            {
+                // Frees the copy whether or not the native raise call returns.
+                Marshal.FreeHGlobal((IntPtr)arg0);
+            }
         }
 
         public static V3d_BadValue CreateDowncasted(global::V3d_BadValue* instance)
