@@ -16,8 +16,14 @@ namespace TELVIBEX.Occt
             // The native call takes a char pointer, so the message is copied into unmanaged memory
             // as a null-terminated ANSI string.
             var native_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.agxx(native_theMessage);
-            Marshal.FreeHGlobal((IntPtr)native_theMessage);
+            try
+            {
+                Module1.agxx(native_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)native_theMessage);
+            }
         }
         
         public static V3d_UnMapped CreateDowncasted(global::V3d_UnMapped* instance)
