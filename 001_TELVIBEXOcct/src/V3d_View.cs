@@ -323,13 +323,13 @@ unsafe public sealed partial class V3d_View : Standard_Transient
     /// <unmanaged>void V3d_View::ClearPBREnvironment(const Standard_Boolean theToUpdate)</unmanaged>
     public void ClearPBREnvironment (bool theToUpdate)
     {
-        V3d_View_SetImageBasedLighting((global::V3d_View*) _NativeInstance, 1, (byte)(theToUpdate ? 1 : 0));
+        V3d_View_SetImageBasedLighting((global::V3d_View*) _NativeInstance, 0, (byte)(theToUpdate ? 1 : 0));
         GC.KeepAlive(this);
     }
     /// <unmanaged>void V3d_View::ClearPBREnvironment(const Standard_Boolean theToUpdate)</unmanaged>
     public void ClearPBREnvironment ()
     {
-        V3d_View_SetImageBasedLighting((global::V3d_View*) _NativeInstance, 1, 0);
+        V3d_View_SetImageBasedLighting((global::V3d_View*) _NativeInstance, 0, 0);
         GC.KeepAlive(this);
     }
     /// <unmanaged>void V3d_View::SetAxis(const Standard_Real X, const Standard_Real Y, const Standard_Real Z, const Standard_Real Vx, const Standard_Real Vy, const Standard_Real Vz)</unmanaged>
