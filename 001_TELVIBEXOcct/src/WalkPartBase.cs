@@ -59,6 +59,14 @@ public abstract class WalkPartBase : IDisposable
 
 	//
 	// Summary:
+	//     Releases the native instance when the handle is collected without Dispose.
+	~WalkPartBase()
+	{
+		Dispose(disposing: false);
+	}
+
+	//
+	// Summary:
 	//     Deletes the native instance if it is owned and releases the binding.
 	private unsafe void DeleteInstanceInternal()
 	{
