@@ -126,9 +126,9 @@ namespace TELVIBEX.Occt
         public unsafe double Dist(Geom2dConvert_PPoint theOth)
         {
             double result = Module1.ubb((gp_Pnt2d*)((nint)_NativeInstance + 8), (gp_Pnt2d*)((nint)theOth._NativeInstance + 8));
-            // Only this wrapper is kept alive here. The caller must keep theOth reachable until
-            // the call returns.
+            // Both wrappers are kept alive until the native call returns.
             GC.KeepAlive(this);
+            GC.KeepAlive(theOth);
             return result;
         }
 
