@@ -68,7 +68,8 @@ namespace TELVIBEX.Interaction.Dialogs
         private void OnDoubleInput(object sender, TextCompositionEventArgs e)
         {
             var textBox = (TextBox)sender;
-            string fullText = textBox.Text + e.Text;
+            string fullText = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength)
+                .Insert(textBox.SelectionStart, e.Text);
             // Uses the same culture as the OK check, so the decimal separator is the one the
             // user's locale expects.
             e.Handled = !double.TryParse(fullText, NumberStyles.Float, CultureInfo.CurrentCulture, out _);
