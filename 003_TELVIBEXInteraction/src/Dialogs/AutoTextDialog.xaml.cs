@@ -1011,7 +1011,7 @@ namespace TELVIBEX.Interaction.Dialogs
 
         private void LoadExcelColumns()
         {
-            if (string.IsNullOrEmpty(ExcelFileName) || string.IsNullOrEmpty(ExcelSheetName))
+            if (string.IsNullOrEmpty(ExcelFileName) || string.IsNullOrEmpty(ExcelSheetName) || !System.IO.File.Exists(ExcelFileName))
             {
                 ExcelColumns = new List<string>();
                 return;
@@ -1270,6 +1270,7 @@ namespace TELVIBEX.Interaction.Dialogs
         {
             // With a config selected, the stored object itself is advanced. The field then mirrors
             // its new CurrentValue.
+            SaveToConfig(SelectedConfig);
             var config = GetConfig();
             AutoTextEngine.Increment(config);
             CurrentValue = config.CurrentValue;
