@@ -28,7 +28,7 @@ public partial class CustomRadixDialog : Window
     {
         // Read before the radix changes, so typed characters survive and are refitted to the new
         // length.
-        var requestedChars = NormalizeChars(TbRadixChars.Text, MaxRadix);
+        var requestedChars = TbRadixChars.Text;
         var dialog = new MaxRadixDialog(MaxRadix) {Owner = this};
         if (dialog.ShowDialog() ?? false)
         {
