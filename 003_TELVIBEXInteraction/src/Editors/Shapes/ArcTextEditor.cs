@@ -185,6 +185,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             }
 
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             _ResetPreviewState();
 
             if (_ScaleAction != null)
@@ -619,17 +620,18 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
                 double gs = WorkspaceController.Workspace.GridStep;
+                double propFactor = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift) ? 2.0 : 1.0;
                 if (dragDelta.X != 0)
                 {
-                    double newW = startWidth + dragDelta.X;
+                    double newW = startWidth + dragDelta.X * propFactor;
                     newW = Maths.RoundToNearest(newW, gs);
-                    dragDelta.X = newW - startWidth;
+                    dragDelta.X = (newW - startWidth) / propFactor;
                 }
                 if (dragDelta.Y != 0)
                 {
-                    double newH = startHeight + dragDelta.Y;
+                    double newH = startHeight + dragDelta.Y * propFactor;
                     newH = Maths.RoundToNearest(newH, gs);
-                    dragDelta.Y = newH - startHeight;
+                    dragDelta.Y = (newH - startHeight) / propFactor;
                 }
             }
 
@@ -895,8 +897,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // Generate preview corners (AABB aligned with local bounds)
             Vec totalDragDelta = new Vec(0, 0, 0);
-            if (dragDelta.X != 0 && (_IsDragInvertedX || isProp)) totalDragDelta.X -= dragDelta.X;
-            if (dragDelta.Y != 0 && (_IsDragInvertedY || isProp)) totalDragDelta.Y -= dragDelta.Y;
+            if (dragDelta.X != 0 && (_IsDragInvertedX || isProp)) totalDragDelta.X -= newWidth - _StartAabbW;
+            if (dragDelta.Y != 0 && (_IsDragInvertedY || isProp)) totalDragDelta.Y -= newHeight - _StartAabbH;
             if (isProp) totalDragDelta.Scale(0.5);
 
             double absW = Math.Max(Math.Abs(newWidth), 0.001);
@@ -969,9 +971,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _IsMoving = true;
             SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
-            // In OBB mode the delta is taken into the start rotation's frame before Ctrl snapping
-            // and rotated back after, so snapping follows the box axes. AABB mode snaps on world
-            // axes.
+            // In OBB mode the delta is taken into the start rotation's frame and rotated back
+            // below. Ctrl snaps the world position in both modes.
             Vec delta = args.DeltaSum;
             if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
                 delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
@@ -982,13 +983,15 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             {
                 double startX = _StartPosition.X;
                 double startY = _StartPosition.Y;
-                double targetX = startX + delta.X;
-                double targetY = startY + delta.Y;
+                double targetX = startX + args.DeltaSum.X;
+                double targetY = startY + args.DeltaSum.Y;
 
                 double snappedX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
                 double snappedY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
                 delta = new Vec(snappedX - startX, snappedY - startY, 0);
+                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                    delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
             }
 
             Vec moveDeltaLocal = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
