@@ -203,7 +203,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             var interactiveContext = InteractiveContext.Current;
             if (interactiveContext != null)
                 interactiveContext.PropertyChanged -= _Context_PropertyChanged;
-            _UpdateWorkspaceSubscription();
+            if (_TargetWorkspace != null) _TargetWorkspace.PropertyChanged -= _Workspace_PropertyChanged;
+            _TargetWorkspace = null;
         }
         #endregion
 
