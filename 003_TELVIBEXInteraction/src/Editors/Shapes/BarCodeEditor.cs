@@ -239,6 +239,7 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		_HudElements.ForEach(Remove);
 		_HudElements.Fill(null);
 		_RemovePreviewLines();
+		_IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
 		// Cleanup skew OBB HintLines
 		if (_SkewObbLines != null)
@@ -716,6 +717,15 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 
 		// Control modifier adjusting to absolute world grid positioning
 		XY delta = new(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1), args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
+		// Shift modifier doubles delta relative to center anchor (COG symmetry)
+		bool isSymmetric = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+		if (isSymmetric)
+		{
+			// With Shift the anchor is the center and both sides move, so the size change doubles
+			// the drag amount.
+			delta.Multiply(2.0);
+		}
+
 		if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 		{
 			if (delta.X != 0)
@@ -733,15 +743,6 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 				double snappedHeight = Maths.RoundToNearest(targetHeight, WorkspaceController.Workspace.GridStep);
 				delta.Y = snappedHeight - startV;
 			}
-		}
-
-		// Shift modifier doubles delta relative to center anchor (COG symmetry)
-		bool isSymmetric = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-		if (isSymmetric)
-		{
-			// With Shift the anchor is the center and both sides move, so the size change doubles
-			// the drag amount.
-			delta.Multiply(2.0);
 		}
 
 		double newWidth = startH + delta.X;
@@ -1021,7 +1022,14 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		Pnt[] previewCorners = new Pnt[4];
 		// Non-flipped: BL at anchor, growing right/up
 		// Flipped: grows left/down from anchor
-		if (!hFlip && !vFlip)
+		if (isSymmetric)
+		{
+			previewCorners[0] = new Pnt(anchorX - newW / 2.0, anchorY - newH / 2.0, 0);
+			previewCorners[1] = new Pnt(anchorX + newW / 2.0, anchorY - newH / 2.0, 0);
+			previewCorners[2] = new Pnt(anchorX + newW / 2.0, anchorY + newH / 2.0, 0);
+			previewCorners[3] = new Pnt(anchorX - newW / 2.0, anchorY + newH / 2.0, 0);
+		}
+		else if (!hFlip && !vFlip)
 		{
 			previewCorners[0] = new Pnt(anchorX, anchorY, 0);
 			previewCorners[1] = new Pnt(anchorX + newW, anchorY, 0);
@@ -1134,13 +1142,15 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		// Control modifier adjusting to absolute world grid positioning
 		if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 		{
-			double targetX = _StartPosition.X + delta.X;
-			double targetY = _StartPosition.Y + delta.Y;
+			double targetX = _StartPosition.X + args.DeltaSum.X;
+			double targetY = _StartPosition.Y + args.DeltaSum.Y;
 
 			double snappedX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
 			double snappedY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
 			delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
+			if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+				delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
 		}
 
 		// Rotate local movement delta into world space for OBB mode
