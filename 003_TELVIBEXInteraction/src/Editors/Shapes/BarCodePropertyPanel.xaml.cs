@@ -705,6 +705,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         {
             // Bumped first, so any edit prepared for the previous target stops being current.
             _BarCodeEditLifetime++;
+            _PendingFormat = null;
             BarCode = instance as BarCode;
             if (BarCode != null)
             {
