@@ -85,6 +85,7 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
     }
 
     _RemovePreviewLines();
+    _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
     #endregion HUD
 
@@ -117,7 +118,10 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
 
   private void _Segments_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
   {
-    _UpdateActions();
+    if (_ScaleAction == null)
+      _ShowActions();
+    else
+      _UpdateActions();
   }
 
   private void _Shape_ShapeChanged(Shape shape)
@@ -125,7 +129,10 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
     if (shape != Entity)
       return;
 
-    _UpdateActions();
+    if (_ScaleAction == null)
+      _ShowActions();
+    else
+      _UpdateActions();
   }
 
   private void _ShowActions()
@@ -404,6 +411,10 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
       args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1),
       args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+    bool shift = args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Shift);
+    if (shift)
+      delta.Multiply(2.0);
+
     if (args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
     {
       if (delta.X != 0)
@@ -422,10 +433,6 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
       }
     }
 
-    bool shift = args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Shift);
-    if (shift)
-      delta.Multiply(2.0);
-
     double newW = origW + delta.X;
     double newH = origH + delta.Y;
 
@@ -437,8 +444,8 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
     if (newW == 0) newW = 0.001;
     if (newH == 0) newH = 0.001;
 
-    var scaleX = newW / origW;
-    var scaleY = newH / origH;
+    var scaleX = newW / Math.Max(origW, 1e-9);
+    var scaleY = newH / Math.Max(origH, 1e-9);
 
     double localAnchor1X, localAnchor1Y;
     if (shift)
@@ -693,19 +700,21 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
     var deltaSum = args.DeltaSum;
 
     // For OBB the world drag is expressed in the body's rotated frame and turned back into world
-    // space after optional snapping.
+    // space below; Ctrl snaps the world position.
     if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
       deltaSum.Transform(new Trsf(_StartRotation).Inverted());
 
     if (args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
     {
-      double targetX = _StartPosition.X + deltaSum.X;
-      double targetY = _StartPosition.Y + deltaSum.Y;
+      double targetX = _StartPosition.X + args.DeltaSum.X;
+      double targetY = _StartPosition.Y + args.DeltaSum.Y;
 
       targetX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
       targetY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
       deltaSum = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
+      if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+        deltaSum.Transform(new Trsf(_StartRotation).Inverted());
     }
 
     var worldDeltaSum = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
