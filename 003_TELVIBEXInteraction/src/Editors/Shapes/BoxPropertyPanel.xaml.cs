@@ -20,6 +20,8 @@ public partial class BoxPropertyPanel : PropertyPanel
     /// </summary>
     public TELVIBEX.Core.Shapes.Box Box { get; private set; }
 
+    private INotifyPropertyChanged _SubscribedBody;
+
     public override void Initialize(BaseObject instance)
     {
         Box = instance as TELVIBEX.Core.Shapes.Box;
@@ -29,6 +31,7 @@ public partial class BoxPropertyPanel : PropertyPanel
             if (Box.Body != null)
             {
                 Box.Body.PropertyChanged += _Body_PropertyChanged;
+                _SubscribedBody = Box.Body;
             }
         }
         InitializeComponent();
@@ -39,9 +42,10 @@ public partial class BoxPropertyPanel : PropertyPanel
         if (Box != null)
         {
             Box.PropertyChanged -= _Box_PropertyChanged;
-            if (Box.Body != null)
+            if (_SubscribedBody != null)
             {
-                Box.Body.PropertyChanged -= _Body_PropertyChanged;
+                _SubscribedBody.PropertyChanged -= _Body_PropertyChanged;
+                _SubscribedBody = null;
             }
         }
     }
@@ -120,6 +124,11 @@ public partial class BoxPropertyPanel : PropertyPanel
         }
         else if (e.PropertyName == nameof(TELVIBEX.Core.Shapes.Shape.Body))
         {
+            if (_SubscribedBody != null)
+            {
+                _SubscribedBody.PropertyChanged -= _Body_PropertyChanged;
+            }
+            _SubscribedBody = Box.Body;
             if (Box.Body != null)
             {
                 // Removing first keeps the handler from being attached twice when the same body is
