@@ -210,6 +210,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         private void CancelButton_Click(object sender, RoutedEventArgs e) => this.DialogResult = false;
 
+        protected override void OnClosed(EventArgs e)
+        {
+            if (_TargetWorkspace != null) _TargetWorkspace.PropertyChanged -= _Workspace_PropertyChanged;
+            base.OnClosed(e);
+        }
+
         private double _ToDisplayUnits(double mmValue) =>
             _TargetWorkspace?.RulerUnit == Workspace.RulerUnits.Inches ? mmValue / 25.4 : mmValue;
         private double _FromDisplayUnits(double displayValue) =>
