@@ -121,6 +121,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // Preview and skew outlines are removed here too, so none remain if tools stop during
             // a drag.
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
             if (_SkewObbLines != null)
             {
@@ -153,7 +154,10 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         private void _Shape_ShapeChanged(Shape shape)
         {
-            if (shape == Entity)
+            if (shape != Entity) return;
+            if (_ScaleAction == null)
+                _ShowActions();
+            else
                 _UpdateActions();
         }
 
@@ -564,6 +568,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             var delta = new XY(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1), 
                                args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+            // Shift scales about the centre, so both opposite edges move and the delta is doubled.
+            // The doubling comes before grid snapping, so with Ctrl as well the final size lands on
+            // the grid.
+            bool shift = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+            if (shift) delta.Multiply(2);
+
             // Ctrl snaps the resulting width or height to the grid, not the delta. Example: grid
             // 5, start width 12 and delta 4 give target 16, snapped to 15, so the delta becomes 3.
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
@@ -582,12 +592,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 }
             }
 
-            // Shift scales about the centre, so both opposite edges move and the delta is doubled.
-            // The doubling comes after grid snapping, so with Ctrl as well, the final size is the
-            // start size plus twice the snapped delta.
-            bool shift = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-            if (shift) delta.Multiply(2);
-
             double newW = startW + delta.X;
             double newH = startH + delta.Y;
             // Sizes below 0.001 in magnitude keep their sign, so a drag past the opposite edge
@@ -598,7 +602,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (newH == 0) newH = 0.001;
 
             double scaleRatioX = newW / startW;
-            double scaleRatioY = newH / startH;
+            double scaleRatioY = startH != 0 ? newH / startH : 1.0;
 
             // Determine scaling anchor
             double anchorX = 0, anchorY = 0;
@@ -970,8 +974,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
             Vec delta = args.DeltaSum;
-            // In OBB mode the delta is taken into the body rotation frame before grid snapping and
-            // mapped back afterwards; in AABB mode it stays in world axes.
+            // In OBB mode the delta is taken into the body rotation frame and mapped back
+            // afterwards, with grid snapping done in world axes; in AABB mode it stays in world axes.
             if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
             {
                 delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
@@ -981,9 +985,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // the result back into a delta.
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
-                double newX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
-                double newY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
+                double newX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+                double newY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
                 delta = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
+                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                {
+                    delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
+                }
             }
 
             // Transform local delta back to world coords if using OBB
