@@ -93,11 +93,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         protected override void Cleanup()
         {
-            // Still set when the tool is cancelled or the preview used a ghost; its entity is
-            // removed along with it.
+            // Still set when the tool is cancelled or the preview used a ghost; a visual taken
+            // from the workspace also has its entity removed along with it.
             if (_VisualShape != null)
             {
-                this.WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
+                if (!_IsTemporaryVisual)
+                    this.WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
                 _VisualShape.Remove();
                 _VisualShape = null;
             }
@@ -154,6 +155,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 // With Ctrl held and grid step 5, a radius of 12.3 snaps to 10.
                 _Radius = Maths.RoundToNearest(_Radius, this.WorkspaceController.Workspace.GridStep);
             }
+            if (_Radius < 1e-3) _Radius = 1e-3;
 
             _EnsurePreviewShape();
             _PreviewShape.Radius = _Radius;
@@ -197,7 +199,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 th = Maths.RoundToNearest(th, this.WorkspaceController.Workspace.GridStep);
             }
             // Keeps the wall thinner than the radius. With radius 10, a drag of 15 gives 9.999.
-            _Thickness = th.Clamp(1e-3, _Radius - 1e-3);
+            _Thickness = th.Clamp(1e-3, Math.Max(1e-3, _Radius - 1e-3));
 
             _EnsurePreviewShape();
             _PreviewShape.Thickness = _Thickness;
@@ -246,7 +248,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (_CurrentPhase == Phase.Radius)
             {
                 // A typed value whose magnitude is under 1e-3 is replaced by 1e-3.
-                _Radius = Math.Abs(newValue) >= 1e-3 ? newValue : 1e-3;
+                _Radius = Math.Abs(newValue) >= 1e-3 ? Math.Abs(newValue) : 1e-3;
                 _EnsurePreviewShape();
                 _PreviewShape.Radius = _Radius;
                 // A typed radius takes the same route as a mouse finish, so the tool moves on to
