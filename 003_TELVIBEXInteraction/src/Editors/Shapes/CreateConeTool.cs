@@ -60,10 +60,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         protected override void Cleanup()
         {
             // A visual still held here is an unfinished preview or a ghost, and is removed with
-            // the tool.
+            // the tool. A ghost is not the workspace's visual of the body, so only a workspace
+            // visual is dropped from VisualObjects.
             if (_VisualShape != null)
             {
-                this.WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
+                if (!_IsTemporaryVisual)
+                    this.WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
                 _VisualShape.Remove();
                 _VisualShape = null;
             }
@@ -119,7 +121,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _Radius = Math.Max(0.001, args.Distance.Round());
 
             if (args.MouseEventData.ModifierKeys.Has(ModifierKeys.Control))
-                _Radius = _Radius.RoundToNearest(this.WorkspaceController.Workspace.GridStep);
+                _Radius = Math.Max(0.001, _Radius.RoundToNearest(this.WorkspaceController.Workspace.GridStep));
 
             _EnsurePreviewShape();
             _PreviewShape.Radius = _Radius;
@@ -165,7 +167,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 _Height = 0.001;
 
             if (args.MouseEventData.ModifierKeys.Has(ModifierKeys.Control))
+            {
                 _Height = _Height.RoundToNearest(this.WorkspaceController.Workspace.GridStep);
+                if (Math.Abs(_Height) < 0.001)
+                    _Height = 0.001;
+            }
 
             _EnsurePreviewShape();
             _PreviewShape.Height = _Height;
@@ -211,7 +217,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     break;
 
                 case Phase.Height:
-                    _Height = newValue;
+                    _Height = Math.Abs(newValue) < 0.001 ? 0.001 : newValue;
                     _EnsurePreviewShape();
                     _PreviewShape.Height = _Height;
                     _HeightAction_Finished(null, null);
