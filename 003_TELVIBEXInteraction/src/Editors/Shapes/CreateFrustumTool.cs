@@ -100,10 +100,12 @@ public class CreateFrustumTool : Tool
 	/// </summary>
 	protected override void Cleanup()
 	{
-		// If the preview object was added to the workspace visual objects dictionary, make sure to remove it
+		// If the preview object was added to the workspace visual objects dictionary, make sure to remove it.
+		// A ghost is not in it, and the workspace visual of a committed body must stay.
 		if (_VisualShape != null)
 		{
-			WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
+			if (!_IsTemporaryVisual)
+				WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
 			_VisualShape.Remove();
 			_VisualShape = null;
 		}
@@ -374,7 +376,7 @@ public class CreateFrustumTool : Tool
 		if (_CurrentPhase == Phase.BottomRadius)
 		{
 			// Apply keyboard-entered value
-			_BottomRadius = Math.Abs(newValue) < 0.001 ? 0.001 : newValue;
+			_BottomRadius = newValue < 0.001 ? 0.001 : newValue;
 			_EnsurePreviewShape();
 			_PreviewShape.BottomRadius = _BottomRadius;
 
