@@ -81,7 +81,9 @@ public class CreateHalfPipeTool : Tool
 	{
 		if (_VisualShape != null)
 		{
-			WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
+			// A ghost is not the workspace's visual of the body, which a committed body keeps.
+			if (!_IsTemporaryVisual)
+				WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
 			_VisualShape.Remove();
 			_VisualShape = null;
 		}
@@ -135,12 +137,13 @@ public class CreateHalfPipeTool : Tool
 	private void _RadiusAction_Preview(AxisValueAction action, AxisValueAction.EventArgs args)
 	{
 		// The radius uses the axis distance, which is never negative. The 0.001 floor is applied
-		// before the grid snap.
-		_Radius = Math.Max(0.001, args.Distance.Round());
+		// after the grid snap.
+		_Radius = args.Distance.Round();
 		if (args.MouseEventData.ModifierKeys.Has(ModifierKeys.Control))
 		{
 			_Radius = Maths.RoundToNearest(_Radius, WorkspaceController.Workspace.GridStep);
 		}
+		_Radius = Math.Max(0.001, _Radius);
 
 		_EnsurePreviewShape();
 		_PreviewShape.Radius = _Radius;
@@ -184,14 +187,14 @@ public class CreateHalfPipeTool : Tool
 	private void _LengthAction_Preview(AxisValueAction action, AxisValueAction.EventArgs args)
 	{
 		_Length = args.Value.Round();
-		// The near-zero floor is applied before the snap. The shape receives the absolute value
+		// The near-zero floor is applied after the snap. The shape receives the absolute value
 		// while the HUD shows the signed value: dragging to -12 gives a length of 12.
-		if (Math.Abs(_Length) < 0.001) _Length = 0.001;
 
 		if (args.MouseEventData.ModifierKeys.Has(ModifierKeys.Control))
 		{
 			_Length = Maths.RoundToNearest(_Length, WorkspaceController.Workspace.GridStep);
 		}
+		if (Math.Abs(_Length) < 0.001) _Length = 0.001;
 
 		_EnsurePreviewShape();
 		_PreviewShape.Length = Math.Abs(_Length);
@@ -236,6 +239,7 @@ public class CreateHalfPipeTool : Tool
 
 			case Phase.Length:
 				_Length = newValue;
+				if (Math.Abs(_Length) < 0.001) _Length = 0.001;
 				_EnsurePreviewShape();
 				// A negative typed length gives the same shape as its absolute value.
 				_PreviewShape.Length = Math.Abs(_Length);
