@@ -563,6 +563,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         protected override void Cleanup()
         {
             Coord2DHudElement? hudElement = _CoordHudElement;
+            ValueHudElement? lengthHudElement = _LengthHudElement;
             try
             {
                 // Bumping the version makes any in-progress input callback discard its result.
@@ -589,7 +590,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 base.Cleanup();
                 _ObjectSnap = null;
             }
-            finally { hudElement?.Dispose(); }
+            finally { hudElement?.Dispose(); lengthHudElement?.Dispose(); }
         }
     }
 }
