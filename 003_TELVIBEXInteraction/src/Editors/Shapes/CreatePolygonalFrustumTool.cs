@@ -62,7 +62,9 @@ public class CreatePolygonalFrustumTool: Tool
     {
         if (_VisualShape != null)
         {
-            WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
+            // A ghost is not the workspace's visual of the body, which a committed body keeps.
+            if (!_IsTemporaryVisual)
+                WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
             _VisualShape.Remove();
             _VisualShape = null;
         }
@@ -311,7 +313,7 @@ public class CreatePolygonalFrustumTool: Tool
     {
         if (_CurrentPhase == Phase.BottomRadius)
         {
-            _BottomRadius = Math.Abs(newValue) < 0.001 ? 0.001 : newValue;
+            _BottomRadius = newValue < 0.001 ? 0.001 : newValue;
 
             _EnsurePreviewShape();
             _UpdateShapeDimensions();
