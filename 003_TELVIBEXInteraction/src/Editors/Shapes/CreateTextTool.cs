@@ -494,7 +494,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         }
 
         /// <summary>
-        /// 计算点击位置在曲线上的归一化偏移量 (0~1)。
+        /// 计算点击位置在曲线上的偏移量：从曲线起点沿整条曲线量到点击点的弧长，
+        /// 即 PathText.Offset 所用的长度。
         /// </summary>
         private static double _ComputeClickOffsetOnCurve(TopoDS_Shape curveBRep, Pnt clickPoint)
         {
@@ -511,6 +512,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 // 遍历所有边，找最近点对应的参数位置
                 double closestParam = 0;
                 double minDist = double.MaxValue;
+                double totalLen = 0;
+                double closestLen = 0;
                 foreach (var edge in curveBRep.Edges())
                 {
                     try
@@ -525,25 +528,31 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                         // Samples are at most 0.1 parameter units apart, with at least 20 per
                         // edge. A range of 3.0 gives 30 steps, and a range of 0.5 gives 20.
                         int steps = Math.Max(20, (int)Math.Ceiling(range / 0.1));
+                        Pnt prev = adaptor.Value(first);
                         for (int i = 0; i <= steps; i++)
                         {
                             double t = first + (last - first) * i / steps;
                             Pnt p = adaptor.Value(t);
+                            if (i > 0) totalLen += p.Distance(prev);
+                            prev = p;
                             double d = p.Distance(closestPt);
                             if (d < minDist)
                             {
                                 minDist = d;
-                                // The result is the fraction along the single edge that holds the
-                                // nearest sample, not along the whole multi-edge curve.
-                                closestParam = (t - first) / range;
+                                // The arc length up to the nearest sample is kept, measured along
+                                // all edges visited so far.
+                                closestLen = totalLen;
                             }
                         }
                     }
                     catch { }
                 }
+                // The result is the arc length along the whole multi-edge curve, as PathText.Offset
+                // is a length, not a fraction.
+                closestParam = closestLen;
                 // Clamp
                 if (closestParam < 0) closestParam = 0;
-                if (closestParam > 1) closestParam = 1;
+                if (closestParam > totalLen) closestParam = totalLen;
                     return closestParam;
             }
             catch { return 0; }
