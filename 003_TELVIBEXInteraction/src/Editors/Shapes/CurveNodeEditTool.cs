@@ -591,6 +591,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 						_IsSplitNodeMode   = false;
 						_IsMoveNodeMode    = false;
 						_IsConnectNodeMode = false;
+						_IsExtendNodeMode  = false;
 						_ResetConnectionState();
 						_RemovePreviewNodeMarker();
 						_ClearNodeSelection(notify: false);
@@ -613,7 +614,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		private void _ClearNodeSelection(bool notify = true) {
 			_SelectedNodeId = -1;
 			_SelectedNodeIds.Clear();
-			_LastSelectedNodeIdForLines = -1;
+			_LastSelectedNodeIdForLines = -2;
 			if (notify) {
 				SelectionChanged?.Invoke();
 			}
@@ -1436,7 +1437,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		public void MoveSelectedNode(Pnt newWorldPos) {
 			// Only the primary selected node moves, and no smooth or symmetric constraint is
 			// applied afterwards.
-			if (_SelectedNodeId >= 0 && _NodeInfoMap.TryGetValue(_SelectedNodeId, out CurveNodeInfo info)) {
+			if (_SelectedNodeId >= 0 && _CanApplyKeyboardNodeEdit() && _NodeInfoMap.TryGetValue(_SelectedNodeId, out CurveNodeInfo info)) {
 				// 将世界坐标转换为局部坐标
 				if (!_TryWorldToLocal(newWorldPos, out Pnt2d localPos)) {
 					return;
@@ -1463,7 +1464,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		public void MoveSelectedNodes(Vec displacement) {
 			// An empty selection, or a displacement with any non-finite component, leaves the
 			// paths unchanged.
-			if (_SelectedNodeIds.Count == 0 ||
+			if (_SelectedNodeIds.Count == 0 || !_CanApplyKeyboardNodeEdit() ||
 				!double.IsFinite(displacement.X) ||
 				!double.IsFinite(displacement.Y) ||
 				!double.IsFinite(displacement.Z)) {
@@ -1525,7 +1526,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 		public void ExtendSelectedNodes(Vec displacement) {
 			// Displacements of 1e-6 or less would add zero-length segments and are ignored.
-			if (!CanExtendSelectedNodes || !double.IsFinite(displacement.X) ||
+			if (!CanExtendSelectedNodes || !_CanApplyKeyboardNodeEdit() || !double.IsFinite(displacement.X) ||
 				!double.IsFinite(displacement.Y) || !double.IsFinite(displacement.Z) ||
 				displacement.Magnitude() <= 1e-6) {
 				return;
@@ -2817,6 +2818,10 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			}
 
 			_NodeInfos = Boolean2DNodeEditor.ExtractEditableNodes(_CurvePaths);
+			bool markersMatch = _NodeMarkers.Count == _NodeInfos.Count &&
+				_NodeInfos.All(n => _NodeMarkers.ContainsKey(n.UniqueId) &&
+					_NodeInfoMap.TryGetValue(n.UniqueId, out CurveNodeInfo old) &&
+					old.NodeType == n.NodeType);
 			_NodeInfoMap.Clear();
 			_AnchorToCpMap.Clear();
 			_CpToAnchorMap.Clear();
@@ -2824,8 +2829,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			_AisToNodeIdMap.Clear();
 			_HasCachedTransformation = false;
 
-			// 如果节点数量变化，重新分配标记对象
-			if (_NodeMarkers.Count != _NodeInfos.Count) {
+			// 如果节点数量或类型变化，重新分配标记对象
+			if (!markersMatch) {
 				foreach (Marker marker in _NodeMarkers.Values.ToList()) {
 					Remove(marker);
 				}
