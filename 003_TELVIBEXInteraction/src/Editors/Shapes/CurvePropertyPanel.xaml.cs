@@ -434,8 +434,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 		{
 			if (EmbeddedBody?.CurveTransformGroup?.CanPrepareCurveDraft == true)
 			{
-				_TryPreparedApply();
-				return;
+				if (_TryPreparedApply() != PreparedBodyApplyResult.NotHandled)
+					return;
 			}
 			_ApplyLegacyClosure();
 		}
