@@ -44,6 +44,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         private double _PendingStartAngle;
         private double _PendingEndAngle;
         private bool _PendingEqualRadius;
+        private InteractiveContext _SubscribedContext;
 
         #endregion
 
@@ -419,6 +420,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 Arc.PropertyChanged += new PropertyChangedEventHandler(_Arc_PropertyChanged);
 
             var context = InteractiveContext.Current;
+            _SubscribedContext = context;
             if (context != null)
                 context.PropertyChanged += new PropertyChangedEventHandler(_Context_PropertyChanged);
 
@@ -469,7 +471,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             Arc = null;
 
-            var context = InteractiveContext.Current;
+            var context = _SubscribedContext;
+            _SubscribedContext = null;
             if (context != null)
                 context.PropertyChanged -= new PropertyChangedEventHandler(_Context_PropertyChanged);
 
