@@ -122,6 +122,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			_HudElements.ForEach(Remove);
 			_HudElements.Fill(null);
 			_RemovePreviewLines();
+			_IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 			if (_SkewObbLines is not null)
 			{
 				foreach (var l in _SkewObbLines)
@@ -403,6 +404,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				args.DeltaSum * args.Direction.Y * (_ScaleAxisReversed[2] ? -1 : 1)
 			);
 
+			// Shift doubles the delta so each radius grows by the full drag and the center stays
+			// fixed. Without Shift the center shifts by half the delta and the opposite side stays
+			// put. For example, a0 = 5 and d.X = 2 give a = 6, with the center moving 1 toward the
+			// dragged side.
+			bool symmetric = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+			if (symmetric)
+				d.Multiply(2.0);
+
 			// Ctrl snaps the resulting diameter, not the drag, to the grid. With a0 = 4.3, d.X = 1
 			// and step 1, 9.6 rounds to 10, so d.X becomes 1.4. A snapped change of zero returns
 			// early and leaves the previous preview in place.
@@ -423,14 +432,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 					if (d.Y == 0) return;
 				}
 			}
-
-			// Shift doubles the delta so each radius grows by the full drag and the center stays
-			// fixed. Without Shift the center shifts by half the delta and the opposite side stays
-			// put. For example, a0 = 5 and d.X = 2 give a = 6, with the center moving 1 toward the
-			// dragged side.
-			bool symmetric = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-			if (symmetric)
-				d.Multiply(2.0);
 
 			double a = a0 + d.X / 2.0;
 			double b = b0 + d.Y / 2.0;
@@ -653,8 +654,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 			var d = args.DeltaSum;
 
-			// Outside AABB mode the delta is taken into the body's rotated frame for snapping,
-			// then rotated back to world below.
+			// Outside AABB mode the delta is taken into the body's rotated frame, then rotated
+			// back to world below.
 			if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
 			{
 				var r = new Trsf(Entity.Body!.Rotation);
@@ -665,13 +666,15 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			// with step 0.5 gives 4.5, so the delta becomes 1.3.
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 			{
-				double targetX = _StartPosition.X + d.X;
+				double targetX = _StartPosition.X + args.DeltaSum.X;
 				targetX = Common.Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
 
-				double targetY = _StartPosition.Y + d.Y;
+				double targetY = _StartPosition.Y + args.DeltaSum.Y;
 				targetY = Common.Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
 				d = new(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
+				if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+					d.Transform(new Trsf(Entity.Body!.Rotation).Inverted());
 			}
 
 			var worldDVec = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? d : d.Transformed(new Trsf(Entity.Body!.Rotation));
