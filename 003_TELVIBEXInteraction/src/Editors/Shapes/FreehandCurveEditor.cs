@@ -133,6 +133,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _HudElements.Fill(null!);
 
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             if (_SkewObbLines != null)
             {
                 foreach (var l in _SkewObbLines) if (l != null) Remove(l);
@@ -161,7 +162,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
         private void _Shape_ShapeChanged(Shape shape)
         {
-            if (shape == Entity) _UpdateActions();
+            if (shape == Entity)
+            {
+                if (_ScaleAction == null) _ShowActions();
+                else _UpdateActions();
+            }
         }
 
         #endregion
@@ -415,19 +420,19 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 args.DeltaSum * args.Direction.X * (_ScaleAxisReversed[1] ? -1 : 1),
                 args.DeltaSum * args.Direction.Y * (_ScaleAxisReversed[2] ? -1 : 1));
 
+            if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift))
+            {
+                // With Shift the anchor is the centre, so each side moves half the size change;
+                // doubling keeps the dragged edge under the cursor.
+                delta.Multiply(2.0);
+            }
+
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
                 // Snaps the resulting edge length rather than the delta. Example: w=10,
                 // delta.X=3.3, grid 1 gives t=13.3→13, so delta.X becomes 3.
                 if (delta.X != 0) { double t = w + delta.X; t = Maths.RoundToNearest(t, WorkspaceController.Workspace.GridStep); delta.X = t - w; }
                 if (delta.Y != 0) { double t = h + delta.Y; t = Maths.RoundToNearest(t, WorkspaceController.Workspace.GridStep); delta.Y = t - h; }
-            }
-
-            if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift))
-            {
-                // With Shift the anchor is the centre, so each side moves half the size change;
-                // doubling keeps the dragged edge under the cursor.
-                delta.Multiply(2.0);
             }
 
             // Avoid zero sizes; negative sizes mirror the shape.
@@ -442,8 +447,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (newW == 0) newW = 0.001;
             if (newH == 0) newH = 0.001;
 
-            var sx = newW / w;
-            var sy = newH / h;
+            var sx = w > 1e-9 ? newW / w : 1.0;
+            var sy = h > 1e-9 ? newH / h : 1.0;
 
             // Default: anchor on the opposite edge.
             double anchorU, anchorV;
@@ -1034,12 +1039,16 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
-                double newX = _StartPosition.X + deltaSum.X;
-                double newY = _StartPosition.Y + deltaSum.Y;
+                double newX = _StartPosition.X + args.DeltaSum.X;
+                double newY = _StartPosition.Y + args.DeltaSum.Y;
                 newX = Maths.RoundToNearest(newX, WorkspaceController.Workspace.GridStep);
                 newY = Maths.RoundToNearest(newY, WorkspaceController.Workspace.GridStep);
 
                 deltaSum = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
+                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                {
+                    deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
+                }
             }
 
             var finalDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
