@@ -13,9 +13,15 @@ namespace TELVIBEX.Occt
             // The message is converted to ANSI in unmanaged memory, so characters outside the
             // current code page may not survive.
             sbyte* unmanaged_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.tve(unmanaged_theMessage);
-            // Freed by hand because memory from StringToHGlobalAnsi is not collected by the GC.
-            Marshal.FreeHGlobal((IntPtr)unmanaged_theMessage);
+            try
+            {
+                Module1.tve(unmanaged_theMessage);
+            }
+            finally
+            {
+                // Freed by hand because memory from StringToHGlobalAnsi is not collected by the GC.
+                Marshal.FreeHGlobal((IntPtr)unmanaged_theMessage);
+            }
         }
 
         public static Geom2d_UndefinedDerivative CreateDowncasted(global::Geom2d_UndefinedDerivative* instance)
