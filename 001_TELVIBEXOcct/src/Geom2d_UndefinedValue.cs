@@ -13,9 +13,15 @@ namespace TELVIBEX.Occt
             // Converted to an ANSI copy in unmanaged memory; characters outside the current code
             // page may be altered.
             sbyte* unmanaged_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Module1.tur(unmanaged_theMessage);
-            // Memory from StringToHGlobalAnsi is outside the GC and must be freed explicitly.
-            Marshal.FreeHGlobal((IntPtr)unmanaged_theMessage);
+            try
+            {
+                Module1.tur(unmanaged_theMessage);
+            }
+            finally
+            {
+                // Memory from StringToHGlobalAnsi is outside the GC and must be freed explicitly.
+                Marshal.FreeHGlobal((IntPtr)unmanaged_theMessage);
+            }
         }
 
         public static Geom2d_UndefinedValue CreateDowncasted(global::Geom2d_UndefinedValue* instance)
