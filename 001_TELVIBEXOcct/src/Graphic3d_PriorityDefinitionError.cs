@@ -15,8 +15,14 @@ namespace TELVIBEX.Occt
             // A null message reaches native code as a null pointer. Characters outside the ANSI
             // code page are replaced, and the copy is freed after the native call.
             sbyte* __marshal_theMessage = (sbyte*)(void*)global::System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-            global::Module1.wkt(__marshal_theMessage);
-            global::System.Runtime.InteropServices.Marshal.FreeHGlobal((global::System.IntPtr)__marshal_theMessage);
+            try
+            {
+                global::Module1.wkt(__marshal_theMessage);
+            }
+            finally
+            {
+                global::System.Runtime.InteropServices.Marshal.FreeHGlobal((global::System.IntPtr)__marshal_theMessage);
+            }
         }
 
         public static new unsafe Graphic3d_PriorityDefinitionError CreateDowncasted(global::Graphic3d_PriorityDefinitionError* instance)
