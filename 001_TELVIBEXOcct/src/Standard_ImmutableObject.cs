@@ -26,10 +26,16 @@ namespace TELVIBEX.Occt
             unsafe
             {
                 // The message exists in unmanaged ANSI memory only for the native call and is
-                // freed once the call returns. A null message is passed as a null pointer.
+                // freed once the call returns or throws. A null message is passed as a null pointer.
                 var __arg0 = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-                Module1.abpk(__arg0);
-                Marshal.FreeHGlobal((IntPtr)__arg0);
+                try
+                {
+                    Module1.abpk(__arg0);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal((IntPtr)__arg0);
+                }
             }
         }
 
