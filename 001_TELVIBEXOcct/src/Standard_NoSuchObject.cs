@@ -27,8 +27,14 @@ namespace TELVIBEX.Occt
         {
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Standard_NoSuchObject_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_NoSuchObject_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
