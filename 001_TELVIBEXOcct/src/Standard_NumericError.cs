@@ -32,8 +32,14 @@ namespace TELVIBEX.Occt
         {
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Standard_NumericError_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_NumericError_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
@@ -86,8 +92,14 @@ namespace TELVIBEX.Occt
         {
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Standard_DivideByZero_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_DivideByZero_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
