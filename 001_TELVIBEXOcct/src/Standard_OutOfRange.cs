@@ -36,8 +36,14 @@ namespace TELVIBEX.Occt
         {
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Standard_OutOfRange_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_OutOfRange_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
