@@ -25,11 +25,17 @@ namespace TELVIBEX.Occt
         {
             unsafe
             {
-                // The message is copied to unmanaged ANSI memory and freed once the call returns.
+                // The message is copied to unmanaged ANSI memory and freed once the call returns or throws.
                 // A null message becomes a null pointer.
                 var __arg0 = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-                Module1.abmi(__arg0);
-                Marshal.FreeHGlobal((IntPtr)__arg0);
+                try
+                {
+                    Module1.abmi(__arg0);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal((IntPtr)__arg0);
+                }
             }
         }
 
