@@ -33,8 +33,14 @@ namespace TELVIBEX.Occt
         {
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
-            Standard_ProgramError_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_ProgramError_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
@@ -82,8 +88,14 @@ namespace TELVIBEX.Occt
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
             // Raises the out-of-memory kind, not the general program error.
-            Standard_OutOfMemory_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_OutOfMemory_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
@@ -119,8 +131,14 @@ namespace TELVIBEX.Occt
             
             sbyte* __marshaled_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
             // Raises the not-implemented kind, not the general program error.
-            Standard_NotImplemented_Raise(__marshaled_theMessage);
-            Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            try
+            {
+                Standard_NotImplemented_Raise(__marshaled_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)__marshaled_theMessage);
+            }
         }
         
         
