@@ -23,8 +23,14 @@ namespace TELVIBEX.Occt
             sbyte* local_theMessage;
             local_theMessage = (sbyte*)Marshal.StringToHGlobalAnsi(theMessage);
             // Same ANSI marshalling as the other Raise methods, but the native call is abuh.
-            global::Module1.abuh(local_theMessage);
-            Marshal.FreeHGlobal((IntPtr)local_theMessage);
+            try
+            {
+                global::Module1.abuh(local_theMessage);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal((IntPtr)local_theMessage);
+            }
         }
 
         public static new unsafe global::TELVIBEX.Occt.Standard_RangeError CreateDowncasted(
