@@ -291,8 +291,14 @@ namespace TELVIBEX {
 		        // The message is copied into unmanaged ANSI memory for the native call and freed
 		        // after that call returns.
 		        sbyte* pAnsiString = (sbyte*) (void*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-		        global::Module1.TopoDS_FrozenShape_Raise_1(pAnsiString);
-		        System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
+		        try
+		        {
+		            global::Module1.TopoDS_FrozenShape_Raise_1(pAnsiString);
+		        }
+		        finally
+		        {
+		            System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
+		        }
 		    }
 
 		    public static unsafe Occt.TopoDS_FrozenShape CreateDowncasted(global::TopoDS_FrozenShape * instance)
@@ -321,8 +327,14 @@ namespace TELVIBEX {
 		    public static unsafe void Raise(string theMessage)
 		    {
 		        sbyte* pAnsiString = (sbyte*) (void*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-		        global::Module1.TopoDS_LockedShape_Raise_1(pAnsiString);
-		        System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
+		        try
+		        {
+		            global::Module1.TopoDS_LockedShape_Raise_1(pAnsiString);
+		        }
+		        finally
+		        {
+		            System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
+		        }
 		    }
 
 		    public static unsafe Occt.TopoDS_LockedShape CreateDowncasted(global::TopoDS_LockedShape * instance)
@@ -349,8 +361,14 @@ namespace TELVIBEX {
 		    public static unsafe void Raise(string theMessage)
 		    {
 		        sbyte* pAnsiString = (sbyte*) (void*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(theMessage);
-		        global::Module1.TopoDS_UnCompatibleShapes_Raise_1(pAnsiString);
-		        System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
+		        try
+		        {
+		            global::Module1.TopoDS_UnCompatibleShapes_Raise_1(pAnsiString);
+		        }
+		        finally
+		        {
+		            System.Runtime.InteropServices.Marshal.FreeHGlobal((nint) (void*) pAnsiString);
+		        }
 		    }
 
 		    public static unsafe Occt.TopoDS_UnCompatibleShapes CreateDowncasted(global::TopoDS_UnCompatibleShapes * instance)
