@@ -46,8 +46,9 @@ namespace TELVIBEX.Occt
         public string TextureFile()
         {
             sbyte* file = *(sbyte**)((nint)_NativeInstance + 444);
+            var result = new string(file);
             System.GC.KeepAlive(this);
-            return new string(file);
+            return result;
         }
 
         public void UpdateAttributes()
