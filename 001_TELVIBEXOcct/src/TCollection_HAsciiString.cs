@@ -225,8 +225,9 @@ public sealed class TCollection_HAsciiString : Standard_Transient
         // new string(sbyte*) copies bytes up to the first NUL, so the returned string does not
         // follow later edits.
         int intPtr = *(int*)((nint)_NativeInstance + 8);
+        var result = new string((sbyte*)intPtr);
         GC.KeepAlive(this);
-        return new string((sbyte*)intPtr);
+        return result;
     }
 
     public unsafe void Trunc(int ahowmany)
