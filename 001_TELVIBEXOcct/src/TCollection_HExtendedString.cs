@@ -82,10 +82,11 @@ public sealed unsafe class TCollection_HExtendedString : Standard_Transient
         // Unlike the other members, this passes a pointer 8 bytes into the native object, typed as
         // an extended string, rather than the object pointer itself.
         var ret = NativeMethods.ToExtString_((global::TCollection_ExtendedString*)((global::TCollection_ExtendedString*)((byte*)_NativeInstance + 8)));
-        GC.KeepAlive(this);
         // Copies up to the first null character into a managed string that does not depend on the
         // native buffer.
-        return new string(ret);
+        var str = new string(ret);
+        GC.KeepAlive(this);
+        return str;
     }
     /// @brief This method truncates the Extended String me at the position ahowmany.<br>
     /// That is, all the characters after ahowmany are suppressed. This method is useful to shorten the character string.
