@@ -98,4 +98,13 @@ public class ValueTypesTests
         Near(new Pnt(7, 11, 9), new Pnt(1, 0, 0).Transformed(t));
         Near(new Pnt(1, 0, 0), new Pnt(7, 11, 9).Transformed(t.Inverted()));
     }
+
+    [Fact]
+    public void ApproximateGammaFollowsTheSrgbCurve()
+    {
+        // The 2.2 power approximations stay near the sRGB curve: linear 0.5 encodes to about 0.73.
+        var srgb = global::TELVIBEX.Occt.Quantity_Color.Convert_LinearRGB_To_sRGB(0.5);
+        Assert.True(Math.Abs(global::TELVIBEX.Occt.Quantity_Color.Convert_LinearRGB_To_sRGB_approx22(0.5f) - srgb) < 0.02);
+        Assert.True(Math.Abs(global::TELVIBEX.Occt.Quantity_Color.Convert_sRGB_To_LinearRGB_approx22((float)srgb) - 0.5) < 0.02);
+    }
 }
