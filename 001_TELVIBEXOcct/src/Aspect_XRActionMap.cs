@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
             Module1.oyy(retVal, ret);
             GC.KeepAlive(this);
             // A null allocation yields null, not a wrapper.
-            return retVal == null ? null : new Aspect_XRActionMap(retVal);
+            return retVal == null ? null : new Aspect_XRActionMap(retVal, true);
         }
 
         public unsafe void ReSize(Int32 N)
