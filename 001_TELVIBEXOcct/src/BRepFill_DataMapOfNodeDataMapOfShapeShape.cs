@@ -16,6 +16,10 @@ namespace TELVIBEX.Occt
         {
         }
 
+        private unsafe BRepFill_DataMapOfNodeDataMapOfShapeShape(NativeDataMap* nativeInstance, bool ownsInstance) : base(nativeInstance, ownsInstance)
+        {
+        }
+
         public unsafe new NativeDataMap* NativeInstance
         {
             get
@@ -57,8 +61,8 @@ namespace TELVIBEX.Occt
             NativeDataMap* value = Module1.kpo(_NativeInstance, theOther._NativeInstance);
             Module1.kpo(created, value);
             GC.KeepAlive(this);
-            // The result does not own the new map, and it is null when no storage came back.
-            return created != null ? new BRepFill_DataMapOfNodeDataMapOfShapeShape(created) : null;
+            // The result owns the new map, and it is null when no storage came back.
+            return created != null ? new BRepFill_DataMapOfNodeDataMapOfShapeShape(created, true) : null;
         }
 
         public unsafe void ReSize(int N)
