@@ -105,7 +105,7 @@ public sealed unsafe class BRepFill_DataMapOfShapeDataMapOfShapeListOfShape : Na
         GC.KeepAlive(this);
         TopTools_DataMapOfShapeListOfShape __result0;
         if (copy == null) __result0 = null;
-        else __result0 = new TopTools_DataMapOfShapeListOfShape(copy);
+        else __result0 = new TopTools_DataMapOfShapeListOfShape(copy, true);
         return __result0;
     }
 
@@ -168,7 +168,7 @@ public sealed unsafe class BRepFill_DataMapOfShapeDataMapOfShapeListOfShape : Na
             GC.KeepAlive(this);
             TopTools_DataMapOfShapeListOfShape __result0;
             if (copy == null) __result0 = null;
-            else __result0 = new TopTools_DataMapOfShapeListOfShape(copy);
+            else __result0 = new TopTools_DataMapOfShapeListOfShape(copy, true);
             return __result0;
         }
     }
