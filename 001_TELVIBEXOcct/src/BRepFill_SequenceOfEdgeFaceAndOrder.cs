@@ -188,7 +188,7 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             // The returned wrapper owns its own allocation and points at different memory than the
             // stored first element.
-            return new BRepFill_EdgeFaceAndOrder(result_nativeInstance);
+            return new BRepFill_EdgeFaceAndOrder(result_nativeInstance, true);
         }
         
         /// <summary>
@@ -206,7 +206,7 @@ namespace TELVIBEX.Occt
             *(int*)((long)result_nativeInstance + 24) = *(int*)((long)__result__ + 24);
             
             GC.KeepAlive(this);
-            return new BRepFill_EdgeFaceAndOrder(result_nativeInstance);
+            return new BRepFill_EdgeFaceAndOrder(result_nativeInstance, true);
         }
         
         /// <summary>
@@ -224,7 +224,7 @@ namespace TELVIBEX.Occt
             *(int*)((long)result_nativeInstance + 24) = *(int*)((long)__result__ + 24);
             
             GC.KeepAlive(this);
-            return new BRepFill_EdgeFaceAndOrder(result_nativeInstance);
+            return new BRepFill_EdgeFaceAndOrder(result_nativeInstance, true);
         }
         
         /// <summary>
@@ -314,7 +314,7 @@ namespace TELVIBEX.Occt
                 *(int*)((long)result_nativeInstance + 24) = *(int*)((long)__result__ + 24);
                 
                 GC.KeepAlive(this);
-                return new BRepFill_EdgeFaceAndOrder(result_nativeInstance);
+                return new BRepFill_EdgeFaceAndOrder(result_nativeInstance, true);
             }
             
             [return: MarshalAs(UnmanagedType.U1)]
