@@ -180,7 +180,7 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             // The returned wrapper holds the freshly allocated copy, not a pointer into the
             // sequence.
-            return new BRepFill_FaceAndOrder(__retval);
+            return new BRepFill_FaceAndOrder(__retval, true);
         }
 
         public unsafe BRepFill_FaceAndOrder ChangeLast()
@@ -214,7 +214,7 @@ namespace TELVIBEX.Occt
             Module1.ShapeAssign((global::TopoDS_Shape*) __ret, (global::TopoDS_Shape*) __ret1);
             *(int*) ((IntPtr) (void*) __retval + 12) = *(int*) ((IntPtr) (void*) __ret1 + 12);
             GC.KeepAlive(this);
-            return new BRepFill_FaceAndOrder(__retval);
+            return new BRepFill_FaceAndOrder(__retval, true);
         }
 
         public unsafe BRepFill_FaceAndOrder ChangeValue(int @theIndex)
@@ -248,7 +248,7 @@ namespace TELVIBEX.Occt
             Module1.ShapeAssign((global::TopoDS_Shape*) __ret, (global::TopoDS_Shape*) __ret1);
             *(int*) ((IntPtr) (void*) __retval + 12) = *(int*) ((IntPtr) (void*) __ret1 + 12);
             GC.KeepAlive(this);
-            return new BRepFill_FaceAndOrder(__retval);
+            return new BRepFill_FaceAndOrder(__retval, true);
         }
 
         public unsafe void SetValue(int @theIndex, BRepFill_FaceAndOrder @theItem)
@@ -360,7 +360,7 @@ namespace TELVIBEX.Occt
                 Module1.ShapeAssign((global::TopoDS_Shape*) __ret, (global::TopoDS_Shape*) __ret1);
                 *(int*) ((IntPtr) (void*) __retval + 12) = *(int*) ((IntPtr) (void*) __ret1 + 12);
                 GC.KeepAlive(this);
-                return new BRepFill_FaceAndOrder(__retval);
+                return new BRepFill_FaceAndOrder(__retval, true);
             }
 
             [return: MarshalAs(UnmanagedType.U1)]
