@@ -244,7 +244,7 @@ namespace TELVIBEX.Occt
             }
             Module1.auoz(__new_return_value, (global::Graphic3d_RenderingParams*) ((nint) _NativeInstance + 12));
             System.GC.KeepAlive(this);
-            var __ret = __new_return_value == null ? null : new Graphic3d_RenderingParams(__new_return_value);
+            var __ret = __new_return_value == null ? null : new Graphic3d_RenderingParams(__new_return_value, true);
             return __ret;
         }
 
