@@ -52,8 +52,8 @@ namespace TELVIBEX.Occt
             // Passes the new object together with the address 88 bytes into this classifier's
             // native memory.
             Module1.jwp(native, (global::BRepClass3d_Intersector3d *) ((byte *)_NativeInstance + 88)); global::System.GC.KeepAlive(this);
-            // Each call returns a new wrapper over a newly allocated native object.
-            return native != null ? new BRepClass3d_Intersector3d(native) : null;
+            // Each call returns a new wrapper that owns a newly allocated native object.
+            return native != null ? new BRepClass3d_Intersector3d(ref *native) : null;
         }
         public unsafe TopAbs_State State()
         {
