@@ -117,7 +117,7 @@ namespace TELVIBEX.Occt
                         Module1.delete((void*)nativeInstance, 8u);
                     }
                 }
-                return new TColStd_ListOfInteger.Iterator(iteratorPtr);
+                return new TColStd_ListOfInteger.Iterator((System.IntPtr)iteratorPtr);
             }
         }
 
