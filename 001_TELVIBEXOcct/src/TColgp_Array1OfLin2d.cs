@@ -15,7 +15,7 @@ namespace TELVIBEX.Occt
 		    var __copy = (global::gp_Lin2d*)Module1.@new(32u);
 		    Buffer.MemoryCopy(__item, __copy, 32, 32);
 		    GC.KeepAlive(this);
-		    return new gp_Lin2d(__copy);
+		    return new gp_Lin2d((IntPtr)__copy);
 		}
 
 		/// <summary>
