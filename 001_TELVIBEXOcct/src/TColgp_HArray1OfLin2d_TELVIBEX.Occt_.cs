@@ -23,7 +23,7 @@ public sealed class TColgp_HArray1OfLin2d : Standard_Transient, IGpLin2dList
         var __copy = (global::gp_Lin2d*)Module1.@new(32u);
         Buffer.MemoryCopy(__item, __copy, 32, 32);
         GC.KeepAlive(this);
-        return new gp_Lin2d(__copy);
+        return new gp_Lin2d((IntPtr)__copy);
     }
 
     /// <summary>
