@@ -270,7 +270,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (RectangleText != null) RectangleText.PropertyChanged -= _RectangleText_PropertyChanged;
             RectangleText = null;
             if (InteractiveContext.Current is { } ctx) ctx.PropertyChanged -= _Context_PropertyChanged;
-            _UpdateWorkspaceSubscription();
+            if (_TargetWorkspace != null) _TargetWorkspace.PropertyChanged -= _Workspace_PropertyChanged;
+            _TargetWorkspace = null;
         }
 
         private void _EmbeddedBody_ApplyRequested(object? sender, EventArgs e) => ApplyPendingChanges();
