@@ -277,7 +277,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             {
                 ctx.PropertyChanged -= _Context_PropertyChanged;
             }
-            _UpdateWorkspaceSubscription();
+            if (_TargetWorkspace != null)
+                _TargetWorkspace.PropertyChanged -= _Workspace_PropertyChanged;
+            _TargetWorkspace = null;
         }
 
         private void _Context_PropertyChanged(object sender, PropertyChangedEventArgs e)
