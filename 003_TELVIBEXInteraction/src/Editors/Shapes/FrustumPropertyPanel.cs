@@ -19,6 +19,8 @@ public partial class FrustumPropertyPanel
         private set;
     }
 
+    private INotifyPropertyChanged? _SubscribedBody;
+
     /// <summary>
     /// 获取或设置圆台中心在世界坐标系中的 X 坐标。
     /// </summary>
@@ -119,6 +121,7 @@ public partial class FrustumPropertyPanel
             if (Frustum.Body != null)
             {
                 Frustum.Body.PropertyChanged += _Body_PropertyChanged;
+                _SubscribedBody = Frustum.Body;
             }
         }
 
@@ -137,7 +140,10 @@ public partial class FrustumPropertyPanel
         }
         else if (e.PropertyName == nameof(Frustum.Body))
         {
-            if (Frustum!.Body != null)
+            if (_SubscribedBody != null)
+                _SubscribedBody.PropertyChanged -= _Body_PropertyChanged;
+            _SubscribedBody = Frustum!.Body;
+            if (Frustum.Body != null)
             {
                 // Removing the handler first keeps it from being attached twice to the same body.
                 Frustum.Body.PropertyChanged -= _Body_PropertyChanged;
@@ -167,9 +173,10 @@ public partial class FrustumPropertyPanel
         if (Frustum != null)
         {
             Frustum.PropertyChanged -= _Frustum_PropertyChanged;
-            if (Frustum.Body != null)
+            if (_SubscribedBody != null)
             {
-                Frustum.Body.PropertyChanged -= _Body_PropertyChanged;
+                _SubscribedBody.PropertyChanged -= _Body_PropertyChanged;
+                _SubscribedBody = null;
             }
         }
     }
