@@ -13,6 +13,8 @@ public partial class PolygonalFrustumPropertyPanel : Panels.PropertyPanel
 {
     public PolygonalFrustum PolygonalFrustum { get; private set; }
 
+    private INotifyPropertyChanged _SubscribedBody;
+
     /// <summary>
     /// The local centre on the base plane, mapped to world space by the body transformation.
     /// </summary>
@@ -106,6 +108,7 @@ public partial class PolygonalFrustumPropertyPanel : Panels.PropertyPanel
             if (PolygonalFrustum.Body != null)
             {
                 PolygonalFrustum.Body.PropertyChanged += _Body_PropertyChanged;
+                _SubscribedBody = PolygonalFrustum.Body;
             }
         }
 
@@ -124,6 +127,9 @@ public partial class PolygonalFrustumPropertyPanel : Panels.PropertyPanel
         }
         else if (e.PropertyName == nameof(PolygonalFrustum.Body))
         {
+            if (_SubscribedBody != null)
+                _SubscribedBody.PropertyChanged -= _Body_PropertyChanged;
+            _SubscribedBody = PolygonalFrustum.Body;
             if (PolygonalFrustum.Body != null)
             {
                 // Removing before adding ensures that repeated Body notifications never attach the
@@ -155,9 +161,10 @@ public partial class PolygonalFrustumPropertyPanel : Panels.PropertyPanel
         if (PolygonalFrustum != null)
         {
             PolygonalFrustum.PropertyChanged -= _PolygonalFrustum_PropertyChanged;
-            if (PolygonalFrustum.Body != null)
+            if (_SubscribedBody != null)
             {
-                PolygonalFrustum.Body.PropertyChanged -= _Body_PropertyChanged;
+                _SubscribedBody.PropertyChanged -= _Body_PropertyChanged;
+                _SubscribedBody = null;
             }
         }
     }
