@@ -60,7 +60,9 @@ public class CreateBarCodeTool : Tool
     {
         if (_VisualShape != null)
         {
-            WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
+            // A ghost is not the workspace's visual of the body, which a committed body keeps.
+            if (!_IsTemporaryVisual)
+                WorkspaceController.VisualObjects.Remove(_VisualShape.Entity);
             _VisualShape.Remove();
             _VisualShape = null;
         }
