@@ -315,6 +315,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeObject()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// Leaves the pointer null, so there is nothing to release until one is set.
         /// </summary>
