@@ -97,6 +97,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeListArrayBase()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// No native block yet, so a later release finds nothing to delete.
         /// </summary>
@@ -196,6 +201,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeHandleBase()
+        {
+            Dispose(false);
         }
 
         protected enum InitMode
