@@ -42,6 +42,11 @@ public abstract unsafe class NativeWrapper3: IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~NativeWrapper3()
+    {
+        Dispose(false);
+    }
     
     /// <summary>
     /// Starts with no native object and with ownership on, so a pointer stored later is freed on
