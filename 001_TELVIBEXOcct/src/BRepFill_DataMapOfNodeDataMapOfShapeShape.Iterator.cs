@@ -92,6 +92,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeDataMapIteratorBase2()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
