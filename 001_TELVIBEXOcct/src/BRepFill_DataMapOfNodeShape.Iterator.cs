@@ -91,6 +91,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeNodeMapIteratorBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
