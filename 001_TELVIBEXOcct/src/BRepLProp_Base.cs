@@ -118,6 +118,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~BRepLPropHandle()
+        {
+            Dispose(false);
+        }
     }
 
     /// <summary>
