@@ -131,6 +131,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~BRepLibBase()
+        {
+            this.Dispose(false);
+        }
 
         public enum InitMode
         {
