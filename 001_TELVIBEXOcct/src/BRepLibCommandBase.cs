@@ -112,6 +112,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~BRepLibCommandBase()
+        {
+            this.Dispose(false);
+        }
 
         public enum InitMode
         {
