@@ -132,6 +132,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~PointCloudShapeHandle()
+        {
+            Dispose(false);
+        }
     }
 
     /// <summary>
