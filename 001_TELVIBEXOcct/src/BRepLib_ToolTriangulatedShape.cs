@@ -113,6 +113,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~ToolTriangulatedShapeHandle()
+        {
+            Dispose(false);
+        }
     }
 
     /// <summary>
