@@ -97,6 +97,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~ValidateEdgeHandle()
+        {
+            Dispose(false);
+        }
     }
 
     /// <summary>
