@@ -123,6 +123,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeObject8()
+        {
+            this.Dispose(false);
+        }
         
         /// <summary>
         /// Creates a wrapper with no native object; IsDisposed returns true until a pointer is
