@@ -369,6 +369,11 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+
+        ~NativeHandleBase6()
+        {
+            Dispose(false);
+        }
         
         public enum InitMode
         {
@@ -477,6 +482,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
+        }
+
+        ~NativeClass2dBase()
+        {
+            Dispose(false);
         }
         
         public enum InitMode
@@ -604,6 +614,11 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+
+        ~ElCLibBase()
+        {
+            Dispose(false);
+        }
         
         public enum InitMode
         {
@@ -719,6 +734,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
+        }
+
+        ~ElSLibBase()
+        {
+            Dispose(false);
         }
         
         public enum InitMode
@@ -1018,6 +1038,11 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+
+        ~GceRootBase()
+        {
+            Dispose(false);
+        }
         
         public enum InitMode
         {
@@ -1272,6 +1297,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
+        }
+
+        ~GceMakeMirrorBase()
+        {
+            Dispose(false);
         }
         
         public enum InitMode
