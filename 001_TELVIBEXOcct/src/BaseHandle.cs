@@ -91,6 +91,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeSequenceBase()
+        {
+            Dispose(false);
+        }
+
         protected enum InitMode
         {
             Uninitialized = 0,
@@ -179,6 +184,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeTransientArrayBase()
+        {
+            Dispose(false);
         }
 
         /// <summary>
@@ -280,6 +290,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeMapBase()
+        {
+            Dispose(false);
         }
 
         protected enum InitMode
