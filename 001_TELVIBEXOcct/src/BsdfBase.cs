@@ -84,4 +84,9 @@ public abstract unsafe partial class BsdfBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~BsdfBase()
+    {
+        Dispose(false);
+    }
 }
