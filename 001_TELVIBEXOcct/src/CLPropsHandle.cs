@@ -111,5 +111,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~CLPropsHandle()
+        {
+            Dispose(false);
+        }
     }
 }
