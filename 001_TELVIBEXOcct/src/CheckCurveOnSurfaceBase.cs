@@ -125,6 +125,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~CheckCurveOnSurfaceBase()
+        {
+            this.Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0,
