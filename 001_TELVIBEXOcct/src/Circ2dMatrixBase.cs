@@ -58,6 +58,10 @@ namespace TELVIBEX.Occt
             // Holds the wrapper alive through the end of Dispose.
             GC.KeepAlive(this);
         }
+        ~Circ2dMatrixBase()
+        {
+            Dispose(false);
+        }
         /// <summary>
         /// Creates an empty wrapper that counts as disposed until a native grid is attached. That
         /// grid is then owned.
