@@ -57,6 +57,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~DirMatrixBase()
+        {
+            Dispose(false);
+        }
         /// <summary>
         /// No native grid yet; the wrapper reports disposed until one is set, and will own it.
         /// </summary>
