@@ -112,6 +112,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~EPCNativeBase()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe EPCNativeBase(EPCNativeBase.InitMode init)
 	    {
 	        _NativeInstance = null;
