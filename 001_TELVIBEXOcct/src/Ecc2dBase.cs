@@ -90,6 +90,11 @@ public abstract class Ecc2dBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~Ecc2dBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	/// <summary>
 	/// Leaves no native object, so IsDisposed is true until one is assigned.
 	/// </summary>
