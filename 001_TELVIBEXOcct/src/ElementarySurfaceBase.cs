@@ -101,5 +101,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~ElementarySurfaceBase()
+        {
+            Dispose(false);
+        }
     }
 }
