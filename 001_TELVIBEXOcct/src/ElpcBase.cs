@@ -91,6 +91,11 @@ public abstract class ElpcBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~ElpcBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	public unsafe ElpcBase(InitMode init)
 	{
 		_NativeInstance = null;
