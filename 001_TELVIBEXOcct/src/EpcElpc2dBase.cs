@@ -91,6 +91,11 @@ public abstract class EpcElpc2dBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~EpcElpc2dBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	public unsafe EpcElpc2dBase(InitMode init)
 	{
 		_NativeInstance = null;
