@@ -91,6 +91,11 @@ public abstract class EpcElpcBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~EpcElpcBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	public unsafe EpcElpcBase(InitMode init)
 	{
 		_NativeInstance = null;
