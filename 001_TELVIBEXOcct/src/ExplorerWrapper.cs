@@ -198,5 +198,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+
+        ~ExplorerWrapper()
+        {
+            this.Dispose(false);
+        }
     }
 }
