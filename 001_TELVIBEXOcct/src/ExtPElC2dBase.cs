@@ -88,6 +88,11 @@ public abstract class ExtPElC2dBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~ExtPElC2dBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	public unsafe ExtPElC2dBase(InitMode init)
 	{
 		_NativeInstance = null;
