@@ -88,6 +88,11 @@ public abstract class ExtPElCBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~ExtPElCBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	public unsafe ExtPElCBase(InitMode init)
 	{
 		_NativeInstance = null;
