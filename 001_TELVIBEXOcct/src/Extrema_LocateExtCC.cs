@@ -101,6 +101,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeObjectBase18()
+        {
+            Dispose(false);
+        }
         
         /// <summary>
         /// Leaves the pointer null, so IsDisposed reports true until a native instance is assigned.
