@@ -115,6 +115,10 @@ namespace TELVIBEX.Occt
 			GC.SuppressFinalize(this);
 			GC.KeepAlive(this);
 		}
+		~PipeNativeBase()
+		{
+			Dispose(disposing: false);
+		}
 	}
 
 	public sealed class BRepFill_Pipe : PipeNativeBase
@@ -257,6 +261,11 @@ namespace TELVIBEX.Occt
 			Dispose(disposing: true);
 			GC.SuppressFinalize(this);
 			GC.KeepAlive(this);
+		}
+
+		~SectionNativeBase()
+		{
+			Dispose(disposing: false);
 		}
 	}
 
@@ -688,6 +697,11 @@ namespace TELVIBEX.Occt
 			GC.SuppressFinalize(this);
 			GC.KeepAlive(this);
 		}
+
+		~SectionPlacementNativeBase()
+		{
+			Dispose(disposing: false);
+		}
 	}
 
 	public sealed class BRepFill_SectionPlacement : SectionPlacementNativeBase
@@ -812,6 +826,11 @@ namespace TELVIBEX.Occt
 			Dispose(disposing: true);
 			GC.SuppressFinalize(this);
 			GC.KeepAlive(this);
+		}
+
+		~TrimShellCornerNativeBase()
+		{
+			Dispose(disposing: false);
 		}
 	}
 
@@ -945,6 +964,11 @@ namespace TELVIBEX.Occt
 			Dispose(disposing: true);
 			GC.SuppressFinalize(this);
 			GC.KeepAlive(this);
+		}
+
+		~TrimSurfaceToolNativeBase()
+		{
+			Dispose(disposing: false);
 		}
 	}
 
