@@ -84,4 +84,9 @@ public abstract unsafe partial class FresnelBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~FresnelBase()
+    {
+        Dispose(false);
+    }
 }
