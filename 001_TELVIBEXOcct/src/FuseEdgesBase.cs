@@ -130,6 +130,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~FuseEdgesBase()
+        {
+            this.Dispose(false);
+        }
 
         public enum InitMode
         {
