@@ -99,5 +99,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~GridPolynomialBase()
+        {
+            Dispose(false);
+        }
     }
 }
