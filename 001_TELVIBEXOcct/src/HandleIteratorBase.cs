@@ -92,4 +92,9 @@ public abstract class HandleIteratorBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~HandleIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
 }
