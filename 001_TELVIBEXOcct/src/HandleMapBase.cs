@@ -84,4 +84,9 @@ public abstract partial class HandleMapBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~HandleMapBase()
+	{
+		Dispose(disposing: false);
+	}
 }
