@@ -102,6 +102,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerListMapHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerListMapHandle(InitMode init)
         {
             _NativeInstance = null;
