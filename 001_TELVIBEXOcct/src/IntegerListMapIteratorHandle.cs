@@ -114,6 +114,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerListMapIteratorHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerListMapIteratorHandle(InitMode init)
         {
             _NativeInstance = null;
