@@ -102,6 +102,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerOpaqueMapHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerOpaqueMapHandle(InitMode init)
         {
             _NativeInstance = null;
