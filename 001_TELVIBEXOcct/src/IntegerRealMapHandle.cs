@@ -102,6 +102,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerRealMapHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerRealMapHandle(InitMode init)
         {
             _NativeInstance = null;
