@@ -113,6 +113,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerRealMapIteratorHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerRealMapIteratorHandle(InitMode init)
         {
             _NativeInstance = null;
