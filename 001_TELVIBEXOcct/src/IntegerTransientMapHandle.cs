@@ -102,6 +102,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerTransientMapHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerTransientMapHandle(InitMode init)
         {
             _NativeInstance = null;
