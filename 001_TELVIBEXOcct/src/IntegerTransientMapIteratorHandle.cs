@@ -114,6 +114,11 @@ namespace TELVIBEX.Occt
             System.GC.KeepAlive(this);
         }
 
+        ~IntegerTransientMapIteratorHandle()
+        {
+            Dispose(false);
+        }
+
         public IntegerTransientMapIteratorHandle(InitMode init)
         {
             _NativeInstance = null;
