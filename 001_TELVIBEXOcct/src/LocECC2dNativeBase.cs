@@ -107,6 +107,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~LocECC2dNativeBase()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe LocECC2dNativeBase(LocECC2dNativeBase.InitMode init)
 	    {
 	        _NativeInstance = null;
