@@ -107,6 +107,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~LocECCNativeBase()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe LocECCNativeBase(LocECCNativeBase.InitMode init)
 	    {
 	        _NativeInstance = null;
