@@ -112,6 +112,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~LocEPC2dNativeBase()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe LocEPC2dNativeBase(LocEPC2dNativeBase.InitMode init)
 	    {
 	        _NativeInstance = null;
