@@ -106,6 +106,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~LocateExtPC2dNativeBase()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe LocateExtPC2dNativeBase(LocateExtPC2dNativeBase.InitMode init)
 	    {
 	        _NativeInstance = null;
