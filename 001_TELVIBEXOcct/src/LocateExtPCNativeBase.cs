@@ -106,6 +106,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~LocateExtPCNativeBase()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe LocateExtPCNativeBase(LocateExtPCNativeBase.InitMode init)
 	    {
 	        _NativeInstance = null;
