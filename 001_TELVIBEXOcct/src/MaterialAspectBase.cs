@@ -86,4 +86,9 @@ public abstract unsafe partial class MaterialAspectBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~MaterialAspectBase()
+    {
+        Dispose(false);
+    }
 }
