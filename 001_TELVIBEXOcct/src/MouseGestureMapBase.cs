@@ -41,6 +41,10 @@ public abstract partial class MouseGestureMapBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+	~MouseGestureMapBase()
+	{
+		Dispose(disposing: false);
+	}
 
 	//
 	// Summary:
