@@ -55,6 +55,10 @@ public abstract class MouseGestureMapIteratorBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+	~MouseGestureMapIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
 
 	//
 	// Summary:
