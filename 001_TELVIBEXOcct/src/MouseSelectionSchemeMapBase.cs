@@ -42,6 +42,10 @@ public abstract partial class MouseSelectionSchemeMapBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+	~MouseSelectionSchemeMapBase()
+	{
+		Dispose(disposing: false);
+	}
 
 	//
 	// Summary:
