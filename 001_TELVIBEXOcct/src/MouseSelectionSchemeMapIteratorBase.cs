@@ -56,6 +56,10 @@ public abstract class MouseSelectionSchemeMapIteratorBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+	~MouseSelectionSchemeMapIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
 
 	//
 	// Summary:
