@@ -109,6 +109,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeMapBase5()
+        {
+            Dispose(false);
+        }
         #endregion
     }
 
@@ -219,6 +223,10 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+        ~NativeMapIteratorBase5()
+        {
+            Dispose(false);
         }
         #endregion
     }
