@@ -92,6 +92,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeNodeSetIteratorBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
