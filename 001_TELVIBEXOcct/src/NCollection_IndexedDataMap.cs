@@ -67,6 +67,10 @@ public abstract unsafe partial class NativeTransientMapBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~NativeTransientMapBase()
+    {
+        Dispose(disposing: false);
+    }
     /// <summary>
     /// Leaves the pointer null, and the object reports IsDisposed until an instance is set.
     /// </summary>
@@ -145,6 +149,10 @@ public abstract unsafe class NativeTransientMapIteratorBase : IDisposable
         Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+    ~NativeTransientMapIteratorBase()
+    {
+        Dispose(disposing: false);
     }
     public NativeTransientMapIteratorBase(InitMode init)
     {
