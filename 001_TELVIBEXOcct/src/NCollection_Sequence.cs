@@ -65,6 +65,10 @@ public abstract unsafe partial class NativeSequenceBase2 : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~NativeSequenceBase2()
+    {
+        Dispose(disposing: false);
+    }
     public NativeSequenceBase2(InitMode init)
     {
         _NativeInstance = null;
@@ -140,6 +144,10 @@ public abstract unsafe class NativeSequenceIteratorBase : IDisposable
         Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+    ~NativeSequenceIteratorBase()
+    {
+        Dispose(disposing: false);
     }
     /// <summary>
     /// Leaves the pointer null, and the object reports IsDisposed until an instance is set.
