@@ -97,6 +97,11 @@ public abstract partial class NativeArray2Base3 : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeArray2Base3()
+	{
+		Dispose(disposing: false);
+	}
+
 	/// <summary>
 	/// Creates a wrapper with no native instance. IsDisposed reports true until one is assigned.
 	/// </summary>
