@@ -80,6 +80,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeArray2Base4()
+        {
+            Dispose(disposing: false);
+        }
+
         public unsafe NativeArray2Base4(InitMode init)
         {
             _NativeInstance = null;
