@@ -80,5 +80,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeArray2Curve2dBase()
+        {
+            Dispose(false);
+        }
     }
 }
