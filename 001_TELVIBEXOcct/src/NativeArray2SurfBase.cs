@@ -79,5 +79,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeArray2SurfBase()
+        {
+            Dispose(false);
+        }
     }
 }
