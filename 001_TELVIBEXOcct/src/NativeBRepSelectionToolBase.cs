@@ -84,6 +84,11 @@ namespace TELVIBEX.Occt {
             // finished.
             GC.KeepAlive(this);
         }
+
+        ~NativeBRepSelectionToolBase()
+        {
+            Dispose(false);
+        }
         
         public enum InitMode {
             Uninitialized = 0,
