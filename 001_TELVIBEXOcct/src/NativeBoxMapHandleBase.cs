@@ -80,4 +80,9 @@ public abstract unsafe partial class NativeBoxMapHandleBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~NativeBoxMapHandleBase()
+    {
+        Dispose(false);
+    }
 }
