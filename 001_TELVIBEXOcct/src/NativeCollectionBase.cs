@@ -93,6 +93,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~NativeCollectionBase()
+        {
+            Dispose(false);
+        }
 
         /// <summary>
         /// Constructor called by derived classes
