@@ -63,6 +63,11 @@ public abstract unsafe partial class NativeCollectionBase5 : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeCollectionBase5()
+	{
+		Dispose(false);
+	}
+
 	/// <summary>
 	/// Starts with no native array but owning, so IsDisposed is true until a pointer is set.
 	/// </summary>
