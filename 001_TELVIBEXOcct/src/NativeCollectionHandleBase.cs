@@ -41,6 +41,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeCollectionHandleBase()
+        {
+            Dispose(false);
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsDisposed()
         {
