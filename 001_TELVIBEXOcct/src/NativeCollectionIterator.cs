@@ -110,6 +110,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~NativeCollectionIterator()
+        {
+            Dispose(false);
+        }
 
         /// <summary>
         /// Constructor called by derived classes
