@@ -80,6 +80,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeDir2dArrayBase()
+        {
+            Dispose(disposing: false);
+        }
+
         public unsafe NativeDir2dArrayBase(InitMode init)
         {
             _NativeInstance = null;
