@@ -76,6 +76,9 @@ namespace TELVIBEX.Occt{
       GC.SuppressFinalize(this);
       GC.KeepAlive(this);
     }
+    ~NativeExtPCBase2() {
+      FinalizeInstance();
+    }
     public enum InitMode: int {
       Uninitialized,}
     /// <summary>
