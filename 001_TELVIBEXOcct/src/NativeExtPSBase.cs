@@ -74,6 +74,9 @@ namespace TELVIBEX.Occt{
       GC.SuppressFinalize(this);
       GC.KeepAlive(this);
     }
+    ~NativeExtPSBase() {
+      FinalizeInstance();
+    }
     public enum InitMode: int {
       Uninitialized,}
     /// <summary>
