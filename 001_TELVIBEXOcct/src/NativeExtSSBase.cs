@@ -75,6 +75,9 @@ namespace TELVIBEX.Occt{
       GC.SuppressFinalize(this);
       GC.KeepAlive(this);
     }
+    ~NativeExtSSBase() {
+      FinalizeInstance();
+    }
     public enum InitMode: int {
       Uninitialized,}
     /// <summary>
