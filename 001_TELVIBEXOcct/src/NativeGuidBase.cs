@@ -105,6 +105,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeGuidBase()
+        {
+            Dispose(false);
+        }
+
         
         /// <summary>
         /// Empty wrapper, owning by default any native GUID attached later.
