@@ -52,6 +52,10 @@ public abstract partial class NativeHandle5 : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+	~NativeHandle5()
+	{
+		Dispose(disposing: false);
+	}
 
 	//
 	// Summary:
