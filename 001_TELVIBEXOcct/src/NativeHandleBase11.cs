@@ -136,6 +136,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeHandleBase11()
+        {
+            Dispose(false);
+        }
         
         /// <summary>
         /// Initialization modes for the wrapper
