@@ -96,6 +96,11 @@ public abstract partial class NativeHandleBase13 : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeHandleBase13()
+	{
+		Dispose(disposing: false);
+	}
+
 	/// <summary>
 	/// Creates a wrapper with no native handle. IsDisposed is true until one is set.
 	/// </summary>
