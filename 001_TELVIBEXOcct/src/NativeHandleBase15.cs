@@ -145,6 +145,9 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeHandleBase15() {
+            this.FinalizeObject();
+        }
         
         public enum InitMode : int {
             Uninitialized = 0,
