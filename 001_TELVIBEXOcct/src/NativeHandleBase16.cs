@@ -42,6 +42,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeHandleBase16()
+        {
+            Dispose(false);
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsDisposed()
         {
