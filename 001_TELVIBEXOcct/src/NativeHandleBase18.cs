@@ -58,6 +58,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeHandleBase18()
+        {
+            Dispose(false);
+        }
         protected enum InitMode
         {
             Uninitialized = 0,
