@@ -87,6 +87,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeHandleBase4()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
