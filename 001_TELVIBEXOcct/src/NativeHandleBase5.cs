@@ -107,6 +107,11 @@ namespace TELVIBEX.Occt
 	        GC.KeepAlive(this);
 	    }
 
+	    ~NativeHandleBase5()
+	    {
+	        Dispose(false);
+	    }
+
 	    public unsafe NativeHandleBase5(NativeHandleBase5.InitMode init)
 	    {
 	        _NativeInstance = null;
