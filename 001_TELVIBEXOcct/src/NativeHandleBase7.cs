@@ -84,6 +84,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeHandleBase7()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized,
