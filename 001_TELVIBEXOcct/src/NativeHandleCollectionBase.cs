@@ -65,6 +65,10 @@ public abstract unsafe partial class NativeHandleCollectionBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~NativeHandleCollectionBase()
+    {
+        Dispose(disposing: false);
+    }
     public NativeHandleCollectionBase(InitMode init)
     {
         _NativeInstance = null;
