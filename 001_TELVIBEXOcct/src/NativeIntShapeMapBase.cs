@@ -93,6 +93,11 @@ public abstract partial class NativeIntShapeMapBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeIntShapeMapBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	/// <summary>
 	/// Starts with no native map, so IsDisposed reports true.
 	/// </summary>
