@@ -107,6 +107,11 @@ public abstract class NativeIntShapeMapIteratorBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeIntShapeMapIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	/// <summary>
 	/// Leaves the iterator wrapper without a native instance, so IsDisposed is true.
 	/// </summary>
