@@ -96,6 +96,11 @@ public abstract class NativeIntegerIteratorObject : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeIntegerIteratorObject()
+    {
+        Dispose(A_0: false);
+    }
+
     public unsafe NativeIntegerIteratorObject(InitMode init)
     {
     }
