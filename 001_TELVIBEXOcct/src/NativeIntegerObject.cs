@@ -86,6 +86,11 @@ public abstract partial class NativeIntegerObject : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeIntegerObject()
+    {
+        Dispose(A_0: false);
+    }
+
     /// <summary>
     /// Leaves the pointer null, so IsDisposed reports true until a pointer is assigned.
     /// </summary>
