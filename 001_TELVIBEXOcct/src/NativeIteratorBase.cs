@@ -93,6 +93,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeIteratorBase()
+        {
+          this.Dispose(false);
+        }
+
         public unsafe NativeIteratorBase(NativeIteratorBase.InitMode init)
         {
           this._NativeInstance = (global::NativeObject.Iterator *) null;
