@@ -88,6 +88,11 @@ namespace TELVIBEX.Occt {
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeIteratorBase5()
+        {
+            Dispose(false);
+        }
         
         public enum InitMode {
             Uninitialized = 0,
