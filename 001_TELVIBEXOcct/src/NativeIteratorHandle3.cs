@@ -55,6 +55,10 @@ public abstract class NativeIteratorHandle3 : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+	~NativeIteratorHandle3()
+	{
+		Dispose(disposing: false);
+	}
 
 	//
 	// Summary:
