@@ -80,6 +80,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeLin2dArrayBase()
+        {
+            Dispose(disposing: false);
+        }
+
         public unsafe NativeLin2dArrayBase(InitMode init)
         {
             _NativeInstance = null;
