@@ -92,6 +92,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeListBase2()
+        {
+          this.Dispose(false);
+        }
+
         protected enum InitMode
         {
           Uninitialized,
