@@ -95,6 +95,11 @@ public abstract partial class NativeListMapBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeListMapBase()
+	{
+		Dispose(disposing: false);
+	}
+
 	/// <summary>
 	/// Leaves the wrapper without a native map, so IsDisposed is true from the start.
 	/// </summary>
