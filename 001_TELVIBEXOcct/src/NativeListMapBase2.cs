@@ -71,6 +71,11 @@ public unsafe abstract partial class NativeListMapBase2 : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeListMapBase2()
+    {
+        Dispose(false);
+    }
+
     /// <summary>
     /// Starts without a native map, so IsDisposed returns true until one is attached.
     /// </summary>
