@@ -81,6 +81,11 @@ public unsafe abstract class NativeListMapIteratorBase2 : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeListMapIteratorBase2()
+    {
+        Dispose(false);
+    }
+
     /// <summary>
     /// No native iterator yet, so IsDisposed is true until one is set.
     /// </summary>
