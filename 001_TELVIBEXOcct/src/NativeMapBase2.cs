@@ -89,6 +89,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeMapBase2()
+        {
+          this.Dispose(false);
+        }
+
         public unsafe NativeMapBase2(NativeMapBase2.InitMode init)
         {
           this._NativeInstance = (NativeMap*) null;
