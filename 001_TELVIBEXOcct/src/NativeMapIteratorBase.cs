@@ -77,6 +77,10 @@ public abstract unsafe class NativeMapIteratorBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~NativeMapIteratorBase()
+    {
+        Dispose(disposing: false);
+    }
     public NativeMapIteratorBase(InitMode init)
     {
         _NativeInstance = null;
