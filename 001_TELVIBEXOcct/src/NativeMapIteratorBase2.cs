@@ -94,6 +94,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeMapIteratorBase2()
+        {
+          this.Dispose(false);
+        }
+
         public unsafe NativeMapIteratorBase2(NativeMapIteratorBase2.InitMode init)
         {
           this._NativeInstance = (NativeMap.Iterator *) null;
