@@ -78,6 +78,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeNodeMapBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
