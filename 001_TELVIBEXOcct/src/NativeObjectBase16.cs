@@ -76,6 +76,11 @@ public abstract unsafe partial class NativeObjectBase16 : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeObjectBase16()
+	{
+		Dispose(false);
+	}
+
 	public enum InitMode
 	{
 		Uninitialized = 0
