@@ -85,5 +85,10 @@ namespace TELVIBEX.Occt
             // collection can run on it partway through.
             GC.KeepAlive(this);
         }
+
+        ~NativeObjectBase22()
+        {
+            Dispose(false);
+        }
     }
 }
