@@ -72,6 +72,11 @@ public unsafe abstract partial class NativeObjectBase25 : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeObjectBase25()
+    {
+        Dispose(false);
+    }
+
     /// <summary>
     /// Leaves no native map attached, so IsDisposed reports true until one is set.
     /// </summary>
