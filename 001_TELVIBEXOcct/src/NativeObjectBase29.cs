@@ -61,6 +61,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeObjectBase29()
+        {
+            Dispose(false);
+        }
         protected enum InitMode
         {
             Uninitialized = 0,
