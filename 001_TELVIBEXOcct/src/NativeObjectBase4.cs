@@ -89,6 +89,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeObjectBase4()
+        {
+          this.Dispose(false);
+        }
+
         public unsafe NativeObjectBase4(NativeObjectBase4.InitMode init)
         {
           this._NativeInstance = (NativeObject *) null;
