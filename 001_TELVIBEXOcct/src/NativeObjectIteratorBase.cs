@@ -80,6 +80,11 @@ public unsafe abstract class NativeObjectIteratorBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeObjectIteratorBase()
+    {
+        Dispose(false);
+    }
+
     /// <summary>
     /// No native iterator is attached, and IsDisposed stays true until one is set.
     /// </summary>
