@@ -80,6 +80,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativePntArrayBase()
+        {
+            Dispose(disposing: false);
+        }
+
         public unsafe NativePntArrayBase(InitMode init)
         {
             _NativeInstance = null;
