@@ -87,6 +87,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeRealArrayBase()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// No native block is attached, so nothing is deleted on release.
         /// </summary>
