@@ -96,6 +96,11 @@ public abstract class NativeRealIteratorObject : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeRealIteratorObject()
+    {
+        Dispose(A_0: false);
+    }
+
     public unsafe NativeRealIteratorObject(InitMode init)
     {
     }
