@@ -71,6 +71,11 @@ public unsafe abstract partial class NativeRealMapBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeRealMapBase()
+    {
+        Dispose(false);
+    }
+
     /// <summary>
     /// Constructs with no native map, so IsDisposed reports true until one is assigned.
     /// </summary>
