@@ -79,6 +79,11 @@ public unsafe abstract class NativeRealMapIteratorBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeRealMapIteratorBase()
+    {
+        Dispose(false);
+    }
+
     /// <summary>
     /// No native iterator is attached, so IsDisposed is true until one is set.
     /// </summary>
