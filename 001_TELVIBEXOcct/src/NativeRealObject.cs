@@ -86,6 +86,11 @@ public abstract partial class NativeRealObject : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~NativeRealObject()
+    {
+        Dispose(A_0: false);
+    }
+
     /// <summary>
     /// Leaves the pointer null, so IsDisposed is true until a pointer is assigned.
     /// </summary>
