@@ -65,6 +65,11 @@ public abstract unsafe partial class NativeRecordBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeRecordBase()
+	{
+		Dispose(false);
+	}
+
 	protected enum InitMode
 	{
 		Uninitialized = 0
