@@ -108,6 +108,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~NativeResource()
+        {
+            Dispose(false);
+        }
 
         /// <summary>
         /// Constructor called by derived classes
