@@ -142,6 +142,9 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeSequenceBase11() {
+            this.FinalizeObject();
+        }
         
         public enum InitMode : int {
             Uninitialized = 0,
