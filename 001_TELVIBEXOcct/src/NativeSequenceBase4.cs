@@ -90,6 +90,11 @@ namespace TELVIBEX.Occt
           GC.KeepAlive((object) this);
         }
 
+        ~NativeSequenceBase4()
+        {
+          this.Dispose(false);
+        }
+
         public unsafe NativeSequenceBase4(NativeSequenceBase4.InitMode init)
         {
           this._NativeInstance = (NativeSequence2 *) null;
