@@ -54,6 +54,9 @@ public abstract partial class NativeSequenceBase5 : System.IDisposable {
         // Keeps the wrapper reachable until the release has completed.
         global::System.GC.KeepAlive((object)this);
     }
+    ~NativeSequenceBase5() {
+        Dispose(false);
+    }
     public unsafe NativeSequenceBase5(global::TELVIBEX.Occt.NativeSequenceBase5.InitMode init) {
         _NativeInstance = default(global::TELVIBEX.Occt.NativeSequence4 *);
         _DeleteOnFinalize = true;
