@@ -112,6 +112,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeSequenceBase7()
+        {
+            Dispose(false);
+        }
         #endregion
     }
 }
