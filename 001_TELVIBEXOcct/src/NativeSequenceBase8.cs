@@ -65,6 +65,11 @@ public abstract unsafe partial class NativeSequenceBase8 : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeSequenceBase8()
+	{
+		Dispose(false);
+	}
+
 	protected enum InitMode
 	{
 		Uninitialized = 0
