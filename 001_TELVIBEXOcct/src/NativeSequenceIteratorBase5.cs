@@ -34,9 +34,9 @@ namespace TELVIBEX.Occt
             _DeleteOnFinalize = deleteOnFinalize;
         }
 
-        private void Finalize()
+        ~NativeSequenceIteratorBase5()
         {
-            Finalize(true);
+            Dispose(false);
         }
 
         private void Finalize(Boolean disposing)
