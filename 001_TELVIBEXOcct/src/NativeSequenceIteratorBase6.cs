@@ -116,6 +116,10 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeSequenceIteratorBase6()
+        {
+            Dispose(false);
+        }
         #endregion
     }
 }
