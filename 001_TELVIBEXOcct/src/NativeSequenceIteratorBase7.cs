@@ -144,6 +144,9 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+        ~NativeSequenceIteratorBase7() {
+            this.FinalizeObject();
+        }
         
         public enum InitMode : int {
             Uninitialized = 0,
