@@ -80,4 +80,9 @@ public abstract unsafe partial class NativeSequenceMapHandleBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~NativeSequenceMapHandleBase()
+    {
+        Dispose(false);
+    }
 }
