@@ -80,4 +80,9 @@ public abstract unsafe partial class NativeShapeMapHandleBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~NativeShapeMapHandleBase()
+    {
+        Dispose(false);
+    }
 }
