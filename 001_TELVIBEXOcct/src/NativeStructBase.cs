@@ -65,6 +65,11 @@ public abstract unsafe partial class NativeStructBase : IDisposable
 		GC.KeepAlive(this);
 	}
 
+	~NativeStructBase()
+	{
+		Dispose(false);
+	}
+
 	protected enum InitMode
 	{
 		Uninitialized = 0
