@@ -109,6 +109,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+        ~NativeTransientIterator()
+        {
+            Dispose(false);
+        }
 
         /// <summary>
         /// Constructor called by derived classes
