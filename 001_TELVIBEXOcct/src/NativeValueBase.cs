@@ -89,6 +89,11 @@ public abstract partial class NativeValueBase : System.IDisposable
         GC.KeepAlive(this); 
       }
 
+    ~NativeValueBase()
+    {
+        Dispose(false);
+    }
+
     public enum InitMode
       {
         Uninitialized
