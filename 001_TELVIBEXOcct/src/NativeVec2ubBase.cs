@@ -90,6 +90,11 @@ namespace TELVIBEX.Occt
             global::System.GC.KeepAlive(this);
         }
 
+        ~NativeVec2ubBase()
+        {
+            Dispose(disposing: false);
+        }
+
         public unsafe NativeVec2ubBase(InitMode init)
         {
             _NativeInstance = default(NativeVec2ubData*);
