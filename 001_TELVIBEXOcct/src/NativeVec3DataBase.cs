@@ -89,6 +89,11 @@ namespace TELVIBEX.Occt
             global::System.GC.KeepAlive(this);
         }
 
+        ~NativeVec3DataBase()
+        {
+            Dispose(disposing: false);
+        }
+
         /// <summary>
         /// Leaves the pointer null, so IsDisposed reports true.
         /// </summary>
