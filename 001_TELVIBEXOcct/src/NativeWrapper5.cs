@@ -130,5 +130,10 @@ namespace TELVIBEX.Occt
             System.GC.SuppressFinalize(this);
             System.GC.KeepAlive(this);
         }
+
+        ~NativeWrapper5()
+        {
+            this.Dispose(false);
+        }
     }
 }
