@@ -273,6 +273,11 @@ public unsafe abstract class Adaptor3dHSurfaceToolBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~Adaptor3dHSurfaceToolBase()
+    {
+        Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized = 0,
@@ -646,6 +651,11 @@ public unsafe abstract class Geom2dAdaptorBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~Geom2dAdaptorBase()
+    {
+        Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized = 0,
@@ -763,6 +773,11 @@ public unsafe abstract partial class Array1OfCurveBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~Array1OfCurveBase()
+    {
+        Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized = 0,
@@ -820,6 +835,11 @@ public unsafe abstract partial class NativeHandleBase12 : IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+
+    ~NativeHandleBase12()
+    {
+        Dispose(false);
     }
 
     protected enum InitMode
