@@ -94,4 +94,9 @@ public abstract class OrientedIntegerIteratorBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~OrientedIntegerIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
 }
