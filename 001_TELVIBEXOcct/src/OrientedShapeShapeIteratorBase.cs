@@ -94,4 +94,9 @@ public abstract class OrientedShapeShapeIteratorBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~OrientedShapeShapeIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
 }
