@@ -86,4 +86,9 @@ public abstract partial class OrientedShapeShapeMapBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~OrientedShapeShapeMapBase()
+	{
+		Dispose(disposing: false);
+	}
 }
