@@ -85,4 +85,9 @@ public abstract unsafe partial class PBRMaterialBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~PBRMaterialBase()
+    {
+        Dispose(false);
+    }
 }
