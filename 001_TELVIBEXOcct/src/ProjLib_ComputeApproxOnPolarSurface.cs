@@ -90,6 +90,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~ComputeApproxOnPolarSurfaceBase()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// The init argument is ignored; the wrapper starts empty and reports IsDisposed.
         /// </summary>
