@@ -89,6 +89,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~PrjResolveBase()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// The init argument is ignored; the wrapper starts empty.
         /// </summary>
