@@ -76,6 +76,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~ProjectOnSurfaceBase()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// The init argument is ignored; the wrapper starts empty.
         /// </summary>
