@@ -89,6 +89,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~ProjectorBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0,
