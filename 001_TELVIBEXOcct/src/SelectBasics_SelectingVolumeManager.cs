@@ -55,6 +55,9 @@ public abstract partial class SelectingVolumeManagerBase : System.IDisposable {
         // Keeps the wrapper reachable until the release above has finished.
         global::System.GC.KeepAlive((object)this);
     }
+    ~SelectingVolumeManagerBase() {
+        Dispose(false);
+    }
     public enum InitMode {
         @Uninitialized = 0,
     }
