@@ -60,6 +60,9 @@ public abstract class ListIteratorBase : System.IDisposable {
         global::System.GC.SuppressFinalize((object)this);
         global::System.GC.KeepAlive((object)this);
     }
+    ~ListIteratorBase() {
+        Dispose(false);
+    }
     public unsafe ListIteratorBase(global::TELVIBEX.Occt.ListIteratorBase.InitMode init) {
         _NativeInstance = default(global::TELVIBEX.Occt.NativeListIterator *);
         _DeleteOnFinalize = true;
