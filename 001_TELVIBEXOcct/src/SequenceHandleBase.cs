@@ -91,5 +91,10 @@ namespace TELVIBEX.Occt
             global::System.GC.SuppressFinalize(this);
             global::System.GC.KeepAlive(this);
         }
+
+        ~SequenceHandleBase()
+        {
+            Dispose(false);
+        }
     }
 }
