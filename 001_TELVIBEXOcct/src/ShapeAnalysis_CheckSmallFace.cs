@@ -241,6 +241,10 @@ public abstract unsafe class CheckSmallFaceBase : IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~CheckSmallFaceBase()
+    {
+        this.Dispose(false);
+    }
 
     public enum InitMode
     {
