@@ -115,6 +115,11 @@ public abstract unsafe class CurveBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~CurveBase()
+    {
+        this.Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized
