@@ -203,6 +203,11 @@ public abstract unsafe class EdgeBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~EdgeBase()
+    {
+        this.Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized
