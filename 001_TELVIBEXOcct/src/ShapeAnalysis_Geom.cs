@@ -82,6 +82,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
         }
 
+        ~NativeGeomBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode : int
         {
             Uninitialized = 0,
