@@ -85,6 +85,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
         }
 
+        ~NativeContentsBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode : int
         {
             Uninitialized = 0,
