@@ -243,6 +243,11 @@ public abstract unsafe class FreeBoundsBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~FreeBoundsBase()
+    {
+        this.Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized
