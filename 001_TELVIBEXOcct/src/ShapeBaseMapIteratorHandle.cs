@@ -82,6 +82,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~ShapeBaseMapIteratorHandle()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
