@@ -106,6 +106,11 @@ public abstract unsafe class ShapeConstructBase: IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~ShapeConstructBase()
+    {
+        Dispose(false);
+    }
     
     public ShapeConstructBase(InitMode init)
     {
