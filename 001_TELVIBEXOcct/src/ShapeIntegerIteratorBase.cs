@@ -92,4 +92,9 @@ public abstract class ShapeIntegerIteratorBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~ShapeIntegerIteratorBase()
+	{
+		Dispose(disposing: false);
+	}
 }
