@@ -86,4 +86,9 @@ public abstract partial class ShapeIntegerMapBase : IDisposable
 		GC.SuppressFinalize(this);
 		GC.KeepAlive(this);
 	}
+
+	~ShapeIntegerMapBase()
+	{
+		Dispose(disposing: false);
+	}
 }
