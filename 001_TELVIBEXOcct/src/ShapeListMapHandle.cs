@@ -74,6 +74,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~ShapeListMapHandle()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized = 0
