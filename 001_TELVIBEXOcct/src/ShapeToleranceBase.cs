@@ -194,6 +194,10 @@ namespace TELVIBEX.Occt
 	        // Keeps the wrapper reachable until the release above has finished.
 	        GC.KeepAlive(this);
 	    }
+	    ~ShapeToleranceBase()
+	    {
+	        Dispose(false);
+	    }
 	}
 
 	/// <summary>
@@ -422,6 +426,10 @@ namespace TELVIBEX.Occt
 	        Dispose(true);
 	        GC.SuppressFinalize(this);
 	        GC.KeepAlive(this);
+	    }
+	    ~ShellBase()
+	    {
+	        Dispose(false);
 	    }
 	}
 
@@ -938,6 +946,10 @@ namespace TELVIBEX.Occt
 	        Dispose(true);
 	        GC.SuppressFinalize(this);
 	        GC.KeepAlive(this);
+	    }
+	    ~WireOrderBase()
+	    {
+	        Dispose(false);
 	    }
 	}
 
