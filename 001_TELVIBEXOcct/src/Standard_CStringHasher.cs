@@ -102,6 +102,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeStringHasherBase()
+        {
+            Dispose(false);
+        }
+
         
         /// <summary>
         /// Empty wrapper that defaults to owning any native object attached later.
