@@ -105,6 +105,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeConditionBase()
+        {
+            Dispose(false);
+        }
+
         
         public unsafe NativeConditionBase(InitMode init)
         {
