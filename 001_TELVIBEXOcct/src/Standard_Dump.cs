@@ -105,6 +105,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeDumpBase()
+        {
+            Dispose(false);
+        }
+
         
         /// <summary>
         /// Builds a wrapper with no native object. Ownership defaults to true for an instance
