@@ -104,6 +104,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeErrorHandlerBase()
+        {
+            Dispose(false);
+        }
+
         
         public unsafe NativeErrorHandlerBase(InitMode init)
         {
@@ -243,6 +248,11 @@ namespace TELVIBEX.Occt
             Dispose(true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeCallbackBase()
+        {
+            Dispose(false);
         }
         
         /// <summary>
