@@ -703,6 +703,11 @@ namespace TELVIBEX.Occt
 			System.GC.KeepAlive(this);
 		}
 
+		~NativeObjectBase14()
+		{
+			Dispose(false);
+		}
+
 		public enum InitMode
 		{
 			Uninitialized = 0
@@ -853,6 +858,11 @@ namespace TELVIBEX.Occt
 			System.GC.KeepAlive(this);
 		}
 
+		~OStreamBase()
+		{
+			this.Dispose(false);
+		}
+
 		public enum InitMode
 		{
 			Uninitialized = 0
@@ -992,6 +1002,11 @@ namespace TELVIBEX.Occt
 			System.GC.KeepAlive(this);
 		}
 
+		~Curve2dSetBase()
+		{
+			this.Dispose(false);
+		}
+
 		public enum InitMode
 		{
 			Uninitialized = 0
@@ -1110,6 +1125,11 @@ namespace TELVIBEX.Occt
 			this.Dispose(true);
 			System.GC.SuppressFinalize(this);
 			System.GC.KeepAlive(this);
+		}
+
+		~CurveSetBase()
+		{
+			this.Dispose(false);
 		}
 
 		public enum InitMode
