@@ -62,6 +62,9 @@ namespace TELVIBEX.Occt {
       GC.SuppressFinalize(this);
       GC.KeepAlive(this);
     }
+    ~NativeArray2Base2() {
+      Dispose(disposing: false);
+    }
     /// <summary>
     /// Leaves the wrapper empty, so IsDisposed is true until a pointer is assigned.
     /// </summary>
@@ -351,6 +354,9 @@ namespace TELVIBEX.Occt {
       GC.SuppressFinalize(this);
       GC.KeepAlive(this);
     }
+    ~NativeSequenceBase10() {
+      Dispose(disposing: false);
+    }
     public unsafe NativeSequenceBase10(NativeSequenceBase10.InitMode init) {
       _NativeInstance = null;
       _DeleteOnFinalize = true;
@@ -412,6 +418,9 @@ namespace TELVIBEX.Occt {
       Dispose(disposing: true);
       GC.SuppressFinalize(this);
       GC.KeepAlive(this);
+    }
+    ~NativeIteratorBase13() {
+      Dispose(disposing: false);
     }
     public unsafe NativeIteratorBase13(NativeIteratorBase13.InitMode init) {
       _NativeInstance = null;
