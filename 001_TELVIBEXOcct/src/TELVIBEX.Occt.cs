@@ -16,6 +16,10 @@ namespace TELVIBEX.Occt {
             // match the native bool size.
             GC.KeepAlive(this);
         }
+
+        ~NativeObject3() {
+            Dispose(disposing: false);
+        }
         
         protected virtual unsafe void DeleteInstance() {
             var instance = _NativeInstance;
