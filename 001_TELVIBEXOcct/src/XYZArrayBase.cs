@@ -59,6 +59,10 @@ namespace TELVIBEX.Occt
             // Keeps the wrapper reachable until disposal has fully finished.
             GC.KeepAlive(this);
         }
+        ~XYZArrayBase()
+        {
+            Dispose(false);
+        }
         /// <summary>
         /// Starts with no native array, so IsDisposed is true. Ownership is preset, so a pointer
         /// assigned later is freed on disposal.
