@@ -111,6 +111,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeIntegerSequenceBase()
+        {
+            Dispose(disposing: false);
+        }
     }
 
     public abstract class NativeIntegerIteratorBase : IDisposable
@@ -199,6 +204,11 @@ namespace TELVIBEX.Occt
             Dispose(disposing: true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeIntegerIteratorBase()
+        {
+            Dispose(disposing: false);
         }
     }
 
@@ -561,6 +571,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeRealSequenceBase()
+        {
+            Dispose(disposing: false);
+        }
     }
 
     public abstract class NativeRealIteratorBase : IDisposable
@@ -642,6 +657,11 @@ namespace TELVIBEX.Occt
             Dispose(disposing: true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeRealIteratorBase()
+        {
+            Dispose(disposing: false);
         }
     }
 
@@ -971,6 +991,11 @@ namespace TELVIBEX.Occt
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
         }
+
+        ~NativeTransientSequenceBase()
+        {
+            Dispose(disposing: false);
+        }
     }
 
     public abstract class NativeTransientIteratorBase : IDisposable
@@ -1052,6 +1077,11 @@ namespace TELVIBEX.Occt
             Dispose(disposing: true);
             GC.SuppressFinalize(this);
             GC.KeepAlive(this);
+        }
+
+        ~NativeTransientIteratorBase()
+        {
+            Dispose(disposing: false);
         }
     }
 
