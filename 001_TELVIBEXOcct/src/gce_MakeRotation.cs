@@ -97,6 +97,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~RotationMakerBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized,
