@@ -98,6 +98,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~TranslationMakerBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized,
