@@ -98,6 +98,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~Translation2dMakerBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized,
