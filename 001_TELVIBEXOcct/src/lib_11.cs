@@ -51,6 +51,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~NativeListHandleBase()
+        {
+            Dispose(false);
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsDisposed()
         {
