@@ -86,6 +86,10 @@ public abstract class ShapeListBase: IDisposable
         // Keeps the wrapper reachable until the release above has returned.
         GC.KeepAlive(this);
     }
+    ~ShapeListBase()
+    {
+        Dispose(false);
+    }
 
     public enum InitMode
     {
@@ -146,6 +150,10 @@ public abstract partial class ResourceBase: IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+    ~ResourceBase()
+    {
+        Dispose(false);
     }
 
     protected enum InitMode
@@ -457,6 +465,10 @@ public abstract partial class ElementFilterBase: IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~ElementFilterBase()
+    {
+        Dispose(false);
+    }
 
     public enum InitMode
     {
@@ -572,6 +584,10 @@ public abstract class SolutionElemBase: IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+    ~SolutionElemBase()
+    {
+        Dispose(false);
     }
 
     public enum InitMode
@@ -689,6 +705,10 @@ public abstract class DistanceSSBase: IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+    ~DistanceSSBase()
+    {
+        Dispose(false);
     }
 
     public enum InitMode
@@ -916,6 +936,10 @@ public abstract class DistShapeBase: IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+    ~DistShapeBase()
+    {
+        Dispose(false);
+    }
 
     public enum InitMode
     {
@@ -994,6 +1018,10 @@ public abstract class ExtCCBase: IDisposable
         Dispose(true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
+    }
+    ~ExtCCBase()
+    {
+        Dispose(false);
     }
 
     public enum InitMode
