@@ -93,6 +93,11 @@ public abstract class Graphic3d_VertexBase : IDisposable
         GC.KeepAlive(this);
     }
 
+    ~Graphic3d_VertexBase()
+    {
+        Dispose(false);
+    }
+
     public enum InitMode
     {
         Uninitialized
