@@ -103,6 +103,11 @@ public abstract unsafe class ShapeConstructCurveBase: IDisposable
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
+
+    ~ShapeConstructCurveBase()
+    {
+        Dispose(false);
+    }
     
     /// <summary>
     /// Leaves the wrapper empty and owning, so any pointer assigned later is freed on Dispose.
