@@ -97,6 +97,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
         }
 
+        ~Mirror2dMakerBase()
+        {
+            Dispose(false);
+        }
+
         public enum InitMode
         {
             Uninitialized,
