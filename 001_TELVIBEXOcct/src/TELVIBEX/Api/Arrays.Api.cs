@@ -36,7 +36,7 @@ namespace TELVIBEX.Occt
     public unsafe partial class TColStd_Array1OfReal
     {
         public TColStd_Array1OfReal(int theLower, int theUpper)
-            : this((NativeRealArrayHandle*)Module1.Array1_Ctor(theLower, theUpper, sizeof(double)))
+            : this((System.IntPtr)Module1.Array1_Ctor(theLower, theUpper, sizeof(double)))
         {
         }
 
@@ -50,7 +50,7 @@ namespace TELVIBEX.Occt
     public unsafe partial class TColStd_Array1OfInteger
     {
         public TColStd_Array1OfInteger(int theLower, int theUpper)
-            : this((NativeIntArrayHandle*)Module1.Array1_Ctor(theLower, theUpper, sizeof(int)))
+            : this((System.IntPtr)Module1.Array1_Ctor(theLower, theUpper, sizeof(int)))
         {
         }
 
