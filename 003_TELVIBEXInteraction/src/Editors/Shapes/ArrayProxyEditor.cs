@@ -219,6 +219,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             }
 
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             _RemoveSilhouette();
             _SilhouetteBuilt = false;
             Shape.ShapeChanged -= _Shape_ShapeChanged;
