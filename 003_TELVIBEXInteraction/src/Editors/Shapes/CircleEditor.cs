@@ -145,6 +145,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // Remove preview lines before tearing down the action
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = false;
 
             // Detach every handler so a dropped action can no longer call back into this editor.
             if (_ScaleAction != null)
