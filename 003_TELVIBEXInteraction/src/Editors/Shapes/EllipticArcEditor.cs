@@ -126,6 +126,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _HudElements.ForEach(Remove);
             _HudElements.Fill(null);
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             if (_SkewObbLines != null)
             {
                 foreach (var l in _SkewObbLines)
@@ -629,6 +630,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             var deltaSum = new XY(args.DeltaSum * args.Direction.X * (_DirX < 0 ? -1 : 1),
                                   args.DeltaSum * args.Direction.Y * (_DirY < 0 ? -1 : 1));
 
+            if (isCtrl)
+            {
+                deltaSum.Multiply(2.0);
+            }
+
             if (isSnap)
             {
                 // Snapping rounds the resulting size, not the delta. For example, old width 23,
@@ -638,11 +644,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     deltaSum.X = Maths.RoundToNearest(oldW + deltaSum.X, WorkspaceController.Workspace.GridStep) - oldW;
                 if (deltaSum.Y != 0)
                     deltaSum.Y = Maths.RoundToNearest(oldH + deltaSum.Y, WorkspaceController.Workspace.GridStep) - oldH;
-            }
-
-            if (isCtrl)
-            {
-                deltaSum.Multiply(2.0);
             }
 
             double newW = oldW + deltaSum.X;
@@ -1413,8 +1414,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Resources.Localization.Strings.Hint_DragInsideBBox_Move);
             var deltaSum = args.DeltaSum;
 
-            // In OBB mode the delta is taken into the body's rotated frame so snapping works on
-            // that frame. It is rotated back to world below.
+            // In OBB mode the delta is taken into the body's rotated frame. It is rotated back to
+            // world below.
             if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
             {
                 var invRotation = new Trsf(Entity.Body.Rotation);
@@ -1425,9 +1426,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             {
                 // Snapping rounds the resulting position to the grid, not the drag distance, so
                 // the body lands on grid points.
-                var newX = Maths.RoundToNearest(_StartBodyPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
-                var newY = Maths.RoundToNearest(_StartBodyPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
+                var newX = Maths.RoundToNearest(_StartBodyPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+                var newY = Maths.RoundToNearest(_StartBodyPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
                 deltaSum = new Vec(newX - _StartBodyPosition.X, newY - _StartBodyPosition.Y, 0);
+                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                    deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
             }
 
             var deltaInWorld = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
