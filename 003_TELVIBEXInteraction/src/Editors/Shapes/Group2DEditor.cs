@@ -192,6 +192,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes {
 
       // Remove preview lines
       _RemovePreviewLines();
+      _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
       // Stop live action
       _StopScaleAction();
