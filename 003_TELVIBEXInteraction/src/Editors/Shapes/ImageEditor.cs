@@ -79,6 +79,7 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
         }
 
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
         // Handlers are detached so that later events from the action do not reach this editor once
         // its HUD and lines are gone.
@@ -388,9 +389,17 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
             args.DeltaSum * args.Direction.X * (_ScaleAxisReversed[1] ? -1 : 1),
             args.DeltaSum * args.Direction.Y * (_ScaleAxisReversed[2] ? -1 : 1));
 
+        // With Shift the anchor is the centre and both opposite sides move, so the size changes by
+        // twice the handle travel. Dragging 5 grows the width by 10.
+        var isUniform = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        if (isUniform)
+        {
+            delta.Multiply(2);
+        }
+
         // Ctrl snaps the resulting size to the grid and recomputes the delta from the snapped
-        // size, so the Shift and Alt steps below see the snapped value. An axis with zero delta is
-        // left unsnapped.
+        // size, so the Alt step below sees the snapped value. An axis with zero delta is left
+        // unsnapped.
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
             if (!delta.X.IsEqual(0, double.Epsilon))
@@ -406,14 +415,6 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
                 nextV = Maths.RoundToNearest(nextV, WorkspaceController.Workspace.GridStep);
                 delta.Y = nextV - startLocalHeight;
             }
-        }
-
-        // With Shift the anchor is the centre and both opposite sides move, so the size changes by
-        // twice the handle travel. Dragging 5 grows the width by 10.
-        var isUniform = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        if (isUniform)
-        {
-            delta.Multiply(2);
         }
 
         var targetLocalWidth = startLocalWidth + delta.X;
@@ -928,8 +929,8 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
         _EnsurePreviewLines();
 
         var delta = args.DeltaSum;
-        // For an oriented box, the delta is taken into the image's start rotation frame before the
-        // Ctrl step and turned back to world space afterwards.
+        // For an oriented box, the delta is taken into the image's start rotation frame and turned
+        // back to world space afterwards; the Ctrl step snaps the world position.
         if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             var startRotInv = new Trsf(_StartRotation, Vec.Zero).Inverted();
@@ -938,9 +939,11 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
 
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
-            var nextX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
-            var nextY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
+            var nextX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+            var nextY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
             delta = new Vec(nextX - _StartPosition.X, nextY - _StartPosition.Y, 0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
         }
 
         var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(_StartRotation, Vec.Zero));
