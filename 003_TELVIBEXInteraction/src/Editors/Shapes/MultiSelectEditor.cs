@@ -142,6 +142,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _Bodies?.ForEach(body => body.PropertyChanged -= _Body_PropertyChanged);
 
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             _HudElements.ForEach(Remove);
             _HudElements.Fill(null);
 
