@@ -244,6 +244,7 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
         _HudElements.Fill(null);
 
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
         _CleanupSkewLines();
 
         // Every handler is detached before Stop so the action no longer calls into this editor.
@@ -526,6 +527,13 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
         // Convert direction offsets to local shape directions (up/right)
         var rawOffset = new XY(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1), args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+        // Scale from center when Shift is pressed: equivalent to keeping opposite side fixed but scaling 2x
+        var isScaledFromCenter = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        if (isScaledFromCenter)
+        {
+            rawOffset.Multiply(2); // width and height increase symmetric
+        }
+
         // 1. RELATIVE SNAP: snap the target geometric width/height (orig + delta) to grid steps
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
@@ -534,7 +542,7 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
                 var targetW = origW + rawOffset.X;
                 // Snaps the resulting size, not the offset. Example: width 10.3, offset 4.5, grid
                 // 1 gives a target of 14.8, which rounds to 15, so the offset becomes 4.7.
-                // Snapping happens before the Shift doubling below.
+                // Snapping happens after the Shift doubling above.
                 targetW = Maths.RoundToNearest(targetW, WorkspaceController.Workspace.GridStep);
                 rawOffset.X = targetW - origW;
             }
@@ -547,13 +555,6 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
         }
 
         var snappedOffset = rawOffset;
-
-        // Scale from center when Shift is pressed: equivalent to keeping opposite side fixed but scaling 2x
-        var isScaledFromCenter = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        if (isScaledFromCenter)
-        {
-            snappedOffset.Multiply(2); // width and height increase symmetric
-        }
 
         var newW = origW + snappedOffset.X;
         var newH = origH + snappedOffset.Y;
@@ -812,10 +813,12 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
         // Apply Snap to World coordinates when Ctrl is pressed
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
-            var baseMoveX = Maths.RoundToNearest(_StartPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
-            var baseMoveY = Maths.RoundToNearest(_StartPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
+            var baseMoveX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+            var baseMoveY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
 
             deltaSum = new Vec(baseMoveX - _StartPosition.X, baseMoveY - _StartPosition.Y, 0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                deltaSum.Transform(new Trsf(_StartRotation).Inverted());
         }
 
         // World-space translation vector
