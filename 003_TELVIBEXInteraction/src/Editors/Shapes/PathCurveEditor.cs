@@ -145,6 +145,7 @@ public sealed class PathCurveEditor : Editor<PathCurve>
         _HudElements!.ForEach(Remove!);
         _HudElements!.Fill(null!);
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
         if (_SkewObbLines is not null)
         {
             foreach (var line in _SkewObbLines)
@@ -806,6 +807,14 @@ public sealed class PathCurveEditor : Editor<PathCurve>
             args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1)
         );
 
+        bool isCenterScale = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        if (isCenterScale)
+        {
+            // With the centre as anchor, each side moves by half of the size change. Doubling
+            // makes each edge follow the cursor: width 10 and delta 2 become 14.
+            delta.Multiply(2.0);
+        }
+
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
             if (delta.X != 0)
@@ -822,14 +831,6 @@ public sealed class PathCurveEditor : Editor<PathCurve>
                 projectedH = Maths.RoundToNearest(projectedH, WorkspaceController.Workspace.GridStep);
                 delta.Y = projectedH - localH;
             }
-        }
-
-        bool isCenterScale = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        if (isCenterScale)
-        {
-            // With the centre as anchor, each side moves by half of the size change. Doubling
-            // makes each edge follow the cursor: width 10 and delta 2 become 14.
-            delta.Multiply(2.0);
         }
 
         double targetW = localW + delta.X;
@@ -850,8 +851,8 @@ public sealed class PathCurveEditor : Editor<PathCurve>
         if (targetW == 0) targetW = 1e-3;
         if (targetH == 0) targetH = 1e-3;
 
-        double sx = targetW / localW;
-        double sy = targetH / localH;
+        double sx = targetW / Math.Max(localW, 1e-9);
+        double sy = targetH / Math.Max(localH, 1e-9);
 
 
         double anchorFactorX = 0.0;
@@ -1249,17 +1250,19 @@ public sealed class PathCurveEditor : Editor<PathCurve>
         // OBB 模式需要逆向旋转
         if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
-            // In OBB mode the drag is turned into the body frame for snapping, then turned back
-            // below, so the gizmo frame and the motion agree.
+            // In OBB mode the drag is turned into the body frame, then turned back below, so the
+            // gizmo frame and the motion agree.
             trsDo.Transform(new Trsf(Entity.Body!.Rotation, Vec.Zero).Inverted());
         }
 
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
             // Ctrl snaps the resulting position to the grid, not the offset.
-            double projectedX = Maths.RoundToNearest(_StartPosition.X + trsDo.X, WorkspaceController.Workspace.GridStep);
-            double projectedY = Maths.RoundToNearest(_StartPosition.Y + trsDo.Y, WorkspaceController.Workspace.GridStep);
+            double projectedX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+            double projectedY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
             trsDo = new Vec(projectedX - _StartPosition.X, projectedY - _StartPosition.Y, 0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                trsDo.Transform(new Trsf(Entity.Body!.Rotation, Vec.Zero).Inverted());
         }
 
         Vec trsLocal = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
