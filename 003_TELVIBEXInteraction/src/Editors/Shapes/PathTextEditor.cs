@@ -135,6 +135,7 @@ public sealed class PathTextEditor : Editor<PathText>
         }
 
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
         _ResetPreviewState();
 
         // Must detach exactly the handlers attached in _ShowActions.
@@ -494,6 +495,11 @@ public sealed class PathTextEditor : Editor<PathText>
             args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1)
         );
 
+        var isScale = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        // With Shift the box scales about its centre, so doubling the delta keeps the dragged
+        // handle under the cursor while both sides move.
+        if (isScale) delta.Multiply(2);
+
         var isSnap = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control);
         if (isSnap)
         {
@@ -513,11 +519,6 @@ public sealed class PathTextEditor : Editor<PathText>
                 delta.Y = nh - vLen;
             }
         }
-
-        var isScale = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        // With Shift the box scales about its centre, so doubling the delta keeps the dragged
-        // handle under the cursor while both sides move.
-        if (isScale) delta.Multiply(2);
 
         var newW = uLen + delta.X;
         var newH = vLen + delta.Y;
@@ -838,7 +839,7 @@ public sealed class PathTextEditor : Editor<PathText>
         var delta = args.DeltaSum;
 
         // For OBB the move is taken in the box's rotated frame and turned back into world space
-        // after snapping.
+        // below; snapping rounds the world position.
         if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
@@ -850,9 +851,11 @@ public sealed class PathTextEditor : Editor<PathText>
             var gridStep = WorkspaceController!.Workspace.GridStep;
             // Snapping rounds the resulting position, not the delta. E.g. start x 3.4, delta 2.3,
             // step 1 gives 5.7 -> 6.
-            var newX = Maths.RoundToNearest(_StartPosition.X + delta.X, gridStep);
-            var newY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, gridStep);
+            var newX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, gridStep);
+            var newY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, gridStep);
             delta = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
         }
 
         // The AABB box origin follows by the same world translation.
