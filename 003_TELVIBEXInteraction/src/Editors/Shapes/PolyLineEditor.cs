@@ -129,6 +129,7 @@ public sealed class PolyLineEditor : Editor<PolyLine>
         _HudElements.ForEach(Remove);
         _HudElements.Fill(null);
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
         if (_SkewObbLines != null)
         {
             foreach (HintLine? line in _SkewObbLines)
@@ -163,7 +164,10 @@ public sealed class PolyLineEditor : Editor<PolyLine>
         // The handler receives changes for other shapes too, so it filters by the edited entity.
         if (shape == Entity)
         {
-            _UpdateActions();
+            if (_ScaleAction == null)
+                _ShowActions();
+            else
+                _UpdateActions();
         }
     }
 
@@ -444,6 +448,15 @@ public sealed class PolyLineEditor : Editor<PolyLine>
         XY delta = new XY(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1),
                           args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+        // Apply Mirror modifier (Shift)
+        bool isMirror = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        // With Shift the pivot is the centre and both sides move, so the delta is doubled.
+        // Example: width 10 dragged by 3 becomes 16.
+        if (isMirror)
+        {
+            delta.Multiply(2.0);
+        }
+
         // Apply Snap modifier (LeftCtrl) before computing the new dimensions
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
@@ -459,15 +472,6 @@ public sealed class PolyLineEditor : Editor<PolyLine>
                 targetH = targetH.RoundToNearest(WorkspaceController!.Workspace.GridStep);
                 delta.Y = targetH - safeHeight;
             }
-        }
-
-        // Apply Mirror modifier (Shift)
-        bool isMirror = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        // With Shift the pivot is the centre and both sides move, so the delta is doubled.
-        // Example: width 10 dragged by 3 becomes 16.
-        if (isMirror)
-        {
-            delta.Multiply(2.0);
         }
 
         // Calculate new target dimensions
@@ -628,6 +632,13 @@ public sealed class PolyLineEditor : Editor<PolyLine>
         XY delta = new XY(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1),
                           args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+        // Apply Mirror modifier (Shift)
+        bool isMirror = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        if (isMirror)
+        {
+            delta.Multiply(2.0);
+        }
+
         // Apply Snap modifier (LeftCtrl) before computing the new dimensions
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
@@ -643,13 +654,6 @@ public sealed class PolyLineEditor : Editor<PolyLine>
                 targetH = targetH.RoundToNearest(WorkspaceController!.Workspace.GridStep);
                 delta.Y = targetH - _StartAabbH;
             }
-        }
-
-        // Apply Mirror modifier (Shift)
-        bool isMirror = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        if (isMirror)
-        {
-            delta.Multiply(2.0);
         }
 
         // AABB scale works in World Space with startAabbW/startAabbH and startAabbMin (World Space coordinates).
@@ -902,9 +906,13 @@ public sealed class PolyLineEditor : Editor<PolyLine>
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
             double gridStep = WorkspaceController!.Workspace.GridStep;
-            double targetX = (_StartPosition!.X + delta.X).RoundToNearest(gridStep);
-            double targetY = (_StartPosition.Y + delta.Y).RoundToNearest(gridStep);
+            double targetX = (_StartPosition!.X + args.DeltaSum.X).RoundToNearest(gridStep);
+            double targetY = (_StartPosition.Y + args.DeltaSum.Y).RoundToNearest(gridStep);
             delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0.0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                delta = delta.Transformed(new Trsf(Entity!.Body!.Rotation, Vec.Zero).Inverted());
+            }
         }
 
         // Convert local-space delta to World Space for Surface preview
