@@ -156,6 +156,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			RemoveHudElements();
 			_HudElements.Fill(null);
 			_RemovePreviewLines();
+			_IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 			if (_SkewObbLines != null)
 			{
 				foreach (var l in _SkewObbLines)
@@ -688,6 +689,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1)
 			);
 
+			// SYMMETRIC MODE
+			bool isSym = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+			// Both sides move symmetrically, so the delta is doubled and the anchor becomes the
+			// centre below.
+			if (isSym) localDeltaSum.Multiply(2.0);
+
 			// SNAP TO GRID
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 			{
@@ -707,12 +714,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 					localDeltaSum.Y = targetH - startH;
 				}
 			}
-
-			// SYMMETRIC MODE
-			bool isSym = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-			// Both sides move symmetrically, so the delta is doubled and the anchor becomes the
-			// centre below.
-			if (isSym) localDeltaSum.Multiply(2.0);
 
 			double newW = startW + localDeltaSum.X;
 			double newH = startH + localDeltaSum.Y;
@@ -1084,8 +1085,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				_StartPoints = _GetNormalizedRectanglePointOrder(new[] { Entity.Point0, Entity.Point1, Entity.Point2, Entity.Point3 });
 
 			var worldDelta = args.DeltaSum;
-			// In OBB mode, bring the delta into the body's unrotated frame before snapping;
-			// it is rotated back below. AABB mode uses the delta directly.
+			// In OBB mode, bring the delta into the body's unrotated frame; it is rotated back
+			// below. AABB mode uses the delta directly.
 			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
 				worldDelta.Transform(new Trsf(_StartRotation).Inverted());
 
@@ -1094,9 +1095,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			{
 				// The snapped target position is rounded to GridStep and the delta recomputed from
 				// it. Z is dropped to 0.
-				double sx = Maths.RoundToNearest(_StartPosition.X + worldDelta.X, WorkspaceController.Workspace.GridStep);
-				double sy = Maths.RoundToNearest(_StartPosition.Y + worldDelta.Y, WorkspaceController.Workspace.GridStep);
+				double sx = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+				double sy = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
 				worldDelta = new Vec(sx - _StartPosition.X, sy - _StartPosition.Y, 0);
+				if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+					worldDelta.Transform(new Trsf(_StartRotation).Inverted());
 			}
 
 			var moveVisualDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
