@@ -113,6 +113,7 @@ public sealed class QrCodeEditor : Editor<QrCode>
         _HudElements.ForEach(Remove);
         _HudElements.Fill(null);
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
         if (_SkewObbLines != null)
         {
             foreach (var line in _SkewObbLines)
@@ -443,8 +444,14 @@ public sealed class QrCodeEditor : Editor<QrCode>
 
         var delta = new XY(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1), args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+        bool shift = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        if (shift)
+        {
+            delta.Multiply(2.0);
+        }
+
         // Ctrl snaps the resulting size, not the delta, to the grid. Example: wStart 10, delta 3.4
-        // and grid step 2 give 13.4, rounded to 14, so delta becomes 4. This runs before Shift
+        // and grid step 2 give 13.4, rounded to 14, so delta becomes 4. This runs after Shift
         // doubles the delta.
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
@@ -460,12 +467,6 @@ public sealed class QrCodeEditor : Editor<QrCode>
                 targetHeight = Maths.RoundToNearest(targetHeight, WorkspaceController.Workspace.GridStep);
                 delta.Y = targetHeight - hStart;
             }
-        }
-
-        bool shift = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        if (shift)
-        {
-            delta.Multiply(2.0);
         }
 
         double newWidth = wStart + delta.X;
@@ -811,8 +812,7 @@ public sealed class QrCodeEditor : Editor<QrCode>
         SetHintMessage(Strings.Hint_DragInsideBBox_Move);
         var delta = args.DeltaSum;
 
-        // In OBB mode, delta is taken into the body frame for snapping and turned back to world
-        // before use.
+        // In OBB mode, delta is taken into the body frame and turned back to world before use.
         if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
@@ -822,11 +822,15 @@ public sealed class QrCodeEditor : Editor<QrCode>
         // grid 1 give 4.7, rounded to 5, so delta becomes 1.8.
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
-            double targetX = _StartPosition.X + delta.X;
+            double targetX = _StartPosition.X + args.DeltaSum.X;
             targetX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
-            double targetY = _StartPosition.Y + delta.Y;
+            double targetY = _StartPosition.Y + args.DeltaSum.Y;
             targetY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
             delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
+            }
         }
 
         var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero));
