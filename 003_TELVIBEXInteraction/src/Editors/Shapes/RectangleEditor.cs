@@ -121,6 +121,7 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
         _HudElements.Fill(null);
 
         _RemovePreviewLines();
+        _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
         if (_SkewObbLines != null)
         {
@@ -409,6 +410,14 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
         // first event of the drag, not the current direction.
         var delta = new XY(args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1), args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+        bool isShift = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+        if (isShift)
+        {
+            // With a centre anchor each side moves by the drag amount, so the size changes by
+            // twice the delta; doubling comes before snapping.
+            delta.Multiply(2.0);
+        }
+
         // SNAP (Ctrl), Centric (Shift doubling for centric expansion), and Negative Scale (Mirror) support
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
@@ -424,14 +433,6 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
                 targetHeight = Maths.RoundToNearest(targetHeight, WorkspaceController.Workspace.GridStep);
                 delta.Y = targetHeight - startH;
             }
-        }
-
-        bool isShift = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-        if (isShift)
-        {
-            // With a centre anchor each side moves by the drag amount, so the size changes by
-            // twice the delta; doubling comes after snapping.
-            delta.Multiply(2.0);
         }
 
         double finalWidth = startW + delta.X;
@@ -783,8 +784,8 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
         }
 
         var drag_delta = args.DeltaSum;
-        // In OBB mode the drag is expressed in the body's start rotation frame for Ctrl snapping
-        // and rotated back to world below.
+        // In OBB mode the drag is expressed in the body's start rotation frame and rotated back to
+        // world below; Ctrl snaps the world position.
         if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             drag_delta = drag_delta.Transformed(new Trsf(_StartRotation).Inverted());
@@ -793,9 +794,13 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
         // Ctrl snapping
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
-            double targetX = Maths.RoundToNearest(_StartPosition.X + drag_delta.X, WorkspaceController.Workspace.GridStep);
-            double targetY = Maths.RoundToNearest(_StartPosition.Y + drag_delta.Y, WorkspaceController.Workspace.GridStep);
+            double targetX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+            double targetY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
             drag_delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                drag_delta = drag_delta.Transformed(new Trsf(_StartRotation).Inverted());
+            }
         }
 
         var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
