@@ -158,6 +158,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 _SkewObbLines = null;
             }
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             _ResetPreviewState();
 
             if (_ScaleAction != null)
@@ -583,6 +584,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1)
             );
 
+            bool isShiftPressed = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+            if (isShiftPressed)
+            {
+                // Shift scales about the centre, so both sides move and the size change is twice
+                // the pointer travel.
+                inputDelta.Multiply(2.0);
+            }
+
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
                 // Snap the resulting width or height to the grid, not the raw delta, then turn it
@@ -600,14 +609,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     snappedH = _SnapSignedValue(snappedH, snapStep);
                     inputDelta.Y = snappedH - startH;
                 }
-            }
-
-            bool isShiftPressed = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-            if (isShiftPressed)
-            {
-                // Shift scales about the centre, so both sides move and the size change is twice
-                // the pointer travel.
-                inputDelta.Multiply(2.0);
             }
 
             double targetW = startW + inputDelta.X;
@@ -851,8 +852,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             // --- PREVIEW RECTANGLE COMPUTATION ---
             Vec startAnchorOffset = new Vec();
-            if (delta.X != 0 && (_IsDragInvertedX || isShiftPressed)) { startAnchorOffset.X -= delta.X; }
-            if (delta.Y != 0 && (_IsDragInvertedY || isShiftPressed)) { startAnchorOffset.Y -= delta.Y; }
+            if (delta.X != 0 && (_IsDragInvertedX || isShiftPressed)) { startAnchorOffset.X -= targetW - _StartAabbW; }
+            if (delta.Y != 0 && (_IsDragInvertedY || isShiftPressed)) { startAnchorOffset.Y -= targetH - _StartAabbH; }
             if (isShiftPressed) { startAnchorOffset.Scale(0.5); }
 
             double safeW = Math.Max(Math.Abs(targetW), 1e-3);
@@ -992,8 +993,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
             Vec delta = args.DeltaSum;
-            // In OBB mode the move is done in the body frame, so grid snapping runs along the
-            // body's own axes. It is rotated back to world space below.
+            // In OBB mode the move is done in the body frame and rotated back to world space
+            // below. Grid snapping rounds the world position.
             if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
             {
                 delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
@@ -1002,9 +1003,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
                 // The resulting position is snapped, not the delta.
-                double snappedX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
-                double snappedY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
+                double snappedX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+                double snappedY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
                 delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
+                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                {
+                    delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
+                }
             }
 
             Vec worldSpaceDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
