@@ -224,6 +224,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _HudElements.Fill(null);
 
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             _CleanupSkewLines();
 
             // All handlers are detached before the action reference is dropped.
@@ -481,6 +482,12 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 args.DeltaSum * args.Direction.X * ( _ScaleAxisReversed[1] ? -1 : 1),
                 args.DeltaSum * args.Direction.Y * ( _ScaleAxisReversed[2] ? -1 : 1));
 
+            var centerMode = args.MouseEventData.ModifierKeys.HasFlag(
+                System.Windows.Input.ModifierKeys.Shift);
+
+            if(centerMode)
+                actualDelta.Multiply(2);
+
             // --- Hard Snap: round total extent to grid step (Ctrl) ---
             if(args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
             {
@@ -500,12 +507,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     actualDelta.Y = snappedH - 2 * ry;
                 }
             }
-
-            var centerMode = args.MouseEventData.ModifierKeys.HasFlag(
-                System.Windows.Input.ModifierKeys.Shift);
-
-            if(centerMode)
-                actualDelta.Multiply(2);
 
             double a1 = rx + actualDelta.X / 2.0;
             double b1 = ry + actualDelta.Y / 2.0;
@@ -791,9 +792,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             if(args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
             {
-                var newCenterX = Maths.RoundToNearest(_StartPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
-                var newCenterY = Maths.RoundToNearest(_StartPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
+                var newCenterX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+                var newCenterY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
                 deltaSum = new Vec(newCenterX - _StartPosition.X, newCenterY - _StartPosition.Y, 0);
+                if(_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                    deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
             }
 
             // AABB mode: deltaSum is already world space; OBB mode: rotate back to world space.
