@@ -194,6 +194,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			_HudElements.Fill(null);
 
 			_RemovePreviewLines();
+			_IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
 
 			if (_SkewObbLines != null)
 			{
@@ -697,6 +698,15 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				args.DeltaSum * args.Direction.X * (_ScaleAxisReversed[1] ? -1 : 1),
 				args.DeltaSum * args.Direction.Y * (_ScaleAxisReversed[2] ? -1 : 1));
 
+			bool isMaintainCenter = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+
+			// Both sides move when the center is kept, so the size change is twice the pointer
+			// delta.
+			if (isMaintainCenter)
+			{
+				delta.Multiply(2.0);
+			}
+
 			// With Control, the resulting width and height are rounded with the grid step, not the
 			// delta. The delta is then rebuilt from the rounded size.
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
@@ -714,15 +724,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 					newH = Maths.RoundToNearest(newH, gridStep);
 					delta.Y = newH - geoH;
 				}
-			}
-
-			bool isMaintainCenter = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-
-			// Both sides move when the center is kept, so the size change is twice the pointer
-			// delta.
-			if (isMaintainCenter)
-			{
-				delta.Multiply(2.0);
 			}
 
 			double newGeoW = geoW + delta.X;
@@ -1079,8 +1080,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_DragInsideBBox_Move);
 			var delta = args.DeltaSum;
 
-			// In OBB mode the drag delta is taken into the text frame, snapped there, and turned
-			// back to world before use. In AABB mode it stays in world axes.
+			// In OBB mode the drag delta is taken into the text frame and turned back to world
+			// before use; Ctrl snaps the world position. In AABB mode it stays in world axes.
 			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
 			{
 				delta.Transform(new Trsf(_StartRotation).Inverted());
@@ -1088,9 +1089,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 			{
-				double snappedX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
-				double snappedY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
+				double snappedX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+				double snappedY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
 				delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
+				if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+				{
+					delta.Transform(new Trsf(_StartRotation).Inverted());
+				}
 			}
 
 			Vec worldDelta = (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB)
