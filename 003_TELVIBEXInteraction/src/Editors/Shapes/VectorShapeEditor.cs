@@ -281,6 +281,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _HudElements.ForEach(Remove);
             Array.Fill(_HudElements, null);
             _RemovePreviewLines();
+            _IsScaling = _IsMoving = _IsRotating = _IsSkewing = false;
             _CleanupSkewLines(); // 确保释放占用
             if (_ScaleAction is not null)
             {
@@ -558,6 +559,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 args.DeltaSum * args.Direction.X * (_IsDragInvertedX ? -1 : 1),
                 args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1));
 
+            // With Shift both sides move, so the delta is doubled and the anchor below is the
+            // centre.
+            bool centerMode = args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Shift);
+            if (centerMode)
+            {
+                delta.Multiply(2.0);
+            }
+
             // 1D 吸附逻辑：如果按下 Ctrl，将位移量吸附到整数倍的 GridStep 上
             if (args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
             {
@@ -577,14 +586,6 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     targetNewLen = Maths.RoundToNearest(targetNewLen, WorkspaceController.Workspace.GridStep);
                     delta.Y = targetNewLen - localSy0;
                 }
-            }
-
-            // With Shift both sides move, so the delta is doubled and the anchor below is the
-            // centre.
-            bool centerMode = args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Shift);
-            if (centerMode)
-            {
-                delta.Multiply(2.0);
             }
 
             double newSx = localSx0 + delta.X;
@@ -820,8 +821,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (_StartPoints == null) _StartPoints = _GetLocalCornersFromShape();
 
             var deltaSum = args.DeltaSum;
-            // In shape-aligned mode the drag is turned into the body's own axes. Snapping and the
-            // handles then work along the shape's edges.
+            // In shape-aligned mode the drag is turned into the body's own axes, so the handles
+            // work along the shape's edges. Snapping rounds the world position.
             if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
             {
                 deltaSum.Transform(new Trsf(_StartRotation).Inverted());
@@ -830,9 +831,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // Ctrl 吸附逻辑：对位移实行绝对坐标吸附
             if (args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
             {
-                double targetX = Maths.RoundToNearest(_StartPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
-                double targetY = Maths.RoundToNearest(_StartPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
+                double targetX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
+                double targetY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
                 deltaSum = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0.0);
+                if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                {
+                    deltaSum.Transform(new Trsf(_StartRotation).Inverted());
+                }
             }
 
             // 如果是本地包围盒，位移需乘以原始旋转。但在轴对齐包围盒下，位移就是全局偏置
