@@ -29,14 +29,7 @@ namespace TELVIBEX.Occt
         {
             // The result addresses the array held by this object, so changes through it reach
             // this handle. A null native instance leaves the result null.
-            global::NativeArray2OfXY* __retval = (global::NativeArray2OfXY*) ((global::Standard_Transient*) _NativeInstance == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _NativeInstance) - 36);
-            global::Standard_Transient* _this1 = (global::Standard_Transient*) _NativeInstance;
-            // The call below is skipped when both pointers are equal, so one object is never
-            // passed as both arguments.
-            if ((global::System.IntPtr) ((global::Standard_Transient*) _this1 == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _this1) - 36) != (global::System.IntPtr) __retval)
-            {
-                global::Module1.aquq((global::NativePointStruct*) __retval, (global::NativePointStruct*) ((global::Standard_Transient*) _this1 == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _this1) - 36));
-            }
+            global::NativeArray2OfXY* __retval = (global::NativeArray2OfXY*) NativeInstance;
 
             // This keeps the wrapper reachable until the native work is done, so it cannot be
             // collected while its pointer is in use. Every member below ends the same way.
