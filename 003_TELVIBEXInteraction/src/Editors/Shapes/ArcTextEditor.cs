@@ -971,11 +971,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _IsMoving = true;
             SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
-            // In OBB mode the delta is taken into the start rotation's frame and rotated back
-            // below. Ctrl snaps the world position in both modes.
             Vec delta = args.DeltaSum;
-            if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
 
             // Snapping rounds the target position, not the delta. Example: start X 3.2, delta 4.1,
             // grid 1 gives target 7 and delta 3.8. The snapped delta always has Z 0.
@@ -983,16 +979,19 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             {
                 double startX = _StartPosition.X;
                 double startY = _StartPosition.Y;
-                double targetX = startX + args.DeltaSum.X;
-                double targetY = startY + args.DeltaSum.Y;
+                double targetX = startX + delta.X;
+                double targetY = startY + delta.Y;
 
                 double snappedX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
                 double snappedY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
                 delta = new Vec(snappedX - startX, snappedY - startY, 0);
-                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                    delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
             }
+
+            // Ctrl has snapped the world position above. In OBB mode the delta is now taken into
+            // the start rotation's frame and rotated back below.
+            if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
 
             Vec moveDeltaLocal = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
                 ? delta

@@ -1131,26 +1131,25 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
 		Vec delta = args.DeltaSum;
+
+		// Control modifier adjusting to absolute world grid positioning
+		if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
+		{
+			double targetX = _StartPosition.X + delta.X;
+			double targetY = _StartPosition.Y + delta.Y;
+
+			double snappedX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
+			double snappedY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
+
+			delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
+		}
+
 		// In OBB the delta is turned into the local frame here and turned back at 1082; AABB stays
 		// in world space.
 		if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
 		{
 			// Rotate movement delta back into the shape's original un-rotated local frame (OBB only)
 			delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-		}
-
-		// Control modifier adjusting to absolute world grid positioning
-		if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
-		{
-			double targetX = _StartPosition.X + args.DeltaSum.X;
-			double targetY = _StartPosition.Y + args.DeltaSum.Y;
-
-			double snappedX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
-			double snappedY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
-
-			delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
-			if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-				delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
 		}
 
 		// Rotate local movement delta into world space for OBB mode

@@ -699,23 +699,21 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
     SetHintMessage(Strings.Hint_DragInsideBBox_Move);
     var deltaSum = args.DeltaSum;
 
-    // For OBB the world drag is expressed in the body's rotated frame and turned back into world
-    // space below; Ctrl snaps the world position.
-    if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-      deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-
     if (args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
     {
-      double targetX = _StartPosition.X + args.DeltaSum.X;
-      double targetY = _StartPosition.Y + args.DeltaSum.Y;
+      double targetX = _StartPosition.X + deltaSum.X;
+      double targetY = _StartPosition.Y + deltaSum.Y;
 
       targetX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
       targetY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
       deltaSum = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
-      if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        deltaSum.Transform(new Trsf(_StartRotation).Inverted());
     }
+
+    // For OBB the world drag, Ctrl-snapped above, is expressed in the body's rotated frame and
+    // turned back into world space below.
+    if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+      deltaSum.Transform(new Trsf(_StartRotation).Inverted());
 
     var worldDeltaSum = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
       ? deltaSum : deltaSum.Transformed(new Trsf(_StartRotation));

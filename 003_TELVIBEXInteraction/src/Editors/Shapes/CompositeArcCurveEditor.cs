@@ -974,24 +974,20 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
             Vec delta = args.DeltaSum;
-            // In OBB mode the delta is taken into the body rotation frame and mapped back
-            // afterwards, with grid snapping done in world axes; in AABB mode it stays in world axes.
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-            }
-
             // Ctrl rounds the start position plus the delta to the grid step per axis and turns
             // the result back into a delta.
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
-                double newX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-                double newY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
+                double newX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
+                double newY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
                 delta = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
-                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                {
-                    delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-                }
+            }
+
+            // In OBB mode the delta, grid-snapped above in world axes, is taken into the body
+            // rotation frame and mapped back afterwards; in AABB mode it stays in world axes.
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
             }
 
             // Transform local delta back to world coords if using OBB

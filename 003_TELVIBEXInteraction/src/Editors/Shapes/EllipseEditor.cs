@@ -654,27 +654,25 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 			var d = args.DeltaSum;
 
-			// Outside AABB mode the delta is taken into the body's rotated frame, then rotated
-			// back to world below.
-			if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-			{
-				var r = new Trsf(Entity.Body!.Rotation);
-				d.Transform(r.Inverted());
-			}
-
 			// Ctrl rounds the resulting body position to the grid step. A start of 3.2 plus 1.1
 			// with step 0.5 gives 4.5, so the delta becomes 1.3.
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 			{
-				double targetX = _StartPosition.X + args.DeltaSum.X;
+				double targetX = _StartPosition.X + d.X;
 				targetX = Common.Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
 
-				double targetY = _StartPosition.Y + args.DeltaSum.Y;
+				double targetY = _StartPosition.Y + d.Y;
 				targetY = Common.Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
 
 				d = new(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
-				if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-					d.Transform(new Trsf(Entity.Body!.Rotation).Inverted());
+			}
+
+			// Outside AABB mode the delta, Ctrl-snapped above in world axes, is taken into the
+			// body's rotated frame, then rotated back to world below.
+			if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+			{
+				var r = new Trsf(Entity.Body!.Rotation);
+				d.Transform(r.Inverted());
 			}
 
 			var worldDVec = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? d : d.Transformed(new Trsf(Entity.Body!.Rotation));

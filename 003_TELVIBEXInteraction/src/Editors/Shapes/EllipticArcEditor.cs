@@ -1414,23 +1414,21 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Resources.Localization.Strings.Hint_DragInsideBBox_Move);
             var deltaSum = args.DeltaSum;
 
-            // In OBB mode the delta is taken into the body's rotated frame. It is rotated back to
-            // world below.
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                var invRotation = new Trsf(Entity.Body.Rotation);
-                deltaSum.Transform(invRotation.Inverted());
-            }
-
             if (args.MouseEventData.ModifierKeys.HasFlag(Input_ModifierKeys.Control))
             {
                 // Snapping rounds the resulting position to the grid, not the drag distance, so
                 // the body lands on grid points.
-                var newX = Maths.RoundToNearest(_StartBodyPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-                var newY = Maths.RoundToNearest(_StartBodyPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
+                var newX = Maths.RoundToNearest(_StartBodyPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
+                var newY = Maths.RoundToNearest(_StartBodyPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
                 deltaSum = new Vec(newX - _StartBodyPosition.X, newY - _StartBodyPosition.Y, 0);
-                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                    deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
+            }
+
+            // In OBB mode the delta, Ctrl-snapped above in world axes, is taken into the body's
+            // rotated frame. It is rotated back to world below.
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                var invRotation = new Trsf(Entity.Body.Rotation);
+                deltaSum.Transform(invRotation.Inverted());
             }
 
             var deltaInWorld = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB

@@ -1032,23 +1032,19 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Strings.Hint_DragMoveSimple);
             var deltaSum = args.DeltaSum;
 
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
-            }
-
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
-                double newX = _StartPosition.X + args.DeltaSum.X;
-                double newY = _StartPosition.Y + args.DeltaSum.Y;
+                double newX = _StartPosition.X + deltaSum.X;
+                double newY = _StartPosition.Y + deltaSum.Y;
                 newX = Maths.RoundToNearest(newX, WorkspaceController.Workspace.GridStep);
                 newY = Maths.RoundToNearest(newY, WorkspaceController.Workspace.GridStep);
 
                 deltaSum = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
-                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                {
-                    deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
-                }
+            }
+
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
             }
 
             var finalDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB

@@ -929,21 +929,20 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
         _EnsurePreviewLines();
 
         var delta = args.DeltaSum;
-        // For an oriented box, the delta is taken into the image's start rotation frame and turned
-        // back to world space afterwards; the Ctrl step snaps the world position.
+
+        if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
+        {
+            var nextX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
+            var nextY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
+            delta = new Vec(nextX - _StartPosition.X, nextY - _StartPosition.Y, 0);
+        }
+
+        // For an oriented box, the delta, Ctrl-snapped above in world space, is taken into the
+        // image's start rotation frame and turned back to world space afterwards.
         if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             var startRotInv = new Trsf(_StartRotation, Vec.Zero).Inverted();
             delta.Transform(startRotInv);
-        }
-
-        if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
-        {
-            var nextX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-            var nextY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
-            delta = new Vec(nextX - _StartPosition.X, nextY - _StartPosition.Y, 0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
         }
 
         var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(_StartRotation, Vec.Zero));

@@ -802,23 +802,21 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
         }
 
         var deltaSum = args.DeltaSum;
+        // Apply Snap to World coordinates when Ctrl is pressed
+        if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
+        {
+            var baseMoveX = Maths.RoundToNearest(_StartPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
+            var baseMoveY = Maths.RoundToNearest(_StartPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
+
+            deltaSum = new Vec(baseMoveX - _StartPosition.X, baseMoveY - _StartPosition.Y, 0);
+        }
+
         // OBB mode takes the delta into the body's rotated frame. It is rotated back below, so
         // without Ctrl the round trip leaves it unchanged.
         if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             // OBB mode: undo model rotation
             deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-        }
-
-        // Apply Snap to World coordinates when Ctrl is pressed
-        if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
-        {
-            var baseMoveX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-            var baseMoveY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
-
-            deltaSum = new Vec(baseMoveX - _StartPosition.X, baseMoveY - _StartPosition.Y, 0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                deltaSum.Transform(new Trsf(_StartRotation).Inverted());
         }
 
         // World-space translation vector

@@ -1247,22 +1247,20 @@ public sealed class PathCurveEditor : Editor<PathCurve>
 
         Vec trsDo = args.DeltaSum;
 
+        if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
+        {
+            // Ctrl snaps the resulting position to the grid, not the offset.
+            double projectedX = Maths.RoundToNearest(_StartPosition.X + trsDo.X, WorkspaceController.Workspace.GridStep);
+            double projectedY = Maths.RoundToNearest(_StartPosition.Y + trsDo.Y, WorkspaceController.Workspace.GridStep);
+            trsDo = new Vec(projectedX - _StartPosition.X, projectedY - _StartPosition.Y, 0);
+        }
+
         // OBB 模式需要逆向旋转
         if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
         {
             // In OBB mode the drag is turned into the body frame, then turned back below, so the
             // gizmo frame and the motion agree.
             trsDo.Transform(new Trsf(Entity.Body!.Rotation, Vec.Zero).Inverted());
-        }
-
-        if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
-        {
-            // Ctrl snaps the resulting position to the grid, not the offset.
-            double projectedX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-            double projectedY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
-            trsDo = new Vec(projectedX - _StartPosition.X, projectedY - _StartPosition.Y, 0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                trsDo.Transform(new Trsf(Entity.Body!.Rotation, Vec.Zero).Inverted());
         }
 
         Vec trsLocal = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB

@@ -838,24 +838,22 @@ public sealed class PathTextEditor : Editor<PathText>
         SetHintMessage(Strings.Hint_DragInsideBBox_Move);
         var delta = args.DeltaSum;
 
-        // For OBB the move is taken in the box's rotated frame and turned back into world space
-        // below; snapping rounds the world position.
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
-        }
-
         var isSnap = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control);
         if (isSnap)
         {
             var gridStep = WorkspaceController!.Workspace.GridStep;
             // Snapping rounds the resulting position, not the delta. E.g. start x 3.4, delta 2.3,
             // step 1 gives 5.7 -> 6.
-            var newX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, gridStep);
-            var newY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, gridStep);
+            var newX = Maths.RoundToNearest(_StartPosition.X + delta.X, gridStep);
+            var newY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, gridStep);
             delta = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
+        }
+
+        // For OBB the move, snapped above in world space, is taken in the box's rotated frame and
+        // turned back into world space below.
+        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+        {
+            delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
         }
 
         // The AABB box origin follows by the same world translation.

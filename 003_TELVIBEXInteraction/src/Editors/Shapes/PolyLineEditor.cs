@@ -896,23 +896,19 @@ public sealed class PolyLineEditor : Editor<PolyLine>
         SetHintMessage(Strings.Hint_DragInsideBBox_Move);
         Vec delta = args.DeltaSum;
 
-        // If OBB, transform world drag vector into local space to position the start OBB and visual overlay correctly
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            delta = delta.Transformed(new Trsf(Entity!.Body!.Rotation, Vec.Zero).Inverted());
-        }
-
         // Snap target position if Snap mode (LeftCtrl) is pressed
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
             double gridStep = WorkspaceController!.Workspace.GridStep;
-            double targetX = (_StartPosition!.X + args.DeltaSum.X).RoundToNearest(gridStep);
-            double targetY = (_StartPosition.Y + args.DeltaSum.Y).RoundToNearest(gridStep);
+            double targetX = (_StartPosition!.X + delta.X).RoundToNearest(gridStep);
+            double targetY = (_StartPosition.Y + delta.Y).RoundToNearest(gridStep);
             delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0.0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                delta = delta.Transformed(new Trsf(Entity!.Body!.Rotation, Vec.Zero).Inverted());
-            }
+        }
+
+        // If OBB, transform world drag vector into local space to position the start OBB and visual overlay correctly
+        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+        {
+            delta = delta.Transformed(new Trsf(Entity!.Body!.Rotation, Vec.Zero).Inverted());
         }
 
         // Convert local-space delta to World Space for Surface preview

@@ -1085,22 +1085,20 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				_StartPoints = _GetNormalizedRectanglePointOrder(new[] { Entity.Point0, Entity.Point1, Entity.Point2, Entity.Point3 });
 
 			var worldDelta = args.DeltaSum;
-			// In OBB mode, bring the delta into the body's unrotated frame; it is rotated back
-			// below. AABB mode uses the delta directly.
-			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-				worldDelta.Transform(new Trsf(_StartRotation).Inverted());
-
 			// Grid Snap
 			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
 			{
 				// The snapped target position is rounded to GridStep and the delta recomputed from
 				// it. Z is dropped to 0.
-				double sx = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-				double sy = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
+				double sx = Maths.RoundToNearest(_StartPosition.X + worldDelta.X, WorkspaceController.Workspace.GridStep);
+				double sy = Maths.RoundToNearest(_StartPosition.Y + worldDelta.Y, WorkspaceController.Workspace.GridStep);
 				worldDelta = new Vec(sx - _StartPosition.X, sy - _StartPosition.Y, 0);
-				if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-					worldDelta.Transform(new Trsf(_StartRotation).Inverted());
 			}
+
+			// In OBB mode, bring the delta, Ctrl-snapped above in world axes, into the body's
+			// unrotated frame; it is rotated back below. AABB mode uses the delta directly.
+			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+				worldDelta.Transform(new Trsf(_StartRotation).Inverted());
 
 			var moveVisualDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
 				? worldDelta

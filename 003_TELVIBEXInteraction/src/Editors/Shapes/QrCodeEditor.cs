@@ -812,25 +812,22 @@ public sealed class QrCodeEditor : Editor<QrCode>
         SetHintMessage(Strings.Hint_DragInsideBBox_Move);
         var delta = args.DeltaSum;
 
-        // In OBB mode, delta is taken into the body frame and turned back to world before use.
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-        }
-
         // Ctrl rounds the target position to the grid step. Example: start X 3.2, delta 1.5 and
         // grid 1 give 4.7, rounded to 5, so delta becomes 1.8.
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
-            double targetX = _StartPosition.X + args.DeltaSum.X;
+            double targetX = _StartPosition.X + delta.X;
             targetX = Maths.RoundToNearest(targetX, WorkspaceController.Workspace.GridStep);
-            double targetY = _StartPosition.Y + args.DeltaSum.Y;
+            double targetY = _StartPosition.Y + delta.Y;
             targetY = Maths.RoundToNearest(targetY, WorkspaceController.Workspace.GridStep);
             delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-            }
+        }
+
+        // In OBB mode, delta (Ctrl-snapped above in world axes) is taken into the body frame and
+        // turned back to world before use.
+        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+        {
+            delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
         }
 
         var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero));

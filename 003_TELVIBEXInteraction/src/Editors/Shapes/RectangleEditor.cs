@@ -784,23 +784,19 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
         }
 
         var drag_delta = args.DeltaSum;
-        // In OBB mode the drag is expressed in the body's start rotation frame and rotated back to
-        // world below; Ctrl snaps the world position.
-        if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            drag_delta = drag_delta.Transformed(new Trsf(_StartRotation).Inverted());
-        }
-
         // Ctrl snapping
         if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
         {
-            double targetX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-            double targetY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
+            double targetX = Maths.RoundToNearest(_StartPosition.X + drag_delta.X, WorkspaceController.Workspace.GridStep);
+            double targetY = Maths.RoundToNearest(_StartPosition.Y + drag_delta.Y, WorkspaceController.Workspace.GridStep);
             drag_delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                drag_delta = drag_delta.Transformed(new Trsf(_StartRotation).Inverted());
-            }
+        }
+
+        // In OBB mode the drag, Ctrl-snapped above in world axes, is expressed in the body's start
+        // rotation frame and rotated back to world below.
+        if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+        {
+            drag_delta = drag_delta.Transformed(new Trsf(_StartRotation).Inverted());
         }
 
         var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB

@@ -993,23 +993,20 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             SetHintMessage(Strings.Hint_DragInsideBBox_Move);
 
             Vec delta = args.DeltaSum;
-            // In OBB mode the move is done in the body frame and rotated back to world space
-            // below. Grid snapping rounds the world position.
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
-            }
 
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
                 // The resulting position is snapped, not the delta.
-                double snappedX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-                double snappedY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
+                double snappedX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
+                double snappedY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
                 delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
-                if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                {
-                    delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
-                }
+            }
+
+            // In OBB mode the move, grid-snapped above in world axes, is done in the body frame and
+            // rotated back to world space below.
+            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
             }
 
             Vec worldSpaceDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB

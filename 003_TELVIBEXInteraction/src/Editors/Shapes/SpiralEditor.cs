@@ -781,22 +781,20 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
             var deltaSum = args.DeltaSum;
 
-            // In OBB mode, deltaSum is transformed to body-local space first.
+            if(args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
+            {
+                var newCenterX = Maths.RoundToNearest(_StartPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
+                var newCenterY = Maths.RoundToNearest(_StartPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
+                deltaSum = new Vec(newCenterX - _StartPosition.X, newCenterY - _StartPosition.Y, 0);
+            }
+
+            // In OBB mode, the Ctrl-snapped deltaSum is transformed to body-local space.
             // In AABB mode, deltaSum is already in world space — use directly.
             if(_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
             {
                 // In OBB mode the drag is taken into body-local axes here and rotated back below.
                 var entityTrsf = new Trsf(Entity.Body.Rotation);
                 deltaSum.Transform(entityTrsf.Inverted());
-            }
-
-            if(args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
-            {
-                var newCenterX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-                var newCenterY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
-                deltaSum = new Vec(newCenterX - _StartPosition.X, newCenterY - _StartPosition.Y, 0);
-                if(_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                    deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
             }
 
             // AABB mode: deltaSum is already world space; OBB mode: rotate back to world space.

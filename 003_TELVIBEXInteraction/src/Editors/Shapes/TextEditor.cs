@@ -1080,22 +1080,18 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			SetHintMessage(TELVIBEX.Resources.Localization.Strings.Hint_DragInsideBBox_Move);
 			var delta = args.DeltaSum;
 
-			// In OBB mode the drag delta is taken into the text frame and turned back to world
-			// before use; Ctrl snaps the world position. In AABB mode it stays in world axes.
+			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
+			{
+				double snappedX = Maths.RoundToNearest(_StartPosition.X + delta.X, WorkspaceController.Workspace.GridStep);
+				double snappedY = Maths.RoundToNearest(_StartPosition.Y + delta.Y, WorkspaceController.Workspace.GridStep);
+				delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
+			}
+
+			// In OBB mode the drag delta, Ctrl-snapped above in world axes, is taken into the text
+			// frame and turned back to world before use. In AABB mode it stays in world axes.
 			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
 			{
 				delta.Transform(new Trsf(_StartRotation).Inverted());
-			}
-
-			if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
-			{
-				double snappedX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-				double snappedY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
-				delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
-				if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-				{
-					delta.Transform(new Trsf(_StartRotation).Inverted());
-				}
 			}
 
 			Vec worldDelta = (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB)

@@ -821,23 +821,19 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (_StartPoints == null) _StartPoints = _GetLocalCornersFromShape();
 
             var deltaSum = args.DeltaSum;
-            // In shape-aligned mode the drag is turned into the body's own axes, so the handles
-            // work along the shape's edges. Snapping rounds the world position.
-            if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-            }
-            
             // Ctrl 吸附逻辑：对位移实行绝对坐标吸附
             if (args.MouseEventData.ModifierKeys.HasFlag(System.Windows.Input.ModifierKeys.Control))
             {
-                double targetX = Maths.RoundToNearest(_StartPosition.X + args.DeltaSum.X, WorkspaceController.Workspace.GridStep);
-                double targetY = Maths.RoundToNearest(_StartPosition.Y + args.DeltaSum.Y, WorkspaceController.Workspace.GridStep);
+                double targetX = Maths.RoundToNearest(_StartPosition.X + deltaSum.X, WorkspaceController.Workspace.GridStep);
+                double targetY = Maths.RoundToNearest(_StartPosition.Y + deltaSum.Y, WorkspaceController.Workspace.GridStep);
                 deltaSum = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0.0);
-                if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                {
-                    deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-                }
+            }
+            
+            // In shape-aligned mode the drag, Ctrl-snapped above in world axes, is turned into the
+            // body's own axes, so the handles work along the shape's edges.
+            if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
+            {
+                deltaSum.Transform(new Trsf(_StartRotation).Inverted());
             }
 
             // 如果是本地包围盒，位移需乘以原始旋转。但在轴对齐包围盒下，位移就是全局偏置
