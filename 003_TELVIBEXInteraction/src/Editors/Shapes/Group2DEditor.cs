@@ -105,7 +105,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes {
         _DeepChild = child;
         // A child group with no selected entry counts as the leaf itself, so the gizmo edits that
         // nested group as one element.
-        if (child.Shape is Group2D innerGroup && innerGroup.SelectedChildIndex >= 0) {
+        if (child.Shape is Group2D innerGroup && innerGroup.SelectedChildIndex >= 0 &&
+            innerGroup.SelectedChildIndex < innerGroup.Children.Count) {
           // Nested group: enter it too (parent scale applied first, then
           // translation, rotation, skew and mirror of the child entry)
           var parentSRT = Affine2D.Scale(currentGroup.ScaleX, currentGroup.ScaleY)
@@ -682,6 +683,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes {
         } else {
           _StartWidth = _AccTrsf.ScaleX;
           _StartHeight = _AccTrsf.ScaleY;
+          if (!(e.Shape is Group2D)) _StartChildCorners = null;
         }
       } else {
         Entity.GetDimensions(out _StartWidth, out _StartHeight);
