@@ -113,10 +113,10 @@ public sealed class HalfPipeEditor : Editor<HalfPipe> {
 				return;
 			}
 			// Recomputed after snapping so the position shift below uses the snapped change.
-			// Snapping back to the start value applies nothing.
+			// Snapping back to the start value restores the start radius.
 			deltaWidth = newRadius - _StartRadius;
 			if (deltaWidth == 0) {
-				return;
+				newRadius = _StartRadius;
 			}
 		}
 
@@ -140,7 +140,7 @@ public sealed class HalfPipeEditor : Editor<HalfPipe> {
 			}
 			deltaHeight = newHeight - _StartHeight;
 			if (deltaHeight == 0) {
-				return;
+				newHeight = _StartHeight;
 			}
 		}
 
