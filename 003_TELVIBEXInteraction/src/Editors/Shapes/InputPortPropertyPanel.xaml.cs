@@ -62,6 +62,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// <summary>当前端口允许触发的通道掩码（来自工作流）。灰化态由此驱动。</summary>
         private ushort _EnabledMask;
 
+        /// <summary>The workspace whose PropertyChanged this panel listens to.</summary>
+        private TELVIBEX.Core.Workspace _SubscribedWorkspace;
+
         public override void Initialize(BaseObject instance)
         {
             InputPort = instance as InputPort;
@@ -100,6 +103,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // open.
             if (workspace is not null)
                 workspace.PropertyChanged += _Workspace_PropertyChanged;
+            _SubscribedWorkspace = workspace;
 
             DataContext = this;
             InitializeComponent();
@@ -120,8 +124,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 InputPort.PropertyChanged -= _InputPort_PropertyChanged;
             InputPort = null;
 
-            if (InteractiveContext.Current?.WorkspaceController?.Workspace is { } ws)
-                ws.PropertyChanged -= _Workspace_PropertyChanged;
+            if (_SubscribedWorkspace is not null)
+                _SubscribedWorkspace.PropertyChanged -= _Workspace_PropertyChanged;
+            _SubscribedWorkspace = null;
         }
 
         private void _Workspace_PropertyChanged(object sender, PropertyChangedEventArgs e)
