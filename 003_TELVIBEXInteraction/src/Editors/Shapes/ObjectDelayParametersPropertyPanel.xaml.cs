@@ -312,14 +312,15 @@ public partial class ObjectDelayParametersPropertyPanel : PropertyPanel, IProper
         try
         { _LoadedDelayStage = key; _LoadedStageCount = StageIndices.Count;
             _LoadedDelayStageIds = ReadDelayStageIds(key); _ResetToPen = false; _ExplicitDelayDraft = 0;
-            var values = Effective();
-            foreach (var field in DelayFields) SetBaseline(field, values);
-            RaiseAllValues(); ResetInputPresentation();
             // A draft stored under the index is used only if its stage ids still match. Otherwise
             // the archive is searched by stage identity.
             if (!_StageDelayDrafts.TryGetValue(key, out var draft) || !SameDelayStageIds(
                 draft.StageIds, _LoadedDelayStageIds))
                 _ArchivedStageDelayDrafts.TryGetValue(DelayStageIdentity(_LoadedDelayStageIds), out draft);
+            var values = Effective(draft is not null && draft.Reset &&
+                SameDelayStageIds(draft.StageIds, _LoadedDelayStageIds));
+            foreach (var field in DelayFields) SetBaseline(field, values);
+            RaiseAllValues(); ResetInputPresentation();
             if (draft is not null && SameDelayStageIds(draft.StageIds, _LoadedDelayStageIds))
             { _StageDelayDrafts[key] = draft; draft.Restore(this); } Error = null; }
         finally
@@ -391,7 +392,7 @@ public partial class ObjectDelayParametersPropertyPanel : PropertyPanel, IProper
         (IsOrderedStageEditor && _StageDelayDrafts.Any(pair => pair.Key != _LoadedDelayStage &&
             pair.Key >= 0 && pair.Key < StageIndices.Count && pair.Value.IsDirty &&
             IsCurrentDelayDraft(pair.Key, pair.Value))
-        || _ResetToPen && IsOrderedStageEditor);
+        || DelayResetIsDirty && IsOrderedStageEditor);
     /// <summary>
     /// Reset counts as a change only if some target actually has a delay override to clear.
     /// </summary>
