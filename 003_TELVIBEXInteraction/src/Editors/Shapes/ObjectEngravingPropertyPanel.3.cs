@@ -64,7 +64,7 @@ public partial class ObjectEngravingPropertyPanel : TELVIBEX.Interaction.Panels.
             {
                 // Text, error and mixed form one unit, and value and backing another. An outside
                 // edit to one member protects its whole unit.
-                if (input.Text.External || input.Error.External) { input.Text.Protect(); input.Error.Protect(); input.Mixed.Protect(); }
+                if (input.Text.External || input.Error.External || input.Mixed.External) { input.Text.Protect(); input.Error.Protect(); input.Mixed.Protect(); }
                 if (input.Value.External || input.Backing.External) { input.Value.Protect(); input.Backing.Protect(); }
             }
             InputSlots pass = _inputs[ObjectProcessField.Passes];
