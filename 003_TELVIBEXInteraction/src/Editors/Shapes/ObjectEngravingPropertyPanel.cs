@@ -271,7 +271,7 @@ public partial class ObjectEngravingPropertyPanel : IPropertyTopologyDraftPage
                         if (_StageCountEdited)
                             program = program.WithActiveStageCount(_StageCount.Value);
                         if (HasMixedSeedRepeat(target)
-                            && Enumerable.Range(0, program.ActiveStageCount).Any(i => _StageDrafts[i].DirtyFields != default))
+                            && Enumerable.Range(0, program.ActiveStageCount).Any(i => _StageDrafts.TryGetValue(i, out var stageDraft) && stageDraft.DirtyFields != default))
                         { Error = Tr.T("ObjEng_StageMixedSeed"); return false; }
 
                         // Drafts for stages past the active count are left out. For example, a
