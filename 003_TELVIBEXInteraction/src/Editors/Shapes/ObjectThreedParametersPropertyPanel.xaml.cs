@@ -1584,7 +1584,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     "Projection" => SurfaceMappingMode.Projection,
                     "Wrap" => (DraftConfig?.Model3D as CustomBackingModel)?.FaceLayout is not null
                         ? SurfaceMappingMode.TextureCoordinates
-                        : _LastWrapMappingMode,
+                        : _LastWrapMappingMode == SurfaceMappingMode.TextureCoordinates
+                            ? SurfaceMappingMode.Wrap
+                            : _LastWrapMappingMode,
                     "Cylinder" => IsCylinderMapping ? MappingMode : _LastCylinderMappingMode,
                     _ => throw new ArgumentOutOfRangeException(nameof(sender))
                 };
