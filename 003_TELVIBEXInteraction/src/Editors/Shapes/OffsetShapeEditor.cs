@@ -178,8 +178,8 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
 
         // Keeps the scale away from zero so the skew divisions below and later rebuilds stay
         // finite.
-        if (Math.Abs(newScaleX) < 1e-6) newScaleX = 1e-6 * (newMX ? -1.0 : 1.0);
-        if (Math.Abs(newScaleY) < 1e-6) newScaleY = 1e-6 * (newMY ? -1.0 : 1.0);
+        if (Math.Abs(newScaleX) < 1e-6) newScaleX = 1e-6;
+        if (Math.Abs(newScaleY) < 1e-6) newScaleY = 1e-6;
 
         var newTxRaw = (newScaleX * my != 0.0) ? (mShearY / (newScaleX * my)) : 0.0;
         var newTyRaw = (newScaleY * mx != 0.0) ? (mShearX / (newScaleY * mx)) : 0.0;
