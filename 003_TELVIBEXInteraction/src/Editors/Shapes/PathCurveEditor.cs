@@ -1049,9 +1049,16 @@ public sealed class PathCurveEditor : Editor<PathCurve>
         bool isInvertedY = _IsDragInvertedY;
         Pnt[] cornersLocal = new Pnt[4];
 
-        // The four branches keep corner order (min-x/min-y first, counter-clockwise) for every
+        // The branches keep corner order (min-x/min-y first, counter-clockwise) for every
         // handle side. aabbW and aabbH may be negative after a flip.
-        if (!isInvertedX && !isInvertedY)
+        if (isCenterScale)
+        {
+            cornersLocal[0] = new Pnt(anchorX - aabbW / 2.0, anchorY - aabbH / 2.0, 0);
+            cornersLocal[1] = new Pnt(anchorX + aabbW / 2.0, anchorY - aabbH / 2.0, 0);
+            cornersLocal[2] = new Pnt(anchorX + aabbW / 2.0, anchorY + aabbH / 2.0, 0);
+            cornersLocal[3] = new Pnt(anchorX - aabbW / 2.0, anchorY + aabbH / 2.0, 0);
+        }
+        else if (!isInvertedX && !isInvertedY)
         {
             cornersLocal[0] = new Pnt(anchorX, anchorY, 0);
             cornersLocal[1] = new Pnt(anchorX + aabbW, anchorY, 0);
