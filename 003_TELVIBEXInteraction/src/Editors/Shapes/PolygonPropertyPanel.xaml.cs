@@ -74,6 +74,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         // previous star depth instead of always falling back to the default 0.38.
         private double _LastStarRatio = StarModeRatio;
 
+        // Star-mode state as last seen before the most recent Sides change.
+        private bool _WasStarMode;
+
         /// <summary>
         /// Toggles between "insert/star look" and a uniform inner ring — sets all vertices to either
         /// the regular-polygon defaults or the last star ratio (default 0.38).
@@ -172,6 +175,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (Polygon != null)
             {
                 Polygon.PropertyChanged += _Polygon_PropertyChanged;
+                _WasStarMode = IsStarMode;
             }
 
             // Subscribe to context to catch workspace changes.
@@ -261,13 +265,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             else if (e.PropertyName == "InnerRadiusRatio" || e.PropertyName == "InnerRadiusRatios"
                      || e.PropertyName == "InnerRotationOffset" || e.PropertyName == "InnerRotationOffsets")
             {
+                _WasStarMode = IsStarMode;
                 RaisePropertyChanged(nameof(IsStarMode));
             }
             else if (e.PropertyName == "Sides")
             {
                 // If the user hasn't customised the inner ring, Sides change should track the new
                 // defaults so the indicator doesn't lie about star mode being on.
-                if (Polygon != null && !IsStarMode)
+                if (Polygon != null && !_WasStarMode)
                 {
                     double desired = Polygon.DefaultInnerRadiusRatio;
                     if (Math.Abs(Polygon.EffectiveInnerRadiusRatio - desired) > 1e-6)
@@ -276,9 +281,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                         // the IsStarMode branch only, so it does not loop.
                         Polygon.InnerRadiusRatio = desired;
                     }
+                    // Turning star mode off also stores the offset, whose default depends on Sides too.
+                    if (_AngleDistance(Polygon.EffectiveInnerRotationOffset, Polygon.DefaultInnerRotationOffset) > 1e-6)
+                        Polygon.InnerRotationOffset = Polygon.DefaultInnerRotationOffset;
                 }
                 // This is raised even when nothing was written, because the defaults that
                 // IsStarMode compares against depend on Sides.
+                _WasStarMode = IsStarMode;
                 RaisePropertyChanged(nameof(IsStarMode));
             }
         }
