@@ -157,7 +157,7 @@ public partial class FontSettingsDialog : Window
     {
         if (_SyncingFontChoices)
             return;
-        var resolved = FontFileResolver.GetFaceStyle(FontChoicePath(sender as ComboBox));
+        var resolved = FontFileResolver.GetFaceStyle(FontChoicePath(sender as ComboBox) ?? FontChoicePath(PrimaryFontChoice));
         _SyncingFontChoices = true;
         try
         {
