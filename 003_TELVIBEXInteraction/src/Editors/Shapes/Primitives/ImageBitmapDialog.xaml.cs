@@ -94,6 +94,15 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             _AcceptInput = false;
             _PreviewTimer.Stop();
             _PreviewTimer.Tick -= _OnPreviewTick;
+            // Any close that was not confirmed writes back the values captured in the constructor.
+            if (DialogResult != true)
+            {
+                _Shape.MirrorX = _OrigMirrorX;
+                _Shape.MirrorY = _OrigMirrorY;
+                _Shape.Invert = _OrigInvert;
+                _Shape.UseGrayscale = _OrigGrayscale;
+                _Shape.Brighten = _OrigBrighten;
+            }
             base.OnClosed(e);
         }
 
