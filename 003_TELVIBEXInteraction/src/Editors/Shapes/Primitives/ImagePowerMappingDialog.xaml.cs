@@ -244,6 +244,8 @@ public partial class ImagePowerMappingDialog : Window
 
     private void GridPower_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
     {
+        if (e.EditAction == DataGridEditAction.Cancel)
+            return;
         if (e.Row.Item is not ImagePowerMapRow row)
             return;
         if (e.EditingElement is not System.Windows.Controls.TextBox textBox)
