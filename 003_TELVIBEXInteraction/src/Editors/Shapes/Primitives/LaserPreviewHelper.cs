@@ -719,14 +719,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                         }
                     }
 
-                    // The ring is closed from its last hit back to its first. If the last ray
-                    // missed, the ring is left open.
-                    if (prevMin != null && firstMin != null)
+                    // The ring is closed from its last hit back to its first. If the first or
+                    // last ray missed, the ring is left open.
+                    if (prevMin != null && firstMin != null && intersections[i, 0] != null)
                     {
                         segments.Add(new[] { prevMin.Value.X, prevMin.Value.Y, prevMin.Value.Z, firstMin.Value.X, firstMin.Value.Y, firstMin.Value.Z });
                     }
 
-                    if (prevMax != null && firstMax != null)
+                    if (prevMax != null && firstMax != null && intersections[i, 0] != null)
                     {
                         segments.Add(new[] { prevMax.Value.X, prevMax.Value.Y, prevMax.Value.Z, firstMax.Value.X, firstMax.Value.Y, firstMax.Value.Z });
                     }
@@ -844,7 +844,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                         }
                     }
 
-                    if (prevHit != null && firstHit != null)
+                    if (prevHit != null && firstHit != null && intersections[i, 0] != null)
                     {
                         segments.Add(new[] { prevHit.Value.X, prevHit.Value.Y, prevHit.Value.Z, firstHit.Value.X, firstHit.Value.Y, firstHit.Value.Z });
                     }
