@@ -532,11 +532,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                                 _InfoText.Text = $"Total: {rawPoints.Count} | View: {optimized.Count}\nMarks: {markCount} | Jumps: {jumpCount}";
                                 _Viewer.SetData(optimized);
                                 
+                                _ViewPoints = optimized;
+                                _TotalTimeMs = TotalTimeMs > 0 ? TotalTimeMs : (optimized.Count > 0 ? optimized[optimized.Count - 1].TimeMs : 1.0);
+                                if (_TotalTimeMs <= 0) _TotalTimeMs = 1.0;
                                 _ProgressSlider.Minimum = 0;
-                                // The range here is the sampled point count, whereas ApplyData
-                                // sets it from the total time.
-                                _ProgressSlider.Maximum = optimized.Count;
-                                _ProgressSlider.Value = optimized.Count;
+                                // The range here is the total time, as in ApplyData.
+                                _ProgressSlider.Maximum = _TotalTimeMs;
+                                _ProgressSlider.Value = _TotalTimeMs;
+                                _Viewer.CurrentTimeMs = _TotalTimeMs;
                             });
                         }
                     }
