@@ -30,6 +30,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         RulerUnits _QrSizingUnit;
         long _QrSizeVersion;
         TELVIBEX.Core.Workspace? _TargetWorkspace;
+        InteractiveContext? _SubscribedContext;
         BarcodeFormat? _PendingFormat;
         long _QrFormatVersion;
         readonly Dictionary<QrSizeMode, QrSizeInputs> _QrSizeInputs = [];
@@ -128,10 +129,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 List<IDisposable> guards = [];
                 try
                 {
-                    // The setter ignores writes once the lifetime has moved on, so a guard
-                    // disposed after Cleanup or re-Initialize cannot change the flag for the new
-                    // target.
-                    guards.Add(Panels.PreparedPropertyPageEdit.Enter(() => _QrApplying, value => { if (lifetime == _QrEditLifetime) _QrApplying = value; }));
+                    // The setter ignores setting the flag once the lifetime has moved on. Clearing
+                    // it is always allowed, because no new edit can be prepared while it is set.
+                    guards.Add(Panels.PreparedPropertyPageEdit.Enter(() => _QrApplying, value => { if (lifetime == _QrEditLifetime || !value) _QrApplying = value; }));
                     guards.Add(content.Begin());
                     guards.Add(transform.Begin());
                     guards.Add(sizing.Begin());
@@ -309,12 +309,13 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                                         && _X == _Page.QrSizeX.Text && _Y == _Page.QrSizeY.Text && _Invert == _Page.QrSizeInvert.IsChecked
                                         && _DisplayUnit == _Page._QrSizingUnit && _WorkspaceUnit == _Page._TargetWorkspace?.RulerUnit;
             /// <summary>
-            /// When the apply ends, the sizing draft is refreshed from the model, but only while
-            /// the panel still shows the same target.
+            /// When the apply ends, the flag is cleared and the sizing draft is refreshed from the
+            /// model of the target the panel shows at that time. A target shown since then gets the
+            /// full reset that its Initialize skipped while the flag was set.
             /// </summary>
             internal IDisposable Begin()
                 => Panels.PreparedPropertyPageEdit.Enter(() => _Page._QrSizingApplying,
-                    value => { if (SameTarget) { _Page._QrSizingApplying = value; if (!value) _Page.RefreshQrSizingDraft(); } });
+                    value => { if (SameTarget || !value) _Page._QrSizingApplying = value; if (!value) _Page.RefreshQrSizingDraft(reset: !SameTarget); });
             internal void Accept()
             {
                 if (!SameTarget) return;
@@ -554,6 +555,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 _TargetWorkspace.PropertyChanged += _Workspace_PropertyChanged;
 
             var context = InteractiveContext.Current;
+            _SubscribedContext = context;
             if (context != null)
                 context.PropertyChanged += _Context_PropertyChanged;
 
@@ -601,7 +603,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             if (_TargetWorkspace != null)
                 _TargetWorkspace.PropertyChanged -= _Workspace_PropertyChanged;
 
-            var context = InteractiveContext.Current;
+            var context = _SubscribedContext;
+            _SubscribedContext = null;
             if (context != null)
                 context.PropertyChanged -= _Context_PropertyChanged;
         }
