@@ -125,8 +125,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 && _CenterX is null && _CenterY is null
                 && !(body?.HasCurveInputDraft ?? false))
                 return;
-            ResetSpiralDraft();
-            body?.ResetCurveDraft();
+            ApplyPreparedDraft();
             e.Handled = true;
         }
 
