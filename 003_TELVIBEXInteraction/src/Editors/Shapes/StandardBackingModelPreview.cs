@@ -62,10 +62,10 @@ public double Rotation
         foreach (var face in CreateSymbol(Model).Select(face => face.Select(Rotate).ToArray())
                      .OrderBy(face => face.Average(p => p.X + p.Y + .8 * p.Z)))
         {
-            var normal = Vector3D.CrossProduct(face[1] - face[0], face[2] - face[0]);
+            var normal = new Vector3D();
+            for (int i = 0; i < face.Length; i++) normal += Vector3D.CrossProduct((Vector3D)face[i], (Vector3D)face[(i + 1) % face.Length]);
             // Shading uses |cos| of the normal against Z, so winding direction doesn't matter.
-            // Faces that collapse to a line, such as sphere bands touching a pole, fall back to
-            // 0.5.
+            // Faces that collapse to a line fall back to 0.5.
             double shade = normal.Length > 1e-8 ? Math.Abs(normal.Z) / normal.Length : .5;
             // tone stays within 166–214, so the +9 blue channel peaks at 223 and never overflows a
             // byte.
