@@ -310,6 +310,7 @@ public partial class TextContentPropertyPanel
 		var selectedFont = _SelectedFont;
 		var selectedType = _SelectedFontType;
 		var selectedOtherFont = _SelectedOtherFont;
+		var otherFontDraftChanged = _OtherFontDraftChanged;
 		var styleDraft = CaptureTextStyleDraft();
 		var jumpEnabledDraft = _TextJumpEnabledDraft;
 		var jumpSizeDraft = _TextJumpSizeDraft;
@@ -338,7 +339,7 @@ public partial class TextContentPropertyPanel
 				_SelectedFontType != selectedType || _SelectedOtherFont != selectedOtherFont ||
 				spacingVersion != _CodeSpacingDraftVersion ||
 				!SameConversionDraft(before) || _FontDraftChanged != !string.IsNullOrEmpty(selectedFont?.FullPath) ||
-				_OtherFontDraftChanged != (selectedOtherFont != null) ||
+				_OtherFontDraftChanged != otherFontDraftChanged ||
 				CaptureTextStyleDraft() != styleDraft ||
 				TbHeight.Text != rawHeight ||
 				TbSpacing.Text != rawSpacing ||
