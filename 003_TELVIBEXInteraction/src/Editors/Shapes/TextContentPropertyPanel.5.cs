@@ -162,7 +162,7 @@ public partial class TextContentPropertyPanel : PropertyPanel, IPropertyTopology
             BarcodeFormat.UPCAPlus5 => IsValidEanUpcPlus(content, 11, 12, 5),
             BarcodeFormat.UPCEPlus2 => IsValidUpcEPlus(content, 2),
             BarcodeFormat.UPCEPlus5 => IsValidUpcEPlus(content, 5),
-            BarcodeFormat.MSI => IsAllDigits(content) && content.Length % 2 == 0,
+            BarcodeFormat.MSI => IsAllDigits(content),
             BarcodeFormat.GS1DataBarOmni or
                 BarcodeFormat.GS1DataBarStacked or
                 BarcodeFormat.GS1DataBarExpanded => IsAllDigits(content),
