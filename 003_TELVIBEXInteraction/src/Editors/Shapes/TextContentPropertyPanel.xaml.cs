@@ -769,8 +769,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
                 _QueueFontCatalogPublication(catalog, target, request, selectedPath);
             }
-            catch
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("Font catalog load failed: {0}", ex);
             }
         }
 
