@@ -89,8 +89,11 @@ public static class ImageImportSupport
             {
                 if (!mat.Empty())
                 {
-                    OpenCvSharp.Cv2.ImWrite(output, mat);
-                    return output;
+                    if (OpenCvSharp.Cv2.ImEncode(".png", mat, out var png))
+                    {
+                        File.WriteAllBytes(output, png);
+                        return output;
+                    }
                 }
             }
 
