@@ -612,6 +612,10 @@ namespace TELVIBEX.Interaction.Editors.Toolkits
                 var ca = new BRepAdaptor_Curve(edge);
                 double u0 = ca.FirstParameter();
                 double u1 = ca.LastParameter();
+                if (edge.Orientation() == TopAbs_Orientation.TopAbs_REVERSED)
+                {
+                    double tmp = u0; u0 = u1; u1 = tmp;
+                }
 
                 var gp = new GProp_GProps();
                 BRepGProp.LinearProperties(edge, gp);
