@@ -288,8 +288,11 @@ public sealed class ReliefProcessingPlanPropertyPanel : PropertyPanel
             if (programToCommit.IsLegacy)
             {
                 // ResetRows adds exactly one row for a legacy program, so Single holds. The
-                // conversion uses the row as loaded, not as edited.
-                var legacyRow = _baseline.Single();
+                // conversion uses the row as loaded while the draft still matches it, else the
+                // draft's current values, never the edits.
+                var legacyRow = SameRangeSource(Settings.Draft!)
+                    ? _baseline.Single()
+                    : ReliefProcessingPlanWindow.RangeDraft.FromLegacy(Settings.Draft!).Values;
                 var (start, end, interval) = ReliefProcessingPlanWindow.ReadRange(legacyRow.Start,
                     legacyRow.End, legacyRow.Interval);
                 programToCommit =
