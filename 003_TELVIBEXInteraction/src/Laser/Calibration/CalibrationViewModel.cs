@@ -384,7 +384,7 @@ namespace TELVIBEX.Interaction.Laser.Calibration
         private bool IsSameAppliedMeasurement()
         {
             // This is false before the first apply, when no target has been recorded.
-            return _lastAppliedTargetMm.HasValue
+            return HasAppliedMeasurement && _lastAppliedTargetMm.HasValue
                 && Math.Abs(_lastAppliedTargetMm.Value - FrameTargetMm) <= 0.000001
                 && Math.Abs((_lastAppliedWidthMm ?? 0.0) - MeasuredWidthMm) <= 0.000001
                 && Math.Abs((_lastAppliedHeightMm ?? 0.0) - MeasuredHeightMm) <= 0.000001;
