@@ -823,6 +823,11 @@ namespace TELVIBEX.Interaction.Panels
 
             if (e.Action == NotifyCollectionChangedAction.Reset)
             {
+                foreach (var body in _ReliefBodyChildren.Keys.Where(body => !_Entities.Contains(body)).ToArray())
+                {
+                    _RemoveReliefChildren(body);
+                }
+
                 _ReconcileHierarchy();
                 return;
             }
