@@ -292,9 +292,9 @@ internal sealed class Cc3dRotaryAxisDriver : IRotaryAxisDriver
                 {
                     await session.StopAsync();
                 }
-                catch (Exception ex) when (failure == null)
+                catch (Exception ex)
                 {
-                    failure = ex;
+                    failure ??= ex;
                 }
 
                 if (failure is not null)
