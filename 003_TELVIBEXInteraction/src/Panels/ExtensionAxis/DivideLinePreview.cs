@@ -281,6 +281,12 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             ReleaseMouseCapture();
         }
 
+        protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            _isPanning = false;
+        }
+
         protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)
         {
             base.OnMouseMove(e);
@@ -425,9 +431,9 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
             _shapePen = new Pen(Brushes.Black, penWidth);
             _centerPen = new Pen(Brushes.Red, penWidth) { DashStyle = DashStyles.Dash, DashCap = PenLineCap.Flat };
-            // Half the width, but at least 0.02 mm, so the division lines do not vanish when
-            // zoomed far out.
-            _dividePen = new Pen(Brushes.Blue, Math.Max(penWidth * 0.5, 0.02)) { DashStyle = DashStyles.Dash, DashCap = PenLineCap.Flat };
+            // Half the width, but at least 0.02 mm at zoom 1 (a fixed 0.2 DIP on screen), so the
+            // division lines do not vanish at any zoom.
+            _dividePen = new Pen(Brushes.Blue, Math.Max(penWidth * 0.5, 0.02 / _zoom)) { DashStyle = DashStyles.Dash, DashCap = PenLineCap.Flat };
             _positionPen = new Pen(Brushes.Green, penWidth);
 
             _pensBuilt = true;
