@@ -835,7 +835,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         {
             bool cancelled = error is OperationCanceledException;
             string status = error is OperationCanceledException
-                ? Tr.T("RotAngle_StatusStopped")
+                ? _stopFailureStatus ?? Tr.T("RotAngle_StatusStopped")
                 : RotaryOperationFeedback.Error(OperatorErrorText.Format(error));
             // A double Stop is expected and must not remove the already-shown failure.
             if (!cancelled) _stopFailureStatus = status;
