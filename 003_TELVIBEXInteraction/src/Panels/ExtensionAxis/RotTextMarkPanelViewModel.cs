@@ -1580,6 +1580,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             SelectMark = !hasSelectMark || cfg.SelectMark;
             AccurateZero = cfg.AccurateZero;
             AxisIndex = cfg.AxisIndex;
+            LoadFillConfig(cfg);
         }
 
         private static bool RotTextConfigHasProperty(string propertyName)
