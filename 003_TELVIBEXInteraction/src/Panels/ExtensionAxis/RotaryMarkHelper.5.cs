@@ -723,7 +723,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                     power <= 0)
                 {
                     var defaultPower = TELVIBEX.Core.Laser.ProcessPenResolver.ReadDouble(
-                        engravable.Engraving.CurrentMarkingParam,
+                        pen.MarkingParam,
                         TELVIBEX.Core.Laser.TELVIBEXMarkingParameterKeys.Power);
 
                     if (defaultPower > 0)
