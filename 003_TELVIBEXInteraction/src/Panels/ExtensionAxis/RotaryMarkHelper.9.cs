@@ -144,6 +144,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             }
             catch (Exception)
             {
+                try { onAfterMark?.Invoke(); } catch { }
                 return false;
             }
         }
