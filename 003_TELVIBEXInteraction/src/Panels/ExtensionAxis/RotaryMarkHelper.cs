@@ -207,6 +207,7 @@ public static partial class RotaryMarkHelper
                 // 傳入 void 的 Action 會把 exception 放到 returned Task，但本工作流的停止與清除仍必須完成。
                 // 硬體 Service 已完成自己的取消 / 失敗 stop-drain；這裡明確返回 false 讓畫面回到旋轉相關模式。
                 // 不重拋，讓旋轉工作流在 faulted Task 中保留系統回事件後的就緒狀態。
+                try { onAfterMark?.Invoke(); } catch { }
                 return false;
             }
         };
@@ -669,8 +670,8 @@ public static partial class RotaryMarkHelper
             }
             catch
             {
-                // Any exception, including cancellation, reports false without running
-                // onAfterMark.
+                // Any exception, including cancellation, runs cleanup and reports false.
+                try { onAfterMark?.Invoke(); } catch { }
                 return false;
             }
         };
@@ -691,14 +692,14 @@ public static partial class RotaryMarkHelper
 #if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
         return async (item, ct) =>
         {
+            // Without a stem info provider the history id is -1. The plan path then ends in
+            // ".h-1.all"; history 7 gives "frame.hex.no_mark_list_v2.h7.all".
+            int cyMarkHistoryId = RotaryStemInfoProvider.Current?.CurrentMarkHistoryId ?? -1;
+            string cyPlanPath = $"frame.hex.no_mark_list_v2.h{cyMarkHistoryId}.all";
             try
             {
-                // Without a stem info provider the history id is -1. The plan path then ends in
-                // ".h-1.all"; history 7 gives "frame.hex.no_mark_list_v2.h7.all".
-                int cyMarkHistoryId = RotaryStemInfoProvider.Current?.CurrentMarkHistoryId ?? -1;
-                string cyPlanPath = $"frame.hex.no_mark_list_v2.h{cyMarkHistoryId}.all";
                 // Early failures are still reported through WithPlanBoundary with the same plan
-                // path, so every exit except an exception goes through it.
+                // path, so every exit goes through it.
                 if (item.Tracks == null || item.Tracks.Count == 0)
                     return WithPlanBoundary(false, cyPlanPath, 0, item.Source, item.OriginalSource);
                 var svc = LaserHardwareServiceFactory.Instance;
@@ -725,9 +726,10 @@ public static partial class RotaryMarkHelper
             }
             catch
             {
+                try { onAfterMark?.Invoke(); } catch { }
             }
-            // An exception reports false without WithPlanBoundary and without cleanup.
-            return false;
+            // An exception runs cleanup and reports false through WithPlanBoundary.
+            return WithPlanBoundary(false, cyPlanPath, 0, item?.Source, item?.OriginalSource);
         };
 #else
         return (item, ct) => ExecuteItemMarkAsLegacyAsync(cylindricalConfig!, item, ct, onAfterMark);
@@ -822,6 +824,7 @@ public static partial class RotaryMarkHelper
             }
             catch
             {
+                try { onAfterMark?.Invoke(); } catch { }
             }
             return false;
         };
@@ -891,7 +894,7 @@ public static partial class RotaryMarkHelper
                     var group = new TELVIBEXPenGroup
                     {
                         Guid = Guid.NewGuid(),
-                        Parameters = track.LaserPenConfig ?? firstParamBody?.PenConfig?.ToPenParameters(),
+                        Parameters = track.LaserPenConfig?.ToPenParameters() ?? firstParamBody?.PenConfig?.ToPenParameters(),
                         // 旋轉/圓柱折射投影不得落到一般刻字 / pause 等路徑：
                         // 每條 track 各自取 body：track 屬於 letter tuple A（primary） → 用 primary，
                         // 屬於 tuple B（supplemental） → 用 secondary；同層重疊補刻 (item.SecondaryBody)
@@ -984,6 +987,8 @@ public static partial class RotaryMarkHelper
             }
             catch
             {
+                try { RotaryProductionLogRun.CloseSession(); } catch { }
+                try { onAfterMark?.Invoke(); } catch { }
             }
             return false;
         };
