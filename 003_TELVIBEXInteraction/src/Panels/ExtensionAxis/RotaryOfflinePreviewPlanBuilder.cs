@@ -269,10 +269,10 @@ internal static class RotaryOfflinePreviewPlanBuilder
 
         if (Math.Abs(axisHomeAngle) > 0.001)
         {
-            double homeDelta = axisHomeAngle - plannedAngle;
+            double homeDelta = NormalizeShortestDelta(axisHomeAngle - plannedAngle);
             var homeEcho = rotateState.Commit(homeDelta);
             AddRotateStep(steps, currentPhysicalAngle, rotateState.CurrentPhysicalAngle, homeEcho.PhysicalDeltaDegrees, config, settleTimeMs, "Home", homeEcho);
-            plannedAngle = axisHomeAngle;
+            plannedAngle += homeDelta;
             currentPhysicalAngle = rotateState.CurrentPhysicalAngle;
         }
 
