@@ -709,9 +709,9 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             // the same order.
             var xyz = new double[total * 3];
             var counts = new int[polys.Count];
-            // One flag covers the whole batch. It becomes true as soon as any polyline ends where
+            // One flag covers the whole batch. It stays true only when every polyline ends where
             // it starts, and is then passed for every polyline.
-            var closed = false;
+            var closed = true;
             var offset = 0;
             for (var pi = 0; pi < polys.Count; pi++)
             {
@@ -727,8 +727,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     var start = poly[0];
                     var end = poly[poly.Count - 1];
-                    if (Math.Abs(start.X - end.X) < 1e-6 && Math.Abs(start.Y - end.Y) < 1e-6 && Math.Abs(start.Z - end.Z) < 1e-6)
-                        closed = true;
+                    if (!(Math.Abs(start.X - end.X) < 1e-6 && Math.Abs(start.Y - end.Y) < 1e-6 && Math.Abs(start.Z - end.Z) < 1e-6))
+                        closed = false;
                 }
             }
 
