@@ -110,11 +110,11 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             var preview = (RulerPreview)d;
             if (e.OldValue is INotifyCollectionChanged oldCollection)
             {
-                oldCollection.CollectionChanged -= preview.OnCollectionChanged;
+                CollectionChangedEventManager.RemoveHandler(oldCollection, preview.OnCollectionChanged);
             }
             if (e.NewValue is INotifyCollectionChanged newCollection)
             {
-                newCollection.CollectionChanged += preview.OnCollectionChanged;
+                CollectionChangedEventManager.AddHandler(newCollection, preview.OnCollectionChanged);
             }
         }
 
