@@ -121,21 +121,32 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
             if (_current == null || controlPoints == null || controlPoints.Length < 2)
                 return;
 
-            // u runs over 0..1 in 40 steps, which is 41 points. The basis comes straight from the
-            // knot vector.
+            // u runs over the valid knot range in 40 steps, which is 41 points. The basis comes
+            // straight from the knot vector.
             const int samples = 40;
+            double uMin = knots[degree];
+            double uMax = knots[controlPoints.Length];
+            bool rational = isRational && weights != null;
 
             for (int s = 0; s <= samples; s++)
             {
-                double u = s / (double)samples;
+                double u = uMin + (uMax - uMin) * (s / (double)samples);
                 double x = 0.0;
                 double y = 0.0;
+                double wsum = 0.0;
 
                 for (int i = 0; i < controlPoints.Length; i++)
                 {
-                    double basis = BasisFunction(degree, knots, i, u);
+                    double basis = BasisFunction(degree, knots, i, u) * (rational ? weights[i] : 1.0);
                     x += basis * controlPoints[i].X;
                     y += basis * controlPoints[i].Y;
+                    wsum += basis;
+                }
+
+                if (rational && Math.Abs(wsum) > 1e-12)
+                {
+                    x /= wsum;
+                    y /= wsum;
                 }
 
                 _current.Add(new Point(x, -y));
@@ -254,7 +265,8 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
                 // With half-open spans, t equal to the last knot falls in no span. The last span
                 // is counted as inside, so the curve reaches its end point.
-                if (!inside && Math.Abs(t - knots[^1]) < 1e-9 && index == knots.Length - degree - 2)
+                if (!inside && index < knots.Length - 1 && Math.Abs(t - knots[^1]) < 1e-9
+                    && knots[index] < knots[index + 1] && Math.Abs(knots[index + 1] - knots[^1]) < 1e-9)
                     inside = true;
 
                 return inside ? 1.0 : 0.0;
