@@ -50,7 +50,7 @@ internal sealed class PropertyPageApplyAllState
     /// </summary>
     internal static PropertyPageApplyAllState Ready(PreparedPropertyPageEdit edit, Func<bool> extraGuard = null, params object[] covered)
         => new(edit.Page, PropertyPageApplyAllKind.Ready, edit,
-            () => edit.IsCurrent && (extraGuard?.Invoke() ?? true), null,
+            () => edit.IsCurrent && (extraGuard?.Invoke() ?? true), () => EmptyScope.Instance,
             covered.Length == 0 ? new object[] { edit.Page } : covered, null);
     internal static PropertyPageApplyAllState Clean(PropertyPanel page, Model owner,
         Func<bool> current, Func<IDisposable> begin = null, params object[] covered)
