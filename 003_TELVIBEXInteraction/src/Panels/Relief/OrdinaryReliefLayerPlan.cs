@@ -258,12 +258,18 @@ internal sealed class OrdinaryReliefLayerPlan {
 
     private IEnumerable<ReliefLayer> ReadMain(CancellationToken ct) {
         if (_sources.Count == 1) {
+            int sinceCleaning = 0;
+            int interval = _sources[0].CleaningEveryNLayers ?? _request.CleaningEveryNLayers;
             foreach (var layer in _sources[0].Read(ct)) {
                 ct.ThrowIfCancellationRequested();
                 // The identity mapping means a valid index must fall within Count.
                 if (layer.Index < 0 || layer.Index >= Count)
                     throw new InvalidOperationException("切片层号无效。");
                 if (AcceptsSource(0, layer.Index)) {
+                    if (interval > 0 && ReliefMarkController.HasMachiningPoints(layer) && ++sinceCleaning >= interval) {
+                        layer.AppendCleaning?.Invoke(layer);
+                        sinceCleaning = 0;
+                    }
                     yield return layer;
                 }
             }
