@@ -324,9 +324,9 @@ namespace TELVIBEX.Interaction.Panels.Relief
         private static void ShowOnUiThread(PreviewData data, Window? owner)
         {
             var window = _current;
-            // A window that is not loaded, such as one already closed, cannot be reused, so a new
-            // one is created.
-            if (window is null || !window.IsLoaded)
+            // A window with no presentation source, such as one already closed, cannot be reused,
+            // so a new one is created.
+            if (window is null || PresentationSource.FromVisual(window) is null)
             {
                 window = new PhotoPointCloudPreviewWindow();
                 var resolvedOwner = owner ?? Application.Current?.MainWindow;
