@@ -262,6 +262,7 @@ internal sealed class ReliefExecutionSources : IDisposable
     {
         var geometry = _Geometry;
         _Geometry = null;
+        _GeometrySlots.Clear();
         if (geometry is not null)
         {
             foreach (var part in geometry)
