@@ -63,15 +63,19 @@ public static class ReliefLayerHeightEditor
         state.FocusCaptured = true;
     }
 
-    private static async void OnLost(object sender, KeyboardFocusChangedEventArgs e) =>
-        await CommitAsync((TextBox)sender);
+    private static async void OnLost(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        try { await CommitAsync((TextBox)sender); }
+        catch (Exception ex) { System.Diagnostics.Trace.TraceError(ex.ToString()); }
+    }
 
     private static async void OnKey(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter) return;
         // Marking Enter as handled stops it from also reaching other handlers.
         e.Handled = true;
-        await CommitAsync((TextBox)sender);
+        try { await CommitAsync((TextBox)sender); }
+        catch (Exception ex) { System.Diagnostics.Trace.TraceError(ex.ToString()); }
     }
 
     internal static Task<bool> GetPending(TextBox box) => States.GetOrCreateValue(box).Pending;
@@ -94,7 +98,7 @@ public static class ReliefLayerHeightEditor
 
         async Task Run()
         {
-            // Failures are stored in the returned task, so the awaiting handler rethrows them.
+            // Failures are stored in the returned task; the awaiting handlers catch and log them.
             try { completion.SetResult(await ApplyAsync(box, vm, target)); }
             catch (Exception ex) { completion.SetException(ex); }
         }
