@@ -150,7 +150,7 @@ Item1, imageSize.Item2, request.ImageWidthMm, request.DotPitchMm, cacheKey, cts.
         {
             // The write band starts at 46, matching the Report(46) sent just before the write.
             // Max(1, total) guards against a zero total.
-            int percent = 46 + (int)System.Math.Round(done * ReliefMarkPanelViewModel.DotPresetJumpDistanceDelayUsPerMm / System.Math.Max(1, total));
+            int percent = 46 + (int)System.Math.Round(done * 20.0 / System.Math.Max(1, total));
             Report(percent, TELVIBEX.Resources.Localization.Tr.T("ReliefVm_Progress_WritingMergedStl"));
         }
         internal void OnMeshProgress(int done, int total)
