@@ -1107,6 +1107,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             // Forgetting the solid means the next selection is treated as new. dimensionsChanged
             // then starts as false, so stock is refit only when the same body's size changes, not
             // when a body is first picked up.
+            bool solidWasLive = _liveSolidBody != null;
             _liveSolidBody = null;
             if (_linkedBody?.Shape is not MeshShape mesh)
             {
@@ -1126,7 +1127,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             bool contourTransformChanged = _ContourTransformSig(_linkedBody) != _averageContourTransformSig;
             _liveTransformSig = transformSig;
             var sizeSig = _SizeSig(tris);
-            if (sizeSig.Equals(_liveSizeSig))
+            if (!solidWasLive && sizeSig.Equals(_liveSizeSig))
             {
                 // Same size but a new placement hides the path preview. The contour estimate is
                 // requeued only when rotation or scale changed, not for a pure move. Returning
@@ -1642,11 +1643,12 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 return;
             }
 
+            bool runInline = false;
             try
             {
                 if (appDispatcher.CheckAccess())
                 {
-                    work();
+                    runInline = true;
                 }
                 else
                 {
@@ -1673,6 +1675,18 @@ namespace TELVIBEX.Interaction.Panels.Relief
             {
                 System.Diagnostics.Debug.WriteLine($"[REUI] Application.Dispatcher failed {ex.GetType().Name}: {ex.Message}");
                 _DispatchMarkingNotifyToSpecificDispatcher(work, priority);
+            }
+
+            if (runInline)
+            {
+                try
+                {
+                    work();
+                }
+                catch (System.Exception exWork)
+                {
+                    System.Diagnostics.Debug.WriteLine($"[REUI] inline UI work failed {exWork.GetType().Name}: {exWork.Message}");
+                }
             }
         }
 
