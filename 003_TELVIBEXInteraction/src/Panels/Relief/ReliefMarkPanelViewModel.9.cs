@@ -135,7 +135,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                                 OpticalFocusText.T("ImportFitAdjusted"),
                                 adjustment.Before.MaxZ - adjustment.Before.MinZ,
                                 adjustment.After.MaxZ - adjustment.After.MinZ,
-                                adjustment.Scale * DotPresetJumpDelayUs,
+                                adjustment.Scale * 100.0,
                                 adjustment.After.MinZ,
                                 adjustment.After.MaxZ)
                             : OpticalFocusText.T(
@@ -683,7 +683,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
                             previewOutput, ReliefDynamicFocusOutputHost.Current))
                         return;
                     Status = message;
-                    MarkingOperationFeedback.Publish(Status, success: true);
+                    MarkingOperationFeedback.Publish(Status, failed: true);
                 });
         RaisePropertyChanged(nameof(IsRedLightMarkHandoffPending));
         // The pending flag is raised before awaiting and again in finally, so the UI clears it
