@@ -168,19 +168,20 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 if (!TryAttachToActiveViewport())
                 {
                     int attempts = 0;
+                    _attachRetryTimer?.Stop();
                     _attachRetryTimer = new DispatcherTimer(DispatcherPriority.Loaded)
                     {
                         Interval = TimeSpan.FromMilliseconds(150)
                     };
-                    _attachRetryTimer.Tick += (_, _) =>
+                    _attachRetryTimer.Tick += (sender, _) =>
                     {
                         // This fast retry stops after 30 attempts at 150 ms, about 4.5 s. After
                         // that, TickUi keeps trying to attach once per second for as long as the
                         // job runs.
                         if (_closed || TryAttachToActiveViewport() || ++attempts >= 30)
                         {
-                            _attachRetryTimer.Stop();
-                            _attachRetryTimer = null;
+                            ((DispatcherTimer)sender).Stop();
+                            if (ReferenceEquals(_attachRetryTimer, sender)) _attachRetryTimer = null;
                         }
                     };
                     _attachRetryTimer.Start();
