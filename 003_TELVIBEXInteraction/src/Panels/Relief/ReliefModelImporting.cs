@@ -111,9 +111,9 @@ public static class ReliefMeshTransform
         double xmax = double.MinValue, ymax = double.MinValue, zmax = double.MinValue;
         void Include(Pnt point)
         {
-            // A non-finite coordinate sets xmin to NaN. Comparisons with NaN are false, so it
-            // stays NaN, and any width-based size becomes non-finite.
-            if (!double.IsFinite(point.X) || !double.IsFinite(point.Y) || !double.IsFinite(point.Z)) { xmin = double.NaN; return; }
+            // A non-finite coordinate sets xmin, ymin and zmin to NaN. Comparisons with NaN are false, so they
+            // stay NaN, and every size becomes non-finite.
+            if (!double.IsFinite(point.X) || !double.IsFinite(point.Y) || !double.IsFinite(point.Z)) { xmin = ymin = zmin = double.NaN; return; }
             if (point.X < xmin) xmin = point.X; if (point.X > xmax) xmax = point.X;
             if (point.Y < ymin) ymin = point.Y; if (point.Y > ymax) ymax = point.Y;
             if (point.Z < zmin) zmin = point.Z; if (point.Z > zmax) zmax = point.Z;
