@@ -350,7 +350,7 @@ public static class ReliefViewportPathPreview
         }
         if (_bright != cur)
         {
-            if (_bright >= 0 && _bright < _clouds.Count && _shown![_bright]) Recolor(ctx, _bright, false);
+            if (_bright >= 0 && _bright < _clouds.Count) Recolor(ctx, _bright, false, false);
             // onlyIfShown is false here so the new cursor layer is always coloured bright.
             Recolor(ctx, cur, true, false);
             _bright = cur;
@@ -450,8 +450,8 @@ public static class ReliefViewportPathPreview
         // once the count passes that.
         if (_clouds.Count > 500)
         {
-            if (_clouds[0] is { } oldest) { try { ctx.Remove(oldest, updateViewer: false); } catch { } }
-            if (_cleanClouds[0] is { } oldestClean) { try { ctx.Remove(oldestClean, updateViewer: false); } catch { } }
+            if (_clouds[0] is { } oldest) { try { ctx.Remove(oldest, updateViewer: false); } catch { } try { oldest.Dispose(); } catch { } }
+            if (_cleanClouds[0] is { } oldestClean) { try { ctx.Remove(oldestClean, updateViewer: false); } catch { } try { oldestClean.Dispose(); } catch { } }
             _clouds.RemoveAt(0);
             _cleanClouds.RemoveAt(0);
         }
