@@ -75,7 +75,12 @@ public sealed class ReliefProgressWindow : Window
 
     /// <summary>Updates the phase label (Slicing / Compiling).</summary>
     public void SetPhase(string phase)
-        => Dispatcher.BeginInvoke(() => _phase = phase ?? _phase);
+        => Dispatcher.BeginInvoke(() =>
+        {
+            _phase = phase ?? _phase;
+            if (System.Threading.Interlocked.Exchange(ref _reportScheduled, 1) == 0)
+                _FlushLatestReport();
+        });
 
     /// <summary>Reports progress; switches the bar from indeterminate to determinate once a total is known.</summary>
     public void Report(int done, int total)
