@@ -451,13 +451,21 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             if (Interlocked.CompareExchange(ref _saveInProgress, 1, 0) != 0) return;
 
             // Snapshot flags and state objects while we're on the UI thread so the
-            // worker doesn't chase mutating properties.
+            // worker doesn't chase mutating properties. The config is written here on
+            // the UI thread, where it is edited, so it cannot change during the write.
             object configSnapshot = null;
             RotaryPanelState stateSnapshot = null;
             if (_needSaveConfig)
             {
                 _needSaveConfig = false;
-                configSnapshot = _config;
+                try
+                {
+                    CoreContext.Current.SaveLocalSettings(_RotaryConfigSettingsKey, _config);
+                }
+                catch (Exception ex)
+                {
+                    Messages.Warning(OperatorErrorText.Format(ex));
+                }
             }
             if (_needSaveState)
             {
