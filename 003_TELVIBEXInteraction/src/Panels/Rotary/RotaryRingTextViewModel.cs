@@ -268,14 +268,14 @@ namespace TELVIBEX.Interaction.Panels.Rotary
         public bool IsBold
         {
             get => _isBold;
-            set { if (_isBold != value) { _isBold = value; RaisePropertyChanged(nameof(IsBold)); } }
+            set { if (_isBold != value) { _isBold = value; DraftText.IsBold = value; RaisePropertyChanged(nameof(IsBold)); } }
         }
 
         private bool _isItalic;
         public bool IsItalic
         {
             get => _isItalic;
-            set { if (_isItalic != value) { _isItalic = value; RaisePropertyChanged(nameof(IsItalic)); } }
+            set { if (_isItalic != value) { _isItalic = value; DraftText.IsItalic = value; RaisePropertyChanged(nameof(IsItalic)); } }
         }
 
         private readonly List<Body> _previewBodies = new List<Body>();
@@ -817,6 +817,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                     charText.FontType = TextFontType.DoubleLine_TTF;
                     charText.FontPath = fontPath;
                     charText.IsBold = DraftText.IsBold;
+                    charText.IsItalic = DraftText.IsItalic;
                 }
 
                 // A character that fails to build, or has no BRep, is skipped without advancing
@@ -877,7 +878,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                         }
 
                         // Calculate placement X coordinate (angular sequence along the cylinder surface)
-                        double placeX = startTheta + dirChar * currentThetaOffset;
+                        double placeX = startTheta + dirChar * currentThetaOffset - (IsInnerMode ? w : 0.0);
                         var trsfPlace = new Trsf();
                         trsfPlace.SetTranslation(new Vec(placeX, yOffset, 0));
                         var finalShape = b2.Moved(new TopLoc_Location(trsfPlace));
