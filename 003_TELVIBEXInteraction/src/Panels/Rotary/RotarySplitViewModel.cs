@@ -1378,6 +1378,9 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             // The path is recorded before loading, so a failed load is not retried until FilePath
             // changes.
             _fileInfoPath = FilePath;
+            _originalFileWidthMm = 0;
+            _originalFileHeightMm = 0;
+            _originalFileAspect = 0;
             if (ext is "png" or "jpg" or "jpeg" or "bmp")
             {
                 if (!_TryGetBitmapOriginalSizeMm(FilePath, out var w, out var h, out var aspect))
