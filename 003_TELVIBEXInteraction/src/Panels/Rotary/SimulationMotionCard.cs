@@ -38,6 +38,7 @@ internal class SimulationMotionCard : IMotionCard, IDigitalInputProvider
     private int _commandOffset;
     private int _encoderOffset;
     private bool _simulatedLimitTriggered;
+    private volatile bool _stopRequested;
 
     public bool IsSimulated => true;
     public bool IsMoving { get; private set; }
@@ -79,6 +80,7 @@ internal class SimulationMotionCard : IMotionCard, IDigitalInputProvider
     public async Task HomeAxisAsync(bool reverse = false, CancellationToken ct = default)
     {
         _simulatedLimitTriggered = false;
+        _stopRequested = false;
         // A zero or negative home speed falls back to Speed, and a missing leave speed falls back
         // to the home speed.
         double homeSpeed = _config.HomeSpeed > 0 ? _config.HomeSpeed : _config.Speed;
@@ -89,7 +91,7 @@ internal class SimulationMotionCard : IMotionCard, IDigitalInputProvider
         if (!reverse)
         {
             await RunMotionAsync(-currentPos, homeSpeed, ct);
-            if (!ct.IsCancellationRequested && !_simulatedLimitTriggered)
+            if (!ct.IsCancellationRequested && !_simulatedLimitTriggered && !_stopRequested)
             {
                 _positionUpdater(0);
             }
@@ -97,15 +99,15 @@ internal class SimulationMotionCard : IMotionCard, IDigitalInputProvider
         else
         {
             await RunMotionAsync(-currentPos, homeSpeed, ct);
-            if (ct.IsCancellationRequested || _simulatedLimitTriggered) return;
+            if (ct.IsCancellationRequested || _simulatedLimitTriggered || _stopRequested) return;
 
             await RunMotionAsync(5, homeSpeed, ct);
-            if (ct.IsCancellationRequested || _simulatedLimitTriggered) return;
+            if (ct.IsCancellationRequested || _simulatedLimitTriggered || _stopRequested) return;
 
             double currentPos2 = -_currentPositionProvider();
             await RunMotionAsync(currentPos2, leaveSpeed, ct);
 
-            if (!ct.IsCancellationRequested && !_simulatedLimitTriggered)
+            if (!ct.IsCancellationRequested && !_simulatedLimitTriggered && !_stopRequested)
             {
                 _positionUpdater(0);
             }
@@ -321,10 +323,12 @@ internal class SimulationMotionCard : IMotionCard, IDigitalInputProvider
         Task.Delay(500, ct);
 
     /// <summary>
-    /// Cancels only the current move's linked source; the caller's token stays uncancelled.
+    /// Cancels only the current move's linked source and ends any homing in progress; the caller's
+    /// token stays uncancelled.
     /// </summary>
     public void Stop()
     {
+        _stopRequested = true;
         _cts?.Cancel();
     }
 
