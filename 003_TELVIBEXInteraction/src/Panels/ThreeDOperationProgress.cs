@@ -69,7 +69,7 @@ internal sealed class ThreeDOperationProgress : IDisposable {
             (SystemParameters.WorkArea.Width - Width) / 2 : parent.Left + (parent.ActualWidth - Width) / 2;
         _Top = parent is null ? SystemParameters.WorkArea.Top +
             (SystemParameters.WorkArea.Height - Height) / 2 : parent.Top + (parent.ActualHeight - Height) / 2;
-        _Opacity = parent?.Opacity ?? 0.01;
+        _Opacity = parent?.Opacity ?? 1.0;
         _Context = InteractiveContext.Current;
         _Controller = _Context?.WorkspaceController;
         _Document = _Context?.Document;
@@ -82,8 +82,8 @@ internal sealed class ThreeDOperationProgress : IDisposable {
         // This runs on the reporting thread. It only sets a flag and publishes the value, and the
         // dispatcher polls that value.
         _Reporting = ProjectionWorkProgress.Begin(value => {
-            // Only a Complete report makes Dispose refresh the view.
-            if (value.Stage == ProjectionWorkProgress.Phase.Complete) _Published = true;
+            // Any report makes Dispose publish Complete and refresh the view.
+            _Published = true;
             Volatile.Write(ref _Latest, value); });
         _Thread = new Thread(Run) { IsBackground = true, Name = "SOLROVIA projection progress" };
         _Thread.SetApartmentState(ApartmentState.STA);
