@@ -24,8 +24,17 @@ public partial class MoveToPanel : UserControl
         // Set before DialogResult, so callers can read it even when the window is not modal.
         Confirmed = true;
         var window = Window.GetWindow(this);
-        if (window is not null)
+        if (window is null)
+            return;
+        try
+        {
             window.DialogResult = true;
+        }
+        catch (System.InvalidOperationException)
+        {
+            // Window was opened with Show, not ShowDialog.
+            window.Close();
+        }
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)
