@@ -32,6 +32,10 @@ internal class SimulationXYMotionCard : IXYMotionCard, IDigitalInputProvider
     private int _xCommandPulses;
     private int _yCommandPulses;
 
+    /// <summary> Counts Stop/StopAll requests per axis, so a multi-leg sequence can tell that a leg was stopped. </summary>
+    private int _xStopCount;
+    private int _yStopCount;
+
     /// <summary>
     /// Encoder pulses follow command pulses only when a move runs to completion; a stopped move
     /// leaves them at their previous value.
@@ -244,14 +248,22 @@ internal class SimulationXYMotionCard : IXYMotionCard, IDigitalInputProvider
     public void Stop(XYAxis axis)
     {
         if (axis == XYAxis.X)
+        {
+            Interlocked.Increment(ref _xStopCount);
             _xCts?.Cancel();
+        }
         else
+        {
+            Interlocked.Increment(ref _yStopCount);
             _yCts?.Cancel();
+        }
     }
 
     /// <summary> 立即紧急停止 XY 双轴。 </summary>
     public void StopAll()
     {
+        Interlocked.Increment(ref _xStopCount);
+        Interlocked.Increment(ref _yStopCount);
         _xCts?.Cancel();
         _yCts?.Cancel();
     }
@@ -299,10 +311,12 @@ internal class SimulationXYMotionCard : IXYMotionCard, IDigitalInputProvider
             int dir = currentMm >= 0 ? 1 : -1;
             int searchPulses = ProgramMmDeltaToPulses(axis, dir * 2.0); // 探测位移 2mm
 
+            int stopCountBefore = axis == XYAxis.X ? Volatile.Read(ref _xStopCount) : Volatile.Read(ref _yStopCount);
             await MoveAxisRelativeAsync(axis, searchPulses, ct);
-            // Only the caller's token ends homing here. Stop ends the current leg, after which the
-            // return leg still starts.
-            if (ct.IsCancellationRequested) return;
+            // The caller's token or a Stop/StopAll during the search leg ends homing here, so the
+            // return leg does not start.
+            int stopCountAfter = axis == XYAxis.X ? Volatile.Read(ref _xStopCount) : Volatile.Read(ref _yStopCount);
+            if (ct.IsCancellationRequested || stopCountAfter != stopCountBefore) return;
 
             // 精准滑回零点
             double searchMm = _currentPositionProvider(axis);
