@@ -27,6 +27,7 @@ internal class SimulationZMotionCard : IZMotionCard, IDigitalInputProvider
 
     // 状态变量
     private bool _simulatedLimitTriggered;
+    private bool _motionStopped;
 
     // 配置参数缓存
     private int _limitSwitchLevel;
@@ -111,7 +112,7 @@ internal class SimulationZMotionCard : IZMotionCard, IDigitalInputProvider
         {
             await RunMotionAsync(-currentMm, homeSpeed, ct, ignoreSoftLimits: true);
 
-            if (!ct.IsCancellationRequested)
+            if (!ct.IsCancellationRequested && !_motionStopped)
             {
                 // Set exactly zero to drop any residual step error.
                 _positionUpdater(0);
@@ -122,15 +123,15 @@ internal class SimulationZMotionCard : IZMotionCard, IDigitalInputProvider
         // Reverse homing goes to zero, overshoots by 2 mm, then returns at the leave speed.
         // Cancelling ct skips the remaining stages and leaves zero unset.
         await RunMotionAsync(-currentMm, homeSpeed, ct, ignoreSoftLimits: true);
-        if (ct.IsCancellationRequested) return;
+        if (ct.IsCancellationRequested || _motionStopped) return;
 
         await RunMotionAsync(2.0, homeSpeed, ct, ignoreSoftLimits: true);
-        if (ct.IsCancellationRequested) return;
+        if (ct.IsCancellationRequested || _motionStopped) return;
 
         var posDist = -_currentPositionProvider();
         await RunMotionAsync(posDist, leaveSpeed, ct, ignoreSoftLimits: true);
 
-        if (!ct.IsCancellationRequested)
+        if (!ct.IsCancellationRequested && !_motionStopped)
         {
             _positionUpdater(0);
         }
@@ -200,6 +201,7 @@ internal class SimulationZMotionCard : IZMotionCard, IDigitalInputProvider
         double deltaMm, double? overrideSpeed, CancellationToken ct, bool ignoreSoftLimits = false)
     {
         // Sub-micron moves return without touching IsMoving or the token source.
+        _motionStopped = false;
         if (Math.Abs(deltaMm) < 1e-6) return;
 
         _simulatedLimitTriggered = false;
@@ -259,6 +261,7 @@ internal class SimulationZMotionCard : IZMotionCard, IDigitalInputProvider
                 }
             }
 
+            _motionStopped = _cts.Token.IsCancellationRequested;
             // Snap to the exact target. A cancelled or limit-stopped move stays at its last step.
             if (!_cts.Token.IsCancellationRequested && !_simulatedLimitTriggered)
             {
