@@ -488,6 +488,7 @@ namespace TELVIBEX.Interaction.Panels.ZAxis
 
             if (e.PropertyName == nameof(ZAxisConfig.SpeedPercent))
             {
+                _EnsureSpeedPercentInRange();
                 RaisePropertyChanged(nameof(SpeedPercent));
             }
 
