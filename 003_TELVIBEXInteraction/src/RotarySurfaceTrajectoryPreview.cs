@@ -19,7 +19,7 @@ private static GroupBox Frame(string label,Canvas canvas,int column){var box=new
 /// Draw reads line[0], so only tracks that have points are passed on; wait and output-write tracks
 /// are excluded.
 /// </summary>
-private void Refresh(){if(_selector.SelectedIndex<0)return;var s=_segments[_selector.SelectedIndex];var tracks=s.Groups.SelectMany(g=>g.Tracks).Where(t=>!t.IsInputWait&&!t.IsOutputWrite&&(t.Points?.Count??0)>0).ToArray();var pts=tracks.SelectMany(t=>t.Points).ToArray();if(pts.Length==0)return;
+private void Refresh(){if(_selector.SelectedIndex<0)return;var s=_segments[_selector.SelectedIndex];var tracks=s.Groups.SelectMany(g=>g.Tracks).Where(t=>!t.IsInputWait&&!t.IsOutputWrite&&(t.Points?.Count??0)>0).ToArray();var pts=tracks.SelectMany(t=>t.Points).ToArray();if(pts.Length==0){_xy.Children.Clear();_xz.Children.Clear();_details.Text=string.Empty;return;}
 _details.Text=$"分段 {_selector.SelectedIndex+1}/{_segments.Length} · 旋转姿态 {s.AngleDegrees:0.######}° · {pts.Length} 个轨迹点\nX [{pts.Min(p=>p.X):0.###}, {pts.Max(p=>p.X):0.###}]  Y [{pts.Min(p=>p.Y):0.###}, {pts.Max(p=>p.Y):0.###}]  Z [{pts.Min(p => p.Z):0.###}, {pts.Max(p => p.Z):0.###}] mm";
 Draw(_xy,tracks.Select(t=>t.Points).ToArray(),false);Draw(_xz,tracks.Select(t=>t.Points).ToArray(),true);}
 /// <summary>
