@@ -109,6 +109,7 @@ public sealed class SurfaceBoundaryPreparation : IDisposable {
         }
         catch {
             foreach (var shape in native) shape.Dispose();
+            foreach (var face in _faces) face.Dispose();
             _native.Dispose();
             throw;
         }
@@ -572,7 +573,7 @@ public sealed class SurfaceBoundaryPreparation : IDisposable {
     public void Dispose() {
         if (_disposed) return;
         _disposed = true;
-        ClearPieces();
+        if (!_applied) ClearPieces();
         foreach (var shape in _selected) shape.Dispose();
         foreach (var face in _faces) face.Dispose();
         _native.Dispose();
