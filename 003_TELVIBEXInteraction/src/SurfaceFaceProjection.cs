@@ -336,7 +336,10 @@ public sealed class SurfaceFaceProjection : IDisposable
         if (_disposed)
             return;
         _disposed = true;
-        ClearPrepared();
+        if (_applied)
+            _prepared.Clear(); // shapes now belong to the committed engraving models
+        else
+            ClearPrepared();
         foreach (var source in _sources)
             source.Planar.Dispose();
         _face.Dispose();
