@@ -191,6 +191,8 @@ namespace TELVIBEX.Interaction.Tools.Laser
                 // Missing hashes become empty strings, which HasSha256 rejects.
                 Step1VM.FocusParams.StfSourceSha256 = profile.FocusParams.StfSourceSha256 ?? string.Empty;
                 Step1VM.FocusParams.FocusConfigSourceSha256 = profile.FocusParams.FocusConfigSourceSha256 ?? string.Empty;
+                Step1VM.FocusParams.StfSourcePath = profile.FocusParams.StfSourcePath ?? string.Empty;
+                Step1VM.FocusParams.FocusConfigSourcePath = profile.FocusParams.FocusConfigSourcePath ?? string.Empty;
                 Step1VM.FocusParams.XZFactor = profile.FocusParams.XZFactor;
                 Step1VM.FocusParams.YZFactor = profile.FocusParams.YZFactor;
 
