@@ -293,11 +293,13 @@ namespace TELVIBEX.Interaction.Utilities
             Bnd_Box box;
             if (!TryGetWorldBox(body, out box))
             {
+                box?.Dispose();
                 return false;
             }
 
             var min = box.CornerMin();
             var max = box.CornerMax();
+            box.Dispose();
             // This is the centre of the axis-aligned box, not a centroid.
             center = new Pnt((min.X + max.X) * 0.5, (min.Y + max.Y) * 0.5, (min.Z + max.Z) * 0.5);
             return true;
