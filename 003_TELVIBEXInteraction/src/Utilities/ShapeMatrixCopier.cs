@@ -372,13 +372,14 @@ namespace TELVIBEX.Interaction.Utilities
             }
             finally
             {
-                source.RemoveDependent(old);
-                bool retained = false;
+                bool retained = false, oldRetained = false;
                 for (Shape shape = carrier.RootShape; shape != null;
                      shape = (shape as ModifierBase2D)?.Predecessor as Shape)
                 {
-                    if (shape == replacement) { retained = true; break; }
+                    if (shape == old) oldRetained = true;
+                    if (shape == replacement) retained = true;
                 }
+                if (!oldRetained) source.RemoveDependent(old);
                 if (!retained) rollbackSource.RemoveDependent(replacement);
             }
 
