@@ -209,7 +209,7 @@ internal sealed class ProjectedTextSurface : IDisposable
        !ReferenceEquals(_document.FindInstance(body.Guid),body)||!ReferenceEquals(_document.FindInstance(_sourceShape.Guid),_sourceShape)||
        _sourceShape is not IEngravable{Engraving.Enable3D:true}||
        ((IEngravable)_sourceShape).Engraving.Model3D is not CustomBackingModel binding||!ReferenceEquals(binding,_binding)||binding.TargetBodyGuid!=_targetGuid||
-       !Equals(binding.Mapping??(binding.FaceLayout!=null?new SurfaceMappingOptions():null),_mappingOptions)||
+       !Equals(binding.Mapping??(binding.HasChartMapping?new SurfaceMappingOptions():null),_mappingOptions)||
        !Equals(binding.FaceLayout,_faceLayout)||!Equals(binding.CoatLayout,_coatLayout)||!Equals(binding.LayoutFrame,_layoutFrame)||
        !ReferenceEquals(_document.FindInstance(_targetGuid),_targetBody)||!ReferenceEquals(_targetBody.OwnerDocument,_document)||
        !ReferenceEquals(_targetBody.Shape,_targetShape)||_sourceShape.DisplaySignature!=_sourceSignature||_targetShape.DisplaySignature!=_targetSignature)
@@ -291,7 +291,7 @@ internal sealed class ProjectedTextSurface : IDisposable
       if(preferredSourceWorld is {}selected)
       {
         if(!Finite(selected))return false;
-        selectedTopology=selected.Transformed(_worldToSource);
+        selectedTopology=selected.Transformed(_analyticPreviewInverse).Transformed(_worldToSource);
         if(!Finite(selectedTopology.Value))return false;
       }
       if(viewport.V3dView.IsDisposed()||!viewport.V3dView.IfWindow())
@@ -326,10 +326,13 @@ internal sealed class ProjectedTextSurface : IDisposable
           return false;
         }
         if(preferredSourceWorld==null)
-          sourceWorld=new Pnt(sourceWorld.X,sourceWorld.Y,Pnt.Origin.Transformed(_sourceToWorld).Z);
+        {
+          var flat=sourceWorld.Transformed(_worldToSource);
+          sourceWorld=new Pnt(flat.X,flat.Y,0).Transformed(_sourceToWorld);
+        }
         return true;
       }
-      var transformedOrigin=origin.Transformed(_worldToSource);
+      var transformedOrigin=origin.Transformed(_analyticPreviewInverse).Transformed(_worldToSource);
       // Shifting the ray down by SurfaceOffset is equivalent to intersecting the lifted surface.
       // The hit's X and Y then match the point the user sees.
       var searchOrigin=new Pnt(transformedOrigin.X,transformedOrigin.Y,
@@ -338,7 +341,7 @@ internal sealed class ProjectedTextSurface : IDisposable
       {
         return false;
       }
-      using var lin=new gp_Lin(searchOrigin,direction.Transformed(_worldToSource));
+      using var lin=new gp_Lin(searchOrigin,direction.Transformed(_analyticPreviewInverse).Transformed(_worldToSource));
       // The retained intersector exists only for cylinders; otherwise a query is loaded for this
       // call and disposed in finally.
       var currentQuery=_intersector;
@@ -362,11 +365,11 @@ internal sealed class ProjectedTextSurface : IDisposable
       bool found=false;double bestDistance=double.PositiveInfinity,bestParameter=double.PositiveInfinity;
       foreach(var hit in hits)
       {
-        var source=new Pnt(hit.Point.X,hit.Point.Y,0).Transformed(_sourceToWorld);
+        var source=new Pnt(hit.Point.X,hit.Point.Y,0).Transformed(_sourceToWorld).Transformed(_analyticPreview);
         // Re-project each candidate and keep it only if the forward projection lands on the same
         // hit. For example, an underside hit whose column projects to the top face is rejected.
         if(!Finite(source)||!TryProject(source,out var object3d))continue;
-        var backTransformed=object3d.Transformed(_worldToSource);
+        var backTransformed=object3d.Transformed(_analyticPreviewInverse).Transformed(_worldToSource);
         if(!Finite(backTransformed)||
            Math.Abs(backTransformed.Z-(hit.Point.Z+SurfaceOffset))>BranchTolerance)continue;
         // Default rank is the ray parameter, so the nearest hit wins. With a preferred point, rank
