@@ -19,6 +19,7 @@ namespace TELVIBEX.Interaction.Visual
         private bool _IsApplied;
         private bool _IsDisposed;
         private bool _IsUpdating;
+        private Workspace? _GridWorkspace;
 
         // Box bounds
         private double _BoxMinX = -100, _BoxMaxX = 100;
@@ -81,6 +82,7 @@ namespace TELVIBEX.Interaction.Visual
             var ws = CoreContext.Current?.Workspace;
             if (ws is not null)
                 ws.GridChanged += _OnWorkspaceGridChanged;
+            _GridWorkspace = ws;
 
             _IsApplied = true;
             Refresh(refreshView);
@@ -96,9 +98,9 @@ namespace TELVIBEX.Interaction.Visual
             Shape.ShapeChanged -= OnShapeChanged;
             VisualObject.AisObjectChanged -= OnAisObjectChanged;
 
-            var ws = CoreContext.Current?.Workspace;
-            if (ws is not null)
-                ws.GridChanged -= _OnWorkspaceGridChanged;
+            if (_GridWorkspace is not null)
+                _GridWorkspace.GridChanged -= _OnWorkspaceGridChanged;
+            _GridWorkspace = null;
 
             // Reset coloring on cloud(s)
             var visual = _WsController.VisualObjects.Get(_Body);
