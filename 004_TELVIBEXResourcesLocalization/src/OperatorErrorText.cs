@@ -238,7 +238,7 @@ public static class OperatorErrorText
     /// <summary>Localizes an operator-visible notice, retaining only public device names.</summary>
     public static string ForNotice(string? message)
     {
-        if (string.IsNullOrWhiteSpace(message)) return message!;
+        if (string.IsNullOrWhiteSpace(message)) return message ?? "";
         string? known = FormatSafetyFailure(message) ?? FormatPreparationFailure(message) ??
             FormatFiberSequenceFailure(message);
         if (known is not null)
