@@ -1290,9 +1290,7 @@ namespace Ezd2DxfGui
                 {
                     // Children with no geometry were given zeroed bounds. Skipping them keeps the
                     // point (0,0) out of the parent's box.
-                    if (!child.SourceCurves.Any(curve => curve.Points.Count > 0) &&
-                        !(child.Children?.Count > 0) &&
-                        !HasBitmapBounds(child))
+                    if (!HasGeometryBounds(child))
                     {
                         continue;
                     }
@@ -1326,6 +1324,13 @@ namespace Ezd2DxfGui
             entity.MinY = minY;
             entity.MaxX = maxX;
             entity.MaxY = maxY;
+        }
+
+        private static bool HasGeometryBounds(EntityInfo entity)
+        {
+            return entity.SourceCurves.Any(curve => curve.Points.Count > 0) ||
+                HasBitmapBounds(entity) ||
+                (entity.Children?.Any(HasGeometryBounds) ?? false);
         }
 
         /// <summary>
