@@ -253,9 +253,9 @@ internal static class AiGeometryReader
 					continue;
 				}
 
-				// Array and dictionary brackets are dropped without clearing operands, so array
-				// contents become operands of the next operator.
-				if (token is "[" or "]" or "<<" or ">>")
+				// Array and dictionary brackets and stray delimiters are dropped without clearing
+				// operands, so array contents become operands of the next operator.
+				if (token is "[" or "]" or "<<" or ">>" or "{" or "}" or ")" or ">")
 				{
 					continue;
 				}
@@ -749,6 +749,13 @@ internal static class AiGeometryReader
 			while (_index < _source.Length && !_IsDelimiter(_source[_index]))
 			{
 				_index++;
+			}
+			if (_index == start)
+			{
+				// A delimiter that starts no token is returned alone and consumed.
+				_index++;
+				token = current.ToString();
+				return true;
 			}
 
 			token = _source[start.._index];
