@@ -183,7 +183,7 @@ internal sealed class DxfAcisRecords
                 if (index >= data.Length || count > data.Length - index - 1)
                     throw new InvalidDataException("The ACIS SAT counted string is incomplete.");
                 result = data.Substring(index + 1, count);
-                index += count;
+                index += count + 1;
             }
 
             return result;
@@ -353,7 +353,10 @@ internal sealed class DxfAcisRecords
             if (groups != 0) throw new InvalidDataException("The ACIS binary file ends inside a subtype.");
             // Binary records have no stored index, and every record is added even when its fields
             // are dropped, so the record count equals the sequence number.
-            Add(_records.Count, type, keep ? fields.Skip(2).ToArray() : []);
+            var owned = keep ? fields.Skip(version >= 700 ? 2 : 1).ToArray() : [];
+            if (keep && version < 700 && type != "transform")
+                owned = [new Reference(-1), .. owned];
+            Add(_records.Count, type, owned);
         }
 
         // Unlike text data, binary data must end with a terminator record.
