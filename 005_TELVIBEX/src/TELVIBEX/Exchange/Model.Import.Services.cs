@@ -128,7 +128,7 @@ internal static class ModelDependencyGuard
 
         // A fully quoted list is taken as one name with the quotes stripped, so spaces inside it
         // are kept.
-        if (value[0] == '"' && value[^1] == '"' || value[0] == '\'' && value[^1] == '\'')
+        if (value.Length > 1 && (value[0] == '"' && value[^1] == '"' || value[0] == '\'' && value[^1] == '\''))
         {
             yield return value[1..^1];
             yield break;
@@ -287,8 +287,31 @@ internal static class ModelDependencyGuard
 
     private static void _ValidateVrml(ValidationContext context)
     {
+        var inUrlList = false;
         foreach (var line in File.ReadLines(context.Source.FullName))
         {
+            // Every quoted entry of a bracketed url list is checked, even when the list spans
+            // several lines.
+            var position = 0;
+            while (position < line.Length)
+            {
+                if (!inUrlList)
+                {
+                    var listStart = _UrlListStartRegex.Match(line, position);
+                    if (!listStart.Success) break;
+                    position = listStart.Index + listStart.Length;
+                    inUrlList = true;
+                }
+
+                var listEnd = line.IndexOf(']', position);
+                var segment = listEnd < 0 ? line[position..] : line[position..listEnd];
+                foreach (Match item in _QuotedStringRegex.Matches(segment))
+                    context.ValidateReference(item.Groups["path"].Value);
+                if (listEnd < 0) break;
+                inUrlList = false;
+                position = listEnd + 1;
+            }
+
             var quotedReferences = _QuotedUrlRegex.Matches(line);
             foreach (Match reference in quotedReferences)
             {
@@ -311,6 +334,14 @@ internal static class ModelDependencyGuard
     private static readonly Regex _QuotedUrlRegex = new(
         @"\burl\s*(?:\[\s*)?[""'](?<path>[^""']+)[""']",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex _UrlListStartRegex = new(
+        @"\burl\s*\[",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex _QuotedStringRegex = new(
+        @"[""'](?<path>[^""']+)[""']",
+        RegexOptions.Compiled);
 
     private static readonly Regex _UnquotedUrlRegex = new(
         @"\burl\s+(?!\[)(?<path>[^\s,\]}]+)",
