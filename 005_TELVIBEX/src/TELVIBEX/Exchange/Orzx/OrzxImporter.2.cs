@@ -103,6 +103,7 @@ internal sealed partial class OrzxImporter
                     foreach (ImportedBodyInfo member in plannedComposite.Members)
                     {
                         groupedOffsets.Remove(member.NameOffset);
+                        results.Add(member.Body);
                     }
                 }
                 continue;
@@ -234,8 +235,8 @@ internal sealed partial class OrzxImporter
 
         bool isClosed = IsClosedPointList(points!) || paths[0].IsClosed;
         // The shape detectors count vertices from uniquePoints, so a closed outline drops its
-        // final point here.
-        List<Pnt2d> uniquePoints = isClosed
+        // repeated final point here.
+        List<Pnt2d> uniquePoints = IsClosedPointList(normalizedPoints)
             ? normalizedPoints.Take(normalizedPoints.Count - 1).ToList()
             : normalizedPoints;
 
