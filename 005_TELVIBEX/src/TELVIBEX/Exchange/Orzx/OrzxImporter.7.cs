@@ -257,7 +257,7 @@ internal sealed partial class OrzxImporter
                     case OrzxValueType.String when offset + 13 <= this._data.Length:
                         // A string is a 4-byte character count followed by UTF-16 text, so 3
                         // characters take 9 + 4 + 6 = 19 bytes.
-                        payloadLength = 13 + checked((int)BitConverter.ToUInt32(this._data, offset + 9) * 2);
+                        payloadLength = (int)Math.Min(13L + BitConverter.ToUInt32(this._data, offset + 9) * 2L, (long)(end - offset));
                         break;
                     default:
                         // Unknown types run up to the next plausible record, or to end if there is
