@@ -58,7 +58,7 @@ internal sealed partial class OrzxImporter
             barcode.GetBoundingBoxMin(out rawMinX, out rawMinY);
             var body = _BodyDefaults.CreateBody(barcode);
             body.Name = ResolveCodeBodyName(records, nameRecords, nameRecord);
-            body.PenNumber = GetPenNumber(records.Where(x => x.Offset > nameRecord.Offset).Reverse().Take(64));
+            body.PenNumber = GetPenNumber(records.Where(x => x.Offset > nameRecord.Offset && x.Offset < end).Reverse().Take(64));
             // Shift by the barcode's own box minimum so that corner lands on the outline's
             // minimum; e.g. outline min (10, 20) and raw min (-1, 0) give position (11, 20).
             body.Position = new TELVIBEX.Occt.Pnt(minX - rawMinX, minY - rawMinY, 0);
