@@ -260,6 +260,13 @@ internal static class XmlMeshImportHelper
             throw new InvalidDataException("3MF component nesting exceeds the import limit.");
         }
 
+        builder.ThrowIfCancellationRequested();
+        // An object whose tree already yielded no triangles yields none again, so it is skipped.
+        if (builder.EmptyObjects.Contains(objectId))
+        {
+            return;
+        }
+
         // This lookup runs before the id is pushed onto the path, so a dangling component or build
         // reference throws without touching the path set.
         if (!definitions.TryGetValue(objectId, out MeshObject? definition))
@@ -274,6 +281,7 @@ internal static class XmlMeshImportHelper
             throw new InvalidDataException("3MF component graph contains a cycle.");
         }
 
+        int trianglesBefore = builder.TriangleCount;
         if (definition.Mesh is not null)
         {
             builder.Append(definition.Mesh, transform);
@@ -291,6 +299,10 @@ internal static class XmlMeshImportHelper
         // Removing the id on return keeps shared sub-objects legal. Without this, a second
         // reference from a sibling branch would be reported as a cycle.
         recursionStack.Remove(objectId);
+        if (builder.TriangleCount == trianglesBefore)
+        {
+            builder.EmptyObjects.Add(objectId);
+        }
     }
 
     private static IndexedMesh _ReadThreeMfMesh(
@@ -726,6 +738,10 @@ internal static class XmlMeshImportHelper
         }
 
         public int TriangleCount => _Indices.Count / 3;
+
+        public HashSet<int> EmptyObjects { get; } = [];
+
+        public void ThrowIfCancellationRequested() => _CancellationToken.ThrowIfCancellationRequested();
 
         public void Append(IndexedMesh mesh, Transform3D transform)
         {
