@@ -111,7 +111,7 @@ namespace TELVIBEX.Occt.Helper
                 // Use Bitmap::LockBits to access it in a managed buffer
                 Rectangle area = new Rectangle(0, 0, nativeWidth, nativeHeight);
                 // Scan0 and Stride are usable only until UnlockBits below.
-                BitmapData bitmapData = nativeBitmap.LockBits(area, ImageLockMode.ReadOnly, nativePixelFormat);
+                BitmapData bitmapData = nativeBitmap.LockBits(area, ImageLockMode.WriteOnly, nativePixelFormat);
                 IntPtr ptrFirstPixel = bitmapData.Scan0;
                 void* unmanagedBitmapBuffer = ptrFirstPixel.ToPointer(); // Ptr to managed buffer
                 
