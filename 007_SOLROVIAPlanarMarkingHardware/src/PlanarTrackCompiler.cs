@@ -81,6 +81,7 @@ internal sealed class PlanarTrackCompiler
             if (entity is PointEntity pointEntity)
             {
                 var point = entity.Transform.Apply(pointEntity.Position);
+                ValidatePointInField(job, new Vec2(point.X, point.Y), entity.Id, profile.Id);
                 var dotTrack = new TELVIBEX.Core.Laser.LaserTrack
                 {
                     IsDotMode = true,
@@ -357,7 +358,6 @@ internal sealed class PlanarTrackCompiler
                 CharSpacing = entity.CharacterSpacingMm
             };
             glyphContours = shape.GetBooleanPolylines(localTolerance);
-            budget.Checkpoint();
         }
         catch (Exception exception)
         {
@@ -367,6 +367,7 @@ internal sealed class PlanarTrackCompiler
                 entity.Id,
                 innerException: exception);
         }
+        budget.Checkpoint();
         if (glyphContours is null || glyphContours.Count == 0)
         {
             throw new PlanarCompilationException(
