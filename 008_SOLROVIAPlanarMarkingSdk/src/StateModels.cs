@@ -612,11 +612,14 @@ internal sealed class CircleState
     internal void Transform(AffineTransform2 transform)
     {
         // The center takes the full mapping, while the axis vectors take only its linear part.
-        Center = transform.Apply(Center);
-        (Ux, Uy) = transform.ApplyVector(Ux, Uy);
-        (Vx, Vy) = transform.ApplyVector(Vx, Vy);
+        var center = transform.Apply(Center);
+        var (ux, uy) = transform.ApplyVector(Ux, Uy);
+        var (vx, vy) = transform.ApplyVector(Vx, Vy);
         // Reject overflow or NaN before any new state becomes visible.
-        Bounds();
+        new CircleState(center, ux, uy, vx, vy).Bounds();
+        Center = center;
+        (Ux, Uy) = (ux, uy);
+        (Vx, Vy) = (vx, vy);
     }
 
     /// <summary>
