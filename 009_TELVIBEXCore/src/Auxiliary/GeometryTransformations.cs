@@ -300,7 +300,7 @@ namespace TELVIBEX.Core.Auxiliary
                 y = Dot(relative, _up);
                 // The round trip back through TryMap rejects points on a hidden layer or outside
                 // the trimmed region.
-                return TryMap(x, y, out Pnt mapped) && mapped.Distance(point) < 0.003;
+                return TryMap(x, y, out Pnt mapped) && mapped.Distance(point) < tolerance;
             }
             using Geom_Surface surface = BRep_Tool.Surface(_face);
             using GeomAPI_ProjectPointOnSurf projection = new(point, surface, _u0, _u1, _v0, _v1, 1e-7);
