@@ -148,7 +148,7 @@ internal static class GlyphOutlineDiskCache
 	{
 		try
 		{
-			using FileStream fileStream = new FileStream(entry.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			using FileStream fileStream = new FileStream(entry.FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 			if (fileStream.Length < 16)
 			{
 				return;
@@ -237,7 +237,10 @@ internal static class GlyphOutlineDiskCache
 		{
 			return false;
 		}
-		return fontEntry.Index.TryGetValue(codepoint, out outline);
+		lock (fontEntry.WriteLock)
+		{
+			return fontEntry.Index.TryGetValue(codepoint, out outline);
+		}
 	}
 
 	public static void Put(string fontPath, uint codepoint, FreeTypeNative.OutlineData outline)
@@ -247,7 +250,7 @@ internal static class GlyphOutlineDiskCache
 			return;
 		}
 		FontEntry fontEntry = GetOrLoadFont(fontPath);
-		if (fontEntry == null || string.IsNullOrEmpty(fontEntry.FilePath) || fontEntry.Index.ContainsKey(codepoint))
+		if (fontEntry == null || string.IsNullOrEmpty(fontEntry.FilePath))
 		{
 			return;
 		}
