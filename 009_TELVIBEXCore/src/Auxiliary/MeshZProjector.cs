@@ -141,7 +141,13 @@ namespace TELVIBEX.Core.Auxiliary
             }
             catch (Exception)
             {
-                // Any other failure is swallowed and only leaves IsValid false.
+                // Any other failure is swallowed and leaves an empty projector with IsValid false.
+                _Grid = null;
+                _Triangles = null;
+                GlobalMinX = double.MaxValue;
+                GlobalMaxX = double.MinValue;
+                GlobalMinY = double.MaxValue;
+                GlobalMaxY = double.MinValue;
                 IsValid = false;
             }
         }
