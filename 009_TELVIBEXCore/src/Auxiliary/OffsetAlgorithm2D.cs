@@ -154,7 +154,7 @@ namespace TELVIBEX.Core.Auxiliary
                 // negative one shrinks. With miter limit 2.0, corners whose miter would exceed
                 // twice the distance are squared off. The distance is scaled to Clipper units: 0.5
                 // mm becomes 5000.
-                Paths64 closedResults = Clipper.InflatePaths(closedPaths, distance * Scale, joinType, EndType.Polygon, 2.0, 0.0);
+                Paths64 closedResults = Clipper.InflatePaths(Clipper.Union(closedPaths, FillRule.EvenOdd), distance * Scale, joinType, EndType.Polygon, 2.0, 0.0);
                 if (closedResults != null)
                 {
                     foreach (Path64 path in closedResults)
@@ -697,7 +697,10 @@ namespace TELVIBEX.Core.Auxiliary
 
             for (int i = 0; i <= sourcePoints.Count - 2; i++)
             {
-                if (joinType == JoinType.Round)
+                // A turn toward the offset side is an inner corner; it takes the miter path below.
+                double turn = (destinationPoints[i].X - sourcePoints[i].X) * (destinationPoints[i + 1].Y - sourcePoints[i + 1].Y) -
+                              (destinationPoints[i].Y - sourcePoints[i].Y) * (destinationPoints[i + 1].X - sourcePoints[i + 1].X);
+                if (joinType == JoinType.Round && turn * desiredNormalSign <= 0.0)
                 {
                     AddRawOpenPoint(destinationPoints[i]);
                     AddRoundArc(sourcePath[sourceSegmentIndexes[i] + 1], destinationPoints[i], sourcePoints[i + 1]);
