@@ -226,7 +226,7 @@ namespace TELVIBEX.Core.Auxiliary
                 }
                 if (binding.FaceLayout != null && binding.PreparedFaceGeometry is not null)
                 {
-                    var prepared = binding.PreparedFaceGeometry;
+                    using var prepared = binding.PreparedFaceGeometry;
                     // Face geometry is likewise consumed once, and only when a face layout exists.
                     binding.PreparedFaceGeometry = null;
                     binding.MappingSourcePoints = binding.PreparedFaceSourcePoints;
@@ -867,7 +867,11 @@ namespace TELVIBEX.Core.Auxiliary
             var sourceShape = sourceBody.Shape?.GetBRep();
 
             // 进行投影操作（默认无越界回调）
-            return ProjectOnShape(target, sourceShape, trsf, null);
+            using var sourceLocation = new TopLoc_Location(trsf);
+            using var movedSource = sourceShape?.Moved(sourceLocation);
+            using var projected = ProjectOnShape(target, movedSource, Trsf.Identity, null);
+            using var inverse = new TopLoc_Location(trsf.Inverted());
+            return projected?.Moved(inverse);
         }
 
         /// <summary>
@@ -1396,6 +1400,7 @@ namespace TELVIBEX.Core.Auxiliary
             else
             {
                 reportOutside?.Invoke();
+                hit = newPt;
             }
             using var builder = new BRepBuilderAPI_MakeVertex(hit.Transformed(inverseTrsf));
             return builder.Vertex();
