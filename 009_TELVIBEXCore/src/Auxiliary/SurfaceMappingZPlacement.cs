@@ -26,7 +26,7 @@ public sealed class SurfaceMappingZPlacement
     /// </summary>
     internal bool Matches(CustomBackingModel model) => WorkHeight == model.WorkHeight && Alignment == model.ZAlignment && Same(FrameToTarget, Frame(model));
     private static bool Same(double[] a, double[] b) { if (a == null || b == null || a.Length != b.Length) return false; for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false; return true; }
-    public override bool Equals(object obj) => obj is SurfaceMappingZPlacement v && WorkHeight == v.WorkHeight && Alignment == v.Alignment && HeightInLayout == v.HeightInLayout && Same(FrameToTarget, v.FrameToTarget);
+    public override bool Equals(object obj) => obj is SurfaceMappingZPlacement v && WorkHeight == v.WorkHeight && Alignment == v.Alignment && HeightInLayout == v.HeightInLayout && (ReferenceEquals(FrameToTarget, v.FrameToTarget) || Same(FrameToTarget, v.FrameToTarget));
     public override int GetHashCode() => HashCode.Combine(WorkHeight, Alignment, HeightInLayout);
     /// <summary>
     /// Example with bounds Z 2..10: Center gives 6, Above gives 2, any other alignment gives 10.
