@@ -168,9 +168,11 @@ public static class WorkpieceDisplayMeshPolicy
                         artwork.Guid, exception.Message);
                 }
             }
-            using TopoDS_Shape placedMask = mask.Moved(new TopLoc_Location(artwork.GetTransformation()));
+            using TopLoc_Location artworkLocation = new(artwork.GetTransformation());
+            using TopoDS_Shape placedMask = mask.Moved(artworkLocation);
             Trsf toLocal = target.GetTransformation().Inverted();
-            using TopoDS_Shape localMask = placedMask.Moved(new TopLoc_Location(toLocal));
+            using TopLoc_Location localLocation = new(toLocal);
+            using TopoDS_Shape localMask = placedMask.Moved(localLocation);
             using Bnd_Box maskBox = new();
             BRepBndLib.AddOptimal(localMask, maskBox, false, false);
             if (maskBox.IsVoid()) return false;
