@@ -524,7 +524,7 @@ public static class ClipperHatchAlgorithm
                     curPt = nextPt;
                 }
 
-                int endIdx = (offset + nPts - 1) % nPts;
+                int endIdx = offset;
                 lastEndPoint = new Pnt(path[endIdx].X * 0.0001, path[endIdx].Y * 0.0001, 0.0);
                 isFirstPath = false;
             }
@@ -827,8 +827,22 @@ public static class ClipperHatchAlgorithm
         for (int i = 0; i < a.Count; i++)
         {
             if (a[i].Count != b[i].Count) return false;
+            // Index pairing also needs b[i] to start at its vertex nearest to a[i]'s start, with
+            // no other path of b starting nearer.
+            long d0 = DistSq(a[i][0], b[i][0]);
+            for (int k = 1; k < b[i].Count; k++)
+                if (DistSq(a[i][0], b[i][k]) < d0) return false;
+            for (int j = 0; j < b.Count; j++)
+                if (j != i && DistSq(a[i][0], b[j][0]) < d0) return false;
         }
         return true;
+    }
+
+    private static long DistSq(Point64 p, Point64 q)
+    {
+        long dx = p.X - q.X;
+        long dy = p.Y - q.Y;
+        return dx * dx + dy * dy;
     }
 
     private static Paths64 InterpolatePaths(Paths64 a, Paths64 b, double t)
@@ -1266,7 +1280,7 @@ public static class ClipperHatchAlgorithm
     /// <summary>
     /// 判定路径集合中是否有包围盒重叠的路径对。
     /// 小集合（≤8）直接 O(n²) 逐对判相交；
-    /// 大集合（>8）用面积近似检测——若各路径包围盒面积之和 > 总包围盒面积，则判定重叠。
+    /// 大集合（>8）先用面积近似检测——若各路径包围盒面积之和 > 总包围盒面积，则判定重叠；否则逐对判相交。
     /// </summary>
     private static bool HasOverlappingBounds(Paths64 paths)
     {
@@ -1299,16 +1313,30 @@ public static class ClipperHatchAlgorithm
         Rect64 total = Clipper.GetBounds(paths);
         double totalArea = (double)(total.right - total.left) * (total.bottom - total.top);
         double sumPathArea = 0;
+        Rect64[] rects = new Rect64[n];
         for (int i = 0; i < n; i++)
         {
             Paths64 single = new Paths64();
             single.Add(paths[i]);
             Rect64 r = Clipper.GetBounds(single);
+            rects[i] = r;
             sumPathArea += (double)(r.right - r.left) * (r.bottom - r.top);
         }
         // Boxes that do not overlap all fit inside the total box, so their areas cannot sum beyond
-        // it. Exceeding it proves that some pair overlaps.
-        if (sumPathArea <= totalArea) return false;
+        // it. Exceeding it proves that some pair overlaps; otherwise every pair is compared.
+        if (sumPathArea <= totalArea)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                for (int j = i + 1; j < n; j++)
+                {
+                    if (rects[i].left <= rects[j].right && rects[j].left <= rects[i].right
+                     && rects[i].top <= rects[j].bottom && rects[j].top <= rects[i].bottom)
+                        return true;
+                }
+            }
+            return false;
+        }
 
         return true;
     }
