@@ -12,10 +12,12 @@ namespace TELVIBEX.Core
 
         public static Color ToColor(this Quantity_Color color)
         {
-            // Components are narrowed from double to float, so precision beyond float is lost.
-            float red = (float)color.Red();
-            float green = (float)color.Green();
-            float blue = (float)color.Blue();
+            // Quantity_Color holds linear components; they are converted back to sRGB, as
+            // ToQuantityColor takes them, and narrowed from double to float, so precision beyond
+            // float is lost.
+            float red = (float)Quantity_Color.Convert_LinearRGB_To_sRGB(color.Red());
+            float green = (float)Quantity_Color.Convert_LinearRGB_To_sRGB(color.Green());
+            float blue = (float)Quantity_Color.Convert_LinearRGB_To_sRGB(color.Blue());
             return new Color(red, green, blue);
         }
 
