@@ -919,7 +919,7 @@ namespace TELVIBEX.Core.ExtensionAxis
                 errors.Add(Tr.T("ExtCfg_AccelTimeNonNegative"));
 
             if (DecelTime < 0)
-                errors.Add(Tr.T("ExtCfg_AccelTimeNonNegative"));
+                errors.Add(Tr.T("ExtCfg_DecelTimeNonNegative"));
 
             // Equal limits are rejected too, so the travel range must have a nonzero width.
             if (MinCoord >= MaxCoord)
