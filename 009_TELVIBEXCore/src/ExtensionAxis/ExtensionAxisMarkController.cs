@@ -269,7 +269,7 @@ namespace TELVIBEX.Core.ExtensionAxis
                 try
                 {
                     var shapeToMark = GetShapeToMark();
-                    if (shapeToMark is null) return;
+                    if (shapeToMark is null) { _clonedShape = null; return; }
                     // The transform is applied to the copy, not to the provider's shape.
                     _clonedShape = CloneShape(shapeToMark);
                     CalculateTransformMatrix();
@@ -552,6 +552,7 @@ namespace TELVIBEX.Core.ExtensionAxis
                 _motionCard.SetAxisSpeed(_config.StartSpeed, returnSpeed, _config.AccelTime / 1000.0);
                 await _motionCard.HomeAxisAsync(_config.InvertDirection, ct);
                 await WaitForPositionAsync(ct);
+                ct.ThrowIfCancellationRequested();
                 // The command position is zeroed only after the wait confirms the axis is in
                 // position.
                 _motionCard.ResetCommandPosition();
@@ -621,6 +622,7 @@ namespace TELVIBEX.Core.ExtensionAxis
                     if (_config.InvertDirection) pulses = -pulses;
                     await _motionCard.MoveAxisRelativeAsync(pulses, ct);
                     await WaitForPositionAsync(ct);
+                    ct.ThrowIfCancellationRequested();
                 }
 
                 // Position and distance change only after the motion finished. A cancel or failure
