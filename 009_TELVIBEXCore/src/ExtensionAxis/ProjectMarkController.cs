@@ -375,8 +375,8 @@ namespace TELVIBEX.Core.ExtensionAxis
 
         protected override void MoveAxisToNextPosition()
         {
-            // The task is discarded, so this returns before the axis has moved.
-            _ = MoveAxisToNextPositionAsync();
+            // Blocks until the axis move has finished, so move failures reach the caller.
+            MoveAxisToNextPositionAsync().GetAwaiter().GetResult();
         }
 
         protected override async Task MoveAxisToNextPositionAsync(CancellationToken ct = default)
