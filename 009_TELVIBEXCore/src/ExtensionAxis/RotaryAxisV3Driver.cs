@@ -58,9 +58,10 @@ namespace TELVIBEX.Core.ExtensionAxis
         /// <summary>恢复已知的绝对脉冲位置并上报。</summary>
         public void RestorePosition(long pulses)
         {
-            // Only the pulse position is restored. _cmdAngleDeg keeps its value, so the next
+            // The pulse position is restored and _cmdAngleDeg is set to match it, so the next
             // RotateByAsync computes its delta against these pulses.
             _posPulses = pulses;
+            _cmdAngleDeg = PulsesPerRev > 1e-9 ? pulses / PulsesPerRev * 360.0 : 0.0;
             ReportPosition(pulses);
         }
 
