@@ -492,12 +492,12 @@ public static class RotarySurfaceFocusPlanner {
             if ((!track.IsClosed || fragments.Count > 1) && anchors.Count > 1) {
                 int priorEdge = track.Points.Count - 2, nextEdge = track.Points.Count - 1;
                 foreach (var pair in anchors) {
-                    var anchor = pair.Value;
-                    bool spansClosure = pair.Key == fragments[^1] && anchor.EdgeIndex == edgeCount - 1 && anchor.Low > 0 && anchor.Low < 1 && anchor.High == 1;
+                    var edgeAnchor = pair.Value;
+                    bool spansClosure = pair.Key == fragments[^1] && edgeAnchor.EdgeIndex == edgeCount - 1 && edgeAnchor.Low > 0 && edgeAnchor.Low < 1 && edgeAnchor.High == 1;
                     // All pieces of one source track share cutReference. The neighbouring source
                     // points are projected without the visibility check because they may lie
                     // outside this window.
-                    pair.Key.RotarySurfaceCut = new(cutReference, spansClosure, geometry.Project(track.Points[priorEdge], input.Coordinates[priorEdge], buckets[anchor.Window].Angle, validateVisibility: false), geometry.Project(track.Points[nextEdge], input.Coordinates[nextEdge], buckets[anchor.Window].Angle, validateVisibility: false), anchor.Bottom, anchor.Top, anchor.Low, anchor.High);
+                    pair.Key.RotarySurfaceCut = new(cutReference, spansClosure, geometry.Project(track.Points[priorEdge], input.Coordinates[priorEdge], buckets[edgeAnchor.Window].Angle, validateVisibility: false), geometry.Project(track.Points[nextEdge], input.Coordinates[nextEdge], buckets[edgeAnchor.Window].Angle, validateVisibility: false), edgeAnchor.Bottom, edgeAnchor.Top, edgeAnchor.Low, edgeAnchor.High);
                 }
             }
             continue;
