@@ -966,8 +966,8 @@ public static class RotaryTextSplitter
             // overlapping extents.
             var fragments = Split(separated.EdgeShape, 0, byCharacter: true,
                     preserveMixedGeometry: false)
-                .Concat(Split(separated.VertexShape, 0, byCharacter: true,
-                    preserveMixedGeometry: false))
+                .Concat(SplitVerticesByCharacter(
+                    CollectFreeVertices(separated.VertexShape), 0))
                 .Select(s => (Min: s.XMin, Max: s.XMax))
                 .OrderBy(s => s.Min)
                 .ToList();
