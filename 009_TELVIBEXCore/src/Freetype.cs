@@ -50,6 +50,8 @@ public static class FreeTypeNative
     /// </summary>
     public const int FT_LOAD_DEFAULT = 0;
     public const int FT_LOAD_RENDER = (1 << 2);
+    // Bit 0 is FreeType's no-scale flag, so outlines come back in font units. The cap-height
+    // factor, RectangleText's em scale and the glyph disk cache all rely on font units.
     public const int FT_LOAD_NO_BITMAP = (1 << 0);
     public const int FT_LOAD_NO_HINTING = (1 << 1);
     public const int FT_LOAD_OUTLINE = (1 << 16) | (1 << 7);
@@ -237,7 +239,7 @@ public static class FreeTypeFontCache
     private static bool _IsInitialized = false;
     /// <summary>
     /// Holds the last pixel size applied per path, so SetPixelSizesIfNeeded can skip repeat native
-    /// calls. SetPixelSizes does not update it.
+    /// calls. SetPixelSizes updates it as well.
     /// </summary>
     private static readonly Dictionary<string, (uint Width, uint Height)> _PixelSizeCache = new Dictionary<string, (uint Width, uint Height)>(StringComparer.OrdinalIgnoreCase);
 
@@ -357,6 +359,10 @@ public static class FreeTypeFontCache
             lock (FreeTypeNative.SyncRoot)
             {
                 FreeTypeNative.FT_Set_Pixel_Sizes(face, pixelWidth, pixelHeight);
+            }
+            lock (_Lock)
+            {
+                _PixelSizeCache[fontPath] = (pixelWidth, pixelHeight);
             }
         }
     }
