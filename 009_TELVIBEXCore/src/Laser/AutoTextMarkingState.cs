@@ -246,7 +246,7 @@ public sealed class AutoTextMarkingState : IDisposable
             return;
 
         // Restore the prepared runtime of configs that do not advance.
-        RestoreSnapshots(config => !_AdvanceCounts.ContainsKey(config));
+        RestoreSnapshots(config => !_AdvanceCounts.TryGetValue(config, out var count) || count <= 0);
 
         bool advanced = false;
         foreach (var item in _AdvanceCounts)
