@@ -153,22 +153,26 @@ namespace TELVIBEX.Core.Laser.Calibration
 
         /// <summary>
         /// Detects binary content by testing the first 256 bytes:
-        /// printable ASCII plus common whitespace indicates text; more than 5 %
-        /// of other bytes indicates a binary file.
+        /// printable ASCII, common whitespace and the bytes of valid UTF-8 text
+        /// indicate text; more than 5 % of other bytes indicates a binary file.
         /// </summary>
         private static bool LooksBinary(byte[] raw)
         {
             int sample = System.Math.Min(raw.Length, 256);
             if (sample == 0) return false; // empty ⇒ let text parsing handle it
+            bool utf8 = true;
+            try { new UTF8Encoding(false, true).GetString(raw); }
+            catch (DecoderFallbackException) { utf8 = false; }
             int odd = 0;
             for (int i = 0; i < sample; i++)
             {
                 byte b = raw[i];
                 if (b == 9 || b == 10 || b == 13) continue; // HT LF CR
+                if (utf8 && b >= 128) continue; // part of a valid UTF-8 sequence
                 if (b < 32 || b > 126) odd++;
             }
             // Means more than 5 % odd bytes. With a 256-byte sample, 13 odd bytes (260 > 256)
-            // count as binary and 12 do not. Non-ASCII UTF-8 text also counts as odd.
+            // count as binary and 12 do not. Non-ASCII bytes count as odd unless the file is valid UTF-8.
             return odd * 20 > sample; // > 5 %
         }
 
