@@ -678,11 +678,11 @@ public static class Mm3dFullFieldCalibration
         if (Math.Abs(dx) < 1e-12) return (Math.Clamp(PolynomialIndex(gx), 0, 64), Math.Clamp(PolynomialIndex(gy), 0, 64));
         double slope = (gy - row) / dx;
         double xValue = originalX < 0 ? 0 : originalX > 64 ? 64 : gx;
-        double yValue = gy + (xValue - column) * slope;
+        double yValue = row + (xValue - column) * slope;
         if (yValue < 0 || yValue > 64)
         {
             yValue = Math.Clamp(yValue, 0, 64);
-            xValue = Math.Abs(slope) < 1e-12 ? gx : gx + (yValue - row) / slope;
+            xValue = Math.Abs(slope) < 1e-12 ? gx : column + (yValue - row) / slope;
         }
         return (Math.Clamp(PolynomialIndex(xValue), 0, 64), Math.Clamp(PolynomialIndex(yValue), 0, 64));
     }
