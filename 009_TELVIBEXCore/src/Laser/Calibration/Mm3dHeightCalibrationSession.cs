@@ -252,6 +252,7 @@ public sealed class Mm3dHeightCalibrationSession
         // layers in travel order. Index 0 is always the start endpoint.
         if (stepMm < 0) distinct.Reverse();
         Layers = [.. distinct.Select(z => new Mm3dHeightCalibrationLayer { TargetZMm = z })];
+        NativeManualSequence = false;
         AutomaticMechanicalMove = automaticMechanicalMove;
         StartZMm = startZMm;
         StepMm = stepMm;
