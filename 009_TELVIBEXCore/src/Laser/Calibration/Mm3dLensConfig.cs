@@ -228,6 +228,7 @@ namespace TELVIBEX.Core.Laser.Calibration
                 Math.Abs(session.FieldWidthMm - CoordinateSpanMm) > 1e-8 ||
                 Math.Abs(session.FieldHeightMm - CoordinateSpanMm) > 1e-8 ||
                 session.CalibrationExtentRatio > 1d ||
+                !session.Samples.Any() ||
                 session.Samples.Any(row =>
                     !row.Confirmed ||
                     row.FocusS != 0) ||
