@@ -246,7 +246,7 @@ public static class Mm3dNativeSpraySampler
                     var leading = next - stepMm;
                     if (leading >= 0)
                     {
-                        corner = Along(end, start, length - leading, length);
+                        corner = Along(end, start, leading, length);
                         Emit(corner);
                         if (SameNativePoint(corner, end))
                         {
