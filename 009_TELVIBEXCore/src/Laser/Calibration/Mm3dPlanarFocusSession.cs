@@ -150,7 +150,7 @@ public sealed class Mm3dPlanarFocusSession
             * (gridRadius - left.GridRadius) / (right.GridRadius - left.GridRadius);
         // Beyond the outermost sample the linear extrapolation is clamped.
         return gridRadius <= right.GridRadius ? linear
-            : Math.Clamp(linear, 0, 65535);
+            : Math.Clamp(linear, -65535, 65535);
     }
 
     public byte[] BuildCor(byte[] baselineCor)
