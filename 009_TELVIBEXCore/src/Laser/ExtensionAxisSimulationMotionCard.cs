@@ -138,7 +138,7 @@ public class ExtensionAxisSimulationMotionCard : IMotionCard, IDigitalInputProvi
             throw new ArgumentException(Tr.T("Ext_Error_AxisIndexRange"));
 
         _extensionAxisPositions[axisIndex] += pulses;
-        var currentDegrees = PulsesToDegrees(pulses);
+        var currentDegrees = PulsesToDegrees(_extensionAxisPositions[axisIndex]);
         _positionUpdater?.Invoke(currentDegrees);
         return Task.CompletedTask;
     }
