@@ -222,6 +222,7 @@ namespace TELVIBEX.Core.Laser
                     }
 
                     currentCost = Evaluate(nodes, startPnt, penX, penY, penZ, rCost, jCost);
+                    kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
                     candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
                     EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
                     kdRebuilds++;
@@ -272,9 +273,9 @@ namespace TELVIBEX.Core.Laser
                     itCount += scanCount;
                     threadOps += scanCount;
 
-                    // The clock is read only when the running operation count lands exactly on a
+                    // The clock is read only when the running operation count crosses a
                     // multiple of 64. With a full batch of 16 that happens every fourth batch.
-                    if ((threadOps & 63) == 0 && sw.ElapsedMilliseconds >= threadDeadline) break;
+                    if ((threadOps >> 6) != ((threadOps - scanCount) >> 6) && sw.ElapsedMilliseconds >= threadDeadline) break;
 
                     int moveCount = 0;
                     for (int bi = 0; bi < scanCount; bi++)
@@ -619,6 +620,7 @@ namespace TELVIBEX.Core.Laser
                                         inDirty[di] = true;
                                     }
                                 }
+                                kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
                                 candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
                                 EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
                                 kdRebuilds++;
@@ -668,6 +670,7 @@ namespace TELVIBEX.Core.Laser
                                 // for the current order.
                                 if (stagnantKicks >= 5)
                                 {
+                                    kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
                                     candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
                                     EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
                                     kdRebuilds++;
@@ -711,6 +714,7 @@ namespace TELVIBEX.Core.Laser
 
                             if (stagnantKicks >= 5)
                             {
+                                kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
                                 candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
                                 EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
                                 kdRebuilds++;
@@ -2236,7 +2240,7 @@ namespace TELVIBEX.Core.Laser
                 for (int j = topK; j < n; j++)
                 {
                     double cost = GetEdgeCost(nodes, j, startPnt, px, py, pz, jCost);
-                    if (cost > maxCost)
+                    if (cost > maxCost && Array.IndexOf(result, j, 0, topK) < 0)
                     {
                         maxCost = cost;
                         int minIdx = i;
