@@ -63,14 +63,17 @@ namespace TELVIBEX.Core.Laser
             }
             doc.LastFileName = ReadString(GetSection(sections, "FILEDEF"), "LASTFILE", string.Empty);
             int count = ReadInt(GetSection(sections, "FILEDEF"), "NUM", 0);
-            // When NUM is missing, unparsable or not positive, the FILE sections are counted
-            // instead. Sections are still looked up as FILE0, FILE1 and so on, so a missing index
+            // When NUM is missing, unparsable or not positive, the highest FILE section index sets
+            // the count instead. Sections are still looked up as FILE0, FILE1 and so on, so a missing index
             // is skipped and does not shift the rest.
             if (count <= 0)
             {
-                count = sections.Keys.Count(k =>
+                count = sections.Keys.Where(k =>
                     k.StartsWith("FILE", StringComparison.OrdinalIgnoreCase) &&
-                    !string.Equals(k, "FILEDEF", StringComparison.OrdinalIgnoreCase));
+                    !string.Equals(k, "FILEDEF", StringComparison.OrdinalIgnoreCase))
+                    .Select(k => int.TryParse(k.Substring(4), NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n + 1 : 0)
+                    .DefaultIfEmpty(0)
+                    .Max();
             }
             for (int i = 0; i < count; i++)
             {
