@@ -247,10 +247,10 @@ public sealed class ObjectProcessSnapshot
         Guid sourceId, bool rawOnly)
     {
         if (tracks == null) return;
-        // Keyed by snapshot instance, since the class does not override equality. Tracks that
-        // share one current snapshot therefore also share one overlaid result, so later reference
-        // checks still see them as one.
-        var overlayCache = new Dictionary<ObjectProcessSnapshot, ObjectProcessSnapshot>();
+        // Keyed by snapshot instance, since the class does not override equality, and by whether
+        // the track has a stage. Tracks that share one current snapshot and stage kind therefore
+        // also share one overlaid result, so later reference checks still see them as one.
+        var overlayCache = new Dictionary<(ObjectProcessSnapshot, bool), ObjectProcessSnapshot>();
         // CaptureStamp is a record with value equality, so it is compared by reference here. Each
         // distinct stamp instance gets exactly one chained successor, and two equal-looking chains
         // from separate source instances stay distinct.
@@ -282,8 +282,8 @@ public sealed class ObjectProcessSnapshot
                 }
                 else
                 {
-                    if (!overlayCache.TryGetValue(current, out var overlaid))
-                        overlayCache.Add(current, overlaid =
+                    if (!overlayCache.TryGetValue((current, track.EngravingStage != null), out var overlaid))
+                        overlayCache.Add((current, track.EngravingStage != null), overlaid =
                             // The 3D slice materializes one stage-specific carving count. It
                             // must not become the source's universal motion fallback/fingerprint.
                             Overlay(track.EngravingStage != null
