@@ -547,12 +547,12 @@ namespace TELVIBEX.Core.Laser
                 double u1 = adaptor.FirstParameter();
                 double u2 = adaptor.LastParameter();
                 // This static sampler always uses the fixed deflection, not an instance value. Any
-                // exception leaves only the points collected up to that moment.
+                // exception yields an empty list.
                 AdaptiveDiscretize(adaptor, u1, u2, result, Deflection);
                 for (int i = 0; i < result.Count; i++)
                     result[i] = result[i].Transformed(transform);
             }
-            catch { }
+            catch { result.Clear(); }
             return result;
         }
 
