@@ -28,7 +28,7 @@ public class MeshPolishingHelper
         {
             // Bakes the location into the geometry so intersection points come out in global
             // coordinates.
-            shape = new BRepBuilderAPI_Transform(shape, shape.Location().Transformation(), true).Shape();
+            shape = new BRepBuilderAPI_Transform(shape.Located(new TopLoc_Location()), shape.Location().Transformation(), true).Shape();
         }
 
         var intersector = new IntCurvesFace_ShapeIntersector();
@@ -63,7 +63,7 @@ public class MeshPolishingHelper
             double originX = centerX + axisDir.X * o;
             double originY = centerY + axisDir.Y * o;
 
-            var rayOrigin = new Pnt(originX, originY, zmin - 10.0);
+            var rayOrigin = new Pnt(originX, originY, (zmin + zmax) / 2.0);
             var ray = new gp_Lin(rayOrigin, rayDir);
 
             // The full parameter range keeps hits on both sides of the origin.
