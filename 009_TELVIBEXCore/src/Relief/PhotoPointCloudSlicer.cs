@@ -296,7 +296,7 @@ public static class PhotoPointCloudSlicer
                 _Diffuse(err, gw, gh, gx,            gy+1, e * 5f / 16f);
                 _Diffuse(err, gw, gh, gx + step,     gy+1, e * 1f / 16f);
             }
-            o.Progress?.Invoke(gy + 1, gh + Math.Max(1, o.DepthLayers));
+            o.Progress?.Invoke(gy + 1, gh + (o.DepthMm > 1e-6 && o.DepthLayers > 1 ? o.DepthLayers : 1));
         }
 
         // ---- 3) 深度分层（按 tone，tone 小=暗=更下沉，可反转）----
