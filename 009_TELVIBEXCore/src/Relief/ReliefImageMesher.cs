@@ -90,8 +90,8 @@ namespace TELVIBEX.Core.Relief
             for (int gy = 0; gy < gh - 1; gy++)
                 for (int gx = 0; gx < gw - 1; gx++)
                 {
-                    tris.Add((Top(gx, gy), Top(gx + 1, gy), Top(gx + 1, gy + 1)));
-                    tris.Add((Top(gx, gy), Top(gx + 1, gy + 1), Top(gx, gy + 1)));
+                    tris.Add((Top(gx, gy), Top(gx + 1, gy + 1), Top(gx + 1, gy)));
+                    tris.Add((Top(gx, gy), Top(gx, gy + 1), Top(gx + 1, gy + 1)));
                 }
             // 四個側壁
             for (int gx = 0; gx < gw - 1; gx++)
