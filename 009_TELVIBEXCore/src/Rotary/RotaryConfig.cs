@@ -1003,7 +1003,7 @@ namespace TELVIBEX.Core.Rotary
         public double P0
         {
             get => _p0;
-            set { if (_p0 != value) { _p0 = value; RaisePropertyChanged(nameof(P0)); } }
+            set { if (_p0 != value) { _p0 = value; RaisePropertyChanged(nameof(P0)); RaisePropertyChanged(nameof(P0Value)); } }
         }
 
         /// <summary>P1 位置点（degree）。</summary>
@@ -1011,7 +1011,7 @@ namespace TELVIBEX.Core.Rotary
         public double P1
         {
             get => _p1;
-            set { if (_p1 != value) { _p1 = value; RaisePropertyChanged(nameof(P1)); } }
+            set { if (_p1 != value) { _p1 = value; RaisePropertyChanged(nameof(P1)); RaisePropertyChanged(nameof(P1Value)); } }
         }
 
         /// <summary>P2 位置点（degree）。</summary>
@@ -1019,7 +1019,7 @@ namespace TELVIBEX.Core.Rotary
         public double P2
         {
             get => _p2;
-            set { if (_p2 != value) { _p2 = value; RaisePropertyChanged(nameof(P2)); } }
+            set { if (_p2 != value) { _p2 = value; RaisePropertyChanged(nameof(P2)); RaisePropertyChanged(nameof(P2Value)); } }
         }
 
         /// <summary>P3 位置点（degree）。</summary>
@@ -1027,7 +1027,7 @@ namespace TELVIBEX.Core.Rotary
         public double P3
         {
             get => _p3;
-            set { if (_p3 != value) { _p3 = value; RaisePropertyChanged(nameof(P3)); } }
+            set { if (_p3 != value) { _p3 = value; RaisePropertyChanged(nameof(P3)); RaisePropertyChanged(nameof(P3Value)); } }
         }
 
         /// <summary>P4 位置点（degree）。</summary>
@@ -1035,7 +1035,7 @@ namespace TELVIBEX.Core.Rotary
         public double P4
         {
             get => _p4;
-            set { if (_p4 != value) { _p4 = value; RaisePropertyChanged(nameof(P4)); } }
+            set { if (_p4 != value) { _p4 = value; RaisePropertyChanged(nameof(P4)); RaisePropertyChanged(nameof(P4Value)); } }
         }
 
         /// <summary>P5 位置点（degree）。</summary>
@@ -1043,7 +1043,7 @@ namespace TELVIBEX.Core.Rotary
         public double P5
         {
             get => _p5;
-            set { if (_p5 != value) { _p5 = value; RaisePropertyChanged(nameof(P5)); } }
+            set { if (_p5 != value) { _p5 = value; RaisePropertyChanged(nameof(P5)); RaisePropertyChanged(nameof(P5Value)); } }
         }
 
         /// <summary>P6 位置点（degree）。</summary>
@@ -1051,7 +1051,7 @@ namespace TELVIBEX.Core.Rotary
         public double P6
         {
             get => _p6;
-            set { if (_p6 != value) { _p6 = value; RaisePropertyChanged(nameof(P6)); } }
+            set { if (_p6 != value) { _p6 = value; RaisePropertyChanged(nameof(P6)); RaisePropertyChanged(nameof(P6Value)); } }
         }
 
         /// <summary>P7 位置点（degree）。</summary>
@@ -1059,7 +1059,7 @@ namespace TELVIBEX.Core.Rotary
         public double P7
         {
             get => _p7;
-            set { if (_p7 != value) { _p7 = value; RaisePropertyChanged(nameof(P7)); } }
+            set { if (_p7 != value) { _p7 = value; RaisePropertyChanged(nameof(P7)); RaisePropertyChanged(nameof(P7Value)); } }
         }
 
         /// <summary>P8 位置点（degree）。</summary>
@@ -1067,7 +1067,7 @@ namespace TELVIBEX.Core.Rotary
         public double P8
         {
             get => _p8;
-            set { if (_p8 != value) { _p8 = value; RaisePropertyChanged(nameof(P8)); } }
+            set { if (_p8 != value) { _p8 = value; RaisePropertyChanged(nameof(P8)); RaisePropertyChanged(nameof(P8Value)); } }
         }
 
         /// <summary>P9 位置点（degree）。</summary>
@@ -1075,7 +1075,7 @@ namespace TELVIBEX.Core.Rotary
         public double P9
         {
             get => _p9;
-            set { if (_p9 != value) { _p9 = value; RaisePropertyChanged(nameof(P9)); } }
+            set { if (_p9 != value) { _p9 = value; RaisePropertyChanged(nameof(P9)); RaisePropertyChanged(nameof(P9Value)); } }
         }
 
         /// <summary>按索引获取P点值（0~9）。</summary>
@@ -1312,12 +1312,12 @@ namespace TELVIBEX.Core.Rotary
                         // overwrites the previous one on disk.
                         _importedShapeFilePath = "RotaryImportedShape.brep";
                         string fullPath = Path.Combine(dir, _importedShapeFilePath);
-                        // A failed directory creation or write is swallowed. The bytes stay in
-                        // memory for this session, but the file may not hold them at the next
+                        // A failed directory creation or write clears the path. The bytes stay in
+                        // memory for this session, but no file is restored at the next
                         // start.
                         File.WriteAllBytes(fullPath, value);
                     }
-                    catch (Exception) { }
+                    catch (Exception) { _importedShapeFilePath = null; }
                 }
                 else
                 {
