@@ -436,6 +436,10 @@ public class RotaryController
             // A timeout is logged and not rethrown; a cancellation is silent.
             Messages.Warning(string.Format(Tr.T("Ctl_RotaryJogPositionTimeout"), ex.Message));
         }
+        finally
+        {
+            if (speedPercentOverride.HasValue) _PushSpeedConfig();
+        }
     }
 
     private async Task MoveAxisMm(double mm)
@@ -464,6 +468,9 @@ public class RotaryController
         _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
+        _SetState(RotaryRunState.Moving);
+        try
+        {
         Messages.Info(Tr.T("Ctl_RotarySlicingStart"));
         var slices = _splitter.Split(shape);
         Messages.Info(string.Format(Tr.T("Ctl_RotarySlicingComplete"), slices.Count));
@@ -656,6 +663,11 @@ public class RotaryController
         else
         {
             Messages.Warning(Tr.T("Ctl_RotaryMarkingCancelled"));
+        }
+        }
+        finally
+        {
+            _SetState(RotaryRunState.Idle);
         }
     }
 
