@@ -251,7 +251,8 @@ namespace TELVIBEX.Core.Shapes
             double p2 = ElCLib.Parameter(circ2d, rim);
             double p3 = ElCLib.Parameter(circ2d, end);
             while (p2 < p1) p2 += Math.PI * 2.0;
-            while (p3 < p2) p3 += Math.PI * 2.0;
+            while (p3 < p1) p3 += Math.PI * 2.0;
+            if (p3 < p2) { double t = p1; p1 = p3; p3 = t + Math.PI * 2.0; }
             _StartAngle = p1.ToDeg();
             _EndAngle = p3.ToDeg();
             Invalidate();
@@ -274,7 +275,10 @@ namespace TELVIBEX.Core.Shapes
         {
             if (!CreateOcctEllipse(out gp_Elips2d elips, out double parameterOffset))
                 return Pnt2d.Origin;
-            return ElCLib.Value(angleDeg.ToRad() + parameterOffset, elips);
+            var p = ElCLib.Value(angleDeg.ToRad() + parameterOffset, elips);
+            if (Math.Abs(_SkewAngle) > 1e-5 || Math.Abs(_SkewAngleY) > 1e-5)
+                p = new Pnt2d(p.X + Math.Tan(_SkewAngle) * p.Y, Math.Tan(_SkewAngleY) * p.X + p.Y);
+            return p;
         }
 
         /// <summary>
