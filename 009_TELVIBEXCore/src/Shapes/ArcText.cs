@@ -444,7 +444,7 @@ namespace TELVIBEX.Core.Shapes
         public void SetActualRadiusYInteractive(double value)
         {
             if (value < 0.5) value = 0.5;
-            if (Math.Abs(ActualRadiusY - value) > 1e-6)
+            if (Math.Abs(_RadiusY * Math.Abs(_ScaleY) - value) > 1e-6)
             {
                 double newAbsScale = value / _RadiusY;
                 _ScaleY = _ScaleY < 0 ? -newAbsScale : newAbsScale;
