@@ -48,7 +48,7 @@ namespace TELVIBEX.Core.Shapes
             // Convert legacy format tokens to C# standard format
             return format
                 .Replace("%2Y", "yy", StringComparison.OrdinalIgnoreCase)
-                .Replace("%Y", "yyyy", StringComparison.OrdinalIgnoreCase)
+                .Replace("%Y", "yyyy", StringComparison.Ordinal)
                 .Replace("%y", "yy", StringComparison.OrdinalIgnoreCase)
                 .Replace("%M", "MM", StringComparison.OrdinalIgnoreCase)
                 .Replace("%m", "MM", StringComparison.OrdinalIgnoreCase)
