@@ -480,7 +480,8 @@ public abstract class BackingModel : Shape
 
         Trsf translation = default;
         translation.SetTranslation(new Vec(0, 0, WorkHeight - referenceZ));
-        TopoDS_Shape result = shape.Moved(new TopLoc_Location(translation));
+        using TopLoc_Location location = new(translation);
+        TopoDS_Shape result = shape.Moved(location);
         // Ownership passes on translation: the input shape is disposed and only the returned one
         // may be used. When nothing moves, the same instance comes back undisposed.
         shape.Dispose();
