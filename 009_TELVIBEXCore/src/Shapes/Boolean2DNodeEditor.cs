@@ -824,8 +824,14 @@ public static class Boolean2DNodeEditor
 
             // A StartPoint node on the next segment is this arc's end joint, and an EndPoint node
             // on the previous segment is its start joint. On a closed path, the last EndPoint is
-            // the start joint of segment 0.
+            // the start joint of segment 0, and segment 0's StartPoint is the end joint of the
+            // last segment.
             if (nodeInfo.NodeType == CurveNodeType.StartPoint && nodeInfo.SegmentIndex == segIdx + 1)
+            {
+                currArcEnd = nodeInfo.Position;
+                writeEnd = true;
+            }
+            if (path.IsClosed && nodeInfo.NodeType == CurveNodeType.StartPoint && nodeInfo.SegmentIndex == 0 && segIdx == path.Segments.Count - 1)
             {
                 currArcEnd = nodeInfo.Position;
                 writeEnd = true;
@@ -867,6 +873,10 @@ public static class Boolean2DNodeEditor
                 else if (path.IsClosed && nodeInfo.NodeType == CurveNodeType.EndPoint && nodeInfo.SegmentIndex == path.Segments.Count - 1 && segIdx == 0)
                 {
                     writeStart = true; currArcStart = nodeInfo.Position;
+                }
+                else if (path.IsClosed && nodeInfo.NodeType == CurveNodeType.StartPoint && nodeInfo.SegmentIndex == 0 && segIdx == path.Segments.Count - 1)
+                {
+                    writeEnd = true; currArcEnd = nodeInfo.Position;
                 }
             }
 
