@@ -1163,11 +1163,11 @@ public static partial class Boolean2DTool
                 {
                     // 第一段取半圆，第二段覆盖剩余角度
                     var splitEnd = startAngle + (isCounterClockwise ? Math.PI : -Math.PI);
-                    var remaining = startAngle + (isCounterClockwise ? 2 * Math.PI : -2 * Math.PI);
+                    var remaining = startAngle + (isCounterClockwise ? sweepAngle : -sweepAngle);
 
-                    // The first arc covers half a turn and the second runs on to start ±2π. CCW
-                    // from 0.3 gives 0.3→3.442 and 3.442→6.583. The second arc's end is pinned to
-                    // the evaluated p1.
+                    // The first arc covers half a turn and the second runs on to start ± the sweep.
+                    // CCW from 0.3 over a full turn gives 0.3→3.442 and 3.442→6.583. The second
+                    // arc's end is pinned to the evaluated p1.
                     var seg1 = new ArcSegment(
                         new Pnt2d(center.X, center.Y), radius, startAngle, splitEnd, isCounterClockwise)
                     {
@@ -2928,8 +2928,8 @@ public static partial class Boolean2DTool
             var edge = TopoDS.Edge(edgeExp.Current());
             if (!BRep_Tool.Degenerated(edge))
             {
-                // The key uses only the rounded endpoints, not the curve's shape. Two different
-                // curves between the same endpoints get the same key.
+                // The key uses the rounded endpoints and the curve's midpoint. Two different
+                // curves between the same endpoints get different keys.
                 var key = GetEdgeKey(edge);
 
                 if (edgeCounts.ContainsKey(key))
@@ -3145,16 +3145,20 @@ public static partial class Boolean2DTool
         var y0 = Math.Round(p0.Y * quant) / quant;
         var x1 = Math.Round(p1.X * quant) / quant;
         var y1 = Math.Round(p1.Y * quant) / quant;
+        var pm = adaptor.Value((adaptor.FirstParameter() + adaptor.LastParameter()) * 0.5);
+        var xm = Math.Round(pm.X * quant) / quant;
+        var ym = Math.Round(pm.Y * quant) / quant;
 
         // 规范化：始终让起点小于终点（便于比较）
         if (x0 > x1 || (Math.Abs(x0 - x1) < 1e-6 && y0 > y1))
         {
             // Endpoints are ordered so that both directions of one edge give the same key.
-            // (3,1)-(0,2) and (0,2)-(3,1) both become "0.0000,2.0000-3.0000,1.0000".
-            return $"{x1:F4},{y1:F4}-{x0:F4},{y0:F4}";
+            // (3,1)-(0,2) and (0,2)-(3,1) both start "0.0000,2.0000-3.0000,1.0000", followed by
+            // the midpoint.
+            return $"{x1:F4},{y1:F4}-{x0:F4},{y0:F4}|{xm:F4},{ym:F4}";
         }
 
-        return $"{x0:F4},{y0:F4}-{x1:F4},{y1:F4}";
+        return $"{x0:F4},{y0:F4}-{x1:F4},{y1:F4}|{xm:F4},{ym:F4}";
     }
 
     private static List<TopoDS_Wire> BuildWiresFromEdges(List<TopoDS_Edge> edges)
