@@ -160,7 +160,8 @@ namespace TELVIBEX.Core.Shapes
                     if (newPointIndex == 2)
                     {
                         // First arc of the composite arc: [0], [1], [2]
-                        CalculateThreePointArc(Points[0], Points[1], Points[2], out lastArc);
+                        if (!CalculateThreePointArc(Points[0], Points[1], Points[2], out lastArc))
+                            lastArc = null;
                     }
                     else
                     {
@@ -168,11 +169,12 @@ namespace TELVIBEX.Core.Shapes
                         int midIdx = newPointIndex - 3;
                         if (midIdx >= 0 && midIdx < SegmentMidPoints.Count)
                         {
-                            CalculateThreePointArc(Points[newPointIndex - 1], SegmentMidPoints[midIdx], Points[newPointIndex], out lastArc);
+                            if (!CalculateThreePointArc(Points[newPointIndex - 1], SegmentMidPoints[midIdx], Points[newPointIndex], out lastArc))
+                                lastArc = null;
                         }
                     }
 
-                    if (lastArc != null)
+                    if (lastArc != null && SegmentMidPoints.Count <= newPointIndex - 2)
                     {
                         // The new midpoint is appended only when the tangent arc can be built. A
                         // straight continuation or coincident points add nothing.
