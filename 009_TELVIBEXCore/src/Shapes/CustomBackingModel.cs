@@ -232,7 +232,7 @@ namespace TELVIBEX.Core.Shapes
             // by value against the snapshots taken at record time.
             if (!ReferenceEquals(target, _mappedTarget) ||
                 !ReferenceEquals(target.Shape, _mappedShape) ||
-                target.Shape.DisplaySignature != _mappedRevision ||
+                (target.Shape?.DisplaySignature ?? 0) != _mappedRevision ||
                 !Equals(Mapping, _mappedOptions) || !Equals(FaceLayout, _mappedFace) ||
                 !Equals(CoatLayout, _mappedCoat) || !Equals(LayoutFrame, _mappedLayoutFrame))
                 return false;
@@ -343,7 +343,8 @@ namespace TELVIBEX.Core.Shapes
                     BRepBndLib.Add(movedTarget, box);
                 }
             }
-            else using (var moved = target.Shape.GetBRep().Moved(new TopLoc_Location(local)))
+            else using (var layoutLocation = new TopLoc_Location(local))
+            using (var moved = target.Shape.GetBRep().Moved(layoutLocation))
             {
                 // Legacy coat frames could extend just outside the declared
                 // authorized face area (for example at sharply curved edges).
