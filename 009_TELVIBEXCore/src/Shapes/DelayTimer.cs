@@ -36,6 +36,7 @@ public sealed class DelayTimer : Shape2D, IEngravable
         return new DelayTimer
         {
             _DelayMs = delayMs < 0 ? 0 : delayMs,
+            Name = _FormatName(delayMs < 0 ? 0 : delayMs),
         };
     }
 
