@@ -1132,7 +1132,7 @@ public sealed class PathTextEditor : Editor<PathText>
             Entity.ScaleX = _PreviewScaleX;
             Entity.ScaleY = _PreviewScaleY;
         }
-        if (_PreviewSkewAngle != 0.0 || _PreviewSkewAngleY != 0.0)
+        if (_PreviewSkewAngle != 0.0 || _PreviewSkewAngleY != 0.0 || _PreviewScaleX != 0.0 || _PreviewScaleY != 0.0)
         {
             Entity.SkewAngle = _PreviewSkewAngle;
             Entity.SkewAngleY = _PreviewSkewAngleY;
