@@ -1273,7 +1273,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     Entity.ScaleX = _PreviewScaleX;
                     Entity.ScaleY = _PreviewScaleY;
                 }
-                if (_PreviewSkewAngle != 0 || _PreviewSkewAngleY != 0)
+                if (_PreviewSkewAngle != 0 || _PreviewSkewAngleY != 0 || _PreviewScaleX != 0 || _PreviewScaleY != 0)
                 {
                     Entity.SkewAngle = _PreviewSkewAngle;
                     Entity.SkewAngleY = _PreviewSkewAngleY;
