@@ -431,7 +431,7 @@ public sealed class QrCodeEditor : Editor<QrCode>
         var p2 = new Vec(v1, v4);
 
         double wStart = p1.Magnitude();
-        double hStart = p2.Magnitude();
+        double hStart = Math.Abs(p1.X * p2.Y - p1.Y * p2.X) / wStart;
 
         // The handle direction is fixed on the first frame. A handle on the min side flips delta,
         // so growing the box reads as positive on either side.
