@@ -659,15 +659,18 @@ public sealed class QrCodeEditor : Editor<QrCode>
         double tanSkewY = Math.Tan(TELVIBEX.Common.DoubleExtensions.ToRad(_StartSkewAngleY));
 
         // Tracks the center and the ends of the half-width and half-height axes, skewed as in the
-        // model, then places them in world space with the start pose.
+        // model, then places them in world space with the start pose. Corner 0, which skew leaves
+        // in place, sets the new body position.
         var pCenter = new Pnt(0, 0, 0);
         var pRight  = new Pnt(hW + 0*tanSkewX, 0 + hW*tanSkewY, 0);
         var pTop    = new Pnt(0 + hH*tanSkewX, hH + 0*tanSkewY, 0);
+        var pCorner0 = new Pnt(-hW, -hH, 0);
 
         var unskew = new Trsf(_StartRotation, _StartPosition.ToVec());
         pCenter.Transform(unskew);
         pRight.Transform(unskew);
         pTop.Transform(unskew);
+        pCorner0.Transform(unskew);
 
         void CalculateManually(ref Pnt p)
         {
@@ -679,7 +682,7 @@ public sealed class QrCodeEditor : Editor<QrCode>
         CalculateManually(ref pRight);
         CalculateManually(ref pTop);
 
-        _PreviewBodyPosition = pCenter;
+        CalculateManually(ref pCorner0);
         
         var vecU = new Vec(pCenter, pRight);
         var vecV = new Vec(pCenter, pTop);
@@ -709,6 +712,7 @@ public sealed class QrCodeEditor : Editor<QrCode>
         _PreviewSkewAngleY = TELVIBEX.Common.DoubleExtensions.ToDeg(Math.Atan(skewSignX));
         
         _PreviewCodeHeight = vDist * 2.0;
+        _PreviewBodyPosition = pCorner0.Translated(new Vec(uDist, vDist, 0).Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero)));
         _PreviewSkewAngle = TELVIBEX.Common.DoubleExtensions.ToDeg(Math.Atan(skewSignY));
 
         bool invX = _IsDragInvertedX;
