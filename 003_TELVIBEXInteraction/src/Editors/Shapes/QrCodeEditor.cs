@@ -720,7 +720,14 @@ public sealed class QrCodeEditor : Editor<QrCode>
 
         var pW1 = new Pnt[4];
 
-        if (!invX && !invY)
+        if (shift)
+        {
+            pW1[0] = new Pnt(anchorX - newWidth / 2, anchorY - newHeight / 2, 0);
+            pW1[1] = new Pnt(anchorX + newWidth / 2, anchorY - newHeight / 2, 0);
+            pW1[2] = new Pnt(anchorX + newWidth / 2, anchorY + newHeight / 2, 0);
+            pW1[3] = new Pnt(anchorX - newWidth / 2, anchorY + newHeight / 2, 0);
+        }
+        else if (!invX && !invY)
         {
             pW1[0] = new Pnt(anchorX, anchorY, 0);
             pW1[1] = new Pnt(anchorX + newWidth, anchorY, 0);
