@@ -1122,6 +1122,9 @@ private void _ScaleAction_RotatePreview(BoxScaleLiveAction sender, BoxScaleLiveA
                 if (line != null) Remove(line);
             _SkewObbLines = null;
         }
+        _HudElements.ForEach(Remove);
+        _HudElements.Fill(null);
+        RemoveHintMessage();
         _UpdateActions();
     }
 
