@@ -858,7 +858,15 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             // The outline is built from the anchor with the signed target size, so a negative size
             // places it on the other side of the anchor.
             Pnt[] newCorners = new Pnt[4];
-            if (!invX && !invY)
+            if (shift)
+            {
+                // Anchor is the centre
+                newCorners[0] = new Pnt(anchorX - aabbW / 2.0, anchorY - aabbH / 2.0, 0);
+                newCorners[1] = new Pnt(anchorX + aabbW / 2.0, anchorY - aabbH / 2.0, 0);
+                newCorners[2] = new Pnt(anchorX + aabbW / 2.0, anchorY + aabbH / 2.0, 0);
+                newCorners[3] = new Pnt(anchorX - aabbW / 2.0, anchorY + aabbH / 2.0, 0);
+            }
+            else if (!invX && !invY)
             {
                 // Anchor is Min X, Min Y
                 newCorners[0] = new Pnt(anchorX, anchorY, 0);
