@@ -969,14 +969,16 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		Pnt pV0 = new Pnt(0, 0, 0);                    // BL
 		Pnt pV1 = new Pnt( hV + (0 * skewVal), 0 + hV * skewUVal, 0); // BR
 		Pnt pU1 = new Pnt( 0 + hU * skewVal, hU + 0 * skewUVal, 0); // TL
+		Pnt pC0 = new Pnt(-hV, -hU, 0); // corner 0, which skew and scale pivot on
 
 		// Transform the local corners of the shape to WORLD space:
 		Trsf bodyTrsf = new Trsf(_StartRotation, _StartPosition.ToVec());
-		// pV0 is the body origin, so after scaling about the anchor it becomes the preview body
-		// position.
+		// pV0 is the body origin. The preview body position is taken from corner 0 below, since
+		// skew pivots there.
 		pV0.Transform(bodyTrsf);
 		pV1.Transform(bodyTrsf);
 		pU1.Transform(bodyTrsf);
+		pC0.Transform(bodyTrsf);
 
 		// Apply horizontal and vertical anchor scaling
 		pV0.X = anchorX + (pV0.X - anchorX) * scaleX;
@@ -988,8 +990,8 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		pU1.X = anchorX + (pU1.X - anchorX) * scaleX;
 		pU1.Y = anchorY + (pU1.Y - anchorY) * scaleY;
 
-		// Store the preview body world position
-		_PreviewBodyPosition = pV0;
+		pC0.X = anchorX + (pC0.X - anchorX) * scaleX;
+		pC0.Y = anchorY + (pC0.Y - anchorY) * scaleY;
 
 		// Recompute width, height, skew using the 3 skewed anchor points
 		// extract scaled width and height
@@ -1008,6 +1010,9 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 		// guard div-by-zero scales
 		if (Math.Abs(newCw_local) < 1e-9) newSkewAngle_local = 0;
 		if (Math.Abs(newCh_local) < 1e-9) newSkewAngleY_local = 0;
+
+		// Store the preview body world position: the scaled corner 0 plus the new half sizes
+		_PreviewBodyPosition = pC0.Translated(new Vec(newCw_local, newCh_local, 0).Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero)));
 
 		// ---- Store live preview values (applied on drag finish) ----
 		_PreviewCodeWidth = newCw_local * 2.0;
