@@ -308,6 +308,7 @@ public partial class TextContentPropertyPanel
 		var spacingVersion = _CodeSpacingDraftVersion;
 		var signature = text.DisplaySignature;
 		var selectedFont = _SelectedFont;
+		var fontDraftChanged = _FontDraftChanged;
 		var selectedType = _SelectedFontType;
 		var selectedOtherFont = _SelectedOtherFont;
 		var otherFontDraftChanged = _OtherFontDraftChanged;
@@ -338,7 +339,7 @@ public partial class TextContentPropertyPanel
 				_PendingCodeSpacingMode != mode || _SelectedFont != selectedFont ||
 				_SelectedFontType != selectedType || _SelectedOtherFont != selectedOtherFont ||
 				spacingVersion != _CodeSpacingDraftVersion ||
-				!SameConversionDraft(before) || _FontDraftChanged != !string.IsNullOrEmpty(selectedFont?.FullPath) ||
+				!SameConversionDraft(before) || _FontDraftChanged != fontDraftChanged ||
 				_OtherFontDraftChanged != otherFontDraftChanged ||
 				CaptureTextStyleDraft() != styleDraft ||
 				TbHeight.Text != rawHeight ||
