@@ -1234,7 +1234,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                     case 6: finalX = startCorner.X + (startCorner.Y - minPoint.Y) * skewTanInVisual; break;
                     case 7: finalY = startCorner.Y + (startCorner.X - minPoint.X) * skewTanInVisual; break;
                 }
-                skewedCorners[i] = new Pnt(finalX, finalY, 0);
+                skewedCorners[i] = new Pnt(finalX, finalY, startCorner.Z);
             }
 
             // Refresh the visual hint lines during drag preview.
