@@ -830,10 +830,10 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			bool newIsMirrored = newEdgeX.X < 0;
 			bool newIsFlippedY = newEdgeY.Y < 0;
 
-			// This is the start flag XOR the flip made during this drag. The suffix appears only
-			// when the result differs from the drag start.
-			bool isTotallyMirrored = newIsMirrored ? !_StartIsMirrored : _StartIsMirrored;
-			bool isTotallyFlippedY = newIsFlippedY ? !_StartIsFlippedY : _StartIsFlippedY;
+			// The measured corners already carry the start signs, so these are the resulting
+			// flags. The suffix appears only when the result differs from the drag start.
+			bool isTotallyMirrored = newIsMirrored;
+			bool isTotallyFlippedY = newIsFlippedY;
 
 			string sugSuffix = "";
 			if (isTotallyMirrored != _StartIsMirrored || isTotallyFlippedY != _StartIsFlippedY)
@@ -1402,7 +1402,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 					case 7: newY = p.Y + (p.X - minPt.X) * tanAngle; break;
 				}
 
-				skewedCorners[i] = new Pnt(newX, newY, 0);
+				skewedCorners[i] = new Pnt(newX, newY, p.Z);
 			}
 
 			if (_SkewObbLines != null)
