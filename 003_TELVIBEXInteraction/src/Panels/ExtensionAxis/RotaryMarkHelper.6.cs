@@ -68,7 +68,7 @@ public static partial class RotaryMarkHelper
         }
         catch (OperationCanceledException)
         {
-            // The callback still runs on cancellation. Other exceptions skip it.
+            // The callback still runs on cancellation, as it does for other exceptions.
             try { onAfterMark?.Invoke(); } catch { }
             return false;
         }
@@ -80,6 +80,7 @@ public static partial class RotaryMarkHelper
         }
         catch (Exception)
         {
+            try { onAfterMark?.Invoke(); } catch { }
             return false;
         }
     }
@@ -138,6 +139,7 @@ public static partial class RotaryMarkHelper
         }
         catch (Exception)
         {
+            try { onAfterMark?.Invoke(); } catch { }
             return false;
         }
     }
@@ -234,6 +236,7 @@ public static partial class RotaryMarkHelper
         }
         catch (Exception)
         {
+            try { onAfterMark?.Invoke(); } catch { }
             // While a SupRulerController owns the output host, failures propagate to it instead of
             // being reduced to false.
             if (RotaryCc3dOutputHost.CurrentOwner is SupRulerController) throw;
@@ -338,6 +341,7 @@ public static partial class RotaryMarkHelper
         }
         catch (Exception)
         {
+            try { onAfterMark?.Invoke(); } catch { }
             // While a SupRulerController owns the output host, failures propagate to it instead of
             // being reduced to false.
             if (RotaryCc3dOutputHost.CurrentOwner is SupRulerController) throw;
