@@ -759,7 +759,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         {
             bool cancelled = error is OperationCanceledException;
             string message = cancelled
-                ? Tr.T("Common_StatusStopped")
+                ? _stopFailureStatus ?? Tr.T("Common_StatusStopped")
                 : RotaryOperationFeedback.Error(OperatorErrorText.Format(error));
             if (!cancelled)
             {

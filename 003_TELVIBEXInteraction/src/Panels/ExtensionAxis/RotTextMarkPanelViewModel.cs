@@ -1421,7 +1421,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
         {
             var cancelled = error is OperationCanceledException;
             var status = error is OperationCanceledException
-                ? Tr.T("Common_StatusStopped")
+                ? _stopFailureStatus ?? Tr.T("Common_StatusStopped")
                 : RotaryOperationFeedback.Error(OperatorErrorText.Format(error));
             if (!cancelled) _stopFailureStatus = status;
             _markStopwatch.Stop();

@@ -988,10 +988,10 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
 
         private void OnSegmentedMarkFault(Exception error)
         {
-            // Cancellation shows "stopped" and is not kept as a failure, so a later stop does not
-            // report it as an error.
+            // Cancellation keeps a failure already shown, else shows "stopped", and is not kept as
+            // a failure, so a later stop does not report it as an error.
             bool cancelled = error is OperationCanceledException;
-            string text = error is OperationCanceledException ? Tr.T("Ruler_StatusStopped") : RotaryOperationFeedback.Error(OperatorErrorText.Format(error));
+            string text = error is OperationCanceledException ? _stopFailureStatus ?? Tr.T("Ruler_StatusStopped") : RotaryOperationFeedback.Error(OperatorErrorText.Format(error));
             if (!cancelled) _stopFailureStatus = text;
             _markStopwatch.Stop(); _elapsedTimer.Stop(); IsMarking = false; CurrentStatus = text;
             CommandManager.InvalidateRequerySuggested();
