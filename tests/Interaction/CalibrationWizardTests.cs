@@ -33,4 +33,23 @@ public class CalibrationWizardTests
         Assert.Equal(1, wizard.CurrentStage);
         Assert.True(wizard.Step1VM.IsReferenceStageActive);
     }
+
+    /// <summary>
+    /// A measurement edited and changed back is no longer applied, so Apply with the same values
+    /// applies it again instead of refusing it as already applied.
+    /// </summary>
+    [Fact]
+    public void ApplyAfterTheMeasurementWasEditedAndRevertedAppliesAgain()
+    {
+        var calibration = new CalibrationWizardViewModel(300).Step2VM;
+        calibration.MeasuredWidthMm = 239.0;
+        calibration.ApplyFrameMeasurementCommand.Execute(null);
+        Assert.True(calibration.HasAppliedMeasurement);
+
+        calibration.MeasuredWidthMm = 238.0;
+        calibration.MeasuredWidthMm = 239.0;
+        Assert.False(calibration.HasAppliedMeasurement);
+        calibration.ApplyFrameMeasurementCommand.Execute(null);
+        Assert.True(calibration.HasAppliedMeasurement);
+    }
 }
