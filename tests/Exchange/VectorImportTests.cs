@@ -72,6 +72,14 @@ public class VectorImportTests
             pdf.Points.Select(p => new Pnt2d(Math.Round(p.X, 9), Math.Round(p.Y, 9))));
     }
 
+    [Fact]
+    public void IllustratorBracesAndStrayDelimitersAreSkipped()
+    {
+        // A procedure brace, a stray ")" and a lone ">" start no token of their own.
+        var eps = Files.Sketch(new AiExchanger(), ".ai", "%!PS-Adobe-3.0\n%%EndProlog\n{ } ) > 0 0 m 72 0 l S\n");
+        Assert.Equal([new Pnt2d(0, 0), new Pnt2d(25.4, 0)], eps.Points.Select(p => new Pnt2d(Math.Round(p.X, 9), Math.Round(p.Y, 9))));
+    }
+
     [Theory]
     [InlineData(".dxf", "0\r\nSECTION\r\n2\r\nENTITIES\r\n0\r\nLINE\r\n10\r\nx\r\n")] // a coordinate that is no number
     [InlineData(".dxf", "0\r\nSECTION\r\n2\r\nENTITIES\r\n0\r\nHATCH\r\n0\r\nENDSEC\r\n0\r\nEOF\r\n")] // nothing usable
