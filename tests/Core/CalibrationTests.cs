@@ -100,4 +100,47 @@ public class CalibrationTests
         session.SetFocusS(1, 120);
         Assert.Throws<InvalidOperationException>(() => session.ConfirmSample(1));
     }
+    /// <summary>A text correction file whose header comment is written in Chinese is still read as text.</summary>
+    [Fact]
+    public void CorrectionFileParserReadsUtf8TextWithChineseComments()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"correction-{Guid.NewGuid():N}.txt");
+        try
+        {
+            File.WriteAllText(path,
+                "# 振镜校正文件，请勿手工修改\n" +
+                "XA = -20000, 0, 20000\nXR = -0.002, 0, 0.002\n" +
+                "YA = -20000, 0, 20000\nYR = 0.001, 0, -0.001\n");
+            Assert.True(CorrectionFileParser.TryParse(path, out var xa, out var xr, out var ya, out var yr, out var errors),
+                string.Join("; ", errors));
+            Assert.Equal(new[] { -20000d, 0, 20000 }, xa);
+            Assert.Equal(new[] { 0.001, 0, -0.001 }, yr);
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>Past the corner sample, negative focus values keep their linear trend instead of stopping at zero.</summary>
+    [Fact]
+    public void PlanarFocusSessionExtrapolatesNegativeFocusPastTheCorner()
+    {
+        // K = 0.5: centre at grid radius 0, one ring at 16 and the corner at √2·16.
+        var session = Mm3dPlanarFocusSession.Create(100, 100, 1, 0.5);
+        double[] focus = { 0, -20, -40 };
+        for (int i = 0; i < focus.Length; i++)
+        {
+            session.SetFocusS(i, focus[i]);
+            session.ConfirmSample(i);
+        }
+        double corner = Math.Sqrt(2.0) * 16;
+        Assert.Equal(-20 - 20 * (32 - 16) / (corner - 16), session.InterpolateFocusS(32), 9);
+    }
+
+    /// <summary>A last segment whose carried remainder completes a step exactly places that sample on the end vertex.</summary>
+    [Fact]
+    public void SpraySamplerPlacesTheCarriedStepOnTheEndVertex()
+    {
+        var points = new[] { new Mm3dNativeSprayPoint(0, 0), new Mm3dNativeSprayPoint(2.5, 0), new Mm3dNativeSprayPoint(3, 0) };
+        var samples = Mm3dNativeSpraySampler.SampleCurve(points, 1, 100);
+        Assert.Equal(new[] { 0d, 1, 2, 3 }, samples.Select(s => s.Position.X).ToArray());
+    }
 }
