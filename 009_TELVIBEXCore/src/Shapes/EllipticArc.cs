@@ -638,13 +638,15 @@ public sealed class EllipticArc : Shape2D, IEngravable, IResizableShape, IDispla
         double t1 = ElCLib.Parameter(circle, start);
         // The parameters are unwrapped so that t1 ≤ t2 ≤ t3, which makes the arc run
         // counter-clockwise through the rim point. For example, start 350°, rim 10° and end 30°
-        // become 350, 370 and 390.
+        // become 350, 370 and 390. When the rim lies past the end, start and end swap, so the
+        // counter-clockwise arc from the end to the start still passes through the rim point.
         double t2 = ElCLib.Parameter(circle, rim);  // 順帶算出中點參數以便定位方向
         double t3 = ElCLib.Parameter(circle, end);
 
         // 建立從起點出發的弧路徑（t 值遞增）
         while(t2 < t1) t2 += 2 * Math.PI;  // 中點參數應大於起點
-        while(t3 < t2) t3 += 2 * Math.PI;  // 終點參數應大於中點
+        while(t3 < t1) t3 += 2 * Math.PI;
+        if(t3 < t2) { double t = t1; t1 = t3; t3 = t + 2 * Math.PI; }
 
         // 轉換為角度並更新
         _StartAngle = t1.ToDeg();
