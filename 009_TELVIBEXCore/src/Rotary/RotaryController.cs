@@ -247,6 +247,11 @@ public class RotaryController
             Messages.Error($"[Rotary] Homing failed: {ex.Message}");
             throw;
         }
+        finally
+        {
+            // The home speed set above is replaced by the configured speed for later moves.
+            _PushSpeedConfig();
+        }
     }
 
     /// <summary>
