@@ -57,7 +57,8 @@ namespace TELVIBEX.Core.Shapes
 			var finalMove = new Trsf();
 			finalMove.SetTranslation(new Vec(x, y, z));
 			var totalTrsf = finalMove.Multiplied(deform).Multiplied(toLocal);
-			return ApplyZAlignment(box.Moved(new TopLoc_Location(totalTrsf)));
+			using TopLoc_Location location = new(totalTrsf);
+			return ApplyZAlignment(box.Moved(location));
 		}
 	}
 }

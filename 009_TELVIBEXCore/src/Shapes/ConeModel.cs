@@ -61,7 +61,8 @@ namespace TELVIBEX.Core.Shapes
 			var positionTo3D = new Trsf();
 			positionTo3D.SetTranslation(new Vec(x, y, z));
 			var totalTrsf = positionTo3D.Multiplied(userRot).Multiplied(flat).Multiplied(axisToLocal);
-			return ApplyZAlignment(cone.Moved(new TopLoc_Location(totalTrsf)));
+			using TopLoc_Location location = new(totalTrsf);
+			return ApplyZAlignment(cone.Moved(location));
 		}
 	}
 }

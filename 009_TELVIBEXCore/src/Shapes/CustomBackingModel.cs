@@ -445,7 +445,7 @@ namespace TELVIBEX.Core.Shapes
                 // A current entry returns a relocated handle rather than the cached TargetGeometry
                 // instance.
                 if (prepared.IsCurrent(this, sourceTransform, null))
-                    return prepared.TargetGeometry.Moved(new TopLoc_Location(Trsf.Identity));
+                    using (var identity = new TopLoc_Location(Trsf.Identity)) return prepared.TargetGeometry.Moved(identity);
                 // Disposed here because clearing through the setter does not dispose.
                 prepared.Dispose();
                 PreparedDocumentGeometry = null;

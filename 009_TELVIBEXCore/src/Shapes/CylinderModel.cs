@@ -44,7 +44,8 @@ namespace TELVIBEX.Core.Shapes
 			// Applied right to left: center the axis, lay it along Y by turning about X, apply the
 			// user rotation about Z, then move to the layout point.
 			var totalTrsf = positionTo3D.Multiplied(userRot).Multiplied(flat).Multiplied(axisToLocal);
-			return ApplyZAlignment(cylinder.Moved(new TopLoc_Location(totalTrsf)));
+			using TopLoc_Location location = new(totalTrsf);
+			return ApplyZAlignment(cylinder.Moved(location));
 		}
 	}
 }

@@ -94,7 +94,8 @@ namespace TELVIBEX.Core.Shapes
             // Applied right to left: center the axis, lay it flat, apply the user rotation about
             // Z, then move to the layout point.
             var totalTrsf = positionTo3D.Multiplied(userRot).Multiplied(flat).Multiplied(axisToLocal);
-            return ApplyZAlignment(solid.Moved(new TopLoc_Location(totalTrsf)));
+            using TopLoc_Location location = new(totalTrsf);
+            return ApplyZAlignment(solid.Moved(location));
         }
     }
 }

@@ -117,7 +117,8 @@ namespace TELVIBEX.Core.Shapes
             var positionTo3D = new Trsf();
             positionTo3D.SetTranslation(new Vec(x, y, z));
             var totalTrsf = positionTo3D.Multiplied(userRot).Multiplied(flat).Multiplied(axisToLocal);
-            return ApplyZAlignment(solid.Moved(new TopLoc_Location(totalTrsf)));
+            using TopLoc_Location location = new(totalTrsf);
+            return ApplyZAlignment(solid.Moved(location));
         }
 
         private static TopoDS_Wire CreateRegularPolygonWire(int sideCount, double sideLength, double z)

@@ -33,7 +33,8 @@ namespace TELVIBEX.Core.Shapes
 			// needed.
 			var finalMove = new Trsf();
 			finalMove.SetTranslation(new Vec(finalX, finalY, finalZ));
-			return ApplyZAlignment(sphere.Moved(new TopLoc_Location(finalMove)));
+			using TopLoc_Location location = new(finalMove);
+			return ApplyZAlignment(sphere.Moved(location));
 		}
 	}
 }
