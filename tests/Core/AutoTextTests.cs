@@ -31,4 +31,12 @@ public class AutoTextTests
         var config = new AutoTextConfig { Kind = AutoTextKind.Keyboard };
         Assert.Throws<InvalidOperationException>(() => AutoTextEngine.PrepareForMarking(config));
     }
+
+    /// <summary>The legacy lowercase year token prints two digits, the uppercase one four.</summary>
+    [Fact]
+    public void LegacyLowercaseYearTokenGivesTwoDigits()
+    {
+        Assert.Equal("yy-MM-dd", AutoTextEngine.NormalizeFormat("%y-%M-%D"));
+        Assert.Equal("yyyy-MM-dd", AutoTextEngine.NormalizeFormat("%Y-%M-%D"));
+    }
 }

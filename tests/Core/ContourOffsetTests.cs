@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using TELVIBEX.Core.Auxiliary;
+using TELVIBEX.Core.Shapes;
 using TELVIBEX.Occt;
 using Xunit;
 
@@ -32,5 +33,25 @@ public class ContourOffsetTests
 
         Assert.Null(OffsetAlgorithm2D.OffsetPolylines(new[] { Square }, -6, false));
         Assert.Null(OffsetSeries2D.Create(2, 3, d => OffsetAlgorithm2D.OffsetPolylines(new[] { Square }, -d, false)));
+    }
+
+    /// <summary>
+    /// A closed outline ending in a half circle back to its first point: dragging that first point
+    /// keeps the half circle, so its centre lands on the middle of the new chord.
+    /// </summary>
+    [Fact]
+    public void DraggingTheFirstNodeKeepsTheClosingArcsSweep()
+    {
+        var arc = new Boolean2DTool.ArcSegment(new Pnt2d(5, 5), Math.Sqrt(50), Math.PI / 4, Math.PI * 5 / 4);
+        var path = new Boolean2DTool.CurvePath { IsClosed = true };
+        path.Segments.Add(new Boolean2DTool.LineSegment(arc.EndPoint, new Pnt2d(10, 0)));
+        path.Segments.Add(new Boolean2DTool.LineSegment(new Pnt2d(10, 0), arc.StartPoint));
+        path.Segments.Add(arc);
+        var paths = new System.Collections.Generic.List<Boolean2DTool.CurvePath> { path };
+        var first = Boolean2DNodeEditor.ExtractEditableNodes(paths)[0];
+
+        Assert.True(Boolean2DNodeEditor.UpdateNodePosition(paths, first, new Pnt2d(0, -2)));
+        Assert.Equal(5, arc.Center.X, 6);
+        Assert.Equal(4, arc.Center.Y, 6);
     }
 }
