@@ -240,6 +240,7 @@ internal sealed class ReliefExecutionSources : IDisposable
         }
         var parts = _Geometry;
         _Geometry = null;
+        _GeometrySlots.Clear();
         return parts;
     }
 
