@@ -32,7 +32,9 @@ public partial class ReliefPreviewWindow : Window
         // from this.
         ReliefViewportPathPreview.Load(layers, zTopWorld, xCenterWorld, yCenterWorld, outlines);
         var w = _current;
-        if (w == null || !w.IsLoaded)
+        // A window with no presentation source, such as one already closed, cannot be reused;
+        // a shown window that has not raised Loaded yet is reused.
+        if (w == null || PresentationSource.FromVisual(w) is null)
         {
             w = new ReliefPreviewWindow { Owner = Application.Current?.MainWindow };
             _current = w;
