@@ -804,7 +804,16 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
         if (_needSaveConfig)
         {
             _needSaveConfig = false;
-            configSnapshot = _config;
+            // The config is written here on the UI thread, where it is edited, so it cannot
+            // change during the write.
+            try
+            {
+                CoreContext.Current.SaveLocalSettings(_ConfigSettingsKey, _config);
+            }
+            catch (Exception ex)
+            {
+                Messages.Warning(string.Format(global::TELVIBEX.Resources.Localization.Tr.T("Ctl_XYBackgroundSaveFailed"), ex.Message));
+            }
         }
         if (_needSaveState)
         {
