@@ -594,6 +594,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
 
             if (e.PropertyName == nameof(RotaryConfig.SpeedPercent))
             {
+                _EnsureSpeedPercentInRange();
                 RaisePropertyChanged(nameof(SpeedPercent));
             }
 

@@ -898,6 +898,8 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
     {
         if (e.PropertyName == nameof(XYStageConfig.SpeedPercent))
         {
+            // The setter clamps a value written straight into the config.
+            SpeedPercent = _config.SpeedPercent;
             RaisePropertyChanged(nameof(SpeedPercent));
         }
         if (e.PropertyName == nameof(XYStageConfig.CompensationMode) ||
