@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using TELVIBEX.Interaction.Panels.Relief;
+using TELVIBEX.Occt;
 using Xunit;
 
 namespace TELVIBEX.Tests.Interaction;
@@ -31,5 +33,22 @@ public class ReliefModelImportTests
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    /// <summary>
+    /// A mesh with one non-finite coordinate has no usable size on any axis, so scaling it by its
+    /// depth or height is refused instead of turning every X into NaN.
+    /// </summary>
+    [Fact]
+    public void MeshWithANonFiniteCoordinateIsNotScaled()
+    {
+        var triangles = new List<(Pnt P1, Pnt P2, Pnt P3)>
+        {
+            (new Pnt(0, 0, 0), new Pnt(10, 0, 0), new Pnt(0, 10, 5)),
+            (new Pnt(double.NaN, 0, 0), new Pnt(10, 10, 0), new Pnt(0, 10, 5)),
+        };
+
+        Assert.False(ReliefMeshTransform.TryScaleUniform(triangles, 20, ReliefModelScaleReference.Depth, out _, out _));
+        Assert.False(ReliefMeshTransform.TryScaleUniform(triangles, 20, ReliefModelScaleReference.Height, out _, out _));
     }
 }
