@@ -604,6 +604,7 @@ namespace TELVIBEX.Core.ExtensionAxis
                 if (RotaryDriver != null && (_config.IsRotaryAxis || RotaryDriver.RequiresRotaryConfiguration))
                 {
                     await RotaryDriver.RotateByAsync(distance, ct);
+                    ct.ThrowIfCancellationRequested();
                 }
                 else
                 {
@@ -680,6 +681,8 @@ namespace TELVIBEX.Core.ExtensionAxis
                 await _motionCard.MoveExtensionAxisAsync(AxisIndex, pulses, ct);
                 await WaitForPositionAsync(ct);
             }
+            // A cancelled move may return quietly; the position is then left as it was.
+            ct.ThrowIfCancellationRequested();
 
             CurrentPosition += deltaDegrees;
             if (_config.IsRotaryAxis)
