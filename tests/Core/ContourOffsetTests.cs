@@ -54,4 +54,16 @@ public class ContourOffsetTests
         Assert.Equal(5, arc.Center.X, 6);
         Assert.Equal(4, arc.Center.Y, 6);
     }
+
+    /// <summary>
+    /// A hole drawn in the same direction as its outline stays a hole: shrinking by 1 mm gives the
+    /// 8 mm outline and the 4 mm hole grown to 6 mm.
+    /// </summary>
+    [Fact]
+    public void HoleDrawnInTheOutlinesDirectionStaysAHole()
+    {
+        Pnt2d[] hole = { new(3, 3), new(7, 3), new(7, 7), new(3, 7), new(3, 3) };
+        var lines = OffsetAlgorithm2D.OffsetPolylines(new[] { Square, hole }, -1, roundCorners: false);
+        Assert.Equal(32 + 24, Length(lines), 3);
+    }
 }
