@@ -40,7 +40,6 @@ internal static unsafe partial class Module1
     internal static void agvn(void* p0) { OcctKernel.Free(p0); }
     internal static void DeleteArray2OfCirc2d(void* p0) { OcctKernel.Free(p0); }
     internal static void MapOfInterNative_Delete(void* p0) { OcctKernel.Free(p0); }
-    internal static void adiq(void* p0) { OcctKernel.Free(p0); }
     internal static void adig(void* p0) { OcctKernel.Free(p0); }
     internal static void DeleteArray2OfDir(void* p0) { OcctKernel.Free(p0); }
     internal static void DeleteLin2dArrayOnUnwind(void* p0) { OcctKernel.Free(p0); }

@@ -1666,7 +1666,6 @@ internal static unsafe partial class Module1
     internal static void* abvw() { return (void*)OcctKernel.Allocate(256); }
     internal static void* abvz() { return (void*)OcctKernel.Allocate(256); }
     internal static global::NativeArray2OfXYZ* acch(global::NativeArray2OfXYZ* p0) { return p0; }
-    internal static global::NativeArray2OfXY* accv(global::NativeArray2OfXY* p0) { return p0; }
     internal static void acro(global::NativeXYZSequence* p0, global::NativeSequenceOfXYZ* p1) { }
     internal static void acse(global::NativeXYSequence* p0, global::NativeXYSequence* p1) { }
     internal static void acsu(global::TELVIBEX.Occt.NativeVec2dSequence* p0, global::TELVIBEX.Occt.NativeVec2dSequence* p1) { }
@@ -1796,7 +1795,6 @@ internal static unsafe partial class Module1
     internal static void afox(global::NativeMapOfLocation* p0, global::NativeMapOfLocation* p1, global::NativeMapOfLocation* p2) { }
     internal static bool afoy(global::NativeMapOfLocation* p0, global::NativeMapOfLocation* p1) { return default; }
     internal static void afux(global::TopoDS_TShape* p0, bool p1) { }
-    internal static global::TopTools_LocationSet* afvg(global::TopTools_LocationSet* p0) { return (global::TopTools_LocationSet*)p0; }
     internal static bool agaj(global::NativeBoxMapHandle* p0, global::TopoDS_Shape* p1) { return default; }
     internal static global::Bnd_Box* agal(global::NativeBoxMapHandle* p0, global::TopoDS_Shape* p1, global::Bnd_Box* p2) { return OcctKernel.New<global::Bnd_Box>(); }
     internal static bool agam(global::NativeBoxMapHandle* p0, global::TopoDS_Shape* p1, global::Bnd_Box* p2) { return default; }
@@ -3686,7 +3684,6 @@ internal static unsafe partial class Module1
     internal static void aqtz(global::NativeArray2OfXYZ* p0, int p1, int p2, int p3, int p4, bool p5) { }
     internal static void aqua(global::NativeArray2OfXY* p0, int p1, int p2, int p3, int p4, bool p5) { }
     internal static void aqul(global::NativeXyzArrayData* p0, global::NativeXyzArrayData* p1) { }
-    internal static void aquq(global::NativePointStruct* p0, global::NativePointStruct* p1) { }
     internal static void aqur(global::NativeHandleOfVec2d* p0, int p1, int p2, bool p3) { }
     internal static void aquw(global::VecArrayNative* p0, int p1, int p2, bool p3) { }
     internal static void aqvb(global::Lin2dArrayData* p0, int p1, int p2, bool p3) { }
@@ -4103,7 +4100,6 @@ internal static unsafe partial class Module1
     internal static ulong kat(global::TopLoc_Location* p0) { return default; }
     internal static void kbd(global::NCollection_BaseMap.Iterator* p0, global::NCollection_BaseMap* p1) { }
     internal static void kbk(global::NativeBase* p0) { }
-    internal static void kbu(global::TopTools_LocationSet* p0) { }
     internal static void kcf(global::NCollection_BaseMap* p0, global::NCollection_BaseMap* p1) { }
     internal static void kcq(global::NCollection_BaseMap.Iterator* p0) { }
     internal static void kee(global::NativeIntegerListHandle* p0) { }
