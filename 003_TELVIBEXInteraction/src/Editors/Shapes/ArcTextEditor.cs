@@ -988,14 +988,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 delta = new Vec(snappedX - startX, snappedY - startY, 0);
             }
 
-            // Ctrl has snapped the world position above. In OBB mode the delta is now taken into
-            // the start rotation's frame and rotated back below.
-            if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
-
-            Vec moveDeltaLocal = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-                ? delta
-                : delta.Transformed(new Trsf(_StartRotation, Vec.Zero));
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            Vec moveDeltaLocal = delta;
 
             Pnt newBodyPos = _StartPosition.Translated(moveDeltaLocal);
             _PreviewBodyPosition = newBodyPos;

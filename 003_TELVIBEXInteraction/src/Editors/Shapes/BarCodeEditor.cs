@@ -1149,16 +1149,8 @@ public sealed class BarCodeEditor : Editor<TELVIBEX.Core.Shapes.Primitives.BarCo
 			delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
 		}
 
-		// In OBB the delta is turned into the local frame here and turned back at 1082; AABB stays
-		// in world space.
-		if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-		{
-			// Rotate movement delta back into the shape's original un-rotated local frame (OBB only)
-			delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-		}
-
-		// Rotate local movement delta into world space for OBB mode
-		Vec worldDelta = _ScaleAction!.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero));
+		// The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+		Vec worldDelta = delta;
 		_PreviewBodyPosition = _StartPosition.Translated(worldDelta);
 
 		// Build preview world corners for drag-start shape + new position

@@ -710,13 +710,8 @@ public sealed class BezierCurveEditor : Editor<BezierCurve>
       deltaSum = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
     }
 
-    // For OBB the world drag, Ctrl-snapped above, is expressed in the body's rotated frame and
-    // turned back into world space below.
-    if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-      deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-
-    var worldDeltaSum = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-      ? deltaSum : deltaSum.Transformed(new Trsf(_StartRotation));
+    // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+    var worldDeltaSum = deltaSum;
 
     _PreviewBodyPosition = _StartPosition.Translated(worldDeltaSum);
     // Surface placement receives only the world offset of the move.

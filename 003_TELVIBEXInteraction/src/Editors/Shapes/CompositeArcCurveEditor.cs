@@ -991,15 +991,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 delta = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
             }
 
-            // In OBB mode the delta, grid-snapped above in world axes, is taken into the body
-            // rotation frame and mapped back afterwards; in AABB mode it stays in world axes.
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-            }
-
-            // Transform local delta back to world coords if using OBB
-            Vec worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero));
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            Vec worldDelta = delta;
             _PreviewBodyPosition = _StartPosition.Translated(worldDelta);
 
             // Generate preview corners for rendering

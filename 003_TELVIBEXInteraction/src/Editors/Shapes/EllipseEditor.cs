@@ -667,15 +667,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				d = new(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
 			}
 
-			// Outside AABB mode the delta, Ctrl-snapped above in world axes, is taken into the
-			// body's rotated frame, then rotated back to world below.
-			if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-			{
-				var r = new Trsf(Entity.Body!.Rotation);
-				d.Transform(r.Inverted());
-			}
-
-			var worldDVec = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? d : d.Transformed(new Trsf(Entity.Body!.Rotation));
+			// The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+			var worldDVec = d;
 			_PreviewBodyPosition = _StartPosition.Translated(worldDVec);
 
 			var baseCorners = _GetEllipseCorners(_StartCenter, _StartRim1, _StartRim2);

@@ -1423,17 +1423,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 deltaSum = new Vec(newX - _StartBodyPosition.X, newY - _StartBodyPosition.Y, 0);
             }
 
-            // In OBB mode the delta, Ctrl-snapped above in world axes, is taken into the body's
-            // rotated frame. It is rotated back to world below.
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                var invRotation = new Trsf(Entity.Body.Rotation);
-                deltaSum.Transform(invRotation.Inverted());
-            }
-
-            var deltaInWorld = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-                ? deltaSum
-                : deltaSum.Transformed(new Trsf(Entity.Body.Rotation));
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            var deltaInWorld = deltaSum;
             _PreviewBodyPosition = _StartBodyPosition.Translated(deltaInWorld);
 
             var obbCorners = _CurrentObbCorners ?? _GetDefaultObbCorners();

@@ -1022,9 +1022,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         }
 
         /// <summary>
-        /// In OBB mode the delta is turned into the body's axes before grid snapping and back
-        /// afterwards; AABB mode stays in world axes. Example: start 3.2, delta 4.5, grid 1 gives
-        /// 7.7→8, so delta 4.8.
+        /// Grid snapping rounds the resulting world position in AABB and OBB mode alike. Example:
+        /// start 3.2, delta 4.5, grid 1 gives 7.7→8, so delta 4.8.
         /// </summary>
         private void _ScaleAction_MovePreview(BoxScaleLiveAction sender, BoxScaleLiveAction.MoveEventArgs args)
         {
@@ -1042,14 +1041,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 deltaSum = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
             }
 
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                deltaSum.Transform(new Trsf(Entity.Body.Rotation).Inverted());
-            }
-
-            var finalDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-                ? deltaSum
-                : deltaSum.Transformed(new Trsf(Entity.Body.Rotation));
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            var finalDelta = deltaSum;
 
             // Only the preview position changes; the body is moved in MoveFinished.
             _PreviewBodyPosition = _StartPosition.Translated(finalDelta);

@@ -937,15 +937,8 @@ public sealed class ImageEditor : Editor<ImageGeneratedShape>
             delta = new Vec(nextX - _StartPosition.X, nextY - _StartPosition.Y, 0);
         }
 
-        // For an oriented box, the delta, Ctrl-snapped above in world space, is taken into the
-        // image's start rotation frame and turned back to world space afterwards.
-        if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            var startRotInv = new Trsf(_StartRotation, Vec.Zero).Inverted();
-            delta.Transform(startRotInv);
-        }
-
-        var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(_StartRotation, Vec.Zero));
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+        var worldDelta = delta;
         var nextPos = _StartPosition.Translated(worldDelta);
         
         _PreviewBodyPosition = nextPos;

@@ -811,18 +811,8 @@ public sealed class OffsetShapeEditor : Editor<OffsetShape>
             deltaSum = new Vec(baseMoveX - _StartPosition.X, baseMoveY - _StartPosition.Y, 0);
         }
 
-        // OBB mode takes the delta into the body's rotated frame. It is rotated back below, so
-        // without Ctrl the round trip leaves it unchanged.
-        if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            // OBB mode: undo model rotation
-            deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-        }
-
-        // World-space translation vector
-        var localMoveDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-            ? deltaSum
-            : deltaSum.Transformed(new Trsf(_StartRotation));
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+        var localMoveDelta = deltaSum;
 
         _PreviewBodyPosition = _StartPosition.Translated(localMoveDelta);
 

@@ -1262,17 +1262,8 @@ public sealed class PathCurveEditor : Editor<PathCurve>
             trsDo = new Vec(projectedX - _StartPosition.X, projectedY - _StartPosition.Y, 0);
         }
 
-        // OBB 模式需要逆向旋转
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            // In OBB mode the drag is turned into the body frame, then turned back below, so the
-            // gizmo frame and the motion agree.
-            trsDo.Transform(new Trsf(Entity.Body!.Rotation, Vec.Zero).Inverted());
-        }
-
-        Vec trsLocal = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-            ? trsDo
-            : trsDo.Transformed(new Trsf(Entity.Body!.Rotation, Vec.Zero));
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+        Vec trsLocal = trsDo;
 
         Pnt targetPos = _StartPosition.Translated(trsLocal);
         _PreviewBodyPosition = targetPos;

@@ -849,15 +849,9 @@ public sealed class PathTextEditor : Editor<PathText>
             delta = new Vec(newX - _StartPosition.X, newY - _StartPosition.Y, 0);
         }
 
-        // For OBB the move, snapped above in world space, is taken in the box's rotated frame and
-        // turned back into world space below.
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
-        }
-
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
         // The AABB box origin follows by the same world translation.
-        var worldTras = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(_StartRotation, Vec.Zero));
+        var worldTras = delta;
         var newPos = _StartPosition.Translated(worldTras);
         _PreviewBodyPosition = newPos;
 

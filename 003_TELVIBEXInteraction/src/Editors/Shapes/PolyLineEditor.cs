@@ -905,16 +905,8 @@ public sealed class PolyLineEditor : Editor<PolyLine>
             delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0.0);
         }
 
-        // If OBB, transform world drag vector into local space to position the start OBB and visual overlay correctly
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            delta = delta.Transformed(new Trsf(Entity!.Body!.Rotation, Vec.Zero).Inverted());
-        }
-
-        // Convert local-space delta to World Space for Surface preview
-        Vec worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-            ? delta
-            : delta.Transformed(new Trsf(Entity!.Body!.Rotation, Vec.Zero));
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+        Vec worldDelta = delta;
 
         // Calculate preview position
         _PreviewBodyPosition = _StartPosition!.Translated(worldDelta);

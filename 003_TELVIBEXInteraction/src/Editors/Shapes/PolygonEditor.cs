@@ -1095,14 +1095,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				worldDelta = new Vec(sx - _StartPosition.X, sy - _StartPosition.Y, 0);
 			}
 
-			// In OBB mode, bring the delta, Ctrl-snapped above in world axes, into the body's
-			// unrotated frame; it is rotated back below. AABB mode uses the delta directly.
-			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-				worldDelta.Transform(new Trsf(_StartRotation).Inverted());
-
-			var moveVisualDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-				? worldDelta
-				: worldDelta.Transformed(new Trsf(_StartRotation));
+			// The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+			var moveVisualDelta = worldDelta;
 
 			// Only the preview position changes here; the body is written in MoveFinished.
 			_PreviewBodyPosition = _StartPosition.Translated(moveVisualDelta);

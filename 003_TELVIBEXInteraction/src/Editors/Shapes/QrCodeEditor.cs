@@ -834,14 +834,8 @@ public sealed class QrCodeEditor : Editor<QrCode>
             delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
         }
 
-        // In OBB mode, delta (Ctrl-snapped above in world axes) is taken into the body frame and
-        // turned back to world before use.
-        if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            delta.Transform(new Trsf(Entity.Body.Rotation, Vec.Zero).Inverted());
-        }
-
-        var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? delta : delta.Transformed(new Trsf(Entity.Body.Rotation, Vec.Zero));
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+        var worldDelta = delta;
         _PreviewBodyPosition = _StartPosition.Translated(worldDelta);
         // Corners come from the start snapshot and the current rotation, so the preview does not
         // drift from frame to frame.

@@ -792,16 +792,8 @@ public sealed class RectangleEditor : Editor<TELVIBEX.Core.Shapes.Rectangle>
             drag_delta = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0);
         }
 
-        // In OBB mode the drag, Ctrl-snapped above in world axes, is expressed in the body's start
-        // rotation frame and rotated back to world below.
-        if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-        {
-            drag_delta = drag_delta.Transformed(new Trsf(_StartRotation).Inverted());
-        }
-
-        var worldDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-            ? drag_delta
-            : drag_delta.Transformed(new Trsf(_StartRotation));
+        // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+        var worldDelta = drag_delta;
         // The same world translation drives the analytic projection and the surface artwork
         // preview; the body is written only when the move finishes.
         _SurfaceProjection?.SetAnalyticBodyPreview(new Trsf(worldDelta));

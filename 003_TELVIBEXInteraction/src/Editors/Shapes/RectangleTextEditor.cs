@@ -1002,16 +1002,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
             }
 
-            // In OBB mode the move, grid-snapped above in world axes, is done in the body frame and
-            // rotated back to world space below.
-            if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                delta.Transform(new Trsf(_StartRotation, Vec.Zero).Inverted());
-            }
-
-            Vec worldSpaceDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-                ? delta
-                : delta.Transformed(new Trsf(_StartRotation, Vec.Zero));
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            Vec worldSpaceDelta = delta;
 
             Pnt newPos = _StartPosition.Translated(worldSpaceDelta);
 

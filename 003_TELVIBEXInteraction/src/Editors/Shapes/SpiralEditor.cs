@@ -788,19 +788,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 deltaSum = new Vec(newCenterX - _StartPosition.X, newCenterY - _StartPosition.Y, 0);
             }
 
-            // In OBB mode, the Ctrl-snapped deltaSum is transformed to body-local space.
-            // In AABB mode, deltaSum is already in world space — use directly.
-            if(_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                // In OBB mode the drag is taken into body-local axes here and rotated back below.
-                var entityTrsf = new Trsf(Entity.Body.Rotation);
-                deltaSum.Transform(entityTrsf.Inverted());
-            }
-
-            // AABB mode: deltaSum is already world space; OBB mode: rotate back to world space.
-            var appliedDelta = _ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB
-                ? deltaSum
-                : deltaSum.Transformed(new Trsf(Entity.Body.Rotation));
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            var appliedDelta = deltaSum;
             _PreviewBodyPosition = _StartPosition.Translated(appliedDelta);
 
             var previewTrsf = new Trsf(Entity.Body.Rotation);

@@ -1087,16 +1087,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 				delta = new Vec(snappedX - _StartPosition.X, snappedY - _StartPosition.Y, 0);
 			}
 
-			// In OBB mode the drag delta, Ctrl-snapped above in world axes, is taken into the text
-			// frame and turned back to world before use. In AABB mode it stays in world axes.
-			if (_ScaleAction.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-			{
-				delta.Transform(new Trsf(_StartRotation).Inverted());
-			}
-
-			Vec worldDelta = (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB)
-				? delta
-				: delta.Transformed(new Trsf(_StartRotation));
+			// The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+			Vec worldDelta = delta;
 
 			_PreviewBodyPosition = _StartPosition.Translated(worldDelta);
 

@@ -829,16 +829,8 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 deltaSum = new Vec(targetX - _StartPosition.X, targetY - _StartPosition.Y, 0.0);
             }
             
-            // In shape-aligned mode the drag, Ctrl-snapped above in world axes, is turned into the
-            // body's own axes, so the handles work along the shape's edges.
-            if (_ScaleAction!.BoxType != BoxScaleLiveAction.BoundingBoxType.AABB)
-            {
-                deltaSum.Transform(new Trsf(_StartRotation).Inverted());
-            }
-
-            // 如果是本地包围盒，位移需乘以原始旋转。但在轴对齐包围盒下，位移就是全局偏置
-            var worldDelta = _ScaleAction!.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB ? deltaSum : deltaSum.Transformed(new Trsf(_StartRotation));
-            // The drag is turned back to world before it moves the body position.
+            // The delta is a world translation in AABB and OBB mode alike, so it is used as it is.
+            var worldDelta = deltaSum;
             _PreviewBodyPosition = _StartPosition.Translated(worldDelta);
 
             var worldCorners = new Pnt[4];
@@ -853,7 +845,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
             _EnsurePreviewLines();
             _UpdatePreviewLines(worldCorners);
 
-            if (_ScaleAction.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB)
+            if (_ScaleAction!.BoxType == BoxScaleLiveAction.BoundingBoxType.AABB)
             {
                 // The at-rest AABB is shifted as a whole; its size does not change during a move.
                 _ScaleAction.Transformation = new Trsf(_StartAabbMin.Translated(worldDelta).ToVec());
