@@ -615,32 +615,31 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 args.DeltaSum * args.Direction.Y * (_IsDragInvertedY ? -1 : 1)
             );
 
+            // Proportional mode scales about the centre, so both sides move and the size changes
+            // by twice the drag. The doubling comes before the grid snap below.
+            bool isProp = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
+            if (isProp)
+            {
+                dragDelta.Multiply(2.0);
+            }
+
             // Ctrl snaps the resulting size to the grid, not the delta. Example: width 12.3, drag
             // 4, grid 5 gives 16.3 rounded to 15, so the delta becomes 2.7.
             if (args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Control))
             {
                 double gs = WorkspaceController.Workspace.GridStep;
-                double propFactor = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift) ? 2.0 : 1.0;
                 if (dragDelta.X != 0)
                 {
-                    double newW = startWidth + dragDelta.X * propFactor;
+                    double newW = startWidth + dragDelta.X;
                     newW = Maths.RoundToNearest(newW, gs);
-                    dragDelta.X = (newW - startWidth) / propFactor;
+                    dragDelta.X = newW - startWidth;
                 }
                 if (dragDelta.Y != 0)
                 {
-                    double newH = startHeight + dragDelta.Y * propFactor;
+                    double newH = startHeight + dragDelta.Y;
                     newH = Maths.RoundToNearest(newH, gs);
-                    dragDelta.Y = (newH - startHeight) / propFactor;
+                    dragDelta.Y = newH - startHeight;
                 }
-            }
-
-            // Proportional mode scales about the centre, so both sides move and the size changes
-            // by twice the drag.
-            bool isProp = args.MouseEventData.ModifierKeys.HasFlag(ModifierKeys.Shift);
-            if (isProp)
-            {
-                dragDelta.Multiply(2.0);
             }
 
             double newWidth = startWidth + dragDelta.X;
