@@ -827,19 +827,16 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 			double newAbsW = Math.Abs(newEdgeX.X);
 			double newAbsH = Math.Abs(newEdgeY.Y);
 
+			// The measured corners already carry the start signs, so these are the resulting
+			// flags. The suffix appears only when the result differs from the drag start.
 			bool newIsMirrored = newEdgeX.X < 0;
 			bool newIsFlippedY = newEdgeY.Y < 0;
 
-			// The measured corners already carry the start signs, so these are the resulting
-			// flags. The suffix appears only when the result differs from the drag start.
-			bool isTotallyMirrored = newIsMirrored;
-			bool isTotallyFlippedY = newIsFlippedY;
-
 			string sugSuffix = "";
-			if (isTotallyMirrored != _StartIsMirrored || isTotallyFlippedY != _StartIsFlippedY)
+			if (newIsMirrored != _StartIsMirrored || newIsFlippedY != _StartIsFlippedY)
 			{
-				if (isTotallyMirrored) sugSuffix += " (Mirrored)";
-				if (isTotallyFlippedY) sugSuffix += " (FlippedY)";
+				if (newIsMirrored) sugSuffix += " (Mirrored)";
+				if (newIsFlippedY) sugSuffix += " (FlippedY)";
 			}
 
 			if (_HudElements[0] == null)
