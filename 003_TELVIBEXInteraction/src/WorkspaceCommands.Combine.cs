@@ -338,7 +338,7 @@ namespace TELVIBEX.Interaction
             // A Group2D body flips itself in place, about its members' extent
             if (body.Shape is Group2D group2d)
             {
-                Pnt boxCenter = LightweightBoundsHelper.TryGetWorldBox(body, out var box) ? box.Center() : body.Position;
+                Pnt boxCenter = LightweightBoundsHelper.TryGetWorldCenter(body, out var worldCenter) ? worldCenter : body.Position;
                 if (flipX) { group2d.FlipX(); }
                 if (flipY) { group2d.FlipY(); }
 
