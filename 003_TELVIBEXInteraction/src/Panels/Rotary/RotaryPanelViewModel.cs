@@ -453,7 +453,6 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             // Snapshot flags and state objects while we're on the UI thread so the
             // worker doesn't chase mutating properties. The config is written here on
             // the UI thread, where it is edited, so it cannot change during the write.
-            object configSnapshot = null;
             RotaryPanelState stateSnapshot = null;
             if (_needSaveConfig)
             {
@@ -475,7 +474,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
                 stateSnapshot = new RotaryPanelState { PositionDegrees = Volatile.Read(ref _position), IsHome = IsHome };
             }
 
-            if (configSnapshot is null && stateSnapshot is null)
+            if (stateSnapshot is null)
             {
                 Interlocked.Exchange(ref _saveInProgress, 0);
                 return;
@@ -487,10 +486,7 @@ namespace TELVIBEX.Interaction.Panels.Rotary
             {
                 try
                 {
-                    if (configSnapshot is not null)
-                        TELVIBEX.Core.CoreContext.Current.SaveLocalSettings(_RotaryConfigSettingsKey, configSnapshot);
-                    if (stateSnapshot is not null)
-                        TELVIBEX.Core.CoreContext.Current.SaveLocalSettings(_RotaryPanelStateSettingsKey, stateSnapshot);
+                    TELVIBEX.Core.CoreContext.Current.SaveLocalSettings(_RotaryPanelStateSettingsKey, stateSnapshot);
                 }
                 catch (Exception ex)
                 {
