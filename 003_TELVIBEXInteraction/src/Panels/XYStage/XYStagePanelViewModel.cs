@@ -799,7 +799,6 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
         if (!_needSaveConfig && !_needSaveState) return;
         if (Interlocked.CompareExchange(ref _saveInProgress, 1, 0) != 0) return;
 
-        object configSnapshot = null;
         XYStagePanelState stateSnapshot = null;
         if (_needSaveConfig)
         {
@@ -828,7 +827,7 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
             }
         }
 
-        if (configSnapshot == null && stateSnapshot == null)
+        if (stateSnapshot == null)
         {
             Interlocked.Exchange(ref _saveInProgress, 0);
             return;
@@ -838,10 +837,7 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
         {
             try
             {
-                if (configSnapshot != null)
-                    CoreContext.Current.SaveLocalSettings(_ConfigSettingsKey, configSnapshot);
-                if (stateSnapshot != null)
-                    CoreContext.Current.SaveLocalSettings(_PanelStateSettingsKey, stateSnapshot);
+                CoreContext.Current.SaveLocalSettings(_PanelStateSettingsKey, stateSnapshot);
             }
             catch (Exception ex)
             {
