@@ -480,13 +480,8 @@ namespace TELVIBEX.Interaction.Panels.ZAxis
                 RaisePropertyChanged(nameof(IsHome));
             }
 
-            if (e.PropertyName == nameof(ZAxisConfig.Speed))
-            {
-                _EnsureSpeedPercentInRange();
-                RaisePropertyChanged(nameof(SpeedPercent));
-            }
-
-            if (e.PropertyName == nameof(ZAxisConfig.SpeedPercent))
+            if (e.PropertyName == nameof(ZAxisConfig.Speed) ||
+                e.PropertyName == nameof(ZAxisConfig.SpeedPercent))
             {
                 _EnsureSpeedPercentInRange();
                 RaisePropertyChanged(nameof(SpeedPercent));
