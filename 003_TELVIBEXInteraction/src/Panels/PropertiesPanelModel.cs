@@ -705,8 +705,7 @@ namespace TELVIBEX.Interaction.Panels
 		private void _OnWatchedConfigChanged(object sender, PropertyChangedEventArgs e)
 		{
 			// Style and the Fill-enable toggle (IsFillEnabled) both feed the fill page's visibility, so re-evaluate on either.
-			bool configPageCleared = e?.PropertyName == nameof(EngravingConfig.Style);
-			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(EngravingConfig.IsFillEnabled) || configPageCleared)
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(EngravingConfig.IsFillEnabled) || e.PropertyName == nameof(EngravingConfig.Style))
 				_RefreshFillOverride();
 		}
 
