@@ -116,39 +116,11 @@ public class ExtensionAxisMarkingTests
         Assert.Equal([0.0, 350], await Run(RulerType.Disk, true, 0, 10));
     }
 
-    /// <summary>A rotary card that lands every move at once and keeps the last speed it was given.</summary>
-    private sealed class SpeedCard : IMotionCard
+    /// <summary>The simulation card, which lands every move at once, keeping the last speed it was given.</summary>
+    private sealed class SpeedCard : ExtensionAxisSimulationMotionCard, IMotionCard
     {
         public double MaxSpeed;
-        public bool IsSimulated => true;
-        public bool IsMoving => false;
-        public bool IsDigitalInputActive(int ioIndex) => false;
-        public void ConfigureAxisSignals(int l, int h, int i, int s) { }
-        public void SetAxisSpeed(double startSpeed, double maxSpeed, double accelTime) => MaxSpeed = maxSpeed;
-        public Task MoveAxisRelativeAsync(int pulses, CancellationToken ct = default) => Task.CompletedTask;
-        public Task MoveAxisAbsoluteAsync(int pulses, CancellationToken ct = default) => Task.CompletedTask;
-        public Task HomeAxisAsync(bool reverse = false, CancellationToken ct = default) => Task.CompletedTask;
-        public void Stop() { }
-        public int GetEncoderPosition() => 0;
-        public int GetCommandPosition() => 0;
-        public void ResetCommandPosition() { }
-        public void SetEncoderOffset(int offsetPulses) { }
-        public bool IsHomeSwitchActive() => false;
-        public bool IsPositiveLimitActive() => false;
-        public bool IsNegativeLimitActive() => false;
-        public bool IsIndexActive() => false;
-        public bool IsPositionReached() => true;
-        public Task MarkShapeAsync(TELVIBEX.Occt.TopoDS_Shape shape, CancellationToken ct = default) => Task.CompletedTask;
-        public Task MoveExtensionAxisAsync(int axisIndex, int pulses, CancellationToken ct = default) => Task.CompletedTask;
-        public Task MoveExtensionAxisAbsoluteAsync(int axisIndex, int pulses, CancellationToken ct = default) => Task.CompletedTask;
-        public Task HomeExtensionAxisAsync(int axisIndex, bool accurateZero = false, CancellationToken ct = default) => Task.CompletedTask;
-        public int GetExtensionAxisPosition(int axisIndex) => 0;
-        public void ResetExtensionAxisPosition(int axisIndex) { }
-        public bool IsExtensionAxisMoving(int axisIndex) => false;
-        public bool IsExtensionAxisHomeActive(int axisIndex) => false;
-        public bool IsExtensionAxisPositiveLimitActive(int axisIndex) => false;
-        public bool IsExtensionAxisNegativeLimitActive(int axisIndex) => false;
-        public void SetExtensionAxisSpeed(int axisIndex, double startSpeed, double maxSpeed, double accelTime) { }
+        void IMotionCard.SetAxisSpeed(double startSpeed, double maxSpeed, double accelTime) => MaxSpeed = maxSpeed;
     }
 
     /// <summary>A rotary jog at half speed leaves the card at the configured 20 for the moves after it.</summary>
