@@ -1287,58 +1287,39 @@ public static class ClipperHatchAlgorithm
         int n = paths.Count;
         if (n <= 1) return false;
 
-        if (n <= 8)
-        {
-            // Up to 8 paths, every pair is compared, and boxes that only touch count as
-            // overlapping.
-            for (int i = 0; i < n; i++)
-            {
-                Paths64 bi = new Paths64();
-                bi.Add(paths[i]);
-                Rect64 ri = Clipper.GetBounds(bi);
-                for (int j = i + 1; j < n; j++)
-                {
-                    Paths64 bj = new Paths64();
-                    bj.Add(paths[j]);
-                    Rect64 rj = Clipper.GetBounds(bj);
-                    if (ri.left <= rj.right && rj.left <= ri.right
-                     && ri.top <= rj.bottom && rj.top <= ri.bottom)
-                        return true;
-                }
-            }
-            return false;
-        }
-
-        // 大集合用面积近似检测重叠：各路径包围盒面积之和 > 总包围盒面积 ⇒ 判定重叠
-        Rect64 total = Clipper.GetBounds(paths);
-        double totalArea = (double)(total.right - total.left) * (total.bottom - total.top);
-        double sumPathArea = 0;
         Rect64[] rects = new Rect64[n];
         for (int i = 0; i < n; i++)
         {
             Paths64 single = new Paths64();
             single.Add(paths[i]);
-            Rect64 r = Clipper.GetBounds(single);
-            rects[i] = r;
-            sumPathArea += (double)(r.right - r.left) * (r.bottom - r.top);
-        }
-        // Boxes that do not overlap all fit inside the total box, so their areas cannot sum beyond
-        // it. Exceeding it proves that some pair overlaps; otherwise every pair is compared.
-        if (sumPathArea <= totalArea)
-        {
-            for (int i = 0; i < n; i++)
-            {
-                for (int j = i + 1; j < n; j++)
-                {
-                    if (rects[i].left <= rects[j].right && rects[j].left <= rects[i].right
-                     && rects[i].top <= rects[j].bottom && rects[j].top <= rects[i].bottom)
-                        return true;
-                }
-            }
-            return false;
+            rects[i] = Clipper.GetBounds(single);
         }
 
-        return true;
+        if (n > 8)
+        {
+            // 大集合用面积近似检测重叠：各路径包围盒面积之和 > 总包围盒面积 ⇒ 判定重叠
+            Rect64 total = Clipper.GetBounds(paths);
+            double totalArea = (double)(total.right - total.left) * (total.bottom - total.top);
+            double sumPathArea = 0;
+            foreach (Rect64 r in rects)
+                sumPathArea += (double)(r.right - r.left) * (r.bottom - r.top);
+            // Boxes that do not overlap all fit inside the total box, so their areas cannot sum
+            // beyond it. Exceeding it proves that some pair overlaps; otherwise every pair is
+            // compared below.
+            if (sumPathArea > totalArea) return true;
+        }
+
+        // Every pair is compared, and boxes that only touch count as overlapping.
+        for (int i = 0; i < n; i++)
+        {
+            for (int j = i + 1; j < n; j++)
+            {
+                if (rects[i].left <= rects[j].right && rects[j].left <= rects[i].right
+                 && rects[i].top <= rects[j].bottom && rects[j].top <= rects[i].bottom)
+                    return true;
+            }
+        }
+        return false;
     }
 
     private static List<Pnt> ReorderPointsForClosestStart(List<Pnt> points, Pnt referencePoint)
