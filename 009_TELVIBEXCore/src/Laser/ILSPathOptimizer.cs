@@ -109,9 +109,7 @@ namespace TELVIBEX.Core.Laser
 
             // Build candidate list AFTER greedy flips so edges reflect corrected entry/exit
             int k = Math.Max(12, Math.Min(60, (int)Math.Round(4.0 * Math.Sqrt(n))));
-            var kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
-            var candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
-            EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
+            var candidates = BuildCandidates(nodes, k, penX, penY, penZ);
 
             double currentCost = Evaluate(nodes, startPnt, penX, penY, penZ, rCost, jCost);
             double bestCost = currentCost;
@@ -222,9 +220,7 @@ namespace TELVIBEX.Core.Laser
                     }
 
                     currentCost = Evaluate(nodes, startPnt, penX, penY, penZ, rCost, jCost);
-                    kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
-                    candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
-                    EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
+                    candidates = BuildCandidates(nodes, k, penX, penY, penZ);
                     kdRebuilds++;
 
                     // Fresh tabu memory for the restart
@@ -620,9 +616,7 @@ namespace TELVIBEX.Core.Laser
                                         inDirty[di] = true;
                                     }
                                 }
-                                kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
-                                candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
-                                EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
+                                candidates = BuildCandidates(nodes, k, penX, penY, penZ);
                                 kdRebuilds++;
                             }
                             else
@@ -670,9 +664,7 @@ namespace TELVIBEX.Core.Laser
                                 // for the current order.
                                 if (stagnantKicks >= 5)
                                 {
-                                    kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
-                                    candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
-                                    EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
+                                    candidates = BuildCandidates(nodes, k, penX, penY, penZ);
                                     kdRebuilds++;
                                 }
                             }
@@ -714,9 +706,7 @@ namespace TELVIBEX.Core.Laser
 
                             if (stagnantKicks >= 5)
                             {
-                                kdTree = BuildKdTreeIndex(nodes, penX, penY, penZ);
-                                candidates = QueryCandidatesFromTree(nodes, kdTree, k, penX, penY, penZ);
-                                EnrichCandidatesWithSequenceNeighbors(candidates, nodes, n);
+                                candidates = BuildCandidates(nodes, k, penX, penY, penZ);
                                 kdRebuilds++;
                             }
                         }
@@ -1550,6 +1540,16 @@ namespace TELVIBEX.Core.Laser
                 for (int e = 0; e < candCount; e++) bestCand[candList[e]] = double.MaxValue;
             }
 
+            return candidates;
+        }
+
+        // Candidate lists come from a kd-tree built for the current order, enriched with sequence
+        // neighbours (used by the main build and every rebuild)
+        private static int[][] BuildCandidates(Node[] nodes, int k, double px, double py, double pz)
+        {
+            var kdTree = BuildKdTreeIndex(nodes, px, py, pz);
+            var candidates = QueryCandidatesFromTree(nodes, kdTree, k, px, py, pz);
+            EnrichCandidatesWithSequenceNeighbors(candidates, nodes, nodes.Length);
             return candidates;
         }
 
