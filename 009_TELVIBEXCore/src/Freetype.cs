@@ -383,18 +383,7 @@ public static class FreeTypeFontCache
             }
         }
 
-        IntPtr face = GetFace(fontPath);
-        if (face != IntPtr.Zero)
-        {
-            lock (FreeTypeNative.SyncRoot)
-            {
-                FreeTypeNative.FT_Set_Pixel_Sizes(face, pixelWidth, pixelHeight);
-            }
-            lock (_Lock)
-            {
-                _PixelSizeCache[fontPath] = (pixelWidth, pixelHeight);
-            }
-        }
+        SetPixelSizes(fontPath, pixelWidth, pixelHeight);
     }
 
     /// <summary>
