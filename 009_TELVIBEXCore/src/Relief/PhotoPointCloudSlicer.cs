@@ -273,6 +273,9 @@ public static class PhotoPointCloudSlicer
         var tone = new float[gw * gh];   // 原始 tone
         _Downsample(gray, w, h, gw, gh, o, ink, tone);
 
+        bool useDepth = o.DepthMm > 1e-6 && o.DepthLayers > 1;
+        int nLayers = useDepth ? o.DepthLayers : 1;
+
         // ---- 2) FS 抖动（蛇形）----
         var err = new float[gw * gh];
         Array.Copy(ink, err, ink.Length);
@@ -296,13 +299,10 @@ public static class PhotoPointCloudSlicer
                 _Diffuse(err, gw, gh, gx,            gy+1, e * 5f / 16f);
                 _Diffuse(err, gw, gh, gx + step,     gy+1, e * 1f / 16f);
             }
-            o.Progress?.Invoke(gy + 1, gh + (o.DepthMm > 1e-6 && o.DepthLayers > 1 ? o.DepthLayers : 1));
+            o.Progress?.Invoke(gy + 1, gh + nLayers);
         }
 
         // ---- 3) 深度分层（按 tone，tone 小=暗=更下沉，可反转）----
-        bool useDepth = o.DepthMm > 1e-6 && o.DepthLayers > 1;
-        int nLayers = useDepth ? o.DepthLayers : 1;
-
         var all = new List<_Dot>(gw * gh / 4);
         for (int gy = 0; gy < gh; gy++)
         for (int gx = 0; gx < gw; gx++)
