@@ -90,14 +90,6 @@ public static class ObjectProcessParameterResolver
         double jumpDelay = pen?.JumpDelay ?? (config != null ? config.JumpDelay * 1000.0 : 200.0);
         double polyDelay = pen?.PolyDelay ?? (config != null ? config.PolyDelay * 1000.0 : 0.0);
 
-        // Dot time is applied before the overrides, and a chosen PointTime override does not
-        // replace it.
-        if (sourceShape is ImageGeneratedShape imageShape && imageShape.DotMode)
-        {
-            // 跟踪时间无条件来自 imageShape.DotDuration。
-            pointTime = imageShape.DotDuration;
-        }
-
         // When useObjectOverrides is false, every object override is ignored and pen or config
         // values stand.
         ObjectProcessField overrides = useObjectOverrides
@@ -115,7 +107,7 @@ public static class ObjectProcessParameterResolver
             if ((overrides & ObjectProcessField.Frequency) != 0) frequency = config.Frequency;
             if ((overrides & ObjectProcessField.PulseWidth) != 0)
                 groupPulseWidth = pulseWidth = config.PulseWidth;
-            if ((overrides & ObjectProcessField.PointTime) != 0 && sourceShape is not ImageGeneratedShape { DotMode: true }) pointTime = config.PointTime;
+            if ((overrides & ObjectProcessField.PointTime) != 0) pointTime = config.PointTime;
             if ((overrides & ObjectProcessField.Passes) != 0) passes = PositivePasses(config.Passes);
             // Unlike PositivePasses, this keeps 0, which makes the track pass product 0; only
             // negatives become 1.
@@ -126,6 +118,14 @@ public static class ObjectProcessParameterResolver
             if ((overrides & ObjectProcessField.JumpSpeed) != 0) jumpSpeed = config.JumpSpeed;
             if ((overrides & ObjectProcessField.JumpDelay) != 0) jumpDelay = config.JumpDelay * 1000.0;
             if ((overrides & ObjectProcessField.PolyDelay) != 0) polyDelay = config.PolyDelay * 1000.0;
+        }
+
+        // Dot time is applied after the overrides, so a chosen PointTime override does not
+        // replace it.
+        if (sourceShape is ImageGeneratedShape imageShape && imageShape.DotMode)
+        {
+            // 跟踪时间无条件来自 imageShape.DotDuration。
+            pointTime = imageShape.DotDuration;
         }
 
         return new ObjectProcessParameters(
