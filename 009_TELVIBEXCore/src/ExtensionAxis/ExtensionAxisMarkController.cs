@@ -604,7 +604,6 @@ namespace TELVIBEX.Core.ExtensionAxis
                 if (RotaryDriver != null && (_config.IsRotaryAxis || RotaryDriver.RequiresRotaryConfiguration))
                 {
                     await RotaryDriver.RotateByAsync(distance, ct);
-                    ct.ThrowIfCancellationRequested();
                 }
                 else
                 {
@@ -623,8 +622,8 @@ namespace TELVIBEX.Core.ExtensionAxis
                     if (_config.InvertDirection) pulses = -pulses;
                     await _motionCard.MoveAxisRelativeAsync(pulses, ct);
                     await WaitForPositionAsync(ct);
-                    ct.ThrowIfCancellationRequested();
                 }
+                ct.ThrowIfCancellationRequested();
 
                 // Position and distance change only after the motion finished. A cancel or failure
                 // leaves both as they were.
