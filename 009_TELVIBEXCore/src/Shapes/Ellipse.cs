@@ -81,7 +81,7 @@ namespace TELVIBEX.Core.Shapes
         public double CenterX
         {
             get => _CenterPoint.X;
-            set { if (Math.Abs(_CenterPoint.X - value) > 1e-5) CenterPoint = new Pnt2d(value, _CenterPoint.Y); }
+            set { if (Math.Abs(_CenterPoint.X - value) > 1e-7) CenterPoint = new Pnt2d(value, _CenterPoint.Y); }
         }
 
         public double CenterY
