@@ -112,13 +112,17 @@ namespace TELVIBEX.Core.Shapes
                 _ => false
             }))
                 return true;
-            // The helpers fall back to the property when the snapshot lacks the key or holds
-            // another type.
+            // The helpers read the proposed value first, then the snapshot, and fall back to the
+            // property when neither holds the key with the expected type.
             bool Value(ObjectEditField key, bool current) =>
-                liveValues.TryGetValue(key, out var value)
+                values.TryGetValue(key, out var proposed)
+                && proposed is bool proposedEnabled ? proposedEnabled
+                : liveValues.TryGetValue(key, out var value)
                 && value is bool enabled ? enabled : current;
             HatchStyle StyleValue(ObjectEditField key, HatchStyle current) =>
-                liveValues.TryGetValue(key, out var value)
+                values.TryGetValue(key, out var proposed)
+                && proposed is HatchStyle proposedStyle ? proposedStyle
+                : liveValues.TryGetValue(key, out var value)
                 && value is HatchStyle style ? style : current;
             bool stillEnabled =
                 (Value(ObjectEditField.IsFillEnabled, IsFillEnabled)
