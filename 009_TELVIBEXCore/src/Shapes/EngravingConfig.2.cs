@@ -19,7 +19,7 @@ public partial class EngravingConfig : TELVIBEX.Core.Shapes.Shape
             // Every setter follows one order: compare, save undo with the old value, assign, then
             // raise the change. Saving undo after the assignment would record the new value
             // instead.
-            if (_Slot3IncrementAngle != value)
+            if (_Slot3IncrementAngle != (double.IsFinite(value) ? value : 0))
             {
                 SaveUndo(nameof(Slot3IncrementAngle));
                 // A non-finite increment is stored as 0, so the rotation product stays finite.
@@ -1113,7 +1113,7 @@ public partial class EngravingConfig : TELVIBEX.Core.Shapes.Shape
         get => _StartAngle;
         set
         {
-            if (_StartAngle != value)
+            if (_StartAngle != (double.IsFinite(value) ? value : 0))
             {
                 SaveUndo(nameof(StartAngle));
                 _StartAngle = double.IsFinite(value) ? value : 0;
@@ -1134,7 +1134,7 @@ public partial class EngravingConfig : TELVIBEX.Core.Shapes.Shape
         get => _IncrementAngle;
         set
         {
-            if (_IncrementAngle != value)
+            if (_IncrementAngle != (double.IsFinite(value) ? value : 0))
             {
                 SaveUndo(nameof(IncrementAngle));
                 _IncrementAngle = double.IsFinite(value) ? value : 0;

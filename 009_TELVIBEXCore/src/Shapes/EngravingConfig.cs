@@ -1026,7 +1026,7 @@ namespace TELVIBEX.Core.Shapes
 			get => _Slot2IncrementAngle;
 			set
 			{
-				if (_Slot2IncrementAngle != value)
+				if (_Slot2IncrementAngle != (double.IsFinite(value) ? value : 0))
 				{
 					SaveUndo();
 					// A non-finite increment is stored as 0.
