@@ -83,9 +83,10 @@ public sealed class Frustum : Shape
             // An angle of 0 means a full cylinder, not an empty one.
             bool isFullCylinder = segmentAngleChecker <= 0d || segmentAngleChecker >= 360d;
             
-            TopoDS_Shape cylinderShape = isFullCylinder 
-                ? new BRepPrimAPI_MakeCylinder( bR, h ).Solid()
-                : new BRepPrimAPI_MakeCylinder( bR, h, DoubleExtensions.ToRad( DoubleExtensions.Clamp( SegmentAngle, 0.001, 360.0 ) ) ).Solid();
+            using var cylinderMaker = isFullCylinder 
+                ? new BRepPrimAPI_MakeCylinder( bR, h )
+                : new BRepPrimAPI_MakeCylinder( bR, h, DoubleExtensions.ToRad( DoubleExtensions.Clamp( SegmentAngle, 0.001, 360.0 ) ) );
+            TopoDS_Shape cylinderShape = cylinderMaker.Solid();
 
             // A negative height moves the solid down by the height
             if ( Height < 0 )
@@ -118,7 +119,7 @@ public sealed class Frustum : Shape
             try
             {
                 // tR may be 0, which closes the top to an apex.
-                var makeAPI = angleParam.HasValue 
+                using var makeAPI = angleParam.HasValue 
                     ? new BRepPrimAPI_MakeCone( bR, tR, h, angleParam.Value )
                     : new BRepPrimAPI_MakeCone( bR, tR, h );
 
