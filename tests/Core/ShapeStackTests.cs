@@ -98,4 +98,12 @@ public class ShapeStackTests
         Assert.True(model.UndoHandler.Redo());
         Assert.Equal(20, ((Rectangle)body.Shape.Predecessor).DimensionX, 6);
     }
+
+    /// <summary>A group of plain shapes needs no per-child processing, so its own fill covers them all.</summary>
+    [Fact]
+    public void GroupOfPlainShapesHasNoChildPostprocessing()
+    {
+        var group = new Group2D { Children = [new Group2D.ChildEntry { Shape = new Rectangle() }] };
+        Assert.False(group.HasNativeChildPostprocessing());
+    }
 }

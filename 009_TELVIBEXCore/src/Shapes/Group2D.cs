@@ -1019,8 +1019,9 @@ namespace TELVIBEX.Core.Shapes
                 }
                 // Shapes driven by anything other than a body link need their own processing.
                 if (shape.Predecessor is not BodyShapeOperand &&
-                    (shape is not ModifierBase2D modifier ||
-                        modifier.Operands?.Any(operand => operand is BodyShapeOperand) != true))
+                    (shape is ModifierBase2D modifier
+                        ? modifier.Operands?.Any(operand => operand is BodyShapeOperand) != true
+                        : shape.Predecessor != null))
                     return true;
                 if (shape is MatrixArrayShape matrix && matrix.SourceShape != null)
                     pending.Push(matrix.SourceShape);
@@ -1776,7 +1777,7 @@ namespace TELVIBEX.Core.Shapes
             var brep = entry.Shape?.GetBRep();
             if (brep != null && !brep.IsNull())
             {
-                Bnd_Box box = new Bnd_Box();
+                using Bnd_Box box = new Bnd_Box();
                 BRepBndLib.Add(brep, box);
                 if (!box.IsVoid())
                 {
