@@ -8,6 +8,7 @@ using OpenCvSharp;
 using System.IO;
 
 using System.Buffers;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -2002,7 +2003,7 @@ public partial class ImageGeneratedShape : Shape2D, IEngravable, IResizableShape
             double varBetween = (double)wB * wF * diff * diff;
             if(varBetween > maxVar) {
                 maxVar = varBetween;
-                best = t;
+                best = t + 1;
             }
         }
         return best;
@@ -2378,7 +2379,13 @@ public partial class ImageGeneratedShape : Shape2D, IEngravable, IResizableShape
         string cacheKey = ImagePath + "|" +
             PhysicalWidth.ToString("F4") + "|" + PhysicalHeight.ToString("F4") + "|" +
             Dpi.ToString("F2") + "|" + MaxResolution + "|" +
-            SkewAngle.ToString("F4") + "|" + SkewAngleY.ToString("F4");
+            SkewAngle.ToString("F4") + "|" + SkewAngleY.ToString("F4") + "|" +
+            File.GetLastWriteTimeUtc(ImagePath).Ticks + "|" + new FileInfo(ImagePath).Length + "|" +
+            Invert + "|" + Brightness.ToString("R") + "|" + Contrast.ToString("R") + "|" +
+            Hue.ToString("R") + "|" + Saturation.ToString("R") + "|" + Gamma.ToString("R") + "|" +
+            Exposure.ToString("R") + "|" + Threshold + "|" + ColorLevels + "|" + UseDithering + "|" +
+            EffectType + "|" + EffectIntensity.ToString("R") + "|" +
+            (EffectParams == null ? "" : string.Join(";", EffectParams.Select(e => e == null ? "" : e.EffectType + ":" + e.Intensity + ":" + e.IsEnabled)));
         if(_CachedEngravingBRep != null && _CachedEngravingKey == cacheKey) {
             return _CachedEngravingBRep;
         }
