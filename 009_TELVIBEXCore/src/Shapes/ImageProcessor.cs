@@ -209,7 +209,20 @@ namespace TELVIBEX.Core.Shapes
                 {
                     // For 8-bit images OpenCV stores hue as degrees divided by two (0..179), hence
                     // Hue / 2.0.
-                    if (Math.Abs(p.Hue) > 0.1) channels[0].ConvertTo(channels[0], -1, 1, p.Hue / 2.0);
+                    if (Math.Abs(p.Hue) > 0.1)
+                    {
+                        // A table rotates the hue so it wraps at 180.
+                        var hueLut = new byte[256];
+                        for (int i = 0; i < 256; i++)
+                        {
+                            double h = (i + p.Hue / 2.0) % 180.0;
+                            if (h < 0) h += 180.0;
+                            hueLut[i] = (byte)((int)Math.Round(h) % 180);
+                        }
+                        using var hueMat = new Mat(1, 256, MatType.CV_8UC1);
+                        System.Runtime.InteropServices.Marshal.Copy(hueLut, 0, hueMat.Data, hueLut.Length);
+                        Cv2.LUT(channels[0], hueMat, channels[0]);
+                    }
                     if (Math.Abs(p.Saturation - 1.0) > 0.01) channels[1].ConvertTo(channels[1], -1, p.Saturation, 0);
                     Cv2.Merge(channels, hsv);
                     Cv2.CvtColor(hsv, img, ColorConversionCodes.HSV2BGR);
@@ -410,7 +423,7 @@ namespace TELVIBEX.Core.Shapes
                         // stops once erosion leaves no non-zero pixels.
                         do
                         {
-                            Cv2.Erode(img, eroded, element);
+                            Cv2.Erode(img, eroded, element, borderType: BorderTypes.Constant, borderValue: Scalar.All(0));
                             Cv2.Dilate(eroded, temp, element);
                             Cv2.Subtract(img, temp, temp);
                             Cv2.BitwiseOr(skel, temp, skel);
@@ -457,11 +470,11 @@ namespace TELVIBEX.Core.Shapes
                         break;
                     }
                 case ImageEffectType.Art_Noise:
-                    using (var noise = new Mat(img.Size(), img.Type()))
+                    using (var noise = new Mat(img.Size(), MatType.CV_16SC(img.Channels())))
                     {
-                        // The noise Mat has the image's own type, with sigma intensity * 5.
+                        // The noise Mat is signed 16-bit with the image's channel count, with sigma intensity * 5.
                         Cv2.Randn(noise, Scalar.All(0), Scalar.All(intensity * 5));
-                        Cv2.Add(img, noise, img);
+                        Cv2.Add(img, noise, img, null, img.Depth());
                     }
                     break;
                 case ImageEffectType.Art_Fence:
@@ -496,6 +509,7 @@ namespace TELVIBEX.Core.Shapes
                     {
                         // The noise is 8-bit three-channel, and the weighted sum needs the image
                         // to match that type.
+                        if (img.Channels() == 1) Cv2.CvtColor(img, img, ColorConversionCodes.GRAY2BGR);
                         using var noise = new Mat(img.Size(), MatType.CV_8UC3);
                         Cv2.Randn(noise, Scalar.All(200), Scalar.All(30));
                         Cv2.Blur(noise, noise, new Size(3, 3));
@@ -504,6 +518,7 @@ namespace TELVIBEX.Core.Shapes
                     }
                 case ImageEffectType.Art_EdgeEnhance:
                     {
+                        if (img.Channels() == 1) Cv2.CvtColor(img, img, ColorConversionCodes.GRAY2BGR);
                         using var enhanced = new Mat();
                         // Sigma_s is intensity * 5 and sigma_r is 0.15.
                         Cv2.DetailEnhance(img, enhanced, (float)intensity * 5.0f, 0.15f);
