@@ -66,4 +66,23 @@ public class ContourOffsetTests
         var lines = OffsetAlgorithm2D.OffsetPolylines(new[] { Square, hole }, -1, roundCorners: false);
         Assert.Equal(32 + 24, Length(lines), 3);
     }
+
+    /// <summary>
+    /// An unclamped uniform cubic (knots 0 to 7, each once) runs from knot 3 to knot 4: its points
+    /// (0,0), (1,3), (2,3), (3,0) give a curve from (1, 2.5) to (2, 2.5) through (1.5, 2.875).
+    /// </summary>
+    [Fact]
+    public void UnclampedBSplineIsFlattenedAlongItsCurve()
+    {
+        var spline = new Boolean2DTool.BSplineSegment
+        {
+            Degree = 3, StartPoint = new Pnt2d(1, 2.5), EndPoint = new Pnt2d(2, 2.5),
+            ControlPoints = { new(0, 0), new(1, 3), new(2, 3), new(3, 0) },
+            Knots = { 0, 1, 2, 3, 4, 5, 6, 7 }, Multiplicities = { 1, 1, 1, 1, 1, 1, 1, 1 },
+        };
+        var path = new Boolean2DTool.CurvePath();
+        path.Segments.Add(spline);
+        var points = Assert.Single(ManagedCurveTessellator.Build([path], requireTolerance: true));
+        Assert.Contains(points, p => p.Distance(new Pnt2d(1.5, 2.875)) < 1e-9);
+    }
 }

@@ -736,12 +736,20 @@ internal static class ManagedCurveTessellator
         }
 
         var knotVector = new List<double>(expandedKnots);
-        // Each interior distinct knot is raised to multiplicity degree, which makes every
-        // non-empty knot interval an independent Bézier span. End knots are left as they are.
+        double domainStart = expandedKnots[degree];
+        double domainEnd = expandedKnots[controlPoints.Count];
+        // Each interior distinct knot within the parameter domain, domain ends included, is raised
+        // to multiplicity degree, which makes every non-empty knot interval an independent Bézier
+        // span. Knots outside the domain are left as they are.
         // Example: a cubic with an interior knot of multiplicity 1 needs two insertions.
         for (int knotIndex = 1; knotIndex < distinctKnots.Count - 1; knotIndex++)
         {
             double knot = distinctKnots[knotIndex];
+            if (knot < domainStart || knot > domainEnd)
+            {
+                continue;
+            }
+
             // Exact equality holds because every knot value is copied from the same input knot
             // list.
             int existingMultiplicity = CountKnot(knotVector, knot);
@@ -807,10 +815,10 @@ internal static class ManagedCurveTessellator
         }
 
         // Finds the span with u_span ≤ knot < u_span+1. For a knot already present this is the
-        // last index of its run. A knot at or beyond the final interval is not found, and the
-        // insertion fails.
+        // last index of its run. A knot below u_degree or at or beyond the last knot is not found,
+        // and the insertion fails.
         int span = -1;
-        for (int i = degree; i <= lastControlIndex; i++)
+        for (int i = degree; i < lastKnotIndex; i++)
         {
             if (knot >= knotVector[i] && knot < knotVector[i + 1])
             {
