@@ -493,12 +493,25 @@ namespace TELVIBEX.Core.Shapes
         public bool KeepAspectRatio => false;
 
         /// <summary>
-        /// Always reports the local origin, whatever the mirror or skew.
+        /// Reports the minimum of the mapped geometry, or the local origin when there is none.
         /// </summary>
         public void GetBoundingBoxMin(out double minX, out double minY)
         {
-            minX = 0;
-            minY = 0;
+            minX = double.MaxValue;
+            minY = double.MaxValue;
+            foreach (Pnt2d[] segment in GetDisplayPolylines())
+            {
+                foreach (Pnt2d p in segment)
+                {
+                    if (p.X < minX) minX = p.X;
+                    if (p.Y < minY) minY = p.Y;
+                }
+            }
+            if (minX == double.MaxValue || minY == double.MaxValue)
+            {
+                minX = 0;
+                minY = 0;
+            }
         }
 
         public void FlipX()
