@@ -162,7 +162,8 @@ namespace TELVIBEX.Core.Shapes
 			{
 				return;
 			}
-			if( !this.CanRegenerateArchivedFill( previous.ArchivedProjection ) )
+			if( previous.ArchivedProjection != null &&
+				!this.CanRegenerateArchivedFill( previous.ArchivedProjection ) )
 			{
 				throw new SurfaceMappingException( "原档的旧填充无法随图案重建，请先套用填充，再套用投影或包裹。" );
 			}
@@ -3123,9 +3124,10 @@ continue;
 							builder.Add( resultCompound, newChild );
 						}
 					}
-					catch( Exception )
+					catch( Exception ex )
 					{
-						// 继续处理下一个子形状
+						// 子形状变换失败时整体报错，不静默丢弃
+						throw new InvalidOperationException( "Could not apply scale or skew to a compound child.", ex );
 					}
 					it.Next();
 				}
@@ -3147,14 +3149,16 @@ continue;
 					{
 						var child = it.Value();
 						var newEdge = TransformShapeByPoles( child, transform );
-						if( newEdge != null )
+						if( newEdge == null )
 						{
-							builder.Add( newWire, newEdge );
+							throw new InvalidOperationException( "Could not apply scale or skew to a wire edge." );
 						}
+						builder.Add( newWire, newEdge );
 					}
-					catch( Exception )
+					catch( Exception ex )
 					{
-						// 忽略并继续处理下一条边
+						// 边变换失败时整条 wire 报错，不返回断开的 wire
+						throw new InvalidOperationException( "Could not apply scale or skew to a wire edge.", ex );
 					}
 					it.Next();
 				}
@@ -3564,7 +3568,7 @@ continue;
 		{
 			var result = new List<Boolean2DTool.CurvePath>();
 			var editablePaths = this._CompactPolylinePaths
-				.Where( path => GetCompactSegmentCount( path ) > 0 )
+				.Where( path => GetCompactSegmentCount( path ) > 0 && BuildCompactPolyline( path, 1 ) != null )
 				.ToList();
 			var polylines = this.BuildCompactPolylines( usePreview );
 			int canonicalCount = Math.Min( editablePaths.Count, polylines.Count );
