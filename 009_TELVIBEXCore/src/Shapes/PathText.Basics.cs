@@ -406,6 +406,7 @@ namespace TELVIBEX.Core.Shapes
                     _ScaleX = value;
                     Invalidate();
                     RaisePropertyChanged(nameof(ScaleX));
+                    RaisePropertyChanged(nameof(IsMirrored));
                 }
             }
         }
@@ -424,6 +425,7 @@ namespace TELVIBEX.Core.Shapes
                     _ScaleY = value;
                     Invalidate();
                     RaisePropertyChanged(nameof(ScaleY));
+                    RaisePropertyChanged(nameof(IsFlippedY));
                 }
             }
         }
