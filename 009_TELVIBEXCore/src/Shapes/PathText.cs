@@ -63,7 +63,8 @@ namespace TELVIBEX.Core.Shapes
                 OpenPosition = PathTextOpenPosition.Left,
                 ClosedPosition = PathTextClosedPosition.Start,
                 TextContent = text,
-                FontType = TextFontType.DoubleLine_TTF
+                FontType = TextFontType.DoubleLine_TTF,
+                _AttachAndHidePath = hideOriginalPath
             };
 
             if (pathOperand != null)
