@@ -19,10 +19,10 @@ internal readonly record struct PlanarDrawingTransform(
         var moved = linear.TransformVector(oldOrigin.X - anchor.X, oldOrigin.Y - anchor.Y);
         var newOrigin = new Pnt(anchor.X + moved.X, anchor.Y + moved.Y, oldOrigin.Z);
         var oldLocalOrigin = oldOrigin;
-        // The axes run from the origin to the images of the unit points, so they carry the body's
-        // rotation and any scale in its transformation.
-        Vec xAxis = new Vec(oldLocalOrigin, new Pnt(1, 0, 0).Transformed(absolute));
-        Vec yAxis = new Vec(oldLocalOrigin, new Pnt(0, 1, 0).Transformed(absolute));
+        // The axes run from the origin to the images of the unit points and are normalized, so
+        // they carry the body's rotation but not the scale in its transformation.
+        Vec xAxis = new Vec(oldLocalOrigin, new Pnt(1, 0, 0).Transformed(absolute)).Normalized();
+        Vec yAxis = new Vec(oldLocalOrigin, new Pnt(0, 1, 0).Transformed(absolute)).Normalized();
         var oldBodyRotation = body.Rotation;
         var mappedXAxis = Map(xAxis);
         var mappedYAxis = Map(yAxis);
