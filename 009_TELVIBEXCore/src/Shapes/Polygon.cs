@@ -65,7 +65,7 @@ namespace TELVIBEX.Core.Shapes
         public TELVIBEX.Occt.Pnt2d Point0
         {
             get => _Point0;
-            set { if (_Point0.Distance(value) > 1e-07) { SaveUndo(nameof(Point0)); _Point0 = value; Invalidate(); RaisePropertyChanged(nameof(Point0)); RaisePropertyChanged(nameof(DimensionX)); RaisePropertyChanged(nameof(DimensionY)); } }
+            set { if (_IsRestoringGeometry ? _Point0.X != value.X || _Point0.Y != value.Y : _Point0.Distance(value) > 1e-07) { _SaveGeometryPropertyUndo(nameof(Point0)); _Point0 = value; Invalidate(); _RaiseGeometryPropertyChanged(nameof(Point0)); _RaiseGeometryPropertyChanged(nameof(DimensionX)); _RaiseGeometryPropertyChanged(nameof(DimensionY)); } }
         }
         [SerializeMember]
         public TELVIBEX.Occt.Pnt2d Point1
