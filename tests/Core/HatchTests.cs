@@ -66,4 +66,21 @@ public class HatchTests
         Assert.Equal(new[] { 2.5, 3.5, 4.5, 5.5, 6.5, 7.5 }, rows.Select(s => Math.Round(s[0].Y, 6)).Order());
         Assert.All(rows, s => Assert.Equal(6, Math.Abs(s[1].X - s[0].X), 6));
     }
+
+    /// <summary>
+    /// Two passes 90° apart: the first pass runs at the start angle, the second turned by the
+    /// increment, so the square gets ten rows and ten columns.
+    /// </summary>
+    [Fact]
+    public void EachPassIsTurnedByTheIncrementAngle()
+    {
+        var config = Fill(1);
+        config.HatchCount = 2;
+        config.IncrementAngle = 90;
+
+        var segments = PreciseHatchAlgorithm.GenerateSegments([Square(0, 10)], config).ToList();
+
+        Assert.Equal(10, segments.Count(Horizontal));
+        Assert.Equal(10, segments.Count(s => Math.Abs(s[0].X - s[1].X) < 1e-9));
+    }
 }

@@ -675,7 +675,7 @@ public partial class PreciseHatchAlgorithm
             var passResults = new List<(Pnt, Pnt)>?[passes];
             Parallel.For(0, passes, p =>
             {
-                double passRad = effectiveStartAngle * (Math.PI / 180.0);
+                double passRad = (effectiveStartAngle + p * config.IncrementAngle) * (Math.PI / 180.0);
                 passResults[p] = ComputeClipperScanlines(boundaryPaths, passRad, config);
             });
             for (int p = 0; p < passes; p++)
@@ -697,7 +697,7 @@ public partial class PreciseHatchAlgorithm
                 var crossResults = new List<(Pnt, Pnt)>?[passes];
                 Parallel.For(0, passes, p =>
                 {
-                    double crossRad = (effectiveStartAngle + 90.0) * (Math.PI / 180.0);
+                    double crossRad = (effectiveStartAngle + p * config.IncrementAngle + 90.0) * (Math.PI / 180.0);
                     crossResults[p] = ComputeClipperScanlines(boundaryPaths, crossRad, config);
                 });
                 for (int p = 0; p < passes; p++)
@@ -812,7 +812,7 @@ public partial class PreciseHatchAlgorithm
             // threads.
             Parallel.For(0, passes, p =>
             {
-                double passRad = effectiveStartAngle * (Math.PI / 180.0);
+                double passRad = (effectiveStartAngle + p * config.IncrementAngle) * (Math.PI / 180.0);
                 newCache.PassAngleRad[p] = passRad;
                 passResults[p] = ComputeClipperScanlines(boundaryPaths, passRad, config, out newCache.PassRows[p], out newCache.PassSpacing[p]);
             });
@@ -835,7 +835,7 @@ public partial class PreciseHatchAlgorithm
                 var crossResults = new List<(Pnt, Pnt)>?[passes];
                 Parallel.For(0, passes, p =>
                 {
-                    double crossRad = (effectiveStartAngle + 90.0) * (Math.PI / 180.0);
+                    double crossRad = (effectiveStartAngle + p * config.IncrementAngle + 90.0) * (Math.PI / 180.0);
                     crossResults[p] = ComputeClipperScanlines(boundaryPaths, crossRad, config);
                 });
                 for (int p = 0; p < passes; p++)
@@ -2180,7 +2180,7 @@ public partial class PreciseHatchAlgorithm
         // === Multi-Pass Cross-Hatch ===
         for (int p = 0; p < passes; p++)
         {
-            double baseAngle = effectiveStartAngle * (Math.PI / 180.0);
+            double baseAngle = (effectiveStartAngle + p * config.IncrementAngle) * (Math.PI / 180.0);
             double crossAngle = baseAngle + (Math.PI / 2.0);
 
             // Primary pass
