@@ -151,11 +151,13 @@ namespace TELVIBEX.Core.Shapes.Primitives
                     while (uMid < mappedStart) uMid += 360.0;
                     while (uMid >= mappedStart + 360.0) uMid -= 360.0;
 
-                    // After normalisation, uMid lies below mappedStart + 360, so this loop adds at
-                    // most one turn.
+                    // After normalisation, uMid lies below mappedStart + 360. A midpoint past the end
+                    // means the arc runs the other way, so it goes from the mapped end to the mapped start.
                     if (uMid > mappedEnd)
                     {
-                        while (mappedEnd < uMid) mappedEnd += 360.0;
+                        double reversedStart = mappedEnd;
+                        mappedEnd = mappedStart + 360.0;
+                        mappedStart = reversedStart;
                     }
 
                     ArcCurve finalSeg = new ArcCurve
