@@ -1699,8 +1699,8 @@ public class BarCode : CodeBase
     {
         if (shape == null) return null;
 
-        double narrowWidth = _GetNarrowWidth(matrix);
-        // The narrow width is signed like _Width, so a negative width applies no shift.
+        double narrowWidth = Math.Abs(_GetNarrowWidth(matrix));
+        // The narrow width is taken as a magnitude, so a negative width shifts like a positive one.
         if (narrowWidth <= 0) return shape;
 
         double topGap = narrowWidth * Math.Max(0, QuietZoneTopRatio);
@@ -1770,8 +1770,8 @@ public class BarCode : CodeBase
                 int runLength = x - runStart;
                 double runUnits = _RunUnits(runLength, isBar, runIndex, firstBarRunIndex, lastBarRunIndex);
 
-                double xStart = currentX * moduleWidth;
-                double runW = runUnits * moduleWidth;
+                double xStart = Math.Min(currentX * moduleWidth, (currentX + runUnits) * moduleWidth);
+                double runW = Math.Abs(runUnits * moduleWidth);
                 currentX += runUnits;
                 runIndex++;
 
