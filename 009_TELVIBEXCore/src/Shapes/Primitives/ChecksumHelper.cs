@@ -120,9 +120,16 @@ namespace TELVIBEX.Core.Shapes.Primitives
             // The odd-position digits are read as one number, doubled, and then summed digit by
             // digit. Example: "1234" gives A = "24" and B = 3 + 1 = 4. Then 48 gives 4 + 8 = 12,
             // and (4 + 12) % 10 = 6, so 4 is appended.
-            int valA = int.Parse(digitsA) * 2;
+            string productStr = "";
+            int carry = 0;
+            for (int i = digitsA.Length - 1; i >= 0; i--)
+            {
+                int doubled = (digitsA[i] - '0') * 2 + carry;
+                productStr = (doubled % 10).ToString() + productStr;
+                carry = doubled / 10;
+            }
+            if (carry > 0) productStr = carry.ToString() + productStr;
             int sumDigitsProductA = 0;
-            string productStr = valA.ToString();
             for (int i = 0; i < productStr.Length; i++)
             {
                 char c = productStr[i];
