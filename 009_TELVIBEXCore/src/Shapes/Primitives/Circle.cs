@@ -74,7 +74,7 @@ public sealed class Circle : Shape2D, IEngravable, IResizableShape, IDisplay2DPr
         get => CenterPoint.X;
         set
         {
-            if (Math.Abs(_CenterPoint.X - value) > 1e-5)
+            if (Math.Abs(_CenterPoint.X - value) > 1e-7)
                 CenterPoint = new Pnt2d(value, _CenterPoint.Y);
         }
     }
