@@ -480,7 +480,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                                     break;
                             }
 
-                            double moduleX = moduleWidth >= 0 ? (c * moduleWidth) : ((c + 1) * moduleWidth);
+                            double moduleX = moduleWidth >= 0 ? (c * moduleWidth) : ((c + runLen) * moduleWidth);
                             var loc = new Trsf();
                             loc.SetTranslation(new Vec(moduleX, moduleY, 0));
 
@@ -535,7 +535,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                     else
                     {
                         rowYCenter = (rowIndex + 0.5) * moduleHeight;
-                        segmentHeight = absH + (rowIndex + 1) * moduleHeight;
+                        segmentHeight = Math.Min(-moduleHeight, absH + rowIndex * moduleHeight);
                     }
 
                     int c = 0;
