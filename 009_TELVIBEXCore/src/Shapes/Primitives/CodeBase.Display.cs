@@ -447,12 +447,13 @@ namespace TELVIBEX.Core.Shapes.Primitives
                     points[i].Y + originY);
             }
             // Centering is always applied; the linear part is skipped when skew and scale are
-            // within these tolerances. The same tolerances appear in
+            // within these tolerances and neither mirror nor flip is set. The same tests appear in
             // CaptureDirectOutlineDisplaySource and must stay equal.
             if (Math.Abs(SkewAngle) <= 1e-5
                 && Math.Abs(SkewAngleY) <= 1e-5
                 && Math.Abs(ScaleX - 1) <= 1e-12
-                && Math.Abs(ScaleY - 1) <= 1e-12)
+                && Math.Abs(ScaleY - 1) <= 1e-12
+                && !IsMirrored && !IsFlippedY)
             {
                 return;
             }
@@ -653,7 +654,8 @@ namespace TELVIBEX.Core.Shapes.Primitives
             // matching sx, kx, ky and sy.
             if (Math.Abs(SkewAngle) > 1e-5 || Math.Abs(SkewAngleY) > 1e-5
                 || Math.Abs(ScaleX - 1) > 1e-12
-                || Math.Abs(ScaleY - 1) > 1e-12)
+                || Math.Abs(ScaleY - 1) > 1e-12
+                || IsMirrored || IsFlippedY)
             {
                 // The anchor is always taken from the geometry here. Supplied anchors are not
                 // used. Subtracting half the frame puts it in centered coordinates.
