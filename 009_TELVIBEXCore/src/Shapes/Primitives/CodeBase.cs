@@ -320,6 +320,7 @@ public abstract partial class CodeBase : Text, IResizableShape, IDisplayPoint2DP
         get { return _QuietZoneTopRatio; }
         set
         {
+            value = Math.Max(0d, value);
             if (_QuietZoneTopRatio != value)
             {
                 SaveUndo(nameof(QuietZoneTopRatio));
@@ -337,6 +338,7 @@ public abstract partial class CodeBase : Text, IResizableShape, IDisplayPoint2DP
         get { return _QuietZoneLeftRatio; }
         set
         {
+            value = Math.Max(0d, value);
             if (_QuietZoneLeftRatio != value)
             {
                 SaveUndo(nameof(QuietZoneLeftRatio));
@@ -353,6 +355,7 @@ public abstract partial class CodeBase : Text, IResizableShape, IDisplayPoint2DP
         get { return _QuietZoneRightRatio; }
         set
         {
+            value = Math.Max(0d, value);
             if (_QuietZoneRightRatio != value)
             {
                 SaveUndo(nameof(QuietZoneRightRatio));
@@ -369,6 +372,7 @@ public abstract partial class CodeBase : Text, IResizableShape, IDisplayPoint2DP
         get { return _QuietZoneBottomRatio; }
         set
         {
+            value = Math.Max(0d, value);
             if (_QuietZoneBottomRatio != value)
             {
                 SaveUndo(nameof(QuietZoneBottomRatio));
