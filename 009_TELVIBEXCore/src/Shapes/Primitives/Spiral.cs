@@ -383,7 +383,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
           return false;
         }
 
-        var builder = new BRep_Builder();
+        using var builder = new BRep_Builder();
         var compound = new TopoDS_Compound();
         builder.MakeCompound(compound);
 
@@ -404,7 +404,8 @@ namespace TELVIBEX.Core.Shapes.Primitives
           if (start.Distance(end) < 1e-7) continue;
           try
           {
-            var edge = new BRepBuilderAPI_MakeEdge(start, end).Edge();
+            using var maker = new BRepBuilderAPI_MakeEdge(start, end);
+            using var edge = maker.Edge();
             builder.Add(compound, edge);
           }
           catch { }
