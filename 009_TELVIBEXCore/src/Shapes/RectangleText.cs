@@ -546,6 +546,8 @@ namespace TELVIBEX.Core.Shapes
                 RaisePropertyChanged(nameof(MarginBottom));
                 changed = true;
             }
+            bool wasCalculating = _CalculatingLayout;
+            _CalculatingLayout = true;
             if (Math.Abs(CharSpacing) > 1e-6)
             {
                 CharSpacing *= factorX;
@@ -558,6 +560,9 @@ namespace TELVIBEX.Core.Shapes
                 RaisePropertyChanged(nameof(TextSpacing));
                 changed = true;
             }
+            _CalculatingLayout = wasCalculating;
+            _LastCharSpacing = CharSpacing;
+            _LastTextSpacing = TextSpacing;
             if (changed)
             {
                 Invalidate();
@@ -684,7 +689,7 @@ namespace TELVIBEX.Core.Shapes
 
             double oldH = Height, oldSH = SingleHeight;
             double oldCharSpacing = CharSpacing, oldTextSpacing = TextSpacing;
-            double oldWS = WidthScale;
+            double oldW = Width, oldWS = WidthScale;
             double oldScaleX = base.ScaleX, oldScaleY = base.ScaleY;
             double oldSkew = base.SkewAngle, oldSkewY = base.SkewAngleY;
             base.ScaleX = 1.0;
@@ -707,6 +712,7 @@ namespace TELVIBEX.Core.Shapes
                 TextSpacing = oldTextSpacing;
                 Height = oldH;
                 SingleHeight = oldSH;
+                Width = oldW;
                 WidthScale = oldWS;
                 base.ScaleX = oldScaleX;
                 base.ScaleY = oldScaleY;
