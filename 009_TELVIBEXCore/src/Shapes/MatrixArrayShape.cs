@@ -238,6 +238,7 @@ public sealed class MatrixArrayShape : ModifierBase2D, IEngravable, IUnitArraySh
         var sourceShape = GetOperandBRepForCopy(0, serialState);
         if (sourceShape == null)
         {
+            serialState?.Restore();
             Messages.Error(TELVIBEX.Resources.Localization.Tr.T("Core_MatrixArrayCannotGetSourceShape"));
             return false;
         }

@@ -300,6 +300,7 @@ public sealed class RingArrayShape : ModifierBase2D, IEngravable, IUnitArrayShap
         var sourceBRep = GetOperandBRepForCopy(0, arraySerialShapes);
         if (sourceBRep == null)
         {
+            arraySerialShapes?.Restore();
             Messages.Error(TELVIBEX.Resources.Localization.Tr.T("Core_RingArrayCannotGetSourceShape"));
             return false;
         }
