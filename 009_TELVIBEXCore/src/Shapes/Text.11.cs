@@ -81,17 +81,17 @@ namespace TELVIBEX.Core.Shapes
                 (this is ArcText arcTextForReverse && arcTextForReverse.ReverseOrder) ||
                 (this is PathText pathTextForReverse && pathTextForReverse.ReverseOrder) ||
                 (_ArcEnabled && _ArcReverse);
+            // Every line ending becomes '\n' so that the single Split('\n') below yields one entry
+            // per line.
+            str = str
+                .Replace("\r\n", "\n")
+                .Replace("\r", "\n");
             if (shouldReverse)
             {
                 char[] ca = str.ToCharArray();
                 Array.Reverse(ca);
                 str = new string(ca);
             }
-            // Every line ending becomes '\n' so that the single Split('\n') below yields one entry
-            // per line.
-            str = str
-                .Replace("\r\n", "\n")
-                .Replace("\r", "\n");
 
             var activePath = pathOverride ?? GetPathAdaptor();
             bool pathMode = activePath != null;
@@ -183,9 +183,9 @@ namespace TELVIBEX.Core.Shapes
                         this,
                         pathParams,
                         curveMetric.TotalLength,
-                        distance => _ArcParamAtLength(
+                        occupied => CalculateStartPathLength(
                             curveMetric,
-                            distance),
+                            occupied),
                         curveSegLenStarts,
                         curveSegLensForFit);
                 }
@@ -195,6 +195,7 @@ namespace TELVIBEX.Core.Shapes
             double curY = 0;
 
             var lines = str.Split('\n');
+            int pathGlyphIndex = 0;
 
             foreach (var line in lines)
             {
@@ -299,10 +300,10 @@ namespace TELVIBEX.Core.Shapes
                     double ty = pathMode || isArcMode ? 0.0 : curY;
                     if (continuousPath != null)
                     {
-                        // glyphIndex has already been incremented, so index − 1 is the current
-                        // glyph.
+                        // pathGlyphIndex counts glyphs across all lines, matching the run built
+                        // over the whole string.
                         var placement = continuousPath.Place(
-                            glyphIndex - 1);
+                            pathGlyphIndex++);
                         arcLenAnchor = placement.Item1;
                         tx = placement.Item2;
                         charW = placement.Item3;
@@ -690,8 +691,8 @@ namespace TELVIBEX.Core.Shapes
                         if (_ArcEnabled)
                         {
                             // Arc text: map onto the arc
-                            var p0 = _ArcTransform(cursorX + rawX0, rawY0);
-                            var p1 = _ArcTransform(cursorX + rawX1, rawY1);
+                            var p0 = _ArcTransform(cursorX + rawX0, cursorY + rawY0);
+                            var p1 = _ArcTransform(cursorX + rawX1, cursorY + rawY1);
                             polylines.Add(new TELVIBEX.Occt.Pnt2d[]
                                 { new TELVIBEX.Occt.Pnt2d(p0.X, p0.Y),
                                   new TELVIBEX.Occt.Pnt2d(p1.X, p1.Y) });

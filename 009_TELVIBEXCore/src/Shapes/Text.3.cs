@@ -286,8 +286,8 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                             Pnt ptA, ptB;
                             if (_ArcEnabled)
                             {
-                                ptA = _ArcTransform(curX + lx1, ly1);
-                                ptB = _ArcTransform(curX + lx2, ly2);
+                                ptA = _ArcTransform(curX + lx1, curY + ly1);
+                                ptB = _ArcTransform(curX + lx2, curY + ly2);
                             }
                             else
                             {

@@ -250,7 +250,8 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
         double totalAdvance = 0;
         double currentY = 0;
 
-        string textContent = GetEffectiveTextContent() ?? "";
+        // "\r\n" is joined first, as the reversal below would turn it into "\n\r" and two breaks.
+        string textContent = (GetEffectiveTextContent() ?? "").Replace("\r\n", "\n");
         // Reversal runs over the whole string before line splitting, so line order is reversed
         // too.
         bool shouldReverseText = this is ArcText arcText && arcText.ReverseOrder ||
