@@ -588,7 +588,8 @@ namespace TELVIBEX.Core.Shapes
         // stays fixed. The composite is T(+c)·G·T(-c). A 15° X skew gives tan ≈ 0.268, so a point
         // 10 above the pivot shifts 2.68 in X.
         if (Math.Abs(_SkewAngle) > 1e-5 || Math.Abs(_SkewAngleY) > 1e-5 ||
-          Math.Abs(_ScaleX - 1) > 1e-12 || Math.Abs(_ScaleY - 1) > 1e-12)
+          Math.Abs(_ScaleX - 1) > 1e-12 || Math.Abs(_ScaleY - 1) > 1e-12 ||
+          _IsMirrored || _IsFlippedY)
         {
           double rotCx = 0.0, rotCy = 0.0;
           if (!finalBox.IsVoid())
