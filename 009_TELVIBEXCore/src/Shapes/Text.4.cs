@@ -315,9 +315,9 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                             IxMilia.Shx.ShxFont font = isEn ? fontEn : fontCn;
                             (double advance, _) = GetOrBuildGlyph(font, ch);
 
-                            // Path mode measures side bearings with the English X scale for every
-                            // glyph, unlike straight text.
-                            double visualBearingScale = baseScaleX_En;
+                            // Side bearings are measured with each glyph's own X scale, as for
+                            // straight text.
+                            double visualBearingScale = isEn ? baseScaleX_En : baseScaleX_Cn;
                             var visualBounds = GetGlyphHorizontalBounds(
                                 ch,
                                 0.0,
@@ -361,19 +361,18 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
         GlyphCurveRun curveRun = null;
         if (globalMetrics != null)
         {
-            // Lengths are wrapped first, so positions past the end of a closed curve continue from
-            // its start.
+            // The run starts where the path layout places a run of its fitted width.
             curveRun = new GlyphCurveRun(
                 this,
                 globalMetrics,
                 curveMetric.TotalLength,
-                length => curveMetric.GetLengthAtParameter(
-                    curveMetric.WrapLength(length)),
+                occupied => CalculateStartPathLength(curveMetric, occupied),
                 segStarts,
                 segEnds);
         }
 
         string[] lines = normalizedTextContent.Split('\n');
+        int curveRunIndex = 0;
         currentY = 0;
 
         foreach (var line in lines)
@@ -537,7 +536,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
 
                 if (curveRun != null)
                 {
-                    (currentPathLength, glyphX, effectAdvance) = curveRun.Place(globalIndex);
+                    (currentPathLength, glyphX, effectAdvance) = curveRun.Place(curveRunIndex);
                 }
 
                 var glyphGeometry = cacheData.Item2;
@@ -665,6 +664,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                 }
 
                 globalIndex++;
+                curveRunIndex++;
             }
 
             // A text-cell underline is drawn as a separate edge so that it does
