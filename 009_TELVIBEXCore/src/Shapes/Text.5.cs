@@ -349,7 +349,7 @@ namespace TELVIBEX.Core.Shapes
 
                 double cursorXCurve = 0;
                 double cursorYCurve = 0;
-                double lineAdvCurve = GetLineAdvanceMm(_Height, _LineSpacing * 0.05);
+                double lineAdvCurve = GetLineAdvanceMm(h, _LineSpacing * 0.05);
                 double tanItCurve = Math.Tan(_ItalicAngle * Math.PI / 180.0);
 
                 // Carriage returns are dropped so "\r\n" splits as one break; empty lines still
