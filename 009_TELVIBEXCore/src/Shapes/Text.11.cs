@@ -381,7 +381,9 @@ namespace TELVIBEX.Core.Shapes
                         // and a shift of about −0.20.
                         double uy = curY - _SingleHeight * underlineOffset;
                         double underlineShearShift = -_SingleHeight * underlineOffset * shearFactor;
-                        polylines.Add(new TELVIBEX.Occt.Pnt2d[]
+                        polylines.Add(isArcMode
+                            ? _ArcUnderline(offsetX + underlineShearShift, lineEndActual + underlineShearShift, uy)
+                            : new TELVIBEX.Occt.Pnt2d[]
                         {
                             new TELVIBEX.Occt.Pnt2d(offsetX + underlineShearShift, uy),
                             new TELVIBEX.Occt.Pnt2d(lineEndActual + underlineShearShift, uy)

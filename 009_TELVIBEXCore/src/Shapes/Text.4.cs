@@ -689,11 +689,15 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                     // about 0.40 to the left.
                     double lineY = currentY - _SingleHeight * 0.15;
                     double lineShear = -_SingleHeight * 0.15 * shearFactor;
-                    TopoDS_Edge underline = new BRepBuilderAPI_MakeEdge(
-                            new TELVIBEX.Occt.Pnt(unjustifiedWidth + lineShear, lineY, 0),
-                            new TELVIBEX.Occt.Pnt(underlineEnd + lineShear, lineY, 0))
-                        .Edge();
-                    builder.Add(result, underline);
+                    // On an arc the underline is bent like the glyphs, one edge per step.
+                    TELVIBEX.Occt.Pnt2d[] underline = _ArcEnabled
+                        ? _ArcUnderline(unjustifiedWidth + lineShear, underlineEnd + lineShear, lineY)
+                        : [new(unjustifiedWidth + lineShear, lineY), new(underlineEnd + lineShear, lineY)];
+                    for (int i = 1; i < underline.Length; i++)
+                        builder.Add(result, new BRepBuilderAPI_MakeEdge(
+                                new TELVIBEX.Occt.Pnt(underline[i - 1].X, underline[i - 1].Y, 0),
+                                new TELVIBEX.Occt.Pnt(underline[i].X, underline[i].Y, 0))
+                            .Edge());
                 }
             }
 

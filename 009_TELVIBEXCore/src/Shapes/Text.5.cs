@@ -577,11 +577,16 @@ namespace TELVIBEX.Core.Shapes
                             
                             // Anchor on deltaXCurve (the line start), so the underline
                             // spans the line from its own start.
-                            var pt1Curve = new Pnt(deltaXCurve + deltaTanItCurve, underlineYCurve, 0);
-                            var pt2Curve = new Pnt(lineWidthVal + deltaTanItCurve, underlineYCurve, 0);
-                            var linUnderlineCurve = new BRepBuilderAPI_MakeEdge(pt1Curve, pt2Curve).Edge();
-                            var wireUnderlineCurve = new BRepBuilderAPI_MakeWire(linUnderlineCurve).Wire();
-                            builder.Add(rawCompound, wireUnderlineCurve);
+                            // On an arc the underline is bent like the glyphs, one edge per step.
+                            TELVIBEX.Occt.Pnt2d[] underlineCurve = _ArcEnabled
+                                ? _ArcUnderline(deltaXCurve + deltaTanItCurve, lineWidthVal + deltaTanItCurve, underlineYCurve)
+                                : [new(deltaXCurve + deltaTanItCurve, underlineYCurve), new(lineWidthVal + deltaTanItCurve, underlineYCurve)];
+                            var wireUnderlineCurve = new BRepBuilderAPI_MakeWire();
+                            for (int i = 1; i < underlineCurve.Length; i++)
+                                wireUnderlineCurve.Add(new BRepBuilderAPI_MakeEdge(
+                                    new Pnt(underlineCurve[i - 1].X, underlineCurve[i - 1].Y, 0),
+                                    new Pnt(underlineCurve[i].X, underlineCurve[i].Y, 0)).Edge());
+                            builder.Add(rawCompound, wireUnderlineCurve.Wire());
                         }
                     }
                     // Every line, empty ones included, moves the cursor down one line advance.

@@ -182,13 +182,31 @@ namespace TELVIBEX.Core.Shapes
                     // of 5 puts it 0.75 below.
                     double runWidth = align.Origin + geometry.Width + (geometry.Glyphs.Length - 1) * align.SpacingDelta;
                     double y = cursorY - height * 0.15;
-                    paths.Add([new Pnt2d(align.Origin, y), new Pnt2d(runWidth, y)]);
+                    paths.Add(_ArcEnabled ? _ArcUnderline(align.Origin, runWidth, y)
+                        : [new Pnt2d(align.Origin, y), new Pnt2d(runWidth, y)]);
                 }
                 // Lines advance downward, so y decreases.
                 cursorY -= GetLineAdvanceMm(height, _LineSpacing);
             }
             _CurArcCursorScale = 1.0;
             return paths;
+        }
+
+        /// <summary>
+        /// An underline from x0 to x1 at height y, bent onto the arc like the glyphs above it, with
+        /// a point at every degree of turn. The arc cursor scale of the current line applies.
+        /// </summary>
+        private Pnt2d[] _ArcUnderline(double x0, double x1, double y)
+        {
+            double radius = _ArcDiameter * 0.5 < 1e-6 ? 1.0 : _ArcDiameter * 0.5;
+            int steps = Math.Max(1, (int)Math.Ceiling(Math.Abs(x1 - x0) * _CurArcCursorScale / radius * 180.0 / Math.PI));
+            var points = new Pnt2d[steps + 1];
+            for (int i = 0; i <= steps; i++)
+            {
+                var a = _ArcTransform(x0 + (x1 - x0) * i / steps, y);
+                points[i] = new Pnt2d(a.X, a.Y);
+            }
+            return points;
         }
 
         private bool MakeSpacedJsf(Shape.MakeFlags flags)
