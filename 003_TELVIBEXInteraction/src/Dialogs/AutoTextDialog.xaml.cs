@@ -2002,7 +2002,7 @@ namespace TELVIBEX.Interaction.Dialogs
                 // ── Date ──
                 "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy年M月d日", "yyyy年M月d日 dddd",
                 "dddd, dd MMMM yyyy", "yyMMdd", "HHmmss", "o",
-                "MM/dd/yy", "MM/dd/yyyy", "dd-ddd-yyyy", "ddd-dd",
+                "MM/dd/yy", "MM/dd/yyyy", "dd-MMM-yyyy", "ddd-dd",
                 "%Y/%M/%D", "%H:%N:%S"
             };
             var list = new List<AutoTextPresetItem>

@@ -24,7 +24,7 @@ public static class TimeFormatRegistry
         "HH:mm:ss", "hh:mm:ss tt", "hh:mm:ss t", "hh:mm t",
         "HH:mm", "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy年M月d日",
         "yyyy年M月d日 dddd", "dddd, dd MMMM yyyy", "yyMMdd", "HHmmss",
-        "o", "MM/dd/yy", "MM/dd/yyyy", "dd-ddd-yyyy", "ddd-dd",
+        "o", "MM/dd/yy", "MM/dd/yyyy", "dd-MMM-yyyy", "ddd-dd",
     ];
 
     /// <summary>
