@@ -553,7 +553,8 @@ namespace TELVIBEX.Core.Shapes
             while (explorer.More())
             {
                 var curve = new BRepAdaptor_Curve(explorer.Current());
-                Pnt p = curve.Value(curve.FirstParameter());
+                bool reversed = explorer.Current().Orientation() == TopAbs_Orientation.TopAbs_REVERSED;
+                Pnt p = curve.Value(reversed ? curve.LastParameter() : curve.FirstParameter());
                 points.Add(new Pnt2d(p.X, p.Y));
                 explorer.Next();
             }
