@@ -49,4 +49,12 @@ public class ShapeDocumentTests
             Directory.Delete(folder, true);
         }
     }
+
+    /// <summary>A vector shape of one horizontal line is as wide as the line.</summary>
+    [Fact]
+    public void AHorizontalVectorLineKeepsItsWidth()
+    {
+        var shape = VectorShape.Create([(new TELVIBEX.Occt.Pnt2d(10, 5), new TELVIBEX.Occt.Pnt2d(60, 5))], null, null);
+        Assert.Equal(50, shape.Width, 6);
+    }
 }

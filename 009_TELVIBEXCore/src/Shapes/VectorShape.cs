@@ -458,10 +458,9 @@ public class VectorShape : Shape2D, IResizableShape, IEngravable, IDisplay2DProv
             if (e.Center.Y + rad > maxY) maxY = e.Center.Y + rad;
         }
 
-        // This fallback also fires when the shape has extent in only one direction, such as a
-        // single horizontal line (minY == maxY). BaseMinX and BaseMinY are then reset to 0 as
-        // well.
-        if (minX >= maxX || minY >= maxY)
+        // This fallback fires only when there is no geometry at all. An axis without extent, such
+        // as a single horizontal line (minY == maxY), keeps its minimum and gets a base size of 1.
+        if (minX > maxX || minY > maxY)
         {
             // Empty shape — keep a minimum 1x1.
             BaseMinX = 0; BaseMinY = 0;
@@ -471,8 +470,8 @@ public class VectorShape : Shape2D, IResizableShape, IEngravable, IDisplay2DProv
 
         BaseMinX = minX;
         BaseMinY = minY;
-        BaseWidth = maxX - minX;
-        BaseHeight = maxY - minY;
+        BaseWidth = maxX > minX ? maxX - minX : 1;
+        BaseHeight = maxY > minY ? maxY - minY : 1;
     }
 
     // ── Geometry Build ────────────────────────────────────────────────────────
