@@ -19,14 +19,15 @@ internal sealed class PrimitiveModelScale
     internal Trsf Pose { get; }
 
     internal static bool Supports(Shape shape) => shape is Box or Cylinder or Cone or Sphere;
-    internal static bool RetainsParameters(Shape shape, double x, double y, double z)
+    internal static bool RetainsParameters(Shape shape, double x, double y, double z) => RetainsParameters(shape, null, x, y, z);
+    private static bool RetainsParameters(Shape shape, IReadOnlyDictionary<string, double>? sizes, double x, double y, double z)
     {
         if (!Supports(shape)) return false;
         // A sphere has one radius, so it only accepts a uniform factor.
         if (shape is Sphere && (x != y || x != z)) return false;
         // Cylinder and cone radii scale by x alone, so x and y must match.
         if ((shape is Cylinder or Cone) && x != y) return false;
-        Dictionary<string, double> values = ScaleValues(shape, ((IPrimitiveSizeFields)shape).ReadSizes(), x, y, z);
+        Dictionary<string, double> values = ScaleValues(shape, sizes ?? ((IPrimitiveSizeFields)shape).ReadSizes(), x, y, z);
         // A zero factor, or a product that overflows to infinity, makes this scale impossible to
         // express through size values.
         if (values.Values.Any(v => !double.IsFinite(v) || v == 0)) return false;
@@ -65,7 +66,7 @@ internal sealed class PrimitiveModelScale
                     && Body.Rotation.IsEqual(Rotation)));
         }
     }
-    internal bool RetainsParameters(double x, double y, double z) => RetainsParameters(_clone, x, y, z);
+    internal bool RetainsParameters(double x, double y, double z) => RetainsParameters(_clone, _before, x, y, z);
     internal Shape PrepareParameters(double x, double y, double z)
     {
         // Scales from the captured sizes rather than the clone's current ones, so repeated calls
