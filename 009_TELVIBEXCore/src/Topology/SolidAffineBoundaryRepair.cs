@@ -71,7 +71,8 @@ internal static class SolidAffineBoundaryRepair
                 if (pcurve is null) continue;
                 try
                 {
-                    TopoDS_Edge changedEdge = transform.ModifiedShape(edge).ToEdge();
+                    using var changedEdgeShape = transform.ModifiedShape(edge);
+                    TopoDS_Edge changedEdge = changedEdgeShape.ToEdge();
                     try
                     {
                         builder.UpdateEdge(changedEdge, pcurve, changedFace,
