@@ -25,6 +25,14 @@ internal sealed class WorkspacePageUndoAction : UndoAction
         InstanceGuid = _Owner.Guid;
     }
 
+    private WorkspacePageUndoAction(Workspace workspace, WorkingContext gridContext, Model owner, Guid instanceGuid)
+    {
+        Workspace = workspace;
+        GridContext = gridContext;
+        _Owner = owner;
+        InstanceGuid = instanceGuid;
+    }
+
     internal Workspace Workspace { get; }
     internal WorkingContext GridContext { get; }
     internal bool HasChanges => _Before.Count > 0;
@@ -74,7 +82,7 @@ internal sealed class WorkspacePageUndoAction : UndoAction
 
     internal WorkspacePageUndoAction CopyForIndependentCommit()
     {
-        WorkspacePageUndoAction copy = new(Workspace, GridContext);
+        WorkspacePageUndoAction copy = new(Workspace, GridContext, _Owner, InstanceGuid);
         foreach (KeyValuePair<WorkspacePageField, object?> item in _Before)
         {
             copy._Before.Add(item.Key, item.Value);
