@@ -13,13 +13,14 @@ public class XYStageTests
     private sealed class RecordingCard : IXYMotionCard
     {
         public int X, Y;
+        public bool Stuck; // moves are taken but never carried out, and no position signal comes
         public bool IsSimulated => true;
         public bool IsAnyAxisMoving => false;
         public bool IsDigitalInputActive(int ioIndex) => false;
         public void ConfigureAxisSignals(XYAxis axis, int l, int h, int i, int p, int s) { }
         public void SetEncoderOffset(XYAxis axis, int offsetPulses) { }
         public Task MoveAxisRelativeAsync(XYAxis axis, int pulses, CancellationToken ct = default) => MoveAxisAbsoluteAsync(axis, Get(axis) + pulses, ct);
-        public Task MoveAxisAbsoluteAsync(XYAxis axis, int pulses, CancellationToken ct = default) { if (axis == XYAxis.X) X = pulses; else Y = pulses; return Task.CompletedTask; }
+        public Task MoveAxisAbsoluteAsync(XYAxis axis, int pulses, CancellationToken ct = default) { if (Stuck) return Task.CompletedTask; if (axis == XYAxis.X) X = pulses; else Y = pulses; return Task.CompletedTask; }
         public Task MoveXYAbsoluteAsync(int xPulses, int yPulses, CancellationToken ct = default) { X = xPulses; Y = yPulses; return Task.CompletedTask; }
         public bool IsMoving(XYAxis axis) => false;
         public void Stop(XYAxis axis) { }
@@ -32,7 +33,7 @@ public class XYStageTests
         public bool IsHomeSwitchActive(XYAxis axis) => false;
         public bool IsPositiveLimitActive(XYAxis axis) => false;
         public bool IsNegativeLimitActive(XYAxis axis) => false;
-        public bool IsPositionReached(XYAxis axis) => true;
+        public bool IsPositionReached(XYAxis axis) => !Stuck;
         public bool IsIndexActive(XYAxis axis) => false;
         private int Get(XYAxis axis) => axis == XYAxis.X ? X : Y;
     }
@@ -57,6 +58,20 @@ public class XYStageTests
         {
             File.Delete(table);
         }
+    }
+
+    /// <summary>A stop while a move waits for its position signal never reports the unreached target.</summary>
+    [Fact]
+    public async Task StopAllDuringAMoveKeepsTheCardPosition()
+    {
+        var reported = new System.Collections.Generic.List<double>();
+        var stage = new XYStageController(new XYStageConfig(), new RecordingCard { Stuck = true }, (x, _) => reported.Add(x));
+
+        var move = stage.MoveToAsync(50, 0);
+        stage.StopAll();
+        await move;
+        Assert.DoesNotContain(50.0, reported);
+        Assert.Equal(0, reported[^1], 6);
     }
 
     [Fact]

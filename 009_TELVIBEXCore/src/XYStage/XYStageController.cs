@@ -925,10 +925,8 @@ namespace TELVIBEX.Core.XYStage
                     reached = true;
                     break;
                 }
-                // Polls every 5 ms; cancellation during this delay returns normally instead of
-                // throwing.
-                try { await Task.Delay(5, ct); }
-                catch (OperationCanceledException) { return; }
+                // Polls every 5 ms; cancellation during this delay propagates to the caller.
+                await Task.Delay(5, ct);
             }
             if (!reached)
             {
