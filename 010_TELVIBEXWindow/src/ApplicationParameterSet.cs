@@ -57,7 +57,8 @@ public sealed class ApplicationParameterSet : ParameterSet
         Name = nameof(IconTheme),
         DisplayName = Localization.Tr.T("MW_MenuIconTheme"),
         DefaultValue = Presentation.ToolbarIconTheme.Graphite,
-        Description = Localization.Tr.T("MW_IconThemeDescription")
+        Description = Localization.Tr.T("MW_IconThemeDescription"),
+        Flags = Parameter.ParameterFlags.Storable
     };
 
     /// <summary>
