@@ -1820,6 +1820,9 @@ namespace TELVIBEX.Window
             {
                 _settings = committedSettings;
                 _preparedCalibrationField = null;
+                bool reported = ReportConfirmationFailure(
+                    string.Format(Tr.T("Config_WriteFailed"), OperatorErrorText.Format(ex, null)),
+                    Tr.T("Config_SaveFailed"), showErrorDialogs);
                 if (_pendingCalibrationPackages.Count > 0)
                 {
                     // An AggregateException gets the recovery-required status text, while other
@@ -1829,9 +1832,7 @@ namespace TELVIBEX.Window
                         ? "ParametersRecoveryRequired" : "ParametersSaveFailed");
                     MainTabs.SelectedItem = CalibrationTab;
                 }
-                return ReportConfirmationFailure(
-                    string.Format(Tr.T("Config_WriteFailed"), OperatorErrorText.Format(ex, null)),
-                    Tr.T("Config_SaveFailed"), showErrorDialogs);
+                return reported;
             }
             try
             {
