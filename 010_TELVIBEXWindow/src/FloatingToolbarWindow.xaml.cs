@@ -82,6 +82,7 @@ namespace TELVIBEX.Window
             // Capture can be taken away (focus change, another capture) without a button-up; this
             // handler cancels the drag in that case.
             ContentBorder.LostMouseCapture += ContentBorder_LostMouseCapture;
+            LostMouseCapture += ContentBorder_LostMouseCapture;
         }
         
         private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
@@ -251,8 +252,8 @@ namespace TELVIBEX.Window
             
             StartDragPreview();
             CaptureMouse();
-            // Added once per title-bar drag and removed on button-up or on a move with the button
-            // released. Every exit must remove them or they pile up.
+            // Added once per title-bar drag and removed on button-up or when the drag is
+            // cancelled. Every exit must remove them or they pile up.
             MouseMove += Window_MouseMove;
             MouseLeftButtonUp += Window_MouseLeftButtonUp;
         }
@@ -488,6 +489,8 @@ namespace TELVIBEX.Window
         {
             // The window was never moved, so cancelling only tears down capture and the preview.
             _isDragging = false;
+            MouseMove -= Window_MouseMove;
+            MouseLeftButtonUp -= Window_MouseLeftButtonUp;
             ContentBorder.ReleaseMouseCapture();
             ReleaseMouseCapture();
             
