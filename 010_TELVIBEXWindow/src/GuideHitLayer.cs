@@ -191,10 +191,10 @@ namespace TELVIBEX.Window
                 return;
             }
 
-            // Model units per probe step along each axis. They convert guide positions back into
+            // Model units per layer unit along each axis. They convert guide positions back into
             // layer offsets from the centre.
-            double deltaY = Math.Abs(down.Y - center.Y);
-            double deltaX = Math.Abs(right.X - center.X);
+            double deltaY = Math.Abs(down.Y - center.Y) / viewportScaleY * dpi.DpiScaleY;
+            double deltaX = Math.Abs(right.X - center.X) / viewportScaleX * dpi.DpiScaleX;
             // A zero step would divide by zero below.
             if (deltaY <= 0.0 || deltaX <= 0.0)
             {
