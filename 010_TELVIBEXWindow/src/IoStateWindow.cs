@@ -219,7 +219,7 @@ namespace TELVIBEX.Window
                 // The pulse is 300 ms high. The await keeps the UI ticking while the lease stays
                 // held, so Refresh disables every test button until the low drive is done.
                 await System.Threading.Tasks.Task.Delay(300);
-                svc.SetGpioOutput(idx, false);
+                if (!svc.SetGpioOutput(idx, false)) ConnStateText.Text = Tr.T("IoTest_DriveFailed");
             }
             catch (Exception ex)
             {
