@@ -287,7 +287,7 @@ namespace TELVIBEX.Window
                                 marked();
                                 markReported = true;
                             }
-                        }, isReconnect ? checkpoint!.NextTile : 0, attemptToken, DefaultCc3dBusyBackoff);
+                        }, isReconnect ? checkpoint?.NextTile ?? 0 : 0, attemptToken, DefaultCc3dBusyBackoff);
                 }, async (checkpoint, token) =>
                 {
                     // Once a stop has been requested, the reconnect wait fails instead of
