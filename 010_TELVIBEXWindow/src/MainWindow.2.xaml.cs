@@ -278,6 +278,7 @@ namespace TELVIBEX.Window
             try
             {
                 if (!Docking.TryHideMachiningSettings()) return;
+                _multiHeadEditor?.Close();
                 _multiHeadEditor = null;
                 _multiHeadEditorContent = null;
                 _multiHeadSavedBaseline = null;
