@@ -85,17 +85,20 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
                     // The permission lease is held while the hardware preview runs.
                     var hardwarePreview = UserSession.RequirePermission(
                         UserPermission.TilingOperation, "拼接预览");
-                    await Task.Run(() => DynamicMarkingRunner.Run(
-                        () => board,
-                        groups,
-                        preview: true,
-                        loop: false,
-                        markInspectionLightsRed: DynamicMarkingRunner.UseRedInspectionLight(
-                            builtinRedLightMode, SettingRuntime.BuiltinRedLightMode),
-                        passiveRedPreview: previewXyOnly && DynamicMarkPreview.RecognizesBuiltin,
-                        cancellation: cancellation.Token));
-                    completion.SetResult();
-                    hardwarePreview.Dispose();
+                    try {
+                        await Task.Run(() => DynamicMarkingRunner.Run(
+                            () => board,
+                            groups,
+                            preview: true,
+                            loop: false,
+                            markInspectionLightsRed: DynamicMarkingRunner.UseRedInspectionLight(
+                                builtinRedLightMode, SettingRuntime.BuiltinRedLightMode),
+                            passiveRedPreview: previewXyOnly && DynamicMarkPreview.RecognizesBuiltin,
+                            cancellation: cancellation.Token));
+                        completion.SetResult();
+                    } finally {
+                        hardwarePreview.Dispose();
+                    }
                 } else {
                     // Looping is allowed only when this run owns the single head; otherwise the
                     // loop request is dropped.
@@ -142,9 +145,12 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
                                     TiledMarkingSettings.Load(TiledMarkingSettings.DefaultPath)))
                                 .ApplyTo(TiledMarkingSettings.Load(TiledMarkingSettings.DefaultPath)),
                                 swapStage.IsVisible));
+                            completion.SetResult();
                             break;
                         } catch (CC3DReconnectRequiredException) when (
-                            !cancellation.IsCancellationRequested && await gate.WaitForResumeAsync()) {
+                            !cancellation.IsCancellationRequested) {
+                            if (!await gate.WaitForResumeAsync())
+                                throw;
                         } catch (DynamicMarkHardwareException ex) when (
                             DynamicMarkingRunner.IsScannerProtectionFailure(ex.Feedback) &&
                             !cancellation.IsCancellationRequested) {
@@ -152,6 +158,7 @@ partial class MainWindow : IRotaryCc3dOutput, ITpmMarkingOutput, IReliefDynamicF
                             // without rethrowing; after a cancel, the filter lets it propagate
                             // instead.
                             Dispatcher.Invoke(() => Messages.Warning(ex.Message, null));
+                            completion.SetResult();
                             break;
                         }
                     }
