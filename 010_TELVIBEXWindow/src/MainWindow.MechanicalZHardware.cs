@@ -252,7 +252,7 @@ partial class MainWindow
                 }
                 var board = RequireTilingBoard();
                 var prepared = PrepareRequest(
-                    board, config, target is not null, speedPercent, expectedReference);
+                    board, config, target is not null || home, speedPercent, expectedReference);
                 var observation = prepared.Token;
                 // From here on, failures invalidate this token. Earlier failures fall back to
                 // OnConnectionChanged.
