@@ -596,7 +596,14 @@ public partial class MainWindow
         catch
         {
             // A failure discards the prepared projection and rethrows for the caller to report.
-            prepared.Dispose();
+            if (ReferenceEquals(_surfaceFacePreview, prepared))
+            {
+                ClearSurfaceFacePreview();
+            }
+            else
+            {
+                prepared.Dispose();
+            }
             throw;
         }
         finally
