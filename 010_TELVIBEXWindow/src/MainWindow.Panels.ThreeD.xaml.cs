@@ -229,9 +229,9 @@ private void OnExtrudeArtwork(object sender, RoutedEventArgs e) {
 }
 private async void OnScaleModel(object sender, RoutedEventArgs e) {
  if (RejectDuringMarking(Tr.T("ThreeD_Action_ScaleModel"))) return;
- if (!ReliefVm.HasLoadedTriangles) { StlStatusText.Text = Tr.T("ThreeD_Status_ImportStlFirst"); return; }
+ if (!ReliefVm.HasLoadedTriangles) { UpdateStatusVisual(Tr.T("ThreeD_Status_ImportStlFirst")); return; }
  // ParseBox defaults to 0, so unparsable text is rejected the same way as a non-positive height.
- double target = ParseBox(ScaleHeightBox, 0d); if (target <= 0) { StlStatusText.Text = Tr.T("ThreeD_Status_TargetHeightPositive"); return; }
+ double target = ParseBox(ScaleHeightBox, 0d); if (target <= 0) { UpdateStatusVisual(Tr.T("ThreeD_Status_TargetHeightPositive")); return; }
  if (await ReliefVm.ScaleModelToHeightAsync(target)) ModelSizeText.Text = ReliefVm.ModelSizeText;
 }
 private void OnMoveModel(object sender, RoutedEventArgs e) => StartTransform(ModelCommands.MoveModel);
