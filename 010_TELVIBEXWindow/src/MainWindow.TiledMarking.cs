@@ -242,7 +242,7 @@ namespace TELVIBEX.Window
         internal static bool EncoderMatches(int? captured, int? current, int tolerance)
         {
             return captured.HasValue && current.HasValue && tolerance >= 0 &&
-                   Math.Abs((long)(current.Value - captured.Value)) <= tolerance;
+                   Math.Abs((long)current.Value - captured.Value) <= tolerance;
         }
     }
 }

@@ -124,4 +124,15 @@ public class TiledMarkingSettingsTests
         Assert.False(gate.CanContinue);
         Assert.False(gate.TryContinue());
     }
+
+    /// <summary>
+    /// Encoder counts match within the tolerance; two counts at opposite ends of the range are far
+    /// apart and never match.
+    /// </summary>
+    [Fact]
+    public void EncoderCountsAtOppositeEndsOfTheRangeDoNotMatch()
+    {
+        Assert.True(TiledMarkingDatum.EncoderMatches(1000, 1003, 5));
+        Assert.False(TiledMarkingDatum.EncoderMatches(int.MinValue, int.MaxValue, 5));
+    }
 }

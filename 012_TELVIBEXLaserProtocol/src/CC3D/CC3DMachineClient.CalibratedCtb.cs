@@ -399,7 +399,7 @@ internal sealed class CC3DTiledSafetyTransport : ICC3DUsbTransport, ICC3DPrequeu
     }
 
     private static bool EncoderMatches(int actual, int expected, int tolerance) =>
-        Math.Abs((long)(actual - expected)) <= tolerance;
+        Math.Abs((long)actual - expected) <= tolerance;
 
     public async Task<int> ReadEp6Async(
         byte[] buffer,
