@@ -446,6 +446,7 @@ public partial class MainWindow
         var activeContext = InteractiveContext.Current;
         if (activeContext != null)
             activeContext.ActiveOpticalFieldMm = _CurrentThreeDFieldSize;
+        _CurrentThreeDCalibrationFieldSize = 0;
         // Saving the optical selection and resizing the workspace happen only for a valid field.
         if (Mm3dFieldSize.IsValid(_CurrentThreeDFieldSize))
         {
@@ -687,10 +688,11 @@ public partial class MainWindow
                     System.Windows.MessageBoxImage.Warning);
             }
             ThreeDWorkflowState.EnsureAndPresentTargetChoice(document);
-            // Single throws unless exactly one model body matches, and that exception ends in the
-            // catch below.
-            _surfaceGuideImportedBody = ThreeDWorkflowState.ModelBodies(document).Single(
-                body => body.FindComponent<PolyhedronModelComponent>() != null || ReferenceEquals(body.Shape, supportResult.Shape));
+            // First throws when no model body from this import matches, and that exception ends in
+            // the catch below.
+            _surfaceGuideImportedBody = ThreeDWorkflowState.ModelBodies(document).First(
+                body => loadResult.Entities.OfType<Body>().Contains(body) &&
+                    (body.FindComponent<PolyhedronModelComponent>() != null || ReferenceEquals(body.Shape, supportResult.Shape)));
             _surfaceGuideModelImportHint = TELVIBEX.Resources.Localization.Tr.F(
                 "SurfaceGuide_ModelImportedHowTo",
                 [SurfaceModelLabelConverter.DisplayName(_surfaceGuideImportedBody)]);
