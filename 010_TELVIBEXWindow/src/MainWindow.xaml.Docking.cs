@@ -463,7 +463,8 @@ public Rect? GetHorizontalDockPreviewRectWithSize(Point screenPos, double toolba
                 // The outer edge strip is offered only on the outermost column of each panel side.
                 // A hit there starts a new column at columnIndex + 1, with InsertIndex -1 meaning
                 // no position within that column.
-                if (maxColByGroup.TryGetValue((contentId, isLeftSide), out int maxCol) && maxCol == columnIndex)
+                if (maxColByGroup.TryGetValue((contentId, isLeftSide), out int maxCol) && maxCol == columnIndex &&
+                    screenPos.Y >= logicalBounds.Top && screenPos.Y <= logicalBounds.Bottom)
                 {
                     // 左侧最外列的左边缘
                     if (isLeftSide && screenPos.X >= logicalBounds.Left - PanelDockEdgeWidth && screenPos.X < logicalBounds.Left)
