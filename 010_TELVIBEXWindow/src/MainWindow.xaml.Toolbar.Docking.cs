@@ -60,6 +60,11 @@ public partial class MainWindow
         {
             // A new row is empty, so the toolbar always goes in at index 0.
             targetRow = CreateNewToolbarRow(dockPanel, rows, rowPrefix);
+            if (index < 0 && targetRow != null)
+            {
+                dockPanel.Children.Remove(targetRow);
+                dockPanel.Children.Insert(0, targetRow);
+            }
             index = 0;
         }
 
@@ -225,6 +230,15 @@ public partial class MainWindow
                 double dropPosition = panelWidth > 0 ? point.X / panelWidth : 0;
                 dropPosition = Math.Max(0, Math.Min(1, dropPosition)); // Clamp to 0.0-1.0
                 return (null, 0, dropPosition);
+            }
+            // The bottom area's new-row band is the 50 units above the panel; index -1 asks for
+            // the new row to be placed before the existing rows.
+            if (dockPanel == BottomToolbarDockPanel && point.Y < 0 && point.Y >= -50)
+            {
+                double panelWidth = dockPanel.ActualWidth;
+                double dropPosition = panelWidth > 0 ? point.X / panelWidth : 0;
+                dropPosition = Math.Max(0, Math.Min(1, dropPosition)); // Clamp to 0.0-1.0
+                return (null, -1, dropPosition);
             }
             // Both a drop in the 50-unit band below the rows and a drop outside it return a null
             // row, and DockToolbarAtPosition creates a new row for either.
