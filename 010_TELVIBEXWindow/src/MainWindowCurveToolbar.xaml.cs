@@ -439,7 +439,7 @@ namespace TELVIBEX.Window
                 return;
 
             _isDragging = true;
-            _dragStartPoint = e.GetPosition(this);
+            _dragStartPoint = e.GetPosition(DragGrip);
             _dragStartScreenPos = DpiHelper.PointToScreenDip(DragGrip, e.GetPosition(DragGrip));
 
             if (_isFloating && _floatingWindow != null)
