@@ -876,6 +876,9 @@ namespace TELVIBEX.Window
                         double newXRel = b.X + xRel + yRel * effTanX;
                         double newYRel = b.Y + yRel + xRel * effTanY;
                         
+                        double oldXRel = b.X + xRel + yRel * Math.Tan(rAngle);
+                        double oldYRel = b.Y + yRel + xRel * Math.Tan(rAngleY);
+                        anchorBeforeSkew = new Pnt(oldXRel, oldYRel, 0).Transformed(body.GetTransformation());
                         anchorAfterSkew = new Pnt(newXRel, newYRel, 0).Transformed(body.GetTransformation());
                     }
                 }
@@ -987,7 +990,7 @@ namespace TELVIBEX.Window
              if (editBox == null) return;
              
              // Force parse from text
-             if (double.TryParse(editBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double val))
+             if (double.TryParse(editBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
              {
                  // Parsed with the invariant culture, so the decimal separator is a period. Text
                  // that does not parse leaves Value untouched.
@@ -1651,8 +1654,15 @@ namespace TELVIBEX.Window
             {
                 // Radii take the absolute value, so a negative ratio cannot produce a negative
                 // radius.
+                Pnt arcCenterBefore = _GetEntityWorldCenter(entity);
                 arcCurve.RadiusX = Math.Abs(arcCurve.RadiusX * scaleX);
                 arcCurve.RadiusY = Math.Abs(arcCurve.RadiusY * scaleY);
+                arcCurve.Invalidate();
+                Pnt arcCenterAfter = _GetEntityWorldCenter(entity);
+                body.Position = new Pnt(
+                    body.Position.X + center.X + scaleX * (arcCenterBefore.X - center.X) - arcCenterAfter.X,
+                    body.Position.Y + center.Y + scaleY * (arcCenterBefore.Y - center.Y) - arcCenterAfter.Y,
+                    body.Position.Z);
                 body.RaiseVisualChanged();
                 return;
             }
@@ -1660,8 +1670,15 @@ namespace TELVIBEX.Window
             EllipticArc ellipticArc = shape as EllipticArc;
             if (ellipticArc != null)
             {
+                Pnt arcCenterBefore = _GetEntityWorldCenter(entity);
                 ellipticArc.RadiusX = Math.Abs(ellipticArc.RadiusX * scaleX);
                 ellipticArc.RadiusY = Math.Abs(ellipticArc.RadiusY * scaleY);
+                ellipticArc.Invalidate();
+                Pnt arcCenterAfter = _GetEntityWorldCenter(entity);
+                body.Position = new Pnt(
+                    body.Position.X + center.X + scaleX * (arcCenterBefore.X - center.X) - arcCenterAfter.X,
+                    body.Position.Y + center.Y + scaleY * (arcCenterBefore.Y - center.Y) - arcCenterAfter.Y,
+                    body.Position.Z);
                 body.RaiseVisualChanged();
                 return;
             }
