@@ -545,6 +545,7 @@ namespace TELVIBEX.Window
                 targetPosition = new TELVIBEX.Occt.Pnt(0, 0, 0);
             }
             
+            bool moved = false;
             foreach (var entity in selectedEntities)
             {
                 var body = entity as TELVIBEX.Core.Topology.Body;
@@ -598,9 +599,15 @@ namespace TELVIBEX.Window
                     // 使用偏移量改变图形位置
                     // 通过平移Body实现
                     body.Position = body.Position.Translated(offset);
+                    moved = true;
                 }
             }
             
+            if (moved)
+            {
+                interactiveContext.Document?.UndoHandler.Commit();
+            }
+
             // 刷新视图
             interactiveContext.WorkspaceController.Invalidate(false);
         }
