@@ -446,10 +446,10 @@ public partial class MainWindowProcessingParameterBar : UserControl
         if (outGroups.Count == 0) return false;
 
         // At most five labels are listed. With 8 groups out of range, five names are shown and the
-        // "and N more" text is formatted with the total, 8.
+        // "and N more" text is formatted with the remaining count, 3.
         var display = outGroups.Count <= 5
             ? string.Join("\n", outGroups)
-            : string.Join("\n", outGroups.Take(5)) + string.Format(Tr.T("MW_AndNMore"), outGroups.Count);
+            : string.Join("\n", outGroups.Take(5)) + string.Format(Tr.T("MW_AndNMore"), outGroups.Count - 5);
 
         ShowInfo(string.Format(Tr.T("MW_OutOfRangeInline"), display));
         return true;
