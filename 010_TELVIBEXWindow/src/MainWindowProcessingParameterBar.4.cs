@@ -414,8 +414,12 @@ public partial class MainWindowProcessingParameterBar : UserControl
                 board);
             return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            HardwareRuntimeLog.Write(
+                "CC3D.BoardProfile.Failed",
+                data: new Dictionary<string, object> { ["devicePath"] = board.DevicePath },
+                exception: ex);
         }
         return false;
     }
@@ -603,8 +607,9 @@ public partial class MainWindowProcessingParameterBar : UserControl
             RefreshPowerSwitchVisibility();
             RefreshLaserReadyIndicator();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ShowInfo(OperatorErrorText.Format(ex));
         }
     }
 
