@@ -526,15 +526,19 @@ namespace TELVIBEX.Window
                     transitionFailure = ex;
                     transitionError = OperatorErrorText.Format(ex, null);
                 }
-                HardwareRuntimeLog.Write("UI.Mark.RedLightHandoffResult", transitionFailure?.ToString() ?? transitionError,
-                    new Dictionary<string, object>
-                    {
-                        ["allStopped"] = allStopped,
-                        ["pendingLaunchObserved"] = pendingLaunch != null,
-                        ["targetsStillRunning"] = string.Join("; ", targets
-                            .Where(board => board.Service.IsRedLightRunning)
-                            .Select(board => board.DisplayName)),
-                    }, null);
+                try
+                {
+                    HardwareRuntimeLog.Write("UI.Mark.RedLightHandoffResult", transitionFailure?.ToString() ?? transitionError,
+                        new Dictionary<string, object>
+                        {
+                            ["allStopped"] = allStopped,
+                            ["pendingLaunchObserved"] = pendingLaunch != null,
+                            ["targetsStillRunning"] = string.Join("; ", targets
+                                .Where(board => board.Service.IsRedLightRunning)
+                                .Select(board => board.DisplayName)),
+                        }, null);
+                }
+                catch { }
                 try
                 {
                     Dispatcher.BeginInvoke(() =>
