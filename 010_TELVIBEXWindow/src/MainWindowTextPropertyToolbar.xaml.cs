@@ -561,7 +561,7 @@ namespace TELVIBEX.Window
             _fontsLoaded = false;
             // A hidden or unloaded toolbar only marks the fonts stale. The reload happens the next
             // time it becomes visible.
-            if (IsLoaded && IsVisible)
+            if (IsLoaded && (IsVisible || ToolbarContent.IsVisible))
             {
                 EnsureFontsLoaded();
             }
