@@ -364,6 +364,7 @@ namespace TELVIBEX.Window
             }
 
             Action apply = null;
+            bool resizeFailed = false;
             // The body is moved so that its geometric centre lands on the typed value, along the
             // edited axis only. With the centre at X = 30 mm and 50 typed, the delta is (20, 0,
             // 0).
@@ -462,7 +463,10 @@ namespace TELVIBEX.Window
                 }
                 apply = () =>
                 {
-                    _ = TransformUtils.TryResizeMappedPathCurve(body, width, height);
+                    // The helper also returns false when nothing changes, so only a real size
+                    // change that it refuses counts as failed.
+                    resizeFailed = !TransformUtils.TryResizeMappedPathCurve(body, width, height)
+                        && (Math.Abs(width - sourceWidth) > 1E-07 || Math.Abs(height - sourceHeight) > 1E-07);
                     body.RaiseVisualChanged();
                     _targetController.Invalidate(false, false);
                 };
@@ -654,6 +658,10 @@ namespace TELVIBEX.Window
                         body.RaiseVisualChanged();
                         _targetController.Invalidate(false, false);
                     }
+                }
+                if (resizeFailed)
+                {
+                    return false;
                 }
                 _inputDrafts.Remove(input);
                 input.EvaluationError = false;
@@ -1191,8 +1199,8 @@ namespace TELVIBEX.Window
                         _lastWidth = displayWidth;
                         _lastHeight = displayHeight;
 
-                        double scaleX = currentWidth / _initialWidth;
-                        double scaleY = currentHeight / _initialHeight;
+                        double scaleX = currentWidth / Math.Max(_initialWidth, 1e-9);
+                        double scaleY = currentHeight / Math.Max(_initialHeight, 1e-9);
                         ScaleXBox.Value = scaleX;
                         ScaleYBox.Value = scaleY;
                         _lastScaleX = scaleX;
@@ -1224,8 +1232,8 @@ namespace TELVIBEX.Window
                             _lastWidth = displayWidth;
                             _lastHeight = displayHeight;
 
-                            double scaleX = currentWidth / _initialWidth;
-                            double scaleY = currentHeight / _initialHeight;
+                            double scaleX = currentWidth / Math.Max(_initialWidth, 1e-9);
+                            double scaleY = currentHeight / Math.Max(_initialHeight, 1e-9);
                             ScaleXBox.Value = scaleX;
                             ScaleYBox.Value = scaleY;
                             _lastScaleX = scaleX;
