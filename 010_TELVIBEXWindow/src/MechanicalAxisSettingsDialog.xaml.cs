@@ -169,7 +169,9 @@ public partial class MechanicalAxisSettingsDialog : Dialog
         draft.MaximumMoveTimeoutMilliseconds = (int)timeout;
         // A program origin that does not parse to a finite number is ignored, and the draft keeps
         // its stored origin.
-        if (double.TryParse(_numbers["ProgramOrigin" + axis].Text, out var pending) && double.IsFinite(pending))
+        var originText = _numbers["ProgramOrigin" + axis].Text;
+        if ((double.TryParse(originText, NumberStyles.Float, CultureInfo.CurrentCulture, out var pending) ||
+             double.TryParse(originText, NumberStyles.Float, CultureInfo.InvariantCulture, out pending)) && double.IsFinite(pending))
         {
             if (isX) draft.Positioning.ProgramOriginX = pending; else draft.Positioning.ProgramOriginY = pending;
         }
