@@ -157,7 +157,7 @@ internal sealed class MechanicalXYCalibrationWizard : Dialog
         // A recorded reference or unsaved changes are worth handing back. A busy workflow must be
         // stopped before closing.
         bool commission=Workflow.IsDirty,reference=commission||Workflow.ReferencePulses is not null,stop=Workflow.IsBusy;
-        if(!commission&&!reference&&!stop){_closing=true;Close();return;}
+        if(!commission&&!reference&&!stop){_closing=true;Dispatcher.BeginInvoke(new Action(Close));return;}
         // Cancel is the default and keeps the dialog open.
         MessageBoxResult result=System.Windows.MessageBox.Show(this,T("CalibrationUnsavedMessage"),T("CalibrationUnsavedTitle"),MessageBoxButton.YesNoCancel,MessageBoxImage.Warning,MessageBoxResult.Cancel);
         if(result==MessageBoxResult.Cancel)return;
@@ -169,7 +169,7 @@ internal sealed class MechanicalXYCalibrationWizard : Dialog
             // the error.
             if(result==MessageBoxResult.Yes)ApplyCandidate();
             else if(reference)_accept(Workflow);
-            _closing=true;Close();
+            _closing=true;Dispatcher.BeginInvoke(new Action(Close));
         }
         catch(Exception ex){Failure(ex);}
     }
