@@ -503,7 +503,7 @@ public partial class MechanicalXYControlDialog : Dialog
         }
         _evidencePath = path;
         EvidenceButton.ToolTip = null;
-        EvidenceButton.Visibility = Visibility.Collapsed;
+        EvidenceButton.Visibility = string.IsNullOrWhiteSpace(path) ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void Evidence_Click(object sender, RoutedEventArgs eventArgs)
