@@ -792,7 +792,7 @@ namespace TELVIBEX.Window
                         subscribedService?.MarkLoopBusy == true,
                         ref _staleInputHealthPolls))
                 {
-                    if (string.Equals(reason, StaleInputTelemetryReason, StringComparison.Ordinal)
+                    if (IsStaleInputTelemetryReason(reason)
                         && previousStalePolls == 0
                         && _staleInputHealthPolls == 1)
                     {
@@ -2487,7 +2487,7 @@ namespace TELVIBEX.Window
             }
 
             // Any reason other than stale telemetry disarms immediately.
-            if (!string.Equals(reason, StaleInputTelemetryReason, StringComparison.Ordinal))
+            if (!IsStaleInputTelemetryReason(reason))
             {
                 staleTelemetryPolls = 0;
                 return true;
@@ -2498,6 +2498,12 @@ namespace TELVIBEX.Window
             // by itself disarm for stale telemetry.
             staleTelemetryPolls = busy ? 0 : staleTelemetryPolls + 1;
             return !busy && staleTelemetryPolls >= InputHealthStaleGracePolls;
+        }
+
+        private static bool IsStaleInputTelemetryReason(string? reason)
+        {
+            return string.Equals(reason, StaleInputTelemetryReason, StringComparison.Ordinal)
+                || string.Equals(reason, Tr.T("MultiFile_Reason_StaleTelemetry"), StringComparison.Ordinal);
         }
 
         /// <summary>

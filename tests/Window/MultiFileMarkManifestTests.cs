@@ -1,5 +1,7 @@
 using System.IO;
 using TELVIBEX.Core.Laser;
+using TELVIBEX.Resources.Localization;
+using TELVIBEX.Window;
 using Xunit;
 
 namespace TELVIBEX.Tests.Window;
@@ -35,5 +37,15 @@ public class MultiFileMarkManifestTests
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public void StaleTelemetry_AsGivenByTheBlockReason_IsHeldForTheGracePeriod()
+    {
+        // The block reason is the localized text, not the fixed Chinese constant.
+        int polls = 0;
+        Assert.False(MultiFileMarkManager.ShouldAutoDisarmInputHealth(
+            Tr.T("MultiFile_Reason_StaleTelemetry"), false, false, ref polls));
+        Assert.Equal(1, polls);
     }
 }
