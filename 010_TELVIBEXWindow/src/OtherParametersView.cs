@@ -99,7 +99,7 @@ namespace TELVIBEX.Window
         {
             var box = (TextBox)sender;
             if (!double.TryParse(box.Text, NumberStyles.Float,
-                    CultureInfo.InvariantCulture, out var value))
+                    CultureInfo.InvariantCulture, out var value) || !double.IsFinite(value))
             {
                 RevertAndNotify(box, Tr.T("Other_InvalidNumber"));
                 return;
