@@ -148,6 +148,13 @@ public partial class PortParametersView
 
         var checks = _StopIgnoreChecks();
         var textboxes = _StopMsgBoxes();
+        // A short message array, which Load accepts, is grown to three entries so every box is kept.
+        if (s.StopIoMessages.Length < 3)
+        {
+            var messages = s.StopIoMessages;
+            Array.Resize(ref messages, 3);
+            s.StopIoMessages = messages;
+        }
         for (int i = 0; i < 3; i++)
         {
             _ApplyTriState(ref hi, ref lo, i, checks[i].IsChecked);
