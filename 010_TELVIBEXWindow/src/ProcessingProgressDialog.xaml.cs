@@ -167,7 +167,8 @@ public partial class ProcessingProgressDialog : TELVIBEX.Presentation.Dialog
             return;
         }
         if (_isReconnectWaiting is not null)
-            PauseResumeButton.Visibility = Visibility.Collapsed;
+            PauseResumeButton.Visibility = _pauseAction != null && _resumeAction != null
+                ? Visibility.Visible : Visibility.Collapsed;
         PauseResumeButton.Content = _paused
             ? Tr.T("ProcProg_Resume")
             : Tr.T("Port_Alarm_Action_Pause");
