@@ -91,6 +91,11 @@ public partial class RulerOverlay : UserControl
         // CompositionTarget.Rendering is a static event, so the handler is detached in OnUnloaded
         // to stop it referencing the overlay.
         CompositionTarget.Rendering += OnRendering;
+        if (ViewportController != null)
+        {
+            ViewportController.PropertyChanged -= Controller_PropertyChanged;
+            ViewportController.PropertyChanged += Controller_PropertyChanged;
+        }
         if (InteractiveContext.Current is { } context)
         {
             context.PropertyChanged += Context_PropertyChanged;
