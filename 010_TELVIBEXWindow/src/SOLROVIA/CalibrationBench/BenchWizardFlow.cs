@@ -37,6 +37,7 @@ internal sealed class BenchWizardFlow
         // These checks run before any field is assigned.
         if (!state.Configured || session is null) throw new InvalidDataException("会话尚未设置镜头。");
         ValidateName(state.LensName);
+        var old = (Session, NewLens, PreservePlane, Configured, BowSkipped, SaveUnverifiedExplicitly, LensName, ConfigurationKey);
         Session = session;
         NewLens = state.NewLens;
         PreservePlane = state.PreservePlane;
@@ -49,7 +50,11 @@ internal sealed class BenchWizardFlow
         // it maps to the second stage of the route.
         var target = state.ResumeTarget ?? state.Stage;
         if (target == BenchWizardStage.Connection) target = Stages.Skip(1).First();
-        if (!Stages.Contains(target)) throw new InvalidDataException("会话步骤与路线不匹配。");
+        if (!Stages.Contains(target))
+        {
+            (Session, NewLens, PreservePlane, Configured, BowSkipped, SaveUnverifiedExplicitly, LensName, ConfigurationKey) = old;
+            throw new InvalidDataException("会话步骤与路线不匹配。");
+        }
         ResumeTarget = null;
         Stage = target;
     }
