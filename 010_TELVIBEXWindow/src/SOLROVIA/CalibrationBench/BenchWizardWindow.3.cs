@@ -305,7 +305,13 @@ namespace SOLROVIA.CalibrationBench
         {
             _page.Children.Add(Row(
                 PrimaryButtonSync("导入照片", load),
-                ActionButton("重新点四个角", () => { photo.Corners.Clear(); InvalidatePhoto(); DrawPhoto(photo, detected()); }, photo.Bitmap != null),
+                ActionButton("重新点四个角", () =>
+                {
+                    photo.Corners.Clear();
+                    // Resetting the main photo invalidates the correction. The check photo only drops the check result.
+                    if (photo == _photo) { InvalidatePhoto(); } else { _checkRows = null; Session.ClearFieldCheck(); UpdateNavigation(); }
+                    DrawPhoto(photo, detected());
+                }, photo.Bitmap != null),
                 ActionButton(detectCaption, detect, photo.Bitmap is { } && photo.Corners.Count == 4)));
             _photoCanvas = new Canvas { Width = 520, Height = 350, Background = Brushes.White, ClipToBounds = true };
             _photoCanvas.MouseLeftButtonDown += (_, e) => PhotoClicked(photo, e, detected);
