@@ -322,6 +322,7 @@ internal sealed partial class BenchWizardWindow : Window
             preserve.Unchecked += (_, _) => _preservePlane = false;
             _page.Children.Add(preserve);
         }
+        TextBox spanBox = null;
         _page.Children.Add(Field("校正范围（mm）", "field", () =>
         {
             // Only for a new lens, and only until span or k is edited by hand, span follows field
@@ -329,6 +330,11 @@ internal sealed partial class BenchWizardWindow : Window
             if (_newLens && !_explicitRange && double.TryParse(_draft["field"], NumberStyles.Float, CultureInfo.InvariantCulture, out double field) && double.IsFinite(field))
             {
                 _draft["span"] = (field * 1.05).ToString("R", CultureInfo.InvariantCulture);
+                if (spanBox != null)
+                {
+                    spanBox.Text = _draft["span"];
+                    _explicitRange = false;
+                }
             }
         }, _newLens));
         if (_host.InitialLens?.IsSubset == true)
@@ -356,6 +362,7 @@ internal sealed partial class BenchWizardWindow : Window
             Field("测量范围（mm）", "span", () => _explicitRange = true, _newLens),
             Field("地址比例 K", "k", () => _explicitRange = true, _newLens)
         };
+        spanBox = ((Panel)advanced[0]).Children[1] as TextBox;
         if (_baselineUnavailable != null)
         {
             advanced.Add(Text(_baselineUnavailable, 12, Muted));
