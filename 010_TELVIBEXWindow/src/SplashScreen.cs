@@ -63,7 +63,11 @@ namespace TELVIBEX.Window
             }
             catch
             {
-                lock (_sync) _window = null;
+                lock (_sync)
+                {
+                    _window = null;
+                    _thread = null;
+                }
                 StartupProfiler.Mark("Splash.WindowCreationFailed");
                 StartupProfiler.SignalSplashClosed();
                 // Shutting down makes a later Close see HasShutdownStarted and return.
