@@ -188,13 +188,14 @@ namespace TELVIBEX.Window.SystemParameters
         internal bool CommitPending()
         {
             // On a failed save, _dirty stays true, so a later commit tries again.
-            if (!_dirty) return true;
+            if (_closed || !_dirty) return true;
             ClosePreview();
             try
             {
                 _store.Save(Draft);
                 // The draft is reloaded so it reflects what the store persisted.
                 Draft = _store.Load();
+                _original = JsonSerializer.Serialize(Draft);
                 _dirty = false;
                 return true;
             }
