@@ -54,7 +54,7 @@ public partial class LanguageParametersView : WpfUserControl
     /// Returns null after the session ends or when the choice equals the original language, so
     /// reselecting the original yields no draft.
     /// </summary>
-    internal string? CaptureDraft() => !_closed && _pendingLanguage != _originalLanguage
+    internal string? CaptureDraft() => !_closed && !string.Equals(_pendingLanguage, _originalLanguage, StringComparison.OrdinalIgnoreCase)
         ? _pendingLanguage : null;
 
     /// <summary>会话结束时丢弃尚未保存的选择。</summary>
