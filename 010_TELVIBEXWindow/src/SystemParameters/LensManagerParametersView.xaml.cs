@@ -427,7 +427,7 @@ public partial class LensManagerParametersView
             package = Mm3dLensPackageService.Inspect(row.LensPath);
         }
         catch (Exception ex) when (ex is IOException or ArgumentException
-            or InvalidOperationException or UnauthorizedAccessException)
+            or InvalidOperationException or UnauthorizedAccessException or InvalidDataException)
         {
             // On failure the staged state is left unchanged.
             DetailsBox.Text = Tr.F("LensManager_ImportFailed", ex.Message);
