@@ -88,7 +88,9 @@ internal static class Mm3dCalibrationErrorText
         {
             return T("ErrorBoardTransfer");
         }
-        if (error is FileNotFoundException missingFile)
+        if (error is FileNotFoundException missingFile &&
+            !message.StartsWith("找不到校正样档", StringComparison.Ordinal) &&
+            !message.StartsWith("找不到已选择的校正样档", StringComparison.Ordinal))
             return T("ErrorFileMissing") + (string.IsNullOrWhiteSpace(missingFile.FileName) ? "" : "：" + Path.GetFileName(missingFile.FileName));
         if (error is DirectoryNotFoundException)
             return T("ErrorDirectoryMissing");
@@ -230,8 +232,8 @@ internal static class Mm3dCalibrationErrorText
                 T("ErrorSolroviaSourceCoordinateDetail"),
                 mm3d.Groups[1].Value.ToUpperInvariant(),
                 mm3d.Groups[2].Value,
-                (-totalSpan / 2).ToString("G17", System.Globalization.CultureInfo.InvariantCulture),
-                (totalSpan / 2).ToString("G17", System.Globalization.CultureInfo.InvariantCulture));
+                (-totalSpan / 2).ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                (totalSpan / 2).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         return null;
