@@ -65,6 +65,7 @@ public sealed class Mm3dCalibrationHelpTip : ContentControl
         // 60000 ms keeps long help open for a minute while it is read.
         ToolTipService.SetShowDuration(this, 60000);
         AutomationProperties.SetName(this, CalibrationText.T("CompactHelp"));
+        UpdateHelp();
     }
 
     private void UpdateHelp()
