@@ -41,6 +41,29 @@ public class Mm3dCalibrationRoundTests
         return (workflow, state);
     }
 
+    /// <summary>A lower K that the stored plane ring count no longer divides still saves the setup.</summary>
+    [Fact]
+    public void ASetupSavedWithALowerKFallsBackToOnePlaneRing()
+    {
+        string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        try
+        {
+            string lens = Path.Combine(CalibrationBenchTests.MeasuredSession().Export(root, "BenchLens"), "BenchLens.lens");
+            var state = new Mm3dCalibrationWizardState { FieldMm = 100, K = 1, PlaneRingCount = 16, GridSize = 3, RingCount = 1, CalibrationSpanMm = 100 };
+            Mm3dCalibrationSetupPreferences.Save(lens, state, Mm3dCalibrationTool.Xy, root);
+            state.K = 0.25;
+            Mm3dCalibrationSetupPreferences.Save(lens, state, Mm3dCalibrationTool.Xy, root);
+
+            var restored = new Mm3dCalibrationWizardState { FieldMm = 100 };
+            Assert.True(Mm3dCalibrationSetupPreferences.Restore(lens, restored, root));
+            Assert.Equal((0.25, 1), (restored.K, restored.PlaneRingCount));
+        }
+        finally
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
+    }
+
     [Fact]
     public void CalculateOnlyComputesTheXyCorrectionWithoutATrialMark()
     {

@@ -237,6 +237,8 @@ internal static class Mm3dCalibrationSetupPreferences
         // saves and the count fits the K being saved.
         if (tool != Mm3dCalibrationTool.Plane && IsPlaneRingCountValid(state.PlaneRingCount, native.K))
             native.PlaneRingCount = state.PlaneRingCount;
+        else if (!IsPlaneRingCountValid(native.PlaneRingCount, native.K))
+            native.PlaneRingCount = 1;
         // Zero, negative or non-finite distances keep the stored or default value.
         if (double.IsFinite(state.WorkingDistanceMm) && state.WorkingDistanceMm > 0.0)
             native.WorkingDistanceMm = state.WorkingDistanceMm;
