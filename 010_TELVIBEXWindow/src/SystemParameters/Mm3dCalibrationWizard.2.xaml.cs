@@ -233,7 +233,8 @@ namespace TELVIBEX.Window.SystemParameters
             }
             var target = _state.Method != Mm3dWizardMethod.Proportional
                 ? _state.GridRows.FirstOrDefault(row => row.Id == id) as object
-                : XyGrid.Items.OfType<Mm3dProportionalInput>().FirstOrDefault(row => row.Row.Id == id && row.Axis == property);
+                : XyGrid.Items.OfType<Mm3dProportionalInput>().FirstOrDefault(row => row.Row.Id == id &&
+                    (row.Axis == property || "Value" + row.Axis == property));
             if (target == null)
             {
                 return;
