@@ -219,7 +219,7 @@ namespace TELVIBEX.Window.SystemParameters
             catch (OperationCanceledException) { StatusText.Text = T("Stopped"); }
             catch (Exception exception)
             {
-                ShowError(exception);
+                if (!_focusContinuousActive) ShowError(exception);
                 if (_focusContinuousActive)
                 {
                     // A stop that is already running is awaited instead of starting a second one.
