@@ -298,7 +298,7 @@ public partial class Mm3dCalibrationWizard
         NativePlace(_nativeLensRight, MarkButton, 250, 80, 104, 42); MarkButton.Content = "试刻";
         NativePlace(_nativeLensRight, RedPreviewButton, 250, 138 + modeTowerShift, 104, 42); RedPreviewButton.Content = "预览";
         // The preview is hidden in spray mode.
-        if (spray) RedPreviewButton.Visibility = Visibility.Hidden;
+        RedPreviewButton.Visibility = spray ? Visibility.Hidden : Visibility.Visible;
         NativePlace(_nativeLensBottomRight, StopButton, 18, 2, 154, 36); StopButton.Content = "停止";
         NativeAction(_nativeLensRight, "更多参数...", "NativeTrialParameters", 18, 288 + sprayShift, 154, delegate { OpenNativeTrialParameters(); });
         if (plane && DirectionalPlane)
