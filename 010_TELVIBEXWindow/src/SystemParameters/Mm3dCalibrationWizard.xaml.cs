@@ -308,7 +308,9 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 // A half-span of 0 means the full hardware range.
                 FocusSpanChoice.SelectedItem = _focusHalfSpanS == 0 ? T("FocusFullRange") : _focusHalfSpanS;
             }
-            _focusRequestedS = tuning.InitialS;
+            _focusRequestedS = row.FocusS is { } focus && (row.PositionConfirmed || row.Source != "InitialFocus")
+                ? (int)Math.Round(focus)
+                : tuning.InitialS;
             // An unconfirmed row that still holds only the initial focus follows the backend's
             // current initial value. _loading stops this from counting as an edit.
             if (!row.PositionConfirmed && row.Source == "InitialFocus" && row.FocusS != tuning.InitialS)
@@ -568,7 +570,8 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         catch (OperationCanceledException) { StatusText.Text = T("Stopped"); }
         catch (Exception ex)
         {
-            ShowError(ex);
+            if (!_focusContinuousActive)
+                ShowError(ex);
             if (_focusContinuousActive)
             {
                 // An in-flight stop is awaited instead of starting a second one.
