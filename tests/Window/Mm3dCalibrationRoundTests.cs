@@ -93,4 +93,16 @@ public class Mm3dCalibrationRoundTests
         Assert.All(state.GridRows, row => Assert.Null(row.MeasuredX));
         Assert.Equal(firstRound, workflow.BuildTrial(Mm3dWizardStage.Xy, state).CorrectionSha256);
     }
+
+    /// <summary>Manual input turned photo-grid inversion off; a copy of the state keeps it off.</summary>
+    [Fact]
+    public void TheStateCopyKeepsPhotoGridInversionOff()
+    {
+        var info = Mm3dTrialSnapshotJsonContext.Default.Mm3dCalibrationWizardState;
+        var copy = System.Text.Json.JsonSerializer.Deserialize(
+            System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new Mm3dCalibrationWizardState { UsePhotoGridInverse = false }, info), info);
+
+        Assert.False(copy!.UsePhotoGridInverse);
+    }
+
 }

@@ -149,7 +149,7 @@ internal sealed class Mm3dCalibrationWizardState
     public ObservableCollection<Mm3dWizardMeasurementRow> ValidationRows { get; set; } = [];
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PhotoMeasurementEvidence { get; set; }
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
     public bool UsePhotoGridInverse { get; set; } = true;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<string>? AppliedPhotoImages { get; set; } = [];
