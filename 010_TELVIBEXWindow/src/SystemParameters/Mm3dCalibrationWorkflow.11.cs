@@ -49,7 +49,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         // The clone keeps validation and file writes from sharing the array that the workflow
         // keeps.
         var cable = ((byte[])(plane ? _planeCor! : FocusXyCor).Clone());
-        if (state.NativeFactoryGeometry)
+        if (state.NativeFactoryGeometry || IsDirectionalPlane(state))
         {
             Mm3dFullFieldCalibration.ValidateNativeStoredCor(cable, _focusXy is not null ? FocusDomain(state) : Domain(state));
         }
