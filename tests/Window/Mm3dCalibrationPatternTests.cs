@@ -85,4 +85,22 @@ public class Mm3dCalibrationPatternTests
         Assert.Equal(["Id", "PositionLabel", "Label", "PositionLabel", "TargetY", "NativeFocusPositionLabel", "TargetZ"], changed);
         Assert.Equal(("P8", "(12.5, -3)"), (row.PositionLabel, row.NativeFocusPositionLabel));
     }
+
+    /// <summary>
+    /// A directional trial is split where a segment leaves the trial box [-span, 0], even at a
+    /// single edge, and under a mapping that moves the points each point is kept once.
+    /// </summary>
+    [Fact]
+    public void ADirectionalTrialSplitsAtASingleBoxEdgeAndKeepsMappedPointsOnce()
+    {
+        static Mm3dWizardTrialPoint P(double x, double y, bool start = false) => new() { X = x, Y = y, StartStroke = start };
+
+        var crossing = Mm3dCalibrationWorkflow.RefineDirectionalTrial([P(-5, -5, true), P(3, -5)], 10,
+            p => (p.X, p.Y), (_, _) => 0);
+        Assert.Equal([-5d, 0, 3], crossing.Select(p => p.X));
+
+        var halved = Mm3dCalibrationWorkflow.RefineDirectionalTrial([P(-4, -4, true), P(-8, -4), P(-8, -8)], 10,
+            p => (p.X / 2, p.Y / 2), (_, _) => 0);
+        Assert.Equal([(-4d, -4d), (-8d, -4d), (-8d, -8d)], halved.Select(p => (p.X, p.Y)));
+    }
 }

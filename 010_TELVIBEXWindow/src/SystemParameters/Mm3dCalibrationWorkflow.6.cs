@@ -98,9 +98,9 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                 (double X, double Y) MappedAt(double fraction) => fraction <= 0 ? a : fraction >= 1 ? b : (a.X + ((b.X - a.X) * fraction), a.Y + ((b.Y - a.Y) * fraction));
                 void AddLinearCrossings(double start, double finish)
                 {
-                    // Crossings are added only when the segment runs from below -span to above
-                    // zero in this axis. Otherwise the axis adds no split.
-                    if (Math.Min(start, finish) >= -span - tolerance || Math.Max(start, finish) <= -tolerance) return;
+                    // Crossings are added only when the segment reaches past -span or zero in this
+                    // axis. Otherwise the axis adds no split.
+                    if (Math.Min(start, finish) >= -tolerance || Math.Max(start, finish) <= -span - tolerance) return;
                     foreach (var value in new[] { -span, 0.0 })
                     {
                         var low = Math.Min(start, finish); var high = Math.Max(start, finish);
@@ -135,8 +135,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                         while (result.Count > 0 && OutsideTrial(mapped(result[^1]))) result.RemoveAt(result.Count - 1);
                     // The segment's start point is added only on the first sub-segment, and only
                     // when it differs from the last point already kept.
-                    if (left <= tolerance && (result.Count == 0 || Math.Abs(result[^1].X - mappedFrom.X) > tolerance ||
-                                              Math.Abs(result[^1].Y - mappedFrom.Y) > tolerance)) AppendFocus(from);
+                    if (left <= tolerance && (result.Count == 0 || Math.Abs(result[^1].X - from.X) > tolerance ||
+                                              Math.Abs(result[^1].Y - from.Y) > tolerance)) AppendFocus(from);
                     // The limit is checked before each endpoint is appended, so long paths fail
                     // with InvalidDataException instead of growing without bound.
                     if (result.Count >= maxPoints) throw new InvalidDataException("Focus trial exceeds the directional sample limit.");
