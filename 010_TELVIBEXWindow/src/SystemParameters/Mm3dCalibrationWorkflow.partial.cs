@@ -34,8 +34,8 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                         sb.AppendLine(state.Method == Mm3dWizardMethod.Grid
                             ? FormattableString.Invariant(
                                 $"{r.Id} {Required(r.MeasuredX, "X"):R} {Required(r.MeasuredY, "Y"):R}") +
-                                (state.NativeFactoryGeometry
-                                    ? FormattableString.Invariant($" {r.MeasuredZ.GetValueOrDefault():R}")
+                                (state.NativeFactoryGeometry && r.MeasuredZ.HasValue
+                                    ? FormattableString.Invariant($" {r.MeasuredZ.Value:R}")
                                     : "")
                             : FormattableString.Invariant(
                                 $"{r.Id} {Required(r.ValueA, "A"):R} {Required(r.ValueB, "B"):R} {Required(r.ValueC, "C"):R} {Required(r.ValueD, "D"):R}"));
