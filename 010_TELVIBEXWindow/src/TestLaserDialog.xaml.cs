@@ -99,12 +99,13 @@ public partial class TestLaserDialog : System.Windows.Window
         _settings.Cc3dDa2FullScaleVolts = ParseD(ManualDa2Range.Text, double.NaN);
         _settings.TestLaserFreqKHz = ParseD(FreqBox.Text, _settings.TestLaserFreqKHz);
         _settings.TestLaserPowerPercent = ParseD(PowerBox.Text, _settings.TestLaserPowerPercent);
-        _settings.TestLaserPulseWidthUs = ParseD(PulseWidthBox.Text, _settings.TestLaserPulseWidthUs);
+        if (_settings.LaserType != LaserDeviceType.Fiber)
+            _settings.TestLaserPulseWidthUs = ParseD(PulseWidthBox.Text, _settings.TestLaserPulseWidthUs);
         if (_settings.LaserType == LaserDeviceType.Fiber)
         {
             // For fiber the box is loaded from FiberPrrHighWidthUs, so the edited value is written
-            // back there as well.
-            _settings.FiberPrrHighWidthUs = _settings.TestLaserPulseWidthUs;
+            // back there instead.
+            _settings.FiberPrrHighWidthUs = ParseD(PulseWidthBox.Text, _settings.FiberPrrHighWidthUs);
             _settings.Cc3dFiberPrrContinuous = FiberPrrContinuousCheck.IsChecked == true;
         }
         _settings.TestLaserOnDelayUs = ParseD(OnDelayBox.Text, _settings.TestLaserOnDelayUs);
