@@ -225,6 +225,14 @@ namespace TELVIBEX.Window
 
         private void RebindBodies()
         {
+            // Body notifications may arrive on another thread; the observed sets change only on
+            // the dispatcher.
+            if (!Dispatcher.CheckAccess())
+            {
+                if (!Dispatcher.HasShutdownStarted)
+                    Dispatcher.InvokeAsync(RebindBodies);
+                return;
+            }
             // Unbinding first keeps handlers from piling up across selection changes.
             UnbindBodies();
             var selected = _workspace?.Selection?.SelectedEntities;
