@@ -141,6 +141,9 @@ namespace TELVIBEX.Window
             }
             // While _homing is set, OnZLive appends the homing text and the lamp tick leaves the
             // readout alone.
+            if (_wizardZMoving || !await FinishPendingZReadAsync() || _wizardZMoving) return;
+            _wizardZMoving = true;
+            UpdateMachiningInterlock();
             _homing = true;
             ZPosText.Text = Tr.T("ThreeD_Status_Homing");
             bool ok = false;
@@ -150,6 +153,8 @@ namespace TELVIBEX.Window
             finally
             {
                 _homing = false;
+                _wizardZMoving = false;
+                UpdateMachiningInterlock();
                 UpdateZReadout();
             }
             // Set after the finally so the readout is refreshed first. A false result with no
@@ -210,7 +215,7 @@ namespace TELVIBEX.Window
         {
             if (RejectDuringMarking(Tr.T("ThreeD_Action_GoToFocus"))) return;
             // Skipped when another Z move is running or the pending read was cancelled.
-            if (_wizardZMoving || !await FinishPendingZReadAsync()) return;
+            if (_wizardZMoving || !await FinishPendingZReadAsync() || _wizardZMoving) return;
             _wizardZMoving = true;
             UpdateMachiningInterlock();
             try
