@@ -63,7 +63,9 @@ namespace TELVIBEX.Window
                     var message = vm.ProcessModeIndex == 1
                         ? OperatorErrorText.Format(exception)
                         : Tr.T("Wizard_Relief_InvalidDimensions");
-                    MessageBox.Show(owner!, message, title);
+                    _ = owner is not null
+                        ? MessageBox.Show(owner, message, title)
+                        : MessageBox.Show(message, title);
                     return false;
                 }
             }
@@ -132,14 +134,13 @@ namespace TELVIBEX.Window
             if (result.Success)
                 return true;
 
-            MessageBox.Show(
-                owner!,
-                OperatorErrorText.ForDisplay(result.Error ?? Tr.T(grayscale
-                    ? "ThreeD_Status_GrayscaleImportFailed"
-                    : "ThreeD_Status_StlImportFailed")),
-                Tr.T(grayscale ? "ThreeD_Dialog_ImportGrayscaleShort" : "ThreeD_Dialog_ImportStlShort"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
+            var failureText = OperatorErrorText.ForDisplay(result.Error ?? Tr.T(grayscale
+                ? "ThreeD_Status_GrayscaleImportFailed"
+                : "ThreeD_Status_StlImportFailed"));
+            var failureTitle = Tr.T(grayscale ? "ThreeD_Dialog_ImportGrayscaleShort" : "ThreeD_Dialog_ImportStlShort");
+            _ = owner is not null
+                ? MessageBox.Show(owner, failureText, failureTitle, MessageBoxButton.OK, MessageBoxImage.Warning)
+                : MessageBox.Show(failureText, failureTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }
 
