@@ -21,7 +21,7 @@ public partial class ThreeDMachiningControl
     /// </summary>
     internal bool IsWizardBusy => _wizardInitializing || ReliefVm.IsMarking || ReliefVm.IsModelOperationBusy || ReliefVm.IsPreviewing ||
         ReliefVm.IsFocusFinding || ReliefVm.IsRedLightPreviewing || _homing || _wizardZMoving || _wizardGeometryBusy ||
-        ReliefVm.IsSurfaceFocusMoving || ReliefVm.IsOpticalFocusBusy;
+        ReliefVm.IsSurfaceFocusMoving || ReliefVm.IsOpticalFocusBusy || ReliefVm.IsOpticalModelChoiceBusy;
     /// <summary>
     /// Checks run in order. In the crystal workspace, only artwork bodies count. Otherwise a photo,
     /// a relief slice, or a loaded mesh or point cloud counts. A loaded mesh or point cloud counts
