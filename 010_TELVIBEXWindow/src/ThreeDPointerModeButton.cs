@@ -138,6 +138,13 @@ public sealed class ThreeDPointerModeButton : Button
         RefreshState();
     }
 
+    protected override void OnContentChanged(object oldContent, object newContent)
+    {
+        // Content set after construction still needs the Image restyling.
+        base.OnContentChanged(oldContent, newContent);
+        ConfigureAction();
+    }
+
     protected override void OnClick()
     {
         // A click can start or switch tools, so the sources are re-observed to hook the new
