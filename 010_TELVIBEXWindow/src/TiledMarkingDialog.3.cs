@@ -614,9 +614,9 @@ public partial class TiledMarkingDialog : Dialog
                                        || options.DivisionMode == TileDivisionMode.FixedSize;
                 }
                 _manualMargin = _manualMargin || options.OverlapX != current.OverlapX || options.OverlapY != current.OverlapY;
-                _machine.Split = options.Clone();
+                _machine.Split = next;
                 _compensationSuspended = false;
-                StartCorner.SelectedIndex = (int)options.GetPlatformStartCorner();
+                StartCorner.SelectedIndex = (int)next.GetPlatformStartCorner();
                 Snake.IsChecked = options.SnakeOrder;
                 TileWidth.Text = N(options.TileWidthMm);
                 TileHeight.Text = N(options.TileHeightMm);
