@@ -389,7 +389,7 @@ public partial class TiledMarkingDialog
     {
         try {
             if (_plan is null || _plan.SourcePointCount == 0) { Status.Text = TilingText.T("Empty"); return; }
-            var tile = _plan.Tiles[_selectedTileIndex];
+            var tile = _plan.Tiles[Math.Clamp(_selectedTileIndex, 0, _plan.Tiles.Count - 1)];
             var groups = _plan.GetTileGroups(tile, default);
             if (groups.Count == 0) {
                 Status.Text = TilingText.T("Empty"); return;
