@@ -189,7 +189,7 @@ partial class TiledMarkingDialog : Dialog, System.Windows.Markup.IComponentConne
         }
         _evidencePath = path;
         EvidenceButton.ToolTip = path;
-        EvidenceButton.Visibility = Visibility.Collapsed;
+        EvidenceButton.Visibility = string.IsNullOrWhiteSpace(path) ? Visibility.Collapsed : Visibility.Visible;
     }
     private void Evidence_Click(object sender, RoutedEventArgs e)
     {
