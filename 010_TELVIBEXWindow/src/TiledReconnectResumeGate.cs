@@ -21,6 +21,7 @@ internal sealed class TiledReconnectResumeGate
     private readonly Func<LaserBoardConnection, (long Epoch, bool Connected)> _connectionEpoch;
     private readonly object _gate = new();
     private TaskCompletionSource<bool>? _continue;
+    private Func<LaserBoardConnection, CancellationToken, Task>? _validate;
     private string? _devicePath;
     private TiledMarkingRunCheckpoint? _checkpoint;
     private LaserBoardConnection? _verifiedBoard;
@@ -150,9 +151,11 @@ internal sealed class TiledReconnectResumeGate
             _continuedBoard = null;
             _continuedService = null;
             _uniqueIdentityVerified = uniqueIdentityVerified;
+            _validate = validate;
             // A pending source is reused, so earlier awaiters are released by the same
             // TryContinue. Only the target and checkpoint are replaced.
-            _continue ??= new(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (_continue == null || _continue.Task.IsCompleted)
+                _continue = new(TaskCreationOptions.RunContinuationsAsynchronously);
             continuation = _continue;
         }
         return WaitCoreAsync(continuation, devicePath, validate, token);
@@ -286,7 +289,9 @@ internal sealed class TiledReconnectResumeGate
                 {
                     // A loop whose continuation was reset or replaced must not overwrite newer
                     // state.
-                    if (!ReferenceEquals(_continue, continuation)) break;
+                    if (!ReferenceEquals(_continue, continuation)
+                        || !ReferenceEquals(_validate, validate)
+                        || !string.Equals(_devicePath, path, StringComparison.OrdinalIgnoreCase)) break;
                     _verifiedBoard = board;
                     _validationError = error;
                     _verifiedService = board?.Service;

@@ -135,4 +135,26 @@ public class TiledMarkingSettingsTests
         Assert.True(TiledMarkingDatum.EncoderMatches(1000, 1003, 5));
         Assert.False(TiledMarkingDatum.EncoderMatches(int.MinValue, int.MaxValue, 5));
     }
+
+    /// <summary>
+    /// A second reconnect in the same run, after the first was continued, waits again: it does not
+    /// end with the earlier continue, and it can be continued while the board is at its path.
+    /// </summary>
+    [Fact]
+    public async Task AReconnectWaitAfterAnEarlierContinueWaitsAgain()
+    {
+        var connected = new LaserBoardConnection(1, "USB#CC3D-1", new SOLROVIALaserHardwareService());
+        var gate = new TiledReconnectResumeGate(path => path == connected.DevicePath ? connected : null);
+        var checkpoint = new TiledMarkingRunCheckpoint();
+        var first = gate.WaitAsync("USB#CC3D-1", checkpoint, CancellationToken.None);
+        Assert.True(gate.TryContinue());
+        await first.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var second = gate.WaitAsync("USB#CC3D-1", checkpoint, CancellationToken.None);
+
+        Assert.False(second.IsCompleted);
+        Assert.True(gate.CanContinue);
+        Assert.True(gate.TryContinue());
+        await second.WaitAsync(TimeSpan.FromSeconds(10));
+    }
 }
