@@ -28,6 +28,7 @@ namespace TELVIBEX.Window
         /// a mandatory dialog may close.
         /// </summary>
         private bool _Completed;
+        private bool _Closed;
 
         internal UpdateDownloadDialog(System.Windows.Window owner, VersionCheckInfo updateInfo)
             : base(null)
@@ -66,6 +67,8 @@ namespace TELVIBEX.Window
             }
             catch (OperationCanceledException)
             {
+                if (_Closed)
+                    return;
                 DialogResult = false;
                 Close();
             }
@@ -99,6 +102,7 @@ namespace TELVIBEX.Window
 
         private void OnClosed(object? sender, EventArgs e)
         {
+            _Closed = true;
             // Closing mid-download, for example from the title bar, aborts the pending read or
             // write.
             if (!_Completed)
