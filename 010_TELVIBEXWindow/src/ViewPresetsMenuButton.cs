@@ -70,7 +70,7 @@ public sealed class ViewPresetsMenuButton : Button
             var item = new MenuItem
             {
                 Header = viewName,
-                Icon = IconThemeManager.Current.CreateImageSource("View-" + view)
+                Icon = new System.Windows.Controls.Image { Source = IconThemeManager.Current.CreateImageSource("View-" + view) }
             };
             AutomationProperties.SetAutomationId(item, "ThreeDViewPreset" + view);
             AutomationProperties.SetName(item, viewName);
