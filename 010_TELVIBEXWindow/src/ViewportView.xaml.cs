@@ -729,6 +729,7 @@ namespace TELVIBEX.Window
                 _InitialRenderTimer.Tick -= _InitialRenderTimer_Tick;
             _InitialRenderTimer = null;
             _DetachRulerEvents();
+            _DetachModeOwner();
             // Clears the ruler subscriptions to the controller and workspace.
             _SetRulerController(null);
 
