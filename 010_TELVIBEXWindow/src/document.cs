@@ -128,16 +128,16 @@ internal static class Mm3dNativeLensExport
 		File.WriteAllText(Path.Combine(outputDirectory, name + ".lens"), NativeManifest(File.ReadAllText(source.LensPath), overrides, settings, references, source.Lens.MetadataLines.Any(line => line.StartsWith("[Setting] SOLROVIARemarksBase64=", StringComparison.OrdinalIgnoreCase))), Encoding.Unicode);
 		if (source.HasFocusMapping)
 		{
-			// This File.Copy does not overwrite, so an existing .stf in the output directory makes
-			// it throw. The .cor, .scx and .lens writes above do overwrite.
-			File.Copy(source.StfPath, Path.Combine(outputDirectory, name + ".stf"));
+			// This File.Copy overwrites an existing .stf in the output directory, like the .cor,
+			// .scx and .lens writes above.
+			File.Copy(source.StfPath, Path.Combine(outputDirectory, name + ".stf"), true);
 			var focusText = File.ReadAllText(source.FocusConfigPath);
 			var rewrittenFocusText = RewriteSiblingReferences(focusText, references);
 			// When no reference changed, the file is copied byte for byte, which keeps its
 			// original encoding.
 			if (focusText == rewrittenFocusText)
 			{
-				File.Copy(source.FocusConfigPath, Path.Combine(outputDirectory, name + ".cfg"));
+				File.Copy(source.FocusConfigPath, Path.Combine(outputDirectory, name + ".cfg"), true);
 			}
 			else
 			{
