@@ -73,6 +73,7 @@ internal sealed class CC3DMarkingAuditTransport : ICC3DUsbTransport, IDisposable
             if (_samplePositions && data.Length >= 2 && data[0] == 134)
             {
                 _positionWatch = Stopwatch.StartNew();
+                _lastPositionSample = -20L;
             }
         }
         catch (Exception exception)
