@@ -1,7 +1,9 @@
 using System.IO;
 using System.Security.Cryptography;
+using TELVIBEX.Core.Laser;
 using TELVIBEX.Laser.Protocol.CC3D;
 using Xunit;
+using Pnt = TELVIBEX.Occt.Pnt;
 
 namespace TELVIBEX.Tests.Protocol;
 
@@ -33,6 +35,19 @@ public class CC3DProtocolTests
         // A batch never splits a frame: 4 + 14 bytes fit in 20, the next 14 do not.
         Assert.Equal(wire[..18], block.CopyBatch(0, 10, 20, false, out int count));
         Assert.Equal(2, count);
+    }
+
+    // A group with no tracks passes a clip untouched, also when another group is cut at the field edge.
+    [Fact]
+    public void FieldClipKeepsAnEmptyPenGroupWhenAnotherGroupIsCut()
+    {
+        var cut = new TELVIBEXPenGroup { Tracks = [new LaserTrack { Points = [new Pnt(0, 0, 0), new Pnt(20, 0, 0)] }] };
+        var empty = new TELVIBEXPenGroup { Tracks = [] };
+
+        var result = CC3DFieldClipper.Clip([cut, empty], 10);
+
+        Assert.Equal(2, result.Groups.Count);
+        Assert.Same(empty, result.Groups[1]);
     }
 
     [Fact]

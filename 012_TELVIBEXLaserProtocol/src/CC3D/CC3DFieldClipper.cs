@@ -139,7 +139,7 @@ public static class CC3DFieldClipper
             }
             // Groups whose tracks were all removed are dropped. Null track entries are kept, so
             // they also keep a group alive. Unchanged groups are reused as they are.
-            if (tracks.Count > 0) result.Add(changed ? CopyGroup(g, tracks) : g);
+            if (tracks.Count > 0 || !changed) result.Add(changed ? CopyGroup(g, tracks) : g);
         }
         return new CC3DFieldClipResult(result.AsReadOnly(), count.Snapshot(), true, !resultHasNonEmptyGeometry, count.BoundaryPoints);
     }
