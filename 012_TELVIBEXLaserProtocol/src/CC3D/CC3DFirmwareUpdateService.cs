@@ -122,6 +122,7 @@ internal sealed partial class CC3DFirmwareUpdateService : IDisposable
         }
 
         ICC3DUsbTransport? transport = null;
+        IDisposable? deviceLock = null;
         uint previousFirmwareVersion = 0;
         try
         {
@@ -134,8 +135,8 @@ internal sealed partial class CC3DFirmwareUpdateService : IDisposable
             token.ThrowIfCancellationRequested();
             Publish(CC3DFirmwareUpdateStage.AcquiringChannel,
                 "Acquiring the cross-process lock for the exact CC3D Device Path.");
-            // The device lock is held until the try block exits, covering every later USB step.
-            using var deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(
+            // The device lock is held until the finally block has disposed the transport, covering every later USB step.
+            deviceLock = await CC3DFirmwareDeviceLock.AcquireAsync(
                 request.DevicePath, TimeSpan.FromSeconds(5), token).ConfigureAwait(false);
             // The lock wait can take up to 5 s, so the lease is checked again before the device is
             // opened.
@@ -281,6 +282,7 @@ internal sealed partial class CC3DFirmwareUpdateService : IDisposable
             // false once UpdateAsync returns or throws.
             Volatile.Write(ref _commitCritical, 0);
             try { transport?.Dispose(); } catch { }
+            deviceLock?.Dispose();
         }
     }
 
@@ -585,8 +587,16 @@ internal sealed partial class CC3DFirmwareUpdateService : IDisposable
             if (TryIsExactDevicePresent(exactDevicePath, out var present) && present)
             {
                 var candidate = _transportFactory();
-                if (await candidate.OpenAsync(exactDevicePath, token).ConfigureAwait(false))
-                    return candidate;
+                try
+                {
+                    if (await candidate.OpenAsync(exactDevicePath, token).ConfigureAwait(false))
+                        return candidate;
+                }
+                catch
+                {
+                    candidate.Dispose();
+                    throw;
+                }
                 candidate.Dispose();
             }
             await _delayAsync(TimeSpan.FromMilliseconds(250), token).ConfigureAwait(false);
