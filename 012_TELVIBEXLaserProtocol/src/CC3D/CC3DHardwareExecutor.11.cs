@@ -222,8 +222,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
 
         async Task ApplyAndVerifyAsync(ushort mask, ushort value, bool returning)
         {
-            await OutputCommandAsync(transport!, Frame(CC3DOpcode.SetSpecificDoFlag, W().U16(mask).U16(value), 2), Standard, stop.Token).ConfigureAwait(false);
-            await UploadAsync(stop.Token).ConfigureAwait(false);
+            CancellationToken token = returning ? CancellationToken.None : stop.Token;
+            await OutputCommandAsync(transport!, Frame(CC3DOpcode.SetSpecificDoFlag, W().U16(mask).U16(value), 2), Standard, token).ConfigureAwait(false);
+            await UploadAsync(token).ConfigureAwait(false);
             await VerifyOutputCoreAsync(transport!, mask, value, returning).ConfigureAwait(false);
             // Only a verified forward write sets confirmed, so a failed verify leaves it at 0 and
             // no return is sent.
