@@ -246,7 +246,8 @@ namespace TELVIBEX.Laser.Protocol.CC3D
                 using CancellationTokenSource deadline = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 if (request.WholePort)
                 {
-                    EnsureConnectionCurrent();
+                    if (clearing) EnsureConnectionCurrent();
+                    else EnsureLeaseAndConnectionCurrent();
                     await WriteFrameAsync(Frame(CC3DOpcode.WriteIo, W().U16(value)), deadline.Token).ConfigureAwait(false);
                     // A whole-port write marks all 16 bits as confirmed.
                     if (!clearing) confirmed = 0xFFFF;
