@@ -64,6 +64,25 @@ public class CC3DListSessionTests
     }
 
     [Fact]
+    public async Task RepeatedJobOnASingleSegmentPoolRunsToCompletion()
+    {
+        // A one-segment pool leaves no room for the two segments of complete-copy headroom, so
+        // the copies are streamed the ordinary way.
+        var board = new CC3DStandInBoard(10_000);
+        await board.OpenAsync(CC3DStandInBoard.DevicePath);
+        var session = new CC3DListSession(board, (_, _) => Task.CompletedTask);
+        CC3DListCommand[] job = [CC3DListProtocol.OrderedPort(6, 0), .. Enumerable.Range(0, 11).Select(i => CC3DListProtocol.Mark3D((short)(i * 10), 0, 0, 10))];
+
+        var result = await session.RunAsync(job, new CC3DListSessionOptions
+        {
+            Mode = CC3DListMode.Automatic, OwnsEmptyQueue = true, RepeatCopies = 1000, BufferCompleteCopies = true,
+            CopiesPerCommit = 1000, CompletionTimeoutMilliseconds = 5000,
+        });
+
+        Assert.True(result.Completed);
+    }
+
+    [Fact]
     public async Task SilentBoardLeavesTheWireUncertain()
     {
         var (board, session) = await OpenAsync();

@@ -603,9 +603,9 @@ internal sealed class CC3DListSession {
         }
 
         // Before the producer reports its own timeout, the larger of the configured limit and the
-        // streaming callback applies.
+        // streaming callback applies. Zero from both means no limit, as a zero timeout is disabled.
         int CompletionLimit() => completedTimeout > 0 ? completedTimeout
-            : Math.Max(options.CompletionTimeoutMilliseconds, options.StartDuringCompilation ? options.StreamingCompletionTimeoutMilliseconds?.Invoke() ?? 0 : 0);
+            : Math.Max(options.CompletionTimeoutMilliseconds, options.StartDuringCompilation ? options.StreamingCompletionTimeoutMilliseconds?.Invoke() ?? 0 : 0) is int limit && limit > 0 ? limit : int.MaxValue;
 
         async Task ObserveProducerAsync() {
             if (producer.IsCompleted) completedTimeout = await producer.ConfigureAwait(false);
@@ -1114,7 +1114,7 @@ internal sealed class CC3DListSession {
         // 7-command job and CopiesPerCommit 1000 give min(1000, 40000 / 7 = 5714) = 1000 copies.
         copies = 0;
         if (!options.BufferCompleteCopies || options.RepeatCopies is null || options.Mode != CC3DListMode.Automatic) return false;
-        long minimum = _emptyCapacity - 20_000;
+        long minimum = (long)_emptyCapacity - 20_000;
         if (minimum < job.Length) return false;
         bool hasPosition = false, relative = false;
         foreach (var command in job) {
