@@ -343,9 +343,10 @@ internal sealed class CC3DMarkingAudit : IDisposable
 
     internal static CC3DMarkingAudit? TryCreateTestLaser(CC3DTestLaserRequest request)
     {
+        CC3DMarkingAudit? audit = null;
         try
         {
-            CC3DMarkingAudit audit = new(DefaultDirectory, "TestLaser", 16 * 1024 * 1024);
+            audit = new(DefaultDirectory, "TestLaser", 16 * 1024 * 1024);
             audit.Write("test_laser_begin", new
             {
                 request.OperationId,
@@ -376,6 +377,7 @@ internal sealed class CC3DMarkingAudit : IDisposable
         }
         catch (Exception exception)
         {
+            audit?.Dispose();
             HardwareRuntimeLog.Write("CC3D.TestLaser.DiagnosticsUnavailable", exception: exception);
             return null;
         }
