@@ -95,22 +95,26 @@ public sealed class CC3DProtocolStatement
                 return _compiledSemantic!;
             // Built only when no description is stored, then cached. Example: opcode 0x3E with
             // X=-100 gives "MARK_3D X=-100 ...", using the format's negative sign.
-            return _compiledSemantic ??= string.Create(_movementFormat,
-                $"{(_compiledFrame[0] == 0x3E ? "MARK_3D" : "JUMP_3D")} " +
-                $"X={CC3DBigEndian.ReadInt16(_compiledFrame.AsSpan(2))} " +
-                $"Y={CC3DBigEndian.ReadInt16(_compiledFrame.AsSpan(4))} " +
-                $"Z={CC3DBigEndian.ReadInt16(_compiledFrame.AsSpan(6))} " +
-                $"STEPS={CC3DBigEndian.ReadUInt32(_compiledFrame.AsSpan(8))} " +
-                $"TIME_US={CC3DBigEndian.ReadUInt32(_compiledFrame.AsSpan(12))}");
+            return _compiledSemantic ??= DeriveMovementSemantic();
         }
+    }
+
+    private string DeriveMovementSemantic()
+    {
+        return string.Create(_movementFormat,
+            $"{(_compiledFrame[0] == 0x3E ? "MARK_3D" : "JUMP_3D")} " +
+            $"X={CC3DBigEndian.ReadInt16(_compiledFrame.AsSpan(2))} " +
+            $"Y={CC3DBigEndian.ReadInt16(_compiledFrame.AsSpan(4))} " +
+            $"Z={CC3DBigEndian.ReadInt16(_compiledFrame.AsSpan(6))} " +
+            $"STEPS={CC3DBigEndian.ReadUInt32(_compiledFrame.AsSpan(8))} " +
+            $"TIME_US={CC3DBigEndian.ReadUInt32(_compiledFrame.AsSpan(12))}");
     }
 
     internal void WriteRuntimeSemanticField(CC3DProtocolTraceExporter.TraceContentWriter writer)
     {
-        // The compact form applies only while the description is derived, or an override equals
-        // the derived text. Then just the negative sign is written, since the text can be rebuilt
-        // from the frame.
-        var usesMovementFormat = _movementFormat is not null && (!_semanticExplicit || _semantic == CompiledSemantic);
+        // The compact form applies only while the current description equals the derived text.
+        // Then just the negative sign is written, since the text can be rebuilt from the frame.
+        var usesMovementFormat = _movementFormat is not null && Semantic == DeriveMovementSemantic();
         writer.Field(usesMovementFormat);
         if (usesMovementFormat)
             writer.Field(_movementFormat!.NegativeSign);
