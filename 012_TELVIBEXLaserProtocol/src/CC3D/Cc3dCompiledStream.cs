@@ -318,22 +318,32 @@ internal sealed class CC3DCompiledStream : IAsyncDisposable
     {
         if (maximumRecords is < 1 or > 500000)
             throw new ArgumentOutOfRangeException(nameof(maximumRecords));
-        var header = await Ready.WaitAsync(token).ConfigureAwait(false);
-        var blocks = new List<CC3DListBinaryBlock>();
-        int count = 0;
-        await foreach (var block in ReadBlocks(token).ConfigureAwait(false))
+        try
         {
-            // The sum is checked. Going over the budget stops reading at once.
-            count = checked(count + block.RecordCount);
-            if (count > maximumRecords)
-                throw new InvalidDataException("Prepared job exceeds its x86 record budget.");
-            blocks.Add(block);
+            var header = await Ready.WaitAsync(token).ConfigureAwait(false);
+            var blocks = new List<CC3DListBinaryBlock>();
+            int count = 0;
+            await foreach (var block in ReadBlocks(token).ConfigureAwait(false))
+            {
+                // The sum is checked. Going over the budget stops reading at once.
+                count = checked(count + block.RecordCount);
+                if (count > maximumRecords)
+                    throw new InvalidDataException("Prepared job exceeds its x86 record budget.");
+                blocks.Add(block);
+            }
+            var completed = await Completion.WaitAsync(token).ConfigureAwait(false);
+            ValidateHeader(header);
+            token.ThrowIfCancellationRequested();
+            return new Prepared(header, completed, blocks.ToArray(), _origin, _fpk,
+                FirstTimingFrame, MotionCount, MotionSha256);
         }
-        var completed = await Completion.WaitAsync(token).ConfigureAwait(false);
-        ValidateHeader(header);
-        token.ThrowIfCancellationRequested();
-        return new Prepared(header, completed, blocks.ToArray(), _origin, _fpk,
-            FirstTimingFrame, MotionCount, MotionSha256);
+        catch
+        {
+            // Any failure, cancellation included, stops the producer so it is not left blocked in
+            // Flush.
+            CancelProduction();
+            throw;
+        }
     }
 
     public async ValueTask DisposeAsync()
