@@ -46,7 +46,7 @@ internal static class SessionBuilder
                 // This uses the fixed 120 mm span rather than FieldSizeMm, with
                 // round-half-to-even: 546 DAC at 1000 mm/s ≈ 999.8 μs, giving 1000.
                 if (dist1 > 0)
-                    timeComp = (ushort)(Math.Round((double)dist1 / 65535 * 120.0 / speed * 1000000.0, MidpointRounding.ToEven));
+                    timeComp = (ushort)Math.Min(Math.Round((double)dist1 / 65535 * 120.0 / speed * 1000000.0, MidpointRounding.ToEven), ushort.MaxValue);
             }
 
             for (int i = 0; i < points.Length; i++)
