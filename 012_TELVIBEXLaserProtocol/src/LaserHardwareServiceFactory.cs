@@ -46,14 +46,15 @@ public static class LaserHardwareServiceFactory
 
             // The unlocked check avoids locking on every read. The second check inside the lock
             // makes Create run at most once between resets.
-            if (_instance == null)
+            var instance = _instance;
+            if (instance == null)
             {
                 lock (_lock)
                 {
-                    _instance ??= Create();
+                    instance = _instance ??= Create();
                 }
             }
-            return _instance;
+            return instance;
         }
     }
 
@@ -69,17 +70,18 @@ public static class LaserHardwareServiceFactory
     {
         get
         {
-            if (_boardManager == null)
+            var manager = _boardManager;
+            if (manager == null)
             {
                 lock (_lock)
                 {
                     // The manager gets Create as its factory, so each board gets its own new
                     // SOLROVIA service.
-                    _boardManager ??= new LaserBoardManager(Create);
+                    manager = _boardManager ??= new LaserBoardManager(Create);
                 }
             }
 
-            return _boardManager;
+            return manager;
         }
     }
 
