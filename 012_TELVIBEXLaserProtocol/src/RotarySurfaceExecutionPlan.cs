@@ -143,9 +143,10 @@ public sealed class RotarySurfaceExecutionPlan : IEnumerable<SegmentedRotaryMark
             total = checked(total + stage.First.Count +
                 (long)(stage.Repeats - 1) * stage.Later.Count);
             // The final repetition uses Later whenever Repeats exceeds one, so the end angle comes
-            // from the last angled piece of that list.
+            // from the last angled piece of that list, or of First when Later has none.
             var activeGeometry = stage.Repeats > 1 ? stage.Later : stage.First;
-            var last = activeGeometry.LastOrDefault(s => s.AngleDegrees.HasValue);
+            var last = activeGeometry.LastOrDefault(s => s.AngleDegrees.HasValue)
+                ?? stage.First.LastOrDefault(s => s.AngleDegrees.HasValue);
             if (last is not null) lastSet = last.AngleDegrees!.Value;
         }
 
