@@ -617,7 +617,7 @@ internal static class TrackToTELVIBEXAdapter
                 // F1601-5: Emit laser params on the first dot, and afterwards only when
                 // the power actually changes.
                 double curPower = passPowerPct;
-                if (Math.Abs(curPower - lastEmittedPower) > 0.01)
+                if (double.IsNaN(lastEmittedPower) || Math.Abs(curPower - lastEmittedPower) > 0.01)
                 {
                     double encodedPower = Encoders.MapPower(curPower, p.PowerMappingTable);
                     stream.Append(Commands.BuildLaserParams(p.LaserType, dotFreq, encodedPower, dotQP));
