@@ -353,7 +353,9 @@ namespace TELVIBEX.Laser.Protocol.Usb
                 byte[] buf = (byte[])data.Clone();
                 int len = buf.Length;
                 _ep6.TimeOut = 2000;
-                _ep6.XferData(ref buf, ref len);
+                bool ok = _ep6.XferData(ref buf, ref len);
+                if (!ok || len != data.Length)
+                    throw new IOException($"CyApi EP6 write failed (ok={ok}, written={len}/{data.Length}, usbd=0x{_ep6.UsbdStatus:X8}).");
             }
             return Task.CompletedTask;
         }
