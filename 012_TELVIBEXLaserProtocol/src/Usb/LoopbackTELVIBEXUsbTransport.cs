@@ -175,12 +175,18 @@ namespace TELVIBEX.Laser.Protocol.Usb
                 if (_ep4Buffer.Count >= 12)
                 {
                     var frame = new byte[12];
+                    bool complete = true;
                     for (int i = 0; i < 12; i++)
                     {
-                        _ = _ep4Buffer.TryDequeue(out frame[i]);
+                        if (!_ep4Buffer.TryDequeue(out frame[i]))
+                        {
+                            complete = false;
+                            break;
+                        }
                     }
 
-                    Ep4FrameReceived?.Invoke(frame);
+                    if (complete)
+                        Ep4FrameReceived?.Invoke(frame);
                 }
                 else
                 {
