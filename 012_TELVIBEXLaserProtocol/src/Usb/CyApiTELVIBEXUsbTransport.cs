@@ -243,18 +243,20 @@ namespace TELVIBEX.Laser.Protocol.Usb
                     return false;
             }
 
-            // Errors from FinishDataXfer are ignored; the slot is reclaimed whatever the
-            // transfer's outcome.
+            // The slot is reclaimed whatever the transfer's outcome; a failed or short transfer
+            // then returns false.
+            int sent = s.Len;
+            bool finished;
             try
             {
-                _ep2!.FinishDataXfer(ref s.Cmd, ref s.Data, ref s.Len, ref s.Ov);
+                finished = _ep2!.FinishDataXfer(ref s.Cmd, ref s.Data, ref s.Len, ref s.Ov);
             }
             catch
-            { }
+            { finished = false; }
             s.InFlight = false;
             _head = (_head + 1) % Depth;
             _count--;
-            return true;
+            return finished && s.Len == sent;
         }
 
         /// <summary>

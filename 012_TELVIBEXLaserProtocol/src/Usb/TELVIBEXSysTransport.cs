@@ -183,6 +183,7 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
     private readonly object _disposeLock = new();
     private readonly object _syncEp2WriteLock = new();
     private readonly object _syncEp2ResetLock = new();
+    private readonly object _ep2SubmitLock = new();
     /// <summary>
     /// Volatile because writers read it without taking _disposeLock.
     /// </summary>
@@ -612,6 +613,8 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
     {
         public IntPtr Buf, OvlPtr, HEvent;
         public bool InFlight;
+        /// <summary>EP2 payload length of the queued write, kept for the completion check.</summary>
+        public int PayloadLength;
     }
 
     private sealed class SyncEp2Slot
@@ -632,6 +635,8 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
         if (!IsOpen)
             throw new InvalidOperationException("Device not open.");
 
+        lock (_ep2SubmitLock)
+        {
         // Waits for a free slot by reaping the oldest write. A reap timeout cancels every queued
         // write, which empties the ring.
         while (true)
@@ -663,6 +668,7 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
         Marshal.WriteInt32(slot.Buf, 30, BulkHeaderBytes);
         Marshal.WriteInt32(slot.Buf, 34, data.Length);
         Marshal.Copy(data, 0, slot.Buf + BulkHeaderBytes, data.Length);
+        slot.PayloadLength = data.Length;
         ResetEvent(slot.HEvent);
         Marshal.StructureToPtr(new OVERLAPPED { hEvent = slot.HEvent }, slot.OvlPtr, false);
 
@@ -697,6 +703,7 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
             _ringCount++;
         }
         return Task.CompletedTask;
+        }
     }
 
     /// <summary>
@@ -726,7 +733,8 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
     }
 
     /// <summary>
-    /// Returns true for an empty ring or a completed head, false after timeoutMs. Waits in 100 ms
+    /// Returns true for an empty ring or a successfully completed head, false after timeoutMs or on
+    /// a failed completion. Waits in 100 ms
     /// slices, so 5000 ms allows up to 50 slices.
     /// </summary>
     private bool ReapOldest(int timeoutMs, CancellationToken ct)
@@ -763,9 +771,14 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
             lock (_ringLock) { FreeHeadLocked(); }
             return false;
         }
-        try { GetOverlappedResult(_handle, s.OvlPtr, out _, false); } catch { }
+        bool completed;
+        uint actual = 0;
+        try { completed = GetOverlappedResult(_handle, s.OvlPtr, out actual, false); } catch { completed = false; }
+        var payloadLength = s.PayloadLength;
         // The head is freed whether or not the completion succeeded.
         lock (_ringLock) { FreeHeadLocked(); }
+        if (!completed) return false;
+        EnsureCompleteEp2Write(actual, payloadLength);
         return true;
     }
 
@@ -840,7 +853,8 @@ internal sealed partial class TELVIBEXSysTransport : IXD2DUsbTransport, IDisposa
 
     public Task WriteEp6Async(byte[] data, CancellationToken ct = default)
     {
-        BulkTransfer(6, data, isRead: false, readTimeoutMs: 2000, ct: ct);
+        if (BulkTransfer(6, data, isRead: false, readTimeoutMs: 2000, ct: ct) == null)
+            throw new System.IO.IOException($"EP6 write failed ({(data?.Length ?? 0)}B)");
         return Task.CompletedTask;
     }
 
