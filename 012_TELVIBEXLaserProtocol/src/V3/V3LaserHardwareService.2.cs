@@ -541,6 +541,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                 StartStatusMonitor();
 
                 ColdReArmIfSilent();
+                if (DumpOnly)
+                    return false;
 
                 TryConnectTimeHandshake();
 
