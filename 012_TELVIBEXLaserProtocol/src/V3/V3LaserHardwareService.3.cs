@@ -70,7 +70,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     logWriter = new StreamWriter(Path.Combine(DumpSessionPath!, "session_stream_" + sessStr + part + ".log"), false, Encoding.UTF8) { AutoFlush = true };
                     logWriter.WriteLine("# ===== Streaming Executor Runtime Log (逐点 dump 在流式下不支持) =====");
                 }
-                catch (Exception) { logWriter = null; }
+                catch (Exception) { try { logWriter?.Dispose(); } catch { } logWriter = null; }
             }
 
             // The bounded capacity makes the producer block when the executor falls behind.
@@ -568,7 +568,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     logWriter = new StreamWriter(Path.Combine(DumpSessionPath!, "session_rotary_segments_" + sessStr + part + ".log"), false, Encoding.UTF8) { AutoFlush = true };
                     logWriter.WriteLine("# ===== Segmented Rotary Executor Runtime Log =====");
                 }
-                catch (Exception) { logWriter = null; }
+                catch (Exception) { try { logWriter?.Dispose(); } catch { } logWriter = null; }
             }
 
             bool ok = false;

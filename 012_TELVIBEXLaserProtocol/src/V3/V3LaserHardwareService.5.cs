@@ -566,6 +566,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                         {
                             // A dump that cannot be created is dropped silently. The mark still
                             // runs, with no log writer.
+                            try { dumpWriter?.Dispose(); } catch { }
                             dumpWriter = null;
                         }
                     }
@@ -712,6 +713,10 @@ namespace TELVIBEX.Laser.Protocol.V3
                                 StartStatusMonitor();
                             }
                         }
+                    }
+                    else
+                    {
+                        try { dumpWriter?.Dispose(); } catch { }
                     }
                     // Progress is forced to 100% after any executor run, whether or not it
                     // succeeded. Dump-only runs report none.
@@ -983,6 +988,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                         }
                         catch (Exception)
                         {
+                            try { dumpWriter?.Dispose(); } catch { }
                             dumpWriter = null;
                         }
                     }
@@ -1125,6 +1131,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                         // on these events still complete.
                         ProcessingProgress?.Invoke(pts.Count, pts.Count);
                         onCopyFed?.Invoke(1);
+                        try { dumpWriter?.Dispose(); } catch { }
                     }
                     // Reached only in dump-only mode. The executor branch returns its own result
                     // above.
