@@ -353,7 +353,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
 
     private void StopProcessingForSafety(string reason)
     {
-        RequestProcessingStop(assertSafetyStop: false, reason: reason);
+        RequestProcessingStop(assertSafetyStop: true, reason: reason);
     }
 
     /// <summary>
