@@ -408,7 +408,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                             string msg = stopIdx1 < (config.StopIoMessages?.Length ?? 0) && !string.IsNullOrEmpty(config.StopIoMessages![stopIdx1])
                                 ? config.StopIoMessages[stopIdx1]
                                 : string.Format(Tr.T("Laser_StopIoTriggeredFmt"), stopIdx1);
-                            PortStatusChanged?.Invoke(msg, HardwareEventLevel.Fatal);
+                            try { PortStatusChanged?.Invoke(msg, HardwareEventLevel.Fatal); } catch { }
                             StopProcessingForSafety($"external stop input {stopIdx1} triggered");
                         }
                     }
