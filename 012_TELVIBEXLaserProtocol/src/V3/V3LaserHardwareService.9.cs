@@ -9,6 +9,8 @@ namespace TELVIBEX.Laser.Protocol.V3;
 
 public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISynchronizedMarkSessionPreparer
 {
+    // Status monitor instance that already carries the mark-debug handlers.
+    private object _markMonitorHookedTo;
     /// <inheritdoc />
     public Task<bool> RunMarkingEngineAsync(
         List<TELVIBEX.Core.Laser.TELVIBEXPenGroup> groups,
@@ -26,11 +28,15 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
             // Begin is Conditional("DEBUG"), so in other builds the call and the
             // BuildMarkMonitorTitle() argument are both removed.
             V3MarkMonitor.Begin(BuildMarkMonitorTitle());
-            _statusMonitor.LayerInfoUpdated += l => V3MarkMonitor.LayerInfo = l;
-            _statusMonitor.SessionStatusUpdated += s => V3MarkMonitor.SessionStatus = s;
-            _statusMonitor.PhaseUpdated += p => { V3MarkMonitor.Phase = p; _pointTrace.Add("mark", "monitor.phase", "Status monitor phase changed", new { phase = p }); };
-            // 运行日志：量测「点阵结束」与「出光真正同步停止」之间的拖尾。
-            _statusMonitor.OutputOnChanged += on => _pointTrace.Add("mark", "monitor.output", "Status monitor OutputOn changed", new { on });
+            if (!ReferenceEquals(_markMonitorHookedTo, _statusMonitor))
+            {
+                _markMonitorHookedTo = _statusMonitor;
+                _statusMonitor.LayerInfoUpdated += l => V3MarkMonitor.LayerInfo = l;
+                _statusMonitor.SessionStatusUpdated += s => V3MarkMonitor.SessionStatus = s;
+                _statusMonitor.PhaseUpdated += p => { V3MarkMonitor.Phase = p; _pointTrace.Add("mark", "monitor.phase", "Status monitor phase changed", new { phase = p }); };
+                // 运行日志：量测「点阵结束」与「出光真正同步停止」之间的拖尾。
+                _statusMonitor.OutputOnChanged += on => _pointTrace.Add("mark", "monitor.output", "Status monitor OutputOn changed", new { on });
+            }
         }
 
         var sessionParams = BuildSessionParams(groups);
@@ -199,7 +205,11 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                         dumpSessionWriter.Flush();
                         dumpSessionWriter.AutoFlush = true; // 执行期后续运行时日志按事件实时落盘
                     }
-                    catch (Exception) { dumpSessionWriter = null; }
+                    catch (Exception)
+                    {
+                        try { dumpSessionWriter?.Dispose(); } catch { }
+                        dumpSessionWriter = null;
+                    }
                 }
 
                 // 2) 正式出光才下发硬件会话
@@ -340,6 +350,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
                     // A dump-only run reports full progress and success without opening a hardware
                     // session.
                     ProcessingProgress?.Invoke(points.Count, points.Count);
+                    try { dumpSessionWriter?.Dispose(); } catch { }
                     success = true;
                 }
                 return success;
