@@ -755,7 +755,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             // example, before=65530 and after=4 gives Δ=10.
             int dMoved = unchecked((ushort)(after.Moved - before.Moved));
             int dAck = unchecked((ushort)(after.Ack - before.Ack));
-            int dHdr = after.HdrReject - before.HdrReject;
+            int dHdr = (after.HdrReject - before.HdrReject) & 0x1FF;
             Log("[V3Executor] ════════ FPGA 现有诊断寄存器 census (Δ across session) ════════");
             Log($"[V3Executor]   发出点数 N={n}, PointOnly={_pointOnlyMode}, bpp={_bytesPerPoint}, ringWordsPerPoint={V3Protocol.WordsPerPoint}");
             Log($"[V3Executor]   注: 当前 FPGA 已删除 0x57/0x58/0x59/0x5D/0x5E，无法直接区分 " +
