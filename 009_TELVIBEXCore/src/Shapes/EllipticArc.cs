@@ -301,7 +301,7 @@ public sealed class EllipticArc : Shape2D, IEngravable, IResizableShape, IDispla
     public double Rotation {
         get => _Rotation;
         set {
-            if(_IsRestoringGeometry ? _Rotation!=value : Math.Abs(_Rotation-value)>1e-5) {
+            if(!IsDeserializing&&!_IsRestoringGeometry ? Math.Abs(_Rotation-value)>1e-5 : _Rotation!=value) {
                 SaveUndo(nameof(Rotation));
                 _Rotation=value;
                 Invalidate();
@@ -669,6 +669,7 @@ public sealed class EllipticArc : Shape2D, IEngravable, IResizableShape, IDispla
         // 所以我們只需要發出變更通知即可
         RaisePropertyChanged(nameof(StartPoint));
         RaisePropertyChanged(nameof(EndPoint));
+        RaisePropertyChanged(nameof(MidPoint));
     }
 
     /// <summary>
@@ -782,7 +783,7 @@ public sealed class EllipticArc : Shape2D, IEngravable, IResizableShape, IDispla
                     wire, Engraving, usePocketLogic: true);
                 BRep = outline;
             } else BRep = wire;
-            if(GetType() == typeof(EllipticArc) && Engraving.Enable3D) {
+            if(GetType() == typeof(EllipticArc) && Engraving is not null && Engraving.Enable3D) {
                 BackingModel backing = Engraving.Model3D;
                 // Slope and cylinder backings are left out of this flat backing box.
                 if(backing is not null and not SlopeModel and not CylinderModel) {
