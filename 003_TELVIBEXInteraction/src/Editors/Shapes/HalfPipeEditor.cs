@@ -115,9 +115,6 @@ public sealed class HalfPipeEditor : Editor<HalfPipe> {
 			// Recomputed after snapping so the position shift below uses the snapped change.
 			// Snapping back to the start value restores the start radius.
 			deltaWidth = newRadius - _StartRadius;
-			if (deltaWidth == 0) {
-				newRadius = _StartRadius;
-			}
 		}
 
 		// Scaling in Z
@@ -139,9 +136,6 @@ public sealed class HalfPipeEditor : Editor<HalfPipe> {
 				newHeight = Maths.RoundToNearest(newHeight, WorkspaceController.Workspace.GridStep);
 			}
 			deltaHeight = newHeight - _StartHeight;
-			if (deltaHeight == 0) {
-				newHeight = _StartHeight;
-			}
 		}
 
 		// Move
