@@ -146,12 +146,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
 
         private void OnCancel_Click(object sender, RoutedEventArgs e)
         {
-            // Writes back the values captured in the constructor.
-            _Shape.MirrorX = _OrigMirrorX;
-            _Shape.MirrorY = _OrigMirrorY;
-            _Shape.Invert = _OrigInvert;
-            _Shape.UseGrayscale = _OrigGrayscale;
-            _Shape.Brighten = _OrigBrighten;
+            // OnClosed writes back the values captured in the constructor.
             DialogResult = false;
             Close();
         }
