@@ -488,8 +488,9 @@ public partial class BarCodeSettingsDialog : Window
                     // diameter of 0.084 mm.
                     var moduleWidth = Math.Abs(TargetWidth / columns);
                     var moduleHeight = Math.Abs(TargetHeight / rows);
-                    var dotWidth = moduleWidth / (_DataMatrixDotMultiplierCombo.SelectedIndex + 1);
-                    var dotHeight = moduleHeight / (_DataMatrixDotMultiplierCombo.SelectedIndex + 1);
+                    var dotMultiplier = _GetSelectedDataMatrixDotMultiplier();
+                    var dotWidth = moduleWidth / dotMultiplier;
+                    var dotHeight = moduleHeight / dotMultiplier;
                     // The smaller of the two dot sizes is used so the circle fits in both
                     // directions. Scaling by 0.42 and then doubling gives 0.84 of the dot pitch.
                     var diameter = Math.Min(dotWidth, dotHeight) * 0.42;
