@@ -154,12 +154,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             var points = data;
             
             _ViewPoints = points;
-            // Prefer the supplied TotalTimeMs, then the last point's timestamp. For example,
-            // TotalTimeMs 0 and a last point at t=2500 gives 2500 ms, shown as "2.50 s". Fall back
-            // to 1.0 when neither is positive, so the slider range and the time label never work
-            // from zero.
-            _TotalTimeMs = TotalTimeMs > 0 ? TotalTimeMs : (points.Count > 0 ? points[points.Count - 1].TimeMs : 1.0);
-            if (_TotalTimeMs <= 0) _TotalTimeMs = 1.0;
+            _TotalTimeMs = ResolveTotalTimeMs(points);
 
             // Only Type "MARK" counts as a mark. Every other value, including null, counts as a
             // jump.
@@ -198,6 +193,19 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             if (_TimeLabel != null) _TimeLabel.Text = $"{_TotalTimeMs/1000.0:F2}s / {_TotalTimeMs/1000.0:F2}s";
             // For an empty list this passes -1, which shows the "before start" text.
             UpdateFocusInfo(points.Count - 1);
+        }
+
+        /// <summary>
+        /// Prefers the supplied TotalTimeMs, then the last point's timestamp. For example,
+        /// TotalTimeMs 0 and a last point at t=2500 gives 2500 ms, shown as "2.50 s". Falls back to
+        /// 1.0 when neither is positive, so the slider range and the time label never work from
+        /// zero.
+        /// </summary>
+        private double ResolveTotalTimeMs(List<LaserPointDto> points)
+        {
+            var totalTimeMs = TotalTimeMs > 0 ? TotalTimeMs : (points.Count > 0 ? points[points.Count - 1].TimeMs : 1.0);
+            if (totalTimeMs <= 0) totalTimeMs = 1.0;
+            return totalTimeMs;
         }
 
         private void InitializeWindow()
@@ -533,8 +541,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                                 _Viewer.SetData(optimized);
                                 
                                 _ViewPoints = optimized;
-                                _TotalTimeMs = TotalTimeMs > 0 ? TotalTimeMs : (optimized.Count > 0 ? optimized[optimized.Count - 1].TimeMs : 1.0);
-                                if (_TotalTimeMs <= 0) _TotalTimeMs = 1.0;
+                                _TotalTimeMs = ResolveTotalTimeMs(optimized);
                                 _ProgressSlider.Minimum = 0;
                                 // The range here is the total time, as in ApplyData.
                                 _ProgressSlider.Maximum = _TotalTimeMs;
