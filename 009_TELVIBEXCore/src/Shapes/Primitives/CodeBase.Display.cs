@@ -638,7 +638,11 @@ namespace TELVIBEX.Core.Shapes.Primitives
                 Engraving?.QrModuleParameterSignature ?? 0;
         }
 
-        private void CaptureDirectOutlineDisplaySource(
+        /// <summary>
+        /// Returns the display transform it computes, which TransformMarkingParts applies to the
+        /// marking parts; with no geometry to anchor on, that is the centering alone.
+        /// </summary>
+        private Affine2D CaptureDirectOutlineDisplaySource(
             DirectCodeMatrixInfo info,
             List<Pnt2d[]> lines,
             List<Pnt2d> points)
@@ -669,7 +673,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
                 }
                 // With no geometry, no direct source is stored, and the direct source stays
                 // cleared.
-                if (anchorX == double.MaxValue) return;
+                if (anchorX == double.MaxValue) return transform;
                 var displayTransform = new Affine2D
                 {
                     M11 = ScaleX * (IsMirrored ? -1 : 1),
@@ -684,6 +688,7 @@ namespace TELVIBEX.Core.Shapes.Primitives
             }
             CompleteOutlineDisplaySource(source, transform);
             _DirectOutlineDisplaySource = source;
+            return transform;
         }
         protected virtual List<Pnt2d[]> BuildOutlineDisplayModules(
             DirectCodeMatrixInfo info)
