@@ -1650,30 +1650,23 @@ namespace TELVIBEX.Window
             }
 
             ArcCurve arcCurve = shape as ArcCurve;
-            if (arcCurve != null)
+            EllipticArc ellipticArc = shape as EllipticArc;
+            if (arcCurve != null || ellipticArc != null)
             {
                 // Radii take the absolute value, so a negative ratio cannot produce a negative
                 // radius.
                 Pnt arcCenterBefore = _GetEntityWorldCenter(entity);
-                arcCurve.RadiusX = Math.Abs(arcCurve.RadiusX * scaleX);
-                arcCurve.RadiusY = Math.Abs(arcCurve.RadiusY * scaleY);
-                arcCurve.Invalidate();
-                Pnt arcCenterAfter = _GetEntityWorldCenter(entity);
-                body.Position = new Pnt(
-                    body.Position.X + center.X + scaleX * (arcCenterBefore.X - center.X) - arcCenterAfter.X,
-                    body.Position.Y + center.Y + scaleY * (arcCenterBefore.Y - center.Y) - arcCenterAfter.Y,
-                    body.Position.Z);
-                body.RaiseVisualChanged();
-                return;
-            }
-
-            EllipticArc ellipticArc = shape as EllipticArc;
-            if (ellipticArc != null)
-            {
-                Pnt arcCenterBefore = _GetEntityWorldCenter(entity);
-                ellipticArc.RadiusX = Math.Abs(ellipticArc.RadiusX * scaleX);
-                ellipticArc.RadiusY = Math.Abs(ellipticArc.RadiusY * scaleY);
-                ellipticArc.Invalidate();
+                if (arcCurve != null)
+                {
+                    arcCurve.RadiusX = Math.Abs(arcCurve.RadiusX * scaleX);
+                    arcCurve.RadiusY = Math.Abs(arcCurve.RadiusY * scaleY);
+                }
+                else
+                {
+                    ellipticArc.RadiusX = Math.Abs(ellipticArc.RadiusX * scaleX);
+                    ellipticArc.RadiusY = Math.Abs(ellipticArc.RadiusY * scaleY);
+                }
+                shape.Invalidate();
                 Pnt arcCenterAfter = _GetEntityWorldCenter(entity);
                 body.Position = new Pnt(
                     body.Position.X + center.X + scaleX * (arcCenterBefore.X - center.X) - arcCenterAfter.X,
