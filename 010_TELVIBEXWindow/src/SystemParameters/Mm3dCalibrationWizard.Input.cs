@@ -219,7 +219,6 @@ namespace TELVIBEX.Window.SystemParameters
             catch (OperationCanceledException) { StatusText.Text = T("Stopped"); }
             catch (Exception exception)
             {
-                if (!_focusContinuousActive) ShowError(exception);
                 if (_focusContinuousActive)
                 {
                     // A stop that is already running is awaited instead of starting a second one.
@@ -228,6 +227,10 @@ namespace TELVIBEX.Window.SystemParameters
                     await _stopOperation;
                     if (!_focusStopFailed)
                         ShowError(exception);
+                }
+                else
+                {
+                    ShowError(exception);
                 }
             }
             finally

@@ -570,8 +570,6 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         catch (OperationCanceledException) { StatusText.Text = T("Stopped"); }
         catch (Exception ex)
         {
-            if (!_focusContinuousActive)
-                ShowError(ex);
             if (_focusContinuousActive)
             {
                 // An in-flight stop is awaited instead of starting a second one.
@@ -580,6 +578,10 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 await _stopOperation;
                 if (!_focusStopFailed)
                     ShowError(ex);
+            }
+            else
+            {
+                ShowError(ex);
             }
         }
         finally
