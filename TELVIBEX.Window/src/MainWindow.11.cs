@@ -80,13 +80,13 @@ namespace TELVIBEX.Window
 
                         bool Safe() => Authorized(lease!) && ConnectionCurrent(binding) &&
                             LaserOperationLaunchGate.Revision == gateRevision &&
-                            TELVIBEX.Common.AOEAcceptance.WindowsDisplayAvailability.TryCapture(StationaryCC3DDisplayAvailability.AllRequired, out _);
+                            WindowsDisplayAvailability.TryCapture(StationaryCC3DDisplayAvailability.AllRequired, out _);
                         // Same as Safe, except that only the displays required before the given
                         // input mask must be available, not all of them.
                         bool SafeInput(ushort mask) =>
                             Authorized(lease!) && ConnectionCurrent(binding) &&
                             LaserOperationLaunchGate.Revision == gateRevision &&
-                            TELVIBEX.Common.AOEAcceptance.WindowsDisplayAvailability.TryCapture(StationaryCC3DDisplayAvailability.RequiredBefore(mask), out _);
+                            WindowsDisplayAvailability.TryCapture(StationaryCC3DDisplayAvailability.RequiredBefore(mask), out _);
 
                         if (!Safe())
                             throw new InvalidOperationException(OpticalFocusText.T("StateChanged"));

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace TELVIBEX.Common.AOEAcceptance;
+namespace TELVIBEX.Common;
 
 /// <summary>
 /// Checks that the displays an operation requires are attached and active while it runs.
