@@ -16,19 +16,19 @@ namespace CyUSB
             return GCHandle.ToIntPtr(GCHandle.Alloc(handle));
         }
 
-        public static uint WaitForSingleObject(IntPtr h, uint milliseconds)
+        public static uint WaitForSingleObject(IntPtr hHandle, uint milliseconds)
         {
-            if (h == IntPtr.Zero || GCHandle.FromIntPtr(h).Target is not EventWaitHandle handle)
+            if (hHandle == IntPtr.Zero || GCHandle.FromIntPtr(hHandle).Target is not EventWaitHandle handle)
                 return WAIT_FAILED;
             int timeout = milliseconds == uint.MaxValue ? Timeout.Infinite : (int)Math.Min(milliseconds, int.MaxValue);
             return handle.WaitOne(timeout) ? WAIT_OBJECT_0 : WAIT_TIMEOUT;
         }
 
-        public static bool CloseHandle(IntPtr h)
+        public static bool CloseHandle(IntPtr hObject)
         {
-            if (h == IntPtr.Zero)
+            if (hObject == IntPtr.Zero)
                 return false;
-            GCHandle gc = GCHandle.FromIntPtr(h);
+            GCHandle gc = GCHandle.FromIntPtr(hObject);
             (gc.Target as IDisposable)?.Dispose();
             gc.Free();
             return true;
