@@ -201,10 +201,9 @@ namespace ACadSharp.Entities
             // The groups come in blocks: 91 level, 92 vertex count + 10/20/30 each, 93 face list
             // size + 90 values (count, indices...), 94 edge count + 90 pairs, 95 crease count + 140 each.
             int i = 0;
-            var g = Groups;
-            while (i < g.Count)
+            while (i < Groups.Count)
             {
-                var (code, value) = g[i];
+                var (code, value) = Groups[i];
                 switch (code)
                 {
                     case 91: SubdivisionLevel = CadValue.ToInt(value); i++; break;
@@ -212,7 +211,7 @@ namespace ACadSharp.Entities
                         {
                             int count = CadValue.ToInt(value);
                             i++;
-                            for (int n = 0; n < count && i + 2 < g.Count + 1; n++)
+                            for (int n = 0; n < count && i + 2 < Groups.Count + 1; n++)
                             {
                                 Vertices.Add(new XYZ(Next(10), Next(20), Next(30)));
                             }
@@ -254,9 +253,9 @@ namespace ACadSharp.Entities
 
             double Next(int expected)
             {
-                if (i >= g.Count || g[i].Code != expected)
+                if (i >= Groups.Count || Groups[i].Code != expected)
                     throw new InvalidDataException($"MESH group {expected} expected.");
-                return CadValue.ToDouble(g[i++].Value);
+                return CadValue.ToDouble(Groups[i++].Value);
             }
             long NextInt(int expected) => (long)Next(expected);
         }
@@ -370,6 +369,7 @@ namespace ACadSharp.Entities
 
         /// <summary>POLYLINE's kind is known only from its flags.</summary>
         public static Entity CreatePolyline(int flags) =>
-            (flags & 64) != 0 ? new PolyfaceMesh() : (flags & 16) != 0 ? new PolygonMesh() : new Polyline2D();
+            (flags & (int)PolylineFlags.PolyfaceMesh) != 0 ? new PolyfaceMesh()
+            : (flags & (int)PolylineFlags.PolygonMesh) != 0 ? new PolygonMesh() : new Polyline2D();
     }
 }
