@@ -23,7 +23,7 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis;
 /// </summary>
 public static partial class RotaryMarkHelper
 {
-#if false // repeat of PrepareAngleMarkWorkpieceAsync (RotaryMarkHelper.7.cs), the copy kept
+#if false // repeat of PrepareAngleMarkWorkpieceAsync (RotaryMarkHelper.AngleAndLayerPreparation.cs), the copy kept
     internal static async Task<IRotAngleMarkWorkpiece?> PrepareAngleWorkpieceAsync(
         IReadOnlyList<Body> bodies,
         bool byGraphic,
@@ -225,7 +225,7 @@ public static partial class RotaryMarkHelper
     public static System.Func<RotAngleMarkItem, CancellationToken, System.Threading.Tasks.Task<bool>> CreateRealMarkForItem(
         System.Action? onAfterMark = null)
     {
-#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
+#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.LegacyMarking.cs), the copy built
         void FinishAndClear()
         {
             try { onAfterMark?.Invoke(); } catch { }
@@ -307,7 +307,7 @@ public static partial class RotaryMarkHelper
             Action<double>? onMoveCommitted = null,
             Func<bool>? cylindricalProjectionEnabled = null)
     {
-#if false // repeat of MarkSegmentBatchAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
+#if false // repeat of MarkSegmentBatchAsLegacyAsync (RotaryMarkHelper.LegacyMarking.cs), the copy built
         return async (items, ct) =>
         {
             try
@@ -689,7 +689,7 @@ public static partial class RotaryMarkHelper
     public static System.Func<RotAngleMarkItem, CancellationToken, System.Threading.Tasks.Task<bool>>
         CreateRealMarkForItemTracks(Action? onAfterMark = null, ExtensionAxisConfig? cylindricalConfig = null)
     {
-#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
+#if false // repeat of ExecuteItemMarkAsLegacyAsync (RotaryMarkHelper.LegacyMarking.cs), the copy built
         return async (item, ct) =>
         {
             // Without a stem info provider the history id is -1. The plan path then ends in
@@ -745,7 +745,7 @@ public static partial class RotaryMarkHelper
             Action? onAfterMark = null,
             ExtensionAxisConfig? cylindricalConfig = null)
     {
-#if false // repeat of ExecuteDiscreteRotaryMarkAsLegacyAsync (RotaryMarkHelper.6.cs), the copy built
+#if false // repeat of ExecuteDiscreteRotaryMarkAsLegacyAsync (RotaryMarkHelper.LegacyMarking.cs), the copy built
         return async (_, ct) =>
         {
             try
@@ -865,7 +865,7 @@ public static partial class RotaryMarkHelper
         CreateRealMarkForTracks(Func<Body?>? paramBodyProvider, Action? onAfterMark = null,
             ExtensionAxisConfig? cylindricalConfig = null, Func<bool>? cylindricalProjectionEnabled = null)
     {
-#if false // the same run written against the old track and pen-group model (per-track pen configs and attributes, rotary move pulses, ruler output log); the copy built is ExecuteRotaryTrackMarkAsLegacyAsync (RotaryMarkHelper.6.cs)
+#if false // the same run written against the old track and pen-group model (per-track pen configs and attributes, rotary move pulses, ruler output log); the copy built is ExecuteRotaryTrackMarkAsLegacyAsync (RotaryMarkHelper.LegacyMarking.cs)
         return async (tracks, ct) =>
         {
             try
