@@ -230,7 +230,7 @@ public sealed partial class ReliefMarkPanelViewModel : BaseObject
         InteractiveContext.Current?.WorkspaceController?.Invalidate(false, false);
     }
 
-#if false // repeat of _TriggerPhotoDocumentPreviewAsync (ReliefMarkPanelViewModel.21.cs), which the callers run
+#if false // repeat of _TriggerPhotoDocumentPreviewAsync (ReliefMarkPanelViewModel.PhotoPreview.cs), which the callers run
     /// <summary>
     /// Every input is copied to a local on the calling thread before Task.Run, so the background
     /// slice sees one consistent snapshot. Being async void, this method handles all of its own

@@ -90,7 +90,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         private double _dotPitchMm = 0.05;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double DotPitchMm
         {
             get => _dotPitchMm;
@@ -107,7 +107,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         // 微秒 (us)（驱动层注释：maxDuration: config request.param36  范围:0.4-1000）
         private double _dotDurationMs = 0.4;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double DotDurationMs
         {
             get => _dotDurationMs;
@@ -123,7 +123,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         // 打点顺序索引：0=逆时针(CCW)，1=顺时针(CW)，2=单向(XY)，3=蛇形(Snake)，4=星形(Snake5)。默认 3=蛇形（非星形），用于打点预览与实际加工
         private int _dotOrderIndex = 3;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         /// <summary>打点顺序索引：0=逆时针(CCW)，1=顺时针(CW)，2=单向(XY)，3=蛇形(Snake)，4=星形(Snake5)。默认 3=蛇形，用于打点预览与实际加工。设置时更新界面高度显示。</summary>
         public int DotOrderIndex
         {
@@ -150,7 +150,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// <summary>折射率，加工路径自定义层厚计算使用。默认 1.52，范围 1 ~ 3。</summary>
         private double _refractionIndex = 1.52;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double RefractionIndex
         {
             get => _refractionIndex;
@@ -170,7 +170,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         private double _layerHeightMm = 0.05;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double LayerHeightMm
         {
             get => _layerHeightMm;
@@ -187,7 +187,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// <summary>光斑大小 (mm)，作为单个圆点的颜色生成圈半径。范围 0.01 ~ 10。</summary>
         private double _spotSizeMm = 0.05;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double SpotSizeMm
         {
             get => _spotSizeMm;
@@ -202,7 +202,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// <summary>填充层打点间隔 (mm)，用于同层填充打点的圆点间隔。范围 0.01 ~ 10。</summary>
         private double _hatchMm = 0.05;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double HatchMm
         {
             get => _hatchMm;
@@ -219,7 +219,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// </summary>
         private double _angleIncDeg = 90; // 与原先生成阵列输出、以及油墨模式中无旋转用尽量使用直打保持一致
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double AngleIncDeg
         {
             get => _angleIncDeg;
@@ -239,7 +239,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         private bool _cleaningEveryNLayersManual = false;
         private bool _cleaningAngleAutoOverride = false;
         private bool _suppressCleaningAutoOverride = false;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         /// <summary>
         /// 是否根据当前板卡/图层/后处理参数自动推算清洗参数。
         /// 开启时清洗栏显示 auto，开启清洗时按普通生成预览、文档保存、快照、自动删除逻辑即时重算。
@@ -271,7 +271,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 #endif
 
         private int _cleaningEveryNLayers = 1;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public int CleaningEveryNLayers
         {
             get => _cleaningEveryNLayers;
@@ -319,7 +319,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 #endif
 
         private int _cleaningPasses = 1;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public int CleaningPasses
         {
             get => _cleaningPasses;
@@ -338,7 +338,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 #endif
 
         private double _cleaningAngleDeg = 137.0;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         /// <summary>清洗角度 (deg)，-360 ~ 360。读取组件时以参数值为准；显示层已有该 UI，仍读写同一组件文档。</summary>
         public double CleaningAngleDeg
         {
@@ -400,7 +400,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// </summary>
         private double _cleaningRadiusMm = 10.0;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public double CleaningRadiusMm
         {
             get => _cleaningRadiusMm;
@@ -414,7 +414,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         // 清洗笔编号: -1=不启用, >= 0 启用; 默认不启用
         private int _cleaningPenIndex = -1;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public int CleaningPenIndex
         {
             get => _cleaningPenIndex;
@@ -437,7 +437,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             new CleaningPenOption { Index = -1, Label = Tr.T("ReliefVm_Option_UseEngravingParams") }
         };
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public IReadOnlyList<CleaningPenOption> CleaningPenOptions
         {
             get => _cleaningPenOptions;
@@ -467,7 +467,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         // 跟笔切换: true=切换打点参数，false=跳转; 默认切换
         private bool _followPen = true;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.2.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.ProcessProperties.cs
         public bool FollowPen
         {
             get => _followPen;
@@ -1482,7 +1482,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
             _transitionFrameCts = null;
         }
 
-#if false // repeat: the copy built is _MarkAsync in ReliefMarkPanelViewModel.8.cs, which runs ExecuteMarkAsync
+#if false // repeat: the copy built is _MarkAsync in ReliefMarkPanelViewModel.MarkRequests.cs, which runs ExecuteMarkAsync
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "VSTHRD100:Avoid async void methods", Justification = "<Pending>")]
         internal async Task<bool> _MarkAsync()
         {
@@ -1857,7 +1857,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         #endregion
         #region Crystal track property 预览晶体属性
         private double _crystalMarginMm = 2.0;
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.12.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.SharedProcessPanel.cs
         /// <summary>Drawing margin around workpiece model bounds drawn in preview mode </summary>
         public double CrystalMarginMm
         {
@@ -1878,7 +1878,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
 
         private bool _autoFitCrystal = true;
 
-#if false // repeat: the copy built is in ReliefMarkPanelViewModel.12.cs
+#if false // repeat: the copy built is in ReliefMarkPanelViewModel.SharedProcessPanel.cs
         /// <summary>When True, each load automatically recomputes CrystalMarginMm from the current crystal history.</summary>
         public bool AutoFitCrystal
         {
