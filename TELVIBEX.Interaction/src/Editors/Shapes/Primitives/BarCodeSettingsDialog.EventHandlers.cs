@@ -9,32 +9,32 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
 {
     public partial class BarCodeSettingsDialog : Window
     {
-        private sealed partial class awh
+        private sealed partial class DataMatrixHandlers
         {
-            public BarCodeSettingsDialog mkl;
+            public BarCodeSettingsDialog Owner;
             public Image previewImage;
 
             internal void OnModuleWidthTextChanged(object s, TextChangedEventArgs e)
             {
-                mkl.TbNarrowBar.Text = mkl._DataMatrixModuleWidthBox.Text;
+                Owner.TbNarrowBar.Text = Owner._DataMatrixModuleWidthBox.Text;
             }
 
             internal void OnDependentOptionChecked(object s, RoutedEventArgs e)
             {
-                mkl._UpdateDataMatrixDependentControls();
+                Owner._UpdateDataMatrixDependentControls();
             }
 
             internal void OnDependentOptionUnchecked(object s, RoutedEventArgs e)
             {
-                mkl._UpdateDataMatrixDependentControls();
+                Owner._UpdateDataMatrixDependentControls();
             }
 
             internal void OnPreviewSelectionChanged(object s, SelectionChangedEventArgs e)
             {
-                mkl._RefreshPreview();
+                Owner._RefreshPreview();
                 // Copied only after the refresh, so this image shows the newly rendered source
                 // rather than the previous one.
-                previewImage.Source = mkl.PreviewImage.Source;
+                previewImage.Source = Owner.PreviewImage.Source;
             }
 
             /// <summary>
@@ -44,14 +44,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
             /// </summary>
             internal void OnDotMultiplierChanged(object s, SelectionChangedEventArgs e)
             {
-                if (mkl._CircleDiameterBox != null)
+                if (Owner._CircleDiameterBox != null)
                 {
                     try
                     {
-                        BarCode barCode = mkl._GetEncodeBarCode();
+                        BarCode barCode = Owner._GetEncodeBarCode();
                         // SelectedIndex 0 means one dot per cell. With no selection the index is
                         // -1, so the multiplier is 0 and the division gives infinity.
-                        int multiplier = mkl._DataMatrixDotMultiplierCombo.SelectedIndex + 1;
+                        int multiplier = Owner._DataMatrixDotMultiplierCombo.SelectedIndex + 1;
                         // Null content is encoded as an empty string.
                         bool[,] matrix = barCode.BuildPreviewMatrix(barCode.Content ?? "", false, 0d, 0d, 0d, 0d);
                         int columns = matrix.GetLength(1);
@@ -62,56 +62,56 @@ namespace TELVIBEX.Interaction.Editors.Shapes.Primitives
                         {
                             // Abs keeps the cell size positive when the target width or height is
                             // negative.
-                            double cellWidth = Math.Abs(mkl.TargetWidth / columns);
-                            double cellHeight = Math.Abs(mkl.TargetHeight / rows);
+                            double cellWidth = Math.Abs(Owner.TargetWidth / columns);
+                            double cellHeight = Math.Abs(Owner.TargetHeight / rows);
                             double dotWidth = cellWidth / multiplier;
                             double dotHeight = cellHeight / multiplier;
                             // The diameter is 0.84 of the smaller dot side, which leaves a gap
                             // between dots. For example, width 10 over 20 columns gives a 0.5
                             // cell; multiplier 2 gives a 0.25 dot, radius 0.105 and diameter 0.21.
                             double radius = Math.Min(dotWidth, dotHeight) * 0.42;
-                            mkl._InitialCircleDiameter = radius * 2d;
-                            mkl._CircleDiameterBox.Text = mkl._InitialCircleDiameter.ToString("0.###", CultureInfo.InvariantCulture);
+                            Owner._InitialCircleDiameter = radius * 2d;
+                            Owner._CircleDiameterBox.Text = Owner._InitialCircleDiameter.ToString("0.###", CultureInfo.InvariantCulture);
                         }
                     }
                     catch
                     {
                     }
                 }
-                mkl._RefreshPreview();
-                previewImage.Source = mkl.PreviewImage.Source;
+                Owner._RefreshPreview();
+                previewImage.Source = Owner.PreviewImage.Source;
             }
 
             internal void OnOptionSelectionChanged(object s, SelectionChangedEventArgs e)
             {
-                mkl._RefreshPreview();
-                previewImage.Source = mkl.PreviewImage.Source;
+                Owner._RefreshPreview();
+                previewImage.Source = Owner.PreviewImage.Source;
             }
 
             internal void OnDeleteCenterChecked(object s, RoutedEventArgs e)
             {
-                if (mkl._DataMatrixDeleteCenterCountBox != null)
+                if (Owner._DataMatrixDeleteCenterCountBox != null)
                 {
-                    mkl._DataMatrixDeleteCenterCountBox.IsEnabled = true;
+                    Owner._DataMatrixDeleteCenterCountBox.IsEnabled = true;
                 }
-                mkl._RefreshPreview();
-                previewImage.Source = mkl.PreviewImage.Source;
+                Owner._RefreshPreview();
+                previewImage.Source = Owner.PreviewImage.Source;
             }
 
             internal void OnDeleteCenterUnchecked(object s, RoutedEventArgs e)
             {
-                if (mkl._DataMatrixDeleteCenterCountBox != null)
+                if (Owner._DataMatrixDeleteCenterCountBox != null)
                 {
-                    mkl._DataMatrixDeleteCenterCountBox.IsEnabled = false;
+                    Owner._DataMatrixDeleteCenterCountBox.IsEnabled = false;
                 }
-                mkl._RefreshPreview();
-                previewImage.Source = mkl.PreviewImage.Source;
+                Owner._RefreshPreview();
+                previewImage.Source = Owner.PreviewImage.Source;
             }
 
             internal void OnPreviewTextChanged(object s, TextChangedEventArgs e)
             {
-                mkl._RefreshPreview();
-                previewImage.Source = mkl.PreviewImage.Source;
+                Owner._RefreshPreview();
+                previewImage.Source = Owner.PreviewImage.Source;
             }
         }
 
