@@ -66,7 +66,7 @@ TELVIBEX.Core.Relief.PhotoPointCloudSlicer.ReadEncodedImageSize(encodedImage, ct
             if (layerList == null) pointSum =
 0L;
             else pointSum =
-System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layerList, ReliefMarkPanelViewModel.un.hgo ?? (ReliefMarkPanelViewModel.un.hgo = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.un.hgf.hir)));
+System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layerList, ReliefMarkPanelViewModel.CachedSelectors.PhotoLayerPointCountSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.PhotoLayerPointCountSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.CachedSelectors.Instance.PhotoLayerPointCount)));
             long totalPoints =
 pointSum;
             // Once the total is known to be positive, layers is non-null and non-empty. The
@@ -303,15 +303,15 @@ new ReliefMarkPanelViewModel.LayerStrideFilter();
                 return new(null, 0, false, 0, 0);
             // Max throws on an empty sequence, so this relies on the empty check above.
             double maxValue =
-System.Linq.Enumerable.Max<TELVIBEX.Occt.Pnt>((System.Collections.Generic.IEnumerable<TELVIBEX.Occt.Pnt>)points, ReliefMarkPanelViewModel.un.hgt ?? (ReliefMarkPanelViewModel.un.hgt = new System.Func<TELVIBEX.Occt.Pnt, double>(ReliefMarkPanelViewModel.un.hgf.hix)));
+System.Linq.Enumerable.Max<TELVIBEX.Occt.Pnt>((System.Collections.Generic.IEnumerable<TELVIBEX.Occt.Pnt>)points, ReliefMarkPanelViewModel.CachedSelectors.PointHeightSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.PointHeightSelector = new System.Func<TELVIBEX.Occt.Pnt, double>(ReliefMarkPanelViewModel.CachedSelectors.Instance.PointHeight)));
             System.Collections.Generic.List<TELVIBEX.Core.Relief.ReliefLayer> layers = TELVIBEX.Core.Relief.CrystalPointCloudComponent.BuildLayers(points, scope.owner.req.LayerHeightMm, scope.owner.req.DotPitchMm, scope.owner.req.DotDurationMs, scope.owner.req.BottomUp, scope.owner.req.DotScanContinuous);
             long totalPoints =
-System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, ReliefMarkPanelViewModel.un.hgv ?? (ReliefMarkPanelViewModel.un.hgv = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.un.hgf.hiy)));
+System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, ReliefMarkPanelViewModel.CachedSelectors.CloudLayerPointCountSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.CloudLayerPointCountSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.CachedSelectors.Instance.CloudLayerPointCount)));
             // The layer total is the largest value the selector gives over the layers, plus one,
             // not layers.Count, so it still reflects the full stack after decimation. It is 0 when
             // there are no layers.
             int layerTotal =
-layers.Count == 0 ? 0 : System.Linq.Enumerable.Max<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, ReliefMarkPanelViewModel.un.hgw ?? (ReliefMarkPanelViewModel.un.hgw = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, int>(ReliefMarkPanelViewModel.un.hgf.hja))) + 1;
+layers.Count == 0 ? 0 : System.Linq.Enumerable.Max<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, ReliefMarkPanelViewModel.CachedSelectors.LayerIndexSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.LayerIndexSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, int>(ReliefMarkPanelViewModel.CachedSelectors.Instance.LayerIndexOf))) + 1;
             // At or under 400 layers, the preview gets every layer and the decimated flag is
             // false.
             if (layers.Count <= 400)

@@ -11,7 +11,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// The status text for a key; a key the string table lacks shows the given Chinese text
         /// instead of the bare key.
         /// </summary>
-        private static string _txS(string key, string fallback)
+        private static string _TextOrFallback(string key, string fallback)
         {
             string text = TELVIBEX.Resources.Localization.Tr.T(key);
             return string.IsNullOrEmpty(text) || text == key ? fallback : text;
@@ -22,21 +22,21 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// count, a point's height and a layer's index. Each delegate is created once, on first use.
         /// </summary>
         [Serializable]
-        private sealed class un
+        private sealed class CachedSelectors
         {
-            public static readonly un hgf = new un();
-            public static Func<ReliefLayer, long> hgo;
-            public static Func<Pnt, double> hgt;
-            public static Func<ReliefLayer, long> hgv;
-            public static Func<ReliefLayer, int> hgw;
+            public static readonly CachedSelectors Instance = new CachedSelectors();
+            public static Func<ReliefLayer, long> PhotoLayerPointCountSelector;
+            public static Func<Pnt, double> PointHeightSelector;
+            public static Func<ReliefLayer, long> CloudLayerPointCountSelector;
+            public static Func<ReliefLayer, int> LayerIndexSelector;
 
-            internal long hir(ReliefLayer layer) => PointCount(layer);
+            internal long PhotoLayerPointCount(ReliefLayer layer) => PointCount(layer);
 
-            internal double hix(Pnt point) => point.Z;
+            internal double PointHeight(Pnt point) => point.Z;
 
-            internal long hiy(ReliefLayer layer) => PointCount(layer);
+            internal long CloudLayerPointCount(ReliefLayer layer) => PointCount(layer);
 
-            internal int hja(ReliefLayer layer) => layer.Index;
+            internal int LayerIndexOf(ReliefLayer layer) => layer.Index;
 
             private static long PointCount(ReliefLayer layer)
                 => layer?.Tracks?.Sum(track => (long)(track?.Points?.Count ?? 0)) ?? 0L;

@@ -43,19 +43,19 @@ namespace TELVIBEX.Interaction.Panels.Relief
             {
                 wnd.MarkFinished(true, last, ctrl.LastError);
                 Status = string.Format(
-            _txS(
+            _TextOrFallback(
                 "ReliefVm_Status_MarkingAborted",
-                "标刻中止：{0}"), ctrl.LastError ?? _txS("ReliefVm_UnknownError", "未知错误"));
+                "标刻中止：{0}"), ctrl.LastError ?? _TextOrFallback("ReliefVm_UnknownError", "未知错误"));
             }
             else if (cts.IsCancellationRequested)
             {
                 wnd.MarkFinished(true, last, null);
-                Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+                Status = _TextOrFallback("ReliefVm_Status_MarkingStopped", "标刻已停止");
             }
             else
             {
                 wnd.MarkFinished(false, last, null);
-                Status = _txS("ReliefVm_Status_MarkingComplete", "标刻完成");
+                Status = _TextOrFallback("ReliefVm_Status_MarkingComplete", "标刻完成");
             }
         }
 
@@ -73,7 +73,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
         /// <summary>照片标刻：计算平面层打点，校验范围后在标刻窗口中执行并显示结果。</summary>
         private async Task _MarkPhotoAsyncCore(IDisposable operationLease)
         {
-            if (!HasPhoto) { Status = _txS("ReliefVm_Status_SelectPhotoFirst", "请先在【添加照片】选择图片"); return; }
+            if (!HasPhoto) { Status = _TextOrFallback("ReliefVm_Status_SelectPhotoFirst", "请先在【添加照片】选择图片"); return; }
             // The run keeps its own local reference to the token source. The window's cancel
             // delegate and the later cancellation checks then always act on this run, even if _cts
             // is replaced afterwards.
@@ -90,7 +90,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     return;
                 if (!CheckPhotoFocusBeforeMark(req))
                     return;
-                Status = _txS("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
+                Status = _TextOrFallback("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
                 List<ReliefLayer>? photoLayers = await Task.Run(() =>
                 {
                     return ReliefMarkRunner.BuildPhotoLayers(photoPath, req);
@@ -99,7 +99,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 // Counts are summed as long, and layers whose Points is null add nothing. A null
                 // layer list also gives 0, so the run stops here before any window opens.
                 var total = photoLayers?.Sum(l => l.Tracks.Sum(t => (long)(t.Points?.Count ?? 0))) ?? 0;
-                if (total == 0) { Status = _txS("ReliefVm_Status_NoMarkingPoints", "没有可标的打点"); return; }
+                if (total == 0) { Status = _TextOrFallback("ReliefVm_Status_NoMarkingPoints", "没有可标的打点"); return; }
 
                 // Layers are moved into world coordinates before the range checks, so the bounds
                 // below are measured where the points will actually be marked.
@@ -130,7 +130,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                          sMinY < -half - ReliefMarkPanelViewModel.SurfaceFocusMatchToleranceMm || sMaxY > half + ReliefMarkPanelViewModel.SurfaceFocusMatchToleranceMm))
                     {
                         Status = string.Format(
-                            _txS(
+                            _TextOrFallback(
                                 "ReliefVm_Status_PhotoMarkOutOfField",
                                 "摄影标刻空间超出打标范围：X [{0:0.###}, {1:0.###}] · Y [{2:0.###}, {3:0.###}] mm，当前打标范围 {4:0.###} mm（±{5:0.###} mm）。请裁剪照片、调整照片大小或使用等大的振镜"),
                             sMinX, sMaxX, sMinY, sMaxY, maxField, half);
@@ -138,13 +138,13 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     }
                 }
 
-                if (!_RequireConnectedBoard(_txS("ReliefVm_Action_StartPhotoMarking", "开始摄影标刻")))
+                if (!_RequireConnectedBoard(_TextOrFallback("ReliefVm_Action_StartPhotoMarking", "开始摄影标刻")))
                     return;
                 if (!CheckPhotoFocusBeforeMark(req))
                     return;
 
                 var confirmMarkMessage = string.Format(
-                    _txS(
+                    _TextOrFallback(
                         "ReliefVm_MarkSummary_Photo",
                         "即将对当前画布中的照片中的实体对象进行标刻（共 {0} 个点）\r\n\r\n" +
                         "激光功率：{1}%  扫描速度：{2} mm/s\r\n" +
@@ -204,14 +204,14 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 // _markWnd is null if the failure came before the window was created. The layer
                 // number is reported as 0 because the last one reached is not known here.
                 _markWnd?.MarkFinished(true, 0, null);
-                Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+                Status = _TextOrFallback("ReliefVm_Status_MarkingStopped", "标刻已停止");
             }
             catch (Exception ex)
             {
-                var err = string.Format(_txS("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message);
+                var err = string.Format(_TextOrFallback("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message);
                 _markWnd?.MarkFinished(true, 0, err);
                 Status = string.Format(
-                _txS(
+                _TextOrFallback(
                     "ReliefVm_Status_MarkingFailed",
                     "标刻失败：{0}"), ex.Message);
             }
@@ -238,7 +238,7 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 var req = BuildRequestForTarget(operationLease, null, bodies[0]);
                 if (!await PrepareOpticalFocusForMarkAsync(req, cts.Token))
                     return;
-                Status = _txS("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
+                Status = _TextOrFallback("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
                 using var snapshot = CrystalArtworkSnapshot.Capture(bodies);
                 var workArea = ReliefDynamicFocusOutputHost.Current?.WorkArea;
                 // One worker prepares the plan and reads it once for the point count and the
@@ -250,15 +250,15 @@ namespace TELVIBEX.Interaction.Panels.Relief
                     return (prepared, points);
                 }, cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
-                if (pointCount == 0) { Status = _txS("ReliefVm_Status_NoMarkingPoints", "没有可标的打点"); return; }
-                if (!_RequireConnectedBoard(_txS("ReliefVm_Action_StartMarking", "开始标刻")))
+                if (pointCount == 0) { Status = _TextOrFallback("ReliefVm_Status_NoMarkingPoints", "没有可标的打点"); return; }
+                if (!_RequireConnectedBoard(_TextOrFallback("ReliefVm_Action_StartMarking", "开始标刻")))
                     return;
 
                 using var layers = await Task.Run(
                     () => PreparedReliefLayers.Capture(token => plan.ReadLayers(token), workArea, cts.Token),
                     cts.Token);
                 var wnd = new ReliefMarkingWindow(
-                    bodies[0].Name ?? _txS("ReliefVm_Model", "模型"),
+                    bodies[0].Name ?? _TextOrFallback("ReliefVm_Model", "模型"),
                     string.Empty, req.LayerHeightMm, () => cts.Cancel());
                 _markWnd?.CloseSafe(); _markWnd = wnd;
                 ReliefMarkController? ctrl = null;
@@ -284,11 +284,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
             catch (OperationCanceledException)
             {
                 _markWnd?.MarkFinished(true, 0, null);
-                Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+                Status = _TextOrFallback("ReliefVm_Status_MarkingStopped", "标刻已停止");
             }
             catch (Exception ex)
             {
-                _markWnd?.MarkFinished(true, 0, string.Format(_txS("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message));
+                _markWnd?.MarkFinished(true, 0, string.Format(_TextOrFallback("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message));
                 _ReportCrystalArtworkFailure("Relief.CrystalMarkFailed", ex);
             }
         }
@@ -302,15 +302,15 @@ namespace TELVIBEX.Interaction.Panels.Relief
             }
             if (IsModelOperationBusy)
             {
-                Status = _txS("ReliefVm_Status_MarkBlockedModelOperation", "标刻被阻断：当前有模型计算或加载任务正在运行，可能正在切层/切分版");
+                Status = _TextOrFallback("ReliefVm_Status_MarkBlockedModelOperation", "标刻被阻断：当前有模型计算或加载任务正在运行，可能正在切层/切分版");
                 return;
             }
 
             // 正在预览时不能启动标刻（共享设备与计时器冲突）
-            if (_previewing) { Status = _txS("ReliefVm_Status_MarkBlockedPreview", "标刻被阻断：正在预览进行中，请先按 Stop 结束预览"); return; }
+            if (_previewing) { Status = _TextOrFallback("ReliefVm_Status_MarkBlockedPreview", "标刻被阻断：正在预览进行中，请先按 Stop 结束预览"); return; }
 
             // 对焦搜索仍在进行时不能启动标刻
-            if (IsFocusFinding) { Status = _txS("ReliefVm_Status_MarkBlockedFocus", "标刻被阻断：对焦搜索仍在进行"); return; }
+            if (IsFocusFinding) { Status = _TextOrFallback("ReliefVm_Status_MarkBlockedFocus", "标刻被阻断：对焦搜索仍在进行"); return; }
 
             bool crystal = IsCrystalWorkspaceActive;
             if (!crystal && !HasEnabledOrdinaryReliefSources())
@@ -318,13 +318,13 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 return;
             }
 
-            if (!_RequireConnectedBoard(_txS("ReliefVm_Action_StartMarking", "开始标刻"))) return;
+            if (!_RequireConnectedBoard(_TextOrFallback("ReliefVm_Action_StartMarking", "开始标刻"))) return;
 
             // In crystal mode the short-circuit skips _ResolveGrayscaleTask and tSrc stays false.
             bool tSrc = !crystal && _ResolveGrayscaleTask();
-            if (!crystal && !IsPhotoPanel && !_RevalidateTaskSource(tSrc, _txS("ReliefVm_Action_Marking", "标刻"))) return;
+            if (!crystal && !IsPhotoPanel && !_RevalidateTaskSource(tSrc, _TextOrFallback("ReliefVm_Action_Marking", "标刻"))) return;
 
-            if (_marking || _frameMarking) { Status = _txS("ReliefVm_Status_MarkingAlreadyRunning", "标刻已在进行"); try { _markWnd?.Activate(); } catch { } return; }
+            if (_marking || _frameMarking) { Status = _TextOrFallback("ReliefVm_Status_MarkingAlreadyRunning", "标刻已在进行"); try { _markWnd?.Activate(); } catch { } return; }
             // The flag is set before any await, so a second start is turned away by the check
             // above. The finally block always clears it.
             _marking = true;

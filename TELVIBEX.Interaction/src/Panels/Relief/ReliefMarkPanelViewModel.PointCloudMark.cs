@@ -27,10 +27,10 @@ namespace TELVIBEX.Interaction.Panels.Relief
                 var snapshot = ReliefPointCloudSnapshot.Capture(body, pointCloud);
                 if (snapshot is null)
                 {
-                    Status = _txS("ReliefVm_Status_NoMarkingPoints", "没有可标的打点");
+                    Status = _TextOrFallback("ReliefVm_Status_NoMarkingPoints", "没有可标的打点");
                     return;
                 }
-                Status = _txS("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
+                Status = _TextOrFallback("ReliefVm_Status_ComputingDotPattern", "计算打点图案…");
                 var layers = await Task.Run(() =>
                 {
                     var points = snapshot.ExtractWorldPoints(cts.Token);
@@ -39,18 +39,18 @@ namespace TELVIBEX.Interaction.Panels.Relief
                         : CrystalPointCloudComponent.BuildLayers(points, req.LayerHeightMm, req.DotPitchMm,
                             req.DotDurationMs, req.BottomUp, req.DotScanContinuous);
                 }, cts.Token);
-                long pointCount = layers.Sum(layer => un.hgf.hiy(layer));
+                long pointCount = layers.Sum(layer => CachedSelectors.Instance.CloudLayerPointCount(layer));
                 if (pointCount == 0)
                 {
-                    Status = _txS("ReliefVm_Status_NoMarkingPoints", "没有可标的打点");
+                    Status = _TextOrFallback("ReliefVm_Status_NoMarkingPoints", "没有可标的打点");
                     return;
                 }
-                if (!_RequireConnectedBoard(_txS("ReliefVm_Action_StartMarking", "开始标刻")))
+                if (!_RequireConnectedBoard(_TextOrFallback("ReliefVm_Action_StartMarking", "开始标刻")))
                     return;
                 var workArea = ReliefDynamicFocusOutputHost.Current?.WorkArea;
                 using var prepared = await Task.Run(
                     () => PreparedReliefLayers.Capture(_ => layers, workArea, cts.Token), cts.Token);
-                var wnd = new ReliefMarkingWindow(body.Name ?? _txS("ReliefVm_Model", "模型"),
+                var wnd = new ReliefMarkingWindow(body.Name ?? _TextOrFallback("ReliefVm_Model", "模型"),
                     string.Empty, req.LayerHeightMm, () => cts.Cancel());
                 _markWnd?.CloseSafe(); _markWnd = wnd;
                 ReliefMarkController? ctrl = null;
@@ -80,11 +80,11 @@ namespace TELVIBEX.Interaction.Panels.Relief
             catch (OperationCanceledException)
             {
                 _markWnd?.MarkFinished(true, 0, null);
-                Status = _txS("ReliefVm_Status_MarkingStopped", "标刻已停止");
+                Status = _TextOrFallback("ReliefVm_Status_MarkingStopped", "标刻已停止");
             }
             catch (Exception ex)
             {
-                string message = string.Format(_txS("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message);
+                string message = string.Format(_TextOrFallback("ReliefVm_Error_Prefix", "异常：{0}"), ex.Message);
                 _markWnd?.MarkFinished(true, 0, message);
                 Status = message;
             }
