@@ -61,12 +61,11 @@ TELVIBEX.Core.Relief.PhotoPointCloudSlicer.ReadEncodedImageSize(encodedImage, ct
             // BuildPhotoLayers gets no progress callback, so this is the last chance to stop
             // before the PNG render.
             cts.Token.ThrowIfCancellationRequested();
-            System.Collections.Generic.List<TELVIBEX.Core.Relief.ReliefLayer> layerList = layers;
             long pointSum;
-            if (layerList == null) pointSum =
+            if (layers == null) pointSum =
 0L;
             else pointSum =
-System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layerList, ReliefMarkPanelViewModel.CachedSelectors.PhotoLayerPointCountSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.PhotoLayerPointCountSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.CachedSelectors.Instance.PhotoLayerPointCount)));
+System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>(layers, ReliefMarkPanelViewModel.CachedSelectors.PhotoLayerPointCountSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.PhotoLayerPointCountSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.CachedSelectors.Instance.PhotoLayerPointCount)));
             long totalPoints =
 pointSum;
             // Once the total is known to be positive, layers is non-null and non-empty. The
@@ -303,15 +302,15 @@ new ReliefMarkPanelViewModel.LayerStrideFilter();
                 return new(null, 0, false, 0, 0);
             // Max throws on an empty sequence, so this relies on the empty check above.
             double maxValue =
-System.Linq.Enumerable.Max<TELVIBEX.Occt.Pnt>((System.Collections.Generic.IEnumerable<TELVIBEX.Occt.Pnt>)points, ReliefMarkPanelViewModel.CachedSelectors.PointHeightSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.PointHeightSelector = new System.Func<TELVIBEX.Occt.Pnt, double>(ReliefMarkPanelViewModel.CachedSelectors.Instance.PointHeight)));
+System.Linq.Enumerable.Max<TELVIBEX.Occt.Pnt>(points, ReliefMarkPanelViewModel.CachedSelectors.PointHeightSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.PointHeightSelector = new System.Func<TELVIBEX.Occt.Pnt, double>(ReliefMarkPanelViewModel.CachedSelectors.Instance.PointHeight)));
             System.Collections.Generic.List<TELVIBEX.Core.Relief.ReliefLayer> layers = TELVIBEX.Core.Relief.CrystalPointCloudComponent.BuildLayers(points, scope.owner.req.LayerHeightMm, scope.owner.req.DotPitchMm, scope.owner.req.DotDurationMs, scope.owner.req.BottomUp, scope.owner.req.DotScanContinuous);
             long totalPoints =
-System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, ReliefMarkPanelViewModel.CachedSelectors.CloudLayerPointCountSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.CloudLayerPointCountSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.CachedSelectors.Instance.CloudLayerPointCount)));
+System.Linq.Enumerable.Sum<TELVIBEX.Core.Relief.ReliefLayer>(layers, ReliefMarkPanelViewModel.CachedSelectors.CloudLayerPointCountSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.CloudLayerPointCountSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, long>(ReliefMarkPanelViewModel.CachedSelectors.Instance.CloudLayerPointCount)));
             // The layer total is the largest value the selector gives over the layers, plus one,
             // not layers.Count, so it still reflects the full stack after decimation. It is 0 when
             // there are no layers.
             int layerTotal =
-layers.Count == 0 ? 0 : System.Linq.Enumerable.Max<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, ReliefMarkPanelViewModel.CachedSelectors.LayerIndexSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.LayerIndexSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, int>(ReliefMarkPanelViewModel.CachedSelectors.Instance.LayerIndexOf))) + 1;
+layers.Count == 0 ? 0 : System.Linq.Enumerable.Max<TELVIBEX.Core.Relief.ReliefLayer>(layers, ReliefMarkPanelViewModel.CachedSelectors.LayerIndexSelector ?? (ReliefMarkPanelViewModel.CachedSelectors.LayerIndexSelector = new System.Func<TELVIBEX.Core.Relief.ReliefLayer, int>(ReliefMarkPanelViewModel.CachedSelectors.Instance.LayerIndexOf))) + 1;
             // At or under 400 layers, the preview gets every layer and the decimated flag is
             // false.
             if (layers.Count <= 400)
@@ -319,7 +318,7 @@ layers.Count == 0 ? 0 : System.Linq.Enumerable.Max<TELVIBEX.Core.Relief.ReliefLa
 // Only the preview is decimated: about 400 evenly spaced layers plus the last one.
             filter.stride = System.Math.Max(1, (int)System.Math.Ceiling(layers.Count / 400.0));
             System.Collections.Generic.List<TELVIBEX.Core.Relief.ReliefLayer> shown =
-System.Linq.Enumerable.ToList<TELVIBEX.Core.Relief.ReliefLayer>(System.Linq.Enumerable.Where<TELVIBEX.Core.Relief.ReliefLayer>((System.Collections.Generic.IEnumerable<TELVIBEX.Core.Relief.ReliefLayer>)layers, new System.Func<TELVIBEX.Core.Relief.ReliefLayer, int,
+System.Linq.Enumerable.ToList<TELVIBEX.Core.Relief.ReliefLayer>(System.Linq.Enumerable.Where<TELVIBEX.Core.Relief.ReliefLayer>(layers, new System.Func<TELVIBEX.Core.Relief.ReliefLayer, int,
 bool>(filter.Keep)));
             // Compared by reference so the last layer is not added twice when the stride already
             // landed on it, as with 1000 layers and stride 3.
