@@ -434,7 +434,7 @@ public static partial class RotaryMarkHelper
                         }
                     }
                     // EB 定輸出/定能量 fixed-laser-power 參數族不能由 TELVIBEX emitter
-                    // 直接假設 Jetson V3 dyn24 開/關語意；本任務亦不放行 Eagle level-5。
+                    // 直接假設 Jetson V3 dyn24 開/關語意；亦不放行 Eagle level-5。
                     // 缺足夠驗證就完全 fail-closed，由 PLT5 外部路徑執行。
                     if (multiSeg.Count > 0 && !MarkJobBuilder.ValidateRawRotaryModeledParameters(
                             multiSeg.Select(s => new TELVIBEX.Laser.Protocol.SOLROVIA.LaserMarkGroup(
