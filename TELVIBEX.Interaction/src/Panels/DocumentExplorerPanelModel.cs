@@ -381,8 +381,7 @@ namespace TELVIBEX.Interaction.Panels
         {
             // Keys are forwarded to the "Workspace" shortcut scope. The result tells the caller
             // whether a shortcut used the key.
-            var workspaceShortcutHandled = InteractiveContext.Current.ShortcutHandler.KeyPressed("Workspace", keyEventArgs.Key, Keyboard.Modifiers);
-            return workspaceShortcutHandled;
+            return InteractiveContext.Current.ShortcutHandler.KeyPressed("Workspace", keyEventArgs.Key, Keyboard.Modifiers);
         }
 
         #region Entities collection

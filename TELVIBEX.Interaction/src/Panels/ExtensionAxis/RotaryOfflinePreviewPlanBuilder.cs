@@ -1279,8 +1279,7 @@ internal static class RotaryOfflinePreviewPlanBuilder
             : tracks.Where(t => t != null && t.MarkSpeed > 0).Select(t => t.MarkSpeed).FirstOrDefault();
         if (!(speedMmPerS > 1e-9))
             return 0;
-        double leadIn = effectiveDelay * speedMmPerS / 1_000_000.0;
-        return leadIn;
+        return effectiveDelay * speedMmPerS / 1_000_000.0;
     }
 
     /// <summary>
