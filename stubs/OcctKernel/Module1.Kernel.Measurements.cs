@@ -1,5 +1,5 @@
-// Stand-in for the OpenCascade kernel (continued): entries behind the wrapper API written by O5
-// (edge ranges, global properties, the face intersector, gp_GTrsf2d, boxes, named colours). Like
+// Stand-in for the OpenCascade kernel (continued): entries behind the wrapper API of edge ranges,
+// global properties, the face intersector, gp_GTrsf2d, boxes and named colours. Like
 // the rest of the stand-in it keeps what is stored into a native object and gives it back. The
 // little it measures is plain math on what it keeps: edge lengths along lines and conics (their gp
 // formulas, sampled), areas of planar faces from their vertex polygons, a line's hit on a planar

@@ -481,7 +481,7 @@ internal static unsafe partial class Module1
         return proj;
     }
 
-    // gp conics: see Api/Conics.O4.cs for the layout.
+    // gp conics: see Api/Conics.Api.cs for the layout.
 
     internal static void* gp_Conic_Ctor(Ax2* frame, double major, double minor)
     {
@@ -596,7 +596,7 @@ internal static unsafe partial class Module1
         return null;
     }
 
-    // NCollection_Array1 contents (layout in Module1.Kernel.O3.cs: +4 lower, +8 length, +12 data).
+    // NCollection_Array1 contents (layout in Module1.Kernel.ShapesAndDisplay.cs: +4 lower, +8 length, +12 data).
 
     private static T[] Array1<T>(void* array) where T : unmanaged
     {
@@ -932,7 +932,7 @@ internal static unsafe partial class Module1
         return (void*)(nint)((int*)(nint)(*(int*)((byte*)arcs + 4)))[index - 1];
     }
 
-    // Elementary surfaces and Cartesian points: see Api/Surfaces.O4.cs for the layout.
+    // Elementary surfaces and Cartesian points: see Api/Surfaces.Api.cs for the layout.
 
     internal static void* Surface_Ctor(Ax3* frame, double r1, double r2, SurfaceKind type)
     {
