@@ -64,7 +64,7 @@ internal static unsafe partial class Module1
 {
     // Globals of the native half that Graphic3d_GraduatedTrihedron.SetMinMax fills: the bounds its
     // cubic-axes callback reports. The decompiled names of three of them (gjg, gjf, gje) are taken by
-    // 006's point accessors, so the wrapper names all six by what they hold.
+    // the extension half's point accessors, so the wrapper names all six by what they hold.
     internal static double GraduatedTrihedronMinX, GraduatedTrihedronMinY, GraduatedTrihedronMinZ;
     internal static double GraduatedTrihedronMaxX, GraduatedTrihedronMaxY, GraduatedTrihedronMaxZ;
 

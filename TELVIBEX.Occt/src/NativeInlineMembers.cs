@@ -1,5 +1,5 @@
-// Inline members of native classes as 006's helpers call them on the native objects (C++ member
-// calls through a pointer), each forwarding to its kernel entry.
+// Inline members of native classes as the extension half's helpers call them on the native
+// objects (C++ member calls through a pointer), each forwarding to its kernel entry.
 #pragma warning disable 1591
 
 using System.Runtime.CompilerServices;
