@@ -115,11 +115,11 @@ Uninitialized,
             return hash_code;
         }
 
-        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.I1)] Boolean A_0)
+        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.I1)] Boolean disposing)
         {
             // Both branches release the same way, so explicit disposal and finalization take one
             // path.
-            if (A_0)
+            if (disposing)
             {
                 ReleaseNative();
             }

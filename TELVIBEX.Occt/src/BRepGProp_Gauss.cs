@@ -109,10 +109,10 @@ Uninitialized,
             return hash_code;
         }
 
-        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.I1)] Boolean A_0)
+        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.I1)] Boolean disposing)
         {
             // Both branches release the same way.
-            if (A_0)
+            if (disposing)
             {
                 ReleaseNative();
             }

@@ -110,10 +110,10 @@ Uninitialized,
             return hash_code;
         }
 
-        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.I1)] Boolean A_0)
+        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.I1)] Boolean disposing)
         {
             // Both branches release identically, so Dispose and finalization agree.
-            if (A_0)
+            if (disposing)
             {
                 ReleaseNative();
             }

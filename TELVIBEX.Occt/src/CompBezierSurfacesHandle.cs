@@ -93,9 +93,9 @@ namespace TELVIBEX.Occt
         {
             return (int)_NativeInstance;
         }
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Dispose_internal_impl();
                 return;

@@ -259,7 +259,7 @@ namespace TELVIBEX.Occt
 		/// <summary>
 		/// The enumerator owns nothing, so disposing it leaves the list untouched.
 		/// </summary>
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
         }
 
@@ -322,7 +322,7 @@ namespace TELVIBEX.Occt
 			}
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
         }
 
@@ -520,7 +520,7 @@ namespace TELVIBEX.Occt
 			}
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
         }
 
@@ -583,7 +583,7 @@ namespace TELVIBEX.Occt
 			}
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
         }
 
@@ -688,7 +688,7 @@ namespace TELVIBEX.Occt
 			return (int) _NativeInstance;
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
 			ReleaseInstance();
         }
@@ -846,7 +846,7 @@ namespace TELVIBEX.Occt
 			return (int) _NativeInstance;
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
 			ReleaseInstance();
         }
@@ -990,7 +990,7 @@ namespace TELVIBEX.Occt
 			return (int) _NativeInstance;
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
 			ReleaseInstance();
         }
@@ -1115,7 +1115,7 @@ namespace TELVIBEX.Occt
 			return (int) _NativeInstance;
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0) 
+		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing) 
         {
 			ReleaseInstance();
         }

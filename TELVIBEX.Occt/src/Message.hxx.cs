@@ -86,9 +86,9 @@ unsafe public abstract class MessageBase : IDisposable
 	/// Both branches do the same work, so Dispose and the finalizer release the native object in
 	/// the same way.
 	/// </summary>
-	protected virtual void Dispose ([MarshalAs (UnmanagedType.I1)] bool A_0)
+	protected virtual void Dispose ([MarshalAs (UnmanagedType.I1)] bool disposing)
 	{
-		if (A_0) {
+		if (disposing) {
 			Dispose_OcctFinalizer_Actual ();
 		} else {
 			Dispose_OcctFinalizer_Actual ();

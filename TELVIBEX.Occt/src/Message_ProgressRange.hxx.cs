@@ -81,9 +81,9 @@ unsafe public abstract class ProgressRangeBase : IDisposable
 		return (int)(nint)_NativeInstance;
 	}
 
-	protected virtual void Dispose ([MarshalAs (UnmanagedType.I1)] bool A_0)
+	protected virtual void Dispose ([MarshalAs (UnmanagedType.I1)] bool disposing)
 	{
-		if (A_0) {
+		if (disposing) {
 			Dispose_OcctFinalizer_Actual ();
 		} else {
 			Dispose_OcctFinalizer_Actual ();

@@ -78,9 +78,9 @@ public abstract class NativeRealIteratorObject : IDisposable
         return (int)_NativeInstance;
     }
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             InstanceDestructor0();
             return;
@@ -91,14 +91,14 @@ public abstract class NativeRealIteratorObject : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
 
     ~NativeRealIteratorObject()
     {
-        Dispose(A_0: false);
+        Dispose(disposing: false);
     }
 
     public unsafe NativeRealIteratorObject(InitMode init)

@@ -68,9 +68,9 @@ public abstract partial class NativeRealObject : IDisposable
         return (int)_NativeInstance;
     }
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             InstanceDestructor0();
             return;
@@ -81,14 +81,14 @@ public abstract partial class NativeRealObject : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
 
     ~NativeRealObject()
     {
-        Dispose(A_0: false);
+        Dispose(disposing: false);
     }
 
     /// <summary>

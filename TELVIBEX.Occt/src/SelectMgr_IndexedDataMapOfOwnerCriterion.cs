@@ -69,9 +69,9 @@ public abstract unsafe partial class NativeIndexedMapBase : IDisposable
         return (int)(IntPtr)_NativeInstance;
     }
 
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             OwnerCriterionMapMap_Destructor_Deallocate();
             return;
@@ -82,7 +82,7 @@ public abstract unsafe partial class NativeIndexedMapBase : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
@@ -319,9 +319,9 @@ public abstract unsafe class NativeIndexedMapIteratorBase : IDisposable
         return (int)(IntPtr)_NativeInstance;
     }
 
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             OwnerCriterionMapElement_Destructor_Deallocate();
             return;
@@ -332,7 +332,7 @@ public abstract unsafe class NativeIndexedMapIteratorBase : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }

@@ -69,9 +69,9 @@ public abstract unsafe partial class NativeMapBase3 : IDisposable
         return (int)(IntPtr)_NativeInstance;
     }
 
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             SensitivesSensitivesMapMap_Destructor_Deallocate();
             return;
@@ -82,7 +82,7 @@ public abstract unsafe partial class NativeMapBase3 : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
@@ -176,9 +176,9 @@ public abstract unsafe class NativeMapIteratorBase3 : IDisposable
         return (int)(IntPtr)_NativeInstance;
     }
 
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             SensitivesSensitivesMapMapElement_Destructor_Deallocate();
             return;
@@ -189,7 +189,7 @@ public abstract unsafe class NativeMapIteratorBase3 : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }

@@ -84,9 +84,9 @@ public abstract unsafe partial class NativeObjectBase6 : IDisposable
     /// <summary>
     /// Both paths release the same way; there are no managed resources to treat separately.
     /// </summary>
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             EntityOwnerElements_Destructor_Deallocate();
             return;
@@ -97,7 +97,7 @@ public abstract unsafe partial class NativeObjectBase6 : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         // The native memory is already released, so the finalizer is skipped.
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
@@ -192,9 +192,9 @@ public abstract unsafe class NativeIteratorBase3 : IDisposable
         return (int)(IntPtr)_NativeInstance;
     }
 
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             NativeIteratorBase3_Destructor_Deallocate();
             return;
@@ -205,7 +205,7 @@ public abstract unsafe class NativeIteratorBase3 : IDisposable
 
     public void Dispose()
     {
-        Dispose(A_0: true);
+        Dispose(disposing: true);
         GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }

@@ -82,9 +82,9 @@ namespace TELVIBEX.Occt
 			return ((int)_NativeInstance);
 		}
 		
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] System.Boolean A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] System.Boolean disposing)
 		{
-			if (A_0) {
+			if (disposing) {
 				__MarshalFreeManaged();
 			} else {
 				__MarshalFreeManaged();
