@@ -13,18 +13,18 @@ public struct TCollection_ExtendedString
     public int mylength;
 
     [SpecialName]
-    public static unsafe void CopyFrom(TCollection_ExtendedString* A_0, TCollection_ExtendedString* A_1)
+    public static unsafe void CopyFrom(TCollection_ExtendedString* destination, TCollection_ExtendedString* source)
     {
         // A null destination is skipped without error.
-        if ((nint)A_0 != 0)
+        if ((nint)destination != 0)
         {
-            Module1.auys(A_0, A_1);
+            Module1.auys(destination, source);
         }
     }
 
     [SpecialName]
-    public static unsafe void ReleaseStorage(TCollection_ExtendedString* A_0)
+    public static unsafe void ReleaseStorage(TCollection_ExtendedString* self)
     {
-        Module1.ajer(A_0);
+        Module1.ajer(self);
     }
 }
