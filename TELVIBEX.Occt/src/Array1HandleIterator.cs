@@ -285,7 +285,7 @@ namespace TELVIBEX.Occt
         {
             // obj must be of this wrapper's runtime type or derived from it; null gives false.
             // Equality is by native pointer, so two wrappers around one block are equal.
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeObject)obj)._NativeInstance;
                 GC.KeepAlive(this);

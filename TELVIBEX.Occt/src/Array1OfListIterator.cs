@@ -69,7 +69,7 @@ namespace TELVIBEX.Occt
         {
             // Requires the same runtime type or a derived one, then compares native pointers. Null
             // gives false.
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeListArrayBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
@@ -176,7 +176,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs (UnmanagedType.U1)]
         public override unsafe bool Equals (object obj)
         {
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 // Two wrappers are equal when they wrap the same native object.
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeHandleBase)obj)._NativeInstance;

@@ -25,7 +25,7 @@ namespace TELVIBEX.Occt
 		public unsafe bool IsDone()
 		{
 			bool result = Module1.ajbm(_NativeInstance);
-			GC.KeepAlive((object)this);
+			GC.KeepAlive(this);
 			return result;
 		}
 	}

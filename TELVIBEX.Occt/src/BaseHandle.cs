@@ -64,7 +64,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs (UnmanagedType.U1)]
         public override unsafe bool Equals (object obj)
         {
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 // Equal when both wrap the same native sequence; a null obj fails the type test.
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeSequenceBase)obj)._NativeInstance;
@@ -160,7 +160,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs (UnmanagedType.U1)]
         public override unsafe bool Equals (object obj)
         {
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeTransientArrayBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
@@ -264,7 +264,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs (UnmanagedType.U1)]
         public override unsafe bool Equals (object obj)
         {
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 // Pointer identity: two wrappers of one map are equal.
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeMapBase)obj)._NativeInstance;

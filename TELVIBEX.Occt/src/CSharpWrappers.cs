@@ -280,7 +280,7 @@ namespace TELVIBEX.Occt {
          Dispose(true);
          // The native instance is already released, so the finalizer would have nothing left to
          // do.
-         System.GC.SuppressFinalize((object)this);
+         System.GC.SuppressFinalize(this);
          System.GC.KeepAlive(this);
       }
       /// <summary>
@@ -345,7 +345,7 @@ namespace TELVIBEX.Occt {
       }
       public void Dispose () {
          Dispose(true);
-         System.GC.SuppressFinalize((object)this);
+         System.GC.SuppressFinalize(this);
          System.GC.KeepAlive(this);
       }
       public unsafe NativeIteratorHandle (InitMode init) {
@@ -528,7 +528,7 @@ namespace TELVIBEX.Occt {
       }
       public void Dispose () {
          Dispose(true);
-         System.GC.SuppressFinalize((object)this);
+         System.GC.SuppressFinalize(this);
          System.GC.KeepAlive(this);
       }
       public unsafe NativeSequenceHandle (InitMode init) {
@@ -585,7 +585,7 @@ namespace TELVIBEX.Occt {
       }
       public void Dispose () {
          Dispose(true);
-         System.GC.SuppressFinalize((object)this);
+         System.GC.SuppressFinalize(this);
          System.GC.KeepAlive(this);
       }
       public unsafe NativeSequenceIteratorHandle (InitMode init) {
@@ -751,7 +751,7 @@ namespace TELVIBEX.Occt {
       }
       public void Dispose () {
          Dispose(true);
-         System.GC.SuppressFinalize((object)this);
+         System.GC.SuppressFinalize(this);
          System.GC.KeepAlive(this);
       }
       public unsafe NativeHandleBase2 (InitMode init) {

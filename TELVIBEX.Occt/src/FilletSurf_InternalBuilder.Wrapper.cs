@@ -83,7 +83,7 @@ namespace TELVIBEX.Occt
 		{
 			// Matches when obj is this wrapper's runtime type or derives from it, so the result
 			// can differ depending on which side is the base type. A null obj gives false.
-			if (((object)this).GetType().IsInstanceOfType(obj))
+			if (GetType().IsInstanceOfType(obj))
 			{
 				GC.KeepAlive(this);
 				// Identity is the native pointer: two wrappers over one native object are equal,
@@ -238,7 +238,7 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe override bool Equals(object obj)
 		{
-			if (((object)this).GetType().IsInstanceOfType(obj))
+			if (GetType().IsInstanceOfType(obj))
 			{
 				GC.KeepAlive(this);
 				return _NativeInstance == ((SectionNativeBase)obj)._NativeInstance;
@@ -673,7 +673,7 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe override bool Equals(object obj)
 		{
-			if (((object)this).GetType().IsInstanceOfType(obj))
+			if (GetType().IsInstanceOfType(obj))
 			{
 				GC.KeepAlive(this);
 				return _NativeInstance == ((SectionPlacementNativeBase)obj)._NativeInstance;
@@ -803,7 +803,7 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe override bool Equals(object obj)
 		{
-			if (((object)this).GetType().IsInstanceOfType(obj))
+			if (GetType().IsInstanceOfType(obj))
 			{
 				GC.KeepAlive(this);
 				return _NativeInstance == ((TrimShellCornerNativeBase)obj)._NativeInstance;
@@ -941,7 +941,7 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe override bool Equals(object obj)
 		{
-			if (((object)this).GetType().IsInstanceOfType(obj))
+			if (GetType().IsInstanceOfType(obj))
 			{
 				GC.KeepAlive(this);
 				return _NativeInstance == ((TrimSurfaceToolNativeBase)obj)._NativeInstance;

@@ -19,14 +19,14 @@ namespace TELVIBEX.Occt
         {
             // The count is read directly from native memory at byte offset 16.
             int num = *(int *) ((nint) this._NativeInstance + 16);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return num;
         }
 
         public unsafe void Reverse()
         {
             Module1.aivh(this._NativeInstance);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace TELVIBEX.Occt
           Module1.kcf((NCollection_BaseMap *) this._NativeInstance, (NCollection_BaseMap *) theOther._NativeInstance);
           // Keeps this wrapper reachable until the native call has returned, so it cannot be
           // collected while its pointer is in use. Every KeepAlive below serves the same purpose.
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
         }
 
         public unsafe Graphic3d_MapOfStructure Assign(Graphic3d_MapOfStructure theOther)
@@ -61,7 +61,7 @@ namespace TELVIBEX.Occt
           NativeObject *nativeInstance = theOther._NativeInstance;
           NativeObject *assigned = Module1.vgk(this._NativeInstance, nativeInstance);
           Module1.vgk(instance, assigned);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           Graphic3d_MapOfStructure mapOfStructure;
           // The returned wrapper owns the new instance and deletes it on release. It is null when
           // the allocation returned null.
@@ -79,7 +79,7 @@ namespace TELVIBEX.Occt
         public unsafe void ReSize(int N)
         {
           Module1.vgi(this._NativeInstance, N);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
         }
 
         public unsafe int Size()
@@ -87,7 +87,7 @@ namespace TELVIBEX.Occt
           // Read straight from native memory at a fixed byte offset, so it has to change together
           // with the native layout.
           int num = *(int *) ((nint) this._NativeInstance + 20);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return num;
         }
 
@@ -96,7 +96,7 @@ namespace TELVIBEX.Occt
         {
           NativeObject *pParameter = theOther._NativeInstance;
           bool flag = Module1.wbj(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
@@ -107,7 +107,7 @@ namespace TELVIBEX.Occt
         public unsafe void Union(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
         {
           Module1.wbi(this._NativeInstance, theLeft._NativeInstance, theRight._NativeInstance);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -115,7 +115,7 @@ namespace TELVIBEX.Occt
         {
           NativeObject *pParameter = theOther._NativeInstance;
           bool flag = Module1.wbh(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
@@ -124,14 +124,14 @@ namespace TELVIBEX.Occt
         {
           NativeObject *pParameter = theMap._NativeInstance;
           bool flag = Module1.wbg(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
         public unsafe void Intersection(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
         {
           Module1.wbf(this._NativeInstance, theLeft._NativeInstance, theRight._NativeInstance);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -139,14 +139,14 @@ namespace TELVIBEX.Occt
         {
           NativeObject *pParameter = theOther._NativeInstance;
           bool flag = Module1.wbe(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
         public unsafe void Subtraction(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
         {
           Module1.wbd(this._NativeInstance, theLeft._NativeInstance, theRight._NativeInstance);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -154,14 +154,14 @@ namespace TELVIBEX.Occt
         {
           NativeObject *pParameter = theOther._NativeInstance;
           bool flag = Module1.wbc(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
         public unsafe void Difference(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
         {
           Module1.wbb(this._NativeInstance, theLeft._NativeInstance, theRight._NativeInstance);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -169,18 +169,18 @@ namespace TELVIBEX.Occt
         {
           NativeObject *pParameter = theOther._NativeInstance;
           bool flag = Module1.wba(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-          if (ReferenceEquals((object) this, obj))
+          if (ReferenceEquals(this, obj))
             return true;
           if (ReferenceEquals((object) null, obj))
           {
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return false;
           }
           Type type1 = this.GetType();
@@ -191,7 +191,7 @@ namespace TELVIBEX.Occt
           {
             if (!type2.IsSubclassOf(type1))
             {
-              GC.KeepAlive((object) this);
+              GC.KeepAlive(this);
               return false;
             }
           }
@@ -199,7 +199,7 @@ namespace TELVIBEX.Occt
           // does.
           NativeObject *pParameter = ((Graphic3d_MapOfStructure) obj)._NativeInstance;
           bool flag = Module1.wbj(this._NativeInstance, pParameter);
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
@@ -231,14 +231,14 @@ namespace TELVIBEX.Occt
           {
             // True while the int at byte offset 12 of the native iterator is non-zero.
             bool flag = *(int*)((nint) this._NativeInstance + 12) != 0;
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return flag;
           }
 
           public unsafe void Next()
           {
             Module1.kcq((NCollection_BaseMap.Iterator *) this._NativeInstance);
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
           }
         }
     }

@@ -44,14 +44,14 @@ namespace TELVIBEX.Occt
       {
         // Size, Length and Upper all read the same int, at byte offset 24 of the native sequence.
         int num = *(int *) ((nint) this._NativeInstance + 24);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
         return num;
       }
 
       public unsafe int Length()
       {
         int num = *(int *) ((nint) this._NativeInstance + 24);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
         return num;
       }
 
@@ -61,14 +61,14 @@ namespace TELVIBEX.Occt
       /// </summary>
       public int Lower()
       {
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
         return 1;
       }
 
       public unsafe int Upper()
       {
         int num = *(int *) ((nint) this._NativeInstance + 24);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
         return num;
       }
 
@@ -76,20 +76,20 @@ namespace TELVIBEX.Occt
       public unsafe bool IsEmpty()
       {
         int num = *(int *) ((nint) this._NativeInstance + 24) == 0 ? 1 : 0;
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
         return num != 0;
       }
 
       public unsafe void Reverse()
       {
         Module1.aivi((NCollection_BaseSequence *) this._NativeInstance);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
       }
 
       public unsafe void Exchange(int I, int J)
       {
         Module1.aivj((NCollection_BaseSequence *) this._NativeInstance, I, J);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
       }
 
       public unsafe void Split(int theIndex, Graphic3d_SequenceOfStructure theSeq)
@@ -101,23 +101,23 @@ namespace TELVIBEX.Occt
         // split, which then takes theSeq as its second sequence.
         Module1.xzf(pParameter, (opencascade.NativeSequenceHeader *) ((nint) nativeInstance + 4));
         Module1.aivn((NCollection_BaseSequence *) nativeInstance, theIndex, (NCollection_BaseSequence *) pParameter);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
       }
 
       public unsafe IEnumerator<Graphic3d_Structure> GetEnumerator()
       {
         // The count is read once here and handed to the enumerator together with start index 1.
         int length = *(int *) ((nint) this._NativeInstance + 24);
-        GC.KeepAlive((object) this);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
+        GC.KeepAlive(this);
         return new StructureEnumerator(this, 1, length);
       }
 
       public unsafe IEnumerator GetEnumerator2()
       {
         int length = *(int *) ((nint) this._NativeInstance + 24);
-        GC.KeepAlive((object) this);
-        GC.KeepAlive((object) this);
+        GC.KeepAlive(this);
+        GC.KeepAlive(this);
         return new StructureEnumerator(this, 1, length);
       }
 
@@ -154,7 +154,7 @@ namespace TELVIBEX.Occt
         {
           // True while the first int of the native iterator is non-zero.
           bool flag = *(int *) this._NativeInstance != 0;
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
@@ -164,18 +164,18 @@ namespace TELVIBEX.Occt
           // Compares only the first int of each native iterator, not the pointers, so two separate
           // iterators can be equal. A null theOther throws.
           bool flag = *(int *) this._NativeInstance == *(int *) theOther._NativeInstance;
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-          if (ReferenceEquals((object) this, obj))
+          if (ReferenceEquals(this, obj))
             return true;
           if (ReferenceEquals((object) null, obj))
           {
-            GC.KeepAlive((object) this);
+            GC.KeepAlive(this);
             return false;
           }
           Type type1 = this.GetType();
@@ -184,14 +184,14 @@ namespace TELVIBEX.Occt
           {
             if (!type2.IsSubclassOf(type1))
             {
-              GC.KeepAlive((object) this);
+              GC.KeepAlive(this);
               return false;
             }
           }
           Graphic3d_SequenceOfStructure.Iterator other = (Graphic3d_SequenceOfStructure.Iterator) obj;
           // Uses the same comparison as IsEqual in place of the base class's pointer comparison.
           bool flag = *(int *) this._NativeInstance == *(int *) other._NativeInstance;
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return flag;
         }
       }

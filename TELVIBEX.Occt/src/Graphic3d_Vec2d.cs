@@ -261,7 +261,7 @@ namespace TELVIBEX.Occt
         public sealed override unsafe bool Equals(object? obj)
         {
             // Reference identity returns true before any native memory is read.
-            if (object.ReferenceEquals((object)this, obj))
+            if (object.ReferenceEquals(this, obj))
             {
                 return true;
             }

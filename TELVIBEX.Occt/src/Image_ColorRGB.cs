@@ -56,7 +56,7 @@ namespace TELVIBEX.Occt
     {
       if (!this.GetType().IsInstanceOfType(obj))
         return false;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return (IntPtr) this._NativeInstance == (IntPtr) ((ImageColorRgbBase) obj)._NativeInstance;
     }
 
@@ -78,8 +78,8 @@ namespace TELVIBEX.Occt
     public void Dispose()
     {
       this.Dispose(true);
-      System.GC.SuppressFinalize((object) this);
-      System.GC.KeepAlive((object) this);
+      System.GC.SuppressFinalize(this);
+      System.GC.KeepAlive(this);
     }
 
     /// <summary>
@@ -120,7 +120,7 @@ namespace TELVIBEX.Occt
     {
       // Channels are stored in red, green, blue order at bytes 0, 1 and 2 with no padding.
       byte num = *(byte*) this._NativeInstance;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -128,7 +128,7 @@ namespace TELVIBEX.Occt
     public unsafe byte Green()
     {
       byte num = *(byte*) ((IntPtr) this._NativeInstance + 1);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -136,7 +136,7 @@ namespace TELVIBEX.Occt
     public unsafe byte Blue()
     {
       byte num = *(byte*) ((IntPtr) this._NativeInstance + 2);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
   }

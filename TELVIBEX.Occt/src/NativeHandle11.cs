@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
         {
             // obj must be an instance of this object's runtime type, and equality is by native
             // address.
-            if (((object) this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return (IntPtr) _NativeInstance == (IntPtr) ((NativeHandle11) obj)._NativeInstance;

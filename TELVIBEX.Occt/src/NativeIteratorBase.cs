@@ -61,7 +61,7 @@ namespace TELVIBEX.Occt
           // Null and unrelated types are unequal. Otherwise equality is pointer identity.
           if (!this.GetType().IsInstanceOfType(obj))
             return false;
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return this._NativeInstance == ((NativeIteratorBase) obj)._NativeInstance;
         }
 
@@ -89,8 +89,8 @@ namespace TELVIBEX.Occt
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
-          GC.KeepAlive((object) this);
+          GC.SuppressFinalize(this);
+          GC.KeepAlive(this);
         }
 
         ~NativeIteratorBase()

@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
           // pointer.
           if (!this.GetType().IsInstanceOfType(obj))
             return false;
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return this._NativeInstance == ((NativeObjectBase4) obj)._NativeInstance;
         }
 
@@ -85,8 +85,8 @@ namespace TELVIBEX.Occt
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
-          GC.KeepAlive((object) this);
+          GC.SuppressFinalize(this);
+          GC.KeepAlive(this);
         }
 
         ~NativeObjectBase4()

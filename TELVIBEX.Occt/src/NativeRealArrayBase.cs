@@ -61,7 +61,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs (UnmanagedType.U1)]
         public override unsafe bool Equals (object obj)
         {
-            if (GetType().IsInstanceOfType((object)obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 bool result = (IntPtr)_NativeInstance == (IntPtr)((NativeRealArrayBase)obj)._NativeInstance;
                 GC.KeepAlive(this);

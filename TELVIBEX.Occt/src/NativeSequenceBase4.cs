@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
           // Null and unrelated types are unequal. Otherwise equality is pointer identity.
           if (!this.GetType().IsInstanceOfType(obj))
             return false;
-          GC.KeepAlive((object) this);
+          GC.KeepAlive(this);
           return this._NativeInstance == ((NativeSequenceBase4) obj)._NativeInstance;
         }
 
@@ -86,8 +86,8 @@ namespace TELVIBEX.Occt
         public void Dispose()
         {
           this.Dispose(true);
-          GC.SuppressFinalize((object) this);
-          GC.KeepAlive((object) this);
+          GC.SuppressFinalize(this);
+          GC.KeepAlive(this);
         }
 
         ~NativeSequenceBase4()

@@ -50,9 +50,9 @@ public abstract partial class NativeSequenceBase5 : System.IDisposable {
     }
     public void Dispose() {
         Dispose(true);
-        global::System.GC.SuppressFinalize((object)this);
+        global::System.GC.SuppressFinalize(this);
         // Keeps the wrapper reachable until the release has completed.
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.KeepAlive(this);
     }
     ~NativeSequenceBase5() {
         Dispose(false);

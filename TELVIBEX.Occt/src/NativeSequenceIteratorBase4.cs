@@ -59,8 +59,8 @@ public abstract class NativeSequenceIteratorBase4 : System.IDisposable {
     }
     public void Dispose() {
         Dispose(true);
-        global::System.GC.SuppressFinalize((object)this);
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.SuppressFinalize(this);
+        global::System.GC.KeepAlive(this);
     }
     public unsafe NativeSequenceIteratorBase4(global::TELVIBEX.Occt.NativeSequenceIteratorBase4.InitMode init) {
         // Uninitialized leaves the pointer null, so IsDisposed reports true and Dispose frees

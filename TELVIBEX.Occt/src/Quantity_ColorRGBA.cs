@@ -56,7 +56,7 @@ namespace TELVIBEX.Occt
     {
       if (!this.GetType().IsInstanceOfType(obj))
         return false;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       // Base equality is pointer identity: two wrappers are equal only when they point at the same
       // native object.
       return (IntPtr) this._NativeInstance == (IntPtr) ((ColorRgbaBase) obj)._NativeInstance;
@@ -76,8 +76,8 @@ namespace TELVIBEX.Occt
     public void Dispose()
     {
       this.Dispose(true);
-      System.GC.SuppressFinalize((object) this);
-      System.GC.KeepAlive((object) this);
+      System.GC.SuppressFinalize(this);
+      System.GC.KeepAlive(this);
     }
 
     ~ColorRgbaBase()
@@ -118,20 +118,20 @@ namespace TELVIBEX.Occt
       Module1.zmn((global::Quantity_Color*) nativeInstance, (double) theRed, (double) theGreen, (double) theBlue, global::Quantity_TypeOfColor.Quantity_TOC_RGB);
       *(float*) ((IntPtr) nativeInstance + 12) = theAlpha;
       // Keeps the wrapper reachable until the native pointer taken from it is no longer used.
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     public unsafe float Alpha()
     {
       float alpha = *(float*) ((IntPtr) this._NativeInstance + 12);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return alpha;
     }
 
     public unsafe void SetAlpha(float theAlpha)
     {
       *(float*) ((IntPtr) this._NativeInstance + 12) = theAlpha;
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -140,7 +140,7 @@ namespace TELVIBEX.Occt
       bool flag;
       global::Quantity_ColorRGBA* nativeInstance = theOther._NativeInstance;
      flag= Module1.zlm( this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -150,7 +150,7 @@ namespace TELVIBEX.Occt
       bool flag;
       global::Quantity_ColorRGBA* nativeInstance = theOther._NativeInstance;
       flag= Module1.xre( this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -169,11 +169,11 @@ namespace TELVIBEX.Occt
     [return: MarshalAs(UnmanagedType.U1)]
     public sealed override unsafe bool Equals(object obj)
     {
-      if (object.ReferenceEquals((object) this, obj))
+      if (object.ReferenceEquals(this, obj))
         return true;
       if (object.ReferenceEquals((object) null, obj))
       {
-        System.GC.KeepAlive((object) this);
+        System.GC.KeepAlive(this);
         return false;
       }
       Type ownType = this.GetType();
@@ -182,12 +182,12 @@ namespace TELVIBEX.Occt
       // native call.
       if (!ownType.Equals((object) otherType) && !otherType.IsSubclassOf(ownType))
       {
-        System.GC.KeepAlive((object) this);
+        System.GC.KeepAlive(this);
         return false;
       }
       global::Quantity_ColorRGBA* nativeInstance = ((Quantity_ColorRGBA) obj)._NativeInstance;
       bool flag = Module1.xre(this._NativeInstance, nativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return flag;
     }
   }

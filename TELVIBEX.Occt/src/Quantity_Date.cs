@@ -57,7 +57,7 @@ namespace TELVIBEX.Occt
       // IsInstanceOfType is false for null, so Equals(null) returns false before the cast.
       if (!this.GetType().IsInstanceOfType(obj))
         return false;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return (IntPtr) this._NativeInstance == (IntPtr) ((DateBase) obj)._NativeInstance;
     }
 
@@ -74,8 +74,8 @@ namespace TELVIBEX.Occt
     public void Dispose()
     {
       this.Dispose(true);
-      System.GC.SuppressFinalize((object) this);
-      System.GC.KeepAlive((object) this);
+      System.GC.SuppressFinalize(this);
+      System.GC.KeepAlive(this);
     }
 
     ~DateBase()
@@ -127,7 +127,7 @@ namespace TELVIBEX.Occt
       // The argument order is month, day, year, then hour, minute, second; milliseconds and
       // microseconds go in as 0.
       Module1.apmq(nativeInstance, mm, dd, yy, hh, mn, ss, 0, 0);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     /// <summary>Initialize a Date with values :
@@ -143,7 +143,7 @@ namespace TELVIBEX.Occt
     {
       global::Quantity_Date* nativeInstance = this._NativeInstance;
       Module1.apmq(nativeInstance, mm, dd, yy, hh, mn, ss, mis, 0);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     /// <summary>Initialize a Date with values :
@@ -170,7 +170,7 @@ namespace TELVIBEX.Occt
       // No range check happens here. IsValid with the same eight arguments can be called first to
       // catch out-of-range parts.
       Module1.apmq(nativeInstance, mm, dd, yy, hh, mn, ss, mis, mics);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     /// <summary>Returns the year value of the "Date" in the GregorianCalendar.</summary>
@@ -179,7 +179,7 @@ namespace TELVIBEX.Occt
       // Each accessor reads one part through its own native call, so reading a whole date takes
       // one call per part.
       int num = Module1.apmn(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -187,7 +187,7 @@ namespace TELVIBEX.Occt
     public unsafe int Month()
     {
       int num = Module1.apmm(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -195,7 +195,7 @@ namespace TELVIBEX.Occt
     public unsafe int Day()
     {
       int num = Module1.apml(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -203,7 +203,7 @@ namespace TELVIBEX.Occt
     public unsafe int Hour()
     {
       int num = Module1.apmk(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -211,7 +211,7 @@ namespace TELVIBEX.Occt
     public unsafe int Minute()
     {
       int num = Module1.apmj(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -219,7 +219,7 @@ namespace TELVIBEX.Occt
     public unsafe int Second()
     {
       int num = Module1.apmi(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -227,7 +227,7 @@ namespace TELVIBEX.Occt
     public unsafe int MilliSecond()
     {
       int num = Module1.apmh(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -235,7 +235,7 @@ namespace TELVIBEX.Occt
     public unsafe int MicroSecond()
     {
       int num = Module1.apmg(this._NativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -248,7 +248,7 @@ namespace TELVIBEX.Occt
       // A null anOther throws here, when its pointer is read, before the native comparison.
       global::Quantity_Date* nativeInstance = anOther._NativeInstance;
       flag = Module1.apmf(this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -260,7 +260,7 @@ namespace TELVIBEX.Occt
       bool flag;
       global::Quantity_Date* nativeInstance = anOther._NativeInstance;
       flag = Module1.apme(this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -272,7 +272,7 @@ namespace TELVIBEX.Occt
       bool flag;
       global::Quantity_Date* nativeInstance = anOther._NativeInstance;
       flag = Module1.apmd(this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -321,24 +321,24 @@ namespace TELVIBEX.Occt
     [return: MarshalAs(UnmanagedType.U1)]
     public sealed override unsafe bool Equals(object obj)
     {
-      if (object.ReferenceEquals((object) this, obj))
+      if (object.ReferenceEquals(this, obj))
         return true;
       if (object.ReferenceEquals((object) null, obj))
       {
-        System.GC.KeepAlive((object) this);
+        System.GC.KeepAlive(this);
         return false;
       }
       Type ownType = this.GetType();
       Type otherType = obj.GetType();
       if (!ownType.Equals((object) otherType) && !otherType.IsSubclassOf(ownType))
       {
-        System.GC.KeepAlive((object) this);
+        System.GC.KeepAlive(this);
         return false;
       }
       global::Quantity_Date* nativeInstance = ((Quantity_Date) obj)._NativeInstance;
       // This is a value comparison through the same native call that IsEqual uses.
       bool flag = Module1.apmf(this._NativeInstance, nativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return flag;
     }
   }

@@ -49,7 +49,7 @@ namespace TELVIBEX.Occt
       // The array block keeps its lower bound at byte 4 and its length at byte 8. Size and Length
       // read the same field.
       int size = *(int*) (array + 8);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return size;
     }
 
@@ -58,7 +58,7 @@ namespace TELVIBEX.Occt
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       int num = *(int*) (array + 8);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -68,7 +68,7 @@ namespace TELVIBEX.Occt
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       int num = *(int*) (array + 8);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num == 0;
     }
 
@@ -77,7 +77,7 @@ namespace TELVIBEX.Occt
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       int lower = *(int*) (array + 4);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return lower;
     }
 
@@ -88,7 +88,7 @@ namespace TELVIBEX.Occt
       // Upper is derived as lower + length - 1: lower 1 with length 5 gives 5, and length 0 gives
       // lower minus 1.
       int num = *(int*) (array + 4) + *(int*) (array + 8) - 1;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return num;
     }
 
@@ -98,7 +98,7 @@ namespace TELVIBEX.Occt
       ArrayBlock* thisPtr = nativeInstance != null ? (ArrayBlock*) ((byte*) nativeInstance - 20) : null;
       global::Quantity_Color* nativeInstance1 = theItem.NativeInstance;
       Module1.aplu(thisPtr, theIndex, nativeInstance1);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     public unsafe void UpdateLowerBound(int theLower)
@@ -106,7 +106,7 @@ namespace TELVIBEX.Occt
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       *(int*) (array + 4) = theLower;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     public unsafe void UpdateUpperBound(int theUpper)
@@ -114,7 +114,7 @@ namespace TELVIBEX.Occt
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       *(int*) (array + 4) = theUpper - *(int*) (array + 8) + 1;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     public unsafe void Resize(int theLower, int theUpper, [MarshalAs(UnmanagedType.U1)] bool theToCopyData)
@@ -122,7 +122,7 @@ namespace TELVIBEX.Occt
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       ArrayBlock* thisPtr = nativeInstance != null ? (ArrayBlock*) ((byte*) nativeInstance - 20) : null;
       Module1.aplt(thisPtr, theLower, theUpper, theToCopyData);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -132,7 +132,7 @@ namespace TELVIBEX.Occt
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       // The byte at offset 16 is the deletable flag, and any nonzero value reads as true.
       bool flag = *(array + 16) > (byte) 0;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return flag;
     }
 

@@ -56,7 +56,7 @@ namespace TELVIBEX.Occt
     {
       if (!this.GetType().IsInstanceOfType(obj))
         return false;
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       // This compares identity, not value: two periods of equal length held in separate native
       // objects are unequal here.
       return (IntPtr) this._NativeInstance == (IntPtr) ((PeriodBase) obj)._NativeInstance;
@@ -76,8 +76,8 @@ namespace TELVIBEX.Occt
     {
       this.Dispose(true);
       // Finalization is suppressed only after the native object has been released.
-      System.GC.SuppressFinalize((object) this);
-      System.GC.KeepAlive((object) this);
+      System.GC.SuppressFinalize(this);
+      System.GC.KeepAlive(this);
     }
 
     ~PeriodBase()
@@ -124,7 +124,7 @@ namespace TELVIBEX.Occt
       // The microsecond part goes in as 0, so SetValues(90) gives the same period as SetValues(90,
       // 0).
       Module1.apmx(nativeInstance, ss, 0);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     /// <summary>Initialize a Period with values *
@@ -134,7 +134,7 @@ namespace TELVIBEX.Occt
     {
       global::Quantity_Period* nativeInstance = this._NativeInstance;
       Module1.apmx(nativeInstance, ss, mics);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     /// <summary>Initialize a Period with days, hours, minutes and seconds.</summary>
@@ -144,7 +144,7 @@ namespace TELVIBEX.Occt
       // Milliseconds and microseconds go in as 0, e.g. SetValues(1, 2, 3, 4) matches SetValues(1,
       // 2, 3, 4, 0, 0).
       Module1.apmx(nativeInstance, dd, hh, mn, ss, 0, 0);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     /// <summary>Initialize a Period with days, hours, minutes, seconds and milliseconds.</summary>
@@ -152,7 +152,7 @@ namespace TELVIBEX.Occt
     {
       global::Quantity_Period* nativeInstance = this._NativeInstance;
       Module1.apmx(nativeInstance, dd, hh, mn, ss, mis, 0);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     /// <summary>Initialize a Period with days, hours, minutes, seconds, milliseconds and microseconds.</summary>
@@ -160,7 +160,7 @@ namespace TELVIBEX.Occt
     {
       global::Quantity_Period* nativeInstance = this._NativeInstance;
       Module1.apmx(nativeInstance, dd, hh, mn, ss, mis, mics);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -171,7 +171,7 @@ namespace TELVIBEX.Occt
       // A null anOther throws here, when its pointer is read, before any native call.
       global::Quantity_Period* nativeInstance = anOther._NativeInstance;
       flag = Module1.apmw(this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -182,7 +182,7 @@ namespace TELVIBEX.Occt
       bool flag;
       global::Quantity_Period* nativeInstance = anOther._NativeInstance;
       flag = Module1.apmv(this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -193,7 +193,7 @@ namespace TELVIBEX.Occt
       bool flag;
       global::Quantity_Period* nativeInstance = anOther._NativeInstance;
       flag = Module1.apmu(this._NativeInstance, nativeInstance);
-      GC.KeepAlive((object) this);
+      GC.KeepAlive(this);
       return flag;
     }
 
@@ -231,11 +231,11 @@ namespace TELVIBEX.Occt
     [return: MarshalAs(UnmanagedType.U1)]
     public sealed override unsafe bool Equals(object obj)
     {
-      if (object.ReferenceEquals((object) this, obj))
+      if (object.ReferenceEquals(this, obj))
         return true;
       if (object.ReferenceEquals((object) null, obj))
       {
-        System.GC.KeepAlive((object) this);
+        System.GC.KeepAlive(this);
         return false;
       }
       Type ownType = this.GetType();
@@ -244,12 +244,12 @@ namespace TELVIBEX.Occt
       // IsEqual uses.
       if (!ownType.Equals((object) otherType) && !otherType.IsSubclassOf(ownType))
       {
-        System.GC.KeepAlive((object) this);
+        System.GC.KeepAlive(this);
         return false;
       }
       global::Quantity_Period* nativeInstance = ((Quantity_Period) obj)._NativeInstance;
       bool flag = Module1.apmw(this._NativeInstance, nativeInstance);
-      System.GC.KeepAlive((object) this);
+      System.GC.KeepAlive(this);
       return flag;
     }
   }

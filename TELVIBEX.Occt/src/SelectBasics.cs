@@ -62,9 +62,9 @@ public abstract class SelectBasicsBase : System.IDisposable {
     }
     public void Dispose() {
         Dispose(true);
-        global::System.GC.SuppressFinalize((object)this);
+        global::System.GC.SuppressFinalize(this);
         // Keeps the wrapper reachable until the release above has finished.
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.KeepAlive(this);
     }
     public unsafe SelectBasicsBase(global::TELVIBEX.Occt.SelectBasicsBase.InitMode init) {
         _NativeInstance = default(global::SelectBasics *);

@@ -51,9 +51,9 @@ public abstract partial class SelectingVolumeManagerBase : System.IDisposable {
     }
     public void Dispose() {
         Dispose(true);
-        global::System.GC.SuppressFinalize((object)this);
+        global::System.GC.SuppressFinalize(this);
         // Keeps the wrapper reachable until the release above has finished.
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.KeepAlive(this);
     }
     ~SelectingVolumeManagerBase() {
         Dispose(false);

@@ -57,8 +57,8 @@ public abstract class ListIteratorBase : System.IDisposable {
     }
     public void Dispose() {
         Dispose(true);
-        global::System.GC.SuppressFinalize((object)this);
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.SuppressFinalize(this);
+        global::System.GC.KeepAlive(this);
     }
     ~ListIteratorBase() {
         Dispose(false);

@@ -38,7 +38,7 @@ namespace TELVIBEX.Occt
             // The returned wrapper holds a new 16-byte block, set up as in Assign and passed to
             // akyd together with the embedded map. It is not the embedded map's own address.
             global::Module1.akyd(copy, (global::TColStd_PackedMapOfInteger*) ((nuint) _NativeInstance + 8u));
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return copy == null ? null : new TColStd_PackedMapOfInteger(copy);
         }
         /// <summary>

@@ -42,72 +42,72 @@ namespace TELVIBEX.Occt
         public void Append(TColStd_SequenceOfAsciiString theSequence)
         {
             global::Module1.aexq((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), (global::NativeAsciiSequence*) theSequence.NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void Append(TCollection_AsciiString theItem)
         {
             global::Module1.aexq((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), (global::TCollection_AsciiString*) theItem.NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public int Size()
         {
             // The count is the int at offset 24 of the native object. Size, Length, Upper and
             // IsEmpty all read this same field.
             int result = *(int*) ((_NativeInstance != null ? ((nuint) _NativeInstance - 28u) : 0) + 24u);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public int Length()
         {
             int result = *(int*) ((_NativeInstance != null ? ((nuint) _NativeInstance - 28u) : 0) + 24u);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public int Lower()
         {
             // Lower is fixed at 1. With three items Lower() is 1 and Upper() is 3, and an empty
             // sequence gives 1 and 0.
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return 1;
         }
         public int Upper()
         {
             int result = *(int*) ((_NativeInstance != null ? ((nuint) _NativeInstance - 28u) : 0) + 24u);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool IsEmpty()
         {
             bool result = *(int*) ((_NativeInstance != null ? ((nuint) _NativeInstance - 28u) : 0) + 24u) == 0;
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public void Reverse()
         {
             global::Module1.aivi((global::NCollection_BaseSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0));
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void Exchange(int I, int J)
         {
             global::Module1.aivj((global::NCollection_BaseSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), I, J);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void Prepend(TCollection_AsciiString theItem)
         {
             global::Module1.aeak((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), (global::TCollection_AsciiString*) theItem.NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void InsertBefore(int theIndex, TCollection_AsciiString theItem)
         {
             // theIndex is lowered by one before the call, so InsertBefore(1, x) passes 0.
             // ChangeValue and SetValue pass their index unchanged.
             global::Module1.aeai((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), theIndex - 1, (global::TCollection_AsciiString*) theItem.NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void InsertAfter(TColStd_HSequenceOfAsciiString.Iterator thePosition, TCollection_AsciiString theItem)
         {
             global::Module1.aeai((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), (global::NativeAsciiSequence.Iterator*) thePosition.NativeInstance, (global::TCollection_AsciiString*) theItem.NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void Split(int theIndex, TColStd_HSequenceOfAsciiString theSeq)
         {
@@ -119,7 +119,7 @@ namespace TELVIBEX.Occt
             // aivn is called with this sequence, theIndex and theSeq.
             global::Module1.afht((global::NativeAsciiSequence*) other, (opencascade.NativeSequenceHeader*) (sequence + 4u));
             global::Module1.aivn((global::NCollection_BaseSequence*) sequence, theIndex, (global::NCollection_BaseSequence*) other);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public TCollection_AsciiString ChangeFirst()
         {
@@ -150,7 +150,7 @@ namespace TELVIBEX.Occt
             global::TCollection_AsciiString* first = global::Module1.arez((global::NativeAsciiSequence*) sequence);
             // The result wraps copy, not the first element's own address.
             global::Module1.AssignAsciiString(copy, first);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }
         public TCollection_AsciiString ChangeLast()
@@ -176,7 +176,7 @@ namespace TELVIBEX.Occt
             nuint sequence = (_NativeInstance != null) ? ((nuint) _NativeInstance - 28u) : 0;
             global::TCollection_AsciiString* last = global::Module1.arex((global::NativeAsciiSequence*) sequence);
             global::Module1.AssignAsciiString(copy, last);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }
         public TCollection_AsciiString ChangeValue(int theIndex)
@@ -203,7 +203,7 @@ namespace TELVIBEX.Occt
             // theIndex reaches arev unchanged.
             global::TCollection_AsciiString* value = global::Module1.arev((global::NativeAsciiSequence*) sequence, theIndex);
             global::Module1.AssignAsciiString(copy, value);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return copy == null ? null : new TCollection_AsciiString(copy);
         }
         public void SetValue(int theIndex, TCollection_AsciiString theItem)
@@ -211,7 +211,7 @@ namespace TELVIBEX.Occt
             // ajsx is given the element address that arev returns for theIndex, together with
             // theItem.
             global::Module1.AssignAsciiString(global::Module1.arev((global::NativeAsciiSequence*) ((_NativeInstance != null) ? ((nuint) _NativeInstance - 28) : 0), theIndex), (global::TCollection_AsciiString*) theItem.NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public static TColStd_HSequenceOfAsciiString CreateDowncasted(global::TColStd_HSequenceOfAsciiString* instance)
         {
@@ -257,7 +257,7 @@ namespace TELVIBEX.Occt
                 // The native iterator's first field is read as an int here and in IsEqual, and as
                 // a pointer in ChangeValue.
                 bool result = *(int*) ((nuint) this._NativeInstance) != 0;
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
                 return result;
             }
             public TCollection_AsciiString ChangeValue()
@@ -283,13 +283,13 @@ namespace TELVIBEX.Occt
                 // ajsx receives copy and the address 8 bytes past the pointer stored in the
                 // iterator's first field.
                 global::Module1.AssignAsciiString(copy, (global::TCollection_AsciiString*) (*(nint*) this._NativeInstance + 8));
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
                 return copy == null ? null : new TCollection_AsciiString(copy);
             }
             public bool IsEqual(TColStd_HSequenceOfAsciiString.Iterator theOther)
             {
                 bool result = *(int*) ((nuint) this._NativeInstance) == *(int*) theOther._NativeInstance;
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
                 return result;
             }
             public sealed override bool Equals(object? obj)

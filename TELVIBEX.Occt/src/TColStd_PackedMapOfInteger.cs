@@ -51,7 +51,7 @@ namespace TELVIBEX.Occt
             global::Module1.akyd(copy, assigned);
             // KeepAlive keeps this wrapper reachable until the native calls above have returned.
             // The same pattern follows every native access in these classes.
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             // The result wraps copy through the pointer constructor, so it is a different wrapper
             // from this.
             return copy == null ? null : new TColStd_PackedMapOfInteger(copy);
@@ -59,29 +59,29 @@ namespace TELVIBEX.Occt
         public void ReSize(int NbBuckets)
         {
             global::Module1.arjf(this._NativeInstance, NbBuckets);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public void Clear()
         {
             global::Module1.aivb(this._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public bool Add(int aKey)
         {
             bool result = global::Module1.arje(this._NativeInstance, aKey);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool Contains(int aKey)
         {
             bool result = global::Module1.arjd(this._NativeInstance, aKey);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool Remove(int aKey)
         {
             bool result = global::Module1.arjc(this._NativeInstance, aKey);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public int NbBuckets()
@@ -89,31 +89,31 @@ namespace TELVIBEX.Occt
             // The field is read straight from memory instead of through a native call. A changed
             // native layout must be mirrored in these offsets.
             int result = *(int*) ((nuint) this._NativeInstance + 4u);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public int Extent()
         {
             int result = *(int*) ((nuint) this._NativeInstance + 12u);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool IsEmpty()
         {
             bool result = *(int*) ((nuint) this._NativeInstance + 8u) == 0;
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public int GetMinimalMapped()
         {
             int result = global::Module1.arjb(this._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public int GetMaximalMapped()
         {
             int result = global::Module1.arja(this._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public void Union(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1, TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter2)
@@ -122,7 +122,7 @@ namespace TELVIBEX.Occt
             // passed in that order. Intersection, Subtraction and Difference follow the same
             // shape.
             global::Module1.ariy((global::TColStd_PackedMapOfInteger*) this._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter2._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public bool Unite(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
         {
@@ -131,46 +131,46 @@ namespace TELVIBEX.Occt
             // Two-operand form: this map is the target and the native call's bool is returned as
             // is. Intersect, Subtract and Differ follow the same shape.
             result = global::Module1.arix(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public void Intersection(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1, TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter2)
         {
             global::Module1.ariw((global::TColStd_PackedMapOfInteger*) this._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter2._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public bool Intersect(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
         {
             bool result;
             global::TColStd_PackedMapOfInteger* ref_parameter1 = (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance;
             result = global::Module1.ariv(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public void Subtraction(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1, TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter2)
         {
             global::Module1.ariu((global::TColStd_PackedMapOfInteger*) this._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter2._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public bool Subtract(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
         {
             bool result;
             global::TColStd_PackedMapOfInteger* ref_parameter1 = (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance;
             result = global::Module1.arit(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public void Difference(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1, TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter2)
         {
             global::Module1.aris((global::TColStd_PackedMapOfInteger*) this._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance, (global::TColStd_PackedMapOfInteger*) parameter2._NativeInstance);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
         }
         public bool Differ(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
         {
             bool result;
             global::TColStd_PackedMapOfInteger* ref_parameter1 = (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance;
             result = global::Module1.arir(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool IsEqual(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
@@ -178,7 +178,7 @@ namespace TELVIBEX.Occt
             bool result;
             global::TColStd_PackedMapOfInteger* ref_parameter1 = (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance;
             result = global::Module1.ariq(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool IsSubset(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
@@ -186,7 +186,7 @@ namespace TELVIBEX.Occt
             bool result;
             global::TColStd_PackedMapOfInteger* ref_parameter1 = (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance;
             result = global::Module1.arip(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public bool HasIntersection(TELVIBEX.Occt.TColStd_PackedMapOfInteger parameter1)
@@ -194,7 +194,7 @@ namespace TELVIBEX.Occt
             bool result;
             global::TColStd_PackedMapOfInteger* ref_parameter1 = (global::TColStd_PackedMapOfInteger*) parameter1._NativeInstance;
             result = global::Module1.ario(this._NativeInstance, ref_parameter1);
-            global::System.GC.KeepAlive((object) this);
+            global::System.GC.KeepAlive(this);
             return result;
         }
         public sealed override bool Equals(object? obj)
@@ -255,17 +255,17 @@ namespace TELVIBEX.Occt
                 // theMap is passed by its native address and must stay alive for as long as this
                 // iterator is used.
                 global::Module1.aeyk(this._NativeInstance, (global::TColStd_PackedMapOfInteger*) theMap.NativeInstance);
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
             }
             public void Reset()
             {
                 global::Module1.aeyj(this._NativeInstance);
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
             }
             public int Key()
             {
                 int result = global::Module1.arim(this._NativeInstance);
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
                 return result;
             }
             public bool More()
@@ -273,13 +273,13 @@ namespace TELVIBEX.Occt
                 // More reads the int at offset 4 of the native iterator directly; zero gives
                 // false.
                 bool result = *(int*) ((nuint) this._NativeInstance + 4u) != 0;
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
                 return result;
             }
             public void Next()
             {
                 global::Module1.aeyh(this._NativeInstance);
-                global::System.GC.KeepAlive((object) this);
+                global::System.GC.KeepAlive(this);
             }
         }
     }

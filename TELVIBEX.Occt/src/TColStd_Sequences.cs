@@ -81,7 +81,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-            if (((object)this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return _NativeInstance == ((NativeIntegerSequenceBase)obj)._NativeInstance;
@@ -181,7 +181,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-            if (((object)this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return _NativeInstance == ((NativeIntegerIteratorBase)obj)._NativeInstance;
@@ -283,7 +283,7 @@ namespace TELVIBEX.Occt
                     GC.KeepAlive(this);
                     return false;
                 }
-                Type type = ((object)this).GetType();
+                Type type = GetType();
                 Type type2 = obj.GetType();
                 // obj passes only if it is exactly this iterator type or derives from it.
                 if (!type.Equals(type2) && !type2.IsSubclassOf(type))
@@ -547,7 +547,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-            if (((object)this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return _NativeInstance == ((NativeRealSequenceBase)obj)._NativeInstance;
@@ -634,7 +634,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-            if (((object)this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return _NativeInstance == ((NativeRealIteratorBase)obj)._NativeInstance;
@@ -733,7 +733,7 @@ namespace TELVIBEX.Occt
                     GC.KeepAlive(this);
                     return false;
                 }
-                Type type = ((object)this).GetType();
+                Type type = GetType();
                 Type type2 = obj.GetType();
                 if (!type.Equals(type2) && !type2.IsSubclassOf(type))
                 {
@@ -967,7 +967,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-            if (((object)this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return _NativeInstance == ((NativeTransientSequenceBase)obj)._NativeInstance;
@@ -1054,7 +1054,7 @@ namespace TELVIBEX.Occt
         [return: MarshalAs(UnmanagedType.U1)]
         public override unsafe bool Equals(object obj)
         {
-            if (((object)this).GetType().IsInstanceOfType(obj))
+            if (GetType().IsInstanceOfType(obj))
             {
                 GC.KeepAlive(this);
                 return _NativeInstance == ((NativeTransientIteratorBase)obj)._NativeInstance;
@@ -1150,7 +1150,7 @@ namespace TELVIBEX.Occt
                     GC.KeepAlive(this);
                     return false;
                 }
-                Type type = ((object)this).GetType();
+                Type type = GetType();
                 Type type2 = obj.GetType();
                 if (!type.Equals(type2) && !type2.IsSubclassOf(type))
                 {

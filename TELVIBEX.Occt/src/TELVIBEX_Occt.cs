@@ -44,7 +44,7 @@ public class SequenceOfPntEnumerator : global::System.Collections.Generic.IEnume
       // is passed to Value unchanged.
       TColgp_HSequenceOfPnt result = _Enumerable.Value( _CurrentIndex );
       // Keeps the enumerator, and through it the list, reachable until Value has returned.
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return result;
     }
   }
@@ -54,7 +54,7 @@ public class SequenceOfPntEnumerator : global::System.Collections.Generic.IEnume
     get
     {
       TColgp_HSequenceOfPnt result = _Enumerable.Value( _CurrentIndex );
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return result;
     }
   }
@@ -69,8 +69,8 @@ public class SequenceOfPntEnumerator : global::System.Collections.Generic.IEnume
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 }
 /// <summary>
@@ -108,7 +108,7 @@ public class SelectionEnumerator : global::System.Collections.Generic.IEnumerato
     get
     {
       SelectMgr_Selection result = _Enumerable.Value( _CurrentIndex );
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return result;
     }
   }
@@ -118,7 +118,7 @@ public class SelectionEnumerator : global::System.Collections.Generic.IEnumerato
     get
     {
       SelectMgr_Selection result = _Enumerable.Value( _CurrentIndex );
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return result;
     }
   }
@@ -129,8 +129,8 @@ public class SelectionEnumerator : global::System.Collections.Generic.IEnumerato
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 }
 /// <summary>
@@ -194,7 +194,7 @@ public sealed class ShapeAnalysis_BoxBndTree : NativeObjectHandle
     // Placed after the read so the wrapper cannot be finalized, and an owned native object freed,
     // while the raw pointer is still being dereferenced. Without it the GC may collect this as
     // soon as the field has been loaded.
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return (byte)(result ? 1 : 0) != 0;
   } // end method 'IsEmpty'
 } // end class ShapeAnalysis_BoxBndTree
@@ -273,7 +273,7 @@ public abstract partial class NativeHandle8 : global::System.IDisposable
     // same type compare equal because both hold null.
     if (this.GetType().IsInstanceOfType(obj) )
     {
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)((nint)_NativeInstance == (nint)((NativeHandle8)obj)._NativeInstance ? 1 : 0) != 0;
     }
     return false;
@@ -310,9 +310,9 @@ public abstract partial class NativeHandle8 : global::System.IDisposable
     Dispose( true);
     // Comes after the release, so the finalizer never runs again on a wrapper that has already
     // been released.
-    global::System.GC.SuppressFinalize((object)this);
+    global::System.GC.SuppressFinalize(this);
     // Keeps this reachable until SuppressFinalize has completed.
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
   }
 } // end class NativeHandle8
 public abstract class NativeIteratorHandle4 : global::System.IDisposable
@@ -386,7 +386,7 @@ public abstract class NativeIteratorHandle4 : global::System.IDisposable
   {
     if (this.GetType().IsInstanceOfType(obj) )
     {
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)((nint)_NativeInstance == (nint)((NativeIteratorHandle4)obj)._NativeInstance ? 1 : 0) != 0;
     }
     return false;
@@ -415,8 +415,8 @@ public abstract class NativeIteratorHandle4 : global::System.IDisposable
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 } // end class NativeIteratorHandle4
 public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
@@ -475,7 +475,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
     // Reading theOther's field throws NullReferenceException for a null argument before any native
     // call is made.
     Module1.kcf((NCollection_BaseMap*)_NativeInstance, (NCollection_BaseMap*)theOther._NativeInstance);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
   } // end method 'Exchange'
   /// <summary>
   /// Clears this map and copies all the mappings from theOther map into this map.
@@ -516,7 +516,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
     // Takes the result of the previous call, so it must stay after it. The new map receives this
     // map's content after the assignment.
     Module1.aagn(copy, assigned);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     // The returned wrapper owns its copy and frees it on Dispose or finalization. This map and
     // theOther keep their own storage.
     return (copy != null) ? new ShapeAnalysis_DataMapOfShapeListOfReal(copy, true) : null;
@@ -531,7 +531,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
   public unsafe void ReSize(int N)
   {
     Module1.aagl(_NativeInstance, N);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
   } // end method 'ReSize'
   /// <summary>
   /// Bind
@@ -545,7 +545,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
   {
     // A null theKey or theItem throws NullReferenceException in .NET, before the native call.
     bool result = Module1.aagk(_NativeInstance, theKey.NativeInstance, theItem.NativeInstance);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return result;
   } // end method 'Bind'
   /// <summary>
@@ -560,7 +560,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
     // The result is wrapped without ownership, so disposing it never frees the list. A null native
     // result becomes null.
     NativeListOfReal* nativeInstance = Module1.aagj(_NativeInstance, theKey.NativeInstance, theItem.NativeInstance);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return (nativeInstance != null) ? new TColStd_ListOfReal((global::TColStd_ListOfReal*)nativeInstance) : null;
   } // end method 'Bound'
   /// <summary>
@@ -575,7 +575,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
   public unsafe bool UnBind(TopoDS_Shape theKey)
   {
     bool result = Module1.aagh(_NativeInstance, theKey.NativeInstance);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return result;
   } // end method 'UnBind'
   /// <summary>
@@ -589,7 +589,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
     // Fixed-offset read of native memory, as in ShapeAnalysis_BoxBndTree.IsEmpty. It has to follow
     // the native map layout.
     int result = *(int*)((nint)_NativeInstance + 20);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return result;
   } // end method 'Size'
   /// <summary>
@@ -650,7 +650,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
       // Fixed-offset read. Nonzero means the iterator has a current entry. Call Next only while
       // this is true.
       bool result = *(int*)((nint)_NativeInstance + 12) != 0;
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)(result ? 1 : 0) != 0;
     } // end method 'More'
     /// <summary>
@@ -662,7 +662,7 @@ public sealed class ShapeAnalysis_DataMapOfShapeListOfReal : NativeHandle8
     public unsafe void Next()
     {
       Module1.kcq((NCollection_BaseMap.Iterator*)_NativeInstance);
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
     } // end method 'Next'
   } // end class ShapeAnalysis_DataMapOfShapeListOfReal::Iterator
 } // end class ShapeAnalysis_DataMapOfShapeListOfReal
@@ -725,7 +725,7 @@ public abstract partial class NativeSequenceHandle4 : global::System.IDisposable
   {
     if (this.GetType().IsInstanceOfType(obj) )
     {
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)((nint)_NativeInstance == (nint)((NativeSequenceHandle4)obj)._NativeInstance ? 1 : 0) != 0;
     }
     return false;
@@ -754,8 +754,8 @@ public abstract partial class NativeSequenceHandle4 : global::System.IDisposable
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 } // end class NativeSequenceHandle4
 public abstract class NativeSequenceIteratorHandle2 : global::System.IDisposable
@@ -826,7 +826,7 @@ public abstract class NativeSequenceIteratorHandle2 : global::System.IDisposable
   {
     if (this.GetType().IsInstanceOfType(obj) )
     {
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)((nint)_NativeInstance == (nint)((NativeSequenceIteratorHandle2)obj)._NativeInstance ? 1 : 0) != 0;
     }
     return false;
@@ -855,8 +855,8 @@ public abstract class NativeSequenceIteratorHandle2 : global::System.IDisposable
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 } // end class NativeSequenceIteratorHandle2
 public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, IShapeAnalysisFreeBoundDataList
@@ -926,7 +926,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
     // Size, Length and Upper read the same native field, and Lower is always 1. Valid indices
     // therefore run from 1 to Length, and an empty sequence has Upper 0, below Lower.
     int result = *(int*)((nint)_NativeInstance + 24);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return result;
   } // end method 'Size'
   /// <summary>
@@ -938,7 +938,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   public unsafe int Length()
   {
     int result = *(int*)((nint)_NativeInstance + 24);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return result;
   } // end method 'Length'
   /// <summary>
@@ -948,7 +948,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   public int Lower()
   {
     // Touches no native memory, so it returns 1 even on a disposed wrapper.
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return 1;
   } // end method 'Lower'
   /// <summary>
@@ -960,7 +960,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   public unsafe int Upper()
   {
     int result = *(int*)((nint)_NativeInstance + 24);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return result;
   } // end method 'Upper'
   /// <summary>
@@ -974,7 +974,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   {
     // Same field as Length, compared with 0.
     bool result = *(int*)((nint)_NativeInstance + 24) == 0;
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
     return (byte)(result ? 1 : 0) != 0;
   } // end method 'IsEmpty'
   /// <summary>
@@ -986,7 +986,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   public unsafe void Reverse()
   {
     Module1.aivi((NCollection_BaseSequence*)_NativeInstance);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
   } // end method 'Reverse'
   /// <summary>
   /// Exchange
@@ -998,7 +998,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   public unsafe void Exchange(int I, int J)
   {
     Module1.aivj((NCollection_BaseSequence*)_NativeInstance, I, J);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
   } // end method 'Exchange'
   /// <summary>
   /// Split
@@ -1016,7 +1016,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
     nativeInstance = _NativeInstance;
     Module1.aaoo(result, (NativeSequenceHeader*)((nint)nativeInstance + 4));
     Module1.aivn((NCollection_BaseSequence*)nativeInstance, theIndex, (NCollection_BaseSequence*)result);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
   } // end method 'Split'
   /// <summary>
   /// Returns a generic sequence enumerator.
@@ -1028,8 +1028,8 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
     // The length is read once, here. The enumerator covers 1..num as of this call, so an empty
     // sequence yields nothing and items added during enumeration are not visited.
     int num = *(int*)((nint)_NativeInstance + 24);
-    global::System.GC.KeepAlive((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
+    global::System.GC.KeepAlive(this);
     return new FreeBoundDataEnumerator(this, 1, num);
   }
 
@@ -1042,8 +1042,8 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   {
     // Same snapshot as GetEnumerator. Only the static return type differs.
     int num = *(int*)((nint)_NativeInstance + 24);
-    global::System.GC.KeepAlive((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.KeepAlive(this);
+    global::System.GC.KeepAlive(this);
     return new FreeBoundDataEnumerator(this, 1, num);
   }
 
@@ -1113,7 +1113,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
     {
       // Tests the first int of the native iterator. IsEqual and Equals compare that same field.
       bool result = *(int*)_NativeInstance != 0;
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)(result ? 1 : 0) != 0;
     } // end method 'More'
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute( global::System.Runtime.InteropServices.UnmanagedType.U1 )]
@@ -1121,7 +1121,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
     {
       // A null theOther throws NullReferenceException here. Equals below checks for null first.
       bool result = *(int*)_NativeInstance == *(int*)theOther._NativeInstance;
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)(result ? 1 : 0) != 0;
     } // end method 'IsEqual'
     [return: global::System.Runtime.InteropServices.MarshalAsAttribute( global::System.Runtime.InteropServices.UnmanagedType.U1 )]
@@ -1129,13 +1129,13 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
     {
       // The same wrapper object is equal to itself without touching native memory, even after
       // Dispose.
-      if (object.ReferenceEquals((object)this, obj) )
+      if (object.ReferenceEquals(this, obj) )
       {
         return true;
       }
       if (object.ReferenceEquals((object)null, obj) )
       {
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.KeepAlive(this);
         return false;
       }
       global::System.Type type = this.GetType();
@@ -1143,14 +1143,14 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
       // The class is sealed, so only another Iterator passes this check.
       if (!type.Equals(type2) && !type2.IsSubclassOf(type) )
       {
-        global::System.GC.KeepAlive((object)this);
+        global::System.GC.KeepAlive(this);
         return false;
       }
       ShapeAnalysis_SequenceOfFreeBounds.Iterator iterator = (ShapeAnalysis_SequenceOfFreeBounds.Iterator)obj;
       // Compares the first int of each native iterator, as IsEqual does, rather than the wrapper
       // addresses the base Equals compares. A disposed wrapper on either side faults on this read.
       bool result = *(int*)_NativeInstance == *(int*)iterator._NativeInstance;
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)(result ? 1 : 0) != 0;
     } // end method 'Equals'
   } // end class NCollection_Sequence<ShapeAnalysis_FreeBoundData>::Iterator
@@ -1226,7 +1226,7 @@ public abstract class NativeShapeAnalysisHandle : global::System.IDisposable
   {
     if (this.GetType().IsInstanceOfType(obj) )
     {
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)((nint)_NativeInstance == (nint)((NativeShapeAnalysisHandle)obj)._NativeInstance ? 1 : 0) != 0;
     }
     return false;
@@ -1255,8 +1255,8 @@ public abstract class NativeShapeAnalysisHandle : global::System.IDisposable
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 } // end class NativeShapeAnalysisHandle
 /// <summary>
@@ -1439,7 +1439,7 @@ public abstract class NativeRecognitionHandle : global::System.IDisposable
   {
     if (this.GetType().IsInstanceOfType(obj) )
     {
-      global::System.GC.KeepAlive((object)this);
+      global::System.GC.KeepAlive(this);
       return (byte)((nint)_NativeInstance == (nint)((NativeRecognitionHandle)obj)._NativeInstance ? 1 : 0) != 0;
     }
     return false;
@@ -1468,7 +1468,7 @@ public abstract class NativeRecognitionHandle : global::System.IDisposable
   public void Dispose()
   {
     Dispose( true);
-    global::System.GC.SuppressFinalize((object)this);
-    global::System.GC.KeepAlive((object)this);
+    global::System.GC.SuppressFinalize(this);
+    global::System.GC.KeepAlive(this);
   }
 } // end class NativeRecognitionHandle

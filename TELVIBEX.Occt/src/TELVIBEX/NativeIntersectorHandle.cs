@@ -112,7 +112,7 @@ namespace TELVIBEX {
 		        // Equality compares native addresses only.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((NativeIntersectorHandle) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -136,8 +136,8 @@ namespace TELVIBEX {
 		    {
 		        this.Dispose(true);
 		        // Suppression follows the release, so the finalizer never repeats it.
-		        System.GC.SuppressFinalize((object) this);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.SuppressFinalize(this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    public enum InitMode : int
@@ -194,7 +194,7 @@ namespace TELVIBEX {
 		        // Only this wrapper is kept alive by the call, so the caller must keep L and F
 		        // reachable until it returns.
 		        global::Module1.BRepClass3d_Intersector3d_Perform(this._NativeInstance, L.NativeInstance, Prm, Tol, F.NativeInstance);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -204,7 +204,7 @@ namespace TELVIBEX {
 		        // checks, and depend on the native layout. They return whatever the last Perform
 		        // or construction left there.
 		        bool returnVal = *(byte*) ((nint) this._NativeInstance + 52) != 0;
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 
@@ -213,7 +213,7 @@ namespace TELVIBEX {
 		    {
 		        // One byte, where nonzero means a point was found.
 		        bool returnVal = *(byte*) ((nint) this._NativeInstance + 53) != 0;
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 
@@ -221,21 +221,21 @@ namespace TELVIBEX {
 		    {
 		        // The three parameters are consecutive doubles, read directly with no validation.
 		        double returnVal = *(double*) ((nint) this._NativeInstance + 24);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 
 		    public unsafe double VParameter()
 		    {
 		        double returnVal = *(double*) ((nint) this._NativeInstance + 32);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 
 		    public unsafe double WParameter()
 		    {
 		        double returnVal = *(double*) ((nint) this._NativeInstance + 40);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 
@@ -244,7 +244,7 @@ namespace TELVIBEX {
 		        // The int is cast straight to the enum, so a value outside its named members
 		        // passes through unchanged.
 		        int returnVal = *(int*) ((nint) this._NativeInstance + 56);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return (Occt.TopAbs_State) returnVal;
 		    }
 		}

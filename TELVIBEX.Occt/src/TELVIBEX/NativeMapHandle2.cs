@@ -107,7 +107,7 @@ namespace TELVIBEX {
 		        // Equality is by native address, so two wrappers over one map are equal.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((NativeMapHandle2) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -133,8 +133,8 @@ namespace TELVIBEX {
 		    {
 		        this.Dispose(true);
 		        // Suppression comes after the release, so the finalizer cannot repeat it.
-		        System.GC.SuppressFinalize((object) this);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.SuppressFinalize(this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    public enum InitMode : int
@@ -194,7 +194,7 @@ namespace TELVIBEX {
 		        // Contents move between the two native maps while each wrapper keeps its own
 		        // pointer. theOther's pointer is passed as is, so it must not be disposed.
 		        global::Module1.NCollection_BaseMap_Exchange((global::NCollection_BaseMap*) this._NativeInstance, (global::NCollection_BaseMap*) theOther._NativeInstance);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    /// <summary>
@@ -241,7 +241,7 @@ namespace TELVIBEX {
 		        // contents.
 		        assigned = global::Module1.MapOfInterNative_Assign(this._NativeInstance, other);
 		        global::Module1.MapOfInterNative_Assign(copy, assigned);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        BRepClass3d_MapOfInter result;
 		        // A null copy gives a null result instead of a wrapper.
 		        if (copy == null)
@@ -261,7 +261,7 @@ namespace TELVIBEX {
 		    public unsafe void ReSize(int N)
 		    {
 		        global::Module1.BRepClass3d_MapOfInter_ReSize(this._NativeInstance, N);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -269,7 +269,7 @@ namespace TELVIBEX {
 		    {
 		        // Returns the native result unchanged.
 		        bool returnVal = global::Module1.BRepClass3d_MapOfInter_UnBind(this._NativeInstance, theKey.NativeInstance);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 
@@ -282,7 +282,7 @@ namespace TELVIBEX {
 		        void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_Find(this._NativeInstance, theKey.NativeInstance);
 		        found = new System.IntPtr (value);
 		        nint retVal = found;
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return retVal;
 		    }
 
@@ -295,7 +295,7 @@ namespace TELVIBEX {
 		        void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_ChangeFind(this._NativeInstance, theKey.NativeInstance);
 		        found = new System.IntPtr (value);
 		        nint retVal = found;
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return retVal;
 		    }
 
@@ -304,7 +304,7 @@ namespace TELVIBEX {
 		        // Count is read from a fixed byte offset in the native map and depends on the
 		        // native layout.
 		        int returnVal = *(int*) ((nint) this._NativeInstance + 20);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return returnVal;
 		    }
 		    
@@ -361,7 +361,7 @@ namespace TELVIBEX {
 		                num = 1;
 		            }
 
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)num != 0;
 		        }
 
@@ -373,7 +373,7 @@ namespace TELVIBEX {
 		            // Advances through the base map iterator by cast, which relies on the native
 		            // iterator being usable as that base.
 		            global::Module1.NCollection_BaseMap_Iterator_Next((global::NCollection_BaseMap.Iterator*) this._NativeInstance);
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		        }
 
 		        /// <summary>
@@ -388,7 +388,7 @@ namespace TELVIBEX {
 		            void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_Iterator_Value(this._NativeInstance);
 		            returnVal = new System.IntPtr (value);
 		            nint retVal = returnVal;
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return retVal;
 		        }
 
@@ -403,7 +403,7 @@ namespace TELVIBEX {
 		            void* value = (void*) *(int*) global::Module1.BRepClass3d_MapOfInter_Iterator_ChangeValue(this._NativeInstance);
 		            returnVal = new System.IntPtr (value);
 		            nint retVal = returnVal;
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return retVal;
 		        }
 		    }

@@ -105,7 +105,7 @@ namespace TELVIBEX {
 		        // Equality compares native addresses only.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((NativeMapIteratorHandle) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -129,8 +129,8 @@ namespace TELVIBEX {
 		    {
 		        this.Dispose(true);
 		        // Suppression follows the release, so the finalizer never repeats it.
-		        System.GC.SuppressFinalize((object) this);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.SuppressFinalize(this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    public enum InitMode : int

@@ -114,7 +114,7 @@ namespace TELVIBEX {
 		        // Equality compares native addresses, not wrapper references.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((NativeObjectHandle) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -138,8 +138,8 @@ namespace TELVIBEX {
 		    {
 		        this.Dispose(true);
 		        // Suppression follows the release, so the finalizer never repeats it.
-		        System.GC.SuppressFinalize((object) this);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.SuppressFinalize(this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    public enum InitMode : int
@@ -189,7 +189,7 @@ namespace TELVIBEX {
 		        // Reads an int at a fixed byte offset in the native tree, and zero means empty.
 		        // This depends on the native layout matching.
 		        bool returnVal = *(int*) ((nint) this._NativeInstance + 4) == 0;
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return (byte)(returnVal ? 1 : 0) != 0;
 		    }
 		}

@@ -108,7 +108,7 @@ namespace TELVIBEX {
 		        // Equality compares native addresses, not wrapper references.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((NativeSolidExplorerHandle) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -132,8 +132,8 @@ namespace TELVIBEX {
 		    {
 		        this.Dispose(true);
 		        // Suppression comes after the release, so the finalizer never repeats it.
-		        System.GC.SuppressFinalize((object) this);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.SuppressFinalize(this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    public enum InitMode : int

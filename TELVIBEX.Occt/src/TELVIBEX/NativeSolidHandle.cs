@@ -114,7 +114,7 @@ namespace TELVIBEX {
 		        // Equality compares native addresses, not wrapper references.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((NativeSolidHandle) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -138,8 +138,8 @@ namespace TELVIBEX {
 		    {
 		        this.Dispose(true);
 		        // Suppression follows the release, so the finalizer cannot run it again.
-		        System.GC.SuppressFinalize((object) this);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.SuppressFinalize(this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    public enum InitMode : int

@@ -122,7 +122,7 @@ namespace TELVIBEX {
 		        // of another sibling type is never equal.
 		        if (this.GetType().IsInstanceOfType(obj))
 		        {
-		            System.GC.KeepAlive((object) this);
+		            System.GC.KeepAlive(this);
 		            return (byte)((nint) this._NativeInstance == (nint) ((TopoDSIteratorHandle) obj)._NativeInstance ? 1 : 0) != 0;
 		        }
 
@@ -149,9 +149,9 @@ namespace TELVIBEX {
 		        this.Dispose(true);
 		        // Suppression comes after the release, so the finalizer never repeats it for this
 		        // wrapper.
-		        System.GC.SuppressFinalize((object) this);
+		        System.GC.SuppressFinalize(this);
 		        // Keeps this object reachable until the release above has finished.
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    /// <summary>
@@ -215,7 +215,7 @@ namespace TELVIBEX {
 		        // Both accumulation flags are true here. The two-argument overload below keeps
 		        // cumLoc true.
 		        global::Module1.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, true, true);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    /// <summary>
@@ -224,7 +224,7 @@ namespace TELVIBEX {
 		    public unsafe void Initialize(Occt.TopoDS_Shape S, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool cumOri)
 		    {
 		        global::Module1.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, cumOri, true);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    /// <summary>
@@ -234,7 +234,7 @@ namespace TELVIBEX {
 		    public unsafe void Initialize(Occt.TopoDS_Shape S, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool cumOri, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool cumLoc)
 		    {
 		        global::Module1.TopoDS_Iterator_Initialize_2(this._NativeInstance, S.NativeInstance, cumOri, cumLoc);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 
 		    /// <summary>
@@ -257,7 +257,7 @@ namespace TELVIBEX {
 
 		        // Stops the finalizer from freeing the native iterator while the raw read above is
 		        // in use.
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		        return (byte)num != 0;
 		    }
 
@@ -267,7 +267,7 @@ namespace TELVIBEX {
 		    public unsafe void Next()
 		    {
 		        global::Module1.TopoDS_Iterator_Next(this._NativeInstance);
-		        System.GC.KeepAlive((object) this);
+		        System.GC.KeepAlive(this);
 		    }
 		}
 		
