@@ -227,17 +227,17 @@ public unsafe double NDC2dOffsetX()
 {
 double result;
 global::Graphic3d_Camera* nativeInstance = (global::Graphic3d_Camera*)_NativeInstance;
-double num = *(double*)((byte*)nativeInstance + 136);
-double num2 = *(double*)((byte*)nativeInstance + 128);
+double fov2d = *(double*)((byte*)nativeInstance + 136);
+double fovX = *(double*)((byte*)nativeInstance + 128);
 // The result is half of FOV2d as a fraction of FOVx, capped at 0.5 once FOV2d is not smaller.
 // Example: FOV2d 30 with FOVx 60 gives 0.25; FOV2d 90 gives 0.5.
-if (num >= num2)
+if (fov2d >= fovX)
 {
 result = 0.5;
 }
 else
 {
-result = num * 0.5 / num2;
+result = fov2d * 0.5 / fovX;
 }
 global::System.GC.KeepAlive(this);
 return result;
@@ -246,16 +246,16 @@ public unsafe double NDC2dOffsetY()
 {
 double result;
 global::Graphic3d_Camera* nativeInstance = (global::Graphic3d_Camera*)_NativeInstance;
-double num = *(double*)((byte*)nativeInstance + 136);
+double fov2d = *(double*)((byte*)nativeInstance + 136);
 // Same rule as NDC2dOffsetX, measured against FOVy.
-double num2 = *(double*)((byte*)nativeInstance + 120);
-if (num >= num2)
+double fovY = *(double*)((byte*)nativeInstance + 120);
+if (fov2d >= fovY)
 {
 result = 0.5;
 }
 else
 {
-result = num * 0.5 / num2;
+result = fov2d * 0.5 / fovY;
 }
 global::System.GC.KeepAlive(this);
 return result;

@@ -43,16 +43,16 @@ namespace TELVIBEX.Occt
       public unsafe int Size()
       {
         // Size, Length and Upper all read the same int, at byte offset 24 of the native sequence.
-        int num = *(int *) ((nint) this._NativeInstance + 24);
+        int size = *(int *) ((nint) this._NativeInstance + 24);
         GC.KeepAlive(this);
-        return num;
+        return size;
       }
 
       public unsafe int Length()
       {
-        int num = *(int *) ((nint) this._NativeInstance + 24);
+        int length = *(int *) ((nint) this._NativeInstance + 24);
         GC.KeepAlive(this);
-        return num;
+        return length;
       }
 
       /// <summary>
@@ -67,17 +67,17 @@ namespace TELVIBEX.Occt
 
       public unsafe int Upper()
       {
-        int num = *(int *) ((nint) this._NativeInstance + 24);
+        int upper = *(int *) ((nint) this._NativeInstance + 24);
         GC.KeepAlive(this);
-        return num;
+        return upper;
       }
 
       [return: MarshalAs(UnmanagedType.U1)]
       public unsafe bool IsEmpty()
       {
-        int num = *(int *) ((nint) this._NativeInstance + 24) == 0 ? 1 : 0;
+        int isEmpty = *(int *) ((nint) this._NativeInstance + 24) == 0 ? 1 : 0;
         GC.KeepAlive(this);
-        return num != 0;
+        return isEmpty != 0;
       }
 
       public unsafe void Reverse()
@@ -153,9 +153,9 @@ namespace TELVIBEX.Occt
         public unsafe bool More()
         {
           // True while the first int of the native iterator is non-zero.
-          bool flag = *(int *) this._NativeInstance != 0;
+          bool more = *(int *) this._NativeInstance != 0;
           GC.KeepAlive(this);
-          return flag;
+          return more;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -163,9 +163,9 @@ namespace TELVIBEX.Occt
         {
           // Compares only the first int of each native iterator, not the pointers, so two separate
           // iterators can be equal. A null theOther throws.
-          bool flag = *(int *) this._NativeInstance == *(int *) theOther._NativeInstance;
+          bool isEqual = *(int *) this._NativeInstance == *(int *) theOther._NativeInstance;
           GC.KeepAlive(this);
-          return flag;
+          return isEqual;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -178,11 +178,11 @@ namespace TELVIBEX.Occt
             GC.KeepAlive(this);
             return false;
           }
-          Type type1 = this.GetType();
-          Type type2 = obj.GetType();
-          if (!type1.Equals(type2))
+          Type ownType = this.GetType();
+          Type otherType = obj.GetType();
+          if (!ownType.Equals(otherType))
           {
-            if (!type2.IsSubclassOf(type1))
+            if (!otherType.IsSubclassOf(ownType))
             {
               GC.KeepAlive(this);
               return false;
@@ -190,9 +190,9 @@ namespace TELVIBEX.Occt
           }
           Graphic3d_SequenceOfStructure.Iterator other = (Graphic3d_SequenceOfStructure.Iterator) obj;
           // Uses the same comparison as IsEqual in place of the base class's pointer comparison.
-          bool flag = *(int *) this._NativeInstance == *(int *) other._NativeInstance;
+          bool isEqual = *(int *) this._NativeInstance == *(int *) other._NativeInstance;
           GC.KeepAlive(this);
-          return flag;
+          return isEqual;
         }
       }
     }

@@ -79,9 +79,9 @@ namespace TELVIBEX.Occt
         public unsafe uint maxComp()
         {
             uint* _this = (uint*)_NativeInstance;
-            uint num2 = _this[0];
-            uint num3 = _this[1];
-            uint result = ((num2 <= num3) ? num3 : num2);
+            uint x = _this[0];
+            uint y = _this[1];
+            uint result = ((x <= y) ? y : x);
             global::System.GC.KeepAlive(this);
             return result;
         }
@@ -89,9 +89,9 @@ namespace TELVIBEX.Occt
         public unsafe uint minComp()
         {
             uint* _this = (uint*)_NativeInstance;
-            uint num2 = _this[0];
-            uint num3 = _this[1];
-            uint result = ((num2 >= num3) ? num3 : num2);
+            uint x = _this[0];
+            uint y = _this[1];
+            uint result = ((x >= y) ? y : x);
             global::System.GC.KeepAlive(this);
             return result;
         }

@@ -119,25 +119,25 @@ namespace TELVIBEX.Occt
     public unsafe byte Red()
     {
       // Channels are stored in red, green, blue order at bytes 0, 1 and 2 with no padding.
-      byte num = *(byte*) this._NativeInstance;
+      byte red = *(byte*) this._NativeInstance;
       System.GC.KeepAlive(this);
-      return num;
+      return red;
     }
 
     /// <summary>Returns 'green' color component</summary>
     public unsafe byte Green()
     {
-      byte num = *(byte*) ((IntPtr) this._NativeInstance + 1);
+      byte green = *(byte*) ((IntPtr) this._NativeInstance + 1);
       System.GC.KeepAlive(this);
-      return num;
+      return green;
     }
 
     /// <summary>Returns 'blue' color component</summary>
     public unsafe byte Blue()
     {
-      byte num = *(byte*) ((IntPtr) this._NativeInstance + 2);
+      byte blue = *(byte*) ((IntPtr) this._NativeInstance + 2);
       System.GC.KeepAlive(this);
-      return num;
+      return blue;
     }
   }
 }

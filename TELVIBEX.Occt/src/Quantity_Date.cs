@@ -178,65 +178,65 @@ namespace TELVIBEX.Occt
     {
       // Each accessor reads one part through its own native call, so reading a whole date takes
       // one call per part.
-      int num = Module1.apmn(this._NativeInstance);
+      int year = Module1.apmn(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return year;
     }
 
     /// <summary>Returns the month value of the "Date" in the GregorianCalendar.</summary>
     public unsafe int Month()
     {
-      int num = Module1.apmm(this._NativeInstance);
+      int month = Module1.apmm(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return month;
     }
 
     /// <summary>Returns the day value of the "Date" in the MonthOfYear.</summary>
     public unsafe int Day()
     {
-      int num = Module1.apml(this._NativeInstance);
+      int day = Module1.apml(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return day;
     }
 
     /// <summary>Returns the hour value of the "Date".</summary>
     public unsafe int Hour()
     {
-      int num = Module1.apmk(this._NativeInstance);
+      int hour = Module1.apmk(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return hour;
     }
 
     /// <summary>Returns the minute value of the "Date".</summary>
     public unsafe int Minute()
     {
-      int num = Module1.apmj(this._NativeInstance);
+      int minute = Module1.apmj(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return minute;
     }
 
     /// <summary>Returns the second value of the "Date".</summary>
     public unsafe int Second()
     {
-      int num = Module1.apmi(this._NativeInstance);
+      int second = Module1.apmi(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return second;
     }
 
     /// <summary>Returns the millisecond value of the "Date".</summary>
     public unsafe int MilliSecond()
     {
-      int num = Module1.apmh(this._NativeInstance);
+      int milliSecond = Module1.apmh(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return milliSecond;
     }
 
     /// <summary>Returns the microsecond value of the "Date".</summary>
     public unsafe int MicroSecond()
     {
-      int num = Module1.apmg(this._NativeInstance);
+      int microSecond = Module1.apmg(this._NativeInstance);
       System.GC.KeepAlive(this);
-      return num;
+      return microSecond;
     }
 
     /// <summary>Verifies if the "Date" and the Date "theOther",
@@ -244,12 +244,12 @@ namespace TELVIBEX.Occt
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool IsEqual(Quantity_Date anOther)
     {
-      bool flag;
+      bool isEqual;
       // A null anOther throws here, when its pointer is read, before the native comparison.
       global::Quantity_Date* nativeInstance = anOther._NativeInstance;
-      flag = Module1.apmf(this._NativeInstance, nativeInstance);
+      isEqual = Module1.apmf(this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isEqual;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -257,11 +257,11 @@ namespace TELVIBEX.Occt
     /// given as an argument.</summary>
     public unsafe bool IsEarlier(Quantity_Date anOther)
     {
-      bool flag;
+      bool isEarlier;
       global::Quantity_Date* nativeInstance = anOther._NativeInstance;
-      flag = Module1.apme(this._NativeInstance, nativeInstance);
+      isEarlier = Module1.apme(this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isEarlier;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -269,11 +269,11 @@ namespace TELVIBEX.Occt
     /// given as an argument.</summary>
     public unsafe bool IsLater(Quantity_Date anOther)
     {
-      bool flag;
+      bool isLater;
       global::Quantity_Date* nativeInstance = anOther._NativeInstance;
-      flag = Module1.apmd(this._NativeInstance, nativeInstance);
+      isLater = Module1.apmd(this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isLater;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -337,9 +337,9 @@ namespace TELVIBEX.Occt
       }
       global::Quantity_Date* nativeInstance = ((Quantity_Date) obj)._NativeInstance;
       // This is a value comparison through the same native call that IsEqual uses.
-      bool flag = Module1.apmf(this._NativeInstance, nativeInstance);
+      bool isEqual = Module1.apmf(this._NativeInstance, nativeInstance);
       System.GC.KeepAlive(this);
-      return flag;
+      return isEqual;
     }
   }
 }

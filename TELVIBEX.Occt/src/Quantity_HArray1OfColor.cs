@@ -57,9 +57,9 @@ namespace TELVIBEX.Occt
     {
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
-      int num = *(int*) (array + 8);
+      int length = *(int*) (array + 8);
       System.GC.KeepAlive(this);
-      return num;
+      return length;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -67,9 +67,9 @@ namespace TELVIBEX.Occt
     {
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
-      int num = *(int*) (array + 8);
+      int length = *(int*) (array + 8);
       System.GC.KeepAlive(this);
-      return num == 0;
+      return length == 0;
     }
 
     public unsafe int Lower()
@@ -87,9 +87,9 @@ namespace TELVIBEX.Occt
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
       // Upper is derived as lower + length - 1: lower 1 with length 5 gives 5, and length 0 gives
       // lower minus 1.
-      int num = *(int*) (array + 4) + *(int*) (array + 8) - 1;
+      int upper = *(int*) (array + 4) + *(int*) (array + 8) - 1;
       System.GC.KeepAlive(this);
-      return num;
+      return upper;
     }
 
     public unsafe void SetValue(int theIndex, Quantity_Color theItem)
@@ -130,10 +130,10 @@ namespace TELVIBEX.Occt
     {
       global::Standard_Transient* nativeInstance = this._NativeInstance;
       byte* array = nativeInstance != null ? (byte*) nativeInstance - 20 : null;
-      // The byte at offset 16 is the deletable flag, and any nonzero value reads as true.
-      bool flag = *(array + 16) > (byte) 0;
+      // The byte at offset 16 is the deletable isDeletable, and any nonzero value reads as true.
+      bool isDeletable = *(array + 16) > (byte) 0;
       System.GC.KeepAlive(this);
-      return flag;
+      return isDeletable;
     }
 
     public static unsafe Quantity_HArray1OfColor CreateDowncasted(global::Quantity_HArray1OfColor* instance)

@@ -167,34 +167,34 @@ namespace TELVIBEX.Occt
     /// <summary>Returns if the current Period is equal to anOther.</summary>
     public unsafe bool IsEqual(Quantity_Period anOther)
     {
-      bool flag;
+      bool isEqual;
       // A null anOther throws here, when its pointer is read, before any native call.
       global::Quantity_Period* nativeInstance = anOther._NativeInstance;
-      flag = Module1.apmw(this._NativeInstance, nativeInstance);
+      isEqual = Module1.apmw(this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isEqual;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     /// <summary>Verifies if the current Period is shorter than anOther.</summary>
     public unsafe bool IsShorter(Quantity_Period anOther)
     {
-      bool flag;
+      bool isShorter;
       global::Quantity_Period* nativeInstance = anOther._NativeInstance;
-      flag = Module1.apmv(this._NativeInstance, nativeInstance);
+      isShorter = Module1.apmv(this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isShorter;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     /// <summary>Verifies if the current Period is longer than anOther.</summary>
     public unsafe bool IsLonger(Quantity_Period anOther)
     {
-      bool flag;
+      bool isLonger;
       global::Quantity_Period* nativeInstance = anOther._NativeInstance;
-      flag = Module1.apmu(this._NativeInstance, nativeInstance);
+      isLonger = Module1.apmu(this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isLonger;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -248,9 +248,9 @@ namespace TELVIBEX.Occt
         return false;
       }
       global::Quantity_Period* nativeInstance = ((Quantity_Period) obj)._NativeInstance;
-      bool flag = Module1.apmw(this._NativeInstance, nativeInstance);
+      bool isEqual = Module1.apmw(this._NativeInstance, nativeInstance);
       System.GC.KeepAlive(this);
-      return flag;
+      return isEqual;
     }
   }
 }

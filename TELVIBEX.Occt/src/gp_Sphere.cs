@@ -33,9 +33,9 @@ namespace TELVIBEX.Occt
 
         public unsafe double Area()
         {
-            double num = *(double*)((nint)_NativeInstance + 96);
+            double radius = *(double*)((nint)_NativeInstance + 96);
             // Area is 4πR²: a radius of 2 gives about 50.27.
-            double area = num * 12.566370614359172 * num;
+            double area = radius * 12.566370614359172 * radius;
             GC.KeepAlive(this);
             return area;
         }
@@ -79,9 +79,9 @@ namespace TELVIBEX.Occt
 
         public unsafe double Volume()
         {
-            double num = *(double*)((nint)_NativeInstance + 96);
+            double radius = *(double*)((nint)_NativeInstance + 96);
             // Volume is 4πR³/3: a radius of 1 gives about 4.18879.
-            double volume = num * 12.566370614359172 * num * num / 3.0;
+            double volume = radius * 12.566370614359172 * radius * radius / 3.0;
             GC.KeepAlive(this);
             return volume;
         }
