@@ -242,20 +242,20 @@ namespace TELVIBEX.Occt
             [return: MarshalAs(UnmanagedType.U1)]
             public unsafe bool More()
             {
-                int num;
+                int more;
                 // There are more items while the first int of the native iterator state is
                 // nonzero. Do not call this after Dispose: the pointer is then null and is
                 // dereferenced without a check.
                 if (*(int*)_NativeInstance == 0)
                 {
-                    num = 0;
+                    more = 0;
                 }
                 else
                 {
-                    num = 1;
+                    more = 1;
                 }
                 GC.KeepAlive(this);
-                return (byte)num != 0;
+                return (byte)more != 0;
             }
 
             [return: MarshalAs(UnmanagedType.U1)]
@@ -472,10 +472,10 @@ namespace TELVIBEX.Occt
         {
             // The count is read once, so the range handed to the enumerator is fixed here. With 4
             // items it is 1 to 4, and with none it is 1 to 0.
-            int num = *(int*)((nint)_NativeInstance + 24);
+            int count = *(int*)((nint)_NativeInstance + 24);
             GC.KeepAlive(this);
             GC.KeepAlive(this);
-            return new IntEnumerator(this, 1, num);
+            return new IntEnumerator(this, 1, count);
         }
 
         /// <summary>
@@ -484,10 +484,10 @@ namespace TELVIBEX.Occt
         /// </summary>
         public unsafe IEnumerator GetEnumerator2()
         {
-            int num = *(int*)((nint)_NativeInstance + 24);
+            int count = *(int*)((nint)_NativeInstance + 24);
             GC.KeepAlive(this);
             GC.KeepAlive(this);
-            return new IntEnumerator(this, 1, num);
+            return new IntEnumerator(this, 1, count);
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -694,19 +694,19 @@ namespace TELVIBEX.Occt
             [return: MarshalAs(UnmanagedType.U1)]
             public unsafe bool More()
             {
-                int num;
+                int more;
                 // There are more items while the first int of the native state is nonzero. Do not
                 // call this after Dispose.
                 if (*(int*)_NativeInstance == 0)
                 {
-                    num = 0;
+                    more = 0;
                 }
                 else
                 {
-                    num = 1;
+                    more = 1;
                 }
                 GC.KeepAlive(this);
-                return (byte)num != 0;
+                return (byte)more != 0;
             }
 
             [return: MarshalAs(UnmanagedType.U1)]
@@ -896,18 +896,18 @@ namespace TELVIBEX.Occt
         public unsafe IEnumerator<double> GetEnumerator()
         {
             // Fixes the range at 1 to the current count, and to 1 to 0 when the sequence is empty.
-            int num = *(int*)((nint)_NativeInstance + 24);
+            int count = *(int*)((nint)_NativeInstance + 24);
             GC.KeepAlive(this);
             GC.KeepAlive(this);
-            return new DoubleEnumerator(this, 1, num);
+            return new DoubleEnumerator(this, 1, count);
         }
 
         public unsafe IEnumerator GetEnumerator2()
         {
-            int num = *(int*)((nint)_NativeInstance + 24);
+            int count = *(int*)((nint)_NativeInstance + 24);
             GC.KeepAlive(this);
             GC.KeepAlive(this);
-            return new DoubleEnumerator(this, 1, num);
+            return new DoubleEnumerator(this, 1, count);
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -1111,19 +1111,19 @@ namespace TELVIBEX.Occt
             [return: MarshalAs(UnmanagedType.U1)]
             public unsafe bool More()
             {
-                int num;
+                int more;
                 // There are more items while the first int of the native state is nonzero. Do not
                 // call this after Dispose.
                 if (*(int*)_NativeInstance == 0)
                 {
-                    num = 0;
+                    more = 0;
                 }
                 else
                 {
-                    num = 1;
+                    more = 1;
                 }
                 GC.KeepAlive(this);
-                return (byte)num != 0;
+                return (byte)more != 0;
             }
 
             [return: MarshalAs(UnmanagedType.U1)]
@@ -1254,18 +1254,18 @@ namespace TELVIBEX.Occt
         public unsafe IEnumerator<Standard_Transient> GetEnumerator()
         {
             // The range handed to the enumerator is fixed now at 1 to the current count.
-            int num = *(int*)((nint)_NativeInstance + 24);
+            int count = *(int*)((nint)_NativeInstance + 24);
             GC.KeepAlive(this);
             GC.KeepAlive(this);
-            return new TransientEnumerator(this, 1, num);
+            return new TransientEnumerator(this, 1, count);
         }
 
         public unsafe IEnumerator GetEnumerator2()
         {
-            int num = *(int*)((nint)_NativeInstance + 24);
+            int count = *(int*)((nint)_NativeInstance + 24);
             GC.KeepAlive(this);
             GC.KeepAlive(this);
-            return new TransientEnumerator(this, 1, num);
+            return new TransientEnumerator(this, 1, count);
         }
 
         IEnumerator IEnumerable.GetEnumerator()

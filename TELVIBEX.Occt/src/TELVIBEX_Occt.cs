@@ -22,10 +22,10 @@ public class SequenceOfPntEnumerator : global::System.Collections.Generic.IEnume
   {
     // The index stops at upper and never passes it. Once MoveNext returns false, the index stays
     // where it was and Current keeps reading that same index.
-    int num = _CurrentIndex;
-    if( num < _UpperIndex )
+    int current = _CurrentIndex;
+    if( current < _UpperIndex )
     {
-      _CurrentIndex = num + 1;
+      _CurrentIndex = current + 1;
       return true;
     }
     return false;
@@ -91,10 +91,10 @@ public class SelectionEnumerator : global::System.Collections.Generic.IEnumerato
   [return: global::System.Runtime.InteropServices.MarshalAsAttribute( global::System.Runtime.InteropServices.UnmanagedType.U1 )]
   public virtual bool MoveNext()
   {
-    int num = _CurrentIndex;
-    if( num < _UpperIndex )
+    int current = _CurrentIndex;
+    if( current < _UpperIndex )
     {
-      _CurrentIndex = num + 1;
+      _CurrentIndex = current + 1;
       return true;
     }
     return false;
@@ -1025,12 +1025,12 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   /// <exception cref="global::System.AccessViolationException">Thrown when the runtime is unable to read from or write to the specified '_NativeInstance' field.</exception>
   public unsafe global::System.Collections.Generic.IEnumerator<ShapeAnalysis_FreeBoundData> GetEnumerator()
   {
-    // The length is read once, here. The enumerator covers 1..num as of this call, so an empty
+    // The length is read once, here. The enumerator covers 1..count as of this call, so an empty
     // sequence yields nothing and items added during enumeration are not visited.
-    int num = *(int*)((nint)_NativeInstance + 24);
+    int count = *(int*)((nint)_NativeInstance + 24);
     global::System.GC.KeepAlive(this);
     global::System.GC.KeepAlive(this);
-    return new FreeBoundDataEnumerator(this, 1, num);
+    return new FreeBoundDataEnumerator(this, 1, count);
   }
 
   /// <summary>
@@ -1041,10 +1041,10 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
   public unsafe global::System.Collections.IEnumerator GetEnumerator2()
   {
     // Same snapshot as GetEnumerator. Only the static return type differs.
-    int num = *(int*)((nint)_NativeInstance + 24);
+    int count = *(int*)((nint)_NativeInstance + 24);
     global::System.GC.KeepAlive(this);
     global::System.GC.KeepAlive(this);
-    return new FreeBoundDataEnumerator(this, 1, num);
+    return new FreeBoundDataEnumerator(this, 1, count);
   }
 
   /// <summary>
