@@ -60,8 +60,8 @@ namespace TELVIBEX.Occt
 		{
 			// A null pointer means released or never assigned, and both cases skip. A borrowed
 			// pointer is only forgotten here, never freed.
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			if ((byte)num2 == 0)
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			if ((byte)disposed == 0)
 			{
 				if (_DeleteOnFinalize)
 				{
@@ -74,8 +74,8 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsDisposed()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			return (byte)num2 != 0;
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			return (byte)disposed != 0;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -217,8 +217,8 @@ namespace TELVIBEX.Occt
 
 		private unsafe void ReleaseInstance()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			if ((byte)num2 == 0)
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			if ((byte)disposed == 0)
 			{
 				if (_DeleteOnFinalize)
 				{
@@ -231,8 +231,8 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsDisposed()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			return (byte)num2 != 0;
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			return (byte)disposed != 0;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -652,8 +652,8 @@ namespace TELVIBEX.Occt
 
 		private unsafe void ReleaseInstance()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			if ((byte)num2 == 0)
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			if ((byte)disposed == 0)
 			{
 				if (_DeleteOnFinalize)
 				{
@@ -666,8 +666,8 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsDisposed()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			return (byte)num2 != 0;
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			return (byte)disposed != 0;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -782,8 +782,8 @@ namespace TELVIBEX.Occt
 
 		private unsafe void ReleaseInstance()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			if ((byte)num2 == 0)
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			if ((byte)disposed == 0)
 			{
 				if (_DeleteOnFinalize)
 				{
@@ -796,8 +796,8 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsDisposed()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			return (byte)num2 != 0;
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			return (byte)disposed != 0;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -920,8 +920,8 @@ namespace TELVIBEX.Occt
 
 		private unsafe void ReleaseInstance()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			if ((byte)num2 == 0)
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			if ((byte)disposed == 0)
 			{
 				if (_DeleteOnFinalize)
 				{
@@ -934,8 +934,8 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsDisposed()
 		{
-			int num2 = ((_NativeInstance == null) ? 1 : 0);
-			return (byte)num2 != 0;
+			int disposed = ((_NativeInstance == null) ? 1 : 0);
+			return (byte)disposed != 0;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]

@@ -29,18 +29,18 @@ public abstract partial class NativeArray2Base3 : IDisposable
 
 	private unsafe void BaseFinalize()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
 		// The instance is released only when a native pointer is present. The pointer is then
 		// cleared, so a second Dispose does nothing.
-		if ((byte)num == 0)
+		if ((byte)disposed == 0)
 		{
 			if (_DeleteOnFinalize)
 			{
@@ -53,16 +53,16 @@ public abstract partial class NativeArray2Base3 : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool IsDisposed()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
-		return (byte)num != 0;
+		return (byte)disposed != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

@@ -29,18 +29,18 @@ public abstract partial class NativeHandleBase13 : IDisposable
 
 	private unsafe void BaseFinalize()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
 		// Releases the native handle only while a pointer is held, then clears it so a repeat
 		// Dispose does nothing.
-		if ((byte)num == 0)
+		if ((byte)disposed == 0)
 		{
 			if (_DeleteOnFinalize)
 			{
@@ -53,16 +53,16 @@ public abstract partial class NativeHandleBase13 : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool IsDisposed()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
-		return (byte)num != 0;
+		return (byte)disposed != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

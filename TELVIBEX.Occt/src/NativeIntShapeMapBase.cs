@@ -29,17 +29,17 @@ public abstract partial class NativeIntShapeMapBase : IDisposable
 
 	private unsafe void BaseFinalize()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
 		// Releases only when a pointer is held, then nulls it, so a second Dispose is harmless.
-		if ((byte)num == 0)
+		if ((byte)disposed == 0)
 		{
 			if (_DeleteOnFinalize)
 			{
@@ -52,16 +52,16 @@ public abstract partial class NativeIntShapeMapBase : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool IsDisposed()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
-		return (byte)num != 0;
+		return (byte)disposed != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

@@ -43,17 +43,17 @@ public abstract class NativeIntShapeMapIteratorBase : IDisposable
 
 	private unsafe void BaseFinalize()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
 		// Only a held pointer is released. Clearing it makes disposal idempotent.
-		if ((byte)num == 0)
+		if ((byte)disposed == 0)
 		{
 			if (_DeleteOnFinalize)
 			{
@@ -66,16 +66,16 @@ public abstract class NativeIntShapeMapIteratorBase : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool IsDisposed()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
-		return (byte)num != 0;
+		return (byte)disposed != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

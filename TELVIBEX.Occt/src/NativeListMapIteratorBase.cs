@@ -46,18 +46,18 @@ public abstract class NativeListMapIteratorBase : IDisposable
 
 	private unsafe void BaseFinalize()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
 		// Only a held pointer is released. It is nulled afterward so disposal can run twice
 		// safely.
-		if ((byte)num == 0)
+		if ((byte)disposed == 0)
 		{
 			if (_DeleteOnFinalize)
 			{
@@ -70,16 +70,16 @@ public abstract class NativeListMapIteratorBase : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool IsDisposed()
 	{
-		int num;
+		int disposed;
 		if (this != null && _NativeInstance != null)
 		{
-			num = 0;
+			disposed = 0;
 		}
 		else
 		{
-			num = 1;
+			disposed = 1;
 		}
-		return (byte)num != 0;
+		return (byte)disposed != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]

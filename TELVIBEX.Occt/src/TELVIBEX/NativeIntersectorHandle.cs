@@ -63,18 +63,18 @@ namespace TELVIBEX {
 
 		    private unsafe void ReleaseInstance()
 		    {
-		        int num;
+		        int disposed;
 		        // A null pointer makes release a no-op, so it runs at most once.
 		        if (this != null && this._NativeInstance != null)
 		        {
-		            num = 0;
+		            disposed = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            disposed = 1;
 		        }
 
-		        if ((byte)num == 0)
+		        if ((byte)disposed == 0)
 		        {
 		            if (this._DeleteOnFinalize)
 		            {
@@ -93,17 +93,17 @@ namespace TELVIBEX {
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
 		    public unsafe bool IsDisposed()
 		    {
-		        int num;
+		        int disposed;
 		        if (this != null && this._NativeInstance != null)
 		        {
-		            num = 0;
+		            disposed = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            disposed = 1;
 		        }
 
-		        return (byte)num != 0;
+		        return (byte)disposed != 0;
 		    }
 
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]

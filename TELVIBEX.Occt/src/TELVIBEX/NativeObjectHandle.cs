@@ -65,18 +65,18 @@ namespace TELVIBEX {
 
 		    private unsafe void ReleaseInstance()
 		    {
-		        int num;
+		        int disposed;
 		        // A null pointer makes release a no-op, so repeated release is harmless.
 		        if (this != null && this._NativeInstance != null)
 		        {
-		            num = 0;
+		            disposed = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            disposed = 1;
 		        }
 
-		        if ((byte)num == 0)
+		        if ((byte)disposed == 0)
 		        {
 		            if (this._DeleteOnFinalize)
 		            {
@@ -95,17 +95,17 @@ namespace TELVIBEX {
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
 		    public unsafe bool IsDisposed()
 		    {
-		        int num;
+		        int disposed;
 		        if (this != null && this._NativeInstance != null)
 		        {
-		            num = 0;
+		            disposed = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            disposed = 1;
 		        }
 
-		        return (byte)num != 0;
+		        return (byte)disposed != 0;
 		    }
 
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]

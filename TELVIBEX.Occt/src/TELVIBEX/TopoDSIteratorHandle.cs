@@ -69,19 +69,19 @@ namespace TELVIBEX {
 
 		    private unsafe void ReleaseInstance()
 		    {
-		        int num;
+		        int disposed;
 		        // Nothing happens when the pointer is already null, so a second Dispose or a late
 		        // finalizer releases at most once.
 		        if (this != null && this._NativeInstance != null)
 		        {
-		            num = 0;
+		            disposed = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            disposed = 1;
 		        }
 
-		        if ((byte)num == 0)
+		        if ((byte)disposed == 0)
 		        {
 		            if (this._DeleteOnFinalize)
 		            {
@@ -101,17 +101,17 @@ namespace TELVIBEX {
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
 		    public unsafe bool IsDisposed()
 		    {
-		        int num;
+		        int disposed;
 		        if (this != null && this._NativeInstance != null)
 		        {
-		            num = 0;
+		            disposed = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            disposed = 1;
 		        }
 
-		        return (byte)num != 0;
+		        return (byte)disposed != 0;
 		    }
 
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
