@@ -170,9 +170,9 @@ namespace TELVIBEX.Occt
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsEmpty()
 		{
-			bool flag = *((int*)_NativeInstance + 6) == 0;
+			bool isEmpty = *((int*)_NativeInstance + 6) == 0;
 			GC.KeepAlive(this);
-			return flag;
+			return isEmpty;
 		}
 
 		public unsafe void Reverse()

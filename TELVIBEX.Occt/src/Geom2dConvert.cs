@@ -78,10 +78,10 @@ namespace TELVIBEX.Occt
             // object compare equal.
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert* num = _NativeInstance;
+                global::Geom2dConvert* ownInstance = _NativeInstance;
                 global::Geom2dConvert* nativeInstance = ((NativeObjectBase19)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

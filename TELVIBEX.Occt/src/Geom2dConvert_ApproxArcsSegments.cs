@@ -74,10 +74,10 @@ namespace TELVIBEX.Occt
             // them should own the object.
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert_ApproxArcsSegments* num = _NativeInstance;
+                global::Geom2dConvert_ApproxArcsSegments* ownInstance = _NativeInstance;
                 global::Geom2dConvert_ApproxArcsSegments* nativeInstance = ((NativeArcsSegmentsBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

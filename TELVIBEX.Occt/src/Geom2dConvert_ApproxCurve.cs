@@ -23,11 +23,11 @@ namespace TELVIBEX.Occt
             global::Geom2dConvert_ApproxCurve* ptr = _NativeInstance;
             if (ptr != null)
             {
-                global::Geom2dConvert_ApproxCurve* num = ptr;
+                global::Geom2dConvert_ApproxCurve* instance = ptr;
                 // Must run before the free on the next line, because it works on memory inside the
                 // block that the free releases.
-                Module1.jqw((NativeCleanupState*)((nint)num + 4));
-                Module1.aiop((void*)num);
+                Module1.jqw((NativeCleanupState*)((nint)instance + 4));
+                Module1.aiop((void*)instance);
                 _NativeInstance = null;
             }
         }
@@ -78,10 +78,10 @@ namespace TELVIBEX.Occt
         {
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert_ApproxCurve* num = _NativeInstance;
+                global::Geom2dConvert_ApproxCurve* ownInstance = _NativeInstance;
                 global::Geom2dConvert_ApproxCurve* nativeInstance = ((NativeApproxCurveBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

@@ -23,10 +23,10 @@ namespace TELVIBEX.Occt
             global::Geom2dConvert_BSplineCurveKnotSplitting* ptr = _NativeInstance;
             if (ptr != null)
             {
-                global::Geom2dConvert_BSplineCurveKnotSplitting* num = ptr;
+                global::Geom2dConvert_BSplineCurveKnotSplitting* instance = ptr;
                 // Must precede the free, since it works on the same block.
-                Module1.lmb((KnotSplitData*)num);
-                Module1.aiop((void*)num);
+                Module1.lmb((KnotSplitData*)instance);
+                Module1.aiop((void*)instance);
                 _NativeInstance = null;
             }
         }
@@ -73,10 +73,10 @@ namespace TELVIBEX.Occt
         {
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert_BSplineCurveKnotSplitting* num = _NativeInstance;
+                global::Geom2dConvert_BSplineCurveKnotSplitting* ownInstance = _NativeInstance;
                 global::Geom2dConvert_BSplineCurveKnotSplitting* nativeInstance = ((NativeKnotSplitBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

@@ -23,10 +23,10 @@ namespace TELVIBEX.Occt
             global::Geom2dConvert_BSplineCurveToBezierCurve* ptr = _NativeInstance;
             if (ptr != null)
             {
-                global::Geom2dConvert_BSplineCurveToBezierCurve* num = ptr;
+                global::Geom2dConvert_BSplineCurveToBezierCurve* instance = ptr;
                 // Runs before the free so the cleanup never touches released memory.
-                Module1.jqw((NativeCleanupState*)num);
-                Module1.aiop((void*)num);
+                Module1.jqw((NativeCleanupState*)instance);
+                Module1.aiop((void*)instance);
                 _NativeInstance = null;
             }
         }
@@ -76,10 +76,10 @@ namespace TELVIBEX.Occt
         {
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert_BSplineCurveToBezierCurve* num = _NativeInstance;
+                global::Geom2dConvert_BSplineCurveToBezierCurve* ownInstance = _NativeInstance;
                 global::Geom2dConvert_BSplineCurveToBezierCurve* nativeInstance = ((NativeBezierBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

@@ -23,11 +23,11 @@ namespace TELVIBEX.Occt
             global::Geom2dConvert_CompCurveToBSplineCurve* ptr = _NativeInstance;
             if (ptr != null)
             {
-                global::Geom2dConvert_CompCurveToBSplineCurve* num = ptr;
+                global::Geom2dConvert_CompCurveToBSplineCurve* instance = ptr;
                 // Must run before the free, because it works on memory inside the block that the
                 // free releases.
-                Module1.jqw((NativeCleanupState*)num);
-                Module1.aiop((void*)num);
+                Module1.jqw((NativeCleanupState*)instance);
+                Module1.aiop((void*)instance);
                 _NativeInstance = null;
             }
         }
@@ -74,10 +74,10 @@ namespace TELVIBEX.Occt
         {
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert_CompCurveToBSplineCurve* num = _NativeInstance;
+                global::Geom2dConvert_CompCurveToBSplineCurve* ownInstance = _NativeInstance;
                 global::Geom2dConvert_CompCurveToBSplineCurve* nativeInstance = ((NativeCompCurveBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

@@ -76,10 +76,10 @@ namespace TELVIBEX.Occt
         {
             if (GetType().IsInstanceOfType(obj))
             {
-                global::Geom2dConvert_PPoint* num = _NativeInstance;
+                global::Geom2dConvert_PPoint* ownInstance = _NativeInstance;
                 global::Geom2dConvert_PPoint* nativeInstance = ((NativePPointBase)obj)._NativeInstance;
                 GC.KeepAlive(this);
-                return num == nativeInstance;
+                return ownInstance == nativeInstance;
             }
             return false;
         }

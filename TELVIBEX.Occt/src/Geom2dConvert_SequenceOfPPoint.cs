@@ -175,9 +175,9 @@ namespace TELVIBEX.Occt
             public unsafe bool More()
             {
                 // More is true while the iterator's first native int is non-zero.
-                bool flag = *(int*)_NativeInstance != 0;
+                bool more = *(int*)_NativeInstance != 0;
                 GC.KeepAlive(this);
-                return flag;
+                return more;
             }
 
             [return: MarshalAs(UnmanagedType.U1)]
@@ -202,17 +202,17 @@ namespace TELVIBEX.Occt
                     GC.KeepAlive(this);
                     return false;
                 }
-                Type type = GetType();
-                Type type2;
-                // Accepts the exact type or a subclass. Anything else compares unequal without
+                Type ownType = GetType();
+                Type otherType;
+                // Accepts the exact ownType or a subclass. Anything else compares unequal without
                 // reading native memory.
-                if (!type.Equals(type2 = obj.GetType()) && !type2.IsSubclassOf(type))
+                if (!ownType.Equals(otherType = obj.GetType()) && !otherType.IsSubclassOf(ownType))
                 {
                     GC.KeepAlive(this);
                     return false;
                 }
-                Iterator obj2 = (Iterator)obj;
-                bool equal = *(int*)_NativeInstance == *(int*)obj2._NativeInstance;
+                Iterator other = (Iterator)obj;
+                bool equal = *(int*)_NativeInstance == *(int*)other._NativeInstance;
                 GC.KeepAlive(this);
                 return equal;
             }

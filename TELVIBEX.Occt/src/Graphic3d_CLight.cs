@@ -152,9 +152,9 @@ public unsafe bool HasRange()
 {
 // Any nonzero value counts as a range, including negative values and NaN. Exactly 0 means no
 // range.
-float num = *(float*)((byte*)_NativeInstance + 76);
+float range = *(float*)((byte*)_NativeInstance + 76);
 int result;
-if (num != 0f)
+if (range != 0f)
 {
 result = 1;
 }

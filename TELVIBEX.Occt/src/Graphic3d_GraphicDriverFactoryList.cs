@@ -18,9 +18,9 @@ namespace TELVIBEX.Occt
         public unsafe int Size()
         {
             // The count is read directly from native memory at byte offset 16.
-            int num = *(int *) ((nint) this._NativeInstance + 16);
+            int size = *(int *) ((nint) this._NativeInstance + 16);
             GC.KeepAlive(this);
-            return num;
+            return size;
         }
 
         public unsafe void Reverse()

@@ -86,18 +86,18 @@ namespace TELVIBEX.Occt
         {
           // Read straight from native memory at a fixed byte offset, so it has to change together
           // with the native layout.
-          int num = *(int *) ((nint) this._NativeInstance + 20);
+          int size = *(int *) ((nint) this._NativeInstance + 20);
           GC.KeepAlive(this);
-          return num;
+          return size;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsEqual(Graphic3d_MapOfStructure theOther)
         {
           NativeObject *pParameter = theOther._NativeInstance;
-          bool flag = Module1.wbj(this._NativeInstance, pParameter);
+          bool isEqual = Module1.wbj(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return isEqual;
         }
 
         /// <summary>
@@ -114,18 +114,18 @@ namespace TELVIBEX.Occt
         public unsafe bool Unite(Graphic3d_MapOfStructure theOther)
         {
           NativeObject *pParameter = theOther._NativeInstance;
-          bool flag = Module1.wbh(this._NativeInstance, pParameter);
+          bool changed = Module1.wbh(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return changed;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool HasIntersection(Graphic3d_MapOfStructure theMap)
         {
           NativeObject *pParameter = theMap._NativeInstance;
-          bool flag = Module1.wbg(this._NativeInstance, pParameter);
+          bool hasIntersection = Module1.wbg(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return hasIntersection;
         }
 
         public unsafe void Intersection(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
@@ -138,9 +138,9 @@ namespace TELVIBEX.Occt
         public unsafe bool Intersect(Graphic3d_MapOfStructure theOther)
         {
           NativeObject *pParameter = theOther._NativeInstance;
-          bool flag = Module1.wbe(this._NativeInstance, pParameter);
+          bool changed = Module1.wbe(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return changed;
         }
 
         public unsafe void Subtraction(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
@@ -153,9 +153,9 @@ namespace TELVIBEX.Occt
         public unsafe bool Subtract(Graphic3d_MapOfStructure theOther)
         {
           NativeObject *pParameter = theOther._NativeInstance;
-          bool flag = Module1.wbc(this._NativeInstance, pParameter);
+          bool changed = Module1.wbc(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return changed;
         }
 
         public unsafe void Difference(Graphic3d_MapOfStructure theLeft, Graphic3d_MapOfStructure theRight)
@@ -168,9 +168,9 @@ namespace TELVIBEX.Occt
         public unsafe bool Differ(Graphic3d_MapOfStructure theOther)
         {
           NativeObject *pParameter = theOther._NativeInstance;
-          bool flag = Module1.wba(this._NativeInstance, pParameter);
+          bool changed = Module1.wba(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return changed;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -198,9 +198,9 @@ namespace TELVIBEX.Occt
           // Compares through the same native call as IsEqual, not by pointer as the base class
           // does.
           NativeObject *pParameter = ((Graphic3d_MapOfStructure) obj)._NativeInstance;
-          bool flag = Module1.wbj(this._NativeInstance, pParameter);
+          bool isEqual = Module1.wbj(this._NativeInstance, pParameter);
           GC.KeepAlive(this);
-          return flag;
+          return isEqual;
         }
 
         /// <summary>
@@ -230,9 +230,9 @@ namespace TELVIBEX.Occt
           public unsafe bool More()
           {
             // True while the int at byte offset 12 of the native iterator is non-zero.
-            bool flag = *(int*)((nint) this._NativeInstance + 12) != 0;
+            bool more = *(int*)((nint) this._NativeInstance + 12) != 0;
             GC.KeepAlive(this);
-            return flag;
+            return more;
           }
 
           public unsafe void Next()
