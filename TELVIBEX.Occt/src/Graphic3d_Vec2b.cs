@@ -73,10 +73,10 @@ namespace TELVIBEX.Occt
         public unsafe sbyte maxComp()
         {
             sbyte* _this = (sbyte*)_NativeInstance;
-            sbyte obj2 = _this[0];
-            sbyte obj3 = _this[1];
+            sbyte x = _this[0];
+            sbyte y = _this[1];
             // The comparison is signed, so components -5 and 3 give 3.
-            sbyte result = ((obj2 <= obj3) ? obj3 : obj2);
+            sbyte result = ((x <= y) ? y : x);
             global::System.GC.KeepAlive(this);
             return result;
         }
@@ -84,9 +84,9 @@ namespace TELVIBEX.Occt
         public unsafe sbyte minComp()
         {
             sbyte* _this = (sbyte*)_NativeInstance;
-            sbyte obj2 = _this[0];
-            sbyte obj3 = _this[1];
-            sbyte result = ((obj2 >= obj3) ? obj3 : obj2);
+            sbyte x = _this[0];
+            sbyte y = _this[1];
+            sbyte result = ((x >= y) ? y : x);
             global::System.GC.KeepAlive(this);
             return result;
         }

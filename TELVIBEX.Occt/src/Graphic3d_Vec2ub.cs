@@ -75,9 +75,9 @@ namespace TELVIBEX.Occt
         public unsafe byte maxComp()
         {
             byte* _this = (byte*)_NativeInstance;
-            byte obj2 = _this[0];
-            byte obj3 = _this[1];
-            byte result = ((obj2 <= obj3) ? obj3 : obj2);
+            byte x = _this[0];
+            byte y = _this[1];
+            byte result = ((x <= y) ? y : x);
             global::System.GC.KeepAlive(this);
             return result;
         }
@@ -85,9 +85,9 @@ namespace TELVIBEX.Occt
         public unsafe byte minComp()
         {
             byte* _this = (byte*)_NativeInstance;
-            byte obj2 = _this[0];
-            byte obj3 = _this[1];
-            byte result = ((obj2 >= obj3) ? obj3 : obj2);
+            byte x = _this[0];
+            byte y = _this[1];
+            byte result = ((x >= y) ? y : x);
             global::System.GC.KeepAlive(this);
             return result;
         }

@@ -332,18 +332,18 @@ public sealed class BRepOffsetAPI_SequenceOfSequenceOfShape : NativeObjectBase15
     {
         // The bound is read once here, and the enumerator gets the fixed range 1..Length. For
         // example, a sequence of 4 yields indices 1 to 4.
-        int num = *(int*)((byte*)_NativeInstance + 24L);
+        int count = *(int*)((byte*)_NativeInstance + 24L);
         GC.KeepAlive(this);
         GC.KeepAlive(this);
-        return new ShapeSequenceEnumerator(this, 1, num);
+        return new ShapeSequenceEnumerator(this, 1, count);
     }
 
     public unsafe IEnumerator GetEnumerator2()
     {
-        int num = *(int*)((byte*)_NativeInstance + 24L);
+        int count = *(int*)((byte*)_NativeInstance + 24L);
         GC.KeepAlive(this);
         GC.KeepAlive(this);
-        return new ShapeSequenceEnumerator(this, 1, num);
+        return new ShapeSequenceEnumerator(this, 1, count);
     }
 
     IEnumerator IEnumerable.GetEnumerator()

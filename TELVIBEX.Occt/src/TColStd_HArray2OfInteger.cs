@@ -172,8 +172,8 @@ public sealed class TColStd_HArray2OfInteger : Standard_Transient
 	{
 		// Zero-based offset from the first cell. With first row 1, first column 1 and 4 columns,
 		// cell (2,3) gives (2-1)*4-1+3 = 6.
-		uint num = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
-		int result = *NativeModule.IntegerArray2Value((IntegerArrayData*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), num);
+		uint offset = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
+		int result = *NativeModule.IntegerArray2Value((IntegerArrayData*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), offset);
 		GC.KeepAlive(this);
 		return result;
 	}
@@ -184,8 +184,8 @@ public sealed class TColStd_HArray2OfInteger : Standard_Transient
 	/// </summary>
 	public unsafe int ChangeValue(int theRow, int theCol)
 	{
-		uint num = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
-		int result = *NativeModule.IntegerArray2ChangeValue((IntegerArrayData*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), num);
+		uint offset = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
+		int result = *NativeModule.IntegerArray2ChangeValue((IntegerArrayData*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), offset);
 		GC.KeepAlive(this);
 		return result;
 	}

@@ -165,8 +165,8 @@ public sealed class TColStd_HArray2OfReal : Standard_Transient
 		double result;
 		// Zero-based offset: first row 1, first column 1 and 4 columns put (2,3) at (2-1)*4-1+3 =
 		// 6.
-		uint num = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
-		result = *NativeModule.RealArray2Value((NativeRealArray*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), num);
+		uint offset = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
+		result = *NativeModule.RealArray2Value((NativeRealArray*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), offset);
 		GC.KeepAlive(this);
 		return result;
 	}
@@ -177,8 +177,8 @@ public sealed class TColStd_HArray2OfReal : Standard_Transient
 	public unsafe double ChangeValue(int theRow, int theCol)
 	{
 		double result;
-		uint num = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
-		result = *NativeModule.RealArray2ChangeValue((NativeRealArray*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), num);
+		uint offset = (uint)((theRow - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 20)) * *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 32) - *(int*)(((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null) + 28) + theCol);
+		result = *NativeModule.RealArray2ChangeValue((NativeRealArray*)((_NativeInstance != null) ? ((byte*)_NativeInstance - 36L) : null), offset);
 		GC.KeepAlive(this);
 		return result;
 	}

@@ -201,9 +201,9 @@ namespace TELVIBEX.Occt
         public unsafe bool IsEmpty()
         {
             // Tests the flat length at offset 8, not the row and column counts.
-            bool num = *(int*)((nint)_NativeInstance + 8) == 0;
+            bool isEmpty = *(int*)((nint)_NativeInstance + 8) == 0;
             GC.KeepAlive(this);
-            return (byte)(num ? 1u : 0u) != 0;
+            return (byte)(isEmpty ? 1u : 0u) != 0;
         }
 
         public unsafe int Lower()
@@ -244,9 +244,9 @@ namespace TELVIBEX.Occt
         public unsafe bool IsDeletable()
         {
             // Any nonzero flag byte at offset 16 reads as true.
-            bool num = *(byte*)((nint)_NativeInstance + 16) != 0;
+            bool isDeletable = *(byte*)((nint)_NativeInstance + 16) != 0;
             GC.KeepAlive(this);
-            return num;
+            return isDeletable;
         }
     }
 }

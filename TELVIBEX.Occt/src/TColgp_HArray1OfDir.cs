@@ -35,14 +35,14 @@ public sealed class TColgp_HArray1OfDir : Standard_Transient, IDirList
     {
         get {
             global::Standard_Transient* _NativeInstance = this._NativeInstance;
-            nint num;
+            nint address;
             // A null pointer stays null instead of becoming an address 20 below zero.
             if (_NativeInstance != null) {
-                num = (nint)_NativeInstance - 20;
+                address = (nint)_NativeInstance - 20;
             } else {
-                num = 0;
+                address = 0;
             }
-            return (global::TColgp_HArray1OfDir*)num;
+            return (global::TColgp_HArray1OfDir*)address;
         }
     }
     public unsafe int Size()

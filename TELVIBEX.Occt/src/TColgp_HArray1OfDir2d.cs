@@ -35,14 +35,14 @@ public sealed class TColgp_HArray1OfDir2d : Standard_Transient, IDir2dList
     {
         get {
             global::Standard_Transient* _NativeInstance = this._NativeInstance;
-            nint num;
+            nint address;
             // A null pointer stays null rather than turning into an address 20 below zero.
             if (_NativeInstance != null) {
-                num = (nint)_NativeInstance - 20;
+                address = (nint)_NativeInstance - 20;
             } else {
-                num = 0;
+                address = 0;
             }
-            return (global::TColgp_HArray1OfDir2d*)num;
+            return (global::TColgp_HArray1OfDir2d*)address;
         }
     }
     public unsafe int Size()

@@ -38,14 +38,14 @@ public sealed class TColgp_HArray1OfLin2d : Standard_Transient, IGpLin2dList
     {
         get {
             global::Standard_Transient* _NativeInstance = this._NativeInstance;
-            nint num;
+            nint address;
             // A null pointer stays null instead of becoming an address 20 below zero.
             if (_NativeInstance != null) {
-                num = (nint)_NativeInstance - 20;
+                address = (nint)_NativeInstance - 20;
             } else {
-                num = 0;
+                address = 0;
             }
-            return (global::TColgp_HArray1OfLin2d*)num;
+            return (global::TColgp_HArray1OfLin2d*)address;
         }
     }
     public unsafe int Size()

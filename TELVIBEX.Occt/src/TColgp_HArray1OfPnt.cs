@@ -35,14 +35,14 @@ public sealed class TColgp_HArray1OfPnt : Standard_Transient, IPntList
     {
         get {
             global::Standard_Transient* _NativeInstance = this._NativeInstance;
-            nint num;
+            nint address;
             // A null pointer stays null rather than becoming an address 20 below zero.
             if (_NativeInstance != null) {
-                num = (nint)_NativeInstance - 20;
+                address = (nint)_NativeInstance - 20;
             } else {
-                num = 0;
+                address = 0;
             }
-            return (global::TColgp_HArray1OfPnt*)num;
+            return (global::TColgp_HArray1OfPnt*)address;
         }
     }
     public unsafe int Size()

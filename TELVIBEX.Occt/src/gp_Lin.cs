@@ -56,11 +56,11 @@ namespace TELVIBEX.Occt
         public unsafe double SquareDistance(gp_Lin theOther)
         {
             global::gp_Lin* nativeInstance = theOther._NativeInstance;
-            double num = Module1.uou((global::gp_Lin*)_NativeInstance, (global::gp_Lin*)nativeInstance);
+            double distance = Module1.uou((global::gp_Lin*)_NativeInstance, (global::gp_Lin*)nativeInstance);
             GC.KeepAlive(this);
             // Squares the native distance rather than calling a squared-distance routine; a
             // distance of 3 gives 9.
-            return num * num;
+            return distance * distance;
         }
     }
 }

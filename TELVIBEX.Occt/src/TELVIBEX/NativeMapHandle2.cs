@@ -349,20 +349,20 @@ namespace TELVIBEX {
 		        [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
 		        public unsafe bool More()
 		        {
-		            int num;
+		            int more;
 		            // Reads a field at a fixed byte offset, and nonzero means more. This depends
 		            // on the native iterator layout.
 		            if (*(int*) ((nint) this._NativeInstance + 12) == 0)
 		            {
-		                num = 0;
+		                more = 0;
 		            }
 		            else
 		            {
-		                num = 1;
+		                more = 1;
 		            }
 
 		            System.GC.KeepAlive(this);
-		            return (byte)num != 0;
+		            return (byte)more != 0;
 		        }
 
 		        /// <summary>

@@ -243,22 +243,22 @@ namespace TELVIBEX {
 		    [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
 		    public unsafe bool More()
 		    {
-		        int num;
+		        int more;
 		        // Reads a field at a fixed byte offset instead of calling native code, and nonzero
 		        // means more. Any change in the native layout must be mirrored here.
 		        if (*(int*) ((nint) this._NativeInstance + 12) == 0)
 		        {
-		            num = 0;
+		            more = 0;
 		        }
 		        else
 		        {
-		            num = 1;
+		            more = 1;
 		        }
 
 		        // Stops the finalizer from freeing the native iterator while the raw read above is
 		        // in use.
 		        System.GC.KeepAlive(this);
-		        return (byte)num != 0;
+		        return (byte)more != 0;
 		    }
 
 		    /// <summary>
