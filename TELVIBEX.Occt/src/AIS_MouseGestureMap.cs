@@ -196,10 +196,10 @@ public sealed class AIS_MouseGestureMap : MouseGestureMapBase
 	{
 		// Raw storage for the result comes first, then an empty map is constructed in it.
 		NativeMouseGestureMap* ptr = (NativeMouseGestureMap*)Module1.OperatorNew(32u);
-		NativeMouseGestureMap* ptr2;
+		NativeMouseGestureMap* created;
 		try
 		{
-			ptr2 = ((!(ptr == null)) ? Module1.ConstructMouseGestureMap(ptr) : null);
+			created = ((!(ptr == null)) ? Module1.ConstructMouseGestureMap(ptr) : null);
 		}
 		catch
 		{
@@ -213,10 +213,10 @@ public sealed class AIS_MouseGestureMap : MouseGestureMapBase
 		// returning a copy.
 		NativeMouseGestureMap* other = Module1.AssignMouseGestureMap(_NativeInstance, nativeInstance);
 		// The new map receives the now-updated contents of this map.
-		Module1.AssignMouseGestureMap(ptr2, other);
+		Module1.AssignMouseGestureMap(created, other);
 		GC.KeepAlive(this);
 		// The returned wrapper owns the new map (deleteOnFinalize true).
-		return (ptr2 != null) ? new AIS_MouseGestureMap(ptr2) : null;
+		return (created != null) ? new AIS_MouseGestureMap(created) : null;
 	}
 
 	//

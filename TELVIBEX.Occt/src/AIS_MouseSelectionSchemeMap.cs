@@ -197,10 +197,10 @@ public sealed class AIS_MouseSelectionSchemeMap : MouseSelectionSchemeMapBase
 	{
 		// Storage for the result map comes first; an empty map is then built inside it.
 		NativeMouseSelectionSchemeMap* ptr = (NativeMouseSelectionSchemeMap*)Module1.OperatorNew(32u);
-		NativeMouseSelectionSchemeMap* ptr2;
+		NativeMouseSelectionSchemeMap* created;
 		try
 		{
-			ptr2 = ((!(ptr == null)) ? Module1.ConstructMouseSelectionSchemeMap(ptr) : null);
+			created = ((!(ptr == null)) ? Module1.ConstructMouseSelectionSchemeMap(ptr) : null);
 		}
 		catch
 		{
@@ -214,10 +214,10 @@ public sealed class AIS_MouseSelectionSchemeMap : MouseSelectionSchemeMapBase
 		// contents too.
 		NativeMouseSelectionSchemeMap* other = Module1.AssignMouseSelectionSchemeMap(_NativeInstance, nativeInstance);
 		// The fresh map then copies this map's updated contents.
-		Module1.AssignMouseSelectionSchemeMap(ptr2, other);
+		Module1.AssignMouseSelectionSchemeMap(created, other);
 		GC.KeepAlive(this);
 		// The wrapper returned owns the new native map.
-		return (ptr2 != null) ? new AIS_MouseSelectionSchemeMap(ptr2) : null;
+		return (created != null) ? new AIS_MouseSelectionSchemeMap(created) : null;
 	}
 
 	//

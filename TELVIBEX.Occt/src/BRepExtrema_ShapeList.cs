@@ -261,29 +261,29 @@ public sealed class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
     public unsafe BRepExtrema_ShapeList Assign(BRepExtrema_ShapeList theOther)
     {
         NativeShapeList* ret;
-        // The result list is built in a fresh native block before anything is assigned. flag0
+        // The result list is built in a fresh native block before anything is assigned. constructed
         // becomes true only after construction returns, so the finally block can tell whether
         // construction threw.
         NativeShapeList* voidptr0 = (NativeShapeList*)Module1.aipf(28);
-        bool flag0 = false;
+        bool constructed = false;
         try
         {
             if (voidptr0 != null)
             {
                 ret = Module1.quj(voidptr0, 256);
-                flag0 = true;
+                constructed = true;
             }
             else
             {
                 ret = null;
-                flag0 = true;
+                constructed = true;
             }
         }
         finally
         {
             // Runs only when the native constructor threw. The raw block is then unwound through
             // the native destructor so it is not leaked.
-            if (!flag0)
+            if (!constructed)
             {
                 delegate*<void*, void> destructor = &Module1.quk;
                 Module1.___CxxCallUnwindDelDtor(destructor, (void*)voidptr0);
@@ -306,23 +306,23 @@ public sealed class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
     {
         NativeShapeList* ret;
         NativeShapeList* voidptr0 = (NativeShapeList*)Module1.aipf(28);
-        bool flag0 = false;
+        bool constructed = false;
         try
         {
             if (voidptr0 != null)
             {
                 ret = Module1.quj(voidptr0, 256);
-                flag0 = true;
+                constructed = true;
             }
             else
             {
                 ret = null;
-                flag0 = true;
+                constructed = true;
             }
         }
         finally
         {
-            if (!flag0)
+            if (!constructed)
             {
                 delegate*<void*, void> destructor = &Module1.quk;
                 Module1.___CxxCallUnwindDelDtor(destructor, (void*)voidptr0);

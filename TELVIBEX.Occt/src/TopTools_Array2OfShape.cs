@@ -122,18 +122,18 @@ public sealed class TopTools_Array2OfShape : NativeArray2Base3
 		// construction throws, the finally block frees the raw block so it is not leaked.
 		NativeArray2Struct* ptr = (NativeArray2Struct*)Module1.OperatorNew(36u);
 		NativeArray2Struct* created = null;
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			if (ptr != null)
 			{
 				created = Module1.Construct(ptr);
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				Module1.OperatorDeleteArray2((void*)ptr);
 			}
@@ -164,30 +164,30 @@ public sealed class TopTools_Array2OfShape : NativeArray2Base3
 	{
 		NativeArray2Struct* ptr = (NativeArray2Struct*)Module1.OperatorNew(36u);
 		NativeArray2Struct* created = null;
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			if (ptr != null)
 			{
 				created = Module1.Construct(ptr);
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				Module1.OperatorDeleteArray2((void*)ptr);
 			}
 		}
-		NativeArray2Struct* ptr2 = _NativeInstance;
+		NativeArray2Struct* self = _NativeInstance;
 		NativeArray2Struct* native = theOther.NativeInstance;
 		// Moves theOther into this array first, then copies the result into a freshly built
 		// instance that the returned wrapper owns.
-		NativeArray2Struct* ptr3 = Module1.NCollection_Array2_Move(ptr2, native);
-		if ((nint)ptr3 != (nint)created)
+		NativeArray2Struct* moved = Module1.NCollection_Array2_Move(self, native);
+		if ((nint)moved != (nint)created)
 		{
-			Module1.NCollection_Array1_Assign((NativeArray1Struct*)created, (NativeArray1Struct*)ptr3);
+			Module1.NCollection_Array1_Assign((NativeArray1Struct*)created, (NativeArray1Struct*)moved);
 		}
 		GC.KeepAlive(this);
 		if (created == null)

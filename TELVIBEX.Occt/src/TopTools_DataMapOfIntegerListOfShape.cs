@@ -75,28 +75,28 @@ public sealed class TopTools_DataMapOfIntegerListOfShape : NativeListMapBase
 		// raw block.
 		NativeIntListMapStruct* ptr = (NativeIntListMapStruct*)Module1.OperatorNew(32u);
 		NativeIntListMapStruct* created = null;
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			if (ptr != null)
 			{
 				created = Module1.Construct(ptr);
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				Module1.OperatorDeleteMap((void*)ptr);
 			}
 		}
-		NativeIntListMapStruct* ptr2 = _NativeInstance;
+		NativeIntListMapStruct* self = _NativeInstance;
 		NativeIntListMapStruct* native = theOther.NativeInstance;
 		// Copies theOther into this map first, then copies this map into the fresh one. Afterward
 		// both this map and the returned map hold theOther's contents.
-		NativeIntListMapStruct* ptr3 = Module1.NCollection_DataMap_Assign(ptr2, native);
-		Module1.NCollection_DataMap_Assign(created, ptr3);
+		NativeIntListMapStruct* assigned = Module1.NCollection_DataMap_Assign(self, native);
+		Module1.NCollection_DataMap_Assign(created, assigned);
 		GC.KeepAlive(this);
 		// created is null only when allocation returned null. In that case no wrapper is returned.
 		if (created == null)

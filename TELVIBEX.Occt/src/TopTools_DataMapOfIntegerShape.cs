@@ -75,28 +75,28 @@ public sealed class TopTools_DataMapOfIntegerShape : NativeIntShapeMapBase
 		// constructor causes the finally block to free the block.
 		NativeIntShapeMapStruct* ptr = (NativeIntShapeMapStruct*)Module1.OperatorNew(32u);
 		NativeIntShapeMapStruct* created = null;
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			if (ptr != null)
 			{
 				created = Module1.Construct(ptr);
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				Module1.OperatorDeleteMap((void*)ptr);
 			}
 		}
-		NativeIntShapeMapStruct* ptr2 = _NativeInstance;
+		NativeIntShapeMapStruct* self = _NativeInstance;
 		NativeIntShapeMapStruct* native = theOther.NativeInstance;
 		// Assigns theOther into this map, then copies the result into the new map. Both this map
 		// and the returned map end up with theOther's entries.
-		NativeIntShapeMapStruct* ptr3 = Module1.NCollection_DataMap_Assign(ptr2, native);
-		Module1.NCollection_DataMap_Assign(created, ptr3);
+		NativeIntShapeMapStruct* assigned = Module1.NCollection_DataMap_Assign(self, native);
+		Module1.NCollection_DataMap_Assign(created, assigned);
 		GC.KeepAlive(this);
 		// A null created means allocation returned null. The method then returns null instead of a
 		// wrapper.

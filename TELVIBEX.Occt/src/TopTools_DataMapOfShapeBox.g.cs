@@ -75,8 +75,8 @@ public sealed class TopTools_DataMapOfShapeBox : NativeBoxMapHandleBase
             }
         }
 
-        NativeBoxMapHandle* ptr2 = theOther._NativeInstance;
-        NativeBoxMapHandle* assigned = Module1.agap(_NativeInstance, ptr2);
+        NativeBoxMapHandle* other = theOther._NativeInstance;
+        NativeBoxMapHandle* assigned = Module1.agap(_NativeInstance, other);
         Module1.agap(result, assigned);
         GC.KeepAlive(this);
         return (result == null) ? null : new TopTools_DataMapOfShapeBox(result);

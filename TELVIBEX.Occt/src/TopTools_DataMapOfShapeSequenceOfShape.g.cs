@@ -75,8 +75,8 @@ public sealed class TopTools_DataMapOfShapeSequenceOfShape : NativeSequenceMapHa
             }
         }
 
-        NativeSequenceMapHandle* ptr2 = theOther._NativeInstance;
-        NativeSequenceMapHandle* assigned = Module1.agbj(_NativeInstance, ptr2);
+        NativeSequenceMapHandle* other = theOther._NativeInstance;
+        NativeSequenceMapHandle* assigned = Module1.agbj(_NativeInstance, other);
         Module1.agbj(result, assigned);
         GC.KeepAlive(this);
         return (result == null) ? null : new TopTools_DataMapOfShapeSequenceOfShape(result);

@@ -75,8 +75,8 @@ public sealed class TopTools_DataMapOfShapeShape : NativeShapeMapHandleBase
             }
         }
 
-        AncestorsLinkage* ptr2 = theOther._NativeInstance;
-        AncestorsLinkage* assigned = Module1.kyq(_NativeInstance, ptr2);
+        AncestorsLinkage* other = theOther._NativeInstance;
+        AncestorsLinkage* assigned = Module1.kyq(_NativeInstance, other);
         Module1.kyq(result, assigned);
         GC.KeepAlive(this);
         return (result == null) ? null : new TopTools_DataMapOfShapeShape(result);
