@@ -43,7 +43,7 @@ public sealed class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereLi
         // KeepAlive keeps the wrapper reachable until the raw read is done, so it cannot be
         // collected while its pointer is still in use.
         GC.KeepAlive(this);
-        return (int) __result0;
+        return __result0;
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public sealed class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereLi
     {
         var __result0 = *(int*)((nint)_NativeInstance + 8);
         GC.KeepAlive(this);
-        return (int) __result0;
+        return __result0;
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ public sealed class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereLi
     {
         var __result0 = *(int*)((nint)_NativeInstance + 4);
         GC.KeepAlive(this);
-        return (int) __result0;
+        return __result0;
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public sealed class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereLi
         // Lower - 1, so Lower..Upper is an empty range.
         var __result0 = *(int*)((nint)_NativeInstance + 4)+*(int*)((nint)_NativeInstance + 8)-1;
         GC.KeepAlive(this);
-        return (int) __result0;
+        return __result0;
     }
 
     /// <summary>

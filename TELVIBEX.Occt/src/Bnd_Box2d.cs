@@ -67,7 +67,7 @@ public sealed partial class Bnd_Box2d : Box2dNativeBase
     {
         var __result0 = *(double*)((nint)_NativeInstance + 32);
         GC.KeepAlive(this);
-        return (double) __result0;
+        return __result0;
     }
 
     /// <summary>

@@ -152,7 +152,7 @@ public sealed class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList {
             ptrDiff1 = (long)base0 - 20L;
         }
 
-        var ret10 = *(int*)((long)ptrDiff1 + 4L) + *(int*)((long)ptrDiff1 + 8L) - 1;
+        var ret10 = *(int*)(ptrDiff1 + 4L) + *(int*)(ptrDiff1 + 8L) - 1;
         GC.KeepAlive(this);
         return ret10;
     }
@@ -212,7 +212,7 @@ public sealed class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList {
             ptrDiff1 = (long)base0 - 20L;
         }
 
-        *(int*)((long)ptrDiff1 + 4L) = theUpper - *(int*)((long)ptrDiff1 + 8L) + 1;
+        *(int*)(ptrDiff1 + 4L) = theUpper - *(int*)(ptrDiff1 + 8L) + 1;
         GC.KeepAlive(this);
     }
 

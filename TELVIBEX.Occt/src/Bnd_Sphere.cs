@@ -23,14 +23,14 @@ public sealed class Bnd_Sphere : SphereNativeBase
     {
         var __result0 = *(int*)((nint)_NativeInstance + 36);
         GC.KeepAlive(this);
-        return (int) __result0;
+        return __result0;
     }
 
     public unsafe int VComponent()
     {
         var __result0 = *(int*)((nint)_NativeInstance + 40);
         GC.KeepAlive(this);
-        return (int) __result0;
+        return __result0;
     }
 
     public unsafe bool IsValid()
@@ -54,7 +54,7 @@ public sealed class Bnd_Sphere : SphereNativeBase
     {
         var __result0 = *(double*)((nint)_NativeInstance + 24);
         GC.KeepAlive(this);
-        return (double) __result0;
+        return __result0;
     }
 
     /// <summary>

@@ -34,11 +34,11 @@ public sealed partial class Graphic3d_ViewAffinity : Standard_Transient
         // OR sets and AND NOT clears only this view's bit. Every other view keeps its bit.
         if (theIsVisible)
         {
-            ((uint*)((nint)me + 8))[0] |= (uint)mask;
+            ((uint*)((nint)me + 8))[0] |= mask;
         }
         else
         {
-            ((uint*)((nint)me + 8))[0] &= ~((uint)mask);
+            ((uint*)((nint)me + 8))[0] &= ~mask;
         }
 
         GC.KeepAlive(this);

@@ -206,7 +206,7 @@ public sealed class Bnd_Range : NativeRangeBase
         }
 
         GC.KeepAlive(this);
-        return (byte)ret10 != 0;
+        return ret10 != 0;
     }
 
     /// <summary>
@@ -328,7 +328,7 @@ public sealed class Bnd_Range : NativeRangeBase
         }
 
         GC.KeepAlive(this);
-        return (byte)ret10 != 0;
+        return ret10 != 0;
     }
 }
 }
