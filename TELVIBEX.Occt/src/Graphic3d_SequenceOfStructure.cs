@@ -173,7 +173,7 @@ namespace TELVIBEX.Occt
         {
           if (ReferenceEquals(this, obj))
             return true;
-          if (ReferenceEquals((object) null, obj))
+          if (ReferenceEquals(null, obj))
           {
             GC.KeepAlive(this);
             return false;

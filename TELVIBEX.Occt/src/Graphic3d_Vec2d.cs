@@ -265,7 +265,7 @@ namespace TELVIBEX.Occt
             {
                 return true;
             }
-            if (object.ReferenceEquals((object)null, obj))
+            if (object.ReferenceEquals(null, obj))
             {
                 GC.KeepAlive(this);
                 return false;

@@ -264,7 +264,7 @@ namespace TELVIBEX.Occt
             {
                 return true;
             }
-            if (object.ReferenceEquals((object)null, obj))
+            if (object.ReferenceEquals(null, obj))
             {
                 GC.KeepAlive(this);
                 return false;

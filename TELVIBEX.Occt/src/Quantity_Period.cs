@@ -233,7 +233,7 @@ namespace TELVIBEX.Occt
     {
       if (object.ReferenceEquals(this, obj))
         return true;
-      if (object.ReferenceEquals((object) null, obj))
+      if (object.ReferenceEquals(null, obj))
       {
         System.GC.KeepAlive(this);
         return false;

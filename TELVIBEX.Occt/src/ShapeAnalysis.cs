@@ -1133,7 +1133,7 @@ public sealed class ShapeAnalysis_SequenceOfFreeBounds : NativeSequenceHandle4, 
       {
         return true;
       }
-      if (object.ReferenceEquals((object)null, obj) )
+      if (object.ReferenceEquals(null, obj) )
       {
         global::System.GC.KeepAlive(this);
         return false;
