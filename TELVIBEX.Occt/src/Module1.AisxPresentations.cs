@@ -990,11 +990,11 @@ internal partial class Module1
     {
         // Capping the count before multiplying keeps the 32-bit byte count from wrapping:
         // 357913941 × 12 = 4294967292, just below 2^32. One more colour would need 4294967304
-        // bytes, which does not fit in a uint. djs is called for anything above the cap, before
+        // bytes, which does not fit in a uint. ThrowBadArrayNewLength is called for anything above the cap, before
         // the multiplication.
         if (_Count > 357913941U)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
         uint byteCount = _Count * 12u;
         void* memory;
@@ -1028,7 +1028,7 @@ internal partial class Module1
         // the largest multiple of 72 that fits in a uint.
         if (_Count > 59652323U)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
         uint byteCount = _Count * 72u;
         void* memory;
@@ -1054,7 +1054,7 @@ internal partial class Module1
         // 24 that fits in a uint.
         if (_Count > 178956970U)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
         uint byteCount = _Count * 24u;
         void* memory;
@@ -1135,7 +1135,7 @@ internal partial class Module1
         // AllocateColorStorage, so the result never wraps.
         if (_Count > 357913941U)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
         return 12u * _Count;
     }
@@ -1145,7 +1145,7 @@ internal partial class Module1
         // The cap is checked before the multiplication so 72 × count stays within a uint.
         if (_Count > 59652323U)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
         return 72u * _Count;
     }

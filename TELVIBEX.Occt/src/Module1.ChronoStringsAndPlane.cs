@@ -2,13 +2,13 @@ internal unsafe partial class Module1
 {
 	/// <summary>
 	/// Byte size of _Count 24-byte items. 178956970 is the largest count whose product fits 32
-	/// bits: 178956970 × 24 = 4294967280, and one more would wrap, so djs is called above it.
+	/// bits: 178956970 × 24 = 4294967280, and one more would wrap, so ThrowBadArrayNewLength is called above it.
 	/// </summary>
 	internal static uint djh(uint _Count)
 	{
 		if (_Count > 178956970)
 		{
-			djs();
+			ThrowBadArrayNewLength();
 		}
 		return _Count * 24;
 	}
@@ -21,11 +21,11 @@ internal unsafe partial class Module1
 	{
 		void* result = null;
 		uint size = _Bytes + 35;
-		// If adding 35 wrapped past 2^32 the sum is not larger than _Bytes, so djs is called
+		// If adding 35 wrapped past 2^32 the sum is not larger than _Bytes, so ThrowBadArrayNewLength is called
 		// instead of taking a short block.
 		if (size <= _Bytes)
 		{
-			djs();
+			ThrowBadArrayNewLength();
 		}
 		uint block = (uint)@new(size);
 		// A null block goes to _invoke_watson before any alignment is done.
@@ -478,7 +478,7 @@ internal unsafe partial class Module1
 	{
 		if (_Count > 536870911)
 		{
-			djs();
+			ThrowBadArrayNewLength();
 		}
 		uint size = _Count << 3;
 		if (size != 0)
@@ -496,7 +496,7 @@ internal unsafe partial class Module1
 	{
 		if (_Count > 536870911)
 		{
-			djs();
+			ThrowBadArrayNewLength();
 		}
 		return _Count << 3;
 	}

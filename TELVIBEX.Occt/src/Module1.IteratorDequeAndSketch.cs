@@ -137,7 +137,7 @@ internal partial class Module1
     {
         if (_Count > 536870911)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         var _Size = _Count * 8;
@@ -259,7 +259,7 @@ internal partial class Module1
     {
         if (_Count > 1073741823)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         var _Size = _Count << 2;
@@ -331,7 +331,7 @@ internal partial class Module1
     {
         if (_Count > 1073741823)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         var _Size = _Count << 2;
@@ -847,7 +847,7 @@ internal partial class Module1
     {
         if (_Count > 357913941)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         var _Size = _Count * 12;
@@ -1257,7 +1257,7 @@ internal partial class Module1
     {
         if (_Count > 2147483647)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         var _Size = _Count << 1;
@@ -1272,7 +1272,7 @@ internal partial class Module1
     {
         if (_Count > 2147483647)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         return _Count << 1;

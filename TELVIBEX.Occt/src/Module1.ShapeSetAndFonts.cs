@@ -53,13 +53,13 @@ internal static partial class Module1
 
     /// <summary>
     /// Byte count for _Count elements of 20 bytes. 214748364 * 20 = 4294967280 still fits in a
-    /// uint, and one more element would wrap, so larger counts go to djs before multiplying.
+    /// uint, and one more element would wrap, so larger counts go to ThrowBadArrayNewLength before multiplying.
     /// </summary>
     internal static uint eyu(uint _Count)
     {
         if (_Count > 214748364)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         return _Count * 20;
@@ -73,7 +73,7 @@ internal static partial class Module1
     {
         if (_Count > 134217727)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         return _Count * 32;
@@ -86,7 +86,7 @@ internal static partial class Module1
     {
         if (_Count > 1073741823)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         return _Count << 2;
@@ -99,7 +99,7 @@ internal static partial class Module1
     {
         if (_Count > 153391689)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         return _Count * 28;
@@ -1302,7 +1302,7 @@ internal static partial class Module1
     {
         if (_Count > 357913941)
         {
-            djs();
+            ThrowBadArrayNewLength();
         }
 
         uint bytes = _Count * 12;

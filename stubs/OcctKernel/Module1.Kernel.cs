@@ -3914,7 +3914,7 @@ internal static unsafe partial class Module1
     internal static void dej(global::AISX_BatchCloud* p0, global::dn* p1, global::dp* p2, int p3) { }
     internal static void delete(void* p0, long p1) { OcctKernel.Free(p0); }
     internal static void delete(void* p0) { OcctKernel.Free(p0); }
-    internal static void djs() { }
+    internal static void ThrowBadArrayNewLength() { }
     internal static void dla(global::AIS_ColoredShape* p0) { }
     internal static int dlk(global::bs.DisplayCarrierOwner* p0, global::opencascade.dn* p1) { return default; }
     internal static global::opencascade.dl* dlo() { return OcctKernel.New<global::opencascade.dl>(); }
