@@ -10,16 +10,16 @@ namespace TELVIBEX.Occt
 		public unsafe NativeEnumerator(NativeStatusIterator* nativeInstance, bool deleteOnFinalize)
 			: base(nativeInstance, deleteOnFinalize)
 		{
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
 				_Started = false;
-				flag = true;
+				constructed = true;
 			}
 			finally
 			{
 				// Disposes the object if the constructor body did not complete.
-				if (!flag)
+				if (!constructed)
 				{
 					Dispose(disposing: true);
 				}

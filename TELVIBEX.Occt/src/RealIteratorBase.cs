@@ -12,15 +12,15 @@ public abstract class RealIteratorBase : NativeRealIteratorObject, IEnumerator<d
     public unsafe RealIteratorBase(NativeMapReal.Iterator* nativeInstance, [MarshalAs(UnmanagedType.U1)] bool deleteOnFinalize)
         : base(nativeInstance, deleteOnFinalize)
     {
-        bool flag = false;
+        bool constructed = false;
         try
         {
             _Started = false;
-            flag = true;
+            constructed = true;
         }
         finally
         {
-            if (!flag)
+            if (!constructed)
             {
                 Dispose(true);
             }

@@ -129,25 +129,25 @@ public sealed unsafe class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeInde
     {
         OwnerCriterionMapNative* nativeInstance = null;
         OwnerCriterionMapNative* nativeInstance2 = ((OwnerCriterionMapNative*)Module1.malloc(32u));
-        bool flag = false;
-        // The flag is set on both branches, so the finally frees the raw 32-byte block only if the
+        bool constructed = false;
+        // The constructed is set on both branches, so the finally frees the raw 32-byte block only if the
         // constructor throws.
         try
         {
             if (nativeInstance2 != null)
             {
                 nativeInstance = Module1._SelectMgr_IndexedDataMapOfOwnerCriterionConstructor(nativeInstance2);
-                flag = true;
+                constructed = true;
             }
             else
             {
                 nativeInstance = null;
-                flag = true;
+                constructed = true;
             }
         }
         finally
         {
-            if (!flag)
+            if (!constructed)
             {
                 Module1.___CxxCallUnwindDelDtor(&Module1.free, nativeInstance2);
             }
@@ -199,23 +199,23 @@ public sealed unsafe class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeInde
     {
         global::SelectMgr_SortCriterion* nativeInstance = null;
         global::SelectMgr_SortCriterion* nativeInstance2 = (global::SelectMgr_SortCriterion*)Module1.malloc(96u);
-        bool flag = false;
+        bool constructed = false;
         try
         {
             if (nativeInstance2 != null)
             {
                 nativeInstance = Module1._SelectMgr_SortCriterionConstructor(nativeInstance2);
-                flag = true;
+                constructed = true;
             }
             else
             {
                 nativeInstance = null;
-                flag = true;
+                constructed = true;
             }
         }
         finally
         {
-            if (!flag)
+            if (!constructed)
             {
                 Module1.___CxxCallUnwindDelDtor(&Module1.free, nativeInstance2);
             }

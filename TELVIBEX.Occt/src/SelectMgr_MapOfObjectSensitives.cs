@@ -236,23 +236,23 @@ public sealed unsafe class SelectMgr_MapOfObjectSensitives : NativeMapBase3
         _SelectMgr_MapOfObjectSensitives* nativeInstance = null;
         _SelectMgr_MapOfObjectSensitives* nativeInstance2 = ((_SelectMgr_MapOfObjectSensitives*)Module1.malloc(32u));
         // Set on both branches, so the raw 32-byte block is freed only if the constructor throws.
-        bool flag = false;
+        bool constructed = false;
         try
         {
             if (nativeInstance2 != null)
             {
                 nativeInstance = Module1.SelectMgr_MapOfObjectSensitives_MapConstructor(nativeInstance2);
-                flag = true;
+                constructed = true;
             }
             else
             {
                 nativeInstance = null;
-                flag = true;
+                constructed = true;
             }
         }
         finally
         {
-            if (!flag)
+            if (!constructed)
             {
                 Module1.___CxxCallUnwindDelDtor(&Module1.free, nativeInstance2);
             }

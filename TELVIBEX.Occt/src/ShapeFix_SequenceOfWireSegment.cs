@@ -120,7 +120,7 @@ namespace TELVIBEX.Occt
             // Returns a wrapper around a newly allocated 36-byte object, not around the element's
             // own storage. The first element is handed to autv together with that object.
             global::ShapeFix_WireSegment* ptr1 = (global::ShapeFix_WireSegment*)Module1.aipf(36U);
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 if (ptr1 != null)
@@ -131,14 +131,14 @@ namespace TELVIBEX.Occt
                 {
                     __ret = null;
                 }
-                // flag becomes true only after construction completes. If aapo throws, the finally
+                // constructed becomes true only after construction completes. If aapo throws, the finally
                 // block passes ptr1 to the unwind delete helper with aaxm so the raw block is
                 // freed.
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) & Module1.aaxm, ptr1);
                 }
@@ -155,7 +155,7 @@ namespace TELVIBEX.Occt
         {
             global::ShapeFix_WireSegment* __ret;
             global::ShapeFix_WireSegment* ptr1 = (global::ShapeFix_WireSegment*)Module1.aipf(36U);
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 if (ptr1 != null)
@@ -166,11 +166,11 @@ namespace TELVIBEX.Occt
                 {
                     __ret = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) & Module1.aaxm, ptr1);
                 }
@@ -187,7 +187,7 @@ namespace TELVIBEX.Occt
         {
             global::ShapeFix_WireSegment* __ret;
             global::ShapeFix_WireSegment* ptr1 = (global::ShapeFix_WireSegment*)Module1.aipf(36U);
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 if (ptr1 != null)
@@ -198,11 +198,11 @@ namespace TELVIBEX.Occt
                 {
                     __ret = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) & Module1.aaxm, ptr1);
                 }
@@ -276,7 +276,7 @@ namespace TELVIBEX.Occt
             {
                 global::ShapeFix_WireSegment* __ret;
                 global::ShapeFix_WireSegment* ptr1 = (global::ShapeFix_WireSegment*)Module1.aipf(36U);
-                bool flag = false;
+                bool constructed = false;
                 try
                 {
                     if (ptr1 != null)
@@ -287,11 +287,11 @@ namespace TELVIBEX.Occt
                     {
                         __ret = null;
                     }
-                    flag = true;
+                    constructed = true;
                 }
                 finally
                 {
-                    if (!flag)
+                    if (!constructed)
                     {
                         Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) & Module1.aaxm, ptr1);
                     }

@@ -33,7 +33,7 @@ public sealed class TopTools_ListOfShape : NCollection_BaseList, IEnumerable<Top
 		// An 8-byte native iterator: the first 4 bytes copy the list field at +8, and the next 4
 		// are zeroed.
 		NativeListIterator2* ptr = (NativeListIterator2*)Module1.@new(8u);
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			// Skips initialization when the allocation returned null.
@@ -44,11 +44,11 @@ public sealed class TopTools_ListOfShape : NCollection_BaseList, IEnumerable<Top
 			}
 			// Set only after initialization succeeds. The finally block frees the block if
 			// anything threw before this.
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				Module1.delete(ptr, 8u);
 			}
@@ -62,7 +62,7 @@ public sealed class TopTools_ListOfShape : NCollection_BaseList, IEnumerable<Top
 	public unsafe System.Collections.IEnumerator GetEnumerator2()
 	{
 		NativeListIterator2* ptr = (NativeListIterator2*)Module1.@new(8u);
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
 			if (ptr != null)
@@ -70,11 +70,11 @@ public sealed class TopTools_ListOfShape : NCollection_BaseList, IEnumerable<Top
 				*(int*)ptr = *(int*)((nint)_NativeInstance + 8);
 				*(int*)((nint)ptr + 4) = 0;
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
 				Module1.delete(ptr, 8u);
 			}
