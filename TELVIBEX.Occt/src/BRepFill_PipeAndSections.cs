@@ -304,9 +304,9 @@ namespace TELVIBEX.Occt
 			// call. Offsets 36 to 39 must match the native class layout, and any nonzero byte
 			// reads as true.
 			byte b = *(byte*)((nint)nativeInstance + 36);
-			bool num = b != 0;
+			bool isLaw = b != 0;
 			GC.KeepAlive(this);
-			return num;
+			return isLaw;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -315,9 +315,9 @@ namespace TELVIBEX.Occt
 			global::BRepFill_Section* nativeInstance = _NativeInstance;
 			// Byte at offset 37; the same layout rule as IsLaw applies.
 			byte b = *(byte*)((nint)nativeInstance + 37);
-			bool num = b != 0;
+			bool isPunctual = b != 0;
 			GC.KeepAlive(this);
-			return num;
+			return isPunctual;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -326,9 +326,9 @@ namespace TELVIBEX.Occt
 			global::BRepFill_Section* nativeInstance = _NativeInstance;
 			// Byte at offset 38; the same layout rule as IsLaw applies.
 			byte b = *(byte*)((nint)nativeInstance + 38);
-			bool num = b != 0;
+			bool withContact = b != 0;
 			GC.KeepAlive(this);
-			return num;
+			return withContact;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -337,9 +337,9 @@ namespace TELVIBEX.Occt
 			global::BRepFill_Section* nativeInstance = _NativeInstance;
 			// Byte at offset 39; the same layout rule as IsLaw applies.
 			byte b = *(byte*)((nint)nativeInstance + 39);
-			bool num = b != 0;
+			bool withCorrection = b != 0;
 			GC.KeepAlive(this);
-			return num;
+			return withCorrection;
 		}
 	}
 

@@ -137,21 +137,21 @@ namespace TELVIBEX.Occt
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool IsDifferent(Quantity_ColorRGBA theOther)
     {
-      bool flag;
+      bool isDifferent;
       global::Quantity_ColorRGBA* nativeInstance = theOther._NativeInstance;
-     flag= Module1.zlm( this._NativeInstance, nativeInstance);
+     isDifferent= Module1.zlm( this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isDifferent;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool IsEqual(Quantity_ColorRGBA theOther)
     {
-      bool flag;
+      bool isEqual;
       global::Quantity_ColorRGBA* nativeInstance = theOther._NativeInstance;
-      flag= Module1.xre( this._NativeInstance, nativeInstance);
+      isEqual= Module1.xre( this._NativeInstance, nativeInstance);
       GC.KeepAlive(this);
-      return flag;
+      return isEqual;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -161,9 +161,9 @@ namespace TELVIBEX.Occt
       // native side must not keep the pointer.
       sbyte* ptr = (sbyte*) (void*) Marshal.StringToHGlobalAnsi(theColorNameString);
       global::Quantity_ColorRGBA* nativeInstance = theColor._NativeInstance;
-      bool flag = Module1.zll(ptr, nativeInstance);
+      bool found = Module1.zll(ptr, nativeInstance);
       Marshal.FreeHGlobal((IntPtr) (void*) ptr);
-      return flag;
+      return found;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
