@@ -410,7 +410,7 @@ namespace TELVIBEX.Core.Shapes
         private sealed record StrokeGlyph(
             List<Pnt2d[]> Paths, GlyphHorizontalExtent Extent);
 
-        // JumpNode (跳跃优化树节点) is declared once, in Text.9.cs beside its capture and restore.
+        // JumpNode (跳跃优化树节点) is declared once, in Text.CharWidthHollowAndJump.cs beside its capture and restore.
 
         private sealed class PreparedConstructionScope : IDisposable
         {
