@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace TELVIBEX.Core.Laser.Calibration;
 
 /// <summary>
-/// TELVIBEX mm → galvo DAC 보정 엔진 (CAL-01).
+/// TELVIBEX mm → galvo DAC 보정 엔진.
 ///
 /// 변환 순서:
 ///   (1) 평행이동: FieldOffsetXMm/FieldOffsetYMm
@@ -111,7 +111,7 @@ public static class TELVIBEXGalvoCalibrator
         return (QuantizeToDac(outX), QuantizeToDac(outY));
     }
 
-    /// <summary>raw XValue (32768 오프셋만, int 절삭 전) — 정밀도 튜너(CAL-T3)용.</summary>
+    /// <summary>raw XValue (32768 오프셋만, int 절삭 전) — 정밀도 튜너용.</summary>
     public static (double XRaw, double YRaw) ApplyRaw(double xMm, double yMm, in Compiled c)
     {
         Transform(xMm, yMm, c, out double outX, out double outY);
@@ -220,7 +220,7 @@ public static class TELVIBEXGalvoCalibrator
         return (short)Math.Clamp(Math.Round(value, MidpointRounding.AwayFromZero), short.MinValue, short.MaxValue);
     }
 
-    /// <summary>추천계수 산출 (CAL-T3/T4).</summary>
+    /// <summary>추천계수 산출.</summary>
     public readonly struct RecommendedCoefficients
     {
         public double ScaleXPercent { get; init; }
