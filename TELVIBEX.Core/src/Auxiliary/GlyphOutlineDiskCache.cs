@@ -92,15 +92,15 @@ internal static class GlyphOutlineDiskCache
 		try
 		{
 			FileInfo fileInfo = new FileInfo(fontPath);
-			long num = fileInfo.LastWriteTimeUtc.Ticks;
-			long num2 = (fileInfo.Exists ? fileInfo.Length : (-1));
-			string s = $"{fontPath.ToLowerInvariant()}|{num}|{num2}";
-			using SHA256 sHA = SHA256.Create();
-			byte[] array = sHA.ComputeHash(Encoding.UTF8.GetBytes(s));
+			long lastWriteTicks = fileInfo.LastWriteTimeUtc.Ticks;
+			long length = (fileInfo.Exists ? fileInfo.Length : (-1));
+			string s = $"{fontPath.ToLowerInvariant()}|{lastWriteTicks}|{length}";
+			using SHA256 sha256 = SHA256.Create();
+			byte[] hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(s));
 			StringBuilder stringBuilder = new StringBuilder(16);
 			for (int i = 0; i < 8; i++)
 			{
-				stringBuilder.AppendFormat("{0:x2}", array[i]);
+				stringBuilder.AppendFormat("{0:x2}", hash[i]);
 			}
 			return stringBuilder.ToString();
 		}
@@ -149,12 +149,12 @@ internal static class GlyphOutlineDiskCache
 		try
 		{
 			using FileStream fileStream = new FileStream(entry.FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-			if (fileStream.Length < 16)
+			if (fileStream.Length < HEADER_SIZE)
 			{
 				return;
 			}
 			using BinaryReader binaryReader = new BinaryReader(fileStream);
-			if (binaryReader.ReadUInt32() != 1112295256 || binaryReader.ReadInt32() != 1)
+			if (binaryReader.ReadUInt32() != MAGIC || binaryReader.ReadInt32() != VERSION)
 			{
 				return;
 			}
@@ -189,36 +189,36 @@ internal static class GlyphOutlineDiskCache
 		{
 			uint codepoint = br.ReadUInt32();
 			int advanceX = br.ReadInt32();
-			int num = br.ReadInt32();
-			int num2 = br.ReadInt32();
+			int pointCount = br.ReadInt32();
+			int contourCount = br.ReadInt32();
 			// These limits stop a corrupt count from forcing a huge allocation.
-			if (num < 0 || num2 < 0 || num > 65536 || num2 > 8192)
+			if (pointCount < 0 || contourCount < 0 || pointCount > 65536 || contourCount > 8192)
 			{
 				return false;
 			}
-			FreeTypeNative.FT_Vector[] array = new FreeTypeNative.FT_Vector[num];
-			for (int i = 0; i < num; i++)
+			FreeTypeNative.FT_Vector[] points = new FreeTypeNative.FT_Vector[pointCount];
+			for (int i = 0; i < pointCount; i++)
 			{
-				array[i].x = br.ReadInt32();
-				array[i].y = br.ReadInt32();
+				points[i].x = br.ReadInt32();
+				points[i].y = br.ReadInt32();
 			}
 			// There is one tag byte per point.
-			byte[] array2 = ((num > 0) ? br.ReadBytes(num) : Array.Empty<byte>());
-			if (array2.Length != num)
+			byte[] tags = ((pointCount > 0) ? br.ReadBytes(pointCount) : Array.Empty<byte>());
+			if (tags.Length != pointCount)
 			{
 				return false;
 			}
-			short[] array3 = new short[num2];
-			for (int j = 0; j < num2; j++)
+			short[] contours = new short[contourCount];
+			for (int j = 0; j < contourCount; j++)
 			{
-				array3[j] = br.ReadInt16();
+				contours[j] = br.ReadInt16();
 			}
 			rec.Codepoint = codepoint;
 			rec.Data = new FreeTypeNative.OutlineData
 			{
-				Points = array,
-				Tags = array2,
-				Contours = array3,
+				Points = points,
+				Tags = tags,
+				Contours = contours,
 				AdvanceX = advanceX
 			};
 			return true;
@@ -264,43 +264,43 @@ internal static class GlyphOutlineDiskCache
 			{
 				// The header is written only when the file is missing or shorter than the header,
 				// and SetLength(0) drops any partial header.
-				bool flag = !File.Exists(fontEntry.FilePath) || new FileInfo(fontEntry.FilePath).Length < 16;
+				bool writeHeader = !File.Exists(fontEntry.FilePath) || new FileInfo(fontEntry.FilePath).Length < HEADER_SIZE;
 				using FileStream fileStream = new FileStream(fontEntry.FilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
 				fileStream.Seek(0L, SeekOrigin.End);
 				using BinaryWriter binaryWriter = new BinaryWriter(fileStream);
-				if (flag)
+				if (writeHeader)
 				{
 					fileStream.SetLength(0L);
-					binaryWriter.Write(1112295256u);
-					binaryWriter.Write(1);
+					binaryWriter.Write(MAGIC);
+					binaryWriter.Write(VERSION);
 					binaryWriter.Write(0);
 					binaryWriter.Write(0);
 				}
-				int num = ((outline.Points != null) ? outline.Points.Length : 0);
-				int num2 = ((outline.Contours != null) ? outline.Contours.Length : 0);
+				int pointCount = ((outline.Points != null) ? outline.Points.Length : 0);
+				int contourCount = ((outline.Contours != null) ? outline.Contours.Length : 0);
 				binaryWriter.Write(codepoint);
 				binaryWriter.Write(outline.AdvanceX);
-				binaryWriter.Write(num);
-				binaryWriter.Write(num2);
-				for (int i = 0; i < num; i++)
+				binaryWriter.Write(pointCount);
+				binaryWriter.Write(contourCount);
+				for (int i = 0; i < pointCount; i++)
 				{
 					binaryWriter.Write(outline.Points[i].x);
 					binaryWriter.Write(outline.Points[i].y);
 				}
 				// Missing or mismatched tags are written as zeros so every record has exactly one
 				// tag byte per point.
-				if (num > 0)
+				if (pointCount > 0)
 				{
-					if (outline.Tags != null && outline.Tags.Length == num)
+					if (outline.Tags != null && outline.Tags.Length == pointCount)
 					{
 						binaryWriter.Write(outline.Tags);
 					}
 					else
 					{
-						binaryWriter.Write(new byte[num]);
+						binaryWriter.Write(new byte[pointCount]);
 					}
 				}
-				for (int j = 0; j < num2; j++)
+				for (int j = 0; j < contourCount; j++)
 				{
 					binaryWriter.Write(outline.Contours[j]);
 				}
