@@ -44,7 +44,7 @@ public static partial class ReliefSlicer
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct hx
+    private struct TiltedPlaneCut
     {
         public double plane;
 
@@ -104,7 +104,7 @@ public static partial class ReliefSlicer
         }
     }
 
-    private sealed class hq
+    private sealed class TrackSlotStamp
     {
         public int sourceSlot;
 
@@ -112,7 +112,7 @@ public static partial class ReliefSlicer
 
         public System.Action<ReliefLayer> append;
 
-        internal void cxr(ReliefLayer target, int first)
+        internal void Stamp(ReliefLayer target, int first)
         {
             for (int i = first; i < target.Tracks.Count; i++)
             {
@@ -126,12 +126,12 @@ public static partial class ReliefSlicer
             }
         }
 
-        internal void cxs(ReliefLayer merged)
+        internal void AppendAndStamp(ReliefLayer merged)
         {
             // The track count is taken before append, so only tracks added by append get stamped.
             int count = merged.Tracks.Count;
             this.append(merged);
-            this.cxr(merged, count);
+            this.Stamp(merged, count);
         }
     }
 
@@ -234,7 +234,7 @@ public static partial class ReliefSlicer
         {
             ct.ThrowIfCancellationRequested();
             double projectedZ = HorizontalPlaneOffset(thicknessZ, pitch, index, false);
-            var state = new hx { plane = top + projectedZ };
+            var state = new TiltedPlaneCut { plane = top + projectedZ };
             if (!TryStackLayerDecision(options, index,
                 hasWorldHeight ? state.plane : null,
                 previewLayer, out var decision, out bool preview))
@@ -254,9 +254,9 @@ public static partial class ReliefSlicer
                 var b = vertices[decoded.Indices[face + 1]];
                 var c = vertices[decoded.Indices[face + 2]];
                 state.crossings.Clear();
-                azc(a, b, ref state);
-                azc(b, c, ref state);
-                azc(c, a, ref state);
+                AddTiltedPlaneCrossing(a, b, ref state);
+                AddTiltedPlaneCrossing(b, c, ref state);
+                AddTiltedPlaneCrossing(c, a, ref state);
                 // A segment is only added when exactly two crossing points were collected for the
                 // face.
                 if (state.crossings.Count == 2)
@@ -281,10 +281,10 @@ public static partial class ReliefSlicer
                         var c = bottomRings[ringIndex][following];
                         var d = bottomRings[ringIndex][point];
                         state.crossings.Clear();
-                        azc(a, b, ref state);
-                        azc(b, c, ref state);
-                        azc(c, d, ref state);
-                        azc(d, a, ref state);
+                        AddTiltedPlaneCrossing(a, b, ref state);
+                        AddTiltedPlaneCrossing(b, c, ref state);
+                        AddTiltedPlaneCrossing(c, d, ref state);
+                        AddTiltedPlaneCrossing(d, a, ref state);
                         if (state.crossings.Count == 2)
                             AddCrossEdge(state.frame, state.crossings[0], state.crossings[1]);
                     }
@@ -359,13 +359,13 @@ public static partial class ReliefSlicer
                 target.Add(new Seg(a.X - centerX, a.Y - centerY, b.X - centerX, b.Y - centerY));
         }
 
-        void AddYSlice(Pnt[][] rings, ref hx slice)
+        void AddYSlice(Pnt[][] rings, ref TiltedPlaneCut slice)
         {
             slice.crossings.Clear();
             foreach (var ring in rings)
             {
                 for (int point = 0; point < ring.Length; point++)
-                    azc(ring[point], ring[(point + 1) % ring.Length], ref slice);
+                    AddTiltedPlaneCrossing(ring[point], ring[(point + 1) % ring.Length], ref slice);
             }
             if (slice.crossings.Count == 0)
                 return;

@@ -28,7 +28,7 @@ public static partial class ReliefSlicer
     }
 
     /// <summary>Adds the crossing of edge a-b with the tilted-stack plane, as AddPlaneCrossing.</summary>
-    private static void azc(Pnt a, Pnt b, ref hx cut)
+    private static void AddTiltedPlaneCrossing(Pnt a, Pnt b, ref TiltedPlaneCut cut)
     {
         // The crossing lands in the stack's own list.
         var planeCut = new PlaneCut { plane = cut.plane, crossings = cut.crossings };
@@ -81,12 +81,12 @@ public static partial class ReliefSlicer
 
     /// <summary>Stamps the source and process slots on the tracks from index first on.</summary>
     private static void StampTracks(ReliefLayer layer, int first, int sourceSlot, int processSlot)
-        => new hq { sourceSlot = sourceSlot, processSlot = processSlot }.cxr(layer, first);
+        => new TrackSlotStamp { sourceSlot = sourceSlot, processSlot = processSlot }.Stamp(layer, first);
 
     /// <summary>Runs the deferred cleaning and stamps only the tracks it appended.</summary>
     private static void StampAppendedCleaning(ReliefLayer merged, Action<ReliefLayer> append,
         int sourceSlot, int processSlot)
-        => new hq { sourceSlot = sourceSlot, processSlot = processSlot, append = append }.cxs(merged);
+        => new TrackSlotStamp { sourceSlot = sourceSlot, processSlot = processSlot, append = append }.AppendAndStamp(merged);
 
     /// <summary>Maps each triangle into the plane frame and scales its XY to Clipper integers.</summary>
     private static IEnumerable<(Point64 p1, Point64 p2, Point64 p3)> ProjectTriangles(
