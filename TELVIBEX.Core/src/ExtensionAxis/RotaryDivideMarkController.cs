@@ -432,7 +432,7 @@ public class RotaryDivideMarkController : ExtensionAxisMarkController
     {
         double ratio = _config.ReductionRatio > 1e-9 ? _config.ReductionRatio : 1.0;
         double scale = _config.ScaleCompensation > 1e-9 ? _config.ScaleCompensation : 1.0;
-        double pulsesPerRev = (uint)(_config.PulsesPerRevolution > 0 ? _config.PulsesPerRevolution : 3200);
+        double pulsesPerRev = _config.PulsesPerRevolution > 0 ? _config.PulsesPerRevolution : 3200;
         return pulsesPerRev * ratio * scale;
     }
 

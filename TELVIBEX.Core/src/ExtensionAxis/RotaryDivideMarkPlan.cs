@@ -89,7 +89,7 @@ public static class RotaryDividePlanner
         // 0.
         if (config != null && config.IsRotaryAxis && config.WorkDiameter > 1e-9)
         {
-            double pulsesPerRev = (uint)(config.PulsesPerRevolution > 0 ? config.PulsesPerRevolution : 3200);
+            double pulsesPerRev = config.PulsesPerRevolution > 0 ? config.PulsesPerRevolution : 3200;
             double ratio = config.ReductionRatio > 1e-9 ? config.ReductionRatio : 1.0;
             double scale = config.ScaleCompensation > 1e-9 ? config.ScaleCompensation : 1.0;
             effectivePulsesPerRevolution = pulsesPerRev * ratio * scale;

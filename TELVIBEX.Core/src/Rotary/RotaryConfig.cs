@@ -1609,7 +1609,7 @@ namespace TELVIBEX.Core.Rotary
         /// <returns>是否成功设置</returns>
         public bool SetShapeFromBody(Guid bodyGuid)
         {
-            Model? doc = CoreContext.Current?.Document as Model;
+            Model? doc = CoreContext.Current?.Document;
             if (doc == null) return false;
 
             Body? body = doc.FindInstance(bodyGuid) as Body;
