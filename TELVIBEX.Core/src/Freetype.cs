@@ -100,8 +100,7 @@ public static class FreeTypeNative
         lock (SyncRoot)
         {
             uint idx = FT_Get_Char_Index(face, ch);
-            bool has = (idx != 0);
-            return has;
+            return idx != 0;
         }
     }
 

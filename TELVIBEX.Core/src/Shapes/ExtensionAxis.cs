@@ -235,8 +235,7 @@ namespace TELVIBEX.Core.Shapes
 
         public static ExtensionAxis Create()
         {
-            var obj = new ExtensionAxis();
-            return obj;
+            return new ExtensionAxis();
         }
 
         /// <summary>

@@ -408,8 +408,7 @@ namespace TELVIBEX.Core.Shapes
             {
                 // Decorations are the last TextDecorationCount entries. Math.Max keeps the count
                 // at zero when there are fewer paths than decorations.
-                var baseOnly = raw.Take(Math.Max(0, raw.Count - TextDecorationCount)).ToArray();
-                return baseOnly;
+                return raw.Take(Math.Max(0, raw.Count - TextDecorationCount)).ToArray();
             }
             return raw;
         }

@@ -321,8 +321,7 @@ namespace TELVIBEX.Core.Shapes
         {
             if (!SupportsDirectHatch)
             {
-                var empty = Array.Empty<Pnt2d[]>();
-                return empty;
+                return Array.Empty<Pnt2d[]>();
             }
             return JumpTextHatches(DirectHatchHelper.Hatches(this, Engraving));
         }
