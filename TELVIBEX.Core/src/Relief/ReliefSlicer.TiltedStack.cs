@@ -22,13 +22,13 @@ public static partial class ReliefSlicer
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct hl
+    private struct LongestEdgeIndex
     {
         public int longest;
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct ha
+    private struct TiltedStackBounds
     {
         public double xmin;
 
@@ -53,18 +53,18 @@ public static partial class ReliefSlicer
         public System.Collections.Generic.List<ReliefSlicer.Seg> frame;
     }
 
-    private sealed partial class hk
+    private sealed partial class SliceMeshEdgeTally
     {
-        internal bool cxl(int index)
+        internal bool TouchesRemovedEdge(int index)
         {
             System.ValueTuple<TELVIBEX.Occt.Pnt, TELVIBEX.Occt.Pnt, TELVIBEX.Occt.Pnt> triangle = this.triangles[index];
             TELVIBEX.Occt.Pnt item = triangle.Item1;
             TELVIBEX.Occt.Pnt item2 = triangle.Item2;
             TELVIBEX.Occt.Pnt item3 = triangle.Item3;
-            return this.cxp(item, item2) || this.cxp(item2, item3) || this.cxp(item3, item);
+            return this.IsEdgeRemoved(item, item2) || this.IsEdgeRemoved(item2, item3) || this.IsEdgeRemoved(item3, item);
         }
 
-        internal void cxm(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b)
+        internal void CountEdgeUse(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b)
         {
             int trafficAndType;
             ReliefSlicer.SliceMeshEdge key = ReliefSlicer.SliceMeshEdge.Create(a, b, out trafficAndType);
@@ -75,7 +75,7 @@ public static partial class ReliefSlicer
             valueRefOrNullRef.Balance += trafficAndType;
         }
 
-        internal bool cxn(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b, bool free)
+        internal bool IsEdgeClosed(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b, bool free)
         {
             int trafficAndType;
             ReliefSlicer.SliceMeshEdgeUse use = this.incidence[ReliefSlicer.SliceMeshEdge.Create(a, b, out trafficAndType)];
@@ -88,14 +88,14 @@ public static partial class ReliefSlicer
             return use.Count == 1;
         }
 
-        internal void cxo(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b)
+        internal void MarkEdgeRemoved(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b)
         {
             int trafficAndType;
             ReliefSlicer.SliceMeshEdge key = ReliefSlicer.SliceMeshEdge.Create(a, b, out trafficAndType);
             ++System.Runtime.InteropServices.CollectionsMarshal.GetValueRefOrNullRef(this.incidence, key).Removals;
         }
 
-        internal bool cxp(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b)
+        internal bool IsEdgeRemoved(TELVIBEX.Occt.Pnt a, TELVIBEX.Occt.Pnt b)
         {
             int trafficAndType;
             ReliefSlicer.SliceMeshEdgeUse use = this.incidence[ReliefSlicer.SliceMeshEdge.Create(a, b, out trafficAndType)];
@@ -135,7 +135,7 @@ public static partial class ReliefSlicer
         }
     }
 
-    private sealed class hs
+    private sealed class TiltedSectionCapture
     {
         public double cx;
 
@@ -149,7 +149,7 @@ public static partial class ReliefSlicer
 
         public System.Collections.Generic.List<ReliefSliceSection> sections;
 
-        internal void cxt(System.Collections.Generic.List<ReliefSlicer.Seg> frame, System.Collections.Generic.List<ReliefSlicer.Seg> silhouette, double x, double y)
+        internal void SetOutlines(System.Collections.Generic.List<ReliefSlicer.Seg> frame, System.Collections.Generic.List<ReliefSlicer.Seg> silhouette, double x, double y)
         {
             this.cx = x;
             this.cy = y;
@@ -157,7 +157,7 @@ public static partial class ReliefSlicer
             this.footprint = ReliefSlicer.ClosedRings(silhouette, null);
         }
 
-        internal void cxu(int index, double z, System.Collections.Generic.List<ReliefSlicer.Seg> section)
+        internal void AddSection(int index, double z, System.Collections.Generic.List<ReliefSlicer.Seg> section)
         {
             this.ct.ThrowIfCancellationRequested();
             System.Collections.Generic.List<ReliefSlicer.Seg> frame = ReliefSlicer.RingsToSegments(ReliefSlicer.ClosedRings(section, index + 1));

@@ -20,7 +20,7 @@ public static partial class ReliefSlicer
         public List<Pnt> crossings;
     }
 
-    private sealed partial class hk
+    private sealed partial class SliceMeshEdgeTally
     {
         public IReadOnlyList<(Pnt, Pnt, Pnt)> triangles;
 
@@ -49,8 +49,8 @@ public static partial class ReliefSlicer
 
     /// <summary>
     /// Second pass: counts one use of a registered edge; other edges are ignored. This and the two
-    /// checks below follow hk's cxm/cxn/cxo on a plain dictionary, so the per-edge loop of
-    /// PrepareSectionFaces allocates nothing.
+    /// checks below follow SliceMeshEdgeTally's CountEdgeUse/IsEdgeClosed/MarkEdgeRemoved on a
+    /// plain dictionary, so the per-edge loop of PrepareSectionFaces allocates nothing.
     /// </summary>
     private static void AddSliceMeshEdge(Dictionary<SliceMeshEdge, SliceMeshEdgeUse> incidence,
         Pnt a, Pnt b)
