@@ -259,22 +259,22 @@ namespace TELVIBEX.Core.Auxiliary
             using var ordinaryCoverage = SurfaceMappingEvaluationScope.BeginOrdinaryProjection(targetLocal, engraving);
             // compactOutput is true, so failures other than mapping errors throw instead of
             // returning null, and each run becomes one polyline edge.
-            var result2 = ProjectOnShapeCore(targetLocal, sourceLocal, Trsf.Identity,
+            var ordinaryResult = ProjectOnShapeCore(targetLocal, sourceLocal, Trsf.Identity,
                 () => Interlocked.Exchange(ref outside, 1), true, ordinaryCoverage, false,
                 reportHit: () => Volatile.Write(ref hit, 1));
             // Coverage is completed only when a result exists and at least one point actually hit
             // the surface.
-            bool hasEligibleHit = result2 is not null && Volatile.Read(ref hit) != 0;
+            bool hasEligibleHit = ordinaryResult is not null && Volatile.Read(ref hit) != 0;
             if (hasEligibleHit) ordinaryCoverage?.Complete();
             // Any backing model without chart mapping lands here. The outside flag is always
             // updated; the cache only when there is a result.
             if (engraving?.Model3D is CustomBackingModel uvBinding)
             {
                 uvBinding.ProjectionHasOutsidePoints = outside != 0;
-                if (result2 is not null)
+                if (ordinaryResult is not null)
                     uvBinding.RecordMappingCache(CoreContext.Current?.Document, hasEligibleHit);
             }
-            return result2;
+            return ordinaryResult;
         }
 
         /// <summary>

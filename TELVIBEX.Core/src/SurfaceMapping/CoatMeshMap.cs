@@ -475,9 +475,9 @@ internal sealed partial class CoatMeshMap : IDisposable
             FindBelow(item.Offset, origin, direction, ref face, ref point, ref highest, cancel);
             return;
         }
-        for (int item0 = item.Offset; item0 < item.Offset + item.Count; item0++)
+        for (int orderIndex = item.Offset; orderIndex < item.Offset + item.Count; orderIndex++)
         {
-            int part = _spatialOrder[item0]; CoatTriangle t = Triangle(part);
+            int part = _spatialOrder[orderIndex]; CoatTriangle t = Triangle(part);
             var (lo, hi) = Bounds(t);
             if (origin.X < lo.X - 1e-9 || origin.X > hi.X + 1e-9 ||
                 origin.Y < lo.Y - 1e-9 || origin.Y > hi.Y + 1e-9 ||
