@@ -211,8 +211,8 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
             // The walk starts at an on-curve point. If the first point is on-curve it starts
             // there, otherwise at the last point. If both are conic controls, it starts at their
             // implied midpoint.
-            if (Tag(0) == 1) { first = Point(0); index = 1; }
-            else if (Tag(count - 1) == 1) { first = Point(count - 1); index = 0; }
+            if (Tag(0) == FT_CURVE_TAG_ON) { first = Point(0); index = 1; }
+            else if (Tag(count - 1) == FT_CURVE_TAG_ON) { first = Point(count - 1); index = 0; }
             else { first = (Point(0) + Point(count - 1)) * 0.5; index = 0; }
             Include(first);
             double current = first;
@@ -221,17 +221,17 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
             for (var last = count + index; index < last; index++)
             {
                 var next = Point(index);
-                if (Tag(index) == 1) { Include(next); current = next; continue; }
-                if (Tag(index) == 0)
+                if (Tag(index) == FT_CURVE_TAG_ON) { Include(next); current = next; continue; }
+                if (Tag(index) == FT_CURVE_TAG_CONIC)
                 {
-                    var conic = Tag(index + 1) == 1;
+                    var conic = Tag(index + 1) == FT_CURVE_TAG_ON;
                     // Two consecutive conic controls imply an on-curve point halfway between them.
                     var onCurve = conic ? Point(index + 1) : (next + Point(index + 1)) * 0.5;
                     Conic(current, next, onCurve);
                     current = onCurve;
                     if (conic) index++;
                 }
-                else if (Tag(index) == 2 && Tag(index + 1) == 2 && Tag(index + 2) == 1)
+                else if (Tag(index) == FT_CURVE_TAG_CUBIC && Tag(index + 1) == FT_CURVE_TAG_CUBIC && Tag(index + 2) == FT_CURVE_TAG_ON)
                 {
                     var after = Point(index + 2);
                     Cubic(current, next, Point(index + 1), after);

@@ -757,12 +757,12 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
 
                 // 寻找起点：优先取曲线上的点，否则取中点
                 int firstIdx = 0;
-                if (GetTag(0) == 1) // On - Curve
+                if (GetTag(0) == FT_CURVE_TAG_ON) // On - Curve
                 {
                     start = GetPnt(0);
                     firstIdx = 1;
                 }
-                else if (GetTag(countLocal - 1) == 1) // On - Curve
+                else if (GetTag(countLocal - 1) == FT_CURVE_TAG_ON) // On - Curve
                 {
                     start = GetPnt(countLocal - 1);
                     firstIdx = 0;
@@ -786,7 +786,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                     byte currTag = GetTag(currIdx);
                     var currPnt = GetPnt(currIdx);
 
-                    if (currTag == 1) // On：直线
+                    if (currTag == FT_CURVE_TAG_ON) // On：直线
                     {
                         if (!start.IsEqual(currPnt, 1e-6))
                         {
@@ -794,7 +794,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                         }
                         start = currPnt;
                     }
-                    else if (currTag == 0) // Control：二次样条
+                    else if (currTag == FT_CURVE_TAG_CONIC) // Control：二次样条
                     {
                         int nextIdx = i + 1;
                         // 取下一个点
@@ -805,7 +805,7 @@ public partial class Text : Shape2D, IEngravable, IResizableShape, IDisplay2DPro
                         TELVIBEX.Occt.Pnt ctrlP = currPnt;
                         bool consumedNext = false;
 
-                        if (nextTag == 1) // Next is On
+                        if (nextTag == FT_CURVE_TAG_ON) // Next is On
                         {
                             endP = nextPnt;
                             consumedNext = true; // 消费后续点

@@ -803,12 +803,12 @@ namespace TELVIBEX.Core.Shapes
                 // Tracing must begin on an on-curve point: the first point if it is on-curve, else
                 // the last, else the midpoint of two off-curve points, which is the on-curve point
                 // TrueType implies between them.
-                if (GetTag(0) == 1)
+                if (GetTag(0) == FT_CURVE_TAG_ON)
                 {
                     startPt = GetPnt(0);
                     iStart = 1;
                 }
-                else if (GetTag(n - 1) == 1)
+                else if (GetTag(n - 1) == FT_CURVE_TAG_ON)
                 {
                     startPt = GetPnt(n - 1);
                     iStart = 0;
@@ -830,14 +830,14 @@ namespace TELVIBEX.Core.Shapes
                     byte cTag = GetTag(i);
                     var cPt = GetPnt(i);
 
-                    if (cTag == 1)
+                    if (cTag == FT_CURVE_TAG_ON)
                     {
                         // Coincident on-curve points are merged so no zero-length segment appears.
                         if (startPt.SquareDistance(cPt) > 1e-12)
                             pathPts.Add(cPt);
                         startPt = cPt;
                     }
-                    else if (cTag == 0) // conic Bezier
+                    else if (cTag == FT_CURVE_TAG_CONIC) // conic Bezier
                     {
                         int nextIdx = i + 1;
                         byte nextTag = GetTag(nextIdx);
@@ -847,7 +847,7 @@ namespace TELVIBEX.Core.Shapes
                         Pnt2d controlConic = cPt;
                         bool didConsumeNext;
 
-                        if (nextTag == 1)
+                        if (nextTag == FT_CURVE_TAG_ON)
                         {
                             endConic = nextPt;
                             didConsumeNext = true;
@@ -867,10 +867,10 @@ namespace TELVIBEX.Core.Shapes
                         startPt = endConic;
                         if (didConsumeNext) i++;
                     }
-                    else if (cTag == 2) // cubic Bezier
+                    else if (cTag == FT_CURVE_TAG_CUBIC) // cubic Bezier
                     {
                         // A cubic needs two control points followed by an on-curve point.
-                        if (GetTag(i + 1) != 2 || GetTag(i + 2) != 1)
+                        if (GetTag(i + 1) != FT_CURVE_TAG_CUBIC || GetTag(i + 2) != FT_CURVE_TAG_ON)
                             throw new System.InvalidOperationException("A font glyph contains an invalid cubic outline.");
                         var control1 = cPt;
                         var control2 = GetPnt(i + 1);
