@@ -1074,9 +1074,9 @@ public partial class EngravingConfig : TELVIBEX.Core.Shapes.Shape
     /// </summary>
     public static int NormalizeHatchCount(long value)
     {
-        if (value <= 1)
-            return 1;
-        if (value >= 100)
+        if (value <= MinHatchCount)
+            return MinHatchCount;
+        if (value >= MaxHatchCount)
             return MaxHatchCount;
         return (int)value;
     }

@@ -192,14 +192,14 @@ public partial class EngravingConfig : Shape
     private HatchStyle _Slot2Style = HatchStyle.ParallelNoConnect;
     private double _Slot2StartAngle = 45;
     private double _Slot2HatchSpacing = 1.0;
-    private double _Slot2OptimizedSnakeConnectionToleranceRatio = 0.1;
+    private double _Slot2OptimizedSnakeConnectionToleranceRatio = DefaultOptimizedSnakeConnectionToleranceRatio;
     private TELVIBEX.Common.Color _Slot2HatchColor = new TELVIBEX.Common.Color(0f, 0.5f, 0f);
     private double _Slot2LoopSpacing = 0.08;
     private int _Slot2PenNumber = -1;
     private HatchStyle _Slot3Style = HatchStyle.ParallelNoConnect;
     private double _Slot3StartAngle = 90;
     private double _Slot3HatchSpacing = 1.0;
-    private double _Slot3OptimizedSnakeConnectionToleranceRatio = 0.1;
+    private double _Slot3OptimizedSnakeConnectionToleranceRatio = DefaultOptimizedSnakeConnectionToleranceRatio;
     private TELVIBEX.Common.Color _Slot3HatchColor = new TELVIBEX.Common.Color(0f, 0f, 0.7f);
     private double _Slot3LoopSpacing = 0.08;
     private int _Slot3PenNumber = -1;
@@ -222,7 +222,7 @@ public partial class EngravingConfig : Shape
     private TELVIBEX.Common.Color _OutlineColor = new TELVIBEX.Common.Color(0f, 0f, 0f);
     private TELVIBEX.Common.Color _HatchColor = new TELVIBEX.Common.Color(0f, 0f, 0f);
     private double _HatchSpacing = 0.03;
-    private double _OptimizedSnakeConnectionToleranceRatio = 0.1;
+    private double _OptimizedSnakeConnectionToleranceRatio = DefaultOptimizedSnakeConnectionToleranceRatio;
     private double _LoopSpacing = 0.08;
     private int _HatchCount = 1;
     private int _MatrixColumns = 1;

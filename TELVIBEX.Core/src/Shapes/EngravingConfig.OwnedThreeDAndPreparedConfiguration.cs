@@ -444,7 +444,7 @@ namespace TELVIBEX.Core.Shapes
                     if (value is HatchStyle style) valid &= Enum.IsDefined(style);
                     if (value is OffsetStrategy strategy) valid &= Enum.IsDefined(strategy);
                     if (field == ObjectEditField.HatchCount)
-                        valid &= (int)value >= 1 && (int)value <= EngravingConfig.MaxHatchCount;
+                        valid &= (int)value >= EngravingConfig.MinHatchCount && (int)value <= EngravingConfig.MaxHatchCount;
                     if (field == ObjectEditField.ActiveFillSlot)
                         valid &= (int)value is >= 0 and <= 2;
                     if (field == ObjectEditField.DisplayFillSlot)
