@@ -335,7 +335,7 @@ namespace TELVIBEX.Core.Shapes
       var baseSize = FontType == TextFontType.TTF ? _Height : _SingleHeight;
       if (baseSize < MinScale) baseSize = _Height > MinScale ? _Height : 10.0;
       // CRLF and lone CR are both turned into line breaks; null content counts as one character.
-      var lines = (GetEffectiveTextContent() ?? "1").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+      var lines = (GetEffectiveTextContent() ?? EmptyContentPlaceholder).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
       int maxChars = Math.Max(1, lines.Select(line => line.Length).DefaultIfEmpty(1).Max());
       height = Math.Max(MinScale, baseSize * Math.Abs(_ScaleY));
       width = Math.Max(MinScale, baseSize * maxChars * 0.6 * Math.Max(0.01, Math.Abs(_WidthScale)) * Math.Abs(_ScaleX));
