@@ -31,7 +31,7 @@ namespace TELVIBEX.Window
         /// </summary>
         private sealed partial class Cc3dPlanarSdkEngine : IPlanarMarkEngine, IAsyncDisposable
         {
-            // OperationKind is declared once, in MainWindow.cc3d-op.cs (it also names the Z, park and output kinds).
+            // OperationKind is declared once, in MainWindow.Cc3dPreviewAndReliefBackend.cs (it also names the Z, park and output kinds).
 
             private sealed class DeviceSession
             {

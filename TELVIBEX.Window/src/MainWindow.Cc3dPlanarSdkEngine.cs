@@ -366,7 +366,7 @@ public partial class MainWindow
         }
 
         // ExecuteOperationAsync: an operation body runs through RunOperationAsync, built once in
-        // MainWindow.Cc3dPlanarSdkEngine.3.cs (it keeps the Operation's own state and stop source).
+        // MainWindow.Cc3dPlanarSdkEngine.Operations.cs (it keeps the Operation's own state and stop source).
 
         private Task<(double PhysicalFieldMm, bool SupportsZAxis)> ReadDeviceLimitsAsync(CancellationToken ct) =>
             OnWindowAsync(() =>

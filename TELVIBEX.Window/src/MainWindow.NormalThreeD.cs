@@ -285,7 +285,7 @@ public partial class MainWindow : IReliefDynamicFocusOutput
         => Task.WhenAll(_NormalThreeDProcessingExecutor.StopAsync(),
             StopActiveTiledOutputAsync());
 
-#if false // repeat of ExecuteNormalThreeDProcessingRoundAsync (MainWindow.12.xaml.cs), which is built: this copy hands the round to executor members no part declares
+#if false // repeat of ExecuteNormalThreeDProcessingRoundAsync (MainWindow.NormalThreeDProcessingRound.cs), which is built: this copy hands the round to executor members no part declares
     internal async Task<bool> ExecuteNormalThreeDProcessingRoundAsync(
         LaserBoardConnection board,
         IReadOnlyList<TELVIBEXPenGroup> penGroups,

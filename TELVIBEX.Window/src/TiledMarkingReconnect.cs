@@ -8,7 +8,7 @@ using TELVIBEX.Resources.Localization;
 
 namespace TELVIBEX.Window
 {
-#if false // repeat: the older main window's reconnect run (its only caller is MainWindow.12.xaml.cs, left out); TiledReconnectResumeGate is built
+#if false // repeat: the older main window's reconnect run (its only caller is MainWindow.NormalThreeDProcessingRound.cs, left out); TiledReconnectResumeGate is built
     /// <summary>
     /// A reconnect run with reconnect enabled, the current attempt aborted on interrupt, and every
     /// failure treated as fatal.

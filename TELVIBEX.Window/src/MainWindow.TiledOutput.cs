@@ -387,7 +387,7 @@ private void AttachTiledOutput(TiledExecutionSession session) {
 			}
 		}
 
-		// The session half of StopActiveTiledOutputAsync (MainWindow.5.cs), which also stops the direct run.
+		// The session half of StopActiveTiledOutputAsync (MainWindow.TiledMarkingControls.cs), which also stops the direct run.
 		private Task StopActiveTiledSessionAsync() {
 			// Incremented first so that a round between its checks still sees the stop. Returns
 			// the active session's stop task, or a completed task when none is active.

@@ -235,5 +235,5 @@ public partial class MainWindow
         return viewport != null && !viewport.IsDisposed && owner != null && !owner.IsDisposed && ReferenceEquals(viewport.WorkspaceController, owner);
     }
 
-    // FormatFiniteValue repeats the local Bound of the source bounds log (MainWindow.8.cs), which is built.
+    // FormatFiniteValue repeats the local Bound of the source bounds log (MainWindow.NormalThreeDChecksAndToolbarRows.cs), which is built.
 }

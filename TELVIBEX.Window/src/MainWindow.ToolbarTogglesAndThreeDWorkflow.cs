@@ -626,7 +626,7 @@ public partial class MainWindow
         }
     }
 
-#if false // repeat of ImportSurfaceGuideModel (MainWindow.15.cs), in a form whose import services no part has; the button runs that one
+#if false // repeat of ImportSurfaceGuideModel (MainWindow.Cc3dLayerIo.cs), in a form whose import services no part has; the button runs that one
     private async void ThreeDImportModel_Click(object? sender, RoutedEventArgs e)
     {
         if (!CanUseSurfaceGuide())

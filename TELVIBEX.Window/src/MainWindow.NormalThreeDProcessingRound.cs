@@ -136,7 +136,7 @@ namespace TELVIBEX.Window
             }
         }
 
-#if false // repeats: RunTiledAsync has no caller and reads fields declared nowhere; IsNormalThreeDMarkModeActive is built in MainWindow.4.xaml.cs, IsTiledOutputActive in MainWindow.TiledWorkspace.cs
+#if false // repeats: RunTiledAsync has no caller and reads fields declared nowhere; IsNormalThreeDMarkModeActive is built in MainWindow.ToolbarsAndModes.cs, IsTiledOutputActive in MainWindow.TiledWorkspace.cs
         /// <summary>
         /// Marks tiles through a reconnect-aware runner. Later attempts resume from the
         /// checkpoint's next tile, and a stop request or board change ends the run.

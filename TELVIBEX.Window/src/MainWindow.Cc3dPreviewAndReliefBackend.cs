@@ -268,7 +268,7 @@ namespace TELVIBEX.Window
                         "The SDK operation stopped before completing.");
             }
 
-#if false // repeat of WriteDigitalOutputAsync (MainWindow.Cc3dPlanarSdkEngine.2.cs), which SetDigitalOutputAsync runs
+#if false // repeat of WriteDigitalOutputAsync (MainWindow.Cc3dPlanarSdkEngine.DocumentIoAndZ.cs), which SetDigitalOutputAsync runs
             private async Task RedLightOutputAsync(
                 DeviceSession session,
                 ushort mask,

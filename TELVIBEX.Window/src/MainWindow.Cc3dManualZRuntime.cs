@@ -48,7 +48,7 @@ namespace TELVIBEX.Window
             public bool IsVisible { get; set; } = true;
         }
 
-        // MarkingRangeSnapshot is declared once, in MainWindow.2.cs.
+        // MarkingRangeSnapshot is declared once, in MainWindow.MarkingRange.cs.
 
         internal sealed partial class Cc3dManualZRuntime
             : IMechanicalZProgramRuntime,

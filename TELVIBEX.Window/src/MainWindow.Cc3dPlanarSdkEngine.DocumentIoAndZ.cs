@@ -227,7 +227,7 @@ public partial class MainWindow
                 1);
         }
 
-#if false // repeat of ExecuteMarkAsync (MainWindow.Cc3dPlanarSdkEngine.3.cs), which is built: this copy runs the mark through a development-execution layer (pilot calibration, planar trajectory preview, execution frames, post-run park) that no part declares
+#if false // repeat of ExecuteMarkAsync (MainWindow.Cc3dPlanarSdkEngine.Operations.cs), which is built: this copy runs the mark through a development-execution layer (pilot calibration, planar trajectory preview, execution frames, post-run park) that no part declares
         private async Task RunMarkAsync(
             DeviceSession session,
             PreparedJob prepared,
@@ -438,7 +438,7 @@ public partial class MainWindow
         }
 #endif
 
-        // StartRedLightAsync and RunPreviewAsync are built once, in MainWindow.cc3d-op.cs.
+        // StartRedLightAsync and RunPreviewAsync are built once, in MainWindow.Cc3dPreviewAndReliefBackend.cs.
 
         /// <summary>
         /// Only preview operations are stopped here.
@@ -466,7 +466,7 @@ public partial class MainWindow
             await WaitForOperationAsync(operation, ct).ConfigureAwait(false);
         }
 
-#if false // repeat of ParkAsync (MainWindow.Cc3dPlanarSdkEngine.3.cs), which is built: this copy needs a CC3D Development execution mode, thermal preheat, focus frames and setup macros that no part declares
+#if false // repeat of ParkAsync (MainWindow.Cc3dPlanarSdkEngine.Operations.cs), which is built: this copy needs a CC3D Development execution mode, thermal preheat, focus frames and setup macros that no part declares
         private async Task ParkAsync(DeviceSession session, CancellationToken ct)
         {
             if (!await LaserOperationLaunchGate.TryRunWithLeaseAsync(
@@ -907,7 +907,7 @@ public partial class MainWindow
             }, ct);
         }
 
-        // GetZAxisStatusAsync is built once, in MainWindow.Cc3dPlanarSdkEngine.3.cs (it answers the SDK's PlanarZAxisStatus).
+        // GetZAxisStatusAsync is built once, in MainWindow.Cc3dPlanarSdkEngine.Operations.cs (it answers the SDK's PlanarZAxisStatus).
 
         public Task StartZHomeAsync(string deviceSessionToken, CancellationToken ct)
         {
