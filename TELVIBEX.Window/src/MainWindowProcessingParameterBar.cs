@@ -374,7 +374,7 @@ namespace TELVIBEX.Window
             ScheduleF2Preparation();
         }
 
-        // Each tick of the idle timer runs one prewarm step (MainWindowProcessingParameterBar.7.cs).
+        // Each tick of the idle timer runs one prewarm step (MainWindowProcessingParameterBar.F2Prewarm.cs).
         void F2PreparationTick(object sender, EventArgs e) => PrewarmF2PreparationAsync();
 
         /// <summary>
