@@ -360,7 +360,7 @@ public partial class TiledMarkingDialog : Dialog
         MotionLayout.SelectedIndex = _machine.MovesHead != false ? 1 : 0;
         RefreshReferenceRunOptions();
         // The axis settings carry their own capture; a Canvas-restored datum must not override
-        // one whose coordinate frame was stored elsewhere (Task 7.6c S-1).
+        // one whose coordinate frame was stored elsewhere.
         if (TiledMarkingDatum.HasConsistentCapture(_machine))
         {
             _datumPosition = _machine.CapturedDatumPosition;
@@ -454,7 +454,7 @@ public partial class TiledMarkingDialog : Dialog
     }
     /// <summary>
     /// Whether the window must not change mode: a preview, marking approach, marking frame, precise
-    /// jog, pause supervision, or the Task 7.8 reconnect/resume wait owns the planner, the tile
+    /// jog, pause supervision, or the reconnect/resume wait owns the planner, the tile
     /// selection, and the machine-coordinate frame, and every one of those is captured when it
     /// starts. <see cref="_cancellation"/> covers marking, because nothing publishes a new output
     /// generation without it: the span between marking completing and the terminal
@@ -567,10 +567,10 @@ public partial class TiledMarkingDialog : Dialog
         var oldBounds = FixedWorkpiece.IsChecked != true;
         var newBounds = useArtworkBounds ?? oldBounds;
         // A same-size One File edit does not change placement; reinterpreting the selection may.
-        // The coordinate-only Tiles editor extends the same rule to the remaining placement fields
-        // (Task 7.5b). Selecting the artwork-bounds radio by itself is an edit even when the
+        // The coordinate-only Tiles editor extends the same rule to the remaining placement fields.
+        // Selecting the artwork-bounds radio by itself is an edit even when the
         // recovered cell grid stays identical, because the captured datum and origin were placed
-        // under the old bounds (Task 7.5c).
+        // under the old bounds.
         var layoutChanged = SplitLayoutSignature(current, oldBounds) != SplitLayoutSignature(next, newBounds);
         var oldWidth = WorkpieceOrPlan(WorkpieceWidth, _machine.WorkpieceWidthMm);
         var oldHeight = WorkpieceOrPlan(WorkpieceHeight, _machine.WorkpieceHeightMm);
