@@ -75,19 +75,19 @@ namespace TELVIBEX.Window
             if (!UserAccessRuntime.HasPermission(UserPermission.Laser))
                 throw new InvalidOperationException("当前用户没有加工权限。");
             RequireMultiFileWorkspace(selectionStillActive);
-            InteractiveContext current = InteractiveContext.Current;
-            bool flag;
-            if (current == null)
+            InteractiveContext interactiveContext = InteractiveContext.Current;
+            bool hasUnsavedChanges;
+            if (interactiveContext == null)
             {
-                flag = false;
+                hasUnsavedChanges = false;
             }
             else
             {
                 // A missing document reads as null and counts as no unsaved changes.
-                bool? unsavedChanges = ((CoreContext)current).Document?.HasUnsavedChanges;
-                flag = unsavedChanges.GetValueOrDefault();
+                bool? unsavedChanges = interactiveContext.Document?.HasUnsavedChanges;
+                hasUnsavedChanges = unsavedChanges.GetValueOrDefault();
             }
-            if (flag)
+            if (hasUnsavedChanges)
                 throw new InvalidOperationException("当前文档有未保存的修改，请先保存后准备多文档作业。");
             MultiFileCc3dSelection selection = new MultiFileCc3dSelection(manifest, item);
             long initialCount = item.Count;
@@ -161,26 +161,26 @@ namespace TELVIBEX.Window
             selection.Source.RequireUnchanged();
             selection.RequireCurrent();
             RequireMultiFileWorkspace(selectionStillActive);
-            InteractiveContext current2 = InteractiveContext.Current;
-            bool flag2;
-            if (current2 == null)
+            InteractiveContext interactiveContextAfterLoad = InteractiveContext.Current;
+            bool hasUnsavedChangesAfterLoad;
+            if (interactiveContextAfterLoad == null)
             {
-                flag2 = false;
+                hasUnsavedChangesAfterLoad = false;
             }
             else
             {
-                bool? unsavedChanges2 = ((CoreContext)current2).Document?.HasUnsavedChanges;
-                flag2 = unsavedChanges2.GetValueOrDefault();
+                bool? unsavedChangesAfterLoad = interactiveContextAfterLoad.Document?.HasUnsavedChanges;
+                hasUnsavedChangesAfterLoad = unsavedChangesAfterLoad.GetValueOrDefault();
             }
-            if (flag2)
+            if (hasUnsavedChangesAfterLoad)
                 throw new InvalidOperationException("当前文档有未保存的修改，请先保存后准备多文档作业。");
             // Only non-null, visible bodies whose shape is engravable are marked. An empty result
             // is rejected.
-            List<Body> list = model.OfType<Body>().Where(delegate (Body b)
+            List<Body> bodies = model.OfType<Body>().Where(delegate (Body b)
             {
-                return b != null && ((InteractiveEntity)b).IsVisible && b.Shape is IEngravable;
+                return b != null && b.IsVisible && b.Shape is IEngravable;
             }).ToList<Body>();
-            if (list.Count == 0)
+            if (bodies.Count == 0)
                 throw new InvalidOperationException("选中文档没有可加工对象。");
             AutoTextMarkingState autoTextMarkingState = new AutoTextMarkingState();
             AutoRotateHatchMarkingState autoHatch = new AutoRotateHatchMarkingState();
@@ -198,10 +198,10 @@ namespace TELVIBEX.Window
                 List<TELVIBEXPenGroup> source;
                 if (mode == CC3DExecutionMode.RedLightPreview)
                 {
-                    List<LaserTrack> source2 = RedLightPreviewHelper.BuildNormalThreeDOutlineTracks(settings.RedLightStyle, list, 0.0, 0.0, 1.0, 1.0);
+                    List<LaserTrack> outlineTracks = RedLightPreviewHelper.BuildNormalThreeDOutlineTracks(settings.RedLightStyle, bodies, 0.0, 0.0, 1.0, 1.0);
                     // Tracks with null point lists count as zero points. Fewer than two points in
                     // total cannot form an outline.
-                    if (source2.Sum(delegate (LaserTrack track)
+                    if (outlineTracks.Sum(delegate (LaserTrack track)
                     {
                         return track.Points?.Count ?? 0;
                     }) < 2)
@@ -217,14 +217,14 @@ namespace TELVIBEX.Window
                              ContinuousWave = false,
                              LaserOnDelayUs = 0,
                              EndWaitUs = 0,
-                             Tracks = source2
+                             Tracks = outlineTracks
                         }
                     };
                     ApplyMultiFilePointer(source, settings);
                 }
                 else
                 {
-                    source = _MarkJobBuilder.BuildPenGroups(list, model.Pens, laserType, settings.MaxSpeedMmPerS, settings.MinSpeedMmPerS, preserveExternalOrder, false, autoTextMarkingState, true, autoHatch, true);
+                    source = _MarkJobBuilder.BuildPenGroups(bodies, model.Pens, laserType, settings.MaxSpeedMmPerS, settings.MinSpeedMmPerS, preserveExternalOrder, false, autoTextMarkingState, true, autoHatch, true);
                     if (source.Count == 0)
                         throw new InvalidOperationException("选中文档没有已启用的加工轨迹。");
                     if (!autoTextMarkingState.IsEmpty)
@@ -233,32 +233,32 @@ namespace TELVIBEX.Window
                         // are accepted.
                         if (!sourceIsXd)
                             throw new InvalidOperationException("EZD 变量文字不能安全回写，请先转换并保存为 XD 文件后加工。");
-                        InteractiveContext current3 = InteractiveContext.Current;
-                        bool flag3;
-                        if (current3 == null)
+                        InteractiveContext editorContext = InteractiveContext.Current;
+                        bool sourceOpenInEditor;
+                        if (editorContext == null)
                         {
-                            flag3 = false;
+                            sourceOpenInEditor = false;
                         }
                         else
                         {
-                            bool? flag4 = current3.DocumentController?.GetOpenModels().Any(IsSelectedSource);
-                            flag3 = flag4.GetValueOrDefault();
+                            bool? openInEditor = editorContext.DocumentController?.GetOpenModels().Any(IsSelectedSource);
+                            sourceOpenInEditor = openInEditor.GetValueOrDefault();
                         }
                         // A selected model that is still open in the editor is refused, so that
                         // writing it back cannot clash with editing state.
-                        if (flag3)
+                        if (sourceOpenInEditor)
                             throw new InvalidOperationException("选中文档含变量文字且仍在编辑器中打开，请先保存并关闭该文档再加工，避免覆盖编辑状态。");
                     }
                 }
                 // Exactly one path is prepared. In ordered mode only the returned function is set
                 // and the request stays null. Otherwise only the request is set, and the output
                 // recheck is bound only then.
-                bool flag5 = mode == CC3DExecutionMode.Mark && RequiresOrderedNormalProcessing(source);
+                bool ordered = mode == CC3DExecutionMode.Mark && RequiresOrderedNormalProcessing(source);
                 CC3DAnalogPowerOutput analogPowerOutput = LoadCc3dAnalogPowerOutput(mode, laserType);
-                Func<INormalThreeDCc3dExecutor, IDisposable, CancellationToken, MultiFileCc3dOutputObserver, Task<bool>> func = null;
-                if (flag5)
+                Func<INormalThreeDCc3dExecutor, IDisposable, CancellationToken, MultiFileCc3dOutputObserver, Task<bool>> executeOrderedAsync = null;
+                if (ordered)
                 {
-                    func = PrepareMultiFileOrderedExecution(board, source, compilationContext, laserType, analogPowerOutput, autoTextMarkingState, CanReturnOrigin, RecordOriginFailure, coreContext, cancellationToken);
+                    executeOrderedAsync = PrepareMultiFileOrderedExecution(board, source, compilationContext, laserType, analogPowerOutput, autoTextMarkingState, CanReturnOrigin, RecordOriginFailure, coreContext, cancellationToken);
                 }
                 else
                 {
@@ -283,7 +283,7 @@ namespace TELVIBEX.Window
                 return new MultiFileCc3dPreparedRun
                 {
                     Request = request,
-                    ExecuteOrderedAsync = func,
+                    ExecuteOrderedAsync = executeOrderedAsync,
                     ReadSafetyFailure = ReadSafetyFailure,
                     RecheckBeforeOutputAsync = ((request != null) ? (lease, token) => PrepareOutputCorrectionAsync(service, request, token, lease) : null),
                     ValidateOwner = ValidateOwner,
