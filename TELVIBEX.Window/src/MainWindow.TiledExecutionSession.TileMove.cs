@@ -72,29 +72,29 @@ public partial class MainWindow : System.Windows.Window
 {
     private sealed partial class TiledExecutionSession : IAsyncDisposable
     {
-        internal sealed partial class bkx
+        internal sealed partial class TileMove
         {
-            internal TiledExecutionSession qly = null!;
+            internal TiledExecutionSession session = null!;
             internal TiledMarkingRunCheckpoint checkpoint = null!;
             internal bool resumeFromReconnect;
             internal bool positionChecked;
 
             internal async Task MoveToTileAsync(TiledMarkingTile tile, CancellationToken ct)
             {
-                qly.RequireOriginalConnection(ct);
+                session.RequireOriginalConnection(ct);
                 // The position check and any return to start run only for the first tile this
                 // instance moves to.
                 if (!positionChecked)
                 {
                     // A null captured device id skips this identity check. The comparison ignores
                     // case.
-                    if (qly._settings.CapturedDatumDeviceId != null
-                        && !string.Equals(qly._settings.CapturedDatumDeviceId, TiledDatumDeviceIdentity(qly._board), StringComparison.OrdinalIgnoreCase))
+                    if (session._settings.CapturedDatumDeviceId != null
+                        && !string.Equals(session._settings.CapturedDatumDeviceId, TiledDatumDeviceIdentity(session._board), StringComparison.OrdinalIgnoreCase))
                         throw new IOException("CC3D connection changed after the tiled start was prepared.");
-                    var positioning = qly._settings.Positioning;
-                    var current = await qly._stage.ReadPositionAsync(
-                            qly._owner.TilingStageRequest(qly._board, qly._settings, qly._preview, 0, 0, false, false, false),
-                            qly._lease,
+                    var positioning = session._settings.Positioning;
+                    var current = await session._stage.ReadPositionAsync(
+                            session._owner.TilingStageRequest(session._board, session._settings, session._preview, 0, 0, false, false, false),
+                            session._lease,
                             ct)
                         .ConfigureAwait(false);
                     // The stage reports device coordinates. They are mapped to logical table
@@ -103,74 +103,74 @@ public partial class MainWindow : System.Windows.Window
                     // On a resume after reconnect, the live position is only validated against the
                     // checkpoint. No return-to-start move is made.
                     if (resumeFromReconnect)
-                        checkpoint.Position.Validate(qly._settings, current);
+                        checkpoint.Position.Validate(session._settings, current);
                     else
                     {
                         // The return-to-start move happens only while no verified position exists.
                         // Later sessions on a verified position skip it.
-                        if (!qly._position.HasVerifiedPosition)
-                            current = await TiledMarkingDatum.ReturnForStartAsync(qly._settings, current, (tableX, tableY, token) => qly._owner.MoveLogicalStageAsync(
-                                qly._stage,
-                                qly._board,
-                                qly._settings,
-                                qly._preview,
+                        if (!session._position.HasVerifiedPosition)
+                            current = await TiledMarkingDatum.ReturnForStartAsync(session._settings, current, (tableX, tableY, token) => session._owner.MoveLogicalStageAsync(
+                                session._stage,
+                                session._board,
+                                session._settings,
+                                session._preview,
                                 tableX,
                                 tableY,
-                                qly._lease,
+                                session._lease,
                                 token,
                                 true,
                                 false),
                                 ct);
-                        qly._position.Verify(qly._settings, current);
+                        session._position.Verify(session._settings, current);
                     }
-                    qly._position.Arrived(current);
+                    session._position.Arrived(current);
                     checkpoint.Position.Verified(current);
                     positionChecked = true;
                 }
                 // The target is recorded before the move starts and marked verified only after the
                 // move returns. A move that throws or is cancelled leaves the checkpoint expecting
                 // this tile, not verified at it.
-                checkpoint.Position.ExpectMove(qly._settings, tile.TableX, tile.TableY);
-                var final = await qly._owner.MoveLogicalStageAsync(
-                        qly._stage,
-                        qly._board,
-                        qly._settings,
-                        qly._preview,
+                checkpoint.Position.ExpectMove(session._settings, tile.TableX, tile.TableY);
+                var final = await session._owner.MoveLogicalStageAsync(
+                        session._stage,
+                        session._board,
+                        session._settings,
+                        session._preview,
                         tile.TableX,
                         tile.TableY,
-                        qly._lease,
+                        session._lease,
                         ct,
                         false,
-                        qly._preview)
+                        session._preview)
                     .ConfigureAwait(false);
                 // Checked again after the move. A reconnect during the awaited move must not lead
                 // to encoder targets or a guard built for a different connection.
-                qly.RequireOriginalConnection(ct);
-                if (qly._settings.RequireEncoderFeedback)
+                session.RequireOriginalConnection(ct);
+                if (session._settings.RequireEncoderFeedback)
                 {
                     // The original datum is the job's TableOriginX/Y, so the encoder target
                     // of every tile is taken relative to the captured datum counts.
-                    var datum = qly._settings.CapturedDatumPosition!.Value;
+                    var datum = session._settings.CapturedDatumPosition!.Value;
                     // The reported encoder counts are replaced by the computed targets. This
                     // assumes the captured datum has both counts whenever encoder feedback is
                     // required.
                     final = final with
                     {
-                        XEncoderCounts = qly._settings.XAxis.EncoderTarget(datum.XEncoderCounts!.Value, tile.TableX - qly._settings.Split.TableOriginX),
-                        YEncoderCounts = qly._settings.YAxis.EncoderTarget(datum.YEncoderCounts!.Value, tile.TableY - qly._settings.Split.TableOriginY)
+                        XEncoderCounts = session._settings.XAxis.EncoderTarget(datum.XEncoderCounts!.Value, tile.TableX - session._settings.Split.TableOriginX),
+                        YEncoderCounts = session._settings.YAxis.EncoderTarget(datum.YEncoderCounts!.Value, tile.TableY - session._settings.Split.TableOriginY)
                     };
                 }
                 // Recorded after the encoder override, so position state and checkpoint hold the
                 // target counts rather than the counts reported by the move.
-                qly._position.Arrived(final);
+                session._position.Arrived(final);
                 checkpoint.Position.Verified(final);
                 // The guard works in device coordinates, so the final position is mapped back to
                 // device space. When SwapAxes is set, each device axis takes the encoder tolerance
                 // of the other logical axis.
-                qly._guard = new CC3DTiledMotionGuard(qly._settings.Positioning.MapToDevice(final), qly._settings.RequireExternalInPosition,
-                    qly._settings.RequireEncoderFeedback,
-                    qly._settings.Positioning.SwapAxes ? qly._settings.YAxis.EncoderToleranceCounts : qly._settings.XAxis.EncoderToleranceCounts,
-                    qly._settings.Positioning.SwapAxes ? qly._settings.XAxis.EncoderToleranceCounts : qly._settings.YAxis.EncoderToleranceCounts);
+                session._guard = new CC3DTiledMotionGuard(session._settings.Positioning.MapToDevice(final), session._settings.RequireExternalInPosition,
+                    session._settings.RequireEncoderFeedback,
+                    session._settings.Positioning.SwapAxes ? session._settings.YAxis.EncoderToleranceCounts : session._settings.XAxis.EncoderToleranceCounts,
+                    session._settings.Positioning.SwapAxes ? session._settings.XAxis.EncoderToleranceCounts : session._settings.YAxis.EncoderToleranceCounts);
             }
         }
     }

@@ -219,9 +219,9 @@ public partial class MainWindow
             bool resumeFromReconnect,
             Action<int, int>? progress)
         {
-            var tileMove = new bkx
+            var tileMove = new TileMove
             {
-                qly = this,
+                session = this,
                 checkpoint = checkpoint ?? new TiledMarkingRunCheckpoint(),
                 resumeFromReconnect = resumeFromReconnect
             };
