@@ -7,7 +7,6 @@ using TELVIBEX.Core.Laser;
 using SOLROVIA.PlanarMarking.Sdk;
 using ExtensionAxisConfig = TELVIBEX.Core.ExtensionAxis.ExtensionAxisConfig;
 using PlanarEngineException = SOLROVIA.PlanarMarking.Host.Engine.PlanarEngineException;
-using C13 = SOLROVIA.PlanarMarking.Sdk.HeartbeatEnvelope;
 
 namespace TELVIBEX.Window;
 
@@ -19,7 +18,7 @@ public partial class MainWindow
         /// Device limits are read before taking the lock because the lock cannot be held across an
         /// await.
         /// </summary>
-        public async Task<C13> OpenAsync(string deviceId, CancellationToken ct)
+        public async Task<HeartbeatEnvelope> OpenAsync(string deviceId, CancellationToken ct)
         {
             (double McbcGridMm, bool PositionTimeoutChecksEnabled) deviceLimits =
                 await ReadDeviceLimitsAsync(ct).ConfigureAwait(false);
