@@ -994,20 +994,20 @@ namespace TELVIBEX.Window
         public static ActionCommand RestartApplication { get; } =
             new(() =>
             {
-                // cwf runs during Close, before the process exits, and starts the new instance.
-                MainWindow.Current.Closed += cwf;
+                // StartNewInstanceOnClosed runs during Close, before the process exits, and starts the new instance.
+                MainWindow.Current.Closed += StartNewInstanceOnClosed;
                 MainWindow.Current.Close();
                 // Unsubscribe right after Close. If closing was cancelled, a later ordinary close
-                // must not start a new process. When closing succeeds, cwf has already run inside
+                // must not start a new process. When closing succeeds, StartNewInstanceOnClosed has already run inside
                 // Close.
-                MainWindow.Current.Closed -= cwf;
+                MainWindow.Current.Closed -= StartNewInstanceOnClosed;
             })
             {
                 Header = () => Strings.Cmd_App_Restart_Header,
                 Description = () => Strings.Cmd_App_Restart_Description
             };
 
-        internal static void cwf(object? source, EventArgs eventArgs)
+        internal static void StartNewInstanceOnClosed(object? source, EventArgs eventArgs)
         {
             // No restart happens inside the sandbox.
             if (AppContext.IsInSandbox)

@@ -175,11 +175,11 @@ namespace TELVIBEX.Window
             RedLightContinuous.Checked -= OnRedLightContinuousToggled;
             RedLightContinuous.Unchecked -= OnRedLightContinuousToggled;
 
-            var win2 = System.Windows.Window.GetWindow(this);
-            if (win2 is not null)
+            var win = System.Windows.Window.GetWindow(this);
+            if (win is not null)
             {
-                if (_f1Binding is not null) win2.InputBindings.Remove(_f1Binding);
-                if (_f2Binding is not null) win2.InputBindings.Remove(_f2Binding);
+                if (_f1Binding is not null) win.InputBindings.Remove(_f1Binding);
+                if (_f2Binding is not null) win.InputBindings.Remove(_f2Binding);
             }
             // The fields are cleared even when no window was found, so the next Loaded creates
             // fresh bindings.
