@@ -86,7 +86,7 @@ public partial class MainWindow : System.Windows.Window, IRotaryCc3dOutput, ITpm
         _surfaceGuideImportBusy = true;
         // The document is captured before the prompt, so completion uses the document that was
         // open when the import began.
-        Model? document = ((CoreContext)InteractiveContext.Current)?.Document;
+        Model? document = InteractiveContext.Current?.Document;
         SetSurfaceGuideNotice(null);
         RefreshSurfaceGuide();
         try

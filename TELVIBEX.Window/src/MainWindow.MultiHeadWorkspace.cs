@@ -371,7 +371,7 @@ namespace TELVIBEX.Window
             if (busy) return;
             try
             {
-                var document = ((CoreContext)InteractiveContext.Current)?.Document;
+                var document = InteractiveContext.Current?.Document;
                 if (!ReferenceEquals(document, _multiHeadObservedDocument))
                 {
                     _multiHeadObservedDocument = document;

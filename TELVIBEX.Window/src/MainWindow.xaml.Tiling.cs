@@ -58,7 +58,7 @@ public partial class MainWindow
             window.IsNormalThreeDMarkModeActive &&
             !LaserOperationLaunchGate.IsHeld &&
             !window._surfaceGuideEditingLocked &&
-            ReferenceEquals(((CoreContext)InteractiveContext.Current)?.Document, document) &&
+            ReferenceEquals(InteractiveContext.Current?.Document, document) &&
             ReferenceEquals(window.ThreeDProjectionTarget.SelectedItem, target);
         internal bool HasValidProjection(Body body) => ThreeDWorkflowState.HasValidProjection(body,document);
         /// <summary>
@@ -193,7 +193,7 @@ public partial class MainWindow
         {
             // The panel must still belong to the active document, and no extension-axis 2.5D or
             // rotary window may be open. Otherwise the plan would run against other artwork.
-            if (!ReferenceEquals(document, ((CoreContext)InteractiveContext.Current)?.Document) || window.IsExtensionAxis25DActive || window.IsRotaryAxisWindowActive)
+            if (!ReferenceEquals(document, InteractiveContext.Current?.Document) || window.IsExtensionAxis25DActive || window.IsRotaryAxisWindowActive)
                 throw new InvalidOperationException(TilingText.T("PanelArtworkChanged"));
             await window.RunTiledMarkingAsync(plan, runSettings, preview, progress, ct);
         }
