@@ -547,8 +547,7 @@ namespace TELVIBEX.Window
         private static int FiberModelToComboIndex(FiberLaserModel model)
         {
             // Returns -1 for a model not in the list, and assigning -1 clears the combo.
-            var i = Array.IndexOf(FiberModelOptions, model);
-            return i;
+            return Array.IndexOf(FiberModelOptions, model);
         }
 
         private bool TryGetSelectedFiberModel(out FiberLaserModel model)
