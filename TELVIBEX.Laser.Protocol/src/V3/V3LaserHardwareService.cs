@@ -784,7 +784,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
     public bool IsDigitalInputStateValid => IsGpioInputStateValid;
     public bool IsProcessing => _isProcessing;
     public bool HasReliableMarkExecutionStartedSignal => true;
-    /// <summary>META-M28 (2026-07-21)：接缝线状态。单线程 Task.Run 上交接，无跨线程竞态问题，Volatile 只用于
+    /// <summary>接缝线状态。单线程 Task.Run 上交接，无跨线程竞态问题，Volatile 只用于
     /// RequestCancel 从 UI 线程读写的可见性。语义见接口注释。</summary>
     public bool MarkLoopBusy { get => _markLoopBusy; set => _markLoopBusy = value; }
     private volatile bool _markLoopBusy;

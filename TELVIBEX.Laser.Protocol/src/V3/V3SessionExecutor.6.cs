@@ -126,10 +126,10 @@ internal sealed partial class V3SessionExecutor
                     // below.
                     if (statusAgeMs >= 2_000)
                     {
-                        // SEM-001a: the optional 0x5b progress read is an
+                        // The optional 0x5b progress read is an
                         // additional consumer waiting behind the monitor's
                         // 2-byte status read and stateful auth on the same
-                        // single-channel IN pipe.  Under the PERF-001d
+                        // single-channel IN pipe.  Under the
                         // 500-step pipeline it timed out at 200 ms while the
                         // monitor had fresher status in flight (180→215 ms).
                         // Treat the read as best-effort instead of noise:

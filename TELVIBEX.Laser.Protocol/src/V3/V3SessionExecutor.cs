@@ -387,7 +387,7 @@ namespace TELVIBEX.Laser.Protocol.V3
         {
             // An empty or null list is refused before the EP4 reader or the handshake starts.
             if (points == null || points.Count == 0) return false;
-            // LXB-IV-3: when [V3PointTrace] is on, capture the actually-submitted 16-bit field point
+            // When [V3PointTrace] is on, capture the actually-submitted 16-bit field point
             // sequence (out in ExecuteSession below); a no-op when tracing is off. Disposed on exit.
             using var pointTrace = V3PointTraceWriter.TryCreate(
                 PointTracePath, transport: "buffered", fieldSizeMm: PointTraceFieldSizeMm,
@@ -506,7 +506,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 int blockedCount = 0;
                 // 每批点数上限走 V3Protocol.MaximumPointsPerBatch。
                 int batchLimit = V3Protocol.MaximumPointsPerBatch;
-                // AHL-CLC-1: 原地累积到 segBuf(大小 batchLimit×bytesPerPoint)。
+                // 原地累积到 segBuf(大小 batchLimit×bytesPerPoint)。
                 int batchStart = 0;
                 double lastFlushMs = 0;
                 System.Diagnostics.Stopwatch markExecutionClock = null;
@@ -517,7 +517,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // The low water mark is kept at least 500 points below the high water mark. For
                 // example, high 4000 and low 3800 give 3500.
                 int FifoLowWater = Math.Min(FifoLowWaterPoints, FifoHighWater - 500);
-                // AHL-CLC-1: 预分配累积缓冲(batchLimit × bytesPerPoint),整会话复用,零 per-flush 分配。
+                // 预分配累积缓冲(batchLimit × bytesPerPoint),整会话复用,零 per-flush 分配。
                 var segBuf = new byte[batchLimit * bytesPerPoint];
 
                 // Sends the points from batchStart up to flushEnd (exclusive) as one EP2 write.
