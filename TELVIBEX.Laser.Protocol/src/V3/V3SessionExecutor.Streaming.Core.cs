@@ -15,19 +15,19 @@ namespace TELVIBEX.Laser.Protocol.V3
             {
                 // An empty segment sends nothing and leaves all counters unchanged.
                 if (segCount == 0) return;
-                cao.cad("before POINT batch submission");
+                session.ThrowIfLaserOutputUnsafe("before POINT batch submission");
                 // Waiting starts above high water and continues until the fill drops to low water,
                 // giving a hysteresis band.
-                if (cao.bzv.FlowControlEnabled && cao.bzv._hasStatus
-                    && cao.bzv._latestStatus.FifoFill > FifoHighWater)
+                if (session.executor.FlowControlEnabled && session.executor._hasStatus
+                    && session.executor._latestStatus.FifoFill > FifoHighWater)
                 {
-                    int bestFifo = cao.bzv._latestStatus.FifoFill;
+                    int bestFifo = session.executor._latestStatus.FifoFill;
                     DateTime progressAt = DateTime.UtcNow;
-                    while (cao.bzv._hasStatus && cao.bzv._latestStatus.FifoFill > FifoLowWater)
+                    while (session.executor._hasStatus && session.executor._latestStatus.FifoFill > FifoLowWater)
                     {
-                        cao.cae("during FIFO flow-control wait");
+                        session.ThrowIfHostWaitUnsafe("during FIFO flow-control wait");
                         Thread.Sleep(2);
-                        int f = cao.bzv._latestStatus.FifoFill;
+                        int f = session.executor._latestStatus.FifoFill;
                         // Progress means a new lowest fill. After 6000 ms with none, the wait ends
                         // and the batch is pushed anyway, so a board that stops consuming surfaces
                         // as an EP2 timeout rather than an endless wait.
@@ -37,34 +37,34 @@ namespace TELVIBEX.Laser.Protocol.V3
                         DateTime fcNow = DateTime.UtcNow;
                         // Renew when flagged or after 20000 ms, but check at most once per second.
                         // The flag is cleared before the attempt.
-                        if (FirmwareWatchdogEnabled && (cao.bzv._needsReHandshake || (fcNow - lastReHandshakeUtc).TotalMilliseconds >= 20000.0) && (fcNow - lastWatchdogCheck).TotalMilliseconds >= 1000.0)
+                        if (FirmwareWatchdogEnabled && (session.executor._needsReHandshake || (fcNow - lastReHandshakeUtc).TotalMilliseconds >= 20000.0) && (fcNow - lastWatchdogCheck).TotalMilliseconds >= 1000.0)
                         {
                             lastWatchdogCheck = fcNow;
-                            cao.bzv._needsReHandshake = false;
-                            if (!(cao.bzv.WatchdogRenewBareAck ? cao.bzv.RenewWatchdogBareAck(cao.ct) : cao.bzv.PerformCryptoHandshake(cao.ct)))
+                            session.executor._needsReHandshake = false;
+                            if (!(session.executor.WatchdogRenewBareAck ? session.executor.RenewWatchdogBareAck(session.ct) : session.executor.PerformCryptoHandshake(session.ct)))
                             {
-                                cao.bzv.LastError = Tr.T("Laser_WatchdogFail");
-                                throw new TimeoutException(cao.bzv.LastError);
+                                session.executor.LastError = Tr.T("Laser_WatchdogFail");
+                                throw new TimeoutException(session.executor.LastError);
                             }
-                            cao.bzv.Log($"[V3Stream] ⟳ 流控等待中看门狗续期: ✓ OK (fifo={cao.bzv._latestStatus.FifoFill}, sent={sentPoints})");
+                            session.executor.Log($"[V3Stream] ⟳ 流控等待中看门狗续期: ✓ OK (fifo={session.executor._latestStatus.FifoFill}, sent={sentPoints})");
                             lastReHandshakeUtc = DateTime.UtcNow;
                         }
                         if (V3MarkMonitor.Active && (DateTime.UtcNow - lastHeartbeatUtc).TotalMilliseconds >= 2000.0)
                         {
                             lastHeartbeatUtc = DateTime.UtcNow;
-                            V3MarkMonitor.SessionStatus = $"♥ 流控等待: sent={sentPoints}, {cao.bzv.LatestStatusDiag()}, "
-                                + $"wd龄={(DateTime.UtcNow - cao.bzv._lastWatchdogResetUtc).TotalSeconds:F0}s, 强灌={forcedPushes}";
+                            V3MarkMonitor.SessionStatus = $"♥ 流控等待: sent={sentPoints}, {session.executor.LatestStatusDiag()}, "
+                                + $"wd龄={(DateTime.UtcNow - session.executor._lastWatchdogResetUtc).TotalSeconds:F0}s, 强灌={forcedPushes}";
                         }
                     }
                     // Reaching here with the fill still above low water means the stall break
                     // fired; the push is counted and the log is throttled to once per second.
-                    if (cao.bzv._hasStatus && cao.bzv._latestStatus.FifoFill > FifoLowWater)
+                    if (session.executor._hasStatus && session.executor._latestStatus.FifoFill > FifoLowWater)
                     {
                         forcedPushes++;
                         if ((DateTime.UtcNow - lastForcedLogUtc).TotalMilliseconds >= 1000.0)
                         {
                             lastForcedLogUtc = DateTime.UtcNow;
-                            cao.bzv.Log($"[V3Stream] ★ 板卡停止消费: fifo={cao.bzv._latestStatus.FifoFill} 连续 {StalledIdleGraceMs}ms 无任何下降 "
+                            session.executor.Log($"[V3Stream] ★ 板卡停止消费: fifo={session.executor._latestStatus.FifoFill} 连续 {StalledIdleGraceMs}ms 无任何下降 "
                                 + $"(低水位 {FifoLowWater}) — 强灌本批以触发 EP2 超时诊断, sent={sentPoints}, 强灌#{forcedPushes}");
                         }
                     }
@@ -89,18 +89,18 @@ namespace TELVIBEX.Laser.Protocol.V3
                         // The mark clock starts only once, on the first batch. Later batches reuse
                         // it.
                         markExecutionClock = Stopwatch.StartNew();
-                        cao.bzv.ReportMarkExecutionStarted();
+                        session.executor.ReportMarkExecutionStarted();
                     }
                     // The shared counter is published with this batch included before the
                     // submission starts, while the local sentPoints only advances after the batch
                     // is accepted.
-                    Interlocked.Exchange(ref cao.bzv._sentPoints, sentPoints + segCount);
+                    Interlocked.Exchange(ref session.executor._sentPoints, sentPoints + segCount);
                     submitStartedTicks = Stopwatch.GetTimestamp();
                     try
                     {
-                        if (!cao.producerState.TrySubmit(() =>
+                        if (!session.producerState.TrySubmit(() =>
                         {
-                            cao.bzv._transport.SubmitEp2Async(seg, cao.ct).GetAwaiter().GetResult();
+                            session.executor._transport.SubmitEp2Async(seg, session.ct).GetAwaiter().GetResult();
                         }, out Exception? submissionException))
                             throw new StreamingProducerFailureException("at the POINT submission commit gate", submissionException);
                     }
@@ -123,7 +123,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // The recorder sees every batch, failed ones included, because this runs before
                 // the failure throw. The ordinal already counts this batch, and the last argument
                 // is the accepted flag.
-                cao.flightRecorder?.RecordEp2Batch(
+                session.flightRecorder?.RecordEp2Batch(
                     checked(fullBatchWriteCount + partialBatchWriteCount),
                     sentPoints,
                     points,
@@ -131,8 +131,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                     effectiveCycles,
                     submitStartedTicks,
                     submitReturnedTicks,
-                    cao.channel.Count,
-                    cao.bzv._hasStatus ? cao.bzv._latestStatus.FifoFill : -1,
+                    session.channel.Count,
+                    session.executor._hasStatus ? session.executor._latestStatus.FifoFill : -1,
                     traceSegPoints[0],
                     traceSegPoints[points - 1],
                     ep2SubmissionException == null && flushMs < 4500.0);
@@ -143,11 +143,11 @@ namespace TELVIBEX.Laser.Protocol.V3
                 {
                     ep2Timeouts++;
                     // Latch immediately, before any later wrapping or logging.
-                    cao.ep2SubmissionFailureDetected = true;
+                    session.ep2SubmissionFailureDetected = true;
                     string ep2Msg = $"板卡未接收点数据 (EP2 超时 #{ep2Timeouts}, {flushMs:F1}ms), 本批 {points} 点未确认送达; "
                         + $"len={segLen}B, sentBefore={sentPoints}, "
                         + $"globalIdx={globalIdx}, pointOnly={V3Protocol.PointOnlyMode}, bpp={bpp}, "
-                        + $"acked={Interlocked.Read(ref cao.bzv._ackedCount)}";
+                        + $"acked={Interlocked.Read(ref session.executor._ackedCount)}";
                     // The underlying exception is kept as the inner exception when there is one.
                     throw ep2SubmissionException == null
                         ? new TimeoutException(ep2Msg)
@@ -159,12 +159,12 @@ namespace TELVIBEX.Laser.Protocol.V3
                 if (!firstBatchSubmitted)
                 {
                     firstBatchSubmitted = true;
-                    cao.bzv.ReportFirstBatchSubmitted(segCount);
+                    session.executor.ReportFirstBatchSubmitted(segCount);
                 }
 
                 // Record trace with cmdTotal = sentPoints BEFORE this batch's increment.
-                cao.pointTrace?.RecordBatch(traceSegPoints, 0, segCount, sentPoints,
-                    cao.bzv._hasStatus ? cao.bzv._latestStatus.FifoFill : -1, flushMs, traceSegRefill);
+                session.pointTrace?.RecordBatch(traceSegPoints, 0, segCount, sentPoints,
+                    session.executor._hasStatus ? session.executor._latestStatus.FifoFill : -1, flushMs, traceSegRefill);
                 // Cycles are appended at the pre-increment point index, keeping the ledger aligned
                 // with command counts.
                 submittedTiming?.Append(
@@ -172,10 +172,10 @@ namespace TELVIBEX.Laser.Protocol.V3
                     segEffectiveCycles.AsSpan(0, points));
                 // The ledger is only advanced once a batch acknowledgement has been timestamped.
                 if (submittedTiming != null
-                    && Interlocked.Read(ref cao.bzv._batchAckMonotonicTicks) > 0)
+                    && Interlocked.Read(ref session.executor._batchAckMonotonicTicks) > 0)
                 {
                     long ackObservedCommandConsumption =
-                        Interlocked.Read(ref cao.bzv._ackedCount);
+                        Interlocked.Read(ref session.executor._ackedCount);
                     submittedTiming.TryAdvanceTo(
                         ackObservedCommandConsumption,
                         out _);
@@ -191,15 +191,15 @@ namespace TELVIBEX.Laser.Protocol.V3
                     // int.MaxValue for the callback.
                     int displayTotal = (int)Math.Min(logicalTotal, int.MaxValue);
                     int displayProgress = (int)Math.Min(sentLogicalPoints, int.MaxValue);
-                    cao.progressCallback?.Invoke(displayProgress, displayTotal);
+                    session.progressCallback?.Invoke(displayProgress, displayTotal);
                 }
 
                 // Log once the first laser-on point has been handed to the board.
                 if (!firstLaserBatchLogged && firstLaserOnIndex >= 0 && firstLaserOnIndex < sentPoints)
                 {
-                    cao.bzv._transport.DrainEp2();
+                    session.executor._transport.DrainEp2();
                     firstLaserBatchLogged = true;
-                    cao.bzv.Log($"[V3Stream] 首个开光点已交板卡: index={firstLaserOnIndex}, " +
+                    session.executor.Log($"[V3Stream] 首个开光点已交板卡: index={firstLaserOnIndex}, " +
                         $"xy=({firstLaserX},{firstLaserY}), hold={firstLaserHold}cyc, " +
                         $"power={firstLaserPower}, sent={sentPoints}");
                 }
@@ -294,19 +294,19 @@ namespace TELVIBEX.Laser.Protocol.V3
                 if (V3MarkMonitor.Active && (now - lastHeartbeatUtc).TotalMilliseconds >= 2000.0)
                 {
                     lastHeartbeatUtc = now;
-                    V3MarkMonitor.SessionStatus = $"♥ 喂点: sent={sentPoints}, acked={Interlocked.Read(ref cao.bzv._ackedCount)}, "
-                        + $"{cao.bzv.LatestStatusDiag()}, wd龄={(now - cao.bzv._lastWatchdogResetUtc).TotalSeconds:F0}s, "
+                    V3MarkMonitor.SessionStatus = $"♥ 喂点: sent={sentPoints}, acked={Interlocked.Read(ref session.executor._ackedCount)}, "
+                        + $"{session.executor.LatestStatusDiag()}, wd龄={(now - session.executor._lastWatchdogResetUtc).TotalSeconds:F0}s, "
                         + $"批写={lastFlushMs:F0}ms, 强灌={forcedPushes}";
                 }
                 // Renewal is proactive after 20000 ms even without a request.
                 bool proactive = (now - lastReHandshakeUtc).TotalMilliseconds >= 20000.0;
-                if (!cao.bzv._needsReHandshake && !proactive) return true;
-                cao.bzv._needsReHandshake = false;
-                cao.bzv.Log($"[V3Stream] ⟳ 看门狗续期 (proactive={proactive}, 距上次 {(now - lastReHandshakeUtc).TotalSeconds:F0}s)");
+                if (!session.executor._needsReHandshake && !proactive) return true;
+                session.executor._needsReHandshake = false;
+                session.executor.Log($"[V3Stream] ⟳ 看门狗续期 (proactive={proactive}, 距上次 {(now - lastReHandshakeUtc).TotalSeconds:F0}s)");
                 // Buffered points are sent before the drain so they are not held back across the
                 // renewal.
                 SubmitBufferedSegment();
-                int fifoBefore = cao.bzv._hasStatus ? cao.bzv._latestStatus.FifoFill : 0;
+                int fifoBefore = session.executor._hasStatus ? session.executor._latestStatus.FifoFill : 0;
                 // The FIFO is drained by at least 2500 below its current fill, but never below
                 // 1500. For example, 6000 gives a target of 3500, and 3000 gives 1500. Without
                 // status the loop is skipped.
@@ -314,18 +314,18 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // The drain is bounded at 5000 ms. Renewal goes ahead even if the target was not
                 // reached.
                 DateTime drainDeadline = DateTime.UtcNow.AddMilliseconds(5000.0);
-                while (cao.bzv._hasStatus && cao.bzv._latestStatus.FifoFill > drainTarget && DateTime.UtcNow < drainDeadline)
+                while (session.executor._hasStatus && session.executor._latestStatus.FifoFill > drainTarget && DateTime.UtcNow < drainDeadline)
                 {
-                    cao.cae("while draining for watchdog renewal");
+                    session.ThrowIfHostWaitUnsafe("while draining for watchdog renewal");
                     Thread.Sleep(3);
                 }
-                if (!(cao.bzv.WatchdogRenewBareAck ? cao.bzv.RenewWatchdogBareAck(cao.ct) : cao.bzv.PerformCryptoHandshake(cao.ct)))
+                if (!(session.executor.WatchdogRenewBareAck ? session.executor.RenewWatchdogBareAck(session.ct) : session.executor.PerformCryptoHandshake(session.ct)))
                 {
-                    cao.bzv.LastError = Tr.T("Laser_WatchdogFail");
+                    session.executor.LastError = Tr.T("Laser_WatchdogFail");
                     // A failed renewal aborts the mark immediately, and false tells the caller to
                     // stop streaming. lastReHandshakeUtc is left unchanged.
-                    bool confirmed = cao.bzv.EmergencyAbort("stream-renew-failed", true);
-                    cao.bzv.LogSafetyCritical($"[V3Stream] Watchdog renewal failed after immediate EmergencyAbort (confirmed={confirmed}).");
+                    bool confirmed = session.executor.EmergencyAbort("stream-renew-failed", true);
+                    session.executor.LogSafetyCritical($"[V3Stream] Watchdog renewal failed after immediate EmergencyAbort (confirmed={confirmed}).");
                     return false;
                 }
                 lastReHandshakeUtc = DateTime.UtcNow;
@@ -340,48 +340,48 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // it for good.
                 pendingRegGroup = -1; // consume; at most one group switch per *total* SET-count boundary
                 // Only toGroup is range-checked here.
-                if (toGroup < 0 || toGroup >= cao.groupPwmPeriods.Length) return false;
+                if (toGroup < 0 || toGroup >= session.groupPwmPeriods.Length) return false;
                 bool appliedLaserConfiguration = false;
                 ushort? fromMopaPulse =
-                    GetGroupMopaPulse(cao.fiberConfiguration, cao.groupMopaPulseParameters, loadedRegGroup);
+                    GetGroupMopaPulse(session.fiberConfiguration, session.groupMopaPulseParameters, loadedRegGroup);
                 ushort? toMopaPulse =
-                    GetGroupMopaPulse(cao.fiberConfiguration, cao.groupMopaPulseParameters, toGroup);
+                    GetGroupMopaPulse(session.fiberConfiguration, session.groupMopaPulseParameters, toGroup);
                 // A switch to the same group, or to one with equal settings, only updates
                 // loadedRegGroup, with no flush or wait.
                 if (toGroup != loadedRegGroup
                     && GroupLaserConfigurationDiffers(
-                        cao.groupPwmPeriods[loadedRegGroup],
-                        cao.groupQPulseCycles[loadedRegGroup],
+                        session.groupPwmPeriods[loadedRegGroup],
+                        session.groupQPulseCycles[loadedRegGroup],
                         fromMopaPulse,
-                        cao.groupPwmPeriods[toGroup],
-                        cao.groupQPulseCycles[toGroup],
+                        session.groupPwmPeriods[toGroup],
+                        session.groupQPulseCycles[toGroup],
                         toMopaPulse))
                 {
                     // The order matters. Pending points are flushed, EP2 is drained, and the board
                     // must reach the boundary before the new settings are applied, so earlier
                     // points run with the old group's settings.
                     SubmitBufferedSegment();
-                    cao.bzv._transport.DrainEp2();
-                    cao.bzv.RequireGroupSwitchCompletion(
+                    session.executor._transport.DrainEp2();
+                    session.executor.RequireGroupSwitchCompletion(
                         movedBaseline,
                         pendingRegBoundaryTotal,
                         pendingRegBoundaryTimeoutMs,
                         pendingRegBoundaryX,
                         pendingRegBoundaryY,
-                        cao.ct,
+                        session.ct,
                         $"stream group {loadedRegGroup}->{toGroup}");
                     appliedLaserConfiguration = true;
-                    cao.bzv.ApplyGroupLaserConfiguration(
-                        cao.groupPwmPeriods[loadedRegGroup],
-                        cao.groupQPulseCycles[loadedRegGroup],
+                    session.executor.ApplyGroupLaserConfiguration(
+                        session.groupPwmPeriods[loadedRegGroup],
+                        session.groupQPulseCycles[loadedRegGroup],
                         fromMopaPulse,
-                        cao.groupPwmPeriods[toGroup],
-                        cao.groupQPulseCycles[toGroup],
+                        session.groupPwmPeriods[toGroup],
+                        session.groupQPulseCycles[toGroup],
                         toMopaPulse,
-                        cao.laserType,
-                        cao.fiberConfiguration,
+                        session.laserType,
+                        session.fiberConfiguration,
                         $"stream group {loadedRegGroup}->{toGroup}",
-                        cao.ct);
+                        session.ct);
                 }
                 // Updated whether or not settings were applied.
                 loadedRegGroup = toGroup;
@@ -395,14 +395,14 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // Before any refill and before any laser-on point, the host clock is used: all
                 // submitted cycles count as available, and elapsed time is the mark clock, or 0
                 // before marking starts.
-                if (cao.fifoGuard.RefillCount == 0 && firstLaserOnIndex < 0)
+                if (session.fifoGuard.RefillCount == 0 && firstLaserOnIndex < 0)
                 {
                     availablePhysicalCycles = submittedPhysicalCycles;
                     elapsedSinceObservationMs = markExecutionClock?.Elapsed.TotalMilliseconds ?? 0;
                     source = "initial-host-clock";
                     return true;
                 }
-                if (!cao.bzv.TryGetFifoGuardBatchAckSnapshot(
+                if (!session.executor.TryGetFifoGuardBatchAckSnapshot(
                         out long ordinal,
                         out long exactSampleCommands,
                         out long exactReceiptTicks,
@@ -472,7 +472,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 receiptAckAgeMilliseconds = double.PositiveInfinity;
                 boardAckAgeMilliseconds = double.PositiveInfinity;
                 acceptedGeneration = 0;
-                if (!cao.bzv.TryGetFifoGuardBatchAckSnapshot(
+                if (!session.executor.TryGetFifoGuardBatchAckSnapshot(
                         out long generation,
                         out long exactSampleCommands,
                         out long exactReceiptTicks,

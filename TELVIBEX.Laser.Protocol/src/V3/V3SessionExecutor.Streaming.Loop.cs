@@ -24,7 +24,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             /// <summary>
             /// The producer's published failure, read again after the channel ended without one.
             /// </summary>
-            internal Exception TakeProducerFailure() => cao.producerState.ReadFailure();
+            internal Exception TakeProducerFailure() => session.producerState.ReadFailure();
 
             /// <summary>
             /// The input lines of the latest status frame, or null while there is no frame, the
@@ -32,7 +32,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             /// </summary>
             internal byte? GetCartridgeInputLinesBitmap()
             {
-                var snapshot = Volatile.Read(ref cao.bzv._publishedStatus);
+                var snapshot = Volatile.Read(ref session.executor._publishedStatus);
                 if (snapshot is null || !snapshot.Status.GpioInputValid || snapshot.UtcTicks <= 0)
                     return null;
                 double ageMs = (DateTime.UtcNow - new DateTime(snapshot.UtcTicks, DateTimeKind.Utc)).TotalMilliseconds;
@@ -47,16 +47,16 @@ namespace TELVIBEX.Laser.Protocol.V3
             internal bool EnterCertifiedIdleCycleContinuation()
             {
                 if (sentPoints <= 0 || segCount != 0) return false;
-                long acked = Interlocked.Read(ref cao.bzv._ackedCount);
+                long acked = Interlocked.Read(ref session.executor._ackedCount);
                 if (acked < sentPoints || acked == certifiedIdleAckedAt) return false;
-                var snapshot = Volatile.Read(ref cao.bzv._publishedStatus);
+                var snapshot = Volatile.Read(ref session.executor._publishedStatus);
                 if (snapshot is null || snapshot.UtcTicks <= 0) return false;
                 double ageMs = (DateTime.UtcNow - new DateTime(snapshot.UtcTicks, DateTimeKind.Utc)).TotalMilliseconds;
                 if (ageMs < 0 || ageMs >= FifoGuardMaximumAckAgeMilliseconds
                     || snapshot.Status.MarkingActive || snapshot.Status.FifoFill != 0)
                     return false;
                 certifiedIdleAckedAt = acked;
-                cao.bzv.Log($"[V3Stream] certified idle before next points: sent={sentPoints}, acked={acked}, {cao.bzv.LatestStatusDiag()}");
+                session.executor.Log($"[V3Stream] certified idle before next points: sent={sentPoints}, acked={acked}, {session.executor.LatestStatusDiag()}");
                 return true;
             }
 
@@ -80,15 +80,15 @@ namespace TELVIBEX.Laser.Protocol.V3
             /// </summary>
             internal void MaybeProcessSafeRefillBoundary(in V3StreamMsg msg)
             {
-                if (!cao.fifoGuardEnabled) return;
+                if (!session.fifoGuardEnabled) return;
                 safeBoundaryCount++;
-                var settings = cao.fifoGuardSettings;
+                var settings = session.fifoGuardSettings;
                 // Points resuming after an idle board must reach the transition lead.
                 double requiredLead = certifiedIdleRestartPending
                     ? settings.TransitionGuardLeadMilliseconds
                     : settings.RefillTriggerLeadMilliseconds;
                 double lead = ProbeGuardLead(out long available, out double elapsedMs, out string source);
-                cao.flightRecorder?.RecordGuard(EventKind.GuardProbe, leadBeforeMilliseconds: lead,
+                session.flightRecorder?.RecordGuard(EventKind.GuardProbe, leadBeforeMilliseconds: lead,
                     success: double.IsFinite(lead));
                 if (lead >= requiredLead)
                 {
@@ -99,7 +99,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // Buffered points count toward the lead only once they are on the board.
                 safeBoundaryLowLeadFlushCount++;
                 SubmitBufferedSegment();
-                cao.bzv._transport.DrainEp2();
+                session.executor._transport.DrainEp2();
                 lead = ProbeGuardLead(out available, out elapsedMs, out source);
                 if (lead >= requiredLead)
                 {
@@ -110,8 +110,8 @@ namespace TELVIBEX.Laser.Protocol.V3
                 if (!double.IsFinite(lead))
                 {
                     // Without an observation no refill can be planned.
-                    cao.bzv.Log($"[V3Stream][FIFO-GUARD] boundary #{safeBoundaryCount} unmeasured ({source}); no refill.");
-                    cao.flightRecorder?.RecordGuard(EventKind.GuardFailure, success: false);
+                    session.executor.Log($"[V3Stream][FIFO-GUARD] boundary #{safeBoundaryCount} unmeasured ({source}); no refill.");
+                    session.flightRecorder?.RecordGuard(EventKind.GuardFailure, success: false);
                     certifiedIdleRestartPending = false;
                     return;
                 }
@@ -126,13 +126,13 @@ namespace TELVIBEX.Laser.Protocol.V3
                 int refillPoints = 0;
                 while (true)
                 {
-                    double limitMs = cao.fifoGuardInitialOnly
+                    double limitMs = session.fifoGuardInitialOnly
                         ? 90.0
                         : V3StreamingDeliveryGuard.ComputeProductionAdaptiveTotalLimitMilliseconds(
-                            submittedPhysicalCycles, cao.fifoGuard.TotalRefillPhysicalCycles);
-                    var plan = cao.fifoGuard.PlanRefill(
+                            submittedPhysicalCycles, session.fifoGuard.TotalRefillPhysicalCycles);
+                    var plan = session.fifoGuard.PlanRefill(
                         checked(available + delivered), elapsedMs + ElapsedSinceObservationMs(), limitMs);
-                    cao.flightRecorder?.RecordGuard(EventKind.GuardPlan,
+                    session.flightRecorder?.RecordGuard(EventKind.GuardPlan,
                         leadBeforeMilliseconds: plan.LeadBeforeMilliseconds,
                         plannedLeadMilliseconds: plan.LeadAfterMilliseconds,
                         packetOrdinal: packets,
@@ -140,26 +140,26 @@ namespace TELVIBEX.Laser.Protocol.V3
                         success: plan.HasRefill);
                     if (!plan.HasRefill)
                     {
-                        if (MustAbortAfterFifoGuardBudgetExhausted(cao.fifoGuardSham, cao.fifoGuardInitialOnly,
-                                plan.LeadBeforeMilliseconds, cao.fifoGuard.IsBudgetExhausted(limitMs)))
+                        if (MustAbortAfterFifoGuardBudgetExhausted(session.fifoGuardSham, session.fifoGuardInitialOnly,
+                                plan.LeadBeforeMilliseconds, session.fifoGuard.IsBudgetExhausted(limitMs)))
                             throw new TimeoutException(
                                 $"FIFO guard refill budget exhausted with lead {plan.LeadBeforeMilliseconds:F1} ms ({source}).");
                         break;
                     }
                     double continuity = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
                     minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuity);
-                    if (MustAbortBeforeFifoGuardRefillDelivery(cao.fifoGuardSham, firstLaserOnIndex >= 0,
+                    if (MustAbortBeforeFifoGuardRefillDelivery(session.fifoGuardSham, firstLaserOnIndex >= 0,
                             continuity, certifiedIdleRestartPending, packets))
                     {
                         postRefillContinuityFailureCount++;
-                        cao.flightRecorder?.RecordGuard(EventKind.GuardFailure,
+                        session.flightRecorder?.RecordGuard(EventKind.GuardFailure,
                             continuityBeforeMilliseconds: continuity, packetOrdinal: packets, success: false);
                         throw new TimeoutException(
                             $"FIFO guard lead ran out before refill delivery ({continuity:F1} ms).");
                     }
 
                     long refillStart = globalIdx;
-                    var holds = plan.GetHoldCycles(cao.fifoGuardSham);
+                    var holds = plan.GetHoldCycles(session.fifoGuardSham);
                     for (int i = 0; i < holds.Count; i++)
                     {
                         var dwell = ILaserProtocol.V3Point.Jump(msg.X, msg.Y, holds[i]);
@@ -167,16 +167,16 @@ namespace TELVIBEX.Laser.Protocol.V3
                         delivered += V3StreamingDeliveryGuard.ComputeEffectivePhysicalCycles(holds[i]);
                     }
                     refillPoints += holds.Count;
-                    lock (cao.refillProgressLock)
+                    lock (session.refillProgressLock)
                     {
-                        cao.refillPhysicalRanges.Add((refillStart, globalIdx));
+                        session.refillPhysicalRanges.Add((refillStart, globalIdx));
                     }
                     SubmitBufferedSegment();
-                    cao.bzv._transport.DrainEp2();
+                    session.executor._transport.DrainEp2();
                     packets++;
                     double continuityAfter = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
                     minimumRefillContinuityLeadMilliseconds = Math.Min(minimumRefillContinuityLeadMilliseconds, continuityAfter);
-                    cao.flightRecorder?.RecordGuard(EventKind.GuardPacketDelivered,
+                    session.flightRecorder?.RecordGuard(EventKind.GuardPacketDelivered,
                         continuityBeforeMilliseconds: continuity,
                         continuityAfterMilliseconds: continuityAfter,
                         packetOrdinal: packets,
@@ -184,10 +184,10 @@ namespace TELVIBEX.Laser.Protocol.V3
                     if (!plan.WasLimited) break;
                     // A limited plan that the remaining budget cannot follow up ends the refill
                     // short of its target.
-                    if (cao.fifoGuard.IsBudgetExhausted(limitMs))
+                    if (session.fifoGuard.IsBudgetExhausted(limitMs))
                     {
                         if (MustAbortAfterLimitedFifoGuardRefill(
-                                cao.fifoGuardSham, cao.fifoGuardInitialOnly, plan.LeadAfterMilliseconds))
+                                session.fifoGuardSham, session.fifoGuardInitialOnly, plan.LeadAfterMilliseconds))
                             throw new TimeoutException(
                                 $"FIFO guard refill limited to {plan.LeadAfterMilliseconds:F1} ms of lead ({source}).");
                         break;
@@ -200,9 +200,9 @@ namespace TELVIBEX.Laser.Protocol.V3
                 }
                 // The delivery barrier, taken once the refill is drained to the board: only
                 // acknowledgements newer than this generation may measure it.
-                long barrierGeneration = cao.bzv.TryGetFifoGuardBatchAckSnapshot(
+                long barrierGeneration = session.executor.TryGetFifoGuardBatchAckSnapshot(
                     out long generation, out _, out _, out _) ? generation : 0;
-                cao.flightRecorder?.RecordGuard(EventKind.GuardBarrier, barrierGeneration: barrierGeneration);
+                session.flightRecorder?.RecordGuard(EventKind.GuardBarrier, barrierGeneration: barrierGeneration);
                 // The refill is measured by the first acknowledgement after the barrier, waited
                 // for at most FifoGuardFreshAckWaitMilliseconds; without one the linear estimate
                 // stands alone.
@@ -217,7 +217,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                     fresh = TryPollFreshPostRefillWatchdog(barrierGeneration, Stopwatch.GetTimestamp(),
                         out outstanding, out effectiveAgeMs, out _, out _, out _, out source);
                     if (fresh || Stopwatch.GetTimestamp() >= waitUntil) break;
-                    cao.cae("while waiting for the post-refill acknowledgement");
+                    session.ThrowIfHostWaitUnsafe("while waiting for the post-refill acknowledgement");
                     Thread.Sleep(1);
                 }
                 double linear = ComputeFifoGuardLinearLeadMilliseconds(lead, delivered, ElapsedSinceObservationMs());
@@ -228,14 +228,14 @@ namespace TELVIBEX.Laser.Protocol.V3
                 else
                     postRefillFreshAckFailureCount++;
                 minimumMeasuredPostRefillLeadMilliseconds = Math.Min(minimumMeasuredPostRefillLeadMilliseconds, measured);
-                bool abort = MustAbortAfterMeasuredFifoGuardRefill(cao.fifoGuardSham, cao.fifoGuardInitialOnly, measured);
-                cao.flightRecorder?.RecordGuard(abort ? EventKind.GuardFailure : EventKind.GuardRelease,
+                bool abort = MustAbortAfterMeasuredFifoGuardRefill(session.fifoGuardSham, session.fifoGuardInitialOnly, measured);
+                session.flightRecorder?.RecordGuard(abort ? EventKind.GuardFailure : EventKind.GuardRelease,
                     measuredLeadMilliseconds: measured,
                     effectiveAckAgeMilliseconds: effectiveAgeMs,
                     barrierGeneration: barrierGeneration,
                     deliveredCycles: delivered,
                     success: !abort);
-                cao.bzv.Log($"[V3Stream][FIFO-GUARD] refill #{cao.fifoGuard.RefillCount}: lead {lead:F1} ms, "
+                session.executor.Log($"[V3Stream][FIFO-GUARD] refill #{session.fifoGuard.RefillCount}: lead {lead:F1} ms, "
                     + $"{packets} packets, {refillPoints} points / {delivered} cyc, measured {measured:F1} ms ({source}).");
                 if (abort)
                 {

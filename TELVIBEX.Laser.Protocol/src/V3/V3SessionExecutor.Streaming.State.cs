@@ -15,7 +15,7 @@ namespace TELVIBEX.Laser.Protocol.V3
         /// </summary>
         private sealed class StreamingSessionScope
         {
-            internal V3SessionExecutor bzv;
+            internal V3SessionExecutor executor;
             internal CancellationToken ct;
             internal BlockingCollection<V3StreamMsg> channel;
             internal V3StreamingProducerState producerState;
@@ -42,17 +42,17 @@ namespace TELVIBEX.Laser.Protocol.V3
             /// Laser-output safety: cancellation, a latched batch protocol fault or alarm, and the
             /// caller's safety-stop request all end the session here.
             /// </summary>
-            internal void cad(string context)
+            internal void ThrowIfLaserOutputUnsafe(string context)
             {
-                bzv.ThrowIfCancellationOrTerminalFault(ct);
+                executor.ThrowIfCancellationOrTerminalFault(ct);
                 bool safetyStop;
                 // A failing callback counts as a safety request.
-                try { safetyStop = bzv.IsSafetyStopRequested?.Invoke() == true; }
+                try { safetyStop = executor.IsSafetyStopRequested?.Invoke() == true; }
                 catch { safetyStop = true; }
                 if (safetyStop)
                 {
-                    bzv.LastError ??= $"Safety stop requested {context}.";
-                    throw new OperationCanceledException(bzv.LastError);
+                    executor.LastError ??= $"Safety stop requested {context}.";
+                    throw new OperationCanceledException(executor.LastError);
                 }
             }
 
@@ -60,9 +60,9 @@ namespace TELVIBEX.Laser.Protocol.V3
             /// The check run on every pass of a host-side wait: laser-output safety first, then
             /// transport health, since the wait depends on status frames still arriving.
             /// </summary>
-            internal void cae(string context)
+            internal void ThrowIfHostWaitUnsafe(string context)
             {
-                cad(context);
+                ThrowIfLaserOutputUnsafe(context);
                 ThrowIfTransportFailed(context);
             }
 
@@ -72,22 +72,22 @@ namespace TELVIBEX.Laser.Protocol.V3
             /// </summary>
             internal void ThrowIfTransportFailed(string context)
             {
-                string failure = !bzv._transport.IsOpen
+                string failure = !executor._transport.IsOpen
                     ? "USB transport is no longer open"
                     : ep2SubmissionFailureDetected
                     ? "an EP2 point batch was not accepted"
-                    : bzv._ep4ReaderThread?.IsAlive != true
+                    : executor._ep4ReaderThread?.IsAlive != true
                     ? "the EP4 status reader has stopped"
                     : null;
                 if (failure is null) return;
-                bzv.LastError ??= $"Transport failed {context}: {failure}.";
-                throw new InvalidOperationException(bzv.LastError);
+                executor.LastError ??= $"Transport failed {context}: {failure}.";
+                throw new InvalidOperationException(executor.LastError);
             }
         }
 
         private sealed partial class StreamingLoopState
         {
-            internal readonly StreamingSessionScope cao;
+            internal readonly StreamingSessionScope session;
 
             // Point batch being assembled.
             internal int bpp;
@@ -170,7 +170,7 @@ namespace TELVIBEX.Laser.Protocol.V3
 
             internal StreamingLoopState(StreamingSessionScope scope)
             {
-                cao = scope;
+                session = scope;
             }
         }
     }

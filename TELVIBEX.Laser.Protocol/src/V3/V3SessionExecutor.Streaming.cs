@@ -123,7 +123,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             // guard share with this method; the locals below alias its fields.
             var scope = new StreamingSessionScope
             {
-                bzv = this, ct = ct, channel = channel, producerState = producerState,
+                executor = this, ct = ct, channel = channel, producerState = producerState,
                 progressCallback = progressCallback, pointTrace = pointTrace,
                 groupPwmPeriods = groupPwmPeriods, groupQPulseCycles = groupQPulseCycles,
                 groupMopaPulseParameters = groupMopaPulseParameters,
@@ -134,7 +134,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 refillProgressLock = refillProgressLock, refillPhysicalRanges = refillPhysicalRanges,
             };
             var loop = new StreamingLoopState(scope);
-            void ThrowIfLaserOutputUnsafe(string context) => scope.cad(context);
+            void ThrowIfLaserOutputUnsafe(string context) => scope.ThrowIfLaserOutputUnsafe(context);
             void ThrowIfTransportFailed(string context) => scope.ThrowIfTransportFailed(context);
             _regReadDone = false;
             _needsReHandshake = false;
