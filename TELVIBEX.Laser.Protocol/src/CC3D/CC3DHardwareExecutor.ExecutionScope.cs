@@ -32,9 +32,6 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         public bool initialPositionConfirmed;
         public bool polygonConfigurationAttempted;
 
-        /// <summary>The executor, under the name the list callbacks use.</summary>
-        public CC3DHardwareExecutor cxk => executor;
-
         /// <summary>
         /// Judges one input snapshot with the request's safety check. A rejected snapshot is
         /// audited with the reply it came from; with raise set it stops the start, otherwise the
@@ -53,9 +50,6 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
             return false;
         }
 
-        /// <summary>The input check under the name the list callbacks use.</summary>
-        internal bool cxp(ushort inputs, bool raise, byte[]? response) => CheckInputSafety(inputs, raise, response);
-
         /// <summary>
         /// Waits until the incremental producer has compiled the whole job, then returns the
         /// completion timeout from the final estimate: the configured timeout, or 1.5 times the
@@ -71,9 +65,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     }
 
     /// <summary>The per-execution list state the list-session callbacks share.</summary>
-    private sealed partial class mi
+    private sealed partial class ListRunScope
     {
-        public ExecutionScope cxz;
+        public ExecutionScope execution;
         public CC3DProtocolTraceDocument executionTrace;
         public CC3DCalibrationFocusPreludePlan? calibrationFocus;
         public byte[]? fiberTimingFrame;
@@ -95,7 +89,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     /// <summary>The state one Polygon-delay run sequence shares with its start preparation.</summary>
     private sealed partial class PolygonRunScope
     {
-        public ExecutionScope cxz;
+        public ExecutionScope execution;
         public CC3DProtocolTraceDocument executionTrace;
         public CC3DCalibrationFocusPreludePlan? calibrationFocus;
         public IReadOnlyList<CC3DPolygonDelayRun> settingRuns = [];
@@ -110,19 +104,19 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     }
 
     /// <summary>The checks one list-upload preparation hands to its dark moves.</summary>
-    private sealed class mk
+    private sealed class DarkMoveChecks
     {
-        public mi cyi;
+        public ListRunScope list;
         public CancellationToken token;
 
         /// <summary>The run's lease must still be current.</summary>
-        internal void cyj() => EnsureCurrentOperationLease(cyi.cxz.operationLease, cyi.cxz.capability, token);
+        internal void EnsureLeaseCurrent() => EnsureCurrentOperationLease(list.execution.operationLease, list.execution.capability, token);
 
         /// <summary>A dark move is allowed while the lease is current and the request allows the return.</summary>
-        internal bool cyk()
+        internal bool IsReturnAllowed()
         {
-            cyj();
-            return cyi.cxz.request.CanReturnOrigin?.Invoke() ?? true;
+            EnsureLeaseCurrent();
+            return list.execution.request.CanReturnOrigin?.Invoke() ?? true;
         }
     }
 }

@@ -12,46 +12,46 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
     {
         internal async Task PrepareStartAsync(CancellationToken token)
         {
-            if(cxz.safetyFailures.HasFailures)throw cxz.safetyFailures.CreateException();
-            cxz.binaryStream?.ValidateHeader(cxz.request.Trace);
-            cxz.audit?.Write("before_first_start",null,null);
+            if(execution.safetyFailures.HasFailures)throw execution.safetyFailures.CreateException();
+            execution.binaryStream?.ValidateHeader(execution.request.Trace);
+            execution.audit?.Write("before_first_start",null,null);
             if(token.IsCancellationRequested)throw new CC3DHostPreStartCanceledException(token);
-            if(useAppliedCorrection)CC3DAppliedCorrection.Require(cxz.request.DevicePath,cxz.request.DeviceCorrectionGridPlan,firmwareVersion);
-            EnsureCurrentOperationLease(cxz.operationLease,cxz.capability,token);
+            if(useAppliedCorrection)CC3DAppliedCorrection.Require(execution.request.DevicePath,execution.request.DeviceCorrectionGridPlan,firmwareVersion);
+            EnsureCurrentOperationLease(execution.operationLease,execution.capability,token);
             if(calibrationFocus!=null&&analogBatchIndex==0)
             {
-                var position=await ReadOpticalCommandPositionAsync(cxz.transport,token).ConfigureAwait(false);
-                cxz.framesWritten++;
+                var position=await ReadOpticalCommandPositionAsync(execution.transport,token).ConfigureAwait(false);
+                execution.framesWritten++;
                 var initial=calibrationFocus.InitialCommandPosition;
                 // Any change on X, Y or Z rejects the start before the laser is configured.
                 if(position.X!=initial.X||position.Y!=initial.Y||position.Z!=initial.Z)
                     throw new CC3DHostPreStartRejectedException("校正试刻准备期间的振镜命令坐标已改变，本次未启动。 / Calibration command position changed before start.");
             }
-            if(cxz.request.RepeatCopies.HasValue&&analogBatchIndex==0)
+            if(execution.request.RepeatCopies.HasValue&&analogBatchIndex==0)
             {
-                var initialPosition=new CC3DEncodedPosition(cxz.request.Trace.InitialXDac,cxz.request.Trace.InitialYDac,cxz.request.Trace.InitialZDac,null,null);
+                var initialPosition=new CC3DEncodedPosition(execution.request.Trace.InitialXDac,execution.request.Trace.InitialYDac,execution.request.Trace.InitialZDac,null,null);
                 // A missing CanReturnOrigin is treated as always allowing the return.
-                await MoveDarkPositionAsync(cxz.transport,initialPosition,cxz.request.Trace.RuntimeDeviceCorrectionGrid,cxz.request.CanReturnOrigin??(()=>true),cxz.audit,"continuous_initial_position",token,false,false).ConfigureAwait(false);
-                cxz.initialPositionConfirmed=true;
-                if(cxz.safetyFailures.HasFailures)throw cxz.safetyFailures.CreateException();
+                await MoveDarkPositionAsync(execution.transport,initialPosition,execution.request.Trace.RuntimeDeviceCorrectionGrid,execution.request.CanReturnOrigin??(()=>true),execution.audit,"continuous_initial_position",token,false,false).ConfigureAwait(false);
+                execution.initialPositionConfirmed=true;
+                if(execution.safetyFailures.HasFailures)throw execution.safetyFailures.CreateException();
             }
             if(splitPowers&&completedFirstRun)
-                cxz.framesWritten+=await WriteAsync(cxz.transport,CC3DListProtocol.SetIoGate(0,cxz.request.StopInput,cxz.request.IoGateFlags),token).ConfigureAwait(false);
-            cxz.polygonConfigurationAttempted=true;
+                execution.framesWritten+=await WriteAsync(execution.transport,CC3DListProtocol.SetIoGate(0,execution.request.StopInput,execution.request.IoGateFlags),token).ConfigureAwait(false);
+            execution.polygonConfigurationAttempted=true;
             // The polygon configuration owner is recorded under _activeGate before the delay
             // write, so a failed write still leaves it and the attempted flag set.
-            lock(cxz.executor._activeGate){cxz.executor._polygonConfigurationOwner=cxz.stop;}
-            cxz.framesWritten+=await ConfigurePolygonDelayAsync(cxz.transport,activePolygonDelay,token).ConfigureAwait(false);
+            lock(execution.executor._activeGate){execution.executor._polygonConfigurationOwner=execution.stop;}
+            execution.framesWritten+=await ConfigurePolygonDelayAsync(execution.transport,activePolygonDelay,token).ConfigureAwait(false);
             // The audit mode is 0 for a zero delay and 2 otherwise.
-            cxz.audit?.Write("polygon_delay_configured",new{microseconds=activePolygonDelay,mode=activePolygonDelay==0?0:2,physicalOutputVerified=false},null);
-            if(cxz.effectiveMode==CC3DExecutionMode.Mark)
+            execution.audit?.Write("polygon_delay_configured",new{microseconds=activePolygonDelay,mode=activePolygonDelay==0?0:2,physicalOutputVerified=false},null);
+            if(execution.effectiveMode==CC3DExecutionMode.Mark)
             {
-                cxz.framesWritten+=await WriteAsync(cxz.transport,Frame(CC3DOpcode.LaserSetFpk,W().U32(cxz.request.FirstPulseSuppressionMicroseconds).U32(0u)),token).ConfigureAwait(false);
-                cxz.audit?.Write("first_pulse_suppression_write_completed",new{microseconds=cxz.request.FirstPulseSuppressionMicroseconds,opcode="0xB3",evidence="USB_WRITE_API_COMPLETED",physicalOutputVerified=false},null);
-                if(fiberTimingFrame!=null)cxz.framesWritten+=await WriteAsync(cxz.transport,fiberTimingFrame,token).ConfigureAwait(false);
-                if(cxz.analog!=null)cxz.framesWritten+=await WriteAnalogPairAsync(cxz.transport,cxz.analog.Code(2,analogPower),cxz.analog.Code(3,analogPower),token).ConfigureAwait(false);
+                execution.framesWritten+=await WriteAsync(execution.transport,Frame(CC3DOpcode.LaserSetFpk,W().U32(execution.request.FirstPulseSuppressionMicroseconds).U32(0u)),token).ConfigureAwait(false);
+                execution.audit?.Write("first_pulse_suppression_write_completed",new{microseconds=execution.request.FirstPulseSuppressionMicroseconds,opcode="0xB3",evidence="USB_WRITE_API_COMPLETED",physicalOutputVerified=false},null);
+                if(fiberTimingFrame!=null)execution.framesWritten+=await WriteAsync(execution.transport,fiberTimingFrame,token).ConfigureAwait(false);
+                if(execution.analog!=null)execution.framesWritten+=await WriteAnalogPairAsync(execution.transport,execution.analog.Code(2,analogPower),execution.analog.Code(3,analogPower),token).ConfigureAwait(false);
                 // Bit 0 is never sent in the mode frame.
-                uint modeFlags=cxz.request.LaserModeFlags&~1u;
+                uint modeFlags=execution.request.LaserModeFlags&~1u;
                 // Pulse timing is needed only when the UV bit is set and bits 9–10 hold 1 or 2.
                 // For example, 0x400 gives (0x400>>9)&3 = 2.
                 bool pulseTiming=(modeFlags&UvModeBit)!=0u&&(modeFlags>>9&3u)is 1u or 2u;
@@ -59,70 +59,70 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                 {
                     // First throws if the trace has no opcode 8 statement. Bytes 2 to 9 of that
                     // frame are resent as the 0xB1 payload.
-                    byte[] timing=cxz.binaryStream!=null?cxz.binaryStream.FirstTimingFrame:executionTrace.Statements.First(s=>s.Opcode==8).CopyFrame();
-                    cxz.framesWritten+=await WriteAsync(cxz.transport,CC3DFrameCodec.EncodeRequest(0xB1,timing.AsSpan(2,8).ToArray()),token).ConfigureAwait(false);
+                    byte[] timing=execution.binaryStream!=null?execution.binaryStream.FirstTimingFrame:executionTrace.Statements.First(s=>s.Opcode==8).CopyFrame();
+                    execution.framesWritten+=await WriteAsync(execution.transport,CC3DFrameCodec.EncodeRequest(0xB1,timing.AsSpan(2,8).ToArray()),token).ConfigureAwait(false);
                 }
                 // The flags are sent least significant byte first. For example, 0x00000412 goes
                 // out as 12 04 00 00.
-                cxz.framesWritten+=await WriteAsync(cxz.transport,Frame(CC3DOpcode.LaserSetMode,W().U8((byte)modeFlags).U8((byte)(modeFlags>>8)).U8((byte)(modeFlags>>16)).U8((byte)(modeFlags>>24))),token).ConfigureAwait(false);
+                execution.framesWritten+=await WriteAsync(execution.transport,Frame(CC3DOpcode.LaserSetMode,W().U8((byte)modeFlags).U8((byte)(modeFlags>>8)).U8((byte)(modeFlags>>16)).U8((byte)(modeFlags>>24))),token).ConfigureAwait(false);
             }
             else
             {
-                bool builtinPointer=!cxz.forceDark&&cxz.request.UseBuiltinFiberRedLight;
-                if(builtinPointer)cxz.framesWritten+=await WriteAsync(cxz.transport,PreviewModeFrame(18u),token).ConfigureAwait(false);
+                bool builtinPointer=!execution.forceDark&&execution.request.UseBuiltinFiberRedLight;
+                if(builtinPointer)execution.framesWritten+=await WriteAsync(execution.transport,PreviewModeFrame(18u),token).ConfigureAwait(false);
                 // 0xEB gets 0 when forced dark or when the built-in pointer is used, and 1
                 // otherwise.
-                cxz.framesWritten+=await WriteAsync(cxz.transport,Frame((CC3DOpcode)0xEB,W().I16(cxz.forceDark||builtinPointer?(short)0:(short)1)),token).ConfigureAwait(false);
-                cxz.audit?.Write("preview_pointer_configured",new{builtinPointer,modeFlags=builtinPointer?"0x00000012":"0x00000000",mainLaser=false,externalGuide=!cxz.forceDark&&!builtinPointer,physicalOutputVerified=false},null);
+                execution.framesWritten+=await WriteAsync(execution.transport,Frame((CC3DOpcode)0xEB,W().I16(execution.forceDark||builtinPointer?(short)0:(short)1)),token).ConfigureAwait(false);
+                execution.audit?.Write("preview_pointer_configured",new{builtinPointer,modeFlags=builtinPointer?"0x00000012":"0x00000000",mainLaser=false,externalGuide=!execution.forceDark&&!builtinPointer,physicalOutputVerified=false},null);
             }
-            cxz.framesWritten+=await WriteAsync(cxz.transport,Frame(CC3DOpcode.GalvoScanEnable,W().U16(1)),token).ConfigureAwait(false);
-            cxz.audit?.Write("galvo_scan_enable_api_completed",null,null);
-            var status=await RequireCorrectionActiveAfterCommitAsync(cxz.transport,cxz.audit,token,true,false).ConfigureAwait(false);
+            execution.framesWritten+=await WriteAsync(execution.transport,Frame(CC3DOpcode.GalvoScanEnable,W().U16(1)),token).ConfigureAwait(false);
+            execution.audit?.Write("galvo_scan_enable_api_completed",null,null);
+            var status=await RequireCorrectionActiveAfterCommitAsync(execution.transport,execution.audit,token,true,false).ConfigureAwait(false);
             // The status check counts as two frames.
-            cxz.framesWritten+=2;
-            cxz.request.SummaryStatusObserved?.Invoke(status);
-            if(!cxz.firstStartPrepared&&cxz.request.BeforeFirstStartBarrierAsync!=null)
-                await cxz.request.BeforeFirstStartBarrierAsync(token).ConfigureAwait(false);
+            execution.framesWritten+=2;
+            execution.request.SummaryStatusObserved?.Invoke(status);
+            if(!execution.firstStartPrepared&&execution.request.BeforeFirstStartBarrierAsync!=null)
+                await execution.request.BeforeFirstStartBarrierAsync(token).ConfigureAwait(false);
             // The barrier awaits outside code, so cancellation and the lease are checked again
             // before starting.
             if(token.IsCancellationRequested)throw new CC3DHostPreStartCanceledException(token);
-            CC3DStartRecovery.ForLease(cxz.operationLease,cxz.request.DevicePath)?.EnsureConnectionCurrent();
-            EnsureCurrentOperationLease(cxz.operationLease,cxz.capability,token);
-            if(cxz.request.InputSafetyCheck!=null)
+            CC3DStartRecovery.ForLease(execution.operationLease,execution.request.DevicePath)?.EnsureConnectionCurrent();
+            EnsureCurrentOperationLease(execution.operationLease,execution.capability,token);
+            if(execution.request.InputSafetyCheck!=null)
             {
-                byte[] response=await ExchangeAsync(cxz.transport,Frame(CC3DOpcode.ReadIo,W().U16(0)),token).ConfigureAwait(false);
+                byte[] response=await ExchangeAsync(execution.transport,Frame(CC3DOpcode.ReadIo,W().U16(0)),token).ConfigureAwait(false);
                 var payload=CC3DFrameCodec.DecodeStandardResponse(CC3DOpcode.ReadIo,response,response.Length);
                 // Only the low 16 bits of the input word are checked. For example, 0x00010003
                 // becomes 0x0003.
                 if(response.Length!=6||payload.Length!=4)throw new CC3DProtocolException("CC3D input response must contain exactly one 32-bit input snapshot.");
-                cxz.CheckInputSafety((ushort)CC3DBigEndian.ReadUInt32(payload.Span),true,response);
-                cxz.framesWritten++;
+                execution.CheckInputSafety((ushort)CC3DBigEndian.ReadUInt32(payload.Span),true,response);
+                execution.framesWritten++;
             }
-            if(cxz.concurrentRotary)
+            if(execution.concurrentRotary)
             {
-                await RequireRotaryOutputCountAsync(cxz.transport,cxz.request.ConcurrentRotaryMotion.ExpectedInitialOutputPulseCount,cxz.audit,"rotary_pre_start_output_count",token).ConfigureAwait(false);
-                cxz.framesWritten+=2;
+                await RequireRotaryOutputCountAsync(execution.transport,execution.request.ConcurrentRotaryMotion.ExpectedInitialOutputPulseCount,execution.audit,"rotary_pre_start_output_count",token).ConfigureAwait(false);
+                execution.framesWritten+=2;
             }
             // Safety failures can be recorded during the steps above, so they are checked once
             // more as the last step.
-            if(cxz.safetyFailures.HasFailures)throw cxz.safetyFailures.CreateException();
+            if(execution.safetyFailures.HasFailures)throw execution.safetyFailures.CreateException();
             // After this, the first-start barrier is never invoked again for this scope.
-            cxz.firstStartPrepared=true;
+            execution.firstStartPrepared=true;
         }
         internal async Task<CC3DListRunResult> RunPolygonRunsAsync()
         {var frames=0L;var usb=0L;var written=0L;var submitted=0L;var copies=0L;var starts=0
-            ;long target=cxz.request.RepeatCopies??(cxz.request.ListMode==CC3DListMode.Loop?0:1);
+            ;long target=execution.request.RepeatCopies??(execution.request.ListMode==CC3DListMode.Loop?0:1);
             do
             {analogBatchIndex=0;
                 while(analogBatchIndex<settingRuns.Count)
-                {cxz.cancellationToken.ThrowIfCancellationRequested();
+                {execution.cancellationToken.ThrowIfCancellationRequested();
                     var run=settingRuns[analogBatchIndex];
                     // PrepareStartAsync writes the analog power codes and polygon delay from these
                     // fields, so they must be set before RunAsync.
                     analogPower=run.PowerPercent;
                     activePolygonDelay=run.Microseconds;
-                    var result=await cxz.listSession.RunAsync(run.Commands,PreviousEpoch(),
-                        cxz.cancellationToken).ConfigureAwait(false);
+                    var result=await execution.listSession.RunAsync(run.Commands,PreviousEpoch(),
+                        execution.cancellationToken).ConfigureAwait(false);
                     // An incomplete run throws, so the copy is not counted or reported.
                     if(!result.Completed)throw new InvalidDataException("A Polygon settings run did not complete.");
                     completedFirstRun=true;
@@ -134,48 +134,48 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
                     analogBatchIndex++;
                 }
                 copies++;
-                cxz.request.CopyCompleted?.Invoke(copies);
+                execution.request.CopyCompleted?.Invoke(copies);
             }while(target==0||copies<target);
             return new CC3DListRunResult(frames,written,submitted,starts,true){
                 UsbFramesWritten=usb,CompletedCopies=copies};
         }
         internal async Task<CC3DListRunResult> RunBinaryPolygonAsync()
-        {IAsyncEnumerable<CC3DListBinaryBlock> blocks=cxz.binaryStream!.ReadBlocks(cxz.cancellationToken);
+        {IAsyncEnumerable<CC3DListBinaryBlock> blocks=execution.binaryStream!.ReadBlocks(execution.cancellationToken);
             bool fullProducerChecked=false;int finalTimeout=0;
-            if(!cxz.request.StartDuringCompilation)
+            if(!execution.request.StartDuringCompilation)
             {
                 // Without start-during-compilation, all blocks are buffered and replayed. The
                 // record count is overflow-checked and capped at 500000 before anything is sent.
                 var all=new List<CC3DListBinaryBlock>();var records=0;
-                await foreach(var block in blocks.WithCancellation(cxz.cancellationToken).ConfigureAwait(false))
+                await foreach(var block in blocks.WithCancellation(execution.cancellationToken).ConfigureAwait(false))
                 {records=checked(records+block.RecordCount);if(records>500000)throw new InvalidDataException("Binary LIST exceeds the x86 completion-first job budget.");all.Add(block);}
-                finalTimeout=await cxz.FinalTimeoutMillisecondsAsync(cxz.cancellationToken).ConfigureAwait(false);fullProducerChecked=true;
-                blocks=CC3DPolygonBinaryRuns.ReplayValidated(all,cxz.cancellationToken);
+                finalTimeout=await execution.FinalTimeoutMillisecondsAsync(execution.cancellationToken).ConfigureAwait(false);fullProducerChecked=true;
+                blocks=CC3DPolygonBinaryRuns.ReplayValidated(all,execution.cancellationToken);
             }
-            await using var runs=new CC3DPolygonBinaryRuns(blocks,fiberTimingFrame!=null,cxz.cancellationToken);
+            await using var runs=new CC3DPolygonBinaryRuns(blocks,fiberTimingFrame!=null,execution.cancellationToken);
             long frames=0,usb=0,written=0,submitted=0;int starts=0;
             while(await runs.MoveNextRunAsync().ConfigureAwait(false))
             {activePolygonDelay=runs.Microseconds;
-                var one=await cxz.listSession.RunBlocksAsync(runs.ReadCurrentRun(),PreviousEpoch(),false,async token=>
+                var one=await execution.listSession.RunBlocksAsync(runs.ReadCurrentRun(),PreviousEpoch(),false,async token=>
                 {
                     // The current run must be read to its end before a completion timeout is given
                     // for it.
                     runs.RequireCurrentRunEof();
-                    if(runs.IsLastRun&&!fullProducerChecked){finalTimeout=await cxz.FinalTimeoutMillisecondsAsync(token).ConfigureAwait(false);fullProducerChecked=true;}
+                    if(runs.IsLastRun&&!fullProducerChecked){finalTimeout=await execution.FinalTimeoutMillisecondsAsync(token).ConfigureAwait(false);fullProducerChecked=true;}
                     // When the producer has not been fully checked yet, the timeout is the larger
                     // of the configured completion timeout and 1.5 times the estimated duration
                     // plus 30000 ms, capped at int.MaxValue and rounded up. For example, an
                     // estimate of 20000 ms with 40000 configured gives 60000.
-                    return fullProducerChecked?finalTimeout:(int)Math.Ceiling(Math.Min(int.MaxValue,Math.Max((double)cxz.request.CompletionTimeoutMilliseconds,cxz.binaryStream.EstimatedDurationMilliseconds*1.5+30000d)));
-                },cxz.cancellationToken).ConfigureAwait(false);
+                    return fullProducerChecked?finalTimeout:(int)Math.Ceiling(Math.Min(int.MaxValue,Math.Max((double)execution.request.CompletionTimeoutMilliseconds,execution.binaryStream.EstimatedDurationMilliseconds*1.5+30000d)));
+                },execution.cancellationToken).ConfigureAwait(false);
                 if(!one.Completed)throw new InvalidDataException("A Polygon binary run did not complete.");
                 completedFirstRun=true;
                 frames+=one.FramesWritten;usb+=one.UsbFramesWritten;written+=one.RecordsWritten;submitted+=one.RecordsSubmitted;starts+=one.StartRequests;analogBatchIndex++;}
             // If no run was marked last, for example when there were no runs, the final check is
             // still awaited and its value is discarded.
-            if(!fullProducerChecked)_=await cxz.FinalTimeoutMillisecondsAsync(cxz.cancellationToken).ConfigureAwait(false);
+            if(!fullProducerChecked)_=await execution.FinalTimeoutMillisecondsAsync(execution.cancellationToken).ConfigureAwait(false);
             // The binary path always reports exactly one copy.
-            cxz.request.CopyCompleted?.Invoke(1);return new CC3DListRunResult(frames,written,submitted,starts,true){UsbFramesWritten=usb,CompletedCopies=1};
+            execution.request.CopyCompleted?.Invoke(1);return new CC3DListRunResult(frames,written,submitted,starts,true){UsbFramesWritten=usb,CompletedCopies=1};
         }
     }
     private sealed class ExecutionRecoveryGuard
@@ -194,8 +194,8 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         public PolygonRunScope scope;
         internal void EnsureOperationCurrent()
         {
-            scope.cxz.executor.EnsureRecoveryNotStopped(scope.cxz.stop,token);
-            EnsureCurrentOperationLease(scope.cxz.operationLease,scope.cxz.capability,token);
+            scope.execution.executor.EnsureRecoveryNotStopped(scope.execution.stop,token);
+            EnsureCurrentOperationLease(scope.execution.operationLease,scope.execution.capability,token);
         }
         /// <summary>
         /// This returns true or throws. It never returns false.

@@ -273,19 +273,19 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         /// </summary>
         internal CC3DListSessionOptions PreviousEpoch() => new()
         {
-            Mode = cxz.request.ListMode ?? (cxz.effectiveMode == CC3DExecutionMode.Mark
+            Mode = execution.request.ListMode ?? (execution.effectiveMode == CC3DExecutionMode.Mark
                 ? CC3DListMode.Automatic : CC3DListMode.Single),
             StartSegment = executionTrace.StartListNumber,
-            RequireUninterruptedExecution = cxz.effectiveMode == CC3DExecutionMode.Mark && fiberTimingFrame is not null,
+            RequireUninterruptedExecution = execution.effectiveMode == CC3DExecutionMode.Mark && fiberTimingFrame is not null,
             DiscardOwnedQueue = true,
-            PollIntervalMilliseconds = cxz.request.PollIntervalMilliseconds,
-            CompletionTimeoutMilliseconds = cxz.request.CompletionTimeoutMilliseconds,
-            TriggerTimeoutMilliseconds = cxz.request.TriggerTimeoutMilliseconds,
-            WaitForTrigger = !completedFirstRun && (cxz.request.WaitForTrigger || cxz.request.StartInput != 0),
+            PollIntervalMilliseconds = execution.request.PollIntervalMilliseconds,
+            CompletionTimeoutMilliseconds = execution.request.CompletionTimeoutMilliseconds,
+            TriggerTimeoutMilliseconds = execution.request.TriggerTimeoutMilliseconds,
+            WaitForTrigger = !completedFirstRun && (execution.request.WaitForTrigger || execution.request.StartInput != 0),
             RequireValidCorrection = true,
-            ReadOnlyObserverAsync = cxz.request.ReadOnlyObserverAsync,
-            InputSafetyCheck = cxz.request.InputSafetyCheck is null ? null : bits => cxz.cxp(bits, false, null),
-            Progress = progress => cxz.request.SummaryStatusObserved?.Invoke(progress.Status),
+            ReadOnlyObserverAsync = execution.request.ReadOnlyObserverAsync,
+            InputSafetyCheck = execution.request.InputSafetyCheck is null ? null : bits => execution.CheckInputSafety(bits, false, null),
+            Progress = progress => execution.request.SummaryStatusObserved?.Invoke(progress.Status),
             BeforeFirstStart = PrepareStartAsync,
         };
     }

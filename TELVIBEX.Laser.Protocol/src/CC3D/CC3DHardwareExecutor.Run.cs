@@ -453,7 +453,7 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         {
             var polygon = new PolygonRunScope
             {
-                cxz = scope,
+                execution = scope,
                 executionTrace = executionTrace,
                 calibrationFocus = calibrationFocus,
                 fiberTimingFrame = fiberTimingFrame,
@@ -469,9 +469,9 @@ internal sealed partial class CC3DHardwareExecutor : IDisposable
         IReadOnlyList<CC3DAnalogPowerBatch> batches = scope.analog is null || scope.binaryStream is not null
             ? [new CC3DAnalogPowerBatch(0, records)]
             : CC3DAnalogPowerPlanner.Build(records, executionTrace.Statements);
-        var list = new mi
+        var list = new ListRunScope
         {
-            cxz = scope,
+            execution = scope,
             executionTrace = executionTrace,
             calibrationFocus = calibrationFocus,
             fiberTimingFrame = fiberTimingFrame,
