@@ -46,9 +46,9 @@ internal sealed class CC3DMarkingAuditTransport : ICC3DUsbTransport, IDisposable
         });
         try
         {
-            bool flag = await _inner.OpenAsync(devicePath, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            _audit.Write("transport_open_result", new { opened = flag });
-            return flag;
+            bool opened = await _inner.OpenAsync(devicePath, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            _audit.Write("transport_open_result", new { opened = opened });
+            return opened;
         }
         catch (Exception exception)
         {
@@ -97,24 +97,24 @@ internal sealed class CC3DMarkingAuditTransport : ICC3DUsbTransport, IDisposable
                 throw new NotSupportedException("The CC3D executor requires EP6-prequeued transactions.");
             }
 
-            int num = await prequeued.ExchangeEp2Ep6Async(request, response, timeoutMilliseconds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            int received = await prequeued.ExchangeEp2Ep6Async(request, response, timeoutMilliseconds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             _audit.Write("exchange_result", new
             {
                 transaction = transaction,
-                received = num
+                received = received
             });
             // A reply frame is logged only when the count lies within the buffer. A negative or
             // oversized count is recorded only as the result.
-            if (num >= 0 && num <= response.Length)
+            if (received >= 0 && received <= response.Length)
             {
-                _audit.Frame("exchange_response", response.AsSpan(0, num).ToArray(), transaction);
+                _audit.Frame("exchange_response", response.AsSpan(0, received).ToArray(), transaction);
             }
-            if (num > 0)
+            if (received > 0)
             {
                 await SamplePositionAsync(request, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
 
-            return num;
+            return received;
         }
         catch (Exception exception)
         {
@@ -129,22 +129,22 @@ internal sealed class CC3DMarkingAuditTransport : ICC3DUsbTransport, IDisposable
         _audit.Frame("transaction_requested", request, transaction);
         try
         {
-            int num = await _inner.TransactEp6FirstAsync(request, responseBuffer, offset, count, timeoutMilliseconds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            int received = await _inner.TransactEp6FirstAsync(request, responseBuffer, offset, count, timeoutMilliseconds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             _audit.Write("transaction_result", new
             {
                 transaction = transaction,
-                received = num
+                received = received
             });
-            if (num >= 0 && num <= count)
+            if (received >= 0 && received <= count)
             {
-                _audit.Frame("transaction_response", responseBuffer.AsSpan(offset, num).ToArray(), transaction);
+                _audit.Frame("transaction_response", responseBuffer.AsSpan(offset, received).ToArray(), transaction);
             }
-            if (num > 0)
+            if (received > 0)
             {
                 await SamplePositionAsync(request, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
 
-            return num;
+            return received;
         }
         catch (Exception exception)
         {
@@ -201,14 +201,14 @@ internal sealed class CC3DMarkingAuditTransport : ICC3DUsbTransport, IDisposable
         });
         try
         {
-            int num = await _inner.ReadEp6Async(buffer, offset, count, timeoutMilliseconds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            _audit.Write("ep6_read_result", new { received = num });
-            if (num >= 0 && num <= count)
+            int received = await _inner.ReadEp6Async(buffer, offset, count, timeoutMilliseconds, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            _audit.Write("ep6_read_result", new { received = received });
+            if (received >= 0 && received <= count)
             {
-                _audit.Frame("ep6_read_response", buffer.AsSpan(offset, num).ToArray());
+                _audit.Frame("ep6_read_response", buffer.AsSpan(offset, received).ToArray());
             }
 
-            return num;
+            return received;
         }
         catch (Exception exception)
         {
@@ -331,54 +331,54 @@ internal sealed class CC3DMotionWriteAudit : IDisposable
         RequireMotionFrame(frame);
         _completed.Write(frame);
         _count++;
-        short num = BinaryPrimitives.ReadInt16BigEndian(frame.Slice(2, 2));
-        short num2 = BinaryPrimitives.ReadInt16BigEndian(frame.Slice(4, 2));
-        short num3 = BinaryPrimitives.ReadInt16BigEndian(frame.Slice(6, 2));
+        short x = BinaryPrimitives.ReadInt16BigEndian(frame.Slice(2, 2));
+        short y = BinaryPrimitives.ReadInt16BigEndian(frame.Slice(4, 2));
+        short z = BinaryPrimitives.ReadInt16BigEndian(frame.Slice(6, 2));
         // The first motion frame has no predecessor, so it adds no crossings or deltas.
         if (_previous.HasValue)
         {
-            (short, short, short) value = _previous.GetValueOrDefault();
+            (short, short, short) previous = _previous.GetValueOrDefault();
             // Deltas are computed as int so they cannot overflow. For example, going from 32767 to
             // -32768 gives -65535, which also counts as beyond the signed 16-bit range.
-            int num4 = num - value.Item1;
-            int num5 = num2 - value.Item2;
-            int num6 = num3 - value.Item3;
-            bool flag = CrossesZero(value.Item1, num);
-            bool flag2 = CrossesZero(value.Item2, num2);
-            bool flag3 = CrossesZero(value.Item3, num3);
-            if (flag)
+            int dx = x - previous.Item1;
+            int dy = y - previous.Item2;
+            int dz = z - previous.Item3;
+            bool crossesX = CrossesZero(previous.Item1, x);
+            bool crossesY = CrossesZero(previous.Item2, y);
+            bool crossesZ = CrossesZero(previous.Item3, z);
+            if (crossesX)
             {
                 _xCrossings++;
             }
 
-            if (flag2)
+            if (crossesY)
             {
                 _yCrossings++;
             }
 
-            if (flag3)
+            if (crossesZ)
             {
                 _zCrossings++;
             }
 
             // A segment that crosses zero on several axes adds one to each axis count but only one
             // to the segment count.
-            if (flag || flag2 || flag3)
+            if (crossesX || crossesY || crossesZ)
             {
                 _crossingSegments++;
             }
 
-            _maxDx = Math.Max(_maxDx, Math.Abs(num4));
-            _maxDy = Math.Max(_maxDy, Math.Abs(num5));
-            _maxDz = Math.Max(_maxDz, Math.Abs(num6));
-            if (num4 < -32768 || num4 > 32767 || num5 < -32768 || num5 > 32767 || num6 < -32768 || num6 > 32767)
+            _maxDx = Math.Max(_maxDx, Math.Abs(dx));
+            _maxDy = Math.Max(_maxDy, Math.Abs(dy));
+            _maxDz = Math.Max(_maxDz, Math.Abs(dz));
+            if (dx < -32768 || dx > 32767 || dy < -32768 || dy > 32767 || dz < -32768 || dz > 32767)
             {
                 _largeDeltaCount++;
             }
 
             // At most 64 examples are kept. motionIndex is 1-based, because _count already
             // includes the current frame.
-            if ((flag || flag2 || flag3) && _crossingExamples.Count < 64)
+            if ((crossesX || crossesY || crossesZ) && _crossingExamples.Count < 64)
             {
                 _crossingExamples.Add(new
                 {
@@ -386,27 +386,27 @@ internal sealed class CC3DMotionWriteAudit : IDisposable
                     opcode = $"0x{frame[0]:X2}",
                     from = new
                     {
-                        x = value.Item1,
-                        y = value.Item2,
-                        z = value.Item3
+                        x = previous.Item1,
+                        y = previous.Item2,
+                        z = previous.Item3
                     },
                     to = new
                     {
-                        x = num,
-                        y = num2,
-                        z = num3
+                        x = x,
+                        y = y,
+                        z = z
                     },
                     delta = new
                     {
-                        x = num4,
-                        y = num5,
-                        z = num6
+                        x = dx,
+                        y = dy,
+                        z = dz
                     },
                     wireWords = new
                     {
-                        x = $"{(ushort)num:X4}",
-                        y = $"{(ushort)num2:X4}",
-                        z = $"{(ushort)num3:X4}"
+                        x = $"{(ushort)x:X4}",
+                        y = $"{(ushort)y:X4}",
+                        z = $"{(ushort)z:X4}"
                     },
                     steps = BinaryPrimitives.ReadInt32BigEndian(frame.Slice(8, 4)),
                     frame = Convert.ToHexString(frame)
@@ -414,7 +414,7 @@ internal sealed class CC3DMotionWriteAudit : IDisposable
             }
         }
 
-        _previous = (num, num2, num3);
+        _previous = (x, y, z);
     }
 
     internal void Invalidate()
@@ -426,7 +426,7 @@ internal sealed class CC3DMotionWriteAudit : IDisposable
     {
         // The snapshot reports a match only if a compilation is bound, no invalidation occurred,
         // and both the counts and the hashes agree.
-        string text = _completed.CurrentHash();
+        string completedHash = _completed.CurrentHash();
         return new
         {
             contract = "CC3D_SIGNED_I16_BIG_ENDIAN_3C_3E_40_42",
@@ -434,8 +434,8 @@ internal sealed class CC3DMotionWriteAudit : IDisposable
             compiledMotionCount = _compiledCount,
             completedWriteMotionCount = _count,
             compiledMotionSha256 = _compiledHash,
-            completedWriteMotionSha256 = text,
-            matchesCompiledMotion = (_hasCompilation && !_invalid && _count == _compiledCount && text == _compiledHash),
+            completedWriteMotionSha256 = completedHash,
+            matchesCompiledMotion = (_hasCompilation && !_invalid && _count == _compiledCount && completedHash == _compiledHash),
             invalidFrameObserved = _invalid,
             crossZero = new
             {
