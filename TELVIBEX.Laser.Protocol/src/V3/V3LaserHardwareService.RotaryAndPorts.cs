@@ -405,11 +405,11 @@ namespace TELVIBEX.Laser.Protocol.V3
             if (!HasRealTransport) return null;
             try
             {
-                if (!_TryReadReg(0x6B, out uint identity))
+                if (!TryReadRegister(0x6B, out uint identity))
                     return null;
                 if (identity == 0xB2000001u)
                 {
-                    if (!_TryReadReg(0x80, out uint deviceStatus))
+                    if (!TryReadRegister(0x80, out uint deviceStatus))
                         return null;
                     // Bit 31 is the valid flag and the low 12 bits are the model code. Example:
                     // 0x80000123 is valid with code 291.
@@ -419,9 +419,9 @@ namespace TELVIBEX.Laser.Protocol.V3
                     // The serial is read only when the status is valid and all three registers
                     // answer. Otherwise it stays empty. An invalid status stores code -1.
                     if (valid
-                        && _TryReadReg(0x81, out uint r81)
-                        && _TryReadReg(0x82, out uint r82)
-                        && _TryReadReg(0x83, out uint r83))
+                        && TryReadRegister(0x81, out uint r81)
+                        && TryReadRegister(0x82, out uint r82)
+                        && TryReadRegister(0x83, out uint r83))
                     {
                         serialNumber = DecodeSnAscii(r81, r82, r83);
                     }
@@ -464,7 +464,7 @@ namespace TELVIBEX.Laser.Protocol.V3
         /// Reads a register over EP2 and waits for the EP4 reader callback to
         /// refresh <see cref="_lastRegValue"/>. Returns false on write failure or timeout.
         /// </summary>
-        private bool _TryReadReg(byte addr, out uint val)
+        private bool TryReadRegister(byte addr, out uint val)
         {
             // On failure, val stays 0.
             val = 0;

@@ -121,7 +121,7 @@ internal sealed partial class V3SessionExecutor
             SendRegWrite(20, laserType, ct);
             // Q is written only for laser types that use it, and the verify call below is given
             // the same flag.
-            if (_QPulseApplies(laserType))
+            if (QPulseApplies(laserType))
                 SendRegWrite(18, q, ct);
         }
 
@@ -134,7 +134,7 @@ internal sealed partial class V3SessionExecutor
 
         // The core registers are checked first. On failure the function returns before the fiber
         // profile and latch are read back.
-        if (!VerifyConfigRegs(pwm, laserType, q, _QPulseApplies(laserType), flags, ct))
+        if (!VerifyConfigRegs(pwm, laserType, q, QPulseApplies(laserType), flags, ct))
         {
             if (fiberActive)
             {
@@ -296,7 +296,7 @@ internal sealed partial class V3SessionExecutor
         if (fiberConfiguration is null || !fiberConfiguration.Applies)
         {
             SendRegWrite(16, nextPwm, ct);
-            if (_QPulseApplies(laserType))
+            if (QPulseApplies(laserType))
                 SendRegWrite(18, nextQ, ct);
             WaitForLaserParameterSettle(
                 previousPwm,

@@ -666,7 +666,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             }
         }
 
-        private static bool _QPulseApplies(byte laserType)
+        private static bool QPulseApplies(byte laserType)
         {
             return laserType switch
             {
@@ -689,10 +689,10 @@ namespace TELVIBEX.Laser.Protocol.V3
             // With no known previous values, a settle is always required.
             if (!previousKnown)
                 return true;
-            // Q is compared only for laser types where _QPulseApplies is true; for other types
+            // Q is compared only for laser types where QPulseApplies is true; for other types
             // only a PWM change triggers a settle.
             return previousPwm != nextPwm ||
-                   (_QPulseApplies(laserType) && previousQ != nextQ);
+                   (QPulseApplies(laserType) && previousQ != nextQ);
         }
 
         private void WaitForLaserParameterSettle(
