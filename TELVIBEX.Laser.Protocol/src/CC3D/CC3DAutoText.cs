@@ -255,7 +255,7 @@ internal sealed class CC3DAutoTextResource
         uint segment = (uint)((12 + slot) * 10000);
         foreach (CC3DAutoTextGlyph g in _glyphs)
         {
-            if (g.Pointer < segment || g.Pointer >= (uint)segment + _font.Length)
+            if (g.Pointer < segment || g.Pointer >= segment + _font.Length)
                 throw new ArgumentException("Glyph pointer leaves the selected font segment.");
             int low = (int)(g.Pointer - segment);
             while (low < _font.Length && _font[low][0] != 0x12) low++;

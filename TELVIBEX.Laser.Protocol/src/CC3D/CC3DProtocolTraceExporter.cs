@@ -1484,7 +1484,7 @@ public static partial class CC3DProtocolTraceExporter
                 // grid.
                 for (var x = minX; x <= maxX; x++) for (var y = minY; y <= maxY; y++) for (var z = minZ; z <= maxZ; z++)
                 {
-                    var mapped = _options.DeviceCorrectionGrid.Apply3D((short)x, (short)y, (short)z);
+                    var mapped = _options.DeviceCorrectionGrid.Apply3D(x, y, z);
                     if (!WithinOutputUnit(mapped.Item1, mapped.Item2, mapped.Item3, originOutput)) return false;
                 }
             }

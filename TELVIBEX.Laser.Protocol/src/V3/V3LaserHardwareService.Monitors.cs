@@ -720,7 +720,7 @@ public sealed partial class V3LaserHardwareService : ILaserHardwareService, ISyn
             if (_laserType is 2 or 4)
             {
                 if (g.ContinuousWave == true)
-                    cycles = (uint)(period > 0 ? period - 1 : 0);
+                    cycles = period > 0 ? period - 1 : 0;
                 else
                 {
                     cycles = (uint)Math.Round(Math.Max(0.0, g.PulseWidthUs ?? 0.0) * 48);

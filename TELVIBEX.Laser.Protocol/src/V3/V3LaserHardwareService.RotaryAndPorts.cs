@@ -293,7 +293,7 @@ namespace TELVIBEX.Laser.Protocol.V3
 
             // Bit 31 carries the direction and the low 23 bits carry the pulse count. Example:
             // dir=true with 1000 pulses gives 0x800003E8.
-            uint val = (uint)(dir ? 0x80000000u : 0u) | (pulses & 0x7FFFFFu);
+            uint val = (dir ? 0x80000000u : 0u) | (pulses & 0x7FFFFFu);
             try
             {
                 var frame = _proto.EncodeRegWrite(0x41, val);
@@ -388,8 +388,7 @@ namespace TELVIBEX.Laser.Protocol.V3
         {
             // An index outside 0..7 reads as false, and so does an invalid GPIO state.
             if (bit < 0 || bit > 7) return false;
-            bool cached = IsGpioInputStateValid && (_lastValidGpioInput & (1 << bit)) != 0;
-            return cached;
+            return IsGpioInputStateValid && (_lastValidGpioInput & (1 << bit)) != 0;
         }
 
         public ushort ReadDigitalInputState()

@@ -16,7 +16,7 @@ namespace TELVIBEX.Laser.Protocol.V3
     /// </summary>
     internal static class V3TrackConverter
     {
-        private const int MaxHold = 65535; // ushort.MaxValue
+        private const int MaxHold = ushort.MaxValue;
         internal const double MinJumpDelayDistanceMm = 0.02;
         internal const double MaxJumpDelayUs = 30_000.0;
 
@@ -207,8 +207,7 @@ namespace TELVIBEX.Laser.Protocol.V3
                 // Same split-tile count as AddPointWithSplit.
                 long totalCycles = Math.Max(1L,
                     (long)TELVIBEX.Core.Laser.Usb.ILaserProtocol.MsToCycles(track.DelayMs));
-                long virtualPoints = (totalCycles + MaxHold - 1L) / MaxHold;
-                return virtualPoints;
+                return (totalCycles + MaxHold - 1L) / MaxHold;
             }
 
             var pts = track.Points;
