@@ -533,7 +533,7 @@ namespace TELVIBEX.Laser.Protocol.V3
             // then held to 240..1048575 (the 20-bit maximum), so out-of-range speeds saturate.
             if (pulsesPerSec < 1e-6) pulsesPerSec = 1e-6;
             double hp = RotaryHalfClk / pulsesPerSec;
-            return (uint)Math.Clamp(Math.Round(hp), 240.0, 1048575.0);
+            return (uint)Math.Clamp(Math.Round(hp), RotaryHalfPeriodMin, RotaryHalfPeriodMax);
         }
 
         /// <summary>
