@@ -149,70 +149,66 @@ internal sealed partial class OrzxImporter
 
         // The layout is an int32 path count (1..512), then for each path an int32 point count
         // (1..20000) followed by that many float32 X/Y pairs.
-        int num = BitConverter.ToInt32(this._data, payloadStart);
-        bool flag = num <= 0 || num > 512;
-        if (flag)
+        int pathCount = BitConverter.ToInt32(this._data, payloadStart);
+        if (pathCount <= 0 || pathCount > 512)
         {
             return false;
         }
 
-        int num2 = payloadStart + 4;
-        for (int i = 0; i < num; i++)
+        int offset = payloadStart + 4;
+        for (int i = 0; i < pathCount; i++)
         {
-            bool flag2 = num2 + 4 > this._data.Length;
-            if (flag2)
+            if (offset + 4 > this._data.Length)
             {
                 return false;
             }
 
-            int num3 = BitConverter.ToInt32(this._data, num2);
-            num2 += 4;
+            int pointCount = BitConverter.ToInt32(this._data, offset);
+            offset += 4;
             // The largest allowed count needs 20000 * 8 = 160000 bytes, so this product cannot
             // overflow.
-            bool flag3 = num3 <= 0 || num3 > 20000 || num2 + num3 * 8 > this._data.Length;
-            if (flag3)
+            if (pointCount <= 0 || pointCount > 20000 || offset + pointCount * 8 > this._data.Length)
             {
                 return false;
             }
 
-            List<Pnt2d> list = new List<Pnt2d>(num3);
-            for (int j = 0; j < num3; j++)
+            List<Pnt2d> points = new List<Pnt2d>(pointCount);
+            for (int j = 0; j < pointCount; j++)
             {
-                Pnt2d pnt2d = new Pnt2d((double)BitConverter.ToSingle(this._data, num2), (double)BitConverter.ToSingle(this._data, num2 + 4));
-                bool flag4 = !this.IsFinitePoint(pnt2d);
-                if (flag4)
+                Pnt2d point = new Pnt2d((double)BitConverter.ToSingle(this._data, offset), (double)BitConverter.ToSingle(this._data, offset + 4));
+                if (!this.IsFinitePoint(point))
                 {
                     return false;
                 }
 
-                list.Add(pnt2d);
-                num2 += 8;
+                points.Add(point);
+                offset += 8;
             }
 
-            this.AddPath(paths, list);
+            this.AddPath(paths, points);
         }
 
-        endOffset = num2;
+        endOffset = offset;
         return true;
     }
     private bool IsZeroSized(List<CurvePath> paths)
     {
-        List<Pnt2d> list = paths.SelectMany<CurvePath, CurveSegment>((Func<CurvePath, IEnumerable<CurveSegment>>)(path => path.Segments)).SelectMany<CurveSegment, Pnt2d>((Func<CurveSegment, IEnumerable<Pnt2d>>)
+        List<Pnt2d> points = paths.SelectMany<CurvePath, CurveSegment>((Func<CurvePath, IEnumerable<CurveSegment>>)(path => path.Segments)).SelectMany<CurveSegment, Pnt2d>((Func<CurveSegment, IEnumerable<Pnt2d>>)
        (segment => new Pnt2d[2] { segment.StartPoint, segment.EndPoint })
        ).ToList<Pnt2d>();
 
-        if (list.Count == 0)
+        if (points.Count == 0)
         {
             return true;
         }
 
-        double num = list.Min<Pnt2d>((Func<Pnt2d, double>)(p => p.X));
-        double num2 = list.Min<Pnt2d>((Func<Pnt2d, double>)(p => p.Y));
-        double num3 = list.Max<Pnt2d>((Func<Pnt2d, double>)(p => p.X));
-        double num4 = list.Max<Pnt2d>((Func<Pnt2d, double>)(p => p.Y));
+        double minX = points.Min<Pnt2d>((Func<Pnt2d, double>)(p => p.X));
+        double minY = points.Min<Pnt2d>((Func<Pnt2d, double>)(p => p.Y));
+        double maxX = points.Max<Pnt2d>((Func<Pnt2d, double>)(p => p.X));
+        double maxY = points.Max<Pnt2d>((Func<Pnt2d, double>)(p => p.Y));
         // A shape counts as zero-sized only when both its width and height are under 0.001. A flat
         // horizontal line is not zero-sized.
-        return Math.Abs(num3 - num) < 0.001 && Math.Abs(num4 - num2) < 0.001;
+        return Math.Abs(maxX - minX) < 0.001 && Math.Abs(maxY - minY) < 0.001;
     }
     private bool IsFinitePoint(Pnt2d point)
     {
@@ -227,10 +223,9 @@ internal sealed partial class OrzxImporter
         {
             // Bytes that are not the marker are skipped one at a time, so junk between records is
             // stepped over.
-            if (this._data[offset] != 44)
+            if (this._data[offset] != RecordMarker)
             {
-                int num = offset;
-                offset = num + 1;
+                offset++;
             }
             else
             {
@@ -240,7 +235,6 @@ internal sealed partial class OrzxImporter
                 // The header is yielded before the payload length is worked out, so the caller
                 // sees it even if the length is wrong.
                 yield return new OrzxImporter.OrzxRecordHeader(offset, BitConverter.ToUInt32(this._data, offset + 1), type, offset + 9);
-                int num = offset;
                 int payloadLength;
                 // These lengths include the 9-byte header. For example, Int32 is 9 + 4 = 13, Point
                 // is 9 + two floats = 17, and Guid is 9 + 16 = 25.
@@ -266,7 +260,7 @@ internal sealed partial class OrzxImporter
                         break;
                 }
 
-                offset = num + payloadLength;
+                offset += payloadLength;
             }
         }
     }
@@ -331,7 +325,7 @@ internal sealed partial class OrzxImporter
     {
         for (int i = start; i + 9 <= end; i++)
         {
-            if (_data[i] != (byte)0x2C) // ','
+            if (_data[i] != RecordMarker) // ','
             {
                 continue;
             }
