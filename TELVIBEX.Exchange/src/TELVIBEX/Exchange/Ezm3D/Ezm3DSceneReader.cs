@@ -35,7 +35,7 @@ internal static class Ezm3DSceneReader
     }
     private sealed class Cursor(Context c, int start, int end)
     {
-        internal readonly Context C = c; private readonly int _start = start, _end = end;
+        internal readonly Context Context = c; private readonly int _start = start, _end = end;
         internal int Position { get; private set; } = start;
         internal int Remaining => _end - Position;
         internal EzmReadException Error(string m) => new(Position, m);
@@ -44,36 +44,36 @@ internal static class Ezm3DSceneReader
         /// Takes a long so callers can pass n * 8L without overflow. Each call also counts toward
         /// cancellation and progress.
         /// </summary>
-        internal void Require(long n) { C.Check(Position); if (n < 0 || n > Remaining) { Fail($"truncated record (need {n}, remaining {Remaining})"); } }
+        internal void Require(long n) { Context.Check(Position); if (n < 0 || n > Remaining) { Fail($"truncated record (need {n}, remaining {Remaining})"); } }
         /// <summary>
         /// Bounds are checked against this cursor's window, not the whole file. The long addition
         /// keeps p + n from overflowing.
         /// </summary>
-        internal EzmBlob Slice(int p, int n) { if (p < _start || n < 0 || p + (long)n > _end) { Fail("invalid slice"); } return new EzmBlob(C.Data, p, n); }
+        internal EzmBlob Slice(int p, int n) { if (p < _start || n < 0 || p + (long)n > _end) { Fail("invalid slice"); } return new EzmBlob(Context.Data, p, n); }
         internal EzmBlob Blob(int n) { Require(n); int p = Position; Position += n; return Slice(p, n); }
         /// <summary>
         /// A nested blob must lie inside this window. The new cursor is bounded to the blob, so it
         /// cannot read past it.
         /// </summary>
-        internal Cursor Sub(EzmBlob b) { if (b.Offset < _start || b.Offset + (long)b.Length > _end) { Fail("invalid nested record"); } return new Cursor(C, b.Offset, b.Offset + b.Length); }
+        internal Cursor Sub(EzmBlob b) { if (b.Offset < _start || b.Offset + (long)b.Length > _end) { Fail("invalid nested record"); } return new Cursor(Context, b.Offset, b.Offset + b.Length); }
         internal byte Byte() => Blob(1).Span[0];
         internal ushort U16() => BinaryPrimitives.ReadUInt16LittleEndian(Blob(2).Span);
         internal uint U32() => BinaryPrimitives.ReadUInt32LittleEndian(Blob(4).Span);
         internal ulong U64() => BinaryPrimitives.ReadUInt64LittleEndian(Blob(8).Span);
-        internal ushort Peek16() { Require(2); return BinaryPrimitives.ReadUInt16LittleEndian(C.Data.AsSpan(Position, 2)); }
-        internal double D() { double v = BinaryPrimitives.ReadDoubleLittleEndian(Blob(8).Span); if (!double.IsFinite(v)) { Fail("non-finite numeric field"); } return v; }
+        internal ushort Peek16() { Require(2); return BinaryPrimitives.ReadUInt16LittleEndian(Context.Data.AsSpan(Position, 2)); }
+        internal double FiniteDouble() { double v = BinaryPrimitives.ReadDoubleLittleEndian(Blob(8).Span); if (!double.IsFinite(v)) { Fail("non-finite numeric field"); } return v; }
         /// <summary>
         /// The full byte length is checked before allocating, so a huge count fails before any
         /// memory is taken. Each element also rejects NaN and infinities.
         /// </summary>
-        internal IReadOnlyList<double> Doubles(int n) { Require(n * 8L); var a = new double[n]; for (int i=0;i<n;i++) { a[i]=D(); } return Freeze(a); }
-        internal void FiniteDoubles(int n) { Require(n * 8L); for (int i=0;i<n;i++) { D(); } }
+        internal IReadOnlyList<double> Doubles(int n) { Require(n * 8L); var a = new double[n]; for (int i=0;i<n;i++) { a[i]=FiniteDouble(); } return Freeze(a); }
+        internal void FiniteDoubles(int n) { Require(n * 8L); for (int i=0;i<n;i++) { FiniteDouble(); } }
         internal IReadOnlyList<uint> UInts(int n) { Require(n * 4L); var a = new uint[n]; for (int i=0;i<n;i++) { a[i]=U32(); } return Freeze(a); }
         /// <summary>
         /// The count is capped by the remaining record budget, and every element is then charged as
         /// a record.
         /// </summary>
-        internal IReadOnlyList<uint> UIntArray() { int n = Count(C.Limits.Records - C.Records, "integer array"); C.AddRecords(n, Position); return UInts(n); }
+        internal IReadOnlyList<uint> UIntArray() { int n = Count(Context.Limits.Records - Context.Records, "integer array"); Context.AddRecords(n, Position); return UInts(n); }
         /// <summary>
         /// A negative max rejects every count, even zero.
         /// </summary>
@@ -88,7 +88,7 @@ internal static class Ezm3DSceneReader
         /// read 10 bytes. The UTF-16 decoder throws on invalid bytes, and that is reported at the
         /// start of the text. Latin-1 maps every byte and cannot fail.
         /// </summary>
-        private string Text(uint n, bool unicode) { if (n > C.Limits.StringCharacters) { Fail("string character budget exceeded"); } var b = Blob(checked((int)n) * (unicode?2:1)); try { return unicode ? new UnicodeEncoding(false,false,true).GetString(b.Span) : Encoding.Latin1.GetString(b.Span); } catch (DecoderFallbackException) { throw new EzmReadException(b.Offset, "invalid UTF-16 text"); } }
+        private string Text(uint n, bool unicode) { if (n > Context.Limits.StringCharacters) { Fail("string character budget exceeded"); } var b = Blob(checked((int)n) * (unicode?2:1)); try { return unicode ? new UnicodeEncoding(false,false,true).GetString(b.Span) : Encoding.Latin1.GetString(b.Span); } catch (DecoderFallbackException) { throw new EzmReadException(b.Offset, "invalid UTF-16 text"); } }
         /// <summary>
         /// Layout: opening marker 65278, then repeated (tag u16, length u32, payload) until tag
         /// 65244. Each entry costs one record. A repeated tag is rejected, and a map with no
@@ -106,7 +106,7 @@ internal static class Ezm3DSceneReader
                     break;
                 }
 
-                C.Record(Position);
+                Context.Record(Position);
                 uint n = U32();
                 // The length is checked against the window before the checked cast, so an
                 // oversized length fails as truncation.
@@ -204,8 +204,8 @@ internal static class Ezm3DSceneReader
         // Field 9 ends the header. Each other field id may appear once and has a fixed size; an
         // unknown id aborts the read.
         while (true) { ushort f = r.U16(); if (f == 9) { break; } if (!saw.Add(f)) { r.Fail("duplicate header field"); } r.Blob(f switch { 7 => 260, 10 or 11 or 12 or 13 => 4, 3 or 4 or 5 or 6 => 8, _ => throw r.Error($"unsupported header field {f}") }); }
-        var pens = r.Tags(); var pen = ReadPenGeometry(r, pens); double version = r.D(); if (version != 12) { r.Fail($"unsupported database version {version}"); }
-        int count = r.Count(r.C.Limits.Parts,"models"); var models = new List<EzmModel>(); for (int i=0;i<count;i++) { models.Add(Model(r,0)); }
+        var pens = r.Tags(); var pen = ReadPenGeometry(r, pens); double version = r.FiniteDouble(); if (version != 12) { r.Fail($"unsupported database version {version}"); }
+        int count = r.Count(r.Context.Limits.Parts,"models"); var models = new List<EzmModel>(); for (int i=0;i<count;i++) { models.Add(Model(r,0)); }
         return (pens,pen,version,Freeze(models));
     }
     /// <summary>
@@ -222,7 +222,7 @@ internal static class Ezm3DSceneReader
         }
 
         var r = parent.Sub(records);
-        int count = r.Count(r.C.Limits.Parts, "pen geometry records");
+        int count = r.Count(r.Context.Limits.Parts, "pen geometry records");
         for (int i=0;i<count;i++)
         {
             if (r.Tags().TryGetValue(3, out var payload) && payload.Length == 64)
@@ -247,9 +247,9 @@ internal static class Ezm3DSceneReader
     {
         r.Expect32(2); r.Tags(); for (int table=0; table<3; table++)
         {
-            int n = r.Count(r.C.Limits.Parts,"fill table"); for (int item=0;item<n;item++)
+            int n = r.Count(r.Context.Limits.Parts,"fill table"); for (int item=0;item<n;item++)
             {
-                r.C.Record(r.Position); uint a=r.U32(), b=r.U32();
+                r.Context.Record(r.Position); uint a=r.U32(), b=r.U32();
                 switch (table)
                 {
                     case 0:
@@ -283,18 +283,18 @@ internal static class Ezm3DSceneReader
     private static EzmModel Model(Cursor r, int depth)
     {
         if (depth > 2) { r.Fail("invalid nested model wrapper"); }
-        r.C.Record(r.Position); int start=r.Position; uint kind=r.U32();
+        r.Context.Record(r.Position); int start=r.Position; uint kind=r.U32();
         switch (kind)
         {
             case 0:
             {
-                r.Expect32(3); int parts=r.Count(r.C.Limits.Parts,"mesh parts"); var list=new List<EzmTrianglePart>();
+                r.Expect32(3); int parts=r.Count(r.Context.Limits.Parts,"mesh parts"); var list=new List<EzmTrianglePart>();
                 for (int i=0;i<parts;i++)
                 {
                     // Every triangle is a 32-bit marker plus 12 doubles, 4 + 96 = 100 bytes. The
                     // triangle budget is charged and the whole run of triangles is length-checked
                     // before the loop. The stored slice covers only the triangle records.
-                    r.C.Part(r.Position); byte role=r.Byte(); int n=r.Count(r.C.Limits.Triangles-r.C.Triangles,"triangles"); r.C.Triangles+=n; int p=r.Position; r.Require(n*100L);
+                    r.Context.Part(r.Position); byte role=r.Byte(); int n=r.Count(r.Context.Limits.Triangles-r.Context.Triangles,"triangles"); r.Context.Triangles+=n; int p=r.Position; r.Require(n*100L);
                     for (int j=0;j<n;j++)
                     {
                         r.Expect32(1);
@@ -349,7 +349,7 @@ internal static class Ezm3DSceneReader
                 break;
             }
 
-            r.C.Record(p);
+            r.Context.Record(p);
             switch (kind)
             {
                 case 9:
@@ -357,7 +357,7 @@ internal static class Ezm3DSceneReader
                     // 16 + 4 = 53 bytes. Version 2 adds one more double, giving 61. The vertex
                     // budget is charged before the blob is read, and the checked multiply stops n
                     // * size from wrapping.
-                    r.Expect32(1); uint color=r.U32(); double stroke=r.D(); uint width=r.U32(), pattern=r.U32(); r.Expect32(9); r.Expect32(4); int n=r.Count(r.C.Limits.Vertices-r.C.Vertices,"vertices"); r.C.Vertices+=n; byte role=r.Byte(); uint v=r.U32(); int size=v==1?53:v==2?61:throw r.Error("unsupported vertex version");
+                    r.Expect32(1); uint color=r.U32(); double stroke=r.FiniteDouble(); uint width=r.U32(), pattern=r.U32(); r.Expect32(9); r.Expect32(4); int n=r.Count(r.Context.Limits.Vertices-r.Context.Vertices,"vertices"); r.Context.Vertices+=n; byte role=r.Byte(); uint v=r.U32(); int size=v==1?53:v==2?61:throw r.Error("unsupported vertex version");
                     var vb=r.Blob(checked(n*size)); var vr=r.Sub(vb);
                     for (int i=0;i<n;i++)
                     {
@@ -367,7 +367,7 @@ internal static class Ezm3DSceneReader
                         vr.Blob(4);
                         if (v == 2)
                         {
-                            vr.D();
+                            vr.FiniteDouble();
                         }
                     }
                     result.Add(new EzmEntity(kind,1,r.Slice(p,r.Position-p),n,size,v,vb,null,null,null,new EzmCurveProperties(color,stroke,width,pattern,role))); break;
@@ -375,7 +375,7 @@ internal static class Ezm3DSceneReader
                     // Only version 2060000 carries an explicit encoding. The 68-byte geometry
                     // block is 4 doubles plus u32, u32, double, u32, double, u32, u32, so 32 + 4 +
                     // 4 + 8 + 4 + 8 + 4 + 4 = 68.
-                    uint ev=r.U32(); if (ev is not 1 and not 2060000) { r.Fail("unsupported text entity version"); } uint encoding=ev==2060000?r.U32():0; if (encoding is not 0 and not 16 and not 32) { r.Fail("unsupported text encoding"); } var geometry=r.Blob(68); var gr=r.Sub(geometry); gr.FiniteDoubles(4); gr.U32(); gr.U32(); gr.D(); gr.U32(); gr.D(); gr.U32(); gr.U32(); gr.Complete();
+                    uint ev=r.U32(); if (ev is not 1 and not 2060000) { r.Fail("unsupported text entity version"); } uint encoding=ev==2060000?r.U32():0; if (encoding is not 0 and not 16 and not 32) { r.Fail("unsupported text encoding"); } var geometry=r.Blob(68); var gr=r.Sub(geometry); gr.FiniteDoubles(4); gr.U32(); gr.U32(); gr.FiniteDouble(); gr.U32(); gr.FiniteDouble(); gr.U32(); gr.U32(); gr.Complete();
                     // Text is UTF-16 for any nonzero encoding. The alignment field is 32 bits only
                     // when the encoding is 32, and 16 bits otherwise.
                     string text=r.String32(encoding!=0); uint font=r.U32(); uint align=encoding==32?r.U32():r.U16(); var justification=Matrix(r); var textBox=RealBox(r);
@@ -413,9 +413,9 @@ internal static class Ezm3DSceneReader
             var wrapper=r.Tags(); uint? copies=null; if (wrapper.TryGetValue(11,out var copyPayload)) { var c=r.Sub(copyPayload); copies=c.U32(); c.Complete(); }
             // The 16-bit count is checked against the part budget and against 8 bytes per
             // reference before the loop runs.
-            var topology=new List<EzmWorkReference>(); if (wrapper.TryGetValue(9,out var topologyPayload)) { var t=r.Sub(topologyPayload); ushort count=t.U16(); if (count>r.C.Limits.Parts || count*8L>t.Remaining) { t.Fail("invalid work reference count"); } for (int i=0;i<count;i++) { topology.Add(new EzmWorkReference((int)t.U32(),t.U32())); } }
+            var topology=new List<EzmWorkReference>(); if (wrapper.TryGetValue(9,out var topologyPayload)) { var t=r.Sub(topologyPayload); ushort count=t.U16(); if (count>r.Context.Limits.Parts || count*8L>t.Remaining) { t.Fail("invalid work reference count"); } for (int i=0;i<count;i++) { topology.Add(new EzmWorkReference((int)t.U32(),t.U32())); } }
             marking=new EzmMarkingAttributes(version,copies,Freeze(topology),wrapper);
-            r.Expect16(1); r.Expect32(1); r.Expect16(2); r.Expect16(20102); r.D(); r.U32(); r.D(); r.Blob(16); r.U32(); title=r.String16();
+            r.Expect16(1); r.Expect32(1); r.Expect16(2); r.Expect16(20102); r.FiniteDouble(); r.U32(); r.FiniteDouble(); r.Blob(16); r.U32(); title=r.String16();
             if (trailer)
             {
                 r.Blob(r.Remaining);
@@ -450,9 +450,9 @@ internal static class Ezm3DSceneReader
         }
 
         var b = r.Sub(record);
-        var entities = Entities(b); uint kind=b.U32(), target=b.U32(); double stretch=b.D(), coherence=b.D(); uint mode=b.U32(); if (b.U64()!=0) { b.Fail("legacy embedded UV payload not decoded"); } uint uv=b.U32(), ft=b.U32(); b.Complete();
+        var entities = Entities(b); uint kind=b.U32(), target=b.U32(); double stretch=b.FiniteDouble(), coherence=b.FiniteDouble(); uint mode=b.U32(); if (b.U64()!=0) { b.Fail("legacy embedded UV payload not decoded"); } uint uv=b.U32(), ft=b.U32(); b.Complete();
         // n mappings are two parallel arrays of n values each, so n * 8 bytes are required.
-        IReadOnlyList<uint> isv=Array.Empty<uint>(); IReadOnlyList<uint> iws=Array.Empty<uint>(); if (tags.TryGetValue(2,out var scan)) { var s=r.Sub(scan); int n=s.Count(r.C.Limits.Records,"UV face mappings"); s.C.AddRecords(n,s.Position); s.Require(n*8L); isv=s.UInts(n); iws=s.UInts(n); s.Complete(); }
+        IReadOnlyList<uint> isv=Array.Empty<uint>(); IReadOnlyList<uint> iws=Array.Empty<uint>(); if (tags.TryGetValue(2,out var scan)) { var s=r.Sub(scan); int n=s.Count(r.Context.Limits.Records,"UV face mappings"); s.Context.AddRecords(n,s.Position); s.Require(n*8L); isv=s.UInts(n); iws=s.UInts(n); s.Complete(); }
         return new EzmUvBinding(target,kind,stretch,coherence,mode,0,uv,ft,entities,isv,iws);
     }
     private static EzmTextBlock TextBlock(Cursor r)
@@ -464,7 +464,7 @@ internal static class Ezm3DSceneReader
     /// </summary>
     private static EzmNode Node(Cursor r, int depth)
     {
-        if (depth>r.C.Limits.Depth) { r.Fail("object hierarchy depth exceeded"); } int start=r.Position; r.C.Record(start); ushort kind=r.U16();
+        if (depth>r.Context.Limits.Depth) { r.Fail("object hierarchy depth exceeded"); } int start=r.Position; r.Context.Record(start); ushort kind=r.U16();
         uint? version=kind is 93 or 97 ? null : r.U32(); IReadOnlyDictionary<ushort,EzmBlob> tags=EmptyTags; var children=new List<EzmNode>(); EzmObjectBase? commonBase=null; string? name=null;
         IReadOnlyList<double>? twoPointBounds=null; IReadOnlyList<double>? matrix=null; IReadOnlyList<EzmTextBlock>? blocks=null; EzmUvBinding? uv=null;
         uint? referenceFlags=null; byte? layerRole=null; IReadOnlyList<byte>? layerColor=null; uint? uvRow=null; EzmCircle? circle=null;
@@ -492,12 +492,12 @@ internal static class Ezm3DSceneReader
                 // An optional single child node precedes the text blocks unless the next marker is
                 // 14 or 51.
                 if (r.Peek16() is not 14 and not 51) { children.Add(Node(r,depth+1)); }
-                var textBlocks=new List<EzmTextBlock>(); while (r.Peek16()==14) { r.C.Record(r.Position); textBlocks.Add(TextBlock(r)); }
+                var textBlocks=new List<EzmTextBlock>(); while (r.Peek16()==14) { r.Context.Record(r.Position); textBlocks.Add(TextBlock(r)); }
                 blocks=Freeze(textBlocks); r.Expect16(51); commonBase=Base(r); r.Expect16(7); break;
             case 53:
-                if (version!=2) { r.Fail("unsupported object 53 version"); } tags=r.Tags(); r.Byte(); r.D(); commonBase=Base(r); r.Expect16(54); break;
+                if (version!=2) { r.Fail("unsupported object 53 version"); } tags=r.Tags(); r.Byte(); r.FiniteDouble(); commonBase=Base(r); r.Expect16(54); break;
             case 69:
-                if (version!=2) { r.Fail("unsupported object 69 version"); } tags=r.Tags(); r.Expect16(4); r.Expect32(1); if (r.D()!=0 || r.U32()!=0) { r.Fail("unsupported object 69 auxiliary geometry"); } commonBase=Base(r); r.Expect16(70); break;
+                if (version!=2) { r.Fail("unsupported object 69 version"); } tags=r.Tags(); r.Expect16(4); r.Expect32(1); if (r.FiniteDouble()!=0 || r.U32()!=0) { r.Fail("unsupported object 69 auxiliary geometry"); } commonBase=Base(r); r.Expect16(70); break;
             case 93:
                 tags=r.Tags(); uv=UvBinding(r,tags); commonBase=Base(r); r.Expect16(94); break;
             case 95:
