@@ -47,26 +47,26 @@ namespace Ezd2DxfGui
             if (!layerNames.Contains("0")) layerNames.Insert(0, "0");
 
             // HEADER
-            G(sb, 0, "SECTION"); G(sb, 2, "HEADER");
-            G(sb, 9, "$ACADVER"); G(sb, 1, "AC1015");
-            G(sb, 9, "$EXTMIN"); GD(sb, 10, minX); GD(sb, 20, minY); GD(sb, 30, 0);
-            G(sb, 9, "$EXTMAX"); GD(sb, 10, maxX); GD(sb, 20, maxY); GD(sb, 30, 0);
-            G(sb, 0, "ENDSEC");
+            WriteGroup(sb, 0, "SECTION"); WriteGroup(sb, 2, "HEADER");
+            WriteGroup(sb, 9, "$ACADVER"); WriteGroup(sb, 1, "AC1015");
+            WriteGroup(sb, 9, "$EXTMIN"); WriteDoubleGroup(sb, 10, minX); WriteDoubleGroup(sb, 20, minY); WriteDoubleGroup(sb, 30, 0);
+            WriteGroup(sb, 9, "$EXTMAX"); WriteDoubleGroup(sb, 10, maxX); WriteDoubleGroup(sb, 20, maxY); WriteDoubleGroup(sb, 30, 0);
+            WriteGroup(sb, 0, "ENDSEC");
 
             // TABLES
-            G(sb, 0, "SECTION"); G(sb, 2, "TABLES");
-            G(sb, 0, "TABLE"); G(sb, 2, "LAYER"); G(sb, 70, layerNames.Count.ToString());
+            WriteGroup(sb, 0, "SECTION"); WriteGroup(sb, 2, "TABLES");
+            WriteGroup(sb, 0, "TABLE"); WriteGroup(sb, 2, "LAYER"); WriteGroup(sb, 70, layerNames.Count.ToString());
             foreach (var name in layerNames)
             {
-                G(sb, 0, "LAYER"); G(sb, 2, name); G(sb, 70, "0"); G(sb, 62, "7"); G(sb, 6, "CONTINUOUS");
+                WriteGroup(sb, 0, "LAYER"); WriteGroup(sb, 2, name); WriteGroup(sb, 70, "0"); WriteGroup(sb, 62, "7"); WriteGroup(sb, 6, "CONTINUOUS");
             }
-            G(sb, 0, "ENDTAB");
+            WriteGroup(sb, 0, "ENDTAB");
 
-            G(sb, 0, "TABLE"); G(sb, 2, "LTYPE"); G(sb, 70, "1");
-            G(sb, 0, "LTYPE");
-            G(sb, 2, "CONTINUOUS"); G(sb, 70, "0"); G(sb, 3, "Solid line"); G(sb, 72, "65"); G(sb, 73, "0"); GD(sb, 40, 0);
-            G(sb, 0, "ENDTAB");
-            G(sb, 0, "ENDSEC");
+            WriteGroup(sb, 0, "TABLE"); WriteGroup(sb, 2, "LTYPE"); WriteGroup(sb, 70, "1");
+            WriteGroup(sb, 0, "LTYPE");
+            WriteGroup(sb, 2, "CONTINUOUS"); WriteGroup(sb, 70, "0"); WriteGroup(sb, 3, "Solid line"); WriteGroup(sb, 72, "65"); WriteGroup(sb, 73, "0"); WriteDoubleGroup(sb, 40, 0);
+            WriteGroup(sb, 0, "ENDTAB");
+            WriteGroup(sb, 0, "ENDSEC");
 
             // These names are built the same way as the text layers written below. A curve whose
             // layer matches one exactly is dropped, so a label is not drawn both as outlines and
@@ -85,7 +85,7 @@ namespace Ezd2DxfGui
                 }
             }
 
-            G(sb, 0, "SECTION"); G(sb, 2, "ENTITIES");
+            WriteGroup(sb, 0, "SECTION"); WriteGroup(sb, 2, "ENTITIES");
 
             foreach (var tc in curves)
             {
@@ -101,49 +101,49 @@ namespace Ezd2DxfGui
                 switch (tc.Type)
                 {
                     case CurveType.Line:
-                        G(sb, 0, "LINE");
-                        G(sb, 8, layer);
-                        G(sb, 62, color.ToString());
-                        GD(sb, 10, pts[0].X); GD(sb, 20, pts[0].Y); GD(sb, 30, 0);
-                        GD(sb, 11, pts[1].X); GD(sb, 21, pts[1].Y); GD(sb, 31, 0);
+                        WriteGroup(sb, 0, "LINE");
+                        WriteGroup(sb, 8, layer);
+                        WriteGroup(sb, 62, color.ToString());
+                        WriteDoubleGroup(sb, 10, pts[0].X); WriteDoubleGroup(sb, 20, pts[0].Y); WriteDoubleGroup(sb, 30, 0);
+                        WriteDoubleGroup(sb, 11, pts[1].X); WriteDoubleGroup(sb, 21, pts[1].Y); WriteDoubleGroup(sb, 31, 0);
                         break;
 
                     case CurveType.Circle:
-                        G(sb, 0, "CIRCLE");
-                        G(sb, 8, layer);
-                        G(sb, 62, color.ToString());
-                        GD(sb, 10, tc.CenterX); GD(sb, 20, tc.CenterY); GD(sb, 30, 0);
-                        GD(sb, 40, tc.Radius);
+                        WriteGroup(sb, 0, "CIRCLE");
+                        WriteGroup(sb, 8, layer);
+                        WriteGroup(sb, 62, color.ToString());
+                        WriteDoubleGroup(sb, 10, tc.CenterX); WriteDoubleGroup(sb, 20, tc.CenterY); WriteDoubleGroup(sb, 30, 0);
+                        WriteDoubleGroup(sb, 40, tc.Radius);
                         break;
 
                     case CurveType.Ellipse:
-                        G(sb, 0, "ELLIPSE");
-                        G(sb, 8, layer);
-                        G(sb, 62, color.ToString());
-                        GD(sb, 10, tc.CenterX); GD(sb, 20, tc.CenterY); GD(sb, 30, 0);
-                        GD(sb, 11, tc.MajorAxisX); GD(sb, 21, tc.MajorAxisY); GD(sb, 31, 0);
+                        WriteGroup(sb, 0, "ELLIPSE");
+                        WriteGroup(sb, 8, layer);
+                        WriteGroup(sb, 62, color.ToString());
+                        WriteDoubleGroup(sb, 10, tc.CenterX); WriteDoubleGroup(sb, 20, tc.CenterY); WriteDoubleGroup(sb, 30, 0);
+                        WriteDoubleGroup(sb, 11, tc.MajorAxisX); WriteDoubleGroup(sb, 21, tc.MajorAxisY); WriteDoubleGroup(sb, 31, 0);
                         // A minor-to-major ratio of 0.01 or less is replaced by 0.5.
-                        GD(sb, 40, tc.MinorRatio > 0.01 ? tc.MinorRatio : 0.5);
+                        WriteDoubleGroup(sb, 40, tc.MinorRatio > 0.01 ? tc.MinorRatio : 0.5);
                         // Start and end parameters of 0 and 2π write a full, closed ellipse.
-                        GD(sb, 41, 0.0); GD(sb, 42, 2 * Math.PI);
+                        WriteDoubleGroup(sb, 41, 0.0); WriteDoubleGroup(sb, 42, 2 * Math.PI);
                         break;
 
                     default:
                         // Flag 70 = 1 closes the polyline back to its first vertex.
                         int vc = tc.Closed ? 1 : 0;
-                        G(sb, 0, "POLYLINE");
-                        G(sb, 8, layer);
-                        G(sb, 62, color.ToString());
+                        WriteGroup(sb, 0, "POLYLINE");
+                        WriteGroup(sb, 8, layer);
+                        WriteGroup(sb, 62, color.ToString());
                         // Flag 66 = 1 means VERTEX records follow, so the SEQEND after the loop is
                         // required.
-                        G(sb, 66, "1");
-                        G(sb, 70, vc.ToString());
+                        WriteGroup(sb, 66, "1");
+                        WriteGroup(sb, 70, vc.ToString());
                         for (int i = 0; i < pts.Count; i++)
                         {
-                            G(sb, 0, "VERTEX"); G(sb, 8, layer);
-                            GD(sb, 10, pts[i].X); GD(sb, 20, pts[i].Y); GD(sb, 30, 0);
+                            WriteGroup(sb, 0, "VERTEX"); WriteGroup(sb, 8, layer);
+                            WriteDoubleGroup(sb, 10, pts[i].X); WriteDoubleGroup(sb, 20, pts[i].Y); WriteDoubleGroup(sb, 30, 0);
                         }
-                        G(sb, 0, "SEQEND"); G(sb, 8, layer);
+                        WriteGroup(sb, 0, "SEQEND"); WriteGroup(sb, 8, layer);
                         break;
                 }
             }
@@ -162,58 +162,58 @@ namespace Ezd2DxfGui
                         double ty = ent.MinY;
                         if (ent.IsBarcode)
                         {
-                            G(sb, 0, "MTEXT");
-                            G(sb, 8, textLayer);
-                            G(sb, 62, "6");
-                            GD(sb, 10, tx);
-                            GD(sb, 20, ty);
-                            GD(sb, 30, 0);
-                            GD(sb, 40, ch);
+                            WriteGroup(sb, 0, "MTEXT");
+                            WriteGroup(sb, 8, textLayer);
+                            WriteGroup(sb, 62, "6");
+                            WriteDoubleGroup(sb, 10, tx);
+                            WriteDoubleGroup(sb, 20, ty);
+                            WriteDoubleGroup(sb, 30, 0);
+                            WriteDoubleGroup(sb, 40, ch);
                             // Code 41 is the wrapping width, here the bounding-box width.
-                            GD(sb, 41, ent.MaxX - ent.MinX);
+                            WriteDoubleGroup(sb, 41, ent.MaxX - ent.MinX);
                             string label = !string.IsNullOrEmpty(ent.BarcodeFormat)
                                 ? ent.BarcodeFormat + ": " + ent.TextContent
                                 : "BARCODE: " + ent.TextContent;
-                            G(sb, 1, label);
-                            G(sb, 7, "STANDARD");
+                            WriteGroup(sb, 1, label);
+                            WriteGroup(sb, 7, "STANDARD");
                             // Angles of 0.01 rad or less are left out. CharAngle is in radians,
                             // while DXF wants degrees, so π/2 is written as 90.
                             if (Math.Abs(ent.CharAngle) > 0.01)
                             {
                                 double degAngle = ent.CharAngle * 180.0 / Math.PI;
-                                GD(sb, 50, degAngle);
+                                WriteDoubleGroup(sb, 50, degAngle);
                             }
                         }
                         else
                         {
-                            G(sb, 0, "TEXT");
-                            G(sb, 8, textLayer);
-                            G(sb, 62, "2"); // yellow
-                            GD(sb, 10, tx);
-                            GD(sb, 20, ty);
-                            GD(sb, 30, 0);
-                            GD(sb, 40, ch);
-                            G(sb, 1, ent.TextContent);
+                            WriteGroup(sb, 0, "TEXT");
+                            WriteGroup(sb, 8, textLayer);
+                            WriteGroup(sb, 62, "2"); // yellow
+                            WriteDoubleGroup(sb, 10, tx);
+                            WriteDoubleGroup(sb, 20, ty);
+                            WriteDoubleGroup(sb, 30, 0);
+                            WriteDoubleGroup(sb, 40, ch);
+                            WriteGroup(sb, 1, ent.TextContent);
                             if (ent.CharWidth > 0 && ent.CharHeight > 0)
                             {
                                 // The width factor is width over height, so CharWidth 2 with
                                 // CharHeight 4 gives 0.5. It is written only when both are
                                 // positive.
                                 double ws = ent.CharWidth / ent.CharHeight;
-                                GD(sb, 41, ws);
+                                WriteDoubleGroup(sb, 41, ws);
                             }
                             if (Math.Abs(ent.CharAngle) > 0.01)
                             {
                                 double degAngle = ent.CharAngle * 180.0 / Math.PI;
-                                GD(sb, 50, degAngle);
+                                WriteDoubleGroup(sb, 50, degAngle);
                             }
                         }
                     }
                 }
             }
 
-            G(sb, 0, "ENDSEC");
-            G(sb, 0, "EOF");
+            WriteGroup(sb, 0, "ENDSEC");
+            WriteGroup(sb, 0, "EOF");
 
             // The file is UTF-8 without a byte-order mark.
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
@@ -222,11 +222,11 @@ namespace Ezd2DxfGui
         /// <summary>
         /// Group codes are right-aligned to three characters, so 8 becomes "  8".
         /// </summary>
-        private static void G(StringBuilder sb, int code, string val) { sb.AppendLine(code.ToString().PadLeft(3)); sb.AppendLine(val); }
+        private static void WriteGroup(StringBuilder sb, int code, string val) { sb.AppendLine(code.ToString().PadLeft(3)); sb.AppendLine(val); }
         /// <summary>
         /// Invariant culture with six decimals keeps "." as the separator in any locale, so 1.5
         /// becomes "1.500000".
         /// </summary>
-        private static void GD(StringBuilder sb, int code, double val) { sb.AppendLine(code.ToString().PadLeft(3)); sb.AppendLine(val.ToString("F6", CultureInfo.InvariantCulture)); }
+        private static void WriteDoubleGroup(StringBuilder sb, int code, double val) { sb.AppendLine(code.ToString().PadLeft(3)); sb.AppendLine(val.ToString("F6", CultureInfo.InvariantCulture)); }
     }
 }
