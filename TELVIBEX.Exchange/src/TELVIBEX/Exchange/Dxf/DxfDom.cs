@@ -62,9 +62,9 @@ internal abstract class DxfDomEntity
 
     internal abstract void WriteGroups(DxfGroupWriter writer, DxfDomDocument document);
 
-    protected static double D(string value) => double.Parse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
+    protected static double ParseDouble(string value) => double.Parse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
 
-    protected static int I(string value) => int.Parse(value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture);
+    protected static int ParseInt(string value) => int.Parse(value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture);
 }
 
 internal sealed class DxfDomLine : DxfDomEntity
@@ -86,10 +86,10 @@ internal sealed class DxfDomLine : DxfDomEntity
     {
         switch (code)
         {
-            case 10: StartPoint.X = D(value) * scale; break;
-            case 20: StartPoint.Y = D(value) * scale; break;
-            case 11: EndPoint.X = D(value) * scale; break;
-            case 21: EndPoint.Y = D(value) * scale; break;
+            case 10: StartPoint.X = ParseDouble(value) * scale; break;
+            case 20: StartPoint.Y = ParseDouble(value) * scale; break;
+            case 11: EndPoint.X = ParseDouble(value) * scale; break;
+            case 21: EndPoint.Y = ParseDouble(value) * scale; break;
             default: base.ReadGroup(code, value, scale); break;
         }
     }
@@ -133,11 +133,11 @@ internal sealed class DxfDomCircle : DxfDomEntity
     {
         switch (code)
         {
-            case 10: CenterPoint.X = D(value) * scale; break;
-            case 20: CenterPoint.Y = D(value) * scale; break;
-            case 40: Radius = D(value) * scale; break;
-            case 50: StartAngle = D(value); break;
-            case 51: EndAngle = D(value); break;
+            case 10: CenterPoint.X = ParseDouble(value) * scale; break;
+            case 20: CenterPoint.Y = ParseDouble(value) * scale; break;
+            case 40: Radius = ParseDouble(value) * scale; break;
+            case 50: StartAngle = ParseDouble(value); break;
+            case 51: EndAngle = ParseDouble(value); break;
             default: base.ReadGroup(code, value, scale); break;
         }
     }
@@ -182,13 +182,13 @@ internal sealed class DxfDomEllipse : DxfDomEntity
     {
         switch (code)
         {
-            case 10: CenterPoint.X = D(value) * scale; break;
-            case 20: CenterPoint.Y = D(value) * scale; break;
-            case 11: MajorAxisPointOffset.X = D(value) * scale; break;
-            case 21: MajorAxisPointOffset.Y = D(value) * scale; break;
-            case 40: Ratio = D(value); break;
-            case 41: StartParameter = D(value); break;
-            case 42: EndParameter = D(value); break;
+            case 10: CenterPoint.X = ParseDouble(value) * scale; break;
+            case 20: CenterPoint.Y = ParseDouble(value) * scale; break;
+            case 11: MajorAxisPointOffset.X = ParseDouble(value) * scale; break;
+            case 21: MajorAxisPointOffset.Y = ParseDouble(value) * scale; break;
+            case 40: Ratio = ParseDouble(value); break;
+            case 41: StartParameter = ParseDouble(value); break;
+            case 42: EndParameter = ParseDouble(value); break;
             default: base.ReadGroup(code, value, scale); break;
         }
     }
@@ -237,10 +237,10 @@ internal sealed class DxfDomLwPolyline : DxfDomEntity
     {
         switch (code)
         {
-            case 10: _Points.Add(new Pnt2d(D(value) * scale, 0)); _Bulges.Add(0); break;
-            case 20 when _Points.Count > 0: _Points[^1] = new Pnt2d(_Points[^1].X, D(value) * scale); break;
-            case 42 when _Bulges.Count > 0: _Bulges[^1] = D(value); break;
-            case 70: IsClosed = (I(value) & 1) != 0; break;
+            case 10: _Points.Add(new Pnt2d(ParseDouble(value) * scale, 0)); _Bulges.Add(0); break;
+            case 20 when _Points.Count > 0: _Points[^1] = new Pnt2d(_Points[^1].X, ParseDouble(value) * scale); break;
+            case 42 when _Bulges.Count > 0: _Bulges[^1] = ParseDouble(value); break;
+            case 70: IsClosed = (ParseInt(value) & 1) != 0; break;
             default: base.ReadGroup(code, value, scale); break;
         }
     }
@@ -297,11 +297,11 @@ internal sealed class DxfDomPolyline : DxfDomEntity
     {
         if (_InVertex)
         {
-            if (code == 10) _Points[^1] = new Pnt2d(D(value) * scale, _Points[^1].Y);
-            else if (code == 20) _Points[^1] = new Pnt2d(_Points[^1].X, D(value) * scale);
+            if (code == 10) _Points[^1] = new Pnt2d(ParseDouble(value) * scale, _Points[^1].Y);
+            else if (code == 20) _Points[^1] = new Pnt2d(_Points[^1].X, ParseDouble(value) * scale);
             return;
         }
-        if (code == 70) IsClosed = (I(value) & 1) != 0;
+        if (code == 70) IsClosed = (ParseInt(value) & 1) != 0;
         else base.ReadGroup(code, value, scale);
     }
 
@@ -365,18 +365,18 @@ internal sealed class DxfDomSpline : DxfDomEntity
     {
         switch (code)
         {
-            case 70: Flags = (SplineFlags)I(value); break;
-            case 71: Degree = I(value); break;
-            case 40: _Knots.Add(D(value)); break;
-            case 41: _Weights.Add(D(value)); break;
-            case 10: _Control.Add(new Pnt2d(D(value) * scale, 0)); break;
-            case 20 when _Control.Count > 0: _Control[^1] = new Pnt2d(_Control[^1].X, D(value) * scale); break;
-            case 11: _Fit.Add(new Pnt2d(D(value) * scale, 0)); break;
-            case 21 when _Fit.Count > 0: _Fit[^1] = new Pnt2d(_Fit[^1].X, D(value) * scale); break;
-            case 12: StartTangent = new Vec2d(D(value), StartTangent.Y); _HasStartTangent = true; break;
-            case 22: StartTangent = new Vec2d(StartTangent.X, D(value)); break;
-            case 13: EndTangent = new Vec2d(D(value), EndTangent.Y); _HasEndTangent = true; break;
-            case 23: EndTangent = new Vec2d(EndTangent.X, D(value)); break;
+            case 70: Flags = (SplineFlags)ParseInt(value); break;
+            case 71: Degree = ParseInt(value); break;
+            case 40: _Knots.Add(ParseDouble(value)); break;
+            case 41: _Weights.Add(ParseDouble(value)); break;
+            case 10: _Control.Add(new Pnt2d(ParseDouble(value) * scale, 0)); break;
+            case 20 when _Control.Count > 0: _Control[^1] = new Pnt2d(_Control[^1].X, ParseDouble(value) * scale); break;
+            case 11: _Fit.Add(new Pnt2d(ParseDouble(value) * scale, 0)); break;
+            case 21 when _Fit.Count > 0: _Fit[^1] = new Pnt2d(_Fit[^1].X, ParseDouble(value) * scale); break;
+            case 12: StartTangent = new Vec2d(ParseDouble(value), StartTangent.Y); _HasStartTangent = true; break;
+            case 22: StartTangent = new Vec2d(StartTangent.X, ParseDouble(value)); break;
+            case 13: EndTangent = new Vec2d(ParseDouble(value), EndTangent.Y); _HasEndTangent = true; break;
+            case 23: EndTangent = new Vec2d(EndTangent.X, ParseDouble(value)); break;
             default: base.ReadGroup(code, value, scale); break;
         }
     }
@@ -476,12 +476,12 @@ internal sealed class DxfDomText : DxfDomEntity
         {
             case 1: _Chunks.Append(value); break;
             case 3: _Chunks.Append(value); break;
-            case 10: Position.X = D(value) * scale; break;
-            case 20: Position.Y = D(value) * scale; break;
-            case 40: TextHeight = D(value) * scale; break;
-            case 50: TextRotation = D(value) * Math.PI / 180.0; break;
-            case 11 when _MText: _DirX = D(value); break;
-            case 21 when _MText: TextRotation = Math.Atan2(D(value), _DirX); break;
+            case 10: Position.X = ParseDouble(value) * scale; break;
+            case 20: Position.Y = ParseDouble(value) * scale; break;
+            case 40: TextHeight = ParseDouble(value) * scale; break;
+            case 50: TextRotation = ParseDouble(value) * Math.PI / 180.0; break;
+            case 11 when _MText: _DirX = ParseDouble(value); break;
+            case 21 when _MText: TextRotation = Math.Atan2(ParseDouble(value), _DirX); break;
             default: base.ReadGroup(code, value, scale); break;
         }
     }
