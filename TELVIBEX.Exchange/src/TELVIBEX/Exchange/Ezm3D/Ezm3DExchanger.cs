@@ -301,7 +301,7 @@ public sealed class Ezm3DExchanger : ModelImporterBase
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // Items 2 to 4 are taken as the triangle corners.
-                var p = part.Triangle(t); triangles.Add((P(p.Item2), P(p.Item3), P(p.Item4)));
+                var p = part.Triangle(t); triangles.Add((ToPnt(p.Item2), ToPnt(p.Item3), ToPnt(p.Item4)));
             }
         }
         return Body.CreateForImport(MeshShape.Create(triangles, path), model.Name ?? "MM3D 模型");
@@ -351,13 +351,13 @@ public sealed class Ezm3DExchanger : ModelImporterBase
             {
                 cancellation.ThrowIfCancellationRequested();
                 var value = part.Triangle(triangle);
-                points.Add(P(value.Item2));
-                points.Add(P(value.Item3));
-                points.Add(P(value.Item4));
+                points.Add(ToPnt(value.Item2));
+                points.Add(ToPnt(value.Item3));
+                points.Add(ToPnt(value.Item4));
             }
         return SurfaceCoatPreparation.FromTriangles(target, points, cancellation);
     }
-    private static Pnt P(EzmPoint p) => new(p.X, p.Y, p.Z);
+    private static Pnt ToPnt(EzmPoint p) => new(p.X, p.Y, p.Z);
     /// <summary>
     /// Row-major 3x3 product a·b. With a = diag(2,2,2) and b = identity, the result is diag(2,2,2).
     /// </summary>

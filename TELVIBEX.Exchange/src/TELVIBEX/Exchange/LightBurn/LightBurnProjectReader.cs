@@ -129,21 +129,21 @@ internal static class LightBurnProjectReader
         var path = new CurvePath { IsClosed = true };
         if (r <= 1e-9)
         {
-            Pnt2d[] corners = [P(t, -x, -y), P(t, x, -y), P(t, x, y), P(t, -x, y)];
+            Pnt2d[] corners = [TransformPoint(t, -x, -y), TransformPoint(t, x, -y), TransformPoint(t, x, y), TransformPoint(t, -x, y)];
             for (int i = 0; i < 4; i++)
                 path.Segments.Add(new LineSegment(corners[i], corners[(i + 1) % 4]));
             return path;
         }
         double k = r * Kappa;
         // Counter-clockwise from the bottom edge; each corner is a quarter circle as a Bezier.
-        path.Segments.Add(new LineSegment(P(t, -x + r, -y), P(t, x - r, -y)));
-        path.Segments.Add(new Bezier3Segment(P(t, x - r, -y), P(t, x - r + k, -y), P(t, x, -y + r - k), P(t, x, -y + r)));
-        path.Segments.Add(new LineSegment(P(t, x, -y + r), P(t, x, y - r)));
-        path.Segments.Add(new Bezier3Segment(P(t, x, y - r), P(t, x, y - r + k), P(t, x - r + k, y), P(t, x - r, y)));
-        path.Segments.Add(new LineSegment(P(t, x - r, y), P(t, -x + r, y)));
-        path.Segments.Add(new Bezier3Segment(P(t, -x + r, y), P(t, -x + r - k, y), P(t, -x, y - r + k), P(t, -x, y - r)));
-        path.Segments.Add(new LineSegment(P(t, -x, y - r), P(t, -x, -y + r)));
-        path.Segments.Add(new Bezier3Segment(P(t, -x, -y + r), P(t, -x, -y + r - k), P(t, -x + r - k, -y), P(t, -x + r, -y)));
+        path.Segments.Add(new LineSegment(TransformPoint(t, -x + r, -y), TransformPoint(t, x - r, -y)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, x - r, -y), TransformPoint(t, x - r + k, -y), TransformPoint(t, x, -y + r - k), TransformPoint(t, x, -y + r)));
+        path.Segments.Add(new LineSegment(TransformPoint(t, x, -y + r), TransformPoint(t, x, y - r)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, x, y - r), TransformPoint(t, x, y - r + k), TransformPoint(t, x - r + k, y), TransformPoint(t, x - r, y)));
+        path.Segments.Add(new LineSegment(TransformPoint(t, x - r, y), TransformPoint(t, -x + r, y)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, -x + r, y), TransformPoint(t, -x + r - k, y), TransformPoint(t, -x, y - r + k), TransformPoint(t, -x, y - r)));
+        path.Segments.Add(new LineSegment(TransformPoint(t, -x, y - r), TransformPoint(t, -x, -y + r)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, -x, -y + r), TransformPoint(t, -x, -y + r - k), TransformPoint(t, -x + r - k, -y), TransformPoint(t, -x + r, -y)));
         return path;
     }
 
@@ -154,10 +154,10 @@ internal static class LightBurnProjectReader
     {
         var path = new CurvePath { IsClosed = true };
         double kx = rx * Kappa, ky = ry * Kappa;
-        path.Segments.Add(new Bezier3Segment(P(t, rx, 0), P(t, rx, ky), P(t, kx, ry), P(t, 0, ry)));
-        path.Segments.Add(new Bezier3Segment(P(t, 0, ry), P(t, -kx, ry), P(t, -rx, ky), P(t, -rx, 0)));
-        path.Segments.Add(new Bezier3Segment(P(t, -rx, 0), P(t, -rx, -ky), P(t, -kx, -ry), P(t, 0, -ry)));
-        path.Segments.Add(new Bezier3Segment(P(t, 0, -ry), P(t, kx, -ry), P(t, rx, -ky), P(t, rx, 0)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, rx, 0), TransformPoint(t, rx, ky), TransformPoint(t, kx, ry), TransformPoint(t, 0, ry)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, 0, ry), TransformPoint(t, -kx, ry), TransformPoint(t, -rx, ky), TransformPoint(t, -rx, 0)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, -rx, 0), TransformPoint(t, -rx, -ky), TransformPoint(t, -kx, -ry), TransformPoint(t, 0, -ry)));
+        path.Segments.Add(new Bezier3Segment(TransformPoint(t, 0, -ry), TransformPoint(t, kx, -ry), TransformPoint(t, rx, -ky), TransformPoint(t, rx, 0)));
         return path;
     }
 
@@ -178,7 +178,7 @@ internal static class LightBurnProjectReader
         {
             var closed = new CurvePath { IsClosed = true };
             for (int i = 0; i < vertices.Count; i++)
-                closed.Segments.Add(new LineSegment(P(t, vertices[i].Point), P(t, vertices[(i + 1) % vertices.Count].Point)));
+                closed.Segments.Add(new LineSegment(TransformPoint(t, vertices[i].Point), TransformPoint(t, vertices[(i + 1) % vertices.Count].Point)));
             paths.Add(closed);
             return paths;
         }
@@ -199,9 +199,9 @@ internal static class LightBurnProjectReader
             var va = vertices[a];
             var vb = vertices[b];
             if (kind == 'B')
-                current.Segments.Add(new Bezier3Segment(P(t, va.Point), P(t, va.C0 ?? va.Point), P(t, vb.C1 ?? vb.Point), P(t, vb.Point)));
+                current.Segments.Add(new Bezier3Segment(TransformPoint(t, va.Point), TransformPoint(t, va.C0 ?? va.Point), TransformPoint(t, vb.C1 ?? vb.Point), TransformPoint(t, vb.Point)));
             else
-                current.Segments.Add(new LineSegment(P(t, va.Point), P(t, vb.Point)));
+                current.Segments.Add(new LineSegment(TransformPoint(t, va.Point), TransformPoint(t, vb.Point)));
             last = b;
         }
         _Close(current, first, last);
@@ -296,9 +296,9 @@ internal static class LightBurnProjectReader
         parent[1] * child[4] + parent[3] * child[5] + parent[5],
     ];
 
-    private static Pnt2d P(double[] t, double x, double y) => new(t[0] * x + t[2] * y + t[4], t[1] * x + t[3] * y + t[5]);
+    private static Pnt2d TransformPoint(double[] t, double x, double y) => new(t[0] * x + t[2] * y + t[4], t[1] * x + t[3] * y + t[5]);
 
-    private static Pnt2d P(double[] t, Pnt2d p) => P(t, p.X, p.Y);
+    private static Pnt2d TransformPoint(double[] t, Pnt2d p) => TransformPoint(t, p.X, p.Y);
 
     private static double? _Attribute(XElement element, string name) =>
         element.Attribute(name) is { } attribute && _TryParse(attribute.Value, out double value) ? value : null;
