@@ -302,11 +302,11 @@ internal static class ProductBarcodeEncoder
     }
 
     // Rasterize the hexagons and the finder rings onto a fixed pixel grid.
-    const int modulesPerS = 8;
+    const int pixelsPerUnit = 8;
     // 28 × 8 = 224 pixels wide and 27 × 8 = 216 high. The farthest hexagon ends near 220.8 ×
     // 207.7, so the clamps below never cut a full hexagon.
-    const int widthPixels = 28 * modulesPerS;
-    const int heightPixels = 27 * modulesPerS;
+    const int widthPixels = 28 * pixelsPerUnit;
+    const int heightPixels = 27 * pixelsPerUnit;
     var output = new bool[heightPixels, widthPixels];
     for (var row = 0; row < rows.Length; row++)
     {
@@ -317,16 +317,16 @@ internal static class ProductBarcodeEncoder
         // Row 0, column 0 gives a centre of (0.88, 0.76). Row 1, column 0 gives (1.32, 1.52).
         var centerX = column * DeltaX + ((row & 1) == 1 ? OddRowOffsetX : DeltaX);
         var centerY = row * DeltaY + DeltaY;
-        var left = Math.Max(0, (int)Math.Floor(centerX * modulesPerS));
-        var right = Math.Min(widthPixels - 1, (int)Math.Ceiling((centerX + 2 * HexagonHalfWidth) * modulesPerS));
-        var top = Math.Max(0, (int)Math.Floor(centerY * modulesPerS));
-        var bottom = Math.Min(heightPixels - 1, (int)Math.Ceiling((centerY + 2 * HexagonHalfHeight) * modulesPerS));
+        var left = Math.Max(0, (int)Math.Floor(centerX * pixelsPerUnit));
+        var right = Math.Min(widthPixels - 1, (int)Math.Ceiling((centerX + 2 * HexagonHalfWidth) * pixelsPerUnit));
+        var top = Math.Max(0, (int)Math.Floor(centerY * pixelsPerUnit));
+        var bottom = Math.Min(heightPixels - 1, (int)Math.Ceiling((centerY + 2 * HexagonHalfHeight) * pixelsPerUnit));
         for (var y = top; y <= bottom; y++)
         {
           for (var x = left; x <= right; x++)
           {
-            var pixelCenterX = (x + 0.5) / modulesPerS;
-            var pixelCenterY = (y + 0.5) / modulesPerS;
+            var pixelCenterX = (x + 0.5) / pixelsPerUnit;
+            var pixelCenterY = (y + 0.5) / pixelsPerUnit;
             var normalizedX = (pixelCenterX - (centerX + HexagonHalfWidth)) / HexagonHalfWidth;
             var normalizedY = (pixelCenterY - (centerY + HexagonHalfHeight)) / HexagonHalfHeight;
             // This is a hexagon with pointed top and bottom. At the left or right edge (|x| = 1),
@@ -348,8 +348,8 @@ internal static class ProductBarcodeEncoder
     {
       for (var x = 0; x < widthPixels; x++)
       {
-        var pixelCenterX = (x + 0.5) / modulesPerS - finderCenterX;
-        var pixelCenterY = (y + 0.5) / modulesPerS - finderCenterY;
+        var pixelCenterX = (x + 0.5) / pixelsPerUnit - finderCenterX;
+        var pixelCenterY = (y + 0.5) / pixelsPerUnit - finderCenterY;
         var distance = Math.Sqrt(pixelCenterX * pixelCenterX + pixelCenterY * pixelCenterY);
         if (Math.Abs(distance - FinderRadiusInner) <= FinderHalfWidth ||
           Math.Abs(distance - FinderRadiusMiddle) <= FinderHalfWidth ||
