@@ -332,7 +332,7 @@ public static class PlanarJobValidator
         {
             issues.Add(Error("FONT_REQUIRED", "A font family is required.", text.Id));
         }
-        else if (text.FontFamily.Length > MaximumProfiles)
+        else if (text.FontFamily.Length > 256)
         {
             issues.Add(Error("FONT_NAME_TOO_LONG", "Font family may not exceed 256 characters.", text.Id));
         }
