@@ -130,14 +130,14 @@ namespace Ezd2DxfGui
 
                     default:
                         // Flag 70 = 1 closes the polyline back to its first vertex.
-                        int vc = tc.Closed ? 1 : 0;
+                        int polylineFlags = tc.Closed ? 1 : 0;
                         WriteGroup(sb, 0, "POLYLINE");
                         WriteGroup(sb, 8, layer);
                         WriteGroup(sb, 62, color.ToString());
                         // Flag 66 = 1 means VERTEX records follow, so the SEQEND after the loop is
                         // required.
                         WriteGroup(sb, 66, "1");
-                        WriteGroup(sb, 70, vc.ToString());
+                        WriteGroup(sb, 70, polylineFlags.ToString());
                         for (int i = 0; i < pts.Count; i++)
                         {
                             WriteGroup(sb, 0, "VERTEX"); WriteGroup(sb, 8, layer);
