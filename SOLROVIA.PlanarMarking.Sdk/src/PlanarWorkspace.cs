@@ -818,14 +818,14 @@ public sealed class PlanarWorkspace : IDisposable
             }
         }
 
-        var options2 = graphic.TextOptions;
-        if (options2 == null || !options2.ShowText)
+        var textOptions = graphic.TextOptions;
+        if (textOptions == null || !textOptions.ShowText)
         {
             return;
         }
         // A negative text pen index means the graphic's own pen. A disabled text pen drops only
         // the text, not the graphic.
-        var textPen = options2.TextPenIndex < 0 ? source.Pen.Value : options2.TextPenIndex;
+        var textPen = textOptions.TextPenIndex < 0 ? source.Pen.Value : textOptions.TextPenIndex;
         if (options.SkipDisabledPenEntities && _state.Pens[textPen].Disabled)
         {
             return;
@@ -836,8 +836,8 @@ public sealed class PlanarWorkspace : IDisposable
             var text = EncodedGraphicTextLayout.Create(source, options);
             if (text != null)
             {
-                var textFill = options2.FillText
-                    ? new FillProfile(options2.HatchSpacingMm, options2.HatchAngleDegrees, options2.CrossHatch)
+                var textFill = textOptions.FillText
+                    ? new FillProfile(textOptions.HatchSpacingMm, textOptions.HatchAngleDegrees, textOptions.CrossHatch)
                     : null;
                 text.ProfileId = GetProfile(job, source, options, profiles, textFill, textPen);
                 job.Entities.Add(text);
