@@ -45,7 +45,7 @@ internal static class Ezm3DSavedCurves
                 throw new InvalidDataException(
                     "此 EZM3D 已存三维曲线类型尚未支持转换。");
 
-            using var builder2 = new BRepBuilderAPI_MakePolygon();
+            using var polygonBuilder = new BRepBuilderAPI_MakePolygon();
             for (var i = 0; i < curve.VertexCount; i++)
             {
                 cancellation.ThrowIfCancellationRequested();
@@ -60,18 +60,18 @@ internal static class Ezm3DSavedCurves
                     !double.IsFinite(p.Z))
                     throw new InvalidDataException(
                         "EZM3D 已存三维轨迹坐标无效。");
-                builder2.Add(new Pnt(p.X, p.Y, p.Z));
+                polygonBuilder.Add(new Pnt(p.X, p.Y, p.Z));
             }
             // Closing adds a segment from the last vertex back to the first. It is skipped when
             // the ends are within 1e-8, because they already meet.
             if (curve.CurveProperties is { Closed: not 0 } &&
                 Distance(curve.Vertex(0).Position,
                     curve.Vertex(curve.VertexCount - 1).Position) > .00000001)
-                builder2.Close();
-            if (!builder2.IsDone())
+                polygonBuilder.Close();
+            if (!polygonBuilder.IsDone())
                 throw new InvalidDataException(
                     "EZM3D 已存三维轨迹缺少有效线段。");
-            using var wire = builder2.Wire();
+            using var wire = polygonBuilder.Wire();
             builder.Add(curveCompound, wire);
         }
         builder.Add(geometry, curveCompound);

@@ -139,15 +139,15 @@ namespace TELVIBEX.Exchange.Orzx
                 double bboxMinX = 0, bboxMinY = 0;
                 qr.GetBoundingBoxMin(out bboxMinX, out bboxMinY);
 
-                var body2 = _BodyDefaults.CreateBody(qr);
-                body2.Name = ResolveCodeBodyName(records, nameRecords, nameRec);
-                body2.PenNumber = GetPenNumber(
+                var qrBody = _BodyDefaults.CreateBody(qr);
+                qrBody.Name = ResolveCodeBodyName(records, nameRecords, nameRec);
+                qrBody.PenNumber = GetPenNumber(
                     records.Where(r => r.Offset > nameRec.Offset)
                            .Reverse()
                            .Take(64));
-                body2.Position = new Pnt(boundsMm.Left - bboxMinX, boundsMm.Bottom - bboxMinY, 0);
+                qrBody.Position = new Pnt(boundsMm.Left - bboxMinX, boundsMm.Bottom - bboxMinY, 0);
 
-                yield return body2;
+                yield return qrBody;
             }
         }
     }
