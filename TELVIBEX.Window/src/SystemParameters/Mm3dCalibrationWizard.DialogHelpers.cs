@@ -24,7 +24,7 @@ namespace TELVIBEX.Window.SystemParameters;
 
 public partial class Mm3dCalibrationWizard : System.Windows.Window
 {
-#if false // repeat of the focus settings apply in CreateNativeFocusAdvanced (Mm3dCalibrationWizard.3.cs)
+#if false // repeat of the focus settings apply in CreateNativeFocusAdvanced (Mm3dCalibrationWizard.NativeFocusAdvanced.cs)
     private sealed partial class aud
     {
         internal void ApplyFocusSettings(bool height)

@@ -1,5 +1,0 @@
-namespace TELVIBEX.Window.SystemParameters;
-
-public partial class Mm3dCalibrationWizard
-{
-}
