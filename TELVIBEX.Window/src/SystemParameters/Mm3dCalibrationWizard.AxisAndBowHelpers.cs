@@ -229,7 +229,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         public System.Windows.Controls.Grid[] edgeRows;
         public Canvas canvas;
         public CancellationTokenSource? cancellation;
-        public Mm3dCalibrationWizard md;
+        public Mm3dCalibrationWizard owner;
         public System.Windows.Window dialog;
         public TextBlock status;
         public Task operation;
@@ -319,9 +319,9 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             cancellation?.Cancel();
             try
             {
-                md.Stop_OnClick(dialog, new RoutedEventArgs());
-                await md._stopOperation;
-                if (md._focusStopFailed)
+                owner.Stop_OnClick(dialog, new RoutedEventArgs());
+                await owner._stopOperation;
+                if (owner._focusStopFailed)
                 {
                     throw new System.InvalidOperationException(T("FocusStopRetry"));
                 }
@@ -350,12 +350,12 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             status.Text = T("Busy");
             try
             {
-                md.CommitTrialBindings(!isPreview);
+                owner.CommitTrialBindings(!isPreview);
                 // Linked so that both this dialog's Stop and the wizard's own stop cancel the
                 // trial.
-                md._trialCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
-                md.SetBusy(true);
-                await md._backend.RunBowTrialAsync(session, md._state, isPreview, !isPreview, md._trialCancellation.Token);
+                owner._trialCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
+                owner.SetBusy(true);
+                await owner._backend.RunBowTrialAsync(session, owner._state, isPreview, !isPreview, owner._trialCancellation.Token);
                 status.Text = T(isPreview ? "BowPreviewDone" : "BowTrialDone");
             }
             catch (OperationCanceledException)
@@ -376,9 +376,9 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             }
             finally
             {
-                md._trialCancellation?.Dispose();
-                md._trialCancellation = null;
-                md.SetBusy(false);
+                owner._trialCancellation?.Dispose();
+                owner._trialCancellation = null;
+                owner.SetBusy(false);
                 cancellation.Dispose();
                 cancellation = null;
                 // busy is cleared only after every token is released, so Gate cannot enable a new
@@ -446,11 +446,11 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 }
                 else
                 {
-                    md.ResultPackage = md._backend.ApplyBowSession(session, md._state);
-                    md.ResultApplyRequested = true;
+                    owner.ResultPackage = owner._backend.ApplyBowSession(session, owner._state);
+                    owner.ResultApplyRequested = true;
                 }
                 // Set before closing so the exit is seen as an accepted result.
-                md._bowExitAccepted = true;
+                owner._bowExitAccepted = true;
                 if (dialog.IsVisible)
                 {
                     dialog.DialogResult = true;

@@ -72,7 +72,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         {
         }
 
-        internal void Calculate(object a, RoutedEventArgs b)
+        internal void Calculate(object sender, RoutedEventArgs args)
         {
             try
             {
@@ -100,7 +100,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             }
         }
 
-        internal void ApplyX(object a, RoutedEventArgs b)
+        internal void ApplyX(object sender, RoutedEventArgs args)
         {
             // A result is applied once: afterwards both buttons stay disabled until Calculate runs
             // again, so one value can't go to both axes by accident.
@@ -109,7 +109,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             x.IsEnabled = y.IsEnabled = false;
         }
 
-        internal void ApplyY(object a, RoutedEventArgs b)
+        internal void ApplyY(object sender, RoutedEventArgs args)
         {
             if (result is { } value) setY(value);
             result = null;
@@ -232,15 +232,15 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         }
 
         internal void PatternChanged(
-            object a,
-            SelectionChangedEventArgs b)
+            object sender,
+            SelectionChangedEventArgs args)
         {
             UpdateEnabledRows();
         }
 
-        internal void Cancel(object a, RoutedEventArgs b) => dialog.Close();
+        internal void Cancel(object sender, RoutedEventArgs args) => dialog.Close();
 
-        internal void Apply(object a, RoutedEventArgs b)
+        internal void Apply(object sender, RoutedEventArgs args)
         {
             try
             {
@@ -365,12 +365,12 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 enabled.IsChecked == true && limited.IsChecked == true;
         }
 
-        internal void EnabledChecked(object a, RoutedEventArgs b) => UpdateEnabled();
-        internal void EnabledUnchecked(object a, RoutedEventArgs b) => UpdateEnabled();
-        internal void LimitedChecked(object a, RoutedEventArgs b) => UpdateEnabled();
-        internal void LimitedUnchecked(object a, RoutedEventArgs b) => UpdateEnabled();
+        internal void EnabledChecked(object sender, RoutedEventArgs args) => UpdateEnabled();
+        internal void EnabledUnchecked(object sender, RoutedEventArgs args) => UpdateEnabled();
+        internal void LimitedChecked(object sender, RoutedEventArgs args) => UpdateEnabled();
+        internal void LimitedUnchecked(object sender, RoutedEventArgs args) => UpdateEnabled();
 
-        internal void Apply(object a, RoutedEventArgs b)
+        internal void Apply(object sender, RoutedEventArgs args)
         {
             try
             {
@@ -409,7 +409,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             }
         }
 
-        internal void Cancel(object a, RoutedEventArgs b) => dialog.Close();
+        internal void Cancel(object sender, RoutedEventArgs args) => dialog.Close();
     }
 
     private sealed class HeightStartOptions
@@ -456,8 +456,8 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
         }
 
         internal void ChoiceChanged(
-            object a,
-            SelectionChangedEventArgs b)
+            object sender,
+            SelectionChangedEventArgs args)
         {
             // Selection changes raised while the view is being rendered are ignored, so filling
             // the combo doesn't write back to the state.
@@ -643,12 +643,12 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
 
         internal double Speed() => Mm3dCalibrationWizard.NativeNumber(speed.Text);
 
-        internal async void ReadClicked(object a, RoutedEventArgs b)
+        internal async void ReadClicked(object sender, RoutedEventArgs args)
         {
             await RunAxisAsync(control.ReadAsync);
         }
 
-        internal async void MoveClicked(object a, RoutedEventArgs b)
+        internal async void MoveClicked(object sender, RoutedEventArgs args)
         {
             // The delegate is cached, but it reads the target and speed text when each call runs,
             // so later edits are still picked up.
@@ -660,20 +660,20 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 true);
         }
 
-        internal async void ZeroClicked(object a, RoutedEventArgs b)
+        internal async void ZeroClicked(object sender, RoutedEventArgs args)
             => await RunAxisAsync(control.SetProgramZeroAsync, true);
 
-        internal async void HomeClicked(object a, RoutedEventArgs b)
+        internal async void HomeClicked(object sender, RoutedEventArgs args)
             => await RunAxisAsync(control.HomeAsync, true);
 
-        internal async void StorePresetClicked(object a, RoutedEventArgs b)
+        internal async void StorePresetClicked(object sender, RoutedEventArgs args)
         {
             // The preset index is read when the call runs, not when the delegate is cached.
             await RunAxisAsync(
                 storePreset ??= ct => control.StorePresetAsync(preset.SelectedIndex, ct));
         }
 
-        internal async void GoPresetClicked(object a, RoutedEventArgs b)
+        internal async void GoPresetClicked(object sender, RoutedEventArgs args)
         {
             await RunAxisAsync(
                 goPreset ??= ct => control.GoPresetAsync(
@@ -683,9 +683,9 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 true);
         }
 
-        internal void PresetChanged(object a, SelectionChangedEventArgs b) => UpdatePreset();
+        internal void PresetChanged(object sender, SelectionChangedEventArgs args) => UpdatePreset();
 
-        internal void AxisSettingsClicked(object a, RoutedEventArgs b)
+        internal void AxisSettingsClicked(object sender, RoutedEventArgs args)
         {
             // Axis settings can't be opened while an operation is running, after a failed focus
             // stop, or before the pending stop finishes.
@@ -742,7 +742,7 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
             }
         }
 
-        internal void CloseClicked(object a, RoutedEventArgs b) => dialog.Close();
+        internal void CloseClicked(object sender, RoutedEventArgs args) => dialog.Close();
 
         internal void CloseDialog() => dialog.Close();
     }

@@ -178,7 +178,7 @@ namespace TELVIBEX.Window.SystemParameters {
             {
                 session = session, stopping = Task.CompletedTask, operation = Task.CompletedTask, mark = mark, preview = preview,
                 stop = stop, refine = refine, apply = apply, unclear = unclear, picks = picks, round = round, applyKey = applyKey,
-                edgeRows = edgeRows, canvas = canvas, md = this, dialog = dialog, status = status, applyGeometry = applyGeometry
+                edgeRows = edgeRows, canvas = canvas, owner = this, dialog = dialog, status = status, applyGeometry = applyGeometry
             };
             mark.Click += gate.Trial_OnClick; preview.Click += gate.Preview_OnClick; stop.Click += gate.StopButton_OnClick;
             refine.Click += gate.Refine_OnClick; apply.Click += gate.Apply_OnClick; cancel.Click += gate.Close_OnClick;
