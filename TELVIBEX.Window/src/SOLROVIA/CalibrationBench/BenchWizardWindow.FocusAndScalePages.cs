@@ -311,8 +311,7 @@ internal sealed partial class BenchWizardWindow : Window
             Canvas.SetLeft(failure, 20);
             Canvas.SetTop(failure, 25);
             canvas.Children.Add(failure);
-            Viewbox failed = new() { Child = canvas, Stretch = Stretch.Uniform, MaxHeight = 300 };
-            return failed;
+            return new Viewbox { Child = canvas, Stretch = Stretch.Uniform, MaxHeight = 300 };
         }
 
         double half = Session.Geometry.Field / 2;
@@ -358,7 +357,6 @@ internal sealed partial class BenchWizardWindow : Window
         Canvas.SetLeft(expected, 90); Canvas.SetTop(expected, 258);
         canvas.Children.Add(expected);
 
-        Viewbox box = new() { Child = canvas, Stretch = Stretch.Uniform, MaxHeight = 300, VerticalAlignment = System.Windows.VerticalAlignment.Top };
-        return box;
+        return new Viewbox { Child = canvas, Stretch = Stretch.Uniform, MaxHeight = 300, VerticalAlignment = System.Windows.VerticalAlignment.Top };
     }
 }

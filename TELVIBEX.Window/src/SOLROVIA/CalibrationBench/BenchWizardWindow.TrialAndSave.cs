@@ -35,8 +35,7 @@ internal sealed partial class BenchWizardWindow : Window
         {
             TextBlock failure = Text(TELVIBEX.Resources.Localization.OperatorErrorText.Format(error), 14, Muted);
             failure.Width = 440; Canvas.SetLeft(failure, 20); Canvas.SetTop(failure, 25); canvas.Children.Add(failure);
-            Viewbox failedBox = new Viewbox { Child = canvas, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 300 };
-            return failedBox;
+            return new Viewbox { Child = canvas, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 300 };
         }
         TextBlock description = Text(plan.Description, 12, Muted);
         description.Width = 470; Canvas.SetLeft(description, 12); Canvas.SetTop(description, 10); canvas.Children.Add(description);
@@ -62,8 +61,7 @@ internal sealed partial class BenchWizardWindow : Window
                 Canvas.SetLeft(label, x - (i + 1 >= 10 ? 7 : 4)); Canvas.SetTop(label, y - 22); canvas.Children.Add(label);
             }
             Ellipse axis = new() { Width = 6, Height = 6, Fill = Brushes.Gray }; Canvas.SetLeft(axis, 247); Canvas.SetTop(axis, 147); canvas.Children.Add(axis);
-            Viewbox vb = new Viewbox { Child = canvas, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 300, VerticalAlignment = VerticalAlignment.Top };
-            return vb;
+            return new Viewbox { Child = canvas, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 300, VerticalAlignment = VerticalAlignment.Top };
         }
         // Min and Max throw on an empty point list, and this sits outside the try above.
         double minX = plan.Plan.Points.Min(p => p.X), maxX = plan.Plan.Points.Max(p => p.X), minY = plan.Plan.Points.Min(p => p.Y), maxY = plan.Plan.Points.Max(p => p.Y);
@@ -147,8 +145,7 @@ internal sealed partial class BenchWizardWindow : Window
             TextBlock mark = Text(kind == BenchPattern.Check ? $"量中间十字的横、竖长度，应为 {len:G6} mm" : "① 量横线    ② 量竖线（刻痕中心到中心）", 14, Warn);
             Canvas.SetLeft(mark, 70); Canvas.SetTop(mark, 251); canvas.Children.Add(mark);
         }
-        Viewbox box = new Viewbox { Child = canvas, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 300, VerticalAlignment = VerticalAlignment.Top };
-        return box;
+        return new Viewbox { Child = canvas, Stretch = System.Windows.Media.Stretch.Uniform, MaxHeight = 300, VerticalAlignment = VerticalAlignment.Top };
     }
     private async Task Trial(BenchPattern kind, bool preview)
     {
