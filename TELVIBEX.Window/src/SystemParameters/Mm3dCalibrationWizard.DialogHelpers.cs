@@ -25,30 +25,30 @@ namespace TELVIBEX.Window.SystemParameters;
 public partial class Mm3dCalibrationWizard : System.Windows.Window
 {
 #if false // repeat of the focus settings apply in CreateNativeFocusAdvanced (Mm3dCalibrationWizard.NativeFocusAdvanced.cs)
-    private sealed partial class aud
+    private sealed partial class NativeFocusAdvancedDialog
     {
         internal void ApplyFocusSettings(bool height)
         {
             var values = new Mm3dFocusConfigValues(
-                lsr("SMin"),
-                lsr("SMax"),
-                lsp("ZMin"),
-                lsp("ZMax"),
-                lsp("XZFactor"),
-                lsp("YZFactor"),
-                lsr("NaturePosition"),
-                lsp("WorkingDistance"))
+                InputInt("SMin"),
+                InputInt("SMax"),
+                InputDouble("ZMin"),
+                InputDouble("ZMax"),
+                InputDouble("XZFactor"),
+                InputDouble("YZFactor"),
+                InputInt("NaturePosition"),
+                InputDouble("WorkingDistance"))
             {
-                FocusJumpSpeedMmPerSecond = lsq(
+                FocusJumpSpeedMmPerSecond = OptionalInputDouble(
                     "FocusJumpSpeedMmPerSecond"),
-                FocusJumpDelayMilliseconds = lsq(
+                FocusJumpDelayMilliseconds = OptionalInputDouble(
                     "FocusJumpDelayMilliseconds")
             };
-            lse._backend.ApplyNativeFocusSettings(values, lse._state);
+            owner._backend.ApplyNativeFocusSettings(values, owner._state);
             // This is set before BuildFields and UpdateView so the rebuilt view already sees it.
             openHeight = height;
-            lse.BuildFields();
-            lse.UpdateView();
+            owner.BuildFields();
+            owner.UpdateView();
             // DialogResult can only be set while the window is shown; setting it also closes the
             // window. Otherwise the window is closed directly.
             if (dialog.IsVisible) dialog.DialogResult = true;

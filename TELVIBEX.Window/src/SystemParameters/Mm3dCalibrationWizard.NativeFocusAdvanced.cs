@@ -188,18 +188,18 @@ public partial class Mm3dCalibrationWizard : System.Windows.Window
                 }
             };
         }
-        int lsr(string id) => NativeParseInt(inputs[id].Text, id);
-        double lsp(string id) => NativeParseDouble(inputs[id].Text, id);
+        int InputInt(string id) => NativeParseInt(inputs[id].Text, id);
+        double InputDouble(string id) => NativeParseDouble(inputs[id].Text, id);
         // An empty jump field stays unset.
-        double? lsq(string id) => string.IsNullOrWhiteSpace(inputs[id].Text) ? null : NativeParseDouble(inputs[id].Text, id);
+        double? OptionalInputDouble(string id) => string.IsNullOrWhiteSpace(inputs[id].Text) ? null : NativeParseDouble(inputs[id].Text, id);
         void ApplyFocusSettings(bool height)
         {
             var values = new TELVIBEX.Core.Laser.Calibration.Mm3dFocusConfigValues(
-                lsr("SMin"), lsr("SMax"), lsp("ZMin"), lsp("ZMax"), lsp("XZFactor"), lsp("YZFactor"),
-                lsr("NaturePosition"), lsp("WorkingDistance"))
+                InputInt("SMin"), InputInt("SMax"), InputDouble("ZMin"), InputDouble("ZMax"), InputDouble("XZFactor"), InputDouble("YZFactor"),
+                InputInt("NaturePosition"), InputDouble("WorkingDistance"))
             {
-                FocusJumpSpeedMmPerSecond = lsq("FocusJumpSpeedMmPerSecond"),
-                FocusJumpDelayMilliseconds = lsq("FocusJumpDelayMilliseconds")
+                FocusJumpSpeedMmPerSecond = OptionalInputDouble("FocusJumpSpeedMmPerSecond"),
+                FocusJumpDelayMilliseconds = OptionalInputDouble("FocusJumpDelayMilliseconds")
             };
             _backend.ApplyNativeFocusSettings(values, _state);
             // This is set before BuildFields and UpdateView so the rebuilt view already sees it.
