@@ -48,13 +48,13 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             && acceptedHeightStamp == Stamp(Mm3dWizardStage.Height, state);
         // The clone keeps validation and file writes from sharing the array that the workflow
         // keeps.
-        var cable = ((byte[])(plane ? _planeCor! : FocusXyCor).Clone());
+        var correctionTable = ((byte[])(plane ? _planeCor! : FocusXyCor).Clone());
         if (state.NativeFactoryGeometry || IsDirectionalPlane(state))
         {
-            Mm3dFullFieldCalibration.ValidateNativeStoredCor(cable, _focusXy is not null ? FocusDomain(state) : Domain(state));
+            Mm3dFullFieldCalibration.ValidateNativeStoredCor(correctionTable, _focusXy is not null ? FocusDomain(state) : Domain(state));
         }
         else
-        { Mm3dFullFieldCalibration.ValidateRawCor(cable); }
+        { Mm3dFullFieldCalibration.ValidateRawCor(correctionTable); }
         byte[]? height0 = null;
         byte[]? cfgBytes = null;
         if (height)
@@ -107,16 +107,16 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         // 36-byte table checks offsets 8, 20 and 32. Any non-zero value clears the flag. An empty
         // table leaves it true.
         for (int r = 8
-            ; r < cable.Length; r += 12)
+            ; r < correctionTable.Length; r += 12)
         {
-            if (BinaryPrimitives.ReadInt32LittleEndian(cable.AsSpan(r, 4)) !=  0)
+            if (BinaryPrimitives.ReadInt32LittleEndian(correctionTable.AsSpan(r, 4)) !=  0)
             {
                 hasEffectiveCoordinate = false;
                 break;
             }
         }
         var field = ExportDomain(state);
-        var falseDevice = FocusExportState(state);
+        var exportState = FocusExportState(state);
         var setup = ExportSetupMetadata(state);
         byte[]? planarFocus = null;
         // Rows are replayed in ascending Id order, so the rebuilt evidence does not depend on list
@@ -135,7 +135,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
             && _original?.HasVerifiedZeroPlaneFocus == true
             && !state.ResetBase
             && string.IsNullOrWhiteSpace(state.BaseFilePath)
-            && _original.PhysicalFieldSizeMm == falseDevice.FieldMm
+            && _original.PhysicalFieldSizeMm == exportState.FieldMm
             && _original.Lens.CoordinateSpanMm == field.AddressSpanMm)
         {
             // Reuse the original's verified zero-plane evidence when the
@@ -172,13 +172,13 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         Directory.CreateDirectory(basePath); Directory.CreateDirectory(temp);
         try
         {
-            File.WriteAllBytes(Path.Combine(temp, name + ".cor"), cable);
+            File.WriteAllBytes(Path.Combine(temp, name + ".cor"), correctionTable);
              // Invariant culture with "R" round-trips the doubles regardless of the UI locale.
              // Field and TrueField both take the same value.
-             var lens = string.Create(CultureInfo.InvariantCulture, $"[config]\r\nField={falseDevice.FieldMm:R}\r\nTrueField={falseDevice.FieldMm:R}\r\nK={setup.Item1:R}\r\n3D=1\r\nUseCor=1\r\nCorName={name}\r\nScaleX=1\r\nScaleY=1\r\nOffsetX=0\r\nOffsetY=0\r\nRotateAngle=0\r\nDistortionX=0\r\nDistortionXN=0\r\nDistortionY=0\r\nDistortionYN=0\r\nTrapezoidX=0\r\nTrapezoidY=0\r\nOrthoX=0\r\nOrthoY=0\r\n[Setting]\r\nLensCorMethod=COR\r\nSOLROVIACoordinateSpanMm={field.AddressSpanMm:R}\r\nSOLROVIACalibrationSchema=Full/1\r\n");
+             var lens = string.Create(CultureInfo.InvariantCulture, $"[config]\r\nField={exportState.FieldMm:R}\r\nTrueField={exportState.FieldMm:R}\r\nK={setup.Item1:R}\r\n3D=1\r\nUseCor=1\r\nCorName={name}\r\nScaleX=1\r\nScaleY=1\r\nOffsetX=0\r\nOffsetY=0\r\nRotateAngle=0\r\nDistortionX=0\r\nDistortionXN=0\r\nDistortionY=0\r\nDistortionYN=0\r\nTrapezoidX=0\r\nTrapezoidY=0\r\nOrthoX=0\r\nOrthoY=0\r\n[Setting]\r\nLensCorMethod=COR\r\nSOLROVIACoordinateSpanMm={field.AddressSpanMm:R}\r\nSOLROVIACalibrationSchema=Full/1\r\n");
              // Do not synthesize an XY transform: the source COR's first-row
              // Scale/Rotation/Offset are authoritative for correction.
-             lens = RetainSourceAffine(lens, cable);
+             lens = RetainSourceAffine(lens, correctionTable);
              lens += setup.Item2;
              // Carry the source's copy and editor identities forward.
              lens = RetainSourceCopyIdentity(lens);
@@ -188,12 +188,12 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
              }
              if (plane)
              {
-                 lens += ExportDirectionalFocusMetadata(state, cable);
+                 lens += ExportDirectionalFocusMetadata(state, correctionTable);
              }
              else
              {
                  lens += ExportRetainedDirectionalFocusMetadata(
-                     state, cable, field);
+                     state, correctionTable, field);
              }
              if (xyOnly)
              {
@@ -211,7 +211,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                  File.WriteAllBytes(Path.Combine(temp, relative), planarFocus);
                  // The evidence hash and the COR hash together tie the evidence to these exact
                  // table bytes.
-                 lens += $"SOLROVIAPlanarFocusVerified=true\r\nSOLROVIAPlanarFocusEvidenceFile={relative}\r\n" + $"SOLROVIAPlanarFocusEvidenceSha256={Hash(planarFocus)}\r\n" + $"SOLROVIAPlanarFocusCorSha256={Hash(cable)}\r\n";
+                 lens += $"SOLROVIAPlanarFocusVerified=true\r\nSOLROVIAPlanarFocusEvidenceFile={relative}\r\n" + $"SOLROVIAPlanarFocusEvidenceSha256={Hash(planarFocus)}\r\n" + $"SOLROVIAPlanarFocusCorSha256={Hash(correctionTable)}\r\n";
              }
              // Persist atomically with the grid: a process crash must never
              // expose a current lens whose height evidence is absent later.
@@ -253,7 +253,7 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
                  method = state.Method.ToString(),
                  xy_source = state.ExistingXyForFocus ? "retained_lens_table" : "measurement",
                  domain = field,
-                 final_cor_sha256 = Hash(cable),
+                 final_cor_sha256 = Hash(correctionTable),
                  source_revision = state.BaselineRevision,
                  rows = Array.Empty<object>()
              }, JsonOptions), new UTF8Encoding(false));
@@ -322,20 +322,20 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         }
         PrepareNativePlaneForSave(state);
         RequireNoPendingSaveInputs(state);
-        var cable = FocusXyCor;
+        var correctionTable = FocusXyCor;
         if (_planeCor is not null && _accepted.TryGetValue(Mm3dWizardStage.PlaneFocus, out var s)
             && s == Stamp(Mm3dWizardStage.PlaneFocus, state))
         {
-            cable = _planeCor;
+            correctionTable = _planeCor;
         }
         if (state.NativeFactoryGeometry || IsDirectionalPlane(state))
         {
             Mm3dFullFieldCalibration.ValidateNativeStoredCor(
-                cable, _focusXy is not null ? FocusDomain(state) : Domain(state));
+                correctionTable, _focusXy is not null ? FocusDomain(state) : Domain(state));
         }
         else
-        { Mm3dFullFieldCalibration.ValidateRawCor(cable); }
-        File.WriteAllBytes(full, cable);
+        { Mm3dFullFieldCalibration.ValidateRawCor(correctionTable); }
+        File.WriteAllBytes(full, correctionTable);
     }
     private void PrepareNativePlaneForSave(Mm3dCalibrationWizardState state)
     {
