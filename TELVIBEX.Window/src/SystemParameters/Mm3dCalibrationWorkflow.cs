@@ -327,11 +327,11 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         File.WriteAllText(lensPath, lens, Encoding.Unicode);
         if (receipt.Files.TryGetValue("calibration-session.json", out var session))
             File.WriteAllBytes(Path.Combine(final, "calibration-barrel-grid-session.json"), session);
-        var scientificHistory = (state.XyMeasurementHistory ?? []).ToList();
-        if (history is not null) scientificHistory.Add(history);
+        var xyHistory = (state.XyMeasurementHistory ?? []).ToList();
+        if (history is not null) xyHistory.Add(history);
         // Prior history plus the retired entry; nothing is written when both are empty.
-        if (scientificHistory.Count > 0) File.WriteAllText(Path.Combine(final,
-            "calibration-xy-measurement-history.json"), JsonSerializer.Serialize(scientificHistory, JsonOptions), new UTF8Encoding(false));
+        if (xyHistory.Count > 0) File.WriteAllText(Path.Combine(final,
+            "calibration-xy-measurement-history.json"), JsonSerializer.Serialize(xyHistory, JsonOptions), new UTF8Encoding(false));
         File.WriteAllText(Path.Combine(final, "calibration-validation.json"), JsonSerializer.Serialize(new
         {
             schema = "SOLROVIA.CalibrationValidation/1", measured_validation = false, automatic_precision_certification = false,
@@ -391,15 +391,15 @@ internal sealed partial class Mm3dCalibrationWorkflow : IMm3dCalibrationWizardBa
         state.GridRows = [];
         // 发布前的 XY 测量已退役，按发布的校正表重建空白测点。
         var proportionalReference = MeasurementRevision(Mm3dWizardStage.Xy, state);
-        var xyScience = Domain(state);
+        var xyDomain = Domain(state);
         if (state.Method == Mm3dWizardMethod.Proportional)
             state.ProportionalRows = new ObservableCollection<Mm3dWizardMeasurementRow>(Enumerable.Range(1, state.RingCount).Select(i => new Mm3dWizardMeasurementRow
             {
-                Id = i, Label = $"A/B/C/D {i}", TargetX = xyScience.CalibrationSpanMm * i / (2 * state.RingCount),
+                Id = i, Label = $"A/B/C/D {i}", TargetX = xyDomain.CalibrationSpanMm * i / (2 * state.RingCount),
                 ReferenceRevision = proportionalReference
             }));
         else
-            state.GridRows = new ObservableCollection<Mm3dWizardMeasurementRow>(xyScience.CreateGridTargets(state.GridSize).Select(point => new Mm3dWizardMeasurementRow
+            state.GridRows = new ObservableCollection<Mm3dWizardMeasurementRow>(xyDomain.CreateGridTargets(state.GridSize).Select(point => new Mm3dWizardMeasurementRow
             {
                 Id = point.Index, Label = point.Index.ToString(), TargetX = point.MeasuredXmm, TargetY = point.MeasuredYmm,
                 ReferenceRevision = proportionalReference

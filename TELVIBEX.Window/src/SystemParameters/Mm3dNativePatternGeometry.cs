@@ -160,27 +160,27 @@ internal static class Mm3dNativePatternGeometry
                 Arrow(row, absoluteX, absoluteY);
             }
             var outer = selected.MaxBy(r => Math.Abs(r.TargetX))!;
-            var ouo = Math.Abs(outer.TargetX);
-            var ouos = outer.TargetY == 0 ? ouo : Math.Abs(outer.TargetY);
+            var outerX = Math.Abs(outer.TargetX);
+            var outerY = outer.TargetY == 0 ? outerX : Math.Abs(outer.TargetY);
             // Every selected frame must share the outer row's focus value; otherwise the whole
             // trial is rejected.
             if (selected.Any(r => focus(r) != focus(outer)))
                 throw new InvalidDataException("XY proportional frames require one reference focus signal.");
-            Path(outer, [(-ouo, 0), (ouo, 0)]);
-            Path(outer, [(0, ouos), (0, -ouos)]);
+            Path(outer, [(-outerX, 0), (outerX, 0)]);
+            Path(outer, [(0, outerY), (0, -outerY)]);
             // Guide glyphs are drawn in units of 1/200 of the smaller outer half-span. With X 50
             // and Y 40, u is 0.2 and the first glyph starts at (47.8, 1).
-            var u = Math.Min(ouo, ouos) / 200;
+            var u = Math.Min(outerX, outerY) / 200;
             void Spot(double x, double y, (double X, double Y)[] v) =>
                 Path(outer, v.Select(p => (x + u * p.X, y + u * p.Y)).ToArray());
-            Spot(ouo - 11 * u, 5 * u, [(0, 0), (0, 2), (2, 6), (4, 2), (4, 0)]);
-            Spot(ouo - 11 * u, 5 * u, [(0, 2), (4, 2)]);
-            Spot(5 * u, ouos - 11 * u, [(0, 0), (3, 0), (4, 1), (4, 2), (3, 3), (1, 3)]);
-            Spot(5 * u, ouos - 11 * u, [(3, 3), (4, 4), (4, 5), (3, 6), (0, 6)]);
-            Spot(5 * u, ouos - 11 * u, [(1, 6), (1, 0)]);
-            Spot(-ouo + 5 * u, 5 * u, [(4, 1), (3, 0), (1, 0), (0, 1), (0, 5), (1, 6), (3, 6), (4, 5)]);
-            Spot(5 * u, -ouos + 5 * u, [(0, 0), (3, 0), (4, 1), (4, 5), (3, 6), (0, 6)]);
-            Spot(5 * u, -ouos + 5 * u, [(1, 6), (1, 0)]);
+            Spot(outerX - 11 * u, 5 * u, [(0, 0), (0, 2), (2, 6), (4, 2), (4, 0)]);
+            Spot(outerX - 11 * u, 5 * u, [(0, 2), (4, 2)]);
+            Spot(5 * u, outerY - 11 * u, [(0, 0), (3, 0), (4, 1), (4, 2), (3, 3), (1, 3)]);
+            Spot(5 * u, outerY - 11 * u, [(3, 3), (4, 4), (4, 5), (3, 6), (0, 6)]);
+            Spot(5 * u, outerY - 11 * u, [(1, 6), (1, 0)]);
+            Spot(-outerX + 5 * u, 5 * u, [(4, 1), (3, 0), (1, 0), (0, 1), (0, 5), (1, 6), (3, 6), (4, 5)]);
+            Spot(5 * u, -outerY + 5 * u, [(0, 0), (3, 0), (4, 1), (4, 5), (3, 6), (0, 6)]);
+            Spot(5 * u, -outerY + 5 * u, [(1, 6), (1, 0)]);
         }
         else
         {
