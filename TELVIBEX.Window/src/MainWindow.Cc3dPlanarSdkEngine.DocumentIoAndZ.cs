@@ -278,6 +278,10 @@ public partial class MainWindow
                         applyCalibration: true),
                     token).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
+                if (!completeCompile)
+                {
+                    throw Error("MARK_COMPILE_FAILED", "CT3D compilation did not produce a trajectory.");
+                }
 
                 PreparedDocument? replacement = null;
                 // Documents with dynamic stages are prepared again from the session's document
