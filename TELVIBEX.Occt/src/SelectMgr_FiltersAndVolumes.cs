@@ -400,7 +400,7 @@ namespace TELVIBEX.Occt
         public static unsafe SelectMgr_BaseFrustum CreateDowncasted(global::SelectMgr_BaseFrustum* instance)
         {
             if (instance == null) return null;
-            if (Module1.ajbs((global::Standard_Transient*) instance, Module1.apsn())) return new SelectMgr_RectangularFrustum((global::SelectMgr_RectangularFrustum*) instance);
+            if (Module1.ajbs((global::Standard_Transient*) instance, Module1.apsj())) return new SelectMgr_RectangularFrustum((global::SelectMgr_RectangularFrustum*) instance);
             if (Module1.ajbs((global::Standard_Transient*) instance, Module1.apsi())) return new SelectMgr_TriangularFrustum((global::SelectMgr_TriangularFrustum*) instance);
             return new SelectMgr_BaseFrustum(instance);
         }

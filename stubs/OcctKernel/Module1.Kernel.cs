@@ -3401,6 +3401,7 @@ internal static unsafe partial class Module1
     internal static void apsa(global::SelectMgr_SelectingVolumeManager* p0, double p1, double p2, double p3, double p4) { }
     internal static void apsf(global::SelectMgr_SelectingVolumeManager* p0, global::Pnt2dArrayNative* p1) { }
     internal static void* apsi() { return (void*)OcctKernel.Allocate(256); }
+    internal static void* apsj() { return (void*)OcctKernel.Allocate(256); }
     internal static void* apsn() { return (void*)OcctKernel.Allocate(256); }
     internal static void* apso() { return (void*)OcctKernel.Allocate(256); }
     internal static double apss(global::SelectMgr_FrustumBuilder* p0, global::DoubleVector3* p1, global::DoubleVector3* p2) { return default; }
