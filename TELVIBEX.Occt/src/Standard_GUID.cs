@@ -68,7 +68,7 @@ namespace TELVIBEX.Occt
         {
             unsafe
             {
-                Module1.aqqf(_NativeInstance, uid.NativeInstance);
+                Module1.aqqe(_NativeInstance, uid.NativeInstance);
                 GC.KeepAlive(this);
             }
         }

@@ -3671,6 +3671,7 @@ internal static unsafe partial class Module1
     internal static float* aqpr(global::NativeSequence8* p0) { return OcctKernel.New<float>(); }
     internal static float* aqps(global::NativeSequence8* p0) { return OcctKernel.New<float>(); }
     internal static bool aqqd(sbyte* p0) { return default; }
+    internal static void aqqe(global::Standard_GUID* p0, global::Standard_GUID* p1) { }
     internal static void aqqf(global::Standard_GUID* p0, void* p1) { }
     internal static bool aqqg(global::Standard_GUID* p0, global::Standard_GUID* p1) { return default; }
     internal static bool aqqh(global::Standard_GUID* p0, global::Standard_GUID* p1) { return default; }
