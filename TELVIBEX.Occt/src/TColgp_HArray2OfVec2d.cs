@@ -49,7 +49,7 @@ namespace TELVIBEX.Occt
             if (nativeArray != ret0Ptr)
             {
                 // The returned array is a separate native object from this one.
-                Module1.NativeHandleOfVec2d_Assign((NativeHandleOfVec2d*) ret0Ptr, (NativeHandleOfVec2d*) nativeArray);
+                Module1.AssignVec2dArray((NativeHandleOfVec2d*) ret0Ptr, (NativeHandleOfVec2d*) nativeArray);
             }
 
             // Keeps this wrapper reachable through the native calls so its pointer cannot be
