@@ -131,10 +131,10 @@ public sealed unsafe partial class ShapeConstruct: ShapeConstructBase
     }
     
     /// <summary>
-    /// This constructor marks the wrapper as owner, so Dispose hands the referenced storage to the
-    /// release call. That storage must not also be released elsewhere.
+    /// This constructor only borrows the referenced storage, so Dispose forgets the pointer and
+    /// leaves the release to the storage's owner.
     /// </summary>
-    internal ShapeConstruct(ref global::ShapeConstruct nativeInstance) : base((global::ShapeConstruct*) Unsafe.AsPointer(ref nativeInstance), true)
+    internal ShapeConstruct(ref global::ShapeConstruct nativeInstance) : base((global::ShapeConstruct*) Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
     

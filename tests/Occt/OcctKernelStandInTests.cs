@@ -32,4 +32,17 @@ public unsafe class OcctKernelStandInTests
         builder.Dispose();
         Assert.True(builder.IsDisposed());
     }
+
+    [Fact]
+    public void ShapeConstructByReferenceLeavesTheStorageToItsOwner()
+    {
+        var native = OcctKernel.New<global::ShapeConstruct>();
+        *(int*)native = 0x5A5A;
+        new TELVIBEX.Occt.ShapeConstruct(ref *native).Dispose();
+        // A block released by the wrapper would be handed out again, zeroed.
+        var next = OcctKernel.New<global::ShapeConstruct>();
+        Assert.Equal(0x5A5A, *(int*)native);
+        OcctKernel.Free(next);
+        OcctKernel.Free(native);
+    }
 }
