@@ -145,10 +145,10 @@ public sealed unsafe class BRepBndLib: NativeWrapper3
     }
     
     /// <summary>
-    /// This wrapper owns the referenced storage. Unsafe.AsPointer does not pin, so that storage
-    /// must not move while wrapped.
+    /// Borrowed: the referenced storage is never freed here. Unsafe.AsPointer does not pin, so that
+    /// storage must not move while wrapped.
     /// </summary>
-    internal BRepBndLib(ref global::BRepBndLib nativeInstance) : base((global::BRepBndLib*) Unsafe.AsPointer(ref nativeInstance), true)
+    internal BRepBndLib(ref global::BRepBndLib nativeInstance) : base((global::BRepBndLib*) Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
     

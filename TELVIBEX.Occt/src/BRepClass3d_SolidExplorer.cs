@@ -1,8 +1,7 @@
 namespace TELVIBEX.Occt
 {
     /// <summary>
-    /// The pointer overload borrows and never frees. The ref overload owns the referenced storage
-    /// and frees it on release.
+    /// Both overloads borrow: neither the pointer nor the referenced storage is freed on release.
     /// </summary>
     public sealed unsafe class BRepClass3d_SolidExplorer : NativeSolidExplorerHandle
     {
@@ -20,7 +19,7 @@ namespace TELVIBEX.Occt
         /// </summary>
         ///<param name="nativeInstance">The unmanaged instance to wrap.</param>
         public BRepClass3d_SolidExplorer(ref global::BRepClass3d_SolidExplorer nativeInstance) :
-            base((global::BRepClass3d_SolidExplorer*) global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+            base((global::BRepClass3d_SolidExplorer*) global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

@@ -34,15 +34,30 @@ public unsafe class OcctKernelStandInTests
     }
 
     [Fact]
-    public void ShapeConstructByReferenceLeavesTheStorageToItsOwner()
+    public void WrappersBuiltByReferenceLeaveTheCallersStorageAlone()
     {
-        var native = OcctKernel.New<global::ShapeConstruct>();
-        *(int*)native = 0x5A5A;
-        new TELVIBEX.Occt.ShapeConstruct(ref *native).Dispose();
-        // A block released by the wrapper would be handed out again, zeroed.
-        var next = OcctKernel.New<global::ShapeConstruct>();
-        Assert.Equal(0x5A5A, *(int*)native);
+        // A size no other test asks for, so a block given back would be the next one handed out.
+        const nuint size = 4096 + 208;
+        var bounds = (global::BRepBndLib*)OcctKernel.Allocate(size);
+        var explorer = (global::BRepClass3d_SolidExplorer*)OcctKernel.Allocate(size);
+        var construct = (global::ShapeConstruct*)OcctKernel.Allocate(size);
+        *(int*)bounds = 42;
+        *(int*)explorer = 43;
+        *(int*)construct = 44;
+
+        new TELVIBEX.Occt.BRepBndLib(ref *bounds).Dispose();
+        new TELVIBEX.Occt.BRepClass3d_SolidExplorer(ref *explorer).Dispose();
+        new TELVIBEX.Occt.ShapeConstruct(ref *construct).Dispose();
+
+        // The caller still holds the blocks: none is handed out again, nor cleared.
+        var next = OcctKernel.Allocate(size);
+        Assert.True(next != bounds && next != explorer && next != construct);
+        Assert.Equal(42, *(int*)bounds);
+        Assert.Equal(43, *(int*)explorer);
+        Assert.Equal(44, *(int*)construct);
         OcctKernel.Free(next);
-        OcctKernel.Free(native);
+        OcctKernel.Free(bounds);
+        OcctKernel.Free(explorer);
+        OcctKernel.Free(construct);
     }
 }
