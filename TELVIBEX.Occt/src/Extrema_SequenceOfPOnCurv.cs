@@ -26,7 +26,7 @@ namespace TELVIBEX.Occt
         }
 
         public Extrema_SequenceOfPOnCurv(ref NativeDoubleArray nativeInstance)
-            : base((NativeDoubleArray*)Unsafe.AsPointer(ref nativeInstance), true)
+            : base((NativeDoubleArray*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
@@ -164,7 +164,7 @@ namespace TELVIBEX.Occt
             }
 
             public Iterator(ref NativeDoubleArray.Iterator nativeInstance)
-                : base((NativeDoubleArray.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+                : base((NativeDoubleArray.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 
