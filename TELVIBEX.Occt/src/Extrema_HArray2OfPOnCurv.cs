@@ -13,27 +13,11 @@ namespace TELVIBEX.Occt
         
         public Extrema_Array2OfPOnCurv ChangeArray2()
         {
-            BsyIndexBounds* __result0;
-            CurvPointArrayData* __result1;
-            BsyIndexBounds* ____result0 = (BsyIndexBounds*)Module1.aipf(36);
-            try
-            {
-                __result0 = ____result0 == null ? null : Module1.svh(____result0);
-            }
-            catch
-            {
-                Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>)&Module1.ReleaseBlock112, ____result0);
-                throw;
-            }
-            {
-                __result1 = (CurvPointArrayData*)NativeInstance;
-                if ((CurvPointArrayData*)__result0 != __result1)
-                {
-                    Module1.amgj((CurvPointArrayData*)__result0, __result1);
-                }
-            }
+            // The result addresses the array held by this handle (its members below read it at the
+            // same offsets), so changes through it reach the handle, and the wrapper borrows it.
+            BsyIndexBounds* __result0 = (BsyIndexBounds*)NativeInstance;
             GC.KeepAlive(this);
-            var ___retval = __result0 == null ? null : new Extrema_Array2OfPOnCurv(__result0);
+            var ___retval = __result0 == null ? null : new Extrema_Array2OfPOnCurv(ref *__result0);
             return ___retval;
         }
         

@@ -60,4 +60,12 @@ public unsafe class OcctKernelStandInTests
         OcctKernel.Free(explorer);
         OcctKernel.Free(construct);
     }
+
+    [Fact]
+    public void ChangeArray2EditsTheArrayOfTheHandle()
+    {
+        var handle = new TELVIBEX.Occt.Extrema_HArray2OfPOnCurv(OcctKernel.New<global::Extrema_HArray2OfPOnCurv>());
+        handle.ChangeArray2().UpdateLowerBound(5);
+        Assert.Equal(5, handle.Lower());
+    }
 }
