@@ -216,35 +216,11 @@ namespace TELVIBEX.Occt
         // From method:  Graphic3d_RenderingParams & ChangeRenderingParams()
         public unsafe Graphic3d_RenderingParams ChangeRenderingParams()
         {
-            // Builds a separate native object: 320 bytes are allocated and constructed, then
-            // passed to native code together with the view's field at offset 12. The returned
-            // wrapper points at that new allocation, not into the view.
-            global::Graphic3d_RenderingParams* __new_return_value = null;
-            // 320 must equal the native object size. The same figure is used when freeing the
-            // block below.
-            var __allocation = (global::Graphic3d_RenderingParams*) Module1.@new(320u);
-            bool __constructed = false;
-            try
-            {
-                if (__allocation != null)
-                {
-                    __new_return_value = Module1.vaj(__allocation);
-                }
-                // Set only after construction returns, so the finally block frees the raw block
-                // only when the constructor threw.
-                __constructed = true;
-            }
-            finally
-            {
-                if (!__constructed)
-                {
-                    // The size given here must match the size passed to new.
-                    Module1.delete((void*) __allocation, 320u);
-                }
-            }
-            Module1.auoz(__new_return_value, (global::Graphic3d_RenderingParams*) ((nint) _NativeInstance + 12));
+            // The returned wrapper points at the view's own parameters, its field at offset 12
+            // (ShadingModel reads their second int at 16), so changes through it reach the view.
+            // It borrows them and never frees them.
+            var __ret = new Graphic3d_RenderingParams((global::Graphic3d_RenderingParams*) ((nint) _NativeInstance + 12), false);
             System.GC.KeepAlive(this);
-            var __ret = __new_return_value == null ? null : new Graphic3d_RenderingParams(__new_return_value, true);
             return __ret;
         }
 

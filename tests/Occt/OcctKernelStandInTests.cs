@@ -68,4 +68,12 @@ public unsafe class OcctKernelStandInTests
         handle.ChangeArray2().UpdateLowerBound(5);
         Assert.Equal(5, handle.Lower());
     }
+
+    [Fact]
+    public void ChangeRenderingParamsEditsTheParametersOfTheView()
+    {
+        var view = new TELVIBEX.Occt.Graphic3d_CView((global::Graphic3d_CView*)OcctKernel.Allocate(1024));
+        view.ChangeRenderingParams().ShadingModel = TELVIBEX.Occt.Graphic3d_TypeOfShadingModel.Phong;
+        Assert.Equal(TELVIBEX.Occt.Graphic3d_TypeOfShadingModel.Phong, view.ShadingModel());
+    }
 }
