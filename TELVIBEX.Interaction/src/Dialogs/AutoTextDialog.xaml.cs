@@ -1907,7 +1907,11 @@ namespace TELVIBEX.Interaction.Dialogs
                     CurrentValue = StartValue;
                     break;
                 case AutoTextKind.File:
-                    CurrentValue = System.Math.Max(0, FileStartLine - 1);
+                    // In Excel mode the start is a sheet row that counts the header row, so under a
+                    // header row 2 is the first record (index 0).
+                    CurrentValue = FileUseExcel
+                        ? System.Math.Max(0, ExcelStartRow - (ExcelFirstRowAsHeader ? 2 : 1))
+                        : System.Math.Max(0, FileStartLine - 1);
                     break;
             }
         }
