@@ -1,5 +1,7 @@
 using TELVIBEX.Core.ExtensionAxis;
+using TELVIBEX.Core.Laser;
 using TELVIBEX.Interaction.Dialogs;
+using TELVIBEX.Interaction.Panels.ExtensionAxis;
 using Xunit;
 
 namespace TELVIBEX.Tests.Interaction;
@@ -41,5 +43,27 @@ public class ExtensionAxisSetupTests
         Assert.Equal(3.06, ExtensionAxisSetupViewModel.PulseSetupScale(30600, 0, 10000, 3, rotary: false), 9);
         Assert.True(double.IsNaN(ExtensionAxisSetupViewModel.PulseSetupScale(30600, 0, 0, 3, rotary: true)));
         Assert.True(double.IsNaN(ExtensionAxisSetupViewModel.PulseSetupScale(-1, 0, 10000, 3, rotary: true)));
+    }
+
+    /// <summary>
+    /// The project-mark panel's total Z range follows the layer count and step: a view that reads
+    /// it when told it changed sees the new range (3 layers 0.5 mm apart span 1 mm).
+    /// </summary>
+    [Fact]
+    public void ProjectMarkTotalZRangeIsNewWhenItsChangeIsRaised()
+    {
+        var config = new ExtensionAxisConfig();
+        var panel = new ProjectMarkPanelViewModel(config, new ExtensionAxisSimulationMotionCard(config));
+        var shown = new List<double>();
+        panel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ProjectMarkPanelViewModel.TotalZRange)) shown.Add(panel.TotalZRange);
+        };
+
+        panel.LayerStep = 0.5;
+        panel.LayerCount = 3;
+        Assert.Equal(1.0, shown[^1], 9);
+        panel.LayerStep = 1.0;
+        Assert.Equal(2.0, shown[^1], 9);
     }
 }

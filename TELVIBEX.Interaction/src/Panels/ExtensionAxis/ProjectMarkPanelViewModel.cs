@@ -128,13 +128,13 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     _layerCount = value;
                     RaisePropertyChanged(nameof(LayerCount));
-                    // TotalZRange is computed by the controller on each read, so only layer count
-                    // and layer step raise it here.
-                    RaisePropertyChanged(nameof(TotalZRange));
                     if (_controller != null)
                     {
                         _controller.LayerCount = value;
                     }
+                    // TotalZRange is computed by the controller on each read, so only layer count
+                    // and layer step raise it here, once the controller has the new value.
+                    RaisePropertyChanged(nameof(TotalZRange));
                 }
             }
         }
@@ -152,11 +152,11 @@ namespace TELVIBEX.Interaction.Panels.ExtensionAxis
                 {
                     _layerStep = value;
                     RaisePropertyChanged(nameof(LayerStep));
-                    RaisePropertyChanged(nameof(TotalZRange));
                     if (_controller != null)
                     {
                         _controller.LayerStep = value;
                     }
+                    RaisePropertyChanged(nameof(TotalZRange));
                 }
             }
         }
