@@ -441,5 +441,8 @@ public partial class RotaryRingTextDialog : Dialog
         Keyboard.ClearFocus();
         // 点击预览：更新文本生成。
         ViewModel.UpdatePreview(_generatedBodies, allowCreate: true);
+        // The timer runs only while both preview bodies exist, so it is re-evaluated once this
+        // click may have created them.
+        _UpdateAutoTextUpdateTimer();
     }
 }
