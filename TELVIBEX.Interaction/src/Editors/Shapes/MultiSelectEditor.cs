@@ -971,8 +971,9 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         /// <summary>
         /// This applies any local-to-local point map and also serves scale baking, not only shear.
         /// Every mapped point is computed from the unmodified inputs before any is written back.
+        /// Returns false, changing nothing, for a shape it does not handle.
         /// </summary>
-        private void _BakeSkewGeometry(Shape2D shape, Func<Pnt2d, Pnt2d> Skew2d, Func<Pnt, Pnt> SkewPnt)
+        private bool _BakeSkewGeometry(Shape2D shape, Func<Pnt2d, Pnt2d> Skew2d, Func<Pnt, Pnt> SkewPnt)
         {
             if (shape is Rectangle rect)
             {
@@ -1114,7 +1115,7 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                 // A zero group scale would divide by zero in the child mapping, so the group is
                 // left unchanged.
                 if (Math.Abs(gsx) < 1e-10 || Math.Abs(gsy) < 1e-10)
-                    return;
+                    return false;
 
                 // The child state is saved before mutation so the child changes join the same undo
                 // step.
@@ -1157,12 +1158,16 @@ namespace TELVIBEX.Interaction.Editors.Shapes
                         return new Pnt(child2.X, child2.Y, pChild.Z);
                     }
 
-                    _BakeSkewGeometry(child.Shape, Child2ToGroup2, Child3ToGroup3);
+                    // A child the bake does not handle keeps its placement.
+                    if (!_BakeSkewGeometry(child.Shape, Child2ToGroup2, Child3ToGroup3))
+                        continue;
 
                     // The placement is now inside the child geometry, so it is reset to identity.
-                    // Keeping it would apply it twice.
-                    child.OffsetX = 0;
-                    child.OffsetY = 0;
+                    // Keeping it would apply it twice. An arc curve holds only the linear part in
+                    // its scale and skew, so it keeps the mapped origin as its offset.
+                    var origin = child.Shape is CompositeArcCurve ? Child2ToGroup2(new Pnt2d(0, 0)) : new Pnt2d(0, 0);
+                    child.OffsetX = origin.X;
+                    child.OffsetY = origin.Y;
                     child.Rotation = 0;
                     child.SkewX = 0;
                     child.SkewY = 0;
@@ -1172,6 +1177,11 @@ namespace TELVIBEX.Interaction.Editors.Shapes
 
                 group2d.Invalidate();
             }
+            else
+            {
+                return false;
+            }
+            return true;
         }
 
 
