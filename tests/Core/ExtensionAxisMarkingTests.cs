@@ -116,6 +116,28 @@ public class ExtensionAxisMarkingTests
         Assert.Equal([0.0, 350], await Run(RulerType.Disk, true, 0, 10));
     }
 
+    /// <summary>
+    /// A linear ruler of one group of four ticks, 5 mm apart: every tick is marked, each one step
+    /// further along the axis, and the ruler counts once.
+    /// </summary>
+    [Fact]
+    public async Task EveryTickOfATickGroupIsMarked()
+    {
+        var config = Axis();
+        var ruler = new SupRulerController(config, new ExtensionAxisSimulationMotionCard(config))
+            { RulerType = RulerType.Linear, MoveDistance = 5 };
+        ruler.SetTickGroups([RulerTickGroup.CreateLinear(0, 1, 4)]);
+        ruler.ShapeProvider = () => new BRepBuilderAPI_MakeEdge(new Pnt(0, 0, 0), new Pnt(1, 0, 0)).Shape();
+        var at = new List<double>();
+        ruler.RealMarkAsync = (_, _) => { at.Add(Math.Round(ruler.CurrentPosition, 6)); return Task.FromResult(true); };
+
+        await ruler.StartMarkAsync();
+
+        Assert.Null(ruler.LastError);
+        Assert.Equal([0.0, 5, 10, 15], at);
+        Assert.Equal(1, ruler.TotalMarkCount);
+    }
+
     /// <summary>The simulation card, which lands every move at once, keeping the last speed it was given.</summary>
     private sealed class SpeedCard : ExtensionAxisSimulationMotionCard, IMotionCard
     {

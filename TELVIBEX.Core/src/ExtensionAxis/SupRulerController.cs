@@ -445,8 +445,8 @@ public class SupRulerController : ExtensionAxisMarkController
             return;
         }
 
-        _currentIndex++;
-        // The _targetCount > 0 check keeps an empty tick list from counting a piece on every step.
+        // ExecuteSingleMarkAsync has already advanced the index past the tick just marked. The
+        // _targetCount > 0 check keeps an empty tick list from counting a piece on every step.
         if (_continuousMark && _currentIndex >= _targetCount && _targetCount > 0)
         {
             _piecesDone++;
