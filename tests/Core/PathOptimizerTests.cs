@@ -87,4 +87,23 @@ public class PathOptimizerTests
         Assert.Equal(120, Travel(result, start), 6);
         Assert.Equal([0.0, 30, 60, 90, 120], result.Select(t => t.Points.Min(p => p.X)));
     }
+
+    /// <summary>
+    /// Three 1 mm strokes 10 mm apart and a track without points: the Hilbert order marks the
+    /// strokes left to right with 9 mm jumps and hands every track back, the empty one last.
+    /// </summary>
+    [Fact]
+    public void HilbertKeepsATrackWithoutPoints()
+    {
+        var empty = new LaserTrack { Points = [] };
+        var strokes = new[] { 20, 0, 10 }
+            .Select(x => new LaserTrack { Points = [new Pnt(x, 0, 0), new Pnt(x + 1, 0, 0)] })
+            .ToList();
+        var start = new Pnt(0, 0, 0);
+
+        var result = HilbertPathOptimizer.Optimize([strokes[0], empty, strokes[1], strokes[2]], start);
+
+        Assert.Equal([strokes[1], strokes[2], strokes[0], empty], result);
+        Assert.Equal(18, Travel(result.Take(3), start), 6);
+    }
 }

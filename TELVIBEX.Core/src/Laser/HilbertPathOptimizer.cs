@@ -107,12 +107,14 @@ namespace TELVIBEX.Core.Laser {
             }
 
             // ===== 第5步：按排序顺序组装轨迹，必要时反转开放轨迹 =====
-            List<LaserTrack> result=new List<LaserTrack>(n);
+            // Empty tracks mark nothing and go after all the others, so every later step sees
+            // a track with points before each one it reads an entry of.
+            List<LaserTrack> result=new List<LaserTrack>(n),empty=new List<LaserTrack>();
             Pnt curPos=startPnt;
             for(Int32 k=0;k<n;k++) {
                 var item=entries[k];
                 LaserTrack t=tracks[item.idx];
-                if(t.Points==null||t.Points.Count==0) { result.Add(t); continue; }
+                if(t.Points==null||t.Points.Count==0) { empty.Add(t); continue; }
                 if(!t.IsClosed&&t.Points.Count>1) {
                     Double dSt=DistSq(curPos,t.Points[0],penX,penY,penZ);
                     Double dEnd=DistSq(curPos,t.Points[t.Points.Count-1],penX,penY,penZ);
@@ -124,6 +126,7 @@ namespace TELVIBEX.Core.Laser {
                 result.Add(t);
                 curPos=t.Points[t.Points.Count-1];
             }
+            result.AddRange(empty);
 
             // ===== 第6步：Entry-Exit Swap（双向交换）=====
             for(Int32 k=0;k<n;k++) {
@@ -179,7 +182,8 @@ namespace TELVIBEX.Core.Laser {
         private static Pnt TrackExit(LaserTrack t) { return t.Points[t.Points.Count-1]; }
 
         private static void LocalPostOpt(List<LaserTrack> result,Pnt startPnt,Double penX,Double penY,Double penZ) {
-            Int32 n=result.Count;
+            // Only the tracks with points take part; the empty ones sit after them (step 5).
+            Int32 n=result.FindLastIndex(t=>t.Points!=null&&t.Points.Count>0)+1;
             // With fewer than three tracks there is nothing worth swapping or moving.
             if(n<3) return;
             // Swaps and moves reach at most 16 positions away, fewer for short lists.
