@@ -42,6 +42,28 @@ public class ShapeStackTests
     }
 
     /// <summary>
+    /// A 3-copy array (15 mm apart) in a second body reading a 10 mm rectangle leaves out the copy
+    /// over the original: its boolean contours hold the same two copies as its display.
+    /// </summary>
+    [Fact]
+    public void ArrayReadingAnotherBodyCutsTheCopiesItShows()
+    {
+        var body = new Body();
+        Assert.True(body.AddShape(new Rectangle()));
+        var reader = MatrixArrayShape.Create(new Body(), body, 3, 1, 15, 0)!;
+        var shown = reader.GetDisplayPolylines();
+
+        var contours = reader.GetBooleanContourSets(0.01);
+
+        Assert.Equal(2, shown.Count);
+        Assert.Equal(2, contours.Count);
+        var xs = contours.SelectMany(set => set).SelectMany(p => p).Select(p => p.X).ToList();
+        var shownXs = shown.SelectMany(p => p).Select(p => p.X).ToList();
+        Assert.Equal(shownXs.Min(), xs.Min(), 6);
+        Assert.Equal(shownXs.Max(), xs.Max(), 6);
+    }
+
+    /// <summary>
     /// An array with no source, and one whose source body is not in the document: building fails
     /// with an error on the shape and on its body, and leaves no geometry.
     /// </summary>

@@ -437,7 +437,7 @@ public sealed class MatrixArrayShape : ModifierBase2D, IEngravable, IUnitArraySh
                 // Applied before the skip test so copyIndex advances for every position.
                 serialState?.Apply(copyIndex++);
                 if (SkipsReferencedOriginal
-                    && (copyColumn != 0d || copyRow != 0d))
+                    && copyColumn == 0d && copyRow == 0d)
                     continue;
                 var sourceCenter = ArrayPlacement2D.TryGetSourceBounds(
                     this,
@@ -659,10 +659,11 @@ public sealed class MatrixArrayShape : ModifierBase2D, IEngravable, IUnitArraySh
 
         if (unitShape == null) return null;
 
-        // A zero-length move returns the unit shape itself instead of a transformed copy.
+        // A zero-length move returns the unit shape itself instead of a transformed copy, or null
+        // for the (0,0) copy over a referenced original.
         if (Math.Abs(dx) < 1e-9 && Math.Abs(dy) < 1e-9)
         {
-            return SkipsReferencedOriginal && (col != 0d || row != 0d) ? null : unitShape;
+            return SkipsReferencedOriginal && col == 0d && row == 0d ? null : unitShape;
         }
 
         var trsf = new Trsf();
@@ -816,7 +817,7 @@ public sealed class MatrixArrayShape : ModifierBase2D, IEngravable, IUnitArraySh
                 // contours, not from shared source bounds.
                 serialState?.Apply(copyIndex++);
                 if (SkipsReferencedOriginal
-                    && (copyColumn != 0d || copyRow != 0d))
+                    && copyColumn == 0d && copyRow == 0d)
                     continue;
                 var outerSets = ArrayPlacement2D.LocateSourceContourSets(
                     this,
