@@ -2,6 +2,7 @@ using System.IO;
 using TELVIBEX.Common.Serialization;
 using TELVIBEX.Core;
 using TELVIBEX.Core.Shapes;
+using TELVIBEX.Core.Shapes.Primitives;
 using TELVIBEX.Core.Topology;
 using Xunit;
 
@@ -56,5 +57,17 @@ public class ShapeDocumentTests
     {
         var shape = VectorShape.Create([(new TELVIBEX.Occt.Pnt2d(10, 5), new TELVIBEX.Occt.Pnt2d(60, 5))], null, null);
         Assert.Equal(50, shape.Width, 6);
+    }
+
+    /// <summary>
+    /// The content a Codabar bar code encodes with its checksum on carries the modulo 16 check
+    /// character: after plain data ("123" sums to 6, so '-'), and before the stop character of
+    /// data with its own start and stop characters ("A123B" sums to 39, so '9').
+    /// </summary>
+    [Fact]
+    public void CodabarChecksumIsAdded()
+    {
+        Assert.Equal("123-", ChecksumHelper.AddCodabarChecksum("123"));
+        Assert.Equal("A1239B", ChecksumHelper.AddCodabarChecksum("A123B"));
     }
 }

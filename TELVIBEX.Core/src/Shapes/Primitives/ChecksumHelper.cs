@@ -65,7 +65,8 @@ namespace TELVIBEX.Core.Shapes.Primitives
         }
 
         /// <summary>
-        /// Calculates a Codabar checksum (Mod 16); the input is returned unchanged.
+        /// Calculates and appends a Codabar checksum (Mod 16), before the stop character when the
+        /// data brings its own start and stop characters.
         /// </summary>
         public static string AddCodabarChecksum(string input)
         {
@@ -87,7 +88,11 @@ namespace TELVIBEX.Core.Shapes.Primitives
             // Checksum is (16 - remainder) mod 16
             char checkChar = validChars[(16 - remainder) % 16];
 
-            return input;
+            // Plain data gets start and stop 'A' from the encoder, which add 32 and leave the sum
+            // mod 16 as it is.
+            return cleanInput.Length > 1 && "ABCD".Contains(cleanInput[0])
+                ? input.Insert(input.Length - 1, checkChar.ToString())
+                : input + checkChar;
         }
 
         /// <summary>
