@@ -142,11 +142,11 @@ public sealed unsafe class AIS_WalkDelta : NativeObjectBase12
     }
 
     /// <summary>
-    /// Takes ownership: the address behind the ref is deleted on Dispose or finalization. The ref
-    /// must therefore point at a native heap block, not a stack or embedded value.
+    /// Borrows the address behind the ref: it is never deleted on Dispose or finalization. The
+    /// referenced storage must stay in place while wrapped.
     /// </summary>
     public AIS_WalkDelta(ref global::AIS_WalkDelta nativeInstance)
-        : base((global::AIS_WalkDelta*)Unsafe.AsPointer(ref nativeInstance), true)
+        : base((global::AIS_WalkDelta*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
@@ -357,10 +357,10 @@ public sealed unsafe class AIS : NativeAisBase
     }
 
     /// <summary>
-    /// Owning ctor: the native object behind the ref is deleted on release.
+    /// Borrowing ctor: the native object behind the ref is never freed here.
     /// </summary>
     public AIS(ref global::AIS nativeInstance)
-        : base((global::AIS*)Unsafe.AsPointer(ref nativeInstance), true)
+        : base((global::AIS*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 

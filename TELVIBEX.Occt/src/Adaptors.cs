@@ -22,10 +22,10 @@ public sealed unsafe class TopAbs : NativeTopAbsBase
     }
 
     /// <summary>
-    /// Takes ownership: the object is deleted on disposal. Unsafe.AsPointer does not pin, so the
+    /// Borrows the object: it is never deleted on disposal. Unsafe.AsPointer does not pin, so the
     /// reference must point at memory that cannot move, not at a field of a managed object.
     /// </summary>
-    public TopAbs(ref global::TopAbs nativeInstance) : base((global::TopAbs*)Unsafe.AsPointer(ref nativeInstance), true)
+    public TopAbs(ref global::TopAbs nativeInstance) : base((global::TopAbs*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
@@ -308,7 +308,7 @@ public sealed unsafe class Adaptor3d_HSurfaceTool : Adaptor3dHSurfaceToolBase
     {
     }
 
-    public Adaptor3d_HSurfaceTool(ref global::Adaptor3d_HSurfaceTool nativeInstance) : base((global::Adaptor3d_HSurfaceTool*)Unsafe.AsPointer(ref nativeInstance), true)
+    public Adaptor3d_HSurfaceTool(ref global::Adaptor3d_HSurfaceTool nativeInstance) : base((global::Adaptor3d_HSurfaceTool*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
@@ -679,7 +679,7 @@ public sealed unsafe class Geom2dAdaptor : Geom2dAdaptorBase
     {
     }
 
-    public Geom2dAdaptor(ref global::Geom2dAdaptor nativeInstance) : base((global::Geom2dAdaptor*)Unsafe.AsPointer(ref nativeInstance), true)
+    public Geom2dAdaptor(ref global::Geom2dAdaptor nativeInstance) : base((global::Geom2dAdaptor*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
@@ -876,7 +876,7 @@ public sealed unsafe class BRepAdaptor_Array1OfCurve : Array1OfCurveBase, IBRepA
     {
     }
 
-    public BRepAdaptor_Array1OfCurve(ref NativeArray1OfCurve nativeInstance) : base((NativeArray1OfCurve*)Unsafe.AsPointer(ref nativeInstance), true)
+    public BRepAdaptor_Array1OfCurve(ref NativeArray1OfCurve nativeInstance) : base((NativeArray1OfCurve*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 

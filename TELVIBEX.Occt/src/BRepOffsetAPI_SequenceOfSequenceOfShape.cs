@@ -221,7 +221,7 @@ public sealed class BRepOffsetAPI_SequenceOfSequenceOfShape : NativeObjectBase15
     /// <summary>You should never use this constructor directly. It is public so that a factory function can create handles from
     /// pointers.</summary>
     public unsafe BRepOffsetAPI_SequenceOfSequenceOfShape(ref NativeSequence6 nativeInstance)
-        : base((NativeSequence6*)Unsafe.AsPointer(ref nativeInstance), true)
+        : base((NativeSequence6*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
@@ -355,8 +355,8 @@ public sealed class BRepOffsetAPI_SequenceOfSequenceOfShape : NativeObjectBase15
     public sealed class Iterator : NativeIteratorBase9
     {
         /// <summary>
-        /// An iterator built from a raw pointer is borrowed and never deleted. The ref constructor
-        /// takes ownership instead.
+        /// An iterator built from a raw pointer is borrowed and never deleted, as is one built by
+        /// the ref constructor.
         /// </summary>
         public unsafe Iterator(NativeSequence6.Iterator* nativeInstance)
             : base(nativeInstance, false)
@@ -366,7 +366,7 @@ public sealed class BRepOffsetAPI_SequenceOfSequenceOfShape : NativeObjectBase15
         /// <summary>You should never use this constructor directly. It is public so that a factory function can create handles from
         /// pointers.</summary>
         public unsafe Iterator(ref NativeSequence6.Iterator nativeInstance)
-            : base((NativeSequence6.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+            : base((NativeSequence6.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

@@ -11,9 +11,9 @@ namespace TELVIBEX.Occt
 	    {
 	    }
 	    /// <summary>
-	    /// Takes ownership of the object at this address, and Dispose deletes it.
+	    /// Borrows the object at this address: Dispose never deletes it.
 	    /// </summary>
-	    public unsafe Extrema_LocECC(ref global::Extrema_LocECC nativeInstance) : base((global::Extrema_LocECC*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+	    public unsafe Extrema_LocECC(ref global::Extrema_LocECC nativeInstance) : base((global::Extrema_LocECC*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 	    {
 	    }
 	    public unsafe global::Extrema_LocECC* NativeInstance

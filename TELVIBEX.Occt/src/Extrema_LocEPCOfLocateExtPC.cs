@@ -12,10 +12,10 @@ namespace TELVIBEX.Occt
 	    {
 	    }
 	    /// <summary>
-	    /// Owning wrapper: Dispose releases the native object together with its embedded locator
-	    /// function.
+	    /// Borrowed reference: Dispose only detaches, and the caller remains responsible for the
+	    /// native object and its embedded locator function.
 	    /// </summary>
-	    public unsafe Extrema_LocEPCOfLocateExtPC(ref global::Extrema_LocEPCOfLocateExtPC nativeInstance) : base((global::Extrema_LocEPCOfLocateExtPC*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+	    public unsafe Extrema_LocEPCOfLocateExtPC(ref global::Extrema_LocEPCOfLocateExtPC nativeInstance) : base((global::Extrema_LocEPCOfLocateExtPC*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 	    {
 	    }
 	    public unsafe global::Extrema_LocEPCOfLocateExtPC* NativeInstance

@@ -11,9 +11,9 @@ namespace TELVIBEX.Occt
 	    {
 	    }
 	    /// <summary>
-	    /// Owning wrapper: Dispose releases the native object and its embedded locator function.
+	    /// Borrowed reference: Dispose only detaches, and the caller keeps ownership.
 	    /// </summary>
-	    public unsafe Extrema_LocEPCOfLocateExtPC2d(ref global::Extrema_LocEPCOfLocateExtPC2d nativeInstance) : base((global::Extrema_LocEPCOfLocateExtPC2d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+	    public unsafe Extrema_LocEPCOfLocateExtPC2d(ref global::Extrema_LocEPCOfLocateExtPC2d nativeInstance) : base((global::Extrema_LocEPCOfLocateExtPC2d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 	    {
 	    }
 	    public unsafe global::Extrema_LocEPCOfLocateExtPC2d* NativeInstance

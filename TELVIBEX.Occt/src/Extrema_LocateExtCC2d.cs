@@ -12,9 +12,9 @@ namespace TELVIBEX.Occt
 	    {
 	    }
 	    /// <summary>
-	    /// Takes ownership of the object at this address, and Dispose deletes it.
+	    /// Borrows the object at this address: Dispose never deletes it.
 	    /// </summary>
-	    public unsafe Extrema_LocateExtCC2d(ref global::Extrema_LocateExtCC2d nativeInstance) : base((global::Extrema_LocateExtCC2d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+	    public unsafe Extrema_LocateExtCC2d(ref global::Extrema_LocateExtCC2d nativeInstance) : base((global::Extrema_LocateExtCC2d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 	    {
 	    }
 	    public unsafe global::Extrema_LocateExtCC2d* NativeInstance

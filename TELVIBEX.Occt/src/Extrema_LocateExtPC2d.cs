@@ -11,9 +11,9 @@ namespace TELVIBEX.Occt
 	    {
 	    }
 	    /// <summary>
-	    /// Owning wrapper: Dispose releases the native object.
+	    /// Borrowed reference: Dispose only detaches, and the caller must delete the object.
 	    /// </summary>
-	    public unsafe Extrema_LocateExtPC2d(ref global::Extrema_LocateExtPC2d nativeInstance) : base((global::Extrema_LocateExtPC2d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+	    public unsafe Extrema_LocateExtPC2d(ref global::Extrema_LocateExtPC2d nativeInstance) : base((global::Extrema_LocateExtPC2d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 	    {
 	    }
 	    public unsafe global::Extrema_LocateExtPC2d* NativeInstance

@@ -26,7 +26,7 @@ namespace TELVIBEX.Occt
         }
 
         public Extrema_SequenceOfPOnCurv2d(ref NativeSequence2d nativeInstance)
-            : base((NativeSequence2d*)Unsafe.AsPointer(ref nativeInstance), true)
+            : base((NativeSequence2d*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
@@ -163,7 +163,7 @@ namespace TELVIBEX.Occt
             }
 
             public Iterator(ref NativeSequence2d.Iterator nativeInstance)
-                : base((NativeSequence2d.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+                : base((NativeSequence2d.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 

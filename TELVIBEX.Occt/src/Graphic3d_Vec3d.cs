@@ -17,10 +17,10 @@ namespace TELVIBEX.Occt {
         }
         
         /// <summary>
-        /// Passes true as the ownership flag, where the pointer constructor passes false. The base
+        /// Passes false as the ownership flag, as the pointer constructor does. The base
         /// receives the address of the referenced struct.
         /// </summary>
-        public unsafe Graphic3d_Vec3d(ref DoubleVector3 nativeInstance) : base((DoubleVector3*)Unsafe.AsPointer(ref nativeInstance), true) {
+        public unsafe Graphic3d_Vec3d(ref DoubleVector3 nativeInstance) : base((DoubleVector3*)Unsafe.AsPointer(ref nativeInstance), false) {
         }
         
         public unsafe DoubleVector3* NativeInstance {

@@ -16,10 +16,10 @@ namespace TELVIBEX.Occt {
         }
         
         /// <summary>
-        /// Passing true makes release delete the struct's address through DeleteInstance, with the
-        /// 12-byte size.
+        /// Passing false means release never deletes the struct's address, as with the pointer
+        /// constructor.
         /// </summary>
-        public unsafe Graphic3d_Vec3i(ref IntVector3 nativeInstance) : base((IntVector3*)Unsafe.AsPointer(ref nativeInstance), true) {
+        public unsafe Graphic3d_Vec3i(ref IntVector3 nativeInstance) : base((IntVector3*)Unsafe.AsPointer(ref nativeInstance), false) {
         }
         
         public unsafe IntVector3* NativeInstance {

@@ -16,10 +16,10 @@ namespace TELVIBEX.Occt {
         }
         
         /// <summary>
-        /// Passing true makes release delete the struct's address with the 16-byte size in
-        /// DeleteInstance.
+        /// Passing false means release never deletes the struct's address, as with the pointer
+        /// constructor.
         /// </summary>
-        public unsafe Graphic3d_Vec4(ref FloatVector4 nativeInstance) : base((FloatVector4*)Unsafe.AsPointer(ref nativeInstance), true) {
+        public unsafe Graphic3d_Vec4(ref FloatVector4 nativeInstance) : base((FloatVector4*)Unsafe.AsPointer(ref nativeInstance), false) {
         }
         
         public unsafe FloatVector4* NativeInstance {

@@ -16,10 +16,10 @@ namespace TELVIBEX.Occt {
         }
         
         /// <summary>
-        /// Passing true makes release delete the struct's address through DeleteInstance, with the
-        /// 32-byte size.
+        /// Passing false means release never deletes the struct's address, as with the pointer
+        /// constructor.
         /// </summary>
-        public unsafe Graphic3d_Vec4d(ref NativeVec4d nativeInstance) : base((NativeVec4d*)Unsafe.AsPointer(ref nativeInstance), true) {
+        public unsafe Graphic3d_Vec4d(ref NativeVec4d nativeInstance) : base((NativeVec4d*)Unsafe.AsPointer(ref nativeInstance), false) {
         }
         
         public unsafe NativeVec4d* NativeInstance {

@@ -16,10 +16,10 @@ namespace TELVIBEX.Occt {
         }
         
         /// <summary>
-        /// Passing true makes release delete the struct's address with the 16-byte size in
-        /// DeleteInstance.
+        /// Passing false means release never deletes the struct's address, as with the pointer
+        /// constructor.
         /// </summary>
-        public unsafe Graphic3d_Vec4i(ref IntVector4 nativeInstance) : base((IntVector4*)Unsafe.AsPointer(ref nativeInstance), true) {
+        public unsafe Graphic3d_Vec4i(ref IntVector4 nativeInstance) : base((IntVector4*)Unsafe.AsPointer(ref nativeInstance), false) {
         }
         
         public unsafe IntVector4* NativeInstance {

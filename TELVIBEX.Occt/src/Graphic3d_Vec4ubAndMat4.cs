@@ -10,19 +10,18 @@ namespace TELVIBEX.Occt
     {
         /// <summary>
         /// Non-owning wrapper: the caller keeps the memory and must keep it alive while the wrapper
-        /// is used. The ref overload below is the owning one: it frees the referenced storage on
-        /// release, so that storage must stay at a fixed address and be freeable by
-        /// NativeMethods.delete.
+        /// is used. The ref overload below borrows too: it never frees the referenced storage, which
+        /// must stay at a fixed address while wrapped.
         /// </summary>
         public unsafe Graphic3d_Vec4ub(NativeVec4ub* nativeInstance) : base(nativeInstance, false)
         {
         }
 
         /// <summary>
-        /// Wraps the native instance and deletes it on finalization.
+        /// Wraps the native instance without owning it; it is never deleted here.
         /// </summary>
         /// <param name="nativeInstance">The native instance.</param>
-        public unsafe Graphic3d_Vec4ub(ref NativeVec4ub nativeInstance) : base((NativeVec4ub*)Unsafe.AsPointer(ref nativeInstance), true)
+        public unsafe Graphic3d_Vec4ub(ref NativeVec4ub nativeInstance) : base((NativeVec4ub*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
@@ -246,10 +245,10 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Wraps the native instance and deletes it on finalization.
+        /// Wraps the native instance without owning it; it is never deleted here.
         /// </summary>
         /// <param name="nativeInstance">The native instance.</param>
-        public unsafe Graphic3d_Mat4(ref Vector4fPair nativeInstance) : base((Vector4fPair*)Unsafe.AsPointer(ref nativeInstance), true)
+        public unsafe Graphic3d_Mat4(ref Vector4fPair nativeInstance) : base((Vector4fPair*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 
@@ -479,10 +478,10 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Wraps the native instance and deletes it on finalization.
+        /// Wraps the native instance without owning it; it is never deleted here.
         /// </summary>
         /// <param name="nativeInstance">The native instance.</param>
-        public unsafe Graphic3d_Mat4d(ref NativeMat4 nativeInstance) : base((NativeMat4*)Unsafe.AsPointer(ref nativeInstance), true)
+        public unsafe Graphic3d_Mat4d(ref NativeMat4 nativeInstance) : base((NativeMat4*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

@@ -122,7 +122,7 @@ public sealed class Graphic3d_Vertex : Graphic3d_VertexBase
     {
     }
 
-    public unsafe Graphic3d_Vertex(ref global::Graphic3d_Vertex nativeInstance) : base((global::Graphic3d_Vertex*) Unsafe.AsPointer(ref nativeInstance), true)
+    public unsafe Graphic3d_Vertex(ref global::Graphic3d_Vertex nativeInstance) : base((global::Graphic3d_Vertex*) Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 

@@ -133,7 +133,7 @@ public sealed unsafe class ShapeConstruct_Curve: ShapeConstructCurveBase
     {
     }  
     
-    public ShapeConstruct_Curve(ref global::ShapeConstruct_Curve nativeInstance) : base((global::ShapeConstruct_Curve*) Unsafe.AsPointer(ref nativeInstance), true)
+    public ShapeConstruct_Curve(ref global::ShapeConstruct_Curve nativeInstance) : base((global::ShapeConstruct_Curve*) Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
     

@@ -13,9 +13,9 @@ namespace TELVIBEX.Occt
 
         /// <summary>
         /// Unsafe.AsPointer does not pin. The referenced struct must not move while this wrapper,
-        /// which now owns and deletes it, is alive.
+        /// which borrows it and never deletes it, is alive.
         /// </summary>
-        public ShapeFix_FaceConnect(ref global::ShapeFix_FaceConnect nativeInstance) : base((global::ShapeFix_FaceConnect*)Unsafe.AsPointer(ref nativeInstance), true) { }
+        public ShapeFix_FaceConnect(ref global::ShapeFix_FaceConnect nativeInstance) : base((global::ShapeFix_FaceConnect*)Unsafe.AsPointer(ref nativeInstance), false) { }
 
         public global::ShapeFix_FaceConnect* NativeInstance => _NativeInstance;
 

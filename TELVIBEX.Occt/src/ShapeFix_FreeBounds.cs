@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     {
         public ShapeFix_FreeBounds(global::ShapeFix_FreeBounds* nativeInstance) : base(nativeInstance, false) { }
 
-        public ShapeFix_FreeBounds(ref global::ShapeFix_FreeBounds nativeInstance) : base((global::ShapeFix_FreeBounds*)Unsafe.AsPointer(ref nativeInstance), true) { }
+        public ShapeFix_FreeBounds(ref global::ShapeFix_FreeBounds nativeInstance) : base((global::ShapeFix_FreeBounds*)Unsafe.AsPointer(ref nativeInstance), false) { }
 
         public global::ShapeFix_FreeBounds* NativeInstance => _NativeInstance;
 

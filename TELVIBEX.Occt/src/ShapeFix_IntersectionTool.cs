@@ -9,10 +9,10 @@ namespace TELVIBEX.Occt
         public ShapeFix_IntersectionTool(global::ShapeFix_IntersectionTool* nativeInstance) : base(nativeInstance, false) { }
 
         /// <summary>
-        /// Takes ownership, so the struct is deleted on release. Since Unsafe.AsPointer does not
-        /// pin, the struct must not move meanwhile.
+        /// Borrows the struct, so release never deletes it. Since Unsafe.AsPointer does not pin,
+        /// the struct must not move meanwhile.
         /// </summary>
-        public ShapeFix_IntersectionTool(ref global::ShapeFix_IntersectionTool nativeInstance) : base((global::ShapeFix_IntersectionTool*)Unsafe.AsPointer(ref nativeInstance), true) { }
+        public ShapeFix_IntersectionTool(ref global::ShapeFix_IntersectionTool nativeInstance) : base((global::ShapeFix_IntersectionTool*)Unsafe.AsPointer(ref nativeInstance), false) { }
 
         public global::ShapeFix_IntersectionTool* NativeInstance => _NativeInstance;
 

@@ -130,7 +130,7 @@ public sealed unsafe class TColStd_DataMapOfStringInteger : IntegerOpaqueMapHand
         public Iterator(NativeIntegerOpaqueMap.Iterator* nativeInstance) : base(nativeInstance, false)
         {
         }
-        public Iterator(ref NativeIntegerOpaqueMap.Iterator nativeInstance) : base((NativeIntegerOpaqueMap.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+        public Iterator(ref NativeIntegerOpaqueMap.Iterator nativeInstance) : base((NativeIntegerOpaqueMap.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

@@ -88,7 +88,7 @@ public sealed unsafe class TColStd_DataMapOfTransientTransient : NativeTransient
         public Iterator(NativeTransientMap.Iterator* nativeInstance) : base(nativeInstance, false)
         {
         }
-        public Iterator(ref NativeTransientMap.Iterator nativeInstance) : base((NativeTransientMap.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+        public Iterator(ref NativeTransientMap.Iterator nativeInstance) : base((NativeTransientMap.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

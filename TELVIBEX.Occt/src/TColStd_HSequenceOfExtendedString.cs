@@ -248,7 +248,7 @@ namespace TELVIBEX.Occt
         public sealed unsafe class Iterator : NativeExtStringIteratorBase
         {
             /// <summary>
-            /// Passes false to the base, whereas the ref overload below passes true.
+            /// Passes false to the base, as the ref overload below does.
             /// </summary>
             public Iterator(NativeExtStringSequence.Iterator* nativeInstance) : base(nativeInstance, false)
             {
@@ -259,7 +259,7 @@ namespace TELVIBEX.Occt
             /// referenced iterator must therefore stay in place for as long as this wrapper is
             /// used.
             /// </summary>
-            public Iterator(ref NativeExtStringSequence.Iterator nativeInstance) : base((NativeExtStringSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+            public Iterator(ref NativeExtStringSequence.Iterator nativeInstance) : base((NativeExtStringSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 

@@ -142,7 +142,7 @@ namespace TELVIBEX.Occt
             /// The ref must refer to storage that does not move, because Unsafe.AsPointer yields an
             /// address the garbage collector does not track.
             /// </summary>
-            public Iterator(ref NativeAsciiSequence.Iterator nativeInstance) : base((NativeAsciiSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+            public Iterator(ref NativeAsciiSequence.Iterator nativeInstance) : base((NativeAsciiSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 

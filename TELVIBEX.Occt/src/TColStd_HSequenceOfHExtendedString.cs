@@ -141,7 +141,7 @@ namespace TELVIBEX.Occt
             /// Unsafe.AsPointer gives an untracked address, so the referenced iterator must not
             /// move while this wrapper is in use.
             /// </summary>
-            public Iterator(ref NativeHExtSequence.Iterator nativeInstance) : base((NativeHExtSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+            public Iterator(ref NativeHExtSequence.Iterator nativeInstance) : base((NativeHExtSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
             {
             }
 

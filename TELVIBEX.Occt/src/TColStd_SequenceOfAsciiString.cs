@@ -24,7 +24,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
     public TColStd_SequenceOfAsciiString(NativeAsciiSequence* nativeInstance) : base(nativeInstance, false)
     {
     }
-    public TColStd_SequenceOfAsciiString(ref NativeAsciiSequence nativeInstance) : base((NativeAsciiSequence*)Unsafe.AsPointer(ref nativeInstance), true)
+    public TColStd_SequenceOfAsciiString(ref NativeAsciiSequence nativeInstance) : base((NativeAsciiSequence*)Unsafe.AsPointer(ref nativeInstance), false)
     {
     }
 
@@ -263,7 +263,7 @@ public sealed unsafe class TColStd_SequenceOfAsciiString : NativeSequenceBase2, 
         public Iterator(NativeAsciiSequence.Iterator* nativeInstance) : base(nativeInstance, false)
         {
         }
-        public Iterator(ref NativeAsciiSequence.Iterator nativeInstance) : base((NativeAsciiSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), true)
+        public Iterator(ref NativeAsciiSequence.Iterator nativeInstance) : base((NativeAsciiSequence.Iterator*)Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

@@ -20,11 +20,11 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Owning wrapper over the storage behind the ref. Unsafe.AsPointer does not pin, so that
-        /// storage must stay at a fixed address for as long as this wrapper lives. Dispose will
-        /// hand that address to Module1.aiop.
+        /// Borrowing wrapper over the storage behind the ref. Unsafe.AsPointer does not pin, so that
+        /// storage must stay at a fixed address for as long as this wrapper lives. Dispose never
+        /// hands that address to Module1.aiop.
         /// </summary>
-        internal unsafe TopExp(ref global::TopExp nativeInstance) : base((global::TopExp*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+        internal unsafe TopExp(ref global::TopExp nativeInstance) : base((global::TopExp*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

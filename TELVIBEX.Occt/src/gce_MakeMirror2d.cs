@@ -120,10 +120,10 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Owns the referenced object; disposal deletes it through DeleteInstance.
+        /// Borrows the referenced object; disposal leaves it alive.
         /// </summary>
         public unsafe gce_MakeMirror2d(ref global::gce_MakeMirror2d nativeInstance)
-        : base((global::gce_MakeMirror2d*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+        : base((global::gce_MakeMirror2d*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

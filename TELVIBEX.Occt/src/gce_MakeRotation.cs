@@ -120,10 +120,10 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Owns the referenced object; disposal deletes it.
+        /// Borrows the referenced object; disposal leaves it alive.
         /// </summary>
         public unsafe gce_MakeRotation(ref global::gce_MakeRotation nativeInstance)
-        : base((global::gce_MakeRotation*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+        : base((global::gce_MakeRotation*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

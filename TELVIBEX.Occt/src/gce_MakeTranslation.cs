@@ -121,10 +121,10 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Owns the referenced object; disposal deletes it.
+        /// Borrows the referenced object; disposal leaves it alive.
         /// </summary>
         public unsafe gce_MakeTranslation(ref global::gce_MakeTranslation nativeInstance)
-        : base((global::gce_MakeTranslation*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+        : base((global::gce_MakeTranslation*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

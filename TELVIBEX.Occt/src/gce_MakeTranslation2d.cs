@@ -121,10 +121,10 @@ namespace TELVIBEX.Occt
         }
 
         /// <summary>
-        /// Owns the referenced object; disposal deletes it.
+        /// Borrows the referenced object; disposal leaves it alive.
         /// </summary>
         public unsafe gce_MakeTranslation2d(ref global::gce_MakeTranslation2d nativeInstance)
-        : base((global::gce_MakeTranslation2d*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+        : base((global::gce_MakeTranslation2d*)System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
         {
         }
 

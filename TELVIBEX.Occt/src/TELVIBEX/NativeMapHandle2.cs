@@ -310,7 +310,7 @@ namespace TELVIBEX {
 		    
 		
 		    /// <summary>
-		    /// The pointer overload borrows, and the ref overload owns and frees on release.
+		    /// Both the pointer overload and the ref overload borrow and never free.
 		    /// </summary>
 		    public sealed class Iterator : Occt.NativeMapIteratorHandle
 		    {
@@ -328,7 +328,7 @@ namespace TELVIBEX {
 		        /// </summary>
 		        ///<param name="nativeInstance">The unmanaged instance to wrap.</param>
 		        public unsafe Iterator(ref global::MapOfInterNative.Iterator nativeInstance) : 
-		                base((global::MapOfInterNative.Iterator*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+		                base((global::MapOfInterNative.Iterator*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 		        {
 		        }
 

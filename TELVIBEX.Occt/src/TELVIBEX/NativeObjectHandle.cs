@@ -150,7 +150,7 @@ namespace TELVIBEX {
 		
 		
 		/// <summary>
-		/// The pointer overload borrows, and the ref overload owns the referenced storage.
+		/// Both the pointer overload and the ref overload borrow the referenced storage.
 		/// </summary>
 		public sealed class BRepClass3d_BndBoxTree : Occt.NativeObjectHandle
 		{
@@ -168,7 +168,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    ///<param name="nativeInstance">The unmanaged instance to wrap.</param>
 		    public unsafe BRepClass3d_BndBoxTree(ref global::BndBoxTreeNative nativeInstance) : 
-		            base((global::BndBoxTreeNative*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+		            base((global::BndBoxTreeNative*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 		    {
 		    }
 

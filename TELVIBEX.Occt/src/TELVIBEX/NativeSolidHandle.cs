@@ -150,8 +150,8 @@ namespace TELVIBEX {
 		
 		
 		/// <summary>
-		/// Exposes only the pointer. The pointer overload borrows, and the ref overload frees on
-		/// release.
+		/// Exposes only the pointer. Both the pointer overload and the ref overload borrow and never
+		/// free.
 		/// </summary>
 		public sealed class BRepClass3d : Occt.NativeSolidHandle
 		{
@@ -169,7 +169,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    ///<param name="nativeInstance">The unmanaged instance to wrap.</param>
 		    public unsafe BRepClass3d(ref global::BRepClass3d nativeInstance) : 
-		            base((global::BRepClass3d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+		            base((global::BRepClass3d*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 		    {
 		    }
 

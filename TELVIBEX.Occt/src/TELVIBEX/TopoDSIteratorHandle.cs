@@ -172,9 +172,7 @@ namespace TELVIBEX {
 		
 		
 		/// <summary>
-		/// The pointer overload borrows and never frees. The ref overload owns the storage and
-		/// frees it with OcctFree on release, so that storage must come from the matching
-		/// allocator.
+		/// The pointer overload borrows and never frees, and so does the ref overload.
 		/// </summary>
 		public sealed partial class TopoDS_Iterator : Occt.TopoDSIteratorHandle
 		{
@@ -192,7 +190,7 @@ namespace TELVIBEX {
 		    /// </summary>
 		    ///<param name="nativeInstance">The unmanaged instance to wrap.</param>
 		    internal unsafe TopoDS_Iterator(ref global::TopoDS_Iterator nativeInstance) : 
-		            base((global::TopoDS_Iterator*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), true)
+		            base((global::TopoDS_Iterator*) System.Runtime.CompilerServices.Unsafe.AsPointer(ref nativeInstance), false)
 		    {
 		    }
 
