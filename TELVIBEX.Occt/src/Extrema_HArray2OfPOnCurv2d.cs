@@ -13,27 +13,11 @@ namespace TELVIBEX.Occt
         
         public Extrema_Array2OfPOnCurv2d ChangeArray2()
         {
-            BszIndexBounds* __result0;
-            Curv2dPointArrayData* __result1;
-            BszIndexBounds* ____result0 = (BszIndexBounds*)Module1.aipf(36);
-            try
-            {
-                __result0 = ____result0 == null ? null : Module1.sut(____result0);
-            }
-            catch
-            {
-                Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>)&Module1.ReleaseBlock092, ____result0);
-                throw;
-            }
-            {
-                __result1 = (Curv2dPointArrayData*)NativeInstance;
-                if ((Curv2dPointArrayData*)__result0 != __result1)
-                {
-                    Module1.amge((Curv2dPointArrayData*)__result0, __result1);
-                }
-            }
+            // The result addresses the array held by this handle (its members below read it at the
+            // same offsets), so changes through it reach the handle, and the wrapper borrows it.
+            BszIndexBounds* __result0 = (BszIndexBounds*)NativeInstance;
             GC.KeepAlive(this);
-            var ___retval = __result0 == null ? null : new Extrema_Array2OfPOnCurv2d(__result0);
+            var ___retval = __result0 == null ? null : new Extrema_Array2OfPOnCurv2d(ref *__result0);
             return ___retval;
         }
         

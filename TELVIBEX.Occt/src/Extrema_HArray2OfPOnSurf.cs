@@ -13,27 +13,11 @@ namespace TELVIBEX.Occt
         
         public Extrema_Array2OfPOnSurf ChangeArray2()
         {
-            IntMatrixBounds* __result0;
-            NativePointOnSurfArray1* __result1;
-            IntMatrixBounds* ____result0 = (IntMatrixBounds*)Module1.aipf(36);
-            try
-            {
-                __result0 = ____result0 == null ? null : Module1.suf(____result0);
-            }
-            catch
-            {
-                Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>)&Module1.ReleaseBlock072, ____result0);
-                throw;
-            }
-            {
-                __result1 = (NativePointOnSurfArray1*)NativeInstance;
-                if ((NativePointOnSurfArray1*)__result0 != __result1)
-                {
-                    Module1.amfz((NativePointOnSurfArray1*)__result0, __result1);
-                }
-            }
+            // The result addresses the array held by this handle (its members below read it at the
+            // same offsets), so changes through it reach the handle, and the wrapper borrows it.
+            IntMatrixBounds* __result0 = (IntMatrixBounds*)NativeInstance;
             GC.KeepAlive(this);
-            var ___retval = __result0 == null ? null : new Extrema_Array2OfPOnSurf(__result0);
+            var ___retval = __result0 == null ? null : new Extrema_Array2OfPOnSurf(ref *__result0);
             return ___retval;
         }
         

@@ -19,41 +19,20 @@ namespace TELVIBEX.Occt
         public global::TColStd_HArray2OfCharacter* NativeInstance => _NativeInstance != null ? (global::TColStd_HArray2OfCharacter*) ((byte*) _NativeInstance - 36) : null;
 
         /// <summary>
-        /// The result wraps a newly allocated 36-byte native array filled by assignment from this
-        /// one. It does not wrap this object's own storage.
+        /// The result borrows this object's own 36-byte native array, so changes through it reach
+        /// this object.
         /// </summary>
         public TColStd_Array2OfCharacter ChangeArray2()
         {
-            NativeArray2CharLayout* __result0;
-            var memory = (NativeArray2CharLayout*) NativeAlloc(36u);
-            var constructed = false;
-            try
-            {
-                __result0 = memory != null ? NativeArray2CharLayoutCtor(memory) : null;
-                // This is set only after the constructor returns, so the finally block frees the
-                // raw memory only when construction threw.
-                constructed = true;
-            }
-            finally
-            {
-                if (!constructed)
-                    ___CxxCallUnwindDelDtor((delegate*<void*, void>) (&NativeArray2CharLayoutDelete), (void*) memory);
-            }
-
-            var array = (byte*) NativeInstance;
-            // Skips the assignment when source and target are the same storage.
-            if ((nint) array != (nint) __result0)
-            {
-                CharacterArrayAssign((CharacterArrayData*) __result0, (CharacterArrayData*) array);
-            }
+            var __result0 = (NativeArray2CharLayout*) NativeInstance;
 
             GC.KeepAlive(this);
             TColStd_Array2OfCharacter __result1;
-            // A null allocation leaves __result0 null, and the caller then gets null.
+            // A released wrapper leaves __result0 null, and the caller then gets null.
             if (__result0 == null)
                 __result1 = null;
             else
-                __result1 = new TColStd_Array2OfCharacter(__result0);
+                __result1 = new TColStd_Array2OfCharacter(ref *__result0);
 
             return __result1;
         }

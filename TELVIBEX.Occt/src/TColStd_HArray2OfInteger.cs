@@ -23,50 +23,19 @@ public sealed class TColStd_HArray2OfInteger : Standard_Transient
 
 	public unsafe TColStd_Array2OfInteger ChangeArray2()
 	{
-		// 36 bytes matches the array part in front of the base, so the new block holds exactly one
-		// array.
-		NativeIntArray* ptr = (NativeIntArray*)NativeModule.AllocateNative(36u);
-		NativeIntArray* array;
-		bool constructed = false;
-		try
-		{
-			if (ptr != null)
-			{
-				array = NativeModule.ConstructIntegerArray2(ptr);
-			}
-			else
-			{
-				array = null;
-			}
-			constructed = true;
-		}
-		finally
-		{
-			// Only reached if construction threw. The block goes to the unwind helper with the
-			// matching delete, so it is not leaked.
-			if (!constructed)
-			{
-				NativeModule.___CxxCallUnwindDelDtor((delegate*<void*, void>)(&NativeModule.DeleteIntegerArray2), ptr);
-			}
-		}
-		global::Standard_Transient* source = (_NativeInstance != null) ? ((global::Standard_Transient*)((byte*)_NativeInstance - 36L)) : null;
-		// Assignment copies this object's array into the new block. It is skipped only when both
-		// addresses are equal.
-		if ((nint)source != (nint)array)
-		{
-			NativeModule.AssignIntegerArray2((IntegerArrayData*)array, (IntegerArrayData*)source);
-		}
-		// Keeps the wrapper reachable until the native calls finish, so it cannot be collected
+		// The array sits at the start of this object, in front of the base.
+		NativeIntArray* array = (NativeIntArray*)NativeInstance;
+		// Keeps the wrapper reachable until its pointer has been read, so it cannot be collected
 		// while its raw pointer is in use.
 		GC.KeepAlive(this);
 		if (array == null)
 		{
-			// Allocation failed, so nothing was constructed or copied.
+			// A released wrapper has no array, so there is nothing to wrap.
 			return null;
 		}
-		// The result refers to the new block, not to the array inside this object, so changes
-		// through it do not reach this object.
-		return new TColStd_Array2OfInteger(array);
+		// The result refers to the array inside this object and borrows it, so changes through it
+		// reach this object.
+		return new TColStd_Array2OfInteger(ref *array);
 	}
 
 	/// <summary>

@@ -21,46 +21,18 @@ public sealed class TColStd_HArray2OfReal : Standard_Transient
 
 	public unsafe TColStd_Array2OfReal ChangeArray2()
 	{
-		// 36 bytes matches the array part in front of the base.
-		NativeArray2OfReal* ptr = (NativeArray2OfReal*)NativeModule.AllocateNative(36u);
-		NativeArray2OfReal* array;
-		bool constructed = false;
-		try
-		{
-			if (ptr != null)
-			{
-				array = NativeModule.ConstructRealArray2(ptr);
-			}
-			else
-			{
-				array = null;
-			}
-			constructed = true;
-		}
-		finally
-		{
-			// Only reached if construction threw. The unwind helper frees the block with the
-			// matching delete.
-			if (!constructed)
-			{
-				NativeModule.___CxxCallUnwindDelDtor((delegate*<void*, void>)(&NativeModule.DeleteRealArray2), ptr);
-			}
-		}
-		global::Standard_Transient* source = (_NativeInstance != null) ? ((global::Standard_Transient*)((byte*)_NativeInstance - 36L)) : null;
-		// Copies this object's array into the new block, unless both addresses are equal.
-		if ((nint)source != (nint)array)
-		{
-			NativeModule.AssignRealArray2((NativeRealArray*)array, (NativeRealArray*)source);
-		}
+		// The array sits at the start of this object, in front of the base.
+		NativeArray2OfReal* array = (NativeArray2OfReal*)NativeInstance;
 		// Keeps the wrapper reachable while its raw pointer is still in use.
 		GC.KeepAlive(this);
 		if (array == null)
 		{
-			// Allocation failed, so there is nothing to wrap.
+			// A released wrapper has no array, so there is nothing to wrap.
 			return null;
 		}
-		// The result refers to the new copy, not to the array inside this object.
-		return new TColStd_Array2OfReal(array);
+		// The result refers to the array inside this object and borrows it, so changes through it
+		// reach this object.
+		return new TColStd_Array2OfReal(array, false);
 	}
 
 	/// <summary>

@@ -21,45 +21,17 @@ public sealed class TColStd_HArray2OfTransient : Standard_Transient
 
 	public unsafe TColStd_Array2OfTransient ChangeArray2()
 	{
-		// 36 bytes matches the array part in front of the base.
-		NativeArray2OfTransient* ptr = (NativeArray2OfTransient*)NativeModule.AllocateNative(36u);
-		NativeArray2OfTransient* array;
-		bool constructed = false;
-		try
-		{
-			if (ptr != null)
-			{
-				array = NativeModule.ConstructTransientArray2(ptr);
-			}
-			else
-			{
-				array = null;
-			}
-			constructed = true;
-		}
-		finally
-		{
-			// Only reached if construction threw. The unwind helper frees the block with the
-			// matching delete.
-			if (!constructed)
-			{
-				NativeModule.___CxxCallUnwindDelDtor((delegate*<void*, void>)(&NativeModule.DeleteTransientArray2), ptr);
-			}
-		}
-		global::Standard_Transient* source = (_NativeInstance != null) ? ((global::Standard_Transient*)((byte*)_NativeInstance - 36L)) : null;
-		// Copies this object's array into the new block, unless both addresses are equal.
-		if ((nint)source != (nint)array)
-		{
-			NativeModule.AssignTransientArray2((NativeArray1Layout*)array, (NativeArray1Layout*)source);
-		}
+		// The array sits at the start of this object, in front of the base.
+		NativeArray2OfTransient* array = (NativeArray2OfTransient*)NativeInstance;
 		// Keeps the wrapper reachable while its raw pointer is still in use.
 		GC.KeepAlive(this);
 		if (array == null)
 		{
 			return null;
 		}
-		// The result refers to the new copy, not to the array inside this object.
-		return new TColStd_Array2OfTransient(array);
+		// The result refers to the array inside this object and borrows it, so changes through it
+		// reach this object.
+		return new TColStd_Array2OfTransient(array, false);
 	}
 
 	/// <summary>

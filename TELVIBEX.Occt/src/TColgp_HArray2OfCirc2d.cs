@@ -16,44 +16,15 @@ public sealed unsafe class TColgp_HArray2OfCirc2d : Standard_Transient
         => _NativeInstance != null ? (global::TColgp_HArray2OfCirc2d*) ((byte*) _NativeInstance - 36) : null;
 
     /// <summary>
-    /// Returns a wrapper over a separate native array filled from this one, not a view of it.
+    /// Returns a view of this grid's own native array, not a copy; the wrapper borrows it.
     /// </summary>
     public TColgp_Array2OfCirc2d ChangeArray2()
     {
-        var __result1 = (NativeCirc2dHArray2*) Module1.OperatorNew(36u);
-        NativeCirc2dHArray2* __result0;
-        bool _constructed0 = false;
-        try
-        {
-            // A null allocation skips construction and ends with a null result.
-            if (__result1!=default(NativeCirc2dHArray2*))
-            {
-                __result0 = Module1.ConstructArray2OfCirc2d(__result1);
-            }
-            else
-            {
-                __result0 = default(NativeCirc2dHArray2*);
-            }
-            _constructed0 = true;
-        }
-        finally
-        {
-            // If construction threw, the raw allocation is freed here so it does not leak; on
-            // success it is kept.
-            if (!_constructed0)
-            {
-                Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) &Module1.DeleteArray2OfCirc2d, __result1);
-            }
-        }
-        // Guards against assigning an array onto itself.
-        if ((nint) NativeInstance!=(nint) __result0)
-        {
-            Module1.AssignArray2OfCirc2d((Circ2dArrayData*) __result0, (Circ2dArrayData*) NativeInstance);
-        }
+        var __result0 = (NativeCirc2dHArray2*) NativeInstance;
         TColgp_Array2OfCirc2d __result2;
         if (__result0!=default(NativeCirc2dHArray2*))
         {
-            __result2 = new TColgp_Array2OfCirc2d(__result0);
+            __result2 = new TColgp_Array2OfCirc2d(ref *__result0);
         }
         else
         {

@@ -17,45 +17,16 @@ public sealed unsafe class TColgp_HArray2OfDir : Standard_Transient
         => _NativeInstance != null ? (global::TColgp_HArray2OfDir*) ((byte*) _NativeInstance - 36) : null;
 
     /// <summary>
-    /// Builds a fresh native array and copies this grid into it, so edits to the result land in the
-    /// copy.
+    /// Wraps this grid's own native array without owning it, so edits to the result land in this
+    /// grid.
     /// </summary>
     public TColgp_Array2OfDir ChangeArray2()
     {
-        var __result1 = (NativeDirHArray2*) Module1.OperatorNew(36u);
-        NativeDirHArray2* __result0;
-        bool _constructed0 = false;
-        try
-        {
-            if (__result1!=default(NativeDirHArray2*))
-            {
-                __result0 = Module1.ConstructArray2OfDir(__result1);
-            }
-            else
-            {
-                __result0 = default(NativeDirHArray2*);
-            }
-            // Set only after construction returns, so the finally block can tell a throw from
-            // success.
-            _constructed0 = true;
-        }
-        finally
-        {
-            // On a throw the unconstructed memory is released before the exception continues.
-            if (!_constructed0)
-            {
-                Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) &Module1.DeleteArray2OfDir, __result1);
-            }
-        }
-        // Skips the copy when source and destination are the same object.
-        if ((nint) NativeInstance!=(nint) __result0)
-        {
-            Module1.AssignArray2OfDir((DirArrayData*) __result0, (DirArrayData*) NativeInstance);
-        }
+        var __result0 = (NativeDirHArray2*) NativeInstance;
         TColgp_Array2OfDir __result2;
         if (__result0!=default(NativeDirHArray2*))
         {
-            __result2 = new TColgp_Array2OfDir(__result0);
+            __result2 = new TColgp_Array2OfDir(ref *__result0);
         }
         else
         {

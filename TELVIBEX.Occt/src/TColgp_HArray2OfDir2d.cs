@@ -18,27 +18,9 @@ public sealed unsafe class TColgp_HArray2OfDir2d : Standard_Transient
 
     public TColgp_Array2OfDir2d ChangeArray2()
     {
-        var __memory = (Dir2dArrayNative*)Module1.AllocateNative(36u);
-        Dir2dArrayNative* ___result;
-        try
-        {
-            ___result = __memory == null ? null : Module1.ConstructDir2dArray(__memory);
-        }
-        catch
-        {
-            // If construction throws, the block goes back to DeleteDir2dArray before the exception
-            // is rethrown.
-            Module1.DeleteDir2dArray(__memory);
-            throw;
-        }
-
-        var __instance = NativeInstance;
-        // Assignment is skipped when both addresses match, so a self-assign never reaches the
-        // native routine.
-        if ((nint)__instance != (nint)___result)
-        {
-            Module1.AssignDir2dArray((Dir2dArrayData*)___result, (Dir2dArrayData*)__instance);
-        }
+        // The result addresses the array held by this handle, so changes through it reach the
+        // handle, and the wrapper borrows it.
+        var ___result = (Dir2dArrayNative*)NativeInstance;
 
         GC.KeepAlive(this);
         TColgp_Array2OfDir2d? __marshaled;
@@ -49,7 +31,7 @@ public sealed unsafe class TColgp_HArray2OfDir2d : Standard_Transient
         }
         else
         {
-            __marshaled = new(___result);
+            __marshaled = new(ref *___result);
         }
 
         var __retval = __marshaled;

@@ -18,27 +18,9 @@ public sealed unsafe class TColgp_HArray2OfLin2d : Standard_Transient
 
     public TColgp_Array2OfLin2d ChangeArray2()
     {
-        var __memory = (Lin2dArrayNative*)Module1.AllocateNative(36u);
-        Lin2dArrayNative* ___result;
-        try
-        {
-            ___result = __memory == null ? null : Module1.ConstructLin2dArray(__memory);
-        }
-        catch
-        {
-            // If construction throws, the block goes back to DeleteLin2dArray before the exception
-            // is rethrown.
-            Module1.DeleteLin2dArray(__memory);
-            throw;
-        }
-
-        var __instance = NativeInstance;
-        // Assignment is skipped when both addresses match, so a self-assign never reaches the
-        // native routine.
-        if ((nint)__instance != (nint)___result)
-        {
-            Module1.AssignLin2dArray((Lin2dArrayData*)___result, (Lin2dArrayData*)__instance);
-        }
+        // The result addresses the array held by this handle, so changes through it reach the
+        // handle, and the wrapper borrows it.
+        var ___result = (Lin2dArrayNative*)NativeInstance;
 
         GC.KeepAlive(this);
         TColgp_Array2OfLin2d? __marshaled;
@@ -49,7 +31,7 @@ public sealed unsafe class TColgp_HArray2OfLin2d : Standard_Transient
         }
         else
         {
-            __marshaled = new(___result);
+            __marshaled = new(ref *___result);
         }
 
         var __retval = __marshaled;

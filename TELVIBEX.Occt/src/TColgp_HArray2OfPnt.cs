@@ -18,27 +18,9 @@ public sealed unsafe class TColgp_HArray2OfPnt : Standard_Transient
 
     public TColgp_Array2OfPnt ChangeArray2()
     {
-        var __memory = (NativePoleArray*)Module1.AllocateNative(36u);
-        NativePoleArray* ___result;
-        try
-        {
-            ___result = __memory == null ? null : Module1.ConstructPntArray(__memory);
-        }
-        catch
-        {
-            // If construction throws, the block goes back to DeletePntArray before the exception
-            // is rethrown.
-            Module1.DeletePntArray(__memory);
-            throw;
-        }
-
-        var __instance = NativeInstance;
-        // Assignment is skipped when both addresses match, so a self-assign never reaches the
-        // native routine.
-        if ((nint)__instance != (nint)___result)
-        {
-            Module1.AssignPntArray((PntArrayNative*)___result, (PntArrayNative*)__instance);
-        }
+        // The result addresses the array held by this handle, so changes through it reach the
+        // handle, and the wrapper borrows it.
+        var ___result = (NativePoleArray*)NativeInstance;
 
         GC.KeepAlive(this);
         TColgp_Array2OfPnt? __marshaled;
@@ -49,7 +31,7 @@ public sealed unsafe class TColgp_HArray2OfPnt : Standard_Transient
         }
         else
         {
-            __marshaled = new((PntArrayNative2*)___result);
+            __marshaled = new(ref *(PntArrayNative2*)___result);
         }
 
         var __retval = __marshaled;

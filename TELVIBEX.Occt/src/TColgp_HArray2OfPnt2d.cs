@@ -29,37 +29,15 @@ namespace TELVIBEX.Occt
     
         public TColgp_Array2OfPnt2d ChangeArray2()
         {
-            NativeArray2OfPnt2d* ret0Ptr;
-            var retPtr = (NativeArray2OfPnt2d*) Module1.OperatorNew(36u);
-            var constructed = false;
-            try
-            {
-                ret0Ptr = retPtr != null ? Module1.NativeArray2OfPnt2d_Ctor(retPtr) : null;
-                constructed = true;
-            }
-            finally
-            {
-                // Frees the raw allocation if the constructor throws, so a failed construction
-                // leaks nothing.
-                if (!constructed)
-                {
-                    Module1.NativeArray2OfPnt2d_Delete((void*) retPtr);
-                }
-            }
-
+            // The result addresses the array held by this handle, so changes through it reach
+            // the handle, and the wrapper borrows it.
             var nativeArray = (NativeArray2OfPnt2d*) NativeInstance;
-            if (nativeArray != ret0Ptr)
-            {
-                // The new array is a separate native object, so this array's storage is never
-                // handed out.
-                Module1.Pnt2dArrayNative_Assign((Pnt2dArrayNative*) ret0Ptr, (Pnt2dArrayNative*) nativeArray);
-            }
 
-            // Keeps this wrapper reachable until the native calls finish, so the collector cannot
+            // Keeps this wrapper reachable until its pointer has been read, so the collector cannot
             // reclaim it while its pointer is in use.
             GC.KeepAlive(this);
-            // Null only when the allocation itself returned null.
-            return ret0Ptr != null ? new TColgp_Array2OfPnt2d(ret0Ptr) : null;
+            // Null only when this handle has no native object.
+            return nativeArray != null ? new TColgp_Array2OfPnt2d(ref *nativeArray) : null;
         }
 
         public static Int32 BeginPosition(Int32 theRowLower, Int32 parameter1, Int32 theColLower, Int32 theColUpper)

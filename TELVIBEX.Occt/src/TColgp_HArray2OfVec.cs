@@ -27,35 +27,15 @@ namespace TELVIBEX.Occt
     
         public TColgp_Array2OfVec ChangeArray2()
         {
-            NativeArray2OfVec* ret0Ptr;
-            var retPtr = (NativeArray2OfVec*) Module1.OperatorNew(36u);
-            var constructed = false;
-            try
-            {
-                ret0Ptr = retPtr != null ? Module1.NativeArray2OfVec_Ctor(retPtr) : null;
-                constructed = true;
-            }
-            finally
-            {
-                // Releases the raw allocation if the constructor throws.
-                if (!constructed)
-                {
-                    Module1.NativeArray2OfVec_Delete((void*) retPtr);
-                }
-            }
-
+            // The result addresses the array held by this handle, so changes through it reach
+            // the handle, and the wrapper borrows it.
             var nativeArray = (NativeArray2OfVec*) NativeInstance;
-            if (nativeArray != ret0Ptr)
-            {
-                // The result is a distinct native object from this array.
-                Module1.VecArrayNative_Assign((VecArrayNative*) ret0Ptr, (VecArrayNative*) nativeArray);
-            }
 
-            // Keeps this wrapper reachable until the native calls finish, so its pointer stays
+            // Keeps this wrapper reachable until its pointer has been read, so its pointer stays
             // valid.
             GC.KeepAlive(this);
-            // Null only if the allocation returned null.
-            return ret0Ptr != null ? new TColgp_Array2OfVec(ret0Ptr) : null;
+            // Null only when this handle has no native object.
+            return nativeArray != null ? new TColgp_Array2OfVec(ref *nativeArray) : null;
         }
 
         public static Int32 BeginPosition(Int32 theRowLower, Int32 parameter1, Int32 theColLower, Int32 theColUpper)

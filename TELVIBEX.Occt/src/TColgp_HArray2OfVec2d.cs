@@ -28,35 +28,15 @@ namespace TELVIBEX.Occt
     
         public TColgp_Array2OfVec2d ChangeArray2()
         {
-            NativeArray2OfVec2d* ret0Ptr;
-            var retPtr = (NativeArray2OfVec2d*) Module1.OperatorNew(36u);
-            var constructed = false;
-            try
-            {
-                ret0Ptr = retPtr != null ? Module1.NativeArray2OfVec2d_Ctor(retPtr) : null;
-                constructed = true;
-            }
-            finally
-            {
-                // Frees the raw allocation if the constructor throws, so nothing leaks.
-                if (!constructed)
-                {
-                    Module1.NativeArray2OfVec2d_Delete((void*) retPtr);
-                }
-            }
-
+            // The result addresses the array held by this handle, so changes through it reach
+            // the handle, and the wrapper borrows it.
             var nativeArray = (NativeArray2OfVec2d*) NativeInstance;
-            if (nativeArray != ret0Ptr)
-            {
-                // The returned array is a separate native object from this one.
-                Module1.AssignVec2dArray((NativeHandleOfVec2d*) ret0Ptr, (NativeHandleOfVec2d*) nativeArray);
-            }
 
-            // Keeps this wrapper reachable through the native calls so its pointer cannot be
+            // Keeps this wrapper reachable until its pointer has been read, so it cannot be
             // reclaimed mid-call.
             GC.KeepAlive(this);
-            // Null only when the allocation returned null.
-            return ret0Ptr != null ? new TColgp_Array2OfVec2d(ret0Ptr) : null;
+            // Null only when this handle has no native object.
+            return nativeArray != null ? new TColgp_Array2OfVec2d(ref *nativeArray) : null;
         }
 
         public static Int32 BeginPosition(Int32 theRowLower, Int32 parameter1, Int32 theColLower, Int32 theColUpper)

@@ -27,36 +27,16 @@ namespace TELVIBEX.Occt
         
         public TColgp_Array2OfXYZ ChangeArray2()
         {
-            global::NativeArray2OfXYZ* __retval;
-            // The returned array occupies a fresh 36-byte native block, not the storage owned by
-            // this object.
-            global::NativeArray2OfXYZ* __result0 = (global::NativeArray2OfXYZ*) global::Module1.aipf(36u);
-            try
-            {
-                // Construction is attempted only when the allocation produced a block; otherwise
-                // the result stays null.
-                __retval = __result0 != null ? global::Module1.acch(__result0) : null;
-            }
-            catch
-            {
-                // Free the allocation when construction fails
-                global::Module1.___CxxCallUnwindDelDtor((delegate*<void*, void>) &global::Module1.adig, __result0);
-                // The caller still receives the original exception.
-                throw ;
-            }
-            global::Standard_Transient* _this1 = (global::Standard_Transient*) _NativeInstance;
-            // When both pointers are equal the call below does not run, so no object is passed as
-            // both arguments.
-            if ((global::System.IntPtr) ((global::Standard_Transient*) _this1 == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _this1) - 36) != (global::System.IntPtr) __retval)
-            {
-                global::Module1.aqul((global::NativeXyzArrayData*) __retval, (global::NativeXyzArrayData*) ((global::Standard_Transient*) _this1 == null ? 0 : (global::System.IntPtr) ((global::Standard_Transient*) _this1) - 36));
-            }
+            // The result addresses the array held by this object, so changes through it reach
+            // this handle.
+            global::NativeArray2OfXYZ* __retval = (global::NativeArray2OfXYZ*) NativeInstance;
 
             // This holds the wrapper reachable until after the native access, so it cannot be
             // collected mid-call. The members below close the same way.
             GC.KeepAlive(this);
-            // A null native result becomes a null wrapper.
-            return __retval == null ? null : new TColgp_Array2OfXYZ(__retval);
+            // A null native result becomes a null wrapper. The array belongs to this handle, so the
+            // wrapper borrows it.
+            return __retval == null ? null : new TColgp_Array2OfXYZ(__retval, false);
         }
 
         /// <returns>

@@ -20,32 +20,13 @@ namespace TELVIBEX.Occt
 
         public unsafe TShort_Array2OfShortReal ChangeArray2()
         {
-            // Allocation and construction are separate steps. If construction throws, the finally
-            // block frees the raw 36-byte block so it does not leak.
-            var __array = (global::NativeArray2*)NativeMethods.OperatorNew(36u);
-            var __constructed = false;
-            try
-            {
-                if (__array != null)
-                    __array = NativeMethods.NativeArray2_Construct(__array);
-                __constructed = true;
-            }
-            finally
-            {
-                if (!__constructed)
-                    NativeMethods.OperatorDelete(__array);
-            }
-            var __self = NativeInstance;
-            // Skipped when both pointers are the same address, so an array is never assigned onto
-            // itself.
-            if ((IntPtr)__self != (IntPtr)__array)
-                NativeMethods.NativeArrayBase_Assign((global::NativeArrayBase*)__array, (global::NativeArrayBase*)__self);
+            var __array = (global::NativeArray2*)NativeInstance;
             // KeepAlive keeps the wrapper reachable until the native access is done. Every method
             // here ends with it for that reason.
             GC.KeepAlive(this);
-            // The result wraps the newly allocated array filled from this one, not this object's
-            // own storage. It is null only when allocation returned null.
-            return __array == null ? null : new TShort_Array2OfShortReal(__array);
+            // The result borrows this object's own storage, so changes through it reach this
+            // object. It is null only when this wrapper has no native object.
+            return __array == null ? null : new TShort_Array2OfShortReal(ref *__array);
         }
 
         public static int BeginPosition(int @theRowLower, int parameter1, int @theColLower, int @theColUpper)

@@ -26,34 +26,15 @@ namespace TELVIBEX.Occt
         }
         
         /// <summary>
-        /// Allocates a new native two-dimensional array on every call and fills it from this one
-        /// through CopyArray2.
+        /// Borrows this object's own native two-dimensional array, so changes through the result
+        /// reach this object.
         /// </summary>
         public unsafe TopTools_Array2OfShape ChangeArray2()
         {
-            var ____SelfReference = (NativeArray2Struct*) NativeMethods.AllocateNative(36u);
-            NativeArray2Struct* ___Value;
-            // If construction throws, the raw 36-byte block is freed before the exception is
-            // rethrown, so a failed call does not leak it.
-            try
-            {
-                ___Value = ____SelfReference != null ? NativeMethods.ConstructArray2(____SelfReference) : null;
-            }
-            catch
-            {
-                NativeMethods.FreeArray2((void*) ____SelfReference);
-                throw;
-            }
-            var __nativeThis = (global::Standard_Transient*) _NativeInstance;
-            var __nativeThis1 = (global::Standard_Transient*) ((void *) (((IntPtr) __nativeThis) != IntPtr.Zero ? ((IntPtr) __nativeThis) - 36 : IntPtr.Zero));
-            // The copy is skipped only when source and destination have the same address.
-            if (((IntPtr) __nativeThis1) != ((IntPtr) ___Value))
-            {
-                NativeMethods.CopyArray2((NativeArray1Struct*) ___Value, (NativeArray1Struct*) __nativeThis1);
-            }
+            var ___Value = (NativeArray2Struct*) NativeInstance;
             GC.KeepAlive(this);
-            // A failed allocation returns null rather than a wrapper around a null pointer.
-            return ___Value == null ? null : new TopTools_Array2OfShape(___Value);
+            // A released wrapper returns null rather than a wrapper around a null pointer.
+            return ___Value == null ? null : new TopTools_Array2OfShape(ref *___Value);
         }
         
         /// <summary>
