@@ -32,23 +32,15 @@ internal static unsafe partial class Module1
 
     // Operator delete of a native block, as handed to ___CxxCallUnwindDelDtor when a constructor
     // throws: gives the block back to OcctKernel.
-    internal static void NativeArray2CharLayoutDelete(void* p0) { OcctKernel.Free(p0); }
     internal static void quk(void* p0) { OcctKernel.Free(p0); }
     internal static void OffsetWireDelete(void* p0) { OcctKernel.Free(p0); }
     internal static void DeleteNativeObject(void* p0) { OcctKernel.Free(p0); }
     internal static void Deallocate(void* p0) { OcctKernel.Free(p0); }
     internal static void agvn(void* p0) { OcctKernel.Free(p0); }
-    internal static void DeleteArray2OfCirc2d(void* p0) { OcctKernel.Free(p0); }
     internal static void MapOfInterNative_Delete(void* p0) { OcctKernel.Free(p0); }
-    internal static void adig(void* p0) { OcctKernel.Free(p0); }
-    internal static void DeleteArray2OfDir(void* p0) { OcctKernel.Free(p0); }
     internal static void DeleteLin2dArrayOnUnwind(void* p0) { OcctKernel.Free(p0); }
     internal static void DeleteDir2dArrayOnUnwind(void* p0) { OcctKernel.Free(p0); }
     internal static void DeletePntArrayOnUnwind(void* p0) { OcctKernel.Free(p0); }
-    internal static void NativeArray2BoolLayoutDelete(void* p0) { OcctKernel.Free(p0); }
-    internal static void DeleteIntegerArray2(void* p0) { OcctKernel.Free(p0); }
-    internal static void DeleteRealArray2(void* p0) { OcctKernel.Free(p0); }
-    internal static void DeleteTransientArray2(void* p0) { OcctKernel.Free(p0); }
     internal static void aaxm(void* p0) { OcctKernel.Free(p0); }
     internal static void free(void* p0) { OcctKernel.Free(p0); }
 

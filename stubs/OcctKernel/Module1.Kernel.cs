@@ -135,8 +135,6 @@ internal static unsafe partial class Module1
     internal static void* Aspect_WindowError_get_type() { return (void*)OcctKernel.Allocate(256); }
     internal static bool Aspect_WindowInputListener_HasTouchPoints(global::Aspect_WindowInputListener* p0) { return default; }
     internal static void* Assign(void* p0, void* p1) { return p0; }
-    internal static void AssignArray2OfCirc2d(global::Circ2dArrayData* p0, global::Circ2dArrayData* p1) { }
-    internal static void AssignArray2OfDir(global::DirArrayData* p0, global::DirArrayData* p1) { }
     internal static void AssignArrayXY(global::NativeArrayBaseXY* p0, global::NativeArrayBaseXY* p1) { }
     internal static void AssignArrayXYZ(global::NativeArrayBaseXYZ* p0, global::NativeArrayBaseXYZ* p1) { }
     internal static void AssignBoolArray(global::NativeBoolArrayData* p0, global::NativeBoolArrayData* p1) { }
@@ -154,7 +152,6 @@ internal static unsafe partial class Module1
     internal static global::HandleMapNative* AssignHandleMapNative(global::HandleMapNative* p0, global::HandleMapNative* p1) { return (global::HandleMapNative*)p0; }
     internal static global::NativeIndexedMap* AssignIndexedMap(global::NativeIndexedMap* p0, global::NativeIndexedMap* p1) { return (global::NativeIndexedMap*)p0; }
     internal static void AssignIntArray(global::IntegerArrayData* p0, global::IntegerArrayData* p1) { }
-    internal static void AssignIntegerArray2(global::IntegerArrayData* p0, global::IntegerArrayData* p1) { }
     internal static void AssignLin2dArray(global::Lin2dArrayData* p0, global::Lin2dArrayData* p1) { }
     internal static void AssignMaterialAspect(global::Graphic3d_MaterialAspect* p0, global::Graphic3d_MaterialAspect* p1) { }
     internal static global::NativeMouseGestureMap* AssignMouseGestureMap(global::NativeMouseGestureMap* p0, global::NativeMouseGestureMap* p1) { return (global::NativeMouseGestureMap*)p0; }
@@ -164,11 +161,9 @@ internal static unsafe partial class Module1
     internal static void AssignPOnSurfParamsList(global::NativeOnSurfParamsList* p0, global::NativeOnSurfParamsList* p1) { }
     internal static void AssignPnt2dArray(global::Pnt2dArrayNative* p0, global::Pnt2dArrayNative* p1) { }
     internal static void AssignPntArray(global::PntArrayNative* p0, global::PntArrayNative* p1) { }
-    internal static void AssignRealArray2(global::NativeRealArray* p0, global::NativeRealArray* p1) { }
     internal static void AssignShape(void* p0, global::TopoDS_Shape* p1) { }
     internal static global::NativeShapeListDataMap* AssignShapeListDataMap(global::NativeShapeListDataMap* p0, global::NativeShapeListDataMap* p1) { return (global::NativeShapeListDataMap*)p0; }
     internal static global::NativeShapeRealMap* AssignShapeRealMap(global::NativeShapeRealMap* p0, global::NativeShapeRealMap* p1) { return (global::NativeShapeRealMap*)p0; }
-    internal static void AssignTransientArray2(global::NativeArray1Layout* p0, global::NativeArray1Layout* p1) { }
     internal static void AssignVec2dArray(global::NativeHandleOfVec2d* p0, global::NativeHandleOfVec2d* p1) { }
     internal static void AssignVecArray(global::VecArrayNative* p0, global::VecArrayNative* p1) { }
     internal static void BRepAdaptor_Array1OfCurve_Init(global::NativeArray1OfCurve* p0, global::BRepAdaptor_Curve* p1) { }
@@ -317,7 +312,6 @@ internal static unsafe partial class Module1
     internal static double* ChangeValueShapeRealMapIterator(global::NativeShapeRealMap.Iterator* p0) { return OcctKernel.New<double>(); }
     internal static sbyte* CharArrayChangeValue(global::CharacterArrayData* p0, uint p1) { return OcctKernel.New<sbyte>(); }
     internal static sbyte* CharArrayValue(global::CharacterArrayData* p0, uint p1) { return OcctKernel.New<sbyte>(); }
-    internal static void CharacterArrayAssign(global::CharacterArrayData* p0, global::CharacterArrayData* p1) { }
     internal static sbyte* CharacterArrayChangeValue(global::CharacterArrayData* p0, long p1) { return OcctKernel.New<sbyte>(); }
     internal static void CharacterArrayResize(global::CharacterArrayData* p0, int p1, int p2, bool p3) { }
     internal static sbyte* CharacterArrayValue(global::CharacterArrayData* p0, long p1) { return OcctKernel.New<sbyte>(); }
@@ -338,9 +332,6 @@ internal static unsafe partial class Module1
     internal static void ClipPlane_SetEquation(global::Graphic3d_ClipPlane* p0, global::NativeVec4d* p1) { }
     internal static void ClipPlane_SetOn(global::Graphic3d_ClipPlane* p0, bool p1) { }
     internal static global::NativeArray2Struct* Construct(void* p0) { return OcctKernel.New<global::NativeArray2Struct>(); }
-    internal static global::NativeArray2Struct* ConstructArray2(global::NativeArray2Struct* p0) { return p0; }
-    internal static global::NativeCirc2dHArray2* ConstructArray2OfCirc2d(global::NativeCirc2dHArray2* p0) { return (global::NativeCirc2dHArray2*)p0; }
-    internal static global::NativeDirHArray2* ConstructArray2OfDir(global::NativeDirHArray2* p0) { return (global::NativeDirHArray2*)p0; }
     internal static global::NativeArray2OfPnt2d* ConstructArray2OfPnt2d(global::NativeArray2OfPnt2d* p0) { return p0; }
     internal static global::NativeArray2OfVec* ConstructArray2OfVec(global::NativeArray2OfVec* p0) { return p0; }
     internal static global::NativeArray2OfVec2d* ConstructArray2OfVec2d(global::NativeArray2OfVec2d* p0) { return p0; }
@@ -357,17 +348,14 @@ internal static unsafe partial class Module1
     internal static global::HandleMapNative* ConstructHandleMapNative(global::HandleMapNative* p0) { return p0; }
     internal static global::NativeIndexedMap* ConstructIndexedMap(global::NativeIndexedMap* p0) { return (global::NativeIndexedMap*)p0; }
     internal static global::NativeIntArray* ConstructIntArray2(global::NativeIntArray* p0) { return (global::NativeIntArray*)p0; }
-    internal static global::NativeIntArray* ConstructIntegerArray2(global::NativeIntArray* p0) { return (global::NativeIntArray*)p0; }
     internal static global::Lin2dArrayNative* ConstructLin2dArray(global::Lin2dArrayNative* p0) { return p0; }
     internal static global::Graphic3d_MaterialAspect* ConstructMaterialAspect(global::Graphic3d_MaterialAspect* p0) { return p0; }
     internal static global::NativeMouseGestureMap* ConstructMouseGestureMap(global::NativeMouseGestureMap* p0) { return p0; }
     internal static global::NativeMouseSelectionSchemeMap* ConstructMouseSelectionSchemeMap(global::NativeMouseSelectionSchemeMap* p0) { return p0; }
     internal static global::NativePointOnSurfArray2Handle* ConstructPOnSurfParamsArray2(global::NativePointOnSurfArray2Handle* p0) { return p0; }
     internal static void* ConstructPntArray(void* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static global::NativeArray2OfReal* ConstructRealArray2(global::NativeArray2OfReal* p0) { return (global::NativeArray2OfReal*)p0; }
     internal static global::NativeShapeListDataMap* ConstructShapeListDataMap(global::NativeShapeListDataMap* p0) { return p0; }
     internal static global::NativeShapeRealMap* ConstructShapeRealMap(global::NativeShapeRealMap* p0) { return p0; }
-    internal static global::NativeArray2OfTransient* ConstructTransientArray2(global::NativeArray2OfTransient* p0) { return (global::NativeArray2OfTransient*)p0; }
     internal static void Convert_CompBezierCurves2dToBSplineCurve2d_AddCurve(global::Convert_CompBezierCurves2dToBSplineCurve2d* p0, global::Pnt2dArrayNative* p1) { }
     internal static int Convert_CompBezierCurves2dToBSplineCurve2d_Degree(global::Convert_CompBezierCurves2dToBSplineCurve2d* p0) { return default; }
     internal static void Convert_CompBezierCurves2dToBSplineCurve2d_Destroy(global::Convert_CompBezierCurves2dToBSplineCurve2d* p0) { }
@@ -412,7 +400,6 @@ internal static unsafe partial class Module1
     internal static int Convert_ElementarySurfaceToBSplineSurface_VMultiplicity(global::Convert_ElementarySurfaceToBSplineSurface* p0, int p1) { return default; }
     internal static double Convert_ElementarySurfaceToBSplineSurface_Weight(global::Convert_ElementarySurfaceToBSplineSurface* p0, int p1, int p2) { return default; }
     internal static void Convert_GridPolynomialToPoles_Destroy(global::Convert_GridPolynomialToPoles* p0) { }
-    internal static void CopyArray2(global::NativeArray1Struct* p0, global::NativeArray1Struct* p1) { }
     internal static void CopyAsciiString(global::TCollection_AsciiString* p0, global::TCollection_AsciiString* p1) { }
     internal static global::Dir2dArrayNative* CopyDir2dEntryFrom(global::Dir2dArrayNative* p0, global::Dir2dArrayNative* p1) { return (global::Dir2dArrayNative*)p0; }
     internal static global::Lin2dArrayNative* CopyLin2dEntryFrom(global::Lin2dArrayNative* p0, global::Lin2dArrayNative* p1) { return (global::Lin2dArrayNative*)p0; }
@@ -434,13 +421,10 @@ internal static unsafe partial class Module1
     internal static void DeleteArray2OfXY(global::NativeArray2OfXY* p0) { }
     internal static void DeleteArray2OfXYZ(global::NativeArray2OfXYZ* p0) { }
     internal static void DeleteCirc2dArray(global::NativeCirc2dHArray2* p0) { }
-    internal static void DeleteDir2dArray(global::Dir2dArrayNative* p0) { }
     internal static void DeleteDirArray(global::NativeDirHArray2* p0) { }
     internal static void DeleteInstance() { }
-    internal static void DeleteLin2dArray(global::Lin2dArrayNative* p0) { }
     internal static void DeleteNative(void* p0) { }
     internal static void DeleteNativeBody(void* p0) { }
-    internal static void DeletePntArray(global::NativePoleArray* p0) { }
     internal static void DestroyCurveHandle(global::opencascade.CurveHandleStorage* p0) { }
     internal static void DestroyExtCS(global::Extrema_ExtCS* p0) { }
     internal static void DestroyExtSS(global::Extrema_ExtSS* p0) { }
@@ -554,7 +538,6 @@ internal static unsafe partial class Module1
     internal static int FirstLocationInSet_(global::TCollection_AsciiString* p0, global::TCollection_AsciiString* p1, int p2, int p3) { return default; }
     internal static int FirstLocationNotInSet_(global::TCollection_AsciiString* p0, global::TCollection_AsciiString* p1, int p2, int p3) { return default; }
     internal static void Free(void* p0) { OcctKernel.Free(p0); }
-    internal static void FreeArray2(void* p0) { }
     internal static void FreeBoolArray2(global::NativeArray2BoolLayout* p0) { }
     internal static void FreeCharArray2(global::NativeArray2CharLayout* p0) { }
     internal static void FreeIntArray2(global::NativeIntArray* p0) { }
@@ -834,29 +817,17 @@ internal static unsafe partial class Module1
     internal static void NCollection_IndexedMap_Swap_2(global::NativeViewIndexedMap* p0, int p1, int p2) { }
     internal static void* NCollection_Map_Iterator_Key(global::UnmanagedObjectMap.Iterator* p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void NativeAdd(global::BRepTools_Quilt* p0, global::TopoDS_Shape* p1) { }
-    internal static void* NativeAlloc(uint p0) { return (void*)OcctKernel.Allocate(256); }
     internal static void NativeArray1Resize(global::NativeArray1Layout* p0, int p1, int p2, bool p3) { }
-    internal static global::NativeArray2BoolLayout* NativeArray2BoolLayoutCtor(global::NativeArray2BoolLayout* p0) { return p0; }
     internal static void NativeArray2BoolResize(global::NativeArray2BoolLayout* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static global::NativeArray2CharLayout* NativeArray2CharLayoutCtor(global::NativeArray2CharLayout* p0) { return p0; }
     internal static void NativeArray2CharResize(global::NativeArray2CharLayout* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static global::NativeArray2OfPnt2d* NativeArray2OfPnt2d_Ctor(global::NativeArray2OfPnt2d* p0) { return p0; }
-    internal static void NativeArray2OfPnt2d_Delete(void* p0) { }
     internal static void NativeArray2OfPnt2d_Resize(global::NativeArray2OfPnt2d* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static global::NativeArray2OfVec2d* NativeArray2OfVec2d_Ctor(global::NativeArray2OfVec2d* p0) { return p0; }
-    internal static void NativeArray2OfVec2d_Delete(void* p0) { }
     internal static void NativeArray2OfVec2d_Resize(global::NativeArray2OfVec2d* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static global::NativeArray2OfVec* NativeArray2OfVec_Ctor(global::NativeArray2OfVec* p0) { return p0; }
-    internal static void NativeArray2OfVec_Delete(void* p0) { }
     internal static void NativeArray2OfVec_Resize(global::NativeArray2OfVec* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static global::NativeArray2* NativeArray2_Construct(global::NativeArray2* p0) { return (global::NativeArray2*)p0; }
     internal static void NativeArray2_Resize(global::NativeArray2* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static void NativeArrayBase_Assign(global::NativeArrayBase* p0, global::NativeArrayBase* p1) { }
     internal static int* NativeArrayBase_ChangeValue(global::NativeArrayBase* p0, uint p1) { return OcctKernel.New<int>(); }
     internal static int* NativeArrayBase_Value(global::NativeArrayBase* p0, uint p1) { return OcctKernel.New<int>(); }
     internal static void NativeBind(global::BRepTools_Quilt* p0, void* p1, void* p2) { }
     internal static void NativeBind3(global::LocOpe_Gluer* p0, void* p1, void* p2) { }
-    internal static void NativeBoolArrayAssign(global::NativeBoolArrayData* p0, global::NativeBoolArrayData* p1) { }
     internal static void* NativeBoolArrayChangeValue(global::NativeBoolArrayData* p0, uint p1) { return (void*)OcctKernel.Allocate(256); }
     internal static void* NativeBoolArrayValue(global::NativeBoolArrayData* p0, uint p1) { return (void*)OcctKernel.Allocate(256); }
     internal static void NativeBuild(global::BRepFeat_MakeCylindricalHole* p0) { }
@@ -872,7 +843,6 @@ internal static unsafe partial class Module1
     internal static void NativeFillRemoved(global::BRepFeat_Builder* p0) { }
     internal static void NativeFillRemoved(global::BRepFeat_Builder* p0, global::TopoDS_Shape* p1, global::NativeShapeMap* p2) { }
     internal static void* NativeGetCopyMeshFlag(global::BRepTools_TrsfModification* p0) { return (void*)OcctKernel.Allocate(256); }
-    internal static void NativeHandleOfVec2d_Assign(global::NativeHandleOfVec2d* p0, global::NativeHandleOfVec2d* p1) { }
     internal static void NativeInit1(global::BRepFeat_Builder* p0, global::TopoDS_Shape* p1) { }
     internal static void NativeInit1(void* p0, global::TopoDS_Shape* p1, global::TopoDS_Shape* p2) { }
     internal static bool NativeIsCopied(void* p0, global::TopoDS_Shape* p1) { return default; }
@@ -953,7 +923,6 @@ internal static unsafe partial class Module1
     internal static double ParamOnLine(global::IntAna_IntLinTorus* p0, int p1) { return default; }
     internal static void Perform(void* p0, void* p1, void* p2) { }
     internal static void Perform(void* p0, void* p1, void* p2, double p3) { }
-    internal static void Pnt2dArrayNative_Assign(global::Pnt2dArrayNative* p0, global::Pnt2dArrayNative* p1) { }
     internal static void PowerTrsf(global::gp_Trsf* p0, int p1) { }
     internal static void PrependPOnCurv(global::NativeDoubleArray* p0, global::Extrema_POnCurv* p1) { }
     internal static void PrependPOnCurv2d(global::NativeSequence2d* p0, global::Extrema_POnCurv2d* p1) { }
@@ -1487,7 +1456,6 @@ internal static unsafe partial class Module1
     internal static byte Vec4ubMaxComp(global::NativeVec4ub* p0) { return default; }
     internal static byte Vec4ubMinComp(global::NativeVec4ub* p0) { return default; }
     internal static void Vec4ubMultiply(global::NativeVec4ub* p0, byte p1) { }
-    internal static void VecArrayNative_Assign(global::VecArrayNative* p0, global::VecArrayNative* p1) { }
     internal static float Vertex_Distance(global::Graphic3d_Vertex* p0, global::Graphic3d_Vertex* p1) { return default; }
     internal static void WNT_Window_Map(global::WNT_Window* p0, int p1) { }
     internal static uint WNT_Window_MouseButtonsAsync() { return default; }
@@ -1665,7 +1633,6 @@ internal static unsafe partial class Module1
     internal static void* abvt() { return (void*)OcctKernel.Allocate(256); }
     internal static void* abvw() { return (void*)OcctKernel.Allocate(256); }
     internal static void* abvz() { return (void*)OcctKernel.Allocate(256); }
-    internal static global::NativeArray2OfXYZ* acch(global::NativeArray2OfXYZ* p0) { return p0; }
     internal static void acro(global::NativeXYZSequence* p0, global::NativeSequenceOfXYZ* p1) { }
     internal static void acse(global::NativeXYSequence* p0, global::NativeXYSequence* p1) { }
     internal static void acsu(global::TELVIBEX.Occt.NativeVec2dSequence* p0, global::TELVIBEX.Occt.NativeVec2dSequence* p1) { }
@@ -3685,7 +3652,6 @@ internal static unsafe partial class Module1
     internal static global::TELVIBEX.Occt.Standard.AllocatorType aqsi() { return default; }
     internal static void aqtz(global::NativeArray2OfXYZ* p0, int p1, int p2, int p3, int p4, bool p5) { }
     internal static void aqua(global::NativeArray2OfXY* p0, int p1, int p2, int p3, int p4, bool p5) { }
-    internal static void aqul(global::NativeXyzArrayData* p0, global::NativeXyzArrayData* p1) { }
     internal static void aqur(global::NativeHandleOfVec2d* p0, int p1, int p2, bool p3) { }
     internal static void aquw(global::VecArrayNative* p0, int p1, int p2, bool p3) { }
     internal static void aqvb(global::Lin2dArrayData* p0, int p1, int p2, bool p3) { }
@@ -4443,7 +4409,6 @@ internal static unsafe partial class Module1
     internal static float uyf(global::NativeVec3fData* p0) { return default; }
     internal static void uyi(global::NativeVec3fData* p0, float p1) { }
     internal static void* uzt() { return (void*)OcctKernel.Allocate(256); }
-    internal static global::Graphic3d_RenderingParams* vaj(global::Graphic3d_RenderingParams* p0) { return (global::Graphic3d_RenderingParams*)p0; }
     internal static void vao(global::Graphic3d_GraduatedTrihedron.AxisAspect* p0, global::Graphic3d_GraduatedTrihedron.AxisAspect* p1) { }
     internal static void vap(global::Graphic3d_FrameStatsDataTmp* p0, global::Graphic3d_FrameStatsDataTmp* p1) { }
     internal static void vgi(global::TELVIBEX.Occt.NativeObject* p0, int p1) { }
