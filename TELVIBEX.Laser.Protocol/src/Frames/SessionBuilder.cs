@@ -35,20 +35,6 @@ internal static class SessionBuilder
             double jumpSpeed = p.JumpSpeedMmPerS;
             ushort timeComp = 0;
 
-            // 如果至少有 2 个点，用前两个点计算时间
-            if (points.Length > 1)
-            {
-                // Mark time is computed once from the first two points and reused for every mark
-                // frame. It stays 0 with a single point or when those two points coincide.
-                int dx1 = points[1].x - points[0].x;
-                int dy1 = points[1].y - points[0].y;
-                int dist1 = (int)Math.Round(Math.Sqrt((double)dx1 * dx1 + (double)dy1 * dy1), MidpointRounding.ToEven);
-                // This uses the fixed 120 mm span rather than FieldSizeMm, with
-                // round-half-to-even: 546 DAC at 1000 mm/s ≈ 999.8 μs, giving 1000.
-                if (dist1 > 0)
-                    timeComp = (ushort)Math.Min(Math.Round((double)dist1 / 65535 * 120.0 / speed * 1000000.0, MidpointRounding.ToEven), ushort.MaxValue);
-            }
-
             for (int i = 0; i < points.Length; i++)
             {
                 var (x, y, beam) = points[i];
@@ -70,6 +56,16 @@ internal static class SessionBuilder
                 else
                 {
                     // 后续点：Mark 到目标位置。
+                    // Mark time is computed for each segment from the previous point, so segments
+                    // of different lengths keep the mark speed. It is 0 when the two points coincide.
+                    int dx1 = x - curPrevX;
+                    int dy1 = y - curPrevY;
+                    int dist1 = (int)Math.Round(Math.Sqrt((double)dx1 * dx1 + (double)dy1 * dy1), MidpointRounding.ToEven);
+                    // This uses the fixed 120 mm span rather than FieldSizeMm, with
+                    // round-half-to-even: 546 DAC at 1000 mm/s ≈ 999.8 μs, giving 1000.
+                    timeComp = dist1 > 0
+                        ? (ushort)Math.Min(Math.Round((double)dist1 / 65535 * 120.0 / speed * 1000000.0, MidpointRounding.ToEven), ushort.MaxValue)
+                        : (ushort)0;
                     stream.Append(Commands.BuildMark(timeComp, x, y, beam));
                 }
 
