@@ -321,7 +321,7 @@ public partial class MainWindow
                         token).ConfigureAwait(false);
                     if (!completeHead)
                     {
-                        return;
+                        throw Error("MARK_COMPILE_FAILED", "CT3D compilation did not produce a trajectory.");
                     }
                     token.ThrowIfCancellationRequested();
                 }
@@ -351,7 +351,7 @@ public partial class MainWindow
                         previewTrajectory:
                             replacement?.DevelopmentTrajectory))
                 {
-                    return;
+                    throw Error("MARK_PREPARATION_FAILED", "The CT3D mark could not be prepared.");
                 }
 
                 // The copied job takes every replacement value where a replacement exists and
