@@ -563,6 +563,14 @@ public sealed class Object25DParametersPropertyPanel : Panels.PropertyPanel
 	{
 		if (model == null)
 			return;
+		// The page list and the pending saves are changed on the UI thread, so a flush from another
+		// thread runs there synchronously instead of reading them while they change.
+		Dispatcher? ui = Application.Current?.Dispatcher;
+		if (ui != null && !ui.CheckAccess())
+		{
+			ui.Invoke(() => Flush25DParameters(model));
+			return;
+		}
 		void FlushPending()
 		{
 			if (Pending.TryGetValue(model,

@@ -582,6 +582,14 @@ namespace TELVIBEX.Interaction.Editors.Shapes
         {
             if (model == null)
                 return;
+            // The page list and the pending saves are changed on the UI thread, so a flush from
+            // another thread runs there synchronously instead of reading them while they change.
+            Dispatcher ui = Application.Current?.Dispatcher;
+            if (ui != null && !ui.CheckAccess())
+            {
+                ui.Invoke(() => Flush25DParameters(model));
+                return;
+            }
             FlushPending25D(model);
             if (!HeightPages.TryGetValue(model, out var panels))
                 return;
