@@ -428,10 +428,13 @@ public partial class RotaryRingTextDialog : Dialog
     {
         Keyboard.ClearFocus();
         // State is applied only when the import returns true, through the same path as restore.
+        // Exported files leave out the auto-text settings, so the current ones are kept.
         if (BlkParameterFile.TryImport(this,
                 "RotaryRingText",
                 out RotaryRingTextDialogState? state))
         {
+            state!.AutoTextEnabled = ViewModel.AutoTextEnabled;
+            state.AutoText = ViewModel.AutoText;
             _ApplyState(state);
         }
     }
