@@ -534,8 +534,19 @@ public sealed class XYStagePanelViewModel : BaseObject, IDisposable
 
         GoToPPointCommand = new RelayCommand(async () =>
         {
-            await _controller.GoToPPointAsync(_selectedPPointIndex);
-            _SaveConfig(); SaveState();
+            try
+            {
+                await _controller.GoToPPointAsync(_selectedPPointIndex);
+                _SaveConfig(); SaveState();
+            }
+            catch (OperationCanceledException)
+            {
+                Messages.Warning(global::TELVIBEX.Resources.Localization.Tr.T("Ctl_XYMoveCancelled"));
+            }
+            catch (Exception ex)
+            {
+                Messages.Error(string.Format(global::TELVIBEX.Resources.Localization.Tr.T("Ctl_XYMoveFailed"), ex.Message));
+            }
         });
 
         // 速度调节命令
