@@ -349,9 +349,7 @@ public sealed unsafe partial class AIS_InteractiveContext : Standard_Transient
 
     public void RemoveFilters()
     {
-        Module1.SelectMgr_SelectionManager_RemoveSelectors(
-            (*(global::AIS_InteractiveContext*) _NativeInstance).mgrSelector);
-
+        Module1.AIS_InteractiveContext_RemoveFilters((global::AIS_InteractiveContext*) _NativeInstance);
         GC.KeepAlive(this);
     }
 

@@ -131,7 +131,7 @@ namespace TELVIBEX.Occt {
         /// </summary>
         public int NbPicked()
         {
-            int ret = ((global::SelectMgr_ViewerSelector*)_NativeInstance)->mypickedindex;
+            int ret = Module1.SelectMgr_ViewerSelector_NbPicked((global::SelectMgr_ViewerSelector*)_NativeInstance);
             GC.KeepAlive(this);
             return ret;
         }

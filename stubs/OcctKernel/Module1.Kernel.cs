@@ -43,6 +43,7 @@ internal static unsafe partial class Module1
     internal static void AIS_InteractiveContext_RebuildSelectionStructs(global::AIS_InteractiveContext* p0) { }
     internal static void AIS_InteractiveContext_Redisplay(global::AIS_InteractiveContext* p0, global::AIS_KindOfInteractive p1, int p2, bool p3) { }
     internal static void AIS_InteractiveContext_RemoveAll(global::AIS_InteractiveContext* p0, bool p1) { }
+    internal static void AIS_InteractiveContext_RemoveFilters(global::AIS_InteractiveContext* p0) { }
     internal static global::TELVIBEX.Occt.AIS_StatusOfPick AIS_InteractiveContext_Select(global::AIS_InteractiveContext* p0, bool p1) { return default; }
     internal static global::TELVIBEX.Occt.AIS_StatusOfPick AIS_InteractiveContext_Select(global::AIS_InteractiveContext* p0, global::NativeEntityOwnerArray* p1, global::AIS_SelectionScheme p2) { return default; }
     internal static global::TELVIBEX.Occt.AIS_StatusOfPick AIS_InteractiveContext_SelectDetected(global::AIS_InteractiveContext* p0, global::AIS_SelectionScheme p1) { return default; }
@@ -1079,9 +1080,9 @@ internal static unsafe partial class Module1
     internal static global::_SelectMgr_MapOfObjectSensitives* SelectMgr_MapOfObjectSensitives_MapAssign(global::_SelectMgr_MapOfObjectSensitives* p0, global::_SelectMgr_MapOfObjectSensitives* p1) { return (global::_SelectMgr_MapOfObjectSensitives*)p0; }
     internal static global::_SelectMgr_MapOfObjectSensitives* SelectMgr_MapOfObjectSensitives_MapConstructor(global::_SelectMgr_MapOfObjectSensitives* p0) { return (global::_SelectMgr_MapOfObjectSensitives*)p0; }
     internal static void SelectMgr_MapOfObjectSensitives_MapReSize(global::_SelectMgr_MapOfObjectSensitives* p0, int p1) { }
-    internal static void SelectMgr_SelectionManager_RemoveSelectors(void* p0) { }
     internal static void SelectMgr_SensitiveEntity_Clear(global::SelectMgr_SensitiveEntity* p0) { }
     internal static void SelectMgr_SequenceOfOwner_Clear(global::_SelectMgr_SequenceOfOwner* p0, global::opencascade.NativeSequenceHeader* p1) { }
+    internal static int SelectMgr_ViewerSelector_NbPicked(global::SelectMgr_ViewerSelector* p0) { return default; }
     internal static void SequenceAppend(global::NativeCollection* p0, global::BRepFill_FaceAndOrder* p1) { }
     internal static global::BRepFill_FaceAndOrder* SequenceChangeFirst(global::NativeCollection* p0) { return OcctKernel.New<global::BRepFill_FaceAndOrder>(); }
     internal static global::BRepFill_FaceAndOrder* SequenceChangeLast(global::NativeCollection* p0) { return OcctKernel.New<global::BRepFill_FaceAndOrder>(); }

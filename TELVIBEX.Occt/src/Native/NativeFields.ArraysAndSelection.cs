@@ -130,7 +130,7 @@ unsafe partial struct V3d_View
     public byte myIsInvalidedImmediate;
 }
 
-// The wrapper reads the picked-entity count at 384; the named fields follow it.
+// The wrapper reads the custom pixel tolerance at 384; the named fields follow it.
 unsafe partial struct SelectMgr_ViewerSelector
 {
     private fixed byte _head[392];
