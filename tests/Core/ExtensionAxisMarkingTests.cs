@@ -69,6 +69,25 @@ public class ExtensionAxisMarkingTests
     }
 
     /// <summary>
+    /// Three project layers 0.5 apart with an axis offset of 0.2: every layer is marked at its
+    /// place from the start plus the offset, at 0.2, 0.7 and 1.2.
+    /// </summary>
+    [Fact]
+    public async Task ProjectLayersAreMarkedPastTheirPlaceByTheAxisOffset()
+    {
+        var config = Axis();
+        var project = new ProjectMarkController(config, new ExtensionAxisSimulationMotionCard(config))
+            { LayerCount = 3, LayerStep = 0.5, UseExtensionAxis = true, AxisOffset = 0.2 };
+        var at = new List<double>();
+        project.PrepareWorkpieceAsync = (layers, p, ct) =>
+            Task.FromResult<ILayerMarkWorkpiece>(new Piece(layers, () => at.Add(Math.Round(project.CurrentPosition, 6))));
+
+        await project.StartMarkAsync();
+
+        Assert.Equal([0.2, 0.7, 1.2], at);
+    }
+
+    /// <summary>
     /// A turn about X or Y rolls the work: an arc shift along Y or X (90° on 40 mm is 10π). A
     /// shift moves X/Y; with neither flag Transform0 is a focus offset added to the layer Z.
     /// </summary>

@@ -452,6 +452,9 @@ namespace TELVIBEX.Core.ExtensionAxis
             // The axis position is recorded before any move so AfterMarkingCompletedAsync can
             // return to it.
             _startPosition = CurrentPosition;
+            // Every layer's axis position is its Z plus the axis offset, and the moves between
+            // layers keep that shift, so the axis moves by the offset once before layer 0.
+            if (_useExtensionAxis && Math.Abs(_axisOffset) > 1e-9) await RotateInMarkLoopAsync(_axisOffset, ct);
             CurrentLayer = 0;
             CurrentZ = _zPositions.Count > 0 ? _zPositions[0] : 0.0;
 
