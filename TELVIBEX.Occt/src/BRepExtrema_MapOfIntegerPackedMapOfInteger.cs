@@ -97,27 +97,14 @@ namespace TELVIBEX.Occt
             }
 
             /// <summary>
-            /// Allocates a 16-byte packed map and sets its four ints to 0, 1, 0 and 0 so it is
-            /// initialized before the native call writes the current value into it.
+            /// The packed map stored at the current entry, borrowed: changes through it reach the
+            /// map being iterated, and disposing it leaves that map alone.
             /// </summary>
             public TColStd_PackedMapOfInteger ChangeValue()
             {
-                var r0 = (global::TColStd_PackedMapOfInteger*) Module1.aipf(16);
-                global::TColStd_PackedMapOfInteger* ret1 = null;
-                if (r0 != null)
-                {
-                    *(int*) r0 = 0;
-                    *(int*)((byte*) r0 + 4) = 1;
-                    *(int*)((byte*) r0 + 8) = 0;
-                    *(int*)((byte*) r0 + 12) = 0;
-                    ret1 = r0;
-                }
-                // If the allocation failed, ret1 stays null and null is returned instead of a
-                // wrapper.
-                var r2 = Module1.akvd(_NativeInstance);
-                Module1.akyd( ret1, r2);
+                var r2 = (global::TColStd_PackedMapOfInteger*) Module1.akvd(_NativeInstance);
                 GC.KeepAlive(this);
-                var __ret = ret1 != null ? new TColStd_PackedMapOfInteger(ret1) : null;
+                var __ret = r2 != null ? new TColStd_PackedMapOfInteger(ref *r2) : null;
                 return __ret;
             }
 

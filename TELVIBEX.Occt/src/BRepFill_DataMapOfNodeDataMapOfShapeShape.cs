@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
 {
     /// <summary>
     /// Borrowed view of a native map keyed by node. It is constructed with false, so disposing it
-    /// never frees the map.
+    /// never frees the map; only the new map that Assign returns is owned.
     /// </summary>
     public sealed class BRepFill_DataMapOfNodeDataMapOfShapeShape : NativeDataMapBase
     {
@@ -119,30 +119,11 @@ namespace TELVIBEX.Occt
 
             public unsafe TopTools_DataMapOfShapeShape ChangeValue()
             {
-                AncestorsLinkage* created;
-                AncestorsLinkage* p = (AncestorsLinkage*)Module1.aipf(32u);
-                try
-                {
-                    if (p != null)
-                    {
-                        created = Module1.kpv(p);
-                    }
-                    else
-                    {
-                        created = null;
-                    }
-                }
-                catch
-                {
-                    Module1.kgk(p);
-                    throw;
-                }
-                // As in Assign, the returned TopTools_DataMapOfShapeShape sits over fresh storage
-                // and is null if none came back.
+                // The returned TopTools_DataMapOfShapeShape borrows the value stored at the current
+                // entry, so changes through it reach the map; it is null if none came back.
                 AncestorsLinkage* value = Module1.aitt(_NativeInstance);
-                Module1.kyq(created, value);
                 GC.KeepAlive(this);
-                return created != null ? new TopTools_DataMapOfShapeShape(created) : null;
+                return value != null ? new TopTools_DataMapOfShapeShape(ref *value) : null;
             }
         }
     }

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt;
 
 /// <summary>
 /// Maps each shape to a nested shape-to-list map. ChangeFind and the iterator's ChangeValue hand
-/// back copies of the nested map, not views into this one.
+/// back borrowing views of the nested map stored in this one, not copies.
 /// </summary>
 public sealed unsafe class BRepFill_DataMapOfShapeDataMapOfShapeListOfShape : NativeHandle12
 {
@@ -79,33 +79,16 @@ public sealed unsafe class BRepFill_DataMapOfShapeDataMapOfShapeListOfShape : Na
     }
 
     /// <summary>
-    /// The nested map for theKey is copy-assigned into a new 32-byte block. Edits to the returned
-    /// map change only the copy, and the caller owns it and must dispose it.
+    /// The returned map is the nested map stored for theKey. Edits to it change this map, and the
+    /// wrapper borrows it, so disposing it leaves the nested map alone.
     /// </summary>
     public TopTools_DataMapOfShapeListOfShape ChangeFind(TopoDS_Shape theKey)
     {
-        var memory = (NativeShapeListDataMap*)OcctModule.Allocate(32u);
-        NativeShapeListDataMap* copy = null;
-        try
-        {
-            if (memory != null)
-                copy = TopTools_DataMapOfShapeListOfShapeModule.Construct(memory);
-        }
-        catch
-        {
-            // A throwing constructor leaves an unowned raw block, so it is freed before
-            // rethrowing.
-            OcctModule.Free(memory);
-            throw;
-        }
-        // The lookup runs only after the target block is allocated and constructed, so a failed
-        // allocation never reaches it.
         var __retVal = BRepFill_DataMapOfShapeDataMapOfShapeListOfShapeModule.ChangeFind(_NativeInstance, theKey.NativeInstance);
-        TopTools_DataMapOfShapeListOfShapeModule.Assign(copy, __retVal);
         GC.KeepAlive(this);
         TopTools_DataMapOfShapeListOfShape __result0;
-        if (copy == null) __result0 = null;
-        else __result0 = new TopTools_DataMapOfShapeListOfShape(copy, true);
+        if (__retVal == null) __result0 = null;
+        else __result0 = new TopTools_DataMapOfShapeListOfShape((NativeShapeListDataMap*)__retVal);
         return __result0;
     }
 
@@ -146,29 +129,16 @@ public sealed unsafe class BRepFill_DataMapOfShapeDataMapOfShapeListOfShape : Na
         }
 
         /// <summary>
-        /// Like ChangeFind, this copies the current element's nested map into a new caller-owned
-        /// block. Changes to the result do not reach the map being iterated.
+        /// Like ChangeFind, this borrows the current element's nested map. Changes to the result
+        /// reach the map being iterated.
         /// </summary>
         public TopTools_DataMapOfShapeListOfShape ChangeValue()
         {
-            var memory = (NativeShapeListDataMap*)OcctModule.Allocate(32u);
-            NativeShapeListDataMap* copy = null;
-            try
-            {
-                if (memory != null)
-                    copy = TopTools_DataMapOfShapeListOfShapeModule.Construct(memory);
-            }
-            catch
-            {
-                OcctModule.Free(memory);
-                throw;
-            }
             var __retVal = BRepFill_DataMapOfShapeDataMapOfShapeListOfShapeModule.IteratorChangeValue(_NativeInstance);
-            TopTools_DataMapOfShapeListOfShapeModule.Assign(copy, __retVal);
             GC.KeepAlive(this);
             TopTools_DataMapOfShapeListOfShape __result0;
-            if (copy == null) __result0 = null;
-            else __result0 = new TopTools_DataMapOfShapeListOfShape(copy, true);
+            if (__retVal == null) __result0 = null;
+            else __result0 = new TopTools_DataMapOfShapeListOfShape((NativeShapeListDataMap*)__retVal);
             return __result0;
         }
     }

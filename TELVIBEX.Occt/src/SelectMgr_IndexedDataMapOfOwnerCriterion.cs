@@ -101,7 +101,7 @@ public abstract unsafe partial class NativeIndexedMapBase : IDisposable
 /// <summary>
 /// Indexed map from owners to sort criteria; the entry count is the int at byte offset 20.
 /// </summary>
-public sealed unsafe class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeIndexedMapBase
+public sealed unsafe partial class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeIndexedMapBase
 {
     public SelectMgr_IndexedDataMapOfOwnerCriterion(void* nativeInstance) : base((OwnerCriterionMapNative*)nativeInstance, false)
     {
@@ -192,43 +192,16 @@ public sealed unsafe class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeInde
     }
 
     /// <summary>
-    /// Returns a copy of the criterion at theIndex in a new 96-byte native object owned by the
-    /// returned wrapper. Edits to it do not change the entry stored in the map.
+    /// Returns the criterion stored at theIndex, borrowed by the returned wrapper. Edits to it
+    /// change the entry stored in the map.
     /// </summary>
     public SelectMgr_SortCriterion ChangeFromIndex(int theIndex)
     {
-        global::SelectMgr_SortCriterion* nativeInstance = null;
-        global::SelectMgr_SortCriterion* nativeInstance2 = (global::SelectMgr_SortCriterion*)Module1.malloc(96u);
-        bool constructed = false;
-        try
-        {
-            if (nativeInstance2 != null)
-            {
-                nativeInstance = Module1._SelectMgr_SortCriterionConstructor(nativeInstance2);
-                constructed = true;
-            }
-            else
-            {
-                nativeInstance = null;
-                constructed = true;
-            }
-        }
-        finally
-        {
-            if (!constructed)
-            {
-                Module1.___CxxCallUnwindDelDtor(&Module1.free, nativeInstance2);
-            }
-        }
-
         global::SelectMgr_SortCriterion* nativeInstance3 = Module1._SelMgrSelMgrIndexedDataMapOfIntegerSelectionChangeFromIndex((OwnerCriterionMapNative*)_NativeInstance, theIndex);
-        // Copies the stored criterion into the new object, so the copy does not alias the map
-        // entry.
-        Module1._SelectMgr_SortCriterion_OperatorEqual(nativeInstance, nativeInstance3);
         GC.KeepAlive(this);
-        if (nativeInstance != null)
+        if (nativeInstance3 != null)
         {
-            return new SelectMgr_SortCriterion(nativeInstance, true);
+            return new SelectMgr_SortCriterion(nativeInstance3);
         }
 
         return null;

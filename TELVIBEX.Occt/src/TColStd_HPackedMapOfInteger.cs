@@ -27,19 +27,11 @@ namespace TELVIBEX.Occt
         }
         public TColStd_PackedMapOfInteger ChangeMap()
         {
-            global::TColStd_PackedMapOfInteger* copy = (global::TColStd_PackedMapOfInteger*) global::Module1.aipf(16u);
-            if (copy != null)
-            {
-                *(int*) copy = 0;
-                *(int*) ((nuint) copy + 4u) = 1;
-                *(int*) ((nuint) copy + 8u) = 0;
-                *(int*) ((nuint) copy + 12u) = 0;
-            }
-            // The returned wrapper holds a new 16-byte block, set up as in Assign and passed to
-            // akyd together with the embedded map. It is not the embedded map's own address.
-            global::Module1.akyd(copy, (global::TColStd_PackedMapOfInteger*) ((nuint) _NativeInstance + 8u));
+            // The returned wrapper borrows the embedded map at offset 8 itself, so changes through
+            // it reach this handle's map.
+            global::TColStd_PackedMapOfInteger* map = (global::TColStd_PackedMapOfInteger*) ((nuint) _NativeInstance + 8u);
             global::System.GC.KeepAlive(this);
-            return copy == null ? null : new TColStd_PackedMapOfInteger(copy);
+            return new TColStd_PackedMapOfInteger(ref *map);
         }
         /// <summary>
         /// No type check is made, so the pointer must already refer to this native type.

@@ -1510,8 +1510,6 @@ internal static unsafe partial class Module1
     internal static void _SelectMgr_SequenceOfSelectionExchange(global::NCollection_BaseSequence* p0, int p1, int p2) { }
     internal static void _SelectMgr_SequenceOfSelectionReverse(global::NCollection_BaseSequence* p0) { }
     internal static void _SelectMgr_SequenceOfSelectionSplit(global::NCollection_BaseSequence* p0, int p1, global::NCollection_BaseSequence* p2) { }
-    internal static global::SelectMgr_SortCriterion* _SelectMgr_SortCriterionConstructor(global::SelectMgr_SortCriterion* p0) { return (global::SelectMgr_SortCriterion*)p0; }
-    internal static void _SelectMgr_SortCriterion_OperatorEqual(global::SelectMgr_SortCriterion* p0, global::SelectMgr_SortCriterion* p1) { }
     internal static void __ExceptionPtrCopy(void* p0, void* p1) { }
     internal static void __ExceptionPtrDestroy(void* p0) { }
     internal static void ___CxxCallUnwindDelDtor(delegate*<void*, void> p0, void* p1) { }

@@ -3,6 +3,14 @@ using Xunit;
 
 namespace TELVIBEX.Tests.Occt;
 
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class OcctKernelBlocksCollection
+{
+    /// <summary>Tests that watch which block the stand-in hands out next run one at a time.</summary>
+    public const string Name = "OcctKernelBlocks";
+}
+
+[Collection(OcctKernelBlocksCollection.Name)]
 public unsafe class OcctKernelStandInTests
 {
     [Fact]
@@ -67,6 +75,21 @@ public unsafe class OcctKernelStandInTests
         var handle = new TELVIBEX.Occt.Extrema_HArray2OfPOnCurv(OcctKernel.New<global::Extrema_HArray2OfPOnCurv>());
         handle.ChangeArray2().UpdateLowerBound(5);
         Assert.Equal(5, handle.Lower());
+    }
+
+    [Fact]
+    public void ChangeMembersOfMapsGiveTheStoredValueNotACopy()
+    {
+        // The handle's embedded map (at offset 8) holds three keys.
+        var handle = (global::TColStd_HPackedMapOfInteger*)OcctKernel.Allocate(64);
+        *(int*)((byte*)handle + 8 + 12) = 3;
+        Assert.Equal(3, new TELVIBEX.Occt.TColStd_HPackedMapOfInteger(handle).ChangeMap().Extent());
+
+        // The value at the iterator's entry is the block the native side hands out next.
+        var iterator = new TELVIBEX.Occt.BRepFill_DataMapOfNodeDataMapOfShapeShape.Iterator(OcctKernel.New<global::NativeDataMap.Iterator>());
+        var stored = OcctKernel.New<global::AncestorsLinkage>();
+        OcctKernel.Free(stored);
+        Assert.True(iterator.ChangeValue().NativeInstance == stored);
     }
 
     [Fact]
