@@ -4,7 +4,7 @@ namespace TELVIBEX.Occt
     /// Exposes a native array of entity owners as ISelectMgrEntityOwnerList. Its contents are
     /// walked through the nested Iterator.
     /// </summary>
-    public sealed unsafe class AIS_NArray1OfEntityOwner : EntityOwnerArrayHandle, ISelectMgrEntityOwnerList
+    public sealed unsafe partial class AIS_NArray1OfEntityOwner : EntityOwnerArrayHandle, ISelectMgrEntityOwnerList
     {
         /// <summary>
         /// A list iterator to explore the contents of an Array1.<br />

@@ -9,7 +9,7 @@ using opencascade;
 namespace TELVIBEX.Occt
 {
 
-    public sealed unsafe class AIS_NArray1OfEntityOwner : EntityOwnerArrayHandle, ISelectMgrEntityOwnerList
+    public sealed unsafe partial class AIS_NArray1OfEntityOwner : EntityOwnerArrayHandle, ISelectMgrEntityOwnerList
     {
         public AIS_NArray1OfEntityOwner(ref NativeEntityOwnerArray nativeInstance) : base((NativeEntityOwnerArray*) Unsafe.AsPointer(ref nativeInstance), false) { }
         public AIS_NArray1OfEntityOwner(NativeEntityOwnerArray* nativeInstance) : base(nativeInstance, true) { }

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// Action map ('main/hand' -> action -> shortcut) for VR action bind.
     /// It's designed to be filled once at startup via AddActionBinding() and used as read-only since next frames.
     /// </summary>
-    public sealed class Aspect_XRActionMap : CollectionBase
+    public sealed partial class Aspect_XRActionMap : CollectionBase
     {
         
         

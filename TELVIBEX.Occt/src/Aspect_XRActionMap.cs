@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// Wraps a native map. Both constructors pass the pointer and the deleteOnFinalize flag
     /// unchanged to CollectionBase.
     /// </summary>
-    public sealed class Aspect_XRActionMap : CollectionBase
+    public sealed partial class Aspect_XRActionMap : CollectionBase
     {
         public unsafe Aspect_XRActionMap(NativeCollection* nativeInstance)
             : base(nativeInstance, false)

@@ -4174,6 +4174,7 @@ internal static unsafe partial class Module1
     internal static void mxr(global::opencascade.SharedHandle* p0) { }
     internal static void myj(global::opencascade.CurveHandleStorage* p0) { }
     internal static void mzd(void* p0) { }
+    internal static void mzr(global::NativeRefTarget* p0, global::NativeEntityOwnerArray* p1) { }
     internal static void ncw(global::bhz* p0, global::bhz* p1) { }
     internal static global::bhz* ncy(global::bhz* p0) { return (global::bhz*)p0; }
     internal static void nes(global::NativeDataMap3* p0, int p1) { }
