@@ -854,7 +854,7 @@ namespace TELVIBEX.Occt
 /// NCollection_Array1 for BRepAdaptor_Curve object.
 /// </summary>
 
-public sealed unsafe class BRepAdaptor_Array1OfCurve : Array1OfCurveBase, IBRepAdaptorCurveList
+public sealed unsafe partial class BRepAdaptor_Array1OfCurve : Array1OfCurveBase, IBRepAdaptorCurveList
 {
     /// <summary>
     /// Item theIndex (from the lower bound), read through the native accessor, which returns a copy

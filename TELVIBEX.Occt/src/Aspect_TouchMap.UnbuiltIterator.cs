@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Touch points indexed by ID
     /// </summary>
-    public sealed class Aspect_TouchMap : NativeContainerBase
+    public sealed partial class Aspect_TouchMap : NativeContainerBase
     {
         
         

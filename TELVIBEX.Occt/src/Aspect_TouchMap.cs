@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt {
   /// Wraps a native touch map. The ref constructor borrows the native object, and the pointer
   /// constructor takes ownership of it.
   /// </summary>
-  public sealed unsafe class Aspect_TouchMap : NativeContainerBase {
+  public sealed unsafe partial class Aspect_TouchMap : NativeContainerBase {
 
     /// <summary>
     /// Borrowed: disposal never frees this object, so the referenced native map must outlive the

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Defines array filled by pose information for each tracked VR device on each frame.
     /// </summary>
-    public sealed class Aspect_TrackedDevicePoseArray : NativeArrayBase, IAspectTrackedDevicePoseList
+    public sealed partial class Aspect_TrackedDevicePoseArray : NativeArrayBase, IAspectTrackedDevicePoseList
     {
         
         /// <summary>

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// The native array keeps its lower bound at byte offset 4, its length at offset 8 and a
     /// deletable flag byte at offset 16. Every accessor here depends on that layout.
     /// </summary>
-    public sealed class Aspect_TrackedDevicePoseArray : NativeArrayBase, IAspectTrackedDevicePoseList
+    public sealed partial class Aspect_TrackedDevicePoseArray : NativeArrayBase, IAspectTrackedDevicePoseList
     {
         /// <summary>
         /// The item at theIndex, read through the native collection.

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class BRepAdaptor_Array1OfCurve : Array1OfCurveBase, IBRepAdaptorCurveList
+    public sealed unsafe partial class BRepAdaptor_Array1OfCurve : Array1OfCurveBase, IBRepAdaptorCurveList
     {
         public sealed class Iterator : NativeHandleBase12
         {

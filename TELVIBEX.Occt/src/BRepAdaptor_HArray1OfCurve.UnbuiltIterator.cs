@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdaptorCurveList
+    public sealed unsafe partial class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdaptorCurveList
     {
         /// <summary>
         /// Same base and pointer type as the BRepAdaptor_Array1OfCurve iterator, so edits to

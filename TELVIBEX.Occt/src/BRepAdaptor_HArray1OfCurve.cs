@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a handle-managed native array of curve adaptors. The base class stores the address of the
 /// embedded transient part, which sits 20 bytes past the start of the array object.
 /// </summary>
-public sealed class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdaptorCurveList
+public sealed partial class BRepAdaptor_HArray1OfCurve : Standard_Transient, IBRepAdaptorCurveList
 {
 	/// <summary>
 	/// The item at theIndex, read through the native collection.

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
+public sealed unsafe partial class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
 {
     public sealed unsafe class Iterator : ResourceBase
     {

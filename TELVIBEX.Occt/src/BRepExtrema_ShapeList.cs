@@ -164,7 +164,7 @@ public abstract partial class ResourceBase: IDisposable
 /// <summary>
 /// Defines a list of shapes
 /// </summary>
-public sealed class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
+public sealed partial class BRepExtrema_ShapeList : ShapeListBase, ITopoDSShapeList
 {
     /// <summary>
     /// Item theIndex (from 0), found in its block of the vector. It is copied into a new native

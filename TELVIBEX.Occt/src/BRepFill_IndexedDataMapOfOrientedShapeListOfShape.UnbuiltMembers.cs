@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace TELVIBEX.Occt
 {
     // Declaration of BRepFill_IndexedDataMapOfOrientedShapeListOfShape
-    public sealed class BRepFill_IndexedDataMapOfOrientedShapeListOfShape : NativeHandleBase16
+    public sealed partial class BRepFill_IndexedDataMapOfOrientedShapeListOfShape : NativeHandleBase16
     {
         /// <summary>
         /// Wraps an existing native map without owning it, so disposal never deletes it.

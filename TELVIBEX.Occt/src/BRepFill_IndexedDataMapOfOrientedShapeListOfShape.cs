@@ -6,7 +6,7 @@ using static global::Module1;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class BRepFill_IndexedDataMapOfOrientedShapeListOfShape : NativeHandleBase16
+    public sealed unsafe partial class BRepFill_IndexedDataMapOfOrientedShapeListOfShape : NativeHandleBase16
     {
         public sealed class Iterator : NativeIteratorBase15
         {

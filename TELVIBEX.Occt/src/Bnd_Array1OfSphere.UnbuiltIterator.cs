@@ -1,7 +1,7 @@
 namespace TELVIBEX.Occt;
 
 
-public sealed unsafe class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereList
+public sealed unsafe partial class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereList
 {
     public sealed class Iterator : NativeBox2dArrayWrapperBase
     {

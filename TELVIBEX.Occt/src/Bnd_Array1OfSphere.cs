@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Native layout read directly here: lower bound as int at offset 4, element count as int at offset
 /// 8, deletable flag as byte at offset 16.
 /// </summary>
-public sealed class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereList
+public sealed partial class Bnd_Array1OfSphere : NativeBoxArrayWrapperBase, IBndSphereList
 {
     /// <summary>
     /// The item at theIndex, read through the native collection.

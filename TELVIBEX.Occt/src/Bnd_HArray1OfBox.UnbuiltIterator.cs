@@ -1,7 +1,7 @@
 namespace TELVIBEX.Occt;
 
 
-public sealed unsafe class Bnd_HArray1OfBox : Standard_Transient, IBndBoxList
+public sealed unsafe partial class Bnd_HArray1OfBox : Standard_Transient, IBndBoxList
 {
     public sealed class Iterator : NativeBoxArrayHandleBase
     {

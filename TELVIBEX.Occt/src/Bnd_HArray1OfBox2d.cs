@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-public sealed class Bnd_HArray1OfBox2d : Standard_Transient, IBndBox2dList {
+public sealed partial class Bnd_HArray1OfBox2d : Standard_Transient, IBndBox2dList {
     /// <summary>
     /// The item at theIndex, read through the native collection.
     /// </summary>

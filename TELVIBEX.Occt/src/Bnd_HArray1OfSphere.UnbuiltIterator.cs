@@ -1,7 +1,7 @@
 namespace TELVIBEX.Occt;
 
 
-public sealed unsafe class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList
+public sealed unsafe partial class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList
 {
     public sealed class Iterator : NativeBox2dArrayWrapperBase
     {

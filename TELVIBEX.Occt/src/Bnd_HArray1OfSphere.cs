@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
 /// keeps the Standard_Transient part, which sits 20 bytes further in, so the base pointer is the
 /// incoming pointer plus 20.
 /// </summary>
-public sealed class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList {
+public sealed partial class Bnd_HArray1OfSphere : Standard_Transient, IBndSphereList {
     /// <summary>
     /// The item at theIndex, read through the native collection.
     /// </summary>

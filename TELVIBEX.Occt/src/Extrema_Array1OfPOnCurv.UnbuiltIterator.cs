@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_Array1OfPOnCurv : PointOnCurveArrayBase, IExtremaPOnCurvList
+    public unsafe sealed partial class Extrema_Array1OfPOnCurv : PointOnCurveArrayBase, IExtremaPOnCurvList
     {
         public sealed unsafe class Iterator : NativeRecordBase
         {

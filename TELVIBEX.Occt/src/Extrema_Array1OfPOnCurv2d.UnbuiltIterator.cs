@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_Array1OfPOnCurv2d : PointOnCurve2dArrayBase, IExtremaPOnCurv2dList
+    public unsafe sealed partial class Extrema_Array1OfPOnCurv2d : PointOnCurve2dArrayBase, IExtremaPOnCurv2dList
     {
         public sealed unsafe class Iterator : NativeStructBase
         {

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Native layout used below: the lower bound is an int at offset 4, the length an int at offset 8,
 /// and the deletable flag a byte at 16.
 /// </summary>
-public sealed unsafe class Extrema_Array1OfPOnCurv2d : PointOnCurve2dArrayBase, IExtremaPOnCurv2dList
+public sealed unsafe partial class Extrema_Array1OfPOnCurv2d : PointOnCurve2dArrayBase, IExtremaPOnCurv2dList
 {
 	/// <summary>
 	/// The item at theIndex, read through the native collection.

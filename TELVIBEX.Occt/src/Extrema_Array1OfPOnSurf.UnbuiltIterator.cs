@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_Array1OfPOnSurf : NativeCollectionBase5, IExtremaPOnSurfList
+    public unsafe sealed partial class Extrema_Array1OfPOnSurf : NativeCollectionBase5, IExtremaPOnSurfList
     {
         public sealed unsafe class Iterator : NativeSequenceBase8
         {

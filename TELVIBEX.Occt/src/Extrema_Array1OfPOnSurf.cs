@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// 8 and its deletable flag at 16. Every accessor reads these fields directly instead of
     /// calling native code.
     /// </summary>
-    public unsafe sealed class Extrema_Array1OfPOnSurf : NativeCollectionBase5, IExtremaPOnSurfList
+    public unsafe sealed partial class Extrema_Array1OfPOnSurf : NativeCollectionBase5, IExtremaPOnSurfList
     {
         /// <summary>
         /// The item at theIndex, read through the native collection.

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_Array2OfPOnCurv : NativeArray2CurveBase
+    public unsafe sealed partial class Extrema_Array2OfPOnCurv : NativeArray2CurveBase
     {
         public sealed unsafe class Iterator : NativeRecordBase
         {

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// the lower row at 20 and the lower column at 28. The flat lower bound, length and deletable
     /// flag are at 4, 8 and 16.
     /// </summary>
-    public unsafe sealed class Extrema_Array2OfPOnCurv : NativeArray2CurveBase
+    public unsafe sealed partial class Extrema_Array2OfPOnCurv : NativeArray2CurveBase
     {
         /// <summary>
         /// Unsafe Native Pointer to a Extrema_Array2OfPOnCurv

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_Array2OfPOnSurf : NativeArray2SurfBase
+    public unsafe sealed partial class Extrema_Array2OfPOnSurf : NativeArray2SurfBase
     {
         public sealed unsafe class Iterator : NativeSequenceBase8
         {

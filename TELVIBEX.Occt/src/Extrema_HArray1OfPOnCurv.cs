@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class Extrema_HArray1OfPOnCurv : Standard_Transient, IExtremaPOnCurvList
+    public sealed unsafe partial class Extrema_HArray1OfPOnCurv : Standard_Transient, IExtremaPOnCurvList
     {
         /// <summary>
         /// The item at theIndex, read through the native collection.

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_HArray1OfPOnCurv2d : Standard_Transient, IExtremaPOnCurv2dList
+    public unsafe sealed partial class Extrema_HArray1OfPOnCurv2d : Standard_Transient, IExtremaPOnCurv2dList
     {
         public sealed unsafe class Iterator : NativeStructBase
         {

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// bytes to reach the fields read here: the lower bound at +4, the element count at +8 and a
     /// flag byte at +16.
     /// </summary>
-    public sealed unsafe class Extrema_HArray1OfPOnCurv2d : Standard_Transient, IEnumerable<Extrema_POnCurv2d>, IExtremaPOnCurv2dList
+    public sealed unsafe partial class Extrema_HArray1OfPOnCurv2d : Standard_Transient, IEnumerable<Extrema_POnCurv2d>, IExtremaPOnCurv2dList
     {
         /// <summary>
         /// The item at theIndex, read through the native collection.

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_HArray1OfPOnSurf : Standard_Transient, IExtremaPOnSurfList
+    public unsafe sealed partial class Extrema_HArray1OfPOnSurf : Standard_Transient, IExtremaPOnSurfList
     {
         public sealed unsafe class Iterator : NativeSequenceBase8
         {

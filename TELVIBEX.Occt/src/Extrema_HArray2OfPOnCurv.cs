@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class Extrema_HArray2OfPOnCurv: Standard_Transient
+    public sealed unsafe partial class Extrema_HArray2OfPOnCurv: Standard_Transient
     {
         public Extrema_HArray2OfPOnCurv(global::Extrema_HArray2OfPOnCurv* nativeInstance) : base((global::Standard_Transient*)((byte*)nativeInstance + 36))
         {

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class Extrema_HArray2OfPOnSurf : Standard_Transient
+    public unsafe sealed partial class Extrema_HArray2OfPOnSurf : Standard_Transient
     {
         public sealed unsafe class Iterator : NativeSequenceBase8
         {

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class Graphic3d_GraphicDriverFactoryList : NCollection_BaseList
+    public sealed unsafe partial class Graphic3d_GraphicDriverFactoryList : NCollection_BaseList
     {
         /// <summary>
         /// Iterator over the driver factory list. Only the first int of the native iterator is read

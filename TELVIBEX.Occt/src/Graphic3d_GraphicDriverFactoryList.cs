@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Exposes the base list's native pointer typed as a driver factory list.
     /// </summary>
-    public sealed class Graphic3d_GraphicDriverFactoryList : NCollection_BaseList
+    public sealed partial class Graphic3d_GraphicDriverFactoryList : NCollection_BaseList
     {
         public unsafe NativeDriverFactoryList *NativeInstance
         {

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class Graphic3d_IndexedMapOfView : NativeViewMap
+    public sealed unsafe partial class Graphic3d_IndexedMapOfView : NativeViewMap
     {
         /// <summary>
         /// Iterator over the indexed view map. It only wraps and exposes the native iterator

@@ -648,7 +648,7 @@ namespace TELVIBEX.Occt
         }
     }
 
-    public sealed unsafe class Graphic3d_IndexedMapOfView
+    public sealed unsafe partial class Graphic3d_IndexedMapOfView
         : NativeViewMap
     {
         public Graphic3d_IndexedMapOfView(NativeViewIndexedMap* nativeInstance)

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
 {
     // From file: "NCollection_IndexedDataMap.hxx"
     // From file: "SelectMgr_IndexedDataMapOfOwnerCriterion.hxx"
-    public sealed class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeIndexedMapBase
+    public sealed partial class SelectMgr_IndexedDataMapOfOwnerCriterion : NativeIndexedMapBase
     {
         // From file: "NCollection_IndexedDataMap.hxx"
         // From file: "SelectMgr_IndexedDataMapOfOwnerCriterion.hxx"

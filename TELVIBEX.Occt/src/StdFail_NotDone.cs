@@ -466,7 +466,7 @@ namespace TELVIBEX.Occt
     /// upper bound is always derived from them. The ref constructor borrows the caller's memory,
     /// while the pointer constructor takes ownership.
     /// </summary>
-    public sealed class TShort_Array1OfShortReal : NativeArrayHandle, IFloatList
+    public sealed partial class TShort_Array1OfShortReal : NativeArrayHandle, IFloatList
     {
         /// <summary>
         /// Creates a managed wrapper referring to the given native instance of TShort_Array1OfShortReal

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-	public sealed class TColgp_Array1OfCirc2d : Circ2dArrayBase, IGpCirc2dList
+	public sealed partial class TColgp_Array1OfCirc2d : Circ2dArrayBase, IGpCirc2dList
 	{
 		/// <summary>
 		/// Item theIndex of the data block whose address the header keeps at 12 (items follow one

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-	public sealed class TColgp_Array1OfDir2d : Dir2dArrayBase, IDir2dList
+	public sealed partial class TColgp_Array1OfDir2d : Dir2dArrayBase, IDir2dList
 	{
 		/// <summary>
 		/// Item theIndex of the data block whose address the header keeps at 12 (items follow one

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt;
 /// Same native layout as the point array: lower at byte 4, length at byte 8, deletable flag at byte
 /// 16.
 /// </summary>
-public unsafe sealed class TColgp_Array1OfVec : VecArrayBase, IVecList {
+public unsafe sealed partial class TColgp_Array1OfVec : VecArrayBase, IVecList {
     public TColgp_Array1OfVec(ref VecArrayNative nativeInstance) : 
             base((VecArrayNative*)Unsafe.AsPointer(ref nativeInstance), false)
     {}

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt;
 /// 2D vector array; reads lower at byte 4, length at byte 8 and the deletable flag at byte 16 of
 /// the native block.
 /// </summary>
-public unsafe sealed class TColgp_Array1OfVec2d : Vec2dArrayBase, IVec2dList {
+public unsafe sealed partial class TColgp_Array1OfVec2d : Vec2dArrayBase, IVec2dList {
     public TColgp_Array1OfVec2d(ref NativeHandleOfVec2d nativeInstance) : 
             base((NativeHandleOfVec2d*)Unsafe.AsPointer(ref nativeInstance), false)
     {}

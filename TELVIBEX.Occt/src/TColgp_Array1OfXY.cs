@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class TColgp_Array1OfXY : NativePointBase, IXYList
+    public sealed partial class TColgp_Array1OfXY : NativePointBase, IXYList
     {
         /// <summary>
         /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

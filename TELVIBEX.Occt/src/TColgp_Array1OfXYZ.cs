@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class TColgp_Array1OfXYZ : XYZArrayBase, IXYZList
+    public sealed partial class TColgp_Array1OfXYZ : XYZArrayBase, IXYZList
     {
         /// <summary>
         /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

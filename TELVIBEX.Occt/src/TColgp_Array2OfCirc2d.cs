@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class TColgp_Array2OfCirc2d : Circ2dMatrixBase
+    public sealed partial class TColgp_Array2OfCirc2d : Circ2dMatrixBase
     {
         /// <summary>
         /// Borrows the native grid by reference. Disposal will not free it, so its storage must

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed class TColgp_Array2OfDir : DirMatrixBase
+    public sealed partial class TColgp_Array2OfDir : DirMatrixBase
     {
         /// <summary>
         /// Wraps a native grid by reference without ownership, so the storage must outlive this

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
 	/// Wrapper over a native two-dimensional array of 2D lines. Row and column bounds and counts
 	/// sit at offsets 20 to 32; a flat lower bound and length sit at 4 and 8.
 	/// </summary>
-	public sealed class TColgp_Array2OfLin2d : NativeLin2dArrayBase
+	public sealed partial class TColgp_Array2OfLin2d : NativeLin2dArrayBase
     {
         // Constructors.
         public unsafe TColgp_Array2OfLin2d(ref Lin2dArrayNative nativeInstance)

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Two-dimensional array of 2D points held by a native instance.
 /// Rows and columns can begin and end at the indices of your choice.
 /// </summary>
-public sealed class TColgp_Array2OfPnt2d : NativeArray2Base4
+public sealed partial class TColgp_Array2OfPnt2d : NativeArray2Base4
 {
     /// <summary>
     /// Wraps a struct the caller owns. The false flag means disposal never deletes it, and the

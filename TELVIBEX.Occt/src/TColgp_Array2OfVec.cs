@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Two-dimensional array of 3D vectors held by a native instance.
 /// Rows and columns can begin and end at the indices of your choice.
 /// </summary>
-public sealed class TColgp_Array2OfVec : NativeHandleBase19
+public sealed partial class TColgp_Array2OfVec : NativeHandleBase19
 {
     /// <summary>
     /// Borrows a caller-owned struct. The false flag stops disposal from deleting it, and the

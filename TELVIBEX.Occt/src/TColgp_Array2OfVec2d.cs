@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Two-dimensional array of 2D vectors held by a native instance.
 /// Rows and columns can begin and end at the indices of your choice.
 /// </summary>
-public sealed class TColgp_Array2OfVec2d : NativeHandleBase2d
+public sealed partial class TColgp_Array2OfVec2d : NativeHandleBase2d
 {
     /// <summary>
     /// Borrows a caller-owned struct, which is never deleted here. It must stay pinned and alive

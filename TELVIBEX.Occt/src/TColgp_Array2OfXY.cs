@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// and 8 (length). The rows sit at 20 (lower row) and 24 (row count), the columns at 28 (lower
 /// column) and 32 (column count).
 /// </summary>
-public sealed class TColgp_Array2OfXY : NativeResource2
+public sealed partial class TColgp_Array2OfXY : NativeResource2
 {
     public unsafe TColgp_Array2OfXY(NativeArray2OfXY* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
     {

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// flat lower and length at 4 and 8, lower row and row count at 20 and 24, lower column and column
 /// count at 28 and 32.
 /// </summary>
-public sealed class TColgp_Array2OfXYZ : NativeArray2OfXYZBase
+public sealed partial class TColgp_Array2OfXYZ : NativeArray2OfXYZBase
 {
     public unsafe TColgp_Array2OfXYZ(NativeArray2OfXYZ* nativeInstance, bool deleteOnFinalize) : base(nativeInstance, deleteOnFinalize)
     {

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Implements IGpCirc2dList; its iterator shares Circ2dNativeBase and Circ2dData with the
     /// Array2, HArray1 and HArray2 Circ2d iterators.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfCirc2d : Circ2dArrayBase, IGpCirc2dList
+    public sealed unsafe partial class TColgp_Array1OfCirc2d : Circ2dArrayBase, IGpCirc2dList
     {
         public sealed class Iterator : Circ2dNativeBase
         {
@@ -39,7 +39,7 @@ namespace TELVIBEX.Occt
     /// Shares DirNativeBase and the DirData pointer type with every other Dir iterator in this
     /// file.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfDir : DirArrayBase, IDirList
+    public sealed unsafe partial class TColgp_Array1OfDir : DirArrayBase, IDirList
     {
         public sealed class Iterator : DirNativeBase
         {
@@ -69,7 +69,7 @@ namespace TELVIBEX.Occt
     /// Its iterator uses Dir2dNativeBase and Dir2dData, the same pair as the Array2 and HArray
     /// Dir2d iterators.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfDir2d : Dir2dArrayBase, IDir2dList
+    public sealed unsafe partial class TColgp_Array1OfDir2d : Dir2dArrayBase, IDir2dList
     {
         public sealed class Iterator : Dir2dNativeBase
         {
@@ -98,7 +98,7 @@ namespace TELVIBEX.Occt
     /// Implements IGpLin2dList; the Lin2d iterators here all share Lin2dNativeBase and the
     /// Lin2dData pointer.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfLin2d : Lin2dArrayBase, IGpLin2dList
+    public sealed unsafe partial class TColgp_Array1OfLin2d : Lin2dArrayBase, IGpLin2dList
     {
         public sealed class Iterator : Lin2dNativeBase
         {
@@ -127,7 +127,7 @@ namespace TELVIBEX.Occt
     /// The point iterators take a NativeHandleStruct pointer and derive from NativeHandleBase17 in
     /// all four point array wrappers.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfPnt : NativeObjectBase28, IPntList
+    public sealed unsafe partial class TColgp_Array1OfPnt : NativeObjectBase28, IPntList
     {
         public sealed class Iterator : NativeHandleBase17
         {
@@ -157,7 +157,7 @@ namespace TELVIBEX.Occt
     /// Implements IPnt2dList; its iterator pairs NativeRefBase with NativePnt2dArray, as in the
     /// Array2 and HArray Pnt2d wrappers.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfPnt2d : Pnt2dArrayBase, IPnt2dList
+    public sealed unsafe partial class TColgp_Array1OfPnt2d : Pnt2dArrayBase, IPnt2dList
     {
         public sealed class Iterator : NativeRefBase
         {
@@ -186,7 +186,7 @@ namespace TELVIBEX.Occt
     /// Implements IVecList; the Vec iterators share NativeValueBase4 and NativeValueStruct across
     /// all four Vec wrappers.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfVec : VecArrayBase, IVecList
+    public sealed unsafe partial class TColgp_Array1OfVec : VecArrayBase, IVecList
     {
         public sealed class Iterator : NativeValueBase4
         {
@@ -215,7 +215,7 @@ namespace TELVIBEX.Occt
     /// Implements IVec2dList; its iterator uses NativeItemBase with NativeItemStruct, the same pair
     /// as the other Vec2d iterators.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfVec2d : Vec2dArrayBase, IVec2dList
+    public sealed unsafe partial class TColgp_Array1OfVec2d : Vec2dArrayBase, IVec2dList
     {
         public sealed class Iterator : NativeItemBase
         {
@@ -244,7 +244,7 @@ namespace TELVIBEX.Occt
     /// Implements IXYList; XY iterators in all four wrappers share NativeObjectBase29 and the
     /// NativeXYArray pointer type.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfXY : NativePointBase, IXYList
+    public sealed unsafe partial class TColgp_Array1OfXY : NativePointBase, IXYList
     {
         public sealed class Iterator : NativeObjectBase29
         {
@@ -273,7 +273,7 @@ namespace TELVIBEX.Occt
     /// Implements IXYZList; its iterator shares NativeHandleBase18 and NativeXYZArray with the
     /// Array2 and HArray XYZ iterators.
     /// </summary>
-    public sealed unsafe class TColgp_Array1OfXYZ : XYZArrayBase, IXYZList
+    public sealed unsafe partial class TColgp_Array1OfXYZ : XYZArrayBase, IXYZList
     {
         public sealed class Iterator : NativeHandleBase18
         {
@@ -302,7 +302,7 @@ namespace TELVIBEX.Occt
     /// Implements no list interface, so unlike TColgp_Array1OfCirc2d it cannot be used as
     /// IGpCirc2dList.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfCirc2d : Circ2dMatrixBase
+    public sealed unsafe partial class TColgp_Array2OfCirc2d : Circ2dMatrixBase
     {
         public sealed class Iterator : Circ2dNativeBase
         {
@@ -332,7 +332,7 @@ namespace TELVIBEX.Occt
     /// Implements no list interface, unlike TColgp_Array1OfDir, so it is not usable where IDirList
     /// is expected.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfDir : DirMatrixBase
+    public sealed unsafe partial class TColgp_Array2OfDir : DirMatrixBase
     {
         public sealed class Iterator : DirNativeBase
         {
@@ -358,7 +358,7 @@ namespace TELVIBEX.Occt
     /// Exposes no IDir2dList; its iterator is the same Dir2dNativeBase and Dir2dData pairing used
     /// by the one-dimensional form.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfDir2d : NativeDir2dArrayBase
+    public sealed unsafe partial class TColgp_Array2OfDir2d : NativeDir2dArrayBase
     {
         public sealed class Iterator : Dir2dNativeBase
         {
@@ -383,7 +383,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IGpLin2dList here; only the one-dimensional Lin2d wrappers implement it.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfLin2d : NativeLin2dArrayBase
+    public sealed unsafe partial class TColgp_Array2OfLin2d : NativeLin2dArrayBase
     {
         public sealed class Iterator : Lin2dNativeBase
         {
@@ -409,7 +409,7 @@ namespace TELVIBEX.Occt
     /// Not an IPntList; its iterator still takes the NativeHandleStruct pointer used by the other
     /// point iterators.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfPnt : NativePntArrayBase
+    public sealed unsafe partial class TColgp_Array2OfPnt : NativePntArrayBase
     {
         public sealed class Iterator : NativeHandleBase17
         {
@@ -435,7 +435,7 @@ namespace TELVIBEX.Occt
     /// Not an IPnt2dList; only the one-dimensional Pnt2d wrappers in this file implement that
     /// interface.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfPnt2d : NativeArray2Base4
+    public sealed unsafe partial class TColgp_Array2OfPnt2d : NativeArray2Base4
     {
         public sealed class Iterator : NativeRefBase
         {
@@ -460,7 +460,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IVecList; the iterator matches TColgp_Array1OfVec in base class and pointer type.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfVec : NativeHandleBase19
+    public sealed unsafe partial class TColgp_Array2OfVec : NativeHandleBase19
     {
         public sealed class Iterator : NativeValueBase4
         {
@@ -485,7 +485,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IVec2dList; the iterator matches TColgp_Array1OfVec2d in base class and pointer type.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfVec2d : NativeHandleBase2d
+    public sealed unsafe partial class TColgp_Array2OfVec2d : NativeHandleBase2d
     {
         public sealed class Iterator : NativeItemBase
         {
@@ -510,7 +510,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IXYList; iterator base and pointer type are those of TColgp_Array1OfXY.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfXY : NativeResource2
+    public sealed unsafe partial class TColgp_Array2OfXY : NativeResource2
     {
         public sealed class Iterator : NativeObjectBase29
         {
@@ -535,7 +535,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IXYZList; iterator base and pointer type are those of TColgp_Array1OfXYZ.
     /// </summary>
-    public sealed unsafe class TColgp_Array2OfXYZ : NativeArray2OfXYZBase
+    public sealed unsafe partial class TColgp_Array2OfXYZ : NativeArray2OfXYZBase
     {
         public sealed class Iterator : NativeHandleBase18
         {
@@ -561,7 +561,7 @@ namespace TELVIBEX.Occt
     /// Derives from Standard_Transient yet implements IGpCirc2dList like TColgp_Array1OfCirc2d, so
     /// either can be passed as that interface.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfCirc2d : Standard_Transient, IGpCirc2dList
+    public sealed unsafe partial class TColgp_HArray1OfCirc2d : Standard_Transient, IGpCirc2dList
     {
         public sealed class Iterator : Circ2dNativeBase
         {
@@ -587,7 +587,7 @@ namespace TELVIBEX.Occt
     /// A Standard_Transient that still implements IDirList, so it can be passed wherever
     /// TColgp_Array1OfDir is used as a list.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfDir : Standard_Transient, IDirList
+    public sealed unsafe partial class TColgp_HArray1OfDir : Standard_Transient, IDirList
     {
         public sealed class Iterator : DirNativeBase
         {
@@ -613,7 +613,7 @@ namespace TELVIBEX.Occt
     /// Standard_Transient plus IDir2dList; its iterator has the same base and pointer type as the
     /// other three Dir2d iterators.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfDir2d : Standard_Transient, IDir2dList
+    public sealed unsafe partial class TColgp_HArray1OfDir2d : Standard_Transient, IDir2dList
     {
         public sealed class Iterator : Dir2dNativeBase
         {
@@ -638,7 +638,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IGpLin2dList; the iterator matches the Array1 form.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfLin2d : Standard_Transient, IGpLin2dList
+    public sealed unsafe partial class TColgp_HArray1OfLin2d : Standard_Transient, IGpLin2dList
     {
         public sealed class Iterator : Lin2dNativeBase
         {
@@ -663,7 +663,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IPntList; the iterator takes the shared NativeHandleStruct pointer.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfPnt : Standard_Transient, IPntList
+    public sealed unsafe partial class TColgp_HArray1OfPnt : Standard_Transient, IPntList
     {
         public sealed class Iterator : NativeHandleBase17
         {
@@ -688,7 +688,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IPnt2dList; the iterator takes the shared NativePnt2dArray pointer.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
+    public sealed unsafe partial class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
     {
         public sealed class Iterator : NativeRefBase
         {
@@ -713,7 +713,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IVecList; the iterator takes the shared NativeValueStruct pointer.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfVec : Standard_Transient, IVecList
+    public sealed unsafe partial class TColgp_HArray1OfVec : Standard_Transient, IVecList
     {
         public sealed class Iterator : NativeValueBase4
         {
@@ -738,7 +738,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IVec2dList; the iterator takes the shared NativeItemStruct pointer.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfVec2d : Standard_Transient, IVec2dList
+    public sealed unsafe partial class TColgp_HArray1OfVec2d : Standard_Transient, IVec2dList
     {
         public sealed class Iterator : NativeItemBase
         {
@@ -763,7 +763,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IXYList; the iterator takes the shared NativeXYArray pointer.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfXY : Standard_Transient, IXYList
+    public sealed unsafe partial class TColgp_HArray1OfXY : Standard_Transient, IXYList
     {
         public sealed class Iterator : NativeObjectBase29
         {
@@ -788,7 +788,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IXYZList; the iterator takes the shared NativeXYZArray pointer.
     /// </summary>
-    public sealed unsafe class TColgp_HArray1OfXYZ : Standard_Transient, IXYZList
+    public sealed unsafe partial class TColgp_HArray1OfXYZ : Standard_Transient, IXYZList
     {
         public sealed class Iterator : NativeHandleBase18
         {
@@ -813,7 +813,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient with no list interface, as for all HArray2 wrappers in this file.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfCirc2d : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfCirc2d : Standard_Transient
     {
         public sealed class Iterator : Circ2dNativeBase
         {
@@ -842,7 +842,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IDirList; only the HArray1 and Array1 Dir wrappers implement it.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfDir : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfDir : Standard_Transient
     {
         public sealed class Iterator : DirNativeBase
         {
@@ -867,7 +867,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IDir2dList; the iterator otherwise matches the other Dir2d iterators.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfDir2d : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfDir2d : Standard_Transient
     {
         public sealed class Iterator : Dir2dNativeBase
         {
@@ -892,7 +892,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IGpLin2dList; iterator base and pointer type match the other Lin2d iterators.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfLin2d : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfLin2d : Standard_Transient
     {
         public sealed class Iterator : Lin2dNativeBase
         {
@@ -917,7 +917,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IPntList; the iterator keeps the NativeHandleStruct pointer and NativeHandleBase17 base.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfPnt : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfPnt : Standard_Transient
     {
         public sealed class Iterator : NativeHandleBase17
         {
@@ -942,7 +942,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IPnt2dList; the iterator keeps the NativeRefBase and NativePnt2dArray pairing.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfPnt2d : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfPnt2d : Standard_Transient
     {
         public sealed class Iterator : NativeRefBase
         {
@@ -967,7 +967,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IVecList; the iterator keeps NativeValueBase4 and NativeValueStruct.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfVec : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfVec : Standard_Transient
     {
         public sealed class Iterator : NativeValueBase4
         {
@@ -992,7 +992,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IVec2dList; the iterator keeps NativeItemBase and NativeItemStruct.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfVec2d : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfVec2d : Standard_Transient
     {
         public sealed class Iterator : NativeItemBase
         {
@@ -1017,7 +1017,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IXYList; the iterator keeps NativeObjectBase29 and NativeXYArray.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfXY : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfXY : Standard_Transient
     {
         public sealed class Iterator : NativeObjectBase29
         {
@@ -1042,7 +1042,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IXYZList; the iterator keeps NativeHandleBase18 and NativeXYZArray.
     /// </summary>
-    public sealed unsafe class TColgp_HArray2OfXYZ : Standard_Transient
+    public sealed unsafe partial class TColgp_HArray2OfXYZ : Standard_Transient
     {
         public sealed class Iterator : NativeHandleBase18
         {

@@ -5,7 +5,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// storage class for 2d circles.
     /// </summary>
-    public sealed class TColgp_HArray1OfCirc2d : global::TELVIBEX.Occt.Standard_Transient, global::TELVIBEX.Occt.IGpCirc2dList
+    public sealed partial class TColgp_HArray1OfCirc2d : global::TELVIBEX.Occt.Standard_Transient, global::TELVIBEX.Occt.IGpCirc2dList
     {
         /// <summary>
         /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

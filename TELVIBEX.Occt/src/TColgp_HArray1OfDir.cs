@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native array of directions. Header fields are read in place: lower bound at byte 4,
 /// length at byte 8, deletable flag at byte 16.
 /// </summary>
-public sealed class TColgp_HArray1OfDir : Standard_Transient, IDirList
+public sealed partial class TColgp_HArray1OfDir : Standard_Transient, IDirList
 {
     /// <summary>
     /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

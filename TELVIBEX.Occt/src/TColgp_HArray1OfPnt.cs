@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native array of points. The header is read in place: lower bound at byte 4, length at
 /// byte 8, deletable flag at byte 16.
 /// </summary>
-public sealed class TColgp_HArray1OfPnt : Standard_Transient, IPntList
+public sealed partial class TColgp_HArray1OfPnt : Standard_Transient, IPntList
 {
     /// <summary>
     /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

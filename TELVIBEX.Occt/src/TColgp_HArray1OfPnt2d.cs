@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native array of 2D points. Header fields are read directly: lower bound at byte 4,
 /// length at byte 8, deletable flag at byte 16.
 /// </summary>
-public sealed class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
+public sealed partial class TColgp_HArray1OfPnt2d : Standard_Transient, IPnt2dList
 {
     /// <summary>
     /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class TColgp_HArray1OfXY : Standard_Transient, IXYList
+public sealed unsafe partial class TColgp_HArray1OfXY : Standard_Transient, IXYList
 {
     /// <summary>
     /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class TColgp_HArray1OfXYZ : Standard_Transient, IXYZList
+public sealed unsafe partial class TColgp_HArray1OfXYZ : Standard_Transient, IXYZList
 {
     /// <summary>
     /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

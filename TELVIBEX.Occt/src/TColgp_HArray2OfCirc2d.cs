@@ -2,7 +2,7 @@ using System;
 
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class TColgp_HArray2OfCirc2d : Standard_Transient
+public sealed unsafe partial class TColgp_HArray2OfCirc2d : Standard_Transient
 {
     /// <summary>
     /// The transient part sits 36 bytes into this native grid object.

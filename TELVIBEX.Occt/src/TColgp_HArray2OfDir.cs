@@ -2,7 +2,7 @@ using System;
 
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class TColgp_HArray2OfDir : Standard_Transient
+public sealed unsafe partial class TColgp_HArray2OfDir : Standard_Transient
 {
     /// <summary>
     /// This grid's transient base begins 36 bytes into the native object; NativeInstance steps back

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Its Standard_Transient part sits 36 bytes into the native object, so the base class stores a
 /// shifted pointer.
 /// </summary>
-public sealed unsafe class TColgp_HArray2OfLin2d : Standard_Transient
+public sealed unsafe partial class TColgp_HArray2OfLin2d : Standard_Transient
 {
     public TColgp_HArray2OfLin2d(global::TColgp_HArray2OfLin2d* nativeInstance) : base((global::Standard_Transient*)((byte*)nativeInstance + 36))
     {

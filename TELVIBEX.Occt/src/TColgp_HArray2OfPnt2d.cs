@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt
     /// bound, 8 flat element count, 16 deletable flag, 20 lower row, 24 row count, 28 lower column,
     /// 32 column count.
     /// </summary>
-    public unsafe sealed class TColgp_HArray2OfPnt2d : Standard_Transient
+    public unsafe sealed partial class TColgp_HArray2OfPnt2d : Standard_Transient
     {
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Wraps a native shared 2D vector array. Offsets read: 4 flat lower bound, 8 flat count, 16
     /// deletable flag, 20 lower row, 24 row count, 28 lower column, 32 column count.
     /// </summary>
-    public unsafe sealed class TColgp_HArray2OfVec2d : Standard_Transient
+    public unsafe sealed partial class TColgp_HArray2OfVec2d : Standard_Transient
     {
 
         /// <summary>

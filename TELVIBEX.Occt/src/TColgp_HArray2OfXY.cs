@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Managed wrapper for the native TColgp_HArray2OfXY
     /// </summary>
-    public unsafe sealed class TColgp_HArray2OfXY : Standard_Transient
+    public unsafe sealed partial class TColgp_HArray2OfXY : Standard_Transient
     {
         
         /// <summary>

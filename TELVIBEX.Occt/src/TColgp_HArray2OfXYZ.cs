@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Managed wrapper for the native TColgp_HArray2OfXYZ
     /// </summary>
-    public unsafe sealed class TColgp_HArray2OfXYZ : Standard_Transient
+    public unsafe sealed partial class TColgp_HArray2OfXYZ : Standard_Transient
     {
         
         /// <summary>

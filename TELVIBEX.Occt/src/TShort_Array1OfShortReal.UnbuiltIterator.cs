@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class TShort_Array1OfShortReal : NativeArrayHandle, IFloatList
+    public unsafe sealed partial class TShort_Array1OfShortReal : NativeArrayHandle, IFloatList
     {
         public sealed unsafe class Iterator : NativeSharedHandle
         {

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class TShort_Array2OfShortReal : NativeArray2Base2
+    public unsafe sealed partial class TShort_Array2OfShortReal : NativeArray2Base2
     {
         public sealed unsafe class Iterator : NativeSharedHandle
         {

@@ -73,7 +73,7 @@ namespace TELVIBEX.Occt {
       _DeleteOnFinalize = true;
     }
   }
-  public sealed class TShort_Array2OfShortReal : NativeArray2Base2 {
+  public sealed partial class TShort_Array2OfShortReal : NativeArray2Base2 {
     /// <summary>
     /// Borrowing constructor: the wrapper never deletes the object. The referenced storage must not
     /// move or be freed while the wrapper is in use, because only a raw pointer to it is kept.
@@ -586,7 +586,7 @@ namespace TELVIBEX.Occt {
       }
     }
   }
-  public sealed class TShort_HArray1OfShortReal : Standard_Transient, IFloatList {
+  public sealed partial class TShort_HArray1OfShortReal : Standard_Transient, IFloatList {
     /// <summary>
     /// The transient base lives 20 bytes into the native object. The base gets P + 20, and
     /// NativeInstance subtracts 20 to give P back. Any offset change must be made in both places.

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class TShort_HArray1OfShortReal : Standard_Transient, IFloatList
+    public unsafe sealed partial class TShort_HArray1OfShortReal : Standard_Transient, IFloatList
     {
         public sealed unsafe class Iterator : NativeSharedHandle
         {

@@ -1,6 +1,6 @@
 namespace TELVIBEX.Occt
 {
-    public unsafe sealed class TShort_HArray2OfShortReal : Standard_Transient
+    public unsafe sealed partial class TShort_HArray2OfShortReal : Standard_Transient
     {
         public sealed unsafe class Iterator : NativeSharedHandle
         {

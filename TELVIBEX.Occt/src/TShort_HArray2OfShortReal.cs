@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt
     /// Wraps a native two-dimensional float array. Reads go through fixed byte offsets from
     /// NativeInstance, so the offsets below must match the native field layout exactly.
     /// </summary>
-    public sealed class TShort_HArray2OfShortReal : Standard_Transient
+    public sealed partial class TShort_HArray2OfShortReal : Standard_Transient
     {
         /// <summary>
         /// The Standard_Transient part lies 36 bytes into the native object. NativeInstance

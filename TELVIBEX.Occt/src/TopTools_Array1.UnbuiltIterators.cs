@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class TopTools_Array1OfListOfShape : ListArrayBase
+    public sealed unsafe partial class TopTools_Array1OfListOfShape : ListArrayBase
     {
         /// <summary>
         /// Shares NativeObjectBase24 and the NativeObjectHandle pointer type with the
@@ -29,7 +29,7 @@ namespace TELVIBEX.Occt
         }
     }
 
-    public sealed unsafe class TopTools_Array1OfShape : HandleBase, ITopoDSShapeList
+    public sealed unsafe partial class TopTools_Array1OfShape : HandleBase, ITopoDSShapeList
     {
         public sealed class Iterator : ShapeListBase2
         {

@@ -6,7 +6,7 @@ namespace TELVIBEX.Occt;
 /// Array of shape lists addressed directly, with no offset: lower bound at +4, length at +8,
 /// deletable flag at +16.
 /// </summary>
-public sealed class TopTools_Array1OfListOfShape : ListArrayBase
+public sealed partial class TopTools_Array1OfListOfShape : ListArrayBase
 {
 	/// <summary>
 	/// The ref overload wraps memory it does not own and never deletes it. The pointer overload

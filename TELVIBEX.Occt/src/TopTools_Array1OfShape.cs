@@ -12,7 +12,7 @@ namespace TELVIBEX.Occt;
 /// length at 8, the data pointer at 12 and the deletable flag at 16. Every accessor below depends
 /// on these offsets.
 /// </summary>
-public sealed class TopTools_Array1OfShape : HandleBase, ITopoDSShapeList
+public sealed partial class TopTools_Array1OfShape : HandleBase, ITopoDSShapeList
 {
     /// <summary>
     /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

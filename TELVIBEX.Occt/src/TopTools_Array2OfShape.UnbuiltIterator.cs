@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Implements no shape-list interface, unlike TopTools_Array1OfShape, so it cannot stand in for
     /// ITopoDSShapeList.
     /// </summary>
-    public sealed unsafe class TopTools_Array2OfShape : NativeArray2Base3
+    public sealed unsafe partial class TopTools_Array2OfShape : NativeArray2Base3
     {
         public sealed class Iterator : ShapeListBase2
         {

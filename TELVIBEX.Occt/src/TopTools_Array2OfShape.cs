@@ -11,7 +11,7 @@ namespace TELVIBEX.Occt;
 /// one-dimensional layout: a flat lower index at 4, a total count at 8, data at 12 and a deletable
 /// flag at 16.
 /// </summary>
-public sealed class TopTools_Array2OfShape : NativeArray2Base3
+public sealed partial class TopTools_Array2OfShape : NativeArray2Base3
 {
 	public unsafe NativeArray2Struct* NativeInstance => _NativeInstance;
 

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Derives from Standard_Transient and implements no list interface, unlike
     /// TopTools_HArray1OfShape below.
     /// </summary>
-    public sealed unsafe class TopTools_HArray1OfListOfShape : Standard_Transient
+    public sealed unsafe partial class TopTools_HArray1OfListOfShape : Standard_Transient
     {
         public sealed class Iterator : NativeObjectBase24
         {
@@ -29,7 +29,7 @@ namespace TELVIBEX.Occt
         }
     }
 
-    public sealed unsafe class TopTools_HArray1OfShape : Standard_Transient, ITopoDSShapeList
+    public sealed unsafe partial class TopTools_HArray1OfShape : Standard_Transient, ITopoDSShapeList
     {
         public sealed class Iterator : ShapeListBase2
         {

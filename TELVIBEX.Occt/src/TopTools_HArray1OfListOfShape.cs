@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// bytes into the native object, and every member steps back by 20 bytes to reach the array
     /// fields.
     /// </summary>
-    public sealed class TopTools_HArray1OfListOfShape : Standard_Transient
+    public sealed partial class TopTools_HArray1OfListOfShape : Standard_Transient
     {
         /// <summary>
         /// The 20 added here must match the 20 subtracted in NativeInstance and in every member, or

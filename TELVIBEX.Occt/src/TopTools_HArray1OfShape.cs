@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt
     /// Same layout as the list array: the managed base points 20 bytes into the native object.
     /// ITopoDSShapeList makes the shapes available to foreach.
     /// </summary>
-    public sealed class TopTools_HArray1OfShape : Standard_Transient, ITopoDSShapeList
+    public sealed partial class TopTools_HArray1OfShape : Standard_Transient, ITopoDSShapeList
     {
         /// <summary>
         /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

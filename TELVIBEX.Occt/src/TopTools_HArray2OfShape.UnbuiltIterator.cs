@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt
     /// Its iterator takes the same NativeShapeArray pointer as the one-dimensional shape iterators;
     /// no list interface is implemented.
     /// </summary>
-    public sealed unsafe class TopTools_HArray2OfShape : Standard_Transient
+    public sealed unsafe partial class TopTools_HArray2OfShape : Standard_Transient
     {
         public sealed class Iterator : ShapeListBase2
         {

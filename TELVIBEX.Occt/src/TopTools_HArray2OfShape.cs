@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt
     /// object. Row and column bounds are stored apart from the flat view. Lower, Upper, IsEmpty and
     /// Init read the one-dimensional fields.
     /// </summary>
-    public sealed class TopTools_HArray2OfShape : Standard_Transient
+    public sealed partial class TopTools_HArray2OfShape : Standard_Transient
     {
         public unsafe TopTools_HArray2OfShape(global::TopTools_HArray2OfShape* nativeInstance) : base((global::Standard_Transient*) (((IntPtr) nativeInstance) + 36))
         {

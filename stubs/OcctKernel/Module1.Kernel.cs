@@ -414,6 +414,16 @@ internal static unsafe partial class Module1
     internal static global::opencascade.MemoryHandle* CreateUndefinedDerivativeCore() { return OcctKernel.New<global::opencascade.MemoryHandle>(); }
     internal static global::opencascade.MemoryHandle* CreateUndefinedValueCore() { return OcctKernel.New<global::opencascade.MemoryHandle>(); }
     internal static void CxxCallUnwindDelDtor(delegate*<void*, void> p0, global::NativePointOnSurfArray2Handle* p1) { }
+    internal static int DataMapAdd(global::NativeOrientedShapeDataMap* p0, global::TopoDS_Shape* p1, global::NativeShapeList2* p2) { return default; }
+    internal static global::NativeOrientedShapeDataMap* DataMapAssign(global::NativeOrientedShapeDataMap* p0, global::NativeOrientedShapeDataMap* p1) { return p0; }
+    internal static global::NativeOrientedShapeDataMap* DataMapConstruct(global::NativeOrientedShapeDataMap* p0) { return p0; }
+    internal static void DataMapDelete(void* p0) { OcctKernel.Free(p0); }
+    internal static void DataMapReSize(global::NativeOrientedShapeDataMap* p0, int p1) { }
+    internal static void DataMapRemoveFromIndex(global::NativeOrientedShapeDataMap* p0, int p1) { }
+    internal static void DataMapRemoveKey(global::NativeOrientedShapeDataMap* p0, global::TopoDS_Shape* p1) { }
+    internal static void DataMapRemoveLast(global::NativeOrientedShapeDataMap* p0) { }
+    internal static void DataMapSubstitute(global::NativeOrientedShapeDataMap* p0, int p1, global::TopoDS_Shape* p2, global::NativeShapeList2* p3) { }
+    internal static void DataMapSwap(global::NativeOrientedShapeDataMap* p0, int p1, int p2) { }
     internal static void Delete(void* p0) { }
     internal static void Delete(void* p0, uint p1) { }
     internal static void DeleteArray2OfPnt2dStorage(global::NativeArray2OfPnt2d* p0) { }
