@@ -587,7 +587,7 @@ namespace TELVIBEX.Occt
     /// Array of Standard_Transient elements that uses the same header layout as the integer and
     /// real arrays.
     /// </summary>
-    public sealed class TColStd_Array1OfTransient : NativeTransientArrayBase, IStandardTransientList
+    public sealed partial class TColStd_Array1OfTransient : NativeTransientArrayBase, IStandardTransientList
     {
         public unsafe TColStd_Array1OfTransient(NativeTransientArrayHandle* nativeInstance)
         : base((NativeTransientArrayHandle*)(nativeInstance), false)

@@ -219,7 +219,7 @@ namespace TELVIBEX.Occt
     /// Array of integer lists that shares the integer array's header: lower bound at 4, count at 8
     /// and deletable byte at 16.
     /// </summary>
-    public sealed class TColStd_Array1OfListOfInteger : NativeListArrayBase
+    public sealed partial class TColStd_Array1OfListOfInteger : NativeListArrayBase
     {
         /// <param name="nativeInstance">A pointer to native instance of TColStd_Array1OfListOfInteger</param>
         /// <remarks>

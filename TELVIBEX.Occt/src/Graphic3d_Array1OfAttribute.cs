@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace TELVIBEX.Occt;
 
-public sealed unsafe class Graphic3d_Array1OfAttribute : NativeHandleBase3, IGraphic3dAttributeList
+public sealed unsafe partial class Graphic3d_Array1OfAttribute : NativeHandleBase3, IGraphic3dAttributeList
 {
     /// <summary>
     /// The item at theIndex, read through the native collection.

@@ -4,7 +4,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using NativeIndexedMapOfHSensitive = global::avf;
 
-public sealed unsafe class SelectMgr_IndexedMapOfHSensitive :
+public sealed unsafe partial class SelectMgr_IndexedMapOfHSensitive :
     NativeObjectBase7
 {
     public SelectMgr_IndexedMapOfHSensitive(NativeIndexedMapOfHSensitive* nativeInstance, Boolean deleteOnFinalize) : base(nativeInstance, deleteOnFinalize) 

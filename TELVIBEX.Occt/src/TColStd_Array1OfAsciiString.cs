@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native string array. Lower bound is at offset 4, length at 8, the element data pointer
 /// at 12, and each element takes 8 bytes.
 /// </summary>
-public unsafe sealed class TColStd_Array1OfAsciiString : NativeObject13, ITCollectionAsciiStringList
+public unsafe sealed partial class TColStd_Array1OfAsciiString : NativeObject13, ITCollectionAsciiStringList
 {
     /// <summary>
     /// Same item as ChangeValue: a copy of the item at theIndex.

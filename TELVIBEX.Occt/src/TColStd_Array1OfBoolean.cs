@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native boolean array. Lower bound is at offset 4, length at 8, and the deletable flag
 /// byte at 16.
 /// </summary>
-public unsafe sealed class TColStd_Array1OfBoolean : NativeReference, IBoolList
+public unsafe sealed partial class TColStd_Array1OfBoolean : NativeReference, IBoolList
 {
     /// <summary>
     /// Non-owning wrap. The referenced struct must not move and must outlive this wrapper.

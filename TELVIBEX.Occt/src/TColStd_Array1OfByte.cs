@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Valid indices run from myLowerBound to myLowerBound + myEnd - 1, and myEnd is the item count.
 /// </summary>
-public sealed class TColStd_Array1OfByte : NativeByteArrayBase, IByteSequence
+public sealed partial class TColStd_Array1OfByte : NativeByteArrayBase, IByteSequence
 {
 	/// <summary>
 	/// Passes false, so a wrapper built this way never deletes the native array it is given.

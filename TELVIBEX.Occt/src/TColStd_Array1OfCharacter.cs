@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Items are read as sbyte. Indices run from myLowerBound for myEnd items.
 /// </summary>
-public sealed class TColStd_Array1OfCharacter : NativeCharacterArrayBase, ISbyteList
+public sealed partial class TColStd_Array1OfCharacter : NativeCharacterArrayBase, ISbyteList
 {
 	/// <summary>
 	/// Passes false, so this wrapper never deletes the native array it wraps.

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Items are 8-byte slots in myData, indexed from myLowerBound for myEnd items.
 /// </summary>
-public sealed class TColStd_Array1OfExtendedString : NativeExtendedStringArrayBase, ITCollectionExtendedStringList
+public sealed partial class TColStd_Array1OfExtendedString : NativeExtendedStringArrayBase, ITCollectionExtendedStringList
 {
     /// <summary>
     /// Same item as ChangeValue: a copy of the item at theIndex.

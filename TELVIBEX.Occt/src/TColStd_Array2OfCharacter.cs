@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 /// Wrapper over a 36-byte native two-dimensional array. Its fields are read at fixed byte offsets,
 /// so the constants below must match the native layout.
 /// </summary>
-public sealed unsafe class TColStd_Array2OfCharacter : NativeCharMatrixBase
+public sealed unsafe partial class TColStd_Array2OfCharacter : NativeCharMatrixBase
 {
     private const uint NativeSize = 36u;
     /// <summary>

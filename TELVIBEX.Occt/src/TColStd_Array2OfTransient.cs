@@ -2,8 +2,8 @@ namespace TELVIBEX.Occt
 {
     /// <summary>
     /// Two-dimensional array of transient handles, as TColStd_HArray2OfTransient.ChangeArray2 hands
-    /// it out: owns or borrows the native array (the only other copy of this class is in the repeat
-    /// file TColStd_Arrays.UnbuiltIterators.cs, which is left out of the build).
+    /// it out: owns or borrows the native array (its nested Iterator is in
+    /// TColStd_Arrays.Iterators.cs).
     /// </summary>
     public sealed unsafe partial class TColStd_Array2OfTransient : System.IDisposable
     {

@@ -339,7 +339,7 @@ namespace TELVIBEX.Occt {
         }
     }
         
-    public sealed unsafe class TColStd_HArray1OfAsciiString : Standard_Transient, ITCollectionAsciiStringList {
+    public sealed unsafe partial class TColStd_HArray1OfAsciiString : Standard_Transient, ITCollectionAsciiStringList {
         /// <summary>
         /// Same item as ChangeValue: a copy of the item at theIndex.
         /// </summary>
@@ -640,7 +640,7 @@ namespace TELVIBEX.Occt {
         }
     }
         
-    public sealed unsafe class TColStd_HArray1OfBoolean : Standard_Transient, IBoolList {
+    public sealed unsafe partial class TColStd_HArray1OfBoolean : Standard_Transient, IBoolList {
         /// <summary>
         /// Wraps existing native instance
         /// </summary>
@@ -804,7 +804,7 @@ namespace TELVIBEX.Occt {
         }
     }
         
-    public sealed unsafe class TColStd_HArray1OfByte : Standard_Transient, IByteSequence {
+    public sealed unsafe partial class TColStd_HArray1OfByte : Standard_Transient, IByteSequence {
         /// <summary>
         /// Wraps existing native instance
         /// </summary>

@@ -11,7 +11,7 @@ namespace TELVIBEX.Occt;
 /// its Standard_Transient part lies, and NativeInstance subtracts 20 to get the array back. Both
 /// constants must change together.
 /// </summary>
-public sealed class TColStd_HArray1OfCharacter : Standard_Transient, ISbyteList
+public sealed partial class TColStd_HArray1OfCharacter : Standard_Transient, ISbyteList
 {
     /// <summary>
     /// Field offsets into the native array: the lower bound is at 4, the element count at 8 and the

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// Same 20-byte pointer mapping as the other arrays. Elements are 8-byte native strings, reached
 /// through the data pointer stored at offset 12.
 /// </summary>
-public sealed class TColStd_HArray1OfExtendedString : Standard_Transient, ITCollectionExtendedStringList
+public sealed partial class TColStd_HArray1OfExtendedString : Standard_Transient, ITCollectionExtendedStringList
 {
     /// <summary>
     /// Same item as ChangeValue: a copy of the item at theIndex.

@@ -9,7 +9,7 @@ namespace TELVIBEX.Occt;
 /// <summary>
 /// Integer array wrapper with the same 20-byte mapping and field offsets as the character array.
 /// </summary>
-public sealed class TColStd_HArray1OfInteger : Standard_Transient, IIntList
+public sealed partial class TColStd_HArray1OfInteger : Standard_Transient, IIntList
 {
     private const int LowerOffset = 4;
     private const int LengthOffset = 8;

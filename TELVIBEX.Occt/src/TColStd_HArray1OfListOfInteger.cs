@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Array of integer lists. Only bounds, size, resizing and the deletable flag are exposed here;
 /// there is no element access or enumeration.
 /// </summary>
-public sealed class TColStd_HArray1OfListOfInteger : Standard_Transient
+public sealed partial class TColStd_HArray1OfListOfInteger : Standard_Transient
 {
     private const int LowerOffset = 4;
     private const int LengthOffset = 8;

@@ -10,7 +10,7 @@ namespace TELVIBEX.Occt;
 /// Wrapper for arrays of double, with the same layout offsets and 20-byte mapping as the other
 /// arrays.
 /// </summary>
-public sealed class TColStd_HArray1OfReal : Standard_Transient, IDoubleList
+public sealed partial class TColStd_HArray1OfReal : Standard_Transient, IDoubleList
 {
     private const int LowerOffset = 4;
     private const int LengthOffset = 8;

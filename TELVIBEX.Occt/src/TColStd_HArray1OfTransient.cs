@@ -7,7 +7,7 @@ using static global::Module1;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class TColStd_HArray1OfTransient : Standard_Transient, IStandardTransientList
+    public sealed unsafe partial class TColStd_HArray1OfTransient : Standard_Transient, IStandardTransientList
     {
         /// <summary>
         /// Item theIndex of the data block whose address the header keeps at 12 (items follow one

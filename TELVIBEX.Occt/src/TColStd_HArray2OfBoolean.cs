@@ -5,7 +5,7 @@ using static global::Module1;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class TColStd_HArray2OfBoolean : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray2OfBoolean : Standard_Transient
     {
         /// <summary>
         /// The Standard_Transient part sits at byte offset 36 in this layout, not 20 as in the

@@ -8,7 +8,7 @@ namespace TELVIBEX.Occt;
 /// Standard_Transient base, which is 36 bytes into the native object. The array fields sit in the
 /// 36 bytes before it, at offsets 4, 8, 16, 20, 24, 28 and 32 from the object start.
 /// </summary>
-public sealed class TColStd_HArray2OfInteger : Standard_Transient
+public sealed partial class TColStd_HArray2OfInteger : Standard_Transient
 {
 	public unsafe TColStd_HArray2OfInteger(global::TColStd_HArray2OfInteger* nativeInstance)
 		: base((global::Standard_Transient*)((byte*)nativeInstance + 36L))

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native two-dimensional real array. The Standard_Transient base is 36 bytes into the
 /// native object, and the array fields sit in the 36 bytes before it.
 /// </summary>
-public sealed class TColStd_HArray2OfReal : Standard_Transient
+public sealed partial class TColStd_HArray2OfReal : Standard_Transient
 {
 	public unsafe TColStd_HArray2OfReal(global::TColStd_HArray2OfReal* nativeInstance)
 		: base((global::Standard_Transient*)((byte*)nativeInstance + 36L))

@@ -7,7 +7,7 @@ namespace TELVIBEX.Occt;
 /// Wraps a native two-dimensional array of shared objects. The Standard_Transient base is 36 bytes
 /// into the native object, after the array fields.
 /// </summary>
-public sealed class TColStd_HArray2OfTransient : Standard_Transient
+public sealed partial class TColStd_HArray2OfTransient : Standard_Transient
 {
 	public unsafe TColStd_HArray2OfTransient(global::TColStd_HArray2OfTransient* nativeInstance)
 		: base((global::Standard_Transient*)((byte*)nativeInstance + 36L))

@@ -5,30 +5,30 @@ namespace TELVIBEX.Occt
 {
     /// <summary>
     /// Implements ITCollectionAsciiStringList; its iterator pairs NativeHandle13 with
-    /// NativeAsciiStringArray2, as in TColStd_HArray1OfAsciiString.
+    /// NativeHandleData, as in TColStd_HArray1OfAsciiString.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfAsciiString : NativeObject13, ITCollectionAsciiStringList
+    public sealed unsafe partial class TColStd_Array1OfAsciiString : NativeObject13, ITCollectionAsciiStringList
     {
         public sealed class Iterator : NativeHandle13
         {
             /// <summary>
             /// Passes false as the ownership flag; the pointer is not tested for null.
             /// </summary>
-            public Iterator(NativeAsciiStringArray2 *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeHandleData *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeAsciiStringArray2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeHandleData *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeAsciiStringArray2 *NativeInstance
+            public NativeHandleData *NativeInstance
             {
                 get
                 {
-                    // The cast trusts that the stored pointer is the NativeAsciiStringArray2
+                    // The cast trusts that the stored pointer is the NativeHandleData
                     // passed at construction.
-                    return (NativeAsciiStringArray2*)_NativeInstance;
+                    return (NativeHandleData*)_NativeInstance;
                 }
             }
         }
@@ -36,28 +36,28 @@ namespace TELVIBEX.Occt
 
     /// <summary>
     /// Implements IBoolList; every Boolean iterator here shares NativeWrapper6 and
-    /// NativeBooleanArray.
+    /// NativeWrapperData.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfBoolean : NativeReference, IBoolList
+    public sealed unsafe partial class TColStd_Array1OfBoolean : NativeReference, IBoolList
     {
         public sealed class Iterator : NativeWrapper6
         {
-            public Iterator(NativeBooleanArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeWrapperData *nativeInstance) : base(nativeInstance, false)
             {
             }
 
             /// <summary>
             /// Caller-chosen ownership flag; the one-argument overload always uses false.
             /// </summary>
-            public Iterator(NativeBooleanArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeWrapperData *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeBooleanArray *NativeInstance
+            public NativeWrapperData *NativeInstance
             {
                 get
                 {
-                    return (NativeBooleanArray*)_NativeInstance;
+                    return (NativeWrapperData*)_NativeInstance;
                 }
             }
         }
@@ -67,7 +67,7 @@ namespace TELVIBEX.Occt
     /// Implements IByteSequence rather than a list interface; its iterator shares
     /// NativeResourceBase and NativeByteArray2 with TColStd_HArray1OfByte.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfByte : NativeByteArrayBase, IByteSequence
+    public sealed unsafe partial class TColStd_Array1OfByte : NativeByteArrayBase, IByteSequence
     {
         public sealed class Iterator : NativeResourceBase
         {
@@ -93,7 +93,7 @@ namespace TELVIBEX.Occt
     /// Implements ISbyteList; the Character iterators share NativeSequenceBase14 and
     /// NativeCharacterArray across all four Character wrappers.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfCharacter : NativeCharacterArrayBase, ISbyteList
+    public sealed unsafe partial class TColStd_Array1OfCharacter : NativeCharacterArrayBase, ISbyteList
     {
         public sealed class Iterator : NativeSequenceBase14
         {
@@ -119,7 +119,7 @@ namespace TELVIBEX.Occt
     /// Implements ITCollectionExtendedStringList; its iterator pairs NativeMapBase8 with
     /// NativeExtendedStringArray, as in the HArray1 form.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfExtendedString : NativeExtendedStringArrayBase, ITCollectionExtendedStringList
+    public sealed unsafe partial class TColStd_Array1OfExtendedString : NativeExtendedStringArrayBase, ITCollectionExtendedStringList
     {
         public sealed class Iterator : NativeMapBase8
         {
@@ -144,7 +144,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Implements IIntList; the Integer iterators share NativeStorageBase and NativeIntegerArray.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfInteger : NativeBoundedBase, IIntList
+    public sealed unsafe partial class TColStd_Array1OfInteger : NativeBoundedBase, IIntList
     {
         public sealed class Iterator : NativeStorageBase
         {
@@ -171,51 +171,52 @@ namespace TELVIBEX.Occt
 
     /// <summary>
     /// Implements no list interface; its iterator shares NativeHandleBase and
-    /// NativeListOfIntegerArray with TColStd_HArray1OfListOfInteger.
+    /// NativeHandle4 with TColStd_HArray1OfListOfInteger.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfListOfInteger : NativeListArrayBase
+    public sealed unsafe partial class TColStd_Array1OfListOfInteger : NativeListArrayBase
     {
         public sealed class Iterator : NativeHandleBase
         {
-            public Iterator(NativeListOfIntegerArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeHandle4 *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeListOfIntegerArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeHandle4 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeListOfIntegerArray *NativeInstance
+            public NativeHandle4 *NativeInstance
             {
                 get
                 {
-                    return (NativeListOfIntegerArray*)_NativeInstance;
+                    return (NativeHandle4*)_NativeInstance;
                 }
             }
         }
     }
 
     /// <summary>
-    /// Implements IDoubleList; the Real iterators share NativeSequenceBase and NativeRealArray2.
+    /// Implements IDoubleList; the Real iterators share NativeSequenceBase and
+    /// NativeSequenceHandle2.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfReal : NativeRealArrayBase, IDoubleList
+    public sealed unsafe partial class TColStd_Array1OfReal : NativeRealArrayBase, IDoubleList
     {
         public sealed class Iterator : NativeSequenceBase
         {
-            public Iterator(NativeRealArray2 *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeSequenceHandle2 *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeRealArray2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeSequenceHandle2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeRealArray2 *NativeInstance
+            public NativeSequenceHandle2 *NativeInstance
             {
                 get
                 {
-                    // Unchecked cast back to NativeRealArray2.
-                    return (NativeRealArray2*)_NativeInstance;
+                    // Unchecked cast back to NativeSequenceHandle2.
+                    return (NativeSequenceHandle2*)_NativeInstance;
                 }
             }
         }
@@ -223,25 +224,25 @@ namespace TELVIBEX.Occt
 
     /// <summary>
     /// Implements IStandardTransientList; the Transient iterators share NativeMapBase and
-    /// NativeTransientArray.
+    /// NativeMapHandle.
     /// </summary>
-    public sealed unsafe class TColStd_Array1OfTransient : NativeTransientArrayBase, IStandardTransientList
+    public sealed unsafe partial class TColStd_Array1OfTransient : NativeTransientArrayBase, IStandardTransientList
     {
         public sealed class Iterator : NativeMapBase
         {
-            public Iterator(NativeTransientArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeMapHandle *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeTransientArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeMapHandle *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeTransientArray *NativeInstance
+            public NativeMapHandle *NativeInstance
             {
                 get
                 {
-                    return (NativeTransientArray*)_NativeInstance;
+                    return (NativeMapHandle*)_NativeInstance;
                 }
             }
         }
@@ -250,23 +251,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Implements no IBoolList, unlike TColStd_Array1OfBoolean, so it cannot be passed as one.
     /// </summary>
-    public sealed unsafe class TColStd_Array2OfBoolean : NativeBoolMatrixBase
+    public sealed unsafe partial class TColStd_Array2OfBoolean : NativeBoolMatrixBase
     {
         public sealed class Iterator : NativeWrapper6
         {
-            public Iterator(NativeBooleanArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeWrapperData *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeBooleanArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeWrapperData *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeBooleanArray *NativeInstance
+            public NativeWrapperData *NativeInstance
             {
                 get
                 {
-                    return (NativeBooleanArray*)_NativeInstance;
+                    return (NativeWrapperData*)_NativeInstance;
                 }
             }
         }
@@ -275,7 +276,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No ISbyteList here; only the one-dimensional Character wrappers implement it.
     /// </summary>
-    public sealed unsafe class TColStd_Array2OfCharacter : NativeCharMatrixBase
+    public sealed unsafe partial class TColStd_Array2OfCharacter : NativeCharMatrixBase
     {
         public sealed class Iterator : NativeSequenceBase14
         {
@@ -300,7 +301,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IIntList; the iterator matches TColStd_Array1OfInteger in base and pointer type.
     /// </summary>
-    public sealed unsafe class TColStd_Array2OfInteger : NativeIntMatrixBase
+    public sealed unsafe partial class TColStd_Array2OfInteger : NativeIntMatrixBase
     {
         public sealed class Iterator : NativeStorageBase
         {
@@ -325,23 +326,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IDoubleList; the iterator matches TColStd_Array1OfReal in base and pointer type.
     /// </summary>
-    public sealed unsafe class TColStd_Array2OfReal : NativeObjectBase
+    public sealed unsafe partial class TColStd_Array2OfReal : System.IDisposable
     {
         public sealed class Iterator : NativeSequenceBase
         {
-            public Iterator(NativeRealArray2 *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeSequenceHandle2 *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeRealArray2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeSequenceHandle2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeRealArray2 *NativeInstance
+            public NativeSequenceHandle2 *NativeInstance
             {
                 get
                 {
-                    return (NativeRealArray2*)_NativeInstance;
+                    return (NativeSequenceHandle2*)_NativeInstance;
                 }
             }
         }
@@ -351,23 +352,23 @@ namespace TELVIBEX.Occt
     /// No IStandardTransientList; the iterator matches TColStd_Array1OfTransient in base and
     /// pointer type.
     /// </summary>
-    public sealed unsafe class TColStd_Array2OfTransient : Array2OfTransientBase
+    public sealed unsafe partial class TColStd_Array2OfTransient : System.IDisposable
     {
         public sealed class Iterator : NativeMapBase
         {
-            public Iterator(NativeTransientArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeMapHandle *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeTransientArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeMapHandle *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeTransientArray *NativeInstance
+            public NativeMapHandle *NativeInstance
             {
                 get
                 {
-                    return (NativeTransientArray*)_NativeInstance;
+                    return (NativeMapHandle*)_NativeInstance;
                 }
             }
         }
@@ -377,23 +378,23 @@ namespace TELVIBEX.Occt
     /// Standard_Transient plus ITCollectionAsciiStringList, so it can be passed where
     /// TColStd_Array1OfAsciiString is used through that interface.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfAsciiString : Standard_Transient, ITCollectionAsciiStringList
+    public sealed unsafe partial class TColStd_HArray1OfAsciiString : Standard_Transient, ITCollectionAsciiStringList
     {
         public sealed class Iterator : NativeHandle13
         {
-            public Iterator(NativeAsciiStringArray2 *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeHandleData *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeAsciiStringArray2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeHandleData *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeAsciiStringArray2 *NativeInstance
+            public NativeHandleData *NativeInstance
             {
                 get
                 {
-                    return (NativeAsciiStringArray2*)_NativeInstance;
+                    return (NativeHandleData*)_NativeInstance;
                 }
             }
         }
@@ -402,23 +403,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IBoolList; the iterator matches the Array1 form.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfBoolean : Standard_Transient, IBoolList
+    public sealed unsafe partial class TColStd_HArray1OfBoolean : Standard_Transient, IBoolList
     {
         public sealed class Iterator : NativeWrapper6
         {
-            public Iterator(NativeBooleanArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeWrapperData *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeBooleanArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeWrapperData *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeBooleanArray *NativeInstance
+            public NativeWrapperData *NativeInstance
             {
                 get
                 {
-                    return (NativeBooleanArray*)_NativeInstance;
+                    return (NativeWrapperData*)_NativeInstance;
                 }
             }
         }
@@ -427,7 +428,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IByteSequence; the iterator matches TColStd_Array1OfByte.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfByte : Standard_Transient, IByteSequence
+    public sealed unsafe partial class TColStd_HArray1OfByte : Standard_Transient, IByteSequence
     {
         public sealed class Iterator : NativeResourceBase
         {
@@ -452,7 +453,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus ISbyteList; the iterator matches the Array1 form.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfCharacter : Standard_Transient, ISbyteList
+    public sealed unsafe partial class TColStd_HArray1OfCharacter : Standard_Transient, ISbyteList
     {
         public sealed class Iterator : NativeSequenceBase14
         {
@@ -478,7 +479,7 @@ namespace TELVIBEX.Occt
     /// Standard_Transient plus ITCollectionExtendedStringList; the iterator matches the Array1
     /// form.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfExtendedString : Standard_Transient, ITCollectionExtendedStringList
+    public sealed unsafe partial class TColStd_HArray1OfExtendedString : Standard_Transient, ITCollectionExtendedStringList
     {
         public sealed class Iterator : NativeMapBase8
         {
@@ -503,7 +504,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IIntList; the iterator matches the Array1 form.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfInteger : Standard_Transient, IIntList
+    public sealed unsafe partial class TColStd_HArray1OfInteger : Standard_Transient, IIntList
     {
         public sealed class Iterator : NativeStorageBase
         {
@@ -528,23 +529,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient with no list interface, like its Array1 counterpart.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfListOfInteger : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray1OfListOfInteger : Standard_Transient
     {
         public sealed class Iterator : NativeHandleBase
         {
-            public Iterator(NativeListOfIntegerArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeHandle4 *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeListOfIntegerArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeHandle4 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeListOfIntegerArray *NativeInstance
+            public NativeHandle4 *NativeInstance
             {
                 get
                 {
-                    return (NativeListOfIntegerArray*)_NativeInstance;
+                    return (NativeHandle4*)_NativeInstance;
                 }
             }
         }
@@ -553,23 +554,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IDoubleList; the iterator matches the Array1 form.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfReal : Standard_Transient, IDoubleList
+    public sealed unsafe partial class TColStd_HArray1OfReal : Standard_Transient, IDoubleList
     {
         public sealed class Iterator : NativeSequenceBase
         {
-            public Iterator(NativeRealArray2 *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeSequenceHandle2 *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeRealArray2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeSequenceHandle2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeRealArray2 *NativeInstance
+            public NativeSequenceHandle2 *NativeInstance
             {
                 get
                 {
-                    return (NativeRealArray2*)_NativeInstance;
+                    return (NativeSequenceHandle2*)_NativeInstance;
                 }
             }
         }
@@ -578,23 +579,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// Standard_Transient plus IStandardTransientList; the iterator matches the Array1 form.
     /// </summary>
-    public sealed unsafe class TColStd_HArray1OfTransient : Standard_Transient, IStandardTransientList
+    public sealed unsafe partial class TColStd_HArray1OfTransient : Standard_Transient, IStandardTransientList
     {
         public sealed class Iterator : NativeMapBase
         {
-            public Iterator(NativeTransientArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeMapHandle *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeTransientArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeMapHandle *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeTransientArray *NativeInstance
+            public NativeMapHandle *NativeInstance
             {
                 get
                 {
-                    return (NativeTransientArray*)_NativeInstance;
+                    return (NativeMapHandle*)_NativeInstance;
                 }
             }
         }
@@ -603,7 +604,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No list interface, as for every HArray2 wrapper in this file.
     /// </summary>
-    public sealed unsafe class TColStd_HArray2OfBoolean : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray2OfBoolean : Standard_Transient
     {
         public sealed class Iterator : NativeWrapper6
         {
@@ -611,19 +612,19 @@ namespace TELVIBEX.Occt
             /// Ownership flag false and no null check, as in every one-argument iterator
             /// constructor.
             /// </summary>
-            public Iterator(NativeBooleanArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeWrapperData *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeBooleanArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeWrapperData *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeBooleanArray *NativeInstance
+            public NativeWrapperData *NativeInstance
             {
                 get
                 {
-                    return (NativeBooleanArray*)_NativeInstance;
+                    return (NativeWrapperData*)_NativeInstance;
                 }
             }
         }
@@ -632,7 +633,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No ISbyteList; iterator base and pointer type match the other Character iterators.
     /// </summary>
-    public sealed unsafe class TColStd_HArray2OfCharacter : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray2OfCharacter : Standard_Transient
     {
         public sealed class Iterator : NativeSequenceBase14
         {
@@ -657,7 +658,7 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IIntList; iterator base and pointer type match the other Integer iterators.
     /// </summary>
-    public sealed unsafe class TColStd_HArray2OfInteger : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray2OfInteger : Standard_Transient
     {
         public sealed class Iterator : NativeStorageBase
         {
@@ -682,23 +683,23 @@ namespace TELVIBEX.Occt
     /// <summary>
     /// No IDoubleList; iterator base and pointer type match the other Real iterators.
     /// </summary>
-    public sealed unsafe class TColStd_HArray2OfReal : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray2OfReal : Standard_Transient
     {
         public sealed class Iterator : NativeSequenceBase
         {
-            public Iterator(NativeRealArray2 *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeSequenceHandle2 *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeRealArray2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeSequenceHandle2 *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeRealArray2 *NativeInstance
+            public NativeSequenceHandle2 *NativeInstance
             {
                 get
                 {
-                    return (NativeRealArray2*)_NativeInstance;
+                    return (NativeSequenceHandle2*)_NativeInstance;
                 }
             }
         }
@@ -708,24 +709,24 @@ namespace TELVIBEX.Occt
     /// No IStandardTransientList; iterator base and pointer type match the other Transient
     /// iterators.
     /// </summary>
-    public sealed unsafe class TColStd_HArray2OfTransient : Standard_Transient
+    public sealed unsafe partial class TColStd_HArray2OfTransient : Standard_Transient
     {
         public sealed class Iterator : NativeMapBase
         {
-            public Iterator(NativeTransientArray *nativeInstance) : base(nativeInstance, false)
+            public Iterator(NativeMapHandle *nativeInstance) : base(nativeInstance, false)
             {
             }
 
-            public Iterator(NativeTransientArray *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
+            public Iterator(NativeMapHandle *nativeInstance, bool ownsNativeInstance) : base(nativeInstance, ownsNativeInstance)
             {
             }
 
-            public NativeTransientArray *NativeInstance
+            public NativeMapHandle *NativeInstance
             {
                 get
                 {
-                    // Unchecked cast back to NativeTransientArray.
-                    return (NativeTransientArray*)_NativeInstance;
+                    // Unchecked cast back to NativeMapHandle.
+                    return (NativeMapHandle*)_NativeInstance;
                 }
             }
         }

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace TELVIBEX.Occt
 {
-    public sealed unsafe class Graphic3d_Array1OfAttribute : NativeHandleBase3, IGraphic3dAttributeList
+    public sealed unsafe partial class Graphic3d_Array1OfAttribute : NativeHandleBase3, IGraphic3dAttributeList
     {
         /// <summary>
         /// Iterator over the attribute array. It only wraps the native iterator pointer it was
@@ -15,15 +15,15 @@ namespace TELVIBEX.Occt
             /// A call with only the pointer binds to this overload rather than the one below, so
             /// isNew is false unless passed explicitly.
             /// </summary>
-            public Iterator(global::NativeAttributeArrayIterator* nativeInstance) : base (nativeInstance, false)
+            public Iterator(global::NativeObject5* nativeInstance) : base (nativeInstance, false)
             {
             }
 
-            public Iterator(global::NativeAttributeArrayIterator* nativeInstance, bool isNew = true) : base (nativeInstance, isNew)
+            public Iterator(global::NativeObject5* nativeInstance, bool isNew = true) : base (nativeInstance, isNew)
             {
             }
 
-            public global::NativeAttributeArrayIterator* NativeInstance
+            public global::NativeObject5* NativeInstance
             {
                 get
                 {

@@ -2,6 +2,8 @@ using System.Runtime.InteropServices;
 
 namespace TELVIBEX.Occt
 {
+    using NativeIndexedMapOfHSensitive = global::avf;
+
     /// <summary>
     /// Indexed map of sensitive entities to sort the detected entities
     /// by depth in sensitive nested maps
