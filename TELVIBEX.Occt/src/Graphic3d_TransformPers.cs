@@ -46,7 +46,7 @@ public partial class Graphic3d_TransformPers : Standard_Transient
     public bool IsTrihedronOr2d()
     {
         bool ret_val;
-        // True if either the TriedronPers bit or the Persistence2d bit is set.
+        // True if either the TriedronPers bit or the TMF_2d bit is set.
         ret_val = (this.Mode() & (Graphic3d_TransModeFlags.TriedronPers | Graphic3d_TransModeFlags.TMF_2d)) != 0;
         GC.KeepAlive(this);
         return ret_val;

@@ -117,7 +117,7 @@ namespace TELVIBEX.Occt
         }
     }
     
-    public sealed class Standard_ErrorHandler : NativeErrorHandlerBase
+    public sealed partial class Standard_ErrorHandler : NativeErrorHandlerBase
     {
         /// <summary>
         /// Borrowed: dispose never frees a handler wrapped this way.

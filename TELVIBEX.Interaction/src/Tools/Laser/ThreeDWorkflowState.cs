@@ -38,7 +38,7 @@ public static class ThreeDWorkflowState
     public static ThreeDWorkflowSnapshot Evaluate(Model? document, bool calibrationReady)
     {
         // Bodies without a shape are ignored. A null document yields no bodies, which gives
-        // CreateObject.
+        // Model.
         var bodies = document?.OfType<Body>().Where(body => body.Shape != null)
             .ToArray() ?? [];
         var models = bodies.Where(IsModelBody).ToArray();
@@ -48,7 +48,7 @@ public static class ThreeDWorkflowState
         // false.
         var hasProjection = artworks.Length > 0 && projected == artworks.Length;
         // Steps are checked in order. With models and 3 artworks of which 2 are projected, the
-        // step is Project.
+        // step is Projection.
         var step = models.Length == 0 ? ThreeDWorkflowStep.Model
             : artworks.Length == 0 ? ThreeDWorkflowStep.Artwork
             : !hasProjection ? ThreeDWorkflowStep.Projection

@@ -2,7 +2,7 @@ namespace TELVIBEX.Occt;
 
 using System;
 
-public sealed unsafe class Standard_ErrorHandler : NativeErrorHandlerBase
+public sealed unsafe partial class Standard_ErrorHandler : NativeErrorHandlerBase
 {
     public class Callback : NativeCallbackBase
     {
